@@ -1,0 +1,34 @@
+using Talnelio.Common.MessageBoxes;
+
+namespace Talnelio.DE2.MessageBoxes
+{
+	/// <summary>
+	/// Application-wide singleton that keeps remembered message box answers in Common.Options,
+	/// keyed by message.
+	/// </summary>
+	public class MessageBoxManager : Common.MessageBoxes.MessageBoxManager
+	{
+		private static MessageBoxManager _instance;
+
+		private MessageBoxManager()
+		{
+		}
+
+		/// <summary>
+		/// Lazy creation without locking, so two threads racing on first access can each build one.
+		/// </summary>
+		public static MessageBoxManager Instance => _instance ?? (_instance = new MessageBoxManager());
+
+		public override System.Type ResourcesType => typeof (MessageBoxManager);
+		
+		public override System.Windows.Forms.DialogResult GetSavedResult(string messageKey)
+		{
+			return Common.Options.GetMessageBoxResult(messageKey);
+		}
+
+		public override void SetSavedResult(string messageKey, System.Windows.Forms.DialogResult result)
+		{
+			Common.Options.SetMessageBoxResult(messageKey, result);
+		}
+	}
+}

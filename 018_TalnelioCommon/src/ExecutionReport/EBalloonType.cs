@@ -1,0 +1,13 @@
+namespace Talnelio.Common.ExecutionReport
+{
+    #pragma warning disable 1591
+    /// <summary>
+    /// The members are lowercase, so ToString() yields "warning" and "error".
+    /// </summary>
+    public enum EBalloonType
+    {
+        warning,
+        error
+    }
+    #pragma warning restore 1591
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Talnelio.Common.LongPath
+{
+    /// <summary>
+    /// These values are Win32 error codes, not bits, despite [Flags]. ORing 2 | 3 gives 3, which is
+    /// indistinguishable from ErrorPathNotFound.
+    /// </summary>
+    [Flags]
+    public enum Errors : int
+    {
+        None = 0x000,
+        ErrorFileNotFound = 0x002,
+        ErrorPathNotFound = 0x003,
+        ErrorAccessDenied = 0x005,
+    }
+}

@@ -1,0 +1,89 @@
+#region Using Directives
+
+using System.Collections.Generic;
+
+#endregion
+
+namespace Talnelio.Common.Security.EntityMappings
+{
+    public class SuggestorByLoginToDisplay : IEntityMappingSuggestor
+    {
+        private int priority;
+
+        private readonly Dictionary<string, SecurityEntityCollection> mapByNameToDisplay = new Dictionary<string, SecurityEntityCollection>();
+
+        private readonly char[] charsToSplit = StringSplits.Slashes;
+
+        public SuggestorByLoginToDisplay()
+        {
+            Priority = 10;
+        }
+
+        public void AddEntity(SecurityEntity entity)
+        {
+            string name = entity.DisplayName;
+
+            // Null or empty display names are never indexed, so they can never be suggested.
+            if (string.IsNullOrEmpty(name))
+            {
+                return;
+            }
+
+            // Keys are lowercased here and in GetSuggestions, so matching ignores letter case.
+            string str = name.StartsWith("UpnUser:") ? name.Substring(7).ToLower() : name.ToLower();
+
+            if (!mapByNameToDisplay.ContainsKey(str))
+            {
+                mapByNameToDisplay[str] = new SecurityEntityCollection(1);
+            }
+
+            mapByNameToDisplay[str].Add(entity);
+        }
+
+        public IEnumerable<SecurityEntity> GetSuggestions(SecurityEntity entity)
+        {
+            if (entity.Name == null)
+            {
+                yield break;
+            }
+
+            // The key is the text after the first slash. For example, "DOMAIN\JSmith" gives
+            // "jsmith", which matches a display name of "JSmith".
+            int num = entity.Name.IndexOfAny(charsToSplit);
+
+            string bykey;
+
+            // With no slash, the whole name is used, with the same prefix handling as AddEntity so
+            // that both sides build keys alike.
+            if (0 > num)
+            {
+                bykey = entity.Name.StartsWith("UpnUser:") ? entity.Name.Substring(7).ToLower() : entity.Name.ToLower();
+            }
+            else
+            {
+                bykey = entity.Name.Substring(num + 1).ToLower();
+            }
+
+            // A name with no indexed display name yields an empty sequence.
+            if (!mapByNameToDisplay.TryGetValue(bykey, out var collection))
+            {
+                yield break;
+            }
+
+            foreach (var securityEntity in collection)
+            {
+                yield return securityEntity;
+            }
+        }
+
+        public string Title => "Suggest by display name";
+
+        public string Name => "Suggester_By_Name";
+
+        public int Priority
+        {
+            get => priority;
+            set => priority = value;
+        }
+    }
+}

@@ -1,0 +1,130 @@
+using System;
+
+namespace Talnelio.Common {
+    public enum LookupToChoice
+    {
+        LeaveAsIs = 1,
+        Modify = 3
+    };
+    public enum HandleSecurity
+    {
+        OverwriteAll = 0,
+        OverwriteMapped = 1,
+        None = 3
+    };
+    public enum HandleViews {
+        DoNotMigrate = 1,
+        Add = 3,
+        Replace = 5
+    };
+    public enum HandleInfoPathTemplates
+    {
+        Site,
+        SiteCollection
+    };
+    public enum HandleExistingItem
+    {
+        AddExtension = 0,
+        Skip = 1,
+        Overwrite = 2,
+        IncrementalMigration = 3,
+        IncrementalMigrationAddVersion = 4,
+        IncrementalMigrationUpdateProperties = 5,
+        IncrementalMigrationSecurityOnly = 6
+    };
+    public enum ReadLists
+    { 
+        None = 0,
+        Libraries = 1,
+        All = 2
+    }
+    public enum ReadADSecurityEnum
+    {
+        None = 0, Service = 1
+    };
+    public interface IInvalidCharsMap
+    {
+        string GetMapping(string invalidValue);
+        string GetMapping(char invalidChar);
+
+        void SetMapping(string invalidValue, string validValue);
+        void SetMapping(char invalidChar, string validValue);
+
+        string OthersMapping { get; set; }
+
+        string GetValue(string key);
+    }
+    public enum ModificationType {
+        None,
+        Modified,
+        Added,
+        Removed
+    }
+    /// <summary>
+    /// Trace and Debug are set out of order; the numbers, not the listing order, define each value.
+    /// </summary>
+    public enum LogDevice
+    {
+        Null,
+        Console,
+        Trace = 3,
+        Debug = 2,
+        File = 4
+    }
+    /// <summary>
+    /// Bit flags; values may be combined with bitwise OR.
+    /// </summary>
+    [Flags]
+    public enum PropertyMappingDialogs
+    {
+        ShowAlways = 1,
+        HideForEmptyContainer = 2,
+        HideIfProvidedByRuleEngine = 4,
+        HideAlways = 8,
+        ExceptionShowIfMissingProperties = 16,
+        ExceptionShowIfUnmapped = 32
+    }
+    public enum LogLevel
+    {
+        None = 0,
+        Low = 1,
+        Normal = 2,
+        High = 3,
+        Debug = 4
+    }
+    public enum MigrationAPIStorageType
+    {
+        Private, SPOProvided
+    }
+    /// <summary>
+    /// Progress and status reporting that can nest a sub-indicator and carries stop, pause and
+    /// resume signals.
+    /// </summary>
+    public interface IProgressStatusIndicator
+    {
+        IProgressStatusIndicator SubIndicator { get; }
+        string Status { get; set; }
+        double Progress { get; set; }
+        bool StopSignaled { get; }
+        bool PausedSignaled { get; }
+        bool ResumedSignaled { get; }
+
+        void AttachSubIndicator(IProgressStatusIndicator subIndicator);
+        /// <summary>
+        /// The two values give the parent's progress range that the sub-indicator's work is mapped
+        /// into.
+        /// </summary>
+        void AttachSubIndicator(IProgressStatusIndicator subIndicator, double initialProgress, double finalProgress);
+        void DetachSubIndicator();
+        void Update(double progress, string status);
+
+        void SignalStop();
+        void SignalPause();
+        void SignalResume();
+        event EventHandler<ProgressStatusEventArgs> ProgressStatusUpdated;
+    }
+    public interface IProgressStatusIndicatorSupplier
+    {
+        IProgressStatusIndicator GetProgressStatusIndicator();
+    }
+}

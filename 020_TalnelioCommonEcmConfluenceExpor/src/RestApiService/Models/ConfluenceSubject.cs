@@ -1,0 +1,14 @@
+using Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass;
+
+namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Models
+{
+	/// <summary>
+	/// Holders of a permission. Either the user list or the group list may be null.
+	/// </summary>
+	public class ConfluenceSubject
+	{
+		public ConfluenceUserList user { get; set; }
+
+		public ConfluenceGroupList group { get; set; }
+	}
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace Talnelio.Common.Interop.WinApi
+{
+    /// <summary>
+    /// Thin P/Invoke wrappers over shlwapi; callers own the handles and buffers passed in.
+    /// </summary>
+    public static class ShlwApiDll
+    {
+		[DllImport("shlwapi.dll", EntryPoint="SHAutoComplete")]
+		public static extern Int32 SHAutoComplete(IntPtr hwndEdit, SHAutoCompleteFlags dwFlags);
+
+		/// <summary>
+		/// pszOut needs capacity of at least cchMax characters, since cchMax counts the terminating
+		/// null.
+		/// </summary>
+		[DllImport("shlwapi.dll", EntryPoint="PathCompactPathEx", CharSet = CharSet.Auto)]
+		public static extern bool PathCompactPathEx([Out] StringBuilder pszOut, string szPath, int cchMax, int dwFlags);
+    }
+}

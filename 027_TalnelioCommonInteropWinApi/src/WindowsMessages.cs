@@ -1,0 +1,290 @@
+namespace Talnelio.Common.Interop.WinApi
+{
+	/// <summary>
+	/// Several names share one value, so Enum.ToString and switch labels cannot tell them apart.
+	/// </summary>
+	public enum WindowsMessages
+	{
+		// Common control messages
+
+		CCM_DPISCALE = (CCM_FIRST + 12),
+		/// <summary>
+		/// CCM_DPISCALE is declared above CCM_FIRST; C# resolves enum member references regardless
+		/// of order, giving 0x200C.
+		/// </summary>
+		CCM_FIRST = 0x2000,
+		CCM_GETCOLORSCHEME = (CCM_FIRST + 3),
+		CCM_GETDROPTARGET = (CCM_FIRST + 4),
+		CCM_GETUNICODEFORMAT = (CCM_FIRST + 6),
+		CCM_GETVERSION = (CCM_FIRST + 8),
+		/// <summary>
+		/// CCM_LAST is 0x2200, the end of the common-control range rather than a sendable message.
+		/// </summary>
+		CCM_LAST = (CCM_FIRST + 0x200),
+		CCM_SETBKCOLOR = (CCM_FIRST + 1),
+		CCM_SETCOLORSCHEME = (CCM_FIRST + 2),
+		CCM_SETNOTIFYWINDOW = (CCM_FIRST + 9),
+		CCM_SETUNICODEFORMAT = (CCM_FIRST + 5),
+		CCM_SETVERSION = (CCM_FIRST + 7),
+		CCM_SETWINDOWTHEME = (CCM_FIRST + 11),
+		// Messages that Common dialog boxes Send
+		CDM_FIRST = (WM_USER + 100),
+		CDM_GETFILEPATH = (CDM_FIRST + 1),
+		CDM_GETFOLDERPATH = (CDM_FIRST + 2),
+		CDM_HIDECONTROL = (CDM_FIRST + 5),
+		CDM_LAST = (WM_USER + 200),
+		CDM_SETCONTROLTEXT = (CDM_FIRST + 4),
+		//Edit control messages
+
+		EM_CANUNDO = 0xC6,
+		EM_CHARFROMPOS = 0xD7,
+		EM_EMPTYUNDOBUFFER = 0xCD,
+		EM_FMTLINES = 0xC8,
+		EM_GETFIRSTVISIBLELINE = 0xCE,
+		EM_GETHANDLE = 0xBD,
+		EM_GETIMESTATUS = 0xD9,
+		EM_GETLIMITTEXT = 0xD5,
+		EM_GETLINE = 0xC4,
+		EM_GETLINECOUNT = 0xBA,
+		EM_GETMARGINS = 0xD4,
+		EM_GETMODIFY = 0xB8,
+		EM_GETPASSWORDCHAR = 0xD2,
+		EM_GETRECT = 0xB2,
+		EM_GETSEL = 0xB0,
+		EM_GETTHUMB = 0xBE,
+		EM_GETWORDBREAKPROC = 0xD1,
+		EM_LIMITTEXT = 0xC5,
+		EM_LINEFROMCHAR = 0xC9,
+		EM_LINEINDEX = 0xBB,
+		EM_LINELENGTH = 0xC1,
+		EM_LINESCROLL = 0xB6,
+		EM_POSFROMCHAR = 0xD6,
+		EM_REPLACESEL = 0xC2,
+		EM_SCROLL = 0xB5,
+		EM_SCROLLCARET = 0xB7,
+		EM_SETHANDLE = 0xBC,
+		EM_SETIMESTATUS = 0xD8,
+		/// <summary>
+		/// Same value as EM_LIMITTEXT, so switch on one name only.
+		/// </summary>
+		EM_SETLIMITTEXT = EM_LIMITTEXT, //win40 Name change
+		EM_SETMARGINS = 0xD3,
+		EM_SETMODIFY = 0xB9,
+		EM_SETPASSWORDCHAR = 0xCC,
+		EM_SETREADONLY = 0xCF,
+		EM_SETRECT = 0xB3,
+		EM_SETRECTNP = 0xB4,
+		EM_SETSEL = 0xB1,
+		EM_SETTABSTOPS = 0xCB,
+		EM_SETWORDBREAKPROC = 0xD0,
+		EM_UNDO = 0xC7,
+		/// <summary>
+		/// Rich-edit messages built on WM_USER: 0x04DD and 0x04DE.
+		/// </summary>
+		EM_GETSCROLLPOS = (WM_USER + 221),
+		EM_SETSCROLLPOS = (WM_USER + 222),
+		//Header control messages
+
+		HDM_FIRST = 0x1200,
+		HDM_GETIMAGELIST = (HDM_FIRST + 9),
+		/// <summary>
+		/// The A variants spell out 0x1200 instead of HDM_FIRST; the values still match HDM_FIRST +
+		/// 3 and + 4.
+		/// </summary>
+		HDM_GETITEMA = (0x1200 + 3),
+		HDM_GETITEMW = (HDM_FIRST + 11),
+		HDM_SETIMAGELIST = (HDM_FIRST + 8),
+		HDM_SETITEMA = (0x1200 + 4),
+		HDM_SETITEMW = (HDM_FIRST + 12),
+		//List box messages
+
+		LB_INITSTORAGE = 0x1A8,
+		//List view messages
+
+		LVM_FIRST = 0x1000,
+		LVM_GETHEADER = (LVM_FIRST + 31),
+		//Status bar messages
+
+		SB_GETBORDERS = (WM_USER + 7),
+		SB_GETICON = (WM_USER + 20),
+		SB_GETPARTS = (WM_USER + 6),
+		SB_GETRECT = (WM_USER + 10),
+		SB_GETTEXTA = (WM_USER + 2),
+		SB_GETTEXTLENGTHA = (WM_USER + 3),
+		SB_GETTEXTLENGTHW = (WM_USER + 12),
+		SB_GETTEXTW = (WM_USER + 13),
+		SB_GETTIPTEXTA = (WM_USER + 18),
+		SB_GETTIPTEXTW = (WM_USER + 19),
+		/// <summary>
+		/// Status-bar Unicode format and background color reuse the common-control codes.
+		/// </summary>
+		SB_GETUNICODEFORMAT = CCM_GETUNICODEFORMAT,
+		SB_ISSIMPLE = (WM_USER + 14),
+		SB_SETBKCOLOR = CCM_SETBKCOLOR,
+		SB_SETICON = (WM_USER + 15),
+		SB_SETMINHEIGHT = (WM_USER + 8),
+		SB_SETPARTS = (WM_USER + 4),
+		SB_SETTEXTA = (WM_USER + 1),
+		SB_SETTEXTW = (WM_USER + 11),
+		SB_SETTIPTEXTA = (WM_USER + 16),
+		SB_SETTIPTEXTW = (WM_USER + 17),
+		SB_SETUNICODEFORMAT = CCM_SETUNICODEFORMAT,
+		SB_SIMPLE = (WM_USER + 9),
+		/// <summary>
+		/// Not a message: the part index for simple mode.
+		/// </summary>
+		SB_SIMPLEID = 0x00ff,
+		// Winapp windows message
+
+		WM_ACTIVATE = 0x0006,
+		WM_ACTIVATEAPP = 0x001C,
+		WM_APPCOMMAND = 0x0319,
+		WM_CANCELJOURNAL = 0x004B,
+		WM_CANCELMODE = 0x001F,
+		WM_CAPTURECHANGED = 0x0215,
+		WM_CHAR = 0x0102,
+		WM_CLOSE = 0x0010,
+		WM_COMMAND = 0x0111,
+		WM_COMMNOTIFY = 0x0044,
+		WM_COMPACTING = 0x0041,
+		WM_CONTEXTMENU = 0x007B,
+		WM_COPYDATA = 0x004A,
+		WM_CREATE = 0x0001,
+		WM_DEADCHAR = 0x0103,
+		WM_DWMCOLORIZATIONCOLORCHANGED = 0x0320,
+		WM_DWMCOMPOSITIONCHANGED = 0x031E,
+		WM_DWMNCRENDERINGCHANGED = 0x031F,
+		WM_DWMWINDOWMAXIMIZEDCHANGE = 0x0321,
+		WM_ENDSESSION = 0x0016,
+		WM_ENTERIDLE = 0x0121,
+		WM_ENTERMENULOOP = 0x0211,
+		WM_ERASEBKGND = 0x0014,
+		WM_EXITMENULOOP = 0x0212,
+		WM_GETDLGCODE = 0x0087,
+		WM_GETICON = 0x007F,
+		WM_GETOBJECT = 0x003D,
+		/// <summary>
+		/// WM_GETTEXT, WM_GETTEXTLENGTH, WM_NOTIFY and WM_SETTEXT are written in decimal: 13 =
+		/// 0x0D, 14 = 0x0E, 78 = 0x4E, 12 = 0x0C.
+		/// </summary>
+		WM_GETTEXT = 13,
+		WM_GETTEXTLENGTH = 14,
+		WM_GETTITLEBARINFOEX = 0x033F,
+		WM_HSCROLL = 0x0114,
+		WM_IME_COMPOSITION = 0x010F,
+		WM_IME_ENDCOMPOSITION = 0x010E,
+		/// <summary>
+		/// Equals WM_IME_COMPOSITION.
+		/// </summary>
+		WM_IME_KEYLAST = 0x010F,
+		WM_IME_NOTIFY = 0x0282,
+		WM_IME_STARTCOMPOSITION = 0x010D,
+		WM_INITDIALOG = 0x0110,
+		WM_KEYDOWN = 0x0100,
+		/// <summary>
+		/// WM_KEYFIRST, WM_MOUSEFIRST and WM_NCMOUSEFIRST equal the first message of their range,
+		/// so a range check by value includes that message.
+		/// </summary>
+		WM_KEYFIRST = 0x0100,
+		WM_KEYLAST = 0x0109,
+		WM_KEYUP = 0x0101,
+		WM_KILLFOCUS = 0x0008,
+		WM_LBUTTONDBLCLK = 0x0203,
+		WM_LBUTTONDOWN = 0x0201,
+		WM_LBUTTONUP = 0x0202,
+		WM_MBUTTONDBLCLK = 0x0209,
+		WM_MBUTTONDOWN = 0x0207,
+		WM_MBUTTONUP = 0x0208,
+		WM_MOUSEACTIVATE = 0x0021,
+		WM_MOUSEFIRST = 0x0200,
+		WM_MOUSEHOVER = 0x02A1,
+		WM_MOUSELAST = 0x020D,
+		WM_MOUSELEAVE = 0x02A3,
+		WM_MOUSEMOVE = 0x0200,
+		WM_MOUSEWHEEL = 0x020A,
+		WM_MOVE = 0x0003,
+		WM_MOVING = 0x0216,
+		WM_NCACTIVATE = 0x0086,
+		WM_NCCALCSIZE = 0x0083,
+		WM_NCHITTEST = 0x0084,
+		WM_NCLBUTTONDBLCLK = 0x00A3,
+		WM_NCLBUTTONDOWN = 0x00A1,
+		WM_NCLBUTTONUP = 0x00A2,
+		WM_NCMBUTTONDBLCLK = 0x00A9,
+		WM_NCMBUTTONDOWN = 0x00A7,
+		WM_NCMBUTTONUP = 0x00A8,
+		WM_NCMOUSEFIRST = 0x00A0,
+		WM_NCMOUSELAST = 0x00A9,
+		WM_NCMOUSEMOVE = 0x00A0,
+		WM_NCPAINT = 0x0085,
+		WM_NCRBUTTONDBLCLK = 0x00A6,
+		WM_NCRBUTTONDOWN = 0x00A4,
+		WM_NCRBUTTONUP = 0x00A5,
+		WM_NOTIFY = 78,
+		WM_NULL = 0x0000,
+		WM_PAINT = 0x000F,
+		WM_PARENTNOTIFY = 0x0210,
+		WM_PASTE = 0x0302,
+		WM_POWER = 0x0048,
+		WM_POWERBROADCAST = 0x0218,
+		WM_PRINT = 0x0317,
+		WM_PRINTCLIENT = 0x0318,
+		WM_QUERYENDSESSION = 0x0011,
+		WM_QUIT = 0x0012,
+		WM_RBUTTONDBLCLK = 0x0206,
+		WM_RBUTTONDOWN = 0x0204,
+		WM_RBUTTONUP = 0x0205,
+		/// <summary>
+		/// 0x2000, the same value as CCM_FIRST.
+		/// </summary>
+		WM_REFLECT = WM_USER + 0x1c00,
+		WM_SETCURSOR = 0x0020,
+		WM_SETFOCUS = 0x0007,
+		WM_SETICON = 0x0080,
+		WM_SETREDRAW = 0x000B,
+		WM_SETTEXT = 12,
+		WM_SETTINGCHANGE = 0x001A,
+		WM_SHOWWINDOW = 0x0018,
+		WM_SIZE = 0x0005,
+		WM_SIZING = 0x0214,
+		WM_SYSCHAR = 0x0106,
+		WM_SYSCOMMAND = 0x0112,
+		WM_SYSDEADCHAR = 0x0107,
+		WM_SYSKEYDOWN = 0x0104,
+		WM_SYSKEYUP = 0x0105,
+		WM_TIMER = 0x0113,
+		/// <summary>
+		/// Shares 0x0109 with WM_KEYLAST.
+		/// </summary>
+		WM_UNICHAR = 0x0109,
+		WM_USER = 0x0400,
+		WM_VSCROLL = 0x0115,
+		WM_WINDOWPOSCHANGED = 0x0047,
+		WM_WINDOWPOSCHANGING = 0x0046,
+		/// <summary>
+		/// Same value as WM_SETTINGCHANGE.
+		/// </summary>
+		WM_WININICHANGE = 0x001A,
+		/// <summary>
+		/// Shares 0x020D with WM_MOUSELAST.
+		/// </summary>
+		WM_XBUTTONDBLCLK = 0x020D,
+		WM_XBUTTONDOWN = 0x020B,
+		WM_XBUTTONUP = 0x020C,
+		/// <summary>
+		/// Written as 0x1000 + n rather than LVM_FIRST + n; the values are the same.
+		/// </summary>
+		LVM_GETCOLUMNWIDTH = 0x1000 + 29,
+		LVM_SETITEMSTATE = 0x1000 + 43,
+		LVM_GETITEMSTATE = 0x1000 + 44,
+		LVM_GETCOLUMNORDERARRAY = 0x1000 + 59,
+		LVM_SUBITEMHITTEST = 0x1000 + 57,
+		LVM_GETSTRINGWIDTHW = 0x1000 + 87,
+		/// <summary>
+		/// Tree-view messages start at 0x1100.
+		/// </summary>
+		TVM_SETIMAGELIST = 0x1100 + 9,
+		TVM_GETITEM = 0x1100 + 12,
+		TVM_SETITEM = 0x1100 + 13
+	}
+}

@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+
+namespace Talnelio.Common.OnlineCommonUtils.AuthenticationWs
+{
+    public enum SPAuthenticationMode
+    {
+        None = 0,
+        Windows = 1,
+        Passport = 2,
+        Forms = 3,
+        FBA = 4,
+        WBA = 5
+    }
+}

@@ -1,0 +1,7 @@
+namespace Talnelio.Common.OnlineCommonUtils
+{
+    public static class Const
+    {
+        public static readonly string PnPManagerLog = "PnPCoreHandler";
+    }
+}

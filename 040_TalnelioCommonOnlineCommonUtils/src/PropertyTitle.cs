@@ -1,0 +1,10 @@
+namespace Talnelio.Common.OnlineCommonUtils
+{
+    public enum PropertyTitle
+    {
+        Title = 0,
+        ID = 1,
+        URL = 2,
+        LCID = 3
+    }
+}

@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+
+namespace Talnelio.Common.OnlineCommonUtils
+{
+    public static class SharePointTemplates
+    {
+        public static Dictionary<string, int> WebTemplates = new Dictionary<string, int>{ {"GLOBAL#0",0},{"STS#3",1},{"STS#0",1},{"STS#1",1},{"STS#2",1},{"MPS#0",2},{"MPS#1",2}
+	,{"MPS#2",2},{"MPS#3",2},{"MPS#4",2},{"CENTRALADMIN#0",3},{"WIKI#0",4},{"BLOG#0",9},{"SGS#0",15},{"TENANTADMIN#0",16}
+    ,{"APP#0",17},{"APPCATALOG#0",18},{"ACCSRV#0",2764},{"ACCSVC#0",2757},{"ACCSVC#1",2757},{"BDR#0",7},{"TBH#0",3400}
+    ,{"DEV#0",95},{"EDISC#0",3300},{"EDISC#1",3300},{"EXPRESS#0",1611},{"FunSite#0",10043},{"OFFILE#0",14483},{"OFFILE#1",14483}
+    ,{"EHS#0",2009},{"EHS#2",2009},{"EHS#1",2009},{"OSRV#0",40}
+    ,{"PPSMASite#0",3100},{"BICenterSite#0",3200},{"PWA#0",6221},{"PWS#0",6215},{"REVIEWCTR#0",6000}
+    ,{"RedirectSite#0",301},{"POLICYCTR#0",3500},{"SPS#0",20},{"SPSPERS#0",21},{"SPSPERS#2",21},{"SPSPERS#3",21}
+    ,{"SPSPERS#4",21},{"SPSPERS#5",21},{"SPSPERS#6",21},{"SPSPERS#7",21},{"SPSPERS#8",21},{"SPSPERS#9",21},{"SPSPERS#10",21}
+    ,{"SPSMSITE#0",22},{"SPSTOC#0",30},{"SPSTOPIC#0",31},{"SPSNEWS#0",32},{"CMSPUBLISHING#0",39},{"BLANKINTERNET#0",53}
+    ,{"BLANKINTERNET#1",53},{"BLANKINTERNET#2",53},{"SPSNHOME#0",33},{"SPSSITES#0",34},{"SPSCOMMU#0",36},{"SPSREPORTCENTER#0",38}
+    ,{"SPSPORTAL#0",47},{"SRCHCEN#0",50},{"PROFILES#0",51},{"BLANKINTERNETCONTAINER#0",52},{"SPSMSITEHOST#0",54},{"ENTERWIKI#0",56}
+    ,{"PROJECTSITE#0",6115},{"PRODUCTCATALOG#0",59},{"COMMUNITY#0",62},{"COMMUNITYPORTAL#0",63}
+    ,{"GROUP#0",64},{"POINTPUBLISHINGHUB#0",65},{"POINTPUBLISHINGPERSONAL#0",66},{"POINTPUBLISHINGPERSONAL#1",66}
+    ,{"POINTPUBLISHINGTOPIC#0",67},{"SITEPAGEPUBLISHING#0",68}
+    ,{"SRCHCENTERLITE#0",90},{"SRCHCENTERLITE#1",90},{"TenantAdminSpo#0",10100},{"visprus#0",61},{"SAPWorkflowSite#0",1015}
+    ,{"TEAMCHANNEL#0",0},{"TEAMCHANNEL#1",1}};
+    }
+}

@@ -1,0 +1,3 @@
+namespace Talnelio.Common.SP2013OnlineHandler
+{
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+
+namespace Talnelio.Common.SPS2003Handler
+{
+    [Serializable]
+    public class ListTemplateCollection : List<ListTemplate>
+    {
+        /// <summary>
+        /// A null template gives an empty collection instead of one holding a null entry.
+        /// </summary>
+        public ListTemplateCollection(ListTemplate listTemplate)
+        {
+            if (listTemplate != null)
+            {
+                Add(listTemplate);
+            }
+        }
+
+
+        /// <summary>
+        /// The templates are copied in their enumeration order; the source must not be null.
+        /// </summary>
+        public ListTemplateCollection(IEnumerable<ListTemplate> listTemplates)
+            : base(listTemplates)
+        {
+        }
+
+        public ListTemplateCollection(int capacity)
+            : base(capacity)
+        {
+        }
+
+        public ListTemplateCollection()
+        {
+        }
+    }
+}

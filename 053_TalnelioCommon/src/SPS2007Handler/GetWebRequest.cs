@@ -1,0 +1,28 @@
+using System.ServiceModel;
+
+namespace Talnelio.Common.SPS2007Handler
+{
+    /// <summary>
+    /// Request for getting web information.
+    /// </summary>
+    [MessageContract]
+    public class GetWebRequest
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="GetWebRequest"/> class.
+        /// </summary>
+        /// <param name="webUrl">The Url.</param>
+        public GetWebRequest(string webUrl)
+        {
+            // There is no parameterless constructor, so any code that needs one to build this
+            // message cannot create it.
+            Url = webUrl;
+        }
+
+        /// <summary>
+        /// Url of the required site (web).
+        /// </summary>
+        [MessageHeader(MustUnderstand = true)]
+        public string Url;
+    }
+}

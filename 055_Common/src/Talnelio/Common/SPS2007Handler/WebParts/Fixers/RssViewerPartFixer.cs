@@ -1,0 +1,66 @@
+using System;
+using System.Web.UI.WebControls.WebParts;
+
+namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
+{
+    public class RssViewerPartFixer : BaseWebPartFixer
+    {
+        public override void FixWebPart(IContext context, SPS2003Handler.TzSPWebPart sourceWebPart,
+                                        WebPart targetWebPart)
+        {
+            CopyAllProperties(sourceWebPart, targetWebPart);
+            FixCommonProperties(context, sourceWebPart, targetWebPart);
+
+            if (sourceWebPart.Fields.Contains("RssFeedUrl"))
+            {
+                // This throws if the stored feed URL is missing or relative, because
+                // UriKind.Absolute is required.
+                var propValue = new Uri(sourceWebPart.GetPropertyValue("RssFeedUrl"), UriKind.Absolute);
+                if (propValue.GetLeftPart(UriPartial.Path).Contains("EWP/rss.aspx"))
+                {
+                    var param = propValue.GetComponents(UriComponents.Query, UriFormat.Unescaped);
+                    var libGuid = string.Empty;
+                    if (param.Contains("HistoryListGUID") && param.Length >= 43)
+                        libGuid = param.Substring(param.IndexOf("HistoryListGUID") + 5, 38);
+                    string libUrl;
+                    // The new URL is built from PageContext.Web, so any other context type is
+                    // reported as unresolved.
+                    if (!string.IsNullOrEmpty(libGuid) && WebPartUtilities.TryResolveRawLinkUrl(libGuid, StringResolver.GetString(78881), out libUrl) && context is PageContext)
+                    {    
+                        var newUrl = ((PageContext)context).Web.Url + "/_layouts/RssParams.aspx?HistoryListGUID=" +
+                                     libUrl;
+                        SetWebPartProperty("RssFeedUrl", newUrl, targetWebPart);
+                    }
+                    else{
+                        // This also runs when no Guid was found in the query, not only when the
+                        // lookup fails.
+                        ReportNonResolvedProperty(context, targetWebPart, "RssFeedUrl");
+                    }
+                }
+            }
+
+            if (sourceWebPart.Fields.Contains("TitleUrl"))
+            {
+                var titleURLvalue = sourceWebPart.GetPropertyValue("TitleUrl");
+                if (!string.IsNullOrEmpty(titleURLvalue))
+                {
+                    string resolvedUrl;
+                    var resolved = WebPartUtilities.TryResolveDecodedUrl(titleURLvalue, StringResolver.GetString(78881), out resolvedUrl);
+                    // The resolved title link is written to UseHref on the target, not to
+                    // TitleUrl.
+                    SetWebPartProperty("UseHref", resolvedUrl, targetWebPart);
+                    if (!resolved)
+                        ReportNonResolvedProperty(context, targetWebPart, "TitleUrl");       
+                
+                }
+            }
+            if(sourceWebPart.Fields.Contains("TitleLink"))
+            {
+                var title = sourceWebPart.GetPropertyValue("TitleLink");
+                // An empty TitleLink keeps the Title copied from the source.
+                if (!string.IsNullOrEmpty(title))
+                    SetWebPartProperty("Title", title, targetWebPart);
+            }
+        }
+    }
+}

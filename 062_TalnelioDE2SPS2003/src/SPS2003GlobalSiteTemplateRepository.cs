@@ -1,0 +1,40 @@
+using System;
+using System.Security.AccessControl;
+using Talnelio.Common.SPS2003Handler.Security;
+using Talnelio.Common.SPS2007SecLib;
+using Talnelio.Common.SPS2007SecLib.Security;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.Common.Security;
+
+using SPPermissions = Talnelio.Common.SPS2003Handler.Security.SPPermissions;
+using SPRoleAssignment = Talnelio.Common.SPS2003Handler.Security.SPRoleAssignment;
+using SPUserCollection = Talnelio.Common.SPS2003Handler.SPUserCollection;
+using SPGroupCollection = Talnelio.Common.SPS2003Handler.SPGroupCollection;
+using SPRoleDefinitionType = Talnelio.Common.SPS2003Handler.Security.SPRoleDefinitionType;
+
+
+
+namespace Talnelio.DE2.SPS2003
+{
+    /// <summary>
+    /// Container that holds only global site templates.
+    /// </summary>
+    public class SPS2003GlobalSiteTemplateRepository : CompositeInfoItem
+    {
+
+        /// <summary>
+        /// The repository has no url, name or deploy source, and it is marked initialized as soon
+        /// as it is built.
+        /// </summary>
+        public SPS2003GlobalSiteTemplateRepository(InfoStore infoStore, CompositeInfoItem parent):base(infoStore,parent,null,null,null)
+        {
+            Initializing = false;
+        }
+
+
+        protected override bool IsValidChildItemTypes(Type type)
+		{
+			return type == typeof(SPS2003GlobalSiteTemplate);
+		}
+    }
+}

@@ -1,0 +1,13 @@
+namespace Talnelio.LinkResolver.Common.Logging
+{
+    /// <summary>
+    /// Severity levels, listed from lowest to highest.
+    /// </summary>
+    public enum LogLevel
+    {
+        Information,
+        Warning,
+        Error
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace Talnelio.O365.SandboxedContracts
+{
+    /// <summary>
+    /// Only the base success and error fields are returned.
+    /// </summary>
+    public class SBUpdatePropsResponse : SBBaseResponse
+    {
+    }
+}

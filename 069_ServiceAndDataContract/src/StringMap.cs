@@ -1,0 +1,16 @@
+/// <summary>
+/// Plain tree node whose left and right links build the binary tree.
+/// </summary>
+internal sealed class Node
+{
+    internal bool flag;
+    internal ushort splitchar;
+    internal Node left;
+    internal Node right;
+}
+
+internal sealed class NodePair
+{
+    internal Node first;
+    internal Node second;
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Talnelio.PostMigration.ServiceAndDataContract
+{
+    internal class DataContractAttribute : Attribute
+    {
+        public DataContractAttribute()
+        {
+            
+        }
+    }
+}
