@@ -7,7 +7,7 @@ using System.Xml;
 using System.Reflection;
 using System.Data;
 using Microsoft.Win32;
-using Microsoft.Practices.Unity;
+using Unity;
 
 using Talnelio.Common.Mapping;
 using System.Windows.Forms;

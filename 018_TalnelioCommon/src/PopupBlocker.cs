@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Talnelio.Common
 {
