@@ -1,0 +1,7 @@
+namespace Talnelio.O365ActiveDirectory.ServiceAndDataContract
+{
+    public enum SpSiteType
+    {
+        Unknown
+    }
+}
