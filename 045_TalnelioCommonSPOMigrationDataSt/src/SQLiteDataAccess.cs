@@ -50,6 +50,7 @@ namespace Talnelio.Common.SPOMigration.DataStore
             // The token expands to the common application data folder plus "Talnelio\Talnelio SPO
             // Migration". A data source without the token is used as written.
             conStringBuilder.DataSource = conStringBuilder.DataSource.Replace(@"%DefaultDir%", databaseFilePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(conStringBuilder.DataSource)));
             _connectionString = conStringBuilder.ConnectionString;
             _logger.Information($"Connection String : {_connectionString}");
             // The read-only string is built from the same builder after the writable one has been

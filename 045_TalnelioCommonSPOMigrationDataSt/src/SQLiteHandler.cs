@@ -79,7 +79,7 @@ namespace Talnelio.Common.SPOMigration.DataStore
             string sFilePath2 = Path.Combine(FolderPath, sFilePath);
 
             var sTemplatePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), string.Format(sFileName, @"\") + "_Tmpl");
-            sTemplatePath = sTemplatePath.Substring(6); // Remove file: prefix
+            sTemplatePath = new Uri(sTemplatePath).LocalPath; // Remove file: prefix
 
             var f1 = new FileInfo(string.Format(sTemplatePath, new object[] { }));
             if (!f1.Exists)
