@@ -1,0 +1,176 @@
+// Stand-in for SharePoint Online's client object model runtime (ClientContext, ClientObject,
+// collections). There is no server: Load and ExecuteQuery work on the objects kept in memory by
+// StandInTenant, so every change made through the objects is there at once.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Net;
+using System.Reflection;
+
+[assembly: AssemblyVersion("16.1.0.0")]
+
+namespace Microsoft.SharePoint.Client
+{
+    public enum ClientAuthenticationMode { Default, FormsAuthentication, Anonymous }
+
+    public class WebRequestEventArgs : EventArgs
+    {
+        public WebRequestEventArgs(HttpWebRequest request) { WebRequestExecutor = new WebRequestExecutor(request); }
+        public WebRequestExecutor WebRequestExecutor { get; private set; }
+    }
+
+    public class WebRequestExecutor
+    {
+        public WebRequestExecutor(HttpWebRequest request) { WebRequest = request; }
+        public HttpWebRequest WebRequest { get; private set; }
+        public WebHeaderCollection RequestHeaders { get { return WebRequest != null ? WebRequest.Headers : new WebHeaderCollection(); } }
+    }
+
+    public class ClientRuntimeContext : IDisposable
+    {
+        public ClientRuntimeContext(string webFullUrl)
+        {
+            if (string.IsNullOrEmpty(webFullUrl)) throw new ArgumentNullException("webFullUrl");
+            Url = webFullUrl.TrimEnd('/');
+            RequestTimeout = 180000;
+        }
+
+        public string Url { get; private set; }
+        public ICredentials Credentials { get; set; }
+        public ClientAuthenticationMode AuthenticationMode { get; set; }
+        public int RequestTimeout { get; set; }
+        public object Tag { get; set; }
+        public string ApplicationName { get; set; }
+        public bool HasPendingRequest { get { return false; } }
+        public Version ServerLibraryVersion { get { return new Version(16, 0, 0, 0); } }
+        public event EventHandler<WebRequestEventArgs> ExecutingWebRequest;
+
+        /// <summary>Nothing to fetch: the in-memory objects are always loaded.</summary>
+        public void Load<T>(T clientObject, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
+        {
+            if (clientObject == null) throw new ArgumentNullException("clientObject");
+        }
+
+        public IEnumerable<T> LoadQuery<T>(IQueryable<T> clientObjects) where T : ClientObject
+        {
+            return clientObjects.ToList();
+        }
+
+        public IEnumerable<T> LoadQuery<T>(IEnumerable<T> clientObjects) where T : ClientObject
+        {
+            return clientObjects.ToList();
+        }
+
+        /// <summary>Changes are applied when they are made; a pending failure recorded by a call is thrown here.</summary>
+        public virtual void ExecuteQuery()
+        {
+            var handler = ExecutingWebRequest;
+            if (handler != null) handler(this, new WebRequestEventArgs(null));
+            if (PendingError != null)
+            {
+                var error = PendingError;
+                PendingError = null;
+                throw error;
+            }
+        }
+
+        internal Exception PendingError { get; set; }
+
+        public T CastTo<T>(ClientObject obj) where T : ClientObject
+        {
+            return (T)obj;
+        }
+
+        public void Dispose() { }
+    }
+
+    public class ClientContext : ClientRuntimeContext
+    {
+        private Site _site;
+        private Web _web;
+
+        public ClientContext(string webFullUrl) : base(webFullUrl) { }
+        public ClientContext(Uri webFullUrl) : base(webFullUrl.AbsoluteUri) { }
+
+        /// <summary>The site collection the URL falls in; a URL in no site collection of the stand-in tenant fails like a missing site.</summary>
+        public Site Site
+        {
+            get
+            {
+                if (_site == null)
+                {
+                    _site = StandInTenant.FindSite(Url);
+                    if (_site == null) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
+                    _site.Context = this;
+                }
+                return _site;
+            }
+        }
+
+        public Web Web
+        {
+            get
+            {
+                if (_web == null)
+                {
+                    _web = Site.FindWeb(Url);
+                    if (_web == null) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
+                }
+                return _web;
+            }
+        }
+    }
+
+    public class ServerException : Exception
+    {
+        public ServerException(string message, string serverErrorTypeName) : base(message)
+        {
+            ServerErrorTypeName = serverErrorTypeName;
+        }
+
+        public string ServerErrorTypeName { get; private set; }
+        public int ServerErrorCode { get { return -2147024894; } }
+    }
+
+    public class ClientRequestException : Exception
+    {
+        public ClientRequestException(string message) : base(message) { }
+    }
+
+    public abstract class ClientObject
+    {
+        public ClientRuntimeContext Context { get; internal set; }
+        public object Tag { get; set; }
+        public bool IsPropertyAvailable(string propertyName) { return true; }
+        public bool IsObjectPropertyInstantiated(string propertyName) { return true; }
+        public bool? ServerObjectIsNull { get { return false; } }
+        public void RefreshLoad() { }
+    }
+
+    public abstract class ClientValueObject { }
+
+    public class ClientResult<T>
+    {
+        public ClientResult(T value) { Value = value; }
+        public T Value { get; internal set; }
+    }
+
+    /// <summary>An in-memory list of client objects that LINQ can query.</summary>
+    public class ClientObjectCollection<T> : ClientObject, IEnumerable<T>, IQueryable<T> where T : ClientObject
+    {
+        internal readonly List<T> Items = new List<T>();
+
+        public int Count { get { return Items.Count; } }
+        public T this[int index] { get { return Items[index]; } }
+        public bool AreItemsAvailable { get { return true; } }
+
+        public IEnumerator<T> GetEnumerator() { return Items.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return Items.GetEnumerator(); }
+
+        Type IQueryable.ElementType { get { return typeof(T); } }
+        Expression IQueryable.Expression { get { return Items.AsQueryable().Expression; } }
+        IQueryProvider IQueryable.Provider { get { return Items.AsQueryable().Provider; } }
+    }
+}
