@@ -66,8 +66,9 @@ namespace Talnelio.Common.SPS2007LinkResolverService
 				GC.KeepAlive(mutex);
 				mutex.ReleaseMutex();
 				// An interactive session gets the tray host; under the Service Control Manager the
-				// process runs as a service.
-				if (System.Environment.UserInteractive)
+				// process runs as a service. Mono reports every process as non-interactive and runs
+				// no ServiceBase outside mono-service, so under Mono the tray host is used.
+				if (System.Environment.UserInteractive || Type.GetType("Mono.Runtime") != null)
 				{
 					Application.EnableVisualStyles();
 					Application.SetCompatibleTextRenderingDefault(false);

@@ -13,7 +13,7 @@ using Talnelio.LinkResolver.Common.Logging;
 
 namespace Talnelio.Common.LinkResolver.DBHandlers
 {
-    public class DBHandlerUtils
+    public static class DBHandlerUtils
     {
         public static string[] IncrementalMigrationTableList = {
                                                                   "IncrementalItemInfo", //LocalIncrementalSynchroniser
@@ -376,13 +376,13 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
             return conditionString;
         }
 
-        public static string UrlDecode(string url)
+        public static string UrlDecode(this string url)
         {
             url = url.Replace("+", System.Uri.HexEscape('+')); //HttpUtility.UrlDecode(url) replaces all '+' to space, treat '+' differently
             return HttpUtility.UrlDecode(url);
         }
 
-        public static string HtmlDecode(string url)
+        public static string HtmlDecode(this string url)
         {
             return HttpUtility.HtmlDecode(url);
         }

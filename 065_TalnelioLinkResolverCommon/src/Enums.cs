@@ -33,7 +33,40 @@ namespace Talnelio.LinkResolver.Common
         IncrementalMigration,
         Dashboard,
         ListReloadingImplementation,
-        Unknown
+        Unknown,
+        // Names the link resolver's handlers and service use; appended so earlier numbers stay.
+        NotSet = Unknown,
+        Incremental = IncrementalMigration,
+        DashboardOperations,
+        DashboardDetails = DashboardOperations,
+        LN,
+        LL,
+        LLWithNames,
+        CS,
+        ROOMS,
+        ERoom,
+        ConfluenceCloud,
+        Sharepoint2007,
+        SP2007,
+        SP2007Sftp,
+        SP2010,
+        SP2010Sftp,
+        SP2013,
+        WSS3,
+        SPS2016,
+        SPS2019,
+        FileShare,
+        Generic,
+        SPSWebPart,
+        SPSNavigationTerm,
+        SPSNavigationTermSet,
+        SPSNavigationLink,
+        SPSSitePage,
+        SPSListJump,
+        SPSListPage,
+        SPSSiteServerRelative,
+        SPSSite,
+        SPSBlogHome
     }
 
     /// <summary>
@@ -47,7 +80,20 @@ namespace Talnelio.LinkResolver.Common
         UnRegisterRecentlyOpenedProject,
         GetCommitDetails,
         RegisterCommitDetails,
-        CheckIfProjectExists
+        CheckIfProjectExists,
+        // The names the dashboard query builder and the SQLite handler use for the same operations.
+        GetProject = GetRecentlyOpenedProjects,
+        GetRecentProjects = GetRecentlyOpenedProjects,
+        InsertingProject = RegisterRecentlyOpenedProject,
+        InsertRecentProject = RegisterRecentlyOpenedProject,
+        UpdatingProject = UpdateRecentlyOpenedProject,
+        UpdateRecentProject = UpdateRecentlyOpenedProject,
+        DeletingProject = UnRegisterRecentlyOpenedProject,
+        RemoveRecentProject = UnRegisterRecentlyOpenedProject,
+        GetCommitedProject = GetCommitDetails,
+        InsertCommitedProject = RegisterCommitDetails,
+        InsertCommitDetails = RegisterCommitDetails,
+        ValidatingCount = CheckIfProjectExists
     }
 
     /// <summary>
@@ -60,7 +106,20 @@ namespace Talnelio.LinkResolver.Common
         RegisterListItems,
         RegisterNewList,
         UnRegisterIncrementalItem,
-        UnRegisterIncrementalListInfo
+        UnRegisterIncrementalListInfo,
+        // The names the incremental query builder and the SQLite handler use for the same operations.
+        ValidatingListRegistryRecord = CheckIfListEntryExists,
+        ListEntryCountFromIIQ = CheckIfListEntryExists,
+        SelectingRegisteredItem = GetRegisteredItemId,
+        GetIncrementalItemId = GetRegisteredItemId,
+        InsertingItemRegistryRecord = RegisterListItems,
+        InsertIncrementalItem = RegisterListItems,
+        InsertingListRegistryRecord = RegisterNewList,
+        InsertListInfo = RegisterNewList,
+        SelectingDeletedItem = UnRegisterIncrementalItem,
+        DeleteIncrementalListItem = UnRegisterIncrementalItem,
+        DeletingListRecords = UnRegisterIncrementalListInfo,
+        DeleteIncrementalListInfo = UnRegisterIncrementalListInfo
     }
 
     /// <summary>
@@ -71,7 +130,10 @@ namespace Talnelio.LinkResolver.Common
         SqlCe,
         Xml,
         SPList,
-        SQLite
+        SQLite,
+        // The names the query builders use.
+        SqlServerCe = SqlCe,
+        SqlLite = SQLite
     }
 
 }

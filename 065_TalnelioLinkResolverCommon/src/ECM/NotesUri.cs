@@ -15,7 +15,9 @@ namespace Talnelio.LinkResolver.Common.ECM
     public enum LotusNotesSourceType
     {
         NotesClient,
-        NotesDomino
+        NotesDomino,
+        Client = NotesClient,
+        Server = NotesDomino
     }
 
     /// <summary>
@@ -42,14 +44,21 @@ namespace Talnelio.LinkResolver.Common.ECM
         StartsWithReplicaId = 0,
         StartsWithDbName,
         StartsWithSNDBPath,
-        StartsWithSNRepId
+        StartsWithSNRepId,
+        // The query builder's names: links that carry ids, and links that carry names.
+        WithId = StartsWithReplicaId,
+        WithOpenNav = StartsWithSNRepId,
+        WithViewNameOpen = StartsWithDbName,
+        WithViewNameOpenNav = StartsWithSNDBPath
     }
 
     // Server Name + DBPath
     public enum DominoLinkType
     {
         StartsWithSNDBPath = 0,
-        StartsWithSNRepId
+        StartsWithSNRepId,
+        WithDbName = StartsWithSNDBPath,
+        WithDbReplicaId = StartsWithSNRepId
     }
     #endregion
 
@@ -62,7 +71,10 @@ namespace Talnelio.LinkResolver.Common.ECM
         Unknown = 0,
         DatabaseLink,
         ViewLink,
-        DocumentLink
+        DocumentLink,
+        Type1 = DatabaseLink,
+        Type2 = ViewLink,
+        Type3 = DocumentLink
     }
 #endregion
 }

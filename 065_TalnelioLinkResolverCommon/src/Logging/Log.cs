@@ -235,7 +235,7 @@ namespace Talnelio.LinkResolver.Common.Logging
             Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry logEntry = new Microsoft.Practices.EnterpriseLibrary.Logging.LogEntry
             {
                 Message = message,
-                Severity = (TraceEventType)Enum.Parse(typeof(TraceEventType), logLevel.ToString()),
+                Severity = logLevel == LogLevel.Trace ? TraceEventType.Verbose : (TraceEventType)Enum.Parse(typeof(TraceEventType), logLevel.ToString()),
                 TimeStamp = DateTime.Now
             };
             _logWriter.Write(logEntry);

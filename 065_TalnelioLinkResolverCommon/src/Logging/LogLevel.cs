@@ -7,7 +7,8 @@ namespace Talnelio.LinkResolver.Common.Logging
     {
         Information,
         Warning,
-        Error
+        Error,
+        Trace
     }
 
 }
