@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Xml.Linq;
+using Talnelio.Common.SPS2007LinkResolverService;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// Runs the link resolver host (008) on localhost under Mono, as ./start.sh does: a copy of
+    /// TalnelioLinkResolverService.exe in a temporary folder whose exe.config is the host's own with
+    /// the database folder and the port moved there; the other assemblies come from bin/.
+    /// </summary>
+    public sealed class LinkResolverServiceFixture : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "lrs-" + Guid.NewGuid().ToString("N"));
+        private readonly string _bin = Path.GetDirectoryName(typeof(LinkResolverServiceFixture).Assembly.Location);
+        private Process _host;
+
+        public string Address { get; }
+        public string DatabaseFile => Path.Combine(_folder, "Redirector.db3");
+
+        public LinkResolverServiceFixture()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Address = "http://localhost:" + port + "/LinkResolverService";
+
+            Directory.CreateDirectory(_folder);
+            File.Copy(Path.Combine(_bin, "TalnelioLinkResolverService.exe"), Path.Combine(_folder, "TalnelioLinkResolverService.exe"));
+            File.Copy(Path.Combine(_bin, "Logging.config"), Path.Combine(_folder, "Logging.config"));
+            XDocument config = XDocument.Load(Path.Combine(_bin, "TalnelioLinkResolverService.exe.config"));
+            config.Descendants("add").Single(a => (string)a.Attribute("key") == "DatabaseLocation").SetAttributeValue("value", _folder);
+            config.Descendants("endpoint").Single().SetAttributeValue("address", Address);
+            config.Save(Path.Combine(_folder, "TalnelioLinkResolverService.exe.config"));
+            Start();
+        }
+
+        private void Start()
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(_folder, "TalnelioLinkResolverService.exe") + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_PATH"] = _bin;
+            _host = Process.Start(start);
+            // The host is up once it answers Ping.
+            for (var until = DateTime.Now.AddSeconds(60); ; System.Threading.Thread.Sleep(250))
+            {
+                try
+                {
+                    if (Client().Ping())
+                        return;
+                }
+                catch (CommunicationException) when (DateTime.Now < until && !_host.HasExited)
+                {
+                }
+            }
+        }
+
+        private void Stop()
+        {
+            _host.Kill();
+            _host.WaitForExit();
+        }
+
+        public void Restart()
+        {
+            Stop();
+            Start();
+        }
+
+        /// <summary>A channel on the service contract, as LinkResolverServiceClient builds it.</summary>
+        public ILinkResolverService Client()
+        {
+            return new ChannelFactory<ILinkResolverService>(new BasicHttpBinding(), new EndpointAddress(Address)).CreateChannel();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+    }
+
+    public class LinkResolverTests : IClassFixture<LinkResolverServiceFixture>
+    {
+        private readonly LinkResolverServiceFixture _service;
+
+        public LinkResolverTests(LinkResolverServiceFixture service)
+        {
+            _service = service;
+        }
+
+        private static RegisterUrlRequest Pair(string oldUrl, string newUrl) => new RegisterUrlRequest
+        {
+            EcmType = "SPS2007",
+            SourceItemId = oldUrl,
+            TargetItemId = newUrl,
+            TargetParentId = "http://new/sites/docs",
+            IsLeafItem = true,
+            IsURLMapRegisterRequired = true
+        };
+
+        private static string[] Resolve(ILinkResolverService client, string oldUrl) =>
+            client.GetRegisteredItem(new GetUrlRequest { EcmType = "SPS2007", SourceItemId = oldUrl });
+
+        [Fact]
+        public void RegisteredOldUrlsResolveToTheirNewPlaces()
+        {
+            var client = _service.Client();
+            Assert.True(client.RegisterItem(new[]
+            {
+                Pair("http://old/sites/hr/Report.doc", "http://new/sites/docs/Report.doc"),
+                Pair("http://old/sites/hr/Plan.xls", "http://new/sites/docs/Plan.xls")
+            }));
+
+            Assert.Equal(new[] { "http://new/sites/docs/Report.doc" }, Resolve(client, "http://old/sites/hr/Report.doc"));
+            Assert.Equal(new[] { "http://new/sites/docs/Plan.xls" }, Resolve(client, "http://old/sites/hr/Plan.xls"));
+        }
+
+        [Fact]
+        public void UnknownUrlGetsTheServicesNotFoundAnswer()
+        {
+            Assert.Empty(Resolve(_service.Client(), "http://old/sites/hr/Unknown.doc"));
+        }
+
+        [Fact]
+        public void RegistrationsSurviveARestartOfTheService()
+        {
+            Assert.True(_service.Client().RegisterItem(new[] { Pair("http://old/sites/it/Spec.doc", "http://new/sites/docs/Spec.doc") }));
+
+            _service.Restart();
+
+            Assert.True(File.Exists(_service.DatabaseFile));
+            Assert.Equal(new[] { "http://new/sites/docs/Spec.doc" }, Resolve(_service.Client(), "http://old/sites/it/Spec.doc"));
+        }
+
+        [Fact]
+        public void RegistrationWithAnUnknownEcmTypeFaultsAndStoresNothing()
+        {
+            var bad = Pair("http://old/sites/hr/Bad.doc", "http://new/sites/docs/Bad.doc");
+            bad.EcmType = "NoSuchSystem";
+
+            Assert.ThrowsAny<FaultException>(() => _service.Client().RegisterItem(new[] { bad }));
+            Assert.Empty(Resolve(_service.Client(), "http://old/sites/hr/Bad.doc"));
+        }
+    }
+}
