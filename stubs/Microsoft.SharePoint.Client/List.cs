@@ -294,7 +294,9 @@ namespace Microsoft.SharePoint.Client
         public bool HasUniqueRoleAssignments { get; private set; }
         public string DisplayName { get { return FileSystemObjectType == FileSystemObjectType.Folder || File != null ? System.IO.Path.GetFileNameWithoutExtension(Leaf) : (this["Title"] as string); } }
         public ContentType ContentType { get { var id = this["ContentTypeId"] as ContentTypeId; return id == null ? null : ParentList.ContentTypes.FirstOrDefault(c => c.StringId == id.StringValue); } }
-        public FileVersionCollection Versions { get { return File != null ? File.Versions : new FileVersionCollection(); } }
+        /// <summary>The item's versions, newest first: one per Update, each with the values the item had then.</summary>
+        public ListItemVersionCollection Versions { get { return _versions; } }
+        private readonly ListItemVersionCollection _versions = new ListItemVersionCollection();
 
         internal string Leaf { get { return _values["FileLeafRef"] as string; } }
         internal string ServerRelativePath { get { return _values["FileRef"] as string; } }
@@ -319,6 +321,8 @@ namespace Microsoft.SharePoint.Client
             ApplyRename();
             _values["Modified"] = DateTime.UtcNow;
             if (ParentList.EnableVersioning && File != null) File.AddVersion();
+            else if (ParentList.EnableVersioning && _versions.Count > 0) _values["_UIVersionString"] = (_versions.Count + 1) + ".0";
+            _versions.Items.Insert(0, new ListItemVersion(_values["_UIVersionString"] as string, new Dictionary<string, object>(_values)));
         }
 
         public void SystemUpdate() { ApplyRename(); }
@@ -720,6 +724,23 @@ namespace Microsoft.SharePoint.Client
             return new FileInformation(new MemoryStream(file._content ?? new byte[0], false));
         }
     }
+
+    public class ListItemVersion : ClientObject
+    {
+        internal ListItemVersion(string label, Dictionary<string, object> values)
+        {
+            VersionLabel = label;
+            FieldValues = values;
+            Created = DateTime.UtcNow;
+        }
+
+        public string VersionLabel { get; private set; }
+        public DateTime Created { get; private set; }
+        public Dictionary<string, object> FieldValues { get; private set; }
+        public object this[string fieldName] { get { object v; return FieldValues.TryGetValue(fieldName, out v) ? v : null; } }
+    }
+
+    public class ListItemVersionCollection : ClientObjectCollection<ListItemVersion> { }
 
     public enum FileLevel { Published = 1, Draft = 2, Checkout = 255 }
 
