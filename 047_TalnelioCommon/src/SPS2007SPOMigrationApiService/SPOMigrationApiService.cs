@@ -17,6 +17,12 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
     {
         private readonly IDataReader _dataReader;
         private readonly IDataWriter _dataWriter;
+
+        public SPOMigrationApiService() : base(SPS2007SPOMigrationReportingService.TalnelioLogger.Instance)
+        {
+            _dataReader = new SQLiteDbReader();
+            _dataWriter = new SQLiteDbWriter();
+        }
         
         [System.ServiceModel.OperationBehavior(Impersonation = System.ServiceModel.ImpersonationOption.Allowed)]
         public bool RegisterMigrationPackage(MigrationPackage package)
@@ -221,7 +227,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
         /// Static, so the list is shared by every instance of the service and lasts for the life of
         /// the process.
         /// </summary>
-        public static LinkedList<MigrationPackage> ComplaetedPackageList;
+        public static LinkedList<MigrationPackage> ComplaetedPackageList = new LinkedList<MigrationPackage>();
 
         /// <summary>
         /// Saves in memory the completed package 

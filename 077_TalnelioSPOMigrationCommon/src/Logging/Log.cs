@@ -140,7 +140,7 @@ namespace Talnelio.SPOMigration.Common.Logging
         /// <param name="additionalInfo">The additional info.</param>
         public static void LogError(Exception objException, string additionalInfo)
         {
-            // Null becomes empty so that the Additional Information element is always written with
+            // Null becomes empty so that the AdditionalInformation element is always written with
             // some value.
             if (string.IsNullOrEmpty(additionalInfo))
                 additionalInfo = string.Empty;
@@ -186,7 +186,7 @@ namespace Talnelio.SPOMigration.Common.Logging
             var logEntry = new LogEntry
             {
                 Message = message,
-                Severity = (TraceEventType)Enum.Parse(typeof(TraceEventType), logLevel.ToString()),
+                Severity = (TraceEventType)logLevel,
                 TimeStamp = DateTime.Now
             };
             logWriter.Write(logEntry);
@@ -242,9 +242,9 @@ namespace Talnelio.SPOMigration.Common.Logging
                 {
                     xWriter.WriteElementString("Exception", string.Format("Exception [{0}] handled", exception.GetType().AssemblyQualifiedName));
                     xWriter.WriteElementString("Message", exception.Message);
-                    xWriter.WriteElementString("Error in Source", exception.Source);
-                    xWriter.WriteElementString("Stack Trace", exception.StackTrace);
-                    xWriter.WriteElementString("Additional Information", additionalInfo);
+                    xWriter.WriteElementString("ErrorInSource", exception.Source);
+                    xWriter.WriteElementString("StackTrace", exception.StackTrace);
+                    xWriter.WriteElementString("AdditionalInformation", additionalInfo);
                     // Flushed before the builder is read below, so all written elements are
                     // included in the returned text.
                     xWriter.Flush();
