@@ -66,7 +66,9 @@ namespace Talnelio.Common.SPS2007Handler
 			// The mutex is released at once but the handle stays open, so its name keeps existing
 			// and later instances still see flag as false.
 			DeployerRemoteService.s_mutex.ReleaseMutex();
-			if (!Environment.UserInteractive)
+			// Only Windows has a service control manager to start the service; elsewhere the
+			// process runs the tray form like an interactive start.
+			if (!Environment.UserInteractive && Environment.OSVersion.Platform == PlatformID.Win32NT)
 			{
 				ServiceBase.Run(new DeployerRemoteService());
 				return;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Talnelio.Common.WebPartStorage.WebParts;
 
 namespace Talnelio.Common.SPS2003Handler
 {

@@ -314,6 +314,15 @@ namespace Talnelio.Common.SPS2007Handler
 				throw new TalnelioException("The file {0} is not a valid solution package", _wspFilePath);
 		}
 
+		/// <summary>
+		/// Removes the folder the package was extracted to.
+		/// </summary>
+		public void Dispose()
+		{
+			if (_FolderOfExtractedContent != null && Directory.Exists(_FolderOfExtractedContent))
+				Directory.Delete(_FolderOfExtractedContent, true);
+		}
+
 		public bool IsCustomSiteTemplate(XmlDocument xDocFeature)
 		{
 			var templates = xDocFeature.DocumentElement.SelectSingleNode("//ns:SiteDefinition", WSPNamespaceMgr);
