@@ -327,8 +327,10 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
 			GC.KeepAlive(_mutex);
 			_mutex.ReleaseMutex();
 
-			// If service is running in service mode then no need to show tray form
-			if (Environment.UserInteractive == true)
+			// If service is running in service mode then no need to show tray form. Mono reports every
+			// process as non-interactive and runs no ServiceBase outside mono-service, so under Mono
+			// the tray form hosts the service.
+			if (Environment.UserInteractive == true || Type.GetType("Mono.Runtime") != null)
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
@@ -457,7 +459,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
             try
             {
                 //Config file beside the service executable
-                var serviceParentForder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), "WindowsServiceHostV2.exe.config").Substring(6);
+                var serviceParentForder = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
 
                 //code to create talnelio client directory structure of if not created.
                 var projectRoot =

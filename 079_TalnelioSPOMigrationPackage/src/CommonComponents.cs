@@ -14,7 +14,7 @@ using Path = Pri.LongPath.Path;
 
 namespace Talnelio.SPOMigrationPackage
 {
-    class LogContext
+    class AzureFileManager
     {
         private readonly bool IsEncrypted;
         private readonly double SASValidHours;
@@ -28,7 +28,7 @@ namespace Talnelio.SPOMigrationPackage
         private readonly CloudBlobContainer LogFolder;
         private readonly CloudBlobContainer ErrorFolder;
 
-        public LogContext(AzureTarget azureTarget, SpTarget spTarget, double TimeoutHours = 72)
+        public AzureFileManager(AzureTarget azureTarget, SpTarget spTarget, double TimeoutHours = 72)
         {
             SASValidHours = TimeoutHours;
             // Logs are encrypted when encryption is requested, and also whenever the
@@ -76,7 +76,7 @@ namespace Talnelio.SPOMigrationPackage
             EncryptionIV = IsEncrypted ? MigrationAPIEncryptionHelper.CreateIV() : null;
         }
 
-        public void UploadLog(string filePath, string blobName)
+        public void UploadFile(string filePath, string blobName)
         {
             CloudBlockBlob blockBlob = LogFolder.GetBlockBlobReference(blobName);
             CloudBlockBlob snapshotBlob = (CloudBlockBlob)blockBlob;
@@ -97,7 +97,7 @@ namespace Talnelio.SPOMigrationPackage
             }
         }
 
-        public System.Threading.Tasks.Task UploadLogAsync(string filePath, string blobName)
+        public System.Threading.Tasks.Task UploadFileAsync(string filePath, string blobName)
         {
             CloudBlockBlob blockBlob = LogFolder.GetBlockBlobReference(blobName);
             CloudBlockBlob snapshotBlob = (CloudBlockBlob)blockBlob;
@@ -120,7 +120,7 @@ namespace Talnelio.SPOMigrationPackage
             }
         }
 
-        public void UploadError(FileStream fileStream)
+        public void UploadReportFile(FileStream fileStream)
         {
             // The error blob takes the file name of the stream, so it pairs with the log blob of
             // the same name.
@@ -141,7 +141,7 @@ namespace Talnelio.SPOMigrationPackage
 
         }
 
-        public void ProvisionContainers(bool deleteExisting)
+        public void DeleteContainers(bool deleteExisting)
         {
             CreateContainer(LogFolder, deleteExisting);
             CreateContainer(ErrorFolder, deleteExisting);
@@ -185,7 +185,7 @@ namespace Talnelio.SPOMigrationPackage
                 }
             }
         }
-        public string LogFolderSas
+        public string AccessStorageUrl
         {
             get
             {
@@ -211,7 +211,7 @@ namespace Talnelio.SPOMigrationPackage
             }
         }
 
-        public string ErrorLogFolderSas
+        public string GeneralStorageUrl
         {
             get
             {
@@ -229,7 +229,7 @@ namespace Talnelio.SPOMigrationPackage
             }
         }
 
-        public string LogQueueUriSas
+        public string QueueUrl
         {
             get
             {
@@ -247,27 +247,27 @@ namespace Talnelio.SPOMigrationPackage
             }
         }
 
-        public byte[] EncryptionKeyValue => EncryptionKey;
-        public byte[] EncryptionIVValue => EncryptionIV;
-        public bool UsingSPOProvidedAzure => UsingSpoProvidedAzure;
+        public byte[] Key => EncryptionKey;
+        public byte[] IV => EncryptionIV;
+        public bool IsUsingSpoAzure => UsingSpoProvidedAzure;
 
     }
 
 
     // class to contain methods interacting w SPO migration jobs
-    class SPOContext
+    class JobManager
     {
 
         private readonly SpTarget SPTarget;
         private readonly bool UseIntegratedStorage;
 
-        public SPOContext(SpTarget target, bool useIntegratedStorage)
+        public JobManager(SpTarget target, bool useIntegratedStorage)
         {
             SPTarget = target;
             UseIntegratedStorage = useIntegratedStorage;
         }
 
-        public Guid CreateMigrationJob(string sourceSite, string targetList, string targetSubFolder, bool isEncrypted, byte[] key = null)
+        public Guid CreateJobWithStorageManagement(string sourceSite, string targetList, string targetSubFolder, bool isEncrypted, byte[] key = null)
         {
 
             ClientResult<Guid> result;
@@ -307,7 +307,7 @@ namespace Talnelio.SPOMigrationPackage
             return stateRes.Value;
         }
 
-        public void DownloadRemoteLogs(string targetList, string logContainer, string errorFolder, string messageType, string jobId, string logDir, byte[] encryptKey, byte[] encryptIV, bool UsingSPOAzure)
+        public void DownloadLog(string targetList, string logContainer, string errorFolder, string messageType, string jobId, string logDir, byte[] encryptKey, byte[] encryptIV, bool UsingSPOAzure)
         {
 
 

@@ -33,6 +33,22 @@ namespace Talnelio.SPOMigrationPackage.Models
         }
 
         public string ModerationStatus { get; private set; }
+
+        /// <summary>
+        /// The "Created" and "Modified" properties as package times (UTC, "yyyy-MM-ddTHH:mm:ss");
+        /// a value that is no date is written as it is.
+        /// </summary>
+        public string TimeCreated => GetPackageTime("Created");
+
+        public string TimeLastModified => GetPackageTime("Modified");
+
+        private string GetPackageTime(string propertyName)
+        {
+            if (Properties == null || !Properties.TryGetValue(propertyName, out object value) || value == null)
+                return null;
+
+            return value is DateTime date ? date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss") : value.ToString();
+        }
         public string Name { get; private set; }
 
         public string Id { get; private set; }

@@ -52,10 +52,10 @@ namespace Talnelio.SPOMigrationPackage.Serializer
 
         private int renderingOrderCounter;
 
-        public List<string> _userGroupUsedIndex;
+        public List<string> _userGroupUsedIndex = new List<string>();
 
-        private readonly Dictionary<SpoUser, string> spoUsers;
-        private readonly Dictionary<SpoGroup, string> spoGroups;
+        private readonly Dictionary<SpoUser, string> spoUsers = new Dictionary<SpoUser, string>();
+        private readonly Dictionary<SpoGroup, string> spoGroups = new Dictionary<SpoGroup, string>();
 
         protected abstract Stream CreateExportSettingsStream();
 
@@ -218,7 +218,7 @@ ClientPackagerVersion: 16,0.0,0,0");
                 Formatting = Formatting.Indented
             };
             writer.WriteStartDocument();
-            writer.WriteStartElement("SPObjects", SpManifestXHeader);
+            writer.WriteStartElement("SPObjects", "urn:deployment-manifest-schema");
 
             // Role definitions and assignments come after all items, so the manifest ends with
             // them.

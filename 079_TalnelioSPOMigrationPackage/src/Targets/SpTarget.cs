@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Web;
 using Talnelio.SPOMigrationPackage.Models;
-using Talnelio.SPOMigrationPackage.Utils;
 
 
 namespace Talnelio.SPOMigrationPackage.Targets {

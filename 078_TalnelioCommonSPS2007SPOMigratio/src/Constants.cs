@@ -1,0 +1,25 @@
+namespace Talnelio.Common.SPS2007SPOMigrationApiService
+{
+    /// <summary>
+    /// Folder names under the common application data folder and the migration package statuses
+    /// the service reads and writes.
+    /// </summary>
+    public static class Constants
+    {
+        public const string DefaultTalnelioPath = "Talnelio";
+        public const string ServiceFolderName = "Talnelio SPO Migration";
+        public const string PackageFolderName = "Packages";
+        public const string LogFolderName = "Logs";
+
+        public static class PackageStatuses
+        {
+            /// <summary>The package's files are uploaded; the service waits for its job messages.</summary>
+            public const string DriveUploadComplete = "DriveUploadComplete";
+
+            /// <summary>The job's end message; also the status of a package whose logs are downloaded.</summary>
+            public const string MigrationComplete = "JobEnd";
+
+            public const string Completed = "Completed";
+        }
+    }
+}

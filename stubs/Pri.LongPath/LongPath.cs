@@ -1,0 +1,48 @@
+// Stand-in for Pri.LongPath: the same calls as System.IO's File, Directory, Path and FileInfo,
+// done by System.IO itself (Mono has no MAX_PATH limit to work around). Only the members the
+// project calls.
+using System.IO;
+
+namespace Pri.LongPath
+{
+    public static class File
+    {
+        public static FileStream OpenRead(string path) { return System.IO.File.OpenRead(path); }
+        public static FileStream Open(string path, FileMode mode) { return System.IO.File.Open(path, mode); }
+        public static FileStream Create(string path) { return System.IO.File.Create(path); }
+        public static bool Exists(string path) { return System.IO.File.Exists(path); }
+    }
+
+    public static class Directory
+    {
+        public static bool Exists(string path) { return System.IO.Directory.Exists(path); }
+        public static DirectoryInfo CreateDirectory(string path) { System.IO.Directory.CreateDirectory(path); return new DirectoryInfo(path); }
+        public static string[] GetFiles(string path) { return System.IO.Directory.GetFiles(path); }
+    }
+
+    public static class Path
+    {
+        public static string Combine(string path1, string path2) { return System.IO.Path.Combine(path1, path2); }
+        public static string GetFileName(string path) { return System.IO.Path.GetFileName(path); }
+    }
+
+    public class FileInfo
+    {
+        private readonly System.IO.FileInfo _info;
+
+        public FileInfo(string fileName) { _info = new System.IO.FileInfo(fileName); }
+
+        public bool Exists { get { return _info.Exists; } }
+        public string FullName { get { return _info.FullName; } }
+    }
+
+    public class DirectoryInfo
+    {
+        private readonly System.IO.DirectoryInfo _info;
+
+        public DirectoryInfo(string path) { _info = new System.IO.DirectoryInfo(path); }
+
+        public bool Exists { get { return _info.Exists; } }
+        public string FullName { get { return _info.FullName; } }
+    }
+}
