@@ -209,7 +209,7 @@ namespace Talnelio.Common
             Name = "ConfigurationEditor";
             ShowIcon = false;
             ShowInTaskbar = false;
-            Text = "Talnelio Deployer " + DeployerCore.DeployerVersion + " Configuration";
+            Text = "Talnelio Deployer " + Branding.Branding.ProductVersion + " Configuration";
             FormClosing += ConfigurationEditor_FormClosing;
             ResumeLayout(false);
         }

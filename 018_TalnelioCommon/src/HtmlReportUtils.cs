@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Xml;
-using Talnelio.Common.HtmlReportingProvider;
 
 namespace Talnelio.Common
 {

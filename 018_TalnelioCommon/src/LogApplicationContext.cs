@@ -55,9 +55,9 @@ namespace Talnelio.Common
 
         private void OnTimerLoggingElapsed(object sender, ElapsedEventArgs e)
         {
-            if (Log.PendingEntryCount > 0)
+            if (Log.QueuedMessagesCount > 0)
             {
-                Log.Flush(null);
+                Log.ProcessQueue(null);
             }
 
             // The disposed check and the restart sit under the same lock that shutdown takes, so a
@@ -99,7 +99,7 @@ namespace Talnelio.Common
                     this.disposedValue = true;
                     this.timerLogger.Stop();
                     this.timerLogger.Dispose();
-                    Log.Flush(null);
+                    Log.ProcessQueue(null);
                 }
             }
             finally
@@ -122,7 +122,7 @@ namespace Talnelio.Common
                         this.disposedValue = true;
                         this.timerLogger.Stop();
                         this.timerLogger.Dispose();
-                        Log.Flush(null);
+                        Log.ProcessQueue(null);
                     }
                 }
 

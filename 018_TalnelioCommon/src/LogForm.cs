@@ -7,8 +7,6 @@ namespace Talnelio.Common
 
     using Common;
     using Common.Branding;
-    using Objects.Login;
-    using Talnelio.Common.Objects;
     using Talnelio.Common.Windows;
 
     /// <summary>

@@ -9,17 +9,13 @@ using System.Data;
 using Microsoft.Win32;
 using Unity;
 
-using Talnelio.Common.Mapping;
 using System.Windows.Forms;
 using Talnelio.Common.Commands;
 using System.Diagnostics;
-using Talnelio.Common.Exceptions;
 using System.Globalization;
 using Talnelio.Common.Security;
 using Talnelio.Common.Interop.WinApi;
 using System.Web;
-using Talnelio.Common.Data.Schemas;
-using Talnelio.Common.ServicesClients;
 
 using System.Data.SqlTypes;
 using System.Xml.XPath;
@@ -235,7 +231,7 @@ namespace Talnelio.Common
             var loggingLevel = OptionLogLevel;
             Log.LoggingLevel = loggingLevel;
             Log.LoggingStackTrace = OptionLogLevelStackTrace;
-            CommandManager.IsLogging = loggingLevel >= LogLevel.Info;
+            CommandManager.IsLogging = loggingLevel >= LogLevel.Normal;
             CommandManager.VerboseLogging = loggingLevel >= LogLevel.Debug;
         }
 
@@ -1103,14 +1099,14 @@ namespace Talnelio.Common
 
         /// <summary>
         /// Reports true only when reading AD users and groups is switched on and the
-        /// directory-service mode is not UseDirectoryServices_Ignore. The setter stores only the
+        /// directory-service mode is not None. The setter stores only the
         /// raw flag, so the value read back can differ from the value just set.
         /// </summary>
         public static bool OptionReadADUsersAndGroup
         {
             get
             {
-                return OptionsFile.Instance.ReadADUsersAndGroups && OptionReadFromAD != ReadADSecurityEnum.UseDirectoryServices_Ignore;
+                return OptionsFile.Instance.ReadADUsersAndGroups && OptionReadFromAD != ReadADSecurityEnum.None;
             }
             set { OptionsFile.Instance.ReadADUsersAndGroups = value; }
         }
@@ -2273,13 +2269,13 @@ namespace Talnelio.Common
                     {
                     }
                 }
-                Log.WriteLine(LogLevel.Info, sb.ToString());
+                Log.WriteLine(LogLevel.Normal, sb.ToString());
             }
             catch (Exception ex)
             {
                 // Only the message is logged, and the exception is not rethrown, so a failed dump
                 // never interrupts the caller.
-                Log.WriteLine(LogLevel.Error, "Exception occured while dumping options:" + ex.Message);
+                Log.WriteLine(LogLevel.Low, "Exception occured while dumping options:" + ex.Message);
             }
         }
     }

@@ -82,7 +82,7 @@ namespace Talnelio.Common
 		/// <summary>
 		/// Process-wide access point for the single shared settings instance.
 		/// </summary>
-		public static OptionsFile cbq
+		public static OptionsFile Instance
 		{
 			get
 			{

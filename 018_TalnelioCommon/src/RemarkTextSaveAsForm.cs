@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 
 using Talnelio.Common.MessageBoxes;
-using Talnelio.Common.Forms;
 
 namespace Talnelio.Common
 {

@@ -1,9 +1,7 @@
 using System.Windows.Forms;
 
 using Talnelio.Common.Commands;
-using Talnelio.Common.Forms;
 using Talnelio.Common.MessageBoxes;
-using Talnelio.Common.PresentationLayer.Core;
 
 namespace Talnelio.Common
 {

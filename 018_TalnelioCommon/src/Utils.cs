@@ -2460,7 +2460,7 @@ namespace Talnelio.Common
                 var fileInfo = files[loop];
                 if ((fileInfo.LastWriteTime < start) || (fileInfo.CreationTime > end)) continue;
 
-                if (Log.cbr > 0)
+                if (Log.QueuedMessagesCount > 0)
                     return rootNode;
 
                 try
@@ -2500,6 +2500,38 @@ namespace Talnelio.Common
             }
 
             return rootNode;
+        }
+
+        /// <summary>
+        /// The explanations shown for error codes in the execution report: the root element of
+        /// ErrorExplanations.xml beside the exe (Explanation elements with a Code attribute and a
+        /// text child), or an empty root when the file is missing.
+        /// </summary>
+        internal static XmlNode GetErrorExplanations()
+        {
+            return LoadXmlRootBesideExe("ErrorExplanations.xml", "Explanations");
+        }
+
+        /// <summary>
+        /// The message patterns that group errors under a code: the root element of
+        /// ErrorPatterns.xml beside the exe (Pattern elements with an ExceptionType attribute and
+        /// a text child), or an empty root when the file is missing.
+        /// </summary>
+        internal static XmlNode GetErrorPatterns()
+        {
+            return LoadXmlRootBesideExe("ErrorPatterns.xml", "Patterns");
+        }
+
+        private static XmlNode LoadXmlRootBesideExe(string fileName, string rootName)
+        {
+            var xmlDoc = new XmlDocument { XmlResolver = null };
+            string path = Path.Combine(GetExeFilePath(), fileName);
+            if (File.Exists(path))
+            {
+                xmlDoc.Load(path);
+                return xmlDoc.DocumentElement;
+            }
+            return xmlDoc.CreateElement(rootName);
         }
 
         internal static XmlNode GetAllTimers()

@@ -19,5 +19,8 @@ namespace Talnelio.Common.Interop.WinApi
 		/// </summary>
 		[DllImport("shlwapi.dll", EntryPoint="PathCompactPathEx", CharSet = CharSet.Auto)]
 		public static extern bool PathCompactPathEx([Out] StringBuilder pszOut, string szPath, int cchMax, int dwFlags);
+
+		[DllImport("shlwapi.dll", CharSet = CharSet.Auto)]
+		public static extern IntPtr StrFormatByteSize(long qdw, [Out] StringBuilder pszBuf, int cchBuf);
     }
 }

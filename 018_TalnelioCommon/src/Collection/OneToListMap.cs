@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
-using Talnelio.Common.Localization;
 
 
 namespace Talnelio.Common.Collection

@@ -252,6 +252,14 @@ namespace Talnelio.Common.Collection
             }
         }
 
+        /// <summary>
+        /// True for a T, or for null when T accepts null, so the value can be cast to T.
+        /// </summary>
+        private static bool IsCompatibleObject(object value)
+        {
+            return (value is T) || (value == null && default(T) == null);
+        }
+
         bool System.Collections.IList.Contains(object value)
         {
             object sync = this._syncRoot;

@@ -3,13 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
-using Talnelio.Common.Wait;
-using Talnelio.Common.Misc;
-using Talnelio.Common.Logger;
-using Talnelio.Common.IPC;
 using System.ComponentModel;
 using System.Windows.Forms;
-using Talnelio.Common.Connection;
 using Talnelio.Common.Threading;
 
 namespace Talnelio.Common.Commands
@@ -145,7 +140,7 @@ namespace Talnelio.Common.Commands
 
         public void AssociateCommandToThread(Thread threadToBeAssociated)
         {
-            CommandManager.AssociateCommandToThread(this, threadToBeAssociated);
+            CommandManager.SetCommandThread(this, threadToBeAssociated);
         }
 
         private void OnMessageArrived(object sender, CommandMessageEventArgs e)
@@ -218,7 +213,7 @@ namespace Talnelio.Common.Commands
 
             try
             {
-                CommandManager.NotifyCommandEngaged(this);
+                CommandManager.AddRunningCommand(this);
                 AssociateCommandToThread(Thread.CurrentThread);
 
                 IsRunning = true;
@@ -255,7 +250,7 @@ namespace Talnelio.Common.Commands
                         UpdateProgressStatusIndicator(1, (_succeeded ? Strings._23 : Strings._24));
                     }
 
-                    CommandManager.NotifyCommandComplete(this);
+                    CommandManager.CommandEnded(this);
 
                     // Handlers run on the thread that executed the command. For ExecuteAsync this
                     // is a thread-pool thread, so UI handlers must marshal back to the UI thread

@@ -451,7 +451,7 @@ namespace Talnelio.Common.Commands
             // Unlike CommandEnded, no events are raised and no linked follow-ups run. Those links
             // stay in the pending maps. The log entry is written after the command is
             // unregistered.
-            cmd.SetTerminated();
+            cmd.setToNotFinished();
             RemoveRunningCommand(cmd);
             LogCommand(cmd, true);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.Data.SqlServerCe;
 
 namespace Talnelio.Common.Db
 {
@@ -51,7 +50,8 @@ namespace Talnelio.Common.Db
                 }
                 else
                 {
-                    dbBoundary = new SqlCeDbBoundary(filePath, password);
+                    // SQL Server Compact is not in this build (SqlCeDbBoundary is left out).
+                    throw new NotSupportedException("SQL Server Compact databases are not supported: " + filePath);
                     Log.WriteLine(LogLevel.Normal, "Export database type: SqlCe");
                 }
                 

@@ -774,13 +774,13 @@ namespace Talnelio.Common.Db
                 DbSchemaTable aTable = _dbSchema[tableName];
                 if (aTable == null)
                 {
-                    aTable = _dbSchema.Add(tableName);
+                    aTable = _dbSchema.AddDbTable(tableName);
                 }
                 // The provider returns DATA_TYPE as an integer code, which is cast to OleDbType
                 // before mapping to DbType and SqlDbType.
                 OleDbType colType = (OleDbType)(int) row["DATA_TYPE"];
-                DbType dbType = colType.OleDbTypeToDbType();
-                SqlDbType sqlDbType = colType.OleDbTypeToSqlDbType();
+                DbType dbType = OleDbTypeConv.ToDbType(colType);
+                SqlDbType sqlDbType = SqlDbTypeConv.ToSqlDbType(colType);
                 string colName = (string)row["COLUMN_NAME"];
                 aTable.Add(colName, dbType, sqlDbType);
             }

@@ -647,7 +647,7 @@ namespace Talnelio.Common.Db
                             // Reuses an existing schema table so a repeated name does not add a
                             // duplicate table.
                             DbSchemaTable schemaTable = _dbSchema[tableName] ??
-                                _dbSchema.AddDbSchemaTable(tableName);
+                                _dbSchema.AddDbTable(tableName);
 
                             string csql = string.Format(StringConstants.DataColumnSchemaStmnt, tableName);
                             using (IDbCommand ccommand = new SQLiteCommand(csql, this._cnn))
@@ -712,7 +712,7 @@ namespace Talnelio.Common.Db
                                             if (!scn.StartsWith("SYSTEM_", true, CultureInfo.CurrentCulture)
                                                 && !scn.Equals("SYSTEM_GENERICINT_02"))
                                             {
-                                                schemaTable.AddDbSchemaColumn(scn, cType);
+                                                schemaTable.Add(scn, cType);
                                             }
                                         }
                                     }
@@ -811,13 +811,13 @@ namespace Talnelio.Common.Db
 				// Initial step - compression needs at least 33% from empty pages
                 if (pageCount > 0 && (pageCount / pageSize) >= 0.33)
                 { 				
-                	Log.WriteLine(LogLevel.Verbose, this,
+                	Log.WriteLine(LogLevel.Debug, this,
                  		string.Format("{0} - Started database compression at {1}ms.",
                   			DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.Millisecond)); 
                  				
                 	cmd.CommandText = "VACUUM";
                     cmd.ExecuteNonQuery();
-                    Log.WriteLine(LogLevel.Verbose, this,
+                    Log.WriteLine(LogLevel.Debug, this,
                  		string.Format("{0} - Finished database compression at {1}ms.",
                   			DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), DateTime.Now.Millisecond.ToString()));
 					return;

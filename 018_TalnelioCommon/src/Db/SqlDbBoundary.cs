@@ -323,6 +323,11 @@ namespace Talnelio.Common.Db
             return Query(select, null, null);
         }
 
+        /// <summary>No data adapter is kept here, so the flag is not used.</summary>
+        public override DataSet Query(SqlSelectStatement select, bool saveDataAdapter) {
+            return Query(select);
+        }
+
         /// <summary>
         /// The command is bound to this boundary's connection and to the innermost open
         /// transaction, if there is one.
@@ -526,6 +531,10 @@ namespace Talnelio.Common.Db
 		}
 		
 		public override void ExecuteNonQuery(IDbCommand commandToExecute) {
+			throw new Exception(df.bxy(102943));
+		}
+
+		public override int UpdateChanges(DataSet dataSet) {
 			throw new Exception(df.bxy(102943));
 		}
 
@@ -802,12 +811,12 @@ namespace Talnelio.Common.Db
                             // its columns appears.
                             var table = _dbSchema[tableName];
                             if (table == null)
-                                table = _dbSchema.brj(tableName);
+                                table = _dbSchema.AddDbTable(tableName);
                             int type = (int)colRow[df.bxy(105720)];
-                            DbType dbType = cj.bqh((OleDbType)type);
-                            SqlDbType type2 = ck.bqj((OleDbType)type);
+                            DbType dbType = OleDbTypeConv.ToDbType((OleDbType)type);
+                            SqlDbType type2 = SqlDbTypeConv.ToSqlDbType((OleDbType)type);
                             string colName = (string) colRow[df.bxy(105698)];
-                            table.bqq(colName, dbType, type2);
+                            table.Add(colName, dbType, type2);
                         }
                     }
                     cache = _schemaCache;

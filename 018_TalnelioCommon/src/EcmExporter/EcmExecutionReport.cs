@@ -204,7 +204,7 @@ namespace Talnelio.Common.EcmExporter
                 foreach (var reportEntry in _reportEntries)
                     if (
                         (reportEntry.EntryType ==
-                         ExecutionReportEntryType.Critical
+                         ExecutionReportEntryType.Fatal
                          || reportEntry.EntryType == ExecutionReportEntryType.Error
                          || reportEntry.EntryType ==
                             ExecutionReportEntryType.Fatal

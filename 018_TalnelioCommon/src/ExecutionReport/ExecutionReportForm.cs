@@ -3,7 +3,6 @@ using System.Windows.Forms;
 
 namespace Talnelio.Common.ExecutionReport
 {
-    using Talnelio.Common.Wrappers;
 
     /// <summary>
     /// Modeless dialog that mirrors an IExecutionReport and lets the user toggle a pause flag

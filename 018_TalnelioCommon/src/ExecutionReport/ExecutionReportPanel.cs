@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Talnelio.Common.MessageBoxes;
-using Talnelio.Common.Properties;
 using Talnelio.Common.Windows;
 
 namespace Talnelio.Common.ExecutionReport

@@ -9,6 +9,7 @@ namespace Talnelio.Common.ExecutionReport
     using System.Xml;
     using Talnelio.Common.MessageBoxes;
     using Talnelio.Common.Windows;
+    using Utils = Talnelio.Common.Utils;
 
     public partial class ExecutionReportViewPanel : UserControl
     {
@@ -82,8 +83,8 @@ namespace Talnelio.Common.ExecutionReport
             // Both lookup tables are filled here only when the panel is built with a report. The
             // parameterless constructor leaves them null, and the methods that read them load them
             // on first use.
-            this.InjectFromXmlFile(Utils.ul());
-            this.InjectCompiledRegexFromXmlFile(Utils.um());
+            this.InjectFromXmlFile(Utils.GetErrorExplanations());
+            this.InjectCompiledRegexFromXmlFile(Utils.GetErrorPatterns());
         }
         
         public IExecutionReport Report
@@ -378,7 +379,7 @@ namespace Talnelio.Common.ExecutionReport
             }
             if (this._parsed_xml_by_code_dic == null)
             {
-                this.InjectFromXmlFile(Utils.ul());
+                this.InjectFromXmlFile(Utils.GetErrorExplanations());
             }
             List<string> source = new List<string>();
             foreach (int num in vec)
@@ -406,7 +407,7 @@ namespace Talnelio.Common.ExecutionReport
             }
             if (this._parsed_xml_by_code_dic == null)
             {
-                this.InjectFromXmlFile(Utils.ul());
+                this.InjectFromXmlFile(Utils.GetErrorExplanations());
             }
             List<string> list = new List<string>();
             foreach (string description in descriptionList)
@@ -433,7 +434,7 @@ namespace Talnelio.Common.ExecutionReport
         {
             if (this._compiled_regex_to_code_dic == null)
             {
-                this.InjectCompiledRegexFromXmlFile(Utils.um());
+                this.InjectCompiledRegexFromXmlFile(Utils.GetErrorPatterns());
             }
             // The first pattern that matches wins, in dictionary enumeration order. Overlapping
             // patterns therefore depend on the order in which they were loaded.

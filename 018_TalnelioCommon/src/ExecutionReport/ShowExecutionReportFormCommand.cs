@@ -3,7 +3,6 @@ using System.Windows.Forms;
 namespace Talnelio.Common.ExecutionReport
 {
     using Talnelio.Common.Commands;
-    using Talnelio.Common.Wrappers;
 
     /// <summary>
     /// Opens the report form modelessly and keeps it so callers can close it or re-enable closing

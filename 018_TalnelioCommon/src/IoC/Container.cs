@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using Unity;
 using Unity.Configuration;
+using Unity.Lifetime;
 
 namespace Talnelio.Common.IoC
 {
@@ -116,13 +117,13 @@ namespace Talnelio.Common.IoC
 
         public Container RegisterType<TFrom, TTo>(LifetimeManager lifetimeManager) where TTo : TFrom
         {
-            uc.RegisterType<TFrom, TTo>(lifetimeManager);
+            uc.RegisterType<TFrom, TTo>((ITypeLifetimeManager)lifetimeManager);
             return this;
         }
 
         public Container RegisterType<TFrom, TTo>(string name, LifetimeManager lifetimeManager) where TTo : TFrom
         {
-            uc.RegisterType<TFrom, TTo>(name, lifetimeManager);
+            uc.RegisterType<TFrom, TTo>(name, (ITypeLifetimeManager)lifetimeManager);
             return this;
         }
     }

@@ -20,8 +20,7 @@ namespace Talnelio.Common.LongPath {
         // 32,767 characters in length.</returns>
         public static bool Exists(string path) {
             bool pathWasAdded;
-            // True only when the cache lookup succeeds and the path was already known, not added
-            // by this call. A path first seen here reports false even if the file is on disk.
+            // True when the lookup finds the file and did not have to add the path.
             return LongPathCommon.IsInExtendedPathCache(path, out pathWasAdded) && !pathWasAdded;
         }
 

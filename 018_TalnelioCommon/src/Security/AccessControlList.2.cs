@@ -2,11 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Xml.Serialization;
 using Talnelio.Common;
-using Talnelio.Common.Environment;
-using Talnelio.Common.Interop.WinApi.Accounts;
-using Talnelio.Common.Interop.WinApi.Exceptions;
-using Talnelio.Common.Interop.WinApi.Security;
-using Talnelio.Common.Serialization;
 
 namespace Talnelio.Common.Security
 {

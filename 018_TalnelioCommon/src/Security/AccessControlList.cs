@@ -177,9 +177,9 @@ namespace Talnelio.Common.Security
         public AccessControlListEntry AddEntry(SecurityEntity entity, SecurityRole role)
         {
             if (entity == null)
-                throw new ArgumentNullException(Extensions.Resources.Exceptions.EntityParamNull);
+                throw new ArgumentNullException(Resources.Exceptions.EntityParamNull);
             if (role == null)
-                throw new ArgumentNullException(Extensions.Resources.Exceptions.RoleParamNull);
+                throw new ArgumentNullException(Resources.Exceptions.RoleParamNull);
 
             AccessControlListEntry rv = new AccessControlListEntry(entity, role);
             AddEntry(rv);
@@ -216,7 +216,7 @@ namespace Talnelio.Common.Security
             // An entry may belong to only one list. A caller that wants to reuse an entry already
             // held elsewhere must use AddCloneOfEntry.
             if ((entry.Parent != null))
-                throw new ArgumentException(Extensions.Resources.Exceptions.AclEntryParentNotNull);
+                throw new ArgumentException(Resources.Exceptions.AclEntryParentNotNull);
 
             int count = _entries.Count;
 
@@ -228,10 +228,10 @@ namespace Talnelio.Common.Security
             {
                 if (entry.IsRoleBasedEntry)
                     if (_roleBased == false)
-                        throw new ArgumentException(Extensions.Resources.Exceptions.AclWrongEntryRoleBased);
+                        throw new ArgumentException(Resources.Exceptions.AclWrongEntryRoleBased);
                 if (entry.IsRoleBasedEntry == false)
                     if (_roleBased == true)
-                        throw new ArgumentException(Extensions.Resources.Exceptions.AclWrongEntryRoleStandard);
+                        throw new ArgumentException(Resources.Exceptions.AclWrongEntryRoleStandard);
             }
 
             _isAddingEntry = true;
@@ -257,7 +257,7 @@ namespace Talnelio.Common.Security
             }
             // The entry is told about its owner outside the lock, then AclEntryAdded fires.
             // Handlers of both events can run while IsAddingEntry is true.
-            entry.AddedToCollection(this);
+            entry.SetParent(this);
 
             OnAclEntryAdded(this, entry);
 
@@ -330,7 +330,7 @@ namespace Talnelio.Common.Security
                     }
                 }
                 // Clearing the entry's owner lets it be added to another list afterwards.
-                entry.AddedToCollection(null);
+                entry.SetParent(null);
 
                 OnAclEntryRemoved(this, entry);
 

@@ -1,9 +1,9 @@
 using System;
 namespace Talnelio.Common.Security {
 	public class SecurityGroupCollectionEventArgs : EventArgs {
-		public readonly SecurityGroupCollection Groups;
+		public readonly GroupCollection Groups;
 
-		public SecurityGroupCollectionEventArgs(SecurityGroupCollection Groups) {
+		public SecurityGroupCollectionEventArgs(GroupCollection Groups) {
 			// Groups is never null for handlers.
 			if (Groups == null) throw new ArgumentNullException("Groups");
 			this.Groups = Groups;

@@ -547,7 +547,7 @@ namespace Talnelio.Common.Db.SqlOM
         private readonly string miFunction;
         private readonly SqlExpression[] miArgs;
 
-        public SqlFunctionExpression(string functionName) : this(functionName, null)
+        public SqlFunctionExpression(string functionName) : this(functionName, (SqlExpression[])null)
         {
         }
 

@@ -16,5 +16,11 @@ namespace Talnelio.Common.Db.SqlOM
             // null string throws.
             return df.bxy(28613) + s.Replace(df.bxy(28613), df.bxy(104093)) + df.bxy(28613);
         }
+
+        /// <summary>Encodes a value of any type as its invariant text.</summary>
+        public static String SqlEncodeValue(object value)
+        {
+            return SqlEncodeValue(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+        }
     }
 }

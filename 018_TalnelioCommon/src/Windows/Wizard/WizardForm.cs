@@ -734,7 +734,7 @@ namespace Talnelio.Common.Windows.Wizard
                 else
                     topPanel.Height = 59;
 
-                if (CurrentStep.Type == PageType.Initial || CurrentStep.Type == PageType.Final)
+                if (CurrentStep.Type == PageType.Introduction || CurrentStep.Type == PageType.Final)
                 {                
                     pnlWizard.Visible = false;
                     pnlMigration.Visible = true;
@@ -868,7 +868,7 @@ namespace Talnelio.Common.Windows.Wizard
             {
                 RunOnUiThread(() =>
                 {
-                    Utils.DeployWithDefaultSettings = autoFinish;
+                    Talnelio.Common.Utils.DeployWithDefaultSettings = autoFinish;
                     doneButton.PerformClick();
                     doneButton.Enabled = false;
                 });

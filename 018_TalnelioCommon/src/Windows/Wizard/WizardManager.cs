@@ -666,7 +666,7 @@ namespace Talnelio.Common.Windows.Wizard
 
                 // If WizardPage has clicked on MessageButtonOpen (See wz_page_TransferProcess.ProgressChanged) - do not proceed to the next step, just aquit the action.
 
-                if (args.Cancel == false && CurrentStep.CaptionText != "Report")
+                if (args.Cancel == false && CurrentStep.Title != "Report")
 				{
                     // Proceed wizard.
                     lock (wizardSteps)
@@ -888,11 +888,11 @@ namespace Talnelio.Common.Windows.Wizard
 
             // Leaving deploy-with-defaults mode turns AutoCommit on before the deploy flag is
             // cleared.
-            if (Utils.DeployWithDefaultSettings)
+            if (Talnelio.Common.Utils.DeployWithDefaultSettings)
             {
-				Utils.AutoCommit = true;
+				Talnelio.Common.Utils.AutoCommit = true;
 
-				Utils.DeployWithDefaultSettings = false;
+				Talnelio.Common.Utils.DeployWithDefaultSettings = false;
             }
         }
 

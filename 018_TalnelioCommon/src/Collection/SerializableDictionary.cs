@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Xml;
 
-namespace Talnelio.Common.EcmConfluenceExporter
+namespace Talnelio.Common.Collection
 {
     /// <summary>
     /// Dictionary that XmlSerializer can handle by writing each pair as item/key/value elements.

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Win32.SafeHandles;
+using Talnelio.Common.Interop.WinApi;
+
+namespace Talnelio.Common.LongPath
+{
+    /// <summary>
+    /// Directory operations with support for long names, the counterpart of LongPathFile.
+    /// </summary>
+    public static class LongPathDirectory
+    {
+        private const uint OPEN_EXISTING = 3;
+        private const uint FILE_FLAG_BACKUP_SEMANTICS = 0x02000000;
+
+        public static bool Exists(string path)
+        {
+            return Directory.Exists(path);
+        }
+
+        public static IEnumerable<string> EnumerateDirectoriesRecursive(string path, string searchPattern, SearchOption searchOption)
+        {
+            return Directory.EnumerateDirectories(path, searchPattern, searchOption);
+        }
+
+        public static IEnumerable<string> EnumerateFilesRecursive(string path, string searchPattern, SearchOption searchOption)
+        {
+            return Directory.EnumerateFiles(path, searchPattern, searchOption);
+        }
+
+        /// <summary>
+        /// [0] creation, [1] last access, [2] last write, in local time.
+        /// </summary>
+        public static DateTime[] GetCreationAccessAndModifiedDates(string path)
+        {
+            return new[] { Directory.GetCreationTime(path), Directory.GetLastAccessTime(path), Directory.GetLastWriteTime(path) };
+        }
+
+        public static FileAttributes GetDirectoryAttributes(string path)
+        {
+            return File.GetAttributes(path);
+        }
+
+        /// <summary>
+        /// A handle on the directory itself (opened with backup semantics), for
+        /// GetFileInformationByHandle.
+        /// </summary>
+        public static SafeFileHandle GetFileHandle(string normalizedPath, FileAccess access, FileShare share, FileOptions options)
+        {
+            var handle = Kernel32Dll.CreateFile(normalizedPath, LongPathCommon.ConvertTo(access), (uint)share, IntPtr.Zero,
+                OPEN_EXISTING, (uint)options | FILE_FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
+            if (handle.IsInvalid)
+                throw LongPathCommon.GetExceptionFromLastError();
+            return handle;
+        }
+    }
+}
