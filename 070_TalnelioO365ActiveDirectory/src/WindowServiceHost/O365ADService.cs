@@ -18,6 +18,8 @@ using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Talnelio.O365ActiveDirectory.ServiceHost.Models;
 using Talnelio.O365ActiveDirectory.ServiceImplementation;
 using Environment = System.Environment;
+using Group = Microsoft.Graph.Group;
+using User = Microsoft.Graph.User;
 using Timer = System.Timers.Timer;
 namespace Talnelio.O365ActiveDirectory.WindowServiceHost
 {
@@ -265,13 +267,24 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
                 ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                return graphServiceClient;
+                return WithConfiguredBaseUrl(graphServiceClient);
             }
             else
             {
                 // Without a proxy the library's default handler and timeout are used.
-                return new GraphServiceClient(new GraphClientAuthenticationProvider());
+                return WithConfiguredBaseUrl(new GraphServiceClient(new GraphClientAuthenticationProvider()));
             }
+        }
+
+        /// <summary>
+        /// The GraphBaseUrl setting, when present, replaces the library's Microsoft Graph address.
+        /// </summary>
+        private static GraphServiceClient WithConfiguredBaseUrl(GraphServiceClient graphServiceClient)
+        {
+            string baseUrl = ConfigurationManager.AppSettings["GraphBaseUrl"];
+            if (!string.IsNullOrEmpty(baseUrl))
+                graphServiceClient.BaseUrl = baseUrl;
+            return graphServiceClient;
         }
         /// <summary>
         /// Gets groups delta token.

@@ -111,7 +111,7 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
         public static void CreateLicensingDirAndCopyConfigFile()
         {
             try {
-                string configFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), "ProxyConfig.config").Substring(6);
+                string configFilePath = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath), "ProxyConfig.config");
 
                 string targetConfigFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talnelio", "O365", "ProxyConfig.config");
 

@@ -28,5 +28,14 @@ namespace Talnelio.O365ActiveDirectory.AzureAuthentication
                 throw;
             }
         }
+
+        /// <summary>
+        /// One value of that section; null when the key is missing.
+        /// </summary>
+        public static string Key(string name)
+        {
+            KeyValueConfigurationElement setting = AppSettingsSection().Settings[name];
+            return setting == null ? null : setting.Value;
+        }
     }
 }

@@ -264,6 +264,123 @@ namespace Talnelio.O365ActiveDirectory.AzureAuthentication
             }
             return result;
         }
+
+        /// <summary>
+        /// The children of a site are its sub sites and its visible lists; those of a list or a
+        /// folder are its folders. Any error yields an empty list, as for GetSiteGroups.
+        /// </summary>
+        public List<SpItem> LoadChildItems(SpItem item)
+        {
+            List<SpItem> result = new List<SpItem>();
+            try
+            {
+                ClientContext ctx = GetClientContext(item.SiteUrl);
+                if (item is SpSite)
+                {
+                    Microsoft.SharePoint.Client.Web web = ctx.Web;
+                    ctx.Load(web.Webs);
+                    ctx.Load(web.Lists);
+                    ctx.ExecuteQuery();
+
+                    result.AddRange(web.Webs.Select(w => new SpSite() { GUID = w.Id, Name = w.Title, Url = w.Url, SiteUrl = w.Url, Parent = item }));
+                    result.AddRange(web.Lists.Where(l => !l.Hidden).Select(l => new SpList()
+                    {
+                        GUID = l.Id,
+                        Name = l.Title,
+                        Url = l.RootFolder.ServerRelativeUrl,
+                        SiteUrl = item.SiteUrl,
+                        ItemType = GetSpListType(l.BaseTemplate),
+                        Parent = item
+                    }));
+                }
+                else
+                {
+                    Folder folder = item is SpList ? ctx.Web.Lists.GetById(item.GUID).RootFolder : ctx.Web.GetFolderByServerRelativeUrl(item.Url);
+                    ctx.Load(folder.Folders);
+                    ctx.ExecuteQuery();
+
+                    result.AddRange(folder.Folders.Select(f => new SpFolder() { GUID = f.UniqueId, Name = f.Name, Url = f.ServerRelativeUrl, SiteUrl = item.SiteUrl, Parent = item }));
+                }
+            }
+            catch (Exception)
+            {
+                result = new List<SpItem>();
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The fields of the item's list (a folder uses its parent list), or the site columns of a
+        /// site. Any error yields an empty list.
+        /// </summary>
+        public List<SpProperty> GetItemProperties(SpItem item)
+        {
+            List<SpProperty> result;
+            try
+            {
+                ClientContext ctx = GetClientContext(item.SiteUrl);
+                SpItem list = item is SpFolder ? ((SpFolder)item).GetParentList() : item;
+                FieldCollection fields = list is SpList ? ctx.Web.Lists.GetById(list.GUID).Fields : ctx.Web.Fields;
+                ctx.Load(fields);
+                ctx.ExecuteQuery();
+
+                result = fields.Select(f => new SpProperty()
+                {
+                    DisplayName = f.Title,
+                    Name = f.InternalName,
+                    PropertyType = GetSpPropertyType(f.TypeAsString),
+                    IsReadOnly = f.ReadOnlyField,
+                    IsHidden = f.Hidden,
+                    BuildIn = f.FromBaseType,
+                    Choices = f is FieldMultiChoice ? ((FieldMultiChoice)f).Choices.ToList() : new List<string>()
+                }).ToList();
+            }
+            catch (Exception)
+            {
+                result = new List<SpProperty>();
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Field type names that have no own property type, such as "Lookup", map to Text.
+        /// </summary>
+        public static SpPropertyType GetSpPropertyType(string fieldType)
+        {
+            switch (fieldType)
+            {
+                case "Boolean":
+                    return SpPropertyType.Boolean;
+                case "Integer":
+                case "Counter":
+                    return SpPropertyType.Integer;
+                case "Number":
+                case "Currency":
+                    return SpPropertyType.Number;
+                case "DateTime":
+                    return SpPropertyType.DateTime;
+                case "Choice":
+                    return SpPropertyType.Choice;
+                case "MultiChoice":
+                    return SpPropertyType.MultiChoice;
+                case "User":
+                case "UserMulti":
+                    return SpPropertyType.User;
+                case "Computed":
+                case "Calculated":
+                    return SpPropertyType.Computed;
+                case "Recurrence":
+                    return SpPropertyType.Recurrence;
+                case "Note":
+                    return SpPropertyType.Note;
+                case "URL":
+                    return SpPropertyType.Url;
+                case "File":
+                    return SpPropertyType.Blob;
+                default:
+                    return SpPropertyType.Text;
+            }
+        }
         #endregion
 
         public static object _lockGetPermissionUser = new object();

@@ -1,0 +1,30 @@
+// Stand-in for Microsoft Graph and the Azure AD sign-in (see GraphStandInServer.cs and SignIn.cs):
+// signs the configured user in for the service, then serves the directory file until Control+C.
+using System;
+using System.Configuration;
+using System.IO;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+
+namespace GraphStandIn
+{
+    static class Program
+    {
+        static void Main()
+        {
+            string prefix = ConfigurationManager.AppSettings["Prefix"];
+            string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["DirectoryFile"]);
+            JObject data = JObject.Parse(File.ReadAllText(dataFile));
+
+            string token = SignIn.WriteTokenCache(ConfigurationManager.AppSettings["ClientId"], (string)data["organization"]["id"], (string)data["signedInUser"], TimeSpan.FromDays(1));
+            using (var server = new GraphStandInServer(prefix, dataFile, token))
+            {
+                server.Start();
+                Console.WriteLine("Graph stand-in: {0}v1.0 serves {1}; {2} is signed in (token cache {3}). Press Control+C to exit.", prefix, dataFile, data["signedInUser"], SignIn.CacheFilePath);
+                var stop = new ManualResetEvent(false);
+                Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+                stop.WaitOne();
+            }
+        }
+    }
+}
