@@ -54,7 +54,7 @@ namespace Talnelio.Common.SPS2007Handler
 
 					if (!File.Exists(elementsPath))
 					{
-						Log.WriteLine(LogLevel.MUST_BE_WRITTEN, this, "Element manifest of feature {0} was not found: {1}", featurePath, elementsPath);
+						Log.WriteLine(LogLevel.Low, this, "Element manifest of feature {0} was not found: {1}", featurePath, elementsPath);
 					}
 
 					// The path is added even when the file is missing, so callers must check

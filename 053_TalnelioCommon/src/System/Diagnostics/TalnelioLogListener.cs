@@ -54,7 +54,7 @@ namespace System.Diagnostics
                     break;
                 }
             }
-            Trace.Trace.Info(format, stringBuilder.ToString());
+            Talnelio.Common.Log.WriteLine(Talnelio.Common.LogLevel.Normal, "RemoteDeployerService", format, stringBuilder.ToString());
         }
     }
 }
