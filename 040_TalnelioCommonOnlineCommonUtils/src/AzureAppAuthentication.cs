@@ -22,7 +22,7 @@ namespace Talnelio.Common.OnlineCommonUtils
         /// <summary>
         /// Gets the Azure App Configuration from AD Web Service
         /// </summary>
-        public static void GetAzureConfigurationFromService()
+        public static AzureConfigurations GetAzureConfigurationFromService()
         {
             try
             {
@@ -38,6 +38,7 @@ namespace Talnelio.Common.OnlineCommonUtils
                         AzureConfigurations.Certificate = GetCertByThumbprint(StoreLocation.LocalMachine);
                     }
                 }
+                return AzureConfigurations;
             }
             catch (Exception ex)
             {

@@ -23,12 +23,24 @@ namespace Talnelio.Common.OnlineCommonUtils
                 }
                 else
                 {
-                    strQuery = "<Query><Where>" + (mainCondition != Condition.None ? "<" + mainCondition.ToString() + ">" : "")
-                                       + String.Join("", filters.Select(d => "<" + d.Condition.ToString() + "><FieldRef Name='" + d.Name + "' /><Value Type='" + d.Type.ToString() + "'>" + d.Value + "</Value></" + d.Condition.ToString() + ">")) +
-                                       (mainCondition != Condition.None ? "</" + mainCondition.ToString() + ">" : "") + "</Where></Query>";
+                    strQuery = "<Query><Where>" + (mainCondition != Condition.None ? "<" + CamlName(mainCondition) + ">" : "")
+                                       + String.Join("", filters.Select(d => "<" + CamlName(d.Condition) + "><FieldRef Name='" + d.Name + "' /><Value Type='" + d.Type.ToString() + "'>" + d.Value + "</Value></" + CamlName(d.Condition) + ">")) +
+                                       (mainCondition != Condition.None ? "</" + CamlName(mainCondition) + ">" : "") + "</Where></Query>";
                 }
             }
             return strQuery;
+        }
+        /// <summary>The CAML element of a condition; the callers' other names for a condition give the same element.</summary>
+        private static string CamlName(Condition condition)
+        {
+            switch (condition)
+            {
+                case Condition.Eq: return "Eq";
+                case Condition.And: return "And";
+                case Condition.Gt: return "Gt";
+                case Condition.None: return "None";
+                default: return condition.ToString();
+            }
         }
         public static string CreateQueryViewXml(List<string> parentFields, List<CAMLFilterParamter> filters, Condition condition, ViewScope scope)
         {
@@ -55,19 +67,27 @@ namespace Talnelio.Common.OnlineCommonUtils
         Or = 3,
         In = 4,
         Gt = 5,
-        None = 6
+        None = 6,
+        BeginsWith = 7,
+        Equal = Eq,
+        EQUAL_TO = Eq,
+        AND = And,
+        GREATER_THAN = Gt,
+        NONE = None
     }
     public enum FieldDataType
     {
         Integer = 0,
         Counter = 1,
-        Text = 2
+        Text = 2,
+        Number = 3
     }
     public enum ViewScope
     {
         DefaultValue = 0,
         Recursive = 1,
         RecursiveAll = 2,
-        FilesOnly = 3
+        FilesOnly = 3,
+        Default = 4
     }
 }
