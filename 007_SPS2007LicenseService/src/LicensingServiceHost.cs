@@ -16,7 +16,6 @@ using Talnelio.Common.CloudLicensingHelper;
 using Talnelio.Common.SPS2007LicenseService;
 using Talnelio.Common.Sys;
 using Talnelio.Common.Interop.WinApi;
-using Talnelio.Common.SPS2007LicensingService.ServiceImplementation;
 
 class LicensingServiceHost : ServiceBase
 {
@@ -103,6 +102,19 @@ class LicensingServiceHost : ServiceBase
             return;
         }
 
+
+        // Outside Windows there is no service control manager to start a service, so the host
+        // runs as a process there, as it does when asked with -Process. Ctrl+C stops it.
+        if (_runAsProcess || Environment.OSVersion.Platform != PlatformID.Win32NT)
+        {
+            LicensingServiceHost host = new LicensingServiceHost();
+            host.StartService();
+            ManualResetEvent stopRequested = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopRequested.Set(); };
+            stopRequested.WaitOne();
+            host.StopService();
+            return;
+        }
 
         {
             Run(new LicensingServiceHost());
@@ -424,7 +436,7 @@ class LicensingServiceHost : ServiceBase
         catch (Exception ex)
         {
             // Errors are logged and swallowed so that OnStop still closes the host.
-            LogMessage(LogLevel.Error, "Something went wrong during licensing service shutdown, but we cannot do much right now: {0}", new object[] { ex });
+            LogMessage(LogLevel.Low, "Something went wrong during licensing service shutdown, but we cannot do much right now: {0}", new object[] { ex });
             // this is last operation performed by application instance, so we can't do anything.
         }
     }
@@ -444,7 +456,7 @@ class LicensingServiceHost : ServiceBase
         }
         catch (Exception ex)
         {
-            LogMessage(LogLevel.Error, "Failed to save last service information: {0}", new object[] { ex });
+            LogMessage(LogLevel.Low, "Failed to save last service information: {0}", new object[] { ex });
             // this is last operation performed by application instance, so we can't do anything.
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Talnelio.Common.Branding;
 using Talnelio.Common.License;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
 using RestSharp;
 using Talnelio.Common.SPS2007LicenseService.CloudModels;
 namespace Talnelio.Common.CloudLicensingHelper

@@ -73,7 +73,7 @@ namespace Talnelio.Common.CloudLicensingHelper
             }
             catch (Exception ex)
             {
-                Talnelio.Common.Log.WriteLine(LogLevel.Error, CloudLicenseHelper, "Error getting license value - " + ex.Message.ToString(), ex);
+                Talnelio.Common.Log.WriteLine(LogLevel.Low, CloudLicenseHelper, "Error getting license value - " + ex.Message.ToString(), ex);
             }
             return licenseValue;
         }
@@ -89,14 +89,14 @@ namespace Talnelio.Common.CloudLicensingHelper
             // license key. GetLicenseValue returns "" or null when the file is missing or has no
             // asset, so those cases take the API_BASE_URI branch.
             string uri = (GetLicenseValue() == desiredLicense.ToString()) ? LicenseAPIUri : API_BASE_URI;
-            RestClient client = new RestClient(uri);
+            // uri is the name of the setting that holds the server address.
+            System.Configuration.AppSettingsSection appSettings = AppSettingHelper.AppSettingsSection();
+            RestClient client = new RestClient(appSettings.Settings[uri].Value);
 
             client.RemoteCertificateValidationCallback = new RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
             // Each request carries a freshly generated local key in the "Message" header.
             client.AddDefaultHeader("Message", LicensingServiceLicenseKey.GenerateLocalKey().ToString());
             client.ThrowOnAnyError = false;
-
-            System.Configuration.AppSettingsSection appSettings = AppSettingHelper.AppSettingsSection();
 
             // Proxy, timeout and TLS settings apply only when LicenseAPIUseProxy is "true",
             // case-insensitive. A missing setting throws here, because Settings[...] returns null.
@@ -236,7 +236,7 @@ namespace Talnelio.Common.CloudLicensingHelper
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, CloudLicenseHelper, "Failed during find license process", ex);
+                Log.WriteLine(LogLevel.Low, CloudLicenseHelper, "Failed during find license process", ex);
                 throw ex;
             }
         }
@@ -376,7 +376,7 @@ namespace Talnelio.Common.CloudLicensingHelper
 
                         throw new Exception("Security Key Spoofing Detected. Throwing request", response.ErrorException);
                     }
-                    Log.WriteLine(LogLevel.Error, CloudLicenseHelper, $"Getting license from cloud failed. \n Retrying with new user credential..", new object[] { });
+                    Log.WriteLine(LogLevel.Low, CloudLicenseHelper, $"Getting license from cloud failed. \n Retrying with new user credential..", new object[] { });
 
                     if (retry)
                     {
@@ -427,7 +427,7 @@ namespace Talnelio.Common.CloudLicensingHelper
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, CloudLicenseHelper, "Error Saving UserName", ex);
+                Log.WriteLine(LogLevel.Low, CloudLicenseHelper, "Error Saving UserName", ex);
                 return;
             }
         }
@@ -456,7 +456,7 @@ namespace Talnelio.Common.CloudLicensingHelper
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, CloudLicenseHelper, "Error Decrypting user credentials", ex);
+                Log.WriteLine(LogLevel.Low, CloudLicenseHelper, "Error Decrypting user credentials", ex);
                 return;
             }
         }
@@ -494,7 +494,7 @@ namespace Talnelio.Common.CloudLicensingHelper
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, CloudLicenseHelper, "Error Loading UserName", ex);
+                Log.WriteLine(LogLevel.Low, CloudLicenseHelper, "Error Loading UserName", ex);
                 return;
             }
         }

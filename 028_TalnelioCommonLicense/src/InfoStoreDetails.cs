@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Talnelio.Common.Global;
-using Talnelio.Common.Logging;
 
 namespace Talnelio.Common.License
 {
@@ -167,7 +166,7 @@ namespace Talnelio.Common.License
             var storeNameWords = storeDetails.Split(StringSplits.Space);
             try
             {
-                Log.WriteLine(LogLevel.DEBUG, StaticMethods.LogClassName(),
+                Log.WriteLine(LogLevel.Debug, StaticMethods.LogClassName(),
                     "Getting InfoStoreDetails object for store details [{0}]", storeDetails);
 
                 // Enum.IsDefined is case-sensitive, so only an exact enum member name as the first
@@ -196,7 +195,7 @@ namespace Talnelio.Common.License
             }
             catch (Exception e)
             {
-                Log.WriteLine(LogLevel.ERROR, StaticMethods.LogClassName(),
+                Log.WriteLine(LogLevel.Low, StaticMethods.LogClassName(),
                     "Error getting InfoStoreDetails object for store details [{0}][{1}]", storeDetails, e);
                 // Any failure inside the try, including a thrown lookup, is logged and reported as
                 // null, the same result as an unknown name.

@@ -9,7 +9,7 @@ namespace Talnelio.Common.License {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class LicenseRes {
+    internal partial class LicenseRes {
         
         private static global::System.Resources.ResourceManager resourceMan;
         

@@ -94,7 +94,7 @@ namespace Talnelio.Common.License
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Exception, "LicenseServiceLicenseXmlEnvelopeHandler.SaveLicense_CATEGORY", "LicenseServiceLicenseXmlEnvelopeHandler.SaveLicense", ex);
+                Log.WriteLine(LogLevel.Low, "LicenseServiceLicenseXmlEnvelopeHandler.SaveLicense_CATEGORY", "LicenseServiceLicenseXmlEnvelopeHandler.SaveLicense", ex);
             }
         }
 

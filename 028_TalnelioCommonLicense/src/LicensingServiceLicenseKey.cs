@@ -505,7 +505,7 @@ namespace Talnelio.Common.License
             {
                 // Any exception from the quota check or consumption is swallowed and reported as a
                 // plain false.
-                res = licensingLicenseQuota.PerformAction(cost, operationType);
+                res = licensingLicenseQuota.CanAddClientToLicense(cost, operationType);
             }
             catch (Exception)
             {
@@ -533,7 +533,7 @@ namespace Talnelio.Common.License
 
             try
             {
-                details.ClearLicense();
+                details.RemoveAllData();
             }
             catch (Exception)
             {
@@ -559,7 +559,7 @@ namespace Talnelio.Common.License
             InfoStoreLicenseQuotaDetails licensingLicenseQuota = GetInfoStoreLicenseDetails(storeDetails.InfoStoreName, storeDetails.StoreType);
             if (licensingLicenseQuota == null)
                 throw new InvalidOperationException("Store doesn't exists on license");
-            return licensingLicenseQuota.CanPerformAction(cost, operationType);
+            return licensingLicenseQuota.CanModifyLicenseData(cost, operationType);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Talnelio.Common.ServiceClientManager
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.Error, typeof(LicenseHelper).Name, "Failed to get license from licensing service", ex);
+                    Log.WriteLine(LogLevel.Low, typeof(LicenseHelper).Name, "Failed to get license from licensing service", ex);
                     // Any failure, including one after the retry, is logged and rethrown as a
                     // plain Exception. Callers such as IsLicenseAvailable therefore throw instead
                     // of returning false.
@@ -120,7 +120,7 @@ namespace Talnelio.Common.ServiceClientManager
                 // This is a modal dialog, so the calling thread blocks until the user closes it.
                 // The failure is logged only afterwards.
                 lmb.ShowDialog();
-                Log.WriteLine(LogLevel.Error, typeof(LicenseHelper).Name, "Failed to get license detail from licensing service", ex);
+                Log.WriteLine(LogLevel.Low, typeof(LicenseHelper).Name, "Failed to get license detail from licensing service", ex);
             }
             return result;
         }

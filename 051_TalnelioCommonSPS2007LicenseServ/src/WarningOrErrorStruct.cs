@@ -11,8 +11,8 @@ namespace Talnelio.Common.SPS2007LicenseService
     {
         public WarningOrErrorStruct()
         {
-            error = EErrors.None;
-            warning = EWarnings.None;
+            error = EErrors.NoError;
+            warning = EWarnings.NoWarning;
 
         }
         

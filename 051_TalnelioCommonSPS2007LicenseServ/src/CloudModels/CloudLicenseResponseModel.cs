@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Runtime.Serialization.Json;
-using Talnelio.Common.License.Core;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 

@@ -218,7 +218,7 @@ namespace Talnelio.Common.SPS2007LicenseService
                 if (!File.Exists(dest))
                 {
                     this._licenseFile.UnLockLicense();
-                    LogWriter.WriteLeveled(LogLevel.Error, $"{dest} license file doesn't exists");
+                    LogWriter.WriteLeveled(LogLevel.Low, $"{dest} license file doesn't exists");
                     throw new OperationCanceledException("License file doesn't exists");
                 }
 
@@ -305,9 +305,9 @@ namespace Talnelio.Common.SPS2007LicenseService
                 }
                 else
                 {
-                    // Invalid license
+                    // No license
                     response.warningsAndErrorsStruct = new WarningOrErrorStruct();
-                    response.warningsAndErrorsStruct.Error = EErrors.InvalidLicense;
+                    response.warningsAndErrorsStruct.Error = EErrors.LicenseNotFound;
                 }
             }
             catch (Exception ex)
@@ -716,7 +716,7 @@ namespace Talnelio.Common.SPS2007LicenseService
 
                 if (!File.Exists(DefaultServiceDetailsSaveLocation))
                 {
-                    LogWriter.WriteLeveled(LogLevel.Error, String.Format("File {0} Not found", DefaultServiceDetailsSaveLocation));
+                    LogWriter.WriteLeveled(LogLevel.Low, String.Format("File {0} Not found", DefaultServiceDetailsSaveLocation));
                     throw new OperationCanceledException("File Not Found. Please Contact Support");
                 }
             }
@@ -751,13 +751,13 @@ namespace Talnelio.Common.SPS2007LicenseService
 
                         if (!File.Exists(DefaultLicenseSaveLocation))
                         {
-                            LogWriter.WriteLeveled(LogLevel.Error, $"{DefaultLicenseSaveLocation} license file doesn't exists");
+                            LogWriter.WriteLeveled(LogLevel.Low, $"{DefaultLicenseSaveLocation} license file doesn't exists");
                             throw new OperationCanceledException("License file doesn't exists");
                         }
                     }
                     catch (Exception ex)
                     {
-                        LogWriter.WriteLeveled(LogLevel.Error, ex.Message, ex.StackTrace);
+                        LogWriter.WriteLeveled(LogLevel.Low, ex.Message, ex.StackTrace);
                         throw;
                     }
                 }

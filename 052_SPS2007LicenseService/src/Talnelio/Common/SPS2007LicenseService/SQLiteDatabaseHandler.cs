@@ -68,6 +68,7 @@ namespace Talnelio.Common.SPS2007LicenseService
 						// IF NOT EXISTS makes repeated PrepareDatabase calls leave an existing
 						// table and its rows untouched.
 						connection.Execute("CREATE TABLE if not exists CustomerLicenses(\r\n                      CustomerId                INTEGER         not null,\r\n                      CreationDateTime          INTEGER         not null,\r\n                      UpdateDateTime            INTEGER         not null,\r\n                      Keyb64                    TEXT            not null,\r\n                      primary key (CustomerId)\r\n                      );\r\n                        ", null, sQLiteTransaction);
+						connection.Execute(CloudQueries.CreatePendingUpdateToUser, null, sQLiteTransaction);
 						sQLiteTransaction.Commit();
 					}
 					catch (Exception)
