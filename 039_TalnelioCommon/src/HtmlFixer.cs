@@ -222,7 +222,7 @@ namespace Talnelio.Common
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(LogLevel.Warning, "Error Updating URL", "Error Address: {0}{0} {1}", oldTargetItemUrl, e);
+                    Log.WriteLine(LogLevel.Normal, "Error Updating URL", "Error Address: {0}{0} {1}", oldTargetItemUrl, e);
                     newTargetItemUrl = oldTargetItemUrl;
                 }
 
@@ -231,7 +231,7 @@ namespace Talnelio.Common
 
             // With no source or parent URL the link is returned as it is; only a warning is
             // logged.
-            Log.WriteLine(LogLevel.Warning, "Can not update link", "Link can't be updated because we don't know the source URL", newTargetItemUrl);
+            Log.WriteLine(LogLevel.Normal, "Can not update link", "Link can't be updated because we don't know the source URL", newTargetItemUrl);
             return newTargetItemUrl;
         }
 
@@ -300,7 +300,7 @@ namespace Talnelio.Common
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(LogLevel.Warning, "Error", "Error Retrieving ecmType: {0}", e);
+                        Log.WriteLine(LogLevel.Normal, "Error", "Error Retrieving ecmType: {0}", e);
                     }
 
                     break;

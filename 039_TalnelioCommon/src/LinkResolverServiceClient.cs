@@ -4,15 +4,10 @@ using System.Net;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using Talnelio.Common.LinkResolver.SDC.Service;
 using Talnelio.Common.SPS2007LinkResolver;
 using Talnelio.Common.SPS2007LinkResolverService;
-using Talnelio.Common.CommonObjects;
 using Talnelio.Common.LinkResolverService.Interfaces;
 using Talnelio.LinkResolver.Common.HelperClasses;
-using Talnelio.PostMigration.ServiceAndDataContract.CommonObjects;
-using Talnelio.PostMigration.ServiceAndDataContract.PostMigrationActions;
-using Talnelio.SPS2007RH;
 
 namespace Talnelio.Common
 {
@@ -45,7 +40,7 @@ namespace Talnelio.Common
 
             // The cached channel is unusable at this point. It is not closed here; it is only
             // replaced by the new channel below.
-            Log.WriteLine(LogLevel.InfoClient, "LinkResolverServiceClient:", "LinkResolverServiceClient: service is down - opening new channel");
+            Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient: service is down - opening new channel");
          }
 
          // Reading the configuration and building the factory run under UserImpersonation, so the
@@ -53,7 +48,7 @@ namespace Talnelio.Common
          using (UserImpersonation ui = new UserImpersonation())
          {
             ChannelFactory<ILinkResolverService> channelFactory;
-            Log.WriteLine(LogLevel.InfoClient, "LinkResolverServiceClient:", "LinkResolverServiceClient: opening new in process channel,identity:{0}", WindowsIdentity.GetCurrent().Name);
+            Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient: opening new in process channel,identity:{0}", WindowsIdentity.GetCurrent().Name);
             string configPath = WCFHelper.GetConfigurationPath();
             Binding binding = WCFHelper.GetBinding("CustomBinding_ILinkResolverService", configPath);
             string address = WCFHelper.GetAddressConfiguration(c_configurationPath, configPath);
@@ -66,7 +61,7 @@ namespace Talnelio.Common
             {
                channelFactory.Close();
                channelFactory = new ChannelFactory<ILinkResolverService>("LocalBinding");
-               Log.WriteLine(LogLevel.InfoClient, "LinkResolverServiceClient:", "LinkResolverServiceClient: ChannelFactory created");
+               Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient: ChannelFactory created");
             }
 
             // The address is read after any switch to "LocalBinding", so the channel targets the
@@ -80,10 +75,10 @@ namespace Talnelio.Common
             }
             catch(Exception ex)
             {
-               Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient open failed:{0}", ex);
+               Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient open failed:{0}", ex);
             }
             resServiceClient = channelFactory.CreateChannel(endpointAddress);
-            Log.WriteLine(LogLevel.InfoClient, "LinkResolverServiceClient:", "LinkResolverServiceClient: created new channel, address:{0}", endpointAddress.Uri.ToString());
+            Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient: created new channel, address:{0}", endpointAddress.Uri.ToString());
          }
          // Nothing is cached when UseInjectiveConnection is false, so each call gets its own
          // channel, which CloseService then closes.
@@ -198,7 +193,7 @@ namespace Talnelio.Common
                linkResolverService = null;
                return RegisterItem(itemUrlPairs, sourceUrl, false);
             }
-            Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.RegisterItem sourceurl:{0} error:{1}", sourceUrl, ex);
+            Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.RegisterItem sourceurl:{0} error:{1}", sourceUrl, ex);
             throw new TalnelioException(LinkResolverExceptionMessages.RegisterItemFailed, sourceUrl, ex);
          }
          finally
@@ -231,14 +226,14 @@ namespace Talnelio.Common
             urls = getMathcingTargetItemUrlByType(sourceItemUrl, sourceEcmType);
             if (urls == null || urls.Length == 0)
             {
-               Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.TryGetMatchingTargetItemUrl with sourceItemUrl[{0}], ecmType[{1}] returned null or empty array.", sourceItemUrl, sourceEcmType);
+               Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.TryGetMatchingTargetItemUrl with sourceItemUrl[{0}], ecmType[{1}] returned null or empty array.", sourceItemUrl, sourceEcmType);
                return false;
             }
             
          }
          catch (Exception ex)
          {
-            Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.TryGetMatchingTargetItemUrl with sourceItemUrl[{0}], ecmType[{1}] resulted in exception[{2}]", sourceItemUrl, sourceEcmType, ex);
+            Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.TryGetMatchingTargetItemUrl with sourceItemUrl[{0}], ecmType[{1}] resulted in exception[{2}]", sourceItemUrl, sourceEcmType, ex);
             return false;
          }
          // Only the first returned URL is used, and it is URL-decoded before it is returned.
@@ -288,7 +283,7 @@ namespace Talnelio.Common
             }
             else
             {
-               Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.UnRegisterItem sourceUrl:{0} error:{1}", sourceUrl, ex);
+               Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.UnRegisterItem sourceUrl:{0} error:{1}", sourceUrl, ex);
                throw new TalnelioException(LinkResolverExceptionMessages.RegistrationFailed, ex);
             }
          }
@@ -349,7 +344,7 @@ namespace Talnelio.Common
                {
                   throw new TalnelioException(LinkResolverExceptionMessages.GetRegisteredItemFailedLRIAlive, ex);
                }
-               Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetRegisteredItem sourceItemUrl: ,{0} ecmtype:{1} error:{2}", req.SourceItemId, req.EcmType, ex);
+               Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetRegisteredItem sourceItemUrl: ,{0} ecmtype:{1} error:{2}", req.SourceItemId, req.EcmType, ex);
                throw new TalnelioException(LinkResolverExceptionMessages.GetRevisersUrlFailed,  req.SourceItemId, ex);
             }
             else
@@ -436,7 +431,7 @@ namespace Talnelio.Common
          {
             using (UserImpersonation ui = new UserImpersonation())
             {
-               Log.WriteLine(LogLevel.InfoClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetLinkResolverServiceMachineName: identity:{0}", WindowsIdentity.GetCurrent().Name);
+               Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetLinkResolverServiceMachineName: identity:{0}", WindowsIdentity.GetCurrent().Name);
                ChannelFactory<ILinkResolverService> channelFactory;
                string configurationPath;
                configurationPath = WCFHelper.GetConfigurationPath();
@@ -447,7 +442,7 @@ namespace Talnelio.Common
                {
                   channelFactory.Close();
                   channelFactory = new ChannelFactory<ILinkResolverService>("LocalBinding");
-                  Log.WriteLine(LogLevel.InfoClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetLinkResolverServiceMachineName: Opening channel with LocalBinding");
+                  Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetLinkResolverServiceMachineName: Opening channel with LocalBinding");
                }
 
                linkResolverHost = channelFactory.Endpoint.Address.Uri.Host;
@@ -462,7 +457,7 @@ namespace Talnelio.Common
          }
          catch (Exception ex)
          {
-            Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetLinkResolverServiceMachineName: {0}", ex);
+            Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.GetLinkResolverServiceMachineName: {0}", ex);
             // Configuration errors are logged and rethrown unchanged, not wrapped.
             throw;
          }
@@ -488,7 +483,7 @@ namespace Talnelio.Common
             // lookup throws, the failure is reported with an empty host.
             linkResolverHost = GetLinkResolverServiceMachineName();
 
-            Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", "LinkResolverServiceClient.TestConnectivity: About to ping endpoint [{0}] identity:{1}", linkResolverHost, WindowsIdentity.GetCurrent().Name);
+            Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", "LinkResolverServiceClient.TestConnectivity: About to ping endpoint [{0}] identity:{1}", linkResolverHost, WindowsIdentity.GetCurrent().Name);
             // Send a Ping request to this endpoint
             ILinkResolverService lrClient = getResolverServiceInstance();
             isConnectable = lrClient.Ping();
@@ -498,7 +493,7 @@ namespace Talnelio.Common
             if (!retryOnFail)
             {
                string sMsg = string.Format("LinkResolverServiceClient: Failed connecting end point {0} , check network connectivity, details:", linkResolverHost);
-               Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", sMsg, ex);
+               Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", sMsg, ex);
                sMsg += ex.Message;
                throw new TalnelioException(sMsg, ex);
             }
@@ -513,7 +508,7 @@ namespace Talnelio.Common
          catch (Exception ex)
             {
             string sMsg = string.Format("LinkResolverServiceClient: Failed connecting end point {0} , check network connectivity, details:", linkResolverHost);
-               Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", sMsg, ex);
+               Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", sMsg, ex);
             sMsg += ex.Message;
                throw new TalnelioException(sMsg, ex);
             }
@@ -862,7 +857,7 @@ namespace Talnelio.Common
 
             // The message constant doubles as the log format string, and the exception is its
             // argument.
-            Log.WriteLine(LogLevel.ErrorClient, "LinkResolverServiceClient:", LinkResolverExceptionMessages.RegisterCommitDetailsFailed, ex);
+            Log.WriteLine(LogLevel.Low, "LinkResolverServiceClient:", LinkResolverExceptionMessages.RegisterCommitDetailsFailed, ex);
             throw new TalnelioException(LinkResolverExceptionMessages.RegisterCommitDetailsFailed, ex);
          }
          finally

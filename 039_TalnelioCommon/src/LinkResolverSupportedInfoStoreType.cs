@@ -28,5 +28,6 @@ namespace Talnelio.Common
         HummingbirdDM = 19,
         Documentum = 20,
         SPS2013Online = 21,
+        MicrosoftSharePoint = 22,
     }
 }

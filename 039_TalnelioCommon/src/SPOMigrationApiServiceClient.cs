@@ -105,7 +105,7 @@ namespace Talnelio.Common
                 }
                 catch (Exception e)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "Probably service already opened: {0}", e);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "Probably service already opened: {0}", e);
                 }
                 iSPOMigrationApiService = cf.CreateChannel(address);
                 Log.WriteLine(LogLevel.Debug, "SPOMigrationApiClient", "SPO Migration Service WCF Channel Endpoint {0}", address.Uri.ToString());
@@ -220,7 +220,7 @@ namespace Talnelio.Common
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "IsExist: Error: {0}", ex);
+                Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "IsExist: Error: {0}", ex);
                 throw new TalnelioException("IsExist: Error: {0}", "", ex);
             }
             finally
@@ -251,7 +251,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "WriteJobDetails: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "WriteJobDetails: Error: {0}", ex);
                     throw new TalnelioException("net_migration_api_write_job_details_error", "", ex);
                 }
 
@@ -295,7 +295,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "WriteJobDetails: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "WriteJobDetails: Error: {0}", ex);
                     throw new TalnelioException("net_migration_api_write_job_details_error", "", ex);
                 }
 
@@ -333,7 +333,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "WriteJobDetails: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "WriteJobDetails: Error: {0}", ex);
                     throw new TalnelioException("net_migration_api_write_job_details_error", "", ex);
                 }
 
@@ -370,7 +370,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "DeleteMigrationPackage: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "DeleteMigrationPackage: Error: {0}", ex);
                     throw new TalnelioException("DeleteMigrationPackage: Error: {0}", "", ex);
                 }
 
@@ -403,7 +403,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
                     throw new TalnelioException("GetMigrationPackagesByDeployerId: Error: {0}", "", ex);
                 }
 
@@ -437,7 +437,7 @@ namespace Talnelio.Common
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
+                Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
 
                 SPOMigrationApiSvc = null;
 
@@ -470,7 +470,7 @@ namespace Talnelio.Common
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
+                Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
 
                 SPOMigrationApiSvc = null;
 
@@ -502,7 +502,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "GetMigrationPackageByPackageId: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackageByPackageId: Error: {0}", ex);
                     throw new TalnelioException("GetMigrationPackageByPackageId: Error: {0}", "", ex);
                 }
 
@@ -535,7 +535,7 @@ namespace Talnelio.Common
             {
                 if (retry == false)
                 {
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "GetMigrationPackageByJobId: Error: {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackageByJobId: Error: {0}", ex);
                     throw new TalnelioException("net_migration_api_get_migrationpackagebyjobid_error", "", ex);
                 }
 
@@ -548,6 +548,41 @@ namespace Talnelio.Common
             {
                 if (ispoMigrationApiService != null)
                     CloseService(ispoMigrationApiService);
+            }
+        }
+
+        /// <summary>
+        /// Any failure gets exactly one second attempt on a new channel; the second failure is
+        /// wrapped in TalnelioException.
+        /// </summary>
+        public static bool IsMigrationJobEndedByProject(String project, bool retry = true)
+        {
+            ISPOMigrationApiService spoMigrationApiService = null;
+            try
+            {
+                spoMigrationApiService = GetSPOMigrationApiServiceWCF();
+                return spoMigrationApiService.IsMigrationJobEndedByProject(project);
+            }
+            catch (Exception e)
+            {
+                if (!retry)
+                {
+                    Log.WriteLine(LogLevel.Normal, SPO_MIGRATION_WCF_SERVICE_NAME,
+                        "Failed to get migration job status by project  from SPOMigration database.", e);
+                    throw new TalnelioException("Failed to get migration job status by project " +
+                                               " from SPOMigration database.",
+                                               "", e);
+                }
+                else
+                {
+                    SPOMigrationApiSvc = null; //make sure we aint using previous cached proxy
+                    return IsMigrationJobEndedByProject(project, false);
+                }
+            }
+            finally
+            {
+                if (spoMigrationApiService != null)
+                    CloseService(spoMigrationApiService);
             }
         }
 
@@ -618,7 +653,7 @@ namespace Talnelio.Common
             }
             catch (Exception e)
             {
-                Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "Failed creating WCF client: {0}", e);
+                Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "Failed creating WCF client: {0}", e);
                 throw e;
             }
         }
@@ -645,7 +680,7 @@ namespace Talnelio.Common
                     bRes = true;
 
                     // This is logged at Error level even on success.
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", "Machine Name: {0}, {1}",
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "Machine Name: {0}, {1}",
                 strMachineName, WindowsIdentity.GetCurrent().Name);
 
                     GetSPOMigrationApiServiceWCF();
@@ -665,7 +700,7 @@ namespace Talnelio.Common
                     while (true)
                     {
                         strError += ex.Message;
-                        Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", strError, ex);
+                        Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", strError, ex);
                         throw new TalnelioException(strError, ex);
                     }
                 }
@@ -684,7 +719,7 @@ namespace Talnelio.Common
                 while (true)
                 {
                     strError += ex.Message;
-                    Log.WriteLine(LogLevel.Error, "SPOMigrationApiClient", strError, ex);
+                    Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", strError, ex);
                     throw new TalnelioException(strError, ex);
                 }
             }

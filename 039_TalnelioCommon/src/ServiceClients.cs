@@ -21,7 +21,7 @@ namespace Talnelio.Common
             ISPOMigrationApiService service = null;
             try
             {
-                service = SPOMigrationApiServiceClient.GetSpoMigrationApiService();
+                service = SPOMigrationApiServiceClient.GetSPOMigrationApiServiceWCF();
                 res = Action((IDeltaMigrationService)service);
             }
             catch (Exception exception)
@@ -32,7 +32,7 @@ namespace Talnelio.Common
 
  
                 Log.WriteLine(ServiceName, "Retrying the operation");
-                SPOMigrationApiServiceClient.CachedService = null; // force service client to reopen a confoguration
+                SPOMigrationApiServiceClient.SPOMigrationApiSvc = null; // force service client to reopen a confoguration
                 res = Fetch(Action, false);
             }
             finally
@@ -61,7 +61,7 @@ namespace Talnelio.Common
             ISPOMigrationApiService service = null;
             try
             {
-                service = SPOMigrationApiServiceClient.GetSpoMigrationApiService();
+                service = SPOMigrationApiServiceClient.GetSPOMigrationApiServiceWCF();
                 res = Action((IAutoMigrationService)service);
             }
             catch (Exception exception)
@@ -71,7 +71,7 @@ namespace Talnelio.Common
                     throw new TalnelioException("Failed to fetch a result from the remote service", exception);
 
                 Log.WriteLine(ServiceName, "Retrying the operation");
-                SPOMigrationApiServiceClient.CachedService = null; // force service client to reopen a confoguration
+                SPOMigrationApiServiceClient.SPOMigrationApiSvc = null; // force service client to reopen a confoguration
                 res = Fetch(Action, false);
             }
             finally
@@ -100,7 +100,7 @@ namespace Talnelio.Common
             ISPOMigrationApiService service = null;
             try
             {
-                service = SPOMigrationApiServiceClient.GetSpoMigrationApiService();
+                service = SPOMigrationApiServiceClient.GetSPOMigrationApiServiceWCF();
                 res = Action((IDeltaService)service);
             }
             catch (Exception exception)
@@ -112,7 +112,7 @@ namespace Talnelio.Common
                     throw new TalnelioException("Failed to fetch a result from the remote service", exception);
 
                 Log.WriteLine(ServiceName, "Retrying the operation");
-                SPOMigrationApiServiceClient.CachedService = null; // force service client to reopen a confoguration
+                SPOMigrationApiServiceClient.SPOMigrationApiSvc = null; // force service client to reopen a confoguration
                 res = Fetch(Action, false);
             }
             finally

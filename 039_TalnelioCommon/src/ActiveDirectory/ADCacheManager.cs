@@ -203,14 +203,14 @@ namespace Talnelio.Common.ActiveDirectory
             {
                 string message = string.Format(Resources.CacheFileDoesNotExist, adContext.DomainName);
                 _adStatusMessagesHandler.Add(ADStatusMessageType.Warning, message);
-                Log.WriteLine(LogLevel.Warning, message);
+                Log.WriteLine(LogLevel.Normal, message);
                 adContext.ADReadStatus = ADReadStatus.NotStarted;
                 adContext.CacheStatus = ADCacheStatus.NotCached;
                 return;
             }
             string errorText = string.Format(Resources.ReadingFromCache, adContext.DomainName);
             _adStatusMessagesHandler.Add(ADStatusMessageType.Warning, errorText);
-            Log.WriteLine(LogLevel.Warning, errorText);
+            Log.WriteLine(LogLevel.Normal, errorText);
             using (var cacheFileStream = File.Open(adContext.CacheFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var streamReader = new StreamReader(cacheFileStream))
             using (var jsonReader = new Newtonsoft.Json.JsonTextReader(streamReader))
@@ -226,7 +226,7 @@ namespace Talnelio.Common.ActiveDirectory
                 {
                     errorText = string.Format(Resources.CacheReadFailed, adContext.DomainName);
                     _adStatusMessagesHandler.Add(ADStatusMessageType.Warning, errorText);
-                    Log.WriteLine(LogLevel.Warning, errorText, exp);
+                    Log.WriteLine(LogLevel.Normal, errorText, exp);
                     adContext.ADReadStatus = ADReadStatus.NotStarted;
                     adContext.CacheStatus = ADCacheStatus.NotCached;
                     // Streams are closed explicitly so the corrupt cache file can be deleted while
@@ -242,7 +242,7 @@ namespace Talnelio.Common.ActiveDirectory
                     {
                         errorText = string.Format(Resources.CacheDeleteFailed, adContext.DomainName);
                         _adStatusMessagesHandler.Add(ADStatusMessageType.Error, errorText);
-                        Log.WriteLine(LogLevel.Error, errorText);
+                        Log.WriteLine(LogLevel.Low, errorText);
                     }
                     return;
                 }

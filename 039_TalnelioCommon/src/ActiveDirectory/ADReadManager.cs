@@ -156,7 +156,7 @@ namespace Talnelio.Common.ActiveDirectory
                     }
 
                     _statusMessagesHandler.Add(ADStatusMessageType.Info, message);
-                    Log.WriteLine(LogLevel.Trace, LocalizedMessage.GetLocalizedMessage(3263), message);
+                    Log.WriteLine(LogLevel.Debug, LocalizedMessage.GetLocalizedMessage(3263), message);
                 }
 
                 // Chunks read live are also handed to the cache manager, so the caller gets a copy
@@ -212,7 +212,7 @@ namespace Talnelio.Common.ActiveDirectory
             {
                 var domainCachedMessage = string.Format(LocalizedMessage.GetLocalizedMessage(3241), context.DomainName);
                 _statusMessagesHandler.Add(ADStatusMessageType.Info, domainCachedMessage);
-                Log.WriteLine(LogLevel.Trace, LocalizedMessage.GetLocalizedMessage(3263), domainCachedMessage);
+                Log.WriteLine(LogLevel.Debug, LocalizedMessage.GetLocalizedMessage(3263), domainCachedMessage);
                 StartADReader(context);
                 return;
             }
@@ -284,7 +284,7 @@ namespace Talnelio.Common.ActiveDirectory
                         var fullMsg = string.Format(LocalizedMessage.GetLocalizedMessage(2875), context.DomainName, ex.Message);
                         _statusMessagesHandler.Add(ADStatusMessageType.Error, fullMsg);
 
-                        Log.WriteLine(LogLevel.Error, LocalizedMessage.GetLocalizedMessage(3263), fullMsg, ex);
+                        Log.WriteLine(LogLevel.Low, LocalizedMessage.GetLocalizedMessage(3263), fullMsg, ex);
                     }
 
 
@@ -298,7 +298,7 @@ namespace Talnelio.Common.ActiveDirectory
                         var fullMsg = string.Format(LocalizedMessage.GetLocalizedMessage(2831), context.DomainName, ex.Message);
                         _statusMessagesHandler.Add(ADStatusMessageType.Error, fullMsg);
 
-                        Log.WriteLine(LogLevel.Error, LocalizedMessage.GetLocalizedMessage(3263), fullMsg, ex);
+                        Log.WriteLine(LogLevel.Low, LocalizedMessage.GetLocalizedMessage(3263), fullMsg, ex);
                     }
 
 
@@ -310,7 +310,7 @@ namespace Talnelio.Common.ActiveDirectory
 
                 _statusMessagesHandler.Add(ADStatusMessageType.Error, fullMsg);
 
-                Log.WriteLine(LogLevel.Error, LocalizedMessage.GetLocalizedMessage(3263), fullMsg, ex);
+                Log.WriteLine(LogLevel.Low, LocalizedMessage.GetLocalizedMessage(3263), fullMsg, ex);
 
                 // On a setup failure the cache write event is signalled, if present, before the
                 // cache context is disposed.
@@ -366,7 +366,7 @@ namespace Talnelio.Common.ActiveDirectory
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.Warning, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2974), directoryEntry.Path, ex);
+                    Log.WriteLine(LogLevel.Normal, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2974), directoryEntry.Path, ex);
                 }
             }
             // The message uses the name as passed in; context.DomainName is overwritten only
@@ -470,7 +470,7 @@ namespace Talnelio.Common.ActiveDirectory
                         }
                         catch (Exception e)
                         {
-                            Log.WriteLine(LogLevel.Error, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2688), de.Name, adsPath, samAccountName, e);
+                            Log.WriteLine(LogLevel.Low, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2688), de.Name, adsPath, samAccountName, e);
                         }
                     }
 
@@ -550,7 +550,7 @@ namespace Talnelio.Common.ActiveDirectory
                             // already been decremented.
                             if (!Int64.TryParse(groupType, out lGroupType))
                             {
-                                Log.WriteLine(LogLevel.Warning, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2343), de.Name, adsPath, samAccountName, groupType);
+                                Log.WriteLine(LogLevel.Normal, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2343), de.Name, adsPath, samAccountName, groupType);
                                 continue;
                             }
                             // Check if it is security enabled group
@@ -583,7 +583,7 @@ namespace Talnelio.Common.ActiveDirectory
                         }
                         catch (Exception e)
                         {
-                            Log.WriteLine(LogLevel.Warning, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2388), de.Name, adsPath, samAccountName, groupType, e);
+                            Log.WriteLine(LogLevel.Normal, LocalizedMessage.GetLocalizedMessage(3263), LocalizedMessage.GetLocalizedMessage(2388), de.Name, adsPath, samAccountName, groupType, e);
                         }
                     }
 
@@ -646,7 +646,7 @@ namespace Talnelio.Common.ActiveDirectory
                                                                         domain);
 
 
-                Log.WriteLine(LogLevel.Warning, LocalizedMessage.GetLocalizedMessage(3263), limitInfofullMsg);
+                Log.WriteLine(LogLevel.Normal, LocalizedMessage.GetLocalizedMessage(3263), limitInfofullMsg);
                 _statusMessagesHandler.Add(ADStatusMessageType.Info, limitInfofullMsg);
                 return count;
             }
@@ -786,7 +786,7 @@ namespace Talnelio.Common.ActiveDirectory
             {
                 var message = string.Format(LocalizedMessage.GetLocalizedMessage(2114), domain.Name);
                 domain.Message = message;
-                Log.WriteLine(LogLevel.Error, LocalizedMessage.GetLocalizedMessage(3263), message, ex);
+                Log.WriteLine(LogLevel.Low, LocalizedMessage.GetLocalizedMessage(3263), message, ex);
             }
 
             try
@@ -803,7 +803,7 @@ namespace Talnelio.Common.ActiveDirectory
             {
                 var message = string.Format(LocalizedMessage.GetLocalizedMessage(2196), domain.Name);
                 domain.Message = message;
-                Log.WriteLine(LogLevel.Error, LocalizedMessage.GetLocalizedMessage(3263), message, ex);
+                Log.WriteLine(LogLevel.Low, LocalizedMessage.GetLocalizedMessage(3263), message, ex);
             }
 
             return discoveredTrustedDomains;

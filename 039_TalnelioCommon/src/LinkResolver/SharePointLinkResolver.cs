@@ -28,7 +28,7 @@ namespace Talnelio.Common.LinkResolver
                     }
                     catch (Exception ex)
                     {
-                        Log.WriteLine(LogLevel.Error, "<Content Server>", "SourceLink is not a proping directory", ex);
+                        Log.WriteLine(LogLevel.Low, "<Content Server>", "SourceLink is not a proping directory", ex);
                     }
                 }
             }

@@ -32,7 +32,7 @@ namespace Talnelio.Common.MigrationVerification
             // carries the impersonated user's identity. The name logged next is that identity.
             using (new UserImpersonation())
             {
-                Log.WriteLine(LogLevel.Detail, "PostMigrationVerificationServiceClient", "Identity WindowsName:{0}",System.Security.Principal.WindowsIdentity.GetCurrent().Name);
+                Log.WriteLine(LogLevel.Debug, "PostMigrationVerificationServiceClient", "Identity WindowsName:{0}",System.Security.Principal.WindowsIdentity.GetCurrent().Name);
 
                 var channelFactory =
                     new ChannelFactory<IPostVerificationService>("PostMigrationVerificationService");
@@ -48,14 +48,14 @@ namespace Talnelio.Common.MigrationVerification
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Channel Open failed with error {0}", ex);
+                    Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Channel Open failed with error {0}", ex);
                 }
 
                 // The channel is cached in the static field without locking, so concurrent callers
                 // may each build and store their own channel, and the last one written wins.
                 _service = channelFactory.CreateChannel(address);
 
-                Log.WriteLine(LogLevel.Detail, "PostMigrationVerificationServiceClient", "Service Url: {0}", address.Uri.ToString());
+                Log.WriteLine(LogLevel.Debug, "PostMigrationVerificationServiceClient", "Service Url: {0}", address.Uri.ToString());
             }
 
             return _service;
@@ -183,7 +183,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 // Clearing the cached proxy first forces the retry's GetService to build a new
                 // channel instead of handing back the same one. The retry passes retry=false, so a
                 // second failure throws an TalnelioException and there is at most one retry per
@@ -220,7 +220,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying UpdateStatus {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying UpdateStatus {0}", exception);
                 _service = null;
                 result = UpdateStatus(id, false);
             }
@@ -248,7 +248,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = RegisterLoginDetail(username, targetUrl, false);
             }
@@ -276,7 +276,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = UnRegisterLoginDetail(false);
             }
@@ -304,7 +304,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 loginDetail = GetLoginDetail(false);
             }
@@ -332,7 +332,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = GetAllTask(false);
             }
@@ -365,7 +365,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = GetErrorDetailByJobIdAndGreaterThanID(jobId, ID, false);
             }
@@ -393,7 +393,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 jobStatus = GetJobStatus(jobId, false);
             }
@@ -421,7 +421,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = PauseWork(jobId, false);
             }
@@ -449,7 +449,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = ResumeWork(jobId, false);
             }
@@ -481,7 +481,7 @@ namespace Talnelio.Common.MigrationVerification
                 if (!retry)
                     throw new TalnelioException("Registering Migration Verification Task failed.", exception);
 
-                Log.WriteLine(LogLevel.Critical, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
+                Log.WriteLine(LogLevel.Low, "PostMigrationVerificationServiceClient", "Retrying RegisterMigrationVerificationTask {0}", exception);
                 _service = null;
                 result = RetryFailed(jobId, false);
             }

@@ -144,7 +144,7 @@ namespace Talnelio.Common.RuleEngine
             // runs.
             foreach (Rule rule in this.Rules)
             {
-                if (!rule.Enabled || rule.IsComplete)
+                if (!rule.Enabled || !rule.IsComplete)
                     continue;
 
                 // A rule that returns true ends the run; later rules are not executed.
@@ -251,7 +251,7 @@ namespace Talnelio.Common.RuleEngine
 
             // Runs only after every rule is copied, so each id in the table already has a copy.
             foreach (Rule rule in newRulesSet.AllRules)
-                rule.CorrectCopy(idTable);
+                rule.ReplaceProjectIds(idTable);
 
             return newRulesSet;
         }

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Windows.Forms;
+using Talnelio.Common;
+using Talnelio.Common.RuleEngine;
+using Talnelio.Common.RuleEngine.Gui;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    public class CommonLayerTests
+    {
+        // 039 RuleEngine: the parts 064's conditions and actions build on.
+        [DataContract(Namespace = "DRE")]
+        [RuleEditor("Deployer.Tests.CommonLayerTests+TitleEditor, Deployer.Tests", typeof(IRuleEditor))]
+        public class TitleContains : RuleCondition
+        {
+            [DataMember] public string Text;
+            public TitleContains(string text) { Text = text; }
+            public override bool IsComplete { get { return Text != null; } }
+            public override double Priority { get { return 1; } }
+            protected override bool ConcreteEvaluate(params object[] args) { return ((string)args[0]).Contains(Text); }
+            public override void BeginEdit() { }
+            public override void EndEdit() { }
+            public override void CancelEdit() { }
+        }
+
+        [DataContract(Namespace = "DRE")]
+        public class Collect : RuleAction
+        {
+            [DataMember] public List<Guid> RuleIds = new List<Guid>();
+            public List<string> Seen = new List<string>();
+            public override bool IsComplete { get { return true; } }
+            public override double Priority { get { return 1; } }
+            protected override void ConcreteExecute(params object[] args) { (Seen = Seen ?? new List<string>()).Add((string)args[0]); }
+            public override void ReplaceProjectIDs(Dictionary<Guid, Guid> map) { RuleIds = RuleIds.Select(id => map[id]).ToList(); }
+            public override object Clone() { var c = (Collect)base.Clone(); c.RuleIds = new List<Guid>(RuleIds); return c; }
+            public override void BeginEdit() { }
+            public override void EndEdit() { }
+            public override void CancelEdit() { }
+        }
+
+        public class TitleEditor : IRuleEditor
+        {
+            readonly TitleContains _part;
+            public TitleEditor(RulePart part) { _part = (TitleContains)part; }
+            public LinkLabel GetEventLabel(bool isFirst) { return new LinkLabel(); }
+            public LinkLabel GetLabel(bool isFirst) { return new LinkLabel(); }
+            public string GetText(bool isFirst) { return GetGeneralText(); }
+            public LinkLabel GetGeneralLabel() { return new LinkLabel(); }
+            public string GetGeneralText() { return "title contains " + _part.Text; }
+        }
+
+        [DataContract(Name = "TestSet", Namespace = "DRE")]
+        public class TestRulesSet : RulesSet
+        {
+            public TestRulesSet() : base("test") { }
+            public override IEnumerable<Type> KnownTypes { get { return new[] { typeof(TitleContains), typeof(Collect) }; } }
+        }
+
+        static Rule NewRule(string title, string match, Collect action)
+        {
+            var rule = new Rule(title);
+            if (match != null) rule.Conditions.Add(new TitleContains(match));
+            rule.Actions.Add(action);
+            return rule;
+        }
+
+        [Fact]
+        public void RulesSetRunsTheFirstCompleteEnabledRuleWhoseConditionsMatch()
+        {
+            var set = new TestRulesSet();
+            var skipped = new Collect();
+            var incomplete = new Rule("incomplete");
+            incomplete.Conditions.Add(new TitleContains(null));
+            incomplete.Actions.Add(skipped);
+            var disabled = NewRule("disabled", "Report", skipped);
+            disabled.Enabled = false;
+            var other = NewRule("other", "Invoice", skipped);
+            var hit = new Collect();
+            set.AddRule(incomplete);
+            set.AddRule(disabled);
+            set.AddRule(other);
+            set.AddRule(NewRule("reports", "Report", hit));
+            set.AddRule(NewRule("after", null, skipped));
+
+            set.Execute("Q3 Report.docx");
+
+            Assert.Equal(new[] { "Q3 Report.docx" }, hit.Seen);
+            Assert.Empty(skipped.Seen);
+        }
+
+        [Fact]
+        public void RulesSetSavedToFileLoadsBackAndRuns()
+        {
+            var set = new TestRulesSet();
+            set.AddRule(NewRule("reports", "Report", new Collect()));
+            var file = Path.GetTempFileName();
+            try
+            {
+                set.SaveToFile(file);
+                var loaded = RulesSet.LoadFromFile(file, typeof(TestRulesSet), set.KnownTypes);
+
+                var rule = Assert.Single(loaded.AllRules);
+                Assert.Equal("reports", rule.Title);
+                Assert.Same(loaded, rule.RulesSet);
+                Assert.Equal(set.AllRules[0].Id, rule.Id);
+                Assert.True(rule.Execute("Report.doc"));
+                Assert.False(rule.Execute("Invoice.doc"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            Assert.Throws<FileNotFoundException>(() => RulesSet.LoadFromFile(file, typeof(TestRulesSet), set.KnownTypes));
+        }
+
+        [Fact]
+        public void ClonedRulesSetPointsRuleReferencesAtTheCopies()
+        {
+            var set = new TestRulesSet();
+            var target = NewRule("target", "x", new Collect());
+            var caller = new Collect();
+            caller.RuleIds.Add(target.Id);
+            set.AddRule(target);
+            set.AddRule(NewRule("caller", "y", caller));
+
+            var copy = (RulesSet)set.Clone();
+
+            var copiedTarget = copy.AllRules[0];
+            Assert.NotEqual(target.Id, copiedTarget.Id);
+            Assert.Equal(new[] { copiedTarget.Id }, ((Collect)copy.AllRules[1].Actions[0]).RuleIds);
+            Assert.Equal(new[] { target.Id }, caller.RuleIds);
+        }
+
+        [Fact]
+        public void CancelledRuleEditRestoresConditionsAndTitle()
+        {
+            var rule = NewRule("reports", "Report", new Collect());
+            rule.BeginEdit();
+            rule.Title = "changed";
+            rule.Conditions.RemoveAt(0);
+            rule.CancelEdit();
+
+            Assert.Equal("reports", rule.Title);
+            Assert.False(rule.Execute("Invoice.doc"));
+        }
+
+        [Fact]
+        public void RulePartListItemTakesItsTextFromTheEditorTheAttributeNames()
+        {
+            var item = new RulePartListViewItem(new TitleContains("Report"));
+            Assert.Equal("title contains Report", item.Text);
+            Assert.Equal(string.Empty, new RulePartListViewItem(new Collect()).Text);
+        }
+
+        static void Entry(ZipArchive zip, string name, string text)
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(text);
+        }
+
+        // 039 TzDso2007: the custom properties of an Office 2007 file that the SharePoint handlers update.
+        [Fact]
+        public void Office2007CustomPropertiesAreUpdatedAndConflictingOnesRemoved()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
+            try
+            {
+                using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+                {
+                    Entry(zip, "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/></Types>");
+                    Entry(zip, "_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"R1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>");
+                    Entry(zip, "word/document.xml", "<document/>");
+                }
+                Assert.True(TzDso2007.IsOK(file));
+
+                var doc = new TzDso2007(file);
+                doc.UpdateProperties(new[] { new DSO2007FProperty("Owner", TzDso2007.PropertyTypes.String, "Ann"), new DSO2007FProperty("Status", TzDso2007.PropertyTypes.String, "Draft") }, true);
+                doc.Save();
+                doc.Close();
+                doc = new TzDso2007(file);
+                doc.UpdateProperties(new[] { new DSO2007FProperty("owner", TzDso2007.PropertyTypes.String, "Bob"), new DSO2007FProperty("Missing", TzDso2007.PropertyTypes.String, "x") }, false);
+                doc.Save();
+                doc.Close();
+                TzDso2007.RemoveOffice2007ConflictingProps(file, new List<string> { "status" });
+
+                string xml;
+                using (var zip = ZipFile.OpenRead(file))
+                using (var reader = new StreamReader(zip.GetEntry("docProps/custom.xml").Open()))
+                    xml = reader.ReadToEnd();
+                Assert.Contains(">Bob<", xml);
+                Assert.DoesNotContain("Status", xml);
+                Assert.DoesNotContain("Missing", xml);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+            File.WriteAllText(file, "plain text");
+            Assert.False(TzDso2007.IsOK(file));
+            File.Delete(file);
+        }
+    }
+}
