@@ -31,7 +31,7 @@ namespace Deployer.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Address = "http://localhost:" + port + "/LinkResolverService";
+            Address = "net.tcp://localhost:" + port + "/LinkResolverService";
 
             Directory.CreateDirectory(_folder);
             File.Copy(Path.Combine(_bin, "TalnelioLinkResolverService.exe"), Path.Combine(_folder, "TalnelioLinkResolverService.exe"));
@@ -56,7 +56,7 @@ namespace Deployer.Tests
                     if (Client().Ping())
                         return;
                 }
-                catch (CommunicationException) when (DateTime.Now < until && !_host.HasExited)
+                catch (Exception) when (DateTime.Now < until && !_host.HasExited)
                 {
                 }
             }
@@ -77,7 +77,7 @@ namespace Deployer.Tests
         /// <summary>A channel on the service contract, as LinkResolverServiceClient builds it.</summary>
         public ILinkResolverService Client()
         {
-            return new ChannelFactory<ILinkResolverService>(new BasicHttpBinding(), new EndpointAddress(Address)).CreateChannel();
+            return new ChannelFactory<ILinkResolverService>(new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address)).CreateChannel();
         }
 
         public void Dispose()
