@@ -52,7 +52,8 @@ namespace Talnelio.Common
 				// GetPreviousVersion looks for the value in the user config of the previous
 				// installed version. It yields null when there is none, for example on a first
 				// install.
-				obj = this.GetPreviousVersion(property.Name);
+				// Mono's settings provider has no previous-version lookup; there it counts as none.
+				try { obj = this.GetPreviousVersion(property.Name); } catch (NotImplementedException) { obj = null; }
 				if (obj == null)
 				{
 					// No older value exists, so the current one (possibly the default) stays as it
@@ -95,6 +96,63 @@ namespace Talnelio.Common
 		/// OptionsFile.
 		/// </summary>
 		private static OptionsFile defaultInstance = (OptionsFile)SettingsBase.Synchronized(new OptionsFile());
+
+		/// <summary>
+		/// The properties read and write the base indexer under the key df.bxy gives for their
+		/// number, while the settings themselves are registered under the property names. A key
+		/// that is no property name is taken to the property that asks for it: on first need, each
+		/// setting's getter runs once with the indexer only noting the key it is asked for.
+		/// </summary>
+		private static Dictionary<string, string> keyToPropertyName;
+		private static string notedKey;
+		private bool notingKeys;
+
+		public override object this[string propertyName]
+		{
+			get
+			{
+				if (this.notingKeys)
+				{
+					notedKey = propertyName;
+					return null;
+				}
+				return base[this.PropertyNameOf(propertyName)];
+			}
+			set { base[this.PropertyNameOf(propertyName)] = value; }
+		}
+
+		private string PropertyNameOf(string key)
+		{
+			if (this.Properties[key] != null)
+				return key;
+			lock (typeof(OptionsFile))
+			{
+				if (keyToPropertyName == null)
+				{
+					var map = new Dictionary<string, string>();
+					this.notingKeys = true;
+					try
+					{
+						foreach (System.Reflection.PropertyInfo property in this.GetType().GetProperties())
+						{
+							if (!Attribute.IsDefined(property, typeof(SettingAttribute)))
+								continue;
+							notedKey = null;
+							try { property.GetValue(this, null); } catch { }
+							if (notedKey != null)
+								map[notedKey] = property.Name;
+						}
+					}
+					finally
+					{
+						this.notingKeys = false;
+					}
+					keyToPropertyName = map;
+				}
+			}
+			string name;
+			return keyToPropertyName.TryGetValue(key, out name) ? name : key;
+		}
 
 		/// <summary>
 		/// No DefaultSettingValue is given, so a fresh install reads null here until something is
