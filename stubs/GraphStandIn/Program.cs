@@ -1,5 +1,7 @@
 // Stand-in for Microsoft Graph and the Azure AD sign-in (see GraphStandInServer.cs and SignIn.cs):
 // signs the configured user in for the service, then serves the directory file until Control+C.
+// Where the Deployer has not written its machine settings (sign-in mode, proxy) that the service
+// reads, the plain copy from bin/ is laid there first, as the Deployer's setup would.
 using System;
 using System.Configuration;
 using System.IO;
@@ -15,6 +17,13 @@ namespace GraphStandIn
             string prefix = ConfigurationManager.AppSettings["Prefix"];
             string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["DirectoryFile"]);
             JObject data = JObject.Parse(File.ReadAllText(dataFile));
+
+            string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talnelio", "Logs", "TalnelioDeployer.Settings.config");
+            if (!File.Exists(settingsFile))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TalnelioDeployer.Settings.config"), settingsFile);
+            }
 
             string token = SignIn.WriteTokenCache(ConfigurationManager.AppSettings["ClientId"], (string)data["organization"]["id"], (string)data["signedInUser"], TimeSpan.FromDays(1));
             using (var server = new GraphStandInServer(prefix, dataFile, token))
