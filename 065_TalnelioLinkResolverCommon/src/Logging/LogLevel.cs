@@ -5,10 +5,10 @@ namespace Talnelio.LinkResolver.Common.Logging
     /// </summary>
     public enum LogLevel
     {
+        Trace,
         Information,
         Warning,
-        Error,
-        Trace
+        Error
     }
 
 }
