@@ -22,7 +22,7 @@ namespace ClassInterfaces
         private string _password = string.Empty;
         private string _userName = string.Empty;
         private string _serverAddress = string.Empty;
-        private FarmType _farmType = FarmType.Default;
+        private FarmType _farmType = FarmType.Unknown;
         private string _administrationSite = string.Empty;
         /// <summary>
         /// Kept as a string, so no numeric range is checked here.

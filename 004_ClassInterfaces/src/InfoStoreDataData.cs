@@ -17,7 +17,7 @@ namespace ClassInterfaces
      Serializable]
     public class InfoStoreDataData
     {
-        private InfoStoreType _type = InfoStoreType.Default;
+        private InfoStoreType _type = InfoStoreType.Unknown;
         /// <summary>
         /// A new store defaults to Target until Location is set.
         /// </summary>

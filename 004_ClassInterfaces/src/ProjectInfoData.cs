@@ -55,7 +55,7 @@ namespace ClassInterfaces
         private DateTime _commitStartTime = DateTime.MinValue;
         private string _dbVersion = string.Empty;
         private FileSystemWatcher _fileWatcher;
-        private DeployerStatus _status = DeployerStatus.Unknown;
+        private DeployerStatus _status = DeployerStatus.NotRunning;
         private IEnterpriseSolution _enterpriseSolution;
         private List<string> _modifiedProperties = new List<string>();
         private bool _disposed;
