@@ -34,14 +34,14 @@ namespace DPMT
         #region Ctors
 
         /// <summary>Initializes a new instance of the <see cref="InfoStoreData" />class.</summary>
-        public InfoStoreData() : this(string.Empty, InfoStoreType.UNKNOWN)
+        public InfoStoreData() : this(string.Empty, InfoStoreType.Unknown)
         {
         }
 
         /// <summary>Initializes a new instance of the <see cref="InfoStoreData" />class.</summary>
         /// <param name="name">The name of the infoStore.</param>
         /// <param name="type">The type of the infoStore.</param>
-        public InfoStoreData(string name, InfoStoreType type) : this(name, type, InfoStoreLocation.NONE)
+        public InfoStoreData(string name, InfoStoreType type) : this(name, type, InfoStoreLocation.Unknown)
         {
         }
 
@@ -108,7 +108,7 @@ namespace DPMT
             // An unknown Url only logs a warning and raises no event.
             if (rootToRemove == null)
             {
-                Log.WriteLine(LogLevel.WARNING, this, "Trying to remove a root that does not exist");
+                Log.WriteLine(LogLevel.Low, this, "Trying to remove a root that does not exist");
                 return;
             }
             // The root is removed before the event is raised, so handlers already see the updated
@@ -235,11 +235,11 @@ namespace DPMT
                     InfoStoreModificationType modType;
                     if (value < _data.NumberOfCommands)
                     {
-                        modType = InfoStoreModificationType.COMMAND_REMOVED;
+                        modType = InfoStoreModificationType.CommandRemoved;
                     }
                     else
                     {
-                        modType = InfoStoreModificationType.COMMAND_ADDED;
+                        modType = InfoStoreModificationType.CommandAdded;
                     }
                     _data.NumberOfCommands = value;
                     RaiseModified(modType.ToString(), null);
