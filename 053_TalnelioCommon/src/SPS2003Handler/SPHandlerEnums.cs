@@ -85,9 +85,14 @@ namespace Talnelio.Common.SPS2007Handler
     /// <summary>Severity of a message reported while reading Active Directory.</summary>
     public enum ADStatusMessageType
     {
+        Ok,
+        Verbose,
         Info,
         Information,
+        NoOfEntitiesInADomain,
         Warning,
-        Error
+        Error,
+        Critical,
+        Fatal
     }
 }
