@@ -90,7 +90,15 @@ namespace Talnelio.Common {
         Low = 1,
         Normal = 2,
         High = 3,
-        Debug = 4
+        Debug = 4,
+        // The other parts name these levels in their own words; each name is one of the levels above.
+        Error = Low, ERROR = Low, ERR = Low, Err = Low, ErrMsg = Low, Errors = Low, ErrorLevel = Low, Critical = Low,
+        Exception = Low, FATAL = Low, FatalError = Low, Failure = Low, Min = Low,
+        Warning = Normal, WARNING = Normal, WARN = Normal, Warn = Normal, WrnMsg = Normal,
+        Info = Normal, INFO = Normal, Inf = Normal, InfoMsg = Normal, Information = Normal, INFORMATION = Normal,
+        Message = Normal, Status = Normal,
+        Verbose = High, Trace = High, TRACE = High, Fine = High, FLOW = High,
+        DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug
     }
     public enum MigrationAPIStorageType
     {
