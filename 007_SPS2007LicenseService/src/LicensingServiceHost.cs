@@ -496,11 +496,10 @@ class LicensingServiceHost : ServiceBase
         string configDestination;
         try
         {
-            // Substring(6) strips the "file:\" prefix left after Path.Combine on a CodeBase URI;
-            // this only works for a local file path.
-            source = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), @"LicensingService.config").Substring(6);
+            // The files stand beside the executable.
+            source = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"LicensingService.config");
             destination = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Jalvitor", @"LicenseService", @"LicensingService.config");
-            configSource = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), @"LicensingServiceHost.exe.config").Substring(6);
+            configSource = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), @"LicensingServiceHost.exe.config");
             configDestination = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Jalvitor", @"LicenseService", @"LicensingServiceHost.exe.config");
 
             // Existing files are never overwritten, so edits in program data survive upgrades;

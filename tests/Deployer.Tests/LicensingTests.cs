@@ -14,7 +14,7 @@ using Xunit;
 namespace Deployer.Tests
 {
     /// <summary>
-    /// Runs bin/LicensingServiceHost.exe as a process (its service on localhost:8760, from its own
+    /// Runs bin/LicensingServiceHost.exe as a process (its service on 127.0.0.1:8760 and 8761, from its own
     /// configuration) for the licensing tests, and stops it afterwards.
     /// </summary>
     public class LicensingServiceHostFixture : IDisposable
@@ -34,7 +34,7 @@ namespace Deployer.Tests
             {
                 try
                 {
-                    using (new TcpClient("localhost", 8760))
+                    using (new TcpClient("127.0.0.1", 8761))
                         return;
                 }
                 catch (SocketException)
@@ -42,7 +42,7 @@ namespace Deployer.Tests
                     Thread.Sleep(500);
                 }
             }
-            throw new InvalidOperationException("The licensing service host did not start listening on localhost:8760.");
+            throw new InvalidOperationException("The licensing service host did not start listening on 127.0.0.1:8761.");
         }
 
         /// <summary>
