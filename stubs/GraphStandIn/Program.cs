@@ -25,7 +25,9 @@ namespace GraphStandIn
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TalnelioDeployer.Settings.config"), settingsFile);
             }
 
-            string token = SignIn.WriteTokenCache(ConfigurationManager.AppSettings["ClientId"], (string)data["organization"]["id"], (string)data["signedInUser"], TimeSpan.FromDays(1));
+            // The root site's id starts with the tenant's SharePoint host.
+            string sharePointHost = "https://" + ((string)data["rootSite"]["id"]).Split(',')[0];
+            string token = SignIn.WriteTokenCache(ConfigurationManager.AppSettings["ClientId"], (string)data["organization"]["id"], (string)data["signedInUser"], TimeSpan.FromDays(1), sharePointHost);
             using (var server = new GraphStandInServer(prefix, dataFile, token))
             {
                 server.Start();
