@@ -5,6 +5,8 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using DPMT;
+using DPMT.Common.Utilities;
 using Talnelio.Common;
 using Talnelio.Common.Db;
 using Talnelio.Common.Security;
@@ -121,6 +123,24 @@ namespace Deployer.Tests
                 DataTable table = db.CreateTableUsingDataAdapter(db.CreateDataCommand("SELECT Name FROM Items"), data);
                 Assert.Equal("first", table.Rows.Cast<DataRow>().Single()["Name"]);
             }
+        }
+
+        // 003 DPMT: an info store keeps its roots; a root is removed by its URL in any letter case,
+        // each change is announced, and an unknown URL changes nothing.
+        [Fact]
+        public void InfoStore_RootsAreAddedAndRemovedByUrl()
+        {
+            var store = new InfoStoreData("Sites", InfoStoreType.SPS2007, InfoStoreLocation.Target);
+            int changes = 0;
+            store.InfoStoreModified += (sender, e) => changes++;
+
+            store.AddRoot("Docs", "http://portal/Docs");
+            store.RemoveRoot("http://portal/unknown");
+            Assert.Single(store.Roots);
+
+            store.RemoveRoot("HTTP://PORTAL/docs");
+            Assert.Empty(store.Roots);
+            Assert.Equal(2, changes);
         }
     }
 }
