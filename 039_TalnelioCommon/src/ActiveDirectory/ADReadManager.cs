@@ -192,6 +192,22 @@ namespace Talnelio.Common.ActiveDirectory
             return _statusMessagesHandler.GetStatusMessages();
         }
 
+        /// <summary>
+        /// Forgets the domains read so far and the chunks not yet pulled, so StartReading begins anew.
+        /// </summary>
+        public void Reset()
+        {
+            lock (_contextsList)
+            {
+                _contextsList.Clear();
+            }
+            lock (_readEntitiesQueue)
+            {
+                _readEntitiesQueue.Clear();
+            }
+            ReadStatus = GlobalReadStatus.Completed;
+        }
+
         public void AddStatusMessage(ADStatusMessageType type, string message)
         {
             _statusMessagesHandler.Add(type, message);
@@ -222,7 +238,7 @@ namespace Talnelio.Common.ActiveDirectory
 
         /// <summary>
         /// After the cache read, a status still NotStarted marks the cache as unusable: the cache
-        /// status is reset to None and the context is not marked Completed. The completion event is
+        /// status is set again with an expiry of 0, which drops it, and the context is not marked Completed. The completion event is
         /// raised in both cases, so the next waiting domain can start.
         /// </summary>
         private void ReadFromCacheFile(IADContext context)
@@ -243,7 +259,7 @@ namespace Talnelio.Common.ActiveDirectory
             }
             else
             {
-                context.SetCacheStatus(ADCacheStatus.None);
+                context.SetCacheStatus(0);
             }
 
             OnADReadingCompleted(EventArgs.Empty);
@@ -705,7 +721,7 @@ namespace Talnelio.Common.ActiveDirectory
             // The source domain counts as reachable without a password; its cached flag comes from
             // the local cache files.
             var sourceTrustedDomain = new TrustedDomain(sourceDomain.ToUpper(), LocalizedMessage.GetLocalizedMessage(2521),
-                                                        TrustStatus.OK, false, IsDomainCachedFileExists(sourceDomain));
+                                                        TrustStatus.Verified, false, IsDomainCachedFileExists(sourceDomain));
 
             var domainsQueue = new Queue<TrustedDomain>();
 
@@ -723,7 +739,7 @@ namespace Talnelio.Common.ActiveDirectory
                     continue;
 
                 // We not allowed to access password secured domain
-                if (domain.PasswordRequiredForAccess || domain.Status != TrustStatus.OK)
+                if (domain.PasswordRequiredForAccess || domain.Status != TrustStatus.Verified)
                 {
                     domain.Message = string.Format(LocalizedMessage.GetLocalizedMessage(2507), domain.Name);
                 }
@@ -835,7 +851,7 @@ namespace Talnelio.Common.ActiveDirectory
                     // A local cache file counts as reachable without verifying the trust.
                     if (targetCacheFileExistsInLocalDirectory)
                     {
-                        trustStatus = TrustStatus.OK;
+                        trustStatus = TrustStatus.Verified;
                     }
                     else
                     {
@@ -852,9 +868,9 @@ namespace Talnelio.Common.ActiveDirectory
                         if (trust.TrustDirection == System.DirectoryServices.ActiveDirectory.TrustDirection.Bidirectional)
                         {
                             // A domain that required a password is now reachable
-                            if ((trustedDomains[targetName].PasswordRequiredForAccess) && (trustStatus == TrustStatus.OK))
+                            if ((trustedDomains[targetName].PasswordRequiredForAccess) && (trustStatus == TrustStatus.Verified))
                             {
-                                trustedDomains[targetName].Status = TrustStatus.OK;
+                                trustedDomains[targetName].Status = TrustStatus.Verified;
                                 // We now know that password notr required
                                 trustedDomains[targetName].PasswordRequiredForAccess = false;
                             }
@@ -863,7 +879,7 @@ namespace Talnelio.Common.ActiveDirectory
                     else
                     {
                         // Only accessible domains are added
-                        if (trustStatus != TrustStatus.OK)
+                        if (trustStatus != TrustStatus.Verified)
                         {
                             continue;
                         }
@@ -909,12 +925,12 @@ namespace Talnelio.Common.ActiveDirectory
             {
                 sourceDomain.VerifyOutboundTrustRelationship(targetDoman);
 
-                return TrustStatus.OK;
+                return TrustStatus.Verified;
 
             }
             catch
             {
-                return TrustStatus.NO_TRUST;
+                return TrustStatus.NotVerified;
             }
         }
 
