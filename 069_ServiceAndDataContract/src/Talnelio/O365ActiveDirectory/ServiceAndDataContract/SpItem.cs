@@ -6,9 +6,13 @@ namespace Talnelio.O365ActiveDirectory.ServiceAndDataContract
 {
     /// <summary>
     /// Base of the site, list and folder tree. Parent links upward; a site, list or folder can be a
-    /// parent.
+    /// parent. The known types let a site, list or folder travel where an item is declared (Mono's
+    /// WCF does not apply the operations' ServiceKnownType).
     /// </summary>
     [DataContract]
+    [KnownType(typeof(SpSite))]
+    [KnownType(typeof(SpList))]
+    [KnownType(typeof(SpFolder))]
     public class SpItem
     {
         [DataMember]
