@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using DPMT;
 using DPMT.Common.Utilities;
 using Talnelio.Common;
+using Talnelio.Common.Commands;
 using Talnelio.Common.Db;
 using Talnelio.Common.Security;
 using Xunit;
@@ -73,6 +74,36 @@ namespace Deployer.Tests
 
             Assert.Equal(DialogResult.Yes, Options.GetMessageBoxResult(key));
             Options.ResetMessageBoxResults();
+        }
+
+        private class ThrowingCommand : Command
+        {
+            protected override bool ConcreteExecute()
+            {
+                throw new InvalidOperationException("failed on purpose");
+            }
+        }
+
+        // 018 commands: a command that throws reports failure with its exception and is no longer
+        // listed as running.
+        [Fact]
+        public void Command_FailureIsReportedAndTheCommandStopsRunning()
+        {
+            var cmd = new ThrowingCommand();
+            Exception reported = null;
+            EventHandler<CommandFailedEventArgs> onFailed = (sender, e) => { if (e.Command == cmd) reported = e.Exception; };
+            CommandManager.CommandFailed += onFailed;
+            try
+            {
+                Assert.False(cmd.Execute());
+            }
+            finally
+            {
+                CommandManager.CommandFailed -= onFailed;
+            }
+
+            Assert.IsType<InvalidOperationException>(reported);
+            Assert.DoesNotContain(cmd, CommandManager.RunningCommands);
         }
 
         // 018 security model: the first entry fixes the kind of list; the other kind is refused.
