@@ -27,9 +27,6 @@ namespace Microsoft.Graph
     public interface IGraphServiceOrganizationCollectionPage : ICollectionPage<Organization, GraphServiceOrganizationCollectionPage> { }
     public class GraphServiceOrganizationCollectionPage : CollectionPage<Organization, GraphServiceOrganizationCollectionPage>, IGraphServiceOrganizationCollectionPage { }
 
-    public interface IGraphServiceSitesCollectionPage : ICollectionPage<Site, GraphServiceSitesCollectionPage> { }
-    public class GraphServiceSitesCollectionPage : CollectionPage<Site, GraphServiceSitesCollectionPage>, IGraphServiceSitesCollectionPage { }
-
     public interface IGraphServiceGroupsCollectionPage : ICollectionPage<Group, GraphServiceGroupsCollectionPage> { }
     public class GraphServiceGroupsCollectionPage : CollectionPage<Group, GraphServiceGroupsCollectionPage>, IGraphServiceGroupsCollectionPage { }
 

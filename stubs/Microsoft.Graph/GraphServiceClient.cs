@@ -274,10 +274,15 @@ namespace Microsoft.Graph
         }
     }
 
-    public class SitesRequestBuilder : CollectionRequestBuilder<Site, GraphServiceSitesCollectionPage>
+    public class SitesRequestBuilder
     {
-        internal SitesRequestBuilder(GraphServiceClient client, string path) : base(client, path)
+        readonly GraphServiceClient Client;
+        readonly string Path;
+
+        internal SitesRequestBuilder(GraphServiceClient client, string path)
         {
+            Client = client;
+            Path = path;
         }
 
         public EntityRequestBuilder<Site> this[string id]
