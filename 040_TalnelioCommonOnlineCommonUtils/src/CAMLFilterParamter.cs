@@ -18,13 +18,13 @@ namespace Talnelio.Common.OnlineCommonUtils
                 if (mainCondition == Condition.In)
                 {
                     strQuery = "<Query><Where><In><FieldRef Name='" + filters.First().Name + "' /><Values>"
-                                       + String.Join("", filters.Select(d => "<Value Type='" + d.Type.ToString() + "'>" + d.Value + "</Value>")) +
+                                       + String.Join("", filters.Select(d => "<Value Type='" + CamlType(d.Type) + "'>" + d.Value + "</Value>")) +
                                        "</Values></In></Where></Query>";
                 }
                 else
                 {
                     strQuery = "<Query><Where>" + (mainCondition != Condition.None ? "<" + CamlName(mainCondition) + ">" : "")
-                                       + String.Join("", filters.Select(d => "<" + CamlName(d.Condition) + "><FieldRef Name='" + d.Name + "' /><Value Type='" + d.Type.ToString() + "'>" + d.Value + "</Value></" + CamlName(d.Condition) + ">")) +
+                                       + String.Join("", filters.Select(d => "<" + CamlName(d.Condition) + "><FieldRef Name='" + d.Name + "' /><Value Type='" + CamlType(d.Type) + "'>" + d.Value + "</Value></" + CamlName(d.Condition) + ">")) +
                                        (mainCondition != Condition.None ? "</" + CamlName(mainCondition) + ">" : "") + "</Where></Query>";
                 }
             }
@@ -41,6 +41,10 @@ namespace Talnelio.Common.OnlineCommonUtils
                 case Condition.None: return "None";
                 default: return condition.ToString();
             }
+        }
+        private static string CamlType(FieldDataType type)
+        {
+            return type == FieldDataType.Integer ? "Integer" : type.ToString();
         }
         public static string CreateQueryViewXml(List<string> parentFields, List<CAMLFilterParamter> filters, Condition condition, ViewScope scope)
         {
@@ -80,7 +84,8 @@ namespace Talnelio.Common.OnlineCommonUtils
         Integer = 0,
         Counter = 1,
         Text = 2,
-        Number = 3
+        Number = 3,
+        Int = Integer
     }
     public enum ViewScope
     {

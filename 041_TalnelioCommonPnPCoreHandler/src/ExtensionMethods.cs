@@ -43,6 +43,15 @@ namespace Talnelio.Common.PnPCoreHandler
         }
 
 		/// <summary>
+		/// The account name (without its claims prefix) of the web's user or group with the given id.
+		/// </summary>
+		public static string GetIdOfADGroup(this IWeb web, int id)
+		{
+			var loginName = web.GetUserById(id).LoginName;
+			return loginName.Substring(loginName.LastIndexOf('|') + 1);
+		}
+
+		/// <summary>
 		/// Check if a SharePoint field is a MMS field
 		/// </summary>
 		/// <param name="field"></param>

@@ -53,7 +53,7 @@ namespace Talnelio.Common.PnPCoreHandler
                     {
                         takeCount = requestLists.Count;
                     }
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Note, string.Format("Pre-Processing of items in a batch of '{0}'.", takeCount));
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Info, string.Format("Pre-Processing of items in a batch of '{0}'.", takeCount));
                     // A do/while runs at least once, but an empty requestLists has already thrown
                     // on First above.
                     do
@@ -61,7 +61,7 @@ namespace Talnelio.Common.PnPCoreHandler
                         // remainingPages holds the number of items already taken, not a page
                         // count; it advances by 10 each pass.
                         List<AddListItemsRequest> spRequestList1 = requestLists.Skip(remainingPages).Take(fetchPerPage).ToList();
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Note, string.Format("Pre-Processing '{0}' items out of '{1}'.", spRequestList1.Count + remainingPages, requestLists.Count));
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Info, string.Format("Pre-Processing '{0}' items out of '{1}'.", spRequestList1.Count + remainingPages, requestLists.Count));
                         foreach (AddListItemsRequest requestList in spRequestList1)
                         {
                             bool isReCommitPropFlag = false;
@@ -88,16 +88,16 @@ namespace Talnelio.Common.PnPCoreHandler
                             {
                                 // An item that fails to queue is left out of relations, so no
                                 // response is returned for it.
-                                ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Failed to add item on batchlist. Title: " + requestList.ItemName + ". Escaping this item under batch commit.");
+                                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Failed to add item on batchlist. Title: " + requestList.ItemName + ". Escaping this item under batch commit.");
                                 Log.WriteLine(LogLevel.Error, "PnPCoreHandler", "Failed to add item on batchlist. Title: {0}.  Escaping this item under batch commit.", requestList.ItemName, exCreateDummyItem);
                             }
                         }
                         remainingPages += fetchPerPage;
                     } while (remainingPages < requestLists.Count);
 
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Preparing for executing to SharePoint.");
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Preparing for executing to SharePoint.");
                     List<BatchResult> batchResponse = clientContext.ExecuteAsync(false).Result;
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Executed batch commit on SharePoint Server.");
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Executed batch commit on SharePoint Server.");
                     foreach (BatchResult response in batchResponse)
                     {
                         // Batch errors with this message are expected for list items and are not
@@ -113,7 +113,7 @@ namespace Talnelio.Common.PnPCoreHandler
                     List<DeployerAndSpItemRelation> dummyItemsWithReCommitProperties = relations.Where(d => d.RecommitProperties.Count > 0 && d.EquivaluentListItem.IsPropertyAvailable(x => x.Id)).ToList();
                     if (dummyItemsWithReCommitProperties.Any())
                     {
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Preparing for items that need to be updated.");
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Preparing for items that need to be updated.");
                         foreach (DeployerAndSpItemRelation dummyItem in dummyItemsWithReCommitProperties)
                         {
                             foreach (KeyValuePair<string, object> recommitProperty in dummyItem.RecommitProperties)
@@ -125,16 +125,16 @@ namespace Talnelio.Common.PnPCoreHandler
                             }
                         }
                         List<BatchResult> updatesbatchResponse = clientContext.ExecuteAsync(false).Result;
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Batch update of items executed.");
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Batch update of items executed.");
                         foreach (BatchResult response1 in updatesbatchResponse)
                         {
                             // Every entry in this result is logged as a failure, since
                             // ExecuteAsync(false) does not throw on errors.
                             Log.WriteLine(LogLevel.Error, "PnPCoreHandler", "Failed to update item on batchlist. " + response1.ApiResponse);
-                            ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Failed to update item on batchlist. " + response1.ApiResponse);
+                            ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Failed to update item on batchlist. " + response1.ApiResponse);
                         }
                     }
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Reading back batch commited items.");
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Reading back batch commited items.");
                     //read items from SharePoint to return to deployer.
                     List<IListItem> dummyItems = relations.Select(d => d.EquivaluentListItem).Where(d => d.IsPropertyAvailable(x => x.Id)).ToList();
                     // The in-memory item collection is cleared so the read below loads fresh
@@ -158,11 +158,11 @@ namespace Talnelio.Common.PnPCoreHandler
                     {
                         takeCount = relations.Count;
                     }
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Note, string.Format("Successfully read batch commited items. Post-Processing of items in a batch of '{0}'.", takeCount));
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Info, string.Format("Successfully read batch commited items. Post-Processing of items in a batch of '{0}'.", takeCount));
                     do
                     {
                         List<DeployerAndSpItemRelation> relationsPage = relations.Skip(remainingPages).Take(fetchPerPage).ToList();
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Note, string.Format("Post-Processing '{0}' items out of '{1}' for loading on Deployer.", relationsPage.Count + remainingPages, requestLists.Count));
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Info, string.Format("Post-Processing '{0}' items out of '{1}' for loading on Deployer.", relationsPage.Count + remainingPages, requestLists.Count));
                         foreach (DeployerAndSpItemRelation requestItem in relationsPage)
                         {
                             AddListItemResponse response = new AddListItemResponse();
@@ -208,7 +208,7 @@ namespace Talnelio.Common.PnPCoreHandler
                             }
                             else
                             {
-                                ExecutionReport.AddEntry(ExecutionReportEntryType.Note, "Item: '" + requestItem.ListItemRequest.ItemName + "' failed to be updated to SharePoint using Batch.");
+                                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Item: '" + requestItem.ListItemRequest.ItemName + "' failed to be updated to SharePoint using Batch.");
                                 // An item that was not created still gets a response with an empty
                                 // metadata entry (id 0), so callers can spot the failure.
                                 response.ItemVersionsMetadata.Add(new ItemMetadata(0, null, "", 0, new Dictionary<string, object>()));

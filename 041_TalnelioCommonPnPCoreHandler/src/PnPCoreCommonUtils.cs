@@ -243,7 +243,7 @@ namespace Talnelio.Common.PnPCoreHandler
                                         val = val.ToString().Replace("{#SPversion}", "15");
                                         if (useLinkResolverService)
                                         {
-                                            HtmlFixer.TryFixHtml(val.ToString(), sourceEcmType, fieldContent, spListUrl, ref modifiedVal);
+                                            HtmlFixer.TryFixHtml(val.ToString(), sourceEcmType, fieldContent, spListUrl, out modifiedVal);
                                             props[propName] = modifiedVal;
                                             continue; ;
                                         }
@@ -287,7 +287,7 @@ namespace Talnelio.Common.PnPCoreHandler
                                             // When the resolver cannot fix every link, the whole
                                             // item is flagged for recommit. The partly resolved
                                             // content is still written.
-                                            if (HtmlFixer.TryFixHtml(val.ToString(), sourceEcmType, fieldContent, spListUrl, ref resolvedContent) == false)
+                                            if (HtmlFixer.TryFixHtml(val.ToString(), sourceEcmType, fieldContent, spListUrl, out resolvedContent) == false)
                                             {
                                                 if (recommitProperties == false)
                                                     recommitProperties = true;
@@ -1262,7 +1262,7 @@ namespace Talnelio.Common.PnPCoreHandler
             foreach (Match item in matches)
             {
                 var targetItem = item.Groups["targetlink"].Value;
-                iLinkResolver.TryGetMatchingTargetItemUrl(item.Groups["targetlink"].Value, ref targetItem);
+                iLinkResolver.TryGetMatchingTargetItemUrl(item.Groups["targetlink"].Value, out targetItem);
                 fixedDocument = fixedDocument.Replace(item.Groups["targetlink"].Value, targetItem);
             }
             return fixedDocument;

@@ -26,6 +26,13 @@ namespace PnP.Core.Model.SharePoint
 
     public enum FileSystemObjectType { Invalid = -1, File = 0, Folder = 1, Web = 2 }
 
+    public enum ListTemplateType
+    {
+        NoListTemplate = 0, GenericList = 100, DocumentLibrary = 101, Survey = 102, Links = 103, Announcements = 104,
+        Contacts = 105, Events = 106, Tasks = 107, DiscussionBoard = 108, PictureLibrary = 109, XMLForm = 115,
+        WebPageLibrary = 119, IssueTracking = 1100
+    }
+
     [Flags]
     public enum RenderListDataOptionsFlags { None = 0, ContextInfo = 1, ListData = 2, ListSchema = 4, MenuView = 8 }
 
@@ -155,6 +162,9 @@ namespace PnP.Core.Model.SharePoint
         bool Required { get; }
         bool AllowMultipleValues { get; }
         string LookupList { get; }
+        object DefaultValue { get; }
+        bool RichText { get; }
+        FieldType OutputType { get; }
         IFieldValueCollection NewFieldValueCollection();
         IFieldLookupValue NewFieldLookupValue(int lookupId);
         IFieldUserValue NewFieldUserValue(ISharePointPrincipal principal);
@@ -177,6 +187,9 @@ namespace PnP.Core.Model.SharePoint
         public bool Required { get { return _field.Required; } }
         public bool AllowMultipleValues { get { var l = _field as SP.FieldLookup; return l != null && l.AllowMultipleValues; } }
         public string LookupList { get { var l = _field as SP.FieldLookup; return l == null ? null : l.LookupList; } }
+        public object DefaultValue { get { return _field.DefaultValue; } }
+        public bool RichText { get { var n = _field as SP.FieldMultiLineText; return n != null && n.RichText; } }
+        public FieldType OutputType { get { var c = _field as SP.FieldCalculated; return c == null ? FieldType.Invalid : (FieldType)(int)c.OutputType; } }
 
         public IFieldValueCollection NewFieldValueCollection() { return new FieldValueCollection(); }
         public IFieldLookupValue NewFieldLookupValue(int lookupId) { return new FieldLookupValue { LookupId = lookupId }; }
@@ -350,7 +363,7 @@ namespace PnP.Core.Model.SharePoint
     {
         Guid Id { get; }
         string Title { get; }
-        int TemplateType { get; }
+        ListTemplateType TemplateType { get; }
         bool EnableModeration { get; }
         bool EnableVersioning { get; }
         IFieldCollection Fields { get; }
@@ -374,7 +387,7 @@ namespace PnP.Core.Model.SharePoint
         public PnPContext PnPContext { get; private set; }
         public Guid Id { get { return _list.Id; } }
         public string Title { get { return _list.Title; } }
-        public int TemplateType { get { return _list.BaseTemplate; } }
+        public ListTemplateType TemplateType { get { return (ListTemplateType)_list.BaseTemplate; } }
         public bool EnableModeration { get { return _list.EnableModeration; } }
         public bool EnableVersioning { get { return _list.EnableVersioning; } }
         public IFieldCollection Fields { get { return new FieldCollection(PnPContext, _list); } }
