@@ -13,6 +13,10 @@ namespace Talnelio.Common.MetadataProvider
 		Number,
 		Text,
 		User,
-		Undefined
+		Undefined,
+		// The providers name the same kinds in their own words.
+		Boolean = Bool, Flag = Bool, Date = DateTime, Datetime = DateTime, Int = Integer,
+		Float = Number, Real = Number, Decimal = Number, String = Text, Person = User, PersonName = User,
+		Binary = Undefined
 	}
 }

@@ -32,7 +32,7 @@ namespace Talnelio.Common.MetadataProvider.CSVProvider
 				if (!_CSVData.TryGetValue(csvFile, out csvData))
 				{
 					String failureReason = null;
-					csvData = Common.CSV.CsvParser.ReadDataFromFile(csvFile, "CSV Metadata", this, ref failureReason);
+					csvData = Common.CSV.CsvParser.ReadDataFromFile(csvFile, "CSV Metadata", this, out failureReason);
 					if (csvData == null)
 						throw new InvalidOperationException(failureReason);
 

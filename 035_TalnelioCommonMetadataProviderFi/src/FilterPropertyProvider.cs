@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Diagnostics;
-using Talnelio.Common.MetadataProviderInterface;
+using Talnelio.Common.MetadataProvider;
 
 namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 {

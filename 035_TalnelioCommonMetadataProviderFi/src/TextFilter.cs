@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
-using Talnelio.Common.MetadataProviderInterface;
+using Talnelio.Common.MetadataProvider;
 using System.IO;
 using System.Runtime.CompilerServices;
 
@@ -38,7 +38,7 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 	/// <summary>
 	/// Represents Text Filter
 	/// </summary>
-	public class TextFilter : TalnelioNetFrameworkExtensions.BaseFile
+	public class TextFilter : BaseFile
 	{
 		/// <summary>
 		/// Shared by every TextFilter in the process and never cleared, so once an extension fails
