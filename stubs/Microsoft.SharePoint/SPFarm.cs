@@ -26,7 +26,7 @@ namespace Microsoft.SharePoint.Administration
     }
 
     /// <summary>The farm: its servers, its services and, through them, its web applications.</summary>
-    public class SPFarm : SPPersistedObject
+    public partial class SPFarm : SPPersistedObject
     {
         private static SPFarm _local;
 
@@ -51,7 +51,7 @@ namespace Microsoft.SharePoint.Administration
             set { _local = value; }
         }
 
-        public List<SPService> Services { get; } = new List<SPService>();
+        public SPServiceCollection Services { get; } = new SPServiceCollection();
         public List<SPServer> Servers { get; } = new List<SPServer>();
         public Version BuildVersion { get; set; } = new Version(12, 0, 0, 6219);
 
@@ -71,7 +71,21 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPServer : SPPersistedObject
+    public class SPServiceCollection : List<SPService>
+    {
+        /// <summary>The service of the given type (and name, when one is given).</summary>
+        public T GetValue<T>(string name) where T : SPService
+        {
+            return this.OfType<T>().FirstOrDefault(s => string.IsNullOrEmpty(name) || s.Name == name);
+        }
+
+        public T GetValue<T>() where T : SPService
+        {
+            return GetValue<T>(null);
+        }
+    }
+
+    public partial class SPServer : SPPersistedObject
     {
         public string Address { get; set; }
         public SPFarm Farm { get; set; }
@@ -84,7 +98,7 @@ namespace Microsoft.SharePoint.Administration
         public List<SPWebApplication> WebApplications { get; } = new List<SPWebApplication>();
     }
 
-    public class SPWebService : SPService
+    public partial class SPWebService : SPService
     {
         public static SPWebService ContentService
         {
@@ -97,7 +111,7 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPWebApplication : SPPersistedObject
+    public partial class SPWebApplication : SPPersistedObject
     {
         public SPWebApplication()
         {
@@ -127,7 +141,7 @@ namespace Microsoft.SharePoint.Administration
     }
 
     /// <summary>The central administration web application; it shows the sites of the farm's first web application.</summary>
-    public class SPAdministrationWebApplication : SPWebApplication
+    public partial class SPAdministrationWebApplication : SPWebApplication
     {
         public static SPAdministrationWebApplication Local
         {

@@ -43,7 +43,7 @@ namespace Microsoft.SharePoint
         WorkflowEventType = 30
     }
 
-    public class SPField
+    public partial class SPField
     {
         public SPField(SPFieldCollection fields, string fieldName)
             : this(fields, SPFieldType.Text.ToString(), fieldName)
@@ -105,7 +105,7 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>The fields of a web or of a list.</summary>
-    public class SPFieldCollection : IEnumerable<SPField>
+    public partial class SPFieldCollection : IEnumerable<SPField>
     {
         private readonly List<SPField> _fields = new List<SPField>();
 
@@ -271,7 +271,7 @@ namespace Microsoft.SharePoint
         public static bool operator !=(SPContentTypeId a, SPContentTypeId b) { return !a.Equals(b); }
     }
 
-    public class SPContentType
+    public partial class SPContentType
     {
         public SPContentType(string id, string name, SPList list)
         {
@@ -293,7 +293,7 @@ namespace Microsoft.SharePoint
         public void Update(bool updateChildren) { }
     }
 
-    public class SPContentTypeCollection : IEnumerable<SPContentType>
+    public partial class SPContentTypeCollection : IEnumerable<SPContentType>
     {
         private readonly List<SPContentType> _types = new List<SPContentType>();
 

@@ -24,6 +24,11 @@ namespace Microsoft.SharePoint
         PictureLibrary = 109,
         XMLForm = 115,
         WebPageLibrary = 119,
+        WebPartCatalog = 113,
+        ListTemplateCatalog = 114,
+        MasterPageCatalog = 116,
+        WebTemplateCatalog = 111,
+        Meetings = 200,
         IssueTracking = 1100
     }
 
@@ -38,7 +43,7 @@ namespace Microsoft.SharePoint
         Issue = 5
     }
 
-    public class SPList : SPSecurableObject
+    public partial class SPList : SPSecurableObject
     {
         private readonly List<SPListItem> _items = new List<SPListItem>();
         private int _nextId = 1;
@@ -63,7 +68,7 @@ namespace Microsoft.SharePoint
             Created = DateTime.Now;
         }
 
-        private static bool IsLibraryTemplate(SPListTemplateType t)
+        internal static bool IsLibraryTemplate(SPListTemplateType t)
         {
             return t == SPListTemplateType.DocumentLibrary || t == SPListTemplateType.PictureLibrary
                 || t == SPListTemplateType.XMLForm || t == SPListTemplateType.WebPageLibrary;
@@ -239,7 +244,7 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>The lists of one web.</summary>
-    public class SPListCollection : IEnumerable<SPList>
+    public partial class SPListCollection : IEnumerable<SPList>
     {
         private readonly List<SPList> _lists = new List<SPList>();
         private readonly SPWeb _web;
@@ -287,7 +292,9 @@ namespace Microsoft.SharePoint
         {
             if (TryGetList(title) != null)
                 throw new SPException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.");
-            var list = new SPList(_web, title, description, templateType);
+            SPList list = templateType == SPListTemplateType.IssueTracking ? new SPIssueList(_web, title, description, templateType)
+                : SPList.IsLibraryTemplate(templateType) ? new SPDocumentLibrary(_web, title, description, templateType)
+                : new SPList(_web, title, description, templateType);
             _lists.Add(list);
             return list.ID;
         }
@@ -308,7 +315,7 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPQuery
+    public partial class SPQuery
     {
         public SPQuery() { }
         public SPQuery(SPView view) { Query = view.Query; ViewFields = view.ViewFields.SchemaXml; }
@@ -335,7 +342,7 @@ namespace Microsoft.SharePoint
         public void DeleteAll() { Clear(); }
     }
 
-    public class SPView
+    public partial class SPView
     {
         internal SPView(SPList list, string title)
         {
@@ -359,7 +366,7 @@ namespace Microsoft.SharePoint
         public void Update() { }
     }
 
-    public class SPViewCollection : IEnumerable<SPView>
+    public partial class SPViewCollection : IEnumerable<SPView>
     {
         private readonly List<SPView> _views = new List<SPView>();
         private readonly SPList _list;

@@ -19,7 +19,7 @@ namespace Microsoft.SharePoint
     {
     }
 
-    public class SPListItem : SPSecurableObject
+    public partial class SPListItem : SPSecurableObject
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -120,7 +120,7 @@ namespace Microsoft.SharePoint
     {
     }
 
-    public class SPListItemVersion
+    public partial class SPListItemVersion
     {
         public int VersionId { get; set; }
         public string VersionLabel { get; set; }
@@ -131,7 +131,7 @@ namespace Microsoft.SharePoint
         public object this[string fieldName] { get { return ListItem == null ? null : ListItem[fieldName]; } }
     }
 
-    public class SPListItemCollection : IEnumerable<SPListItem>
+    public partial class SPListItemCollection : IEnumerable<SPListItem>
     {
         private readonly SPList _list;
         private readonly List<SPListItem> _items;
@@ -210,7 +210,7 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPFolder
+    public partial class SPFolder
     {
         internal bool ExistsValue = true;
 
@@ -291,15 +291,6 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public enum SPCheckOutStatus
-    {
-        None,
-        Online,
-        Offline,
-        ShortTerm,
-        LongTerm
-    }
-
     public enum SPCheckinType
     {
         MinorCheckIn = 0,
@@ -307,8 +298,17 @@ namespace Microsoft.SharePoint
         OverwriteCheckIn = 2
     }
 
-    public class SPFile
+    public partial class SPFile
     {
+        public enum SPCheckOutStatus
+        {
+            None,
+            Online,
+            Offline,
+            ShortTerm,
+            LongTerm
+        }
+
         internal bool ExistsValue = true;
         private byte[] _content;
 
@@ -377,7 +377,7 @@ namespace Microsoft.SharePoint
         public void MoveTo(string newUrl) { ServerRelativeUrl = Web.ToServerRelative(newUrl); }
     }
 
-    public class SPFileVersion
+    public partial class SPFileVersion
     {
         public int ID { get; set; }
         public string VersionLabel { get; set; }

@@ -86,7 +86,7 @@ namespace Microsoft.SharePoint
         public SPRoleCollection Roles { get { return new SPRoleCollection(); } }
     }
 
-    public class SPRoleCollection : List<string>
+    public partial class SPRoleCollection : List<SPRole>
     {
     }
 
@@ -115,7 +115,7 @@ namespace Microsoft.SharePoint
         public void Update() { }
     }
 
-    public class SPGroup : SPPrincipal
+    public partial class SPGroup : SPPrincipal
     {
         internal SPGroup(SPWeb web, string name) : base(web, name)
         {
@@ -150,7 +150,7 @@ namespace Microsoft.SharePoint
         public void Update() { }
     }
 
-    public class SPUserCollection : IEnumerable<SPUser>
+    public partial class SPUserCollection : IEnumerable<SPUser>
     {
         private readonly SPWeb _web;
         private readonly List<SPUser> _users;
@@ -226,7 +226,7 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPGroupCollection : IEnumerable<SPGroup>
+    public partial class SPGroupCollection : IEnumerable<SPGroup>
     {
         private readonly SPWeb _web;
         private readonly List<SPGroup> _groups;
@@ -300,7 +300,7 @@ namespace Microsoft.SharePoint
         public void Update() { }
     }
 
-    public class SPRoleDefinitionCollection : IEnumerable<SPRoleDefinition>
+    public partial class SPRoleDefinitionCollection : IEnumerable<SPRoleDefinition>
     {
         private readonly List<SPRoleDefinition> _roles = new List<SPRoleDefinition>();
         private int _nextId = 1073741825;
@@ -362,7 +362,7 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPRoleAssignment
+    public partial class SPRoleAssignment
     {
         public SPRoleAssignment(SPPrincipal principal)
         {
@@ -392,7 +392,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPRoleAssignmentCollection : IEnumerable<SPRoleAssignment>
+    public partial class SPRoleAssignmentCollection : IEnumerable<SPRoleAssignment>
     {
         private readonly SPSecurableObject _owner;
         private readonly List<SPRoleAssignment> _assignments;

@@ -23,7 +23,7 @@ namespace Microsoft.SharePoint
 
     /// <summary>A site collection. Opening one by URL finds it in the farm; every SPSite object opened
     /// on the same collection shares the same webs.</summary>
-    public class SPSite : IDisposable
+    public partial class SPSite : IDisposable
     {
         private readonly SPSiteData _data;
 
@@ -69,6 +69,7 @@ namespace Microsoft.SharePoint
             public Guid Id;
             public SPWeb RootWeb;
             public SPUser Owner;
+            public List<SPWebTemplate> CustomTemplates = new List<SPWebTemplate>();
         }
 
         public SPUserToken UserToken { get; private set; }
@@ -158,6 +159,19 @@ namespace Microsoft.SharePoint
             return _data.WebApplication.Url.TrimEnd('/') + "/" + strUrl.TrimStart('/');
         }
 
+        /// <summary>Custom web templates uploaded to this site collection, for the given language.</summary>
+        public SPWebTemplateCollection GetCustomWebTemplates(uint lcid)
+        {
+            var result = new SPWebTemplateCollection();
+            result.AddRange(_data.CustomTemplates.Where(t => t.Lcid == lcid));
+            return result;
+        }
+
+        public SPWebTemplateCollection GetWebTemplates(uint lcid)
+        {
+            return GetCustomWebTemplates(lcid);
+        }
+
         public void Delete()
         {
             WebApplication.Sites.Delete(ServerRelativeUrl);
@@ -172,13 +186,13 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPContentDatabase
+    public partial class SPContentDatabase
     {
         public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; } = "WSS_Content";
     }
 
-    public class SPWebCollection : IEnumerable<SPWeb>
+    public partial class SPWebCollection : IEnumerable<SPWeb>
     {
         private readonly List<SPWeb> _webs;
 
@@ -204,7 +218,7 @@ namespace Microsoft.SharePoint
         public SPPropertyBag Properties { get; } = new SPPropertyBag();
     }
 
-    public class SPFeatureDefinition
+    public partial class SPFeatureDefinition
     {
         public Guid Id { get; set; }
         public string DisplayName { get; set; }

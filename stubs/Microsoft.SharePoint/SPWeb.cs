@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint
 {
-    public class SPWeb : SPSecurableObject, IDisposable
+    public partial class SPWeb : SPSecurableObject, IDisposable
     {
         private readonly List<SPWeb> _webs = new List<SPWeb>();
 
@@ -82,6 +82,14 @@ namespace Microsoft.SharePoint
         public SPPropertyBag Properties { get; } = new SPPropertyBag();
         public Hashtable AllProperties { get; } = new Hashtable(StringComparer.OrdinalIgnoreCase);
         public SPRegionalSettings RegionalSettings { get; } = new SPRegionalSettings();
+        public string ExternalSecurityProviderSetting { get; set; } = "";
+        public Microsoft.SharePoint.Navigation.SPNavigation Navigation { get { return _navigation ?? (_navigation = new Microsoft.SharePoint.Navigation.SPNavigation(this)); } }
+        private Microsoft.SharePoint.Navigation.SPNavigation _navigation;
+
+        public Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager GetLimitedWebPartManager(string strUrl, System.Web.UI.WebControls.WebParts.PersonalizationScope scope)
+        {
+            return new Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager(this, strUrl);
+        }
 
         /// <summary>The user the web is opened as: the site's owner or the system account.</summary>
         public SPUser CurrentUser
@@ -201,7 +209,7 @@ namespace Microsoft.SharePoint
         public void Close() { }
     }
 
-    public class SPRegionalSettings
+    public partial class SPRegionalSettings
     {
         public uint LocaleId { get; set; } = 1033;
         public short CalendarType { get; set; } = 1;
@@ -213,7 +221,7 @@ namespace Microsoft.SharePoint
         public void Update() { }
     }
 
-    public class SPTimeZone
+    public partial class SPTimeZone
     {
         public ushort ID { get; set; } = 13;
         public string Description { get; set; } = "(UTC) Coordinated Universal Time";

@@ -18,7 +18,12 @@ namespace Talnelio.Common.SPS2003Handler
         ListDataSource,
         Sharepoint,
         SourceEnv,
-        StyleSheetTransformed
+        StyleSheetTransformed,
+        List,
+        ListItem,
+        DataSource,
+        Sp2010,
+        Sp2013
     }
 
     /// <summary>Folder scope of a view.</summary>
@@ -49,7 +54,12 @@ namespace Talnelio.Common.SPS2003Handler
         FirstDayOfMonth,
         FirstDayOfWeek,
         WeekWithWeekend,
-        Dynamic
+        Dynamic,
+        None,
+        DayView,
+        WeekView,
+        MonthView,
+        WideMonth
     }
 
     /// <summary>How the views of a list are handled when the list is deployed.</summary>
@@ -67,7 +77,10 @@ namespace Talnelio.Common.SPS2003Handler
         CheckValues,
         RemoveAddedRemovedExisting,
         UpdateListFormToMatchOriginalList,
-        UpdatePropertiesInLerots
+        UpdatePropertiesInLerots,
+        Ignore,
+        NewVersion,
+        NewByVersion
     }
 
     /// <summary>How InfoPath templates already on the target form library are handled.</summary>

@@ -52,6 +52,16 @@ namespace Talnelio.Common.SPS2007Handler
 		[DataMember]
 		[XmlAttribute]
 		public bool IsCustom { get; set; }
+		[DataMember]
+		public int Configuration { get; set; }
+		[DataMember]
+		public int DocumentLibraryCount { get; set; }
+		[DataMember]
+		public int ListTemplateCount { get; set; }
+		[DataMember]
+		public int WebPartCount { get; set; }
+		[DataMember]
+		public int WebPartGalleryCount { get; set; }
 
 	}
 

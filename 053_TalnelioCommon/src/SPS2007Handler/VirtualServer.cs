@@ -38,6 +38,10 @@ namespace Talnelio.Common.SPS2007Handler
         [DataMember]
         public String Name { get; set; }
         [DataMember]
+        public String FullName { get; set; }
+        [DataMember]
+        public String NetBIOS { get; set; }
+        [DataMember]
         public int SiteCount { get; set; }
         /// <summary>
         /// Prefix is sent as its own data contract; the array may be null.
