@@ -41,6 +41,20 @@ namespace Talnelio.Common.PnPCoreHandler
         public static Guid ContentTypeGuid;
         private static List<FieldType> FieldTypesToIgnore;
 
+        /// <summary>
+        /// Empty caches; the content type field is converted from its name; system-computed field
+        /// types are not written, except the created/modified dates and people a migration keeps.
+        /// </summary>
+        static PnPCoreCommonUtils()
+        {
+            ResolvedUsers = new List<ISharePointUser>();
+            ResolvedGroups = new List<ISharePointGroup>();
+            NonInsuredUsers = new List<int>();
+            ContentTypeGuid = TSPBuiltInFieldId.ContentType;
+            FieldTypesToIgnore = new List<FieldType> { FieldType.Counter, FieldType.Computed, FieldType.Calculated, FieldType.File, FieldType.ContentTypeId };
+            ReadOnlyFieldsToBeModified = new List<Guid> { TSPBuiltInFieldId.Created, TSPBuiltInFieldId.Modified, TSPBuiltInFieldId.Author, TSPBuiltInFieldId.Editor };
+        }
+
         public static IEnumerable<IListItem> GetListItems(IList parentList, List<string> parentFields, string folderRelativeUrl, List<CAMLFilterParamter> filters, OnlineCommonUtils.Condition mainCondition = OnlineCommonUtils.Condition.Or, OnlineCommonUtils.ViewScope scope = OnlineCommonUtils.ViewScope.Recursive)
         {
             try
@@ -1127,7 +1141,7 @@ namespace Talnelio.Common.PnPCoreHandler
                         if (!string.IsNullOrEmpty(taxonomyFieldVal))
                         {
                             int wssId = Convert.ToInt32(taxonomyFieldVal.Split(new string[] { ";#" }, StringSplitOptions.None)[0]);
-                            var label = taxonomyFieldVal.Split(new string[] { ";#" }, StringSplitOptions.None)[1];
+                            var label = idSplitted[0];
                             spItem[propName] = currentField.NewFieldTaxonomyValue(new Guid(idSplitted[1]), label, wssId);
                         }
                         else
@@ -1148,7 +1162,7 @@ namespace Talnelio.Common.PnPCoreHandler
                     if (!string.IsNullOrEmpty(taxonomyFieldVal))
                     {
                         int wssId = Convert.ToInt32(taxonomyFieldVal.Split(new string[] { ";#" }, StringSplitOptions.None)[0]);
-                        var label = taxonomyFieldVal.Split(new string[] { ";#" }, StringSplitOptions.None)[1];
+                        var label = idSplitted[0];
                         spItem[propName] = currentField.NewFieldTaxonomyValue(new Guid(idSplitted[1]), label, wssId);
                     }
                     else
