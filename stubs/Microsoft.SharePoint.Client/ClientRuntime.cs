@@ -63,11 +63,12 @@ namespace Microsoft.SharePoint.Client
             return clientObjects.ToList();
         }
 
-        /// <summary>Changes are applied when they are made; a pending failure recorded by a call is thrown here.</summary>
+        /// <summary>Changes are applied when they are made; a request to a missing site, or a pending failure recorded by a call, is thrown here. No web request is sent, so ExecutingWebRequest is not raised.</summary>
         public virtual void ExecuteQuery()
         {
-            var handler = ExecutingWebRequest;
-            if (handler != null) handler(this, new WebRequestEventArgs(null));
+            var context = this as ClientContext;
+            if (context != null) context.Resolve();
+            if (SiteMissing) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
             if (PendingError != null)
             {
                 var error = PendingError;
@@ -77,6 +78,7 @@ namespace Microsoft.SharePoint.Client
         }
 
         internal Exception PendingError { get; set; }
+        internal bool SiteMissing { get; set; }
 
         public T CastTo<T>(ClientObject obj) where T : ClientObject
         {
@@ -94,7 +96,9 @@ namespace Microsoft.SharePoint.Client
         public ClientContext(string webFullUrl) : base(webFullUrl) { }
         public ClientContext(Uri webFullUrl) : base(webFullUrl.AbsoluteUri) { }
 
-        /// <summary>The site collection the URL falls in; a URL in no site collection of the stand-in tenant fails like a missing site.</summary>
+        internal void Resolve() { var web = Web; }
+
+        /// <summary>The site collection the URL falls in. For a URL in no site collection of the stand-in tenant an empty one is handed out and the next ExecuteQuery fails, as a request to a missing site does.</summary>
         public Site Site
         {
             get
@@ -102,7 +106,12 @@ namespace Microsoft.SharePoint.Client
                 if (_site == null)
                 {
                     _site = StandInTenant.FindSite(Url);
-                    if (_site == null) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
+                    if (_site == null)
+                    {
+                        _site = new Site(Url);
+                        _site.RootWeb = new Web(_site, null, Url, string.Empty, 1033, "STS#0");
+                        SiteMissing = true;
+                    }
                     _site.Context = this;
                 }
                 return _site;
@@ -116,7 +125,11 @@ namespace Microsoft.SharePoint.Client
                 if (_web == null)
                 {
                     _web = Site.FindWeb(Url);
-                    if (_web == null) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
+                    if (_web == null)
+                    {
+                        _web = Site.RootWeb;
+                        SiteMissing = true;
+                    }
                 }
                 return _web;
             }

@@ -5,6 +5,7 @@ using Microsoft.SharePoint.Client;
 using PnP.Core.Model.SharePoint;
 using Talnelio.Common.OnlineCommonUtils;
 using Talnelio.Common.PnPCoreHandler;
+using Talnelio.SP2013Online.Utils;
 using Xunit;
 using SPList = Microsoft.SharePoint.Client.List;
 
@@ -27,6 +28,24 @@ namespace Deployer.Tests
             var item = list.AddItem(new ListItemCreationInformation());
             for (var i = 0; i < nameValues.Length; i += 2) item[(string)nameValues[i]] = nameValues[i + 1];
             item.Update();
+        }
+
+        [Fact]
+        public void OpensAnOnlineSiteAndReadsItsTemplate()
+        {
+            const string siteUrl = "https://contoso.sharepoint.com/sites/blog";
+            StandInTenant.CreateSiteCollection(siteUrl, "Blog", 1033, "BLOG#0");
+            var sub = new ClientContext(siteUrl).Web.Webs.Add(new WebCreationInformation { Url = "wiki", Title = "Wiki", WebTemplate = "ENTERWIKI#0" });
+
+            var site = O365WebUtils.GetWebMetadata(siteUrl);
+            var subSite = O365WebUtils.GetWebMetadata(sub.Url);
+            var missing = O365WebUtils.GetWebMetadata("https://contoso.sharepoint.com/sites/none");
+
+            Assert.True(site.IsSuccess);
+            Assert.Equal("BLOG", site.WebTemplateName);
+            Assert.Equal(9, site.WebTemplateId);
+            Assert.Equal(56, subSite.WebTemplateId);
+            Assert.False(missing.IsSuccess);
         }
 
         [Fact]
