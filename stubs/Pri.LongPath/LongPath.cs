@@ -18,6 +18,7 @@ namespace Pri.LongPath
         public static bool Exists(string path) { return System.IO.Directory.Exists(path); }
         public static DirectoryInfo CreateDirectory(string path) { System.IO.Directory.CreateDirectory(path); return new DirectoryInfo(path); }
         public static string[] GetFiles(string path) { return System.IO.Directory.GetFiles(path); }
+        public static string[] GetFiles(string path, string searchPattern, SearchOption searchOption) { return System.IO.Directory.GetFiles(path, searchPattern, searchOption); }
     }
 
     public static class Path
@@ -34,6 +35,9 @@ namespace Pri.LongPath
 
         public bool Exists { get { return _info.Exists; } }
         public string FullName { get { return _info.FullName; } }
+        public string Name { get { return _info.Name; } }
+        public long Length { get { return _info.Length; } }
+        public string DirectoryName { get { return _info.DirectoryName; } }
     }
 
     public class DirectoryInfo

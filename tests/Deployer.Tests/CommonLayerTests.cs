@@ -5,9 +5,14 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows.Forms;
+using System.Xml;
+using System.Xml.Linq;
 using Talnelio.Common;
+using Talnelio.Common.EcmExporter;
 using Talnelio.Common.RuleEngine;
 using Talnelio.Common.RuleEngine.Gui;
+using EcmProperty = Talnelio.Common.EcmExporter.Property;
+using EcmPropertyType = Talnelio.Common.EcmExporter.PropertyType;
 using Xunit;
 
 namespace Deployer.Tests
@@ -203,6 +208,113 @@ namespace Deployer.Tests
             File.WriteAllText(file, "plain text");
             Assert.False(TzDso2007.IsOK(file));
             File.Delete(file);
+        }
+        // 023 EcmExporter: the item model every document-system source fills and writes out.
+        static readonly EcmProperty Title = new EcmProperty("title", "Title", EcmPropertyType.ShortText);
+        static readonly EcmProperty Created = new EcmProperty("created", "Created", EcmPropertyType.DateTime);
+
+        static PropertySet Set(string id, bool forFolder, params EcmProperty[] properties)
+        {
+            var set = new PropertySet(id, id, forFolder);
+            set.AddProperties(properties);
+            return set;
+        }
+
+        [Fact]
+        public void ExportWritesTheExportedFolderTreeAndItsDocuments()
+        {
+            var folders = Set("folders", true, Title);
+            var root = new Folder(null, "Root", "/root", folders) { Exported = true };
+            var sub = new Folder(root, "Sub", "/root/sub", folders) { Exported = true };
+            new Folder(root, "Skipped", "/root/skipped", folders);
+            sub.AddPropertyValue(Title, "Sub folder");
+            var doc = new Document(sub, "Q3 Report.docx", "/root/sub/q3", Set("docs", false, Title, Created), "files/1.docx", "1.0", "first", false, false);
+            doc.AddPropertyValue(Title, "Q3 Report");
+            doc.AddPropertyValue(Created, new DateTime(2024, 5, 1, 10, 20, 30));
+
+            var text = new StringWriter();
+            using (var writer = new XmlTextWriter(text))
+            {
+                writer.WriteStartElement("export");
+                root.WriteXml(writer, null);
+                doc.WriteXml(writer, null);
+                writer.WriteEndElement();
+            }
+            var xml = XDocument.Parse(text.ToString()).Root;
+
+            var dir = xml.Element("dir");
+            Assert.Equal("Root", (string)dir.Attribute("name"));
+            var child = Assert.Single(dir.Element("childFolders").Elements("dir"));
+            Assert.Equal("Sub", (string)child.Attribute("name"));
+            var folderProps = child.Element("properties").Elements("property").ToDictionary(p => (string)p.Attribute("ref"), p => p.Value);
+            Assert.Equal("Sub folder", folderProps["title"]);
+            Assert.Equal("/Root/Sub", folderProps["href"]);
+            Assert.Equal("/Root/Sub", folderProps["folderPath"]);
+            var item = xml.Element("item");
+            Assert.Equal("Q3+Report.docx", (string)item.Attribute("display_name"));
+            Assert.Equal("1.0", (string)item.Attribute("dv"));
+            var itemProps = item.Element("properties").Elements("property").ToDictionary(p => (string)p.Attribute("ref"), p => p.Value);
+            Assert.Equal("Q3 Report", itemProps["title"]);
+            Assert.Equal("2024-05-01T10:20:30", itemProps["created"]);
+            Assert.Throws<ArgumentException>(() => doc.AddPropertyValue(new EcmProperty("other", "Other", EcmPropertyType.ShortText), "x"));
+        }
+
+        [Fact]
+        public void FolderGivesDuplicateNamesACounterAndRejectsASecondSubfolderOfTheSameName()
+        {
+            var folders = Set("folders", true, Title);
+            var docs = Set("docs", false, Title);
+            var root = new Folder(null, "Root", "/root", folders);
+            new Document(root, "report.pdf", "/r1", docs, "", "1", "", false, false);
+            new Document(root, "a{b}.txt", "/r2", docs, "", "1", "", false, false);
+
+            Assert.Equal("new.pdf", root.GetUnusedName("new.pdf", null, false));
+            Assert.Equal("REPORT_(1).pdf", root.GetUnusedName("REPORT.pdf", null, false));
+            new Document(root, "report_(1).pdf", "/r3", docs, "", "1", "", false, false);
+            Assert.Equal("report_(2).pdf", root.GetUnusedName("report.pdf", null, false));
+            Assert.Equal("a{b}_(1).txt", root.GetUnusedName("a{b}.txt", null, false));
+
+            new Folder(root, "Sub", "/sub", folders);
+            Assert.Throws<ArgumentException>(() => new Folder(root, "sub", "/sub2", folders));
+        }
+
+        [Fact]
+        public void LikeFilterMatchesWildcardsOnWholeValues()
+        {
+            var root = new Folder(null, "Root", "/root", Set("folders", true, Title));
+            var doc = new Document(root, "a.doc", "/a", Set("docs", false, Title), "", "1", "", false, false);
+            doc.AddPropertyValue(Title, "Q3 Report");
+            System.Func<ConditionOperator, string, bool> passes = (op, pattern) => FilterHelpers.FilterItem(doc, false,
+                new[] { new PropertyValuePair(Title, new FilterValue(op, new object[] { pattern })) }, null);
+
+            Assert.True(passes(ConditionOperator.Like, "Q? Rep*"));
+            Assert.False(passes(ConditionOperator.Like, "Q? Rep"));
+            Assert.False(passes(ConditionOperator.Like, "Q3.Report"));
+            Assert.True(passes(ConditionOperator.UnLike, "Invoice*"));
+            Assert.True(passes(ConditionOperator.EQ, "Q3 Report"));
+        }
+
+        [Fact]
+        public void SecurityEntitiesAreWrittenWithTheirMemberReferences()
+        {
+            var user = new User("u1", "dom\\ann", "Ann Smith", "ann@example.com");
+            var group = new Group("g1", "Editors", "", new[] { user }, new[] { new Group("g2", "Sub", "") });
+            var text = new StringWriter();
+            using (var writer = new XmlTextWriter(text))
+            {
+                writer.WriteStartElement("entities");
+                user.WriteXml(writer);
+                group.WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            var xml = XDocument.Parse(text.ToString()).Root;
+
+            Assert.Equal("Ann Smith", (string)xml.Element("user").Attribute("fullName"));
+            var written = xml.Element("group");
+            Assert.Equal("Editors", (string)written.Attribute("displayName"));
+            Assert.Equal("u1", (string)written.Element("userRef").Attribute("id"));
+            Assert.Equal("g2", (string)written.Element("groupRef").Attribute("id"));
+            Assert.Throws<ArgumentException>(() => group.AddUser(new User("u1", "x", "x", "")));
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Web;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Map.MSP;
 
 namespace Talnelio.Common.EcmExporter
 {

@@ -243,7 +243,7 @@ namespace Talnelio.Common.EcmExporter
                     }
                     catch (Exception ex)
                     {
-                        Log.WriteLine(LogLevel.Verbose, this, "Processing document", ex);
+                        Log.WriteLine(LogLevel.Debug, this, "Processing document", ex);
                     }
                 }
             }
@@ -504,7 +504,7 @@ namespace Talnelio.Common.EcmExporter
             }
             catch (Exception error)
             {
-                Log.WriteLine(LogLevel.Unexpected, this, "saving report", error);
+                Log.WriteLine(LogLevel.Low, this, "saving report", error);
             }
         }
 

@@ -169,19 +169,19 @@ namespace Talnelio.Common.EcmExporter
                     // extension after the counter, so "report.pdf" becomes "report_(1).pdf". A
                     // folder takes the counter at the end of its whole name, so "Docs" becomes
                     // "Docs_(1)".
-                    nameWithSuffixFormat = (isFolder ? unusedName + "_({0})" : Path.GetFileNameWithoutExtension(unusedName) + "_({0})" + Path.GetExtension(unusedName));
+                    nameWithSuffixFormat = (isFolder ? unusedName + "_({0})" : System.IO.Path.GetFileNameWithoutExtension(unusedName) + "_({0})" + System.IO.Path.GetExtension(unusedName));
                 }
 
                 while (childrenMap.ContainsKey(unusedName))
                 {
                     // The suffix format is rewritten on every pass before it is used with
-                    // string.Format. Any change to these replacements changes which brace
-                    // sequences reach string.Format.
+                    // string.Format: the braces of the name are escaped (after undoing an earlier
+                    // pass's escaping) and only the {0} counter placeholder is kept.
                     nameWithSuffixFormat = nameWithSuffixFormat
-                            .Replace(@"{0}", "{/{{0}/}/}")
-                            .Replace(@"{/{", "{{")
-                            .Replace(@"/}/}", @"}")
-                            .Replace("{/{{0}/}/}", @"{0}");
+                            .Replace(@"{{", "{").Replace(@"}}", "}")
+                            .Replace(@"{0}", "/{0/}")
+                            .Replace(@"{", "{{").Replace(@"}", "}}")
+                            .Replace(@"/{{0/}}", @"{0}");
                     // The counter starts at 1 and goes up until a free name is found. Both maps
                     // compare case-insensitively, so "Report" and "report" count as the same name.
                     unusedName = string.Format(nameWithSuffixFormat, counter++);

@@ -11,6 +11,16 @@ namespace Talnelio.Common.EcmExporter
     public class Group : SecurityEntity
     {
         /// <summary>
+        /// Xml names of a group and of its member references in the export file.
+        /// </summary>
+        public const string ExportRoot = "group";
+        const string UserRef = "userRef";
+        const string GroupRef = "groupRef";
+        const string AttrId = "id";
+        const string AttrDisplayName = "displayName";
+        const string AttrDescription = "description";
+
+        /// <summary>
         /// Used as id sets. The bool value is always true and only the keys are read, so each id
         /// appears at most once.
         /// </summary>
@@ -118,7 +128,7 @@ namespace Talnelio.Common.EcmExporter
             {
                 foreach (string id in _users.Keys)
                 {
-                    writer.WriteStartElement(User.ExportRoot);
+                    writer.WriteStartElement(UserRef);
                     writer.WriteAttributeString(AttrId, id);
                     writer.WriteEndElement();
                 }
@@ -128,9 +138,9 @@ namespace Talnelio.Common.EcmExporter
             {
                 foreach (string id in _groups.Keys)
                 {
-                    // Nested groups are written with the group element name, but only their id
-                    // attribute; their own members are not repeated here.
-                    writer.WriteStartElement(ExportRoot);
+                    // Nested groups are written as references with only their id attribute; their
+                    // own members are not repeated here.
+                    writer.WriteStartElement(GroupRef);
                     writer.WriteAttributeString(AttrId, id);
                     writer.WriteEndElement();
                 }

@@ -74,7 +74,7 @@ namespace Talnelio.Common.EcmExporter
             {
                 // The parent learns about this child before Parent is assigned; the child's Path
                 // and Name are already set at that point.
-                parent.AddFolderChild(this);
+                parent.Add(this);
                 this.Parent = parent;
             }
             this.ACL = acl;
@@ -192,7 +192,7 @@ namespace Talnelio.Common.EcmExporter
                 // The lookup goes by id only; a property id missing from the set yields no title
                 // for the log line.
                 Property prop = PropertySet.GetPropertyById(propId);
-                Log.WriteLine(LogLevel.Error, this, Talnelio.Common.EcmExporter.Properties.Resource.FolderExp_ErrorOnProp, this.Name, prop.Title, value, ex);
+                Log.WriteLine(LogLevel.Low, this, Talnelio.Common.EcmExporter.Properties.Resource.FolderExp_ErrorOnProp, this.Name, prop.Title, value, ex);
                 if (report != null)
                 {
                     report.AddEntry(ExecutionReportEntryType.Error, Talnelio.Common.EcmExporter.Properties.Resource.FolderExp_ErrorPropExp);

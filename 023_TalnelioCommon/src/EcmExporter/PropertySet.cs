@@ -357,6 +357,31 @@ namespace Talnelio.Common.EcmExporter
 
         #endregion
 
+        /// <summary>
+        /// True when the other set has the same id (compared without case).
+        /// </summary>
+        public bool EqualsById(PropertySet other)
+        {
+            return other != null && string.Equals(Id, other.Id, StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        /// True when the other set was cloned from the same set as this one: it is for the same
+        /// kind of item and holds every property of this set (the same Property objects).
+        /// </summary>
+        public bool SameOrigin(PropertySet other)
+        {
+            if (other == null || other.ForFolder != ForFolder)
+                return false;
+            foreach (Property property in myProperties.Values)
+            {
+                Property otherProperty;
+                if (!other.myProperties.TryGetValue(property.Id, out otherProperty) || !ReferenceEquals(property, otherProperty))
+                    return false;
+            }
+            return true;
+        }
+
         #region ICloneable Members
 
         /// <summary>

@@ -432,7 +432,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.ERROR, this, Localization.ShowReport, ex);
+                Log.WriteLine(LogLevel.Low, this, Localization.ShowReport, ex);
             }
         }
 
@@ -720,7 +720,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.WARNING, this, Localization.selectFolder, ex);
+                Log.WriteLine(LogLevel.Normal, this, Localization.selectFolder, ex);
 
                 // The failure is reported on the UI thread. PopulateTreeView can be called
                 // directly or from a ThreadHelper thread.
@@ -1200,7 +1200,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.ERROR, this, "Failed to produce the analysis report", ex);
+                Log.WriteLine(LogLevel.Low, this, "Failed to produce the analysis report", ex);
             }
         }
 

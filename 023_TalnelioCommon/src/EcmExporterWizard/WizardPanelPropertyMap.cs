@@ -116,7 +116,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.ERROR, this, bi.arm(18368), ex);
+                Log.WriteLine(LogLevel.Low, this, bi.arm(18368), ex);
                 if (InvokeRequired)
                 {
                     Invoke(new System.Threading.ParameterizedThreadStart(OnLoadFailed), ex);
@@ -205,7 +205,7 @@ namespace Talnelio.Common.EcmExporterWizard
                             }
                             catch (Exception ex)
                             {
-                                Log.WriteLine(LogLevel.ERROR, this, bi.arm(17572), ex);
+                                Log.WriteLine(LogLevel.Low, this, bi.arm(17572), ex);
                             }
                         }
                     }
@@ -213,7 +213,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.ERROR, this, bi.arm(17546), ex);
+                Log.WriteLine(LogLevel.Low, this, bi.arm(17546), ex);
             }
 
             try
@@ -251,14 +251,14 @@ namespace Talnelio.Common.EcmExporterWizard
                         }
                         catch (Exception ex)
                         {
-                            Log.WriteLine(LogLevel.ERROR, this, bi.arm(17606), ex);
+                            Log.WriteLine(LogLevel.Low, this, bi.arm(17606), ex);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.ERROR, this, bi.arm(17439), ex);
+                Log.WriteLine(LogLevel.Low, this, bi.arm(17439), ex);
             }
         }
 

@@ -176,7 +176,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.ExceptionOnly, this, Resources.ErrorAddFolders, ex);
+                Log.WriteLine(LogLevel.Low, this, Resources.ErrorAddFolders, ex);
                 if (!InvokeRequired)
                     AddFolderException(ex);
                 else
@@ -739,7 +739,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.DebugOnly, this, Resources.ErrorAnalyzeFolders, ex);
+                Log.WriteLine(LogLevel.Debug, this, Resources.ErrorAnalyzeFolders, ex);
 
             }
 
@@ -1164,7 +1164,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 }
                 catch (Exception x)
                 {
-                    Log.WriteLine(LogLevel.ExceptionOnly, this, Resources.ErrorSearchSite, textBoxDestination.Text, x);
+                    Log.WriteLine(LogLevel.Low, this, Resources.ErrorSearchSite, textBoxDestination.Text, x);
                 }
             }
         }
@@ -1201,7 +1201,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.DebugOnly, this, Resources.ExceptionThrown, ex);
+                Log.WriteLine(LogLevel.Debug, this, Resources.ExceptionThrown, ex);
 
             }
         }
@@ -1443,7 +1443,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception x)
             {
-                Log.WriteLine(LogLevel.ExceptionOnly, this, x.Message, x);
+                Log.WriteLine(LogLevel.Low, this, x.Message, x);
             }
         }
 

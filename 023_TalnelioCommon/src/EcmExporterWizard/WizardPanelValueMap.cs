@@ -229,7 +229,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Error, this, "Failed to load Source or Target Properties", ex);
+                Log.WriteLine(LogLevel.Low, this, "Failed to load Source or Target Properties", ex);
                 // On the worker thread, InvokeRequired is true, so the dialog and the step changes
                 // run on the UI thread.
                 if (InvokeRequired)

@@ -86,7 +86,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             if (res)
             {
-                Log.WriteLine(LogLevel.FATAL, this, Strings.WizardRunningAppsConnectionSucceeded, new object[0]);
+                Log.WriteLine(LogLevel.Low, this, Strings.WizardRunningAppsConnectionSucceeded, new object[0]);
                 // On success the Connection step is switched off because the empty-credential
                 // connection is already open; the folder choice is reset so it is read again.
                 base.Enabled = false;
@@ -106,7 +106,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 // The test is run again only to fetch an error text for the user.
                 _exporter.TestConnection(out errMsg);
                 MessageBoxManager.Instance.Show(base.Panel, errMsg, _exporter.Name + Strings.WizardRunningAppsErrorMessage, MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                Log.WriteLine(LogLevel.FATAL, this, Strings.WizardRunningAppsConnectionError, new object[0]);
+                Log.WriteLine(LogLevel.Low, this, Strings.WizardRunningAppsConnectionError, new object[0]);
                 base.Enabled = false;
                 ((ExporterWizard)this._manager).UpdateStepsState(ExportWizardSteps.Folders, false);
                 ((ExporterWizard)this._manager).UpdateStepsState(ExportWizardSteps.Filters, false);

@@ -146,7 +146,7 @@ namespace Talnelio.Common.EcmExporterWizard {
                         }
                     }
                 } catch (Exception ex) {
-                    Log.WriteLine(LogLevel.Fatal, this, bi.arm(27931), ex);
+                    Log.WriteLine(LogLevel.Low, this, bi.arm(27931), ex);
                 }
 
 
@@ -291,7 +291,7 @@ namespace Talnelio.Common.EcmExporterWizard {
                     }
                 }
             } catch (Exception ex) {
-                Log.WriteLine(LogLevel.Fatal, this, bi.arm(25255), ex);
+                Log.WriteLine(LogLevel.Low, this, bi.arm(25255), ex);
                 return false;
             }
 
@@ -433,7 +433,7 @@ namespace Talnelio.Common.EcmExporterWizard {
                 securityMapping.RoleMapping.Save(roleMappingFile);
 
             } catch (Exception ex) {
-                Log.WriteLine(LogLevel.Fatal, this, bi.arm(25319), ex);
+                Log.WriteLine(LogLevel.Low, this, bi.arm(25319), ex);
                 return false;
             }
             return true;

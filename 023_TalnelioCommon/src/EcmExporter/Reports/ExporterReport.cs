@@ -164,7 +164,7 @@ namespace Talnelio.Common.EcmExporter.Reports
                     }
                     catch (Exception e)
                     {
-                        Log.WriteLine(LogLevel.Error, this, "Failed to check checkedout status.", e);
+                        Log.WriteLine(LogLevel.Low, this, "Failed to check checkedout status.", e);
                     }
 
                 }
@@ -418,7 +418,7 @@ namespace Talnelio.Common.EcmExporter.Reports
             }
             catch (Exception e)
             {
-                Log.WriteLine(LogLevel.Fatal, this, "Failed to save report file", e);
+                Log.WriteLine(LogLevel.Low, this, "Failed to save report file", e);
             }
         }
 

@@ -1,0 +1,21 @@
+namespace Talnelio.Common.EcmExporter
+{
+    /// <summary>
+    /// How a filter value is compared with an item's property value.
+    /// </summary>
+    public enum ConditionOperator
+    {
+        EQ,
+        NEQ,
+        GT,
+        GE,
+        LT,
+        LE,
+        Between,
+        Like,
+        UnLike,
+        Contains,
+        CSVInclusion,
+        CSVExclusion
+    }
+}
