@@ -10,7 +10,8 @@ namespace Talnelio.Common {
     {
         OverwriteAll = 0,
         OverwriteMapped = 1,
-        None = 3
+        None = 3,
+        OverWriteAllEntry = OverwriteAll
     };
     public enum HandleViews {
         DoNotMigrate = 1,
@@ -58,7 +59,10 @@ namespace Talnelio.Common {
         None,
         Modified,
         Added,
-        Removed
+        Removed,
+        // The names the parts use for the same four states.
+        Unchanged = None, Modify = Modified, Change = Modified, Update = Modified, Updated = Modified,
+        Add = Added, New = Added, Remove = Removed, Delete = Removed, Deleted = Removed
     }
     /// <summary>
     /// Trace and Debug are set out of order; the numbers, not the listing order, define each value.

@@ -7,7 +7,9 @@ namespace Talnelio.Common.ExecutionReport
     public enum EBalloonType
     {
         warning,
-        error
+        error,
+        Warning = warning,
+        Error = error
     }
     #pragma warning restore 1591
 }

@@ -12,6 +12,10 @@ namespace Talnelio.Common.ExecutionReport
         Info,
         Success,
         Pause,
-        Resume
+        Resume,
+        // The names the parts use for the same entry types.
+        Critical = Fatal,
+        Information = Info,
+        Finish = Success
     }
 }

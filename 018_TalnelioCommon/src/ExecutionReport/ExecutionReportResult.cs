@@ -9,6 +9,10 @@ namespace Talnelio.Common.ExecutionReport
         Success = 0,
         SuccessWithWarnings = 20,
         SuccessWithErrors = 30,
-        Failure = 40
+        Failure = 40,
+        // The names the parts use for the same results.
+        FinishedWithWarnings = SuccessWithWarnings,
+        FinishedWithErrors = SuccessWithErrors,
+        ExecutedWithCanceled = Failure
     }
 }
