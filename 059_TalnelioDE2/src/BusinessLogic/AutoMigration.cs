@@ -545,7 +545,7 @@ namespace Talnelio.DE2.BusinessLogic
     /// Carries a manager and the items for a deploy commit through the command queue. Executing it
     /// does nothing and always succeeds.
     /// </summary>
-    public class AutoDeployCommitItemSupplyCommand : Common.Commands.Command
+    public class AutoDeployCommitItemSupplyCommand : Talnelio.Common.Commands.Command
     {
 
         private readonly InfoStoreVisualManager _manager;

@@ -11,7 +11,6 @@ using Talnelio.Common.ServiceClientManager;
 using Talnelio.Common.License;
 using Talnelio.DE2.BusinessLogic.Interfaces;
 using System.Security.Principal;
-using Talnelio.DE2.BusinessLogic.Helper_Classes;
 
 
 namespace Talnelio.DE2.BusinessLogic

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.OPC;
-using Talnelio.Common.Xml;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Common;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using Talnelio.Common;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Common.StringResource;
+using static Talnelio.DE2.Common.StringResource;
 
 namespace Talnelio.DE2.BusinessLogic
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Utilities.Collections;
-using Talnelio.Common.Xml;
 
 
 namespace Talnelio.DE2.BusinessLogic

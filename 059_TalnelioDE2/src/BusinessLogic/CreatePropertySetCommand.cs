@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Utilities.Collections;
 
 namespace Talnelio.DE2.BusinessLogic
 {

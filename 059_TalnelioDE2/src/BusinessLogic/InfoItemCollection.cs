@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Talnelio.Common;
-using Talnelio.DE2.BusinessLogic.Collections;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Common.StringResource;
+using static Talnelio.DE2.Common.StringResource;
 
 namespace Talnelio.DE2.BusinessLogic
 {

@@ -2,7 +2,7 @@ using System.Collections;
 using System;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.DE2.Common.StringResource;
+using static Talnelio.DE2.Common.StringResource;
 
 namespace Talnelio.DE2.BusinessLogic
 {

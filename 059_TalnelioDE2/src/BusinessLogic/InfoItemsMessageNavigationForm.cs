@@ -301,7 +301,7 @@ namespace Talnelio.DE2.BusinessLogic
 		/// Given the modified item, returns the current messages for the entries it affects; used
 		/// by UpdateListViewItems.
 		/// </summary>
-		public Func<InfoItem,IDictionary<InfoItem,string>> RefreshMessages { get; set; }
+		public System.Func<InfoItem,IDictionary<InfoItem,string>> RefreshMessages { get; set; }
 
 		private delegate void UpdateDelegate(IDictionary<InfoItem, string> itemToMessage, InfoStore infoStore, string title, string message);
 

@@ -4,7 +4,7 @@ using Talnelio.Common;
 using Talnelio.Common.Db;
 using Talnelio.Common.Exporter;
 using Talnelio.DE2.BusinessLogic.MessageBoxes;
-using Talnelio.DE2.Common.StringResource;
+using static Talnelio.DE2.Common.StringResource;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.GUI;
 using Talnelio.Common.Commands;

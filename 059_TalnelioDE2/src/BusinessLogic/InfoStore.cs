@@ -11,7 +11,6 @@ using System.Linq;
 
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Reflection;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Threading;
 using Talnelio.Common.Collection;

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.Windows;
-using Talnelio.Common.Windows.Drawing;
 using Talnelio.Common.Interop.WinApi;
 using Talnelio.DE2.BusinessLogic.MessageBoxes;
 using Talnelio.DE2.Common;

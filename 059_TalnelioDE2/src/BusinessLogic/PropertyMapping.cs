@@ -10,7 +10,6 @@ using System.Xml;
 using Pri.LongPath;
 using Talnelio.Common;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.BusinessLogic.Collections;
 
 using Directory = Pri.LongPath.Directory;
 using File = Pri.LongPath.File;

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Linq;
 
 using Talnelio.Common;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract.DataContracts;
 using Talnelio.DE2.GUI;
 using SortOrder = Talnelio.DE2.GUI.SortOrder;
 

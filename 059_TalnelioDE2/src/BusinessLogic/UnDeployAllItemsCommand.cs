@@ -1,8 +1,6 @@
 using Talnelio.Common;
 using Talnelio.Common.Commands;
 
-using Talnelio.Common.Reports;
-using Talnelio.Common.Xml;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Common;
 using System.Collections.Generic;

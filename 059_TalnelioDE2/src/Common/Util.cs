@@ -2,9 +2,6 @@ using System;
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.CommonUI;
-using Talnelio.Common.Net;
-using Talnelio.Common.Xml;
 
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.DataAccess;

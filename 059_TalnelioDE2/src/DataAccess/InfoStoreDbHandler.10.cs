@@ -4,7 +4,6 @@ namespace Talnelio.DE2.DataAccess
     using Talnelio.Common;
     using Talnelio.Common.Commands;
     using Talnelio.Common.Db;
-    using Talnelio.Common.EntityNotifier;
     using Talnelio.DE2.BusinessLogic;
     using Talnelio.DE2.BusinessLogic.Security;
     using Talnelio.DE2.Common;

@@ -7,7 +7,6 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.Db;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.ProgressFeedback;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.DE2.DataAccess

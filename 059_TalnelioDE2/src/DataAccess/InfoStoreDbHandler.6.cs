@@ -10,7 +10,6 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.Db;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Native.Accounts;
 using Talnelio.Common.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;

@@ -15,7 +15,6 @@ using Talnelio.Common.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.DataAccess.Infopath;
 using System.Collections;
 using System.Xml.Serialization;
 

@@ -6,16 +6,10 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.Db;
 using Talnelio.Common.Db.SqlOM;
-using Talnelio.Common.Db.SqlOM.ExecutionHandler;
-using Talnelio.Common.Db.SqlOM.Predicates;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.MigrationDb;
 using Talnelio.Common.Security;
-using Talnelio.Common.Trace;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
-using Talnelio.DE2.ErrorHandling;
-using Talnelio.DE2.Migration.Common.DbConstants;
 
 namespace Talnelio.DE2.DataAccess {
     public abstract partial class InfoStoreDbHandler : IDisposable {

@@ -8,11 +8,9 @@ using System.Security.Principal;
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Branding;
-using Talnelio.Common.Net3.System.Security.Principal;
 using Talnelio.Common.Windows;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.MessageBoxes;
-using Talnelio.DE2.Properties;
 
 #endregion
 

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using Talnelio.Common.IoC;
-using WinApiFile = EW.DE2.WinApi.File;
-using EW.DE2.WinApi;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.DE2.GUI

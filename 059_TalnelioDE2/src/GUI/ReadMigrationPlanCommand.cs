@@ -1,9 +1,7 @@
 namespace Talnelio.DE2.GUI
 {
-    using Talnelio.Branding;
     using Talnelio.Common;
     using Talnelio.Common.Commands;
-    using Talnelio.Common.Controls;
     using Talnelio.DE2.BusinessLogic;
     using Talnelio.DE2.BusinessLogic.GUI;
     using System;

@@ -2,7 +2,6 @@ namespace Talnelio.DE2.GUI
 {
     using System;
     using Talnelio.Common;
-    using Talnelio.Common.Controls;
     using Talnelio.DE2.BusinessLogic;
     using Talnelio.DE2.BusinessLogic.GUI;
     using System.IO;

@@ -4,11 +4,9 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Linq;
 using System.Windows.Forms;
-using EW.DE2.WinApi;
 using Talnelio.Common.IoC;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Interfaces;
-using Talnelio.DE2.BusinessLogic.LicenseProvider;
 
 namespace Talnelio.DE2.GUI
 {

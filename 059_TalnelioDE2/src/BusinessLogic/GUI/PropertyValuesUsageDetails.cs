@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Talnelio.Common.Branding;
-using Talnelio.DE2.BusinessLogic.Collections;
 
 namespace Talnelio.DE2.BusinessLogic.GUI {
 	/// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
-using Talnelio.Common.Forms.Dialogs.AccessControlListDlg;
 using Talnelio.Common.Security;
 using Talnelio.Common;
 

@@ -5,7 +5,6 @@ using System.Text;
 using System.Xml;
 using Talnelio.Common;
 using Talnelio.Common.Security;
-using Talnelio.DE2.BusinessLogic.Environments.SharePoint;
 using Talnelio.DE2.BusinessLogic.Reports;
 using Group = Talnelio.Common.Security.Group;
 

@@ -463,7 +463,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			if (_deleteCommand is ISecurityEntityRemove)
 			{
 				
-				List<SecurityEntity> deletedEntities = ((ISecurityEntityRemove)_deleteCommand).SucceedToDelete;
+				List<SecurityEntity> deletedEntities = new List<SecurityEntity>(((ISecurityEntityRemove)_deleteCommand).SucceedToDelete);
 
 				// Remove selected item from the list.
 				foreach (SecurityEntity entity in deletedEntities)

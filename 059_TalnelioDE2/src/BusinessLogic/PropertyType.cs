@@ -1,0 +1,50 @@
+namespace Talnelio.DE2.BusinessLogic
+{
+	/// <summary>
+	/// The type of an info item property. Stored by name in the project database and in
+	/// property mapping files, so a rename breaks both.
+	/// </summary>
+	public enum PropertyType
+	{
+		Boolean,
+		Integer,
+		FloatingPoint,
+		DateTime,
+		DateOnly,
+		ShortText,
+		LongText,
+		Choice,
+		MultipleChoice,
+		User,
+		UserMulti,
+		Computed,
+		Recurrence,
+		RecurrenceData,
+		RichText,
+		Size,
+		HyperLink,
+		Lookup,
+		LookUpMulti,
+		Number,
+		Currency,
+		Counter,
+		Guid,
+		Note,
+		Text,
+		File,
+		ModStat,
+		OutcomeChoice,
+		PageSeparator,
+		UserOrMultiUser,
+		Undefined
+	}
+
+	/// <summary>
+	/// What changed in a property when it raises Modified.
+	/// </summary>
+	public enum InfoItemPropertyModificationType
+	{
+		Other,
+		ListValues
+	}
+}
