@@ -69,7 +69,7 @@ namespace Microsoft.SharePoint.Client
             ParentWeb = web;
             Title = title;
             BaseTemplate = template;
-            BaseType = template == 101 || template == 109 || template == 115 || template == 119 || template == 700 || template == 851 ? BaseType.DocumentLibrary
+            BaseType = template == 101 || template == 109 || template == 115 || template == 119 || template == 700 || template == 850 || template == 851 ? BaseType.DocumentLibrary
                 : template == 108 ? BaseType.DiscussionBoard : template == 102 ? BaseType.Survey : template == 1100 ? BaseType.Issue : BaseType.GenericList;
             Id = Guid.NewGuid();
             Created = DateTime.UtcNow;
@@ -347,6 +347,11 @@ namespace Microsoft.SharePoint.Client
 
         public void ParseAndSetFieldValue(string fieldName, string value) { this[fieldName] = value; }
 
+        public IList<ListItemFormUpdateValue> ValidateUpdateListItem(IList<ListItemFormUpdateValue> formValues, bool bNewDocumentUpdate, string checkInComment, bool enableSharingForWebLinks, bool datesInUtc)
+        {
+            return ValidateUpdateListItem(formValues, bNewDocumentUpdate, checkInComment);
+        }
+
         public IList<ListItemFormUpdateValue> ValidateUpdateListItem(IList<ListItemFormUpdateValue> formValues, bool bNewDocumentUpdate, string checkInComment)
         {
             foreach (var value in formValues) this[value.FieldName] = value.FieldValue;
@@ -565,6 +570,15 @@ namespace Microsoft.SharePoint.Client
 
         public File Add(string url, byte[] content, bool overwrite) { return Add(new FileCreationInformation { Url = url, Content = content, Overwrite = overwrite }); }
 
+        /// <summary>Adds an empty page (standard, wiki or modern) at the server-relative URL.</summary>
+        public File AddTemplateFile(string urlOfFile, TemplateFileType templateFileType)
+        {
+            var leaf = urlOfFile.Substring(urlOfFile.LastIndexOf('/') + 1);
+            var file = Add(new FileCreationInformation { Url = leaf, Content = new byte[0], Overwrite = false });
+            file.ListItemAllFields["ClientSideApplicationId"] = templateFileType == TemplateFileType.ClientSidePage ? "b6917cb1-93a0-4b97-a84d-7cf49975d4ec" : null;
+            return file;
+        }
+
         public File GetByUrl(string url) { return Items.FirstOrDefault(f => string.Equals(f.Name, url, StringComparison.OrdinalIgnoreCase) || string.Equals(f.ServerRelativeUrl, url, StringComparison.OrdinalIgnoreCase)); }
     }
 
@@ -703,6 +717,44 @@ namespace Microsoft.SharePoint.Client
             var slash = strNewUrl.LastIndexOf('/');
             var folder = _web.GetFolderByServerRelativeUrl(strNewUrl.Substring(0, slash));
             folder.Files.Add(new FileCreationInformation { Url = strNewUrl.Substring(slash + 1), Content = _content, Overwrite = bOverWrite });
+        }
+
+        private readonly Dictionary<Guid, MemoryStream> _uploads = new Dictionary<Guid, MemoryStream>();
+
+        /// <summary>Starts a chunked upload; the file's content is replaced when FinishUpload is called.</summary>
+        public ClientResult<long> StartUpload(Guid uploadId, Stream stream)
+        {
+            EnsureExists();
+            var buffer = new MemoryStream();
+            stream.CopyTo(buffer);
+            _uploads[uploadId] = buffer;
+            return new ClientResult<long>(buffer.Length);
+        }
+
+        public ClientResult<long> ContinueUpload(Guid uploadId, long fileOffset, Stream stream)
+        {
+            var buffer = UploadAt(uploadId, fileOffset);
+            stream.CopyTo(buffer);
+            return new ClientResult<long>(buffer.Length);
+        }
+
+        public File FinishUpload(Guid uploadId, long fileOffset, Stream stream)
+        {
+            var buffer = UploadAt(uploadId, fileOffset);
+            stream.CopyTo(buffer);
+            _uploads.Remove(uploadId);
+            SetContent(buffer.ToArray());
+            return this;
+        }
+
+        public void CancelUpload(Guid uploadId) { _uploads.Remove(uploadId); }
+
+        private MemoryStream UploadAt(Guid uploadId, long fileOffset)
+        {
+            MemoryStream buffer;
+            if (!_uploads.TryGetValue(uploadId, out buffer)) throw new ServerException("The upload session was not found.", "Microsoft.SharePoint.SPException");
+            if (buffer.Length != fileOffset) throw new ServerException("The offset does not match the bytes uploaded so far.", "Microsoft.SharePoint.SPException");
+            return buffer;
         }
 
         public static void SaveBinaryDirect(ClientContext context, string serverRelativeUrl, Stream stream, bool overwriteIfExists)
