@@ -7,7 +7,6 @@ using System.Web;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 
-using Utilities = TalnelioMigratorUtils.Utilities;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.Utils;
 using Talnelio.Common.SPS2003Handler.Exceptions;

@@ -47,7 +47,7 @@ using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Talnelio.SP2013Online.Utils;
 using CalneNia;
 using OfficeDevPnP.Core.Entities;
-using Utils = Talnelio.SP2013Online.Utils.Utils;
+using Utils = Talnelio.Common.Utils;
 using ListItem = Microsoft.SharePoint.Client.ListItem;
 using ListItemCollection = Talnelio.Common.SPS2003Handler.ListItemCollection;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
