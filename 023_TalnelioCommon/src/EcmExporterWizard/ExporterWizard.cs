@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Talnelio.Common.SerializerHelper;
 using System.Xml.Serialization;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Mapping;
@@ -9,7 +8,8 @@ using Microsoft.Win32;
 using Talnelio.Common.Windows.Wizard;
 using Talnelio.Common.Windows;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Talnelio.Common.IoC;
 using Talnelio.Common.Security.EntityMappings;
 using Talnelio.Common.Security.GroupMappings;

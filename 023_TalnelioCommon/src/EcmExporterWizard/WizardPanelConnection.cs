@@ -59,13 +59,13 @@ namespace Talnelio.Common.EcmExporterWizard
 			}
 
 			if(requires_remoteAccess)
-				txtConnection.Text=Talnelio.Common.EcmExporter.Options.avd.ServerAddress;
+				txtConnection.Text=Talnelio.Common.EcmExporter.Options.Default.ServerAddress;
 			else
 				txtConnection.Text=String.Empty;					
 
 			if(requires_authentication)
 			{
-				txtUser.Text=Talnelio.Common.EcmExporter.Options.avd.UserName;
+				txtUser.Text=Talnelio.Common.EcmExporter.Options.Default.UserName;
 				if(txtUser.Text!=null && txtUser.Text.Trim().Length>0)
 				{
 					// Checking Basic raises OnIntegratedChanged, which enables the user and
@@ -82,13 +82,13 @@ namespace Talnelio.Common.EcmExporterWizard
 				txtPassword.Visible=false;
 			}			
             
-			cbRememberPassword.Checked=Talnelio.Common.EcmExporter.Options.avd.RememberPassword;
+			cbRememberPassword.Checked=Talnelio.Common.EcmExporter.Options.Default.RememberPassword;
 
 			if(cbRememberPassword.Checked)
 			{
 				// The saved password is stored encrypted and is decrypted only when the user chose
 				// to remember it. Otherwise the box keeps whatever text it already has.
-				txtPassword.Text=Utils.DecryptString(Talnelio.Common.EcmExporter.Options.avd.Password);
+				txtPassword.Text=Utils.DecryptString(Talnelio.Common.EcmExporter.Options.Default.Password);
 			}
 		}
 

@@ -6,7 +6,6 @@ namespace Talnelio.Common.EcmExporterWizard
     using System.Drawing;
     using System.Windows.Forms;
     using Talnelio.Common.EcmExporter;
-    using Talnelio.Common.EcmExporter.TypeDefinitions;
     using Talnelio.Common.Windows.Wizard;
 
     /// <summary>

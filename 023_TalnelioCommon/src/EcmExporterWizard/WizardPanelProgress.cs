@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using HtmlAgilityPack;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmExporter.Wizard;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Windows.Wizard;
 

@@ -13,8 +13,6 @@ using Talnelio.Common.EcmExporter.Mapping;
 using Talnelio.Common.Security.EntityMappings;
 using Talnelio.Common.Security.GroupMappings;
 using Talnelio.Common.ServiceClientManager;
-using Talnelio.Common.Utils;
-using Talnelio.Common.Windows.Controls;
 using Talnelio.Common.Windows.Wizard;
 using Talnelio.Common.EcmExporter.MessageBoxes;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
@@ -28,7 +26,6 @@ using ServiceSecurityEntity = Talnelio.O365ActiveDirectory.ServiceAndDataContrac
 using System.Drawing;
 using Talnelio.Common.Threading;
 using Role = Talnelio.Common.EcmExporter.Role;
-using Talnelio.Common.Exceptions;
 
 namespace Talnelio.Common.EcmExporterWizard
 {

@@ -17,15 +17,12 @@ using Talnelio.Common;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Mapping;
 using Talnelio.Common.EcmExporterWizard;
-using Talnelio.Common.EcmExporterWizard.Properties;
-using Talnelio.Common.Licensing.Fingerprint;
 using Talnelio.Common.ServiceClientManager;
-using Talnelio.Common.Sp2007App;
 using Talnelio.Common.Threading;
 using Talnelio.Common.Windows;
 using Talnelio.Common.Windows.Wizard;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
-using Log = Talnelio.Common.EcmExporter.Log;
+using Log = Talnelio.Common.Log;
 
 namespace Talnelio.Common.EcmExporterWizard
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.MessageBoxes;
-using Talnelio.Common.EcmExporter.Options;
 using Talnelio.Common.Windows.Wizard;
 
 namespace Talnelio.Common.EcmExporterWizard

@@ -6,7 +6,6 @@ namespace Talnelio.Common.EcmExporterWizard
     using Talnelio.Common.EcmExporter;
     using Talnelio.Common.EcmExporter.MessageBoxes;
     using Talnelio.Common.Windows.Wizard;
-    using Talnelio.Common.EcmExporter.Resources;
 
     public class WizardStepRunningApps : WizardStep
     {

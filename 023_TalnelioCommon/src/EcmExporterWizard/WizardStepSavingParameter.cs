@@ -9,11 +9,8 @@ using System.Xml;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.MessageBoxes;
 using Talnelio.Common.EcmExporter.Mapping;
-using Talnelio.Common.EcmExporter.Options;
-using Talnelio.Common.EcmExporter.Windows.SaveOptions;
 using Talnelio.Common.Windows.Wizard;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
-using Talnelio.Common.EcmExporter.Model;
 
 namespace Talnelio.Common.EcmExporterWizard {
     /// <inheritdoc />
