@@ -7,7 +7,7 @@ namespace Talnelio.Common
     /// A clock finer than DateTime.Now: the time the process first asked, plus a stopwatch since
     /// then.
     /// </summary>
-    internal static class HighResClock
+    public static class HighResClock
     {
         private static readonly DateTime startTime = DateTime.Now;
         private static readonly Stopwatch stopwatch = Stopwatch.StartNew();

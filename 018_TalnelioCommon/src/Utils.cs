@@ -846,6 +846,22 @@ namespace Talnelio.Common
         }
 
         /// <summary>
+        /// Whether the string could be a GUID or a piece of one: hex digits and dashes, at most
+        /// the 36 characters of a whole GUID.
+        /// </summary>
+        public static bool IsGuidOrPartOfGuid(string candidate)
+        {
+            if (string.IsNullOrEmpty(candidate) || candidate.Length > 36)
+                return false;
+            foreach (char c in candidate)
+            {
+                if (c != '-' && !Uri.IsHexDigit(c))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Determines whether word is installed or not.
         /// </summary>
         public static bool IsWordInstalled()

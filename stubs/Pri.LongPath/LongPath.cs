@@ -11,6 +11,7 @@ namespace Pri.LongPath
         public static FileStream Open(string path, FileMode mode) { return System.IO.File.Open(path, mode); }
         public static FileStream Create(string path) { return System.IO.File.Create(path); }
         public static bool Exists(string path) { return System.IO.File.Exists(path); }
+        public static StreamWriter CreateText(string path) { return System.IO.File.CreateText(path); }
     }
 
     public static class Directory

@@ -92,6 +92,14 @@ namespace Talnelio.Common.Windows.PropertyGrid
             get { return this.properties; }
         }
 
+        /// <summary>
+        /// Removes every property from the bag.
+        /// </summary>
+        public void Clear()
+        {
+            this.properties.Clear();
+        }
+
         public event EventHandler<PropertySpecEventArgs> GetValue;
 
         public event EventHandler<PropertySpecEventArgs> SetValue;

@@ -47,7 +47,12 @@ namespace Talnelio.Common.Windows.PropertyGrid
             /// <summary>
             /// The property needs to specify a user editor class
             /// </summary>
-            User
+            User,
+
+            /// <summary>
+            /// One user or several, with the user editor
+            /// </summary>
+            UserOrMultiUser
         }
     }
 }
