@@ -10,14 +10,16 @@ using Newtonsoft.Json.Linq;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Talnelio.O365ActiveDirectory.WindowServiceHost;
 using Xunit;
+using SP = Microsoft.SharePoint.Client;
 
 namespace Deployer.Tests
 {
     /// <summary>
     /// Runs the O365 Active Directory service (070's O365ADService, which hosts 071 on 069's
     /// contract and keeps 068's SQLite database) in its own application domain under the host's
-    /// exe.config, with Microsoft Graph and the sign-in played by the Graph stand-in on localhost.
-    /// The host's config is copied with the Graph address and the endpoint moved to free ports.
+    /// exe.config, with Microsoft Graph and the sign-in played by the Graph stand-in on localhost
+    /// and one site in the SharePoint Online stand-in. The host's config is copied with the Graph
+    /// address and the endpoint moved to free ports.
     /// </summary>
     public sealed class O365ActiveDirectoryFixture : IDisposable
     {
@@ -62,13 +64,14 @@ namespace Deployer.Tests
 
             if (File.Exists(SignIn.CacheFilePath))
                 _savedTokenCache = File.ReadAllBytes(SignIn.CacheFilePath);
-            string token = SignIn.WriteTokenCache(clientId, TenantId, (string)directory["signedInUser"], TimeSpan.FromHours(1));
+            string token = SignIn.WriteTokenCache(clientId, TenantId, (string)directory["signedInUser"], TimeSpan.FromHours(1), "https://contoso.sharepoint.com");
             _graph = new GraphStandInServer(graphPrefix, directoryFile, token);
             _graph.Start();
 
             _domain = AppDomain.CreateDomain("O365ADService", null, new AppDomainSetup { ApplicationBase = _bin, ConfigurationFile = configFile });
             _host = (HostRunner)_domain.CreateInstanceAndUnwrap(typeof(HostRunner).Assembly.FullName, typeof(HostRunner).FullName);
             _host.Start();
+            _host.CreateSite(SiteUrl);
 
             // The first synchronisation runs in the background once the host is open: it is over
             // when the users (read after the groups) are in.
@@ -137,6 +140,19 @@ namespace Deployer.Tests
         {
             _service.Stop();
         }
+
+        /// <summary>
+        /// A site in this domain's SharePoint Online stand-in, with a library holding one folder
+        /// and a choice column, and a site group.
+        /// </summary>
+        public void CreateSite(string url)
+        {
+            SP.Web web = SP.StandInTenant.CreateSiteCollection(url, "HR").RootWeb;
+            SP.List contracts = web.Lists.Add(new SP.ListCreationInformation { Title = "Contracts", TemplateType = 101 });
+            contracts.RootFolder.Folders.Add("2024");
+            contracts.Fields.AddFieldAsXml("<Field Type=\"Choice\" Name=\"Region\" DisplayName=\"Region\"><CHOICES><CHOICE>North</CHOICE><CHOICE>South</CHOICE></CHOICES></Field>", true, SP.AddFieldOptions.DefaultValue);
+            web.SiteGroups.Add(new SP.GroupCreationInformation { Title = "HR Members" });
+        }
     }
 
     public class O365ActiveDirectoryTests : IClassFixture<O365ActiveDirectoryFixture>
@@ -198,6 +214,25 @@ namespace Deployer.Tests
             Assert.Contains(recent, e => e.DisplayName == "Adele Vance" && e.IsAdded && !e.IsDeleted);
 
             Assert.Empty(_fixture.Call(s => s.GetDeltaEntities(O365ActiveDirectoryFixture.SiteUrl, DateTime.UtcNow.AddHours(1))));
+        }
+
+        [Fact]
+        public void SiteListsFoldersColumnsAndGroupsAreRead()
+        {
+            SpSite site = _fixture.Call(s => s.GetSite(O365ActiveDirectoryFixture.SiteUrl));
+            Assert.Equal("HR", site.Name);
+
+            SpList contracts = _fixture.Call(s => s.GetChilds(site)).OfType<SpList>().Single(l => l.Name == "Contracts");
+            Assert.Equal(SpListType.DocumentLibrary, contracts.ItemType);
+            SpItem folder = _fixture.Call(s => s.GetChilds(contracts)).Single(f => f.Name == "2024");
+            Assert.IsType<SpFolder>(folder);
+
+            SpProperty region = _fixture.Call(s => s.GetItemProperties(folder)).Single(p => p.Name == "Region");
+            Assert.Equal(SpPropertyType.Choice, region.PropertyType);
+            Assert.Equal(new[] { "North", "South" }, region.Choices);
+
+            Assert.Contains(_fixture.Call(s => s.GetSiteGroups(O365ActiveDirectoryFixture.SiteUrl)), g => g.DisplayName == "HR Members" && g.IsGroup);
+            Assert.Null(_fixture.Call(s => s.GetSite("https://contoso.sharepoint.com/sites/none")));
         }
     }
 }
