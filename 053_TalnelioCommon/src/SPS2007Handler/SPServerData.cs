@@ -17,6 +17,11 @@ namespace Talnelio.Common.SPS2007Handler
         [DataMember]
         public virtual string Name { get; set; }
         [DataMember]
+        public virtual string DisplayName { get; set; }
+
+        [DataMember]
+        public virtual System.Guid Id { get; set; }
+        [DataMember]
         public virtual string Role { get; set; }
         [DataMember]
         public virtual string Version { get; set; }
