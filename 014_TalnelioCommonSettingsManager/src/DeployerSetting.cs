@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 using Talnelio.Common;
 using Talnelio.Common.Branding;
-using Talnelio.Common.LocalLoggingManager;
 using Talnelio.Common.MessageBoxes;
 
 namespace Talnelio.Common.SettingsManager
