@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
@@ -20,6 +19,8 @@ namespace Deployer.Tests
     public class LicensingServiceHostFixture : IDisposable
     {
         public static readonly string Bin = Path.GetDirectoryName(typeof(LicensingServiceHostFixture).Assembly.Location);
+        public static readonly string ClientConfig = Path.Combine(Bin, "LicensingService.config");
+        public static readonly string HostConfig = Path.Combine(Bin, "LicensingServiceHost.exe.config");
         private readonly Process _host;
 
         public LicensingServiceHostFixture()
@@ -29,20 +30,22 @@ namespace Deployer.Tests
                 UseShellExecute = false,
                 WorkingDirectory = Bin
             });
+            // Ready once both endpoints answer a call.
             var until = DateTime.Now.AddSeconds(60);
             while (DateTime.Now < until && !_host.HasExited)
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", 8761))
-                        return;
+                    Channel<ILicenseManager>(HostConfig).GetLicense();
+                    Channel<ILicensingService>(ClientConfig).GetLicenseDetails(new GetLicenseDetailsRequest());
+                    return;
                 }
-                catch (SocketException)
+                catch (Exception)
                 {
                     Thread.Sleep(500);
                 }
             }
-            throw new InvalidOperationException("The licensing service host did not start listening on 127.0.0.1:8761.");
+            throw new InvalidOperationException("The licensing service host did not answer on 127.0.0.1:8760 and 8761.");
         }
 
         /// <summary>
@@ -68,8 +71,8 @@ namespace Deployer.Tests
 
     public class LicensingTests : IClassFixture<LicensingServiceHostFixture>
     {
-        private static readonly string ClientConfig = Path.Combine(LicensingServiceHostFixture.Bin, "LicensingService.config");
-        private static readonly string HostConfig = Path.Combine(LicensingServiceHostFixture.Bin, "LicensingServiceHost.exe.config");
+        private static readonly string ClientConfig = LicensingServiceHostFixture.ClientConfig;
+        private static readonly string HostConfig = LicensingServiceHostFixture.HostConfig;
 
         [Fact]
         public void HostAnswersTheLicenceDetailsCallWithNoLicence()
