@@ -9,7 +9,7 @@ namespace Talnelio.Common.SPS2007Handler
     /// <summary>
     /// Constants
     /// </summary>
-    public static class Constants
+    public static partial class Constants
     {
         /// <summary>
         /// The property bag key for the Talnelio specific properties

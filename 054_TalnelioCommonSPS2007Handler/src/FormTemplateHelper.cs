@@ -12,8 +12,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Publishing.WebControls;
 
 using HtmlAgilityPack;
 using Microsoft.Office.InfoPath.Server.Administration;

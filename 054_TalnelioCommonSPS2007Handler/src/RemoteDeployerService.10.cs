@@ -13,21 +13,16 @@ using System.Web;
 using Talnelio.Common.SPS2003Handler;
 using SPRecyleID = System.String;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.SharePoint.Publishing.Fields;
 using System.Web.UI;
 using SPWeb= Microsoft.SharePoint.SPWeb;
 using HtmlAgilityPack;
 using Microsoft.SharePoint.Administration;
 using Talnelio.Common.ServiceClientManager;
-using Talnelio.Common.LinkResolver.SDC;
 using Microsoft.SharePoint.Workflow;
-using Talnelio.Common.Net3.InforpathSourceManager;
 using System.Web.ApplicationServices;
-using CalneNia.SP2010.WebPart;
 using System.Xml.Serialization;
 using System.Net.Mail;
 using System.Net.Mime;
-using Microsoft.Office.InfoPath.Server;
 
 namespace Talnelio.Common.SPS2007Handler
 {

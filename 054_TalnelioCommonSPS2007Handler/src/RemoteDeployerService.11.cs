@@ -1,6 +1,5 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Navigation;
-using Microsoft.SharePoint.Publishing.Navigation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +9,6 @@ using System.Text;
 using System.Web;
 using System.Xml;
 using Talnelio.Common;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
 using Talnelio.Common.SPS2007Handler.Navigation;
 
 namespace Talnelio.Common.SPS2007Handler
@@ -165,7 +163,7 @@ namespace Talnelio.Common.SPS2007Handler
                     foreach (SPWebTemplate webTemplate in site.GetWebTemplates(lcid))
                     {
                         RSTemplate template = new RSTemplate();
-                        template.ID = webTemplate.Id;
+                        template.Id = webTemplate.Id;
                         template.Title = webTemplate.Title;
                         template.Name = webTemplate.Name;
                         template.IsCustom = webTemplate.IsCustomTemplate;
@@ -254,27 +252,27 @@ namespace Talnelio.Common.SPS2007Handler
                 if (readNavigation == true)
                 {
                     sWebMetadata.QuickLaunch = iNavMig.ReadQuickLaunch(web);
-                    LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb[{0}], Quicklaunch is =>{1}", web.Title, sWebMetadata.QuickLaunch);
+                    LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb[{0}], Quicklaunch is =>{1}", web.Title, sWebMetadata.QuickLaunch);
 
                     var parentNav = web.Navigation.TopNavigationBar;
                     if (parentNav != null)
                     {
                         sWebMetadata.TopNavigationBar = iNavMig.ReadTopNavigationBar(parentNav);
-                        LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb[{0}], TopLinks is =>{1}", web.Title, sWebMetadata.TopNavigationBar);
+                        LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb[{0}], TopLinks is =>{1}", web.Title, sWebMetadata.TopNavigationBar);
                     }
                     else
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb[{0}], TopLinks is null.", web.Title);
+                        LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb[{0}], TopLinks is null.", web.Title);
                     }
 
 
-                    LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb[{0}], GetExcludedGlobalNavURLsWithGuid started.", web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb[{0}], GetExcludedGlobalNavURLsWithGuid started.", web.Title);
                     sWebMetadata.ExcludedUrlsWithGuid = iNavMig.GetExcludedGlobalNavURLsWithGuid(web);
-                    LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb, GetExcludedGlobalNavURLsWithGuid ended.");
+                    LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb, GetExcludedGlobalNavURLsWithGuid ended.");
 
-                    LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb[{0}], GetExcludedCurrentNavURLsWithGuid started.", web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb[{0}], GetExcludedCurrentNavURLsWithGuid started.", web.Title);
                     sWebMetadata.ExcludedCurrentNavUrlsWithGuid = iNavMig.GetExcludedCurrentNavURLsWithGuid(web);
-                    LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb, GetExcludedCurrentNavURLsWithGuid ended.");
+                    LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb, GetExcludedCurrentNavURLsWithGuid ended.");
                 }
 
                 // Navigation flags and publishing-feature checks are optional. A failure here is
@@ -319,14 +317,14 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb, Calling MetadataSerializer ended with error: {0}", ex);
+                    LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb, Calling MetadataSerializer ended with error: {0}", ex);
                 }
                 return (uint)0;
                 #endregion
             }
             catch (Exception ex)
             {
-                LogHelper.LogLevelMessage(LogLevel.Trace, "SiteData_GetWeb(siteUrl:{0}) -> Error:{1}", siteUrl, ex);
+                LogHelper.LogLevelMessage(LogLevel.High, "SiteData_GetWeb(siteUrl:{0}) -> Error:{1}", siteUrl, ex);
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
             }
             finally

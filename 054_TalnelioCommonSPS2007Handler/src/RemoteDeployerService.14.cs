@@ -87,7 +87,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strRoleName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strRoleName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -118,7 +118,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strRoleName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strRoleName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -161,7 +161,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strGroupName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strGroupName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -177,7 +177,7 @@ namespace Talnelio.Common.SPS2007Handler
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         public string GetUserCollectionFromGroup(string siteUrl, string strGroupName)
         {
-            LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_GETTING_USERS_FROM_GROUEP, new object[] { strGroupName });
+            LogHelper.LogMessage(Constants.Sps2.CNT_GETTING_USERS_FROM_GROUEP, new object[] { strGroupName });
 
             SPWeb spWeb = null;
             try
@@ -229,7 +229,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                         // The count is read again from the group after writing, so it can differ
                         // from the users written if membership changes in between.
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, Talnelio.Common.Constants.Sps2.CNT_FOUND_X_USERS_FROM_GROUEP, new object[] { spWeb.SiteGroups[strGroupName].Users.Count, strGroupName });
+                        LogHelper.LogLevelMessage(LogLevel.High, Constants.Sps2.CNT_FOUND_X_USERS_FROM_GROUEP, new object[] { spWeb.SiteGroups[strGroupName].Users.Count, strGroupName });
 
                         return xmlString.ToString();
                     }
@@ -237,7 +237,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strGroupName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, strGroupName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -267,7 +267,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -294,7 +294,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -323,7 +323,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_DEPLOYER_ERROR_MESSAGE, new object[] { siteUrl, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -364,7 +364,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_ADDING_USER_COLLECTION_TO_ROLE_FAILED, new object[] { roleName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_ADDING_USER_COLLECTION_TO_ROLE_FAILED, new object[] { roleName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
         }
@@ -391,7 +391,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_REMOVING_USER_COLLECTION_FROM_ROLE_FAILED, new object[] { roleName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_REMOVING_USER_COLLECTION_FROM_ROLE_FAILED, new object[] { roleName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -417,7 +417,7 @@ namespace Talnelio.Common.SPS2007Handler
                 // through the same log-and-fault path as any other error.
                 if (spGroup == null)
                 {
-                    throw new NullReferenceException(string.Format(Talnelio.Common.Constants.Sps2.CNT_GROUP_OBJECT_NOT_FOUND, groupName));
+                    throw new NullReferenceException(string.Format(Constants.Sps2.CNT_GROUP_OBJECT_NOT_FOUND, groupName));
                 }
                 else
                 {
@@ -429,7 +429,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_ADDING_GROUP_TO_ROLE_FAILED, new object[] { groupName, roleName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_ADDING_GROUP_TO_ROLE_FAILED, new object[] { groupName, roleName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -449,7 +449,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 if (spGroup == null)
                 {
-                    throw new NullReferenceException(string.Format(Talnelio.Common.Constants.Sps2.CNT_GROUP_OBJECT_NOT_FOUND, groupName));
+                    throw new NullReferenceException(string.Format(Constants.Sps2.CNT_GROUP_OBJECT_NOT_FOUND, groupName));
                 }
                 else
                 {
@@ -459,7 +459,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_REMOVING_GROUP_FROM_ROLE_FAILED, new object[] { groupName, roleName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_REMOVING_GROUP_FROM_ROLE_FAILED, new object[] { groupName, roleName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -475,7 +475,7 @@ namespace Talnelio.Common.SPS2007Handler
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         public void AddUserCollectionToGroup(string siteUrl, string groupName, string usersInfoXml)
         {
-            LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_ADDING_USERS_TO_GROUEP, new object[] { groupName, siteUrl });
+            LogHelper.LogMessage(Constants.Sps2.CNT_ADDING_USERS_TO_GROUEP, new object[] { groupName, siteUrl });
             SPWeb spWeb = null;
             try
             {
@@ -497,7 +497,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // mail and description stay as supplied.
                     loginName = SharePointHelper.ResolveMappedUrl(loginName);
 
-                    LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_ADDING_USER_TO_GROUPE, new object[] { displayName, loginName, mail, groupName });
+                    LogHelper.LogMessage(Constants.Sps2.CNT_ADDING_USER_TO_GROUPE, new object[] { displayName, loginName, mail, groupName });
 
                     // Each user is attempted on its own. One failure is logged and the loop
                     // continues, so a partial batch is possible and no fault reaches the caller
@@ -508,7 +508,7 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                     catch (Exception x)
                     {
-                        LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_ADDING_USERS_TO_GROUEP_FAILED,
+                        LogHelper.LogMessage(Constants.Sps2.CNT_ADDING_USERS_TO_GROUEP_FAILED,
                                               new object[] { displayName,
                                               groupName,
                                               x });
@@ -518,11 +518,11 @@ namespace Talnelio.Common.SPS2007Handler
                 // The web is updated once, after all users are processed, rather than once per
                 // user.
                 spWeb.Update();
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_GROUEP_X_HAS_Y_USERS, new object[] { groupName, spWeb.SiteGroups[groupName].Users.Count });
+                LogHelper.LogMessage(Constants.Sps2.CNT_GROUEP_X_HAS_Y_USERS, new object[] { groupName, spWeb.SiteGroups[groupName].Users.Count });
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_ADDING_USER_COLLECTION_TO_GROUP_FAILED, new object[] { groupName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_ADDING_USER_COLLECTION_TO_GROUP_FAILED, new object[] { groupName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -540,7 +540,7 @@ namespace Talnelio.Common.SPS2007Handler
                 spWeb = SharePointHelper.OpenWeb(siteUrl);
                 // Counts logged before and after let the log show how many removals took effect.
                 // An unknown group throws here before any parsing.
-                LogHelper.LogLevelMessage(LogLevel.Verbose, Talnelio.Common.Constants.Sps2.CNT_GROUP_X_HAS_Y_USERS, new object[] { groupName, spWeb.SiteGroups[groupName].Users.Count });
+                LogHelper.LogLevelMessage(LogLevel.High, Constants.Sps2.CNT_GROUP_X_HAS_Y_USERS, new object[] { groupName, spWeb.SiteGroups[groupName].Users.Count });
 
                 XmlDocument userCollection = new XmlDocument();
                 userCollection.XmlResolver = null;
@@ -557,18 +557,18 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                     catch (Exception x)
                     {
-                        LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOVING_USERS_FROM_GROUEP_FAILED,
+                        LogHelper.LogMessage(Constants.Sps2.CNT_REMOVING_USERS_FROM_GROUEP_FAILED,
                                               new object[] { loginName,
                                               groupName,
                                               x });
                     }
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, Talnelio.Common.Constants.Sps2.CNT_GROUP_USERS_COUNT, new object[] { spWeb.SiteGroups[groupName].Users.Count });
+                LogHelper.LogLevelMessage(LogLevel.High, Constants.Sps2.CNT_GROUP_USERS_COUNT, new object[] { spWeb.SiteGroups[groupName].Users.Count });
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOVING_USER_COLLECTION_FROM_GROUP_FAILED, new object[] { groupName, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOVING_USER_COLLECTION_FROM_GROUP_FAILED, new object[] { groupName, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
             finally
@@ -605,7 +605,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch (Exception x)
             {
-                LogHelper.LogMessage(Talnelio.Common.Constants.Sps2.CNT_REMOTE_BREAKING_PERMISSIONS_INHERITANCE_FAILED, new object[] { siteUrl, x });
+                LogHelper.LogMessage(Constants.Sps2.CNT_REMOTE_BREAKING_PERMISSIONS_INHERITANCE_FAILED, new object[] { siteUrl, x });
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(x), x.Message);
             }
         }

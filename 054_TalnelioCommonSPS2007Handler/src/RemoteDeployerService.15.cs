@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Microsoft.Office.InfoPath.Server;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
@@ -16,7 +15,6 @@ using System.Runtime.InteropServices;
 using Microsoft.SharePoint.Utilities;
 using System.Reflection;
 using System.Web.UI.WebControls.WebParts;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using System.ServiceModel;
 using Talnelio.Common;
 using System.Runtime.Remoting;
@@ -26,7 +24,6 @@ using System.Web;
 using System.ServiceModel.Dispatcher;
 using System.DirectoryServices.ActiveDirectory;
 using System.ServiceModel.Description;
-using Talnelio.Common.SPS2007RH.SDC;
 
 namespace Talnelio.Common.SPS2007Handler
 {

@@ -1,6 +1,6 @@
 namespace Talnelio.Common.SPS2007Handler
 {
-	public partial class RemoteDeployerService : IRemoteDeployer, Talnelio.Common.LinkResolver.SDC.IRedirectorServiceProxy, System.IDisposable
+	public partial class RemoteDeployerService : IRemoteDeployer, Talnelio.Common.IRedirectorServiceProxy, System.IDisposable
 	{
 		/// <summary>
 		/// Returns a two-slot array: [0] holds the page layout property and [1] the page
@@ -510,7 +510,7 @@ namespace Talnelio.Common.SPS2007Handler
 							// set back even when the caller lacks approve rights. A failed restore
 							// is only logged, so the deploy still succeeds.
 							oldItem = global::SharePointHelper.GetListItemElevated(oldList, oldItem.ID);
-							SetItemModeration(oldItem, (oldModerationStatus == Microsoft.SharePoint.SPModerationStatusType.Approved), oldModerationStatus, oldModerationComment, publishingStartDate, publishingContact);
+							SetItemModeration(oldItem, (oldModerationStatus == Microsoft.SharePoint.SPModerationStatusType.Approved), (TSPModerationStatusType)oldModerationStatus, oldModerationComment, publishingStartDate, publishingContact);
 							// The file is reopened so that the check-in in the finally block sees
 							// the restored state.
 							file = web.GetFile(pageUrl);

@@ -431,7 +431,7 @@ namespace Talnelio.Common.SPS2007Handler
                             // file is fetched again afterwards so the check-in in finally acts on
                             // its current state.
                             listItem = SharePointHelper.GetListItemElevated(list, listItem.ID);
-                            SetItemModeration(listItem, newModerationStatus == SPModerationStatusType.Approved, newModerationStatus, newModerationComment, creationDate, createUser);
+                            SetItemModeration(listItem, newModerationStatus == SPModerationStatusType.Approved, (TSPModerationStatusType)newModerationStatus, newModerationComment, creationDate, createUser);
                             file = w.GetFile(pageUrl);
                         }
                         catch (Exception ex)

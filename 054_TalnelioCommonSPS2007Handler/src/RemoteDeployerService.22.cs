@@ -334,11 +334,11 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     DataUtils.GetIOC<IUtilities>().UpdateNavigationFlags(siteUrl, includeSubSiteNavigation, includePageNavigation, false);
 
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch1, web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch1, web.Title);
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch2, ex);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch2, ex);
                 }
 
                 var mig = DataUtils.GetIOC<Navigation.INavigationMigrator>();
@@ -350,10 +350,10 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     mig.ExcludeHiddenCurrentNavigationNode(web, excludedCurrentNavUrlsWithGuid);
 
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch3);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch3);
                 }
                 else
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch9, web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch9, web.Title);
 
                 // Commits the changes to the web before the SharePoint 2013 order pass, which
                 // reopens the site by URL.
@@ -381,11 +381,11 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 if (!string.IsNullOrEmpty(siteUrl))
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch7, siteUrl, ex);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch7, siteUrl, ex);
                 }
                 else
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch8, ex);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch8, ex);
                 }
 
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
@@ -421,7 +421,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 web = SharePointHelper.OpenWeb(siteUrl);
                 LogHelper.LogMessage(Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar, web.Title );
-                LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar1, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar1, web.Title);
 
                 try
                 {
@@ -429,11 +429,11 @@ namespace Talnelio.Common.SPS2007Handler
                     // update, which passes false.
                     DataUtils.GetIOC<IUtilities>().UpdateNavigationFlags(siteUrl, includeSubSiteNavigation, includePageNavigation, true);
                     
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar2, web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar2, web.Title);
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch2, ex);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteQuickLaunch2, ex);
                 }
 
                 var mig = DataUtils.GetIOC<Navigation.INavigationMigrator>();
@@ -450,14 +450,14 @@ namespace Talnelio.Common.SPS2007Handler
                 // already been rebuilt but before it is saved.
                 if (excludedUrlsWithGuid.Count > 0)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar3, web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar3, web.Title);
 
                     mig.ExcludeHiddenGlobalNavigationNode(web, excludedUrlsWithGuid);
 
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar7);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar7);
                 }
                 else
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar4, web.Title);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar4, web.Title);
 
                 web.Update();
 
@@ -469,11 +469,11 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 if (!string.IsNullOrEmpty(siteUrl))
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar8, siteUrl, ex);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar8, siteUrl, ex);
                 }
                 else
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Always, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar9, ex);
+                    LogHelper.LogLevelMessage(LogLevel.Low, Resources.RemoteDeployerServiceUpdateSiteTopNavigationBar9, ex);
                 }
 
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);

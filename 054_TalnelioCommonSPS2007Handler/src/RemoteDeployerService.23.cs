@@ -7,37 +7,15 @@ using System.ServiceModel.Activation;
 using System.Text;
 using System.Web;
 using System.Xml;
-using Microsoft.Office.InfoPath.Server.ServerForm;
 using Newtonsoft.Json;
 using Talnelio.Common;
-using Talnelio.Common.IOContainer;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
-using Talnelio.Common.SPOMigration.ServiceAndDataContract.DataContracts;
-using Talnelio.Common.SPOMigration.ServiceAndDataContract.ServiceContract;
-using Talnelio.Common.SPS2007.MetaData;
-using Talnelio.Common.SPS2007.SDC;
-using Talnelio.Common.SPS2007.SDC.LogData;
-using Talnelio.Common.SPS2007.SDC.ServiceContracts;
 using Talnelio.Common.SPS2007Handler.RssSettings;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract.DataContracts;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract.ServiceContract;
 using Talnelio.Common.SPS2007LinkResolverService;
-using Talnelio.Common.SPS2007LinkResolverService.ServiceAndDataContract;
-using Talnelio.Common.SPS2007LinkResolverService.ServiceAndDataContract.DataContracts;
-using Talnelio.Common.SPS2007LinkResolverService.ServiceAndDataContract.ServiceContract;
-using Talnelio.ServiceClientManager;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Publishing.Fields;
 using System.Linq;
 using Microsoft.SharePoint.Administration;
-using Talnelio.Common.ListReport;
-using Talnelio.Common.SPS2007LinkResolverService.Common;
-using Talnelio.Common.SPOMigration.ServiceAndDataContract.DataContracts.SPWebRelativeUrl;
 using Microsoft.SharePoint.Utilities;
-using Talnelio.Common.SPS2007;
-using Talnelio.Common.License.FullLicense;
-using Talnelio.Common.LinkResolver.SDC;
 
 namespace Talnelio.Common.SPS2007Handler
 {

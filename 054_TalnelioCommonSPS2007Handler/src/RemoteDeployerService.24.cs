@@ -7,8 +7,6 @@ using System.Text;
 using System.Xml;
 using Microsoft.SharePoint;
 using CalneNia;
-using CalneNia.XmlGenerators;
-using Talnelio.Common.SPS2007RH.SDC;
 
 namespace Talnelio.Common.SPS2007Handler
 {

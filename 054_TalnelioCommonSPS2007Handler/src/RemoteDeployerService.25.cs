@@ -268,7 +268,7 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 			string text2;
 			if (RemoteServiceXmlUtils.AssertNotEmpty(query))
 			{
-				text2 = RemoteServiceXmlUtils.qy(query, "Query");
+				text2 = RemoteServiceXmlUtils.GetNamedElementInnerXml(query, "Query");
 				// If the supplied query contains no Query element, the view's query is used
 				// instead.
 				if (!RemoteServiceXmlUtils.AssertNotEmpty(text2) && sPView != null)

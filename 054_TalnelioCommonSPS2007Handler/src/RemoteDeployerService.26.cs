@@ -41,7 +41,7 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     // A view that already carries its own field list is returned as it is, and the
                     // list's fields are not read.
-                    string strViewFields = RemoteServiceXmlUtils.qy(a_strListView, ResourceStrings.wd(7321));
+                    string strViewFields = RemoteServiceXmlUtils.GetNamedElementInnerXml(a_strListView, ResourceStrings.wd(7321));
                     if (RemoteServiceXmlUtils.AssertNotEmpty(strViewFields))
                         return strViewFields;
                     var fields = a_oList.Fields;

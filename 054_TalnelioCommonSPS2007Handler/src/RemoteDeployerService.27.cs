@@ -10,19 +10,13 @@ using Newtonsoft.Json;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.SharePoint.Publishing.Fields;
-using Microsoft.SharePoint.Publishing.Navigation;
 
 using System.Web.ApplicationServices;
 
 using CalneNia;
-using Talnelio.Common.SPS2007RH.SDC;
 using HtmlAgilityPack;
 
-using Microsoft.Office.InfoPath.Server;
-using Microsoft.Office.InfoPath.Server.Administration;
 
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
 using System.ServiceModel;
 
 namespace Talnelio.Common.SPS2007Handler
@@ -33,7 +27,7 @@ namespace Talnelio.Common.SPS2007Handler
 
 		private void ApplyListSettings(SPWeb _srcWeb, SPList _srcList, string _commitList, XmlTextWriter _commitResult)
 		{
-			LogHelper.LogLevelMessage(LogLevel.Info, "Commiting {0} list config", new object[] { _srcList.RootFolder.ServerRelativeUrl });
+			LogHelper.LogLevelMessage(LogLevel.Normal, "Commiting {0} list config", new object[] { _srcList.RootFolder.ServerRelativeUrl });
 			if (!String.IsNullOrEmpty(_commitList))
 			{
 				// The list is fetched again by ID so the changes apply to a fresh copy from this
@@ -69,7 +63,7 @@ namespace Talnelio.Common.SPS2007Handler
 				// attributes are ignored.
 				if (needUpdate)
 					_srcList.Update();
-				LogHelper.LogLevelMessage(LogLevel.Info, "Finished Commiting config", new object[0]);
+				LogHelper.LogLevelMessage(LogLevel.Normal, "Finished Commiting config", new object[0]);
 			}
 		}
 
@@ -190,7 +184,7 @@ namespace Talnelio.Common.SPS2007Handler
 			)
 		{
 			LogHelper.LogLevelMessage(
-				LogLevel.Info,
+				LogLevel.Normal,
 				"Commiting {0} list columns",
 				new object[] { _srcList.RootFolder.ServerRelativeUrl }
 			);
@@ -233,7 +227,7 @@ namespace Talnelio.Common.SPS2007Handler
                 LogHelper.LogMessage("Columns Remove previous finished", new object[0]);
 			} // if (_commitRemovedList ...
 			_commitResult.WriteEndElement();
-			LogHelper.LogLevelMessage(LogLevel.Info, "Finished Commiting list columns", new object[0]);
+			LogHelper.LogLevelMessage(LogLevel.Normal, "Finished Commiting list columns", new object[0]);
 		}
 
 		/// <summary>
@@ -589,7 +583,7 @@ namespace Talnelio.Common.SPS2007Handler
 						if (!finished)
 						{
 							LogHelper.LogMessage("Unable to Modifiy {0} returning errorXml", new object[] { intName });
-							_writer.WriteRaw(BuildErrorCodeXml(SoapErrors.GetSoapError(SoapErrors.SoapErrorsEnum.SoapFieldNotFound)));
+							_writer.WriteRaw(BuildErrorCodeXml(SoapErrors.CreateErrorCodeAndString(SoapErrors.SoapErrorsEnum.SoapFieldNotFound)));
 						}  // if
 					}
 					catch (Exception ex)

@@ -11,21 +11,14 @@ using HtmlAgilityPack;
 using Talnelio.Common;
 using WebControls = System.Web.UI.WebControls;
 using Talnelio.Common.LinkResolver;
-using Talnelio.Common.LinkResolver.Sdc;
 using Talnelio.Common.Net3;
-using Talnelio.Common.Sdc;
-using Talnelio.Common.SourceXmlGenerators;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.BusinessData.MetadataModel;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.SharePoint.Publishing.Navigation;
 
 using Microsoft.SharePoint.Workflow;
-using Microsoft.Office.InfoPath.Server;
-using Microsoft.Office.InfoPath.Server.Administration;
 using System.Xml.XPath;
 using System.Xml.Serialization;
 

@@ -13,29 +13,16 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
 using HtmlAgilityPack;
-using Microsoft.Office.InfoPath.Server;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.Publishing;
 using Microsoft.SharePoint.Publishing.Navigation;
-using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using SPListItemClone;
-using Talnelio.Common.ADSyncEXT;
-using Talnelio.Common.DataContract;
 using Talnelio.Common.License;
 using Talnelio.Common.Net3;
-using Talnelio.Common.Net4;
 using Talnelio.Common.SPOMigration;
-using Talnelio.Common.SPS2007Eventing;
-using Talnelio.Common.SPS2007FarmShell;
-using Talnelio.Common.SPS2007Handler.SPOMigration;
 using Talnelio.Common.SPS2007LicenseService;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
-using Talnelio.Common.SPS2007Monitoring;
-using Talnelio.Common.Utils;
-using TalnelioCommon;
 
 namespace Talnelio.Common.SPS2007Handler
 {
@@ -220,7 +207,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 return;
             }
-            LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(48964), new object[] { welcomePage, web.Url });
+            LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(48964), new object[] { welcomePage, web.Url });
             try
             {
                 // A missing file is turned into an exception so that it takes the same fallback
@@ -231,29 +218,29 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 rootFolder.WelcomePage = welcomePage;
                 rootFolder.Update();
-                LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(45293), new object[] { rootFolder.WelcomePage, web.Url });
+                LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(45293), new object[] { rootFolder.WelcomePage, web.Url });
             }
             catch (Exception ex)
             {
                 // This logs the folder's current welcome page, which is still the old value if the
                 // assignment failed.
-                LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(45237), new object[] { rootFolder.WelcomePage, ex });
+                LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(45237), new object[] { rootFolder.WelcomePage, ex });
                 try
                 {
                     // The fallback is applied only if that file exists in the web. Otherwise a
                     // warning is logged and the welcome page is left unchanged.
                     if (!web.GetFile(ResourceStrings.wd(32539)).Exists)
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Warning, ResourceStrings.wd(45163), new object[] { web.Url });
+                        LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(45163), new object[] { web.Url });
                         return;
                     }
-                    LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(45092), new object[] { web.Url });
+                    LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(45092), new object[] { web.Url });
                     rootFolder.WelcomePage = ResourceStrings.wd(32539);
                     rootFolder.Update();
                 }
                 catch
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Warning, ResourceStrings.wd(45549), new object[] { web.Url, ex });
+                    LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(45549), new object[] { web.Url, ex });
                 }
             }
         }

@@ -242,7 +242,7 @@ namespace Talnelio.Common.SPS2007Handler
                         // These four checks cover the combinations of the two flags, so exactly
                         // one of them fires for each web application.
                         if (fullControl && fullRead)
-                            result.AddEntry(LogEntryType.Information, "The user {0} has Read and Full Control Policy on {1}", user,
+                            result.AddEntry(LogEntryType.Info, "The user {0} has Read and Full Control Policy on {1}", user,
                                             wa.DisplayName);
                         if (fullControl)
                         {

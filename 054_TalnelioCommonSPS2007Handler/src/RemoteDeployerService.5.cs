@@ -6,13 +6,9 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
 using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Publishing.Fields;
-using Talnelio.Common.SPS2007MigrationService.Common;
 using Talnelio.Common.SPS2007LicenseService;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
 using System.Security.Principal;
 using Microsoft.SharePoint.WebPartPages;
-using Talnelio.Common.ServiceClientManager.ServiceClientManager;
 using Talnelio.Common.Threading;
 using System.Threading;
 
@@ -318,7 +314,7 @@ namespace Talnelio.Common.SPS2007Handler
                         LogHelper.LogMessage("***#*** Mgr.SetListItemProperties - trying to set approve status {1} for item url {0}", spItem.File != null ? spItem.File.ServerRelativeUrl : url, approvalStatus);
                         // The approve flag is true only for Approved; the migrated modified date
                         // and editor are passed along with the status.
-                        SetItemModeration(spItem, approvalStatus == SPModerationStatusType.Approved, approvalStatus, approvalComment, lastModified, editorGroup);
+                        SetItemModeration(spItem, approvalStatus == SPModerationStatusType.Approved, (TSPModerationStatusType)approvalStatus, approvalComment, lastModified, editorGroup);
                     }
                     catch (Exception ex)
                     {
@@ -327,7 +323,7 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.INFO, "Mgr.SetListItemProperties - Complete successfully - url is: {0}", url);
+                LogHelper.LogLevelMessage(LogLevel.Normal, "Mgr.SetListItemProperties - Complete successfully - url is: {0}", url);
             }
             catch (Exception ex)
             {
@@ -352,7 +348,7 @@ namespace Talnelio.Common.SPS2007Handler
                 LogHelper.LogMessage("Mgr.UpdateItemProperties - Start Fixing ListItem - itemID {0} listGuid {1} siteUrl {2}", itemId, listId, siteUrl);
                 web = SharePointHelper.OpenWeb(siteUrl);
                 item = SharePointHelper.GetListItemElevated(web.Lists[listId], itemId);
-                LogHelper.LogLevelMessage(LogLevel.FINE, "Mgr.UpdateItemProperties - ListItem found, setting properties");
+                LogHelper.LogLevelMessage(LogLevel.Debug, "Mgr.UpdateItemProperties - ListItem found, setting properties");
                 SetListItemProperties(item, null, null, null, null, properties);
                 return;
             }

@@ -10,7 +10,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Talnelio.Common;
 using Talnelio.Common.SPS2007LicenseService;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.Common.Threading;
 
 namespace Talnelio.Common.SPS2007Handler
@@ -48,9 +47,9 @@ namespace Talnelio.Common.SPS2007Handler
 
             try
             {
-                LogHelper.LogLevelMessage(LogLevel.Info, global::ResourceStrings.ResourceManager.GetString("CreateSiteCall"), new object[] { context.Title ?? string.Empty, context.Description ?? string.Empty, context.LocaleId, WebTemplate ?? string.Empty, context.OwnerLogin, context.OwnerName, context.OwnerEmail, siteUrl });
+                LogHelper.LogLevelMessage(LogLevel.Normal, global::ResourceStrings.ResourceManager.GetString("CreateSiteCall"), new object[] { context.Title ?? string.Empty, context.Description ?? string.Empty, context.LocaleId, WebTemplate ?? string.Empty, context.OwnerLogin, context.OwnerName, context.OwnerEmail, siteUrl });
 
-                CallingApplicationV2(actionDetails);
+                ValidateLicenseAction(actionDetails);
 
                 context.SiteUri = new Uri(siteUrl);
                 LogHelper.LogMessage(global::ResourceStrings.ResourceManager.GetString("CreateSiteLookupWebApplication"), new object[] { siteUrl });
@@ -175,7 +174,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 // License details are removed only on success. On failure the catch below converts
                 // the exception into a WCF fault without removing them.
-                RemoveLicenseDetails(actionDetails);
+                PerformLicenseAction(actionDetails);
 
                 return pathSite;
             }
@@ -241,12 +240,12 @@ namespace Talnelio.Common.SPS2007Handler
                 throw new ArgumentNullException("sourceWeb", "sourceWeb is empty");
 
             LicenseActionDetails actionDetails = context.Request.ActionDetails;
-            CallingApplicationV2(actionDetails);
+            ValidateLicenseAction(actionDetails);
 
             context.SourceWeb = context.Request.Web;
             TSPWeb sourceWeb = context.SourceWeb;
 
-            LogHelper.LogLevelMessage(LogLevel.Info, global::ResourceStrings.ResourceManager.GetString("CreateWebCallForWeb"), new object[] { sourceWeb.Title ?? string.Empty, sourceWeb.Description ?? string.Empty, sourceWeb.Language,
+            LogHelper.LogLevelMessage(LogLevel.Normal, global::ResourceStrings.ResourceManager.GetString("CreateWebCallForWeb"), new object[] { sourceWeb.Title ?? string.Empty, sourceWeb.Description ?? string.Empty, sourceWeb.Language,
                 request.WebTemplate ?? string.Empty, sourceWeb.HasUniqueRoleAssignments, sourceWeb.HasUniqueRoleDefinitions, request.SharedNavigation, sourceWeb.Url });
 
             context.CreatedWeb = null;
@@ -266,7 +265,7 @@ namespace Talnelio.Common.SPS2007Handler
 
             // License details are removed only after a successful creation. A thrown exception
             // skips this.
-            RemoveLicenseDetails(context.Request.ActionDetails);
+            PerformLicenseAction(context.Request.ActionDetails);
             return response;
         }
 

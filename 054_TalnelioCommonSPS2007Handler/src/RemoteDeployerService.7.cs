@@ -297,7 +297,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                         SPListItem oItem = null;
 
-                        if (typeFileOrFolder == TSPFileSystemObjectType.tFile)
+                        if (typeFileOrFolder == TSPFileSystemObjectType.File)
                         {
 
                             SPFile oFile = web.GetFile(itemUrl);
@@ -314,7 +314,7 @@ namespace Talnelio.Common.SPS2007Handler
                         if (!isFound)
                         {
 
-                            if (typeFileOrFolder == TSPFileSystemObjectType.tFolder)
+                            if (typeFileOrFolder == TSPFileSystemObjectType.Folder)
                             {
                                 SPFolder oFolder = web.GetFolder(itemUrl);
 

@@ -11,7 +11,6 @@ using Talnelio.Common.Threading;
 
 namespace Talnelio.Common.SPS2007Handler
 {
-	[ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
 	public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorServiceProxy, IDisposable
 	{
 		[OperationBehavior(Impersonation = ImpersonationOption.Allowed)]

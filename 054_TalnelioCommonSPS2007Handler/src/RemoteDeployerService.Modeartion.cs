@@ -8,7 +8,6 @@ using System.Threading;
 
 using Talnelio.Common;
 
-using Talnelio.Common.SPS2007Handler.Data;
 
 using Talnelio.Common.Net3;
 
@@ -72,11 +71,11 @@ namespace Talnelio.Common.SPS2007Handler
 					if ((int)status != (int)item.ModerationInformation.Status ||
 						string.Compare(approvalInfo, item.ModerationInformation.Comment ?? string.Empty, true, CultureInfo.InvariantCulture) != 0)
 					{
-						if (status == TSPModerationStatusType.Unspecified)
+						if (status == TSPModerationStatusType.Unknown)
 						{ status = TSPModerationStatusType.Pending; }
-						if (status == TSPModerationStatusType.Unspecified)
+						if (status == TSPModerationStatusType.Unknown)
 						{ status = TSPModerationStatusType.Pending; }
-						item.ModerationInformation.Status = status;
+						item.ModerationInformation.Status = (SPModerationStatusType)status;
 						item.ModerationInformation.Comment = approvalInfo;
 						fileStatusEnabled = true;
 
@@ -113,11 +112,11 @@ namespace Talnelio.Common.SPS2007Handler
 									web = SharePointHelper.OpenWebAsUser(webGroup.Url, authorUser);
 									// get a new item from this web
 									item = web.Lists.GetList(parentList.ID, false).GetItemById(item.ID);
-									if (status == TSPModerationStatusType.Unspecified)
+									if (status == TSPModerationStatusType.Unknown)
 									{
 										status = TSPModerationStatusType.Pending;
 									}
-									item.ModerationInformation.Status = status;
+									item.ModerationInformation.Status = (SPModerationStatusType)status;
 									item.ModerationInformation.Comment = approvalInfo;
 								}
 								catch (Exception ex)
@@ -164,7 +163,7 @@ namespace Talnelio.Common.SPS2007Handler
 					if (!parentList.EnableMinorVersions)
 					{
 						if (parentList.EnableModeration)
-						{ item.ModerationInformation.Status = status; }
+						{ item.ModerationInformation.Status = (SPModerationStatusType)status; }
 					}
 
 					LogHelper.LogLevelMessage(LogLevel.Debug, "-->BEFORE GUARD.UPDATE:SetItemVeriosnModeration: {0} {1} {2} {3}", item[FieldNames.ContentTypeId], item[SPBuiltInFieldId.Modified], item[SPBuiltInFieldId.Author], item[FieldNames.ContentType]);

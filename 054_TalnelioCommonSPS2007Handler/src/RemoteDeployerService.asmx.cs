@@ -8,7 +8,6 @@ using System.Xml;
 using HtmlAgilityPack;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Publishing.WebControls;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 using Talnelio.Common.SPS2007LicenseService;
@@ -120,7 +119,7 @@ namespace Talnelio.Common.SPS2007Handler
                                       siteUrl });
                 // The license guardian runs before the web is opened, so a rejected license throws
                 // before anything is created on the site.
-                SdcGuardian(licenseuDetails);
+                ValidateLicenseAction(licenseuDetails);
                 curWeb = SharePointHelper.OpenWeb(siteUrl);
                 listDescription = SharePointHelper.ReplaceWebPlaceholders(listDescription, curWeb);
                 Guid addedListId=curWeb.Lists.Add(listUrl, listDescription, (SPListTemplateType)listTemplateId);
@@ -169,7 +168,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 // The epilogue runs only after the list exists and its schema can be read; if
                 // creation or lookup throws, the guardian has run but the epilogue never does.
-                SdcEpilogue(licenseuDetails);
+                PerformLicenseAction(licenseuDetails);
                 string returnValue = addedList.SchemaXml;
                 return returnValue;
             }
@@ -266,7 +265,7 @@ namespace Talnelio.Common.SPS2007Handler
             SPWeb curWeb = null;
             try
             {
-                SdcGuardian(licenseuDetails);
+                ValidateLicenseAction(licenseuDetails);
                 curWeb = SharePointHelper.OpenWeb(siteUrl);
                 // The list is created from the given feature and template with an empty
                 // description; the feature id is passed as its string form.
@@ -277,7 +276,7 @@ namespace Talnelio.Common.SPS2007Handler
                 addedList.OnQuickLaunch = enableQuickLaunch;
                 addedList.Update();
 
-                SdcEpilogue(licenseuDetails);
+                PerformLicenseAction(licenseuDetails);
                 string returnValue = addedList.SchemaXml;
                 return returnValue;
             }

@@ -7,14 +7,10 @@ using System.Xml.Serialization;
 
 using Talnelio.Common.ActiveDirectory;
 using Talnelio.Common;
-using Talnelio.Common.DependencyEngine;
 using Talnelio.Common.License;
-using Talnelio.Common.Mapping;
-using Talnelio.Common.MigrationEngine;
 using Talnelio.Common.ServiceClientManager;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.StorageEngine;
 
 using Microsoft.SharePoint;
 

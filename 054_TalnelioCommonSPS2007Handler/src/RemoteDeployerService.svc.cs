@@ -12,10 +12,8 @@ using System.Web;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.SharePoint.Publishing.WebControls;
 using Talnelio.Common;
 using Talnelio.Common.SPS2007Handler;
-using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Utilities;
 
 namespace Talnelio.Common.SPS2007Handler
@@ -338,7 +336,7 @@ namespace Talnelio.Common.SPS2007Handler
             SPWeb web = null;
             try
             {
-                LogHelper.LogLevelMessage(LogLevel.Fiddler, "Deleting list item by Id: '{0}' from list with Id : '{1}' in Web with URL '{2}'", itemId, listId, webUrl ?? "<NULL>");
+                LogHelper.LogLevelMessage(LogLevel.Debug, "Deleting list item by Id: '{0}' from list with Id : '{1}' in Web with URL '{2}'", itemId, listId, webUrl ?? "<NULL>");
 
                 if (string.IsNullOrEmpty(webUrl)) throw new ArgumentNullException("Web URL");
                 web = SharePointHelper.OpenWeb(webUrl);
@@ -375,7 +373,7 @@ namespace Talnelio.Common.SPS2007Handler
                         itemUrlWithoutExtCopy = itemUrlWithoutExt + "-copy" + (iRunningNo++) + ".aspx";
                     }
 
-                    LogHelper.LogLevelMessage(LogLevel.Fiddler, "Renaming item to move it out of the way:{0} => {1}", itemUrlWithoutExt, itemUrlWithoutExtCopy);
+                    LogHelper.LogLevelMessage(LogLevel.Debug, "Renaming item to move it out of the way:{0} => {1}", itemUrlWithoutExt, itemUrlWithoutExtCopy);
                     file.MoveTo(itemUrlWithoutExtCopy);
                     SPFolder rootFolder = web.RootFolder;
                     rootFolder.WelcomePage = file.Url;

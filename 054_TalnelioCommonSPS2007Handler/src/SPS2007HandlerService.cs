@@ -12,7 +12,6 @@ using System.Web.ApplicationServices;
 using System.Xml;
 
 using HtmlAgilityPack;
-using Microsoft.Office.InfoPath.Server;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
@@ -68,7 +67,7 @@ namespace Talnelio.Common.SPS2007Handler
                             {
                                 prefixName += ResourceStrings.wd(28519);
                             }
-                            prefixes.Add(new Prefix { Name = prefixName, PrefixType = prefix.PrefixType });
+                            prefixes.Add(new Prefix { Name = prefixName, PrefixType = (PrefixType)prefix.PrefixType });
                         }
                         virtualServer.IncludedPaths = prefixes.ToArray();
                         // MaximumFileSize is in megabytes and is converted to bytes; for example,
@@ -247,7 +246,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // Cleared before AllWebs.Add so that, if Add itself throws, nothing is flagged
                     // for deletion; only a web that Add returned is ever rolled back.
                     WebCreated = false;
-                    LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(46135), new object[] { webUrl, site.Url });
+                    LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46135), new object[] { webUrl, site.Url });
                     string customTemplate = null;
                     WebTemplateName = Request.WebTemplate;
                     if (!string.IsNullOrEmpty(Request.WebTemplateFeatureId))
@@ -283,7 +282,7 @@ namespace Talnelio.Common.SPS2007Handler
                         // Set as soon as Add returns, before any configuration step can fail, so
                         // the catch block below deletes the half-made web.
                         WebCreated = true;
-                        LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(46566), new object[0]);
+                        LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46566), new object[0]);
                         // Holds the name of the current stage, so the failure log and the rollback
                         // log report where creation stopped.
                         string step = ResourceStrings.wd(46555);
@@ -292,7 +291,7 @@ namespace Talnelio.Common.SPS2007Handler
                             bool featureActivated;
                             if (Request.WebTemplate.StartsWith(ResourceStrings.wd(46512)))
                             {
-                                LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(46523), new object[] { site.Url });
+                                LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46523), new object[] { site.Url });
                                 SharePointHelper.EnsureSiteFeature(site, Constants.PublishingInfraStructureFeatureId, out featureActivated);
                             }
                             if (customTemplate == null)
@@ -309,19 +308,19 @@ namespace Talnelio.Common.SPS2007Handler
                                     // creation goes on with the template not applied.
                                     if (ex.ErrorCode == -2146232832)
                                     {
-                                        LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(46523), new object[] { site.Url });
+                                        LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46523), new object[] { site.Url });
                                         SharePointHelper.EnsureSiteFeature(site, Constants.PublishingInfraStructureFeatureId, out featureActivated);
                                         CreatedWeb.ApplyWebTemplate(Request.WebTemplate);
                                     }
                                     else
                                     {
-                                        LogHelper.LogLevelMessage(LogLevel.Error, ResourceStrings.wd(46401), new object[] { Request.WebTemplate, site.Url, ex });
+                                        LogHelper.LogLevelMessage(LogLevel.Low, ResourceStrings.wd(46401), new object[] { Request.WebTemplate, site.Url, ex });
                                     }
                                 }
                             }
                             if (CreatedWeb.WebTemplate.Equals(ResourceStrings.wd(46389)) || CreatedWeb.WebTemplate.Equals(ResourceStrings.wd(46395)))
                             {
-                                LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(46345), new object[] { CreatedWeb.Url });
+                                LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46345), new object[] { CreatedWeb.Url });
                                 SharePointHelper.EnsureWebFeature(CreatedWeb, Constants.WikiPageHomePageFeatureId, out featureActivated);
                             }
 
@@ -354,7 +353,7 @@ namespace Talnelio.Common.SPS2007Handler
                                         // skipped.
                                         if (propertyValue != null)
                                         {
-                                            LogHelper.LogLevelMessage(LogLevel.Info, ResourceStrings.wd(46695), new object[] { propertyValue });
+                                            LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46695), new object[] { propertyValue });
                                             CreatedWeb.Properties.Add(ResourceStrings.wd(24940), propertyValue);
                                             CreatedWeb.Properties.Update();
                                         }

@@ -1730,7 +1730,7 @@ internal partial class SharePointHelper
 						// Any link that cannot be resolved clears the overall success flag, but
 						// processing continues. targetHref is shared across iterations, so a
 						// failed resolve can reuse the previous link's target.
-						success &= resolver.TryGetMatchingTargetItemUrl(hrefAttribute.Value, sourceUrl, targetUrl, ref targetHref);
+						success &= resolver.TryGetMatchingTargetItemUrl(hrefAttribute.Value, sourceUrl, targetUrl, out targetHref);
 						if (hrefParts.Length == 2)
 						{
 							// A fragment after '#' is appended again to the resolved URL.
@@ -1769,7 +1769,7 @@ internal partial class SharePointHelper
 								{
 									displayedUrl = innerText.Substring(startIndex, length);
 								}
-								resolver.TryGetMatchingTargetItemUrl(displayedUrl, ref targetText);
+								resolver.TryGetMatchingTargetItemUrl(displayedUrl, out targetText);
 								link.FirstChild.InnerHtml = innerHtml.Replace(displayedUrl, targetText);
 							}
 						}
@@ -1791,7 +1791,7 @@ internal partial class SharePointHelper
 							continue;
 						}
 						HtmlAttribute srcAttribute = image.Attributes[ResourceStrings.wd(29415)];
-						success &= resolver.TryGetMatchingTargetItemUrl(srcAttribute.Value, ref targetSrc);
+						success &= resolver.TryGetMatchingTargetItemUrl(srcAttribute.Value, out targetSrc);
 						srcAttribute.Value = targetSrc;
 					}
 					catch
@@ -1864,12 +1864,12 @@ internal partial class SharePointHelper
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(LogLevel.Error, ResourceStrings.wd(29372), ResourceStrings.wd(29326), new object[] { resolvedUrl, ex });
+				Log.WriteLine(LogLevel.Low, ResourceStrings.wd(29372), ResourceStrings.wd(29326), new object[] { resolvedUrl, ex });
 				url = resolvedUrl;
 			}
 			return url;
 		}
-		Log.WriteLine(LogLevel.Error, ResourceStrings.wd(29289), ResourceStrings.wd(29306), new object[] { url });
+		Log.WriteLine(LogLevel.Low, ResourceStrings.wd(29289), ResourceStrings.wd(29306), new object[] { url });
 		return url;
 	}
 
@@ -2289,7 +2289,7 @@ internal partial class SharePointHelper
 		}
 		catch (Exception ex)
 		{
-			Log.WriteLine(LogLevel.Error, ResourceStrings.wd(28054), ResourceStrings.wd(30282), new object[] { ex });
+			Log.WriteLine(LogLevel.Low, ResourceStrings.wd(28054), ResourceStrings.wd(30282), new object[] { ex });
 		}
 		return builder.ToString();
 	}
@@ -2380,7 +2380,7 @@ internal partial class SharePointHelper
 				{
 					sourceKey = string.Concat(relatedItem.ListId, ResourceStrings.wd(30620), relatedItem.ItemId);
 				}
-				if (!resolver.TryGetMatchingTargetItemUrl(sourceKey, ref targetKey))
+				if (!resolver.TryGetMatchingTargetItemUrl(sourceKey, out targetKey))
 				{
 					continue;
 				}
@@ -2409,7 +2409,7 @@ internal partial class SharePointHelper
 				}
 				catch (Exception ex)
 				{
-					Log.WriteLine(LogLevel.Error, ResourceStrings.wd(28054), ResourceStrings.wd(30623), new object[] { value, ex });
+					Log.WriteLine(LogLevel.Low, ResourceStrings.wd(28054), ResourceStrings.wd(30623), new object[] { value, ex });
 					// Back-reference failures are rethrown, then caught by the outer handler,
 					// which returns an empty string.
 					throw;
@@ -2419,7 +2419,7 @@ internal partial class SharePointHelper
 		}
 		catch (Exception ex)
 		{
-			Log.WriteLine(LogLevel.Error, ResourceStrings.wd(28054), ResourceStrings.wd(30503), new object[] { value, ex });
+			Log.WriteLine(LogLevel.Low, ResourceStrings.wd(28054), ResourceStrings.wd(30503), new object[] { value, ex });
 		}
 		return result;
 	}

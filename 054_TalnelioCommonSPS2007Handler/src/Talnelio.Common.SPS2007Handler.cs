@@ -65,7 +65,7 @@ namespace Talnelio.Common.SPS2007Handler
         catch (Exception ex)
         {
           // A failing fixer is logged and the remaining web parts are still processed.
-          Talnelio.Common.Log.WriteLine(LogLevel.ERROR, Messages.RemoteDeployer_CreateWebPartMappingFixers_Unable_to_fix_the_webpart_with_the_fixer_specified_, Messages.RemoteDeployer_CreateWebPartMappingFixers_Webpart___0__couldn_t_be_created_on___1___page__Unknown_fixer____2___Connection_string_used__Exception_occured___3__, wpc.Title, p.Url, wpFixerName, ex);
+          Talnelio.Common.Log.WriteLine(LogLevel.Low, Messages.RemoteDeployer_CreateWebPartMappingFixers_Unable_to_fix_the_webpart_with_the_fixer_specified_, Messages.RemoteDeployer_CreateWebPartMappingFixers_Webpart___0__couldn_t_be_created_on___1___page__Unknown_fixer____2___Connection_string_used__Exception_occured___3__, wpc.Title, p.Url, wpFixerName, ex);
         }
       }
     }
@@ -329,7 +329,7 @@ namespace Talnelio.Common.SPS2007Handler
           string spfieldname = web.Fields.GetFieldByInternalName(fieldName).Title;
           if (spfieldname.Equals(fieldName))
           {
-            LogHelper.LogLevelMessage(LogLevel.INFO, Messages.Renamed_Filed_Column_Check, fieldName, web.Url);
+            LogHelper.LogLevelMessage(LogLevel.Normal, Messages.Renamed_Filed_Column_Check, fieldName, web.Url);
             preCheck = true;
             return preCheck;
           }

@@ -10,11 +10,9 @@ using System.Xml;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Publishing;
-using Talnelio.Common.SPS2007;
 using Talnelio.Common.SPS2003Handler;
 using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.WebPartPages;
-using Talnelio.Common.Handlers;
 
 namespace Talnelio.Common.SPS2007Handler
 {
@@ -167,11 +165,11 @@ namespace Talnelio.Common.SPS2007Handler
             try
             {
                 targetWeb = SharePointHelper.OpenWeb(siteUrl);
-                LogHelper.LogLevelMessage(LogLevel.Verbose, Resources.HandlerLogClassProcessingPublishingWeb, new object[] { targetWeb.Title });
+                LogHelper.LogLevelMessage(LogLevel.High, Resources.HandlerLogClassProcessingPublishingWeb, new object[] { targetWeb.Title });
                 publishingWeb = PublishingWeb.GetPublishingWeb(targetWeb);
                 if (publishingWeb != null)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, Resources.HandlerLogClassAddingSubNavigationIndicator, new object[] { publishingWeb.IncludeSubSitesInNavigation, publishingWeb.IncludePagesInNavigation });
+                    LogHelper.LogLevelMessage(LogLevel.High, Resources.HandlerLogClassAddingSubNavigationIndicator, new object[] { publishingWeb.IncludeSubSitesInNavigation, publishingWeb.IncludePagesInNavigation });
                     brandingFlags.Add(TalnelioBranding.SubNavigation, publishingWeb.IncludeSubSitesInNavigation);
                     brandingFlags.Add(TalnelioBranding.CurrentNavigation, publishingWeb.IncludePagesInNavigation);
                 }
@@ -180,7 +178,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 // Errors are logged and swallowed; the flags already added, if any, are still
                 // returned.
-                LogHelper.LogLevelMessage(LogLevel.Verbose, Resources.HandlerLogClassErrorGetNavigationFlags, new object[] { siteUrl, exception });
+                LogHelper.LogLevelMessage(LogLevel.High, Resources.HandlerLogClassErrorGetNavigationFlags, new object[] { siteUrl, exception });
             }
             finally
             {
@@ -362,6 +360,75 @@ namespace Talnelio.Common.SPS2007Handler
 
         public void FixRecurrenceOnCalenderView(object currentView)
         {
+        }
+            // SharePoint 2007 has no managed metadata (term store) and no business data fields, so the
+        // members below that serve them find nothing to read and nothing to change.
+
+        public void UpdateManagedMetadataField(XmlNode fieldNode, object field)
+        {
+        }
+
+        public List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName)
+        {
+            return new List<string>();
+        }
+
+        public List<string> GetTermsOfTermSet(string siteUrl, string sspId, string termSetId, string anchorId)
+        {
+            return new List<string>();
+        }
+
+        public object GetTaxonomyFieldValuesForDeployer(object spItem, object spField)
+        {
+            return null;
+        }
+
+        public int GetWssIdByTermId(object rootWeb, Guid termId)
+        {
+            return -1;
+        }
+
+        public int GetWssIdByTermId(object rootWeb, Guid termId, string siteUrl)
+        {
+            return -1;
+        }
+
+        public void SetTaxonomyFieldValue(object spItem, Dictionary<object, List<string>> taxonomyFields)
+        {
+        }
+
+        public void SetBusinessDataValue(object spItem, object spField, string value)
+        {
+        }
+
+        /// <summary>
+        /// Puts the quick launch nodes of the web at url in the order of the given titles; nodes
+        /// whose title is not listed keep their place after them.
+        /// </summary>
+        public void OrderQuickLaunch(string[] title, string url)
+        {
+            SPWeb web = null;
+            try
+            {
+                web = SharePointHelper.OpenWeb(url);
+                SPNavigationNodeCollection quickLaunch = web.Navigation.QuickLaunch;
+                for (int i = title.Length - 1; i >= 0; i--)
+                {
+                    foreach (SPNavigationNode node in quickLaunch)
+                    {
+                        if (string.Equals(node.Title, title[i], StringComparison.OrdinalIgnoreCase))
+                        {
+                            node.MoveToFirst(quickLaunch);
+                            break;
+                        }
+                    }
+                }
+                web.Update();
+            }
+            finally
+            {
+                SharePointHelper.DisposeWebAndSite(web);
+            }
         }
     }
 }

@@ -314,7 +314,7 @@ internal class WebPartUtils
             }
             catch (Exception e)
             {
-                Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(93666), new object[] { newLink, e });
+                Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93666), new object[] { newLink, e });
                 return false;
             }
             if (temp == null || temp.Length == 0)
@@ -336,7 +336,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(93575), new object[] { newLink, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93575), new object[] { newLink, e });
             return false;
         }
         // Only the first resolved link is used when the service returns several.
@@ -363,7 +363,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(93478), new object[] { linkContentTypeId, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93478), new object[] { linkContentTypeId, e });
             return false;
         }
         contentTypeId = Utils.UrlDecode(temp[0]);
@@ -388,7 +388,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(93890), new object[] { url, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93890), new object[] { url, e });
             return false;
         }
         webUrl = Utils.UrlDecode(temp[0]);
@@ -409,7 +409,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(93800), new object[] { contentTypeGroup, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93800), new object[] { contentTypeGroup, e });
             return false;
         }
         if (text == null || text.Length == 0)
@@ -437,7 +437,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(93716), new object[] { webUrl, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93716), new object[] { webUrl, e });
             return false;
         }
         webId = Utils.UrlDecode(text[0]);
@@ -459,7 +459,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(93203), ResourceStrings.GetString(94141), new object[] { documentLibrary, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(94141), new object[] { documentLibrary, e });
             return false;
         }
         if (temp == null || temp.Length == 0)
@@ -713,7 +713,7 @@ internal class WebPartUtils
                 {
                     LogHelper.LogMessage(ResourceStrings.GetString(90833), new object[] { field, webPart.Title });
                 }
-                else if (Utils.TryConvertStringToPropertyTypeValue(pi, value, ref value2))
+                else if (Utils.TryConvertStringToPropertyTypeValue(pi, value, out value2))
                 {
                     pi.SetValue(webPart, value2, null);
                 }
@@ -888,7 +888,7 @@ internal class WebPartUtils
                         // newLink is shared across all image nodes. A node whose lookup fails is
                         // written with whatever value the resolver leaves there, which may be a
                         // value from an earlier node.
-                        var found = resolver.TryGetMatchingTargetItemUrl(source.Value, ref newLink);
+                        var found = resolver.TryGetMatchingTargetItemUrl(source.Value, out newLink);
                         if (!found)
                         {
                             matchesFound.Add(source.Value);
@@ -905,7 +905,7 @@ internal class WebPartUtils
                         {
                             try
                             {
-                                found = resolver.TryGetMatchingTargetItemUrl(node.InnerText, ref newText);
+                                found = resolver.TryGetMatchingTargetItemUrl(node.InnerText, out newText);
                                 if (!found)
                                 {
                                     if (!matchesFound.Contains(node.InnerText))
@@ -1022,7 +1022,7 @@ internal class WebPartUtils
         }
         catch (Exception e)
         {
-            Log.WriteLine(LogLevel.Error, ResourceStrings.GetString(53241), ResourceStrings.GetString(90917), new object[] { reference, e });
+            Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(53241), ResourceStrings.GetString(90917), new object[] { reference, e });
             return null;
         }
     }

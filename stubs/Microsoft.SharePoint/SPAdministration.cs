@@ -121,7 +121,7 @@ namespace Microsoft.SharePoint.Administration
         public string DatabaseConnectionString { get; set; }
     }
 
-    public class SPConfigDatabase : SPDatabase
+    public partial class SPConfigDatabase : SPDatabase
     {
     }
 
@@ -177,6 +177,18 @@ namespace Microsoft.SharePoint.Administration
     public class SPGlobalAdmin : IDisposable
     {
         public SPConfigDatabase ConfigDatabase { get; } = new SPConfigDatabase { Name = "SharePoint_Config", DatabaseConnectionString = "in-memory" };
+        public Uri AdminPortUrl { get { return new Uri(SPFarm.Local.WebApplications.First().Url); } }
         public void Dispose() { }
+    }
+}
+
+namespace Microsoft.SharePoint.Administration
+{
+    public partial class SPConfigDatabase
+    {
+        public string Server { get; set; } = "localhost";
+        public string UserName { get; set; } = "";
+        public Version Version { get; set; } = new Version(12, 0);
+        public bool WindowsAuthentication { get; set; } = true;
     }
 }

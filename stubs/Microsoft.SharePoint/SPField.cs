@@ -87,10 +87,15 @@ namespace Microsoft.SharePoint
             set { TypeAsString = value.ToString(); }
         }
 
+        private string _schemaXml;
+
         public virtual string SchemaXml
         {
+            set { _schemaXml = value; }
             get
             {
+                if (_schemaXml != null)
+                    return _schemaXml;
                 return string.Format("<Field ID=\"{{{0}}}\" Type=\"{1}\" Name=\"{2}\" StaticName=\"{3}\" DisplayName=\"{4}\" Hidden=\"{5}\" ReadOnly=\"{6}\" Required=\"{7}\" />",
                     Id.ToString().ToUpper(), SecurityElement.Escape(TypeAsString), SecurityElement.Escape(InternalName), SecurityElement.Escape(StaticName),
                     SecurityElement.Escape(Title), Hidden.ToString().ToUpper(), ReadOnlyField.ToString().ToUpper(), Required.ToString().ToUpper());
@@ -211,6 +216,8 @@ namespace Microsoft.SharePoint
             return AddFieldAsXml(schemaXml);
         }
 
+        internal void AddExisting(SPField field) { _fields.Add(field); }
+
         public void Delete(string strName)
         {
             _fields.RemoveAll(f => string.Equals(f.InternalName, strName, StringComparison.OrdinalIgnoreCase));
@@ -273,6 +280,15 @@ namespace Microsoft.SharePoint
 
     public partial class SPContentType
     {
+        /// <summary>A new content type that inherits from parentContentType.</summary>
+        public SPContentType(SPContentType parentContentType, SPContentTypeCollection collection, string name)
+            : this(parentContentType.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant(), name, parentContentType.ParentList)
+        {
+            Parent = parentContentType;
+            foreach (SPFieldLink link in parentContentType.FieldLinks)
+                FieldLinks.Add(link);
+        }
+
         public SPContentType(string id, string name, SPList list)
         {
             Id = new SPContentTypeId(id);
@@ -288,7 +304,20 @@ namespace Microsoft.SharePoint
         public bool ReadOnly { get; set; }
         public bool Sealed { get; set; }
         public SPList ParentList { get; private set; }
-        public List<SPField> Fields { get; } = new List<SPField>();
+        /// <summary>The fields the content type links to, from its list or web.</summary>
+        public SPFieldCollection Fields
+        {
+            get
+            {
+                var fields = new SPFieldCollection(ParentList, ParentList == null ? null : ParentList.ParentWeb);
+                SPFieldCollection source = ParentList == null ? null : ParentList.Fields;
+                if (source != null)
+                    foreach (SPFieldLink link in FieldLinks)
+                        if (source.Contains(link.Id))
+                            fields.AddExisting(source[link.Id]);
+                return fields;
+            }
+        }
         public void Update() { }
         public void Update(bool updateChildren) { }
     }

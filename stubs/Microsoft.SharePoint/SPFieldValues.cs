@@ -183,3 +183,18 @@ namespace Microsoft.SharePoint.WebPartPages
         public string ListViewXml { get; set; }
     }
 }
+
+namespace Microsoft.SharePoint.Workflow
+{
+    public class SPWorkflowAssociation
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    public partial class SPWorkflow
+    {
+        public SPWorkflowAssociation ParentAssociation { get; set; } = new SPWorkflowAssociation();
+        public Guid WebId { get; set; }
+    }
+}

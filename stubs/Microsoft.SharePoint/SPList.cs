@@ -306,6 +306,11 @@ namespace Microsoft.SharePoint
             return id;
         }
 
+        public Guid Add(string title, string description, SPListTemplate template)
+        {
+            return Add(title, description, template.Type);
+        }
+
         public void Delete(Guid id)
         {
             _lists.RemoveAll(l => l.ID == id);
@@ -339,11 +344,23 @@ namespace Microsoft.SharePoint
     {
         public string SchemaXml { get { return string.Concat(this.Select(f => "<FieldRef Name=\"" + f + "\" />")); } }
         public new void Add(string field) { base.Add(field); }
+        public void Add(SPField field) { base.Add(field.InternalName); }
+        public bool Exists(string field) { return Contains(field); }
         public void DeleteAll() { Clear(); }
     }
 
     public partial class SPView
     {
+        /// <summary>A view read from its schema XML (a View element).</summary>
+        public SPView(SPList list, System.Xml.XmlDocument viewSchema)
+            : this(list, viewSchema.DocumentElement.GetAttribute("DisplayName"))
+        {
+            var e = viewSchema.DocumentElement;
+            Query = e.SelectSingleNode("Query") == null ? "" : e.SelectSingleNode("Query").InnerXml;
+            foreach (System.Xml.XmlElement f in e.SelectNodes("ViewFields/FieldRef"))
+                ViewFields.Add(f.GetAttribute("Name"));
+        }
+
         internal SPView(SPList list, string title)
         {
             ParentList = list;

@@ -15,11 +15,12 @@ namespace Microsoft.SharePoint
         Web = 2
     }
 
-    public class SPItem
+    public abstract class SPItem : SPSecurableObject
     {
+        public abstract void Update();
     }
 
-    public partial class SPListItem : SPSecurableObject
+    public partial class SPListItem : SPItem
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -103,7 +104,7 @@ namespace Microsoft.SharePoint
             set { this[ParentList.Fields[index].InternalName] = value; }
         }
 
-        public void Update() { ParentList.Save(this); }
+        public override void Update() { ParentList.Save(this); }
         public void SystemUpdate() { ParentList.Save(this); }
         public void SystemUpdate(bool bIncrementListItemVersion) { ParentList.Save(this); }
         public void UpdateOverwriteVersion() { ParentList.Save(this); }
@@ -145,6 +146,7 @@ namespace Microsoft.SharePoint
         public int Count { get { return _items.Count; } }
         public SPList List { get { return _list; } }
         public SPListItem this[int index] { get { return _items[index]; } }
+        public SPListItem this[Guid uniqueId] { get { return _items.First(i => i.UniqueId == uniqueId); } }
         public SPListItemCollectionPosition ListItemCollectionPosition { get { return null; } }
 
         public SPListItem GetItemById(int id) { return _list.GetItemById(id); }
@@ -306,7 +308,8 @@ namespace Microsoft.SharePoint
             Online,
             Offline,
             ShortTerm,
-            LongTerm
+            LongTerm,
+            LongTermOffline
         }
 
         internal bool ExistsValue = true;
@@ -352,6 +355,13 @@ namespace Microsoft.SharePoint
         public void SaveBinary(System.IO.Stream file)
         {
             using (var ms = new System.IO.MemoryStream()) { file.CopyTo(ms); SaveBinary(ms.ToArray()); }
+        }
+
+        public void CheckOut(bool checkOutToLocal, string timeLastModified)
+        {
+            CheckOut();
+            if (checkOutToLocal)
+                CheckOutStatus = SPCheckOutStatus.LongTermOffline;
         }
 
         public void CheckOut()

@@ -78,6 +78,7 @@ namespace Microsoft.SharePoint
 
     public class SPXmlDocumentCollection : List<string>
     {
+        public void Delete(string namespaceUri) { RemoveAll(d => d.Contains("\"" + namespaceUri + "\"")); }
     }
 
     public partial class SPContentType
@@ -415,6 +416,34 @@ namespace Microsoft.SharePoint
         public string Name { get { return Definition.Name; } }
         public string Description { get { return Definition.Description; } }
         public SPRights PermissionMask { get { return (SPRights)(ulong)Definition.BasePermissions; } }
+        public SPWeb ParentWeb { get { return Definition.Web; } }
+
+        /// <summary>Users holding this permission level on the web.</summary>
+        public SPUserCollection Users
+        {
+            get { return new SPUserCollection(ParentWeb, ParentWeb.RoleAssignments.Where(a => a.RoleDefinitionBindings.Contains(Definition)).Select(a => a.Member).OfType<SPUser>()); }
+        }
+
+        /// <summary>Groups holding this permission level on the web.</summary>
+        public SPGroupCollection Groups
+        {
+            get { return new SPGroupCollection(ParentWeb, ParentWeb.RoleAssignments.Where(a => a.RoleDefinitionBindings.Contains(Definition)).Select(a => a.Member).OfType<SPGroup>()); }
+        }
+
+        public void AddGroup(SPGroup group)
+        {
+            var assignment = new SPRoleAssignment(group);
+            assignment.RoleDefinitionBindings.Add(Definition);
+            ParentWeb.RoleAssignments.Add(assignment);
+        }
+
+        public void RemoveGroup(SPGroup group)
+        {
+            foreach (SPRoleAssignment a in ParentWeb.RoleAssignments.Where(x => x.Member == group))
+                a.RoleDefinitionBindings.Remove(Definition);
+        }
+
+        public void Update() { }
         public string Xml { get { return "<Role ID=\"" + ID + "\" Name=\"" + SecurityElement.Escape(Name) + "\" Description=\"" + SecurityElement.Escape(Description) + "\" />"; } }
     }
 

@@ -52,14 +52,14 @@ namespace Microsoft.SharePoint
 
     public struct SPSystemTime
     {
-        public int Year;
-        public int Month;
-        public int DayOfWeek;
-        public int Day;
-        public int Hour;
-        public int Minute;
-        public int Second;
-        public int Milliseconds;
+        public ushort Year;
+        public ushort Month;
+        public ushort DayOfWeek;
+        public ushort Day;
+        public ushort Hour;
+        public ushort Minute;
+        public ushort Second;
+        public ushort Milliseconds;
     }
 
     public class SPTimeZoneInformation

@@ -123,7 +123,7 @@ namespace Microsoft.SharePoint
         }
 
         public string Description { get; set; } = "";
-        public SPPrincipal Owner { get; set; }
+        public SPMember Owner { get; set; }
         public SPUserCollection Users { get; private set; }
         public bool OnlyAllowMembersViewMembership { get; set; }
         public bool AllowMembersEditMembership { get; set; }
@@ -268,7 +268,7 @@ namespace Microsoft.SharePoint
         {
             if (GetByName(name) != null)
                 throw new SPException("The specified name is already in use.");
-            var group = new SPGroup(_web, name) { Description = description, Owner = owner as SPPrincipal, ID = _nextId++ };
+            var group = new SPGroup(_web, name) { Description = description, Owner = owner, ID = _nextId++ };
             if (defaultUser != null)
                 group.AddUser(defaultUser);
             _groups.Add(group);
@@ -291,6 +291,7 @@ namespace Microsoft.SharePoint
         public SPRoleDefinition() { }
 
         public int Id { get; internal set; }
+        internal SPWeb Web { get; set; }
         public string Name { get; set; }
         public string Description { get; set; } = "";
         public SPBasePermissions BasePermissions { get; set; }
@@ -327,11 +328,14 @@ namespace Microsoft.SharePoint
             if (_roles.Any(r => r.Name.Equals(role.Name, StringComparison.OrdinalIgnoreCase)))
                 throw new SPException("The role definition " + role.Name + " already exists.");
             role.Id = _nextId++;
+            role.Web = Web;
             _roles.Add(role);
         }
 
         public void Delete(string name) { _roles.RemoveAll(r => r.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); }
         public void BreakInheritance(bool copyRoleDefinitions, bool keepRoleAssignments) { }
+
+        internal SPWeb Web { get; set; }
 
         internal void AddStandardRoles()
         {

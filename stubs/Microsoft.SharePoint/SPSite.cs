@@ -254,14 +254,9 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPPropertyBag : Dictionary<string, string>
+    /// <summary>String properties of a web or feature (a StringDictionary, keys without case).</summary>
+    public class SPPropertyBag : System.Collections.Specialized.StringDictionary
     {
-        public SPPropertyBag() : base(StringComparer.OrdinalIgnoreCase) { }
-        public new string this[string key]
-        {
-            get { string v; return TryGetValue(key, out v) ? v : null; }
-            set { base[key] = value; }
-        }
         public void Update() { }
     }
 }

@@ -26,7 +26,7 @@ namespace Microsoft.SharePoint
             {
                 SiteUsers = new SPUserCollection(this);
                 SiteGroups = new SPGroupCollection(this);
-                RoleDefinitions = new SPRoleDefinitionCollection();
+                RoleDefinitions = new SPRoleDefinitionCollection { Web = this };
                 RoleDefinitions.AddStandardRoles();
                 HasUniqueRoleAssignments = true;
             }
@@ -51,7 +51,7 @@ namespace Microsoft.SharePoint
         public System.Globalization.CultureInfo Locale { get; set; } = new System.Globalization.CultureInfo(1033);
         public string WebTemplate { get; set; } = "STS";
         public int WebTemplateId { get; set; } = 1;
-        public int Configuration { get; set; }
+        public short Configuration { get; set; }
         public bool AllowUnsafeUpdates { get; set; }
         public DateTime Created { get; set; } = DateTime.Now;
         public DateTime LastItemModifiedDate { get; set; } = DateTime.Now;
@@ -72,7 +72,7 @@ namespace Microsoft.SharePoint
         public SPUserCollection SiteAdministrators { get { return new SPUserCollection(this, SiteUsers.Where(u => u.IsSiteAdmin)); } }
         public SPGroupCollection SiteGroups { get; private set; }
         public SPGroupCollection Groups { get { return SiteGroups; } }
-        public SPGroupCollection AssociatedGroups { get { return SiteGroups; } }
+        public IList<SPGroup> AssociatedGroups { get; } = new List<SPGroup>();
         public SPGroup AssociatedOwnerGroup { get; set; }
         public SPGroup AssociatedMemberGroup { get; set; }
         public SPGroup AssociatedVisitorGroup { get; set; }
@@ -130,6 +130,22 @@ namespace Microsoft.SharePoint
         }
 
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return true; }
+
+        /// <summary>True when the user is a site administrator or holds every asked permission through a role assignment.</summary>
+        public bool DoesUserHavePermissions(string login, SPBasePermissions permissionMask)
+        {
+            SPUser user = SiteUsers.Find(login);
+            if (user == null)
+                return false;
+            if (user.IsSiteAdmin)
+                return true;
+            ulong held = 0;
+            foreach (SPRoleAssignment a in RoleAssignments)
+                if (a.Member == user || (a.Member is SPGroup && ((SPGroup)a.Member).Users.Find(login) != null))
+                    foreach (SPRoleDefinition r in a.RoleDefinitionBindings)
+                        held |= (ulong)r.BasePermissions;
+            return (held & (ulong)permissionMask) == (ulong)permissionMask;
+        }
 
         public SPList GetList(string strUrl)
         {
@@ -214,7 +230,7 @@ namespace Microsoft.SharePoint
         public uint LocaleId { get; set; } = 1033;
         public short CalendarType { get; set; } = 1;
         public bool Time24 { get; set; }
-        public short FirstDayOfWeek { get; set; }
+        public uint FirstDayOfWeek { get; set; }
         public SPTimeZone TimeZone { get; set; } = new SPTimeZone();
         public short WorkDayStartHour { get; set; } = 480;
         public short WorkDayEndHour { get; set; } = 1020;

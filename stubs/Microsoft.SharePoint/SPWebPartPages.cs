@@ -154,6 +154,7 @@ namespace Microsoft.SharePoint.Navigation
         private static int _nextId = 1000;
 
         public int Id { get; internal set; }
+        public int ParentId { get { return Parent == null ? 0 : Parent.Id; } }
         public string Title { get; set; }
         public string Url { get; set; }
         public bool IsExternal { get; private set; }

@@ -8,8 +8,8 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Meetings;
 using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.Publishing;
-using System.Web;
 using Microsoft.SharePoint.Publishing.Navigation;
+using System.Web;
 using Talnelio.Common;
 using Talnelio.Common.SPS2007LinkResolverService;
 using System.IO;
@@ -54,7 +54,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 writer.WriteEndElement();
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.QuickLaunchNavXml, quickLaunchXml.ToString());
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.QuickLaunchNavXml, quickLaunchXml.ToString());
 
             return quickLaunchXml.ToString();
         }
@@ -106,19 +106,19 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             writer.WriteAttributeString(TalnelioConstants.NavigationNodeIdAttribute, child.Id.ToString());
             writer.WriteAttributeString(TalnelioConstants.ParentNodeAttribute, child.ParentId.ToString());
             writer.WriteAttributeString(TalnelioConstants.TitleAttribute, child.Title);
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteTitle, child.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteTitle, child.Title);
             writer.WriteAttributeString(TalnelioConstants.UrlAttribute, child.Url);
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationReadUrlLog, child.Url);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationReadUrlLog, child.Url);
 
             if (child.Properties.ContainsKey(TalnelioConstants.NavigationAttributeNodeType))
             {
                 writer.WriteAttributeString(TalnelioConstants.NavigationAttributeNodeType, child.Properties[TalnelioConstants.NavigationAttributeNodeType].ToString());
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteNodeType, child.Properties[TalnelioConstants.NavigationAttributeNodeType]);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteNodeType, child.Properties[TalnelioConstants.NavigationAttributeNodeType]);
             }
             if (child.Properties.ContainsKey(TalnelioConstants.NavigationAttributeAudience))
             {
                 writer.WriteAttributeString(TalnelioConstants.NavigationAttributeAudience, child.Properties[TalnelioConstants.NavigationAttributeAudience].ToString());
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteAudience, child.Properties[TalnelioConstants.NavigationAttributeAudience]);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteAudience, child.Properties[TalnelioConstants.NavigationAttributeAudience]);
             }
             writer.WriteAttributeString(TalnelioConstants.NavigationAttributeIsExternal, child.IsExternal.ToString());
             writer.WriteAttributeString(TalnelioConstants.NavigationAttributeIsVisible, child.IsVisible.ToString());
@@ -136,11 +136,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             // target is changed.
             if (string.IsNullOrEmpty(quickLaunch))
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NoQuickLaunchToCreate);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NoQuickLaunchToCreate);
                 return;
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.QuickLaunchFormat, web.Title, quickLaunch);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.QuickLaunchFormat, web.Title, quickLaunch);
 
             SPNavigationNode navigationToDeploy = web.Navigation.GetNodeById(QuickLaunchNodeId);
             using (StringReader sr = new StringReader(quickLaunch))
@@ -249,7 +249,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     }
                     catch (Exception ex)
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Error, TalnelioConstants.ErrorDeletingQuickLaunchNodes, ex);
+                        LogHelper.LogLevelMessage(LogLevel.Low, TalnelioConstants.ErrorDeletingQuickLaunchNodes, ex);
                         throw ex;
                     }
                 }
@@ -291,7 +291,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             }
             if (nextDepthFounded == false)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationNextDepthIsNotFound);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationNextDepthIsNotFound);
                 return;            
             }
 
@@ -310,7 +310,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 string title = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.TitleAttribute);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationTitle, title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationTitle, title);
 
                 try
                 {
@@ -334,15 +334,15 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorRegisteringTitle, ex.Message);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorRegisteringTitle, ex.Message);
                     throw;
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationRegisteredUrl, title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationRegisteredUrl, title);
 
                 int originalParentId = XmlUtils.GetAttribute<int>(reader, TalnelioConstants.ParentNodeAttribute);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationOldParent, originalParentId);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationOldParent, originalParentId);
 
                 // On a major version 14 farm, the sites heading, under either of its titles, never
                 // matches an existing node by title. It goes through the creation path instead.
@@ -387,7 +387,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 string url = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.UrlAttribute);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationBaseUrl, url);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationBaseUrl, url);
 
                 try
                 {
@@ -401,11 +401,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorRegisteringUrl, ex.Message);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorRegisteringUrl, ex.Message);
                     throw;
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationResolvedUrl, url);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationResolvedUrl, url);
 
                 int mappedParentId;
                 // The parent id is translated only when the parent was created in this run.
@@ -420,7 +420,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 {
                     if (originalParentId == navigationToDeploy.Id)
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeWithUrl, title, url);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeWithUrl, title, url);
 
                         if (!isExternal)
                         {
@@ -434,7 +434,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                         try
                         {
                             string nodeType = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeNodeType);
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationReadNodeType, nodeType);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationReadNodeType, nodeType);
                             if (node.Properties.Contains(TalnelioConstants.NavigationAttributeNodeType))
                             {
                                 node.Properties[TalnelioConstants.NavigationAttributeNodeType] = nodeType;
@@ -443,15 +443,15 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                             {
                                 node.Properties.Add(TalnelioConstants.NavigationAttributeNodeType, nodeType);
                             }
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
                         }
                         catch (Exception ex)
                         {
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationNoAttributeValue, ex);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationNoAttributeValue, ex);
                         }
 
                         string audience = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeAudience);
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationOrigAudienceData, audience, title);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationOrigAudienceData, audience, title);
                         if (node.Properties.Contains(TalnelioConstants.NavigationAttributeAudience))
                         {
                             node.Properties[TalnelioConstants.NavigationAttributeAudience] = audience;
@@ -460,7 +460,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                         {
                             node.Properties.Add(TalnelioConstants.NavigationAttributeAudience, audience);
                         }
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
 
                         node.Update();
                     }
@@ -504,7 +504,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                             if (!(movedExisting || titleExists))
                             {
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeWithUrl, title, url);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeWithUrl, title, url);
 
                                 if (!isExternal)
                                 {
@@ -529,7 +529,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                 try
                                 {
                                     string nodeType = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeNodeType);
-                                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationReadNodeType, nodeType);
+                                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationReadNodeType, nodeType);
                                     if (node.Properties.Contains(TalnelioConstants.NavigationAttributeNodeType))
                                     {
                                         node.Properties[TalnelioConstants.NavigationAttributeNodeType] = nodeType;
@@ -538,15 +538,15 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                     {
                                         node.Properties.Add(TalnelioConstants.NavigationAttributeNodeType, nodeType);
                                     }
-                                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
+                                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
                                 }
                                 catch (Exception ex)
                                 {
-                                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationNoAttributeValue, ex);
+                                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationNoAttributeValue, ex);
                                 }
 
                                 string audience = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeAudience);
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationOrigAudienceData, audience, title);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationOrigAudienceData, audience, title);
                                 if (node.Properties.Contains(TalnelioConstants.NavigationAttributeAudience))
                                 {
                                     node.Properties[TalnelioConstants.NavigationAttributeAudience] = audience;
@@ -555,7 +555,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                 {
                                     node.Properties.Add(TalnelioConstants.NavigationAttributeAudience, audience);
                                 }
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
 
                                 node.Update();
                             }
@@ -572,16 +572,16 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     {
                         if (ex.Message.Contains(TalnelioConstants.AddChildrenOfNodeIsNotAllowed))
                         {
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorAddingNodeAsChild, node.Title, url, ex.Message, ex);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorAddingNodeAsChild, node.Title, url, ex.Message, ex);
                         }
                         else
                         {
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorCreatingNavNode, node.Title, ex);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorCreatingNavNode, node.Title, ex);
                         }
                     }
                     else
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationProblemAddingNode, title, ex);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationProblemAddingNode, title, ex);
                     }
                 }
 
@@ -744,11 +744,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 if (ex.Message.Equals(TalnelioConstants.LinkResolverServiceUnavailable, StringComparison.OrdinalIgnoreCase))
                 {
-                    Log.WriteLine(LogLevel.Error, ex.Message);
+                    Log.WriteLine(LogLevel.Low, ex.Message);
                     throw;
                 }
 
-                Log.WriteLine(LogLevel.Info, TalnelioConstants.FailedToResolveUrl, sourceUrl, ex);
+                Log.WriteLine(LogLevel.Normal, TalnelioConstants.FailedToResolveUrl, sourceUrl, ex);
                 return false;
             }
 
@@ -785,15 +785,15 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
         /// <param name="settings">Migration Setting</param>
         public void CreateTopNavigationBar(SPWeb web, string topNavigationBarXml, NavigationMigratorSettings settings, bool onTopNavigationBar, bool inheritParentNavigationBar, bool isParentDeploySourceNull)
         {
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationBarXml, topNavigationBarXml);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationBarXml, topNavigationBarXml);
 
             if (string.IsNullOrEmpty(topNavigationBarXml))
             {
                 return;
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.IsParentDeploySourceNullSetting, isParentDeploySourceNull);
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.OnTopNavigationBarSetting, onTopNavigationBar);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.IsParentDeploySourceNullSetting, isParentDeploySourceNull);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.OnTopNavigationBarSetting, onTopNavigationBar);
             // A site that is the deploy root and is on its parent's top bar is added to the
             // parent's bar before its own bar is rebuilt. A missing file is only logged.
             if (isParentDeploySourceNull && onTopNavigationBar)
@@ -808,7 +808,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                         }
                         catch (FileNotFoundException ex)
                         {
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationNoAttributeValue, ex);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationNoAttributeValue, ex);
                         }                        
                     }
                 }
@@ -899,7 +899,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             }
             if (nextDepthFounded == false)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationNextDepthIsNotFound);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationNextDepthIsNotFound);
                 return errorURLs;
             }
 
@@ -914,11 +914,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 int nodeId = XmlUtils.GetAttribute<int>(reader, TalnelioConstants.NavigationIdAttribute);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationTaxonomyNodeId, nodeId);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationTaxonomyNodeId, nodeId);
 
                 string title = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.TitleAttribute);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationTitle, title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationTitle, title);
 
                 try
                 {
@@ -932,23 +932,23 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationErrorRegisteringTitle, ex.Message);   
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationErrorRegisteringTitle, ex.Message);   
                     throw;
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationRegisteredUrl, title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationRegisteredUrl, title);
 
                 bool isExternal = XmlUtils.GetAttribute<bool>(reader, TalnelioConstants.NavigationAttributeIsExternal);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationTitleIsExternal, title, isExternal.ToString());
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationTitleIsExternal, title, isExternal.ToString());
 
                 string url = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.UrlAttribute);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationBaseUrl, url);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationBaseUrl, url);
 
                 string nodeType = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeNodeType);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationReadNodeType, nodeType);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationReadNodeType, nodeType);
 
                 string targetUrl;
                 try
@@ -964,11 +964,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorRegisteringUrl, ex.Message);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorRegisteringUrl, ex.Message);
                     throw;
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationResolvedUrl, targetUrl);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationResolvedUrl, targetUrl);
 
                 // An unchanged url, compared without case, counts as unmapped. Internal links are
                 // then listed and skipped, while external links are still created. An empty
@@ -988,11 +988,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 try
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeWithUrl, title, url);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeWithUrl, title, url);
 
                     int parentId = XmlUtils.GetAttribute<int>(reader, TalnelioConstants.NavigationParentIdAttribute);
 
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationParentId, parentId);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationParentId, parentId);
 
                     int mappedParentId;
                     if (idMapping.TryGetValue(parentId, out mappedParentId))
@@ -1024,15 +1024,15 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                             {
                                 node.Properties.Add(TalnelioConstants.NavigationAttributeNodeType, nodeType);
                             }
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
                         }
                         catch (Exception ex)
                         {
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationNoAttributeValue, ex);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationNoAttributeValue, ex);
                         }
 
                         string audience = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeAudience);
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationOrigAudienceData, audience, title);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationOrigAudienceData, audience, title);
                         if (node.Properties.Contains(TalnelioConstants.NavigationAttributeAudience))
                         {
                             node.Properties[TalnelioConstants.NavigationAttributeAudience] = audience;
@@ -1041,7 +1041,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                         {
                             node.Properties.Add(TalnelioConstants.NavigationAttributeAudience, audience);
                         }
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
 
                         node.Update();
                     }
@@ -1073,15 +1073,15 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                     {
                                         node.Properties.Add(TalnelioConstants.NavigationAttributeNodeType, nodeType);
                                     }
-                                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
+                                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingNodeTypeData, nodeType, node.Title);
                                 }
                                 catch (Exception ex)
                                 {
-                                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationNoAttributeValue, ex);
+                                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationNoAttributeValue, ex);
                                 }
 
                                 string audience = XmlUtils.GetAttribute<string>(reader, TalnelioConstants.NavigationAttributeAudience);
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationOrigAudienceData, audience, title);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationOrigAudienceData, audience, title);
                                 if (node.Properties.Contains(TalnelioConstants.NavigationAttributeAudience))
                                 {
                                     node.Properties[TalnelioConstants.NavigationAttributeAudience] = audience;
@@ -1090,7 +1090,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                 {
                                     node.Properties.Add(TalnelioConstants.NavigationAttributeAudience, audience);
                                 }
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationAddingAudienceData, audience, node.Title);
 
                                 node.Update();
                                 parentNode.Update();
@@ -1100,7 +1100,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                     if (node != null)
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationInsertedNode, node.Title, node.Url);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationInsertedNode, node.Title, node.Url);
                     }
                     else
                     {
@@ -1112,11 +1112,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 {
                     if (node != null)
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorCreatingNavNode, node.Title, ex);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorCreatingNavNode, node.Title, ex);
                     }
                     else
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationProblemAddingNode, title, ex);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationProblemAddingNode, title, ex);
                     }
                 }
 
@@ -1153,7 +1153,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             string url = node.Url;
             string audience = node.Properties[TalnelioConstants.NavigationAttributeAudience].ToString();
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationOrigAudienceData, audience, title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationOrigAudienceData, audience, title);
 
             NavigationNode navigationNode = new NavigationNode(title, url, nodeType, id, parentId, audience);
             nodeCollection.Add(navigationNode);
@@ -1181,8 +1181,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationNavXml, topNavigationXml.ToString());
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationBarReadComplete);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationNavXml, topNavigationXml.ToString());
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationBarReadComplete);
 
             return topNavigationXml.ToString();
         }
@@ -1196,38 +1196,38 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 // Nodes with the skipped title are left out together with all their children.
                 if (node.Title.Equals(TalnelioConstants.TopNavigationSkippedTitle, StringComparison.OrdinalIgnoreCase))
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationSkippingNode, node.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationSkippingNode, node.Title);
                 }
                 else
                 {
                     writer.WriteStartElement(TalnelioConstants.NavigationRootNodeName);
 
                     writer.WriteAttributeString(TalnelioConstants.NavigationIdAttribute, node.Id.ToString());
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteNodeId, node.Id);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteNodeId, node.Id);
                     writer.WriteAttributeString(TalnelioConstants.TitleAttribute, node.Title);
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteTitle, node.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteTitle, node.Title);
                     writer.WriteAttributeString(TalnelioConstants.UrlAttribute, node.Url);
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationReadUrlLog, node.Url);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationReadUrlLog, node.Url);
 
                     if (node.Properties.ContainsKey(TalnelioConstants.NavigationAttributeNodeType))
                     {
                         writer.WriteAttributeString(TalnelioConstants.NavigationAttributeNodeType, node.Properties[TalnelioConstants.NavigationAttributeNodeType].ToString());
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteNodeType, node.Properties[TalnelioConstants.NavigationAttributeNodeType]);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteNodeType, node.Properties[TalnelioConstants.NavigationAttributeNodeType]);
                     }
 
                     writer.WriteAttributeString(TalnelioConstants.NavigationParentIdAttribute, node.ParentId.ToString());
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteParentId, node.ParentId);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteParentId, node.ParentId);
 
                     if (node.Properties.ContainsKey(TalnelioConstants.NavigationAttributeAudience))
                     {
                         writer.WriteAttributeString(TalnelioConstants.NavigationAttributeAudience, node.Properties[TalnelioConstants.NavigationAttributeAudience].ToString());
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteAudience, node.Properties[TalnelioConstants.NavigationAttributeAudience]);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteAudience, node.Properties[TalnelioConstants.NavigationAttributeAudience]);
                     }
 
                     writer.WriteAttributeString(TalnelioConstants.NavigationAttributeIsExternal, node.IsExternal.ToString());
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteIsExternal, node.IsExternal);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteIsExternal, node.IsExternal);
                     writer.WriteAttributeString(TalnelioConstants.NavigationAttributeIsVisible, node.IsVisible.ToString());
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteIsVisible, node.IsVisible);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteIsVisible, node.IsVisible);
 
                     WriteTopNavigationNodes(node.Children, writer);
 
@@ -1248,7 +1248,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             try
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ReadingTopNavigation, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ReadingTopNavigation, web.Title);
 
                 // The site map provider needs an http context for this web. It is cleared in the
                 // finally block even when reading fails.
@@ -1287,7 +1287,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     }
                 }
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ReadingTopNavigationComplete, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ReadingTopNavigationComplete, web.Title);
 
                 topNavigationXml = GetNavigationNodesXml(navigationNodes);
             }
@@ -1317,8 +1317,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationNavXml, topNavigationXml.ToString());
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationBarReadComplete);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationNavXml, topNavigationXml.ToString());
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationBarReadComplete);
 
             return topNavigationXml.ToString();
         }
@@ -1332,17 +1332,17 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 writer.WriteStartElement(TalnelioConstants.NavigationRootNodeName);
 
                 writer.WriteAttributeString(TalnelioConstants.NavigationIdAttribute, node.Id.ToString());
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteNodeId, node.Id);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteNodeId, node.Id);
                 writer.WriteAttributeString(TalnelioConstants.TitleAttribute, node.Title);
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteTitle, node.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteTitle, node.Title);
                 writer.WriteAttributeString(TalnelioConstants.UrlAttribute, node.Url);
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationReadUrlLog, node.Url);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationReadUrlLog, node.Url);
                 writer.WriteAttributeString(TalnelioConstants.NavigationAttributeNodeType, node.NodeType);
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteNodeType, node.NodeType);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteNodeType, node.NodeType);
                 writer.WriteAttributeString(TalnelioConstants.NavigationParentIdAttribute, node.ParentNodeId.ToString());
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteParentNodeId, node.ParentNodeId);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteParentNodeId, node.ParentNodeId);
                 writer.WriteAttributeString(TalnelioConstants.NavigationAttributeAudience, node.Audience);
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWriteAudience, node.Audience);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWriteAudience, node.Audience);
 
                 WriteNavigationNodeCollection(node.ChildNodes, writer);
 
@@ -1360,7 +1360,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             // Without a provider the result is empty, which makes the xml an empty bar.
             if (provider == null)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.PortalSiteMapProviderNotFound, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.PortalSiteMapProviderNotFound, web.Title);
                 return navigationNodes;
             }
 
@@ -1368,7 +1368,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             provider.FlattenHeadings = false;
             provider.IncludeAuthoredLinks = true;
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.IncludeSubSitesSetting, includeSubSites);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.IncludeSubSitesSetting, includeSubSites);
             if (includeSubSites)
             {
                 provider.IncludeSubSites = (PortalSiteMapProvider.IncludeOption)0;
@@ -1378,7 +1378,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 provider.IncludeSubSites = (PortalSiteMapProvider.IncludeOption)2;
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.IncludePagesSetting, includePages);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.IncludePagesSetting, includePages);
             if (includePages)
             {
                 provider.IncludePages = (PortalSiteMapProvider.IncludeOption)0;
@@ -1398,27 +1398,27 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 else
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.CurrentNodeNotPortalWebSiteMapNode);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.CurrentNodeNotPortalWebSiteMapNode);
                 }
             }
             catch (Exception ex)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ErrorReadingInheritNavigation, ex);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ErrorReadingInheritNavigation, ex);
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.InheritNavigationSetting, inheritNavigation, web.Title);
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.WebIsRootWebLog, web.Title, web.IsRootWeb);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.InheritNavigationSetting, inheritNavigation, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.WebIsRootWebLog, web.Title, web.IsRootWeb);
 
             // An inheriting subsite contributes no nodes. Its bar comes from the parent.
             if (inheritNavigation && !web.IsRootWeb)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.WebInheritsNavigation, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.WebInheritsNavigation, web.Title);
                 return navigationNodes;
             }
 
             if (string.IsNullOrEmpty(web.ServerRelativeUrl))
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.WebServerRelativeUrlEmpty, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.WebServerRelativeUrlEmpty, web.Title);
                 return navigationNodes;
             }
 
@@ -1429,7 +1429,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             }
             catch (Exception ex)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ErrorFindingSiteMapNode, web.Title, ex);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ErrorFindingSiteMapNode, web.Title, ex);
                 return navigationNodes;
             }
 
@@ -1438,16 +1438,16 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 if (webNode == null)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SiteMapNodeNotFound);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SiteMapNodeNotFound);
                 }
                 else
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SiteMapNodeNotArea, webNode.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SiteMapNodeNotArea, webNode.Title);
                 }
                 return navigationNodes;
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SiteMapNodeChildren, webNode.Title, webNode.HasChildNodes);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SiteMapNodeChildren, webNode.Title, webNode.HasChildNodes);
 
             if (!webNode.HasChildNodes)
             {
@@ -1456,23 +1456,23 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             SiteMapNodeCollection childNodes = webNode.ChildNodes;
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SiteMapChildNodesCount, childNodes.Count);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SiteMapChildNodesCount, childNodes.Count);
 
             if (childNodes.Count > 0)
             {
                 bool isPublishingWeb = RemoteDeployerService.IsPublishingWeb(web);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.IsPublishingWebLog, isPublishingWeb);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.IsPublishingWebLog, isPublishingWeb);
 
                 foreach (SiteMapNode siteMapNode in childNodes)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ReadingSiteMapNode, web.Title, siteMapNode.Title);
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationBaseUrl, siteMapNode.Url);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ReadingSiteMapNode, web.Title, siteMapNode.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationBaseUrl, siteMapNode.Url);
 
                     NodeTypes nodeType = ((PortalSiteMapNode)siteMapNode).Type;
                     string nodeTypeName = nodeType.ToString();
 
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SiteMapNodeType, nodeTypeName);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SiteMapNodeType, nodeTypeName);
 
                     NavigationNode navigationNode = null;
 
@@ -1492,8 +1492,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                             }
                             else
                             {
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SkippingNonPublishingNode);
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.SkippedNode, siteMapNode.Title, nodeTypeName);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SkippingNonPublishingNode);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.SkippedNode, siteMapNode.Title, nodeTypeName);
                             }
                             continue;
                         }
@@ -1507,7 +1507,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                         }
                         catch (Exception ex)
                         {
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ErrorReadingNodeId, siteMapNode.Title, ex);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ErrorReadingNodeId, siteMapNode.Title, ex);
                         }
 
                         navigationNode = new NavigationNode(siteMapNode.Title, siteMapNode.Url, nodeTypeName, nodeId, TopNavigationNodeId);
@@ -1536,23 +1536,23 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                 }
                                 catch (Exception ex)
                                 {
-                                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ErrorReadingChildNode, siteMapNode.Title, ex);
+                                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ErrorReadingChildNode, siteMapNode.Title, ex);
                                 }
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ErrorReadingTopNavigationNode, ex);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ErrorReadingTopNavigationNode, ex);
                     }
 
                     navigationNodes.Add(navigationNode);
 
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationNodeAdded, siteMapNode.Title);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationNodeAdded, siteMapNode.Title);
                 }
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.TopNavigationNodeCount, navigationNodes.Count);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.TopNavigationNodeCount, navigationNodes.Count);
 
             return navigationNodes;
         }
@@ -1607,7 +1607,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationFailedToCheckOnTopNavBarInParent, ex);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationFailedToCheckOnTopNavBarInParent, ex);
                 }
             }
             // Any failure while checking counts as not on the bar.
@@ -1676,7 +1676,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationFailedToCheckOnGlobalNavInParent, ex);
+                    LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationFailedToCheckOnGlobalNavInParent, ex);
                 }
             }
             return false;
@@ -1685,13 +1685,13 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
         //This is a SPWebLevel-Excluded-GlobalNav
         public Hashtable GetExcludedGlobalNavURLsWithGuid(SPWeb web)
         {
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.GettingExcludedGlobalNavUrls, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.GettingExcludedGlobalNavUrls, web.Title);
             Hashtable excludedWebsUrlsWithGuid = new Hashtable();
             string excludedWebGuids;
 
             if (web.AllProperties.ContainsKey(TalnelioConstants.ExcludedGlobalNavUrls) == false)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWebPropertyDoesNotContainProperty, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWebPropertyDoesNotContainProperty, web.Title);
                 return excludedWebsUrlsWithGuid;
             }
             excludedWebGuids = (string)web.AllProperties[TalnelioConstants.ExcludedGlobalNavUrls];
@@ -1711,7 +1711,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                     if (string.IsNullOrEmpty(exlcudedGuid))
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExcludedGuidIsEmpty);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExcludedGuidIsEmpty);
                     }
                     else
                     {
@@ -1727,7 +1727,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                             // Hashtable.Add throws on a duplicate url. Inside the try, that sends
                             // the entry to the list lookup.
                             excludedWebsUrlsWithGuid.Add(excludedWeb.ServerRelativeUrl, exlcudedGuid);
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationUrlsWithGuid, excludedWeb.ServerRelativeUrl, exlcudedGuid);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationUrlsWithGuid, excludedWeb.ServerRelativeUrl, exlcudedGuid);
                             continue;
                         }
                         catch
@@ -1740,25 +1740,25 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                 url = web.ServerRelativeUrl + TalnelioConstants.UrlSeparator + excludedListItem.Url;
 
                                 excludedWebsUrlsWithGuid.Add(url, exlcudedGuid);
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationListItemUrlsWithGuid, url, exlcudedGuid);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationListItemUrlsWithGuid, url, exlcudedGuid);
                             }
                             catch (Exception ex)
                             {
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorExcludedSite, exlcudedGuid, ex);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorExcludedSite, exlcudedGuid, ex);
                             }
                         }
                     }
                 }
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.GettingExcludedGlobalNavUrlsComplete, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.GettingExcludedGlobalNavUrlsComplete, web.Title);
 
             return excludedWebsUrlsWithGuid;
         }
 
         public void ExcludeHiddenGlobalNavigationNode(SPWeb web, Hashtable excludedGlobalNavURLsWithGuid)
         {
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ExcludingHiddenGlobalNavUrls, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ExcludingHiddenGlobalNavUrls, web.Title);
 
             // The property is created empty when absent, so the ToString below never sees a
             // missing value.
@@ -1772,22 +1772,22 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             foreach (DictionaryEntry url in excludedGlobalNavURLsWithGuid)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.CurrentKey, url.Key.ToString());
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.CurrentKey, url.Key.ToString());
 
                 // Each id is mapped in upper case inside curly brackets, and the brackets are
                 // trimmed off the result. An unmapped id is stored as the source id.
                 string temp = TalnelioConstants.OpenCurlyBracket + url.Value.ToString().ToUpper() + TalnelioConstants.CloseCurlyBracket;
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExtractGuid, temp);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExtractGuid, temp);
 
                 string key = GetRegisteredUrl(temp);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationRegisteredGuid, key);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationRegisteredGuid, key);
 
                 key = key.Trim(StringSplits.BracketsCurly);
 
                 string existedValue = web.AllProperties[TalnelioConstants.ExcludedGlobalNavUrls].ToString();
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExistingNavigationExcludedUrls, existedValue);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExistingNavigationExcludedUrls, existedValue);
 
                 // Appends with a semicolon separator, so values accumulate across calls. The web
                 // is saved after each entry.
@@ -1802,19 +1802,19 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 web.Update();
             }
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExludingHiddenGobalNavUrlsDone, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExludingHiddenGobalNavUrlsDone, web.Title);
         }
 
 
         public Hashtable GetExcludedCurrentNavURLsWithGuid(SPWeb web)
         {
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.GettingExcludedCurrentNavUrls, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.GettingExcludedCurrentNavUrls, web.Title);
             Hashtable excludedWebsUrlsWithGuid = new Hashtable();
             string excludedWebGuids;
 
             if (web.AllProperties.ContainsKey(TalnelioConstants.ExcludedCurentNavUrls) == false)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationWebPropertyDoesNotContainCurrentNavProperty, web.Title);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationWebPropertyDoesNotContainCurrentNavProperty, web.Title);
                 return excludedWebsUrlsWithGuid;
             }
             excludedWebGuids = (string)web.AllProperties[TalnelioConstants.ExcludedCurentNavUrls];
@@ -1833,7 +1833,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                     if (string.IsNullOrEmpty(exlcudedGuid))
                     {
-                        LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExcludedGuidIsEmpty);
+                        LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExcludedGuidIsEmpty);
                     }
                     else
                     {
@@ -1844,7 +1844,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                         {
                             SPWeb excludedWeb = web.Webs[excludedGuid];
                             excludedWebsUrlsWithGuid.Add(excludedWeb.ServerRelativeUrl, exlcudedGuid);
-                            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationUrlsWithGuid, excludedWeb.ServerRelativeUrl, exlcudedGuid);
+                            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationUrlsWithGuid, excludedWeb.ServerRelativeUrl, exlcudedGuid);
                             continue;
                         }
                         catch
@@ -1857,25 +1857,25 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                                 url = web.ServerRelativeUrl + TalnelioConstants.UrlSeparator + excludedListItem.Url;
 
                                 excludedWebsUrlsWithGuid.Add(url, exlcudedGuid);
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationListItemUrlsWithGuid, url, exlcudedGuid);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationListItemUrlsWithGuid, url, exlcudedGuid);
                             }
                             catch (Exception ex)
                             {
-                                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationErrorExcludedSite, exlcudedGuid, ex);
+                                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationErrorExcludedSite, exlcudedGuid, ex);
                             }
                         }
                     }
                 }
             }
 
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.GettingExcludedCurrentNavUrlsComplete, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.GettingExcludedCurrentNavUrlsComplete, web.Title);
 
             return excludedWebsUrlsWithGuid;
         }
 
         public void ExcludeHiddenCurrentNavigationNode(SPWeb web, Hashtable excludedCurrentNavURLsWithGuid)
         {
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.ExcludingHiddenCurrentNavUrls, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.ExcludingHiddenCurrentNavUrls, web.Title);
 
             if (string.IsNullOrEmpty((string)web.AllProperties[TalnelioConstants.ExcludedCurentNavUrls]))
             {
@@ -1887,22 +1887,22 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             foreach (DictionaryEntry url in excludedCurrentNavURLsWithGuid)
             {
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.CurrentKey, url.Key.ToString());
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.CurrentKey, url.Key.ToString());
 
                 // Each id is mapped the same way as for global navigation. An unmapped id is
                 // stored unchanged.
                 string temp = TalnelioConstants.OpenCurlyBracket + url.Value.ToString().ToUpper() + TalnelioConstants.CloseCurlyBracket;
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExtractGuid, temp);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExtractGuid, temp);
 
                 string key = GetRegisteredUrl(temp);
 
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationRegisteredGuid, key);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationRegisteredGuid, key);
 
                 key = key.Trim(StringSplits.BracketsCurly);
 
                 string existedValue = web.AllProperties[TalnelioConstants.ExcludedCurentNavUrls].ToString();
-                LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExistingCurrentNavigationExcludedUrls, existedValue);
+                LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExistingCurrentNavigationExcludedUrls, existedValue);
 
                 // Appends each key with a semicolon and saves the web after each one.
                 if (!string.IsNullOrEmpty(existedValue))
@@ -1916,7 +1916,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 web.Update();
             }
-            LogHelper.LogLevelMessage(LogLevel.Verbose, TalnelioConstants.NavigationExludingHiddenCurrentNavUrlsDone, web.Title);
+            LogHelper.LogLevelMessage(LogLevel.High, TalnelioConstants.NavigationExludingHiddenCurrentNavUrlsDone, web.Title);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Text;
 using Microsoft.SharePoint.WebPartPages;
-using Talnelio.Common.Extensions;
 using Talnelio.Common.SPS2003Handler;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
-using Talnelio.Common.Handlers;
+using Talnelio.Common.SPS2003Handler;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts
 {

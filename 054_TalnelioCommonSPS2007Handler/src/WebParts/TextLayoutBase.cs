@@ -6,6 +6,7 @@ using System.Globalization;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI.WebControls.WebParts;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 using Talnelio.Common;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts

@@ -1,6 +1,4 @@
 using Microsoft.SharePoint.WebPartPages;
-using Talnelio.Common.Extensions;
-using Talnelio.Common.Extensions.SP;
 using Talnelio.Common.SPS2003Handler;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts

@@ -4,10 +4,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.SharePoint.Publishing.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Talnelio.Common.Extensions.SP;
-using Talnelio.Common.Extensions;
 using Talnelio.Common.SPS2003Handler;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts

@@ -5,10 +5,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebPartPages;
-using Talnelio.Common.Extensions;
-using Talnelio.Common.Extensions.SP;
 using System.Web;
-using Microsoft.SharePoint.Publishing.WebControls;
 using Microsoft.SharePoint.Utilities;
 using Talnelio.Common.SPS2003Handler;
 
@@ -70,7 +67,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Warn, Constants.LogCategories.Migration, "WebPartFixer :  Original web Part {0}{2}{1}. Fix threw an exception: <{2}>", targetWebPart.Title, fixer, ex);
+                Log.WriteLine(LogLevel.Normal, Constants.LogCategories.Migration, "WebPartFixer :  Original web Part {0}{2}{1}. Fix threw an exception: <{2}>", targetWebPart.Title, fixer, ex);
             }
             finally
             {
@@ -102,7 +99,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             }
             catch (Exception ex)
             {
-                Log.WriteLine(LogLevel.Warn, Constants.LogCategories.Migration, "WebPartFixer :  Original web Part {0}{2}{1}. Post Fix threw an exception: <{2}>", targetWebPart.Title,  _webPartFixer.GetType(), ex);
+                Log.WriteLine(LogLevel.Normal, Constants.LogCategories.Migration, "WebPartFixer :  Original web Part {0}{2}{1}. Post Fix threw an exception: <{2}>", targetWebPart.Title,  _webPartFixer.GetType(), ex);
             }
         }
 

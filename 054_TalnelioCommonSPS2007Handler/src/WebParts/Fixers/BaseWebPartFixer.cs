@@ -314,7 +314,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 return;
             }
 
-            Log.WriteLine(LogLevel.Warning, LogCategory, Err.Wp_InvalidVariationValue, propertyName, webPart.Title, pageContext.Page.Url, pageContext.Web.Url);
+            Log.WriteLine(LogLevel.Normal, LogCategory, Err.Wp_InvalidVariationValue, propertyName, webPart.Title, pageContext.Page.Url, pageContext.Web.Url);
         }
 
         protected static void ReportNonResolvedSubProperty(IContext context, WebPart webPart, string propertyName, string subPropertyName)
@@ -325,7 +325,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 return;
             }
 
-            Log.WriteLine(LogLevel.Warning, LogCategory, Err.Wp_InvalidSubProperyVariationValue, subPropertyName, propertyName, webPart.Title, pageContext.Page.Url, pageContext.Web.Url);
+            Log.WriteLine(LogLevel.Normal, LogCategory, Err.Wp_InvalidSubProperyVariationValue, subPropertyName, propertyName, webPart.Title, pageContext.Page.Url, pageContext.Web.Url);
         }
     }
 }

@@ -8,8 +8,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Publishing;
 using Talnelio.Common.Net3;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.Tz;
-using Talnelio.Common.SPS2007Handler.Properties;
 using CalneNia;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers

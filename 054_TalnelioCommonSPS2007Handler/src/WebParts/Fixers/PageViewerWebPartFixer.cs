@@ -1,8 +1,6 @@
 using System;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.Net;
 using System.Web.UI.WebControls.WebParts;
-using Talnelio.Common.SPS2003Handler.WebParts;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 {

@@ -2,9 +2,7 @@ using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common;
 using Microsoft.SharePoint.Publishing;
 using System.Web.UI.WebControls.WebParts;
-using Talnelio.Common.Net;
 using Microsoft.SharePoint;
-using Talnelio.Common.SPS2003Handler.WebParts;
 using Microsoft.Office.InfoPath.Server;
 
 

@@ -1,8 +1,6 @@
 using System;
 using System.Xml;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.Net;
-using Talnelio.Common.SPS2003Handler.WebParts;
 using System.Web.UI.WebControls.WebParts;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers

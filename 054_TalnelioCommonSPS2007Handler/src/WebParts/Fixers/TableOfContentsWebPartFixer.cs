@@ -1,9 +1,7 @@
-using Talnelio.Common.Tz;
 namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 {
     using System;
     using Talnelio.Common.SPS2003Handler;
-    using Talnelio.Common.SPS2007Handler.Properties;
 
     /// <summary>
     /// Remaps the list id, list type and URL of a table-of-contents web part to the migrated

@@ -1,9 +1,6 @@
 using System;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.Net;
-using Talnelio.Common.SPS2003Handler.WebParts;
 using System.Web.UI.WebControls.WebParts;
-using Talnelio.Common.Net.Resolvers;
 using System.Collections.Generic;
 
 namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers

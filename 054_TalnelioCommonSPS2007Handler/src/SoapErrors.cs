@@ -98,7 +98,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// CheckInWithMissingFields (9) - An attempt was made to check in a document that is missing the 
         /// fields specified in the required check out document content type for the library.
         /// </remarks>
-        public static COMException MakeCOMException(SoapErrorsEnum error, object[] args)
+        public static COMException MakeCOMException(SoapErrorsEnum error, params object[] args)
         {
             // The resource text is used as the format string, so args must supply every
             // placeholder it contains or string.Format throws.

@@ -6,6 +6,11 @@ namespace Talnelio.Common.SPS2007Handler
 {
     public class RemoteServiceXmlUtils
     {
+        /// <summary>Element and prefix names of the error results the handler writes.</summary>
+        public const string ErrorCodeAttrPrefix = "0x";
+        public const string ErrorStringAttrName = "ErrorText";
+        public const string DefaultErrorString = "An error occurred.";
+
         /// <summary>
         /// Copy the attributes of the first element in xml to the writer
         /// </summary>
@@ -165,21 +170,15 @@ namespace Talnelio.Common.SPS2007Handler
         /// <param name="strElementName">Element name</param>
         /// <param name="strAttributeName">attribute name</param>
         /// <returns>Required attribute value</returns>
-        public static string GetElementAttrXml(string strXml, string strElementName, string strAttributeName)
+        public static XmlNode GetElementAttrXml(string strXml, string strAttributeName, string strAttributeValue)
         {
-            using (var sr = new StringReader(strXml))
-            using (XmlTextReader r = new XmlTextReader(sr))
+            // The first element whose attribute has the given value, or null.
+            var doc = new XmlDocument { XmlResolver = null };
+            doc.LoadXml("<Root>" + strXml + "</Root>");
+            foreach (XmlElement element in doc.GetElementsByTagName("*"))
             {
-                r.XmlResolver = null;
-                r.WhitespaceHandling = WhitespaceHandling.Significant;
-                while (r.Read())
-                {
-                    XmlNodeType nType = r.NodeType;
-                    if (nType != XmlNodeType.Element)
-                        continue;
-                    if (r.Name == strElementName)
-                        return r.GetAttribute(strAttributeName);
-                }
+                if (element.GetAttribute(strAttributeName) == strAttributeValue)
+                    return element;
             }
             return null;
         }
