@@ -168,6 +168,25 @@ namespace Deployer.Tests
             using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(text);
         }
 
+        [Fact]
+        public void RulePanelShowsOneLabelPerEditablePartAndRedrawsWhenTheRuleChanges()
+        {
+            var rule = NewRule("reports", "Report", new Collect());
+            using (var panel = new RulePanel())
+            {
+                Rule modified = null;
+                panel.RuleModified += (sender, e) => modified = (Rule)sender;
+                panel.DisplayRule(rule);
+                Assert.Equal(1, panel.Controls.Count);
+
+                rule.Conditions.Add(new TitleContains("Q3"));
+
+                Assert.Same(rule, modified);
+                Assert.Equal(2, panel.Controls.Count);
+                Assert.Equal(20, panel.Controls[1].Top);
+            }
+        }
+
         // 039 TzDso2007: the custom properties of an Office 2007 file that the SharePoint handlers update.
         [Fact]
         public void Office2007CustomPropertiesAreUpdatedAndConflictingOnesRemoved()
