@@ -124,9 +124,13 @@ namespace Talnelio.Common
             return null;
         }
 
+        /// <summary>
+        /// The running program's configuration file, which holds the client endpoints and bindings
+        /// the methods above read.
+        /// </summary>
         public static string GetConfigurationPath()
         {
-            return ConfigurationUtils.ServiceComponentConfigurationdestinationFilePath;
+            return AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
         }
     }
 }

@@ -75,14 +75,24 @@ namespace Deployer.Tests
         private static readonly string HostConfig = LicensingServiceHostFixture.HostConfig;
 
         [Fact]
-        public void HostAnswersTheLicenceDetailsCallWithNoLicence()
+        public void DeployersClientGetsNoLicenceFromTheHost()
         {
-            var service = LicensingServiceHostFixture.Channel<ILicensingService>(ClientConfig);
-
-            GetLicenseDetailsResponse response = service.GetLicenseDetails(new GetLicenseDetailsRequest { initCache = true });
-
-            Assert.True(string.IsNullOrEmpty(response.licenseXml));
-            Assert.Equal(EErrors.LicenseNotFound, response.warningsAndErrorsStruct.Error);
+            // The Deployer's client reads its endpoint from the program's configuration; here the
+            // client configuration the host ships stands for it.
+            var domain = AppDomain.CreateDomain("DeployerClient", null, new AppDomainSetup
+            {
+                ApplicationBase = LicensingServiceHostFixture.Bin,
+                ConfigurationFile = ClientConfig
+            });
+            try
+            {
+                var probe = (LicenceClientProbe)domain.CreateInstanceAndUnwrap(typeof(LicenceClientProbe).Assembly.FullName, typeof(LicenceClientProbe).FullName);
+                Assert.Equal(EErrors.LicenseNotFound.ToString(), probe.LicenceDetailsError());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         [Fact]
@@ -135,6 +145,18 @@ namespace Deployer.Tests
             {
                 AppDomain.Unload(domain);
             }
+        }
+    }
+
+    /// <summary>
+    /// Asks for the licence details through the Deployer's own client (042's LicenseServiceClient).
+    /// </summary>
+    public class LicenceClientProbe : MarshalByRefObject
+    {
+        public string LicenceDetailsError()
+        {
+            var response = Talnelio.Common.ServiceClientManager.LicenseServiceClient.GetLicenseDetails(new GetLicenseDetailsRequest { initCache = true }, false);
+            return string.IsNullOrEmpty(response.licenseXml) ? response.warningsAndErrorsStruct.Error.ToString() : "licence";
         }
     }
 
