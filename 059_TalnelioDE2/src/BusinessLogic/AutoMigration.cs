@@ -118,11 +118,11 @@ namespace Talnelio.DE2.BusinessLogic
             {
                 // If the database call fails, the empty list stays, so the duplicate checks
                 // against stored plans then pass every row.
-                migrationPlanFromDB = Common.AutoMigrationServiceClient.Fetch(x => x.GetAllMigrationPlan(), true);
+                migrationPlanFromDB = Talnelio.Common.AutoMigrationServiceClient.Fetch(x => x.GetAllMigrationPlan(), true);
             }
             catch (Exception exp)
             {
-                Common.Log.WriteLineToLogFile(LogName, "Failed to get Database migration plans", exp);
+                Talnelio.Common.Log.WriteLineToLogFile(LogName, "Failed to get Database migration plans", exp);
             }
 
             // Splits on commas that are outside double quotes, so a quoted field may contain
@@ -139,7 +139,7 @@ namespace Talnelio.DE2.BusinessLogic
                 if (!fileContainsheaderstop)
                 {
                     errorMsg = "Migration plan template file is not in valid format. Please verify the file form Deployer installation directory.";
-                    Common.Log.WriteLineToLogFile(LogName, errorMsg);
+                    Talnelio.Common.Log.WriteLineToLogFile(LogName, errorMsg);
                     return waithingList;
                 }
                 // Drops the header row and comment lines starting with "//". A blank line is kept
@@ -148,7 +148,7 @@ namespace Talnelio.DE2.BusinessLogic
                 if (entryList.Count() == 0)
                 {
                     errorMsg = "The is no migration plan item for schedule. Please verify the migration plan file once.";
-                    Common.Log.WriteLineToLogFile(LogName, errorMsg);
+                    Talnelio.Common.Log.WriteLineToLogFile(LogName, errorMsg);
                     return waithingList;
                 }
                 var ParentFolderMap = new Dictionary<string, int>();
@@ -197,7 +197,7 @@ namespace Talnelio.DE2.BusinessLogic
                             if (String.IsNullOrEmpty(migrationplan.ProjectPath))
                             {
                                 isAnyInvalidScheduleItem = true;
-                                Common.Log.WriteLineToLogFile(LogName, "Empty Project path in row - '{0}' so skipping this row for auto migration schedule", row);
+                                Talnelio.Common.Log.WriteLineToLogFile(LogName, "Empty Project path in row - '{0}' so skipping this row for auto migration schedule", row);
                                 continue;
                             }
 
@@ -211,14 +211,14 @@ namespace Talnelio.DE2.BusinessLogic
                                 if (migrationPlanFromDB.Any(x => Path.GetDirectoryName(x.ProjectPath) == parentDirectory))
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "Project parent folder '{0}' in row '{1}' is same as of already added migration plan from database so skipping this row for auto migration schedule", parentDirectory, row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "Project parent folder '{0}' in row '{1}' is same as of already added migration plan from database so skipping this row for auto migration schedule", parentDirectory, row);
                                     continue;
                                 }
 
                                 if (ParentFolderMap.ContainsKey(parentDirectory))
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "Project parent folder '{0}' in row '{1}' is same as in row - '{2}' so skipping this row for auto migration schedule", parentDirectory, row, ParentFolderMap[parentDirectory]);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "Project parent folder '{0}' in row '{1}' is same as in row - '{2}' so skipping this row for auto migration schedule", parentDirectory, row, ParentFolderMap[parentDirectory]);
                                     continue;
                                 }
                                 ParentFolderMap.Add(parentDirectory, row);
@@ -226,7 +226,7 @@ namespace Talnelio.DE2.BusinessLogic
                             catch (Exception)
                             {
                                 isAnyInvalidScheduleItem = true;
-                                Common.Log.WriteLineToLogFile(LogName, "Invalid Project path -'{0}' in row - '{1}' so skipping this row for auto migration schedule", migrationplan.ProjectPath, row);
+                                Talnelio.Common.Log.WriteLineToLogFile(LogName, "Invalid Project path -'{0}' in row - '{1}' so skipping this row for auto migration schedule", migrationplan.ProjectPath, row);
                                 continue;
                             }
 
@@ -248,14 +248,14 @@ namespace Talnelio.DE2.BusinessLogic
                                 else
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "Invalid Schedule time -'{0}' in row - '{1}' so skipping this row for auto migration schedule", Schedule, row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "Invalid Schedule time -'{0}' in row - '{1}' so skipping this row for auto migration schedule", Schedule, row);
                                     continue;
                                 }
 
                                 if (scheduletime < DateTime.Now)
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "Schedule time -'{0}' is below than current time in row - '{1}' so skipping this row for auto migration schedule", migrationplan.Schedule, row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "Schedule time -'{0}' is below than current time in row - '{1}' so skipping this row for auto migration schedule", migrationplan.Schedule, row);
                                     continue;
                                 }
                             }
@@ -263,21 +263,21 @@ namespace Talnelio.DE2.BusinessLogic
                             if (String.IsNullOrEmpty(migrationplan.SourceID) || String.IsNullOrEmpty(migrationplan.SourcePath))
                             {
                                 isAnyInvalidScheduleItem = true;
-                                Common.Log.WriteLineToLogFile(LogName, "Either SourcePath or SourceID is empty in row - '{0}' so skipping this row for auto migration schedule", row);
+                                Talnelio.Common.Log.WriteLineToLogFile(LogName, "Either SourcePath or SourceID is empty in row - '{0}' so skipping this row for auto migration schedule", row);
                                 continue;
                             }
 
                             if (String.IsNullOrEmpty(migrationplan.SpecificationTemplate))
                             {
                                 isAnyInvalidScheduleItem = true;
-                                Common.Log.WriteLineToLogFile(LogName, "Specification Template Path is invalid or empty in row - '{0}' so skipping this row for auto migration schedule", row);
+                                Talnelio.Common.Log.WriteLineToLogFile(LogName, "Specification Template Path is invalid or empty in row - '{0}' so skipping this row for auto migration schedule", row);
                                 continue;
                             }
 
                             if (String.IsNullOrEmpty(migrationplan.ExportLocation))
                             {
                                 isAnyInvalidScheduleItem = true;
-                                Common.Log.WriteLineToLogFile(LogName, "ExportLocation is empty in row - '{0}' so skipping this row for auto migration schedule", row);
+                                Talnelio.Common.Log.WriteLineToLogFile(LogName, "ExportLocation is empty in row - '{0}' so skipping this row for auto migration schedule", row);
                                 continue;
                             }
                             else
@@ -286,7 +286,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 if (migrationPlanFromDB.Any(x => x.ExportLocation == migrationplan.ExportLocation))
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "ExportLocation is duplicate in row - '{0}' from already added migration plan from database so skipping this row for auto migration schedule", row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "ExportLocation is duplicate in row - '{0}' from already added migration plan from database so skipping this row for auto migration schedule", row);
                                     continue;
                                 }
 
@@ -294,7 +294,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 if (waithingList.Any(x => x.ExportLocation == migrationplan.ExportLocation))
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "ExportLocation is duplicate in row - '{0}' so skipping this row for auto migration schedule", row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "ExportLocation is duplicate in row - '{0}' so skipping this row for auto migration schedule", row);
                                     continue;
                                 }
 
@@ -311,7 +311,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 catch
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "ExportLocation is not valid in row - '{0}' so skipping this row for auto migration schedule", row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "ExportLocation is not valid in row - '{0}' so skipping this row for auto migration schedule", row);
                                     continue;
                                 }
                             }
@@ -319,7 +319,7 @@ namespace Talnelio.DE2.BusinessLogic
                             if (String.IsNullOrEmpty(migrationplan.SiteCollectionUrl))
                             {
                                 isAnyInvalidScheduleItem = true;
-                                Common.Log.WriteLineToLogFile(LogName, "SiteCollection Url empty in row - '{0}' so skipping this row for auto migration schedule", row);
+                                Talnelio.Common.Log.WriteLineToLogFile(LogName, "SiteCollection Url empty in row - '{0}' so skipping this row for auto migration schedule", row);
                                 continue;
                             }
                             else
@@ -334,7 +334,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 if (!isValidUrl)
                                 {
                                     isAnyInvalidScheduleItem = true;
-                                    Common.Log.WriteLineToLogFile(LogName, "SiteCollection Url -'{0}' is not valid url in row - '{1}' so skipping this row for auto migration schedule", migrationplan.SiteCollectionUrl, row);
+                                    Talnelio.Common.Log.WriteLineToLogFile(LogName, "SiteCollection Url -'{0}' is not valid url in row - '{1}' so skipping this row for auto migration schedule", migrationplan.SiteCollectionUrl, row);
                                     continue;
                                 }
 

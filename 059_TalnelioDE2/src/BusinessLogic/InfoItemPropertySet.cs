@@ -234,7 +234,7 @@ namespace Talnelio.DE2.BusinessLogic
             property.Modified += OnPropertyModified;
 
             if (PropertyAdded != null)
-                PropertyAdded(this, new InfoItemPropertyEventArgs(property));
+                PropertyAdded(this, new InfoItemPropertyEventArgs(property, InfoItemPropertyModificationType.Added));
 
             if (raiseModified && Modified != null)
             {

@@ -571,7 +571,7 @@ namespace Talnelio.DE2.BusinessLogic
             _roots.Add(root);
             RegisterRootItem(root);
 
-            RaiseItemAdded(this, new InfoItemModifiedEventArgs(root, null));
+            RaiseItemAdded(this, new InfoItemModifiedEventArgs(root, (IList<string>)null));
         }
 
         protected void RegisterRootItem(CompositeInfoItem root)
@@ -605,7 +605,7 @@ namespace Talnelio.DE2.BusinessLogic
             UnregisterRootItem((CompositeInfoItem)root);
 
             _roots.Remove((CompositeInfoItem)root);
-            RaiseItemRemoved(this, new InfoItemModifiedEventArgs((InfoItem)root, null));
+            RaiseItemRemoved(this, new InfoItemModifiedEventArgs((InfoItem)root, (IList<string>)null));
         }
 
         #endregion

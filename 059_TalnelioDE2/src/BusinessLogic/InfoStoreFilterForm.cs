@@ -10,6 +10,7 @@ using Talnelio.Common;
 using Talnelio.Common.Branding;
 using Talnelio.Common.CSV;
 using Talnelio.DE2.BusinessLogic.MessageBoxes;
+using Talnelio.LinkResolver.Common;
 using ListBox=System.Windows.Forms.ListBox;
 
 namespace Talnelio.DE2.BusinessLogic

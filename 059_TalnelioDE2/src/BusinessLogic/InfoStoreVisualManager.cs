@@ -1295,7 +1295,7 @@ namespace Talnelio.DE2.BusinessLogic
 			_imageList.Images.Add(img, transparentColor);
 			int imageIndex = _imageList.Images.Count - 1;
 
-			Utils.SetImageListOverlayImage(_imageList, index, imageIndex);
+			Talnelio.Common.Windows.Utils.SetImageListOverlayImage(_imageList, index, imageIndex);
 		}
 
 		#endregion ~ Image list

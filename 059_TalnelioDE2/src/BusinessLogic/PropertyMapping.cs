@@ -469,7 +469,7 @@ namespace Talnelio.DE2.BusinessLogic
         {
             // With no items, nothing counts as empty.
             if (sourceItems == null || sourceItems.Count == 0)
-                return Collection.EmptyArray<InfoItemProperty>.Instance;
+                return Talnelio.Common.Collection.EmptyArray<InfoItemProperty>.Instance;
 
             HashSet<InfoItemProperty> sourceProperties = new HashSet<InfoItemProperty>();
             foreach (InfoItemProperty sourceProperty in SourceSet)

@@ -45,6 +45,20 @@ namespace Talnelio.DE2.BusinessLogic
 	public enum InfoItemPropertyModificationType
 	{
 		Other,
-		ListValues
+		ListValues,
+		Added
+	}
+}
+
+namespace Talnelio.DE2.BusinessLogic
+{
+	/// <summary>
+	/// Whether a date property holds the date only or the date and the time (kept in the
+	/// property's "PropertyDateAndTimeEntry" extra data).
+	/// </summary>
+	public enum PropertyDateAndTime
+	{
+		DateTime,
+		DateOnly
 	}
 }

@@ -1175,7 +1175,7 @@ namespace Talnelio.DE2.BusinessLogic
                     }
                     //END
 
-                    var sa = val.Split(Common.StringSplits.Slashes);
+                    var sa = val.Split(Talnelio.Common.StringSplits.Slashes);
                     // Example: "dom\jsmith" is indexed as "\jsmith", and a plain "jsmith" is
                     // indexed as "\jsmith" too.
                     val = "\\" + sa[sa.Length - 1].ToLower(); //doing it in two steps to support more mangled user names
@@ -1264,7 +1264,7 @@ namespace Talnelio.DE2.BusinessLogic
                         if (targetValue == null)
                         {
                             sourceValueString = sourceValue.Trim();
-                            var sa = sourceValueString.Split(Common.StringSplits.Slashes);
+                            var sa = sourceValueString.Split(Talnelio.Common.StringSplits.Slashes);
                             sourceValueString = sa[sa.Length - 1].ToLower(); ////doing it in two steps to support more mangled user names
                             var sTemp = "\\" + sourceValueString;
                             string t;
@@ -1350,7 +1350,7 @@ namespace Talnelio.DE2.BusinessLogic
             // and the right value does not contain any | - even the guid is missing - also we get this case Issue#1902 john;#03FA03B1-494D-4979-82C1-889335D26679
             if (targetValue.IndexOf(';') > 0)
             {
-                String[] targetValueParts = targetValue.Split(Common.StringSplits.SemiColon);
+                String[] targetValueParts = targetValue.Split(Talnelio.Common.StringSplits.SemiColon);
                 var lastToken = targetValueParts.Length;
                 targetValue = targetValueParts[lastToken - 1];
             }

@@ -82,7 +82,7 @@ namespace Talnelio.DE2.BusinessLogic
 		{
 			InfoItemPropertySet infoItemPropertySetOriginal = ((PropertySetItem) FirstItem).BaseInfoItemPropertySet;
 
-			PropertySetCompositeType compositeType = infoItemPropertySetOriginal.CompositeType;
+			int compositeType = infoItemPropertySetOriginal.CompositeType;
 			InfoStore infoStore = ((PropertiesInfoStore) _manager.InfoStore).BaseInfoStore;
 
 			string name = infoStore.NewPropertySetName(compositeType);

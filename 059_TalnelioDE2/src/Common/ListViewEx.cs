@@ -139,6 +139,36 @@ namespace Talnelio.Common.Windows
 			return new Rectangle(x, row.Y, width, row.Height);
 		}
 
+		private delegate bool SetItemOverlayImageInvoker(ListViewItem item, int overlayIndex);
+		private readonly Dictionary<ListViewItem, int> _overlays = new Dictionary<ListViewItem, int>();
+
+		/// <summary>
+		/// Sets the overlay image of an item: 0 removes it, 1 to 4 pick one. Returns false when
+		/// the index is out of range or the item already has that overlay.
+		/// </summary>
+		public bool SetItemOverlayImage(ListViewItem item, int overlayIndex)
+		{
+			if (InvokeRequired)
+				return (bool)Invoke(new SetItemOverlayImageInvoker(SetItemOverlayImage), item, overlayIndex);
+
+			if (item == null || overlayIndex < 0 || overlayIndex > 4)
+				return false;
+
+			int current;
+			if (_overlays.TryGetValue(item, out current) && current == overlayIndex)
+				return false;
+			if (!_overlays.ContainsKey(item) && overlayIndex == 0)
+				return false;
+
+			if (overlayIndex == 0)
+				_overlays.Remove(item);
+			else
+				_overlays[item] = overlayIndex;
+			if (item.ListView == this)
+				Invalidate(item.Bounds);
+			return true;
+		}
+
 		protected override void OnResize(EventArgs e)
 		{
 			base.OnResize(e);

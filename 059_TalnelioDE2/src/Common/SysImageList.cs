@@ -14,7 +14,7 @@ namespace Talnelio.Common.Windows
 	public class SysImageList
 	{
 		private readonly SysImageListSize _size;
-		private readonly List<Icon> _icons = new List<Icon>();
+		private readonly List<System.Drawing.Icon> _icons = new List<Icon>();
 		private readonly Dictionary<string, int> _indexByKey = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 		private readonly object _lock = new object();
 
@@ -38,12 +38,12 @@ namespace Talnelio.Common.Windows
 				if (_indexByKey.TryGetValue(key, out index))
 					return index;
 
-				Icon icon = null;
+				System.Drawing.Icon icon = null;
 				if (forceLoadFromDisk && File.Exists(fileName))
 				{
 					try
 					{
-						icon = Icon.ExtractAssociatedIcon(fileName);
+						icon = System.Drawing.Icon.ExtractAssociatedIcon(fileName);
 					}
 					catch (Exception)
 					{
@@ -60,7 +60,7 @@ namespace Talnelio.Common.Windows
 			}
 		}
 
-		public Icon Icon(int index)
+		public System.Drawing.Icon Icon(int index)
 		{
 			lock (_lock)
 			{
@@ -68,7 +68,7 @@ namespace Talnelio.Common.Windows
 			}
 		}
 
-		private Icon CreateBlankIcon()
+		private System.Drawing.Icon CreateBlankIcon()
 		{
 			int side = _size == SysImageListSize.SmallIcons ? 16 : (_size == SysImageListSize.LargeIcons ? 32 : 48);
 			using (Bitmap bitmap = new Bitmap(side, side))

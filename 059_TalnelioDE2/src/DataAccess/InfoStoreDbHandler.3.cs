@@ -180,7 +180,7 @@ namespace Talnelio.DE2.DataAccess
                 // twice makes Dictionary.Add throw ArgumentException.
                 foreach (var infoItemPropertySet in new List<InfoItemPropertySet>(_infoStore.PropertySets))
                 {
-                    foreach (var infoItemProperty in CloneCollection(infoItemPropertySet.Properties))
+                    foreach (InfoItemProperty infoItemProperty in CloneCollection(infoItemPropertySet.Properties))
                     {
                         properties.Add(infoItemProperty, ModificationType.Add);
                     }

@@ -163,7 +163,7 @@ namespace Talnelio.DE2.DataAccess
                     try
                     {
                         commandName += ": ";
-                        object[] arguments = infoItemCommand.GetParameters();
+                        object[] arguments = infoItemCommand.GetParameters()?.ToArray();
                         if (arguments != null)
                         {
                             foreach (object arg in arguments)
@@ -303,7 +303,7 @@ namespace Talnelio.DE2.DataAccess
                     try
                     {
                         commandName += ": ";
-                        object[] arguments = modifiedCommand.Parameters;
+                        object[] arguments = modifiedCommand.Parameters?.ToArray();
                         if (arguments != null)
                         {
                             foreach (object arg in arguments)
@@ -509,7 +509,7 @@ namespace Talnelio.DE2.DataAccess
                     try
                     {
                         commandName += ": ";
-                        object[] arguments = deletedCommand.Parameters;
+                        object[] arguments = deletedCommand.Parameters?.ToArray();
                         if (arguments != null)
                         {
                             foreach (object arg in arguments)
@@ -770,7 +770,7 @@ namespace Talnelio.DE2.DataAccess
                 try
                 {
                     commandName += ": ";
-                    object[] arguments = command.Parameters;
+                    object[] arguments = command.Parameters?.ToArray();
                     if (arguments != null)
                     {
                         foreach (object arg in arguments)

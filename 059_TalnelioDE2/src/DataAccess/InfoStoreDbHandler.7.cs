@@ -523,7 +523,7 @@ namespace Talnelio.DE2.DataAccess
         /// </summary>
         protected virtual IEnumerable<SecurityPermission> GetPermissionsToSave()
         {
-            return Collection.EmptyArray<SecurityPermission>.Instance;
+            return Talnelio.Common.Collection.EmptyArray<SecurityPermission>.Instance;
         }
 
         protected void LoadPermissions()

@@ -168,14 +168,14 @@ namespace Talnelio.DE2.DataAccess
                 DbBoundary.AddCommandToCache(commandKey, command);
                 }
 
-            command.SetDataParameterValue("@name", permission.Name);
-            command.SetDataParameterValue("@displayName", permission.DisplayName);
-            command.SetDataParameterValue("@description", permission.Description);
+            DbBoundary.SetDataParameterValue(command, "@name", permission.Name);
+            DbBoundary.SetDataParameterValue(command, "@displayName", permission.DisplayName);
+            DbBoundary.SetDataParameterValue(command, "@description", permission.Description);
             // A built-in role is stored as read-only even when its Readonly flag is false.
-            command.SetDataParameterValue("@isReadonly", permission.Readonly || (permission is SecurityRole && ((SecurityRole)permission).BuiltIn));
-            command.SetDataParameterValue("@isRole", permission is SecurityRole);
-            command.SetDataParameterValue("@value", MaskToString(permission.Value));
-            command.SetDataParameterValue("@contextType", contextType);
+            DbBoundary.SetDataParameterValue(command, "@isReadonly", permission.Readonly || (permission is SecurityRole && ((SecurityRole)permission).BuiltIn));
+            DbBoundary.SetDataParameterValue(command, "@isRole", permission is SecurityRole);
+            DbBoundary.SetDataParameterValue(command, "@value", MaskToString(permission.Value));
+            DbBoundary.SetDataParameterValue(command, "@contextType", contextType);
             command.ExecuteNonQuery();
 
             // The identity must be read right after the insert on the same boundary. The new id is
@@ -213,7 +213,7 @@ namespace Talnelio.DE2.DataAccess
                 DbBoundary.AddCommandToCache(commandKey, command);
                 }
 
-            command.SetDataParameterValue("@permissionId", permission.Id);
+            DbBoundary.SetDataParameterValue(command, "@permissionId", permission.Id);
             command.ExecuteNonQuery();
             }
 
@@ -393,7 +393,7 @@ namespace Talnelio.DE2.DataAccess
                 command.Parameters.Add(DbBoundary.CreateDataParameter(_entityMappingPairMapperIDColumn, "@mapperId"));
                 DbBoundary.AddCommandToCache("SelectSecurityEntityMapperPairCommand", command);
                 }
-            command.SetDataParameterValue("@mapperId", mapping.Id);
+            DbBoundary.SetDataParameterValue(command, "@mapperId", mapping.Id);
 
             using (IDataReader reader = command.ExecuteReader())
                 {

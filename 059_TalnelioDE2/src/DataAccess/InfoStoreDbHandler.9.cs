@@ -151,7 +151,7 @@ namespace Talnelio.DE2.DataAccess
             _idToEntityMapper[id] = mapping;
 
             if (savePairs)
-                foreach (var pair in mapping)
+                foreach (SecurityEntityPair pair in mapping)
                     SaveSecurityEntityMappingPair(mapping.Id, pair);
         }
 
@@ -390,7 +390,7 @@ namespace Talnelio.DE2.DataAccess
 
             // The entries are written with the new mapping Id, which is known only after the
             // insert.
-            foreach (var entry in mapping)
+            foreach (PermissionMappingEntry entry in mapping)
                 SavePermissionMappingEntry(mapping.Id, entry);
         }
 

@@ -274,7 +274,7 @@ namespace Talnelio.DE2.GUI
             // Adding a property causes no refill. Removal or modification of a property in any of
             // the composite's children property sets queues one, unless the deploy wizard was seen
             // running.
-            if (e.ModificationType != PropertyModificationType.Added)
+            if (e.ModificationType != InfoItemPropertyModificationType.Added)
             {
                 if (_composite != null && _composite.ChildrenPropertySets.Contains(e.Property.InfoItemPropertySet))
                 {

@@ -350,12 +350,12 @@ namespace Talnelio.DE2.GUI
 
             // After a split reload the previous selection is found by the stored Id, searching
             // from the roots. The flag and Id are then reset so this happens once.
-            if (_selectedItem == null && Utils.IsSplitReload && !_manager.InfoStore.IsTarget)
+            if (_selectedItem == null && Talnelio.Common.Utils.IsSplitReload && !_manager.InfoStore.IsTarget)
             {
-                int selId = Utils.SplitSelectedItemId;
+                int selId = Talnelio.Common.Utils.SplitSelectedItemId;
                 selectedItem = GetSelectedItem(selId, _manager.InfoStore.Roots);
-                Utils.IsSplitReload = false;
-                Utils.SplitSelectedItemId = 0;
+                Talnelio.Common.Utils.IsSplitReload = false;
+                Talnelio.Common.Utils.SplitSelectedItemId = 0;
             }
 
             // If nothing was selected before, the first root is selected so the view never opens

@@ -168,7 +168,7 @@ namespace Talnelio.DE2.GUI
 
             // The executor gets this command's progress indicator so it can report progress while
             // it runs.
-            return Container.Current.Resolve<ISplitForTargetExecutor>().Execute(InfoItems, targetItemCollection, this._progressStatusIndicator);
+            return Talnelio.Common.IoC.Container.Current.Resolve<ISplitForTargetExecutor>().Execute(InfoItems, targetItemCollection, this._progressStatusIndicator);
         }
 
         #endregion

@@ -20,6 +20,7 @@ using Talnelio.DE2.BusinessLogic.Reports;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.BusinessLogic.MessageBoxes;
 using Talnelio.DE2.GUI;
+using Talnelio.DE2.BusinessLogic.GUI.Commands;
 
 using Timer = System.Timers.Timer;
 

@@ -44,3 +44,15 @@ namespace Talnelio.DE2.GUI
 		Talnelio.DE2.BusinessLogic.InfoItem GetInfoItemAtCursor();
 	}
 }
+
+namespace Talnelio.DE2.GUI
+{
+	/// <summary>
+	/// A visual manager that gives the icons for the property sets and properties of its store.
+	/// </summary>
+	public interface IPropertiesInfoStoreVisualSupport
+	{
+		System.Drawing.Image PropertySetIcon { get; }
+		System.Drawing.Image PropertyItemIcon { get; }
+	}
+}

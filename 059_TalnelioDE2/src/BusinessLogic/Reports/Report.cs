@@ -37,6 +37,14 @@ namespace Talnelio.DE2.BusinessLogic.Reports
 		}
 
 		/// <summary>
+		/// The report as XML text.
+		/// </summary>
+		public string Xml
+		{
+			get { return _report.OuterXml; }
+		}
+
+		/// <summary>
 		/// Records the end time.
 		/// </summary>
 		public virtual void CloseReport()

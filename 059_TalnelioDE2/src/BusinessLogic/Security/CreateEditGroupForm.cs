@@ -379,7 +379,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 		private void InitializeFields()
 		{
 			// Email textbox
-			if (!Utils.TypeIsOrDerivedFrom((_group != null) ? _group.GetType() : _groupType, typeof(ADGroup)))
+			if (!Talnelio.Common.Utils.TypeIsOrDerivedFrom((_group != null) ? _group.GetType() : _groupType, typeof(ADGroup)))
 			{
 				textBoxGroupEmail.Enabled = false;
 				textBoxGroupEmail.Visible = false;

@@ -210,7 +210,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
                         if (roleNames.Contains(name))
                             name = Guid.NewGuid().ToString();
 
-                        SecurityRole role = new SecurityRole(name, description, buildIn, permissions.GetPermissionsByMask(value).ToArray());
+                        SecurityRole role = new SecurityRole(name, description, buildIn, permissions.GetPermissionsByMask(new ulong[] { value }).ToArray());
 
                         string postfix = displayName;
                         int j = 1;

@@ -47,7 +47,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 				InfoItem item = FirstItem;
 				// Requires a ready source store and an item that carries security definitions with
 				// at least one permission.
-				return (infoStore.Location == DataStoreLocationKind.Source
+				return (infoStore.Location == InfoStoreLocation.Source
 					&& infoStore.IsReady
 					&& infoStore.InfoProject.IsReady
 					&& item != null
