@@ -782,7 +782,7 @@ namespace Talnelio.Common.SPOMigration.DataStore
                             // to assign. Each @name is read from the matching property of the plan
                             // item.
                             var result = connection.Execute(
-                                "INSERT INTO migration_plan(ecm, is_already_exported,using_migration_api, source_path, source_id, specification_template, export_location, sitecollection_url, target_url,verification, schedule, project_path, created_date, status,remarks, export, reading, deployment,migration) VALUES (@ECM, @IsAlreadyExported,@UsingMigrationAPI, @SourcePath, @SourceID, @SpecificationTemplate, @ExportLocation, @SiteCollectionUrl, @TargetUrl,@Verification, @Schedule, @ProjectPath, @CreatedDate, @Status, @Remarks, @export ,@reading ,@deployment, @migration)",
+                                "INSERT INTO migration_plan(ecm, is_already_exported,using_migration_api, source_path, source_id, specification_template, export_location, sitecollection_url, target_url,verification, schedule, project_path, created_date, status,remarks, export, reading, deployment,migration) VALUES (@ECM, @IsAlreadyExported,@UsingMigrationAPI, @SourcePath, @SourceID, @SpecificationTemplate, @ExportLocation, @SiteCollectionUrl, @TargetUrl,@Verification, @Schedule, @ProjectPath, @CreatedDate, @Status, @Remarks, @Export ,@Reading ,@Deployment, @Migration)",
                                 items, transaction);
                             transaction.Commit();
                             return result;

@@ -79,7 +79,7 @@ namespace Talnelio.Common.SPOMigration.DataStore
             string sFilePath2 = Path.Combine(FolderPath, sFilePath);
 
             var sTemplatePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), string.Format(sFileName, @"\") + "_Tmpl");
-            sTemplatePath = new Uri(sTemplatePath).LocalPath; // Remove file: prefix
+            sTemplatePath = sTemplatePath.Substring(Path.DirectorySeparatorChar == '/' ? 5 : 6); // Remove file: prefix ("file:/dir" here, "file:\C:\dir" on Windows)
 
             var f1 = new FileInfo(string.Format(sTemplatePath, new object[] { }));
             if (!f1.Exists)

@@ -31,20 +31,20 @@ namespace Talnelio.Common.SPOMigration.DataStore.Reader
 
         public IEnumerable<MigrationPackage> GetMigrationPackagesByDeployerId(string deployerId)
         {
-            return SQLiteConnection.Query<MigrationPackage>("SELECT * FROM MigrationPackage WHERE DeployerId=@DeployerId", new { deployerId }, buffered: true);
+            return SQLiteConnection.Query<MigrationPackage>("SELECT * FROM MigrationPackage WHERE DeployerId=@DeployerId", new { DeployerId = deployerId }, buffered: true);
         }
 
         public MigrationPackage GetMigrationPackageByPackageId(string packageId)
         {
             return SQLiteConnection.Query<MigrationPackage>("SELECT * FROM MigrationPackage WHERE PackageId=@PackageId",
-                                                             new { packageId },
+                                                             new { PackageId = packageId },
                                                              buffered: true).FirstOrDefault();
         }
 
         public MigrationPackage GetMigrationPackageByJobId(string jobId)
         {
             return SQLiteConnection.Query<MigrationPackage>("SELECT * FROM MigrationPackage WHERE JobId=@JobId",
-                                                             new { jobId },
+                                                             new { JobId = jobId },
                                                              buffered: true).FirstOrDefault();
         }
 

@@ -61,7 +61,7 @@ namespace Talnelio.Common.SPOMigration.DataStore.Writer
                                                                    reportingQueueSasUrl,
                                                                    isSpoProvidedAzure,
                                                                    encryptionKey,
-                                                                   status
+                                                                   Status = status
                                                                });
             }
             finally
@@ -82,7 +82,7 @@ namespace Talnelio.Common.SPOMigration.DataStore.Writer
             {
                 lock (LockObject)
                     recordsAffected = SQLiteConnection.Execute("UPDATE MigrationPackage SET Status = @Status WHERE PackageId = @PackageId",
-                                                               new { packageId, status });
+                                                               new { PackageId = packageId, Status = status });
             }
             finally
             {
@@ -97,7 +97,7 @@ namespace Talnelio.Common.SPOMigration.DataStore.Writer
             try
             {
                 lock (LockObject)
-                    SQLiteConnection.Execute("DELETE FROM Credential WHERE DeployerId = @DeployerId", new { deployerId });
+                    SQLiteConnection.Execute("DELETE FROM Credential WHERE DeployerId = @DeployerId", new { DeployerId = deployerId });
             }
             finally
             {
@@ -110,7 +110,7 @@ namespace Talnelio.Common.SPOMigration.DataStore.Writer
             try
             {
                 lock (LockObject)
-                    SQLiteConnection.Execute("DELETE FROM MigrationPackage WHERE PackageId = @PackageId", new { packageId });
+                    SQLiteConnection.Execute("DELETE FROM MigrationPackage WHERE PackageId = @PackageId", new { PackageId = packageId });
             }
             finally
             {
