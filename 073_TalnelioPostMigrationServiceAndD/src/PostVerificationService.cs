@@ -99,6 +99,8 @@ namespace Talnelio.PostMigration.ServiceAndDataContract
 
         Success = 1,
 
-        NotStarted = 2
+        NotStarted = 2,
+
+        Running = 3
     }
 }

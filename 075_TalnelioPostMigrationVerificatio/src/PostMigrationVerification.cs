@@ -223,9 +223,9 @@ namespace Talnelio.PostMigration.Verification
                                         string _itemValidUrl = GetValidUrlValueForQuery(item.ItemUrl);
                                         filters.Add(new CAMLFilterParamter
                                         {
-                                            Condition = Condition.EqualTo,
+                                            Condition = Condition.Eq,
                                             Name = _itemSearchProperty,
-                                            Type = FieldDataType.SingleLineText,
+                                            Type = FieldDataType.Text,
                                             Value = _itemValidUrl
                                         });
 
@@ -240,7 +240,7 @@ namespace Talnelio.PostMigration.Verification
                                         {
                                             try
                                             {
-                                                tgtProps = PnPCoreCommonUtils.GetItemProperties(connectionUrl, connectionListName, filters);
+                                                tgtProps = GetItemProperties(connectionUrl, connectionListName, filters);
                                             }
                                             catch (WebException webex)
                                             {
@@ -270,7 +270,7 @@ namespace Talnelio.PostMigration.Verification
                                                 try
                                                 {
                                                     // Retry One More Time for Unexpected Exceptions
-                                                    tgtProps = PnPCoreCommonUtils.GetItemProperties(connectionUrl, connectionListName, filters);
+                                                    tgtProps = GetItemProperties(connectionUrl, connectionListName, filters);
                                                 }
                                                 catch (Exception reex)
                                                 {
@@ -427,6 +427,20 @@ namespace Talnelio.PostMigration.Verification
             }
             return "";
         }
+        /// <summary>
+        /// Reads the target rows of the list named in the file that match any of the batch's
+        /// filters, with every field the list holds.
+        /// </summary>
+        private static List<Dictionary<string, object>> GetItemProperties(string siteUrl, string listName, List<CAMLFilterParamter> filters)
+        {
+            Guid listId;
+            using (var context = PnPCoreAuthentication.GetPnPCoreClientContext(siteUrl).Result)
+            {
+                listId = context.Web.Lists.GetByTitle(listName).Id;
+            }
+            return PnPCoreCommonUtils.GetListItemsProperties(siteUrl, listId, null, filters, Condition.Or, null);
+        }
+
         private bool CheckPermison(string targetUrl)
         {
             return PnPCoreCommonUtils.CheckPermission(targetUrl);

@@ -9,6 +9,7 @@ namespace Talnelio.Common.OnlineCommonUtils.AuthenticationWs
         Passport = 2,
         Forms = 3,
         FBA = 4,
-        WBA = 5
+        WBA = 5,
+        Token = 6
     }
 }

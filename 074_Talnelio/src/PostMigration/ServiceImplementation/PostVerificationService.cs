@@ -12,6 +12,7 @@ using System.IO;
 using Talnelio.PostMigration.DBHandlers;
 using Talnelio.Common.OnlineCommonUtils;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
+using AuthenticationWs = Talnelio.Common.OnlineCommonUtils.AuthenticationWs;
 
 namespace Talnelio.PostMigration.ServiceImplementation
 {
@@ -115,7 +116,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
                 return _dbAccess.InsertVerificationTask(new ProjectStatusItem()
                 {
                     ProjectPath = project, IsMigrationAPI = isMigrationApi.ToString(),
-                    StartDate = DateTime.Now, VerificationStatus = VerificationStatus.Pending.ToString(), JobStatus = VerificationJobStatus.Added.ToString()
+                    StartDate = DateTime.Now, VerificationStatus = VerificationStatus.NotStarted.ToString(), JobStatus = VerificationJobStatus.New.ToString()
                 }) > 0;
             }
             catch (Exception ex)
@@ -142,8 +143,8 @@ namespace Talnelio.PostMigration.ServiceImplementation
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         public bool UpdateTaskStatus(int id)
         {
-            // Puts the job back to Added so the scheduler can pick it up again.
-            return _dbAccess.UpdateJobStatus(id, VerificationJobStatus.Added);
+            // Puts the job back to New so the scheduler can pick it up again.
+            return _dbAccess.UpdateJobStatus(id, VerificationJobStatus.New);
         }
 
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
@@ -196,7 +197,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
             if (_runningJobs.ContainsKey(workId))
             {
                 var job = _runningJobs[workId];
-                if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Pause))
+                if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Paused))
                 {
                     job.PauseVerification();
                     _runningJobs.Remove(workId);
@@ -211,7 +212,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
         {
             // Only the status row changes; the scheduler later resumes the job from the stored
             // file, line and report file.
-            if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Resume))
+            if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Resumed))
             {
                 return true;
             }
@@ -221,7 +222,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         public bool RetryFailed(int workId)
         {
-            if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.RetryCompleted))
+            if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Retrying))
             {
                 return true;
             }
@@ -264,8 +265,8 @@ namespace Talnelio.PostMigration.ServiceImplementation
                 }
 
                 // Nothing starts until the login succeeds. A permission failure sets the status to
-                // Fail, which stops all new starts until the login detail is registered again.
-                if (_loginDetail.Status == LoginStatus.Success)
+                // Failed, which stops all new starts until the login detail is registered again.
+                if (_loginDetail.Status == LoginStatus.Connected)
                 {
                     // At most 4 tasks are allowed to run at the same time, as counted in the
                     // database.
@@ -311,10 +312,10 @@ namespace Talnelio.PostMigration.ServiceImplementation
 
                         if (files.Length > 0)
                         {
-                            var type = VerificationType.Start;
+                            var type = VerificationType.Normal;
                             var extradata = new VerificationExtraData(_noOfItemsToRequestInBatch);
-                            var jobstatus = VerificationJobStatus.Success;
-                            if (project.JobStatus == VerificationJobStatus.Resume.ToString())
+                            var jobstatus = VerificationJobStatus.Running;
+                            if (project.JobStatus == VerificationJobStatus.Resumed.ToString())
                             {
                                 LogWriteLine("Resuming verification for '" + project.ProjectPath + "'");
                                 type = VerificationType.Resume;
@@ -322,12 +323,10 @@ namespace Talnelio.PostMigration.ServiceImplementation
                                 extradata.ResumeLine = project.CurrentLine;
                                 extradata.ResumeReportFile = project.CurrentReportFile;
                             }
-                            else if (project.JobStatus == VerificationJobStatus.RetryFailed.ToString())
+                            else if (project.JobStatus == VerificationJobStatus.Retrying.ToString())
                             {
-                                // After a retry the status is set to RetryCompleted instead of
-                                // Success. Error lines are grouped per file and sorted, so the job
+                                // Error lines are grouped per file and sorted, so the job
                                 // revisits only those lines.
-                                jobstatus = VerificationJobStatus.RetryCompleted;
                                 LogWriteLine("Retrying verification for '" + project.ProjectPath + "'");
                                 type = VerificationType.Retry;
                                 var data = _dbAccess.GetErrorDetail(project.ID);
@@ -337,7 +336,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
                                 }
                                 // Task-type error rows are deleted before the retry, so the rerun
                                 // can record them again.
-                                _dbAccess.DeleteErrorDetailByFailedType(project.ID, FailedType.Task.ToString());
+                                _dbAccess.DeleteErrorDetailByFailedType(project.ID, CountType.ItemFailed.ToString());
                             }
                             else
                             {
@@ -382,7 +381,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
             var job = e.UpdateItems.FirstOrDefault();
             _dbAccess.UpdateJobStatus(job.Id, VerificationJobStatus.Completed);
             // Stored success rows are removed on completion, leaving only failure details.
-            _dbAccess.DeleteErrorDetailByFailedType(job.Id, FailedType.Succeed.ToString());
+            _dbAccess.DeleteErrorDetailByFailedType(job.Id, CountType.ItemSucceed.ToString());
             if (_runningJobs.ContainsKey(job.Id))
             {
                 LogWriteLine("Completed verification for '" + _runningJobs[job.Id].ProjectPath + "'");
@@ -402,7 +401,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
             _dbAccess.UpdatePermissonStatus(job.Id, job.Message);
             // Stops scheduling of every task, not only this one, until the login detail is
             // registered again.
-            _loginDetail.Status = LoginStatus.Fail;
+            _loginDetail.Status = LoginStatus.Failed;
             if (_runningJobs.ContainsKey(job.Id))
             {
                 _runningJobs.Remove(job.Id);
@@ -416,27 +415,27 @@ namespace Talnelio.PostMigration.ServiceImplementation
 
         private void OnTaskFailed(object sender, VerificationEventArgs e)
         {
-            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.Task);
+            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.ItemFailed);
         }
 
         private void OnPartiallyFailed(object sender, VerificationEventArgs e)
         {
-            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.Partial);
+            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.PartiallyFailed);
         }
 
         private void OnACLFailed(object sender, VerificationEventArgs e)
         {
-            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.ACL);
+            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.ACLFailed);
         }
 
         private void OnMetadataFailed(object sender, VerificationEventArgs e)
         {
-            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.Metadata);
+            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.MetadataFailed);
         }
 
         private void OnSucceed(object sender, VerificationEventArgs e)
         {
-            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.Succeed);
+            _dbAccess.AddErrorDetail(e.UpdateItems, e.UpdateItems.FirstOrDefault().Id, e.UpdateItems.Count, CountType.ItemSucceed);
         }
 
         private void AddUserToCache(string username, string targetUrl)
