@@ -1,16 +1,13 @@
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
+using Talnelio.Common.MigrationVerification;
 
 namespace Talnelio.DE2.BusinessLogic.GUI.Commands
 {
 	/// <summary>
-	/// Starts the post-migration verification of the CSV files the export for verification wrote
-	/// (one folder per list under the project's verification folder).
-	/// The verification itself is done by the post-migration verification module (075), which is
-	/// not in this build: the command finds the files and tells the user it cannot verify them.
+	/// Hands the verification files the export for verification wrote (one folder per list under
+	/// the given folder) to the post-migration verification service, which verifies them against
+	/// the target.
 	/// </summary>
 	public class MigrationVerificationCommand : Command
 	{
@@ -30,21 +27,11 @@ namespace Talnelio.DE2.BusinessLogic.GUI.Commands
 
 		protected override bool ConcreteExecute()
 		{
-			string[] files = Directory.Exists(_verificationFilesLocation)
-				? Directory.GetFiles(_verificationFilesLocation, "*.csv", SearchOption.AllDirectories)
-				: new string[0];
-
-			if (files.Length == 0)
-			{
-				MessageBox.Show("No verification files were found in '" + _verificationFilesLocation + "'.", "Post migration verification");
-				return false;
-			}
-
-			Log.WriteLine(LogLevel.Info, "MigrationVerification", "{0} verification files in {1} (migration API: {2})",
-				files.Length, _verificationFilesLocation, _useMigrationApi);
-			MessageBox.Show("The post migration verification module is not part of this build; " + files.Length +
-				" verification files are kept in '" + _verificationFilesLocation + "'.", "Post migration verification");
-			return false;
+			bool registered = PostMigrationVerificationServiceClient.RegisterMigrationVerificationTask(_verificationFilesLocation, _useMigrationApi);
+			Log.WriteLine(registered ? LogLevel.Info : LogLevel.Error, "MigrationVerification",
+				"Verification of '{0}' {1} the post-migration verification service", _verificationFilesLocation,
+				registered ? "registered with" : "could not be registered with");
+			return registered;
 		}
 	}
 }
