@@ -11,21 +11,18 @@ namespace Talnelio.DE2.BusinessLogic.Reports
 	{
 		protected readonly XmlDocument _report = new XmlDocument();
 		protected readonly XmlNode _infoNode;
-		private readonly XmlNode _endTimeNode;
+		private readonly XmlNode _generalInfoNode;
 
 		protected Report()
 		{
-			_report.AppendChild(_report.CreateXmlDeclaration("1.0", "utf-8", null));
 			_infoNode = _report.CreateElement("Info");
 			_report.AppendChild(_infoNode);
 
-			XmlNode generalInfo = _report.CreateElement("GeneralInfo");
+			_generalInfoNode = _report.CreateElement("GeneralInfo");
 			XmlNode startTime = _report.CreateElement("StartDateTime");
 			startTime.InnerText = DateTime.Now.ToString();
-			generalInfo.AppendChild(startTime);
-			_endTimeNode = _report.CreateElement("EndDateTime");
-			generalInfo.AppendChild(_endTimeNode);
-			_infoNode.AppendChild(generalInfo);
+			_generalInfoNode.AppendChild(startTime);
+			_infoNode.AppendChild(_generalInfoNode);
 		}
 
 		/// <summary>
@@ -45,11 +42,18 @@ namespace Talnelio.DE2.BusinessLogic.Reports
 		}
 
 		/// <summary>
-		/// Records the end time.
+		/// Records the end time (Info/GeneralInfo/EndDateTime is there only once the report is
+		/// closed).
 		/// </summary>
 		public virtual void CloseReport()
 		{
-			_endTimeNode.InnerText = DateTime.Now.ToString();
+			XmlNode endTime = _generalInfoNode.SelectSingleNode("EndDateTime");
+			if (endTime == null)
+			{
+				endTime = _report.CreateElement("EndDateTime");
+				_generalInfoNode.AppendChild(endTime);
+			}
+			endTime.InnerText = DateTime.Now.ToString();
 		}
 	}
 }
