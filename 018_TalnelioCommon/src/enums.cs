@@ -99,7 +99,7 @@ namespace Talnelio.Common {
         Error = Low, ERROR = Low, ERR = Low, Err = Low, ErrMsg = Low, Errors = Low, ErrorLevel = Low, Critical = Low,
         Exception = Low, FATAL = Low, FatalError = Low, Failure = Low, Min = Low,
         Warning = Normal, WARNING = Normal, WARN = Normal, Warn = Normal, WrnMsg = Normal,
-        Info = Normal, INFO = Normal, Inf = Normal, InfoMsg = Normal, Information = Normal, INFORMATION = Normal,
+        Info = Normal, INFO = Normal, Inf = Normal, InfoMsg = Normal, Information = Normal, INFORMATION = Normal, INFO01 = Normal,
         Message = Normal, Status = Normal,
         Verbose = High, Trace = High, TRACE = High, Fine = High, FLOW = High,
         DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug

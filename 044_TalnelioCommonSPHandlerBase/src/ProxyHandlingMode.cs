@@ -11,7 +11,9 @@ namespace Talnelio.Common.SPHandlerBase
         /// </summary>
         Global, // Use Global Setting
         Specific, // based on this setting
-        Ignore // don't use proxy at all
+        Ignore, // don't use proxy at all
+        UseProxy, // current mode: calls go through the configured proxy
+        CopyOfOriginal // current mode: follow the configured mode
     }
 
 }
