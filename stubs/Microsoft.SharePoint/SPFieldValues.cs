@@ -100,7 +100,7 @@ namespace Microsoft.SharePoint
         public override string ToString() { return LookupId + ";#" + LookupValue; }
     }
 
-    public class SPFieldUserValue : SPFieldLookupValue
+    public partial class SPFieldUserValue : SPFieldLookupValue
     {
         public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue) : base(lookupId, lookupValue)
         {
@@ -136,7 +136,7 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>Ids of the fields SharePoint lists carry.</summary>
-    public static class SPBuiltInFieldId
+    public static partial class SPBuiltInFieldId
     {
         public static readonly Guid Author = new Guid("1df5e554-ec7e-46a6-901d-d85a3881cb18");
         public static readonly Guid ContentTypeId = new Guid("03e45e84-1992-4d42-9116-26f756012634");

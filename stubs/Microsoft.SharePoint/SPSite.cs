@@ -211,11 +211,11 @@ namespace Microsoft.SharePoint
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class SPFeature
+    public partial class SPFeature
     {
         public Guid DefinitionId { get; set; }
         public SPFeatureDefinition Definition { get; set; }
-        public SPPropertyBag Properties { get; } = new SPPropertyBag();
+        public SPFeaturePropertyCollection Properties { get; } = new SPFeaturePropertyCollection();
     }
 
     public partial class SPFeatureDefinition

@@ -243,7 +243,7 @@ namespace Microsoft.SharePoint.Navigation
 
 namespace Microsoft.SharePoint.Utilities
 {
-    public static class SPUtility
+    public static partial class SPUtility
     {
         public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtValue)
         {
