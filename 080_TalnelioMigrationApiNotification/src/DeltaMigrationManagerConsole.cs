@@ -226,7 +226,7 @@ namespace Talnelio.MigrationApi.NotificationTray
             }
 
             string exMessage = string.Empty;
-            List<DeltaPlanItem> planItems = Talnelio.DE2.BusinessLogic.AutoMigration.GetDeltaMigrationPlanFromFile(tbDeltaPlan.Text, out exMessage);
+            List<DeltaPlanItem> planItems = Talnelio.DE2.BusinessLogic.AutoMigration.GetDeltaMigrationPlanFromFile(tbDeltaPlan.Text, ref exMessage);
 
             // A non-empty message means parsing failed; nothing is registered even if some items
             // were read.

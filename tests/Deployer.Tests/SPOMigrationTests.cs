@@ -6,9 +6,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.SPS2007SPOMigrationApiService;
+using Talnelio.MigrationApi.NotificationTray;
 using Talnelio.SPOMigration.Common;
 using Talnelio.SPOMigrationPackage.Models;
 using Talnelio.SPOMigrationPackage.Serializer;
@@ -29,6 +31,9 @@ namespace Deployer.Tests
         private readonly string _bin = Path.GetDirectoryName(typeof(SPOMigrationHostFixture).Assembly.Location);
         private readonly Process _host;
         private readonly string _address;
+
+        public string Folder => _folder;
+        public string Address => _address;
 
         public SPOMigrationHostFixture()
         {
@@ -146,6 +151,33 @@ namespace Deployer.Tests
             Assert.DoesNotContain(client.GetFilterdMigrationPlan(new Filter { Status = "All", Date = DateTime.Today.AddDays(3) }), x => x.ProjectPath == projectPath);
         }
 
+        [Fact]
+        public void TrayManagerConsole_ListsTheStoredAutoMigrationJob()
+        {
+            var client = _host.Client();
+            var projectPath = "/projects/" + Guid.NewGuid() + ".tdp";
+            client.RegisterMigrationPlan(new[] { NewPlanItem(projectPath, DateTime.Now.AddHours(1)) });
+            int id = client.GetAllMigrationPlan().Single(x => x.ProjectPath == projectPath).Id;
+
+            // The tray program's own configuration, its client endpoint moved to the test host.
+            string bin = Path.GetDirectoryName(typeof(SPOMigrationTests).Assembly.Location);
+            string configFile = Path.Combine(_host.Folder, "Talnelio.MigrationApi.NotificationTray.exe.config");
+            XDocument config = XDocument.Load(Path.Combine(bin, "Talnelio.MigrationApi.NotificationTray.exe.config"));
+            config.Descendants("endpoint").Single().SetAttributeValue("address", _host.Address);
+            config.Save(configFile);
+
+            var domain = AppDomain.CreateDomain("NotificationTray", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = configFile });
+            try
+            {
+                var console = (ManagerConsoleRunner)domain.CreateInstanceAndUnwrap(typeof(ManagerConsoleRunner).Assembly.FullName, typeof(ManagerConsoleRunner).FullName);
+                Assert.Contains(id.ToString(), console.ListedPlanIds());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
         private static MigrationPlanItem NewPlanItem(string projectPath, DateTime schedule)
         {
             return new MigrationPlanItem
@@ -223,6 +255,21 @@ namespace Deployer.Tests
         private static Dictionary<string, object> Times()
         {
             return new Dictionary<string, object> { { "Created", new DateTime(2026, 1, 5, 9, 0, 0) }, { "Modified", new DateTime(2026, 2, 1, 17, 30, 0) } };
+        }
+    }
+
+    /// <summary>Opens the tray program's auto-migration manager console, as its menu does, and reads its grid.</summary>
+    public sealed class ManagerConsoleRunner : MarshalByRefObject
+    {
+        public string[] ListedPlanIds()
+        {
+            using (var console = new AutoMigrationManagerConsole())
+            {
+                console.Show();
+                Application.DoEvents();
+                var grid = (DataGridView)console.Controls.Find("dataGridView1", true).Single();
+                return grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => Convert.ToString(r.Cells[0].Value)).ToArray();
+            }
         }
     }
 }
