@@ -67,6 +67,49 @@ namespace Talnelio.DE2.BusinessLogic
 	}
 
 	/// <summary>
+	/// An item whose content is a file on disk.
+	/// </summary>
+	public interface IPhysicalFile
+	{
+		string PhysicalPath { get; }
+	}
+
+	/// <summary>
+	/// An item read from an export of a document system.
+	/// </summary>
+	public interface IInfoItemExported
+	{
+	}
+
+	/// <summary>
+	/// The root of an export: how its content is reached.
+	/// </summary>
+	public interface IInfoItemExportingDetails
+	{
+		string Username { get; }
+		string Password { get; }
+		bool FullDownload { get; }
+	}
+
+	/// <summary>
+	/// An item that hangs under another item (an attachment under its document, a reply under
+	/// its post).
+	/// </summary>
+	public interface IHierarchalItem
+	{
+		InfoItem ParentItem { get; set; }
+	}
+
+	/// <summary>
+	/// A calendar item that may recur.
+	/// </summary>
+	public interface IRecurrenceItem
+	{
+		bool IsRecurring { get; }
+		string RecurrenceData { get; }
+	}
+
+	/// <summary>
 	/// The root of a tree of info items read from a store.
 	/// </summary>
 	public interface IRootCompositeInfoItem
