@@ -222,7 +222,7 @@ namespace Talnelio.Common.SPS2007Handler
 					catch (Exception ex)
 					{
 						string text = string.Format(ResourceManager.FailedToAssignServiceHost, type.ToString());
-						Log.WriteLine(LogLevel.Error, ResourceManager.DeployerRemoteService, text, new object[]
+						Log.WriteLine(LogLevel.Low, ResourceManager.DeployerRemoteService, text, new object[]
 						{
 							ex
 						});

@@ -23,19 +23,13 @@ namespace Talnelio.Common.SPS2007Handler
 
         protected override void SetVisibleCore(bool value)
         {
-            // Kept hidden: the first call still creates the handle, so Load and the message loop run.
+            // The form stays hidden; the first call creates its handle and starts the service.
             if (!IsHandleCreated)
             {
                 CreateHandle();
-                OnLoad(EventArgs.Empty);
+                _service.StartService();
             }
             base.SetVisibleCore(false);
-        }
-
-        protected override void OnLoad(EventArgs e)
-        {
-            base.OnLoad(e);
-            _service.StartService();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -131,8 +131,9 @@ namespace Talnelio.Common.SPS2007Handler
     {
         internal const string RoleAssignmentsMarker = "RoleAssignments";
         internal const string RoleDefinitionBindingsMarker = "RoleAssignment";
-        internal const string MemberAtribute = "MemberID";
-        internal const string RoleDefinitionIdAtribute = "RoleDefinitionID";
+        // The names ApplyRoleAssignmentsXml reads, so that written assignments can be applied again.
+        internal const string MemberAtribute = "principalId";
+        internal const string RoleDefinitionIdAtribute = "roleDefId";
     }
 
     /// <summary>Names the SharePoint 2007 utilities use to reach a feature's list schema.</summary>

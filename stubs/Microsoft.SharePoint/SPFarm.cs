@@ -42,7 +42,7 @@ namespace Microsoft.SharePoint.Administration
                     farm.Services.Add(service);
                     farm.Servers.Add(new SPServer { Name = Environment.MachineName, Address = "localhost", Farm = farm });
                     var app = new SPWebApplication { Name = "SharePoint - 80", Farm = farm, Url = "http://localhost/" };
-                    service.WebApplications.Add(app);
+                    ((SPService)service).WebApplications.Add(app);
                     _local = farm;
                     app.Sites.Add("/", "Home", "Home site", 1033, "STS#0", "SHAREPOINT\\system", "System Account", "");
                 }
@@ -203,6 +203,7 @@ namespace Microsoft.SharePoint.Administration
                 throw new SPException("A site collection already exists at " + path);
             var site = new SPSite(WebApplication, path);
             var root = site.RootWeb;
+            root.ProvisionTemplateLists(webTemplate);
             root.Title = title;
             root.Description = description;
             root.Language = nLCID;

@@ -237,11 +237,26 @@ namespace Microsoft.SharePoint
             AddBase("FSObjType", "Item Type", SPFieldType.Lookup, true);
             AddBase("ContentType", "Content Type", SPFieldType.Computed, true);
             AddBase("Attachments", "Attachments", SPFieldType.Attachments, false);
+            AddBase("ContentTypeId", "Content Type ID", SPFieldType.ContentTypeId, true);
+            AddBase("MetaInfo", "Property Bag", SPFieldType.Lookup, true);
+            AddBase("_ModerationStatus", "Approval Status", SPFieldType.ModStat, true);
         }
+
+        private static readonly Dictionary<string, Guid> BuiltInIds = new Dictionary<string, Guid>
+        {
+            { "Author", SPBuiltInFieldId.Author },
+            { "Modified", SPBuiltInFieldId.Modified },
+            { "ContentTypeId", SPBuiltInFieldId.ContentTypeId },
+            { "MetaInfo", SPBuiltInFieldId.MetaInfo },
+            { "_ModerationStatus", SPBuiltInFieldId.WorkflowStatus }
+        };
 
         private void AddBase(string internalName, string title, SPFieldType type, bool readOnly)
         {
             var field = new SPField(this, type.ToString(), title) { ReadOnlyField = readOnly, FromBaseType = true };
+            Guid id;
+            if (BuiltInIds.TryGetValue(internalName, out id))
+                field.Id = id;
             field.InternalName = field.StaticName = internalName;
             _fields.Add(field);
         }

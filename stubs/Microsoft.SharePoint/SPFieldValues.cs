@@ -148,7 +148,8 @@ namespace Microsoft.SharePoint
         public static readonly Guid Notes = new Guid("e11f8aa5-2e2d-4b8b-a4a7-a3f8fa4ccd7b");
         public static readonly Guid StartDate = new Guid("64cd368d-2f95-4bfc-a1f9-8d4324ecb007");
         public static readonly Guid UID = new Guid("63055d04-01b5-48f3-9e1e-e564e7c6b23b");
-        public static readonly Guid WorkflowStatus = new Guid("a2b9b2f6-6e2e-4d0f-9cd0-0f0d5c1e7d2b");
+        /// <summary>The stand-in keeps an item's approval state in one field, _ModerationStatus.</summary>
+        public static readonly Guid WorkflowStatus = new Guid("fdc3b2ed-5bf2-4835-a4bc-b885f3396a61");
     }
 
     /// <summary>SharePoint's resource texts; the stand-in has none, so a text is its key.</summary>

@@ -164,6 +164,12 @@ namespace Microsoft.SharePoint
                 item.ID = _nextId++;
                 item["ID"] = item.ID;
                 item["Created"] = DateTime.Now;
+                if (item["_ModerationStatus"] == null)
+                    item["_ModerationStatus"] = (int)SPModerationStatusType.Approved;
+                if (item["Author"] == null)
+                    item["Author"] = ParentWeb.CurrentUser.ID + ";#" + ParentWeb.CurrentUser.Name;
+                if (item["Editor"] == null)
+                    item["Editor"] = item["Author"];
                 _items.Add(item);
                 if (item.FileSystemObjectType == SPFileSystemObjectType.Folder)
                 {

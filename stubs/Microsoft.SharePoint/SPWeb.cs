@@ -109,6 +109,7 @@ namespace Microsoft.SharePoint
             if (_webs.Any(w => w.ServerRelativeUrl.Equals(path, StringComparison.OrdinalIgnoreCase)))
                 throw new SPException("A web already exists at " + path);
             var web = new SPWeb(Site, this, path) { Title = strTitle, Description = strDescription, Language = nLCID, WebTemplate = strWebTemplate };
+            web.ProvisionTemplateLists(strWebTemplate);
             if (useUniquePermissions)
                 web.BreakRoleInheritance(true);
             _webs.Add(web);
@@ -116,6 +117,17 @@ namespace Microsoft.SharePoint
         }
 
         internal void RemoveWeb(SPWeb web) { _webs.Remove(web); }
+
+        /// <summary>The lists a team site (STS) template starts with.</summary>
+        internal void ProvisionTemplateLists(string webTemplate)
+        {
+            WebTemplate = webTemplate.Split('#')[0];
+            if (!WebTemplate.Equals("STS", StringComparison.OrdinalIgnoreCase))
+                return;
+            Lists[Lists.Add("Shared Documents", "Share a document with the team.", SPListTemplateType.DocumentLibrary)].OnQuickLaunch = true;
+            Lists[Lists.Add("Announcements", "Use this list to track upcoming events, status updates or other team news.", SPListTemplateType.Announcements)].OnQuickLaunch = true;
+            Lists[Lists.Add("Tasks", "Use the Tasks list to keep track of work.", SPListTemplateType.Tasks)].OnQuickLaunch = true;
+        }
 
         /// <summary>Returns the user with this login, adding it to the site's users first when missing.</summary>
         public SPUser EnsureUser(string logonName)

@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Xml.Linq;
+using Talnelio.Common.License;
+using Talnelio.Common.SPS2007Handler;
+using Talnelio.Common.SPS2007LicenseService;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// Runs the remote deployer host (013, DeployerRemoteService.exe) on localhost under Mono, as
+    /// ./start.sh does: a copy of the exe in a temporary folder whose exe.config is the host's own
+    /// with the endpoint moved to a free port; the other assemblies come from bin/. The handler
+    /// inside works on the in-memory SharePoint stand-in (one web application at http://localhost/
+    /// with a team site).
+    /// </summary>
+    public sealed class RemoteDeployerHostFixture : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "rds-" + Guid.NewGuid().ToString("N"));
+        private readonly string _bin = Path.GetDirectoryName(typeof(RemoteDeployerHostFixture).Assembly.Location);
+        private readonly Process _host;
+
+        public string Address { get; }
+
+        public RemoteDeployerHostFixture()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Address = "net.tcp://localhost:" + port + "/RemoteDeployer";
+
+            Directory.CreateDirectory(_folder);
+            File.Copy(Path.Combine(_bin, "DeployerRemoteService.exe"), Path.Combine(_folder, "DeployerRemoteService.exe"));
+            XDocument config = XDocument.Load(Path.Combine(_bin, "DeployerRemoteService.exe.config"));
+            config.Descendants("endpoint").Single().SetAttributeValue("address", Address);
+            config.Save(Path.Combine(_folder, "DeployerRemoteService.exe.config"));
+
+            // The host shows a (hidden) tray form, so it needs a display: the tests' own, or Xvfb.
+            bool hasDisplay = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
+            string exe = "\"" + Path.Combine(_folder, "DeployerRemoteService.exe") + "\"";
+            var start = hasDisplay ? new ProcessStartInfo("mono", exe) : new ProcessStartInfo("xvfb-run", "-a mono " + exe);
+            start.UseShellExecute = false;
+            start.EnvironmentVariables["MONO_PATH"] = _bin;
+            _host = Process.Start(start);
+
+            // The host is up once it answers the client's first call.
+            for (var until = DateTime.Now.AddSeconds(90); ; System.Threading.Thread.Sleep(500))
+            {
+                try
+                {
+                    Client().GetVirtualServers();
+                    return;
+                }
+                catch (Exception) when (DateTime.Now < until && !_host.HasExited)
+                {
+                }
+            }
+        }
+
+        /// <summary>A channel on IRemoteDeployer, over the session binding the host's configuration names.</summary>
+        public IRemoteDeployer Client()
+        {
+            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue };
+            return new ChannelFactory<IRemoteDeployer>(binding, new EndpointAddress(Address)).CreateChannel();
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!_host.HasExited)
+                    _host.Kill();
+                _host.WaitForExit();
+            }
+            finally
+            {
+                Directory.Delete(_folder, true);
+            }
+        }
+    }
+
+    public class RemoteDeployerServiceTests : IClassFixture<RemoteDeployerHostFixture>
+    {
+        private readonly RemoteDeployerHostFixture _host;
+
+        public RemoteDeployerServiceTests(RemoteDeployerHostFixture host)
+        {
+            _host = host;
+        }
+
+        private static string SiteUrl(IRemoteDeployer client)
+        {
+            VirtualServer server = client.GetVirtualServers().Single();
+            return client.GetRootSitesLite(server.Id).Single().Url;
+        }
+
+        [Fact]
+        public void ListsTheSitesOfTheFarm()
+        {
+            IRemoteDeployer client = _host.Client();
+
+            VirtualServer server = client.GetVirtualServers().Single();
+            RootSite site = client.GetRootSitesLite(server.Id).Single();
+
+            Assert.Equal("SharePoint - 80", server.FullName);
+            Assert.Equal("http://localhost", site.Url);
+            Assert.Equal("Home", site.Title);
+            Assert.Equal(server.Id, site.VirtualServerID);
+        }
+
+        [Fact]
+        public void CreatingAListIsRefusedWithoutALicence()
+        {
+            IRemoteDeployer client = _host.Client();
+            string siteUrl = SiteUrl(client);
+            var action = new LicenseActionDetails { action = ELicenseActions.Create, actionSize = 1, needToCheckLS = true };
+
+            Assert.ThrowsAny<FaultException>(() => client.AddList(action, siteUrl, "Projects", "", 100, true));
+        }
+    }
+}
