@@ -4,23 +4,10 @@ using System.Linq;
 using System.Collections;
 
 using Talnelio.Common;
-using Talnelio.Common.Collections;
-using Talnelio.Common.Collections.ObjectModel;
-using Talnelio.Common.Collections.Specialized;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.Common.SPS2003Handler.Security.List;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPS2007RH;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPS2007Handler.SiteData;
-using Talnelio.Common.SPServiceAndDataContract;
-using Talnelio.DE2.BusinessLogic;
-using Target = Talnelio.Common.SPS2003Handler.Security.Target;
-using UserRoles = Talnelio.Common.SPS2003Handler.Security.UserRoles;
-using SPUtil = Talnelio.Common.SPS2007Handler.SPUtil;
-using AdvancedList = Talnelio.Common.SPS2007Handler.AdvancedList;
 using Version=System.Version;
 
 namespace Talnelio.Common.SPS2003Handler

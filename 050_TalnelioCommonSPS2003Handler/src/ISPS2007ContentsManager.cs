@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.Common.SPS2007LicenseService;
-using Talnelio.Common.SPS2007Handler.EventHandlers;
 
 namespace Talnelio.Common.SPS2003Handler
 {

@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPWebServicesHelper.org.talnelio.ws;
 
 namespace Talnelio.Common.SPS2003Handler
 {

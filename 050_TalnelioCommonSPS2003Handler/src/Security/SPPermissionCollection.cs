@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Talnelio.Common.Errors;
 using Talnelio.Common.Security;
 
 namespace Talnelio.Common.SPS2003Handler.Security
