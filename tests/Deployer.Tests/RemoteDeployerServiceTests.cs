@@ -116,13 +116,20 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AnUnknownWebApplicationHasNoSites()
+        {
+            Assert.Empty(_host.Client().GetRootSitesLite(Guid.NewGuid()));
+        }
+
+        [Fact]
         public void CreatingAListIsRefusedWithoutALicence()
         {
             IRemoteDeployer client = _host.Client();
             string siteUrl = SiteUrl(client);
             var action = new LicenseActionDetails { action = ELicenseActions.Create, actionSize = 1, needToCheckLS = true };
 
-            Assert.ThrowsAny<FaultException>(() => client.AddList(action, siteUrl, "Projects", "", 100, true));
+            FaultException refusal = Assert.ThrowsAny<FaultException>(() => client.AddList(action, siteUrl, "Projects", "", 100, true));
+            Assert.StartsWith("Cannot Perform Action Create", refusal.Message);
         }
     }
 }
