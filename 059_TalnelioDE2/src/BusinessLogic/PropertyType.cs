@@ -20,7 +20,6 @@ namespace Talnelio.DE2.BusinessLogic
 		Computed,
 		Recurrence,
 		RecurrenceData,
-		RichText,
 		Size,
 		HyperLink,
 		Lookup,
@@ -35,7 +34,6 @@ namespace Talnelio.DE2.BusinessLogic
 		ModStat,
 		OutcomeChoice,
 		PageSeparator,
-		UserOrMultiUser,
 		Undefined
 	}
 
