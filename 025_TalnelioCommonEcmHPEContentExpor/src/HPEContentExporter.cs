@@ -19,6 +19,7 @@ using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.EcmExporterWizard;
 using Talnelio.Common.ExecutionReport;
 using HPE = Talnelio.Common.EcmHPEContentExporter;
+using Group = Talnelio.Common.EcmExporter.Group;
 
 namespace Talnelio.Common.EcmHPEContentExporter
 {
@@ -491,7 +492,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
             }
             catch (Exception ex)
             {
-                Talnelio.Common.EcmExporter.Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Warning, LogName, "Failed to connect HPEContent Server.", ex);
+                Log.WriteLine(LogLevel.Warning, LogName, "Failed to connect HPEContent Server.", ex);
                 _isConnected = false;
                 return _isConnected;
             }
@@ -676,6 +677,25 @@ namespace Talnelio.Common.EcmHPEContentExporter
         public bool DownloadItem(string uniqueId, string destinationPath, string filename)
         {
             return true;
+        }
+
+        /// <summary>
+        /// Records carry no attachments of their own, so there is nothing to download.
+        /// </summary>
+        public bool DownloadAttachments(Item item, string destinationBasePath, string destinationFolder, bool useRealNames)
+        {
+            return true;
+        }
+
+        public bool DownloadAttachment(string itemId, string attachmentId, string destinationPath, string filename)
+        {
+            throw new NotSupportedException();
+        }
+
+        public int GetItemCount(Folder parent)
+        {
+            Item[] items = GetFolderItems(parent, null, false, 0);
+            return items == null ? 0 : items.Length;
         }
 
         #endregion Document Methods
@@ -2211,7 +2231,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
             }            
             catch (Exception ex)
             {
-                Talnelio.Common.EcmExporter.Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Warning, this, "Warning: Error while using the analyzer feature", ex);
+                Log.WriteLine(LogLevel.Warning, this, "Warning: Error while using the analyzer feature", ex);
                 return;
             }
             finally
