@@ -16,6 +16,12 @@ namespace Talnelio.Common.ExecutionReport
         // The names the parts use for the same entry types.
         Critical = Fatal,
         Information = Info,
-        Finish = Success
+        Finish = Success,
+        ERROR = Error,
+        WARNING = Warning,
+        INFORMATION = Info,
+        Detail = Info,
+        OkStatus = Success,
+        NONE = Info
     }
 }

@@ -16,6 +16,9 @@ namespace Talnelio.Common.EcmExporter
         UnLike,
         Contains,
         CSVInclusion,
-        CSVExclusion
+        CSVExclusion,
+        // The names the Confluence exporter's filters use for the same conditions.
+        Equal = EQ,
+        In = CSVInclusion
     }
 }

@@ -8,7 +8,11 @@ namespace Talnelio.Common.EcmExporter
     public enum PropertyType
     {
         Boolean, Integer, FloatingPoint, DateTime, DateOnly, ShortText, LongText, Choice, MultipleChoice, 
-        User, UserMulti, Computed, Recurrence, RecurrenceData, RichText, Size, HyperLink
+        User, UserMulti, Computed, Recurrence, RecurrenceData, RichText, Size, HyperLink,
+        // The names the Confluence exporter's properties use for the same types.
+        String = ShortText, Other = ShortText, Number = FloatingPoint, TrueOnly = Boolean, Person = User,
+        HyperlinkId = HyperLink, SingleChoiceElement = Choice, SingleChoiceLookup = Choice,
+        MultipleChoiceElement = MultipleChoice, MultipleChoiceLookup = MultipleChoice
     }
 
     /// <summary>
