@@ -11,7 +11,9 @@ namespace Talnelio.DE2.BusinessLogic
 	/// </summary>
 	public static class InfoProjectHelper
 	{
-		private const string DbPassword = "DB_PASSWORD_PLACEHOLDER";
+		// The project database key is not in this source: the all-zero key decodes to no password,
+		// so project files stay plain SQLite, whose header DbBoundaryUtils reads to open them.
+		private const string DbPassword = "2222222222222222222222222";
 
         public const string TransactionsLogName = "TransactionsLog";
         public const string LogFolderName = "Log";
