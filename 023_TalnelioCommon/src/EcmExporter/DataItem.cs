@@ -17,6 +17,8 @@ namespace Talnelio.Common.EcmExporter
 		/// Short form: no ACL, no recurring support, and empty version and comment strings, so
 		/// neither 'dv' nor 'vc' is written.
 		/// </summary>
+		public DataItem(Folder parent, string name, string href, PropertySet propertySet) : this(parent, name, href, propertySet, null, string.Empty) { }
+
 		public DataItem(Folder parent, string name, string href, PropertySet propertySet, string uid, string parentItemId) : this(parent, name, href, propertySet, uid, parentItemId, null, false) { }
 
 		public DataItem(Folder parent, string name, string href, PropertySet propertySet, string uid, string parentItemId, AccessControlList acl, bool supportRecurring)

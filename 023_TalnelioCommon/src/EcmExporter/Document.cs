@@ -14,6 +14,8 @@ namespace Talnelio.Common.EcmExporter
 		/// <summary>
 		/// Without an explicit type the document is treated as DocumentType.MailItem.
 		/// </summary>
+		public Document(Folder parent, string name, string href, PropertySet propertySet, string physicalPath, string version) : this(parent, name, href, propertySet, physicalPath, version, string.Empty, false, false) { }
+
 		public Document(Folder parent, string name, string href, PropertySet propertySet, string physicalPath, string version, string versionComments, bool isCheckedOut, bool isDraft) : this(parent, name, href, propertySet, physicalPath, version, versionComments, isCheckedOut, isDraft, DocumentType.MailItem) { }
 
 		public Document(Folder parent, string name, string href, PropertySet propertySet, string physicalPath, string version, string versionComments, bool isCheckedOut, bool isDraft, DocumentType type) : this(parent, name, href, propertySet, physicalPath, version, versionComments, isCheckedOut, isDraft, type, null) { }
