@@ -9,7 +9,6 @@ using Microsoft.Office.Excel.WebUI;
 using System.Web.UI.WebControls.WebParts;
 using System.Text;
 using Shell.SharePoint.SAEF;
-using Microsoft.Office.DocumentManagement.DocumentSets;
 using WebPart = Microsoft.SharePoint.WebPartPages.WebPart;
 
 namespace Shell.SharePoint.SIS

@@ -246,6 +246,8 @@ namespace Microsoft.SharePoint
         {
             { "Author", SPBuiltInFieldId.Author },
             { "Modified", SPBuiltInFieldId.Modified },
+            { "Created", SPBuiltInFieldId.Created },
+            { "Editor", SPBuiltInFieldId.Editor },
             { "ContentTypeId", SPBuiltInFieldId.ContentTypeId },
             { "MetaInfo", SPBuiltInFieldId.MetaInfo },
             { "_ModerationStatus", SPBuiltInFieldId.WorkflowStatus }

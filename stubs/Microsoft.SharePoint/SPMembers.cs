@@ -515,7 +515,7 @@ namespace Microsoft.SharePoint
         public string ProvisionClass { get; set; }
     }
 
-    public class SPListTemplate
+    public partial class SPListTemplate
     {
         public string Name { get; set; }
         public string InternalName { get; set; }

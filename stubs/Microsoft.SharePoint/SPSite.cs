@@ -8,7 +8,7 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
-    public class SPException : Exception
+    public partial class SPException : Exception
     {
         public SPException() { }
         public SPException(string message) : base(message) { }

@@ -59,7 +59,7 @@ namespace Microsoft.SharePoint.WebPartPages
     }
 
     /// <summary>The web parts of one page, by zone.</summary>
-    public class SPLimitedWebPartManager : IDisposable
+    public partial class SPLimitedWebPartManager : IDisposable
     {
         private static readonly Dictionary<string, List<System.Web.UI.WebControls.WebParts.WebPart>> Pages = new Dictionary<string, List<System.Web.UI.WebControls.WebParts.WebPart>>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<System.Web.UI.WebControls.WebParts.WebPart, string> Zones = new Dictionary<System.Web.UI.WebControls.WebParts.WebPart, string>();

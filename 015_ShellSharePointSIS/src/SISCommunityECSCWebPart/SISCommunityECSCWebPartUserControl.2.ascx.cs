@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Workflow;
@@ -16,7 +15,6 @@ using System.Web;
 using Microsoft.SharePoint.Navigation;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Publishing;
-using Microsoft.Office.DocumentManagement.DocumentSets;
 
 namespace Shell.SharePoint.SIS.SISCommunityECSCWebPart
 {

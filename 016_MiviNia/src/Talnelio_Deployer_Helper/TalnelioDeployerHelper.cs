@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using MiviNia.CyleDor;
 
 namespace MiviNia.Talnelio_Deployer_Helper
 {

@@ -7,7 +7,6 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Publishing.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Shell.SharePoint.SAEF;
-using Shell.SharePoint.SAEF.Constants;
 using Shell.SharePoint.SAEF.Util;
 using SPFieldType = Microsoft.SharePoint.SPFieldType;
 

@@ -11,7 +11,6 @@ using Microsoft.SharePoint.Publishing.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI;
 using Shell.SharePoint.SAEF;
-using Shell.SharePoint.SAEF.Core;
 
 
 namespace Shell.SharePoint.SIS.Features.DocumentTemplateHomePage
@@ -77,7 +76,7 @@ namespace Shell.SharePoint.SIS.Features.DocumentTemplateHomePage
             }
             catch (SPException ex)
             {
-                Shell.SharePoint.SAEF.Log.LogToOperations(SISUtility.LogSiteCollection
+                global::Shell.SharePoint.SAEF.Log.LogToOperations(SISUtility.LogSiteCollection
                     , String.Format(
                     "Error while activating feature '{0}' \n\nMessage: {1}\n\nError Code: {2}",
                     properties.Feature.DefinitionId, ex.Message, ex.ErrorCode), 20126
@@ -86,7 +85,7 @@ namespace Shell.SharePoint.SIS.Features.DocumentTemplateHomePage
             }
             catch (Exception ex)
             {
-                Shell.SharePoint.SAEF.Log.LogToOperations(SISUtility.LogSiteCollection
+                global::Shell.SharePoint.SAEF.Log.LogToOperations(SISUtility.LogSiteCollection
                     , String.Format(
                     "Error while activating feature '{0}' \n\nMessage: {1}",
                     properties.Feature.DefinitionId, ex.Message), 20126
