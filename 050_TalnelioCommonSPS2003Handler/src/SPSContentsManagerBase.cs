@@ -304,7 +304,7 @@ namespace Talnelio.Common.SPS2003Handler {
                _globalADUserList.Clear();
 
             _templateManager = null;
-            DE2.BusinessLogic.ResourceReader.ClearResources();
+            ResourceReader.ClearResources();
 
             Property.ClearPropSetCache();
 
