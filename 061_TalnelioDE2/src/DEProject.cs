@@ -74,12 +74,12 @@ namespace Talnelio.DE2
             // throwing.
             if (sourceStoresTypes == null)
             {
-                sourceStoresTypes = Collection.EmptyArray<Type>.Instance;
+                sourceStoresTypes = Talnelio.Common.Collection.EmptyArray<Type>.Instance;
             }
 
             if (targetStoresTypes == null)
             {
-                targetStoresTypes = Collection.EmptyArray<Type>.Instance;
+                targetStoresTypes = Talnelio.Common.Collection.EmptyArray<Type>.Instance;
             }
 
 			// Any failure disposes the partly built project and rethrows. The finally block closes

@@ -86,7 +86,7 @@ namespace Talnelio.DE2.Main
             {
                 try
                 {
-                    CommandManager.SendMessage(command, CommandMessage.Terminate);
+                    CommandManager.SendMessage(command, CommandMessage.Stop);
                 }
                 catch
                 {

@@ -81,7 +81,7 @@ namespace Talnelio.DE2.Main
                 string skeletonFileName;
                 DbBoundaryUtils.BackEndDbType dbType = DbBoundaryUtils.BackEndDbTypeFromConfiguration;
                 // Any back end other than SqlIte falls back to the SQL Server Compact template.
-                if (dbType == DbBoundaryUtils.BackEndDbType.SqlIte)
+                if (dbType == DbBoundaryUtils.BackEndDbType.SqLite)
                 {
                     skeletonFileName = "skeleton_Sqlite.tde";
                 }
