@@ -12,6 +12,7 @@ using Talnelio.Common.EcmConfluenceExporter.APIService;
 using System.Timers;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions;
 using Talnelio.Common.EcmConfluenceExporter.Models;
+using ItemType = Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType;
 
 namespace Talnelio.Common.EcmConfluenceExporter
 {

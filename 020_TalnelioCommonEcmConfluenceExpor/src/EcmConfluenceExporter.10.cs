@@ -7,7 +7,6 @@ using Talnelio.Common.CSV;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions;
-using Talnelio.Common.EcmConfluenceExporter.Security;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;

@@ -10,7 +10,6 @@ using System.Web.Services.Protocols;
 using System.Xml;
 using Newtonsoft.Json;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
-using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIRESTService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
@@ -448,7 +447,8 @@ namespace Talnelio.Common.EcmConfluenceExporter
             MailItem,
             Calendar, 
             CalendarEvent, 
-            CalendarFolder
+            CalendarFolder,
+            File
         }
 
         /// <summary>

@@ -15,17 +15,7 @@ using System.Linq;
 using HtmlAgilityPack;
 using RestSharp;
 using Talnelio.Common.Branding;
-using Talnelio.Common.EcmConfluenceExporter.APIService.ConfluenceRestResponse.LabelResult;
-using Talnelio.Common.EcmConfluenceExporter.APIService.ConfluenceRestResponse.MemberResult;
-using Talnelio.Common.EcmConfluenceExporter.APIService.ConfluenceRestResponse.SpaceResult;
-using Talnelio.Common.EcmConfluenceExporter.APIService.ConfluenceRestResponse.TaskResult;
-using Talnelio.Common.EcmConfluenceExporter.APIService.ConfluenceRestResponse.UserResult;
-using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion1;
-using Talnelio.Common.EcmExporter.Comperators;
-using Talnelio.Common.EcmExporter.DynamicMacro;
-using Talnelio.Common.EcmExporter.GlobalMacro;
 using Talnelio.Common.EcmExporter.Mapping;
-using Talnelio.Common.util.BrandUtil;
 using static Talnelio.Common.EcmConfluenceExporter.Constants;
 
 namespace Talnelio.Common.EcmConfluenceExporter

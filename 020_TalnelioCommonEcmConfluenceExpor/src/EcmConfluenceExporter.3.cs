@@ -12,22 +12,16 @@ using System.Xml.Serialization;
 using HtmlAgilityPack;
 using RestSharp;
 using Talnelio.Common.Branding;
-using Talnelio.Common.BrandingResources;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using Talnelio.Common.EcmConfluenceExporter.CustomOption;
-using Talnelio.Common.EcmConfluenceExporter.RestApiService.DataTransferObjects;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmExporter.Database;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.EcmExporterWizard;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Properties;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using Talnelio.Common.EcmConfluenceExporter.Model;
-using EntityType = Talnelio.Common.Data.EntityType;
 
 namespace Talnelio.Common.EcmConfluenceExporter
 {

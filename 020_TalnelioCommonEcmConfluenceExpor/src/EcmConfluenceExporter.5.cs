@@ -17,14 +17,9 @@ using RestSharp;
 
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using Talnelio.Common.EcmConfluenceExporter.Extensions;
-using Talnelio.Common.EcmConfluenceExporter.Parsers;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Framework;
-using Talnelio.Common.Framework.Controls;
-using Talnelio.Common.Logging;
-using Talnelio.Common.Utilities;
 
 namespace Talnelio.Common.EcmConfluenceExporter
 {

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using System.Text;
 using System.IO;
-using Talnelio.Common.Exceptions;
 using System.Xml.Linq;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -150,7 +149,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 // Only Equals and In are honoured, and their values must be an object array.
                 // Entries that do not parse as numbers are skipped. For example, values
                 // {"12","abc"} match page 12.
-                if (setFilterValue.Condition == ConditionOperator.Equals || setFilterValue.Condition == ConditionOperator.In)
+                if (setFilterValue.Condition == ConditionOperator.Equal || setFilterValue.Condition == ConditionOperator.In)
                 {
                     foreach (var value in (object[])setFilterValue.Values)
                     {

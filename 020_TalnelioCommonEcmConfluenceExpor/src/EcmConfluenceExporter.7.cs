@@ -1,12 +1,8 @@
-using Talnelio.Common.EcmConfluenceExporter.Search;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
-using Common.Logger;
 using RestSharp;
 using RestSharp.Authenticators;
 using System;
-using Talnelio.Common.EcmConfluenceExporter.API;
-using Talnelio.Common.EcmConfluenceExporter.CommandPatterns;
 using System.Web;
 using System.Collections.Concurrent;
 

@@ -12,11 +12,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
     using Talnelio.Common.EcmConfluenceExporter.APIService;
     using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
-    using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion4;
     using Talnelio.Common.EcmExporter;
     using Talnelio.Common.EcmExporter.Interfaces;
     using Talnelio.Common.ExecutionReport;
-    using Talnelio.Common.Logging;
 
     using System.Web;
     using System.Collections.Concurrent;

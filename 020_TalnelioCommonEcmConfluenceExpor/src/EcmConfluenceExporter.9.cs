@@ -11,8 +11,6 @@ using RestSharp;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using Talnelio.Common.EcmConfluenceExporter.Extensions;
-using Talnelio.Common.EcmConfluenceExporter.ConfluenceRestApiData;
-using Talnelio.Common.EcmConfluenceExporter.ConfluenceRestApiData.Model;
 using Talnelio.Common.EcmConfluenceExporter.Macro;
 using Talnelio.Common.EcmConfluenceExporter.Macro.PageTree;
 using Talnelio.Common.EcmExporter;

@@ -6,24 +6,15 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
-using Talnelio.Common.EcmConfluenceExporter.Email;
 using Talnelio.Common.EcmConfluenceExporter.Helpers;
-using Talnelio.Common.EcmConfluenceExporter.RestApiService.Models.ConvertToEntities;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.RestApi;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmExporter.GenericExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Utilities;
-using BlogPost = Talnelio.Common.EcmConfluenceExporter.RestApiService.Models.BlogPost;
-using ConfluencePage = Talnelio.Common.EcmConfluenceExporter.RestApiService.Models.ConfluencePage;
 using Group = Talnelio.Common.EcmExporter.Group;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using ImageList = System.Windows.Forms.ImageList;
-using PropertyValue = Talnelio.Common.EcmExporter.PropertyValue;
 using RemoteAttachment = Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2.RemoteAttachment;
-using RemoteUser = Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2.RemoteUser;
-using RemoteUserInformation = Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2.RemoteUserInformation;
 using User = Talnelio.Common.EcmExporter.User;
 
 

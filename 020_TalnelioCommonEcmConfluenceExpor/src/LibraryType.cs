@@ -8,6 +8,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
     {
         WikiPageLibrary = 0,
         ModernPageLibrary = 1,
-        EnterpriseWikiLibrary = 2
+        EnterpriseWikiLibrary = 2,
+        // The names the exporter's code uses for the wiki page library.
+        WikiLibrary = WikiPageLibrary,
+        TeamPageLibrary = WikiPageLibrary
     }
 }

@@ -9,7 +9,7 @@ using Talnelio.Common.EcmConfluenceExporter.Handlers;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using HtmlAgilityPack;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions;
-using ItemType = Talnelio.Common.EcmConfluenceExporter.ItemType;
+using ItemType = Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService;
 using Talnelio.Common.EcmConfluenceExporter.Models;
 

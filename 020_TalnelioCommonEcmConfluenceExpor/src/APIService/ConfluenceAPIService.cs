@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Talnelio.Common.EcmConfluenceExporter.Authentication;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
-using Talnelio.Common.EcmConfluenceExporter.RestServiceSpace;
 
 
 namespace Talnelio.Common.EcmConfluenceExporter.APIService

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using Talnelio.Common.EcmExporter.MessageBoxes;
 using Talnelio.Common.EcmExporterWizard;
-using Talnelio.FactoryKeys;
 using System.Collections.Generic;
 namespace Talnelio.Common.EcmConfluenceExporter.CustomOption
 {

@@ -8,7 +8,6 @@ using RestSharp;
 using RestSharp.Authenticators;
 using Talnelio.Common.EcmConfluenceExporter.Handlers;
 using Talnelio.Common.EcmConfluenceExporter.Parsers;
-using Talnelio.Common.EcmExporter.Handlers;
 using Talnelio.Common.EcmExporter;
 using System.Text.RegularExpressions;
 using System.Net;

@@ -1,7 +1,6 @@
 using System;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
-using Talnelio.Common.EcmConfluenceExporter.Logging;
 using Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler;
 using HtmlAgilityPack;
 using System.Linq;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Talnelio.Common.EcmConfluenceExporter.Logging;
 using HtmlAgilityPack;
 
 namespace Talnelio.Common.EcmConfluenceExporter.Handlers

@@ -3,7 +3,6 @@ using System.Net.Mime;
 using System.Web;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
-using Talnelio.Common.EcmConfluenceExporter.Logging;
 using Talnelio.Common.EcmConfluenceExporter.Properties;
 using HtmlAgilityPack;
 using RestSharp;

@@ -6,8 +6,7 @@ using Talnelio.Common.EcmConfluenceExporter.APIService;
 using HtmlAgilityPack;
 using RestSharp;
 using RestSharp.Authenticators;
-using Talnelio.Common.EcmConfluenceExporter.Logging;
-using LogLevel = Talnelio.Common.Logging.LogLevel;
+using LogLevel = Talnelio.Common.LogLevel;
 
 namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 {

@@ -3,8 +3,6 @@ using System.Web;
 using Talnelio.Common.Branding;
 using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
-using Talnelio.Common.EcmConfluenceExporter.Logging;
-using Talnelio.Common.EcmExporter.Model;
 using HtmlAgilityPack;
 using RestSharp;
 using RestSharp.Authenticators;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HtmlAgilityPack;
-using Talnelio.Common.EcmConfluenceExporter.EcmConfluenceHandler;
 using Talnelio.Common.EcmExporter;
 
 namespace Talnelio.Common.EcmConfluenceExporter.Handlers

@@ -5,7 +5,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
     using System.Linq;
 
     using Talnelio.Common.EcmConfluenceExporter.APIService;
-    using Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass;
+    using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 
     public static class RestHelperExtensions
     {

@@ -40,19 +40,19 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
         /// </summary>
         /// <param name="item"></param>
         /// <returns></returns>
-        public static Talnelio.Common.EcmConfluenceExporter.ItemType ItemType(this Item item)
+        public static Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType ItemType(this Item item)
         {
             try
             {
                 // Boxing to object first lets the stored property value be cast directly to the
                 // enum.
-                return (Talnelio.Common.EcmConfluenceExporter.ItemType)(object)item.GetPropertyValue(ConfluenceProperties.ItemTypeProperty);
+                return (Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType)(object)item.GetPropertyValue(ConfluenceProperties.ItemTypeProperty);
             }
             catch (Exception exception)
             {
                 Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Err, LogName, "Failed to get itemtype value from itemtype property", exception);
             }
-            return Talnelio.Common.EcmConfluenceExporter.ItemType.Confluence;
+            return Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType.Confluence;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Talnelio.Common.EcmConfluenceExporter.RestApiService.ConfluenceUtility;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using System.Configuration;

@@ -3,6 +3,7 @@ using Talnelio.Common.EcmConfluenceExporter.APIService;
 using Talnelio.Common.EcmConfluenceExporter.Helpers;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Models;
 using Talnelio.Common.EcmExporter;
+using ItemType = Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType;
 
 namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions
 {

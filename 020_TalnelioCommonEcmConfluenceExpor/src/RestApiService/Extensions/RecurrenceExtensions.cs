@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Net.Http.Headers;
 using System.Xml;
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
-using Talnelio.Common.EcmConfluenceExporter.Permissions;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Models;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.RestApi;
 using HtmlAgilityPack;

@@ -1,6 +1,6 @@
 using System;
 
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// Blog post summary: author and publish date on top of the page summary fields from

@@ -1,6 +1,6 @@
 using System;
 
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// Flat comment record: body, timestamps, author, and the links to its page and parent comment.

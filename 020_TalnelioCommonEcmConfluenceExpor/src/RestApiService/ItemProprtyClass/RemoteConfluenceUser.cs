@@ -1,4 +1,4 @@
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// Flat user record. The profile picture is kept as a URL string, not as an image.

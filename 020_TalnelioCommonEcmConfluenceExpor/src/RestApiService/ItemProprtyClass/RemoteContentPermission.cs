@@ -1,4 +1,4 @@
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// A single permission entry. It carries either a group name or a user name, with type giving

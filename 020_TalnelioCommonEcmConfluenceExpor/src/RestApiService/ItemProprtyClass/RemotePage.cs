@@ -1,6 +1,6 @@
 using System;
 
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// Full page record: web link, body, status, and authorship, layered on the RemotePageSummary

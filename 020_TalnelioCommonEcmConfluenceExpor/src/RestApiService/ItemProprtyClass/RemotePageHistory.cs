@@ -1,6 +1,6 @@
 using System;
 
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// One entry in a page's version history: id, modifier, modification time and version number.

@@ -1,4 +1,4 @@
-namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass
+namespace Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2
 {
 	/// <summary>
 	/// Space details: description, home page id and space group, added to the space summary.

@@ -1,4 +1,4 @@
-using Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass;
+using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 
 namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Models
 {

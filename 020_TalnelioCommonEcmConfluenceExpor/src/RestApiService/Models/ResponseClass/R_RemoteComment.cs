@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Talnelio.Common.EcmConfluenceExporter.RestApiService.ItemProprtyClass;
+using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 
 namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Models.ResponseClass
 {
