@@ -21,5 +21,23 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "red" }, (string[])PropertyConverter.Convert(text, "red", choices));
             Assert.False(PropertyConverter.CanConvert(date, number));
         }
+
+        // 059 value mapping (applied to every deployed item's values): each source choice goes to
+        // its mapped target, a choice without a mapping to the default, blanks are dropped and a
+        // target reached twice is kept once.
+        [Fact]
+        public void PropertyValueMapping_MapsChoicesOntoMultiChoiceTarget()
+        {
+            var source = new InfoItemProperty("Priority", "priority", PropertyType.Choice);
+            var target = new InfoItemProperty("Levels", "levels", PropertyType.MultipleChoice);
+            var mapping = new PropertyValueMapping();
+            mapping["Hi"] = "High";
+            mapping["Top"] = "High";
+            mapping.DefaultValue = "Other";
+
+            var values = (string[])mapping.GetTargetValue(source, new[] { "Hi", " ", "Lo", "Top" }, target);
+
+            Assert.Equal(new[] { "High", "Other" }, values);
+        }
     }
 }
