@@ -102,7 +102,8 @@ namespace Talnelio.Common {
         Info = Normal, INFO = Normal, Inf = Normal, InfoMsg = Normal, Information = Normal, INFORMATION = Normal, INFO01 = Normal,
         Message = Normal, Status = Normal,
         Verbose = High, Trace = High, TRACE = High, Fine = High, FLOW = High,
-        DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug
+        DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug,
+        ERRORS = Low, ErrorsOnly = Low, FULL_LOGGING = Debug, All = Debug, DIAGNOSTIC = Debug
     }
     public enum MigrationAPIStorageType
     {

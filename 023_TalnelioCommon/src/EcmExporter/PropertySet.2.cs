@@ -12,7 +12,16 @@ namespace Talnelio.Common.EcmExporter
         // The names the Confluence exporter's properties use for the same types.
         String = ShortText, Other = ShortText, Number = FloatingPoint, TrueOnly = Boolean, Person = User,
         HyperlinkId = HyperLink, SingleChoiceElement = Choice, SingleChoiceLookup = Choice,
-        MultipleChoiceElement = MultipleChoice, MultipleChoiceLookup = MultipleChoice
+        MultipleChoiceElement = MultipleChoice, MultipleChoiceLookup = MultipleChoice,
+        // The eRoom and DM5 exporters' names. The eRoom exporter tells Time, ECMobject and ECMset apart
+        // from the others (a switch lists them beside String, Text, Day and DayTime), so they are new codes.
+        Time, ECMobject, ECMset,
+        Text = LongText, Memo = LongText, Description = LongText, Html = RichText, htmlString = RichText,
+        Long = Integer, Currency = FloatingPoint, Bool = Boolean, Yesno = Boolean,
+        Date = DateOnly, Day = DateOnly, DayTime = DateTime, Uri = HyperLink, Url = HyperLink,
+        Picklist = Choice, Enum = Choice, List = Choice, Static = Choice, ChoiceWithFillIn = Choice,
+        MultiChoice = MultipleChoice, MultiChoiceWithFillIn = MultipleChoice, AllowMultipleChoice = MultipleChoice,
+        MultiOption = MultipleChoice, AuthorityIdentifier = UserMulti, Object = ECMobject
     }
 
     /// <summary>
@@ -20,6 +29,7 @@ namespace Talnelio.Common.EcmExporter
     /// </summary>
     public enum UserMultiType
     {
-        UsersOnly, UsersAndGroups
+        UsersOnly, UsersAndGroups,
+        Multiple = UsersAndGroups
     }
 }
