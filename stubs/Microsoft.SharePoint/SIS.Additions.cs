@@ -255,8 +255,9 @@ namespace Microsoft.SharePoint.WebPartPages
         public string AlternativeText { get; set; }
     }
 
-    /// <summary>The web part manager of a SharePoint page.</summary>
-    public class SPWebPartManager : System.Web.UI.WebControls.WebParts.WebPartManager
+    /// <summary>The web part manager of a SharePoint page (only its list view factory; Mono's
+    /// System.Web has no WebPartManager to derive from).</summary>
+    public class SPWebPartManager
     {
         /// <summary>A list view web part showing the list's default view.</summary>
         public static System.Web.UI.WebControls.WebParts.WebPart CreateWebPartFromList(SPList list, bool useDefaultView)

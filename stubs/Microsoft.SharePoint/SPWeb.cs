@@ -185,6 +185,9 @@ namespace Microsoft.SharePoint
                 if (file != null)
                     return file;
             }
+            SPFile rootFile = RootFolder.Files.FirstOrDefault(f => f.ServerRelativeUrl.Equals(path, StringComparison.OrdinalIgnoreCase));
+            if (rootFile != null)
+                return rootFile;
             return new SPFile(null, null, path, null) { ExistsValue = false };
         }
 
