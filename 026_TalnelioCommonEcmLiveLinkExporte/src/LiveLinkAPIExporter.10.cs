@@ -10,11 +10,9 @@ using System.Text;
 using com.opentext.api;
 using HtmlAgilityPack;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmExporter.Exceptions;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.EcmLiveLinkExporter.Filtering;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.SkyboxSecurity;
 using Process = System.Diagnostics.Process;
 
 namespace Talnelio.Common.EcmLiveLinkExporter

@@ -17,13 +17,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 	using Pri.LongPath;
 
 	using Talnelio.Common;
-	using Talnelio.Common.ADLookup;
-	using Talnelio.Common.ECM;
 	using Talnelio.Common.EcmExporter;
 	using Talnelio.Common.EcmExporter.Interfaces;
 
 	using com.opentext.api;
-	using DownloaderAgent;
 	using HtmlAgilityPack;
 	using Microsoft.Win32;
 	#endregion

@@ -5,12 +5,10 @@ using System.IO;
 using System.Linq;
 using com.opentext.api;
 using Talnelio.Common.Branding;
-using Talnelio.Common.ConfiguratorApiClient;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.OpenTextLiveLink;
-using Talnelio.Common.TaskExecutionLogger;
 using File = System.IO.File;
 using Path = Pri.LongPath.Path;
 

@@ -15,7 +15,6 @@ namespace Talnelio.Common.EcmLiveLinkExporter
     using Interfaces = Talnelio.Common.EcmExporter.Interfaces;
     using Item = Talnelio.Common.EcmExporter.Item;
     using ItemsToReExport = Talnelio.Common.EcmExporter.ItemsToReExport;
-    using IViewsExporter = Talnelio.Common.EcmExporter.IViewsExporter;
     using PropertySet = Talnelio.Common.EcmExporter.PropertySet;
     using ReExportItem = Talnelio.Common.EcmExporter.ReExportItem;
     using com.opentext.api;
@@ -24,7 +23,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
     /// Custom OpenText LiveLink API exporter.
     /// </summary>
     public partial class LiveLinkAPIExporter : Talnelio.Common.EcmExporter.PauseAndResume,
-        IEcmXmlStoreExporter, IFolderByIdResolver, Interfaces.ISecurityExporter
+        IEcmXmlStoreExporter, IFolderByIdResolver, EcmExporter.Interfaces.ISecurityExporter
     {
         #region Exporter implementation
 

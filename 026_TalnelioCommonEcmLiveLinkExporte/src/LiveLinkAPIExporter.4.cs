@@ -6,7 +6,6 @@ using System.Reflection;
 using com.opentext.api;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.ExecutionReport.Formatters.HTML;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -15,7 +14,7 @@ using HtmlAgilityPack;
 
 namespace Talnelio.Common.EcmLiveLinkExporter
 {
-	public partial class LiveLinkAPIExporter : EcmExporter.PauseAndResume, IEcmXmlStoreExporter, IFolderByIdResolver, Interfaces.ISecurityExporter
+	public partial class LiveLinkAPIExporter : EcmExporter.PauseAndResume, IEcmXmlStoreExporter, IFolderByIdResolver, EcmExporter.Interfaces.ISecurityExporter
 	{
         // Add additional system node attributes
 		private void AddAdditionalNodeAttributes()

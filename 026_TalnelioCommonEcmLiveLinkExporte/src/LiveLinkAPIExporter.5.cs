@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.EcmExporter.Transformation;
 using Pri.LongPath;
 using File = System.IO.File;
 

@@ -17,18 +17,10 @@ using System.Web.UI;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.PrintOOLib;
-using Talnelio.Common.WinServiceManager;
-using Talnelio.Common.Authorization;
-using Talnelio.Common.Instrumentation;
-using Talnelio.Common.Instrumentation.AppCounter;
-using Talnelio.Common.Environment;
-using Talnelio.Common.MailToPdfConversion;
 using System.Collections.Concurrent;
 using Exce = System.Data.OleDb.OleDbException;
 using WsO = System.Data.OleDb.OleDbConnectionStringBuilder;
 using System.Xml.Serialization;
-using Talnelio.Common.Core;
 
 namespace Talnelio.Common.EcmLiveLinkExporter
 {

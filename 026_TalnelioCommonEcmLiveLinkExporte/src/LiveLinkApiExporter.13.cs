@@ -16,11 +16,8 @@ using System.Linq;
 using System.Data.SqlClient;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.Configuration;
-using Talnelio.Common.ExportManager;
 using Talnelio.Common.EcmLiveLinkExporter.Filtering;
 using Constants = Talnelio.Common.EcmLiveLinkExporter.Constants;
-using Talnelio.Common.Exceptions;
 using Talnelio.Common.EcmExporter.Interfaces;
 
 namespace Talnelio.Common.EcmLiveLinkExporter

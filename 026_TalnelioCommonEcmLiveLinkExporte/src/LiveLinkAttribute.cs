@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using com.opentext.api;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmExporter.Extensions;
 using Property = Talnelio.Common.EcmExporter.Property;
 using PropertyType = Talnelio.Common.EcmExporter.PropertyType;
 
