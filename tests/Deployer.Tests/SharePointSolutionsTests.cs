@@ -197,6 +197,26 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void ListReceiver_SetsUpACommunitySiteLibrary()
+        {
+            SPWeb web = NewSite();
+            foreach (string id in new[] { "5a14d1ab-1513-48c7-97b3-657a5ba6c742", "b1996002-9167-45e5-a4df-b2c41c6723c7", "2ce2f798-4e95-48f9-a317-73f854109466" })
+                web.Fields.AddFieldAsXml("<Field ID=\"{" + id + "}\" Name=\"SAEF" + id.Substring(0, 4) + "\" DisplayName=\"SAEF " + id.Substring(0, 4) + "\" Type=\"Text\" />");
+            SPContentType document = web.ContentTypes.Add(new SPContentType("0x0101", "Document", null));
+            SPList library = web.Lists[web.Lists.Add("Reports", "", SPListTemplateType.DocumentLibrary)];
+            library.ContentTypes[0].Parent = document;
+
+            new Shell.SharePoint.SIS.ListEventReceiver.ListEventReceiver().ListAdded(new SPListEventProperties(library));
+
+            Assert.True(library.ExcludeFromOfflineClient && library.ContentTypesEnabled);
+            Assert.Empty(library.ContentTypes.Cast<SPContentType>());
+            Assert.Equal("TRUE", library.Views["Checked Out"].InlineEdit);
+            Assert.Contains("CheckoutUser", library.Views["Checked Out"].ViewFields);
+            var navigation = Microsoft.Office.DocumentManagement.MetadataNavigation.MetadataNavigationSettings.GetMetadataNavigationSettings(library);
+            Assert.Equal(new[] { Guid.Empty, new Guid("2ce2f798-4e95-48f9-a317-73f854109466") }, navigation.ConfiguredHierarchies.Select(h => h.FieldId));
+        }
+
+        [Fact]
         public void FeatureReceiver_OnTheWrongScope_FailsAndLogsTheError()
         {
             SPWeb web = NewSite();
