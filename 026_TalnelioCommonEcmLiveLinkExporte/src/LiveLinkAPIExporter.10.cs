@@ -343,7 +343,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             }
         }
 
-        private IEnumerable<LLValue> GetSubItems(int parentId, int parentVolId, string parentName, string queryStr, IEnumerable<PropertyValuePair> filtersPair, bool useORCondition)
+        private IEnumerable<LLValue> GetSubItems(int parentId, int parentVolId, string parentName, string queryStr, IEnumerable<PropertyValuePair> filtersPair = null, bool useORCondition = false)
         {
             FilteringUtilCollection filters = FilteringUtilCollection.Create(filtersPair);
             List<LLValue> subItems = new List<LLValue>();

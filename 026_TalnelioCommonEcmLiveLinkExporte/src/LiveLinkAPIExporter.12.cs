@@ -78,7 +78,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 		/// <param name="objId">Node's Id.</param>
 		/// <param name="objVersion">Node's Version</param>
 		/// <returns></returns>
-		private LiveLinkCategory[] GetObjectCategories(int volumeId, int objId, int objVersion)
+		private LiveLinkCategory[] GetObjectCategories(int volumeId, int objId, int objVersion = 0)
 		{
 			if (!_customOptions.ExportCategories || _llVersionMajor < 9)
 			{

@@ -131,7 +131,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 		/// Returns the category names joined with ':', for example "Legal:Finance". Any failure is
 		/// logged and becomes an empty string, so a category lookup never stops the item export.
 		/// </summary>
-		private string GetCategoriesName(int mainLLObjVolId, int mainLLObjId, string mainLLObjName, int llObjVersionNumber)
+		private string GetCategoriesName(int mainLLObjVolId, int mainLLObjId, string mainLLObjName, int llObjVersionNumber = 0)
 		{
 			try
 			{

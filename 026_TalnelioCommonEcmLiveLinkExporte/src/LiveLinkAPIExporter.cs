@@ -105,8 +105,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             // On CLR 4 or later, vjsnativ.dll is loaded from the v2.0.50727 framework folder next
             // to the system folder, before any LAPI type is touched. The returned handle is
             // ignored, so a missing file gives no error here. A later failure then surfaces in
-            // Connect as a TypeInitializationException.
-            if (Environment.Version.Major >= 4)
+            // Connect as a TypeInitializationException. The J# runtime is a Windows one, so elsewhere
+            // (Mono) there is nothing to load.
+            if (Environment.Version.Major >= 4 && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 string dllpath = Path.Combine(Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"..\Microsoft.NET\Framework\v2.0.50727")), @"vjsnativ.dll");
                 LoadLibrary(dllpath);

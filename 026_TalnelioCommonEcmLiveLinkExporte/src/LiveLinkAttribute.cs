@@ -691,7 +691,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         isDuplicate = true;
                         // Braces are escaped because the title becomes the format string, so
                         // literal "{" or "}" in a title does not break String.Format.
-                        strIncTitle = String.Format(_livelinkAttributetitle.EscapeCurlyBraces() + " {0}",
+                        strIncTitle = String.Format(TextUtils.EscapeCurlyBraces(_livelinkAttributetitle) + " {0}",
                             startingNumber);
                         break;
                     }

@@ -15,7 +15,9 @@ namespace com.opentext.api
 
     public class LLUnknownFieldException : Exception
     {
-        public LLUnknownFieldException(string field) : base("Unknown field: " + field) { }
+        public LLUnknownFieldException(string field) : base("LLValue unknown field name: " + field) { }
+
+        public string getMessage() { return Message; }
     }
 
     public class LLIllegalOperationException : Exception
@@ -34,6 +36,17 @@ namespace com.opentext.api
         private List<string> _names;
 
         public LLValue() { }
+
+        /// <summary>The value's content: assigning another value's content makes this value hold the same.</summary>
+        public object fInstance
+        {
+            get { return new object[] { _type, _scalar, _items, _names }; }
+            set
+            {
+                var content = (object[])value;
+                _type = (int)content[0]; _scalar = content[1]; _items = (List<LLValue>)content[2]; _names = (List<string>)content[3];
+            }
+        }
 
         internal static LLValue From(object value)
         {

@@ -12,6 +12,7 @@ namespace Pri.LongPath
         public static FileStream Create(string path) { return System.IO.File.Create(path); }
         public static bool Exists(string path) { return System.IO.File.Exists(path); }
         public static StreamWriter CreateText(string path) { return System.IO.File.CreateText(path); }
+        public static FileStream Open(string path, FileMode mode, FileAccess access, FileShare share) { return System.IO.File.Open(path, mode, access, share); }
     }
 
     public static class Directory
@@ -26,6 +27,13 @@ namespace Pri.LongPath
     {
         public static string Combine(string path1, string path2) { return System.IO.Path.Combine(path1, path2); }
         public static string GetFileName(string path) { return System.IO.Path.GetFileName(path); }
+        public static string GetExtension(string path) { return System.IO.Path.GetExtension(path); }
+        public static string GetFullPath(string path) { return System.IO.Path.GetFullPath(path); }
+        public static char[] GetInvalidPathChars() { return System.IO.Path.GetInvalidPathChars(); }
+        public static readonly char DirectorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
+        public static readonly char AltDirectorySeparatorChar = System.IO.Path.AltDirectorySeparatorChar;
+        public static readonly char PathSeparator = System.IO.Path.PathSeparator;
+        public static readonly char VolumeSeparatorChar = System.IO.Path.VolumeSeparatorChar;
     }
 
     public class FileInfo
@@ -39,6 +47,8 @@ namespace Pri.LongPath
         public string Name { get { return _info.Name; } }
         public long Length { get { return _info.Length; } }
         public string DirectoryName { get { return _info.DirectoryName; } }
+
+        public FileStream Open(FileMode mode, FileAccess access, FileShare share) { return _info.Open(mode, access, share); }
     }
 
     public class DirectoryInfo

@@ -22,6 +22,9 @@ namespace Talnelio.Common.ExecutionReport
         INFORMATION = Info,
         Detail = Info,
         OkStatus = Success,
-        NONE = Info
+        NONE = Info,
+        Advanced = Info,
+        Notice = Info,
+        DEVWARNING = Warning
     }
 }

@@ -43,7 +43,7 @@ namespace Talnelio.Common.EcmExporter
 		/// <param name="title">The title of the property.</param>
 		/// <param name="propertyType">The <see cref="PropertyType"/> of the property.</param>
 		/// <param name="choices">The choices for the property.</param>
-		public Property(string id, string title, PropertyType propertyType, object[] choices) : this(id, title, propertyType, false, choices)
+		public Property(string id, string title, PropertyType propertyType, params object[] choices) : this(id, title, propertyType, false, choices)
         {
         }
 

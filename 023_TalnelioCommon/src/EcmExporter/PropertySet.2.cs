@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 
 namespace Talnelio.Common.EcmExporter
 {
@@ -21,7 +21,13 @@ namespace Talnelio.Common.EcmExporter
         Date = DateOnly, Day = DateOnly, DayTime = DateTime, Uri = HyperLink, Url = HyperLink,
         Picklist = Choice, Enum = Choice, List = Choice, Static = Choice, ChoiceWithFillIn = Choice,
         MultiChoice = MultipleChoice, MultiChoiceWithFillIn = MultipleChoice, AllowMultipleChoice = MultipleChoice,
-        MultiOption = MultipleChoice, AuthorityIdentifier = UserMulti, Object = ECMobject
+        MultiOption = MultipleChoice, AuthorityIdentifier = UserMulti, Object = ECMobject,
+        // The LiveLink exporter's names. Form, State and Dictionary (the categories of an item) are told apart
+        // from the others, so they are new codes.
+        Form, State, Dictionary,
+        Combo = Choice, FixedList = Choice, Datalist = Choice, Lookup = Choice, ListOfItems = MultipleChoice,
+        ListOfTexts = MultipleChoice, Multiple = MultipleChoice, ListOfUsers = UserMulti, Owner = User,
+        YesNo = Boolean, Int = Integer, Numeric = FloatingPoint, DoubleNumber = FloatingPoint
     }
 
     /// <summary>
