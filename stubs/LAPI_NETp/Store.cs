@@ -217,6 +217,8 @@ namespace com.opentext.api
                 r.add("VersionNum", node.VersionFiles.Count);
                 r.add("DataSize", (int)new FileInfo(latest).Length);
                 r.add("MimeType", MimeType(node.Name));
+                r.add("FileName", node.Name);
+                r.add("FileType", Path.GetExtension(node.Name).TrimStart('.'));
             }
             return r;
         }
