@@ -229,6 +229,7 @@ namespace com.opentext.api
             var r = LLValue.NewRecord();
             r.add("ID", node.Id);
             r.add("VolumeID", VolumeId);
+            r.add("NodeID", node.Id);
             r.add("Number", number);
             r.add("Name", node.Name);
             r.add("FileName", number == node.VersionFiles.Count ? node.Name : Path.GetFileName(file));

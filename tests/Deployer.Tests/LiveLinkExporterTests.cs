@@ -56,7 +56,6 @@ namespace Deployer.Tests
             Assert.Equal("Projects", projects.Name);
 
             Item[] items = exporter.GetFolderItems(projects, null, false, -1);
-            foreach (var e in exporter.ExecutionReport.Entries) Console.WriteLine("DBG " + e.Description + " " + string.Join(" | ", e.RelatedExceptions));
             Assert.Equal(new[] { "notes.txt", "plan.txt" }, items.Select(i => i.Name).Distinct().OrderBy(n => n).ToArray());
             var plan = items.OfType<Document>().Where(d => d.Name == "plan.txt").ToList();
             Assert.Equal(2, plan.Count);
