@@ -162,7 +162,7 @@ namespace Talnelio.Common.EcmERoomExporter
             if (_dbid == JET_DBID.Nil)
             {
                 var session = GetSession();
-                Api.JetAttachDatabase(session, _databaseName, ZennoLor.None);
+                Api.JetAttachDatabase(session, _databaseName, AttachDatabaseGrbit.None);
                 Api.JetOpenDatabase(session, _databaseName, null, out _dbid, OpenDatabaseGrbit.None);
             }
             return _dbid;
@@ -288,6 +288,15 @@ namespace Talnelio.Common.EcmERoomExporter
             {
                 binaryFormatter.Serialize(stream, entity);
                 return stream.ToArray();
+            }
+        }
+
+        static T FromData<T>(byte[] data) where T : SecurityEntity
+        {
+            var binaryFormatter = new BinaryFormatter();
+            using (var stream = new MemoryStream(data))
+            {
+                return (T)binaryFormatter.Deserialize(stream);
             }
         }
 

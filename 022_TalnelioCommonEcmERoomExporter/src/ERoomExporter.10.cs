@@ -16,7 +16,10 @@ namespace Talnelio.Common.EcmERoomExporter
     {
         DontExport,
         ExportVisible,
-        ExportSummarizedItem
+        ExportSummarizedItem,
+        // The names the options parser reads the saved setting into.
+        AsSnapshot = ExportVisible,
+        AsEntityFile = ExportSummarizedItem
     }
 
     internal enum ItemType

@@ -6,7 +6,6 @@ namespace Talnelio.Common.EcmERoomExporter
     using System.IO;
     using System.Runtime.InteropServices;
     using eRoom.eRoomAPI;
-    using Properties;
     using Talnelio.Common;
     using EcmExporter;
     using Talnelio.Common.ExecutionReport;

@@ -164,7 +164,7 @@ namespace Talnelio.Common.EcmERoomExporter
             {
                 // Folders have no extension, so the counter is always appended, for example "Docs
                 // {0}".
-                return parent.GetUnusedName(filesystemValidName, filesystemValidName + " {0}", trimFolderName: true);
+                return parent.GetUnusedName(filesystemValidName, filesystemValidName + " {0}", isFolder: true);
             }
 
             var lastDotIndex = filesystemValidName.LastIndexOf('.');
@@ -176,7 +176,7 @@ namespace Talnelio.Common.EcmERoomExporter
                     ? filesystemValidName.Substring(0, lastDotIndex) + " {0}" + filesystemValidName.Substring(lastDotIndex)
                     : filesystemValidName + " {0}";
 
-            return parent.GetUnusedName(filesystemValidName, unusedPattern, trimFolderName: false);
+            return parent.GetUnusedName(filesystemValidName, unusedPattern, isFolder: false);
         }
 
 
@@ -256,7 +256,7 @@ namespace Talnelio.Common.EcmERoomExporter
                                             if (Array.Exists(members, s => s.Trim().Equals(memberName, StringComparison.OrdinalIgnoreCase)))
                                             {
 
-                                                var id = ERoomExporter.GetEcmEntityId(facilityMember,
+                                                var id = GetEcmEntityId(facilityMember,
                                                                                       communityName, roomUrlName);
 
                                                 entityIds.Add(id);
@@ -446,9 +446,9 @@ namespace Talnelio.Common.EcmERoomExporter
                     creator = item.Creator;
                     modifier = item.Modifier;
                     SetItemPropertyValue(folder, ERoomProperties.CreatedByProperty,
-                                         ERoomExporter.GetEcmEntityId(creator, item.Room));
+                                         GetEcmEntityId(creator, item.Room));
                     SetItemPropertyValue(folder, ERoomProperties.ModifiedByProperty,
-                                         ERoomExporter.GetEcmEntityId(modifier, item.Room));
+                                         GetEcmEntityId(modifier, item.Room));
                 }
                 finally
                 {
@@ -460,7 +460,7 @@ namespace Talnelio.Common.EcmERoomExporter
                 {
                    // Item type and URL are optional. A failure in either is ignored so that the
                    // folder is still exported.
-                   SetItemPropertyValue(folder, ERoomProperties.ItemTypeProperty, this.GetItemType(item));
+                   SetItemPropertyValue(folder, ERoomProperties.ItemTypeProperty, GetItemType(item));
                    SetItemPropertyValue(folder, ERoomProperties.UrlProperty, GetValidUrlValue(item.PrincipalItem.URL, folder.Name));
                 }
                 catch { } 

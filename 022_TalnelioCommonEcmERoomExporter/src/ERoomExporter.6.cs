@@ -332,7 +332,7 @@ namespace Talnelio.Common.EcmERoomExporter
                 propertySet = GetPropSetFromProjectPlan(item.Parent);
                 Property categoryProperty = propertySet.GetPropertyById("category " + item.Parent.ID);
 
-                ecmItem = new DataItem(parent, item.Name, parent.Path + "/" + item.Name, propertySet, task.TaskID.ToString());
+                ecmItem = new DataItem(parent, item.Name, parent.Path + "/" + item.Name, propertySet, task.TaskID.ToString(), string.Empty);
 
                 IERURoom room = item.Room;
                 string communityName = GetCommunityName(room);
@@ -631,7 +631,7 @@ namespace Talnelio.Common.EcmERoomExporter
         /// property value per poll entry. numberOfItems limits how many participants are collected,
         /// and -1 means no limit.
         /// </summary>
-        private object[] CreateBallots(IERUPoll poll, Folder parent, int numberOfItems)
+        private Item[] CreateBallots(IERUPoll poll, Folder parent, int numberOfItems)
         {
             if (_customOptions != null && _customOptions.ExportPoll == false)
                 return null;

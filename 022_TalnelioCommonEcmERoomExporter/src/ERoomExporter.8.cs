@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using eRoom.eRoomAPI;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Help;
 
 namespace Talnelio.Common.EcmERoomExporter
 {

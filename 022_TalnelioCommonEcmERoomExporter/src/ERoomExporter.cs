@@ -17,13 +17,10 @@ namespace Talnelio.Common.EcmERoomExporter
     using System.Windows.Forms;
     using eRoom.eRoomAPI;
     using Microsoft.Win32;
-    using Talnelio.Archiver;
-    using Talnelio.Archiver.Implementations;
-    using Talnelio.Archiver.MetaFile;
     using Talnelio.Common.ExecutionReport;
     using Talnelio.Common.EcmExporter;
-    using Talnelio.Common.Packeging;
     using File=System.IO.File;
+    using Group = Talnelio.Common.EcmExporter.Group;
 
     /// <summary>
     /// eRoom Export
