@@ -1,7 +1,7 @@
 // Stand-in for the LiveLink API (com.opentext.api): the document, user and attribute functions the exporter
 // calls, served from the session's content folder (see Store.cs). Every function returns 0 on success, or a
-// status whose message the session gives (getStatusMessage). Categories, attributes and workspaces other than
-// the Enterprise workspace are not served: objects carry no categories, and those calls answer 101001.
+// status whose message the session gives (getStatusMessage). Objects carry no categories and no additional node
+// attributes; category attribute calls and workspaces other than the Enterprise workspace answer 101001.
 using System;
 using System.IO;
 using System.Linq;
@@ -152,9 +152,29 @@ namespace com.opentext.api
             });
         }
 
-        public int GetObjectAttributes(int volumeId, int nodeId, LLValue attributes) { return NotServed("GetObjectAttributes"); }
+        /// <summary>The object's additional node (system) attribute values: the folder defines none.</summary>
+        public int GetObjectAttributes(int volumeId, int nodeId, LLValue attributes)
+        {
+            return Call(store =>
+            {
+                if (store.Find(volumeId, nodeId) == null) return store.Fail(Store.ErrorNotFound, "No object with id " + nodeId);
+                attributes.setValue(LLValue.NewTable());
+                return store.Ok();
+            });
+        }
+
+        /// <summary>The attributes of a category: "&lt;System&gt;" (the additional node attributes) has none; no other category exists.</summary>
+        public int ListAttributes(string categoryName, LLValue attributes)
+        {
+            return Call(store =>
+            {
+                if (categoryName != "<System>") return store.Fail(Store.ErrorNotFound, "No category named " + categoryName);
+                attributes.setValue(LLValue.NewTable());
+                return store.Ok();
+            });
+        }
+
         public int GetObjectAttributesEx(LLValue objId, LLValue catId, LLValue catVersion) { return NotServed("GetObjectAttributesEx"); }
-        public int ListAttributes(string categoryName, LLValue attributes) { return NotServed("ListAttributes"); }
     }
 
     public class LAPI_ATTRIBUTES : LAPI_Base

@@ -72,6 +72,7 @@ namespace Deployer.Tests
 
             AccessControlList acl = exporter.GetItemACL(plan[0]);
             Assert.Contains(acl.Entries, e => e.EntityId == "2001" && e.IsGroup && e.PermissionMask == 36865);
+            Assert.Empty(exporter.ExecutionReport.ErrorEntries);
         }
 
         [Fact]
@@ -79,6 +80,7 @@ namespace Deployer.Tests
         {
             var exporter = Exporter("");
             Assert.False(exporter.Connect("", "admin", "secret", true));
+            Assert.Contains(exporter.ExecutionReport.ErrorEntries, e => e.Description == "Failed to connect to server: ':2099'");
             string message;
             Assert.False(exporter.TestConnection(out message));
             Assert.Equal(new InvalidOperationException().Message, message);
