@@ -798,7 +798,7 @@ namespace Talnelio.Common
         /// </summary>
         /// <param name="o">The an object to evaluate which type of its is it.</param>
         /// <param name="handleLookupValue">Whether values with less than three date parts are rejected.</param>
-        public static bool IsDate(object o, bool handleLookupValue = false)
+        public static bool IsDate(this object o, bool handleLookupValue = false)
         {
             if (o == null) return false;
 

@@ -14,9 +14,12 @@ namespace Talnelio.Common.MetadataProvider
 		Text,
 		User,
 		Undefined,
+		MoneyProperty,
 		// The providers name the same kinds in their own words.
 		Boolean = Bool, Flag = Bool, Date = DateTime, Datetime = DateTime, Int = Integer,
 		Float = Number, Real = Number, Decimal = Number, String = Text, Person = User, PersonName = User,
-		Binary = Undefined
+		Binary = Undefined,
+		StringProperty = Text, DateProperty = DateTime, NumberProperty = Integer, DoubleProperty = Number,
+		BooleanProperty = Bool
 	}
 }

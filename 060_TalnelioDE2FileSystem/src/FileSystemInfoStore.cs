@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Metadata;
 using Talnelio.Common.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Xml;
 using Talnelio.Common;
 using Talnelio.Common.Db;
-using Talnelio.Common.Db.SecurityObjectSql;
 using Talnelio.Common.Db.SqlOM;
 using Talnelio.Common.Collection;
 using Talnelio.Common.ExecutionReport;

@@ -5,11 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using Talnelio.Common;
+using Talnelio.Common.Win32Security;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Configuration;
 using System.IO;
 using System.Windows.Forms;
-using Talnelio.Common.Win32Security;
 
 using Talnelio.Common.LongPath;
 using Talnelio.Common.MetadataProvider;

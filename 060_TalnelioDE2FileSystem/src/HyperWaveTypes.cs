@@ -1,6 +1,5 @@
 #if HyperWave || FileSystem
 using Talnelio.Common;
-using Talnelio.Common.Classml;
 
 namespace Talnelio.DE2.FileSystem
 {

@@ -18,7 +18,7 @@ namespace Talnelio.DE2.FileSystem
 			get
 			{
 				// Any stored value other than "FileSystem", including none, gives HmiProperties.
-				if (Common.Options.OptionPropertiesType == HmiPropertiesType.FileSystem.ToString())
+				if (Talnelio.Common.Options.OptionPropertiesType == HmiPropertiesType.FileSystem.ToString())
 				{
 					return HmiPropertiesType.FileSystem;
 				}
@@ -27,7 +27,7 @@ namespace Talnelio.DE2.FileSystem
 			}
 			set
 			{
-				Common.Options.OptionPropertiesType = value.ToString();
+				Talnelio.Common.Options.OptionPropertiesType = value.ToString();
 			}
 		}
 
@@ -103,8 +103,8 @@ namespace Talnelio.DE2.FileSystem
 			this.textBoxName.Text = RootName;
 			this.autoCompleteTextBoxFolder.Text = RootLocation;
 
-			this.checkBoxAnalyze.Checked = Common.Options.OptionAnalyze;
-            this.checkBoxHideInternalProperties.Checked = Common.Options.OptionHideInternalProperties;
+			this.checkBoxAnalyze.Checked = Talnelio.Common.Options.OptionAnalyze;
+            this.checkBoxHideInternalProperties.Checked = Talnelio.Common.Options.OptionHideInternalProperties;
 
 			// The check box is the reverse of the stored type: ticked means HmiProperties.
 			if (this.PropertiesType == HmiPropertiesType.FileSystem)
@@ -113,7 +113,7 @@ namespace Talnelio.DE2.FileSystem
 				this.checkBoxOverwriteFSProperties.Checked = true;
 			
 			// Replaces the RootLocation set just above with the last folder the user requested.
-			this.autoCompleteTextBoxFolder.Text = Common.Options.OptionFSLastRequestedFolder;
+			this.autoCompleteTextBoxFolder.Text = Talnelio.Common.Options.OptionFSLastRequestedFolder;
 			CheckOkEnabled();
 		}
 
@@ -421,7 +421,7 @@ namespace Talnelio.DE2.FileSystem
 			String key = "";
 			object[] args = null;
             // A path must start with a drive letter and colon, or with \\.
-            if (!Utils.StartsWith(autoCompleteTextBoxFolder.Text.Trim(), @"\w\:.*") && !autoCompleteTextBoxFolder.Text.Trim().StartsWith(@"\\"))
+            if (!Talnelio.Common.Utils.StartsWith(autoCompleteTextBoxFolder.Text.Trim(), @"\w\:.*") && !autoCompleteTextBoxFolder.Text.Trim().StartsWith(@"\\"))
 			{
 				MessageBoxManager.Instance.Show(
 					this
@@ -466,9 +466,9 @@ namespace Talnelio.DE2.FileSystem
             // Options are saved even when the close was cancelled above.
             this.RootName = textBoxName.Text;
 			this.RootLocation = autoCompleteTextBoxFolder.Text;
-			Common.Options.OptionAnalyze = checkBoxAnalyze.Checked;
-			Common.Options.OptionFSLastRequestedFolder = this.RootLocation;
-            Common.Options.OptionHideInternalProperties = checkBoxHideInternalProperties.Checked;
+			Talnelio.Common.Options.OptionAnalyze = checkBoxAnalyze.Checked;
+			Talnelio.Common.Options.OptionFSLastRequestedFolder = this.RootLocation;
+            Talnelio.Common.Options.OptionHideInternalProperties = checkBoxHideInternalProperties.Checked;
 
 			if (!checkBoxOverwriteFSProperties.Checked)
 				PropertiesType = HmiPropertiesType.FileSystem;

@@ -9,13 +9,6 @@ using Talnelio.Common.MetadataProvider;
 
 namespace Talnelio.DE2.FileSystem
 {
-	public enum RootFolderType
-	{
-		DisplayParameter = 0,
-		DataSource,
-		Target
-	}
-	
 	public class FileSystemRootFolder : FileSystemFolder, IRootCompositeInfoItem
 	{
 		public FileSystemRootFolder(RootFolderType folderType, string name, FileSystemInfoStore infoStore, string url)

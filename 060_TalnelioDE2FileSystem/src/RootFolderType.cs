@@ -12,6 +12,7 @@ namespace Talnelio.DE2.FileSystem
     {
         FileSystem = 0,
         HmiProperties = 1,
+        FilePhysicalProperties = FileSystem,
     }
 
     internal enum HmiFileType

@@ -13,5 +13,7 @@ namespace Talnelio.Common.LongPath
         ErrorFileNotFound = 0x002,
         ErrorPathNotFound = 0x003,
         ErrorAccessDenied = 0x005,
+        // Not an error code: asks an enumeration to pass over folders it may not read.
+        IgnoreInaccessible = 0x10000,
     }
 }

@@ -24,6 +24,38 @@ namespace Talnelio.Common.LongPath
             return Directory.EnumerateDirectories(path, searchPattern, searchOption);
         }
 
+        /// <summary>
+        /// With Errors.IgnoreInaccessible, folders that can't be read are passed over with what is
+        /// below them; otherwise the first one throws.
+        /// </summary>
+        public static IEnumerable<string> EnumerateDirectoriesRecursive(string path, string searchPattern, SearchOption searchOption, Errors errors)
+        {
+            if ((errors & Errors.IgnoreInaccessible) == 0)
+                return EnumerateDirectoriesRecursive(path, searchPattern, searchOption);
+            var found = new List<string>();
+            var pending = new Stack<string>();
+            pending.Push(path);
+            while (pending.Count > 0)
+            {
+                string[] children;
+                try
+                {
+                    children = Directory.GetDirectories(pending.Pop(), searchPattern);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    continue;
+                }
+                foreach (var child in children)
+                {
+                    found.Add(child);
+                    if (searchOption == SearchOption.AllDirectories)
+                        pending.Push(child);
+                }
+            }
+            return found;
+        }
+
         public static IEnumerable<string> EnumerateFilesRecursive(string path, string searchPattern, SearchOption searchOption)
         {
             return Directory.EnumerateFiles(path, searchPattern, searchOption);

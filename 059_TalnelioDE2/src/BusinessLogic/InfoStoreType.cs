@@ -40,7 +40,10 @@ namespace Talnelio.DE2.BusinessLogic
 		Clipboards,
 		Transformation,
 		Synchronization,
-		Copy
+		Copy,
+		HmiToFileSystemInfoStore,
+		// The file-system store names its kinds in its own words.
+		NTFS = FileSystem, HW = HyperWave, Undefined = UnknownFileSystemType, BadRoots = UnknownFileSystemType
 	}
 
 	/// <summary>
@@ -64,7 +67,8 @@ namespace Talnelio.DE2.BusinessLogic
 		Source,
 		Target,
 		Repository,
-		Unknown
+		Unknown,
+		SourceXml = Source, TargetLive = Target
 	}
 
 	/// <summary>

@@ -34,7 +34,10 @@ namespace Talnelio.DE2.BusinessLogic
 		ModStat,
 		OutcomeChoice,
 		PageSeparator,
-		Undefined
+		Undefined,
+		// The store parts name some of these types in their own words.
+		String = Text, Date = DateTime, Bool = Boolean, Money = Currency, NDoubleNumber = FloatingPoint, Owner = User,
+		BLOB = File
 	}
 
 	/// <summary>

@@ -23,6 +23,8 @@ namespace Talnelio.DE2.Common
              WarnDelete,
              WarnDeleteMultiple,
              WarnSaveBeforeAction,
+             INVALID_SOURCE_FILENAME = ErrInvalidName,
+             FileNotFound = ErrItemNotFound,
         }
 
         /// <summary>

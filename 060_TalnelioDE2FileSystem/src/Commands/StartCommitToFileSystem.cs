@@ -1,6 +1,5 @@
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.GUI.Commands;
-using Talnelio.DE2.FileSystem.Extraction;
 
 namespace Talnelio.DE2.FileSystem.Commands
 {

@@ -4,10 +4,9 @@ using System.Collections.Generic;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.Common;
-using Talnelio.Common.Security;
 using Talnelio.Common.Win32Security;
+using Talnelio.Common.Security;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Common.Mapping;
 
 namespace Talnelio.DE2.FileSystem.Security
 {
