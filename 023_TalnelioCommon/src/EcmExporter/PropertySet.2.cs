@@ -23,8 +23,8 @@ namespace Talnelio.Common.EcmExporter
         MultiChoice = MultipleChoice, MultiChoiceWithFillIn = MultipleChoice, AllowMultipleChoice = MultipleChoice,
         MultiOption = MultipleChoice, AuthorityIdentifier = UserMulti, Object = ECMobject,
         // The LiveLink exporter's names. Form, State and Dictionary (the categories of an item) are told apart
-        // from the others, so they are new codes.
-        Form, State, Dictionary,
+        // from the others, so they are new codes (numbered past every other code, as they follow aliases).
+        Form = 20, State, Dictionary,
         Combo = Choice, FixedList = Choice, Datalist = Choice, Lookup = Choice, ListOfItems = MultipleChoice,
         ListOfTexts = MultipleChoice, Multiple = MultipleChoice, ListOfUsers = UserMulti, Owner = User,
         YesNo = Boolean, Int = Integer, Numeric = FloatingPoint, DoubleNumber = FloatingPoint
