@@ -156,9 +156,11 @@ namespace com.opentext.api
             return 0;
         }
 
+        /// <summary>A node of the Enterprise volume (volume 0 stands for any volume); null when there is none.</summary>
         public Node Find(int volumeId, int nodeId)
         {
             Node node;
+            if (volumeId != VolumeId && volumeId != 0) return null;
             return _nodes.TryGetValue(nodeId, out node) ? node : null;
         }
 
