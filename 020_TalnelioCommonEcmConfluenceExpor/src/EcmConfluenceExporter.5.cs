@@ -17,6 +17,7 @@ using RestSharp;
 
 using Talnelio.Common.EcmConfluenceExporter.ConfluenceAPIWebsServiceVersion2;
 using Talnelio.Common.EcmConfluenceExporter.Extensions;
+using Talnelio.Common.EcmConfluenceExporter.Parsers;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmExporter.Interfaces;
 using Talnelio.Common.ExecutionReport;

@@ -186,7 +186,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 // taken from the URL.
                 _executionReport.AddEntry(ExecutionReportEntryType.OkStatus, "Processing version ({0}/{1}) of Attachment:{2}", _version, _version, remoteAttachment.title);
             }
-            var document = new Document(parent, GetValidName(remoteAttachment.title, parent),
+            var document = new Document(parent, GetValidName(remoteAttachment.title, parent, false),
                    remoteAttachment.url, ConfluencePropertySets.AttachmentPropertySet,
                    null, _version.ToString());
 

@@ -129,7 +129,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 item.AddPropertyValue(ConfluenceProperties.VersionProperty, page.version);
                 item.AddPropertyValue(ConfluenceProperties.CreatedProperty, page.created);
                 item.AddPropertyValue(ConfluenceProperties.CreatorProperty, page.creator);
-                item.AddPropertyValue(ConfluenceProperties.AnsistorIdsProperty, string.Join(",", page.id.getAnsistors(_service)));
+                item.AddPropertyValue(ConfluenceProperties.AnsistorIdsProperty, string.Join(",", RestAPIHelper.getAnsistors(page.id, _service)));
                 item.AddPropertyValue(ConfluenceProperties.ItemUrlProperty, GetItemUrlForPage(_page.id.ToString()));
                 item.AddPropertyValue(ConfluenceProperties.ModifiedProperty, page.modified);
                 item.AddPropertyValue(ConfluenceProperties.ModifierProperty, page.modifier);

@@ -159,9 +159,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
         /// <summary>
         /// The page's stored body (storage format).
         /// </summary>
-        public string GetPageSource(long id)
+        public string GetPageSource(string id)
         {
-            return GetPage(id)?.content;
+            return GetPage(long.Parse(id))?.content;
         }
 
         public override RemotePageHistory[] GetPageHistory(long id)
@@ -178,7 +178,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
                 id = id,
                 version = (int?)version["number"] ?? 0,
                 modified = (DateTime?)version["when"],
-                modifier = UserName(version["by"])
+                modifier = NameOf(version["by"])
             }).Where(history => history.version > 0).ToArray();
         }
 
@@ -206,7 +206,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
                 var permissions = new List<RemoteContentPermission>();
                 foreach (var user in json.SelectTokens("restrictions.user.results[*]"))
                 {
-                    permissions.Add(new RemoteContentPermission { type = operation, userName = UserName(user) });
+                    permissions.Add(new RemoteContentPermission { type = operation, userName = NameOf(user) });
                 }
 
                 foreach (var group in json.SelectTokens("restrictions.group.results[*]"))
@@ -305,9 +305,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
                     pageId = id,
                     title = (string)json["title"],
                     content = (string)json.SelectToken("body.storage.value"),
-                    creator = UserName(json.SelectToken("history.createdBy")),
+                    creator = NameOf(json.SelectToken("history.createdBy")),
                     created = (DateTime?)json.SelectToken("history.createdDate"),
-                    modifier = UserName(json.SelectToken("version.by")),
+                    modifier = NameOf(json.SelectToken("version.by")),
                     modified = (DateTime?)json.SelectToken("version.when"),
                     parentId = (long?)json.SelectTokens("ancestors[*].id").LastOrDefault() is long parent && parent != id ? parent : 0,
                     url = WebUrl(json)
@@ -358,7 +358,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
             {
                 names.AddRange(GetAll(string.Format("rest/api/group/{0}/member", Uri.EscapeDataString(group)))
                     .Where(user => viewAll || (string)user["status"] != "deactivated")
-                    .Select(UserName));
+                    .Select(user => NameOf(user)));
             }
 
             return names.Where(name => !string.IsNullOrEmpty(name)).Distinct().ToArray();
@@ -454,7 +454,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
             return string.IsNullOrEmpty(webui) ? null : BaseUrl + webui;
         }
 
-        private static string UserName(JToken user)
+        private static string NameOf(JToken user)
         {
             return user == null ? null : (string)user["username"] ?? (string)user["accountId"];
         }
@@ -486,9 +486,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
             page.content = (string)json.SelectToken("body.storage.value");
             page.contentStatus = (string)json["status"];
             page.current = (string)json["status"] == "current";
-            page.creator = UserName(json.SelectToken("history.createdBy"));
+            page.creator = NameOf(json.SelectToken("history.createdBy"));
             page.created = (DateTime?)json.SelectToken("history.createdDate");
-            page.modifier = UserName(json.SelectToken("version.by"));
+            page.modifier = NameOf(json.SelectToken("version.by"));
             page.modified = (DateTime?)json.SelectToken("version.when");
             page.homePage = (long?)json.SelectToken("space.homepage.id") == page.id;
             return page;
@@ -500,7 +500,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
             blog.title = (string)json["title"];
             blog.space = (string)json.SelectToken("space.key");
             blog.url = WebUrl(json);
-            blog.author = UserName(json.SelectToken("history.createdBy"));
+            blog.author = NameOf(json.SelectToken("history.createdBy"));
             blog.publishDate = (DateTime?)json.SelectToken("history.createdDate");
             return blog;
         }
@@ -522,9 +522,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
             attachment.contentType = (string)json.SelectToken("extensions.mediaType");
             attachment.comment = (string)json.SelectToken("extensions.comment");
             attachment.version = (long?)json.SelectToken("version.number") ?? 0;
-            attachment.creator = UserName(json.SelectToken("history.createdBy"));
+            attachment.creator = NameOf(json.SelectToken("history.createdBy"));
             attachment.created = (DateTime?)json.SelectToken("history.createdDate");
-            attachment.modifier = UserName(json.SelectToken("version.by"));
+            attachment.modifier = NameOf(json.SelectToken("version.by"));
             attachment.modified = (DateTime?)json.SelectToken("version.when");
             var download = (string)json.SelectToken("_links.download");
             attachment.url = string.IsNullOrEmpty(download) ? null : BaseUrl + download;

@@ -62,7 +62,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             }
             catch (Exception ex)
             {
-                Log.WriteLine(Logging.LogLevel.Critical, LogName, "Failed to set anchor macro to html", ex);
+                Log.WriteLine(LogLevel.Critical, LogName, "Failed to set anchor macro to html", ex);
             }
 
             try
@@ -99,7 +99,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
             catch (Exception ex)
             {
-                Log.WriteLine(Logging.LogLevel.Critical, LogName, "Failed to set anchor link macro to html", ex);
+                Log.WriteLine(LogLevel.Critical, LogName, "Failed to set anchor link macro to html", ex);
             }
         }
 
@@ -119,7 +119,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
             catch (Exception ex)
             {
-                Log.WriteLine(Logging.LogLevel.Critical, LogName, "Failed to convert anchor macro to html", ex);
+                Log.WriteLine(LogLevel.Critical, LogName, "Failed to convert anchor macro to html", ex);
             }
 
             return newHtmlNode;
@@ -200,7 +200,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
             catch (Exception ex)
             {
-                Log.WriteLine(Logging.LogLevel.Critical, LogName, "Failed to convert anchor link macro to html", ex);
+                Log.WriteLine(LogLevel.Critical, LogName, "Failed to convert anchor link macro to html", ex);
             }
 
             return newHtmlNode;

@@ -8,6 +8,7 @@ using Talnelio.Common.EcmConfluenceExporter.RestApiService;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Models;
 using Talnelio.Common.EcmExporter;
+using ItemType = Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType;
 
 namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 {

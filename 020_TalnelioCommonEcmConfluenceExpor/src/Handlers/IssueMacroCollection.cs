@@ -82,7 +82,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
     /// <summary>
     /// One issue row as property/value pairs, backed by a list.
     /// </summary>
-    public class IssueMacroItem : IList<PropertyValuePair>
+    public partial class IssueMacroItem : IList<PropertyValuePair>
     {
         private readonly List<PropertyValuePair> _pairs = new List<PropertyValuePair>();
 

@@ -82,7 +82,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             IRestResponse response = client.Execute(request);
             if (!response.StatusCode.Equals(HttpStatusCode.OK))
             {
-              Log.WriteLine(Talnelio.Common.Logging.LogLevel.Critical, LogName, "Diagnostic: PageTitle: '{0}' Unable to render preview Contributers Macro. " +
+              Log.WriteLine(LogLevel.Critical, LogName, "Diagnostic: PageTitle: '{0}' Unable to render preview Contributers Macro. " +
                                                                               "ResponseStatus: {1} StatusDescription: {2}",
                                                                               pageTitle, response.ResponseStatus, response.StatusDescription);
               continue;
@@ -96,13 +96,13 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
           }
           catch (Exception e)
           {
-            Log.WriteLine(Talnelio.Common.Logging.LogLevel.Critical, LogName, "Diagnostic: PageTitle: '{0}' Error occured in rendering Contributers Macro", pageTitle, e);
+            Log.WriteLine(LogLevel.Critical, LogName, "Diagnostic: PageTitle: '{0}' Error occured in rendering Contributers Macro", pageTitle, e);
           }
         }
       }
       catch (Exception e)
       {
-        Log.WriteLine(Talnelio.Common.Logging.LogLevel.Critical, LogName, "Diagnostic: PageTitle: '{0}' Error occured while trying to process Contributers Macro", pageTitle, e);
+        Log.WriteLine(LogLevel.Critical, LogName, "Diagnostic: PageTitle: '{0}' Error occured while trying to process Contributers Macro", pageTitle, e);
       }
 
     }

@@ -26,7 +26,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             }
             catch (Exception ex)
             {
-                Log.WriteLine(Logging.LogLevel.Critical, LogName, "Failed to remove listed macros.\n\r{0}", ex.Message);
+                Log.WriteLine(LogLevel.Critical, LogName, "Failed to remove listed macros.\n\r{0}", ex.Message);
             }
 
             base.ProcessContent();
@@ -87,7 +87,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
             catch (Exception ex)
             {
-                Log.WriteLine(Logging.LogLevel.Critical, LogName, "Failed to perform cleanup.\n\r{0}", ex.Message);
+                Log.WriteLine(LogLevel.Critical, LogName, "Failed to perform cleanup.\n\r{0}", ex.Message);
             }
         }
 

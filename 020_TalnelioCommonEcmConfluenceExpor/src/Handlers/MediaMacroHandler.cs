@@ -56,7 +56,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
       }
       catch (Exception)
       {
-        Log.WriteLine(Talnelio.Common.Logging.LogLevel.Critical, LogName, "Media Macro: Error in creating attachment link on page: '{0}'", pageTitle);
+        Log.WriteLine(LogLevel.Critical, LogName, "Media Macro: Error in creating attachment link on page: '{0}'", pageTitle);
       }
 
       base.ProcessContent();

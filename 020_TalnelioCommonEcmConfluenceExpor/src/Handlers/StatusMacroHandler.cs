@@ -76,7 +76,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
       }
       catch (Exception)
       {
-        Log.WriteLine(Talnelio.Common.Logging.LogLevel.Critical, LogName, "Status Macro: Cannot set font color on Status title on page: '{0}'", pageTitle);
+        Log.WriteLine(LogLevel.Critical, LogName, "Status Macro: Cannot set font color on Status title on page: '{0}'", pageTitle);
       }
 
       base.ProcessContent();

@@ -52,7 +52,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                 
                 // The fetch runs inside the lock so two threads asking for the same key cannot
                 // both add it; Add would throw on a duplicate.
-                var temp = service.GetSpaces();
+                IEnumerable<RemoteSpaceSummary> temp = service.GetSpaces();
 
                 if (!includePersonal)
                 {
@@ -82,7 +82,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_BlogMap[spaceKey];
                 }
         
-                var temp = service.GetBlogEntries( spaceKey );
+                IEnumerable<RemoteBlogEntrySummary> temp = service.GetBlogEntries( spaceKey );
                 // A null response is cached as an empty list, so a space with no blog entries is
                 // not queried again.
                 temp = temp ?? Enumerable.Empty<RemoteBlogEntrySummary>();
@@ -131,7 +131,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_PageMap[spaceKey];
                 }
         
-                var temp = service.GetPages( spaceKey );
+                IEnumerable<RemotePageSummary> temp = service.GetPages( spaceKey );
                 temp = temp ?? Enumerable.Empty<RemotePageSummary>();
                 m_PageMap.Add(spaceKey, temp);
                 res = temp;
@@ -177,7 +177,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_AttachmentMap[pageId];
                 }
                 
-                var temp = service.GetAttachments( pageId );
+                IEnumerable<RemoteAttachment> temp = service.GetAttachments( pageId );
                 temp = temp ?? Enumerable.Empty<RemoteAttachment>();
                 m_AttachmentMap.Add(pageId, temp);
                 res = temp;
@@ -220,7 +220,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_CommentMap[pageId];
                 }
                 
-                var temp = service.GetComments( pageId );
+                IEnumerable<RemoteComment> temp = service.GetComments( pageId );
                 temp = temp ?? Enumerable.Empty<RemoteComment>();
                 m_CommentMap.Add(pageId, temp);
                 res = temp;

@@ -54,7 +54,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_SpaceMap[includePersonal];
                 // Filtering is a deferred LINQ query over this result; the cache stores the query,
                 // and it is evaluated again each time it is enumerated.
-                var spaces = service.GetSpaces();
+                IEnumerable<RemoteSpaceSummary> spaces = service.GetSpaces();
                 if (!includePersonal)
                 {
                     //filter personal spaces.

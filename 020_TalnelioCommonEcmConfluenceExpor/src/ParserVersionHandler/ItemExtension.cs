@@ -30,7 +30,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             }
             catch (Exception exception)
             {
-                Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Err, LogName, "Failed to get base url from itemurl property", exception);
+                Log.WriteLine(LogLevel.Err, LogName, "Failed to get base url from itemurl property", exception);
             }
             return null;
         }
@@ -50,7 +50,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             }
             catch (Exception exception)
             {
-                Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Err, LogName, "Failed to get itemtype value from itemtype property", exception);
+                Log.WriteLine(LogLevel.Err, LogName, "Failed to get itemtype value from itemtype property", exception);
             }
             return Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType.Confluence;
         }
@@ -68,7 +68,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             }
             catch (Exception exception)
             {
-                Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Err, LogName, "Failed to get space key value from itemurl property", exception);
+                Log.WriteLine(LogLevel.Err, LogName, "Failed to get space key value from itemurl property", exception);
             }
             return null;
 
@@ -87,7 +87,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             }
             catch (Exception exception)
             {
-                Log.WriteLine(Talnelio.Common.EcmExporter.LogLevel.Err, LogName, "Failed to get title key value from title property", exception);
+                Log.WriteLine(LogLevel.Err, LogName, "Failed to get title key value from title property", exception);
             }
             return null;
         }

@@ -6,6 +6,7 @@ using System.Text;
 using Talnelio.Common.EcmConfluenceExporter.Handlers;
 using Talnelio.Common.EcmConfluenceExporter.RestApiService.Models;
 using Talnelio.Common.EcmExporter;
+using ItemType = Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType;
 
 namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions
 {

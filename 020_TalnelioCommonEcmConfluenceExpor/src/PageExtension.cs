@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Talnelio.Common.EcmExporter;
+using Talnelio.Common.EcmConfluenceExporter.Handlers;
+using ItemType = Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType;
+
+namespace Talnelio.Common.EcmConfluenceExporter
+{
+    /// <summary>
+    /// Folder helpers of the page items (WikiPage, BlogPage) and their handlers.
+    /// </summary>
+    public static class PageExtension
+    {
+        private const string LogName = "Confluence Exporter";
+
+        /// <summary>
+        /// A folder of the given type under parent (a root folder when parent is null).
+        /// </summary>
+        public static Folder CreateFolder(this Folder parent, string folderName, ItemType itemType)
+        {
+            folderName = folderName.Replace(":", "_");
+            var href = parent != null ? parent.Href + "/" + folderName : folderName + "(" + Guid.NewGuid() + ")";
+            var folder = itemType == ItemType.MacroItemFolder
+                ? new DelayedFolder(parent, folderName, href, ConfluencePropertySets.FolderPropertySet)
+                : new Folder(parent, folderName, href, ConfluencePropertySets.FolderPropertySet);
+            folder.AddPropertyValue(ConfluenceProperties.TitleProperty, folderName);
+            folder.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, itemType);
+            if (parent != null)
+            {
+                folder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue("spaceKey"));
+                folder.AddPropertyValue(ConfluenceProperties.FolderPathProperty, "/" + parent.Path);
+            }
+
+            return folder;
+        }
+
+        /// <summary>
+        /// Finds or makes the folder a page keeps its attachments (or comments, or macro images)
+        /// in: the folder named folderName beside parent, or "parent Attachments" when no name is
+        /// given, and in it one folder per page when pageName is given. An already known folder
+        /// is kept.
+        /// </summary>
+        public static void GetOrCreateAttachmentFolder(this Folder parent, string folderName, string pageName, long pageId, ItemType itemType, bool isAttachment, ref Folder folder)
+        {
+            if (folder != null)
+            {
+                return;
+            }
+
+            var siblingParent = parent.Parent;
+            var containerName = folderName ?? parent.Name + " Attachments";
+            var container = (siblingParent != null ? siblingParent.GetSubfolderByName(containerName) : parent.GetSubfolderByName(containerName))
+                            ?? CreateFolder(siblingParent ?? parent, containerName, pageName == null ? itemType : ItemType.AttachmentFolder);
+            if (siblingParent == null && container.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty) == null)
+            {
+                container.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty));
+            }
+
+            if (pageName == null)
+            {
+                folder = container;
+                return;
+            }
+
+            var name = ConfluenceUtils.GetValidSPSFileName(pageName);
+            folder = container.GetSubfolderByName(name) ?? CreateFolder(container, name, itemType);
+            if (isAttachment && pageId > 0)
+            {
+                folder.AddPropertyValue(ConfluenceProperties.IdProperty, pageId);
+            }
+        }
+
+        /// <summary>
+        /// The library part of a target link for an item type: blog items live under BlogPage,
+        /// all else under WikiPage.
+        /// </summary>
+        public static string GetItemTypeForPath(this string itemType)
+        {
+            return itemType != null && itemType.StartsWith("Blog", StringComparison.OrdinalIgnoreCase) ? "BlogPage" : "WikiPage";
+        }
+
+        public static void LogSkippedCrossSpaceItems(string pageTitle, IEnumerable<CrossSpaceItem> items)
+        {
+            foreach (var item in items)
+            {
+                Log.WriteLine(LogLevel.Info, LogName, "Page '{0}': attachment '{1}' of another space skipped (cross-space attachments are not exported)", pageTitle, item);
+            }
+        }
+    }
+}
