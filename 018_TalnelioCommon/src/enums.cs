@@ -103,7 +103,8 @@ namespace Talnelio.Common {
         Message = Normal, Status = Normal,
         Verbose = High, Trace = High, TRACE = High, Fine = High, FLOW = High,
         DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug,
-        ERRORS = Low, ErrorsOnly = Low, FULL_LOGGING = Debug, All = Debug, DIAGNOSTIC = Debug
+        ERRORS = Low, ErrorsOnly = Low, FULL_LOGGING = Debug, All = Debug, DIAGNOSTIC = Debug,
+        Minimal = Low, Medium = Normal, WRN = Normal, STA = Normal, Detailed = High
     }
     public enum MigrationAPIStorageType
     {

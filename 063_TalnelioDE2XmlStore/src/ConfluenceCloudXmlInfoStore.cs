@@ -35,14 +35,14 @@ namespace Talnelio.DE2.XmlStore
 
         public override string GetExporterTool()
         {
-            return Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\ConfluenceCloud\TalnelioExporter.exe");
+            return Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\ConfluenceCloud\TalnelioExporter.exe");
         }
 
         public override IEcmXmlStoreExporter GetExporter()
         {
             // Same DLL and type name as on-premise Confluence, but loaded from the
             // Exporters\ConfluenceCloud folder.
-            return GetExporter(Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\ConfluenceCloud\Talnelio.Common.EcmConfluenceExporter.dll"),
+            return GetExporter(Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\ConfluenceCloud\Talnelio.Common.EcmConfluenceExporter.dll"),
                                           "Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter");
         }
     }

@@ -37,12 +37,12 @@ namespace Talnelio.DE2.XmlStore
 
         public override string GetExporterTool()
         {
-            return Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\Confluence\TalnelioExporter.exe");
+            return Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\Confluence\TalnelioExporter.exe");
         }
 
         public override IEcmXmlStoreExporter GetExporter()
         {
-            return GetExporter(Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\Confluence\Talnelio.Common.EcmConfluenceExporter.dll"),
+            return GetExporter(Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\Confluence\Talnelio.Common.EcmConfluenceExporter.dll"),
                                           "Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter");
         }
         public override bool DuplicateFileCheckIsCaseSensitive

@@ -12,7 +12,7 @@ namespace Talnelio.DE2.XmlStore
 		/// <summary>
 		/// The new constructor
 		/// </summary>
-		public DM5XmlInfoStore() : base(InfoStoreType.HummingbirdDM5)
+		public DM5XmlInfoStore() : base(InfoStoreType.HummingbirdDM)
 		{
 		}
 

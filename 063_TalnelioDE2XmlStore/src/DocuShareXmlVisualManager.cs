@@ -199,7 +199,7 @@ namespace Talnelio.DE2.XmlStore
         public bool IsRecurring = false;
         public string RecurrenceData = null;
 
-        public Common.FileDetails[] Attachments = null;
+        public Talnelio.Common.FileDetails[] Attachments = null;
 
         /// <summary>
         /// Store multi-version comments in the INIFO

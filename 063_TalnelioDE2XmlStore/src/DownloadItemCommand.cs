@@ -114,7 +114,7 @@ namespace Talnelio.DE2.XmlStore
                 //ignored
             }
 
-            if (!_exporter.TestConnection(ref _error))
+            if (!_exporter.TestConnection(out _error))
                 return false;
             return true;
         }

@@ -32,7 +32,7 @@ namespace Talnelio.DE2.XmlStore
         /// <param name="destinationFolder">The folder in which the exported files will be stored</param>
         /// <param name="xmlTitle">XML title</param>
         public EcmExportConfiguration(XmlInfoStore infoStore, IEcmXmlStoreExporter ecmExporter, Folder[] folders, string destinationFolder, string xmlTitle)
-            : this(infoStore, ecmExporter, "", "", "", folders, Common.Collection.EmptyArray<PropertyValuePair>.Instance, destinationFolder, true, xmlTitle)
+            : this(infoStore, ecmExporter, "", "", "", folders, Talnelio.Common.Collection.EmptyArray<PropertyValuePair>.Instance, destinationFolder, true, xmlTitle)
         {
         }
 
@@ -94,7 +94,7 @@ namespace Talnelio.DE2.XmlStore
             // never see null.
             if (filters == null)
             {
-                Parameters.Filters = Common.Collection.EmptyArray<PropertyValuePair>.Instance;
+                Parameters.Filters = Talnelio.Common.Collection.EmptyArray<PropertyValuePair>.Instance;
             }
             else
             {

@@ -35,14 +35,14 @@ namespace Talnelio.DE2.XmlStore
 
         public override string GetExporterTool()
         {
-            return Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\FileNet\TalnelioExporter.exe");
+            return Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\FileNet\TalnelioExporter.exe");
         }
 
         public override IEcmXmlStoreExporter GetExporter()
         {
             // The type name has no "Ecm" prefix, unlike the DLL name. It must match the DLL pair
             // exactly.
-            return GetExporter(Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\FileNet\Talnelio.Common.EcmFileNetExporter.dll"),
+            return GetExporter(Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\FileNet\Talnelio.Common.EcmFileNetExporter.dll"),
                                           "Talnelio.Common.EcmFileNetExporter.FileNetExporter");
         }
 

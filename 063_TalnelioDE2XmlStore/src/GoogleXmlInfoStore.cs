@@ -177,12 +177,12 @@ namespace Talnelio.DE2.XmlStore
 
         public override string GetExporterTool()
         {
-            return Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\Google\TalnelioExporter.exe");
+            return Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\Google\TalnelioExporter.exe");
         }
 
         public override IEcmXmlStoreExporter GetExporter()
         {
-            return GetExporter(Path.Combine(Common.Utils.GetExeFilePath(), @"Exporters\Google\Talnelio.Common.EcmGoogleExporter.dll"),
+            return GetExporter(Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), @"Exporters\Google\Talnelio.Common.EcmGoogleExporter.dll"),
                                           "Talnelio.Common.EcmGoogleExporter.EcmGoogleExporter");
         }
 

@@ -15,7 +15,9 @@ using Talnelio.Common;
 using Talnelio.Common.Interop.WinApi;
 using Talnelio.Common.LongPath;
 using Talnelio.Common.Branding;
+using Talnelio.LinkResolver.Common;
 using Path = System.IO.Path;
+using Utils = Talnelio.Common.Utils;
 
 namespace Talnelio.DE2.XmlStore
 {
@@ -178,7 +180,7 @@ namespace Talnelio.DE2.XmlStore
 			// autoCompleteTextBoxFolder
 			// 
 			autoCompleteTextBoxFolder.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-			autoCompleteTextBoxFolder.AutoCompleteFlags = SHAutoCompleteFlags.FileSysOnly;
+			autoCompleteTextBoxFolder.AutoCompleteFlags = SHAutoCompleteFlags.SHACF_FILESYS_ONLY;
 			autoCompleteTextBoxFolder.Location = new System.Drawing.Point(69, 41);
 			autoCompleteTextBoxFolder.Name = "autoCompleteTextBoxFolder";
 			autoCompleteTextBoxFolder.Size = new Size(354, 20);
@@ -349,7 +351,7 @@ namespace Talnelio.DE2.XmlStore
         {
             string exportDataSchemaFileName = Utils.GetExeFilePath() + @"\XML Schema\exportData.xsd";
 
-            if (tdxInfoStoreTypeWithoutSpaces == InfoStoreType.SharePoint2001.ToString())
+            if (tdxInfoStoreTypeWithoutSpaces == InfoStoreType.SPS2001.ToString())
                 exportDataSchemaFileName = Utils.GetExeFilePath() + @"\XML Schema\exportDataSPS2001.xsd";
 
             return exportDataSchemaFileName;

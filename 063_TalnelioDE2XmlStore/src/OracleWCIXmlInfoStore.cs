@@ -18,7 +18,7 @@ namespace Talnelio.DE2.XmlStore
         /// Ctor
         /// </summary>
         public OracleWCIXmlInfoStore()
-            : base(InfoStoreType.OracleWci)
+            : base(InfoStoreType.OracleWCI)
         {
         }
 

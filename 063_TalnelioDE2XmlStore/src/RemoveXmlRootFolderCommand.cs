@@ -1,7 +1,6 @@
 using System.Collections;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common;
-using Talnelio.Common.Utils;
 
 namespace Talnelio.DE2.XmlStore
 {

@@ -1,5 +1,4 @@
 using System;
-using Talnelio.Common.SPS2001Exporter;
 using Talnelio.Common;
 using Talnelio.DE2.GUI;
 using Talnelio.DE2.BusinessLogic;
@@ -16,7 +15,7 @@ namespace Talnelio.DE2.XmlStore
         /// Ctor.
         /// </summary>
         public SPS2001XmlInfoStore()
-            : base(InfoStoreType.MicrosoftSharePoint)
+            : base(InfoStoreType.SPS2001)
         {
         }
 
@@ -37,7 +36,9 @@ namespace Talnelio.DE2.XmlStore
         {
             get
             {
-                return typeof(StartExportSharePoint2001Command);
+                // The SharePoint 2001 export (StartExportSharePoint2001Command) needs the SPS2001
+                // exporter part, which does not build; an existing SharePoint 2001 TDX is loaded.
+                return typeof(StartLoadXmlFileCommand);
             }
         }
 

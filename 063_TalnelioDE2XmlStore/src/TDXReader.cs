@@ -17,6 +17,8 @@ using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.LongPath;
 using Talnelio.Common.Security;
 using Talnelio.DE2.BusinessLogic.Security;
+using Talnelio.LinkResolver.Common;
+using Group = Talnelio.Common.Security.Group;
 
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Common;
@@ -129,7 +131,7 @@ namespace Talnelio.DE2.XmlStore
                 var normalEcmType = ecmType.Replace(" ", string.Empty);
                 var theCurrentEcmType = InfoStore.InfoStoreType.ToString();
                 if ((ecm != null) && ecmType.CompareTo(theCurrentEcmType) != 0 && normalEcmType.CompareTo(theCurrentEcmType) != 0 ||
-                    (ecm == null) && InfoStore.InfoStoreType != InfoStoreType.SPS_2001)
+                    (ecm == null) && InfoStore.InfoStoreType != InfoStoreType.SPS2001)
                 {
                     MessageBoxManager.Instance.Show(InfoStore.InfoProject.VisualContainer.CurrentForm,
                                                     "WrongTdx");
@@ -645,7 +647,7 @@ namespace Talnelio.DE2.XmlStore
                     try
                     {
                         if (typeString == "RichText")
-                            type = PropertyType.Notes;
+                            type = PropertyType.Note;
                         else
                             type = (PropertyType)Enum.Parse(typeof(PropertyType), typeString);
                     }
@@ -658,13 +660,13 @@ namespace Talnelio.DE2.XmlStore
                         Log.WriteLine(LogLevel.ERR, LogName,
                                       "Property '{0}' has an unknown type ('{1}'): Converting to ShortText",
                                       embracedTitle, typeString, ex);
-                        type = PropertyType.SingleLineText;
+                        type = PropertyType.ShortText;
                     }
 
                     bool hasChoices = false;
                     List<string> values = null;
                     string defaultValue = currentItem.GetAttribute("default", "");
-                    if ((type == PropertyType.Choice) || (type == PropertyType.ChoiceMulti))
+                    if ((type == PropertyType.Choice) || (type == PropertyType.MultipleChoice))
                     {
                         hasChoices = true;
                         XPathNodeIterator choices = currentItem.Select("choices/choice");
@@ -759,7 +761,7 @@ namespace Talnelio.DE2.XmlStore
                         _customTargetToSourcePropertiesForMerge.Add(targetProperty, listPropertiesForCurrentMergeProperty.Select(i => i.Key).ToList());
 
                         _customPropertiesForMerge.Add(targetProperty);
-                        InfoItemProperty newCustomProperty = new InfoItemProperty(targetProperty, valueSeparator, valueSeparator, PropertyType.MultiLineText, true, false, false, false, null, false, true, false, false);
+                        InfoItemProperty newCustomProperty = new InfoItemProperty(targetProperty, valueSeparator, valueSeparator, PropertyType.LongText, true, false, false, false, null, false, true, false, false);
                         _nameToProperty.Add(targetProperty, newCustomProperty);
                     }
                 }
@@ -1067,7 +1069,7 @@ namespace Talnelio.DE2.XmlStore
 
                     string query = @"properties/property";
 
-                    if (InfoStore.InfoStoreType == InfoStoreType.SPS_2001)
+                    if (InfoStore.InfoStoreType == InfoStoreType.SPS2001)
                         query = @"property";
                     XPathNodeIterator nodeIter = currentItem.Select(query);
                     while (nodeIter.MoveNext())
@@ -1227,7 +1229,7 @@ namespace Talnelio.DE2.XmlStore
         private void LoadFolders(XmlFolder parentFolder, XPathNavigator nav)
         {
             var folderQuery = "folders/folder";
-            if (InfoStore.InfoStoreType == InfoStoreType.SPS_2001 && !(parentFolder is XmlRootFolder))
+            if (InfoStore.InfoStoreType == InfoStoreType.SPS2001 && !(parentFolder is XmlRootFolder))
                 folderQuery = "folder";
             XPathNodeIterator folderNavIter = nav.Select(folderQuery);
             while (folderNavIter.MoveNext())
@@ -1835,7 +1837,7 @@ namespace Talnelio.DE2.XmlStore
         {
             XPathNavigator attachmentsNav;
             var attachmentsQuery = @"attachments/attachment";
-            if (InfoStore.InfoStoreType == InfoStoreType.SPS_2001)
+            if (InfoStore.InfoStoreType == InfoStoreType.SPS2001)
                 attachmentsQuery = @"attachment";
             XPathNodeIterator attachmentsNavIter = itemNav.Select(attachmentsQuery);
 
@@ -1867,7 +1869,7 @@ namespace Talnelio.DE2.XmlStore
         private void LoadItemProperties(InfoItem item, XPathNavigator itemNav)
         {
             var propertiesQuery = @"properties/property";
-            if (InfoStore.InfoStoreType == InfoStoreType.SPS_2001)
+            if (InfoStore.InfoStoreType == InfoStoreType.SPS2001)
                 propertiesQuery = @"property";
             XPathNodeIterator propertiesIter = itemNav.Select(propertiesQuery);
 
@@ -1929,7 +1931,7 @@ namespace Talnelio.DE2.XmlStore
 
 
                     if ((propertyDefinition.PropertyType != PropertyType.Choice) &&
-                        (propertyDefinition.PropertyType != PropertyType.ChoiceMulti))
+                        (propertyDefinition.PropertyType != PropertyType.MultipleChoice))
                     {
                         if ((value != null) && ((propertyDefinition.PropertyType == PropertyType.User) || (propertyDefinition.PropertyType == PropertyType.UserMulti)))
                         {
@@ -2055,7 +2057,7 @@ namespace Talnelio.DE2.XmlStore
                             if (valueList.Count > 0)
                             {
 
-                                if (propertyDefinition.PropertyType == PropertyType.ChoiceMulti)
+                                if (propertyDefinition.PropertyType == PropertyType.MultipleChoice)
                                     valueToSet = valueList.ToArray();
                                 else
                                     valueToSet = valueList[0];
@@ -2184,7 +2186,7 @@ namespace Talnelio.DE2.XmlStore
             if (property == null)
                 throw new NullReferenceException("property");
 
-            if ((property.PropertyType != PropertyType.Choice) && (property.PropertyType != PropertyType.ChoiceMulti))
+            if ((property.PropertyType != PropertyType.Choice) && (property.PropertyType != PropertyType.MultipleChoice))
             {
                 item.SetPropertyValue(property, value, raiseModifiedEvent, isValueResolved);
                 return;
@@ -2237,7 +2239,7 @@ namespace Talnelio.DE2.XmlStore
             get
             {
                 var exportDataSchemaFileName = Utils.GetExeFilePath() + "\\XML Schema\\exportData.xsd";
-                if (InfoStore.InfoStoreType == InfoStoreType.SPS_2001)
+                if (InfoStore.InfoStoreType == InfoStoreType.SPS2001)
                     exportDataSchemaFileName = Utils.GetExeFilePath() + "\\XML Schema\\exportDataSPS2001.xsd";
 
                 return exportDataSchemaFileName;
@@ -2277,7 +2279,7 @@ namespace Talnelio.DE2.XmlStore
                         newPropertyGuid,
                         destName,
                         destName + ": Created from metadata transformation",
-                        PropertyType.ChoiceMulti,
+                        PropertyType.MultipleChoice,
                         true,
                         true,
                         true,
@@ -2346,7 +2348,7 @@ namespace Talnelio.DE2.XmlStore
                             string srcValue = row["$" + colName]?.ToString();
                             var srcPropItemValue = "";
 
-                            if (srcProperty.PropertyType == PropertyType.Choice || srcProperty.PropertyType == PropertyType.ChoiceMulti)
+                            if (srcProperty.PropertyType == PropertyType.Choice || srcProperty.PropertyType == PropertyType.MultipleChoice)
                             {
                                 string[] propValueArray = srcPropValue is Array ? (string[])srcPropValue : new string[] { srcPropValue.ToString() };
                                 srcPropItemValue = string.Join(";", propValueArray);

@@ -52,7 +52,7 @@ namespace Talnelio.DE2.XmlStore
 		{
 			// Unless moving is allowed, the rectangle is reset to the current bounds on every
 			// move, which keeps the window still.
-			if (!_allowMove && m.Msg == Win32Messages.WM_MOVING )
+			if (!_allowMove && m.Msg == (int)WindowsMessages.WM_MOVING )
 			{
 				RECT r = (RECT)m.GetLParam(typeof (RECT));
 				r.left = Left;

@@ -33,7 +33,7 @@ namespace Talnelio.DE2.XmlStore
 		{
 			// Size properties are stored as a byte count and shown as a formatted size string;
 			// every other property type falls through to the base formatting.
-			if (property.PropertyType == PropertyType.SizeByteProperty)
+			if (property.PropertyType == PropertyType.Size)
 			{
 				// A missing size stays null rather than being shown as zero bytes.
 				if (base.Properties[property] == null)
@@ -44,7 +44,7 @@ namespace Talnelio.DE2.XmlStore
 				{
 					// long.Parse throws if the stored value is not an integer byte count, so the
 					// size property must hold whole bytes.
-					return Common.Utils.GetFileSizeString(long.Parse(base.Properties[property].ToString()));
+					return Talnelio.Common.Utils.GetFileSizeString(long.Parse(base.Properties[property].ToString()));
 				}
 			}
 			return base.GetPropertyString(property);

@@ -8,6 +8,7 @@ using Talnelio.Common.ExecutionReport;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common.EcmExporter;
 using Talnelio.DE2.BusinessLogic.Security;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.XmlStore
 {
@@ -19,7 +20,7 @@ namespace Talnelio.DE2.XmlStore
 		/// <summary>
 		/// The source address property.
 		/// </summary>
-		public static readonly InfoItemProperty hRefProperty = new InfoItemProperty("href", "Source Address", "Address in Source System", PropertyType.StringProperty, false, false, false, false, null, false, true, true, true);
+		public static readonly InfoItemProperty hRefProperty = new InfoItemProperty("href", "Source Address", "Address in Source System", PropertyType.ShortText, false, false, false, false, null, false, true, true, true);
 
 		/// <summary>
 		/// If the exporter is not created due to fault in the environment, this message is holding
@@ -298,7 +299,7 @@ namespace Talnelio.DE2.XmlStore
 			{
 				// The exporter assembly is looked up next to the executable, never on the general
 				// probing path.
-				string assemblyFilePath = Path.Combine(Common.Utils.GetExeFilePath(), assemblyFileName);
+				string assemblyFilePath = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), assemblyFileName);
 
 				if (!File.Exists(assemblyFilePath))
 				{

@@ -15,7 +15,6 @@ using Talnelio.DE2.XmlStore.Systems;
 
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.DataInterchange;
 using Talnelio.Common.Security;
 
 namespace Talnelio.DE2.XmlStore
@@ -156,7 +155,7 @@ namespace Talnelio.DE2.XmlStore
                 return EmbeddedResourcesManager.GetBitmap(this.GetType(), "Load TDX");
             if (cmdType == typeof(StartDeltaMigrationCommand))
                 return EmbeddedResourcesManager.GetBitmap(this.GetType(), "Load TDX");
-            if (cmdType.IsSubclassOf(typeof(StartGenericExportWizardCommand)) || cmdType == typeof(StartExportSharePoint2001Command))
+            if (cmdType.IsSubclassOf(typeof(StartGenericExportWizardCommand)))
 				return EmbeddedResourcesManager.GetBitmap(this.GetType(), "Export");
             if (cmdType == typeof(LoadGlobalAclMappingCommand))
                 return EmbeddedResourcesManager.GetBitmap(this.GetType(), "Load TDX");
@@ -171,10 +170,10 @@ namespace Talnelio.DE2.XmlStore
 		public override Image GetTabImage()
 		{
 			var infoStoreType = this._infoStore.InfoStoreType;
-			if (this._infoStore.InfoStoreType.Equals(InfoStoreType.InfoStoreXmlContentServer))
-				infoStoreType = InfoStoreType.InfoStoreXmlSharePoint;
-            if (this._infoStore.InfoStoreType.Equals(InfoStoreType.InfoStoreXmlOce))
-            infoStoreType = InfoStoreType.InfoStoreXmlOce; 
+			if (this._infoStore.InfoStoreType.Equals(InfoStoreType.ContentServer))
+				infoStoreType = InfoStoreType.SPS2001;
+            if (this._infoStore.InfoStoreType.Equals(InfoStoreType.DocumentumCloud))
+            infoStoreType = InfoStoreType.DocumentumCloud; 
 
 			return new Bitmap(EmbeddedResourcesManager.GetBitmap(this.GetType(), "tabImage" + infoStoreType));
 		}
@@ -186,7 +185,7 @@ namespace Talnelio.DE2.XmlStore
 
             // Two export commands are told apart by type name only, so renaming those types
             // changes their button text.
-            if (cmdType.IsSubclassOf(typeof(StartGenericExportWizardCommand)) || cmdType == typeof(StartExportSharePoint2001Command))
+            if (cmdType.IsSubclassOf(typeof(StartGenericExportWizardCommand)))
             {
                 if (cmdType.Name == "ConfluenceCloudStartExportCommand")
                     return "Export Cloud";
@@ -375,7 +374,7 @@ namespace Talnelio.DE2.XmlStore
 			
 			// Filter, property set, delta deployment and folder metadata are offered only when the
 			// store is not in the foreground.
-			if (this._infoStore.Location != InfoStoreLocation.Foreground)
+			if (this._infoStore.Location != InfoStoreLocation.Target)
 			{
 				commands.Add("&Filter", new CommandInstance(typeof(StartFilterCommand)));
 				commands.Add("separator2", null);
@@ -398,13 +397,13 @@ namespace Talnelio.DE2.XmlStore
 			commands.Add("Security", new CommandInstance(typeof(StartAlwaysAvailableIfOneItemSelectedDummyCommand)));
 			// Background stores can only view permissions and edit roles; other locations edit
 			// permissions, edit mappings and get the commit command.
-			if (this.InfoStore.Location == InfoStoreLocation.Background)
+			if (this.InfoStore.Location == InfoStoreLocation.Source)
 				commands.Add("Security\\View Permissions", new CommandInstance(typeof(StartManageSecurityCommand)));
 			else
 				commands.Add("Security\\Edit Permissions", new CommandInstance(typeof(StartManageSecurityCommand)));
 			
 
-			if (this.InfoStore.Location == InfoStoreLocation.Background)
+			if (this.InfoStore.Location == InfoStoreLocation.Source)
 			{
 				commands.Add("Security\\Edit Roles", new CommandInstance(typeof(StartEditRolesCommand)));
 			}

@@ -43,7 +43,7 @@ namespace Talnelio.DE2.XmlStore.Commands
                     {
                         if (infoStore.Location == InfoStoreLocation.Target)
                         {
-                            if (infoStore.InfoStoreType.Equals(InfoStoreType.SPOnlineAdal2017) || infoStore.InfoStoreType.Equals(InfoStoreType.SPOnline))
+                            if (infoStore.InfoStoreType.Equals(InfoStoreType.SPS2013Online) || infoStore.InfoStoreType.Equals(InfoStoreType.SPS2013Online))
                             {
                                 return false;
                             }

@@ -58,7 +58,7 @@ namespace Talnelio.DE2.XmlStore.Commands
         protected override bool ConcreteExecute()
         {
             // The export uses the delta schedule specification rather than the normal one.
-            _exportLoadCmd = new StartAutoExportLoadCommand(_manager, _infoItem, new MigrationPlan { ExportSpecification = Common.Options.SpecificationFilePathForDeltaSchedule });
+            _exportLoadCmd = new StartAutoExportLoadCommand(_manager, _infoItem, new MigrationPlan { ExportSpecification = Talnelio.Common.Options.SpecificationFilePathForDeltaSchedule });
             _exportLoadCmd.LoadExecuted += OnLoadExecuted;
             _exportLoadCmd.Execute();
 

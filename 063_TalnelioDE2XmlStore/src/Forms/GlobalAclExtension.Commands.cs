@@ -8,6 +8,8 @@ using System.Xml;
 using Talnelio.Common;
 using Talnelio.Common.Branding;
 using Talnelio.Common.ServiceClientManager;
+using SecurityEntity = Talnelio.Common.EcmExporter.Mapping.MappingSecurityEntity;
+using SecurityRole = Talnelio.Common.EcmExporter.Mapping.SecurityRole;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.DE2.XmlStore.Forms

@@ -193,7 +193,7 @@ namespace Talnelio.DE2.XmlStore.PropertiesMerge
             }
             catch(Exception)
             {
-                propType = PropertyType.String;
+                propType = PropertyType.ShortText;
             }
             bool listValsRes = false;
             List<String> listVals = null;
@@ -209,8 +209,8 @@ namespace Talnelio.DE2.XmlStore.PropertiesMerge
                     listVals ?? (listValsRes == true ? new List<string>() : null),
                     !isRestricted,
                     !isRequired,
-                    propType == PropertyType.CalculatedString || propType == PropertyType.CalculatedNumber,
-                    propType == PropertyType.CalculatedString || propType == PropertyType.CalculatedNumber,
+                    propType == PropertyType.Computed,
+                    propType == PropertyType.Computed,
                     defaultValueStr
                 );
 
@@ -224,9 +224,9 @@ namespace Talnelio.DE2.XmlStore.PropertiesMerge
             }
 
 
-            if (prop.PropertyType == PropertyType.StringUsers || prop.PropertyType == PropertyType.StringGroupsAndUsers)
+            if (prop.PropertyType == PropertyType.User || prop.PropertyType == PropertyType.UserMulti)
             {
-                if (prop.PropertyType == PropertyType.StringGroupsAndUsers)
+                if (prop.PropertyType == PropertyType.UserMulti)
                     prop.AllowMultipleValues = true;
                 // Users-only unless the XML says allowsGroups="true"; a missing or invalid value
                 // parses as false.

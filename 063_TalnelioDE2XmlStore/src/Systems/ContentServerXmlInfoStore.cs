@@ -4,7 +4,6 @@ using System.IO;
 
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common;
-using Talnelio.Common.DataInterchange.Writers;
 using Talnelio.Common.EcmExporter;
 
 namespace Talnelio.DE2.XmlStore.Systems
@@ -15,7 +14,7 @@ namespace Talnelio.DE2.XmlStore.Systems
 	public class ContentServerXmlInfoStore : XmlInfoStore
 	{
 		public ContentServerXmlInfoStore()
-			: base(InfoStoreType.InfoStoreXmlContentServer) { }
+			: base(InfoStoreType.ContentServer) { }
 
 		public override string Title
 		{

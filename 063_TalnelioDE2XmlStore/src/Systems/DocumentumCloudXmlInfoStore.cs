@@ -3,7 +3,6 @@ using System.IO;
 
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common;
-using Talnelio.Common.DataInterchange.Writers;
 using Talnelio.Common.EcmExporter;
 
 
@@ -82,7 +81,7 @@ namespace Talnelio.DE2.XmlStore.Systems
 		/// <summary>
 		/// Uses the Oce store type, which also picks this store's tab image.
 		/// </summary>
-		public DocumentumCloudXmlInfoStore() : base(InfoStoreType.InfoStoreXmlOce) { }
+		public DocumentumCloudXmlInfoStore() : base(InfoStoreType.DocumentumCloud) { }
 
 		public override string Title
 		{
