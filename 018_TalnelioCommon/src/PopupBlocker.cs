@@ -104,7 +104,16 @@ namespace Talnelio.Common
                     {
                         for (var i = 0; i < pair.Value.Count; i++)
                         {
-                            int window = ComAllowWindow.FindWindow(pair.Key, pair.Value[i]);
+                            int window;
+                            try
+                            {
+                                window = ComAllowWindow.FindWindow(pair.Key, pair.Value[i]);
+                            }
+                            catch (EntryPointNotFoundException)
+                            {
+                                // No user32 window functions (Mono): there are no native popups to close.
+                                return;
+                            }
                             // Only a positive handle that still names a live window is sent the
                             // close message.
                             if (window > 0 && ComAllowWindow.IsWindow(window))

@@ -4161,7 +4161,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                     }
                     string programName = GetGroupFullName(name);
 
-                    entity = new Group(name, programName, programName, subs);
+                    entity = new Group(name, programName, programName, subs, null);
                 }
                 else
                 {    //handle normal user

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Windows.Forms;
-using Talnelio.Common.Windows.Imaging;
 
 namespace Talnelio.Common.EcmDM5Exporter
 {

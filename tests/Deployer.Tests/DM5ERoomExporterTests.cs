@@ -1,7 +1,9 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
+using Talnelio.Common.EcmDM5Exporter;
 using Talnelio.Common.EcmERoomExporter;
 using Talnelio.Common.EcmExporter;
 using Xunit;
@@ -22,6 +24,7 @@ namespace Deployer.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("EROOM_STANDIN_FOLDER", null);
+            Environment.SetEnvironmentVariable("DM5_STANDIN_FOLDER", null);
             Directory.Delete(_dir, true);
         }
 
@@ -46,7 +49,7 @@ namespace Deployer.Tests
             SetERoomServerInstalled(true);
 
             var exporter = new ERoomExporter();
-            exporter.CustomOptions = new CustomOptions { ExportFiles = true, ExportSecurity = true };
+            exporter.CustomOptions = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true, ExportSecurity = true };
             try
             {
                 Assert.True(exporter.Connect("", "", "", false));
@@ -86,6 +89,72 @@ namespace Deployer.Tests
             string message;
             Assert.False(exporter.TestConnection(out message));
             Assert.Equal("eRoom Exporter can only be run on an eRoom server.", message);
+        }
+        /// <summary>A DM library database: one user, two documents with one version each.</summary>
+        private void CreateDM5Library()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "dm5", "files"));
+            File.WriteAllText(Path.Combine(_dir, "dm5", "files", "1.txt"), "budget text");
+            File.WriteAllText(Path.Combine(_dir, "dm5", "files", "2.txt"), "minutes text");
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(_dir, "dm5", "LEGAL.db")))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText =
+                        "CREATE TABLE PEOPLE (SYSTEM_ID INTEGER, USER_ID TEXT, FULL_NAME TEXT, USER_PASSWORD TEXT);" +
+                        "INSERT INTO PEOPLE VALUES (1, 'JSMITH', 'John Smith', 'secret');" +
+                        "CREATE TABLE PROFILE (SYSTEM_ID INTEGER, DOCNUMBER INTEGER, DOCNAME TEXT, ABSTRACT TEXT, AUTHOR INTEGER, TYPIST INTEGER, LAST_EDITED_BY INTEGER, CREATION_DATE DATETIME, CREATION_TIME DATETIME, LAST_EDIT_DATE DATETIME, LAST_EDIT_TIME DATETIME, STATUS INTEGER, FORM_NAME TEXT);" +
+                        "INSERT INTO PROFILE VALUES (11, 1, 'Budget', 'Yearly budget', 1, 1, 1, '2020-01-02 00:00:00', '1900-01-01 10:00:00', '2020-01-03 00:00:00', '1900-01-01 11:00:00', 0, 'DEF_PROF');" +
+                        "INSERT INTO PROFILE VALUES (12, 2, 'Minutes', 'Board minutes', 1, 1, 1, '2020-02-02 00:00:00', '1900-01-01 10:00:00', '2020-02-03 00:00:00', '1900-01-01 11:00:00', 0, 'DEF_PROF');" +
+                        "CREATE TABLE VERSIONS (DOCNUMBER INTEGER, VERSION_ID INTEGER, VERSION_LABEL TEXT, COMMENTS TEXT, LASTEDITDATE TEXT, TYPIST TEXT, AUTHOR TEXT, STATUS INTEGER);" +
+                        "INSERT INTO VERSIONS VALUES (1, 101, '1', '', '2020-01-03', 'JSMITH', 'JSMITH', 0);" +
+                        "INSERT INTO VERSIONS VALUES (2, 201, '1', '', '2020-02-03', 'JSMITH', 'JSMITH', 0);" +
+                        "CREATE TABLE COMPONENTS (DOCNUMBER INTEGER, VERSION_ID INTEGER, PATH TEXT);" +
+                        "INSERT INTO COMPONENTS VALUES (1, 101, 'files/1.txt');" +
+                        "INSERT INTO COMPONENTS VALUES (2, 201, 'files/2.txt');";
+                    command.ExecuteNonQuery();
+                }
+            }
+            Environment.SetEnvironmentVariable("DM5_STANDIN_FOLDER", Path.Combine(_dir, "dm5"));
+        }
+
+        [Fact]
+        public void DM5ExportsALibraryWithTwoDocumentsAndTheirProfiles()
+        {
+            CreateDM5Library();
+            var exporter = new DM5Exporter();
+            exporter.CustomOptions = new Talnelio.Common.EcmDM5Exporter.CustomOptions { LibraryName = "LEGAL", Username = "JSMITH", Password = "secret" };
+            try
+            {
+                Assert.True(exporter.Connect("", "", "", false));
+                Folder library = exporter.GetRootFolders().Single(f => f.Name == "Library");
+                Item[] documents = exporter.GetFolderItems(library, null, false, -1);
+                Assert.Equal(new[] { "Budget.txt", "Minutes.txt" }, documents.Select(d => d.Name).OrderBy(n => n).ToArray());
+
+                Item minutes = documents.Single(d => d.Name == "Minutes.txt");
+                Assert.Equal("Board minutes", minutes.GetPropertyValue(minutes.PropertySet.GetPropertyById("ABSTRACT")));
+                string error;
+                Assert.True(exporter.DownloadItem(library, minutes, _dir, "minutes.out", out error), error);
+                Assert.Equal("minutes text", File.ReadAllText(Path.Combine(_dir, "minutes.out")));
+            }
+            finally
+            {
+                exporter.Close();
+            }
+        }
+
+        [Fact]
+        public void DM5RefusesAWrongPassword()
+        {
+            CreateDM5Library();
+            var exporter = new DM5Exporter();
+            exporter.CustomOptions = new Talnelio.Common.EcmDM5Exporter.CustomOptions { LibraryName = "LEGAL", Username = "JSMITH", Password = "wrong" };
+
+            Assert.False(exporter.Connect("", "", "", false));
+            string message;
+            Assert.False(exporter.TestConnection(out message));
+            Assert.Equal("Failed to login. Please check the username and password", message);
         }
     }
 }
