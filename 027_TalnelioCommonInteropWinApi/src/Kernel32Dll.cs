@@ -23,13 +23,75 @@ namespace Talnelio.Common.Interop.WinApi
         public static extern bool CopyFile(string lpExistingFileName, string lpNewFileName, bool bFailIfExists);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "CreateFileW")]
-        public static extern SafeFileHandle CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
+        private static extern SafeFileHandle CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool GetFileInformationByHandle(SafeFileHandle hFile, out BY_HANDLE_FILE_INFORMATION lpFileInformation);
+        [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "GetFileInformationByHandle")]
+        private static extern bool GetFileInformationByHandleW(SafeFileHandle hFile, out BY_HANDLE_FILE_INFORMATION lpFileInformation);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "GetFileAttributesW")]
-        public static extern FileAttributes GetFileAttributes(string lpFileName);
+        private static extern FileAttributes GetFileAttributesW(string lpFileName);
+
+        private static bool OnWindows
+        {
+            get { return Environment.OSVersion.Platform == PlatformID.Win32NT; }
+        }
+
+        /// <summary>
+        /// Outside Windows there is no kernel32: the handle then stands for the file or folder's
+        /// path (without the \?\ prefix), which GetFileInformationByHandle reads.
+        /// </summary>
+        public static SafeFileHandle CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile)
+        {
+            if (OnWindows)
+                return CreateFileW(lpFileName, dwDesiredAccess, dwShareMode, lpSecurityAttributes, dwCreationDisposition, dwFlagsAndAttributes, hTemplateFile);
+            string path = lpFileName.StartsWith(@"\\?\") ? lpFileName.Substring(4) : lpFileName;
+            if (!File.Exists(path) && !Directory.Exists(path))
+                return new SafeFileHandle(new IntPtr(-1), false);
+            var handle = new IntPtr(System.Threading.Interlocked.Increment(ref _lastPathHandle));
+            lock (_handlePaths)
+                _handlePaths[handle] = path;
+            return new SafeFileHandle(handle, false);
+        }
+
+        public static bool GetFileInformationByHandle(SafeFileHandle hFile, out BY_HANDLE_FILE_INFORMATION lpFileInformation)
+        {
+            if (OnWindows)
+                return GetFileInformationByHandleW(hFile, out lpFileInformation);
+            lpFileInformation = new BY_HANDLE_FILE_INFORMATION();
+            string path;
+            lock (_handlePaths)
+            {
+                if (!_handlePaths.TryGetValue(hFile.DangerousGetHandle(), out path))
+                    return false;
+                _handlePaths.Remove(hFile.DangerousGetHandle());
+            }
+            FileSystemInfo info = Directory.Exists(path) ? (FileSystemInfo)new DirectoryInfo(path) : new FileInfo(path);
+            lpFileInformation.FileAttributes = (uint)info.Attributes;
+            lpFileInformation.CreationTime = ToFileTime(info.CreationTimeUtc);
+            lpFileInformation.LastAccessTime = ToFileTime(info.LastAccessTimeUtc);
+            lpFileInformation.LastWriteTime = ToFileTime(info.LastWriteTimeUtc);
+            var file = info as FileInfo;
+            if (file != null)
+            {
+                lpFileInformation.FileSizeHigh = (uint)(file.Length >> 32);
+                lpFileInformation.FileSizeLow = (uint)file.Length;
+            }
+            return true;
+        }
+
+        public static FileAttributes GetFileAttributes(string lpFileName)
+        {
+            return OnWindows ? GetFileAttributesW(lpFileName) : File.GetAttributes(lpFileName);
+        }
+
+        private static System.Runtime.InteropServices.ComTypes.FILETIME ToFileTime(DateTime utc)
+        {
+            long value = utc.ToFileTimeUtc();
+            return new System.Runtime.InteropServices.ComTypes.FILETIME { dwHighDateTime = (int)(value >> 32), dwLowDateTime = (int)value };
+        }
+
+        private static long _lastPathHandle = 0x10000;
+        private static readonly System.Collections.Generic.Dictionary<IntPtr, string> _handlePaths = new System.Collections.Generic.Dictionary<IntPtr, string>();
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
         public static extern int GetCompressedFileSizeA(string lpFileName, ref int lpFileSizeHigh);

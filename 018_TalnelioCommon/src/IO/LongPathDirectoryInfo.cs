@@ -58,8 +58,8 @@ namespace Talnelio.Common.IO {
             FullName = LongPathCommon.GetFullName(path);
             // Name keeps the path exactly as given, not just the last segment.
             Name = path;
-            // A path with no backslash makes the length -1, so Substring throws.
-            Directory = path.Substring(0, path.LastIndexOf('\\'));
+            // The parent ends at the last separator, a backslash or (outside Windows) a slash.
+            Directory = path.Substring(0, path.LastIndexOfAny(new[] { '\\', '/' }));
 
             BY_HANDLE_FILE_INFORMATION fileData;
             var handle = LongPathDirectory.GetFileHandle(normalizedPath,

@@ -62,9 +62,9 @@ namespace Talnelio.Common.IO {
             // Without a dot the whole path is returned. "x\report.pdf" gives "pdf".
             Extension = path.Substring(path.LastIndexOf('.') + 1);
             FullName = LongPathCommon.GetFullName(path);
-            // Name and Directory split at the last backslash. "C:\a\b.txt" gives "b.txt" and
-            // "C:\a". With no backslash, Directory's Substring throws.
-            int lastIndexOfBackSlash = path.LastIndexOf('\\');
+            // Name and Directory split at the last separator, a backslash or (outside Windows) a
+            // slash. "C:\a\b.txt" gives "b.txt" and "C:\a".
+            int lastIndexOfBackSlash = path.LastIndexOfAny(new[] { '\\', '/' });
             Name = path.Substring(lastIndexOfBackSlash + 1);
             Directory = path.Substring(0, lastIndexOfBackSlash);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32.SafeHandles;
 using Talnelio.Common.Interop.WinApi;
 
@@ -21,7 +22,19 @@ namespace Talnelio.Common.LongPath
 
         public static IEnumerable<string> EnumerateDirectoriesRecursive(string path, string searchPattern, SearchOption searchOption)
         {
-            return Directory.EnumerateDirectories(path, searchPattern, searchOption);
+            return WindowsForm(path, Directory.EnumerateDirectories(path, searchPattern, searchOption));
+        }
+
+        /// <summary>
+        /// The callers split paths at backslashes, as on Windows; outside Windows (with Mono's
+        /// MONO_IOMAP) the part below the given path is joined with backslashes too.
+        /// </summary>
+        private static IEnumerable<string> WindowsForm(string path, IEnumerable<string> found)
+        {
+            if (Path.DirectorySeparatorChar == '\\')
+                return found;
+            string root = path.TrimEnd('/', '\\');
+            return found.Select(p => root + p.Substring(root.Length).Replace('/', '\\'));
         }
 
         /// <summary>
@@ -53,12 +66,12 @@ namespace Talnelio.Common.LongPath
                         pending.Push(child);
                 }
             }
-            return found;
+            return WindowsForm(path, found);
         }
 
         public static IEnumerable<string> EnumerateFilesRecursive(string path, string searchPattern, SearchOption searchOption)
         {
-            return Directory.EnumerateFiles(path, searchPattern, searchOption);
+            return WindowsForm(path, Directory.EnumerateFiles(path, searchPattern, searchOption));
         }
 
         /// <summary>

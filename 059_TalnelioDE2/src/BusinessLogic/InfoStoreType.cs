@@ -41,9 +41,8 @@ namespace Talnelio.DE2.BusinessLogic
 		Transformation,
 		Synchronization,
 		Copy,
-		HmiToFileSystemInfoStore,
 		// The file-system store names its kinds in its own words.
-		NTFS = FileSystem, HW = HyperWave, Undefined = UnknownFileSystemType, BadRoots = UnknownFileSystemType
+		NTFS = FileSystem, HmiToFileSystemInfoStore = FileSystem, HW = HyperWave, Undefined = UnknownFileSystemType, BadRoots = UnknownFileSystemType
 	}
 
 	/// <summary>
