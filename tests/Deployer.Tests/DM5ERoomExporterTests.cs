@@ -25,6 +25,7 @@ namespace Deployer.Tests
         {
             Environment.SetEnvironmentVariable("EROOM_STANDIN_FOLDER", null);
             Environment.SetEnvironmentVariable("DM5_STANDIN_FOLDER", null);
+            SetERoomServerInstalled(false);
             Directory.Delete(_dir, true);
         }
 
