@@ -14,8 +14,9 @@ namespace Talnelio.Common.EcmExporter
         HyperlinkId = HyperLink, SingleChoiceElement = Choice, SingleChoiceLookup = Choice,
         MultipleChoiceElement = MultipleChoice, MultipleChoiceLookup = MultipleChoice,
         // The eRoom and DM5 exporters' names. The eRoom exporter tells Time, ECMobject and ECMset apart
-        // from the others (a switch lists them beside String, Text, Day and DayTime), so they are new codes.
-        Time, ECMobject, ECMset,
+        // from the others (a switch lists them beside String, Text, Day and DayTime), so they are new codes
+        // (numbered past HyperLink, as they follow aliases).
+        Time = 17, ECMobject, ECMset,
         Text = LongText, Memo = LongText, Description = LongText, Html = RichText, htmlString = RichText,
         Long = Integer, Currency = FloatingPoint, Bool = Boolean, Yesno = Boolean,
         Date = DateOnly, Day = DateOnly, DayTime = DateTime, Uri = HyperLink, Url = HyperLink,
