@@ -4,6 +4,7 @@ using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using Google.Apis.Auth.OAuth2;
 using Talnelio.Common.EcmExporter;
+using ItemTypeIds = Talnelio.Common.EcmGoogleExporter.ItemType;
 
 namespace Talnelio.Common.EcmGoogleExporter
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Dynamic;
@@ -175,7 +176,7 @@ namespace Talnelio.Common.EcmGoogleExporter
         /// <returns>
         /// True - when the connection was successfully established, False - otherwise.
         /// </returns>
-        public bool Connect(string connection, string username, string password)
+        public bool Connect(string connection, string username, string password, bool runAsCommandLine = false)
         {
             // The custom options must be set, through CustomOptions or CustomOptionsData, before
             // Connect. The property sets and the choice between domain and user scopes both depend
@@ -522,7 +523,7 @@ namespace Talnelio.Common.EcmGoogleExporter
         public IExecutionReport Stop()
         {
             _psi.SignalStop();
-            _executionReport.AddEntry(ExecutionReportEntryType.Milestone,
+            _executionReport.AddEntry(ExecutionReportEntryType.Info,
                                       "Execution stopped by user");
             return _executionReport;
         }
@@ -1445,6 +1446,27 @@ namespace Talnelio.Common.EcmGoogleExporter
         {
             get { return false; }
         }
+
+        // Members of the exporter interface this exporter has no use for: no pause/resume, no partial
+        // migration, no folder analysis, no filter XML.
+        public event PauseAndResumeDelegate pauseAndResumeEvent;
+        public void PauseAndResumeDelegate() { if (pauseAndResumeEvent != null) pauseAndResumeEvent(); }
+        public bool SupportsPauseResume { get { return false; } }
+        public void Pause() { }
+        public void Resume() { }
+        public void SetMRE(ManualResetEvent mre) { }
+        public bool SuportsPartialMigration { get { return false; } }
+        public bool IsPartialMigration { get; set; }
+        public string[] FoldersToExport { get; set; }
+        public string PreviousRePortLoacation { get; set; }
+        public bool IsDBConnected { get { return false; } }
+        public bool IsFolderAnalyzable { get { return false; } }
+        public void GetFoldersize(Folder folder, AnalysisReport analysisReport) { }
+        public void IsAnalyzableFolder(Folder[] folder) { }
+        public string GetFilterXmlForItem(Item item) { return string.Empty; }
+        public string ExportSpecData { get; set; }
+        public Dictionary<string, List<string>> SkippedGroupsWithTheirSubGroupCount { get; set; }
+        public Dictionary<string, int> GroupWithMaximumUsers { get; set; }
 
         #endregion
     }

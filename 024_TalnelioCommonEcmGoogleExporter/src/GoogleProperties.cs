@@ -257,7 +257,7 @@ namespace Talnelio.Common.EcmGoogleExporter
                 // Only PhotoTags.Single stores tags as one string. Every other value of the option
                 // falls to the multi-valued type, so a newly added PhotoTags value will also get
                 // the multi-valued type.
-                if(customOptions.PhotoTags == PhotoTags.Single)
+                if(customOptions.PhotoTags == Tags.FreeText)
                 {
                     PhotoTagsProperty = new Property("photoTags",
                                                      "Tags", PropertyType.PropertyTypeString);

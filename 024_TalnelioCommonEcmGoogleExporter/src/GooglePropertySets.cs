@@ -11,7 +11,7 @@ namespace Talnelio.Common.EcmGoogleExporter
 		/// sets and drops the old ones. Which optional photo and contact properties get added
 		/// depends on customOptions at the time of the call.
 		/// </summary>
-		internal static void InitializePropertySets(EcmGoogleExporter.CustomOptions.CustomOptions customOptions)
+		internal static void InitializePropertySets(CustomOptions.CustomOptions customOptions)
 		{
 			// Folder, calendar, album and task-list sets pass true as the third argument.
 			// Document, photo, event, contact and task-item sets pass false.

@@ -1757,10 +1757,6 @@ namespace Talnelio.Common.EcmHPEContentExporter
                         // An unset list value gives null instead of throwing.
                         return objChildItem.GetPropertyTrimObject(propId)?.Name;
                     }
-                case PropertyType.Long:
-                    {
-                        return objChildItem.GetPropertyLong64(propId);
-                    }
                 default:
                     {
                         return objChildItem.GetPropertyAsString(propId, HP.HPTRIM.SDK.StringDisplayType.TypeSpecific, true);

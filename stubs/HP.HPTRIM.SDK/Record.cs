@@ -150,7 +150,7 @@ namespace HP.HPTRIM.SDK
         public bool IsContainer { get { return _data.IsContainer; } }
         public bool IsElectronic { get { return !_data.IsContainer; } }
         public string Extension { get { return _data.IsContainer ? string.Empty : System.IO.Path.GetExtension(_data.Path).TrimStart('.'); } }
-        public string MimeType { get { return _data.IsContainer ? string.Empty : System.Web.MimeMapping.GetMimeMapping(_data.Path); } }
+        public string MimeType { get { return _data.IsContainer ? string.Empty : MimeTypeOf(_data.Path); } }
         public long DocumentSize { get { return _data.IsContainer ? 0 : new FileInfo(_data.Path).Length; } }
         public string History { get { return _data.Get("RecordHistory") ?? string.Empty; } }
         public string RelatedRecs { get { return _data.Get("RecordRelatedRecs") ?? string.Empty; } }
@@ -172,6 +172,21 @@ namespace HP.HPTRIM.SDK
         {
             if (_data.IsContainer) throw new TrimException("Record " + Number + " has no electronic document.");
             return RecordRevision.CopyTo(_data.Path, path);
+        }
+
+        private static string MimeTypeOf(string path)
+        {
+            switch (System.IO.Path.GetExtension(path).ToLowerInvariant())
+            {
+                case ".txt": return "text/plain";
+                case ".pdf": return "application/pdf";
+                case ".doc": return "application/msword";
+                case ".docx": return "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
+                case ".xls": return "application/vnd.ms-excel";
+                case ".xlsx": return "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
+                case ".msg": return "application/vnd.ms-outlook";
+                default: return "application/octet-stream";
+            }
         }
 
         public UserFieldValue GetFieldValue(FieldDefinition field)
@@ -224,7 +239,6 @@ namespace HP.HPTRIM.SDK
 
         public bool GetPropertyBool(PropertyIds id) { return Convert.ToBoolean(Value(id) ?? false, CultureInfo.InvariantCulture); }
         public long GetPropertyLong(PropertyIds id) { return Convert.ToInt64(Value(id) ?? 0L, CultureInfo.InvariantCulture); }
-        public long GetPropertyLong64(PropertyIds id) { return GetPropertyLong(id); }
         public TrimDecimal GetPropertyDecimal(PropertyIds id) { return new TrimDecimal(Convert.ToDecimal(Value(id) ?? 0m, CultureInfo.InvariantCulture)); }
 
         public TrimMainObject GetPropertyTrimObject(PropertyIds id)

@@ -8,5 +8,7 @@ namespace Talnelio.Common.EcmGoogleExporter.CustomOptions
         SeparateProperty,
         SeparatePrimaryOnly,
         NoSeparation,
+        Ignore,
+        Skip = Ignore,
     }
 }

@@ -7,5 +7,7 @@ namespace Talnelio.Common.EcmGoogleExporter.CustomOptions
         SeparateProperty,
         SeparatePrimaryOnly,
         NoSeparation,
+        Ignore,
+        Skip = Ignore,
     }
 }

@@ -9,5 +9,7 @@ namespace Talnelio.Common.EcmGoogleExporter.CustomOptions
         SeparateProperty,
         SeparatePrimaryOnly,
         NoSeparation,
+        Ignore,
+        Skip = Ignore,
     }
 }

@@ -11,6 +11,7 @@ using System.Runtime.Caching;
 using Google.Apis.Http;
 using Google.Apis.Calendar.v3.Data;
 using Talnelio.Common.EcmGoogleExporter.CustomOptions;
+using Talnelio.Common.EcmGoogleExporter.Model;
 using Talnelio.Common.ExecutionReport;
 using Newtonsoft.Json;
 
@@ -110,7 +111,7 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
 
             // Calendar summaries can repeat under one user, so the folder name is made unique
             // within the parent.
-            String uniqueName = Utils.GetUniqueName(parent, calendar.Summary);
+            String uniqueName = Utils.GetUniqueName(parent, calendar.Summary, true);
 
             // Prefixing the current ticks makes the href differ on every run and for the same
             // calendar listed twice.
@@ -423,6 +424,11 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             // AllPropertySets are not removed here.
             _calendarsEventsPropertySets.Clear();
             base.Close();
+        }
+
+        public override IList<Google.Apis.Drive.v2.Data.Permission> GetDocumentAcl(Item item)
+        {
+            throw new NotSupportedException();
         }
 
         public override IList<AclRule> GetCalendarAcl(Item item)

@@ -11,7 +11,6 @@ using Google.Apis.Http;
 using Google.Apis.Services;
 using Google.Apis.Calendar.v3.Data;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.EcmGoogleExporter.Items;
 using Talnelio.Common.EcmGoogleExporter.CustomOptions;
 using Talnelio.Common.ExecutionReport;
 using Google.Apis.People.v1;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
 using System.Net.Http;
-using IO = System.IO;
 using System.Runtime.Caching;
 using System.Text;
 using System.Threading;
@@ -22,13 +21,13 @@ using Rest = Google.Apis.Drive.v2.Data;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmGoogleExporter.CustomOptions;
 using Talnelio.Common.EcmGoogleExporter.Model;
-using Talnelio.Common.EcmGoogleExporter.Properties;
-using Talnelio.Common.EcmGoogleExporter.Util;
 using Talnelio.Common.ExecutionReport;
 using Microsoft.Win32;
 
 namespace Talnelio.Common.EcmGoogleExporter.Handlers
 {
+    using IO = System.IO;
+
     class DocumentHandler : ItemHandlerBase<IDirectResponseSchema>
     {
         private readonly CustomOptions.CustomOptions _customOptions;

@@ -2,6 +2,7 @@ using Talnelio.Common.EcmExporter;
 using System.Collections.Generic;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Drive.v2.Data;
+using Permission = Google.Apis.Drive.v2.Data.Permission;
 
 namespace Talnelio.Common.EcmGoogleExporter.Handlers {
 

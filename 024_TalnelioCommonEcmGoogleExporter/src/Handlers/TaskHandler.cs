@@ -8,6 +8,7 @@ using Talnelio.Common.EcmExporter;
 using Google.Apis.Requests;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Drive.v2.Data;
+using Permission = Google.Apis.Drive.v2.Data.Permission;
 using Google.Apis.Auth.OAuth2;
 using Talnelio.Common.EcmGoogleExporter.CustomOptions;
 using System.Runtime.Caching;

@@ -21,6 +21,12 @@ namespace Talnelio.Common.EcmGoogleExporter.Model
         /// Holds the Drive API response this document was built from, kept as the response-schema
         /// type so any Drive resource can be carried.
         /// </summary>
+        /// <summary>
+        /// A revision of a Drive file: no local path, not checked out, not a draft.
+        /// </summary>
+        public GoogleDocument(Folder parent, string name, string href, PropertySet propertySet, string versionString)
+            : base(parent, name, href, propertySet, string.Empty, versionString, string.Empty, false, false) { }
+
         public IDirectResponseSchema DriveFile { get; set; }
         public string VersionDownloadUrl { get; set; }
         
