@@ -1,0 +1,211 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Talnelio.Common.EcmExporter;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.EcmHPEContentExporter;
+using Talnelio.Common.EcmGoogleExporter;
+using GoogleOptions = Talnelio.Common.EcmGoogleExporter.CustomOptions;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// 024 / 025 exporters, driven the way the exporter wizard drives them: the options object, Init, Connect,
+    /// root and sub folders, folder items, downloads, items written to the export XML. The stand-ins read their
+    /// content from a folder the test writes.
+    /// </summary>
+    public class GoogleHpeExporterTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ecm-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+        public GoogleHpeExporterTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", null);
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        private static XmlNode OptionsNode(string xml)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return doc.DocumentElement;
+        }
+
+        private static string WriteExport(Folder folder, Item[] items)
+        {
+            var text = new StringWriter();
+            var writer = new XmlTextWriter(text);
+            IExecutionReport report = new EcmExecutionReport();
+            writer.WriteStartElement("export");
+            folder.Exported = true;
+            folder.WriteXml(writer, report);
+            foreach (Item item in items) item.WriteXml(writer, report);
+            writer.WriteEndElement();
+            writer.Flush();
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// Runs an HPE job in a domain whose configuration holds the settings the exporter reads from the
+        /// program's App.config (retries, the stand-in's datasets folder); the job hands back what it saw.
+        /// </summary>
+        private string[] RunHpe(string serverName, CrossAppDomainDelegate job)
+        {
+            string config = Path.Combine(_dir, "hpe.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key='RetryCount' value='2'/><add key='RetryInterval' value='1'/>"
+                + "<add key='HPTRIM.DatasetsFolder' value='" + Path.Combine(_dir, "datasets") + "'/></appSettings></configuration>");
+            AppDomain domain = AppDomain.CreateDomain("hpe", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.SetData("dir", _dir);
+                domain.SetData("server", serverName);
+                domain.DoCallBack(job);
+                return (string[])domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static HPEContentExporter NewHpeExporter()
+        {
+            var exporter = new HPEContentExporter();
+            exporter.CustomOptions = new CustomOptionsParser().GetCustomOptions(OptionsNode(
+                "<CustomOptions ServerName='" + AppDomain.CurrentDomain.GetData("server") + "' Port='1137' DatasetID='D1' Username='exporter' TimeZoneInfoId='UTC' ExportSecurity='true' />"));
+            exporter.Init();
+            return exporter;
+        }
+
+        private static void HpeExportJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            HPEContentExporter exporter = NewHpeExporter();
+            bool connected = exporter.Connect(null, null, null, false);
+            Folder server = exporter.GetRootFolders().Single();
+            Folder contracts = exporter.GetSubFolders(server).Single();
+            Item[] items = exporter.GetFolderItems(contracts, null, false, 0);
+            Item lease = items.Single(i => i.Name.StartsWith("Office lease"));
+            string error;
+            bool downloaded = exporter.DownloadItem(contracts, lease, dir, "1.txt", out error);
+            AccessControlEntry entry = exporter.GetItemACL(lease).Entries.Single();
+            AppDomain.CurrentDomain.SetData("result", new[]
+            {
+                connected.ToString(), string.Join("|", items.Select(i => i.Name).OrderBy(n => n)),
+                (string)lease.GetPropertyValue("RecordAuthor"), ((DateTime)lease.GetPropertyValue("RecordDateCreated")).ToString("s"),
+                downloaded + " " + error, (entry.PermissionMask == exporter.GetRoles().Single(r => r.Id == "updateDocument").Mask).ToString(),
+                WriteExport(contracts, items)
+            });
+        }
+
+        [Fact]
+        public void HpeExport_RecordsOfAFolderWithTheirMetadataAndFiles()
+        {
+            string folder = Path.Combine(_dir, "datasets", "D1", "Contracts");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "lease.txt"), "lease text");
+            File.WriteAllLines(Path.Combine(folder, "lease.txt.meta"), new[] { "Number=C/1", "RecordTitle=Office lease", "RecordAuthor=Alice", "RecordDateCreated=2020-03-01T10:00:00", "CanView=Bob", "CanModify=Bob" });
+            File.WriteAllText(Path.Combine(folder, "plan.docx"), "plan");
+
+            string[] result = RunHpe("hpec.local", HpeExportJob);
+
+            Assert.Equal("True", result[0]);
+            Assert.Equal("Office lease_C_1.txt|plan_Contracts_plan.docx", result[1]);
+            Assert.Equal("Alice", result[2]);
+            Assert.Equal("2020-03-01T10:00:00", result[3]);
+            Assert.Equal("True ", result[4]);
+            Assert.Equal("lease text", File.ReadAllText(Path.Combine(_dir, "1.txt")));
+            // Bob is on two access lists: one entry, with the stronger role.
+            Assert.Equal("True", result[5]);
+            Assert.Contains("Office+lease_C_1.txt", result[6]);
+            Assert.Contains("Alice", result[6]);
+        }
+
+        private static void HpeConnectJob()
+        {
+            HPEContentExporter exporter = NewHpeExporter();
+            bool connected = exporter.Connect(null, null, null, false);
+            string message;
+            bool tested = exporter.TestConnection(out message);
+            AppDomain.CurrentDomain.SetData("result", new[] { connected.ToString(), tested.ToString(), message });
+        }
+
+        [Fact]
+        public void HpeConnect_EmptyServerName_GivesTheExportersMessage()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "datasets", "D1"));
+
+            Assert.Equal(new[] { "False", "False", "Fail to connect the Server" }, RunHpe("", HpeConnectJob));
+        }
+
+        private EcmGoogleExporter NewGoogleExporter()
+        {
+            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_FOLDER", Path.Combine(_dir, "google"));
+            var exporter = new EcmGoogleExporter();
+            // The options the wizard's Google panel sets.
+            exporter.CustomOptions = new GoogleOptions.CustomOptions
+            {
+                ExportSecurity = true,
+                DocumentsFormat = GoogleOptions.DocumentsFormat.DOC,
+                SpreadsheetsFormat = GoogleOptions.SpreadsheetsFormat.XLS,
+                ContactsEmails = GoogleOptions.EmailAddresses.NoSeparation
+            };
+            Assert.True(exporter.Init());
+            return exporter;
+        }
+
+        [Fact]
+        public void GoogleExport_DriveFolderWithTwoFiles()
+        {
+            const string user = "ann@example.test";
+            string reports = Path.Combine(_dir, "google", user, "Drive", "Reports");
+            Directory.CreateDirectory(reports);
+            File.WriteAllText(Path.Combine(reports, "q1.txt"), "first quarter");
+            File.WriteAllText(Path.Combine(reports, "q2.csv"), "a,b");
+            // The sign-in an earlier run left in the exporter's token store; the stand-in serves ann's content.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
+            string store = new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store", false).FolderPath;
+            Directory.CreateDirectory(store);
+            File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + user),
+                "{\"access_token\":\"stored\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"Issued\":\"" + DateTime.Now.ToString("o") + "\",\"IssuedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
+            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", user);
+            EcmGoogleExporter exporter = NewGoogleExporter();
+
+            Assert.True(exporter.Connect(null, user, null));
+            Folder server = exporter.GetRootFolders().Single();
+            Folder account = exporter.GetSubFolders(server).Single();
+            Folder drive = exporter.GetSubFolders(account).Single(f => f.Name == "Google Drive");
+            Folder folder = exporter.GetSubFolders(drive).Single();
+            Item[] items = exporter.GetFolderItems(folder, null, false, 0);
+
+            Assert.Equal("Reports", folder.Name);
+            Assert.Equal(new[] { "q1.txt", "q2.csv" }, items.Select(i => i.Name).OrderBy(n => n));
+            string downloads = Path.Combine(_dir, "out");
+            Directory.CreateDirectory(downloads);
+            string error;
+            Assert.True(exporter.DownloadItem(folder, items[0], downloads, "1.bin", out error));
+            Assert.Equal(items[0].Name == "q1.txt" ? "first quarter" : "a,b", File.ReadAllText(Path.Combine(downloads, "1.bin")));
+            Assert.Contains("q2.csv", WriteExport(folder, items));
+        }
+
+        [Fact]
+        public void GoogleConnect_NoAccount_GivesTheExportersMessage()
+        {
+            EcmGoogleExporter exporter = NewGoogleExporter();
+
+            Assert.False(exporter.Connect(null, "", null));
+            string message;
+            Assert.False(exporter.TestConnection(out message));
+            Assert.Equal("Failed connecting to Google", message);
+        }
+    }
+}
