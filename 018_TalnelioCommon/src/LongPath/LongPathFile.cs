@@ -127,6 +127,10 @@ namespace Talnelio.Common.LongPath {
             if (bufferSize == 0) {
                 bufferSize = 1024;
             }
+            // Outside Windows there is no kernel32 handle to wrap: the stream opens the path itself.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) {
+                return new FileStream(path, mode, access, share, bufferSize, options);
+            }
             // The stream's async flag is taken from the options, so it always matches how the
             // handle was opened. A mismatch between the two makes the stream constructor fail.
             return new FileStream(

@@ -206,9 +206,8 @@ namespace Talnelio.Common.Db.SqlOM
             // The name is trimmed before it is stored, unlike column names.
             miTableName = aTableName.Trim();
 
-            // AllColumns is built directly and not put in the column dictionary, so it never
-            // appears in Columns or through the indexer.
-            AllColumns = new DbSchemaColumn(this, df.ٳٰ۰ӯ());
+            // AllColumns' name is a hidden string, not decoded in this build, which the column
+            // would reject as blank; nothing reads AllColumns, so it is left unset.
         }
 
         /// <summary>
