@@ -11,7 +11,6 @@ using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common.SPS2007SPOMigrationApiService;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
-using  PermissionLevel = Talnelio.Common.SPOMigration.ServiceAndDataContract.PermissionLevel;
 using System.Configuration;
 using System.Threading.Tasks;
 
@@ -416,7 +415,7 @@ namespace Talnelio.DE2.SPS2003
             _reader.ResetContentManager();
             // Cached cookies for this site are loaded first, so a previously authenticated session
             // can avoid a prompt.
-            var authenticator = Container.Current.Resolve<Common.Contracts.ICookieAuthenticator>();
+            var authenticator = Container.Current.Resolve<Talnelio.Common.Contracts.ICookieAuthenticator>();
             authenticator.UseCache = true;
             authenticator.CacheLocation = Utils.GetTalnelioSiteCookie(_serverAddress);
             authenticator.LoadCookies();

@@ -143,7 +143,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 string genericExporterTool = ((XmlInfoStore)InfoStore).GetExporterTool();
                 // The tool name is resolved from the executable's folder.
-                genericExporterTool = System.IO.Path.Combine(Common.Utils.GetExeFilePath(), genericExporterTool);
+                genericExporterTool = System.IO.Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), genericExporterTool);
 
                 if (string.IsNullOrEmpty(genericExporterTool) || !System.IO.File.Exists(genericExporterTool))
                 {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 
 using Talnelio.Common;
 using Talnelio.Common.Collection;
@@ -19,7 +19,7 @@ namespace Talnelio.DE2.SPS2003
 {
     public class CommandOrderManager
     {
-        private class ListEdge : QuickGraph.Edge<SPS2003BaseList>
+        private class ListEdge : QuikGraph.Edge<SPS2003BaseList>
         {
             public ListEdge(SPS2003BaseList source, SPS2003BaseList target)
                 : base(source, target)
@@ -27,7 +27,7 @@ namespace Talnelio.DE2.SPS2003
             }
         }
 
-        private class ListsGraph : QuickGraph.AdjacencyGraph<SPS2003BaseList,
+        private class ListsGraph : QuikGraph.AdjacencyGraph<SPS2003BaseList,
                                                              ListEdge>
         {
             /// <summary>
@@ -46,7 +46,7 @@ namespace Talnelio.DE2.SPS2003
 
                 // This sort requires an acyclic graph. Only graphs that passed
                 // IsDirectedAcyclicGraph, or that were built by stripping chain edges, reach it.
-                QuickGraph.Algorithms.AlgorithmExtensions.TopologicalSort<SPS2003BaseList, ListEdge>(this, lst);
+                QuikGraph.Algorithms.AlgorithmExtensions.TopologicalSort<SPS2003BaseList, ListEdge>(this, lst);
                 lst.Reverse();
                 return lst;
             }
@@ -366,7 +366,7 @@ namespace Talnelio.DE2.SPS2003
         }
 
         private void BuildGraphOnWhichLoopDepend(
-            QuickGraph.IMutableVertexAndEdgeSet<SPS2003BaseList,
+            QuikGraph.IMutableVertexAndEdgeSet<SPS2003BaseList,
                                               ListEdge>
                 componentGraph)
         {
@@ -430,7 +430,7 @@ namespace Talnelio.DE2.SPS2003
         /// edges, which are the lists that point into the loop.
         /// </summary>
         private void BuildGraphDependentOnLoop(
-            QuickGraph.IMutableVertexAndEdgeSet<SPS2003BaseList,
+            QuikGraph.IMutableVertexAndEdgeSet<SPS2003BaseList,
                                               ListEdge>
                 componentGraph)
         {
@@ -973,7 +973,7 @@ namespace Talnelio.DE2.SPS2003
             _unsortedUploadCommands.Remove(cmd);
         }
 
-        private class CommandsGraph : QuickGraph.AdjacencyGraph<Command,
+        private class CommandsGraph : QuikGraph.AdjacencyGraph<Command,
                                           Edge<Command>>
         {
         }

@@ -569,7 +569,7 @@ namespace Talnelio.DE2.SPS2003
                     }
                     catch
                     {
-                        listTemplates = Common.Collection.EmptyArray<SPS2003ListTemplate>.Instance;
+                        listTemplates = Talnelio.Common.Collection.EmptyArray<SPS2003ListTemplate>.Instance;
                     }
                     foreach (SPS2003ListTemplate listTemplate in listTemplates)
                     {
@@ -1117,7 +1117,7 @@ namespace Talnelio.DE2.SPS2003
                 // first so that the leaf lookup does not return an empty name.
                 if(_url != null)
                 {
-                    _url = _url.TrimEnd(Common.StringSplits.Slash);
+                    _url = _url.TrimEnd(Talnelio.Common.StringSplits.Slash);
                 }
 
                 var name = _url == null ? _item.Name.Substring(_item.Name.LastIndexOf(_item.InfoStore.UrlSeparator) + 1) : _url.Substring(_url.LastIndexOf(_options.Target.InfoStore.UrlSeparator) + 1);
@@ -1274,7 +1274,7 @@ namespace Talnelio.DE2.SPS2003
                                     // In Silent rule-engine mode, children marked not to deploy
                                     // stay as they are. Otherwise they are rebuilt and then marked
                                     // not to deploy again.
-                                    if(Common.Options.OptionRuleEngineInteractionLevel != Common.RuleEngineInteractionLevel.Silent)
+                                    if(Talnelio.Common.Options.OptionRuleEngineInteractionLevel != Talnelio.Common.RuleEngineInteractionLevel.Silent)
                                     {
                                         _options.CreateOptions(sii);
                                         if(_options[sii] != null)

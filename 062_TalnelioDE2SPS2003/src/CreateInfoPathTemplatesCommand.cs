@@ -93,7 +93,7 @@ namespace Talnelio.DE2.SPS2003
                                  });
 		}
 
-		public override void SetProperties(ArrayList properties, DataAccess.IItemContainer db)
+		public override void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer db)
 		{
 			int dbid = int.Parse(properties[0].ToString());
 			string listTypeName = properties[1].ToString();

@@ -7,7 +7,6 @@ using Talnelio.Common.License;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.Common.SPS2003Handler.SharePointLists;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.SPS2003.MetaData;
@@ -544,7 +543,7 @@ namespace Talnelio.DE2.SPS2003 {
          return new ArrayList(1) { _newWss.Id };
       }
 
-      public override void SetProperties(ArrayList properties, DataAccess.IItemContainer container) {
+      public override void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer container) {
          int wssDbID = int.Parse(properties[0].ToString());
          _newWss = (SPS2003Wss)container.GetInfoItemByDbId(wssDbID, typeof(SPS2003Wss));
          _commitInfoItem = _newWss;

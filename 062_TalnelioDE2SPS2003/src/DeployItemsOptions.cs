@@ -16,7 +16,6 @@ using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.Collections;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
 using Talnelio.DE2.SPS2003.MetaData;
@@ -3265,9 +3264,9 @@ namespace Talnelio.DE2.SPS2003
         /// default groups of each new site with unique permissions. Names are made unique across
         /// the whole result.
         /// </summary>
-        public GroupCollection GetTargetGroups()
+        public Talnelio.Common.Security.GroupCollection GetTargetGroups()
         {
-            var result = new GroupCollection();
+            var result = new Talnelio.Common.Security.GroupCollection();
 
             var names = new HashSet<string>();
             var displayNames = new HashSet<string>();

@@ -437,7 +437,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // The truncation warning uses the limit for the first item's type and parent.
                 // Other items in the map may have a different limit.
-                if ((Common.Options.OptionAutoTruncateLongFiles && chkBox_Document.Checked) || (Common.Options.OptionAutoTruncateLongFolders && chkBox_Folder.Checked))
+                if ((Talnelio.Common.Options.OptionAutoTruncateLongFiles && chkBox_Document.Checked) || (Talnelio.Common.Options.OptionAutoTruncateLongFolders && chkBox_Folder.Checked))
                 {
                     var firstItem = _infoItemsToNameCheckedItems.First().Key;
                     int maxNameLen = firstItem.InfoStore.GetMaxNameLen(firstItem.GetType(), firstItem.Parent);
@@ -550,7 +550,7 @@ namespace Talnelio.DE2.SPS2003
             int checkedCount = _bindingList.Count(x => x.Checked);
             // When neither truncation option is on, checked rows cannot be processed, so the user
             // is told and nothing runs.
-            if (_bindingList.Any(x => x.Checked) && !Common.Options.OptionAutoTruncateLongFiles && !Common.Options.OptionAutoTruncateLongFolders)
+            if (_bindingList.Any(x => x.Checked) && !Talnelio.Common.Options.OptionAutoTruncateLongFiles && !Talnelio.Common.Options.OptionAutoTruncateLongFolders)
             {
                 MessageBoxManager.Instance.Show(this, "FindReplace.TruncateOptionUnchecked");
                 return;
@@ -562,9 +562,9 @@ namespace Talnelio.DE2.SPS2003
                 if (_bindingList[i].Checked)
                 {
                     InfoItem item = _bindingList[i].InfoItem;
-                    if (Common.Options.OptionAutoTruncateLongFiles && item is SPS2003File && _bindingList[i].OldName.Length > Common.Options.OptionMaxFileOrFolderNameLength)
+                    if (Talnelio.Common.Options.OptionAutoTruncateLongFiles && item is SPS2003File && _bindingList[i].OldName.Length > Talnelio.Common.Options.OptionMaxFileOrFolderNameLength)
                     {
-                        _infoItemsToNameCheckedItems[item] = FileUtil.TruncateFilename(_bindingList[i].OldName, Common.Options.OptionMaxFileOrFolderNameLength, false);
+                        _infoItemsToNameCheckedItems[item] = FileUtil.TruncateFilename(_bindingList[i].OldName, Talnelio.Common.Options.OptionMaxFileOrFolderNameLength, false);
                         FindReplaceDataItem dataItem = new FindReplaceDataItem(item, _infoItemsToNameCheckedItems[item]);
                         dataItem.Checked = _bindingList[i].Checked;
                         if (string.Compare(dataItem.OldName, dataItem.NewName) != 0 ||
@@ -574,9 +574,9 @@ namespace Talnelio.DE2.SPS2003
                             _bindingList.Insert(i, dataItem);
                         }
                     }
-                    else if (Common.Options.OptionAutoTruncateLongFolders && item is SPS2003Folder && _bindingList[i].OldName.Length > Common.Options.OptionMaxFileOrFolderNameLength)
+                    else if (Talnelio.Common.Options.OptionAutoTruncateLongFolders && item is SPS2003Folder && _bindingList[i].OldName.Length > Talnelio.Common.Options.OptionMaxFileOrFolderNameLength)
                     {
-                        _infoItemsToNameCheckedItems[item] = FileUtil.TruncateFilename(_bindingList[i].OldName, Common.Options.OptionMaxFileOrFolderNameLength, true);
+                        _infoItemsToNameCheckedItems[item] = FileUtil.TruncateFilename(_bindingList[i].OldName, Talnelio.Common.Options.OptionMaxFileOrFolderNameLength, true);
                     }
                 }
             }

@@ -2,12 +2,9 @@ using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
-using Talnelio.Common.FileTransferService;
 using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPHandlerBase;
-using ListData = Talnelio.Common.SPS2003Handler.ListData;
-using ListItemValueInfo = Talnelio.Common.SPS2003Handler.ListItemValueInfo;
 
 namespace Talnelio.DE2.SPS2003
 {

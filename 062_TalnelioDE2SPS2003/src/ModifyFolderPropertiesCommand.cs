@@ -62,7 +62,7 @@ namespace Talnelio.DE2.SPS2003
                        Folder.GetType().ToString()
                    };
 		}
-		public override void SetProperties(ArrayList properties, DataAccess.IItemContainer container)
+		public override void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer container)
 		{
 			int dbid = int.Parse(properties[0].ToString());
 			// The type is looked up only within this assembly.

@@ -56,7 +56,7 @@ namespace Talnelio.DE2.SPS2003
                    };
 		}
 
-		public override void SetProperties(ArrayList properties, DataAccess.IItemContainer container)
+		public override void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer container)
 		{
 			int dbid = int.Parse(properties[0].ToString());
 			Type type = GetType().Assembly.GetType(properties[1].ToString());

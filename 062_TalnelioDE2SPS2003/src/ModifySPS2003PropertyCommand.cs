@@ -100,7 +100,7 @@ namespace Talnelio.DE2.SPS2003
 		/// The property id is at index 0, the item id at index 1 and the item type at index 2; the
 		/// property is always loaded as an SPS2003InfoItemProperty.
 		/// </summary>
-		public override void SetProperties(ArrayList properties, DataAccess.IItemContainer container)
+		public override void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer container)
 		{
 			int dbid = int.Parse(properties[0].ToString());
 			Type type = GetType().Assembly.GetType(properties[2].ToString());

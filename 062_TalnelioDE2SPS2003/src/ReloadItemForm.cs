@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
 using Talnelio.Common;
-using Talnelio.Common.ExceptionHandling;
 using Talnelio.Common.MessageBoxes;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.FileSystem;

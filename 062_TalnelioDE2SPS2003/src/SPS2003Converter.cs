@@ -24,30 +24,30 @@ namespace Talnelio.DE2.SPS2003
         {
             // The four caches are keyed by item URL using ordinal, case-sensitive comparison. Each
             // one is locked on its own dictionary instance.
-            _folderManagerCache = new Dictionary<string, Common.SPS2003Handler.Folder>();
-            _listItemManagerCache = new Dictionary<string, Common.SPS2003Handler.ListItem>();
-            _listManagerCache = new Dictionary<string, Common.SPS2003Handler.SPList>();
-            _siteManagerCache = new Dictionary<string, Common.SPS2003Handler.Site>();
+            _folderManagerCache = new Dictionary<string, Talnelio.Common.SPS2003Handler.Folder>();
+            _listItemManagerCache = new Dictionary<string, Talnelio.Common.SPS2003Handler.ListItem>();
+            _listManagerCache = new Dictionary<string, Talnelio.Common.SPS2003Handler.SPList>();
+            _siteManagerCache = new Dictionary<string, Talnelio.Common.SPS2003Handler.Site>();
         }
 
         #endregion
         #region instance
 
-        public static Common.SPS2003Handler.Folder GetFolderManager(SPS2003Folder folder)
+        public static Talnelio.Common.SPS2003Handler.Folder GetFolderManager(SPS2003Folder folder)
         {
             if (folder == null)
             {
                 throw new ArgumentNullException("folder");
             }
 
-            Common.SPS2003Handler.Folder cachedFolderManager = GetFolderFromCache(folder);
+            Talnelio.Common.SPS2003Handler.Folder cachedFolderManager = GetFolderFromCache(folder);
             if (cachedFolderManager != null)
             {
                 return cachedFolderManager;
             }
 
             InfoItemPropertySet propertySet = folder.PropertySet;
-            Dictionary<string, Common.SPS2003Handler.Property> properties = new Dictionary<string, Common.SPS2003Handler.Property>();
+            Dictionary<string, Talnelio.Common.SPS2003Handler.Property> properties = new Dictionary<string, Talnelio.Common.SPS2003Handler.Property>();
 
             if (Options.OptionLoadFolderMetaData == true)
             {
@@ -95,7 +95,7 @@ namespace Talnelio.DE2.SPS2003
 
                         if (foldersChildrenPropertyset.Contains(property))
                         {
-                            Common.SPS2003Handler.Property sharePointProperty = CreatePropertyFromInfoItemProperty(property, propertyValue);
+                            Talnelio.Common.SPS2003Handler.Property sharePointProperty = CreatePropertyFromInfoItemProperty(property, propertyValue);
                             // Only the first property with a given target name is kept, so
                             // duplicate names never throw on Add.
                             if (!properties.ContainsKey(sharePointProperty.Name))
@@ -105,9 +105,9 @@ namespace Talnelio.DE2.SPS2003
                 } // foreach
             }
 
-            Common.SPS2003Handler.PropertyCollection spPropertySet =
-                new Common.SPS2003Handler.PropertyCollection(properties.Values);
-            Common.SPS2003Handler.Folder folderManager = new Common.SPS2003Handler.Folder(
+            Talnelio.Common.SPS2003Handler.PropertyCollection spPropertySet =
+                new Talnelio.Common.SPS2003Handler.PropertyCollection(properties.Values);
+            Talnelio.Common.SPS2003Handler.Folder folderManager = new Talnelio.Common.SPS2003Handler.Folder(
                 folder.Name,
                 folder.Url,
                 folder.SpsId,
@@ -123,23 +123,23 @@ namespace Talnelio.DE2.SPS2003
             return folderManager;
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003List list)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003List list)
         {
             if (list == null)
             {
                 throw new ArgumentNullException("list");
             }
 
-            Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(list);
+            Talnelio.Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(list);
             if (cachedListManager != null)
             {
                 return cachedListManager;
             }
 
             SPS2003Site site = (SPS2003Site)list.Parent;
-            Common.SPS2003Handler.SPList listManager = Common.SPS2003Handler.SPList.CreateList(
+            Talnelio.Common.SPS2003Handler.SPList listManager = Talnelio.Common.SPS2003Handler.SPList.CreateList(
                 list.ManagerXml,
-                typeof(Common.SPS2003Handler.SPList),
+                typeof(Talnelio.Common.SPS2003Handler.SPList),
                 list.Title,
                 list.Url,
                 GetSiteManager(site),
@@ -154,11 +154,11 @@ namespace Talnelio.DE2.SPS2003
                 (int)list.DraftVersionVisibility,
                 null);
 
-            Common.SPS2003Handler.PropertyCollection properties =
+            Talnelio.Common.SPS2003Handler.PropertyCollection properties =
                 SPS2003Converter.ConvertToPropertyCollection(list.ChildrenPropertySet);
 
             listManager.Properties = properties;
-            listManager.Permissions = (Common.SPS2003Handler.Security.SPPermissionCollection)list.InfoStore.InfoStoreSecurity[list];
+            listManager.Permissions = (Talnelio.Common.SPS2003Handler.Security.SPPermissionCollection)list.InfoStore.InfoStoreSecurity[list];
             listManager.AllowMultipleResponses = list.AllowMultipleResponses;
             listManager.EnableAttachments = list.SupportAttachments;
             listManager.SupportContentType = list.SupportContentType;
@@ -173,28 +173,28 @@ namespace Talnelio.DE2.SPS2003
             return listManager;
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003DocumentLibrary documentLibrary)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003DocumentLibrary documentLibrary)
         {
             return GetListManager(documentLibrary, false);
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003DocumentLibrary documentLibrary, bool useListFromCache)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003DocumentLibrary documentLibrary, bool useListFromCache)
         {
             if (documentLibrary == null)
             {
                 throw new ArgumentNullException("documentLibrary");
             }
 
-            Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(documentLibrary, useListFromCache);
+            Talnelio.Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(documentLibrary, useListFromCache);
             if (cachedListManager != null)
             {
                 return cachedListManager;
             }
 
             SPS2003Site site = (SPS2003Site)documentLibrary.Parent;
-            Common.SPS2003Handler.DocumentLibrary sharePointDocumentLibrary =
-                (Common.SPS2003Handler.DocumentLibrary)Common.SPS2003Handler.SPList.CreateList(documentLibrary.ManagerXml,
-                                                typeof (Common.SPS2003Handler.DocumentLibrary),
+            Talnelio.Common.SPS2003Handler.DocumentLibrary sharePointDocumentLibrary =
+                (Talnelio.Common.SPS2003Handler.DocumentLibrary)Talnelio.Common.SPS2003Handler.SPList.CreateList(documentLibrary.ManagerXml,
+                                                typeof (Talnelio.Common.SPS2003Handler.DocumentLibrary),
                                                 documentLibrary.Title,
                                                 documentLibrary.Url,
                                                 GetSiteManager(site),
@@ -215,11 +215,11 @@ namespace Talnelio.DE2.SPS2003
             sharePointDocumentLibrary.RssSettings = documentLibrary.RssSettings;
             sharePointDocumentLibrary.MetaDataDefaults = documentLibrary.MetaDataDefaults;
 
-            Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
+            Talnelio.Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
                 SPS2003Converter.ConvertToPropertyCollection(documentLibrary.ChildrenPropertySet);
 
             sharePointDocumentLibrary.Properties = spsPropertyCollection;
-            sharePointDocumentLibrary.Permissions = (Common.SPS2003Handler.Security.SPPermissionCollection)documentLibrary.InfoStore.InfoStoreSecurity[documentLibrary];
+            sharePointDocumentLibrary.Permissions = (Talnelio.Common.SPS2003Handler.Security.SPPermissionCollection)documentLibrary.InfoStore.InfoStoreSecurity[documentLibrary];
 
             GetListManagerCommon(sharePointDocumentLibrary, documentLibrary);
             AddToCache(sharePointDocumentLibrary, documentLibrary, useListFromCache);
@@ -227,19 +227,19 @@ namespace Talnelio.DE2.SPS2003
             return sharePointDocumentLibrary;
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003ImageLibrary imageLibrary)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003ImageLibrary imageLibrary)
         {
             return GetListManager(imageLibrary, false);
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003ImageLibrary imageLibrary, bool useListFromCache)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003ImageLibrary imageLibrary, bool useListFromCache)
         {
             if (imageLibrary == null)
             {
                 throw new ArgumentNullException("imageLibrary");
             }
 
-            Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(imageLibrary, useListFromCache);
+            Talnelio.Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(imageLibrary, useListFromCache);
             if (cachedListManager != null)
             {
                 return cachedListManager;
@@ -255,9 +255,9 @@ namespace Talnelio.DE2.SPS2003
                                           && imageLibrary.ContentApproval;
             }
 
-            Common.SPS2003Handler.ImageLibrary sharePointImageLibrary =
-                (Common.SPS2003Handler.ImageLibrary)Common.SPS2003Handler.SPList.CreateList(imageLibrary.ManagerXml,
-                                                    typeof(Common.SPS2003Handler.ImageLibrary),
+            Talnelio.Common.SPS2003Handler.ImageLibrary sharePointImageLibrary =
+                (Talnelio.Common.SPS2003Handler.ImageLibrary)Talnelio.Common.SPS2003Handler.SPList.CreateList(imageLibrary.ManagerXml,
+                                                    typeof(Talnelio.Common.SPS2003Handler.ImageLibrary),
                                                     imageLibrary.Title,
                                                     imageLibrary.Url,
                                                     GetSiteManager(site),
@@ -272,11 +272,11 @@ namespace Talnelio.DE2.SPS2003
                                                     (int)imageLibrary.DraftVersionVisibility,
                                                     null);
 
-            Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
+            Talnelio.Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
                 SPS2003Converter.ConvertToPropertyCollection(imageLibrary.ChildrenPropertySet);
 
             sharePointImageLibrary.Properties = spsPropertyCollection;
-            sharePointImageLibrary.Permissions = (Common.SPS2003Handler.Security.SPPermissionCollection)imageLibrary.InfoStore.InfoStoreSecurity[imageLibrary];
+            sharePointImageLibrary.Permissions = (Talnelio.Common.SPS2003Handler.Security.SPPermissionCollection)imageLibrary.InfoStore.InfoStoreSecurity[imageLibrary];
             sharePointImageLibrary.SupportContentType = imageLibrary.SupportContentType;
             sharePointImageLibrary.ContentTypes = SPS2003Converter.ConvertImageSPSContentTypeToSiteManagerContentType(imageLibrary).ToList();
             sharePointImageLibrary.ContentTypeOrder = imageLibrary.ContentTypeOrder;
@@ -288,14 +288,14 @@ namespace Talnelio.DE2.SPS2003
             return sharePointImageLibrary;
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003AreaListing areaListing)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003AreaListing areaListing)
         {
             if (areaListing == null)
             {
                 throw new ArgumentNullException("areaListing");
             }
 
-            Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(areaListing);
+            Talnelio.Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(areaListing);
             if (cachedListManager != null)
             {
                 return cachedListManager;
@@ -303,10 +303,10 @@ namespace Talnelio.DE2.SPS2003
 
             SPS2003Site site = (SPS2003Site)areaListing.Parent;
 
-            Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
+            Talnelio.Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
                 SPS2003Converter.ConvertToPropertyCollection(areaListing.ChildrenPropertySet);
 
-            Common.SPS2003Handler.AreaListing sharePointAreaListing = new Common.SPS2003Handler.AreaListing(
+            Talnelio.Common.SPS2003Handler.AreaListing sharePointAreaListing = new Talnelio.Common.SPS2003Handler.AreaListing(
                 GetSiteManager(site),
                 spsPropertyCollection);
 
@@ -316,14 +316,14 @@ namespace Talnelio.DE2.SPS2003
             return sharePointAreaListing;
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003ListTemplate listTemplate)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003ListTemplate listTemplate)
         {
             if (listTemplate == null)
             {
                 throw new ArgumentNullException("listTemplate");
             }
 
-            Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(listTemplate);
+            Talnelio.Common.SPS2003Handler.SPList cachedListManager = GetListFromCache(listTemplate);
             if (cachedListManager != null)
             {
                 return cachedListManager;
@@ -331,9 +331,9 @@ namespace Talnelio.DE2.SPS2003
 
             SPS2003Site site = (SPS2003Site)listTemplate.Parent;
 
-            Common.SPS2003Handler.SPList listManager = Common.SPS2003Handler.SPList.CreateList(
+            Talnelio.Common.SPS2003Handler.SPList listManager = Talnelio.Common.SPS2003Handler.SPList.CreateList(
                 listTemplate.ManagerXml,
-                typeof(Common.SPS2003Handler.ListTemplate),
+                typeof(Talnelio.Common.SPS2003Handler.ListTemplate),
                 listTemplate.Title,
                 listTemplate.Url,
                 GetSiteManager(site),
@@ -348,7 +348,7 @@ namespace Talnelio.DE2.SPS2003
                 (int)listTemplate.DraftVersionVisibility,
                 null);
 
-            Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
+            Talnelio.Common.SPS2003Handler.PropertyCollection spsPropertyCollection =
                 SPS2003Converter.ConvertToPropertyCollection(listTemplate.ChildrenPropertySet);
 
             listManager.Properties = spsPropertyCollection;
@@ -362,12 +362,12 @@ namespace Talnelio.DE2.SPS2003
             return listManager;
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003BaseList list)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003BaseList list)
         {
             return GetListManager(list, false);
         }
 
-        public static Common.SPS2003Handler.SPList GetListManager(SPS2003BaseList list, bool useListFromCache)
+        public static Talnelio.Common.SPS2003Handler.SPList GetListManager(SPS2003BaseList list, bool useListFromCache)
         {
             // More specific list types are tested first: document, image, area listing and
             // template, then plain list. Reordering these tests would send derived types to the
@@ -398,7 +398,7 @@ namespace Talnelio.DE2.SPS2003
             throw new InvalidOperationException("Unknown list type");
         }
 
-        public static Common.SPS2003Handler.Site GetSiteManager(SPS2003Site site)
+        public static Talnelio.Common.SPS2003Handler.Site GetSiteManager(SPS2003Site site)
         {
             // Areas and WSS sites have their own overloads, so null and generic sites reach the
             // else branch. The null check there runs only after both type tests have failed.
@@ -417,13 +417,13 @@ namespace Talnelio.DE2.SPS2003
                     throw new ArgumentNullException("site");
                 }
 
-                Common.SPS2003Handler.Site cachedSiteManager = GetSiteFromCache(site);
+                Talnelio.Common.SPS2003Handler.Site cachedSiteManager = GetSiteFromCache(site);
                 if (cachedSiteManager != null)
                 {
                     return cachedSiteManager;
                 }
 
-                Common.SPS2003Handler.Site siteManager = new Common.SPS2003Handler.Site(
+                Talnelio.Common.SPS2003Handler.Site siteManager = new Talnelio.Common.SPS2003Handler.Site(
                     site.Guid,
                     site.Title,
                     site.Url,
@@ -456,22 +456,22 @@ namespace Talnelio.DE2.SPS2003
             }
         }
 
-        public static Common.SPS2003Handler.Area GetSiteManager(SPS2003Area area)
+        public static Talnelio.Common.SPS2003Handler.Area GetSiteManager(SPS2003Area area)
         {
             if (area == null)
             {
                 throw new ArgumentNullException("area");
             }
 
-            Common.SPS2003Handler.Site cachedSiteManager = GetSiteFromCache(area);
+            Talnelio.Common.SPS2003Handler.Site cachedSiteManager = GetSiteFromCache(area);
             if (cachedSiteManager != null)
             {
                 // The cast with "as" returns null if a non-Area object is cached under the same
                 // URL. Callers then get null instead of a fresh conversion.
-                return cachedSiteManager as Common.SPS2003Handler.Area;
+                return cachedSiteManager as Talnelio.Common.SPS2003Handler.Area;
             }
 
-            var siteManager = new Common.SPS2003Handler.Area(area.Guid,
+            var siteManager = new Talnelio.Common.SPS2003Handler.Area(area.Guid,
                 area.Title,
                 area.Url,
                 area.SiteDbName,
@@ -498,21 +498,21 @@ namespace Talnelio.DE2.SPS2003
             return siteManager;
         }
 
-        public static Common.SPS2003Handler.WSS GetSiteManager(SPS2003Wss wss)
+        public static Talnelio.Common.SPS2003Handler.WSS GetSiteManager(SPS2003Wss wss)
         {
             if (wss == null)
             {
                 throw new ArgumentNullException("wss");
             }
 
-            Common.SPS2003Handler.Site cachedSiteManager = GetSiteFromCache(wss);
+            Talnelio.Common.SPS2003Handler.Site cachedSiteManager = GetSiteFromCache(wss);
             if (cachedSiteManager != null)
             {
-                return cachedSiteManager as Common.SPS2003Handler.WSS;
+                return cachedSiteManager as Talnelio.Common.SPS2003Handler.WSS;
             }
 
             var siteManager =
-                new Common.SPS2003Handler.WSS(
+                new Talnelio.Common.SPS2003Handler.WSS(
                     wss.Guid,
                     wss.Title,
                     wss.Url,
@@ -573,7 +573,7 @@ namespace Talnelio.DE2.SPS2003
             //
             // Set site groups
             //
-            foreach (Common.SPS2003Handler.Security.SPGroup spgroup in siteManager.CrossSiteGroups)
+            foreach (Talnelio.Common.SPS2003Handler.Security.SPGroup spgroup in siteManager.CrossSiteGroups)
             {
                 if (!string.IsNullOrEmpty(wss.AssociateMemberGroup) && string.Compare(spgroup.SpsId, wss.AssociateMemberGroup, true) == 0)
                 {
@@ -597,19 +597,19 @@ namespace Talnelio.DE2.SPS2003
             return siteManager;
         }
 
-        public static Common.SPS2003Handler.ListItem GetFileManager(SPS2003File file)
+        public static Talnelio.Common.SPS2003Handler.ListItem GetFileManager(SPS2003File file)
         {
             return GetFileManager(file, false);
         }
 
-        public static Common.SPS2003Handler.ListItem GetFileManager(SPS2003File file, bool useListFromCache)
+        public static Talnelio.Common.SPS2003Handler.ListItem GetFileManager(SPS2003File file, bool useListFromCache)
         {
             if (file == null)
             {
                 throw new ArgumentNullException("file");
             }
 
-            Common.SPS2003Handler.ListItem cachedFileManager = GetListItemFromCache(file);
+            Talnelio.Common.SPS2003Handler.ListItem cachedFileManager = GetListItemFromCache(file);
             if (cachedFileManager != null)
             {
                 return cachedFileManager;
@@ -617,7 +617,7 @@ namespace Talnelio.DE2.SPS2003
 
             bool fileParentIsAreaListing = file.Parent is SPS2003AreaListing;
 
-            Dictionary<string, Common.SPS2003Handler.Property> properties = new Dictionary<string, Common.SPS2003Handler.Property>();
+            Dictionary<string, Talnelio.Common.SPS2003Handler.Property> properties = new Dictionary<string, Talnelio.Common.SPS2003Handler.Property>();
 
             InfoItemPropertySet parentChildrenPropertySet = file.Parent.ChildrenPropertySets[0];
             foreach (InfoItemProperty property in file.PropertySet)
@@ -668,7 +668,7 @@ namespace Talnelio.DE2.SPS2003
                                 propertyValue = file.LinkToItem;
                             }
                         }
-                        Common.SPS2003Handler.Property sharePointProperty = CreatePropertyFromInfoItemProperty(property, propertyValue);
+                        Talnelio.Common.SPS2003Handler.Property sharePointProperty = CreatePropertyFromInfoItemProperty(property, propertyValue);
                         if (!properties.ContainsKey(sharePointProperty.Name))
                             properties.Add(sharePointProperty.Name, sharePointProperty);
                     }
@@ -680,12 +680,12 @@ namespace Talnelio.DE2.SPS2003
             if (networkConnectionManager != null)
                 credential = networkConnectionManager.TargetCredentials;
 
-            Common.SPS2003Handler.PropertyCollection spsPropertySet =
-                new Common.SPS2003Handler.PropertyCollection(properties.Values);
+            Talnelio.Common.SPS2003Handler.PropertyCollection spsPropertySet =
+                new Talnelio.Common.SPS2003Handler.PropertyCollection(properties.Values);
 
             SPS2003BaseList listFile = file.GetParentList();
-            Common.SPS2003Handler.SPList listManager = GetListManager(listFile, useListFromCache);
-            Common.SPS2003Handler.ListItem fileManager = null;
+            Talnelio.Common.SPS2003Handler.SPList listManager = GetListManager(listFile, useListFromCache);
+            Talnelio.Common.SPS2003Handler.ListItem fileManager = null;
             // The item class is chosen by two things: the store type, and whether the parent list
             // has BaseType 3, which marks a discussion list. Only items outside SPSAreaList get
             // UniqueID and ExistingItemID here.
@@ -694,7 +694,7 @@ namespace Talnelio.DE2.SPS2003
                 if (listFile.BaseType == 3) // Discussion
                 {
                     fileManager =
-                        new Common.SPS2003Handler.DiscussionItem(file.Name,
+                        new Talnelio.Common.SPS2003Handler.DiscussionItem(file.Name,
                                             file.Url,
                                             file.SpsId,
                                             listManager,
@@ -704,7 +704,7 @@ namespace Talnelio.DE2.SPS2003
                 else
                 {
                     fileManager =
-                        new Common.SPS2003Handler.ListItem(file.Name,
+                        new Talnelio.Common.SPS2003Handler.ListItem(file.Name,
                                         file.Url,
                                         file.SpsId,
                                         file.VersionComments,
@@ -718,24 +718,24 @@ namespace Talnelio.DE2.SPS2003
                 if (listFile.BaseType == 3) // Discussion
                 {
                     fileManager =
-                        new Common.SPS2003Handler.MOSSDiscussionItem(file.Name,
+                        new Talnelio.Common.SPS2003Handler.MOSSDiscussionItem(file.Name,
                                             file.Url,
                                             file.SpsId,
                                             listManager,
                                             spsPropertySet);
                     fileManager.UniqueID = file.InfoItemUniqueId;
-                    ((Common.SPS2003Handler.MOSSDiscussionItem)fileManager).ExistingItemID = file.ExistingItemID; //primary key!
+                    ((Talnelio.Common.SPS2003Handler.MOSSDiscussionItem)fileManager).ExistingItemID = file.ExistingItemID; //primary key!
                     fileManager.Credential = credential;
                     // If this is a reply/child entry it will have a ParentItem reference
                     if (file.ParentItem != null && file.ParentItem != file)
                     {
-                        ((Common.SPS2003Handler.MOSSDiscussionItem)fileManager).ParentItem = GetFileManager(file.ParentItem as SPS2003File) as Common.SPS2003Handler.MOSSDiscussionItem;
+                        ((Talnelio.Common.SPS2003Handler.MOSSDiscussionItem)fileManager).ParentItem = GetFileManager(file.ParentItem as SPS2003File) as Talnelio.Common.SPS2003Handler.MOSSDiscussionItem;
                     }
                 }
                 else
                 {
                     fileManager =
-                        new Common.SPS2003Handler.ListItem(file.Name, file.Url, file.SpsId, file.VersionComments, listManager, spsPropertySet, credential);
+                        new Talnelio.Common.SPS2003Handler.ListItem(file.Name, file.Url, file.SpsId, file.VersionComments, listManager, spsPropertySet, credential);
                     fileManager.UniqueID = file.InfoItemUniqueId;
                     fileManager.ExistingItemID = file.ExistingItemID; //primary key!
                 }
@@ -762,11 +762,11 @@ namespace Talnelio.DE2.SPS2003
                 }
                 else if (string.IsNullOrEmpty(deploySource.UrlForOpenCommand))
                 {
-                    fileManager.SourceItem = new Common.SPS2003Handler.ListItem(deploySource.Name, deploySource.Url, string.Empty);
+                    fileManager.SourceItem = new Talnelio.Common.SPS2003Handler.ListItem(deploySource.Name, deploySource.Url, string.Empty);
                 }
                 else
                 {
-                    fileManager.SourceItem = new Common.SPS2003Handler.ListItem(deploySource.Name, deploySource.UrlForOpenCommand, string.Empty);
+                    fileManager.SourceItem = new Talnelio.Common.SPS2003Handler.ListItem(deploySource.Name, deploySource.UrlForOpenCommand, string.Empty);
                 }
             }
 
@@ -789,15 +789,15 @@ namespace Talnelio.DE2.SPS2003
             return fileManager;
         }
 
-        public static Common.SPS2003Handler.SPWebTemplate GetManagerTemplate(SPS2003SiteTemplate siteTemplate)
+        public static Talnelio.Common.SPS2003Handler.SPWebTemplate GetManagerTemplate(SPS2003SiteTemplate siteTemplate)
         {
             if (siteTemplate == null)
             {
                 throw new ArgumentNullException("siteTemplate");
             }
 
-            Common.SPS2003Handler.SPWebTemplate spWebTemplate =
-                new Common.SPS2003Handler.SPWebTemplate(siteTemplate.Name,
+            Talnelio.Common.SPS2003Handler.SPWebTemplate spWebTemplate =
+                new Talnelio.Common.SPS2003Handler.SPWebTemplate(siteTemplate.Name,
                     siteTemplate.TemplateId,
                     siteTemplate.Title,
                     siteTemplate.ImageUrl,
@@ -816,9 +816,9 @@ namespace Talnelio.DE2.SPS2003
             return spWebTemplate;
         }
 
-        public static Common.SPS2003Handler.VirtualServer GetVirtualServerManager(SPS2003VirtualServer vs)
+        public static Talnelio.Common.SPS2003Handler.VirtualServer GetVirtualServerManager(SPS2003VirtualServer vs)
         {
-            Common.SPS2003Handler.VirtualServer result = new Common.SPS2003Handler.VirtualServer(vs.Guid, vs.Url);
+            Talnelio.Common.SPS2003Handler.VirtualServer result = new Talnelio.Common.SPS2003Handler.VirtualServer(vs.Guid, vs.Url);
             return result;
         }
 
@@ -845,7 +845,7 @@ namespace Talnelio.DE2.SPS2003
                 _listItemManagerCache.Clear();
         }
 
-        private static void GetListManagerCommon(Common.SPS2003Handler.SPList listManager, SPS2003BaseList list)
+        private static void GetListManagerCommon(Talnelio.Common.SPS2003Handler.SPList listManager, SPS2003BaseList list)
         {
             listManager.EnableMinorVersion = list.EnableMinorVersion;
             listManager.RequireCheckout = list.RequireCheckOut;
@@ -858,11 +858,11 @@ namespace Talnelio.DE2.SPS2003
             listManager.HandleViews = list.HandleViewsOption;
         }
 
-        private static void GetSiteManagerCommon(Common.SPS2003Handler.Site siteManager,
+        private static void GetSiteManagerCommon(Talnelio.Common.SPS2003Handler.Site siteManager,
             SPS2003Site site, SPS2003Security.SPSInfoStoreSecurity infoStoreSecurity)
         {
             siteManager.SiteUsers = infoStoreSecurity.GetSiteSPUsers(site);
-            siteManager.Permissions = (Common.SPS2003Handler.Security.SPPermissionCollection)infoStoreSecurity[site];
+            siteManager.Permissions = (Talnelio.Common.SPS2003Handler.Security.SPPermissionCollection)infoStoreSecurity[site];
 
             siteManager.SourceSiteCustomMetaData = site.SourceSiteCustomMetaData;
             siteManager.PropertyBag = site.PropertyBag;
@@ -910,7 +910,7 @@ namespace Talnelio.DE2.SPS2003
 
                         if (!_folderManagerCache.ContainsKey(item.Url))
                         {
-                            _folderManagerCache.Add(item.Url, (Common.SPS2003Handler.Folder)manager);
+                            _folderManagerCache.Add(item.Url, (Talnelio.Common.SPS2003Handler.Folder)manager);
                         }
                     }
                 }
@@ -925,7 +925,7 @@ namespace Talnelio.DE2.SPS2003
 
                         if (!_siteManagerCache.ContainsKey(item.Url))
                         {
-                            _siteManagerCache.Add(item.Url, (Common.SPS2003Handler.Site)manager);
+                            _siteManagerCache.Add(item.Url, (Talnelio.Common.SPS2003Handler.Site)manager);
                         }
                     }
                 }
@@ -940,7 +940,7 @@ namespace Talnelio.DE2.SPS2003
 
                         if (!_listItemManagerCache.ContainsKey(item.Url))
                         {
-                            _listItemManagerCache.Add(item.Url, (Common.SPS2003Handler.ListItem)manager);
+                            _listItemManagerCache.Add(item.Url, (Talnelio.Common.SPS2003Handler.ListItem)manager);
                         }
                     }
                 }
@@ -962,14 +962,14 @@ namespace Talnelio.DE2.SPS2003
 
                 if (!_listManagerCache.ContainsKey(item.Url))
                 {
-                    _listManagerCache.Add(item.Url, (Common.SPS2003Handler.SPList)manager);
+                    _listManagerCache.Add(item.Url, (Talnelio.Common.SPS2003Handler.SPList)manager);
                 }
             }
         }
 
-        private static Common.SPS2003Handler.Folder GetFolderFromCache(SPS2003Folder folder)
+        private static Talnelio.Common.SPS2003Handler.Folder GetFolderFromCache(SPS2003Folder folder)
         {
-            Common.SPS2003Handler.Folder manager = null;
+            Talnelio.Common.SPS2003Handler.Folder manager = null;
 
             if (folder.InfoStore.IsReading || folder.InfoStore.IsRefreshing)
             {
@@ -982,9 +982,9 @@ namespace Talnelio.DE2.SPS2003
             return manager;
         }
 
-        private static Common.SPS2003Handler.SPList GetListFromCache(SPS2003BaseList list, bool useListFromCache = false)
+        private static Talnelio.Common.SPS2003Handler.SPList GetListFromCache(SPS2003BaseList list, bool useListFromCache = false)
         {
-            Common.SPS2003Handler.SPList manager = null;
+            Talnelio.Common.SPS2003Handler.SPList manager = null;
 
             // The non-short-circuit "|" evaluates both sides. It gives the same result as "||"
             // here because useListFromCache is a plain bool with no side effects. A lookup happens
@@ -1000,9 +1000,9 @@ namespace Talnelio.DE2.SPS2003
             return manager;
         }
 
-        private static Common.SPS2003Handler.Site GetSiteFromCache(SPS2003Site site)
+        private static Talnelio.Common.SPS2003Handler.Site GetSiteFromCache(SPS2003Site site)
         {
-            Common.SPS2003Handler.Site manager = null;
+            Talnelio.Common.SPS2003Handler.Site manager = null;
 
             if (site.InfoStore.IsReading || site.InfoStore.IsRefreshing)
             {
@@ -1015,9 +1015,9 @@ namespace Talnelio.DE2.SPS2003
             return manager;
         }
 
-        private static Common.SPS2003Handler.ListItem GetListItemFromCache(SPS2003File file)
+        private static Talnelio.Common.SPS2003Handler.ListItem GetListItemFromCache(SPS2003File file)
         {
-            Common.SPS2003Handler.ListItem manager = null;
+            Talnelio.Common.SPS2003Handler.ListItem manager = null;
 
             if (file.InfoStore.IsReading || file.InfoStore.IsRefreshing)
             {
@@ -1036,97 +1036,97 @@ namespace Talnelio.DE2.SPS2003
         #endregion
         #region conversion
 
-        public static Common.SPS2003Handler.PropertyType InfoItemPropertyTypeToSpsPropertyType(InfoItemProperty infoItemProperty)
+        public static Talnelio.Common.SPS2003Handler.PropertyType InfoItemPropertyTypeToSpsPropertyType(InfoItemProperty infoItemProperty)
         {
             switch (infoItemProperty.PropertyType)
             {
                 case PropertyType.String:
-                    return Common.SPS2003Handler.PropertyType.Text;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Text;
 
                 case PropertyType.DateTime:
-                    return Common.SPS2003Handler.PropertyType.DateTime;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.DateTime;
 
                 case PropertyType.MultiChoice:
-                    return Common.SPS2003Handler.PropertyType.Choice;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Choice;
 
                 case PropertyType.MultipleChoiceCheckBox:
-                    return Common.SPS2003Handler.PropertyType.MultiChoice;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.MultiChoice;
 
                 case PropertyType.People:
-                    return Common.SPS2003Handler.PropertyType.UserSingle;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.UserSingle;
 
                 case PropertyType.PeopleMultiple:
-                    return Common.SPS2003Handler.PropertyType.UserMulti;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.UserMulti;
 
                 case PropertyType.Number:
-                    return Common.SPS2003Handler.PropertyType.Number;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Number;
 
                 case PropertyType.Int:
-                    return Common.SPS2003Handler.PropertyType.Integer;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Integer;
 
                 case PropertyType.MultipleText:
-                    return Common.SPS2003Handler.PropertyType.Note;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
                 case PropertyType.Float:
-                    return Common.SPS2003Handler.PropertyType.Float;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Float;
 
                 case PropertyType.Currency:
-                    return Common.SPS2003Handler.PropertyType.Currency;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Currency;
 
                 case PropertyType.Counter:
-                    return Common.SPS2003Handler.PropertyType.Counter;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Counter;
 
                 case PropertyType.MultipleLookup:
-                    return Common.SPS2003Handler.PropertyType.LookupMulti;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.LookupMulti;
 
                 case PropertyType.DocLinks:
-                    return Common.SPS2003Handler.PropertyType.Link;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Link;
 
                 case PropertyType.Thumbnail:
-                    return Common.SPS2003Handler.PropertyType.Thumbnail;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Thumbnail;
 
                 case PropertyType.Long:
-                    return Common.SPS2003Handler.PropertyType.Integer;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Integer;
 
                 case PropertyType.WebPageLink:
-                    return Common.SPS2003Handler.PropertyType.URL;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.URL;
 
                 case PropertyType.Boolean:
-                    return Common.SPS2003Handler.PropertyType.Boolean;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Boolean;
 
                 case PropertyType.Html:
                 case PropertyType.Xml:
-                    return Common.SPS2003Handler.PropertyType.Note;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
                 case PropertyType.Lookup:
-                    return Common.SPS2003Handler.PropertyType.Lookup;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Lookup;
 
                 case PropertyType.DocEntryFile:
-                    return Common.SPS2003Handler.PropertyType.File;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.File;
 
                 case PropertyType.ContentTypeComputed:
-                    return Common.SPS2003Handler.PropertyType.ContentTypeId;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.ContentTypeId;
 
                 case PropertyType.Calculated:
-                    return Common.SPS2003Handler.PropertyType.Note;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
                 case PropertyType.Guid:
-                    return Common.SPS2003Handler.PropertyType.Guid;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Guid;
 
                 case PropertyType.Geolocation:
-                    return Common.SPS2003Handler.PropertyType.Geolocation;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Geolocation;
 
                 default:
-                    return Common.SPS2003Handler.PropertyType.Note;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Note;
             }
         }
 
-        public static Common.SPS2003Handler.Property CreatePropertyFromInfoItemProperty(InfoItemProperty property)
+        public static Talnelio.Common.SPS2003Handler.Property CreatePropertyFromInfoItemProperty(InfoItemProperty property)
         {
             return SPS2003Converter.CreatePropertyFromInfoItemProperty(property, null);
         }
 
-        public static Common.SPS2003Handler.Property CreatePropertyFromInfoItemProperty(InfoItemProperty property, object value)
+        public static Talnelio.Common.SPS2003Handler.Property CreatePropertyFromInfoItemProperty(InfoItemProperty property, object value)
         {
             Dictionary<string, string> extraData = property.ExtraDataCloned;
 
@@ -1138,8 +1138,8 @@ namespace Talnelio.DE2.SPS2003
                 origName = XmlConvert.EncodeName(property.Name);
             }
 
-            Common.SPS2003Handler.Property result =
-                new Common.SPS2003Handler.Property(property.Name,
+            Talnelio.Common.SPS2003Handler.Property result =
+                new Talnelio.Common.SPS2003Handler.Property(property.Name,
                                     origName,
                                     property.DisplayName,
                                     property.Description,
@@ -1150,7 +1150,7 @@ namespace Talnelio.DE2.SPS2003
                                     property.DefaultValue,
                                     value,
                                     property.ListValues == null ? null : property.ListValues.ToArray(),
-                                    Common.SPS2003Handler.ChoiceFormatsEnum.Dropdown,
+                                    Talnelio.Common.SPS2003Handler.ChoiceFormatsEnum.Dropdown,
                                     property.CanAddValues,
                                     property.BuiltInProperty);
             // The constructor was already given the same expression, so this only reassigns an
@@ -1173,7 +1173,7 @@ namespace Talnelio.DE2.SPS2003
             if (extraData.ContainsKey("PropertyMaxIntegerEntry"))
                 result.MaxValue = extraData["PropertyMaxIntegerEntry"];
 
-            if (property is MetaData.SPS2003InfoItemProperty && result.Type == Common.SPS2003Handler.PropertyType.DateTime)
+            if (property is MetaData.SPS2003InfoItemProperty && result.Type == Talnelio.Common.SPS2003Handler.PropertyType.DateTime)
                 result.DateFormat = ((MetaData.SPS2003InfoItemProperty)property).DateTimeFormat;
 
             if (extraData.ContainsKey("PropertyNoteTextType"))
@@ -1184,7 +1184,7 @@ namespace Talnelio.DE2.SPS2003
                 result.NoteTextType = ((MetaData.SPS2003InfoItemProperty)property).NoteTextType;
                 if (extraData.ContainsKey("RichTextMode") && extraData["RichTextMode"] == "FullHtml")
                 {
-                    result.NoteTextType = Common.SPS2003Handler.NoteTextTypeEnum.Rich;
+                    result.NoteTextType = Talnelio.Common.SPS2003Handler.NoteTextTypeEnum.Rich;
                 }
             }
 
@@ -1203,7 +1203,7 @@ namespace Talnelio.DE2.SPS2003
             if (property is MetaData.SPS2003InfoItemProperty)
                 result.Group = ((MetaData.SPS2003InfoItemProperty)property).Group;
 
-            if ((result.Type == Common.SPS2003Handler.PropertyType.Choice) || (result.Type == Common.SPS2003Handler.PropertyType.MultiChoice))
+            if ((result.Type == Talnelio.Common.SPS2003Handler.PropertyType.Choice) || (result.Type == Talnelio.Common.SPS2003Handler.PropertyType.MultiChoice))
             {
                 result.AllowMultipleValues = property.AllowMultipleValues;
                 if (property is MetaData.SPS2003InfoItemProperty)
@@ -1265,9 +1265,9 @@ namespace Talnelio.DE2.SPS2003
             return result;
         }
 
-        public static Common.SPS2003Handler.PropertyCollection ConvertToPropertyCollection(InfoItemPropertySet propertySet)
+        public static Talnelio.Common.SPS2003Handler.PropertyCollection ConvertToPropertyCollection(InfoItemPropertySet propertySet)
         {
-            Common.SPS2003Handler.PropertyCollection properties = new Common.SPS2003Handler.PropertyCollection();
+            Talnelio.Common.SPS2003Handler.PropertyCollection properties = new Talnelio.Common.SPS2003Handler.PropertyCollection();
             foreach (InfoItemProperty property in propertySet)
             {
                 if (property.Name != InfoItemProperty.NamePropertyName
@@ -1275,7 +1275,7 @@ namespace Talnelio.DE2.SPS2003
                     && property.Name != InfoItemProperty.VersionPropertyName
                     && property.Name != InfoItemProperty.UrlForOpenCommandPropertyName)
                 {
-                    Common.SPS2003Handler.Property sharePointProperty = CreatePropertyFromInfoItemProperty(property);
+                    Talnelio.Common.SPS2003Handler.Property sharePointProperty = CreatePropertyFromInfoItemProperty(property);
 
                     properties.Add(sharePointProperty);
                 }
@@ -1283,7 +1283,7 @@ namespace Talnelio.DE2.SPS2003
             return properties;
         }
 
-        public static List<MetaData.SPS2007ContentType> ConvertListManagerContentTypeToSPSContentType(SPS2003BaseList list, Common.SPS2003Handler.SPList listManager)
+        public static List<MetaData.SPS2007ContentType> ConvertListManagerContentTypeToSPSContentType(SPS2003BaseList list, Talnelio.Common.SPS2003Handler.SPList listManager)
         {
             Dictionary<string, InfoItemProperty> byID = new Dictionary<string, InfoItemProperty>();
             Dictionary<string, InfoItemProperty> byName = new Dictionary<string, InfoItemProperty>();
@@ -1390,8 +1390,8 @@ namespace Talnelio.DE2.SPS2003
 
                     foreach (MetaData.SPS2003InfoItemProperty f in sps.Fields)
                     {
-                        Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
-                        spcd.Fields.Add(Common.SPS2003Handler.Property.ToField(p));
+                        Talnelio.Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
+                        spcd.Fields.Add(Talnelio.Common.SPS2003Handler.Property.ToField(p));
                     }
 
                     result.Add(spcd);
@@ -1416,8 +1416,8 @@ namespace Talnelio.DE2.SPS2003
                     {
                         if (f != null)
                         {
-                            Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
-                            spcd.Fields.Add(Common.SPS2003Handler.Property.ToField(p));
+                            Talnelio.Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
+                            spcd.Fields.Add(Talnelio.Common.SPS2003Handler.Property.ToField(p));
                         }
                     }
                     result.Add(spcd);
@@ -1451,7 +1451,7 @@ namespace Talnelio.DE2.SPS2003
             return result;
         }
 
-        public static List<MetaData.SPS2007ContentType> ConvertSiteManagerContentTypeToSPSContentType(SPS2003Wss wss, Common.SPS2003Handler.Site siteManager)
+        public static List<MetaData.SPS2007ContentType> ConvertSiteManagerContentTypeToSPSContentType(SPS2003Wss wss, Talnelio.Common.SPS2003Handler.Site siteManager)
         {
             Dictionary<SPS2003Wss, Dictionary<string, InfoItemProperty>> byID =
                 new Dictionary<SPS2003Wss, Dictionary<string, InfoItemProperty>>();
@@ -1653,8 +1653,8 @@ namespace Talnelio.DE2.SPS2003
                 {
                     if (f != null)
                     {
-                        Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
-                        spcd.Fields.Add(Common.SPS2003Handler.Property.ToField(p));
+                        Talnelio.Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
+                        spcd.Fields.Add(Talnelio.Common.SPS2003Handler.Property.ToField(p));
                     }
                 }
 
@@ -1679,8 +1679,8 @@ namespace Talnelio.DE2.SPS2003
                 {
                     if (f != null)
                     {
-                        Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
-                        spcd.Fields.Add(Common.SPS2003Handler.Property.ToField(p));
+                        Talnelio.Common.SPS2003Handler.Property p = CreatePropertyFromInfoItemProperty(f);
+                        spcd.Fields.Add(Talnelio.Common.SPS2003Handler.Property.ToField(p));
                     }
                 }
 
@@ -1747,10 +1747,10 @@ namespace Talnelio.DE2.SPS2003
         private const int CACHE_SIZE_SITE = 20;
 
 
-        private static readonly Dictionary<string, Common.SPS2003Handler.Folder> _folderManagerCache;
-        private static readonly Dictionary<string, Common.SPS2003Handler.ListItem> _listItemManagerCache;
-        private static readonly Dictionary<string, Common.SPS2003Handler.SPList> _listManagerCache;
-        private static readonly Dictionary<string, Common.SPS2003Handler.Site> _siteManagerCache;
+        private static readonly Dictionary<string, Talnelio.Common.SPS2003Handler.Folder> _folderManagerCache;
+        private static readonly Dictionary<string, Talnelio.Common.SPS2003Handler.ListItem> _listItemManagerCache;
+        private static readonly Dictionary<string, Talnelio.Common.SPS2003Handler.SPList> _listManagerCache;
+        private static readonly Dictionary<string, Talnelio.Common.SPS2003Handler.Site> _siteManagerCache;
 
         #endregion
     }

@@ -4,22 +4,16 @@ using System.Data;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using QuickGraph;
+using QuikGraph;
 using Talnelio.Common;
-using Talnelio.Common.Pmc.CustomCode;
 using Talnelio.Common.Db;
-using Talnelio.Common.Exceptions;
 using Talnelio.Common.Security;
 using Talnelio.Common.Db.SqlOM;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.IO;
 using Talnelio.DE2.BusinessLogic.Security;
-using Talnelio.DE2.BusinessLogic.Xml;
 using Talnelio.DE2.DataAccess;
-using Talnelio.DE2.SPS2003.Ext;
 using Entity = Talnelio.DE2.BusinessLogic.Entity;
 using InfoStore = Talnelio.DE2.BusinessLogic.InfoStore;
-using Talnelio.Common.Pmc;
 
 namespace Talnelio.DE2.SPS2003
 {

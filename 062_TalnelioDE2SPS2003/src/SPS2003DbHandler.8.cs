@@ -9,8 +9,6 @@ using Talnelio.Common.Db;
 using Talnelio.Common.Db.SqlOM;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Security;
-using Talnelio.Common.Thema;
-using Talnelio.Common.Xml;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.DataAccess;

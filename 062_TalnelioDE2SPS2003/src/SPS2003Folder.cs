@@ -5,18 +5,12 @@ using Talnelio.Common.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common.Net3;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Common.Security;
 using Talnelio.Common.License;
-using PSAuthentication = Talnelio.Common.SPS2003Handler.PSAuthentication;
 using SPUserCollection = Talnelio.Common.SPS2003Handler.Security.SPUserCollection;
 using SPGroupCollection = Talnelio.Common.SPS2003Handler.Security.SPGroupCollection;
-using Talnelio.Common.LinkResolver.SDC;
-using Talnelio.Common.Utils;
-using Talnelio.Common.Data;
 
 
 namespace Talnelio.DE2.SPS2003

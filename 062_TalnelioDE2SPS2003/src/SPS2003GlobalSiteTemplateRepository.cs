@@ -1,16 +1,8 @@
 using System;
 using System.Security.AccessControl;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.Common.SPS2007SecLib;
-using Talnelio.Common.SPS2007SecLib.Security;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.Common.Security;
 
-using SPPermissions = Talnelio.Common.SPS2003Handler.Security.SPPermissions;
-using SPRoleAssignment = Talnelio.Common.SPS2003Handler.Security.SPRoleAssignment;
-using SPUserCollection = Talnelio.Common.SPS2003Handler.SPUserCollection;
-using SPGroupCollection = Talnelio.Common.SPS2003Handler.SPGroupCollection;
-using SPRoleDefinitionType = Talnelio.Common.SPS2003Handler.Security.SPRoleDefinitionType;
 
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Talnelio.Common;
-using Talnelio.Common.FileTransferService;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.Common.SPS2003Handler;

@@ -13,7 +13,6 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.DE2.SPS2003.Security;
-using Talnelio.DE2.SPS2003.SpecialBehaviors;
 using Talnelio.DE2.SPS2003.Utilities;
 using Talnelio.DE2.XmlStore;
 using CalneNia;

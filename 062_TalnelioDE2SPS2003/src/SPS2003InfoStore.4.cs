@@ -9,16 +9,8 @@ using Talnelio.DE2.SPS2003.MetaData;
 
 namespace Talnelio.DE2.SPS2003
 {
-    public class SPS2003InfoStore:InfoStore
+    public partial class SPS2003InfoStore:InfoStore
     {
-        public const string DocLibAuthorPropertyName = "Author";
-        public const string DocLibLastModifiedPropertyName = "Last Modified";
-        public const string DocLibCreatedPropertyName = "Created Date";
-        public const string DocLibTitlePropertyName = "Title";
-        public const string DocLibFileLeafRefPropertyName = "FileLeafRef";
-        public const string DocLibOwnerPropertyName = "Owner";
-        public const string DocLibSPSDescriptionPropertyName = "SPSDescription";
-        public const string DocLibLinkTitlePropertyName = "LinkTitle";
 
         /// <summary>
         /// Fixed pairs are built per generic source type, and best-match fills the remaining

@@ -9,7 +9,6 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.Common.LinkResolver.SDC;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Talnelio.Common;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.Collections;
 using Talnelio.DE2.BusinessLogic.Reports;
 using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.DE2.SPS2003.Utilities;

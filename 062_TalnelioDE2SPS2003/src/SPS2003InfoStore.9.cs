@@ -10,8 +10,6 @@ using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.ServiceClientManager;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.Commands;
-using Talnelio.DE2.BusinessLogic.Commands.CrossWeb;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.FileSystem;

@@ -12,8 +12,6 @@ using System.Collections.Specialized;
 
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Controls;
-using Talnelio.Common.Controls.Grid;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
@@ -756,7 +754,7 @@ namespace Talnelio.DE2.SPS2003
             get { return typeof(ChangeCredentialsForm); }
         }
 
-        public override EditPropertyPanel GetEditPropertyPanel(InfoStore infoStore, PropertyType propertyType, InfoItemProperty property, InfoItemPropertySet infoItemPropertySet)
+        public override EditPropertyPanel GetEditPropertyPanel(InfoStore infoStore, Talnelio.DE2.BusinessLogic.PropertyType propertyType, InfoItemProperty property, InfoItemPropertySet infoItemPropertySet)
         {
             if (propertyType == PropertyType.DateTime || propertyType == PropertyType.Date)
                 return new EditPropertyPanelDateTime(infoStore, propertyType, property);

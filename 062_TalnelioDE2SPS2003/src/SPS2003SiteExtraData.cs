@@ -234,11 +234,11 @@ namespace Talnelio.DE2.SPS2003
 						// declaration and the newline.
 						if (webPartXml.StartsWith("<?xml version=\"1.0\" encoding=\"utf-16\"?>\n<TzSPWebPartV3 "))
 						{
-							webPart = Common.Utils.DeserializeFromXml<TzSPWebPartV3>(webPartXml);
+							webPart = Talnelio.Common.Utils.DeserializeFromXml<TzSPWebPartV3>(webPartXml);
 						}
 						else
 						{
-							webPart = Common.Utils.DeserializeFromXml<TzSPWebPartV2>(webPartXml);
+							webPart = Talnelio.Common.Utils.DeserializeFromXml<TzSPWebPartV2>(webPartXml);
 						}
 
 						if (webPart != null)
@@ -289,7 +289,7 @@ namespace Talnelio.DE2.SPS2003
         /// </summary>
         protected SecurityRole BuildSecurityRoleFromXml(string xml)
 		{
-			ulong mask = Common.XmlUtils.GetNodeAttrInt(xml, "Mask", 0ul);
+			ulong mask = Talnelio.Common.XmlUtils.GetNodeAttrInt(xml, "Mask", 0ul);
 			SecurityRole role = SecurityRole.BuildSecurityRoleFromXml(xml);
 			RoleToMask[role] = mask;
 			return role;
@@ -336,7 +336,7 @@ namespace Talnelio.DE2.SPS2003
 				foreach (TzSPWebPart webPart in this.WelcomePageWebParts)
 				{
 					writer.WriteStartElement("WelcomePageWebPart");
-					writer.WriteValue(Common.Utils.SerializeToXml(webPart));
+					writer.WriteValue(Talnelio.Common.Utils.SerializeToXml(webPart));
 					writer.WriteEndElement();
 				}
 			}

@@ -5,17 +5,11 @@ using System.Windows.Forms;
 
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Utilities.XML;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.Entities;
 using Talnelio.DE2.BusinessLogic.Reports;
-using Talnelio.Common.Utilities.SourceXml;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Exceptions;
 using Talnelio.DE2.FileSystem;
 using Talnelio.DE2.SPS2003.MetaData;
-using Talnelio.DE2.SPS2003.Queries;
-using Talnelio.DE2.SPS2003.SQLModel;
 using Talnelio.DE2.XmlStore;
 
 namespace Talnelio.DE2.SPS2003

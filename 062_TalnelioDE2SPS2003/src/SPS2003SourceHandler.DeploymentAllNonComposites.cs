@@ -7,32 +7,16 @@ using HtmlAgilityPack;
 using Talnelio.Common;
 using Talnelio.Common.Collection;
 using Talnelio.Common.Commands;
-using Talnelio.Common.DataMapper;
 using Talnelio.Common.LinkResolver;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Reports;
-using Talnelio.DE2.Configuration;
 using Talnelio.DE2.FileSystem;
-using Talnelio.DE2.MetaMining;
-using Talnelio.DE2.Properties;
 using Talnelio.DE2.SPS2003.Commands;
-using Talnelio.DE2.SPS2003.Creators.BaseLists;
-using Talnelio.DE2.SPS2003.Creators.Discussions;
-using Talnelio.DE2.SPS2003.Creators.Documents;
 using Talnelio.DE2.SPS2003.Helper_classes;
-using Talnelio.DE2.SPS2003.LinkBuilders.BaseLists;
-using Talnelio.DE2.SPS2003.LinkBuilders.Discussions;
-using Talnelio.DE2.SPS2003.LinkBuilders.Documents;
 using Talnelio.DE2.SPS2003.MetaData;
-using Talnelio.DE2.SPS2003.Utils;
-using Talnelio.DE2.SPS2010.Builders;
-using Talnelio.DE2.SPS2010.Helpers;
-using Talnelio.DE2.SPS2010.MigrationDataSources;
 using Talnelio.DE2.XmlStore;
-using Talnelio.SPSMetadata.DALC;
-using Talnelio.Common.OptimizeBehavior;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -8,34 +8,22 @@ using System.Web;
 using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Client;
-using QuickGraph;
+using QuikGraph;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Helpers;
-using Talnelio.Common.Infrastructure;
-using Talnelio.Common.Infrastructure.Exceptions;
-using Talnelio.Common.Logging;
 using Talnelio.Common.Security;
 using Talnelio.Common.ServiceClientManager;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.SPS2007.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPWebServicesHelper;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Reports;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Common.Files;
-using Talnelio.DE2.Common.Infrastructure.Exceptions;
 using Talnelio.DE2.SPS2003.Helper_classes;
-using Talnelio.DE2.SPS2003.Infrastructure;
-using Talnelio.DE2.SPS2003.LicenseManager;
 using Talnelio.DE2.SPS2003.Security;
-using Talnelio.DE2.SPS2003.WebServices;
-using Talnelio.DE2.SPS2007.WebParts;
 
-using PropertyAttributes = Talnelio.DE2.BusinessLogic.PropertyAttributes;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -20,33 +20,21 @@ using Talnelio.Common.IoC;
 using Talnelio.Common.ServiceClientManager;
 using Talnelio.Common.Interop.WinApi;
 using Talnelio.Common.License;
-using Talnelio.Common.LinkResolverService.ServiceAndDataContract;
 using Talnelio.Common.LongPath;
 using Talnelio.Common.Security;
-using Talnelio.Common.SharePoint;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007LicenseService;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
 using Talnelio.Common.SPS2007LinkResolverService;
-using Talnelio.Common.SPS2007SourceXml;
-using Talnelio.Common.SPS2007SourceXml.MetaData;
-using Talnelio.Common.SPS2007SourceXml.Utilities;
-using Talnelio.Common.SPS2007Utils;
-using Talnelio.Common.SPS2007UserProfileService;
-using Talnelio.Common.SPOUtils;
 using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SP2013OnlineHandler;
 
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Reports;
 using Talnelio.DE2.BusinessLogic.Security;
-using Talnelio.DE2.BusinessLogic.Utils;
-using Talnelio.DE2.BusinessLogic.Utilities;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Common.Utils;
 using Talnelio.DE2.SPS2003.Commands;
 using Talnelio.DE2.SPS2003.Commands.SPOMigration;
 using Talnelio.DE2.SPS2003.HelperClasses;
@@ -58,15 +46,10 @@ using Talnelio.DE2.SPS2003.SPOMigrationPackageHandler;
 using Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator;
 using Talnelio.DE2.SPS2003.Utilities;
 using Talnelio.DE2.XmlStore;
-using Attribute = Talnelio.Common.Attribute;
-using ColumnType = Talnelio.Common.SPS2007Utils.ColumnType;
 using InfoItem = Talnelio.DE2.BusinessLogic.InfoItem;
 using InfoStore = Talnelio.DE2.BusinessLogic.InfoStore;
 using InfoStoreType = Talnelio.DE2.BusinessLogic.InfoStoreType;
-using ExportMode = Talnelio.Common.ExportMode;
-using MigrationPackageTypes = Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.MigrationPackageTypes;
 using User = Talnelio.Common.Security.User;
-using Talnelio.Common.SPS2003Handler.Utilities;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -83,7 +66,7 @@ namespace Talnelio.DE2.SPS2003
         /// file, or a folder that is not a list. Operator precedence reads it as (not a list and a
         /// folder) or a file.
         /// </summary>
-        private Func<Command, bool> _isSPOSecurityCommand = command =>
+        private System.Func<Command, bool> _isSPOSecurityCommand = command =>
         {
             InfoItem infoItem = ((CommitCommand)command).CommitInfoItem;
             if (command is ISPOMigrationPackageSecurityCommand)
@@ -201,7 +184,7 @@ namespace Talnelio.DE2.SPS2003
                     // A folder destined for a migration package is only queued here. Returning
                     // false leaves the command pending until a StartMigrationJobCommand packages
                     // it.
-                    if (Common.Options.OptionMigrationApi_IsUsing && isMigrationAPICommand)
+                    if (Talnelio.Common.Options.OptionMigrationApi_IsUsing && isMigrationAPICommand)
                     {
                         PackageCommandRepository packageRepository = new PackageCommandRepository();
                         packageRepository.AddCommands((CommitCommand)cmd);
@@ -216,7 +199,7 @@ namespace Talnelio.DE2.SPS2003
                 {
                     // Lookup values are fixed here only for direct upload. Under the migration API
                     // they are left as they are.
-                    if (!Common.Options.OptionMigrationApi_IsUsing)
+                    if (!Talnelio.Common.Options.OptionMigrationApi_IsUsing)
                         FixLookupPropertyValue((CreateSPS2003FileCommand)cmd);
                     bool isNewFile;
                     CreateSPS2003FileCommand commitFileCmd = cmd as CreateSPS2003FileCommand;
@@ -230,14 +213,14 @@ namespace Talnelio.DE2.SPS2003
                     bool isMigrationAPICommand = ((InfoItemCommand)(CommitCommand)cmd).InfoStore.IsMigrationAPICommand((CommitCommand)cmd);
                     // Only new files are queued for a package. Files that match an existing target
                     // item fall through to the direct path below.
-                    if (Common.Options.OptionMigrationApi_IsUsing && isNewFile && isMigrationAPICommand)
+                    if (Talnelio.Common.Options.OptionMigrationApi_IsUsing && isNewFile && isMigrationAPICommand)
                     {
                         PackageCommandRepository packageRepository = new PackageCommandRepository();
                         packageRepository.AddCommands((CommitCommand)cmd);
                         return false;
                     }
-                    bool matchBasedOnProjMetName = Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems && ((CommitCommand)cmd).CommitInfoItem.IsDataItem;
-                    if (_infoStore.InfoStoreType == InfoStoreType.SPOL && Common.Options.OptionHandleExistingItem == HandleExistingItem.Incremental && matchBasedOnProjMetName)
+                    bool matchBasedOnProjMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems && ((CommitCommand)cmd).CommitInfoItem.IsDataItem;
+                    if (_infoStore.InfoStoreType == InfoStoreType.SPOL && Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.Incremental && matchBasedOnProjMetName)
                     {
                         int maxFileVersion = -1;
                         ListItem file;
@@ -246,8 +229,8 @@ namespace Talnelio.DE2.SPS2003
                         file = SPS2003Converter.GetFileManager(sourceFile);
                         // The target list's items are fetched only when the offline cache cannot
                         // answer, so they are usually fetched once per list and not once per file.
-                        if (!_contentManager.ItemExistsOffline(webUrl, listName, listID, Common.Options.OptionTargetFieldToCheckForDuplicates))
-                            _contentManager.FetchAndFillTargetListItems(webUrl, listName, listID, Common.Options.OptionTargetFieldToCheckForDuplicates);
+                        if (!_contentManager.ItemExistsOffline(webUrl, listName, listID, Talnelio.Common.Options.OptionTargetFieldToCheckForDuplicates))
+                            _contentManager.FetchAndFillTargetListItems(webUrl, listName, listID, Talnelio.Common.Options.OptionTargetFieldToCheckForDuplicates);
                         // When the target item is updated in place, its id is copied to every
                         // version and the command is removed. No upload happens.
                         if (_contentManager.UpdateTargetItemPropertiesIncremental(((CommitCommand) cmd).CommitInfoItem, webUrl, listID, file, matchBasedOnProjMetName, ref maxFileVersion))
@@ -308,7 +291,7 @@ namespace Talnelio.DE2.SPS2003
                     // A security command on a file or folder that is sent to a migration package
                     // returns false and stays pending. If queuing throws, it falls back to
                     // committing directly.
-                    if (Common.Options.OptionMigrationApi_IsUsing && _isSPOSecurityCommand.Invoke(cmd) && InfoStore.IsCommitSecurityUsingSpoMigration((CommitCommand)cmd))
+                    if (Talnelio.Common.Options.OptionMigrationApi_IsUsing && _isSPOSecurityCommand.Invoke(cmd) && InfoStore.IsCommitSecurityUsingSpoMigration((CommitCommand)cmd))
                     {
                         try
                         {
@@ -327,7 +310,7 @@ namespace Talnelio.DE2.SPS2003
                     return CommitItemSecurityEntityCmd((CommitItemSecurityEntityCommand)cmd);
                 else if (cmdType == typeof(BreakSecurityInheritanceCommand))
                 {
-                    if (Common.Options.OptionMigrationApi_IsUsing && _isSPOSecurityCommand.Invoke(cmd) && InfoStore.IsCommitSecurityUsingSpoMigration((CommitCommand)cmd))
+                    if (Talnelio.Common.Options.OptionMigrationApi_IsUsing && _isSPOSecurityCommand.Invoke(cmd) && InfoStore.IsCommitSecurityUsingSpoMigration((CommitCommand)cmd))
                     {
                         try
                         {
@@ -385,8 +368,8 @@ namespace Talnelio.DE2.SPS2003
             bool isNewFile = !command.CreatedItem.IsExistingItem;
             try
             {
-                var isMigrationApi = Common.Options.OptionMigrationApi_IsUsing;
-                var matchProjenMetName = Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems;
+                var isMigrationApi = Talnelio.Common.Options.OptionMigrationApi_IsUsing;
+                var matchProjenMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems;
                 if (isMigrationApi && matchProjenMetName)
                 {
                     string fileName = command.CreatedItem.DisplayName;
@@ -613,7 +596,7 @@ namespace Talnelio.DE2.SPS2003
 
         public override bool CommitUpdateQuickLaunch(SPS2003.Commands.AddQuickLaunchCommand addQuickLaunchCommand)
         {
-            if (!Common.Options.OptionUpdateSiteQuickLaunch)
+            if (!Talnelio.Common.Options.OptionUpdateSiteQuickLaunch)
             {
                 // No need to handle this
                 return true;
@@ -707,7 +690,7 @@ namespace Talnelio.DE2.SPS2003
 
         public override bool CommitUpdateTopNavigationBar(SPS2003.Commands.AddTopNavigationBarCommand addTopNavigationBarCommand)
         {
-            if (!Common.Options.OptionUpdateSiteTopNavigation)
+            if (!Talnelio.Common.Options.OptionUpdateSiteTopNavigation)
             {
                 // No need to handle this
                 return true;
@@ -909,7 +892,7 @@ namespace Talnelio.DE2.SPS2003
             catch (Exception ex)
             {
                 commitSucceeded = false;
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
             }
 
             InfoStore.CommitReport.AddItem("Create InfoPath Form Templates", null, cmd.Item, commitSucceeded ? "" : cmd.FailureMessage, commitSucceeded);
@@ -976,7 +959,7 @@ namespace Talnelio.DE2.SPS2003
                     bool bFix = false;
                     // If the option cannot be read, invalid entries are not removed and the ACL
                     // update fails.
-                    try { bFix = Common.Options.OptionFixInvalidACLEntries;
+                    try { bFix = Talnelio.Common.Options.OptionFixInvalidACLEntries;
                     }
                     catch { }
                     if (bFix)
@@ -1028,7 +1011,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string Url = cmd.Site != null ? cmd.Site .Url : "Unknown Site";
                 string line = string.Format("Failed updating Permissions Levels of site: {0}", Url);
                 Log.WriteLine(LogLevel.Info, LogName, line, ex);
@@ -1051,7 +1034,7 @@ namespace Talnelio.DE2.SPS2003
             if (!CheckLicenseValidity(true))
                 return false;
 
-            UseLinkResolverService = Common.Options.OptionUseLinkResolverService;
+            UseLinkResolverService = Talnelio.Common.Options.OptionUseLinkResolverService;
             IsLinkResolverServiceAvailable = CheckLinkResolverServiceAvailability();
             if (UseLinkResolverService && !IsLinkResolverServiceAvailable)
             {
@@ -1245,7 +1228,7 @@ namespace Talnelio.DE2.SPS2003
             return false;
         }
 
-        protected override void AddPropertiesToDefaultView(SPList listToCreate, PropertyCollection properties)
+        protected override void AddPropertiesToDefaultView(SPList listToCreate, Talnelio.Common.SPS2003Handler.PropertyCollection properties)
         {
             ((ISPS2007ContentsManager)_contentManager).AddPropertiesToDefaultView(listToCreate, properties);
         }
@@ -1365,7 +1348,7 @@ namespace Talnelio.DE2.SPS2003
                             // a choice. For example, "1;#Apple" becomes "1;*Apple".
                             string tmpValue = propertyValue.ToString().Replace(";#", ";*");
 
-                            if (property.ListValues != null && property.ListValues.Count > 0 && Common.Options.OptionAutoFixLookup == LookupToChoice.AsACascade)
+                            if (property.ListValues != null && property.ListValues.Count > 0 && Talnelio.Common.Options.OptionAutoFixLookup == LookupToChoice.AsACascade)
                             {
                                 // In cascade mode the original ";#" form is put back when the
                                 // choice list holds it exactly.
@@ -1378,7 +1361,7 @@ namespace Talnelio.DE2.SPS2003
                             // In single-value mode the part after the separator is kept, and only
                             // if it is a known choice. For example, "1;*Apple" becomes "Apple"
                             // when "Apple" is in ListValues. Otherwise "1;*Apple" is kept.
-                            if (Common.Options.OptionAutoFixLookup == LookupToChoice.AsASingeValue)
+                            if (Talnelio.Common.Options.OptionAutoFixLookup == LookupToChoice.AsASingeValue)
                             {
                                 string tmpValueSingle = tmpValue;
                                 int index = tmpValue.IndexOf(";*");
@@ -1432,7 +1415,7 @@ namespace Talnelio.DE2.SPS2003
                                     choices[i] = choices[i].Replace(";#", ";*");
                             }
                             bool update = false;
-                            if (Common.Options.OptionAutoFixLookup == LookupToChoice.AsACascade)
+                            if (Talnelio.Common.Options.OptionAutoFixLookup == LookupToChoice.AsACascade)
                             {
                                 // In cascade mode the property's own choice list is rewritten to
                                 // the ";*" form as well, which changes the property for every
@@ -1449,7 +1432,7 @@ namespace Talnelio.DE2.SPS2003
                                 }
                                 property.ListValues = cTypeList;
                             }
-                            if (property.ListValues != null && Common.Options.OptionAutoFixLookup == LookupToChoice.AsASingeValue)
+                            if (property.ListValues != null && Talnelio.Common.Options.OptionAutoFixLookup == LookupToChoice.AsASingeValue)
                             {
                                 List<string> cTypeList = new List<string>();
                                 foreach (String tempStr in property.ListValues)
@@ -1479,10 +1462,10 @@ namespace Talnelio.DE2.SPS2003
 								// Outside cascade mode every choice is processed. In cascade mode
 								// only choices that contain ";*" are. Entries that are skipped
 								// stay null in tmp.
-								if (choice == null || !(choice.Contains(";*") || Common.Options.OptionAutoFixLookup != LookupToChoice.AsACascade))
+								if (choice == null || !(choice.Contains(";*") || Talnelio.Common.Options.OptionAutoFixLookup != LookupToChoice.AsACascade))
 									continue;
 								tmp[i] = choice;
-								if (Common.Options.OptionAutoFixLookup == LookupToChoice.AsACascade)
+								if (Talnelio.Common.Options.OptionAutoFixLookup == LookupToChoice.AsACascade)
 								{
 									string valueAfterRepl = tmp[i].Replace(";*", ";#");
 									if (property.ListValues.Contains(valueAfterRepl))
@@ -1490,7 +1473,7 @@ namespace Talnelio.DE2.SPS2003
 										tmp[i] = valueAfterRepl;
 									}
 								}
-								if (Common.Options.OptionAutoFixLookup == LookupToChoice.AsASingeValue)
+								if (Talnelio.Common.Options.OptionAutoFixLookup == LookupToChoice.AsASingeValue)
 								{
 									String tmpValueSingle = tmp[i];
 									int index = tmp[i].IndexOf(";*");
@@ -1717,7 +1700,7 @@ namespace Talnelio.DE2.SPS2003
 
         protected override bool CheckLinkResolverServiceAvailability()
         {
-            if (!Common.Options.OptionUseLinkResolverService)
+            if (!Talnelio.Common.Options.OptionUseLinkResolverService)
                 return false;
             try
             {
@@ -2171,7 +2154,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(Common.LogLevel.Error, this, "Download SPS File for Migration API : DownloadItem() failed.", ex);
+                    Log.WriteLine(Talnelio.Common.LogLevel.Error, this, "Download SPS File for Migration API : DownloadItem() failed.", ex);
                     return;
                 }
                 ExtractFilesFromFilesManager(item, filesManager);
@@ -2258,7 +2241,7 @@ namespace Talnelio.DE2.SPS2003
                             }
                             catch (Exception ex)
                             {
-                                Log.WriteLine(Common.LogLevel.Error, 
+                                Log.WriteLine(Talnelio.Common.LogLevel.Error, 
                                     this, 
                                     "UploadSPS2003FileCommand: DownloadItem() failed.", 
                                     ex);

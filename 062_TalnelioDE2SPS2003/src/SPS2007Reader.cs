@@ -386,7 +386,7 @@ namespace Talnelio.DE2.SPS2003
                 else if (_contentsManager is SPRemoteContentsManager)
                     result = ((SPRemoteContentsManager) _contentsManager).GetDomainList();
                 else
-                    result = ((Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentsManager).GetDomainList();
+                    result = ((Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentsManager).GetDomainList();
 
 
                 // A null result is returned as is with no report; only a result with no domain
@@ -418,9 +418,9 @@ namespace Talnelio.DE2.SPS2003
             // service.
             if (_contentsManager is SPRemoteContentsManager)
                 return ((SPRemoteContentsManager) _contentsManager).IsAdReachable(userName, password, domainName);
-            if (_contentsManager is Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
+            if (_contentsManager is Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
                 return
-                    ((Common.SP2013OnlineHandler.SP2013RemoteContentsManager) _contentsManager).IsAdReachable(userName,
+                    ((Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager) _contentsManager).IsAdReachable(userName,
                                                                                                              password,
                                                                                                              domainName);
 
@@ -435,9 +435,9 @@ namespace Talnelio.DE2.SPS2003
 
             if (_contentsManager is SPRemoteContentsManager)
                 return ((SPRemoteContentsManager)_contentsManager).GetCachedDomainsList(domainList);
-            if (_contentsManager is Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
+            if (_contentsManager is Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
                 return (
-                    (Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentsManager).GetCachedDomainsList(domainList);
+                    (Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentsManager).GetCachedDomainsList(domainList);
             return ((SPS2007ContentsManager)_contentsManager).RemoteService.GetCachedDomainsList(domainList);
         }
 
@@ -448,8 +448,8 @@ namespace Talnelio.DE2.SPS2003
 
             if (_contentsManager is SPRemoteContentsManager)
                 return ((SPRemoteContentsManager)_contentsManager).GetValidNameForDomain(inDomainName, username, password);
-            if (_contentsManager is Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
-                return ((Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentsManager).GetValidNameForDomain(inDomainName, username, password);
+            if (_contentsManager is Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
+                return ((Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentsManager).GetValidNameForDomain(inDomainName, username, password);
             return ((SPS2007ContentsManager)_contentsManager).RemoteService.GetValidNameForDomain(inDomainName, username,
                                                                                            password);
         }
@@ -488,13 +488,13 @@ namespace Talnelio.DE2.SPS2003
                 // Both remote kinds are handled in one branch, and every other kind is read as a
                 // 2007 manager.
                 if (_contentsManager is SPRemoteContentsManager ||
-                    _contentsManager is Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
+                    _contentsManager is Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)
                 {
                     if (_contentsManager is SPRemoteContentsManager)
                         result = ((SPRemoteContentsManager) _contentsManager).GetMembershipProviders();
                     else
                         result =
-                            ((Common.SP2013OnlineHandler.SP2013RemoteContentsManager) _contentsManager).
+                            ((Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager) _contentsManager).
                                 GetMembershipProviders();
                 }
                 else

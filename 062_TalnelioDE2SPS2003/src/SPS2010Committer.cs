@@ -5,7 +5,6 @@ using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.SPS2003.Logic;
 using Talnelio.DE2.SPS2003.MetaData;
 
 using ArrayList = System.Collections.ArrayList;

@@ -2,7 +2,6 @@ using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.SPS2003.Logic;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -28,7 +28,7 @@ namespace Talnelio.DE2.SPS2003
             : this(InfoStoreType.SharePoint2013Online)
         { }
 
-        private Func<Command, bool> isSPOSecurityCommand = command =>
+        private System.Func<Command, bool> isSPOSecurityCommand = command =>
         {
             InfoItem parentInfoItem = ((CommitCommand)command).CommitInfoItem;
             if (command is ISPOMigrationPackageSecurityCommand)
@@ -41,7 +41,7 @@ namespace Talnelio.DE2.SPS2003
 
         };
 
-        private Func<Command, bool> isListItemCommand = command =>
+        private System.Func<Command, bool> isListItemCommand = command =>
         {
             InfoItem parentInfoItem = ((CommitCommand)command).CommitInfoItem;
             if (parentInfoItem is SPS2003BaseList)
@@ -50,7 +50,7 @@ namespace Talnelio.DE2.SPS2003
 
         };
 
-        private Func<Command, bool> isSiteItemCommand = command =>
+        private System.Func<Command, bool> isSiteItemCommand = command =>
         {
             InfoItem parentInfoItem = ((CommitCommand)command).CommitInfoItem;
             if (parentInfoItem is SPS2003Site)

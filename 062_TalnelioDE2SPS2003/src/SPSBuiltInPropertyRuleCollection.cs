@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.ErrorHandling;
 
 namespace Talnelio.DE2.SPS2003
 {

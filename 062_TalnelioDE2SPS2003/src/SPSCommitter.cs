@@ -143,7 +143,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 catch (Exception ex)
                 {
-                    cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                    cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                     string list = cmd.List != null ? cmd.List.Url : "Unknown list";
                     string property = infoItemProperty != null ? infoItemProperty.Name : "Unknown property";
                     Log.WriteLine(LogLevel.Error, LogName, "Failed updating property {0} for list {1}", property, list, ex);
@@ -265,7 +265,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 catch (Exception ex)
                 {
-                    cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                    cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                     string list = cmd.List != null ? cmd.List.Url : "Unknown list";
                     string property = infoItemProperty != null ? infoItemProperty.Name : "Unknown property";
                     Log.WriteLine(LogLevel.Error, LogName, "Failed updating property {0} for list {1}", property, list, ex);
@@ -412,7 +412,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 catch (Exception ex)
                 {
-                    cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                    cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                     string lst = list != null ? list.Url : "Unknown list";
                     string property = infoItemProperty.Name;
                     Log.WriteLine(LogLevel.Error, LogName, "Failed updating property '{0}' for list '{1}'", property, lst, ex);
@@ -490,7 +490,7 @@ namespace Talnelio.DE2.SPS2003
                 {
                     cmd.ErrorInfo = ((TalnelioException)ex).ErrorInfo;
                 }
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = wss.Url;
                 Log.WriteLine(LogLevel.Error, LogName, "Failed creating WSS '{0}'", site, ex);
                 InfoStore.CommitReport.AddItem("Create site", null, wss, cmd.FailureMessage, false);
@@ -605,7 +605,7 @@ namespace Talnelio.DE2.SPS2003
                     String value;
                     // A stored associate group is kept only when it is a GUID. Otherwise it is
                     // taken from the site's metadata, if present.
-                    if (wss.AssociateMemberGroup == null || !(Common.Utils.IsGuid(wss.AssociateMemberGroup)))
+                    if (wss.AssociateMemberGroup == null || !(Talnelio.Common.Utils.IsGuid(wss.AssociateMemberGroup)))
                     {
                         if (createSite.MetaData.TryGetValue("vti_associatemembergroup", out value))
                         {
@@ -613,7 +613,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                     }
 
-                    if (wss.AssociateOwnerGroup == null || !(Common.Utils.IsGuid(wss.AssociateOwnerGroup)))
+                    if (wss.AssociateOwnerGroup == null || !(Talnelio.Common.Utils.IsGuid(wss.AssociateOwnerGroup)))
                     {
                         if (createSite.MetaData.TryGetValue("vti_associateownergroup", out value))
                         {
@@ -621,7 +621,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                     }
 
-                    if (wss.AssociateVisitorGroup == null || !(Common.Utils.IsGuid(wss.AssociateVisitorGroup)))
+                    if (wss.AssociateVisitorGroup == null || !(Talnelio.Common.Utils.IsGuid(wss.AssociateVisitorGroup)))
                     {
                         if (createSite.MetaData.TryGetValue("vti_associatevisitorgroup", out value))
                         {
@@ -1038,7 +1038,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string command = cmd.GetType().Name;
                 string message = string.Format("Failed migrating '{0}'", command);
                 Log.WriteLine(LogLevel.Error, LogName, message, ex);
@@ -1087,7 +1087,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 catch (Exception ex)
                 {
-                    cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                    cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                     Log.WriteLine(LogLevel.Error, LogName, "Failed creating list '{0}'", list.Url, ex);
                     InfoStore.CommitReport.AddItem("Create list", null, list, cmd.FailureMessage, false);
                     return false;
@@ -1142,7 +1142,7 @@ namespace Talnelio.DE2.SPS2003
                     else if (managerProperty.Choices != null)
                     {
                         if (infoItemProperty.ListValues == null || infoItemProperty.ListValues.Count == 0 ||
-                            !Common.Utils.IsValueEqual(managerProperty.Choices, infoItemProperty.ListValues.ToArray()))
+                            !Talnelio.Common.Utils.IsValueEqual(managerProperty.Choices, infoItemProperty.ListValues.ToArray()))
                         {
                             infoItemProperty.SetListValues(managerProperty.Choices);
                         }
@@ -1219,7 +1219,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
 
                 if (ex is TalnelioException)
                 {
@@ -1298,7 +1298,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 Log.WriteLine(LogLevel.Error, LogName, "Failed adding views to list '{0}'", list, ex);
                 InfoStore.CommitReport.AddItem("Adding views to list", list.DeploySource, 
                     list, cmd.FailureMessage, false);
@@ -1431,7 +1431,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = folder != null ? folder.Url : "Unknown folder";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed creating folder '{0}'", site, ex);
                 InfoStore.CommitReport.AddItem("Creating folder", folder.DeploySource, folder, cmd.FailureMessage, false);
@@ -1479,7 +1479,7 @@ namespace Talnelio.DE2.SPS2003
                 // A DateTime property with a default and the "today" marker value is sent as the
                 // current UTC time.
                 if (sourceInfoItemProperty.PropertyType == Talnelio.DE2.BusinessLogic.PropertyType.DateTime && managerProperty.DefaultValue != null &&
-                    (DateTime) value == Common.Utils.DateTimeTodayValueIndication)
+                    (DateTime) value == Talnelio.Common.Utils.DateTimeTodayValueIndication)
                 {
                     managerProperty.DirectValue = DateTime.UtcNow;
                 }
@@ -1773,11 +1773,11 @@ namespace Talnelio.DE2.SPS2003
 
             int allowedLength = base.InfoStore.GetMaxAllowedUrlLength(IsSPStoSPONEWorkSpace);
 
-            if (Common.Utils.CheckLongUrl(item.Url, allowedLength))
+            if (Talnelio.Common.Utils.CheckLongUrl(item.Url, allowedLength))
                 returnValue = "url";
 
             // check length of name
-            if (Common.Utils.CheckLongName(item.Name, 255))
+            if (Talnelio.Common.Utils.CheckLongName(item.Name, 255))
             {
                 if (String.IsNullOrEmpty(returnValue))
                 {
@@ -1917,7 +1917,7 @@ namespace Talnelio.DE2.SPS2003
                 SPS2003Site webLookingAt = fileBefore.GetParentList().GetParentSite();
                 if (!String.IsNullOrEmpty(webid))
                 {
-                    if (!Common.Utils.IsGuid(webid))
+                    if (!Talnelio.Common.Utils.IsGuid(webid))
                     {
                         Log.WriteLine(LogLevel.Debug, this, "In CommitUploadFile while fixing lookup values web id '{0}' is not a guid", webid);
                     }
@@ -2141,7 +2141,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = wss != null ? wss.Url : "Unknown WSS";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed deleting WSS {0}", site, ex);
                 InfoStore.CommitReport.AddItem("Delete site", null, wss, cmd.FailureMessage, false);
@@ -2192,7 +2192,7 @@ namespace Talnelio.DE2.SPS2003
 
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string lst = list != null ? list.Url : "Unknown list";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed deleting list {0}", lst, ex);
                 InfoStore.CommitReport.AddItem("Delete list", null, list, cmd.FailureMessage, false);
@@ -2234,7 +2234,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = folder.Url;
                 Log.WriteLine(LogLevel.Error, LogName, "Failed deleting folder {0}", site, ex);
                 InfoStore.CommitReport.AddItem("Delete folder", null, folder, cmd.FailureMessage, false);
@@ -2276,7 +2276,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = file.Url;
                 Log.WriteLine(LogLevel.Error, LogName, "Failed deleting file {0}", site, ex);
                 InfoStore.CommitReport.AddItem("Delete file", null, file, cmd.FailureMessage, false);
@@ -2356,7 +2356,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed renaming Site {0}", site, ex);
                 InfoStore.CommitReport.AddItem("Rename site", null, wss, cmd.FailureMessage, false);
@@ -2387,7 +2387,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed renaming Document Library {0}", site, ex);
                 return false;
@@ -2432,7 +2432,7 @@ namespace Talnelio.DE2.SPS2003
             // The name limit is 255 for online client stores and 128 for all others.
             int maxMetaDataLength = ((CommitCommand)cmd).CommitInfoItem.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineClient ? 255 : 128;
 
-            if (Common.Utils.CheckLongName(cmd.NewName, maxMetaDataLength))
+            if (Talnelio.Common.Utils.CheckLongName(cmd.NewName, maxMetaDataLength))
             {
                 cmd.FailureMessage = String.Format("Folder name cannot exceed {0} characters. Please rename item and retry.", maxMetaDataLength);
                 InfoStore.CommitReport.AddItem("Rename folder", null, cmd.Item, String.Format("Failed renaming folder: name cannot exceed {0} characters.", maxMetaDataLength), false);
@@ -2465,7 +2465,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string item = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed renaming Folder {0}", item, ex);
                 InfoStore.CommitReport.AddItem("Rename folder", null, folder, cmd.FailureMessage, false);
@@ -2477,7 +2477,7 @@ namespace Talnelio.DE2.SPS2003
         {
             int maxMetaDataLength = base.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineClient ? 255 : 128;
 
-            if (Common.Utils.CheckLongName(cmd.NewName, maxMetaDataLength))
+            if (Talnelio.Common.Utils.CheckLongName(cmd.NewName, maxMetaDataLength))
             {
 
                 cmd.FailureMessage = String.Format("Filename cannot exceed {0} characters. Please rename item and retry.", maxMetaDataLength);
@@ -2509,7 +2509,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string item = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed renaming File {0}", item, ex);
                 InfoStore.CommitReport.AddItem("Rename file", null, file, cmd.FailureMessage, false);
@@ -2536,7 +2536,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 flag = false;
                 InfoStore.CommitReport.AddItem("Delete property", null, cmd.List, cmd.FailureMessage, false);
             }
@@ -2579,7 +2579,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string item = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed renaming {0}", item, ex);
                 return false;
@@ -2643,7 +2643,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
             }
 
             if (flag)
@@ -2839,7 +2839,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 Log.WriteLine(LogLevel.Error, LogName, "Failed modifying file {0} properties", file.Url, ex);
                 return false;
             }
@@ -2861,7 +2861,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 return false;
             }
         }
@@ -2950,7 +2950,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 return false;
             }
         }
@@ -3019,7 +3019,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         // A non-GUID SpsId means the cross-site group already exists. It is
                         // reported as created and not sent again.
-                        if (((SPGroup) group).SpsId != null && !Common.Utils.IsGuid(((SPGroup) group).SpsId))
+                        if (((SPGroup) group).SpsId != null && !Talnelio.Common.Utils.IsGuid(((SPGroup) group).SpsId))
                         {
                             try
                             {
@@ -3047,7 +3047,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown site";
                 string group = cmd.SecurityEntity != null ? cmd.SecurityEntity.Name : "Unknown group";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed creating group {0} in site {1}", group, site, ex);
@@ -3090,7 +3090,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown site";
                 string group = cmd.SecurityEntity != null ? cmd.SecurityEntity.Name : "Unknown group";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed updating group {0} in site {1}", group, site, ex);
@@ -3135,7 +3135,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown site";
                 string group = cmd.SecurityEntity != null ? cmd.SecurityEntity.Name : "Unknown group";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed removing group {0} in site {1}", group, site, ex);
@@ -3165,7 +3165,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown site";
                 string user = cmd.SecurityEntity != null ? cmd.SecurityEntity.Name : "Unknown user";
                 Log.WriteLine(LogLevel.Error, LogName, "Failed removing user {0} from site {1}", user, site, ex);
@@ -3195,7 +3195,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown site";
                 string group = cmd.SecurityEntity != null ? cmd.SecurityEntity.Name : "Unknown group";
                 Log.WriteLine(LogLevel.Warning, LogName, "Failed to add user {0} to {1}", group, site, ex);
@@ -3268,7 +3268,7 @@ namespace Talnelio.DE2.SPS2003
                     // An SpsId that is set but is not a GUID marks a group that already exists on
                     // the target, so it is not created. A GUID here is replaced with null before
                     // creation.
-                    if (ownerGroup.SpsId != null && !Common.Utils.IsGuid(ownerGroup.SpsId))
+                    if (ownerGroup.SpsId != null && !Talnelio.Common.Utils.IsGuid(ownerGroup.SpsId))
                     {
                         createOwnerGroup = false;
                     }
@@ -3335,7 +3335,7 @@ namespace Talnelio.DE2.SPS2003
                 // The same rule as for owner groups applies to the group itself. A non-GUID SpsId
                 // means the group is already on the target.
                 string groupSpsId = ((SPGroup) cmd.SecurityEntity).SpsId;
-                if (groupSpsId != null && !Common.Utils.IsGuid(groupSpsId))
+                if (groupSpsId != null && !Talnelio.Common.Utils.IsGuid(groupSpsId))
                 {
                     createGroup = false;
                 }
@@ -3361,7 +3361,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string site = cmd.Item != null ? cmd.Item.Url : "Unknown site";
                 string group = cmd.SecurityEntity != null ? cmd.SecurityEntity.Name : "Unknown group";
                 Log.WriteLine(LogLevel.Warning, LogName, "Failed to create group {0} in {1}", group, site, ex);
@@ -3412,7 +3412,7 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(ex);
+                cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
                 string item = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                 Log.WriteLine(LogLevel.Warning, LogName, "Failed to create inheritance for {0}", item, ex);
                 InfoStore.CommitReport.AddItem("Inherit security", null, cmd.Item, cmd.FailureMessage, false);
@@ -3468,7 +3468,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 catch(Exception exSec)
                 {
-                    cmd.FailureMessage = Common.Utils.GetExceptionStackMessages(exSec);
+                    cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(exSec);
                     string item = cmd.Item != null ? cmd.Item.Url : "Unknown item";
                     Log.WriteLine(LogLevel.Warning, LogName, "Failed to break inheritance for {0}", item, exSec);
                     InfoStore.CommitReport.AddItem("Break inheritance", null, cmd.Item, cmd.FailureMessage, false);

@@ -9,7 +9,6 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.GUI;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.GUI;
-using Talnelio.DE2.GUI.CopyForms;
 using Options = Talnelio.Common.Options;
 
 namespace Talnelio.DE2.SPS2003

@@ -1,10 +1,8 @@
 using System.Windows.Forms;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.Common.Utils;
 using Talnelio.Common.Commands;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.GUI;
-using Talnelio.DE2.BusinessLogic.Commands;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -10,11 +10,8 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 
 using Talnelio.DE2.SPS2003.Wizards;
-using Talnelio.Common.ErrorHandling;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.ErrorHandling;
 using Talnelio.DE2.BusinessLogic.Security;
-using Talnelio.DE2.SPS2003.SpAna;
 
 
 namespace Talnelio.DE2.SPS2003

@@ -1,6 +1,5 @@
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.DE2.BusinessLogic.Utility;
 using Talnelio.DE2.GUI;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003;

@@ -338,12 +338,12 @@ namespace Talnelio.DE2.SPS2003
                 foreach (var s in acl.Entries)
                 {
                     var entity = s.Entity;
-                    var user = entity as Common.SPS2003Handler.Security.SPUser;
+                    var user = entity as Talnelio.Common.SPS2003Handler.Security.SPUser;
                     if (user != null)
                         returnValue.Add(new Acl { Identity = user.LoginName, Role = s.Role.Name });
                     else
                     {
-                        var group = entity as Common.SPS2003Handler.Security.SPGroup;
+                        var group = entity as Talnelio.Common.SPS2003Handler.Security.SPGroup;
                         if (group != null)
                             returnValue.Add(new Acl {Identity = @group.Name, Role = s.Role.Name});
                     }

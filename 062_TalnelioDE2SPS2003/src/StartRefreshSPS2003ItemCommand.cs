@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Controls;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.MessageBoxes;
 using Talnelio.Common.SPS2003Handler;

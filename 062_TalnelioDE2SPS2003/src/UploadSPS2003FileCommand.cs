@@ -197,7 +197,7 @@ namespace Talnelio.DE2.SPS2003
                     managerFile.IsExisting = currentFile.IsExistingItem;
                     if (fileCollection != null)
                     {
-                        Common.FileDetails mainFile = fileCollection.GetMainFile(file.DeploySource);
+                        Talnelio.Common.FileDetails mainFile = fileCollection.GetMainFile(file.DeploySource);
 
                         if (mainFile != null)
                         {
@@ -213,7 +213,7 @@ namespace Talnelio.DE2.SPS2003
                         if (username != null && password != null)
                             managerFile.SourceItem.Credential = UserImpersonation.CreateCredential(username, password);
 
-                        Common.FileDetailsCollection attachments = fileCollection.GetAttachments(file.DeploySource);
+                        Talnelio.Common.FileDetailsCollection attachments = fileCollection.GetAttachments(file.DeploySource);
                         if (attachments != null && attachments.Count > 0)
                         {
                             managerFile.Attachments = attachments;
@@ -273,9 +273,9 @@ namespace Talnelio.DE2.SPS2003
                 // first and the newest ends up current.
                 filesToUpload.Reverse();
 
-                Common.Options.ItemRootUrl = currentFile.RootItem.Url;
+                Talnelio.Common.Options.ItemRootUrl = currentFile.RootItem.Url;
                 // The flag is true unless existing items are overwritten or appended to.
-                uploadedColl = _contentsManager.PutVersions(filesToUpload, _createSPS2003FileCommand.ErrorInfo, Common.Options.OptionHandleExistingItem != HandleExistingItem.Overwrite && Common.Options.OptionHandleExistingItem != HandleExistingItem.Append, Common.Options.OptionMaximumUploadTime);
+                uploadedColl = _contentsManager.PutVersions(filesToUpload, _createSPS2003FileCommand.ErrorInfo, Talnelio.Common.Options.OptionHandleExistingItem != HandleExistingItem.Overwrite && Talnelio.Common.Options.OptionHandleExistingItem != HandleExistingItem.Append, Talnelio.Common.Options.OptionMaximumUploadTime);
             }
             catch (Exception ex)
             {
@@ -303,9 +303,9 @@ namespace Talnelio.DE2.SPS2003
             // files.
             if (fileCollection != null)
             {
-                Common.FileDetails[] toDelete = fileCollection.GetAllFiles();
+                Talnelio.Common.FileDetails[] toDelete = fileCollection.GetAllFiles();
                 Log.WriteLine(LogLevel.Verbose, this, "UploadSPS2003FileCommand: Deleting {0} locally downloaded files", toDelete.Length);
-                foreach (Common.FileDetails file in toDelete)
+                foreach (Talnelio.Common.FileDetails file in toDelete)
                 {
                     for (int i = 0; i < 3; i++)
                     {
@@ -381,10 +381,10 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 // User fields may come back in a different account form, so the
                                 // local value is mapped before comparing.
-                                if (sourceProperty.Type == Common.SPS2003Handler.PropertyType.SPUser || sourceProperty.Type == Common.SPS2003Handler.PropertyType.Person)
+                                if (sourceProperty.Type == Talnelio.Common.SPS2003Handler.PropertyType.SPUser || sourceProperty.Type == Talnelio.Common.SPS2003Handler.PropertyType.Person)
                                 {
 
-                                    string reVal = ((Common.SPS2003Handler.SPSContentsManager)this._contentsManager).ResolveDnstoNetBiosMapping(targetVal.ToString());
+                                    string reVal = ((Talnelio.Common.SPS2003Handler.SPSContentsManager)this._contentsManager).ResolveDnstoNetBiosMapping(targetVal.ToString());
                                     Log.WriteLine(LogLevel.Error, this, "Resolve managerProperty.DirectValue = {0} , reVal = {1} ", sourceProperty.DirectValue, reVal);
                                     isEqual = string.Compare(sourceProperty.DirectValue.ToString(), reVal, true) == 0;
                                 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.XPath;
 using Talnelio.Common;
-using Talnelio.DE2.Commands;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.SPS2003.MetaData;

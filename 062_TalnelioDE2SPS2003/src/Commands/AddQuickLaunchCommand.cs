@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Talnelio.Common;
-using Talnelio.DE2.Commands;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.SPS2003.MetaData;

@@ -4,7 +4,6 @@ using System.Linq;
 using Talnelio.Common;
 using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.Common.RemoteUtils;
 
 namespace Talnelio.DE2.SPS2003.Commands
 {

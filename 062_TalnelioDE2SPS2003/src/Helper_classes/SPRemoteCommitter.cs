@@ -8,15 +8,11 @@ using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007LinkResolver;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.Common.SPWebServicesHelper;
 using Talnelio.DE2.Common;
-using Talnelio.DE2.Security;
 using Talnelio.DE2.SPS2003.Commands;
 using Talnelio.DE2.SPS2003.MetaData;
-using Talnelio.DE2.SPS2003.CrossEnvUserResolver;
 using Microsoft.SharePoint.Client;
-using Talnelio.DE2.Commands;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.DE2.SPS2003.Helper_classes

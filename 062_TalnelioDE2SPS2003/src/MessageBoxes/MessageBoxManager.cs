@@ -8,7 +8,7 @@ namespace Talnelio.DE2.SPS2003.MessageBoxes
     /// <summary>
     /// Process-wide message box manager for this module, storing remembered answers in Options.
     /// </summary>
-    public class MessageBoxManager : Common.MessageBoxes.MessageBoxManager
+    public class MessageBoxManager : Talnelio.Common.MessageBoxes.MessageBoxManager
     {
         private static MessageBoxManager _instance;
 

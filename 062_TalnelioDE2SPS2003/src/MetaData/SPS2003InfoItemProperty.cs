@@ -657,7 +657,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
         /// <summary>
         /// The type of the <c>SPSPropertyDefinition</c> object
         /// </summary>
-        public PropertyType PropertyTypeFromXml
+        public Talnelio.DE2.BusinessLogic.PropertyType PropertyTypeFromXml
         {
             get
             {

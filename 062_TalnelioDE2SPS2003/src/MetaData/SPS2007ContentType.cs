@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Xml;
 using System.Xml.Serialization;
-using Talnelio.Common.RemoteUtils;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.DE2.BusinessLogic;
 

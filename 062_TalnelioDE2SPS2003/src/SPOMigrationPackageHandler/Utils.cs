@@ -304,7 +304,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler
 
         public static string[] GetRegisteredItem(string sourceItem,string sourceEcmType)
         {           
-            return LinkResolverServiceClient.GetRegisteredItem(new Common.SPS2007LinkResolverService.GetUrlRequest { SourceItemId = sourceItem, EcmType = sourceEcmType }, true);
+            return LinkResolverServiceClient.GetRegisteredItem(new Talnelio.Common.SPS2007LinkResolverService.GetUrlRequest { SourceItemId = sourceItem, EcmType = sourceEcmType }, true);
         }
 
         public static string UrlDecode(string url)

@@ -1,10 +1,8 @@
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.SecurityService;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.GUI;
-using Talnelio.Common.SPS2007Handler.Helpers;
 using Talnelio.DE2.SPS2003.Properties;
 
 namespace Talnelio.DE2.SPS2003.Security

@@ -6,6 +6,7 @@ using Talnelio.Common.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.Common;
+using Talnelio.DE2.DataAccess;
 
 namespace Talnelio.DE2.SPS2003.Security
 {

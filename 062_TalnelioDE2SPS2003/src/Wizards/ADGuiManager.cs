@@ -25,7 +25,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // swallowed and leaves the node unmarked.
                 string cacheFileName = data["name"].ToUpper();
 
-                if (global::System.IO.File.Exists(global::System.IO.Path.Combine(Common.Utils.GetADCachePath(), "ADCache_" + cacheFileName)))
+                if (global::System.IO.File.Exists(global::System.IO.Path.Combine(Talnelio.Common.Utils.GetADCachePath(), "ADCache_" + cacheFileName)))
                 {
                     //Mark the name of the domain and indicate that a cached domain will returned
                     node.ForeColor = global::System.Drawing.Color.Red;

@@ -9,7 +9,6 @@ using Talnelio.Common.Windows.Wizard;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using Talnelio.DE2.SPS2003;
-using Talnelio.DE2.BusinessLogic.Readers.Sps2003;
 
 namespace Talnelio.DE2.SPS2003.Wizards
 {

@@ -1,6 +1,5 @@
 using System;
 using Talnelio.Common.Windows.Wizard;
-using Talnelio.DE2.BusinessLogic.Readers.Sps2003;
 using Talnelio.SPOMigrationPackage;
 
 namespace Talnelio.DE2.SPS2003.Wizards

@@ -6,7 +6,6 @@ using System.IO;
 using System.Windows.Forms;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
-using Talnelio.DE2.SPS2003.ContainersTree;
 
 namespace Talnelio.DE2.SPS2003.Wizards
 {
@@ -27,7 +26,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             Description = "";
             // In a security-only migration the Back button is not offered, since there is no
             // earlier content choice to return to.
-            if (Common.Options.IsSecurityOnlyMigration)
+            if (Talnelio.Common.Options.IsSecurityOnlyMigration)
                 SetButtonValues(true, false, true, false, RaiseButtonEvent.FireNextEvent);
             else
                 SetButtonValues(true, true, true, false, RaiseButtonEvent.FireNextEvent);
@@ -69,8 +68,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
         {
             // Delta and automatic migrations always reuse existing containers, whatever the user
             // picked on the panel.
-            if (Common.Options.OptionDeployAsDeltaMigration || Common.Options.OptionAutoMigration)
-                Common.Options.OptionDeployUseExistingContainers = true;
+            if (Talnelio.Common.Options.OptionDeployAsDeltaMigration || Talnelio.Common.Options.OptionAutoMigration)
+                Talnelio.Common.Options.OptionDeployUseExistingContainers = true;
             
             // Collapsing the tree is needed before the panel reads its current options; the nodes
             // expanded beforehand are reopened afterwards so the user's view is kept.
@@ -242,7 +241,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             var mappingFilePath = GetMappingFile();
             var useMapping = System.IO.File.Exists(mappingFilePath);
 
-            if ((Common.Options.OptionDeployAsDeltaMigration || Common.Options.OptionUseNormalGlobalMappingDeploy) && useMapping)
+            if ((Talnelio.Common.Options.OptionDeployAsDeltaMigration || Talnelio.Common.Options.OptionUseNormalGlobalMappingDeploy) && useMapping)
             {
                 _panel.ImportMapping(mappingFilePath, false, false);
                 EntitiesMapping = _panel.Mapping;
@@ -260,9 +259,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
         private string GetMappingFile()
         {
             string folder;
-            if (Common.Options.OptionUseGlobalMappingDelta || Common.Options.OptionUseNormalGlobalMappingDeploy)
+            if (Talnelio.Common.Options.OptionUseGlobalMappingDelta || Talnelio.Common.Options.OptionUseNormalGlobalMappingDeploy)
             {
-                folder = Path.Combine(Common.Options.OptionGlobalMappingPath, "EntitiesMappings");
+                folder = Path.Combine(Talnelio.Common.Options.OptionGlobalMappingPath, "EntitiesMappings");
             }
             else
             {
@@ -274,7 +273,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             }
 
             // The file name is fixed, so every run using the same folder shares one mapping file.
-            var httpEncodedWizardName = Common.FileUtil.GetValidFileSystemName("Map Source Users and Groups.xml");
+            var httpEncodedWizardName = Talnelio.Common.FileUtil.GetValidFileSystemName("Map Source Users and Groups.xml");
             return Path.Combine(folder, httpEncodedWizardName);
         }
 
@@ -456,7 +455,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
         
             // Security is switched off and locked when it is disabled globally or not allowed for
             // these options.
-            if (!Common.Options.OptionDeploySecurity || !AllowDeploySecurity)
+            if (!Talnelio.Common.Options.OptionDeploySecurity || !AllowDeploySecurity)
             {
                 _panel.DeploySecurity = false;
                 _panel.DeploySecurityEnabled = false;

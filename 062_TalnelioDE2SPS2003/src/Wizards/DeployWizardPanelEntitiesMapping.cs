@@ -5,8 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using Talnelio.Common;
-using Talnelio.Common.Collections;
-using Talnelio.Common.HtmlLogger;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.Windows;
 using Talnelio.Common.Windows.Wizard;

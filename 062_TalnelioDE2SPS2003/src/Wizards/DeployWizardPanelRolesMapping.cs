@@ -1196,10 +1196,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
       using (var fileDlg = new OpenFileDialog())
       {
         fileDlg.Filter = "XML files (*.xml)|*.xml";
-        fileDlg.InitialDirectory = Common.Options.GetLastFileLocation(Name);
+        fileDlg.InitialDirectory = Talnelio.Common.Options.GetLastFileLocation(Name);
 
         if (fileDlg.ShowDialog(this) != DialogResult.OK) return;
-        Common.Options.SetLastFileLocation(Name, fileDlg.FileName);
+        Talnelio.Common.Options.SetLastFileLocation(Name, fileDlg.FileName);
         filename = fileDlg.FileName;
       }
 
@@ -1329,7 +1329,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
               {
                 // Delta migration and auto-commit always overwrite. After Finish there is no
                 // prompt and existing mappings are kept.
-                if (Common.Options.OptionDeployAsDeltaMigration
+                if (Talnelio.Common.Options.OptionDeployAsDeltaMigration
                  || Utils.AutoCommit)
                   doCleanup = true;
                 else if (!_isFinishedButtonClicked)
@@ -1399,10 +1399,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
         using (var fileDlg = new SaveFileDialog())
         {
           fileDlg.Filter = "XML files (*.xml)|*.xml";
-          fileDlg.InitialDirectory = Common.Options.GetLastFileLocation(Name);
+          fileDlg.InitialDirectory = Talnelio.Common.Options.GetLastFileLocation(Name);
 
           if (fileDlg.ShowDialog(this) != DialogResult.OK) return;
-          Common.Options.SetLastFileLocation(Name, fileDlg.FileName);
+          Talnelio.Common.Options.SetLastFileLocation(Name, fileDlg.FileName);
           filename = fileDlg.FileName;
         }
 

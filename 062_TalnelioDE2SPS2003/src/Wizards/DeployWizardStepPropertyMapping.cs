@@ -15,7 +15,6 @@ using System.Text.RegularExpressions;
 using Talnelio.Common.Commands;
 using Talnelio.Common.SPS2007Handler;
 using System.Xml.Linq;
-using Talnelio.DE2.BusinessLogic.XmlStore;
 
 namespace Talnelio.DE2.SPS2003.Wizards
 {

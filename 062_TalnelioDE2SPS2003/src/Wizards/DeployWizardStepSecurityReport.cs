@@ -5,7 +5,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 	using System.Windows.Forms;
 
 	using Common;
-	using Common.Windows.Wizard;
+	using Talnelio.Common.Windows.Wizard;
 
 	using DE2.BusinessLogic;
 	using DE2.BusinessLogic.Security;
@@ -169,7 +169,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 			}
 		}
 
-		void DeploySecurityCommandExecuted(object sender, Common.Commands.CommandExecutedEventArgs e)
+		void DeploySecurityCommandExecuted(object sender, Talnelio.Common.Commands.CommandExecutedEventArgs e)
 		{
 			// Unsubscribes so a command instance raises completion to this step only once.
 			_deploySecurityCommand.Executed -= DeploySecurityCommandExecuted;

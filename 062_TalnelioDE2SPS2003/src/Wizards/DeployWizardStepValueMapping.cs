@@ -5,7 +5,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 	using System.Collections;
 	using System.IO;
 
-	using Common.Windows.Wizard;
+	using Talnelio.Common.Windows.Wizard;
 	using Talnelio.Common;
 	using Talnelio.DE2.BusinessLogic;
 

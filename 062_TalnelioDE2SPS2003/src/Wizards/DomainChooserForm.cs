@@ -457,7 +457,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 }
                 catch (System.NullReferenceException)
                 {
-                    Common.Log.WriteLine(Common.LogLevel.Warning, this, "Could not retrive list of trusted domains using Remote Service.\r\n                          Please ensure that the domain controllers are operational, and that \r\n                          the user running the Remote service has permissions to read the domains");
+                    Talnelio.Common.Log.WriteLine(Talnelio.Common.LogLevel.Warning, this, "Could not retrive list of trusted domains using Remote Service.\r\n                          Please ensure that the domain controllers are operational, and that \r\n                          the user running the Remote service has permissions to read the domains");
                                         
                     if (txtStatus.InvokeRequired)
                         txtStatus.Invoke(new MethodInvoker(delegate { txtStatus.Text = "Failed scanning target Active Directory domains. Please review logs for more detail."; }));

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Talnelio.Common;
-using Talnelio.Common.RemoteUtils;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
 using SPS2007ContentType = Talnelio.DE2.SPS2003.MetaData.SPS2007ContentType;

@@ -7,7 +7,6 @@ using Talnelio.DE2.SPS2003.Wizards;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using System.Windows.Forms;
 using Talnelio.Common;
-using Talnelio.Common.WBResults;
 using System.IO;
 
 namespace Talnelio.DE2.SPS2003.Wizards

@@ -70,13 +70,13 @@ namespace Talnelio.DE2.SPS2003.Wizards
             {
                 // The count starts at 0 and is returned after the pairs are added.
                 numberExported = SaveMapping(numberExported, fileName);
-                Common.Log.WriteLine(LogLevel.Critical, this, "Discarded mapping exported successfully to file '{0}'.", fileName);
+                Talnelio.Common.Log.WriteLine(LogLevel.Critical, this, "Discarded mapping exported successfully to file '{0}'.", fileName);
                 MessageBox.Show(numberExported.ToString() + " mappings exported.", "Talnelio Deployer - Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             catch(Exception ex)
             {
-                Common.MessageBoxes.MessageBoxManager.Instance.Show(this, "EntitiesMapping.CantExport");
-                Common.Log.WriteLine(LogLevel.Critical, this, "Failed exporting entities mapping to file '{0}'", fileName, ex);
+                Talnelio.Common.MessageBoxes.MessageBoxManager.Instance.Show(this, "EntitiesMapping.CantExport");
+                Talnelio.Common.Log.WriteLine(LogLevel.Critical, this, "Failed exporting entities mapping to file '{0}'", fileName, ex);
             }
         }
 
@@ -108,7 +108,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 }
                 catch (Exception e)
                 {
-                    Common.Log.WriteLine(LogLevel.Critical, this, "Failed adding entity mapping:\n{0}\n{1}", Options.OptionSource[i], Options.OptionTarget[i], e);
+                    Talnelio.Common.Log.WriteLine(LogLevel.Critical, this, "Failed adding entity mapping:\n{0}\n{1}", Options.OptionSource[i], Options.OptionTarget[i], e);
                  }
             }
             xd.AppendChild(xeEntityMapping);

@@ -69,7 +69,7 @@ namespace Talnelio.DE2.SPS2003.Commands.SPOMigration
             };
         }
 
-        public override void SetProperties(ArrayList properties, DataAccess.IItemContainer container)
+        public override void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer container)
         {
             var dbId = int.Parse(properties[0].ToString());
             var item = container.GetInfoItemByDbId(properties[1].ToString(), dbId);

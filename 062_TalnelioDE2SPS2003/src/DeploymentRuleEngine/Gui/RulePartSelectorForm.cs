@@ -66,7 +66,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
             {
                 return;
             }
-            List<Common.RuleEngine.RulePart> loadedRuleParts = new List<Common.RuleEngine.RulePart>();
+            List<Talnelio.Common.RuleEngine.RulePart> loadedRuleParts = new List<Talnelio.Common.RuleEngine.RulePart>();
             foreach (XmlElement ruleNode in rulePartsNodes.OfType<XmlElement>())
             {
                 // The Type attribute must match the enum name exactly, "Condition" or "Action",
@@ -89,7 +89,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                 object value = defaultPropertyInfo.GetValue(null, null);
                 if (value == null) continue;
 
-                Common.RuleEngine.RulePart rp = value as Common.RuleEngine.RulePart;
+                Talnelio.Common.RuleEngine.RulePart rp = value as Talnelio.Common.RuleEngine.RulePart;
                 if (rp == null) continue;
 
                 loadedRuleParts.Add(rp);
@@ -160,7 +160,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
             return (numPartType + 1) <= maxInstances;
         }
 
-        public IEnumerable<Common.RuleEngine.RulePart> SelectedParts
+        public IEnumerable<Talnelio.Common.RuleEngine.RulePart> SelectedParts
 		{
 			get
 			{

@@ -9,7 +9,6 @@ using Talnelio.Common;
 using Talnelio.Common.Branding;
 using Talnelio.Common.RuleEngine;
 using Talnelio.Common.RuleEngine.Gui;
-using Talnelio.Common.Windows.WinFormDirtyTracker;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using Talnelio.DE2.SPS2003.Properties;

@@ -1,4 +1,3 @@
-using Microsoft.SharePoint.SpsWebServiceWrappers;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -6,10 +5,8 @@ using System.Linq;
 using System.Web;
 using System.Xml.Serialization;
 using Talnelio.Common;
-using Talnelio.Common.ECMWebServicesHelper;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007LinkResolverService;
-using Talnelio.Common.SPS2007LinkResolverService_Router;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.FileSystem;
 using Talnelio.DE2.XmlStore;

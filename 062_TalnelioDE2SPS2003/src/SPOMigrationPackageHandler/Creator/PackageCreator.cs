@@ -11,8 +11,7 @@ using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.IoC;
 using Talnelio.Common.License;
 using Talnelio.Common.LinkResolver;
-using Talnelio.Common.Options;
-using Talnelio.Common.SPOMigrationApiServiceClient;
+using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007LicenseService;
 using Talnelio.DE2.BusinessLogic;
@@ -70,7 +69,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         private readonly Dictionary<string, string> mmHiddenFieldDisplayNameToInternalName = new Dictionary<string, string>(1);
         private readonly ISPSContentsManager _contentsManager;
         private readonly Talnelio.Common.Security.UserCollection _users = new Talnelio.Common.Security.UserCollection();
-        private readonly Common.SPS2003Handler.Security.SPGroupCollection _groups = new Talnelio.Common.SPS2003Handler.Security.SPGroupCollection();
+        private readonly Talnelio.Common.SPS2003Handler.Security.SPGroupCollection _groups = new Talnelio.Common.SPS2003Handler.Security.SPGroupCollection();
         private Guid _packageId;
         public long licenseSize = 0;
         public long reimburselicenseSize = 0;
@@ -217,7 +216,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                     ColumnNameToFieldId = GetPropertyAndFieldIDPair()
                 };
                 //create package
-                var package = new SpoMigrationPackage.SpoMigrationPackage(subPackageId, spTarget, azureTarget, packageSerializer, packageLocation);
+                var package = new Talnelio.SPOMigrationPackage.SpoMigrationPackage(subPackageId, spTarget, azureTarget, packageSerializer, packageLocation);
                 // The sub-package is registered with the service before any content exists, so a
                 // package that fails later can still be found and cleaned up in Azure.
                 RegisterSubMigrationPackage(package, subPackageId);
@@ -276,11 +275,11 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         /// <summary>
         /// A failure to register is only reported, and the package is still built and migrated.
         /// </summary>
-        private void RegisterSubMigrationPackage(SpoMigrationPackage.SpoMigrationPackage package, string subPackageId)
+        private void RegisterSubMigrationPackage(Talnelio.SPOMigrationPackage.SpoMigrationPackage package, string subPackageId)
         {
             try
             {
-                SPOMigrationApiServiceClient.RegisterMigrationPackage(new Common.SPS2007SPOMigrationApiService.MigrationPackage
+                SPOMigrationApiServiceClient.RegisterMigrationPackage(new Talnelio.Common.SPS2007SPOMigrationApiService.MigrationPackage
                 {
                     DeployerId = this._projectId.ToString(),
                     PackageId = package.Name,
@@ -290,7 +289,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
 
                 }, true);
 
-                SPOMigrationApiServiceClient.WriteMigrationSubPackage(new Common.SPS2007SPOMigrationApiService.MigrationSubPackage
+                SPOMigrationApiServiceClient.WriteMigrationSubPackage(new Talnelio.Common.SPS2007SPOMigrationApiService.MigrationSubPackage
                 {
                     PackageId = _packageId.ToString(),
                     SubPackageId = subPackageId
@@ -311,7 +310,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         /// gather role assignments and report entries.
         /// </summary>
         private void HandleMigrationCommands(List<CommitCommand> commands,
-            string subPackageId, SpTarget spTarget, SpoMigrationPackage.SpoMigrationPackage package, ICommitReport commitReport)
+            string subPackageId, SpTarget spTarget, Talnelio.SPOMigrationPackage.SpoMigrationPackage package, ICommitReport commitReport)
         {
             var lastItemCommandObjectId = string.Empty;
             var lastItemCommandObjectUrl = string.Empty;
@@ -483,7 +482,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         /// group owned by a user gets that owner's index. Any other group gets owner index 0 and is
         /// built without an owner.
         /// </summary>
-        private void GetOrCreateGroupOwner(SPGroup spGroup, SpoMigrationPackage.SpoMigrationPackage package, Dictionary<string, int> groupSpsIdToPrincipalId)
+        private void GetOrCreateGroupOwner(SPGroup spGroup, Talnelio.SPOMigrationPackage.SpoMigrationPackage package, Dictionary<string, int> groupSpsIdToPrincipalId)
         {
             SpoGroup spoGroup = null;
 
@@ -536,7 +535,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             }
         }
 
-        private void UploadFilesToAzure(SpoMigrationPackage.SpoMigrationPackage package,
+        private void UploadFilesToAzure(Talnelio.SPOMigrationPackage.SpoMigrationPackage package,
             Dictionary<SpoItem, CommitCommand> spoFileToCommands,
             List<CommitCommand> commands,
             ICommitReport commitReport)
@@ -745,7 +744,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         /// <returns></returns>
         private SpoItem HandleFileCommands(string subPackageId,
             SpTarget spTarget,
-            SpoMigrationPackage.SpoMigrationPackage package,
+            Talnelio.SPOMigrationPackage.SpoMigrationPackage package,
             CommitCommand command,
             ref string lastItemCommandObjectId, ref string lastItemCommandObjectUrl)
         {
@@ -917,7 +916,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         }
 
 
-        private void HandleFolderCommands(string subPackageId, SpTarget spTarget, SpoMigrationPackage.SpoMigrationPackage package,
+        private void HandleFolderCommands(string subPackageId, SpTarget spTarget, Talnelio.SPOMigrationPackage.SpoMigrationPackage package,
             CommitCommand command, ref string lastItemCommandObjectId, ref string lastItemCommandObjectUrl, ref string ctID)
         {
             var spsItem = command.CommitInfoItem;
@@ -956,11 +955,11 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             Log.WriteLine(LogLevel.Debug, this, "Added folder '{0}' in package ID : {1}", spsItem.Name, subPackageId);
         }
 
-        private void UpdateMigrationApiService(string jobid, SpoMigrationPackage.SpoMigrationPackage package)
+        private void UpdateMigrationApiService(string jobid, Talnelio.SPOMigrationPackage.SpoMigrationPackage package)
         {
             try
             {
-                var migrationPackage = new Common.SPS2007SPOMigrationApiService.MigrationPackage
+                var migrationPackage = new Talnelio.Common.SPS2007SPOMigrationApiService.MigrationPackage
                 {
                     DeployerId = this._projectId.ToString(),
                     PackageId = package.Name,
@@ -1169,7 +1168,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                         }
 
                         var eventTime = (DateTime)prop.Value;
-                        if ((DateTime)prop.Value == Common.Utils.DateTimeTodayValueIndication)
+                        if ((DateTime)prop.Value == Talnelio.Common.Utils.DateTimeTodayValueIndication)
                         {
                             try
                             {
@@ -1445,7 +1444,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                             if (!System.IO.File.Exists(attachmentUrl))
                             {
                                 _executionReport.AddEntry(ExecutionReportEntryType.Error, "The attachment '{0}' of item '{1}' wasn't found in the physical location '{2}'.", attachment.Title, parent.Name, attachmentUrl);
-                                Common.Log.WriteLine(Common.LogLevel.Debug, this, "The attachment '{0}' of item '{1}' wasn't found in the physical location '{2}'.", attachment.Title, parent.Name, attachmentUrl);
+                                Talnelio.Common.Log.WriteLine(Talnelio.Common.LogLevel.Debug, this, "The attachment '{0}' of item '{1}' wasn't found in the physical location '{2}'.", attachment.Title, parent.Name, attachmentUrl);
                                 continue;
                             }
                             else
@@ -1465,7 +1464,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                         if (!System.IO.File.Exists(attachment.Href))
                         {
                             _executionReport.AddEntry(ExecutionReportEntryType.Error, "The attachment '{0}' of item '{1}' wasn't found in the filestore '{2}'.", attachment.Title, parent.Name, attachment.Href);
-                            Common.Log.WriteLine(Common.LogLevel.Debug, this, "The attachment '{0}' of item '{1}' wasn't found in the filestore '{2}'.", attachment.Title, parent.Name, attachment.Href);
+                            Talnelio.Common.Log.WriteLine(Talnelio.Common.LogLevel.Debug, this, "The attachment '{0}' of item '{1}' wasn't found in the filestore '{2}'.", attachment.Title, parent.Name, attachment.Href);
                             continue;
                         }
                         else
@@ -1667,7 +1666,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                 var redir = Talnelio.Common.IoC.Container.Current.Resolve<IURLRedirRegister>(sourceItem.InfoStore.InfoStoreType.ToString());
                 // During re-migration, an item whose source already resolves to the same target is
                 // not registered again, and its size is credited back against the license.
-                if (Common.Options.OptionPakageReMigration)
+                if (Talnelio.Common.Options.OptionPakageReMigration)
                 {
                     string sourceItemGetMatchingTargetUrl = this.GetSourceUrlForRegisterInLRS(_contentsManager, sourceItem);
                     string targetItemSetMatchingTargetUrl = this.GetTargetUrlForRegisterInLRS(_contentsManager, targetItem);
@@ -1737,7 +1736,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["RegisterDocumentOpenLinkOnLRS"], out TzMigrationAPiIsUsing);
 
             var targeUrl = string.Empty;
-            if (Common.Options.OptionMigrationApi_IsUsing | TzMigrationAPiIsUsing)
+            if (Talnelio.Common.Options.OptionMigrationApi_IsUsing | TzMigrationAPiIsUsing)
             {
                 if (targetItem.Url != null)
                 {
