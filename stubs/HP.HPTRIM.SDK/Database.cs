@@ -24,11 +24,10 @@ namespace HP.HPTRIM.SDK
     public static class TrimApplicationBase
     {
         public static string TrimBinariesLoadPath { get; set; }
-        public static bool IsInitialized { get; private set; }
 
+        /// <summary>The stand-in has no native binaries to load.</summary>
         public static void Initialize()
         {
-            IsInitialized = true;
         }
     }
 
@@ -37,7 +36,6 @@ namespace HP.HPTRIM.SDK
         public const string DatasetsFolderSetting = "HPTRIM.DatasetsFolder";
         public const string DatasetsFolderVariable = "HPTRIM_DATASETS_FOLDER";
 
-        private string _userName;
         private Dataset _dataset;
 
         public string Id { get; set; }
@@ -55,10 +53,9 @@ namespace HP.HPTRIM.SDK
             }
         }
 
-        /// <summary>The stand-in keeps the user name; no password is checked and no account signs in.</summary>
+        /// <summary>Sign-in is not served: no user name or password is checked and no account signs in.</summary>
         public void SetAuthenticationCredentials(string userName, string password)
         {
-            _userName = userName;
         }
 
         public void Connect()
