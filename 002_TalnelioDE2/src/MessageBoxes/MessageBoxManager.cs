@@ -6,7 +6,7 @@ namespace Talnelio.DE2.MessageBoxes
 	/// Application-wide singleton that keeps remembered message box answers in Common.Options,
 	/// keyed by message.
 	/// </summary>
-	public class MessageBoxManager : Common.MessageBoxes.MessageBoxManager
+	public class MessageBoxManager : Talnelio.Common.MessageBoxes.MessageBoxManager
 	{
 		private static MessageBoxManager _instance;
 
