@@ -2,8 +2,6 @@ using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
-using Talnelio.Common.SPRemoteHandler;
-using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPHandlerBase;
 
 namespace Talnelio.DE2.SPS2003

@@ -1,8 +1,6 @@
 using System;
 
 using Talnelio.Common;
-using Talnelio.Common.SP2013OnlineHandler;
-using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.Helper_classes;

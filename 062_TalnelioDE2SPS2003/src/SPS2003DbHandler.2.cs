@@ -12,7 +12,6 @@ using Talnelio.Common.Db.SqlOM;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.DataAccess;
-using Entity = Talnelio.DE2.BusinessLogic.Entity;
 using InfoStore = Talnelio.DE2.BusinessLogic.InfoStore;
 
 namespace Talnelio.DE2.SPS2003

@@ -7,6 +7,7 @@ using Talnelio.Common.Commands;
 using Talnelio.Common.Db;
 using Talnelio.Common.Db.SqlOM;
 using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.DataAccess;
 using Talnelio.DE2.SPS2003.DataAccess;

@@ -6,7 +6,6 @@ using System.Xml;
 using System.Text.RegularExpressions;
 
 using Talnelio.Common;
-using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.ServiceClientManager;
 using Talnelio.DE2.BusinessLogic;

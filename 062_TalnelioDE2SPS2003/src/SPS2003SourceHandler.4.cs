@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.SPS2010Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Reports;

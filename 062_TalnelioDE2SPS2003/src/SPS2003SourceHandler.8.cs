@@ -22,7 +22,6 @@ using Microsoft.Win32;
 using Talnelio.Common.Net3;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.License;
-using Talnelio.Common.SPS2010Handler;
 
 namespace Talnelio.DE2.SPS2003
 {

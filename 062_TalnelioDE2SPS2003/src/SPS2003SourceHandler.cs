@@ -13,7 +13,6 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.Security;
 using Talnelio.Common.ServiceClientManager;
-using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPWebServicesHelper;

@@ -12,7 +12,7 @@ using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.Common;
-using TargetGroupType = Talnelio.DE2.BusinessLogic.Security.PermissionMappingPreview.TargetGroupType;
+using TargetGroupType = Talnelio.DE2.SPS2003.Security.TargetGroupType;
 
 namespace Talnelio.DE2.SPS2003.Security
 {

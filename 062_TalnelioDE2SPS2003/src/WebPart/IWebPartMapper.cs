@@ -1,4 +1,5 @@
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2007Handler;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.DE2.SPS2003.WebPart

@@ -3,6 +3,7 @@ namespace Talnelio.DE2.SPS2003.WebPart {
     using System.Collections.Generic;
     using System.Reflection;
     using Talnelio.Common.SPS2003Handler;
+    using Talnelio.Common.SPS2007Handler;
 
     /// <summary>
     /// Holds web part mapping entries in load order; lookups return the first entry that matches,

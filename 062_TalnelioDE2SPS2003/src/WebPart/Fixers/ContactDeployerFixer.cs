@@ -5,6 +5,7 @@ using System.Reflection;
 using System.IO;
 using System.Xml.Linq;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;

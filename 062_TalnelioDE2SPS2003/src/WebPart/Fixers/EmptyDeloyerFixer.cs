@@ -1,6 +1,7 @@
 namespace Talnelio.DE2.SPS2003.WebPart.Fixers {
     using System.Collections.Generic;
     using Talnelio.Common.SPS2003Handler;
+    using Talnelio.Common.SPS2007Handler;
     using Talnelio.DE2.BusinessLogic;
 
     /// <summary>

@@ -1,4 +1,5 @@
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2007Handler;
 using System.Collections.Generic;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common;
