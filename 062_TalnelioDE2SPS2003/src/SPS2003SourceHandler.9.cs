@@ -17,7 +17,6 @@ using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.DE2.XmlStore;
 using Talnelio.SPOMigrationPackage;
 using System.Xml.Linq;
-using static Talnelio.Common.Constants;
 using Group = Microsoft.SharePoint.Client.Group;
 
 namespace Talnelio.DE2.SPS2003
