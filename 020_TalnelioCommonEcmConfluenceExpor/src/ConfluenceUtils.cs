@@ -16,8 +16,8 @@ namespace Talnelio.Common.EcmConfluenceExporter
     /// <summary>
     /// Helpers that turn Confluence page markup (stored and rendered) into the HTML the target
     /// pages hold: tag names, links to pages, attachments and images, macro left-overs, and
-    /// SharePoint-safe names. Links to pages use the placeholders the parser resolves later
-    /// ({#SITE:URL}, {#SpaceName}).
+    /// SharePoint-safe names. Links to pages and attachments start with the server's address:
+    /// BaseUrl/SPACE/WikiPage/Title.aspx, BaseUrl/SPACE/Wiki Pages Attachments/Page/file.
     /// </summary>
     public static class ConfluenceUtils
     {
@@ -29,6 +29,12 @@ namespace Talnelio.Common.EcmConfluenceExporter
         private static readonly Dictionary<Uri, Guid> WordDocImageGuids = new Dictionary<Uri, Guid>();
 
         public static bool ExportCrossSpaceAttachments { get; set; }
+
+        /// <summary>
+        /// The server's address, that links of the exported pages start with (the import puts the
+        /// target site in its place); the parser's placeholder while no server is connected.
+        /// </summary>
+        private static string SiteUrl => Service?.BaseUrl ?? "{#SITE:URL}";
 
         public static ConfluenceService Service { get; set; }
 
@@ -85,7 +91,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
         public static string ConvertTitleToWikiLink(string spaceKey, string title)
         {
-            return "{#SITE:URL}/" + spaceKey + "/WikiPage/" + HttpUtility.UrlEncode(SharepointOnlineNameValidator.GetValidTargetName(title)) + ".aspx";
+            return SiteUrl + "/" + spaceKey + "/WikiPage/" + HttpUtility.UrlEncode(SharepointOnlineNameValidator.GetValidTargetName(title)) + ".aspx";
         }
 
         /// <summary>
@@ -112,7 +118,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
             if (match.Success)
             {
                 var title = HttpUtility.UrlDecode(match.Groups["title"].Value.Split('/').Last()).Replace('+', ' ');
-                return "{#SITE:URL}/" + match.Groups["space"].Value + "/" + library + "/" + HttpUtility.UrlEncode(SharepointOnlineNameValidator.GetValidTargetName(title)) + ".aspx";
+                return SiteUrl + "/" + match.Groups["space"].Value + "/" + library + "/" + HttpUtility.UrlEncode(SharepointOnlineNameValidator.GetValidTargetName(title)) + ".aspx";
             }
 
             var pageId = PageIdLink.Match(link);
@@ -121,7 +127,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 var page = Service.GetPage(long.Parse(pageId.Groups["id"].Value));
                 if (page != null)
                 {
-                    return "{#SITE:URL}/" + page.space + "/" + library + "/" + HttpUtility.UrlEncode(SharepointOnlineNameValidator.GetValidTargetName(page.title)) + ".aspx";
+                    return SiteUrl + "/" + page.space + "/" + library + "/" + HttpUtility.UrlEncode(SharepointOnlineNameValidator.GetValidTargetName(page.title)) + ".aspx";
                 }
             }
 
@@ -453,7 +459,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
         /// </summary>
         public static void ResolveImageForVersionFourOrMore(StringBuilder builder, string title, bool isWikiPage, string spaceKey, List<string> crossSpaceItems)
         {
-            ResolveAttachmentReferences(builder, "//img[@src]", "src", title, isWikiPage, crossSpaceItems);
+            ResolveAttachmentReferences(builder, "//img[@src]", "src", title, isWikiPage, spaceKey, crossSpaceItems);
         }
 
         /// <summary>
@@ -462,10 +468,10 @@ namespace Talnelio.Common.EcmConfluenceExporter
         /// </summary>
         public static void ResolveAttachmentMacros(StringBuilder builder, string title, bool isWikiPage, string spaceKey, List<string> crossSpaceItems)
         {
-            ResolveAttachmentReferences(builder, "//a[@href]", "href", title, isWikiPage, crossSpaceItems);
+            ResolveAttachmentReferences(builder, "//a[@href]", "href", title, isWikiPage, spaceKey, crossSpaceItems);
         }
 
-        private static void ResolveAttachmentReferences(StringBuilder builder, string xpath, string attribute, string title, bool isWikiPage, List<string> crossSpaceItems)
+        private static void ResolveAttachmentReferences(StringBuilder builder, string xpath, string attribute, string title, bool isWikiPage, string spaceKey, List<string> crossSpaceItems)
         {
             Rewrite(builder, doc =>
             {
@@ -491,7 +497,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     }
 
                     var library = isWikiPage ? "Wiki Pages Attachments" : "Blog Pages Attachments";
-                    node.SetAttributeValue(attribute, "{#SITE:URL}/{#SpaceName}/" + library + "/" +
+                    node.SetAttributeValue(attribute, SiteUrl + "/" + (owner?.space ?? spaceKey) + "/" + library + "/" +
                         HttpUtility.UrlPathEncode(GetValidSPSFileName(owner?.title ?? title)) + "/" + HttpUtility.UrlPathEncode(GetValidSPSFileName(name)));
                 }
             });

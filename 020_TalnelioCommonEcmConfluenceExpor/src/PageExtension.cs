@@ -36,39 +36,51 @@ namespace Talnelio.Common.EcmConfluenceExporter
         }
 
         /// <summary>
-        /// Finds or makes the folder a page keeps its attachments (or comments, or macro images)
-        /// in: the folder named folderName beside parent, or "parent Attachments" when no name is
-        /// given, and in it one folder per page when pageName is given. An already known folder
-        /// is kept.
+        /// Finds or makes the container folder beside parent that pages keep their attachments
+        /// (or comments, or macro images) in: folderName, or "parent Attachments" when no name is
+        /// given, of the given type; folder holds it afterwards. With a page name, the page gets
+        /// its own attachment folder in the container (as EcmConfluenceExporter's
+        /// GetOrCreateGetAttachmentFolder: Home Attachments/Specs), which carries the page id.
         /// </summary>
         public static void GetOrCreateAttachmentFolder(this Folder parent, string folderName, string pageName, long pageId, ItemType itemType, bool isAttachment, ref Folder folder)
         {
-            if (folder != null)
+            if (folder == null)
             {
-                return;
-            }
+                var containerName = folderName ?? parent.Name + " Attachments";
+                if (parent.Parent != null)
+                {
+                    folder = parent.Parent.GetSubfolderByName(containerName);
+                }
 
-            var siblingParent = parent.Parent;
-            var containerName = folderName ?? parent.Name + " Attachments";
-            var container = (siblingParent != null ? siblingParent.GetSubfolderByName(containerName) : parent.GetSubfolderByName(containerName))
-                            ?? CreateFolder(siblingParent ?? parent, containerName, pageName == null ? itemType : ItemType.AttachmentFolder);
-            if (siblingParent == null && container.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty) == null)
-            {
-                container.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty));
+                if (folder == null)
+                {
+                    folder = CreateFolder(parent.Parent, containerName, itemType);
+                    if (isAttachment)
+                    {
+                        // The container folder is not exported as an item itself.
+                        folder.ExportItems = false;
+                    }
+
+                    if (parent.Parent == null)
+                    {
+                        folder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty));
+                    }
+                }
             }
 
             if (pageName == null)
             {
-                folder = container;
                 return;
             }
 
-            var name = ConfluenceUtils.GetValidSPSFileName(pageName);
-            folder = container.GetSubfolderByName(name) ?? CreateFolder(container, name, itemType);
-            if (isAttachment && pageId > 0)
+            var name = SharepointOnlineNameValidator.GetValidTargetName(pageName);
+            if (folder.GetSubfolderByName(name) != null)
             {
-                folder.AddPropertyValue(ConfluenceProperties.IdProperty, pageId);
+                return;
             }
+
+            var pageFolder = CreateFolder(folder, name, ItemType.AttachmentFolder);
+            pageFolder.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, pageId);
         }
 
         /// <summary>

@@ -379,7 +379,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
         /// </summary>
         public override string RenderContent(string spaceKey, long id, string content)
         {
-            var request = new RestRequest("rest/api/contentbody/convert/view", Method.POST);
+            var request = new RestRequest(string.Format("rest/api/contentbody/convert/view?spaceKeyContext={0}&contentIdContext={1}", Uri.EscapeDataString(spaceKey ?? string.Empty), id), Method.POST);
             request.AddParameter("application/json; charset=utf-8",
                 JsonConvert.SerializeObject(new { value = content, representation = "storage" }), ParameterType.RequestBody);
             var response = Execute(request, true);

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml;
+using ConfluenceStandIn;
+using Talnelio.Common.EcmConfluenceExporter;
+using Talnelio.Common.EcmExporter;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    // 020: the Confluence exporter, run as the export wizard runs it, against the Confluence
+    // stand-in serving a space the test writes.
+    public class ConfluenceExporterTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "confluence-" + Guid.NewGuid().ToString("N"));
+        private readonly ConfluenceServer _server;
+        private readonly string _url;
+
+        public ConfluenceExporterTests()
+        {
+            var space = Path.Combine(_root, "content", "TST");
+            Directory.CreateDirectory(Path.Combine(space, "Home.attachments"));
+            Directory.CreateDirectory(Path.Combine(space, "Home.comments"));
+            File.WriteAllText(Path.Combine(space, "_space.txt"), "Test space");
+            File.WriteAllText(Path.Combine(space, "Home.html"), "<p>Start here. See <ac:link><ri:page ri:content-title=\"Plans\" /></ac:link>.</p>");
+            File.WriteAllText(Path.Combine(space, "Plans.html"), "<p>The plans.</p>");
+            File.WriteAllText(Path.Combine(space, "Home.attachments", "report.txt"), "quarterly figures");
+            File.WriteAllText(Path.Combine(space, "Home.comments", "1.html"), "<p>Looks good.</p>");
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            _server = new ConfluenceServer(_url, Path.Combine(_root, "content"));
+            _server.Start();
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Directory.Delete(_root, true);
+        }
+
+        private static EcmConfluenceExporter NewExporter()
+        {
+            // The options as the wizard's saved export parameters give them.
+            var xml = new XmlDocument();
+            xml.LoadXml("<CustomOptions><ExportPage>true</ExportPage><ExportAttachments>true</ExportAttachments><ExportComments>true</ExportComments>" +
+                        "<ExportBlog>false</ExportBlog><ExportEmails>false</ExportEmails><ExportVersions>false</ExportVersions><ExportSecurity>false</ExportSecurity>" +
+                        "<ExportBookMarks>false</ExportBookMarks></CustomOptions>");
+            var exporter = new EcmConfluenceExporter { CustomOptions = new CustomOptionsParser().GetCustomOptions(xml.DocumentElement) };
+            exporter.Init();
+            return exporter;
+        }
+
+        private static IEnumerable<Folder> Tree(IEcmXmlStoreExporter exporter, Folder folder)
+        {
+            yield return folder;
+            foreach (var sub in exporter.GetSubFolders(folder).SelectMany(child => Tree(exporter, child)))
+            {
+                yield return sub;
+            }
+        }
+
+        [Fact]
+        public void ExportsSpaceWithTwoPagesAnAttachmentAndAComment()
+        {
+            var exporter = NewExporter();
+            Assert.True(exporter.Connect(_url, "admin", "secret", false));
+
+            // The wizard walks the folder tree, then asks each folder for its items; reading the
+            // pages makes the attachment and comment folders beside them.
+            var folders = Tree(exporter, exporter.GetRootFolders()[0]).ToList();
+            Assert.Contains(folders, f => f.Name == "Test space(TST)");
+            var wikiPages = folders.Single(f => f.Name == "Wiki Pages");
+            var items = exporter.GetFolderItems(wikiPages, new PropertyValuePair[0], false, 0).ToList();
+            foreach (var folder in wikiPages.Parent.ChildFolders.Where(f => f != wikiPages).SelectMany(f => new[] { f }.Concat(f.ChildFolders)).ToList())
+            {
+                items.AddRange(exporter.GetFolderItems(folder, new PropertyValuePair[0], false, 0));
+            }
+
+            Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, items.OfType<WikiPage>().Select(i => i.Name).OrderBy(n => n));
+            var home = (string)items.Single(i => i.Name == "Home.aspx").GetPropertyValue("wikiField");
+            Assert.Contains("Start here.", home);
+            Assert.Contains("href=\"" + _url.TrimEnd('/') + "/TST/WikiPage/Plans.aspx\"", home);
+            Assert.Contains(items, i => i.Parent.Name == "WikiPageComments" && ((string)i.GetPropertyValue("body")).Contains("Looks good."));
+
+            var attachment = items.OfType<Document>().Single(i => (string)i.GetPropertyValue("fileName") == "report.txt");
+            Assert.Equal("Home", attachment.Parent.Name);
+            var target = Path.Combine(_root, "out");
+            Directory.CreateDirectory(target);
+            Assert.True(exporter.DownloadItem(attachment.Parent, attachment, target, "report.txt", out var error), error);
+            Assert.Equal("quarterly figures", File.ReadAllText(Path.Combine(target, "report.txt")));
+            exporter.Close();
+        }
+
+        [Fact]
+        public void EmptyServerUrlGivesTheExportersMessage()
+        {
+            var exporter = NewExporter();
+            Assert.False(exporter.Connect(string.Empty, "admin", "secret", false));
+            Assert.False(exporter.TestConnection(out var message));
+            Assert.Equal("Connection url must not be empty", message);
+            Assert.Empty(_server.Requests);
+        }
+    }
+}
