@@ -65,7 +65,7 @@ namespace Talnelio.DE2
             // logged and no project is created.
             if (sourceTypes.Contains(sourceType) == false || !targetTypes.Contains(typeof(SPS2013OnlineInfoStore)))
             {
-                Log.WriteLine(Common.LogLevel.Error, this, "License not available for mentioned ecm or online target");
+                Log.WriteLine(Talnelio.Common.LogLevel.Error, this, "License not available for mentioned ecm or online target");
                 return false;
             }
             
@@ -93,7 +93,7 @@ namespace Talnelio.DE2
                 throw;
             }
             // Logged only after a successful create.
-            Utils.LogAllAssemblies();
+            Talnelio.Common.Utils.LogAllAssemblies();
             return true;
         }
     } //end class CreateAutoNewProjectCommand

@@ -460,7 +460,7 @@ namespace Talnelio.DE2
 			ReadFindSettings();
 
 			// restore location
-			Common.Options.RestoreFormLocation(this, Common.Options.OptionFindItemFormLocation);
+			Talnelio.Common.Options.RestoreFormLocation(this, Talnelio.Common.Options.OptionFindItemFormLocation);
 
 			// after all the setup is finished
 			comboBoxFindWhat.Focus();
@@ -470,43 +470,43 @@ namespace Talnelio.DE2
 		{
 			try
 			{
-				comboBoxFindWhat.Text = Common.Options.OptionFindFindWhat;
+				comboBoxFindWhat.Text = Talnelio.Common.Options.OptionFindFindWhat;
 				// IndexOf returns -1 for a saved value that is not in the list, and this leaves
 				// the combo box with no selection.
-				comboBoxLookIn.SelectedIndex = comboBoxLookIn.Items.IndexOf(Common.Options.OptionFindLookin);
-				checkBoxMatchCase.Checked = Common.Options.OptionFindoptionsMatchcase;
-				checkBoxMatchWholeWords.Checked = Common.Options.OptionFindoptionsMatchwholeword;
+				comboBoxLookIn.SelectedIndex = comboBoxLookIn.Items.IndexOf(Talnelio.Common.Options.OptionFindLookin);
+				checkBoxMatchCase.Checked = Talnelio.Common.Options.OptionFindoptionsMatchcase;
+				checkBoxMatchWholeWords.Checked = Talnelio.Common.Options.OptionFindoptionsMatchwholeword;
 				// This reads checkBoxUse before the saved value is applied. Setting Checked below
 				// raises CheckedChanged, and that handler sets the enabled state.
 				if (checkBoxUse.Checked)
 				{
 					comboBoxUse.Enabled = true;
 				}
-				checkBoxUse.Checked = Common.Options.OptionFindoptionsUse;
-				comboBoxUse.SelectedIndex = comboBoxUse.Items.IndexOf(Common.Options.OptionFindoptionsUseValue);
+				checkBoxUse.Checked = Talnelio.Common.Options.OptionFindoptionsUse;
+				comboBoxUse.SelectedIndex = comboBoxUse.Items.IndexOf(Talnelio.Common.Options.OptionFindoptionsUseValue);
 				if (checkBoxItemsTypes.Checked)
 				{
 					comboBoxItemsTypes.Enabled = true;
 				}
-				checkBoxItemsTypes.Checked = Common.Options.OptionFindfiltersItemstypes;
-				comboBoxItemsTypes.SelectedIndex = comboBoxItemsTypes.Items.IndexOf(Common.Options.OptionFindfiltersItemstypesValue);
+				checkBoxItemsTypes.Checked = Talnelio.Common.Options.OptionFindfiltersItemstypes;
+				comboBoxItemsTypes.SelectedIndex = comboBoxItemsTypes.Items.IndexOf(Talnelio.Common.Options.OptionFindfiltersItemstypesValue);
 				if (checkBoxPropertyName.Checked)
 				{
 					comboBoxPropertyName.Enabled = true;
 				}
-				checkBoxPropertyName.Checked = Common.Options.OptionFindfiltersPropertyname;
-				comboBoxPropertyName.Text = Common.Options.OptionFindfiltersPropertynameValue;
+				checkBoxPropertyName.Checked = Talnelio.Common.Options.OptionFindfiltersPropertyname;
+				comboBoxPropertyName.Text = Talnelio.Common.Options.OptionFindfiltersPropertynameValue;
 				if (checkBoxPropertyType.Checked)
 				{
 					comboBoxPropertyType.Enabled = true;
 				}
-				checkBoxPropertyType.Checked = Common.Options.OptionFindfiltersPropertytype;
+				checkBoxPropertyType.Checked = Talnelio.Common.Options.OptionFindfiltersPropertytype;
 
 				// The saved property type is matched by its display name. When no entry matches,
 				// the selection is left at -1.
 				for (int i = 0; i < comboBoxPropertyType.Items.Count; i++)
 				{
-					if ((comboBoxPropertyType.Items[i] as PropertyTypeDetails).DisplayName == Common.Options.OptionFindfiltersPropertytypeValue)
+					if ((comboBoxPropertyType.Items[i] as PropertyTypeDetails).DisplayName == Talnelio.Common.Options.OptionFindfiltersPropertytypeValue)
 					{
 						comboBoxPropertyType.SelectedIndex = i;
 						break;
@@ -516,7 +516,7 @@ namespace Talnelio.DE2
 			}
 			catch (Exception ex)
 			{
-				Common.Log.WriteLine(Common.LogLevel.Error, "Exception occurred while processing the ReadFindSettings", ex);
+				Talnelio.Common.Log.WriteLine(Talnelio.Common.LogLevel.Error, "Exception occurred while processing the ReadFindSettings", ex);
 			}
 		}
 
@@ -524,29 +524,29 @@ namespace Talnelio.DE2
 		{
 			try
 			{
-				Common.Options.OptionFindFindWhat = comboBoxFindWhat.Text;
+				Talnelio.Common.Options.OptionFindFindWhat = comboBoxFindWhat.Text;
 				// SelectedItem is null when nothing is selected, and ToString then throws. The
 				// catch only logs the error, so the settings after that point are not saved.
-				Common.Options.OptionFindLookin = comboBoxLookIn.SelectedItem.ToString();
-				Common.Options.OptionFindoptionsMatchcase = checkBoxMatchCase.Checked;
-				Common.Options.OptionFindoptionsMatchwholeword = checkBoxMatchWholeWords.Checked;
-				Common.Options.OptionFindoptionsUse = checkBoxUse.Checked;
-				Common.Options.OptionFindoptionsUseValue = comboBoxUse.SelectedItem.ToString();
-				Common.Options.OptionFindfiltersItemstypes = checkBoxItemsTypes.Checked;
-				Common.Options.OptionFindfiltersItemstypesValue = comboBoxItemsTypes.SelectedItem.ToString();
-				Common.Options.OptionFindfiltersPropertyname = checkBoxPropertyName.Checked;
-				Common.Options.OptionFindfiltersPropertynameValue = comboBoxPropertyName.Text == null
+				Talnelio.Common.Options.OptionFindLookin = comboBoxLookIn.SelectedItem.ToString();
+				Talnelio.Common.Options.OptionFindoptionsMatchcase = checkBoxMatchCase.Checked;
+				Talnelio.Common.Options.OptionFindoptionsMatchwholeword = checkBoxMatchWholeWords.Checked;
+				Talnelio.Common.Options.OptionFindoptionsUse = checkBoxUse.Checked;
+				Talnelio.Common.Options.OptionFindoptionsUseValue = comboBoxUse.SelectedItem.ToString();
+				Talnelio.Common.Options.OptionFindfiltersItemstypes = checkBoxItemsTypes.Checked;
+				Talnelio.Common.Options.OptionFindfiltersItemstypesValue = comboBoxItemsTypes.SelectedItem.ToString();
+				Talnelio.Common.Options.OptionFindfiltersPropertyname = checkBoxPropertyName.Checked;
+				Talnelio.Common.Options.OptionFindfiltersPropertynameValue = comboBoxPropertyName.Text == null
 																																				? string.Empty
 																																				: comboBoxPropertyName.Text;
-				Common.Options.OptionFindfiltersPropertytype = checkBoxPropertyType.Checked;
-				Common.Options.OptionFindfiltersPropertytypeValue = comboBoxPropertyType.Text == null
+				Talnelio.Common.Options.OptionFindfiltersPropertytype = checkBoxPropertyType.Checked;
+				Talnelio.Common.Options.OptionFindfiltersPropertytypeValue = comboBoxPropertyType.Text == null
 																																						? string.Empty
 																																						: comboBoxPropertyType.Text;
 
 			}
 			catch (Exception ex)
 			{
-				Common.Log.WriteLine(Common.LogLevel.Error, "Exception occurred while processing the SaveFindSettings", ex);
+				Talnelio.Common.Log.WriteLine(Talnelio.Common.LogLevel.Error, "Exception occurred while processing the SaveFindSettings", ex);
 			}
 
 			return true;
@@ -609,7 +609,7 @@ namespace Talnelio.DE2
 			String pattern;
 			if (findParams.Use == FindUse.Wildcards)
 			{
-				pattern = Common.Utils.ConvertWildcardStringToRegexString(findParams.FindText);
+				pattern = Talnelio.Common.Utils.ConvertWildcardStringToRegexString(findParams.FindText);
 			}
 			else if (findParams.Use == FindUse.RegularExpresions)
 			{
@@ -1086,7 +1086,7 @@ namespace Talnelio.DE2
 		/// </summary>
 		private void FindItemForm_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)
 		{
-			Common.Options.OptionFindItemFormLocation = new Common.WindowLocation(this.WindowState, this.Bounds);
+			Talnelio.Common.Options.OptionFindItemFormLocation = new Talnelio.Common.WindowLocation(this.WindowState, this.Bounds);
 
 			if (this.backgroundWorker1.IsBusy)
 			{

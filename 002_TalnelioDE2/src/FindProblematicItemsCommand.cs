@@ -3,11 +3,9 @@ using System.Collections.Generic;
 
 using Talnelio.Common.Windows;
 using Talnelio.Common.Commands;
-using Talnelio.Common.CommitReportSessions;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.MessageBoxes;
-using Talnelio.Common.AutoMigrationService;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common;
 

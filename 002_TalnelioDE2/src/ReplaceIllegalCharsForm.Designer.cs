@@ -22,8 +22,8 @@ namespace Talnelio.DE2
             this.InitializeComponent();
             
             //initialize the grid
-            var mapping = Common.Options.OptionInvalidCharsMapping;
-            foreach (var c in Common.InvalidCharsMap.InvalidChars)
+            var mapping = Talnelio.Common.Options.OptionInvalidCharsMapping;
+            foreach (var c in Talnelio.Common.InvalidCharsMap.InvalidChars)
             {
                 _illegalCarsDataGridView.Rows.Add(new object[] { c.ToString(), mapping.GetMapping(c,true) });
             }
@@ -57,7 +57,7 @@ namespace Talnelio.DE2
                     return;
                 }
 
-                if (mapTo.IndexOfAny(Common.InvalidCharsMap.InvalidChars) >= 0)
+                if (mapTo.IndexOfAny(Talnelio.Common.InvalidCharsMap.InvalidChars) >= 0)
                 {
                     MessageBoxes.MessageBoxManager.Instance.Show(this, string.Format("Mapping of '{0}' contains invalid characters.", name.Replace("&", "&&")), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     e.Cancel = true;
@@ -66,7 +66,7 @@ namespace Talnelio.DE2
             }
 
             //save
-            Common.InvalidCharsMap mapping = new Common.InvalidCharsMap();
+            Talnelio.Common.InvalidCharsMap mapping = new Talnelio.Common.InvalidCharsMap();
             foreach (DataGridViewRow row in _illegalCarsDataGridView.Rows)
             {
                 object value = row.Cells[0].Value;
@@ -87,7 +87,7 @@ namespace Talnelio.DE2
                 }
             }
 
-            Common.Options.OptionInvalidCharsMapping = mapping;
+            Talnelio.Common.Options.OptionInvalidCharsMapping = mapping;
         }
 
         private void _illegalCarsDataGridView_CellEndEdit(object sender, DataGridViewCellEventArgs e)
@@ -102,7 +102,7 @@ namespace Talnelio.DE2
                 return;
             }
 
-            if (val.IndexOfAny(Common.InvalidCharsMap.InvalidChars) >= 0)
+            if (val.IndexOfAny(Talnelio.Common.InvalidCharsMap.InvalidChars) >= 0)
             {
                 cell.ErrorText = "Mapping cannot contain invalid characters";
                 return;

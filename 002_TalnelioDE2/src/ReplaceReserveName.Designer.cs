@@ -25,8 +25,8 @@ namespace Talnelio.DE2
             this.InitializeComponent();
             
             //initialize the grid
-            var mapping = Common.Options.OptionReserveNameMapping;
-            foreach (var c in Common.InvalidCharsMap.ReserveName)
+            var mapping = Talnelio.Common.Options.OptionReserveNameMapping;
+            foreach (var c in Talnelio.Common.InvalidCharsMap.ReserveName)
             {
                 _reserveNameDataGridView.Rows.Add(new object[] { c.ToString(), mapping.GetMapping(c, true) });
             }
@@ -47,21 +47,21 @@ namespace Talnelio.DE2
 
                 if (mapTo.Length > 0 && mapTo.Trim().Length == 0)
                 {
-                    ((Common.MessageBoxes.MessageBoxManager)Talnelio.Common.EcmExporter.MessageBoxes.MessageBoxManager.Instance).Show(this, "White space characters are not allowed for replacing illegal characters.", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    ((Talnelio.Common.MessageBoxes.MessageBoxManager)Talnelio.Common.EcmExporter.MessageBoxes.MessageBoxManager.Instance).Show(this, "White space characters are not allowed for replacing illegal characters.", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     e.Cancel = true;
                     return;
                 }
                 
-                if ((Common.InvalidCharsMap.ReserveName.Contains(mapTo.ToUpper())) || (mapTo.IndexOfAny(Common.InvalidCharsMap.InvalidChars) >= 0))
+                if ((Talnelio.Common.InvalidCharsMap.ReserveName.Contains(mapTo.ToUpper())) || (mapTo.IndexOfAny(Talnelio.Common.InvalidCharsMap.InvalidChars) >= 0))
                 {
-                    ((Common.MessageBoxes.MessageBoxManager)Talnelio.Common.EcmExporter.MessageBoxes.MessageBoxManager.Instance).Show(this, string.Format("Mapping of '{0}' contains invalid character '{1}'.", name.Replace("&", "&&"), mapTo.Replace("&","&&")), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    ((Talnelio.Common.MessageBoxes.MessageBoxManager)Talnelio.Common.EcmExporter.MessageBoxes.MessageBoxManager.Instance).Show(this, string.Format("Mapping of '{0}' contains invalid character '{1}'.", name.Replace("&", "&&"), mapTo.Replace("&","&&")), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     e.Cancel = true;
                     return;
                 }
             }
 
             //save
-            Common.InvalidCharsMap mapping = new Common.InvalidCharsMap();
+            Talnelio.Common.InvalidCharsMap mapping = new Talnelio.Common.InvalidCharsMap();
             foreach (DataGridViewRow row in _reserveNameDataGridView.Rows)
             {
                 object value = row.Cells[0].Value;
@@ -75,7 +75,7 @@ namespace Talnelio.DE2
                 mapping.SetMapping(name, mapTo);
             }
 
-            Common.Options.OptionReserveNameMapping = mapping;
+            Talnelio.Common.Options.OptionReserveNameMapping = mapping;
         }
 
         private void _reserveNameDataGridView_CellEndEdit(object sender, DataGridViewCellEventArgs e)
@@ -83,7 +83,7 @@ namespace Talnelio.DE2
             DataGridViewCell cell = _reserveNameDataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
             string val = cell.Value.ToString();
 
-            if ((Common.InvalidCharsMap.ReserveName.Contains(val.ToUpper())) || (val.IndexOfAny(Common.InvalidCharsMap.InvalidChars) >= 0))
+            if ((Talnelio.Common.InvalidCharsMap.ReserveName.Contains(val.ToUpper())) || (val.IndexOfAny(Talnelio.Common.InvalidCharsMap.InvalidChars) >= 0))
             {
                 cell.ErrorText = "Mapping cannot contain invalid characters";
                 return;

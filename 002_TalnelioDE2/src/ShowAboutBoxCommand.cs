@@ -1,7 +1,5 @@
 using Talnelio.Common.Commands;
-using Talnelio.Common.Licensing;
 using System.Windows.Forms;
-using Talnelio.Common.Licensing.Enums;
 
 namespace Talnelio.DE2
 {

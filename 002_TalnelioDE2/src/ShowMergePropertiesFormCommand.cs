@@ -1,5 +1,4 @@
 using Talnelio.Common.Commands;
-using Talnelio.Common.Persistence;
 using Talnelio.Common.Windows;
 using Talnelio.DE2.BusinessLogic;
 

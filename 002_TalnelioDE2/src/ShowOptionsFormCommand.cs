@@ -1,10 +1,6 @@
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Consts;
-using Talnelio.Common.Licensing;
-using Talnelio.Common.Persistence;
-using Talnelio.Common.Persistence.XSLTDesign;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.DE2

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Converters;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.GUI;
 using Talnelio.DE2.Main;

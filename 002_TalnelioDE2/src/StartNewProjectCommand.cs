@@ -117,7 +117,7 @@ namespace Talnelio.DE2
 					throw;
 				}
 			}
-            Utils.LogAllAssemblies();
+            Talnelio.Common.Utils.LogAllAssemblies();
 			return true;
 		}
 

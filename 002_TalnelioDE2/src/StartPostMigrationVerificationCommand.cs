@@ -5,7 +5,6 @@ using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.GUI.Commands;
-using Talnelio.DE2.BusinessLogic.GUI.Controls.InformationTab;
 using Talnelio.DE2.Main;
 using Talnelio.DE2.MessageBoxes;
 using Talnelio.DE2.XmlStore.Commands;

@@ -10,7 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using Microsoft.Practices.Unity;
+using Unity.Lifetime;
 using Talnelio.Common;
 using Talnelio.Common.Branding;
 using Talnelio.Common.Contracts;
@@ -34,6 +34,7 @@ using Container = Talnelio.Common.IoC.Container;
 using Application = System.Windows.Forms.Application;
 using EntityMappings = Talnelio.Common.Security.EntityMappings;
 using GroupMappings = Talnelio.Common.Security.GroupMappings;
+using MessageBoxManager = Talnelio.DE2.MessageBoxes.MessageBoxManager;
 
 namespace Talnelio.DE2
 {

@@ -1,7 +1,8 @@
 // Stand-in for Ookii.Dialogs.WinForms' TaskDialog (not served by NuGet here). Only what the Deployer
 // calls: a window with a main instruction, content text whose <a href="..."> links raise
 // HyperlinkClicked, an optional verification check box, an icon and a row of standard buttons.
-// ShowDialog returns the button that closed the window (null when the window was closed otherwise).
+// ShowDialog returns the button that closed the window (a Cancel button when the window was closed
+// otherwise).
 using System;
 using System.Collections.ObjectModel;
 using System.Drawing;
@@ -10,15 +11,16 @@ using System.Windows.Forms;
 
 namespace Ookii.Dialogs.WinForms
 {
+    /// <summary>The standard buttons, numbered as the dialog results they stand for.</summary>
     public enum ButtonType
     {
-        Custom,
-        Ok,
-        Yes,
-        No,
-        Cancel,
-        Retry,
-        Close
+        Custom = 0,
+        Ok = 1,
+        Cancel = 2,
+        Retry = 4,
+        Yes = 6,
+        No = 7,
+        Close = 8
     }
 
     public class TaskDialogButton
@@ -130,6 +132,10 @@ namespace Ookii.Dialogs.WinForms
                 layout.Controls.Add(buttons);
 
                 form.ShowDialog(owner);
+                if (result == null)
+                {
+                    result = new TaskDialogButton(ButtonType.Cancel);
+                }
                 if (verification != null)
                 {
                     this.IsVerificationChecked = verification.Checked;

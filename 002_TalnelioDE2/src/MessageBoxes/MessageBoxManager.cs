@@ -3,7 +3,7 @@ using Talnelio.Common.MessageBoxes;
 namespace Talnelio.DE2.MessageBoxes
 {
 	/// <summary>
-	/// Application-wide singleton that keeps remembered message box answers in Common.Options,
+	/// Application-wide singleton that keeps remembered message box answers in Talnelio.Common.Options,
 	/// keyed by message.
 	/// </summary>
 	public class MessageBoxManager : Talnelio.Common.MessageBoxes.MessageBoxManager
@@ -23,12 +23,12 @@ namespace Talnelio.DE2.MessageBoxes
 		
 		public override System.Windows.Forms.DialogResult GetSavedResult(string messageKey)
 		{
-			return Common.Options.GetMessageBoxResult(messageKey);
+			return Talnelio.Common.Options.GetMessageBoxResult(messageKey);
 		}
 
 		public override void SetSavedResult(string messageKey, System.Windows.Forms.DialogResult result)
 		{
-			Common.Options.SetMessageBoxResult(messageKey, result);
+			Talnelio.Common.Options.SetMessageBoxResult(messageKey, result);
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace Talnelio.DE2.MessageBoxes
                 taskDialog.HyperlinkClicked += TaskDialog_HyperLinkClicked;
                 var result = taskDialog.ShowDialog();
 
-                return new MessageBoxResult(){DialogResult = result.ButtonType,
+                return new MessageBoxResult(){DialogResult = (DialogResult)result.ButtonType,
                     MigrateLaterChecked = taskDialog.IsVerificationChecked};
             }
         }

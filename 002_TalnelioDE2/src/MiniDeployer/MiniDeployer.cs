@@ -20,8 +20,8 @@ namespace Talnelio.DE2.MiniDeployer
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
-			Icon = Common.Branding.Branding.WindowsIcon;
-			notifyIcon1.Icon = Common.Branding.Branding.WindowsIcon;
+			Icon = Talnelio.Common.Branding.Branding.WindowsIcon;
+			notifyIcon1.Icon = Talnelio.Common.Branding.Branding.WindowsIcon;
 			// Elapsed time and the time-left estimate are both measured from construction, so the
 			// clock includes opening and loading, not only the migration.
 			_startTime = DateTime.Now;
@@ -377,7 +377,7 @@ namespace Talnelio.DE2.MiniDeployer
 			// avoids estimating from zero progress.
 			if (_progress > 0)
 			{
-				var estimatedTimeLeft = Common.Utils.EstimateTimeLeft(_startTime, _progress);
+				var estimatedTimeLeft = Talnelio.Common.Utils.EstimateTimeLeft(_startTime, _progress);
 				labelTimeLeftText.Text = $@"{estimatedTimeLeft.Hours:D2}:{estimatedTimeLeft.Minutes:D2}:{estimatedTimeLeft.Seconds:D2}";
 			}
 		}

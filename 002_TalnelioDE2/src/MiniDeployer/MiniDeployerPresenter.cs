@@ -1,9 +1,7 @@
 using System.IO;
 using System.Windows.Forms;
-using DE2.Main;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
-using Talnelio.Common.Logging;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Main;
 using Talnelio.DE2.MessageBoxes;

@@ -108,7 +108,7 @@ namespace Talnelio.DE2.OptionPanels
             string connectionString;
             try
             {
-                connectionString = Utils.GetConnectionString(textBoxAccountName.Text, tbAccountKey.Text);
+                connectionString = Talnelio.SPOMigrationPackage.Utils.GetConnectionString(textBoxAccountName.Text, tbAccountKey.Text);
             }
             catch (Exception exception)
             {
@@ -122,7 +122,7 @@ namespace Talnelio.DE2.OptionPanels
             
             try
             {
-                bool isConnectSuccess = Utils.TestAzureConnection(connectionString, out var errorMessage);
+                bool isConnectSuccess = Talnelio.SPOMigrationPackage.Utils.TestAzureConnection(connectionString, out var errorMessage);
                 if (!isConnectSuccess)
                 {
                     MessageBoxManager.Instance.Show(this, errorMessage, MessageBoxButtons.OK, MessageBoxIcon.Hand);                    

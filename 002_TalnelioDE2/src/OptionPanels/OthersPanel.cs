@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Talnelio.Common;
-using Talnelio.DE2.UserControls;
 
 namespace Talnelio.DE2.OptionPanels
 {

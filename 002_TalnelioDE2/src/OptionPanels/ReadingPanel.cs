@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using Talnelio.Common;
-using Talnelio.DE2.UserControls;
 
 namespace Talnelio.DE2.OptionPanels
 {
@@ -47,24 +46,24 @@ namespace Talnelio.DE2.OptionPanels
 
         public void ReadSettings()
         {
-            textBoxCustomXmlTemplate.Text = Common.Options.OptionCustomXmlTemplate;
-            checkBoxLoadFolderMetaData.Checked = Common.Options.OptionLoadFolderMetaData;
-            checkBoxReadHiddenList.Checked = Common.Options.OptionReadHiddenList;
+            textBoxCustomXmlTemplate.Text = Talnelio.Common.Options.OptionCustomXmlTemplate;
+            checkBoxLoadFolderMetaData.Checked = Talnelio.Common.Options.OptionLoadFolderMetaData;
+            checkBoxReadHiddenList.Checked = Talnelio.Common.Options.OptionReadHiddenList;
 
-            checkBoxOverrideReadSPSRestrictions.Checked = Common.Options.OptionOverrideReadSPSRestrictions;
-            checkBoxReadSPS2003PortalAreasAsWSS.Checked = Common.Options.OptionReadSPS2003PortalAreasAsWSS;
+            checkBoxOverrideReadSPSRestrictions.Checked = Talnelio.Common.Options.OptionOverrideReadSPSRestrictions;
+            checkBoxReadSPS2003PortalAreasAsWSS.Checked = Talnelio.Common.Options.OptionReadSPS2003PortalAreasAsWSS;
 
             // Paging values stay strings end to end; an empty box is stored as an empty string,
             // not zero.
-            txtListItemCollectionPositionNext.Text = Common.Options.OptionListItemCollectionPositionNext;
-            textBoxListItemsOrderByFieldName.Text = Common.Options.OptionListItemsOrderByFieldName;
-            txtMaxItemCountInLists.Text = Common.Options.OptionMaxItemCountInLists;
-            txtNumberOfListItemsToRead.Text = Common.Options.OptionNumberOfListItemsToRead;
+            txtListItemCollectionPositionNext.Text = Talnelio.Common.Options.OptionListItemCollectionPositionNext;
+            textBoxListItemsOrderByFieldName.Text = Talnelio.Common.Options.OptionListItemsOrderByFieldName;
+            txtMaxItemCountInLists.Text = Talnelio.Common.Options.OptionMaxItemCountInLists;
+            txtNumberOfListItemsToRead.Text = Talnelio.Common.Options.OptionNumberOfListItemsToRead;
 
             // Stored codes are 1, 3 and 5; any other value, including 5, selects Maximum.
-            if (Common.Options.OptionNetworkUsage == 1)
+            if (Talnelio.Common.Options.OptionNetworkUsage == 1)
                 radioButtonNetUsageMinimum.Checked = true;
-            else if (Common.Options.OptionNetworkUsage == 3)
+            else if (Talnelio.Common.Options.OptionNetworkUsage == 3)
                 radioButtonNetUsageMedium.Checked = true;
             else
                 radioButtonNetUsageMaximum.Checked = true;
@@ -75,21 +74,21 @@ namespace Talnelio.DE2.OptionPanels
         /// </summary>
         public bool SaveSettings()
         {
-            Common.Options.OptionCustomXmlTemplate = textBoxCustomXmlTemplate.Text;
-            Common.Options.OptionLoadFolderMetaData = checkBoxLoadFolderMetaData.Checked;
+            Talnelio.Common.Options.OptionCustomXmlTemplate = textBoxCustomXmlTemplate.Text;
+            Talnelio.Common.Options.OptionLoadFolderMetaData = checkBoxLoadFolderMetaData.Checked;
             // Hidden-list flag is saved here but ResetSettings leaves it unchanged.
-            Common.Options.OptionReadHiddenList = checkBoxReadHiddenList.Checked;
+            Talnelio.Common.Options.OptionReadHiddenList = checkBoxReadHiddenList.Checked;
 
-            Common.Options.OptionOverrideReadSPSRestrictions = checkBoxOverrideReadSPSRestrictions.Checked;
-            Common.Options.OptionReadSPS2003PortalAreasAsWSS = checkBoxReadSPS2003PortalAreasAsWSS.Checked;
+            Talnelio.Common.Options.OptionOverrideReadSPSRestrictions = checkBoxOverrideReadSPSRestrictions.Checked;
+            Talnelio.Common.Options.OptionReadSPS2003PortalAreasAsWSS = checkBoxReadSPS2003PortalAreasAsWSS.Checked;
 
-            Common.Options.OptionListItemCollectionPositionNext = txtListItemCollectionPositionNext.Text;
-            Common.Options.OptionListItemsOrderByFieldName = textBoxListItemsOrderByFieldName.Text;
-            Common.Options.OptionMaxItemCountInLists = txtMaxItemCountInLists.Text;
-            Common.Options.OptionNumberOfListItemsToRead = txtNumberOfListItemsToRead.Text;
+            Talnelio.Common.Options.OptionListItemCollectionPositionNext = txtListItemCollectionPositionNext.Text;
+            Talnelio.Common.Options.OptionListItemsOrderByFieldName = textBoxListItemsOrderByFieldName.Text;
+            Talnelio.Common.Options.OptionMaxItemCountInLists = txtMaxItemCountInLists.Text;
+            Talnelio.Common.Options.OptionNumberOfListItemsToRead = txtNumberOfListItemsToRead.Text;
 
             // Inverse of the mapping in ReadSettings: Minimum 1, Medium 3, otherwise 5.
-            Common.Options.OptionNetworkUsage = radioButtonNetUsageMinimum.Checked ? 1 : (radioButtonNetUsageMedium.Checked ? 3 : 5);
+            Talnelio.Common.Options.OptionNetworkUsage = radioButtonNetUsageMinimum.Checked ? 1 : (radioButtonNetUsageMedium.Checked ? 3 : 5);
 
             return true;
         }

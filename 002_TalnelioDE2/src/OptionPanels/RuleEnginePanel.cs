@@ -268,7 +268,7 @@ namespace Talnelio.DE2.OptionPanels
         {
             // Check what rule sets previously have changed/removed
             List<string> removedRulesSets = new List<string>();
-            foreach (var previouslySelectedRuleSets in RuleSetConverter.ConvertToInfoStoreDictionary(Common.Options.OptionSelectedRuleSets))
+            foreach (var previouslySelectedRuleSets in RuleSetConverter.ConvertToInfoStoreDictionary(Talnelio.Common.Options.OptionSelectedRuleSets))
             {
                 // The saved path is resolved against the project before comparing it with the full
                 // file paths held in item tags.
@@ -481,7 +481,7 @@ namespace Talnelio.DE2.OptionPanels
 
 			try
 			{
-				Common.Options.OptionSelectedRuleSets = RuleSetConverter.ConvertToStringDictionary(selectedStores);
+				Talnelio.Common.Options.OptionSelectedRuleSets = RuleSetConverter.ConvertToStringDictionary(selectedStores);
 			}
 			catch(UnauthorizedAccessException)
 			{
@@ -521,7 +521,7 @@ namespace Talnelio.DE2.OptionPanels
 			try
 			{
 				// save the new selected rules sets
-				Common.Options.OptionSelectedRuleSets = RuleSetConverter.ConvertToStringDictionary(selectedStores);
+				Talnelio.Common.Options.OptionSelectedRuleSets = RuleSetConverter.ConvertToStringDictionary(selectedStores);
 			}
 			catch (UnauthorizedAccessException exc)
 			{
@@ -544,7 +544,7 @@ namespace Talnelio.DE2.OptionPanels
 			// lines.
 			LoadLocations(RuleEngineOptions.RulesSetsLocations);
 
-			LoadRulesSets(Common.Options.OptionSelectedRuleSets);
+			LoadRulesSets(Talnelio.Common.Options.OptionSelectedRuleSets);
 		}
 
 		public void ResetSettings()
