@@ -16,7 +16,6 @@ using HtmlAgilityPack;
 using RestSharp;
 using Talnelio.Common.Branding;
 using Talnelio.Common.EcmExporter.Mapping;
-using static Talnelio.Common.EcmConfluenceExporter.Constants;
 
 namespace Talnelio.Common.EcmConfluenceExporter
 {

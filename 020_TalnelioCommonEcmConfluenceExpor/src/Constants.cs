@@ -1,9 +1,0 @@
-namespace Talnelio.Common.EcmConfluenceExporter
-{
-    /// <summary>
-    /// Names shared by the exporter's parts.
-    /// </summary>
-    public static class Constants
-    {
-    }
-}
