@@ -28,7 +28,16 @@ namespace Talnelio.Common.EcmExporter
         Form = 20, State, Dictionary,
         Combo = Choice, FixedList = Choice, Datalist = Choice, Lookup = Choice, ListOfItems = MultipleChoice,
         ListOfTexts = MultipleChoice, Multiple = MultipleChoice, ListOfUsers = UserMulti, Owner = User,
-        YesNo = Boolean, Int = Integer, Numeric = FloatingPoint, DoubleNumber = FloatingPoint
+        YesNo = Boolean, Int = Integer, Numeric = FloatingPoint, DoubleNumber = FloatingPoint,
+        // The HPE Content exporter's names. Its value switch tells Currency (FloatingPoint), Decimal and Double
+        // apart, so Decimal and Double are new codes (numbered past every other code).
+        Decimal = 23, Double,
+        ID = User, VariableLengthText = LongText, Restricted = Choice, ListValue = Choice, NumberBoolean = RichText,
+        // The Google exporter's names.
+        PropertyTypeString = ShortText, PropertyTypeDate = DateTime, PropertyTypeURL = HyperLink, PropertyTypeInteger = Integer,
+        PropertyTypeEnum = Choice, PropertyTypeUser = User, PropertyTypeMultilineString = LongText, PropertyTypeBool = Boolean,
+        PropertyTypeMultiValued = MultipleChoice, PropertyTypeFloat = FloatingPoint, PropertyTypeComment = RichText,
+        PropertyTypeRecurrenceData = RecurrenceData, PropertyTypeRecurrence = Recurrence, PropertyTypeLong = Size
     }
 
     /// <summary>

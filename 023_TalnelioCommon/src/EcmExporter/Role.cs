@@ -27,7 +27,7 @@ namespace Talnelio.Common.EcmExporter
         /// <param name="description">The role's description.</param>
         /// <param name="permissions">The array of <see cref="Permission"/> objects which form this <see cref="Role"/>.</param>
         /// <exception cref="ArgumentNullException"><paramref name="permissions"/> is null.</exception>
-        public Role(string id, string name, string description, Permission[] permissions)
+        public Role(string id, string name, string description, params Permission[] permissions)
             : base(id, name, description, GetMaskFromPermissions(permissions))
         {
             #region Validation
