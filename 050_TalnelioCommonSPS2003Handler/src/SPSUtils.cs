@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Text;
 using System.Xml;
+using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.Common.SPS2003Handler
 {
@@ -75,6 +78,190 @@ namespace Talnelio.Common.SPS2003Handler
                 Log.WriteLine(WebUtils.MANAGERLOG, "Did not manage to parse property type.", exc);
                 return PropertyType.Text;
             }
+        }
+
+        /// <summary>
+        /// Characters SharePoint refuses in site, list, library and area url names.
+        /// </summary>
+        private static readonly char[] UrlNameInvalidChars = { '~', '"', '#', '%', '&', '*', ':', '<', '>', '?', '/', '\\', '{', '|', '}', '\t' };
+
+        /// <summary>
+        /// Characters SharePoint refuses in group names.
+        /// </summary>
+        private static readonly char[] GroupNameInvalidChars = { '"', '/', '\\', '[', ']', ':', '|', '<', '>', '+', '=', ';', ',', '?', '*', '\'', '@' };
+
+        /// <summary>
+        /// The name without the characters SharePoint refuses in url names.
+        /// </summary>
+        public static string RemoveInvalidChar(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return name;
+            var sb = new StringBuilder(name.Length);
+            foreach (char c in name)
+            {
+                if (Array.IndexOf(UrlNameInvalidChars, c) == -1 && !char.IsControl(c))
+                    sb.Append(c);
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// A url name SharePoint accepts: refused characters removed, no run of periods, no period,
+        /// space or underscore at either end.
+        /// </summary>
+        private static string GetValidUrlName(string name)
+        {
+            string result = RemoveInvalidChar(name ?? string.Empty);
+            while (result.Contains(".."))
+                result = result.Replace("..", ".");
+            return result.Trim('.', ' ', '_');
+        }
+
+        public static string GetValidSPSSiteName(string name, int serverVersion)
+        {
+            return GetValidUrlName(name);
+        }
+
+        /// <summary>
+        /// The url name of a new site; a root site below a managed path gets the same rules.
+        /// </summary>
+        public static string GetValidSPSSiteName(string name, string includedPath, bool isRootWss, int serverVersion)
+        {
+            return GetValidUrlName(name);
+        }
+
+        public static string GetValidSPSListName(string name, int serverVersion)
+        {
+            return GetValidUrlName(name);
+        }
+
+        public static string GetValidSPSLibraryName(string name, int serverVersion)
+        {
+            return GetValidUrlName(name);
+        }
+
+        public static string GetValidSPSLibraryName(string name, ref string errorMessage, int serverVersion)
+        {
+            return GetValidName(name, ref errorMessage);
+        }
+
+        public static string GetValidSPSAreaName(string name, ref string errorMessage)
+        {
+            return GetValidName(name, ref errorMessage);
+        }
+
+        /// <summary>
+        /// Sets errorMessage when the name had to change.
+        /// </summary>
+        private static string GetValidName(string name, ref string errorMessage)
+        {
+            string result = GetValidUrlName(name);
+            if (result != name)
+                errorMessage = string.Format("The name '{0}' holds characters SharePoint does not allow; '{1}' is used.", name, result);
+            return result;
+        }
+
+        /// <summary>
+        /// A group name SharePoint accepts: refused characters removed, surrounding spaces trimmed.
+        /// </summary>
+        public static string GetValidGroupName(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return name;
+            var sb = new StringBuilder(name.Length);
+            foreach (char c in name)
+            {
+                if (Array.IndexOf(GroupNameInvalidChars, c) == -1)
+                    sb.Append(c);
+            }
+            return sb.ToString().Trim();
+        }
+
+        /// <summary>
+        /// The position of the first character of the file name that is in the refused list, or -1.
+        /// </summary>
+        public static int IndexOfIllegalCharInUrlLeafName(string name, bool isSitePage, List<char> invalidChars)
+        {
+            if (string.IsNullOrEmpty(name) || invalidChars == null) return -1;
+            for (int i = 0; i < name.Length; i++)
+            {
+                if (invalidChars.Contains(name[i]))
+                    return i;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// True when the item is, or lies in, the library of the given type named "Site Pages".
+        /// </summary>
+        public static bool IsSitePage(InfoItem item, Type libraryType)
+        {
+            for (InfoItem current = item; current != null; current = current.Parent)
+            {
+                if (current.GetType() == libraryType)
+                    return current.Name == "Site Pages";
+            }
+            return false;
+        }
+
+        public static bool IsUrlOfReportsList(string url)
+        {
+            return LastUrlSegmentIs(url, "ReportsList");
+        }
+
+        public static bool IsUrlOfReusableContent(string url)
+        {
+            return LastUrlSegmentIs(url, "ReusableContent");
+        }
+
+        public static bool IsUrlOfWorkflowTasks(string url)
+        {
+            return LastUrlSegmentIs(url, "WorkflowTasks");
+        }
+
+        private static bool LastUrlSegmentIs(string url, string name)
+        {
+            if (string.IsNullOrEmpty(url)) return false;
+            string trimmed = url.TrimEnd('/');
+            string last = trimmed.Substring(trimmed.LastIndexOf('/') + 1);
+            return string.Equals(last, name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// True when the modified date passes the incremental-deployment condition against the first
+        /// date (between: from the first to the second date, both included).
+        /// </summary>
+        public static bool FilterItemBasedOnModified(DateTime modified, DateTime[] dates, DeploymentFilter.DeploymentFilterCondition condition)
+        {
+            DateTime first = dates[0];
+            switch (condition)
+            {
+                case DeploymentFilter.DeploymentFilterCondition.GT: return modified > first;
+                case DeploymentFilter.DeploymentFilterCondition.LT: return modified < first;
+                case DeploymentFilter.DeploymentFilterCondition.EQ: return modified == first;
+                case DeploymentFilter.DeploymentFilterCondition.GE: return modified >= first;
+                case DeploymentFilter.DeploymentFilterCondition.LE: return modified <= first;
+                case DeploymentFilter.DeploymentFilterCondition.NE: return modified != first;
+                case DeploymentFilter.DeploymentFilterCondition.BT: return modified >= first && modified <= dates[1];
+                default: return true;
+            }
+        }
+
+        /// <summary>
+        /// A file whose extension the server blocks gets "_" appended to it ("run.exe" gives
+        /// "run.exe_"), so it can be uploaded; other names are returned as they are.
+        /// </summary>
+        public static string AppendAlternativeExtensionToBlockedExtension(string[] blockedExtensions, string name)
+        {
+            if (blockedExtensions == null || string.IsNullOrEmpty(name)) return name;
+            int dot = name.LastIndexOf('.');
+            if (dot < 0 || dot == name.Length - 1) return name;
+            string extension = name.Substring(dot + 1);
+            foreach (string blocked in blockedExtensions)
+            {
+                if (string.Equals(blocked.TrimStart('.'), extension, StringComparison.OrdinalIgnoreCase))
+                    return name + "_";
+            }
+            return name;
         }
     }
 }

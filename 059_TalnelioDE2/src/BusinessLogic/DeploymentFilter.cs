@@ -16,7 +16,9 @@ namespace Talnelio.DE2.BusinessLogic
             GE,
             LE,
             NE,
-            BT
+            BT,
+            // The wizard and the option panels name "between" so.
+            InBetween = BT, IsBetween = BT
         }
 
         /// <summary>
