@@ -1068,8 +1068,8 @@ namespace Talnelio.DE2
 					bool needSync = false;
 					string localUserUpdatedTime = sdata.ElementAtOrDefault(0);
 					string localGroupUpdatedTime = sdata.ElementAtOrDefault(1);
-					var serviceUserUpdatedOn = O365ADServiceClient.ReadFromService(x => x.GetLastUpdated("user_token"), true);
-					var serviceGroupUpdatedOn = O365ADServiceClient.ReadFromService(x => x.GetLastUpdated("group_token"), true);
+					var serviceUserUpdatedOn = Talnelio.Common.ServiceClientManager.O365ADServiceClient.ReadFromService(x => x.GetLastUpdated("user_token"), true);
+					var serviceGroupUpdatedOn = Talnelio.Common.ServiceClientManager.O365ADServiceClient.ReadFromService(x => x.GetLastUpdated("group_token"), true);
 					DateTime localuserUpdatedOn;
 					// If a stored time is missing or does not parse, it stays DateTime.MinValue,
 					// so any service time counts as newer and a notification is raised.

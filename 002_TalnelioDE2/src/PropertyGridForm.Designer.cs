@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Resources;
 using Talnelio.Common.Branding;
+using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.GUI;
 
 namespace Talnelio.DE2
