@@ -384,7 +384,7 @@ namespace Talnelio.DE2
 																																								{
 																																										DisplayName = "All",
 																																										Type = PropertyType.
-																																												Unknown
+																																												Undefined
 																																								},
 																																						new PropertyTypeDetails()
 																																								{
@@ -446,7 +446,7 @@ namespace Talnelio.DE2
 																																												"Note (Rich text)",
 																																										Type =
 																																												PropertyType.
-																																														RichText
+																																														Note
 																																								},
 																																						new PropertyTypeDetails()
 																																								{
@@ -812,10 +812,10 @@ namespace Talnelio.DE2
 
 				if (findParams.FilterPropertyType)
 				{
-					// The "All" entry is bound to PropertyType.Unknown. Choosing it turns the type
+					// The "All" entry is bound to PropertyType.Undefined. Choosing it turns the type
 					// filter off instead of matching nothing, because MatchPropertyType returns
 					// false for Unknown.
-					if ((PropertyType)this.comboBoxPropertyType.SelectedValue == PropertyType.Unknown)
+					if ((PropertyType)this.comboBoxPropertyType.SelectedValue == PropertyType.Undefined)
 					{
 						// set to "All"
 						findParams.FilterPropertyType = false;
@@ -890,15 +890,15 @@ namespace Talnelio.DE2
 					return (propType == PropertyType.Integer || propType == PropertyType.Decimal || propType == PropertyType.Number);
 
 				case PropertyType.Text:
-					return (propType == PropertyType.SharePointPermissionMembers || propType == PropertyType.RichText ||
+					return (propType == PropertyType.SharePointPermissionMembers || propType == PropertyType.Note ||
 									propType == PropertyType.SingleLineOfText || propType == PropertyType.Text);
 
 				case PropertyType.User:
-				case PropertyType.MultipleUsers:
-					return (propType == PropertyType.User || propType == PropertyType.MultipleUsers);
+				case PropertyType.UserMulti:
+					return (propType == PropertyType.User || propType == PropertyType.UserMulti);
 
 				case PropertyType.Lookup:
-					return (propType == PropertyType.Lookup || propType == PropertyType.MultiLookup);
+					return (propType == PropertyType.Lookup || propType == PropertyType.LookUpMulti);
 
 				default:
 					return false;

@@ -141,7 +141,7 @@ namespace Talnelio.DE2
             {
                 visualManager = _sourceVisualManager;
             }
-            else if (infoStore.Location == InfoStoreLocation.Target1)
+            else if (infoStore.Location == InfoStoreLocation.Target)
             {
                 visualManager = _targetVisualManager;
             }
@@ -472,7 +472,7 @@ namespace Talnelio.DE2
             {
                 return;
             }
-            if (e.InfoStore.Location == InfoStoreLocation.Target1)
+            if (e.InfoStore.Location == InfoStoreLocation.Target)
             {
                 // Unhook and dispose the old manager before replacing it, so the old instance
                 // stops raising selection changes into this form.

@@ -573,7 +573,7 @@ namespace Talnelio.DE2
                     return;
 
                 var infoStore =
-                    infoProject.InfoStores.FirstOrDefault(store => store.Location == InfoStoreLocation.Destination);
+                    infoProject.InfoStores.FirstOrDefault(store => store.Location == InfoStoreLocation.Target);
                 if (infoStore != null)
                 {
                     var checkPermissionCommand = new CheckPermissionCommand(infoStore);

@@ -59,11 +59,11 @@ namespace Talnelio.DE2.OptionPanels
 
         public void ReadSettings()
         {
-            if (Options.OptionAutoFixLookup == LookupToChoice.LeaveValuesAsIs)
+            if (Options.OptionAutoFixLookup == LookupToChoice.LeaveAsIs)
             {
                 this.radioButtonLeaveValuesAsIs.Checked = true;
             }
-            else if (Options.OptionAutoFixLookup == LookupToChoice.ModifyValues)
+            else if (Options.OptionAutoFixLookup == LookupToChoice.Modify)
             {
                 this.radioButtonModifyValues.Checked = true;
             }
@@ -109,7 +109,7 @@ namespace Talnelio.DE2.OptionPanels
         public bool SaveSettings()
         {
             // Any state other than "leave as is" is saved as ModifyValues.
-            Options.OptionAutoFixLookup = this.radioButtonLeaveValuesAsIs.Checked ? LookupToChoice.LeaveValuesAsIs : LookupToChoice.ModifyValues;
+            Options.OptionAutoFixLookup = this.radioButtonLeaveValuesAsIs.Checked ? LookupToChoice.LeaveAsIs : LookupToChoice.Modify;
             Options.OptionAutoFixDateTimeValues = this.checkBoxAutoFixDateTime.Checked;
             Options.OptionAutoFixIntegerValues = this.checkBoxAutoFixIntegers.Checked;
             Options.OptionAutoFixHyperLinkProtocol = this.checkBoxAutoFixHyperLinkProtocol.Checked;

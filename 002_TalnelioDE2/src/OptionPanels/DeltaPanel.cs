@@ -154,7 +154,7 @@ namespace Talnelio.DE2.OptionPanels
 
             switch (Options.OptionHandleExistingItemDelta)
             {
-                case HandleExistingItem.AddSuffix:
+                case HandleExistingItem.AddExtension:
                     this.radioButtonExistingSuffix.Checked = true;
                     // The handler is called with a null sender. That skips its cross-group
                     // unchecking and only rebuilds the enabled state and the stored
@@ -169,7 +169,7 @@ namespace Talnelio.DE2.OptionPanels
                     this.radioButtonExistingSkip.Checked = true;
                     this.radioButtonExisting_CheckedChanged(null, null);
                     break;
-                case HandleExistingItem.IncrementalOverwrite:
+                case HandleExistingItem.IncrementalMigration:
                     this.radioButtonIncrementalMigration.Enabled = true;
                     this.groupBoxIncrementalOptions.Enabled = true;
                     this.radioButtonExisting_CheckedChanged(null, null);
@@ -177,7 +177,7 @@ namespace Talnelio.DE2.OptionPanels
                     this.checkBoxSkipNewItems.Checked = Options.OptionIncrementalSkipNewItemsDelta;
                     this.checkBoxSkipSecurityforExisting.Enabled = true;
                     break;
-                case HandleExistingItem.IncrementalOverwriteAddVersion:
+                case HandleExistingItem.IncrementalMigrationAddVersion:
                     this.radioButtonIncrementalMigration.Enabled = true;
                     this.radioButtonIncrementalMigration.Checked = true;
                     this.groupBoxIncrementalOptions.Enabled = true;
@@ -189,7 +189,7 @@ namespace Talnelio.DE2.OptionPanels
                     this.checkBoxSkipSecurityforExisting.Checked =
                         Options.OptionIncrementalSkipSecurityForExistingItemsDelta;
                     break;
-                case HandleExistingItem.IncrementalUpdateProps:
+                case HandleExistingItem.IncrementalMigrationUpdateProperties:
                     this.radioButtonIncrementalMigration.Enabled = true;
                     this.radioButtonIncrementalMigration.Checked = true;
                     this.groupBoxIncrementalOptions.Enabled = true;
@@ -204,7 +204,7 @@ namespace Talnelio.DE2.OptionPanels
                 // Security-only always deploys to existing items only, so both skip boxes are
                 // locked here. The handler then re-applies the same state when the radio's
                 // CheckedChanged fires.
-                case HandleExistingItem.IncrementalUpdateSecurityOnly:
+                case HandleExistingItem.IncrementalMigrationSecurityOnly:
                     this.radioButtonIncrementalMigration.Enabled = true;
                     this.radioButtonIncrementalMigration.Checked = true;
                     this.groupBoxIncrementalOptions.Enabled = true;
@@ -343,7 +343,7 @@ namespace Talnelio.DE2.OptionPanels
             // Only one of the plain options or the incremental option can be ticked, because the
             // CheckedChanged handler unticks the others across group boxes.
             if (this.radioButtonExistingSuffix.Checked)
-                Options.OptionHandleExistingItemDelta = HandleExistingItem.AddSuffix;
+                Options.OptionHandleExistingItemDelta = HandleExistingItem.AddExtension;
             else if (this.radioButtonExistingOverwrite.Checked)
                 Options.OptionHandleExistingItemDelta = HandleExistingItem.Overwrite;
             else if (this.radioButtonExistingSkip.Checked)
@@ -351,9 +351,9 @@ namespace Talnelio.DE2.OptionPanels
             else if (this.radioButtonIncrementalMigration.Checked)
             {
                 if (this.radioButtonIncrementalMigrationAddVersion.Checked)
-                    Options.OptionHandleExistingItemDelta = HandleExistingItem.IncrementalOverwriteAddVersion;
+                    Options.OptionHandleExistingItemDelta = HandleExistingItem.IncrementalMigrationAddVersion;
                 else if (this.radioButtonIncrementalMigrationUpdateProperties.Checked)
-                    Options.OptionHandleExistingItemDelta = HandleExistingItem.IncrementalUpdateProps;
+                    Options.OptionHandleExistingItemDelta = HandleExistingItem.IncrementalMigrationUpdateProperties;
                 // The skip flags are stored only in incremental mode. The plain modes leave the
                 // previous stored values unchanged.
                 Options.OptionIncrementalSkipNewItemsDelta = this.checkBoxSkipNewItems.Checked;
@@ -420,24 +420,24 @@ namespace Talnelio.DE2.OptionPanels
             this.checkBoxSkipSecurityforExisting.Enabled = false;
             this.groupBoxSecurityOption.Enabled = false;
             Options.OptionHandleExistingItemDelta = this.radioButtonExistingSkip.Checked ? HandleExistingItem.Skip :
-                this.radioButtonExistingSuffix.Checked ? HandleExistingItem.AddSuffix :
+                this.radioButtonExistingSuffix.Checked ? HandleExistingItem.AddExtension :
                 this.radioButtonExistingOverwrite.Checked ? HandleExistingItem.Overwrite :
                 this.radioButtonIncrementalMigration.Checked && this.radioButtonIncrementalMigrationAddVersion.Checked ?
-                    HandleExistingItem.IncrementalOverwriteAddVersion :
+                    HandleExistingItem.IncrementalMigrationAddVersion :
                 this.radioButtonIncrementalMigration.Checked && this.radioButtonIncrementalMigrationUpdateProperties.Checked ?
-                    HandleExistingItem.IncrementalUpdateProps :
+                    HandleExistingItem.IncrementalMigrationUpdateProperties :
                 this.radioButtonIncrementalMigration.Checked && this.radioButtonIncrementalMigrationUpdateSecurityOnly.Checked ?
-                    HandleExistingItem.IncrementalUpdateSecurityOnly : HandleExistingItem.IncrementalOverwrite;
+                    HandleExistingItem.IncrementalMigrationSecurityOnly : HandleExistingItem.IncrementalMigration;
             // This comparison relies on the enum order: every incremental value is at or above
             // IncrementalOverwrite, and the plain values are below it.
-            if (Options.OptionHandleExistingItemDelta >= HandleExistingItem.IncrementalOverwrite)
+            if (Options.OptionHandleExistingItemDelta >= HandleExistingItem.IncrementalMigration)
             {
                 this.groupBoxIncrementalOptions.Enabled = true;
                 this.groupBoxSecurityOption.Enabled = true;
                 // Security-only updates only existing items. New items are forced to be skipped,
                 // and the ACL skip is cleared because security is the whole point of this mode. It
                 // returns early so the later branches do not re-enable those boxes.
-                if (Options.OptionHandleExistingItemDelta == HandleExistingItem.IncrementalUpdateSecurityOnly)
+                if (Options.OptionHandleExistingItemDelta == HandleExistingItem.IncrementalMigrationSecurityOnly)
                 {
                     this.checkBoxSkipNewItems.Checked = true;
                     this.checkBoxSkipNewItems.Enabled = false;

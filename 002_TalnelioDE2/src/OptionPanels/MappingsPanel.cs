@@ -41,8 +41,8 @@ namespace Talnelio.DE2.OptionPanels
       // clear the others, so if a stored value carries several of these flags, the last one set
       // wins. HideAlways beats HideIfRuleEngine, which beats ShowAlways.
       radioButtonPropertyMappingShowAlways.Checked = (propertyMappingDialogs & PropertyMappingDialogs.ShowAlways) > 0;
-      checkBoxHideForEmptyContainer.Checked = (propertyMappingDialogs & PropertyMappingDialogs.HideForEmptyContainers) > 0;
-      radioButtonPropertyMappingHideRE.Checked = (propertyMappingDialogs & PropertyMappingDialogs.HideIfRuleEngine) > 0;
+      checkBoxHideForEmptyContainer.Checked = (propertyMappingDialogs & PropertyMappingDialogs.HideForEmptyContainer) > 0;
+      radioButtonPropertyMappingHideRE.Checked = (propertyMappingDialogs & PropertyMappingDialogs.HideIfProvidedByRuleEngine) > 0;
       radioButtonPropertyMappingHideAlways.Checked = (propertyMappingDialogs & PropertyMappingDialogs.HideAlways) > 0;
       // A stored value with none of the three choice flags, such as 0, would leave no
       // property-mapping choice selected, so it falls back to Show always.
@@ -50,8 +50,8 @@ namespace Talnelio.DE2.OptionPanels
       {
         radioButtonPropertyMappingShowAlways.Checked = true;
       }
-      checkBoxPropertyMappingMissingProps.Checked = (propertyMappingDialogs & PropertyMappingDialogs.OverrideWithMissingProps) > 0;
-      checkBoxPropertyMappingUnmapped.Checked = (propertyMappingDialogs & PropertyMappingDialogs.OverrideWithUnmappedTargetProps) > 0;
+      checkBoxPropertyMappingMissingProps.Checked = (propertyMappingDialogs & PropertyMappingDialogs.ExceptionShowIfMissingProperties) > 0;
+      checkBoxPropertyMappingUnmapped.Checked = (propertyMappingDialogs & PropertyMappingDialogs.ExceptionShowIfUnmapped) > 0;
 
       cbAddMissingPropertiesInTarget.Checked = Utils.AutoAddMissingProperties;
 
@@ -71,7 +71,7 @@ namespace Talnelio.DE2.OptionPanels
       // Save Radio Button + Show common to both
       Options.OptionDeployShowMappingDialogs = radioButtonsDeployShowDialogAlways.Checked ? ShowMappingDialogs.Always :
                                                radioButtonsDeployShowDialogAnyUnmapped.Checked ? ShowMappingDialogs.AnyUnmapped :
-                                               ShowMappingDialogs.DefaultValueUnmapped;
+                                               ShowMappingDialogs.DefaultUnmapped;
 
       // Check Box Bool Show Mapping
       Options.OptionDeployShowBoolMappingDialog = checkBoxDeployShowDialogBooleanProperties.Checked;
@@ -84,7 +84,7 @@ namespace Talnelio.DE2.OptionPanels
       // Save Radio Button + Show common to both
       Options.OptionDeployShowMappingDialogs = radioButtonsDeployShowDialogAlways.Checked ? ShowMappingDialogs.Always :
                                                radioButtonsDeployShowDialogAnyUnmapped.Checked ? ShowMappingDialogs.AnyUnmapped :
-                                               ShowMappingDialogs.DefaultValueUnmapped;
+                                               ShowMappingDialogs.DefaultUnmapped;
 
       // Built as a flag set: at most one of ShowAlways, HideIfRuleEngine or HideAlways is stored.
       // HideForEmptyContainers is kept only under ShowAlways, but the two override flags are saved
@@ -95,12 +95,12 @@ namespace Talnelio.DE2.OptionPanels
         propertyMappingDialogs |= PropertyMappingDialogs.ShowAlways;
         if (checkBoxHideForEmptyContainer.Checked)
         {
-          propertyMappingDialogs |= PropertyMappingDialogs.HideForEmptyContainers;
+          propertyMappingDialogs |= PropertyMappingDialogs.HideForEmptyContainer;
         }
       }
       else if (radioButtonPropertyMappingHideRE.Checked)
       {
-        propertyMappingDialogs |= PropertyMappingDialogs.HideIfRuleEngine;
+        propertyMappingDialogs |= PropertyMappingDialogs.HideIfProvidedByRuleEngine;
       }
       else if (radioButtonPropertyMappingHideAlways.Checked)
       {
@@ -108,11 +108,11 @@ namespace Talnelio.DE2.OptionPanels
       }
       if (checkBoxPropertyMappingMissingProps.Checked)
       {
-        propertyMappingDialogs |= PropertyMappingDialogs.OverrideWithMissingProps;
+        propertyMappingDialogs |= PropertyMappingDialogs.ExceptionShowIfMissingProperties;
       }
       if (checkBoxPropertyMappingUnmapped.Checked)
       {
-        propertyMappingDialogs |= PropertyMappingDialogs.OverrideWithUnmappedTargetProps;
+        propertyMappingDialogs |= PropertyMappingDialogs.ExceptionShowIfUnmapped;
       }
       Options.OptionPropertyMappingDialogs = propertyMappingDialogs;
 

@@ -26,7 +26,7 @@ namespace Talnelio.DE2.OptionPanels
 
         public void ReadSettings()
         {
-            if (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.PrivateAzureStorage.ToString())
+            if (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.Private.ToString())
             {
                 this.radioButtonPrivateAzure.Checked = true;
                 this.textBoxAccountName.Text = Options.OptionMigrationApi_AzureAccountName;
@@ -64,7 +64,7 @@ namespace Talnelio.DE2.OptionPanels
                     Options.OptionMigrationApi_AzureAccountKey = this.tbAccountKey.Text;
                     Options.OptionMigrationApi_PackageEncryption = this.checkBox1.Checked;
 
-                    Options.OptionMigrationApi_AzureStorageType = MigrationAPIStorageType.PrivateAzureStorage.ToString(); 
+                    Options.OptionMigrationApi_AzureStorageType = MigrationAPIStorageType.Private.ToString(); 
                 }                
             }
             else
@@ -75,7 +75,7 @@ namespace Talnelio.DE2.OptionPanels
                 Options.OptionMigrationApi_AzureAccountKey = string.Empty;
                 Options.OptionMigrationApi_PackageEncryption = false;
 
-                Options.OptionMigrationApi_AzureStorageType = MigrationAPIStorageType.SPOProvidedStorage.ToString();
+                Options.OptionMigrationApi_AzureStorageType = MigrationAPIStorageType.SPOProvided.ToString();
             }
             return true;
         }

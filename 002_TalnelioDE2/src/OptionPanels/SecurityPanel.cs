@@ -47,7 +47,7 @@ namespace Talnelio.DE2.OptionPanels
 			// falls through to the default-unmapped radio.
 			if (showMappingDialogs == Talnelio.Common.ShowMappingDialogs.Always)
                 radioButtonSecurityShowDialogAlways.Checked = true;
-            else if (showMappingDialogs == Talnelio.Common.ShowMappingDialogs.ShowWhenAnyNotMapped)
+            else if (showMappingDialogs == Talnelio.Common.ShowMappingDialogs.AnyUnmapped)
                 radioButtonSecurityShowDialogAnyUnmapped.Checked = true;
             else
                 radioButtonSecurityShowDialogDefaultUnmapped.Checked = true;
@@ -78,7 +78,7 @@ namespace Talnelio.DE2.OptionPanels
 		{
 			// The three radios share groupBox1, so at most one is checked. Always wins over
 			// AnyUnmapped, and when neither is checked the result is ShowWhenDefaultNotMapped.
-			var showMappingDialogs = radioButtonSecurityShowDialogAlways.Checked ? Talnelio.Common.ShowMappingDialogs.Always : radioButtonSecurityShowDialogAnyUnmapped.Checked ? Talnelio.Common.ShowMappingDialogs.ShowWhenAnyNotMapped : Talnelio.Common.ShowMappingDialogs.ShowWhenDefaultNotMapped;
+			var showMappingDialogs = radioButtonSecurityShowDialogAlways.Checked ? Talnelio.Common.ShowMappingDialogs.Always : radioButtonSecurityShowDialogAnyUnmapped.Checked ? Talnelio.Common.ShowMappingDialogs.AnyUnmapped : Talnelio.Common.ShowMappingDialogs.DefaultUnmapped;
 			Talnelio.Common.Options.OptionSecurityShowMappingDialogs = showMappingDialogs;
 			Talnelio.Common.Options.OptionAddSiteNameToGroups = checkBoxAddSiteNameToGroups.Checked;
 			Talnelio.Common.Options.OptionAutoMapUnmappedGroups = checkBoxAutoMapUnmappedGroups.Checked;
