@@ -37,22 +37,22 @@ namespace Talnelio.DE2.FileSystem
                                                                                         true, true, false);
         public static readonly InfoItemProperty IsHiddenProperty = new InfoItemProperty("IsHidden", "IsHidden",
                                                                                         "Is the folder hidden, and thus is not included in an ordinary directory listing",
-                                                                                        PropertyType.Bool, false, false,
+                                                                                        PropertyType.Boolean, false, false,
                                                                                         false, false, null, false, true,
                                                                                         true, false);
         public static readonly InfoItemProperty IsCompressedProperty = new InfoItemProperty(
-            "IsCompressedProperty", "IsCompressedProperty", "Is the folder compressed", PropertyType.Bool, false, false,
+            "IsCompressedProperty", "IsCompressedProperty", "Is the folder compressed", PropertyType.Boolean, false, false,
             false, false, null, false, true, true, false);
         public static readonly InfoItemProperty IsArchivedProperty = new InfoItemProperty("IsArchivedProperty",
                                                                                           "IsArchivedProperty",
                                                                                           "The folder's archive status",
-                                                                                          PropertyType.Bool, false,
+                                                                                          PropertyType.Boolean, false,
                                                                                           false, false, false, null,
                                                                                           false, true, true, false);
 
         public static readonly InfoItemProperty OwnerProperty = new InfoItemProperty("Owner", "Owner",
                                                                                      "Owner of the file",
-                                                                                     PropertyType.Owner, false,
+                                                                                     PropertyType.User, false,
                                                                                      true, false, false,
                                                                                      null, false, true, true, false);
 
@@ -418,7 +418,7 @@ namespace Talnelio.DE2.FileSystem
         /// </summary>
         internal IReader CreateReader(string url, string rootName, bool analyze, DateTime modificationFilter, DateTime creationFilter, DateTime accessFilter)
         {
-            return InfoStoreType == InfoStoreType.NTFS ?
+            return InfoStoreType == InfoStoreType.FileSystem ?
                 new FileSystemReader(this, url, rootName, analyze, modificationFilter, creationFilter, accessFilter) :
                 (IReader)new HyperWaveReader(this, url, rootName, analyze, true, HmiPropertiesType.HmiProperties, modificationFilter, creationFilter, accessFilter);
         }

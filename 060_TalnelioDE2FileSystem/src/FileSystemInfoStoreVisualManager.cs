@@ -276,7 +276,7 @@ namespace Talnelio.DE2.FileSystem
 			commands.Add("separator1", null);
 			// Filtering and viewing property sets are offered only when the store's location is
 			// not SourceXml.
-			if (_infoStore.Location != InfoStoreLocation.SourceXml)
+			if (_infoStore.Location != InfoStoreLocation.Source)
 			{
 				commands.Add("&Filter",
 					new CommandInstance(typeof(StartFilterCommand)));
@@ -291,7 +291,7 @@ namespace Talnelio.DE2.FileSystem
             commands.Add("Security", new CommandInstance(typeof(StartAlwaysAvailableIfOneItemSelectedDummyCommand)));
 			// On a TargetLive store permissions can only be viewed, and no commit command is
 			// offered.
-			if (InfoStore.Location == InfoStoreLocation.TargetLive)
+			if (InfoStore.Location == InfoStoreLocation.Target)
 				commands.Add("Security\\View Permissions",
 					new CommandInstance(typeof(DE2.BusinessLogic.Security.StartManageSecurityCommand)));
 			else

@@ -60,7 +60,7 @@ namespace Talnelio.DE2.FileSystem
 
             // Only an HMI-to-file-system store gets the enumerator type set, and the cast relies
             // on that store type being a FileSystemInfoStore.
-            if (infoStore.InfoStoreType == InfoStoreType.HmiToFileSystemInfoStore)
+            if (infoStore.InfoStoreType == InfoStoreType.FileSystem)
                 ((FileSystemInfoStore)infoStore).EnumType = HmiFileHandler.GetHmiEnumeratorType();
         }
 
@@ -94,7 +94,7 @@ namespace Talnelio.DE2.FileSystem
             {
                 if (InfoStore.Roots.Count == 0)
                 {
-                    InfoStore.InfoStoreType = InfoStoreType.BadRoots;
+                    InfoStore.InfoStoreType = InfoStoreType.UnknownFileSystemType;
                 }
 
                 Talnelio.Common.Log.WriteLine(LogLevel.Warning, "TransactionsLog",
@@ -813,7 +813,7 @@ namespace Talnelio.DE2.FileSystem
 
                 // Provider dates are local time. They are converted to UTC and truncated to the
                 // second, and a value that is not a DateTime is stored as it is.
-                if (property.PropertyType == PropertyType.Date)
+                if (property.PropertyType == PropertyType.DateTime)
                 {
                     // The date we get from the providers is not UTC. We need to
                     // make it UTC for the Property value to be proper.
@@ -857,20 +857,20 @@ namespace Talnelio.DE2.FileSystem
             switch (property.Type)
             {
                 case Talnelio.Common.MetadataProvider.PropertyType.StringProperty:
-                    return PropertyType.String;
+                    return PropertyType.Text;
                 case Talnelio.Common.MetadataProvider.PropertyType.DateProperty:
-                    return PropertyType.Date;
+                    return PropertyType.DateTime;
                 case Talnelio.Common.MetadataProvider.PropertyType.NumberProperty:
                     return PropertyType.Number;
                 case Talnelio.Common.MetadataProvider.PropertyType.MoneyProperty:
-                    return PropertyType.Money;
+                    return PropertyType.Currency;
                 case Talnelio.Common.MetadataProvider.PropertyType.DoubleProperty:
-                    return PropertyType.NDoubleNumber;
+                    return PropertyType.FloatingPoint;
                 case Talnelio.Common.MetadataProvider.PropertyType.BooleanProperty:
                     return PropertyType.Boolean;
                 default:
                     if (Talnelio.Common.Utils.IsDate(value, false))
-                        return PropertyType.Date;
+                        return PropertyType.DateTime;
                     return PropertyType.Text;
             }
         }

@@ -37,7 +37,7 @@ namespace Talnelio.DE2.FileSystem
             _creationFilter = creationFilter;
             _accessFilter = accessFilter;
 
-            if(infoStore.InfoStoreType == InfoStoreType.HW)
+            if(infoStore.InfoStoreType == InfoStoreType.HyperWave)
             {
                 ((FileSystemInfoStore) infoStore).EnumType = GetHmiEnumeratorType();
             }
@@ -82,7 +82,7 @@ namespace Talnelio.DE2.FileSystem
             {
                 if(InfoStore.Roots.Count == 0)
                 {
-                    InfoStore.InfoStoreType = InfoStoreType.Undefined;
+                    InfoStore.InfoStoreType = InfoStoreType.UnknownFileSystemType;
                 }
                 Log.WriteLine(LogLevel.Info, "TransactionsLog", "FileSystem\tRead was stopped.");
                 return null;
@@ -827,7 +827,7 @@ namespace Talnelio.DE2.FileSystem
                     //Create new properties and add to the set
                     foreach(DictionaryEntry attribute in attributes)
                     {
-                        var propType = PropertyType.String;
+                        var propType = PropertyType.Text;
                         string propName;
                         string propDispName;
                         Property prop = null;
@@ -863,11 +863,11 @@ namespace Talnelio.DE2.FileSystem
                         {
                             if(isFundamentalProperty)
                             {
-                                propType = PropertyType.String;
+                                propType = PropertyType.Text;
                             }
                             else
                             {
-                                propType = attribute.Value.IsDate() ? PropertyType.DateTime : PropertyType.String;
+                                propType = attribute.Value.IsDate() ? PropertyType.DateTime : PropertyType.Text;
                             }
                         }
                         else if(attribute.Key is Property)
@@ -1024,11 +1024,11 @@ namespace Talnelio.DE2.FileSystem
                 case Talnelio.Common.MetadataProvider.PropertyType.Boolean:
                     return PropertyType.Boolean;
                 case Talnelio.Common.MetadataProvider.PropertyType.Binary:
-                    return PropertyType.BLOB;
+                    return PropertyType.File;
                 case Talnelio.Common.MetadataProvider.PropertyType.String:
-                    return PropertyType.String;
+                    return PropertyType.Text;
                 default:
-                    return value.IsDate() ? PropertyType.DateTime : PropertyType.String;
+                    return value.IsDate() ? PropertyType.DateTime : PropertyType.Text;
             }
         }
 

@@ -40,9 +40,7 @@ namespace Talnelio.DE2.BusinessLogic
 		Clipboards,
 		Transformation,
 		Synchronization,
-		Copy,
-		// The file-system store names its kinds in its own words.
-		NTFS = FileSystem, HmiToFileSystemInfoStore = FileSystem, HW = HyperWave, Undefined = UnknownFileSystemType, BadRoots = UnknownFileSystemType
+		Copy
 	}
 
 	/// <summary>
@@ -66,8 +64,7 @@ namespace Talnelio.DE2.BusinessLogic
 		Source,
 		Target,
 		Repository,
-		Unknown,
-		SourceXml = Source, TargetLive = Target
+		Unknown
 	}
 
 	/// <summary>

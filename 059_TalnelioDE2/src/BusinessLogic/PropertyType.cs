@@ -34,10 +34,7 @@ namespace Talnelio.DE2.BusinessLogic
 		ModStat,
 		OutcomeChoice,
 		PageSeparator,
-		Undefined,
-		// The store parts name some of these types in their own words.
-		String = Text, Date = DateTime, Bool = Boolean, Money = Currency, NDoubleNumber = FloatingPoint, Owner = User,
-		BLOB = File
+		Undefined
 	}
 
 	/// <summary>
