@@ -19,7 +19,7 @@ namespace Shell.SharePoint.SAEF
         {
             category.EventSeverity = severity;
             string text = logSiteCollection == null ? message : string.Format("[{0}] {1}", logSiteCollection, message);
-            SPDiagnosticsService.Local.WriteEvent((ushort)eventId, category, severity, text.Replace("{", "{{").Replace("}", "}}"));
+            SPDiagnosticsService.Local.WriteEvent((ushort)eventId, category, severity, text);
         }
     }
 
