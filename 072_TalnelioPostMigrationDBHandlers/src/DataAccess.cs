@@ -33,6 +33,9 @@ namespace Talnelio.PostMigration.DBHandlers
                 Directory.CreateDirectory(folder);
                 _connectionString = "Data Source=" + Path.Combine(folder, "PostMigrationVerification.db3") + ";Version=3";
             }
+            // Each call commits on its own: a connection enlisted in an ambient transaction (one the
+            // WCF host leaves on its threads under Mono) would hold its lock until that transaction ends.
+            _connectionString = new SQLiteConnectionStringBuilder(_connectionString) { Enlist = false }.ConnectionString;
             CreateMissingTables();
         }
 

@@ -353,15 +353,14 @@ namespace Talnelio.PostMigration.ServiceImplementation
                             job.AClFailed += OnACLFailed;
                             job.MetadataFailed += OnMetadataFailed;
                             job.Succeed += OnSucceed;
-                            // The job is started before its status is set to Running; a Started
-                            // event can therefore write the total before the status row changes.
-                            job.StartVerification();
-
+                            // The job is marked Running and tracked before it starts, so its
+                            // Completed event, which can come at once, is the last word.
                             _dbAccess.UpdateJobAndVerificationStatus(project.ID, jobstatus, VerificationStatus.Running);
                             // The guard avoids a duplicate-key exception if the same ID is already
                             // tracked.
                             if (!_runningJobs.ContainsKey(project.ID))
                                 _runningJobs.Add(project.ID, job);
+                            job.StartVerification();
                         }
                     }
                 }
