@@ -18,6 +18,8 @@ else
   run "$@"
 fi
 rc=$?
+# Hosts a test started and left running would keep this run's output open.
+pkill -f "mono .*$PWD/bin/[^ ]*\.exe" 2>/dev/null
 python3 - "$results/results.xml" "$rc" <<'PY'
 import sys, xml.etree.ElementTree as ET
 try:
