@@ -16,8 +16,10 @@ using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.SP2013Online.Utils;
+using Site = Talnelio.Common.SPS2003Handler.Site;
+using ListTemplateCollection = Talnelio.Common.SPS2003Handler.ListTemplateCollection;
+using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

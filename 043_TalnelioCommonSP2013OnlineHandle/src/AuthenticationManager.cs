@@ -1,5 +1,4 @@
 using Talnelio.Common;
-using Talnelio.Common.SPWebServicesHelper.SPS2007AuthenticationWs;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

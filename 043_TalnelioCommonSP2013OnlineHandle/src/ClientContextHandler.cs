@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -13,6 +13,7 @@ using List = Microsoft.SharePoint.Client.List;
 using File = Microsoft.SharePoint.Client.File;
 using Folder = Microsoft.SharePoint.Client.Folder;
 using MSOList = Microsoft.SharePoint.Client.List;
+using ListItem = Microsoft.SharePoint.Client.ListItem;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -182,7 +183,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         public static ListItem UploadDocUsingClientContext(string sourceBinaryFilePath, ClientContext clientContext,
-            MSOList spList, UploadDocumentRequest uploadMessage, string sourceEcmType, ListItem destItem,
+            MSOList spList, UploadDocumentRequest uploadMessage, string sourceEcmType, Talnelio.Common.SPS2003Handler.ListItem destItem,
             out int docId, out long uploadedFileSize, string fileName)
         {
             try

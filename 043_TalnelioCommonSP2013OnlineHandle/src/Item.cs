@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
-    using Utils = Talnelio.Common.TalnelioCommonUtils;
 
     ///<summary>
     /// This class describes an item in the sps's content

@@ -1,6 +1,6 @@
 using System;
 using Talnelio.Common.MSOHandler;
-
+using PropertyCollection = Talnelio.Common.SPS2003Handler.PropertyCollection;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -6,7 +6,6 @@ using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
 using System.Xml;
 using Talnelio.SP2013Online.Utils;
-using Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

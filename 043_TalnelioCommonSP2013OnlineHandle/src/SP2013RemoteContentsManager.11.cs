@@ -12,15 +12,12 @@ using Talnelio.Common.MSOHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007LicenseService;
-using Talnelio.Common.SPS2007SDC.SiteData;
-using Talnelio.Common.SPS2007SPWebServiceHelper;
 using Microsoft.SharePoint.Client;
 using Talnelio.SP2013Online.Utils;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using System.Linq.Expressions;
 using Microsoft.SharePoint.Client.Publishing;
 using Microsoft.SharePoint.Client.Taxonomy;
-using Microsoft.Online.SharePoint.TenantManagement;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -14,32 +14,15 @@ using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Publishing;
 using Microsoft.SharePoint.Client.Taxonomy;
-using Pinpoint.WebParts.O365TextAnalysis.Classes;
-using ProxyMFL;
 using Talnelio.Common.Branding;
-using Talnelio.Common.Deployer;
-using Talnelio.Common.ExtractionConstants.SDC;
-using Talnelio.Common.LinkResolver.SDC;
-using Talnelio.Common.Net3.TextMiningSDC;
 using Talnelio.Common.PnPCoreHandler;
-using Talnelio.Common.RemoteUtils;
-using Talnelio.Common.RemoteUtils.RemoteServiceCall;
-using Talnelio.Common.RemoteUtils.RemoteServiceCall.DEAzureFunction;
-using Talnelio.Common.SPClientOperations;
-using Talnelio.Common.SPDeploymentConstants.SDC;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
-using Talnelio.Common.TextAnalysisConstants.Constants;
-using Talnelio.Common.TextAnalysisConstants.DataAccessLayer;
-using Talnelio.Common.TextAnalysisConstants.DataObjects;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.O365.SandboxedContracts;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Talnelio.SP2013Online.Utils;
-using PersonalSearchOptionsTypes = Talnelio.Common.ExtractionConstants.SDC.PersonalSearchOptionsTypes;
-using SPFieldTypeConstants = Talnelio.Common.SPDeploymentConstants.SDC.SPFieldTypeConstants;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

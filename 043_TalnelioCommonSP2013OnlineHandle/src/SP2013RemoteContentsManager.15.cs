@@ -13,7 +13,6 @@ using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Microsoft.SharePoint.Client.Taxonomy;
 using HtmlAgilityPack;
 
-using Talnelio.Common.SPS2007RH.SDC;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using RestSharp;

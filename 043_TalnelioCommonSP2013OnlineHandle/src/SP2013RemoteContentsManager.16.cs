@@ -8,12 +8,7 @@ using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.Utils;
-using Talnelio.Common.SPS2003Handler.Exceptions;
 using Talnelio.Common.SPS2003Handler.Properties;
-using Talnelio.Common.SPS2003Handler.Backup;
-using Talnelio.Common.SPS2003Handler.Status;
-using DranoTo;
 using System.Data;
 using HtmlAgilityPack;
 using Microsoft.Online.SharePoint.TenantAdministration;

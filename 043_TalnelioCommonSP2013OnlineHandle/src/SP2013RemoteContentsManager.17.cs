@@ -14,7 +14,6 @@ using Talnelio.Common;
 using Talnelio.Common.Contracts;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.IoC;
-using Talnelio.Common.Logging;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;

@@ -14,17 +14,12 @@ using System.Security.Cryptography;
 
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007LicenseService;
-using SearchBM = Talnelio.Common.SPS2007Handler.SearchBase.SearchBM;
-using SPUserBM = Talnelio.Common.SPS2007Handler.BaseModels.SPUserBM;
-using SPGroupBM = Talnelio.Common.SPS2007Handler.BaseModels.SPGroupBM;
 using Talnelio.Common.PnPCoreHandler;
 using Item = Talnelio.Common.SPS2003Handler.Item;
 using JetBrains.Annotations;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.XmlGenerator;
 using Site = Talnelio.Common.SPS2003Handler.Site;
-using SPFieldLookupValueBM = Talnelio.Common.SPS2007Handler.Lookup.SPFieldLookupValueBM;
 using Talnelio.SP2013Online.Utils;
 using static Talnelio.Common.ExecutionReport.ExecutionReport;
 

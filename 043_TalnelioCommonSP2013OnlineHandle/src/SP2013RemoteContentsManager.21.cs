@@ -7,11 +7,7 @@ using System.ServiceModel;
 using System.Xml;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.O365.Sc;
-using Talnelio.O365.SP.Utils;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
-using Talnelio.Common.Exceptions;
-using Talnelio.Common.RemoteUtils;
 
 namespace Talnelio.Common.SP2013OnlineHandler {
 	public partial class SP2013RemoteContentsManager : SPSContentsManager, ISPRemoteContentsManager {

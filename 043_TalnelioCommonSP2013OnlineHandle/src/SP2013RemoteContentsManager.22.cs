@@ -1,5 +1,4 @@
 using Microsoft.SharePoint.Client;
-using Microsoft.SharePoint.Client.Publishing.Internal.WebControls;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Newtonsoft.Json;
 using RestSharp;
@@ -10,36 +9,21 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Talnelio.Common;
-using Talnelio.Common.LinkResolverService.SDC;
-using Talnelio.Common.LinkResolverService.ServiceAndDataContract;
-using Talnelio.Common.LinkResolverService.ServiceClient;
-using Talnelio.Common.LinkResolverService.ServiceWrapper;
 using Talnelio.Common.OnlineCommonUtils;
-using Talnelio.Common.SP2010Handler;
-using Talnelio.Common.SP2013OnlineHandler.SP2013OnlineCsomHelper;
-using Talnelio.Common.SP2013OnlineHandler.SP2013OnlineRestHelper;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
-using Talnelio.Common.SPOMigration.ServiceClient;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
-using Talnelio.Common.SPS2007LicenseService.ServiceClient;
 using Talnelio.Common.SPS2007LinkResolverService;
-using Talnelio.Common.SPS2007Utils.MetaWeblogService;
 using Talnelio.O365.SandboxedContracts;
-using Talnelio.O365ActiveDirectory.Branding;
 using Talnelio.SP2013Online.Utils;
 
 using ADEntity = Talnelio.Common.SPS2007Handler.ADEntity;
-using FileDetails = Talnelio.Common.SPS2007SDC.FileDetails;
 using Folder = Talnelio.Common.SPS2003Handler.Folder;
 using Group = Talnelio.Common.SPS2003Handler.Security.SPGroup;
 using Item = Talnelio.Common.SPS2003Handler.Item;
 using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
-using Permission = Talnelio.Common.SPS2007Handler.Permission;
 using Site = Talnelio.Common.SPS2003Handler.Site;
-using UserProfileManagement = Talnelio.Common.SPS2007Handler.UserProfileManagement;
 
 
 

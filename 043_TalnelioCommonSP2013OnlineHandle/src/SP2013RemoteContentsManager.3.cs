@@ -3,7 +3,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
     using Talnelio.Common.SPS2003Handler;
     using Talnelio.Common.SPS2007Handler;
     using Talnelio.Common.SPS2007LicenseService;
-    using Talnelio.Common.Loader;
     using Talnelio.Common.Threading;
     using Talnelio.SP2013Online.Utils;
     using Microsoft.SharePoint.Client;

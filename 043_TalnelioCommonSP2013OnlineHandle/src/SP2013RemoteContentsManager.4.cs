@@ -19,7 +19,6 @@ using Newtonsoft.Json.Linq;
 
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPS2010Handler;
 using Talnelio.Common.SPWebServicesHelper;
 using Talnelio.SP2013Online.Utils;
 using File = System.IO.File;

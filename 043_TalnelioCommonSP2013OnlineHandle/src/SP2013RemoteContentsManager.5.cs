@@ -11,25 +11,13 @@ using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Publishing;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Microsoft.SharePoint.Client.Utilities;
-using Microsoft.SharePoint.Client.WebParts;
 using Talnelio.Common;
 using Talnelio.Common.LinkResolver;
-using Talnelio.Common.ObjectResolver;
-using Talnelio.Common.PnP;
-using Talnelio.Common.SharePoint;
-using Talnelio.Common.Sites;
-using Talnelio.Common.SPOMigration.ServicesAndData;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPS2007Shared.Branding;
-using Talnelio.Common.SPS2007Shared.HiveCommands;
-using Talnelio.Common.SPS2010Handler.Managed.SharePoint.Client;
-using Talnelio.O365.ActiveDirectory.ServicesAndData;
-using Talnelio.O365.Branding.ServicesAndData;
 using Talnelio.SP2013Online.Utils;
 using System.Configuration;
-using View = Talnelio.Common.Sites.View;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -13,12 +13,9 @@ using Talnelio.SP2013Online.Utils;
 using Logging = Talnelio.SP2013Online.Utils.Logging;
 using Talnelio.Common.SPS2003Handler;
 using SPList = Talnelio.Common.SPS2003Handler.SPList;
-using TaxonomySession = Talnelio.Common.TaxonomySession;
 using System.Web;
-using Microsoft.SharePoint.Client.Publishing.Pages;
 using File = Microsoft.SharePoint.Client.File;
 using Microsoft.SharePoint.Client.Publishing;
-using Microsoft.SharePoint.Client.Publishing.Fields;
 using Microsoft.SharePoint.Client.Publishing.Navigation;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using System.Xml.Linq;
@@ -26,11 +23,8 @@ using System.Collections;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using CalneNia;
 using HtmlAgilityPack;
-using Talnelio.Common.SPS2007LicenseService.ServiceAndDataContract;
 using Talnelio.O365.SandboxedContracts;
 using SPFieldData = Talnelio.Common.SPS2007Handler.ContentTypes.SPFieldData;
-using SPListTemplate = Talnelio.Common.SPS2003Handler.SPListTemplate;
-using webPartPageKind = Talnelio.Common.SPS2007Handler.ContentTypes.webPartPageKind;
 using ContentTypeWebReference = Talnelio.Common.SPS2007Handler.ContentTypeWebReference;
 
 

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Xml;
 using Talnelio.Common.Net3;
 using Talnelio.Common.SPS2003Handler;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.SP2013Online.Utils;
 using Microsoft.SharePoint.Client;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using System.Text.RegularExpressions;
-using Talnelio.Common.SPObjectModel.Auxiliary;
-using Talnelio.Common.SPS2007.Auxiliary;
 
 
 namespace Talnelio.Common.SP2013OnlineHandler

@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPWebServicesHelper.SPS2007SiteDataWs;
 using Talnelio.O365.SandboxedContracts;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Talnelio.SP2013Online.Utils;

@@ -9,7 +9,6 @@ using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Talnelio.Common;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
-using SPS2007RH = Talnelio.Common.SPS2007RH.SDC;
 
 #endregion
 

@@ -8,12 +8,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
     using Talnelio.Common;
     using Talnelio.Common.SPS2003Handler;
     using Talnelio.Common.SPS2007Handler;
-    using Talnelio.Common.Cache;
-    using Talnelio.Common.Log;
-    using Talnelio.Common.RemoteUtils;
     using Talnelio.Common.SPWebServicesHelper.SPS2003SitesWs;
     using Talnelio.SP2013Online.Utils;
-    using SPS2007SitesWs = Talnelio.Common.SPWebServicesHelper.SPS2007SitesWs;
 #pragma warning disable 0612
     public class SPRemoteTemplateManager : SPS2010TemplateManager
     {

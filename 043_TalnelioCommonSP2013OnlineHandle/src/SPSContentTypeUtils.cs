@@ -17,6 +17,8 @@ using System.Threading.Tasks;
 using RestSharp;
 using Task = System.Threading.Tasks.Task;
 using ListItem = Microsoft.SharePoint.Client.ListItem;
+using ContentType = Microsoft.SharePoint.Client.ContentType;
+using Field = Microsoft.SharePoint.Client.Field;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -14,24 +14,16 @@ using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Publishing;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Microsoft.Win32;
-using Talnelio.Common.SP2013Online.Utils;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPS2007RH.SDC;
-using Talnelio.Common.SPS2007RPC;
 using Talnelio.Common.SPWebServicesHelper;
-using Talnelio.Common.SPWebServicesHelper.SPS2007MeetingsUtilWs;
-using Talnelio.Common.SPWebServicesHelper.SPS2007SharePointEmailWs;
-using Talnelio.Common.SPWebServicesHelper.SPS2007SiteDataWs;
-using Talnelio.Common.WebSecurityProvider;
-using Talnelio.Common.MSOHandlersUtils;
 using Talnelio.Common.ServiceClientManager;
-using Talnelio.Common.O365CommonDC;
-using Talnelio.Common.AMLFlowObjects.UtilityObjects;
-using Talnelio.Common.SPOMigrationAMLFlow;
-using Talnelio.Common.AMLFlowDC;
+using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
+using Property = Talnelio.Common.SPS2003Handler.Property;
+using PropertyCollection = Talnelio.Common.SPS2003Handler.PropertyCollection;
+using File = System.IO.File;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -8,6 +8,8 @@ using System.Xml;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.SP2013Online.Utils;
 using Property = Talnelio.Common.SPS2003Handler.Property;
+using ListItem = Microsoft.SharePoint.Client.ListItem;
+using Field = Microsoft.SharePoint.Client.Field;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -9,6 +9,9 @@ using Microsoft.SharePoint.Client;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI;
 using System.Web;
+using ListItem = Microsoft.SharePoint.Client.ListItem;
+using Field = Microsoft.SharePoint.Client.Field;
+using ListItemCollection = Microsoft.SharePoint.Client.ListItemCollection;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

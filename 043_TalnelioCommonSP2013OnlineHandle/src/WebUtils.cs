@@ -15,12 +15,10 @@ using System.Text.RegularExpressions;
 using System.Net.NetworkInformation;
 using Talnelio.Common.SPWebServicesHelper;
 using Talnelio.Common.Sgml;
-using Talnelio.Common.SPWebServicesHelper.SPS2007SiteDataWs;
 using Microsoft.Win32;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.Practices.EnterpriseLibrary.Caching.Expirations;
 
-using SP2007RH_SDC;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -152,6 +152,9 @@ namespace Microsoft.SharePoint.Client
         public ClientRequestException(string message) : base(message) { }
     }
 
+    /// <summary>Path of a server object in a request; the stand-in builds none.</summary>
+    public class ObjectPath { }
+
     public abstract class ClientObject
     {
         public ClientRuntimeContext Context { get; internal set; }

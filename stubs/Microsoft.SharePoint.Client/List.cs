@@ -452,6 +452,8 @@ namespace Microsoft.SharePoint.Client
                     item.SetPath(newUrl + item.Dir.Substring(old.Length), item.Leaf);
         }
 
+        public void MoveToUsingPath(ResourcePath newPath) { MoveTo(newPath.DecodedUrl); }
+
         public void MoveTo(string newUrl)
         {
             if (Item == null) throw new ServerException("The folder cannot be moved.", "Microsoft.SharePoint.SPException");
@@ -606,6 +608,9 @@ namespace Microsoft.SharePoint.Client
 
         internal static File Missing(Web web, string path) { return new File(web, null, path, null) { _exists = false }; }
 
+        /// <summary>A file object not yet bound to a file on the site (replaced by Files.Add).</summary>
+        public File(ClientRuntimeContext context, ObjectPath objectPath) : this(null, null, null, null) { Context = context; _exists = false; }
+
         public string Name { get { return ServerRelativeUrl.Substring(ServerRelativeUrl.LastIndexOf('/') + 1); } }
         public string ServerRelativeUrl { get; internal set; }
         public string Title { get { return _item == null ? null : _item["Title"] as string; } }
@@ -695,6 +700,10 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject() { EnsureExists(); if (_item != null) _item.DeleteObject(); else Detach(); }
 
         public ClientResult<Guid> Recycle() { DeleteObject(); return new ClientResult<Guid>(Guid.NewGuid()); }
+
+        public void Update() { EnsureExists(); TimeLastModified = DateTime.UtcNow; }
+
+        public void MoveToUsingPath(ResourcePath newPath, MoveOperations flags) { MoveTo(newPath.DecodedUrl, flags); }
 
         public void MoveTo(string newUrl, MoveOperations flags)
         {
