@@ -1117,7 +1117,7 @@ namespace Talnelio.DE2
 			// Notifications apply only when security is read from the O365 directory. They also
 			// need a loaded target whose items exist, and an SPS2010 target is skipped unless it
 			// is treated as online.
-			if(Options.OptionReadFromAD != ReadADSecurityEnum.O365ActiveDirectory)
+			if(Options.OptionReadFromAD != ReadADSecurityEnum.Service)
 			{
 				return false;
 			}

@@ -123,7 +123,7 @@ namespace Talnelio.DE2.Models
                 if (commitItemCommand.CommandType == CommitCommandType.Commit && commitItemCommand.CommitInfoItem.DeploySource != null)
                 {
                     // Skip this functionality if the source isn't an SP2013 source.
-                    if (commitItemCommand.CommitInfoItem.DeploySource.InfoStore.InfoStoreType != InfoStoreType.SP2013)
+                    if (commitItemCommand.CommitInfoItem.DeploySource.InfoStore.InfoStoreType != InfoStoreType.SPS2013)
                         return;
 
                     if (commitItemCommand.CommitInfoItem.IsDataItem == false)

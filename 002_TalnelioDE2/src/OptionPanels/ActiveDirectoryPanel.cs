@@ -47,7 +47,7 @@ namespace Talnelio.DE2.OptionPanels
 
             // This starts from Off so that an unchecked box always saves Off, whatever was stored
             // before.
-            Talnelio.Common.Options.OptionReadFromAD = ReadADSecurityEnum.Off;
+            Talnelio.Common.Options.OptionReadFromAD = ReadADSecurityEnum.None;
             Talnelio.Common.Options.OptionReadADUsersAndGroup = cbReadSecurityFromAD.Checked;
             if (cbReadSecurityFromAD.Checked)
             {
@@ -80,7 +80,7 @@ namespace Talnelio.DE2.OptionPanels
         {
             switch (value)
             {
-                case ReadADSecurityEnum.Off:
+                case ReadADSecurityEnum.None:
                     cbReadSecurityFromAD.Checked = false;
                     break;
                 
