@@ -1,7 +1,6 @@
 using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
-using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using System.Windows.Forms;
 

@@ -17,6 +17,18 @@ namespace Talnelio.DE2.SPS2003
 	{
 		#region UpdateItem
 
+		protected override void ModifyItem( InfoItem item )
+		{
+			if( item is SPS2003Site )
+				UpdateSite( (SPS2003Site)item );
+			else if( item is SPS2003Folder )
+				UpdateFolder( (SPS2003Folder)item );
+			else if( item is SPS2003File )
+				UpdateFile( (SPS2003File)item );
+			else
+				throw new Talnelio.DE2.Common.DEUnexpectedException();
+		}
+
 		private void UpdateSite( SPS2003Site site )
 		{
 			Log.WriteLine( LogLevel.DMP, LogName, "SPS2003DbHandler\tUpdateSite\t{0}", site );

@@ -28,7 +28,6 @@ using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007LicenseService;
 using Talnelio.Common.SPS2007LinkResolverService;
-using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SP2013OnlineHandler;
 
 using Talnelio.DE2.BusinessLogic;

@@ -8,7 +8,6 @@ using System.Text;
 using Talnelio.Common;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Security;
-using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;

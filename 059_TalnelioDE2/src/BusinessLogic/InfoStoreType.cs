@@ -64,7 +64,8 @@ namespace Talnelio.DE2.BusinessLogic
 		Source,
 		Target,
 		Repository,
-		Unknown
+		Unknown,
+		Both
 	}
 
 	/// <summary>

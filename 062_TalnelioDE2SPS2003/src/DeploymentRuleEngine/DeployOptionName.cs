@@ -11,10 +11,10 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
     public enum DeployOptionName
     {
         /// <summary>
-        /// Only Invalid carries a location attribute, which marks it as usable in the common
-        /// location.
+        /// Only Invalid carries a location attribute, which marks it as usable in both
+        /// locations.
         /// </summary>
-        [UsableLocation(InfoStoreLocation = InfoStoreLocation.Common)]
+        [UsableLocation(InfoStoreLocation = InfoStoreLocation.Both)]
         [EnumDisplayNameAttribute(DisplayName = "Invalid")]
         Invalid,
 

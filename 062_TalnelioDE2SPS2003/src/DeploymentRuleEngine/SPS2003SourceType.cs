@@ -19,9 +19,9 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
         WSS,
 
         /// <summary>
-        /// Restricted by attribute to the Production info store type, as is AreaListing.
+        /// Restricted by attribute to the SPS2003 info store type, as is AreaListing.
         /// </summary>
-        [UsableLocation(InfoStoreType = InfoStoreType.Production)]
+        [UsableLocation(InfoStoreType = InfoStoreType.SPS2003)]
         [EnumDisplayNameAttribute(DisplayName = "Area")]
         Area,
 
@@ -43,7 +43,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
         [EnumDisplayNameAttribute(DisplayName = "Folder/List")]
         Folder,
 
-        [UsableLocation(InfoStoreType = InfoStoreType.Production)]
+        [UsableLocation(InfoStoreType = InfoStoreType.SPS2003)]
         [EnumDisplayNameAttribute(DisplayName = "Area Listing")]
         AreaListing
     }

@@ -23,14 +23,14 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
         [EnumDisplayNameAttribute(DisplayName = "Sub Site")]
         WSS,
 
-        [UsableLocation(InfoStoreType = InfoStoreType.Production)]
+        [UsableLocation(InfoStoreType = InfoStoreType.SPS2003)]
         [EnumDisplayNameAttribute(DisplayName = "Area")]
         Area,
 
         [EnumDisplayNameAttribute(DisplayName = "Site")]
         Site,
 
-        [UsableLocation(InfoStoreType = InfoStoreType.Production)]
+        [UsableLocation(InfoStoreType = InfoStoreType.SPS2003)]
         [EnumDisplayNameAttribute(DisplayName = "Area Listing")]
         AreaListing,
 

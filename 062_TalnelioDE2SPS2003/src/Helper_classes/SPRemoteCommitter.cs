@@ -5,7 +5,6 @@ using Talnelio.Common;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPHandlerBase;
-using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007LinkResolver;
 using Talnelio.Common.SPWebServicesHelper;

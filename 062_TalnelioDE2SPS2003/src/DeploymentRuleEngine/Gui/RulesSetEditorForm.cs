@@ -12,6 +12,7 @@ using Talnelio.Common.RuleEngine.Gui;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using Talnelio.DE2.SPS2003.Properties;
+using Talnelio.Common.Windows.WinFormDirtyTracker;
 
 namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
 {

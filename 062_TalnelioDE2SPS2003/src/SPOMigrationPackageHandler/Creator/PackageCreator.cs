@@ -25,7 +25,7 @@ using Talnelio.SPOMigrationPackage;
 using Talnelio.SPOMigrationPackage.Models;
 using Talnelio.SPOMigrationPackage.Serializer;
 using Talnelio.SPOMigrationPackage.Targets;
-using Constants = Talnelio.SPOMigrationPackage.Constants;
+using Constants = Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Constants;
 using SpoFile = Talnelio.SPOMigrationPackage.Models.SpoFile;
 using SpoGroup = Talnelio.SPOMigrationPackage.Models.SpoGroup;
 using SpoUser = Talnelio.SPOMigrationPackage.Models.SpoUser;
