@@ -51,7 +51,7 @@ namespace Talnelio.Common
             Log.WriteLine(LogLevel.Normal, "LinkResolverServiceClient:", "LinkResolverServiceClient: opening new in process channel,identity:{0}", WindowsIdentity.GetCurrent().Name);
             string configPath = WCFHelper.GetConfigurationPath();
             Binding binding = WCFHelper.GetBinding("CustomBinding_ILinkResolverService", configPath);
-            string address = WCFHelper.GetAddressConfiguration(c_configurationPath, configPath);
+            string address = WCFHelper.GetAddressConfiguration(WCFHelper.linkresolvercontractName, configPath);
             // The first factory is built from the configured custom binding and address only to
             // learn the endpoint host.
             channelFactory = new ChannelFactory<ILinkResolverService>(binding, address);
@@ -436,7 +436,7 @@ namespace Talnelio.Common
                string configurationPath;
                configurationPath = WCFHelper.GetConfigurationPath();
                Binding binding = WCFHelper.GetBinding("CustomBinding_ILinkResolverService", configurationPath);
-               string address = WCFHelper.GetAddressConfiguration(c_configurationPath, configurationPath);
+               string address = WCFHelper.GetAddressConfiguration(WCFHelper.linkresolvercontractName, configurationPath);
                channelFactory = new ChannelFactory<ILinkResolverService>(binding, address );
                if (IsLocalEndPoint(channelFactory))
                {

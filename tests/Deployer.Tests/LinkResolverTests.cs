@@ -96,7 +96,7 @@ namespace Deployer.Tests
             _service = service;
         }
 
-        private static RegisterUrlRequest Pair(string oldUrl, string newUrl) => new RegisterUrlRequest
+        internal static RegisterUrlRequest Pair(string oldUrl, string newUrl) => new RegisterUrlRequest
         {
             EcmType = "SPS2007",
             SourceItemId = oldUrl,
@@ -124,6 +124,34 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void TheDeployersClientRegistersAndResolvesThroughItsConfiguredEndpoint()
+        {
+            // The Deployer's client (039) reads the binding and address from the program's
+            // configuration; here a configuration with the Deployer's client endpoints.
+            var config = Path.Combine(Path.GetTempPath(), "lrc-" + Guid.NewGuid().ToString("N") + ".config");
+            File.WriteAllText(config, "<configuration><system.serviceModel><bindings><netTcpBinding>" +
+                "<binding name=\"CustomBinding_ILinkResolverService\"><security mode=\"None\" /></binding></netTcpBinding></bindings><client>" +
+                "<endpoint name=\"LinkResolverService\" address=\"" + _service.Address + "\" binding=\"netTcpBinding\" bindingConfiguration=\"CustomBinding_ILinkResolverService\" contract=\"Talnelio.Common.SPS2007LinkResolverService.ILinkResolverService\" />" +
+                "<endpoint name=\"LocalBinding\" address=\"" + _service.Address + "\" binding=\"netTcpBinding\" bindingConfiguration=\"CustomBinding_ILinkResolverService\" contract=\"Talnelio.Common.SPS2007LinkResolverService.ILinkResolverService\" />" +
+                "</client></system.serviceModel></configuration>");
+            var domain = AppDomain.CreateDomain("DeployerClient", null, new AppDomainSetup
+            {
+                ApplicationBase = Path.GetDirectoryName(typeof(LinkResolverTests).Assembly.Location),
+                ConfigurationFile = config
+            });
+            try
+            {
+                var probe = (LinkResolverClientProbe)domain.CreateInstanceAndUnwrap(typeof(LinkResolverClientProbe).Assembly.FullName, typeof(LinkResolverClientProbe).FullName);
+                Assert.Equal("http://new/sites/docs/Client.doc", probe.RegisterAndResolve("http://old/sites/it/Client.doc", "http://new/sites/docs/Client.doc"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(config);
+            }
+        }
+
+        [Fact]
         public void UnknownUrlGetsTheServicesNotFoundAnswer()
         {
             Assert.Empty(Resolve(_service.Client(), "http://old/sites/hr/Unknown.doc"));
@@ -148,6 +176,18 @@ namespace Deployer.Tests
 
             Assert.ThrowsAny<FaultException>(() => _service.Client().RegisterItem(new[] { bad }));
             Assert.Empty(Resolve(_service.Client(), "http://old/sites/hr/Bad.doc"));
+        }
+    }
+
+    /// <summary>
+    /// Registers and resolves a link through the Deployer's own client (039's LinkResolverServiceClient).
+    /// </summary>
+    public class LinkResolverClientProbe : MarshalByRefObject
+    {
+        public string RegisterAndResolve(string oldUrl, string newUrl)
+        {
+            Talnelio.Common.LinkResolverServiceClient.RegisterItem(new[] { LinkResolverTests.Pair(oldUrl, newUrl) }, oldUrl, false);
+            return Talnelio.Common.LinkResolverServiceClient.GetRegisteredItem(new GetUrlRequest { EcmType = "SPS2007", SourceItemId = oldUrl }, false).Single();
         }
     }
 }

@@ -164,6 +164,7 @@ namespace Talnelio.Common.MessageBoxes
             // ResourcesType's namespace, so a subclass that overrides ResourcesType reads
             // MessageBoxes.xml from its own assembly.
             using (var stream = ResourcesType.Assembly.GetManifestResourceStream(ResourcesType.Namespace + ".MessageBoxes.xml"))
+            if (stream != null)
             {
                 XPathDocument doc = new XPathDocument(stream);
                 XPathNavigator nav = doc.CreateNavigator();
@@ -212,7 +213,7 @@ namespace Talnelio.Common.MessageBoxes
         public IntPtr Handle { get; private set; }
     }
 
-    [XmlRoot("Detail")]
+    [XmlRoot("Message")]
     public struct MessageBoxDetails
     {
         [XmlAttribute("Key")]
