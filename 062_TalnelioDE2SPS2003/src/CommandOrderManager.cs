@@ -727,7 +727,7 @@ namespace Talnelio.DE2.SPS2003
                     cmd.NewFile.Properties.GetProperties())
                 {
                     bool isLookupProperty = (prop.PropertyType == PropertyType.Lookup
-                        || prop.PropertyType == PropertyType.MultiLookup) && !prop.IsInternalLookupProperty;
+                        || prop.PropertyType == PropertyType.LookUpMulti) && !prop.IsInternalLookupProperty;
                     bool isRelatedItemsProperty = prop.Name == "RelatedItems";
                     if (isLookupProperty || isRelatedItemsProperty)
                     {
@@ -752,7 +752,7 @@ namespace Talnelio.DE2.SPS2003
                             if (isLookupProperty)
                             {
                                 if (prop.PropertyType ==
-                                    PropertyType.MultiLookup)
+                                    PropertyType.LookUpMulti)
                                 {
                                     lookupIDs.AddRange((IEnumerable<string>)valueObj);
                                 }

@@ -19,6 +19,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
 using Talnelio.DE2.SPS2003.MetaData;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -3842,12 +3843,12 @@ namespace Talnelio.DE2.SPS2003
 
                 // Users and groups property Mapping 
                 else if (valueMappingPair.Key is PropertyType &&
-                         (PropertyType) valueMappingPair.Key == PropertyType.UserAndGroup)
+                         (PropertyType) valueMappingPair.Key == PropertyType.User)
                 {
                     propertyToValueMap = sourceProperty;
                     // A user-and-group entry offers the user names as candidates, minus groups
                     // that already exist on the target.
-                    tempSourceValues = targetValues[PropertyType.UserAndGroup];
+                    tempSourceValues = targetValues[PropertyType.User];
                     tempTargetValues =
                         valueMappingPair.Value.Except(holdAllSourceSiteGroups).ToList();
                 }
@@ -3895,7 +3896,7 @@ namespace Talnelio.DE2.SPS2003
                 // files. Other properties get no external mapping.
                 if (propertyPair == null)
                 {
-                    if (propertyToValueMap.PropertyType == PropertyType.UserAndGroup ||
+                    if (propertyToValueMap.PropertyType == PropertyType.User ||
                         propertyToValueMap.PropertyType == PropertyType.User)
                     {
                         foreach (
@@ -3984,7 +3985,7 @@ namespace Talnelio.DE2.SPS2003
                     if (!propertyToValueMap.CanBeModified
                         || propertyToValueMap.InfoItemPropertySet.ReadOnly
                         || propertyToValueMap.PropertyType == PropertyType.User
-                        || propertyToValueMap.PropertyType == PropertyType.UserAndGroup)
+                        || propertyToValueMap.PropertyType == PropertyType.User)
                         continue;
                 }
 

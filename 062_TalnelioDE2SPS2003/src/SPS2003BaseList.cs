@@ -9,6 +9,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.SPS2003.MetaData;
 using CalneNia;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {

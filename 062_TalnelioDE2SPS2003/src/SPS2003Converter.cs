@@ -1040,34 +1040,34 @@ namespace Talnelio.DE2.SPS2003
         {
             switch (infoItemProperty.PropertyType)
             {
-                case PropertyType.String:
+                case PropertyType.Text:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Text;
 
                 case PropertyType.DateTime:
                     return Talnelio.Common.SPS2003Handler.PropertyType.DateTime;
 
-                case PropertyType.MultiChoice:
+                case PropertyType.Choice:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Choice;
 
-                case PropertyType.MultipleChoiceCheckBox:
+                case PropertyType.MultipleChoice:
                     return Talnelio.Common.SPS2003Handler.PropertyType.MultiChoice;
 
-                case PropertyType.People:
+                case PropertyType.User:
                     return Talnelio.Common.SPS2003Handler.PropertyType.UserSingle;
 
-                case PropertyType.PeopleMultiple:
+                case PropertyType.UserMulti:
                     return Talnelio.Common.SPS2003Handler.PropertyType.UserMulti;
 
                 case PropertyType.Number:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Number;
 
-                case PropertyType.Int:
+                case PropertyType.Integer:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Integer;
 
-                case PropertyType.MultipleText:
+                case PropertyType.Note:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
-                case PropertyType.Float:
+                case PropertyType.FloatingPoint:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Float;
 
                 case PropertyType.Currency:
@@ -1076,7 +1076,7 @@ namespace Talnelio.DE2.SPS2003
                 case PropertyType.Counter:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Counter;
 
-                case PropertyType.MultipleLookup:
+                case PropertyType.LookUpMulti:
                     return Talnelio.Common.SPS2003Handler.PropertyType.LookupMulti;
 
                 case PropertyType.DocLinks:
@@ -1085,10 +1085,7 @@ namespace Talnelio.DE2.SPS2003
                 case PropertyType.Thumbnail:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Thumbnail;
 
-                case PropertyType.Long:
-                    return Talnelio.Common.SPS2003Handler.PropertyType.Integer;
-
-                case PropertyType.WebPageLink:
+                case PropertyType.HyperLink:
                     return Talnelio.Common.SPS2003Handler.PropertyType.URL;
 
                 case PropertyType.Boolean:
@@ -1101,13 +1098,13 @@ namespace Talnelio.DE2.SPS2003
                 case PropertyType.Lookup:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Lookup;
 
-                case PropertyType.DocEntryFile:
+                case PropertyType.File:
                     return Talnelio.Common.SPS2003Handler.PropertyType.File;
 
                 case PropertyType.ContentTypeComputed:
                     return Talnelio.Common.SPS2003Handler.PropertyType.ContentTypeId;
 
-                case PropertyType.Calculated:
+                case PropertyType.Computed:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
                 case PropertyType.Guid:

@@ -12,6 +12,7 @@ using Talnelio.Common.SPS2007Handler;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.BusinessLogic;
 using CalneNia;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {

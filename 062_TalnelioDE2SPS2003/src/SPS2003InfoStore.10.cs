@@ -741,7 +741,7 @@ namespace Talnelio.DE2.SPS2003
                         case PropertyType.Text:
                             avaliableAdditionalFields.Add(currentSpsProperty);
                             break;
-                        case PropertyType.ChoiceField:
+                        case PropertyType.Choice:
                             if (!currentSpsProperty.EnableLookup)
                             {
                                 continue;
@@ -749,7 +749,7 @@ namespace Talnelio.DE2.SPS2003
 
                             avaliableAdditionalFields.Add(currentSpsProperty);
                             break;
-                        case PropertyType.Calculated:
+                        case PropertyType.Computed:
                             string outputType;
                             if (currentSpsProperty.ExtraDataCloned.TryGetValue("OutputType", out outputType))
                             {
@@ -772,7 +772,7 @@ namespace Talnelio.DE2.SPS2003
         protected PropertyType GetPropertyType(InfoItemProperty prop)
         {
             PropertyType propertyType = ((SPS2003InfoItemProperty)prop).PropertyTypeFromXml;
-            if (propertyType == PropertyType.Undetermined && string.IsNullOrEmpty(prop.GetExtraData("PropertyExtraAttributesEntry")))
+            if (propertyType == PropertyType.Undefined && string.IsNullOrEmpty(prop.GetExtraData("PropertyExtraAttributesEntry")))
             {
                 propertyType = prop.PropertyType;
             }

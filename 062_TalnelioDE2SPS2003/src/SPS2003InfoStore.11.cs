@@ -12,6 +12,7 @@ using Microsoft.SharePoint.Client;
 
 using Talnelio.Common.IoC;
 using Talnelio.Common.SPS2003Handler;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -28,50 +29,50 @@ namespace Talnelio.DE2.SPS2003
         public static readonly InfoItemProperty ModifiedProperty = new InfoItemProperty("Modified", "Modified", null, PropertyType.DateTime);
 
 
-        public static readonly InfoItemProperty EnableQuickLaunchProperty = new SPS2003InfoItemProperty("Quick Launch", "Display in Quick Launch", @"Specify whether a link to this list appears in the Quick Launch.", PropertyType.YesNoChoice);
-        public static readonly InfoItemProperty SupportsVersionsProperty = new SPS2003InfoItemProperty("Support Versions", "Support Versions", null, PropertyType.YesNoChoice);
-        public static readonly SPS2003InfoItemProperty ContentApprovalProperty = new SPS2003InfoItemProperty("Content Approval", "Content Approval", @"Specify whether new items or changes to existing items should remain in a draft state until they have been approved.", PropertyType.YesNoChoice);
-        public static readonly SPS2003InfoItemProperty AllowMultiResponsesProperty = new SPS2003InfoItemProperty("Allow Multi Responses", "Allow Multi Responses", @"Specify whether users can respond to the same survey multiple times.", PropertyType.YesNoChoice);
-        public static readonly SPS2003InfoItemProperty SupportAttachmentsProperty = new SPS2003InfoItemProperty("Support Attachments", "Support Attachments", @"Specify whether users can attach files to items in this list.", PropertyType.YesNoChoice);
-        public static readonly SPS2003InfoItemProperty SupportContentTypeProperty = new SPS2003InfoItemProperty("Support Content Type", "Support Content Type", @"Specify whether to allow the management of content types on this document library. Each content type will appear on the new button and can have a unique set of columns, workflows and other behaviors.", PropertyType.YesNoChoice);
-        public static readonly SPS2003InfoItemProperty SupportFoldersProperty = new SPS2003InfoItemProperty("Support Folders", "Support Folders", @"Specify whether the ""New Folder"" command appears on the New menu. Changing this setting does not affect existing folders.", PropertyType.YesNoChoice);
-        public static readonly SPS2003InfoItemProperty EnableMinorVersionProperty = new SPS2003InfoItemProperty("Enable Minor Version", "Enable Minor Version", @"If versioning is enabled for the document library, gets or sets a Boolean value that specifies whether minor versions are enabled.", PropertyType.YesNoChoice);
+        public static readonly InfoItemProperty EnableQuickLaunchProperty = new SPS2003InfoItemProperty("Quick Launch", "Display in Quick Launch", @"Specify whether a link to this list appears in the Quick Launch.", PropertyType.Boolean);
+        public static readonly InfoItemProperty SupportsVersionsProperty = new SPS2003InfoItemProperty("Support Versions", "Support Versions", null, PropertyType.Boolean);
+        public static readonly SPS2003InfoItemProperty ContentApprovalProperty = new SPS2003InfoItemProperty("Content Approval", "Content Approval", @"Specify whether new items or changes to existing items should remain in a draft state until they have been approved.", PropertyType.Boolean);
+        public static readonly SPS2003InfoItemProperty AllowMultiResponsesProperty = new SPS2003InfoItemProperty("Allow Multi Responses", "Allow Multi Responses", @"Specify whether users can respond to the same survey multiple times.", PropertyType.Boolean);
+        public static readonly SPS2003InfoItemProperty SupportAttachmentsProperty = new SPS2003InfoItemProperty("Support Attachments", "Support Attachments", @"Specify whether users can attach files to items in this list.", PropertyType.Boolean);
+        public static readonly SPS2003InfoItemProperty SupportContentTypeProperty = new SPS2003InfoItemProperty("Support Content Type", "Support Content Type", @"Specify whether to allow the management of content types on this document library. Each content type will appear on the new button and can have a unique set of columns, workflows and other behaviors.", PropertyType.Boolean);
+        public static readonly SPS2003InfoItemProperty SupportFoldersProperty = new SPS2003InfoItemProperty("Support Folders", "Support Folders", @"Specify whether the ""New Folder"" command appears on the New menu. Changing this setting does not affect existing folders.", PropertyType.Boolean);
+        public static readonly SPS2003InfoItemProperty EnableMinorVersionProperty = new SPS2003InfoItemProperty("Enable Minor Version", "Enable Minor Version", @"If versioning is enabled for the document library, gets or sets a Boolean value that specifies whether minor versions are enabled.", PropertyType.Boolean);
 	    /// <summary>
 	    /// Description, SiteDescription and SiteChildrenDescription share the name "Description"
 	    /// and differ only in caption text and flags, so they must be told apart by instance, not
 	    /// by name.
 	    /// </summary>
 	    public static readonly SPS2003InfoItemProperty DescriptionProperty = new SPS2003InfoItemProperty("Description", "Description", @"Type descriptive text that will help site visitors use this list.",
-												  PropertyType.MultipleLinesOfText, true, true, true, false, null, false, true, false, false);
+												  PropertyType.Note, true, true, true, false, null, false, true, false, false);
 
         public static readonly SPS2003InfoItemProperty SiteDescriptionProperty = new SPS2003InfoItemProperty("Description", "Description", "Site's Description",
-                                                  PropertyType.MultipleLinesOfText, false, false, true, false, null, false, true, false, false);
+                                                  PropertyType.Note, false, false, true, false, null, false, true, false, false);
 
         public static readonly SPS2003InfoItemProperty SiteIsMeetingSiteProperty = new SPS2003InfoItemProperty("MeetingSite", "Meeting Site", "Is site a meeting site",
-                                                  PropertyType.YesNoChoice, false, false, false);
+                                                  PropertyType.Boolean, false, false, false);
 
         public static readonly SPS2003InfoItemProperty SiteIsDocumentWorkspaceSiteProperty = new SPS2003InfoItemProperty("DocumentSite", "Document Site", "Is site a document workspace site",
-                                                  PropertyType.YesNoChoice, false, false, false, false, false);
+                                                  PropertyType.Boolean, false, false, false, false, false);
 
         public static readonly SPS2003InfoItemProperty SiteTemplateNameProperty = new SPS2003InfoItemProperty("Template Name", "Template Name", "Site's Template Name",
-                                                  PropertyType.MultipleLinesOfText, false, false, false);
+                                                  PropertyType.Note, false, false, false);
 
         public static readonly SPS2003InfoItemProperty SiteTitleProperty = new SPS2003InfoItemProperty("Title", "Title", "Site's Title",
-                                                  PropertyType.MultipleLinesOfText, false, false, true);
+                                                  PropertyType.Note, false, false, true);
 
         /// <summary>
         /// ListTitleProperty and SiteTitleProperty share the name "Title", so they are told apart
         /// by instance, not by name.
         /// </summary>
-        public static readonly SPS2003InfoItemProperty ListTitleProperty = new SPS2003InfoItemProperty("Title", "Title", "List's Title", PropertyType.MultipleLinesOfText, false, false, true);
+        public static readonly SPS2003InfoItemProperty ListTitleProperty = new SPS2003InfoItemProperty("Title", "Title", "List's Title", PropertyType.Note, false, false, true);
 
-        public static readonly SPS2003InfoItemProperty ListBaseTypeProperty = new SPS2003InfoItemProperty("BaseType", "Base Type", "List's Base Type", PropertyType.MultipleLinesOfText, false, false, false);
+        public static readonly SPS2003InfoItemProperty ListBaseTypeProperty = new SPS2003InfoItemProperty("BaseType", "Base Type", "List's Base Type", PropertyType.Note, false, false, false);
 
         public static readonly SPS2003InfoItemProperty SiteChildrenDescriptionProperty = new SPS2003InfoItemProperty("Description", "Description", "Site's children Description",
-                                                  PropertyType.MultipleLinesOfText, false, false, false);
+                                                  PropertyType.Note, false, false, false);
 
         public static readonly SPS2003InfoItemProperty RequireCheckOutProperty = new SPS2003InfoItemProperty("RequireCheckOut", "Require Check Out", @"Specify whether users must check out documents before making changes in this library",
-                                                                              PropertyType.YesNoChoice, false, false, true);
+                                                                              PropertyType.Boolean, false, false, true);
 
         /// <summary>
         /// The allowed values are limited to the three given in the list.

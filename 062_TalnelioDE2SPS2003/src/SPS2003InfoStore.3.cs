@@ -7,6 +7,7 @@ using Talnelio.DE2.FileSystem;
 using Talnelio.DE2.SPS2003.MetaData;
 using SPClient = Microsoft.SharePoint.Client;
 using Talnelio.Common.SPS2003Handler;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -30,60 +31,60 @@ namespace Talnelio.DE2.SPS2003
                 // The listing title uses the document library title name for both its name and its
                 // display name, so it shares that name with the library title property.
                 AreaListingTitle = new SPS2003InfoItemProperty(DocLibTitlePropertyName, DocLibTitlePropertyName,
-                    null, PropertyType.SPFieldText);
+                    null, PropertyType.Text);
                 AreaListingUrl = new SPS2003InfoItemProperty(AreaListingUrlName, AreaListingUrlName, null,
-                    PropertyType.SPFieldText);
+                    PropertyType.Text);
 
                 // Type and Status are the only area listing properties built with the longer
                 // constructor that takes the choice list and the four flags.
-                AreaListingType = new SPS2003InfoItemProperty("Type", "Listing Type", null, PropertyType.SPFieldChoice,
+                AreaListingType = new SPS2003InfoItemProperty("Type", "Listing Type", null, PropertyType.Choice,
                     true, true, true, false, _areaListingTypeValues);
-                AreaListingStatus = new SPS2003InfoItemProperty("Status", "Listing Status", null, PropertyType.SPFieldChoice,
+                AreaListingStatus = new SPS2003InfoItemProperty("Status", "Listing Status", null, PropertyType.Choice,
                     true, true, true, false, _areaListingStatusValues);
                 AreaListingSmallIconUrl = new SPS2003InfoItemProperty("SmallIconUrl", "SmallIconUrl", null,
-                    PropertyType.SPFieldText);
+                    PropertyType.Text);
                 AreaListingDescription = new SPS2003InfoItemProperty("Description", "Description", null,
-                    PropertyType.SPFieldText);
+                    PropertyType.Text);
                 // PersonGuid is the only lookup field in the area listing set; the other person
                 // fields are plain text.
-                AreaListingPersonGuid = new SPS2003InfoItemProperty("PersonGuid", "Person Guid", null, PropertyType.SPFieldLookup);
+                AreaListingPersonGuid = new SPS2003InfoItemProperty("PersonGuid", "Person Guid", null, PropertyType.Lookup);
                 AreaListingPersonEmail = new SPS2003InfoItemProperty("PersonEmail", "Person Email", null,
-                    PropertyType.SPFieldText);
+                    PropertyType.Text);
                 AreaListingPersonSID = new SPS2003InfoItemProperty("PersonSID", "Person SID", null,
-                    PropertyType.SPFieldText);
-                AreaListingPersonPreferredName = new SPS2003InfoItemProperty("PersonPreferredName", "Person Preferred Name", null, PropertyType.SPFieldText);
+                    PropertyType.Text);
+                AreaListingPersonPreferredName = new SPS2003InfoItemProperty("PersonPreferredName", "Person Preferred Name", null, PropertyType.Text);
                 AreaListingAppearanceDate = new SPS2003InfoItemProperty("AppearanceDate", "Appearance Date", null,
-                    PropertyType.SPFieldDateTime);
+                    PropertyType.DateTime);
                 AreaListingExpirationDate = new SPS2003InfoItemProperty("ExpirationDate", "Expiration Date", null,
-                    PropertyType.SPFieldDateTime);
+                    PropertyType.DateTime);
                 AreaListingCreationDate = new SPS2003InfoItemProperty("CreationDate", "Creation Date", null,
-                    PropertyType.SPFieldDateTime);
+                    PropertyType.DateTime);
                 // The internal name is "LastModified", but the display name is taken from the
                 // document library's last modified name.
-                AreaListingLastModified = new SPS2003InfoItemProperty("LastModified", DocLibLastModifiedPropertyName, null, PropertyType.SPFieldDateTime);
+                AreaListingLastModified = new SPS2003InfoItemProperty("LastModified", DocLibLastModifiedPropertyName, null, PropertyType.DateTime);
                 AreaListingLargeIconUrl = new SPS2003InfoItemProperty("LargeIconUrl", "LargeIconUrl", null,
-                    PropertyType.SPFieldText);
-                AreaListingOrder = new SPS2003InfoItemProperty("Order", "Order", null, PropertyType.SPFieldNumber);
-                AreaListingGroupId = new SPS2003InfoItemProperty("GroupID", "GroupID", null, PropertyType.SPFieldNumber);
-                AreaListingBool1 = new SPS2003InfoItemProperty("Bool1", "Bool1", null, PropertyType.SPFieldBoolean);
-                AreaListingBool2 = new SPS2003InfoItemProperty("Bool2", "Bool2", null, PropertyType.SPFieldBoolean);
-                AreaListingBool3 = new SPS2003InfoItemProperty("Bool3", "Bool3", null, PropertyType.SPFieldBoolean);
+                    PropertyType.Text);
+                AreaListingOrder = new SPS2003InfoItemProperty("Order", "Order", null, PropertyType.Number);
+                AreaListingGroupId = new SPS2003InfoItemProperty("GroupID", "GroupID", null, PropertyType.Number);
+                AreaListingBool1 = new SPS2003InfoItemProperty("Bool1", "Bool1", null, PropertyType.Boolean);
+                AreaListingBool2 = new SPS2003InfoItemProperty("Bool2", "Bool2", null, PropertyType.Boolean);
+                AreaListingBool3 = new SPS2003InfoItemProperty("Bool3", "Bool3", null, PropertyType.Boolean);
                 AreaListingNVarChar1 = new SPS2003InfoItemProperty("NVarChar1", "NVarChar1", null,
-                    PropertyType.SPFieldNote);
+                    PropertyType.Note);
                 AreaListingNVarChar2 = new SPS2003InfoItemProperty("NVarChar2", "NVarChar2", null,
-                    PropertyType.SPFieldNote);
+                    PropertyType.Note);
                 AreaListingNVarChar3 = new SPS2003InfoItemProperty("NVarChar3", "NVarChar3", null,
-                    PropertyType.SPFieldNote);
+                    PropertyType.Note);
                 AreaListingNVarChar4 = new SPS2003InfoItemProperty("NVarChar4", "NVarChar4", null,
-                    PropertyType.SPFieldNote);
-                AreaListingInt1 = new SPS2003InfoItemProperty("Int1", "Int1", null, PropertyType.SPFieldNumber);
-                AreaListingInt2 = new SPS2003InfoItemProperty("Int2", "Int2", null, PropertyType.SPFieldNumber);
-                AreaListingInt3 = new SPS2003InfoItemProperty("Int3", "Int3", null, PropertyType.SPFieldNumber);
+                    PropertyType.Note);
+                AreaListingInt1 = new SPS2003InfoItemProperty("Int1", "Int1", null, PropertyType.Number);
+                AreaListingInt2 = new SPS2003InfoItemProperty("Int2", "Int2", null, PropertyType.Number);
+                AreaListingInt3 = new SPS2003InfoItemProperty("Int3", "Int3", null, PropertyType.Number);
                 AreaListingDatetime1 = new SPS2003InfoItemProperty("Datetime1", "Datetime1", null,
-                    PropertyType.SPFieldDateTime);
-                AreaListingNText1 = new SPS2003InfoItemProperty("NText1", "NText1", null, PropertyType.SPFieldNote);
-                AreaListingBestBet = new SPS2003InfoItemProperty("BestBet", "BestBet", null, PropertyType.SPFieldBoolean);
-                AreaListingLastModifiedBy = new SPS2003InfoItemProperty("LastModifiedBy", "LastModifiedBy", null, PropertyType.SPFieldText);
+                    PropertyType.DateTime);
+                AreaListingNText1 = new SPS2003InfoItemProperty("NText1", "NText1", null, PropertyType.Note);
+                AreaListingBestBet = new SPS2003InfoItemProperty("BestBet", "BestBet", null, PropertyType.Boolean);
+                AreaListingLastModifiedBy = new SPS2003InfoItemProperty("LastModifiedBy", "LastModifiedBy", null, PropertyType.Text);
 
                 // Unlike the other sets, this one passes false as its second flag and gives an
                 // explicit composite type, where the folder and list sets give none.

@@ -329,8 +329,8 @@ namespace Talnelio.DE2.SPS2003
 		{
 			switch (propertyType)
 			{
-				case PropertyType.UserDefined1:  return PropertyType.SinglelineText;
-				case PropertyType.UserDefined2:  return PropertyType.MultilineText;
+				case PropertyType.UserDefined1:  return PropertyType.Text;
+				case PropertyType.UserDefined2:  return PropertyType.Note;
 				default:                         return propertyType;
 			}
 		}
@@ -340,25 +340,25 @@ namespace Talnelio.DE2.SPS2003
 			// Ignore types that are supported by SPS
 			if (property.PropertyType == PropertyType.DateTime ||
 				property.PropertyType == PropertyType.Boolean ||
-				property.PropertyType == PropertyType.TrueFalse ||
+				property.PropertyType == PropertyType.Boolean ||
 				property.PropertyType == PropertyType.Options)
 			{
 				// Date, boolean, true/false and option columns all map to TrueFalse with no text
 				// length limit.
 				maxTextLength = -1;
-				return PropertyType.TrueFalse;
+				return PropertyType.Boolean;
 			}
-			else if (property.PropertyType == PropertyType.Unknown ||
-					 property.PropertyType == PropertyType.Float)
+			else if (property.PropertyType == PropertyType.Undefined ||
+					 property.PropertyType == PropertyType.FloatingPoint)
 			{
 				// Unknown and float columns are carried over as single-line text of up to 256
 				// characters.
 				maxTextLength = 256;
-				return PropertyType.SinglelineText;
+				return PropertyType.Text;
 			}
 
 			// Handle unsupported types
-			else if (!(property.PropertyType == PropertyType.SinglelineText ||
+			else if (!(property.PropertyType == PropertyType.Text ||
 				property.PropertyType == PropertyType.UserDefined1 ||
 				property.PropertyType == PropertyType.UserDefined2) || sourceItems == null)
 			{
@@ -368,17 +368,17 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			// Check if property can be mapped to a standard type and handle default value if necessary
-			if (property.PropertyType == PropertyType.SinglelineText ||
+			if (property.PropertyType == PropertyType.Text ||
 				property.PropertyType == PropertyType.UserDefined1 ||
 				property.PropertyType == PropertyType.UserDefined2 ||
-                property.PropertyType == PropertyType.MultilineText)
+                property.PropertyType == PropertyType.Note)
 			{
 				// UserDefined1 maps to single-line text and UserDefined2 to multi-line text; every
 				// other type passes through unchanged.
 				PropertyType spsType = GetValidSpsType(property.PropertyType);
 				// Single-line targets are capped at 256 characters; -1 means no length limit for
 				// multi-line text.
-				if (property.PropertyType == PropertyType.SinglelineText ||
+				if (property.PropertyType == PropertyType.Text ||
 					property.PropertyType == PropertyType.UserDefined1)
 				{
 					maxTextLength = 256;
@@ -450,10 +450,10 @@ namespace Talnelio.DE2.SPS2003
 					spsPropertyType = GetValidSpsType(property.PropertyType);
 					break;
 				case 1:
-					spsPropertyType = PropertyType.SinglelineText;
+					spsPropertyType = PropertyType.Text;
 					break;
 				case 2:
-					spsPropertyType = PropertyType.MultilineText;
+					spsPropertyType = PropertyType.Note;
 					break;
 				default:
 					throw new DEUnexpectedException("propertyType");

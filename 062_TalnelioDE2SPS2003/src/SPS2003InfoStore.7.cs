@@ -6,6 +6,7 @@ using Talnelio.Common;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Reports;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -326,11 +327,11 @@ namespace Talnelio.DE2.SPS2003
             }
             switch (property.PropertyType)
             {
-                case PropertyType.PT_USER:
+                case PropertyType.User:
                 case PropertyType.PT_USER_ID:
                     if (property.IsUsersOnlyProperty)
                     {
-                        return GetPropertyValueMapping(PropertyType.PT_USER);
+                        return GetPropertyValueMapping(PropertyType.User);
                     }
                     else
                     {

@@ -237,7 +237,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         // If the source properties include a FileSize, only that value is checked.
                         // The source's Size is used only when no FileSize property is present.
-                        if (pair.Key.PropertyType == PropertyType.FileSize)
+                        if (pair.Key.PropertyType == PropertyType.Size)
                         {
                             pulledFilesPropFileSize = true;
                             string errorMessage = CheckMaxMinFileSize((long)pair.Value, ((SPS2003VirtualServer)item.RootItem).MaxFileSize, item.NumVersions);
@@ -349,10 +349,10 @@ namespace Talnelio.DE2.SPS2003
                         if ((property.Name != InfoItemProperty.NamePropertyName) && (property.Name != InfoItemProperty.UrlPropertyName) && (property.Name != InfoItemProperty.VersionPropertyName) && (property.Name != InfoItemProperty.UrlForOpenCommandPropertyName))
                         {
                             // check if the property is a hyperlink and needs to start with a protocol
-                            if (!property.IsHidden && property.CanChangeValue && property.PropertyType == PropertyType.Hyperlink)
+                            if (!property.IsHidden && property.CanChangeValue && property.PropertyType == PropertyType.HyperLink)
                                 linkProperties.Add(property);
 
-                            if (property.PropertyType == PropertyType.Lookup || property.PropertyType == PropertyType.LookupMulti)
+                            if (property.PropertyType == PropertyType.Lookup || property.PropertyType == PropertyType.LookUpMulti)
                             {
                                 // Lookup values are checked only when not deploying.
                                 if (!IsDeploying && !property.IsHidden && property.CanChangeValue)

@@ -21,6 +21,7 @@ using Talnelio.DE2.GUI;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using Talnelio.DE2.SPS2003.MetadataEditor;
 using Talnelio.DE2.SPS2003.Security;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -756,11 +757,11 @@ namespace Talnelio.DE2.SPS2003
 
         public override EditPropertyPanel GetEditPropertyPanel(InfoStore infoStore, Talnelio.DE2.BusinessLogic.PropertyType propertyType, InfoItemProperty property, InfoItemPropertySet infoItemPropertySet)
         {
-            if (propertyType == PropertyType.DateTime || propertyType == PropertyType.Date)
+            if (propertyType == PropertyType.DateTime || propertyType == PropertyType.DateOnly)
                 return new EditPropertyPanelDateTime(infoStore, propertyType, property);
             if (propertyType == PropertyType.Currency)
                 return new EditPropertyPanelCurrency(infoStore, propertyType, property);
-            if (propertyType == PropertyType.User || propertyType == PropertyType.UsersOrGroup)
+            if (propertyType == PropertyType.User || propertyType == PropertyType.User)
                 return new EditPropertyPanelUsers(infoStore, propertyType, property);
             if (propertyType == PropertyType.Lookup || propertyType == PropertyType.MultipleChoice)
                 return new EditPropertyPanelLookUp(infoStore, propertyType, property, infoItemPropertySet);

@@ -22,6 +22,7 @@ using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.SPS2003.Helper_classes;
 using Talnelio.DE2.SPS2003.Security;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 
 namespace Talnelio.DE2.SPS2003

@@ -49,6 +49,7 @@ using InfoItem = Talnelio.DE2.BusinessLogic.InfoItem;
 using InfoStore = Talnelio.DE2.BusinessLogic.InfoStore;
 using InfoStoreType = Talnelio.DE2.BusinessLogic.InfoStoreType;
 using User = Talnelio.Common.Security.User;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -1324,7 +1325,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 foreach (InfoItemProperty property in fileVersion.PropertySet)
                 {
-                    if (property.PropertyType == PropertyType.LookupMulti)
+                    if (property.PropertyType == PropertyType.LookUpMulti)
                     {
                         object propertyValue = fileVersion.Properties[property];
                         if (propertyValue == null)
@@ -1382,7 +1383,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                     }
 
-                    if (property.PropertyType == PropertyType.MultiChoice)
+                    if (property.PropertyType == PropertyType.MultipleChoice)
                     {
                         string[] values = (string[])fileVersion.Properties[property];
 

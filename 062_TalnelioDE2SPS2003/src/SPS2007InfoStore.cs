@@ -5,6 +5,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.DE2.SPS2003.Security;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -495,7 +496,7 @@ namespace Talnelio.DE2.SPS2003
                             switch (t)
                             {
                                 case PropertyType.Lookup:
-                                case PropertyType.MultiLookup:
+                                case PropertyType.LookUpMulti:
                                     result.Add(sps2003Prop);
                                     break;
                                 // 2007-style lookups qualify only when the field has lookups
@@ -506,10 +507,10 @@ namespace Talnelio.DE2.SPS2003
                                     break;
                                 // A calculated field qualifies only if its OutputType extra data
                                 // equals the MultiLookup enum name.
-                                case PropertyType.CalculatedField:
+                                case PropertyType.Computed:
                                     string outpuType;
                                     if (sps2003Prop.ExtraDataCloned.TryGetValue("OutputType", out outpuType))
-                                        if (outpuType == PropertyType.MultiLookup.ToString())
+                                        if (outpuType == PropertyType.LookUpMulti.ToString())
                                             result.Add(sps2003Prop);
                                     break;
                             }

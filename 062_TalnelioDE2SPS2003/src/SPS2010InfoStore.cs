@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -92,7 +93,7 @@ namespace Talnelio.DE2.SPS2003
 							switch (propType)
 							{
 								case PropertyType.Text:
-								case PropertyType.MultipleLines:
+								case PropertyType.Note:
 								case PropertyType.File:
 								case PropertyType.Attachments:
 								{

@@ -2848,7 +2848,7 @@ namespace Talnelio.DE2.SPS2003
 					InfoItemProperty propInItemProperty = sps2003Folder.PropertySet[property.Name];
 					if (propInItemProperty == null) { continue; }
 					if (propInItemProperty.PropertyType == PropertyType.Choice ||
-						propInItemProperty.PropertyType == PropertyType.MultiChoice ||
+						propInItemProperty.PropertyType == PropertyType.MultipleChoice ||
 						propInItemProperty.PropertyType == PropertyType.TaxonomyField)
 					{
 						string[] values;
@@ -2984,7 +2984,7 @@ namespace Talnelio.DE2.SPS2003
 				result.AllowMultipleValues = managerProperty.AllowMultipleValues;
 			}
 
-			if (result.PropertyType == PropertyType.NoteText)
+			if (result.PropertyType == PropertyType.Note)
 			{
 				result.NoteTextType = managerProperty.NoteTextType;
 			}
@@ -3058,7 +3058,7 @@ namespace Talnelio.DE2.SPS2003
 				result.AllowMultipleValues = managerProperty.AllowMultipleValues;
 			}
 
-			if (result.PropertyType == PropertyType.NoteText)
+			if (result.PropertyType == PropertyType.Note)
 			{
 				result.NoteTextType = managerProperty.NoteTextType;
 			}
@@ -3102,22 +3102,22 @@ namespace Talnelio.DE2.SPS2003
 					return PropertyType.Choice;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.MultiChoice:
-					return PropertyType.MultiChoice;
+					return PropertyType.MultipleChoice;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Note:
-					return PropertyType.NoteText;
+					return PropertyType.Note;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.File:
-					return PropertyType.FileName;
+					return PropertyType.File;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Lookup:
 					return PropertyType.Lookup;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Calculated:
-					return PropertyType.Calculated;
+					return PropertyType.Computed;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.URLWithDescription:
-					return PropertyType.UrlWithDescription;
+					return PropertyType.HyperLink;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Integer:
 					return PropertyType.Number;
@@ -3126,7 +3126,7 @@ namespace Talnelio.DE2.SPS2003
 					return PropertyType.ThreadIndex;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.File_ComputedFileLeafRef:
-					return PropertyType.ComputedFile;
+					return PropertyType.Computed;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Number:
 					return PropertyType.Number;
@@ -3144,17 +3144,17 @@ namespace Talnelio.DE2.SPS2003
 					return PropertyType.User;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.LookupMulti:
-					return PropertyType.LookupMulti;
+					return PropertyType.LookUpMulti;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.PublishingHyperLink:
 					return PropertyType.PublishingHyperLink;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Invalid:
-					return PropertyType.NoteText;
+					return PropertyType.Note;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.FullHtml:
 				case Talnelio.Common.SPS2003Handler.PropertyType.HTML:
-					return PropertyType.NoteText;
+					return PropertyType.Note;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Author:
 					return PropertyType.User;
@@ -3285,9 +3285,9 @@ namespace Talnelio.DE2.SPS2003
 					if (propInItemProperty == null)
 						continue;
 					if (propInItemProperty.PropertyType == PropertyType.Choice ||
-						propInItemProperty.PropertyType == PropertyType.MultiChoice ||
+						propInItemProperty.PropertyType == PropertyType.MultipleChoice ||
 						propInItemProperty.PropertyType == PropertyType.Lookup
-						|| propInItemProperty.PropertyType == PropertyType.LookupMulti
+						|| propInItemProperty.PropertyType == PropertyType.LookUpMulti
 						|| propInItemProperty.PropertyType == PropertyType.TaxonomyField ||
 						propInItemProperty.PropertyType == PropertyType.User)
 					{

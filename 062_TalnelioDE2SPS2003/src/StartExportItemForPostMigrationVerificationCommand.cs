@@ -279,7 +279,7 @@ namespace Talnelio.DE2.SPS2003
                                 if (propertyValue != null)
                                 {
                                     // Correct link to Target
-                                    if (p.PropertyType == PropertyType.Link)
+                                    if (p.PropertyType == PropertyType.HyperLink)
                                     {
                                         var q = propertyValue;
                                         // The lookup writes its result into propertyValue through

@@ -6,6 +6,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
+using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
 
 namespace Talnelio.DE2.SPS2003.Commands
 {
@@ -151,7 +152,7 @@ namespace Talnelio.DE2.SPS2003.Commands
 
                                     if (!skipSetting && deployedValue != null && property.DirectValue != null)
                                     {
-                                        if (property.Type == PropertyType.Person || property.Type == PropertyType.Group)
+                                        if (property.Type == PropertyType.User || property.Type == PropertyType.Group)
                                         {
                                             // For people and groups, the stored value is mapped
                                             // through ResolveDnstoNetBiosMapping before it is

@@ -12,6 +12,7 @@ using Talnelio.Common.Windows.Wizard;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.Common;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003.Wizards {
 	/// <summary>

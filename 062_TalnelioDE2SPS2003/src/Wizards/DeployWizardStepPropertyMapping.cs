@@ -96,7 +96,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                 new SPS2003.MetaData.SPS2003InfoItemProperty("_tzSourceUrl",
                                                                "Talnelio Source URL",
                                                                "The source URL of the item",
-                                                               PropertyType.SingleLineText,
+                                                               PropertyType.Text,
                                                                false, false, false, false, null, false, true,
                                                                false, true);
                 _mapping.TargetSet.Add(sourceURLProperty);
@@ -772,7 +772,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             {
                 return datatype;
             }
-            return PropertyType.Unknown;
+            return PropertyType.Undefined;
         }
 
         /// <summary>
@@ -1461,7 +1461,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                                                            missingProp.Description, bestMatch, true, true,
                                                                            true, missingProp.IsList,
                                                                            missingPropListValues,
-                                                                           missingProp.CanAddValues && !(bestMatch==PropertyType.Users),
+                                                                           missingProp.CanAddValues && !(bestMatch==PropertyType.UserMulti),
                                                                            missingProp.CanBeEmpty, false,
                                                                            missingProp.IsHidden,
                                                                            missingProp.DefaultValue);
@@ -1470,7 +1470,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // Users and WebPageOrLookup list properties keep a null list; every other list
                 // property gets an empty list instead of null.
                 if (newProp.IsList && newProp.ListValues == null
-                    && newProp.PropertyType != PropertyType.Users && newProp.PropertyType != PropertyType.WebPageOrLookup)
+                    && newProp.PropertyType != PropertyType.UserMulti && newProp.PropertyType != PropertyType.WebPageOrLookup)
                 {
                     newProp.ListValues = new List<string>();
                 }
@@ -1478,7 +1478,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // New properties sort after every existing target column. With maxTargetOrder 40
                 // and a source order of 3, the new column gets order 43.
                 newProp.Order = maxTargetOrder + missingProp.Order;
-                if (missingProp.PropertyType == PropertyType.Users || missingProp.PropertyType == PropertyType.WebPageOrLookup)
+                if (missingProp.PropertyType == PropertyType.UserMulti || missingProp.PropertyType == PropertyType.WebPageOrLookup)
                 {
                     if (missingProp is SPS2003InfoItemProperty)
                     {

@@ -30,6 +30,7 @@ using SpoFile = Talnelio.SPOMigrationPackage.Models.SpoFile;
 using SpoGroup = Talnelio.SPOMigrationPackage.Models.SpoGroup;
 using SpoUser = Talnelio.SPOMigrationPackage.Models.SpoUser;
 using Utils = Talnelio.SPOMigrationPackage.Utils;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 
 namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
@@ -1201,7 +1202,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                             }
 
                         }
-                        else if ((prop.Key.PropertyType == PropertyType.ChoiceMulti) &&
+                        else if ((prop.Key.PropertyType == PropertyType.MultipleChoice) &&
                                   prop.Key.ListValues != null)
                         {
                             value = UpdateOriginalChoiceValue(prop.Key.ListValues, ((string[])value));
@@ -1311,8 +1312,8 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                         continue;
 
                     }
-                    else if (prop.Key.PropertyType == PropertyType.MultilineChoice
-                             || prop.Key.PropertyType == PropertyType.MultilineChoiceMulti)
+                    else if (prop.Key.PropertyType == PropertyType.Choice
+                             || prop.Key.PropertyType == PropertyType.MultipleChoice)
                     {
                         //Change ";*" with ";#" as place holder in the path since ';' will break the multivalues field property parsing, multi value values are seperated with a ';'
                         // the ';' place holder character should be replaced in migration API engine at the destination.
