@@ -59,7 +59,7 @@ namespace Talnelio.DE2.SPS2003
             string sourceStoreName = properties[4].ToString();
             // If the source store or its DB handler cannot be found, loading stops early, and
             // _sourceFile and _committedWebParts stay unset.
-            InfoStore sourceStore = infoItem.InfoStore.InfoProject.GetInfoStoreByType(sourceStoreName, InfoStoreLocation.DeployerSource);
+            InfoStore sourceStore = infoItem.InfoStore.InfoProject.GetInfoStoreByType(sourceStoreName, InfoStoreLocation.Source);
 
             if (sourceStore == null)
             {

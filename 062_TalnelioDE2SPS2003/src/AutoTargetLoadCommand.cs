@@ -151,7 +151,7 @@ namespace Talnelio.DE2.SPS2003
                 // finishes.
                 _refreshCommand.ExecuteAsync();
                 string titleAddition = (InfoStore.InfoStoreType ==
-                                        InfoStoreType.SharePoint2013OnlineInfoStore)
+                                        InfoStoreType.SPS2013Online)
                     ? "SharePoint Online"
                     : InfoStore.InfoStoreType.ToString();
 

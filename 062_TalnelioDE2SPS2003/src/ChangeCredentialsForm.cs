@@ -51,7 +51,7 @@ namespace Talnelio.DE2.SPS2003
 			InitializeComponent();
 
 			_infoStoretype = reader.InfoStore.InfoStoreType;
-			if (_infoStoretype != InfoStoreType.SPS2003SingleServer)
+			if (_infoStoretype != InfoStoreType.SPS2003)
 			{
 				// The advanced settings only apply to single-server stores, so the tab is removed
 				// for every other type.
@@ -118,7 +118,7 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			if (_reader.InfoStore.InfoStoreType == InfoStoreType.O365ExchangeOnline
-				|| _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2003SiteCollection)
+				|| _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
 			{
 				// These store types cannot use the Windows logon user, so the other-user option
 				// has to stay selected.
@@ -402,7 +402,7 @@ namespace Talnelio.DE2.SPS2003
 		{
 			if (string.IsNullOrEmpty(ServerAddress))
 			{
-				if (_reader.InfoStore.InfoStoreType ==  InfoStoreType.SPS2003SiteCollection)
+				if (_reader.InfoStore.InfoStoreType ==  InfoStoreType.SPS2003)
 					MessageBoxManager.Instance.Show(this, "Connection.ProvideSiteCollection");
 				else
 					MessageBoxManager.Instance.Show(this, "Connection.ProvideServer");
@@ -489,7 +489,7 @@ namespace Talnelio.DE2.SPS2003
 			{
 				return;
 			}
-			if (_infoStoretype == InfoStoreType.SPS2003SingleServer)
+			if (_infoStoretype == InfoStoreType.SPS2003)
 			{
 				this.textBoxSpsServerFqn.Text = wrapper.SPS2003ClusterAddress;
 				if (Talnelio.Common.NetworkValidation.IsValidUrl(wrapper.CentralAdminWebSite))

@@ -359,7 +359,7 @@ namespace Talnelio.DE2.SPS2003
             }
             if(sourceItemDbId != -1)
             {
-                InfoStore sourceStore = _newDocumentLibrary.InfoStore.InfoProject.GetInfoStoreByType(sourceItemStoreName, InfoStoreLocation.SOURCE);
+                InfoStore sourceStore = _newDocumentLibrary.InfoStore.InfoProject.GetInfoStoreByType(sourceItemStoreName, InfoStoreLocation.Source);
                 Type sourceItemExactType = null;
                 if (!string.IsNullOrEmpty(sourceItemTypeName))
                 {

@@ -47,7 +47,7 @@ namespace Talnelio.DE2.SPS2003
         public CreateSPS2003FileCommand(SPS2003Folder targetFolder, InfoItem sourceFile, string targetName, CompositeDeploymentOptions deploymentOptions, string version, bool isIncremental = false)
             : base(targetFolder)
         {
-            if (sourceFile is CompositeInfoItem && sourceFile.InfoStore.Location == InfoStoreLocation.SOURCE)
+            if (sourceFile is CompositeInfoItem && sourceFile.InfoStore.Location == InfoStoreLocation.Source)
             {
                 throw new DEUnexpectedException("sourceFile");
             }
@@ -136,7 +136,7 @@ namespace Talnelio.DE2.SPS2003
                 // Items from these store types get a new unique id on a full run. Incremental runs
                 // and every other store type keep the source id, so the target can be matched with
                 // its source.
-                if ((sourceItemStoreType == InfoStoreType.WSSSOURCE || sourceItemStoreType == InfoStoreType.PLATFORM || sourceItemStoreType == InfoStoreType.DOCUMENTUM || sourceItemStoreType == InfoStoreType.TEAMSITE) &&
+                if ((sourceItemStoreType == InfoStoreType.WSSSOURCE || sourceItemStoreType == InfoStoreType.PLATFORM || sourceItemStoreType == InfoStoreType.Documentum || sourceItemStoreType == InfoStoreType.TEAMSITE) &&
                     !_isIncremental)
                 {
                     _newFile.InfoItemUniqueId = Guid.NewGuid().ToString();

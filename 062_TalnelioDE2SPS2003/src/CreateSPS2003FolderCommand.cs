@@ -121,7 +121,7 @@ namespace Talnelio.DE2.SPS2003
 
                   // Online targets expect claims-encoded logins, so the membership prefix is added
                   // unless already present.
-                  if (_targetFolder.InfoStore.InfoStoreType == InfoStoreType.Sharepoint2013Online && !username.StartsWith("i:0#.f|membership|"))
+                  if (_targetFolder.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online && !username.StartsWith("i:0#.f|membership|"))
                   {
                       username = "i:0#.f|membership|" + username;
                   }

@@ -237,7 +237,7 @@ namespace Talnelio.DE2.SPS2003 {
             webSite.Permissions.Owner = _newWss;
             // SPS2010 adds only the roles to this site. Other versions create the default groups
             // and role definitions on the site itself.
-            if (InfoStore.InfoStoreType == InfoStoreType.Sps2010) { //if there is user role breakage in the xml then add the user role only to the site for sps2010 because sps2010 are set in the RootWeb base securityscope, if sps2012 then break the inheritance from the root site as before.
+            if (InfoStore.InfoStoreType == InfoStoreType.SPS2010) { //if there is user role breakage in the xml then add the user role only to the site for sps2010 because sps2010 are set in the RootWeb base securityscope, if sps2012 then break the inheritance from the root site as before.
                infoStoreSecurity.AddItemSecurityEntity(_newWss, webSite.Roles);
             }
             else {
@@ -281,9 +281,9 @@ namespace Talnelio.DE2.SPS2003 {
                // passed in.
                SPUser owner = ((SPS2003RootWss)_newWss.GetRootSite()).Owner as SPUser;
                //Create webSite Property
-               WSS webSite = WSS.DefaultSite(!(_targetComposite.InfoStore.InfoStoreType == InfoStoreType.Sps2010), _newWss.Title, _newWss.Url, owner, _newWss.Language.LanguageId, true, _newWss.Template.AssociatedSiteFeatures, _useUniquePermissions);
+               WSS webSite = WSS.DefaultSite(!(_targetComposite.InfoStore.InfoStoreType == InfoStoreType.SPS2010), _newWss.Title, _newWss.Url, owner, _newWss.Language.LanguageId, true, _newWss.Template.AssociatedSiteFeatures, _useUniquePermissions);
                webSite.Permissions.Owner = _newWss;
-               if (InfoStore.InfoStoreType == InfoStoreType.Sps2010) { //if there is user role breakage in the xml then add the user role only to the site for sps2010 because sps2010 are set in the RootWeb base securityscope, if sps2012 then break the inheritance from the root site as before.
+               if (InfoStore.InfoStoreType == InfoStoreType.SPS2010) { //if there is user role breakage in the xml then add the user role only to the site for sps2010 because sps2010 are set in the RootWeb base securityscope, if sps2012 then break the inheritance from the root site as before.
                   infoStoreSecurity.BreakInheritance(_newWss);
                }
                else {

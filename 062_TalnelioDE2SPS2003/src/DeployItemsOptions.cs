@@ -971,7 +971,7 @@ namespace Talnelio.DE2.SPS2003
             // Only an SPS2003-type target is checked for areas. Whenever the target or any
             // selected item sits under an area, security deployment is turned off and cannot be
             // enabled.
-            if (InfoStoreUtility.GetInfoStoreGenericType(_target.InfoStore) == InfoStoreGenericType.SPS2003)
+            if (InfoStoreUtility.GetInfoStoreGenericType(_target.InfoStore) == InfoStoreGenericType.SharePoint)
             {
                 InfoItem infoItem = _target;
                 while (infoItem != null)
@@ -1189,7 +1189,7 @@ namespace Talnelio.DE2.SPS2003
                                     isTypeIsDocOrImageOrList &&
                                     propSet == item.PropertySet        // examples: list properties
                                     ||
-                                    ((infoStoreGenericType != InfoStoreGenericType.SPS2003) && (filter != null) &&
+                                    ((infoStoreGenericType != InfoStoreGenericType.SharePoint) && (filter != null) &&
                                      !filter.IsEmpty && (nonFilteredPropertySets.Count > 0) &&
                                      !nonFilteredPropertySets.Contains(propSet))
                                     ||

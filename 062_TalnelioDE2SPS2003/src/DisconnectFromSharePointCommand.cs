@@ -73,17 +73,17 @@ namespace Talnelio.DE2.SPS2003
 				activityProject.RemoveStore(_manager.InfoStore);
 
 			//Add new 
-			if (_infoStoreType == InfoStoreType.SPS2003Connection) //2003
+			if (_infoStoreType == InfoStoreType.SPS2003) //2003
 				_infoStore = activityProject.AddStore(typeof(SPS2003InfoStore), newLocation);
-			else if (_infoStoreType == InfoStoreType.SPS2007Connection) //2007
+			else if (_infoStoreType == InfoStoreType.SPS2007) //2007
 				_infoStore = activityProject.AddStore(typeof(SPS2007InfoStore), newLocation);
-			else if (_infoStoreType == InfoStoreType.SPS2010Connection) //2010
+			else if (_infoStoreType == InfoStoreType.SPS2010) //2010
 				_infoStore = activityProject.AddStore(typeof(SPS2010InfoStore), newLocation);
-			else if (_infoStoreType == InfoStoreType.SPS2013Connection) //2013
+			else if (_infoStoreType == InfoStoreType.SPS2013) //2013
 				_infoStore = activityProject.AddStore(typeof(SPS2013InfoStore), newLocation);
-			else if(_infoStoreType == InfoStoreType.SPRemoteConnection) //Remote
+			else if(_infoStoreType == InfoStoreType.SPRemote) //Remote
 				_infoStore = activityProject.AddStore(typeof(SPRemoteInfoStore), newLocation);
-			else if (_infoStoreType == InfoStoreType.SPS2013OnlineConnection) //Online
+			else if (_infoStoreType == InfoStoreType.SPS2013Online) //Online
 				if(isMicrosoftTeams)
 					_infoStore = activityProject.AddStore(typeof(SPSMicrosoftTeamsInfoStore), newLocation);
 				else if(isOneDrive)
@@ -92,9 +92,9 @@ namespace Talnelio.DE2.SPS2003
 					_infoStore = activityProject.AddStore(typeof(SPSOnPremiseServerInfoStore), newLocation);
 				else
 					_infoStore = activityProject.AddStore(typeof(SPS2013OnlineInfoStore), newLocation);
-			else if (_infoStoreType == InfoStoreType.SPS2016Connection) //2016
+			else if (_infoStoreType == InfoStoreType.SPS2016) //2016
 				_infoStore = activityProject.AddStore(typeof(SPS2016InfoStore), newLocation);
-			else if (_infoStoreType == InfoStoreType.SPS2019Connection) //2019
+			else if (_infoStoreType == InfoStoreType.SPS2019) //2019
 				_infoStore = activityProject.AddStore(typeof(SPS2019InfoStore), newLocation);
 			return true;
 

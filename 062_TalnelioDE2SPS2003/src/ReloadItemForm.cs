@@ -468,7 +468,7 @@ namespace Talnelio.DE2.SPS2003
 
 			// A destination store drops the web part and navigation box, and shrinks the dialog by
 			// its height; the boxes are unchecked so the getters report false.
-			if (manager.InfoStore.Location == InfoStoreLocation.Destination)
+			if (manager.InfoStore.Location == InfoStoreLocation.Target)
 			{
 				_fromSource = false;
 				Controls.Remove(groupBoxAdditionalContent);
@@ -641,7 +641,7 @@ namespace Talnelio.DE2.SPS2003
 				// Any saved list filter text is cleared whenever the dialog is accepted.
 				Options.OptionsListFilterText = string.Empty;
 				// Update Options
-				if (_loadedItem.InfoStore.Location == InfoStoreLocation.Destination && checkBoxUpdateLRSDB.Checked)
+				if (_loadedItem.InfoStore.Location == InfoStoreLocation.Target && checkBoxUpdateLRSDB.Checked)
 				{
 					bool servicerunning = true;
 					try

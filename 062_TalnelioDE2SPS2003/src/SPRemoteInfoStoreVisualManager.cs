@@ -18,7 +18,7 @@ namespace Talnelio.DE2.SPS2003
             get
             {
                 // Only the SP2010Remote type has menu text; any other store type throws here.
-                if (_infoStore.InfoStoreType == InfoStoreType.SP2010Remote)
+                if (_infoStore.InfoStoreType == InfoStoreType.SPRemote)
                 {
                     return base.InfoStore.Location == InfoStoreLocation.Source
                         ? "&Source SharePoint 2010 Remote"

@@ -243,7 +243,7 @@ namespace Talnelio.DE2.SPS2003
       // Entity and permission mappers exist only for the target store. On a source store the
       // mapping fields stay unset and the flags stay false, so code reading them has to check
       // _entityMappingSet and _permissionMappingSet first.
-      if (infoStore.InfoProject.GetInfoStoreLocation(infoStore) == InfoStoreLocation.TARGET)
+      if (infoStore.InfoProject.GetInfoStoreLocation(infoStore) == InfoStoreLocation.Target)
       {
         _entityMappingSet = true;
         _entityMappingTable = DbBoundary.DbSchema["TargetSPS2003EntityMapper"];

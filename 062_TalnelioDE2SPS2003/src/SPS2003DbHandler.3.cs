@@ -84,7 +84,7 @@ namespace Talnelio.DE2.SPS2003
             if ((cmd != null) && (cmd.RequiresProgressStatusIndicator) && (cmd.CurrentSubIndicator.StopSignaled))
                 return;
 
-            if (_infoStore.InfoStoreType == InfoStoreType.SPOnline)
+            if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online)
             {
                 try
                 {

@@ -301,7 +301,7 @@ namespace Talnelio.DE2.SPS2003
                     // This block and the SPS 2007-plus block below are separate ifs, not if/else,
                     // so a store type that satisfies both conditions runs both blocks on the same
                     // row.
-                    if (_infoStore.InfoStoreType == InfoStoreType.Spos2007)
+                    if (_infoStore.InfoStoreType == InfoStoreType.SPS2007)
                     {
                         try
                         {

@@ -92,10 +92,10 @@ namespace Talnelio.DE2.SPS2003
 		{
 			switch (deploySource.InfoStore.GetInfoStoreGenericType())
 			{
-				case InfoStoreGenericType.File:
+				case InfoStoreGenericType.FileSystem:
                     return CreateFromFileSystemFile(folder, url, name, deploySource, deploymentOption, version, out errorMessage);
 
-                case InfoStoreGenericType.XmlFile:
+                case InfoStoreGenericType.Xml:
                     return CreateFromXmlItem(folder, url, name, deploySource, deploymentOption, version, out errorMessage);
 
 				case InfoStoreGenericType.SharePoint:

@@ -707,7 +707,7 @@ namespace Talnelio.DE2.SPS2003
 
             #region Files
             //Case 12388 - Undo check-out in Source is not reflected in Target after repeated Update
-            if (sender is SPS2003File && (Location == InfoStoreLocation.Destination) && raiseEvent)
+            if (sender is SPS2003File && (Location == InfoStoreLocation.Target) && raiseEvent)
             {
                 SPS2003File file = (SPS2003File)sender;
                 // An SpsId of null or "0" marks a file that is not yet on the server, so there is
@@ -728,7 +728,7 @@ namespace Talnelio.DE2.SPS2003
             #endregion //Files
 
             #region Lists
-            if (sender is SPS2003BaseList && Location == InfoStoreLocation.Destination && !((SPS2003BaseList)sender).IsBroken && !((SPS2003BaseList)sender).Initializing)
+            if (sender is SPS2003BaseList && Location == InfoStoreLocation.Target && !((SPS2003BaseList)sender).IsBroken && !((SPS2003BaseList)sender).Initializing)
             {
                 bool modified = false;
 
@@ -771,7 +771,7 @@ namespace Talnelio.DE2.SPS2003
             #endregion //Lists
 
 			#region Sites
-			else if (sender is SPS2003Site && Location == InfoStoreLocation.Destination && !((SPS2003Site)sender).IsBroken && !((SPS2003Site)sender).Initializing)
+			else if (sender is SPS2003Site && Location == InfoStoreLocation.Target && !((SPS2003Site)sender).IsBroken && !((SPS2003Site)sender).Initializing)
 			{
 				var item = (SPS2003Site)sender;
 				// Sites that are not yet deployed are left alone; only title or description
@@ -795,7 +795,7 @@ namespace Talnelio.DE2.SPS2003
 			#endregion //Sites
 
 			#region Folders
-			else if (sender is SPS2003Folder && !(sender is SPS2003BaseList) && Location == InfoStoreLocation.Destination &&
+			else if (sender is SPS2003Folder && !(sender is SPS2003BaseList) && Location == InfoStoreLocation.Target &&
 				!((SPS2003Folder) sender).IsBroken && !((SPS2003Folder) sender).Initializing &&
 				ExistsInSPS2003(sender as SPS2003Folder))
 			{

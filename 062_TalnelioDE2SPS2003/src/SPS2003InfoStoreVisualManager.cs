@@ -531,7 +531,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            if (_infoStore.InfoStoreType == InfoStoreType.SPSMicrosoftTeams)
+            if (_infoStore.InfoStoreType == InfoStoreType.MicrosoftTeams)
             {
                 commands.Add("Refresh Users && Groups", new CommandInstance(typeof(StartRefreshADUsers)));
             }

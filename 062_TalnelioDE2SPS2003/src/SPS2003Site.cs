@@ -980,7 +980,7 @@ namespace Talnelio.DE2.SPS2003 {
 
         public override bool CanAcceptCopyOfItem(InfoItem item)
         {
-            if (_infoStore.Location == InfoStoreLocation.None)
+            if (_infoStore.Location == InfoStoreLocation.Unknown)
             {
                 return false;
             }
@@ -989,7 +989,7 @@ namespace Talnelio.DE2.SPS2003 {
             // accepted, and list templates are excluded even though they are folders.
             if (IsBroken) return false;
 
-            if (InfoStoreUtility.GetInfoStoreGenericType(item.InfoStore) == InfoStoreGenericType.SPS)
+            if (InfoStoreUtility.GetInfoStoreGenericType(item.InfoStore) == InfoStoreGenericType.SharePoint)
             {
                 if (item is SPS2003Folder && !(item is SPS2003ListTemplate)) return true;
                 if (item is SPS2003Site) return true;

@@ -34,7 +34,7 @@ namespace Talnelio.DE2.SPS2003
             }
             // The two checks are independent. If neither store type matches, the collection is
             // empty.
-            if (sourceItem.InfoStore.InfoStoreType == InfoStoreType.ERoom)
+            if (sourceItem.InfoStore.InfoStoreType == InfoStoreType.eRoom)
             {
                 foreach (Talnelio.DE2.XmlStore.XmlView view in ((XmlFolder)sourceItem).Views)
                 {

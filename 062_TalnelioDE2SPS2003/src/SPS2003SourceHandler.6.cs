@@ -215,7 +215,7 @@ namespace Talnelio.DE2.SPS2003
 
 							// Fetched once per target URL and cached. A fetch failure is logged
 							// and leaves dataHelper null, which skips the name match.
-							MigrationDataHelper dataHelperForComposite = new MigrationDataHelper(_deploymentItemFetchingKey, target.Url.ToLower(), sourceListId.ToString(), target.InfoStore.InfoStoreType == InfoStoreType.SharePointOnline, target.InfoStore.NetworkConfiguration._sps2003NetworkConfiguration);
+							MigrationDataHelper dataHelperForComposite = new MigrationDataHelper(_deploymentItemFetchingKey, target.Url.ToLower(), sourceListId.ToString(), target.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online, target.InfoStore.NetworkConfiguration._sps2003NetworkConfiguration);
 							dataHelperForComposite.FetchTargetURLs();
 							_lrsDataHelperForCompositeAndNonCompositeCollection[target.Url.ToLower()] = dataHelperForComposite;
 							Log.WriteLine(LogLevel.Message, this, "SPS2003SourceHandle - CreateNewFolder: Successfully collected data from Migration Database.");
@@ -569,7 +569,7 @@ namespace Talnelio.DE2.SPS2003
 			{
 				if ((parentList is SPS2003List) ||
 					(parentList is SPS2003DocumentLibrary) ||
-					((parentList is SPS2003ImageLibrary) && (this.InfoStore.InfoStoreType == InfoStoreType.SharePoint2003WSS || this.InfoStore.InfoStoreType == InfoStoreType.SharePoint2007WSS)))
+					((parentList is SPS2003ImageLibrary) && (this.InfoStore.InfoStoreType == InfoStoreType.SPS2003 || this.InfoStore.InfoStoreType == InfoStoreType.SPS2007)))
 				{
 					if (!parentList.ContentApproval)
 						parentList.ContentApproval = true;
@@ -687,7 +687,7 @@ namespace Talnelio.DE2.SPS2003
 					// check if list supports attachments
 					(parentList as SPS2003List).SupportAttachments = true;
 				}
-				else if (sourceFile.InfoStore.InfoStoreType == InfoStoreType.SharePoint2003WSEE)
+				else if (sourceFile.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
 				{
 					if(parentList.BaseType == SPS2003BaseList.BaseTemplateType.GenericList &&
 					   parentList.ServerTemplate == 103 && !parentList.SupportAttachments)

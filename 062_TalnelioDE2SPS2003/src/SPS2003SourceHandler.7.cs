@@ -54,7 +54,7 @@ namespace Talnelio.DE2.SPS2003
 
                 // Items from XML file stores keep their date under the lower-case key "modified",
                 // while the other stores use "Modified".
-                if (InfoStoreUtility.GetInfoStoreGenericType(ptr.InfoStore) == InfoStoreGenericType.XmlFile)
+                if (InfoStoreUtility.GetInfoStoreGenericType(ptr.InfoStore) == InfoStoreGenericType.Xml)
                 {
                     itemModifiedDate = Convert.ToDateTime(ptr.Properties["modified"]);
                 }
@@ -370,7 +370,7 @@ namespace Talnelio.DE2.SPS2003
                             var fileName = InfoStore.GetValidSPSFileName(targetName, SPSUtils.IsSitePage(target, typeof(SPS2003DocumentLibrary)));
 							var newItemUrl = target.Url + target.InfoStore.UrlSeparator + fileName;
 							SPS2003File.CreateFile(target, newItemUrl, fileName, version, GetVersionString(version.Version, versionCountMin, options.DeployMinorAsMajorVersions, false));
-                            if (InfoStoreUtility.GetInfoStoreGenericType(version.InfoStore) == InfoStoreGenericType.SharePoint2013 && string.IsNullOrEmpty(version.InfoItemUniqueId))
+                            if (InfoStoreUtility.GetInfoStoreGenericType(version.InfoStore) == InfoStoreGenericType.SharePoint && string.IsNullOrEmpty(version.InfoItemUniqueId))
                             {
                                 version.InfoItemUniqueId = Guid.NewGuid().ToString();
                             }
@@ -484,12 +484,12 @@ namespace Talnelio.DE2.SPS2003
 						// string.
 						if (!(sourceFile is CompositeInfoItem))
 						{							
-							if (genericType == InfoStoreGenericType.FileSystem || (genericType == InfoStoreGenericType.XmlFile && !sourceFile.IsDataItem))
+							if (genericType == InfoStoreGenericType.FileSystem || (genericType == InfoStoreGenericType.Xml && !sourceFile.IsDataItem))
 							{
 								sourceItemNameOrDisplayName = sourceFile.Name;
 							}
-							else if (genericType == InfoStoreGenericType.SharePoint2013 ||
-								(genericType == InfoStoreGenericType.XmlFile && sourceFile.IsDataItem))
+							else if (genericType == InfoStoreGenericType.SharePoint ||
+								(genericType == InfoStoreGenericType.Xml && sourceFile.IsDataItem))
 							{
 								sourceItemNameOrDisplayName = sourceFile.DisplayName;
 							}
@@ -779,7 +779,7 @@ namespace Talnelio.DE2.SPS2003
 				case InfoStoreGenericType.FileSystem:
 					itemType = "FileSystemFile";
 					break;
-				case InfoStoreGenericType.XmlFile:
+				case InfoStoreGenericType.Xml:
 					switch (item.InfoStore.InfoStoreType)
 					{
 						case InfoStoreType.Documentum:
@@ -797,7 +797,7 @@ namespace Talnelio.DE2.SPS2003
 						case InfoStoreType.LotusNotes:
 							itemType = "LotusNotesItem";
 							break;
-						case InfoStoreType.SharePoint2001:
+						case InfoStoreType.SPS2001:
 							itemType = "SharePoint2001File";
 							break;
 						case InfoStoreType.DocuShare:
@@ -806,12 +806,12 @@ namespace Talnelio.DE2.SPS2003
 						case InfoStoreType.HummingbirdDM:
 							itemType = "HummingbirdDMItem";
 							break;
-						case InfoStoreType.Unknown:
+						case InfoStoreType.UnknownFileSystemType:
 							itemType = "Unknown XmlItem";
 							break;
 					}
 					break;
-				case InfoStoreGenericType.SharePoint2013:
+				case InfoStoreGenericType.SharePoint:
 					itemType = "SharePoint2003File";
 					break;
 				default:

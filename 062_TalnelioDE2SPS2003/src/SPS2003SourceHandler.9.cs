@@ -198,7 +198,7 @@ namespace Talnelio.DE2.SPS2003
                             Log.WriteLine(LogLevel.Verbose, this, "SPS2003SourceHandle - UpdateDictionaries : Fetching data from Migration Database.");
 
                             //Store the items from Migration Database corresponding to the "target".
-                            var item_URLs_from_migrationDB = new MigrationDataHelper(_deploymentItemFetchingKey, cacheKey, currentParentListId.ToString(), target.InfoStore.InfoStoreType == InfoStoreType.Sps2013dev, (target as SPS2003Folder).InfoStore.NetworkConfiguration._sps2003NetworkConfiguration);
+                            var item_URLs_from_migrationDB = new MigrationDataHelper(_deploymentItemFetchingKey, cacheKey, currentParentListId.ToString(), target.InfoStore.InfoStoreType == InfoStoreType.SPS2013, (target as SPS2003Folder).InfoStore.NetworkConfiguration._sps2003NetworkConfiguration);
                             item_URLs_from_migrationDB.FetchTargetURLs();
                             _lrsDataHelperForCompositeAndNonCompositeCollection[cacheKey] = item_URLs_from_migrationDB;
 
@@ -245,7 +245,7 @@ namespace Talnelio.DE2.SPS2003
                     if ((target is SPS2003List) && ((SPS2003List)target).BaseType == 4)
                     {
                         if (target.DeploySource == null ||
-                            (target.DeploySource.InfoStore != null && target.DeploySource.InfoStore.InfoStoreType != InfoStoreType.Sps2007Live))
+                            (target.DeploySource.InfoStore != null && target.DeploySource.InfoStore.InfoStoreType != InfoStoreType.SPS2013Online))
                         {
                             bool containsQuestion = false;
                             foreach (var property in target.ChildrenPropertySets[0])
@@ -278,7 +278,7 @@ namespace Talnelio.DE2.SPS2003
 
                             // Trailing dots are stripped from data-item names for Sps2013dev
                             // targets.
-                            if (item.IsDataItem && target.InfoStore.InfoStoreType == InfoStoreType.Sps2013dev)
+                            if (item.IsDataItem && target.InfoStore.InfoStoreType == InfoStoreType.SPS2013)
                                 alt = alt.TrimEnd('.');
 
                             #region Check if item is file or forder

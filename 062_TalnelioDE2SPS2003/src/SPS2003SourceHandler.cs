@@ -302,10 +302,10 @@ namespace Talnelio.DE2.SPS2003
             var itemToSecureInOrder = new List<InfoItem>(_targetToSourceItems.Keys);
 
             // For SPSOnline the order in which items are secured is reversed.
-            if (_infoStore.InfoStoreType == InfoStoreType.SPSOnline)
+            if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online)
                 itemToSecureInOrder.Reverse();
 
-            if (_infoStore.InfoStoreType != InfoStoreType.SPSOnline)
+            if (_infoStore.InfoStoreType != InfoStoreType.SPS2013Online)
             {
                 var selectedItemsMinimalAncestorSite = currentDeployOptions.Target;
 
@@ -427,7 +427,7 @@ namespace Talnelio.DE2.SPS2003
         {
             // Report mode and SPSOnline return before the IsDeploying check, so they never throw
             // here. With OptionDeploySecurity off, the method returns after that check.
-            if (_infoStore.InfoStoreType == InfoStoreType.SPSOnline)
+            if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online)
                 return;
 
 
@@ -459,7 +459,7 @@ namespace Talnelio.DE2.SPS2003
             // throws on the first step. If no such ancestor exists, nothing is recorded.
             while (temp != null && (!target.InfoStore.InfoStoreSecurity.HasSecurityDefinitions(temp) && target.InfoStore.InfoStoreSecurity.GetSecurityDeployOptions(temp) == SecurityDeployOptions.DeployNone))
             {
-                if (_infoStore.InfoStoreType != InfoStoreType.SPSOnline)
+                if (_infoStore.InfoStoreType != InfoStoreType.SPS2013Online)
                 {
                     throw new DEUnexpectedException("all SPS2007 items have security definitions");
                 }

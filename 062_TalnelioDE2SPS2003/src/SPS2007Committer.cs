@@ -220,7 +220,7 @@ namespace Talnelio.DE2.SPS2003
                         return false;
                     }
                     bool matchBasedOnProjMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems && ((CommitCommand)cmd).CommitInfoItem.IsDataItem;
-                    if (_infoStore.InfoStoreType == InfoStoreType.SPOL && Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.Incremental && matchBasedOnProjMetName)
+                    if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online && Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.Incremental && matchBasedOnProjMetName)
                     {
                         int maxFileVersion = -1;
                         ListItem file;

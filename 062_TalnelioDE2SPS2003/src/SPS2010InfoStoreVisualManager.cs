@@ -214,7 +214,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // Only a 2010 store is expected here; any other store type throws, so new store
                 // types need their own manager.
-                if (this._infoStore.InfoStoreType == InfoStoreType.InfoStoreSharePoint2010)
+                if (this._infoStore.InfoStoreType == InfoStoreType.SPS2010)
                 {
                     // The leading ampersand makes S or T the menu mnemonic.
                     if (InfoStore.Location == InfoStoreLocation.Source)
@@ -236,7 +236,7 @@ namespace Talnelio.DE2.SPS2003
         {
             // Copying into a new Bitmap gives the caller its own image, which it may dispose,
             // separate from whatever the resource manager returned.
-            return new Bitmap(EmbeddedResourcesManager.GetBitmap(GetType(), "tabImage" + InfoStoreType.InfoStoreSharePoint2010.ToString()));
+            return new Bitmap(EmbeddedResourcesManager.GetBitmap(GetType(), "tabImage" + InfoStoreType.SPS2010.ToString()));
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace Talnelio.DE2.SPS2003
         {
             // Before the store is attached to a project, Location is not consulted and the store
             // is titled as a source.
-            get { return ((_infoProject == null ? InfoStoreLocation.SOURCE : Location) == InfoStoreLocation.SOURCE ? "Source" : "Target") + " SharePoint 2013"; }
+            get { return ((_infoProject == null ? InfoStoreLocation.Source : Location) == InfoStoreLocation.Source ? "Source" : "Target") + " SharePoint 2013"; }
         }
 
         internal override SPS2003NetworkConfigurationWrapper CreateNetworkConfiguration(string serverName, string userName, string password)

@@ -194,7 +194,7 @@ namespace Talnelio.DE2.SPS2003
 				// ReSharper disable once SwitchStatementMissingSomeCases
 				switch (_infoStore.InfoStoreType)
 				{
-					case InfoStoreType.Sps2013:
+					case InfoStoreType.SPS2013:
 						if (InfoStore.Location != InfoStoreLocation.Source)
 							return "&Target SharePoint 2013";
 						return "&Source SharePoint 2013";
@@ -219,7 +219,7 @@ namespace Talnelio.DE2.SPS2003
 			{
 				return new Bitmap(EmbeddedResourcesManager.GetBitmap(GetType(), "microsoftteams"));
 			}
-			return new Bitmap(EmbeddedResourcesManager.GetBitmap(GetType(), "tabImage" + InfoStoreType.Sps2013));
+			return new Bitmap(EmbeddedResourcesManager.GetBitmap(GetType(), "tabImage" + InfoStoreType.SPS2013));
 		}
 
 		/// <summary>

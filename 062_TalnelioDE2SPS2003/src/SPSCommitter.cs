@@ -1510,7 +1510,7 @@ namespace Talnelio.DE2.SPS2003
                 // The batch path runs only when all of these hold: Azure authentication, an online
                 // client store not flagged as on-premise, no earlier batch result on this command,
                 // and a single-version item with no attachments that is not a data item.
-                if(Options.OptionUseAzureAuthentication && InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineClient && !Options.OptionIsTargetOnPremiseAsOnline && cmd.BatchCommitSucceedStatus == null && cmd.CommitInfoItem.IsDataItem == false && cmd.CommitInfoItem.Attachments.Count() <= 0 && cmd.CommitInfoItem.CountVersions == 1)
+                if(Options.OptionUseAzureAuthentication && InfoStore.InfoStoreType == InfoStoreType.SPS2013Online && !Options.OptionIsTargetOnPremiseAsOnline && cmd.BatchCommitSucceedStatus == null && cmd.CommitInfoItem.IsDataItem == false && cmd.CommitInfoItem.Attachments.Count() <= 0 && cmd.CommitInfoItem.CountVersions == 1)
                 {
                     //Lets gather all items from current uploaded executed command to list and do a batch upload with the upload API
                     var executedCommands = InfoStore.ExecutedCommands.Where(d => d.GetType() == typeof(CreateSPS2003FileCommand) && cmd.CommitInfoItem.Parent == (d as CreateSPS2003FileCommand).CommitInfoItem.Parent && (d as CreateSPS2003FileCommand).CommitInfoItem.IsDataItem == true && (d as CreateSPS2003FileCommand).CommitInfoItem.Attachments.Count() == 0 && (d as CreateSPS2003FileCommand).CommitInfoItem.CountVersions == 1).Select(d => d as CreateSPS2003FileCommand).ToList();
@@ -1755,8 +1755,8 @@ namespace Talnelio.DE2.SPS2003
 
             // A different URL length limit applies to files and folders inside document libraries
             // on online stores.
-            if (base.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineClient
-                || base.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineCSOM)
+            if (base.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online
+                || base.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online)
             {
                 if (item is SPS2003File)
                 {
@@ -2430,7 +2430,7 @@ namespace Talnelio.DE2.SPS2003
         protected bool RenameSPS2003Folder(RenameSPS2003ItemCommand cmd)
         {
             // The name limit is 255 for online client stores and 128 for all others.
-            int maxMetaDataLength = ((CommitCommand)cmd).CommitInfoItem.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineClient ? 255 : 128;
+            int maxMetaDataLength = ((CommitCommand)cmd).CommitInfoItem.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online ? 255 : 128;
 
             if (Talnelio.Common.Utils.CheckLongName(cmd.NewName, maxMetaDataLength))
             {
@@ -2475,7 +2475,7 @@ namespace Talnelio.DE2.SPS2003
 
         protected bool RenameSPS2003File(RenameSPS2003ItemCommand cmd)
         {
-            int maxMetaDataLength = base.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineClient ? 255 : 128;
+            int maxMetaDataLength = base.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online ? 255 : 128;
 
             if (Talnelio.Common.Utils.CheckLongName(cmd.NewName, maxMetaDataLength))
             {

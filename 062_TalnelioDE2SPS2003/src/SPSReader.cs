@@ -93,7 +93,7 @@ namespace Talnelio.DE2.SPS2003
 		{
 			// A OneDrive URL must have "personal/" as its first path segment; a shorter URL fails
 			// too.
-			if (this.InfoStore.InfoStoreType == InfoStoreType.OneDrive && this.InfoStore.Title.Contains("OneDrive"))
+			if (this.InfoStore.InfoStoreType == InfoStoreType.Onedrive && this.InfoStore.Title.Contains("OneDrive"))
 			{
 				Uri url = new Uri(serverAddress);
 				string onedriveUrl = string.Empty;
@@ -120,7 +120,7 @@ namespace Talnelio.DE2.SPS2003
 				SPS2003NetworkConfigurationWrapper cfg = ((SPS2003InfoStore)this.InfoStore).CreateNetworkConfiguration(this.ServerName, userName, password);
 
 				//add for domain configuration
-				if (((SPS2003InfoStore)this.InfoStore).InfoStoreType == InfoStoreType.OneDrive)
+				if (((SPS2003InfoStore)this.InfoStore).InfoStoreType == InfoStoreType.Onedrive)
 				{
 					// Server version 15 uses "//" as the domain separator, other versions "@".
 					string domain = ((SPS2003InfoStore)this.InfoStore).ServerVersionNumber == 15 ? "//" : "@";
@@ -1441,13 +1441,13 @@ namespace Talnelio.DE2.SPS2003
 			SiteCollection vsSitesCollection;
 			try
 			{
-				if (InfoStore.InfoStoreType != InfoStoreType.OneDrive &&
-					InfoStore.InfoStoreType != InfoStoreType.SharePointOnline)
+				if (InfoStore.InfoStoreType != InfoStoreType.Onedrive &&
+					InfoStore.InfoStoreType != InfoStoreType.SPS2013Online)
 				{
 					if (ExecutionReport != null)
 					{
 						ExecutionReport.AddEntry(ExecutionReportEntryType.Information, "Reading {0}: '{1}'...",
-							InfoStore.InfoStoreType == InfoStoreType.SharePoint2003 ? "Virtual Server" : "Web Application",
+							InfoStore.InfoStoreType == InfoStoreType.SPS2003 ? "Virtual Server" : "Web Application",
 							sps2003VServer.Name);
 					}
 				}
@@ -1588,8 +1588,8 @@ namespace Talnelio.DE2.SPS2003
 							newSps2003Area.Guid = Talnelio.Common.SPS2003Handler.Constants.BadItemId;
 
 						if (ReadWebParts && !string.IsNullOrEmpty(newSps2003Area.WelcomePageUrl) &&
-							InfoStore.InfoStoreType != InfoStoreType.SharePointOnline &&
-							InfoStore.InfoStoreType != InfoStoreType.OneDrive)
+							InfoStore.InfoStoreType != InfoStoreType.SPS2013Online &&
+							InfoStore.InfoStoreType != InfoStoreType.Onedrive)
 						{
 							SPListCollection lists = _contentsManager.GetLists(site,
 								this.ListTemplateIds != null && this.ListTemplateIds.Length == 0,
@@ -1691,7 +1691,7 @@ namespace Talnelio.DE2.SPS2003
 						newSps2003RootWss.IsSPS2003PortalArea = site.IsSPS2003PortalArea;
 
 						if (ReadWebParts && !string.IsNullOrEmpty(newSps2003RootWss.WelcomePageUrl) &&
-							InfoStore.InfoStoreType != InfoStoreType.SharePointOnline && InfoStore.InfoStoreType != InfoStoreType.OneDrive)
+							InfoStore.InfoStoreType != InfoStoreType.SPS2013Online && InfoStore.InfoStoreType != InfoStoreType.Onedrive)
 						{
 							SPListCollection lists = _contentsManager.GetLists(site,
 								this.ListTemplateIds != null && this.ListTemplateIds.Length == 0,
@@ -2047,7 +2047,7 @@ namespace Talnelio.DE2.SPS2003
 
 				// 2003 sites need their roles taken from the nearest ancestor with unique
 				// permissions before the manager is used.
-				if (sps2003Site.InfoStore.InfoStoreType == InfoStoreType.SharePoint2003)
+				if (sps2003Site.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
 				{
 					//Setting Permissions in siteManager.Roles
 					SPS2003Site nonInheritingAncestorSite = ((SPSInfoStoreSecurity)sps2003Site.InfoStore.InfoStoreSecurity).GetNonInheritingAncestorSite(sps2003Site);
@@ -2169,8 +2169,8 @@ namespace Talnelio.DE2.SPS2003
 					newSPS2003Site.IsPublishingInfrastructureActivated = subSite.IsPublishingInfrastructureActivated;
 
 					if (ReadWebParts && !string.IsNullOrEmpty(newSPS2003Site.WelcomePageUrl) &&
-						InfoStore.InfoStoreType != InfoStoreType.SharePointOnline &&
-						InfoStore.InfoStoreType != InfoStoreType.OneDrive)
+						InfoStore.InfoStoreType != InfoStoreType.SPS2013Online &&
+						InfoStore.InfoStoreType != InfoStoreType.Onedrive)
 					{
 						string listId = string.Empty;
 						foreach (SPList item in lists)
@@ -2663,7 +2663,7 @@ namespace Talnelio.DE2.SPS2003
 						infoStoreSecurity.AddItemSecurityEntity(thisRootSite, spsList.ParentSite.CrossSiteGroups);
 					}
 					// 2003 folders are read only in document libraries.
-					if (base.InfoStore.InfoStoreType == InfoStoreType.SharePoint2003 &&
+					if (base.InfoStore.InfoStoreType == InfoStoreType.SPS2003 &&
 						item is Talnelio.Common.SPS2003Handler.Folder &&
 						sps2003List.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 					{
@@ -2746,10 +2746,10 @@ namespace Talnelio.DE2.SPS2003
 						SetFileProperties(newSPS2003File, (Talnelio.Common.SPS2003Handler.ListItem)item);
 
 						#region [ReadWeb_Parts_Retrive_Information_]
-						if ((this.ReadWebParts) && (newSPS2003File.IsPage) && (InfoStore.InfoStoreType != InfoStoreType.SharePointOnline && InfoStore.InfoStoreType != InfoStoreType.OneDrive))
+						if ((this.ReadWebParts) && (newSPS2003File.IsPage) && (InfoStore.InfoStoreType != InfoStoreType.SPS2013Online && InfoStore.InfoStoreType != InfoStoreType.Onedrive))
 						{
 							string managerSiteUrl = (newSPS2003File.GetParentList().GetParentSite()).Url;
-							if (InfoStore.InfoStoreType != InfoStoreType.SharePoint2003)
+							if (InfoStore.InfoStoreType != InfoStoreType.SPS2003)
 							{
 								string[] pageZoneLayout = _contentsManager.GetZoneInfoProgId(managerSiteUrl, newSPS2003File.Url);
 								if (pageZoneLayout != null)

@@ -77,7 +77,7 @@ namespace Talnelio.DE2.SPS2003
         return true;
       }
 
-      if (_manager.InfoStore.InfoStoreType == InfoStoreType.SPS2003DataBase)
+      if (_manager.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
       {
         // A missing DSO file is only logged and does not stop the commit.
         if (!TzDSOFile.CheckDSOFile())

@@ -83,7 +83,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
             
-            if (_manager.InfoStore.InfoStoreType == InfoStoreType.TargetSPS2007Online)
+            if (_manager.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online)
             {
                 // This check only applies to online targets, and the user can choose to continue
                 // without the component.

@@ -84,7 +84,7 @@ namespace Talnelio.DE2.SPS2003
                 }
 
                 return InfoStore.IsReady &&
-                    InfoStore.Location != InfoStoreLocation.None &&
+                    InfoStore.Location != InfoStoreLocation.Unknown &&
                     FirstItem != null &&
                     FirstItem.CanBeRenamed;
             }

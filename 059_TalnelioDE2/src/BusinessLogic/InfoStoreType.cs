@@ -40,7 +40,15 @@ namespace Talnelio.DE2.BusinessLogic
 		Clipboards,
 		Transformation,
 		Synchronization,
-		Copy
+		Copy,
+		SPS2007Online,
+		SPS2010Online,
+		SPS2015Online,
+		SPS2016Online,
+		SPO,
+		SPO_CSOM,
+		SPO_Local,
+		SP2013Online
 	}
 
 	/// <summary>

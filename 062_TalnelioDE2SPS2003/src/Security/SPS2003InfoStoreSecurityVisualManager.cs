@@ -59,7 +59,7 @@ namespace Talnelio.DE2.SPS2003.Security
 		{
 			//Home areas don't have AclForm, not sure what's the reason but it's
 			//been visual in the past so we turn it off.
-			if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS_2010)
+			if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010)
 			{
 				// For SPS_2010 stores editing follows item kind only (lists and non-home areas),
 				// regardless of inheritance.
@@ -84,7 +84,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				{
 					//Site User and Site Group command types have to be defined slightly differently 
 					//then regular types, command has to know the complete command context.
-					if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS_2010)
+					if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010)
 					{
 						// Users get their own create command; site groups use the generic one.
 						entityTypeCommandDictionary.Add(typeof(SPUser), typeof(StartCreateSPUsersCommand));
@@ -141,7 +141,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				throw new DEUnexpectedException("type");
 			}
 
-			if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS_2010)
+			if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010)
 			{
 				if (type == typeof (SPUser))
 				{
@@ -205,7 +205,7 @@ namespace Talnelio.DE2.SPS2003.Security
 		/// </summary>
 		public override int GetImageListIconIndex(SecurityEntity entity)
 		{
-			if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS_2010)
+			if (_infoStoreSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010)
 			{
 				if (entity is SPUser)
 				{

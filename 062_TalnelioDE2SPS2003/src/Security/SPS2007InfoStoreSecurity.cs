@@ -65,7 +65,7 @@ namespace Talnelio.DE2.SPS2003.Security
             bool copyParentAcl = false;
 
             // check option to see if we want to create new ACL on broken item
-            if (InfoStore.IsDeploying || InfoStore.Location == InfoStoreLocation.SourceDeploy)
+            if (InfoStore.IsDeploying || InfoStore.Location == InfoStoreLocation.Source)
             {
                 int optNonInheritsPermission = 1;
                 try

@@ -1635,7 +1635,7 @@ namespace Talnelio.DE2.SPS2003.Security
                         int append = 1;
                         var siteTitle = string.Empty;
 
-                        if (InfoStoreUtility.GetInfoStoreGenericType(sourceInfoStore) == InfoStoreGenericType.Moss &&
+                        if (InfoStoreUtility.GetInfoStoreGenericType(sourceInfoStore) == InfoStoreGenericType.SharePoint &&
                             associatedGroupsMap.ContainsKey(sourceGroup))
                         {
                             siteTitle = associatedGroupsMap[sourceGroup][0].DisplayName;
@@ -2097,7 +2097,7 @@ namespace Talnelio.DE2.SPS2003.Security
                 }
 
                 mapping.InitializeAllEntries(false);
-                if (InfoStoreUtility.GetInfoStoreGenericType(mapping.SourceSecurity.InfoStore) == InfoStoreGenericType.Moss)
+                if (InfoStoreUtility.GetInfoStoreGenericType(mapping.SourceSecurity.InfoStore) == InfoStoreGenericType.SharePoint)
                 {
                     InfoItemCollection sourceItemsToDeploy = sourceItems;
                     if (options != null)
@@ -2220,11 +2220,11 @@ namespace Talnelio.DE2.SPS2003.Security
 
         private void GenerateMapping(PermissionMapping mapping, InfoItemCollection sourceItemsCollection, InfoItem targetItem, int languageId, Guid[] associatedSiteFeatures)
         {
-            if (InfoStoreUtility.GetInfoStoreGenericType(mapping.SourceSecurity.InfoStore) == InfoStoreGenericType.Moss)
+            if (InfoStoreUtility.GetInfoStoreGenericType(mapping.SourceSecurity.InfoStore) == InfoStoreGenericType.SharePoint)
             {
                 GenerateMappingSPSToSPS(mapping, sourceItemsCollection, targetItem, languageId, associatedSiteFeatures);
             }
-            else if (InfoStoreUtility.GetInfoStoreGenericType(mapping.SourceSecurity.InfoStore) == InfoStoreGenericType.Fs)
+            else if (InfoStoreUtility.GetInfoStoreGenericType(mapping.SourceSecurity.InfoStore) == InfoStoreGenericType.FileSystem)
             {
                 GenerateMappingFSToSPS(mapping, sourceItemsCollection, targetItem, languageId, associatedSiteFeatures);
             }
@@ -2243,11 +2243,11 @@ namespace Talnelio.DE2.SPS2003.Security
 
             // One Moss source item keys its entries by that item's URL; anything else shares the
             // "General" key.
-            if (sourceItems.Count == 1 && sourceStoreGenericType == InfoStoreGenericType.Moss)
+            if (sourceItems.Count == 1 && sourceStoreGenericType == InfoStoreGenericType.SharePoint)
             {
                 instanceUrl = sourceItems[0].Url;
             }
-            else if ((sourceItems.Count > 1 || sourceStoreGenericType != InfoStoreGenericType.Moss))
+            else if ((sourceItems.Count > 1 || sourceStoreGenericType != InfoStoreGenericType.SharePoint))
             {
                 Log.WriteLine(LogLevel.ERROR, this, "Generating general role mapping, source items count is {0}", sourceItems.Count);
                 instanceUrl = "General";
@@ -2256,7 +2256,7 @@ namespace Talnelio.DE2.SPS2003.Security
             Type securityEntityType = mapping.TargetSecurity.GetPermissionsItemType(targetItem);
 
             SecurityRoleCollection sourceItemsCollectionRoles;
-            if(sourceStoreGenericType == InfoStoreGenericType.Moss)
+            if(sourceStoreGenericType == InfoStoreGenericType.SharePoint)
             {
                 sourceItemsCollectionRoles = new SecurityRoleCollection();
                 sourceItemsCollectionRoles.AddRange(mapping.SourceSecurity.GetRoles(sourceItems));

@@ -138,7 +138,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             string sourceSetName = set.Name;
             // SharePoint web set names are URLs and are shortened to 55 characters for display.
-            if (InfoStoreUtility.GetInfoStoreGenericType(infoStore) == InfoStoreGenericType.SharePointWeb)
+            if (InfoStoreUtility.GetInfoStoreGenericType(infoStore) == InfoStoreGenericType.SharePoint)
             {
                 sourceSetName = TextUtils.GetShortUrl(set.Name, 55);
             }

@@ -59,7 +59,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 tabControl1.Controls.Remove(tabPageActiveDirectory);
                 tabControl1.Controls.Remove(groupBoxFilterList);
             }
-            if (_reader.InfoStore.InfoStoreType == InfoStoreType.SharePoint2013Online)
+            if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online)
             {
                 groupBoxAdditionalContent.Controls.Remove(checkBoxReadNavigation);
                 checkBoxReadNavigation.Checked = false;

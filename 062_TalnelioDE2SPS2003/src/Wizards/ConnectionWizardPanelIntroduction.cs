@@ -56,7 +56,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     "This wizard will guide you through the process of connecting to {0} and loading items into the current project.", store.Title);
                 LoadConnectionOptions(true, store.Location);
             }
-            else if (store.InfoStoreType == InfoStoreType.SPSServerOnline)
+            else if (store.InfoStoreType == InfoStoreType.SPS2013Online)
             {
                 storeType = store.Title;
                 label2.Text = string.Format("Welcome to the SharePoint Server Connection Wizard. " +

@@ -41,7 +41,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             _panel.AdvancedOptions += OnAdvancedOptions;
 
             // All branches share the title; only the hint differs by info store type.
-            if (_reader.InfoStore.InfoStoreType == InfoStoreType.MS_SPS_2003)
+            if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
             {
                 
                     Title = "Access " + _reader.InfoStore.Title;
@@ -70,7 +70,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
         protected override void Loading()
         {
             //if server is local and selected infostore is SPS2003
-            if (_reader.InfoStore.InfoStoreType == InfoStoreType.MS_SPS_2003 && _reader.InfoStore.Location == InfoStoreLocation.FileSystem)
+            if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2003 && _reader.InfoStore.Location == InfoStoreLocation.FileSystem)
             {
                 _panel.ServerAddress = ((ConnectionWizard)_manager).ServerAddress;
             }

@@ -37,7 +37,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             _panel.UpdateVirtualServerFinished +=new EventHandler(_panel_UpdateVirtualServerFinished);
             Panel = _panel;
 
-            string virtualServerString = _reader.InfoStore.InfoStoreType == InfoStoreType.MS_SPS_2003 ? "Virtual Servers" : "Web Applications";
+            string virtualServerString = _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2003 ? "Virtual Servers" : "Web Applications";
 
             Title = virtualServerString;
             Description = string.Format("Please select {0} to load into the project", virtualServerString);

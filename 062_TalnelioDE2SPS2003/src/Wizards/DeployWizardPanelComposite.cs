@@ -1205,7 +1205,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
 					string itemTitle;
 					if (optionsCompo.Item is Talnelio.DE2.BusinessLogic.IRootCompositeInfoItem && 
-						InfoStoreUtility.GetInfoStoreGenericType(optionsCompo.Item.InfoStore) == InfoStoreGenericType.SPO)
+						InfoStoreUtility.GetInfoStoreGenericType(optionsCompo.Item.InfoStore) == InfoStoreGenericType.SharePoint)
                     {
 						 itemTitle = optionsCompo.Item.DisplayName;
                     }
@@ -1626,8 +1626,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				panelCreateNewSite.OwnerUser = options.Owner;
 				panelCreateNewSite.UseUniquePermissions = options.UseUniquePermissions;
 
-				if (_infoStore.InfoStoreType != InfoStoreType.SPS2007WebService &&
-					_infoStore.InfoStoreType != InfoStoreType.SPO2013O365)
+				if (_infoStore.InfoStoreType != InfoStoreType.SPS2007 &&
+					_infoStore.InfoStoreType != InfoStoreType.SPS2013Online)
 				{
 					panelCreateNewSite.InheritNavigation = options.InheritNavigation;
 					panelCreateNewSite.OnQuickLaunch = options.OnQuickLaunch;
@@ -3358,7 +3358,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				_currentOptions.Template != oldTemplate &&
 				GetSiteTemplateLib(_currentOptions.Template) == null &&
 				InfoStoreUtility.GetInfoStoreGenericType(_currentOptions.Item.InfoStore) !=
-				InfoStoreGenericType.SPO)
+				InfoStoreGenericType.SharePoint)
 			{
 				MessageBoxManager.Instance.Show(this,
 												"Composite.SiteTemplateWithNoDocLib");
@@ -3540,7 +3540,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
 				_currentOptions.UseUniquePermissions = panelCreateNewSite.UseUniquePermissions;
 
-				if (_infoStore.InfoStoreType != InfoStoreType.SPS2007WebService)
+				if (_infoStore.InfoStoreType != InfoStoreType.SPS2007)
 				{
 					_currentOptions.InheritNavigation = panelCreateNewSite.InheritNavigation;
 					_currentOptions.OnQuickLaunch = panelCreateNewSite.OnQuickLaunch;

@@ -2143,7 +2143,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
 												this._mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010Xml||
 												this._mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2013Xml ||
 												this._mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2016Xml ||
-												this._mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPSOnline ? "Xml" : string.Empty;
+												this._mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online ? "Xml" : string.Empty;
             root.SetAttribute("MapperSourceInfoStoreType", this._mapping.SourceSecurity.InfoStore.InfoStoreType.ToString() + mapperSourceInfoStoreType + "InfoStore");
 
             foreach (KeyValuePair<KeyValuePair<string, bool>, KeyValuePair<string, bool>> mapping in changes)

@@ -85,7 +85,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
       }
 
       //Hide Break inheritance and strict if target is not sharepoint
-      if (_targetItem.InfoStore.InfoStoreType != InfoStoreType.Sps2003RootWss)
+      if (_targetItem.InfoStore.InfoStoreType != InfoStoreType.SPS2003)
       {
         checkBreakInheritance.Visible = false;
         checkIsStrict.Visible = false;
@@ -200,8 +200,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
         targetRoles = new SecurityRoleCollection(_targetSecurity.GetDummyItemSecurityRoles(lcid, _targetItem, template == null ? null : template.AssociatedSiteFeatures).ToArray());
       }
       // Bug 1354
-      if ((_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sps2003RootWss
-       || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sps2003SiteCollection
+      if ((_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
+       || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
        || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Fx2DaSite
        || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.NewDa
        || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sp2013ProfilesSite
@@ -1228,8 +1228,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
           sourceItem = _sourceSecurity.InfoStore[_sourceItemUrl];
           if (sourceItem is SPS2003VirtualServer)
           {
-            if (_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sps2003RootWss
-              || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sps2003SiteCollection
+            if (_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
+              || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
               || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Fx2DaSite)
               sourceItem = ((SPS2003InfoStore) _sourceSecurity.InfoStore).GetInfoItemByUrlAndType(_sourceItemUrl, typeof (SPS2003RootWss));
           }
@@ -1257,8 +1257,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
         }
 
         // Bug 1354 - Add "Create New Role" item
-        if (_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sps2003RootWss
-          || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sps2003SiteCollection
+        if (_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
+          || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
           || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Fx2DaSite
           || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Sp2013ProfilesSite)
         {

@@ -86,11 +86,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
             XmlElement xeEntityMapping = xd.CreateElement("EntityMapping");
             // These store types get an "Xml" infix, e.g. SP2013 gives "SP2013XmlInfoStore"; other
             // types give "<Type>InfoStore".
-            string Ext = (_mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SP2010 ||
-                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SP2013 ||
-                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SP2016 ||
-                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SP2019 ||
-                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SP2007 ||
+            string Ext = (_mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010 ||
+                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2013 ||
+                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2016 ||
+                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2019 ||
+                        _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2007 ||
                         _mapping.SourceSecurity.InfoStore.InfoStoreType == InfoStoreType.FileSystem
                         ) ? "Xml" : string.Empty;
             xeEntityMapping.SetAttribute("MapperSourceInfoStoreType", (_mapping.SourceSecurity.InfoStore.InfoStoreType.ToString() + Ext + "InfoStore"));

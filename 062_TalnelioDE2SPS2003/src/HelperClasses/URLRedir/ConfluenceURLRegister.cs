@@ -53,7 +53,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			}
 
 			// A null or non-Confluence source returns false with nothing registered.
-			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.CONFLUENCE)
+			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.Confluence)
 			{
 				return false;
 			}

@@ -48,7 +48,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
             // This check comes after the target inspection, so a null or mismatched source can
             // still fail above rather than return false.
-            if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.SPS2003OnPremise)
+            if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.SPS2003)
             {
                 return false;
             }
@@ -68,7 +68,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                 {
                     RegisterUrlRequest urlMapItemRequestTemp = new RegisterUrlRequest
                     {
-                        EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                        EcmType = InfoStoreType.SPS2003.ToString(),
                         SourceItemId = sourceItem.UrlForReports,
                         TargetItemId = itemTargetUrl,
                         TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,
@@ -122,7 +122,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                         {
                             RegisterUrlRequest urlMapItemRequest = new RegisterUrlRequest
                             {
-                                EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                                EcmType = InfoStoreType.SPS2003.ToString(),
                                 SourceItemId = sourceAPIDomain + itemId.ToString(),
                                 TargetItemId = itemTargetUrl,
                                 TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,
@@ -140,7 +140,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
                             RegisterUrlRequest urlMapItemRequestInnner = new RegisterUrlRequest
                             {
-                                EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                                EcmType = InfoStoreType.SPS2003.ToString(),
                                 SourceItemId = itemId.ToString(),
                                 TargetItemId = itemTargetUrl,
                                 TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,
@@ -163,7 +163,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                         // the key is "host##42##3".
                         RegisterUrlRequest urlMapItemRequestInnner = new RegisterUrlRequest
                         {
-                            EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                            EcmType = InfoStoreType.SPS2003.ToString(),
                             SourceItemId = sourceAPIDomain + itemId.ToString() + "##" + versionNo.ToString(),
                             TargetItemId = itemTargetUrl,
                             TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,
@@ -183,7 +183,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                         {
                             RegisterUrlRequest urlMapItemRequestInnnerVer = new RegisterUrlRequest
                             {
-                                EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                                EcmType = InfoStoreType.SPS2003.ToString(),
                                 SourceItemId = sourceAPIDomain + itemId.ToString(),
                                 TargetItemId = itemTargetUrl,
                                 TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,
@@ -199,7 +199,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
                             RegisterUrlRequest urlMapItemRequestInnnerPointer = new RegisterUrlRequest
                             {
-                                EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                                EcmType = InfoStoreType.SPS2003.ToString(),
                                 SourceItemId = itemId.ToString(),
                                 TargetItemId = itemTargetUrl,
                                 TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,
@@ -218,7 +218,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                 //Only register source API in URL registration table
                 RegisterUrlRequest urlMapItemRequestSourceApi = new RegisterUrlRequest
                 {
-                    EcmType = InfoStoreType.SPS2003OnPremise.ToString(),
+                    EcmType = InfoStoreType.SPS2003.ToString(),
                     SourceItemId = sourceItem.UrlForReports,
                     TargetItemId = itemTargetUrl,
                     TargetParentId = targetItem.Parent == null ? string.Empty : targetItem.Parent.Url,

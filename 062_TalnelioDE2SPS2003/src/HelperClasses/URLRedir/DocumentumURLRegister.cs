@@ -39,7 +39,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 				parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
 			}
 
-			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.DOCUMENTUM)
+			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.Documentum)
 			{
 				return false;
 			}

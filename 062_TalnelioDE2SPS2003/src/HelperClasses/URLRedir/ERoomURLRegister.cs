@@ -18,7 +18,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 	{
 		public bool RegisterToRedirectorService(ISPSContentsManager contentManager, InfoItem sourceItem, InfoItem targetItem)
 		{
-			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.ERoom)
+			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.eRoom)
 			{
 				return false;
 			}

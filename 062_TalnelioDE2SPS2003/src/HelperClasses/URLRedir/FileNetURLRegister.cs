@@ -41,7 +41,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			}
 
 			// A non-FileNet or null source returns false without contacting the service.
-			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.FILE_NET)
+			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.FileNet)
 			{
 				return false;
 			}

@@ -51,7 +51,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                     // Records the target of the first pair produced. The listing-content request
                     // below points at this target, so it depends on the order in which
                     // GetItemsUrlPairs yields its pairs.
-                    if (sourceInfoStoreType == InfoStoreType.SharePoint2003 && firstContentQueryTargetUrl == "")
+                    if (sourceInfoStoreType == InfoStoreType.SPS2003 && firstContentQueryTargetUrl == "")
                     { 
                         firstContentQueryTargetUrl = urlPair.Value;
                     }
@@ -72,7 +72,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                     request.Add(r);
                 }
 
-                if (sourceInfoStoreType == InfoStoreType.SharePoint2003 && sourceItem is SPS2003File)
+                if (sourceInfoStoreType == InfoStoreType.SPS2003 && sourceItem is SPS2003File)
                 {
                     // A failure here is logged and the rest of the item is still registered.
                     try
@@ -124,7 +124,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                     }
                 }
 
-                if (sourceItem.InfoStore.InfoStoreType == InfoStoreType.SharePoint2003 && sourceItem.Parent != null)
+                if (sourceItem.InfoStore.InfoStoreType == InfoStoreType.SPS2003 && sourceItem.Parent != null)
                 {
                     // The key combines the item ID with the parent URL, so the same ID under
                     // different parents registers separately. If the item has no ID, the key
@@ -469,7 +469,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
             if (sourceSite == null || targetSite == null) yield break;
 
-            string targetUrl = targetSite.InfoStore.InfoStoreType == InfoStoreType.SharePoint2010 ? targetSite.WelcomePageUrl : targetSite.Url;
+            string targetUrl = targetSite.InfoStore.InfoStoreType == InfoStoreType.SPS2010 ? targetSite.WelcomePageUrl : targetSite.Url;
 
             var sourceUri = new Uri(GetItemUrl(sourceSite), UriKind.RelativeOrAbsolute);
 
@@ -565,7 +565,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
         /// </summary>
         private static IEnumerable<KeyValuePair<string, string>> GetUrlPairsForRelatedItems(SPS2003File sourceItem, SPS2003File targetItem)
         {
-            if (sourceItem.InfoStore.InfoStoreType == InfoStoreType.SharePoint2013)
+            if (sourceItem.InfoStore.InfoStoreType == InfoStoreType.SPS2013)
             {
                 if (string.IsNullOrEmpty(sourceItem.SpsId)) yield break;
                 if (string.IsNullOrEmpty(targetItem.SpsId)) yield break;

@@ -1064,7 +1064,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                         case InfoStoreType.MossSite:
                         case InfoStoreType.Sp2007NativeHandler:
                         case InfoStoreType.SPS2013:
-                        case InfoStoreType.SPSOnline:
+                        case InfoStoreType.SPS2013Online:
                             // _isSourceSP is set for the whole creator by the first SharePoint
                             // item seen, and is never reset.
                             _isSourceSP = true;
