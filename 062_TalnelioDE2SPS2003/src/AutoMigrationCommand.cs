@@ -9,6 +9,7 @@ using Talnelio.Common.SPS2007SPOMigrationApiService;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.Branding;
 using Talnelio.Common.MigrationVerification;
+using RootDeploySourceTargetInfo = Talnelio.DE2.BusinessLogic.RootDeploySourceTargetInfo;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -577,7 +577,7 @@ namespace Talnelio.DE2.SPS2003
                         {
                             continue;
                         }
-                        if(_item.GetType() == typeof(SPS2003Folder) && listTemplate.BaseType != (int)SPListBaseType.SPDocumentLibrary)
+                        if(_item.GetType() == typeof(SPS2003Folder) && listTemplate.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                         {
                             continue;
                         }
@@ -615,7 +615,7 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 continue;
                             }
-                            if(_item.GetType() == typeof(SPS2003Folder) && templateList.BaseType != (int)SPListBaseType.SPDocumentLibrary)
+                            if(_item.GetType() == typeof(SPS2003Folder) && templateList.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                             {
                                 continue;
                             }
@@ -695,7 +695,7 @@ namespace Talnelio.DE2.SPS2003
                     // Templates without folder support force a flat deploy, because child folders
                     // cannot be created in that list.
                     _flatDeploy = !template.CanSupportFolders;
-                    if(template.BaseType == (int)SPListBaseType.SPDocumentLibrary)
+                    if(template.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
                         if(template.ServerTemplate == (int)SPListTemplateType.SPPictureLibrary)
                         {
@@ -763,7 +763,7 @@ namespace Talnelio.DE2.SPS2003
                         _flatDeploy = false;
                     }
 
-                    if(template.BaseType == (int)SPListBaseType.SPDocumentLibrary)
+                    if(template.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
                         if(template.Type == (int)SPListTemplateType.SPPictureLibrary)
                         {
@@ -920,11 +920,11 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 int baseType = ((SPS2003Folder)_item).GetParentList().BaseType;
 
-                                if(baseType == (int)SPListBaseType.GenericList)
+                                if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList)
                                 {
                                     _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPGenericList);
                                 }
-                                else if(baseType == (int)SPListBaseType.SPDocumentLibrary)
+                                else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                                 {
                                     SPListTemplateType type = SPListTemplateType.SPDocumentLibrary;
                                     if(Item is SPS2003BaseList)
@@ -944,15 +944,15 @@ namespace Talnelio.DE2.SPS2003
                                     }
                                     _listTemplate = GetListTemplate(validLists, tt);
                                 }
-                                else if(baseType == (int)SPListBaseType.DiscussionBoard)
+                                else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                                 {
                                     _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPDiscussionBoard);
                                 }
-                                else if(baseType == (int)SPListBaseType.Survey)
+                                else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
                                 {
                                     _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPSurvey);
                                 }
-                                else if(baseType == (int)SPListBaseType.Issue)
+                                else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue)
                                 {
                                     _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPIssues);
                                 }

@@ -20,6 +20,8 @@ using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
 using Talnelio.DE2.SPS2003.MetaData;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
+using Utils = Talnelio.Common.Utils;
+using Group = Talnelio.Common.Security.Group;
 
 namespace Talnelio.DE2.SPS2003
 {

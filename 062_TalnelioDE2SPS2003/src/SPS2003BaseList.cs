@@ -181,19 +181,19 @@ namespace Talnelio.DE2.SPS2003
         {
             switch (baseType)
             {
-                case ((int)SPListBaseType.DiscussionBoard):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard):
                     return ("Discussion Board");
-                case ((int)SPListBaseType.DocumentLibrary):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary):
                     return ("Library");
-                case ((int)SPListBaseType.GenericList):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList):
                     return ("List");
-                case ((int)SPListBaseType.Issue):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue):
                     return ("Issues");
-                case ((int)SPListBaseType.Survey):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey):
                     return ("Survey");
-                case ((int)SPListBaseType.Unspecified):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.UnspecifiedBaseType):
                     return ("Unspecified");
-                case ((int)SPListBaseType.Unused):
+                case ((int)Talnelio.Common.SPS2003Handler.SPBaseType.Unused):
                     return ("Unused");
                 default:
                     return ("Unknown");
@@ -742,7 +742,7 @@ namespace Talnelio.DE2.SPS2003
         {
             if (ct == null)
                 return false;
-            if (BaseType == (int)SPListBaseType.DocumentLibrary)
+            if (BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                 return (ct.IsFileContentType() || ct.IsNonDiscussionFolder());
             else
                 return !ct.IsFileContentType();
@@ -863,7 +863,7 @@ namespace Talnelio.DE2.SPS2003
             get
             {
                 // Issue lists always report versioning on, whatever the stored value.
-                if (BaseType == (int)SPListBaseType.Issue)
+                if (BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue)
                     return true;
                 if (PropertySet.ContainsKey(SPS2003InfoStore.SupportsVersionsProperty.Name) == false)
                     return false;
@@ -966,8 +966,8 @@ namespace Talnelio.DE2.SPS2003
             get
             {
                 if (_infoStore.InfoStoreType == DE2.BusinessLogic.InfoStoreType.SPS2003Dms)
-                    return (_baseType == (int)SPListBaseType.DocumentLibrary);
-                if (_baseType == (int)SPListBaseType.DiscussionBoard)
+                    return (_baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary);
+                if (_baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     return false;
                 // Parent may not be an SPS2003Site, or the parent site may be null. Any failure is
                 // logged and treated as no folder support.
@@ -1004,7 +1004,7 @@ namespace Talnelio.DE2.SPS2003
                 {
                     // Without the property, document libraries report folder support and all other
                     // lists do not.
-                    if (BaseType == (int) SPListBaseType.DocumentLibrary)
+                    if (BaseType == (int) Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                         return true;
                     return false;
                 }

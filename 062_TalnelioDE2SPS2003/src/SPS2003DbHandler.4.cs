@@ -322,7 +322,7 @@ namespace Talnelio.DE2.SPS2003
 			}
 			catch (Exception e)
 			{
-				_failedItemsER.AddEntry(ExecutionReportEntryType.Failure, "Failed loading site templates for '{0}' ({1})", parent.DisplayName, parent.Url);
+				_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading site templates for '{0}' ({1})", parent.DisplayName, parent.Url);
 				Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "ConcreteLoad: Failed loading site templates for '{0}' ({1}) from DB", parent.DisplayName, parent.Url, e);
 			}
 
@@ -387,7 +387,7 @@ namespace Talnelio.DE2.SPS2003
 				catch (Exception exp)
 				{
 					string url = Utils.GetStringOrNullRepresentation(nextSubSiteRow[_siteUrlColumn.ColumnName]);
-					this._failedItemsER.AddEntry(ExecutionReportEntryType.Failure, "Failed loading subsite {0}", url);
+					this._failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading subsite {0}", url);
 					Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadSite: Failed loading subsite {0}", url, exp);
 				}
 			}
@@ -430,7 +430,7 @@ namespace Talnelio.DE2.SPS2003
 				catch (Exception e)
 				{
 					string url = Utils.GetStringOrNullRepresentation(listRow[_listUrlColumn.ColumnName]);
-					_failedItemsER.AddEntry(ExecutionReportEntryType.Failure, "Failed loading list '{0}' from site '{1}' ({2})", url, site.DisplayName, site.Url);
+					_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading list '{0}' from site '{1}' ({2})", url, site.DisplayName, site.Url);
 					Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadSite: Failed loading list '{0}' from site '{1}' ({2})", url, site.DisplayName, site.Url, e);
 				}
 
@@ -717,7 +717,7 @@ namespace Talnelio.DE2.SPS2003
 				catch (Exception e)
 				{
 					string url = Utils.GetStringOrNullRepresentation(nextFolderRow[_folderUrlColumn.ColumnName]);
-					_failedItemsER.AddEntry(ExecutionReportEntryType.Failure, "Failed loading folder: {0}", url);
+					_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading folder: {0}", url);
 					Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadList: Failed to load folder {0}", url, e);
 				}
 			}

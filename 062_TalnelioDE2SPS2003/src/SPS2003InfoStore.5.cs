@@ -61,7 +61,7 @@ namespace Talnelio.DE2.SPS2003
 
                     // The URL segment goes through the library or list name rules, so it can
                     // differ from the display Title set above.
-                    if (((SPS2003BaseList)item).BaseType == (int)ListBaseType.DocumentLibrary)
+                    if (((SPS2003BaseList)item).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                         name = SPSUtils.GetValidSPSLibraryName(name, item.InfoStore.ServerVersionNumber);
                     else
                         name = SPSUtils.GetValidSPSListName(name, item.InfoStore.ServerVersionNumber);
@@ -303,7 +303,7 @@ namespace Talnelio.DE2.SPS2003
                 if (parent is SPS2003Folder)
                 {
                     //(local) problematic files with blocked extensions can only be deployed on remote lists
-                    if (((SPS2003Folder) parent).GetParentList().BaseType != (int)ListBaseType.DocumentLibrary)
+                    if (((SPS2003Folder) parent).GetParentList().BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
                         //in local is problematic even if einvirment supporte extensions.
                         foreach (string blockedExtension in ((SPS2003VirtualServer) parent.RootItem).BlockedExtensions)
@@ -356,7 +356,7 @@ namespace Talnelio.DE2.SPS2003
                 extension = Path.GetExtension(displayName);
             // In a document library folder, clashes are detected by Url suffix, because names can
             // differ from URL segments there. Elsewhere they are detected by Name.
-            bool sameListFolder = parent is SPS2003Folder && ((SPS2003Folder)parent).GetParentList().BaseType == (int)ListBaseType.DocumentLibrary;
+            bool sameListFolder = parent is SPS2003Folder && ((SPS2003Folder)parent).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 
 
             duplicateFound = false;
@@ -600,7 +600,7 @@ namespace Talnelio.DE2.SPS2003
                 if (target is SPS2003Folder)
                 {
                     //(local) problematic files with blocked extensions can only be deployed on remote lists
-                    if (((SPS2003Folder)target).GetParentList().BaseType != (int)ListBaseType.DocumentLibrary)
+                    if (((SPS2003Folder)target).GetParentList().BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
                         //in local is problematic even if einvirment supporte extensions.
                         foreach (string blockedExtension in ((SPS2003VirtualServer)target.RootItem).BlockedExtensions)
@@ -634,7 +634,7 @@ namespace Talnelio.DE2.SPS2003
                 newName = Path.GetFileNameWithoutExtension(baseName);
             }
 
-            bool sameListFolder = target is SPS2003Folder && ((SPS2003Folder)target).GetParentList().BaseType == (int)ListBaseType.DocumentLibrary; 
+            bool sameListFolder = target is SPS2003Folder && ((SPS2003Folder)target).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary; 
 
             //escape, than remove the escape characters for diffFolderRegex 
             //(slash is included, we assume they cannot appear in the url)

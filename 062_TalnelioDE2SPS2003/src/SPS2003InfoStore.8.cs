@@ -100,7 +100,7 @@ namespace Talnelio.DE2.SPS2003
                     errorLevel = DeploymentErrorLevel.Error;
                 }
             }
-            else if ((!(item is SPS2003BaseList) || ((SPS2003BaseList)item).BaseType != (int)ListType.DocumentLibrary))
+            else if ((!(item is SPS2003BaseList) || ((SPS2003BaseList)item).BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary))
             {
                 if (item.Name.Length > allowedNameLen)
                 {
@@ -148,7 +148,7 @@ namespace Talnelio.DE2.SPS2003
                         checkChildren = false;
                     }
                 }
-                else if (((SPS2003VirtualServer)item.RootItem).BlockedExtensions != null && ((SPS2003VirtualServer)item.RootItem).BlockedExtensions.Length > 0 && list.BaseType == (int)ListType.DocumentLibrary)
+                else if (((SPS2003VirtualServer)item.RootItem).BlockedExtensions != null && ((SPS2003VirtualServer)item.RootItem).BlockedExtensions.Length > 0 && list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                 {
                     var name = item.Name.Trim();
                     foreach (string blockedExtension in ((SPS2003VirtualServer)item.RootItem).BlockedExtensions)
@@ -167,7 +167,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 else
                 {
-                    if (list.BaseType == (int)ListType.GenericList || list.BaseType == (int)ListType.DiscussionBoard)
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList || list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     {
 
                         if (item.Attachments != null)
@@ -229,7 +229,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                     }
                 }
-                if (list.BaseType == (int)ListType.DocumentLibrary && item.DeploySource != null)
+                if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary && item.DeploySource != null)
                 {
                     //when file size is pulled using filesprop collection
                     bool pulledFilesPropFileSize = false;
@@ -264,7 +264,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 // Each version is checked on its own with versions=1, so a version of zero size is
                 // also reported.
-                if (item.NumVersions > 1 && ((list.BaseType)).Equals((int)ListType.DocumentLibrary))
+                if (item.NumVersions > 1 && ((list.BaseType)).Equals((int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary))
                 {
                     long maxFileSize = ((SPS2003VirtualServer)item.RootItem).MaxFileSize;
                     foreach (var version in item.Versions)

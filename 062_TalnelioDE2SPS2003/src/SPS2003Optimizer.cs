@@ -57,7 +57,7 @@ namespace Talnelio.DE2.SPS2003
             int currentCommands = 0;
             // Matches security package commands aimed at a folder that is not itself a list, or at
             // a file. Such commands share a migration package with the content of their root list.
-            Func<Command, bool> isSPOSecurityCommand = c =>
+            System.Func<Command, bool> isSPOSecurityCommand = c =>
             {
                 InfoItem commitInfoItem = ((CommitCommand)c).CommitInfoItem;
                 return c is ISPOMigrationPackageSecurityCommand &&

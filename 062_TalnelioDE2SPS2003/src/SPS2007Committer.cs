@@ -50,6 +50,9 @@ using InfoStore = Talnelio.DE2.BusinessLogic.InfoStore;
 using InfoStoreType = Talnelio.DE2.BusinessLogic.InfoStoreType;
 using User = Talnelio.Common.Security.User;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
+using Utils = Talnelio.Common.Utils;
+using Constants = Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Constants;
+using LookupToChoice = Talnelio.Common.LookupToChoice;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -451,7 +454,7 @@ namespace Talnelio.DE2.SPS2003
                 else
                 {
                     Log.WriteLine(LogLevel.Info, this, string.Format("Failed committing package {0}.The List :'{1}({2})' doesn't exists in target.", cmd.PackageId, rootlist.DisplayName, rootlist.Url));
-                    _executionReport.AddEntry(ExecutionReportEntryType.Failure, string.Format("Failed committing package {0}.The List '{1}({2})' doesn't exists in target.", cmd.PackageId, rootlist.DisplayName, rootlist.Url));
+                    _executionReport.AddEntry(ExecutionReportEntryType.Error, string.Format("Failed committing package {0}.The List '{1}({2})' doesn't exists in target.", cmd.PackageId, rootlist.DisplayName, rootlist.Url));
                     failedMigartion = true;
                 }
 
@@ -523,7 +526,7 @@ namespace Talnelio.DE2.SPS2003
             catch (Exception ex)
             {
                 Log.WriteLine(LogLevel.Info, this, "Failed creating package {0}.", packageId, ex);
-                _executionReport.AddEntry(ExecutionReportEntryType.Failure, string.Format("Failed creating package {0}.", packageId), ex);
+                _executionReport.AddEntry(ExecutionReportEntryType.Error, string.Format("Failed creating package {0}.", packageId), ex);
                 failedMigartion = true;
             }
             return failedMigartion;
@@ -607,7 +610,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 Log.WriteLine(LogLevel.Debug, LogName, @"Failed updating Quick Launch of the target site '{0}' because either Link Resolver Service is unavailable or UseLinkResolverService flag is set to 'false' in the Deployer configuration file. Set UseLinkResolverService flag to 'true' in the Deployer.exe.config file in the Deployer installation folder and try again.", 
                     addQuickLaunchCommand.TargetSite.Title);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, @"Failed updating Quick Launch of the target site '{0}' because either Link Resolver Service is unavailable or UseLinkResolverService flag is set to 'false' in the Deployer configuration file. See log for details.", addQuickLaunchCommand.TargetSite.Title );
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, @"Failed updating Quick Launch of the target site '{0}' because either Link Resolver Service is unavailable or UseLinkResolverService flag is set to 'false' in the Deployer configuration file. See log for details.", addQuickLaunchCommand.TargetSite.Title );
                 return false;
             }
 
@@ -625,7 +628,7 @@ namespace Talnelio.DE2.SPS2003
                 string message = string.Format("Failed updating QuickLaunch {0}", Url);
                 Log.WriteLine(LogLevel.Debug, LogName, message, ex);
                 InfoStore.CommitReport.AddItem("Updating Quick Launch", null, (addQuickLaunchCommand).TargetSite, (addQuickLaunchCommand).FailureMessage, false);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed updating Quick Launch of the target site", addQuickLaunchCommand.TargetSite );
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed updating Quick Launch of the target site", addQuickLaunchCommand.TargetSite );
                 return false;
             }
 
@@ -681,7 +684,7 @@ namespace Talnelio.DE2.SPS2003
                 string message = string.Format("Failed updating QuickLaunch {0}", Url);
                 Log.WriteLine(LogLevel.Debug, LogName, message, ex);
                 InfoStore.CommitReport.AddItem("Updating Quick Launch", null, addQuickLaunchCommand.TargetSite, addQuickLaunchCommand.FailureMessage, false);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed updating Quick Launch of the target site '{0}'.", Url); 
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed updating Quick Launch of the target site '{0}'.", Url); 
                 return false;
             }
             Log.WriteLine(LogLevel.Info, LogName, "The updating of Quick Launch of Target Site '{0}' with url '{1}' is complete.", targetSiteManager.Title, targetSiteManager.Url);
@@ -702,7 +705,7 @@ namespace Talnelio.DE2.SPS2003
                 Log.WriteLine(LogLevel.Debug, LogName, @"Failed updating TopNavigationBar of the target site '{0}' because either Link Resolver Service is unavailable or UseLinkResolverService flag is set to 'false' in the Deployer" +
                                                        " configuration file. Set UseLinkResolverService flag to 'true' in the Deployer.exe.config file in the Deployer installation folder and commit the site again.",
                     addTopNavigationBarCommand.TargetSite.Title);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, @"Failed updating TopNavigationBar of the target site '{0}' because either Link Resolver Service is unavailable or UseLinkResolverService flag is set to 'false' in the Deployer configuration file. See log for details.", addTopNavigationBarCommand.TargetSite.Title);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, @"Failed updating TopNavigationBar of the target site '{0}' because either Link Resolver Service is unavailable or UseLinkResolverService flag is set to 'false' in the Deployer configuration file. See log for details.", addTopNavigationBarCommand.TargetSite.Title);
                 return false;
             }
 
@@ -720,7 +723,7 @@ namespace Talnelio.DE2.SPS2003
                 string message = string.Format("Failed updating TopNavigationBar of a site '{0}'", Url);
                 Log.WriteLine(LogLevel.Info, LogName, message, ex);
                 InfoStore.CommitReport.AddItem("Updating TopNavigationBar", null, addTopNavigationBarCommand.TargetSite, (addTopNavigationBarCommand).FailureMessage, false);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed updating TopNavigationBar of the target site", addTopNavigationBarCommand.TargetSite);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed updating TopNavigationBar of the target site", addTopNavigationBarCommand.TargetSite);
                 return false;
             }
 
@@ -786,7 +789,7 @@ namespace Talnelio.DE2.SPS2003
                 string message = string.Format("Failed updating TopNavigationBar of a site '{0}'", Url);
                 Log.WriteLine(LogLevel.Info, LogName, message, ex);
                 InfoStore.CommitReport.AddItem("Updating TopNavigationBar", null, addTopNavigationBarCommand.TargetSite, (addTopNavigationBarCommand).FailureMessage, false);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed updating TopNavigationBar of the target site '{0}'", Url);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed updating TopNavigationBar of the target site '{0}'", Url);
                 return false;
             }
 
@@ -881,7 +884,7 @@ namespace Talnelio.DE2.SPS2003
                                 cmd.FailureMessage = cmd.FailureMessage + "\r\n" + Utils.GetExceptionStackMessages(ex);
 
                             Log.WriteLine(LogLevel.Error, LogName, "Failed creating InfoPath Form Template '{0}' (ID: {1}) for list '{2}' (URL: {3})", template.Title, template.Id, cmd.List.Title, cmd.List.Url, ex);
-                            ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed creating InfoPath Form Template, See logs for details");
+                            ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed creating InfoPath Form Template, See logs for details");
                         }
 
                         if (!success)
@@ -1039,7 +1042,7 @@ namespace Talnelio.DE2.SPS2003
             if (UseLinkResolverService && !IsLinkResolverServiceAvailable)
             {
                 Log.WriteLine(LogLevel.Error, "LinkResolverService", "Link Resolver Service is required in order to commit.");
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure,
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error,
                                          "Link Resolver Service is required in order to commit.");
                 return false;
             }
@@ -1308,7 +1311,7 @@ namespace Talnelio.DE2.SPS2003
                 string Url = cmd.SourceSite != null ? cmd.SourceSite.Url : "Unknown Site";
                 string message = string.Format("Failed updating Lookup Site Columns for site '{0}'", Url);
                 Log.WriteLine(LogLevel.Info, LogName, message, excep);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed updating Lookup Site Columns", cmd.SourceSite );
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed updating Lookup Site Columns", cmd.SourceSite );
                 return false;
             }
             return true;
@@ -1587,7 +1590,7 @@ namespace Talnelio.DE2.SPS2003
                 if (urlRedirRegister == null)
                     return false;
 
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Status, "Registering the item '{0}' to Link Resolver Service.", targetItem.Url);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Registering the item '{0}' to Link Resolver Service.", targetItem.Url);
                 lock (_qForRegistration)
                 {
                     _qForRegistration.Enqueue(new Object[] { RegistrationType.Register, sourceItem, targetItem, urlRedirRegister });
@@ -1680,7 +1683,7 @@ namespace Talnelio.DE2.SPS2003
                 if (urlRedirUnRegister == null)
                     return false;
 
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Status, "UnRegistering the item '{0}' (and its children, if exists) from Link Resolver Service", sourceItem.Url);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "UnRegistering the item '{0}' (and its children, if exists) from Link Resolver Service", sourceItem.Url);
                 // The URLs linked to the item are gathered before queuing, so its children are
                 // unregistered along with it.
                 var associatedUrlsList = urlRedirUnRegister.GetAllAssociatedUrlsOfItem(sourceItem);
@@ -1706,7 +1709,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 IsLinkResolverServiceAvailable = ((SPS2007ContentsManager)_contentManager).RedirectorService.TestConnectivity();
                 if (IsLinkResolverServiceAvailable)
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Status, "Test connectivity succeeded to Link Resolver Service");
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Test connectivity succeeded to Link Resolver Service");
                 return true;
             }
             catch(Exception exc)
@@ -1735,7 +1738,7 @@ namespace Talnelio.DE2.SPS2003
                 InfoStoreType sourceInfoStoreType = cmd.SourceFile.InfoStore.InfoStoreType;
 
                 Log.WriteLine(LogLevel.Error, LogName, "Adding web parts to the page '{0}'.", file.Url);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Status, "Adding web parts to the page '{0}'.", file.Url);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Adding web parts to the page '{0}'.", file.Url);
 
                 // CommittedWebParts holds pipe-separated unique ids from earlier attempts. Those
                 // parts are not sent again, but they are kept on the file and in the new list.
@@ -1813,7 +1816,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         success = false;
                         Log.WriteLine(LogLevel.Error, LogName, webPart.CommitError);
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, webPart.CommitError);
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Error, webPart.CommitError);
                     }
                 }
 
@@ -1827,12 +1830,12 @@ namespace Talnelio.DE2.SPS2003
                 if (ex is TalnelioException && ((TalnelioException)ex).ErrorInfo.ErrorCode == 19851016)
                 {
                     Log.WriteLine(LogLevel.Error, LogName, @"Welcome page '{0}' does not exist for the web. See logs for detail.", file.Url, ex);
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, @"Welcome page does not exist for the web '{0}'. See logs for detail.", file.Url);
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Error, @"Welcome page does not exist for the web '{0}'. See logs for detail.", file.Url);
                 }
                 else 
                 {
                     Log.WriteLine(LogLevel.Error, LogName, "Failed adding web parts to the page '{0}'", file.Url, ex);
-                    ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, @"Failed adding web parts to the page '{0}'. See logs for detail.", file.Url);
+                    ExecutionReport.AddEntry(ExecutionReportEntryType.Error, @"Failed adding web parts to the page '{0}'. See logs for detail.", file.Url);
                 }
                 return false;
             }
@@ -1877,7 +1880,7 @@ namespace Talnelio.DE2.SPS2003
                 InfoStoreType targetInfoStoreType = file.InfoStore.InfoStoreType;
 
                 Log.WriteLine(LogLevel.Error, LogName, "Adding web parts to the welcome page '{0}'.", welcomePageUrl);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Status, "Adding web parts to the welcome page '{0}'.", welcomePageUrl);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Adding web parts to the welcome page '{0}'.", welcomePageUrl);
                 
                 webParts.AddRange(file.WelcomePageWebParts);
 
@@ -1933,7 +1936,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         success = false;
                         Log.WriteLine(LogLevel.Error, LogName, webPart.CommitError);
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, webPart.CommitError);
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Error, webPart.CommitError);
                     }
                 }
 
@@ -1943,7 +1946,7 @@ namespace Talnelio.DE2.SPS2003
             catch (Exception ex)
             {
                 Log.WriteLine(LogLevel.Error, LogName, "Failed adding web parts to the welcome page '{0}'", welcomePageUrl, ex);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed adding web parts to the welcome page '{0}'. See logs for detail.", welcomePageUrl);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed adding web parts to the welcome page '{0}'. See logs for detail.", welcomePageUrl);
                 return false;
             }
         }

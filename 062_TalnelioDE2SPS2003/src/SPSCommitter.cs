@@ -27,6 +27,7 @@ using Talnelio.DE2.SPS2003.WebPart.Fixers;
 using Talnelio.DE2.XmlStore;
 using CalneNia;
 using SecurityEntity = Talnelio.Common.Security.SecurityEntity;
+using LookupToChoice = Talnelio.Common.SPS2003Handler.LookupToChoice;
 
 #endregion
 
@@ -1042,7 +1043,7 @@ namespace Talnelio.DE2.SPS2003
                 string command = cmd.GetType().Name;
                 string message = string.Format("Failed migrating '{0}'", command);
                 Log.WriteLine(LogLevel.Error, LogName, message, ex);
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, message);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, message);
                 InfoStore.CommitReport.AddItem("Create list", null, list, cmd.FailureMessage, false);
                 return false;
             }
@@ -1546,7 +1547,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                         else
                         {
-                            base.ExecutionReport.AddEntry(ExecutionReportEntryType.Failure, "Failed to perform batch operation. Retrying with individual item wise commit process.");
+                            base.ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed to perform batch operation. Retrying with individual item wise commit process.");
                             Log.WriteLine("Commands", "Batch Commit: SPSCommitter.CommitUploadFile: {0}", cmd.NewFile);
                         }
                     }

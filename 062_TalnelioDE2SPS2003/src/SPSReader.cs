@@ -22,6 +22,7 @@ using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.DE2.SPS2003.Security;
 using Talnelio.SP2013Online.Utils;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
+using LookupToChoice = Talnelio.Common.SPS2003Handler.LookupToChoice;
 
 namespace Talnelio.DE2.SPS2003
 {
@@ -435,7 +436,7 @@ namespace Talnelio.DE2.SPS2003
 				Log.WriteLine(LogLevel.Message, "Getting connection details", SystemInformation.GetConnectionDetails());
 
 			if (ExecutionReport != null) {
-				ExecutionReport.AddEntry(ExecutionReportEntryType.None, "Finished reading from SharePoint");
+				ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Finished reading from SharePoint");
 			}
 
 			return (readItems);

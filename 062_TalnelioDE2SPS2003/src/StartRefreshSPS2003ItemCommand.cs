@@ -276,7 +276,7 @@ namespace Talnelio.DE2.SPS2003
             // the reader is disposed.
             if (_reader.ReadingWithSuccess && _reader.ExecutionReport != null)
             {
-                _reader.ExecutionReport.AddEntry(ExecutionReportEntryType.Performance, "Finished reading from SharePoint");
+                _reader.ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Finished reading from SharePoint");
             }
 
             if (_reader != null)

@@ -8,6 +8,7 @@ using Talnelio.Common.Windows.Wizard;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using Talnelio.SPOMigrationPackage;
+using Utils = Talnelio.SPOMigrationPackage.Utils;
 
 namespace Talnelio.DE2.SPS2003.Wizards
 {

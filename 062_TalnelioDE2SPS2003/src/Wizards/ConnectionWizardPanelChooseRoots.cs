@@ -10,6 +10,7 @@ using System.Linq;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.DE2.BusinessLogic;
 using System.Drawing;
+using VirtualServer = Talnelio.Common.SPS2003Handler.VirtualServer;
 
 namespace Talnelio.DE2.SPS2003.Wizards
 {

@@ -117,7 +117,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                             // version handling runs for "File-" links, or for any file whose
                             // parent folder belongs to a document library.
                             if (urlRegisterRequest.SourceItemId.Contains("File-") ||
-                                (targetItem.Parent as SPS2003Folder).GetParentList().BaseType == SPListBaseType.DocumentLibrary)
+                                (targetItem.Parent as SPS2003Folder).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                             {
                                 //In upgrade scenario with current version docs, source artifacts in API mode would have Version-XXXXX
                                 //Handle that case also along with the existing case users had when working in DMA mode.

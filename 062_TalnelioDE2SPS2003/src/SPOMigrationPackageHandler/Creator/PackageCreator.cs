@@ -31,6 +31,7 @@ using SpoGroup = Talnelio.SPOMigrationPackage.Models.SpoGroup;
 using SpoUser = Talnelio.SPOMigrationPackage.Models.SpoUser;
 using Utils = Talnelio.SPOMigrationPackage.Utils;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
+using RoleAssignment = Talnelio.SPOMigrationPackage.Models.RoleAssignment;
 
 
 namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
@@ -147,7 +148,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             _parentRootFolderId = parentListItem.RootFolderId.ToString();
             _parentId = parentListItem.Guid.ToString();
             _isTargetWikiPageLibrary = parentListItem.ServerTemplate.Equals(MetaData.TemplateTypes.TemplId.WIKI_PAGE_LIBRARY);
-            _isLibrary = parentListItem.BaseType == MetaData.LibraryBaseType.DOCUMENTS;
+            _isLibrary = parentListItem.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
             _webUrl = parentListItem.Parent.Url;
             _parentFolderUrl = parentListItem.Url;
         }
@@ -1527,7 +1528,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
 
         private bool IsDiscussionItem(InfoItem infoitem)
         {
-            return (infoitem as SPS2003File).GetParentList().BaseType == MetaData.LibraryBaseType.DISCUSSION;
+            return (infoitem as SPS2003File).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard;
         }
 
         /// <summary>
@@ -1537,12 +1538,12 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
         {
             if (item is SPS2003File file)
             {
-                return file.GetParentList().BaseType == MetaData.LibraryBaseType.DOCUMENTS;
+                return file.GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
             }
 
             if (item is SPS2003Folder folder)
             {
-                return folder.GetParentList().BaseType == MetaData.LibraryBaseType.DOCUMENTS;
+                return folder.GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
             }
 
             return false;
