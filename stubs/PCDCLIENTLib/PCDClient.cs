@@ -52,7 +52,7 @@ namespace PCDCLIENTLib
             if (!Exists(library))
                 throw new InvalidOperationException("Library not found: " + library);
             string path = Path.Combine(Folder, library + ".db");
-            using (var connection = new SQLiteConnection("Data Source=" + path + ";Read Only=True"))
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Read Only=True;Pooling=False;Enlist=False"))
             {
                 connection.Open();
                 using (var attach = connection.CreateCommand())

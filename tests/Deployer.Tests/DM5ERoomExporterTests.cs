@@ -97,7 +97,7 @@ namespace Deployer.Tests
             Directory.CreateDirectory(Path.Combine(_dir, "dm5", "files"));
             File.WriteAllText(Path.Combine(_dir, "dm5", "files", "1.txt"), "budget text");
             File.WriteAllText(Path.Combine(_dir, "dm5", "files", "2.txt"), "minutes text");
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(_dir, "dm5", "LEGAL.db")))
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(_dir, "dm5", "LEGAL.db") + ";Pooling=False;Enlist=False"))
             {
                 connection.Open();
                 using (var command = connection.CreateCommand())
@@ -128,7 +128,10 @@ namespace Deployer.Tests
             exporter.CustomOptions = new Talnelio.Common.EcmDM5Exporter.CustomOptions { LibraryName = "LEGAL", Username = "JSMITH", Password = "secret" };
             try
             {
-                Assert.True(exporter.Connect("", "", "", false));
+                bool connected = exporter.Connect("", "", "", false);
+                string message;
+                exporter.TestConnection(out message);
+                Assert.True(connected, message);
                 Folder library = exporter.GetRootFolders().Single(f => f.Name == "Library");
                 Item[] documents = exporter.GetFolderItems(library, null, false, -1);
                 Assert.Equal(new[] { "Budget.txt", "Minutes.txt" }, documents.Select(d => d.Name).OrderBy(n => n).ToArray());
