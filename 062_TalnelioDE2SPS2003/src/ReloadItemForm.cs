@@ -614,7 +614,7 @@ namespace Talnelio.DE2.SPS2003
 				{
 					// An empty array means no list templates; null means no filter. Callers must
 					// keep these two cases distinct.
-					return Collection.EmptyArray<int>.Instance;
+					return Talnelio.Common.Collection.EmptyArray<int>.Instance;
 				}
 				// Only "Libraries Only" reaches here and yields the single template id 1.
 				return new[] { 1 };

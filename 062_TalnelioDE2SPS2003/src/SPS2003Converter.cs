@@ -1053,7 +1053,7 @@ namespace Talnelio.DE2.SPS2003
                     return Talnelio.Common.SPS2003Handler.PropertyType.MultiChoice;
 
                 case PropertyType.User:
-                    return Talnelio.Common.SPS2003Handler.PropertyType.UserSingle;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.User;
 
                 case PropertyType.UserMulti:
                     return Talnelio.Common.SPS2003Handler.PropertyType.UserMulti;
@@ -1068,7 +1068,7 @@ namespace Talnelio.DE2.SPS2003
                     return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
                 case PropertyType.FloatingPoint:
-                    return Talnelio.Common.SPS2003Handler.PropertyType.Float;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.Number;
 
                 case PropertyType.Currency:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Currency;
@@ -1080,7 +1080,7 @@ namespace Talnelio.DE2.SPS2003
                     return Talnelio.Common.SPS2003Handler.PropertyType.LookupMulti;
 
                 case PropertyType.DocLinks:
-                    return Talnelio.Common.SPS2003Handler.PropertyType.Link;
+                    return Talnelio.Common.SPS2003Handler.PropertyType.URL;
 
                 case PropertyType.Thumbnail:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Thumbnail;
@@ -1091,8 +1091,8 @@ namespace Talnelio.DE2.SPS2003
                 case PropertyType.Boolean:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Boolean;
 
-                case PropertyType.Html:
-                case PropertyType.Xml:
+                case PropertyType.HTML:
+                case PropertyType.XML:
                     return Talnelio.Common.SPS2003Handler.PropertyType.Note;
 
                 case PropertyType.Lookup:

@@ -373,7 +373,7 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			// When no row exists, an empty array is returned instead of null.
-			return Collection.EmptyArray<string>.Instance;
+			return Talnelio.Common.Collection.EmptyArray<string>.Instance;
 		}
 
 		private void SaveNetworkConfiguration(string networkConfiguration)

@@ -13,6 +13,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.BusinessLogic.Security;
 using Talnelio.DE2.DataAccess;
 using LogLevel=Talnelio.Common.LogLevel;
+using System.Data;
 
 namespace Talnelio.DE2.SPS2003
 {

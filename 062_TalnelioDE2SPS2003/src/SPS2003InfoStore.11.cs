@@ -200,7 +200,7 @@ namespace Talnelio.DE2.SPS2003
         {
             if (blockedExtensions == null)
             {
-                blockedExtensions = Collection.EmptyArray<string>.Instance;
+                blockedExtensions = Talnelio.Common.Collection.EmptyArray<string>.Instance;
             }
             error = null;
             string result = folderName;

@@ -537,7 +537,7 @@ namespace Talnelio.DE2.SPS2003
                 ExecutionReport?.AddEntry(ExecutionReportEntryType.Warning,
                                           "Failed retrieving list of membership providers, see logs for details");
                 Log.WriteLine(LogLevel.Error, LogName, "Failed retrieving list of membership providers.", ex);
-                return Collection.EmptyArray<MembershipProvider>.Instance;
+                return Talnelio.Common.Collection.EmptyArray<MembershipProvider>.Instance;
             }
         }
 

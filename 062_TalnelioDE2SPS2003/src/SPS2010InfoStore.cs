@@ -6,6 +6,7 @@ using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
+using Utils = Talnelio.Common.Utils;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -148,7 +148,7 @@ namespace Talnelio.DE2.SPS2003
         /// </summary>
         protected override string GetValidSPSFolderName(string folderName, string[] blockedExtensions, out string error)
         {
-            if (blockedExtensions == null) blockedExtensions = Collection.EmptyArray<string>.Instance;
+            if (blockedExtensions == null) blockedExtensions = Talnelio.Common.Collection.EmptyArray<string>.Instance;
             error = null;
             string res = folderName;
             if (res.Trim().ToLower().Contains("_vti_"))

@@ -2859,7 +2859,7 @@ namespace Talnelio.DE2.SPS2003
 						}
 						else
 						{
-							values = property.DirectValue == null ? Collection.EmptyArray<string>.Instance : new[] { property.DirectValue.ToString() };
+							values = property.DirectValue == null ? Talnelio.Common.Collection.EmptyArray<string>.Instance : new[] { property.DirectValue.ToString() };
 						}
 
 						if (InfoItemProperty.IsLegalValue(propInItemProperty, values))
@@ -3086,7 +3086,7 @@ namespace Talnelio.DE2.SPS2003
 				case Talnelio.Common.SPS2003Handler.PropertyType.Boolean:
 					return PropertyType.Boolean;
 
-				case Talnelio.Common.SPS2003Handler.PropertyType.Url:
+				case Talnelio.Common.SPS2003Handler.PropertyType.URL:
 					return PropertyType.HyperLink;
 
 				// Computed fields are mapped to hyperlinks.
@@ -3123,7 +3123,7 @@ namespace Talnelio.DE2.SPS2003
 				case Talnelio.Common.SPS2003Handler.PropertyType.Integer:
 					return PropertyType.Number;
 
-				case Talnelio.Common.SPS2003Handler.PropertyType.ThreadIndexField:
+				case Talnelio.Common.SPS2003Handler.PropertyType.ThreadIndex:
 					return PropertyType.ThreadIndex;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.File_ComputedFileLeafRef:
@@ -3135,7 +3135,7 @@ namespace Talnelio.DE2.SPS2003
 				case Talnelio.Common.SPS2003Handler.PropertyType.Counter:
 					return PropertyType.Number;
 
-				case Talnelio.Common.SPS2003Handler.PropertyType.PublishingImage:
+				case Talnelio.Common.SPS2003Handler.PropertyType.Image:
 					return PropertyType.PublishingImage;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.Currency:
@@ -3150,7 +3150,7 @@ namespace Talnelio.DE2.SPS2003
 				case Talnelio.Common.SPS2003Handler.PropertyType.PublishingHyperLink:
 					return PropertyType.PublishingHyperLink;
 
-				case Talnelio.Common.SPS2003Handler.PropertyType.Invalid:
+				case Talnelio.Common.SPS2003Handler.PropertyType.Undefined:
 					return PropertyType.Note;
 
 				case Talnelio.Common.SPS2003Handler.PropertyType.FullHtml:
@@ -3302,7 +3302,7 @@ namespace Talnelio.DE2.SPS2003
 						}
 						else
 						{
-							values = property.DirectValue == null ? Collection.EmptyArray<string>.Instance : new[] { property.DirectValue.ToString() };
+							values = property.DirectValue == null ? Talnelio.Common.Collection.EmptyArray<string>.Instance : new[] { property.DirectValue.ToString() };
 						}
 
 						if (InfoItemProperty.IsLegalValue(propInItemProperty, values))

@@ -6,6 +6,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.GUI;
 using Talnelio.DE2.SPS2003.MessageBoxes;
 using Talnelio.DE2.SPS2003.Wizards;
+using Talnelio.Common;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -381,7 +381,7 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 // User fields may come back in a different account form, so the
                                 // local value is mapped before comparing.
-                                if (sourceProperty.Type == Talnelio.Common.SPS2003Handler.PropertyType.SPUser || sourceProperty.Type == Talnelio.Common.SPS2003Handler.PropertyType.Person)
+                                if (sourceProperty.Type == Talnelio.Common.SPS2003Handler.PropertyType.User || sourceProperty.Type == Talnelio.Common.SPS2003Handler.PropertyType.User)
                                 {
 
                                     string reVal = ((Talnelio.Common.SPS2003Handler.SPSContentsManager)this._contentsManager).ResolveDnstoNetBiosMapping(targetVal.ToString());

@@ -34,7 +34,24 @@ namespace Talnelio.DE2.BusinessLogic
 		ModStat,
 		OutcomeChoice,
 		PageSeparator,
-		Undefined
+		Undefined,
+		SecurityGroup,
+		SecurityGroups,
+		TaxonomyField,
+		HTML,
+		XML,
+		Attachments,
+		Geolocation,
+		Thumbnail,
+		PublishingImage,
+		PublishingHyperLink,
+		ThreadIndex,
+		WorkflowEventType,
+		SourceUrl,
+		TargetUrl,
+		OriginalSourceUrl,
+		UserDefined1,
+		UserDefined2
 	}
 
 	/// <summary>

@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.DE2.BusinessLogic;
+using Constants = Talnelio.Common.RemoteUtils.Constants;
 
 namespace Talnelio.DE2.SPS2003.MetaData
 {

@@ -984,7 +984,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 }
                 else if (radioButtonNoLists.Checked)
                 {
-                    return Collection.EmptyArray<int>.Instance;
+                    return Talnelio.Common.Collection.EmptyArray<int>.Instance;
                 }
                 else
                 {

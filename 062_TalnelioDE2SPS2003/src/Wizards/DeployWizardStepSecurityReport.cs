@@ -4,7 +4,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 	using System.IO;
 	using System.Windows.Forms;
 
-	using Common;
+	using Talnelio.Common;
 	using Talnelio.Common.Windows.Wizard;
 
 	using DE2.BusinessLogic;

@@ -33,12 +33,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
         /// <summary>
         /// Domains selected by user to be read. 
         /// </summary>
-        public ADData[] DomainsToRead = Collection.EmptyArray<ADData>.Instance;
+        public ADData[] DomainsToRead = Talnelio.Common.Collection.EmptyArray<ADData>.Instance;
         
         /// <summary>
         /// Membership providers selected by the user for reading. 
         /// </summary>
-        public string[] MembershipProvidersToRead = Collection.EmptyArray<string>.Instance;
+        public string[] MembershipProvidersToRead = Talnelio.Common.Collection.EmptyArray<string>.Instance;
 
         /// <summary>
         /// Trusted domains checked when OK was pressed. This list is cleared in place by

@@ -7,6 +7,7 @@ using Talnelio.Common;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MetaData;
 using SPS2007ContentType = Talnelio.DE2.SPS2003.MetaData.SPS2007ContentType;
+using Constants = Talnelio.Common.RemoteUtils.Constants;
 
 namespace Talnelio.DE2.SPS2003.Wizards
 {

@@ -1290,7 +1290,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                             value = string.Format("{0}, {1}", originalValue, lookupId);
                         }
                     }
-                    else if (prop.Key.PropertyType == PropertyType.Html)
+                    else if (prop.Key.PropertyType == PropertyType.HTML)
                     {
                         //Skip the Html types for files not downloaded
                         if (isItemNotDownloaded) continue;
