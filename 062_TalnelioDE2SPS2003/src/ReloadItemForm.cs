@@ -559,11 +559,11 @@ namespace Talnelio.DE2.SPS2003
 				this.ReadMetadata.Checked = Options.OptionLoadFolderMetaData;
 				this.ReadSecurity.Checked = Options.OptionReadSecurity;
 			}
-			if (Options.OptionReadLists == ReadLists.NoLists)
+			if (Options.OptionReadLists == ReadLists.None)
 			{
 				radioButtonNoLists.Checked = true;
 			}
-			else if (Options.OptionReadLists == ReadLists.DocumentLibraries)
+			else if (Options.OptionReadLists == ReadLists.Libraries)
 			{
 				radioButtonDocLibs.Checked = true;
 			}
@@ -677,15 +677,15 @@ namespace Talnelio.DE2.SPS2003
 
 			if (radioButtonNoLists.Checked)
 			{
-				Options.OptionReadLists = ReadLists.NoLists;
+				Options.OptionReadLists = ReadLists.None;
 			}
 			else if (radioButtonDocLibs.Checked)
 			{
-				Options.OptionReadLists = ReadLists.DocumentLibraries;
+				Options.OptionReadLists = ReadLists.Libraries;
 			}
 			else
 			{
-				Options.OptionReadLists = ReadLists.AllLists;
+				Options.OptionReadLists = ReadLists.All;
 			}
 
 			// Web part and navigation defaults are written back only where this dialog offered

@@ -901,12 +901,12 @@ namespace Talnelio.DE2.SPS2003
                 }
                 // A null noteType never equals an enum value, so null reaches the plain-text
                 // default.
-                if (noteType == NoteTextTypeEnum.ENHANCED_RICH_TEXT)
+                if (noteType == NoteTextTypeEnum.EnhancedRichText)
                 {
                     this.radioButtonEnhancedRichText.Checked = true;
                     return;
                 }
-                if (noteType == NoteTextTypeEnum.RICH_TEXT)
+                if (noteType == NoteTextTypeEnum.RichText)
                 {
                     this.radioButtonRichText.Checked = true;
                     return;
@@ -954,17 +954,17 @@ namespace Talnelio.DE2.SPS2003
         {
             if (radioButtonPlainText.Checked)
             {
-                property.SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.PLAIN_TEXT.ToString());
+                property.SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.PlainText.ToString());
             }
             else if (radioButtonRichText.Checked)
             {
-                property.SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.RICH_TEXT.ToString());
+                property.SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.RichText.ToString());
             }
             // The radios are exclusive, so at most one branch writes. With none checked, the
             // stored value is left as it was.
             if (radioButtonEnhancedRichText.Checked)
             {
-                property.SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.ENHANCED_RICH_TEXT.ToString());
+                property.SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.EnhancedRichText.ToString());
             }
         }
 

@@ -857,7 +857,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                 {
                     try
                     {
-                        SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.Plain.ToString(), false);
+                        SetExtraData("PropertyNoteTextType", NoteTextTypeEnum.PlainText.ToString(), false);
                         return (NoteTextTypeEnum)Enum.Parse(typeof(NoteTextTypeEnum), GetExtraData("PropertyNoteTextType"));
                     }
                     catch (Exception)
@@ -869,7 +869,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                     return (NoteTextTypeEnum)Enum.Parse(typeof(NoteTextTypeEnum), GetExtraData("PropertyNoteTextType"));
                 }
 
-                return NoteTextTypeEnum.Plain;
+                return NoteTextTypeEnum.PlainText;
             }
 
             set

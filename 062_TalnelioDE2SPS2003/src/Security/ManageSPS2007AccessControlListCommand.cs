@@ -42,7 +42,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				//Get entity's acl entries.
 				List<AccessControlListEntry> entries = new List<AccessControlListEntry>(_acl[entity]);
 				//Remove non match.
-				if (roleOptions.Modification == ModificationType.Override ||
+				if (roleOptions.Modification == ModificationType.Modified ||
 					roleOptions.Modification == ModificationType.Modify)
 				{
 					//Remove Roles that where removed.

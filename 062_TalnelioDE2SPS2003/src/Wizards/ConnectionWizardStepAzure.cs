@@ -18,10 +18,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
         {
             _panel = new ConnectionWizardPanelAzure(reader, manager);
             Panel = _panel; 
-            Type = PageType.Intermediate;
+            Type = PageType.Standard;
             Title = "Azure Storage Account";
             base.Description = "Connection parameters used for Migration API";
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.Next);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
             _reader = reader;
         }
 

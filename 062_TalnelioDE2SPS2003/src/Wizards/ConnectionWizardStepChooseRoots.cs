@@ -42,7 +42,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             Panel = _panel;
             Title = "SharePoint Structure";
             Description = "Please select site collections and items to load into the project";
-            Type = PageType.Default;
+            Type = PageType.Standard;
 
             SetButtonValues(true, true, true, false);
 
@@ -169,7 +169,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
         /// </summary>
         private void SetInformation()
         {
-            if(_panel.ReadLists == ReadLists.No
+            if(_panel.ReadLists == ReadLists.None
                 || _panel.ReadLists == ReadLists.OnlyListTemplates)
             {
                 ((ConnectionWizard)_manager).ListFilterText = string.Empty;

@@ -57,8 +57,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 Title = "Access " + _reader.InfoStore.Title;
                 Description = "Please enter server host name or IP address where the Remote Service is installed and set the user credentials as needed";
             }
-            Type = PageType.Default;
-            SetButtonValues(false, true, true, false, RaiseButtonEvent.Both);
+            Type = PageType.Standard;
+            SetButtonValues(false, true, true, false, RaiseButtonEvent.Raise);
             _connect = connect;
         }
 

@@ -13,10 +13,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
         public ConnectionWizardStepReport(WizardManager manager): base(manager)
         {
             Panel = new ConnectionWizardPanelReport();
-            Type = PageType.Report;
+            Type = PageType.Final;
             Title = "Finished";
             Description = "";
-            SetButtonValues(false, true, true, true, RaiseButtonEvent.Both);
+            SetButtonValues(false, true, true, true, RaiseButtonEvent.Raise);
         }
 
         #region WizardStep Members

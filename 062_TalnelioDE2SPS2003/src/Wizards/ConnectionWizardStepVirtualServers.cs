@@ -41,9 +41,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             Title = virtualServerString;
             Description = string.Format("Please select {0} to load into the project", virtualServerString);
-            Type = PageType.Default;
+            Type = PageType.Standard;
 
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.Both);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
         }
 
         private void _panel_UpdateVirtualServerFinished(object sender, EventArgs e)
@@ -67,7 +67,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             // raised.
             if (NextEnabled != _panel.SelectedVirtualServersCount > 0)
             {
-                SetButtonValues(_panel.SelectedVirtualServersCount > 0, BackEnabled, CancelEnabled, DoneEnabled, RaiseButtonEvent.None);
+                SetButtonValues(_panel.SelectedVirtualServersCount > 0, BackEnabled, CancelEnabled, DoneEnabled, RaiseButtonEvent.DoNotRaise);
             }
         }
 

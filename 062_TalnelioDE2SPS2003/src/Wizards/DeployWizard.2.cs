@@ -21,15 +21,15 @@ namespace Talnelio.DE2.SPS2003.Wizards
             Options = ((DeployWizard)manager).OptionsMappingGenerator.Options;
             _panel = new DeployWizardPanelComposite(Options);
             Panel = _panel;
-            Type = PageType.Normal;
+            Type = PageType.Standard;
             Title = "Define Deployment Structure";
             Description = "";
             // In a security-only migration the Back button is not offered, since there is no
             // earlier content choice to return to.
             if (Talnelio.Common.Options.IsSecurityOnlyMigration)
-                SetButtonValues(true, false, true, false, RaiseButtonEvent.FireNextEvent);
+                SetButtonValues(true, false, true, false, RaiseButtonEvent.Raise);
             else
-                SetButtonValues(true, true, true, false, RaiseButtonEvent.FireNextEvent);
+                SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
         }
 
         /// <summary>
@@ -196,10 +196,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                                           targetItem,
                                                           ((DeployWizard)manager).DeployOptions);
             Panel = _panel;
-            Type = PageType.Normal;
+            Type = PageType.Standard;
             Title = "Map Source Users and Groups";
             Description = "";
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.FireNextEvent);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
         }
 
         protected override void Loading()
@@ -312,11 +312,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
             : base(manager)
         {
             Panel = new DeployWizardPanelFinish();
-            Type = PageType.Finish;
+            Type = PageType.Final;
             Title = "Finished";
             Description = "";
             // Only the Finish button is shown; moving next is never allowed here.
-            SetButtonValues(false, false, false, true, RaiseButtonEvent.FireNextEvent);
+            SetButtonValues(false, false, false, true, RaiseButtonEvent.Raise);
         }
 
         public override bool AllowMovingBack()
@@ -353,10 +353,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
             Panel = _panel;
             _sourceItems = sourceItems;
             _targetItem = targetItem;
-            Type = PageType.Intro;
+            Type = PageType.Introduction;
             Title = "Introduction";
             Description = "Introduction to the Deploy Wizard...";
-            SetButtonValues(true, false, true, false, RaiseButtonEvent.FireNextEvent);
+            SetButtonValues(true, false, true, false, RaiseButtonEvent.Raise);
         }
 
         public override bool AllowMovingBack()
@@ -512,10 +512,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
             _deployComposite = deployComposite;
             _panel = new DeployWizardPanelItems(options);
             Panel = _panel;
-            Type = PageType.Normal;
+            Type = PageType.Standard;
             Title = "Global Settings";
             Description = "";
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.FireNextEvent);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
         }
 
         public override bool AllowMovingBack()
@@ -552,12 +552,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
             _panel = new DeployWizardPanelPermissionMapping(PermissionMapping, sourceItems, targetItem, false, true, sourceItemURL);
             _sourceItemURL = sourceItemURL;
             Panel = _panel;
-            Type = PageType.Normal;
+            Type = PageType.Standard;
             Title = "Map Source Roles to SharePoint Groups";
             // For the general source no origin prefix is shown; the comparison ignores case.
             string desc = string.Compare(sourceItemURL, "General", true) == 0 ? string.Empty : "Source roles originating from: ";
             Description = desc + sourceItemURL;
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.FireNextEvent);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
         }
 
         /// <summary>

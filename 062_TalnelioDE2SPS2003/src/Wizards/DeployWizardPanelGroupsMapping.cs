@@ -185,7 +185,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             foreach (SecurityGroupsPair pair in _mapping)
             {
                 AddMapping(pair, false);
-                _changes[pair] = ModificationType.NoModification;
+                _changes[pair] = ModificationType.None;
             }
 
             Utils.FreezePainting(listViewMap, false);

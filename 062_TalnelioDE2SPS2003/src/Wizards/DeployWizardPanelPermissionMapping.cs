@@ -717,7 +717,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             // an entry that already existed.
             if (this._changes[curEntry] != ModificationType.Added)
             {
-                this._changes[curEntry] = ModificationType.Changed;
+                this._changes[curEntry] = ModificationType.Modified;
             }
         }
 
@@ -1157,7 +1157,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                             break;
 
                         // rename
-                        case ModificationType.Changed:
+                        case ModificationType.Modified:
                             {
                                 foreach (PermissionMappingEntry entry in this._changes.Keys)
                                 {

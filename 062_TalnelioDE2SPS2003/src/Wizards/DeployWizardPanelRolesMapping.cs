@@ -488,7 +488,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
       // An entry added in this session stays an insert. Other tracked entries become updates, and
       // untracked entries are left unrecorded.
-      if (_changes.TryGetValue(selectedEntry, out modification) && modification != ModificationType.Insert)
+      if (_changes.TryGetValue(selectedEntry, out modification) && modification != ModificationType.Added)
       {
         _changes[selectedEntry] = ModificationType.Update;
       }
@@ -504,7 +504,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
       ModificationType result = ModificationType.None;
       if (!newEntryExistedPreviously)
       {
-        result = ModificationType.Insert;
+        result = ModificationType.Added;
       }
 
       RoleToSPRolesEntryBase rsre = newEntry;
@@ -585,7 +585,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
       listViewMapped.Items.Remove(lvip);
 
       //Remove role from the list of changes, as it is removed by the EditRolesCommand
-      if (_changes[oldEntry] != ModificationType.Insert) _changes[oldEntry] = ModificationType.Delete;
+      if (_changes[oldEntry] != ModificationType.Added) _changes[oldEntry] = ModificationType.Delete;
       else _changes.Remove(oldEntry);
 
       _mapping.Remove(oldEntry);
@@ -631,7 +631,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
               _roleToLvip.Remove(sourceRole);
               break;
 
-            case ModificationType.Insert:
+            case ModificationType.Added:
               ListViewItem lvi = new ListViewItem(sourceRole.DisplayName);
               listViewRoles.Items.Add(lvi);
               _roleToLvip[sourceRole] = lvi;
@@ -1366,7 +1366,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
               succeeded++;
               AddMapping(newEntry, targetRoles2, true, false);
               // Imported entries are always recorded as inserts, whatever AddMapping returned.
-              _changes[newEntry] = ModificationType.Insert;
+              _changes[newEntry] = ModificationType.Added;
             }
           }
           catch (Exception ex)

@@ -48,10 +48,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
         {
             _panel = new DeployWizardPanelProgress();
             Panel = _panel;
-            Type = PageType.Interior;
+            Type = PageType.Standard;
             Title = "Ready to Deploy";
             Description = "";
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.OnMove);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
             _targetItem = targetItem;
             _deployToSpsCommand = null;
             // A missing or unparsable "exportReportToCsv" setting leaves CSV export off.
@@ -75,7 +75,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 _panel.StartDeploying();
                 // All buttons are disabled while deploying. They are re-enabled only through
                 // NextEnabled at the end of OnDeployToSPSCommandExecuted.
-                SetButtonValues(false, false, false, false, RaiseButtonEvent.None);
+                SetButtonValues(false, false, false, false, RaiseButtonEvent.DoNotRaise);
 
                 _panel.Label = "Updating Properties...";
                 _modifiedProperties = ((DeployWizard)_manager).UpdatePropertiesValues();

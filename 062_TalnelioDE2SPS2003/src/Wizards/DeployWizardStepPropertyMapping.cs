@@ -60,10 +60,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
             RecreatePanel();
             ImportMapping();
             RefreshMapping();
-            Type = PageType.Interior;
+            Type = PageType.Standard;
             Title = "Property Mapping";
             Description = "";
-            SetButtonValues(true, _manager is DeployWizard, true, false, RaiseButtonEvent.Next);
+            SetButtonValues(true, _manager is DeployWizard, true, false, RaiseButtonEvent.Raise);
 
         }
 

@@ -30,11 +30,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
 		{
 			_panel = new DeployWizardPanelSecurityReport(targetInfoStore);
 			Panel = _panel;
-			Type = PageType.Wizard;
+			Type = PageType.Standard;
 			Title = "Deploy Security";
 			Description = string.Empty;
 
-			SetButtonValues(true, true, false, false, RaiseButtonEvent.Next);
+			SetButtonValues(true, true, false, false, RaiseButtonEvent.Raise);
 			_targetInfoStore = targetInfoStore;
 			_timer = new Timer { Interval = 500 };
 			_timer.Tick += _timer_Tick;
@@ -59,7 +59,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				_timer.Stop();
 
 				_panel.StopProgress();
-				SetButtonValues(true, false, false, false, RaiseButtonEvent.None);
+				SetButtonValues(true, false, false, false, RaiseButtonEvent.DoNotRaise);
 			}
 		}
 		protected override void Initialize()
@@ -79,7 +79,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 					// enabled until the timer sees it finish.
 					if (SecurityDeploymentRunning)
 					{
-						SetButtonValues(false, false, true, false, RaiseButtonEvent.None);
+						SetButtonValues(false, false, true, false, RaiseButtonEvent.DoNotRaise);
 						return;
 					}
 				}

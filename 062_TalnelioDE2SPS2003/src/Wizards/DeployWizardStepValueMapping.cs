@@ -58,7 +58,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 			RecreatePanel();
 			ImportMapping();
 
-			Type = PageType.Wizard;
+			Type = PageType.Standard;
 			string sPropSetName = (InfoStoreUtility.GetInfoStoreGenericType(property.InfoItemPropertySet.InfoStore) == InfoStoreGenericType.SharePoint) ?
 				TextUtils.GetShortUrl(property.InfoItemPropertySet.Name, 50) : property.InfoItemPropertySet.Name;
 
@@ -74,7 +74,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 			else
 			Title = string.Format("Value Mapping: {0} - {1}", sPropSetName, sPropertyName);
 			Description = "Please map values appearing in the source items to their matching target values.";
-			SetButtonValues(true, true, true, false, RaiseButtonEvent.Next);
+			SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
 		}
 
 		public override void ReleasePanel()

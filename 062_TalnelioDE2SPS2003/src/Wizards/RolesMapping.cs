@@ -24,11 +24,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
             
             _panel = new DeployWizardPanelGroupsMapping(GroupsMapping, sourceItems, targetItem, ((Talnelio.DE2.SPS2003.Wizards.DeployWizard)manager).DeployOptions);
 			Panel = _panel;
-			Type = PageType.Intermediate;
+			Type = PageType.Standard;
 			Title = "Map Source Groups";
 			Description = "";
 
-			SetButtonValues( true, true, true, false, RaiseButtonEvent.Always );
+			SetButtonValues( true, true, true, false, RaiseButtonEvent.Raise );
 		}
 
 		public override bool AllowMovingBack()
@@ -153,14 +153,14 @@ namespace Talnelio.DE2.SPS2003.Wizards
             _panel = new DeployWizardPanelRolesMapping(PermissionMapping, sourceItems, targetItem, ((DeployWizard)manager).DeployOptions, ((DeployWizard)manager).IsFinishedButtonClicked, sourceItemURL);
             _sourceItemURL = sourceItemURL;
             Panel = _panel;
-            Type = PageType.Intermediate;
+            Type = PageType.Standard;
             Title = "Map Source Roles to Target Roles";
             // When the source URL is "General" (compared ignoring case), the description is the
             // bare URL with no prefix.
             string prefix = (string.Compare(sourceItemURL,"General",true) == 0 ? string.Empty : "Source roles originating from: ");
             Description = prefix + sourceItemURL;
 
-            SetButtonValues(true, true, true, false, RaiseButtonEvent.Always);
+            SetButtonValues(true, true, true, false, RaiseButtonEvent.Raise);
         }
 
 
