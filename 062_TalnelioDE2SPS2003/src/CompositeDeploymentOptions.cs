@@ -697,7 +697,7 @@ namespace Talnelio.DE2.SPS2003
                     _flatDeploy = !template.CanSupportFolders;
                     if(template.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
-                        if(template.ServerTemplate == (int)SPListTemplateType.SPPictureLibrary)
+                        if(template.ServerTemplate == (int)SPListTemplateType.PictureLibrary)
                         {
                             _targetType = typeof(SPS2003ImageLibrary);
                         }
@@ -758,14 +758,14 @@ namespace Talnelio.DE2.SPS2003
                     int descendantsCount = Item.AllCompositeDescendants.Count();
 
                     //check for sales quota list issue
-                    if (template.Type != (int)SPListTemplateType.SPDiscussionBoard && descendantsCount > 0)
+                    if (template.Type != (int)SPListTemplateType.DiscussionBoard && descendantsCount > 0)
                     {
                         _flatDeploy = false;
                     }
 
                     if(template.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
-                        if(template.Type == (int)SPListTemplateType.SPPictureLibrary)
+                        if(template.Type == (int)SPListTemplateType.PictureLibrary)
                         {
                             _targetType = typeof(SPS2003ImageLibrary);
                         }
@@ -908,11 +908,11 @@ namespace Talnelio.DE2.SPS2003
                     {
                         if(_targetType == typeof(SPS2003DocumentLibrary))
                         {
-                            _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPDocumentLibrary);
+                            _listTemplate = GetListTemplate(validLists, SPListTemplateType.DocumentLibrary);
                         }
                         else if(_targetType == typeof(SPS2003ImageLibrary))
                         {
-                            _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPPictureLibrary);
+                            _listTemplate = GetListTemplate(validLists, SPListTemplateType.PictureLibrary);
                         }
                         if(_listTemplate == null)
                         {
@@ -922,11 +922,11 @@ namespace Talnelio.DE2.SPS2003
 
                                 if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList)
                                 {
-                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPGenericList);
+                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.GenericList);
                                 }
                                 else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                                 {
-                                    SPListTemplateType type = SPListTemplateType.SPDocumentLibrary;
+                                    SPListTemplateType type = SPListTemplateType.DocumentLibrary;
                                     if(Item is SPS2003BaseList)
                                     {
                                         type = (SPListTemplateType)((SPS2003BaseList)Item).ServerTemplate;
@@ -940,26 +940,26 @@ namespace Talnelio.DE2.SPS2003
                                     }
                                     catch
                                     {
-                                        tt = SPListTemplateType.SPDocumentLibrary;
+                                        tt = SPListTemplateType.DocumentLibrary;
                                     }
                                     _listTemplate = GetListTemplate(validLists, tt);
                                 }
                                 else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                                 {
-                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPDiscussionBoard);
+                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.DiscussionBoard);
                                 }
                                 else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
                                 {
-                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPSurvey);
+                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.Survey);
                                 }
                                 else if(baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue)
                                 {
-                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPIssues);
+                                    _listTemplate = GetListTemplate(validLists, SPListTemplateType.IssueTracking);
                                 }
                             }
                             else
                             {
-                                _listTemplate = GetListTemplate(validLists, SPListTemplateType.SPGenericList);
+                                _listTemplate = GetListTemplate(validLists, SPListTemplateType.GenericList);
                             }
                         }
                         if(_listTemplate == null)

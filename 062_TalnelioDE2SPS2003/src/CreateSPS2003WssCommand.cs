@@ -246,15 +246,15 @@ namespace Talnelio.DE2.SPS2003 {
                   // Each group gets a fresh id, because the associated member, owner and visitor
                   // groups are recorded by that id.
                   spGroup.SpsId = Guid.NewGuid().ToString();
-                  if (spGroup.Type == GroupType.Member) {
+                  if (spGroup.Type == GroupType.Members) {
                      _newWss.AssociateMemberGroup = spGroup.SpsId;
                      _newWss.AddCreatedAssociateGroup(spGroup.SpsId);
                   }
-                  else if (spGroup.Type == GroupType.Owner) {
+                  else if (spGroup.Type == GroupType.Owners) {
                      _newWss.AssociateOwnerGroup = spGroup.SpsId;
                      _newWss.AddCreatedAssociateGroup(spGroup.SpsId);
                   }
-                  else if (spGroup.Type == GroupType.Visitor) {
+                  else if (spGroup.Type == GroupType.Visitors) {
                      _newWss.AssociateVisitorGroup = spGroup.SpsId;
                      _newWss.AddCreatedAssociateGroup(spGroup.SpsId);
                   }
@@ -321,13 +321,13 @@ namespace Talnelio.DE2.SPS2003 {
                         // also kept from clashing with it.
                         spGroupNamesHT.Add(name, spGroup);
                         spGroupDisNamesHT.Add(displayName, spGroup);
-                        if (spGroup.Type == GroupType.Member) {
+                        if (spGroup.Type == GroupType.Members) {
                            _newWss.AssociateMemberGroup = spGroup.SpsId;
                         }
-                        else if (spGroup.Type == GroupType.Owner) {
+                        else if (spGroup.Type == GroupType.Owners) {
                            _newWss.AssociateOwnerGroup = spGroup.SpsId;
                         }
-                        else if (spGroup.Type == GroupType.Visitor) {
+                        else if (spGroup.Type == GroupType.Visitors) {
                            _newWss.AssociateVisitorGroup = spGroup.SpsId;
                         }
                         _newWss.AddCreatedAssociateGroup(spGroup.SpsId);

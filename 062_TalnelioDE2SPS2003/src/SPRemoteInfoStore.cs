@@ -34,7 +34,7 @@ namespace Talnelio.DE2.SPS2003
         {
             // Marks the connection as SP2010Remote, which is what the remote reader uses to choose
             // a contents manager.
-            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SP2010Remote };
+            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SPRemote };
         }
 
         public override InfoStoreVisualManager CreateVisualManager()

@@ -26,7 +26,7 @@ namespace Talnelio.DE2.SPS2003
         protected override ISPSContentsManager CreateContentsManager(SPS2003NetworkConfiguration networkConfiguration)
         {
             ISPSContentsManager cm;
-            if (networkConfiguration.SharePointType == SharePointType.O365 ||
+            if (networkConfiguration.SharePointType == SharePointType.Office365 ||
                 networkConfiguration.SharePointType == SharePointType.SP2013)
             {
                 if (base.InfoStore.IsOnPremiseAsOnline)

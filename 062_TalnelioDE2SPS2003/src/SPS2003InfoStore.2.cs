@@ -214,8 +214,8 @@ namespace Talnelio.DE2.SPS2003
             
             if (!string.IsNullOrEmpty(NetworkConfiguration.TargetCredentials.UserName))
             {
-                if (NetworkConfiguration.SharePointType == SharePointType.MOSS2007
-                    || NetworkConfiguration.SharePointType == SharePointType.WSS30
+                if (NetworkConfiguration.SharePointType == SharePointType.SP2007
+                    || NetworkConfiguration.SharePointType == SharePointType.SP2007
                     || NetworkConfiguration.SharePointType == SharePointType.SP2010)
                 {
                     // Any separator other than "//" gives a claims login built from user and

@@ -42,23 +42,23 @@ namespace Talnelio.DE2.SPS2003
                             return "Links Property Set";
                         case SPListTemplateType.MeetingAgenda:
                             return "Meeting Agenda Property Set";
-                        case SPListTemplateType.MeetingAttendee:
+                        case SPListTemplateType.MeetingAttendees:
                             return "Meeting Attendees Property Set";
-                        case SPListTemplateType.MeetingDecision:
+                        case SPListTemplateType.MeetingDecisions:
                             return "Meeting Decisions Property Set";
                         case SPListTemplateType.MeetingObjective:
                             return "Meeting Objectives Property Set";
-                        case SPListTemplateType.MeetingTextBox:
+                        case SPListTemplateType.MeetingTextbox:
                             return "Meeting Textbox Property Set";
                         case SPListTemplateType.MeetingThingsToBring:
                             return "Meeting Things To Bring Property Set";
-                        case SPListTemplateType.MeetingWorkSpacePages:
+                        case SPListTemplateType.MeetingWorkspacePages:
                             return "Meeting Workspace Pages Property Set";
                         case SPListTemplateType.Tasks:
                             return "Tasks Property Set";
-                        case SPListTemplateType.PortalSites:
+                        case SPListTemplateType.PortalSitesList:
                             return "Portal Sites Property Set";
-                        case SPListTemplateType.BlogPost:
+                        case SPListTemplateType.Posts:
                             return "Blog Posts Property Set";
                         default:
                             return "Unspecified Generic List Property Set";
@@ -69,9 +69,9 @@ namespace Talnelio.DE2.SPS2003
                     {
                         case SPListTemplateType.DocumentLibrary:
                             return "Document Library Property Set";
-                        case SPListTemplateType.XmlForm:
+                        case SPListTemplateType.XMLForm:
                             return "Form Library Property Set";
-                        case SPListTemplateType.Picture:
+                        case SPListTemplateType.PictureLibrary:
                             return "Picture Library Property Set";
                         case SPListTemplateType.WebPartCatalog:
                             return "Web Part Gallery Property Set";
@@ -83,9 +83,9 @@ namespace Talnelio.DE2.SPS2003
                             return "Private Document Library Property Set";
                         case SPListTemplateType.WikiPageLibrary:
                             return "Wiki Page Library Property Set";
-                        case SPListTemplateType.Area:
+                        case SPListTemplateType.AreaDocumentLibrary:
                             return "Area Document Library Property Set";
-                        case SPListTemplateType.SiteTemplateCatalog:
+                        case SPListTemplateType.WebTemplateCatalog:
                             return "Site Template Gallery Property Set";
                     }
                     return "Unspecified Library Property Set";

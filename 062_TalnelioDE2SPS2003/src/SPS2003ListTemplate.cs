@@ -79,7 +79,7 @@ namespace Talnelio.DE2.SPS2003
                 }
 
                 if (_infoStore.InfoStoreType == InfoStoreType.SPS2003Library
-                    && ServerTemplate == (int)SPListTemplateType.TasksWithTimelineAndHierarchy)
+                    && ServerTemplate == (int)SPListTemplateType.GanttTasks)
                 {
                     return true;
                 }

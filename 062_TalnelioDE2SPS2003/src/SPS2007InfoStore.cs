@@ -37,7 +37,7 @@ namespace Talnelio.DE2.SPS2003
         /// </summary>
         internal override SPS2003NetworkConfigurationWrapper CreateNetworkConfiguration(string serverName, string userName, string password)
         {
-            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SPS2007 };
+            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SP2007 };
         }
 
         protected override InfoStoreSecurity CreateInfoStoreSecurity()

@@ -340,7 +340,7 @@ namespace Talnelio.DE2.SPS2003
         {
             // Only InfoPath form libraries are read; every other list returns at once.
             if (sps2003List.BaseType != (uint) SPBaseType.DocumentLibrary ||
-                sps2003List.ServerTemplate != (int) SPListTemplateType.InfoPath)
+                sps2003List.ServerTemplate != (int) SPListTemplateType.XMLForm)
                 return;
 
             try

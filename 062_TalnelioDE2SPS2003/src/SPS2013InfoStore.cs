@@ -32,7 +32,7 @@ namespace Talnelio.DE2.SPS2003
 
         internal override SPS2003NetworkConfigurationWrapper CreateNetworkConfiguration(string serverName, string userName, string password)
         {
-            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SPS2013 };
+            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SP2013 };
         }
 
         public override InfoStoreVisualManager CreateVisualManager()

@@ -29,7 +29,7 @@ namespace Talnelio.DE2.SPS2003
 
         internal override SPS2003NetworkConfigurationWrapper CreateNetworkConfiguration(string serverName, string userName, string password)
         {
-            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SPS2019 };
+            return new SPS2003NetworkConfigurationWrapper(serverName, userName, password) { SharePointType = SharePointType.SP2019 };
         }
 
         public override InfoStoreVisualManager CreateVisualManager()
