@@ -17,7 +17,7 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.conso
 results=$(mktemp -d)
 classes=$(grep -hoE "^\s*public (sealed )?class [A-Za-z0-9_]+Tests\b" tests/Deployer.Tests/*.cs | awk '{print $NF}' | sort -u)
 for class in $classes; do
-  timeout 900 mono "$runner" bin/Deployer.Tests.dll -noshadow -parallel none -class "Deployer.Tests.$class" -xml "$results/$class.xml" "$@"
+  timeout 300 mono "$runner" bin/Deployer.Tests.dll -noshadow -parallel none -class "Deployer.Tests.$class" -xml "$results/$class.xml" "$@"
   rc=$?
   [ -s "$results/$class.xml" ] || echo "$class: the runner ended with code $rc before writing its results"
   # Hosts a test started and left running would keep this run's output open.

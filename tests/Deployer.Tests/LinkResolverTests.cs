@@ -54,7 +54,10 @@ namespace Deployer.Tests
                 try
                 {
                     if (Client().Ping())
+                    {
+                        CloseClient();
                         return;
+                    }
                 }
                 catch (Exception) when (DateTime.Now < until && !_host.HasExited)
                 {
@@ -64,6 +67,7 @@ namespace Deployer.Tests
 
         private void Stop()
         {
+            CloseClient();
             _host.Kill();
             _host.WaitForExit();
         }
@@ -74,10 +78,25 @@ namespace Deployer.Tests
             Start();
         }
 
-        /// <summary>A channel on the service contract, as LinkResolverServiceClient builds it.</summary>
+        private ILinkResolverService _client;
+
+        /// <summary>
+        /// A channel on the service contract, as LinkResolverServiceClient builds it. Mono's net.tcp
+        /// host serves one session at a time, so the channel handed out before is closed first.
+        /// </summary>
         public ILinkResolverService Client()
         {
-            return new ChannelFactory<ILinkResolverService>(new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address)).CreateChannel();
+            CloseClient();
+            return _client = new ChannelFactory<ILinkResolverService>(new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address)).CreateChannel();
+        }
+
+        public void CloseClient()
+        {
+            var channel = _client as IClientChannel;
+            _client = null;
+            if (channel == null)
+                return;
+            try { channel.Close(TimeSpan.FromSeconds(5)); } catch (Exception) { channel.Abort(); }
         }
 
         public void Dispose()
@@ -139,6 +158,7 @@ namespace Deployer.Tests
                 ApplicationBase = Path.GetDirectoryName(typeof(LinkResolverTests).Assembly.Location),
                 ConfigurationFile = config
             });
+            _service.CloseClient();
             try
             {
                 var probe = (LinkResolverClientProbe)domain.CreateInstanceAndUnwrap(typeof(LinkResolverClientProbe).Assembly.FullName, typeof(LinkResolverClientProbe).FullName);
@@ -148,6 +168,8 @@ namespace Deployer.Tests
             {
                 AppDomain.Unload(domain);
                 File.Delete(config);
+                // The client keeps its channel for reuse; a new host serves the other tests.
+                _service.Restart();
             }
         }
 
