@@ -128,7 +128,7 @@ namespace Talnelio.DE2.SPS2003
             // The name is URL-decoded before any check, so encoded characters are tested and
             // replaced as the characters they stand for.
             var result = Utils.UrlDecode(name);
-            var mapper = IoC.Container.Current.Resolve<IInvalidCharsMap>();
+            var mapper = Talnelio.Common.IoC.Container.Current.Resolve<IInvalidCharsMap>();
 
             // Replace makes one left-to-right pass, so a run of dots only halves each time. The
             // loop repeats until no pair is left, e.g. "a....b" becomes "a..b" and then "a.b".
@@ -289,7 +289,7 @@ namespace Talnelio.DE2.SPS2003
 
             // The per-character pass runs after all prefix and suffix fixes, so characters added
             // by those fixes are also checked against the invalid set.
-            var mapper = IoC.Container.Current.Resolve<IInvalidCharsMap>();
+            var mapper = Talnelio.Common.IoC.Container.Current.Resolve<IInvalidCharsMap>();
             var newName = Utils.UrlDecode(result);
             var sb = new StringBuilder();
             var invalidCharFound = false;

@@ -57,7 +57,7 @@ namespace Talnelio.DE2.SPS2003
             string res = Utils.UrlDecode(name);
             // An empty "#" mapping is filled with "_" so that '#' is always replaced. This
             // dereferences mapping before the null check below.
-            var mapping = IoC.Container.Current.Resolve<IInvalidCharsMap>();
+            var mapping = Talnelio.Common.IoC.Container.Current.Resolve<IInvalidCharsMap>();
             if (string.IsNullOrEmpty(mapping.GetValue("#")))
             {
                 mapping.SetMapping("#", "_");
@@ -210,7 +210,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            var mapping = IoC.Container.Current.Resolve<IInvalidCharsMap>();
+            var mapping = Talnelio.Common.IoC.Container.Current.Resolve<IInvalidCharsMap>();
             if (string.IsNullOrEmpty(mapping.GetValue("#"))) mapping.SetMapping("#", "_");
             string file = Utils.UrlDecode(res);
             if (mapping != null)

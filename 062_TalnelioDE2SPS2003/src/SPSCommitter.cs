@@ -28,6 +28,8 @@ using Talnelio.DE2.XmlStore;
 using CalneNia;
 using SecurityEntity = Talnelio.Common.Security.SecurityEntity;
 using LookupToChoice = Talnelio.Common.SPS2003Handler.LookupToChoice;
+using WebPartMappingEntry = Talnelio.Common.SPS2007Handler.WebPartMappingEntry;
+using PropertyEntry = Talnelio.Common.SPS2007Handler.PropertyEntry;
 
 #endregion
 

@@ -4,6 +4,8 @@ namespace Talnelio.DE2.SPS2003.WebPart {
     using System.Reflection;
     using System.Xml;
     using Talnelio.Common.SPS2003Handler;
+    using WebPartMappingEntry = Talnelio.Common.SPS2007Handler.WebPartMappingEntry;
+    using PropertyEntry = Talnelio.Common.SPS2007Handler.PropertyEntry;
 
     /// <summary>
     /// Builds a property mapper from one XML file; each Mapping element under Mapper becomes one

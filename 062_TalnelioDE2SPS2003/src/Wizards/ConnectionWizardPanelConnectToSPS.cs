@@ -954,7 +954,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             else
             {
                 // If CookieAuthenticator is used then delete cookies and authenticate again.
-                var cookieAuthenticator = IoC.Container.Current.Resolve<ICookieAuthenticator>();
+                var cookieAuthenticator = Talnelio.Common.IoC.Container.Current.Resolve<ICookieAuthenticator>();
                 cookieAuthenticator.UseCache = true;
                 cookieAuthenticator.CacheLocation = Utils.GetTalnelioSiteCookie((string) serverUrl);
                 cookieAuthenticator.LoadCookies();
