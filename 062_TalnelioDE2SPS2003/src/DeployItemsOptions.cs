@@ -447,7 +447,7 @@ namespace Talnelio.DE2.SPS2003
             // to AddExtensionToNew.
             switch (Talnelio.Common.Options.OptionHandleExistingItem)
             {
-                case HandleExistingItem.AddExtensionToNew:
+                case HandleExistingItem.AddExtension:
                     HandleExisting = ExistingItemsHandling.AddExtensionToNew;
                     break;
                 case HandleExistingItem.Overwrite:

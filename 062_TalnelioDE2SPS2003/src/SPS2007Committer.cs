@@ -223,7 +223,7 @@ namespace Talnelio.DE2.SPS2003
                         return false;
                     }
                     bool matchBasedOnProjMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems && ((CommitCommand)cmd).CommitInfoItem.IsDataItem;
-                    if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online && Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.Incremental && matchBasedOnProjMetName)
+                    if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online && Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigration && matchBasedOnProjMetName)
                     {
                         int maxFileVersion = -1;
                         ListItem file;

@@ -1646,7 +1646,7 @@ namespace Talnelio.DE2.SPS2003
             SPS2003File createdFile = (SPS2003File)cmd.NewFile.LastVersion;
 
             if (Options.OptionHandleExistingItem == HandleExistingItem.Update ||
-                Options.OptionHandleExistingItem == HandleExistingItem.Replace)
+                Options.OptionHandleExistingItem == HandleExistingItem.Overwrite)
             {
                 try
                 {

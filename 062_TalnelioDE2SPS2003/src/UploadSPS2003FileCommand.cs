@@ -275,7 +275,7 @@ namespace Talnelio.DE2.SPS2003
 
                 Talnelio.Common.Options.ItemRootUrl = currentFile.RootItem.Url;
                 // The flag is true unless existing items are overwritten or appended to.
-                uploadedColl = _contentsManager.PutVersions(filesToUpload, _createSPS2003FileCommand.ErrorInfo, Talnelio.Common.Options.OptionHandleExistingItem != HandleExistingItem.Overwrite && Talnelio.Common.Options.OptionHandleExistingItem != HandleExistingItem.Append, Talnelio.Common.Options.OptionMaximumUploadTime);
+                uploadedColl = _contentsManager.PutVersions(filesToUpload, _createSPS2003FileCommand.ErrorInfo, Talnelio.Common.Options.OptionHandleExistingItem != HandleExistingItem.Overwrite && Talnelio.Common.Options.OptionHandleExistingItem != HandleExistingItem.IncrementalMigrationAddVersion, Talnelio.Common.Options.OptionMaximumUploadTime);
             }
             catch (Exception ex)
             {

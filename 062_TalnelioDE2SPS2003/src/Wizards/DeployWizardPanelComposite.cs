@@ -264,11 +264,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				    itemOption.ListTemplate != null &&
 				    (itemOption.ListTemplate is SPS2003ListTemplate &&
 				     ((SPS2003ListTemplate)itemOption.ListTemplate).BaseType ==
-				     SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM
+				     (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary
 				     ||
 				     itemOption.ListTemplate is SPS2003SiteTemplateList &&
 				     ((SPS2003SiteTemplateList)itemOption.ListTemplate).BaseType ==
-				     SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM)
+				     (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 				    &&
 				    HasNonDocumentItems(compositeItem))
 				{
@@ -347,12 +347,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
 					    else if (parent is SPS2003BaseList)
 					    {
 					        deployToParent = ((SPS2003BaseList) parent).BaseType ==
-					                         SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM;
+					                         (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 					    }
 					    else if (parent is SPS2003Folder)
 					    {
 					        deployToParent = ((SPS2003Folder) parent).GetParentList().BaseType ==
-					                           SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM;
+					                           (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 					    }
 					    if (deployToParent && !Options.AllBadItems.ContainsKey(itemChild))
 						{
@@ -674,7 +674,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 							{
 								defaultDocsNode.Text = docLib.Title;
 							}
-							if (docLib.Type == SPS2003ListTemplate.ListTemplateType.PictureLibrary)
+							if (docLib.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary)
 							{
 								SetNodeImage(defaultDocsNode,
 											 typeof(SPS2003ImageLibrary));
@@ -793,13 +793,13 @@ namespace Talnelio.DE2.SPS2003.Wizards
 					{
 						containsDocuments =
 							((SPS2003ListTemplate)itemOptions.ListTemplate).BaseType ==
-							SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM;
+							(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 					}
 					else if (itemOptions.ListTemplate is SPS2003SiteTemplateList)
 					{
 						containsDocuments =
 							((SPS2003SiteTemplateList)itemOptions.ListTemplate).BaseType ==
-							SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM;
+							(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 					}
 				}
 
@@ -1327,7 +1327,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 						if (currentItem is SPS2003BaseList)
 						{
 							if (((SPS2003BaseList)currentItem).BaseType !=
-								SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM)
+								(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 							{
 								enableRadioButton = false;
 							}
@@ -1356,7 +1356,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 						if (currentItem is SPS2003Folder)
 						{
 							if (((SPS2003Folder)currentItem).GetParentList().BaseType ==
-							    SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM)
+							    (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 							{
 								if (radioButtonSite.Text == "&Site" &&
 									_infoStore.WssSiteTemplates.Count() > 0)
@@ -1417,7 +1417,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
 				if (currentItem is SPS2003List)
 				{
-					folderAreCreatable = (((SPS2003List) currentItem).BaseType == SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM);
+					folderAreCreatable = (((SPS2003List) currentItem).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary);
 				}
 
 				if (parentOption.TargetType == typeof(SPS2003List))
@@ -1967,22 +1967,22 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				}
 				if (templateObject is SPS2003ListTemplate)
 				{
-					if (((SPS2003ListTemplate)templateObject).ServerTemplate == SPS2003ListTemplate.SERVERTEMPLATE_DOCLIB)
+					if (((SPS2003ListTemplate)templateObject).ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary)
 					{
 						return typeof(SPS2003DocumentLibrary);
 					}
-					if (((SPS2003ListTemplate)templateObject).ServerTemplate == SPS2003ListTemplate.SERVERTEMPLATE_PICLIB)
+					if (((SPS2003ListTemplate)templateObject).ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary)
 					{
 						return typeof(SPS2003ImageLibrary);
 					}
 				}
 				else  if (templateObject is SPS2003SiteTemplateList)
 				{
-					if (((SPS2003SiteTemplateList)templateObject).Type == SPS2003ListTemplate.ListTemplateType.DocumentLibrary)
+					if (((SPS2003SiteTemplateList)templateObject).Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary)
 					{
 						return typeof(SPS2003DocumentLibrary);
 					}
-					if (((SPS2003SiteTemplateList)templateObject).Type == SPS2003ListTemplate.ListTemplateType.PictureLibrary)
+					if (((SPS2003SiteTemplateList)templateObject).Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary)
 					{
 						return typeof(SPS2003ImageLibrary);
 					}
@@ -2796,18 +2796,18 @@ namespace Talnelio.DE2.SPS2003.Wizards
 			bool wasDocItem =
 			oldTemplate is SPS2003ListTemplate &&
 				((SPS2003ListTemplate) oldTemplate).BaseType ==
-				SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM ||
+				(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary ||
 				oldTemplate is SPS2003SiteTemplateList &&
 				((SPS2003SiteTemplateList) oldTemplate).BaseType ==
-				SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM;
+				(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 
 			bool isDocItem =
 			newTemplate is SPS2003ListTemplate &&
 				((SPS2003ListTemplate) newTemplate).BaseType ==
-				SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM ||
+				(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary ||
 				newTemplate is SPS2003SiteTemplateList &&
 				((SPS2003SiteTemplateList) newTemplate).BaseType ==
-				SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM;
+				(int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary;
 
 			if (oldTemplate != null && wasDocItem && newTemplate != null && !isDocItem)
 			{
@@ -2825,11 +2825,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
 					{
 						if ((_currentOptions.ListTemplate is SPS2003ListTemplate &&
 							 ((SPS2003ListTemplate)_currentOptions.ListTemplate).BaseType ==
-							 SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM
+							 (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary
 							 ||
 							 _currentOptions.ListTemplate is SPS2003SiteTemplateList &&
 							 ((SPS2003SiteTemplateList)_currentOptions.ListTemplate).BaseType ==
-							 SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM)
+							 (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 							&&
 							HasNonDocumentItems(CurrentItem))
 						{
@@ -3383,7 +3383,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				{
 					continue;
 				}
-				if (list.AutoCreated && list.BaseType == SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM)
+				if (list.AutoCreated && list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 				{
 					if (list.Type == 130 ||
 					    list.Type == 110 ||
@@ -3395,11 +3395,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
 					{
 						continue; // we're not interested in these, we need a library for generic deployment
 					}
-					if (list.Type == SPS2003ListTemplate.ListTemplateType.DocumentLibrary)
+					if (list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary)
 					{
 						return list; // don't look any further - this will be the library we use for generic deployment of files
 					}
-					if (candidate == null && list.BaseType == SPS2003ListTemplate.ListTemplateBaseType.DOCUMENT_ITEM)
+					if (candidate == null && list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 					{
 						candidate = list;
 					}

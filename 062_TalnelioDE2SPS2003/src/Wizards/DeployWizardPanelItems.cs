@@ -216,7 +216,7 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 			switch (options.HandleExisting) {
 				case DeployItemsOptions.ExistingItemsHandling.AddExtensionToNew:
 					radioButtonExistingSuffix.Checked = true;
-					Options.OptionHandleExistingItem = HandleExistingItem.AddExtensionToNew;
+					Options.OptionHandleExistingItem = HandleExistingItem.AddExtension;
 					break;
 				case DeployItemsOptions.ExistingItemsHandling.Skip:
 					radioButtonExistingSkip.Checked = true;
@@ -282,7 +282,7 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 			// disabled and the overwrite-all/mapped group is enabled. For the other incremental
 			// modes it is the reverse.
 			switch (Options.OptionHandleExistingItem) {
-				case HandleExistingItem.AddExtensionToNew:
+				case HandleExistingItem.AddExtension:
 					radioButtonExistingSuffix.Checked = true;
 					break;
 				case HandleExistingItem.Overwrite:
@@ -323,7 +323,7 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 					checkBoxSkipSecurityOfExistingItems.Checked = Options.OptionIncrementalSkipSecurityForExistingItems;
 					groupBoxSecurityOption.Enabled = false;
 					break;
-				case HandleExistingItem.IncrementalSecurity:
+				case HandleExistingItem.IncrementalMigrationSecurityOnly:
 					radioButtonIncrementalMigration.Enabled = true;
 					radioButtonIncrementalMigration.Checked = true;
 					groupBoxIncrementalOptions.Enabled = true;
@@ -658,7 +658,7 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 				groupBoxSkipOption.Enabled = true;
 				// Security-only forces "skip new items" on and locked, and selects "Overwrite all"
 				// by default.
-				if (Options.OptionHandleExistingItem == HandleExistingItem.IncrementalSecurity) {
+				if (Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigrationSecurityOnly) {
 					checkBoxSkipNewItems.Checked = true;
 					checkBoxSkipNewItems.Enabled = false;
 					radioButtonOverWriteAll.Enabled = true;
