@@ -81,60 +81,60 @@ namespace Talnelio.Common.EcmConfluenceExporter
         /// </summary>
         internal static void InitializeProperties()
         {
-            IssueTypeProperty = new Property("issuetype", "Issuetype", PropertyType.MultipleChoiceElement);
-            SummaryTypeProperty = new Property("summary", "Summary", PropertyType.MultipleChoiceElement);
-            ReporterTypeProperty = new Property("reporter", "Reporter", PropertyType.SingleChoiceElement);
-            ResolutionTypeProperty = new Property("resolution", "Resolution", PropertyType.SingleChoiceElement);
-            ExpandProperty = new Property("expand", "Expand", PropertyType.String);
-            FieldsProperty = new Property("fields", "Fields", PropertyType.String);
-            SelfProperty = new Property("self", "Self", PropertyType.HyperlinkId);
+            IssueTypeProperty = new Property("issuetype", "Issuetype", PropertyType.MultipleChoice);
+            SummaryTypeProperty = new Property("summary", "Summary", PropertyType.MultipleChoice);
+            ReporterTypeProperty = new Property("reporter", "Reporter", PropertyType.Choice);
+            ResolutionTypeProperty = new Property("resolution", "Resolution", PropertyType.Choice);
+            ExpandProperty = new Property("expand", "Expand", PropertyType.ShortText);
+            FieldsProperty = new Property("fields", "Fields", PropertyType.ShortText);
+            SelfProperty = new Property("self", "Self", PropertyType.HyperLink);
             KeyProperty = new Property("key", "Key", PropertyType.Integer);
-            FileNameProperty = new Property("fileName", "File Name", PropertyType.SingleChoiceElement);
-            ParentPageIdProperty = new Property("parentId", "Parent Id", PropertyType.SingleChoiceElement);
+            FileNameProperty = new Property("fileName", "File Name", PropertyType.Choice);
+            ParentPageIdProperty = new Property("parentId", "Parent Id", PropertyType.Choice);
             // The Id has a capital letter, unlike most others. Lookups in PropertiesIDs still find
             // it as "id" because entries are lower-cased.
             IdProperty = new Property("Id", "ID", PropertyType.Integer);
-            ServerBuildIdProperty = new Property("serverBuildId", "ServerBuildId", PropertyType.SingleChoiceElement);
-            SpaceKeyProperty = new Property("spaceKey", "SpaceKey", PropertyType.SingleChoiceElement);
-            ProjectKeyProperty = new Property("projectKey", "Projectkey", PropertyType.SingleChoiceElement);
-            TitleProperty = new Property("title", "Title", PropertyType.SingleChoiceElement);
-            PostTitleProperty = new Property("PostTitle","Post Title", PropertyType.SingleChoiceElement);
-            SourceItemUrlProperty = new Property("sourceitemUrl", "SourceItemUrl", PropertyType.HyperlinkId);
-            ItemUrlProperty = new Property("itemUrl", "ItemUrl", PropertyType.HyperlinkId);
+            ServerBuildIdProperty = new Property("serverBuildId", "ServerBuildId", PropertyType.Choice);
+            SpaceKeyProperty = new Property("spaceKey", "SpaceKey", PropertyType.Choice);
+            ProjectKeyProperty = new Property("projectKey", "Projectkey", PropertyType.Choice);
+            TitleProperty = new Property("title", "Title", PropertyType.Choice);
+            PostTitleProperty = new Property("PostTitle","Post Title", PropertyType.Choice);
+            SourceItemUrlProperty = new Property("sourceitemUrl", "SourceItemUrl", PropertyType.HyperLink);
+            ItemUrlProperty = new Property("itemUrl", "ItemUrl", PropertyType.HyperLink);
             VersionProperty = new Property("version", "Version", PropertyType.Integer);
-            BodyProperty = new Property("body", "Body", PropertyType.String);
+            BodyProperty = new Property("body", "Body", PropertyType.ShortText);
             CreatedProperty = new Property("created", "Created", PropertyType.DateTime);
-            CreatorProperty =  new Property("createdBy", "Created By", PropertyType.Person);
-            WikiFieldProperty = new Property("wikiField", "WikiField", PropertyType.String);
-            CanvasContent1 = new Property("canvasContent1", "Canvas Content1", PropertyType.String);
-            PageLayoutProperty = new Property("pageLayout", "Page Layout", PropertyType.SingleChoiceLookup);
-            PageContentProperty = new Property("PublishingPageContent", "Page Content", PropertyType.String);
+            CreatorProperty =  new Property("createdBy", "Created By", PropertyType.User);
+            WikiFieldProperty = new Property("wikiField", "WikiField", PropertyType.ShortText);
+            CanvasContent1 = new Property("canvasContent1", "Canvas Content1", PropertyType.ShortText);
+            PageLayoutProperty = new Property("pageLayout", "Page Layout", PropertyType.Choice);
+            PageContentProperty = new Property("PublishingPageContent", "Page Content", PropertyType.ShortText);
             ModifiedProperty =  new Property("modified", "Modified", PropertyType.DateTime);
             PublishedProperty = new Property("PublishedDate", "Published", PropertyType.DateTime);
-            ModifierProperty =  new Property("modifiedBy", "Modified By", PropertyType.Person);
-            CommentProperty = new Property("comments", "Comments", PropertyType.String);
-            KeywordsProperty = new Property("keyWords", "Keywords", PropertyType.MultipleChoiceElement);
-            DescriptionProperty = new Property("description", "Description", PropertyType.String);
+            ModifierProperty =  new Property("modifiedBy", "Modified By", PropertyType.User);
+            CommentProperty = new Property("comments", "Comments", PropertyType.ShortText);
+            KeywordsProperty = new Property("keyWords", "Keywords", PropertyType.MultipleChoice);
+            DescriptionProperty = new Property("description", "Description", PropertyType.ShortText);
             HomePageProperty = new Property("isHomepage", "Is Homepage", PropertyType.Boolean);
-            UrlProperty = new Property("url", "URL", PropertyType.HyperlinkId);
-            AnsistorIdsProperty = new Property("ansistorIds", "Ansistor Ids", PropertyType.SingleChoiceElement);
-            ItemTypeProperty = new Property("itemType", "ItemType", PropertyType.SingleChoiceElement);
+            UrlProperty = new Property("url", "URL", PropertyType.HyperLink);
+            AnsistorIdsProperty = new Property("ansistorIds", "Ansistor Ids", PropertyType.Choice);
+            ItemTypeProperty = new Property("itemType", "ItemType", PropertyType.Choice);
             // Restricted together with a fixed choice list limits the values to the ones given.
             // "None" is one of the choices, so a missing priority needs no separate handling.
-            PriorityProperty = new Property("priority", "Priority", PropertyType.SingleChoiceLookup, new[] { "Low", "Medium", "High", "None" }){Restricted = true};
+            PriorityProperty = new Property("priority", "Priority", PropertyType.Choice, new[] { "Low", "Medium", "High", "None" }){Restricted = true};
             // The same restriction applies here. Values are matched against this exact list,
             // including its spacing, as in "In Process".
-            StatusProperty = new Property("status", "Status", PropertyType.SingleChoiceLookup, new[] { "Canceled", "Completed", "Pending", "In Process", "Issue", "On Hold", "None" }){Restricted = true};
+            StatusProperty = new Property("status", "Status", PropertyType.Choice, new[] { "Canceled", "Completed", "Pending", "In Process", "Issue", "On Hold", "None" }){Restricted = true};
             DateStartedProperty = new Property("startDate", "Start Date", PropertyType.DateTime);
             DueDateProperty = new Property("DueDate", "Due Date", PropertyType.DateTime);
-            AssignedToProperty = new Property("assignedTo", "Assigned To", PropertyType.MultipleChoiceLookup);
+            AssignedToProperty = new Property("assignedTo", "Assigned To", PropertyType.MultipleChoice);
             CompletedProperty = new Property("completed", "%Completed", PropertyType.Integer);
-            FileSizeProperty = new Property("fileSize", "FileSize", PropertyType.Number);
-            ParentNameProperty = new Property("parentName", "Parent Name", PropertyType.SingleChoiceElement);
+            FileSizeProperty = new Property("fileSize", "FileSize", PropertyType.FloatingPoint);
+            ParentNameProperty = new Property("parentName", "Parent Name", PropertyType.Choice);
             CurrentVersionId = new Property("currentVersionId", "Current Version Id", PropertyType.Integer);
-            SenderProperty = new Property("sender", "Sender", PropertyType.SingleChoiceElement);
+            SenderProperty = new Property("sender", "Sender", PropertyType.Choice);
             ReceivedProperty = new Property("receivedTime", "Received", PropertyType.DateTime);
-            SubjectProperty = new Property("subject", "Subject", PropertyType.SingleChoiceElement);
+            SubjectProperty = new Property("subject", "Subject", PropertyType.Choice);
             // These two Ids also start with a capital letter; lookups through PropertiesIDs use
             // "parentcommentid" and "commentid".
             ParentCommentIdProperty =  new Property("ParentCommentId", "ParentCommentID", PropertyType.Integer);
@@ -142,21 +142,21 @@ namespace Talnelio.Common.EcmConfluenceExporter
             AllDayEvent = new Property("fAllDayEvent", "Is All Day Event", PropertyType.Boolean);
             StartAtProperty = new Property("EventDate", "Start At", PropertyType.DateTime);
             EndAtProperty =  new Property("EndDate", "End At", PropertyType.DateTime);
-            ParticipantsProperty = new Property("ParticipantsPicker", "Invitees", PropertyType.MultipleChoiceLookup);
+            ParticipantsProperty = new Property("ParticipantsPicker", "Invitees", PropertyType.MultipleChoice);
             // Its Id differs from DescriptionProperty's only by case, and the Title is identical.
             // Once lower-cased, both are stored as a single entry.
-            CalendarDescriptionTextProperty = new Property("Description", "Description", PropertyType.MultipleChoiceElement);
-            IsRecurring = new Property("isRecurring", "IsRecurring", PropertyType.TrueOnly);
-            Category = new Property("Category", "Category", PropertyType.SingleChoiceElement);
-            RecurrenceProperty = new Property("reccurence", "Reccurence", PropertyType.Other);
-            FolderPathProperty = new Property("folderpath", "Folder Path", PropertyType.HyperlinkId);
+            CalendarDescriptionTextProperty = new Property("Description", "Description", PropertyType.MultipleChoice);
+            IsRecurring = new Property("isRecurring", "IsRecurring", PropertyType.Boolean);
+            Category = new Property("Category", "Category", PropertyType.Choice);
+            RecurrenceProperty = new Property("reccurence", "Reccurence", PropertyType.ShortText);
+            FolderPathProperty = new Property("folderpath", "Folder Path", PropertyType.HyperLink);
 
             // These flags are plain Boolean values. IsRecurring above uses TrueOnly instead.
             IsLatestPageProperty = new Property("isLatestPage", "IsLatestPage", PropertyType.Boolean);
             HasTabMacro = new Property("hasTabMacro", "HasTabMacro", PropertyType.Boolean);
             HasJiraMacro = new Property("hasJiraMacro", "HasJiraMacro", PropertyType.Boolean);
             DurationProperty = new Property("Duration", "Duration", PropertyType.Integer);
-            TaggedUserProperty = new Property("taggedUsers", "TaggedUsers", PropertyType.MultipleChoiceLookup);
+            TaggedUserProperty = new Property("taggedUsers", "TaggedUsers", PropertyType.MultipleChoice);
         }
 
         /// <summary>

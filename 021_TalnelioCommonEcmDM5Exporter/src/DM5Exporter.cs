@@ -1218,31 +1218,31 @@ namespace Talnelio.Common.EcmDM5Exporter
             switch (propType)
             {
                 case 2:
-                    return PropertyType.Number;
+                    return PropertyType.FloatingPoint;
 
                 case 3:
-                    return PropertyType.Number;
+                    return PropertyType.FloatingPoint;
 
                 case 4:
-                    return PropertyType.Currency;
+                    return PropertyType.FloatingPoint;
 
                 case 5:
-                    return PropertyType.Number;
+                    return PropertyType.FloatingPoint;
 
                 case 6:
-                    return PropertyType.Number;
+                    return PropertyType.FloatingPoint;
 
                 case 7:
                     return PropertyType.DateTime;
 
                 case 8:
-                    return PropertyType.String;
+                    return PropertyType.ShortText;
 
                 case 11:
                     return PropertyType.Boolean;
 
                 default:
-                    return PropertyType.String;
+                    return PropertyType.ShortText;
             }
         }
 
@@ -1587,7 +1587,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                             #region Handle lookup
                             var selectedOptions = column.Value.ToString().Split(';');
                             if (selectedOptions.Length > 1)
-                                migrationProperty.PropertyType = PropertyType.MultiOption;
+                                migrationProperty.PropertyType = PropertyType.MultipleChoice;
 
                             foreach (var listOption in selectedOptions)
                             {
@@ -2389,7 +2389,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                                     // column is skipped.
                                     if (optionsValues != null)
                                         migrationProperty = new Property(colName, GetUserFriendlyName(column.Name),
-                                            PropertyType.Static, optionsValues);
+                                            PropertyType.Choice, optionsValues);
                                 }
                                 else if (isCheckBox)
                                 {
@@ -2405,16 +2405,16 @@ namespace Talnelio.Common.EcmDM5Exporter
                                     }
                                     if (optionsValues != null)
                                         migrationProperty = new Property(colName, GetUserFriendlyName(column.Name),
-                                                                             PropertyType.Static, optionsValues);
+                                                                             PropertyType.Choice, optionsValues);
                                 }else if (column.HasLookup)
                                 {
                                     migrationProperty = new Property(colName, GetUserFriendlyName(column.Name),
-                                        PropertyType.Static, (object[])null);
+                                        PropertyType.Choice, (object[])null);
                                 }
                                 else
                                 {
                                     PropertyType type = DM5Properties.DMPropType2DEPropType((ColumnTypes) column.Type);
-                                    if (type == PropertyType.MultiOption || type == PropertyType.Static)
+                                    if (type == PropertyType.MultipleChoice || type == PropertyType.Choice)
                                     {
                                         if (!string.IsNullOrEmpty((string) obj3))
                                         {
@@ -2507,7 +2507,7 @@ namespace Talnelio.Common.EcmDM5Exporter
             // keeps the first library's choices.
             if (DM5Properties.ApplicationProperty == null)
             {
-                DM5Properties.ApplicationProperty = new Property("application", "Application", PropertyType.Static,
+                DM5Properties.ApplicationProperty = new Property("application", "Application", PropertyType.Choice,
                                                                  applications.ToArray()) { Restricted = true };
             }
             if (!DM5PropertySets.DocumentPropertySet.Contains(DM5Properties.ApplicationProperty))

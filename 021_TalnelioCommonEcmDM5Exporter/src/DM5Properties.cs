@@ -86,7 +86,7 @@ namespace Talnelio.Common.EcmDM5Exporter
         /// </summary>
         internal static void InitializeProperties()
         {
-            DocNumberProperty = new Property("ITEMNUM", "Item #", PropertyType.Number);
+            DocNumberProperty = new Property("ITEMNUM", "Item #", PropertyType.FloatingPoint);
             // The list values are the type labels, and their order is not the same as the icon
             // order in DM5ImageList. "Document" and "Box" have no icon of their own there.
             // Restricted limits the property to the listed values.
@@ -94,7 +94,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                 new Property(
                 "type",
                 "Type", 
-                PropertyType.List, 
+                PropertyType.Choice, 
                 new object[] 
                 { 
                     "Workspaces", 
@@ -111,12 +111,12 @@ namespace Talnelio.Common.EcmDM5Exporter
                     "FilePart",
                     "Personal Workspaces"                    
                 }) { Restricted = true };
-            IconProperty = new Property("iconIndex", "Icon", PropertyType.Number);
+            IconProperty = new Property("iconIndex", "Icon", PropertyType.FloatingPoint);
             ModifiedProperty = new Property("modified", "Modified", PropertyType.DateTime);
             ModifiedByProperty = new Property("modifiedBy", "Modified By", PropertyType.User);
             CreatedProperty = new Property("Created", "Created", PropertyType.DateTime);
             CreatedByProperty = new Property("createdBy", "Created By", PropertyType.User);
-            DescriptionProperty = new Property("ABSTRACT", "Description", PropertyType.Text);
+            DescriptionProperty = new Property("ABSTRACT", "Description", PropertyType.LongText);
             // FileSize is declared as a HyperLink rather than a Number, so its values are not
             // treated as numeric.
             FileSize = new Property("fileSize", "FileSize", PropertyType.HyperLink);
@@ -126,7 +126,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                 new Property(
                 "status",
                 "Status",
-                PropertyType.List,
+                PropertyType.Choice,
                 new object[]{
                     "Available",
                     "Document Edited",
@@ -145,7 +145,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                 new Property(
                     "storageType", 
                     "Storage Type",                    
-                    PropertyType.List,
+                    PropertyType.Choice,
                     new object[] 
                     { 
                         "Archive", 
@@ -157,33 +157,33 @@ namespace Talnelio.Common.EcmDM5Exporter
                     })  { Restricted = true };
 
             // Declared as a restricted list with no values given here.
-            DocumentTypeProperty = new Property("documentType", "Document Type", PropertyType.List) { Restricted = true };
+            DocumentTypeProperty = new Property("documentType", "Document Type", PropertyType.Choice) { Restricted = true };
 
-            TermProperty = new Property("term", "Term", PropertyType.String);
-            AUTHORITY_NAMEProperty = new Property("DisposalAuthority", "Disposal Authority", PropertyType.String);
-            SCHEDULE_NAMEProperty = new Property("StorageAction", "Storage Action", PropertyType.String);
-            ACTION_NAMEProperty = new Property("DisposalAction", "Disposal Action", PropertyType.String);
-            ROLLOVER_NAMEProperty = new Property("RollOver", "Roll Over", PropertyType.String);
-            Storage_notesProperty = new Property("storageNotes", "Storage Notes", PropertyType.String);
-            Event_descProperty = new Property("EventDesc", "Event Description", PropertyType.String);
+            TermProperty = new Property("term", "Term", PropertyType.ShortText);
+            AUTHORITY_NAMEProperty = new Property("DisposalAuthority", "Disposal Authority", PropertyType.ShortText);
+            SCHEDULE_NAMEProperty = new Property("StorageAction", "Storage Action", PropertyType.ShortText);
+            ACTION_NAMEProperty = new Property("DisposalAction", "Disposal Action", PropertyType.ShortText);
+            ROLLOVER_NAMEProperty = new Property("RollOver", "Roll Over", PropertyType.ShortText);
+            Storage_notesProperty = new Property("storageNotes", "Storage Notes", PropertyType.ShortText);
+            Event_descProperty = new Property("EventDesc", "Event Description", PropertyType.ShortText);
             Generic_eventProperty = new Property("EventDate", "Event Date", PropertyType.DateTime);
             Open_dateProperty = new Property("openDate", "Open Date", PropertyType.DateTime);
-            SectionProperty = new Property("section", "Section", PropertyType.String);
-            VitalRecord = new Property("vitalRecord", "Vital Record", PropertyType.Bool);
-            ProfileProperty = new Property("profile", "Profile", PropertyType.Number);
+            SectionProperty = new Property("section", "Section", PropertyType.ShortText);
+            VitalRecord = new Property("vitalRecord", "Vital Record", PropertyType.Boolean);
+            ProfileProperty = new Property("profile", "Profile", PropertyType.FloatingPoint);
             LastAccessDateProperty = new Property("LAST_ACCESS_DATE", "Last Access Date", PropertyType.DateTime);
-            PDObjectTypeProperty = new Property("PD_OBJ_TYPE", "Profile Document Object Type", PropertyType.List);
-            PDVitalRecordProperty = new Property("PD_VITAL", "Profile Document Vital Record", PropertyType.Bool);
+            PDObjectTypeProperty = new Property("PD_OBJ_TYPE", "Profile Document Object Type", PropertyType.Choice);
+            PDVitalRecordProperty = new Property("PD_VITAL", "Profile Document Vital Record", PropertyType.Boolean);
 
-            WorkspaceNameProperty = new Property("workspaceName", "Workspace Name", PropertyType.String);
-            ParentFolderNameProperty = new Property("parentFolderName", "Parent Folder Name", PropertyType.String);
+            WorkspaceNameProperty = new Property("workspaceName", "Workspace Name", PropertyType.ShortText);
+            ParentFolderNameProperty = new Property("parentFolderName", "Parent Folder Name", PropertyType.ShortText);
 
-            Typist = new Property("typist", "Typist", PropertyType.String);
-            Author = new Property("author", "Author", PropertyType.String);
-            FolderPathProperty = new Property("FolderPath", "Folder Path", PropertyType.Text);
-            RelatedItems = new Property("RELATEDITEMS", "Related Items", PropertyType.String);
+            Typist = new Property("typist", "Typist", PropertyType.ShortText);
+            Author = new Property("author", "Author", PropertyType.ShortText);
+            FolderPathProperty = new Property("FolderPath", "Folder Path", PropertyType.LongText);
+            RelatedItems = new Property("RELATEDITEMS", "Related Items", PropertyType.ShortText);
             
-            VersionStatus = new Property("VersionStatus", "Version Status", PropertyType.String);
+            VersionStatus = new Property("VersionStatus", "Version Status", PropertyType.ShortText);
         }
         #endregion // Global Methods
 
@@ -199,17 +199,17 @@ namespace Talnelio.Common.EcmDM5Exporter
             switch (dmPropType)
             {
                 case ColumnTypes.MPROP_COLUMN_LONG:
-                    return PropertyType.Number;
+                    return PropertyType.FloatingPoint;
                 case ColumnTypes.MPROP_COLUMN_DATE:
                     return PropertyType.DateTime;
                 case ColumnTypes.MPROP_COLUMN_CHAR:
-                    return PropertyType.String;
+                    return PropertyType.ShortText;
                 case ColumnTypes.MPROP_COLUMN_TIME:                
                     return PropertyType.DateTime;
                 case ColumnTypes.MPROP_COLUMN_MEMO:
-                    return PropertyType.Text;
+                    return PropertyType.LongText;
                 case ColumnTypes.MPROP_COLUMN_VUELIST:
-                    return PropertyType.Description;
+                    return PropertyType.LongText;
                 default:
                     Log.WriteLine(LogLevel.ERROR, LogName, "Unhandled DOCSObjects.ColumnTypes type: {0}", dmPropType.ToString());
                     throw new ArgumentException(string.Format("Unhandled DOCSObjects.ColumnTypes type: {0}", dmPropType));

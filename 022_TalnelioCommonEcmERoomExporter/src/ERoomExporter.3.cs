@@ -785,10 +785,10 @@ namespace Talnelio.Common.EcmERoomExporter
             PropertySet filters = new PropertySet("filter", "Filter", false);
             Property itemType;
             if (_customOptions.ExportAsAspxOrHtml)
-                itemType = new Property("itemType", "eRoom Item Type", PropertyType.Enum, new string[] { "File", "LinkFile", "Mail", "Task", "Vote", "DB Entry",
+                itemType = new Property("itemType", "eRoom Item Type", PropertyType.Choice, new string[] { "File", "LinkFile", "Mail", "Task", "Vote", "DB Entry",
                             "Note", "Topic", "Calendar Event", "Announcement"   });
             else
-                itemType = new Property("itemType", "eRoom Item Type", PropertyType.Enum, new string[] { "File", "Link", "Mail", "Task", "Vote", "DB Entry",
+                itemType = new Property("itemType", "eRoom Item Type", PropertyType.Choice, new string[] { "File", "Link", "Mail", "Task", "Vote", "DB Entry",
                             "Note", "Topic", "Calendar Event", "Announcement"   });
             filters.AddProperty(itemType);
             filters.AddProperty(ERoomProperties.TitleProperty);

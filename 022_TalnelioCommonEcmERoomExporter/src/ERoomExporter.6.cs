@@ -264,7 +264,7 @@ namespace Talnelio.Common.EcmERoomExporter
                     if (topicNameObj != null)
                     {
                         string topicName = topicNameObj.ToString();
-                        if (ecmItem.PropertySet.DisplayNameProperty.PropertyType == PropertyType.htmlString)
+                        if (ecmItem.PropertySet.DisplayNameProperty.PropertyType == PropertyType.RichText)
                             topicName = TextUtils.StripHtmlTags(topicName);
 
                         if (string.IsNullOrEmpty(topicName))

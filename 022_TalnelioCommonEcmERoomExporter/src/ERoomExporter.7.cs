@@ -616,7 +616,7 @@ namespace Talnelio.Common.EcmERoomExporter
                         choices[index++] = obj.ToString();
                     }
 
-                    var dataType = pollEntry.AllowMultipleVotes ? PropertyType.MultiChoice : PropertyType.Choice;
+                    var dataType = pollEntry.AllowMultipleVotes ? PropertyType.MultipleChoice : PropertyType.Choice;
 
                     // The property id joins the poll ID and the entry ID. Write-in answers lift
                     // the restriction to the listed choices.
@@ -756,21 +756,21 @@ namespace Talnelio.Common.EcmERoomExporter
                     }
                     break;
                 case ERUCustomFieldDataType.ERUCUSTOMFIELD_CURRENCY:
-                    dataType = PropertyType.Currency;
+                    dataType = PropertyType.FloatingPoint;
                     break;
                 case ERUCustomFieldDataType.ERUCUSTOMFIELD_DATE:
-                    dataType = PropertyType.Date;
+                    dataType = PropertyType.DateOnly;
                     break;
                 case ERUCustomFieldDataType.ERUCUSTOMFIELD_NUMBER:
-                    dataType = PropertyType.Number;
+                    dataType = PropertyType.FloatingPoint;
                     break;
                 case ERUCustomFieldDataType.ERUCUSTOMFIELD_TEXT:
                     // Text fields become fill-in choice properties. They are multi-valued when the
                     // field allows multiple choices.
-                    dataType = customField.AllowMultipleChoices ? PropertyType.MultiChoiceWithFillIn : PropertyType.ChoiceWithFillIn;
+                    dataType = customField.AllowMultipleChoices ? PropertyType.MultipleChoice : PropertyType.Choice;
                     break;
                 default:
-                    dataType = PropertyType.Date;
+                    dataType = PropertyType.DateOnly;
                     break;
             }
             return dataType;

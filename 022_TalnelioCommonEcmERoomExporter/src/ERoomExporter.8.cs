@@ -105,10 +105,10 @@ namespace Talnelio.Common.EcmERoomExporter
                         // value moves to baseId + "_Original". For example, a title with ID "X"
                         // gives "X" as text and "X_Original" as rich text.
                         if (column.IsTitleColumn && (type == PropertyType.RichText ||
-                                                     type == PropertyType.AuthorityIdentifier))
+                                                     type == PropertyType.UserMulti))
                         {
                             string baseId = GetPropertyId(item, column);
-                            Property displayNameProp = new Property(baseId, name, PropertyType.Text);
+                            Property displayNameProp = new Property(baseId, name, PropertyType.LongText);
                             displayNameProp.Restricted = true;
                             set.AddProperty(displayNameProp);
                             set.DisplayNameProperty = displayNameProp;
@@ -119,11 +119,11 @@ namespace Talnelio.Common.EcmERoomExporter
                             p = new Property(GetPropertyId(item, column), name, type, choices);
                         }
                         p.Restricted = true;
-                        if (type == PropertyType.AuthorityIdentifier)
+                        if (type == PropertyType.UserMulti)
                         {
                             p.AllowsGroups = true;
                         }
-                        if (type == PropertyType.Person)
+                        if (type == PropertyType.User)
                         {
                             p.AllowsGroups = true;
                         }
@@ -132,7 +132,7 @@ namespace Talnelio.Common.EcmERoomExporter
                         // becomes the display name. The check on p and the check on type give the
                         // same result here because p was built with type.
                         if (column.IsTitleColumn && p.PropertyType != PropertyType.RichText &&
-                            type != PropertyType.AuthorityIdentifier)
+                            type != PropertyType.UserMulti)
                         {
                             set.DisplayNameProperty = p;
                         }
@@ -185,7 +185,7 @@ namespace Talnelio.Common.EcmERoomExporter
             // becomes a Url property whatever its data type.
             if (column.Name == "URL")
             {
-                return PropertyType.Url;
+                return PropertyType.HyperLink;
             }
             PropertyType type;
             switch (column.DataType)
@@ -194,10 +194,10 @@ namespace Talnelio.Common.EcmERoomExporter
                 case ERUColumnType.ERU_DATE:
                 // In this mapping a linked column carries a date, so it is exported as a Date.
                 case ERUColumnType.ERU_LINKED: // in this case, it's a date
-                    type = PropertyType.Date;
+                    type = PropertyType.DateOnly;
                     break;
                 case ERUColumnType.ERU_HYPERLINK:
-                    type = PropertyType.Text;
+                    type = PropertyType.LongText;
                     break;
                     // richtext
                 case ERUColumnType.ERU_COMMENTARY:
@@ -207,7 +207,7 @@ namespace Talnelio.Common.EcmERoomExporter
                     break;
                     // text
                 case ERUColumnType.ERU_TEXT:
-                    type = PropertyType.Text;
+                    type = PropertyType.LongText;
                     break;
                 case ERUColumnType.ERU_NUMBER:
                 case ERUColumnType.ERU_RTOTAL:
@@ -218,7 +218,7 @@ namespace Talnelio.Common.EcmERoomExporter
                 case ERUColumnType.ERU_KEYWORD:
                     if (column.KeywordAllowMultiple)
                     {
-                        type = PropertyType.AllowMultipleChoice;
+                        type = PropertyType.MultipleChoice;
                     }
                     else
                     {
@@ -264,22 +264,22 @@ namespace Talnelio.Common.EcmERoomExporter
                     break;
                     // person (single/multi)
                 case ERUColumnType.ERU_DISPOSITION:
-                    type = PropertyType.AuthorityIdentifier;
+                    type = PropertyType.UserMulti;
                     break;
                 case ERUColumnType.ERU_MEMBER:
                     if (column.MembersAllowMultiple)
                     {
                         // Members that allow several values and dispositions both map to
                         // AuthorityIdentifier. Only a single-member column becomes Person.
-                        type = PropertyType.AuthorityIdentifier;
+                        type = PropertyType.UserMulti;
                     }
                     else
                     {
-                        type = PropertyType.Person;
+                        type = PropertyType.User;
                     }
                     break;
                 default:
-                    type = PropertyType.Text;
+                    type = PropertyType.LongText;
                     break;
             }
             return type;

@@ -385,10 +385,10 @@ namespace Talnelio.Common.EcmERoomExporter
             {
                 string strPolllinkIndex = string.Format("{0}_{1}", strPolllink, cntPollItem - 1);
                 string strPolllink_Index = string.Format("Poll Link {0}", cntPollItem - 1);
-                polllinkProperty = new Property(strPolllinkIndex, strPolllink_Index, PropertyType.String);
+                polllinkProperty = new Property(strPolllinkIndex, strPolllink_Index, PropertyType.ShortText);
             }
             else
-                polllinkProperty = new Property(strPolllink, "Poll Link", PropertyType.String);
+                polllinkProperty = new Property(strPolllink, "Poll Link", PropertyType.ShortText);
 
             // The property is added to the shared property set only once, so the set ends up with
             // one link property per poll index.
@@ -478,12 +478,12 @@ namespace Talnelio.Common.EcmERoomExporter
                     string[] errOut;
                     switch (GetERoomPropType(dbColumn, out errOut))
                     {
-                        case PropertyType.Day:
-                        case PropertyType.DayTime:
+                        case PropertyType.DateOnly:
+                        case PropertyType.DateTime:
                         case PropertyType.ECMobject:
                         case PropertyType.ECMset:
-                        case PropertyType.String:
-                        case PropertyType.Text:
+                        case PropertyType.ShortText:
+                        case PropertyType.LongText:
                         case PropertyType.Time:
                             break;
                         default:

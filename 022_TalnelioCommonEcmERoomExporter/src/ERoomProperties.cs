@@ -86,14 +86,14 @@ namespace Talnelio.Common.EcmERoomExporter
             // The first argument is the key written to the export and the second is the display
             // label. Renaming a key changes the exported field name, even when the label stays the
             // same.
-            ItemTypeProperty = new Property("itemType", "eRoom Item Type", PropertyType.Number);
-            IconTypeProperty = new Property("iconType", "eRoom Icon", PropertyType.String);
-            UrlProperty = new Property("URL", "URL", PropertyType.Uri);
-            ItemUrlProperty = new Property("itemUrl", "Item Url", PropertyType.Uri);
-            IdProperty = new Property("Id", "ID", PropertyType.Number);
-            TitleProperty = new Property("title", "Title", PropertyType.Number);
-            DescriptionProperty = new Property("description", "Description", PropertyType.Html);
-            DescriptionHtmlProperty = new Property("descriptionHtml", "DescriptionHtml", PropertyType.Html);
+            ItemTypeProperty = new Property("itemType", "eRoom Item Type", PropertyType.FloatingPoint);
+            IconTypeProperty = new Property("iconType", "eRoom Icon", PropertyType.ShortText);
+            UrlProperty = new Property("URL", "URL", PropertyType.HyperLink);
+            ItemUrlProperty = new Property("itemUrl", "Item Url", PropertyType.HyperLink);
+            IdProperty = new Property("Id", "ID", PropertyType.FloatingPoint);
+            TitleProperty = new Property("title", "Title", PropertyType.FloatingPoint);
+            DescriptionProperty = new Property("description", "Description", PropertyType.RichText);
+            DescriptionHtmlProperty = new Property("descriptionHtml", "DescriptionHtml", PropertyType.RichText);
             CreatedByProperty = new Property("createdBy", "Created By", PropertyType.User);
             // Owner, Participants and Resources take several users each, unlike the single-user
             // CreatedBy and ModifiedBy.
@@ -101,56 +101,56 @@ namespace Talnelio.Common.EcmERoomExporter
             ModifiedByProperty = new Property("modifiedBy", "Modified By", PropertyType.User);
             CreatedProperty = new Property("created", "Created", PropertyType.DateTime);
             ModifiedProperty = new Property("modified", "Modified", PropertyType.DateTime);
-            CommentProperty = new Property("comment", "Comment", PropertyType.Html);
+            CommentProperty = new Property("comment", "Comment", PropertyType.RichText);
             StartAtProperty = new Property("startAt", "Start At", PropertyType.DateTime);
             EndAtProperty = new Property("endAt", "End At", PropertyType.DateTime);
-            CommentsProperty = new Property("comments", "Comments", PropertyType.Text);
-            CommentsHtmlProperty = new Property("commentsHtml", "Comments HTML", PropertyType.Html);
+            CommentsProperty = new Property("comments", "Comments", PropertyType.LongText);
+            CommentsHtmlProperty = new Property("commentsHtml", "Comments HTML", PropertyType.RichText);
             ParticipantsProperty = new Property("participants", "Participants", PropertyType.UserMulti, UserMultiType.Multiple);
-            OtherParticipantsProperty = new Property("otherParticipants", "Other Participants", PropertyType.Text);
-            TargetUrlProperty = new Property("targetUrl", "Target Url", PropertyType.Uri);
+            OtherParticipantsProperty = new Property("otherParticipants", "Other Participants", PropertyType.LongText);
+            TargetUrlProperty = new Property("targetUrl", "Target Url", PropertyType.HyperLink);
             // The keys say "note" but the property is shared: note, mail, topic and announcement
             // sets all use it as their body.
-            BodyTextProperty = new Property("noteText", "Body Text", PropertyType.Text);
-            BodyHtmlProperty = new Property("noteHtml", "Body HTML", PropertyType.Html);
-            CalendarDescriptionTextProperty = new Property("calDescriptionText", "Description Text", PropertyType.Text);
-            CalendarDescriptionHtmlProperty = new Property("calDescriptionHtml", "Description HTML", PropertyType.Html);
-            DurationProperty = new Property("duration", "Duration", PropertyType.Long);
+            BodyTextProperty = new Property("noteText", "Body Text", PropertyType.LongText);
+            BodyHtmlProperty = new Property("noteHtml", "Body HTML", PropertyType.RichText);
+            CalendarDescriptionTextProperty = new Property("calDescriptionText", "Description Text", PropertyType.LongText);
+            CalendarDescriptionHtmlProperty = new Property("calDescriptionHtml", "Description HTML", PropertyType.RichText);
+            DurationProperty = new Property("duration", "Duration", PropertyType.Integer);
             EffectiveStartAtProperty = new Property("effectiveStartAt", "Effective Start At", PropertyType.DateTime);
             EffectiveEndAtProperty = new Property("effectiveEndAt", "Effective End At", PropertyType.DateTime);
             // The field is named HasAttachments, but its exported key is "attachments".
-            HasAttachmentsProperty = new Property("attachments", "Attachments", PropertyType.Bool);
-            AttachementsFolderLinkProperty = new Property("attachementsFolderLink", "Attachements Folder Link", PropertyType.Uri);
-            IsMilestoneProperty = new Property("isMilestone", "IsMilestone", PropertyType.Bool);
-            StatusDaysProperty = new Property("statusDays", "Status Days", PropertyType.Long);
-            StatusPercentProperty = new Property("statusPercent", "Status Percent", PropertyType.Long);
+            HasAttachmentsProperty = new Property("attachments", "Attachments", PropertyType.Boolean);
+            AttachementsFolderLinkProperty = new Property("attachementsFolderLink", "Attachements Folder Link", PropertyType.HyperLink);
+            IsMilestoneProperty = new Property("isMilestone", "IsMilestone", PropertyType.Boolean);
+            StatusDaysProperty = new Property("statusDays", "Status Days", PropertyType.Integer);
+            StatusPercentProperty = new Property("statusPercent", "Status Percent", PropertyType.Integer);
             ResourcesProperty = new Property("resources", "Resources", PropertyType.UserMulti, UserMultiType.Multiple);
             // The field is named History, but it is exported under the key "changeLog".
-            HistoryProperty = new Property("changeLog", "Change Log", PropertyType.Html);
-            ProgressDaysProperty = new Property("progressDays", "Progress Days", PropertyType.Long);
-            ProgressPercentProperty = new Property("progressPercent", "Progress Percent", PropertyType.Long);
-            NotesProperty = new Property("notes", "Notes", PropertyType.Text);
-            SenderProperty = new Property("sender", "Sender", PropertyType.Number);
-            PredecessorsProperty = new Property("predecessors", "Predecessors", PropertyType.Object);
+            HistoryProperty = new Property("changeLog", "Change Log", PropertyType.RichText);
+            ProgressDaysProperty = new Property("progressDays", "Progress Days", PropertyType.Integer);
+            ProgressPercentProperty = new Property("progressPercent", "Progress Percent", PropertyType.Integer);
+            NotesProperty = new Property("notes", "Notes", PropertyType.LongText);
+            SenderProperty = new Property("sender", "Sender", PropertyType.FloatingPoint);
+            PredecessorsProperty = new Property("predecessors", "Predecessors", PropertyType.ECMobject);
             FileSizeProperty = new Property("fileSize", "FileSize", PropertyType.Size);
-            ParentFolderName = new Property("parentFolderName", "ParentFolderName", PropertyType.Number);
+            ParentFolderName = new Property("parentFolderName", "ParentFolderName", PropertyType.FloatingPoint);
             // Restricted limits values to the nine listed entries, so a source status outside this
             // list has to be mapped to one of them. Entries are matched by their exact text.
-            StatusProperty = new Property("status", "Status", PropertyType.Picklist, new string[]{
+            StatusProperty = new Property("status", "Status", PropertyType.Choice, new string[]{
                 "Ahead","Done","In Progress","No Status","Not Started","On Time","Overdue","Tardy","Milestone"}){Restricted=true};
             // The key and label spellings here are the exported identifiers. Changing them renames
             // the field in the export.
             RecurrenceProperty = new Property("reccurence", "Reccurence", PropertyType.Recurrence);
-            IsRecurringProperty = new Property("isReccuring", "IsReccuring", PropertyType.Yesno);
+            IsRecurringProperty = new Property("isReccuring", "IsReccuring", PropertyType.Boolean);
             // Unlike most keys here, this key starts with a capital letter and differs from its
             // label.
             LatestReportProperty = new Property("LatestReportDate", "Latest Report", PropertyType.DateTime);
-            OmitFromSummaries = new Property("OmitFromSummaries", "Omit From Summaries", PropertyType.Bool);
-            ItemPath = new Property("itemPath", "Item Path", PropertyType.Text);
+            OmitFromSummaries = new Property("OmitFromSummaries", "Omit From Summaries", PropertyType.Boolean);
+            ItemPath = new Property("itemPath", "Item Path", PropertyType.LongText);
             // This is a restricted two-value picklist, not a Bool, so only "Yes" or "No" are
             // accepted.
-            DoneProperty = new Property("done", "Done", PropertyType.Picklist, new string[] { "Yes", "No" }) { Restricted = true };
-            TaskIdProperty = new Property("taskId", "Task ID", PropertyType.String);
+            DoneProperty = new Property("done", "Done", PropertyType.Choice, new string[] { "Yes", "No" }) { Restricted = true };
+            TaskIdProperty = new Property("taskId", "Task ID", PropertyType.ShortText);
         }
     }
 }

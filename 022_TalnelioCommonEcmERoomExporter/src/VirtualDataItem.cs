@@ -380,14 +380,14 @@ namespace Talnelio.Common.EcmERoomExporter
                             string itemUrl = ERoomExporter.GetItemUrl(Parent.Href);
                             linkUrl = ERoomExporter.RetrieveUrlValue(linkUrl);
                             linkUrl = ERoomExporter.ConvertRelativeUrl(linkUrl, itemUrl);
-                            this.WritePropertyXml(writer, report, property.Id, property.PropertyType == PropertyType.Memo
+                            this.WritePropertyXml(writer, report, property.Id, property.PropertyType == PropertyType.LongText
                                                                                    ? XmlUtils.GetValidHTMLString(GetPropertyValue(property).ToString())
                                                                                    : linkText);
                             Property origLinkUrlProperty = _propertySet.GetPropertyById(propertyId + "_Original");
                             if (origLinkUrlProperty != null)
                             {
                                 this.WritePropertyXml(writer, report, property.Id + "_Original",
-                                                      origLinkUrlProperty.PropertyType == PropertyType.Memo
+                                                      origLinkUrlProperty.PropertyType == PropertyType.LongText
                                                           ? XmlUtils.GetValidHTMLString(GetPropertyValue(origLinkUrlProperty).ToString())
                                                                                    : linkText);
                             }

@@ -107,14 +107,14 @@ namespace Talnelio.Common.EcmGoogleExporter
         internal static void InitializeProperties(CustomOptions.CustomOptions customOptions)
         {
             TitleProperty = new Property("title", "Title",
-                                         PropertyType.PropertyTypeString);
+                                         PropertyType.ShortText);
             IdProperty = new Property("id", "Id",
-                                      PropertyType.PropertyTypeString);
+                                      PropertyType.ShortText);
             // The parent id is an integer here, while IdProperty is a string. Code that links a
             // child to its parent has to convert between the two.
             ParentDocumentIdProperty = new Property(
                 "parentDocumentId", "ParentDocumentId",
-                PropertyType.PropertyTypeInteger);
+                PropertyType.Integer);
             // The 22 is only the starting capacity. The list grows if ItemType has more members,
             // and it holds fewer entries if ItemType has fewer.
             var items = new List<string>(22);
@@ -131,124 +131,124 @@ namespace Talnelio.Common.EcmGoogleExporter
             // what this property accepts. Restricted is set on each enum property built with a
             // fixed value list.
             ItemTypeProperty = new Property("itemType", "Item Type",
-                                            PropertyType.PropertyTypeEnum, items.ToArray()) {Restricted = true};
+                                            PropertyType.Choice, items.ToArray()) {Restricted = true};
             ItemTypeIdProperty = new Property("itemTypeId",
-                                              "Item Type Id", PropertyType.PropertyTypeInteger);
+                                              "Item Type Id", PropertyType.Integer);
             // These allowed values are fixed literals. Other code that compares against them must
             // use the same spelling and case.
             DocumentTypeProperty = new Property("documentType",
-                                                "Document Type", PropertyType.PropertyTypeEnum, new[] {"Document",
+                                                "Document Type", PropertyType.Choice, new[] {"Document",
                                                 "Presentation", "Spreadsheet", "PDF"}) {Restricted = true};
             AlternateLinkProperty = new Property("alternateLink",
-                                                 "Alternate Link", PropertyType.PropertyTypeURL);
+                                                 "Alternate Link", PropertyType.HyperLink);
             OwnerProperty = new Property("owner", "Owner",
-                                         PropertyType.PropertyTypeUser);
+                                         PropertyType.User);
             KindProperty = new Property("kind", "Kind",
-                                        PropertyType.PropertyTypeString);
+                                        PropertyType.ShortText);
             CategoriesProperty = new Property("categories",
-                                              "Categories", PropertyType.PropertyTypeMultiValued);
+                                              "Categories", PropertyType.MultipleChoice);
             UpdatedProperty = new Property("updated", "Updated",
-                                           PropertyType.PropertyTypeDate);
+                                           PropertyType.DateTime);
             PublishedProperty = new Property("published", "Published",
-                                             PropertyType.PropertyTypeDate);
+                                             PropertyType.DateTime);
             LocationProperty = new Property("location", "Location",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             DownloadUrlProperty = new Property("downloadUrl",
-                                               "DownloadUrl", PropertyType.PropertyTypeString);
+                                               "DownloadUrl", PropertyType.ShortText);
             DescriptionProperty = new Property("description",
-                                               "Description", PropertyType.PropertyTypeComment);
+                                               "Description", PropertyType.RichText);
             CreatedByProperty = new Property("createdBy",
-                                             "CreatedBy", PropertyType.PropertyTypeUser);
+                                             "CreatedBy", PropertyType.User);
             ModifiedByProperty = new Property("modifiedBy",
-                                              "ModifiedBy", PropertyType.PropertyTypeUser);
+                                              "ModifiedBy", PropertyType.User);
             DocumentCommentProperty = new Property(
                 "documentComment", "Document Comment",
-                PropertyType.PropertyTypeMultilineString);
+                PropertyType.LongText);
             OriginalFileNameProperty = new Property(
                 "Originalfilename", "Original File Name",
-                PropertyType.PropertyTypeString);
+                PropertyType.ShortText);
             UserContextProperty = new Property("UserContext",
-                                               "User Context", PropertyType.PropertyTypeString);
+                                               "User Context", PropertyType.ShortText);
             ColorProperty = new Property("color", "Color",
-                                         PropertyType.PropertyTypeString);
+                                         PropertyType.ShortText);
             HiddenProperty = new Property("hidden", "Hidden",
-                                          PropertyType.PropertyTypeBool);
+                                          PropertyType.Boolean);
             TimeZoneProperty = new Property("timeZone", "Time Zone",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             EditUrlProperty = new Property("editUrl", "Edit Url",
-                                           PropertyType.PropertyTypeURL);
+                                           PropertyType.HyperLink);
             CreatedDateProperty = new Property("created",
-                                               "Created", PropertyType.PropertyTypeDate);
+                                               "Created", PropertyType.DateTime);
             // The values are lower case. They must match the exported event values exactly if
             // Restricted limits the field to this list.
             TransparencyProperty = new Property("transparency",
-                                                "Transparency", PropertyType.PropertyTypeEnum, new[] {"opaque", "transparent"})
+                                                "Transparency", PropertyType.Choice, new[] {"opaque", "transparent"})
                                        {
                                            Restricted
                                                = true
                                        };
             VisibilityProperty = new Property("visibility",
-                                              "Visibility", PropertyType.PropertyTypeEnum, new[] {"confidential", "default",
+                                              "Visibility", PropertyType.Choice, new[] {"confidential", "default",
                                               "private", "public"}) {Restricted = true};
             HasAttachments = new Property("hasAttachments", "Attachments",
-                                          PropertyType.PropertyTypeBool);
+                                          PropertyType.Boolean);
             EventIdProperty = new Property("eventId", "EventId",
-                                           PropertyType.PropertyTypeString);
+                                           PropertyType.ShortText);
             NotificationsProperty = new Property("notifications",
-                                                 "Notifications", PropertyType.PropertyTypeMultilineString);
+                                                 "Notifications", PropertyType.LongText);
             ParticipantsProperty = new Property("participants",
-                                                "Participants", PropertyType.PropertyTypeMultilineString);
+                                                "Participants", PropertyType.LongText);
             // The values are lower case, and "canceled" is spelled with a single l. Incoming
             // status strings have to match one of these three exactly.
             EventStatusProperty = new Property("eventStatus",
-                                               "Status", PropertyType.PropertyTypeEnum, new[] {"canceled", "confirmed",
+                                               "Status", PropertyType.Choice, new[] {"canceled", "confirmed",
                                                "tentative"}) {Restricted = true};
             // This pairs with IsReccuringProperty below. The data goes under the internal name
             // "recurrenceData", not the field name.
             ReccurenceProperty = new Property("recurrenceData",
-                                              "RecurrenceData", PropertyType.PropertyTypeRecurrenceData);
+                                              "RecurrenceData", PropertyType.RecurrenceData);
             // Begin is stored under the internal name "eventDate", and End under "endDate".
             // Lookups by internal name must use these strings, not the display names.
             BeginProperty = new Property("eventDate", "Begin",
-                                         PropertyType.PropertyTypeDate);
+                                         PropertyType.DateTime);
             EndProperty = new Property("endDate", "End",
-                                       PropertyType.PropertyTypeDate);
+                                       PropertyType.DateTime);
             AllDayEventProperty = new Property("allDayEvent",
-                                               "All Day Event", PropertyType.PropertyTypeBool);
+                                               "All Day Event", PropertyType.Boolean);
             // This uses the recurrence type rather than the bool type, even though the name reads
             // as a yes/no flag.
             IsReccuringProperty = new Property("isRecurring",
-                                               "IsRecurring", PropertyType.PropertyTypeRecurrence);
+                                               "IsRecurring", PropertyType.Recurrence);
             OrganizerProperty = new Property("organizer",
-                                               "Organizer", PropertyType.PropertyTypeUser);
+                                               "Organizer", PropertyType.User);
             CalendarProperty = new Property("calendar", "Calendar",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             AlbumAuthorProperty = new Property("albumAuthor",
-                                               "Album Author", PropertyType.PropertyTypeString);
+                                               "Album Author", PropertyType.ShortText);
             AlbumSummaryProperty = new Property("albumSummary",
-                                                "Album Summary", PropertyType.PropertyTypeComment);
+                                                "Album Summary", PropertyType.RichText);
             CommentingEnabledProperty = new Property(
                 "commentingEnabled", "Commenting Enabled",
-                PropertyType.PropertyTypeBool);
+                PropertyType.Boolean);
             // Latitude and longitude are the only floating-point fields.
             LatitudeProperty = new Property("latitude", "Latitude",
-                                            PropertyType.PropertyTypeFloat);
+                                            PropertyType.FloatingPoint);
             LongitudeProperty = new Property("longitude", "Longitude",
-                                             PropertyType.PropertyTypeFloat);
+                                             PropertyType.FloatingPoint);
             NumPhotosProperty = new Property("numPhotos",
-                                             "Num Photos", PropertyType.PropertyTypeInteger);
+                                             "Num Photos", PropertyType.Integer);
             HeightProperty = new Property("height", "Height",
-                                          PropertyType.PropertyTypeInteger);
+                                          PropertyType.Integer);
             WidthProperty = new Property("width", "Width",
-                                         PropertyType.PropertyTypeInteger);
+                                         PropertyType.Integer);
             RotationProperty = new Property("rotation", "Rotation",
-                                            PropertyType.PropertyTypeInteger);
+                                            PropertyType.Integer);
             // Size uses the long type, unlike the other numeric fields, which use integer. This
             // keeps values above Int32.MaxValue (2,147,483,647 bytes, about 2 GB) representable.
             SizeProperty = new Property("size", "Size",
-                                        PropertyType.PropertyTypeLong);
+                                        PropertyType.Size);
             TimestampProperty = new Property("timestamp",
-                                             "TimeStamp", PropertyType.PropertyTypeDate);
+                                             "TimeStamp", PropertyType.DateTime);
             // A null customOptions throws a NullReferenceException at this first option read. By
             // then the fields assigned above already hold new descriptors, so the class is left
             // partly initialised.
@@ -260,55 +260,55 @@ namespace Talnelio.Common.EcmGoogleExporter
                 if(customOptions.PhotoTags == Tags.FreeText)
                 {
                     PhotoTagsProperty = new Property("photoTags",
-                                                     "Tags", PropertyType.PropertyTypeString);
+                                                     "Tags", PropertyType.ShortText);
                 }
                 else
                 {
                     PhotoTagsProperty = new Property("photoTags",
-                                                     "Tags", PropertyType.PropertyTypeMultiValued);
+                                                     "Tags", PropertyType.MultipleChoice);
                 }
             }
             // PhotoCommentProperty stays null unless ExportPhotoComment is true.
             if(customOptions.ExportPhotoComment)
             {
                 PhotoCommentProperty = new Property("photoComment",
-                                                    "Photo Comment", PropertyType.PropertyTypeMultilineString);
+                                                    "Photo Comment", PropertyType.LongText);
             }
 
             // Organizations, relations and the contact list fields below all use the plain string
             // type, not the multi-valued type. Several entries have to be combined into one string
             // by whoever fills them.
             OrganizationsProperty = new Property("organizations",
-                                                 "Organizations", PropertyType.PropertyTypeString);
+                                                 "Organizations", PropertyType.ShortText);
             JobTitleProperty = new Property("jobTitle", "Job Title",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             FirstNameProperty = new Property("firstName",
-                                             "First Name", PropertyType.PropertyTypeString);
+                                             "First Name", PropertyType.ShortText);
             LastNameProperty = new Property("lastName", "Last Name",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             MiddleNameProperty = new Property("middleName",
-                                              "Middle Name", PropertyType.PropertyTypeString);
+                                              "Middle Name", PropertyType.ShortText);
             PrefixProperty = new Property("prefix", "Prefix",
-                                          PropertyType.PropertyTypeString);
+                                          PropertyType.ShortText);
             SuffixProperty = new Property("suffix", "Suffix",
-                                          PropertyType.PropertyTypeString);
+                                          PropertyType.ShortText);
             NickNameProperty = new Property("nickName", "Nick Name",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             // Birthday and anniversary are held as strings, not dates, so no date parsing or
             // validation applies to them through this descriptor.
             BirthDayProperty = new Property("birthDay", "BirthDay",
-                                            PropertyType.PropertyTypeString);
+                                            PropertyType.ShortText);
             AnniversaryProperty = new Property("anniversary",
-                                               "Anniversary", PropertyType.PropertyTypeString);
+                                               "Anniversary", PropertyType.ShortText);
             PhoneticFirstNameProperty = new Property(
                 "phoneticFirstName", "Phonetic First Name",
-                PropertyType.PropertyTypeString);
+                PropertyType.ShortText);
             PhoneticLastNameProperty = new Property("phonometicLastName",
-                                                    "Phonetic Last Name", PropertyType.PropertyTypeString);
+                                                    "Phonetic Last Name", PropertyType.ShortText);
             ProfileURLProperty = new Property("ProfileURL",
-                                              "Profile URL", PropertyType.PropertyTypeURL);
+                                              "Profile URL", PropertyType.HyperLink);
             RelationsProperty = new Property("relations", "Relations",
-                                             PropertyType.PropertyTypeString);
+                                             PropertyType.ShortText);
 
             // The primary-only fields exist only for SeparatePrimaryOnly. The list fields further
             // down exist for every value except Ignore, so SeparatePrimaryOnly creates both. For
@@ -317,7 +317,7 @@ namespace Talnelio.Common.EcmGoogleExporter
             if(customOptions.ContactsEmails == EmailAddresses.SeparatePrimaryOnly)
             {
                 PrimaryEmailProperty = new Property("primaryEmail",
-                                                    "Email", PropertyType.PropertyTypeString);
+                                                    "Email", PropertyType.ShortText);
             }
 
             // PrimaryIMAddressProperty stays null unless the IM option is SeparatePrimaryOnly.
@@ -325,7 +325,7 @@ namespace Talnelio.Common.EcmGoogleExporter
             {
                 PrimaryIMAddressProperty = new Property(
                     "primaryIMAddress", "IM Address",
-                    PropertyType.PropertyTypeString);
+                    PropertyType.ShortText);
             }
 
             // PrimaryPhoneNumberProperty stays null unless the phone option is
@@ -334,7 +334,7 @@ namespace Talnelio.Common.EcmGoogleExporter
             {
                 PrimaryPhoneNumberProperty = new Property(
                     "primaryPhoneNumber", "PhoneNumber",
-                    PropertyType.PropertyTypeString);
+                    PropertyType.ShortText);
             }
 
             // PrimaryPostalAddressProperty stays null unless the postal option is
@@ -343,7 +343,7 @@ namespace Talnelio.Common.EcmGoogleExporter
             {
                 PrimaryPostalAddressProperty = new Property(
                     "primaryPostalAddress", "Postal Address",
-                    PropertyType.PropertyTypeString);
+                    PropertyType.ShortText);
             }
 
             // This check is "not Ignore", unlike the primary-only check above. Any option value
@@ -351,21 +351,21 @@ namespace Talnelio.Common.EcmGoogleExporter
             if(customOptions.ContactsEmails != EmailAddresses.Ignore)
             {
                 EmailsProperty = new Property("emails", "Emails",
-                                              PropertyType.PropertyTypeString);
+                                              PropertyType.ShortText);
             }
 
             // IMAddressesProperty stays null only when the IM option is Ignore.
             if(customOptions.ContactsIMs != IMAddresses.Ignore)
             {
                 IMAddressesProperty = new Property("IMs",
-                                                   "IM Addresses", PropertyType.PropertyTypeString);
+                                                   "IM Addresses", PropertyType.ShortText);
             }
 
             // PhoneNumbersProperty stays null only when the phone option is Ignore.
             if(customOptions.ContactsPhoneNumbers != PhoneNumbers.Ignore)
             {
                 PhoneNumbersProperty = new Property("Phonenumbers",
-                                                    "PhoneNumbers", PropertyType.PropertyTypeString);
+                                                    "PhoneNumbers", PropertyType.ShortText);
             }
 
             // PostalAddressesProperty stays null only when the postal option is Ignore.
@@ -373,29 +373,29 @@ namespace Talnelio.Common.EcmGoogleExporter
             {
                 PostalAddressesProperty = new Property(
                     "postalAddresses", "PostalAddresses",
-                    PropertyType.PropertyTypeString);
+                    PropertyType.ShortText);
             }
 
             BlogURLProperty = new Property("BlogURL", "Blog URL",
-                                           PropertyType.PropertyTypeURL);
+                                           PropertyType.HyperLink);
             HomePageURLProperty = new Property("HomePageURL",
-                                               "HomePage URL", PropertyType.PropertyTypeURL);
+                                               "HomePage URL", PropertyType.HyperLink);
             WorkURLProperty = new Property("WorkURL", "Work URL",
-                                           PropertyType.PropertyTypeURL);
+                                           PropertyType.HyperLink);
             RelationSpouseProperty = new Property("RelationSpouse",
-                                                  "Relation Spouse", PropertyType.PropertyTypeString);
+                                                  "Relation Spouse", PropertyType.ShortText);
             NotesProperty = new Property("Notes", "Notes",
-                                         PropertyType.PropertyTypeString);
+                                         PropertyType.ShortText);
 
             // The task due date is stored under the internal name "DueDate", which starts with a
             // capital letter, unlike most internal names here.
             TaskDueDate = new Property("DueDate", "Task Due Date",
-                                       PropertyType.PropertyTypeDate);
+                                       PropertyType.DateTime);
 
             TaskCompleted = new Property("taskCompleted", "Task Completed",
-                                       PropertyType.PropertyTypeDate);
+                                       PropertyType.DateTime);
             TaskStatus = new Property("taskCompleted", "Task Completed",
-                                       PropertyType.PropertyTypeString);
+                                       PropertyType.ShortText);
         }
     }
 }

@@ -1717,11 +1717,11 @@ namespace Talnelio.Common.EcmHPEContentExporter
         {
             switch (prop.PropertyType)
             {
-                case PropertyType.Bool:
+                case PropertyType.Boolean:
                     {
                         return objChildItem.GetPropertyBool(propId);
                     }
-                case PropertyType.Date:
+                case PropertyType.DateOnly:
                 case PropertyType.DateTime:
                     {
                         // An unset date converts to DateTime.MinValue and is exported as null
@@ -1735,9 +1735,9 @@ namespace Talnelio.Common.EcmHPEContentExporter
                         // 08:00.
                         return dt - _serverUtcOffset;
                     }
-                case PropertyType.Currency:
+                case PropertyType.FloatingPoint:
                 case PropertyType.Decimal:
-                case PropertyType.VariableLengthText:
+                case PropertyType.LongText:
                     {
                         return objChildItem.GetPropertyAsString(propId, HP.HPTRIM.SDK.StringDisplayType.TypeSpecific, false);
                     }
@@ -1747,11 +1747,11 @@ namespace Talnelio.Common.EcmHPEContentExporter
                         return HPEContentUtils.AsSystemDecimal(objChildItem.GetPropertyDecimal(propId));
                     }
 
-                case PropertyType.Int:
+                case PropertyType.Integer:
                     {
                         return objChildItem.GetPropertyLong(propId);
                     }
-                case PropertyType.ListValue:
+                case PropertyType.Choice:
                     {
 
                         // An unset list value gives null instead of throwing.
@@ -1773,18 +1773,18 @@ namespace Talnelio.Common.EcmHPEContentExporter
         {
             switch (prop.PropertyType)
             {
-                case PropertyType.Bool:
+                case PropertyType.Boolean:
                     {
                         return objChildItem.GetFieldValue(new HP.HPTRIM.SDK.FieldDefinition(objChildItem.Database, prop.Id)).AsBool();
                     }
-                case PropertyType.Date:
+                case PropertyType.DateOnly:
                 case PropertyType.DateTime:
                     {
                         return objChildItem.GetFieldValue(new HP.HPTRIM.SDK.FieldDefinition(objChildItem.Database, prop.Id)).AsDate();
                     }
-                case PropertyType.Currency:
+                case PropertyType.FloatingPoint:
                 case PropertyType.Decimal:
-                case PropertyType.VariableLengthText:
+                case PropertyType.LongText:
                     {
                         if (objChildItem.GetFieldValue(new HP.HPTRIM.SDK.FieldDefinition(objChildItem.Database, prop.Id)).IsCurrency())
                         {
@@ -1809,7 +1809,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
                             return objChildItem.GetFieldValue(new HP.HPTRIM.SDK.FieldDefinition(objChildItem.Database, prop.Id)).AsDouble();
                         }
                     }
-                case PropertyType.Int:
+                case PropertyType.Integer:
                     {
                         return objChildItem.GetFieldValue(new HP.HPTRIM.SDK.FieldDefinition(objChildItem.Database, prop.Id)).AsInt();
                     }
@@ -2002,19 +2002,19 @@ namespace Talnelio.Common.EcmHPEContentExporter
             {
                 case HP.HPTRIM.SDK.UserFieldFormats.ObjectPickList:
                     {
-                        return PropertyType.Currency;
+                        return PropertyType.FloatingPoint;
                     }
                 case HP.HPTRIM.SDK.UserFieldFormats.Number:
                     {
-                        return PropertyType.Int;
+                        return PropertyType.Integer;
                     }
                 case HP.HPTRIM.SDK.UserFieldFormats.Checkbox:
                     {
-                        return PropertyType.Bool;
+                        return PropertyType.Boolean;
                     }
                 case HP.HPTRIM.SDK.UserFieldFormats.HPRMDateTime:
                     {
-                        return PropertyType.Date;
+                        return PropertyType.DateOnly;
                     }
                 case HP.HPTRIM.SDK.UserFieldFormats.SystemDateTime:
                     {
@@ -2033,12 +2033,12 @@ namespace Talnelio.Common.EcmHPEContentExporter
                 case HP.HPTRIM.SDK.UserFieldFormats.Multiline:
                 case HP.HPTRIM.SDK.UserFieldFormats.FloatZ:
                     {
-                        return PropertyType.VariableLengthText;
+                        return PropertyType.LongText;
                     }
                
                 default:
                     {
-                        return PropertyType.Currency;
+                        return PropertyType.FloatingPoint;
                     }
             }
         }

@@ -202,11 +202,11 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             {
                                 switch (type)
                                 {
-                                    case PropertyType.Date:
+                                    case PropertyType.DateOnly:
                                         return Convert.ToDateTime(val);
-                                    case PropertyType.Bool:
+                                    case PropertyType.Boolean:
                                         return Convert.ToBoolean(val);
-                                    case PropertyType.Text:
+                                    case PropertyType.LongText:
                                         return val;
                                     case PropertyType.Integer:
                                         return Convert.ToInt32(val);

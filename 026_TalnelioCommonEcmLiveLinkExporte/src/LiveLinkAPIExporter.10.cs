@@ -53,7 +53,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                 // ArrayList of ints.
                                 if (liveLinkAttribute.TypeId == 14)
                                 {
-                                    if (liveLinkAttribute.PropertyType == PropertyType.Number)
+                                    if (liveLinkAttribute.PropertyType == PropertyType.FloatingPoint)
                                     {
                                         // A Number property takes a plain int or a one-element
                                         // list. A longer list falls through to the branches below.
@@ -73,7 +73,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     }
 
 
-                                    if (liveLinkAttribute.PropertyType == PropertyType.MultiChoice && attributeValues[liveLinkAttribute.Id] is ArrayList)
+                                    if (liveLinkAttribute.PropertyType == PropertyType.MultipleChoice && attributeValues[liveLinkAttribute.Id] is ArrayList)
                                     {
                                         List<string> labels = new List<string>();
                                         foreach (object tag in (attributeValues[liveLinkAttribute.Id] as ArrayList))
@@ -101,7 +101,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     // so the value set next is a valid choice.
                                     if (val != null && !property.Choices.Contains(val))
                                     {
-                                        if (liveLinkAttribute.PropertyType == PropertyType.Datalist ||
+                                        if (liveLinkAttribute.PropertyType == PropertyType.Choice ||
                                             liveLinkAttribute.PropertyType == PropertyType.Choice)
                                         {
                                             if (val is ArrayList){
@@ -264,11 +264,11 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     // Values are taken as dates if either the target property is a
                                     // Date or the server data type is 5, as long as the value
                                     // really is a date.
-                                    if (((ecmProperty.PropertyType == PropertyType.Date) || (attribute.toInteger("DataType") == 5)) && tmpLlVal.isDate())
+                                    if (((ecmProperty.PropertyType == PropertyType.DateOnly) || (attribute.toInteger("DataType") == 5)) && tmpLlVal.isDate())
                                     {
                                         val = LLUtils.GetDateTime(tmpLlVal.ToString());
                                     }
-                                    else if (ecmProperty.PropertyType == PropertyType.YesNo && (tmpLlVal.isBoolean() || tmpLlVal.isInteger()))
+                                    else if (ecmProperty.PropertyType == PropertyType.Boolean && (tmpLlVal.isBoolean() || tmpLlVal.isInteger()))
                                     {
                                         if (tmpLlVal.isBoolean())
                                         {
@@ -297,7 +297,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                         SetItemPropertyValue(ecmItem, ecmProperty, val);
 
                                         // set value and choice lists
-                                        if (ecmProperty.PropertyType == PropertyType.Choice || ecmProperty.PropertyType == PropertyType.Datalist)
+                                        if (ecmProperty.PropertyType == PropertyType.Choice || ecmProperty.PropertyType == PropertyType.Choice)
                                         {
                                             // Dates are stored in choice lists as short date
                                             // strings, using the current culture.

@@ -798,7 +798,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
                 // Uses reference comparison against NoOwner.Id, as both operands are typed object;
                 // an equal but distinct string would not match.
-                if (property.PropertyType == PropertyType.Owner && value == NoOwner.Id)
+                if (property.PropertyType == PropertyType.User && value == NoOwner.Id)
                 {
                     return;
                 }

@@ -62,7 +62,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
       // the default value.
       string milestoneLookupId = "milestone " + parentId.ToString();
       string milestoneLookupTitle = "Milestone";
-      PropertyType milestonePropertyType = PropertyType.Lookup;
+      PropertyType milestonePropertyType = PropertyType.Choice;
       Property milestoneProperty = new Property(milestoneLookupId, milestoneLookupTitle, milestonePropertyType, "None") { Restricted = true };
       PropertySet taskListPropertySet;
       taskListPropertySet = LiveLinkPropertySets.GetTaskListPropertySet(parent.Name.Trim(), parentId.ToString());

@@ -281,28 +281,28 @@ namespace Talnelio.Common.EcmLiveLinkExporter
         /// is not declaration order (Addressee is at 16).
         /// </summary>
         internal static Property[] RMProperties = new Property[18];
-        internal static Property RecordDate = new Property("rimsDocDate", "RM Field Record Date", PropertyType.Date);
-        internal static Property Status = new Property("rimsStatus", "RM Field Status", PropertyType.String);
-        internal static Property StatusDate = new Property("rimsStatusDate", "RM Field Status Date", PropertyType.Date);
-        internal static Property ReceivedDate = new Property("rimsReceivedDate", "RM Field Received Date", PropertyType.Date);
-        internal static Property Essential = new Property("rimsEssential", "RM Field Essential", PropertyType.Numeric);
-        internal static Property Official = new Property("rimsOfficial", "RM Field Official", PropertyType.Bool);
-        internal static Property StorageMedium = new Property("rimsStorage", "RM Field Storage Medium", PropertyType.String);
-        internal static Property Accession = new Property("rimsAccession", "RM Field Accession", PropertyType.String);
-        internal static Property Subject = new Property("rimsSubject", "RM Field Subject", PropertyType.Text);
+        internal static Property RecordDate = new Property("rimsDocDate", "RM Field Record Date", PropertyType.DateOnly);
+        internal static Property Status = new Property("rimsStatus", "RM Field Status", PropertyType.ShortText);
+        internal static Property StatusDate = new Property("rimsStatusDate", "RM Field Status Date", PropertyType.DateOnly);
+        internal static Property ReceivedDate = new Property("rimsReceivedDate", "RM Field Received Date", PropertyType.DateOnly);
+        internal static Property Essential = new Property("rimsEssential", "RM Field Essential", PropertyType.FloatingPoint);
+        internal static Property Official = new Property("rimsOfficial", "RM Field Official", PropertyType.Boolean);
+        internal static Property StorageMedium = new Property("rimsStorage", "RM Field Storage Medium", PropertyType.ShortText);
+        internal static Property Accession = new Property("rimsAccession", "RM Field Accession", PropertyType.ShortText);
+        internal static Property Subject = new Property("rimsSubject", "RM Field Subject", PropertyType.LongText);
         /// <summary>
         /// The ids "Name" and "CalculatedDate" are read as field names of the RM value, like the
         /// rims ids.
         /// </summary>
-        internal static Property RMClassification = new Property("Name", "RM Field RM Classification", PropertyType.Numeric);
-        internal static Property FileNumber = new Property("fileNumber", "RM Field File Number", PropertyType.Numeric);
-        internal static Property RSI = new Property("rimsRSI", "RM Field RSI", PropertyType.String);
-        internal static Property AuthorOrOriginator = new Property("rimsOriginator", "RM Field Author/Originator", PropertyType.Numeric);
-        internal static Property Addressee = new Property("rimsAddressee", "RM Field Addressee", PropertyType.Numeric);
-        internal static Property UpdateCyclePeriod = new Property("rimsCyclePeriod", "RM Field UpdateCyclePeriod", PropertyType.Numeric);
-        internal static Property NextReviewDate = new Property("rimsNextReviewDate", "RM Field Next Review Date", PropertyType.Date);
-        internal static Property LastReviewDate = new Property("rimsLastReviewDate", "RM Field Last Review Date", PropertyType.Date);
-        internal static Property RMExpirationDate = new Property("CalculatedDate", "RM Expiration Date", PropertyType.Date);
+        internal static Property RMClassification = new Property("Name", "RM Field RM Classification", PropertyType.FloatingPoint);
+        internal static Property FileNumber = new Property("fileNumber", "RM Field File Number", PropertyType.FloatingPoint);
+        internal static Property RSI = new Property("rimsRSI", "RM Field RSI", PropertyType.ShortText);
+        internal static Property AuthorOrOriginator = new Property("rimsOriginator", "RM Field Author/Originator", PropertyType.FloatingPoint);
+        internal static Property Addressee = new Property("rimsAddressee", "RM Field Addressee", PropertyType.FloatingPoint);
+        internal static Property UpdateCyclePeriod = new Property("rimsCyclePeriod", "RM Field UpdateCyclePeriod", PropertyType.FloatingPoint);
+        internal static Property NextReviewDate = new Property("rimsNextReviewDate", "RM Field Next Review Date", PropertyType.DateOnly);
+        internal static Property LastReviewDate = new Property("rimsLastReviewDate", "RM Field Last Review Date", PropertyType.DateOnly);
+        internal static Property RMExpirationDate = new Property("CalculatedDate", "RM Expiration Date", PropertyType.DateOnly);
 
         static RMAttribute()
         {
@@ -362,7 +362,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
             try
             {
-                if (rmProperty.PropertyType == PropertyType.DateTime || rmProperty.PropertyType == PropertyType.Date)
+                if (rmProperty.PropertyType == PropertyType.DateTime || rmProperty.PropertyType == PropertyType.DateOnly)
                 {
                     if (llRMInfo.toValue(rmProperty.Id) != null && llRMInfo.toValue(rmProperty.Id).isDefined())
                     {
@@ -384,7 +384,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 {
                     LLValue llv = llRMInfo.toValue("MultipleClass");
                     LLValue currentValue = llv.toValue(0, rmProperty.Id);
-                    if (rmProperty.PropertyType == PropertyType.DateTime || rmProperty.PropertyType == PropertyType.Date)
+                    if (rmProperty.PropertyType == PropertyType.DateTime || rmProperty.PropertyType == PropertyType.DateOnly)
                     {
                         if (currentValue != null && currentValue.isDefined())
                         {

@@ -186,8 +186,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                     // and its export type is not ShortText, ListOfTexts or Text.
                     if (infoName == "ValidValues" &&
                         ecmType != PropertyType.ShortText &&
-                        ecmType != PropertyType.ListOfTexts &&
-                        ecmType != PropertyType.Text)
+                        ecmType != PropertyType.MultipleChoice &&
+                        ecmType != PropertyType.LongText)
                             retrieveValidValues = true;
 
                     if (infoName == "Required")
@@ -384,18 +384,18 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             // A popup display type decides the result before the data type: Combo for exactly one
             // row, ListOfItems otherwise.
             if (displayType == "Popup")
-                return (numRows == 1) ? PropertyType.Combo : PropertyType.ListOfItems;
+                return (numRows == 1) ? PropertyType.Choice : PropertyType.MultipleChoice;
 
             switch (llATTR_DATATYPE)
             {
                 case ATTR_DATATYPE.ATTR_DATATYPE_BOOL:
                     // Only a Checkbox display gives Boolean; any other boolean display exports as
                     // Number.
-                    return (displayType == "Checkbox") ? PropertyType.Boolean : PropertyType.Number;
+                    return (displayType == "Checkbox") ? PropertyType.Boolean : PropertyType.FloatingPoint;
                 case ATTR_DATATYPE.ATTR_DATATYPE_DATE:
-                    return PropertyType.Date;
+                    return PropertyType.DateOnly;
                 case ATTR_DATATYPE.ATTR_DATATYPE_LONGTEXT:
-                    return PropertyType.Text;
+                    return PropertyType.LongText;
                 case ATTR_DATATYPE.ATTR_DATATYPE_TEXT:
                     return PropertyType.ShortText;
                 default:
@@ -423,49 +423,49 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         newTypeId = (int)ATTR_TYPES.ATTR_TYPE_DATEPOPUP;
                         return ((multiValueAsText)
                             ? PropertyType.ShortText
-                            : PropertyType.ListOfItems);
+                            : PropertyType.MultipleChoice);
                     }
 
                     // Dates become DateTime only when the "TimeField" value's text is "true",
                     // compared case-insensitively.
                     if (string.Compare(llType.toValue("TimeField").ToString(), "true", true) == 0)
                         return PropertyType.DateTime;
-                    return PropertyType.Date;
+                    return PropertyType.DateOnly;
                 case ATTR_TYPES.ATTR_TYPE_DATEPOPUP:
                     if (numRows == 1)
-                        return PropertyType.Combo;
+                        return PropertyType.Choice;
 
                     return (multiValueAsText)
-                        ? PropertyType.ShortText : PropertyType.ListOfItems;
+                        ? PropertyType.ShortText : PropertyType.MultipleChoice;
                 case ATTR_TYPES.ATTR_TYPE_REAL:
-                    return PropertyType.DoubleNumber;
+                    return PropertyType.FloatingPoint;
                 // Sets export as Text, and ConvertAttributeValue returns no value for them.
                 case ATTR_TYPES.ATTR_TYPE_SET:
-                    return PropertyType.Text;
+                    return PropertyType.LongText;
                 case ATTR_TYPES.ATTR_TYPE_INT:
                     if (numRows > 1)
                     {
                         newTypeId = (int)ATTR_TYPES.ATTR_TYPE_INTPOPUP;
                         return ((multiValueAsText)
                             ? PropertyType.ShortText
-                            : PropertyType.ListOfItems);
+                            : PropertyType.MultipleChoice);
                     }
 
-                    return PropertyType.Number;
+                    return PropertyType.FloatingPoint;
                 case ATTR_TYPES.ATTR_TYPE_INTPOPUP:
                     if (numRows == 1)
-                        return PropertyType.Combo;
+                        return PropertyType.Choice;
 
                     return (multiValueAsText)
-                        ? PropertyType.ShortText : PropertyType.ListOfItems;
+                        ? PropertyType.ShortText : PropertyType.MultipleChoice;
                 case ATTR_TYPES.ATTR_TYPE_STRMULTI:
-                    return PropertyType.Text;
+                    return PropertyType.LongText;
                 case ATTR_TYPES.ATTR_TYPE_REALPOPUP:
                     if (numRows == 1)
-                        return PropertyType.Combo;
+                        return PropertyType.Choice;
 
                     return (multiValueAsText)
-                        ? PropertyType.ShortText : PropertyType.ListOfItems;
+                        ? PropertyType.ShortText : PropertyType.MultipleChoice;
                 case ATTR_TYPES.ATTR_TYPE_STRFIELD:
                     if (numRows > 1)
                     {
@@ -473,35 +473,35 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         // Multi-row string fields give ListOfTexts rather than ShortText when
                         // multiValueAsText is set.
                         return ((multiValueAsText)
-                            ? PropertyType.ListOfTexts
-                            : PropertyType.ListOfItems);
+                            ? PropertyType.MultipleChoice
+                            : PropertyType.MultipleChoice);
                     }
 
                     return PropertyType.ShortText;
                 case ATTR_TYPES.ATTR_TYPE_TABLE_KEY_LOOKUP:
                     if (numRows == 1)
-                        return PropertyType.Combo;
+                        return PropertyType.Choice;
 
                     return ((multiValueAsText)
                         ? PropertyType.ShortText
-                        : PropertyType.ListOfItems);
+                        : PropertyType.MultipleChoice);
 
                 case ATTR_TYPES.ATTR_TYPE_STRPOPUP:
                     // Unlike other popups, a one-row string popup with multiValueAsText gives
                     // ShortText instead of Combo.
                     if (numRows == 1 && multiValueAsText == false)
-                        return PropertyType.Combo;
+                        return PropertyType.Choice;
                     else if (multiValueAsText && numRows > 1)
-                        return PropertyType.ListOfTexts;
+                        return PropertyType.MultipleChoice;
                     else if (multiValueAsText)
                         return PropertyType.ShortText;
-                    return PropertyType.ListOfItems;
+                    return PropertyType.MultipleChoice;
                 case ATTR_TYPES.ATTR_TYPE_USER:
                     if (numRows == 1)
                         return PropertyType.User;
                     return ((multiValueAsText)
                         ? PropertyType.ShortText
-                        : PropertyType.ListOfUsers);
+                        : PropertyType.UserMulti);
             }
 
             // Any unlisted type id exports as ShortText.

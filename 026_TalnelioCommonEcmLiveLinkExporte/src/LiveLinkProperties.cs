@@ -112,17 +112,17 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             }
 
             // Restricted limits this field to the choices collected above.
-            ItemTypeTextProperty = new Property("itemTypeText", "LiveLink Item Type Text", PropertyType.FixedList, list.ToArray<Object>()) { Restricted = true };
+            ItemTypeTextProperty = new Property("itemTypeText", "LiveLink Item Type Text", PropertyType.Choice, list.ToArray<Object>()) { Restricted = true };
 
-            TitleProperty = new Property("title", "Title", PropertyType.Text);
+            TitleProperty = new Property("title", "Title", PropertyType.LongText);
 
-            DescriptionProperty = new Property("description", "Description", PropertyType.Text);
+            DescriptionProperty = new Property("description", "Description", PropertyType.LongText);
             DescriptionHTMLProperty = new Property("descriptionHTML", "Description HTML", PropertyType.LongText);
             OwnedByProperty = new Property("ownedBy", "Owned By", PropertyType.User);
 
             AttachmentsProperty = new Property("attachments", "Attachments", PropertyType.Boolean);
 
-            FilenameProperty = new Property("filename", "Filename", PropertyType.Text);
+            FilenameProperty = new Property("filename", "Filename", PropertyType.LongText);
             ModifiedProperty = new Property("modified", "Modified", PropertyType.DateTime);
             CreatedProperty = new Property("created", "Created", PropertyType.DateTime);
             VersionCreatedDateProperty = new Property("versionCreatedDate", "Version Created Date", PropertyType.DateTime);
@@ -131,22 +131,22 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             VersionIdProperty = new Property("liveLinkVersionId", "LiveLink Version Id", PropertyType.Integer);
             VersionNumberProperty = new Property("versionNumber", "Version Number", PropertyType.Integer);
             VolIdProperty = new Property("liveLinkVolId", "LiveLink Volume Id", PropertyType.Integer);
-            DownloadUrlProperty = new Property("downloadUrl", "Download Url", PropertyType.Text);
+            DownloadUrlProperty = new Property("downloadUrl", "Download Url", PropertyType.LongText);
             SizeProperty = new Property("size", "Size", PropertyType.Size);
             CreatedByProperty = new Property("createdBy", "Created By", PropertyType.User);
             ModifiedByProperty = new Property("modifiedBy", "Modified By", PropertyType.User);
             ContentProperty = new Property("body", "Body", PropertyType.LongText);
-            UrlProperty = new Property("url", "Url", PropertyType.Url);
-            OriginalUrlProperty = new Property("originalUrl", "Original Url", PropertyType.Url);
+            UrlProperty = new Property("url", "Url", PropertyType.HyperLink);
+            OriginalUrlProperty = new Property("originalUrl", "Original Url", PropertyType.HyperLink);
 
             AssignedToProperty = new Property("assignedTo", "Assigned To", PropertyType.User);
             CommentsProperty = new Property("comments", "Comments", PropertyType.LongText);
             InstructionsProperty = new Property("instructions", "Instructions", PropertyType.LongText);
             // The order of the choices is kept as given, and the list includes "None".
-            PriorityProperty = new Property("priority", "Priority", PropertyType.FixedList,
+            PriorityProperty = new Property("priority", "Priority", PropertyType.Choice,
                                             new[] {"Low", "Medium", "High", "None"}) { Restricted = true };
             // The order of the statuses is kept as given, and the list includes "None".
-            StatusProperty = new Property("status", "Status", PropertyType.FixedList,
+            StatusProperty = new Property("status", "Status", PropertyType.Choice,
                                           new[] { "Cancelled", "Completed", "Pending", "In Process", "Issue", "On Hold", "None" }) { Restricted = true };
             // One field serves two meanings, as its label shows: the due date and the current
             // date. The same holds for the start and completion fields below.
@@ -158,7 +158,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
             DateEffectiveProperty = new Property("dateEffective", "Effective Date", PropertyType.DateTime);
             DateExpirationProperty = new Property("dateExpiration", "Expiration Date", PropertyType.DateTime);
-            HeadlineProperty = new Property("headline", "Headline", PropertyType.Text);
+            HeadlineProperty = new Property("headline", "Headline", PropertyType.LongText);
             StoryProperty = new Property("story", "Story", PropertyType.LongText);
 
             OriginDataID = new Property("originDataID", "Original Data ID", PropertyType.Integer);
@@ -166,25 +166,25 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
             // AnswerProperty and ToProperty pass an extra true to Property, which
             // FolderPathProperty and AuditTrailProperty, also Multiple, do not.
-            AnswerProperty = new Property("answer", "Answer", PropertyType.Multiple, true);
+            AnswerProperty = new Property("answer", "Answer", PropertyType.MultipleChoice, true);
             BlogPublishedProperty = new Property("published", "Published", PropertyType.Boolean);
-            ToProperty = new Property("to", "To", PropertyType.Multiple, true);
+            ToProperty = new Property("to", "To", PropertyType.MultipleChoice, true);
 
-            LiveLinkAttachmentProperty = new Property("livelinkAttachment", "LiveLink Attachment", PropertyType.Url);
-            ImageProperty = new Property("image", "Image", PropertyType.Url);
+            LiveLinkAttachmentProperty = new Property("livelinkAttachment", "LiveLink Attachment", PropertyType.HyperLink);
+            ImageProperty = new Property("image", "Image", PropertyType.HyperLink);
 
             FileSizeProperty = new Property("fileSize", "FileSize", PropertyType.Size);
-            ParentFolderNameProperty = new Property("parentFolderName", "Parent Folder Name", PropertyType.Text);
-            FolderPathProperty = new Property("folderPath", "Folder Path", PropertyType.Multiple);
+            ParentFolderNameProperty = new Property("parentFolderName", "Parent Folder Name", PropertyType.LongText);
+            FolderPathProperty = new Property("folderPath", "Folder Path", PropertyType.MultipleChoice);
 
-            CategoryProperty = new Property("category", "LiveLink Category", PropertyType.Text);
+            CategoryProperty = new Property("category", "LiveLink Category", PropertyType.LongText);
             CategoriesProperty = new Property("categories", "LiveLink Categories", PropertyType.Dictionary);
 
             // Its name starts with a capital letter, unlike the other property names here, and
             // lookups by name must match it exactly.
             ParentIdProperty = new Property("ParentId", "Parent Id", PropertyType.Integer);
 
-            AuditTrailProperty = new Property("auditTrail", "Audit Trail", PropertyType.Multiple);
+            AuditTrailProperty = new Property("auditTrail", "Audit Trail", PropertyType.MultipleChoice);
 
             // Together with the volume id, these two values are used to tell archived documents
             // apart from deleted ones.

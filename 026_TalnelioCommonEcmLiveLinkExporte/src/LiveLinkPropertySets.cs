@@ -480,24 +480,24 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     if (!string.IsNullOrEmpty(query))
                                     {
                                         bool error = false;
-                                        PropertyType propertyType = PropertyType.String;
+                                        PropertyType propertyType = PropertyType.ShortText;
                                         // The match ignores case, so "Date", "DATE" and "date" all
-                                        // map to PropertyType.Date. Any value outside date, bool,
+                                        // map to PropertyType.DateOnly. Any value outside date, bool,
                                         // int and string sets error, and the property is dropped
                                         // with a warning.
                                         switch (type.ToLower().ToString(CultureInfo.InvariantCulture))
                                         {
                                             case "date":
-                                                propertyType = PropertyType.Date;
+                                                propertyType = PropertyType.DateOnly;
                                                 break;
                                             case "bool":
-                                                propertyType = PropertyType.Bool;
+                                                propertyType = PropertyType.Boolean;
                                                 break;
                                             case "int":
-                                                propertyType = PropertyType.Int;
+                                                propertyType = PropertyType.Integer;
                                                 break;
                                             case "string":
-                                                propertyType = PropertyType.String;
+                                                propertyType = PropertyType.ShortText;
                                                 break;
                                             default:
                                                 error = true;

@@ -338,7 +338,7 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
                     // + "PhoneNumber" gives the id "HomePhoneNumber" and the label "Home
                     // PhoneNumber". An existing property with that id is reused, so contacts
                     // sharing a type write to the same property.
-                    AddressProperty = new Property(pair.Key + contactInfo, pair.Key + " " + contactInfo, PropertyType.Memo);
+                    AddressProperty = new Property(pair.Key + contactInfo, pair.Key + " " + contactInfo, PropertyType.LongText);
                     contactItem.PropertySet.AddProperty(AddressProperty);
                 }
                 SetItemPropertyValue(contactItem, AddressProperty, pair.Value);
