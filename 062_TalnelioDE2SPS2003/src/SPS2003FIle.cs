@@ -13,6 +13,7 @@ using Talnelio.DE2.Common;
 using Talnelio.DE2.BusinessLogic;
 using CalneNia;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
+using XmlValidator = Talnelio.SPOMigration.Common.XmlValidator;
 
 namespace Talnelio.DE2.SPS2003
 {

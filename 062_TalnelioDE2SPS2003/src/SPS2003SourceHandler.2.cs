@@ -14,6 +14,7 @@ using Talnelio.DE2.BusinessLogic.Reports;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.FileSystem;
 using Talnelio.DE2.XmlStore;
+using DeploymentFilterCondition = Talnelio.DE2.BusinessLogic.DeploymentFilter.DeploymentFilterCondition;
 namespace Talnelio.DE2.SPS2003
 {
     /// <summary>

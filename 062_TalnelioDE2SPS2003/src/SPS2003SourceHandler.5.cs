@@ -11,6 +11,7 @@ using Talnelio.DE2.Common;
 using Talnelio.DE2.FileSystem;
 using Talnelio.DE2.SPS2003.MetaData;
 using Talnelio.DE2.XmlStore;
+using CalneNia;
 
 namespace Talnelio.DE2.SPS2003
 {

@@ -10,6 +10,7 @@ using Talnelio.Common;
 using Talnelio.Common.RuleEngine;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003.MessageBoxes;
+using MessageBoxResult = Talnelio.Common.MessageBoxes.MessageBoxResult;
 
 namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
 {
