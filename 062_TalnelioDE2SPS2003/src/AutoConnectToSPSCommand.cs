@@ -241,7 +241,7 @@ namespace Talnelio.DE2.SPS2003
         {
             bool IsCurrentVersion =
                 _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online
-                || _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016InstanceDataBase;
+                || _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016;
             bool isOnPremiseAsOnline = Options.OptionIsTargetOnPremiseAsOnline;
             bool isValidSiteURL = true;
             string url = _serverAddress.ToString().ToLower().TrimEnd(StringSplits.Slash);
@@ -266,7 +266,7 @@ namespace Talnelio.DE2.SPS2003
         {
             bool IsCurrentVersion =
                 _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online
-                || _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016InstanceDataBase;
+                || _reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016;
 
             if (_serverAddress.Trim().Length == 0)
             {
@@ -317,7 +317,7 @@ namespace Talnelio.DE2.SPS2003
                             if (majorVersion != 14)
                                 wrongVersion = true;
                         }
-                        if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016InstanceDataBase)
+                        if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016)
                         {
                             // Reset the Version based o URL response
                             _reader.InfoStore.ServerVersionNumber = majorVersion;

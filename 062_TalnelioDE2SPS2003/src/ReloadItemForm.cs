@@ -491,7 +491,7 @@ namespace Talnelio.DE2.SPS2003
 				// These store types have no pages or navigation to read, so the whole box is
 				// removed as for a destination.
 				if ((_loadedItem.InfoStore.InfoStoreType == InfoStoreType.InternalGroup) ||
-					(_loadedItem.InfoStore.InfoStoreType == InfoStoreType.SharePoint2010UserAndGroup))
+					(_loadedItem.InfoStore.InfoStoreType == InfoStoreType.SPS2010))
 				{
 					Controls.Remove(groupBoxAdditionalContent);
 					Height -= groupBoxAdditionalContent.Height;

@@ -965,7 +965,7 @@ namespace Talnelio.DE2.SPS2003
         {
             get
             {
-                if (_infoStore.InfoStoreType == DE2.BusinessLogic.InfoStoreType.SPS2003Dms)
+                if (_infoStore.InfoStoreType == DE2.BusinessLogic.InfoStoreType.SPS2003)
                     return (_baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary);
                 if (_baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     return false;

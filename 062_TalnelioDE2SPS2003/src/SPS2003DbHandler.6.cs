@@ -249,7 +249,7 @@ namespace Talnelio.DE2.SPS2003
 
 			// The store's extra data is rewritten only for stores with AD members or for target
 			// stores.
-			if ((_infoStore.InfoStoreType == InfoStoreType.SP2003WithADMembers) || (_infoStore.Location == InfoStoreLocation.Target))
+			if ((_infoStore.InfoStoreType == InfoStoreType.SPS2003) || (_infoStore.Location == InfoStoreLocation.Target))
 			{
 				SaveItemDeletedUserList();
 			}

@@ -923,7 +923,7 @@ namespace Talnelio.DE2.SPS2003
                         var subUrl = parentList.Url.Remove(0, parentList.RootItem.Url.Length);
                         var index = 0;
                          
-                        if(SourceXml.SourceInfoStoreType == InfoStoreType.SPS2007Blog.ToString())//2007 blog 
+                        if(SourceXml.SourceInfoStoreType == InfoStoreType.SPS2007.ToString())//2007 blog 
                         {
                             index = subUrl.IndexOf("/");
                         }

@@ -115,7 +115,7 @@ namespace Talnelio.DE2.SPS2003
 		protected override void SetName(string name)
 		{
 			// A non-target query store keeps names as given, with no validation or renaming.
-			if (InfoStore.InfoStoreType == InfoStoreType.SPS2003Query && !_infoStore.IsTarget)
+			if (InfoStore.InfoStoreType == InfoStoreType.SPS2003 && !_infoStore.IsTarget)
 			{
 				base.SetName(name);
 				return;

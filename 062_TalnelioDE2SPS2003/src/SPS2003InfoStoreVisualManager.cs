@@ -679,7 +679,7 @@ namespace Talnelio.DE2.SPS2003
                 {
                     return (InfoStore.Location != InfoStoreLocation.Source) ? "&Target SharePoint 2010" : "&Source SharePoint 2010";
                 }
-                else if (_infoStore.InfoStoreType == InfoStoreType.SPS2007Rest)
+                else if (_infoStore.InfoStoreType == InfoStoreType.SPS2007)
                 {
                     return (InfoStore.Location != InfoStoreLocation.Source) ? "&Target SharePoint Remote" : "&Source SharePoint Remote";
                 }

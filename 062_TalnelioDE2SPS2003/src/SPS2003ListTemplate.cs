@@ -70,7 +70,7 @@ namespace Talnelio.DE2.SPS2003
         {
             get
             {
-                if (_infoStore.InfoStoreType == InfoStoreType.SPS2003SiteMigrationSrc)
+                if (_infoStore.InfoStoreType == InfoStoreType.SPS2003)
                 {
                     if (BaseType == 1)
                         return true;
@@ -78,18 +78,18 @@ namespace Talnelio.DE2.SPS2003
                         return false;
                 }
 
-                if (_infoStore.InfoStoreType == InfoStoreType.SPS2003Library
+                if (_infoStore.InfoStoreType == InfoStoreType.SPS2003
                     && ServerTemplate == (int)SPListTemplateType.GanttTasks)
                 {
                     return true;
                 }
 
-                if (_infoStore.InfoStoreType == InfoStoreType.SPS2003ListSource
+                if (_infoStore.InfoStoreType == InfoStoreType.SPS2003
                     && ServerTemplate == (int)SPListTemplateType.WebPageLibrary)
                 {
                     return true;
                 }
-                else if (_infoStore.InfoStoreType == InfoStoreType.SPS2003ListSource
+                else if (_infoStore.InfoStoreType == InfoStoreType.SPS2003
                     && ServerTemplate == (int)SPListTemplateType.Events)
                 {
                     return false;

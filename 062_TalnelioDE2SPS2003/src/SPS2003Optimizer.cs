@@ -338,7 +338,7 @@ namespace Talnelio.DE2.SPS2003
 
                     // SPMT stores use the generic ACL command. Every other store type uses the
                     // SPS2007 role and ACL commands handled in this branch.
-                    if (_infoStore.InfoStoreType != InfoStoreType.SPS2013_SPMT)
+                    if (_infoStore.InfoStoreType != InfoStoreType.SPS2013)
                     {
                         if (command is UpdateSPS2007SecurityRolesCommand)
                         {

@@ -761,7 +761,7 @@ namespace Talnelio.DE2.SPS2003 {
                     }
                 }
                 // add sps13wss web features
-                if (this is SPS2003Wss && !isRootSite && InfoStore.InfoStoreType != InfoStoreType.SPS2003UltraSafe)
+                if (this is SPS2003Wss && !isRootSite && InfoStore.InfoStoreType != InfoStoreType.SPS2003)
                 {
                     foreach (SPS2003ListTemplate listTemplate in Children.OfType<SPS2003ListTemplate>())
                     {

@@ -26,7 +26,7 @@ namespace Talnelio.DE2.SPS2003
 
                 // check if is sps2010 source and this is the virtual server root, in such a case result = false   
 
-                if ((_infoItem.InfoStore.InfoStoreType == InfoStoreType.Microsoft2010FileSystem || _infoItem.InfoStore.InfoStoreType == InfoStoreType.Microsoft2010Source) && _infoItem.RootItem == _infoItem)
+                if ((_infoItem.InfoStore.InfoStoreType == InfoStoreType.Microsoft2010FileSystem || _infoItem.InfoStore.InfoStoreType == InfoStoreType.SPS2010) && _infoItem.RootItem == _infoItem)
                     return false;
                 
 
@@ -65,7 +65,7 @@ namespace Talnelio.DE2.SPS2003
                 // server only qualifies when the store is not a 2010 type.
                 return (this.InfoStore.IsReady && this.InfoStore.Location != InfoStoreLocation.Disconnected && this.InfoStore.InfoProject != null && this.InfoStore.InfoProject.IsReady && _targetItem != null && !_targetItem.IsBroken) & result && 
                         (_targetItem is SPS2003RootWss || _targetItem is SPS2003Wss ||
-                        (_targetItem is SPS2003VirtualServer && this.InfoStore.InfoStoreType != InfoStoreType.Microsoft2010FileSystem && this.InfoStore.InfoStoreType != InfoStoreType.Microsoft2010Source));
+                        (_targetItem is SPS2003VirtualServer && this.InfoStore.InfoStoreType != InfoStoreType.Microsoft2010FileSystem && this.InfoStore.InfoStoreType != InfoStoreType.SPS2010));
             }
         }
 

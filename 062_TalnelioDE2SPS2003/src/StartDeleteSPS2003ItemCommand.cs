@@ -61,7 +61,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // Home areas, virtual servers, lists that refuse deletion, and root sites of 2010
                 // stores block the whole selection.
-                if (item.IsBroken || item is SPS2003HomeArea || item is SPS2003VirtualServer || item is SPS2003BaseList && !((SPS2003BaseList)item).CanListBeDeleted || item is SPS2003RootWss && (item.InfoStore.InfoStoreType == InfoStoreType.Microsoft2010FileSystem || item.InfoStore.InfoStoreType == InfoStoreType.Microsoft2010Source))
+                if (item.IsBroken || item is SPS2003HomeArea || item is SPS2003VirtualServer || item is SPS2003BaseList && !((SPS2003BaseList)item).CanListBeDeleted || item is SPS2003RootWss && (item.InfoStore.InfoStoreType == InfoStoreType.Microsoft2010FileSystem || item.InfoStore.InfoStoreType == InfoStoreType.SPS2010))
                     return false;
             }
 

@@ -36,7 +36,7 @@ namespace Talnelio.DE2.SPS2003.DataAccess
 		public InfoStoreExtraData(InfoStore infoStore)
 		{
 
-			if (infoStore.InfoStoreType == InfoStoreType.SPORemote)
+			if (infoStore.InfoStoreType == InfoStoreType.SPRemote)
 			{
 				ServerVersionNumber = infoStore.ServerVersionNumber;
 				ServerMinorVersionNumber = infoStore.ServerMinorVersionNumber;

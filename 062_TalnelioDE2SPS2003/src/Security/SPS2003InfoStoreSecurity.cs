@@ -1112,7 +1112,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				var rootItem = item;
 				// The root-site requirement is waived for MOSS portal stores. The entities are
 				// always read from the item that is passed in.
-				if (InfoStore.InfoStoreType != InfoStoreType.MOSSpfs && !(item is SPS2003RootWss))
+				if (InfoStore.InfoStoreType != InfoStoreType.SPS2007 && !(item is SPS2003RootWss))
 					throw new DEUnexpectedException("item");
 
 				var siteSecurityEntities = GetItemSecurityEntities(rootItem);

@@ -695,7 +695,7 @@ namespace Talnelio.DE2.SPS2003.Security
                     {
                         if (!userOnly || entity is User)
                         {
-                            if (base.InfoStore.InfoStoreType == InfoStoreType.SPS2010UM)
+                            if (base.InfoStore.InfoStoreType == InfoStoreType.SPS2010)
                             {
                                 if (entity is User && (entity as SPUser).IsGroup)
                                     continue;
@@ -1289,7 +1289,7 @@ namespace Talnelio.DE2.SPS2003.Security
                             break;
                         }
                         if (!uidToEntity.Value.Name.StartsWith("i:0#.w") && 
-                             base.InfoStore.InfoStoreType != InfoStoreType.SPS2010UM)
+                             base.InfoStore.InfoStoreType != InfoStoreType.SPS2010)
                         {
                             // Rewrites the cached entity's Name in place to the claims form, so a
                             // plain name becomes "i:0#.w|" plus the lowercased name and keeps that
@@ -1335,7 +1335,7 @@ namespace Talnelio.DE2.SPS2003.Security
                 }
 
                 //If we're deploying/countermigrating/preparing we must add the user right away into the site, otherwise the branding would link to a non existing resource (which would result in an unexpected error upon deploy/mgiration)
-                if (_infoStore.IsDeploying || _infoStore.IsManagingSecurity || _infoStore.InfoStoreType == InfoStoreType.SPS2010UM)
+                if (_infoStore.IsDeploying || _infoStore.IsManagingSecurity || _infoStore.InfoStoreType == InfoStoreType.SPS2010)
                 {
                     new AddUserToRootSiteCommand((ISPS2003RootSite) nonInheriting,
                                                                   spUser).
@@ -1891,7 +1891,7 @@ namespace Talnelio.DE2.SPS2003.Security
             // The default owner is the logged-in account on SPS2010UM targets when it can be
             // found, and the root site owner otherwise.
             SecurityEntity defaultUser = entityMapping.
-                TargetSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010UM
+                TargetSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2010
                                   ? GetCurrentlyLoggedInUser(entityMapping.TargetSecurity.InfoStore)
                                   : null;
             if (defaultUser == null)

@@ -79,7 +79,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             // The virtual servers step is added only for stores that are not SPS2003Migratable, or
             // that are on-premise treated as online.
-            if (_reader.InfoStore.InfoStoreType != InfoStoreType.SPS2003Migratable || _reader.InfoStore.IsOnPremiseAsOnline)
+            if (_reader.InfoStore.InfoStoreType != InfoStoreType.SPS2003 || _reader.InfoStore.IsOnPremiseAsOnline)
             {
                 new ConnectionWizardStepVirtualServers(this, _reader);
             }

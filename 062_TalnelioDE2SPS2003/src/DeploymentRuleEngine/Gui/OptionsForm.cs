@@ -392,7 +392,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                 var storeType = previouslySelectedRulesSet.Key;
 
                 // Rule sets for the Oracle store type are never reported as removed.
-                if (storeType == InfoStoreType.Oracle)
+                if (storeType == InfoStoreType.OracleWCI)
                     continue;
 
                 // With a null selection, nothing is reported.

@@ -41,7 +41,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
 			// Any other source store returns false with nothing sent. A null sourceItem is also
 			// rejected here, but a null InfoStore would throw.
-			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.GOOGLE_SHARED_DRIVE)
+			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.Google)
 			{
 				return false;
 			}

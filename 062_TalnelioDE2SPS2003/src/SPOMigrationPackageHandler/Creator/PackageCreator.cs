@@ -1062,7 +1062,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                 {
                     switch (infoItem.DeploySource.InfoStore.InfoStoreType)
                     {
-                        case InfoStoreType.MossSite:
+                        case InfoStoreType.SPS2007:
                         case InfoStoreType.Sp2007NativeHandler:
                         case InfoStoreType.SPS2013:
                         case InfoStoreType.SPS2013Online:
