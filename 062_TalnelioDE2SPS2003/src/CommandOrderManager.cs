@@ -549,7 +549,7 @@ namespace Talnelio.DE2.SPS2003
                 IList<Command> cmds = _listToUploadCommands.GetValuesCollection(list);
                 if (cmds.Count != 0)
                 {
-                    if (list.BaseType == (int)BaseType.DiscussionBoard)
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     {
                         OrderDiscussionBoardCommands(cmds);
                     }

@@ -257,7 +257,7 @@ namespace Talnelio.DE2.SPS2003
 			
 
 
-            if (_targetSite.IsMeetingSite && (ListTemplate.BaseType == (int)CBaseType.DocumentLibrary) &&
+            if (_targetSite.IsMeetingSite && (ListTemplate.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary) &&
                 !NewList.IsCatalog && NewList.SupportFolders)
             {
                 // Only document libraries on a meeting site that support folders and are not

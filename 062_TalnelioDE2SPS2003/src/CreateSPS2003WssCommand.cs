@@ -511,7 +511,7 @@ namespace Talnelio.DE2.SPS2003 {
                   }
                   // Document libraries with folders on meeting sites get a folder named "1",
                   // except when the source item is itself a meeting site.
-                  if (baseList.BaseType == SPS2003BaseListType.DocumentLibrary && _newWss.IsMeetingSite && !baseList.IsCatalog) {
+                  if (baseList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary && _newWss.IsMeetingSite && !baseList.IsCatalog) {
                      if (baseList.SupportFolders) {
                         if (null == _sourceItem || !SPS2003Site.IsOrParentOfType(_sourceItem.GetType()) || !((SPS2003Site)_sourceItem).IsMeetingSite) // when imported: site<-wss(projectDetails)<-project-wss<-tasks
                         {

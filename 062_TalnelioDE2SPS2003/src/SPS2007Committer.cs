@@ -439,7 +439,7 @@ namespace Talnelio.DE2.SPS2003
                         while (!allItemProcessed)
                         {
                             double packageSize = 0;
-                            var packageCommitCommands = GetMigrationPackageCommandList(orderedItemList, ref allItemProcessed, ref packageSize, rootlist.BaseType == PageType.DocLib);
+                            var packageCommitCommands = GetMigrationPackageCommandList(orderedItemList, ref allItemProcessed, ref packageSize, rootlist.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary);
                             PackageCreator packageCreator = new PackageCreator(cmd.PackageId, rootlist, _infoStore.InfoProject, this.ExecutionReport, _contentManager);
                                 packageCreator.SetContentTypeIDs(rootlist);
                             commands.Add(packageCreator, packageCommitCommands);

@@ -266,7 +266,7 @@ namespace Talnelio.DE2.SPS2003
                 if (Options.OptionReadFromAD == ReadADSecurityEnum.Service)
                 {
                     var siteUrl = Utils.GetDomainUrl(((SPS2003VirtualServer) _infoStore.FirstRoot).ServerName);
-                    usersSource = ServiceClientManager
+                    usersSource = Talnelio.Common.ServiceClientManager
                                   .O365ADServiceClient.ReadFromService(x => x.GetEntities(siteUrl))
                                   .Select(x => x.Name);
                 }

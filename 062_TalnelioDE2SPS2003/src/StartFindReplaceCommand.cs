@@ -79,7 +79,7 @@ namespace Talnelio.DE2.SPS2003
                 if (parent is SPS2003List)
                 {
                     // Only document libraries that are not catalogs qualify.
-                    if (((SPS2003List) parent).BaseType == SPBaseType.DocumentLibrary &&
+                    if (((SPS2003List) parent).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary &&
                         !((SPS2003List) parent).IsCatalog)
                         return true;
                     else

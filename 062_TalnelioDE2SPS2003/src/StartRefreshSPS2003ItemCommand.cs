@@ -200,7 +200,7 @@ namespace Talnelio.DE2.SPS2003
                 if (CheckTargetItemHasCommandsHierarchy(item))
                 {
                     DialogResult result = MessageBoxManager.Instance.Show(InfoStore.InfoProject.VisualContainer.CurrentForm,
-                             "There are pending commands under this item which will be lost.\nContinue reloading?", Branding.Branding.ProductName + " - Warning",
+                             "There are pending commands under this item which will be lost.\nContinue reloading?", Talnelio.Common.Branding.Branding.ProductName + " - Warning",
                          MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
 
                     // Declining the warning for any item cancels the whole reload, not only that

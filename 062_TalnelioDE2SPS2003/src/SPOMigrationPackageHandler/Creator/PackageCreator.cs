@@ -32,6 +32,7 @@ using SpoUser = Talnelio.SPOMigrationPackage.Models.SpoUser;
 using Utils = Talnelio.SPOMigrationPackage.Utils;
 using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 using RoleAssignment = Talnelio.SPOMigrationPackage.Models.RoleAssignment;
+using SecurityEntity = Talnelio.Common.Security.SecurityEntity;
 
 
 namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
