@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using Talnelio.Common.Db;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.XmlStore;
 using Xunit;
@@ -10,31 +8,11 @@ namespace Deployer.Tests
 {
     public class XmlStoreTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "tdx-" + Guid.NewGuid().ToString("N"));
-
-        private static readonly string Bin = Path.GetDirectoryName(typeof(XmlInfoStore).Assembly.Location);
-        private readonly string _schemas = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "XML Schema");
-        private readonly bool _copiedSchemas;
-
-        public XmlStoreTests()
-        {
-            Directory.CreateDirectory(_dir);
-            // The reader validates an export against the schemas beside the program's exe; under
-            // the test runner that exe is the runner, so they are put beside it for the test.
-            if (!Directory.Exists(_schemas))
-            {
-                Directory.CreateDirectory(_schemas);
-                foreach (var xsd in Directory.GetFiles(Path.Combine(Bin, "XML Schema")))
-                    File.Copy(xsd, Path.Combine(_schemas, Path.GetFileName(xsd)));
-                _copiedSchemas = true;
-            }
-        }
+        private readonly XmlStoreProject _project = new XmlStoreProject();
 
         public void Dispose()
         {
-            Directory.Delete(_dir, true);
-            if (_copiedSchemas)
-                Directory.Delete(_schemas, true);
+            _project.Dispose();
         }
 
         private const string Export = @"<exportData connection='http://localhost/wiki' fullDownload='false'>
@@ -66,33 +44,10 @@ namespace Deployer.Tests
   </documents>
 </exportData>";
 
-        // A project database holding the XML store's tables (063's Db/XmlStore.sql); the project
-        // class itself (061's DEProject) is not in the build yet, so its base stands for it.
-        private sealed class Project : InfoProject
-        {
-            public Project(string file, DbBoundary db) : base(file, db) { }
-            public override Guid ProjectId { get { return Guid.Empty; } }
-        }
-
-        // The licence gate stands before this point: a licensed project adds the store by its type.
-        private XmlInfoStore NewStore<T>(InfoStoreLocation location) where T : XmlInfoStore
-        {
-            var file = Path.Combine(_dir, "project.tde");
-            System.Data.SQLite.SQLiteConnection.CreateFile(file);
-            var db = DbBoundaryUtils.GetDbBoundary(file, null, DbBoundaryUtils.BackEndDbType.SqLite);
-            db.ExecuteNonQuery(db.CreateDataCommand(File.ReadAllText(Path.Combine(Bin, "Db", "XmlStore.sql"))));
-            return (XmlInfoStore)new Project(file, db).AddStore(typeof(T), location);
-        }
-
         [Fact]
         public void AnExportIsReadIntoTheStoreWithItsItemsAndProperties()
         {
-            var tdx = Path.Combine(_dir, "exportData.tdx");
-            File.WriteAllText(tdx, Export);
-            var store = NewStore<ConfluenceXmlInfoStore>(InfoStoreLocation.Source);
-
-            var command = new LoadXmlFileCommand(store, "Wiki", tdx, false);
-            Assert.True(command.Execute(), command.Exception?.ToString());
+            var store = _project.Load<ConfluenceXmlInfoStore>("Wiki", Export);
 
             var root = Assert.Single(store.Roots);
             Assert.Equal("Wiki", root.Name);

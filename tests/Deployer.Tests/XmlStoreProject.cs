@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using Talnelio.Common.Db;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.XmlStore;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// A project database holding 063's XML store tables (Db/XmlStore.sql) in a temporary folder, to which
+    /// the tests add an XML store and read an export into it; shared by the tests that read an export back.
+    /// </summary>
+    internal sealed class XmlStoreProject : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "tdx-" + Guid.NewGuid().ToString("N"));
+
+        private static readonly string Bin = Path.GetDirectoryName(typeof(XmlInfoStore).Assembly.Location);
+        private readonly string _schemas = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "XML Schema");
+        private readonly bool _copiedSchemas;
+
+        public XmlStoreProject()
+        {
+            Directory.CreateDirectory(Dir);
+            // The reader validates an export against the schemas beside the program's exe; under
+            // the test runner that exe is the runner, so they are put beside it for the test.
+            if (!Directory.Exists(_schemas))
+            {
+                Directory.CreateDirectory(_schemas);
+                foreach (var xsd in Directory.GetFiles(Path.Combine(Bin, "XML Schema")))
+                    File.Copy(xsd, Path.Combine(_schemas, Path.GetFileName(xsd)));
+                _copiedSchemas = true;
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Dir, true);
+            if (_copiedSchemas)
+                Directory.Delete(_schemas, true);
+        }
+
+        // The project class itself (061's DEProject) is not in the build yet, so its base stands for it.
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
+        // The licence gate stands before this point: a licensed project adds the store by its type.
+        public XmlInfoStore NewStore<T>(InfoStoreLocation location = InfoStoreLocation.Source) where T : XmlInfoStore
+        {
+            var file = Path.Combine(Dir, "project.tde");
+            System.Data.SQLite.SQLiteConnection.CreateFile(file);
+            var db = DbBoundaryUtils.GetDbBoundary(file, null, DbBoundaryUtils.BackEndDbType.SqLite);
+            db.ExecuteNonQuery(db.CreateDataCommand(File.ReadAllText(Path.Combine(Bin, "Db", "XmlStore.sql"))));
+            return (XmlInfoStore)new Project(file, db).AddStore(typeof(T), location);
+        }
+
+        /// <summary>Writes the export to a file and loads it into a new store of type T, as 063's load command does.</summary>
+        public XmlInfoStore Load<T>(string rootName, string export) where T : XmlInfoStore
+        {
+            var tdx = Path.Combine(Dir, "exportData.tdx");
+            File.WriteAllText(tdx, export);
+            var store = NewStore<T>();
+            var command = new LoadXmlFileCommand(store, rootName, tdx, false);
+            Assert.True(command.Execute(), command.Exception?.ToString());
+            return store;
+        }
+    }
+}
