@@ -457,7 +457,7 @@ namespace Talnelio.DE2.SPS2003
             // Climbs to the nearest ancestor that has security definitions or deploy options other
             // than DeployNone. Only SPSOnline stores may need to climb; any other store type
             // throws on the first step. If no such ancestor exists, nothing is recorded.
-            while (temp != null && (!target.InfoStore.InfoStoreSecurity.HasSecurityDefinitions(temp) && target.InfoStore.InfoStoreSecurity.GetSecurityDeployOptions(temp) == SecurityDeployOptions.DeployNone))
+            while (temp != null && (!target.InfoStore.InfoStoreSecurity.HasSecurityDefinitions(temp) && target.InfoStore.InfoStoreSecurity.GetSecurityDeployOptions(temp) == SecurityDeployOptions.None))
             {
                 if (_infoStore.InfoStoreType != InfoStoreType.SPS2013Online)
                 {

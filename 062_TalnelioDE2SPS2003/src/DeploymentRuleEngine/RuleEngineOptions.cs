@@ -23,7 +23,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
         {
             get
             {
-                string filename = Path.Combine(Utils.GetExeFilePath(), RuleEngineFilename);
+                string filename = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), RuleEngineFilename);
 
                 if (!File.Exists(filename))
                     return new List<string>(0);
@@ -48,7 +48,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
                 if (value == null)
                     throw new ArgumentNullException("value");
 
-                string filename = Path.Combine(Utils.GetExeFilePath(), RuleEngineFilename);
+                string filename = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), RuleEngineFilename);
 
                 XmlDocument document = new XmlDocument();
                 XmlNode ruleEngineNode;

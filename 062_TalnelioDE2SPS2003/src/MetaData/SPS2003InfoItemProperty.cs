@@ -270,7 +270,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                 {
                     if (extraData == null || extraData.Count == 0)
                     {
-                        SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleWithoutGroups.ToString(), false);
+                        SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleOnly.ToString(), false);
                         propertyUserSelectionMode = (UserSelectionMode)Enum.Parse(typeof(UserSelectionMode), GetExtraData("PropertyUserSelectionModeEntry"));
                     }
                     else if (extraData.ContainsKey("PropertyUserSelectionModeEntry"))
@@ -285,20 +285,20 @@ namespace Talnelio.DE2.SPS2003.MetaData
                         }
                         else
                         {
-                            SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleWithoutGroups.ToString(), false);
+                            SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleOnly.ToString(), false);
                         }
                         propertyUserSelectionMode = (UserSelectionMode)Enum.Parse(typeof(UserSelectionMode), GetExtraData("PropertyUserSelectionModeEntry"));
                     }
                     else
                     {
-                        SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleWithoutGroups.ToString(), false);
+                        SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleOnly.ToString(), false);
                         propertyUserSelectionMode = (UserSelectionMode)Enum.Parse(typeof(UserSelectionMode), GetExtraData("PropertyUserSelectionModeEntry"));
                     }
 
                 }
                 catch (Exception)
                 {
-                    SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleWithoutGroups.ToString(), false);
+                    SetExtraData("PropertyUserSelectionModeEntry", UserSelectionMode.PeopleOnly.ToString(), false);
                 }
 
                 // Parses again from the stored entry so the value returned is always the one now
@@ -334,7 +334,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
 
                 // Only PeopleWithoutGroups counts as users only; every other mode, groups
                 // included, returns false. The setter maps false to SecurityGroups.
-                if (UserSelectionMode == UserSelectionMode.PeopleWithoutGroups)
+                if (UserSelectionMode == UserSelectionMode.PeopleOnly)
                 {
                     return true;
                 }
@@ -358,7 +358,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                         break;
                 }
                 if (value == true)
-                    UserSelectionMode = UserSelectionMode.PeopleWithoutGroups;
+                    UserSelectionMode = UserSelectionMode.PeopleOnly;
                 else
                     UserSelectionMode = UserSelectionMode.SecurityGroups;
             }

@@ -432,7 +432,7 @@ namespace Talnelio.DE2.SPS2003.Security
                     newRoleName = permissionMappingEntrySourceRole.Name.Substring(0, 64).Trim();
                 }
 
-                SPRoleDefinition newRole = new SPRoleDefinition(permissionMappingEntrySourceRole.Id, newRoleName ?? permissionMappingEntrySourceRole.Name.Trim(), permissionMappingEntrySourceRole.Description, -1, false, SPRoleType.TypeNone, matchingPermission, permissionMappingEntrySourceRole.Value);
+                SPRoleDefinition newRole = new SPRoleDefinition(permissionMappingEntrySourceRole.Id, newRoleName ?? permissionMappingEntrySourceRole.Name.Trim(), permissionMappingEntrySourceRole.Description, -1, false, SPRoleType.None, matchingPermission, permissionMappingEntrySourceRole.Value);
 
                 newRole.Name = newRole.DisplayName = Utils.GetUniqueNameForItem(_itemToSecurityRoles[current], newRole.Name, newRole.GetType().GetProperty("Name").GetGetMethod());
                 // create new role
@@ -788,7 +788,7 @@ namespace Talnelio.DE2.SPS2003.Security
         {
             if (!this.HasSecurityDefinitions(targetItem))
             {
-                return SecurityDeployOptions.NoSecurity;
+                return SecurityDeployOptions.None;
             }
             return SecurityDeployOptions.AdvancedSecurity;
         }

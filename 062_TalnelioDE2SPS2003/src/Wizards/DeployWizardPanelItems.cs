@@ -687,7 +687,7 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 		/// </summary>
 		private void radioButtonSecurityOption_CheckedChanged(object sender, EventArgs e) {
 			if (radioButtonIncrementalMigrationUpdateSecurityOnly.Checked) {
-				Options.OptionHandleSecurity = radioButtonOverWriteAll.Checked ? HandleSecurity.OverWriteAll : HandleSecurity.OverWriteMapped;
+				Options.OptionHandleSecurity = radioButtonOverWriteAll.Checked ? HandleSecurity.OverwriteAll : HandleSecurity.OverwriteMapped;
 			} else {
 				Options.OptionHandleSecurity = HandleSecurity.CopysecurityDescriptor;
 			}

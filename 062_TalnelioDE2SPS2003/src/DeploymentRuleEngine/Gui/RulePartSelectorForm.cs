@@ -52,7 +52,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
 		{
 	        // A missing RuleEngine.xml next to the executable is not an error; the list simply
 	        // stays empty.
-	        string ruleEngineFilename = Path.Combine(Utils.GetExeFilePath(), "RuleEngine.xml");
+	        string ruleEngineFilename = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "RuleEngine.xml");
 
 	        if (!File.Exists(ruleEngineFilename))
 	        {

@@ -189,7 +189,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             // With no account name the connection string stays empty.
             _isSpoProvidedAzure = Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPO.ToString();
             _useEncryption = Options.OptionMigrationApi_PackageEncryption;
-            _azureConnectionString = !string.IsNullOrEmpty(Options.OptionMigrationApi_AzureAccountName) ? Utils.GetConnectionString(Options.OptionMigrationApi_AzureAccountName, Options.OptionMigrationApi_AzureAccountKey) : string.Empty;
+            _azureConnectionString = !string.IsNullOrEmpty(Options.OptionMigrationApi_AzureAccountName) ? Talnelio.SPOMigrationPackage.Utils.GetConnectionString(Options.OptionMigrationApi_AzureAccountName, Options.OptionMigrationApi_AzureAccountKey) : string.Empty;
         }
 
         private static string GetSpoWikiFileTemplateFullPath()
