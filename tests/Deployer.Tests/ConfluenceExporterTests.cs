@@ -95,6 +95,16 @@ namespace Deployer.Tests
             Directory.CreateDirectory(target);
             Assert.True(exporter.DownloadItem(attachment.Parent, attachment, target, "report.txt", out var error), error);
             Assert.Equal("quarterly figures", File.ReadAllText(Path.Combine(target, "report.txt")));
+
+            // The export is read into the project's Confluence store: the pages, with their properties.
+            using (var project = new XmlStoreProject())
+            {
+                var export = XmlStoreProject.ExportData(exporter.Name, wikiPages.Parent, items);
+                var read = Assert.Single(project.Load<Talnelio.DE2.XmlStore.ConfluenceXmlInfoStore>("Wiki", export).Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).OrderBy(n => n));
+                var page = read.Single(i => i.Name == "Home.aspx");
+                Assert.Contains("Start here.", page.Properties[page.PropertySet["wikiField"]]?.ToString());
+            }
             exporter.Close();
         }
 

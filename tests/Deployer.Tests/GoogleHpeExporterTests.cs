@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Talnelio.Common.EcmExporter;
-using Talnelio.Common.ExecutionReport;
+using Talnelio.DE2.XmlStore;
 using Talnelio.Common.EcmHPEContentExporter;
 using Talnelio.Common.EcmGoogleExporter;
 using GoogleOptions = Talnelio.Common.EcmGoogleExporter.CustomOptions;
@@ -38,20 +38,6 @@ namespace Deployer.Tests
             var doc = new XmlDocument();
             doc.LoadXml(xml);
             return doc.DocumentElement;
-        }
-
-        private static string WriteExport(Folder folder, Item[] items)
-        {
-            var text = new StringWriter();
-            var writer = new XmlTextWriter(text);
-            IExecutionReport report = new EcmExecutionReport();
-            writer.WriteStartElement("export");
-            folder.Exported = true;
-            folder.WriteXml(writer, report);
-            foreach (Item item in items) item.WriteXml(writer, report);
-            writer.WriteEndElement();
-            writer.Flush();
-            return text.ToString();
         }
 
         /// <summary>
@@ -103,7 +89,7 @@ namespace Deployer.Tests
                 connected.ToString(), string.Join("|", items.Select(i => i.Name).OrderBy(n => n)),
                 (string)lease.GetPropertyValue("RecordAuthor"), ((DateTime)lease.GetPropertyValue("RecordDateCreated")).ToString("s"),
                 downloaded + " " + error, (entry.PermissionMask == exporter.GetRoles().Single(r => r.Id == "updateDocument").Mask).ToString(),
-                WriteExport(contracts, items)
+                XmlStoreProject.ExportData(exporter.Name, contracts, items)
             });
         }
 
@@ -126,8 +112,14 @@ namespace Deployer.Tests
             Assert.Equal("lease text", File.ReadAllText(Path.Combine(_dir, "1.txt")));
             // Bob is on two access lists: one entry, with the stronger role.
             Assert.Equal("True", result[5]);
-            Assert.Contains("Office+lease_C_1.txt", result[6]);
-            Assert.Contains("Alice", result[6]);
+            // The export is read into the project's HPE Content store: both records, with their author.
+            using (var project = new XmlStoreProject())
+            {
+                var read = Assert.Single(project.Load<HPEContentXmlInfoStore>("HPE", result[6]).Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Contracts_Contracts", "Office lease_C_1.txt", "plan_Contracts_plan.docx" }, read.Select(i => i.Name).OrderBy(n => n));
+                var record = read.Single(i => i.Name == "Office lease_C_1.txt");
+                Assert.Equal("Alice", record.Properties[record.PropertySet["RecordAuthor"]]?.ToString());
+            }
         }
 
         private static void HpeConnectJob()
@@ -194,7 +186,14 @@ namespace Deployer.Tests
             string error;
             Assert.True(exporter.DownloadItem(folder, items[0], downloads, "1.bin", out error));
             Assert.Equal(items[0].Name == "q1.txt" ? "first quarter" : "a,b", File.ReadAllText(Path.Combine(downloads, "1.bin")));
-            Assert.Contains("q2.csv", WriteExport(folder, items));
+            // The export is read into the project's Google store: the folder and both files, with their owner.
+            using (var project = new XmlStoreProject())
+            {
+                var read = Assert.Single(project.Load<GoogleXmlInfoStore>("Google", XmlStoreProject.ExportData(exporter.Name, folder, items)).Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Reports", "q1.txt", "q2.csv" }, read.Select(i => i.Name).OrderBy(n => n));
+                var file = read.Single(i => i.Name == "q1.txt");
+                Assert.Equal(user, file.Properties[file.PropertySet["owner"]]?.ToString());
+            }
         }
 
         [Fact]

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml;
+using Talnelio.Common.EcmExporter;
 using Talnelio.Common.Db;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.XmlStore;
@@ -55,6 +59,52 @@ namespace Deployer.Tests
             var db = DbBoundaryUtils.GetDbBoundary(file, null, DbBoundaryUtils.BackEndDbType.SqLite);
             db.ExecuteNonQuery(db.CreateDataCommand(File.ReadAllText(Path.Combine(Bin, "Db", "XmlStore.sql"))));
             return (XmlInfoStore)new Project(file, db).AddStore(typeof(T), location);
+        }
+
+        /// <summary>
+        /// The export file of a folder (with its sub folders) and of items, in the sections the store's reader reads: the exporter
+        /// wizard's writer (023's GenericExporter) is missing, so the sections' content is written by the item
+        /// model's own WriteXml, as that writer calls it.
+        /// </summary>
+        public static string ExportData(string ecm, Folder folder, IEnumerable<Item> items)
+        {
+            var text = new StringWriter();
+            var writer = new XmlTextWriter(text);
+            writer.WriteStartElement("exportData");
+            writer.WriteStartElement("ecm");
+            writer.WriteAttributeString("type", ecm);
+            writer.WriteEndElement();
+            var sets = new[] { folder.PropertySet }.Concat(items.Select(i => i.PropertySet)).GroupBy(p => p.Id).Select(g => g.First()).ToList();
+            writer.WriteStartElement("properties");
+            foreach (var property in sets.SelectMany(p => p.Properties).GroupBy(p => p.Id).Select(g => g.First()))
+                property.WriteXml(writer);
+            writer.WriteEndElement();
+            writer.WriteStartElement("propertySets");
+            foreach (var set in sets)
+                set.WriteXml(writer);
+            writer.WriteEndElement();
+            writer.WriteStartElement("folders");
+            MarkExported(folder);
+            folder.WriteXml(writer);
+            writer.WriteEndElement();
+            writer.WriteStartElement("documents");
+            foreach (var item in items.OfType<Document>())
+                item.WriteXml(writer);
+            writer.WriteEndElement();
+            writer.WriteStartElement("dataItems");
+            foreach (var item in items.OfType<DataItem>())
+                item.WriteXml(writer);
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.Flush();
+            return text.ToString();
+        }
+
+        private static void MarkExported(Folder folder)
+        {
+            folder.Exported = true;
+            foreach (var child in folder.ChildFolders)
+                MarkExported(child);
         }
 
         /// <summary>Writes the export to a file and loads it into a new store of type T, as 063's load command does.</summary>
