@@ -101,7 +101,7 @@ namespace Talnelio.DE2.SPS2003
 					}
 					catch
 					{
-						Log.WriteLine(LogLevel.Warning, SPS2003DbHandler.LogName, "Failed deserializing extradata of Site from Xml");
+						Log.WriteLine(LogLevel.Warning, LogName, "Failed deserializing extradata of Site from Xml");
 
 						// backward compatibility.
 						byte[] boxForDeserializing = siteRow[_siteExtraDataColumn.ColumnName] as byte[];
@@ -323,7 +323,7 @@ namespace Talnelio.DE2.SPS2003
 			catch (Exception e)
 			{
 				_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading site templates for '{0}' ({1})", parent.DisplayName, parent.Url);
-				Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "ConcreteLoad: Failed loading site templates for '{0}' ({1}) from DB", parent.DisplayName, parent.Url, e);
+				Log.WriteLine(LogLevel.Failure, LogName, "ConcreteLoad: Failed loading site templates for '{0}' ({1}) from DB", parent.DisplayName, parent.Url, e);
 			}
 
 			if (site is SPS2003Wss)
@@ -388,7 +388,7 @@ namespace Talnelio.DE2.SPS2003
 				{
 					string url = Utils.GetStringOrNullRepresentation(nextSubSiteRow[_siteUrlColumn.ColumnName]);
 					this._failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading subsite {0}", url);
-					Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadSite: Failed loading subsite {0}", url, exp);
+					Log.WriteLine(LogLevel.Failure, LogName, "LoadSite: Failed loading subsite {0}", url, exp);
 				}
 			}
 
@@ -431,7 +431,7 @@ namespace Talnelio.DE2.SPS2003
 				{
 					string url = Utils.GetStringOrNullRepresentation(listRow[_listUrlColumn.ColumnName]);
 					_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading list '{0}' from site '{1}' ({2})", url, site.DisplayName, site.Url);
-					Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadSite: Failed loading list '{0}' from site '{1}' ({2})", url, site.DisplayName, site.Url, e);
+					Log.WriteLine(LogLevel.Failure, LogName, "LoadSite: Failed loading list '{0}' from site '{1}' ({2})", url, site.DisplayName, site.Url, e);
 				}
 
 			}
@@ -523,7 +523,7 @@ namespace Talnelio.DE2.SPS2003
 					}
 					catch
 					{
-						Log.WriteLine(LogLevel.Warning, SPS2003DbHandler.LogName, "Failed deserializing extradata of list from Xml");
+						Log.WriteLine(LogLevel.Warning, LogName, "Failed deserializing extradata of list from Xml");
 
 						// backward compatibility.
 						object boxForDeserializing = listRow[_listExtraDataColumn.ColumnName];
@@ -585,7 +585,7 @@ namespace Talnelio.DE2.SPS2003
 					}
 					catch
 					{
-						Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadList: Failed loading extra data for list in '{0}' ({1}) from DB", site.DisplayName, site.Url, expc);
+						Log.WriteLine(LogLevel.Failure, LogName, "LoadList: Failed loading extra data for list in '{0}' ({1}) from DB", site.DisplayName, site.Url, expc);
 					}
 				}
 			}
@@ -718,7 +718,7 @@ namespace Talnelio.DE2.SPS2003
 				{
 					string url = Utils.GetStringOrNullRepresentation(nextFolderRow[_folderUrlColumn.ColumnName]);
 					_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed loading folder: {0}", url);
-					Log.WriteLine(LogLevel.Failure, SPS2003DbHandler.LogName, "LoadList: Failed to load folder {0}", url, e);
+					Log.WriteLine(LogLevel.Failure, LogName, "LoadList: Failed to load folder {0}", url, e);
 				}
 			}
 

@@ -50,8 +50,8 @@ namespace Talnelio.DE2.SPS2003
 								if (childDeploymentOptions.TargetType.BaseType == typeof(SPS2003BaseList) && 
                                     itemOption.TargetType.BaseType == typeof(SPS2003BaseList))
 								{
-									string childNewName = childDeploymentOptions.NewUrl.Substring(childDeploymentOptions.NewUrl.LastIndexOf(SPS2003InfoStore.UrlSeparator) + 1);
-									string itemNewName  = url.Substring(url.LastIndexOf(SPS2003InfoStore.UrlSeparator) + 1);
+									string childNewName = childDeploymentOptions.NewUrl.Substring(childDeploymentOptions.NewUrl.LastIndexOf(UrlSeparator) + 1);
+									string itemNewName  = url.Substring(url.LastIndexOf(UrlSeparator) + 1);
 									if (childNewName == itemNewName)
 									{
 										result = true;

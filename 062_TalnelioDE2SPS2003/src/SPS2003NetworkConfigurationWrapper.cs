@@ -143,8 +143,8 @@ namespace Talnelio.DE2.SPS2003
 
         public FarmType SPS2003FarmType
         {
-            get { return _sps2003NetworkConfiguration.SPS2003FarmType; }
-            set { _sps2003NetworkConfiguration.SPS2003FarmType = value; }
+            get { return (FarmType)_sps2003NetworkConfiguration.SPS2003FarmType; }
+            set { _sps2003NetworkConfiguration.SPS2003FarmType = (Talnelio.Common.SPS2003Handler.FarmType)value; }
         }
 
         public string SPSServerDomainName

@@ -10,6 +10,7 @@ using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.Common;
 using Talnelio.DE2.SPS2003.Utilities;
 using System.Linq;
+using PropertyType = Talnelio.DE2.BusinessLogic.PropertyType;
 
 namespace Talnelio.DE2.SPS2003.MetaData
 {
