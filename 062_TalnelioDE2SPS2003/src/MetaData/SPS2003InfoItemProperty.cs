@@ -259,7 +259,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
             {
                 switch (this._type)
                 {
-                    case PropertyType.UserName:
+                    case PropertyType.User:
                         break;
                     default:
                         break;
@@ -323,10 +323,10 @@ namespace Talnelio.DE2.SPS2003.MetaData
             {
                 switch (_type)
                 {
-                    case PropertyType.UserName:
+                    case PropertyType.User:
                         break;
 
-                    case PropertyType.MultipleUserName:
+                    case PropertyType.UserMulti:
                         break;
 
                     default:
@@ -349,10 +349,10 @@ namespace Talnelio.DE2.SPS2003.MetaData
             {
                 switch (_type)
                 {
-                    case PropertyType.UserName:
+                    case PropertyType.User:
                         break;
 
-                    case PropertyType.MultipleUserName:
+                    case PropertyType.UserMulti:
                         break;
 
                     default:
