@@ -251,8 +251,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // map has no default value.
                 if (_propertiesToShowMapping.ContainsKey(prop) ||
                     Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.Always ||
-					(Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.IfMissing && missing.Count > 0 && (map.Count == 0 || map.Count != suggestedMap.Count)) ||
-					(Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.IfDefaultNotExists && map.DefaultValue == null)
+					(Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.AnyUnmapped && missing.Count > 0 && (map.Count == 0 || map.Count != suggestedMap.Count)) ||
+					(Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.DefaultUnmapped && map.DefaultValue == null)
 					)
 				{
 					Log.WriteLine(LogLevel.Debug, this, "Setting up value mapping step for property '{0}' of property set '{1}'.", prop.Name, prop.InfoItemPropertySet.Name);

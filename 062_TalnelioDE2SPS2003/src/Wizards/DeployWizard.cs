@@ -294,7 +294,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 {
                     displayStep = true;
                 }
-                else if (Talnelio.Common.Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.WhenNeededOnly)
+                else if (Talnelio.Common.Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.AnyUnmapped)
                 {
                     if (vmd.SourceValues.Count > 0)
                     {
@@ -302,7 +302,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     }
 
                 }
-                else if (Talnelio.Common.Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.WhenNoDefaultMatch)
+                else if (Talnelio.Common.Options.OptionDeployShowMappingDialogs == ShowMappingDialogs.DefaultUnmapped)
                 {
                     if (vmd.ValueMapping.DefaultValue == null)
                     {
@@ -424,7 +424,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 showGroupsMappings = true;
                 showRoleMappings = true;
             }
-            else if (Talnelio.Common.Options.OptionSecurityShowMappingDialogs == ShowMappingDialogs.WhenNeededOnly)
+            else if (Talnelio.Common.Options.OptionSecurityShowMappingDialogs == ShowMappingDialogs.AnyUnmapped)
             {
                 // Entities
                 SecurityEntityCollection sourceEntities = EntitiesMapping.SourceSecurity.GetMappingEntities(colItems, true);
@@ -482,7 +482,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             // This check runs after the Always and WhenNeededOnly branches, so WhenNoDefaultMatch
             // only adds the entities step when the default user is unmapped.
-            if (Talnelio.Common.Options.OptionSecurityShowMappingDialogs == ShowMappingDialogs.WhenNoDefaultMatch)
+            if (Talnelio.Common.Options.OptionSecurityShowMappingDialogs == ShowMappingDialogs.DefaultUnmapped)
             {
                 // Entities
                 if (!EntitiesMapping.IsMapped(InfoStoreSecurity.DefaultUser))
@@ -1079,7 +1079,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             PropertyMappingDialogs flags = Talnelio.Common.Options.OptionPropertyMappingDialogs;
 
             // Always wins over every other flag and forces the step to show.
-            if ((flags & PropertyMappingDialogs.Always) > 0)
+            if ((flags & PropertyMappingDialogs.ShowAlways) > 0)
             {
                 return false;
             }
@@ -1087,11 +1087,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
             bool showDialog = false;
             // Despite the flag name, Never leads on to the checks below, which can still show the
             // step.
-            if ((flags & PropertyMappingDialogs.Never) > 0)
+            if ((flags & PropertyMappingDialogs.HideAlways) > 0)
             {
                 showDialog = true;
             }
-            else if (mapping.CreatedByRuleEngine && (flags & PropertyMappingDialogs.RuleEngine) > 0 && Talnelio.Common.Options.OptionRuleEngineInteractionLevel != RuleEngineInteractionLevel.Automatic)
+            else if (mapping.CreatedByRuleEngine && (flags & PropertyMappingDialogs.HideIfProvidedByRuleEngine) > 0 && Talnelio.Common.Options.OptionRuleEngineInteractionLevel != RuleEngineInteractionLevel.Automatic)
             {
                 showDialog = true;
             }
@@ -1104,10 +1104,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             // Missing or unmapped properties force the step to show even when the flags above
             // would hide it.
-            if ((flags & PropertyMappingDialogs.MissingProperties) > 0 && mapping.HasMissingProperties())
+            if ((flags & PropertyMappingDialogs.ExceptionShowIfMissingProperties) > 0 && mapping.HasMissingProperties())
 
                 return false;
-            if ((flags & PropertyMappingDialogs.NotMappedProperties) > 0 && !mapping.AllMapped)
+            if ((flags & PropertyMappingDialogs.ExceptionShowIfUnmapped) > 0 && !mapping.AllMapped)
             {
 
                 return false;
