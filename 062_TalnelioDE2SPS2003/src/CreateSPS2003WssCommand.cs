@@ -408,7 +408,7 @@ namespace Talnelio.DE2.SPS2003 {
                   string urlStr = (siteTemplateList.Url == null || siteTemplateList.Url.Trim(new char[] { infoStore.UrlSeparator }).Length == 0) ? siteTemplateList.Title : siteTemplateList.Url.Trim(new char[] { infoStore.UrlSeparator });
                   // A given document library property set overrides the mapping for every document
                   // library in the template.
-                  if (siteTemplateList.Type == SPS2003ListTemplateType.DocumentLibrary && _documentLibraryPropertySet != null) {
+                  if (siteTemplateList.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary && _documentLibraryPropertySet != null) {
                      children = _documentLibraryPropertySet;
                   }
                   else {

@@ -89,7 +89,7 @@ namespace Talnelio.DE2.SPS2003
 				}
 				else if (compositeDeploymentOptions.ListTemplate is SPS2003SiteTemplateList)
 				{
-					foreach (SPS2003ListTemplate lst in targetSite.GetCreatableLists(DocLibConstructFlags.DocumentLibrary))
+					foreach (SPS2003ListTemplate lst in targetSite.GetCreatableLists((int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary))
 					{
 						// Matches the template by title or by server template type, taking the
 						// first creatable list that fits.
@@ -436,7 +436,7 @@ namespace Talnelio.DE2.SPS2003
 				}
 				else if (compositeDeploymentOptions.ListTemplate is SPS2003SiteTemplateList)
 				{
-					foreach (SPS2003ListTemplate lst in targetSite.GetCreatableLists(DocLibConstructFlags.DocumentLibrary))
+					foreach (SPS2003ListTemplate lst in targetSite.GetCreatableLists((int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary))
 					{
 						if (lst.Title == ((SPS2003SiteTemplateList)compositeDeploymentOptions.ListTemplate).Title)
 						{

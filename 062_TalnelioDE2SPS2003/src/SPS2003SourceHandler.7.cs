@@ -536,7 +536,7 @@ namespace Talnelio.DE2.SPS2003
 						// For event lists, a missing start or end date shows up as the "today"
 						// marker value. It is reported only when the source content type ID starts
 						// with "0x0102".
-						if (deployedItem.Parent is SPS2003List && ((SPS2003List)deployedItem.Parent).ServerTemplate == (int)SPS2003Schema.ListTemplateType.Events)
+						if (deployedItem.Parent is SPS2003List && ((SPS2003List)deployedItem.Parent).ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Events)
 						{
 							DateTime eventStartDate;
 							DateTime eventEndDate;

@@ -2112,7 +2112,7 @@ namespace Talnelio.DE2.SPS2003
         protected InfoItemPropertySet GetDocLibPropertySet(SPS2003DocumentLibrary docLib)
         {
             return InfoStore.GetDefaultPropertySet(
-                SPS2003InfoStore.CreatePropertySetCompositeType(SPS2003ItemType.DocumentLibrary,
+                SPS2003InfoStore.CreatePropertySetCompositeType((int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary,
                                                                 docLib.ServerTemplate));
         }
 
