@@ -122,7 +122,7 @@ namespace Talnelio.DE2.SPS2003
 
             switch (serverTemplate)
             {
-                case (int)BuiltInListTemplates.DocumentLibrary:
+                case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary:
                 case (int)SPListTemplateType.WebTemplateCatalog:
                 case (int)SPListTemplateType.WebPartCatalog:
                 case (int)SPListTemplateType.ListTemplateCatalog:
@@ -141,7 +141,7 @@ namespace Talnelio.DE2.SPS2003
                         paramsStruct.propertySet = infoStore.ListPropertySet((SPBaseType)paramsStruct.baseType, (SPListTemplateType)paramsStruct.serverTemplate, paramsStruct.parent.IsMeetingSite);
                     return CreateDoclib(paramsStruct);
 
-                case (int)BuiltInListTemplates.PictureLibrary:
+                case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary:
                     return CreatePiclib(paramsStruct);
 
                 case (int)BuiltInListTemplates.SharePointAreaListing:
