@@ -261,17 +261,17 @@ namespace Deployer.Tests
             }
             var xml = XDocument.Parse(text.ToString()).Root;
 
-            var dir = xml.Element("dir");
+            var dir = xml.Element("folder");
             Assert.Equal("Root", (string)dir.Attribute("name"));
-            var child = Assert.Single(dir.Element("childFolders").Elements("dir"));
+            var child = Assert.Single(dir.Element("folders").Elements("folder"));
             Assert.Equal("Sub", (string)child.Attribute("name"));
             var folderProps = child.Element("properties").Elements("property").ToDictionary(p => (string)p.Attribute("ref"), p => p.Value);
             Assert.Equal("Sub folder", folderProps["title"]);
             Assert.Equal("/Root/Sub", folderProps["href"]);
             Assert.Equal("/Root/Sub", folderProps["folderPath"]);
-            var item = xml.Element("item");
-            Assert.Equal("Q3+Report.docx", (string)item.Attribute("display_name"));
-            Assert.Equal("1.0", (string)item.Attribute("dv"));
+            var item = xml.Element("document");
+            Assert.Equal("Q3+Report.docx", (string)item.Attribute("name"));
+            Assert.Equal("1.0", (string)item.Attribute("version"));
             var itemProps = item.Element("properties").Elements("property").ToDictionary(p => (string)p.Attribute("ref"), p => p.Value);
             Assert.Equal("Q3 Report", itemProps["title"]);
             Assert.Equal("2024-05-01T10:20:30", itemProps["created"]);

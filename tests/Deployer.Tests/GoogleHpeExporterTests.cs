@@ -190,7 +190,7 @@ namespace Deployer.Tests
             using (var project = new XmlStoreProject())
             {
                 var read = Assert.Single(project.Load<GoogleXmlInfoStore>("Google", XmlStoreProject.ExportData(exporter.Name, folder, items)).Roots).AllDescendants.ToList();
-                Assert.Equal(new[] { "Reports", "q1.txt", "q2.csv" }, read.Select(i => i.Name).OrderBy(n => n));
+                Assert.Equal(new[] { "Reports", "q1.txt", "q2.csv" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
                 var file = read.Single(i => i.Name == "q1.txt");
                 Assert.Equal(user, file.Properties[file.PropertySet["owner"]]?.ToString());
             }

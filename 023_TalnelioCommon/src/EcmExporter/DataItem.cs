@@ -87,32 +87,32 @@ namespace Talnelio.Common.EcmExporter
 
 		/// <summary>
 		/// XML representation of the DataItem instance.
-		/// XML element name 'dt'; Required attributes: 'display_name','href','__thref','paid','uid','srec','dis';
+		/// XML element name 'dataItem'; Required attributes: 'name','href','folderRef','propertySet','uid','srec','inheritSecurity';
 		/// Optional attributes: 'dv','vc','pitemid'; Sub-items: the ACL, the properties and the attachments.
 		/// </summary>
 		/// <param name="writer">The XML writer to write to.</param>
 		public override void WriteXml(XmlTextWriter writer, IExecutionReport report)
 		{
-			writer.WriteStartElement("dt");
-			writer.WriteAttributeString("display_name", HttpUtility.UrlEncode(Name));
+			writer.WriteStartElement("dataItem");
+			writer.WriteAttributeString("name", HttpUtility.UrlEncode(Name));
 			writer.WriteAttributeString("href", HttpUtility.UrlEncode(this.Href));
 			// Parent is dereferenced here, so a DataItem must have a parent folder by the time it
 			// is written.
-			writer.WriteAttributeString("__thref", HttpUtility.UrlEncode(this.Parent.Href));
-			writer.WriteAttributeString("paid", this.PropertySet.Id);
+			writer.WriteAttributeString("folderRef", HttpUtility.UrlEncode(this.Parent.Href));
+			writer.WriteAttributeString("propertySet", this.PropertySet.Id);
 			// 'vc' is only written together with 'dv', so a comment without a version is dropped.
 			if (!string.IsNullOrEmpty(this.Versions))
 			{
-				writer.WriteAttributeString("dv", this.Versions);
+				writer.WriteAttributeString("version", this.Versions);
 				if (!string.IsNullOrEmpty(this.VersionComments))
 				{
-					writer.WriteAttributeString("vc", this.VersionComments);
+					writer.WriteAttributeString("versionComments", this.VersionComments);
 				}
 			}
 			writer.WriteAttributeString("uid", this.Uid);
 			// bool.ToString writes "True" or "False", capitalised.
 			writer.WriteAttributeString("srec", this.SupportRecurring.ToString()); //true - false
-			writer.WriteAttributeString("dis", this.InheritSecurity.ToString());
+			writer.WriteAttributeString("inheritSecurity", this.InheritSecurity.ToString());
 			if (!string.IsNullOrEmpty(this.ParentItemId))
 				writer.WriteAttributeString("pitemid", this.ParentItemId);
 			if (ACL != null)
@@ -125,10 +125,10 @@ namespace Talnelio.Common.EcmExporter
 				foreach (Attachment attachment in _attachments)
 				{
 					writer.WriteStartElement("attachment");
-					writer.WriteAttributeString("atitle", attachment.Title);
-					writer.WriteAttributeString("aid", attachment.Id);
+					writer.WriteAttributeString("title", attachment.Title);
+					writer.WriteAttributeString("id", attachment.Id);
 					if (attachment.PhysicalPath != null)
-						writer.WriteAttributeString("option_c2", Utils.UrlEncode(attachment.PhysicalPath));
+						writer.WriteAttributeString("physicalPath", Utils.UrlEncode(attachment.PhysicalPath));
 					writer.WriteEndElement();
 				}
 				writer.WriteEndElement();

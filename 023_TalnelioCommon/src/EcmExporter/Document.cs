@@ -126,29 +126,29 @@ namespace Talnelio.Common.EcmExporter
 
 		/// <summary>
 		/// XML representation of the Document instance.
-		/// XML element name 'item'; Required attributes: 'display_name','href','__thref','option_c2','paid','dis';
+		/// XML element name 'document'; Required attributes: 'name','href','folderRef','physicalPath','propertySet','inheritSecurity';
 		/// Optional attributes: 'dv','vc','is_draft','is_checked_out'; Sub-items: the ACL, the properties and the attachments.
 		/// </summary>
 		/// <param name="writer">The XML writer to write to.</param>
 		public override void WriteXml(XmlTextWriter writer, Talnelio.Common.ExecutionReport.IExecutionReport report)
 		{
-			writer.WriteStartElement("item");
-			writer.WriteAttributeString("display_name", HttpUtility.UrlEncode(Name));
+			writer.WriteStartElement("document");
+			writer.WriteAttributeString("name", HttpUtility.UrlEncode(Name));
 			writer.WriteAttributeString("href", HttpUtility.UrlEncode(this.Href));
 			// Parent is dereferenced, so the document must belong to a folder before it is
 			// written.
-			writer.WriteAttributeString("__thref", HttpUtility.UrlEncode(this.Parent.Href));
-			// 'option_c2' is always written, even when the path is empty.
-			writer.WriteAttributeString("option_c2", HttpUtility.UrlEncode(this.PhysicalPath));
-			writer.WriteAttributeString("paid", this.PropertySet.Id);
+			writer.WriteAttributeString("folderRef", HttpUtility.UrlEncode(this.Parent.Href));
+			// 'physicalPath' is always written, even when the path is empty.
+			writer.WriteAttributeString("physicalPath", HttpUtility.UrlEncode(this.PhysicalPath));
+			writer.WriteAttributeString("propertySet", this.PropertySet.Id);
 			// Unlike DataItem, an empty version still writes 'dv'; only null leaves it out. The
 			// field defaults to "", but the constructor overwrites it with whatever is passed.
 			if (this.Version != null)
 			{
-				writer.WriteAttributeString("dv", this.Version);
+				writer.WriteAttributeString("version", this.Version);
 				if (!string.IsNullOrEmpty(this.VersionComments))
 				{
-					writer.WriteAttributeString("vc", this.VersionComments);
+					writer.WriteAttributeString("versionComments", this.VersionComments);
 				}
 			}
 			// 'is_draft' and 'is_checked_out' appear only when true, so a missing attribute means
@@ -157,7 +157,7 @@ namespace Talnelio.Common.EcmExporter
 				writer.WriteAttributeString("is_draft", this.IsDraft.ToString());
 			if (IsCheckedOut)
 				writer.WriteAttributeString("is_checked_out", this.IsCheckedOut.ToString());
-			writer.WriteAttributeString("dis", this.InheritSecurity.ToString());
+			writer.WriteAttributeString("inheritSecurity", this.InheritSecurity.ToString());
 			if (ACL != null)
 				ACL.WriteXml(writer);
 			WritePropertiesXml(writer, report);
@@ -167,10 +167,10 @@ namespace Talnelio.Common.EcmExporter
 				foreach (Attachment attachment in _attachments)
 				{
 					writer.WriteStartElement("attachment");
-					writer.WriteAttributeString("atitle", attachment.Title);
-					writer.WriteAttributeString("aid", attachment.Id);
+					writer.WriteAttributeString("title", attachment.Title);
+					writer.WriteAttributeString("id", attachment.Id);
 					if (attachment.PhysicalPath != null)
-						writer.WriteAttributeString("option_c2", Utils.UrlEncode(attachment.PhysicalPath));
+						writer.WriteAttributeString("physicalPath", Utils.UrlEncode(attachment.PhysicalPath));
 					writer.WriteEndElement();
 				}
 				writer.WriteEndElement();

@@ -385,20 +385,20 @@ namespace Talnelio.Common.EcmExporter
 			if (!this.Exported)
 				return;
 
-			writer.WriteStartElement("dir");
+			writer.WriteStartElement("folder");
 			writer.WriteAttributeString("name", Utils.UrlEncode(this.Name));
 			writer.WriteAttributeString("href", Utils.UrlEncode(this.Href));
-			writer.WriteAttributeString("propId", this.PropertySet.Id);
+			writer.WriteAttributeString("propertySet", this.PropertySet.Id);
 		    // The offset is written only when it is set. A null value means no utcOffset
 		    // attribute.
 		    TimeSpan? dirUtcOffset = this.UtcOffset;
-		    if (dirUtcOffset != null) writer.WriteAttributeString("utcOffset", dirUtcOffset.ToString());
+		    if (dirUtcOffset != null) writer.WriteAttributeString("UtcOffset", dirUtcOffset.ToString());
 
 			// sref is written only for folders whose content is stored in a separate file.
 			if (this.SeperateFile)
 				writer.WriteAttributeString("sref", this.SeperateFileRef);
 
-			writer.WriteAttributeString("inheritSec", this.InheritSecurity.ToString());
+			writer.WriteAttributeString("inheritSecurity", this.InheritSecurity.ToString());
 			if(this.ACL != null)
 				this.ACL.WriteXml(writer);
 
@@ -419,12 +419,12 @@ namespace Talnelio.Common.EcmExporter
 		/// <param name="writer"></param>
 		private void ChildFoldersXml(XmlTextWriter writer)
 		{
-			// An empty or missing list writes no childFolders element at all, rather than an empty
+			// An empty or missing list writes no folders element at all, rather than an empty
 			// one.
 			if (_childFolders == null || _childFolders.Count <= 0)
 				return;
 
-			writer.WriteStartElement("childFolders");
+			writer.WriteStartElement("folders");
 
 			foreach (Folder child in _childFolders)
 				child.WriteXml(writer);
@@ -488,12 +488,12 @@ namespace Talnelio.Common.EcmExporter
 			if (_childrenPropertySets == null || _childrenPropertySets.Count <= 0)
 				return;
 
-			writer.WriteStartElement("childPropSets");
+			writer.WriteStartElement("propertySets");
 
 			foreach (PropertySet propertySet in this.ChildrenPropertySets)
 			{
 				writer.WriteStartElement("propertySet");
-				writer.WriteAttributeString("id", propertySet.Id);
+				writer.WriteAttributeString("ref", propertySet.Id);
 				writer.WriteEndElement();
 			}
 			writer.WriteEndElement();
