@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using Talnelio.Common.EcmDM5Exporter;
 using Talnelio.Common.EcmERoomExporter;
 using Talnelio.Common.EcmExporter;
+using Talnelio.DE2.XmlStore;
 using Xunit;
 
 namespace Deployer.Tests
@@ -73,6 +74,15 @@ namespace Deployer.Tests
                 Item b = files.Single(f => f.Name == "b.txt");
                 Assert.True(exporter.DownloadItem(docs, b, _dir, "b.out", out error), error);
                 Assert.Equal("second file", File.ReadAllText(Path.Combine(_dir, "b.out")));
+
+                // The export is read into the project's eRoom store: the folder and both files, with their room path.
+                using (var project = new XmlStoreProject())
+                {
+                    var read = Assert.Single(project.Load<ERoomXmlInfoStore>("eRoom", XmlStoreProject.ExportData(exporter.Name, docs, files)).Roots).AllDescendants.ToList();
+                    Assert.Equal(new[] { "Docs", "a.txt", "b.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                    var readB = read.Single(i => i.Name == "b.txt");
+                    Assert.Equal("Plans/Docs/", readB.Properties[readB.PropertySet["itemPath"]]?.ToString());
+                }
             }
             finally
             {
@@ -141,6 +151,15 @@ namespace Deployer.Tests
                 string error;
                 Assert.True(exporter.DownloadItem(library, minutes, _dir, "minutes.out", out error), error);
                 Assert.Equal("minutes text", File.ReadAllText(Path.Combine(_dir, "minutes.out")));
+
+                // The export is read into the project's DM store: both documents, with their abstract.
+                using (var project = new XmlStoreProject())
+                {
+                    var read = Assert.Single(project.Load<DM5XmlInfoStore>("DM", XmlStoreProject.ExportData(exporter.Name, library, documents)).Roots).AllDescendants.ToList();
+                    Assert.Equal(new[] { "Budget.txt", "Library", "Minutes.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                    var readMinutes = read.Single(i => i.Name == "Minutes.txt");
+                    Assert.Equal("Board minutes", readMinutes.Properties[readMinutes.PropertySet["ABSTRACT"]]?.ToString());
+                }
             }
             finally
             {

@@ -5,6 +5,7 @@ using System.Xml;
 using com.opentext.api;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.EcmLiveLinkExporter;
+using Talnelio.DE2.XmlStore;
 using Xunit;
 
 namespace Deployer.Tests
@@ -73,6 +74,15 @@ namespace Deployer.Tests
             AccessControlList acl = exporter.GetItemACL(plan[0]);
             Assert.Contains(acl.Entries, e => e.EntityId == "2001" && e.IsGroup && e.PermissionMask == 36865);
             Assert.Empty(exporter.ExecutionReport.ErrorEntries);
+
+            // The export is read into the project's LiveLink store: the folder and both documents, with their LiveLink id.
+            using (var project = new XmlStoreProject())
+            {
+                var read = Assert.Single(project.Load<LiveLinkXmlInfoStore>("LiveLink", XmlStoreProject.ExportData(exporter.Name, projects, items)).Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Projects", "notes.txt", "plan.txt" }, read.Select(i => i.Name).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+                var notes = read.Single(i => i.Name == "notes.txt");
+                Assert.Equal("2002", notes.Properties[notes.PropertySet["liveLinkId"]]?.ToString());
+            }
         }
 
         [Fact]
