@@ -130,7 +130,7 @@ namespace Talnelio.DE2.SPS2003
             int SId = int.Parse(properties[2].ToString());
             string name = properties[4].ToString();
 
-            Talnelio.DE2.BusinessLogic.InfoStore infoStore = _list.InfoStore.InfoProject.GetInfoStoreByType(name, Talnelio.DE2.BusinessLogic.InfoStoreLocation.Root);
+            Talnelio.DE2.BusinessLogic.InfoStore infoStore = _list.InfoStore.InfoProject.GetInfoStoreByType(name, Talnelio.DE2.BusinessLogic.InfoStoreLocation.Source);
 
             if (infoStore == null)
             {

@@ -61,7 +61,7 @@ namespace Talnelio.DE2.SPS2003
             var strGenType = InfoStoreUtility.GetInfoStoreGenericType(_sourceFile.InfoStore);
             if (!(sourceFile is CompositeInfoItem))
             {
-                if (strGenType == InfoStoreGenericType.FILE_SYSTEM || strGenType == InfoStoreGenericType.NTFS_LIBRARY)
+                if (strGenType == InfoStoreGenericType.FileSystem || strGenType == InfoStoreGenericType.NTFS_LIBRARY)
                 {
                     _sourceFileUrl = sourceFile.Url;
                 }

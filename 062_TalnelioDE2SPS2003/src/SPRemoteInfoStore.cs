@@ -14,7 +14,7 @@ namespace Talnelio.DE2.SPS2003
     public class SPRemoteInfoStore : SPS2010InfoStore
     {
         public SPRemoteInfoStore()
-            : this(InfoStoreType.SP2010Remote)
+            : this(InfoStoreType.SPRemote)
         {
         }
 

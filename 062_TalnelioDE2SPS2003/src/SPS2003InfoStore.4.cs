@@ -124,7 +124,7 @@ namespace Talnelio.DE2.SPS2003
                     // The source's own FileLeafRef is used only for 2007-or-later stores.
                     // Otherwise the Name property stands in for it, and the two link fields below
                     // follow the same rule.
-                    if(sourceSet[DocLibFileLeafRefPropertyName] != null && sourceSet.InfoStore.InfoStoreType.IsInfoStoreTypeSps2007Plus())
+                    if(sourceSet[DocLibFileLeafRefPropertyName] != null && InfoStoreUtility.IsInfoStoreTypeSps2007Plus(sourceSet.InfoStore.InfoStoreType))
                         pairs.Add(new PropertyPair(sourceSet[DocLibFileLeafRefPropertyName], targetSet[DocLibFileLeafRefPropertyName]));
                     else if(sourceSet[InfoItemProperty.NamePropertyName] != null)
                         pairs.Add(new PropertyPair(sourceSet[InfoItemProperty.NamePropertyName], targetSet[DocLibFileLeafRefPropertyName]));
@@ -133,7 +133,7 @@ namespace Talnelio.DE2.SPS2003
                 //LinkFilenameNoMenu
                 if (targetSet["LinkFilenameNoMenu"] != null)
                 {
-                    if (sourceSet["LinkFilenameNoMenu"] != null && sourceSet.InfoStore.InfoStoreType.IsInfoStoreTypeSps2007Plus())
+                    if (sourceSet["LinkFilenameNoMenu"] != null && InfoStoreUtility.IsInfoStoreTypeSps2007Plus(sourceSet.InfoStore.InfoStoreType))
                         pairs.Add(new PropertyPair(sourceSet["LinkFilenameNoMenu"], targetSet["LinkFilenameNoMenu"]));
                     else if (sourceSet[InfoItemProperty.NamePropertyName] != null)
                         pairs.Add(new PropertyPair(sourceSet[InfoItemProperty.NamePropertyName], targetSet["LinkFilenameNoMenu"]));
@@ -142,7 +142,7 @@ namespace Talnelio.DE2.SPS2003
                 //LinkFilename
                 if (targetSet["LinkFilename"] != null)
                 {
-                    if (sourceSet["LinkFilename"] != null && sourceSet.InfoStore.InfoStoreType.IsInfoStoreTypeSps2007Plus())
+                    if (sourceSet["LinkFilename"] != null && InfoStoreUtility.IsInfoStoreTypeSps2007Plus(sourceSet.InfoStore.InfoStoreType))
                         pairs.Add(new PropertyPair(sourceSet["LinkFilename"], targetSet["LinkFilename"]));
                     else if (sourceSet[InfoItemProperty.NamePropertyName] != null)
                         pairs.Add(new PropertyPair(sourceSet[InfoItemProperty.NamePropertyName], targetSet["LinkFilename"]));

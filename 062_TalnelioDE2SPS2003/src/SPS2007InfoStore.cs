@@ -22,7 +22,7 @@ namespace Talnelio.DE2.SPS2003
         /// pass their own type through the other constructor.
         /// </summary>
         public SPS2007InfoStore()
-            : this(InfoStoreType.SharePoint2007)
+            : this(InfoStoreType.SPS2007)
         {}
 
         public SPS2007InfoStore(InfoStoreType type)

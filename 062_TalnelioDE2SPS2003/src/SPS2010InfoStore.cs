@@ -16,7 +16,7 @@ namespace Talnelio.DE2.SPS2003
     public class SPS2010InfoStore:SPS2007InfoStore
     {
         public SPS2010InfoStore()
-            : base(InfoStoreType.SP2010)
+            : base(InfoStoreType.SPS2010)
         {
 		}
 

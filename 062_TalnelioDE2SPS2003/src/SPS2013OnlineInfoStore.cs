@@ -25,7 +25,7 @@ namespace Talnelio.DE2.SPS2003
             new List<Type> { typeof(CreateSPS2003FileCommand), typeof(CreateSPS2003FolderCommand) };
 
         public SPS2013OnlineInfoStore()
-            : this(InfoStoreType.SharePoint2013Online)
+            : this(InfoStoreType.SPS2013Online)
         { }
 
         private System.Func<Command, bool> isSPOSecurityCommand = command =>

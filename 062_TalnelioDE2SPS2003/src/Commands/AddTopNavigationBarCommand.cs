@@ -245,7 +245,7 @@ namespace Talnelio.DE2.SPS2003.Commands
 
             // The source may be in any store of the project, so it is looked up by store type
             // name, not from the target's own store.
-            InfoStore sourceInfoStore = item.InfoStore.InfoProject.GetInfoStoreByType(sourceItemInfoStoreName, InfoStoreLocation.Any);
+            InfoStore sourceInfoStore = item.InfoStore.InfoProject.GetInfoStoreByType(sourceItemInfoStoreName, InfoStoreLocation.Source);
             if (sourceInfoStore == null) return;
 
             Talnelio.DE2.DataAccess.InfoStoreDbHandler sourceInfoStoreDbHandler;

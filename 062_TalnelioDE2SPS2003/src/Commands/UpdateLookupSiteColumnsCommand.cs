@@ -135,7 +135,7 @@ namespace Talnelio.DE2.SPS2003.Commands
             Type sourceItemType = this.GetType().Assembly.GetType(properties[3].ToString());
             string sourceItemInfoStoreName = properties[4].ToString();
 
-            InfoStore sourceInfoStore = item.InfoStore.InfoProject.GetInfoStoreByType(sourceItemInfoStoreName, InfoStoreLocation.Any);
+            InfoStore sourceInfoStore = item.InfoStore.InfoProject.GetInfoStoreByType(sourceItemInfoStoreName, InfoStoreLocation.Source);
             if (sourceInfoStore == null) return;
 
             DataAccess.InfoStoreDbHandler sourceInfoStoreDbHandler;

@@ -504,7 +504,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     showGroupsMappings = false;
                 }
 
-                if (showGroupsMappings && sourceStoreType != InfoStoreGenericType.FileSystem && _sourceInfoStore.InfoStoreType != InfoStoreType.FileShare)
+                if (showGroupsMappings && sourceStoreType != InfoStoreGenericType.FileSystem && _sourceInfoStore.InfoStoreType != InfoStoreType.FileSystem)
                 {
 
                     DeployWizardStepGroupsMapping wizard = new DeployWizardStepGroupsMapping(this, _sourceItems, _targetItem, _targetItem.InfoStore.InfoProject.ProjectFolder);
