@@ -4,7 +4,11 @@ namespace Talnelio.Common {
     public enum LookupToChoice
     {
         LeaveAsIs = 1,
-        Modify = 3
+        Modify = 3,
+        // A lookup value turned into a choice keeps only its text ("1;#Apple" -> "Apple").
+        AsASingeValue = 2,
+        // A lookup value turned into a choice keeps its id ("1;#Apple" -> "1;*Apple"), the choice list likewise.
+        AsACascade = 4
     };
     public enum HandleSecurity
     {
@@ -37,7 +41,10 @@ namespace Talnelio.Common {
     { 
         None = 0,
         Libraries = 1,
-        All = 2
+        All = 2,
+        Folders = 3,
+        OnlyListTemplates = 4,
+        OnlyListsThatHaveFileTypeReference = 5
     }
     public enum ReadADSecurityEnum
     {
@@ -104,7 +111,8 @@ namespace Talnelio.Common {
         Verbose = High, Trace = High, TRACE = High, Fine = High, FLOW = High,
         DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug,
         ERRORS = Low, ErrorsOnly = Low, FULL_LOGGING = Debug, All = Debug, DIAGNOSTIC = Debug,
-        Minimal = Low, Medium = Normal, WRN = Normal, STA = Normal, Detailed = High
+        Minimal = Low, Medium = Normal, WRN = Normal, STA = Normal, Detailed = High,
+        INFO2 = Normal, ErrorLevel1 = Low
     }
     public enum MigrationAPIStorageType
     {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 namespace Talnelio.Common.SPS2003Handler
@@ -33,5 +34,50 @@ namespace Talnelio.Common.SPS2003Handler
         /// A value that starts with a lookup id: "12;#text".
         /// </summary>
         public static readonly Regex ValueStartingWithIdRegex = new Regex(@"^\d+;#", RegexOptions.Compiled);
+
+        /// <summary>
+        /// Characters SharePoint refuses in group names (the list the common utilities hold).
+        /// </summary>
+        public static readonly char[] SPSGroupInvalidChars = Talnelio.Common.Utils.SPSGroupInvalidChars;
+
+        /// <summary>
+        /// Characters SharePoint refuses in site, list, library and area url names.
+        /// </summary>
+        public static readonly char[] SPSUrlNameInvalidChars = { '~', '"', '#', '%', '&', '*', ':', '<', '>', '?', '/', '\\', '{', '|', '}', '\t' };
+
+        /// <summary>
+        /// Url name characters refused by SharePoint 2016 and Online, which accept '#', '%' and '&amp;'.
+        /// </summary>
+        public static readonly char[] SPS2016UrlNameInvalidChars = { '~', '"', '*', ':', '<', '>', '?', '/', '\\', '{', '|', '}', '\t' };
+
+        /// <summary>
+        /// Characters SharePoint refuses in folder names.
+        /// </summary>
+        public static readonly char[] SPSFoldersInvalidChars = { '~', '"', '#', '%', '&', '*', ':', '<', '>', '?', '/', '\\', '{', '|', '}' };
+
+        /// <summary>
+        /// Folder name endings SharePoint keeps for the companion folders of saved web pages (lower case).
+        /// </summary>
+        public static readonly string[] SPSFoldersInvalidEndings =
+        {
+            "_files", "_file", "-dateien", "_fichiers", "_bestanden", "_archivos", "-filer", "_tiedostot",
+            "_pliki", "_soubory", "_arquivos", "_dosyalar", "_datoteke", "_fitxers"
+        };
+
+        /// <summary>
+        /// Protocols a hyperlink value may start with.
+        /// </summary>
+        public static readonly string[] SPSHyperLinkAllowedProtocols = { "http", "https", "ftp", "file", "mailto", "news" };
+
+        /// <summary>
+        /// Display names of the fields the duplicate check may name, each with the internal name the
+        /// item's value is read under; any other name is used as it is.
+        /// </summary>
+        public static readonly Dictionary<string, string> propertyNameMapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Name", "FileLeafRef" },
+            { "Created By", "Author" },
+            { "Modified By", "Editor" }
+        };
     }
 }

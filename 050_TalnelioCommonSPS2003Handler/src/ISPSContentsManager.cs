@@ -409,7 +409,15 @@ namespace Talnelio.Common.SPS2003Handler
     GridChoice,
     PageSeparator,
     OutcomeChoice,
-    Undefined
+    Undefined,
+    TaxonomyField,
+    Geolocation,
+    Thumbnail,
+    PublishingHyperLink,
+    FullHtml,
+    URLWithDescription,
+    File_ComputedFileLeafRef,
+    Author
   }
 
   /// <summary>

@@ -83,12 +83,12 @@ namespace Talnelio.Common.SPS2003Handler
         /// <summary>
         /// Characters SharePoint refuses in site, list, library and area url names.
         /// </summary>
-        private static readonly char[] UrlNameInvalidChars = { '~', '"', '#', '%', '&', '*', ':', '<', '>', '?', '/', '\\', '{', '|', '}', '\t' };
+        private static readonly char[] UrlNameInvalidChars = Constants.SPSUrlNameInvalidChars;
 
         /// <summary>
         /// Characters SharePoint refuses in group names.
         /// </summary>
-        private static readonly char[] GroupNameInvalidChars = { '"', '/', '\\', '[', ']', ':', '|', '<', '>', '+', '=', ';', ',', '?', '*', '\'', '@' };
+        private static readonly char[] GroupNameInvalidChars = Constants.SPSGroupInvalidChars;
 
         /// <summary>
         /// The name without the characters SharePoint refuses in url names.

@@ -13,6 +13,11 @@ namespace Talnelio.Common.SPS2003Handler.Security
     Owners,
     Viewers,
     Members,
-    Visitors
+    Visitors,
+    Default,
+    Administrators,
+    Intranet,
+    Internet,
+    Everyone
   }
 }

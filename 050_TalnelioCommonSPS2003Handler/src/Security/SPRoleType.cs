@@ -18,6 +18,8 @@ namespace Talnelio.Common.SPS2003Handler.Security
     RestrictedGuest,
     System,
     RestrictedReader,
-    Reviewer
+    Reviewer,
+    Group,
+    Reserved
   }
 }
