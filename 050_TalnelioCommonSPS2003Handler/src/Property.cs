@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml;
 using System.Linq;
 using Talnelio.Common.Collection;
+using Talnelio.Common.SPS2007Handler.ContentTypes;
 
 namespace Talnelio.Common.SPS2003Handler
 {
@@ -1182,7 +1183,7 @@ namespace Talnelio.Common.SPS2003Handler
         #region Public Methods
 
         /// <summary>
-        /// A shallow copy: Choices, DefaultValue and the direct value are shared with the original.
+        /// A shallow copy: Choices, DefaultValue, ExtraData and the direct value are shared with the original.
         /// </summary>
         public object Clone()
         {
@@ -1742,6 +1743,164 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         #endregion Public Methods
+
+        #region Field data the Deployer's SharePoint stores read and write
+
+        /// <summary>
+        /// The field's id (the same value as Id).
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public Guid FieldId
+        {
+            get { return Id; }
+            set { Id = value; }
+        }
+
+        /// <summary>
+        /// The group the column is listed under among the site columns.
+        /// </summary>
+        public string Group;
+
+        /// <summary>
+        /// Url of the web holding the list a lookup column looks at.
+        /// </summary>
+        public string UrlOfWebLookingAt;
+
+        private Dictionary<string, string> _extraData;
+
+        /// <summary>
+        /// Named values kept with the property and handed back when it is written.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public Dictionary<string, string> ExtraData
+        {
+            get { return _extraData ?? (_extraData = new Dictionary<string, string>()); }
+        }
+
+        public void SetExtraData(string key, string value)
+        {
+            ExtraData[key] = value;
+        }
+
+        /// <summary>
+        /// Id of the web holding the list a lookup column looks at: the schema's WebId.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public string IdOfWebLookingAt
+        {
+            get { return GetSchemaAttribute("WebId"); }
+            set { SetSchemaAttribute("WebId", value); }
+        }
+
+        public string IdOfListLookingAt
+        {
+            get { return GetIdOfListLookingAt(); }
+        }
+
+        public bool IsManagedMetadataProperty
+        {
+            get { return IsManagedMetadata; }
+        }
+
+        /// <summary>
+        /// A managed metadata column that lets users add new terms: its schema's "Open" property is true.
+        /// </summary>
+        public bool AllowFillInChoiceProperty
+        {
+            get
+            {
+                if (!IsManagedMetadata) return false;
+                try
+                {
+                    var doc = new XmlDocument();
+                    doc.LoadXml(ExtraAttributes);
+                    foreach (XmlNode prop in doc.GetElementsByTagName("Property"))
+                    {
+                        XmlNode name = prop["Name"], value = prop["Value"];
+                        if (name != null && name.InnerText == "Open" && value != null)
+                            return string.Equals(value.InnerText, "true", StringComparison.OrdinalIgnoreCase);
+                    }
+                }
+                catch (XmlException)
+                {
+                }
+                return false;
+            }
+        }
+
+        private string GetSchemaAttribute(string name)
+        {
+            try
+            {
+                var doc = new XmlDocument();
+                doc.LoadXml(ExtraAttributes);
+                XmlAttribute attr = doc.DocumentElement.Attributes[name];
+                return attr == null ? null : attr.Value;
+            }
+            catch (XmlException)
+            {
+                return null;
+            }
+        }
+
+        private void SetSchemaAttribute(string name, string value)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(string.IsNullOrEmpty(ExtraAttributes) ? "<Field></Field>" : ExtraAttributes);
+            if (value == null)
+                doc.DocumentElement.RemoveAttribute(name);
+            else
+                doc.DocumentElement.SetAttribute(name, value);
+            ExtraAttributes = doc.OuterXml;
+        }
+
+        /// <summary>
+        /// The column as a content type's field: its schema with the names and id put back.
+        /// </summary>
+        public static SPFieldData ToField(Property property)
+        {
+            string schema = property.ExtraAttributes;
+            try
+            {
+                var doc = new XmlDocument();
+                doc.LoadXml(string.IsNullOrEmpty(schema) ? "<Field></Field>" : schema);
+                doc.DocumentElement.SetAttribute("ID", property.FieldId.ToString("B"));
+                doc.DocumentElement.SetAttribute("Name", property.Name ?? string.Empty);
+                doc.DocumentElement.SetAttribute("StaticName", property.Name ?? string.Empty);
+                doc.DocumentElement.SetAttribute("DisplayName", property.DisplayName ?? string.Empty);
+                schema = doc.OuterXml;
+            }
+            catch (XmlException)
+            {
+            }
+            var field = new SPFieldData
+            {
+                Id = property.FieldId,
+                InternalName = property.Name,
+                StaticName = property.Name,
+                Title = property.DisplayName,
+                Description = property.Description,
+                AuthoringInfo = property.AuthoringInfo,
+                Group = property.Group,
+                Hidden = property.Hidden,
+                Required = property.Required,
+                ReadOnlyField = property.ReadOnly,
+                Sealed = property.Sealed,
+                FromBaseType = property.FromBaseType,
+                DefaultValue = property.DefaultValue == null ? null : property.DefaultValue.ToString(),
+                Type = property.Type.ToString(),
+                TypeAsString = property.GetSchemaAttribute("Type") ?? property.Type.ToString(),
+                SchemaXml = schema
+            };
+            if (property.Choices != null)
+            {
+                field.Choices = new System.Collections.Specialized.StringCollection();
+                field.Choices.AddRange(property.Choices);
+            }
+            return field;
+        }
+
+        #endregion
 
 
         public NoteTextTypeEnum NoteTextType
