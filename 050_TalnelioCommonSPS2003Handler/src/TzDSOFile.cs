@@ -23,23 +23,6 @@ namespace Talnelio.Common.SPS2003Handler
             Dispose(false);
         }
 
-        /// <summary>
-        /// Succeeds only if the OleDocumentProperties object can be created, so a false result lets
-        /// callers skip metadata handling when the library is missing.
-        /// </summary>
-        public static bool CheckDSOFile()
-        {
-            try
-            {
-                DSOFile.OleDocumentProperties oDoc = new DSOFile.OleDocumentProperties();
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
         public void Dispose()
         {
             Dispose(true);
