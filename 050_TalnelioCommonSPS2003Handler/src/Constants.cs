@@ -16,6 +16,11 @@ namespace Talnelio.Common.SPS2003Handler
         public static readonly Guid BadItemId = Talnelio.Common.SPS2007Handler.Constants.BadItemId;
 
         /// <summary>
+        /// The wiki home page web feature; the same value the SharePoint-side handler activates.
+        /// </summary>
+        public static readonly Guid WikiPageHomePageFeatureId = Talnelio.Common.SPS2007Handler.Constants.WikiPageHomePageFeatureId;
+
+        /// <summary>
         /// Id of the pseudo list that holds an area's listings.
         /// </summary>
         public static readonly Guid AreaListingTypeId = new Guid("7F2A1C3E-4B5D-4E6F-8A9B-0C1D2E3F4A5B");

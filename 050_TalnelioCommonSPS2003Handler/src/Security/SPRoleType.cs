@@ -20,6 +20,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
     RestrictedReader,
     Reviewer,
     Group,
-    Reserved
+    Reserved,
+    WebApplication
   }
 }
