@@ -167,7 +167,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
         /// Looks up by entity first and then by matching Uid; throws when nothing matches or the
         /// entry has no allow mask. Only the first mask element is returned.
         /// </summary>
-        public uint GetRightsMask(SecurityEntity secEntity)
+        public ulong GetRightsMask(SecurityEntity secEntity)
         {
             AccessControlListEntry ace = GetAccessControlEntry(secEntity);
             if (ace == null)
@@ -184,7 +184,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
             {
                 throw new NullReferenceException("Invalid AllowMask");
             }
-            return (uint)ace.AllowMask[0];
+            return ace.AllowMask[0];
         }
 
         /// <summary>
