@@ -12,6 +12,29 @@ namespace Talnelio.Common.SPS2003Handler
     /// </summary>
     public class SPSUtils
     {
+        /// <summary>
+        /// Managed metadata terms already placed on the target: source term id (or term path) to
+        /// target term id.
+        /// </summary>
+        public static readonly Dictionary<string, string> SourceToTargetTermMapping = new Dictionary<string, string>();
+
+        /// <summary>
+        /// A SharePoint 2003 column's settings can be changed unless it is built in or read-only.
+        /// </summary>
+        public static bool Can2003PropertyBeModified(Property property)
+        {
+            return !property.BuiltIn && !property.ReadOnly;
+        }
+
+        /// <summary>
+        /// A SharePoint 2007 (and later) column's settings can be changed unless the list settings
+        /// hold it sealed or it is read-only.
+        /// </summary>
+        public static bool Can2007PropertyBeModified(Property property)
+        {
+            return !property.Sealed && !property.ReadOnly;
+        }
+
         public static string GetNodeAttr(XmlNode node, string attrName)
         {
             return ResourceReader.GetNodeAttr(node, attrName);

@@ -12,6 +12,14 @@ namespace Talnelio.Common.SPS2003Handler.Security
     }
 
     /// <summary>
+    /// The entity's id in the Deployer's store (SecurityEntity.Id).
+    /// </summary>
+    int Id
+    {
+      get;
+    }
+
+    /// <summary>
     /// Name = user name including domain, or group name
     /// </summary>
     string Name

@@ -31,6 +31,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
         /// online flag starts false unless both are given.
         /// </summary>
         public SPUser() : this(null, null, null) {}
+        public SPUser(IADSecurityEntity adUserGroup) : this(adUserGroup, null) {}
         public SPUser(IADSecurityEntity adUserGroup, string spsId) : this(adUserGroup, spsId, null) {}
         public SPUser(IADSecurityEntity adUserGroup, string spsId, string email) : this(adUserGroup, spsId, email, "", false) {}
         public SPUser(IADSecurityEntity adUserGroup, string spsId, string email, string note, bool isSiteCollectionAdmin)
