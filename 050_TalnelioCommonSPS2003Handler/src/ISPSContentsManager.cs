@@ -364,7 +364,8 @@ namespace Talnelio.Common.SPS2003Handler
   public enum PrefixType
   {
     ExplicitInclusion,
-    WildcardInclusion
+    WildcardInclusion,
+    Exclusion
   }
 
   [Serializable]
