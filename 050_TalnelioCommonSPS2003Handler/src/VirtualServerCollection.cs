@@ -19,5 +19,13 @@ namespace Talnelio.Common.SPS2003Handler
         public VirtualServerCollection()
         {
         }
+
+        /// <summary>
+        /// The virtual server (web application) with the id, or null.
+        /// </summary>
+        public VirtualServer GetVirtualServeById(Guid id)
+        {
+            return Find(vs => vs.Id == id);
+        }
     }
 }
