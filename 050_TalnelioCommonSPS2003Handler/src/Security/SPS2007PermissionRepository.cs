@@ -73,7 +73,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
                 if (bits == 0 || (bits & (bits - 1)) != 0)
                     continue;
                 if (((ulong)mask & bits) == bits)
-                    result.Add(new SPPermission(flag.ToString(), flag.ToString(), (long)bits, flag.ToString(), true));
+                    result.Add(new SPPermission(flag.ToString(), flag.ToString(), flag, flag.ToString(), true));
             }
             return result;
         }
