@@ -60,7 +60,7 @@ namespace Talnelio.DE2.SPS2003
 
 			this.groupBoxFarm.Text = string.Format("Select {0} farm", _reader.InfoStore.Title);
 			if (manager != null)
-				this.Owner = manager.VisualContainer;
+				this.Owner = manager.VisualContainer as Form;
 
 			// The cast assumes every reader passed here has an SPS2003InfoStore. A null wrapper
 			// falls back to the remembered options.

@@ -46,7 +46,7 @@ namespace Talnelio.DE2.SPS2003
 
                 // This sort requires an acyclic graph. Only graphs that passed
                 // IsDirectedAcyclicGraph, or that were built by stripping chain edges, reach it.
-                QuikGraph.Algorithms.AlgorithmExtensions.TopologicalSort<SPS2003BaseList, ListEdge>(this, lst);
+                lst.AddRange(QuikGraph.Algorithms.AlgorithmExtensions.TopologicalSort<SPS2003BaseList, ListEdge>(this));
                 lst.Reverse();
                 return lst;
             }
@@ -944,7 +944,7 @@ namespace Talnelio.DE2.SPS2003
                 _commandGraph.VertexCount);
             // Edges run from a referring command to the command it refers to, so after the reverse
             // the referred-to item is created first.
-            _commandGraph.TopologicalSort(outVerticesList);
+            outVerticesList.AddRange(_commandGraph.TopologicalSort());
             outVerticesList.Reverse();
             foreach (Command cmd in outVerticesList)
             {

@@ -140,7 +140,7 @@ namespace Talnelio.DE2.SPS2003
                   return false;
               }
 
-              SPS2003List parentList = _targetFolder.GetParentList();
+              SPS2003BaseList parentList = _targetFolder.GetParentList();
 			  // Creating a folder in a list requires the parent list to allow folders.
 			  parentList.SupportFolders = true;
 
@@ -202,7 +202,7 @@ namespace Talnelio.DE2.SPS2003
 		    {
 		        string sourceVersion = properties[4].ToString();
 		        string storeType = properties[5].ToString();
-		        InfoStore infoStore = _targetFolder.InfoStore.InfoProject.GetInfoStoreByType(storeType);
+		        InfoStore infoStore = _targetFolder.InfoStore.InfoProject.GetInfoStoreByType(storeType, InfoStoreLocation.Source);
 		        _sourceFolder = (CompositeInfoItem)infoStore.GetItemByUrlAndVersion(sourceUrl, sourceVersion);
 		    }
 

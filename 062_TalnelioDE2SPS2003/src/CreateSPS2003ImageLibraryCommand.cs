@@ -339,7 +339,7 @@ namespace Talnelio.DE2.SPS2003
 
             if (sourceItemId != -1)
             {
-                InfoStore ss = _newImageLibrary.InfoStore.InfoProject.GetInfoStoreByType(sourceStore);
+                InfoStore ss = _newImageLibrary.InfoStore.InfoProject.GetInfoStoreByType(sourceStore, InfoStoreLocation.Source);
                 Type itemType = null;
                 // With no saved type name the item is looked up by id with a null type.
                 if (!string.IsNullOrEmpty(sourceItemType))

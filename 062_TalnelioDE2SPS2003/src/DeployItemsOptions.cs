@@ -1732,13 +1732,13 @@ namespace Talnelio.DE2.SPS2003
             {
                 // All versions is written as -1 and any other choice as 0. Every non-All choice
                 // becomes Last here.
-                Talnelio.Common.Options.OptionDeployVersions = ruleSet.DeployVersions.ItemVersions == ItemVersionsDeployment.All ? -1 : 0;
+                Talnelio.Common.Options.OptionDeployVersions = ruleSet.DeployVersions.ItemVersions == DeployItemVersions.All ? -1 : 0;
                 Talnelio.Common.Options.OptionDeployNumVersions = ruleSet.DeployVersions.NumVersions;
                 Talnelio.Common.Options.OptionDeployApprovedVersionsOnly = ruleSet.DeployVersions.OnlyApproved;
 
                 NumVersionsToDeploy = ruleSet.DeployVersions.NumVersions;
                 DeployOnlyApprovedVersions = ruleSet.DeployVersions.OnlyApproved;
-                ItemVersionsOption = (ruleSet.DeployVersions.ItemVersions == ItemVersionsDeployment.All)
+                ItemVersionsOption = (ruleSet.DeployVersions.ItemVersions == DeployItemVersions.All)
                                           ? ItemVersionsDeployment.All : ItemVersionsDeployment.Last;
             }
 

@@ -463,7 +463,7 @@ namespace Talnelio.DE2.SPS2003
 			Text = $"Load {manager.InfoStore.Title} Items";
 			InitializeComponent();
 			AssignToolTip(checkBoxUpdateLRSDB, "Selecting this option will register information of items, available in the list being loaded, into LinkResolverService database.\r\nThis information will further be used to identify existing item during deployment, even when the items of list are not loaded.");
-			Owner = manager.VisualContainer;
+			Owner = manager.VisualContainer as Form;
 			_loadedItem = loadedItem;
 
 			// A destination store drops the web part and navigation box, and shrinks the dialog by

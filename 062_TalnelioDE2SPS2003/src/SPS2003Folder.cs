@@ -142,7 +142,7 @@ namespace Talnelio.DE2.SPS2003
 			{
 				// The ending check runs on the lower-cased url, but the suffix is added to both
 				// copies so the original casing survives.
-				foreach (string ff in Constants.SPSFoldersInvalidEndings)
+				foreach (string ff in Talnelio.Common.SPS2003Handler.Constants.SPSFoldersInvalidEndings)
 				{
 					if (newUrl.EndsWith(ff))
 					{

@@ -571,7 +571,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                         var listChild = (SPS2003BaseList)child;
 
-                        byte baseType = listChild.BaseType;
+                        int baseType = listChild.BaseType;
                         int serverTemplate = listChild.ServerTemplate;
                         // The composite type is worked out again from the list's base type and
                         // server template. Both it and the set itself must match, so a list that

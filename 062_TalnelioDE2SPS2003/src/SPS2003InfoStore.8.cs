@@ -254,7 +254,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         // Unlike the size check above, a failure here does not stop child items
                         // from being checked.
-                        string errorMessage = CheckMaxMinFileSize(item.DeploySource.Size, ((SPS2003VirtualServer)item.RootItem).MaxFileSize, item.NumVersions);
+                        string errorMessage = CheckMaxMinFileSize((long)item.DeploySource.Size, ((SPS2003VirtualServer)item.RootItem).MaxFileSize, item.NumVersions);
                         if (!string.IsNullOrEmpty(errorMessage))
                         {
                             result.AppendLine(errorMessage);
@@ -274,7 +274,7 @@ namespace Talnelio.DE2.SPS2003
                             string errorMessage;
                             if (version.DeploySource is SPS2003File)
                             {
-                                errorMessage = CheckMaxMinFileSize(version.DeploySource.Size, maxFileSize, 1);
+                                errorMessage = CheckMaxMinFileSize((long)version.DeploySource.Size, maxFileSize, 1);
                                 if (errorMessage.Length > 0)
                                 {
                                     result.AppendLine("Document version " + errorMessage);
@@ -357,7 +357,7 @@ namespace Talnelio.DE2.SPS2003
                                 // Lookup values are checked only when not deploying.
                                 if (!IsDeploying && !property.IsHidden && property.CanChangeValue)
                                 {
-                                    if (!property.IsValidValue(item.Properties[property], ref errors, true))
+                                    if (!property.IsValidValue(item.Properties[property], out errors, true))
                                     {
 
                                         foreach (var error in errors)
@@ -368,7 +368,7 @@ namespace Talnelio.DE2.SPS2003
                             }
                             else if (!property.IsHidden && property.CanChangeValue)
                             {
-                                if (!property.IsValidValue(item.Properties[property], ref errors, propertyNamesInDefaultCT.Exists(x => x != null && x.Name.Equals(property.Name))))
+                                if (!property.IsValidValue(item.Properties[property], out errors, propertyNamesInDefaultCT.Exists(x => x != null && x.Name.Equals(property.Name))))
                                 {
                                     foreach (var error in errors)
                                         result.AppendLine(error);
@@ -616,7 +616,7 @@ namespace Talnelio.DE2.SPS2003
             string itemName = item.Name;
             CompositeInfoItem parent = item.Parent;
             string preElimNameReplaced = FindAndReplaceName(item is SPS2003File && ((SPS2003File)item).IsDocument, ListToReplace, replaceFileName, replaceFileExtension, itemName);
-            return GetLegalNameForItem(item.GetType(), parent, preElimNameReplaced);
+            return GetLegalNameForItem(item.GetType(), parent, preElimNameReplaced, false);
         }
         public string FindAndReplaceName(
             bool isDocument,

@@ -65,7 +65,7 @@ namespace Talnelio.DE2.SPS2003
 
         public event NetworkConfigurationEventHandler Modified;
 
-        void OnSps2003NetworkConfigurationModified()
+        void OnSps2003NetworkConfigurationModified(object sender, EventArgs e)
         {
             if (Modified != null) Modified(this, new NetworkConfigurationEventArgs(this));
         }

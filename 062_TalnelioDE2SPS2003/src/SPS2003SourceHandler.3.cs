@@ -322,7 +322,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // Each descendant that the structure check flags gets its own warning, with its
                 // parent as target. The new item itself is excluded because it was reported above.
-                Dictionary<InfoItem, string> details = _infoStore.CheckStructure(newItem);
+                IDictionary<InfoItem, string> details = _infoStore.CheckStructure(newItem);
                 foreach (KeyValuePair<InfoItem, string> pair in details)
                 {
                     InfoItem item = pair.Key;

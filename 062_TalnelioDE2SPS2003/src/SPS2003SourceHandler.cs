@@ -569,7 +569,7 @@ namespace Talnelio.DE2.SPS2003
                 var flat = options[(CompositeInfoItem)item].FlatDeploy;
                 if (deployChildren || deployDocs || inFlat)
                 {
-                    foreach (var child in (CompositeInfoItem)item)
+                    foreach (InfoItem child in (CompositeInfoItem)item)
                     {
                         if (child is CompositeInfoItem && (deployChildren || inFlat))
                             CountDeployItems(child, ref totalItems, options, flat || inFlat);

@@ -73,7 +73,7 @@ namespace Talnelio.DE2.SPS2003.Commands.SPOMigration
         {
             var dbId = int.Parse(properties[0].ToString());
             var item = container.GetInfoItemByDbId(properties[1].ToString(), dbId);
-            _infoItem = item;
+            _infoItem = (InfoItem)item;
             _commitInfoItem = _infoItem;
             // Throws if index 2 is not a valid Guid string.
             PackageId = new Guid(properties[2].ToString());

@@ -341,7 +341,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                         commandElem =  (command as CreateSPS2003FolderCommand).CommitInfoItem as SPS2003Folder;
                     }
                     
-                    commitReport.AddItem("Creating folder", commandElem.DeploySource, commandElem);
+                    commitReport.AddItem("Creating folder", commandElem.DeploySource, commandElem, string.Empty, true);
                 }
                 else if (command is CreateSPS2003FileCommand)
                 {
@@ -677,13 +677,13 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
                             foreach (var version in spsFile.Versions)
                             {
                                 commitReport.AddItem("Uploading file",
-                                    version.DeploySource, version);
+                                    version.DeploySource, version, string.Empty, true);
                             }
                         }
                         else
                         {
                             commitReport.AddItem("Uploading file",
-                                spsFile.DeploySource, spsFile);
+                                spsFile.DeploySource, spsFile, string.Empty, true);
                         }
 
                         _executionReport.AddEntry(ExecutionReportEntryType.Info,
