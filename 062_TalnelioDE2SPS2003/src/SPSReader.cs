@@ -1606,7 +1606,7 @@ namespace Talnelio.DE2.SPS2003
 							}
 							string[] welcomePageErrorMessages = null;
 							TzSPWebPartCollection webpartwsProperties = _contentsManager.GetPageWebParts(newSps2003Area.Url, newSps2003Area.WelcomePageUrl,
-								listId, newSps2003Area.Url, site.Author, ref welcomePageErrorMessages);
+								listId, newSps2003Area.Url, site.Author, out welcomePageErrorMessages);
 							if (Talnelio.Common.ExecutionReport.ExecutionReportForm.Paused)
 								pauseAndResume.WaitOne();
 							if (welcomePageErrorMessages != null)
@@ -1709,7 +1709,7 @@ namespace Talnelio.DE2.SPS2003
 							TzSPWebPartCollection webPartCollection = _contentsManager.GetPageWebParts(((Talnelio.DE2.BusinessLogic.InfoItem)newSps2003RootWss).Url,
 								newSps2003RootWss.WelcomePageUrl, listId,
 								((Talnelio.DE2.BusinessLogic.InfoItem)newSps2003RootWss).Url, site.Author,
-								ref welcomePageErrorMessages);
+								out welcomePageErrorMessages);
 							if (welcomePageErrorMessages != null)
 							{
 								foreach (string errorMessage in welcomePageErrorMessages)
@@ -2096,7 +2096,7 @@ namespace Talnelio.DE2.SPS2003
 
 			#region Process SubSites
 
-			SiteCollection spsSubSites = subSitesCollection.GetSitesByUrl(specificItemUrl);
+			IEnumerable<Talnelio.Common.SPS2003Handler.Site> spsSubSites = subSitesCollection.GetSitesByUrl(specificItemUrl);
 			foreach (Talnelio.Common.SPS2003Handler.Site subSite in spsSubSites)
 			{
 				try
@@ -2206,7 +2206,7 @@ namespace Talnelio.DE2.SPS2003
 							}
 						}
 						TzSPWebPartCollection webpartwsProperties = _contentsManager.GetPageWebParts(newSPS2003Site.Url, newSPS2003Site.WelcomePageUrl, listId,
-							newSPS2003Site.Url, authorLoginName, ref welcomePageErrorMessages);
+							newSPS2003Site.Url, authorLoginName, out welcomePageErrorMessages);
 						if (welcomePageErrorMessages != null)
 						{
 							foreach (string errorMessage in welcomePageErrorMessages)
@@ -2775,7 +2775,7 @@ namespace Talnelio.DE2.SPS2003
 							}
 
 							string[] errorMessage = null;
-							TzSPWebPartCollection wsProperties = _contentsManager.GetPageWebParts(managerSiteUrl, newSPS2003File.Url, listId, managerSiteUrl, string.Empty, ref errorMessage);
+							TzSPWebPartCollection wsProperties = _contentsManager.GetPageWebParts(managerSiteUrl, newSPS2003File.Url, listId, managerSiteUrl, string.Empty, out errorMessage);
 							if (errorMessage != null)
 							{
 								foreach (string item1 in errorMessage)

@@ -132,7 +132,7 @@ namespace Talnelio.DE2.SPS2003
                     // the option to override read restrictions is set.
                     if (item is ISPS2003RootSite)
                     {
-                        SPS2003Site site = SPS2003Converter.GetSiteManager((SPS2003Site)item);
+                        Talnelio.Common.SPS2003Handler.Site site = SPS2003Converter.GetSiteManager((SPS2003Site)item);
                         SPS2003InfoStore sInfoStore = (SPS2003InfoStore)item.InfoStore;
                         if (SPSReader.IsRootSiteAlreadyConnected(site, sInfoStore) &&
                             !Options.OptionOverrideReadSPSRestrictions)

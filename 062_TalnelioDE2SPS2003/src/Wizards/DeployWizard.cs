@@ -683,7 +683,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                             bool useListType = _targetItem is SPS2003Folder & (((SPS2003InfoStore)_targetInfoStore).ExistsInSPS2003(_targetItem) || _targetItem is SPS2003BaseList && ((SPS2003BaseList)_targetItem).IsAutomaticallyCreated);
                             
 
-                            if (HidePropertyMappingStep(mapping))
+                            if (HidePropertyMappingStep(mapping, DeployOptions.Items))
                             {
                                 // A hidden step's mapping goes straight to the target store, since
                                 // no dialog will confirm it.
@@ -1074,7 +1074,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             return name;
         }
 
-        private static bool HidePropertyMappingStep(PropertyMapping mapping)
+        private static bool HidePropertyMappingStep(PropertyMapping mapping, InfoItemCollection sourceItems)
         {
             PropertyMappingDialogs flags = Talnelio.Common.Options.OptionPropertyMappingDialogs;
 
@@ -1104,7 +1104,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             // Missing or unmapped properties force the step to show even when the flags above
             // would hide it.
-            if ((flags & PropertyMappingDialogs.ExceptionShowIfMissingProperties) > 0 && mapping.HasMissingProperties())
+            if ((flags & PropertyMappingDialogs.ExceptionShowIfMissingProperties) > 0 && mapping.HasMissingProperties(sourceItems))
 
                 return false;
             if ((flags & PropertyMappingDialogs.ExceptionShowIfUnmapped) > 0 && !mapping.AllMapped)

@@ -649,7 +649,7 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 				DeployItemsOptions.ExistingItemsHandling.IncrementalMigrationUpdateProperties :
 				(radioButtonIncrementalMigration.Checked && radioButtonIncrementalMigrationUpdateSecurityOnly.Checked) ? DeployItemsOptions.ExistingItemsHandling.IncrementalMigrationSecurityOnly :
 				DeployItemsOptions.ExistingItemsHandling.IncrementalMigration;
-			Options.OptionHandleExistingItem = _options.HandleExisting;
+			Options.OptionHandleExistingItem = (HandleExistingItem)_options.HandleExisting;
 			// Relies on the HandleExistingItem enum order. Every incremental mode is declared at
 			// or after IncrementalMigration, and Skip, AddExtensionToNew and Overwrite come before
 			// it. Reordering the enum changes which groups get enabled here.

@@ -1330,7 +1330,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // Delta migration and auto-commit always overwrite. After Finish there is no
                 // prompt and existing mappings are kept.
                 if (Talnelio.Common.Options.OptionDeployAsDeltaMigration
-                 || Utils.AutoCommit)
+                 || Talnelio.Common.Utils.AutoCommit)
                   doCleanup = true;
                 else if (!_isFinishedButtonClicked)
                   doCleanup = MessageBoxManager.Instance.Show(this, "RolesMapping.OverwriteExisting") == DialogResult.Yes;
