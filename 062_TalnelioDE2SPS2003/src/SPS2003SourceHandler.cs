@@ -154,7 +154,7 @@ namespace Talnelio.DE2.SPS2003
                 // The existing user list is read once. A mapped target value is only created on
                 // the site when a user with exactly that name is already in this list.
                 List<SecurityEntity> usersInTargetSite = _infoStore.InfoStoreSecurity.GetAllUserEntities(null).ToList<SecurityEntity>();
-                PropertyValueMapping userProperty =_infoStore.GetPropertyValueMapping(PropertyType.ModifiedBy);
+                PropertyValueMapping userProperty =_infoStore.GetPropertyValueMapping(PropertyType.User);
                 PropertyValueMapping createByProperty = _infoStore.GetPropertyValueMapping("Users and Groups value mapping");
                 // Both the ModifiedBy mapping and the "Users and Groups value mapping" are applied
                 // in the same way. Entries whose display name maps to an empty value are skipped.

@@ -51,7 +51,28 @@ namespace Talnelio.DE2.BusinessLogic
 		TargetUrl,
 		OriginalSourceUrl,
 		UserDefined1,
-		UserDefined2
+		UserDefined2,
+		Lookup_SP2003,
+		MultipleLookup_SP2003,
+		Lookup_SP2013,
+		MultipleLookup_SP2013,
+		SPS2003RestrictedLookup,
+		SPS2003MultiRestrictedLookup,
+		SPS2003,
+		Metadata,
+		HandledByCaller,
+		DocLinks,
+		ContentTypeComputed,
+		AdministrationOnly,
+		ComboBoxTextField,
+		Options,
+		PT_USER_ID,
+		UrlLookup,
+		Lookup2007,
+		EntityAttachment,
+		WebPageBinary,
+		FileOrLookup,
+		WebPageOrLookup
 	}
 
 	/// <summary>
