@@ -272,7 +272,7 @@ namespace Talnelio.DE2.SPS2003
 				site.RootSiteId = parent.GetRootSite().RootSiteId;
 			}
 
-			base.LoadItemSecurityEntityAdditionalData(site);
+			LoadItemSecurityEntityAdditionalData(site);
 
 			if (!String.IsNullOrEmpty(ownerId))
 			{

@@ -91,7 +91,7 @@ namespace Talnelio.DE2.SPS2003
         /// </summary>
         public static SPS2003File CreateFile(SPS2003Folder folder, string url, string name, InfoItem deploySource, out string errorMessage, CompositeDeploymentOptions deploymentOption, string version)
 		{
-			switch (deploySource.InfoStore.GetInfoStoreGenericType())
+			switch (InfoStoreUtility.GetInfoStoreGenericType(deploySource.InfoStore))
 			{
 				case InfoStoreGenericType.FileSystem:
                     return CreateFromFileSystemFile(folder, url, name, deploySource, deploymentOption, version, out errorMessage);

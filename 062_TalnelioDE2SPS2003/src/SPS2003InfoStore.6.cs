@@ -845,7 +845,7 @@ namespace Talnelio.DE2.SPS2003
 				throw new NullReferenceException("compositeType");
 			int serverTemplate;
 			int baseType;
-			base.GetPropertySetBaseTypeAndServerTemplate(compositeType, out baseType, out serverTemplate);
+			GetPropertySetBaseTypeAndServerTemplate(compositeType, out baseType, out serverTemplate);
 
 			InfoItemPropertySet result = new InfoItemPropertySet(name, description, infoStore, false, false, compositeType);
 

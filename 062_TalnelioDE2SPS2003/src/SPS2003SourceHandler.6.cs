@@ -508,7 +508,7 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			// Prevent deployment of Workflow Tasks and List Data Items to document libraries - #3153
-			if (sourceFile.GetParentList() is SPS2003AreaListing && (parentList).BaseType == SPS2003BaseList.BaseTemplateType.DocumentLibrary)
+			if (sourceFile.GetParentList() is SPS2003AreaListing && (parentList).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 			{
 				AddDeployReportEntry(null, sourceFile, target, false, DeploymentErrorLevel.Warning, DeployFailReasonNonDocumentItem);
 				_failedFiles.Add(string.Format("Warning: {0} was not deployed: Data items cannot be deployed into libraries", sourceFile.Url));
@@ -531,7 +531,7 @@ namespace Talnelio.DE2.SPS2003
 			// URL-derived name.
 			targetName = target.InfoStore.GetValidSPSFileName(targetName, isTargetForm);
 
-			if (parentList.BaseType == SPS2003BaseList.BaseTemplateType.Discussion)
+			if (parentList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
 			{
 				// Discussion item names longer than 128 characters are cut to 127. For example,
 				// 200 characters become 127.
@@ -580,7 +580,7 @@ namespace Talnelio.DE2.SPS2003
 
 				if (parentList is SPS2003List)
 				{
-					if (parentList.BaseType == SPS2003BaseList.BaseTemplateType.Survey)
+					if (parentList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
 					{
 						if (!(parentList as SPS2003List).AllowMultipleResponses)
 						{
@@ -656,7 +656,7 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			// Prevent deployment of Workflow Tasks and List Data Items to document libraries
-			if (sourceFile.IsDataItem && (parentList).BaseType == SPS2003BaseList.BaseTemplateType.DocumentLibrary)
+			if (sourceFile.IsDataItem && (parentList).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 			{
 				AddDeployReportEntry(null, sourceFile, target, false, DeploymentErrorLevel.Error, DeployFailReasonNonDocumentItem);
 				_failedFiles.Add(string.Format("Warning: {0} was not deployed: Data items cannot be deployed into libraries", sourceFile.Url));
@@ -689,7 +689,7 @@ namespace Talnelio.DE2.SPS2003
 				}
 				else if (sourceFile.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
 				{
-					if(parentList.BaseType == SPS2003BaseList.BaseTemplateType.GenericList &&
+					if(parentList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList &&
 					   parentList.ServerTemplate == 103 && !parentList.SupportAttachments)
 					{
 						parentList.SupportAttachments = true;
@@ -701,7 +701,7 @@ namespace Talnelio.DE2.SPS2003
 			{
 				if (parentList is SPS2003List)
 				{
-					if (parentList.BaseType == SPS2003BaseList.BaseTemplateType.Survey)
+					if (parentList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
 					{
 						if (!(parentList as SPS2003List).AllowMultipleResponses)
 						{

@@ -85,7 +85,7 @@ namespace Talnelio.DE2.SPS2003
             // A nested site takes its root's Guid, while a site under any other parent is its own
             // root.
             if (parent is SPS2003Wss)
-			    RootSiteId = ((SPS2003Wss)parent).GetRootSite().Guid;
+			    RootSiteId = ((SPS2003Site)((SPS2003Wss)parent).GetRootSite()).Guid;
             else
                 RootSiteId = guid;
 

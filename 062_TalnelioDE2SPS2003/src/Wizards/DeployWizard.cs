@@ -1120,7 +1120,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
         {
             foreach (InfoItemProperty origianlProperty in modifiedProperties)
             {
-                origianlProperty.RaiseModified(InfoItemPropertyModificationType.Add);
+                origianlProperty.RaiseModified(InfoItemPropertyModificationType.Added);
             }
         }
 
