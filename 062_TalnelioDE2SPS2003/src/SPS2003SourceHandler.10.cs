@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 
@@ -7,6 +9,16 @@ namespace Talnelio.DE2.SPS2003
     {
         public partial class DeployAllNonComposites
         {
+            /// <summary>
+            /// Blocks until every queued group has been deployed.
+            /// </summary>
+            public void WaitAll()
+            {
+                foreach (EventWaitHandle handle in _deployments.ToArray())
+                    handle.WaitOne();
+                _deployments.Clear();
+            }
+
             /// <summary>
             /// The name an item gets in the target: its source display name under SharePoint's
             /// file-name rules (as DeployItem names it). An item without a display name (a list

@@ -2197,7 +2197,7 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 //Add attachments entry.
                                 List<String> attachmentFileList = new List<string>();
-                                foreach (var attachment in attachments)
+                                foreach (FileDetails attachment in attachments)
                                 {
                                     attachmentFileList.Add(attachment.Href);
                                 }
