@@ -1394,7 +1394,7 @@ namespace Talnelio.DE2.SPS2003.Security
 
             foreach(var map in GroupsMappings)
             {
-                foreach(var groupsPair in map)
+                foreach(SecurityGroupsPair groupsPair in map)
                 {
                     if (groupsPair.TargetGroup.Name == legalValue)
                         return true;
@@ -1614,7 +1614,7 @@ namespace Talnelio.DE2.SPS2003.Security
             
 
             #region dequeue
-            foreach (var map in groupMappings)
+            foreach (SecurityGroupsPair map in groupMappings)
             { //We don't touch source here, because group (probably) still in use on site..
                 //And we dont want to mod target groups just by touching the mapping..
                 //We create a completelly new one and use it in site.
