@@ -187,7 +187,7 @@ namespace Talnelio.DE2.SPS2003
                 sps2003Network._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.AccountKey = Options.OptionMigrationApi_AzureAccountKey;
                 // IsSPOProvidedAzure is true only when the stored option text equals the
                 // SPOProvidedAzureStorage enum name.
-                sps2003Network._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.IsSPOProvidedAzure = (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPOProvidedAzureStorage.ToString());
+                sps2003Network._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.IsSPOProvidedAzure = (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPOProvided.ToString());
                 sps2003Network._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.UseEncryption = Options.OptionMigrationApi_PackageEncryption;
                 ((SPS2003InfoStore)_reader.InfoStore).SetNetworkConfiguration(sps2003Network);
             }

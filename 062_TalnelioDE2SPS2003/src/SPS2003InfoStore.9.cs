@@ -532,7 +532,7 @@ namespace Talnelio.DE2.SPS2003
 
 		internal virtual SPS2003NetworkConfigurationWrapper CreateNetworkConfiguration(string serverName, string userName, string password)
 		{
-			return new SPS2003NetworkConfigurationWrapper(serverName, userName, password){SharePointType = SharePointType.Wss};
+			return new SPS2003NetworkConfigurationWrapper(serverName, userName, password){SharePointType = SharePointType.SP2003};
 		}
 
 		internal void SetNetworkConfiguration(SPS2003NetworkConfigurationWrapper networkConfigurationWrapper)

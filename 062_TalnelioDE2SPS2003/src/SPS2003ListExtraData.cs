@@ -35,7 +35,7 @@ namespace Talnelio.DE2.SPS2003
 		public ListHandleViews HandleViews = ListHandleViews.Nothing;
 
 		public int Language = 1033;
-		public FeatureScopeEnum FeatureScope = FeatureScopeEnum.None;
+		public FeatureScopeEnum FeatureScope = FeatureScopeEnum.ScopeInvalid;
 		
 		public List<InfoPathTemplate> Templates = null;
 		public InfoPathTemplateHandling TemplatesHandling = InfoPathTemplateHandling.None;

@@ -788,7 +788,7 @@ namespace Talnelio.DE2.SPS2003
                 if (targetList.ServerTemplate == 100) //CustomList(Generic List)
                 {
                     if (targetList.ContentTypeOrder.Contains("Event"))
-                        handleViewsOption = Talnelio.Common.HandleViews.Skip;
+                        handleViewsOption = Talnelio.Common.HandleViews.DoNotMigrate;
                 }
             }
             catch (Exception)
@@ -799,7 +799,7 @@ namespace Talnelio.DE2.SPS2003
             ListHandleViews targetHandleViewsOption;
             switch (handleViewsOption)
             {
-                case Talnelio.Common.HandleViews.Skip:
+                case Talnelio.Common.HandleViews.DoNotMigrate:
                     targetHandleViewsOption = ListHandleViews.SkipViews;
                     break;
                 case Talnelio.Common.HandleViews.MergeView:

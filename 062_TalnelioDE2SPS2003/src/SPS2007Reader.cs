@@ -298,10 +298,10 @@ namespace Talnelio.DE2.SPS2003
         {
             // Items that inherit permissions store nothing, so their security comes from the
             // parent in the store.
-            if (spItem.Permissions != null && spItem.UsingUniquePermissions)
+            if (((Talnelio.Common.SPS2003Handler.ISPSecurityElement)spItem).Permissions != null && spItem.UsingUniquePermissions)
             {
-                spItem.Permissions.Owner = infoItem;
-                InfoStore.InfoStoreSecurity[infoItem] = spItem.Permissions;
+                ((Talnelio.Common.SPS2003Handler.ISPSecurityElement)spItem).Permissions.Owner = infoItem;
+                InfoStore.InfoStoreSecurity[infoItem] = ((Talnelio.Common.SPS2003Handler.ISPSecurityElement)spItem).Permissions;
             }
         }
 

@@ -84,7 +84,7 @@ namespace Talnelio.DE2.SPS2003
         {
             return new SPS2003NetworkConfigurationWrapper(serverName, userName, password)
             {
-                SharePointType = Talnelio.Common.SPS2003Handler.SharePointType.SharePoint2013Online
+                SharePointType = Talnelio.Common.SPS2003Handler.SharePointType.SPS2013Online
             };
         }
 

@@ -405,7 +405,7 @@ namespace Talnelio.DE2.SPS2003
 			// read; their results are complete only after Wait returns.
 			if (_trustedDomainAdEntities.IsActive)
 			{
-				if (Options.OptionReadFromAD != ReadADSecurityEnum.DoNotRead) {
+				if (Options.OptionReadFromAD != ReadADSecurityEnum.None) {
 					if (ExecutionReport != null) {
 						ExecutionReport.AddEntry("Waiting to finish reading from Active Directory");
 					}
@@ -646,7 +646,7 @@ namespace Talnelio.DE2.SPS2003
 
 			if (_trustedDomainAdEntities.IsActive)
 			{
-				if (Options.OptionReadFromAD != ReadADSecurityEnum.DoNotRead) {
+				if (Options.OptionReadFromAD != ReadADSecurityEnum.None) {
 					if (ExecutionReport != null) {
 						ExecutionReport.AddEntry("Waiting to finish reading from Active Directory");
 					}

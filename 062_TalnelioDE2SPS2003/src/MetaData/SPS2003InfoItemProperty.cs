@@ -361,7 +361,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                 if (value == true)
                     UserSelectionMode = UserSelectionMode.PeopleOnly;
                 else
-                    UserSelectionMode = UserSelectionMode.SecurityGroups;
+                    UserSelectionMode = UserSelectionMode.PeopleAndGroups;
             }
 
         }

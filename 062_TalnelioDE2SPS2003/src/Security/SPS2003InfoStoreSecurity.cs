@@ -376,7 +376,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				// The AD account is registered at the store level. If the store already held an
 				// equivalent entity, the user is relinked to that one instance so each AD account
 				// has only one object.
-				SecurityEntity adEntity = base.AddEntity(((SPUser)entity).AdEntity);
+				SecurityEntity adEntity = base.AddEntity((Talnelio.Common.Security.SecurityEntity)((SPUser)entity).AdEntity);
 
 				if (adEntity != ((SPUser)entity).AdEntity)
 					((SPUser)entity).AdEntity = (IADSecurityEntity)adEntity;

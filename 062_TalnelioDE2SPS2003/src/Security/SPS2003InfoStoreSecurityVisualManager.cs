@@ -40,13 +40,13 @@ namespace Talnelio.DE2.SPS2003.Security
 			//choose the visible setting.
 			switch (((SPPermission) permission).Visible)
 			{
-				case PermissionVisibility.Hidden:
+				case PermissionVisibility.None:
 					return false;
 
-				case PermissionVisibility.ListsOnly:
+				case PermissionVisibility.List:
 					return item is SPS2003BaseList;
 
-				case PermissionVisibility.SitesOnly:
+				case PermissionVisibility.Site:
 					return item is SPS2003Site;
 
 				// Any visibility value not listed above, including new ones, is shown everywhere.

@@ -2605,7 +2605,7 @@ namespace Talnelio.DE2.SPS2003.Security
 
                                 if (entity is SPUser)
                                 {
-                                    targetEntity = ((SPUser)entity).AdEntity;
+                                    targetEntity = (Talnelio.Common.Security.SecurityEntity)((SPUser)entity).AdEntity;
                                 }
                                 else
                                 {
@@ -2636,7 +2636,7 @@ namespace Talnelio.DE2.SPS2003.Security
 
                                             if (groupMember is SPUser)
                                             {
-                                                targetGroupMember = ((SPUser)groupMember).AdEntity;
+                                                targetGroupMember = (Talnelio.Common.Security.SecurityEntity)((SPUser)groupMember).AdEntity;
                                             }
                                             else
                                             {
@@ -2685,7 +2685,7 @@ namespace Talnelio.DE2.SPS2003.Security
 
                             if (member is SPUser)
                             {
-                                targetMember = ((SPUser)member).AdEntity;
+                                targetMember = (Talnelio.Common.Security.SecurityEntity)((SPUser)member).AdEntity;
                             }
                             else
                             {

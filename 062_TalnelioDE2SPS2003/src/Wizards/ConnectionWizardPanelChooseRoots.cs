@@ -1102,7 +1102,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 }
                 else if (this.radioButtonDocLibs.Checked)
 				{
-					return ReadLists.DocLibsOnly;
+					return ReadLists.Libraries;
 				}
 				else
 				{
@@ -1478,7 +1478,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             {
                 radioButtonNoLists.Checked = true;
             }
-            else if (Options.OptionReadLists == ReadLists.DocLibsOnly)
+            else if (Options.OptionReadLists == ReadLists.Libraries)
             {
                 radioButtonDocLibs.Checked = true;
             }

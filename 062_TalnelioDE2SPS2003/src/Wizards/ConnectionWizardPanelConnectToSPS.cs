@@ -1005,12 +1005,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 {
                     executionReportPanel.SetFocusInViewButton();
                 }
-                if (executionReportPanel.Report.ExecutionResult == ExecutionReportResult.Error ||
-                    executionReportPanel.Report.ExecutionResult == ExecutionReportResult.Failed)
+                if (executionReportPanel.Report.ExecutionResult == ExecutionReportResult.SuccessWithErrors ||
+                    executionReportPanel.Report.ExecutionResult == ExecutionReportResult.Failure)
                 {
                     executionReportPanel.SetBalloonForViewButton("There were errors encountered while connecting.\nClick View to see the errors and possible resolutions.", EBalloonType.Error);
                 }
-                else if (executionReportPanel.Report.ExecutionResult == ExecutionReportResult.Warning)
+                else if (executionReportPanel.Report.ExecutionResult == ExecutionReportResult.SuccessWithWarnings)
                 {
                     executionReportPanel.SetBalloonForViewButton("There were warnings encountered while connecting.\nClick View to see the errors and possible resolutions.", EBalloonType.Warning);
                 }
@@ -1022,7 +1022,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // so they apply.
                 if (Options.OptionMigrationApi_IsUsing)
                 {
-                    string msg = Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPO_Online.ToString() ? "SPO-Provided Azure Storage is used for migration api" : "Private Azure Storage is used for migration api";
+                    string msg = Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPOProvided.ToString() ? "SPO-Provided Azure Storage is used for migration api" : "Private Azure Storage is used for migration api";
                     ExecutionReport.AddEntry(ExecutionReportEntryType.Info, msg);
                     Log.WriteLine(LogLevel.ERROR, this, msg);
                     SPS2003NetworkConfigurationWrapper networkConfigurationWrapper = ((SPS2003InfoStore)_reader.InfoStore).NetworkConfiguration;
@@ -1032,7 +1032,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                         networkConfigurationWrapper._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.AccountName = Options.OptionMigrationApi_AzureAccountName;
                         networkConfigurationWrapper._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.AccountKey = Options.OptionMigrationApi_AzureAccountKey;
                         networkConfigurationWrapper._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.UseEncryption = Options.OptionMigrationApi_PackageEncryption;
-                        networkConfigurationWrapper._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.IsSPOProvidedAzure = (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPO_Online.ToString());
+                        networkConfigurationWrapper._sps2003NetworkConfiguration.TargetAzureCredentialsHolder.IsSPOProvidedAzure = (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPOProvided.ToString());
                         ((SPS2003InfoStore) _reader.InfoStore).SetNetworkConfiguration(networkConfigurationWrapper);
                     }
                 }

@@ -97,7 +97,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
         {
             var wizardManager = _manager as ConnectionWizard;
             if (wizardManager != null)
-                wizardManager.SetMigrationApiStepState(_checkBoxUsingMigrationApi.Checked && Options.OptionMigrationApi_AzureStorageType == (MigrationAPIStorageType.Azure).ToString());
+                wizardManager.SetMigrationApiStepState(_checkBoxUsingMigrationApi.Checked && Options.OptionMigrationApi_AzureStorageType == (MigrationAPIStorageType.Private).ToString());
         }
 
         public override bool IsValid()
@@ -113,7 +113,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
             var wizardManager = _manager as ConnectionWizard;
             if (wizardManager != null)
-                wizardManager.SetMigrationApiStepState(_checkBoxUsingMigrationApi.Checked && Options.OptionMigrationApi_AzureStorageType == (MigrationAPIStorageType.Azure).ToString());
+                wizardManager.SetMigrationApiStepState(_checkBoxUsingMigrationApi.Checked && Options.OptionMigrationApi_AzureStorageType == (MigrationAPIStorageType.Private).ToString());
             Options.OptionMigrationApi_IsUsing = _checkBoxUsingMigrationApi.Checked;
         }
 

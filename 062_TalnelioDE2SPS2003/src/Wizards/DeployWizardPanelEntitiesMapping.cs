@@ -499,7 +499,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
             {
                 if (entity is SPUser)
                 {
-                    _targetEntitiesUsed.Add(((SPUser)entity).AdEntity);
+                    _targetEntitiesUsed.Add((Talnelio.Common.Security.SecurityEntity)((SPUser)entity).AdEntity);
                 }
                 _targetEntitiesUsed.Add(entity);
                 if (entity is Talnelio.Common.Security.Group && entity.Uid == SecurityGroupsMapping.NewDummyGroupID)
@@ -512,7 +512,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
             {
                 if (entity is SPUser)
                 { 
-                    _sourceEntitiesUsed.Add(((SPUser)entity).AdEntity);
+                    _sourceEntitiesUsed.Add((Talnelio.Common.Security.SecurityEntity)((SPUser)entity).AdEntity);
                 }
                 _sourceEntitiesUsed.Add(entity);
             }
@@ -842,7 +842,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
                 {
                     if (pair.SourceEntity is SPUser)
                     {
-                        if (!_sourceEntitiesUsed.Contains(((SPUser)pair.SourceEntity).AdEntity) && !_sourceEntitiesUsed.Contains(pair.SourceEntity))
+                        if (!_sourceEntitiesUsed.Contains((Talnelio.Common.Security.SecurityEntity)((SPUser)pair.SourceEntity).AdEntity) && !_sourceEntitiesUsed.Contains(pair.SourceEntity))
                         {
                             continue;
                         }
@@ -857,7 +857,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
 
                     if (pair.TargetEntity is SPUser)
                     {
-                        if (!_targetEntitiesUsed.Contains(((SPUser)pair.TargetEntity).AdEntity) && !_targetEntitiesUsed.Contains(pair.TargetEntity))
+                        if (!_targetEntitiesUsed.Contains((Talnelio.Common.Security.SecurityEntity)((SPUser)pair.TargetEntity).AdEntity) && !_targetEntitiesUsed.Contains(pair.TargetEntity))
                         {
                             continue;
                         }

@@ -164,7 +164,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                 }
 
                 // The box is shown only when the saved result for this key is not None.
-                if( MessageBoxResult.None != MessageBoxManager.Instance.GetSavedResult( "RuleEngine.PathsToRemove" ) )
+                if( System.Windows.Forms.DialogResult.None != MessageBoxManager.Instance.GetSavedResult( "RuleEngine.PathsToRemove" ) )
                     MessageBoxManager.Instance.Show( this, "RuleEngine.PathsToRemove", badPathsStr.ToString(), MessageBoxButtons.OK, MessageBoxIcon.Error );
             }
         }
@@ -280,7 +280,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                     num++;
                 }
 
-                if( MessageBoxResult.None != MessageBoxManager.Instance.GetSavedResult( "RuleEngine.PathsToRemove" ) )
+                if( System.Windows.Forms.DialogResult.None != MessageBoxManager.Instance.GetSavedResult( "RuleEngine.PathsToRemove" ) )
                     MessageBoxManager.Instance.Show( this, "RuleEngine.PathsToRemove", badPathsStr.ToString(), MessageBoxButtons.OK, MessageBoxIcon.Error );
             }
         }

@@ -167,7 +167,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
 
         private void toolStripButtonNewCondition_Click(object sender, EventArgs e)
         {
-            using (RulePartSelectorForm partSelector = new RulePartSelectorForm(RulePartType.DeploymentCondition, _rule))
+            using (RulePartSelectorForm partSelector = new RulePartSelectorForm(RulePartType.Condition, _rule))
             {
                 if (partSelector.ShowDialog() != DialogResult.OK)
                 {
@@ -187,7 +187,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
 
         private void toolStripButtonNewAction_Click(object sender, EventArgs e)
         {
-            using (RulePartSelectorForm partSelector = new RulePartSelectorForm(RulePartType.DeploymentAction, _rule))
+            using (RulePartSelectorForm partSelector = new RulePartSelectorForm(RulePartType.Action, _rule))
             {
                 if (partSelector.ShowDialog() != DialogResult.OK)
                 {

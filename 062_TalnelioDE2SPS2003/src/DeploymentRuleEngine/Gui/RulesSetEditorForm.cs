@@ -384,7 +384,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                 }
 
                 // The warning is skipped once the user has saved a "No" answer for this message.
-                if (MessageBoxManager.Instance.GetSavedResult("RuleEngine.PathsToRemove") != MessageExPersistentResult.SavedAsNo)
+                if (MessageBoxManager.Instance.GetSavedResult("RuleEngine.PathsToRemove") != System.Windows.Forms.DialogResult.No)
                 {
                     MessageBoxManager.Instance.Show(this,
                                                     "RuleEngine.PathsToRemove",

@@ -187,7 +187,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             Log.DebugWrite("PackageCreator", "Setting azure connection string.");
             // SPO-provided storage and encryption together decide how the Azure target is reached.
             // With no account name the connection string stays empty.
-            _isSpoProvidedAzure = Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPO.ToString();
+            _isSpoProvidedAzure = Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.SPOProvided.ToString();
             _useEncryption = Options.OptionMigrationApi_PackageEncryption;
             _azureConnectionString = !string.IsNullOrEmpty(Options.OptionMigrationApi_AzureAccountName) ? Talnelio.SPOMigrationPackage.Utils.GetConnectionString(Options.OptionMigrationApi_AzureAccountName, Options.OptionMigrationApi_AzureAccountKey) : string.Empty;
         }
