@@ -210,7 +210,7 @@ namespace Talnelio.DE2.SPS2003
 				var errorMessage =
 					String.Format("Failed updating details of SPS2003Area '{0}'", cmd.NewArea.Url);
 				Log.WriteLine(LogLevel.ERROR, LogName, errorMessage, exc);
-				ExecutionReport.AddEntry(ExecutionReport.ExecutionReportEntryType.Info, errorMessage);
+				ExecutionReport.AddEntry(Talnelio.Common.ExecutionReport.ExecutionReportEntryType.Info, errorMessage);
 				InfoStore.CommitReport.AddItem("Creating area", cmd.NewArea.DeploySource, cmd.NewArea, cmd.FailureMessage, false);
 				return false;
 			}

@@ -26,7 +26,7 @@ namespace Talnelio.DE2.SPS2003
             SPBaseType baseType = (SPBaseType)baseTypeValue;
             switch (baseType)
             {
-                case SPBaseType.Unknown:
+                case SPBaseType.UnspecifiedBaseType:
                     return "Unspecified List Property Set";
                 case SPBaseType.GenericList:
                     SPListTemplateType tp = (SPListTemplateType)serverTemplate;
@@ -63,7 +63,7 @@ namespace Talnelio.DE2.SPS2003
                         default:
                             return "Unspecified Generic List Property Set";
                     }
-                case SPBaseType.Document:
+                case SPBaseType.DocumentLibrary:
                     SPListTemplateType dltp = (SPListTemplateType)serverTemplate;
                     switch (dltp)
                     {
@@ -89,7 +89,7 @@ namespace Talnelio.DE2.SPS2003
                             return "Site Template Gallery Property Set";
                     }
                     return "Unspecified Library Property Set";
-                case SPBaseType.Discussion:
+                case SPBaseType.DiscussionBoard:
                     // Only the template values listed here get a specific name; every other
                     // template of this base type gets the unspecified name.
                     switch (serverTemplate)
@@ -106,7 +106,7 @@ namespace Talnelio.DE2.SPS2003
                     }
                     return "Unspecified Survey Property Set";
 
-                case SPBaseType.IssueTracking:
+                case SPBaseType.Issue:
                     switch (serverTemplate)
                     {
                         case 1100:

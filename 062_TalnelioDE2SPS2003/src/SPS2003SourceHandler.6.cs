@@ -608,7 +608,7 @@ namespace Talnelio.DE2.SPS2003
 				// Versioning is turned on only for items with more than one version, and only for
 				// these version options. The modified-date option qualifies only while the list
 				// lacks versioning or minor versions.
-				if (options.ItemVersionsOption == DeployItemsOptions.ItemVersionsDeployment.LatestVersionOnly
+				if (options.ItemVersionsOption == DeployItemsOptions.ItemVersionsDeployment.Last
 					|| options.NumVersionsToDeploy > 1
 					|| options.ItemVersionsOption == DeployItemsOptions.ItemVersionsDeployment.SpecificMajorAndMinor
 					|| (options.ItemVersionsOption == DeployItemsOptions.ItemVersionsDeployment.ModifiedDate

@@ -3514,7 +3514,7 @@ namespace Talnelio.DE2.SPS2003
 
             _contentManager = CreateContentsManager(networkConfiguration);
 
-            _contentManager.Location = Location.Client;
+            _contentManager.Location = Location.Target;
 
             //below used either in PreCommit or Commit.
             SPS2003NetworkConfigurationWrapper networkConfigurationWrapper = new SPS2003NetworkConfigurationWrapper(_contentManager.NetworkConfiguration);

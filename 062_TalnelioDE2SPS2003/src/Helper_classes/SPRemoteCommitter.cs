@@ -41,7 +41,7 @@ namespace Talnelio.DE2.SPS2003.Helper_classes
             protected override ISPSContentsManager CreateContentsManager(SPS2003NetworkConfiguration networkConfiguration)
             {
                 ISPSContentsManager CManager;
-                if (networkConfiguration.SharePointType.Equals(SharePointType.SPS2007_Remote_2013) || networkConfiguration.SharePointType.Equals(SharePointType.SPS2010_Remote_2013))
+                if (networkConfiguration.SharePointType.Equals(SharePointType.SPS2013Remote))
                 {
                     if (InfoStore.IsOnPremiseAsOnline)
                     {

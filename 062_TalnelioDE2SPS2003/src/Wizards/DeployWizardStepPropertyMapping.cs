@@ -848,7 +848,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             // Document libraries accept file content types, folder and document-set types, and
             // those the deployer created. Hidden-group types are left out except where a rule adds
             // them back.
-            if (baseType == (int)SPBaseType.DocumentLibrary)
+            if (baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
             {
                 contentTypes.AddRange( siteContentType
                                           .Where(contentType => contentType.Id.Length >= 6
