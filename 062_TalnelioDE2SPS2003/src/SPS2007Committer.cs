@@ -239,7 +239,7 @@ namespace Talnelio.DE2.SPS2003
                         if (_contentManager.UpdateTargetItemPropertiesIncremental(((CommitCommand) cmd).CommitInfoItem, webUrl, listID, file, matchBasedOnProjMetName, ref maxFileVersion))
                         {
                             string itemId = file.Id;
-                            (cmd as CommitCommand).CommitInfoItem.SpsId = itemId;
+                            ((SPS2003File)(cmd as CommitCommand).CommitInfoItem).SpsId = itemId;
                             InfoItem item = (cmd as CommitCommand).CommitInfoItem;
                             InfoItem currentVersion = item.LastVersion;
                             while (currentVersion != null)
@@ -1549,7 +1549,7 @@ namespace Talnelio.DE2.SPS2003
                         {
                             // A lookup whose target list has no id ends the loop, so the value
                             // becomes an empty array.
-                            Guid LookupListGuid = ((SPS2003InfoItemProperty)property).GetLookingAtListGuid();
+                            Guid LookupListGuid = LookupUtils.GetLookingAtListGuid(property);
                             if (LookupListGuid == Guid.Empty)
                             {
                                 break;
