@@ -160,7 +160,7 @@ namespace Talnelio.DE2.SPS2003
             xs.Serialize(fs, _migrationPlan.RootOfDeployment);
             fs.Close();
 
-            ItemSupplyCommand dependentExecutionCommand;
+            AutoDeployCommitItemSupplyCommand dependentExecutionCommand;
             
             // AutoCommit stays on until every queued deploy command has run; OnItemSupplied turns
             // it off again.

@@ -201,7 +201,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 if (item is ISPS2003RootSite)
                 {
-                    SPSiteManager sm = SPS2003Converter.GetSiteManager((SPS2003Site)item);
+                    Talnelio.Common.SPS2003Handler.Site sm = SPS2003Converter.GetSiteManager((SPS2003Site)item);
                     if (SPSReader.IsRootSiteAlreadyConnected(sm, (SPS2003InfoStore)item.InfoStore))
                     {
                             if (!Options.OptionOverrideReadSPSRestrictions)

@@ -138,7 +138,7 @@ namespace Talnelio.DE2.SPS2003.Commands
             InfoStore sourceInfoStore = item.InfoStore.InfoProject.GetInfoStoreByType(sourceItemInfoStoreName, InfoStoreLocation.Source);
             if (sourceInfoStore == null) return;
 
-            DataAccess.InfoStoreDbHandler sourceInfoStoreDbHandler;
+            Talnelio.DE2.DataAccess.InfoStoreDbHandler sourceInfoStoreDbHandler;
             item.InfoStore.InfoProject.StoresDbHandlers.TryGetValue(sourceInfoStore, out sourceInfoStoreDbHandler);
             if (sourceInfoStoreDbHandler == null) return;
 
