@@ -1049,10 +1049,10 @@ namespace Talnelio.DE2.SPS2003
         {
             get
             {
-                // Without the property, drafts default to OwnerOnly. The stored value is parsed
+                // Without the property, drafts default to Reader. The stored value is parsed
                 // case-insensitively by name or number.
                 if (PropertySet.ContainsKey(SPS2003InfoStore.DraftVersionVisibilityProperty.Name) == false)
-                    return DraftVisibilityType.OwnerOnly;
+                    return DraftVisibilityType.Reader;
                 object propertyValue = Properties[SPS2003InfoStore.DraftVersionVisibilityProperty.Name];
                 return (DraftVisibilityType)Enum.Parse(typeof(DraftVisibilityType), propertyValue.ToString(), true);
             }
