@@ -35,6 +35,14 @@ namespace Talnelio.Common.RuleEngine.Gui
         }
 
         /// <summary>
+        /// Initializes a new instance of <see cref="RuleEditorAttribute"/> with no base editor type.
+        /// </summary>
+        public RuleEditorAttribute(string typeName)
+            : this(typeName, string.Empty)
+        {
+        }
+
+        /// <summary>
         /// Initializes a new instance of <see cref="RuleEditorAttribute"/>.
         /// </summary>
         public RuleEditorAttribute(string typeName, string baseTypeName)
@@ -122,6 +130,16 @@ namespace Talnelio.Common.RuleEngine.Gui
         {
             get { return this._editorBaseTypeName; }
             private set { this._editorBaseTypeName = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the editor type to be used in the <see cref="RuleEditor"/>; setting it sets
+        /// <see cref="EditorTypeName"/>.
+        /// </summary>
+        public Type GuiEditorType
+        {
+            get { return Type.GetType(EditorTypeName); }
+            set { EditorTypeName = value.AssemblyQualifiedName; }
         }
 
         /// <summary>
