@@ -108,7 +108,31 @@ namespace Talnelio.DE2.BusinessLogic
 		TzGateway,
 		WSSSOURCE,
 		WebApplication,
-		WxrXml
+		WxrXml,
+		// The SharePoint item kinds, site families and template sets 064's rule parts are tagged with.
+		Site,
+		Web,
+		List,
+		Item,
+		Folder,
+		Library,
+		Portal,
+		FormsLibrary,
+		FormTemplate,
+		DataConnectionFile,
+		DataTransformation,
+		DataViewCore,
+		WssRestore,
+		WssUpgrade,
+		SpsMigrateSite2007,
+		OD,
+		OTL,
+		STS,
+		WSS,
+		MOSS2007,
+		SP2003,
+		SP2007,
+		SP2010
 	}
 
 	/// <summary>
