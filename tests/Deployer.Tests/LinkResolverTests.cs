@@ -87,7 +87,8 @@ namespace Deployer.Tests
         public ILinkResolverService Client()
         {
             CloseClient();
-            return _client = new ChannelFactory<ILinkResolverService>(new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address)).CreateChannel();
+            var binding = new NetTcpBinding(SecurityMode.None) { OpenTimeout = TimeSpan.FromSeconds(20), SendTimeout = TimeSpan.FromSeconds(20) };
+            return _client = new ChannelFactory<ILinkResolverService>(binding, new EndpointAddress(Address)).CreateChannel();
         }
 
         public void CloseClient()
@@ -166,7 +167,8 @@ namespace Deployer.Tests
             }
             finally
             {
-                AppDomain.Unload(domain);
+                // The domain is left to the end of the run: Mono may wait for ever unloading a
+                // domain whose client channel threads still run.
                 File.Delete(config);
                 // The client keeps its channel for reuse; a new host serves the other tests.
                 _service.Restart();

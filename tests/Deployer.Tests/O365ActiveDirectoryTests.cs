@@ -90,7 +90,10 @@ namespace Deployer.Tests
             var factory = new ChannelFactory<IO365ActiveDirectoryService>(new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue }, Address);
             try
             {
-                return body(factory.CreateChannel());
+                T result = body(factory.CreateChannel());
+                // Mono's host serves one session at a time: the session is ended, not dropped.
+                factory.Close();
+                return result;
             }
             finally
             {
