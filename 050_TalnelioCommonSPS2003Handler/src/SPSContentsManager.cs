@@ -243,6 +243,8 @@ namespace Talnelio.Common.SPS2003Handler {
 
         #region Private Methods
 
+        private void netConfig_Modified(object sender, EventArgs e) => this.netConfig_Modified();
+
         private void netConfig_Modified() {
             this.WebUtils = new WebUtils(this.NetworkConfig.TargetCredentials,
                 this.NetworkConfig.IgnoreServerCertificates, this.NetworkConfig.GetProxySettings());

@@ -207,6 +207,7 @@ namespace Talnelio.Common.SPS2003Handler {
       public WebUtils WebUtils;
 
       protected SPSUtils _spsUtils;
+      protected SPSUtils SPSUtils => _spsUtils;
       protected SPSTemplateManager _templateManager;
       protected SPSFeatureManager _featureManager;
       ExecutionReport.IExecutionReport _executionReport;

@@ -19,6 +19,16 @@ namespace Talnelio.Common.SPS2003Handler
         public static readonly Dictionary<string, string> SourceToTargetTermMapping = new Dictionary<string, string>();
 
         /// <summary>
+        /// The account the remote deployer service is called with, from the appSettings keys
+        /// RemoteServiceUserName and RemoteServicePassword (empty when not set: the target credentials are used).
+        /// </summary>
+        public void GetCredentials(out string userName, out string password)
+        {
+            userName = System.Configuration.ConfigurationManager.AppSettings["RemoteServiceUserName"];
+            password = System.Configuration.ConfigurationManager.AppSettings["RemoteServicePassword"];
+        }
+
+        /// <summary>
         /// A SharePoint 2003 column's settings can be changed unless it is built in or read-only.
         /// </summary>
         public static bool Can2003PropertyBeModified(Property property)

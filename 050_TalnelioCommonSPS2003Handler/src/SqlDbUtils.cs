@@ -9,6 +9,13 @@ namespace Talnelio.Common.SPS2003Handler
     /// </summary>
     internal class SqlDbUtils : IDisposable
     {
+        private readonly SPS2003NetworkConfiguration _networkConfig;
+
+        public SqlDbUtils(SPS2003NetworkConfiguration networkConfig)
+        {
+            _networkConfig = networkConfig;
+        }
+
         public void Dispose()
         {
         }

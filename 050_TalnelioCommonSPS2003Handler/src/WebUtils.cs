@@ -12,6 +12,18 @@ namespace Talnelio.Common.SPS2003Handler
     {
         public static String MANAGERLOG = "MANAGERLOG";
 
+        private readonly NetworkCredential _credentials;
+        private readonly IWebProxy _webProxy;
+
+        public WebUtils(NetworkCredential credential, bool ignoreServerCertificates, IWebProxy wp)
+        {
+            _credentials = credential;
+            IgnoreServerCertificates = ignoreServerCertificates;
+            _webProxy = wp;
+        }
+
+        public bool IgnoreServerCertificates { get; set; }
+
         /// <summary>
         /// "http://host:80/sites/a" gives "host"; a bare host is returned lower-cased as it is.
         /// </summary>

@@ -1,0 +1,8 @@
+using Talnelio.Common.Security;
+
+namespace Talnelio.Common.SPS2003Handler {
+    /// <summary>
+    /// Reads users and groups from a file into the shared collection (run on a ThreadHelper thread).
+    /// </summary>
+    public delegate void ReadUsersFromDelegate(string xmlPath, ADSecurityEntityCollectionSync globalUsers);
+}
