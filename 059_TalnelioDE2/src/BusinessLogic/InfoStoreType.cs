@@ -132,7 +132,11 @@ namespace Talnelio.DE2.BusinessLogic
 		MOSS2007,
 		SP2003,
 		SP2007,
-		SP2010
+		SP2010,
+		// The store types 064's rule editors fall back to when a rule belongs to no deployment rule set.
+		InfoPath,
+		Local,
+		Unknown
 	}
 
 	/// <summary>
