@@ -7,9 +7,11 @@ using System.Runtime.Serialization;
 using Talnelio.Common;
 using Talnelio.Common.RuleEngine;
 using Talnelio.Common.RuleEngine.Gui;
+using Talnelio.Common.SPS2003Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
+using Utils = Talnelio.DE2.SPS2003.DeploymentRuleEngine.Utils;
 
 namespace Talnelio.DeploymentRuleEngine.Actions
 {
@@ -266,7 +268,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                     string machineName = cdOptions.Item.DisplayName;
                     if (cdOptions.Item.SourceItem != null &&
                         cdOptions.Item.SourceItem.InfoStore != null &&
-                        InfoStoreUtility.GetInfoStoreGenericType(cdOptions.Item.SourceItem.InfoStore) == InfoStoreGenericType.SharePoint2003)
+                        InfoStoreUtility.GetInfoStoreGenericType(cdOptions.Item.SourceItem.InfoStore) == InfoStoreGenericType.SharePoint)
                     {
                         char urlSeparator = cdOptions.Item.SourceItem.InfoStore.UrlSeparator;
                         if (!string.IsNullOrEmpty(cdOptions.Item.Url))

@@ -146,18 +146,18 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                     }
                     break;
 
-                case DeployOptionName.DeployDocToo:
+                case DeployOptionName.DeployFiles:
                     bool deployDocuments;
                     if (bool.TryParse(_value.ToString(), out deployDocuments))
                     {
                         cdOptions.DeployDocuments = deployDocuments;
-                        // DeployDocToo also sets DefaultDeployChildren, not
+                        // DeployFiles also sets DefaultDeployChildren, not
                         // DefaultDeployDocuments.
                         cdOptions.DefaultDeployChildren = deployDocuments;
                     }
                     break;
 
-                case DeployOptionName.FullHierarchy:
+                case DeployOptionName.DeployHierarchy:
                     bool deployChildren;
                     if (bool.TryParse(_value.ToString(), out deployChildren))
                     {
@@ -166,7 +166,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                     }
                     break;
 
-                case DeployOptionName.FlatStructure:
+                case DeployOptionName.FlatDeploy:
                     bool flatDeploy;
                     if (bool.TryParse(_value.ToString(), out flatDeploy))
                     {
@@ -175,7 +175,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                     }
                     break;
 
-                case DeployOptionName.ShowInQuickLaunch:
+                case DeployOptionName.EnableQuickLaunch:
                     bool onQuickLaunch;
                     if (bool.TryParse(_value.ToString(), out onQuickLaunch))
                     {
@@ -193,7 +193,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                     }
                     break;
 
-                case DeployOptionName.ShowInTopNavigation:
+                case DeployOptionName.OnTopNavigationBar:
                     bool showTopNav;
                     if (bool.TryParse(_value.ToString(), out showTopNav))
                     {
@@ -238,7 +238,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
             {
                 return
                     _value != null &&
-                    _deployOption != DeployOptionName.Undefined;
+                    _deployOption != DeployOptionName.Invalid;
             }
         }
 
@@ -246,7 +246,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
         {
             get
             {
-                return new SetDeployOption(DeployOptionName.Undefined, null);
+                return new SetDeployOption(DeployOptionName.Invalid, null);
             }
         }
 

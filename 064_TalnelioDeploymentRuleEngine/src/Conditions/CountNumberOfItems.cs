@@ -1,6 +1,7 @@
 using System.Runtime.Serialization;
 using Talnelio.Common.RuleEngine.Gui;
 using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
 
 namespace Talnelio.DeploymentRuleEngine.Conditions
@@ -69,9 +70,9 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
         // Example: 5 direct children with Greaterthan 3 gives true, with Equal 3 gives false.
         if (_comparerOperator == Talnelio.DE2.SPS2003.DeploymentRuleEngine.ComparerOperator.LessThan)
           return totalItems < _numberOfItems;
-        else if (_comparerOperator == ComparerOperator.Equal)
+        else if (_comparerOperator == ComparerOperator.Equals)
           return totalItems == _numberOfItems;
-        else if (_comparerOperator == ComparerOperator.Greaterthan)
+        else if (_comparerOperator == ComparerOperator.GreaterThan)
           return totalItems > _numberOfItems;
       }
       else
@@ -86,9 +87,9 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
         if (_comparerOperator == ComparerOperator.LessThan)
           return totalItems < _numberOfItems;
-        else if (_comparerOperator == ComparerOperator.Equal)
+        else if (_comparerOperator == ComparerOperator.Equals)
           return totalItems == _numberOfItems;
-        else if (_comparerOperator == ComparerOperator.Greaterthan)
+        else if (_comparerOperator == ComparerOperator.GreaterThan)
           return totalItems > _numberOfItems;
       }
 
@@ -189,7 +190,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
       {
         // The default is "more than -1" items, counting sub-containers, without sub-folders; it
         // stays incomplete until a number is chosen.
-        return new CountNumberOfItems(Talnelio.DE2.SPS2003.DeploymentRuleEngine.ComparerOperator.Greaterthan, -1, false, true);
+        return new CountNumberOfItems(Talnelio.DE2.SPS2003.DeploymentRuleEngine.ComparerOperator.GreaterThan, -1, false, true);
       }
     }
     #endregion

@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 using Talnelio.Common.RuleEngine;
 using Talnelio.Common.RuleEngine.Gui;
 using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
 
 namespace Talnelio.DeploymentRuleEngine.Conditions

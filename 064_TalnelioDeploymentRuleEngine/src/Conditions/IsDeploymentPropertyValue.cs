@@ -80,25 +80,25 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 					break;
 				// List-template properties are read from either template kind; any other template
 				// type leaves the result null.
-				case PropertyName.ListTemplateDisplayName:
+				case PropertyName.ListTemplateName:
 					if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003ListTemplate)
 						retVal = ((DE2.SPS2003.SPS2003ListTemplate)itemOptions.ListTemplate).DisplayName;
 					else if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003SiteTemplateList)
 						retVal = ((DE2.SPS2003.SPS2003SiteTemplateList)itemOptions.ListTemplate).DisplayName;
 					break;
-				case PropertyName.ListTemplateId:
+				case PropertyName.ListTemplateServerTemplate:
 					if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003ListTemplate)
 						retVal = ((DE2.SPS2003.SPS2003ListTemplate)itemOptions.ListTemplate).ServerTemplate;
 					else if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003SiteTemplateList)
 						retVal = ((DE2.SPS2003.SPS2003SiteTemplateList)itemOptions.ListTemplate).Type;
 					break;
-				case PropertyName.ListTemplateListType:
+				case PropertyName.ListTemplateBaseType:
 					if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003ListTemplate)
 						retVal = ((DE2.SPS2003.SPS2003ListTemplate)itemOptions.ListTemplate).BaseType;
 					else if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003SiteTemplateList)
 						retVal = ((DE2.SPS2003.SPS2003SiteTemplateList)itemOptions.ListTemplate).BaseType;
 					break;
-				case PropertyName.NewUrl:
+				case PropertyName.Url:
 					retVal = itemOptions.NewUrl;
 					break;
 				case PropertyName.OwnerLoginName:
@@ -109,17 +109,17 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 					if (itemOptions.Owner != null)
 						retVal = itemOptions.Owner.DisplayName;
 					break;
-				case PropertyName.SiteTemplateTitle:
+				case PropertyName.SiteTemplateName:
 					if (itemOptions.Template != null)
 						retVal = itemOptions.Template.Title;
 					break;
 				case PropertyName.Title:
 					retVal = itemOptions.Title;
 					break;
-				case PropertyName.DeployDocuments:
+				case PropertyName.DeployFiles:
 					retVal = itemOptions.DeployDocuments;
 					break;
-				case PropertyName.DeployChildren:
+				case PropertyName.DeployHierarchy:
 					retVal = itemOptions.DeployChildren;
 					break;
 				case PropertyName.FlatDeploy:
@@ -161,7 +161,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
 		public static IsDeploymentPropertyValue Default
 		{
-			get { return new IsDeploymentPropertyValue(PropertyName.None, null); }
+			get { return new IsDeploymentPropertyValue(PropertyName.Invalid, null); }
 		}
 
 		/// <summary>
@@ -177,7 +177,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 		{
 			// A condition without a property or value is incomplete and is not meant to be
 			// evaluated.
-			get { return _value != null && _propertyName != PropertyName.None; }
+			get { return _value != null && _propertyName != PropertyName.Invalid; }
 		}
 
 		#region Edit-related definitions

@@ -78,25 +78,25 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 					if (itemOptions.Language != null)
 						retVal = itemOptions.Language.LanguageId;
 					break;
-				case PropertyName.ListTemplateDisplayName:
+				case PropertyName.ListTemplateName:
 					if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003ListTemplate)
 						retVal = ((DE2.SPS2003.SPS2003ListTemplate)itemOptions.ListTemplate).DisplayName;
 					else if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003SiteTemplateList)
 						retVal = ((DE2.SPS2003.SPS2003SiteTemplateList)itemOptions.ListTemplate).DisplayName;
 					break;
-				case PropertyName.ListTemplateId:
+				case PropertyName.ListTemplateServerTemplate:
 					if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003ListTemplate)
 						retVal = ((DE2.SPS2003.SPS2003ListTemplate)itemOptions.ListTemplate).ServerTemplate;
 					else if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003SiteTemplateList)
 						retVal = ((DE2.SPS2003.SPS2003SiteTemplateList)itemOptions.ListTemplate).Type;
 					break;
-				case PropertyName.ListTemplateListType:
+				case PropertyName.ListTemplateBaseType:
 					if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003ListTemplate)
 						retVal = ((DE2.SPS2003.SPS2003ListTemplate)itemOptions.ListTemplate).BaseType;
 					else if (itemOptions.ListTemplate is DE2.SPS2003.SPS2003SiteTemplateList)
 						retVal = ((DE2.SPS2003.SPS2003SiteTemplateList)itemOptions.ListTemplate).BaseType;
 					break;
-				case PropertyName.NewUrl:
+				case PropertyName.Url:
 					retVal = itemOptions.NewUrl;
 					break;
 				case PropertyName.OwnerLoginName:
@@ -107,17 +107,17 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 					if (itemOptions.Owner != null)
 						retVal = itemOptions.Owner.DisplayName;
 					break;
-				case PropertyName.SiteTemplateTitle:
+				case PropertyName.SiteTemplateName:
 					if (itemOptions.Template != null)
 						retVal = itemOptions.Template.Title;
 					break;
 				case PropertyName.Title:
 					retVal = itemOptions.Title;
 					break;
-				case PropertyName.DeployDocuments:
+				case PropertyName.DeployFiles:
 					retVal = itemOptions.DeployDocuments;
 					break;
-				case PropertyName.DeployChildren:
+				case PropertyName.DeployHierarchy:
 					retVal = itemOptions.DeployChildren;
 					break;
 				case PropertyName.FlatDeploy:
@@ -155,7 +155,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 					else
 						retVal = -1;
 					break;
-				case PropertyName.ListTemplateDisplayName:
+				case PropertyName.ListTemplateName:
 					// A folder target has no template of its own, so the display name is looked up
 					// among its site's supported templates by the parent list's server template
 					// id.
@@ -178,15 +178,15 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 						}
 					}
 					break;
-				case PropertyName.ListTemplateId:
+				case PropertyName.ListTemplateServerTemplate:
 					if (options.Target is DE2.SPS2003.SPS2003Folder)
 						retVal = ((DE2.SPS2003.SPS2003Folder)options.Target).GetParentList().ServerTemplate;
 					break;
-				case PropertyName.ListTemplateListType:
+				case PropertyName.ListTemplateBaseType:
 					if (options.Target is DE2.SPS2003.SPS2003Folder)
 						retVal = ((DE2.SPS2003.SPS2003Folder)options.Target).GetParentList().BaseType;
 					break;
-				case PropertyName.NewUrl:
+				case PropertyName.Url:
 					retVal = options.Target.Url;
 					break;
 				case PropertyName.OwnerLoginName:
@@ -209,7 +209,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 						retVal = ((DE2.SPS2003.SPS2003Site)item).Owner.DisplayName;
 					}
 					break;
-				case PropertyName.SiteTemplateTitle:
+				case PropertyName.SiteTemplateName:
 					if (!(options.Target is DE2.SPS2003.SPS2003VirtualServer))
 					{
 						DE2.BusinessLogic.InfoItem item = options.Target;
@@ -221,11 +221,11 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 				case PropertyName.Title:
 					retVal = options.Target.DisplayName;
 					break;
-				case PropertyName.DeployDocuments:
+				case PropertyName.DeployFiles:
 					// Deploy flags exist only as planned options, so a target never matches a
 					// non-null value for them.
 					break;
-				case PropertyName.DeployChildren:
+				case PropertyName.DeployHierarchy:
 					break;
 				case PropertyName.FlatDeploy:
 					break;
@@ -262,7 +262,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
 		public static IsNewParentDeploymentPropertyValue Default
 		{
-			get { return new IsNewParentDeploymentPropertyValue(PropertyName.None, null); }
+			get { return new IsNewParentDeploymentPropertyValue(PropertyName.Invalid, null); }
 		}
 
 		public override double Priority
@@ -272,7 +272,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
 		public override bool IsComplete
 		{
-			get { return _value != null && _propertyName != PropertyName.None; }
+			get { return _value != null && _propertyName != PropertyName.Invalid; }
 		}
 
 		#region Edit-related definitions

@@ -39,7 +39,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             // An Undefined property shows a placeholder. Otherwise the enum's display name is
             // shown, not its identifier.
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
             // The link start is taken from sb.Length before appending, so the offset always
             // matches the prefix. For example, "If deployment option '" gives 22.
             ll.Links.Add(sb.Length, pnText.Length, "PropertyName");
@@ -63,7 +63,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         public string GetText(bool isFirst)
         {
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
 
             string valText = (_rulePart.Value != null) ? _rulePart.Value.ToString() : "Value";
             if (string.IsNullOrEmpty(valText))
@@ -82,7 +82,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             sb.Append("Deployment option '");
 
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
             ll.Links.Add(sb.Length, pnText.Length, "PropertyName");
             sb.Append(pnText);
 
@@ -102,7 +102,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         public string GetGeneralText()
         {
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
 
             string valText = (_rulePart.Value != null) ? _rulePart.Value.ToString() : "Value";
             if (string.IsNullOrEmpty(valText))
@@ -127,7 +127,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                     string currentVal;
                     // The selector receives the enum identifier (ToString), not the display name.
                     // Undefined is passed as empty so that nothing is preselected.
-                    if (_rulePart.PropertyName != DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined)
+                    if (_rulePart.PropertyName != DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid)
                         currentVal = _rulePart.PropertyName.ToString();
                     else
                         currentVal = string.Empty;

@@ -39,7 +39,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             // An Undefined property shows the "Property Name" placeholder, so the link is never
             // empty.
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
             // The offset is read before appending. For example, "If parent deployment option '"
             // gives 29.
             ll.Links.Add(sb.Length, pnText.Length, "PropertyName");
@@ -62,7 +62,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         public string GetText(bool isFirst)
         {
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
 
             string valText = (_rulePart.Value != null) ? _rulePart.Value.ToString() : "Value";
             if (string.IsNullOrEmpty(valText))
@@ -81,7 +81,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             sb.Append("Parent deployment option '");
 
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
             ll.Links.Add(sb.Length, pnText.Length, "PropertyName");
             sb.Append(pnText);
 
@@ -101,7 +101,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         public string GetGeneralText()
         {
-            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
+            string pnText = (_rulePart.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid) ? "Property Name" : Talnelio.Common.EnumDisplayNameAttribute.GetDisplayName(_rulePart.PropertyName);
 
             string valText = (_rulePart.Value != null) ? _rulePart.Value.ToString() : "Value";
             if (string.IsNullOrEmpty(valText))
@@ -127,7 +127,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                     string currentVal;
                     // The selector expects the enum identifier, and empty when the property is
                     // Undefined.
-                    if (_rulePart.PropertyName != DE2.SPS2003.DeploymentRuleEngine.PropertyName.Undefined)
+                    if (_rulePart.PropertyName != DE2.SPS2003.DeploymentRuleEngine.PropertyName.Invalid)
                         currentVal = _rulePart.PropertyName.ToString();
                     else
                         currentVal = string.Empty;

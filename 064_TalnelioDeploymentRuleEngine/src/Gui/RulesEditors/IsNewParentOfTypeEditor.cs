@@ -112,7 +112,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                 using (var es = new EnumSelector(typeof(SPS2003SourceType),
                     "Type",
                     _rulePart.TypeName,
-                    InfoStoreLocation.Destination,
+                    InfoStoreLocation.Target,
                     storeType))
                 {
                     if (es.ShowDialog() != DialogResult.OK)

@@ -5,6 +5,7 @@ using Talnelio.DeploymentRuleEngine.Conditions;
 using System.Text;
 using System.Collections.Generic;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
+using Utils = Talnelio.DE2.SPS2003.DeploymentRuleEngine.Utils;
 
 namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 {

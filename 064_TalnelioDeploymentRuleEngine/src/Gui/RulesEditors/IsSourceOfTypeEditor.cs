@@ -116,7 +116,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                         storeType = rs.StoreType;
                 }
                 // Types are offered for the source side. The rest matches the parent-type editor,
-                // which uses Destination.
+                // which uses Target.
                 using (var es = new EnumSelector(typeof(SPS2003SourceType),
                     "Type",
                     _rulePart.TypeName,

@@ -14,7 +14,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 	public class SetDeployOptionEditor : IRuleEditor
 	{
 		/// <summary>
-		/// Builds "set 'option' to 'value'" with two links; DeployOptionName.None and a null Value
+		/// Builds "set 'option' to 'value'" with two links; DeployOptionName.Invalid and a null Value
 		/// show placeholders.
 		/// </summary>
 		private readonly SetDeployOption _rulePart;
@@ -47,7 +47,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             // The link is added before the text is appended so its start is the current sb.Length;
             // for example "Then set '" gives an offset of 10.
-            string deployOption = _rulePart.DeployOption == DeployOptionName.None ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
+            string deployOption = _rulePart.DeployOption == DeployOptionName.Invalid ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
             label.Links.Add(sb.Length, deployOption.Length, "DeployOption");
             sb.Append(deployOption);
             sb.Append("' to '");
@@ -63,7 +63,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         public string GetText(bool isFirst)
         {
-            string deployOption = _rulePart.DeployOption == DeployOptionName.None ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
+            string deployOption = _rulePart.DeployOption == DeployOptionName.Invalid ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
             var values = _rulePart.Value != null ? _rulePart.Value.ToString() : "Value";
 
             return isFirst 
@@ -78,7 +78,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             sb.Append("Set '");
 
-            var deployOption = _rulePart.DeployOption == DeployOptionName.None ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
+            var deployOption = _rulePart.DeployOption == DeployOptionName.Invalid ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
             label.Links.Add(sb.Length, deployOption.Length, "DeployOption");
             sb.Append(deployOption);
 
@@ -97,7 +97,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         public string GetGeneralText()
         {
-            string deployOption = _rulePart.DeployOption == DeployOptionName.None ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
+            string deployOption = _rulePart.DeployOption == DeployOptionName.Invalid ? "Deploy Option" : EnumDisplayNameAttribute.GetDisplayName(_rulePart.DeployOption);
             var values = _rulePart.Value != null ? _rulePart.Value.ToString() : "Value";
             return string.Format("Set '{0}' to '{1}'", deployOption, values);
         }
@@ -111,9 +111,9 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 			{
 				if (e.Link.LinkData.ToString() == "DeployOption")
 				{
-					// None is passed as an empty string so the dialog opens with nothing selected.
-					var deployOption = _rulePart.DeployOption != DeployOptionName.None ? _rulePart.DeployOption.ToString() : string.Empty;
-					using (var tsForm = new EnumSelector(typeof(DeployOptionName), "Deploy Option", deployOption, InfoStoreLocation.SPSGlobal))
+					// Invalid is passed as an empty string so the dialog opens with nothing selected.
+					var deployOption = _rulePart.DeployOption != DeployOptionName.Invalid ? _rulePart.DeployOption.ToString() : string.Empty;
+					using (var tsForm = new EnumSelector(typeof(DeployOptionName), "Deploy Option", deployOption, InfoStoreLocation.Both))
 					{
 						if (tsForm.ShowDialog() != DialogResult.OK)
 						{

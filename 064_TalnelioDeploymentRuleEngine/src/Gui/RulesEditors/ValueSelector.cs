@@ -131,32 +131,32 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
 				if (this.selectedConditionObject != null)
 				{
-					if (selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Name ||
-						selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.CreatedBy ||
-						selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.SharePointWebURL ||
-						selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.SiteURL)
+					if (selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.DeployFiles ||
+						selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.DeployHierarchy ||
+						selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.FlatDeploy ||
+						selectedConditionObject.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.EnableQuickLaunch)
 					{
 						e.Cancel = ValueIsNotAppropriated();
 					}
 				}
 				else if (this.selectedActionObject != null)
 				{
-					if (selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.DisableVersioning ||
-						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.UpdateSPMeta ||
-						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.SyncLibraryItemsValues ||
-						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.OverwriteModified ||
-						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.OverwriteExisting ||
-						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.DoSecurityDeployment)
+					if (selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.DeployFiles ||
+						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.DeployHierarchy ||
+						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.FlatDeploy ||
+						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.EnableQuickLaunch ||
+						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.InheritNavigation ||
+						selectedActionObject.DeployOption == DE2.SPS2003.DeploymentRuleEngine.DeployOptionName.OnTopNavigationBar)
 					{
 						e.Cancel = ValueIsNotAppropriated();
 					}
 				}
 				else if(this.selectedConditionObjectParent != null)
 				{
-					if (selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.Name ||
-						selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.CreatedBy ||
-						selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.SharePointWebURL ||
-						selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.SiteURL)
+					if (selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.DeployFiles ||
+						selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.DeployHierarchy ||
+						selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.FlatDeploy ||
+						selectedConditionObjectParent.PropertyName == DE2.SPS2003.DeploymentRuleEngine.PropertyName.EnableQuickLaunch)
 					{
 						e.Cancel = ValueIsNotAppropriated();
 					}
