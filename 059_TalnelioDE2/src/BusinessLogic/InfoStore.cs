@@ -3528,6 +3528,12 @@ namespace Talnelio.DE2.BusinessLogic
         }
 
         public bool IsOnPremiseAsOnline { get; set; }
+
+        /// <summary>
+        /// The execution flag the program's automatic deploy-and-commit resets on the online target
+        /// before it commits.
+        /// </summary>
+        public bool IsExecuted { get; set; }
         #endregion
     }
 }
