@@ -136,7 +136,9 @@ namespace Talnelio.DE2.BusinessLogic
 		// The store types 064's rule editors fall back to when a rule belongs to no deployment rule set.
 		InfoPath,
 		Local,
-		Unknown
+		Unknown,
+		// The store type of rule sets that serve every store (002's rule engine options skip it).
+		Generic
 	}
 
 	/// <summary>

@@ -72,7 +72,9 @@ namespace Talnelio.DE2.BusinessLogic
 		EntityAttachment,
 		WebPageBinary,
 		FileOrLookup,
-		WebPageOrLookup
+		WebPageOrLookup,
+		// The members of an item's SharePoint permissions as text (002's find form treats it as text).
+		SharePointPermissionMembers
 	}
 
 	/// <summary>
