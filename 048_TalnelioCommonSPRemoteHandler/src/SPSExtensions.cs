@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Client;
 using Talnelio.O365.Utils;
+using Talnelio.SP2013Online.Utils;
 
 namespace Talnelio.Common.SPRemoteHandler
 {

@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.ServiceModel;
+using System.Xml;
+using Talnelio.Common.Security;
+using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2007Handler;
+using Talnelio.Common.SPS2007Handler.ContentTypes;
+using Talnelio.Common.SPS2007LicenseService;
+
+namespace Talnelio.Common.SPRemoteHandler
+{
+    /// <summary>
+    /// The contents manager of a SharePoint reached through the remote deployer service (the handler
+    /// that runs inside the farm, IRemoteDeployer): each SharePoint operation is one call on the
+    /// service's session channel, whose endpoint the application configuration names
+    /// (SPS2003NetworkConfiguration.RSEndPointConfigurationName).
+    /// </summary>
+    public partial class SPRemoteContentsManager : SPSContentsManager, ISPRemoteContentsManager
+    {
+        private Dictionary<string, string> _renamedCT;
+        private ChannelFactory<IRemoteDeployer> _remoteFactory;
+        private IRemoteDeployer _remoteService;
+
+        public SPRemoteContentsManager(SPS2003NetworkConfiguration netConfig, ADSecurityEntityCollection globalADUserList)
+            : base(netConfig, globalADUserList)
+        {
+            IsMOSS = true;
+            IsSPRemote = true;
+        }
+
+        /// <summary>
+        /// The channel to the remote deployer service. The contract needs a session, so one channel is
+        /// kept; a faulted or closed channel is replaced on the next use.
+        /// </summary>
+        public IRemoteDeployer RemoteService
+        {
+            get
+            {
+                var channel = _remoteService as ICommunicationObject;
+                if (channel == null || channel.State == CommunicationState.Faulted || channel.State == CommunicationState.Closed)
+                {
+                    if (channel != null)
+                        channel.Abort();
+                    if (_remoteFactory == null)
+                        _remoteFactory = new ChannelFactory<IRemoteDeployer>(NetworkConfig.RSEndPointConfigurationName);
+                    _remoteService = _remoteFactory.CreateChannel();
+                }
+                return _remoteService;
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (!disposed)
+            {
+                var channel = _remoteService as ICommunicationObject;
+                if (channel != null)
+                    channel.Abort();
+                if (_remoteFactory != null)
+                    _remoteFactory.Abort();
+                _remoteService = null;
+                _remoteFactory = null;
+            }
+            base.Dispose(disposing);
+        }
+
+        #region ISPS2007ContentsManager / ISPRemoteContentsManager
+
+        public LicenseActionDetails LicenseActionDetails { get; set; }
+
+        public Dictionary<string, string> AddedMissingProperties { get; set; }
+
+        public bool IsDeactivated { get; set; }
+
+        /// <summary>
+        /// The trusted domains of the farm's domain, as the remote service reads them. Null when the
+        /// call fails.
+        /// </summary>
+        public ReadDomainListResponse GetDomainList()
+        {
+            try
+            {
+                LogWriteLine("Trying to retrieve list of trusted domain using Remote Service");
+                return RemoteService.GetTrustedDomainListFromRemote(new ReadDomainListRequest { DomainName = NetworkConfig.SpsServerCredentials.Domain });
+            }
+            catch (Exception ex)
+            {
+                LogERWarning("Failed to retrieve list of Trusted Domain on SharePoint", ex);
+            }
+            return null;
+        }
+
+        public IEnumerable<MembershipProvider> GetMembershipProviders()
+        {
+            try
+            {
+                LogWriteLine("Trying to retrieve list of Membership Providers on SharePoint");
+                return RemoteService.GetMembershipProviders();
+            }
+            catch (Exception ex)
+            {
+                LogERWarning("Failed to retrieve list of Membership Providers", ex);
+            }
+            return Talnelio.Common.Collection.EmptyArray<MembershipProvider>.Instance;
+        }
+
+        public bool IsAdReachable(string username, string password, string srcDomain)
+        {
+            return RemoteService.IsAdReachable(username, password, srcDomain);
+        }
+
+        public string[] GetCachedDomainsList(string[] domainList)
+        {
+            return RemoteService.GetCachedDomainsList(domainList);
+        }
+
+        public string GetValidNameForDomain(string inDomainName, string username, string password)
+        {
+            return RemoteService.GetValidNameForDomain(inDomainName, username, password);
+        }
+
+        public bool TestConnectivity()
+        {
+            return LinkResolverServiceClient.TestConnectivity(true);
+        }
+
+        /// <summary>
+        /// Sends the site's role definitions to the remote service in one &lt;Roles/&gt; document; the
+        /// service adds, updates and removes the site's roles to match it.
+        /// </summary>
+        public void UpdateRoleDefinitionsInSite(Site site)
+        {
+            try
+            {
+                var xmlFullRoleDefinitions = new XmlDocument();
+                xmlFullRoleDefinitions.LoadXml("<Roles/>");
+                foreach (var roleDef in site.RoleDefinitions)
+                {
+                    var roleXml = new XmlDocument();
+                    roleXml.LoadXml(roleDef.Xml);
+                    xmlFullRoleDefinitions.DocumentElement.AppendChild(xmlFullRoleDefinitions.ImportNode(roleXml.DocumentElement, true));
+                }
+                RemoteService.SetSiteRoles(site.Url, xmlFullRoleDefinitions.OuterXml);
+            }
+            catch (Exception ex)
+            {
+                LogWriteLine("Failed to update role definitions in site: {0}", site.Url, ex);
+            }
+        }
+
+        #endregion
+
+        #region Remote content type operations
+
+        private GetContentTypesResponse GetAllSiteContentTypes(GetSiteContentTypesRequest request)
+        {
+            return RemoteService.GetAllSiteContentTypes(request);
+        }
+
+        private GetContentTypesResponse GetAllListContentTypes(GetListContentTypesRequest request)
+        {
+            return RemoteService.GetAllListContentTypes(request);
+        }
+
+        private CreateContentTypesResponse AddContentTypesToSite(CreateContentTypesRequest request)
+        {
+            return RemoteService.AddContentTypesToSite(request);
+        }
+
+        private void AddPropertiesToDefaultView(string siteUrl, Guid listId, List<string> propsOrigName, SPHandlerViewCollection views)
+        {
+            RemoteService.AddPropertiesToDefaultView(siteUrl, listId, propsOrigName, views);
+        }
+
+        private void DeleteExtraFieldsFromDefaultCT(string siteUrl, string strListName, string contentTypeName, List<string> fieldsToBeRemoved)
+        {
+            RemoteService.DeleteExtraFieldsFromDefaultCT(siteUrl, strListName, contentTypeName, fieldsToBeRemoved);
+        }
+
+        private void AddMissingPropertiesFieldToMappedCT(string siteUrl, string strListName, string contentTypeName, List<string> fieldsToBeAdded)
+        {
+            RemoteService.AddMissingPropertiesFieldToMappedCT(siteUrl, strListName, contentTypeName, fieldsToBeAdded, null);
+        }
+
+        private string AddRemoveContentTypeFields(string siteUrl, string strListName, string contentTypeName, List<string> deleteFieldListName,
+            List<string> addFieldListName, List<SPFieldData> listFields, bool isDefaultContentType)
+        {
+            return RemoteService.AddRemoveContentTypeFields(siteUrl, strListName, contentTypeName, deleteFieldListName, addFieldListName, listFields, isDefaultContentType);
+        }
+
+        private void UpdateReadOnlyAndSealedPropertyOfListContentType(string siteUrl, Guid listGuid, string contentTypeName, bool isReadOnly, bool isSealed)
+        {
+            RemoteService.UpdateReadOnlyAndSealedPropertyOfListContentType(siteUrl, listGuid, contentTypeName, isReadOnly, isSealed);
+        }
+
+        private void DeleteContentType(SPList listToCreate, List<string> extraContentTypesAddedOnNewlyCreatedList)
+        {
+            RemoteService.DeleteContentType(listToCreate.ParentSite.Url, listToCreate.Guid, extraContentTypesAddedOnNewlyCreatedList);
+        }
+
+        private void ArrangeContentTypeOrdering(SPList listToCreate)
+        {
+            if (listToCreate.ContentTypeOrder != null && listToCreate.ContentTypeOrder.Count > 0)
+            {
+                // _renamedCT is passed so renamed types can still be placed in the source order.
+                RemoteService.ArrangeContentTypeOrder(listToCreate.ParentSite.Url, listToCreate.Guid, listToCreate.ContentTypeOrder, _renamedCT);
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,922 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Xml;
+using Talnelio.Common.Security;
+using Talnelio.Common.SPHandlerBase;
+using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2003Handler.Security;
+using Talnelio.Common.SPS2007Handler;
+using Talnelio.Common.SPS2007Handler.ContentTypes;
+using Talnelio.Common.SPS2007LinkResolverService;
+using Talnelio.DE2.BusinessLogic;
+using SPUserCollection = Talnelio.Common.SPS2003Handler.Security.SPUserCollection;
+using VirtualServer = Talnelio.Common.SPS2003Handler.VirtualServer;
+
+namespace Talnelio.Common.SPRemoteHandler
+{
+    /// <summary>
+    /// SPSContentsManager's abstract members, each one call (or a few) on the remote deployer service.
+    /// A member whose operation the service's contract does not offer throws NotSupportedException.
+    /// </summary>
+    public partial class SPRemoteContentsManager
+    {
+        public override SPSTemplateManager TemplateManager
+        {
+            get { throw new NotSupportedException("SPRemoteContentsManager.TemplateManager: not in the first commit"); }
+        }
+
+        public override SPSFeatureManager FeatureManager
+        {
+            get { throw new NotSupportedException("SPRemoteContentsManager.FeatureManager: not in the first commit"); }
+        }
+
+        public override bool GetRemoteDirectoryExists(string remoteDirectory)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRemoteDirectoryExists: not in the first commit");
+        }
+
+        public override string[] GetRemoteDirectoryFiles(string remoteDirectory, string searchPattern)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRemoteDirectoryFiles: not in the first commit");
+        }
+
+        public override byte[] GetRemoteFile(string remoteFileName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRemoteFile: not in the first commit");
+        }
+
+        public override XmlNode GetListCollection(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetListCollection: not in the first commit");
+        }
+
+        public override XmlNode GetListItems(Site site, string listName, string viewName, XmlNode ndQuery, XmlNode ndViewFields, string rowLimit, XmlNode ndQueryOptions, string strWebId)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetListItems: not in the first commit");
+        }
+
+        public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetMetaDataDefaults: not in the first commit");
+        }
+
+        public override bool CheckPermissions(string sharepointBuildVersion, bool lite)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CheckPermissions: not in the first commit");
+        }
+
+        public override bool RenameList(Site parentSite, SPList list, string newName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RenameList: not in the first commit");
+        }
+
+        public override bool RenameFolder(Item item, string newName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RenameFolder: not in the first commit");
+        }
+
+        public override bool RenameFile(ListItem item, string newName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RenameFile: not in the first commit");
+        }
+
+        public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateContentTypeInList: not in the first commit");
+        }
+
+        public override bool UpdateLookupSiteColumns(string targetUrl, Dictionary<string, string> lookupSiteColumns)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateLookupSiteColumns: not in the first commit");
+        }
+
+        public override string GetLookupSourceFieldType(string siteUrl, Guid listId, string lookupField)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetLookupSourceFieldType: not in the first commit");
+        }
+
+        public override void CreateRssSettingsInList(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateRssSettingsInList: not in the first commit");
+        }
+
+        protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateList: not in the first commit");
+        }
+
+        public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateListFromListTemplate: not in the first commit");
+        }
+
+        public override Folder CreateFolder(Folder folder)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateFolder: not in the first commit");
+        }
+
+        protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UploadOrAddListItemVersions: not in the first commit");
+        }
+
+        public override bool SetListProperties(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetListProperties: not in the first commit");
+        }
+
+        protected override SPLanguage[] GetLanguages(string adminWebSiteUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetLanguages: not in the first commit");
+        }
+
+        public override bool DeleteProperty(SPList list, Property prop)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteProperty: not in the first commit");
+        }
+
+        public override List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateTermStore: not in the first commit");
+        }
+
+        public override List<string> GetTermsOfTermSet(string siteUrl, string sspId, string termSetId, string anchorId)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetTermsOfTermSet: not in the first commit");
+        }
+
+        protected override bool CanPropertyBeModified(Property property)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CanPropertyBeModified: not in the first commit");
+        }
+
+        protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetItemProperty: not in the first commit");
+        }
+
+        protected override bool CreateTaxonomyField(SPList list, Property prop)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateTaxonomyField: not in the first commit");
+        }
+
+        protected override string UpdateList(SPList list, XmlElement ndFields, bool create, string listVersion)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateList: not in the first commit");
+        }
+
+        protected override void HandlePropertyValues(SPList list, Property sourceProp, bool bCreate, XmlDocument xmlDoc, XmlElement ndField, out bool propertyNeedUpdate)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.HandlePropertyValues: not in the first commit");
+        }
+
+        protected override IList<string> GetAllSubWebCollection(string siteUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetAllSubWebCollection: not in the first commit");
+        }
+
+        public override bool DeleteList(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteList: not in the first commit");
+        }
+
+        public override bool DeleteDocument(Item item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteDocument: not in the first commit");
+        }
+
+        public override bool DeleteDocument(Item item, string siteurl, string listurl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteDocument: not in the first commit");
+        }
+
+        protected override bool DeleteListItemById(SPList list, Item item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteListItemById: not in the first commit");
+        }
+
+        protected override bool DeleteListItemById(Item item, string listGUID, string parentSite)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteListItemById: not in the first commit");
+        }
+
+        public override bool DeleteSite(string url)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteSite: not in the first commit");
+        }
+
+        protected override bool SetListItemSystemProperties(ListItem item, DateTime? createdDateVal, DateTime? lastModifiedVal, object author, object editor, DateTime discussionLastUpdated, string title)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetListItemSystemProperties: not in the first commit");
+        }
+
+        protected override XmlNode GetVersions(Item item, string fullItemUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetVersions: not in the first commit");
+        }
+
+        protected override string GetDocumentParams(string fileUrl, PropertyCollection adjustedProperties)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetDocumentParams: not in the first commit");
+        }
+
+        protected override SPUser AddSiteUser(Site site, string userName, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddSiteUser: not in the first commit");
+        }
+
+        protected override void SetSiteTitleAndDesc(string siteUrl, uint lcid, string title, string description, bool inheritNavigation)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetSiteTitleAndDesc: not in the first commit");
+        }
+
+        protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateRootSite: not in the first commit");
+        }
+
+        protected override void SettingRootSitePermissions(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SettingRootSitePermissions: not in the first commit");
+        }
+
+        protected override Site CreateSubSite(Site site, SPWebTemplate webTemplate, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateSubSite: not in the first commit");
+        }
+
+        protected override string ConcreteAddAttachments(Item item, string filename, byte[] data)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.ConcreteAddAttachments: not in the first commit");
+        }
+
+        public override void UpdateACL(ISPSecurityElement listOrSite)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateACL: not in the first commit");
+        }
+
+        protected override void AddRole(Site site, SPRole role, int permissionMask)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddRole: not in the first commit");
+        }
+
+        protected override void RemoveRole(Site site, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveRole: not in the first commit");
+        }
+
+        protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddUserCollectionToRole: not in the first commit");
+        }
+
+        protected override void RemoveUserCollectionFromRole(Site site, Dictionary<string, SPUser> usersToDelete, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveUserCollectionFromRole: not in the first commit");
+        }
+
+        protected override void AddGroupToRole(Site site, SPGroup group, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddGroupToRole: not in the first commit");
+        }
+
+        protected override void RemoveGroupFromRole(Site site, SPGroup group, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveGroupFromRole: not in the first commit");
+        }
+
+        protected override void UpdateRoleInfo(Site site, string strOldRoleName, string strRoleName, string strDescription, int permissionMask)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateRoleInfo: not in the first commit");
+        }
+
+        public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateCrossSiteGroup: not in the first commit");
+        }
+
+        public override void RemoveCrossSiteGroup(Site site, string groupName, string groupUid)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveCrossSiteGroup: not in the first commit");
+        }
+
+        public override void AddUserToSite(Site site, SPUser user)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddUserToSite: not in the first commit");
+        }
+
+        protected override void SetSiteSecurityInheritance(Site site, bool inherit)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetSiteSecurityInheritance: not in the first commit");
+        }
+
+        protected override void ResetListInheritPermission(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.ResetListInheritPermission: not in the first commit");
+        }
+
+        protected override void BreakListInheritance(ISPSecurityElement listOrSite)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.BreakListInheritance: not in the first commit");
+        }
+
+        public override void SetSecurityInheritance(ISPSecurityElement listOrSite, bool inherit)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetSecurityInheritance: not in the first commit");
+        }
+
+        public override SiteCollection GetRootSitesLite(VirtualServer virtualServer)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRootSitesLite: not in the first commit");
+        }
+
+        protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetWebProperties: not in the first commit");
+        }
+
+        protected override XmlNode GetWeb(string siteUrl, string webUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetWeb: not in the first commit");
+        }
+
+        protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRolesAndRoleDefinitions: not in the first commit");
+        }
+
+        protected override void GetWebSecurity(Site site, SPWeb web, string permissionsStr, string strRoles, string[] vRolesUsers, string[] vRolesGroups, SPPermissionCollection permissions, SPRoleCollection roles)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetWebSecurity: not in the first commit");
+        }
+
+        protected override Site GetRootSiteByToken(VirtualServer virtualServer, string siteUrlPath)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRootSiteByToken: not in the first commit");
+        }
+
+        public override SiteCollection GetSubSites(Site site, bool lite, string specificItemUrl, bool readNavigation)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetSubSites: not in the first commit");
+        }
+
+        protected override XmlNode GetListXml(string siteUrl, string listName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetListXml: not in the first commit");
+        }
+
+        protected override void GetListPermissions(SPList newList)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetListPermissions: not in the first commit");
+        }
+
+        public override SPHandlerViewCollection GetViews(SPList partialList)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetViews: not in the first commit");
+        }
+
+        protected override string GetListVersion(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetListVersion: not in the first commit");
+        }
+
+        protected override Guid GetDefaultView(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetDefaultView: not in the first commit");
+        }
+
+        protected override string GetSPSDocId(SPList list, string itemUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetSPSDocId: not in the first commit");
+        }
+
+        public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetIssuesItems: not in the first commit");
+        }
+
+        protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.BuildDiscussionItemsHierarchy: not in the first commit");
+        }
+
+        protected override bool HandleItemVersions(SPList list, Dictionary<string, Item> items, Item newItem, Dictionary<string, DiscussionItem> discussionItems, bool dontAddDirectlyToItems, bool readAllVersions)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.HandleItemVersions: not in the first commit");
+        }
+
+        protected override XmlElement CreateQueryNode(XmlDocument xmlDoc, SPList list, string queryOrderBy, bool readOnlyFolders)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateQueryNode: not in the first commit");
+        }
+
+        protected override XmlNode ConcreteGetAttachmentCollection(ListItem item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.ConcreteGetAttachmentCollection: not in the first commit");
+        }
+
+        protected override XmlNode GetUserCollectionXmlFromGroup(Site site, string groupName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionXmlFromGroup: not in the first commit");
+        }
+
+        public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromGroup: not in the first commit");
+        }
+
+        protected override SPUserCollection ConcreteGetUserCollectionFromSite(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.ConcreteGetUserCollectionFromSite: not in the first commit");
+        }
+
+        protected override SPUser GetUserByLoginName(string siteUrl, string userLoginName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUserByLoginName: not in the first commit");
+        }
+
+        protected override List<string> GetAdminWebSites(IPAddress ip)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetAdminWebSites: not in the first commit");
+        }
+
+        protected override VirtualServer GetVirtualServerById(string url, Guid virtualServerId)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetVirtualServerById: not in the first commit");
+        }
+
+        protected override Dictionary<string, VirtualServer> GetVirtualServers()
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetVirtualServers: not in the first commit");
+        }
+
+        protected override XmlNode GetRoleInfo(Site site, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRoleInfo: not in the first commit");
+        }
+
+        protected override XmlNode GetUserCollectionFromRole(Site site, SPRole role)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromRole: not in the first commit");
+        }
+
+        protected override XmlNode GetUserCollectionFromRole(Site site, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromRole: not in the first commit");
+        }
+
+        protected override XmlNode GetGroupCollectionFromRole(Site site, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetGroupCollectionFromRole: not in the first commit");
+        }
+
+        protected override SPGroup GetGroupInfo(Site site, string groupName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetGroupInfo: not in the first commit");
+        }
+
+        protected override XmlNode GetRoleCollectionFromWeb(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRoleCollectionFromWeb: not in the first commit");
+        }
+
+        protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetGroupCollectionFromSite: not in the first commit");
+        }
+
+        protected override XmlNode GetGroupCollectionFromWeb(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetGroupCollectionFromWeb: not in the first commit");
+        }
+
+        public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetPermissionCollection: not in the first commit");
+        }
+
+        protected override uint GetSiteAndWeb(string url, out string siteUrl, out string webUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetSiteAndWeb: not in the first commit");
+        }
+
+        protected override bool UrlExists(string url)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UrlExists: not in the first commit");
+        }
+
+        public override List<string> GetTrustedDomainList(NetworkCredential networkCredential)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetTrustedDomainList: not in the first commit");
+        }
+
+        protected override bool ReadListsFolders(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.ReadListsFolders: not in the first commit");
+        }
+
+        public override TzSPWebPartCollection GetPageWebParts(string siteUrl, string pageUrl, string listGuid, string webRelativeUrl, string owner, out string[] errors)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetPageWebParts: not in the first commit");
+        }
+
+        public override string[] GetZoneInfoProgId(string siteUrl, string pageUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetZoneInfoProgId: not in the first commit");
+        }
+
+        public override bool AddWebPartsToPage(string siteUrl, string pageUrl, TzSPWebPartCollection webParts, out TzSPWebPartCollection newWebParts, out string warning)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddWebPartsToPage: not in the first commit");
+        }
+
+        public override bool AddWebPartsToWikiPage(string siteUrl, string pageUrl, TzSPWebPartCollection webParts, bool isEnterpriseWikiSite, bool replaceExistingPageContent, out TzSPWebPartCollection newWebParts, out string warning)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddWebPartsToWikiPage: not in the first commit");
+        }
+
+        public override bool RemoveExistingWebParts(string siteUrl, string pageUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveExistingWebParts: not in the first commit");
+        }
+
+        public override void UpdateQuickLaunch(Site commitSite, string quickLaunch, bool inheritCurrentNavigation, bool includeSubSiteNavigation, bool includePageNavigation, Hashtable excludedCurrentNavUrlsWithGuid)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateQuickLaunch: not in the first commit");
+        }
+
+        public override List<string> UpdateTopNavigationBar(Site commitSite, string topNavigationBar, bool includeSubSiteNavigation, bool includePageNavigation, bool onTopNavigationBar, bool inheritParentNavigationBar, bool isParentDeploySourceNull, Hashtable excludedUrlsWithGuid)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateTopNavigationBar: not in the first commit");
+        }
+
+        public override bool UpdateTargetItemPropertiesIncremental(InfoItem sourceItem, string parentWeb, string parentListId, ListItem convertedItem, bool requireVersionNumberOnly, ref int itemVersionNumber)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateTargetItemPropertiesIncremental: not in the first commit");
+        }
+
+        public override bool ItemExistsOffline(string parentWeb, string parentList, string parentListId, string uniqueProperty)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.ItemExistsOffline: not in the first commit");
+        }
+
+        public override bool FetchAndFillTargetListItems(string parentWeb, string parentList, string parentListId, string uniqueProperty)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.FetchAndFillTargetListItems: not in the first commit");
+        }
+
+        public override bool RegisterItem(RegisterUrlRequest[] itemUrlPairs, string sourceUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RegisterItem: not in the first commit");
+        }
+
+        public override bool UnRegisterItem(RegisterUrlRequest[] itemUrls, string sourceUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UnRegisterItem: not in the first commit");
+        }
+
+        public override void UpdateGroupData(string siteUrl, int groupId, string newName, string newDesciption, int newOwnerId, string newOwnerName, string ownerType)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateGroupData: not in the first commit");
+        }
+
+        public override void AddUserCollectionToGroup(string siteUrl, string groupName, string usersInfoXml)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddUserCollectionToGroup: not in the first commit");
+        }
+
+        public override void RemoveUserCollectionFromGroup(string siteUrl, string groupName, string usersInfoXml)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveUserCollectionFromGroup: not in the first commit");
+        }
+
+        public override void SetSiteGroupAssociation(Site site, SPGroup group, int groupAssociation)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetSiteGroupAssociation: not in the first commit");
+        }
+
+        public override void SetSiteGroupCreation(Site site, SPGroup group)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetSiteGroupCreation: not in the first commit");
+        }
+
+        protected override string GetAndUpdateServerDomainDetails(string ip)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetAndUpdateServerDomainDetails: not in the first commit");
+        }
+
+        protected override bool CheckConnectivityToAd(string spsServerDomainName, NetworkCredential credential)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CheckConnectivityToAd: not in the first commit");
+        }
+
+        public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUsersOfMembershipProvidersAsync: not in the first commit");
+        }
+
+        public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateList: not in the first commit");
+        }
+
+        public override SPList CreateList(SPList listToCreate, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateList: not in the first commit");
+        }
+
+        public override void AddViewsToList(SPList listToCreate)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddViewsToList: not in the first commit");
+        }
+
+        public override List<ListItemCollection> PutVersionsInBatch(List<ListItemCollection> destItems)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.PutVersionsInBatch: not in the first commit");
+        }
+
+        public override ListItemCollection PutVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.PutVersions: not in the first commit");
+        }
+
+        public override Item SetFolderProperties(Folder folder)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetFolderProperties: not in the first commit");
+        }
+
+        public override bool CheckOut(string documentUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CheckOut: not in the first commit");
+        }
+
+        public override bool CheckIn(string documentUrl, string comment)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CheckIn: not in the first commit");
+        }
+
+        public override Dictionary<string, string[]> GetBlockedFileExtensions()
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetBlockedFileExtensions: not in the first commit");
+        }
+
+        public override SPWebTemplateCollection GetWebTemplates(uint lcid)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetWebTemplates: not in the first commit");
+        }
+
+        public override void LoadDefaultResources()
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.LoadDefaultResources: not in the first commit");
+        }
+
+        public override SPLanguage[] GetLanguages()
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetLanguages: not in the first commit");
+        }
+
+        public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateSubSite: not in the first commit");
+        }
+
+        public override bool CreateProperty(SPList list, Property prop)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateProperty: not in the first commit");
+        }
+
+        public override bool UpdateProperty(SPList list, Property prop)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateProperty: not in the first commit");
+        }
+
+        public override Dictionary<string, string> GetUpdatedPropertyName(string listUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUpdatedPropertyName: not in the first commit");
+        }
+
+        public override bool UpdatePropertySet(SPList list, PropertyCollection newPropSet, bool isRemoveUnusedProperty)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdatePropertySet: not in the first commit");
+        }
+
+        public override Item SetItemProperty(Item item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetItemProperty: not in the first commit");
+        }
+
+        public override bool DeleteFolder(Item item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.DeleteFolder: not in the first commit");
+        }
+
+        public override VirtualServer FindCurrentVirtualServer(string relevantUrl)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.FindCurrentVirtualServer: not in the first commit");
+        }
+
+        public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.SetSiteTitleAndDesc: not in the first commit");
+        }
+
+        public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateRootSite: not in the first commit");
+        }
+
+        public override string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.AddAttachment: not in the first commit");
+        }
+
+        public override byte[] GetAttachmentBinaryData(ListItem item, string attachmentUrl, NetworkCredential attachmentCredentials)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetAttachmentBinaryData: not in the first commit");
+        }
+
+        public override SPRole CreateSiteGroup(Site site, SPRole role)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CreateSiteGroup: not in the first commit");
+        }
+
+        public override void RemoveSiteGroup(Site site, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.RemoveSiteGroup: not in the first commit");
+        }
+
+        public override void UpdateSiteGroup(Site site, SPRole role)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateSiteGroup: not in the first commit");
+        }
+
+        public override void UpdateSiteGroup(Site site, SPRole role, string newRoleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateSiteGroup: not in the first commit");
+        }
+
+        public override void UpdateCrossSiteGroup(Site site, SPGroup group, bool getExistingGroupById)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateCrossSiteGroup: not in the first commit");
+        }
+
+        public override void UpdateCrossSiteGroup(Site site, SPGroup group)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdateCrossSiteGroup: not in the first commit");
+        }
+
+        public override bool CheckIfSiteQuotaAvailable(Site site, ulong docSize)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.CheckIfSiteQuotaAvailable: not in the first commit");
+        }
+
+        public override Site GetSite(Site partialSite, bool lite, bool readNavigation)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetSite: not in the first commit");
+        }
+
+        public override SiteCollection GetRootSites(VirtualServer virtualServer)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetRootSites: not in the first commit");
+        }
+
+        public override void UpdatePropSetCache(SPList list)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.UpdatePropSetCache: not in the first commit");
+        }
+
+        public override SPList GetList(Site parentSite, Guid guid)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetList: not in the first commit");
+        }
+
+        public override SPList GetList(SPList partialList, int[] listTemplateIds)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetList: not in the first commit");
+        }
+
+        public override SPListCollection GetLists(Site site, bool showHiddenLists, string itemUrl, bool updatelrsdb)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetLists: not in the first commit");
+        }
+
+        public override SPListCollection GetLists(Site site, bool lite, bool showHiddenLists, string itemUrl, int[] listTemplateIds, bool updatelrsdb)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetLists: not in the first commit");
+        }
+
+        public override Dictionary<string, string> GetMetaData(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetMetaData: not in the first commit");
+        }
+
+        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
+        }
+
+        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, bool readVersions)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
+        }
+
+        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
+        }
+
+        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
+        }
+
+        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, string specificItemUrl, bool updateLrsDB)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
+        }
+
+        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, bool readSecurity, bool readDiscussionWithItems)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
+        }
+
+        public override Item GetListItem(Item item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetListItem: not in the first commit");
+        }
+
+        public override ListItemCollection GetDocumentVersions(Item document)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetDocumentVersions: not in the first commit");
+        }
+
+        public override FileDetailsCollection GetAttachmentCollection(ListItem item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetAttachmentCollection: not in the first commit");
+        }
+
+        public override SPUserCollection FindUsers(Site site, string keyword)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.FindUsers: not in the first commit");
+        }
+
+        public override SPUserCollection GetUserCollectionFromSite(Site site, bool useCache)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromSite: not in the first commit");
+        }
+
+        public override string[] GetServerNames()
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetServerNames: not in the first commit");
+        }
+
+        public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetVirtualServers: not in the first commit");
+        }
+
+        public override SPRole GetSiteGroup(Site site, string roleName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetSiteGroup: not in the first commit");
+        }
+
+        public override SPGroup GetCrossSiteGroup(Site site, string groupName)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetCrossSiteGroup: not in the first commit");
+        }
+
+        public override SPRoleCollection GetSiteGroupsFromSite(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetSiteGroupsFromSite: not in the first commit");
+        }
+
+        public override SPGroupCollection GetCrossSiteGroupsFromSite(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetCrossSiteGroupsFromSite: not in the first commit");
+        }
+
+        public override SPGroupCollection GetPartialGroupsFromSite(Site site)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.GetPartialGroupsFromSite: not in the first commit");
+        }
+
+        public override void WriteItemSourceToPropertyBag(ISPSecurityElement item)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.WriteItemSourceToPropertyBag: not in the first commit");
+        }
+
+        public override bool EntryForListExists(string parentWeb, string list, string listId)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.EntryForListExists: not in the first commit");
+        }
+
+        public override bool IsValidUrl(string url)
+        {
+            throw new NotSupportedException("SPRemoteContentsManager.IsValidUrl: not in the first commit");
+        }
+
+    }
+}
