@@ -25,7 +25,10 @@ namespace Talnelio.Common {
     public enum HandleInfoPathTemplates
     {
         Site,
-        SiteCollection
+        SiteCollection,
+        // The deploy wizard's form template choices, cast from 053's InfoPathTemplateHandling by number (2, 3).
+        OneContentTypePerTemplate,
+        OneContentTypePerTemplateAndFormLevel
     };
     public enum HandleExistingItem
     {
@@ -93,7 +96,9 @@ namespace Talnelio.Common {
         HideIfProvidedByRuleEngine = 4,
         HideAlways = 8,
         ExceptionShowIfMissingProperties = 16,
-        ExceptionShowIfUnmapped = 32
+        ExceptionShowIfUnmapped = 32,
+        DocumentProperties = 64,
+        NonDocumentProperties = 128
     }
     public enum LogLevel
     {
