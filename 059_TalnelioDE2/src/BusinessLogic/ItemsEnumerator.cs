@@ -11,13 +11,14 @@ namespace Talnelio.DE2.BusinessLogic
 	{
 		bool SkipBroken { get; set; }
 		bool SkipDeleted { get; set; }
+		bool SkipFiltered { get; set; }
 		void SetItems(IEnumerable<InfoItem> items);
 	}
 
 	/// <summary>
 	/// Walks the given items, each followed by its descendants (composites first, then their
-	/// children, as CompositeInfoItem.AllDescendants gives them). Broken or deleted items are left
-	/// out when asked.
+	/// children, as CompositeInfoItem.AllDescendants gives them). Broken, deleted or filtered items
+	/// are left out when asked. With EnumerateComposites off, only the given items are walked.
 	/// </summary>
 	public class ItemsEnumerator : IInfoItemEnumerator
 	{
@@ -36,6 +37,10 @@ namespace Talnelio.DE2.BusinessLogic
 		public bool SkipBroken { get; set; }
 
 		public bool SkipDeleted { get; set; }
+
+		public bool SkipFiltered { get; set; }
+
+		public bool EnumerateComposites { get; set; } = true;
 
 		public void SetItems(IEnumerable<InfoItem> items)
 		{
@@ -81,7 +86,7 @@ namespace Talnelio.DE2.BusinessLogic
 				yield return item;
 
 				CompositeInfoItem composite = item as CompositeInfoItem;
-				if (composite == null)
+				if (composite == null || !EnumerateComposites)
 					continue;
 				foreach (InfoItem descendant in composite.AllDescendants)
 				{
@@ -93,7 +98,7 @@ namespace Talnelio.DE2.BusinessLogic
 
 		private bool Skip(InfoItem item)
 		{
-			return item == null || (SkipBroken && item.IsBroken) || (SkipDeleted && item.IsDeleted);
+			return item == null || (SkipBroken && item.IsBroken) || (SkipDeleted && item.IsDeleted) || (SkipFiltered && item.IsFiltered);
 		}
 	}
 }
