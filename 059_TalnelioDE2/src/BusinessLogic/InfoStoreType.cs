@@ -194,6 +194,8 @@ namespace Talnelio.DE2.BusinessLogic
 		SP13,
 		SP16,
 		SP19,
-		SPOnline
+		SPOnline,
+		Local,
+		Remote
 	}
 }
