@@ -15,6 +15,7 @@ namespace Talnelio.DE2.BusinessLogic
 	public interface IPersistentCommand
 	{
 		int DbId { get; set; }
+		bool ManuallyRemoveCommand { get; set; }
 		ArrayList GetProperties();
 		void SetProperties(ArrayList properties, Talnelio.DE2.DataAccess.IItemContainer db);
 	}
