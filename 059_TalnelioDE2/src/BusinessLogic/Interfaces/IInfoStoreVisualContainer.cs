@@ -31,6 +31,7 @@ namespace Talnelio.DE2.BusinessLogic
 		void ShowProperties();
 		InfoItemCollection ShowDeploymentTarget(InfoItemCollection sourceItems, ActionType action);
 		void NavigateToPropertySet(InfoItemPropertySet propertySet);
+		InfoStorePanel AddStore(InfoStore infoStore, InfoStoreLocation location, bool replaceExisting);
 	}
 }
 
