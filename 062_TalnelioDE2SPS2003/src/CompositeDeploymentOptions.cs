@@ -1271,10 +1271,10 @@ namespace Talnelio.DE2.SPS2003
                                 }
                                 else if(subOption.TargetType == typeof(IDoNotDeployOption))
                                 {
-                                    // In Silent rule-engine mode, children marked not to deploy
+                                    // In full rule-engine mode, children marked not to deploy
                                     // stay as they are. Otherwise they are rebuilt and then marked
                                     // not to deploy again.
-                                    if(Talnelio.Common.Options.OptionRuleEngineInteractionLevel != Talnelio.Common.RuleEngineInteractionLevel.Silent)
+                                    if(Talnelio.Common.Options.OptionRuleEngineInteractionLevel != Talnelio.Common.RuleEngineInteractionLevel.FullRuleEngine)
                                     {
                                         _options.CreateOptions(sii);
                                         if(_options[sii] != null)

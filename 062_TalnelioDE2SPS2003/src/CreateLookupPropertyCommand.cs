@@ -88,7 +88,7 @@ namespace Talnelio.DE2.SPS2003
             for (int i = 2; i < properties.Count; i++)
             {
                 var id = Int32.Parse(properties[i].ToString());
-                InfoItemProperty prop = (InfoItemProperty)container.GetInfoItemPropertyByDbId(id, GetType());
+                InfoItemProperty prop = (InfoItemProperty)container.GetInfoItemByDbId(id, typeof(MetaData.SPS2003InfoItemProperty));
                 _infoItemProperties.Add(prop);
             }
         }

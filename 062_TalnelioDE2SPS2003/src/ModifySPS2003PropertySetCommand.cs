@@ -219,7 +219,7 @@ namespace Talnelio.DE2.SPS2003
 				dbid = int.Parse(properties[i].ToString());
 				// Properties are appended to the list created by the field initializer;
 				// _createNewPropertySet is not restored and stays false after a reload.
-				InfoItemProperty property = (InfoItemProperty)container.GetInfoItemPropertyByDbId(dbid, GetType());
+				InfoItemProperty property = (InfoItemProperty)container.GetInfoItemByDbId(dbid, typeof(MetaData.SPS2003InfoItemProperty));
 				_infoItemProperties.Add(property);
 			}
 		}

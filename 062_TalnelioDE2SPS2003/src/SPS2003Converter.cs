@@ -1177,11 +1177,11 @@ namespace Talnelio.DE2.SPS2003
             {
                 // The cast throws for a property that carries this key but is not an
                 // SPS2003InfoItemProperty. A "FullHtml" rich text mode overrides the copied type
-                // with Rich.
+                // with EnhancedRichText.
                 result.NoteTextType = ((MetaData.SPS2003InfoItemProperty)property).NoteTextType;
                 if (extraData.ContainsKey("RichTextMode") && extraData["RichTextMode"] == "FullHtml")
                 {
-                    result.NoteTextType = Talnelio.Common.SPS2003Handler.NoteTextTypeEnum.Rich;
+                    result.NoteTextType = Talnelio.Common.SPS2003Handler.NoteTextTypeEnum.EnhancedRichText;
                 }
             }
 

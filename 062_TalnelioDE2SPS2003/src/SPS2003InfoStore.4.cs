@@ -536,10 +536,9 @@ namespace Talnelio.DE2.SPS2003
                         var spProp = r[j];
                         // Re-checking mappedTargetValues keeps a target from being paired twice
                         // within one call. A candidate also needs a MatchesProperty mark of at
-                        // least Exact and compatible system types.
+                        // least 6 (the display names match) and compatible system types.
                         if (!mappedTargetValues.Contains(targetProp.Name) &&
-                            spProp != null && spProp.MatchesProperty(targetProp) >=
-                            PropertyMatchMark.Exact &&
+                            spProp != null && spProp.MatchesProperty(targetProp) >= 6 &&
                             InfoItemProperty.SystemTypesCanBeMapped(spProp.SystemType,
                                                                     targetProp.SystemType))
                         {

@@ -153,7 +153,7 @@ namespace Talnelio.DE2.SPS2003
                 default:
 
                     // Template Base marks a list template rather than a real list.
-                    if ((int)serverTemplate == (int)SPListTemplateType.Base)
+                    if ((int)serverTemplate == (int)BuiltInListTemplates.Base)
                     {
 
                         if (paramsStruct.propertySet == null)

@@ -28,7 +28,7 @@ namespace Talnelio.DE2.SPS2003
         /// </summary>
         protected override void SetSiteSecurity(SPS2003Site site, Talnelio.Common.SPS2003Handler.Site siteManager)
         {
-            ExecutionReport?.AddEntry(Talnelio.Common.ExecutionReport.ExecutionReportEntryType.Start,
+            ExecutionReport?.AddEntry(Talnelio.Common.ExecutionReport.ExecutionReportEntryType.Info,
                 "Assigning security settings to Site: '{0}'...", site.Title);
 
             if (siteManager.Permissions != null && !siteManager.InheritedSecurity)

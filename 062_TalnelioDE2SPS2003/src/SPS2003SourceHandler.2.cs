@@ -802,7 +802,7 @@ namespace Talnelio.DE2.SPS2003
                 case Talnelio.Common.HandleViews.DoNotMigrate:
                     targetHandleViewsOption = ListHandleViews.SkipViews;
                     break;
-                case Talnelio.Common.HandleViews.MergeView:
+                case Talnelio.Common.HandleViews.Replace:
                     targetHandleViewsOption = ListHandleViews.MergeViews;
                     break;
                 default:

@@ -222,7 +222,7 @@ namespace Talnelio.DE2.SPS2003
                         packageRepository.AddCommands((CommitCommand)cmd);
                         return false;
                     }
-                    bool matchBasedOnProjMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems && ((CommitCommand)cmd).CommitInfoItem.IsDataItem;
+                    bool matchBasedOnProjMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigration && ((CommitCommand)cmd).CommitInfoItem.IsDataItem;
                     if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online && Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigration && matchBasedOnProjMetName)
                     {
                         int maxFileVersion = -1;
@@ -372,7 +372,7 @@ namespace Talnelio.DE2.SPS2003
             try
             {
                 var isMigrationApi = Talnelio.Common.Options.OptionMigrationApi_IsUsing;
-                var matchProjenMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.MatchSourceItemsWithTargetItems;
+                var matchProjenMetName = Talnelio.Common.Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigration;
                 if (isMigrationApi && matchProjenMetName)
                 {
                     string fileName = command.CreatedItem.DisplayName;

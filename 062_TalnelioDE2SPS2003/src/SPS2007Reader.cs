@@ -138,7 +138,7 @@ namespace Talnelio.DE2.SPS2003
                 // Properties are added in the order the server returns them.
                 foreach (Property siteColumn in siteManager.SiteColumns)
                     {
-                        var infoItemProperty = ConvertManagerPropertyToInfoItemPropertyForSettingColumns(siteColumn);
+                        var infoItemProperty = ConvertManagerPropertyToInfoItemPropertyForSettingColumns(siteColumn, infoItemPropertySet.CompositeType);
                         infoItemPropertySet.Add(infoItemProperty);
                     }
 
@@ -173,7 +173,7 @@ namespace Talnelio.DE2.SPS2003
                 };
                 foreach (Property siteColumn in siteManager.SiteColumns)
                 {
-                    InfoItemProperty infoItemProperty = ConvertManagerPropertyToInfoItemProperty(siteColumn);
+                    InfoItemProperty infoItemProperty = ConvertManagerPropertyToInfoItemProperty(siteColumn, infoItemPropertySet.CompositeType);
                     infoItemPropertySet.Add(infoItemProperty);
                 }
 

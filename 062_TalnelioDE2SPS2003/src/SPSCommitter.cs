@@ -1645,7 +1645,7 @@ namespace Talnelio.DE2.SPS2003
             // registers every version with the link resolver and reports each one.
             SPS2003File createdFile = (SPS2003File)cmd.NewFile.LastVersion;
 
-            if (Options.OptionHandleExistingItem == HandleExistingItem.Update ||
+            if (Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigrationUpdateProperties ||
                 Options.OptionHandleExistingItem == HandleExistingItem.Overwrite)
             {
                 try

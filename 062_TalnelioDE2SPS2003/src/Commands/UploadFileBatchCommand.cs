@@ -152,9 +152,9 @@ namespace Talnelio.DE2.SPS2003.Commands
 
                                     if (!skipSetting && deployedValue != null && property.DirectValue != null)
                                     {
-                                        if (property.Type == PropertyType.User || property.Type == PropertyType.Group)
+                                        if (property.Type == PropertyType.User)
                                         {
-                                            // For people and groups, the stored value is mapped
+                                            // For person-or-group (User) fields, the stored value is mapped
                                             // through ResolveDnstoNetBiosMapping before it is
                                             // compared again, so a name written another way but
                                             // meaning the same is not counted as a change.

@@ -40,6 +40,14 @@ namespace Talnelio.DE2.SPS2003.MetaData
 
         }
 
+        /// <summary>
+        /// A choice property with a fixed list of values (the area listing Type and Status).
+        /// </summary>
+        public SPS2003InfoItemProperty(string name, string displayName, string description, Talnelio.DE2.BusinessLogic.PropertyType type, bool canBeDeleted, bool canBeModified, bool canChangeValue, bool builtInProperty, List<string> listValues)
+            : this(name, displayName, description, type, canBeDeleted, canBeModified, canChangeValue, listValues != null, listValues, false, false, builtInProperty, false)
+        {
+        }
+
         public SPS2003InfoItemProperty(string name, string displayName, string description, Talnelio.DE2.BusinessLogic.PropertyType type, bool canBeDeleted, bool canBeModified, bool canChangeValue, bool isList, List<string> listValues, bool canAddValues, bool canBeEmpty, bool builtInProperty, bool isHidden)
             : this(name, displayName, description, type, canBeDeleted, canBeModified, canChangeValue, isList, listValues, canAddValues, canBeEmpty, builtInProperty, isHidden, null)
         {

@@ -591,10 +591,10 @@ namespace Talnelio.DE2.SPS2003.Security
 			if (!HasSecurityDefinitions(targetItem))
 				return SecurityDeployOptions.None;
 
-			// Only sites support scope and owner assignment. Lists with definitions get no deploy
-			// options.
+			// Only sites hold security here: a site takes the security of the whole source
+			// hierarchy deployed into its scope. Lists with definitions get no deploy options.
 			if (targetItem is SPS2003Site)
-				return SecurityDeployOptions.Scope | SecurityDeployOptions.AssignOwner;
+				return SecurityDeployOptions.CompositeHierarchy;
 
 			return SecurityDeployOptions.None;
 		}

@@ -790,7 +790,7 @@ namespace Talnelio.DE2.SPS2003.Security
             {
                 return SecurityDeployOptions.None;
             }
-            return SecurityDeployOptions.AdvancedSecurity;
+            return SecurityDeployOptions.SourceItem;
         }
 
         /// <summary>
@@ -1558,14 +1558,14 @@ namespace Talnelio.DE2.SPS2003.Security
 
             // in this comment we will refere to the target item's ACL as 'List', and the input ACL (aces) as 'UAM'
 
-            if (Options.OptionHandleExistingItem > HandleExistingItem.OverwriteLists && Options.OptionHandleExistingItem == HandleExistingItem.MergeLists)
+            if (Options.OptionHandleExistingItem > HandleExistingItem.Overwrite && Options.OptionHandleExistingItem == HandleExistingItem.IncrementalMigration)
             {
-                if (Options.OptionHandleSecurity == HandleSecurity.ReplaceSecurity)
+                if (Options.OptionHandleSecurity == HandleSecurity.OverwriteAll)
                 {
                     // replace the ACL
                     permissionAcl.RemoveAllEntry();
                 }
-                else if (Options.OptionHandleSecurity == HandleSecurity.MergeSecurity)
+                else if (Options.OptionHandleSecurity == HandleSecurity.OverwriteMapped)
                 {
                     // merge the ACLs - we don't want to remove any additional entries that
                     // exists in the List lists, only remove the ones that belong to the 

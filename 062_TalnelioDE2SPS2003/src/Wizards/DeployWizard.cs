@@ -1091,7 +1091,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             {
                 showDialog = true;
             }
-            else if (mapping.CreatedByRuleEngine && (flags & PropertyMappingDialogs.HideIfProvidedByRuleEngine) > 0 && Talnelio.Common.Options.OptionRuleEngineInteractionLevel != RuleEngineInteractionLevel.Automatic)
+            else if (mapping.CreatedByRuleEngine && (flags & PropertyMappingDialogs.HideIfProvidedByRuleEngine) > 0 && Talnelio.Common.Options.OptionRuleEngineInteractionLevel != RuleEngineInteractionLevel.FullRuleEngine)
             {
                 showDialog = true;
             }

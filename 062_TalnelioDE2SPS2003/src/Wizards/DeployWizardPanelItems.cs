@@ -683,13 +683,13 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 
 		/// <summary>
 		/// The overwrite-all/mapped choice counts only in security-only mode. Every other mode
-		/// copies the security descriptor.
+		/// stores None and copies the security descriptor as it is.
 		/// </summary>
 		private void radioButtonSecurityOption_CheckedChanged(object sender, EventArgs e) {
 			if (radioButtonIncrementalMigrationUpdateSecurityOnly.Checked) {
 				Options.OptionHandleSecurity = radioButtonOverWriteAll.Checked ? HandleSecurity.OverwriteAll : HandleSecurity.OverwriteMapped;
 			} else {
-				Options.OptionHandleSecurity = HandleSecurity.CopysecurityDescriptor;
+				Options.OptionHandleSecurity = HandleSecurity.None;
 			}
 		}
 
