@@ -887,11 +887,11 @@ namespace Talnelio.DE2
 					return (propType == PropertyType.MultipleChoice);
 
 				case PropertyType.Number:
-					return (propType == PropertyType.Integer || propType == PropertyType.Decimal || propType == PropertyType.Number);
+					return (propType == PropertyType.Integer || propType == PropertyType.FloatingPoint || propType == PropertyType.Number);
 
 				case PropertyType.Text:
 					return (propType == PropertyType.SharePointPermissionMembers || propType == PropertyType.Note ||
-									propType == PropertyType.SingleLineOfText || propType == PropertyType.Text);
+									propType == PropertyType.ShortText || propType == PropertyType.Text);
 
 				case PropertyType.User:
 				case PropertyType.UserMulti:

@@ -4,6 +4,7 @@ using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.GUI;
+using Talnelio.DE2.SPS2003;
 
 namespace Talnelio.DE2
 {
@@ -62,7 +63,7 @@ namespace Talnelio.DE2
                 {
                     // Looks up the online store by name; it is dereferenced below without a null
                     // check.
-                    InfoStore targetInfoStore = InfoStoreManager.FindBySecurityTrimmedName(Talnelio.Common.Constants.SharePointOnlineMessageCatalog);
+                    InfoStore targetInfoStore = InfoStoreManager.FindBySecurityTrimmedName(Common.Constants.SharePointOnlineMessageCatalog);
                     InfoStoreVisualManager manager = _manager.InfoStore.InfoProject.VisualContainer.GetVisualManager(_manager.InfoStore.InfoProject.VisualContainer.GetTargetInfoStore());
                     var root = manager.InfoStore.FirstRoot as InfoItem;
                     // reset exceution flag

@@ -224,7 +224,7 @@ namespace Talnelio.DE2
         {
             // Takes the first source store; FirstOrDefault on a dictionary gives a default pair
             // with null key and value when none matches.
-            var sourceInfoStore = _infoStoresVisualManagers.FirstOrDefault( x => InfoStoreUtility.GetInfoStoreGenericType( x.Key ) == InfoStoreGenericType.Source );
+            var sourceInfoStore = _infoStoresVisualManagers.FirstOrDefault( x => x.Key.Location == InfoStoreLocation.Source );
             var sourceManager = sourceInfoStore.Value;
 
 
@@ -248,9 +248,9 @@ namespace Talnelio.DE2
 
         void StartAutoMigrationAfterLoad()
         {
-            // Picks the first cloud target store; the variable names say source but it holds the
+            // Picks the first target store; the variable names say source but it holds the
             // target.
-            var sourceInfoStore = _infoStoresVisualManagers.FirstOrDefault( x => InfoStoreUtility.GetInfoStoreGenericType( x.Key ) == InfoStoreGenericType.Target && x.Key.Location == InfoStoreLocation.Cloud);
+            var sourceInfoStore = _infoStoresVisualManagers.FirstOrDefault( x => x.Key.Location == InfoStoreLocation.Target );
             var sourceManager = sourceInfoStore.Value;
 
 

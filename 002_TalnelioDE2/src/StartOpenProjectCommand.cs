@@ -228,14 +228,14 @@ namespace Talnelio.DE2
         }
 
         /// <summary>
-        /// Schedules a commit to the first cloud SPS2003 store only; the indexer throws if that
+        /// Schedules a commit to the first target SPS2003 store only; the indexer throws if that
         /// store has no visual manager.
         /// </summary>
         void StartCommitAfterLoad()
         {
             foreach ( var infoStore in _openProjectCommand.CurrentProject.InfoStores )
             {
-                if ( infoStore is SPS2003InfoStore && infoStore.Location == InfoStoreLocation.Cloud )
+                if ( infoStore is SPS2003InfoStore && infoStore.Location == InfoStoreLocation.Target )
                 {
                     var startCommitCommand = new StartCommitToSPS2003Command( _infoStoresVisualManagers[infoStore],
                                                                               null, false, true );

@@ -82,7 +82,7 @@ namespace Talnelio.DE2.Models
             foreach (var keyValuePair in itemProperties.ToArray())
             {
                 // Skip the field we don't care about.
-                if (keyValuePair.Key.Type != PropertyType.MultiLineText) continue;
+                if (keyValuePair.Key.Type != PropertyType.Note) continue;
 
                 // Skip URL replacement if html property is empty or null
                 var textValue = keyValuePair.Value?.ToString();

@@ -51,10 +51,10 @@ namespace Talnelio.DE2.OptionPanels
             Talnelio.Common.Options.OptionReadADUsersAndGroup = cbReadSecurityFromAD.Checked;
             if (cbReadSecurityFromAD.Checked)
             {
-                Talnelio.Common.Options.OptionReadFromAD = ReadADSecurityEnum.API;
-                // OptionReadFromAD was just set to API, so this always turns Azure authentication
+                Talnelio.Common.Options.OptionReadFromAD = ReadADSecurityEnum.Service;
+                // OptionReadFromAD was just set to Service, so this always turns Azure authentication
                 // on. This panel never turns it off.
-                Talnelio.Common.Options.OptionUseAzureAuthentication = Talnelio.Common.Options.OptionUseAzureAuthentication || Talnelio.Common.Options.OptionReadFromAD==ReadADSecurityEnum.API;
+                Talnelio.Common.Options.OptionUseAzureAuthentication = Talnelio.Common.Options.OptionUseAzureAuthentication || Talnelio.Common.Options.OptionReadFromAD==ReadADSecurityEnum.Service;
 
             }
             // No validation happens here, so this always reports success.
@@ -84,7 +84,7 @@ namespace Talnelio.DE2.OptionPanels
                     cbReadSecurityFromAD.Checked = false;
                     break;
                 
-                case ReadADSecurityEnum.API:
+                case ReadADSecurityEnum.Service:
                     cbReadSecurityFromAD.Checked = true;
                     break;
                 

@@ -55,19 +55,19 @@ namespace Talnelio.DE2.OptionPanels
             this._deployVersionOptionsCollection.Add(new DeployVersionOptions
             {
                 Name = "Last Versions",
-                VersionDeploymentType = DeployItemsOptions.ItemVersionsDeployment.LastFew,
+                VersionDeploymentType = DeployItemsOptions.ItemVersionsDeployment.Last,
                 RelatedControl = this.groupBoxOnlyLastVersions
             });
             this._deployVersionOptionsCollection.Add(new DeployVersionOptions
             {
                 Name = "Versions By Modified Date",
-                VersionDeploymentType = DeployItemsOptions.ItemVersionsDeployment.SinceDate,
+                VersionDeploymentType = DeployItemsOptions.ItemVersionsDeployment.ModifiedDate,
                 RelatedControl = this.groupBoxModifiedDate
             });
             this._deployVersionOptionsCollection.Add(new DeployVersionOptions
             {
                 Name = "Major and Minor Versions",
-                VersionDeploymentType = DeployItemsOptions.ItemVersionsDeployment.MajorAndMinor,
+                VersionDeploymentType = DeployItemsOptions.ItemVersionsDeployment.SpecificMajorAndMinor,
                 RelatedControl = this.groupBoxMajorAndMinorVersion
             });
 
@@ -100,15 +100,15 @@ namespace Talnelio.DE2.OptionPanels
             // By Modified Date, 7 Major and Minor, -1 All.
             switch (options.VersionDeploymentType)
             {
-                case DeployItemsOptions.ItemVersionsDeployment.LastFew:
+                case DeployItemsOptions.ItemVersionsDeployment.Last:
                     Options.OptionDeployVersionsDelta = 0;
                     this.groupBoxOnlyLastVersions.Visible = true;
                     break;
-                case DeployItemsOptions.ItemVersionsDeployment.SinceDate:
+                case DeployItemsOptions.ItemVersionsDeployment.ModifiedDate:
                     Options.OptionDeployVersionsDelta = 1;
                     this.groupBoxModifiedDate.Visible = true;
                     break;
-                case DeployItemsOptions.ItemVersionsDeployment.MajorAndMinor:
+                case DeployItemsOptions.ItemVersionsDeployment.SpecificMajorAndMinor:
                     Options.OptionDeployVersionsDelta = 7;
                     this.groupBoxMajorAndMinorVersion.Visible = true;
                     break;
@@ -314,13 +314,13 @@ namespace Talnelio.DE2.OptionPanels
             var selectedVersionDeploymentOption = this.comboBoxVersionDeploymentChoiceList.SelectedItem as DeployVersionOptions;
             switch (selectedVersionDeploymentOption.VersionDeploymentType)
             {
-                case DeployItemsOptions.ItemVersionsDeployment.LastFew:
+                case DeployItemsOptions.ItemVersionsDeployment.Last:
                     Options.OptionDeployVersionsDelta = 0;
                     break;
-                case DeployItemsOptions.ItemVersionsDeployment.SinceDate:
+                case DeployItemsOptions.ItemVersionsDeployment.ModifiedDate:
                     Options.OptionDeployVersionsDelta = 1;
                     break;
-                case DeployItemsOptions.ItemVersionsDeployment.MajorAndMinor:
+                case DeployItemsOptions.ItemVersionsDeployment.SpecificMajorAndMinor:
                     Options.OptionDeployVersionsDelta = 7;
                     break;
                 case DeployItemsOptions.ItemVersionsDeployment.All:

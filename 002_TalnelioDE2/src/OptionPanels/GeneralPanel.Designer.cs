@@ -31,8 +31,8 @@ namespace Talnelio.DE2.OptionPanels
             this.InitializeComponent();
             this.comboBoxInfoPathTemplateOptions.Items.AddRange(new object[]
             {
-                Talnelio.Common.HandleInfoPathTemplates.Deploy,
-                Talnelio.Common.HandleInfoPathTemplates.Skip
+                Talnelio.Common.HandleInfoPathTemplates.Site,
+                Talnelio.Common.HandleInfoPathTemplates.SiteCollection
             });
             ReadSettings();
         }
@@ -118,7 +118,7 @@ namespace Talnelio.DE2.OptionPanels
             this.checkBoxApprovedOnly.Checked = false;
             this.checkBoxDeploySecurity.Checked = true;
             this.checkBoxEnableMetaDataWarning.Checked = true;
-            this.comboBoxInfoPathTemplateOptions.SelectedItem =  Talnelio.Common.HandleInfoPathTemplates.Deploy;
+            this.comboBoxInfoPathTemplateOptions.SelectedItem =  Talnelio.Common.HandleInfoPathTemplates.Site;
         }
 
         private void radioButtonNumVersions_CheckedChanged(object sender, EventArgs e)
