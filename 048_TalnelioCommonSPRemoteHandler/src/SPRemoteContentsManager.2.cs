@@ -152,6 +152,18 @@ namespace Talnelio.Common.SPRemoteHandler
 
         #endregion
 
+        /// <summary>
+        /// The service returns SharePoint's XML answers as text; null or empty text gives null.
+        /// </summary>
+        private static XmlNode ToXmlNode(string xml)
+        {
+            if (string.IsNullOrEmpty(xml))
+                return null;
+            var doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return doc.DocumentElement;
+        }
+
         #region Remote content type operations
 
         private GetContentTypesResponse GetAllSiteContentTypes(GetSiteContentTypesRequest request)

@@ -35,32 +35,33 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool GetRemoteDirectoryExists(string remoteDirectory)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRemoteDirectoryExists: not in the first commit");
+            return RemoteService.GetRemoteDirectoryExists(remoteDirectory);
         }
 
         public override string[] GetRemoteDirectoryFiles(string remoteDirectory, string searchPattern)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRemoteDirectoryFiles: not in the first commit");
+            return RemoteService.GetRemoteDirectoryFiles(remoteDirectory, searchPattern);
         }
 
         public override byte[] GetRemoteFile(string remoteFileName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRemoteFile: not in the first commit");
+            return RemoteService.GetRemoteFile(remoteFileName);
         }
 
         public override XmlNode GetListCollection(Site site)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetListCollection: not in the first commit");
+            return ToXmlNode(RemoteService.GetListCollection(site.Url));
         }
 
         public override XmlNode GetListItems(Site site, string listName, string viewName, XmlNode ndQuery, XmlNode ndViewFields, string rowLimit, XmlNode ndQueryOptions, string strWebId)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetListItems: not in the first commit");
+            return ToXmlNode(RemoteService.GetListItems(site.Url, listName, viewName, ndQuery?.OuterXml, ndViewFields?.OuterXml, rowLimit,
+                ndQueryOptions?.OuterXml, strWebId));
         }
 
         public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetMetaDataDefaults: not in the first commit");
+            return RemoteService.GetListFoldersDefaultValues(list.ParentSite.Url, list.Guid, folderName);
         }
 
         public override bool CheckPermissions(string sharepointBuildVersion, bool lite)
@@ -90,17 +91,18 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool UpdateLookupSiteColumns(string targetUrl, Dictionary<string, string> lookupSiteColumns)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateLookupSiteColumns: not in the first commit");
+            return RemoteService.UpdateLookupSiteColumns(targetUrl, lookupSiteColumns);
         }
 
         public override string GetLookupSourceFieldType(string siteUrl, Guid listId, string lookupField)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetLookupSourceFieldType: not in the first commit");
+            return RemoteService.GetLookupSourceFieldType(siteUrl, listId, lookupField);
         }
 
         public override void CreateRssSettingsInList(SPList list)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateRssSettingsInList: not in the first commit");
+            if (list.RssSettings != null)
+                RemoteService.AddListRssSettings(list.ParentSite.Url, list.Guid, list.RssSettings);
         }
 
         protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
@@ -130,7 +132,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override SPLanguage[] GetLanguages(string adminWebSiteUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetLanguages: not in the first commit");
+            return GetLanguages();
         }
 
         public override bool DeleteProperty(SPList list, Property prop)
@@ -140,12 +142,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateTermStore: not in the first commit");
+            return RemoteService.UpdateTermStore(listUrl, terms, listName, propName);
         }
 
         public override List<string> GetTermsOfTermSet(string siteUrl, string sspId, string termSetId, string anchorId)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetTermsOfTermSet: not in the first commit");
+            return RemoteService.GetTermsOfTermSet(siteUrl, sspId, termSetId, anchorId);
         }
 
         protected override bool CanPropertyBeModified(Property property)
@@ -180,7 +182,8 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool DeleteList(SPList list)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteList: not in the first commit");
+            RemoteService.DeleteList(list.ParentSite.Url, list.Guid.ToString());
+            return true;
         }
 
         public override bool DeleteDocument(Item item)
@@ -195,17 +198,19 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override bool DeleteListItemById(SPList list, Item item)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteListItemById: not in the first commit");
+            RemoteService.DeleteListItemById(list.ParentSite.Url, list.Guid, item.IdAsInt, false);
+            return true;
         }
 
         protected override bool DeleteListItemById(Item item, string listGUID, string parentSite)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteListItemById: not in the first commit");
+            RemoteService.DeleteListItemById(parentSite, new Guid(listGUID), item.IdAsInt, false);
+            return true;
         }
 
         public override bool DeleteSite(string url)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteSite: not in the first commit");
+            return RemoteService.DeleteSite(url);
         }
 
         protected override bool SetListItemSystemProperties(ListItem item, DateTime? createdDateVal, DateTime? lastModifiedVal, object author, object editor, DateTime discussionLastUpdated, string title)
@@ -215,7 +220,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode GetVersions(Item item, string fullItemUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetVersions: not in the first commit");
+            return ToXmlNode(RemoteService.GetVersions(item.List.ParentSite.Url, fullItemUrl));
         }
 
         protected override string GetDocumentParams(string fileUrl, PropertyCollection adjustedProperties)
@@ -230,7 +235,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override void SetSiteTitleAndDesc(string siteUrl, uint lcid, string title, string description, bool inheritNavigation)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.SetSiteTitleAndDesc: not in the first commit");
+            RemoteService.SetSiteTitleAndDescription(siteUrl, title, description, inheritNavigation);
         }
 
         protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName)
@@ -250,7 +255,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override string ConcreteAddAttachments(Item item, string filename, byte[] data)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.ConcreteAddAttachments: not in the first commit");
+            return RemoteService.AddAttachment(item.List.ParentSite.Url, item.List.Guid.ToString(), item.IdAsInt.ToString(), filename, data);
         }
 
         public override void UpdateACL(ISPSecurityElement listOrSite)
@@ -260,12 +265,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override void AddRole(Site site, SPRole role, int permissionMask)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.AddRole: not in the first commit");
+            RemoteService.AddRole(site.Url, role.Name, role.Description, permissionMask);
         }
 
         protected override void RemoveRole(Site site, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveRole: not in the first commit");
+            RemoteService.RemoveRole(site.Url, roleName);
         }
 
         protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName)
@@ -280,17 +285,17 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override void AddGroupToRole(Site site, SPGroup group, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.AddGroupToRole: not in the first commit");
+            RemoteService.AddGroupToRole(site.Url, roleName, group.Name);
         }
 
         protected override void RemoveGroupFromRole(Site site, SPGroup group, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveGroupFromRole: not in the first commit");
+            RemoteService.RemoveGroupFromRole(site.Url, roleName, group.Name);
         }
 
         protected override void UpdateRoleInfo(Site site, string strOldRoleName, string strRoleName, string strDescription, int permissionMask)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateRoleInfo: not in the first commit");
+            RemoteService.UpdateRoleInfo(site.Url, strOldRoleName, strRoleName, strDescription, permissionMask);
         }
 
         public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup)
@@ -300,7 +305,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override void RemoveCrossSiteGroup(Site site, string groupName, string groupUid)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveCrossSiteGroup: not in the first commit");
+            RemoteService.RemoveGroup(site.Url, groupName, groupUid);
         }
 
         public override void AddUserToSite(Site site, SPUser user)
@@ -310,12 +315,15 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override void SetSiteSecurityInheritance(Site site, bool inherit)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.SetSiteSecurityInheritance: not in the first commit");
+            if (inherit)
+                RemoteService.ResetSiteRoleInheritance(site.Url);
+            else
+                RemoteService.BreakSiteRoleInheritance(site.Url, true);
         }
 
         protected override void ResetListInheritPermission(SPList list)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.ResetListInheritPermission: not in the first commit");
+            RemoteService.ResetListRoleInheritance(list.ParentSite.Url, list.Guid);
         }
 
         protected override void BreakListInheritance(ISPSecurityElement listOrSite)
@@ -330,7 +338,10 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SiteCollection GetRootSitesLite(VirtualServer virtualServer)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRootSitesLite: not in the first commit");
+            var sites = new SiteCollection();
+            foreach (RootSite rootSite in RemoteService.GetRootSitesLite(virtualServer.Id))
+                sites.Add(new Site(rootSite.Id, rootSite.Title, rootSite.Url, null, null, rootSite.Id, rootSite.VirtualServerID));
+            return sites;
         }
 
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation)
@@ -340,7 +351,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode GetWeb(string siteUrl, string webUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetWeb: not in the first commit");
+            return ToXmlNode(RemoteService.Webs_GetWeb(siteUrl, webUrl));
         }
 
         protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web)
@@ -365,7 +376,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode GetListXml(string siteUrl, string listName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetListXml: not in the first commit");
+            return ToXmlNode(RemoteService.Lists_GetList(siteUrl, listName));
         }
 
         protected override void GetListPermissions(SPList newList)
@@ -375,7 +386,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SPHandlerViewCollection GetViews(SPList partialList)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetViews: not in the first commit");
+            return RemoteService.GetViews(partialList.ParentSite.Url, partialList.Guid);
         }
 
         protected override string GetListVersion(SPList list)
@@ -415,12 +426,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode ConcreteGetAttachmentCollection(ListItem item)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.ConcreteGetAttachmentCollection: not in the first commit");
+            return ToXmlNode(RemoteService.GetAttachmentCollection(item.List.ParentSite.Url, item.List.Guid.ToString(), item.IdAsInt.ToString()));
         }
 
         protected override XmlNode GetUserCollectionXmlFromGroup(Site site, string groupName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionXmlFromGroup: not in the first commit");
+            return ToXmlNode(RemoteService.GetUserCollectionFromGroup(site.Url, groupName));
         }
 
         public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName)
@@ -440,7 +451,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override List<string> GetAdminWebSites(IPAddress ip)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetAdminWebSites: not in the first commit");
+            return RemoteService.GetAdminWebSites().ToList();
         }
 
         protected override VirtualServer GetVirtualServerById(string url, Guid virtualServerId)
@@ -455,22 +466,22 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode GetRoleInfo(Site site, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRoleInfo: not in the first commit");
+            return ToXmlNode(RemoteService.GetRoleInfo(site.Url, roleName));
         }
 
         protected override XmlNode GetUserCollectionFromRole(Site site, SPRole role)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromRole: not in the first commit");
+            return GetUserCollectionFromRole(site, role.Name);
         }
 
         protected override XmlNode GetUserCollectionFromRole(Site site, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromRole: not in the first commit");
+            return ToXmlNode(RemoteService.GetUserCollectionFromRole(site.Url, roleName));
         }
 
         protected override XmlNode GetGroupCollectionFromRole(Site site, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetGroupCollectionFromRole: not in the first commit");
+            return ToXmlNode(RemoteService.GetGroupCollectionFromRole(site.Url, roleName));
         }
 
         protected override SPGroup GetGroupInfo(Site site, string groupName)
@@ -480,7 +491,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode GetRoleCollectionFromWeb(Site site)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRoleCollectionFromWeb: not in the first commit");
+            return ToXmlNode(RemoteService.GetRoleCollectionFromWeb(site.Url));
         }
 
         protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial)
@@ -490,7 +501,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override XmlNode GetGroupCollectionFromWeb(Site site)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetGroupCollectionFromWeb: not in the first commit");
+            return ToXmlNode(RemoteService.GetGroupCollectionFromWeb(site.Url));
         }
 
         public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite)
@@ -500,17 +511,17 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override uint GetSiteAndWeb(string url, out string siteUrl, out string webUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetSiteAndWeb: not in the first commit");
+            return RemoteService.GetSiteAndWeb(url, out siteUrl, out webUrl);
         }
 
         protected override bool UrlExists(string url)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UrlExists: not in the first commit");
+            return RemoteService.UrlExists(url);
         }
 
         public override List<string> GetTrustedDomainList(NetworkCredential networkCredential)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetTrustedDomainList: not in the first commit");
+            return RemoteService.GetTrustedDomainsList(networkCredential.UserName, networkCredential.Password, networkCredential.Domain);
         }
 
         protected override bool ReadListsFolders(SPList list)
@@ -520,37 +531,39 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override TzSPWebPartCollection GetPageWebParts(string siteUrl, string pageUrl, string listGuid, string webRelativeUrl, string owner, out string[] errors)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetPageWebParts: not in the first commit");
+            TzWebPartInfo[] failedWebParts;
+            return RemoteService.GetPageWebPartCollection(siteUrl, pageUrl, out errors, out failedWebParts);
         }
 
         public override string[] GetZoneInfoProgId(string siteUrl, string pageUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetZoneInfoProgId: not in the first commit");
+            return RemoteService.GetZoneInfoProgId(siteUrl, pageUrl);
         }
 
         public override bool AddWebPartsToPage(string siteUrl, string pageUrl, TzSPWebPartCollection webParts, out TzSPWebPartCollection newWebParts, out string warning)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.AddWebPartsToPage: not in the first commit");
+            return RemoteService.AddWebPartsToPage(siteUrl, pageUrl, webParts, out newWebParts, out warning);
         }
 
         public override bool AddWebPartsToWikiPage(string siteUrl, string pageUrl, TzSPWebPartCollection webParts, bool isEnterpriseWikiSite, bool replaceExistingPageContent, out TzSPWebPartCollection newWebParts, out string warning)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.AddWebPartsToWikiPage: not in the first commit");
+            return RemoteService.AddWebPartsToWikiPage(siteUrl, pageUrl, webParts, isEnterpriseWikiSite, replaceExistingPageContent, out newWebParts, out warning);
         }
 
         public override bool RemoveExistingWebParts(string siteUrl, string pageUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveExistingWebParts: not in the first commit");
+            return RemoteService.RemoveExistingWebParts(siteUrl, pageUrl);
         }
 
         public override void UpdateQuickLaunch(Site commitSite, string quickLaunch, bool inheritCurrentNavigation, bool includeSubSiteNavigation, bool includePageNavigation, Hashtable excludedCurrentNavUrlsWithGuid)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateQuickLaunch: not in the first commit");
+            RemoteService.UpdateSiteQuickLaunch(commitSite.Url, quickLaunch, inheritCurrentNavigation, includeSubSiteNavigation, includePageNavigation, excludedCurrentNavUrlsWithGuid);
         }
 
         public override List<string> UpdateTopNavigationBar(Site commitSite, string topNavigationBar, bool includeSubSiteNavigation, bool includePageNavigation, bool onTopNavigationBar, bool inheritParentNavigationBar, bool isParentDeploySourceNull, Hashtable excludedUrlsWithGuid)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateTopNavigationBar: not in the first commit");
+            return RemoteService.UpdateSiteTopNavigationBar(commitSite.Url, topNavigationBar, includeSubSiteNavigation, includePageNavigation, onTopNavigationBar,
+                inheritParentNavigationBar, isParentDeploySourceNull, excludedUrlsWithGuid);
         }
 
         public override bool UpdateTargetItemPropertiesIncremental(InfoItem sourceItem, string parentWeb, string parentListId, ListItem convertedItem, bool requireVersionNumberOnly, ref int itemVersionNumber)
@@ -570,47 +583,49 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool RegisterItem(RegisterUrlRequest[] itemUrlPairs, string sourceUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RegisterItem: not in the first commit");
+            return LinkResolverServiceClient.RegisterItem(itemUrlPairs, sourceUrl, true);
         }
 
         public override bool UnRegisterItem(RegisterUrlRequest[] itemUrls, string sourceUrl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UnRegisterItem: not in the first commit");
+            return LinkResolverServiceClient.UnRegisterItem(itemUrls, sourceUrl, true);
         }
 
         public override void UpdateGroupData(string siteUrl, int groupId, string newName, string newDesciption, int newOwnerId, string newOwnerName, string ownerType)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateGroupData: not in the first commit");
+            RemoteService.UpdateGroupData(siteUrl, groupId, newName, newDesciption, newOwnerId);
         }
 
         public override void AddUserCollectionToGroup(string siteUrl, string groupName, string usersInfoXml)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.AddUserCollectionToGroup: not in the first commit");
+            RemoteService.AddUserCollectionToGroup(siteUrl, groupName, usersInfoXml);
         }
 
         public override void RemoveUserCollectionFromGroup(string siteUrl, string groupName, string usersInfoXml)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveUserCollectionFromGroup: not in the first commit");
+            RemoteService.RemoveUserCollectionFromGroup(siteUrl, groupName, usersInfoXml);
         }
 
         public override void SetSiteGroupAssociation(Site site, SPGroup group, int groupAssociation)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.SetSiteGroupAssociation: not in the first commit");
+            RemoteService.SetSiteGroupAssociation(site.Url, group.Id, groupAssociation);
         }
 
         public override void SetSiteGroupCreation(Site site, SPGroup group)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.SetSiteGroupCreation: not in the first commit");
+            RemoteService.SetSiteGroupCreation(site.Url, group.Id);
         }
 
         protected override string GetAndUpdateServerDomainDetails(string ip)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetAndUpdateServerDomainDetails: not in the first commit");
+            DomainControllerInfo info = RemoteService.GetDomainControllerInfoOfLocalComputer();
+            NetworkConfig.SPSServerDomainName = info.DomainName;
+            return info.DomainControllerAddress;
         }
 
         protected override bool CheckConnectivityToAd(string spsServerDomainName, NetworkCredential credential)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CheckConnectivityToAd: not in the first commit");
+            return RemoteService.IsAdReachable(credential.UserName, credential.Password, spsServerDomainName);
         }
 
         public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
@@ -675,7 +690,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SPLanguage[] GetLanguages()
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetLanguages: not in the first commit");
+            return RemoteService.GetLanguages().Select(language => new SPLanguage(language.LCID, language.DisplayName)).ToArray();
         }
 
         public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
@@ -720,7 +735,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.SetSiteTitleAndDesc: not in the first commit");
+            RemoteService.SetSiteTitleAndDescription(siteUrl, title, description, inheritNavigation);
         }
 
         public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
@@ -870,7 +885,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override string[] GetServerNames()
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetServerNames: not in the first commit");
+            return RemoteService.GetServers().Select(server => server.Name).ToArray();
         }
 
         public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache)
