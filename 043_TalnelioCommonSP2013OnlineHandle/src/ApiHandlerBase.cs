@@ -11,6 +11,7 @@ using Talnelio.Common;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.MSOHandler;
 using Talnelio.Common.OnlineCommonUtils;
+using Talnelio.Common.OnlineCommonUtils.AuthenticationWs;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
@@ -274,7 +275,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // Meeting Workspace list has to be Generic type.
             if (listToCreate.ServerTemplate == 108)
             {
-                listToCreate.BaseType = SPBaseType.GenericList;
+                listToCreate.BaseType = Talnelio.Common.SPS2003Handler.SPBaseType.GenericList;
             }
 
         }

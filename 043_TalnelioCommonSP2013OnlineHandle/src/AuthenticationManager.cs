@@ -1,4 +1,5 @@
 using Talnelio.Common;
+using Talnelio.Common.OnlineCommonUtils.AuthenticationWs;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -32,6 +32,8 @@ using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
 using ListTemplate = Talnelio.Common.SPS2003Handler.ListTemplate;
 using ListTemplateCollection = Talnelio.Common.SPS2003Handler.ListTemplateCollection;
 using Site = Talnelio.Common.SPS2003Handler.Site;
+using User = Microsoft.SharePoint.Client.User;
+using Group = Microsoft.SharePoint.Client.Group;
 using SPRoleDefinition = Talnelio.Common.SPS2003Handler.Security.SPRoleDefinition;
 using SPUser = Talnelio.Common.SPS2003Handler.Security.SPUser;
 using SPUserCollection = Talnelio.Common.SPS2003Handler.Security.SPUserCollection;
@@ -1082,12 +1084,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
 				// Area listings have no server-side list, so the partial object is returned
 				// unchanged.
-				if (partialList is AreaListing || partialList.Guid.Equals(Constants.AreaListingTypeId))
+				if (partialList is AreaListing || partialList.Guid.Equals(Talnelio.Common.SPS2003Handler.Constants.AreaListingTypeId))
 					return partialList;
 
 
 				// A list without a usable Guid must still have a name or URL to be found.
-				if (partialList.Guid.Equals(Guid.Empty) || partialList.Guid.Equals(Constants.BadItemId))
+				if (partialList.Guid.Equals(Guid.Empty) || partialList.Guid.Equals(Talnelio.Common.SPS2003Handler.Constants.BadItemId))
 				{
 					if (string.IsNullOrEmpty(partialList.Name) && string.IsNullOrEmpty(partialList.Url))
 						throw new SPS2003HandlerException("Invalid list. No Guid, Name or Url was specified");
@@ -1657,7 +1659,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				return;
 			}
 
-			var fieldTyped = field as Field;
+			var fieldTyped = field as Microsoft.SharePoint.Client.Field;
 			var schemaDoc = new XmlDocument();
 			schemaDoc.LoadXml(fieldTyped.SchemaXml);
 
@@ -1773,7 +1775,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			{
 				var ctx = Admin.GetAuthenticatedClientContext(siteUrl);
 				var spList = ctx.Web.Lists.GetById(new Guid(strListName));
-				Field field = null;
+				Microsoft.SharePoint.Client.Field field = null;
 
 				if (strDeleteFieldsXML != null && strDeleteFieldsXML.ChildNodes.Count > 0)
 				{
@@ -1987,5 +1989,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
 		{
 			return new SPWebTemplateCollection();
 		}
+
+		public override List<Guid> GetActivatedFeatures(string siteUrl) { throw new NotSupportedException("TODO"); }
+		public override GetContentTypesResponse GetAllListContentTypes(GetListContentTypesRequest request) { throw new NotSupportedException("TODO"); }
+		public override SPHandlerViewCollection GetListViews(SPList partialList) { throw new NotSupportedException("TODO"); }
+		public override SPListCollection GetListsLite(Site site, bool showHiddenLists, string itemUrl) { throw new NotSupportedException("TODO"); }
+		public override SPGroupCollection GetSiteGroups(Site site, bool isPartial) { throw new NotSupportedException("TODO"); }
+		public override bool IsListExist(string siteUrl, string strListName) { throw new NotSupportedException("TODO"); }
 	}
 }

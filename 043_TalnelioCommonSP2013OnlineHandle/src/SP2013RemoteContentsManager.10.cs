@@ -59,7 +59,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // The list has to be loaded before its content types are read; the second query
                 // loads the content type, its fields and its links together.
                 clientContext.ExecuteQueryWithIncrementalRetry();
-                ContentType contentType = list.ContentTypes.GetByName(contentTypeName);
+                Microsoft.SharePoint.Client.ContentType contentType = list.ContentTypes.GetByName(contentTypeName);
                 FieldCollection fieldCollection = contentType.Fields;
                 FieldLinkCollection fieldLinkCollection = contentType.FieldLinks;
                 clientContext.Load(contentType);
@@ -168,7 +168,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 ContentTypeCollection ctc = list.ContentTypes;
                 clientContext.Load(ctc);
                 clientContext.ExecuteQueryWithIncrementalRetry();
-                Folder rootFolder = list.RootFolder;
+                Microsoft.SharePoint.Client.Folder rootFolder = list.RootFolder;
                 List<ContentTypeId> inOrder = new List<ContentTypeId>();
                 // Names not found on the list are dropped, so the resulting order holds only
                 // content types present on the list, in the given order; an empty input yields an
@@ -187,7 +187,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         }
                     }
                     // Names are compared exactly, including case.
-                    ContentType contentType = ctc.FirstOrDefault(ct => ct.Name == contentTypeName); 
+                    Microsoft.SharePoint.Client.ContentType contentType = ctc.FirstOrDefault(ct => ct.Name == contentTypeName); 
                     if (contentType != null)
                     {
                         inOrder.Add(contentType.Id);

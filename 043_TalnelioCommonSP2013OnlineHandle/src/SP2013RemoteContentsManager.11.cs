@@ -167,11 +167,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (uploadMessage.Metadata.Properties.TryGetValue("PublishingPageLayout", out object val) && val != null)
                         isPublishingPage = true;
 
-                    if (uploadMessage.Metadata.Properties.TryGetValue(Constants.WikiField, out object wikival) && wikival != null && wikival.ToString() != String.Empty)
+                    if (uploadMessage.Metadata.Properties.TryGetValue(Talnelio.Common.SPS2007Handler.Constants.WikiField, out object wikival) && wikival != null && wikival.ToString() != String.Empty)
                         isWikiPage = true;
 
                     // Important ->  Set Content Type from "Client Side Page" to "Site Page" 
-                    if (uploadMessage.Metadata.Properties.TryGetValue(Constants.CanvasContent, out object canvasval) && canvasval != null && canvasval.ToString() != String.Empty)
+                    if (uploadMessage.Metadata.Properties.TryGetValue(Talnelio.Common.SPS2007Handler.Constants.CanvasContent, out object canvasval) && canvasval != null && canvasval.ToString() != String.Empty)
                     {
                         isCanvasPage = true;
 
@@ -215,7 +215,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         if (isPublishingPage)
                         {
-                            Site spSiteObj = clientContext.Site;
+                            Microsoft.SharePoint.Client.Site spSiteObj = clientContext.Site;
                             clientContext.Load(spSiteObj, s => s.ServerRelativeUrl);
                             clientContext.ExecuteQuery();
                             String serverRelativeSiteUrl = spSiteObj.ServerRelativeUrl;
@@ -269,7 +269,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 else
                 {
                     //Build the SPListItem
-                    ListItem listItem = new ListItem(uploadMessage.Metadata.ItemId.ToString(), uploadMessage.Metadata.ItemUrl, uploadMessage.Metadata.ItemId.ToString(), originalMsoList, PropertyCollection.CreateFromItemMetaData(uploadMessage.Metadata, originalMsoList));  // ID column is not used anymore, so use the item id instead
+                    Talnelio.Common.SPS2003Handler.ListItem listItem = new Talnelio.Common.SPS2003Handler.ListItem(uploadMessage.Metadata.ItemId.ToString(), uploadMessage.Metadata.ItemUrl, uploadMessage.Metadata.ItemId.ToString(), originalMsoList, PropertyCollection.CreateFromItemMetaData(uploadMessage.Metadata, originalMsoList));  // ID column is not used anymore, so use the item id instead
                     listItem.VersionComments = uploadMessage.Metadata.CheckInComment;
                     listItem.Version = uploadMessage.Metadata.VersionNumber;
 
@@ -338,7 +338,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // Make this page as default page
                     try
                     {
-                        Folder rootFolder = clientContext.Web.RootFolder;
+                        Microsoft.SharePoint.Client.Folder rootFolder = clientContext.Web.RootFolder;
                         clientContext.Load(rootFolder);
                         rootFolder.WelcomePage = fileNameWithPath;
                         rootFolder.Update();
@@ -426,7 +426,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     propertyTitle = Convert.ToString(propertyTitle);
                     var updateTaxKeywordsFlag = false;
                     var extensionName = Path.GetExtension(fileUrl);
-                    bool isMicrosoftOfficeDocument = Constants.MicrosoftOfficeFileExtensions.Any(ext => ext.Equals(extensionName, StringComparison.InvariantCultureIgnoreCase));
+                    bool isMicrosoftOfficeDocument = SP2013Constants.MicrosoftOfficeFileExtensions.Any(ext => ext.Equals(extensionName, StringComparison.InvariantCultureIgnoreCase));
                     uploadMessage.Metadata.Properties.TryGetValue("Editor", out object editor);
 
 

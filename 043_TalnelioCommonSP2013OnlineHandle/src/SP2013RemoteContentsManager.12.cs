@@ -23,6 +23,7 @@ using Talnelio.DE2.BusinessLogic;
 using Talnelio.O365.SandboxedContracts;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Talnelio.SP2013Online.Utils;
+using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -313,7 +314,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                     if (prop.IsManagedMetadata)
                     {
-                        if (prop.Type == PropertyType.Lookup)
+                        if (prop.Type == Talnelio.Common.SPS2003Handler.PropertyType.Lookup)
                         {
                             // A managed metadata value is only taken when it contains a '|' after
                             // the first character, the label|id form. A ";*" separator becomes
@@ -356,7 +357,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                 }
                             }
                         }
-                        else if (prop.Type == PropertyType.LookupMulti)
+                        else if (prop.Type == Talnelio.Common.SPS2003Handler.PropertyType.LookupMulti)
                         {
                             StringBuilder builder = new StringBuilder();
                             if (propValue.ToString() != null && !propValue.ToString().Equals(String.Empty))
@@ -404,7 +405,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             }
                         }
                     }
-                    else if (prop.Type == PropertyType.Note && managedMetadataPropertyLookup.ContainsKey(prop.DisplayName))
+                    else if (prop.Type == Talnelio.Common.SPS2003Handler.PropertyType.Note && managedMetadataPropertyLookup.ContainsKey(prop.DisplayName))
                     {
                         propValue = managedMetadataPropertyLookup[prop.DisplayName];
                         if (!multiFieldProperyLookup.ContainsKey(prop.OrigName))
@@ -414,7 +415,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     }
 
                     //People and group placeholders
-                    if (prop.Type == PropertyType.User && prop.Value is String)
+                    if (prop.Type == Talnelio.Common.SPS2003Handler.PropertyType.User && prop.Value is String)
                     {
                         MSOSPUser matchingUser = users.FindSPUserByLoginName(prop.Value as string);
                         if (matchingUser != null)
@@ -458,7 +459,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         private bool UpdateSystemProps(string webUrl, MSOList spList, int docId, string docUrl,
             Dictionary<string, object> properties, bool incrementVersion, int moderationStatus1, bool overWrite, out string modifiedDate)
         {
-            ContentType contentType = null;
+            Microsoft.SharePoint.Client.ContentType contentType = null;
             var moderationStatus = -1;
             string defaultContentType = string.Empty;
             MSOSPUser authorUser = null;

@@ -28,13 +28,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
     using Talnelio.SP2013Online.Utils;
     using FieldUserValue = Microsoft.SharePoint.Client.FieldUserValue;
     using ListItem = Microsoft.SharePoint.Client.ListItem;
+    using ListItemCollection = Microsoft.SharePoint.Client.ListItemCollection;
 
     public partial class SP2013RemoteContentsManager : SPSContentsManager, ISPRemoteContentsManager
     {
         public void UpdateItemProperties(MSOList spList, ListItem spItem, ClientRuntimeContext clientContext, Dictionary<string, object> properties, string webUrl, FileSystemObjectType itemType, string propertyBagMetaInfo, bool uselinkresolverservice, bool overrite, out bool reCommitProperties, bool isRetryItem)
         {
             bool allDayEvent = false;
-            if (spList.ServerTemplate == SPListTemplateType.Events)
+            if (spList.ServerTemplate == Talnelio.Common.MSOHandler.SPListTemplateType.Events)
             {
                 bool.TryParse(properties["fAllDayEvent"].ToString(), out allDayEvent);
             }
@@ -119,7 +120,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // author's login and display name.
             FieldUserValue mysharepointUser = (FieldUserValue)listItem["Author"];
 
-            User user = null;
+            Microsoft.SharePoint.Client.User user = null;
             if (mysharepointUser != null)
             {
                 user = itemLevelClientContext.Web.GetUserById(mysharepointUser.LookupId);
@@ -196,7 +197,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         else if (pair.Value != null && !string.IsNullOrEmpty(pair.Value.ToString()) && pair.Value.GetType() != typeof(FieldUrlValue))
                         {
                             string value = pair.Value.ToString();
-                            if (pair.Key.Equals(Constants.CanvasContent))
+                            if (pair.Key.Equals(Talnelio.Common.SPS2007Handler.Constants.CanvasContent))
                             {
                                 canvasContentColumnAvailable = true;
                                 // Plain HTML without a canvas control is wrapped in one text web
@@ -284,8 +285,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // false.
                 if (!string.IsNullOrEmpty(authorId))
                 {
-                    User editor = ctx.Web.EnsureUser(editorId);
-                    User author = ctx.Web.EnsureUser(authorId);
+                    Microsoft.SharePoint.Client.User editor = ctx.Web.EnsureUser(editorId);
+                    Microsoft.SharePoint.Client.User author = ctx.Web.EnsureUser(authorId);
                     ctx.Load(editor);
                     ctx.Load(author);
                     ctx.ExecuteQueryWithIncrementalRetry();
@@ -309,7 +310,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 }
                 else
                 {
-                    User editor = ctx.Web.EnsureUser(editorId);
+                    Microsoft.SharePoint.Client.User editor = ctx.Web.EnsureUser(editorId);
                     ctx.Load(editor);
                     ctx.ExecuteQueryWithIncrementalRetry();
 
@@ -427,7 +428,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// <summary>
         /// RefreshListBeforeCommitFile
         /// </summary>
-        protected override bool RefreshListBeforeCommitFile
+        protected bool RefreshListBeforeCommitFile
         {
             get { return false; }
         }
@@ -435,7 +436,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// <summary>
         /// DeleteBeforeCommitFile
         /// </summary>
-        protected override bool DeleteBeforeCommitFile
+        protected bool DeleteBeforeCommitFile
         {
             get { return false; }
         }
@@ -478,7 +479,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// <summary>
         /// RetrieveListItems -READ_LIST_ITEMS_METADATA
         /// </summary>
-        protected override IEnumerable<DeploymentListItem> RetrieveListItems(string siteURL, string listName, DeployerOptionsValues option)
+        protected IEnumerable<DeploymentListItem> RetrieveListItems(string siteURL, string listName, DeployerOptionsValues option)
         {
             int chunkSize;
             // The chunk size comes from app settings; a missing or non-numeric value falls back to

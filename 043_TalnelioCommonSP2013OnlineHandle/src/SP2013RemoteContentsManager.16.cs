@@ -351,7 +351,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             SPContentTypeData sourceCTDataWithBaseContentType = (SPContentTypeData)sourceCTData.Clone();
             sourceCTDataWithBaseContentType.ParentContentTypeId = newCtBaseId;
 
-            ContentType createdContentType = AddContentTypeToSite(list.ParentSite.Url, sourceCTDataWithBaseContentType);
+            Microsoft.SharePoint.Client.ContentType createdContentType = AddContentTypeToSite(list.ParentSite.Url, sourceCTDataWithBaseContentType);
 
             //add the content type to the list in site
             SPContentTypeData returnedContentTypeData = AddContentTypeToList(createdContentType.StringId, list.ParentSite.Url, list.Guid, list.ParentSite.Url);
@@ -548,7 +548,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return false;
         }
 
-        protected override string[] GetLookupPropertyValueChoices(SPList list, string lookupListGuidStr, string lookupShowField, string webId, bool allowNone)
+        protected string[] GetLookupPropertyValueChoices(SPList list, string lookupListGuidStr, string lookupShowField, string webId, bool allowNone)
         {
             return SharePointApiHandler.GetLookupPropertyValueChoices(list, lookupListGuidStr, lookupShowField, webId, allowNone);
         }

@@ -214,7 +214,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         try
                         {
-                            IDictionary<string, VirtualServer> vs = GetVirtualServers(false);
+                            IDictionary<string, Talnelio.Common.SPS2003Handler.VirtualServer> vs = GetVirtualServers(false);
 
                             if (vs == null)
                                 throw new NullReferenceException("GetVirtualServers returned NULL");
@@ -230,8 +230,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     }
                     else
                     {
-                        IDictionary<string, VirtualServer> vs = new Dictionary<string, VirtualServer>();
-                        foreach (VirtualServer virtualServer in NetworkConfig.VirtualServers)
+                        IDictionary<string, Talnelio.Common.SPS2003Handler.VirtualServer> vs = new Dictionary<string, Talnelio.Common.SPS2003Handler.VirtualServer>();
+                        foreach (Talnelio.Common.SPS2003Handler.VirtualServer virtualServer in NetworkConfig.VirtualServers)
                         {
                             vs[virtualServer.Url.ToLower()] = virtualServer;
                         }
@@ -304,7 +304,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if(ex is UnauthorizedAccessException)
                 {
                     Log.WriteLine("CheckPermissions", ex.Message);
-                    Container.Current.Resolve<ICookieAuthenticator>().ClearCookies();
+                    Talnelio.Common.IoC.Container.Current.Resolve<ICookieAuthenticator>().ClearCookies();
                 }
                 return false;
             }

@@ -144,11 +144,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
             RemoveValueFromWebListsPropertyBag(list.ParentSite.Url, list.Guid);
             return true;
         }
-        public bool DeleteDocument(Item item, string siteurl, string listguid)
-        {
-            return DeleteDocument(item, siteurl, listguid);
-        }
-
         public override bool DeleteDocument(Talnelio.Common.SPS2003Handler.Item item, string siteurl, string listguid)
         {
             return DeleteListItemById(item, listguid, siteurl);
@@ -201,7 +196,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     // RecursiveAll makes the query search inside folders as well,
                                     // and it matches on the item's UniqueId.
                                     query.ViewXml = "<View Scope=\"RecursiveAll\"><Query><Where><Eq><FieldRef Name='UniqueId'/><Value Type='Lookup'>" + item.UniqueID + "</Value></Eq></Where></Query></View>";
-                                    ListItemCollection collection = link.GetItems(query);
+                                    Microsoft.SharePoint.Client.ListItemCollection collection = link.GetItems(query);
 
                                     ctx.Load(collection);
                                     ctx.ExecuteQuery();
@@ -350,7 +345,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
         #endregion
 
-        public Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
+        public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
         {
             throw new NotImplementedException("CreateRootSite not implemented");
 

@@ -21,6 +21,7 @@ using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.ServiceClientManager;
 using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Utils = Talnelio.SP2013Online.Utils;
+using VirtualServer = Talnelio.Common.SPS2003Handler.VirtualServer;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -382,7 +383,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                 LogERError("Failed to fully read sub-site: {0}", subWebUrl, ex);
                                 // A sub-site that fails to read is kept, but its Guid is set to
                                 // BadItemId so callers can tell it apart.
-                                subSite.Guid = Constants.BadItemId;
+                                subSite.Guid = Talnelio.Common.SPS2003Handler.Constants.BadItemId;
                             }
 
                             // A bucket web is not returned itself. Its own sub-web URLs are
@@ -414,7 +415,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             catch (Exception ex)
                             {
                                 LogERError("Failed to fully read sub-site: {0}", subWebUrl, ex);
-                                subSite.Guid = Constants.BadItemId;
+                                subSite.Guid = Talnelio.Common.SPS2003Handler.Constants.BadItemId;
                             }
 
                             subSites.Add(subSite as WSS);
@@ -509,7 +510,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return templateManager.FieldNodeToProperty(xmlDoc.DocumentElement, p, (uint)ResourceReader.LCID, false, siteUrl);
         }
 
-        public override SPListCollection GetListsLite(Site site, bool showHiddenLists, string itemSpecificUrl)
+        public SPListCollection GetListsLite(Site site, bool showHiddenLists, string itemSpecificUrl)
         {
             return SharePointApiHandler.GetListsLite(site, showHiddenLists, itemSpecificUrl);
         }
@@ -557,7 +558,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        public override ListTemplateCollection GetSiteListTemplates(Site site)
+        public ListTemplateCollection GetSiteListTemplates(Site site)
         {
             ListTemplateCollection listTemplates = SharePointApiHandler.GetSiteListTemplates(site);
             // The quick-launch settings of the templates are adjusted for the site's LCID before
@@ -571,7 +572,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return base.GetSiteListTemplates(site);
         }
 
-        public override void UpdateAdvancedListProperties(SPList newList)
+        public void UpdateAdvancedListProperties(SPList newList)
         {
             SharePointApiHandler.UpdateAdvancedListProperties(newList);
         }
@@ -581,12 +582,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return SharePointApiHandler.GetListViews(partialList);
         }
 
-        public SPListCollection GetLists(Site site, bool showHiddenLists, string itemUrl, bool updatelrsdb)
+        public override SPListCollection GetLists(Site site, bool showHiddenLists, string itemUrl, bool updatelrsdb)
         {
             return base.GetLists(site, false, showHiddenLists, itemUrl, null, updatelrsdb);
         }
 
-        public Dictionary<String, string> GetMetaData(Site site)
+        public override Dictionary<String, string> GetMetaData(Site site)
         {
             throw new NotImplementedException("GetMetaData not implemented");
         }
@@ -602,35 +603,35 @@ namespace Talnelio.Common.SP2013OnlineHandler
             throw new NotImplementedException("GetDocumentVersions not implemented");
         }
 
-        public SPUserCollection FindUsers(Site site, string keyword)
+        public override SPUserCollection FindUsers(Site site, string keyword)
         {
             throw new NotImplementedException("FindUsers not implemented");
         }
 
-        public string[] GetServerNames()
+        public override string[] GetServerNames()
         {
             throw new NotImplementedException("GetServerNames not implemented");
         }
 
         // The network configuration cache is always used.
-        public IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache)
+        public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache)
         {
             // The argument is ignored.
             useNetConfigCache = true;
             return base.GetVirtualServers(useNetConfigCache);
         }
 
-        public SPRole GetSiteGroup(Site site, string roleName)
+        public override SPRole GetSiteGroup(Site site, string roleName)
         {
             throw new NotImplementedException("GetSiteGroup not implemented");
         }
 
-        public SPRoleCollection GetSiteGroupsFromSite(Site site)
+        public override SPRoleCollection GetSiteGroupsFromSite(Site site)
         {
             throw new NotImplementedException("GetSiteGroupsFromSite not implemented");
         }
 
-        public SPGroupCollection GetCrossSiteGroupsFromSite(Site site)
+        public override SPGroupCollection GetCrossSiteGroupsFromSite(Site site)
         {
             try
             {
@@ -653,7 +654,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             throw new NotImplementedException("GetCrossSiteGroupsFromSite not implemented");
         }
 
-        public SPGroupCollection GetPartialGroupsFromSite(Site site)
+        public override SPGroupCollection GetPartialGroupsFromSite(Site site)
         {
             throw new NotImplementedException("GetPartialGroupsFromSite not implemented");
         }
@@ -698,7 +699,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// Stores a list's source XML in the parent web's property bag under a fixed key, with the
         /// list Guid identifying the entry. Lists without SourceXml are skipped.
         /// </summary>
-        public void WriteItemSourceToPropertyBag(ISPSecurityElement item)
+        public override void WriteItemSourceToPropertyBag(ISPSecurityElement item)
         {
             try
             {

@@ -192,7 +192,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         //Perform row logic in the current web and all underlying
                         if (currentWeb.Fields.ContainsInCache(spFieldData.InternalName, parentWebId))
                         {
-                            Field colLockedInNewSite;
+                            Microsoft.SharePoint.Client.Field colLockedInNewSite;
                             try
                             {
                                 colLockedInNewSite = currentWeb.Fields.GetByInternalNameOrTitle(spFieldData.InternalName);

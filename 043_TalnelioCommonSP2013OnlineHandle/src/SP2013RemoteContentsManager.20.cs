@@ -464,7 +464,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// Returns null when the licence cannot cover the whole batch, so the caller falls back to
         /// one item at a time.
         /// </summary>
-        protected override List<ListItemCollection> PutListItemVersionsInBatch(List<ListItemCollection> destItems)
+        protected List<ListItemCollection> PutListItemVersionsInBatch(List<ListItemCollection> destItems)
         {
             try
             {
@@ -540,7 +540,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return returnedItems;
         }
 
-        protected override void GetItemsPermissions([NotNull] Dictionary<string, Item> items)
+        protected void GetItemsPermissions([NotNull] Dictionary<string, Item> items)
         {
             // Permissions are read in parallel; a failure on one item is logged and leaves that
             // item's permissions unchanged instead of stopping the rest.
@@ -701,7 +701,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        protected override bool IgnorePropertyAttribute(XmlAttribute att)
+        protected bool IgnorePropertyAttribute(XmlAttribute att)
         {
             if (String.Compare(att.Name, "ID", true) == 0 ||
                 String.Compare(att.Name, "SourceID", true) == 0 ||
@@ -738,7 +738,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return docXml;
         }
 
-        protected override void HandlePropertyUserAttributes(Property prop, XmlElement ndField)
+        protected void HandlePropertyUserAttributes(Property prop, XmlElement ndField)
         {
             SetNodeAttr(ndField, "UserSelectionMode", prop.UserSelectionMode.ToString());
             SetNodeAttr(ndField, "Mult", prop.AllowMultipleValues);

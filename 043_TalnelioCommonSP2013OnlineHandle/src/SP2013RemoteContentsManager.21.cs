@@ -408,7 +408,7 @@ namespace Talnelio.Common.SP2013OnlineHandler {
 		#region Office365ApiHandler
 
 		// Done using API Handler
-		public override SPWeb GetWeb(Site site, bool lite, bool readNavigation) {
+		public SPWeb GetWeb(Site site, bool lite, bool readNavigation) {
 			return SharePointApiHandler.GetWeb(site, lite, readNavigation);
 		}
 
@@ -425,7 +425,7 @@ namespace Talnelio.Common.SP2013OnlineHandler {
 		}
 
 		// Done with the API
-		protected override void MeetingWorkspaceHandler(Site site, bool lite) {
+		protected void MeetingWorkspaceHandler(Site site, bool lite) {
 			SharePointApiHandler.MeetingWorkspaceHandler(site, lite);
 		}
 

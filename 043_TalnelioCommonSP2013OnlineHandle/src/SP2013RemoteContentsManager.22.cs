@@ -191,7 +191,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return base.GetListItem(item);
         }
 
-        public override Dictionary<string, Item> GetItemsAndPropertiesCore(SPList list, Folder folder,
+        public Dictionary<string, Item> GetItemsAndPropertiesCore(SPList list, Folder folder,
             PropertyCollection props, bool readVersions, bool readOnlyFolders, bool readSecurity,
             string folderUrl, string folderServerRelativeUrl, bool tempReadOnlyFolders, bool readDiscussionItems)
         {

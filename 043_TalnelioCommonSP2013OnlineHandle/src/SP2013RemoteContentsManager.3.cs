@@ -424,10 +424,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 var web = adminContext.Web;
 
-                Site site = adminContext.Site;
+                Microsoft.SharePoint.Client.Site site = adminContext.Site;
                 // Custom templates must be loaded before the handler can match templateName.
                 // Guid.Empty means no template matched.
-                ListTemplateCollection templateCollection = site.GetCustomListTemplates(web);
+                Microsoft.SharePoint.Client.ListTemplateCollection templateCollection = site.GetCustomListTemplates(web);
                 adminContext.Load(site);
                 adminContext.Load(templateCollection);
                 adminContext.ExecuteQueryWithIncrementalRetry();

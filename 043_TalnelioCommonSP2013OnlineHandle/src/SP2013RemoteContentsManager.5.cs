@@ -18,6 +18,7 @@ using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.SP2013Online.Utils;
 using System.Configuration;
+using ListItem = Microsoft.SharePoint.Client.ListItem;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

@@ -37,6 +37,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
     using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
     using Property = Talnelio.Common.SPS2003Handler.Property;
     using SPSContentsManagerBase = Talnelio.Common.SPS2003Handler.SPSContentsManagerBase;
+    using SPSContentsManager = Talnelio.Common.SPS2003Handler.SPSContentsManager;
+    using ISPRemoteContentsManager = Talnelio.Common.SPS2003Handler.ISPRemoteContentsManager;
     using SPSUtils = Talnelio.Common.SPS2003Handler.SPSUtils;
     using Talnelio.Common.Branding;
     using Field = Talnelio.Common.SPS2003Handler.Field;

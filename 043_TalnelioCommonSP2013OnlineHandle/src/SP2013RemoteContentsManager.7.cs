@@ -12,6 +12,7 @@ using Talnelio.Common;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.SP2013Online.Utils;
+using ContentType = Microsoft.SharePoint.Client.ContentType;
  
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -285,7 +286,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // field is skipped by the catch below.
                             var contenttype = cttypes.FirstOrDefault(ct => ct.Name == contentTypeName);
 
-                            Field delField;
+                            Microsoft.SharePoint.Client.Field delField;
                             try
                             {
                                 delField = contenttype.Fields.GetByInternalNameOrTitle(strContentTypeField);

@@ -233,7 +233,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (firstIndexOf00 == -1) firstIndexOf00 = spContentTypeData.ParentContentTypeId.Length;
                 string parentContentTypeIdStart = spContentTypeData.ParentContentTypeId.Substring(0, firstIndexOf00);
 
-                foreach (ContentType spcontentType in listContentTypes)
+                foreach (Microsoft.SharePoint.Client.ContentType spcontentType in listContentTypes)
                 {
                     string spcontentTypeId = spcontentType.Id.ToString();
                     int firstIndexOfSourceId00 = spcontentTypeId.IndexOf("00");
@@ -557,7 +557,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public SPContentTypeData CreateContentTypesInList(string contentTypeName, string listParentUrl, Guid listId, string spContentTypeId)
         {
             List list = null;
-            ContentType spContentType = null;
+            Microsoft.SharePoint.Client.ContentType spContentType = null;
 
             try
             {
@@ -570,7 +570,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 var web = clientContext.Web;
 
                 list = clientContext.Web.Lists.GetById(listId);
-                ContentType sourceContentType = null;
+                Microsoft.SharePoint.Client.ContentType sourceContentType = null;
                 try
                 {
                     // GetById only builds a query and nothing is sent to the server yet. An
@@ -642,7 +642,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 // Indexing throws when the list has no content types. Loading a collection never
                 // leaves the variable null.
-                ContentType contentTypeToFieldsFrom = contentTypes[0];
+                Microsoft.SharePoint.Client.ContentType contentTypeToFieldsFrom = contentTypes[0];
                 FieldCollection fields = contentTypeToFieldsFrom.Fields;
                 clientContext.Load(fields);
                 clientContext.ExecuteQueryWithIncrementalRetry();
@@ -655,7 +655,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         string decodedName = XmlConvert.DecodeName(fieldname);
                         // The match is tried as given, XML-encoded and XML-decoded. Hidden columns
                         // are never matched, so they are never deleted.
-                        Field field = fields.FirstOrDefault(x => (x.InternalName == fieldname || x.InternalName == encodedName ||
+                        Microsoft.SharePoint.Client.Field field = fields.FirstOrDefault(x => (x.InternalName == fieldname || x.InternalName == encodedName ||
                         x.InternalName == decodedName) && x.Hidden == false);
                         
                         if (field == null) continue;

@@ -8,6 +8,7 @@ using Talnelio.SP2013Online.Utils;
 using Microsoft.SharePoint.Client;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using System.Text.RegularExpressions;
+using Field = Microsoft.SharePoint.Client.Field;
 
 
 namespace Talnelio.Common.SP2013OnlineHandler
@@ -59,7 +60,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 ctxDest.Load(destList);
                 ctxDest.ExecuteQueryWithIncrementalRetry();
 
-                ContentType destContentType = destList.ContentTypes.GetByName(contentTypeName);
+                Microsoft.SharePoint.Client.ContentType destContentType = destList.ContentTypes.GetByName(contentTypeName);
 
                 //#10415#AddFieldValidation#
                 if (destContentType.ReadOnly)
@@ -148,7 +149,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     // the list still links to it. Deleting it while still linked
                                     // would also take it off those content types.
                                     bool canDeleteColumner = true;
-                                    foreach (ContentType ct in destList.ContentTypes)
+                                    foreach (Microsoft.SharePoint.Client.ContentType ct in destList.ContentTypes)
                                     {
                                         if (!ct.Name.Equals(contentTypeName))
                                         {
@@ -611,7 +612,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 //if the field is not hidden, the field link in the content type must not be hidden either
                 if (!destField.Hidden)
                 {
-                    ContentType ctDest = spList.ContentTypes.GetByName(contentTypeName);
+                    Microsoft.SharePoint.Client.ContentType ctDest = spList.ContentTypes.GetByName(contentTypeName);
                     // If the content type has no link with this name, only the update call runs.
                     if (ctDest.FieldLinks.Contains(strContentTypeField))
                     {

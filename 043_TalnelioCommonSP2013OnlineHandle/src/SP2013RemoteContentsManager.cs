@@ -41,6 +41,7 @@ using Folder = Microsoft.SharePoint.Client.Folder;
 using Logging = Talnelio.SP2013Online.Utils.Logging;
 using System.ServiceModel;
 using Talnelio.Common.OnlineCommonUtils;
+using Site = Talnelio.Common.SPS2003Handler.Site;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -138,7 +139,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        public override string GetWebServerExtensionLocation()
+        public string GetWebServerExtensionLocation()
         {
             if (!System.IO.File.Exists(_customTemplateXml))
             {

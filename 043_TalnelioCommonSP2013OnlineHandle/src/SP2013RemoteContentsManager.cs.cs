@@ -601,7 +601,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     var history_handler_version_label_str = history_handler_version_str;
                     TSPFileSystemObjectType fsObjectType = TSPFileSystemObjectType.Invalid;
                     object fileSystemObjectTypeRaw;
-                    if (dictionary.TryGetValue(Constants.FSObjTypePropName, out fileSystemObjectTypeRaw))
+                    if (dictionary.TryGetValue(SP2013Constants.FSObjTypePropName, out fileSystemObjectTypeRaw))
                     {
                         var typestr = fileSystemObjectTypeRaw as string;
                         if (!string.IsNullOrEmpty(typestr))
@@ -616,7 +616,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (TSPFileSystemObjectType.File == fsObjectType)
                     {
                         object fileSizeObject;
-                        if (dictionary.TryGetValue(Constants.FileSizePropName, out fileSizeObject))
+                        if (dictionary.TryGetValue(SP2013Constants.FileSizePropName, out fileSizeObject))
                         {
                             // File size is read only for files. A value that cannot be parsed
                             // leaves it at 0.

@@ -521,7 +521,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 clientContext.Load(newCT);
                 clientContext.ExecuteQueryWithIncrementalRetry();
                 // Make content type 'ReadOnly' and 'Sealed' as source.
-                if (newCT.Group == Constants.DeployerCreatedContentTypeGroup)
+                if (newCT.Group == SP2013Constants.DeployerCreatedContentTypeGroup)
                 {
                     newCT.ReadOnly = false;
                     newCT.Sealed = false;

@@ -24,6 +24,8 @@ using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
 using Property = Talnelio.Common.SPS2003Handler.Property;
 using PropertyCollection = Talnelio.Common.SPS2003Handler.PropertyCollection;
 using File = System.IO.File;
+using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
+using NoteTextTypeEnum = Talnelio.Common.SPS2003Handler.NoteTextTypeEnum;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -749,7 +751,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 foreach (XmlNode choice in nChoices.SelectNodes("*[local-name()='CHOICE']"))
                 {
                     string s = choice.InnerText;
-                    int index = s.IndexOf(Constants.PropertyIDValueSeparator);
+                    int index = s.IndexOf(SP2013Constants.PropertyIDValueSeparator);
                     if (index > 0)
                     {
                         // A choice like "3;#Draft" is indexed by its id part "3", so a default
