@@ -1,18 +1,12 @@
 using System.Collections.Generic;
 
 using Talnelio.Common;
-using Talnelio.Common.Collections.Specialized;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.Common.SPS2003Handler.Security.List;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPOMigration;
-using Talnelio.Common.SPOMigration.UserManagement;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPServiceAndDataContract;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.Common.SPS2007LicenseService;
 using Talnelio.DE2.BusinessLogic;
-using SPUtil = Talnelio.Common.SPS2007Handler.SPUtil;
 
 namespace Talnelio.Common.SPS2003Handler
 {

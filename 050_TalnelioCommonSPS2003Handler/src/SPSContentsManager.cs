@@ -606,6 +606,26 @@ namespace Talnelio.Common.SPS2003Handler {
             globalUsers.SetActiveDirectory();
         }
 
+        /// <summary>
+        /// Downloads the file at url to filePath with the given credentials. An existing file is
+        /// replaced when overwrite is set, else kept (and true returned); useProxy sends the request
+        /// through the network configuration's proxy.
+        /// </summary>
+        public bool DownloadFileUsingWebClient(string url, NetworkCredential credential, string filePath, bool overwrite, bool useProxy) {
+            if (File.Exists(filePath)) {
+                if (!overwrite) return true;
+                File.Delete(filePath);
+            }
+
+            using (var client = new WebClient()) {
+                client.Credentials = credential ?? this.NetworkConfig.TargetCredentials;
+                if (useProxy) client.Proxy = this.NetworkConfig.GetProxySettings();
+                client.DownloadFile(url, filePath);
+            }
+
+            return true;
+        }
+
         protected virtual void GetLocalUsers(ADSecurityEntityCollectionSync globalUsers) { return; }
 
         protected virtual void GetActiveDirectoryDomainMember(ADSecurityEntityCollectionSync globalUsers) { return; }
