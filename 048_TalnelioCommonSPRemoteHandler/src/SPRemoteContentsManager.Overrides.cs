@@ -14,6 +14,8 @@ using Talnelio.Common.SPS2007LinkResolverService;
 using Talnelio.DE2.BusinessLogic;
 using SPUserCollection = Talnelio.Common.SPS2003Handler.Security.SPUserCollection;
 using VirtualServer = Talnelio.Common.SPS2003Handler.VirtualServer;
+using Prefix = Talnelio.Common.SPS2003Handler.Prefix;
+using PrefixType = Talnelio.Common.SPS2003Handler.PrefixType;
 
 namespace Talnelio.Common.SPRemoteHandler
 {
@@ -65,8 +67,12 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override bool CheckPermissions(string sharepointBuildVersion, bool lite)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CheckPermissions: not in the first commit");
+            CheckPermissionResult result = RemoteService.CheckPermissions();
+            this.LogER("Remote service permission check: {0}", result.Success ? "succeeded" : "failed");
+            return result.Success;
+
         }
 
         public override bool RenameList(Site parentSite, SPList list, string newName)
@@ -111,8 +117,11 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateListFromListTemplate: not in the first commit");
+            Guid listId = RemoteService.CreateListFromListTemplate(parentSite.Url, title, templateName);
+            return new SPList(title, null, parentSite, listId);
+
         }
 
         public override Folder CreateFolder(Folder folder)
@@ -151,8 +160,10 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override bool CanPropertyBeModified(Property property)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CanPropertyBeModified: not in the first commit");
+            return SPSUtils.Can2007PropertyBeModified(property);
+
         }
 
         protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache)
@@ -176,8 +187,15 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override IList<string> GetAllSubWebCollection(string siteUrl)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetAllSubWebCollection: not in the first commit");
+            XmlNode webs = ToXmlNode(RemoteService.GetAllSubWebCollection(siteUrl));
+            var urls = new List<string>();
+            if (webs != null)
+                foreach (XmlNode web in webs.SelectNodes("Web"))
+                    urls.Add(SPSUtils.GetNodeAttr(web, "URL"));
+            return urls;
+
         }
 
         public override bool DeleteList(SPList list)
@@ -197,15 +215,19 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override bool DeleteListItemById(SPList list, Item item)
+        
         {
-            RemoteService.DeleteListItemById(list.ParentSite.Url, list.Guid, item.IdAsInt, false);
+            RemoteService.DeleteListItemById(list.ParentSite.Url, list.Guid, item.IdAsInt, (item as ListItem)?.IsWelcomePage ?? false);
             return true;
+
         }
 
         protected override bool DeleteListItemById(Item item, string listGUID, string parentSite)
+        
         {
-            RemoteService.DeleteListItemById(parentSite, new Guid(listGUID), item.IdAsInt, false);
+            RemoteService.DeleteListItemById(parentSite, new Guid(listGUID), item.IdAsInt, (item as ListItem)?.IsWelcomePage ?? false);
             return true;
+
         }
 
         public override bool DeleteSite(string url)
@@ -327,21 +349,35 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override void BreakListInheritance(ISPSecurityElement listOrSite)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.BreakListInheritance: not in the first commit");
+            if (listOrSite is SPList list)
+                RemoteService.BreakListRoleInheritance(list.ParentSite.Url, list.Guid, true);
+            else if (listOrSite is Site site)
+                RemoteService.BreakSiteRoleInheritance(site.Url, true);
+
         }
 
         public override void SetSecurityInheritance(ISPSecurityElement listOrSite, bool inherit)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.SetSecurityInheritance: not in the first commit");
+            if (listOrSite is Site site)
+                SetSiteSecurityInheritance(site, inherit);
+            else if (inherit)
+                ResetListInheritPermission((SPList)listOrSite);
+            else
+                BreakListInheritance(listOrSite);
+
         }
 
         public override SiteCollection GetRootSitesLite(VirtualServer virtualServer)
+        
         {
             var sites = new SiteCollection();
             foreach (RootSite rootSite in RemoteService.GetRootSitesLite(virtualServer.Id))
-                sites.Add(new Site(rootSite.Id, rootSite.Title, rootSite.Url, null, null, rootSite.Id, rootSite.VirtualServerID));
+                sites.Add(new Site(rootSite.Id, rootSite.Title, rootSite.Url, rootSite.SiteDbName, null, rootSite.RootSiteId, rootSite.VirtualServerID));
             return sites;
+
         }
 
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation)
@@ -405,8 +441,10 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetIssuesItems: not in the first commit");
+            return ToXmlNode(RemoteService.GetListItems(list.ParentSite.Url, listName, null, query, null, rowLimit.ToString(), null, null));
+
         }
 
         protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions)
@@ -450,18 +488,43 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override List<string> GetAdminWebSites(IPAddress ip)
+        
         {
-            return RemoteService.GetAdminWebSites().ToList();
+            return new List<string>(RemoteService.GetAdminWebSites());
+
         }
 
         protected override VirtualServer GetVirtualServerById(string url, Guid virtualServerId)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetVirtualServerById: not in the first commit");
+            VirtualServer virtualServer;
+            return GetVirtualServers(true).TryGetValue(virtualServerId.ToString(), out virtualServer) ? virtualServer : null;
+
         }
 
         protected override Dictionary<string, VirtualServer> GetVirtualServers()
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetVirtualServers: not in the first commit");
+            var virtualServers = new Dictionary<string, VirtualServer>();
+            foreach (SPS2007Handler.VirtualServer remote in RemoteService.GetVirtualServers())
+            {
+                var virtualServer = new VirtualServer(remote.Id, remote.Url, remote.Name)
+                {
+                    AlternateUrls = remote.AlternateUrls,
+                    SiteCount = remote.SiteCount,
+                    Enabled = remote.Enabled,
+                    IsBroken = remote.IsBroken,
+                    IsBasic = remote.IsBasic,
+                    MaxFilePostSize = remote.MaxFilePostSize,
+                    BlockedFileExtensions = new List<string>(remote.BlockedFileExtensions ?? new string[0]),
+                    IncludedPaths = remote.IncludedPaths == null ? null : Array.ConvertAll(remote.IncludedPaths,
+                        p => new Prefix { Name = p.Name, PrefixType = (PrefixType)(int)p.PrefixType })
+                };
+                virtualServers[remote.Id.ToString()] = virtualServer;
+                VirtualServersCache[remote.Id] = virtualServer;
+            }
+            return virtualServers;
+
         }
 
         protected override XmlNode GetRoleInfo(Site site, string roleName)
@@ -629,8 +692,10 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUsersOfMembershipProvidersAsync: not in the first commit");
+            MembershipProvidersServices.GetUsersOfMembershipProvidersAsync(this, NetworkConfig.MembershipProvidersToRead ?? new string[0], globalUsers);
+
         }
 
         public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
@@ -664,13 +729,17 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override bool CheckOut(string documentUrl)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CheckOut: not in the first commit");
+            return RemoteService.CheckOutFile(documentUrl, documentUrl, "false", null);
+
         }
 
         public override bool CheckIn(string documentUrl, string comment)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.CheckIn: not in the first commit");
+            return RemoteService.CheckInFile(documentUrl, documentUrl, comment, "1");
+
         }
 
         public override Dictionary<string, string[]> GetBlockedFileExtensions()
@@ -684,13 +753,17 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override void LoadDefaultResources()
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.LoadDefaultResources: not in the first commit");
+            Resources = RemoteService.GetStringResources();
+
         }
 
         public override SPLanguage[] GetLanguages()
+        
         {
-            return RemoteService.GetLanguages().Select(language => new SPLanguage(language.LCID, language.DisplayName)).ToArray();
+            return RemoteService.GetLanguages().ConvertAll(language => new SPLanguage(language.LCID, language.DisplayName)).ToArray();
+
         }
 
         public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
@@ -729,13 +802,24 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.FindCurrentVirtualServer: not in the first commit");
+            foreach (VirtualServer virtualServer in GetVirtualServers(true).Values)
+            {
+                var urls = new List<string> { virtualServer.Url };
+                if (virtualServer.AlternateUrls != null) urls.AddRange(virtualServer.AlternateUrls);
+                if (urls.Exists(url => !String.IsNullOrEmpty(url) && relevantUrl.StartsWith(url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                    return virtualServer;
+            }
+            return null;
+
         }
 
         public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
+        
         {
-            RemoteService.SetSiteTitleAndDescription(siteUrl, title, description, inheritNavigation);
+            SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
+
         }
 
         public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
@@ -884,13 +968,24 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override string[] GetServerNames()
+        
         {
-            return RemoteService.GetServers().Select(server => server.Name).ToArray();
+            return Array.ConvertAll(RemoteService.GetServers(), server => server.Name);
+
         }
 
         public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetVirtualServers: not in the first commit");
+            if (useNetConfigCache && VirtualServersCache.Count > 0)
+            {
+                var cached = new Dictionary<string, VirtualServer>();
+                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
+                    cached[entry.Key.ToString()] = entry.Value;
+                return cached;
+            }
+            return GetVirtualServers();
+
         }
 
         public override SPRole GetSiteGroup(Site site, string roleName)
@@ -929,8 +1024,10 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override bool IsValidUrl(string url)
+        
         {
-            throw new NotSupportedException("SPRemoteContentsManager.IsValidUrl: not in the first commit");
+            return UrlExists(url);
+
         }
 
     }
