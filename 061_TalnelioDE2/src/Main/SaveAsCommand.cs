@@ -186,9 +186,9 @@ namespace Talnelio.DE2.Main
                 {
                 }
                 string originalProjectFile = _currProject.ProjectFilePath;
-				// Takes the file name after the last backslash, e.g. "C:\p\New.tde" gives
+				// Takes the file name after the last directory separator, e.g. "C:\p\New.tde" gives
 				// "New.tde".
-				string newProjectFileName = projectFullName.Substring(projectFullName.LastIndexOf('\\') + 1);
+				string newProjectFileName = System.IO.Path.GetFileName(projectFullName);
 				System.IO.DirectoryInfo dirInfo = new System.IO.DirectoryInfo(_currProject.ProjectFolder);
 				// Only the current project file among the top-level .tde files is copied, renamed
 				// to the new name.
