@@ -117,7 +117,7 @@ namespace Talnelio.Common {
         DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug,
         ERRORS = Low, ErrorsOnly = Low, FULL_LOGGING = Debug, All = Debug, DIAGNOSTIC = Debug,
         Minimal = Low, Medium = Normal, WRN = Normal, STA = Normal, Detailed = High,
-        INFO2 = Normal, ErrorLevel1 = Low
+        INFO2 = Normal, ErrorLevel1 = Low, Finer = High, MethodDetails = Debug
     }
     public enum MigrationAPIStorageType
     {
