@@ -5,4 +5,9 @@ namespace Talnelio.Common.SPS2003Handler {
     /// Reads users and groups from a file into the shared collection (run on a ThreadHelper thread).
     /// </summary>
     public delegate void ReadUsersFromDelegate(string xmlPath, ADSecurityEntityCollectionSync globalUsers);
+
+    /// <summary>
+    /// Tests the Active Directory of the server at that address (run on a ThreadHelper thread).
+    /// </summary>
+    public delegate void ReadADUsersHandler(string ip);
 }

@@ -17,30 +17,13 @@ using Talnelio.Common;
 using Talnelio.Common.Db;
 using Talnelio.Common.Db.SqlOM;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.LinkResolver.SDC;
-using Talnelio.Common.Net;
 using Talnelio.Common.Security;
-using Talnelio.Common.SOAPHelpers;
 using Talnelio.Common.SPHandlerBase.WSWrappers;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.SPS2003Handler.Security;
-using Talnelio.Common.SPS2003Handler.Web;
 using Talnelio.Common.SPS2007Handler;
-using Talnelio.Common.SPS2007RH.SDC;
 using Talnelio.Common.SPWebServicesHelper;
-using Talnelio.Common.Utils;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.SP2013Online.Utils;
-using Talnelio.SP2013Online.Utils.Helpers;
-using Talnelio.SP2013Online.Utils.SOAP.ClientOM;
-using Feature = Talnelio.DE2.BusinessLogic.Feature;
-using List = Talnelio.DE2.BusinessLogic.List;
-using MetaProperty = Talnelio.DE2.BusinessLogic.MetaProperty;
-using Property = Microsoft.SharePoint.Client.Property;
-using SPContentType = Talnelio.Common.SPS2003Handler.Content.SPContentType;
-using SPList = Talnelio.Common.SPS2003Handler.Content.SPList;
-using SPListItem = Talnelio.Common.SPS2003Handler.Content.SPListItem;
-using Web = Talnelio.DE2.BusinessLogic.Web;
 
 namespace Talnelio.Common.SPS2003Handler
 {

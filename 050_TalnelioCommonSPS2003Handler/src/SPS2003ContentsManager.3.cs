@@ -22,6 +22,7 @@ using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.Common.SPHandlerBase.WSWrappers;
+using SPS2003WebPartWs = Talnelio.Common.SPWebServicesHelper.SPS2003WebPartWs;
 
 #endregion //using Talnelio
 

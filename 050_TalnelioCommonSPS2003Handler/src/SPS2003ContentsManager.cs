@@ -9,41 +9,18 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using Microsoft.Win32;
-using Interop.MSXML2;
 using Talnelio.Common;
-using Talnelio.Common.Configuration;
 using Talnelio.Common.ExecutionReport;
-using Talnelio.Common.Infotypes;
-using Talnelio.Common.InfoTypes;
 using Talnelio.Common.Interop.WinApi;
-using Talnelio.Common.LicenseHandling.ServiceAndDataContract;
 using Talnelio.Common.LinkResolver;
-using Talnelio.Common.LinkResolver.SDC;
-using Talnelio.Common.podFile;
 using Talnelio.Common.Security;
-using Talnelio.Common.SecurityResolver;
-using Talnelio.Common.SharePointInversion;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPHandlerBase.WSWrappers;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
-using Talnelio.Common.SPS2003Handler.SPS2003ListsWS;
-using Talnelio.Common.SPS2003Handler.SPS2003PermissionsWS;
-using Talnelio.Common.SPS2003Handler.SPS2003UserGroupWS;
-using Talnelio.Common.SPS2003Handler.SPS2003VersionsWS;
-using Talnelio.Common.SPS2003Handler.SPS2003WebsWS;
 using Talnelio.Common.SPWebServicesHelper;
-using Talnelio.Common.SPWebServicesHelper.SPS2003AdminWS;
-using Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWS;
-using Talnelio.Common.SPWebServicesHelper.SPS2003ViewsWS;
-using Talnelio.Common.SPWebServicesHelper.SPS2003WebPartWS;
 using Talnelio.Common.Sys;
-using Talnelio.Common.Sys.Stoppers;
 using Talnelio.Common.Threading;
 using Talnelio.DE2.BusinessLogic;
-using Talnelio.DE2.BusinessLogic.Configuration;
-using Talnelio.DE2.BusinessLogic.LinkResolver;
-using Talnelio.DE2.BusinessLogic.Sec;
-using Talnelio.O365.Utils;
 using CalneNia;
 using LogLevel=Talnelio.Common.LogLevel;
 
@@ -106,7 +83,7 @@ namespace Talnelio.Common.SPS2003Handler
 		#region SPS2003 Support
 
 		public override bool UpdateTargetItemPropertiesIncremental(Talnelio.DE2.BusinessLogic.InfoItem sourceItem, string parentWeb,
-											   string parentListId, Talnelio.Common.ListItem convertedItem, bool requireVersionNumberOnly,
+											   string parentListId, ListItem convertedItem, bool requireVersionNumberOnly,
 											   ref int itemVersionNumber)
 		{
 			return false;
@@ -687,7 +664,7 @@ namespace Talnelio.Common.SPS2003Handler
 			return domainControllerAddress;
 		}
 
-		protected override bool SetListItemSystemProperties(Common.ListItem item, DateTime? createdDateVal,
+		protected override bool SetListItemSystemProperties(ListItem item, DateTime? createdDateVal,
 			DateTime? lastModifiedVal, Object author, Object editor, DateTime discussionLastUpdated, string title)
 		{
 			return true;
@@ -698,7 +675,7 @@ namespace Talnelio.Common.SPS2003Handler
 		/// Creates the folder with a single "New" batch sent to the list's Lists.asmx. FSObjType 1
 		/// marks the item as a folder. The folder path is relative to the list root.
 		/// </summary>
-		public override Talnelio.Common.Folder CreateFolder(Talnelio.Common.Folder folder)
+		public override Folder CreateFolder(Folder folder)
 		{
 			SPList targetList = folder.List;
 			string parentFolderUrl = folder.FolderUrl;
@@ -778,7 +755,7 @@ namespace Talnelio.Common.SPS2003Handler
 					}
 					else
 					{
-						spsItemIdValue = GetSPSItemId(targetList, targetList.Url + "/" + url);
+						spsItemIdValue = GetSPSDocId(targetList, targetList.Url + "/" + url);
 					}
 
 					Folder newFolder = new Folder(folderName, targetList.Url + "/" + url, spsItemIdValue, targetList, folder.Properties);

@@ -517,7 +517,7 @@ namespace Talnelio.Common.SPS2003Handler {
             }
         }
 
-        protected static string CleanNetworkConfigXml(string xml) {
+        protected internal static string CleanNetworkConfigXml(string xml) {
             try {
                 var d = new XmlDocument();
                 d.LoadXml(xml);

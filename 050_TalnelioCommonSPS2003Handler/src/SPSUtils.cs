@@ -19,6 +19,100 @@ namespace Talnelio.Common.SPS2003Handler
         public static readonly Dictionary<string, string> SourceToTargetTermMapping = new Dictionary<string, string>();
 
         /// <summary>
+        /// To use with xml method results that include the namespace "xmlns", or those who don't:
+        /// </summary>
+        public static bool CheckMethodResults(XmlNode ndResult)
+        {
+            if (ndResult == null)
+            {
+                return false;
+            }
+            try
+            {
+                // Responses that declare a namespace need the prefixed query. An unprefixed XPath
+                // does not match namespaced elements, so every result would look successful.
+                XmlNodeList ndErrors = ndResult.OuterXml.IndexOf("xmlns") != -1 ?
+                    ndResult.SelectNodes("//ns:ErrorCode", XmlNamespaceContants.SharePointSoap) :
+                    ndResult.SelectNodes("//ErrorCode");
+
+                bool bSuccess = true;
+                if (ndErrors != null)
+                {
+                    foreach (XmlNode nd in ndErrors)
+                    {
+                        // Error codes are hexadecimal text, such as "0x00000000". Any nonzero code
+                        // marks failure. Text that does not parse lands in the catch below and
+                        // also reports failure.
+                        uint iErr = Convert.ToUInt32(nd.InnerXml, 16);
+                        if (iErr != 0)
+                        {
+                            bSuccess = false;
+                            break;
+                        }
+                    }
+                }
+                return bSuccess;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Return the error message Text (including ErrorCode) from the method result. Supports namespace included response. 
+        /// </summary>
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Reliability", "CA2000:Dispose objects before losing scope", Justification = "<Pending>")]
+        public static string GetErrorMessageFromMethodResult(XmlNode ndResult)
+        {
+            try
+            {
+                XmlNamespaceManager nsmgr = new XmlNamespaceManager(new NameTable());
+                if (ndResult == null)
+                {
+                    return "No response message";
+                }
+                XmlNode nErrText, nErrCode;
+                if (ndResult.OuterXml.IndexOf("xmlns") != -1)
+                {
+                    // Only the SharePoint SOAP namespace is mapped. Error elements in any other
+                    // namespace are not found, and an empty string is returned.
+                    nsmgr.AddNamespace("ns", "http://schemas.microsoft.com/sharepoint/soap/");
+                    nErrText = ndResult.SelectSingleNode("//ns:ErrorText", nsmgr);
+                    nErrCode = ndResult.SelectSingleNode("//ns:ErrorCode", nsmgr);
+                }
+                else
+                {
+                    nErrText = ndResult.SelectSingleNode("//ErrorText");
+                    nErrCode = ndResult.SelectSingleNode("//ErrorCode");
+                }
+                string retVal = string.Empty;
+                if (nErrText != null)
+                {
+                    retVal += nErrText.InnerText;
+                }
+                if (nErrCode != null)
+                {
+                    retVal += " - ErrorCode:" + nErrCode.InnerText;
+                }
+                // This is empty when the result has neither element.
+                return retVal;
+            }
+            catch
+            {
+                return "Unspecified error.";
+            }
+        }
+
+        /// <summary>
+        /// Writes the network configuration (without its passwords) to the log.
+        /// </summary>
+        public static void DumpNetConfigToLog(SPS2003NetworkConfiguration netConfig)
+        {
+            Log.WriteLine(WebUtils.MANAGERLOG, "Network configuration: {0}", SPSContentsManager.CleanNetworkConfigXml(netConfig.ExportToXml()));
+        }
+
+        /// <summary>
         /// The account the remote deployer service is called with, from the appSettings keys
         /// RemoteServiceUserName and RemoteServicePassword (empty when not set: the target credentials are used).
         /// </summary>

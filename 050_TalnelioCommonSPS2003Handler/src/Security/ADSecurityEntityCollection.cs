@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace Talnelio.Common.Security
 {
@@ -7,7 +9,7 @@ namespace Talnelio.Common.Security
     /// The handlers' view of the directory users and groups a reader or committer collected in an
     /// ADSecurityEntityCollectionSync: entities are looked up by SID and added to that same store.
     /// </summary>
-    public class ADSecurityEntityCollection
+    public class ADSecurityEntityCollection : IEnumerable
     {
         private readonly ADSecurityEntityCollectionSync _entities;
 
@@ -54,6 +56,30 @@ namespace Talnelio.Common.Security
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Locks the shared store for a scan; SyncOut releases it.
+        /// </summary>
+        public void SyncIn()
+        {
+            Monitor.Enter(_entities);
+        }
+
+        public void SyncOut()
+        {
+            Monitor.Exit(_entities);
+        }
+
+        /// <summary>
+        /// The entities as DictionaryEntry pairs (key: SID, value: the IADSecurityEntity).
+        /// </summary>
+        public IEnumerator GetEnumerator()
+        {
+            foreach (KeyValuePair<string, IADSecurityEntity> entity in _entities)
+            {
+                yield return new DictionaryEntry(entity.Key, entity.Value);
+            }
         }
     }
 }
