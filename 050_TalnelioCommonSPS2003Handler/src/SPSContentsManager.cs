@@ -607,6 +607,28 @@ namespace Talnelio.Common.SPS2003Handler {
         }
 
         /// <summary>
+        /// "dns.domain\user" as "NETBIOS\user" where the DNSToNetBiosMapping option maps that domain;
+        /// any other value as it is.
+        /// </summary>
+        public string ResolveDnstoNetBiosMapping(string userName) {
+            if (this.DomainToNetBiosMapping == null || String.IsNullOrEmpty(userName)) return userName;
+
+            int slash = userName.IndexOf('\\');
+            if (slash <= 0) return userName;
+
+            return this.DomainToNetBiosMapping.TryGetValue(userName.Substring(0, slash), out string netBios)
+                ? netBios + userName.Substring(slash)
+                : userName;
+        }
+
+        /// <summary>
+        /// The names of the properties added to the lists created or updated so far.
+        /// </summary>
+        public string[] GetAllNewlyAddedListProperties() {
+            return new List<string>(this._addedProperties.Keys).ToArray();
+        }
+
+        /// <summary>
         /// Downloads the file at url to filePath with the given credentials. An existing file is
         /// replaced when overwrite is set, else kept (and true returned); useProxy sends the request
         /// through the network configuration's proxy.
