@@ -2,6 +2,7 @@ using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPRemoteHandler;
 using System.Windows.Forms;
 
 namespace Talnelio.DE2.SPS2003

@@ -23,6 +23,7 @@ using Talnelio.Common.License;
 using Talnelio.Common.LongPath;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.Common.SPS2007Handler;

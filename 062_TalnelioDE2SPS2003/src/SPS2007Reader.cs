@@ -9,6 +9,7 @@ using Talnelio.Common;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.DE2.BusinessLogic;

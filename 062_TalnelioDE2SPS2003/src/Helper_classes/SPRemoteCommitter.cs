@@ -6,6 +6,7 @@ using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPHandlerBase;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPRemoteHandler;
 using Talnelio.Common.SPS2007LinkResolver;
 using Talnelio.Common.SPWebServicesHelper;
 using Talnelio.DE2.Common;
