@@ -97,8 +97,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				context.Load(web, w => w.Title, w => w.Id, w => w.Url, w => w.Language);
 				context.ExecuteQueryWithIncrementalRetry();
 				var webProp = new Dictionary<string, object>()
-				{ {PropertyTitle.Title.ToString(), web.Title}, {PropertyTitle.Url.ToString(), web.Url},
-					{PropertyTitle.Id.ToString(), web.Id}, {PropertyTitle.Language.ToString(), web.Language }
+				{ {PropertyTitle.Title.ToString(), web.Title}, {PropertyTitle.URL.ToString(), web.Url},
+					{PropertyTitle.ID.ToString(), web.Id}, {PropertyTitle.Language.ToString(), web.Language }
 				};
 				return webProp;
 			}
@@ -306,7 +306,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				IsResolved = true,
 				Title = ctxUser.Title,
 				UserInfoId = ctxUser.Id,
-				PrincipalType = (Microsoft.SharePoint.Client.Utilities.PrincipalType)ctxUser.PrincipalType
+				PrincipalType = (RSSPPrincipalType)ctxUser.PrincipalType
 			};
 			return principalInfo;
 		}
@@ -1990,11 +1990,160 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			return new SPWebTemplateCollection();
 		}
 
-		public override List<Guid> GetActivatedFeatures(string siteUrl) { throw new NotSupportedException("TODO"); }
-		public override GetContentTypesResponse GetAllListContentTypes(GetListContentTypesRequest request) { throw new NotSupportedException("TODO"); }
-		public override SPHandlerViewCollection GetListViews(SPList partialList) { throw new NotSupportedException("TODO"); }
-		public override SPListCollection GetListsLite(Site site, bool showHiddenLists, string itemUrl) { throw new NotSupportedException("TODO"); }
-		public override SPGroupCollection GetSiteGroups(Site site, bool isPartial) { throw new NotSupportedException("TODO"); }
-		public override bool IsListExist(string siteUrl, string strListName) { throw new NotSupportedException("TODO"); }
+		/// <summary>
+		/// Ids of the features activated on the web and on its site collection.
+		/// </summary>
+		public override List<Guid> GetActivatedFeatures(string siteUrl)
+		{
+			using (var context = Admin.GetAuthenticatedClientContext(siteUrl))
+			{
+				context.Load(context.Web.Features);
+				context.Load(context.Site.Features);
+				context.ExecuteQueryWithIncrementalRetry();
+				return context.Web.Features.Select(f => f.DefinitionId)
+					.Concat(context.Site.Features.Select(f => f.DefinitionId)).Distinct().ToList();
+			}
+		}
+
+		/// <summary>
+		/// The list's content types, with the order of the list's New menu.
+		/// </summary>
+		public override GetContentTypesResponse GetAllListContentTypes(GetListContentTypesRequest request)
+		{
+			using (var context = Admin.GetAuthenticatedClientContext(request.Url))
+			{
+				var list = context.Web.Lists.GetById(request.ListId);
+				context.Load(list, l => l.ContentTypes, l => l.RootFolder);
+				context.ExecuteQueryWithIncrementalRetry();
+				return new GetContentTypesResponse
+				{
+					ContentTypes = SPSContentTypeUtils.CreateSPContentTypeDatasFromSPContentTypes(context, list.ContentTypes),
+					ContentTypeOrder = SPSContentTypeUtils.GetContentTypeOrder(context, list)
+				};
+			}
+		}
+
+		/// <summary>
+		/// The list's public views.
+		/// </summary>
+		public override SPHandlerViewCollection GetListViews(SPList partialList)
+		{
+			var result = new SPHandlerViewCollection();
+			using (var context = Admin.GetAuthenticatedClientContext(partialList.ParentSite.Url))
+			{
+				var list = context.Web.Lists.GetById(partialList.Guid);
+				context.Load(list.Views);
+				context.ExecuteQueryWithIncrementalRetry();
+				foreach (var view in list.Views)
+				{
+					if (view.PersonalView)
+						continue;
+					result.Add(new SPHandlerView(view.Title, view.Id, view.ViewFields.ToList(), view.BaseViewId)
+					{
+						DefaultView = view.DefaultView,
+						Hidden = view.Hidden,
+						Query = view.ViewQuery,
+						RowLimit = view.RowLimit,
+						Paged = view.Paged,
+						Scope = (SPHandlerViewScope)(int)view.Scope,
+						ServerRelativeUrl = view.ServerRelativeUrl,
+						MobileView = view.MobileView,
+						MobileDefaultView = view.MobileDefaultView,
+						IncludeRootFolder = view.IncludeRootFolder,
+						EditorModified = view.EditorModified,
+						DefaultViewForContentType = view.DefaultViewForContentType,
+						Formats = view.Formats,
+						Aggregations = view.Aggregations,
+						AggregationsStatus = view.AggregationsStatus,
+						ViewData = view.ViewData,
+						ReadOnlyView = view.ReadOnlyView
+					});
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The web's lists without their properties, views or permissions (GetList reads those).
+		/// Hidden lists only when asked for; with an item URL, only the list that holds the item.
+		/// </summary>
+		public override SPListCollection GetListsLite(Site site, bool showHiddenLists, string itemUrl)
+		{
+			var result = new SPListCollection();
+			using (var context = Admin.GetAuthenticatedClientContext(site.Url))
+			{
+				var lists = context.Web.Lists;
+				context.Load(lists);
+				context.ExecuteQueryWithIncrementalRetry();
+				var authority = new Uri(site.Url).GetLeftPart(UriPartial.Authority);
+				foreach (var oList in lists)
+				{
+					if (oList.Hidden && !showHiddenLists)
+						continue;
+					var url = authority + oList.RootFolder.ServerRelativeUrl;
+					if (!string.IsNullOrEmpty(itemUrl) &&
+						!itemUrl.StartsWith(url.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase) &&
+						!itemUrl.Equals(url, StringComparison.OrdinalIgnoreCase))
+						continue;
+					SPList list;
+					if (oList.BaseTemplate == 109)
+						list = new ImageLibrary(oList.Title, url, site, oList.Id, oList.Description, oList.EnableVersioning, oList.EnableModeration, oList.AllowDeletion);
+					else if (oList.BaseType == BaseType.DocumentLibrary)
+						list = new DocumentLibrary(oList.Title, url, site, oList.Id, oList.Description, oList.EnableVersioning, oList.EnableModeration, oList.AllowDeletion, oList.BaseTemplate, (int)oList.BaseType);
+					else
+						list = new SPList(oList.Title, url, site, oList.Id, oList.Description, oList.EnableVersioning, oList.EnableModeration, oList.AllowDeletion, oList.BaseTemplate, (SPBaseType)(int)oList.BaseType);
+					result.Add(list);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The site's groups: with isPartial, names and ids only; otherwise each group as GetGroupInfo reads it.
+		/// </summary>
+		public override SPGroupCollection GetSiteGroups(Site site, bool isPartial)
+		{
+			var result = new SPGroupCollection(0);
+			using (var context = Admin.GetAuthenticatedClientContext(site.Url))
+			{
+				var groups = context.Web.SiteGroups;
+				context.Load(groups);
+				context.ExecuteQueryWithIncrementalRetry();
+				foreach (var group in groups)
+				{
+					result.Add(isPartial
+						? new SPGroup(group.Title, group.Description, group.Id.ToString(CultureInfo.InvariantCulture))
+						: GetGroupInfo(site, group.Title));
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Whether the web holds a list with this title.
+		/// </summary>
+		public override bool IsListExist(string siteUrl, string strListName)
+		{
+			using (var context = Admin.GetAuthenticatedClientContext(siteUrl))
+			{
+				var lists = context.Web.Lists;
+				context.Load(lists);
+				context.ExecuteQueryWithIncrementalRetry();
+				return lists.Any(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase));
+			}
+		}
+
+		/// <summary>
+		/// Loads the object's role assignments (with their members and role definitions) and tells
+		/// whether it has its own or inherits them.
+		/// </summary>
+		private static RoleAssignmentCollection GetRoleAssignments(out bool hasUniqueRoleAssignment, ClientContext ctx, SecurableObject securableObject)
+		{
+			ctx.Load(securableObject, o => o.HasUniqueRoleAssignments);
+			ctx.Load(securableObject.RoleAssignments);
+			ctx.ExecuteQueryWithIncrementalRetry();
+			hasUniqueRoleAssignment = securableObject.HasUniqueRoleAssignments;
+			return securableObject.RoleAssignments;
+		}
 	}
 }

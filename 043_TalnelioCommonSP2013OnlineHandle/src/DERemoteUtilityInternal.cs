@@ -10,7 +10,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
     /// <summary>
     /// Term store reads the handler's managed-metadata code makes on the target site.
     /// </summary>
-    internal static class DERemoteUtilityInternal
+    internal static partial class DERemoteUtilityInternal
     {
         /// <summary>
         /// Labels of the terms a managed-metadata field offers: every term of the term set, or, when

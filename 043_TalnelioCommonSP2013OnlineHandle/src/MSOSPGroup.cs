@@ -174,7 +174,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 Log.WriteLine("SPRemoteHandler", "Retrieving all Groups from Site Collection '{0}'", siteUrl);
                 MSOSPGroupCollection grpCol = new MSOSPGroupCollection();
                 XmlNode groupNodes;
-                using (Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs.UserGroup userGroupWs = new Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs.UserGroup(siteUrl, true))
+                using (Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup userGroupWs = new Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup(siteUrl, true))
                 {
                     groupNodes = userGroupWs.GetGroupCollectionFromSite();
                 }

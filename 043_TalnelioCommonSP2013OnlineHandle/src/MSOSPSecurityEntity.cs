@@ -167,7 +167,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             MSOSPSecurityEntityCollection securityEntityCol = new MSOSPSecurityEntityCollection();
             Log.WriteLine("SPRemoteHandler", "Retrieving all Groups from Site Collection '{0}'", siteUrl);
             XmlNode groupNodes;
-            using (Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs.UserGroup userGroupWs = new Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs.UserGroup(siteUrl, true))
+            using (Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup userGroupWs = new Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup(siteUrl, true))
             {
                 groupNodes = userGroupWs.GetGroupCollectionFromSite();
             }
@@ -182,7 +182,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
             Log.WriteLine("SPRemoteHandler", "Retrieving all Users from Site Collection '{0}'", siteUrl);
             XmlNode userNodes;
-            using (Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs.UserGroup userGroupWs = new Talnelio.Common.SPWebServicesHelper.SPS2007UserGroupWs.UserGroup(siteUrl, true))
+            using (Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup userGroupWs = new Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup(siteUrl, true))
             {
                 userNodes = userGroupWs.GetUserCollectionFromSite();
             }

@@ -123,7 +123,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             ClientContext cc = Admin.GetAuthenticatedClientContext(siteUrl);
             // Only principals of type User are loaded. Groups and other principal types are left
             // out of the collection.
-            var allUsers = cc.LoadQuery(cc.Web.SiteUsers.Where(u => u.PrincipalType == PrincipalType.User));
+            var allUsers = cc.LoadQuery(cc.Web.SiteUsers.Where(u => u.PrincipalType == Microsoft.SharePoint.Client.Utilities.PrincipalType.User));
             cc.ExecuteQueryWithIncrementalRetry();
 
             foreach (var user in allUsers)
@@ -155,7 +155,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
             XmlNode userCollectionXmlNode;
 
-            using (UserGroup ugWebSer = new UserGroup(siteUrl, true)) userCollectionXmlNode = ugWebSer.GetUserCollectionFromSite();
+            using (Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup ugWebSer = new Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs.UserGroup(siteUrl, true)) userCollectionXmlNode = ugWebSer.GetUserCollectionFromSite();
 
             // Users are read from the child nodes of the first child of the returned XML.
             foreach (XmlNode userXmlNode in userCollectionXmlNode.FirstChild.ChildNodes)

@@ -42,7 +42,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 networkConfiguration.SetGlobalCredentials(user.LoginName, string.Empty);
 
                 Admin.AddNTLMCredentialsToCache(networkConfiguration.SPSServerDomainName, user.LoginName,
-                   "y", null, AuthenticationWs.SPAuthenticationMode.Federated, out isAdmin);
+                   "y", null, Talnelio.Common.OnlineCommonUtils.AuthenticationWs.SPAuthenticationMode.Federated, out isAdmin);
 
                 // ctx was already used to run a query above, so in practice this returns true or
                 // the method throws.

@@ -7,6 +7,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
     /// </summary>
     internal static class SP2013Constants
     {
+        /// <summary>Prefix of the cache key under which a server's FrontPage Server Extensions details are kept.</summary>
+        public const string CacheKeyFrontPageInfo = "FrontPageInfo_";
         /// <summary>Internal name of the item's file-system object type (file or folder).</summary>
         public const string FSObjTypePropName = "FSObjType";
         /// <summary>Internal name of the document's size field.</summary>

@@ -104,10 +104,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
             AddListItemResponse response = new AddListItemResponse();
             try
             {
-                this.CheckIfActionCanBePerformed(newItemRequest.LicenseActionDetails);
+                CheckIfActionCanBePerformed(newItemRequest.LicenseActionDetails);
                 Microsoft.SharePoint.Client.ListItem currentItem = null;
                 string latestItemUrl = null;
-                Microsoft.SharePoint.Client.FileSystemObjectType ObjectType = newItemRequest.ObjectType;
+                Microsoft.SharePoint.Client.FileSystemObjectType ObjectType = (Microsoft.SharePoint.Client.FileSystemObjectType)newItemRequest.ObjectType;
                 MSOList spList = SharePointApiHandler.ReadList(newItemRequest.SiteUrl, newItemRequest.ListId.ToString());
 
                 // Only the first virtual server returned is consulted for the size and extension
@@ -274,7 +274,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 // The license action is marked complete only after all versions are processed. An
                 // exception earlier in the method skips this.
-                this.UpdateLicenseActionWasComplete(newItemRequest.LicenseActionDetails);
+                UpdateLicenseActionWasComplete(newItemRequest.LicenseActionDetails);
             }
             catch (Exception ex)
             {
@@ -506,7 +506,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
             Guid webid = Guid.Empty;
             string siteUrl = null;
-            O365WebUtils.GetWebIdSiteCollectionSiteUrl(webUrl, ref webid, ref siteUrl);
+            O365WebUtils.GetWebIdSiteCollectionSiteUrl(webUrl, out webid, out siteUrl);
 
             string oModifiedByLoginName = string.Empty;
             string oCreatedByLoginName = string.Empty;

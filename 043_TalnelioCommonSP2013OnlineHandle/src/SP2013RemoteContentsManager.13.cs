@@ -382,7 +382,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        private static string GetPropertyBagxml(ListItem ListItem)
+        internal static string GetPropertyBagxml(ListItem ListItem)
         {
             try
             {

@@ -443,7 +443,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // iAssociatedGroupId keeps the id of the group that held this role before the change.
             // It stays 0 when the property is absent, null or not numeric. Any other
             // groupAssociation value sets no role and only updates the associate list below.
-            if (groupAssociation == (int)SPGroupAssociation.MembersGroup)
+            if (groupAssociation == SPWebGroupType.Member)
             {
                 if (vals.FieldValues.TryGetValue("vti_associatemembergroup", out object objAssociatedGroupId) && objAssociatedGroupId != null)
                 {
@@ -454,7 +454,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 web.AssociatedMemberGroup.Update();
                 bSetPropertyVals = true;
             }
-            else if (groupAssociation == (int)SPGroupAssociation.OwnerGroup)
+            else if (groupAssociation == SPWebGroupType.Owner)
             {
                 if (vals.FieldValues.TryGetValue("vti_associateownergroup", out object objAssociatedGroupId) && objAssociatedGroupId != null)
                 {
@@ -465,7 +465,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 web.AssociatedOwnerGroup.Update();
                 bSetPropertyVals = true;
             }
-            else if (groupAssociation == (int)SPGroupAssociation.VisitorsGroup)
+            else if (groupAssociation == SPWebGroupType.Visitor)
             {
                 if (vals.FieldValues.TryGetValue("vti_associatevisitorgroup", out object objAssociatedGroupId) && objAssociatedGroupId != null)
                 {

@@ -38,7 +38,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public override bool CheckPermissions(string sharepointBuildVersion, bool lite)
         {
             LogER("Checking Permissions and Connectivity to the Server.");
-            string sharePointServerName = WebUtils.GetHostNameFormFullPath(this.NetworkConfig.SPS2003ClusterAddress);
+            string sharePointServerName = Talnelio.Common.SP2013OnlineHandler.WebUtils.GetHostNameFormFullPath(this.NetworkConfig.SPS2003ClusterAddress);
             try
             {
                 IPAddress ipAddress = null;
@@ -93,7 +93,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // The resolved address is cached per host name even when it is null, which
                     // happens when resolution failed or no loopback or IPv4 entry was found; later
                     // lookups for this host read this entry.
-                    SPSContentsManager.Host2ValidIPCache[sharePointServerName] = ipAddress;
+                    Host2ValidIPCache[sharePointServerName] = ipAddress;
                 }
 
                 LogWriteLine("Checking version of target SharePoint.");
@@ -444,7 +444,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             Log.WriteLine(LogLevel.Info, "SPRemoteHandler", "Renaming File '{0}' to '{1}'", item.Url, newName);
             if (ExecutionReport != null)
-                ExecutionReport.AddEntry(ExecutionReportEntryType.Verbose, "Renaming File '{0}' to '{1}'", item.Url, newName);
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Renaming File '{0}' to '{1}'", item.Url, newName);
 
             return RenameFileOrFolder(TSPFileSystemObjectType.File, item, newName);
         }
@@ -506,7 +506,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             if (listToCreate == null)
                 throw new ArgumentNullException("listToCreate");
             // Views marked Skip, and an empty view set, leave the target list untouched.
-            if (listToCreate.HandleViews == ListHandleViews.Skip ||
+            if (listToCreate.HandleViews == ListHandleViews.SkipViews ||
                 listToCreate.Views == null ||
                 listToCreate.Views.Count == 0)
                 return;

@@ -269,12 +269,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // error.
                 Dictionary<string, object> webDetails = SharePointApiHandler.GetWebBasicDetail(rootUri);
 
-                if (webDetails.ContainsKey(String.Concat(PropertyTitle.Id)))
+                if (webDetails.ContainsKey(String.Concat(PropertyTitle.ID)))
                 {
-                    Guid id = (Guid)webDetails[String.Concat(PropertyTitle.Id)];
+                    Guid id = (Guid)webDetails[String.Concat(PropertyTitle.ID)];
                     string ServerRelativeUrl = webDetails[String.Concat(PropertyTitle.ServerRelativeUrl)].ToString();
                     string Title = webDetails[String.Concat(PropertyTitle.Title)].ToString();
-                    uint lcid = Convert.ToUInt32(webDetails[String.Concat(PropertyTitle.Lcid)]);
+                    uint lcid = Convert.ToUInt32(webDetails[String.Concat(PropertyTitle.LCID)]);
                     String Url = Utils.GetSiteUrl(ServerRelativeUrl);
 
                     Uri rootAddress = new Uri(rootUri);
@@ -421,7 +421,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             subSites.Add(subSite as WSS);
                         }
                     }
-                    return subSites;
+                    return new SiteCollection(subSites);
                 }
                 catch (Exception ex)
                 {
@@ -746,7 +746,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
             catch (Exception e)
             {
-                Log.WriteLine(Talnelio.Common.Sys.LogLevel.ERROR, "Error in GetRemoteDirectoryFiles for '{0}'", remoteDirectory ?? "<NULL>", e);
+                Log.WriteLine(Talnelio.Common.LogLevel.ERROR, "Error in GetRemoteDirectoryFiles for '{0}'", remoteDirectory ?? "<NULL>", e);
                 throw e;
             }
         }
@@ -765,7 +765,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
             catch (Exception e)
             {
-                Log.WriteLine(Talnelio.Common.Sys.LogLevel.ERROR, "Unexpected error in GetRemoteDirectoryExists for '{0}'", remoteDirectory ?? "<NULL>", e);
+                Log.WriteLine(Talnelio.Common.LogLevel.ERROR, "Unexpected error in GetRemoteDirectoryExists for '{0}'", remoteDirectory ?? "<NULL>", e);
                 throw e;
             }
         }

@@ -579,7 +579,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             XmlNode templateLocation;
             // SharePoint 2013 and 2016 read the second Templates node of the file, every other
             // type the first one.
-            if (NetworkConfiguration.SharePointType == SharePointType.SPS2013 || NetworkConfiguration.SharePointType == SharePointType.SPS2016)
+            if (NetworkConfiguration.SharePointType == SharePointType.SP2013 || NetworkConfiguration.SharePointType == SharePointType.SP2016)
             {
                 templateLocation = custXml.DocumentElement.SelectNodes("/CustomTemlate/Templates").Item(1);
             }

@@ -280,15 +280,15 @@ namespace Talnelio.Common.SP2013OnlineHandler {
 				// Groups whose SpsId is already a GUID are skipped. Only groups that are not yet
 				// identified by a GUID are associated and created.
 				if (site.Owners != null && !Utils.IsGuid(site.Owners.SpsId)) {
-					SetSiteGroupAssociation(site, site.Owners, SPSSiteAffiliations.MemberOwners);
+					SetSiteGroupAssociation(site, site.Owners, SPWebGroupType.Owner);
 					SetSiteGroupCreation(site, site.Owners);  // create groups if needed
 				}
 				if (site.Members != null && !Utils.IsGuid(site.Members.SpsId)) {
-					SetSiteGroupAssociation(site, site.Members, SPSSiteAffiliations.Members);
+					SetSiteGroupAssociation(site, site.Members, SPWebGroupType.Member);
 					SetSiteGroupCreation(site, site.Members);  // create groups if needed
 				}
 				if (site.Visitors != null && !Utils.IsGuid(site.Visitors.SpsId)) {
-					SetSiteGroupAssociation(site, site.Visitors, SPSSiteAffiliations.Visitors);
+					SetSiteGroupAssociation(site, site.Visitors, SPWebGroupType.Visitor);
 					SetSiteGroupCreation(site, site.Visitors);  // create groups if needed
 				}
 			} catch {

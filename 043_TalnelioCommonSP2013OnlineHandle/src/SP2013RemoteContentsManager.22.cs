@@ -237,7 +237,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             {
                                 Name = "ID",
                                 Condition = Condition.GREATER_THAN,
-                                Type = FieldDataType.INTEGER,
+                                Type = FieldDataType.Integer,
                                 Value = "0"
                             });
                         }
@@ -255,7 +255,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             {
                                 Name = "ID",
                                 Condition = Condition.GREATER_THAN,
-                                Type = FieldDataType.INTEGER,
+                                Type = FieldDataType.Integer,
                                 Value = "0"
                             });
                         }

@@ -13,6 +13,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
     using System.Xml.Serialization;
     using System.Collections.Generic;
     using CalneNia;
+    using ExecutionReportEntryType = Talnelio.Common.ExecutionReport.ExecutionReportEntryType;
 
     /// <summary>
     /// The SharePoint 2013 Online implementation of the ISPRemoteContentsManager interface.
@@ -550,14 +551,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             // When views are not migrated, the method returns before starting a worker thread. The
             // worker repeats the check because it can also be called on its own.
-            if (listHandleViews == ListHandleViews.DontMigrateViews)
+            if (listHandleViews == ListHandleViews.DoNotMigrate)
             {
                 return true;
             }
 
             try
             {
-                ThreadHelper delegateContainer = new ThreadHelper(new UpdateListViewsDelegate(this.ConcreteUpdateListViews), new object[] { siteUrl, listId, spHandlerViewCollection, listHandleViews });
+                ThreadHelper delegateContainer = new ThreadHelper(new UpdateListViewsDelegate(ConcreteUpdateListViews), new object[] { siteUrl, listId, spHandlerViewCollection, listHandleViews });
                 delegateContainer.Start();
                 delegateContainer.WaitForThread();
                 delegateContainer.ThrowException();
@@ -572,7 +573,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         private static bool ConcreteUpdateListViews(string siteUrl, Guid listId, SPHandlerViewCollection spHandlerViewCollection, ListHandleViews listHandleViews)
         {
-            if (listHandleViews == ListHandleViews.DontMigrateViews)
+            if (listHandleViews == ListHandleViews.DoNotMigrate)
             {
                 return true;
             }
@@ -604,7 +605,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 return true;
             }
 
-            if (listHandleViews == ListHandleViews.DontMigrateViews)
+            if (listHandleViews == ListHandleViews.DoNotMigrate)
             {
                 return true;
             }

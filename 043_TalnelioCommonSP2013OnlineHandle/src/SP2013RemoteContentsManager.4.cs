@@ -25,6 +25,7 @@ using File = System.IO.File;
 using ListItem = Talnelio.Common.SPS2003Handler.ListItem;
 using RestSharp;
 using LongPathFile = Talnelio.Common.LongPath.LongPathFile;
+using ExecutionReportEntryType = Talnelio.Common.ExecutionReport.ExecutionReportEntryType;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {

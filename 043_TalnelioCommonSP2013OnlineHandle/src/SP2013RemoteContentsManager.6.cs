@@ -537,14 +537,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
             foreach (ADStatusMessage msg in messages)
             {
                 // Message types other than Error and Warning are recorded as Information.
-                var type = ExecutionReport.ExecutionReportEntryType.Information;
+                var type = Talnelio.Common.ExecutionReport.ExecutionReportEntryType.Information;
                 switch (msg.MessageType)
                 {
                     case ADStatusMessageType.Error:
-                        type = ExecutionReport.ExecutionReportEntryType.Error;
+                        type = Talnelio.Common.ExecutionReport.ExecutionReportEntryType.Error;
                         break;
                     case ADStatusMessageType.Warning:
-                        type = ExecutionReport.ExecutionReportEntryType.Warning;
+                        type = Talnelio.Common.ExecutionReport.ExecutionReportEntryType.Warning;
                         break;
                 }
 

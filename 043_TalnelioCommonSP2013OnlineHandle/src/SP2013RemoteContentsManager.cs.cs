@@ -637,7 +637,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         if (statusParts.Length == 2)
                         {
                             var statusStr = statusParts[1];
-                            var modStatus = TSPModerationStatusType.Invalid;
+                            var modStatus = TSPModerationStatusType.Unknown;
                             if (Utils.EnumTryParse(statusStr, ref modStatus))
                             {
                                 md.ModerationStatus = modStatus;

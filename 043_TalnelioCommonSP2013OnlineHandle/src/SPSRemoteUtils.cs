@@ -26,6 +26,8 @@ using PropertyCollection = Talnelio.Common.SPS2003Handler.PropertyCollection;
 using File = System.IO.File;
 using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
 using NoteTextTypeEnum = Talnelio.Common.SPS2003Handler.NoteTextTypeEnum;
+using UserSelectionMode = Talnelio.Common.SPS2003Handler.UserSelectionMode;
+using ChoiceFormatsEnum = Talnelio.Common.SPS2003Handler.ChoiceFormatsEnum;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -1189,7 +1191,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         resultModerationStatus = sourceModStat;
                         // With approval preserved, only items whose source status is Approved are
                         // published. Other statuses are kept as they are, unpublished.
-                        publish = resultModerationStatus.Equals(TSPModerationStatusType.spsdocApproved); // Should we publish only approved items 
+                        publish = resultModerationStatus.Equals(TSPModerationStatusType.Approved); // Should we publish only approved items 
                         return;
                     }
                     // Approval is enabled and Preserve Approval Status is OFF.
@@ -1197,7 +1199,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (destItem.IsMajorVersion)
                     {
                         publish = true;
-                        resultModerationStatus = TSPModerationStatusType.spsdocApproved;
+                        resultModerationStatus = TSPModerationStatusType.Approved;
                         return;
                     }
                     // Approval is enabled and Preserve Approval Status is OFF.
@@ -1207,13 +1209,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // published, and an unknown status becomes Draft. Other statuses pass through.
                     switch (sourceModStat)
                     {
-                        case TSPModerationStatusType.spsdocApproved:
+                        case TSPModerationStatusType.Approved:
                             {
-                                resultModerationStatus = TSPModerationStatusType.spsdocPending;
+                                resultModerationStatus = TSPModerationStatusType.Pending;
                             } break;
-                        case TSPModerationStatusType.spsdocUnknownValue:
+                        case TSPModerationStatusType.Unknown:
                             {
-                                resultModerationStatus = TSPModerationStatusType.spsdocDraft;
+                                resultModerationStatus = TSPModerationStatusType.Draft;
                             } break;
                         default:
                             {
@@ -1229,7 +1231,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (destItem.IsMajorVersion)
                     {
                         publish = true;
-                        resultModerationStatus = TSPModerationStatusType.spsdocApproved;
+                        resultModerationStatus = TSPModerationStatusType.Approved;
                         return;
                     }
                     else
@@ -1237,7 +1239,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         publish = false;
                         // Without approval, a minor version is always left as an unpublished
                         // draft.
-                        resultModerationStatus = TSPModerationStatusType.spsdocDraft;
+                        resultModerationStatus = TSPModerationStatusType.Draft;
                     }
                 }
             }
@@ -1247,7 +1249,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (spList.EnableModeration)
                 { // Approval Enabled.
                     resultModerationStatus = sourceModStat;
-                    publish = sourceModStat.Equals(TSPModerationStatusType.spsdocApproved);  // Should we publish only approved items?
+                    publish = sourceModStat.Equals(TSPModerationStatusType.Approved);  // Should we publish only approved items?
                     return;
                 }
                 else
@@ -1256,7 +1258,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     publish = false;
                     // Without versioning or approval, nothing is published, and the status is set
                     // to Approved.
-                    resultModerationStatus = TSPModerationStatusType.spsdocApproved;
+                    resultModerationStatus = TSPModerationStatusType.Approved;
                 }
             }
         }
@@ -1279,7 +1281,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     statusVal = moderationStatusProperty.Value as string;
                 }
 
-                TSPModerationStatusType sourceModStat = TSPModerationStatusType.spsdocUnknownValue;
+                TSPModerationStatusType sourceModStat = TSPModerationStatusType.Unknown;
                 if (!Utils.EnumTryParse<TSPModerationStatusType>(statusVal, ref sourceModStat))
                 {
                     // This writes the shared option. Once one item's status fails to parse,
@@ -1684,7 +1686,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             string strItemId;
             // GetURLSegments resolves a document URL into web, list and item id. The id is
             // returned as text.
-            SPS2007SiteDataWs.SiteData siteData = new SiteData(siteUrl, true);
+            Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs.SiteData siteData = new Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs.SiteData(siteUrl, true);
             bool b = siteData.GetURLSegments(itemUrl, out strWeb, out strList, out strQuery, out strItemId);
             if (!b)
             {

@@ -1230,7 +1230,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
             var uri = new Uri(url);
             string strUrl = uri.GetLeftPart(UriPartial.Authority);
-            string cacheKey = Constants.CacheKeyFrontPageInfo + strUrl;
+            string cacheKey = SP2013Constants.CacheKeyFrontPageInfo + strUrl;
 
             if (cacheManager.Contains(cacheKey))
             {
@@ -1941,7 +1941,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 try
                 {
                     // use web service GetSiteAndWeb
-                    var siteData = new SPS2007SiteDataWs.SiteData(url, _credentials);
+                    var siteData = new Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs.SiteData(url, _credentials);
 
                     uint errorCode = siteData.GetSiteAndWeb(url, out site, out web);
                     if (errorCode != 0)

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml;
+using Microsoft.Practices.EnterpriseLibrary.Caching;
+using Microsoft.SharePoint.Client;
+using Talnelio.Common.MSOHandler;
+using Talnelio.Common.SPS2007Handler;
+using Talnelio.O365.SandboxedContracts;
+using Talnelio.SP2013Online.Utils;
+using ListItem = Microsoft.SharePoint.Client.ListItem;
+using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
+
+namespace Talnelio.Common.SP2013OnlineHandler
+{
+    /// <summary>
+    /// The contents manager's reads and writes on the target site beside the client object model
+    /// calls it makes itself: web property bag entries, permission masks, lookup values.
+    /// </summary>
+    internal static partial class DERemoteUtilityInternal
+    {
+        /// <summary>
+        /// The permissions set in a SharePoint permission mask (bit n is PermissionKind n + 1).
+        /// </summary>
+        internal static List<PermissionKind> GetPermissionsFromMask(ulong mask)
+        {
+            return Enum.GetValues(typeof(PermissionKind)).Cast<PermissionKind>()
+                .Where(kind => kind != PermissionKind.EmptyMask && kind != PermissionKind.FullMask && (mask & (1UL << ((int)kind - 1))) != 0)
+                .ToList();
+        }
+
+        /// <summary>
+        /// A permission mask written as a number turned into the client object model's permissions;
+        /// a value that is no number gives no permissions.
+        /// </summary>
+        internal static BasePermissions ConvertPermissionMaskToBasePermissions(string mask)
+        {
+            var permissions = new BasePermissions();
+            ulong value;
+            if (ulong.TryParse(mask, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+                GetPermissionsFromMask(value).ForEach(permissions.Set);
+            return permissions;
+        }
+
+        /// <summary>
+        /// The web property bag entry under the key, read back from its data-contract XML; the
+        /// type's default when the web has no such entry.
+        /// </summary>
+        internal static T GetWebPropertyBagInfo<T>(string webUrl, string key)
+        {
+            using (ClientContext clientContext = Admin.GetAuthenticatedClientContext(webUrl))
+            {
+                var properties = clientContext.Web.AllProperties;
+                clientContext.Load(properties);
+                clientContext.ExecuteQueryWithIncrementalRetry();
+                object value;
+                return properties.FieldValues.TryGetValue(key, out value) && value != null
+                    ? WCFUtils.Deserialize<T>(value.ToString())
+                    : default(T);
+            }
+        }
+
+        internal static void SetWebPropertyBagInfo(string webUrl, string key, string value)
+        {
+            using (ClientContext clientContext = Admin.GetAuthenticatedClientContext(webUrl))
+            {
+                var web = clientContext.Web;
+                web.AllProperties[key] = value;
+                web.Update();
+                clientContext.ExecuteQueryWithIncrementalRetry();
+            }
+            ClearSitePropertyBagCache(webUrl);
+        }
+
+        /// <summary>
+        /// Removes the entry: the client object model removes a property bag entry set to null.
+        /// </summary>
+        internal static void RemoveWebPropertyBagInfo(string webUrl, string key)
+        {
+            SetWebPropertyBagInfo(webUrl, key, null);
+        }
+
+        /// <summary>
+        /// Drops the web's metadata (property bag included) that GetWebMetadata keeps in the cache.
+        /// </summary>
+        internal static void ClearSitePropertyBagCache(string webUrl)
+        {
+            var cacheManager = CacheFactory.GetCacheManager();
+            string cacheKey = string.Format("{0}_{1}", webUrl, "MetaData");
+            if (cacheManager.Contains(cacheKey))
+                cacheManager.Remove(cacheKey);
+        }
+
+        internal static SBGetWebMetadaResponse GetWebMetadata(string webUrl)
+        {
+            return SP2013RemoteContentsManager.GetWebMetadata(webUrl);
+        }
+
+        internal static SBBreakInheritanceResponse BreakSiteInheritance(string webUrl, bool copyRoleDefinitions, bool keepRoleAssignments)
+        {
+            return O365WebUtils.BreakSiteInheritance(webUrl, copyRoleDefinitions, keepRoleAssignments);
+        }
+
+        /// <summary>
+        /// Deletes the web after its sub-webs, deepest first, as SharePoint refuses to delete a web
+        /// that still has sub-webs.
+        /// </summary>
+        internal static void DeleteSiteWithSubSites(ClientContext ctx, Web web)
+        {
+            ctx.Load(web.Webs);
+            ctx.ExecuteQueryWithIncrementalRetry();
+            foreach (var subWeb in web.Webs.ToList())
+                DeleteSiteWithSubSites(ctx, subWeb);
+            web.DeleteObject();
+            ctx.ExecuteQueryWithIncrementalRetry();
+        }
+
+        internal static bool IsDiscussionBoardList(MSOList spList)
+        {
+            return spList.ServerTemplate == SPListTemplateType.DiscussionBoard;
+        }
+
+        /// <summary>
+        /// Names of the list's fields that hold several users or several lookup values.
+        /// </summary>
+        internal static List<string> GetListofMultiUserAndMultiLookupFields(MSOList spList)
+        {
+            return spList.Properties == null
+                ? new List<string>()
+                : spList.Properties.Where(p => p.Type == PropertyType.UserMulti || p.Type == PropertyType.LookupMulti).Select(p => p.OrigName).ToList();
+        }
+
+        internal static string ResolvePublishingPageUrlContent(string pageContents, string sourceEcmType)
+        {
+            return Talnelio.Common.PnPCoreHandler.PnPCoreCommonUtils.ResolvePublishingPageUrlContent(pageContents, sourceEcmType);
+        }
+
+        internal static bool TryFixHtml(string html, string sourceEcmType, string sourceItemUrl, string itemParentUrl, out string resolvedHtml)
+        {
+            return HtmlFixer.TryFixHtml(html, sourceEcmType, sourceItemUrl, itemParentUrl, out resolvedHtml);
+        }
+
+        /// <summary>
+        /// A lookup value written by the Deployer as "source id" + separator + title, turned into the
+        /// target's "id;#title": the target item is the one whose MetaInfo property bag holds the
+        /// source id. A value already in "id;#title" form, or of another shape, is kept; a source id
+        /// no target item holds gives an empty string.
+        /// </summary>
+        internal static string GetResolvedLookupValue(ClientContext clientContext, string targetListId, string lookupValue)
+        {
+            if (lookupValue.Contains(";#"))
+                return lookupValue;
+            string[] parts = lookupValue.Split(StringSplits.LookupDeployerSplitter, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length != 2)
+                return lookupValue;
+
+            var items = clientContext.Web.Lists.GetById(new Guid(targetListId)).GetItems(CamlQuery.CreateAllItemsQuery());
+            clientContext.Load(items);
+            clientContext.ExecuteQueryWithIncrementalRetry();
+            foreach (ListItem item in items)
+            {
+                string propertyBag = SP2013RemoteContentsManager.GetPropertyBagxml(item);
+                if (string.IsNullOrEmpty(propertyBag))
+                    continue;
+                var doc = new XmlDocument();
+                doc.LoadXml(propertyBag);
+                var spsId = doc.DocumentElement.SelectSingleNode("SpsId");
+                if (spsId != null && string.Equals(spsId.InnerText, parts[0], StringComparison.OrdinalIgnoreCase))
+                    return item["ID"] + ";#" + parts[1];
+            }
+            return string.Empty;
+        }
+    }
+}
