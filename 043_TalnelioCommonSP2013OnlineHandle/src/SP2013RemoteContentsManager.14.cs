@@ -382,7 +382,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 throw new SPS2003HandlerException("Failed to create list from list template.");
             try
             {
-                return base.GetList(parentSite, listId);
+                return GetList(parentSite, listId);
             }
             catch (Exception ex)
             {

@@ -476,7 +476,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
             if (hasValidContentTypePropertyName == true)
             {
-                AddContentTypeToList(list, isNewlyCreatedList, addedProperty);
+                AddContentTypeToList(list, isNewlyCreatedList, addedProperty, allContentTypes, new Dictionary<string, string>(), new List<SPContentTypeData>());
             }
 
         }

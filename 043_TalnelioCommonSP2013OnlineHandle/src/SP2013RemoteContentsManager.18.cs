@@ -582,7 +582,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 // The group is read back by name to get the id SharePoint assigned, and the stored
                 // name, which may have been changed.
-                SPGroup newSPGroup = base.GetCrossSiteGroup(site, groupName);
+                SPGroup newSPGroup = GetCrossSiteGroup(site, groupName);
 
                 csGroup.SpsId = newSPGroup.SpsId;
 

@@ -435,7 +435,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         // content types and site columns from the site when not in lite mode.
         public override Site GetSite(Site partialSite, bool lite, bool readNavigation)
         {
-            Site result = base.GetSite(partialSite, lite, readNavigation);
+            Site result = ReadSite(partialSite, lite, readNavigation);
 
             if (!lite)
             {
@@ -584,7 +584,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override SPListCollection GetLists(Site site, bool showHiddenLists, string itemUrl, bool updatelrsdb)
         {
-            return base.GetLists(site, false, showHiddenLists, itemUrl, null, updatelrsdb);
+            return GetLists(site, false, showHiddenLists, itemUrl, null, updatelrsdb);
         }
 
         public override Dictionary<String, string> GetMetaData(Site site)
@@ -618,7 +618,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             // The argument is ignored.
             useNetConfigCache = true;
-            return base.GetVirtualServers(useNetConfigCache);
+            return GetVirtualServersFromCache(useNetConfigCache);
         }
 
         public override SPRole GetSiteGroup(Site site, string roleName)

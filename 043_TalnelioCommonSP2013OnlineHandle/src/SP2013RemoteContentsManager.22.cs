@@ -188,7 +188,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public virtual Item GetListItemBase(Item item)
         {
-            return base.GetListItem(item);
+            return GetListItem(item);
         }
 
         public Dictionary<string, Item> GetItemsAndPropertiesCore(SPList list, Folder folder,

@@ -104,7 +104,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         {
                             ItemAttachment item4 = new ItemAttachment {
                                 Name = attachment.Title,
-                                BinaryData = base.GetAttachmentBinaryData(item2, attachment.Href
+                                BinaryData = GetAttachmentBinaryData(item2, attachment.Href
                                 , item2.SourceItem.Credential)
                             };
 

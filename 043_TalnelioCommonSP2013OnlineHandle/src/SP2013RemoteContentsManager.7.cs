@@ -23,7 +23,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
     public partial class SP2013RemoteContentsManager : SPSContentsManager, ISPRemoteContentsManager
     {
         #region ISPContentsManager members
-        public void AddMissingPropertiesFieldToMappedCT(string siteUrl, string strListName, string contentTypeName, List<string> fieldsToBeAdded, string folderId)
+        public void AddMissingPropertiesFieldToMappedCT(string siteUrl, string strListName, string contentTypeName, List<string> fieldsToBeAdded, string folderId = null)
         {
             // Matches XML escape sequences such as "_X0020_" so they can be lowered to "_x0020_",
             // the lower-case hex form used when names are compared against field internal names

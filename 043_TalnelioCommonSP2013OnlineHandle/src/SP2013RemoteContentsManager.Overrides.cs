@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using Talnelio.Common.OnlineCommonUtils;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2003Handler.Security;
@@ -17,22 +19,23 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CreateList: not in the first commit");
+            return CreateList(listToCreate, retrieveExisting, new ErrorInfo(), mappedCTsName, sourceListCTs, mappedCTObject);
         }
 
         public override SPList CreateList(SPList listToCreate, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CreateList: not in the first commit");
+            // A retried list carries in its error info the steps already done.
+            return CreateList(listToCreate, false, priorErrorInfo ?? new ErrorInfo(), mappedCTsName, sourceListCTs, mappedCTObject);
         }
 
         public override List<ListItemCollection> PutVersionsInBatch(List<ListItemCollection> destItems)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.PutVersionsInBatch: not in the first commit");
+            return PutListItemVersionsInBatch(destItems);
         }
 
         public override ListItemCollection PutVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.PutVersions: not in the first commit");
+            return UploadOrAddListItemVersions(destItems, priorErrorInfo ?? new ErrorInfo(), overwrite, maximumUploadTime);
         }
 
         public override Item SetFolderProperties(Folder folder)
@@ -62,12 +65,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override SPLanguage[] GetLanguages()
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetLanguages: not in the first commit");
+            return GetLanguages(NetworkConfig.SPSServerDomainName);
         }
 
         public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CreateSubSite: not in the first commit");
+            int templateId;
+            SharePointTemplates.WebTemplates.TryGetValue(siteTemplateName ?? string.Empty, out templateId);
+            return CreateSubSite(site, new SPWebTemplate(siteTemplateName, templateId), errorInfo, portalSite, customWebFeatureId);
         }
 
         public override bool CreateProperty(SPList list, Property prop)
@@ -92,7 +97,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override Item SetItemProperty(Item item)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.SetItemProperty: not in the first commit");
+            return SetItemProperty(item, true, true);
         }
 
         public override bool DeleteFolder(Item item)
@@ -107,7 +112,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.SetSiteTitleAndDesc: not in the first commit");
+            SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
         }
 
         public override string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials)
@@ -117,7 +122,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override byte[] GetAttachmentBinaryData(ListItem item, string attachmentUrl, NetworkCredential attachmentCredentials)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetAttachmentBinaryData: not in the first commit");
+            // The attachment is read from the source server with the source item's credentials.
+            using (var client = new WebClient { Credentials = attachmentCredentials })
+            {
+                return client.DownloadData(attachmentUrl);
+            }
         }
 
         public override SPRole CreateSiteGroup(Site site, SPRole role)
@@ -142,7 +151,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override void UpdateCrossSiteGroup(Site site, SPGroup group)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdateCrossSiteGroup: not in the first commit");
+            UpdateCrossSiteGroup(site, group, false);
         }
 
         public override bool CheckIfSiteQuotaAvailable(Site site, ulong docSize)
@@ -162,52 +171,77 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override SPList GetList(Site parentSite, Guid guid)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetList: not in the first commit");
+            var partialList = GetListsLite(parentSite, true, null).FirstOrDefault(l => l.Guid == guid);
+            if (partialList == null)
+                throw new SPS2003HandlerException("List '{0}' was not found in site '{1}'", guid, parentSite.Url);
+            return GetList(partialList, null);
         }
 
         public override SPListCollection GetLists(Site site, bool lite, bool showHiddenLists, string itemUrl, int[] listTemplateIds, bool updatelrsdb)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetLists: not in the first commit");
+            // Lite lists carry no properties, views or permissions; otherwise each list is read in full.
+            var result = new SPListCollection();
+            foreach (var list in GetListsLite(site, showHiddenLists, itemUrl))
+            {
+                if (listTemplateIds != null && !listTemplateIds.Contains(list.ServerTemplate))
+                    continue;
+                result.Add(lite ? list : GetList(list, listTemplateIds));
+            }
+            return result;
         }
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetItemsAndProperties: not in the first commit");
+            return GetItemsAndProperties(list, folder, list.Properties, false, false, false, false);
         }
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, bool readVersions)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetItemsAndProperties: not in the first commit");
+            return GetItemsAndProperties(list, folder, list.Properties, readVersions, false, false, false);
         }
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetItemsAndProperties: not in the first commit");
+            return GetItemsAndProperties(list, folder, props, false, false, false, false);
         }
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetItemsAndProperties: not in the first commit");
+            return GetItemsAndProperties(list, folder, props, readVersions, readOnlyFolders, false, false);
         }
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, string specificItemUrl, bool updateLrsDB)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetItemsAndProperties: not in the first commit");
+            // With an item URL only that item is returned.
+            var items = GetItemsAndProperties(list, folder, props, readVersions, readOnlyFolders, false, false);
+            if (string.IsNullOrEmpty(specificItemUrl))
+                return items;
+            var result = new ItemCollection();
+            result.AddRange(items.Where(item => string.Equals(item.Url, specificItemUrl, StringComparison.OrdinalIgnoreCase)));
+            return result;
         }
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, bool readSecurity, bool readDiscussionWithItems)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetItemsAndProperties: not in the first commit");
+            string folderUrl = folder == null ? list.Url : folder.Url;
+            string folderServerRelativeUrl = new Uri(folderUrl).AbsolutePath;
+            var items = GetItemsAndPropertiesCore(list, folder, props, readVersions, readOnlyFolders, readSecurity,
+                folderUrl, folderServerRelativeUrl, readOnlyFolders, readDiscussionWithItems);
+            var result = new ItemCollection();
+            result.AddRange(items.Values);
+            return result;
         }
 
         public override SPUserCollection GetUserCollectionFromSite(Site site, bool useCache)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetUserCollectionFromSite: not in the first commit");
+            if (useCache && site.SiteUsers != null && site.SiteUsers.Count > 0)
+                return site.SiteUsers;
+            return ConcreteGetUserCollectionFromSite(site);
         }
 
         public override SPGroup GetCrossSiteGroup(Site site, string groupName)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetCrossSiteGroup: not in the first commit");
+            return SharePointApiHandler.GetGroupInfo(site, groupName);
         }
 
         public override bool EntryForListExists(string parentWeb, string list, string listId)
@@ -217,7 +251,34 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override bool IsValidUrl(string url)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.IsValidUrl: not in the first commit");
+            return UrlExists(url);
+        }
+
+        /// <summary>
+        /// The virtual servers, from the network configuration's cache when asked for and filled.
+        /// </summary>
+        private IDictionary<string, VirtualServer> GetVirtualServersFromCache(bool useNetConfigCache)
+        {
+            if (useNetConfigCache && VirtualServersCache.Count > 0)
+            {
+                var cached = new Dictionary<string, VirtualServer>();
+                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
+                    cached[entry.Key.ToString()] = entry.Value;
+                return cached;
+            }
+            return GetVirtualServers();
+        }
+
+        /// <summary>
+        /// The site with its web read from the target; a full read also marks it as fully read.
+        /// </summary>
+        private Site ReadSite(Site partialSite, bool lite, bool readNavigation)
+        {
+            var web = GetWeb(partialSite, lite, readNavigation);
+            web.Url = partialSite.Url;
+            partialSite.Web = web;
+            partialSite.IsFullyReaded = !lite;
+            return partialSite;
         }
     }
 }

@@ -94,9 +94,9 @@ namespace Microsoft.Practices.EnterpriseLibrary.Caching
     {
         private static readonly Dictionary<string, CacheManager> Managers = new Dictionary<string, CacheManager>();
 
-        public static ICacheManager GetCacheManager() { return GetCacheManager(string.Empty); }
+        public static CacheManager GetCacheManager() { return GetCacheManager(string.Empty); }
 
-        public static ICacheManager GetCacheManager(string cacheManagerName)
+        public static CacheManager GetCacheManager(string cacheManagerName)
         {
             lock (Managers)
             {

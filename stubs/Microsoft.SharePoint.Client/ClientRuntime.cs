@@ -167,6 +167,40 @@ namespace Microsoft.SharePoint.Client
 
     public abstract class ClientValueObject { }
 
+    /// <summary>A web, list or item that carries its own role assignments or inherits them.</summary>
+    public abstract class SecurableObject : ClientObject
+    {
+        internal abstract RoleAssignmentCollection SecurableRoleAssignments { get; }
+        internal abstract bool SecurableHasUniqueRoleAssignments { get; }
+        public RoleAssignmentCollection RoleAssignments { get { return SecurableRoleAssignments; } }
+        public bool HasUniqueRoleAssignments { get { return SecurableHasUniqueRoleAssignments; } }
+    }
+
+    /// <summary>An item's field values as text.</summary>
+    public class FieldStringValues : ClientObject
+    {
+        public FieldStringValues(Dictionary<string, string> values) { FieldValues = values; }
+        public Dictionary<string, string> FieldValues { get; private set; }
+        public string this[string fieldName] { get { string v; return FieldValues.TryGetValue(fieldName, out v) ? v : null; } }
+    }
+
+    /// <summary>
+    /// Groups the requests of a batch into try/catch/finally parts. The stand-in runs each request
+    /// at once, so the parts only mark where they begin and end.
+    /// </summary>
+    public class ExceptionHandlingScope
+    {
+        private sealed class Part : IDisposable { public void Dispose() { } }
+        public ExceptionHandlingScope(ClientRuntimeContext context) { }
+        public bool HasException { get; private set; }
+        public string ErrorMessage { get; private set; }
+        public int ServerErrorCode { get; private set; }
+        public IDisposable StartScope() { return new Part(); }
+        public IDisposable StartTry() { return new Part(); }
+        public IDisposable StartCatch() { return new Part(); }
+        public IDisposable StartFinally() { return new Part(); }
+    }
+
     public class ClientResult<T>
     {
         public ClientResult(T value) { Value = value; }

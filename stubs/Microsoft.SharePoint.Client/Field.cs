@@ -66,7 +66,9 @@ namespace Microsoft.SharePoint.Client
         public string StaticName { get { return Attr("StaticName") ?? InternalName; } set { SetAttr("StaticName", value); } }
         public string EntityPropertyName { get { return InternalName; } }
         public string Title { get { return Attr("DisplayName") ?? InternalName; } set { SetAttr("DisplayName", value); } }
-        public string TypeAsString { get { return Attr("Type"); } }
+        public string TypeAsString { get { return Attr("Type"); } set { Core.Schema.SetAttributeValue("Type", value); } }
+        public string TypeShortDescription { get { return TypeAsString; } }
+        public string Direction { get { return Attr("Direction") ?? "none"; } set { Core.Schema.SetAttributeValue("Direction", value); } }
         public string TypeDisplayName { get { return TypeAsString; } }
         public FieldType FieldTypeKind
         {
@@ -325,6 +327,13 @@ namespace Microsoft.SharePoint.Client
         public bool ReadOnly { get; set; }
         public bool Sealed { get; set; }
         public string DocumentTemplate { get; set; }
+        public string DisplayFormTemplateName { get; set; }
+        public string DisplayFormUrl { get; set; }
+        public string EditFormTemplateName { get; set; }
+        public string EditFormUrl { get; set; }
+        public string NewFormTemplateName { get; set; }
+        public string NewFormUrl { get; set; }
+        public string Scope { get { return _list != null ? _list.RootFolder.ServerRelativeUrl : "/"; } }
         public string DocumentTemplateUrl { get { return DocumentTemplate; } }
         public string SchemaXml { get { return new XElement("ContentType", new XAttribute("ID", StringId), new XAttribute("Name", Name ?? string.Empty)).ToString(); } }
         public FieldLinkCollection FieldLinks { get; private set; }
@@ -442,6 +451,17 @@ namespace Microsoft.SharePoint.Client
         public ViewScope Scope { get; set; }
         public string ViewType { get; internal set; }
         public string JSLink { get; set; }
+        public bool ReadOnlyView { get; internal set; }
+        public string BaseViewId { get; internal set; }
+        public bool MobileView { get; set; }
+        public bool MobileDefaultView { get; set; }
+        public bool IncludeRootFolder { get; set; }
+        public bool EditorModified { get; set; }
+        public bool DefaultViewForContentType { get; set; }
+        public string ViewData { get; set; }
+        public string Formats { get; set; }
+        public string Aggregations { get; set; }
+        public string AggregationsStatus { get; set; }
         public string ServerRelativeUrl { get { return _list.RootFolder.ServerRelativeUrl + (_list.BaseType == BaseType.DocumentLibrary ? "/Forms/" : "/") + (Title ?? "View").Replace(" ", string.Empty) + ".aspx"; } }
         public ViewFieldCollection ViewFields { get; private set; }
         public string HtmlSchemaXml { get { return new XElement("View", new XAttribute("Name", Id.ToString("B")), new XAttribute("DisplayName", Title ?? string.Empty)).ToString(); } }

@@ -59,7 +59,7 @@ namespace Microsoft.SharePoint.Client
 
     public enum QuickLaunchOptions { Off = 0, On = 1, DefaultValue = 2 }
 
-    public class List : ClientObject
+    public class List : SecurableObject
     {
         private readonly List<ListItem> _items = new List<ListItem>();
         private int _nextId = 1;
@@ -98,6 +98,7 @@ namespace Microsoft.SharePoint.Client
         public string Title { get; set; }
         public string Description { get; set; }
         public int BaseTemplate { get; private set; }
+        public int TemplateTypeId { get { return BaseTemplate; } }
         public BaseType BaseType { get; private set; }
         public Guid TemplateFeatureId { get; internal set; }
         public Web ParentWeb { get; private set; }
@@ -108,8 +109,10 @@ namespace Microsoft.SharePoint.Client
         public ViewCollection Views { get; private set; }
         public View DefaultView { get { return Views.FirstOrDefault(v => v.DefaultView) ?? Views.FirstOrDefault(); } }
         public string DefaultViewUrl { get { return DefaultView == null ? null : DefaultView.ServerRelativeUrl; } }
-        public RoleAssignmentCollection RoleAssignments { get; private set; }
-        public bool HasUniqueRoleAssignments { get; private set; }
+        public new RoleAssignmentCollection RoleAssignments { get; private set; }
+        public new bool HasUniqueRoleAssignments { get; private set; }
+        internal override RoleAssignmentCollection SecurableRoleAssignments { get { return RoleAssignments; } }
+        internal override bool SecurableHasUniqueRoleAssignments { get { return HasUniqueRoleAssignments; } }
         public DateTime Created { get; private set; }
         public DateTime LastItemModifiedDate { get; private set; }
         public int ItemCount { get { return _items.Count; } }
@@ -256,7 +259,7 @@ namespace Microsoft.SharePoint.Client
         public ListItem GetById(int id) { return Items.FirstOrDefault(i => i.Id == id); }
     }
 
-    public class ListItem : ClientObject
+    public class ListItem : SecurableObject
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.Ordinal);
 
@@ -287,11 +290,17 @@ namespace Microsoft.SharePoint.Client
         public File File { get; internal set; }
         public Folder Folder { get; internal set; }
         public Dictionary<string, object> FieldValues { get { return _values; } }
+        public FieldStringValues FieldValuesAsHtml
+        {
+            get { return new FieldStringValues(_values.ToDictionary(p => p.Key, p => System.Net.WebUtility.HtmlEncode(Convert.ToString(p.Value, CultureInfo.InvariantCulture)))); }
+        }
         public AttachmentCollection AttachmentFiles { get { return _attachments ?? (_attachments = new AttachmentCollection(this)); } }
         private AttachmentCollection _attachments;
-        public RoleAssignmentCollection RoleAssignments { get { return _roles ?? (_roles = new RoleAssignmentCollection(ParentList.ParentWeb)); } }
+        public new RoleAssignmentCollection RoleAssignments { get { return _roles ?? (_roles = new RoleAssignmentCollection(ParentList.ParentWeb)); } }
+        internal override RoleAssignmentCollection SecurableRoleAssignments { get { return RoleAssignments; } }
+        internal override bool SecurableHasUniqueRoleAssignments { get { return HasUniqueRoleAssignments; } }
         private RoleAssignmentCollection _roles;
-        public bool HasUniqueRoleAssignments { get; private set; }
+        public new bool HasUniqueRoleAssignments { get; private set; }
         public string DisplayName { get { return FileSystemObjectType == FileSystemObjectType.Folder || File != null ? System.IO.Path.GetFileNameWithoutExtension(Leaf) : (this["Title"] as string); } }
         public ContentType ContentType { get { var id = this["ContentTypeId"] as ContentTypeId; return id == null ? null : ParentList.ContentTypes.FirstOrDefault(c => c.StringId == id.StringValue); } }
         /// <summary>The item's versions, newest first: one per Update, each with the values the item had then.</summary>
@@ -415,8 +424,8 @@ namespace Microsoft.SharePoint.Client
         public FolderCollection Folders { get; private set; }
         public FileCollection Files { get; private set; }
         public PropertyValues Properties { get; private set; }
-        public ContentTypeId[] ContentTypeOrder { get; set; }
-        public ContentTypeId[] UniqueContentTypeOrder { get; set; }
+        public IList<ContentTypeId> ContentTypeOrder { get; set; }
+        public IList<ContentTypeId> UniqueContentTypeOrder { get; set; }
 
         public ListItem ListItemAllFields
         {
@@ -624,6 +633,7 @@ namespace Microsoft.SharePoint.Client
         public int MajorVersion { get; private set; }
         public int MinorVersion { get; private set; }
         public string UIVersionLabel { get { return MajorVersion + "." + MinorVersion; } }
+        public int UIVersion { get { return MajorVersion * 512 + MinorVersion; } }
         public FileLevel Level { get; private set; }
         public FileVersionCollection Versions { get; private set; }
         public User Author { get { return _web.CurrentUser; } }
@@ -648,7 +658,9 @@ namespace Microsoft.SharePoint.Client
 
         internal void AddVersion()
         {
-            Versions.Items.Add(new FileVersion(UIVersionLabel, _content, TimeLastModified, CheckInComment));
+            var version = new FileVersion(UIVersionLabel, _content, TimeLastModified, CheckInComment);
+            version.Url = "_vti_history/" + version.ID + "/" + ServerRelativeUrl.Substring(_web.ServerRelativeUrl.TrimEnd('/').Length).TrimStart('/');
+            Versions.Items.Add(version);
             if (_item.ParentList.EnableMinorVersions) MinorVersion++; else { MajorVersion++; MinorVersion = 0; }
             _item["_UIVersionString"] = UIVersionLabel;
         }
@@ -824,6 +836,7 @@ namespace Microsoft.SharePoint.Client
         }
 
         public int ID { get { return (int)(double.Parse(VersionLabel, CultureInfo.InvariantCulture) * 512); } }
+        public string Url { get; internal set; }
         public string VersionLabel { get; private set; }
         public DateTime Created { get; private set; }
         public string CheckInComment { get; private set; }

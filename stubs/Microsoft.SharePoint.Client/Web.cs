@@ -23,6 +23,8 @@ namespace Microsoft.SharePoint.Client
         public User Owner { get; set; }
         public bool AllowSelfServiceUpgrade { get; set; }
 
+        /// <summary>Custom list templates saved to the site's gallery; the stand-in keeps none.</summary>
+        public ListTemplateCollection GetCustomListTemplates(Web web) { return new ListTemplateCollection(); }
         public Web OpenWeb(string strUrl) { return FindWeb(strUrl.StartsWith("http") ? strUrl : StandInTenant.Authority(Url) + strUrl); }
         public Web OpenWebById(Guid gWebId) { return AllWebs().FirstOrDefault(w => w.Id == gWebId); }
 
@@ -48,7 +50,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class Web : ClientObject
+    public class Web : SecurableObject
     {
         private readonly Dictionary<int, User> _users;
         private readonly Site _site;
@@ -105,6 +107,7 @@ namespace Microsoft.SharePoint.Client
         public uint Language { get; private set; }
         public string WebTemplate { get; private set; }
         public short Configuration { get; private set; }
+        public string WebTemplateConfiguration { get { return WebTemplate + "#" + Configuration; } }
         public DateTime Created { get; private set; }
         public DateTime LastItemModifiedDate { get; internal set; }
         public string MasterUrl { get; set; }
@@ -112,7 +115,9 @@ namespace Microsoft.SharePoint.Client
         public bool QuickLaunchEnabled { get; set; }
         public bool TreeViewEnabled { get; set; }
         public string WelcomePage { get { return RootFolder.WelcomePage; } }
-        public bool HasUniqueRoleAssignments { get; private set; }
+        public new bool HasUniqueRoleAssignments { get; private set; }
+        internal override RoleAssignmentCollection SecurableRoleAssignments { get { return RoleAssignments; } }
+        internal override bool SecurableHasUniqueRoleAssignments { get { return HasUniqueRoleAssignments; } }
         public Web ParentWeb { get; private set; }
         public Site SiteCollection { get { return _site; } }
         public WebCollection Webs { get; private set; }
@@ -126,7 +131,7 @@ namespace Microsoft.SharePoint.Client
         public UserCollection SiteUsers { get; private set; }
         public GroupCollection SiteGroups { get; private set; }
         public RoleDefinitionCollection RoleDefinitions { get; private set; }
-        public RoleAssignmentCollection RoleAssignments { get; private set; }
+        public new RoleAssignmentCollection RoleAssignments { get; private set; }
         public ListTemplateCollection ListTemplates { get; private set; }
         public FeatureCollection Features { get; private set; }
         public Group AssociatedOwnerGroup { get; set; }
@@ -428,6 +433,7 @@ namespace Microsoft.SharePoint.Client
         public uint LocaleId { get; set; }
         public short CalendarType { get; set; }
         public short Time24 { get; set; }
+        public short AdjustHijriDays { get; set; }
         public int FirstDayOfWeek { get; set; }
         public TimeZone TimeZone { get; set; }
         public TimeZoneCollection TimeZones { get; private set; }
