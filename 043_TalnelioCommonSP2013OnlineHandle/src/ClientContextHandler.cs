@@ -65,6 +65,25 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
+        /// <summary>
+        /// Whether the web holds a list at this URL (absolute or server relative).
+        /// </summary>
+        public static bool IsListExist(string siteUrl, string listUrl)
+        {
+            try
+            {
+                ClientContext ctx = Admin.GetAuthenticatedClientContext(siteUrl);
+                var list = ctx.Web.GetList(listUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? new Uri(listUrl).AbsolutePath : listUrl);
+                ctx.Load(list, l => l.Id);
+                ctx.ExecuteQuery();
+                return list.Id != Guid.Empty;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         public static bool IsFolderExist(string siteUrl, string folderUrl)
         {
             try

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Xml;
 using Talnelio.Common.SPS2007Handler;
 
+using Talnelio.Common.SPS2003Handler;
+
 namespace Talnelio.Common.SP2013OnlineHandler
 {
     /// <summary>

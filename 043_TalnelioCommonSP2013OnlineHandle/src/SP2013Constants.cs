@@ -15,6 +15,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public const string FileSizePropName = "File_x0020_Size";
         /// <summary>Group of the content types the Deployer creates (the same value 062's Constants holds).</summary>
         public const string DeployerCreatedContentTypeGroup = "Deployer Content Types";
+        /// <summary>Group of the site columns the Deployer creates (the same value 062's Constants holds).</summary>
+        public const string DeployerCreatedCTFieldGroup = "Deployer Columns";
         /// <summary>Separates a lookup id from its value, as in "3;#Draft".</summary>
         public const string PropertyIDValueSeparator = ";#";
         /// <summary>Extensions of the Office documents whose enterprise keywords SharePoint fills in itself.</summary>

@@ -269,7 +269,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 else
                 {
                     //Build the SPListItem
-                    Talnelio.Common.SPS2003Handler.ListItem listItem = new Talnelio.Common.SPS2003Handler.ListItem(uploadMessage.Metadata.ItemId.ToString(), uploadMessage.Metadata.ItemUrl, uploadMessage.Metadata.ItemId.ToString(), originalMsoList, PropertyCollection.CreateFromItemMetaData(uploadMessage.Metadata, originalMsoList));  // ID column is not used anymore, so use the item id instead
+                    Talnelio.Common.SPS2003Handler.ListItem listItem = new Talnelio.Common.SPS2003Handler.ListItem(uploadMessage.Metadata.ItemId.ToString(), uploadMessage.Metadata.ItemUrl, uploadMessage.Metadata.ItemId.ToString(), originalMsoList, PropertyCollectionFromItemMetaData.CreateFromItemMetaData(uploadMessage.Metadata, originalMsoList));  // ID column is not used anymore, so use the item id instead
                     listItem.VersionComments = uploadMessage.Metadata.CheckInComment;
                     listItem.Version = uploadMessage.Metadata.VersionNumber;
 

@@ -257,7 +257,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         if (ExecutionReport != null)
                         {
-                            foreach (var item in ExecutionReport)
+                            foreach (Talnelio.Common.ExecutionReport.IExecutionReportEntry item in ExecutionReport)
                                 Log.WriteLine("CheckPermissions", "\t{0}", item.Description);
                         }
                     }
@@ -295,7 +295,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 Log.WriteLine("CheckPermissions", "Check permission for server '{0}' failed. Status:", sharePointServerName);
                 if (ExecutionReport != null)
                 {
-                    foreach (var item in ExecutionReport)
+                    foreach (Talnelio.Common.ExecutionReport.IExecutionReportEntry item in ExecutionReport)
                         Log.WriteLine("CheckPermissions", "\t{0}", item.Description);
                 }
 

@@ -543,7 +543,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             try
             {
-                using (Microsoft.SharePoint.Client.ClientContext ctx = Utils.Admin.GetAuthenticatedClientContext(partialList.ParentSite.Url))
+                using (Microsoft.SharePoint.Client.ClientContext ctx = Talnelio.SP2013Online.Utils.Admin.GetAuthenticatedClientContext(partialList.ParentSite.Url))
                 {
                     // The list is found by its title in the parent web, not by its Guid.
                     Microsoft.SharePoint.Client.List l = ctx.Web.Lists.GetByTitle(partialList.Name);

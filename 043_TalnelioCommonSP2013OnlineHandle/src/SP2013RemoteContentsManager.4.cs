@@ -101,7 +101,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 {
                     // Every rewritten page gets this fixed layout value, whatever layout the
                     // source named.
-                    string layoutContent = this.Options.ItemRootUrl + "/_catalogs/masterpage/EnterpriseWiki.aspx, Basic Page";
+                    string layoutContent = Options.ItemRootUrl + "/_catalogs/masterpage/EnterpriseWiki.aspx, Basic Page";
                     var sourceItemPath = File.ReadAllText(sourceItemNewUrl);
                     string replacepath = SPSUtils.GetTempFileName();
                     string StartModernPageLayout = "<mso:PublishingPageLayout msdt:dt=\"string\">";

@@ -12,6 +12,15 @@ namespace Talnelio.Common.SP2013OnlineHandler
     /// </summary>
     public static class SPSExtensions
     {
+        /// <summary>
+        /// The attribute's value, or null when the node has no such attribute.
+        /// </summary>
+        public static string GetNodeAttrStr(this System.Xml.XmlNode node, string attrName)
+        {
+            var attr = node.Attributes == null ? null : node.Attributes[attrName];
+            return attr == null ? null : attr.Value;
+        }
+
         public static ContentType GetByName(this ContentTypeCollection cts, string name)
         {
             ClientRuntimeContext cc = cts.Context;

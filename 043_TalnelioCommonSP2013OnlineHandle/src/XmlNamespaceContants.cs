@@ -29,5 +29,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public static XmlNamespaceManager SharePointSoapDirectory { get; private set; }
 
         public static XmlNamespaceManager RowSet { get; private set; }
+
+        /// <summary>The form of an xs:dateTime value in UTC.</summary>
+        public const string XsDateTimeFormat = "yyyy-MM-ddTHH:mm:ssZ";
     }
 }

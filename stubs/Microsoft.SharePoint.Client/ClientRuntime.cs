@@ -68,6 +68,7 @@ namespace Microsoft.SharePoint.Client
         {
             var context = this as ClientContext;
             if (context != null) context.Resolve();
+            RunQueuedActions();
             if (SiteMissing) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
             if (PendingError != null)
             {
@@ -79,6 +80,46 @@ namespace Microsoft.SharePoint.Client
 
         internal Exception PendingError { get; set; }
         internal bool SiteMissing { get; set; }
+
+        private readonly List<ClientAction> _actions = new List<ClientAction>();
+        private readonly Dictionary<long, object> _resultObjects = new Dictionary<long, object>();
+        private long _lastActionId;
+
+        /// <summary>Queues a raw action; it runs at the next ExecuteQuery, in the order queued.</summary>
+        public void AddQuery(ClientAction query)
+        {
+            query.Id = ++_lastActionId;
+            _actions.Add(query);
+        }
+
+        /// <summary>The object that receives the result of the action with this id.</summary>
+        public void AddQueryIdAndResultObject(long id, object obj)
+        {
+            _resultObjects[id] = obj;
+        }
+
+        /// <summary>A form digest for posts to the site; the stand-in has no digest to check.</summary>
+        public FormDigestInfo GetFormDigestDirect()
+        {
+            return new FormDigestInfo { DigestValue = "0x" + Guid.NewGuid().ToString("N").ToUpperInvariant() + "," + DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss -0000", System.Globalization.CultureInfo.InvariantCulture), Expiration = DateTime.UtcNow.AddMinutes(30) };
+        }
+
+        private void RunQueuedActions()
+        {
+            var actions = _actions.ToList();
+            _actions.Clear();
+            foreach (var action in actions)
+            {
+                var result = action.Run();
+                object handler;
+                if (_resultObjects.TryGetValue(action.Id, out handler))
+                {
+                    _resultObjects.Remove(action.Id);
+                    var resultHandler = handler as IClientResultHandler;
+                    if (resultHandler != null) resultHandler.SetResult(result);
+                }
+            }
+        }
 
         public T CastTo<T>(ClientObject obj) where T : ClientObject
         {
@@ -166,6 +207,60 @@ namespace Microsoft.SharePoint.Client
     }
 
     public abstract class ClientValueObject { }
+
+    public class FormDigestInfo
+    {
+        public string DigestValue { get; set; }
+        public DateTime Expiration { get; set; }
+    }
+
+    /// <summary>A raw request queued on a context with AddQuery.</summary>
+    public abstract class ClientAction
+    {
+        public long Id { get; internal set; }
+        internal abstract object Run();
+    }
+
+    /// <summary>Calls a public method of a client object by its name, with the given arguments.</summary>
+    public class ClientActionInvokeMethod : ClientAction
+    {
+        private readonly object _target;
+        private readonly string _methodName;
+        private readonly object[] _parameters;
+
+        public ClientActionInvokeMethod(ClientObject obj, string methodName, object[] parameters)
+        {
+            _target = obj;
+            _methodName = methodName;
+            _parameters = parameters ?? new object[0];
+        }
+
+        internal override object Run()
+        {
+            var method = _target.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                .FirstOrDefault(m => m.Name == _methodName && m.GetParameters().Length == _parameters.Length);
+            if (method == null) throw new ServerException("Method '" + _methodName + "' does not exist.", "System.MissingMethodException");
+            try { return method.Invoke(_target, _parameters); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+    }
+
+    internal interface IClientResultHandler
+    {
+        void SetResult(object result);
+    }
+
+    /// <summary>Receives a list result of a raw action into the given list.</summary>
+    public class ClientListResultHandler<T> : IClientResultHandler
+    {
+        private readonly List<T> _list;
+        public ClientListResultHandler(List<T> list) { _list = list; }
+        void IClientResultHandler.SetResult(object result)
+        {
+            var items = result as IEnumerable<T>;
+            if (items != null) _list.AddRange(items);
+        }
+    }
 
     /// <summary>A web, list or item that carries its own role assignments or inherits them.</summary>
     public abstract class SecurableObject : ClientObject
