@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using CalneNia;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
+using Talnelio.SP2013Online.Utils;
+using SP = Microsoft.SharePoint.Client;
 
 namespace Talnelio.Common.SP2013OnlineHandler
 {
@@ -76,6 +79,76 @@ namespace Talnelio.Common.SP2013OnlineHandler
         private static bool IsDeployerCreatedProperty(Property property)
         {
             return string.Equals(property.Group, SP2013Constants.DeployerCreatedCTFieldGroup, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static void UpdateItemEnterpriseKeywordsField(SP.ClientContext clientContext, SP.List spList, string propName, string[] terms,
+            SP.ListItem listItem, string editorId, string title, DateTime modifiedDate)
+        {
+            new TaxonomyHandler().UpdateItemEnterpriseKeywords(clientContext, spList, propName, terms, listItem, editorId, title, modifiedDate);
+        }
+
+        /// <summary>
+        /// Puts the terms into the term set of the list's managed metadata field and returns the
+        /// field's terms as they now stand.
+        /// </summary>
+        private List<string> UpdateTermStoreInfo(string listUrl, List<string> terms, string listName, string propName)
+        {
+            string webUrl = SharePointApiHandler.WebUrlFromPageUrl(listUrl);
+            using (var clientContext = Admin.GetAuthenticatedClientContext(webUrl))
+            {
+                var spList = clientContext.Web.Lists.GetByTitle(listName);
+                clientContext.Load(spList, l => l.Fields);
+                clientContext.ExecuteQueryWithIncrementalRetry();
+                return new TaxonomyHandler().GetLatestTermSet(clientContext, webUrl, spList, propName, terms.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Renames the item's file or folder in place (same folder, new name).
+        /// </summary>
+        private bool RenameFileOrFolder(TSPFileSystemObjectType type, Item item, string newName)
+        {
+            using (var clientContext = Admin.GetAuthenticatedClientContext(item.List.ParentSite.Url))
+            {
+                string serverRelativeUrl = new Uri(item.Url).AbsolutePath;
+                string newUrl = serverRelativeUrl.Substring(0, serverRelativeUrl.LastIndexOf('/') + 1) + newName;
+                if (type == TSPFileSystemObjectType.Folder)
+                    clientContext.Web.GetFolderByServerRelativeUrl(serverRelativeUrl).MoveTo(newUrl);
+                else
+                    clientContext.Web.GetFileByServerRelativeUrl(serverRelativeUrl).MoveTo(newUrl, SP.MoveOperations.None);
+                clientContext.ExecuteQueryWithIncrementalRetry();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Gives each member of the model (a site group or user, by id) its role definition (by id)
+        /// on the web, list or item.
+        /// </summary>
+        private static void UpdatePermissions(SP.ClientContext clientContext, SP.SecurableObject securableObject, PermissionsModel permissions)
+        {
+            var web = clientContext.Web;
+            clientContext.Load(web.SiteGroups);
+            clientContext.Load(web.SiteUsers);
+            clientContext.Load(web.RoleDefinitions);
+            clientContext.ExecuteQueryWithIncrementalRetry();
+            foreach (var permission in permissions.Permissions ?? new List<Permission>())
+            {
+                int memberId = int.Parse(permission.MemberId, System.Globalization.CultureInfo.InvariantCulture);
+                int roleDefinitionId = int.Parse(permission.RoleDefinitionId, System.Globalization.CultureInfo.InvariantCulture);
+                SP.Principal principal = web.SiteGroups.FirstOrDefault(g => g.Id == memberId);
+                if (principal == null)
+                    principal = web.SiteUsers.FirstOrDefault(u => u.Id == memberId);
+                var roleDefinition = web.RoleDefinitions.GetById(roleDefinitionId);
+                if (principal == null || roleDefinition == null)
+                {
+                    LogWriteLine("Permission of member '{0}' with role '{1}' skipped: no such member or role on the target", permission.MemberId, permission.RoleDefinitionId);
+                    continue;
+                }
+                var bindings = new SP.RoleDefinitionBindingCollection(clientContext) { roleDefinition };
+                securableObject.RoleAssignments.Add(principal, bindings);
+            }
+            clientContext.ExecuteQueryWithIncrementalRetry();
         }
     }
 }
