@@ -113,7 +113,8 @@ namespace Deployer.Tests
         public void Dispose()
         {
             _host.Stop();
-            AppDomain.Unload(_domain);
+            // The domain is left to the end of the run: Mono may wait for ever unloading a domain
+            // whose service threads still run.
             _graph.Dispose();
             if (_savedTokenCache != null)
                 File.WriteAllBytes(SignIn.CacheFilePath, _savedTokenCache);
