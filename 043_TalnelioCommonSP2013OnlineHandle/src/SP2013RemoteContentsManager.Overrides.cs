@@ -40,7 +40,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override Item SetFolderProperties(Folder folder)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.SetFolderProperties: not in the first commit");
+            return SetItemProperty(folder, true, true);
         }
 
         public override bool CheckOut(string documentUrl)
@@ -102,12 +102,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override bool DeleteFolder(Item item)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.DeleteFolder: not in the first commit");
+            return DeleteDocument(item);
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.FindCurrentVirtualServer: not in the first commit");
+            return GetVirtualServers(true).Values.FirstOrDefault(
+                virtualServer => !string.IsNullOrEmpty(virtualServer.Url) && relevantUrl.StartsWith(virtualServer.Url, StringComparison.OrdinalIgnoreCase));
         }
 
         public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
@@ -136,7 +137,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override void RemoveSiteGroup(Site site, string roleName)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.RemoveSiteGroup: not in the first commit");
+            RemoveRole(site, roleName);
         }
 
         public override void UpdateSiteGroup(Site site, SPRole role)
