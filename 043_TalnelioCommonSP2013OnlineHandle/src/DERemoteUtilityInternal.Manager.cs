@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.SharePoint.Client;
+using Microsoft.SharePoint.Client.Taxonomy;
 using Talnelio.Common.MSOHandler;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.O365.SandboxedContracts;
@@ -170,6 +171,44 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     return item["ID"] + ";#" + parts[1];
             }
             return string.Empty;
+        }
+
+        /// <summary>
+        /// The item's field values as the Deployer stores them: lookups and users as "id;#value"
+        /// (several joined with ";#"), links as "url, description", managed metadata terms as
+        /// "label|term id" (several joined with ";"), other values unchanged.
+        /// </summary>
+        internal static Dictionary<string, object> ConvertSPFieldValuesForDeployer(ListItem item, MSOList spList, Talnelio.Common.SPS2003Handler.SharePointType spType)
+        {
+            var result = new Dictionary<string, object>();
+            foreach (var pair in item.FieldValues)
+            {
+                result[pair.Key] = ConvertSPFieldValueForDeployer(pair.Value);
+            }
+            return result;
+        }
+
+        private static object ConvertSPFieldValueForDeployer(object value)
+        {
+            var lookup = value as FieldLookupValue;
+            if (lookup != null)
+                return lookup.ToString2();
+            var user = value as FieldUserValue;
+            if (user != null)
+                return user.ToString2();
+            var url = value as FieldUrlValue;
+            if (url != null)
+                return url.ToString2();
+            var term = value as TaxonomyFieldValue;
+            if (term != null)
+                return term.ToString();
+            var terms = value as TaxonomyFieldValueCollection;
+            if (terms != null)
+                return string.Join(";", terms.Select(t => t.ToString()));
+            var lookups = value as FieldLookupValue[];
+            if (lookups != null)
+                return string.Join(";#", lookups.Select(l => l.ToString2()).Where(v => v != null));
+            return value;
         }
     }
 }
