@@ -21,6 +21,16 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return attr == null ? null : attr.Value;
         }
 
+        /// <summary>
+        /// The property's extra data under the key (term store, group and set ids of a managed
+        /// metadata column), or null when it has none.
+        /// </summary>
+        public static string GetExtraData(this Talnelio.Common.SPS2003Handler.Property property, string key)
+        {
+            string value;
+            return property.ExtraData != null && property.ExtraData.TryGetValue(key, out value) ? value : null;
+        }
+
         public static ContentType GetByName(this ContentTypeCollection cts, string name)
         {
             ClientRuntimeContext cc = cts.Context;
