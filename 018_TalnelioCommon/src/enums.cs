@@ -38,7 +38,10 @@ namespace Talnelio.Common {
         IncrementalMigration = 3,
         IncrementalMigrationAddVersion = 4,
         IncrementalMigrationUpdateProperties = 5,
-        IncrementalMigrationSecurityOnly = 6
+        IncrementalMigrationSecurityOnly = 6,
+        UploadAsNewVersion = 7,
+        MakeANewVersionOfAnExistingPage = 8,
+        DontUpdateExistingItem = 9
     };
     public enum ReadLists
     { 
@@ -117,7 +120,8 @@ namespace Talnelio.Common {
         DEBUG = Debug, DBG = Debug, DEV = Debug, DMP = Debug, DebugMsg = Debug,
         ERRORS = Low, ErrorsOnly = Low, FULL_LOGGING = Debug, All = Debug, DIAGNOSTIC = Debug,
         Minimal = Low, Medium = Normal, WRN = Normal, STA = Normal, Detailed = High,
-        INFO2 = Normal, ErrorLevel1 = Low, Finer = High, MethodDetails = Debug
+        INFO2 = Normal, ErrorLevel1 = Low, Finer = High, MethodDetails = Debug,
+        ER = Low, VERBOSE = High, DebugAdvanced = Debug, Diagnostic = Debug, FULL = Debug
     }
     public enum MigrationAPIStorageType
     {

@@ -44,7 +44,7 @@ namespace Talnelio.Common.OnlineCommonUtils
         }
         private static string CamlType(FieldDataType type)
         {
-            return type == FieldDataType.Integer ? "Integer" : type.ToString();
+            return type == FieldDataType.Integer ? "Integer" : type == FieldDataType.BOOLEAN ? "Boolean" : type.ToString();
         }
         public static string CreateQueryViewXml(List<string> parentFields, List<CAMLFilterParamter> filters, Condition condition, ViewScope scope)
         {
@@ -85,6 +85,7 @@ namespace Talnelio.Common.OnlineCommonUtils
         Counter = 1,
         Text = 2,
         Number = 3,
+        BOOLEAN = 4,
         Int = Integer
     }
     public enum ViewScope

@@ -5,6 +5,8 @@ namespace Talnelio.Common.OnlineCommonUtils
         Title = 0,
         ID = 1,
         URL = 2,
-        LCID = 3
+        LCID = 3,
+        Language = 4,
+        ServerRelativeUrl = 5
     }
 }

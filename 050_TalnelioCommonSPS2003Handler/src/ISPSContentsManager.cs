@@ -357,7 +357,13 @@ namespace Talnelio.Common.SPS2003Handler
     SPS2013Online,
 
     SP2016,
-    SP2019
+    SP2019,
+    // The names 043's contents manager, feature manager and CSOM handler compare with.
+    Item,
+    SPFoundation2013,
+    SPF2016,
+    _2013OnpremMt,
+    _2013OnpremStMt
   }
 
   [Serializable]

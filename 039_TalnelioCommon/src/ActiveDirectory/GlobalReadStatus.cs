@@ -7,5 +7,6 @@ namespace Talnelio.Common.ActiveDirectory
     {
         Completed = 0,
         Pending = 1,
+        Closed = 2,
     }
 }

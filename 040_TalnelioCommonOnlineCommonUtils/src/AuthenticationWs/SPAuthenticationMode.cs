@@ -10,6 +10,7 @@ namespace Talnelio.Common.OnlineCommonUtils.AuthenticationWs
         Forms = 3,
         FBA = 4,
         WBA = 5,
-        Token = 6
+        Token = 6,
+        Federated = 7
     }
 }

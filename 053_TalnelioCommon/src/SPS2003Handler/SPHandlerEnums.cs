@@ -23,7 +23,9 @@ namespace Talnelio.Common.SPS2003Handler
         ListItem,
         DataSource,
         Sp2010,
-        Sp2013
+        Sp2013,
+        SharePoint2003,
+        SharePoint2007
     }
 
     /// <summary>Folder scope of a view.</summary>
@@ -80,7 +82,8 @@ namespace Talnelio.Common.SPS2003Handler
         UpdatePropertiesInLerots,
         Ignore,
         NewVersion,
-        NewByVersion
+        NewByVersion,
+        ReplaceAllViews
     }
 
     /// <summary>How InfoPath templates already on the target form library are handled.</summary>
