@@ -34,5 +34,17 @@ namespace Talnelio.Common.SPS2003Handler
         public ListTemplateCollection()
         {
         }
+
+        /// <summary>Which of the default site templates a new collection starts with.</summary>
+        [Flags]
+        public enum DefaultSiteTemplatesFlags
+        {
+            None = 0
+        }
+
+        /// <summary>A collection holding the default templates the flags name (none for None).</summary>
+        public ListTemplateCollection(DefaultSiteTemplatesFlags flags)
+        {
+        }
     }
 }

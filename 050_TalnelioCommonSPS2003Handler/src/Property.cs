@@ -1664,6 +1664,12 @@ namespace Talnelio.Common.SPS2003Handler
         /// Cached after the first success; empty or missing results are looked up again on each
         /// call. Only lookup columns answer.
         /// </summary>
+        /// <summary>The column a lookup column shows from its list; empty for other columns.</summary>
+        public string PropertyLookingAt
+        {
+            get { return GetPropertyLookingAt(); }
+        }
+
         internal string GetPropertyLookingAt()
         {
             if (!IsLookup)

@@ -46,6 +46,13 @@ namespace Talnelio.Common.SPS2003Handler
             return GetPropertyByName(name, false);
         }
 
+        /// <summary>The value of the named property, null when there is none.</summary>
+        public object GetPropertyValueByName(string name)
+        {
+            Property property = GetPropertyByName(name);
+            return property == null ? null : property.Value;
+        }
+
         public Property GetPropertyByName(string name, bool ignoreCase)
         {
             foreach (Property p in this)

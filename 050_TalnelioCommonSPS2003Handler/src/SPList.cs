@@ -485,6 +485,19 @@ namespace Talnelio.Common.SPS2003Handler
             set { this._guid = value; }
         }
 
+        /// <summary>The list's id and its site's URL under the names the client object model code uses.</summary>
+        [XmlIgnore]
+        public Guid ID
+        {
+            get { return Guid; }
+        }
+
+        [XmlIgnore]
+        public string ParentSiteUrl
+        {
+            get { return ParentSite == null ? null : ParentSite.Url; }
+        }
+
         /// <summary>
         /// gets/sets views of current lists
         /// </summary>

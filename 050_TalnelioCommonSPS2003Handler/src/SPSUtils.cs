@@ -18,6 +18,38 @@ namespace Talnelio.Common.SPS2003Handler
         /// </summary>
         public static readonly Dictionary<string, string> SourceToTargetTermMapping = new Dictionary<string, string>();
 
+        /// <summary>Source term store, term group and term set ids to the target ones, as the terms are.</summary>
+        public static readonly Dictionary<string, string> SourceToTargetTermStoreMapping = new Dictionary<string, string>();
+        public static readonly Dictionary<string, string> SourceToTargetTermGroupMapping = new Dictionary<string, string>();
+        public static readonly Dictionary<string, string> SourceToTargetTermSetMapping = new Dictionary<string, string>();
+
+        /// <summary>
+        /// The item's properties as the remote deployer's item metadata carries them: property name to
+        /// the value in service text.
+        /// </summary>
+        public static Dictionary<string, object> BuildPropertiesDictionary(Item item)
+        {
+            var result = new Dictionary<string, object>();
+            if (item == null || item.Properties == null)
+            {
+                return result;
+            }
+            foreach (Property property in item.Properties)
+            {
+                result[property.Name] = property.Value;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The same for the upload of a document's version (isVersionDocument): a version carries the
+        /// same metadata.
+        /// </summary>
+        public static Dictionary<string, object> BuildPropertiesDictionary(Item item, bool isVersionDocument)
+        {
+            return BuildPropertiesDictionary(item);
+        }
+
         /// <summary>
         /// To use with xml method results that include the namespace "xmlns", or those who don't:
         /// </summary>
