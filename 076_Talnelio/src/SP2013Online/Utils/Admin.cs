@@ -79,6 +79,23 @@ namespace Talnelio.SP2013Online.Utils
                 Credentials[HostKey(url)] = new NetworkCredential(userName, password, domain);
         }
 
+        /// <summary>
+        /// Keeps the account for the host as above, whatever the sign-in mode (the client object model
+        /// sends it the same way), and tells whether it is an administrator of the URL's site collection.
+        /// </summary>
+        public static void AddNTLMCredentialsToCache(string url, string userName, string password, string domain,
+            Talnelio.Common.OnlineCommonUtils.AuthenticationWs.SPAuthenticationMode mode, out bool isAdmin)
+        {
+            AddNTLMCredentialsToCache(url, userName, password, domain);
+            using (var context = GetAuthenticatedClientContext(url))
+            {
+                var user = context.Web.CurrentUser;
+                context.Load(user);
+                context.ExecuteQuery();
+                isAdmin = user.IsSiteAdmin;
+            }
+        }
+
         /// <summary>Keeps the account for the host; the client object model sends it with each request.</summary>
         public static void FedAuthLogin(string url, string userName, string password)
         {
