@@ -67,12 +67,10 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override bool CheckPermissions(string sharepointBuildVersion, bool lite)
-        
         {
             CheckPermissionResult result = RemoteService.CheckPermissions();
             this.LogER("Remote service permission check: {0}", result.Success ? "succeeded" : "failed");
             return result.Success;
-
         }
 
         public override bool RenameList(Site parentSite, SPList list, string newName)
@@ -117,11 +115,9 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName)
-        
         {
             Guid listId = RemoteService.CreateListFromListTemplate(parentSite.Url, title, templateName);
             return new SPList(title, null, parentSite, listId);
-
         }
 
         public override Folder CreateFolder(Folder folder)
@@ -160,10 +156,8 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override bool CanPropertyBeModified(Property property)
-        
         {
             return SPSUtils.Can2007PropertyBeModified(property);
-
         }
 
         protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache)
@@ -187,7 +181,6 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override IList<string> GetAllSubWebCollection(string siteUrl)
-        
         {
             XmlNode webs = ToXmlNode(RemoteService.GetAllSubWebCollection(siteUrl));
             var urls = new List<string>();
@@ -195,7 +188,6 @@ namespace Talnelio.Common.SPRemoteHandler
                 foreach (XmlNode web in webs.SelectNodes("Web"))
                     urls.Add(SPSUtils.GetNodeAttr(web, "URL"));
             return urls;
-
         }
 
         public override bool DeleteList(SPList list)
@@ -215,19 +207,15 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override bool DeleteListItemById(SPList list, Item item)
-        
         {
             RemoteService.DeleteListItemById(list.ParentSite.Url, list.Guid, item.IdAsInt, (item as ListItem)?.IsWelcomePage ?? false);
             return true;
-
         }
 
         protected override bool DeleteListItemById(Item item, string listGUID, string parentSite)
-        
         {
             RemoteService.DeleteListItemById(parentSite, new Guid(listGUID), item.IdAsInt, (item as ListItem)?.IsWelcomePage ?? false);
             return true;
-
         }
 
         public override bool DeleteSite(string url)
@@ -349,17 +337,14 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override void BreakListInheritance(ISPSecurityElement listOrSite)
-        
         {
             if (listOrSite is SPList list)
                 RemoteService.BreakListRoleInheritance(list.ParentSite.Url, list.Guid, true);
             else if (listOrSite is Site site)
                 RemoteService.BreakSiteRoleInheritance(site.Url, true);
-
         }
 
         public override void SetSecurityInheritance(ISPSecurityElement listOrSite, bool inherit)
-        
         {
             if (listOrSite is Site site)
                 SetSiteSecurityInheritance(site, inherit);
@@ -367,17 +352,14 @@ namespace Talnelio.Common.SPRemoteHandler
                 ResetListInheritPermission((SPList)listOrSite);
             else
                 BreakListInheritance(listOrSite);
-
         }
 
         public override SiteCollection GetRootSitesLite(VirtualServer virtualServer)
-        
         {
             var sites = new SiteCollection();
             foreach (RootSite rootSite in RemoteService.GetRootSitesLite(virtualServer.Id))
                 sites.Add(new Site(rootSite.Id, rootSite.Title, rootSite.Url, rootSite.SiteDbName, null, rootSite.RootSiteId, rootSite.VirtualServerID));
             return sites;
-
         }
 
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation)
@@ -441,10 +423,8 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit)
-        
         {
             return ToXmlNode(RemoteService.GetListItems(list.ParentSite.Url, listName, null, query, null, rowLimit.ToString(), null, null));
-
         }
 
         protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions)
@@ -488,24 +468,22 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         protected override List<string> GetAdminWebSites(IPAddress ip)
-        
         {
             return new List<string>(RemoteService.GetAdminWebSites());
-
         }
 
         protected override VirtualServer GetVirtualServerById(string url, Guid virtualServerId)
-        
         {
             VirtualServer virtualServer;
             return GetVirtualServers(true).TryGetValue(virtualServerId.ToString(), out virtualServer) ? virtualServer : null;
-
         }
 
         protected override Dictionary<string, VirtualServer> GetVirtualServers()
-        
         {
             var virtualServers = new Dictionary<string, VirtualServer>();
+            // ClearCache leaves the cache null.
+            if (VirtualServersCache == null)
+                VirtualServersCache = new Dictionary<Guid, VirtualServer>();
             foreach (SPS2007Handler.VirtualServer remote in RemoteService.GetVirtualServers())
             {
                 var virtualServer = new VirtualServer(remote.Id, remote.Url, remote.Name)
@@ -524,7 +502,6 @@ namespace Talnelio.Common.SPRemoteHandler
                 VirtualServersCache[remote.Id] = virtualServer;
             }
             return virtualServers;
-
         }
 
         protected override XmlNode GetRoleInfo(Site site, string roleName)
@@ -692,10 +669,8 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
-        
         {
             MembershipProvidersServices.GetUsersOfMembershipProvidersAsync(this, NetworkConfig.MembershipProvidersToRead ?? new string[0], globalUsers);
-
         }
 
         public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
@@ -729,17 +704,13 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override bool CheckOut(string documentUrl)
-        
         {
             return RemoteService.CheckOutFile(documentUrl, documentUrl, "false", null);
-
         }
 
         public override bool CheckIn(string documentUrl, string comment)
-        
         {
             return RemoteService.CheckInFile(documentUrl, documentUrl, comment, "1");
-
         }
 
         public override Dictionary<string, string[]> GetBlockedFileExtensions()
@@ -753,17 +724,13 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override void LoadDefaultResources()
-        
         {
             Resources = RemoteService.GetStringResources();
-
         }
 
         public override SPLanguage[] GetLanguages()
-        
         {
             return RemoteService.GetLanguages().ConvertAll(language => new SPLanguage(language.LCID, language.DisplayName)).ToArray();
-
         }
 
         public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
@@ -802,7 +769,6 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl)
-        
         {
             foreach (VirtualServer virtualServer in GetVirtualServers(true).Values)
             {
@@ -812,14 +778,11 @@ namespace Talnelio.Common.SPRemoteHandler
                     return virtualServer;
             }
             return null;
-
         }
 
         public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
-        
         {
             SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
-
         }
 
         public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
@@ -968,16 +931,13 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override string[] GetServerNames()
-        
         {
             return Array.ConvertAll(RemoteService.GetServers(), server => server.Name);
-
         }
 
         public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache)
-        
         {
-            if (useNetConfigCache && VirtualServersCache.Count > 0)
+            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
             {
                 var cached = new Dictionary<string, VirtualServer>();
                 foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
@@ -985,7 +945,6 @@ namespace Talnelio.Common.SPRemoteHandler
                 return cached;
             }
             return GetVirtualServers();
-
         }
 
         public override SPRole GetSiteGroup(Site site, string roleName)
@@ -1024,10 +983,8 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         public override bool IsValidUrl(string url)
-        
         {
             return UrlExists(url);
-
         }
 
     }
