@@ -1188,7 +1188,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 							{
 								foreach (var viewField in view.ViewFields)
 								{
-									var fieldName = SPSUtils.DecodeName(viewField);
+									var fieldName = SPSRemoteUtils.DecodeName(viewField);
 									var prop = outDocLib.Properties.GetPropertyByName(fieldName);
 									if (prop != null) prop.DefaultView = true;
 								}

@@ -210,5 +210,169 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 return string.Join(";#", lookups.Select(l => l.ToString2()).Where(v => v != null));
             return value;
         }
-    }
+    
+        /// <summary>The same conversion for an item read through a context of the site.</summary>
+        internal static Dictionary<string, object> ConvertSPFieldValuesForDeployer(ClientRuntimeContext context, string siteUrl, ListItem item, bool includeHidden, Talnelio.Common.SPS2003Handler.SharePointType spType)
+        {
+            return ConvertSPFieldValuesForDeployer(item, null, spType);
+        }
+
+        /// <summary>
+        /// The source information store type an item's Deployer property bag entry (its source XML)
+        /// names; empty when the entry names none.
+        /// </summary>
+        internal static string GetSourceEcmType(string propertyBagValue)
+        {
+            return GetSourceXmlValue(propertyBagValue, "SourceInfoStoreType");
+        }
+
+        /// <summary>The source item's unique id in the same entry.</summary>
+        internal static string GetUID(string propertyBagValue)
+        {
+            return GetSourceXmlValue(propertyBagValue, "SourceUid");
+        }
+
+        private static string GetSourceXmlValue(string propertyBagValue, string elementName)
+        {
+            if (string.IsNullOrEmpty(propertyBagValue))
+                return string.Empty;
+            int start = propertyBagValue.IndexOf('<');
+            if (start < 0)
+                return string.Empty;
+            try
+            {
+                var doc = new XmlDocument();
+                doc.LoadXml(propertyBagValue.Substring(start).Trim());
+                XmlNode node = doc.DocumentElement == null ? null : doc.DocumentElement.SelectSingleNode(elementName);
+                return node == null ? string.Empty : node.InnerText;
+            }
+            catch (XmlException)
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// The values to write on the item: the list's fields among the properties, under the
+        /// fields' internal names, less those nobody writes (computed, calculated, counters,
+        /// attachments, user fields: PrepareOMItemUpdatePropDictForUserProperty takes those); date
+        /// values as DateTime (null when empty or not a date).
+        /// </summary>
+        internal static Dictionary<string, object> PrepareOMItemUpdatePropDict(MSOList spList, string propertyBagMetaInfo, ListItem spItem,
+            FileSystemObjectType itemType, Dictionary<string, object> properties, bool allDayEvent, bool isDiscussionItem,
+            Talnelio.Common.SPS2003Handler.SharePointType spType, string sourceEcmType, bool useLinkResolverService,
+            out bool reCommitProperties, bool skipReadOnly)
+        {
+            reCommitProperties = false;
+            var result = new Dictionary<string, object>();
+            if (spList.Properties == null || properties == null)
+                return result;
+            foreach (KeyValuePair<string, object> pair in properties)
+            {
+                var property = spList.Properties.FirstOrDefault(p => p.OrigName == pair.Key) ?? spList.Properties.GetPropertyByName(pair.Key);
+                if (property == null)
+                    continue;
+                switch (property.Type)
+                {
+                    case PropertyType.Computed:
+                    case PropertyType.Calculated:
+                    case PropertyType.Counter:
+                    case PropertyType.Attachments:
+                    case PropertyType.User:
+                    case PropertyType.UserMulti:
+                        continue;
+                }
+                if (skipReadOnly && property.ReadOnly && property.Type != PropertyType.DateTime)
+                    continue;
+                object value = pair.Value;
+                if (property.Type == PropertyType.DateTime && !(value is DateTime))
+                {
+                    DateTime date;
+                    value = value != null && DateTime.TryParse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date)
+                        ? (object)date : null;
+                }
+                result[property.OrigName] = value;
+            }
+            return result;
+        }
+
+        /// <summary>The user fields among the properties, under their internal names, values unchanged.</summary>
+        internal static Dictionary<string, object> PrepareOMItemUpdatePropDictForUserProperty(MSOList spList, Dictionary<string, object> properties)
+        {
+            var result = new Dictionary<string, object>();
+            if (spList.Properties == null || properties == null)
+                return result;
+            foreach (KeyValuePair<string, object> pair in properties)
+            {
+                var property = spList.Properties.FirstOrDefault(p => p.OrigName == pair.Key) ?? spList.Properties.GetPropertyByName(pair.Key);
+                if (property != null && (property.Type == PropertyType.User || property.Type == PropertyType.UserMulti))
+                    result[property.OrigName] = pair.Value;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The system fields among an item's properties: moderation status, content type name,
+        /// created/modified dates, author and editor (from "id;#login" values; the login stands for
+        /// the SID too), and the raw value of each user field.
+        /// </summary>
+        internal static void SearchSystemFields(MSOList spList, Dictionary<string, object> properties, ref ContentType contentType,
+            ref int moderationStatus, ref string defaultContentType, ref MSOSPUser authorUser, ref MSOSPUser editorUser,
+            ref DateTime? timeLastModified, ref DateTime? timeCreated, ref Dictionary<string, string> userFieldValues)
+        {
+            if (properties == null)
+                return;
+            foreach (KeyValuePair<string, object> pair in properties)
+            {
+                string text = pair.Value == null ? null : pair.Value.ToString();
+                if (string.IsNullOrEmpty(text))
+                    continue;
+                DateTime date;
+                switch (pair.Key)
+                {
+                    case "_ModerationStatus":
+                        int status;
+                        TSPModerationStatusType named;
+                        if (int.TryParse(text, out status))
+                            moderationStatus = status;
+                        else if (Enum.TryParse(text, true, out named))
+                            moderationStatus = (int)named;
+                        break;
+                    case "ContentType":
+                        defaultContentType = text;
+                        break;
+                    case "Created":
+                        if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
+                            timeCreated = date;
+                        break;
+                    case "Modified":
+                        if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
+                            timeLastModified = date;
+                        break;
+                    case "Author":
+                        authorUser = UserFromFieldValue(text);
+                        break;
+                    case "Editor":
+                        editorUser = UserFromFieldValue(text);
+                        break;
+                }
+                var property = spList == null || spList.Properties == null ? null : spList.Properties.FirstOrDefault(p => p.OrigName == pair.Key);
+                if (property != null && (property.Type == PropertyType.User || property.Type == PropertyType.UserMulti))
+                    userFieldValues[pair.Key] = text;
+            }
+        }
+
+        private static MSOSPUser UserFromFieldValue(string value)
+        {
+            string id = string.Empty;
+            string login = value;
+            int separator = value.IndexOf(";#", StringComparison.Ordinal);
+            if (separator >= 0)
+            {
+                id = value.Substring(0, separator);
+                login = value.Substring(separator + 2);
+            }
+            return new MSOSPUser(id, login, login, login, null, null, false, false);
+        }
+}
 }

@@ -10,6 +10,24 @@ namespace Talnelio.Common.SP2013OnlineHandler
     [Serializable]
     public class MSOList
     {
+        /// <summary>
+        /// The list as the Deployer's list items (050's ListItem) hold it: its name, url, id, site,
+        /// versioning settings and fields.
+        /// </summary>
+        public static implicit operator Talnelio.Common.SPS2003Handler.SPList(MSOList list)
+        {
+            if (list == null)
+                return null;
+            var site = new Talnelio.Common.SPS2003Handler.Site(Guid.Empty, null, list.ParentSiteUrl);
+            var result = new Talnelio.Common.SPS2003Handler.SPList(list.Title ?? list.Name, list.Url, site, list.ID, list.EnableVersioning, list.EnableModeration);
+            result.EnableMinorVersion = list.EnableMinorVersion;
+            result.RequireCheckout = list.ForceCheckout;
+            result.Description = list.Description ?? "";
+            result.ServerTemplate = (int)list.ServerTemplate;
+            result.Properties = list.Properties;
+            return result;
+        }
+
         public string Name { get; set; }
         public string Title { get; set; }
         public string Url { get; set; }

@@ -162,6 +162,33 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
+        /// <summary>
+        /// The same through the client object model: the site collection's groups, then its users.
+        /// </summary>
+        private static MSOSPSecurityEntityCollection ExtractMSOSecurityEntityForSiteCSOM(string siteUrl)
+        {
+            MSOSPSecurityEntityCollection securityEntityCol = new MSOSPSecurityEntityCollection();
+            Log.WriteLine("SPRemoteHandler", "Retrieving all Groups and Users from Site Collection '{0}'", siteUrl);
+            using (var context = Talnelio.SP2013Online.Utils.Admin.GetAuthenticatedClientContext(siteUrl))
+            {
+                var groups = context.Web.SiteGroups;
+                var users = context.Web.SiteUsers;
+                context.Load(groups);
+                context.Load(users);
+                Talnelio.SP2013Online.Utils.ClientContextExtension.ExecuteQueryWithIncrementalRetry(context);
+                foreach (var group in groups)
+                {
+                    securityEntityCol.Add(new MSOSPGroup(group.Id.ToString(), group.Title));
+                }
+                foreach (var user in users)
+                {
+                    securityEntityCol.Add(new MSOSPUser(user.Id.ToString(), null, user.Title, user.LoginName, user.Email, null,
+                        user.IsSiteAdmin, user.PrincipalType == Microsoft.SharePoint.Client.Utilities.PrincipalType.SecurityGroup));
+                }
+            }
+            return securityEntityCol;
+        }
+
         private static MSOSPSecurityEntityCollection ExtractMSOSecurityEntityForSiteSOAP(string siteUrl)
         {
             MSOSPSecurityEntityCollection securityEntityCol = new MSOSPSecurityEntityCollection();

@@ -564,10 +564,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             get
             {
-                // The manager is built on first use and reused afterwards.
-                return _templateManager ??
-                      (_templateManager =
-                       new SPRemoteTemplateManager(this, SharePointApiHandler));
+                // SPRemoteTemplateManager derives from the SharePoint 2007 template manager, which is in no file.
+                throw new NotSupportedException("SP2013RemoteContentsManager.TemplateManager: not in the first commit");
             }
         }
 

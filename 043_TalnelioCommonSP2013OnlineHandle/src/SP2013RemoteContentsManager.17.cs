@@ -239,7 +239,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                     // The config is passed through CleanNetworkConfigXml before it is written to
                     // the verbose log.
-                    string netConfig = SPUtils.CleanNetworkConfigXml(this.NetworkConfig.ExportToXml());
+                    string netConfig = CleanNetworkConfigXml(this.NetworkConfig.ExportToXml());
                     Log.WriteLine(LogLevel.Verbose, "CheckPermissions", "Dumping NetworkConfig:\r\n{0}", netConfig);
 
                     // The success message names the first web application URL when one exists,

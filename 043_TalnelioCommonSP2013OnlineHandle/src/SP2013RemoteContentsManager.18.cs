@@ -113,13 +113,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 // UpdateList can return a non-empty response that still reports a per-method
                 // error, so the result XML is checked as well.
-                if (!SPSUtils.CheckMethodResults(res))
+                if (!SPSRemoteUtils.CheckMethodResults(res))
                 {
                     Log.WriteLine(LogLevel.ERROR, "SPRemoteHandler",
                         "UpdateList() WebService method Failed. Dumping Input and output.\r\n{0}\r\n{1}",
                         Fields.OuterXml, res);
 
-                    throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(res));
+                    throw new SPS2003HandlerUserException(SPSRemoteUtils.GetErrorMessageFromMethodResult(res));
                 }
             }
             catch (Exception ex)
@@ -157,7 +157,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             string legalUrl = item.Url;
             if (item is ListItem && !(item is Folder))
             {
-                legalUrl = SPSUtils.BuildFullUrl((ListItem)item);
+                legalUrl = SPSRemoteUtils.BuildFullUrl((ListItem)item);
             }
 
             SPSContentsManagerBase.LogWriteLine("Deleting Document '{0}' (legal url is : '{1}')", item.Url, legalUrl);

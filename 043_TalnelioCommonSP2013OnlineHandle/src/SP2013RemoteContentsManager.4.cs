@@ -50,7 +50,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 }
                 // Moderation status is recalculated on the destination item before anything is
                 // read or uploaded, so the metadata built further down reflects it.
-                RecalculateModerationStatus(destItem);
+                SPSRemoteUtils.RecalculateModerationStatus(destItem);
 
                 Uri uri;
                 try
@@ -72,7 +72,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 {
                     try
                     {
-                        tempFileName = SPSUtils.GetTempFileName();
+                        tempFileName = SPSRemoteUtils.GetTempFileName();
                         DownloadFileUsingWebClient(sourceItem.Url, sourceItem.Credential, tempFileName, true, true);
                         sourceItemNewUrl = tempFileName;
                     }
@@ -103,7 +103,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // source named.
                     string layoutContent = Options.ItemRootUrl + "/_catalogs/masterpage/EnterpriseWiki.aspx, Basic Page";
                     var sourceItemPath = File.ReadAllText(sourceItemNewUrl);
-                    string replacepath = SPSUtils.GetTempFileName();
+                    string replacepath = SPSRemoteUtils.GetTempFileName();
                     string StartModernPageLayout = "<mso:PublishingPageLayout msdt:dt=\"string\">";
                     if (sourceItemPath.Contains(StartModernPageLayout))
                     {

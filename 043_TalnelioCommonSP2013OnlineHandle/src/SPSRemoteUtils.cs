@@ -336,6 +336,27 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
+        /// The same check over a method result given as XML text; text that is no XML fails.
+        /// </summary>
+        public static bool CheckMethodResults(string xml)
+        {
+            if (string.IsNullOrEmpty(xml))
+            {
+                return false;
+            }
+            XmlDocument doc = new XmlDocument();
+            try
+            {
+                doc.LoadXml(xml);
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
+            return CheckMethodResults(doc.DocumentElement);
+        }
+
+        /// <summary>
         /// Return the error message Text (including ErrorCode) from the method result. 
         /// This function performs better, but it doesn't allow namespace in the response.
         /// </summary>
@@ -1178,7 +1199,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// </summary>
         protected static void GetApproveAndPublishFlags(ListItem destItem, bool preserveApprovalStatus, Talnelio.Common.SPS2007Handler.TSPModerationStatusType sourceModStat, ref Talnelio.Common.SPS2007Handler.TSPModerationStatusType resultModerationStatus, ref bool publish)
         {
-            MSOList spList = destItem.List;
+            var spList = destItem.List;
             // Version Historying and Approve Enabled.
             if (spList.EnableMinorVersion)
             {
@@ -1267,7 +1288,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// Recalculates the Moderation Status we want the item to be under and sets it on the item's moderation status property.
         /// See GetApproveAndPublishFlags for rules
         /// </summary>
-        protected static void RecalculateModerationStatus(ListItem destItem)
+        protected internal static void RecalculateModerationStatus(ListItem destItem)
         {
             try
             {
