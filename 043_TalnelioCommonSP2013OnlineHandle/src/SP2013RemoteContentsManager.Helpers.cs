@@ -25,24 +25,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// The properties, keyed by the names they had before the property set was written, may
-        /// have been renamed on the target; the list's views then name them by their new names.
-        /// </summary>
-        private static void UpdateListViewsWithNewPropertyNames(SPList list, Dictionary<string, Property> propertiesByFormerName)
-        {
-            if (list.Views == null)
-                return;
-            foreach (var view in list.Views)
-            {
-                foreach (var pair in propertiesByFormerName)
-                {
-                    if (!string.Equals(pair.Key, pair.Value.Name, StringComparison.Ordinal))
-                        view.ReplaceField(pair.Key, pair.Value.Name);
-                }
-            }
-        }
-
-        /// <summary>
         /// The content types of the site and of its parents.
         /// </summary>
         private GetContentTypesResponse GetSiteContentTypes(GetSiteContentTypesRequest request)

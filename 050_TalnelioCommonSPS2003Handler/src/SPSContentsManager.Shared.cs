@@ -55,6 +55,25 @@ namespace Talnelio.Common.SPS2003Handler {
         }
 
         /// <summary>
+        /// The properties, keyed by the names they had before the property set was written, may
+        /// have been renamed on the target; the list's views then name them by their new names (the
+        /// Deployer's committer and the SharePoint 2013 manager call it).
+        /// </summary>
+        public static void UpdateListViewsWithNewPropertyNames(SPList list, Dictionary<string, Property> propertiesByFormerName)
+        {
+            if (list.Views == null)
+                return;
+            foreach (var view in list.Views)
+            {
+                foreach (var pair in propertiesByFormerName)
+                {
+                    if (!string.Equals(pair.Key, pair.Value.Name, StringComparison.Ordinal))
+                        view.ReplaceField(pair.Key, pair.Value.Name);
+                }
+            }
+        }
+
+        /// <summary>
         /// A list operation needs the list's id; a list without one is refused.
         /// </summary>
         public static void CheckForBadItemId(SPList list) {
