@@ -6,7 +6,6 @@ namespace Talnelio.Common.OnlineCommonUtils
         ID = 1,
         URL = 2,
         LCID = 3,
-        Language = 4,
-        ServerRelativeUrl = 5
+        ServerRelativeUrl = 4
     }
 }
