@@ -5,6 +5,7 @@ using System.ServiceModel;
 using System.Xml;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.Common.SPS2007LicenseService;
@@ -162,6 +163,44 @@ namespace Talnelio.Common.SPRemoteHandler
             var doc = new XmlDocument();
             doc.LoadXml(xml);
             return doc.DocumentElement;
+        }
+
+        /// <summary>
+        /// The users of one of the service's user lists (a site's, a group's, a single user's answer):
+        /// each User element that carries an id (ID, or Id in the group lists).
+        /// </summary>
+        private SPUserCollection ReadUsers(XmlNode usersXml)
+        {
+            var users = new SPUserCollection();
+            if (usersXml == null)
+                return users;
+            foreach (XmlElement user in usersXml.SelectNodes("descendant-or-self::User[@ID or @Id]"))
+            {
+                if (!user.HasAttribute("ID"))
+                    user.SetAttribute("ID", user.GetAttribute("Id"));
+                users.Add(SPUser.BuildSPUserFormXml(user, GlobalADUserList));
+            }
+            return users;
+        }
+
+        /// <summary>
+        /// The users a role gains or loses, as the service reads them: CachedUsers elements under one
+        /// root, each with the user's Name, LoginName, Email and Notes.
+        /// </summary>
+        private static string CachedUsersXml(IEnumerable<SPUser> users)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<Root/>");
+            foreach (SPUser user in users)
+            {
+                XmlElement node = doc.CreateElement("CachedUsers");
+                node.SetAttribute("Name", user.DisplayName);
+                node.SetAttribute("LoginName", user.LoginName);
+                node.SetAttribute("Email", user.Email ?? string.Empty);
+                node.SetAttribute("Notes", user.Note ?? string.Empty);
+                doc.DocumentElement.AppendChild(node);
+            }
+            return doc.OuterXml;
         }
 
         #region Remote content type operations

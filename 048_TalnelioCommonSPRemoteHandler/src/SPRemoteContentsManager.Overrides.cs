@@ -285,12 +285,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.AddUserCollectionToRole: not in the first commit");
+            RemoteService.AddUserCollectionToRole(site.Url, roleName, CachedUsersXml(usersToAdd.Values));
         }
 
         protected override void RemoveUserCollectionFromRole(Site site, Dictionary<string, SPUser> usersToDelete, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveUserCollectionFromRole: not in the first commit");
+            RemoteService.RemoveUserCollectionFromRole(site.Url, roleName, CachedUsersXml(usersToDelete.Values));
         }
 
         protected override void AddGroupToRole(Site site, SPGroup group, string roleName)
@@ -454,17 +454,17 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromGroup: not in the first commit");
+            return ReadUsers(GetUserCollectionXmlFromGroup(site, groupName));
         }
 
         protected override SPUserCollection ConcreteGetUserCollectionFromSite(Site site)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.ConcreteGetUserCollectionFromSite: not in the first commit");
+            return ReadUsers(ToXmlNode(RemoteService.GetUserCollectionFromSite(site.Url)));
         }
 
         protected override SPUser GetUserByLoginName(string siteUrl, string userLoginName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUserByLoginName: not in the first commit");
+            return ReadUsers(ToXmlNode(RemoteService.GetUserInfo(siteUrl, userLoginName))).FirstOrDefault();
         }
 
         protected override List<string> GetAdminWebSites(IPAddress ip)
@@ -807,7 +807,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override void RemoveSiteGroup(Site site, string roleName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RemoveSiteGroup: not in the first commit");
+            RemoteService.RemoveRole(site.Url, roleName);
         }
 
         public override void UpdateSiteGroup(Site site, SPRole role)
@@ -927,7 +927,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SPUserCollection GetUserCollectionFromSite(Site site, bool useCache)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUserCollectionFromSite: not in the first commit");
+            SPUserCollection users;
+            if (useCache && SiteUsersCache.TryGetValue(site.Url, out users))
+                return users;
+            users = ConcreteGetUserCollectionFromSite(site);
+            SiteUsersCache[site.Url] = users;
+            return users;
         }
 
         public override string[] GetServerNames()
