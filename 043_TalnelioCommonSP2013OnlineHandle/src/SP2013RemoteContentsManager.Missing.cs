@@ -187,34 +187,86 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        #region Not in the first commit
+        #region Target list matching (the list sources the web's property bag keeps)
+        /// <summary>
+        /// The most recent list of the web created from the source list: "target list id#source XML",
+        /// empty when there is none.
+        /// </summary>
         private string GetMatchingTargetListPropertyBag(string webUrl, string requiredSourceListGuid)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetMatchingTargetListPropertyBag: not in the first commit");
+            var collection = DERemoteUtilityInternal.GetWebPropertyBagInfo<CalneNia.SourceXmlGeneratorCollection>(webUrl, "{DFC8691F-2432-4741-B780-3CAE3235A612}");
+            if (collection == null)
+                return string.Empty;
+            Guid requiredSourceList = new Guid(requiredSourceListGuid);
+            foreach (KeyValuePair<Guid, CalneNia.SourceXmlGenerator> pair in collection.Reverse())
+            {
+                var listSource = pair.Value as CalneNia.SPS2003BaseListSourceXmlGenerator;
+                if (listSource != null && listSource.Uid == requiredSourceList)
+                    return pair.Key.ToString() + "#" + Talnelio.Common.Utils.SerializeToXml(listSource);
+            }
+            return string.Empty;
         }
 
+        /// <summary>The same for a target list known by its id.</summary>
         private string GetExistingTargetListPropertyBag(string webUrl, string requiredTargetListGuid)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetExistingTargetListPropertyBag: not in the first commit");
+            var collection = DERemoteUtilityInternal.GetWebPropertyBagInfo<CalneNia.SourceXmlGeneratorCollection>(webUrl, "{DFC8691F-2432-4741-B780-3CAE3235A612}");
+            CalneNia.SourceXmlGenerator source;
+            if (collection == null || !collection.TryGetValue(new Guid(requiredTargetListGuid), out source))
+                return string.Empty;
+            return requiredTargetListGuid + "#" + Talnelio.Common.Utils.SerializeToXml(source);
         }
+        #endregion
 
+        #region Item writes over the client object model
+        /// <summary>
+        /// A new item (or folder) in the parent folder, its properties written as for an upload, then
+        /// its attachments (within the web application's size and extension limits when problematic
+        /// attachments are skipped).
+        /// </summary>
         private Microsoft.SharePoint.Client.ListItem AddSPListItem(MSOList spList, string parentFolderUrl, int parentId, string itemName,
             FileSystemObjectType objectType, Dictionary<string, object> properties, IList<ItemAttachment> attachments,
             bool ignoreProblematicAttachments, bool useLinkResolverService, out bool reCommitProperties)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.AddSPListItem: not in the first commit");
+            ClientContext clientContext = Admin.GetAuthenticatedClientContext(spList.ParentSiteUrl);
+            List list = clientContext.Web.Lists.GetById(spList.ID);
+            Microsoft.SharePoint.Client.ListItem newItem = ClientContextHandler.CreateListItem(list, clientContext, parentFolderUrl, itemName, objectType);
+            clientContext.Load(newItem);
+            clientContext.ExecuteQueryWithIncrementalRetry();
+
+            UpdateItemProperties(spList, newItem, clientContext, properties, spList.ParentSiteUrl, objectType, null, useLinkResolverService, true, out reCommitProperties);
+
+            if (attachments != null && attachments.Count > 0)
+            {
+                var virtualServer = GetVirtualServers().FirstOrDefault();
+                long maxFilePostSize = virtualServer.Value.MaxFilePostSize * 1024L * 1024L;
+                var blockedExtensions = virtualServer.Value.BlockedFileExtensions == null
+                    ? new List<string>() : virtualServer.Value.BlockedFileExtensions.Cast<string>().ToList();
+                AddAttachmentToListItem(spList, newItem, attachments, clientContext, ignoreProblematicAttachments, maxFilePostSize, blockedExtensions);
+            }
+
+            clientContext.Load(newItem);
+            clientContext.ExecuteQueryWithIncrementalRetry();
+            return newItem;
         }
 
+        /// <summary>A discussion item's properties, written as any item's.</summary>
         private Microsoft.SharePoint.Client.ListItem UpdateDiscussionItemProperties(MSOList spList, Microsoft.SharePoint.Client.ListItem spItem,
-            FileSystemObjectType itemType, Dictionary<string, object> properties, bool overWrite, bool isNewItem, bool updateSystemFields)
+            FileSystemObjectType itemType, Dictionary<string, object> properties, bool overWrite, bool isRetryItem, bool useLinkResolverService)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdateDiscussionItemProperties: not in the first commit");
+            UpdateItemProperties(spList, spItem, spItem.Context, properties, spList.ParentSiteUrl, itemType, null, useLinkResolverService, overWrite, out bool reCommitProperties, isRetryItem);
+            return spItem;
         }
 
+        /// <summary>
+        /// A page's properties from the upload's metadata, with the Deployer's property bag entry
+        /// (propertyBagValue) as the item's meta information.
+        /// </summary>
         private void UpdatePageProperties(object propertyBagValue, Dictionary<string, object> properties, Microsoft.SharePoint.Client.ListItem pageItem,
             ClientContext clientContext, MSOList spList, bool isCreatedNewFile, bool isCanvasPage, out bool forceCommit)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdatePageProperties: not in the first commit");
+            UpdateItemProperties(spList, pageItem, clientContext, properties, spList.ParentSiteUrl, FileSystemObjectType.File,
+                propertyBagValue == null ? null : Convert.ToString(propertyBagValue), true, true, out forceCommit);
         }
         #endregion
     }
