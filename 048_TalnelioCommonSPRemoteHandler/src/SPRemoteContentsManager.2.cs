@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Xml;
 using Talnelio.Common.Security;
@@ -181,6 +182,20 @@ namespace Talnelio.Common.SPRemoteHandler
                 users.Add(SPUser.BuildSPUserFormXml(user, GlobalADUserList));
             }
             return users;
+        }
+
+        /// <summary>
+        /// A cross-site group from the service's Group element (ID, Name, Description, and OwnerID /
+        /// OwnerIsUser where SharePoint reports an owner), with the members the service lists for it.
+        /// </summary>
+        private SPGroup GroupFromXml(XmlElement group, Site site)
+        {
+            string name = group.GetAttribute("Name");
+            bool ownerIsUser;
+            bool.TryParse(group.GetAttribute("OwnerIsUser"), out ownerIsUser);
+            List<string> memberIds = ReadUsers(ToXmlNode(RemoteService.GetUserCollectionFromGroup(site.Url, name))).Select(user => user.SpsId).ToList();
+            return SPGroup.BuildSPGroupFromParameter(group.GetAttribute("ID"), name, group.GetAttribute("Description"), ownerIsUser,
+                group.GetAttribute("OwnerID"), memberIds, site);
         }
 
         /// <summary>

@@ -526,7 +526,9 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override SPGroup GetGroupInfo(Site site, string groupName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetGroupInfo: not in the first commit");
+            XmlNode groupXml = ToXmlNode(RemoteService.GetGroupInfo(site.Url, groupName));
+            XmlElement group = groupXml == null ? null : (XmlElement)groupXml.SelectSingleNode("descendant-or-self::Group[@ID]");
+            return group == null ? null : GroupFromXml(group, site);
         }
 
         protected override XmlNode GetRoleCollectionFromWeb(Site site)
@@ -536,7 +538,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetGroupCollectionFromSite: not in the first commit");
+            var groups = new SPGroupCollection();
+            XmlNode groupsXml = ToXmlNode(RemoteService.GetGroupCollectionFromSite(site.Url));
+            if (groupsXml != null)
+                foreach (XmlElement group in groupsXml.SelectNodes("descendant-or-self::Group[@ID]"))
+                    groups.Add(isPartial ? new SPGroup(group.GetAttribute("Name"), group.GetAttribute("Description"), group.GetAttribute("ID")) : GroupFromXml(group, site));
+            return groups;
         }
 
         protected override XmlNode GetGroupCollectionFromWeb(Site site)
@@ -959,7 +966,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SPGroup GetCrossSiteGroup(Site site, string groupName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetCrossSiteGroup: not in the first commit");
+            return GetGroupInfo(site, groupName);
         }
 
         public override SPRoleCollection GetSiteGroupsFromSite(Site site)
@@ -969,12 +976,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override SPGroupCollection GetCrossSiteGroupsFromSite(Site site)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetCrossSiteGroupsFromSite: not in the first commit");
+            return GetGroupCollectionFromSite(site, false);
         }
 
         public override SPGroupCollection GetPartialGroupsFromSite(Site site)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.GetPartialGroupsFromSite: not in the first commit");
+            return GetGroupCollectionFromSite(site, true);
         }
 
         public override void WriteItemSourceToPropertyBag(ISPSecurityElement item)
