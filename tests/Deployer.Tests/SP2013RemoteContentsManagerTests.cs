@@ -1,0 +1,47 @@
+using System;
+using System.Linq;
+using Microsoft.SharePoint.Client;
+using Talnelio.Common.Security;
+using Talnelio.Common.SP2013OnlineHandler;
+using Talnelio.Common.SPS2003Handler;
+using Xunit;
+using Property = Talnelio.Common.SPS2003Handler.Property;
+using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
+using Site = Talnelio.Common.SPS2003Handler.Site;
+using SPList = Talnelio.Common.SPS2003Handler.SPList;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// The Deployer's SharePoint Online contents manager (043), as the SharePoint reader creates it,
+    /// on a site of the client object model stand-in.
+    /// </summary>
+    public class SP2013RemoteContentsManagerTests
+    {
+        [Fact]
+        public void ReadsTheItemsOfATargetList()
+        {
+            const string siteUrl = "https://litware.sharepoint.com/sites/projects";
+            StandInTenant.CreateSiteCollection(siteUrl, "Projects");
+            var ctx = new ClientContext(siteUrl);
+            var list = ctx.Web.Lists.Add(new ListCreationInformation { Title = "Milestones", TemplateType = 100 });
+            foreach (var title in new[] { "Kick-off", "Go-live" })
+            {
+                var item = list.AddItem(new ListItemCreationInformation());
+                item["Title"] = title;
+                item.Update();
+            }
+
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+            var spList = new SPList("Milestones", siteUrl + "/Lists/Milestones", new Site(Guid.Empty, "Projects", siteUrl), list.Id);
+            spList.Properties = new PropertyCollection(new Property("Title", "Title", PropertyType.Text, null));
+
+            var items = manager.GetItemsAndProperties(spList, null, spList.Properties, false, false, false, false);
+
+            Assert.Equal(new[] { "Go-live", "Kick-off" }, items.Select(i => (string)i.GetProperty("Title").DirectValue).OrderBy(t => t));
+            Assert.All(items, i => Assert.IsType<Talnelio.Common.SPS2003Handler.ListItem>(i));
+        }
+    }
+}
