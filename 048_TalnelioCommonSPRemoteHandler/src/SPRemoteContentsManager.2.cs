@@ -185,6 +185,16 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         /// <summary>
+        /// Renames a file or folder in place: the service moves it to the same folder under the new name.
+        /// </summary>
+        private bool RenameFileOrFolder(TSPFileSystemObjectType type, Item item, string newName)
+        {
+            LogER("Renaming '{0}' to '{1}'", item.Url, newName);
+            string newUrl = item.Url.Substring(0, item.Url.LastIndexOf('/') + 1) + newName;
+            return RemoteService.RenameFileOrFolder(type, item.Url, newUrl, null);
+        }
+
+        /// <summary>
         /// A cross-site group from the service's Group element (ID, Name, Description, and OwnerID /
         /// OwnerIsUser where SharePoint reports an owner), with the members the service lists for it.
         /// </summary>

@@ -80,12 +80,12 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool RenameFolder(Item item, string newName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RenameFolder: not in the first commit");
+            return RenameFileOrFolder(TSPFileSystemObjectType.Folder, item, newName);
         }
 
         public override bool RenameFile(ListItem item, string newName)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.RenameFile: not in the first commit");
+            return RenameFileOrFolder(TSPFileSystemObjectType.File, item, newName);
         }
 
         public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty)
@@ -198,12 +198,19 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool DeleteDocument(Item item)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteDocument: not in the first commit");
+            if (!string.IsNullOrEmpty(item.Id) && item.Id != "0")
+                return DeleteListItemById(item.List, item);
+            // An item read without its id is found by its url.
+            string itemId;
+            if (!RemoteService.GetItemId(item.List.ParentSite.Url, item.Url, out itemId))
+                return false;
+            RemoteService.DeleteListItemById(item.List.ParentSite.Url, item.List.Guid, int.Parse(itemId), (item as ListItem)?.IsWelcomePage ?? false);
+            return true;
         }
 
         public override bool DeleteDocument(Item item, string siteurl, string listurl)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteDocument: not in the first commit");
+            return DeleteListItemById(item, listurl, siteurl);
         }
 
         protected override bool DeleteListItemById(SPList list, Item item)
@@ -772,7 +779,7 @@ namespace Talnelio.Common.SPRemoteHandler
 
         public override bool DeleteFolder(Item item)
         {
-            throw new NotSupportedException("SPRemoteContentsManager.DeleteFolder: not in the first commit");
+            return DeleteDocument(item);
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl)
