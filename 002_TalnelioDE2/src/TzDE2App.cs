@@ -655,6 +655,9 @@ namespace Talnelio.DE2
         }
         private static string GetPreRequisitesNotMet()
         {
+          // MSXML and MDAC are Windows components; outside Windows no registry lists them.
+          if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            return null;
           string str = "";
           if (EnvironmentUtils.GetMSXMLVersion().CompareTo("4") < 0)
           {

@@ -133,7 +133,15 @@ namespace Talnelio.Common.Interop.WinApi
         public static extern IntPtr GetProcAddress(IntPtr hModule, string procName);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "CreateActCtxW")]
-        public static extern IntPtr CreateActCtx(ref ACTCTX actctx);
+        private static extern IntPtr CreateActCtxW(ref ACTCTX actctx);
+
+        /// <summary>
+        /// Outside Windows there are no activation contexts: the call fails with INVALID_HANDLE_VALUE.
+        /// </summary>
+        public static IntPtr CreateActCtx(ref ACTCTX actctx)
+        {
+            return OnWindows ? CreateActCtxW(ref actctx) : new IntPtr(-1);
+        }
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool ActivateActCtx(IntPtr hActCtx, ref IntPtr lpCookie);

@@ -85,8 +85,19 @@ namespace Talnelio.Common.Sys
 			}
 		}
 
+		/// <summary>
+		/// Outside Windows no registry records the framework: the runtime that runs this code
+		/// (Mono) serves the 2.0, 3.0 and 4.x libraries.
+		/// </summary>
+		private static bool OnWindows
+		{
+			get { return Environment.OSVersion.Platform == PlatformID.Win32NT; }
+		}
+
 		public static bool DotNet4Installed()
 		{
+			if (!OnWindows)
+				return Environment.Version.Major == 4;
 			string text;
 			try
 			{
@@ -126,6 +137,8 @@ namespace Talnelio.Common.Sys
 
 		public static bool DotNet3Installed()
 		{
+			if (!OnWindows)
+				return true;
 			try
 			{
 				string text;
@@ -165,6 +178,8 @@ namespace Talnelio.Common.Sys
 
 		public static bool DotNet2Installed()
 		{
+			if (!OnWindows)
+				return true;
 			string text;
 			try
 			{
