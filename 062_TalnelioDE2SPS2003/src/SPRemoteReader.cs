@@ -28,6 +28,7 @@ namespace Talnelio.DE2.SPS2003
         {
             ISPSContentsManager cm;
             if (networkConfiguration.SharePointType == SharePointType.Office365 ||
+                networkConfiguration.SharePointType == SharePointType.SPS2013Online ||
                 networkConfiguration.SharePointType == SharePointType.SP2013)
             {
                 if (base.InfoStore.IsOnPremiseAsOnline)

@@ -42,7 +42,7 @@ namespace Talnelio.DE2.SPS2003.Helper_classes
             protected override ISPSContentsManager CreateContentsManager(SPS2003NetworkConfiguration networkConfiguration)
             {
                 ISPSContentsManager CManager;
-                if (networkConfiguration.SharePointType.Equals(SharePointType.SPS2013Remote))
+                if (networkConfiguration.SharePointType.Equals(SharePointType.SPS2013Remote) || networkConfiguration.SharePointType.Equals(SharePointType.SPS2013Online))
                 {
                     if (InfoStore.IsOnPremiseAsOnline)
                     {
