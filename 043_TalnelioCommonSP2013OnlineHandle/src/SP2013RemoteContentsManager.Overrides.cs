@@ -260,7 +260,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// </summary>
         private IDictionary<string, VirtualServer> GetVirtualServersFromCache(bool useNetConfigCache)
         {
-            if (useNetConfigCache && VirtualServersCache.Count > 0)
+            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
             {
                 var cached = new Dictionary<string, VirtualServer>();
                 foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
