@@ -271,7 +271,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// The site with its web read from the target; a full read also marks it as fully read.
+        /// The site with its web read from the target; a full read also marks it as fully read and
+        /// takes its security (users, groups, role definitions, permissions) and its property bag as
+        /// metadata, which the reader assigns to the site.
         /// </summary>
         private Site ReadSite(Site partialSite, bool lite, bool readNavigation)
         {
@@ -279,6 +281,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
             web.Url = partialSite.Url;
             partialSite.Web = web;
             partialSite.IsFullyReaded = !lite;
+            if (!lite)
+            {
+                partialSite.MetaData = web.PropertyBag ?? new Dictionary<string, string>();
+                partialSite.SiteUsers = GetUserCollectionFromSite(partialSite, false);
+                partialSite.CrossSiteGroups = GetCrossSiteGroupsFromSite(partialSite);
+                partialSite.RoleDefinitions = SharePointApiHandler.GetRoleDefinitionsForSite(partialSite);
+                partialSite.Permissions = GetPermissionCollection(partialSite);
+            }
             return partialSite;
         }
     }
