@@ -512,7 +512,7 @@ namespace Talnelio.Common.SPS2003Handler
             {
                 var urls = new List<string> { virtualServer.Url };
                 if (virtualServer.AlternateUrls != null) urls.AddRange(virtualServer.AlternateUrls);
-                if (urls.Exists(url => !String.IsNullOrEmpty(url) && relevantUrl.StartsWith(url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                if (urls.Exists(url => !String.IsNullOrEmpty(url) && SPSUtils.IsUrlUnder(relevantUrl, url)))
                     return virtualServer;
             }
             return null;
@@ -639,7 +639,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache) {
-            if (useNetConfigCache && VirtualServersCache.Count > 0)
+            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
             {
                 var cached = new Dictionary<string, VirtualServer>();
                 foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)

@@ -389,9 +389,11 @@ namespace Talnelio.Common.SPS2003Handler
 
         protected override Dictionary<string, VirtualServer> GetVirtualServers() {
             var virtualServers = new Dictionary<string, VirtualServer>();
+            if (VirtualServersCache == null)
+                VirtualServersCache = new Dictionary<Guid, VirtualServer>();
             foreach (SPS2007Handler.VirtualServer remote in RemoteService.GetVirtualServers())
             {
-                var virtualServer = new VirtualServer(remote.Id, remote.Url, remote.Name)
+                var virtualServer = new VirtualServer(remote.Id, remote.Url, String.IsNullOrEmpty(remote.Name) ? remote.FullName : remote.Name)
                 {
                     AlternateUrls = remote.AlternateUrls,
                     SiteCount = remote.SiteCount,
@@ -622,11 +624,13 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl) {
+            // The service names a web application without its URLs: its site collections' URLs tell it.
             foreach (VirtualServer virtualServer in GetVirtualServers(true).Values)
             {
                 var urls = new List<string> { virtualServer.Url };
                 if (virtualServer.AlternateUrls != null) urls.AddRange(virtualServer.AlternateUrls);
-                if (urls.Exists(url => !String.IsNullOrEmpty(url) && relevantUrl.StartsWith(url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)))
+                urls.AddRange(GetRootSitesLite(virtualServer).ConvertAll(site => site.Url));
+                if (urls.Exists(url => !String.IsNullOrEmpty(url) && SPSUtils.IsUrlUnder(relevantUrl, url)))
                     return virtualServer;
             }
             return null;
@@ -757,7 +761,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache) {
-            if (useNetConfigCache && VirtualServersCache.Count > 0)
+            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
             {
                 var cached = new Dictionary<string, VirtualServer>();
                 foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)

@@ -145,6 +145,16 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         /// <summary>
+        /// True when url is baseUrl or a path below it ("http://a/b/c" is under "http://a/b", not under "http://a/bc").
+        /// </summary>
+        public static bool IsUrlUnder(string url, string baseUrl)
+        {
+            baseUrl = baseUrl.TrimEnd('/');
+            return url.StartsWith(baseUrl, StringComparison.OrdinalIgnoreCase) &&
+                   (url.Length == baseUrl.Length || url[baseUrl.Length] == '/');
+        }
+
+        /// <summary>
         /// The account the remote deployer service is called with, from the appSettings keys
         /// RemoteServiceUserName and RemoteServicePassword (empty when not set: the target credentials are used).
         /// </summary>
