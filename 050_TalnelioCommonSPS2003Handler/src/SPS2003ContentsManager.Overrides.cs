@@ -323,15 +323,16 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetUserCollectionFromGroup: not in the first commit");
+            return UsersFromXml(GetUserCollectionXmlFromGroup(site, groupName));
         }
 
         protected override SPUserCollection ConcreteGetUserCollectionFromSite(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.ConcreteGetUserCollectionFromSite: not in the first commit");
+            return UsersFromXml(_userGroupWs.GetUserCollectionFromSite(site.Url));
         }
 
         protected override SPUser GetUserByLoginName(string siteUrl, string userLoginName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetUserByLoginName: not in the first commit");
+            XmlNode answer = _userGroupWs.GetUserInfo(siteUrl, userLoginName);
+            return answer == null || answer.FirstChild == null ? null : SPUser.BuildSPUserFormXml(answer.FirstChild, GlobalADUserList);
         }
 
         protected override VirtualServer GetVirtualServerById(string url, Guid virtualServerId) {
@@ -627,11 +628,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPUserCollection FindUsers(Site site, string keyword) {
-            throw new NotSupportedException("SPS2003ContentsManager.FindUsers: not in the first commit");
+            return FindUsersByKeyword(site, keyword);
         }
 
         public override SPUserCollection GetUserCollectionFromSite(Site site, bool useCache) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetUserCollectionFromSite: not in the first commit");
+            return GetCachedUserCollectionFromSite(site, useCache);
         }
 
         public override string[] GetServerNames() {

@@ -367,15 +367,16 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetUserCollectionFromGroup: not in the first commit");
+            return UsersFromXml(GetUserCollectionXmlFromGroup(site, groupName));
         }
 
         protected override SPUserCollection ConcreteGetUserCollectionFromSite(Site site) {
-            throw new NotSupportedException("SPS2007ContentsManager.ConcreteGetUserCollectionFromSite: not in the first commit");
+            return UsersFromXml(ToXmlNode(RemoteService.GetUserCollectionFromSite(site.Url)));
         }
 
         protected override SPUser GetUserByLoginName(string siteUrl, string userLoginName) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetUserByLoginName: not in the first commit");
+            XmlNode answer = ToXmlNode(RemoteService.GetUserInfo(siteUrl, userLoginName));
+            return answer == null || answer.FirstChild == null ? null : SPUser.BuildSPUserFormXml(answer.FirstChild, GlobalADUserList);
         }
 
         protected override List<string> GetAdminWebSites(IPAddress ip) {
@@ -749,11 +750,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPUserCollection FindUsers(Site site, string keyword) {
-            throw new NotSupportedException("SPS2007ContentsManager.FindUsers: not in the first commit");
+            return FindUsersByKeyword(site, keyword);
         }
 
         public override SPUserCollection GetUserCollectionFromSite(Site site, bool useCache) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetUserCollectionFromSite: not in the first commit");
+            return GetCachedUserCollectionFromSite(site, useCache);
         }
 
         public override string[] GetServerNames() {

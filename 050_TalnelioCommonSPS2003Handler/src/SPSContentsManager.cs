@@ -607,6 +607,47 @@ namespace Talnelio.Common.SPS2003Handler {
         }
 
         /// <summary>
+        /// The users of a UserGroup answer (&lt;Root&gt;&lt;Users&gt;&lt;User .../&gt;...): the children
+        /// of the root's first child; no answer gives no users.
+        /// </summary>
+        protected SPUserCollection UsersFromXml(XmlNode answer) {
+            var users = new SPUserCollection();
+            if (answer == null || answer.FirstChild == null) return users;
+
+            foreach (XmlNode userNode in answer.FirstChild.ChildNodes) {
+                if (userNode.NodeType == XmlNodeType.Element)
+                    users.Add(SPUser.BuildSPUserFormXml(userNode, this.GlobalADUserList));
+            }
+
+            return users;
+        }
+
+        /// <summary>
+        /// The site's users, from SiteUsersCache when useCache is set and the site was read before.
+        /// </summary>
+        protected SPUserCollection GetCachedUserCollectionFromSite(Site site, bool useCache) {
+            SPUserCollection users;
+            if (useCache && this.SiteUsersCache.TryGetValue(site.Url, out users)) return users;
+
+            users = this.ConcreteGetUserCollectionFromSite(site);
+            this.SiteUsersCache[site.Url] = users;
+            return users;
+        }
+
+        /// <summary>
+        /// The site's users whose login or display name holds the keyword (case ignored).
+        /// </summary>
+        protected SPUserCollection FindUsersByKeyword(Site site, string keyword) {
+            var found = new SPUserCollection();
+            foreach (SPUser user in this.GetUserCollectionFromSite(site, true)) {
+                if ((user.LoginName ?? "").IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    (user.DisplayName ?? "").IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0)
+                    found.Add(user);
+            }
+            return found;
+        }
+
+        /// <summary>
         /// "dns.domain\user" as "NETBIOS\user" where the DNSToNetBiosMapping option maps that domain;
         /// any other value as it is.
         /// </summary>
