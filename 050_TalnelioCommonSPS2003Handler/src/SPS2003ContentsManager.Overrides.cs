@@ -540,7 +540,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void RemoveSiteGroup(Site site, string roleName) {
-            throw new NotSupportedException("SPS2003ContentsManager.RemoveSiteGroup: not in the first commit");
+            RemoveRole(site, roleName);
         }
 
         public override void UpdateSiteGroup(Site site, SPRole role) {

@@ -63,11 +63,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool RenameFolder(Item item, string newName) {
-            throw new NotSupportedException("SPS2007ContentsManager.RenameFolder: not in the first commit");
+            return RenameFileOrFolder(TSPFileSystemObjectType.Folder, item, newName);
         }
 
         public override bool RenameFile(ListItem item, string newName) {
-            throw new NotSupportedException("SPS2007ContentsManager.RenameFile: not in the first commit");
+            return RenameFileOrFolder(TSPFileSystemObjectType.File, item, newName);
         }
 
         public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty) {
@@ -159,11 +159,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool DeleteDocument(Item item) {
-            throw new NotSupportedException("SPS2007ContentsManager.DeleteDocument: not in the first commit");
+            return DeleteListItemById(item.List, item);
         }
 
         public override bool DeleteDocument(Item item, string siteurl, string listurl) {
-            throw new NotSupportedException("SPS2007ContentsManager.DeleteDocument: not in the first commit");
+            return DeleteListItemById(item, listurl, siteurl);
         }
 
         protected override bool DeleteListItemById(SPList list, Item item) {
@@ -621,7 +621,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool DeleteFolder(Item item) {
-            throw new NotSupportedException("SPS2007ContentsManager.DeleteFolder: not in the first commit");
+            return DeleteListItemById(item.List, item);
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl) {
@@ -658,7 +658,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void RemoveSiteGroup(Site site, string roleName) {
-            throw new NotSupportedException("SPS2007ContentsManager.RemoveSiteGroup: not in the first commit");
+            RemoveRole(site, roleName);
         }
 
         public override void UpdateSiteGroup(Site site, SPRole role) {
@@ -802,6 +802,15 @@ namespace Talnelio.Common.SPS2003Handler
 
         public override bool IsValidUrl(string url) {
             return UrlExists(url);
+        }
+
+        /// <summary>
+        /// Renames a file or folder in place: the service moves it to the same folder under the new name.
+        /// </summary>
+        private bool RenameFileOrFolder(TSPFileSystemObjectType type, Item item, string newName)
+        {
+            string newUrl = item.Url.Substring(0, item.Url.LastIndexOf('/') + 1) + newName;
+            return RemoteService.RenameFileOrFolder(type, item.Url, newUrl, null);
         }
     }
 }
