@@ -21,7 +21,7 @@ unset http_proxy https_proxy HTTP_PROXY HTTPS_PROXY
 export no_proxy=localhost,127.0.0.1 NO_PROXY=localhost,127.0.0.1
 run_class() {
   local start=$SECONDS
-  timeout 200 mono "$runner" bin/Deployer.Tests.dll -noshadow -parallel none -verbose -class "Deployer.Tests.$1" -xml "$results/$1.xml" "${@:2}"
+  timeout 120 mono "$runner" bin/Deployer.Tests.dll -noshadow -parallel none -verbose -class "Deployer.Tests.$1" -xml "$results/$1.xml" "${@:2}"
   local rc=$?
   [ -s "$results/$1.xml" ] || echo "$1: the runner ended with code $rc before writing its results"
   echo "$1: $((SECONDS - start)) s"
