@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.SharePoint.Client;
+using Talnelio.Common;
+using Talnelio.Common.Db;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.IoC;
+using Unity;
+using Unity.Lifetime;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.SPS2003;
+using Xunit;
+using File = System.IO.File;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// The Deployer's central job: a file-system folder deployed into a SharePoint Online document library
+    /// (060's store as source, 062's Online store over 043's manager and the client object model stand-in as target),
+    /// up to the commit, which needs a licence.
+    /// </summary>
+    public class SharePointDeployTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "spdeploy-" + Guid.NewGuid().ToString("N"));
+
+        public SharePointDeployTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "Docs"));
+            // The contents manager reads its site templates beside the program's exe; under the runner
+            // that exe is the runner, so the file is put beside it for the test.
+            if (!File.Exists(_templates))
+            {
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), _templates);
+                _copiedTemplates = true;
+            }
+            // What the program registers at start (TzDE2App.RegisterTypes) and this job resolves.
+            Container.Current.RegisterInstance<IInvalidCharsMap>(Options.OptionInvalidCharsMapping);
+            Container.Current.RegisterType<IExecutionReport, ExecutionReport>(new ContainerControlledLifetimeManager());
+        }
+        private readonly string _templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
+        private readonly bool _copiedTemplates;
+        private readonly bool _azureSignIn = Options.OptionUseAzureAuthentication, _cookieSignIn = Options.OptionUseIECookieBasedAuthentication;
+
+        public void Dispose()
+        {
+            Options.OptionUseAzureAuthentication = _azureSignIn;
+            Options.OptionUseIECookieBasedAuthentication = _cookieSignIn;
+            if (_copiedTemplates) File.Delete(_templates);
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        // The licence gate (DEProject's licensed store types) stands before this point: the project's base holds
+        // the two stores a licence would allow. No licence is installed, so the commit that follows is refused.
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
+        [Fact]
+        public void AFolderWithTwoFilesDeployedToADocumentLibraryWaitsForALicensedCommit()
+        {
+            const string siteUrl = "https://fabrikam.sharepoint.com/sites/deploy";
+            StandInTenant.CreateSiteCollection(siteUrl, "Deploy");
+            var library = new ClientContext(siteUrl).Web.Lists.Add(new ListCreationInformation { Title = "Shared Documents", TemplateType = 101 });
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
+            File.WriteAllText(Path.Combine(_dir, "Docs", "budget.csv"), "a,b");
+
+            var file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+
+            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
+            Assert.True(add.Execute(), add.Exception?.ToString());
+
+            // Signed in with the browser's cookies (an option of the program), not through an Azure app.
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = siteUrl;
+            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
+            reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection();
+            reader.VirtualServers.Add(target.NetworkConfiguration.VirtualServers.First());
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            var connect = new ConnectToSPSCommand(reader);
+            Assert.True(connect.Execute(), connect.Exception?.ToString());
+            var targetLibrary = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
+
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), targetLibrary, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            // Deploying plans one commit command per item: the folder and its two files.
+            Assert.Equal(new[] { "Docs", "budget.csv", "plan.txt" },
+                target.GetSpecificCommand<CommitItemCommand>().Select(c => c.CommitInfoItem.Name).OrderBy(n => n, StringComparer.Ordinal));
+
+            // The committer asks the licensing service first; with no licence nothing reaches the library.
+            new CommitToSPS2003Command(target).Execute();
+            Assert.Empty(library.RootFolder.Folders.Where(f => f.Name == "Docs"));
+        }
+    }
+}
