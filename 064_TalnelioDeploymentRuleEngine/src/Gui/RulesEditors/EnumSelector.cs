@@ -13,7 +13,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     /// <see cref="EnumMultiSelector"/>: the values are filtered by their UsableLocation attributes
     /// the same way, and OK stays disabled until a value is chosen.
     /// </summary>
-    public class EnumSelector : Form
+    public class EnumSelector : SelectorDialog
     {
         public EnumSelector(Type enumType, string enumTitle, object selectedValue)
             : this(enumType, enumTitle, selectedValue, InfoStoreLocation.Both)
@@ -102,42 +102,9 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
         private void InitializeComponent()
         {
-            this.buttonCancel = new System.Windows.Forms.Button();
-            this.buttonOK = new System.Windows.Forms.Button();
-            this.labelTitle = new System.Windows.Forms.Label();
+            this.labelTitle = CreateLabel("labelTitle", "Type:", 12, 15, 0);
             this.comboBoxValues = new System.Windows.Forms.ComboBox();
             this.SuspendLayout();
-            // 
-            // buttonCancel
-            // 
-            this.buttonCancel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.buttonCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            this.buttonCancel.Location = new System.Drawing.Point(197, 46);
-            this.buttonCancel.Name = "buttonCancel";
-            this.buttonCancel.Size = new System.Drawing.Size(75, 23);
-            this.buttonCancel.TabIndex = 3;
-            this.buttonCancel.Text = "Cancel";
-            this.buttonCancel.UseVisualStyleBackColor = true;
-            // 
-            // buttonOK
-            // 
-            this.buttonOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.buttonOK.DialogResult = System.Windows.Forms.DialogResult.OK;
-            this.buttonOK.Location = new System.Drawing.Point(116, 46);
-            this.buttonOK.Name = "buttonOK";
-            this.buttonOK.Size = new System.Drawing.Size(75, 23);
-            this.buttonOK.TabIndex = 2;
-            this.buttonOK.Text = "OK";
-            this.buttonOK.UseVisualStyleBackColor = true;
-            // 
-            // labelTitle
-            // 
-            this.labelTitle.AutoSize = true;
-            this.labelTitle.Location = new System.Drawing.Point(12, 15);
-            this.labelTitle.Name = "labelTitle";
-            this.labelTitle.Size = new System.Drawing.Size(34, 13);
-            this.labelTitle.TabIndex = 0;
-            this.labelTitle.Text = "Type:";
             // 
             // comboBoxValues
             // 
@@ -150,31 +117,15 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             // 
             // EnumSelector
             // 
-            this.AcceptButton = this.buttonOK;
-            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.CancelButton = this.buttonCancel;
-            this.ClientSize = new System.Drawing.Size(284, 81);
             this.Controls.Add(this.comboBoxValues);
-            this.Controls.Add(this.buttonOK);
-            this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.labelTitle);
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.Name = "EnumSelector";
-            this.ShowIcon = false;
-            this.ShowInTaskbar = false;
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            this.Text = "Type Selector";
+            this.InitializeDialog("EnumSelector", "Type Selector", 284, 81, 2, true);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
 
         #endregion
 
-        private Button buttonCancel;
-        private Button buttonOK;
         private Label labelTitle;
         private ComboBox comboBoxValues;
     }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
-using Talnelio.DeploymentRuleEngine.MessageBoxes;
 
 namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 {
@@ -10,7 +10,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     /// from earlier edits; a typed custom value is added to the list checked. On OK the caller reads
     /// SelectedValues (the checked values) and Values (every value listed).
     /// </summary>
-    public class ExistingMultiValuesAndCusomAdderSelector : Form
+    public class ExistingMultiValuesAndCusomAdderSelector : SelectorDialog
     {
         public ExistingMultiValuesAndCusomAdderSelector(IEnumerable<object> allValues, IEnumerable<object> existing, IEnumerable<object> selected)
         {
@@ -35,13 +35,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         /// </summary>
         public List<object> SelectedValues
         {
-            get
-            {
-                var values = new List<object>(checkedListBoxValues.CheckedItems.Count);
-                foreach (object value in checkedListBoxValues.CheckedItems)
-                    values.Add(value);
-                return values;
-            }
+            get { return checkedListBoxValues.CheckedItems.Cast<object>().ToList(); }
         }
 
         /// <summary>
@@ -49,13 +43,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         /// </summary>
         public List<object> Values
         {
-            get
-            {
-                var values = new List<object>(checkedListBoxValues.Items.Count);
-                foreach (object value in checkedListBoxValues.Items)
-                    values.Add(value);
-                return values;
-            }
+            get { return checkedListBoxValues.Items.Cast<object>().ToList(); }
         }
 
         /// <summary>
@@ -85,25 +73,19 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             buttonAdd.Enabled = textBoxCustomValue.Text.Trim().Length > 0;
         }
 
-        private void Selector_FormClosing(object sender, FormClosingEventArgs e)
+        protected override bool IsComplete()
         {
-            if (DialogResult == DialogResult.OK && checkedListBoxValues.CheckedItems.Count == 0)
-            {
-                MessageBoxManager.Instance.Show(this, "RuleEngine.YouMustEnterAtLeastOneEntry");
-                e.Cancel = true;
-            }
+            return HasEntries(checkedListBoxValues.CheckedItems.Count);
         }
 
         #region Windows Form Designer generated code
 
         private void InitializeComponent()
         {
-            this.buttonCancel = new System.Windows.Forms.Button();
-            this.buttonOK = new System.Windows.Forms.Button();
             this.checkedListBoxValues = new System.Windows.Forms.CheckedListBox();
-            this.labelCustomValue = new System.Windows.Forms.Label();
+            this.labelCustomValue = CreateLabel("labelCustomValue", "Custom value:", 12, 208, 1);
             this.textBoxCustomValue = new System.Windows.Forms.TextBox();
-            this.buttonAdd = new System.Windows.Forms.Button();
+            this.buttonAdd = CreateButton("buttonAdd", "&Add", 278, 203, 3, this.buttonAdd_Click);
             this.SuspendLayout();
             // 
             // checkedListBoxValues
@@ -114,14 +96,6 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             this.checkedListBoxValues.Size = new System.Drawing.Size(341, 184);
             this.checkedListBoxValues.TabIndex = 0;
             // 
-            // labelCustomValue
-            // 
-            this.labelCustomValue.AutoSize = true;
-            this.labelCustomValue.Location = new System.Drawing.Point(12, 208);
-            this.labelCustomValue.Name = "labelCustomValue";
-            this.labelCustomValue.TabIndex = 1;
-            this.labelCustomValue.Text = "Custom value:";
-            // 
             // textBoxCustomValue
             // 
             this.textBoxCustomValue.Location = new System.Drawing.Point(95, 205);
@@ -129,69 +103,21 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             this.textBoxCustomValue.Size = new System.Drawing.Size(177, 20);
             this.textBoxCustomValue.TabIndex = 2;
             this.textBoxCustomValue.TextChanged += new System.EventHandler(this.textBoxCustomValue_TextChanged);
-            // 
-            // buttonAdd
-            // 
             this.buttonAdd.Enabled = false;
-            this.buttonAdd.Location = new System.Drawing.Point(278, 203);
-            this.buttonAdd.Name = "buttonAdd";
-            this.buttonAdd.Size = new System.Drawing.Size(75, 23);
-            this.buttonAdd.TabIndex = 3;
-            this.buttonAdd.Text = "&Add";
-            this.buttonAdd.UseVisualStyleBackColor = true;
-            this.buttonAdd.Click += new System.EventHandler(this.buttonAdd_Click);
-            // 
-            // buttonOK
-            // 
-            this.buttonOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.buttonOK.DialogResult = System.Windows.Forms.DialogResult.OK;
-            this.buttonOK.Location = new System.Drawing.Point(197, 240);
-            this.buttonOK.Name = "buttonOK";
-            this.buttonOK.Size = new System.Drawing.Size(75, 23);
-            this.buttonOK.TabIndex = 4;
-            this.buttonOK.Text = "OK";
-            this.buttonOK.UseVisualStyleBackColor = true;
-            // 
-            // buttonCancel
-            // 
-            this.buttonCancel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.buttonCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            this.buttonCancel.Location = new System.Drawing.Point(278, 240);
-            this.buttonCancel.Name = "buttonCancel";
-            this.buttonCancel.Size = new System.Drawing.Size(75, 23);
-            this.buttonCancel.TabIndex = 5;
-            this.buttonCancel.Text = "Cancel";
-            this.buttonCancel.UseVisualStyleBackColor = true;
             // 
             // ExistingMultiValuesAndCusomAdderSelector
             // 
-            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.CancelButton = this.buttonCancel;
-            this.ClientSize = new System.Drawing.Size(365, 275);
             this.Controls.Add(this.checkedListBoxValues);
             this.Controls.Add(this.labelCustomValue);
             this.Controls.Add(this.textBoxCustomValue);
             this.Controls.Add(this.buttonAdd);
-            this.Controls.Add(this.buttonOK);
-            this.Controls.Add(this.buttonCancel);
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.Name = "ExistingMultiValuesAndCusomAdderSelector";
-            this.ShowIcon = false;
-            this.ShowInTaskbar = false;
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            this.Text = "Values Selector";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Selector_FormClosing);
+            this.InitializeDialog("ExistingMultiValuesAndCusomAdderSelector", "Values Selector", 365, 275, 4, false);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
 
         #endregion
 
-        private Button buttonCancel;
-        private Button buttonOK;
         private CheckedListBox checkedListBoxValues;
         private Label labelCustomValue;
         private TextBox textBoxCustomValue;

@@ -16,11 +16,22 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         private readonly Conditions.IsSourcePropertyValue _rulePart;
 
         /// <summary>
+        /// The item the texts name after "source": "parent item" here, "item" in IsSourcePropertyValueEditor.
+        /// </summary>
+        private readonly string _item;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="IsSourceParentPropertyValueEditor"/> class.
         /// </summary>
         /// <param name="rulePart">The rule part for editing.</param>
         public IsSourceParentPropertyValueEditor(Conditions.IsSourceParentPropertyValue rulePart)
+            : this(rulePart, "parent item")
         {
+        }
+
+        protected IsSourceParentPropertyValueEditor(Conditions.IsSourcePropertyValue rulePart, string item)
+        {
+            _item = item;
             // Every label and text below reads this field, and the click handler writes to it, so
             // edits show up in labels built after the change.
             _rulePart = rulePart;
@@ -59,11 +70,11 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             StringBuilder sb = new StringBuilder();
             if (isFirst)
             {
-                sb.Append("If source parent item's '");
+                sb.Append("If source " + _item + "'s '");
             }
             else
             {
-                sb.Append("  and source parent item's '");
+                sb.Append("  and source " + _item + "'s '");
             }
 
             // An empty or null name shows a placeholder, so the link always has text to click on;
@@ -113,15 +124,17 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
             if (isFirst)
             {
-                return string.Format("If source parent item's '{0}' property equals {1}",
+                return string.Format("If source {2}'s '{0}' property equals {1}",
                     propertyDisplayName,
-                    values);
+                    values,
+                    _item);
             }
             else
             {
-                return string.Format("  and source parent item's '{0}' property equals {1}",
+                return string.Format("  and source {2}'s '{0}' property equals {1}",
                     propertyDisplayName,
-                    values);
+                    values,
+                    _item);
             }
 
         }
@@ -135,7 +148,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         {
             LinkLabel result = new LinkLabel();
             StringBuilder sb = new StringBuilder();
-            sb.Append("Source parent item's '");
+            sb.Append("Source " + _item + "'s '");
 
             var propertyDisplayName = string.IsNullOrEmpty(_rulePart.PropertyDisplayName) ? "Property Name" : _rulePart.PropertyDisplayName;
 
@@ -175,9 +188,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                 values = "Values";
             }
 
-            return string.Format("Source parent item's '{0}' property equals {1}",
+            return string.Format("Source {2}'s '{0}' property equals {1}",
                     propertyDisplayName,
-                    values);
+                    values,
+                    _item);
 
         }
 

@@ -11,7 +11,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 	/// telling whether an existing (auto-created) target list is preferred. Entries are tried in
 	/// the order they were added. On OK the caller reads Entries.
 	/// </summary>
-	public class ListTemplateMapEditor : Form
+	public class ListTemplateMapEditor : SelectorDialog
 	{
 		/// <summary>
 		/// Mirrors listViewValues index for index.
@@ -38,13 +38,9 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 		/// <summary>
 		/// Blocks OK while the list is empty. Cancel always closes.
 		/// </summary>
-		private void ListTemplateMapEditor_FormClosing(object sender, FormClosingEventArgs e)
+		protected override bool IsComplete()
 		{
-			if ((DialogResult == DialogResult.OK) && (listViewValues.Items.Count == 0))
-			{
-				MessageBoxManager.Instance.Show(this, "RuleEngine.YouMustEnterAtLeastOneEntry");
-				e.Cancel = true;
-			}
+			return HasEntries(listViewValues.Items.Count);
 		}
 
 		private void buttonAdd_Click(object sender, EventArgs e)
@@ -98,27 +94,17 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
 		private void InitializeComponent()
 		{
-			this.buttonCancel = new Button();
-			this.buttonOK = new Button();
-			this.labelValue = new Label();
+			this.labelValue = CreateLabel("labelValue", "Add mapping entries (source, target):", 12, 9, 0);
 			this.textBoxSource = new TextBox();
 			this.textBoxTarget = new TextBox();
 			this.checkBoxPreferExisting = new CheckBox();
-			this.buttonAdd = new Button();
-			this.buttonRemove = new Button();
+			this.buttonAdd = CreateButton("buttonAdd", "&Add", 318, 23, 4, this.buttonAdd_Click);
+			this.buttonRemove = CreateButton("buttonRemove", "&Remove", 318, 52, 6, this.buttonRemove_Click);
 			this.listViewValues = new ListView();
 			this.columnHeaderSource = new ColumnHeader();
 			this.columnHeaderTarget = new ColumnHeader();
 			this.columnHeaderPreferExisting = new ColumnHeader();
 			this.SuspendLayout();
-			// 
-			// labelValue
-			// 
-			this.labelValue.AutoSize = true;
-			this.labelValue.Location = new System.Drawing.Point(12, 9);
-			this.labelValue.Name = "labelValue";
-			this.labelValue.TabIndex = 0;
-			this.labelValue.Text = "Add mapping entries (source, target):";
 			// 
 			// textBoxSource
 			// 
@@ -144,17 +130,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 			this.checkBoxPreferExisting.TabIndex = 3;
 			this.checkBoxPreferExisting.Text = "Prefer existing";
 			this.checkBoxPreferExisting.UseVisualStyleBackColor = true;
-			// 
-			// buttonAdd
-			// 
 			this.buttonAdd.Enabled = false;
-			this.buttonAdd.Location = new System.Drawing.Point(318, 23);
-			this.buttonAdd.Name = "buttonAdd";
-			this.buttonAdd.Size = new System.Drawing.Size(75, 23);
-			this.buttonAdd.TabIndex = 4;
-			this.buttonAdd.Text = "&Add";
-			this.buttonAdd.UseVisualStyleBackColor = true;
-			this.buttonAdd.Click += new System.EventHandler(this.buttonAdd_Click);
+			this.buttonRemove.Enabled = false;
 			// 
 			// listViewValues
 			// 
@@ -172,62 +149,15 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 			this.listViewValues.UseCompatibleStateImageBehavior = false;
 			this.listViewValues.View = View.Details;
 			this.listViewValues.SelectedIndexChanged += new System.EventHandler(this.listViewValues_SelectedIndexChanged);
-			// 
-			// columnHeaderSource
-			// 
 			this.columnHeaderSource.Text = "Source";
 			this.columnHeaderSource.Width = 96;
-			// 
-			// columnHeaderTarget
-			// 
 			this.columnHeaderTarget.Text = "Target";
 			this.columnHeaderTarget.Width = 96;
-			// 
-			// columnHeaderPreferExisting
-			// 
 			this.columnHeaderPreferExisting.Text = "Prefer existing";
 			this.columnHeaderPreferExisting.Width = 96;
 			// 
-			// buttonRemove
-			// 
-			this.buttonRemove.Enabled = false;
-			this.buttonRemove.Location = new System.Drawing.Point(318, 52);
-			this.buttonRemove.Name = "buttonRemove";
-			this.buttonRemove.Size = new System.Drawing.Size(75, 23);
-			this.buttonRemove.TabIndex = 6;
-			this.buttonRemove.Text = "&Remove";
-			this.buttonRemove.UseVisualStyleBackColor = true;
-			this.buttonRemove.Click += new System.EventHandler(this.buttonRemove_Click);
-			// 
-			// buttonOK
-			// 
-			this.buttonOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-			this.buttonOK.DialogResult = DialogResult.OK;
-			this.buttonOK.Location = new System.Drawing.Point(237, 164);
-			this.buttonOK.Name = "buttonOK";
-			this.buttonOK.Size = new System.Drawing.Size(75, 23);
-			this.buttonOK.TabIndex = 7;
-			this.buttonOK.Text = "OK";
-			this.buttonOK.UseVisualStyleBackColor = true;
-			// 
-			// buttonCancel
-			// 
-			this.buttonCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-			this.buttonCancel.DialogResult = DialogResult.Cancel;
-			this.buttonCancel.Location = new System.Drawing.Point(318, 164);
-			this.buttonCancel.Name = "buttonCancel";
-			this.buttonCancel.Size = new System.Drawing.Size(75, 23);
-			this.buttonCancel.TabIndex = 8;
-			this.buttonCancel.Text = "Cancel";
-			this.buttonCancel.UseVisualStyleBackColor = true;
-			// 
 			// ListTemplateMapEditor
 			// 
-			this.AcceptButton = this.buttonOK;
-			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-			this.AutoScaleMode = AutoScaleMode.Font;
-			this.CancelButton = this.buttonCancel;
-			this.ClientSize = new System.Drawing.Size(405, 199);
 			this.Controls.Add(this.labelValue);
 			this.Controls.Add(this.textBoxSource);
 			this.Controls.Add(this.textBoxTarget);
@@ -235,25 +165,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 			this.Controls.Add(this.buttonAdd);
 			this.Controls.Add(this.listViewValues);
 			this.Controls.Add(this.buttonRemove);
-			this.Controls.Add(this.buttonOK);
-			this.Controls.Add(this.buttonCancel);
-			this.FormBorderStyle = FormBorderStyle.FixedDialog;
-			this.MaximizeBox = false;
-			this.MinimizeBox = false;
-			this.Name = "ListTemplateMapEditor";
-			this.ShowIcon = false;
-			this.ShowInTaskbar = false;
-			this.StartPosition = FormStartPosition.CenterParent;
-			this.Text = "List Template Mapping Editor";
-			this.FormClosing += new FormClosingEventHandler(this.ListTemplateMapEditor_FormClosing);
+			this.InitializeDialog("ListTemplateMapEditor", "List Template Mapping Editor", 405, 199, 7, true);
 			this.ResumeLayout(false);
 			this.PerformLayout();
 		}
 
 		#endregion
 
-		private Button buttonCancel;
-		private Button buttonOK;
 		private Label labelValue;
 		private TextBox textBoxSource;
 		private TextBox textBoxTarget;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using Talnelio.DeploymentRuleEngine.MessageBoxes;
 
@@ -10,7 +11,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     /// removed. On OK the caller reads SelectedValues; an empty list closes only when the dialog
     /// was opened with allowEmpty.
     /// </summary>
-    public class MultiValuesSelector : Form
+    public class MultiValuesSelector : SelectorDialog
     {
         private readonly bool _allowEmpty;
 
@@ -30,13 +31,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         /// </summary>
         public List<object> SelectedValues
         {
-            get
-            {
-                var values = new List<object>(listBoxValues.Items.Count);
-                foreach (object value in listBoxValues.Items)
-                    values.Add(value);
-                return values;
-            }
+            get { return listBoxValues.Items.Cast<object>().ToList(); }
         }
 
         private void buttonAdd_Click(object sender, EventArgs e)
@@ -73,35 +68,21 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             buttonRemove.Enabled = listBoxValues.SelectedItems.Count > 0;
         }
 
-        private void MultiValuesSelector_FormClosing(object sender, FormClosingEventArgs e)
+        protected override bool IsComplete()
         {
-            if (DialogResult == DialogResult.OK && !_allowEmpty && listBoxValues.Items.Count == 0)
-            {
-                MessageBoxManager.Instance.Show(this, "RuleEngine.YouMustEnterAtLeastOneEntry");
-                e.Cancel = true;
-            }
+            return _allowEmpty || HasEntries(listBoxValues.Items.Count);
         }
 
         #region Windows Form Designer generated code
 
         private void InitializeComponent()
         {
-            this.buttonCancel = new System.Windows.Forms.Button();
-            this.buttonOK = new System.Windows.Forms.Button();
-            this.labelValue = new System.Windows.Forms.Label();
+            this.labelValue = CreateLabel("labelValue", "Add values:", 12, 9, 0);
             this.textBoxValue = new System.Windows.Forms.TextBox();
-            this.buttonAdd = new System.Windows.Forms.Button();
-            this.buttonRemove = new System.Windows.Forms.Button();
+            this.buttonAdd = CreateButton("buttonAdd", "&Add", 278, 23, 2, this.buttonAdd_Click);
+            this.buttonRemove = CreateButton("buttonRemove", "&Remove", 278, 52, 4, this.buttonRemove_Click);
             this.listBoxValues = new System.Windows.Forms.ListBox();
             this.SuspendLayout();
-            // 
-            // labelValue
-            // 
-            this.labelValue.AutoSize = true;
-            this.labelValue.Location = new System.Drawing.Point(12, 9);
-            this.labelValue.Name = "labelValue";
-            this.labelValue.TabIndex = 0;
-            this.labelValue.Text = "Add values:";
             // 
             // textBoxValue
             // 
@@ -110,17 +91,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             this.textBoxValue.Size = new System.Drawing.Size(260, 20);
             this.textBoxValue.TabIndex = 1;
             this.textBoxValue.TextChanged += new System.EventHandler(this.textBoxValue_TextChanged);
-            // 
-            // buttonAdd
-            // 
             this.buttonAdd.Enabled = false;
-            this.buttonAdd.Location = new System.Drawing.Point(278, 23);
-            this.buttonAdd.Name = "buttonAdd";
-            this.buttonAdd.Size = new System.Drawing.Size(75, 23);
-            this.buttonAdd.TabIndex = 2;
-            this.buttonAdd.Text = "&Add";
-            this.buttonAdd.UseVisualStyleBackColor = true;
-            this.buttonAdd.Click += new System.EventHandler(this.buttonAdd_Click);
+            this.buttonRemove.Enabled = false;
             // 
             // listBoxValues
             // 
@@ -131,69 +103,20 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             this.listBoxValues.TabIndex = 3;
             this.listBoxValues.SelectedIndexChanged += new System.EventHandler(this.listBoxValues_SelectedIndexChanged);
             // 
-            // buttonRemove
-            // 
-            this.buttonRemove.Enabled = false;
-            this.buttonRemove.Location = new System.Drawing.Point(278, 52);
-            this.buttonRemove.Name = "buttonRemove";
-            this.buttonRemove.Size = new System.Drawing.Size(75, 23);
-            this.buttonRemove.TabIndex = 4;
-            this.buttonRemove.Text = "&Remove";
-            this.buttonRemove.UseVisualStyleBackColor = true;
-            this.buttonRemove.Click += new System.EventHandler(this.buttonRemove_Click);
-            // 
-            // buttonOK
-            // 
-            this.buttonOK.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.buttonOK.DialogResult = System.Windows.Forms.DialogResult.OK;
-            this.buttonOK.Location = new System.Drawing.Point(197, 170);
-            this.buttonOK.Name = "buttonOK";
-            this.buttonOK.Size = new System.Drawing.Size(75, 23);
-            this.buttonOK.TabIndex = 5;
-            this.buttonOK.Text = "OK";
-            this.buttonOK.UseVisualStyleBackColor = true;
-            // 
-            // buttonCancel
-            // 
-            this.buttonCancel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.buttonCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            this.buttonCancel.Location = new System.Drawing.Point(278, 170);
-            this.buttonCancel.Name = "buttonCancel";
-            this.buttonCancel.Size = new System.Drawing.Size(75, 23);
-            this.buttonCancel.TabIndex = 6;
-            this.buttonCancel.Text = "Cancel";
-            this.buttonCancel.UseVisualStyleBackColor = true;
-            // 
             // MultiValuesSelector
             // 
-            this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.CancelButton = this.buttonCancel;
-            this.ClientSize = new System.Drawing.Size(365, 205);
             this.Controls.Add(this.labelValue);
             this.Controls.Add(this.textBoxValue);
             this.Controls.Add(this.buttonAdd);
             this.Controls.Add(this.listBoxValues);
             this.Controls.Add(this.buttonRemove);
-            this.Controls.Add(this.buttonOK);
-            this.Controls.Add(this.buttonCancel);
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.Name = "MultiValuesSelector";
-            this.ShowIcon = false;
-            this.ShowInTaskbar = false;
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            this.Text = "Values Editor";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MultiValuesSelector_FormClosing);
+            this.InitializeDialog("MultiValuesSelector", "Values Editor", 365, 205, 5, false);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
 
         #endregion
 
-        private Button buttonCancel;
-        private Button buttonOK;
         private Label labelValue;
         private TextBox textBoxValue;
         private Button buttonAdd;
