@@ -19,11 +19,9 @@ namespace Talnelio.Common.SPRemoteHandler
     /// service's session channel, whose endpoint the application configuration names
     /// (SPS2003NetworkConfiguration.RSEndPointConfigurationName).
     /// </summary>
-    public partial class SPRemoteContentsManager : SPSContentsManager, ISPRemoteContentsManager
+    public partial class SPRemoteContentsManager : SPSRemoteServiceContentsManager, ISPRemoteContentsManager
     {
         private Dictionary<string, string> _renamedCT;
-        private ChannelFactory<IRemoteDeployer> _remoteFactory;
-        private IRemoteDeployer _remoteService;
 
         public SPRemoteContentsManager(SPS2003NetworkConfiguration netConfig, ADSecurityEntityCollection globalADUserList)
             : base(netConfig, globalADUserList)
@@ -32,67 +30,9 @@ namespace Talnelio.Common.SPRemoteHandler
             IsSPRemote = true;
         }
 
-        /// <summary>
-        /// The channel to the remote deployer service. The contract needs a session, so one channel is
-        /// kept; a faulted or closed channel is replaced on the next use.
-        /// </summary>
-        public IRemoteDeployer RemoteService
-        {
-            get
-            {
-                var channel = _remoteService as ICommunicationObject;
-                if (channel == null || channel.State == CommunicationState.Faulted || channel.State == CommunicationState.Closed)
-                {
-                    if (channel != null)
-                        channel.Abort();
-                    if (_remoteFactory == null)
-                        _remoteFactory = new ChannelFactory<IRemoteDeployer>(NetworkConfig.RSEndPointConfigurationName);
-                    _remoteService = _remoteFactory.CreateChannel();
-                }
-                return _remoteService;
-            }
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (!disposed)
-            {
-                var channel = _remoteService as ICommunicationObject;
-                if (channel != null)
-                    channel.Abort();
-                if (_remoteFactory != null)
-                    _remoteFactory.Abort();
-                _remoteService = null;
-                _remoteFactory = null;
-            }
-            base.Dispose(disposing);
-        }
-
         #region ISPS2007ContentsManager / ISPRemoteContentsManager
 
-        public LicenseActionDetails LicenseActionDetails { get; set; }
-
-        public Dictionary<string, string> AddedMissingProperties { get; set; }
-
         public bool IsDeactivated { get; set; }
-
-        /// <summary>
-        /// The trusted domains of the farm's domain, as the remote service reads them. Null when the
-        /// call fails.
-        /// </summary>
-        public ReadDomainListResponse GetDomainList()
-        {
-            try
-            {
-                LogWriteLine("Trying to retrieve list of trusted domain using Remote Service");
-                return RemoteService.GetTrustedDomainListFromRemote(new ReadDomainListRequest { DomainName = NetworkConfig.SpsServerCredentials.Domain });
-            }
-            catch (Exception ex)
-            {
-                LogERWarning("Failed to retrieve list of Trusted Domain on SharePoint", ex);
-            }
-            return null;
-        }
 
         public IEnumerable<MembershipProvider> GetMembershipProviders()
         {
@@ -123,11 +63,6 @@ namespace Talnelio.Common.SPRemoteHandler
             return RemoteService.GetValidNameForDomain(inDomainName, username, password);
         }
 
-        public bool TestConnectivity()
-        {
-            return LinkResolverServiceClient.TestConnectivity(true);
-        }
-
         /// <summary>
         /// Sends the site's role definitions to the remote service in one &lt;Roles/&gt; document; the
         /// service adds, updates and removes the site's roles to match it.
@@ -153,18 +88,6 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         #endregion
-
-        /// <summary>
-        /// The service returns SharePoint's XML answers as text; null or empty text gives null.
-        /// </summary>
-        private static XmlNode ToXmlNode(string xml)
-        {
-            if (string.IsNullOrEmpty(xml))
-                return null;
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return doc.DocumentElement;
-        }
 
         /// <summary>
         /// The users of one of the service's user lists (a site's, a group's, a single user's answer):

@@ -8,7 +8,7 @@ using Log = Talnelio.Common.Log;
 
 namespace Talnelio.Common.SPRemoteHandler
 {
-	public partial class SPRemoteContentsManager : SPSContentsManager, ISPRemoteContentsManager
+	public partial class SPRemoteContentsManager : SPSRemoteServiceContentsManager, ISPRemoteContentsManager
     {
 		public bool UploadInfoPathTemplate(SPList list, InfoPathTemplate infoPathTemplate, InfoPathTemplateHandling templateHandlingOption)
         {

@@ -27,37 +27,6 @@ namespace Talnelio.Common.SPS2003Handler
             get { throw new NotSupportedException("SPS2007ContentsManager.FeatureManager: not in the first commit"); }
         }
 
-        public override bool GetRemoteDirectoryExists(string remoteDirectory) {
-            return RemoteService.GetRemoteDirectoryExists(remoteDirectory);
-        }
-
-        public override string[] GetRemoteDirectoryFiles(string remoteDirectory, string searchPattern) {
-            return RemoteService.GetRemoteDirectoryFiles(remoteDirectory, searchPattern);
-        }
-
-        public override byte[] GetRemoteFile(string remoteFileName) {
-            return RemoteService.GetRemoteFile(remoteFileName);
-        }
-
-        public override XmlNode GetListCollection(Site site) {
-            return ToXmlNode(RemoteService.GetListCollection(site.Url));
-        }
-
-        public override XmlNode GetListItems(Site site, string listName, string viewName, XmlNode ndQuery, XmlNode ndViewFields, string rowLimit, XmlNode ndQueryOptions, string strWebId) {
-            return ToXmlNode(RemoteService.GetListItems(site.Url, listName, viewName, ndQuery?.OuterXml, ndViewFields?.OuterXml, rowLimit,
-                ndQueryOptions?.OuterXml, strWebId));
-        }
-
-        public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName) {
-            return RemoteService.GetListFoldersDefaultValues(list.ParentSite.Url, list.Guid, folderName);
-        }
-
-        public override bool CheckPermissions(string sharepointBuildVersion, bool lite) {
-            CheckPermissionResult result = RemoteService.CheckPermissions();
-            this.LogER("Remote service permission check: {0}", result.Success ? "succeeded" : "failed");
-            return result.Success;
-        }
-
         public override bool RenameList(Site parentSite, SPList list, string newName) {
             throw new NotSupportedException("SPS2007ContentsManager.RenameList: not in the first commit");
         }
@@ -74,26 +43,8 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.CreateContentTypeInList: not in the first commit");
         }
 
-        public override bool UpdateLookupSiteColumns(string targetUrl, Dictionary<string, string> lookupSiteColumns) {
-            return RemoteService.UpdateLookupSiteColumns(targetUrl, lookupSiteColumns);
-        }
-
-        public override string GetLookupSourceFieldType(string siteUrl, Guid listId, string lookupField) {
-            return RemoteService.GetLookupSourceFieldType(siteUrl, listId, lookupField);
-        }
-
-        public override void CreateRssSettingsInList(SPList list) {
-            if (list.RssSettings != null)
-                RemoteService.AddListRssSettings(list.ParentSite.Url, list.Guid, list.RssSettings);
-        }
-
         protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
             throw new NotSupportedException("SPS2007ContentsManager.CreateList: not in the first commit");
-        }
-
-        public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName) {
-            Guid listId = RemoteService.CreateListFromListTemplate(parentSite.Url, title, templateName);
-            return new SPList(title, null, parentSite, listId);
         }
 
         public override Folder CreateFolder(Folder folder) {
@@ -108,24 +59,8 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.SetListProperties: not in the first commit");
         }
 
-        protected override SPLanguage[] GetLanguages(string adminWebSiteUrl) {
-            return GetLanguages();
-        }
-
         public override bool DeleteProperty(SPList list, Property prop) {
             throw new NotSupportedException("SPS2007ContentsManager.DeleteProperty: not in the first commit");
-        }
-
-        public override List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName) {
-            return RemoteService.UpdateTermStore(listUrl, terms, listName, propName);
-        }
-
-        public override List<string> GetTermsOfTermSet(string siteUrl, string sspId, string termSetId, string anchorId) {
-            return RemoteService.GetTermsOfTermSet(siteUrl, sspId, termSetId, anchorId);
-        }
-
-        protected override bool CanPropertyBeModified(Property property) {
-            return SPSUtils.Can2007PropertyBeModified(property);
         }
 
         protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache) {
@@ -144,48 +79,12 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.HandlePropertyValues: not in the first commit");
         }
 
-        protected override IList<string> GetAllSubWebCollection(string siteUrl) {
-            XmlNode webs = ToXmlNode(RemoteService.GetAllSubWebCollection(siteUrl));
-            var urls = new List<string>();
-            if (webs != null)
-                foreach (XmlNode web in webs.SelectNodes("Web"))
-                    urls.Add(SPSUtils.GetNodeAttr(web, "URL"));
-            return urls;
-        }
-
-        public override bool DeleteList(SPList list) {
-            RemoteService.DeleteList(list.ParentSite.Url, list.Guid.ToString());
-            return true;
-        }
-
         public override bool DeleteDocument(Item item) {
             return DeleteListItemById(item.List, item);
         }
 
-        public override bool DeleteDocument(Item item, string siteurl, string listurl) {
-            return DeleteListItemById(item, listurl, siteurl);
-        }
-
-        protected override bool DeleteListItemById(SPList list, Item item) {
-            RemoteService.DeleteListItemById(list.ParentSite.Url, list.Guid, item.IdAsInt, (item as ListItem)?.IsWelcomePage ?? false);
-            return true;
-        }
-
-        protected override bool DeleteListItemById(Item item, string listGUID, string parentSite) {
-            RemoteService.DeleteListItemById(parentSite, new Guid(listGUID), item.IdAsInt, (item as ListItem)?.IsWelcomePage ?? false);
-            return true;
-        }
-
-        public override bool DeleteSite(string url) {
-            return RemoteService.DeleteSite(url);
-        }
-
         protected override bool SetListItemSystemProperties(ListItem item, DateTime? createdDateVal, DateTime? lastModifiedVal, object author, object editor, DateTime discussionLastUpdated, string title) {
             throw new NotSupportedException("SPS2007ContentsManager.SetListItemSystemProperties: not in the first commit");
-        }
-
-        protected override XmlNode GetVersions(Item item, string fullItemUrl) {
-            return ToXmlNode(RemoteService.GetVersions(item.List.ParentSite.Url, fullItemUrl));
         }
 
         protected override string GetDocumentParams(string fileUrl, PropertyCollection adjustedProperties) {
@@ -194,10 +93,6 @@ namespace Talnelio.Common.SPS2003Handler
 
         protected override SPUser AddSiteUser(Site site, string userName, string roleName) {
             throw new NotSupportedException("SPS2007ContentsManager.AddSiteUser: not in the first commit");
-        }
-
-        protected override void SetSiteTitleAndDesc(string siteUrl, uint lcid, string title, string description, bool inheritNavigation) {
-            RemoteService.SetSiteTitleAndDescription(siteUrl, title, description, inheritNavigation);
         }
 
         protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName) {
@@ -212,20 +107,8 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.CreateSubSite: not in the first commit");
         }
 
-        protected override string ConcreteAddAttachments(Item item, string filename, byte[] data) {
-            return RemoteService.AddAttachment(item.List.ParentSite.Url, item.List.Guid.ToString(), item.IdAsInt.ToString(), filename, data);
-        }
-
         public override void UpdateACL(ISPSecurityElement listOrSite) {
             throw new NotSupportedException("SPS2007ContentsManager.UpdateACL: not in the first commit");
-        }
-
-        protected override void AddRole(Site site, SPRole role, int permissionMask) {
-            RemoteService.AddRole(site.Url, role.Name, role.Description, permissionMask);
-        }
-
-        protected override void RemoveRole(Site site, string roleName) {
-            RemoteService.RemoveRole(site.Url, roleName);
         }
 
         protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName) {
@@ -236,70 +119,16 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.RemoveUserCollectionFromRole: not in the first commit");
         }
 
-        protected override void AddGroupToRole(Site site, SPGroup group, string roleName) {
-            RemoteService.AddGroupToRole(site.Url, roleName, group.Name);
-        }
-
-        protected override void RemoveGroupFromRole(Site site, SPGroup group, string roleName) {
-            RemoteService.RemoveGroupFromRole(site.Url, roleName, group.Name);
-        }
-
-        protected override void UpdateRoleInfo(Site site, string strOldRoleName, string strRoleName, string strDescription, int permissionMask) {
-            RemoteService.UpdateRoleInfo(site.Url, strOldRoleName, strRoleName, strDescription, permissionMask);
-        }
-
         public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup) {
             throw new NotSupportedException("SPS2007ContentsManager.CreateCrossSiteGroup: not in the first commit");
-        }
-
-        public override void RemoveCrossSiteGroup(Site site, string groupName, string groupUid) {
-            RemoteService.RemoveGroup(site.Url, groupName, groupUid);
         }
 
         public override void AddUserToSite(Site site, SPUser user) {
             throw new NotSupportedException("SPS2007ContentsManager.AddUserToSite: not in the first commit");
         }
 
-        protected override void SetSiteSecurityInheritance(Site site, bool inherit) {
-            if (inherit)
-                RemoteService.ResetSiteRoleInheritance(site.Url);
-            else
-                RemoteService.BreakSiteRoleInheritance(site.Url, true);
-        }
-
-        protected override void ResetListInheritPermission(SPList list) {
-            RemoteService.ResetListRoleInheritance(list.ParentSite.Url, list.Guid);
-        }
-
-        protected override void BreakListInheritance(ISPSecurityElement listOrSite) {
-            if (listOrSite is SPList list)
-                RemoteService.BreakListRoleInheritance(list.ParentSite.Url, list.Guid, true);
-            else if (listOrSite is Site site)
-                RemoteService.BreakSiteRoleInheritance(site.Url, true);
-        }
-
-        public override void SetSecurityInheritance(ISPSecurityElement listOrSite, bool inherit) {
-            if (listOrSite is Site site)
-                SetSiteSecurityInheritance(site, inherit);
-            else if (inherit)
-                ResetListInheritPermission((SPList)listOrSite);
-            else
-                BreakListInheritance(listOrSite);
-        }
-
-        public override SiteCollection GetRootSitesLite(VirtualServer virtualServer) {
-            var sites = new SiteCollection();
-            foreach (RootSite rootSite in RemoteService.GetRootSitesLite(virtualServer.Id))
-                sites.Add(new Site(rootSite.Id, rootSite.Title, rootSite.Url, rootSite.SiteDbName, null, rootSite.RootSiteId, rootSite.VirtualServerID));
-            return sites;
-        }
-
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation) {
             throw new NotSupportedException("SPS2007ContentsManager.GetWebProperties: not in the first commit");
-        }
-
-        protected override XmlNode GetWeb(string siteUrl, string webUrl) {
-            return ToXmlNode(RemoteService.Webs_GetWeb(siteUrl, webUrl));
         }
 
         protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web) {
@@ -318,16 +147,8 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.GetSubSites: not in the first commit");
         }
 
-        protected override XmlNode GetListXml(string siteUrl, string listName) {
-            return ToXmlNode(RemoteService.Lists_GetList(siteUrl, listName));
-        }
-
         protected override void GetListPermissions(SPList newList) {
             throw new NotSupportedException("SPS2007ContentsManager.GetListPermissions: not in the first commit");
-        }
-
-        public override SPHandlerViewCollection GetViews(SPList partialList) {
-            return RemoteService.GetViews(partialList.ParentSite.Url, partialList.Guid);
         }
 
         protected override string GetListVersion(SPList list) {
@@ -342,10 +163,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.GetSPSDocId: not in the first commit");
         }
 
-        public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit) {
-            return ToXmlNode(RemoteService.GetListItems(list.ParentSite.Url, listName, null, query, null, rowLimit.ToString(), null, null));
-        }
-
         protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions) {
             throw new NotSupportedException("SPS2007ContentsManager.BuildDiscussionItemsHierarchy: not in the first commit");
         }
@@ -356,14 +173,6 @@ namespace Talnelio.Common.SPS2003Handler
 
         protected override XmlElement CreateQueryNode(XmlDocument xmlDoc, SPList list, string queryOrderBy, bool readOnlyFolders) {
             throw new NotSupportedException("SPS2007ContentsManager.CreateQueryNode: not in the first commit");
-        }
-
-        protected override XmlNode ConcreteGetAttachmentCollection(ListItem item) {
-            return ToXmlNode(RemoteService.GetAttachmentCollection(item.List.ParentSite.Url, item.List.Guid.ToString(), item.IdAsInt.ToString()));
-        }
-
-        protected override XmlNode GetUserCollectionXmlFromGroup(Site site, string groupName) {
-            return ToXmlNode(RemoteService.GetUserCollectionFromGroup(site.Url, groupName));
         }
 
         public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName) {
@@ -377,15 +186,6 @@ namespace Talnelio.Common.SPS2003Handler
         protected override SPUser GetUserByLoginName(string siteUrl, string userLoginName) {
             XmlNode answer = ToXmlNode(RemoteService.GetUserInfo(siteUrl, userLoginName));
             return answer == null || answer.FirstChild == null ? null : SPUser.BuildSPUserFormXml(answer.FirstChild, GlobalADUserList);
-        }
-
-        protected override List<string> GetAdminWebSites(IPAddress ip) {
-            return new List<string>(RemoteService.GetAdminWebSites());
-        }
-
-        protected override VirtualServer GetVirtualServerById(string url, Guid virtualServerId) {
-            VirtualServer virtualServer;
-            return GetVirtualServers(true).TryGetValue(virtualServerId.ToString(), out virtualServer) ? virtualServer : null;
         }
 
         protected override Dictionary<string, VirtualServer> GetVirtualServers() {
@@ -412,86 +212,20 @@ namespace Talnelio.Common.SPS2003Handler
             return virtualServers;
         }
 
-        protected override XmlNode GetRoleInfo(Site site, string roleName) {
-            return ToXmlNode(RemoteService.GetRoleInfo(site.Url, roleName));
-        }
-
-        protected override XmlNode GetUserCollectionFromRole(Site site, SPRole role) {
-            return GetUserCollectionFromRole(site, role.Name);
-        }
-
-        protected override XmlNode GetUserCollectionFromRole(Site site, string roleName) {
-            return ToXmlNode(RemoteService.GetUserCollectionFromRole(site.Url, roleName));
-        }
-
-        protected override XmlNode GetGroupCollectionFromRole(Site site, string roleName) {
-            return ToXmlNode(RemoteService.GetGroupCollectionFromRole(site.Url, roleName));
-        }
-
         protected override SPGroup GetGroupInfo(Site site, string groupName) {
             throw new NotSupportedException("SPS2007ContentsManager.GetGroupInfo: not in the first commit");
-        }
-
-        protected override XmlNode GetRoleCollectionFromWeb(Site site) {
-            return ToXmlNode(RemoteService.GetRoleCollectionFromWeb(site.Url));
         }
 
         protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial) {
             throw new NotSupportedException("SPS2007ContentsManager.GetGroupCollectionFromSite: not in the first commit");
         }
 
-        protected override XmlNode GetGroupCollectionFromWeb(Site site) {
-            return ToXmlNode(RemoteService.GetGroupCollectionFromWeb(site.Url));
-        }
-
         public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite) {
             throw new NotSupportedException("SPS2007ContentsManager.GetPermissionCollection: not in the first commit");
         }
 
-        protected override uint GetSiteAndWeb(string url, out string siteUrl, out string webUrl) {
-            return RemoteService.GetSiteAndWeb(url, out siteUrl, out webUrl);
-        }
-
-        protected override bool UrlExists(string url) {
-            return RemoteService.UrlExists(url);
-        }
-
-        public override List<string> GetTrustedDomainList(NetworkCredential networkCredential) {
-            return RemoteService.GetTrustedDomainsList(networkCredential.UserName, networkCredential.Password, networkCredential.Domain);
-        }
-
         protected override bool ReadListsFolders(SPList list) {
             throw new NotSupportedException("SPS2007ContentsManager.ReadListsFolders: not in the first commit");
-        }
-
-        public override TzSPWebPartCollection GetPageWebParts(string siteUrl, string pageUrl, string listGuid, string webRelativeUrl, string owner, out string[] errors) {
-            TzWebPartInfo[] failedWebParts;
-            return RemoteService.GetPageWebPartCollection(siteUrl, pageUrl, out errors, out failedWebParts);
-        }
-
-        public override string[] GetZoneInfoProgId(string siteUrl, string pageUrl) {
-            return RemoteService.GetZoneInfoProgId(siteUrl, pageUrl);
-        }
-
-        public override bool AddWebPartsToPage(string siteUrl, string pageUrl, TzSPWebPartCollection webParts, out TzSPWebPartCollection newWebParts, out string warning) {
-            return RemoteService.AddWebPartsToPage(siteUrl, pageUrl, webParts, out newWebParts, out warning);
-        }
-
-        public override bool AddWebPartsToWikiPage(string siteUrl, string pageUrl, TzSPWebPartCollection webParts, bool isEnterpriseWikiSite, bool replaceExistingPageContent, out TzSPWebPartCollection newWebParts, out string warning) {
-            return RemoteService.AddWebPartsToWikiPage(siteUrl, pageUrl, webParts, isEnterpriseWikiSite, replaceExistingPageContent, out newWebParts, out warning);
-        }
-
-        public override bool RemoveExistingWebParts(string siteUrl, string pageUrl) {
-            return RemoteService.RemoveExistingWebParts(siteUrl, pageUrl);
-        }
-
-        public override void UpdateQuickLaunch(Site commitSite, string quickLaunch, bool inheritCurrentNavigation, bool includeSubSiteNavigation, bool includePageNavigation, Hashtable excludedCurrentNavUrlsWithGuid) {
-            RemoteService.UpdateSiteQuickLaunch(commitSite.Url, quickLaunch, inheritCurrentNavigation, includeSubSiteNavigation, includePageNavigation, excludedCurrentNavUrlsWithGuid);
-        }
-
-        public override List<string> UpdateTopNavigationBar(Site commitSite, string topNavigationBar, bool includeSubSiteNavigation, bool includePageNavigation, bool onTopNavigationBar, bool inheritParentNavigationBar, bool isParentDeploySourceNull, Hashtable excludedUrlsWithGuid) {
-            return RemoteService.UpdateSiteTopNavigationBar(commitSite.Url, topNavigationBar, includeSubSiteNavigation, includePageNavigation, onTopNavigationBar,
-                inheritParentNavigationBar, isParentDeploySourceNull, excludedUrlsWithGuid);
         }
 
         public override bool UpdateTargetItemPropertiesIncremental(InfoItem sourceItem, string parentWeb, string parentListId, ListItem convertedItem, bool requireVersionNumberOnly, ref int itemVersionNumber) {
@@ -504,48 +238,6 @@ namespace Talnelio.Common.SPS2003Handler
 
         public override bool FetchAndFillTargetListItems(string parentWeb, string parentList, string parentListId, string uniqueProperty) {
             throw new NotSupportedException("SPS2007ContentsManager.FetchAndFillTargetListItems: not in the first commit");
-        }
-
-        public override bool RegisterItem(RegisterUrlRequest[] itemUrlPairs, string sourceUrl) {
-            return LinkResolverServiceClient.RegisterItem(itemUrlPairs, sourceUrl, true);
-        }
-
-        public override bool UnRegisterItem(RegisterUrlRequest[] itemUrls, string sourceUrl) {
-            return LinkResolverServiceClient.UnRegisterItem(itemUrls, sourceUrl, true);
-        }
-
-        public override void UpdateGroupData(string siteUrl, int groupId, string newName, string newDesciption, int newOwnerId, string newOwnerName, string ownerType) {
-            RemoteService.UpdateGroupData(siteUrl, groupId, newName, newDesciption, newOwnerId);
-        }
-
-        public override void AddUserCollectionToGroup(string siteUrl, string groupName, string usersInfoXml) {
-            RemoteService.AddUserCollectionToGroup(siteUrl, groupName, usersInfoXml);
-        }
-
-        public override void RemoveUserCollectionFromGroup(string siteUrl, string groupName, string usersInfoXml) {
-            RemoteService.RemoveUserCollectionFromGroup(siteUrl, groupName, usersInfoXml);
-        }
-
-        public override void SetSiteGroupAssociation(Site site, SPGroup group, int groupAssociation) {
-            RemoteService.SetSiteGroupAssociation(site.Url, group.Id, groupAssociation);
-        }
-
-        public override void SetSiteGroupCreation(Site site, SPGroup group) {
-            RemoteService.SetSiteGroupCreation(site.Url, group.Id);
-        }
-
-        protected override string GetAndUpdateServerDomainDetails(string ip) {
-            DomainControllerInfo info = RemoteService.GetDomainControllerInfoOfLocalComputer();
-            NetworkConfig.SPSServerDomainName = info.DomainName;
-            return info.DomainControllerAddress;
-        }
-
-        protected override bool CheckConnectivityToAd(string spsServerDomainName, NetworkCredential credential) {
-            return RemoteService.IsAdReachable(credential.UserName, credential.Password, spsServerDomainName);
-        }
-
-        public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers) {
-            MembershipProvidersServices.GetUsersOfMembershipProvidersAsync(this, NetworkConfig.MembershipProvidersToRead ?? new string[0], globalUsers);
         }
 
         public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
@@ -572,28 +264,12 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2007ContentsManager.SetFolderProperties: not in the first commit");
         }
 
-        public override bool CheckOut(string documentUrl) {
-            return RemoteService.CheckOutFile(documentUrl, documentUrl, "false", null);
-        }
-
-        public override bool CheckIn(string documentUrl, string comment) {
-            return RemoteService.CheckInFile(documentUrl, documentUrl, comment, "1");
-        }
-
         public override Dictionary<string, string[]> GetBlockedFileExtensions() {
             throw new NotSupportedException("SPS2007ContentsManager.GetBlockedFileExtensions: not in the first commit");
         }
 
         public override SPWebTemplateCollection GetWebTemplates(uint lcid) {
             throw new NotSupportedException("SPS2007ContentsManager.GetWebTemplates: not in the first commit");
-        }
-
-        public override void LoadDefaultResources() {
-            Resources = RemoteService.GetStringResources();
-        }
-
-        public override SPLanguage[] GetLanguages() {
-            return RemoteService.GetLanguages().ConvertAll(language => new SPLanguage(language.LCID, language.DisplayName)).ToArray();
         }
 
         public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId) {
@@ -635,10 +311,6 @@ namespace Talnelio.Common.SPS2003Handler
                     return virtualServer;
             }
             return null;
-        }
-
-        public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation) {
-            SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
         }
 
         public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError) {
@@ -757,21 +429,6 @@ namespace Talnelio.Common.SPS2003Handler
             return GetCachedUserCollectionFromSite(site, useCache);
         }
 
-        public override string[] GetServerNames() {
-            return Array.ConvertAll(RemoteService.GetServers(), server => server.Name);
-        }
-
-        public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache) {
-            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
-            {
-                var cached = new Dictionary<string, VirtualServer>();
-                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
-                    cached[entry.Key.ToString()] = entry.Value;
-                return cached;
-            }
-            return GetVirtualServers();
-        }
-
         public override SPRole GetSiteGroup(Site site, string roleName) {
             throw new NotSupportedException("SPS2007ContentsManager.GetSiteGroup: not in the first commit");
         }
@@ -798,10 +455,6 @@ namespace Talnelio.Common.SPS2003Handler
 
         public override bool EntryForListExists(string parentWeb, string list, string listId) {
             throw new NotSupportedException("SPS2007ContentsManager.EntryForListExists: not in the first commit");
-        }
-
-        public override bool IsValidUrl(string url) {
-            return UrlExists(url);
         }
 
         /// <summary>

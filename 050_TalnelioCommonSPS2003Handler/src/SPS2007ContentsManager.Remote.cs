@@ -18,9 +18,6 @@ namespace Talnelio.Common.SPS2003Handler
     /// </summary>
     public partial class SPS2007ContentsManager : IRedirectorServiceProxy
     {
-        private ChannelFactory<IRemoteDeployer> _remoteFactory;
-        private IRemoteDeployer _remoteService;
-
         public SPS2007ContentsManager(SPS2003NetworkConfiguration netConfig, ADSecurityEntityCollection globalADUserList)
             : base(netConfig, globalADUserList)
         {
@@ -34,27 +31,6 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         /// <summary>
-        /// The channel to the remote deployer service. The contract needs a session, so one channel is
-        /// kept; a faulted or closed channel is replaced on the next use.
-        /// </summary>
-        public IRemoteDeployer RemoteService
-        {
-            get
-            {
-                var channel = _remoteService as ICommunicationObject;
-                if (channel == null || channel.State == CommunicationState.Faulted || channel.State == CommunicationState.Closed)
-                {
-                    if (channel != null)
-                        channel.Abort();
-                    if (_remoteFactory == null)
-                        _remoteFactory = new ChannelFactory<IRemoteDeployer>(NetworkConfig.RSEndPointConfigurationName);
-                    _remoteService = _remoteFactory.CreateChannel();
-                }
-                return _remoteService;
-            }
-        }
-
-        /// <summary>
         /// The link resolver (redirector) service the registered items go to.
         /// </summary>
         public IRedirectorServiceProxy RedirectorService
@@ -62,49 +38,7 @@ namespace Talnelio.Common.SPS2003Handler
             get { return this; }
         }
 
-        public bool TestConnectivity()
-        {
-            return LinkResolverServiceClient.TestConnectivity(true);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (!disposed)
-            {
-                var channel = _remoteService as ICommunicationObject;
-                if (channel != null)
-                    channel.Abort();
-                if (_remoteFactory != null)
-                    _remoteFactory.Abort();
-                _remoteService = null;
-                _remoteFactory = null;
-            }
-            base.Dispose(disposing);
-        }
-
         #region ISPS2007ContentsManager
-
-        public LicenseActionDetails LicenseActionDetails { get; set; }
-
-        public Dictionary<string, string> AddedMissingProperties { get; set; }
-
-        /// <summary>
-        /// The trusted domains of the farm's domain, as the remote service reads them. Null when the
-        /// call fails.
-        /// </summary>
-        public ReadDomainListResponse GetDomainList()
-        {
-            try
-            {
-                LogWriteLine("Trying to retrieve list of trusted domain using Remote Service");
-                return RemoteService.GetTrustedDomainListFromRemote(new ReadDomainListRequest { DomainName = NetworkConfig.SpsServerCredentials.Domain });
-            }
-            catch (Exception ex)
-            {
-                LogERWarning("Failed to retrieve list of Trusted Domain on SharePoint", ex);
-            }
-            return null;
-        }
 
         public IEnumerable<MembershipProvider> GetMembershipProviders()
         {
@@ -167,17 +101,5 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         #endregion
-
-        /// <summary>
-        /// The service returns SharePoint's XML answers as text; null or empty text gives null.
-        /// </summary>
-        private static XmlNode ToXmlNode(string xml)
-        {
-            if (string.IsNullOrEmpty(xml))
-                return null;
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return doc.DocumentElement;
-        }
     }
 }

@@ -10,7 +10,7 @@ using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.Common.SPS2003Handler
 {
-    public partial class SPS2007ContentsManager : SPSContentsManager, ISPS2007ContentsManager
+    public partial class SPS2007ContentsManager : SPSRemoteServiceContentsManager, ISPS2007ContentsManager
     {
         /// <summary>
         /// Delegate matching the site collection creation call, so it can be invoked through a
