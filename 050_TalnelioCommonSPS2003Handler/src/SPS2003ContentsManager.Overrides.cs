@@ -432,30 +432,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2003ContentsManager.GetUsersOfMembershipProvidersAsync: not in the first commit");
         }
 
-        public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateList: not in the first commit");
-        }
-
-        public override SPList CreateList(SPList listToCreate, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateList: not in the first commit");
-        }
-
-        public override void AddViewsToList(SPList listToCreate) {
-            throw new NotSupportedException("SPS2003ContentsManager.AddViewsToList: not in the first commit");
-        }
-
-        public override List<ListItemCollection> PutVersionsInBatch(List<ListItemCollection> destItems) {
-            throw new NotSupportedException("SPS2003ContentsManager.PutVersionsInBatch: not in the first commit");
-        }
-
-        public override ListItemCollection PutVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime) {
-            throw new NotSupportedException("SPS2003ContentsManager.PutVersions: not in the first commit");
-        }
-
-        public override Item SetFolderProperties(Folder folder) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetFolderProperties: not in the first commit");
-        }
-
         public override bool CheckOut(string documentUrl) {
             throw new NotSupportedException("SPS2003ContentsManager.CheckOut: not in the first commit");
         }
@@ -464,44 +440,12 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2003ContentsManager.CheckIn: not in the first commit");
         }
 
-        public override Dictionary<string, string[]> GetBlockedFileExtensions() {
-            throw new NotSupportedException("SPS2003ContentsManager.GetBlockedFileExtensions: not in the first commit");
-        }
-
-        public override SPWebTemplateCollection GetWebTemplates(uint lcid) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetWebTemplates: not in the first commit");
-        }
-
         public override void LoadDefaultResources() {
             throw new NotSupportedException("SPS2003ContentsManager.LoadDefaultResources: not in the first commit");
         }
 
         public override SPLanguage[] GetLanguages() {
             return GetLanguages(NetworkConfig.CentralAdminWebSite);
-        }
-
-        public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateSubSite: not in the first commit");
-        }
-
-        public override bool CreateProperty(SPList list, Property prop) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateProperty: not in the first commit");
-        }
-
-        public override bool UpdateProperty(SPList list, Property prop) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateProperty: not in the first commit");
-        }
-
-        public override Dictionary<string, string> GetUpdatedPropertyName(string listUrl) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetUpdatedPropertyName: not in the first commit");
-        }
-
-        public override bool UpdatePropertySet(SPList list, PropertyCollection newPropSet, bool isRemoveUnusedProperty) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdatePropertySet: not in the first commit");
-        }
-
-        public override Item SetItemProperty(Item item) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetItemProperty: not in the first commit");
         }
 
         public override bool DeleteFolder(Item item) {
@@ -523,118 +467,6 @@ namespace Talnelio.Common.SPS2003Handler
             SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
         }
 
-        public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateRootSite: not in the first commit");
-        }
-
-        public override string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials) {
-            throw new NotSupportedException("SPS2003ContentsManager.AddAttachment: not in the first commit");
-        }
-
-        public override byte[] GetAttachmentBinaryData(ListItem item, string attachmentUrl, NetworkCredential attachmentCredentials) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetAttachmentBinaryData: not in the first commit");
-        }
-
-        public override SPRole CreateSiteGroup(Site site, SPRole role) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateSiteGroup: not in the first commit");
-        }
-
-        public override void RemoveSiteGroup(Site site, string roleName) {
-            RemoveRole(site, roleName);
-        }
-
-        public override void UpdateSiteGroup(Site site, SPRole role) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateSiteGroup: not in the first commit");
-        }
-
-        public override void UpdateSiteGroup(Site site, SPRole role, string newRoleName) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateSiteGroup: not in the first commit");
-        }
-
-        public override void UpdateCrossSiteGroup(Site site, SPGroup group) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateCrossSiteGroup: not in the first commit");
-        }
-
-        public override bool CheckIfSiteQuotaAvailable(Site site, ulong docSize) {
-            throw new NotSupportedException("SPS2003ContentsManager.CheckIfSiteQuotaAvailable: not in the first commit");
-        }
-
-        public override Site GetSite(Site partialSite, bool lite, bool readNavigation) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetSite: not in the first commit");
-        }
-
-        public override SiteCollection GetRootSites(VirtualServer virtualServer) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRootSites: not in the first commit");
-        }
-
-        public override void UpdatePropSetCache(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdatePropSetCache: not in the first commit");
-        }
-
-        public override SPList GetList(Site parentSite, Guid guid) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetList: not in the first commit");
-        }
-
-        public override SPList GetList(SPList partialList, int[] listTemplateIds) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetList: not in the first commit");
-        }
-
-        public override SPListCollection GetLists(Site site, bool showHiddenLists, string itemUrl, bool updatelrsdb) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetLists: not in the first commit");
-        }
-
-        public override SPListCollection GetLists(Site site, bool lite, bool showHiddenLists, string itemUrl, int[] listTemplateIds, bool updatelrsdb) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetLists: not in the first commit");
-        }
-
-        public override Dictionary<string, string> GetMetaData(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetMetaData: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, bool readVersions) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, string specificItemUrl, bool updateLrsDB) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, bool readSecurity, bool readDiscussionWithItems) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override Item GetListItem(Item item) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetListItem: not in the first commit");
-        }
-
-        public override ListItemCollection GetDocumentVersions(Item document) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetDocumentVersions: not in the first commit");
-        }
-
-        public override FileDetailsCollection GetAttachmentCollection(ListItem item) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetAttachmentCollection: not in the first commit");
-        }
-
-        public override SPUserCollection FindUsers(Site site, string keyword) {
-            return FindUsersByKeyword(site, keyword);
-        }
-
-        public override SPUserCollection GetUserCollectionFromSite(Site site, bool useCache) {
-            return GetCachedUserCollectionFromSite(site, useCache);
-        }
-
         public override string[] GetServerNames() {
             throw new NotSupportedException("SPS2003ContentsManager.GetServerNames: not in the first commit");
         }
@@ -648,34 +480,6 @@ namespace Talnelio.Common.SPS2003Handler
                 return cached;
             }
             return GetVirtualServers();
-        }
-
-        public override SPRole GetSiteGroup(Site site, string roleName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetSiteGroup: not in the first commit");
-        }
-
-        public override SPGroup GetCrossSiteGroup(Site site, string groupName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetCrossSiteGroup: not in the first commit");
-        }
-
-        public override SPRoleCollection GetSiteGroupsFromSite(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetSiteGroupsFromSite: not in the first commit");
-        }
-
-        public override SPGroupCollection GetCrossSiteGroupsFromSite(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetCrossSiteGroupsFromSite: not in the first commit");
-        }
-
-        public override SPGroupCollection GetPartialGroupsFromSite(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetPartialGroupsFromSite: not in the first commit");
-        }
-
-        public override void WriteItemSourceToPropertyBag(ISPSecurityElement item) {
-            throw new NotSupportedException("SPS2003ContentsManager.WriteItemSourceToPropertyBag: not in the first commit");
-        }
-
-        public override bool EntryForListExists(string parentWeb, string list, string listId) {
-            throw new NotSupportedException("SPS2003ContentsManager.EntryForListExists: not in the first commit");
         }
 
         public override bool IsValidUrl(string url) {

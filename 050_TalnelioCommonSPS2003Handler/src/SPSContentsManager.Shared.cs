@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Xml;
 
 namespace Talnelio.Common.SPS2003Handler {
@@ -71,6 +72,14 @@ namespace Talnelio.Common.SPS2003Handler {
                         view.ReplaceField(pair.Key, pair.Value.Name);
                 }
             }
+        }
+
+        /// <summary>
+        /// What a member that is in no file of the first commit throws: "&lt;Class&gt;.&lt;Member&gt;: not in the first commit",
+        /// the class being the manager's own.
+        /// </summary>
+        protected NotSupportedException NotInFirstCommit([CallerMemberName] string member = null) {
+            return new NotSupportedException(GetType().Name + "." + member + ": not in the first commit");
         }
 
         /// <summary>
