@@ -15,20 +15,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     /// </summary>
     public class EnumSelector : SelectorDialog
     {
-        public EnumSelector(Type enumType, string enumTitle, object selectedValue)
-            : this(enumType, enumTitle, selectedValue, InfoStoreLocation.Both)
-        {
-        }
-
-        public EnumSelector(Type enumType, string enumTitle, object selectedValue, InfoStoreLocation infoStoreLocation)
-            : this(enumType, enumTitle, selectedValue, infoStoreLocation, InfoStoreType.SharePoint)
-        {
-        }
-
         /// <summary>
         /// The selected value may be given as the enum value or as its name.
         /// </summary>
-        public EnumSelector(Type enumType, string enumTitle, object selectedValue, InfoStoreLocation infoStoreLocation, InfoStoreType infoStoreType)
+        public EnumSelector(Type enumType, string enumTitle, object selectedValue, InfoStoreLocation infoStoreLocation = InfoStoreLocation.Both, InfoStoreType infoStoreType = InfoStoreType.SharePoint)
         {
             InitializeComponent();
             Text = enumTitle + " Selector";
