@@ -618,7 +618,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             // The argument is ignored.
             useNetConfigCache = true;
-            return GetVirtualServersFromCache(useNetConfigCache);
+            return base.GetVirtualServers(useNetConfigCache);
         }
 
         public override SPRole GetSiteGroup(Site site, string roleName)

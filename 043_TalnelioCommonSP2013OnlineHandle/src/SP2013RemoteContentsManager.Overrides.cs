@@ -256,21 +256,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// The virtual servers, from the network configuration's cache when asked for and filled.
-        /// </summary>
-        private IDictionary<string, VirtualServer> GetVirtualServersFromCache(bool useNetConfigCache)
-        {
-            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
-            {
-                var cached = new Dictionary<string, VirtualServer>();
-                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
-                    cached[entry.Key.ToString()] = entry.Value;
-                return cached;
-            }
-            return GetVirtualServers();
-        }
-
-        /// <summary>
         /// The site with its web read from the target; a full read also marks it as fully read and
         /// takes its security (users, groups, role definitions, permissions) and its property bag as
         /// metadata, which the reader assigns to the site.

@@ -471,17 +471,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw new NotSupportedException("SPS2003ContentsManager.GetServerNames: not in the first commit");
         }
 
-        public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache) {
-            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
-            {
-                var cached = new Dictionary<string, VirtualServer>();
-                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
-                    cached[entry.Key.ToString()] = entry.Value;
-                return cached;
-            }
-            return GetVirtualServers();
-        }
-
         public override bool IsValidUrl(string url) {
             throw new NotSupportedException("SPS2003ContentsManager.IsValidUrl: not in the first commit");
         }

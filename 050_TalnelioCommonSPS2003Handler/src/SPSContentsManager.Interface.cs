@@ -66,7 +66,19 @@ namespace Talnelio.Common.SPS2003Handler {
         public virtual SPUserCollection FindUsers(Site site, string keyword) { return FindUsersByKeyword(site, keyword); }
         public virtual SPUserCollection GetUserCollectionFromSite(Site site, bool useCache) { return GetCachedUserCollectionFromSite(site, useCache); }
         public abstract string[] GetServerNames();
-        public abstract IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache);
+        /// <summary>
+        /// The virtual servers, from the network configuration's cache when asked for and filled.
+        /// </summary>
+        public virtual IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache) {
+            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
+            {
+                var cached = new Dictionary<string, VirtualServer>();
+                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
+                    cached[entry.Key.ToString()] = entry.Value;
+                return cached;
+            }
+            return GetVirtualServers();
+        }
         public virtual SPRole GetSiteGroup(Site site, string roleName) { throw NotInFirstCommit(); }
         public virtual SPGroup GetCrossSiteGroup(Site site, string groupName) { throw NotInFirstCommit(); }
         public virtual SPRoleCollection GetSiteGroupsFromSite(Site site) { throw NotInFirstCommit(); }

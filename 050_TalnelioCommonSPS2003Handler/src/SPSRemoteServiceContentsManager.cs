@@ -365,17 +365,6 @@ namespace Talnelio.Common.SPS2003Handler
             return Array.ConvertAll(RemoteService.GetServers(), server => server.Name);
         }
 
-        public override IDictionary<string, VirtualServer> GetVirtualServers(bool useNetConfigCache) {
-            if (useNetConfigCache && VirtualServersCache != null && VirtualServersCache.Count > 0)
-            {
-                var cached = new Dictionary<string, VirtualServer>();
-                foreach (KeyValuePair<Guid, VirtualServer> entry in VirtualServersCache)
-                    cached[entry.Key.ToString()] = entry.Value;
-                return cached;
-            }
-            return GetVirtualServers();
-        }
-
         public override bool IsValidUrl(string url) {
             return UrlExists(url);
         }
