@@ -297,6 +297,7 @@ namespace Talnelio.DE2
                             {
                                 SendNotification(existingProject);
                             }
+                            logContext.Dispose();
                             return;
                         }
                     }
@@ -586,7 +587,7 @@ namespace Talnelio.DE2
             }
             catch (Exception ex)
             {
-                Log.WriteLine(ex, "Failed migrating project '{0}' without GUI", filePath);
+                Log.WriteLine(LogLevel.Error, typeof(TzDE2App).Name, "Failed migrating project '{0}' without GUI", filePath, ex);
             }
         }
 
@@ -605,7 +606,8 @@ namespace Talnelio.DE2
             try
             {
                 var openProjectCommand = new OpenProjectCommand(filePath);
-                openProjectCommand.Execute();
+                if (!openProjectCommand.Execute())
+                    throw new TalnelioException(openProjectCommand.ExitMessage);
 
                 infoProject = openProjectCommand.CurrentProject;
 

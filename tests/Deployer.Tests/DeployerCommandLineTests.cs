@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Talnelio.Common.Db;
+using Talnelio.DE2.BusinessLogic;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// Deployer.exe (002) started with command-line arguments: TzDE2App.Main reads them and shows the usage
+    /// in a message box (read from the window list), or commits a saved project without a window.
+    /// </summary>
+    public class DeployerCommandLineTests : IDisposable
+    {
+        private static readonly string Bin = Path.GetDirectoryName(typeof(DeployerCommandLineTests).Assembly.Location);
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "cmdline-" + Guid.NewGuid().ToString("N"));
+
+        public DeployerCommandLineTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private static Process Start(params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "Deployer.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, WorkingDirectory = Bin };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(start);
+        }
+
+        // The names of the windows on the display once one holds the usage (a message box stays until closed).
+        private static string UsageWindow(params string[] args)
+        {
+            using (Process deployer = Start(args))
+            {
+                try
+                {
+                    string names = "";
+                    for (var until = DateTime.Now.AddSeconds(60); DateTime.Now < until && !deployer.HasExited && !names.Contains("USAGE: Deployer.exe"); System.Threading.Thread.Sleep(500))
+                    {
+                        var list = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
+                        names = list.StandardOutput.ReadToEnd();
+                        list.WaitForExit();
+                    }
+                    return names;
+                }
+                finally
+                {
+                    if (!deployer.HasExited)
+                        deployer.Kill();
+                }
+            }
+        }
+
+        // A saved project (the program's own empty project database) holding, as a project made under a licence
+        // does, a file-system folder store as its source.
+        private string SavedProject()
+        {
+            var file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Bin, "Db", "skeleton_Sqlite.tde"), file);
+            var db = DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite);
+            using (var insert = db.CreateDataCommand("INSERT INTO InfoStores (Location, StoreType) VALUES ('Source', @storeType)"))
+            {
+                insert.Parameters.Add(db.CreateDataParameter("@storeType", "FileSystemInfoStore"));
+                insert.ExecuteNonQuery();
+            }
+            db.CloseConnection();
+            return file;
+        }
+
+        [Fact]
+        public void HelpShowsTheUsage()
+        {
+            string names = UsageWindow("/help");
+            Assert.Contains("USAGE: Deployer.exe [/commit <DeployerProjectFile> [/nogui|/minigui]", names);
+            Assert.Contains("\"OK\"", names);
+        }
+
+        [Fact]
+        public void TwoProjectFilesShowTheUsageWithItsMessage()
+        {
+            string first = Path.Combine(_dir, "first.tde"), second = Path.Combine(_dir, "second.tde");
+            File.WriteAllText(first, "");
+            File.WriteAllText(second, "");
+            Assert.Contains("\"Two project files have been supplied.\n\nUSAGE: Deployer.exe", UsageWindow("/commit", first, second).Replace("\r", ""));
+        }
+
+        [Fact]
+        public void NoGuiWithMiniGuiShowsTheUsageWithItsMessage()
+        {
+            Assert.Contains("\"Please supply only one [/nogui|/minigui] command.\n\nUSAGE: Deployer.exe", UsageWindow("/commit", "/nogui", "/minigui").Replace("\r", ""));
+        }
+
+        [Fact]
+        public void CommitWithoutGuiOfASavedProjectIsRefusedWithoutALicence()
+        {
+            string project = SavedProject();
+            using (Process deployer = Start("/commit", project, "/nogui"))
+            {
+                bool exited = deployer.WaitForExit(120000);
+                if (!exited)
+                    deployer.Kill();
+                Assert.True(exited);
+            }
+            // Without a window the refusal is written to the project's log (an HTML page beside the project).
+            string log = System.Net.WebUtility.HtmlDecode(string.Concat(Directory.GetFiles(Path.Combine(_dir, "Log"), "Log*").Select(File.ReadAllText)));
+            Assert.Contains("License restrictions do not allow to open a project\nwith 'File System' as a source.", log.Replace("\r", ""));
+        }
+    }
+}
