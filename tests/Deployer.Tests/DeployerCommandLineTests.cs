@@ -9,8 +9,9 @@ using Xunit;
 namespace Deployer.Tests
 {
     /// <summary>
-    /// Deployer.exe (002) started with command-line arguments: TzDE2App.Main reads them and shows the usage
-    /// in a message box (read from the window list), or commits a saved project without a window.
+    /// Deployer.exe (002) started from bin/ under Mono, as ./start.sh does, on the tests' X display: without
+    /// arguments it opens its windows; with command-line arguments TzDE2App.Main shows the usage in a message box
+    /// (read from the window list), or commits a saved project without a window.
     /// </summary>
     public class DeployerCommandLineTests : IDisposable
     {
@@ -35,20 +36,22 @@ namespace Deployer.Tests
             return Process.Start(start);
         }
 
-        // The names of the windows on the display once one holds the usage (a message box stays until closed).
-        private static string UsageWindow(params string[] args)
+        // The names of the windows on the display once one of them has the given name (a message box stays
+        // until closed), or those at the end of the wait.
+        private static string WindowsOnceShown(string name, params string[] args)
         {
             using (Process deployer = Start(args))
             {
                 try
                 {
                     string names = "";
-                    for (var until = DateTime.Now.AddSeconds(60); DateTime.Now < until && !deployer.HasExited && !names.Contains("USAGE: Deployer.exe"); System.Threading.Thread.Sleep(500))
+                    for (var until = DateTime.Now.AddSeconds(90); DateTime.Now < until && !deployer.HasExited && !names.Contains(name); System.Threading.Thread.Sleep(500))
                     {
                         var list = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
                         names = list.StandardOutput.ReadToEnd();
                         list.WaitForExit();
                     }
+                    Assert.False(deployer.HasExited);
                     return names;
                 }
                 finally
@@ -58,6 +61,8 @@ namespace Deployer.Tests
                 }
             }
         }
+
+        private static string UsageWindow(params string[] args) => WindowsOnceShown("USAGE: Deployer.exe", args);
 
         // A saved project (the program's own empty project database) holding, as a project made under a licence
         // does, a file-system folder store as its source.
@@ -73,6 +78,14 @@ namespace Deployer.Tests
             }
             db.CloseConnection();
             return file;
+        }
+
+        [Fact]
+        public void WithoutArgumentsTheMainWindowAndTheGettingStartedWizardOpen()
+        {
+            string names = WindowsOnceShown("\"Getting Started - Deployer\"");
+            Assert.Contains("\"Talnelio Deployer\"", names);
+            Assert.Contains("\"1. Create a new project (choose its source and target)\"", names);
         }
 
         [Fact]
