@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Xml;
@@ -21,95 +20,95 @@ namespace Talnelio.Common.SPS2003Handler
     public partial class SPS2003ContentsManager
     {
         public override SPSTemplateManager TemplateManager {
-            get { throw new NotSupportedException("SPS2003ContentsManager.TemplateManager: not in the first commit"); }
+            get { throw NotInFirstCommit(); }
         }
 
         public override SPSFeatureManager FeatureManager {
-            get { throw new NotSupportedException("SPS2003ContentsManager.FeatureManager: not in the first commit"); }
+            get { throw NotInFirstCommit(); }
         }
 
         public override bool GetRemoteDirectoryExists(string remoteDirectory) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRemoteDirectoryExists: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override string[] GetRemoteDirectoryFiles(string remoteDirectory, string searchPattern) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRemoteDirectoryFiles: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override byte[] GetRemoteFile(string remoteFileName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRemoteFile: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override XmlNode GetListCollection(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetListCollection: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override XmlNode GetListItems(Site site, string listName, string viewName, XmlNode ndQuery, XmlNode ndViewFields, string rowLimit, XmlNode ndQueryOptions, string strWebId) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetListItems: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetMetaDataDefaults: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool RenameList(Site parentSite, SPList list, string newName) {
-            throw new NotSupportedException("SPS2003ContentsManager.RenameList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool RenameFolder(Item item, string newName) {
-            throw new NotSupportedException("SPS2003ContentsManager.RenameFolder: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool RenameFile(ListItem item, string newName) {
-            throw new NotSupportedException("SPS2003ContentsManager.RenameFile: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateContentTypeInList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool UpdateLookupSiteColumns(string targetUrl, Dictionary<string, string> lookupSiteColumns) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateLookupSiteColumns: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override string GetLookupSourceFieldType(string siteUrl, Guid listId, string lookupField) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetLookupSourceFieldType: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void CreateRssSettingsInList(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateRssSettingsInList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateListFromListTemplate: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime) {
-            throw new NotSupportedException("SPS2003ContentsManager.UploadOrAddListItemVersions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool SetListProperties(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetListProperties: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override SPLanguage[] GetLanguages(string adminWebSiteUrl) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetLanguages: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteProperty(SPList list, Property prop) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteProperty: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateTermStore: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override List<string> GetTermsOfTermSet(string siteUrl, string sspId, string termSetId, string anchorId) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetTermsOfTermSet: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool CanPropertyBeModified(Property property) {
@@ -117,15 +116,15 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetItemProperty: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string UpdateList(SPList list, XmlElement ndFields, bool create, string listVersion) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void HandlePropertyValues(SPList list, Property sourceProp, bool bCreate, XmlDocument xmlDoc, XmlElement ndField, out bool propertyNeedUpdate) {
-            throw new NotSupportedException("SPS2003ContentsManager.HandlePropertyValues: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override IList<string> GetAllSubWebCollection(string siteUrl) {
@@ -139,27 +138,27 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool DeleteList(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteDocument(Item item) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteDocument: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteDocument(Item item, string siteurl, string listurl) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteDocument: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool DeleteListItemById(SPList list, Item item) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteListItemById: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool DeleteListItemById(Item item, string listGUID, string parentSite) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteListItemById: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteSite(string url) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode GetVersions(Item item, string fullItemUrl) {
@@ -167,31 +166,31 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override string GetDocumentParams(string fileUrl, PropertyCollection adjustedProperties) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetDocumentParams: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void SetSiteTitleAndDesc(string siteUrl, uint lcid, string title, string description, bool inheritNavigation) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetSiteTitleAndDesc: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateRootSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void SettingRootSitePermissions(Site site) {
-            throw new NotSupportedException("SPS2003ContentsManager.SettingRootSitePermissions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Site CreateSubSite(Site site, SPWebTemplate webTemplate, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateSubSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string ConcreteAddAttachments(Item item, string filename, byte[] data) {
-            throw new NotSupportedException("SPS2003ContentsManager.ConcreteAddAttachments: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void UpdateACL(ISPSecurityElement listOrSite) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateACL: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void AddRole(Site site, SPRole role, int permissionMask) {
@@ -203,11 +202,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName) {
-            throw new NotSupportedException("SPS2003ContentsManager.AddUserCollectionToRole: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void RemoveUserCollectionFromRole(Site site, Dictionary<string, SPUser> usersToDelete, string roleName) {
-            throw new NotSupportedException("SPS2003ContentsManager.RemoveUserCollectionFromRole: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void AddGroupToRole(Site site, SPGroup group, string roleName) {
@@ -223,7 +222,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateCrossSiteGroup: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void RemoveCrossSiteGroup(Site site, string groupName, string groupUid) {
@@ -231,27 +230,27 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void SetSiteSecurityInheritance(Site site, bool inherit) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetSiteSecurityInheritance: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void ResetListInheritPermission(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.ResetListInheritPermission: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void BreakListInheritance(ISPSecurityElement listOrSite) {
-            throw new NotSupportedException("SPS2003ContentsManager.BreakListInheritance: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void SetSecurityInheritance(ISPSecurityElement listOrSite, bool inherit) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetSecurityInheritance: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SiteCollection GetRootSitesLite(VirtualServer virtualServer) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRootSitesLite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetWebProperties: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode GetWeb(string siteUrl, string webUrl) {
@@ -259,63 +258,63 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRolesAndRoleDefinitions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void GetWebSecurity(Site site, SPWeb web, string permissionsStr, string strRoles, string[] vRolesUsers, string[] vRolesGroups, SPPermissionCollection permissions, SPRoleCollection roles) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetWebSecurity: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Site GetRootSiteByToken(VirtualServer virtualServer, string siteUrlPath) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetRootSiteByToken: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SiteCollection GetSubSites(Site site, bool lite, string specificItemUrl, bool readNavigation) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetSubSites: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode GetListXml(string siteUrl, string listName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetListXml: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void GetListPermissions(SPList newList) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetListPermissions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPHandlerViewCollection GetViews(SPList partialList) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetViews: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string GetListVersion(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetListVersion: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Guid GetDefaultView(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetDefaultView: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string GetSPSDocId(SPList list, string itemUrl) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetSPSDocId: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetIssuesItems: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions) {
-            throw new NotSupportedException("SPS2003ContentsManager.BuildDiscussionItemsHierarchy: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool HandleItemVersions(SPList list, Dictionary<string, Item> items, Item newItem, Dictionary<string, DiscussionItem> discussionItems, bool dontAddDirectlyToItems, bool readAllVersions) {
-            throw new NotSupportedException("SPS2003ContentsManager.HandleItemVersions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlElement CreateQueryNode(XmlDocument xmlDoc, SPList list, string queryOrderBy, bool readOnlyFolders) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateQueryNode: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode ConcreteGetAttachmentCollection(ListItem item) {
-            throw new NotSupportedException("SPS2003ContentsManager.ConcreteGetAttachmentCollection: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode GetUserCollectionXmlFromGroup(Site site, string groupName) {
@@ -357,7 +356,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override SPGroup GetGroupInfo(Site site, string groupName) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetGroupInfo: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode GetRoleCollectionFromWeb(Site site) {
@@ -365,7 +364,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetGroupCollectionFromSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlNode GetGroupCollectionFromWeb(Site site) {
@@ -373,7 +372,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetPermissionCollection: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override uint GetSiteAndWeb(string url, out string siteUrl, out string webUrl) {
@@ -381,15 +380,15 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override bool UrlExists(string url) {
-            throw new NotSupportedException("SPS2003ContentsManager.UrlExists: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override List<string> GetTrustedDomainList(NetworkCredential networkCredential) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetTrustedDomainList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool ReadListsFolders(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.ReadListsFolders: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool RegisterItem(RegisterUrlRequest[] itemUrlPairs, string sourceUrl) {
@@ -401,7 +400,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void UpdateGroupData(string siteUrl, int groupId, string newName, string newDesciption, int newOwnerId, string newOwnerName, string ownerType) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateGroupData: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void AddUserCollectionToGroup(string siteUrl, string groupName, string usersInfoXml) {
@@ -417,31 +416,31 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void SetSiteGroupAssociation(Site site, SPGroup group, int groupAssociation) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetSiteGroupAssociation: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void SetSiteGroupCreation(Site site, SPGroup group) {
-            throw new NotSupportedException("SPS2003ContentsManager.SetSiteGroupCreation: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool CheckConnectivityToAd(string spsServerDomainName, NetworkCredential credential) {
-            throw new NotSupportedException("SPS2003ContentsManager.CheckConnectivityToAd: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetUsersOfMembershipProvidersAsync: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool CheckOut(string documentUrl) {
-            throw new NotSupportedException("SPS2003ContentsManager.CheckOut: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool CheckIn(string documentUrl, string comment) {
-            throw new NotSupportedException("SPS2003ContentsManager.CheckIn: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void LoadDefaultResources() {
-            throw new NotSupportedException("SPS2003ContentsManager.LoadDefaultResources: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPLanguage[] GetLanguages() {
@@ -449,7 +448,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool DeleteFolder(Item item) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteFolder: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl) {
@@ -468,11 +467,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override string[] GetServerNames() {
-            throw new NotSupportedException("SPS2003ContentsManager.GetServerNames: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool IsValidUrl(string url) {
-            throw new NotSupportedException("SPS2003ContentsManager.IsValidUrl: not in the first commit");
+            throw NotInFirstCommit();
         }
         #region Helpers the other files call
 
@@ -507,31 +506,31 @@ namespace Talnelio.Common.SPS2003Handler
         #region ISPS2003ContentsManager (the portal area service)
 
         public Area CreateArea(Area parentArea, string areaName, string description, string author, SPWebTemplate areaTemplate) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateArea: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public bool DeleteArea(Area area) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteArea: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public ListItem CreateAreaListing(Item listing) {
-            throw new NotSupportedException("SPS2003ContentsManager.CreateAreaListing: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public void DeleteAreaListing(Item listing) {
-            throw new NotSupportedException("SPS2003ContentsManager.DeleteAreaListing: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public Item UpdateAreaListing(Item listing) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateAreaListing: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public Item GetAreaListing(Site area, Guid listingGuid) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetAreaListing: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public ItemCollection GetAreaListings(SPList list) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetAreaListings: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public AreaCollection GetSubAreas(Area parentArea) {
@@ -539,19 +538,19 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public AreaCollection GetSubAreas(Area parentArea, bool lite) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetSubAreas: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public string GetAreaUrl(string serverName, Guid guid) {
-            throw new NotSupportedException("SPS2003ContentsManager.GetAreaUrl: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public bool RenameArea(Area area, string newName) {
-            throw new NotSupportedException("SPS2003ContentsManager.RenameArea: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public bool UpdateAreaProperties(Area area, string title, string description) {
-            throw new NotSupportedException("SPS2003ContentsManager.UpdateAreaProperties: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         #endregion

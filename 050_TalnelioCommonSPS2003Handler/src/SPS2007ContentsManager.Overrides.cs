@@ -1,13 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Net;
 using System.Xml;
-using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPS2007LinkResolverService;
 using Talnelio.DE2.BusinessLogic;
 
 namespace Talnelio.Common.SPS2003Handler
@@ -20,15 +16,15 @@ namespace Talnelio.Common.SPS2003Handler
     public partial class SPS2007ContentsManager
     {
         public override SPSTemplateManager TemplateManager {
-            get { throw new NotSupportedException("SPS2007ContentsManager.TemplateManager: not in the first commit"); }
+            get { throw NotInFirstCommit(); }
         }
 
         public override SPSFeatureManager FeatureManager {
-            get { throw new NotSupportedException("SPS2007ContentsManager.FeatureManager: not in the first commit"); }
+            get { throw NotInFirstCommit(); }
         }
 
         public override bool RenameList(Site parentSite, SPList list, string newName) {
-            throw new NotSupportedException("SPS2007ContentsManager.RenameList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool RenameFolder(Item item, string newName) {
@@ -40,43 +36,43 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateContentTypeInList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override Folder CreateFolder(Folder folder) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateFolder: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime) {
-            throw new NotSupportedException("SPS2007ContentsManager.UploadOrAddListItemVersions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool SetListProperties(SPList list) {
-            throw new NotSupportedException("SPS2007ContentsManager.SetListProperties: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteProperty(SPList list, Property prop) {
-            throw new NotSupportedException("SPS2007ContentsManager.DeleteProperty: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache) {
-            throw new NotSupportedException("SPS2007ContentsManager.SetItemProperty: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool CreateTaxonomyField(SPList list, Property prop) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateTaxonomyField: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string UpdateList(SPList list, XmlElement ndFields, bool create, string listVersion) {
-            throw new NotSupportedException("SPS2007ContentsManager.UpdateList: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void HandlePropertyValues(SPList list, Property sourceProp, bool bCreate, XmlDocument xmlDoc, XmlElement ndField, out bool propertyNeedUpdate) {
-            throw new NotSupportedException("SPS2007ContentsManager.HandlePropertyValues: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteDocument(Item item) {
@@ -84,95 +80,95 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override bool SetListItemSystemProperties(ListItem item, DateTime? createdDateVal, DateTime? lastModifiedVal, object author, object editor, DateTime discussionLastUpdated, string title) {
-            throw new NotSupportedException("SPS2007ContentsManager.SetListItemSystemProperties: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string GetDocumentParams(string fileUrl, PropertyCollection adjustedProperties) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetDocumentParams: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override SPUser AddSiteUser(Site site, string userName, string roleName) {
-            throw new NotSupportedException("SPS2007ContentsManager.AddSiteUser: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateRootSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void SettingRootSitePermissions(Site site) {
-            throw new NotSupportedException("SPS2007ContentsManager.SettingRootSitePermissions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Site CreateSubSite(Site site, SPWebTemplate webTemplate, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateSubSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void UpdateACL(ISPSecurityElement listOrSite) {
-            throw new NotSupportedException("SPS2007ContentsManager.UpdateACL: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName) {
-            throw new NotSupportedException("SPS2007ContentsManager.AddUserCollectionToRole: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void RemoveUserCollectionFromRole(Site site, Dictionary<string, SPUser> usersToDelete, string roleName) {
-            throw new NotSupportedException("SPS2007ContentsManager.RemoveUserCollectionFromRole: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateCrossSiteGroup: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override void AddUserToSite(Site site, SPUser user) {
-            throw new NotSupportedException("SPS2007ContentsManager.AddUserToSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetWebProperties: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetRolesAndRoleDefinitions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void GetWebSecurity(Site site, SPWeb web, string permissionsStr, string strRoles, string[] vRolesUsers, string[] vRolesGroups, SPPermissionCollection permissions, SPRoleCollection roles) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetWebSecurity: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Site GetRootSiteByToken(VirtualServer virtualServer, string siteUrlPath) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetRootSiteByToken: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SiteCollection GetSubSites(Site site, bool lite, string specificItemUrl, bool readNavigation) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetSubSites: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void GetListPermissions(SPList newList) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetListPermissions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string GetListVersion(SPList list) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetListVersion: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override Guid GetDefaultView(SPList list) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetDefaultView: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override string GetSPSDocId(SPList list, string itemUrl) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetSPSDocId: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions) {
-            throw new NotSupportedException("SPS2007ContentsManager.BuildDiscussionItemsHierarchy: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool HandleItemVersions(SPList list, Dictionary<string, Item> items, Item newItem, Dictionary<string, DiscussionItem> discussionItems, bool dontAddDirectlyToItems, bool readAllVersions) {
-            throw new NotSupportedException("SPS2007ContentsManager.HandleItemVersions: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override XmlElement CreateQueryNode(XmlDocument xmlDoc, SPList list, string queryOrderBy, bool readOnlyFolders) {
-            throw new NotSupportedException("SPS2007ContentsManager.CreateQueryNode: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPUserCollection GetUserCollectionFromGroup(Site site, string groupName) {
@@ -213,31 +209,31 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override SPGroup GetGroupInfo(Site site, string groupName) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetGroupInfo: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetGroupCollectionFromSite: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite) {
-            throw new NotSupportedException("SPS2007ContentsManager.GetPermissionCollection: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         protected override bool ReadListsFolders(SPList list) {
-            throw new NotSupportedException("SPS2007ContentsManager.ReadListsFolders: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool UpdateTargetItemPropertiesIncremental(InfoItem sourceItem, string parentWeb, string parentListId, ListItem convertedItem, bool requireVersionNumberOnly, ref int itemVersionNumber) {
-            throw new NotSupportedException("SPS2007ContentsManager.UpdateTargetItemPropertiesIncremental: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool ItemExistsOffline(string parentWeb, string parentList, string parentListId, string uniqueProperty) {
-            throw new NotSupportedException("SPS2007ContentsManager.ItemExistsOffline: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool FetchAndFillTargetListItems(string parentWeb, string parentList, string parentListId, string uniqueProperty) {
-            throw new NotSupportedException("SPS2007ContentsManager.FetchAndFillTargetListItems: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool DeleteFolder(Item item) {
@@ -258,7 +254,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void UpdateCrossSiteGroup(Site site, SPGroup group, bool getExistingGroupById) {
-            throw new NotSupportedException("SPS2007ContentsManager.UpdateCrossSiteGroup: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         /// <summary>

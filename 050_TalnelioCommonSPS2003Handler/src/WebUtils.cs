@@ -237,38 +237,8 @@ namespace Talnelio.Common.SPS2003Handler
 
                     ws.Authentication = GetVirtualDirectoryAuthentication(node.ParentNode, loc);
 
-                    var bindingsStr = node.SelectSingleNode("@ServerBindings");
-                    if (bindingsStr != null)
-                    {
-                        // Bindings are "address:port:host", one per line, such as ":80:portal".
-                        // Lines that do not split into exactly three parts are skipped.
-                        foreach (string bind in bindingsStr.Value.Split(StringSplits.NewLine))
-                        {
-                            var bindParts = bind.Trim().Split(StringSplits.Colon);
-                            if (bindParts.Length == 3)
-                            {
-                                var addr = bindParts[0];
-                                var port = bindParts[1];
-                                var host = bindParts[2];
-                                ws.AddBinding(addr, port, host, false);
-                            }
-                        }
-                    }
-                    bindingsStr = node.SelectSingleNode("@SecureBindings");
-                    if (bindingsStr != null)
-                    {
-                        foreach (string bind in bindingsStr.Value.Split(StringSplits.NewLine))
-                        {
-                            var bindParts = bind.Trim().Split(StringSplits.Colon);
-                            if (bindParts.Length == 3)
-                            {
-                                var addr = bindParts[0];
-                                var port = bindParts[1];
-                                var host = bindParts[2];
-                                ws.AddBinding(addr, port, host, true);
-                            }
-                        }
-                    }
+                    AddBindings(ws, node.SelectSingleNode("@ServerBindings"), false);
+                    AddBindings(ws, node.SelectSingleNode("@SecureBindings"), true);
 
 
                     // Add only the one that have any Binding
@@ -304,6 +274,22 @@ namespace Talnelio.Common.SPS2003Handler
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Bindings are "address:port:host", one per line, such as ":80:portal".
+        /// Lines that do not split into exactly three parts are skipped.
+        /// </summary>
+        private static void AddBindings(IIsWebServer ws, XmlNode bindingsStr, bool secure)
+        {
+            if (bindingsStr == null)
+                return;
+            foreach (string bind in bindingsStr.Value.Split(StringSplits.NewLine))
+            {
+                var bindParts = bind.Trim().Split(StringSplits.Colon);
+                if (bindParts.Length == 3)
+                    ws.AddBinding(bindParts[0], bindParts[1], bindParts[2], secure);
+            }
         }
 
         public IDictionary<string, List<string>> GetVirtualServerLocationInIIS(IPAddress ip)
