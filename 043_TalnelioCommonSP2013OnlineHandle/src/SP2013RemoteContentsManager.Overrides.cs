@@ -111,11 +111,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 virtualServer => !string.IsNullOrEmpty(virtualServer.Url) && relevantUrl.StartsWith(virtualServer.Url, StringComparison.OrdinalIgnoreCase));
         }
 
-        public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation)
-        {
-            SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
-        }
-
         public override string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials)
         {
             throw new NotSupportedException("SP2013RemoteContentsManager.AddAttachment: not in the first commit");
@@ -248,11 +243,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public override bool EntryForListExists(string parentWeb, string list, string listId)
         {
             throw new NotSupportedException("SP2013RemoteContentsManager.EntryForListExists: not in the first commit");
-        }
-
-        public override bool IsValidUrl(string url)
-        {
-            return UrlExists(url);
         }
 
         /// <summary>

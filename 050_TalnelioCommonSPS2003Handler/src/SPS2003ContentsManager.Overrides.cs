@@ -462,10 +462,6 @@ namespace Talnelio.Common.SPS2003Handler
             return null;
         }
 
-        public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation) {
-            SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
-        }
-
         public override string[] GetServerNames() {
             throw NotInFirstCommit();
         }

@@ -35,7 +35,7 @@ namespace Talnelio.Common.SPS2003Handler {
         public virtual Item SetItemProperty(Item item) { throw NotInFirstCommit(); }
         public abstract bool DeleteFolder(Item item);
         public abstract VirtualServer FindCurrentVirtualServer(string relevantUrl);
-        public abstract void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation);
+        public virtual void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation) { SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation); }
         public virtual Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError) { throw NotInFirstCommit(); }
         public virtual string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials) { throw NotInFirstCommit(); }
         public virtual byte[] GetAttachmentBinaryData(ListItem item, string attachmentUrl, NetworkCredential attachmentCredentials) { throw NotInFirstCommit(); }
@@ -86,6 +86,6 @@ namespace Talnelio.Common.SPS2003Handler {
         public virtual SPGroupCollection GetPartialGroupsFromSite(Site site) { throw NotInFirstCommit(); }
         public virtual void WriteItemSourceToPropertyBag(ISPSecurityElement item) { throw NotInFirstCommit(); }
         public virtual bool EntryForListExists(string parentWeb, string list, string listId) { throw NotInFirstCommit(); }
-        public abstract bool IsValidUrl(string url);
+        public virtual bool IsValidUrl(string url) { return UrlExists(url); }
     }
 }

@@ -357,16 +357,8 @@ namespace Talnelio.Common.SPS2003Handler
             return RemoteService.GetLanguages().ConvertAll(language => new SPLanguage(language.LCID, language.DisplayName)).ToArray();
         }
 
-        public override void SetSiteTitleAndDesc(string siteUrl, int lcid, string title, string description, bool inheritNavigation) {
-            SetSiteTitleAndDesc(siteUrl, (uint)lcid, title, description, inheritNavigation);
-        }
-
         public override string[] GetServerNames() {
             return Array.ConvertAll(RemoteService.GetServers(), server => server.Name);
-        }
-
-        public override bool IsValidUrl(string url) {
-            return UrlExists(url);
         }
 
         /// <summary>
