@@ -310,76 +310,6 @@ namespace Talnelio.Common.SPRemoteHandler
             throw new NotSupportedException("SPRemoteContentsManager.FetchAndFillTargetListItems: not in the first commit");
         }
 
-        public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateList: not in the first commit");
-        }
-
-        public override SPList CreateList(SPList listToCreate, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateList: not in the first commit");
-        }
-
-        public override void AddViewsToList(SPList listToCreate)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.AddViewsToList: not in the first commit");
-        }
-
-        public override List<ListItemCollection> PutVersionsInBatch(List<ListItemCollection> destItems)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.PutVersionsInBatch: not in the first commit");
-        }
-
-        public override ListItemCollection PutVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.PutVersions: not in the first commit");
-        }
-
-        public override Item SetFolderProperties(Folder folder)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.SetFolderProperties: not in the first commit");
-        }
-
-        public override Dictionary<string, string[]> GetBlockedFileExtensions()
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetBlockedFileExtensions: not in the first commit");
-        }
-
-        public override SPWebTemplateCollection GetWebTemplates(uint lcid)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetWebTemplates: not in the first commit");
-        }
-
-        public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateSubSite: not in the first commit");
-        }
-
-        public override bool CreateProperty(SPList list, Property prop)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateProperty: not in the first commit");
-        }
-
-        public override bool UpdateProperty(SPList list, Property prop)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateProperty: not in the first commit");
-        }
-
-        public override Dictionary<string, string> GetUpdatedPropertyName(string listUrl)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetUpdatedPropertyName: not in the first commit");
-        }
-
-        public override bool UpdatePropertySet(SPList list, PropertyCollection newPropSet, bool isRemoveUnusedProperty)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdatePropertySet: not in the first commit");
-        }
-
-        public override Item SetItemProperty(Item item)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.SetItemProperty: not in the first commit");
-        }
-
         public override bool DeleteFolder(Item item)
         {
             return DeleteDocument(item);
@@ -397,139 +327,14 @@ namespace Talnelio.Common.SPRemoteHandler
             return null;
         }
 
-        public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateRootSite: not in the first commit");
-        }
-
-        public override string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.AddAttachment: not in the first commit");
-        }
-
-        public override byte[] GetAttachmentBinaryData(ListItem item, string attachmentUrl, NetworkCredential attachmentCredentials)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetAttachmentBinaryData: not in the first commit");
-        }
-
-        public override SPRole CreateSiteGroup(Site site, SPRole role)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CreateSiteGroup: not in the first commit");
-        }
-
         public override void RemoveSiteGroup(Site site, string roleName)
         {
             RemoteService.RemoveRole(site.Url, roleName);
         }
 
-        public override void UpdateSiteGroup(Site site, SPRole role)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateSiteGroup: not in the first commit");
-        }
-
-        public override void UpdateSiteGroup(Site site, SPRole role, string newRoleName)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateSiteGroup: not in the first commit");
-        }
-
         public override void UpdateCrossSiteGroup(Site site, SPGroup group, bool getExistingGroupById)
         {
             throw new NotSupportedException("SPRemoteContentsManager.UpdateCrossSiteGroup: not in the first commit");
-        }
-
-        public override void UpdateCrossSiteGroup(Site site, SPGroup group)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdateCrossSiteGroup: not in the first commit");
-        }
-
-        public override bool CheckIfSiteQuotaAvailable(Site site, ulong docSize)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.CheckIfSiteQuotaAvailable: not in the first commit");
-        }
-
-        public override Site GetSite(Site partialSite, bool lite, bool readNavigation)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetSite: not in the first commit");
-        }
-
-        public override SiteCollection GetRootSites(VirtualServer virtualServer)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetRootSites: not in the first commit");
-        }
-
-        public override void UpdatePropSetCache(SPList list)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.UpdatePropSetCache: not in the first commit");
-        }
-
-        public override SPList GetList(Site parentSite, Guid guid)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetList: not in the first commit");
-        }
-
-        public override SPList GetList(SPList partialList, int[] listTemplateIds)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetList: not in the first commit");
-        }
-
-        public override SPListCollection GetLists(Site site, bool showHiddenLists, string itemUrl, bool updatelrsdb)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetLists: not in the first commit");
-        }
-
-        public override SPListCollection GetLists(Site site, bool lite, bool showHiddenLists, string itemUrl, int[] listTemplateIds, bool updatelrsdb)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetLists: not in the first commit");
-        }
-
-        public override Dictionary<string, string> GetMetaData(Site site)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetMetaData: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, bool readVersions)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, string specificItemUrl, bool updateLrsDB)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, bool readSecurity, bool readDiscussionWithItems)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetItemsAndProperties: not in the first commit");
-        }
-
-        public override Item GetListItem(Item item)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetListItem: not in the first commit");
-        }
-
-        public override ListItemCollection GetDocumentVersions(Item document)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetDocumentVersions: not in the first commit");
-        }
-
-        public override FileDetailsCollection GetAttachmentCollection(ListItem item)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetAttachmentCollection: not in the first commit");
         }
 
         public override SPUserCollection FindUsers(Site site, string keyword)
@@ -547,19 +352,9 @@ namespace Talnelio.Common.SPRemoteHandler
             return users;
         }
 
-        public override SPRole GetSiteGroup(Site site, string roleName)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetSiteGroup: not in the first commit");
-        }
-
         public override SPGroup GetCrossSiteGroup(Site site, string groupName)
         {
             return GetGroupInfo(site, groupName);
-        }
-
-        public override SPRoleCollection GetSiteGroupsFromSite(Site site)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.GetSiteGroupsFromSite: not in the first commit");
         }
 
         public override SPGroupCollection GetCrossSiteGroupsFromSite(Site site)
@@ -570,16 +365,6 @@ namespace Talnelio.Common.SPRemoteHandler
         public override SPGroupCollection GetPartialGroupsFromSite(Site site)
         {
             return GetGroupCollectionFromSite(site, true);
-        }
-
-        public override void WriteItemSourceToPropertyBag(ISPSecurityElement item)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.WriteItemSourceToPropertyBag: not in the first commit");
-        }
-
-        public override bool EntryForListExists(string parentWeb, string list, string listId)
-        {
-            throw new NotSupportedException("SPRemoteContentsManager.EntryForListExists: not in the first commit");
         }
 
     }
