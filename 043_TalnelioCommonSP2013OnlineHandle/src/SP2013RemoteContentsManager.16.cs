@@ -565,7 +565,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             get
             {
                 // SPRemoteTemplateManager derives from the SharePoint 2007 template manager, which is in no file.
-                throw new NotSupportedException("SP2013RemoteContentsManager.TemplateManager: not in the first commit");
+                throw NotInFirstCommit();
             }
         }
 

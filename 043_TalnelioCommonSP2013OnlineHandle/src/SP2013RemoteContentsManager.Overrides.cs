@@ -14,7 +14,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
     {
         public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetUsersOfMembershipProvidersAsync: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
@@ -45,22 +45,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override bool CheckOut(string documentUrl)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CheckOut: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override bool CheckIn(string documentUrl, string comment)
         {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CheckIn: not in the first commit");
-        }
-
-        public override Dictionary<string, string[]> GetBlockedFileExtensions()
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetBlockedFileExtensions: not in the first commit");
-        }
-
-        public override SPWebTemplateCollection GetWebTemplates(uint lcid)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetWebTemplates: not in the first commit");
+            throw NotInFirstCommit();
         }
 
         public override SPLanguage[] GetLanguages()
@@ -73,26 +63,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
             int templateId;
             SharePointTemplates.WebTemplates.TryGetValue(siteTemplateName ?? string.Empty, out templateId);
             return CreateSubSite(site, new SPWebTemplate(siteTemplateName, templateId), errorInfo, portalSite, customWebFeatureId);
-        }
-
-        public override bool CreateProperty(SPList list, Property prop)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CreateProperty: not in the first commit");
-        }
-
-        public override bool UpdateProperty(SPList list, Property prop)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdateProperty: not in the first commit");
-        }
-
-        public override Dictionary<string, string> GetUpdatedPropertyName(string listUrl)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetUpdatedPropertyName: not in the first commit");
-        }
-
-        public override bool UpdatePropertySet(SPList list, PropertyCollection newPropSet, bool isRemoveUnusedProperty)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdatePropertySet: not in the first commit");
         }
 
         public override Item SetItemProperty(Item item)
@@ -111,11 +81,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 virtualServer => !string.IsNullOrEmpty(virtualServer.Url) && relevantUrl.StartsWith(virtualServer.Url, StringComparison.OrdinalIgnoreCase));
         }
 
-        public override string AddAttachment(Item item, string attachmentUrl, string filename, NetworkCredential attachmentCredentials)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.AddAttachment: not in the first commit");
-        }
-
         public override byte[] GetAttachmentBinaryData(ListItem item, string attachmentUrl, NetworkCredential attachmentCredentials)
         {
             // The attachment is read from the source server with the source item's credentials.
@@ -125,44 +90,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        public override SPRole CreateSiteGroup(Site site, SPRole role)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CreateSiteGroup: not in the first commit");
-        }
-
         public override void RemoveSiteGroup(Site site, string roleName)
         {
             RemoveRole(site, roleName);
         }
 
-        public override void UpdateSiteGroup(Site site, SPRole role)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdateSiteGroup: not in the first commit");
-        }
-
-        public override void UpdateSiteGroup(Site site, SPRole role, string newRoleName)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdateSiteGroup: not in the first commit");
-        }
-
         public override void UpdateCrossSiteGroup(Site site, SPGroup group)
         {
             UpdateCrossSiteGroup(site, group, false);
-        }
-
-        public override bool CheckIfSiteQuotaAvailable(Site site, ulong docSize)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.CheckIfSiteQuotaAvailable: not in the first commit");
-        }
-
-        public override SiteCollection GetRootSites(VirtualServer virtualServer)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.GetRootSites: not in the first commit");
-        }
-
-        public override void UpdatePropSetCache(SPList list)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.UpdatePropSetCache: not in the first commit");
         }
 
         public override SPList GetList(Site parentSite, Guid guid)
@@ -238,11 +173,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public override SPGroup GetCrossSiteGroup(Site site, string groupName)
         {
             return SharePointApiHandler.GetGroupInfo(site, groupName);
-        }
-
-        public override bool EntryForListExists(string parentWeb, string list, string listId)
-        {
-            throw new NotSupportedException("SP2013RemoteContentsManager.EntryForListExists: not in the first commit");
         }
 
         /// <summary>
