@@ -431,5 +431,165 @@ namespace Talnelio.Common.SPS2003Handler
             doc.LoadXml(xml);
             return doc.DocumentElement;
         }
+
+        public override SPSTemplateManager TemplateManager {
+            get { throw NotInFirstCommit(); }
+        }
+
+        public override SPSFeatureManager FeatureManager {
+            get { throw NotInFirstCommit(); }
+        }
+
+        public override bool RenameList(Site parentSite, SPList list, string newName) {
+            throw NotInFirstCommit();
+        }
+
+        public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty) {
+            throw NotInFirstCommit();
+        }
+
+        protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
+            throw NotInFirstCommit();
+        }
+
+        public override Folder CreateFolder(Folder folder) {
+            throw NotInFirstCommit();
+        }
+
+        protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime) {
+            throw NotInFirstCommit();
+        }
+
+        public override bool SetListProperties(SPList list) {
+            throw NotInFirstCommit();
+        }
+
+        public override bool DeleteProperty(SPList list, Property prop) {
+            throw NotInFirstCommit();
+        }
+
+        protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache) {
+            throw NotInFirstCommit();
+        }
+
+        protected override bool CreateTaxonomyField(SPList list, Property prop) {
+            throw NotInFirstCommit();
+        }
+
+        protected override string UpdateList(SPList list, XmlElement ndFields, bool create, string listVersion) {
+            throw NotInFirstCommit();
+        }
+
+        protected override void HandlePropertyValues(SPList list, Property sourceProp, bool bCreate, XmlDocument xmlDoc, XmlElement ndField, out bool propertyNeedUpdate) {
+            throw NotInFirstCommit();
+        }
+
+        protected override bool SetListItemSystemProperties(ListItem item, DateTime? createdDateVal, DateTime? lastModifiedVal, object author, object editor, DateTime discussionLastUpdated, string title) {
+            throw NotInFirstCommit();
+        }
+
+        protected override string GetDocumentParams(string fileUrl, PropertyCollection adjustedProperties) {
+            throw NotInFirstCommit();
+        }
+
+        protected override SPUser AddSiteUser(Site site, string userName, string roleName) {
+            throw NotInFirstCommit();
+        }
+
+        protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName) {
+            throw NotInFirstCommit();
+        }
+
+        protected override void SettingRootSitePermissions(Site site) {
+            throw NotInFirstCommit();
+        }
+
+        protected override Site CreateSubSite(Site site, SPWebTemplate webTemplate, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId) {
+            throw NotInFirstCommit();
+        }
+
+        public override void UpdateACL(ISPSecurityElement listOrSite) {
+            throw NotInFirstCommit();
+        }
+
+        public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup) {
+            throw NotInFirstCommit();
+        }
+
+        public override void AddUserToSite(Site site, SPUser user) {
+            throw NotInFirstCommit();
+        }
+
+        protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation) {
+            throw NotInFirstCommit();
+        }
+
+        protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web) {
+            throw NotInFirstCommit();
+        }
+
+        protected override void GetWebSecurity(Site site, SPWeb web, string permissionsStr, string strRoles, string[] vRolesUsers, string[] vRolesGroups, SPPermissionCollection permissions, SPRoleCollection roles) {
+            throw NotInFirstCommit();
+        }
+
+        protected override Site GetRootSiteByToken(VirtualServer virtualServer, string siteUrlPath) {
+            throw NotInFirstCommit();
+        }
+
+        public override SiteCollection GetSubSites(Site site, bool lite, string specificItemUrl, bool readNavigation) {
+            throw NotInFirstCommit();
+        }
+
+        protected override void GetListPermissions(SPList newList) {
+            throw NotInFirstCommit();
+        }
+
+        protected override string GetListVersion(SPList list) {
+            throw NotInFirstCommit();
+        }
+
+        protected override Guid GetDefaultView(SPList list) {
+            throw NotInFirstCommit();
+        }
+
+        protected override string GetSPSDocId(SPList list, string itemUrl) {
+            throw NotInFirstCommit();
+        }
+
+        protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions) {
+            throw NotInFirstCommit();
+        }
+
+        protected override bool HandleItemVersions(SPList list, Dictionary<string, Item> items, Item newItem, Dictionary<string, DiscussionItem> discussionItems, bool dontAddDirectlyToItems, bool readAllVersions) {
+            throw NotInFirstCommit();
+        }
+
+        protected override XmlElement CreateQueryNode(XmlDocument xmlDoc, SPList list, string queryOrderBy, bool readOnlyFolders) {
+            throw NotInFirstCommit();
+        }
+
+        public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite) {
+            throw NotInFirstCommit();
+        }
+
+        protected override bool ReadListsFolders(SPList list) {
+            throw NotInFirstCommit();
+        }
+
+        public override bool UpdateTargetItemPropertiesIncremental(InfoItem sourceItem, string parentWeb, string parentListId, ListItem convertedItem, bool requireVersionNumberOnly, ref int itemVersionNumber) {
+            throw NotInFirstCommit();
+        }
+
+        public override bool ItemExistsOffline(string parentWeb, string parentList, string parentListId, string uniqueProperty) {
+            throw NotInFirstCommit();
+        }
+
+        public override bool FetchAndFillTargetListItems(string parentWeb, string parentList, string parentListId, string uniqueProperty) {
+            throw NotInFirstCommit();
+        }
+
+        public override void UpdateCrossSiteGroup(Site site, SPGroup group, bool getExistingGroupById) {
+            throw NotInFirstCommit();
+        }
     }
 }
