@@ -64,22 +64,13 @@ namespace Talnelio.Common.SPRemoteHandler
         }
 
         /// <summary>
-        /// Sends the site's role definitions to the remote service in one &lt;Roles/&gt; document; the
-        /// service adds, updates and removes the site's roles to match it.
+        /// The site's role definitions sent as the base class sends them; a failure is logged, not thrown.
         /// </summary>
-        public void UpdateRoleDefinitionsInSite(Site site)
+        public override void UpdateRoleDefinitionsInSite(Site site)
         {
             try
             {
-                var xmlFullRoleDefinitions = new XmlDocument();
-                xmlFullRoleDefinitions.LoadXml("<Roles/>");
-                foreach (var roleDef in site.RoleDefinitions)
-                {
-                    var roleXml = new XmlDocument();
-                    roleXml.LoadXml(roleDef.Xml);
-                    xmlFullRoleDefinitions.DocumentElement.AppendChild(xmlFullRoleDefinitions.ImportNode(roleXml.DocumentElement, true));
-                }
-                RemoteService.SetSiteRoles(site.Url, xmlFullRoleDefinitions.OuterXml);
+                base.UpdateRoleDefinitionsInSite(site);
             }
             catch (Exception ex)
             {

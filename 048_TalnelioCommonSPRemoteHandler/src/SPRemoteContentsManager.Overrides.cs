@@ -72,32 +72,6 @@ namespace Talnelio.Common.SPRemoteHandler
             return ReadUsers(ToXmlNode(RemoteService.GetUserInfo(siteUrl, userLoginName))).FirstOrDefault();
         }
 
-        protected override Dictionary<string, VirtualServer> GetVirtualServers()
-        {
-            var virtualServers = new Dictionary<string, VirtualServer>();
-            // ClearCache leaves the cache null.
-            if (VirtualServersCache == null)
-                VirtualServersCache = new Dictionary<Guid, VirtualServer>();
-            foreach (SPS2007Handler.VirtualServer remote in RemoteService.GetVirtualServers())
-            {
-                var virtualServer = new VirtualServer(remote.Id, remote.Url, remote.Name)
-                {
-                    AlternateUrls = remote.AlternateUrls,
-                    SiteCount = remote.SiteCount,
-                    Enabled = remote.Enabled,
-                    IsBroken = remote.IsBroken,
-                    IsBasic = remote.IsBasic,
-                    MaxFilePostSize = remote.MaxFilePostSize,
-                    BlockedFileExtensions = new List<string>(remote.BlockedFileExtensions ?? new string[0]),
-                    IncludedPaths = remote.IncludedPaths == null ? null : Array.ConvertAll(remote.IncludedPaths,
-                        p => new Prefix { Name = p.Name, PrefixType = (PrefixType)(int)p.PrefixType })
-                };
-                virtualServers[remote.Id.ToString()] = virtualServer;
-                VirtualServersCache[remote.Id] = virtualServer;
-            }
-            return virtualServers;
-        }
-
         protected override SPGroup GetGroupInfo(Site site, string groupName)
         {
             XmlNode groupXml = ToXmlNode(RemoteService.GetGroupInfo(site.Url, groupName));

@@ -48,28 +48,11 @@ namespace Talnelio.Common.SPS2003Handler
             return answer == null || answer.FirstChild == null ? null : SPUser.BuildSPUserFormXml(answer.FirstChild, GlobalADUserList);
         }
 
-        protected override Dictionary<string, VirtualServer> GetVirtualServers() {
-            var virtualServers = new Dictionary<string, VirtualServer>();
-            if (VirtualServersCache == null)
-                VirtualServersCache = new Dictionary<Guid, VirtualServer>();
-            foreach (SPS2007Handler.VirtualServer remote in RemoteService.GetVirtualServers())
-            {
-                var virtualServer = new VirtualServer(remote.Id, remote.Url, String.IsNullOrEmpty(remote.Name) ? remote.FullName : remote.Name)
-                {
-                    AlternateUrls = remote.AlternateUrls,
-                    SiteCount = remote.SiteCount,
-                    Enabled = remote.Enabled,
-                    IsBroken = remote.IsBroken,
-                    IsBasic = remote.IsBasic,
-                    MaxFilePostSize = remote.MaxFilePostSize,
-                    BlockedFileExtensions = new List<string>(remote.BlockedFileExtensions ?? new string[0]),
-                    IncludedPaths = remote.IncludedPaths == null ? null : Array.ConvertAll(remote.IncludedPaths,
-                        p => new Prefix { Name = p.Name, PrefixType = (PrefixType)(int)p.PrefixType })
-                };
-                virtualServers[remote.Id.ToString()] = virtualServer;
-                VirtualServersCache[remote.Id] = virtualServer;
-            }
-            return virtualServers;
+        /// <summary>
+        /// A web application the service sends without a name is named by its full name.
+        /// </summary>
+        protected override string RemoteVirtualServerName(SPS2007Handler.VirtualServer remote) {
+            return String.IsNullOrEmpty(remote.Name) ? remote.FullName : remote.Name;
         }
 
         protected override SPGroup GetGroupInfo(Site site, string groupName) {

@@ -45,23 +45,6 @@ namespace Talnelio.Common.SPS2003Handler
             return RemoteService.GetMembershipProviders();
         }
 
-        /// <summary>
-        /// Sends the site's role definitions to the remote service in one &lt;Roles/&gt; document; the
-        /// service adds, updates and removes the site's roles to match it.
-        /// </summary>
-        public void UpdateRoleDefinitionsInSite(Site site)
-        {
-            var xmlFullRoleDefinitions = new XmlDocument();
-            xmlFullRoleDefinitions.LoadXml("<Roles/>");
-            foreach (var roleDef in site.RoleDefinitions)
-            {
-                var roleXml = new XmlDocument();
-                roleXml.LoadXml(roleDef.Xml);
-                xmlFullRoleDefinitions.DocumentElement.AppendChild(xmlFullRoleDefinitions.ImportNode(roleXml.DocumentElement, true));
-            }
-            RemoteService.SetSiteRoles(site.Url, xmlFullRoleDefinitions.OuterXml);
-        }
-
         public bool UploadInfoPathTemplate(SPList list, InfoPathTemplate infoPathTemplate, InfoPathTemplateHandling templateHandlingOption)
         {
             throw new NotSupportedException("SPS2007ContentsManager.UploadInfoPathTemplate: not in the first commit");

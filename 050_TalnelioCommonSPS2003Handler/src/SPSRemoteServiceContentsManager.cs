@@ -432,6 +432,55 @@ namespace Talnelio.Common.SPS2003Handler
             return doc.DocumentElement;
         }
 
+        /// <summary>
+        /// The name a web application the service sends takes.
+        /// </summary>
+        protected virtual string RemoteVirtualServerName(SPS2007Handler.VirtualServer remote) {
+            return remote.Name;
+        }
+
+        protected override Dictionary<string, VirtualServer> GetVirtualServers() {
+            var virtualServers = new Dictionary<string, VirtualServer>();
+            // ClearCache leaves the cache null.
+            if (VirtualServersCache == null)
+                VirtualServersCache = new Dictionary<Guid, VirtualServer>();
+            foreach (SPS2007Handler.VirtualServer remote in RemoteService.GetVirtualServers())
+            {
+                var virtualServer = new VirtualServer(remote.Id, remote.Url, RemoteVirtualServerName(remote))
+                {
+                    AlternateUrls = remote.AlternateUrls,
+                    SiteCount = remote.SiteCount,
+                    Enabled = remote.Enabled,
+                    IsBroken = remote.IsBroken,
+                    IsBasic = remote.IsBasic,
+                    MaxFilePostSize = remote.MaxFilePostSize,
+                    BlockedFileExtensions = new List<string>(remote.BlockedFileExtensions ?? new string[0]),
+                    IncludedPaths = remote.IncludedPaths == null ? null : Array.ConvertAll(remote.IncludedPaths,
+                        p => new Prefix { Name = p.Name, PrefixType = (PrefixType)(int)p.PrefixType })
+                };
+                virtualServers[remote.Id.ToString()] = virtualServer;
+                VirtualServersCache[remote.Id] = virtualServer;
+            }
+            return virtualServers;
+        }
+
+        /// <summary>
+        /// Sends the site's role definitions to the remote service in one &lt;Roles/&gt; document; the
+        /// service adds, updates and removes the site's roles to match it.
+        /// </summary>
+        public virtual void UpdateRoleDefinitionsInSite(Site site)
+        {
+            var xmlFullRoleDefinitions = new XmlDocument();
+            xmlFullRoleDefinitions.LoadXml("<Roles/>");
+            foreach (var roleDef in site.RoleDefinitions)
+            {
+                var roleXml = new XmlDocument();
+                roleXml.LoadXml(roleDef.Xml);
+                xmlFullRoleDefinitions.DocumentElement.AppendChild(xmlFullRoleDefinitions.ImportNode(roleXml.DocumentElement, true));
+            }
+            RemoteService.SetSiteRoles(site.Url, xmlFullRoleDefinitions.OuterXml);
+        }
+
         public override SPSTemplateManager TemplateManager {
             get { throw NotInFirstCommit(); }
         }
