@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.ServiceModel;
 using System.Xml;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPS2007Handler.ContentTypes;
-using Talnelio.Common.SPS2007LicenseService;
 
 namespace Talnelio.Common.SPS2003Handler
 {
