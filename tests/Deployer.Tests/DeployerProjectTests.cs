@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Linq;
+using Talnelio.DE2;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.Main;
+using Talnelio.DE2.SPS2003;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// 061's project commands (new project, save as, close, and the open command's DEProject.CreateProject) with
+    /// 059's save and load, on projects made from the template the program ships (bin/Db/skeleton_Sqlite.tde).
+    /// </summary>
+    public class DeployerProjectTests : IDisposable
+    {
+        private static readonly string Bin = Path.GetDirectoryName(typeof(DEProject).Assembly.Location);
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "prj-" + Guid.NewGuid().ToString("N"));
+
+        public DeployerProjectTests() { Directory.CreateDirectory(Path.Combine(_dir, "docs", "Reports")); }
+        public void Dispose() { Directory.Delete(_dir, true); }
+
+        /// <summary>
+        /// Runs a job in a domain configured as the program's App.config configures it (SQLite project files),
+        /// with the template in Db beside the exe, where the new-project command takes it from (here the
+        /// runner's exe).
+        /// </summary>
+        private string[] Run(CrossAppDomainDelegate job)
+        {
+            string config = Path.Combine(_dir, "deployer.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key='StatusDbType' value='SqLite'/></appSettings></configuration>");
+            string db = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "Db");
+            bool copied = !Directory.Exists(db);
+            if (copied)
+            {
+                Directory.CreateDirectory(db);
+                File.Copy(Path.Combine(Bin, "Db", "skeleton_Sqlite.tde"), Path.Combine(db, "skeleton_Sqlite.tde"));
+            }
+            AppDomain domain = AppDomain.CreateDomain("deployer", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.SetData("dir", _dir);
+                domain.DoCallBack(job);
+                return (string[])domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                if (copied)
+                    Directory.Delete(db, true);
+            }
+        }
+
+        private static void NewSaveCloseOpenJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            string file = Path.Combine(dir, "project.tde");
+            File.WriteAllText(Path.Combine(dir, "docs", "readme.txt"), "hello");
+            File.WriteAllText(Path.Combine(dir, "docs", "Reports", "q1.csv"), "a,b");
+
+            var create = new CreateNewProjectCommand(file, dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            bool created = create.Execute();
+            InfoProject project = create.CurrentProject;
+            // No licence here: the project holds no store; a licensed project adds the source by its type.
+            int storesWithoutLicence = project.InfoStores.Count();
+            var store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            bool added = new AddFileSystemRootCommand(store, "Docs", Path.Combine(dir, "docs"), false).Execute();
+            bool saved = new SaveProjectCommand(project).Execute();
+            bool closed = new CloseProjectCommand(project).Execute();
+
+            // Opened as the open-project command opens it (its logging of the exe's assemblies needs an entry
+            // assembly, which a test domain has not).
+            project = DEProject.CreateProject(file);
+            store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            bool loaded = new LoadProjectCommand(project).Execute();
+            string roots = string.Join("|", store.Roots.Select(r => r.Name + ":" + string.Join(",", r.AllDescendants.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal))));
+            new CloseProjectCommand(project).Execute();
+            AppDomain.CurrentDomain.SetData("result", new[] { string.Join(" ", created, storesWithoutLicence, added, saved, closed, loaded), roots });
+        }
+
+        private static void NewSaveAsJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            var create = new CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            var project = (DEProject)create.CurrentProject;
+            string copy = Path.Combine(dir, "copy", "renamed.tde");
+
+            bool savedAs = new SaveAsCommand(project, copy, Path.GetDirectoryName(copy)).Execute();
+            string path = project.ProjectFilePath;
+            Guid id = project.ProjectId;
+            new CloseProjectCommand(project).Execute();
+            bool sameProject;
+            using (DEProject opened = DEProject.CreateProject(copy))
+                sameProject = opened.ProjectId == id;
+            AppDomain.CurrentDomain.SetData("result", new[] { savedAs + " " + (path == copy), sameProject.ToString() });
+        }
+
+        [Fact]
+        public void ANewProjectKeepsItsFileSystemSourceThroughSaveCloseAndOpen()
+        {
+            string[] result = Run(NewSaveCloseOpenJob);
+
+            Assert.Equal("True 0 True True True True", result[0]);
+            Assert.Equal("Docs:Reports,q1.csv,readme.txt", result[1]);
+        }
+
+        [Fact]
+        public void SaveAsCopiesTheProjectFileToTheNewPlaceAndWorksThere()
+        {
+            string[] result = Run(NewSaveAsJob);
+
+            Assert.Equal("True True", result[0]);
+            // The copy is the project's own file (its id), not a new one.
+            Assert.Equal("True", result[1]);
+        }
+    }
+}
