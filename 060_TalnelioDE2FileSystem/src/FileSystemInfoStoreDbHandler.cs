@@ -562,7 +562,7 @@ namespace Talnelio.DE2.FileSystem
                 insertFolderCommand.Parameters.Add(DbBoundary.CreateDataParameter(_folderPathColumn, "@path"));
                 insertFolderCommand.Parameters.Add(DbBoundary.CreateDataParameter(_folderParentFolderIdColumn, "@folderParentFolderId"));
                 insertFolderCommand.Parameters.Add(DbBoundary.CreateDataParameter(_folderRootIdColumn, "@folderRootId"));
-                insertFolderCommand.Parameters.Add(DbBoundary.CreateDataParameter(_folderPropertiesColumn, "@Properties"));
+                insertFolderCommand.Parameters.Add(DbBoundary.CreateDataParameter(_folderPropertiesColumn, "@properties"));
                 insertFolderCommand.Parameters.Add(DbBoundary.CreateDataParameter(_folderPropertySetColumn, "@PropertySetId"));
                 DbBoundary.AddCommandToCache(insertFolderCommandKey, insertFolderCommand);
             }
@@ -571,7 +571,7 @@ namespace Talnelio.DE2.FileSystem
             DbBoundary.SetDataParameterValue(insertFolderCommand, "@path", folder.Url);
             DbBoundary.SetDataParameterValue(insertFolderCommand, "@folderParentFolderId", folderParentFolderId);
             DbBoundary.SetDataParameterValue(insertFolderCommand, "@folderRootId", rootId);
-            DbBoundary.SetDataParameterValue(insertFolderCommand, "@Properties", GetItemPropertiesData(folder));
+            DbBoundary.SetDataParameterValue(insertFolderCommand, "@properties", GetItemPropertiesData(folder));
             DbBoundary.SetDataParameterValue(insertFolderCommand, "@PropertySetId", folder.PropertySet.Id);
 
             insertFolderCommand.ExecuteNonQuery();

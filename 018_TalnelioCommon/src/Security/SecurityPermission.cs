@@ -44,7 +44,7 @@ namespace Talnelio.Common.Security
         /// </summary>
         public SecurityPermission(string name, string description) : this(name, null, new ulong[1], description, false, null) { }
 
-        public SecurityPermission(string name, string displayName, ulong value) : this(name, displayName, value, null, false) { }
+        public SecurityPermission(string name, string displayName, ulong value) : this(name, displayName, value, string.Empty, false) { }
 
         public SecurityPermission(string name, string displayName, ulong value, string description, bool readOnly) : this(name, displayName, new ulong[] { value }, description, readOnly, null) { }
 
