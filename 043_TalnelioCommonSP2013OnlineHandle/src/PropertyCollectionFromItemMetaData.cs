@@ -11,8 +11,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
 {
     /// <summary>
     /// The item-metadata builder of PropertyCollection, from 043's copy of that class. The class is built
-    /// from 050 (Talnelio.Common.SPS2003Handler); this builder needs 043's MSOList, and its only caller,
-    /// SP2013RemoteContentsManager, stays out of the build with it.
+    /// from 050 (Talnelio.Common.SPS2003Handler); this builder needs 043's MSOList, so it stays here beside
+    /// its only caller, SP2013RemoteContentsManager.
     /// </summary>
     internal static class PropertyCollectionFromItemMetaData
     {
