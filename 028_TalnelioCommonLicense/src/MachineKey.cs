@@ -30,4 +30,15 @@ namespace Talnelio.Common.License
             return MachineKey.Generate();
         }
     }
+
+    public partial class LicenseKey
+    {
+        /// <summary>
+        /// Generates the local key (the hash of this machine), as the licensing service's key does.
+        /// </summary>
+        public static int GenerateLocalKey()
+        {
+            return MachineKey.Generate();
+        }
+    }
 }
