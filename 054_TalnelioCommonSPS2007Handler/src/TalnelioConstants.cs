@@ -154,5 +154,15 @@ namespace Talnelio.Common.SPS2007Handler
                 Unresolved.Add(new System.Collections.Generic.KeyValuePair<string, string>(url, webUrl));
             LogHelper.LogMessage("Unresolved link {0} on {1}", url, webUrl);
         }
+
+        /// <summary>Reports each link of a web part's property that was not resolved.</summary>
+        internal static void ReportResolvedPropertyIfNecessary(Microsoft.SharePoint.SPFile page, string webPartType, string webPartTitle, string webUrl, System.Collections.Generic.List<string> links)
+        {
+            foreach (string link in links)
+            {
+                LogHelper.LogMessage("{0} {1} on page {2}", webPartType, webPartTitle, page.Url);
+                AddToStack(link, webUrl);
+            }
+        }
     }
 }

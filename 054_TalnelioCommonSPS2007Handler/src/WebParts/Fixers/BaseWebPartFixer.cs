@@ -259,7 +259,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                     return;
                 }
 
-                if (Utils.TryConvertStringToPropertyTypeValue(propertyInfo, value, ref val))
+                if (Utils.TryConvertStringToPropertyTypeValue(propertyInfo, value, out val))
                 {
                     propertyInfo.SetValue(webPart, val, null);
                 }

@@ -21,7 +21,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
             if (!String.IsNullOrEmpty(value))
             {
                 string outVal;
-                bool resolved = WebPartUtils.TryResolveUrlLink(value, Resolved, out outVal);
+                bool resolved = WebPartUtils.TryResolveUrlLink(value, LinkResolveCaller, out outVal);
                 // Set even when unresolved, so the target keeps the returned value and the report
                 // flags it.
                 SetWebPartProperty("ImageLink", outVal, targetWebPart);

@@ -244,7 +244,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
         /// </summary>
         private static void FixEvents(PageContext pageContext, SPList targetList, XmlDocument docDefinition, XmlNode nEventHandlers, SPView tempView)
         {
-            SPListTemplateType sourceListTemplateType = SPListTemplateType.Invalid;
+            SPListTemplateType sourceListTemplateType = SPListTemplateType.InvalidType;
 
             try
             {
@@ -360,7 +360,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 XmlDocument docDefinition = new XmlDocument();
                 docDefinition.XmlResolver = null;
                 // List view web parts keep their definition in ListXml; other types use InfoXml.
-                if (string.Compare(srcWebPart.Type, srcWebPart.Manager.UrnListViewWebPart, StringComparison.InvariantCulture) == 0)
+                if (string.Compare(srcWebPart.Type, typeof(Microsoft.SharePoint.WebPartPages.ListViewWebPart).FullName, StringComparison.InvariantCulture) == 0)
                     docDefinition.LoadXml(srcWebPart.GetPropertyValue("ListXml"));
                 else
                     docDefinition.LoadXml(srcWebPart.GetPropertyValue("InfoXml"));

@@ -3,7 +3,6 @@ using Talnelio.Common;
 using Microsoft.SharePoint.Publishing;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
-using Microsoft.Office.InfoPath.Server;
 
 
 namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers

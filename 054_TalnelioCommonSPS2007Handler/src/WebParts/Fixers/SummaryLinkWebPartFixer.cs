@@ -25,7 +25,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 string url;
                 // CaptionURL is treated as HTML, so several links may be rewritten, and the links
                 // found are returned in a list.
-                bool resolved = WebPartUtils.RewriteHtmlLinks(value, Resolved, out url, out links);
+                bool resolved = WebPartUtils.RewriteHtmlLinks(value, LinkResolveCaller, out url, out links);
                 // This cast assumes the context is a PageContext. When resolution fails, the links
                 // are listed in the page report before the property is flagged.
                 if (!resolved)

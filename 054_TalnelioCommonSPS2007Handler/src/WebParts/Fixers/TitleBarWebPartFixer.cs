@@ -23,7 +23,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
             {
                 string outVal;
                 // Empty or missing values skip this block, leaving the copied value as is.
-                bool resolved = WebPartUtils.TryResolveUrlLink(value, Resolved, out outVal);
+                bool resolved = WebPartUtils.TryResolveUrlLink(value, LinkResolveCaller, out outVal);
                 // The returned value is written even when resolution fails, and the failure is
                 // then reported for review.
                 SetWebPartProperty("BackgroundImage", outVal, targetWebPart);
