@@ -67,7 +67,7 @@ namespace Microsoft.SharePoint.Taxonomy
     }
 
     /// <summary>The managed metadata of the farm the site is in.</summary>
-    public class TaxonomySession
+    public partial class TaxonomySession
     {
         private static readonly TermStoreCollection FarmTermStores = new TermStoreCollection();
 
@@ -80,7 +80,7 @@ namespace Microsoft.SharePoint.Taxonomy
         public TermStoreCollection TermStores { get { return FarmTermStores; } }
     }
 
-    public class TermStore : TaxonomyItem
+    public partial class TermStore : TaxonomyItem
     {
         public TermStore(string name) : base(name, Guid.NewGuid()) { }
 
@@ -103,7 +103,7 @@ namespace Microsoft.SharePoint.Taxonomy
         public TermSet CreateTermSet(string name, Guid newTermSetId) { return TermSets.Add(new TermSet(name, newTermSetId, this)); }
     }
 
-    public class TermSet : TaxonomyItem
+    public partial class TermSet : TaxonomyItem
     {
         internal TermSet(string name, Guid id, Group group) : base(name, id) { Group = group; }
 
@@ -121,7 +121,7 @@ namespace Microsoft.SharePoint.Taxonomy
         public bool IsDefaultForLanguage { get; set; }
     }
 
-    public class Term : TaxonomyItem
+    public partial class Term : TaxonomyItem
     {
         internal Term(string name, int lcid, Guid id, TermSet termSet) : base(name, id)
         {
@@ -134,7 +134,7 @@ namespace Microsoft.SharePoint.Taxonomy
     }
 
     /// <summary>A managed metadata column; its values (and default value) are "label|term guid" text.</summary>
-    public class TaxonomyField : SPField
+    public partial class TaxonomyField : SPField
     {
         public const char TaxonomyGuidLabelDelimiter = '|';
 

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using Microsoft.SharePoint.Taxonomy;
 using System.Drawing;
 using System.Web;
+using Label = System.Web.UI.WebControls.Label;
 
 
 namespace Shell.SharePoint.SIS.SISBusinessProcessTemplateWebPart

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Taxonomy;
-using Microsoft.SharePoint.Taxonomy.Generic;
 using Microsoft.SharePoint.WebControls;
 using System.Web.UI.WebControls;
 using Label = System.Web.UI.WebControls.Label;

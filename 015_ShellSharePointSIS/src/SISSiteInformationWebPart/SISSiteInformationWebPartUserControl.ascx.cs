@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
 using System.Web.UI;
-using Microsoft.Office.Server.Administration;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Taxonomy;
 using Shell.SharePoint.SAEF;
 using Shell.SharePoint.SAEF.DeclareAsRecord;
 using Microsoft.SharePoint.Security;
-using Microsoft.SharePoint.Search.Administration;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.Utilities;
 using System.ServiceModel.Syndication;
