@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Online's client object model runtime (ClientContext, ClientObject,
-// collections). There is no server: Load and ExecuteQuery work on the objects kept in memory by
-// StandInTenant, so every change made through the objects is there at once.
+// collections). There is no server: Load and ExecuteQuery work on the objects of StandInTenant, so
+// every change made through the objects is there at once; ExecuteQuery writes the tenant where its
+// setting keeps it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -63,12 +64,13 @@ namespace Microsoft.SharePoint.Client
             return clientObjects.ToList();
         }
 
-        /// <summary>Changes are applied when they are made; a request to a missing site, or a pending failure recorded by a call, is thrown here. No web request is sent, so ExecutingWebRequest is not raised.</summary>
+        /// <summary>Changes are applied when they are made and written to the tenant's file here; a request to a missing site, or a pending failure recorded by a call, is thrown here. No web request is sent, so ExecutingWebRequest is not raised.</summary>
         public virtual void ExecuteQuery()
         {
             var context = this as ClientContext;
             if (context != null) context.Resolve();
             RunQueuedActions();
+            if (!SiteMissing) StandInTenant.Save();
             if (SiteMissing) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
             if (PendingError != null)
             {
@@ -134,8 +136,8 @@ namespace Microsoft.SharePoint.Client
         private Site _site;
         private Web _web;
 
-        public ClientContext(string webFullUrl) : base(webFullUrl) { }
-        public ClientContext(Uri webFullUrl) : base(webFullUrl.AbsoluteUri) { }
+        public ClientContext(string webFullUrl) : base(webFullUrl) { StandInTenant.Refresh(); }
+        public ClientContext(Uri webFullUrl) : this(webFullUrl.AbsoluteUri) { }
 
         internal void Resolve() { var web = Web; }
 
@@ -196,8 +198,10 @@ namespace Microsoft.SharePoint.Client
     /// <summary>Path of a server object in a request; the stand-in builds none.</summary>
     public class ObjectPath { }
 
+    [Serializable]
     public abstract class ClientObject
     {
+        [field: NonSerialized]
         public ClientRuntimeContext Context { get; internal set; }
         public object Tag { get; set; }
         public bool IsPropertyAvailable(string propertyName) { return true; }
@@ -206,6 +210,7 @@ namespace Microsoft.SharePoint.Client
         public void RefreshLoad() { }
     }
 
+    [Serializable]
     public abstract class ClientValueObject { }
 
     public class FormDigestInfo
@@ -263,6 +268,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>A web, list or item that carries its own role assignments or inherits them.</summary>
+    [Serializable]
     public abstract class SecurableObject : ClientObject
     {
         internal abstract RoleAssignmentCollection SecurableRoleAssignments { get; }
@@ -272,6 +278,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>An item's field values as text.</summary>
+    [Serializable]
     public class FieldStringValues : ClientObject
     {
         public FieldStringValues(Dictionary<string, string> values) { FieldValues = values; }
@@ -296,6 +303,7 @@ namespace Microsoft.SharePoint.Client
         public IDisposable StartFinally() { return new Part(); }
     }
 
+    [Serializable]
     public class ClientResult<T>
     {
         public ClientResult(T value) { Value = value; }
@@ -303,6 +311,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>An in-memory list of client objects that LINQ can query.</summary>
+    [Serializable]
     public class ClientObjectCollection<T> : ClientObject, IEnumerable<T>, IQueryable<T> where T : ClientObject
     {
         internal readonly List<T> Items = new List<T>();

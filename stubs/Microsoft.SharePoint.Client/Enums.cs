@@ -45,8 +45,10 @@ namespace Microsoft.SharePoint.Client
     public enum DraftVisibilityType { Reader = 0, Author = 1, Approver = 2 }
     public enum FeatureDefinitionScope { None = 0, Farm = 1, Site = 2, Web = 3 }
 
+    [Serializable]
     public struct ContentTypeIdValue { }
 
+    [Serializable]
     public class ContentTypeId
     {
         public ContentTypeId(string id) { StringValue = id; }
@@ -62,6 +64,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>The permission bits of a role; each PermissionKind is one bit (PermissionKind - 1).</summary>
+    [Serializable]
     public class BasePermissions
     {
         public uint High { get; set; }

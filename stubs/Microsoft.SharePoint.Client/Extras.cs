@@ -37,7 +37,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
 {
     public class TaxonomySession : ClientObject
     {
-        private static readonly Dictionary<string, TermStore> Stores = new Dictionary<string, TermStore>();
+        internal static readonly Dictionary<string, TermStore> Stores = new Dictionary<string, TermStore>();
         private readonly TermStore _store;
 
         private TaxonomySession(TermStore store)
@@ -67,6 +67,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public TermSetCollection GetTermSetsByName(string name, int lcid) { var c = new TermSetCollection(); c.Items.AddRange(_store.AllTermSets.Where(s => s.Name == name)); return c; }
     }
 
+    [Serializable]
     public abstract class TaxonomyItem : ClientObject
     {
         public Guid Id { get; internal set; }
@@ -76,6 +77,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public void DeleteObject() { }
     }
 
+    [Serializable]
     public class TermStore : TaxonomyItem
     {
         internal TermStore(string name)
@@ -120,12 +122,14 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public void UpdateCache() { }
     }
 
+    [Serializable]
     public class TermStoreCollection : ClientObjectCollection<TermStore>
     {
         public TermStore GetById(Guid id) { return Items.FirstOrDefault(s => s.Id == id) ?? Items.FirstOrDefault(); }
         public TermStore GetByName(string name) { return Items.FirstOrDefault(s => s.Name == name); }
     }
 
+    [Serializable]
     public class TermGroup : TaxonomyItem
     {
         internal TermGroup(TermStore store) { TermStore = store; TermSets = new TermSetCollection(); }
@@ -143,12 +147,14 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         }
     }
 
+    [Serializable]
     public class TermGroupCollection : ClientObjectCollection<TermGroup>
     {
         public TermGroup GetById(Guid id) { return Items.FirstOrDefault(g => g.Id == id); }
         public TermGroup GetByName(string name) { return Items.FirstOrDefault(g => g.Name == name); }
     }
 
+    [Serializable]
     public abstract class TermSetItem : TaxonomyItem
     {
         internal TermSetItem() { Terms = new TermCollection(); }
@@ -167,6 +173,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         }
     }
 
+    [Serializable]
     public class TermSet : TermSetItem
     {
         internal TermSet(TermGroup group) { Group = group; }
@@ -184,12 +191,14 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         }
     }
 
+    [Serializable]
     public class TermSetCollection : ClientObjectCollection<TermSet>
     {
         public TermSet GetById(Guid id) { return Items.FirstOrDefault(s => s.Id == id); }
         public TermSet GetByName(string name) { return Items.FirstOrDefault(s => s.Name == name); }
     }
 
+    [Serializable]
     public class Term : TermSetItem
     {
         internal Term(TermSet set, Term parent) { TermSet = set; Parent = parent; }
@@ -205,6 +214,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public TermCollection GetTerms(int pagingLimit) { var c = new TermCollection(); c.Items.AddRange(Terms.Take(pagingLimit)); return c; }
     }
 
+    [Serializable]
     public class TermCollection : ClientObjectCollection<Term>
     {
         public Term GetById(Guid id) { return Items.FirstOrDefault(t => t.Id == id); }
@@ -224,6 +234,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
     public enum StringMatchOption { StartsWith = 0, ExactMatch = 1 }
 
     /// <summary>A managed-metadata field: the term store and term set come from the schema; values are "Label|TermGuid".</summary>
+    [Serializable]
     public class TaxonomyField : FieldLookup
     {
         private static readonly System.Xml.Linq.XNamespace None = System.Xml.Linq.XNamespace.None;
@@ -277,6 +288,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
         public ClientResult<string> GetValidatedString(TaxonomyFieldValue value) { return new ClientResult<string>(value.WssId + ";#" + value.Label + "|" + value.TermGuid); }
     }
 
+    [Serializable]
     public class TaxonomyFieldValue : ClientValueObject
     {
         public string Label { get; set; }
@@ -286,6 +298,7 @@ namespace Microsoft.SharePoint.Client.Taxonomy
     }
 
     /// <summary>Several managed-metadata values, read from "Label|Guid;Label|Guid".</summary>
+    [Serializable]
     public class TaxonomyFieldValueCollection : ClientObjectCollection<ClientObject>, IEnumerable<TaxonomyFieldValue>
     {
         private readonly List<TaxonomyFieldValue> _values = new List<TaxonomyFieldValue>();
@@ -324,6 +337,7 @@ namespace Microsoft.SharePoint.Client.Publishing
         public PublishingPage Folder { get; set; }
     }
 
+    [Serializable]
     public class PublishingPage : ClientObject
     {
         public ListItem ListItem { get; internal set; }
@@ -353,6 +367,7 @@ namespace Microsoft.SharePoint.Client.Publishing.Navigation
 {
     public enum StandardNavigationSource { Unknown = 0, InheritFromParentWeb = 1, TaxonomyProvider = 2, PortalProvider = 3 }
 
+    [Serializable]
     public class StandardNavigationSettings : ClientObject
     {
         public StandardNavigationSource Source { get; set; }

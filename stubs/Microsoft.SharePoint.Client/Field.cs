@@ -9,13 +9,23 @@ using System.Xml.Linq;
 namespace Microsoft.SharePoint.Client
 {
     /// <summary>The state one field has, shared by every typed view of it (Field, TaxonomyField, ... through CastTo).</summary>
+    [Serializable]
     internal class FieldCore
     {
-        public XElement Schema;
+        [NonSerialized] public XElement Schema;
         public Web Web;
         public List List;
+        private string _schemaXml;
+
+        /// <summary>The schema is kept in the shared tenant file as its XML text.</summary>
+        [System.Runtime.Serialization.OnSerializing]
+        private void KeepSchema(System.Runtime.Serialization.StreamingContext context) { _schemaXml = Schema.ToString(SaveOptions.DisableFormatting); }
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void ReadSchema(System.Runtime.Serialization.StreamingContext context) { Schema = XElement.Parse(_schemaXml); }
     }
 
+    [Serializable]
     public class Field : ClientObject
     {
         internal FieldCore Core;
@@ -112,6 +122,7 @@ namespace Microsoft.SharePoint.Client
         public void SetShowInNewForm(bool value) { SetBool("ShowInNewForm", value); }
     }
 
+    [Serializable]
     public class FieldLookup : Field
     {
         public string LookupList { get { return Attr("List"); } set { SetAttr("List", value); } }
@@ -121,6 +132,7 @@ namespace Microsoft.SharePoint.Client
         public bool IsRelationship { get { return true; } }
     }
 
+    [Serializable]
     public class FieldUser : FieldLookup
     {
         public bool AllowDisplay { get { return true; } }
@@ -135,6 +147,7 @@ namespace Microsoft.SharePoint.Client
 
     public enum FieldUserSelectionMode { PeopleOnly = 0, PeopleAndGroups = 1 }
 
+    [Serializable]
     public class FieldMultiChoice : Field
     {
         public string[] Choices
@@ -145,14 +158,17 @@ namespace Microsoft.SharePoint.Client
         public bool FillInChoice { get { return BoolAttr("FillInChoice"); } set { SetBool("FillInChoice", value); } }
     }
 
+    [Serializable]
     public class FieldChoice : FieldMultiChoice { }
 
+    [Serializable]
     public class FieldNumber : Field
     {
         public double MinimumValue { get { double v; return double.TryParse(Attr("Min"), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : double.MinValue; } set { SetAttr("Min", value); } }
         public double MaximumValue { get { double v; return double.TryParse(Attr("Max"), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : double.MaxValue; } set { SetAttr("Max", value); } }
     }
 
+    [Serializable]
     public class FieldDateTime : Field
     {
         public DateTimeFieldFormatType DisplayFormat
@@ -164,12 +180,14 @@ namespace Microsoft.SharePoint.Client
 
     public enum DateTimeFieldFormatType { DateOnly = 0, DateTime = 1 }
 
+    [Serializable]
     public class FieldCalculated : Field
     {
         public string Formula { get { var f = Core.Schema.Element("Formula"); return f == null ? null : f.Value; } set { Core.Schema.SetElementValue("Formula", value); } }
         public FieldType OutputType { get { FieldType t; return Enum.TryParse(Attr("ResultType"), out t) ? t : FieldType.Text; } set { SetAttr("ResultType", value.ToString()); } }
     }
 
+    [Serializable]
     public class FieldMultiLineText : Field
     {
         public bool RichText { get { return BoolAttr("RichText"); } set { SetBool("RichText", value); } }
@@ -177,6 +195,7 @@ namespace Microsoft.SharePoint.Client
         public bool AppendOnly { get { return BoolAttr("AppendOnly"); } set { SetBool("AppendOnly", value); } }
     }
 
+    [Serializable]
     public class FieldUrl : Field
     {
         public UrlFieldFormatType DisplayFormat { get { return Attr("Format") == "Image" ? UrlFieldFormatType.Image : UrlFieldFormatType.Hyperlink; } set { SetAttr("Format", value.ToString()); } }
@@ -184,24 +203,28 @@ namespace Microsoft.SharePoint.Client
 
     public enum UrlFieldFormatType { Hyperlink = 0, Image = 1 }
 
+    [Serializable]
     public class FieldLookupValue : ClientValueObject
     {
         public int LookupId { get; set; }
         public string LookupValue { get; set; }
     }
 
+    [Serializable]
     public class FieldUserValue : FieldLookupValue
     {
         public string Email { get; set; }
         public static FieldUserValue FromUser(string userName) { return new FieldUserValue { LookupValue = userName }; }
     }
 
+    [Serializable]
     public class FieldUrlValue : ClientValueObject
     {
         public string Url { get; set; }
         public string Description { get; set; }
     }
 
+    [Serializable]
     public class FieldCollection : ClientObjectCollection<Field>
     {
         private readonly Web _web;
@@ -305,6 +328,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class ContentType : ClientObject
     {
         private readonly List _list;
@@ -370,6 +394,7 @@ namespace Microsoft.SharePoint.Client
         public ContentType ParentContentType { get; set; }
     }
 
+    [Serializable]
     public class ContentTypeCollection : ClientObjectCollection<ContentType>
     {
         private readonly Web _web;
@@ -405,6 +430,7 @@ namespace Microsoft.SharePoint.Client
         public ContentType GetById(string contentTypeId) { return Items.FirstOrDefault(c => c.StringId == contentTypeId); }
     }
 
+    [Serializable]
     public class FieldLink : ClientObject
     {
         internal Field Field;
@@ -420,6 +446,7 @@ namespace Microsoft.SharePoint.Client
         public Field Field { get; set; }
     }
 
+    [Serializable]
     public class FieldLinkCollection : ClientObjectCollection<FieldLink>
     {
         public FieldLink Add(FieldLinkCreationInformation parameters)
@@ -435,6 +462,7 @@ namespace Microsoft.SharePoint.Client
         public void Reorder(string[] internalNames) { Items.Sort((a, b) => Array.IndexOf(internalNames, a.Name).CompareTo(Array.IndexOf(internalNames, b.Name))); }
     }
 
+    [Serializable]
     public class View : ClientObject
     {
         private readonly List _list;
@@ -470,6 +498,7 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject() { _list.Views.Items.Remove(this); }
     }
 
+    [Serializable]
     public class ViewFieldCollection : ClientObject, IEnumerable<string>
     {
         private readonly List<string> _names = new List<string>();
@@ -495,6 +524,7 @@ namespace Microsoft.SharePoint.Client
         public ViewType ViewTypeKind { get; set; }
     }
 
+    [Serializable]
     public class ViewCollection : ClientObjectCollection<View>
     {
         private readonly List _list;

@@ -8,6 +8,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint.Client
 {
+    [Serializable]
     public class ListCollection : ClientObjectCollection<List>
     {
         private readonly Web _web;
@@ -59,6 +60,7 @@ namespace Microsoft.SharePoint.Client
 
     public enum QuickLaunchOptions { Off = 0, On = 1, DefaultValue = 2 }
 
+    [Serializable]
     public class List : SecurableObject
     {
         private readonly List<ListItem> _items = new List<ListItem>();
@@ -248,17 +250,20 @@ namespace Microsoft.SharePoint.Client
         public FileSystemObjectType UnderlyingObjectType { get; set; }
     }
 
+    [Serializable]
     public class ListItemCollectionPosition : ClientValueObject
     {
         public string PagingInfo { get; set; }
     }
 
+    [Serializable]
     public class ListItemCollection : ClientObjectCollection<ListItem>
     {
         public ListItemCollectionPosition ListItemCollectionPosition { get; internal set; }
         public ListItem GetById(int id) { return Items.FirstOrDefault(i => i.Id == id); }
     }
 
+    [Serializable]
     public class ListItem : SecurableObject
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.Ordinal);
@@ -388,6 +393,7 @@ namespace Microsoft.SharePoint.Client
         public string ErrorMessage { get; set; }
     }
 
+    [Serializable]
     public class Folder : ClientObject
     {
         private readonly Web _web;
@@ -491,6 +497,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class FolderCollection : ClientObjectCollection<Folder>
     {
         private readonly Folder _parent;
@@ -547,6 +554,7 @@ namespace Microsoft.SharePoint.Client
         public void Dispose() { Stream.Dispose(); }
     }
 
+    [Serializable]
     public class FileCollection : ClientObjectCollection<File>
     {
         private readonly Folder _folder;
@@ -593,6 +601,7 @@ namespace Microsoft.SharePoint.Client
         public File GetByUrl(string url) { return Items.FirstOrDefault(f => string.Equals(f.Name, url, StringComparison.OrdinalIgnoreCase) || string.Equals(f.ServerRelativeUrl, url, StringComparison.OrdinalIgnoreCase)); }
     }
 
+    [Serializable]
     public class File : ClientObject
     {
         private readonly Web _web;
@@ -798,6 +807,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class ListItemVersion : ClientObject
     {
         internal ListItemVersion(string label, Dictionary<string, object> values)
@@ -813,6 +823,7 @@ namespace Microsoft.SharePoint.Client
         public object this[string fieldName] { get { object v; return FieldValues.TryGetValue(fieldName, out v) ? v : null; } }
     }
 
+    [Serializable]
     public class ListItemVersionCollection : ClientObjectCollection<ListItemVersion> { }
 
     public enum FileLevel { Published = 1, Draft = 2, Checkout = 255 }
@@ -823,6 +834,7 @@ namespace Microsoft.SharePoint.Client
         public Stream ContentStream { get; set; }
     }
 
+    [Serializable]
     public class FileVersion : ClientObject
     {
         private readonly byte[] _content;
@@ -845,11 +857,13 @@ namespace Microsoft.SharePoint.Client
         public ClientResult<Stream> OpenBinaryStream() { return new ClientResult<Stream>(new MemoryStream(_content ?? new byte[0], false)); }
     }
 
+    [Serializable]
     public class FileVersionCollection : ClientObjectCollection<FileVersion>
     {
         public FileVersion GetById(int versionid) { return Items.FirstOrDefault(v => v.ID == versionid); }
     }
 
+    [Serializable]
     public class Attachment : ClientObject
     {
         internal byte[] Content;
@@ -864,6 +878,7 @@ namespace Microsoft.SharePoint.Client
         public Stream ContentStream { get; set; }
     }
 
+    [Serializable]
     public class AttachmentCollection : ClientObjectCollection<Attachment>
     {
         private readonly ListItem _item;

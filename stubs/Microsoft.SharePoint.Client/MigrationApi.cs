@@ -28,7 +28,7 @@ namespace Microsoft.SharePoint.Client
 
     public static class SiteMigrationExtensions
     {
-        private static readonly Dictionary<Guid, MigrationJobState> Jobs = new Dictionary<Guid, MigrationJobState>();
+        internal static readonly Dictionary<Guid, MigrationJobState> Jobs = new Dictionary<Guid, MigrationJobState>();
 
         private static string StorageUri(Site site, string kind)
         {

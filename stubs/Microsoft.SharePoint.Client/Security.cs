@@ -7,6 +7,7 @@ using Microsoft.SharePoint.Client.Utilities;
 
 namespace Microsoft.SharePoint.Client
 {
+    [Serializable]
     public class Principal : ClientObject
     {
         public int Id { get; internal set; }
@@ -16,6 +17,7 @@ namespace Microsoft.SharePoint.Client
         public bool IsHiddenInUI { get; set; }
     }
 
+    [Serializable]
     public class User : Principal
     {
         public string Email { get; set; }
@@ -25,6 +27,7 @@ namespace Microsoft.SharePoint.Client
         public void Update() { }
     }
 
+    [Serializable]
     public class UserIdInfo : ClientValueObject
     {
         public string NameId { get; internal set; }
@@ -38,6 +41,7 @@ namespace Microsoft.SharePoint.Client
         public string Email { get; set; }
     }
 
+    [Serializable]
     public class UserCollection : ClientObjectCollection<User>
     {
         private readonly Web _web;
@@ -121,7 +125,7 @@ namespace Microsoft.SharePoint.Client
 
     internal static class PrincipalIds
     {
-        private static readonly Dictionary<Web, int> Last = new Dictionary<Web, int>();
+        internal static readonly Dictionary<Web, int> Last = new Dictionary<Web, int>();
         internal static int Next(Web rootWeb)
         {
             lock (Last)
@@ -134,6 +138,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class Group : Principal
     {
         public string Description { get; set; }
@@ -154,6 +159,7 @@ namespace Microsoft.SharePoint.Client
         public string Description { get; set; }
     }
 
+    [Serializable]
     public class GroupCollection : ClientObjectCollection<Group>
     {
         private readonly Web _web;
@@ -192,6 +198,7 @@ namespace Microsoft.SharePoint.Client
         public void RemoveByLoginName(string loginName) { Items.RemoveAll(g => string.Equals(g.LoginName, loginName, StringComparison.OrdinalIgnoreCase)); }
     }
 
+    [Serializable]
     public class RoleDefinition : ClientObject
     {
         public int Id { get; internal set; }
@@ -213,6 +220,7 @@ namespace Microsoft.SharePoint.Client
         public BasePermissions BasePermissions { get; set; }
     }
 
+    [Serializable]
     public class RoleDefinitionCollection : ClientObjectCollection<RoleDefinition>
     {
         private readonly Web _web;
@@ -262,6 +270,7 @@ namespace Microsoft.SharePoint.Client
         public RoleDefinition GetById(int id) { return Items.FirstOrDefault(r => r.Id == id); }
     }
 
+    [Serializable]
     public class RoleDefinitionBindingCollection : ClientObjectCollection<RoleDefinition>
     {
         public RoleDefinitionBindingCollection(ClientRuntimeContext context) { Context = context; }
@@ -270,6 +279,7 @@ namespace Microsoft.SharePoint.Client
         public void RemoveAll() { Items.Clear(); }
     }
 
+    [Serializable]
     public class RoleAssignment : ClientObject
     {
         public Principal Member { get; internal set; }
@@ -280,6 +290,7 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject() { Owner.Items.Remove(this); }
     }
 
+    [Serializable]
     public class RoleAssignmentCollection : ClientObjectCollection<RoleAssignment>
     {
         private readonly Web _web;
@@ -319,6 +330,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class ListTemplate : ClientObject
     {
         public string Name { get; internal set; }
@@ -333,6 +345,7 @@ namespace Microsoft.SharePoint.Client
         public string ImageUrl { get; internal set; }
     }
 
+    [Serializable]
     public class ListTemplateCollection : ClientObjectCollection<ListTemplate>
     {
         internal void AddBuiltIn()

@@ -5,6 +5,7 @@ using System.Linq;
 
 namespace Microsoft.SharePoint.Client
 {
+    [Serializable]
     public class Site : ClientObject
     {
         internal Site(string url)
@@ -50,6 +51,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class Web : SecurableObject
     {
         private readonly Dictionary<int, User> _users;
@@ -294,6 +296,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class WebCollection : ClientObjectCollection<Web>
     {
         private readonly Web _parent;
@@ -322,6 +325,7 @@ namespace Microsoft.SharePoint.Client
         public bool UseSamePermissionsAsParentSite { get; set; }
     }
 
+    [Serializable]
     public class WebTemplate : ClientObject
     {
         public string Name { get; set; }
@@ -333,6 +337,7 @@ namespace Microsoft.SharePoint.Client
         public string DisplayCategory { get; set; }
     }
 
+    [Serializable]
     public class WebTemplateCollection : ClientObjectCollection<WebTemplate>
     {
         internal WebTemplateCollection(uint lcid)
@@ -346,6 +351,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>A web's or folder's property bag.</summary>
+    [Serializable]
     public class PropertyValues : ClientObject
     {
         public PropertyValues() { FieldValues = new Dictionary<string, object>(); }
@@ -357,6 +363,7 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    [Serializable]
     public class Navigation : ClientObject
     {
         public Navigation()
@@ -370,6 +377,7 @@ namespace Microsoft.SharePoint.Client
         public NavigationNodeCollection TopNavigationBar { get; private set; }
     }
 
+    [Serializable]
     public class NavigationNode : ClientObject
     {
         public int Id { get; internal set; }
@@ -381,6 +389,7 @@ namespace Microsoft.SharePoint.Client
         public void DeleteObject() { }
     }
 
+    [Serializable]
     public class NavigationNodeCollection : ClientObjectCollection<NavigationNode>
     {
         public NavigationNode Add(NavigationNodeCreationInformation parameters)
@@ -401,12 +410,14 @@ namespace Microsoft.SharePoint.Client
         public NavigationNode PreviousNode { get; set; }
     }
 
+    [Serializable]
     public class Feature : ClientObject
     {
         public Guid DefinitionId { get; internal set; }
         public string DisplayName { get; internal set; }
     }
 
+    [Serializable]
     public class FeatureCollection : ClientObjectCollection<Feature>
     {
         public Feature Add(Guid featureId, bool force, FeatureDefinitionScope featdefScope)
@@ -420,6 +431,7 @@ namespace Microsoft.SharePoint.Client
         public Feature GetById(Guid featureId) { return Items.FirstOrDefault(f => f.DefinitionId == featureId); }
     }
 
+    [Serializable]
     public class RegionalSettings : ClientObject
     {
         internal RegionalSettings(uint lcid)
@@ -441,6 +453,7 @@ namespace Microsoft.SharePoint.Client
     }
 
     /// <summary>The web's time zone; the stand-in tenant keeps every web on UTC.</summary>
+    [Serializable]
     public class TimeZone : ClientObject
     {
         internal TimeZone() { Id = 2; Description = "(UTC) Coordinated Universal Time"; Information = new TimeZoneInformation(); }
@@ -451,6 +464,7 @@ namespace Microsoft.SharePoint.Client
         public ClientResult<DateTime> LocalTimeToUTC(DateTime date) { return new ClientResult<DateTime>(DateTime.SpecifyKind(date, DateTimeKind.Utc)); }
     }
 
+    [Serializable]
     public class TimeZoneInformation : ClientValueObject
     {
         public int Bias { get; internal set; }
@@ -458,6 +472,7 @@ namespace Microsoft.SharePoint.Client
         public int StandardBias { get; internal set; }
     }
 
+    [Serializable]
     public class TimeZoneCollection : ClientObjectCollection<TimeZone>
     {
         public TimeZone GetById(int id) { return Items.FirstOrDefault(t => t.Id == id); }
