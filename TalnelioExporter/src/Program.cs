@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Xml;
+using Talnelio.Common;
+using Talnelio.Common.EcmExporter;
+
+namespace TalnelioExporter
+{
+    /// <summary>
+    /// The exporter program the Deployer's XML stores start from Exporters\&lt;System&gt;\ (WaitForExporter):
+    /// TalnelioExporter.exe -r &lt;results file&gt; [-p &lt;parent window handle&gt;] [-s &lt;specification file&gt;].
+    /// It runs the system exporter that lies beside it (Talnelio.Common.Ecm&lt;System&gt;Exporter.dll) and, when the
+    /// export succeeded, writes &lt;TDX&gt;&lt;ResultsFile&gt;export file&lt;/ResultsFile&gt;&lt;/TDX&gt; to the results file.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage = "TalnelioExporter.exe -r <results file> [-p <parent window handle>] [-s <specification file>]";
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += FromBin;
+            return Run(args);
+        }
+
+        /// <summary>The assemblies the exporter shares with the Deployer stay in bin\, two folders up.</summary>
+        private static Assembly FromBin(object sender, ResolveEventArgs e)
+        {
+            string name = new AssemblyName(e.Name).Name;
+            Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+            if (loaded != null)
+                return loaded;
+            string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+            string file = new[] { ".dll", ".exe" }.Select(ext => Path.Combine(bin, name + ext)).FirstOrDefault(File.Exists);
+            return file == null ? null : Assembly.LoadFrom(file);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int Run(string[] args)
+        {
+            var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i + 1 < args.Length; i += 2)
+                options[args[i]] = args[i + 1];
+            options.TryGetValue("-r", out string resultsFile);
+            options.TryGetValue("-s", out string specificationFile);
+            if (string.IsNullOrEmpty(resultsFile))
+                return Fail(Usage);
+
+            IEcmXmlStoreExporter exporter = CreateExporter();
+            if (exporter == null)
+                return Fail("No exporter (Talnelio.Common.Ecm<System>Exporter.dll) lies beside " + AppDomain.CurrentDomain.BaseDirectory);
+            if (specificationFile == null)
+                return Fail("The export wizard is not in this build: give a specification file with -s.");
+            if (!File.Exists(specificationFile) || File.ReadAllText(specificationFile).Trim().Length == 0)
+                return Fail("The specification file \"" + specificationFile + "\" is missing or empty.");
+
+            string exportFile = ExportBySpecification(exporter, specificationFile);
+            if (exportFile == null)
+                return 1;
+            var results = new XmlDocument();
+            results.AppendChild(results.CreateElement("TDX")).AppendChild(results.CreateElement("ResultsFile")).InnerText = exportFile;
+            results.Save(resultsFile);
+            return 0;
+        }
+
+        private static int Fail(string message)
+        {
+            Log.WriteLine(LogLevel.Error, "TalnelioExporter", message);
+            Console.Error.WriteLine(message);
+            return 1;
+        }
+
+        /// <summary>The exporter in the one Talnelio.Common.Ecm&lt;System&gt;Exporter.dll beside the program.</summary>
+        private static IEcmXmlStoreExporter CreateExporter()
+        {
+            string file = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Talnelio.Common.Ecm*Exporter.dll")
+                .FirstOrDefault(f => Path.GetFileName(f) != "Talnelio.Common.EcmExporter.dll");
+            Type type = file == null ? null : Assembly.LoadFrom(file).GetTypes()
+                .FirstOrDefault(t => t.IsClass && !t.IsAbstract && typeof(IEcmXmlStoreExporter).IsAssignableFrom(t));
+            return type == null ? null : (IEcmXmlStoreExporter)Activator.CreateInstance(type);
+        }
+
+        /// <summary>
+        /// The automatic run: the specification file as the exporter wizard's destination step saves it
+        /// (SpecificationFolderFormat2: connection and user, ExtractItems/Path per folder, CustomOption, OringFilter,
+        /// Destination) gives the options, the folders and the destination; the export runs through GenericExporter.
+        /// </summary>
+        private static string ExportBySpecification(IEcmXmlStoreExporter exporter, string specificationFile)
+        {
+            var specification = new XmlDocument { XmlResolver = null };
+            specification.Load(specificationFile);
+            XmlElement root = specification.DocumentElement;
+            XmlNode optionsNode = root.SelectSingleNode("CustomOption");
+            Type parserType = exporter.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(ICustomOptionsParser).IsAssignableFrom(t));
+            if (optionsNode != null && parserType != null)
+            {
+                object options = ((ICustomOptionsParser)Activator.CreateInstance(parserType, true)).GetCustomOptions(optionsNode);
+                exporter.CustomOptions = options is ICustomOptions ? ((ICustomOptions)options).GetPasswordDecryptedCustomOptions() : options;
+            }
+            exporter.Init();
+            var parameters = new ExportParams
+            {
+                UserName = root.GetAttribute("UserName"),
+                Password = root.GetAttribute("Password"),
+                Connection = root.GetAttribute("Connection"),
+                CustomParams = exporter.CustomOptions,
+                OringFilter = root.SelectSingleNode("OringFilter")?.InnerText == bool.TrueString,
+                DestinationFolder = root.SelectSingleNode("Destination")?.InnerText.TrimEnd('\\', '/')
+            };
+            if (!exporter.Connect(parameters.Connection, parameters.UserName, parameters.Password, true))
+            {
+                exporter.TestConnection(out string message);
+                Fail("Could not connect to " + exporter.Name + ": " + message);
+                return null;
+            }
+            try
+            {
+                var folders = new List<Folder>();
+                foreach (XmlElement path in root.SelectNodes("ExtractItems/Path"))
+                {
+                    Folder folder = FindFolder(exporter, path.InnerText);
+                    if (folder == null)
+                    {
+                        Fail("Folder not found in " + exporter.Name + ": " + path.InnerText);
+                        return null;
+                    }
+                    folder.Recursive = path.GetAttribute("IncludeSubfolders") == bool.TrueString;
+                    folders.Add(folder);
+                }
+                parameters.FoldersToExport = folders.ToArray();
+                var engine = new GenericExporter(exporter) { AutoDownloadItems = root.GetAttribute("ExporterType") == "StartPointAnalysisAutomation" };
+                engine.Export(parameters);
+                if (engine.ExporterSucceeded)
+                    return Path.Combine(engine.ExportFolder, GenericExporter.ExportFileName);
+                Fail(engine.Status);
+                return null;
+            }
+            finally
+            {
+                exporter.Close();
+            }
+        }
+
+        /// <summary>A folder by its path of names from a root folder ("Root/Sub/Folder").</summary>
+        private static Folder FindFolder(IEcmXmlStoreExporter exporter, string path)
+        {
+            Folder folder = null;
+            foreach (string name in path.Split('/'))
+            {
+                IEnumerable<Folder> candidates = folder == null ? exporter.GetRootFolders()
+                    : folder.HasChildFolders ? folder.ChildFolders : exporter.GetSubFolders(folder);
+                folder = candidates.FirstOrDefault(f => f.Name == name);
+                if (folder == null)
+                    return null;
+            }
+            return folder;
+        }
+    }
+}
