@@ -130,7 +130,7 @@ internal sealed class DeflateDecoder
             else if (blockType == FixedBlock)
             {
                 storedRemaining = 0;
-                trees = dj.byn;
+                trees = DeflateTables.Trees;
                 endOfBlock = false;
             }
             else if (blockType == DynamicBlock)
@@ -139,7 +139,7 @@ internal sealed class DeflateDecoder
                 CodeLength[] distanceLengths;
                 ReadDynamicTrees(reader, out literalLengths, out distanceLengths);
                 storedRemaining = 0;
-                trees = dj.byx(literalLengths, distanceLengths);
+                trees = DeflateTables.BuildTrees(literalLengths, distanceLengths);
                 endOfBlock = false;
             }
             bitPosition = reader.Position;
@@ -282,7 +282,7 @@ internal sealed class DeflateDecoder
         {
             int baseLength;
             int extraBits;
-            dj.bza(symbol, out baseLength, out extraBits);
+            DeflateTables.GetLengthInfo(symbol, out baseLength, out extraBits);
             if (extraBits > 0)
             {
                 return baseLength + bits.ReadBits(extraBits);
@@ -294,12 +294,12 @@ internal sealed class DeflateDecoder
         {
             int code = DecodeSymbol(bits, tree);
             // Guards both tables, since a malformed tree could yield a code past their ends.
-            if (code < 0 || code >= dj.byr.Length || code >= dj.bys.Length)
+            if (code < 0 || code >= DeflateTables.DistanceBase.Length || code >= DeflateTables.DistanceExtraBits.Length)
             {
                 throw new InvalidDataException("Invalid distance code in compressed data.");
             }
-            int baseDistance = dj.byr[code];
-            int extraBits = dj.bys[code];
+            int baseDistance = DeflateTables.DistanceBase[code];
+            int extraBits = DeflateTables.DistanceExtraBits[code];
             if (extraBits <= 0)
             {
                 return baseDistance;
@@ -309,20 +309,20 @@ internal sealed class DeflateDecoder
 
         /// <summary>
         /// Header counts: literal 257–288, distance 1–32, code-length codes 4–19, written in the
-        /// permuted order from dj.byo.
+        /// permuted order from DeflateTables.CodeLengthOrder.
         /// </summary>
         private void ReadDynamicTrees(BitReader bits, out CodeLength[] literalLengths, out CodeLength[] distanceLengths)
         {
             int literalCount = bits.ReadBits(5) + 257;
             int distanceCount = bits.ReadBits(5) + 1;
             int codeLengthCount = bits.ReadBits(4) + 4;
-            int[] order = dj.byo;
+            int[] order = DeflateTables.CodeLengthOrder;
             int[] codeLengthLengths = new int[19];
             for (int i = 0; i < codeLengthCount; i++)
             {
                 codeLengthLengths[order[i]] = bits.ReadBits(3);
             }
-            HuffmanNode codeLengthTree = dj.byy(dj.byv(codeLengthLengths));
+            HuffmanNode codeLengthTree = DeflateTables.BuildTree(DeflateTables.CreateCodeEntries(codeLengthLengths));
             // Literal and distance lengths are read as one run, so repeat codes may cross from one
             // set into the other.
             int[] lengths = ReadCodeLengths(bits, codeLengthTree, literalCount + distanceCount);
@@ -332,13 +332,13 @@ internal sealed class DeflateDecoder
                 literalLengths[i].Length = lengths[i];
             }
             // Assigns codes to the lengths before a tree is built from them.
-            dj.byw(literalLengths);
+            DeflateTables.AssignCanonicalCodes(literalLengths);
             distanceLengths = new CodeLength[distanceCount];
             for (int i = 0; i < distanceCount; i++)
             {
                 distanceLengths[i].Length = lengths[i + literalCount];
             }
-            dj.byw(distanceLengths);
+            DeflateTables.AssignCanonicalCodes(distanceLengths);
         }
 
         /// <summary>

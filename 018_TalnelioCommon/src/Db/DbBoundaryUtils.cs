@@ -50,8 +50,7 @@ namespace Talnelio.Common.Db
                 }
                 else
                 {
-                    // SQL Server Compact is not in this build (SqlCeDbBoundary is left out).
-                    throw new NotSupportedException("SQL Server Compact databases are not supported: " + filePath);
+                    dbBoundary = new SqlCeDbBoundary(filePath, password);
                     Log.WriteLine(LogLevel.Normal, "Export database type: SqlCe");
                 }
                 

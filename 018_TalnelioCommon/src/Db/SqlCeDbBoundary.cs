@@ -41,6 +41,16 @@ namespace Talnelio.Common.Db
 		}
 
 		/// <summary>
+		/// The database file and the password that unlocks it; user and password are not used by a
+		/// SQL Server Compact file.
+		/// </summary>
+		public SqlCeDbBoundary(string dbFilePath, string user, string password, string dbPassword)
+			: base(string.Format("Data Source=\"{0}\";password='{1}'", dbFilePath, dbPassword))
+		{
+			BackendDb = DbBoundaryUtils.BackEndDbType.SqlCe;
+		}
+
+		/// <summary>
 		/// Wraps a caller-supplied connection; its connection string is kept so VerifyConnection
 		/// and RenewConnection can rebuild it once it is closed or disposed.
 		/// </summary>
@@ -582,7 +592,7 @@ namespace Talnelio.Common.Db
 						DbSchemaTable table = _dbSchema[tableName];
 						if (table == null)
 						{
-							table = _dbSchema.AddTable(tableName);
+							table = _dbSchema.AddDbTable(tableName);
 						}
 
 						string dataTypeName = reader["DATA_TYPE"].ToString();
@@ -660,7 +670,7 @@ namespace Talnelio.Common.Db
 							// added to the schema.
 							if (colName.Equals("ID") == false)
 							{
-								table.AddColumn(colName, dbType, sqlDbType);
+								table.Add(colName, dbType, sqlDbType);
 							}
 						}
 					}

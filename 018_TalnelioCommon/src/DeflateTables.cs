@@ -9,17 +9,17 @@ internal sealed class DeflateTables
 	/// <summary>
 	/// Fixed codes for the literal/length alphabet (0..287)
 	/// </summary>
-	internal static HuffmanCode[] LiteralLengthCodes;
+	internal static CodeLength[] LiteralLengthCodes;
 
 	/// <summary>
 	/// Fixed codes for the distance alphabet (0..31)
 	/// </summary>
-	internal static HuffmanCode[] DistanceCodes;
+	internal static CodeLength[] DistanceCodes;
 
 	/// <summary>
 	/// Decoding trees built from the fixed codes
 	/// </summary>
-	internal static NodePair Trees;
+	internal static HuffmanTrees Trees;
 
 	/// <summary>
 	/// Order of the bit length code lengths
@@ -86,8 +86,8 @@ internal sealed class DeflateTables
 			DistanceExtraBits[i] = extraBits;
 		}
 
-		LiteralLengthCodes = new HuffmanCode[288];
-		DistanceCodes = new HuffmanCode[32];
+		LiteralLengthCodes = new CodeLength[288];
+		DistanceCodes = new CodeLength[32];
 
 		// Fixed literal/length code: 0..143 take 8 bits from 00110000, 144..255 take 9 bits from
 		// 110010000, 256..279 take 7 bits from 0, and 280..287 take 8 bits from 11000000.
@@ -149,9 +149,9 @@ internal sealed class DeflateTables
 	/// <summary>
 	/// Creates canonical codes for the given code lengths
 	/// </summary>
-	internal static HuffmanCode[] CreateCodeEntries(int[] lengths)
+	internal static CodeLength[] CreateCodeEntries(int[] lengths)
 	{
-		HuffmanCode[] codes = new HuffmanCode[lengths.Length];
+		CodeLength[] codes = new CodeLength[lengths.Length];
 		for (int i = 0; i < lengths.Length; i++)
 			codes[i].Length = lengths[i];
 		AssignCanonicalCodes(codes);
@@ -161,7 +161,7 @@ internal sealed class DeflateTables
 	/// <summary>
 	/// Assigns canonical code values from the code lengths
 	/// </summary>
-	internal static void AssignCanonicalCodes(HuffmanCode[] codes)
+	internal static void AssignCanonicalCodes(CodeLength[] codes)
 	{
 		int maxLength = codes[0].Length;
 		for (int i = 1; i < codes.Length; i++)
@@ -200,15 +200,15 @@ internal sealed class DeflateTables
 		}
 	}
 
-	internal static NodePair BuildTrees(HuffmanCode[] literalCodes, HuffmanCode[] distanceCodes)
+	internal static HuffmanTrees BuildTrees(CodeLength[] literalCodes, CodeLength[] distanceCodes)
 	{
-		return new NodePair() { First = BuildTree(literalCodes), Second = BuildTree(distanceCodes) };
+		return new HuffmanTrees() { LiteralTree = BuildTree(literalCodes), DistanceTree = BuildTree(distanceCodes) };
 	}
 
 	/// <summary>
 	/// Builds a decoding tree from the codes with a length above zero
 	/// </summary>
-	internal static TreeNode BuildTree(HuffmanCode[] codes)
+	internal static HuffmanNode BuildTree(CodeLength[] codes)
 	{
 		SymbolEntry[] entries = new SymbolEntry[codes.Length];
 		int count = 0;
@@ -225,12 +225,12 @@ internal sealed class DeflateTables
 		return BuildSubtree(entries, count, 0, 0);
 	}
 
-	private static TreeNode BuildSubtree(SymbolEntry[] entries, int count, int prefix, int depth)
+	private static HuffmanNode BuildSubtree(SymbolEntry[] entries, int count, int prefix, int depth)
 	{
 		SymbolEntry[] zeroEntries = new SymbolEntry[count];
 		SymbolEntry[] oneEntries = new SymbolEntry[count];
-		TreeNode node = new TreeNode();
-		node.IsFlagged = false;
+		HuffmanNode node = new HuffmanNode();
+		node.IsLeaf = false;
 		int oneCount = 0, zeroCount = 0;
 
 		for (int i = 0; i < count; i++)
@@ -240,8 +240,8 @@ internal sealed class DeflateTables
 			// then holds the symbol and any other entries are ignored.
 			if (entry.Code.Length == depth && entry.Code.Code == prefix)
 			{
-				node.IsFlagged = true;
-				node.Weight = entry.Symbol;
+				node.IsLeaf = true;
+				node.Symbol = entry.Symbol;
 				continue;
 			}
 
@@ -253,13 +253,13 @@ internal sealed class DeflateTables
 				zeroEntries[zeroCount++] = entry;
 		}
 
-		if (node.IsFlagged)
+		if (node.IsLeaf)
 			return node;
 
 		if (zeroCount > 0)
-			node.Left = BuildSubtree(zeroEntries, zeroCount, prefix << 1, depth + 1);
+			node.Zero = BuildSubtree(zeroEntries, zeroCount, prefix << 1, depth + 1);
 		if (oneCount > 0)
-			node.Right = BuildSubtree(oneEntries, oneCount, prefix << 1 | 1, depth + 1);
+			node.One = BuildSubtree(oneEntries, oneCount, prefix << 1 | 1, depth + 1);
 
 		return node;
 	}
@@ -500,7 +500,7 @@ internal sealed class DeflateTables
 
 	private struct SymbolEntry
 	{
-		internal HuffmanCode Code;
+		internal CodeLength Code;
 		internal ushort Symbol;
 	}
 }
