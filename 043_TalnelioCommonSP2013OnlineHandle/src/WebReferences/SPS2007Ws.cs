@@ -1,5 +1,5 @@
-// SOAP clients for SharePoint's Authentication and Lists web services (_vti_bin), in the form
-// wsdl.exe gives a web reference: only the web methods this part calls.
+// SOAP client for SharePoint's Authentication web service (_vti_bin), in the form wsdl.exe gives a
+// web reference: only the web methods this part calls (its Lists client is 044's).
 using System;
 using System.Net;
 using System.Web.Services;
@@ -56,28 +56,6 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2007AuthenticationWs
         {
             object[] results = this.Invoke("Mode", new object[0]);
             return (AuthenticationMode)results[0];
-        }
-    }
-}
-
-namespace Talnelio.Common.SPWebServicesHelper.SPS2007ListsWs
-{
-    [WebServiceBinding(Name = "ListsSoap", Namespace = Ns)]
-    public partial class Lists : SoapHttpClientProtocol
-    {
-        private const string Ns = "http://schemas.microsoft.com/sharepoint/soap/";
-
-        public Lists(string url, bool useDefaultCredentials)
-        {
-            this.Url = url;
-            this.UseDefaultCredentials = useDefaultCredentials;
-        }
-
-        [SoapDocumentMethod(Ns + "GetVersionCollection", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-        public XmlNode GetVersionCollection(string strlistID, string strlistItemID, string strFieldName)
-        {
-            object[] results = this.Invoke("GetVersionCollection", new object[] { strlistID, strlistItemID, strFieldName });
-            return (XmlNode)results[0];
         }
     }
 }
