@@ -4,10 +4,10 @@ using System;
 /// Shared tables and helpers for DEFLATE-style Huffman coding; all static state is built once by
 /// the static constructor, and the non-readonly fields can be reassigned by other code.
 /// </summary>
-internal sealed class HuffmanTables
+internal sealed class DeflateTables
 {
-    internal static HuffmanNode[] LiteralNodes;
-    internal static HuffmanNode[] DistanceNodes;
+    internal static HuffmanEntry[] LiteralNodes;
+    internal static HuffmanEntry[] DistanceNodes;
     internal static NodePair FixedTrees;
     internal static readonly int[] CodeLengthOrder;
     internal static readonly int[] LengthBase;
@@ -15,7 +15,7 @@ internal sealed class HuffmanTables
     internal static readonly int[] DistanceBase;
     internal static readonly int[] DistanceExtraBits;
 
-    static HuffmanTables()
+    static DeflateTables()
     {
         CodeLengthOrder = new int[] { 16, 17, 18, 0, 8, 7, 9, 6, 10, 5, 11, 4, 12, 3, 13, 2, 14, 1, 15 };
 
@@ -57,36 +57,36 @@ internal sealed class HuffmanTables
             DistanceExtraBits[i] = extraBits;
         }
 
-        LiteralNodes = new HuffmanNode[288];
-        DistanceNodes = new HuffmanNode[32];
+        LiteralNodes = new HuffmanEntry[288];
+        DistanceNodes = new HuffmanEntry[32];
 
         // The fixed code lengths: 8 bits for 0–143, 9 for 144–255, 7 for 256–279, 8 for 280–287.
         // Each et is the first canonical code for its length plus the offset within its range. All
         // 32 distance codes are 5 bits.
         for (int i = 0; i <= 143; i++)
         {
-            LiteralNodes[i].et = 48 + i;
-            LiteralNodes[i].eu = 8;
+            LiteralNodes[i].code = 48 + i;
+            LiteralNodes[i].length = 8;
         }
         for (int i = 144; i <= 255; i++)
         {
-            LiteralNodes[i].et = 400 + i - 144;
-            LiteralNodes[i].eu = 9;
+            LiteralNodes[i].code = 400 + i - 144;
+            LiteralNodes[i].length = 9;
         }
         for (int i = 256; i <= 279; i++)
         {
-            LiteralNodes[i].et = i - 256;
-            LiteralNodes[i].eu = 7;
+            LiteralNodes[i].code = i - 256;
+            LiteralNodes[i].length = 7;
         }
         for (int i = 280; i <= 287; i++)
         {
-            LiteralNodes[i].et = 192 + i - 280;
-            LiteralNodes[i].eu = 8;
+            LiteralNodes[i].code = 192 + i - 280;
+            LiteralNodes[i].length = 8;
         }
         for (int i = 0; i <= 31; i++)
         {
-            DistanceNodes[i].et = i;
-            DistanceNodes[i].eu = 5;
+            DistanceNodes[i].code = i;
+            DistanceNodes[i].length = 5;
         }
 
         FixedTrees = BuildTrees(LiteralNodes, DistanceNodes);
@@ -111,42 +111,42 @@ internal sealed class HuffmanTables
         int result = 0;
         for (int index = 0; index < literalFrequencies.Length; index++)
         {
-            result = result + literalFrequencies[index] * LiteralNodes[index].eu;
+            result = result + literalFrequencies[index] * LiteralNodes[index].length;
         }
         for (int index = 0; index < distanceFrequencies.Length; index++)
         {
-            result += distanceFrequencies[index] * DistanceNodes[index].eu;
+            result += distanceFrequencies[index] * DistanceNodes[index].length;
         }
         return result;
     }
 
-    internal static HuffmanNode[] CreateNodes(int[] codeLengths)
+    internal static HuffmanEntry[] CreateEntries(int[] codeLengths)
     {
-        HuffmanNode[] nodes = new HuffmanNode[codeLengths.Length];
+        HuffmanEntry[] nodes = new HuffmanEntry[codeLengths.Length];
         for (int index = 0; index < codeLengths.Length; index++)
         {
-            nodes[index].eu = codeLengths[index];
+            nodes[index].length = codeLengths[index];
         }
         AssignCodes(nodes);
         return nodes;
     }
 
-    internal static void AssignCodes(HuffmanNode[] nodes)
+    internal static void AssignCodes(HuffmanEntry[] nodes)
     {
         // Requires at least one node; an empty array throws here.
-        int maxLength = nodes[0].eu;
+        int maxLength = nodes[0].length;
         for (int i = 1; i < nodes.Length; i++)
         {
-            if (maxLength < nodes[i].eu)
+            if (maxLength < nodes[i].length)
             {
-                maxLength = nodes[i].eu;
+                maxLength = nodes[i].length;
             }
         }
 
         int[] lengthCounts = new int[maxLength + 1];
         for (int i = 0; i < nodes.Length; i++)
         {
-            lengthCounts[nodes[i].eu]++;
+            lengthCounts[nodes[i].length]++;
         }
 
         int[] nextCodes = new int[maxLength + 1];
@@ -165,27 +165,27 @@ internal sealed class HuffmanTables
 
         for (int i = 0; i < nodes.Length; i++)
         {
-            int length = nodes[i].eu;
+            int length = nodes[i].length;
             if (length != 0)
             {
-                nodes[i].et = nextCodes[length];
+                nodes[i].code = nextCodes[length];
                 nextCodes[length]++;
             }
         }
     }
 
-    internal static NodePair BuildTrees(HuffmanNode[] literalNodes, HuffmanNode[] distanceNodes)
+    internal static NodePair BuildTrees(HuffmanEntry[] literalNodes, HuffmanEntry[] distanceNodes)
     {
-        return new NodePair { First = BuildTree(literalNodes), Second = BuildTree(distanceNodes) };
+        return new NodePair { first = BuildTree(literalNodes), second = BuildTree(distanceNodes) };
     }
 
-    internal static Node BuildTree(HuffmanNode[] nodes)
+    internal static Node BuildTree(HuffmanEntry[] nodes)
     {
         TreeEntry[] entries = new TreeEntry[nodes.Length];
         int count = 0;
         for (int i = 0; i < nodes.Length; i++)
         {
-            if (nodes[i].eu > 0)
+            if (nodes[i].length > 0)
             {
                 TreeEntry entry = default(TreeEntry);
                 entry.Code = (ushort)i;
@@ -201,7 +201,7 @@ internal sealed class HuffmanTables
         TreeEntry[] leftEntries = new TreeEntry[count];
         TreeEntry[] rightEntries = new TreeEntry[count];
         Node node = new Node();
-        node.IsMarked = false;
+        node.flag = false;
         int rightCount = 0;
         int leftCount = 0;
 
@@ -211,17 +211,17 @@ internal sealed class HuffmanTables
             // A leaf is reached when the code length equals the depth and the code equals the path
             // prefix. Once a leaf is found the node is returned without children, so a code that
             // is a prefix of another would hide the longer one.
-            if (entry.Symbol.eu == depth && entry.Symbol.et == prefix)
+            if (entry.Symbol.length == depth && entry.Symbol.code == prefix)
             {
-                node.IsMarked = true;
-                node.Weight = entry.Code;
+                node.flag = true;
+                node.splitchar = entry.Code;
                 continue;
             }
 
             // The bit tested is taken from the most significant end of the code: at depth 0 of a
             // 5-bit code, shift by 4. Entries are split on the next bit, 1 to the right and 0 to
             // the left.
-            if (((entry.Symbol.et >> (entry.Symbol.eu - depth - 1)) & 1) != 0)
+            if (((entry.Symbol.code >> (entry.Symbol.length - depth - 1)) & 1) != 0)
             {
                 rightEntries[rightCount++] = entry;
             }
@@ -231,17 +231,17 @@ internal sealed class HuffmanTables
             }
         }
 
-        if (node.IsMarked)
+        if (node.flag)
         {
             return node;
         }
         if (leftCount > 0)
         {
-            node.Left = BuildSubtree(leftEntries, leftCount, prefix << 1, depth + 1);
+            node.left = BuildSubtree(leftEntries, leftCount, prefix << 1, depth + 1);
         }
         if (rightCount > 0)
         {
-            node.Right = BuildSubtree(rightEntries, rightCount, (prefix << 1) | 1, depth + 1);
+            node.right = BuildSubtree(rightEntries, rightCount, (prefix << 1) | 1, depth + 1);
         }
         return node;
     }
@@ -508,7 +508,7 @@ internal sealed class HuffmanTables
 
     private struct TreeEntry
     {
-        internal HuffmanNode Symbol;
+        internal HuffmanEntry Symbol;
         internal ushort Code;
     }
 }
