@@ -122,16 +122,16 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             var notificationMacroHandler = new NotificationMacroHandler(_serverVersion53OrAbove, _service);
             panelMacroHandler.SetNextHandler(notificationMacroHandler);
 
-            var gliffyMacroHandler = new GliffyMacroHandler(_service);
+            var gliffyMacroHandler = new GliffyMacroHandler();
             notificationMacroHandler.SetNextHandler(gliffyMacroHandler);
 
-            var imageMacroHandler = new ImageMacroHandler(_service, _exporterOptions);
+            var imageMacroHandler = new ImageMacroHandler() { Service = _service };
             gliffyMacroHandler.SetNextHandler(imageMacroHandler);
 
-            var anchorMacroHandler = new AnchorMacroHandler(_service.BaseUrl);
+            var anchorMacroHandler = new AnchorMacroHandler() { Service = _service };
             imageMacroHandler.SetNextHandler(anchorMacroHandler);
 
-            var pageTreeMacroHandler = new PageTreeMacroHandler(_service.BaseUrl, _service.UserName, _service.Password, _serverVersion53OrAbove, _service);
+            var pageTreeMacroHandler = new PageTreeMacroHandler(_service.BaseUrl, _service.UserName, _service.Password, _service);
             anchorMacroHandler.SetNextHandler(pageTreeMacroHandler);
 
             var linkMacroHandler = new LinkMacroHandler() { Service = _service };
@@ -152,13 +152,13 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             var iframeHandler = new IFrameMacroHandler();
             htmlMacroHandler.SetNextHandler(iframeHandler);
 
-            var tableOfContentMacroHandler = new TableOfContentMacroHandler(_service, _exporterOptions);
+            var tableOfContentMacroHandler = new TableOfContentMacroHandler(_service, _serverVersion53OrAbove, _exporterOptions);
             iframeHandler.SetNextHandler(tableOfContentMacroHandler);
 
             var childrenDisplayMacroHandler = new ChildrenDisplayMacroHandler(_service.BaseUrl, _service.UserName, _service.Password, _serverVersion53OrAbove, _service.HostName) { Service = _service };
             tableOfContentMacroHandler.SetNextHandler(childrenDisplayMacroHandler);
 
-            var contentReportTableMacroHandler = new ContentReportTableMacroHandler(_service);
+            var contentReportTableMacroHandler = new ContentReportTableMacroHandler(_service.BaseUrl, _service.UserName, _service.Password) { Service = _service };
             childrenDisplayMacroHandler.SetNextHandler(contentReportTableMacroHandler);
 
             var recentlyUpdatedMacroHandler = new RecentlyUpdatedMacroHandler(_service.BaseUrl, _service.UserName, _service.Password, _serverVersion53OrAbove, _service);
@@ -214,14 +214,14 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
                 _response.Document = contentFormatHandler.GetProcessedPageContent(pageLayoutHandler.Document);
                 _response.Tasks = taskMacroHandler.Tasks;
                 _response.Calendars = calendarMacroHandler.CalendarItems;
-                _response.JiraIssues = jiraMacroHandler.Collection;
+                _response.JiraIssues = new IssueMacroCollection();
+                foreach (var issue in jiraMacroHandler.Collection)
+                    _response.JiraIssues.Add(issue);
                 _response.SvgItems = genericHandler.SvgItems;
-                // The emoticon list collects images from three handlers: emoticon, profile and
-                // generic.
+                // The emoticon list collects the emoticon handler's images (the profile and generic
+                // handlers keep no image list).
                 _response.EmoticonImages.AddRange(emoticonMacroHandler.MacroImages);
-                _response.EmoticonImages.AddRange(userProfileMacroHandler.MacroImages);
                 _response.ChartImages.AddRange(chartMacro.ChartImages);
-                _response.EmoticonImages.AddRange(genericHandler.MacroImages);
                 // Attachments from other spaces can come from both link and image macros, so both
                 // lists are merged into one.
                 _response.CrossSpaceAttachments.AddRange(linkMacroHandler.CrossSpaceAttachments);
