@@ -98,8 +98,16 @@ namespace TalnelioExporter
             Type parserType = exporter.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(ICustomOptionsParser).IsAssignableFrom(t));
             if (optionsNode != null && parserType != null)
             {
+                // Options that save themselves as XML text (Google's) stand in the element as text.
+                if (optionsNode.FirstChild is XmlText)
+                {
+                    var text = new XmlDocument { XmlResolver = null };
+                    text.LoadXml(optionsNode.InnerText);
+                    optionsNode = text.DocumentElement;
+                }
                 object options = ((ICustomOptionsParser)Activator.CreateInstance(parserType, true)).GetCustomOptions(optionsNode);
-                exporter.CustomOptions = options is ICustomOptions ? ((ICustomOptions)options).GetPasswordDecryptedCustomOptions() : options;
+                object decrypted = (options as ICustomOptions)?.GetPasswordDecryptedCustomOptions();
+                exporter.CustomOptions = decrypted != null && decrypted.GetType() == options.GetType() ? decrypted : options;
             }
             exporter.Init();
             var parameters = new ExportParams
@@ -122,10 +130,10 @@ namespace TalnelioExporter
                 var folders = new List<Folder>();
                 foreach (XmlElement path in root.SelectNodes("ExtractItems/Path"))
                 {
-                    Folder folder = FindFolder(exporter, path.InnerText);
+                    Folder folder = FindFolder(exporter, path.InnerText, out string[] names);
                     if (folder == null)
                     {
-                        Fail("Folder not found in " + exporter.Name + ": " + path.InnerText);
+                        Fail("Folder not found in " + exporter.Name + ": " + path.InnerText + " (the folders there: " + string.Join(", ", names) + ")");
                         return null;
                     }
                     folder.Recursive = path.GetAttribute("IncludeSubfolders") == bool.TrueString;
@@ -146,13 +154,15 @@ namespace TalnelioExporter
         }
 
         /// <summary>A folder by its path of names from a root folder ("Root/Sub/Folder").</summary>
-        private static Folder FindFolder(IEcmXmlStoreExporter exporter, string path)
+        private static Folder FindFolder(IEcmXmlStoreExporter exporter, string path, out string[] names)
         {
             Folder folder = null;
+            names = null;
             foreach (string name in path.Split('/'))
             {
                 IEnumerable<Folder> candidates = folder == null ? exporter.GetRootFolders()
-                    : folder.HasChildFolders ? folder.ChildFolders : exporter.GetSubFolders(folder);
+                    : folder.HasChildFolders ? folder.ChildFolders : exporter.GetSubFolders(folder) ?? new Folder[0];
+                names = candidates.Select(f => f.Name).ToArray();
                 folder = candidates.FirstOrDefault(f => f.Name == name);
                 if (folder == null)
                     return null;

@@ -96,16 +96,23 @@ namespace Deployer.Tests
             Assert.True(exporter.DownloadItem(attachment.Parent, attachment, target, "report.txt", out var error), error);
             Assert.Equal("quarterly figures", File.ReadAllText(Path.Combine(target, "report.txt")));
 
-            // The export is read into the project's Confluence store: the pages, with their properties.
+            exporter.Close();
+        }
+
+        [Fact]
+        public void TheExporterProgramExportsTheSpaceIntoTheConfluenceStore()
+        {
             using (var project = new XmlStoreProject())
             {
-                var export = XmlStoreProject.ExportData(exporter.Name, wikiPages.Parent, items);
-                var read = Assert.Single(project.Load<Talnelio.DE2.XmlStore.ConfluenceXmlInfoStore>("Wiki", export).Roots).AllDescendants.ToList();
+                var specification = project.Specification(NewExporter().CustomOptions, "Confluence Server/Test space(TST)", _url, "admin", "secret");
+                var read = Assert.Single(project.ExportAndLoad<Talnelio.DE2.XmlStore.ConfluenceXmlInfoStore>("Wiki", specification).Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).OrderBy(n => n));
                 var page = read.Single(i => i.Name == "Home.aspx");
                 Assert.Contains("Start here.", page.Properties[page.PropertySet["wikiField"]]?.ToString());
+                // The folders reading the pages made: the page's attachment and its comment.
+                Assert.Contains(read, i => i.Name == "report_txt" && i.PropertySet.Name == "Attachment");
+                Assert.Contains(read, i => i.Name == "Re: Home" && i.PropertySet.Name == "Comment");
             }
-            exporter.Close();
         }
 
         [Fact]

@@ -39,8 +39,8 @@ namespace Deployer.Tests
                 Registry.ClassesRoot.DeleteSubKeyTree("eroom.Application");
         }
 
-        [Fact]
-        public void ERoomExportsARoomWithAFolderTwoFilesAndAMember()
+        /// <summary>The facility Sales with the room Plans: a member, and the folder Docs with two files.</summary>
+        private void CreateRoom()
         {
             string room = Path.Combine(_dir, "eroom", "Sales", "Plans");
             Directory.CreateDirectory(Path.Combine(room, "Docs"));
@@ -49,7 +49,12 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(room, "Docs", "b.txt"), "second file");
             Environment.SetEnvironmentVariable("EROOM_STANDIN_FOLDER", Path.Combine(_dir, "eroom"));
             SetERoomServerInstalled(true);
+        }
 
+        [Fact]
+        public void ERoomExportsARoomWithAFolderTwoFilesAndAMember()
+        {
+            CreateRoom();
             var exporter = new ERoomExporter();
             exporter.CustomOptions = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true, ExportSecurity = true };
             try
@@ -75,18 +80,24 @@ namespace Deployer.Tests
                 Assert.True(exporter.DownloadItem(docs, b, _dir, "b.out", out error), error);
                 Assert.Equal("second file", File.ReadAllText(Path.Combine(_dir, "b.out")));
 
-                // The export is read into the project's eRoom store: the folder and both files, with their room path.
-                using (var project = new XmlStoreProject())
-                {
-                    var read = Assert.Single(project.Load<ERoomXmlInfoStore>("eRoom", XmlStoreProject.ExportData(exporter.Name, docs, files)).Roots).AllDescendants.ToList();
-                    Assert.Equal(new[] { "Docs", "a.txt", "b.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
-                    var readB = read.Single(i => i.Name == "b.txt");
-                    Assert.Equal("Plans/Docs/", readB.Properties[readB.PropertySet["itemPath"]]?.ToString());
-                }
             }
             finally
             {
                 exporter.Close();
+            }
+        }
+
+        [Fact]
+        public void TheExporterProgramExportsTheRoomIntoTheERoomStore()
+        {
+            CreateRoom();
+            using (var project = new XmlStoreProject())
+            {
+                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
+                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Docs", "Plans", "a.txt", "b.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                var b = read.Single(i => i.Name == "b.txt");
+                Assert.Equal("Plans/Docs/", b.Properties[b.PropertySet["itemPath"]]?.ToString());
             }
         }
 
@@ -152,18 +163,24 @@ namespace Deployer.Tests
                 Assert.True(exporter.DownloadItem(library, minutes, _dir, "minutes.out", out error), error);
                 Assert.Equal("minutes text", File.ReadAllText(Path.Combine(_dir, "minutes.out")));
 
-                // The export is read into the project's DM store: both documents, with their abstract.
-                using (var project = new XmlStoreProject())
-                {
-                    var read = Assert.Single(project.Load<DM5XmlInfoStore>("DM", XmlStoreProject.ExportData(exporter.Name, library, documents)).Roots).AllDescendants.ToList();
-                    Assert.Equal(new[] { "Budget.txt", "Library", "Minutes.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
-                    var readMinutes = read.Single(i => i.Name == "Minutes.txt");
-                    Assert.Equal("Board minutes", readMinutes.Properties[readMinutes.PropertySet["ABSTRACT"]]?.ToString());
-                }
             }
             finally
             {
                 exporter.Close();
+            }
+        }
+
+        [Fact]
+        public void TheExporterProgramExportsTheLibraryIntoTheDMStore()
+        {
+            CreateDM5Library();
+            using (var project = new XmlStoreProject())
+            {
+                var options = new Talnelio.Common.EcmDM5Exporter.CustomOptions { LibraryName = "LEGAL", Username = "JSMITH", Password = "secret" };
+                var read = Assert.Single(project.ExportAndLoad<DM5XmlInfoStore>("DM", project.Specification(options, "Library")).Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Budget.txt", "Library", "Minutes.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                var minutes = read.Single(i => i.Name == "Minutes.txt");
+                Assert.Equal("Board minutes", minutes.Properties[minutes.PropertySet["ABSTRACT"]]?.ToString());
             }
         }
 

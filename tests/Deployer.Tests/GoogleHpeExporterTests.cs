@@ -30,6 +30,7 @@ namespace Deployer.Tests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", null);
+            Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", null);
             try { Directory.Delete(_dir, true); } catch { }
         }
 
@@ -88,19 +89,14 @@ namespace Deployer.Tests
             {
                 connected.ToString(), string.Join("|", items.Select(i => i.Name).OrderBy(n => n)),
                 (string)lease.GetPropertyValue("RecordAuthor"), ((DateTime)lease.GetPropertyValue("RecordDateCreated")).ToString("s"),
-                downloaded + " " + error, (entry.PermissionMask == exporter.GetRoles().Single(r => r.Id == "updateDocument").Mask).ToString(),
-                XmlStoreProject.ExportData(exporter.Name, contracts, items)
+                downloaded + " " + error, (entry.PermissionMask == exporter.GetRoles().Single(r => r.Id == "updateDocument").Mask).ToString()
             });
         }
 
         [Fact]
         public void HpeExport_RecordsOfAFolderWithTheirMetadataAndFiles()
         {
-            string folder = Path.Combine(_dir, "datasets", "D1", "Contracts");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "lease.txt"), "lease text");
-            File.WriteAllLines(Path.Combine(folder, "lease.txt.meta"), new[] { "Number=C/1", "RecordTitle=Office lease", "RecordAuthor=Alice", "RecordDateCreated=2020-03-01T10:00:00", "CanView=Bob", "CanModify=Bob" });
-            File.WriteAllText(Path.Combine(folder, "plan.docx"), "plan");
+            CreateContracts();
 
             string[] result = RunHpe("hpec.local", HpeExportJob);
 
@@ -112,10 +108,27 @@ namespace Deployer.Tests
             Assert.Equal("lease text", File.ReadAllText(Path.Combine(_dir, "1.txt")));
             // Bob is on two access lists: one entry, with the stronger role.
             Assert.Equal("True", result[5]);
-            // The export is read into the project's HPE Content store: both records, with their author.
+        }
+
+        /// <summary>The dataset D1 with the folder Contracts: a record with its metadata and files, and a plain file.</summary>
+        private void CreateContracts()
+        {
+            string folder = Path.Combine(_dir, "datasets", "D1", "Contracts");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "lease.txt"), "lease text");
+            File.WriteAllLines(Path.Combine(folder, "lease.txt.meta"), new[] { "Number=C/1", "RecordTitle=Office lease", "RecordAuthor=Alice", "RecordDateCreated=2020-03-01T10:00:00", "CanView=Bob", "CanModify=Bob" });
+            File.WriteAllText(Path.Combine(folder, "plan.docx"), "plan");
+        }
+
+        [Fact]
+        public void HpeExport_TheExporterProgramExportsTheFolderIntoTheHpeContentStore()
+        {
+            CreateContracts();
+            Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", Path.Combine(_dir, "datasets"));
             using (var project = new XmlStoreProject())
             {
-                var read = Assert.Single(project.Load<HPEContentXmlInfoStore>("HPE", result[6]).Roots).AllDescendants.ToList();
+                var options = new CustomOptionsParser().GetCustomOptions(OptionsNode("<CustomOptions ServerName='hpec.local' Port='1137' DatasetID='D1' Username='exporter' TimeZoneInfoId='UTC' />"));
+                var read = Assert.Single(project.ExportAndLoad<HPEContentXmlInfoStore>("HPE", project.Specification(options, "hpec.local/Contracts_Contracts")).Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Contracts_Contracts", "Office lease_C_1.txt", "plan_Contracts_plan.docx" }, read.Select(i => i.Name).OrderBy(n => n));
                 var record = read.Single(i => i.Name == "Office lease_C_1.txt");
                 Assert.Equal("Alice", record.Properties[record.PropertySet["RecordAuthor"]]?.ToString());
@@ -158,18 +171,8 @@ namespace Deployer.Tests
         [Fact]
         public void GoogleExport_DriveFolderWithTwoFiles()
         {
-            const string user = "ann@example.test";
-            string reports = Path.Combine(_dir, "google", user, "Drive", "Reports");
-            Directory.CreateDirectory(reports);
-            File.WriteAllText(Path.Combine(reports, "q1.txt"), "first quarter");
-            File.WriteAllText(Path.Combine(reports, "q2.csv"), "a,b");
-            // The sign-in an earlier run left in the exporter's token store; the stand-in serves ann's content.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
-            string store = new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store", false).FolderPath;
-            Directory.CreateDirectory(store);
-            File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + user),
-                "{\"access_token\":\"stored\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"Issued\":\"" + DateTime.Now.ToString("o") + "\",\"IssuedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
-            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", user);
+            const string user = GoogleUser;
+            CreateDrive();
             EcmGoogleExporter exporter = NewGoogleExporter();
 
             Assert.True(exporter.Connect(null, user, null));
@@ -186,13 +189,38 @@ namespace Deployer.Tests
             string error;
             Assert.True(exporter.DownloadItem(folder, items[0], downloads, "1.bin", out error));
             Assert.Equal(items[0].Name == "q1.txt" ? "first quarter" : "a,b", File.ReadAllText(Path.Combine(downloads, "1.bin")));
-            // The export is read into the project's Google store: the folder and both files, with their owner.
+        }
+
+        private const string GoogleUser = "ann@example.test";
+
+        /// <summary>ann's Drive with the folder Reports holding two files, and the sign-in an earlier run left.</summary>
+        private void CreateDrive()
+        {
+            const string user = GoogleUser;
+            string reports = Path.Combine(_dir, "google", user, "Drive", "Reports");
+            Directory.CreateDirectory(reports);
+            File.WriteAllText(Path.Combine(reports, "q1.txt"), "first quarter");
+            File.WriteAllText(Path.Combine(reports, "q2.csv"), "a,b");
+            // The sign-in an earlier run left in the exporter's token store; the stand-in serves ann's content.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
+            string store = new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store", false).FolderPath;
+            Directory.CreateDirectory(store);
+            File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + user),
+                "{\"access_token\":\"stored\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"Issued\":\"" + DateTime.Now.ToString("o") + "\",\"IssuedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
+            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", user);
+        }
+
+        [Fact]
+        public void GoogleExport_TheExporterProgramExportsTheFolderIntoTheGoogleStore()
+        {
+            CreateDrive();
             using (var project = new XmlStoreProject())
             {
-                var read = Assert.Single(project.Load<GoogleXmlInfoStore>("Google", XmlStoreProject.ExportData(exporter.Name, folder, items)).Roots).AllDescendants.ToList();
+                var specification = project.Specification(NewGoogleExporter().CustomOptions, "Google/" + GoogleUser + "/Google Drive/Reports", "", GoogleUser);
+                var read = Assert.Single(project.ExportAndLoad<GoogleXmlInfoStore>("Google", specification).Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Reports", "q1.txt", "q2.csv" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
                 var file = read.Single(i => i.Name == "q1.txt");
-                Assert.Equal(user, file.Properties[file.PropertySet["owner"]]?.ToString());
+                Assert.Equal(GoogleUser, file.Properties[file.PropertySet["owner"]]?.ToString());
             }
         }
 

@@ -75,10 +75,16 @@ namespace Deployer.Tests
             Assert.Contains(acl.Entries, e => e.EntityId == "2001" && e.IsGroup && e.PermissionMask == 36865);
             Assert.Empty(exporter.ExecutionReport.ErrorEntries);
 
-            // The export is read into the project's LiveLink store: the folder and both documents, with their LiveLink id.
+        }
+
+        [Fact]
+        public void TheExporterProgramExportsTheFolderIntoTheLiveLinkStore()
+        {
             using (var project = new XmlStoreProject())
             {
-                var read = Assert.Single(project.Load<LiveLinkXmlInfoStore>("LiveLink", XmlStoreProject.ExportData(exporter.Name, projects, items)).Roots).AllDescendants.ToList();
+                var options = Exporter("localhost").CustomOptions;
+                var store = project.ExportAndLoad<LiveLinkXmlInfoStore>("LiveLink", project.Specification(options, "Enterprise/Projects", "localhost", "admin", "secret"));
+                var read = Assert.Single(store.Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Projects", "notes.txt", "plan.txt" }, read.Select(i => i.Name).Distinct().OrderBy(n => n, StringComparer.Ordinal));
                 var notes = read.Single(i => i.Name == "notes.txt");
                 Assert.Equal("2002", notes.Properties[notes.PropertySet["liveLinkId"]]?.ToString());

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -62,49 +62,55 @@ namespace Deployer.Tests
         }
 
         /// <summary>
-        /// The export file of a folder (with its sub folders) and of items, in the sections the store's reader reads: the exporter
-        /// wizard's writer (023's GenericExporter) is missing, so the sections' content is written by the item
-        /// model's own WriteXml, as that writer calls it.
+        /// A specification file as the exporter wizard's destination step saves it (SpecificationFolderFormat2): the
+        /// exporter's options with their passwords encrypted, one folder path with its sub folders, the destination.
         /// </summary>
-        public static string ExportData(string ecm, Folder folder, IEnumerable<Item> items)
+        public string Specification(object options, string folderPath, string connection = "", string userName = "", string password = "")
         {
-            var text = new StringWriter();
-            var writer = new XmlTextWriter(text);
-            writer.WriteStartElement("exportData");
-            writer.WriteStartElement("ecm");
-            writer.WriteAttributeString("type", ecm);
-            writer.WriteEndElement();
-            var sets = new[] { folder.PropertySet }.Concat(items.Select(i => i.PropertySet)).GroupBy(p => p.Id).Select(g => g.First()).ToList();
-            writer.WriteStartElement("properties");
-            foreach (var property in sets.SelectMany(p => p.Properties).GroupBy(p => p.Id).Select(g => g.First()))
-                property.WriteXml(writer);
-            writer.WriteEndElement();
-            writer.WriteStartElement("propertySets");
-            foreach (var set in sets)
-                set.WriteXml(writer);
-            writer.WriteEndElement();
-            writer.WriteStartElement("folders");
-            MarkExported(folder);
-            folder.WriteXml(writer);
-            writer.WriteEndElement();
-            writer.WriteStartElement("documents");
-            foreach (var item in items.OfType<Document>())
-                item.WriteXml(writer);
-            writer.WriteEndElement();
-            writer.WriteStartElement("dataItems");
-            foreach (var item in items.OfType<DataItem>())
-                item.WriteXml(writer);
-            writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.Flush();
-            return text.ToString();
+            var serialized = new XmlDocument();
+            serialized.LoadXml(Talnelio.Common.Utils.SerializeToXml(((ICustomOptions)options).GetPasswordEncryptedCustomOptions()));
+            var specification = new XmlDocument();
+            var root = (XmlElement)specification.AppendChild(specification.CreateElement("SpecificationFolderFormat2"));
+            root.SetAttribute("UserName", userName);
+            root.SetAttribute("Password", password);
+            root.SetAttribute("Connection", connection);
+            root.SetAttribute("ExporterType", "StartPointAnalysisAutomation");
+            var path = (XmlElement)root.AppendChild(specification.CreateElement("ExtractItems")).AppendChild(specification.CreateElement("Path"));
+            path.InnerText = folderPath;
+            path.SetAttribute("IncludeSubfolders", bool.TrueString);
+            root.AppendChild(specification.CreateElement("CustomOption")).InnerXml = serialized.LastChild.InnerXml;
+            root.AppendChild(specification.CreateElement("Destination")).InnerText = Path.Combine(Dir, "export") + "\\";
+            string file = Path.Combine(Dir, "ExportSpecFile.xml");
+            specification.Save(file);
+            return file;
         }
 
-        private static void MarkExported(Folder folder)
+        /// <summary>
+        /// Starts the store's exporter program (its GetExporterTool, under bin/) with -r and -s as WaitForExporter does,
+        /// and loads the export the results file names into the store, as 063's load command does.
+        /// </summary>
+        public XmlInfoStore ExportAndLoad<T>(string rootName, string specification) where T : XmlInfoStore
         {
-            folder.Exported = true;
-            foreach (var child in folder.ChildFolders)
-                MarkExported(child);
+            var store = NewStore<T>();
+            string tool = Path.Combine(Bin, store.GetExporterTool().Substring(Talnelio.Common.Utils.GetExeFilePath().Length + 1).Replace('\\', '/'));
+            string results = Path.Combine(Dir, "results.xml");
+            var info = new ProcessStartInfo(tool, string.Format("-r \"{0}\" -s \"{1}\"", results, specification))
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(tool),
+                RedirectStandardError = true
+            };
+            using (var process = Process.Start(info))
+            {
+                string errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, errors);
+            }
+            var resultsFile = new XmlDocument();
+            resultsFile.Load(results);
+            var command = new LoadXmlFileCommand(store, rootName, resultsFile.SelectSingleNode("//TDX/ResultsFile").InnerText, false);
+            Assert.True(command.Execute(), command.Exception?.ToString());
+            return store;
         }
 
         /// <summary>Writes the export to a file and loads it into a new store of type T, as 063's load command does.</summary>
