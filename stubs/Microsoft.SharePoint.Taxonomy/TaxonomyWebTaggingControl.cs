@@ -20,5 +20,16 @@ namespace Microsoft.SharePoint.Taxonomy
         public bool IsIncludeUnavailable { get; set; }
         public bool IsIncludePathData { get; set; }
         public bool IsIncludeTermSetName { get; set; }
+
+        /// <summary>The chosen term as "label|guid"; a stored field value ("wssId;#label|guid") is taken by its term.</summary>
+        public override string Text
+        {
+            get { return base.Text; }
+            set
+            {
+                int hash = value == null ? -1 : value.IndexOf(";#", StringComparison.Ordinal);
+                base.Text = hash < 0 ? value : value.Substring(hash + 2);
+            }
+        }
     }
 }

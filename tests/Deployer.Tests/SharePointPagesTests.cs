@@ -5,12 +5,15 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.WebControls;
 using Shell.SharePoint.SAEF;
 using Shell.SharePoint.SIS;
 using Shell.SharePoint.SIS.Pages;
+using Shell.SharePoint.SIS.SISCommunityECSCWebPart;
 using Shell.SharePoint.SIS.SISSiteInformationWebPart;
 using Xunit;
+using Label = System.Web.UI.WebControls.Label;
 
 namespace Deployer.Tests
 {
@@ -122,6 +125,88 @@ namespace Deployer.Tests
             Assert.Contains("http://help/grm", Get<Label>(report, "labelGRMCompliancy").Text);
             Assert.Equal("/_layouts/images/kpipepperslarge-1.gif", Get<Image>(report, "imageGRMCompliancy").ImageUrl);
             Assert.Equal("/_layouts/images/kpipepperslarge-0.gif", Get<Image>(report, "imageMMSConsistency").ImageUrl);
+        }
+
+        /// <summary>The farm's term store (one for the process): the enterprise classifications and one
+        /// business process whose site-level attribute has a default value.</summary>
+        private static readonly Lazy<TermStore> Store = new Lazy<TermStore>(() =>
+        {
+            var store = new TermStore("Managed Metadata");
+            new TaxonomySession(null).TermStores.Add(store);
+            Group enterprise = store.CreateGroup("Enterprise Group");
+            enterprise.CreateTermSet("Export Control Classifications").CreateTerm("EAR99", 1033);
+            enterprise.CreateTermSet("Security Classifications").CreateTerm("Restricted", 1033);
+            enterprise.CreateTermSet("Document Statuses").CreateTerm("Draft", 1033, new Guid("1C86F377-7D91-4C95-BD5B-C18C83FE0AA5"));
+            Term asset = store.CreateGroup("Business Processes").CreateTermSet("Exploration").CreateTerm("Asset", 1033);
+            asset.SetDescription("Level=Site; Required=True", 1033);
+            asset.CreateTerm("Asset A", 1033).SetDescription("Default=True", 1033);
+            return store;
+        });
+
+        /// <summary>A site with the classification columns, the document base content type and its visitors
+        /// group, in the farm with the term store.</summary>
+        private static SPWeb ClassifiedSite()
+        {
+            Assert.True(Store.Value.IsOnline);
+            SPWeb web = Site("/sites/sisclass" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            foreach (string column in new[] { "ExportControlClassification", "SecurityClassification", "DocumentStatus" })
+                web.Fields.Add(new TaxonomyField(web.Fields, "Shell_x0020_SharePoint_x0020_SAEF_x0020_" + column));
+            web.ContentTypes.Add(new SPContentType("0x0101006f0a470eeb1140e7aa14f4ce8a50b54c", "Shell Document Base", null));
+            web.SiteGroups.Add(web.Title + " Visitors", web.CurrentUser, null, "");
+            return web;
+        }
+
+        /// <summary>Runs a web part's user control as the page does (init, child controls), picks the
+        /// public classification terms in its pickers and raises its save button's handler.</summary>
+        private static void SaveClassification(Control control, string saveHandler)
+        {
+            Declare<Label>(control, "ErrorMessage");
+            control.GetType().GetMethod("OnInit", Member).Invoke(control, new object[] { EventArgs.Empty });
+            foreach (string termSet in new[] { "Export Control Classifications", "Security Classifications" })
+            {
+                Term term = Store.Value.Groups["Enterprise Group"].TermSets[termSet].Terms[0];
+                ((TextBox)control.FindControl(term.TermSet.Id.ToString())).Text = term.Name + "|" + term.Id;
+            }
+            Raise(control, saveHandler);
+            Assert.Equal("", Get<Label>(control, "ErrorMessage").Text);
+        }
+
+        [Fact]
+        public void CommunityClassificationWebPart_SavesTheDefaults_AndOpensAPublicSiteToAllUsers()
+        {
+            SPWeb web = ClassifiedSite();
+            var part = new Shell.SharePoint.SIS.SISCommunityECSCWebPart.SISCommunityECSCWebPart();
+            var control = new SISCommunityECSCWebPartUserControl();
+            part.Controls.Add(control);
+            SaveClassification(control, "BtnSettingsSaveClick");
+
+            Term restricted = Store.Value.Groups["Enterprise Group"].TermSets["Security Classifications"].Terms[0];
+            Assert.Equal("-1;#Restricted|" + restricted.Id, web.Fields.GetFieldByInternalName("Shell_x0020_SharePoint_x0020_SAEF_x0020_SecurityClassification").DefaultValue);
+            Assert.Contains("Shell_x0020_SharePoint_x0020_SAEF_x0020_ExportControlClassification", web.ContentTypes["Shell Document Base"].FieldLinks.Select(l => l.Name));
+            Assert.NotNull(web.SiteGroups.GetByName(web.Title + " Visitors").Users["NT Authority\\Authenticated Users"]);
+            Assert.Equal(System.Web.UI.WebControls.WebParts.PartChromeState.Minimized, part.ChromeState);
+        }
+
+        [Fact]
+        public void BusinessProcessWebPart_CreatesTheProcessColumns_AndSavesTheDefaultsOnce()
+        {
+            SPWeb web = ClassifiedSite();
+            web.ContentTypes.Add(new SPContentType("0x010102", "Picture", null));
+            web.ContentTypes.Add(new SPContentType("0x010103", "Rich Media Asset", null));
+            web.ContentTypes.Add(new SPContentType("0x0101006f0a470eeb1140e7aa14f4ce8a50b54c0001cb1477f4dd432aa86dd56cc3887af4", "Shell Site Attributes", null));
+            var part = new Shell.SharePoint.SIS.SISBusinessProcessTemplateWebPart.SISBusinessProcessTemplateWebPart { businessProcessTermSetName = "Exploration" };
+            new Page().Controls.Add(part);
+            var control = new Shell.SharePoint.SIS.SISBusinessProcessTemplateWebPart.SISBusinessProcessTemplateWebPartUserControl();
+            part.Controls.Add(control);
+            SaveClassification(control, "BtnBusinessProcessSaveClick");
+
+            var column = (TaxonomyField)web.Fields.GetFieldByInternalName("Shell_x0020_SharePoint_x0020_SIS_x0020_Asset");
+            Term assetA = Store.Value.Groups["Business Processes"].TermSets["Exploration"].Terms[0].Terms[0];
+            Assert.Equal("Asset", column.Title);
+            Assert.Equal("Shell Site Columns", column.Group);
+            Assert.True(column.Required);
+            Assert.Equal("-1;#Asset A|" + assetA.Id, column.DefaultValue);
+            Assert.Equal("TRUE", web.GetProperty("BusinessProcessDefaultValuesSaved"));
         }
     }
 }
