@@ -23,7 +23,7 @@ namespace Microsoft.SharePoint
     public partial class SPWeb
     {
         /// <summary>The items of the queried lists as rows: ListId, WebId, ID and the view fields. Webs
-        /// with Scope SiteCollection (or Recursive) covers the webs below this one too; Lists'
+        /// with Scope SiteCollection covers every web of the site collection, else this web only; Lists'
         /// ServerTemplate limits the list template.</summary>
         public DataTable GetSiteData(SPSiteDataQuery query)
         {
@@ -41,8 +41,7 @@ namespace Microsoft.SharePoint
             foreach (string name in viewFields)
                 table.Columns.Add(name);
 
-            IEnumerable<SPWeb> webs = scope == null ? new[] { this }
-                : Site.AllWebs.Where(w => scope == "SiteCollection" || w == this || w.ServerRelativeUrl.StartsWith(ServerRelativeUrl.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase));
+            IEnumerable<SPWeb> webs = scope == "SiteCollection" ? Site.AllWebs : (IEnumerable<SPWeb>)new[] { this };
             foreach (SPWeb web in webs)
                 foreach (SPList list in web.Lists.Where(l => template == null || ((int)l.BaseTemplate).ToString(CultureInfo.InvariantCulture) == template))
                     foreach (SPListItem item in list.Items.Cast<SPListItem>().Where(i => where == null || !where.Elements().Any() || SiteDataCaml.Test(where.Elements().First(), i)))
