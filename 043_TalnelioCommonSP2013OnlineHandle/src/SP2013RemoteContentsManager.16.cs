@@ -564,8 +564,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             get
             {
-                // SPRemoteTemplateManager derives from the SharePoint 2007 template manager, which is in no file.
-                throw NotInFirstCommit();
+                // The manager is built on first use and reused afterwards.
+                return _templateManager ??
+                      (_templateManager =
+                       new SPRemoteTemplateManager(this, SharePointApiHandler));
             }
         }
 

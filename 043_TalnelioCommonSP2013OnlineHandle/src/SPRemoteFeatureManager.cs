@@ -215,7 +215,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                         var parentDir = Directory.GetParent(listInstFile).FullName;
 
                                         // Get the list for this LCID
-                                        ListTemplate list = GetCustomWebListTemplate(parentDir, listInstanceNode, lcid);
+                                        ListTemplate list = ((SPRemoteTemplateManager)this.Manager.TemplateManager).GetCustomWebListTemplate(parentDir, listInstanceNode, lcid, null, false);
                                         if ((object)list != null)
                                         {
                                             ((SPList)list).FeatureScope = feature.Scope;
@@ -297,15 +297,6 @@ namespace Talnelio.Common.SP2013OnlineHandler
         protected override ListTemplate GetFeatureListTemplate(Guid featId, string listName, int serverTemplate, uint lcid)
         {
             return null;
-        }
-    
-        /// <summary>
-        /// The list template a feature's list instance defines: SPRemoteTemplateManager reads it, which is
-        /// out of the build (its base, the SharePoint 2007 template manager, is in no file).
-        /// </summary>
-        private ListTemplate GetCustomWebListTemplate(string parentDir, XmlNode listInstanceNode, uint lcid)
-        {
-            throw new NotSupportedException("SPRemoteFeatureManager.GetCustomWebListTemplate: not in the first commit");
         }
     }
 }

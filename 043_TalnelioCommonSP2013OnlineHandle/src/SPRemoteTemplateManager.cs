@@ -10,12 +10,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
     using Talnelio.Common.SPS2007Handler;
     using Talnelio.Common.SPWebServicesHelper.SPS2003SitesWs;
     using Talnelio.SP2013Online.Utils;
+    using SPS2007SitesWs = Talnelio.Common.SPWebServicesHelper.SPS2007SitesWs;
+    using Constants = Talnelio.Common.SPS2003Handler.Constants;
 #pragma warning disable 0612
     public class SPRemoteTemplateManager : SPS2010TemplateManager
     {
         private ApiHandlerBase SharePointApiHandler;
-
-        private string[] defaultSP13TemplateName = new string[] { "STS#0", "STS#1", "BLOG#0", "BDR#0", "SRCHCENTERLITE#0", "visprus#0", "ENTERWIKI#0", "CMSPUBLISHING#0", "BLANKINTERNET#0", "BLANKINTERNET#2", "PROJECTSITE#0", "GROUP#0" };
 
         public SPRemoteTemplateManager(SPSContentsManagerBase manager, ApiHandlerBase sharePointApiHandler)
             : base(manager)
@@ -247,7 +247,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     }
 
                     // Read feature list templates:
-                    string listTemplatesFeatureId = wspPackage.GetFeature(WSPElementType.List).FirstOrDefault();
+                    string listTemplatesFeatureId = wspPackage.GetFeature(WSPElementType.ListTemplate).FirstOrDefault();
                     if (!string.IsNullOrEmpty(listTemplatesFeatureId))
                     {
                         XmlDocument featureManifest = wspPackage.LoadAsXmlDocument(listTemplatesFeatureId);
@@ -260,7 +260,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // Attributes are read from the sibling that follows each child of the
                             // second top-level node, not from the child itself. A child with no
                             // following sibling is skipped.
-                            foreach (XmlNode featureListNode in allList.ChildNodes[1].ChildNodes) // Element has to be List type since wspPackage.GetFeature(WSPElementType.List) was used earlier
+                            foreach (XmlNode featureListNode in allList.ChildNodes[1].ChildNodes) // Element has to be List type since wspPackage.GetFeature(WSPElementType.ListTemplate) was used earlier
                             {
                                 if (featureListNode.NextSibling == null) continue; // No exception that a XmlNode element was not found. In future if we want to find additional feature list types, we can add handling here.
 
@@ -356,7 +356,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         else // It is a custom feature list template. Different behavior than standard list templates.
                         {
                             List<int> processedUserTemplates = new List<int>();
-                            foreach (XmlNode featureListNode in allList.ChildNodes[0].ChildNodes) // Element has to be List type since wspPackage.GetFeature(WSPElementType.List) was used earlier
+                            foreach (XmlNode featureListNode in allList.ChildNodes[0].ChildNodes) // Element has to be List type since wspPackage.GetFeature(WSPElementType.ListTemplate) was used earlier
                             {
                                 string templateTitle = XmlUtils.GetNodeAttrStr(featureListNode, "Title");
                                 string listTemplateIdFromFeatureId = XmlUtils.GetNodeAttrStr(featureListNode, "FeatureId");

@@ -25,6 +25,15 @@ namespace Talnelio.Common.SPRemoteHandler
     /// </summary>
     public partial class SPRemoteContentsManager
     {
+        /// <summary>
+        /// The SharePoint 2010 template manager (this part's SPRemoteTemplateManager, a copy of 043's,
+        /// reads through 043's API handler and is out of the build).
+        /// </summary>
+        public override SPSTemplateManager TemplateManager
+        {
+            get { return _templateManager ?? (_templateManager = new SPS2010TemplateManager(this)); }
+        }
+
         public override bool RenameFolder(Item item, string newName)
         {
             return RenameFileOrFolder(TSPFileSystemObjectType.Folder, item, newName);

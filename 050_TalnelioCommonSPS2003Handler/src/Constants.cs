@@ -31,6 +31,18 @@ namespace Talnelio.Common.SPS2003Handler
         public static readonly string[] ListsWeIgnore = new string[0];
 
         /// <summary>
+        /// Site templates a SharePoint 2013 or Online target knows by these names; its other custom
+        /// templates are named by their feature ("{feature id}#name").
+        /// </summary>
+        public static readonly string[] defaultSP13TemplateName = { "STS#0", "STS#1", "BLOG#0", "BDR#0", "SRCHCENTERLITE#0", "visprus#0", "ENTERWIKI#0", "CMSPUBLISHING#0", "BLANKINTERNET#0", "BLANKINTERNET#2", "PROJECTSITE#0", "GROUP#0" };
+
+        /// <summary>
+        /// The Office 365 group site template, and its id (its ONET.XML does not give it).
+        /// </summary>
+        public const string GroupSiteTemplate = "GROUP#0";
+        public const int GroupSiteTemplateID = 64;
+
+        /// <summary>
         /// Name of the client endpoint configuration of the remote deployer service (net.tcp).
         /// </summary>
         public const string RemoteDeployerNetTcpBinding = "RemoteDeployerNetTcpBinding";

@@ -363,7 +363,10 @@ namespace Talnelio.Common.SPS2003Handler
     SPFoundation2013,
     SPF2016,
     _2013OnpremMt,
-    _2013OnpremStMt
+    _2013OnpremStMt,
+    // The names 043's template manager compares with.
+    SP2010Admin,
+    SP2010Online
   }
 
   [Serializable]

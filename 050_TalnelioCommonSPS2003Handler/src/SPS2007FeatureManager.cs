@@ -1,17 +1,15 @@
 using System;
 using System.Collections.Generic;
 
-using Talnelio.Common.Collections;
-using Talnelio.Common.Collections.Generic;
 using Talnelio.Common;
 using Talnelio.Common.SPS2007Handler;
 
 namespace Talnelio.Common.SPS2003Handler
 {
     /// <summary>
-    /// Reads feature data through the SPS2007 remote service. It assumes Manager is an
-    /// SPS2007ContentsManager and TemplateManager is an SPS2007TemplateManager; otherwise the casts
-    /// throw InvalidCastException.
+    /// Reads feature data through the SPS2007 remote service. It assumes Manager is a manager over
+    /// the remote service (SPSRemoteServiceContentsManager) and TemplateManager is an
+    /// SPS2007TemplateManager; otherwise the casts throw InvalidCastException.
     /// </summary>
     class SPS2007FeatureManager : SPSFeatureManager
     {
@@ -23,7 +21,7 @@ namespace Talnelio.Common.SPS2003Handler
             {
                 // The cast and the remote call are both inside the try, so a failure of either one
                 // is logged together with the LCID.
-                return ((SPS2007ContentsManager)Manager).RemoteService.GetFeatures(lcid);
+                return ((SPSRemoteServiceContentsManager)Manager).RemoteService.GetFeatures(lcid);
             }
             catch (Exception ex)
             {
@@ -39,7 +37,7 @@ namespace Talnelio.Common.SPS2003Handler
             ListTemplate tPLate;
             try
             {
-                RSListTemplate RSlPlate = ((SPS2007ContentsManager)Manager).RemoteService.GetFeatureListTemplate(featId, listName, serverTemplate, lcid);
+                RSListTemplate RSlPlate = ((SPSRemoteServiceContentsManager)Manager).RemoteService.GetFeatureListTemplate(featId, listName, serverTemplate, lcid);
                 // The conversion runs inside the same try as the remote read, so a failed
                 // conversion is logged with the same feature, list and server template
                 // identifiers.

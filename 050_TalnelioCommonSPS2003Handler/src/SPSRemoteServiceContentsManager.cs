@@ -482,11 +482,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPSTemplateManager TemplateManager {
-            get { throw NotInFirstCommit(); }
+            get { return _templateManager ?? (_templateManager = new SPS2007TemplateManager(this)); }
         }
 
         public override SPSFeatureManager FeatureManager {
-            get { throw NotInFirstCommit(); }
+            get { return _featureManager ?? (_featureManager = new SPS2007FeatureManager(this)); }
         }
 
         public override bool RenameList(Site parentSite, SPList list, string newName) {

@@ -4,11 +4,13 @@ namespace Talnelio.Common.SPS2003Handler
 {
     /// <summary>
     /// The template manager a contents manager hands out through ISPSContentsManager.TemplateManager.
-    /// The version-specific managers that implement it (SPS2003/SPS2007 template managers) are in no
-    /// file; only the members the feature manager calls are declared.
+    /// SPS2007TemplateManager implements it, and the 2010 and remote managers derive from that one.
     /// </summary>
     public abstract class SPSTemplateManager
     {
+        /// <summary>The log the template managers write to.</summary>
+        public const string MANAGERLOG = "TEMPLATE";
+
         /// <summary>
         /// Fills the site and list configurations of the named template of the collection.
         /// </summary>

@@ -12,7 +12,12 @@ namespace Talnelio.Common.SPS2003Handler
             SharePointSoap = new XmlNamespaceManager(new NameTable());
             SharePointSoap.AddNamespace("ns", "http://schemas.microsoft.com/sharepoint/soap/");
             SharePointSoap.AddNamespace("z", "#RowsetSchema");
+            RowSet = new XmlNamespaceManager(new NameTable());
+            RowSet.AddNamespace("rs", "urn:schemas-microsoft-com:rowset");
+            RowSet.AddNamespace("z", "#RowsetSchema");
         }
+
+        public static XmlNamespaceManager RowSet { get; private set; }
 
         public static XmlNamespaceManager SharePointSoap { get; private set; }
     }
