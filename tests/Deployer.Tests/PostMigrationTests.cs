@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -21,23 +22,33 @@ namespace Deployer.Tests
 {
     /// <summary>
     /// Runs the post-migration verification service (074) as its host starts it, in an application
-    /// domain under the host's exe.config (endpoint on a free port, task database in a temporary
-    /// folder, and the Deployer's client endpoint for the service added), beside the O365 Active
-    /// Directory service (071) that gives the target sign-in's Azure configuration.
+    /// domain under the host's exe.config (endpoint on a free port, task database and SharePoint Online
+    /// stand-in tenant in a temporary folder, and the Deployer's client endpoint for the service added),
+    /// beside the O365 Active Directory service (071) that gives the target sign-in's Azure configuration.
+    /// With serviceAsProcess the host runs as its own process under Mono, as ./start.sh starts it: a copy
+    /// of its exe in the temporary folder with that exe.config, the other assemblies from bin/.
     /// </summary>
-    public sealed class PostMigrationFixture : IDisposable
+    public class PostMigrationFixture : IDisposable
     {
+        const string Exe = "Talnelio.PostMigration.ServiceImplementation.exe";
         readonly AppDomain _domain;
+        readonly Process _host;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "pmv-" + Guid.NewGuid().ToString("N"));
         public VerificationRunner Runner { get; }
 
-        public PostMigrationFixture()
+        public PostMigrationFixture() : this(false)
+        {
+        }
+
+        protected PostMigrationFixture(bool serviceAsProcess)
         {
             Directory.CreateDirectory(Folder);
             string bin = Path.GetDirectoryName(typeof(PostMigrationFixture).Assembly.Location);
-            string address = "net.tcp://localhost:" + FreePort() + "/PostVerificationService";
+            int port = FreePort();
+            string address = "net.tcp://localhost:" + port + "/PostVerificationService";
             string adAddress = "net.tcp://localhost:" + FreePort() + "/O365ADService";
-            XDocument config = XDocument.Load(Path.Combine(bin, "Talnelio.PostMigration.ServiceImplementation.exe.config"));
+            XDocument config = XDocument.Load(Path.Combine(bin, Exe + ".config"));
+            config.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == StandInTenant.TenantSetting).SetAttributeValue("value", Folder);
             XElement serviceModel = config.Root.Element("system.serviceModel");
             serviceModel.Element("services").Descendants("endpoint").Single().SetAttributeValue("address", address);
             XElement client = serviceModel.Element("client");
@@ -55,7 +66,26 @@ namespace Deployer.Tests
 
             _domain = AppDomain.CreateDomain("PostVerification", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = configFile });
             Runner = (VerificationRunner)_domain.CreateInstanceAndUnwrap(typeof(VerificationRunner).Assembly.FullName, typeof(VerificationRunner).FullName);
-            Runner.Start(adAddress);
+            Runner.Start(adAddress, !serviceAsProcess);
+            if (!serviceAsProcess)
+                return;
+            File.Copy(Path.Combine(bin, Exe), Path.Combine(Folder, Exe));
+            config.Save(Path.Combine(Folder, Exe + ".config"));
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, Exe) + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_PATH"] = bin;
+            _host = Process.Start(start);
+            // The host is up once it takes connections.
+            for (var until = DateTime.Now.AddSeconds(60); ; Thread.Sleep(250))
+            {
+                try
+                {
+                    new TcpClient("localhost", port).Close();
+                    return;
+                }
+                catch (SocketException) when (DateTime.Now < until && !_host.HasExited)
+                {
+                }
+            }
         }
 
         static int FreePort()
@@ -70,6 +100,11 @@ namespace Deployer.Tests
         public void Dispose()
         {
             Runner.Stop();
+            if (_host != null)
+            {
+                _host.Kill();
+                _host.WaitForExit();
+            }
             AppDomain.Unload(_domain);
             Directory.Delete(Folder, true);
         }
@@ -79,7 +114,7 @@ namespace Deployer.Tests
     /// The services, the SharePoint Online stand-in tenant and the Deployer's client, all in the
     /// application domain that has the host's config.
     /// </summary>
-    public sealed class VerificationRunner : MarshalByRefObject
+    public sealed partial class VerificationRunner : MarshalByRefObject
     {
         ServiceHost _ad, _service;
 
@@ -91,27 +126,30 @@ namespace Deployer.Tests
             public override IDbConnection GetConnectionReadOnly() { throw new NotSupportedException(); }
         }
 
-        public void Start(string adAddress)
+        public void Start(string adAddress, bool withService)
         {
             _ad = new ServiceHost(new O365ActiveDirectoryService(new AzureConfigurationOnly()));
             _ad.AddServiceEndpoint(typeof(IO365ActiveDirectoryService), new NetTcpBinding(SecurityMode.None), adAddress);
             _ad.Open();
+            if (!withService)
+                return;
             _service = new ServiceHost(new PostVerificationService());
             _service.Open();
         }
 
         public void Stop()
         {
-            _service.Abort();
+            _service?.Abort();
             _ad.Abort();
         }
 
         /// <summary>
         /// A library of two files, a.txt and b.txt, in the target, their export file in a project's
         /// verification folder, and the task the Deployer registers for it; returns the report, or
-        /// with retryFailed the report of the retry the Deployer asks for once the task is done.
+        /// with retryFailed the report of the retry the Deployer asks for once the task is done. With
+        /// throughManager the files are written as the SharePoint Online contents manager writes them.
         /// </summary>
-        public string Verify(string folder, string site, string phaseOfB, bool retryFailed = false)
+        public string Verify(string folder, string site, string phaseOfB, bool retryFailed = false, bool throughManager = false)
         {
             StandInTenant.CreateSiteCollection(site, "Team");
             var list = new ClientContext(site).Web.Lists.Add(new ListCreationInformation { Title = "Docs", TemplateType = 101 });
@@ -119,6 +157,11 @@ namespace Deployer.Tests
             list.Fields.AddFieldAsXml("<Field Type='Text' Name='Phase' DisplayName='Phase' />", true, AddFieldOptions.DefaultValue);
             foreach (var row in new[] { new[] { "a.txt", "Open" }, new[] { "b.txt", phaseOfB } })
             {
+                if (throughManager)
+                {
+                    WriteThroughManager(site, list.Id, row[0], row[1]);
+                    continue;
+                }
                 var item = list.AddItem(new ListItemCreationInformation());
                 item["Title"] = row[0];
                 item["_tzSourceUrl"] = "file://src/" + row[0];
