@@ -50,13 +50,13 @@ namespace TalnelioExporter
             if (string.IsNullOrEmpty(resultsFile))
                 return Fail(Usage);
 
-            IEcmXmlStoreExporter exporter = CreateExporter();
-            if (exporter == null)
-                return Fail("No exporter (Talnelio.Common.Ecm<System>Exporter.dll) lies beside " + AppDomain.CurrentDomain.BaseDirectory);
             if (specificationFile == null)
                 return Fail("The export wizard is not in this build: give a specification file with -s.");
             if (!File.Exists(specificationFile) || File.ReadAllText(specificationFile).Trim().Length == 0)
                 return Fail("The specification file \"" + specificationFile + "\" is missing or empty.");
+            IEcmXmlStoreExporter exporter = CreateExporter();
+            if (exporter == null)
+                return Fail("No exporter (Talnelio.Common.Ecm<System>Exporter.dll) lies beside " + AppDomain.CurrentDomain.BaseDirectory);
 
             string exportFile = ExportBySpecification(exporter, specificationFile);
             if (exportFile == null)

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -27,19 +26,8 @@ namespace Deployer.Tests
             File.WriteAllText(empty, " \n");
             foreach (string specification in new[] { Path.Combine(_dir, "missing.xml"), empty })
             {
-                var info = new ProcessStartInfo(tool, string.Format("-r \"{0}\" -s \"{1}\"", results, specification))
-                {
-                    UseShellExecute = false,
-                    WorkingDirectory = Path.GetDirectoryName(tool),
-                    RedirectStandardError = true
-                };
-                using (var process = Process.Start(info))
-                {
-                    string errors = process.StandardError.ReadToEnd();
-                    process.WaitForExit();
-                    Assert.Equal(1, process.ExitCode);
-                    Assert.Equal("The specification file \"" + specification + "\" is missing or empty.", errors.Trim());
-                }
+                Assert.Equal(1, XmlStoreProject.RunExporter(tool, results, specification, out string errors));
+                Assert.Equal("The specification file \"" + specification + "\" is missing or empty.", errors.Trim());
                 Assert.False(File.Exists(results));
             }
         }

@@ -94,6 +94,17 @@ namespace Deployer.Tests
             var store = NewStore<T>();
             string tool = Path.Combine(Bin, store.GetExporterTool().Substring(Talnelio.Common.Utils.GetExeFilePath().Length + 1).Replace('\\', '/'));
             string results = Path.Combine(Dir, "results.xml");
+            Assert.True(RunExporter(tool, results, specification, out string errors) == 0, errors);
+            var resultsFile = new XmlDocument();
+            resultsFile.Load(results);
+            var command = new LoadXmlFileCommand(store, rootName, resultsFile.SelectSingleNode("//TDX/ResultsFile").InnerText, false);
+            Assert.True(command.Execute(), command.Exception?.ToString());
+            return store;
+        }
+
+        /// <summary>Starts an exporter program with -r and -s as WaitForExporter does; gives its exit code and what it wrote to stderr.</summary>
+        public static int RunExporter(string tool, string results, string specification, out string errors)
+        {
             var info = new ProcessStartInfo(tool, string.Format("-r \"{0}\" -s \"{1}\"", results, specification))
             {
                 UseShellExecute = false,
@@ -102,15 +113,10 @@ namespace Deployer.Tests
             };
             using (var process = Process.Start(info))
             {
-                string errors = process.StandardError.ReadToEnd();
+                errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                Assert.True(process.ExitCode == 0, errors);
+                return process.ExitCode;
             }
-            var resultsFile = new XmlDocument();
-            resultsFile.Load(results);
-            var command = new LoadXmlFileCommand(store, rootName, resultsFile.SelectSingleNode("//TDX/ResultsFile").InnerText, false);
-            Assert.True(command.Execute(), command.Exception?.ToString());
-            return store;
         }
 
         /// <summary>Writes the export to a file and loads it into a new store of type T, as 063's load command does.</summary>
