@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using Microsoft.SharePoint.Client;
 using Talnelio.Common;
+using Talnelio.Common.SPWebServicesHelper.SPS2007ListsWs;
 using ClientContextExtension = Talnelio.SP2013Online.Utils.ClientContextExtension;
 
 namespace Talnelio.Common.SP2013OnlineHandler
