@@ -81,6 +81,22 @@ namespace Talnelio.Common
 			}
 		}
 		/// <summary>
+		/// Every save writes the whole file, and Mono's provider writes a setting that still stands at
+		/// its DefaultSettingValue, or was never read, as an empty value, which then reads back empty.
+		/// Such a setting is handed to the save as its default, as .NET's provider does.
+		/// </summary>
+		protected override void OnSettingsSaving(object sender, CancelEventArgs e)
+		{
+			foreach (SettingsPropertyValue value in this.PropertyValues)
+			{
+				// Read once, so a setting never read is known to stand at its default.
+				object current = value.PropertyValue;
+				if (value.UsingDefaultValue)
+					value.SerializedValue = value.Property.DefaultValue;
+			}
+			base.OnSettingsSaving(sender, e);
+		}
+		/// <summary>
 		/// Process-wide access point for the single shared settings instance.
 		/// </summary>
 		public static OptionsFile Instance

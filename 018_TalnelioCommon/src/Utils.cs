@@ -1497,6 +1497,9 @@ namespace Talnelio.Common
         /// <returns>UTF8 String</returns>
         public static string DecryptString(string encryptedText, byte[] key, byte[] iv)
         {
+            // No cipher text (an unset value) is no text: Mono's decryptor refuses an empty final block.
+            if (encryptedText == string.Empty)
+                return string.Empty;
             // Create an AesCryptoServiceProvider object
             // with the specified key and IV.
             using (var AES = new System.Security.Cryptography.AesCryptoServiceProvider())
