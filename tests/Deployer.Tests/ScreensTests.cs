@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Talnelio.Common;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.Windows.Wizard;
+using Talnelio.DE2;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.BusinessLogic.GUI;
+using Talnelio.DE2.BusinessLogic.Security;
+using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.FileSystem.Security;
+using Talnelio.DE2.SPS2003;
+using Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui;
+using Talnelio.DE2.SPS2003.Wizards;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// Screens whose InitializeComponent reads resources under their classes' names (002's option panels, 018, 059,
+    /// 062), and Tools > Options (002's ShowOptionsFormCommand) saved with OK and opened again after the Deployer
+    /// starts again, its options read back from Mono's user.config.
+    /// </summary>
+    public class ScreensTests : IDisposable
+    {
+        private static readonly string Bin = Path.GetDirectoryName(typeof(ShowOptionsFormCommand).Assembly.Location);
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "screens-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly string _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+        public ScreensTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "docs"));
+            // The user's settings (user.config) go below this test's folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        /// <summary>One start of the Deployer: a domain with its config, whose options are read from user.config anew.</summary>
+        private static string[] Start(string infoPathLevelToSet)
+        {
+            AppDomain domain = AppDomain.CreateDomain("deployer", null, new AppDomainSetup { ApplicationBase = Bin, ConfigurationFile = Path.Combine(Bin, "Deployer.exe.config") });
+            try
+            {
+                domain.SetData("set", infoPathLevelToSet);
+                domain.DoCallBack(OpenOptionsAndPressOk);
+                return (string[])domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void OpenOptionsAndPressOk()
+        {
+            var set = (string)AppDomain.CurrentDomain.GetData("set");
+            if (set != null)
+                Options.OptionInfoPathTemplateDeployLevel = (HandleInfoPathTemplates)Enum.Parse(typeof(HandleInfoPathTemplates), set);
+            var closed = new List<string>();
+            var timer = new Timer { Interval = 500 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (form is OptionsAndSettingsForm)
+                        ((Button)form.AcceptButton).PerformClick();
+                    else
+                        form.Close();
+                    closed.Add(form.Text + ":" + form.DialogResult);
+                }
+            };
+            timer.Start();
+            var command = new ShowOptionsFormCommand();
+            bool executed = command.Execute();
+            timer.Stop();
+            AppDomain.CurrentDomain.SetData("result", new[] { executed + " " + command.Exception, string.Join(" ", closed),
+                Options.OptionInfoPathTemplateDeployLevel.ToString(), Options.OptionFileSizeNotificationMode });
+        }
+
+        [Fact]
+        public void TheOptionsSavedWithOkOpenAgainAfterARestartWithTheSavedAndTheDefaultValues()
+        {
+            string[] first = Start("SiteCollection");
+            Assert.Equal("True ", first[0]);
+            Assert.Equal("Options:OK", first[1]);
+
+            string[] second = Start(null);
+            Assert.Equal("True ", second[0]);
+            Assert.Equal("Options:OK", second[1]);
+            // Saved by the general page as it was set; never set, so read as its DefaultSettingValue.
+            Assert.Equal("SiteCollection", second[2]);
+            Assert.Equal("Silent", second[3]);
+        }
+
+        [Fact]
+        public void TheScreensThatReadTheirResourcesOpen()
+        {
+            File.WriteAllText(Path.Combine(_dir, "docs", "plan.txt"), "plan");
+            var store = new FileSystemInfoStore();
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "docs"), false).Execute());
+            var root = store.Roots.Single();
+            var security = new FileSystemInfoStoreSecurity(store);
+            var reader = (SPSReader)new SPS2003InfoStore().CreateReader();
+            // The advanced settings editor reads its settings beside the program (here the runner).
+            string settings = Path.Combine(Utils.GetExeFilePath(), "Service.Configuration.xml");
+            bool copied = !File.Exists(settings);
+            if (copied)
+                File.Copy(Path.Combine(Bin, "Service.Configuration.xml"), settings);
+            // The property mapping panel is shown with a project open, whose target store type it reads.
+            Options.TargetInfostore = InfoStoreType.SPS2013.ToString();
+            var screens = new System.Func<Control>[]
+            {
+                () => new ExecutionReportPanel(), () => new ExecutionReportViewPanel(), () => new ExecutionReportForm("Report", "", new ExecutionReport()),
+                () => new LogForm(_dir), () => new AppConfigEditor(),
+                () => new PropertyMappingPanel(), () => new SelectSecurityEntitiesForm(security, root), () => new PropertiesMissingInTargetForm(new InfoItemProperty[0]),
+                () => new DomainChooserForm(), () => new UnmappedUserInfo(new SecurityEntityMapping(security, security), "users.xml"), () => new RuleEditor(),
+                () => new SelectOwnerForm(security), () => new ConnectionWizardPanelConnectToSPS(reader, new WizardManager()),
+                () => (Control)Activator.CreateInstance(typeof(SPSReader).Assembly.GetType("Talnelio.DE2.SPS2003.Wizards.DeployWizardPanelItems"), new DeployItemsOptions(new InfoItemCollection { root }, root, null)),
+            };
+            var failed = new List<string>();
+            try
+            {
+                foreach (System.Func<Control> open in screens)
+                    try { using (open()) { } }
+                    catch (Exception e) { failed.Add(e.GetBaseException().ToString()); }
+            }
+            finally
+            {
+                Options.TargetInfostore = null;
+                if (copied)
+                    File.Delete(settings);
+            }
+            Assert.Empty(failed);
+        }
+    }
+}
