@@ -36,9 +36,7 @@ namespace Talnelio.DE2.XmlStore
         {
             get
             {
-                // The SharePoint 2001 export (StartExportSharePoint2001Command) needs the SPS2001
-                // exporter part, which does not build; an existing SharePoint 2001 TDX is loaded.
-                return typeof(StartLoadXmlFileCommand);
+                return typeof(StartExportSharePoint2001Command);
             }
         }
 

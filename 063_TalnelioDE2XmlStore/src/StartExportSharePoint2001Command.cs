@@ -32,7 +32,7 @@ namespace Talnelio.DE2.XmlStore
         {
         }
 
-        private Common.ProgressStatusForm _dlg;
+        private Talnelio.Common.ProgressStatusForm _dlg;
         private SPS2001SourceInfo _sourceInfo;
 
 
