@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Xml;
 using System.Text.RegularExpressions;
+using Talnelio.Common.SP2013OnlineHandler;
 
 namespace Talnelio.Common.SPS2003Handler
 {

@@ -27,14 +27,15 @@ namespace Talnelio.Common.SP2013OnlineHandler
         private string _uploadStatus;
         private readonly string _responseText = string.Empty;
         
-        public UploadFile(string source, string destination, NetworkCredential credential, IWebProxy wp, int timeOut)
+        public UploadFile(string source, string destination, NetworkCredential credential, IWebProxy wp, int timeOut = 100)
         {
             _sourceFile = source;
             _destFileUrl = destination;
             _credential = credential;
             _userAgent = "Talnelio Deployer";
             // The timeout is given in seconds and kept in milliseconds, e.g. 30 becomes 30000, and
-            // is used for both Timeout and ReadWriteTimeout.
+            // is used for both Timeout and ReadWriteTimeout. A caller that gives none (the InfoPath
+            // form upload) gets 100 seconds, the time a web request waits by default.
             _requestTimeout = timeOut * 1000;
             _wp = wp;
             // Shared by every request of this instance. Responses that expose a CookieContainer
