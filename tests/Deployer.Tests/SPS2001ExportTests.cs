@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using SPS2001StandIn;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.DE2.XmlStore;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    // 049/063: the SharePoint 2001 export, run by the store's export command as the program runs it once the
+    // source dialog is answered, against the SharePoint Portal Server 2001 stand-in serving the sample
+    // workspace (stubs/SPS2001StandIn/SampleWorkspaces, which PKMCDO's stand-in reads too), read back into the store.
+    public class SPS2001ExportTests : IDisposable
+    {
+        private readonly XmlStoreProject _project = new XmlStoreProject();
+        private readonly SPS2001Server _server;
+        private readonly string _url;
+
+        public SPS2001ExportTests()
+        {
+            string workspaces = Path.Combine(Path.GetDirectoryName(typeof(SPS2001Server).Assembly.Location), "SPS2001Workspaces");
+            Environment.SetEnvironmentVariable("SPS2001_WORKSPACE_FOLDER", workspaces);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            _server = new SPS2001Server(_url, workspaces);
+            _server.Start();
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            Environment.SetEnvironmentVariable("SPS2001_WORKSPACE_FOLDER", null);
+            _project.Dispose();
+        }
+
+        [Fact]
+        public void TheExportCommandExportsAWorkspaceFolderThatTheStoreReadsBack()
+        {
+            var store = _project.NewStore<SPS2001XmlInfoStore>();
+            Assert.Equal(typeof(StartExportSharePoint2001Command), store.ExportStartCommand);
+
+            string destination = Path.Combine(_project.Dir, "export");
+            var source = new SPS2001SourceInfo(destination, _url + "Sales", "Documents", "", "", null, null);
+            var export = new ExportSharePoint2001Command(new SPS2001XmlStoreExporter(), source);
+            Assert.True(export.Execute(), string.Join("\n", export.ExecutionReport.Entries.Select(e => e.Description)));
+            Assert.Equal(ExecutionReportResult.Success, export.ExecutionReport.ExecutionResult);
+            Assert.Equal("The plan for next year.\n", File.ReadAllText(Path.Combine(destination, "FileStore", "Documents", "Plans", "Plan.txt")));
+
+            var load = new LoadXmlFileCommand(store, "Sales", Path.Combine(destination, "exportData.tdx"), false);
+            Assert.True(load.Execute(), load.Exception?.ToString());
+            var items = Assert.Single(store.Roots).AllDescendants.ToList();
+            Assert.Equal(new[] { "Documents", "Plan.txt", "Plans", "Report.txt" }, items.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+            var report = items.Single(i => i.Name == "Report.txt");
+            Assert.Equal("urn:content-classes:document", report.PropertySet.Name);
+            Assert.Equal("Ann Smith", report.Properties[report.PropertySet["urn:schemas-microsoft-com:office:office#Author"]]?.ToString());
+            Assert.Equal("Document", report.Properties[report.PropertySet["DAV:contentclass"]]?.ToString());
+            Assert.Equal("Plans", items.Single(i => i.Name == "Plan.txt").Parent.Name);
+        }
+    }
+}
