@@ -115,9 +115,11 @@ namespace Talnelio.Common.SPS2003Handler
                 }
 
                 XmlNode manifest = GetXmlNodeOfCabFile(templateName, url, folder, file);
+                if (manifest == null)
+                    return;
                 List<string> quickLaunchEnabledLists = GetQuickLaunchEnabledListsFromSiteManifest(manifest);
                 wt.SetListConfigurations(manifest.SelectNodes("//Lists/List").Cast<XmlNode>()
-                    .Select(list => GetTemplateListFromXml(lcid, GetNodeAttr(list, "Type"), list, quickLaunchEnabledLists, true) as TemplateListConfiguration)
+                    .Select(list => GetTemplateListFromXml(lcid, ListType(list), list, quickLaunchEnabledLists, true) as TemplateListConfiguration)
                     .Where(list => list != null).ToArray());
             }
             finally
@@ -342,13 +344,19 @@ namespace Talnelio.Common.SPS2003Handler
             XmlNode list = schemaNode.SelectSingleNode("//*[local-name()='List']");
             if (list == null)
                 return null;
-            ListTemplate template = GetTemplateListFromXml(lcid, GetNodeAttr(list, "ServerTemplate") ?? GetNodeAttr(list, "Type"), list, null, false);
+            ListTemplate template = GetTemplateListFromXml(lcid, ListType(list), list, null, false);
             if (template != null)
             {
                 template.Title = template.DisplayName = templateTitle;
                 template.ParentSite = site;
             }
             return template;
+        }
+
+        /// <summary>The list template type of a List element of a template file's manifest.</summary>
+        private static string ListType(XmlNode list)
+        {
+            return GetNodeAttr(list, "ServerTemplate") ?? GetNodeAttr(list, "Type");
         }
 
         #endregion
