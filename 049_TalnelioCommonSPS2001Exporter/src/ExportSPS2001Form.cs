@@ -20,12 +20,7 @@ namespace Talnelio.Common.SPS2001Exporter
 
 		public ExportSPS2001Form()
 		{
-			Text = "Export SharePoint 2001";
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			MaximizeBox = MinimizeBox = false;
-			StartPosition = FormStartPosition.CenterParent;
-			AutoSize = true;
-			AutoSizeMode = AutoSizeMode.GrowAndShrink;
+			SetDialogStyle(this, "Export SharePoint 2001");
 
 			var layout = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(8) };
 			AddRow(layout, "Workspace URL:", _workSpaceUrl);
@@ -52,6 +47,17 @@ namespace Talnelio.Common.SPS2001Exporter
 			_documentsRelativePath.Text = Options.OptionSPS2001_RelativePath;
 			_destinationFolder.Text = Options.OptionSPS2001_Destination;
 			_userName.Text = Options.OptionSPS2001_Username;
+		}
+
+		/// <summary>A fixed dialog that fits its controls, centred on its owner.</summary>
+		internal static void SetDialogStyle(Form form, string text)
+		{
+			form.Text = text;
+			form.FormBorderStyle = FormBorderStyle.FixedDialog;
+			form.MaximizeBox = form.MinimizeBox = false;
+			form.StartPosition = FormStartPosition.CenterParent;
+			form.AutoSize = true;
+			form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
 		}
 
 		private static void AddRow(TableLayoutPanel layout, string label, TextBox box)
@@ -91,16 +97,11 @@ namespace Talnelio.Common.SPS2001Exporter
 	{
 		public PkmcdoErrorForm()
 		{
-			Text = "SharePoint 2001 Export";
-			FormBorderStyle = FormBorderStyle.FixedDialog;
-			MaximizeBox = MinimizeBox = false;
-			StartPosition = FormStartPosition.CenterParent;
-			AutoSize = true;
-			AutoSizeMode = AutoSizeMode.GrowAndShrink;
+			ExportSPS2001Form.SetDialogStyle(this, "SharePoint 2001 Export");
 
-			var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(8) };
+			var layout = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(8) };
 			layout.Controls.Add(new Label { Text = ExportSPS2001.PKMCDO_FAILED + ExportSPS2001.PKMCDO_REFERENCE, MaximumSize = new System.Drawing.Size(420, 0), AutoSize = true });
-			var link = new LinkLabel { Text = ExportSPS2001.PKMCDO_LINK, MaximumSize = new System.Drawing.Size(420, 0), AutoSize = true };
+			var link = new LinkLabel { Text = ExportSPS2001.PKMCDO_LINK, UseMnemonic = false, MaximumSize = new System.Drawing.Size(420, 0), AutoSize = true };
 			link.LinkClicked += (sender, e) => System.Diagnostics.Process.Start(ExportSPS2001.PKMCDO_LINK);
 			layout.Controls.Add(link);
 			var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
