@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Talnelio.Common;
+using Talnelio.Common.Db;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Windows.Wizard;
 using Talnelio.DE2;
@@ -103,6 +104,12 @@ namespace Deployer.Tests
             Assert.Equal("Silent", second[3]);
         }
 
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
         [Fact]
         public void TheScreensThatReadTheirResourcesOpen()
         {
@@ -111,7 +118,12 @@ namespace Deployer.Tests
             Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "docs"), false).Execute());
             var root = store.Roots.Single();
             var security = new FileSystemInfoStoreSecurity(store);
-            var reader = (SPSReader)new SPS2003InfoStore().CreateReader();
+            // The licence gate stands before a project's stores: the project's base holds the SharePoint source.
+            string file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Bin, "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var sps = (SPS2003InfoStore)project.AddStore(typeof(SPS2003InfoStore), InfoStoreLocation.Source);
+            var reader = (SPSReader)sps.CreateReader();
             // The advanced settings editor reads its settings beside the program (here the runner).
             string settings = Path.Combine(Utils.GetExeFilePath(), "Service.Configuration.xml");
             bool copied = !File.Exists(settings);
@@ -127,6 +139,7 @@ namespace Deployer.Tests
                 () => new DomainChooserForm(), () => new UnmappedUserInfo(new SecurityEntityMapping(security, security), "users.xml"), () => new RuleEditor(),
                 () => new SelectOwnerForm(security), () => new ConnectionWizardPanelConnectToSPS(reader, new WizardManager()),
                 () => (Control)Activator.CreateInstance(typeof(SPSReader).Assembly.GetType("Talnelio.DE2.SPS2003.Wizards.DeployWizardPanelItems"), new DeployItemsOptions(new InfoItemCollection { root }, root, null)),
+                () => new OptionsForm(new SPS2003InfoStoreVisualManager(sps)), () => new ConnectionWizardPanelChooseRoots(reader, new SPS2003InfoStoreVisualManager(sps)),
             };
             var failed = new List<string>();
             try
@@ -141,7 +154,7 @@ namespace Deployer.Tests
                 if (copied)
                     File.Delete(settings);
             }
-            Assert.Empty(failed);
+            Assert.True(failed.Count == 0, string.Join("\n\n", failed));
         }
     }
 }
