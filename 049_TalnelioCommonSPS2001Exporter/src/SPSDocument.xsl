@@ -2,7 +2,8 @@
 <!-- Documents found by a SEARCH or BPROPFIND (with the export's <properties> appended) as export documents:
      <documents><document name folderRef href physicalPath propertySet [version]><property ref="id">value (or
      <val/> for each of several values)</property>...</document></documents>, with the defined properties they
-     have. physicalPath is physicalRootPath followed by the document's path from the workspace; a property's id is
+     have. A version (with a BaseDoc) stands in its document's folder; physicalPath is physicalRootPath followed
+     by the document's path from the workspace (the exporter makes each version's name unique); a property's id is
      its namespace and name (a '#' between them unless the namespace ends in ':' or '/'), the name's "_x0020_"
      read as a space when doXmlNameDecode is 1. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:a="DAV:" xmlns:c="xml:"
@@ -20,12 +21,13 @@
     <documents>
       <xsl:for-each select="a:multistatus/a:response">
         <xsl:variable name="p" select="a:propstat/a:prop"/>
+        <xsl:variable name="document" select="(a:href[not(string($p/e:BaseDoc))] | $p/e:BaseDoc)[1]"/>
         <document name="{$p/a:displayname}">
           <xsl:attribute name="folderRef">
-            <xsl:call-template name="parent"><xsl:with-param name="url" select="a:href"/></xsl:call-template>
+            <xsl:call-template name="parent"><xsl:with-param name="url" select="$document"/></xsl:call-template>
           </xsl:attribute>
           <xsl:attribute name="href"><xsl:value-of select="a:href"/></xsl:attribute>
-          <xsl:attribute name="physicalPath"><xsl:value-of select="concat($physicalRootPath, substring-after(a:href, $workspace))"/></xsl:attribute>
+          <xsl:attribute name="physicalPath"><xsl:value-of select="concat($physicalRootPath, substring-after($document, $workspace))"/></xsl:attribute>
           <xsl:attribute name="propertySet"><xsl:value-of select="$p/a:contentclass"/></xsl:attribute>
           <xsl:if test="string($p/e:FriendlyVersionID)">
             <xsl:attribute name="version"><xsl:value-of select="$p/e:FriendlyVersionID"/></xsl:attribute>

@@ -12,7 +12,11 @@
 // its parent's. A document's NoAccess names the users denied it. IsHidden, IsReadOnly, PublishingModel as named.
 // Given for every item, unless its properties say otherwise: DAV:displayname, DAV:isfolder, DAV:contentclass
 // (workspace, folder or document), DAV:creationdate, DAV:getlastmodified, DAV:getcontentlength (documents).
-// Version history is not kept: every document is its only version.
+//   <path>.versions/<version>               the versions of the document <path> (its history lists them, the
+//                                             current one among them); a version has the document's properties,
+//                                             then those of <version>.props, its name as
+//                                             urn:schemas-microsoft-com:publishing:FriendlyVersionID and the
+//                                             document's name as DAV:displayname.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -25,6 +29,7 @@ namespace PKMCDO
     public static class WorkspaceFolder
     {
         public const string PropertiesExtension = ".props";
+        public const string VersionsExtension = ".versions";
         public static readonly string[] Roles = { "Coordinators", "Authors", "Approvers", "Readers" };
 
         /// <summary>
@@ -76,7 +81,8 @@ namespace PKMCDO
             IsFolder = Directory.Exists(path);
             string name = Path.GetFileName(path);
 
-            Set("DAV:displayname", name);
+            string versionOf = VersionOf;
+            Set("DAV:displayname", versionOf == null ? name : Path.GetFileName(versionOf));
             Set("DAV:isfolder", IsFolder ? "1" : "0");
             Set("DAV:contentclass", depth == 1 ? "urn:content-classes:workspace" : IsFolder ? "urn:content-classes:folder" : "urn:content-classes:document");
             if (depth == 1)
@@ -90,20 +96,39 @@ namespace PKMCDO
                     Set("DAV:getcontentlength", ((FileInfo)info).Length.ToString());
             }
 
-            string propertiesFile = path + WorkspaceFolder.PropertiesExtension;
-            if (File.Exists(propertiesFile))
+            if (versionOf != null)
             {
-                var given = new HashSet<string>();
-                foreach (string line in File.ReadAllLines(propertiesFile))
-                {
-                    int equals = line.IndexOf('=');
-                    if (equals <= 0)
-                        continue;
-                    string key = line.Substring(0, equals).Trim();
-                    if (given.Add(key))
-                        Properties[key] = new List<string>();
-                    Properties[key].Add(line.Substring(equals + 1).Trim());
-                }
+                Read(versionOf + WorkspaceFolder.PropertiesExtension);
+                Set("urn:schemas-microsoft-com:publishing:FriendlyVersionID", name);
+            }
+            Read(path + WorkspaceFolder.PropertiesExtension);
+        }
+
+        /// <summary>The document's path when this is one of its versions, else null.</summary>
+        public string VersionOf
+        {
+            get
+            {
+                string folder = Path.GetDirectoryName(FilePath);
+                return !IsFolder && folder.EndsWith(WorkspaceFolder.VersionsExtension, StringComparison.OrdinalIgnoreCase)
+                    ? folder.Substring(0, folder.Length - WorkspaceFolder.VersionsExtension.Length) : null;
+            }
+        }
+
+        private void Read(string propertiesFile)
+        {
+            if (!File.Exists(propertiesFile))
+                return;
+            var given = new HashSet<string>();
+            foreach (string line in File.ReadAllLines(propertiesFile))
+            {
+                int equals = line.IndexOf('=');
+                if (equals <= 0)
+                    continue;
+                string key = line.Substring(0, equals).Trim();
+                if (given.Add(key))
+                    Properties[key] = new List<string>();
+                Properties[key].Add(line.Substring(equals + 1).Trim());
             }
         }
 
@@ -131,12 +156,24 @@ namespace PKMCDO
         {
             if (!IsFolder)
                 return new WorkspaceResource[0];
-            return Directory.GetFileSystemEntries(FilePath)
+            return Entries(FilePath, UrlPath).Where(child => !child.FilePath.EndsWith(WorkspaceFolder.VersionsExtension, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>A document's versions, by name (none where it keeps no history).</summary>
+        public IEnumerable<WorkspaceResource> Versions()
+        {
+            string versions = FilePath + WorkspaceFolder.VersionsExtension;
+            return IsFolder || !Directory.Exists(versions) ? new WorkspaceResource[0] : Entries(versions, UrlPath + WorkspaceFolder.VersionsExtension);
+        }
+
+        private IEnumerable<WorkspaceResource> Entries(string folder, string urlPath)
+        {
+            return Directory.GetFileSystemEntries(folder)
                 .Select(entry => entry.EndsWith(WorkspaceFolder.PropertiesExtension, StringComparison.OrdinalIgnoreCase)
                     ? entry.Substring(0, entry.Length - WorkspaceFolder.PropertiesExtension.Length) : entry)
                 .Distinct()
                 .OrderBy(entry => entry, StringComparer.OrdinalIgnoreCase)
-                .Select(entry => WorkspaceFolder.Find(_root, UrlPath + "/" + Path.GetFileName(entry)));
+                .Select(entry => WorkspaceFolder.Find(_root, urlPath + "/" + Path.GetFileName(entry)));
         }
 
         /// <summary>The users a folder gives a role to: its own, or its parent's when it names no role.</summary>

@@ -6,7 +6,7 @@
 //   SEARCH              the SQL in its body: SELECT "prop", cast("prop" as '...'), ... FROM SCOPE('shallow|deep
 //                       traversal of "url"') [WHERE "prop" = 'text' | true | false, joined by AND / OR], at most
 //                       the rows its MS-SEARCH-MAXROWS header allows
-//   INVOKE              a document's version history: none is kept, so it lists no version
+//   INVOKE              a document's version history: the hrefs of its versions
 //   GET                 a document's content
 // Answers are multistatus documents ("DAV:"); a property "urn:x:y#Name" is the element Name in namespace
 // "urn:x:y" (the namespace ends after the last ':', '#' or '/'; a '#' is dropped), multi-valued ones hold
@@ -129,7 +129,7 @@ namespace SPS2001StandIn
                             response.StatusCode = 404;
                             break;
                         }
-                        MultiStatus(response, new WorkspaceResource[0], new List<string>());
+                        MultiStatus(response, item.Versions(), new List<string>());
                         break;
                     default:
                         response.StatusCode = 405;
@@ -152,7 +152,12 @@ namespace SPS2001StandIn
 
         private string Href(WorkspaceResource item)
         {
-            return _baseUrl + string.Join("/", item.UrlPath.Split('/').Select(Uri.EscapeDataString));
+            return Href(item.UrlPath);
+        }
+
+        private string Href(string urlPath)
+        {
+            return _baseUrl + string.Join("/", urlPath.Split('/').Select(Uri.EscapeDataString));
         }
 
         /// <summary>The properties a PROPFIND body names (namespace and name put together), or null for all.</summary>
@@ -238,8 +243,11 @@ namespace SPS2001StandIn
                 var prop = propstat.AppendChild(document.CreateElement("a", "prop", "DAV:"));
                 var values = new Dictionary<string, List<string>>(item.Properties);
                 values["DAV:href"] = new List<string> { Href(item) };
+                string parent = item.UrlPath.Substring(0, item.UrlPath.LastIndexOf('/'));
                 if (item.Parent != null)
-                    values["DAV:parentname"] = new List<string> { Href(item.Parent) };
+                    values["DAV:parentname"] = new List<string> { Href(parent) };
+                if (item.VersionOf != null)
+                    values["urn:schemas-microsoft-com:publishing:BaseDoc"] = new List<string> { Href(parent.Substring(0, parent.Length - WorkspaceFolder.VersionsExtension.Length)) };
                 foreach (string name in (properties ?? values.Keys.ToList()).Distinct())
                 {
                     List<string> value;

@@ -10,7 +10,8 @@ using Xunit;
 
 namespace Deployer.Tests
 {
-    // 049/063: the SharePoint 2001 export, run by the store's export command as the program runs it once the
+    // 049/063: the SharePoint 2001 export (two documents with properties, one with two versions, in a folder and
+    // its sub-folder), run by the store's export command as the program runs it once the
     // source dialog is answered, against the SharePoint Portal Server 2001 stand-in serving the sample
     // workspace (stubs/SPS2001StandIn/SampleWorkspaces, which PKMCDO's stand-in reads too), read back into the store.
     public class SPS2001ExportTests : IDisposable
@@ -50,6 +51,9 @@ namespace Deployer.Tests
             Assert.True(export.Execute(), string.Join("\n", export.ExecutionReport.Entries.Select(e => e.Description)));
             Assert.Equal(ExecutionReportResult.Success, export.ExecutionReport.ExecutionResult);
             Assert.Equal("The plan for next year.\n", File.ReadAllText(Path.Combine(destination, "FileStore", "Documents", "Plans", "Plan.txt")));
+            // The report's two versions are downloaded, each under a name of its own.
+            Assert.Equal(new[] { "Quarterly figures, first draft.\n", "Quarterly figures.\n" },
+                Directory.GetFiles(Path.Combine(destination, "FileStore", "Documents"), "Report.*.txt").Select(File.ReadAllText).OrderBy(t => t, StringComparer.Ordinal));
 
             var load = new LoadXmlFileCommand(store, "Sales", Path.Combine(destination, "exportData.tdx"), false);
             Assert.True(load.Execute(), load.Exception?.ToString());
