@@ -27,7 +27,10 @@
             <xsl:call-template name="parent"><xsl:with-param name="url" select="$document"/></xsl:call-template>
           </xsl:attribute>
           <xsl:attribute name="href"><xsl:value-of select="a:href"/></xsl:attribute>
-          <xsl:attribute name="physicalPath"><xsl:value-of select="concat($physicalRootPath, substring-after($document, $workspace))"/></xsl:attribute>
+          <xsl:variable name="path">
+            <xsl:call-template name="spaces"><xsl:with-param name="text" select="$document"/></xsl:call-template>
+          </xsl:variable>
+          <xsl:attribute name="physicalPath"><xsl:value-of select="concat($physicalRootPath, substring-after($path, $workspace))"/></xsl:attribute>
           <xsl:attribute name="propertySet"><xsl:value-of select="$p/a:contentclass"/></xsl:attribute>
           <xsl:if test="string($p/e:FriendlyVersionID)">
             <xsl:attribute name="version"><xsl:value-of select="$p/e:FriendlyVersionID"/></xsl:attribute>
@@ -38,7 +41,10 @@
             <xsl:variable name="name">
               <xsl:choose>
                 <xsl:when test="$doXmlNameDecode = '1'">
-                  <xsl:call-template name="decode"><xsl:with-param name="text" select="local-name()"/></xsl:call-template>
+                  <xsl:call-template name="spaces">
+                    <xsl:with-param name="text" select="local-name()"/>
+                    <xsl:with-param name="from" select="'_x0020_'"/>
+                  </xsl:call-template>
                 </xsl:when>
                 <xsl:otherwise><xsl:value-of select="local-name()"/></xsl:otherwise>
               </xsl:choose>
@@ -68,12 +74,18 @@
     </xsl:if>
   </xsl:template>
 
-  <xsl:template name="decode">
+  <!-- The text with each "from" read as a space: "%20" in hrefs (the documents root path comes decoded), "_x0020_"
+       in encoded names. -->
+  <xsl:template name="spaces">
     <xsl:param name="text"/>
+    <xsl:param name="from" select="'%20'"/>
     <xsl:choose>
-      <xsl:when test="contains($text, '_x0020_')">
-        <xsl:value-of select="concat(substring-before($text, '_x0020_'), ' ')"/>
-        <xsl:call-template name="decode"><xsl:with-param name="text" select="substring-after($text, '_x0020_')"/></xsl:call-template>
+      <xsl:when test="contains($text, $from)">
+        <xsl:value-of select="concat(substring-before($text, $from), ' ')"/>
+        <xsl:call-template name="spaces">
+          <xsl:with-param name="text" select="substring-after($text, $from)"/>
+          <xsl:with-param name="from" select="$from"/>
+        </xsl:call-template>
       </xsl:when>
       <xsl:otherwise><xsl:value-of select="$text"/></xsl:otherwise>
     </xsl:choose>

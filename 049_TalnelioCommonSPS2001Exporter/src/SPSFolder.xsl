@@ -11,25 +11,42 @@
   <xsl:variable name="sets" select="/a:multistatus/propertySets/propertySet/@name"/>
   <xsl:template match="/">
     <folders>
-      <xsl:for-each select="a:multistatus/a:response[a:href = $documentsRootPath or starts-with(a:href, concat($documentsRootPath, '/'))]">
+      <xsl:for-each select="a:multistatus/a:response">
         <xsl:variable name="p" select="a:propstat/a:prop"/>
-        <folder name="{$p/a:displayname}" href="{a:href}" propertySet="SPS1Folder">
-          <xsl:attribute name="inheritSecurity">
-            <xsl:value-of select="not($p/e:AreRolesInherited = '0' or $p/e:AreRolesInherited = 'false')"/>
-          </xsl:attribute>
-          <xsl:for-each select="$p/a:creationdate | $p/a:getlastmodified | $p/e:owner">
-            <property ref="{concat(namespace-uri(), local-name())}"><xsl:value-of select="."/></property>
-          </xsl:for-each>
-          <property ref="enhancedFolder"><xsl:value-of select="$p/a:contentclass = 'urn:content-classes:smartfolder'"/></property>
-          <propertySets>
-            <xsl:for-each select="$p/x:expected-content-class/c:v | $p/x:expected-content-class[not(c:v)] | $p/x:defaultContentClass">
-              <xsl:if test=". = $sets">
-                <propertySet ref="{.}"/>
-              </xsl:if>
+        <xsl:variable name="href">
+          <xsl:call-template name="spaces"><xsl:with-param name="text" select="a:href"/></xsl:call-template>
+        </xsl:variable>
+        <xsl:if test="$href = $documentsRootPath or starts-with($href, concat($documentsRootPath, '/'))">
+          <folder name="{$p/a:displayname}" href="{a:href}" propertySet="SPS1Folder">
+            <xsl:attribute name="inheritSecurity">
+              <xsl:value-of select="not($p/e:AreRolesInherited = '0' or $p/e:AreRolesInherited = 'false')"/>
+            </xsl:attribute>
+            <xsl:for-each select="$p/a:creationdate | $p/a:getlastmodified | $p/e:owner">
+              <property ref="{concat(namespace-uri(), local-name())}"><xsl:value-of select="."/></property>
             </xsl:for-each>
-          </propertySets>
-        </folder>
+            <property ref="enhancedFolder"><xsl:value-of select="$p/a:contentclass = 'urn:content-classes:smartfolder'"/></property>
+            <propertySets>
+              <xsl:for-each select="$p/x:expected-content-class/c:v | $p/x:expected-content-class[not(c:v)] | $p/x:defaultContentClass">
+                <xsl:if test=". = $sets">
+                  <propertySet ref="{.}"/>
+                </xsl:if>
+              </xsl:for-each>
+            </propertySets>
+          </folder>
+        </xsl:if>
       </xsl:for-each>
     </folders>
+  </xsl:template>
+
+  <!-- The text with each "%20" read as a space (hrefs come encoded, the documents root path decoded). -->
+  <xsl:template name="spaces">
+    <xsl:param name="text"/>
+    <xsl:choose>
+      <xsl:when test="contains($text, '%20')">
+        <xsl:value-of select="concat(substring-before($text, '%20'), ' ')"/>
+        <xsl:call-template name="spaces"><xsl:with-param name="text" select="substring-after($text, '%20')"/></xsl:call-template>
+      </xsl:when>
+      <xsl:otherwise><xsl:value-of select="$text"/></xsl:otherwise>
+    </xsl:choose>
   </xsl:template>
 </xsl:stylesheet>

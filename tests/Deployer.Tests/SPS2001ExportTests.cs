@@ -50,7 +50,7 @@ namespace Deployer.Tests
             var export = new ExportSharePoint2001Command(new SPS2001XmlStoreExporter(), source);
             Assert.True(export.Execute(), string.Join("\n", export.ExecutionReport.Entries.Select(e => e.Description)));
             Assert.Equal(ExecutionReportResult.Success, export.ExecutionReport.ExecutionResult);
-            Assert.Equal("The plan for next year.\n", File.ReadAllText(Path.Combine(destination, "FileStore", "Documents", "Plans", "Plan.txt")));
+            Assert.Equal("The plan for next year.\n", File.ReadAllText(Path.Combine(destination, "FileStore", "Documents", "Team Plans", "Plan.txt")));
             // The report's two versions are downloaded, each under a name of its own.
             Assert.Equal(new[] { "Quarterly figures, first draft.\n", "Quarterly figures.\n" },
                 Directory.GetFiles(Path.Combine(destination, "FileStore", "Documents"), "Report.*.txt").Select(File.ReadAllText).OrderBy(t => t, StringComparer.Ordinal));
@@ -58,12 +58,12 @@ namespace Deployer.Tests
             var load = new LoadXmlFileCommand(store, "Sales", Path.Combine(destination, "exportData.tdx"), false);
             Assert.True(load.Execute(), load.Exception?.ToString());
             var items = Assert.Single(store.Roots).AllDescendants.ToList();
-            Assert.Equal(new[] { "Documents", "Plan.txt", "Plans", "Report.txt" }, items.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "Documents", "Plan.txt", "Report.txt", "Team Plans" }, items.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
             var report = items.Single(i => i.Name == "Report.txt");
             Assert.Equal("urn:content-classes:document", report.PropertySet.Name);
             Assert.Equal("Ann Smith", report.Properties[report.PropertySet["urn:schemas-microsoft-com:office:office#Author"]]?.ToString());
             Assert.Equal("Document", report.Properties[report.PropertySet["DAV:contentclass"]]?.ToString());
-            Assert.Equal("Plans", items.Single(i => i.Name == "Plan.txt").Parent.Name);
+            Assert.Equal("Team Plans", items.Single(i => i.Name == "Plan.txt").Parent.Name);
         }
     }
 }
