@@ -239,7 +239,7 @@ namespace Talnelio.Common.SPS2001Exporter
 			}
 			catch (Exception e)
 			{
-				UpdateStaus(ExecutionReportEntryType.Fatal, e.Message);
+				UpdateStaus(ExecutionReportEntryType.Failed, e.Message);
 				Log.WriteLine(LogLevel.Verbose, this, "FAILED connecting to: '{0}'.", _workspaceHref, e);
 				Log.WriteLine(LOG_NAME, "FAILED connecting to: '{0}'.", _workspaceHref, e);
 				Log.WriteLine(SAFE_LOG_NAME, "FAILED connecting to: '{0}'.", _workspaceHref, e);
@@ -1934,7 +1934,7 @@ namespace Talnelio.Common.SPS2001Exporter
 		{
 			if (_loggedOperationStopped) return;
 			Log.WriteLine(LogLevel.Info, LOG_NAME, "ExploreSPS: Operation stopped");
-			UpdateStaus(ExecutionReportEntryType.Fatal, "Operation stopped");
+			UpdateStaus(ExecutionReportEntryType.Failed, "Operation stopped");
 			_loggedOperationStopped = true;
 		}
 		/// <summary>
@@ -2080,7 +2080,7 @@ namespace Talnelio.Common.SPS2001Exporter
 			if (CheckWorkspace(_workspaceHref) == "")
 			{
 				if (_psi.StopSignaled) LogOperationStopped();
-				else UpdateStaus(ExecutionReportEntryType.Fatal, "Check Workspace FAILED. The path specified is not a workspace or it's not accessible");
+				else UpdateStaus(ExecutionReportEntryType.Failed, "Check Workspace FAILED. The path specified is not a workspace or it's not accessible");
 				return false;
 			}
 
@@ -2088,7 +2088,7 @@ namespace Talnelio.Common.SPS2001Exporter
 			_propertiesXML = GetSPSWrokspaceProperties();
 			if (_propertiesXML == null)
 			{
-				UpdateStaus(ExecutionReportEntryType.Fatal, "Failed to read workspace properties");
+				UpdateStaus(ExecutionReportEntryType.Failed, "Failed to read workspace properties");
 				return false;
 			}
 			// These extra properties are added before GetPropertiesCollection and GetPropsStr run,
@@ -2158,7 +2158,7 @@ namespace Talnelio.Common.SPS2001Exporter
 
 			if (!ExploreSPS())
 			{
-				UpdateStaus(ExecutionReportEntryType.Fatal, "Failed exploring SharePoint structure");
+				UpdateStaus(ExecutionReportEntryType.Failed, "Failed exploring SharePoint structure");
 				return false;
 			}
 			if (_psi.StopSignaled) LogOperationStopped();

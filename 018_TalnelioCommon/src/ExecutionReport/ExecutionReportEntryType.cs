@@ -15,6 +15,7 @@ namespace Talnelio.Common.ExecutionReport
         Resume,
         // The names the parts use for the same entry types.
         Critical = Fatal,
+        Failed = Fatal,
         Information = Info,
         Finish = Success,
         ERROR = Error,
@@ -25,6 +26,7 @@ namespace Talnelio.Common.ExecutionReport
         NONE = Info,
         Advanced = Info,
         Notice = Info,
+        Normal = Info,
         DEVWARNING = Warning
     }
 }
