@@ -47,10 +47,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName) {
-            throw NotInFirstCommit();
-        }
-
         public override bool RenameList(Site parentSite, SPList list, string newName) {
             throw NotInFirstCommit();
         }
@@ -87,15 +83,7 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime) {
-            throw NotInFirstCommit();
-        }
-
         public override bool SetListProperties(SPList list) {
-            throw NotInFirstCommit();
-        }
-
-        protected override SPLanguage[] GetLanguages(string adminWebSiteUrl) {
             throw NotInFirstCommit();
         }
 
@@ -245,10 +233,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        public override SiteCollection GetRootSitesLite(VirtualServer virtualServer) {
-            throw NotInFirstCommit();
-        }
-
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation) {
             throw NotInFirstCommit();
         }
@@ -269,14 +253,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        public override SiteCollection GetSubSites(Site site, bool lite, string specificItemUrl, bool readNavigation) {
-            throw NotInFirstCommit();
-        }
-
-        protected override XmlNode GetListXml(string siteUrl, string listName) {
-            throw NotInFirstCommit();
-        }
-
         protected override void GetListPermissions(SPList newList) {
             throw NotInFirstCommit();
         }
@@ -293,23 +269,11 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        protected override string GetSPSDocId(SPList list, string itemUrl) {
-            throw NotInFirstCommit();
-        }
-
         public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit) {
             throw NotInFirstCommit();
         }
 
         protected override void BuildDiscussionItemsHierarchy(Dictionary<string, DiscussionItem> discussionItems, SPList list, bool readVersions) {
-            throw NotInFirstCommit();
-        }
-
-        protected override bool HandleItemVersions(SPList list, Dictionary<string, Item> items, Item newItem, Dictionary<string, DiscussionItem> discussionItems, bool dontAddDirectlyToItems, bool readAllVersions) {
-            throw NotInFirstCommit();
-        }
-
-        protected override XmlElement CreateQueryNode(XmlDocument xmlDoc, SPList list, string queryOrderBy, bool readOnlyFolders) {
             throw NotInFirstCommit();
         }
 

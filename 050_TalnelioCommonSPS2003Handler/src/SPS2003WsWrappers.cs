@@ -30,13 +30,36 @@ namespace Talnelio.Common.SPS2003Handler
         /// </summary>
         public XmlNode UpdateListItems(string serviceUrl, string listName, XmlNode updates)
         {
-            using (var service = new ListsSoapClient(serviceUrl, _config.TargetCredentials))
+            return Call(serviceUrl, "UpdateListItems", listName, updates);
+        }
+
+        /// <summary>The lists of the web (a Lists element, one List element each).</summary>
+        public XmlNode GetListCollection(string serviceUrl)
+        {
+            return Call(serviceUrl, "GetListCollection");
+        }
+
+        /// <summary>The list's schema: its List element with its Fields.</summary>
+        public XmlNode GetList(string serviceUrl, string listName)
+        {
+            return Call(serviceUrl, "GetList", listName);
+        }
+
+        /// <summary>The list's items that the query selects, as rows (listitems/rs:data/z:row).</summary>
+        public XmlNode GetListItems(string serviceUrl, string listName, string viewName, XmlNode query, XmlNode viewFields, string rowLimit, XmlNode queryOptions)
+        {
+            return Call(serviceUrl, "GetListItems", listName, viewName, query, viewFields, rowLimit, queryOptions);
+        }
+
+        private XmlNode Call(string serviceUrl, string method, params object[] args)
+        {
+            using (var service = new ListsSoapClient(WSWrapperBase.ServiceUrl(serviceUrl, "Lists"), _config.TargetCredentials))
             {
                 IWebProxy proxy = _config.GetProxySettings();
                 if (proxy != null)
                     service.Proxy = proxy;
-                Log.WriteLine(LogLevel.Debug, "SPHandlerBase", "Calling UpdateListItems WebService");
-                return service.UpdateListItems(listName, updates);
+                Log.WriteLine(LogLevel.Debug, "SPHandlerBase", "Calling {0} WebService", method);
+                return service.Send(method, args);
             }
         }
 
@@ -51,11 +74,24 @@ namespace Talnelio.Common.SPS2003Handler
                 this.Credentials = credentials;
             }
 
-            [SoapDocumentMethod(Ns + "UpdateListItems", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
-            public XmlNode UpdateListItems(string listName, XmlNode updates)
+            public XmlNode Send(string method, object[] args)
             {
-                object[] results = this.Invoke("UpdateListItems", new object[] { listName, updates });
-                return (XmlNode)results[0];
+                return (XmlNode)this.Invoke(method, args)[0];
+            }
+
+            [SoapDocumentMethod(Ns + "UpdateListItems", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public XmlNode UpdateListItems(string listName, XmlNode updates) { return Send("UpdateListItems", new object[] { listName, updates }); }
+
+            [SoapDocumentMethod(Ns + "GetListCollection", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public XmlNode GetListCollection() { return Send("GetListCollection", new object[0]); }
+
+            [SoapDocumentMethod(Ns + "GetList", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public XmlNode GetList(string listName) { return Send("GetList", new object[] { listName }); }
+
+            [SoapDocumentMethod(Ns + "GetListItems", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public XmlNode GetListItems(string listName, string viewName, XmlNode query, XmlNode viewFields, string rowLimit, XmlNode queryOptions)
+            {
+                return Send("GetListItems", new object[] { listName, viewName, query, viewFields, rowLimit, queryOptions });
             }
         }
     }
@@ -72,13 +108,48 @@ namespace Talnelio.Common.SPS2003Handler
     }
 
     /// <summary>
-    /// SharePoint 2003's Admin web service (Central Administration); none of its calls is in the
-    /// first commit.
+    /// SharePoint 2003's Admin web service (Central Administration, _vti_adm/Admin.asmx): the languages
+    /// installed on the server.
     /// </summary>
     public class SPS2003AdminWsWrapper : WSWrapperBase
     {
+        private readonly SPNetworkConfiguration _config;
+
         public SPS2003AdminWsWrapper(SPNetworkConfiguration config)
         {
+            _config = config;
+        }
+
+        /// <summary>The installed languages (Languages/LCID elements) of the server whose Central Administration site is adminWebSiteUrl.</summary>
+        public XmlNode GetLanguages(string adminWebSiteUrl)
+        {
+            string url = adminWebSiteUrl.EndsWith(".asmx", StringComparison.OrdinalIgnoreCase) ? adminWebSiteUrl : adminWebSiteUrl.TrimEnd('/') + "/_vti_adm/Admin.asmx";
+            using (var service = new AdminSoapClient(url, _config.TargetCredentials))
+            {
+                IWebProxy proxy = _config.GetProxySettings();
+                if (proxy != null)
+                    service.Proxy = proxy;
+                Log.WriteLine(LogLevel.Debug, "SPHandlerBase", "Calling GetLanguages WebService");
+                return service.GetLanguages();
+            }
+        }
+
+        [WebServiceBinding(Name = "AdminSoap", Namespace = Ns)]
+        private class AdminSoapClient : SoapHttpClientProtocol
+        {
+            private const string Ns = "http://schemas.microsoft.com/sharepoint/soap/";
+
+            public AdminSoapClient(string url, ICredentials credentials)
+            {
+                this.Url = url;
+                this.Credentials = credentials;
+            }
+
+            [SoapDocumentMethod(Ns + "GetLanguages", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public XmlNode GetLanguages()
+            {
+                return (XmlNode)this.Invoke("GetLanguages", new object[0])[0];
+            }
         }
     }
 

@@ -415,7 +415,14 @@ namespace Talnelio.DE2.SPS2003
                     textListFormCommands.Add(commitCommand);
                     continue;
                 }
-                if (commitCommand.CommandType == CommitCommandType.UploadItem)
+                // Folders (CreateFolder commands) are made before the documents uploaded into them.
+                if (commitCommand.CommandType == CommitCommandType.CreateFolder)
+                {
+                    createListItemCommands.Add(commitCommand);
+                    continue;
+                }
+                // Document commands name their kind CREATE_NEW_FILE.
+                if (commitCommand.CommandType == CommitCommandType.UploadItem || commitCommand.CommandType == CommitCommandType.CREATE_NEW_FILE)
                 {
                     try
                     {

@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs
 
         public SiteData(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "SiteData");
             this.Credentials = credentials;
         }
 
         public SiteData(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "SiteData");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 

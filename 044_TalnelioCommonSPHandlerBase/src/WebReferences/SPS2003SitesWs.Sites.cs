@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003SitesWs
 
         public Sites(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Sites");
             this.Credentials = credentials;
         }
 
         public Sites(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Sites");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 

@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003UserGroupWs
 
         public UserGroup(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "UserGroup");
             this.Credentials = credentials;
         }
 
         public UserGroup(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "UserGroup");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 

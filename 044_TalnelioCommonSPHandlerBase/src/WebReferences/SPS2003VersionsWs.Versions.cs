@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003VersionsWs
 
         public Versions(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Versions");
             this.Credentials = credentials;
         }
 
         public Versions(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Versions");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 

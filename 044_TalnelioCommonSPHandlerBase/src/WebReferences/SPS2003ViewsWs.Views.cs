@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003ViewsWs
 
         public Views(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Views");
             this.Credentials = credentials;
         }
 
         public Views(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Views");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 

@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003WebPartWs
 
         public WebPartPagesWebService(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "WebPartPages");
             this.Credentials = credentials;
         }
 
         public WebPartPagesWebService(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "WebPartPages");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 

@@ -16,13 +16,13 @@ namespace Talnelio.Common.SPWebServicesHelper.SPS2003WebsWs
 
         public Webs(string url, ICredentials credentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Webs");
             this.Credentials = credentials;
         }
 
         public Webs(string url, bool useDefaultCredentials)
         {
-            this.Url = url;
+            this.Url = WSWrappers.WSWrapperBase.ServiceUrl(url, "Webs");
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 
