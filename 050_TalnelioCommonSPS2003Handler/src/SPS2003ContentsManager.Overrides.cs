@@ -391,10 +391,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers) {
-            throw NotInFirstCommit();
-        }
-
         public override bool CheckOut(string documentUrl) {
             throw NotInFirstCommit();
         }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Xml;
+using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
 using Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs;
@@ -44,6 +45,12 @@ namespace Talnelio.Common.SPS2003Handler
                 foreach (VirtualServer virtualServer in NetworkConfig.VirtualServers)
                     result[virtualServer.Url.TrimEnd(StringSplits.Slash) + "/"] = (virtualServer.BlockedFileExtensions ?? new List<string>()).ToArray();
             return result;
+        }
+
+        /// <summary>SharePoint 2003 has no membership providers (forms sign-in came with 2007): there are none to read.</summary>
+        public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
+        {
+            globalUsers.SetMembershipProviders();
         }
 
         #endregion
@@ -276,7 +283,7 @@ namespace Talnelio.Common.SPS2003Handler
                 var items = new Dictionary<string, Item>();
                 foreach (Item item in QueryItems(list, CreateQueryNode(xmlDoc, list, string.Empty, readOnlyFolders), queryOptions))
                 {
-                    if (readVersions && item is ListItem && list.BaseType == SPBaseType.DocumentLibrary)
+                    if (readVersions && !(item is Folder) && list.BaseType == SPBaseType.DocumentLibrary)
                         HandleItemVersions(list, items, item, null, false, true);
                     else
                         items[item.Id + "|" + item.Version] = item;
@@ -343,7 +350,8 @@ namespace Talnelio.Common.SPS2003Handler
 
         /// <summary>
         /// A folder (FSObjType 1) or list item from a row: its url from FileRef, its version from
-        /// owshiddenversion, and a copy of each list field the row has a value of.
+        /// owshiddenversion, and a copy of each list field the row has a value of (a file's name
+        /// without the "id;#" the row gives it).
         /// </summary>
         private Item ItemFromRow(SPList list, XmlElement row)
         {
@@ -359,7 +367,7 @@ namespace Talnelio.Common.SPS2003Handler
                     if (value == null)
                         continue;
                     var property = (Property)listProperty.Clone();
-                    property.Value = value.Value;
+                    property.Value = listProperty.Type == PropertyType.File ? LookupValue(value.Value) : value.Value;
                     properties.Add(property);
                 }
             }

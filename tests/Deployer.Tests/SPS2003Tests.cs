@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SharePointWebServices;
+using Talnelio.Common;
+using Talnelio.Common.Commands;
+using Talnelio.Common.Db;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.IoC;
+using Talnelio.Common.SPS2003Handler;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.SPS2003;
+using Unity;
+using Unity.Lifetime;
+using Xunit;
+using File = System.IO.File;
+
+namespace Deployer.Tests
+{
+    /// <summary>
+    /// SharePoint 2003 as target and source (062's SPS2003 store over 050's SPS2003ContentsManager), on the
+    /// stand-in of the server's web services.
+    /// </summary>
+    public class SPS2003Tests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "sps2003-" + Guid.NewGuid().ToString("N"));
+        private readonly SharePointSoapServer _server;
+
+        public SPS2003Tests()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "Docs", "Reports"));
+            _server = new SharePointSoapServer(null, Path.Combine(_dir, "server"));
+            _server.AddWeb(_server.Url, "Home", "Team site");
+            _server.AddList(_server.Url, "Shared Documents", 101, true);
+            _server.Start();
+            // What the program registers at start (TzDE2App.RegisterTypes) and these jobs resolve.
+            Container.Current.RegisterInstance<IInvalidCharsMap>(Options.OptionInvalidCharsMapping);
+            Container.Current.RegisterType<IExecutionReport, ExecutionReport>(new ContainerControlledLifetimeManager());
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
+        /// <summary>The target store, which is committing while the test commits behind the licence check (as Commit sets it).</summary>
+        private sealed class TargetStore : SPS2003InfoStore
+        {
+            public bool Committing { get; set; }
+            public override bool IsCommitting { get { return Committing || base.IsCommitting; } }
+        }
+
+        /// <summary>The committer's own dispatch of one planned command, which its Commit reaches after the licence check.</summary>
+        private sealed class Committer : SPS2003Committer
+        {
+            public Committer(SPS2003InfoStore store) : base(store) { }
+            public bool CommitOne(Command command) { return ConcreteCommitCommand(command); }
+            public ISPSContentsManager Manager { get { return _contentManager; } }
+        }
+
+        /// <summary>Runs the store's planned commands through the committer as the commit runs them: inside a command (an upload waits on it).</summary>
+        private sealed class CommitBehindTheLicenceCheck : Command
+        {
+            private readonly TargetStore _store;
+            public CommitBehindTheLicenceCheck(TargetStore store) { _store = store; }
+            public List<string> Failed { get; } = new List<string>();
+
+            protected override bool ConcreteExecute()
+            {
+                _store.Committing = true;
+                using (var committer = new Committer(_store))
+                    foreach (Command command in _store.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                        if (!committer.CommitOne(command))
+                            Failed.Add(command.GetType().Name + ": " + (command as CommitCommand)?.FailureMessage);
+                _store.Committing = false;
+                return Failed.Count == 0;
+            }
+        }
+
+        /// <summary>
+        /// A store of the project connected to the stand-in and read as the connect wizard reads it. The wizard's
+        /// permission check reads the server's registry and configuration database, which the stand-in doesn't
+        /// serve: it fails and leaves the store's configuration, whose virtual server is then named.
+        /// </summary>
+        private SPS2003InfoStore Connect(InfoProject project, InfoStoreLocation location, bool readVersions)
+        {
+            var store = (SPS2003InfoStore)project.AddStore(location == InfoStoreLocation.Target ? typeof(TargetStore) : typeof(SPS2003InfoStore), location);
+            var reader = (SPSReader)store.CreateReader();
+            reader.ServerName = _server.Url;
+            reader.CheckPermissions(_server.Url, "", "", _server.Url, null, null);
+            store.NetworkConfiguration.VirtualServers = new VirtualServerCollection(new[] { new VirtualServer(Guid.NewGuid(), _server.Url.TrimEnd('/'), "Stand-in") });
+            reader.VirtualServers = store.NetworkConfiguration.VirtualServers;
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            reader.ReadAllDocumentVersions = readVersions;
+            var connect = new ConnectToSPSCommand(reader);
+            Assert.True(connect.Execute(), connect.Exception?.ToString());
+            return store;
+        }
+
+        private static SPS2003DocumentLibrary Library(SPS2003InfoStore store)
+        {
+            return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
+        }
+
+        [Fact]
+        public void AFolderCommittedIntoALibraryIsReadBackWithItsPropertiesAndVersions()
+        {
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
+            File.WriteAllText(Path.Combine(_dir, "Docs", "budget.csv"), "a,b");
+            var file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
+            Assert.True(add.Execute(), add.Exception?.ToString());
+
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), Library(target), new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            // A file system's security is not deployed into the library (the deploy dialog's choice).
+            options.DeploySecurity = false;
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+
+            // The commit asks the licensing service first: with no licence nothing reaches the library.
+            new CommitToSPS2003Command(target).Execute();
+            Assert.False(Directory.Exists(Path.Combine(_server.Folder, "Shared Documents", "Docs")));
+            // Behind that check, the committer's calls write the folders and documents.
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            // A new draft of the plan goes up as the upload command sends a document: the library keeps the first as a version.
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan, second draft");
+            using (var committer = new Committer(target))
+            {
+                var manager = committer.Manager;
+                var rootSite = manager.GetRootSitesLite(target.NetworkConfiguration.VirtualServers[0]).Single();
+                var list = manager.GetLists(rootSite, false, string.Empty, false).Single(l => l.Name == "Shared Documents");
+                var draft = new ListItem("plan.txt", list.Url + "/Docs/plan.txt", null, list, new PropertyCollection())
+                {
+                    SourceItem = new ListItem("plan.txt", Path.Combine(_dir, "Docs", "plan.txt"), string.Empty)
+                };
+                Assert.Equal("2", manager.PutVersions(new ListItemCollection { draft }, null, true, 60).Single().Version);
+            }
+
+            var read = Connect(project, InfoStoreLocation.Source, true);
+            var site = ((CompositeInfoItem)read.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            Assert.Equal("Home", site.Title);
+            var library = Library(read);
+            var docs = library.AllDescendants.OfType<SPS2003Folder>().Single(f => f.Name == "Docs");
+            Assert.Equal(new[] { "Reports" }, docs.AllDescendants.OfType<SPS2003Folder>().Select(f => f.Name));
+            var files = docs.AllDescendants.OfType<SPS2003File>().ToList();
+            Assert.Equal(new[] { "budget.csv", "plan.txt" }, files.Select(f => f.Name).Distinct().OrderBy(n => n, StringComparer.Ordinal));
+            var planRead = (SPS2003File)files.First(f => f.Name == "plan.txt").LastVersion;
+            Assert.Equal(new[] { "1", "2" }, new[] { planRead.PrevVersion.Version, planRead.Version });
+            Assert.Equal("plan.txt", planRead.PrevVersion.Properties["FileLeafRef"]);
+            Assert.True((DateTime)planRead.PrevVersion.Properties["Modified"] <= (DateTime)planRead.Properties["Modified"]);
+            using (var client = new System.Net.WebClient())
+                Assert.Equal(new[] { "plan", "plan, second draft" }, new[] { client.DownloadString(planRead.PrevVersion.Url), client.DownloadString(planRead.Url) });
+        }
+
+        [Fact]
+        public void AVirtualServerTheStandInDoesNotServeFailsWithTheManagersMessage()
+        {
+            var netConfig = new SPS2003NetworkConfiguration { TargetCredentials = new System.Net.NetworkCredential() };
+            using (var manager = new SPS2003ContentsManager(netConfig, null))
+            {
+                var error = Assert.ThrowsAny<TalnelioException>(() => manager.GetRootSitesLite(new VirtualServer(Guid.NewGuid(), _server.Url + "nosuch")));
+                Assert.Equal("Failed to get the root sites of Virtual Server '" + _server.Url + "nosuch'", error.Message);
+            }
+        }
+    }
+}
