@@ -1019,6 +1019,19 @@ namespace Talnelio.Common
         }
 
         /// <summary>
+        /// The screens' texts by their hidden keys (R_...); the keys are not decoded, so each text is its key.
+        /// </summary>
+        public static class Language
+        {
+            public static readonly HiddenTexts rm = new HiddenTexts();
+
+            public sealed class HiddenTexts
+            {
+                public string GetString(string key) { return key; }
+            }
+        }
+
+        /// <summary>
         /// Returns path of the cache (when applicable: offline mode) of the AD source applications.
         /// </summary>
         public static string GetADCachePath()

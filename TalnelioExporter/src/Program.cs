@@ -7,14 +7,16 @@ using System.Runtime.CompilerServices;
 using System.Xml;
 using Talnelio.Common;
 using Talnelio.Common.EcmExporter;
+using Talnelio.Common.EcmExporterWizard;
 
 namespace TalnelioExporter
 {
     /// <summary>
     /// The exporter program the Deployer's XML stores start from Exporters\&lt;System&gt;\ (WaitForExporter):
     /// TalnelioExporter.exe -r &lt;results file&gt; [-p &lt;parent window handle&gt;] [-s &lt;specification file&gt;].
-    /// It runs the system exporter that lies beside it (Talnelio.Common.Ecm&lt;System&gt;Exporter.dll) and, when the
-    /// export succeeded, writes &lt;TDX&gt;&lt;ResultsFile&gt;export file&lt;/ResultsFile&gt;&lt;/TDX&gt; to the results file.
+    /// It runs the system exporter that lies beside it (Talnelio.Common.Ecm&lt;System&gt;Exporter.dll) through the
+    /// exporter wizard or, with -s, automatically, and, when the export succeeded, writes
+    /// &lt;TDX&gt;&lt;ResultsFile&gt;export file&lt;/ResultsFile&gt;&lt;/TDX&gt; to the results file.
     /// </summary>
     public static class Program
     {
@@ -50,15 +52,14 @@ namespace TalnelioExporter
             if (string.IsNullOrEmpty(resultsFile))
                 return Fail(Usage);
 
-            if (specificationFile == null)
-                return Fail("The export wizard is not in this build: give a specification file with -s.");
-            if (!File.Exists(specificationFile) || File.ReadAllText(specificationFile).Trim().Length == 0)
+            if (specificationFile != null && (!File.Exists(specificationFile) || File.ReadAllText(specificationFile).Trim().Length == 0))
                 return Fail("The specification file \"" + specificationFile + "\" is missing or empty.");
             IEcmXmlStoreExporter exporter = CreateExporter();
             if (exporter == null)
                 return Fail("No exporter (Talnelio.Common.Ecm<System>Exporter.dll) lies beside " + AppDomain.CurrentDomain.BaseDirectory);
 
-            string exportFile = ExportBySpecification(exporter, specificationFile);
+            string exportFile = specificationFile == null ? ExportByWizard(exporter, options.TryGetValue("-p", out string parent) ? parent : null)
+                : ExportBySpecification(exporter, specificationFile);
             if (exportFile == null)
                 return 1;
             var results = new XmlDocument();
@@ -82,6 +83,22 @@ namespace TalnelioExporter
             Type type = file == null ? null : Assembly.LoadFrom(file).GetTypes()
                 .FirstOrDefault(t => t.IsClass && !t.IsAbstract && typeof(IEcmXmlStoreExporter).IsAssignableFrom(t));
             return type == null ? null : (IEcmXmlStoreExporter)Activator.CreateInstance(type);
+        }
+
+        /// <summary>The exporter wizard, over the window whose handle -p gives; the export file when the export succeeded.</summary>
+        private static string ExportByWizard(IEcmXmlStoreExporter exporter, string parentWindow)
+        {
+            exporter.Init();
+            var wizard = new ExporterWizard(exporter, false, false);
+            try
+            {
+                bool finished = long.TryParse(parentWindow, out long handle) ? wizard.RunWizard(new IntPtr(handle)) : wizard.RunWizard();
+                return finished && wizard.ExporterSucceeded ? Path.Combine(wizard.GenericExporter.ExportFolder, GenericExporter.ExportFileName) : null;
+            }
+            finally
+            {
+                wizard.Terminate();
+            }
         }
 
         /// <summary>

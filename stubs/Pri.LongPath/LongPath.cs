@@ -13,6 +13,11 @@ namespace Pri.LongPath
         public static bool Exists(string path) { return System.IO.File.Exists(path); }
         public static StreamWriter CreateText(string path) { return System.IO.File.CreateText(path); }
         public static FileStream Open(string path, FileMode mode, FileAccess access, FileShare share) { return System.IO.File.Open(path, mode, access, share); }
+        public static FileAttributes GetAttributes(string path) { return System.IO.File.GetAttributes(path); }
+        public static void SetAttributes(string path, FileAttributes attributes) { System.IO.File.SetAttributes(path, attributes); }
+        public static void Copy(string source, string destination) { System.IO.File.Copy(source, destination); }
+        public static void Delete(string path) { System.IO.File.Delete(path); }
+        public static void WriteAllText(string path, string contents) { System.IO.File.WriteAllText(path, contents); }
     }
 
     public static class Directory
@@ -20,6 +25,8 @@ namespace Pri.LongPath
         public static bool Exists(string path) { return System.IO.Directory.Exists(path); }
         public static DirectoryInfo CreateDirectory(string path) { System.IO.Directory.CreateDirectory(path); return new DirectoryInfo(path); }
         public static string[] GetFiles(string path) { return System.IO.Directory.GetFiles(path); }
+        public static string[] GetFileSystemEntries(string path) { return System.IO.Directory.GetFileSystemEntries(path); }
+        public static void Delete(string path, bool recursive) { System.IO.Directory.Delete(path, recursive); }
         public static string[] GetFiles(string path, string searchPattern, SearchOption searchOption) { return System.IO.Directory.GetFiles(path, searchPattern, searchOption); }
     }
 
@@ -59,5 +66,8 @@ namespace Pri.LongPath
 
         public bool Exists { get { return _info.Exists; } }
         public string FullName { get { return _info.FullName; } }
+        public string Name { get { return _info.Name; } }
+        public DirectoryInfo Parent { get { return _info.Parent == null ? null : new DirectoryInfo(_info.Parent.FullName); } }
+        public DirectoryInfo Root { get { return new DirectoryInfo(_info.Root.FullName); } }
     }
 }

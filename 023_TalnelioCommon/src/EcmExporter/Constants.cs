@@ -15,6 +15,12 @@ namespace Talnelio.Common.EcmExporter
         /// </summary>
         internal const string FilterMultiSearchChar = @"\*";
         internal const string FilterSinglSearchhChar = @"\?";
+        /// <summary>The destination step's path parts: the separator, the re-export folder's suffix, the export file's extension.</summary>
+        internal const string Slash = @"\";
+        internal const string ReportFolderFormat = "_ReExport";
+        internal const string ReportFileFormat = ".xml";
+        /// <summary>The custom options' element naming the server's time zone.</summary>
+        internal const string DtEp = "TimeZoneInfoId";
     }
 
     /// <summary>

@@ -24,6 +24,18 @@ namespace Talnelio.Common.EcmExporter
 			}
 		}
 
+		// The names the wizard's screens use for the same settings.
+		public static Options Instance { get { return Default; } }
+		public static Options Current { get { return Default; } }
+		public static Options avd { get { return Default; } }
+
+		/// <summary>Whether the export repeats an earlier one (the program options' flag).</summary>
+		public static bool IsReExport
+		{
+			get { return Talnelio.Common.Options.IsReExport; }
+			set { Talnelio.Common.Options.IsReExport = value; }
+		}
+
 		[global::System.Configuration.UserScopedSetting, global::System.Diagnostics.DebuggerNonUserCode, global::System.Configuration.DefaultSettingValue("")]
 		public string ServerAddress
 		{

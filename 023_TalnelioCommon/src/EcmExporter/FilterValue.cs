@@ -14,7 +14,7 @@ namespace Talnelio.Common.EcmExporter
 
         public bool IsValueRegExExpression;
 
-        public FilterValue(ConditionOperator condition, Object[] values)
+        public FilterValue(ConditionOperator condition, params Object[] values)
         {
             Condition = condition;
             Values = values;

@@ -44,6 +44,7 @@ namespace Talnelio.Common.EcmExporter
 
         public IExecutionReport ExecutionReport { get; }
         public string Status { get; private set; } = string.Empty;
+        /// <summary>The part of the folders to export done so far, 0 to 1.</summary>
         public double Progress { get; private set; }
         public bool AutoDownloadItems { get; set; }
         public bool ExporterSucceeded { get; private set; }
@@ -69,28 +70,28 @@ namespace Talnelio.Common.EcmExporter
                 var selected = parameters.FoldersToExport ?? new Folder[0];
                 for (int i = 0; i < selected.Length && !_stopped; i++)
                 {
-                    Progress = 100.0 * i / selected.Length;
+                    Progress = (double)i / selected.Length;
                     if (!selected[i].Exported)
                         ExportFolderAndItems(selected[i], selected[i].Recursive || parameters.IsRecursive, true);
                 }
                 WriteDownloadSucceedItem();
                 ExporterSucceeded = !_stopped;
-                Progress = 100;
-                UpdateStatus(ExecutionReportEntryType.Success, _stopped ? "Export stopped" : "Export completed");
-                WriteReport();
-                ExporterFinished?.Invoke(this, EventArgs.Empty);
+                Progress = 1;
             }
             catch (Exception ex)
             {
+                Log.WriteLine(LogLevel.Error, this, "Export failed", ex);
                 ExporterSucceeded = false;
-                UpdateStatus(ExecutionReportEntryType.Error, "Export failed: " + ex.Message);
-                WriteReport();
-                ExporterFailed?.Invoke(this, EventArgs.Empty);
+                Status = "Export failed: " + ex.Message;
+                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, Status);
             }
-            finally
-            {
-                _completed.Set();
-            }
+            if (ExporterSucceeded)
+                UpdateStatus(ExecutionReportEntryType.Success, "Export completed");
+            else if (_stopped)
+                UpdateStatus(ExecutionReportEntryType.Warning, "Export stopped");
+            WriteReport();
+            _completed.Set();
+            (ExporterSucceeded ? ExporterFinished : ExporterFailed)?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

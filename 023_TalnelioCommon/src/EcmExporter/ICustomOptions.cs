@@ -8,6 +8,7 @@ namespace Talnelio.Common.EcmExporter
     {
         object GetPasswordEncryptedCustomOptions();
         object GetPasswordDecryptedCustomOptions();
+        string GetPasswordFreeCustomOptions();
     }
 
     /// <summary>

@@ -18,5 +18,10 @@ namespace Talnelio.Common.EcmExporterWizard
         DestinationFolder,
         Progress,
         Report,
+        // The names the screens use: the running-applications step, and the mapping steps (no step of the
+        // export wizard is of those).
+        RunningApps = ApplicationsRunning,
+        PropertyMapping,
+        Mapping,
     }
 }

@@ -76,11 +76,11 @@ namespace Talnelio.Common.EcmExporterWizard
             // between matches. Name keys are case as written, for example "byEmail" versus
             // "byusername".
             container
-                .RegisterType<IEntityMappingSuggestor, SuggestorById>("id", new TransientLifetimeManager())
-                .RegisterType<IEntityMappingSuggestor, SuggestorByName>("name", new TransientLifetimeManager())
+                .RegisterType<IEntityMappingSuggestor, Talnelio.Common.Security.EntityMappings.SuggestorById>("id", new TransientLifetimeManager())
+                .RegisterType<IEntityMappingSuggestor, Talnelio.Common.Security.EntityMappings.SuggestorByName>("name", new TransientLifetimeManager())
                 .RegisterType<IEntityMappingSuggestor, SuggestorByRegEx>("regex", new TransientLifetimeManager())
                 .RegisterType<IEntityMappingSuggestor, SuggestorByMembershipProvider>("membershipprovider", new TransientLifetimeManager())
-                .RegisterType<IEntityMappingSuggestor, SuggestorByDisplayName>("displayname", new TransientLifetimeManager())
+                .RegisterType<IEntityMappingSuggestor, Talnelio.Common.Security.EntityMappings.SuggestorByDisplayName>("displayname", new TransientLifetimeManager())
                 .RegisterType<IEntityMappingSuggestor, SuggestorByLoginToDisplay>("logintodisplay", new TransientLifetimeManager())
                 .RegisterType<IEntityMappingSuggestor, SuggestorByUserName>("byusername", new TransientLifetimeManager())
                 .RegisterType<IEntityMappingSuggestor, SuggestorByEmail>("byEmail", new TransientLifetimeManager())

@@ -1394,7 +1394,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 var xmlDoc = new XmlDocument();
                 var documentum = ((ICustomOptions)exportParams.CustomParams).GetPasswordEncryptedCustomOptions();
 
-                xmlDoc.LoadXml(Utils.SerializeToXml(documentum));
+                xmlDoc.LoadXml(Talnelio.Common.Utils.SerializeToXml(documentum));
 
                 // LastChild of the serialized document is its root element. Only that element's
                 // inner XML is copied under "calc", so the serializer's own root element is not
@@ -2003,7 +2003,8 @@ namespace Talnelio.Common.EcmExporterWizard
             this.SuspendLayout();
 
             // statusImageList
-            this.statusImageList.ImageStream = (System.Windows.Forms.ImageListStreamer)resources.GetObject("statusImageList.ImageStream");
+            // The four status icons' art is not in the sources: blank placeholders stand for it.
+            for (int i = 0; i < 4; i++) this.statusImageList.Images.Add(new System.Drawing.Bitmap(16, 16));
             this.statusImageList.TransparentColor = System.Drawing.Color.Fuchsia;
             this.statusImageList.Images.SetKeyName(0, "");
             this.statusImageList.Images.SetKeyName(1, "");

@@ -236,7 +236,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 {
                     foreach (string file in failedFiles)
                     {
-                        HtmlDocument doc = new HtmlDocument();
+                        HtmlAgilityPack.HtmlDocument doc = new HtmlAgilityPack.HtmlDocument();
                         doc.Load(file);
                         HtmlNodeCollection dataNodes = doc.DocumentNode.SelectNodes(Arm.Lbl(27492l));
                         // The user is asked once for every failed-items file that has matching

@@ -426,7 +426,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 EcmUser user = securityEntity as EcmUser;
                 if (user != null)
                 {
-                    string email = user.EMail ?? string.Empty;
+                    string email = user.Email ?? string.Empty;
                     string sid = user.Id ?? string.Empty;
                     string loginName = user.LoginName ?? string.Empty;
                     string fullName = user.FullName ?? string.Empty;

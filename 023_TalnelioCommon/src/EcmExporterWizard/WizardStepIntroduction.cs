@@ -11,6 +11,8 @@ using Talnelio.Common.Windows.Wizard;
 
 namespace Talnelio.Common.EcmExporterWizard
 {
+    using Options = Talnelio.Common.EcmExporter.Options;
+
     public class WizardStepIntroduction : WizardStep
     {
         private readonly WizardPanelIntroduction _panelIntroduction;

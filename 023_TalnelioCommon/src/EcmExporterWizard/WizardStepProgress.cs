@@ -79,7 +79,8 @@ namespace Talnelio.Common.EcmExporterWizard
                 // through unchanged.
                 if (!sourcePath.Contains("clientContext"))
                 {
-                    sourcePath = "<clientContext>" + sourcePath + "</clientContext>";
+                    // The options' own XML declaration cannot stand inside the element.
+                    sourcePath = "<clientContext>" + System.Text.RegularExpressions.Regex.Replace(sourcePath, @"^\s*<\?xml[^>]*\?>", "") + "</clientContext>";
                 }
                 XmlDocument poDoc = new XmlDocument();
                 // With no resolver, the options XML cannot pull in external entities or DTDs while

@@ -8,7 +8,15 @@ namespace Talnelio.Common.Windows.Wizard
     {
         Introduction = 0,
         Standard,
-        Final
+        Final,
+        // The names the exporter wizard's steps use for the same page types.
+        Intro = Introduction,
+        Interior = Standard,
+        Inner = Standard,
+        InternelPage = Standard,
+        Extended = Standard,
+        Progress = Standard,
+        Report = Final
     }
     #pragma warning restore 1591
 }

@@ -7,7 +7,31 @@ namespace Talnelio.Common.Windows.Wizard {
     public abstract class WizardStep {
         public enum RaiseButtonEvent {
             Raise,
-            DoNotRaise
+            DoNotRaise,
+            /// <summary>Raises only while the step is its wizard's current step (a step being built is not).</summary>
+            RaiseWhenCurrent,
+            // The names the exporter wizard's steps use.
+            None = RaiseWhenCurrent,
+            Default = RaiseWhenCurrent,
+            Back = RaiseWhenCurrent,
+            Cancel = RaiseWhenCurrent,
+            AutoNext = RaiseWhenCurrent,
+            AutoBackNext = RaiseWhenCurrent,
+            CancelAndBackButtonOnly = RaiseWhenCurrent,
+            True = RaiseWhenCurrent,
+            False = RaiseWhenCurrent
+        }
+        /// <summary>
+        /// A text of the step's own assembly resources (its Properties.Resources), by name; the name itself when
+        /// they hold none.
+        /// </summary>
+        protected string GetResourceString(string name) {
+            var assembly = GetType().Assembly;
+            try {
+                return new System.Resources.ResourceManager(assembly.GetName().Name + ".Properties.Resources", assembly).GetString(name) ?? name;
+            } catch (System.Resources.MissingManifestResourceException) {
+                return name;
+            }
         }
         /// <summary>
         /// NextButtonEnabled fires in addition to ButtonUpdated, and only when Next turns from
@@ -214,7 +238,7 @@ namespace Talnelio.Common.Windows.Wizard {
             _backEnabled = backEnabled;
             _cancelEnabled = cancelEnabled;
             _doneEnabled = doneEnabled;
-            if (raiseEvent == RaiseButtonEvent.Raise) {
+            if (raiseEvent == RaiseButtonEvent.Raise || (raiseEvent == RaiseButtonEvent.RaiseWhenCurrent && _manager.CurrentStep == this)) {
                 OnButtonUpdated(this, new System.EventArgs());
             }
         }

@@ -66,5 +66,53 @@ namespace Talnelio.Common.EcmExporter.Properties {
                 return ((System.Drawing.Bitmap)(obj));
             }
         }
+    
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0} warning(s).
+        /// </summary>
+        internal static string Report_Warnings {
+            get {
+                return ResourceManager.GetString("Report_Warnings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0} error(s).
+        /// </summary>
+        internal static string Report_Errors {
+            get {
+                return ResourceManager.GetString("Report_Errors", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The report file {0} is missing..
+        /// </summary>
+        internal static string Wizard_Report_Missing {
+            get {
+                return ResourceManager.GetString("Wizard_Report_Missing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap (the report's error icon).
+        /// </summary>
+        internal static System.Drawing.Bitmap avk {
+            get {
+                object obj = ResourceManager.GetObject("avk", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap (the report's warning icon).
+        /// </summary>
+        internal static System.Drawing.Bitmap avl {
+            get {
+                object obj = ResourceManager.GetObject("avl", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
     }
 }
