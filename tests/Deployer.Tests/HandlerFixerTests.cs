@@ -7,6 +7,9 @@ using System.Xml.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebPartPages;
+using SharePointWebServices;
+using Talnelio.Common.SPHandlerBase;
+using Talnelio.Common.SPHandlerBase.WSWrappers;
 using Talnelio.Common.IoC;
 using TzSPWebPartV3 = Talnelio.Common.SPS2003Handler.TzSPWebPartV3;
 using Talnelio.Common.SPS2007Handler;
@@ -55,6 +58,24 @@ namespace Deployer.Tests
             var fixers = typeof(IFullWebPartFixer).Assembly.GetTypes().Where(t => typeof(IFullWebPartFixer).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface);
             Assert.Equal(fixers.Select(t => t.Name).OrderBy(n => n), names.OrderBy(n => n));
             Assert.All(names, name => Assert.Equal(name, DataUtils.GetIOC<IFullWebPartFixer>(name).GetType().Name));
+        }
+
+        [Fact]
+        public void ListsWrapperOf2007ReadsASitesListsThroughTheListsService()
+        {
+            using (var server = new SharePointSoapServer())
+            {
+                server.AddWeb(server.Url + "sites/hr", "Human resources", "");
+                Guid id = server.AddList(server.Url + "sites/hr", "Policies", 101, false);
+                server.Start();
+                var listsWs = new SPS2007ListsWsWrapper(new SPNetworkConfiguration { ProxyHandlingMode = ProxyHandlingMode.Ignore });
+
+                XmlNode lists = listsWs.GetListCollection(server.Url + "sites/hr/_vti_bin/Lists.asmx");
+
+                var list = (XmlElement)lists.SelectSingleNode("descendant-or-self::*[local-name()='List']");
+                Assert.Equal("Policies", list.GetAttribute("Title"));
+                Assert.Equal(id, new Guid(list.GetAttribute("ID")));
+            }
         }
     }
 }
