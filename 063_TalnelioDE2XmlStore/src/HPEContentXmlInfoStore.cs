@@ -29,10 +29,9 @@ namespace Talnelio.DE2.XmlStore
 		} 
 		public override Talnelio.Common.EcmExporter.IEcmXmlStoreExporter GetExporter()
 		{
-			// The type name ends in HCPExporter inside the HPEContent library, so this name must
-			// match the class that library actually exports.
+			// The name must match the class the HPEContent library exports (HPEContentExporter).
 			return GetExporter(Path.Combine(Utils.GetExeFilePath(), @"Exporters\HPEcontent\Talnelio.Common.EcmHPEContentExporter.dll"),
-				"Talnelio.Common.EcmHPEContentExporter.HCPExporter");
+				"Talnelio.Common.EcmHPEContentExporter.HPEContentExporter");
 		}
 		
 		public override bool ExporterSupportsUniqueVersionComments { get { return true; } }
