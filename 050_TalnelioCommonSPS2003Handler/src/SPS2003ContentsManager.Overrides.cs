@@ -125,26 +125,6 @@ namespace Talnelio.Common.SPS2003Handler
             return urls;
         }
 
-        public override bool DeleteList(SPList list) {
-            throw NotInFirstCommit();
-        }
-
-        public override bool DeleteDocument(Item item) {
-            throw NotInFirstCommit();
-        }
-
-        public override bool DeleteDocument(Item item, string siteurl, string listurl) {
-            throw NotInFirstCommit();
-        }
-
-        protected override bool DeleteListItemById(SPList list, Item item) {
-            throw NotInFirstCommit();
-        }
-
-        protected override bool DeleteListItemById(Item item, string listGUID, string parentSite) {
-            throw NotInFirstCommit();
-        }
-
         public override bool DeleteSite(string url) {
             throw NotInFirstCommit();
         }
@@ -405,10 +385,6 @@ namespace Talnelio.Common.SPS2003Handler
 
         public override SPLanguage[] GetLanguages() {
             return GetLanguages(NetworkConfig.CentralAdminWebSite);
-        }
-
-        public override bool DeleteFolder(Item item) {
-            throw NotInFirstCommit();
         }
 
         public override VirtualServer FindCurrentVirtualServer(string relevantUrl) {

@@ -420,7 +420,7 @@ namespace Talnelio.Common.SPS2003Handler
 
         #endregion
 
-        #region Uploads
+        #region Uploads and item properties
 
         public override ListItemCollection PutVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
         {
@@ -481,6 +481,26 @@ namespace Talnelio.Common.SPS2003Handler
                 return client.DownloadData(source.Url);
         }
 
+        /// <summary>Writes the item's properties that its list has and lets change, and gives it back as the list then holds it.</summary>
+        public override Item SetItemProperty(Item item)
+        {
+            try
+            {
+                string id = string.IsNullOrEmpty(item.Id) ? GetSPSDocId(item.List, item.Url) : item.Id;
+                UpdateItemProperties(item.List, id, item.Properties);
+                return GetListItem(new ListItem(item.Name, item.Url, id, item.List));
+            }
+            catch (Exception ex)
+            {
+                throw TalnelioException.CreateAndLog(ExecutionReport, "SPS2003Handler", ex, "Failed to update the properties of '{0}'", item.Url);
+            }
+        }
+
+        public override Item SetFolderProperties(Folder folder)
+        {
+            return SetItemProperty(folder);
+        }
+
         /// <summary>Writes the values of the properties the list has, and lets change, to its item (Lists.UpdateListItems).</summary>
         private void UpdateItemProperties(SPList list, string id, PropertyCollection properties)
         {
@@ -508,6 +528,57 @@ namespace Talnelio.Common.SPS2003Handler
             XmlElement field = (XmlElement)method.AppendChild(method.OwnerDocument.CreateElement("Field"));
             field.SetAttribute("Name", name);
             field.InnerText = value;
+        }
+
+        #endregion
+
+        #region Deletes
+
+        public override bool DeleteList(SPList list)
+        {
+            CheckForBadItemId(list);
+            LogER("Deleting List '{0}'", list.Url);
+            _listsWs.DeleteList(list.ParentSite.Url, list.Guid.ToString("B"));
+            return true;
+        }
+
+        public override bool DeleteDocument(Item item)
+        {
+            return DeleteListItemById(item.List, item);
+        }
+
+        public override bool DeleteDocument(Item item, string siteurl, string listurl)
+        {
+            return DeleteListItemById(item, item.List.Guid.ToString("B"), siteurl);
+        }
+
+        /// <summary>Deletes the folder with what it holds.</summary>
+        public override bool DeleteFolder(Item item)
+        {
+            return DeleteListItemById(item.List, item);
+        }
+
+        protected override bool DeleteListItemById(SPList list, Item item)
+        {
+            return DeleteListItemById(item, list.Guid.ToString("B"), list.ParentSite.Url);
+        }
+
+        /// <summary>Deletes the item (a Delete method of Lists.UpdateListItems); one without an id is found by its url.</summary>
+        protected override bool DeleteListItemById(Item item, string listGUID, string parentSite)
+        {
+            LogER("Deleting '{0}'", item.Url);
+            var xmlDoc = new XmlDocument();
+            XmlElement batch = xmlDoc.CreateElement("Batch");
+            batch.SetAttribute("OnError", "Continue");
+            XmlElement method = (XmlElement)batch.AppendChild(xmlDoc.CreateElement("Method"));
+            method.SetAttribute("ID", "1");
+            method.SetAttribute("Cmd", "Delete");
+            AppendField(method, "ID", item.IdAsInt > 0 ? item.Id : GetSPSDocId(item.List, item.Url));
+            AppendField(method, "FileRef", item.Url);
+            XmlNode result = _listsWs.UpdateListItems(parentSite, listGUID, batch);
+            if (!SPSUtils.CheckMethodResults(result))
+                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            return true;
         }
 
         #endregion

@@ -51,6 +51,12 @@ namespace Talnelio.Common.SPS2003Handler
             return Call(serviceUrl, "GetListItems", listName, viewName, query, viewFields, rowLimit, queryOptions);
         }
 
+        /// <summary>Deletes the list.</summary>
+        public void DeleteList(string serviceUrl, string listName)
+        {
+            Call(serviceUrl, "DeleteList", listName);
+        }
+
         private XmlNode Call(string serviceUrl, string method, params object[] args)
         {
             using (var service = new ListsSoapClient(WSWrapperBase.ServiceUrl(serviceUrl, "Lists"), _config.TargetCredentials))
@@ -76,8 +82,12 @@ namespace Talnelio.Common.SPS2003Handler
 
             public XmlNode Send(string method, object[] args)
             {
-                return (XmlNode)this.Invoke(method, args)[0];
+                object[] results = this.Invoke(method, args);
+                return results.Length > 0 ? (XmlNode)results[0] : null;
             }
+
+            [SoapDocumentMethod(Ns + "DeleteList", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public void DeleteList(string listName) { Send("DeleteList", new object[] { listName }); }
 
             [SoapDocumentMethod(Ns + "UpdateListItems", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
             public XmlNode UpdateListItems(string listName, XmlNode updates) { return Send("UpdateListItems", new object[] { listName, updates }); }

@@ -4,7 +4,7 @@
 //   _vti_bin/Webs.asmx      GetWeb, GetWebCollection
 //   _vti_bin/SiteData.asmx  GetWeb
 //   _vti_bin/Lists.asmx     GetListCollection, GetList, GetListItems (CAML Eq/Neq/And/Or, QueryOptions
-//                           Folder), UpdateListItems (New folder, Update, Delete)
+//                           Folder), UpdateListItems (New folder, Update, Delete), DeleteList
 //   _vti_bin/Versions.asmx  GetVersions
 //   _vti_bin/UserGroup.asmx GetUserCollectionFromSite, GetGroupCollectionFromSite, GetUserCollectionFromGroup
 //                           (a site collection's users: the account the stand-in makes its changes as)
@@ -256,6 +256,13 @@ namespace SharePointWebServices
                     if (group == null)
                         throw new InvalidOperationException("The group " + Arg(call, "groupName") + " does not exist.");
                     return Wrap(call, "<GetUserCollectionFromGroup xmlns=\"" + DirectoryNs + "\"><Users>" + string.Concat(group.SelectNodes("User").Cast<XmlElement>().Select(u => u.OuterXml)) + "</Users></GetUserCollectionFromGroup>");
+                case "_vti_bin/lists.asmx/DeleteList":
+                    XmlElement deleted = FindList(web, Arg(call, "listName"));
+                    foreach (XmlElement item in deleted.SelectNodes("Item[not(contains(@Path, '/'))]").Cast<XmlElement>().ToList())
+                        DeleteItem(web, deleted, item);
+                    web.RemoveChild(deleted);
+                    Save();
+                    return "<DeleteListResponse xmlns=\"" + SharePointSoapNs + "\" />";
                 case "_vti_bin/versions.asmx/GetVersions":
                     return Wrap(call, Versions(web, Arg(call, "fileName")));
                 default:
@@ -477,7 +484,7 @@ namespace SharePointWebServices
                             throw new InvalidOperationException("The item " + id + " does not exist. It may have been deleted by another user.");
                         if (cmd == "Delete")
                         {
-                            list.RemoveChild(item);
+                            DeleteItem(web, list, item);
                             item = null;
                         }
                         else if (cmd != "Update")
@@ -500,6 +507,23 @@ namespace SharePointWebServices
                 results.Append("</Result>");
             }
             return results + "</Results>";
+        }
+
+        /// <summary>Removes the item, with its versions, and a folder with what it holds.</summary>
+        void DeleteItem(XmlElement web, XmlElement list, XmlElement item)
+        {
+            string path = item.GetAttribute("Path");
+            foreach (XmlElement held in list.SelectNodes("Item").Cast<XmlElement>().Where(i => i == item || i.GetAttribute("Path").StartsWith(path + "/")).ToList())
+            {
+                foreach (XmlElement version in held.SelectNodes("Version"))
+                    File.Delete(HistoryPath(web, list, held.GetAttribute("Path"), int.Parse(version.GetAttribute("Number"), CultureInfo.InvariantCulture)));
+                list.RemoveChild(held);
+            }
+            string local = LocalPath(web, list, path);
+            if (item.GetAttribute("FSObjType") == "1" && Directory.Exists(local))
+                Directory.Delete(local, true);
+            else if (File.Exists(local))
+                File.Delete(local);
         }
 
         /// <summary>A new item of the list: a folder at folderPath (its parent must be there), or a list item.</summary>

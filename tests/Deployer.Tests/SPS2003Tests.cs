@@ -107,6 +107,13 @@ namespace Deployer.Tests
             return store;
         }
 
+        private InfoProject NewProject()
+        {
+            var file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            return new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+        }
+
         private static SPS2003DocumentLibrary Library(SPS2003InfoStore store)
         {
             return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
@@ -117,9 +124,7 @@ namespace Deployer.Tests
         {
             File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
             File.WriteAllText(Path.Combine(_dir, "Docs", "budget.csv"), "a,b");
-            var file = Path.Combine(_dir, "project.tde");
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
-            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var project = NewProject();
             var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
             Assert.True(add.Execute(), add.Exception?.ToString());
@@ -168,6 +173,23 @@ namespace Deployer.Tests
             Assert.True((DateTime)planRead.PrevVersion.Properties["Modified"] <= (DateTime)planRead.Properties["Modified"]);
             using (var client = new System.Net.WebClient())
                 Assert.Equal(new[] { "plan", "plan, second draft" }, new[] { client.DownloadString(planRead.PrevVersion.Url), client.DownloadString(planRead.Url) });
+        }
+
+        [Fact]
+        public void ADocumentDeletedFromTheTargetStoreIsDeletedFromTheLibrary()
+        {
+            using (var client = new System.Net.WebClient())
+                client.UploadString(_server.Url + "Shared%20Documents/old.txt", "PUT", "old");
+            var target = (TargetStore)Connect(NewProject(), InfoStoreLocation.Target, false);
+            var old = Library(target).AllDescendants.OfType<SPS2003File>().Single(f => f.Name == "old.txt");
+
+            var delete = new DeleteItemCommand(old);
+            Assert.True(delete.Execute(), delete.Exception?.ToString());
+            new CommitToSPS2003Command(target).Execute();
+            Assert.True(File.Exists(Path.Combine(_server.Folder, "Shared Documents", "old.txt")));
+            using (var committer = new Committer(target))
+                Assert.True(committer.CommitOne(delete), delete.FailureMessage);
+            Assert.False(File.Exists(Path.Combine(_server.Folder, "Shared Documents", "old.txt")));
         }
 
         [Fact]
