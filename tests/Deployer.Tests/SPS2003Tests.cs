@@ -176,20 +176,28 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void ADocumentDeletedFromTheTargetStoreIsDeletedFromTheLibrary()
+        public void ADocumentOfTheTargetStoreIsUpdatedAndDeletedInTheLibrary()
         {
             using (var client = new System.Net.WebClient())
                 client.UploadString(_server.Url + "Shared%20Documents/old.txt", "PUT", "old");
             var target = (TargetStore)Connect(NewProject(), InfoStoreLocation.Target, false);
             var old = Library(target).AllDescendants.OfType<SPS2003File>().Single(f => f.Name == "old.txt");
-
-            var delete = new DeleteItemCommand(old);
-            Assert.True(delete.Execute(), delete.Exception?.ToString());
             new CommitToSPS2003Command(target).Execute();
-            Assert.True(File.Exists(Path.Combine(_server.Folder, "Shared Documents", "old.txt")));
+
+            old.SetPropertyValue(old.PropertySet["Title"], "Last year's plan");
+            var update = target.GetSpecificCommand<UpdateSPS2003FilePropertiesCommand>().Single();
+            var delete = new DeleteItemCommand(old);
             using (var committer = new Committer(target))
+            {
+                Assert.True(committer.CommitOne(update), update.FailureMessage);
+                var manager = committer.Manager;
+                var list = manager.GetLists(manager.GetRootSitesLite(target.NetworkConfiguration.VirtualServers[0]).Single(), false, string.Empty, false).Single();
+                Assert.Equal("Last year's plan", manager.GetItemsAndProperties(list, null).Single().Properties.GetPropertyValueByName("Title"));
+
+                Assert.True(delete.Execute(), delete.Exception?.ToString());
                 Assert.True(committer.CommitOne(delete), delete.FailureMessage);
-            Assert.False(File.Exists(Path.Combine(_server.Folder, "Shared Documents", "old.txt")));
+                Assert.Empty(manager.GetItemsAndProperties(list, null));
+            }
         }
 
         [Fact]
