@@ -421,6 +421,12 @@ namespace Talnelio.DE2.SPS2003
                     createListItemCommands.Add(commitCommand);
                     continue;
                 }
+                // Deletes (Structure) and document and folder property updates come after the uploads.
+                if (commitCommand.CommandType == CommitCommandType.Structure || commitCommand.CommandType == CommitCommandType.ModifyFileProperties || commitCommand.CommandType == CommitCommandType.ModifyFolderProperties)
+                {
+                    otherCommands.Add(commitCommand);
+                    continue;
+                }
                 // Document commands name their kind CREATE_NEW_FILE.
                 if (commitCommand.CommandType == CommitCommandType.UploadItem || commitCommand.CommandType == CommitCommandType.CREATE_NEW_FILE)
                 {

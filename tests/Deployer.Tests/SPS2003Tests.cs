@@ -185,17 +185,16 @@ namespace Deployer.Tests
             new CommitToSPS2003Command(target).Execute();
 
             old.SetPropertyValue(old.PropertySet["Title"], "Last year's plan");
-            var update = target.GetSpecificCommand<UpdateSPS2003FilePropertiesCommand>().Single();
-            var delete = new DeleteItemCommand(old);
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
             using (var committer = new Committer(target))
             {
-                Assert.True(committer.CommitOne(update), update.FailureMessage);
                 var manager = committer.Manager;
                 var list = manager.GetLists(manager.GetRootSitesLite(target.NetworkConfiguration.VirtualServers[0]).Single(), false, string.Empty, false).Single();
                 Assert.Equal("Last year's plan", manager.GetItemsAndProperties(list, null).Single().Properties.GetPropertyValueByName("Title"));
 
-                Assert.True(delete.Execute(), delete.Exception?.ToString());
-                Assert.True(committer.CommitOne(delete), delete.FailureMessage);
+                Assert.True(new DeleteItemCommand(old).Execute());
+                Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
                 Assert.Empty(manager.GetItemsAndProperties(list, null));
             }
         }
