@@ -504,13 +504,7 @@ namespace Talnelio.Common.SPS2003Handler
         /// <summary>Writes the values of the properties the list has, and lets change, to its item (Lists.UpdateListItems).</summary>
         private void UpdateItemProperties(SPList list, string id, PropertyCollection properties)
         {
-            var xmlDoc = new XmlDocument();
-            XmlElement batch = xmlDoc.CreateElement("Batch");
-            batch.SetAttribute("OnError", "Continue");
-            XmlElement method = (XmlElement)batch.AppendChild(xmlDoc.CreateElement("Method"));
-            method.SetAttribute("ID", "1");
-            method.SetAttribute("Cmd", "Update");
-            AppendField(method, "ID", id);
+            XmlElement method = BatchMethod("Update", id);
             foreach (Property property in properties ?? new PropertyCollection())
             {
                 Property listProperty = list.Properties == null ? null : list.Properties.GetPropertyByName(property.Name);
@@ -518,9 +512,20 @@ namespace Talnelio.Common.SPS2003Handler
                     continue;
                 AppendField(method, property.Name, property.Value.ToString());
             }
-            XmlNode result = _listsWs.UpdateListItems(list.ParentSite.Url, list.Guid.ToString("B"), batch);
-            if (!SPSUtils.CheckMethodResults(result))
-                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            SendBatch(list.ParentSite.Url, list.Guid.ToString("B"), method);
+        }
+
+        /// <summary>A Batch of one Method (cmd) on the item of that id, for Lists.UpdateListItems.</summary>
+        private static XmlElement BatchMethod(string cmd, string id)
+        {
+            var xmlDoc = new XmlDocument();
+            XmlElement batch = xmlDoc.CreateElement("Batch");
+            batch.SetAttribute("OnError", "Continue");
+            XmlElement method = (XmlElement)batch.AppendChild(xmlDoc.CreateElement("Method"));
+            method.SetAttribute("ID", "1");
+            method.SetAttribute("Cmd", cmd);
+            AppendField(method, "ID", id);
+            return method;
         }
 
         private static void AppendField(XmlElement method, string name, string value)
@@ -528,6 +533,14 @@ namespace Talnelio.Common.SPS2003Handler
             XmlElement field = (XmlElement)method.AppendChild(method.OwnerDocument.CreateElement("Field"));
             field.SetAttribute("Name", name);
             field.InnerText = value;
+        }
+
+        /// <summary>Sends the method's Batch to the list; a method the list refuses throws with its error text.</summary>
+        private void SendBatch(string siteUrl, string listName, XmlElement method)
+        {
+            XmlNode result = _listsWs.UpdateListItems(siteUrl, listName, method.ParentNode);
+            if (!SPSUtils.CheckMethodResults(result))
+                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
         }
 
         #endregion
@@ -567,17 +580,9 @@ namespace Talnelio.Common.SPS2003Handler
         protected override bool DeleteListItemById(Item item, string listGUID, string parentSite)
         {
             LogER("Deleting '{0}'", item.Url);
-            var xmlDoc = new XmlDocument();
-            XmlElement batch = xmlDoc.CreateElement("Batch");
-            batch.SetAttribute("OnError", "Continue");
-            XmlElement method = (XmlElement)batch.AppendChild(xmlDoc.CreateElement("Method"));
-            method.SetAttribute("ID", "1");
-            method.SetAttribute("Cmd", "Delete");
-            AppendField(method, "ID", item.IdAsInt > 0 ? item.Id : GetSPSDocId(item.List, item.Url));
+            XmlElement method = BatchMethod("Delete", item.IdAsInt > 0 ? item.Id : GetSPSDocId(item.List, item.Url));
             AppendField(method, "FileRef", item.Url);
-            XmlNode result = _listsWs.UpdateListItems(parentSite, listGUID, batch);
-            if (!SPSUtils.CheckMethodResults(result))
-                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            SendBatch(parentSite, listGUID, method);
             return true;
         }
 
