@@ -15,8 +15,9 @@ namespace Talnelio.Common.SPS2003Handler
     /// <summary>
     /// The members the Deployer's SharePoint 2003 reader and committer call, over the server's web
     /// services: the languages (Admin), root sites and sub-sites (SiteData, Webs), lists and their
-    /// fields, items and folders (Lists), document versions (Versions) and document uploads (an HTTP
-    /// PUT of the file to its url, then its properties through Lists).
+    /// fields, items and folders (Lists), document versions (Versions), document uploads (an HTTP
+    /// PUT of the file to its url, then its properties through Lists), item property updates and
+    /// deletes of items and lists (Lists).
     /// </summary>
     public partial class SPS2003ContentsManager
     {
