@@ -37,9 +37,10 @@ namespace SharePointWebServices
 
         readonly HttpListener _listener = new HttpListener();
         readonly XmlDocument _content = new XmlDocument();
+        readonly bool _ownsFolder;
         Thread _thread;
 
-        /// <summary>Listens on http://localhost:{a free port}/, keeping its content in a new temporary folder.</summary>
+        /// <summary>Listens on http://localhost:{a free port}/, keeping its content in a new temporary folder (removed on Dispose).</summary>
         public SharePointSoapServer() : this(null, null)
         {
         }
@@ -59,6 +60,7 @@ namespace SharePointWebServices
                 url = "http://localhost:" + port + "/";
             }
             Url = url.TrimEnd('/') + "/";
+            _ownsFolder = folder == null;
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "sharepoint-standin-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             string contentPath = Path.Combine(Folder, ContentFile);
@@ -760,6 +762,8 @@ namespace SharePointWebServices
                 _listener.Stop();
             }
             _listener.Close();
+            if (_ownsFolder)
+                Directory.Delete(Folder, true);
         }
     }
 }
