@@ -47,10 +47,6 @@ namespace Talnelio.Common.SPS2003Handler
             throw NotInFirstCommit();
         }
 
-        public override bool RenameList(Site parentSite, SPList list, string newName) {
-            throw NotInFirstCommit();
-        }
-
         public override bool RenameFolder(Item item, string newName) {
             throw NotInFirstCommit();
         }
@@ -80,10 +76,6 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName) {
-            throw NotInFirstCommit();
-        }
-
-        public override bool SetListProperties(SPList list) {
             throw NotInFirstCommit();
         }
 

@@ -244,6 +244,27 @@ namespace Talnelio.Common.SPS2003Handler
             return list;
         }
 
+        /// <summary>Gives the list a new title (Lists.UpdateList); its url stays.</summary>
+        public override bool RenameList(Site parentSite, SPList list, string newName)
+        {
+            LogER("Renaming List '{0}' to '{1}'", list.Url, newName);
+            list.Name = newName;
+            return SetListProperties(list);
+        }
+
+        /// <summary>Writes the list's title, description and versioning (Lists.UpdateList).</summary>
+        public override bool SetListProperties(SPList list)
+        {
+            CheckForBadItemId(list);
+            var xmlDoc = new XmlDocument();
+            XmlElement listProperties = xmlDoc.CreateElement("List");
+            listProperties.SetAttribute("Title", list.Name);
+            listProperties.SetAttribute("Description", list.Description ?? string.Empty);
+            listProperties.SetAttribute("EnableVersioning", list.EnableVersioning ? "True" : "False");
+            _listsWs.UpdateList(list.ParentSite.Url, list.Guid.ToString("B"), listProperties, null, null, null, null);
+            return true;
+        }
+
         /// <summary>SharePoint 2003 keeps no column default values: a folder has none.</summary>
         public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName)
         {

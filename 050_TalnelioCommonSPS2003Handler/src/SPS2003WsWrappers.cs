@@ -51,6 +51,12 @@ namespace Talnelio.Common.SPS2003Handler
             return Call(serviceUrl, "GetListItems", listName, viewName, query, viewFields, rowLimit, queryOptions);
         }
 
+        /// <summary>Changes the list's properties (a List element's attributes) and fields; returns the list's schema.</summary>
+        public XmlNode UpdateList(string serviceUrl, string listName, XmlNode listProperties, XmlNode newFields, XmlNode updateFields, XmlNode deleteFields, string listVersion)
+        {
+            return Call(serviceUrl, "UpdateList", listName, listProperties, newFields, updateFields, deleteFields, listVersion);
+        }
+
         /// <summary>Deletes the list.</summary>
         public void DeleteList(string serviceUrl, string listName)
         {
@@ -84,6 +90,12 @@ namespace Talnelio.Common.SPS2003Handler
             {
                 object[] results = this.Invoke(method, args);
                 return results.Length > 0 ? (XmlNode)results[0] : null;
+            }
+
+            [SoapDocumentMethod(Ns + "UpdateList", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public XmlNode UpdateList(string listName, XmlNode listProperties, XmlNode newFields, XmlNode updateFields, XmlNode deleteFields, string listVersion)
+            {
+                return Send("UpdateList", new object[] { listName, listProperties, newFields, updateFields, deleteFields, listVersion });
             }
 
             [SoapDocumentMethod(Ns + "DeleteList", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]

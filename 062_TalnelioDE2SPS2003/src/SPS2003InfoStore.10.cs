@@ -415,6 +415,12 @@ namespace Talnelio.DE2.SPS2003
                     textListFormCommands.Add(commitCommand);
                     continue;
                 }
+                // Property changes of lists and sites (ModifyProperty) come with the list commands.
+                if (commitCommand.CommandType == CommitCommandType.ModifyProperty)
+                {
+                    listCommands.Add(commitCommand);
+                    continue;
+                }
                 // Folders (CreateFolder commands) are made before the documents uploaded into them.
                 if (commitCommand.CommandType == CommitCommandType.CreateFolder)
                 {

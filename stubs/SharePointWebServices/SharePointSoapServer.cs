@@ -4,7 +4,8 @@
 //   _vti_bin/Webs.asmx      GetWeb, GetWebCollection
 //   _vti_bin/SiteData.asmx  GetWeb
 //   _vti_bin/Lists.asmx     GetListCollection, GetList, GetListItems (CAML Eq/Neq/And/Or, QueryOptions
-//                           Folder), UpdateListItems (New folder, Update, Delete), DeleteList
+//                           Folder), UpdateListItems (New folder, Update, Delete), UpdateList (title,
+//                           description, versioning), DeleteList
 //   _vti_bin/Versions.asmx  GetVersions
 //   _vti_bin/UserGroup.asmx GetUserCollectionFromSite, GetGroupCollectionFromSite, GetUserCollectionFromGroup
 //                           (a site collection's users: the account the stand-in makes its changes as)
@@ -258,6 +259,14 @@ namespace SharePointWebServices
                     if (group == null)
                         throw new InvalidOperationException("The group " + Arg(call, "groupName") + " does not exist.");
                     return Wrap(call, "<GetUserCollectionFromGroup xmlns=\"" + DirectoryNs + "\"><Users>" + string.Concat(group.SelectNodes("User").Cast<XmlElement>().Select(u => u.OuterXml)) + "</Users></GetUserCollectionFromGroup>");
+                case "_vti_bin/lists.asmx/UpdateList":
+                    XmlElement updated = FindList(web, Arg(call, "listName"));
+                    XmlElement properties = (XmlElement)call.SelectSingleNode("*[local-name()='listProperties']/*[local-name()='List']");
+                    foreach (string attribute in new[] { "Title", "Description", "EnableVersioning" })
+                        if (properties != null && properties.HasAttribute(attribute))
+                            updated.SetAttribute(attribute, properties.GetAttribute(attribute));
+                    Save();
+                    return Wrap(call, ListElement(web, updated, true));
                 case "_vti_bin/lists.asmx/DeleteList":
                     XmlElement deleted = FindList(web, Arg(call, "listName"));
                     foreach (XmlElement item in deleted.SelectNodes("Item[not(contains(@Path, '/'))]").Cast<XmlElement>().ToList())

@@ -176,7 +176,7 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void ADocumentOfTheTargetStoreIsUpdatedAndDeletedInTheLibrary()
+        public void ChangesInTheTargetStoreReachTheLibrary()
         {
             using (var client = new System.Net.WebClient())
                 client.UploadString(_server.Url + "Shared%20Documents/old.txt", "PUT", "old");
@@ -184,13 +184,16 @@ namespace Deployer.Tests
             var old = Library(target).AllDescendants.OfType<SPS2003File>().Single(f => f.Name == "old.txt");
             new CommitToSPS2003Command(target).Execute();
 
+            // A document's title and the library's title change, then the document is deleted.
             old.SetPropertyValue(old.PropertySet["Title"], "Last year's plan");
+            Assert.True(new RenameSPS2003ItemCommand(Library(target), "Team documents").Execute());
             var commit = new CommitBehindTheLicenceCheck(target);
             Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
             using (var committer = new Committer(target))
             {
                 var manager = committer.Manager;
                 var list = manager.GetLists(manager.GetRootSitesLite(target.NetworkConfiguration.VirtualServers[0]).Single(), false, string.Empty, false).Single();
+                Assert.Equal("Team documents", list.Name);
                 Assert.Equal("Last year's plan", manager.GetItemsAndProperties(list, null).Single().Properties.GetPropertyValueByName("Title"));
 
                 Assert.True(new DeleteItemCommand(old).Execute());
