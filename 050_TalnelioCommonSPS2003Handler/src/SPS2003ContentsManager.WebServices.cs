@@ -265,6 +265,30 @@ namespace Talnelio.Common.SPS2003Handler
             return true;
         }
 
+        /// <summary>
+        /// Adds the property to the list as a field of its type and display name (Lists.UpdateList); the
+        /// property takes the field's name as the list gives it.
+        /// </summary>
+        public override bool CreateProperty(SPList list, Property prop)
+        {
+            CheckForBadItemId(list);
+            LogER("Creating property '{0}' in List '{1}'", prop.Name, list.Url);
+            var xmlDoc = new XmlDocument();
+            XmlElement newFields = xmlDoc.CreateElement("Fields");
+            XmlElement method = (XmlElement)newFields.AppendChild(xmlDoc.CreateElement("Method"));
+            method.SetAttribute("ID", "1");
+            XmlElement field = (XmlElement)method.AppendChild(xmlDoc.CreateElement("Field"));
+            field.SetAttribute("Type", prop.Type.ToString());
+            field.SetAttribute("DisplayName", string.IsNullOrEmpty(prop.DisplayName) ? prop.Name : prop.DisplayName);
+            XmlNode result = _listsWs.UpdateList(list.ParentSite.Url, list.Guid.ToString("B"), null, newFields, null, null, null);
+            if (!SPSUtils.CheckMethodResults(result))
+                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            prop.Name = SPSUtils.GetNodeAttr(result.SelectSingleNode("descendant::*[local-name()='NewFields']//*[local-name()='Field']"), "Name");
+            if (list.Properties != null && list.Properties.GetPropertyByName(prop.Name) == null)
+                list.Properties.Add(prop);
+            return true;
+        }
+
         /// <summary>SharePoint 2003 keeps no column default values: a folder has none.</summary>
         public override List<MetaDataDefaults> GetMetaDataDefaults(SPList list, string folderName)
         {

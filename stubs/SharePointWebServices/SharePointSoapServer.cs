@@ -5,7 +5,7 @@
 //   _vti_bin/SiteData.asmx  GetWeb
 //   _vti_bin/Lists.asmx     GetListCollection, GetList, GetListItems (CAML Eq/Neq/And/Or, QueryOptions
 //                           Folder), UpdateListItems (New folder, Update, Delete), UpdateList (title,
-//                           description, versioning), DeleteList
+//                           description, versioning, new fields), DeleteList
 //   _vti_bin/Versions.asmx  GetVersions
 //   _vti_bin/UserGroup.asmx GetUserCollectionFromSite, GetGroupCollectionFromSite, GetUserCollectionFromGroup
 //                           (a site collection's users: the account the stand-in makes its changes as)
@@ -265,8 +265,11 @@ namespace SharePointWebServices
                     foreach (string attribute in new[] { "Title", "Description", "EnableVersioning" })
                         if (properties != null && properties.HasAttribute(attribute))
                             updated.SetAttribute(attribute, properties.GetAttribute(attribute));
+                    var newFields = new StringBuilder();
+                    foreach (XmlElement method in call.SelectNodes("*[local-name()='newFields']//*[local-name()='Method']"))
+                        newFields.Append(NewField(updated, method));
                     Save();
-                    return Wrap(call, ListElement(web, updated, true));
+                    return Wrap(call, "<Results><NewFields>" + newFields + "</NewFields>" + ListElement(web, updated, false).Replace("<List ", "<ListProperties ") + "</Results>");
                 case "_vti_bin/lists.asmx/DeleteList":
                     XmlElement deleted = FindList(web, Arg(call, "listName"));
                     foreach (XmlElement item in deleted.SelectNodes("Item[not(contains(@Path, '/'))]").Cast<XmlElement>().ToList())
@@ -518,6 +521,17 @@ namespace SharePointWebServices
                 results.Append("</Result>");
             }
             return results + "</Results>";
+        }
+
+        /// <summary>A new field of the list from a Method's Field (its name from its display name, as SharePoint makes it); the Method's result.</summary>
+        string NewField(XmlElement list, XmlElement method)
+        {
+            var sent = (XmlElement)method.SelectSingleNode("*[local-name()='Field']");
+            string name = XmlConvert.EncodeLocalName(sent.GetAttribute("DisplayName"));
+            if (name.Length == 0 || list["Fields"].SelectNodes("Field").Cast<XmlElement>().Any(f => f.GetAttribute("Name") == name))
+                return "<Method ID=\"" + method.GetAttribute("ID") + "\"><ErrorCode>0x81020020</ErrorCode><ErrorText>A field named '" + SecurityElement.Escape(name) + "' is already in the list or has no name.</ErrorText></Method>";
+            XmlElement field = AddField(list["Fields"], name, sent.GetAttribute("DisplayName"), sent.GetAttribute("Type"), false);
+            return "<Method ID=\"" + method.GetAttribute("ID") + "\"><ErrorCode>0x00000000</ErrorCode>" + field.OuterXml + "</Method>";
         }
 
         /// <summary>Removes the item, with its versions, and a folder with what it holds.</summary>

@@ -59,11 +59,22 @@ namespace Deployer.Tests
             public override bool IsCommitting { get { return Committing || base.IsCommitting; } }
         }
 
-        /// <summary>The committer's own dispatch of one planned command, which its Commit reaches after the licence check.</summary>
+        /// <summary>
+        /// The committer's own dispatch of one planned command, which its Commit reaches after the licence check;
+        /// a command that went through leaves the store, as in the commit.
+        /// </summary>
         private sealed class Committer : SPS2003Committer
         {
             public Committer(SPS2003InfoStore store) : base(store) { }
-            public bool CommitOne(Command command) { return ConcreteCommitCommand(command); }
+
+            public bool CommitOne(Command command)
+            {
+                bool done = ConcreteCommitCommand(command);
+                if (done && command is InfoItemCommand)
+                    RemoveCommand((InfoItemCommand)command);
+                return done;
+            }
+
             public ISPSContentsManager Manager { get { return _contentManager; } }
         }
 
@@ -182,10 +193,16 @@ namespace Deployer.Tests
                 client.UploadString(_server.Url + "Shared%20Documents/old.txt", "PUT", "old");
             var target = (TargetStore)Connect(NewProject(), InfoStoreLocation.Target, false);
             var old = Library(target).AllDescendants.OfType<SPS2003File>().Single(f => f.Name == "old.txt");
+            // The commit, refused for want of a licence, opens the store's commit report.
             new CommitToSPS2003Command(target).Execute();
 
-            // A document's title and the library's title change, then the document is deleted.
+            // The library gets a column, a document a title and a value in it, and the library a new title; then the
+            // document is deleted.
+            var department = target.CreateProperty("Department", "Department", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Text,
+                true, true, true, false, null, false, true, false, false, null);
+            Assert.True(new CreateNewPropertyCommand(Library(target).ChildrenPropertySet, department).Execute());
             old.SetPropertyValue(old.PropertySet["Title"], "Last year's plan");
+            old.SetPropertyValue(old.PropertySet["Department"], "Finance");
             Assert.True(new RenameSPS2003ItemCommand(Library(target), "Team documents").Execute());
             var commit = new CommitBehindTheLicenceCheck(target);
             Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
@@ -194,7 +211,8 @@ namespace Deployer.Tests
                 var manager = committer.Manager;
                 var list = manager.GetLists(manager.GetRootSitesLite(target.NetworkConfiguration.VirtualServers[0]).Single(), false, string.Empty, false).Single();
                 Assert.Equal("Team documents", list.Name);
-                Assert.Equal("Last year's plan", manager.GetItemsAndProperties(list, null).Single().Properties.GetPropertyValueByName("Title"));
+                var properties = manager.GetItemsAndProperties(list, null).Single().Properties;
+                Assert.Equal(new object[] { "Last year's plan", "Finance" }, new[] { properties.GetPropertyValueByName("Title"), properties.GetPropertyValueByName("Department") });
 
                 Assert.True(new DeleteItemCommand(old).Execute());
                 Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
