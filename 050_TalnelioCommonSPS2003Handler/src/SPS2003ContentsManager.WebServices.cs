@@ -223,7 +223,7 @@ namespace Talnelio.Common.SPS2003Handler
             list.ParentSite = site;
             list.ServerTemplate = serverTemplate;
             list.BaseType = (SPBaseType)SPSUtils.GetNodeAttrInt(listNode, "BaseType", 0);
-            list.Url = new Uri(site.Url).GetLeftPart(UriPartial.Authority) + SPSUtils.GetNodeAttr(listNode, "RootFolder");
+            list.Url = new Uri(site.Url).GetLeftPart(UriPartial.Authority) + ListRootFolder(listNode);
             list.Credential = NetworkConfig.TargetCredentials;
             if (lite)
                 return list;
@@ -287,6 +287,20 @@ namespace Talnelio.Common.SPS2003Handler
             if (list.Properties != null && list.Properties.GetPropertyByName(prop.Name) == null)
                 list.Properties.Add(prop);
             return true;
+        }
+
+        /// <summary>
+        /// The list's server-relative root folder: its RootFolder, or else the folder of its default
+        /// view (a library's views are in its Forms folder).
+        /// </summary>
+        private static string ListRootFolder(XmlNode listNode)
+        {
+            string rootFolder = SPSUtils.GetNodeAttr(listNode, "RootFolder");
+            if (!string.IsNullOrEmpty(rootFolder))
+                return rootFolder;
+            string viewFolder = SPSUtils.GetNodeAttr(listNode, "DefaultViewUrl");
+            viewFolder = viewFolder.Substring(0, viewFolder.LastIndexOf('/'));
+            return viewFolder.EndsWith("/Forms", StringComparison.OrdinalIgnoreCase) ? viewFolder.Substring(0, viewFolder.Length - "/Forms".Length) : viewFolder;
         }
 
         /// <summary>SharePoint 2003 keeps no column default values: a folder has none.</summary>

@@ -371,7 +371,7 @@ namespace SharePointWebServices
             string root = (web.GetAttribute("Url") + "/" + list.GetAttribute("RootFolder")).Trim('/');
             var xml = new StringBuilder("<List ID=\"" + list.GetAttribute("ID") + "\" Title=\"" + SecurityElement.Escape(list.GetAttribute("Title")) +
                 "\" Description=\"" + SecurityElement.Escape(list.GetAttribute("Description")) + "\" DefaultViewUrl=\"/" + SecurityElement.Escape(root) +
-                "/Forms/AllItems.aspx\" RootFolder=\"/" + SecurityElement.Escape(root) + "\" ServerTemplate=\"" + list.GetAttribute("ServerTemplate") +
+                (list.GetAttribute("BaseType") == "1" ? "/Forms" : "") + "/AllItems.aspx\" ServerTemplate=\"" + list.GetAttribute("ServerTemplate") +
                 "\" BaseType=\"" + list.GetAttribute("BaseType") + "\" EnableVersioning=\"" + list.GetAttribute("EnableVersioning") +
                 "\" ItemCount=\"" + list.SelectNodes("Item").Count + "\" Hidden=\"False\" Version=\"" + list.GetAttribute("NextId") + "\"");
             if (!withFields)
