@@ -508,6 +508,7 @@ namespace Talnelio.Common.SPS2001Exporter
 		    foreach (var key in namespaces.Keys)
 		    {
 		        var strKey = key.ToString();
+                if (strKey == "") continue; // names without a namespace stay as they are
                 if (!strKey.EndsWith(":") && !strKey.EndsWith("/")) strKey = strKey + "#";
 		        result = fullUrn.Replace(strKey, (namespaces[key] == null ? "" : namespaces[key].ToString()) + ":");
 		        if (result != fullUrn) break;
@@ -525,6 +526,7 @@ namespace Talnelio.Common.SPS2001Exporter
 	        foreach (var key in namespaces.Keys)
 	        {
                 var strKey = key.ToString();
+	            if (strKey == "") continue;
 	            if (!strKey.EndsWith(":") && !strKey.EndsWith("/")) strKey = strKey + "#";
 	            var tmpReplace = fullUrn.Replace(strKey, (namespaces[key] == null ? "" : namespaces[key].ToString()) + ":");
 	            if (tmpReplace != fullUrn) return key.ToString();
