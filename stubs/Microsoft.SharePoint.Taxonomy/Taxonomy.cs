@@ -146,11 +146,7 @@ namespace Microsoft.SharePoint.Taxonomy
 
         public override object GetFieldValue(string value)
         {
-            if (string.IsNullOrEmpty(value))
-                return null;
-            var fieldValue = new TaxonomyFieldValue(this);
-            fieldValue.PopulateFromLabelGuidPair(value);
-            return fieldValue;
+            return string.IsNullOrEmpty(value) ? null : new TaxonomyFieldValue(value);
         }
     }
 
@@ -179,9 +175,11 @@ namespace Microsoft.SharePoint.Taxonomy
         /// <summary>The value as it is stored: "wssId;#label|guid".</summary>
         public string ValidatedString { get { return WssId + ";#" + Label + TaxonomyField.TaxonomyGuidLabelDelimiter + TermGuid; } }
 
-        /// <summary>Reads "label|guid" text; text without a delimiter is taken as a label only.</summary>
+        /// <summary>Reads "label|guid" text; text without a delimiter is taken as a label only, no text leaves the value empty.</summary>
         public void PopulateFromLabelGuidPair(string text)
         {
+            if (string.IsNullOrEmpty(text))
+                return;
             int sep = text.LastIndexOf(TaxonomyField.TaxonomyGuidLabelDelimiter);
             Label = sep < 0 ? text : text.Substring(0, sep);
             TermGuid = sep < 0 ? string.Empty : text.Substring(sep + 1);

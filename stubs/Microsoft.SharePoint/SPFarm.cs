@@ -207,7 +207,6 @@ namespace Microsoft.SharePoint.Administration
             root.Title = title;
             root.Description = description;
             root.Language = nLCID;
-            root.WebTemplate = webTemplate;
             SPUser owner = root.EnsureUser(ownerLogin);
             owner.Name = ownerName;
             owner.Email = ownerEmail;

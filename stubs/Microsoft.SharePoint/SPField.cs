@@ -299,7 +299,7 @@ namespace Microsoft.SharePoint
     {
         /// <summary>A new content type that inherits from parentContentType.</summary>
         public SPContentType(SPContentType parentContentType, SPContentTypeCollection collection, string name)
-            : this(parentContentType.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant(), name, parentContentType.ParentList)
+            : this(parentContentType.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant(), name, collection.List ?? parentContentType.ParentList)
         {
             Parent = parentContentType;
             foreach (SPFieldLink link in parentContentType.FieldLinks)
@@ -343,6 +343,9 @@ namespace Microsoft.SharePoint
     {
         private readonly List<SPContentType> _types = new List<SPContentType>();
 
+        /// <summary>The list whose content types these are; null for a web's.</summary>
+        internal SPList List;
+
         public int Count { get { return _types.Count; } }
         public SPContentType this[int index] { get { return _types[index]; } }
         public SPContentType this[string name] { get { return _types.FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase)); } }
@@ -350,6 +353,9 @@ namespace Microsoft.SharePoint
 
         public SPContentType Add(SPContentType contentType)
         {
+            // A list holds its own copy of a site content type, a child of it.
+            if (List != null && contentType.ParentList != List)
+                contentType = new SPContentType(contentType, this, contentType.Name);
             _types.Add(contentType);
             return contentType;
         }

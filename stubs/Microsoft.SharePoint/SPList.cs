@@ -60,9 +60,8 @@ namespace Microsoft.SharePoint
             RootFolder = new SPFolder(web, this, web.ServerRelativeUrl.TrimEnd('/') + "/" + root);
             Fields = new SPFieldCollection(this, web);
             Fields.AddStandardFields();
-            ContentTypes = new SPContentTypeCollection();
-            ContentTypes.Add(new SPContentType(BaseType == SPBaseType.DocumentLibrary ? "0x0101" : "0x01",
-                BaseType == SPBaseType.DocumentLibrary ? "Document" : "Item", this));
+            ContentTypes = new SPContentTypeCollection { List = this };
+            ContentTypes.Add(web.Site.RootWeb.ContentTypes[new SPContentTypeId(BaseType == SPBaseType.DocumentLibrary ? "0x0101" : "0x01")]);
             Views = new SPViewCollection(this);
             Views.Add("All Items", new System.Collections.Specialized.StringCollection(), "", 30, true, true);
             Created = DateTime.Now;
@@ -179,7 +178,9 @@ namespace Microsoft.SharePoint
                     item.Folder.Item = item;
                 }
             }
-            item["Modified"] = DateTime.Now;
+            if (!item.ModifiedSet)
+                item["Modified"] = DateTime.Now;
+            item.ModifiedSet = false;
             LastItemModifiedDate = DateTime.Now;
         }
 

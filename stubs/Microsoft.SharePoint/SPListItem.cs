@@ -35,6 +35,8 @@ namespace Microsoft.SharePoint
         }
 
         internal string PendingFolderUrl;
+        /// <summary>Modified was set since the last save, which then keeps it.</summary>
+        internal bool ModifiedSet;
 
         public int ID { get; internal set; }
         public Guid UniqueId { get; private set; }
@@ -88,7 +90,9 @@ namespace Microsoft.SharePoint
             set
             {
                 SPField field = ParentList.Fields.TryGetFieldByStaticName(fieldName) ?? ParentList.Fields.FindByDisplayName(fieldName);
-                _values[field != null ? field.InternalName : fieldName] = value;
+                string name = field != null ? field.InternalName : fieldName;
+                _values[name] = value;
+                ModifiedSet |= name.Equals("Modified", StringComparison.OrdinalIgnoreCase);
             }
         }
 

@@ -29,6 +29,9 @@ namespace Microsoft.SharePoint
                 RoleDefinitions = new SPRoleDefinitionCollection { Web = this };
                 RoleDefinitions.AddStandardRoles();
                 HasUniqueRoleAssignments = true;
+                // The built-in site content types the lists' own types derive from.
+                SPContentType item = ContentTypes.Add(new SPContentType("0x01", "Item", null));
+                ContentTypes.Add(new SPContentType("0x0101", "Document", null) { Parent = item });
             }
             else
             {

@@ -1,5 +1,6 @@
 // Stand-in for Shell.SharePoint.SAEF's configuration store: settings objects are kept as XML in the
-// properties of the scope they belong to (web, root web, web application or farm).
+// properties of the scope they belong to (web, root web, web application or farm); a read finds them
+// there or in a wider scope.
 using System;
 using System.Collections;
 using System.IO;
@@ -59,7 +60,11 @@ namespace Shell.SharePoint.SAEF
 
         public T GetConfiguration<T>(string key, ConfigurationScope scope) where T : BaseConfiguration
         {
-            string xml = Store(scope)[key] as string;
+            // A scope without the setting takes it from the wider ones: web, site collection (its root web),
+            // web application, farm (the enum runs from the widest to the narrowest).
+            string xml = null;
+            for (ConfigurationScope s = scope; xml == null && s >= ConfigurationScope.Farm; s--)
+                xml = Store(s)[key] as string;
             if (xml == null)
                 return null;
             using (var reader = new StringReader(xml))

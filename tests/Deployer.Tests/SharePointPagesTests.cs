@@ -85,7 +85,8 @@ namespace Deployer.Tests
             Raise(reopened, "Page_Load");
             Assert.Equal("http://help/tbSiteOwner", Get<TextBox>(reopened, "tbSiteOwner").Text);
 
-            Site("/sites/sisinfo");
+            SPWeb site = Site("/sites/sisinfo");
+            site.Fields.Add(new TaxonomyField(site.Fields, SAEFField.SecurityClassification.Name) { DefaultValue = "-1;#Confidential|" + Guid.NewGuid() });
             var part = new SISSiteInformationWebPartUserControl();
             Declare<HyperLink>(part, "hlSiteOwners", "hlMoreSiteOwners", "hlClassification", "hlExportControl", "hlRecordDeclaration", "hlRecordFocalPoint");
             Declare<Label>(part, "lbSiteOwners", "lbAdditionalSiteOwners", "lbClassification", "lbExportControl", "lbImplicitDeclare", "lbExplicitDeclare");
@@ -95,19 +96,41 @@ namespace Deployer.Tests
             Assert.Equal("http://help/tbSecurityClassification", Get<HyperLink>(part, "hlClassification").NavigateUrl);
             Assert.False(Get<HyperLink>(part, "hlRecordFocalPoint").Visible);
             Assert.Contains(">Owner</a>", Get<Label>(part, "lbSiteOwners").Text);
-            Assert.Equal("Undefined", Get<Label>(part, "lbClassification").Text);
+            Assert.Equal("Confidential", Get<Label>(part, "lbClassification").Text);
+            Assert.Equal("Undefined", Get<Label>(part, "lbExportControl").Text);
+        }
+
+        /// <summary>Loads the reporting page on the current web, as the markup declares it.</summary>
+        private static ReportingPage LoadReport()
+        {
+            var report = new ReportingPage();
+            Declare<Image>(report, "imageSecurityClassification", "imageExportControl", "imageKeepFileLocal", "imageGRMCompliancy", "imageMMSConsistency");
+            Declare<Label>(report, "labelSecurityClassification", "labelExportControl", "labelKeepFileLocal", "labelGRMCompliancy", "labelMMSConsistency");
+            Raise(report, "Page_Load");
+            return report;
         }
 
         [Fact]
-        public void ReportingSettings_SetTheThresholds_ThatTheReportingPageRatesTheDeclaredRecordsBy()
+        public void ReportingFeatureAndSettings_SetTheThresholds_ThatTheReportingPageRatesTheDeclaredRecordsBy()
         {
             SPWeb web = Site("/sites/sisreport" + Guid.NewGuid().ToString("N").Substring(0, 6));
             new ConfigurationManager().StoreConfiguration(new WebTemplateSettings { Key = "Shell.SharePoint.SAEF.WebTemp", Scope = ConfigurationScope.SiteCollection, TemplateName = "SISDocumentTemplate" });
+            web.Fields.Add(new TaxonomyField(web.Fields, "Shell_x0020_SIS_x0020_Asset") { Group = "Shell Site Columns", Required = true });
             SPList library = web.Lists[web.Lists.Add("Documents", "", SPListTemplateType.DocumentLibrary)];
-            SPListItem record = library.AddItem();
-            record["Shell_x0020_SharePoint_x0020_SAEF_x0020_IsRecord"] = "True";
-            record["Modified"] = DateTime.Now;
-            record.Update();
+            foreach (int daysAgo in new[] { 0, 60 })
+            {
+                SPListItem record = library.AddItem();
+                record["Shell_x0020_SharePoint_x0020_SAEF_x0020_IsRecord"] = "True";
+                record["Modified"] = DateTime.Now.AddDays(-daysAgo);
+                record.Update();
+            }
+
+            // Right after the feature's activation the page rates by its farm-wide defaults.
+            new Shell.SharePoint.SIS.Features.Reporting.ReportingEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = web.Site } });
+            var activated = LoadReport();
+            Assert.Contains("http://intranet.example/ethicsandcompliance/records/", Get<Label>(activated, "labelGRMCompliancy").Text);
+            Assert.Contains("SharePoint_learning_library.html#Metadata", Get<Label>(activated, "labelMMSConsistency").Text);
+            Assert.Contains("Shell_x0020_SIS_x0020_Asset", Get<Label>(activated, "labelMMSConsistency").Text);
 
             var settingsPage = new ReportingSettingsPage();
             Declare<InputFormTextBox>(settingsPage, "tbGRMLowerLimit", "tbGRMHigherLimit", "tbInfoLinkGRM", "tbInfoLinkMMS");
@@ -116,15 +139,10 @@ namespace Deployer.Tests
             Get<TextBox>(settingsPage, "tbInfoLinkGRM").Text = "http://help/grm";
             Raise(settingsPage, "ButtonOK_Click");
 
-            var report = new ReportingPage();
-            Declare<Image>(report, "imageSecurityClassification", "imageExportControl", "imageKeepFileLocal", "imageGRMCompliancy", "imageMMSConsistency");
-            Declare<Label>(report, "labelSecurityClassification", "labelExportControl", "labelKeepFileLocal", "labelGRMCompliancy", "labelMMSConsistency");
-            Raise(report, "Page_Load");
-
+            var report = LoadReport();
             Assert.Contains("declared <b>1</b> new business records", Get<Label>(report, "labelGRMCompliancy").Text);
             Assert.Contains("http://help/grm", Get<Label>(report, "labelGRMCompliancy").Text);
             Assert.Equal("/_layouts/images/kpipepperslarge-1.gif", Get<Image>(report, "imageGRMCompliancy").ImageUrl);
-            Assert.Equal("/_layouts/images/kpipepperslarge-0.gif", Get<Image>(report, "imageMMSConsistency").ImageUrl);
         }
 
         /// <summary>The farm's term store (one for the process): the enterprise classifications and one

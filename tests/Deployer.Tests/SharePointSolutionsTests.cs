@@ -29,9 +29,7 @@ namespace Deployer.Tests
         {
             SPWebApplication app = SPFarm.Local.WebApplications.First();
             string url = "/sites/sis" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            SPWeb web = app.Sites.Add(url, "Team " + url, "", 1033, template, "CONTOSO\\owner", "Owner", "owner@contoso.example").RootWeb;
-            web.WebTemplate = template.Split('#')[0];
-            return web;
+            return app.Sites.Add(url, "Team " + url, "", 1033, template, "CONTOSO\\owner", "Owner", "owner@contoso.example").RootWeb;
         }
 
         private static void Activate(SPFeatureReceiver receiver, object parent, params SPFeatureProperty[] properties)
@@ -196,15 +194,19 @@ namespace Deployer.Tests
             Assert.Equal("default.aspx", feature.Properties["OldWelcomePage"].Value);
         }
 
+        /// <summary>A new site of the template with the SAEF site columns of these ids, and a new library on it.</summary>
+        private static SPList NewLibrary(string template, params string[] columnIds)
+        {
+            SPWeb web = NewSite(template);
+            foreach (string id in columnIds)
+                web.Fields.AddFieldAsXml("<Field ID=\"{" + id + "}\" Name=\"SAEF" + id.Substring(0, 4) + "\" DisplayName=\"SAEF " + id.Substring(0, 4) + "\" Type=\"Text\" />");
+            return web.Lists[web.Lists.Add("Reports", "", SPListTemplateType.DocumentLibrary)];
+        }
+
         [Fact]
         public void ListReceiver_SetsUpACommunitySiteLibrary()
         {
-            SPWeb web = NewSite();
-            foreach (string id in new[] { "5a14d1ab-1513-48c7-97b3-657a5ba6c742", "b1996002-9167-45e5-a4df-b2c41c6723c7", "2ce2f798-4e95-48f9-a317-73f854109466" })
-                web.Fields.AddFieldAsXml("<Field ID=\"{" + id + "}\" Name=\"SAEF" + id.Substring(0, 4) + "\" DisplayName=\"SAEF " + id.Substring(0, 4) + "\" Type=\"Text\" />");
-            SPContentType document = web.ContentTypes.Add(new SPContentType("0x0101", "Document", null));
-            SPList library = web.Lists[web.Lists.Add("Reports", "", SPListTemplateType.DocumentLibrary)];
-            library.ContentTypes[0].Parent = document;
+            SPList library = NewLibrary("STS#0", "5a14d1ab-1513-48c7-97b3-657a5ba6c742", "b1996002-9167-45e5-a4df-b2c41c6723c7", "2ce2f798-4e95-48f9-a317-73f854109466");
 
             new Shell.SharePoint.SIS.ListEventReceiver.ListEventReceiver().ListAdded(new SPListEventProperties(library));
 
@@ -214,6 +216,27 @@ namespace Deployer.Tests
             Assert.Contains("CheckoutUser", library.Views["Checked Out"].ViewFields);
             var navigation = Microsoft.Office.DocumentManagement.MetadataNavigation.MetadataNavigationSettings.GetMetadataNavigationSettings(library);
             Assert.Equal(new[] { Guid.Empty, new Guid("2ce2f798-4e95-48f9-a317-73f854109466") }, navigation.ConfiguredHierarchies.Select(h => h.FieldId));
+        }
+
+        [Fact]
+        public void ListReceiver_SetsUpADocumentSiteLibrary_WithTheShellContentTypesInPlaceOfDocument()
+        {
+            string[] columns = { "5a14d1ab-1513-48c7-97b3-657a5ba6c742", "b1996002-9167-45e5-a4df-b2c41c6723c7", "566fdc14-b4fa-46ee-a88e-e2aac7ad2eac", "627a77c6-2170-43dd-a0ef-eb6a3870ea75" };
+            SPList library = NewLibrary("BDR#0", columns);
+            SPContentTypeCollection siteTypes = library.ParentWeb.ContentTypes;
+            siteTypes.Add(new SPContentType("0x0101006f0a470eeb1140e7aa14f4ce8a50b54c0001cb1477f4dd432aa86dd56cc3887af4", "Shell Site Attributes", null));
+            siteTypes.Add(new SPContentType("0x0101006f0a470eeb1140e7aa14f4ce8a50b54c0001cb1477f4dd432aa86dd56cc3887af4002de55e818c8a486f8f427909238f1b3d", "Shell Record", null));
+
+            new Shell.SharePoint.SIS.ListEventReceiver.ListEventReceiver().ListAdded(new SPListEventProperties(library));
+
+            Assert.True(library.EnableVersioning && library.EnableMinorVersions && library.ContentTypesEnabled);
+            Assert.Equal(new[] { "Shell Site Attributes", "Shell Record" }, library.ContentTypes.Select(c => c.Name));
+            var newMenu = library.RootFolder.UniqueContentTypeOrder.Select(c => c.Name).ToList();
+            Assert.Contains("Shell Site Attributes", newMenu);
+            Assert.DoesNotContain("Shell Record", newMenu);
+            Assert.NotNull(library.Views["Records"]);
+            var navigation = Microsoft.Office.DocumentManagement.MetadataNavigation.MetadataNavigationSettings.GetMetadataNavigationSettings(library);
+            Assert.Equal(new[] { Guid.Empty, new Guid(columns[2]), new Guid(columns[3]) }, navigation.ConfiguredHierarchies.Select(h => h.FieldId));
         }
 
         [Fact]
