@@ -45,12 +45,12 @@ namespace Deployer.Tests
             Directory.Delete(_root, true);
         }
 
-        private static EcmConfluenceExporter NewExporter()
+        private static EcmConfluenceExporter NewExporter(bool versions = false)
         {
             // The options as the wizard's saved export parameters give them.
             var xml = new XmlDocument();
             xml.LoadXml("<CustomOptions><ExportPage>true</ExportPage><ExportAttachments>true</ExportAttachments><ExportComments>true</ExportComments>" +
-                        "<ExportBlog>false</ExportBlog><ExportEmails>false</ExportEmails><ExportVersions>false</ExportVersions><ExportSecurity>false</ExportSecurity>" +
+                        "<ExportBlog>false</ExportBlog><ExportEmails>false</ExportEmails><ExportVersions>" + (versions ? "true" : "false") + "</ExportVersions><ExportSecurity>false</ExportSecurity>" +
                         "<ExportBookMarks>false</ExportBookMarks></CustomOptions>");
             var exporter = new EcmConfluenceExporter { CustomOptions = new CustomOptionsParser().GetCustomOptions(xml.DocumentElement) };
             exporter.Init();
@@ -104,7 +104,7 @@ namespace Deployer.Tests
         {
             using (var project = new XmlStoreProject())
             {
-                var specification = project.Specification(NewExporter().CustomOptions, "Confluence Server/Test space(TST)", _url, "admin", "secret");
+                var specification = project.Specification(NewExporter(true).CustomOptions, "Confluence Server/Test space(TST)", _url, "admin", "secret");
                 var read = Assert.Single(project.ExportAndLoad<Talnelio.DE2.XmlStore.ConfluenceXmlInfoStore>("Wiki", specification).Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).OrderBy(n => n));
                 var page = read.Single(i => i.Name == "Home.aspx");

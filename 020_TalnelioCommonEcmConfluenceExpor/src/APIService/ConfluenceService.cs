@@ -173,13 +173,16 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
                 return new RemotePageHistory[0];
             }
 
+            // The REST list holds the current version too; the page's history, as its callers take it, is the
+            // versions before it.
+            var current = versions.Max(version => (int?)version["number"] ?? 0);
             return versions.Select(version => new RemotePageHistory
             {
                 id = id,
                 version = (int?)version["number"] ?? 0,
                 modified = (DateTime?)version["when"],
                 modifier = NameOf(version["by"])
-            }).Where(history => history.version > 0).ToArray();
+            }).Where(history => history.version > 0 && history.version < current).ToArray();
         }
 
         public override RemoteLabel[] GetLabelsById(long id)
