@@ -2,7 +2,6 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using Talnelio.Common.EcmDM5Exporter;
 using Talnelio.Common.EcmERoomExporter;
 using Talnelio.Common.EcmExporter;
@@ -26,17 +25,7 @@ namespace Deployer.Tests
         {
             Environment.SetEnvironmentVariable("EROOM_STANDIN_FOLDER", null);
             Environment.SetEnvironmentVariable("DM5_STANDIN_FOLDER", null);
-            SetERoomServerInstalled(false);
             Directory.Delete(_dir, true);
-        }
-
-        /// <summary>The eRoom server's install registers this class; the exporter looks for it.</summary>
-        private static void SetERoomServerInstalled(bool installed)
-        {
-            if (installed)
-                Registry.ClassesRoot.CreateSubKey("eroom.Application").Close();
-            else if (Registry.ClassesRoot.OpenSubKey("eroom.Application") != null)
-                Registry.ClassesRoot.DeleteSubKeyTree("eroom.Application");
         }
 
         /// <summary>The facility Sales with the room Plans: a member, and the folder Docs with two files.</summary>
@@ -48,7 +37,6 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(room, "Docs", "a.txt"), "first");
             File.WriteAllText(Path.Combine(room, "Docs", "b.txt"), "second file");
             Environment.SetEnvironmentVariable("EROOM_STANDIN_FOLDER", Path.Combine(_dir, "eroom"));
-            SetERoomServerInstalled(true);
         }
 
         [Fact]
@@ -104,13 +92,25 @@ namespace Deployer.Tests
         [Fact]
         public void ERoomRefusesToRunWhereNoERoomServerIsInstalled()
         {
-            SetERoomServerInstalled(false);
-            var exporter = new ERoomExporter();
-
-            Assert.False(exporter.Connect("", "", "", false));
-            string message;
-            Assert.False(exporter.TestConnection(out message));
-            Assert.Equal("eRoom Exporter can only be run on an eRoom server.", message);
+            // The build registers eroom.Application in Mono's registry, as eRoom's client installation does; a
+            // registry without it is a machine without eRoom.
+            CreateRoom();
+            using (var project = new XmlStoreProject())
+            {
+                var specification = project.Specification(new Talnelio.Common.EcmERoomExporter.CustomOptions(), "Sales/Plans");
+                string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(_dir, "registry"));
+                try
+                {
+                    string tool = Path.Combine(Path.GetDirectoryName(typeof(ERoomXmlInfoStore).Assembly.Location), "Exporters", "eRoom", "TalnelioExporter.exe");
+                    Assert.Equal(1, XmlStoreProject.RunExporter(tool, Path.Combine(project.Dir, "results.xml"), specification, out string errors));
+                    Assert.Contains("eRoom Exporter can only be run on an eRoom server.", errors);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+                }
+            }
         }
         /// <summary>A DM library database: one user, two documents with one version each.</summary>
         private void CreateDM5Library()
