@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Drive.v2;
 using Google.Apis.Http;
 using Google.Apis.Services;
@@ -55,7 +58,12 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
                 // The broker call runs on its own task so the wait below can give up after 300000
                 // ms (five minutes) if the browser sign-in is never finished; the broker itself
                 // gets CancellationToken.None, so cancelling does not stop it.
-                var task = new Task<UserCredential>(() => { return GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecret, scopes, username, CancellationToken.None, new FileDataStore(_domainLevelExport ? "Talnelio.Google.Store.Admin" : "Talnelio.Google.Store", false)).Result; }, ct);
+                // Google's sign-in, or the one the setting GoogleSignInUrl (else the environment variable
+                // GOOGLE_SIGNIN_URL) names.
+                string signIn = ConfigurationManager.AppSettings["GoogleSignInUrl"] ?? Environment.GetEnvironmentVariable("GOOGLE_SIGNIN_URL");
+                var flow = string.IsNullOrEmpty(signIn) ? new GoogleAuthorizationCodeFlow.Initializer() : new SignInService(new Uri(signIn));
+                flow.ClientSecrets = clientSecret;
+                var task = new Task<UserCredential>(() => { return GoogleWebAuthorizationBroker.AuthorizeAsync(flow, scopes, username, CancellationToken.None, new FileDataStore(_domainLevelExport ? "Talnelio.Google.Store.Admin" : "Talnelio.Google.Store", false), new BrowserCodeReceiver()).Result; }, ct);
                 
                 task.Start();
                 // On timeout or any failure below, the constructor returns early with no handlers
@@ -103,6 +111,27 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             if (customOptions.ExportCalendarTask)
             {
                 _handlers.Add(TASKHANDLER, new TaskHandler(credential, customOptions, executionReport));
+            }
+        }
+
+        /// <summary>Google's sign-in flow at another sign-in service's o/oauth2/v2/auth, token and revoke addresses.</summary>
+        private class SignInService : GoogleAuthorizationCodeFlow.Initializer
+        {
+            public SignInService(Uri url) : base(new Uri(url, "o/oauth2/v2/auth").AbsoluteUri, new Uri(url, "token").AbsoluteUri, new Uri(url, "revoke").AbsoluteUri) { }
+        }
+
+        /// <summary>
+        /// The library's sign-in through the browser and a loopback address; outside Windows the browser is opened
+        /// with xdg-open (under Mono, Process.Start does not open an address).
+        /// </summary>
+        private class BrowserCodeReceiver : LocalServerCodeReceiver
+        {
+            protected override bool OpenBrowser(string url)
+            {
+                if (Environment.OSVersion.Platform != PlatformID.Unix)
+                    return base.OpenBrowser(url);
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+                return true;
             }
         }
 
