@@ -30,6 +30,8 @@ namespace Deployer.Tests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", null);
+            Environment.SetEnvironmentVariable("GOOGLE_SIGNIN_URL", null);
+            Environment.SetEnvironmentVariable("BROWSER", null);
             Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", null);
             try { Directory.Delete(_dir, true); } catch { }
         }
@@ -193,8 +195,8 @@ namespace Deployer.Tests
 
         private const string GoogleUser = "ann@example.test";
 
-        /// <summary>ann's Drive with the folder Reports holding two files, and the sign-in an earlier run left.</summary>
-        private void CreateDrive()
+        /// <summary>ann's Drive with the folder Reports holding two files, and (signedIn) the sign-in an earlier run left.</summary>
+        private void CreateDrive(bool signedIn = true)
         {
             const string user = GoogleUser;
             string reports = Path.Combine(_dir, "google", user, "Drive", "Reports");
@@ -203,24 +205,37 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(reports, "q2.csv"), "a,b");
             // The sign-in an earlier run left in the exporter's token store; the stand-in serves ann's content.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "data"));
+            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", user);
+            if (!signedIn)
+                return;
             string store = new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store", false).FolderPath;
             Directory.CreateDirectory(store);
             File.WriteAllText(Path.Combine(store, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + user),
                 "{\"access_token\":\"stored\",\"token_type\":\"Bearer\",\"expires_in\":3600,\"Issued\":\"" + DateTime.Now.ToString("o") + "\",\"IssuedUtc\":\"" + DateTime.UtcNow.ToString("o") + "\"}");
-            Environment.SetEnvironmentVariable("GOOGLE_STANDIN_ACCOUNT", user);
         }
 
         [Fact]
-        public void GoogleExport_TheExporterProgramExportsTheFolderIntoTheGoogleStore()
+        public void GoogleExport_TheExporterProgramOfANewUserSignsInAndExportsTheFolderIntoTheGoogleStore()
         {
-            CreateDrive();
+            // A new user: no sign-in stored; the program signs in at the sign-in stand-in, through a browser
+            // (xdg-open runs the one BROWSER names) that follows its answer back to the program.
+            CreateDrive(false);
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            string signIn = "http://localhost:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            Environment.SetEnvironmentVariable("GOOGLE_SIGNIN_URL", signIn);
+            Environment.SetEnvironmentVariable("BROWSER", "curl -sL -o /dev/null");
+            using (var signInServer = new GoogleStandIn.SignInServer(signIn, () => GoogleUser))
             using (var project = new XmlStoreProject())
             {
+                signInServer.Start();
                 var specification = project.Specification(NewGoogleExporter().CustomOptions, "Google/" + GoogleUser + "/Google Drive/Reports", "", GoogleUser);
                 var read = Assert.Single(project.ExportAndLoad<GoogleXmlInfoStore>("Google", specification).Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Reports", "q1.txt", "q2.csv" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
                 var file = read.Single(i => i.Name == "q1.txt");
                 Assert.Equal(GoogleUser, file.Properties[file.PropertySet["owner"]]?.ToString());
+                Assert.True(File.Exists(Path.Combine(new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store", false).FolderPath, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + GoogleUser)));
             }
         }
 
