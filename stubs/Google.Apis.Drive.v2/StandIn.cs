@@ -5,10 +5,10 @@
 //   <folder>\<user e-mail>\Calendars\<id>.json   a calendar: a JSON array of events (Calendar v3 Event fields)
 //   <folder>\<user e-mail>\Tasks\<title>.json    a task list: a JSON array of tasks (Tasks v1 Task fields)
 //   <folder>\<user e-mail>\Contacts.json         a JSON array of people (People v1 Person fields)
-// Each user folder is one user of the domain (Admin Directory). Sign-in is not served here: the account the
-// user-info address answers with is the one named by Google.StandInAccount / GOOGLE_STANDIN_ACCOUNT (none when
-// unset), and tokens are neither issued nor checked. Requests go through the client's own HttpClient, whose
-// transport is replaced by a handler that answers from the folder.
+// Each user folder is one user of the domain (Admin Directory). Sign-in is not served here (the GoogleStandIn
+// program serves it): the account the user-info address answers with is the one named by Google.StandInAccount /
+// GOOGLE_STANDIN_ACCOUNT (none when unset), and tokens are not checked. Requests go through the client's own
+// HttpClient, whose transport is replaced by a handler that answers from the folder.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
