@@ -175,7 +175,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
 
             // The REST list holds the current version too; the page's history, as its callers take it, is the
             // versions before it.
-            var current = versions.Max(version => (int?)version["number"] ?? 0);
+            var current = versions.Max(version => (int?)version["number"]) ?? 0;
             return versions.Select(version => new RemotePageHistory
             {
                 id = id,
