@@ -150,7 +150,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void UpdateACL(ISPSecurityElement listOrSite) {
-            throw NotInFirstCommit();
+            WritePermissions(listOrSite);
         }
 
         protected override void AddRole(Site site, SPRole role, int permissionMask) {
@@ -162,11 +162,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void AddUserCollectionToRole(Site site, Dictionary<string, SPUser> usersToAdd, string roleName) {
-            throw NotInFirstCommit();
+            _userGroupWs.AddUserCollectionToRole(site.Url, roleName, UsersXml(usersToAdd.Values, true));
         }
 
         protected override void RemoveUserCollectionFromRole(Site site, Dictionary<string, SPUser> usersToDelete, string roleName) {
-            throw NotInFirstCommit();
+            _userGroupWs.RemoveUserCollectionFromRole(site.Url, roleName, UsersXml(usersToDelete.Values, false));
         }
 
         protected override void AddGroupToRole(Site site, SPGroup group, string roleName) {
@@ -182,7 +182,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPGroup CreateCrossSiteGroup(Site site, SPGroup csGroup) {
-            throw NotInFirstCommit();
+            return AddCrossSiteGroup(site, csGroup);
         }
 
         public override void RemoveCrossSiteGroup(Site site, string groupName, string groupUid) {
@@ -190,23 +190,30 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void SetSiteSecurityInheritance(Site site, bool inherit) {
-            throw NotInFirstCommit();
+            WriteInheritance(site, inherit);
         }
 
         protected override void ResetListInheritPermission(SPList list) {
-            throw NotInFirstCommit();
+            WriteInheritance(list, true);
         }
 
         protected override void BreakListInheritance(ISPSecurityElement listOrSite) {
-            throw NotInFirstCommit();
+            WriteInheritance(listOrSite, false);
         }
 
         public override void SetSecurityInheritance(ISPSecurityElement listOrSite, bool inherit) {
-            throw NotInFirstCommit();
+            WriteInheritance(listOrSite, inherit);
         }
 
         protected override uint GetWebProperties(Site site, SPWeb web, out string permissions, out string strRoles, out string[] vRolesUsers, out string[] vRolesGroups, bool readNavigation) {
-            throw NotInFirstCommit();
+            Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs._sWebMetadata metadata;
+            Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs._sWebWithTime[] webs;
+            Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs._sListWithTime[] lists;
+            Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs._sFPUrl[] urls;
+            uint result = _siteDataWs.GetWeb(site.Url, out metadata, out webs, out lists, out urls, out strRoles, out vRolesUsers, out vRolesGroups);
+            permissions = metadata.Permissions;
+            web.InheritedSecurity = metadata.InheritedSecurity;
+            return result;
         }
 
         protected override XmlNode GetWeb(string siteUrl, string webUrl) {
@@ -214,11 +221,16 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void GetRolesAndRoleDefinitions(Site site, SPWeb web) {
-            throw NotInFirstCommit();
+            // SharePoint 2003 has site groups and no role definitions.
+            web.Roles = GetSiteGroupsFromSite(site);
+            web.RoleDefinitions = new List<SPRoleDefinition>();
         }
 
         protected override void GetWebSecurity(Site site, SPWeb web, string permissionsStr, string strRoles, string[] vRolesUsers, string[] vRolesGroups, SPPermissionCollection permissions, SPRoleCollection roles) {
-            throw NotInFirstCommit();
+            web.Roles = RolesFromXml(site, strRoles, vRolesUsers, vRolesGroups, roles);
+            foreach (AccessControlListEntry entry in SPPermissionCollection.FromXml(permissionsStr, site))
+                permissions.Add(entry.Entity, (uint)entry.AllowMask[0]);
+            web.Permissions = permissions;
         }
 
         protected override Site GetRootSiteByToken(VirtualServer virtualServer, string siteUrlPath) {
@@ -226,7 +238,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void GetListPermissions(SPList newList) {
-            throw NotInFirstCommit();
+            ReadListPermissions(newList);
         }
 
         public override SPHandlerViewCollection GetViews(SPList partialList) {
@@ -292,7 +304,12 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override SPGroup GetGroupInfo(Site site, string groupName) {
-            throw NotInFirstCommit();
+            var group = (XmlElement)_userGroupWs.GetGroupInfo(site.Url, groupName).SelectSingleNode("descendant-or-self::*[local-name()='Group']");
+            var userIds = new List<string>();
+            foreach (SPUser user in GetUserCollectionFromGroup(site, groupName))
+                userIds.Add(user.SpsId);
+            return SPGroup.BuildSPGroupFromParameter(group.GetAttribute("ID"), group.GetAttribute("Name"), group.GetAttribute("Description"),
+                SPSUtils.GetNodeAttrBool(group, "OwnerIsUser"), group.GetAttribute("OwnerID"), userIds, site);
         }
 
         protected override XmlNode GetRoleCollectionFromWeb(Site site) {
@@ -300,7 +317,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override SPGroupCollection GetGroupCollectionFromSite(Site site, bool isPartial) {
-            throw NotInFirstCommit();
+            return GetCrossSiteGroupsFromSite(site);
         }
 
         protected override XmlNode GetGroupCollectionFromWeb(Site site) {
@@ -308,7 +325,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPPermissionCollection GetPermissionCollection(ISPSecurityElement listOrSite) {
-            throw NotInFirstCommit();
+            return ReadPermissions(listOrSite);
         }
 
         protected override uint GetSiteAndWeb(string url, out string siteUrl, out string webUrl) {
@@ -360,7 +377,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override bool CheckConnectivityToAd(string spsServerDomainName, NetworkCredential credential) {
-            throw NotInFirstCommit();
+            return ADServices.CheckPermissions(spsServerDomainName, credential);
         }
 
         public override bool CheckOut(string documentUrl) {

@@ -80,7 +80,7 @@ namespace Talnelio.Common.SPS2003Handler
             }
         }
 
-        /// <summary>The site's web metadata; read in full, the site collection's users and cross-site groups too.</summary>
+        /// <summary>The site's web metadata; read in full, the site collection's users and cross-site groups, its site groups and permissions too.</summary>
         public override Site GetSite(Site partialSite, bool lite, bool readNavigation)
         {
             try
@@ -91,6 +91,7 @@ namespace Talnelio.Common.SPS2003Handler
                 {
                     partialSite.SiteUsers = GetUserCollectionFromSite(partialSite, false);
                     partialSite.CrossSiteGroups = GetCrossSiteGroupsFromSite(partialSite);
+                    ReadWebSecurity(partialSite, readNavigation);
                 }
                 return partialSite;
             }
@@ -213,7 +214,7 @@ namespace Talnelio.Common.SPS2003Handler
             return _listsWs.GetList(siteUrl, listName);
         }
 
-        /// <summary>A list of the site from its List element; its fields that aren't hidden, unless lite, become its properties.</summary>
+        /// <summary>A list of the site from its List element; its fields that aren't hidden, unless lite, become its properties, and it has its permissions.</summary>
         private SPList ListFromXml(Site site, XmlNode listNode, bool lite)
         {
             int serverTemplate = SPSUtils.GetNodeAttrInt(listNode, "ServerTemplate", -1);
@@ -240,6 +241,7 @@ namespace Talnelio.Common.SPS2003Handler
                 });
             }
             list.Properties = properties;
+            GetListPermissions(list);
             list.IsFullyReaded = true;
             return list;
         }

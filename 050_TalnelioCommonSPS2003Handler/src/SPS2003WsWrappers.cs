@@ -119,13 +119,14 @@ namespace Talnelio.Common.SPS2003Handler
     }
 
     /// <summary>
-    /// SharePoint 2003's Permissions web service; the manager holds one, none of its calls is in the
-    /// first commit.
+    /// SharePoint 2003's Permissions web service (_vti_bin/Permissions.asmx); its calls are in
+    /// SPS2003WsWrappers.Security.cs.
     /// </summary>
-    public class SPS2003PermissionsWsWrapper : WSWrapperBase
+    public partial class SPS2003PermissionsWsWrapper : WSWrapperBase
     {
         public SPS2003PermissionsWsWrapper(SPNetworkConfiguration config)
         {
+            _config = config;
         }
     }
 

@@ -2,7 +2,7 @@
 // 2003 can be had here): a small HTTP server answering the SOAP calls the Deployer's 2003 contents
 // manager sends, over webs, lists, folders and documents it keeps in a folder:
 //   _vti_bin/Webs.asmx      GetWeb, GetWebCollection
-//   _vti_bin/SiteData.asmx  GetWeb
+//   _vti_bin/SiteData.asmx  GetWeb (with its permissions and site groups, see Security.cs)
 //   _vti_bin/Lists.asmx     GetListCollection, GetList, GetListItems (CAML Eq/Neq/And/Or, QueryOptions
 //                           Folder), UpdateListItems (New folder, Update, Delete), UpdateList (title,
 //                           description, versioning, new fields), DeleteList
@@ -29,7 +29,7 @@ using System.Xml;
 
 namespace SharePointWebServices
 {
-    public class SharePointSoapServer : IDisposable
+    public partial class SharePointSoapServer : IDisposable
     {
         const string SoapEnvelopeNs = "http://schemas.xmlsoap.org/soap/envelope/";
         const string SharePointSoapNs = "http://schemas.microsoft.com/sharepoint/soap/";
@@ -99,6 +99,7 @@ namespace SharePointWebServices
                     user.SetAttribute("Email", "");
                     user.SetAttribute("IsSiteAdmin", "True");
                     user.SetAttribute("IsDomainGroup", "False");
+                    AddDefaultRoles(web);
                 }
                 Save();
             }
@@ -223,7 +224,9 @@ namespace SharePointWebServices
             XmlElement web = FindWeb(path.Substring(0, service).Trim('/'));
             if (web == null)
                 throw new InvalidOperationException("There is no web at " + Url + path.Substring(0, service).Trim('/'));
-            string result;
+            string result = RespondSecurityOrAreas(serviceName, call, web);
+            if (result != null)
+                return result;
             switch (serviceName + "/" + call.LocalName)
             {
                 case "_vti_bin/webs.asmx/GetWeb":
@@ -339,15 +342,16 @@ namespace SharePointWebServices
                 SecurityElement.Escape(web.GetAttribute("Description")) + "</Description><Author>" + SecurityElement.Escape(web.GetAttribute("Author")) +
                 "</Author><Language>" + web.GetAttribute("Language") + "</Language><LastModified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
                 "</LastModified><LastModifiedForceRecrawl>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
-                "</LastModifiedForceRecrawl><ValidSecurityInfo>true</ValidSecurityInfo><InheritedSecurity>" + (SiteCollection(web) != web ? "true" : "false") +
-                "</InheritedSecurity><AllowAnonymousAccess>false</AllowAnonymousAccess><AnonymousViewListItems>false</AnonymousViewListItems></sWebMetadata><vWebs>");
+                "</LastModifiedForceRecrawl><ValidSecurityInfo>true</ValidSecurityInfo><InheritedSecurity>" + (SiteCollection(web) != web && web["Permissions"] == null ? "true" : "false") +
+                "</InheritedSecurity><AllowAnonymousAccess>false</AllowAnonymousAccess><AnonymousViewListItems>false</AnonymousViewListItems><Permissions>" +
+                SecurityElement.Escape(PermissionsXml(SiteCollection(web), web)) + "</Permissions></sWebMetadata><vWebs>");
             foreach (XmlElement sub in SubWebs(web))
                 answer.Append("<_sWebWithTime><Url>" + SecurityElement.Escape(WebUrl(sub)) + "</Url><LastModified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) + "</LastModified></_sWebWithTime>");
             answer.Append("</vWebs><vLists>");
             foreach (XmlElement list in web.SelectNodes("List"))
                 answer.Append("<_sListWithTime><InternalName>" + list.GetAttribute("ID") + "</InternalName><LastModified>" + XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc) +
                     "</LastModified><IsEmpty>" + (list.SelectSingleNode("Item") == null ? "true" : "false") + "</IsEmpty></_sListWithTime>");
-            answer.Append("</vLists><vFPUrls /><strRoles /><vRolesUsers /><vRolesGroups /></GetWebResponse>");
+            answer.Append("</vLists><vFPUrls />" + WebRoles(web) + "</GetWebResponse>");
             return answer.ToString();
         }
 
