@@ -350,6 +350,7 @@ namespace Talnelio.DE2.SPS2003
             List<Command> uploadListformCommands = new List<Command>();
             List<Command> publishVersioningFilesCommands = new List<Command>();
             List<Command> deleteEventReceiverCommands = new List<Command>();
+            List<Command> securityCommands = new List<Command>();
 
             // Only CommitCommand instances are ordered; other executed commands are left out of
             // the result.
@@ -378,6 +379,18 @@ namespace Talnelio.DE2.SPS2003
                 if (commitCommand.CommandType == CommitCommandType.GroupMember)
                 {
                     securityEntityCommands.Add(commitCommand);
+                    continue;
+                }
+                // Groups made, changed or made in the root site (Edit Users & Groups, the deploy's security) are ordered with the other security entities.
+                if (commitCommand.CommandType == CommitCommandType.SecurityEntity || commitCommand.CommandType == CommitCommandType.CreateGroupInRootSite || commitCommand.CommandType == CommitCommandType.SecurityPreUpload)
+                {
+                    securityEntityCommands.Add(commitCommand);
+                    continue;
+                }
+                // Inheritance and permissions (Edit Permissions) come after the lists are made, in the order they were planned.
+                if (commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl)
+                {
+                    securityCommands.Add(commitCommand);
                     continue;
                 }
                 if (commitCommand.CommandType == CommitCommandType.Enterprise)
@@ -558,6 +571,7 @@ namespace Talnelio.DE2.SPS2003
             orderedCommands.AddRange(updateVisibilityRolesCommands);
             orderedCommands.AddRange(listCommands);
             orderedCommands.AddRange(createListCommands);
+            orderedCommands.AddRange(securityCommands);
             orderedCommands.AddRange(profilePageCommands);
             orderedCommands.AddRange(webPartCommands);
             orderedCommands.AddRange(eventReceiverCommands);

@@ -23,7 +23,7 @@ namespace Deployer.Tests
     /// SharePoint 2003 as target and source (062's SPS2003 store over 050's SPS2003ContentsManager), on the
     /// stand-in of the server's web services.
     /// </summary>
-    public class SPS2003Tests : IDisposable
+    public partial class SPS2003Tests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "sps2003-" + Guid.NewGuid().ToString("N"));
         private readonly SharePointSoapServer _server;

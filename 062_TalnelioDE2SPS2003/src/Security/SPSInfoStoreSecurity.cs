@@ -67,7 +67,7 @@ namespace Talnelio.DE2.SPS2003.Security
 
         public override bool CanChangeInheritance(InfoItem item)
         {
-            return item.InfoStore.Location == InfoStoreLocation.Source && !(item is ISPS2003RootSite);
+            return item.InfoStore.Location == InfoStoreLocation.Target && !(item is ISPS2003RootSite);
         }
 
         public bool IsInitializing

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Talnelio.Common;
+using Talnelio.Common.Security;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.SPS2003;
+using Talnelio.DE2.BusinessLogic.Security;
+using Xunit;
+
+namespace Deployer.Tests
+{
+    /// <summary>Security, users and groups of an SPS2003 target store, committed behind the licence check to the stand-in and read back.</summary>
+    public partial class SPS2003Tests
+    {
+        private XmlDocument StandInContent()
+        {
+            var content = new XmlDocument();
+            content.Load(Path.Combine(_server.Folder, "_site.xml"));
+            return content;
+        }
+
+        [Fact]
+        public void ALibrarysPermissionsAreEditedAndItsInheritanceBrokenAndRestored()
+        {
+            var project = NewProject();
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var library = Library(target);
+            Assert.Null(target.InfoStoreSecurity[library]);
+            new CommitToSPS2003Command(target).Execute();
+
+            // "Use unique permissions", then Edit Permissions: readers may add items, contributors lose their rights.
+            Assert.True(new BreakSecurityInheritanceCommand(library).Execute());
+            var acl = target.InfoStoreSecurity[library];
+            SecurityEntity reader = acl.First(e => e.Entity.Name == "Reader").Entity, contributor = acl.First(e => e.Entity.Name == "Contributor").Entity;
+            ulong readerMask = acl.First(e => e.Entity == reader).AllowMask[0] | 2;
+            Assert.True(new ManageAccessControlListCommand(new Dictionary<SecurityEntity, AceOptions>
+            {
+                { reader, new AceManageOptions(reader, new[] { readerMask }, new ulong[] { 0 }, ModificationType.Modify) },
+                { contributor, new AceManageOptions(contributor, new ulong[] { 0 }, new ulong[] { 0 }, ModificationType.Delete) }
+            }, library).Execute());
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            var permissions = StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Permissions");
+            Assert.Equal(((int)readerMask).ToString(), permissions.SelectSingleNode("Permission[@MemberID=//Role[@Name='Reader']/@ID]/@Mask").Value);
+            Assert.Null(permissions.SelectSingleNode("Permission[@MemberID=//Role[@Name='Contributor']/@ID]"));
+            var read = Connect(project, InfoStoreLocation.Source, false);
+            var readAcl = read.InfoStoreSecurity[Library(read)];
+            Assert.Equal(readerMask, readAcl.Single(e => e.Entity.Name == "Reader").AllowMask[0]);
+            Assert.DoesNotContain(readAcl, e => e.Entity.Name == "Contributor");
+
+            // "Use the same permissions as the parent".
+            Assert.True(new CreateSecurityInheritanceCommand(library).Execute());
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            Assert.Null(StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Permissions"));
+            read = Connect(project, InfoStoreLocation.Source, false);
+            Assert.Null(read.InfoStoreSecurity[Library(read)]);
+        }
+    }
+}
