@@ -74,8 +74,9 @@ namespace SharePointWebServices
                     string groupName = Arg(call, "groupName");
                     if (groupName.Length == 0 || site.SelectNodes("Group").Cast<XmlElement>().Any(g => g.GetAttribute("Name") == groupName))
                         throw new InvalidOperationException("The group " + groupName + " already exists or has no name.");
+                    string groupId = NextPrincipalId(site);
                     XmlElement group = Child(site, "Group");
-                    group.SetAttribute("ID", NextPrincipalId(site));
+                    group.SetAttribute("ID", groupId);
                     group.SetAttribute("Name", groupName);
                     SetGroupInfo(site, group, call);
                     if (Arg(call, "defaultUserLoginName").Length > 0)
@@ -262,8 +263,9 @@ namespace SharePointWebServices
                 return user;
             if (!add || login.Length == 0)
                 throw new InvalidOperationException("The user " + login + " does not exist.");
+            string id = NextPrincipalId(site);
             user = Child(site, "User");
-            user.SetAttribute("ID", NextPrincipalId(site));
+            user.SetAttribute("ID", id);
             user.SetAttribute("Name", sent.GetAttribute("Name").Length > 0 ? sent.GetAttribute("Name") : login);
             user.SetAttribute("LoginName", login);
             user.SetAttribute("Email", sent.GetAttribute("Email"));

@@ -4,6 +4,9 @@ using System.Linq;
 using System.Xml;
 using Talnelio.Common;
 using Talnelio.Common.Security;
+using Talnelio.Common.SPHandlerBase.WSWrappers;
+using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.BusinessLogic.Security;
@@ -57,6 +60,38 @@ namespace Deployer.Tests
             Assert.Null(StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Permissions"));
             read = Connect(project, InfoStoreLocation.Source, false);
             Assert.Null(read.InfoStoreSecurity[Library(read)]);
+        }
+        [Fact]
+        public void ACrossSiteGroupIsCreatedWithTwoUsersAndOneIsRemoved()
+        {
+            // Ann and Bob are readers of the site.
+            var netConfig = new SPS2003NetworkConfiguration { TargetCredentials = new System.Net.NetworkCredential() };
+            var readers = new XmlDocument();
+            readers.LoadXml("<Users><User LoginName=\"STANDIN\\ann\" Name=\"Ann\" Email=\"\" Notes=\"\" /><User LoginName=\"STANDIN\\bob\" Name=\"Bob\" Email=\"\" Notes=\"\" /></Users>");
+            new SPS2003UserGroupWsWrapper(netConfig).AddUserCollectionToRole(_server.Url, "Reader", readers.DocumentElement);
+            var project = NewProject();
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var site = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            var users = target.InfoStoreSecurity.GetItemSecurityEntities(site).OfType<SPUser>().ToList();
+            SPUser ann = users.Single(u => u.LoginName == "STANDIN\\ann"), bob = users.Single(u => u.LoginName == "STANDIN\\bob");
+            new CommitToSPS2003Command(target).Execute();
+
+            // Edit Users & Groups: a new cross-site group of Ann (its owner) and Bob; then Bob leaves it.
+            var create = new CreateItemGroupCommand(site, "Project team", "The project's team", "", new SecurityEntityCollection { ann, bob }, typeof(SPGroup), ann);
+            Assert.True(create.Execute());
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            Assert.Equal(new[] { "STANDIN\\ann", "STANDIN\\bob" }, StandInContent().SelectNodes("//Group[@Name='Project team']/User/@LoginName").Cast<XmlNode>().Select(n => n.Value).OrderBy(n => n));
+            Assert.True(new ModifyItemGroupCommand(site, (Group)create.SecurityEntity, new SecurityEntityCollection { ann }).Execute());
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            var group = (XmlElement)StandInContent().SelectSingleNode("//Group[@Name='Project team']");
+            Assert.Equal(new[] { "STANDIN\\ann" }, group.SelectNodes("User/@LoginName").Cast<XmlNode>().Select(n => n.Value));
+            var read = Connect(project, InfoStoreLocation.Source, false);
+            var readSite = ((CompositeInfoItem)read.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            var readGroup = read.InfoStoreSecurity.GetItemSecurityEntities(readSite).OfType<SPGroup>().Single(g => g.Name == "Project team");
+            Assert.Equal(new[] { "STANDIN\\ann" }, readGroup.Members.Cast<SPUser>().Select(u => u.LoginName));
+            Assert.Equal("STANDIN\\ann", ((SPUser)readGroup.Owner).LoginName);
         }
     }
 }
