@@ -447,11 +447,20 @@ namespace Talnelio.Common.SPS2003Handler
         #region ISPS2003ContentsManager (the portal area service)
 
         public Area CreateArea(Area parentArea, string areaName, string description, string author, SPWebTemplate areaTemplate) {
-            throw NotInFirstCommit();
+            LogER("Creating area '{0}' in '{1}'", areaName, parentArea.Url);
+            string portal = PortalUrl(parentArea.Url);
+            Guid id = _areasWs.CreateArea(portal, parentArea.Guid, areaName, areaTemplate == null ? "SPSTOPIC#0" : areaTemplate.Name);
+            Area area = AreaFromData(parentArea, _areasWs.GetAreaData(portal, id));
+            if (!string.IsNullOrEmpty(description))
+                WriteAreaData(area, area.Title, description);
+            area.Author = author;
+            return area;
         }
 
         public bool DeleteArea(Area area) {
-            throw NotInFirstCommit();
+            LogER("Deleting area '{0}'", area.Url);
+            _areasWs.DeleteArea(PortalUrl(area.Url), area.Guid);
+            return true;
         }
 
         public ListItem CreateAreaListing(Item listing) {
@@ -479,19 +488,22 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public AreaCollection GetSubAreas(Area parentArea, bool lite) {
-            throw NotInFirstCommit();
+            var areas = new AreaCollection();
+            foreach (Guid id in _areasWs.GetSubAreas(PortalUrl(parentArea.Url), parentArea.Guid))
+                areas.Add((Area)GetSite(AreaFromData(parentArea, _areasWs.GetAreaData(PortalUrl(parentArea.Url), id)), lite, false));
+            return areas;
         }
 
         public string GetAreaUrl(string serverName, Guid guid) {
-            throw NotInFirstCommit();
+            return AreaUrl(serverName, guid);
         }
 
         public bool RenameArea(Area area, string newName) {
-            throw NotInFirstCommit();
+            return WriteAreaData(area, newName, area.Description);
         }
 
         public bool UpdateAreaProperties(Area area, string title, string description) {
-            throw NotInFirstCommit();
+            return WriteAreaData(area, title, description);
         }
 
         #endregion

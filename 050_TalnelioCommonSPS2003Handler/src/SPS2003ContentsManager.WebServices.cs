@@ -67,7 +67,7 @@ namespace Talnelio.Common.SPS2003Handler
             LogER("Reading the root sites of Virtual Server '{0}'", virtualServer.Url);
             try
             {
-                Site rootSite = new WSS(Guid.Empty, string.Empty, virtualServer.Url.TrimEnd(StringSplits.Slash));
+                Site rootSite = NewRootSite(virtualServer.Url.TrimEnd(StringSplits.Slash));
                 ReadWebMetadata(rootSite);
                 rootSite.VirtualServerId = virtualServer.Id;
                 rootSite.RootSiteId = rootSite.Guid;
@@ -110,6 +110,8 @@ namespace Talnelio.Common.SPS2003Handler
             LogER("Getting sub-sites of site: {0}", site.Url);
             try
             {
+                if (site is Area)
+                    return new SiteCollection(GetSubAreas((Area)site, lite).Cast<Site>());
                 var subSites = new SiteCollection();
                 foreach (XmlElement web in _websWs.GetWebCollection(site.Url).SelectNodes("descendant-or-self::*[local-name()='Web']"))
                 {

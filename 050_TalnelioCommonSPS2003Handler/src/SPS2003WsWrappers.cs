@@ -177,12 +177,14 @@ namespace Talnelio.Common.SPS2003Handler
     }
 
     /// <summary>
-    /// SharePoint Portal Server 2003's Area web service; none of its calls is in the first commit.
+    /// SharePoint Portal Server 2003's Area web service (_vti_bin/AreaService.asmx); its calls are in
+    /// SPS2003WsWrappers.Areas.cs.
     /// </summary>
-    public class SPS2003AreaServiceWsWrapper : WSWrapperBase
+    public partial class SPS2003AreaServiceWsWrapper : WSWrapperBase
     {
         public SPS2003AreaServiceWsWrapper(SPNetworkConfiguration config)
         {
+            _config = config;
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for a SharePoint 2003 server's web services: the program that runs SharePointSoapServer
 // until Enter is pressed (or, with no console input, until it is stopped). Settings in
 // SharePointWebServices.exe.config: SharePointWebServices.Url and SharePointWebServices.ContentFolder
-// (a folder given as the first argument takes its place). A new folder gets a root web "Home" with
+// (a folder given as the first argument takes its place). A new folder gets a root web "Home" (the home
+// area of a portal) with
 // a document library "Shared Documents" that keeps versions.
 using System;
 using System.Configuration;
@@ -26,7 +27,7 @@ namespace SharePointWebServices
             {
                 if (isNew)
                 {
-                    server.AddWeb(server.Url, "Home", "");
+                    server.AddArea(server.Url, "Home", "");
                     server.AddList(server.Url, "Shared Documents", 101, true);
                 }
                 server.Start();

@@ -142,7 +142,7 @@ namespace SharePointWebServices
                         (list["Permissions"] == null ? "true" : "false") + "</InheritedSecurity><AllowAnonymousAccess>false</AllowAnonymousAccess><AnonymousViewListItems>false</AnonymousViewListItems><ReadSecurity>1</ReadSecurity><Permissions>" +
                         SecurityElement.Escape(PermissionsXml(site, list)) + "</Permissions></sListMetadata><vProperties /></GetListResponse>";
                 default:
-                    return null;
+                    return RespondAreas(serviceName, call, web);
             }
         }
 

@@ -102,7 +102,7 @@ namespace Deployer.Tests
         /// permission check reads the server's registry and configuration database, which the stand-in doesn't
         /// serve: it fails and leaves the store's configuration, whose virtual server is then named.
         /// </summary>
-        private SPS2003InfoStore Connect(InfoProject project, InfoStoreLocation location, bool readVersions)
+        private SPS2003InfoStore Connect(InfoProject project, InfoStoreLocation location, bool readVersions, int subSiteDepth = 2)
         {
             var store = (SPS2003InfoStore)project.AddStore(location == InfoStoreLocation.Target ? typeof(TargetStore) : typeof(SPS2003InfoStore), location);
             var reader = (SPSReader)store.CreateReader();
@@ -111,7 +111,7 @@ namespace Deployer.Tests
             store.NetworkConfiguration.VirtualServers = new VirtualServerCollection(new[] { new VirtualServer(Guid.NewGuid(), _server.Url.TrimEnd('/'), "Stand-in") });
             reader.VirtualServers = store.NetworkConfiguration.VirtualServers;
             reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
-            reader.TotalDepthToGoForReadingSubsite = 2;
+            reader.TotalDepthToGoForReadingSubsite = subSiteDepth;
             reader.ReadAllDocumentVersions = readVersions;
             var connect = new ConnectToSPSCommand(reader);
             Assert.True(connect.Execute(), connect.Exception?.ToString());
