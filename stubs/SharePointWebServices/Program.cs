@@ -2,8 +2,7 @@
 // until Enter is pressed (or, with no console input, until it is stopped). Settings in
 // SharePointWebServices.exe.config: SharePointWebServices.Url and SharePointWebServices.ContentFolder
 // (a folder given as the first argument takes its place). A new folder gets a root web "Home" (the home
-// area of a portal) with
-// a document library "Shared Documents" that keeps versions.
+// area of a portal) with a document library "Shared Documents" that keeps versions.
 using System;
 using System.Configuration;
 using System.IO;
