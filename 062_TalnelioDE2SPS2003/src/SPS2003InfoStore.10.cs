@@ -393,6 +393,12 @@ namespace Talnelio.DE2.SPS2003
                     securityCommands.Add(commitCommand);
                     continue;
                 }
+                // A column set given to a list (ChangeContents) comes with the list commands.
+                if (commitCommand.CommandType == CommitCommandType.ChangeContents)
+                {
+                    listCommands.Add(commitCommand);
+                    continue;
+                }
                 if (commitCommand.CommandType == CommitCommandType.Enterprise)
                 {
                     securityGroupCommands.Add(commitCommand);

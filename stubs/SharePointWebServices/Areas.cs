@@ -30,7 +30,7 @@ namespace SharePointWebServices
         string RespondAreas(string serviceName, XmlElement call, XmlElement web)
         {
             if (!serviceName.Equals("_vti_bin/areaservice.asmx", StringComparison.OrdinalIgnoreCase))
-                return null;
+                return RespondColumns(serviceName, call, web);
             XmlElement home = SiteCollection(web);
             if (!home.HasAttribute("AreaTemplate"))
                 throw new InvalidOperationException("There is no portal at " + WebUrl(web));

@@ -27,7 +27,7 @@ namespace SharePointWebServices
     {
         const int FirstRoleId = 1073741825;
 
-        string RespondSecurityOrAreas(string serviceName, XmlElement call, XmlElement web)
+        string RespondSecurityAreasOrColumns(string serviceName, XmlElement call, XmlElement web)
         {
             XmlElement site = SiteCollection(web);
             string name = Arg(call, "roleName");

@@ -224,9 +224,10 @@ namespace SharePointWebServices
             XmlElement web = FindWeb(path.Substring(0, service).Trim('/'));
             if (web == null)
                 throw new InvalidOperationException("There is no web at " + Url + path.Substring(0, service).Trim('/'));
-            string result = RespondSecurityOrAreas(serviceName, call, web);
-            if (result != null)
-                return result;
+            string result;
+            string securityAreasOrColumns = RespondSecurityAreasOrColumns(serviceName, call, web);
+            if (securityAreasOrColumns != null)
+                return securityAreasOrColumns;
             switch (serviceName + "/" + call.LocalName)
             {
                 case "_vti_bin/webs.asmx/GetWeb":

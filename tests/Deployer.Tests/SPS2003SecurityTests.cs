@@ -131,5 +131,32 @@ namespace Deployer.Tests
             read = Connect(project, InfoStoreLocation.Source, false, 3);
             Assert.Empty(((CompositeInfoItem)read.FirstRoot).AllDescendants.OfType<SPS2003Area>().Where(a => !(a is SPS2003HomeArea)));
         }
+        [Fact]
+        public void ALibrarysColumnIsChangedAndAColumnSetAssigned()
+        {
+            var project = NewProject();
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var library = Library(target);
+            new CommitToSPS2003Command(target).Execute();
+            var department = target.CreateProperty("Department", "Department", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Text,
+                true, true, true, false, null, false, true, false, false, null);
+            Assert.True(new CreateNewPropertyCommand(library.ChildrenPropertySet, department).Execute());
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            // The column is renamed in the library's column set; then the library gets a column set with a Budget column too.
+            library.ChildrenPropertySet["Department"].DisplayName = "Division";
+            var budget = target.CreateProperty("Budget", "Budget", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Text,
+                true, true, true, false, null, false, true, false, false, null);
+            var columnSet = target.CreatePropertySet(library.ChildrenPropertySet.Properties.Select(p => p.Clone()).Concat(new[] { budget }), library.ChildrenPropertySet.CompositeType);
+            Assert.True(new AssignColumnSetToListCommand(columnSet, library).Execute());
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            var fields = StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Fields");
+            Assert.Equal("Division", fields.SelectSingleNode("Field[@Name='Department']/@DisplayName").Value);
+            Assert.NotNull(fields.SelectSingleNode("Field[@Name='Budget']"));
+            var readSet = Library(Connect(project, InfoStoreLocation.Source, false)).ChildrenPropertySet;
+            Assert.Equal(new[] { "Division", "Budget" }, new[] { readSet["Department"].DisplayName, readSet["Budget"].DisplayName });
+        }
     }
 }
