@@ -24,6 +24,8 @@ namespace Talnelio.Common.SPS2003Handler
         private static void SecuredObject(ISPSecurityElement listOrSite, out Site site, out string objectName, out string objectType)
         {
             var list = listOrSite as SPList;
+            if (list == null && !(listOrSite is Site))
+                throw new SPS2003HandlerUserException("SharePoint 2003 keeps permissions of sites and lists only, not of folders and documents.");
             site = list != null ? list.ParentSite : (Site)listOrSite;
             objectName = list != null ? list.Guid.ToString("B") : site.Title;
             objectType = list != null ? "List" : "Web";
