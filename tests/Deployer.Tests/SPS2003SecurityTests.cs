@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Deployer.Tests
 {
-    /// <summary>Security, users and groups of an SPS2003 target store, committed behind the licence check to the stand-in and read back.</summary>
+    /// <summary>Permissions, groups, portal areas and columns of an SPS2003 target store, committed behind the licence check to the stand-in and read back.</summary>
     public partial class SPS2003Tests
     {
         private XmlDocument StandInContent()
