@@ -80,6 +80,10 @@ namespace Talnelio.DE2.SPS2003
 					return CommitModifyProperty((ModifySPS2003PropertyCommand)cmd);
 				if (cmdType == typeof(RemovePropertyCommand))
 					return CommitRemoveProperty((RemovePropertyCommand)cmd);
+				if (cmdType == typeof(CreateLookupPropertyCommand))
+					return CommitCreateLookupProperty((CreateLookupPropertyCommand)cmd);
+				if (cmdType == typeof(AddViewsToListCommand))
+					return CommitListViews((AddViewsToListCommand)cmd);
 
 				if (cmdType == typeof(AssignNewPropertySetCommand))
 					return ModifyListProperties((AssignNewPropertySetCommand)cmd);

@@ -375,7 +375,7 @@ namespace Talnelio.DE2.SPS2003
                     columnCommands.Add(commitCommand);
                     continue;
                 }
-                if (commitCommand.CommandType == CommitCommandType.GroupMember)
+                if (commitCommand.CommandType == CommitCommandType.GroupMember || commitCommand.CommandType == CommitCommandType.SecurityPreUpload)
                 {
                     securityEntityCommands.Add(commitCommand);
                     continue;
@@ -385,7 +385,8 @@ namespace Talnelio.DE2.SPS2003
                     securityGroupCommands.Add(commitCommand);
                     continue;
                 }
-                if (commitCommand.CommandType == CommitCommandType.CreateExplicitList)
+                // Views come after the lists' fields.
+                if (commitCommand.CommandType == CommitCommandType.CreateExplicitList || commitCommand.CommandType == CommitCommandType.AddViewsToList)
                 {
                     createListCommands.Add(commitCommand);
                     continue;
@@ -415,8 +416,13 @@ namespace Talnelio.DE2.SPS2003
                     textListFormCommands.Add(commitCommand);
                     continue;
                 }
-                // Property changes of lists and sites (ModifyProperty) come with the list commands.
-                if (commitCommand.CommandType == CommitCommandType.ModifyProperty)
+                // Property changes of lists and sites (ModifyProperty), their fields, form templates and
+                // navigation come with the list commands.
+                if (commitCommand.CommandType == CommitCommandType.ModifyProperty || commitCommand.CommandType == CommitCommandType.CreateLookupProperty ||
+                    commitCommand.CommandType == CommitCommandType.UpdateLookupProperty || commitCommand.CommandType == CommitCommandType.RemoveProperty ||
+                    commitCommand.CommandType == CommitCommandType.LookupUpdate || commitCommand.CommandType == CommitCommandType.AssignContentTypes ||
+                    commitCommand.CommandType == CommitCommandType.CreateInfoPathFormTemplates || commitCommand.CommandType == CommitCommandType.AddQuickLaunch ||
+                    commitCommand.CommandType == CommitCommandType.AddQuickLaunchNavigation)
                 {
                     listCommands.Add(commitCommand);
                     continue;
@@ -427,13 +433,14 @@ namespace Talnelio.DE2.SPS2003
                     createListItemCommands.Add(commitCommand);
                     continue;
                 }
-                // Deletes (Structure) and document and folder property updates come after the uploads.
-                if (commitCommand.CommandType == CommitCommandType.Structure || commitCommand.CommandType == CommitCommandType.ModifyFileProperties || commitCommand.CommandType == CommitCommandType.ModifyFolderProperties)
+                // Deletes (Structure), document and folder property updates and item security come after the uploads.
+                if (commitCommand.CommandType == CommitCommandType.Structure || commitCommand.CommandType == CommitCommandType.ModifyFileProperties || commitCommand.CommandType == CommitCommandType.ModifyFolderProperties ||
+                    commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl)
                 {
                     otherCommands.Add(commitCommand);
                     continue;
                 }
-                // Document commands name their kind CREATE_NEW_FILE.
+                // Document commands name their kind CREATE_NEW_FILE (Upload).
                 if (commitCommand.CommandType == CommitCommandType.UploadItem || commitCommand.CommandType == CommitCommandType.CREATE_NEW_FILE)
                 {
                     try

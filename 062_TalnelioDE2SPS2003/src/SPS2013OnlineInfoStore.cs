@@ -377,7 +377,7 @@ namespace Talnelio.DE2.SPS2003
                     enableVersioningCommands.Add(command);
                 else if (command.CommandType == CommitCommandType.CreateSecurityEntity)
                     securityEntityCommands.Add(command);
-                else if (command.CommandType == CommitCommandType.UpdateItem)
+                else if (command.CommandType == CommitCommandType.UpdateItem || command.CommandType == CommitCommandType.ModifyFileProperties || command.CommandType == CommitCommandType.ModifyFolderProperties)
                 {
                     // Updates are split by the level of the item they touch: site, then list, then
                     // anything else. This lets each level be placed at its own point in the order.

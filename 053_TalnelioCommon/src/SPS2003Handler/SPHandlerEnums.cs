@@ -83,7 +83,10 @@ namespace Talnelio.Common.SPS2003Handler
         Ignore,
         NewVersion,
         NewByVersion,
-        ReplaceAllViews
+        ReplaceAllViews,
+        // The views option's (018 HandleViews) names, as the source handler maps them.
+        Add = AddNewViews,
+        Replace = MergeViews
     }
 
     /// <summary>How InfoPath templates already on the target form library are handled.</summary>

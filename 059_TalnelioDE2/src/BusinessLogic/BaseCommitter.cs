@@ -306,7 +306,9 @@ namespace Talnelio.DE2.BusinessLogic
                         bool shouldCheckCommitInfoItem =
                             ((CommitItemCommand)cmd).CommandType != CommitCommandType.Structure &&
                             ((CommitItemCommand)cmd).CommandType != CommitCommandType.Upload &&
-                            ((CommitItemCommand)cmd).CommandType != CommitCommandType.FolderCreate;
+                            ((CommitItemCommand)cmd).CommandType != CommitCommandType.FolderCreate &&
+                            ((CommitItemCommand)cmd).CommandType != CommitCommandType.CreateSite &&
+                            ((CommitItemCommand)cmd).CommandType != CommitCommandType.CreateList;
                         InfoItem commitInfoItem = ((CommitItemCommand)cmd).CommitInfoItem;
                         // Existence checks are skipped when the migration API is in use, so both
                         // flags stay true and nothing is skipped here.
@@ -314,8 +316,8 @@ namespace Talnelio.DE2.BusinessLogic
                         {
                             if (commitInfoItem != null || !((CommitItemCommand)cmd).DeploymentExecutedDeleteCommand)
                             {
-                                // Structure, upload and folder-create commands build their own
-                                // item, so only the parent is checked for them.
+                                // Structure, upload, folder-, site- and list-create commands build
+                                // their own item, so only the parent is checked for them.
                                 if (shouldCheckCommitInfoItem && !InfoStore.ItemExists(commitInfoItem))
                                 {
                                     noCommitMessage = string.Format("Item '{0}' does not exist in the target", commitInfoItem.Url);
