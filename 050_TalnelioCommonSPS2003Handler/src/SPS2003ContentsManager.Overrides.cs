@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Xml;
 using Talnelio.Common.Db;
@@ -48,11 +49,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool RenameFolder(Item item, string newName) {
-            throw NotInFirstCommit();
+            return MoveDocument(item, newName);
         }
 
         public override bool RenameFile(ListItem item, string newName) {
-            throw NotInFirstCommit();
+            return MoveDocument(item, newName);
         }
 
         public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty) {
@@ -72,15 +73,26 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
-            throw NotInFirstCommit();
+            return AddListWithProperties(listToCreate);
         }
 
         public override SPList CreateListFromListTemplate(Site parentSite, string title, string templateName) {
-            throw NotInFirstCommit();
+            return AddListFromTemplate(parentSite, title, templateName);
         }
 
         public override bool DeleteProperty(SPList list, Property prop) {
-            throw NotInFirstCommit();
+            CheckForBadItemId(list);
+            var xmlDoc = new XmlDocument();
+            XmlElement deleteFields = xmlDoc.CreateElement("Fields");
+            XmlElement method = (XmlElement)deleteFields.AppendChild(xmlDoc.CreateElement("Method"));
+            method.SetAttribute("ID", "1");
+            ((XmlElement)method.AppendChild(xmlDoc.CreateElement("Field"))).SetAttribute("Name", prop.Name);
+            XmlNode result = _listsWs.UpdateList(list.ParentSite.Url, list.Guid.ToString("B"), null, null, null, deleteFields, null);
+            if (!SPSUtils.CheckMethodResults(result))
+                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            if (list.Properties != null && list.Properties.GetPropertyByName(prop.Name) != null)
+                list.Properties.Remove(list.Properties.GetPropertyByName(prop.Name));
+            return true;
         }
 
         public override List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName) {
@@ -118,7 +130,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool DeleteSite(string url) {
-            throw NotInFirstCommit();
+            return RemoveWeb(url);
         }
 
         protected override XmlNode GetVersions(Item item, string fullItemUrl) {
@@ -130,7 +142,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override void SetSiteTitleAndDesc(string siteUrl, uint lcid, string title, string description, bool inheritNavigation) {
-            throw NotInFirstCommit();
+            SetWebMetaInfo(siteUrl, "vti_title", "SW", title, "vti_description", "SW", description);
         }
 
         protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName) {
@@ -142,7 +154,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override Site CreateSubSite(Site site, SPWebTemplate webTemplate, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId) {
-            throw NotInFirstCommit();
+            return CreateWeb(site, webTemplate);
         }
 
         protected override string ConcreteAddAttachments(Item item, string filename, byte[] data) {
@@ -230,15 +242,15 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override SPHandlerViewCollection GetViews(SPList partialList) {
-            throw NotInFirstCommit();
+            return ReadViews(partialList);
         }
 
         protected override string GetListVersion(SPList list) {
-            throw NotInFirstCommit();
+            return SPSUtils.GetNodeAttr(GetListXml(list.ParentSite.Url, list.Guid.ToString("B")), "Version");
         }
 
         protected override Guid GetDefaultView(SPList list) {
-            throw NotInFirstCommit();
+            return ReadViews(list).Where(view => view.DefaultView).Select(view => view.Id).FirstOrDefault();
         }
 
         public override XmlNode GetIssuesItems(SPList list, string listName, string query, uint rowLimit) {

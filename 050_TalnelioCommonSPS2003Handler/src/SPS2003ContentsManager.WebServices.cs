@@ -152,7 +152,7 @@ namespace Talnelio.Common.SPS2003Handler
             return groups;
         }
 
-        /// <summary>The web's id, title, description, author, language and security inheritance (SiteData).</summary>
+        /// <summary>The web's id, title, description, author, language and security inheritance (SiteData), and its site definition.</summary>
         private void ReadWebMetadata(Site site)
         {
             _sWebMetadata metadata;
@@ -168,6 +168,7 @@ namespace Talnelio.Common.SPS2003Handler
             site.Author = metadata.Author;
             site.LCID = metadata.Language;
             site.InheritedSecurity = metadata.InheritedSecurity;
+            site.TemplateId = GetWebTemplateId(site.Url);
         }
 
         #endregion

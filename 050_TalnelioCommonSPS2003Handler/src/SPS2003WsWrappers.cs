@@ -14,7 +14,7 @@ namespace Talnelio.Common.SPS2003Handler
     /// wrap the others: each call builds a client with the configuration's target credentials and
     /// proxy, makes one request and disposes the client.
     /// </summary>
-    public class SPS2003ListsWsWrapper : WSWrapperBase
+    public partial class SPS2003ListsWsWrapper : WSWrapperBase
     {
         private readonly SPNetworkConfiguration _config;
 
@@ -76,7 +76,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         [WebServiceBinding(Name = "ListsSoap", Namespace = Ns)]
-        private class ListsSoapClient : SoapHttpClientProtocol
+        private partial class ListsSoapClient : SoapHttpClientProtocol
         {
             private const string Ns = "http://schemas.microsoft.com/sharepoint/soap/";
 

@@ -1212,14 +1212,11 @@ namespace Talnelio.DE2.SPS2003
 		}
 
 		/// <summary>
-		/// GetTemplates loads the site templates for one language into the store. A target store
-		/// skips this.
+		/// GetTemplates loads the site templates for one language into the store: a target store
+		/// makes its new sites and lists from them.
 		/// </summary>
 		private void GetTemplates(uint languageId)
 		{
-			if (InfoStore.Location == InfoStoreLocation.Target)
-				return;
-
 			SPWebTemplateCollection spsTemplates;
 
 			try

@@ -29,7 +29,7 @@ using System.Xml;
 
 namespace SharePointWebServices
 {
-    public class SharePointSoapServer : IDisposable
+    public partial class SharePointSoapServer : IDisposable
     {
         const string SoapEnvelopeNs = "http://schemas.xmlsoap.org/soap/envelope/";
         const string SharePointSoapNs = "http://schemas.microsoft.com/sharepoint/soap/";
@@ -166,6 +166,8 @@ namespace SharePointWebServices
                         Reply(context, Put(Uri.UnescapeDataString(context.Request.Url.AbsolutePath), context.Request), "text/plain", new byte[0]);
                     else if (context.Request.HttpMethod == "GET")
                         Reply(context, 200, "application/octet-stream", Get(Uri.UnescapeDataString(context.Request.Url.AbsolutePath)));
+                    else if (context.Request.Url.AbsolutePath.EndsWith("/_vti_aut/author.dll", StringComparison.OrdinalIgnoreCase))
+                        Reply(context, 200, "application/x-vermeer-rpc", Encoding.UTF8.GetBytes(AnswerRpc(context)));
                     else
                         AnswerSoap(context);
                 }
@@ -223,6 +225,9 @@ namespace SharePointWebServices
             XmlElement web = FindWeb(path.Substring(0, service).Trim('/'));
             if (web == null)
                 throw new InvalidOperationException("There is no web at " + Url + path.Substring(0, service).Trim('/'));
+            string served = RespondDeploy(serviceName, call, web);
+            if (served != null)
+                return served;
             string result;
             switch (serviceName + "/" + call.LocalName)
             {

@@ -187,6 +187,49 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AFolderDeployedIntoTheSiteBecomesANewLibraryWithItsFoldersDocumentsAndViews()
+        {
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
+            File.WriteAllText(Path.Combine(_dir, "Docs", "Reports", "q1.txt"), "q1");
+            var project = NewProject();
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
+            Assert.True(add.Execute(), add.Exception?.ToString());
+
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var home = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), home, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            // The deploy dialog's choice: the folder becomes a new document library.
+            var docs = options[source.Roots.Cast<CompositeInfoItem>().Single()];
+            docs.ListTemplate = home.GetCreatableLists().Single(t => t.ServerTemplate == 101);
+            docs.TargetType = typeof(SPS2003DocumentLibrary);
+            docs.DeployDocuments = true;
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+
+            new CommitToSPS2003Command(target).Execute();
+            Assert.False(Directory.Exists(Path.Combine(_server.Folder, "Docs")));
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            var read = Connect(project, InfoStoreLocation.Source, false);
+            var library = ((CompositeInfoItem)read.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Docs");
+            Assert.Equal(new[] { "Reports" }, library.AllDescendants.OfType<SPS2003Folder>().Select(f => f.Name));
+            Assert.Equal(new[] { "plan.txt", "q1.txt" }, library.AllDescendants.OfType<SPS2003File>().Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal("q1", File.ReadAllText(Path.Combine(_server.Folder, "Docs", "Reports", "q1.txt")));
+            using (var committer = new Committer(read))
+            {
+                var manager = committer.Manager;
+                var list = manager.GetLists(manager.GetRootSitesLite(read.NetworkConfiguration.VirtualServers[0]).Single(), false, string.Empty, false).Single(l => l.Name == "Docs");
+                Assert.Equal(new[] { "All Documents" }, manager.GetViews(list).Select(v => v.Title));
+            }
+        }
+
+        [Fact]
         public void ChangesInTheTargetStoreReachTheLibrary()
         {
             using (var client = new System.Net.WebClient())
