@@ -50,7 +50,10 @@ namespace Talnelio.Common.SPS2003Handler
             return result;
         }
 
-        /// <summary>The list templates of the web (Webs.GetListTemplates); each has a Title field, as a new list of it has.</summary>
+        /// <summary>
+        /// The list templates of the web (Webs.GetListTemplates); each has a Title field, as a new list of it has, and
+        /// its lists' folder (Lists/ for lists, the web's root for libraries).
+        /// </summary>
         private ListTemplateCollection GetListTemplatesOfWeb(string webUrl, int lcid)
         {
             var listTemplates = new ListTemplateCollection((ListTemplate)null);
@@ -63,6 +66,7 @@ namespace Talnelio.Common.SPS2003Handler
                     Title = node.GetAttribute("DisplayName"),
                     DisplayName = node.GetAttribute("DisplayName"),
                     Description = node.GetAttribute("Description"),
+                    Url = baseType == (int)SPBaseType.DocumentLibrary ? node.GetAttribute("Name") : "Lists/" + node.GetAttribute("Name"),
                     ServerTemplate = SPSUtils.GetNodeAttrInt(node, "Type", -1),
                     BaseType = (SPBaseType)baseType,
                     IsHidden = SPSUtils.GetNodeAttrBool(node, "Hidden"),
@@ -76,12 +80,18 @@ namespace Talnelio.Common.SPS2003Handler
             return listTemplates;
         }
 
-        /// <summary>The web's site definition (FrontPage RPC open service: its vti_webtemplate).</summary>
-        private int GetWebTemplateId(string siteUrl)
+        /// <summary>The web's meta-info (FrontPage RPC open service) as its MetaData, and its site definition (vti_webtemplate).</summary>
+        private void ReadWebMetaInfo(Site site)
         {
-            string answer = Rpc(siteUrl, "open service", new FPSEParam("service_name", ServicePath(siteUrl)));
-            Match template = Regex.Match(answer, @"<li>vti_webtemplate\s*<li>I[RW]\|(\d+)");
-            return template.Success ? int.Parse(template.Groups[1].Value) : 0;
+            string answer = Rpc(site.Url, "open service", new FPSEParam("service_name", ServicePath(site.Url)));
+            var metaData = new Dictionary<string, string>();
+            foreach (Match pair in Regex.Matches(answer, @"<li>([^\n<|]+)\s*<li>[A-Z]{2}\|([^\n]*)"))
+                metaData[pair.Groups[1].Value.Trim()] = HttpUtility.HtmlDecode(pair.Groups[2].Value);
+            site.MetaData = metaData;
+            string template;
+            int templateId;
+            if (metaData.TryGetValue("vti_webtemplate", out template) && int.TryParse(template, out templateId))
+                site.TemplateId = templateId;
         }
 
         #endregion
@@ -226,6 +236,21 @@ namespace Talnelio.Common.SPS2003Handler
             item.Url = siteUrl + "/" + newUrl;
             item.Name = newName;
             return true;
+        }
+
+        /// <summary>A file deployed into a list that is no library: a new item titled with its name, with its properties and the file as its attachment.</summary>
+        private ListItem AddItemWithAttachment(ListItem version, byte[] data)
+        {
+            XmlElement method = BatchMethod("New", "New");
+            AppendField(method, "Title", version.Name);
+            XmlNode result = _listsWs.UpdateListItems(version.List.ParentSite.Url, version.List.Guid.ToString("B"), method.ParentNode);
+            if (!SPSUtils.CheckMethodResults(result))
+                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            string id = SPSUtils.GetNodeAttr(result.SelectSingleNode("descendant::*[local-name()='row']"), "ows_ID");
+            UpdateItemProperties(version.List, id, version.Properties);
+            var item = new ListItem(version.Name, version.Url, id, version.List);
+            ConcreteAddAttachments(item, version.Name, data);
+            return (ListItem)GetListItem(item);
         }
 
         #endregion

@@ -158,7 +158,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override string ConcreteAddAttachments(Item item, string filename, byte[] data) {
-            throw NotInFirstCommit();
+            return _listsWs.AddAttachment(item.List.ParentSite.Url, item.List.Guid.ToString("B"), item.Id, filename, data);
         }
 
         public override void UpdateACL(ISPSecurityElement listOrSite) {
@@ -262,7 +262,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override XmlNode ConcreteGetAttachmentCollection(ListItem item) {
-            throw NotInFirstCommit();
+            return _listsWs.GetAttachmentCollection(item.List.ParentSite.Url, item.List.Guid.ToString("B"), item.Id);
         }
 
         protected override XmlNode GetUserCollectionXmlFromGroup(Site site, string groupName) {

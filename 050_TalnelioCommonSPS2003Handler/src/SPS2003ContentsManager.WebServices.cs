@@ -152,7 +152,7 @@ namespace Talnelio.Common.SPS2003Handler
             return groups;
         }
 
-        /// <summary>The web's id, title, description, author, language and security inheritance (SiteData), and its site definition.</summary>
+        /// <summary>The web's id, title, description, author, language and security inheritance (SiteData), its meta-info and site definition.</summary>
         private void ReadWebMetadata(Site site)
         {
             _sWebMetadata metadata;
@@ -168,7 +168,7 @@ namespace Talnelio.Common.SPS2003Handler
             site.Author = metadata.Author;
             site.LCID = metadata.Language;
             site.InheritedSecurity = metadata.InheritedSecurity;
-            site.TemplateId = GetWebTemplateId(site.Url);
+            ReadWebMetaInfo(site);
         }
 
         #endregion
@@ -491,7 +491,8 @@ namespace Talnelio.Common.SPS2003Handler
         /// <summary>
         /// Uploads each version in turn, oldest first, to the document's url (an HTTP PUT: the library
         /// keeps the earlier one as a version), then writes its properties that the list has and lets
-        /// change; returns each version as the list gives it back.
+        /// change; returns each version as the list gives it back. Into a list that is no library a
+        /// document goes as a new item's attachment.
         /// </summary>
         protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
         {
@@ -502,6 +503,11 @@ namespace Talnelio.Common.SPS2003Handler
                 {
                     LogWriteLine("Uploading '{0}' (version {1})", version.Url, version.Version);
                     byte[] data = ReadSourceDocument(version.SourceItem);
+                    if (version.List.BaseType != SPBaseType.DocumentLibrary)
+                    {
+                        uploaded.Add(AddItemWithAttachment(version, data));
+                        continue;
+                    }
                     using (var client = new WebClient())
                     {
                         client.Credentials = NetworkConfig.TargetCredentials;

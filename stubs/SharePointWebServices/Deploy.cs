@@ -4,7 +4,9 @@
 //                           Document Workspace, all of template 1)
 //   _vti_bin/Webs.asmx      GetListTemplates (Document Library 101, Custom List 100)
 //   _vti_bin/Lists.asmx     AddList (a library or list of those templates, with its default view),
-//                           UpdateList with deleteFields (removes the fields and their values)
+//                           UpdateList with deleteFields (removes the fields and their values),
+//                           AddAttachment, GetAttachmentCollection (a list item's files, kept at
+//                           <list>/Attachments/<id>/<name>, where a GET reads them)
 //   _vti_bin/Views.asmx     GetViewCollection, GetView, AddView, DeleteView (views kept in the list)
 //   _vti_bin/_vti_aut/author.dll  FrontPage Server Extensions RPC: open service (a web's meta-info:
 //                           vti_webtemplate, vti_title, vti_description), create service (a sub-web),
@@ -78,6 +80,25 @@ namespace SharePointWebServices
                         results.Append(DeleteField(list, method));
                     Save();
                     return Wrap(call, "<Results><DeleteFields>" + results + "</DeleteFields>" + ListElement(web, list, false).Replace("<List ", "<ListProperties ") + "</Results>");
+                case "_vti_bin/lists.asmx/AddAttachment":
+                    XmlElement holder = FindList(web, Arg(call, "listName"));
+                    XmlElement owner = holder.SelectNodes("Item").Cast<XmlElement>().FirstOrDefault(i => i.GetAttribute("ID") == Arg(call, "listItemID"));
+                    string fileName = Arg(call, "fileName");
+                    if (owner == null || holder.GetAttribute("BaseType") == "1" || fileName.Length == 0 || owner.SelectNodes("Attachment").Cast<XmlElement>().Any(a => a.GetAttribute("Name") == fileName))
+                        throw new InvalidOperationException("The item " + Arg(call, "listItemID") + " can't take the attachment " + fileName + ".");
+                    string attachmentPath = "Attachments/" + owner.GetAttribute("ID") + "/" + fileName;
+                    Directory.CreateDirectory(Path.GetDirectoryName(LocalPath(web, holder, attachmentPath)));
+                    File.WriteAllBytes(LocalPath(web, holder, attachmentPath), Convert.FromBase64String(Arg(call, "attachment")));
+                    Child(owner, "Attachment").SetAttribute("Name", fileName);
+                    Save();
+                    return Wrap(call, SecurityElement.Escape(AttachmentUrl(web, holder, owner, fileName)));
+                case "_vti_bin/lists.asmx/GetAttachmentCollection":
+                    XmlElement attached = FindList(web, Arg(call, "listName"));
+                    XmlElement withAttachments = attached.SelectNodes("Item").Cast<XmlElement>().FirstOrDefault(i => i.GetAttribute("ID") == Arg(call, "listItemID"));
+                    if (withAttachments == null)
+                        throw new InvalidOperationException("The item " + Arg(call, "listItemID") + " does not exist.");
+                    return Wrap(call, "<Attachments>" + string.Concat(withAttachments.SelectNodes("Attachment").Cast<XmlElement>()
+                        .Select(a => "<Attachment>" + SecurityElement.Escape(AttachmentUrl(web, attached, withAttachments, a.GetAttribute("Name"))) + "</Attachment>")) + "</Attachments>");
                 case "_vti_bin/views.asmx/GetViewCollection":
                     XmlElement viewed = FindList(web, Arg(call, "listName"));
                     string views = string.Concat(ListViews(web, viewed).Select(v => v.CloneNode(false).OuterXml));
@@ -103,6 +124,11 @@ namespace SharePointWebServices
                 default:
                     return null;
             }
+        }
+
+        string AttachmentUrl(XmlElement web, XmlElement list, XmlElement item, string fileName)
+        {
+            return Url + (web.GetAttribute("Url") + "/" + list.GetAttribute("RootFolder")).Trim('/') + "/Attachments/" + item.GetAttribute("ID") + "/" + fileName;
         }
 
         #region Views
