@@ -219,6 +219,14 @@ namespace Talnelio.Common.SPS2003Handler
             Rpc(siteUrl, "set service meta-info", new FPSEParam("service_name", ServicePath(siteUrl)), new FPSEParam("meta_info", vector.Append(']').ToString()));
         }
 
+        /// <summary>A new site collection at the site's url (Admin.CreateSite), read as the site.</summary>
+        public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
+        {
+            LogER("Creating root Site '{0}' of template '{1}'", site.Url, webTemplate.Name);
+            CreateRootSite(site, webTemplate, portalSite == null ? null : portalSite.Url, portalSite == null ? null : portalSite.Title);
+            return GetSite(site, true, false);
+        }
+
         #endregion
 
         #region Documents and folders
@@ -251,6 +259,18 @@ namespace Talnelio.Common.SPS2003Handler
             var item = new ListItem(version.Name, version.Url, id, version.List);
             ConcreteAddAttachments(item, version.Name, data);
             return (ListItem)GetListItem(item);
+        }
+
+        /// <summary>An RPC method on a document, sent to its web (found with RPC url to web url) with the document's web-relative url.</summary>
+        private bool DocumentRpc(string documentUrl, string method, params FPSEParam[] parameters)
+        {
+            Uri document = new Uri(documentUrl);
+            string root = document.GetLeftPart(UriPartial.Authority);
+            string answer = Rpc(root, "url to web url", new FPSEParam("url", Uri.UnescapeDataString(document.AbsolutePath)), new FPSEParam("flags", "0"));
+            string webUrl = HttpUtility.HtmlDecode(Regex.Match(answer, @"<p>webUrl=([^\n<]*)").Groups[1].Value);
+            string fileUrl = HttpUtility.HtmlDecode(Regex.Match(answer, @"<p>fileUrl=([^\n<]*)").Groups[1].Value);
+            Rpc(root + webUrl, method, new[] { new FPSEParam("service_name", webUrl.Length == 0 ? "/" : webUrl), new FPSEParam("document_name", fileUrl) }.Concat(parameters).ToArray());
+            return true;
         }
 
         #endregion

@@ -57,19 +57,22 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override void CreateContentTypeInList(SPList list, bool isNewlyCreatedList, Dictionary<string, string> addedProperty) {
-            throw NotInFirstCommit();
+            // SharePoint 2003 lists have no content types.
         }
 
         public override bool UpdateLookupSiteColumns(string targetUrl, Dictionary<string, string> lookupSiteColumns) {
-            throw NotInFirstCommit();
+            // SharePoint 2003 has no site columns: there is none to update.
+            return true;
         }
 
         public override string GetLookupSourceFieldType(string siteUrl, Guid listId, string lookupField) {
-            throw NotInFirstCommit();
+            XmlElement field = GetListXml(siteUrl, listId.ToString("B")).SelectNodes("descendant::*[local-name()='Field']").OfType<XmlElement>()
+                .FirstOrDefault(f => f.GetAttribute("Name") == lookupField || f.GetAttribute("DisplayName") == lookupField);
+            return field == null ? null : field.GetAttribute("Type");
         }
 
         public override void CreateRssSettingsInList(SPList list) {
-            throw NotInFirstCommit();
+            // SharePoint 2003 lists have no RSS settings.
         }
 
         protected override SPList CreateList(SPList listToCreate, bool retrieveExisting, ErrorInfo priorErrorInfo, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject) {
@@ -96,11 +99,12 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName) {
-            throw NotInFirstCommit();
+            // SharePoint 2003 has no term store: the values stay as they are.
+            return terms;
         }
 
         public override List<string> GetTermsOfTermSet(string siteUrl, string sspId, string termSetId, string anchorId) {
-            throw NotInFirstCommit();
+            return new List<string>();
         }
 
         protected override bool CanPropertyBeModified(Property property) {
@@ -108,15 +112,35 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override Item SetItemProperty(Item item, bool updateDb, bool usePropertySetCache) {
-            throw NotInFirstCommit();
+            return SetItemProperty(item);
         }
 
         protected override string UpdateList(SPList list, XmlElement ndFields, bool create, string listVersion) {
-            throw NotInFirstCommit();
+            CheckForBadItemId(list);
+            XmlNode result = _listsWs.UpdateList(list.ParentSite.Url, list.Guid.ToString("B"), null, create ? ndFields : null, create ? null : ndFields, null, listVersion);
+            if (!SPSUtils.CheckMethodResults(result))
+                throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));
+            return SPSUtils.GetNodeAttr(result.SelectSingleNode("descendant::*[local-name()='ListProperties']"), "Version");
         }
 
         protected override void HandlePropertyValues(SPList list, Property sourceProp, bool bCreate, XmlDocument xmlDoc, XmlElement ndField, out bool propertyNeedUpdate) {
-            throw NotInFirstCommit();
+            // The property's choices and default value as the field's CHOICES and Default.
+            propertyNeedUpdate = false;
+            if (sourceProp.Choices != null && sourceProp.Choices.Length > 0)
+            {
+                XmlElement choices = ndField["CHOICES"] ?? (XmlElement)ndField.AppendChild(xmlDoc.CreateElement("CHOICES"));
+                string[] existing = choices.ChildNodes.Cast<XmlNode>().Select(choice => choice.InnerText).ToArray();
+                foreach (string value in sourceProp.Choices.Where(value => !existing.Contains(value)))
+                {
+                    choices.AppendChild(xmlDoc.CreateElement("CHOICE")).InnerText = value;
+                    propertyNeedUpdate = true;
+                }
+            }
+            if (bCreate && sourceProp.DefaultValue != null && ndField["Default"] == null)
+            {
+                ndField.AppendChild(xmlDoc.CreateElement("Default")).InnerText = sourceProp.DefaultValue.ToString();
+                propertyNeedUpdate = true;
+            }
         }
 
         protected override IList<string> GetAllSubWebCollection(string siteUrl) {
@@ -146,7 +170,9 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         protected override string CreateRootSite(Site site, SPWebTemplate webTemplate, string portalUrl, string portalName) {
-            throw NotInFirstCommit();
+            SPUser owner = site.Owner;
+            return _adminWs.CreateSite(NetworkConfig.CentralAdminWebSite, site.Url, site.Title, site.Description ?? string.Empty, (int)site.LCID, webTemplate.Name,
+                owner == null ? string.Empty : owner.LoginName, owner == null ? string.Empty : owner.Name, owner == null ? string.Empty : owner.Email, portalUrl, portalName);
         }
 
         protected override void SettingRootSitePermissions(Site site) {
@@ -376,11 +402,11 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         public override bool CheckOut(string documentUrl) {
-            throw NotInFirstCommit();
+            return DocumentRpc(documentUrl, "checkout document", new FPSEParam("force", "0"), new FPSEParam("timeout", "0"));
         }
 
         public override bool CheckIn(string documentUrl, string comment) {
-            throw NotInFirstCommit();
+            return DocumentRpc(documentUrl, "checkin document", new FPSEParam("comment", comment), new FPSEParam("keep_checked_out", "false"));
         }
 
         public override void LoadDefaultResources() {

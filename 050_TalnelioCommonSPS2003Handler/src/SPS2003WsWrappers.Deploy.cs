@@ -44,4 +44,30 @@ namespace Talnelio.Common.SPS2003Handler
             public XmlNode AddList(string listName, string description, int templateID) { return Send("AddList", new object[] { listName, description, templateID }); }
         }
     }
+
+    /// <summary>The Admin web service's call that makes a site collection.</summary>
+    public partial class SPS2003AdminWsWrapper
+    {
+        /// <summary>Makes a site collection at url from the site template of that name; returns its url.</summary>
+        public string CreateSite(string adminWebSiteUrl, string url, string title, string description, int lcid, string webTemplate, string ownerLogin, string ownerName, string ownerEmail, string portalUrl, string portalName)
+        {
+            string serviceUrl = adminWebSiteUrl.EndsWith(".asmx", System.StringComparison.OrdinalIgnoreCase) ? adminWebSiteUrl : adminWebSiteUrl.TrimEnd('/') + "/_vti_adm/Admin.asmx";
+            using (var service = new AdminSoapClient(serviceUrl, _config.TargetCredentials))
+            {
+                System.Net.IWebProxy proxy = _config.GetProxySettings();
+                if (proxy != null)
+                    service.Proxy = proxy;
+                return service.CreateSite(url, title, description, lcid, webTemplate, ownerLogin, ownerName, ownerEmail, portalUrl, portalName);
+            }
+        }
+
+        private partial class AdminSoapClient
+        {
+            [SoapDocumentMethod(Ns + "CreateSite", RequestNamespace = Ns, ResponseNamespace = Ns, Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+            public string CreateSite(string Url, string Title, string Description, int Lcid, string WebTemplate, string OwnerLogin, string OwnerName, string OwnerEmail, string PortalUrl, string PortalName)
+            {
+                return (string)this.Invoke("CreateSite", new object[] { Url, Title, Description, Lcid, WebTemplate, OwnerLogin, OwnerName, OwnerEmail, PortalUrl, PortalName })[0];
+            }
+        }
+    }
 }

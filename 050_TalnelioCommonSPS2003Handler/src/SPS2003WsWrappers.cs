@@ -133,7 +133,7 @@ namespace Talnelio.Common.SPS2003Handler
     /// SharePoint 2003's Admin web service (Central Administration, _vti_adm/Admin.asmx): the languages
     /// installed on the server.
     /// </summary>
-    public class SPS2003AdminWsWrapper : WSWrapperBase
+    public partial class SPS2003AdminWsWrapper : WSWrapperBase
     {
         private readonly SPNetworkConfiguration _config;
 
@@ -157,7 +157,7 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         [WebServiceBinding(Name = "AdminSoap", Namespace = Ns)]
-        private class AdminSoapClient : SoapHttpClientProtocol
+        private partial class AdminSoapClient : SoapHttpClientProtocol
         {
             private const string Ns = "http://schemas.microsoft.com/sharepoint/soap/";
 

@@ -13,7 +13,9 @@
 //                           set service meta-info (its title, description and, once, its template:
 //                           template 1 gives it a "Shared Documents" library), remove service (a
 //                           sub-web with its sub-webs and documents), move document (renames a
-//                           document or folder with what it holds).
+//                           document or folder with what it holds), url to web url, checkout
+//                           document and checkin document (the document's CheckedOutTo)
+//   _vti_adm/Admin.asmx     CreateSite (a site collection of one of those templates)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -99,6 +101,17 @@ namespace SharePointWebServices
                         throw new InvalidOperationException("The item " + Arg(call, "listItemID") + " does not exist.");
                     return Wrap(call, "<Attachments>" + string.Concat(withAttachments.SelectNodes("Attachment").Cast<XmlElement>()
                         .Select(a => "<Attachment>" + SecurityElement.Escape(AttachmentUrl(web, attached, withAttachments, a.GetAttribute("Name"))) + "</Attachment>")) + "</Attachments>");
+                case "_vti_adm/admin.asmx/CreateSite":
+                    string sitePath = RelativePath(Arg(call, "Url"));
+                    string[] siteDefinition = SiteDefinitions.FirstOrDefault(d => d[1] == Arg(call, "WebTemplate"));
+                    if (sitePath.Length == 0 || FindWeb(sitePath) != null || siteDefinition == null)
+                        throw new InvalidOperationException("A site collection can't be made at " + Arg(call, "Url") + " of template " + Arg(call, "WebTemplate") + ".");
+                    AddWeb(Url + sitePath, Arg(call, "Title"), Arg(call, "Description"));
+                    XmlElement top = FindWeb(sitePath);
+                    top.SetAttribute("Language", Arg(call, "Lcid"));
+                    top.SetAttribute("Template", siteDefinition[0]);
+                    AddList(WebUrl(top), "Shared Documents", 101, false);
+                    return Wrap(call, SecurityElement.Escape(WebUrl(top)));
                 case "_vti_bin/views.asmx/GetViewCollection":
                     XmlElement viewed = FindList(web, Arg(call, "listName"));
                     string views = string.Concat(ListViews(web, viewed).Select(v => v.CloneNode(false).OuterXml));
@@ -266,6 +279,29 @@ namespace SharePointWebServices
                     if (Directory.Exists(local))
                         Directory.Delete(local, true);
                     return "<p>service_name=" + HttpUtility.HtmlEncode(servicePath) + "\n";
+                case "url to web url":
+                    string asked = RelativePath(form["url"] ?? "");
+                    XmlElement holding = _content.DocumentElement.SelectNodes("Web").Cast<XmlElement>()
+                        .Where(w => w.GetAttribute("Url") == "" || asked == w.GetAttribute("Url") || asked.StartsWith(w.GetAttribute("Url") + "/", StringComparison.OrdinalIgnoreCase))
+                        .OrderByDescending(w => w.GetAttribute("Url").Length).First();
+                    string webPath = holding.GetAttribute("Url");
+                    return "<p>webUrl=" + HttpUtility.HtmlEncode(webPath.Length == 0 ? "" : "/" + webPath) + "\n<p>fileUrl=" + HttpUtility.HtmlEncode(asked.Substring(webPath.Length).Trim('/')) + "\n";
+                case "checkout document":
+                case "checkin document":
+                    XmlElement at, list;
+                    string path;
+                    int history;
+                    XmlElement document = web != null && Locate((servicePath + "/" + (form["document_name"] ?? "").Trim('/')).Trim('/'), out at, out list, out path, out history) && at == web ? FindItem(list, path) : null;
+                    if (document == null || document.GetAttribute("FSObjType") != "0")
+                        throw new InvalidOperationException("The document " + form["document_name"] + " does not exist.");
+                    bool checkingOut = method == "checkout document";
+                    if (checkingOut == document.HasAttribute("CheckedOutTo"))
+                        throw new InvalidOperationException("The document " + form["document_name"] + (checkingOut ? " is checked out." : " is not checked out."));
+                    if (checkingOut)
+                        document.SetAttribute("CheckedOutTo", "STANDIN\\user");
+                    else
+                        document.RemoveAttribute("CheckedOutTo");
+                    return "<p>document_name=" + HttpUtility.HtmlEncode(form["document_name"]) + "\n";
                 case "move document":
                     if (web == null)
                         throw new InvalidOperationException("There is no web at " + servicePath);
