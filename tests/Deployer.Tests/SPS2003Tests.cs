@@ -230,6 +230,43 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AFolderDeployedIntoTheSiteBecomesASubSiteThatIsRenamedAndDeleted()
+        {
+            var project = NewProject();
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
+            Assert.True(add.Execute(), add.Exception?.ToString());
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var home = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            // A folder deployed into a site becomes a sub-site of one of the server's site templates (the default).
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), home, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            new CommitToSPS2003Command(target).Execute();
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            var docs = home.AllDescendants.OfType<SPS2003Wss>().Single(w => w.Title == "Docs");
+            Assert.True(new RenameSPS2003ItemCommand(docs, "Team documents").Execute());
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            using (var committer = new Committer(target))
+            {
+                var sites = committer.Manager.GetSubSites(committer.Manager.GetRootSitesLite(target.NetworkConfiguration.VirtualServers[0]).Single(), true, null, false);
+                Assert.Equal(new[] { "Team documents" }, sites.Cast<Site>().Select(s => s.Title));
+                Assert.Equal(new[] { "Reports" }, committer.Manager.GetSubSites(sites.Cast<Site>().Single(), true, null, false).Cast<Site>().Select(s => s.Title));
+            }
+            Assert.True(Directory.Exists(Path.Combine(_server.Folder, "Docs", "Reports")));
+
+            Assert.True(new DeleteItemCommand(docs).Execute());
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            Assert.False(Directory.Exists(Path.Combine(_server.Folder, "Docs")));
+        }
+
+        [Fact]
         public void ChangesInTheTargetStoreReachTheLibrary()
         {
             using (var client = new System.Net.WebClient())
@@ -239,11 +276,12 @@ namespace Deployer.Tests
             // The commit, refused for want of a licence, opens the store's commit report.
             new CommitToSPS2003Command(target).Execute();
 
-            // The library gets a column, a document a title and a value in it, and the library a new title; then the
-            // document is deleted.
+            // The library gets a column, a document a new name, a title and a value in it, and the library a new title;
+            // then the document is deleted.
             var department = target.CreateProperty("Department", "Department", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Text,
                 true, true, true, false, null, false, true, false, false, null);
             Assert.True(new CreateNewPropertyCommand(Library(target).ChildrenPropertySet, department).Execute());
+            Assert.True(new RenameSPS2003ItemCommand(old, "plan.txt").Execute());
             old.SetPropertyValue(old.PropertySet["Title"], "Last year's plan");
             old.SetPropertyValue(old.PropertySet["Department"], "Finance");
             Assert.True(new RenameSPS2003ItemCommand(Library(target), "Team documents").Execute());
@@ -256,6 +294,7 @@ namespace Deployer.Tests
                 Assert.Equal("Team documents", list.Name);
                 var properties = manager.GetItemsAndProperties(list, null).Single().Properties;
                 Assert.Equal(new object[] { "Last year's plan", "Finance" }, new[] { properties.GetPropertyValueByName("Title"), properties.GetPropertyValueByName("Department") });
+                Assert.Equal("old", File.ReadAllText(Path.Combine(_server.Folder, "Shared Documents", "plan.txt")));
 
                 Assert.True(new DeleteItemCommand(old).Execute());
                 Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
