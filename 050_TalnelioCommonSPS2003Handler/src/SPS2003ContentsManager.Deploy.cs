@@ -51,8 +51,8 @@ namespace Talnelio.Common.SPS2003Handler
         }
 
         /// <summary>
-        /// The list templates of the web (Webs.GetListTemplates); each has a Title field, as a new list of it has, and
-        /// its lists' folder (Lists/ for lists, the web's root for libraries).
+        /// The list templates of the web (Webs.GetListTemplates); each has the fields of its base type, as a new list of
+        /// it has, and its lists' folder (Lists/ for lists, the web's root for libraries).
         /// </summary>
         private ListTemplateCollection GetListTemplatesOfWeb(string webUrl, int lcid)
         {
@@ -74,10 +74,26 @@ namespace Talnelio.Common.SPS2003Handler
                     Language = lcid,
                     SupportFolderCreation = baseType == (int)SPBaseType.DocumentLibrary,
                     OnQuickLaunch = true,
-                    Properties = new PropertyCollection { new Property("Title", "Title", PropertyType.Text, null) }
+                    Properties = BaseTypeFields(baseType)
                 });
             }
             return listTemplates;
+        }
+
+        /// <summary>The fields every list of the base type has: title, creation and change, and a library's file name.</summary>
+        private static PropertyCollection BaseTypeFields(int baseType)
+        {
+            var fields = new PropertyCollection
+            {
+                new Property("Title", "Title", PropertyType.Text, null),
+                new Property("Created", "Created", PropertyType.DateTime, null),
+                new Property("Modified", "Modified", PropertyType.DateTime, null),
+                new Property("Author", "Created By", PropertyType.User, null) { ReadOnly = true },
+                new Property("Editor", "Modified By", PropertyType.User, null) { ReadOnly = true }
+            };
+            if (baseType == (int)SPBaseType.DocumentLibrary)
+                fields.Add(new Property("FileLeafRef", "Name", PropertyType.File, null));
+            return fields;
         }
 
         /// <summary>The web's meta-info (FrontPage RPC open service) as its MetaData, and its site definition (vti_webtemplate).</summary>
