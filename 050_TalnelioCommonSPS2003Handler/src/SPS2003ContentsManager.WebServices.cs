@@ -155,7 +155,7 @@ namespace Talnelio.Common.SPS2003Handler
             return groups;
         }
 
-        /// <summary>The web's id, title, description, author, language and security inheritance (SiteData).</summary>
+        /// <summary>The web's id, title, description, author, language and security inheritance (SiteData), its meta-info and site definition.</summary>
         private void ReadWebMetadata(Site site)
         {
             _sWebMetadata metadata;
@@ -171,6 +171,7 @@ namespace Talnelio.Common.SPS2003Handler
             site.Author = metadata.Author;
             site.LCID = metadata.Language;
             site.InheritedSecurity = metadata.InheritedSecurity;
+            ReadWebMetaInfo(site);
         }
 
         #endregion
@@ -494,7 +495,8 @@ namespace Talnelio.Common.SPS2003Handler
         /// <summary>
         /// Uploads each version in turn, oldest first, to the document's url (an HTTP PUT: the library
         /// keeps the earlier one as a version), then writes its properties that the list has and lets
-        /// change; returns each version as the list gives it back.
+        /// change; returns each version as the list gives it back. Into a list that is no library a
+        /// document goes as a new item's attachment.
         /// </summary>
         protected override ListItemCollection UploadOrAddListItemVersions(ListItemCollection destItems, ErrorInfo priorErrorInfo, bool overwrite, int maximumUploadTime)
         {
@@ -505,6 +507,11 @@ namespace Talnelio.Common.SPS2003Handler
                 {
                     LogWriteLine("Uploading '{0}' (version {1})", version.Url, version.Version);
                     byte[] data = ReadSourceDocument(version.SourceItem);
+                    if (version.List.BaseType != SPBaseType.DocumentLibrary)
+                    {
+                        uploaded.Add(AddItemWithAttachment(version, data));
+                        continue;
+                    }
                     using (var client = new WebClient())
                     {
                         client.Credentials = NetworkConfig.TargetCredentials;
