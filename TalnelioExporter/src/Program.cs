@@ -22,6 +22,9 @@ namespace TalnelioExporter
     {
         private const string Usage = "TalnelioExporter.exe -r <results file> [-p <parent window handle>] [-s <specification file>]";
 
+        /// <summary>The folder of the path the program was started by (the Deployer gives Exporters\&lt;System&gt;\ with backslashes).</summary>
+        private static readonly string ProgramFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location.Replace('\\', Path.DirectorySeparatorChar));
+
         [STAThread]
         public static int Main(string[] args)
         {
@@ -36,7 +39,7 @@ namespace TalnelioExporter
             Assembly loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
             if (loaded != null)
                 return loaded;
-            string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+            string bin = Path.GetFullPath(Path.Combine(ProgramFolder, "..", ".."));
             string file = new[] { ".dll", ".exe" }.Select(ext => Path.Combine(bin, name + ext)).FirstOrDefault(File.Exists);
             return file == null ? null : Assembly.LoadFrom(file);
         }
@@ -54,12 +57,22 @@ namespace TalnelioExporter
 
             if (specificationFile != null && (!File.Exists(specificationFile) || File.ReadAllText(specificationFile).Trim().Length == 0))
                 return Fail("The specification file \"" + specificationFile + "\" is missing or empty.");
+            var specification = new XmlDocument { XmlResolver = null };
+            try
+            {
+                if (specificationFile != null)
+                    specification.Load(specificationFile);
+            }
+            catch (XmlException ex)
+            {
+                return Fail("The specification file \"" + specificationFile + "\" is no XML: " + ex.Message);
+            }
             IEcmXmlStoreExporter exporter = CreateExporter();
             if (exporter == null)
-                return Fail("No exporter (Talnelio.Common.Ecm<System>Exporter.dll) lies beside " + AppDomain.CurrentDomain.BaseDirectory);
+                return Fail("No exporter (Talnelio.Common.Ecm<System>Exporter.dll) lies beside " + ProgramFolder);
 
             string exportFile = specificationFile == null ? ExportByWizard(exporter, options.TryGetValue("-p", out string parent) ? parent : null)
-                : ExportBySpecification(exporter, specificationFile);
+                : ExportBySpecification(exporter, specification.DocumentElement);
             if (exportFile == null)
                 return 1;
             var results = new XmlDocument();
@@ -78,7 +91,7 @@ namespace TalnelioExporter
         /// <summary>The exporter in the one Talnelio.Common.Ecm&lt;System&gt;Exporter.dll beside the program.</summary>
         private static IEcmXmlStoreExporter CreateExporter()
         {
-            string file = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Talnelio.Common.Ecm*Exporter.dll")
+            string file = Directory.GetFiles(ProgramFolder, "Talnelio.Common.Ecm*Exporter.dll")
                 .FirstOrDefault(f => Path.GetFileName(f) != "Talnelio.Common.EcmExporter.dll");
             Type type = file == null ? null : Assembly.LoadFrom(file).GetTypes()
                 .FirstOrDefault(t => t.IsClass && !t.IsAbstract && typeof(IEcmXmlStoreExporter).IsAssignableFrom(t));
@@ -103,14 +116,11 @@ namespace TalnelioExporter
 
         /// <summary>
         /// The automatic run: the specification file as the exporter wizard's destination step saves it
-        /// (SpecificationFolderFormat2: connection and user, ExtractItems/Path per folder, CustomOption, OringFilter,
+        /// (SpecificationFolderFormat2: connection and user, ExtractItems/Path per folder, CustomOption, Filters/Filter, OringFilter,
         /// Destination) gives the options, the folders and the destination; the export runs through GenericExporter.
         /// </summary>
-        private static string ExportBySpecification(IEcmXmlStoreExporter exporter, string specificationFile)
+        private static string ExportBySpecification(IEcmXmlStoreExporter exporter, XmlElement root)
         {
-            var specification = new XmlDocument { XmlResolver = null };
-            specification.Load(specificationFile);
-            XmlElement root = specification.DocumentElement;
             XmlNode optionsNode = root.SelectSingleNode("CustomOption");
             Type parserType = exporter.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(ICustomOptionsParser).IsAssignableFrom(t));
             if (optionsNode != null && parserType != null)
@@ -133,6 +143,7 @@ namespace TalnelioExporter
                 Password = root.GetAttribute("Password"),
                 Connection = root.GetAttribute("Connection"),
                 CustomParams = exporter.CustomOptions,
+                Filters = root.SelectNodes("Filters/Filter").Cast<XmlElement>().Select(filter => Filter(filter)).ToArray(),
                 OringFilter = root.SelectSingleNode("OringFilter")?.InnerText == bool.TrueString,
                 DestinationFolder = root.SelectSingleNode("Destination")?.InnerText.TrimEnd('\\', '/')
             };
@@ -168,6 +179,17 @@ namespace TalnelioExporter
             {
                 exporter.Close();
             }
+        }
+
+        /// <summary>A filter as the destination step writes it: the property, its condition and its values (dates as dates).</summary>
+        private static PropertyValuePair Filter(XmlElement filter)
+        {
+            var type = (PropertyType)Enum.Parse(typeof(PropertyType), filter.GetAttribute("PropertyType"));
+            var condition = Enum.GetValues(typeof(ConditionOperator)).Cast<ConditionOperator>()
+                .First(c => WizardStepDestination.GetConditionOperators(c) == filter.GetAttribute("ConditionOperator"));
+            object[] values = filter.SelectNodes("Values/Value").Cast<XmlNode>()
+                .Select(v => type == PropertyType.DateTime ? (object)DateTime.Parse(v.InnerText) : v.InnerText).ToArray();
+            return new PropertyValuePair(new Property(filter.GetAttribute("PropertyID"), filter.GetAttribute("PropertyName"), type), new FilterValue(condition, values));
         }
 
         /// <summary>A folder by its path of names from a root folder ("Root/Sub/Folder").</summary>

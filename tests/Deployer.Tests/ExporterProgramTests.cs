@@ -1,13 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml;
+using com.opentext.api;
+using Talnelio.Common.EcmLiveLinkExporter;
+using Talnelio.DE2.XmlStore;
 using Xunit;
 
 namespace Deployer.Tests
 {
     /// <summary>
-    /// The exporter program (TalnelioExporter.exe in bin/Exporters/&lt;System&gt;/) refuses an automatic run whose
-    /// specification file is missing or empty, with its own message and no results file. The runs of each system's
-    /// export are in that exporter's tests.
+    /// The exporter program (TalnelioExporter.exe in bin/Exporters/&lt;System&gt;/), started as WaitForExporter starts it:
+    /// it runs the exporter of its own folder with the specification's filters, and refuses an automatic run whose
+    /// specification file is missing, empty or no XML, with its own message and no results file. The runs of each
+    /// system's export are in that exporter's tests.
     /// </summary>
     public class ExporterProgramTests : IDisposable
     {
@@ -15,21 +21,53 @@ namespace Deployer.Tests
 
         public ExporterProgramTests() { Directory.CreateDirectory(_dir); }
 
-        public void Dispose() { Directory.Delete(_dir, true); }
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(LLSession.ContentFolderVariable, null);
+            Directory.Delete(_dir, true);
+        }
 
         [Fact]
-        public void AMissingOrEmptySpecificationFileIsRefused()
+        public void TheLiveLinkExporterStartedByTheStoresPathLeavesOutTheDocumentTheFilterRefuses()
         {
-            string tool = Path.Combine(Path.GetDirectoryName(typeof(Talnelio.DE2.XmlStore.XmlInfoStore).Assembly.Location), "Exporters", "LiveLink", "TalnelioExporter.exe");
+            string reports = Path.Combine(_dir, "Reports");
+            Directory.CreateDirectory(reports);
+            File.WriteAllText(Path.Combine(reports, "budget.txt"), "budget 2026");
+            File.WriteAllText(Path.Combine(reports, "memo.txt"), "memo 2024");
+            File.WriteAllText(Path.Combine(reports, "memo.txt.meta"), "Modified=2024-05-10");
+            File.WriteAllText(Path.Combine(_dir, "Users.txt"), "1002;admin;;;\n");
+            Environment.SetEnvironmentVariable(LLSession.ContentFolderVariable, _dir);
+            var options = new XmlDocument();
+            options.LoadXml("<CustomOptions WebServer='localhost' WebUsername='admin' WebPassword='secret' WebFullCGIUrl='http://localhost/livelink/llisapi.dll' UseHTTPTunneling='false' UseProxy='false' ExportPersonalWorkspaces='false' ExportCategories='false' />");
+            // The filter "Modified > 2025-01-01" as the destination step writes it.
+            const string filter = "<Filter PropertyID='modified' PropertyName='Modified' PropertyType='DateTime' ConditionOperator='&gt;'>"
+                + "<Values><Value>2025-01-01 00:00:00</Value></Values></Filter>";
+            using (var project = new XmlStoreProject())
+            {
+                var store = project.ExportAndLoad<LiveLinkXmlInfoStore>("LiveLink", project.Specification(
+                    new CustomOptionsParser().GetCustomOptions(options.DocumentElement), "Enterprise/Reports", "localhost", "admin", "secret", filter));
+                Assert.Equal(new[] { "Reports", "budget.txt" }, Assert.Single(store.Roots).AllDescendants.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void AMissingEmptyOrNonXmlSpecificationFileIsRefused()
+        {
+            string tool = Path.Combine(Path.GetDirectoryName(typeof(XmlInfoStore).Assembly.Location), "Exporters", "LiveLink", "TalnelioExporter.exe");
             string results = Path.Combine(_dir, "results.xml");
             string empty = Path.Combine(_dir, "empty.xml");
             File.WriteAllText(empty, " \n");
+            string text = Path.Combine(_dir, "text.xml");
+            File.WriteAllText(text, "Enterprise/Reports");
             foreach (string specification in new[] { Path.Combine(_dir, "missing.xml"), empty })
             {
                 Assert.Equal(1, XmlStoreProject.RunExporter(tool, results, specification, out string errors));
                 Assert.Equal("The specification file \"" + specification + "\" is missing or empty.", errors.Trim());
                 Assert.False(File.Exists(results));
             }
+            Assert.Equal(1, XmlStoreProject.RunExporter(tool, results, text, out string error));
+            Assert.Contains("The specification file \"" + text + "\" is no XML: ", error);
+            Assert.False(File.Exists(results));
         }
     }
 }

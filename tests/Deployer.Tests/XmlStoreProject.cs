@@ -63,9 +63,10 @@ namespace Deployer.Tests
 
         /// <summary>
         /// A specification file as the exporter wizard's destination step saves it (SpecificationFolderFormat2): the
-        /// exporter's options with their passwords encrypted, one folder path with its sub folders, the destination.
+        /// exporter's options with their passwords encrypted, one folder path with its sub folders, the filters
+        /// (Filter elements), the destination.
         /// </summary>
-        public string Specification(object options, string folderPath, string connection = "", string userName = "", string password = "")
+        public string Specification(object options, string folderPath, string connection = "", string userName = "", string password = "", string filters = "")
         {
             var serialized = new XmlDocument();
             serialized.LoadXml(Talnelio.Common.Utils.SerializeToXml(((ICustomOptions)options).GetPasswordEncryptedCustomOptions()));
@@ -78,6 +79,7 @@ namespace Deployer.Tests
             var path = (XmlElement)root.AppendChild(specification.CreateElement("ExtractItems")).AppendChild(specification.CreateElement("Path"));
             path.InnerText = folderPath;
             path.SetAttribute("IncludeSubfolders", bool.TrueString);
+            root.AppendChild(specification.CreateElement("Filters")).InnerXml = filters;
             root.AppendChild(specification.CreateElement("CustomOption")).InnerXml = serialized.LastChild.InnerXml;
             root.AppendChild(specification.CreateElement("Destination")).InnerText = Path.Combine(Dir, "export") + "\\";
             string file = Path.Combine(Dir, "ExportSpecFile.xml");
@@ -86,13 +88,14 @@ namespace Deployer.Tests
         }
 
         /// <summary>
-        /// Starts the store's exporter program (its GetExporterTool, under bin/) with -r and -s as WaitForExporter does,
+        /// Starts the store's exporter program by the path its GetExporterTool gives (Exporters\&lt;System&gt;\…, with
+        /// backslashes, under bin/) with -r and -s as WaitForExporter does,
         /// and loads the export the results file names into the store, as 063's load command does.
         /// </summary>
         public XmlInfoStore ExportAndLoad<T>(string rootName, string specification) where T : XmlInfoStore
         {
             var store = NewStore<T>();
-            string tool = Path.Combine(Bin, store.GetExporterTool().Substring(Talnelio.Common.Utils.GetExeFilePath().Length + 1).Replace('\\', '/'));
+            string tool = Path.Combine(Bin, store.GetExporterTool().Substring(Talnelio.Common.Utils.GetExeFilePath().Length + 1));
             string results = Path.Combine(Dir, "results.xml");
             Assert.True(RunExporter(tool, results, specification, out string errors) == 0, errors);
             var resultsFile = new XmlDocument();

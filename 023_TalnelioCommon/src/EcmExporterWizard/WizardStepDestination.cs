@@ -389,7 +389,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
         }
 
-        private static String GetConditionOperators(ConditionOperator condition)
+        public static String GetConditionOperators(ConditionOperator condition)
         {
             switch (condition)
             {
