@@ -28,14 +28,16 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void TheLiveLinkExporterStartedByTheStoresPathLeavesOutTheDocumentTheFilterRefuses()
+        public void TheLiveLinkExporterStartedByTheStoresPathLeavesOutTheDocumentTheFilterRefusesAndWritesTheFoldersRights()
         {
             string reports = Path.Combine(_dir, "Reports");
             Directory.CreateDirectory(reports);
             File.WriteAllText(Path.Combine(reports, "budget.txt"), "budget 2026");
             File.WriteAllText(Path.Combine(reports, "memo.txt"), "memo 2024");
             File.WriteAllText(Path.Combine(reports, "memo.txt.meta"), "Modified=2024-05-10");
+            File.WriteAllText(Path.Combine(_dir, "Reports.meta"), "Rights=Owner:16777215;Readers:36865");
             File.WriteAllText(Path.Combine(_dir, "Users.txt"), "1002;admin;;;\n");
+            File.WriteAllText(Path.Combine(_dir, "Groups.txt"), "2001;Readers;admin\n");
             Environment.SetEnvironmentVariable(LLSession.ContentFolderVariable, _dir);
             var options = new XmlDocument();
             options.LoadXml("<CustomOptions WebServer='localhost' WebUsername='admin' WebPassword='secret' WebFullCGIUrl='http://localhost/livelink/llisapi.dll' UseHTTPTunneling='false' UseProxy='false' ExportPersonalWorkspaces='false' ExportCategories='false' />");
@@ -47,6 +49,9 @@ namespace Deployer.Tests
                 var store = project.ExportAndLoad<LiveLinkXmlInfoStore>("LiveLink", project.Specification(
                     new CustomOptionsParser().GetCustomOptions(options.DocumentElement), "Enterprise/Reports", "localhost", "admin", "secret", filter));
                 Assert.Equal(new[] { "Reports", "budget.txt" }, Assert.Single(store.Roots).AllDescendants.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                var export = new XmlDocument();
+                export.Load(Path.Combine(project.Dir, "export", "LiveLink", "exportData.tdx"));
+                Assert.NotNull(export.SelectSingleNode("//folder/AccessControlList/AccessControlEntry[@EntityId='2001' and @PermissionMask='36865']"));
             }
         }
 

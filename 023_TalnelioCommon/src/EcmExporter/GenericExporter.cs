@@ -105,6 +105,7 @@ namespace Talnelio.Common.EcmExporter
                 return;
             folder.Exported = true;
             _folders.Add(folder);
+            GetSecurityInformationAndWriteItem(folder, _permissionfailedListItem);
             var before = folder.ChildFolders.ToList();
             UpdateStatus(ExecutionReportEntryType.Info, "Exporting folder " + folder.Path);
             foreach (var item in _exporter.GetFolderItems(folder, _params.Filters, _params.OringFilter, -1) ?? new Item[0])
@@ -153,8 +154,9 @@ namespace Talnelio.Common.EcmExporter
         }
 
         /// <summary>
-        /// Reads the item's access control list when the item has none; a system that keeps no security answers
-        /// NotImplemented or NotSupported and the item goes without one. A failed read adds the item to failedItems.
+        /// Reads the item's access control list (a folder's through GetFolderACL) when the item has none; a system that
+        /// keeps no security answers NotImplemented or NotSupported and the item goes without one. A failed read adds the
+        /// item to failedItems.
         /// </summary>
         public void GetSecurityInformationAndWriteItem(Item item, List<Item> failedItems)
         {
@@ -162,7 +164,7 @@ namespace Talnelio.Common.EcmExporter
                 return;
             try
             {
-                item.ACL = _exporter.GetItemACL(item);
+                item.ACL = item is Folder folder ? _exporter.GetFolderACL(folder) : _exporter.GetItemACL(item);
             }
             catch (Exception ex) when (!(ex is NotImplementedException || ex is NotSupportedException))
             {
