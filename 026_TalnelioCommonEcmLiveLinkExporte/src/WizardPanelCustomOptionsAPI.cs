@@ -108,6 +108,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
         public override void SetExportParams(object options)
         {
+            // No options (the exporter has none yet) leave the page as it is, as the other exporters' pages do.
+            if (!(options is CustomOptions))
+                return;
             _options = (CustomOptions)options;
             _server.Text = _options.WebServer ?? string.Empty;
             _port.Value = Math.Max(_port.Minimum, Math.Min(_port.Maximum, _options.WebPort));

@@ -101,8 +101,6 @@ namespace TalnelioExporter
         /// <summary>The exporter wizard, over the window whose handle -p gives; the export file when the export succeeded.</summary>
         private static string ExportByWizard(IEcmXmlStoreExporter exporter, string parentWindow)
         {
-            // The options page starts from the exporter's default options, its parser's from an empty element.
-            SetOptions(exporter, new XmlDocument().CreateElement("CustomOption"));
             exporter.Init();
             var wizard = new ExporterWizard(exporter, false, false);
             try
@@ -123,7 +121,21 @@ namespace TalnelioExporter
         /// </summary>
         private static string ExportBySpecification(IEcmXmlStoreExporter exporter, XmlElement root)
         {
-            SetOptions(exporter, root.SelectSingleNode("CustomOption"));
+            XmlNode optionsNode = root.SelectSingleNode("CustomOption");
+            Type parserType = exporter.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(ICustomOptionsParser).IsAssignableFrom(t));
+            if (optionsNode != null && parserType != null)
+            {
+                // Options that save themselves as XML text (Google's) stand in the element as text.
+                if (optionsNode.FirstChild is XmlText)
+                {
+                    var text = new XmlDocument { XmlResolver = null };
+                    text.LoadXml(optionsNode.InnerText);
+                    optionsNode = text.DocumentElement;
+                }
+                object options = ((ICustomOptionsParser)Activator.CreateInstance(parserType, true)).GetCustomOptions(optionsNode);
+                object decrypted = (options as ICustomOptions)?.GetPasswordDecryptedCustomOptions();
+                exporter.CustomOptions = decrypted != null && decrypted.GetType() == options.GetType() ? decrypted : options;
+            }
             exporter.Init();
             var parameters = new ExportParams
             {
@@ -166,25 +178,6 @@ namespace TalnelioExporter
             finally
             {
                 exporter.Close();
-            }
-        }
-
-        /// <summary>The exporter's options from their element, read by the exporter's options parser, passwords decrypted.</summary>
-        private static void SetOptions(IEcmXmlStoreExporter exporter, XmlNode optionsNode)
-        {
-            Type parserType = exporter.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(ICustomOptionsParser).IsAssignableFrom(t));
-            if (optionsNode != null && parserType != null)
-            {
-                // Options that save themselves as XML text (Google's) stand in the element as text.
-                if (optionsNode.FirstChild is XmlText)
-                {
-                    var text = new XmlDocument { XmlResolver = null };
-                    text.LoadXml(optionsNode.InnerText);
-                    optionsNode = text.DocumentElement;
-                }
-                object options = ((ICustomOptionsParser)Activator.CreateInstance(parserType, true)).GetCustomOptions(optionsNode);
-                object decrypted = (options as ICustomOptions)?.GetPasswordDecryptedCustomOptions();
-                exporter.CustomOptions = decrypted != null && decrypted.GetType() == options.GetType() ? decrypted : options;
             }
         }
 

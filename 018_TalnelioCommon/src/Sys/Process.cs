@@ -12,6 +12,9 @@ namespace Talnelio.Common.Sys
 		/// </summary>
 		public static bool CheckProcesses(string processName)
 		{
+			// Outside Windows there is no kernel32 process snapshot: the processes are asked for by name.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+				return System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(processName)).Length > 0;
 			var isRunning = false;
 			var handle = IntPtr.Zero;
 
