@@ -119,7 +119,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
 		public bool RequiresOpenAuthentication
 		{
-			get { return false; }
+			// Confluence signs in with a user name and a password (TestConnection refuses an empty one),
+			// so the wizard's connection page shows the password box.
+			get { return true; }
 		}
 
 		public bool RequiresStaThreadModelExport
