@@ -44,6 +44,9 @@ namespace DOCSObjects
     {
         public void Login(string library, string user, string password, string domain)
         {
+            // No library given: the user logs into the primary one (the first), as the client does.
+            if (string.IsNullOrEmpty(library))
+                library = DM5LibraryStore.Libraries().FirstOrDefault() ?? string.Empty;
             string error = DM5LibraryStore.CheckLogin(library, user, password);
             ErrCode = error == null ? 0 : -1;
             ErrText = error ?? string.Empty;
