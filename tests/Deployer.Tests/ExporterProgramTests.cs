@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using com.opentext.api;
+using Talnelio.Common.EcmExporterWizard;
 using Talnelio.Common.EcmLiveLinkExporter;
 using Talnelio.DE2.XmlStore;
 using Xunit;
@@ -53,6 +54,18 @@ namespace Deployer.Tests
                 export.Load(Path.Combine(project.Dir, "export", "LiveLink", "exportData.tdx"));
                 Assert.NotNull(export.SelectSingleNode("//folder/AccessControlList/AccessControlEntry[@EntityId='2001' and @PermissionMask='36865']"));
             }
+        }
+
+        [Fact]
+        public void TheWizardsLiveLinkOptionsPageGoesOnWithoutOptions()
+        {
+            // The program's wizard (no -s) starts with an exporter that has no options yet.
+            var exporter = new LiveLinkAPIExporter();
+            var wizard = new ExporterWizard(exporter, false, false);
+            var step = wizard.Steps.OfType<WizardStepCustomOptions>().Single();
+            step.Start();
+            Assert.True(step.AllowMovingNext());
+            Assert.Equal(2099, Assert.IsType<CustomOptions>(exporter.CustomOptions).WebPort);
         }
 
         [Fact]
