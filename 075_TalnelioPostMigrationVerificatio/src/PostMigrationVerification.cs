@@ -209,30 +209,30 @@ namespace Talnelio.PostMigration.Verification
                                         // filters than the batch size.
                                         totalLine--;
 
-                                        // Skip lines if verification type is Resume or Retry.
-                                        if (!CheckValidLines(_verificationFile, currentLine))
+                                        // Skip lines if verification type is Resume or Retry; a skipped
+                                        // last line still sends the batch that is pending.
+                                        if (CheckValidLines(_verificationFile, currentLine))
                                         {
-                                            continue;
+                                            var row = splitRegex.Split(line);
+                                            PropertyVerificationItem item = new PropertyVerificationItem(propertyIndexes, row, currentLine);
+
+                                            srcProps.Add(item);
+
+                                            // Cover the scenario when Item Url has special characters, which need to encode && cover the scenario where Item URL has encoded already, so need to decode before add it again.
+                                            string _itemValidUrl = GetValidUrlValueForQuery(item.ItemUrl);
+                                            filters.Add(new CAMLFilterParamter
+                                            {
+                                                Condition = Condition.Eq,
+                                                Name = _itemSearchProperty,
+                                                Type = FieldDataType.Text,
+                                                Value = _itemValidUrl
+                                            });
                                         }
-                                        var row = splitRegex.Split(line);
-                                        PropertyVerificationItem item = new PropertyVerificationItem(propertyIndexes, row, currentLine);
-
-                                        srcProps.Add(item);
-
-                                        // Cover the scenario when Item Url has special characters, which need to encode && cover the scenario where Item URL has encoded already, so need to decode before add it again.
-                                        string _itemValidUrl = GetValidUrlValueForQuery(item.ItemUrl);
-                                        filters.Add(new CAMLFilterParamter
-                                        {
-                                            Condition = Condition.Eq,
-                                            Name = _itemSearchProperty,
-                                            Type = FieldDataType.Text,
-                                            Value = _itemValidUrl
-                                        });
 
                                         // Rows build up until a batch of NoOfItemsToRequestInBatch
                                         // filters is ready. Then one query fetches target items
                                         // for the whole batch.
-                                        if (filters.Count < _extraData.NoOfItemsToRequestInBatch && totalLine > 0)
+                                        if (filters.Count == 0 || filters.Count < _extraData.NoOfItemsToRequestInBatch && totalLine > 0)
                                         {
                                             continue;
                                         }

@@ -144,7 +144,7 @@ namespace Deployer.Tests
         }
 
         /// <summary>
-        /// A library of two files, a.txt and b.txt, in the target, their export file in a project's
+        /// A library of three files, a.txt, b.txt and c.txt, in the target, their export file in a project's
         /// verification folder, and the task the Deployer registers for it; returns the report, or
         /// with retryFailed the report of the retry the Deployer asks for once the task is done. With
         /// throughManager the files are written as the SharePoint Online contents manager writes them.
@@ -155,7 +155,7 @@ namespace Deployer.Tests
             var list = new ClientContext(site).Web.Lists.Add(new ListCreationInformation { Title = "Docs", TemplateType = 101 });
             list.Fields.AddFieldAsXml("<Field Type='Text' Name='_tzSourceUrl' DisplayName='_tzSourceUrl' />", true, AddFieldOptions.DefaultValue);
             list.Fields.AddFieldAsXml("<Field Type='Text' Name='Phase' DisplayName='Phase' />", true, AddFieldOptions.DefaultValue);
-            foreach (var row in new[] { new[] { "a.txt", "Open" }, new[] { "b.txt", phaseOfB } })
+            foreach (var row in new[] { new[] { "a.txt", "Open" }, new[] { "b.txt", phaseOfB }, new[] { "c.txt", "Open" } })
             {
                 if (throughManager)
                 {
@@ -174,7 +174,8 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(project, "Docs", "Documents.csv"),
                 "\"" + site + "\",\"Docs\"\n\"Name\",\"Source URL\",\"Target Parent URL\",\"SP Item Type\",\"Phase\"\n" +
                 "\"a.txt\",\"file://src/a.txt\",\"" + site + "/Docs\",\"File\",\"Open\"\n" +
-                "\"b.txt\",\"file://src/b.txt\",\"" + site + "/Docs\",\"File\",\"Open\"\n");
+                "\"b.txt\",\"file://src/b.txt\",\"" + site + "/Docs\",\"File\",\"Open\"\n" +
+                "\"c.txt\",\"file://src/c.txt\",\"" + site + "/Docs\",\"File\",\"Open\"\n");
 
             if (!PostMigrationVerificationServiceClient.RegisterLoginDetail("admin@contoso.onmicrosoft.com", site) ||
                 !PostMigrationVerificationServiceClient.RegisterMigrationVerificationTask(project, false))
@@ -225,16 +226,18 @@ namespace Deployer.Tests
             string report = _fixture.Runner.Verify(_fixture.Folder, "https://contoso.sharepoint.com/sites/pmv2", "Open");
 
             Assert.DoesNotContain("Property :", report);
-            Assert.Equal(2, report.Split('\n').Count(x => x.Contains("\"Success\"")));
+            Assert.Equal(3, report.Split('\n').Count(x => x.Contains("\"Success\"")));
         }
 
         [Fact]
         public void RetryVerifiesOnlyTheItemsThatFailed()
         {
+            // b.txt, the one that fails, is in the middle of the export file.
             string report = _fixture.Runner.Verify(_fixture.Folder, "https://contoso.sharepoint.com/sites/pmv3", "Done", true);
 
             Assert.Contains("\"b.txt\",\"file://src/b.txt\"", report);
             Assert.DoesNotContain("a.txt", report);
+            Assert.DoesNotContain("c.txt", report);
         }
     }
 }
