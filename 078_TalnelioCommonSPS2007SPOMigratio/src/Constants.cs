@@ -13,8 +13,11 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
 
         public static class PackageStatuses
         {
-            /// <summary>The package's files are uploaded; the service waits for its job messages.</summary>
-            public const string DriveUploadComplete = "DriveUploadComplete";
+            /// <summary>
+            /// The package's files and manifest are uploaded and its job created: the status the Deployer writes
+            /// with the job details (062 PackageCreator.UpdateMigrationApiService); the service waits for its job messages.
+            /// </summary>
+            public const string DriveUploadComplete = "Pending";
 
             /// <summary>The job's end message; also the status of a package whose logs are downloaded.</summary>
             public const string MigrationComplete = "JobEnd";

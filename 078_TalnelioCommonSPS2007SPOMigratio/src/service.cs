@@ -140,7 +140,8 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
             var packages = mapi.GetMigrationPackages(Constants.PackageStatuses.DriveUploadComplete);
             foreach (MigrationPackage mp in packages)
             {
-                bool isSPOProvidedAzure = mp.IsSPOProvidedAzure == "Y";
+                // The Deployer writes the flag as a bool's text (079 SpoMigrationPackage.IsSPOProvidedAzure).
+                bool isSPOProvidedAzure = mp.IsSPOProvidedAzure == bool.TrueString;
                 Log.LogData(LogLevel.Info, "Got migration with job id'{0}' and package id '{1}'", mp.JobId, mp.PackageId);
 
                 List<Dictionary<string, string>> errorOrLogMessages;

@@ -35,10 +35,10 @@ namespace Talnelio.SPOMigrationPackage
             // UseSpoProvidedAzure flag is set, even without the Encryption flag.
             IsEncrypted = azureTarget.Encryption || azureTarget.UseSpoProvidedAzure;
             UsingSpoProvidedAzure = azureTarget.UseSpoProvidedAzure;
-            // When the flag is off, SharePoint provisions the containers and the queue and returns
-            // them as ready-made SAS URIs along with its own key. When it is on, they are built
-            // from the connection string and the key is generated here.
-            if (!UsingSpoProvidedAzure)
+            // With SPO-provided storage, SharePoint provisions the containers and the queue and
+            // returns them as ready-made SAS URIs along with its own key. Otherwise they are built
+            // from the account's connection string and the key is generated here.
+            if (UsingSpoProvidedAzure)
             {
                 var containers = spTarget.Context.Site.ProvisionMigrationContainers();
                 var queue = spTarget.Context.Site.ProvisionMigrationQueue();
@@ -62,9 +62,10 @@ namespace Talnelio.SPOMigrationPackage
                 CloudQueueClient queueStorageClient = storageAccount.CreateCloudQueueClient();
                 LogQueue = queueStorageClient.GetQueueReference(azureTarget.AzureQueueName);
                 LogQueue.CreateIfNotExists();
-                LogFolder = blobStorageClient.GetContainerReference(azureTarget.ContainerId + "-log");
+                // The names the migration API service deletes once the package is migrated.
+                LogFolder = blobStorageClient.GetContainerReference(azureTarget.ContainerId);
                 LogFolder.CreateIfNotExists();
-                ErrorFolder = blobStorageClient.GetContainerReference(azureTarget.ContainerId + "-errors");
+                ErrorFolder = blobStorageClient.GetContainerReference(azureTarget.ContainerId + "logs");
                 ErrorFolder.CreateIfNotExists();
                 if (IsEncrypted)
                 {
@@ -189,7 +190,7 @@ namespace Talnelio.SPOMigrationPackage
         {
             get
             {
-                if (UsingSpoProvidedAzure)
+                if (!UsingSpoProvidedAzure)
                 {
                     // The start time is set 10 minutes in the past to allow for clock skew between
                     // this machine and the storage service. A new signature is made on every read,
@@ -215,7 +216,7 @@ namespace Talnelio.SPOMigrationPackage
         {
             get
             {
-                if (UsingSpoProvidedAzure)
+                if (!UsingSpoProvidedAzure)
                 {
                     SharedAccessBlobPolicy accessPolicy = new SharedAccessBlobPolicy
                     {
@@ -233,7 +234,7 @@ namespace Talnelio.SPOMigrationPackage
         {
             get
             {
-                if (UsingSpoProvidedAzure)
+                if (!UsingSpoProvidedAzure)
                 {
                     SharedAccessQueuePolicy accessPolicy = new SharedAccessQueuePolicy
                     {

@@ -44,7 +44,13 @@ namespace Talnelio.SPOMigrationPackage
         {
             if (string.IsNullOrEmpty(accountName)) throw new ArgumentNullException("accountName");
             if (string.IsNullOrEmpty(accountName)) throw new ArgumentNullException("accountKey");
-            return string.Format("DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}", accountName, accountKey);
+            // The setting AzureStorage.Endpoints (or AZURE_STORAGE_ENDPOINTS) names the account's
+            // blob and queue endpoints elsewhere, {0} standing for the account name, e.g.
+            // "BlobEndpoint=http://127.0.0.1:10000/{0};QueueEndpoint=http://127.0.0.1:10001/{0}".
+            var endpoints = System.Configuration.ConfigurationManager.AppSettings["AzureStorage.Endpoints"];
+            if (string.IsNullOrEmpty(endpoints)) endpoints = Environment.GetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS");
+            return string.Format("DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}", accountName, accountKey)
+                + (string.IsNullOrEmpty(endpoints) ? string.Empty : ";" + string.Format(endpoints, accountName));
         }
 
         /// <summary>

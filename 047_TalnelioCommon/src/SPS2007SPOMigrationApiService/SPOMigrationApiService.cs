@@ -137,6 +137,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
                 {
                     var current = new MigrationPackage
                     {
+                        DateCreated = DateTime.SpecifyKind(DateTime.Parse(migrationPackage.DateCreated), DateTimeKind.Utc),
                         DeployerId = migrationPackage.DeployerId,
                         JobId = migrationPackage.JobId,
                         PackageId = migrationPackage.PackageId,
@@ -178,6 +179,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
                 }
                 migrationPackage = new MigrationPackage
                 {
+                    DateCreated = DateTime.SpecifyKind(DateTime.Parse(package.DateCreated), DateTimeKind.Utc),
                     DeployerId = package.DeployerId,
                     JobId = package.JobId,
                     PackageId = package.PackageId,
@@ -295,9 +297,10 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
                     return null;
                 }
                 // EncryptionKey and the queue fields are not copied here, unlike in
-                // GetMigrationPackages.
+                // GetMigrationPackages; DateCreated is.
                 migrationPackage = new MigrationPackage
                 {
+                    DateCreated = DateTime.SpecifyKind(DateTime.Parse(package.DateCreated), DateTimeKind.Utc),
                     DeployerId = package.DeployerId,
                     JobId = package.JobId,
                     PackageId = package.PackageId,
