@@ -216,7 +216,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
                                 {
                                     Log.LogData(LogLevel.Info, "Package '{0}' is from service bus , cleaning up the queues and container", mp.PackageId);
                                     Utils.DeleteAzurePackageContainers(mp.AzureStorageConnectionString, mp.PackageId);
-                                    Log.LogData(LogLevel.Info, "Package '{0}' is migrated,  as no there is no more a log or error in message queue - '{1}'", mp.PackageId);
+                                    Log.LogData(LogLevel.Info, "Package '{0}' is migrated,  as no there is no more a log or error in message queue - '{0}'", mp.PackageId);
                                     Utils.DeleteMessageQueue(mp.AzureStorageConnectionString, mp.PackageId);
                                 }
 
@@ -225,7 +225,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
                             }
                             catch (Exception ex)
                             {
-                                Log.LogData(LogLevel.Info, "Package '{0}' and job '{1}' is not yet migrated by onpemise migration workder role, Reason - '{1}'", mp.PackageId, mp.JobId, ex.Message);
+                                Log.LogData(LogLevel.Info, "Package '{0}' and job '{1}' is not yet migrated by onpemise migration workder role, Reason - '{2}'", mp.PackageId, mp.JobId, ex.Message);
                             }
                         }                            
                     }

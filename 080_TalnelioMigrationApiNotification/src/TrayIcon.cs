@@ -335,7 +335,7 @@ namespace Talnelio.MigrationApi.NotificationTray
             {
                 // The package id is taken from the second-to-last path segment. For
                 // "...\SPOPackages\abc\Package Logs", folders[^2] is "abc".
-                var folders = logPath.Split( '\\' );
+                var folders = logPath.Split( '\\', Path.DirectorySeparatorChar );
                 var packageId = folders[folders.Length - 2];
                 string decryptedLogDir = Path.Combine( logPath, "DecryptedLogs" );
                 // When a DecryptedLogs subfolder exists, it is searched for .err files instead of

@@ -5,43 +5,73 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using Microsoft.SharePoint.Client;
+using Microsoft.WindowsAzure.Storage;
+using Talnelio.Common;
+using Talnelio.Common.Db;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.IoC;
 using Talnelio.Common.SPOMigration.ServiceAndDataContract;
 using Talnelio.Common.SPS2007SPOMigrationApiService;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.SPS2003;
+using Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator;
 using Talnelio.MigrationApi.NotificationTray;
+using Talnelio.SP2013Online.Utils;
 using Talnelio.SPOMigration.Common;
 using Talnelio.SPOMigrationPackage.Models;
 using Talnelio.SPOMigrationPackage.Serializer;
 using Talnelio.SPOMigrationPackage.Targets;
+using Unity;
+using Unity.Lifetime;
 using Xunit;
+using File = System.IO.File;
+using RoleAssignment = Talnelio.SPOMigrationPackage.Models.RoleAssignment;
 
 namespace Deployer.Tests
 {
     /// <summary>
     /// Runs the migration API service host (078) under Mono as ./start.sh does: a copy of its exe in
     /// a temporary folder whose exe.config is the host's own with the plan database and the port
-    /// moved there; the other assemblies come from bin/.
+    /// moved there and a package check every 2 seconds; the other assemblies come from bin/. Beside it
+    /// Azurite (stubs/Azurite, installed by .ci/run) is the Azure Storage, on free ports, in memory.
     /// </summary>
     public sealed class SPOMigrationHostFixture : IDisposable
     {
         private const string Exe = "Talnelio.Common.SPS2007SPOMigrationApiService.exe";
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "spo-" + Guid.NewGuid().ToString("N"));
         private readonly string _bin = Path.GetDirectoryName(typeof(SPOMigrationHostFixture).Assembly.Location);
-        private readonly Process _host;
+        private readonly Process _host, _storage;
         private readonly string _address;
 
         public string Folder => _folder;
         public string Address => _address;
+        /// <summary>The value of the setting AzureStorage.Endpoints that points at Azurite.</summary>
+        public string StorageEndpoints { get; }
 
-        public SPOMigrationHostFixture()
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
+        }
+
+        public SPOMigrationHostFixture()
+        {
+            int port = FreePort(), blob = FreePort(), queue = FreePort();
             _address = "http://localhost:" + port + "/SPOMigrationApiService";
+            StorageEndpoints = "BlobEndpoint=http://127.0.0.1:" + blob + "/{0};QueueEndpoint=http://127.0.0.1:" + queue + "/{0}";
+            Environment.SetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS", StorageEndpoints);
+            _storage = Process.Start(new ProcessStartInfo(Path.Combine(_bin, "..", "stubs", "Azurite", "node_modules", ".bin", "azurite"),
+                "--silent --disableTelemetry --inMemoryPersistence --skipApiVersionCheck --blobPort " + blob + " --queuePort " + queue + " --tablePort " + FreePort()) { UseShellExecute = false });
 
             Directory.CreateDirectory(_folder);
             File.Copy(Path.Combine(_bin, Exe), Path.Combine(_folder, Exe));
@@ -49,7 +79,13 @@ namespace Deployer.Tests
             XDocument config = XDocument.Load(Path.Combine(_bin, Exe + ".config"));
             config.Descendants("add").Single(a => (string)a.Attribute("name") == "SQLite")
                   .SetAttributeValue("connectionString", "Data Source=" + Path.Combine(_folder, "migration.db3") + ";Version=3");
+            // The packages' database names a file below the common data folder and its template below the assemblies'
+            // folder: both reach this folder up from the root.
+            File.Copy(Path.Combine(_bin, "SPOMigrationReporting.db_Tmpl"), Path.Combine(_folder, "SPOMigrationReporting.db_Tmpl"));
+            config.Descendants("add").Single(a => (string)a.Attribute("name") == "SPOMigrationReportingSQLite").SetAttributeValue("connectionString",
+                "Data Source=" + string.Concat(Enumerable.Repeat("../", 30)) + _folder.TrimStart('/') + "/SPOMigrationReporting.db;Version=3");
             config.Descendants("endpoint").Single().SetAttributeValue("address", _address);
+            config.Descendants("add").Single(a => (string)a.Attribute("key") == "IntervalToCheckForPackageInSec").SetAttributeValue("value", "2");
             config.Save(Path.Combine(_folder, Exe + ".config"));
 
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(_folder, Exe) + "\"") { UseShellExecute = false };
@@ -67,6 +103,17 @@ namespace Deployer.Tests
                 {
                 }
             }
+            for (var until = DateTime.Now.AddSeconds(30); ; Thread.Sleep(250))
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", queue).Close();
+                    return;
+                }
+                catch (SocketException) when (DateTime.Now < until && !_storage.HasExited)
+                {
+                }
+            }
         }
 
         /// <summary>A channel on the service contract, as the Deployer's SPOMigrationApiServiceClient builds it.</summary>
@@ -79,6 +126,8 @@ namespace Deployer.Tests
         {
             _host.Kill();
             _host.WaitForExit();
+            _storage.Kill();
+            _storage.WaitForExit();
             Directory.Delete(_folder, true);
         }
     }
@@ -120,6 +169,7 @@ namespace Deployer.Tests
             Assert.True(client.WriteJobDetails(jobId, package));
 
             Assert.Equal("JobEnd", client.GetMigrationPackageByJobId(jobId).Status);
+            Assert.Equal(DateTime.UtcNow.Date, client.GetMigrationPackageByJobId(jobId).DateCreated.Date);
             Assert.True(client.IsMigrationJobEndedByProject(package.ProjectLocation));
         }
 
@@ -252,6 +302,54 @@ namespace Deployer.Tests
             }
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void MigrationPackage_OfAFolderWithTwoFiles_LandsInTheTenant_AndTheServiceAndTrayFollowItsJob(bool spoProvidedStorage)
+        {
+            // The Deployer's side under its own config, the migration service moved to the test's (the storage setting
+            // is the fixture's environment variable: the contents manager refreshes appSettings from the runner's config).
+            string bin = Path.GetDirectoryName(typeof(SPOMigrationTests).Assembly.Location);
+            XDocument config = XDocument.Load(Path.Combine(bin, "Deployer.exe.config"));
+            config.Descendants("endpoint").Single(e => (string)e.Attribute("name") == "SPOMigrationApiServiceEndPoint").SetAttributeValue("address", _host.Address);
+            config.Descendants("add").Single(a => (string)a.Attribute("key") == "SharePointOnline.StandInTenant").Remove();
+            config.Root.Element("runtime")?.Remove();
+            config.Root.Add(XDocument.Load(typeof(SPOMigrationTests).Assembly.Location + ".config").Root.Element("runtime"));
+            string configFile = Path.Combine(_host.Folder, "deployer-" + spoProvidedStorage + ".config");
+            config.Save(configFile);
+            // The domain stays loaded: Mono does not unload it cleanly once the storage client has run in it.
+            var domain = AppDomain.CreateDomain("Deployer", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = configFile });
+            var deployer = (MigrationPackageRunner)domain.CreateInstanceAndUnwrap(typeof(MigrationPackageRunner).Assembly.FullName, typeof(MigrationPackageRunner).FullName);
+            string site = "https://contoso.sharepoint.com/sites/migration" + spoProvidedStorage;
+            string source = Path.Combine(_host.Folder, "deploy-" + spoProvidedStorage);
+            string packageId = deployer.Migrate(source, site, spoProvidedStorage);
+
+            // The service follows the job to its end on the job's queue.
+            var client = _host.Client();
+            for (var until = DateTime.Now.AddSeconds(60); client.GetMigrationPackageByPackageId(packageId).Status != "JobEnd"; Thread.Sleep(500))
+                Assert.True(DateTime.Now < until, "The job did not end: " + client.GetMigrationPackageByPackageId(packageId).Status);
+            Assert.Contains(client.GetCompletedMigrationPackage(), p => p.PackageId == packageId);
+            Assert.Equal(new[] { "Docs/budget.csv a,b " + source + "/Docs/budget.csv", "Docs/plan.txt plan " + source + "/Docs/plan.txt" }, deployer.Landed(site));
+
+            // The tray program takes the completed package and tells of it.
+            string trayConfig = Path.Combine(_host.Folder, "Talnelio.MigrationApi.NotificationTray.exe.config");
+            XDocument tray = XDocument.Load(Path.Combine(bin, "Talnelio.MigrationApi.NotificationTray.exe.config"));
+            tray.Descendants("endpoint").Single().SetAttributeValue("address", _host.Address);
+            tray.Save(trayConfig);
+            var trayDomain = AppDomain.CreateDomain("NotificationTray", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = trayConfig });
+            try
+            {
+                var notification = ((ManagerConsoleRunner)trayDomain.CreateInstanceAndUnwrap(typeof(ManagerConsoleRunner).Assembly.FullName, typeof(ManagerConsoleRunner).FullName)).CompletedPackageNotification();
+                Assert.StartsWith("Package:" + packageId + " migration completed.", notification);
+            }
+            finally
+            {
+                AppDomain.Unload(trayDomain);
+            }
+            Assert.DoesNotContain(client.GetCompletedMigrationPackage(), p => p.PackageId == packageId);
+            client.DeleteMigrationPackage(packageId);
+        }
+
         private static Dictionary<string, object> Times()
         {
             return new Dictionary<string, object> { { "Created", new DateTime(2026, 1, 5, 9, 0, 0) }, { "Modified", new DateTime(2026, 2, 1, 17, 30, 0) } };
@@ -261,6 +359,15 @@ namespace Deployer.Tests
     /// <summary>Opens the tray program's auto-migration manager console, as its menu does, and reads its grid.</summary>
     public sealed class ManagerConsoleRunner : MarshalByRefObject
     {
+        /// <summary>The tray icon's check for completed migration packages, as its timer runs it; returns the balloon's text.</summary>
+        public string CompletedPackageNotification()
+        {
+            var type = typeof(AutoMigrationManagerConsole).Assembly.GetType("Talnelio.MigrationApi.NotificationTray.TrayIcon");
+            var trayIcon = Activator.CreateInstance(type, true);
+            type.GetMethod("CheckAndShowMigrationApiNotification").Invoke(trayIcon, null);
+            return ((NotifyIcon)type.GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(trayIcon)).BalloonTipText;
+        }
+
         public string[] ListedPlanIds()
         {
             using (var console = new AutoMigrationManagerConsole())
@@ -270,6 +377,114 @@ namespace Deployer.Tests
                 var grid = (DataGridView)console.Controls.Find("dataGridView1", true).Single();
                 return grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => Convert.ToString(r.Cells[0].Value)).ToArray();
             }
+        }
+    }
+
+    /// <summary>
+    /// The Deployer's side of a migration API job, in an application domain under the Deployer's config: a folder
+    /// with two files deployed into a SharePoint Online document library (as SharePointDeployTests plans it), then
+    /// packaged by 062's PackageCreator as its CreatePackage does, driving the calls that come after its licence
+    /// checks (no licence is installed, so CreatePackage itself refuses the job): the package's registration, its
+    /// items, the upload of its files, the manifest and the job (079), and the job details for the service.
+    /// </summary>
+    public sealed class MigrationPackageRunner : MarshalByRefObject
+    {
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
+        private static object Call(PackageCreator creator, string method, params object[] arguments)
+        {
+            return typeof(PackageCreator).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(creator, arguments);
+        }
+
+        private static T Field<T>(PackageCreator creator, string field)
+        {
+            return (T)typeof(PackageCreator).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(creator);
+        }
+
+        /// <summary>Returns the package's id.</summary>
+        public string Migrate(string folder, string siteUrl, bool spoProvidedStorage)
+        {
+            Options.OptionMigrationApi_AzureStorageType = (spoProvidedStorage ? MigrationAPIStorageType.SPOProvided : MigrationAPIStorageType.Private).ToString();
+            Options.OptionMigrationApi_PackageEncryption = false;
+            Options.OptionMigrationApi_AzureAccountName = CloudStorageAccount.DevelopmentStorageAccount.Credentials.AccountName;
+            Options.OptionMigrationApi_AzureAccountKey = CloudStorageAccount.DevelopmentStorageAccount.Credentials.ExportBase64EncodedKey();
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            Container.Current.RegisterInstance<IInvalidCharsMap>(Options.OptionInvalidCharsMapping);
+            Container.Current.RegisterType<IExecutionReport, ExecutionReport>(new ContainerControlledLifetimeManager());
+            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
+            if (!File.Exists(templates))
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
+
+            StandInTenant.CreateSiteCollection(siteUrl, "Migration");
+            new ClientContext(siteUrl).Web.Lists.Add(new ListCreationInformation { Title = "Shared Documents", TemplateType = 101 });
+            Directory.CreateDirectory(Path.Combine(folder, "Docs"));
+            File.WriteAllText(Path.Combine(folder, "Docs", "plan.txt"), "plan");
+            File.WriteAllText(Path.Combine(folder, "Docs", "budget.csv"), "a,b");
+            var file = Path.Combine(folder, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            if (!new AddFileSystemRootCommand(source, "Docs", Path.Combine(folder, "Docs"), false).Execute())
+                throw new InvalidOperationException("The folder was not added.");
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = siteUrl;
+            reader.CheckPermissions(siteUrl, "", "", null, null, null);
+            reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection();
+            reader.VirtualServers.Add(target.NetworkConfiguration.VirtualServers.First());
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            new ConnectToSPSCommand(reader).Execute();
+            var library = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), library, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            new DeployToSPSCommand(options).Execute();
+            target.ResetCommitReport();
+            var commands = target.GetSpecificCommand<CommitItemCommand>().Cast<CommitCommand>().OrderBy(c => !(c is CreateSPS2003FolderCommand)).ToList();
+
+            // CreatePackage's own steps.
+            var creator = new PackageCreator(Guid.NewGuid(), library, project, Container.Current.Resolve<IExecutionReport>(), null);
+            creator.licenseActionDetail = new Talnelio.Common.SPS2007LicenseService.LicenseActionDetails { action = Talnelio.Common.License.ELicenseActions.CommitSiteWithData, needToCheckLS = true };
+            string packageId = Guid.NewGuid().ToString(), webUrl = Field<string>(creator, "_webUrl");
+            var packageLocation = Path.Combine(project.ProjectFolder, "SPOPackages", packageId);
+            var azureTarget = new AzureTarget(Field<string>(creator, "_azureConnectionString"), packageId, Field<bool>(creator, "_isSpoProvidedAzure"), Field<bool>(creator, "_useEncryption"));
+            var spTarget = new SpTarget(new Uri(webUrl), Field<string>(creator, "_webId"), new Uri(Field<string>(creator, "_parentFolderUrl")), Field<string>(creator, "_parentRootFolderId"),
+                Field<string>(creator, "_parentId"), Admin.GetAuthenticatedClientContext(webUrl))
+            {
+                SpoDeploymentRoles = Field<DeploymentRoles>(creator, "_spoDeploymentRoles"),
+                ColumnNameToFieldId = creator.GetPropertyAndFieldIDPair()
+            };
+            var package = new Talnelio.SPOMigrationPackage.SpoMigrationPackage(packageId, spTarget, azureTarget, new PackageFileSerializer(packageLocation, false), packageLocation);
+            Call(creator, "RegisterSubMigrationPackage", package, packageId);
+            try
+            {
+                Call(creator, "HandleMigrationCommands", commands, packageId, spTarget, package, target.CommitReport);
+            }
+            catch (TargetInvocationException)
+            {
+                // Its closing licence check before the upload: no licensing service answers.
+            }
+            Call(creator, "UploadFilesToAzure", package, package.Items.Where(i => i is SpoFile).ToDictionary(i => i, i => commands.First(c => c.CommitInfoItem.Name == i.Name)), commands, target.CommitReport);
+            Call(creator, "UpdateMigrationApiService", package.Migrate().ToString(), package);
+            return packageId;
+        }
+
+        /// <summary>
+        /// The files in the library's folder Docs, as the tenant holds them: "Docs/name content source", the source
+        /// being the URL in the file-system source's property that the package gives its files.
+        /// </summary>
+        public string[] Landed(string siteUrl)
+        {
+            var folder = new ClientContext(siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder.Folders.GetByUrl("Docs");
+            return folder == null ? new string[0] : folder.Files.Select(f => "Docs/" + f.Name + " " + new StreamReader(f.OpenBinaryStream().Value).ReadToEnd() + " " +
+                System.Text.RegularExpressions.Regex.Match(f.ListItemAllFields["{DFC8691F-2432-4741-B780-3CAE3235A612}"] as string ?? "", "<Url>(.*)</Url>").Groups[1].Value).OrderBy(x => x, StringComparer.Ordinal).ToArray();
         }
     }
 }
