@@ -410,14 +410,17 @@ namespace Deployer.Tests
         {
             Options.OptionMigrationApi_AzureStorageType = (spoProvidedStorage ? MigrationAPIStorageType.SPOProvided : MigrationAPIStorageType.Private).ToString();
             Options.OptionMigrationApi_PackageEncryption = false;
-            Options.OptionMigrationApi_AzureAccountName = CloudStorageAccount.DevelopmentStorageAccount.Credentials.AccountName;
-            Options.OptionMigrationApi_AzureAccountKey = CloudStorageAccount.DevelopmentStorageAccount.Credentials.ExportBase64EncodedKey();
+            // An own account is the local storage's development account; SPO-provided storage needs none.
+            Options.OptionMigrationApi_AzureAccountName = spoProvidedStorage ? "" : CloudStorageAccount.DevelopmentStorageAccount.Credentials.AccountName;
+            Options.OptionMigrationApi_AzureAccountKey = spoProvidedStorage ? "" : CloudStorageAccount.DevelopmentStorageAccount.Credentials.ExportBase64EncodedKey();
             Options.OptionUseAzureAuthentication = false;
             Options.OptionUseIECookieBasedAuthentication = true;
             Container.Current.RegisterInstance<IInvalidCharsMap>(Options.OptionInvalidCharsMapping);
             Container.Current.RegisterType<IExecutionReport, ExecutionReport>(new ContainerControlledLifetimeManager());
+            // The contents manager reads its site templates beside the program's exe (here the runner's), as SharePointDeployTests puts them.
             string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
-            if (!File.Exists(templates))
+            bool copiedTemplates = !File.Exists(templates);
+            if (copiedTemplates)
                 File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
 
             StandInTenant.CreateSiteCollection(siteUrl, "Migration");
@@ -440,6 +443,7 @@ namespace Deployer.Tests
             reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
             reader.TotalDepthToGoForReadingSubsite = 2;
             new ConnectToSPSCommand(reader).Execute();
+            if (copiedTemplates) File.Delete(templates);
             var library = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
             var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), library, new Dictionary<InfoItem, string>());
             options.CreateOptions();
