@@ -8,6 +8,10 @@ export MONO_IOMAP=all
 if [ -z "${DISPLAY:-}" ] && [ -z "${TEST_SH_UNDER_XVFB:-}" ] && command -v xvfb-run >/dev/null; then
   TEST_SH_UNDER_XVFB=1 exec xvfb-run -a -s "-screen 0 1280x1024x24" "$0" "$@"
 fi
+# Azurite, the local Azure Storage the SharePoint Online migration tests use (stubs/Azurite), from the npm registry.
+if [ ! -x stubs/Azurite/node_modules/.bin/azurite ]; then
+  npm install --prefix stubs/Azurite --no-package-lock --no-audit --no-fund >/dev/null || echo "Azurite was not installed"
+fi
 if ! dotnet build Deployer.sln -nologo -v:q -clp:ErrorsOnly -m; then
   echo "build failed"
   echo "0 passed, 1 failed"
