@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Talnelio.Common.SPWebServicesHelper.SPS2003AreaServiceWs;
 
@@ -53,10 +54,10 @@ namespace Talnelio.Common.SPS2003Handler
             return true;
         }
 
-        /// <summary>The area's url from its id, at the virtual server of that host name.</summary>
+        /// <summary>The area's url from its id, at the virtual server of that host name (of the configuration's, else the server's).</summary>
         private string AreaUrl(string serverName, Guid guid)
         {
-            VirtualServer virtualServer = GetVirtualServers(true).Values.First(server => string.Equals(WebUtils.GetHostNameFormFullPath(server.Url), serverName, StringComparison.OrdinalIgnoreCase));
+            VirtualServer virtualServer = (NetworkConfig.VirtualServers ?? (IEnumerable<VirtualServer>)GetVirtualServers(true).Values).First(server => string.Equals(WebUtils.GetHostNameFormFullPath(server.Url), serverName, StringComparison.OrdinalIgnoreCase));
             return _areasWs.GetAreaData(PortalUrl(virtualServer.Url), guid).WebUrl.TrimEnd(StringSplits.Slash);
         }
     }

@@ -28,8 +28,15 @@ namespace Talnelio.Common.SPS2003Handler
         #region Templates
 
         /// <summary>
+        /// The lists a new web of SharePoint 2003's site definition (by its id) has, which no web service tells: the team
+        /// site definition's (STS, 1) document library; a portal area's (the Area service's hidden definitions) none.
+        /// </summary>
+        private static readonly Dictionary<int, string> SiteDefinitionLibraries = new Dictionary<int, string> { { 1, "Shared Documents" } };
+
+        /// <summary>
         /// The server's site definitions for the language (Sites), each with the list templates the
-        /// server offers (Webs, as Central Administration's web has them).
+        /// server offers (Webs, as Central Administration's web has them) and the lists a new web of it has
+        /// (its list configurations); the hidden ones are the portal's area definitions.
         /// </summary>
         public override SPWebTemplateCollection GetWebTemplates(uint lcid)
         {
@@ -45,6 +52,10 @@ namespace Talnelio.Common.SPS2003Handler
                 if (hash > 0 && int.TryParse(template.Name.Substring(hash + 1), out configuration))
                     webTemplate.ConfigurationId = configuration;
                 webTemplate.ListTemplates = GetListTemplatesOfWeb(url, (int)lcid);
+                string library;
+                ListTemplate libraryTemplate = webTemplate.ListTemplates.FirstOrDefault(t => t.ServerTemplate == 101);
+                webTemplate.ListConfigurations = SiteDefinitionLibraries.TryGetValue(template.ID, out library) && libraryTemplate != null
+                    ? new[] { new TemplateListConfiguration(libraryTemplate, library, library, false) } : new TemplateListConfiguration[0];
                 result.Add(webTemplate);
             }
             return result;

@@ -8,6 +8,7 @@ using System.Xml;
 using Talnelio.Common.Security;
 using Talnelio.Common.SPS2003Handler.Security;
 using Talnelio.Common.SPS2007Handler;
+using Talnelio.Common.SPS2007Handler.ContentTypes;
 using Talnelio.Common.SPWebServicesHelper.SPS2003SiteDataWs;
 
 namespace Talnelio.Common.SPS2003Handler
@@ -204,6 +205,9 @@ namespace Talnelio.Common.SPS2003Handler
                     if (string.IsNullOrEmpty(itemUrl) || SPSUtils.IsUrlUnder(itemUrl, list.Url))
                         result.Add(list);
                 }
+                // A portal area's listings (Area service) are its list too.
+                if (site is Area && string.IsNullOrEmpty(itemUrl) && listTemplateIds == null)
+                    result.Add(new AreaListing(site, EmptyAreaListingPropertySet) { ContentTypes = new List<SPContentTypeData>() });
                 return result;
             }
             catch (Exception ex)
@@ -229,6 +233,8 @@ namespace Talnelio.Common.SPS2003Handler
             list.BaseType = (SPBaseType)SPSUtils.GetNodeAttrInt(listNode, "BaseType", 0);
             list.Url = new Uri(site.Url).GetLeftPart(UriPartial.Authority) + ListRootFolder(listNode);
             list.Credential = NetworkConfig.TargetCredentials;
+            // SharePoint 2003 lists have no content types.
+            list.ContentTypes = new List<SPContentTypeData>();
             if (lite)
                 return list;
             var properties = new PropertyCollection();

@@ -805,8 +805,7 @@ namespace Talnelio.DE2.SPS2003
                     siteTemplate.IsUnique,
                     siteTemplate.IsCustom);
 
-            // IsVisible is copied from IsHidden as-is, with no inversion.
-            spWebTemplate.IsVisible = siteTemplate.IsHidden;
+            spWebTemplate.IsVisible = !siteTemplate.IsHidden;
             spWebTemplate.WebTemplateFeatureId = siteTemplate.WebTemplateFeatureId;
             spWebTemplate.AssociatedSiteFeatures = siteTemplate.AssociatedSiteFeatures;
             spWebTemplate.BaseTemplateName = siteTemplate.BaseTemplateName;

@@ -1332,7 +1332,7 @@ namespace Talnelio.DE2.SPS2003
 
 				sps2003SiteTemplate = new SPS2003SiteTemplate(managerTemplate.ID, managerTemplate.ConfigurationId,
 					managerTemplate.Title, managerTemplate.Name, managerTemplate.IsUnique,
-					managerTemplate.IsPortal, managerTemplate.IsHidden, managerTemplate.ImageUrl,
+					managerTemplate.IsPortal, !managerTemplate.IsVisible, managerTemplate.ImageUrl,
 					managerTemplate.IsCustom, languageId, sptlCollection.ToArray(), managerTemplate.AssociatedSiteFeatures);
 
 				sps2003SiteTemplate.WebTemplateFeatureId = managerTemplate.WebTemplateFeatureId;

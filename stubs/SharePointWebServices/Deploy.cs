@@ -1,7 +1,7 @@
 // Stand-in for a SharePoint 2003 server (continued): what the 2003 contents manager calls to create and
 // rename things, over the webs, lists and items SharePointSoapServer keeps:
 //   _vti_bin/Sites.asmx     GetSiteTemplates (the server's site definitions: Team Site, Blank Site,
-//                           Document Workspace, all of template 1)
+//                           Document Workspace, all of template 1, and the portal's hidden Topic Area)
 //   _vti_bin/Webs.asmx      GetListTemplates (Document Library 101, Custom List 100)
 //   _vti_bin/Lists.asmx     AddList (a library or list of those templates, with its default view),
 //                           UpdateList with deleteFields (removes the fields and their values),
@@ -37,7 +37,8 @@ namespace SharePointWebServices
         {
             new[] { "1", "STS#0", "Team Site" },
             new[] { "1", "STS#1", "Blank Site" },
-            new[] { "1", "STS#2", "Document Workspace" }
+            new[] { "1", "STS#2", "Document Workspace" },
+            new[] { "31", "SPSTOPIC#0", "Topic Area" }
         };
 
         static readonly string[][] ListDefinitions =
@@ -54,7 +55,8 @@ namespace SharePointWebServices
                 case "_vti_bin/sites.asmx/GetSiteTemplates":
                     return "<GetSiteTemplatesResponse xmlns=\"" + SharePointSoapNs + "\"><GetSiteTemplatesResult>0</GetSiteTemplatesResult><TemplateList>" +
                         string.Concat(SiteDefinitions.Select(d => "<Template ID=\"" + d[0] + "\" Title=\"" + d[2] + "\" Name=\"" + d[1] +
-                        "\" Description=\"\" ImageUrl=\"/_layouts/images/stsprev.png\" IsCustom=\"false\" IsSubWebOnly=\"false\" IsRootWebOnly=\"false\" IsUnique=\"false\" IsHidden=\"false\" />")) +
+                        "\" Description=\"\" ImageUrl=\"/_layouts/images/stsprev.png\" IsCustom=\"false\" IsSubWebOnly=\"false\" IsRootWebOnly=\"false\" IsUnique=\"false\" IsHidden=\"" +
+                        (d[0] != "1" ? "true" : "false") + "\" />")) +
                         "</TemplateList></GetSiteTemplatesResponse>";
                 case "_vti_bin/webs.asmx/GetListTemplates":
                     return Wrap(call, "<ListTemplates>" + string.Concat(ListDefinitions.Select(d => "<ListTemplate Name=\"" + d[0] + "\" DisplayName=\"" + d[1] +
@@ -110,7 +112,8 @@ namespace SharePointWebServices
                     XmlElement top = FindWeb(sitePath);
                     top.SetAttribute("Language", Arg(call, "Lcid"));
                     top.SetAttribute("Template", siteDefinition[0]);
-                    AddList(WebUrl(top), "Shared Documents", 101, false);
+                    if (siteDefinition[0] == "1")
+                        AddList(WebUrl(top), "Shared Documents", 101, false);
                     return Wrap(call, SecurityElement.Escape(WebUrl(top)));
                 case "_vti_bin/views.asmx/GetViewCollection":
                     XmlElement viewed = FindList(web, Arg(call, "listName"));
@@ -265,7 +268,8 @@ namespace SharePointWebServices
                             if (!SiteDefinitions.Any(d => d[0] == pair.Value))
                                 throw new InvalidOperationException("The site template " + pair.Value + " is not on this server.");
                             web.SetAttribute("Template", pair.Value);
-                            AddList(WebUrl(web), "Shared Documents", 101, false);
+                            if (pair.Value == "1")
+                                AddList(WebUrl(web), "Shared Documents", 101, false);
                         }
                     }
                     return "<p>message=successfully set service meta-info\n";

@@ -99,26 +99,26 @@ namespace Deployer.Tests
         {
             // The server is a portal: its root site is the home area.
             _server.AddArea(_server.Url, "Home", "Portal");
-            var netConfig = new SPS2003NetworkConfiguration { TargetCredentials = new System.Net.NetworkCredential() };
-            using (var manager = new SPS2003ContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync()))
-            {
-                // What the committer asks of the manager for a new area (CommitCreateArea).
-                var home = (Area)manager.GetRootSitesLite(new VirtualServer(Guid.NewGuid(), _server.Url.TrimEnd('/'))).Single();
-                var created = manager.CreateArea(home, "Projects", "", "", null);
-                Assert.Equal(_server.Url + "Projects", created.Url);
-                Assert.Equal("SPSTOPIC#0", ((XmlElement)StandInContent().SelectSingleNode("//Web[@Url='Projects']")).GetAttribute("AreaTemplate"));
-            }
             var project = NewProject();
             // The connect wizard reads the sub-sites (the home area's sub-areas).
             var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false, 3);
-            var area = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Area>().Single(a => !(a is SPS2003HomeArea));
+            var home = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003HomeArea>().Single();
             new CommitToSPS2003Command(target).Execute();
+
+            // New area, of the portal's template the dialog offers.
+            var template = target.PortalSiteTemplates.Single();
+            var create = new CreateSPS2003AreaCommand(home, "Projects", template.Name, home.Language);
+            Assert.True(create.Execute());
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            Assert.Equal("SPSTOPIC#0", ((XmlElement)StandInContent().SelectSingleNode("//Web[@Url='Projects']")).GetAttribute("AreaTemplate"));
+            var area = create.NewArea;
+            Assert.Equal(_server.Url + "Projects", area.Url);
 
             // The area is renamed, then given a new title and description.
             Assert.True(new RenameSPS2003ItemCommand(area, "Programmes").Execute());
             area.SetPropertyValue(area.PropertySet[SPS2003InfoStore.SiteTitleProperty.Name], "Our programmes");
             area.SetPropertyValue(area.PropertySet[SPS2003InfoStore.SiteDescriptionProperty.Name], "What we run");
-            var commit = new CommitBehindTheLicenceCheck(target);
             Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
             var web = (XmlElement)StandInContent().SelectSingleNode("//Web[@Url='Projects']");
             Assert.Equal(new[] { "Our programmes", "What we run" }, new[] { web.GetAttribute("Title"), web.GetAttribute("Description") });
