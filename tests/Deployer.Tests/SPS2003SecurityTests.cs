@@ -132,7 +132,7 @@ namespace Deployer.Tests
             Assert.Empty(((CompositeInfoItem)read.FirstRoot).AllDescendants.OfType<SPS2003Area>().Where(a => !(a is SPS2003HomeArea)));
         }
         [Fact]
-        public void ALibrarysColumnIsChangedAndAColumnSetAssigned()
+        public void ALibrarysColumnIsChangedAColumnSetAssignedAndAColumnRemoved()
         {
             var project = NewProject();
             var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
@@ -157,6 +157,16 @@ namespace Deployer.Tests
             Assert.NotNull(fields.SelectSingleNode("Field[@Name='Budget']"));
             var readSet = Library(Connect(project, InfoStoreLocation.Source, false)).ChildrenPropertySet;
             Assert.Equal(new[] { "Division", "Budget" }, new[] { readSet["Department"].DisplayName, readSet["Budget"].DisplayName });
+
+            // The Division column is deleted in the Metadata view (what its Delete does once confirmed).
+            var metadata = new PropertiesInfoStore(target);
+            metadata.RemoveItem(metadata.Roots.OfType<PropertySetItem>().Single(s => s.BaseInfoItemPropertySet == library.ChildrenPropertySet)
+                .Children.OfType<PropertyItem>().Single(p => p.InfoItemProperty.Name == "Department"));
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            Assert.Null(StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Fields/Field[@Name='Department']"));
+            readSet = Library(Connect(project, InfoStoreLocation.Source, false)).ChildrenPropertySet;
+            Assert.Null(readSet["Department"]);
+            Assert.NotNull(readSet["Budget"]);
         }
     }
 }
