@@ -246,6 +246,25 @@ namespace Talnelio.Common.SPS2003Handler
             Rpc(siteUrl, "set service meta-info", new FPSEParam("service_name", ServicePath(siteUrl)), new FPSEParam("meta_info", vector.Append(']').ToString()));
         }
 
+        /// <summary>
+        /// Keeps a list's source in its web's property bag (the web's meta-info, RPC set service meta-info) under the
+        /// Deployer's key and the list's id; a list with no source has nothing to keep. A failure is only a warning.
+        /// </summary>
+        public override void WriteItemSourceToPropertyBag(ISPSecurityElement item)
+        {
+            var list = item as SPList;
+            if (list == null || list.SourceXml == null)
+                return;
+            try
+            {
+                SetWebMetaInfo(list.ParentSite.Url, "{DFC8691F-2432-4741-B780-3CAE3235A612}" + list.Guid.ToString("B"), "SW", Utils.SerializeToXml(list.SourceXml));
+            }
+            catch (Exception ex)
+            {
+                LogERWarning("Failed saving list information to the web propertybag.", ex);
+            }
+        }
+
         /// <summary>A new site collection at the site's url (Admin.CreateSite), read as the site.</summary>
         public override Site CreateRootSite(Site site, SPWebTemplate webTemplate, Site portalSite, ErrorInfo priorError)
         {

@@ -9,8 +9,9 @@
 //                           <list>/Attachments/<id>/<name>, where a GET reads them)
 //   _vti_bin/Views.asmx     GetViewCollection, GetView, AddView, DeleteView (views kept in the list)
 //   _vti_bin/_vti_aut/author.dll  FrontPage Server Extensions RPC: open service (a web's meta-info:
-//                           vti_webtemplate, vti_title, vti_description), create service (a sub-web),
-//                           set service meta-info (its title, description and, once, its template:
+//                           vti_webtemplate, vti_title, vti_description and its property bag's keys),
+//                           create service (a sub-web), set service meta-info (its title,
+//                           description, property bag keys and, once, its template:
 //                           template 1 gives it a "Shared Documents" library), remove service (a
 //                           sub-web with its sub-webs and documents), move document (renames a
 //                           document or folder with what it holds), url to web url, checkout
@@ -240,7 +241,8 @@ namespace SharePointWebServices
                         throw new InvalidOperationException("There is no web at " + servicePath);
                     return "<p>service=\n<ul>\n<li>service_name=" + HttpUtility.HtmlEncode(servicePath) + "\n<li>meta_info=\n<ul>\n" +
                         MetaInfo("vti_webtemplate", "IR", web.HasAttribute("Template") ? web.GetAttribute("Template") : "1") +
-                        MetaInfo("vti_title", "SW", web.GetAttribute("Title")) + MetaInfo("vti_description", "SW", web.GetAttribute("Description")) + "</ul>\n</ul>\n";
+                        MetaInfo("vti_title", "SW", web.GetAttribute("Title")) + MetaInfo("vti_description", "SW", web.GetAttribute("Description")) +
+                        string.Concat(web.SelectNodes("MetaInfo").Cast<XmlElement>().Select(m => MetaInfo(m.GetAttribute("Key"), "SW", m.GetAttribute("Value")))) + "</ul>\n</ul>\n";
                 case "create service":
                     if (web != null || FindWeb(ParentPath(servicePath)) == null || servicePath.Length == 0)
                         throw new InvalidOperationException("A web can't be made at " + servicePath + ": it exists or its parent doesn't.");
@@ -270,6 +272,13 @@ namespace SharePointWebServices
                             web.SetAttribute("Template", pair.Value);
                             if (pair.Value == "1")
                                 AddList(WebUrl(web), "Shared Documents", 101, false);
+                        }
+                        else if (!pair.Key.StartsWith("vti_"))
+                        {
+                            // The web's property bag.
+                            XmlElement property = web.SelectNodes("MetaInfo").Cast<XmlElement>().FirstOrDefault(m => m.GetAttribute("Key") == pair.Key) ?? Child(web, "MetaInfo");
+                            property.SetAttribute("Key", pair.Key);
+                            property.SetAttribute("Value", pair.Value);
                         }
                     }
                     return "<p>message=successfully set service meta-info\n";

@@ -230,8 +230,9 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void AFolderDeployedIntoTheSiteBecomesASubSiteThatIsRenamedAndDeleted()
+        public void AFolderDeployedIntoTheSiteBecomesASubSiteWithItsDocumentsThatIsRenamedAndDeleted()
         {
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
             var project = NewProject();
             var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
@@ -249,6 +250,8 @@ namespace Deployer.Tests
             new CommitToSPS2003Command(target).Execute();
             var commit = new CommitBehindTheLicenceCheck(target);
             Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            // The folder's documents are in the library the sub-site's template makes.
+            Assert.Equal("plan", File.ReadAllText(Path.Combine(_server.Folder, "Docs", "Shared Documents", "plan.txt")));
 
             var docs = home.AllDescendants.OfType<SPS2003Wss>().Single(w => w.Title == "Docs");
             Assert.True(new RenameSPS2003ItemCommand(docs, "Team documents").Execute());
