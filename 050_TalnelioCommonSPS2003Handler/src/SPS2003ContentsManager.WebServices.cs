@@ -291,6 +291,12 @@ namespace Talnelio.Common.SPS2003Handler
             XmlElement field = (XmlElement)method.AppendChild(xmlDoc.CreateElement("Field"));
             field.SetAttribute("Type", prop.Type.ToString());
             field.SetAttribute("DisplayName", string.IsNullOrEmpty(prop.DisplayName) ? prop.Name : prop.DisplayName);
+            if (prop.IsLookup)
+            {
+                // A lookup field shows a column of another list.
+                field.SetAttribute("List", prop.GetIdOfListLookingAt());
+                field.SetAttribute("ShowField", prop.PropertyLookingAt);
+            }
             XmlNode result = _listsWs.UpdateList(list.ParentSite.Url, list.Guid.ToString("B"), null, newFields, null, null, null);
             if (!SPSUtils.CheckMethodResults(result))
                 throw new SPS2003HandlerUserException(SPSUtils.GetErrorMessageFromMethodResult(result));

@@ -541,6 +541,10 @@ namespace SharePointWebServices
             if (name.Length == 0 || list["Fields"].SelectNodes("Field").Cast<XmlElement>().Any(f => f.GetAttribute("Name") == name))
                 return "<Method ID=\"" + method.GetAttribute("ID") + "\"><ErrorCode>0x81020020</ErrorCode><ErrorText>A field named '" + SecurityElement.Escape(name) + "' is already in the list or has no name.</ErrorText></Method>";
             XmlElement field = AddField(list["Fields"], name, sent.GetAttribute("DisplayName"), sent.GetAttribute("Type"), false);
+            // A lookup's list and the column of it shown.
+            foreach (string attribute in new[] { "List", "ShowField" })
+                if (sent.HasAttribute(attribute))
+                    field.SetAttribute(attribute, sent.GetAttribute(attribute));
             return "<Method ID=\"" + method.GetAttribute("ID") + "\"><ErrorCode>0x00000000</ErrorCode>" + field.OuterXml + "</Method>";
         }
 

@@ -270,6 +270,38 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AFolderDeployedWithALookupColumnGivesTheLibraryTheLookup()
+        {
+            Guid projects = _server.AddList(_server.Url, "Projects", 100, false);
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
+            var project = NewProject();
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
+            Assert.True(add.Execute(), add.Exception?.ToString());
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), Library(target), new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            // The property mapping step gives the library a new lookup column of the Projects list's titles.
+            var lookup = target.CreateProperty("Project", "Project", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Lookup,
+                true, true, true, false, null, false, true, false, false, null);
+            foreach (var entry in new Dictionary<string, string> { { "Type", "Lookup" }, { "List", projects.ToString("B") }, { "ShowField", "Title" },
+                { "PropertyExtraAttributesEntry", "<Field Type=\"Lookup\" List=\"" + projects.ToString("B") + "\" ShowField=\"Title\" />" } })
+                lookup.SetExtraData(entry.Key, entry.Value);
+            options.Mappings.First().TargetSet.Add(lookup);
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Assert.Single(target.ExecutedCommands.OfType<CreateLookupPropertyCommand>());
+            new CommitToSPS2003Command(target).Execute();
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            var field = (System.Xml.XmlElement)StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Fields/Field[@Name='Project']");
+            Assert.Equal(new[] { "Lookup", projects.ToString("B"), "Title" }, new[] { field.GetAttribute("Type"), field.GetAttribute("List"), field.GetAttribute("ShowField") });
+        }
+
+        [Fact]
         public void ChangesInTheTargetStoreReachTheLibrary()
         {
             using (var client = new System.Net.WebClient())
