@@ -28,8 +28,15 @@ namespace Talnelio.Common.SPS2003Handler
         #region Templates
 
         /// <summary>
+        /// The lists a new web of SharePoint 2003's site definition (by its id) has, which no web service tells: the team
+        /// site definition's (STS, 1) document library; a portal area's (the Area service's hidden definitions) none.
+        /// </summary>
+        private static readonly Dictionary<int, string> SiteDefinitionLibraries = new Dictionary<int, string> { { 1, "Shared Documents" } };
+
+        /// <summary>
         /// The server's site definitions for the language (Sites), each with the list templates the
-        /// server offers (Webs, as Central Administration's web has them).
+        /// server offers (Webs, as Central Administration's web has them) and the lists a new web of it has
+        /// (its list configurations); the hidden ones are the portal's area definitions.
         /// </summary>
         public override SPWebTemplateCollection GetWebTemplates(uint lcid)
         {
@@ -45,6 +52,10 @@ namespace Talnelio.Common.SPS2003Handler
                 if (hash > 0 && int.TryParse(template.Name.Substring(hash + 1), out configuration))
                     webTemplate.ConfigurationId = configuration;
                 webTemplate.ListTemplates = GetListTemplatesOfWeb(url, (int)lcid);
+                string library;
+                ListTemplate libraryTemplate = webTemplate.ListTemplates.FirstOrDefault(t => t.ServerTemplate == 101);
+                webTemplate.ListConfigurations = SiteDefinitionLibraries.TryGetValue(template.ID, out library) && libraryTemplate != null
+                    ? new[] { new TemplateListConfiguration(libraryTemplate, library, library, false) } : new TemplateListConfiguration[0];
                 result.Add(webTemplate);
             }
             return result;
@@ -233,6 +244,25 @@ namespace Talnelio.Common.SPS2003Handler
                 vector.Append(i == 0 ? "" : ";").Append(keyTypeValues[i]).Append(';').Append(keyTypeValues[i + 1]).Append('|')
                     .Append(Regex.Replace(keyTypeValues[i + 2] ?? string.Empty, @"[\\;|\[\]]", @"\$0"));
             Rpc(siteUrl, "set service meta-info", new FPSEParam("service_name", ServicePath(siteUrl)), new FPSEParam("meta_info", vector.Append(']').ToString()));
+        }
+
+        /// <summary>
+        /// Keeps a list's source in its web's property bag (the web's meta-info, RPC set service meta-info) under the
+        /// Deployer's key and the list's id; a list with no source has nothing to keep. A failure is only a warning.
+        /// </summary>
+        public override void WriteItemSourceToPropertyBag(ISPSecurityElement item)
+        {
+            var list = item as SPList;
+            if (list == null || list.SourceXml == null)
+                return;
+            try
+            {
+                SetWebMetaInfo(list.ParentSite.Url, "{DFC8691F-2432-4741-B780-3CAE3235A612}" + list.Guid.ToString("B"), "SW", Utils.SerializeToXml(list.SourceXml));
+            }
+            catch (Exception ex)
+            {
+                LogERWarning("Failed saving list information to the web propertybag.", ex);
+            }
         }
 
         /// <summary>A new site collection at the site's url (Admin.CreateSite), read as the site.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for a SharePoint 2003 server (continued): what the 2003 contents manager calls to create and
 // rename things, over the webs, lists and items SharePointSoapServer keeps:
 //   _vti_bin/Sites.asmx     GetSiteTemplates (the server's site definitions: Team Site, Blank Site,
-//                           Document Workspace, all of template 1)
+//                           Document Workspace, all of template 1, and the portal's hidden Topic Area)
 //   _vti_bin/Webs.asmx      GetListTemplates (Document Library 101, Custom List 100)
 //   _vti_bin/Lists.asmx     AddList (a library or list of those templates, with its default view),
 //                           UpdateList with deleteFields (removes the fields and their values),
@@ -9,8 +9,9 @@
 //                           <list>/Attachments/<id>/<name>, where a GET reads them)
 //   _vti_bin/Views.asmx     GetViewCollection, GetView, AddView, DeleteView (views kept in the list)
 //   _vti_bin/_vti_aut/author.dll  FrontPage Server Extensions RPC: open service (a web's meta-info:
-//                           vti_webtemplate, vti_title, vti_description), create service (a sub-web),
-//                           set service meta-info (its title, description and, once, its template:
+//                           vti_webtemplate, vti_title, vti_description and its property bag's keys),
+//                           create service (a sub-web), set service meta-info (its title,
+//                           description, property bag keys and, once, its template:
 //                           template 1 gives it a "Shared Documents" library), remove service (a
 //                           sub-web with its sub-webs and documents), move document (renames a
 //                           document or folder with what it holds), url to web url, checkout
@@ -37,7 +38,8 @@ namespace SharePointWebServices
         {
             new[] { "1", "STS#0", "Team Site" },
             new[] { "1", "STS#1", "Blank Site" },
-            new[] { "1", "STS#2", "Document Workspace" }
+            new[] { "1", "STS#2", "Document Workspace" },
+            new[] { "31", "SPSTOPIC#0", "Topic Area" }
         };
 
         static readonly string[][] ListDefinitions =
@@ -54,7 +56,8 @@ namespace SharePointWebServices
                 case "_vti_bin/sites.asmx/GetSiteTemplates":
                     return "<GetSiteTemplatesResponse xmlns=\"" + SharePointSoapNs + "\"><GetSiteTemplatesResult>0</GetSiteTemplatesResult><TemplateList>" +
                         string.Concat(SiteDefinitions.Select(d => "<Template ID=\"" + d[0] + "\" Title=\"" + d[2] + "\" Name=\"" + d[1] +
-                        "\" Description=\"\" ImageUrl=\"/_layouts/images/stsprev.png\" IsCustom=\"false\" IsSubWebOnly=\"false\" IsRootWebOnly=\"false\" IsUnique=\"false\" IsHidden=\"false\" />")) +
+                        "\" Description=\"\" ImageUrl=\"/_layouts/images/stsprev.png\" IsCustom=\"false\" IsSubWebOnly=\"false\" IsRootWebOnly=\"false\" IsUnique=\"false\" IsHidden=\"" +
+                        (d[0] != "1" ? "true" : "false") + "\" />")) +
                         "</TemplateList></GetSiteTemplatesResponse>";
                 case "_vti_bin/webs.asmx/GetListTemplates":
                     return Wrap(call, "<ListTemplates>" + string.Concat(ListDefinitions.Select(d => "<ListTemplate Name=\"" + d[0] + "\" DisplayName=\"" + d[1] +
@@ -110,7 +113,8 @@ namespace SharePointWebServices
                     XmlElement top = FindWeb(sitePath);
                     top.SetAttribute("Language", Arg(call, "Lcid"));
                     top.SetAttribute("Template", siteDefinition[0]);
-                    AddList(WebUrl(top), "Shared Documents", 101, false);
+                    if (siteDefinition[0] == "1")
+                        AddList(WebUrl(top), "Shared Documents", 101, false);
                     return Wrap(call, SecurityElement.Escape(WebUrl(top)));
                 case "_vti_bin/views.asmx/GetViewCollection":
                     XmlElement viewed = FindList(web, Arg(call, "listName"));
@@ -237,7 +241,8 @@ namespace SharePointWebServices
                         throw new InvalidOperationException("There is no web at " + servicePath);
                     return "<p>service=\n<ul>\n<li>service_name=" + HttpUtility.HtmlEncode(servicePath) + "\n<li>meta_info=\n<ul>\n" +
                         MetaInfo("vti_webtemplate", "IR", web.HasAttribute("Template") ? web.GetAttribute("Template") : "1") +
-                        MetaInfo("vti_title", "SW", web.GetAttribute("Title")) + MetaInfo("vti_description", "SW", web.GetAttribute("Description")) + "</ul>\n</ul>\n";
+                        MetaInfo("vti_title", "SW", web.GetAttribute("Title")) + MetaInfo("vti_description", "SW", web.GetAttribute("Description")) +
+                        string.Concat(web.SelectNodes("MetaInfo").Cast<XmlElement>().Select(m => MetaInfo(m.GetAttribute("Key"), "SW", m.GetAttribute("Value")))) + "</ul>\n</ul>\n";
                 case "create service":
                     if (web != null || FindWeb(ParentPath(servicePath)) == null || servicePath.Length == 0)
                         throw new InvalidOperationException("A web can't be made at " + servicePath + ": it exists or its parent doesn't.");
@@ -265,7 +270,15 @@ namespace SharePointWebServices
                             if (!SiteDefinitions.Any(d => d[0] == pair.Value))
                                 throw new InvalidOperationException("The site template " + pair.Value + " is not on this server.");
                             web.SetAttribute("Template", pair.Value);
-                            AddList(WebUrl(web), "Shared Documents", 101, false);
+                            if (pair.Value == "1")
+                                AddList(WebUrl(web), "Shared Documents", 101, false);
+                        }
+                        else if (!pair.Key.StartsWith("vti_"))
+                        {
+                            // The web's property bag.
+                            XmlElement property = web.SelectNodes("MetaInfo").Cast<XmlElement>().FirstOrDefault(m => m.GetAttribute("Key") == pair.Key) ?? Child(web, "MetaInfo");
+                            property.SetAttribute("Key", pair.Key);
+                            property.SetAttribute("Value", pair.Value);
                         }
                     }
                     return "<p>message=successfully set service meta-info\n";
