@@ -19,7 +19,7 @@ if ! dotnet build Deployer.sln -nologo -v:q -clp:ErrorsOnly -m; then
 fi
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe 2>/dev/null | head -1)
 results=$(mktemp -d)
-classes=$(grep -hoE "^\s*public (sealed )?class [A-Za-z0-9_]+Tests\b" tests/Deployer.Tests/*.cs | awk '{print $NF}' | sort -u)
+classes=$(grep -hoE "^\s*public (sealed |partial )*class [A-Za-z0-9_]+Tests\b" tests/Deployer.Tests/*.cs | awk '{print $NF}' | sort -u)
 # The tests' services listen on localhost: no proxy in between.
 unset http_proxy https_proxy HTTP_PROXY HTTPS_PROXY
 export no_proxy=localhost,127.0.0.1 NO_PROXY=localhost,127.0.0.1
