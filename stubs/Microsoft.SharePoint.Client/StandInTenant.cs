@@ -1,8 +1,8 @@
 // Stand-in for SharePoint Online's tenant: the site collections a ClientContext can open. No server
 // and no sign-in: a site collection exists once it is created here (or through Tenant.CreateSite), or
-// once the setting "SharePointOnline.StandInSites" (appSettings; else the environment variable
-// SPO_STANDIN_SITES) names its URL (several separated by ';'). Where the setting
-// "SharePointOnline.StandInTenant" (else SPO_STANDIN_TENANT) names a folder (the tenant is its file
+// once the environment variable SPO_STANDIN_SITES (else the appSetting "SharePointOnline.StandInSites")
+// names its URL (several separated by ';'). Where the variable SPO_STANDIN_TENANT (else the setting
+// "SharePointOnline.StandInTenant") names a folder (the tenant is its file
 // tenant.bin) or a file, relative to the program's folder or absolute, the tenant is kept there and
 // shared by every process that uses the stand-in: read when a context opens, written when a change
 // is executed (ExecuteQuery) or a site collection created. Without it the tenant is kept in memory
@@ -52,8 +52,8 @@ namespace Microsoft.SharePoint.Client
 
         private static string Setting(string setting, string variable)
         {
-            var value = ConfigurationManager.AppSettings[setting];
-            return string.IsNullOrEmpty(value) ? Environment.GetEnvironmentVariable(variable) : value;
+            var value = Environment.GetEnvironmentVariable(variable);
+            return string.IsNullOrEmpty(value) ? ConfigurationManager.AppSettings[setting] : value;
         }
 
         private static string TenantFile()
