@@ -99,6 +99,7 @@ namespace Microsoft.SharePoint.Client
                 RoleDefinitions = parent.RoleDefinitions;
             }
             RoleAssignments = new RoleAssignmentCollection(this);
+            Lists.Add(new ListCreationInformation { Title = "Documents", Url = "Shared Documents", TemplateType = 101 });
         }
 
         public Guid Id { get; private set; }
