@@ -110,6 +110,11 @@ namespace Talnelio.Common
             }
             catch {}
 
+            // Outside Windows there is no Windows logon (advapi32): the caller goes on as its own
+            // identity, with the credentials the user gave.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return (true);
+
             try
             {
                 // ----- Call LogonUser to obtain a handle to an access token.
