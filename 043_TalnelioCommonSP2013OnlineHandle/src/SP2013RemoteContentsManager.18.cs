@@ -130,6 +130,40 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return true;
         }
 
+        /// <summary>
+        /// Adds a property to a list as a new field (UpdateList's new fields): a managed metadata
+        /// property as a taxonomy field, a choice or lookup with its values; the property takes the
+        /// field's internal name as the list gives it.
+        /// </summary>
+        public override bool CreateProperty(SPList list, Property prop)
+        {
+            SPSContentsManager.CheckForBadItemId(list);
+            LogER("Creating property '{0}' in List '{1}'", prop.Name, list.Url);
+            if (prop.IsManagedMetadata)
+                return CreateTaxonomyField(list, prop);
+
+            XmlDocument xmlFields = new XmlDocument();
+            XmlElement Fields = xmlFields.CreateElement("Fields");
+            XmlElement Method = (XmlElement)Fields.AppendChild(xmlFields.CreateElement("Method"));
+            Method.SetAttribute("ID", "1");
+            XmlElement Field = (XmlElement)Method.AppendChild(xmlFields.CreateElement("Field"));
+            Field.SetAttribute("Type", prop.Type.ToString());
+            Field.SetAttribute("Name", prop.GetOrigName(list.Guid));
+            Field.SetAttribute("DisplayName", string.IsNullOrEmpty(prop.DisplayName) ? prop.Name : prop.DisplayName);
+            if (prop.IsLookup || prop.Type == PropertyType.Choice || prop.Type == PropertyType.MultiChoice)
+                HandlePropertyValues(list, prop, true, xmlFields, Field, out bool propertyNeedUpdate);
+
+            string res = UpdateList(list, Fields, true, GetListVersion(list));
+            if (String.IsNullOrEmpty(res))
+                throw new SPS2003HandlerUserException("Failed creating property '{0}' in List '{1}'", prop.Name, list.Url);
+            XmlDocument created = new XmlDocument();
+            created.LoadXml(res);
+            prop.SetName(SPSRemoteUtils.GetNodeAttr(created.DocumentElement, "Name"), list.Guid);
+            if (list.Properties != null && list.Properties.GetPropertyByName(prop.Name) == null)
+                list.Properties.Add(prop);
+            return true;
+        }
+
         #region Delete Implementation
         /// <summary>
         /// Deletes List
