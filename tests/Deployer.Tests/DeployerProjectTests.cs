@@ -1,6 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using StandInTenant = Microsoft.SharePoint.Client.StandInTenant;
+using Talnelio.Common;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.IoC;
+using Unity;
+using Unity.Lifetime;
 using Talnelio.DE2;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.FileSystem;
@@ -27,10 +34,19 @@ namespace Deployer.Tests
         /// with the template in Db beside the exe, where the new-project command takes it from (here the
         /// runner's exe).
         /// </summary>
-        private string[] Run(CrossAppDomainDelegate job)
+        private string[] Run(CrossAppDomainDelegate job, bool programConfig = false)
         {
             string config = Path.Combine(_dir, "deployer.config");
             File.WriteAllText(config, "<configuration><appSettings><add key='StatusDbType' value='SqLite'/></appSettings></configuration>");
+            if (programConfig)
+            {
+                // The program's own config (its service endpoints, a stand-in tenant of the test's), with the test's assembly bindings.
+                XDocument deployer = XDocument.Load(Path.Combine(Bin, "Deployer.exe.config"));
+                deployer.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == StandInTenant.TenantSetting).SetAttributeValue("value", Path.Combine(_dir, "tenant"));
+                deployer.Root.Element("runtime")?.Remove();
+                deployer.Root.Add(XDocument.Load(typeof(DeployerProjectTests).Assembly.Location + ".config").Root.Element("runtime"));
+                deployer.Save(config);
+            }
             string db = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "Db");
             bool copied = !Directory.Exists(db);
             if (copied)
@@ -96,6 +112,48 @@ namespace Deployer.Tests
             using (DEProject opened = DEProject.CreateProject(copy))
                 sameProject = opened.ProjectId == id;
             AppDomain.CurrentDomain.SetData("result", new[] { savedAs + " " + (path == copy), sameProject.ToString() });
+        }
+
+        private static void SaveAfterCommitJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            string file = Path.Combine(dir, "project.tde");
+            var create = new CreateNewProjectCommand(file, dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            InfoProject project = create.CurrentProject;
+            var store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            // What the program registers at start (TzDE2App.RegisterTypes) and the connection resolves.
+            Container.Current.RegisterInstance<IInvalidCharsMap>(Options.OptionInvalidCharsMapping);
+            Container.Current.RegisterType<IExecutionReport, ExecutionReport>(new ContainerControlledLifetimeManager());
+            const string site = "https://fabrikam.sharepoint.com/sites/save";
+            StandInTenant.CreateSiteCollection(site, "Save");
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = site;
+            reader.CheckPermissions(site, "", "", null, null, null);
+            new SaveProjectCommand(project).Execute();
+            new AddFileSystemRootCommand(store, "Docs", Path.Combine(dir, "docs"), false).Execute();
+
+            // The commit asks the licensing service (not running here) and is refused; it saves the project as it ends.
+            var commit = new CommitToSPS2003Command(target);
+            bool committed = commit.Execute();
+            bool saved = new SaveProjectCommand(project).Execute();
+            new CloseProjectCommand(project).Execute();
+            project = DEProject.CreateProject(file);
+            store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            new LoadProjectCommand(project).Execute();
+            string roots = string.Join("|", store.Roots.Select(r => r.Name));
+            new CloseProjectCommand(project).Execute();
+            AppDomain.CurrentDomain.SetData("result", new[] { committed + " " + saved + " " + commit.Exception?.Message, roots });
+        }
+
+        [Fact]
+        public void AProjectIsSavedAfterTheRefusedCommitToSharePointOnline()
+        {
+            string[] result = Run(SaveAfterCommitJob, programConfig: true);
+
+            Assert.Equal("True True ", result[0]);
+            Assert.Equal("Docs", result[1]);
         }
 
         [Fact]

@@ -43,8 +43,12 @@ namespace Talnelio.Common.Db
         /// <param name="user">User to connect with.</param>
         /// <param name="password">User's password.</param>
         /// <param name="dbPassword">Password to unlock the database.</param>
+        /// <remarks>
+        /// The connection enlists in no ambient transaction: under Mono a WCF channel that can't connect
+        /// (the licensing service's, at the commit) leaves one behind, which no one commits.
+        /// </remarks>
 		public SQLiteDbBoundary(string dbFilePath, string user, string password, string dbPassword)
-			: base(string.Format("Data Source={0};Version=3;password={1}", dbFilePath, dbPassword))
+			: base(string.Format("Data Source={0};Version=3;password={1};Enlist=False", dbFilePath, dbPassword))
 		{
 		    BackendDb = DbBoundaryUtils.BackEndDbType.SqLite;
 		}
