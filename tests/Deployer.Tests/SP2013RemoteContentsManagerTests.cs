@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Microsoft.SharePoint.Client;
+using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
@@ -42,6 +43,41 @@ namespace Deployer.Tests
 
             Assert.Equal(new[] { "Go-live", "Kick-off" }, items.Select(i => (string)i.GetProperty("Title").DirectValue).OrderBy(t => t));
             Assert.All(items, i => Assert.IsType<Talnelio.Common.SPS2003Handler.ListItem>(i));
+        }
+        [Fact]
+        public void ConnectsAsAnotherUserAndAddsAColumnToTheDocumentLibraryOfANamedSite()
+        {
+            // A site collection named for a try (SPO_STANDIN_SITES) comes with its document library.
+            const string siteUrl = "https://litware.sharepoint.com/sites/columns";
+            StandInTenant.CreateSiteCollection(siteUrl, "Columns");
+            var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
+            // Another user's credentials; signed in with the browser's cookies (an option of the program).
+            var netConfig = new SPS2003NetworkConfiguration { SPS2003ClusterAddress = siteUrl, SPSServerDomainName = siteUrl };
+            netConfig.SetGlobalCredentials("alice@litware.com", "secret");
+            bool azureSignIn = Options.OptionUseAzureAuthentication, cookieSignIn = Options.OptionUseIECookieBasedAuthentication;
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            try
+            {
+                var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+                Assert.True(manager.CheckPermissions("16", false));
+
+                // The committer's call for a new column of the library (SPSCommitter.CommitModifyPropertySet).
+                var spList = new SPList("Documents", siteUrl + "/Shared Documents", new Site(Guid.Empty, "Columns", siteUrl), library.Id);
+                var phase = new Property("Project Phase", "Project_x0020_Phase", "Project Phase", "", PropertyType.Text, false, false, false, null, null, null,
+                    ChoiceFormatsEnum.Dropdown, false, false, false);
+                Assert.True(manager.CreateProperty(spList, phase));
+
+                var field = library.Fields.GetByInternalNameOrTitle("Project_x0020_Phase");
+                Assert.Equal(new[] { "Text", "Project Phase" }, new[] { field.TypeAsString, field.Title });
+                Assert.Equal("Project Phase", phase.Name);
+                Assert.Equal("Project_x0020_Phase", phase.GetOrigName(library.Id));
+            }
+            finally
+            {
+                Options.OptionUseAzureAuthentication = azureSignIn;
+                Options.OptionUseIECookieBasedAuthentication = cookieSignIn;
+            }
         }
     }
 }
