@@ -136,7 +136,7 @@ namespace Microsoft.SharePoint.Client
         private Site _site;
         private Web _web;
 
-        public ClientContext(string webFullUrl) : base(webFullUrl) { StandInTenant.Refresh(); }
+        public ClientContext(string webFullUrl) : base(webFullUrl) { StandInTenant.Refresh(); StandInFileServer.Serve(Url); }
         public ClientContext(Uri webFullUrl) : this(webFullUrl.AbsoluteUri) { }
 
         internal void Resolve() { var web = Web; }

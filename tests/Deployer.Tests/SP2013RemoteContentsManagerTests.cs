@@ -1,10 +1,15 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Microsoft.SharePoint.Client;
 using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
+using Talnelio.Common.SPS2007Handler;
 using Xunit;
 using Property = Talnelio.Common.SPS2003Handler.Property;
 using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
@@ -78,6 +83,30 @@ namespace Deployer.Tests
                 Options.OptionUseAzureAuthentication = azureSignIn;
                 Options.OptionUseIECookieBasedAuthentication = cookieSignIn;
             }
+        }
+        [Fact]
+        public void ReadsADocumentsContentAndItsEarlierVersionFromItsUrl()
+        {
+            // A site named with this machine's host and a port: the stand-in serves its files there.
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string siteUrl = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/sites/readback";
+            free.Stop();
+            StandInTenant.CreateSiteCollection(siteUrl, "Read back");
+            var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
+            library.EnableVersioning = true;
+            var file = library.RootFolder.Files.Add(new FileCreationInformation { Url = "plan.txt", Content = Encoding.UTF8.GetBytes("first draft") });
+            file.ListItemAllFields.Update();
+            file.SaveBinary(new FileSaveBinaryInformation { Content = Encoding.UTF8.GetBytes("second draft") });
+
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+            System.Func<int, string> read = version => new StreamReader(manager.DownloadDocumentVersion(new DownloadDocumentRequest
+                { WebUrl = siteUrl, ListId = library.Id, ItemId = file.ListItemAllFields.Id, VersionId = version }).RemoteFileStream).ReadToEnd();
+
+            Assert.Equal("second draft", read(file.UIVersion));
+            Assert.Equal("first draft", read(file.Versions.Single().ID));
         }
     }
 }
