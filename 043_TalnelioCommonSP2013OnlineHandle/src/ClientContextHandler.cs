@@ -114,7 +114,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
             if (objType == FileSystemObjectType.Folder)
             {
-                var spHost = new Uri(parentFolderUrl).Host;
+                var spHost = new Uri(parentFolderUrl).Authority;
                 var str = parentFolderUrl.Split(new[] { "/" + spHost + "/" }, StringSplitOptions.None);
                 var folderUrl = "/" + str[1];
                 var parentFolder = clientContext.Web.GetFolderByServerRelativePath(ResourcePath.FromDecodedUrl(folderUrl));
@@ -214,7 +214,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 int MAX_FILE_SIZE = 10485760; //10MB
 
 
-                var spHost = new Uri(destItem.Url).Host;
+                var spHost = new Uri(destItem.Url).Authority;
                 // Server-relative folder path is derived the same way as in CreateListItem.
                 var str = destItem.FolderUrl.Split(new[] { "/" + spHost + "/" }, StringSplitOptions.None);
                 var folderUrl = "/" + str[1];

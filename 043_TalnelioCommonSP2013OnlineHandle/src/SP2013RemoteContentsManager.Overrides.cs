@@ -12,9 +12,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
 {
     public partial class SP2013RemoteContentsManager
     {
+        /// <summary>Reads the membership providers the configuration names (none unless set), as the remote-service managers do.</summary>
         public override void GetUsersOfMembershipProvidersAsync(ADSecurityEntityCollectionSync globalUsers)
         {
-            throw NotInFirstCommit();
+            MembershipProvidersServices.GetUsersOfMembershipProvidersAsync(this, NetworkConfig.MembershipProvidersToRead ?? new string[0], globalUsers);
         }
 
         public override SPList CreateList(SPList listToCreate, bool retrieveExisting, Dictionary<string, string> mappedCTsName, List<SPContentTypeData> sourceListCTs, List<SPContentTypeData> mappedCTObject)
