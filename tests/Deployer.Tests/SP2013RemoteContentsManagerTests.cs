@@ -95,7 +95,14 @@ namespace Deployer.Tests
             StandInTenant.CreateSiteCollection(siteUrl, "Read back");
             var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
             library.EnableVersioning = true;
-            var file = library.RootFolder.Files.Add(new FileCreationInformation { Url = "plan.txt", Content = Encoding.UTF8.GetBytes("first draft") });
+            // Uploaded as the manager uploads a document, then changed: the library keeps the first draft as a version.
+            var draft = Path.GetTempFileName();
+            System.IO.File.WriteAllText(draft, "first draft");
+            ClientContextHandler.UploadDocUsingClientContext(draft, new ClientContext(siteUrl), new MSOList { ID = library.Id, Title = "Documents", ParentSiteUrl = siteUrl },
+                new UploadDocumentRequest { WebUrl = siteUrl, ListId = library.Id, Metadata = new ItemMetadata() }, "FileSystem",
+                new Talnelio.Common.SPS2003Handler.ListItem("plan.txt", siteUrl + "/Shared Documents/plan.txt", "1", new PropertyCollection()), out _, out _, "plan.txt");
+            System.IO.File.Delete(draft);
+            var file = library.RootFolder.Files.Single();
             file.ListItemAllFields.Update();
             file.SaveBinary(new FileSaveBinaryInformation { Content = Encoding.UTF8.GetBytes("second draft") });
 
