@@ -45,14 +45,22 @@ namespace Microsoft.SharePoint.Client
                 var context = listener.GetContext();
                 using (var response = context.Response)
                 {
-                    var content = context.Request.HttpMethod == "GET" ? Content(context.Request.Url) : null;
-                    if (content == null)
+                    try
                     {
-                        response.StatusCode = 404;
-                        continue;
+                        var content = context.Request.HttpMethod == "GET" ? Content(context.Request.Url) : null;
+                        if (content == null)
+                        {
+                            response.StatusCode = 404;
+                            continue;
+                        }
+                        response.ContentLength64 = content.Length;
+                        response.OutputStream.Write(content, 0, content.Length);
                     }
-                    response.ContentLength64 = content.Length;
-                    response.OutputStream.Write(content, 0, content.Length);
+                    // A request the tenant can't answer fails alone; the program goes on.
+                    catch (Exception)
+                    {
+                        response.StatusCode = 500;
+                    }
                 }
             }
         }
