@@ -28,9 +28,15 @@ namespace Talnelio.Common.SP2013OnlineHandler
             throw new NotImplementedException("UploadInfoPathTemplate not implemented");
         }
 
+        /// <summary>The item's version (its label, e.g. "2.0", is version id 2 * 512) downloaded from its web into the file.</summary>
         public bool DownloadDocumentVersion(Talnelio.Common.SPS2003Handler.Item listItem, string tempFilePath)
         {
-            throw new NotImplementedException("DownloadDocumentVersion not implemented");
+            var label = System.Version.Parse(listItem.Version);
+            using (var content = DownloadDocumentVersion(new Talnelio.Common.SPS2007Handler.DownloadDocumentRequest { WebUrl = listItem.List.ParentSite.Url, ListId = listItem.List.Guid,
+                ItemId = int.Parse(listItem.Id), VersionId = label.Major * 512 + label.Minor }).RemoteFileStream)
+            using (var file = System.IO.File.Create(tempFilePath))
+                content.CopyTo(file);
+            return true;
         }
 
         public bool DownloadAttachment(Talnelio.Common.SPS2003Handler.Item listItem, FileDetails attachment, string attachmentPath)

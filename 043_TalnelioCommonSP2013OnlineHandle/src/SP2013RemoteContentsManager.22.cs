@@ -211,11 +211,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 bool userSkipLookupColumns = false;
                 List<Dictionary<string, object>> items = new List<Dictionary<string, object>>();
 
-                // Items are only queried for non-library lists, or for document libraries when
-                // only folders are wanted. A document library read for files leaves the list empty
-                // and the method returns an empty dictionary.
+                // A document library's files are queried unless only its folders are wanted.
                 if (list.BaseType != SPBaseType.DocumentLibrary || (list.BaseType == SPBaseType.DocumentLibrary &&
-                    tempReadOnlyFolders))
+                    (tempReadOnlyFolders || !readOnlyFolders)))
                 {
                     Log.WriteLine(LogLevel.Debug, "SPRemoteHandler", "Reading Items in Folder '{0}'", folderUrl);
 

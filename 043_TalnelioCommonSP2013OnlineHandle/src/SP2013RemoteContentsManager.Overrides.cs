@@ -157,10 +157,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             string folderUrl = folder == null ? list.Url : folder.Url;
             string folderServerRelativeUrl = new Uri(folderUrl).AbsolutePath;
-            var items = GetItemsAndPropertiesCore(list, folder, props, readVersions, readOnlyFolders, readSecurity,
-                folderUrl, folderServerRelativeUrl, readOnlyFolders, readDiscussionWithItems);
             var result = new ItemCollection();
-            result.AddRange(items.Values);
+            // The core reads one kind of a library's items a call (FSObjType): its folders, then its files.
+            if (list.BaseType == SPBaseType.DocumentLibrary && !readOnlyFolders)
+                result.AddRange(GetItemsAndPropertiesCore(list, folder, props, readVersions, readOnlyFolders, readSecurity,
+                    folderUrl, folderServerRelativeUrl, true, readDiscussionWithItems).Values);
+            result.AddRange(GetItemsAndPropertiesCore(list, folder, props, readVersions, readOnlyFolders, readSecurity,
+                folderUrl, folderServerRelativeUrl, readOnlyFolders, readDiscussionWithItems).Values);
             return result;
         }
 

@@ -464,7 +464,7 @@ namespace Talnelio.DE2.SPS2003
         {
             if (_contentsManager == null)
                 InitContentsManager();
-            return ((SPS2007ContentsManager) _contentsManager).DownloadDocumentVersion(listItem,
+            return ((ISPS2007ContentsManager) _contentsManager).DownloadDocumentVersion(listItem,
                                                                                                         tempFilePath);
         }
 

@@ -10,6 +10,13 @@ using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
 using Talnelio.Common.SPS2007Handler;
+using Talnelio.Common.Db;
+using Talnelio.Common.ExecutionReport;
+using Talnelio.Common.IoC;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.SPS2003;
+using Unity;
+using Unity.Lifetime;
 using Xunit;
 using Property = Talnelio.Common.SPS2003Handler.Property;
 using PropertyType = Talnelio.Common.SPS2003Handler.PropertyType;
@@ -84,8 +91,15 @@ namespace Deployer.Tests
                 Options.OptionUseIECookieBasedAuthentication = cookieSignIn;
             }
         }
+        // The licence gate (DEProject's licensed store types) stands before this point, as in SharePointDeployTests.
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
         [Fact]
-        public void ReadsADocumentsContentAndItsEarlierVersionFromItsUrl()
+        public void ASourceStoreReadsTheDocumentsOfALibraryWithTheirPropertiesAndContent()
         {
             // A site named with this machine's host and a port: the stand-in serves its files there.
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -94,26 +108,51 @@ namespace Deployer.Tests
             free.Stop();
             StandInTenant.CreateSiteCollection(siteUrl, "Read back");
             var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
-            library.EnableVersioning = true;
-            // Uploaded as the manager uploads a document, then changed: the library keeps the first draft as a version.
-            var draft = Path.GetTempFileName();
-            System.IO.File.WriteAllText(draft, "first draft");
-            ClientContextHandler.UploadDocUsingClientContext(draft, new ClientContext(siteUrl), new MSOList { ID = library.Id, Title = "Documents", ParentSiteUrl = siteUrl },
-                new UploadDocumentRequest { WebUrl = siteUrl, ListId = library.Id, Metadata = new ItemMetadata() }, "FileSystem",
-                new Talnelio.Common.SPS2003Handler.ListItem("plan.txt", siteUrl + "/Shared Documents/plan.txt", "1", new PropertyCollection()), out _, out _, "plan.txt");
-            System.IO.File.Delete(draft);
-            var file = library.RootFolder.Files.Single();
-            file.ListItemAllFields.Update();
-            file.SaveBinary(new FileSaveBinaryInformation { Content = Encoding.UTF8.GetBytes("second draft") });
+            foreach (var name in new[] { "budget.csv", "plan.txt" })
+            {
+                var item = library.RootFolder.Files.Add(new FileCreationInformation { Url = name, Content = Encoding.UTF8.GetBytes("content of " + name) }).ListItemAllFields;
+                item["Title"] = "Title of " + name;
+                item.Update();
+            }
+            string dir = Path.Combine(Path.GetTempPath(), "spo-source-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, "project.tde");
+            System.IO.File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var source = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Source);
+            Container.Current.RegisterInstance<IInvalidCharsMap>(Options.OptionInvalidCharsMapping);
+            Container.Current.RegisterType<IExecutionReport, ExecutionReport>(new ContainerControlledLifetimeManager());
+            bool azureSignIn = Options.OptionUseAzureAuthentication, cookieSignIn = Options.OptionUseIECookieBasedAuthentication;
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            try
+            {
+                // Connected as the program connects a store, then the library's items read as its tree opens them.
+                var reader = (SPSReader)source.CreateReader();
+                reader.ServerName = siteUrl;
+                Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
+                reader.VirtualServers = new VirtualServerCollection { source.NetworkConfiguration.VirtualServers.First() };
+                reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+                reader.TotalDepthToGoForReadingSubsite = 2;
+                var connect = new ConnectToSPSCommand(reader);
+                Assert.True(connect.Execute(), connect.Exception?.ToString());
+                var sourceLibrary = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Documents");
+                Assert.True(reader.GetSubItems(sourceLibrary, sourceLibrary, null));
 
-            var netConfig = new SPS2003NetworkConfiguration();
-            netConfig.SetGlobalCredentials("deployer", "secret");
-            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
-            System.Func<int, string> read = version => new StreamReader(manager.DownloadDocumentVersion(new DownloadDocumentRequest
-                { WebUrl = siteUrl, ListId = library.Id, ItemId = file.ListItemAllFields.Id, VersionId = version }).RemoteFileStream).ReadToEnd();
-
-            Assert.Equal("second draft", read(file.UIVersion));
-            Assert.Equal("first draft", read(file.Versions.Single().ID));
+                // Each document's content as a deploy downloads it (UploadSPS2003FileCommand through the store's handler).
+                var documents = sourceLibrary.Children.OfType<SPS2003File>().OrderBy(d => d.Name, StringComparer.Ordinal).ToList();
+                var downloader = (IInfoStoreSourceHandlerDownloader)project.GetStoreHandler(source);
+                Assert.Equal(new[] { "budget.csv", "plan.txt" }, documents.Select(d => d.Name));
+                Assert.Equal(new[] { "Title of budget.csv", "Title of plan.txt" }, documents.Select(d => d.Properties["Title"]));
+                Assert.Equal(new[] { "content of budget.csv", "content of plan.txt" },
+                    documents.Select(d => System.IO.File.ReadAllText(downloader.DownloadItem(d).GetAllFiles().Single().Href)));
+            }
+            finally
+            {
+                Options.OptionUseAzureAuthentication = azureSignIn;
+                Options.OptionUseIECookieBasedAuthentication = cookieSignIn;
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
         }
     }
 }
