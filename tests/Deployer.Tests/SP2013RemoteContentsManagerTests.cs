@@ -107,10 +107,11 @@ namespace Deployer.Tests
             string siteUrl = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/sites/readback";
             free.Stop();
             StandInTenant.CreateSiteCollection(siteUrl, "Read back");
-            var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
+            // A folder with two documents, as a deploy leaves them in the library.
+            var folder = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents").RootFolder.Folders.Add("Docs");
             foreach (var name in new[] { "budget.csv", "plan.txt" })
             {
-                var item = library.RootFolder.Files.Add(new FileCreationInformation { Url = name, Content = Encoding.UTF8.GetBytes("content of " + name) }).ListItemAllFields;
+                var item = folder.Files.Add(new FileCreationInformation { Url = name, Content = Encoding.UTF8.GetBytes("content of " + name) }).ListItemAllFields;
                 item["Title"] = "Title of " + name;
                 item.Update();
             }
@@ -127,7 +128,7 @@ namespace Deployer.Tests
             Options.OptionUseIECookieBasedAuthentication = true;
             try
             {
-                // Connected as the program connects a store, then the library's items read as its tree opens them.
+                // Connected as the program connects a store: the connection reads the library's items.
                 var reader = (SPSReader)source.CreateReader();
                 reader.ServerName = siteUrl;
                 Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
@@ -137,10 +138,10 @@ namespace Deployer.Tests
                 var connect = new ConnectToSPSCommand(reader);
                 Assert.True(connect.Execute(), connect.Exception?.ToString());
                 var sourceLibrary = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Documents");
-                Assert.True(reader.GetSubItems(sourceLibrary, sourceLibrary, null));
 
                 // Each document's content as a deploy downloads it (UploadSPS2003FileCommand through the store's handler).
-                var documents = sourceLibrary.Children.OfType<SPS2003File>().OrderBy(d => d.Name, StringComparer.Ordinal).ToList();
+                var documents = sourceLibrary.Children.OfType<SPS2003Folder>().Single(f => f.Name == "Docs").Children.OfType<SPS2003File>()
+                    .OrderBy(d => d.Name, StringComparer.Ordinal).ToList();
                 var downloader = (IInfoStoreSourceHandlerDownloader)project.GetStoreHandler(source);
                 Assert.Equal(new[] { "budget.csv", "plan.txt" }, documents.Select(d => d.Name));
                 Assert.Equal(new[] { "Title of budget.csv", "Title of plan.txt" }, documents.Select(d => d.Properties["Title"]));
