@@ -847,7 +847,7 @@ namespace Microsoft.SharePoint.Client
             Size = content == null ? 0 : content.Length;
         }
 
-        public int ID { get { return (int)(double.Parse(VersionLabel, CultureInfo.InvariantCulture) * 512); } }
+        public int ID { get { var label = Version.Parse(VersionLabel); return label.Major * 512 + label.Minor; } }
         public string Url { get; internal set; }
         public string VersionLabel { get; private set; }
         public DateTime Created { get; private set; }
