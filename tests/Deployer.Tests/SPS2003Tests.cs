@@ -130,25 +130,39 @@ namespace Deployer.Tests
             return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
         }
 
+        // A file-system source store of the folder Docs, added as the program's Add Folder command adds it.
+        private FileSystemInfoStore DocsSource(InfoProject project)
+        {
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
+            Assert.True(add.Execute(), add.Exception?.ToString());
+            return source;
+        }
+
+        // Plans the deploy of the source's roots into the target item as the deploy dialog does (with the dialog's
+        // choices), without the file system's security.
+        private static void Deploy(FileSystemInfoStore source, CompositeInfoItem target, Action<DeployItemsOptions> choose = null)
+        {
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), target, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            choose?.Invoke(options);
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+        }
+
         [Fact]
         public void AFolderCommittedIntoALibraryIsReadBackWithItsPropertiesAndVersions()
         {
             File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
             File.WriteAllText(Path.Combine(_dir, "Docs", "budget.csv"), "a,b");
             var project = NewProject();
-            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
-            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
-            Assert.True(add.Execute(), add.Exception?.ToString());
+            var source = DocsSource(project);
 
             var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
-            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), Library(target), new Dictionary<InfoItem, string>());
-            options.CreateOptions();
-            options.UpdateChildrenPropertySets();
-            options.CreateMappings();
-            // A file system's security is not deployed into the library (the deploy dialog's choice).
-            options.DeploySecurity = false;
-            var deploy = new DeployToSPSCommand(options);
-            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Deploy(source, Library(target));
 
             // The commit asks the licensing service first: with no licence nothing reaches the library.
             new CommitToSPS2003Command(target).Execute();
@@ -192,24 +206,18 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
             File.WriteAllText(Path.Combine(_dir, "Docs", "Reports", "q1.txt"), "q1");
             var project = NewProject();
-            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
-            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
-            Assert.True(add.Execute(), add.Exception?.ToString());
+            var source = DocsSource(project);
 
             var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
             var home = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
-            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), home, new Dictionary<InfoItem, string>());
-            options.CreateOptions();
-            // The deploy dialog's choice: the folder becomes a new document library.
-            var docs = options[source.Roots.Cast<CompositeInfoItem>().Single()];
-            docs.ListTemplate = home.GetCreatableLists().Single(t => t.ServerTemplate == 101);
-            docs.TargetType = typeof(SPS2003DocumentLibrary);
-            docs.DeployDocuments = true;
-            options.UpdateChildrenPropertySets();
-            options.CreateMappings();
-            options.DeploySecurity = false;
-            var deploy = new DeployToSPSCommand(options);
-            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Deploy(source, home, options =>
+            {
+                // The deploy dialog's choice: the folder becomes a new document library.
+                var docs = options[source.Roots.Cast<CompositeInfoItem>().Single()];
+                docs.ListTemplate = home.GetCreatableLists().Single(t => t.ServerTemplate == 101);
+                docs.TargetType = typeof(SPS2003DocumentLibrary);
+                docs.DeployDocuments = true;
+            });
 
             new CommitToSPS2003Command(target).Execute();
             Assert.False(Directory.Exists(Path.Combine(_server.Folder, "Docs")));
@@ -234,19 +242,11 @@ namespace Deployer.Tests
         {
             File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
             var project = NewProject();
-            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
-            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
-            Assert.True(add.Execute(), add.Exception?.ToString());
+            var source = DocsSource(project);
             var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
             var home = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
             // A folder deployed into a site becomes a sub-site of one of the server's site templates (the default).
-            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), home, new Dictionary<InfoItem, string>());
-            options.CreateOptions();
-            options.UpdateChildrenPropertySets();
-            options.CreateMappings();
-            options.DeploySecurity = false;
-            var deploy = new DeployToSPSCommand(options);
-            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Deploy(source, home);
             new CommitToSPS2003Command(target).Execute();
             var commit = new CommitBehindTheLicenceCheck(target);
             Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
@@ -275,9 +275,7 @@ namespace Deployer.Tests
             Guid projects = _server.AddList(_server.Url, "Projects", 100, false);
             File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
             var project = NewProject();
-            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
-            var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
-            Assert.True(add.Execute(), add.Exception?.ToString());
+            var source = DocsSource(project);
             var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
             var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), Library(target), new Dictionary<InfoItem, string>());
             options.CreateOptions();
