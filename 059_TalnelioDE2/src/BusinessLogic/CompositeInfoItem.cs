@@ -319,8 +319,9 @@ namespace Talnelio.DE2.BusinessLogic
 				// Get all the item versions from the dictionary.
 				InfoItem items;
 				// Walks every version chained from the indexed newest item; a matching Version
-				// means a duplicate name and version pair and rejects the add.
-				_nameToChild.TryGetValue(GetNameForHash(item.Name), out items);
+				// means a duplicate name and version pair and rejects the add. The index is read under the
+				// lock Insert writes it under, as children may be added from several threads at once.
+				lock (this) _nameToChild.TryGetValue(GetNameForHash(item.Name), out items);
 
 				while (items != null)
 				{
