@@ -7,7 +7,10 @@
 //   <folder>/<SPACEKEY>/<Title>/<Child>.html  child pages of <Title>
 //   <folder>/<SPACEKEY>/<Title>.attachments/  the page's attachments (any files)
 //   <folder>/<SPACEKEY>/<Title>.comments/*.html  the page's comments
-// Ids are given in the order the files are read (sorted by path). Sign-in: the calls that need a
+//   <folder>/<SPACEKEY>/<Title>.versions/     the page's earlier versions, one body a file, in name order
+//                                             (version 1, 2, ...); <Title>.html is the version after them
+// Ids are given in the order the files are read (sorted by path); an earlier version is its own
+// (historical) content, as Confluence keeps it, listed only in its page's versions. Sign-in: the calls that need a
 // user must carry basic authentication; the user named there is taken as signed in, without any
 // check of the password (the stand-in keeps no accounts).
 using System;
@@ -98,6 +101,8 @@ namespace ConfluenceStandIn
             public string FilePath;
             public DateTime Created;
             public DateTime Modified;
+            public int Number = 1;
+            public Content Current;
         }
 
         private void ReadPages(Space space, string folder, Content parent)
@@ -121,6 +126,13 @@ namespace ConfluenceStandIn
                 }
 
                 var stem = Path.Combine(folder, page.Title);
+                var earlier = Directory.Exists(stem + ".versions") ? Directory.GetFiles(stem + ".versions").OrderBy(f => f, StringComparer.Ordinal).ToList() : new List<string>();
+                page.Number = earlier.Count + 1;
+                for (var i = 0; i < earlier.Count; i++)
+                {
+                    Add(new Content { Type = "page", Title = page.Title, Space = space, Parent = parent, Current = page, Number = i + 1, Body = File.ReadAllText(earlier[i]), FilePath = earlier[i], Created = page.Created, Modified = File.GetLastWriteTimeUtc(earlier[i]) });
+                }
+
                 if (Directory.Exists(stem + ".attachments"))
                 {
                     foreach (var attachment in Directory.GetFiles(stem + ".attachments").OrderBy(f => f, StringComparer.Ordinal))
@@ -288,7 +300,7 @@ namespace ConfluenceStandIn
             if (path == "/rest/api/content")
             {
                 var type = query["type"] ?? "page";
-                var items = _content.Values.Where(c => c.Type == type && (query["spaceKey"] == null || c.Space.Key == query["spaceKey"]) && (query["title"] == null || c.Title == query["title"]));
+                var items = _content.Values.Where(c => c.Type == type && c.Current == null && (query["spaceKey"] == null || c.Space.Key == query["spaceKey"]) && (query["title"] == null || c.Title == query["title"]));
                 WriteList(response, request, items.Select(ContentJson));
                 return true;
             }
@@ -318,7 +330,12 @@ namespace ConfluenceStandIn
                         WriteList(response, request, Enumerable.Empty<JObject>());
                         return true;
                     case "/version":
-                        WriteList(response, request, new[] { VersionJson(content) });
+                        WriteList(response, request, _content.Values.Where(c => c == content || c.Current == content).OrderByDescending(c => c.Number).Select(c =>
+                        {
+                            var version = VersionJson(c);
+                            version["content"] = new JObject { ["id"] = c.Id.ToString(), ["type"] = c.Type, ["status"] = Status(c) };
+                            return version;
+                        }));
                         return true;
                 }
 
@@ -407,12 +424,17 @@ namespace ConfluenceStandIn
 
         private IEnumerable<Content> Children(Content parent, string type)
         {
-            return _content.Values.Where(c => c.Parent == parent && c.Type == type);
+            return _content.Values.Where(c => c.Parent == parent && c.Type == type && c.Current == null);
         }
 
         private JObject VersionJson(Content content)
         {
-            return new JObject { ["by"] = User("admin"), ["when"] = content.Modified, ["number"] = 1 };
+            return new JObject { ["by"] = User("admin"), ["when"] = content.Modified, ["number"] = content.Number };
+        }
+
+        private static string Status(Content content)
+        {
+            return content.Current == null ? "current" : "historical";
         }
 
         private JObject ContentJson(Content content)
@@ -421,10 +443,10 @@ namespace ConfluenceStandIn
             {
                 ["id"] = content.Id.ToString(),
                 ["type"] = content.Type,
-                ["status"] = "current",
+                ["status"] = Status(content),
                 ["title"] = content.Title,
                 ["space"] = new JObject { ["key"] = content.Space.Key, ["name"] = content.Space.Name, ["homepage"] = new JObject { ["id"] = content.Space.HomePage.ToString() } },
-                ["history"] = new JObject { ["latest"] = true, ["createdBy"] = User("admin"), ["createdDate"] = content.Created },
+                ["history"] = new JObject { ["latest"] = content.Current == null, ["createdBy"] = User("admin"), ["createdDate"] = content.Created },
                 ["version"] = VersionJson(content),
                 ["ancestors"] = new JArray(Ancestors(content).Select(a => new JObject { ["id"] = a.Id.ToString(), ["type"] = a.Type, ["title"] = a.Title })),
                 ["_links"] = new JObject { ["webui"] = WebUi(content), ["self"] = _baseUrl + "/rest/api/content/" + content.Id }

@@ -28,6 +28,9 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(space, "_space.txt"), "Test space");
             File.WriteAllText(Path.Combine(space, "Home.html"), "<p>Start here. See <ac:link><ri:page ri:content-title=\"Plans\" /></ac:link>.</p>");
             File.WriteAllText(Path.Combine(space, "Plans.html"), "<p>The plans.</p>");
+            Directory.CreateDirectory(Path.Combine(space, "Plans.versions"));
+            File.WriteAllText(Path.Combine(space, "Plans.versions", "1.html"), "<p>First plans.</p>");
+            File.WriteAllText(Path.Combine(space, "Plans.versions", "2.html"), "<p>Second plans.</p>");
             File.WriteAllText(Path.Combine(space, "Home.attachments", "report.txt"), "quarterly figures");
             File.WriteAllText(Path.Combine(space, "Home.comments", "1.html"), "<p>Looks good.</p>");
 
@@ -106,9 +109,12 @@ namespace Deployer.Tests
             {
                 var specification = project.Specification(NewExporter(true).CustomOptions, "Confluence Server/Test space(TST)", _url, "admin", "secret");
                 var read = Assert.Single(project.ExportAndLoad<Talnelio.DE2.XmlStore.ConfluenceXmlInfoStore>("Wiki", specification).Roots).AllDescendants.ToList();
-                Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).OrderBy(n => n));
+                Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).Distinct().OrderBy(n => n));
                 var page = read.Single(i => i.Name == "Home.aspx");
                 Assert.Contains("Start here.", page.Properties[page.PropertySet["wikiField"]]?.ToString());
+                // Plans with its two earlier versions.
+                var plans = read.Where(i => i.Name == "Plans.aspx").OrderBy(i => i.Version).Select(i => i.Version + " " + i.Properties[i.PropertySet["wikiField"]]);
+                Assert.Equal(new[] { "1 <p>First plans.</p>", "2 <p>Second plans.</p>", "3 <p>The plans.</p>" }, plans);
                 // The folders reading the pages made: the page's attachment and its comment.
                 Assert.Contains(read, i => i.Name == "report_txt" && i.PropertySet.Name == "Attachment");
                 Assert.Contains(read, i => i.Name == "Re: Home" && i.PropertySet.Name == "Comment");

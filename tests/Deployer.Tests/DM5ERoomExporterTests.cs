@@ -76,16 +76,21 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void TheExporterProgramExportsTheRoomIntoTheERoomStore()
+        public void TheExporterProgramExportsTheRoomWithItsRolesIntoTheERoomStore()
         {
             CreateRoom();
             using (var project = new XmlStoreProject())
             {
-                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
-                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants.ToList();
+                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true, ExportSecurity = true };
+                var store = project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans"));
+                var read = Assert.Single(store.Roots).AllDescendants.ToList();
                 Assert.Equal(new[] { "Docs", "Plans", "a.txt", "b.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
                 var b = read.Single(i => i.Name == "b.txt");
                 Assert.Equal("Plans/Docs/", b.Properties[b.PropertySet["itemPath"]]?.ToString());
+                // The room's groups hold their roles on the room; Ann is a coordinator.
+                var rights = store.InfoStoreSecurity[read.Single(i => i.Name == "Plans")];
+                Assert.Equal(3, rights.Count);
+                Assert.Contains(rights, e => e.Entity is Talnelio.Common.Security.Group g && g.Any(member => member.DisplayName == "Ann Lee") && e.AllowMask[0] != 0);
             }
         }
 

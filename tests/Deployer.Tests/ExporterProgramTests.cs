@@ -28,31 +28,62 @@ namespace Deployer.Tests
             Directory.Delete(_dir, true);
         }
 
-        [Fact]
-        public void TheLiveLinkExporterStartedByTheStoresPathLeavesOutTheDocumentTheFilterRefusesAndWritesTheFoldersRights()
+        /// <summary>
+        /// The LiveLink folder Reports (its rights: Readers may see its content) with budget.txt (2026), memo.txt and
+        /// old.txt (2024), exported by the exporter program started by the store's path, with the filters, and loaded.
+        /// </summary>
+        private static XmlInfoStore ExportReports(XmlStoreProject project, string dir, string filters, bool oring = false)
         {
-            string reports = Path.Combine(_dir, "Reports");
+            string reports = Path.Combine(dir, "Reports");
             Directory.CreateDirectory(reports);
             File.WriteAllText(Path.Combine(reports, "budget.txt"), "budget 2026");
             File.WriteAllText(Path.Combine(reports, "memo.txt"), "memo 2024");
             File.WriteAllText(Path.Combine(reports, "memo.txt.meta"), "Modified=2024-05-10");
-            File.WriteAllText(Path.Combine(_dir, "Reports.meta"), "Rights=Owner:16777215;Readers:36865");
-            File.WriteAllText(Path.Combine(_dir, "Users.txt"), "1002;admin;;;\n");
-            File.WriteAllText(Path.Combine(_dir, "Groups.txt"), "2001;Readers;admin\n");
-            Environment.SetEnvironmentVariable(LLSession.ContentFolderVariable, _dir);
+            File.WriteAllText(Path.Combine(reports, "old.txt"), "old 2024");
+            File.WriteAllText(Path.Combine(reports, "old.txt.meta"), "Modified=2024-03-01");
+            File.WriteAllText(Path.Combine(dir, "Reports.meta"), "Rights=Owner:16777215;Readers:36865");
+            File.WriteAllText(Path.Combine(dir, "Users.txt"), "1002;admin;;;\n");
+            File.WriteAllText(Path.Combine(dir, "Groups.txt"), "2001;Readers;admin\n");
+            Environment.SetEnvironmentVariable(LLSession.ContentFolderVariable, dir);
             var options = new XmlDocument();
             options.LoadXml("<CustomOptions WebServer='localhost' WebUsername='admin' WebPassword='secret' WebFullCGIUrl='http://localhost/livelink/llisapi.dll' UseHTTPTunneling='false' UseProxy='false' ExportPersonalWorkspaces='false' ExportCategories='false' />");
-            // The filter "Modified > 2025-01-01" as the destination step writes it.
-            const string filter = "<Filter PropertyID='modified' PropertyName='Modified' PropertyType='DateTime' ConditionOperator='&gt;'>"
-                + "<Values><Value>2025-01-01 00:00:00</Value></Values></Filter>";
+            string specification = project.Specification(new CustomOptionsParser().GetCustomOptions(options.DocumentElement), "Enterprise/Reports", "localhost", "admin", "secret", filters);
+            var file = new XmlDocument();
+            file.Load(specification);
+            file.DocumentElement.AppendChild(file.CreateElement("OringFilter")).InnerText = oring.ToString();
+            file.Save(specification);
+            return project.ExportAndLoad<LiveLinkXmlInfoStore>("LiveLink", specification);
+        }
+
+        // The filter "Modified > 2025-01-01" as the destination step writes it.
+        private const string ModifiedFilter = "<Filter PropertyID='modified' PropertyName='Modified' PropertyType='DateTime' ConditionOperator='&gt;'>"
+            + "<Values><Value>2025-01-01 00:00:00</Value></Values></Filter>";
+
+        [Fact]
+        public void TheLiveLinkExporterStartedByTheStoresPathLeavesOutTheDocumentTheFilterRefusesAndLoadsTheFoldersRights()
+        {
             using (var project = new XmlStoreProject())
             {
-                var store = project.ExportAndLoad<LiveLinkXmlInfoStore>("LiveLink", project.Specification(
-                    new CustomOptionsParser().GetCustomOptions(options.DocumentElement), "Enterprise/Reports", "localhost", "admin", "secret", filter));
-                Assert.Equal(new[] { "Reports", "budget.txt" }, Assert.Single(store.Roots).AllDescendants.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
-                var export = new XmlDocument();
-                export.Load(Path.Combine(project.Dir, "export", "LiveLink", "exportData.tdx"));
-                Assert.NotNull(export.SelectSingleNode("//folder/AccessControlList/AccessControlEntry[@EntityId='2001' and @PermissionMask='36865']"));
+                var store = ExportReports(project, _dir, ModifiedFilter);
+                var read = Assert.Single(store.Roots).AllDescendants.ToList();
+                Assert.Equal(new[] { "Reports", "budget.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
+                var readers = store.InfoStoreSecurity[read.Single(i => i.Name == "Reports")].Single(e => e.Entity.Name == "Readers");
+                Assert.Equal(36865UL, readers.AllowMask[0]);
+                Assert.Contains((Talnelio.Common.Security.Group)readers.Entity, member => member.Name == "admin");
+                Assert.NotEmpty(store.InfoStoreSecurity[read.Single(i => i.Name == "budget.txt")]);
+            }
+        }
+
+        [Fact]
+        public void TheLiveLinkExportersOringFilterExportsWhatEitherFilterAccepts()
+        {
+            // Modified > 2025-01-01 (budget.txt) or the id of memo.txt.
+            const string filters = ModifiedFilter + "<Filter PropertyID='liveLinkId' PropertyName='LiveLink Id' PropertyType='Integer' ConditionOperator='CSVInclusion'>"
+                + "<Values><Value>2003</Value></Values></Filter>";
+            using (var project = new XmlStoreProject())
+            {
+                var read = Assert.Single(ExportReports(project, _dir, filters, true).Roots).AllDescendants;
+                Assert.Equal(new[] { "Reports", "budget.txt", "memo.txt" }, read.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
             }
         }
 

@@ -166,7 +166,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
 
         public override RemotePageHistory[] GetPageHistory(long id)
         {
-            var json = Get(string.Format("rest/api/content/{0}/version", id));
+            var json = Get(string.Format("rest/api/content/{0}/version?expand=content", id));
             var versions = json?["results"] as JArray;
             if (versions == null)
             {
@@ -174,11 +174,11 @@ namespace Talnelio.Common.EcmConfluenceExporter.APIService
             }
 
             // The REST list holds the current version too; the page's history, as its callers take it, is the
-            // versions before it.
+            // versions before it, each by the id of its own (historical) content, which GetPage reads.
             var current = versions.Max(version => (int?)version["number"]) ?? 0;
             return versions.Select(version => new RemotePageHistory
             {
-                id = id,
+                id = (long?)version.SelectToken("content.id") ?? id,
                 version = (int?)version["number"] ?? 0,
                 modified = (DateTime?)version["when"],
                 modifier = NameOf(version["by"])

@@ -55,16 +55,16 @@ namespace Talnelio.Common.EcmExporter
             if(entries.Count > 0)
             {
 
-                writer.WriteStartElement("AccessControlList");
+                writer.WriteStartElement(Res.Strings.Permissions);
                 // The order of elements follows dictionary enumeration, which is not specified.
                 foreach(AccessControlEntry entry in entries.Keys)
                 {
-                    writer.WriteStartElement("AccessControlEntry");
+                    writer.WriteStartElement(TzTdxElement.RolePermission);
 
-                    writer.WriteAttributeString("IsGroup", (entry.IsGroup ? "true" : "false"));
-                    writer.WriteAttributeString("EntityId", entry.EntityId);
+                    writer.WriteAttributeString("entityType", (entry.IsGroup ? "group" : "user"));
+                    writer.WriteAttributeString("entityRef", entry.EntityId);
                     // The mask is written as a decimal number.
-                    writer.WriteAttributeString("PermissionMask", entry.PermissionMask.ToString());
+                    writer.WriteAttributeString("permissionMask", entry.PermissionMask.ToString());
                     
                     writer.WriteEndElement();
                 }

@@ -173,7 +173,10 @@ namespace Talnelio.Common.EcmExporter
             }
         }
 
-        /// <summary>Writes the export file from the folders and items exported so far.</summary>
+        /// <summary>
+        /// Writes the export file from the folders and items exported so far, with the exporter's permissions and roles
+        /// and the users and groups their ACLs name.
+        /// </summary>
         public void WriteDownloadSucceedItem()
         {
             if (ExportFolder == null)
@@ -205,6 +208,18 @@ namespace Talnelio.Common.EcmExporter
                 foreach (var set in sets)
                     set.WriteXml(writer);
                 writer.WriteEndElement();
+                writer.WriteStartElement(Res.Strings.Permissions);
+                foreach (var permission in _exporter.GetPermissions() ?? new Permission[0])
+                    permission.WriteXml(writer);
+                writer.WriteEndElement();
+                writer.WriteStartElement("roles");
+                foreach (var role in _exporter.GetRoles() ?? new Role[0])
+                    role.WriteXml(writer);
+                writer.WriteEndElement();
+                writer.WriteStartElement("entities");
+                foreach (var entity in GetSecurityEntities())
+                    entity.WriteXml(writer);
+                writer.WriteEndElement();
                 writer.WriteStartElement("folders");
                 foreach (var folder in roots)
                     folder.WriteXml(writer, ExecutionReport);
@@ -220,6 +235,24 @@ namespace Talnelio.Common.EcmExporter
                 writer.WriteEndElement();
                 writer.WriteEndDocument();
             }
+        }
+
+        /// <summary>The users and groups the exported folders' and items' ACLs name, with their groups' members, each once.</summary>
+        private IEnumerable<SecurityEntity> GetSecurityEntities()
+        {
+            var entities = new Dictionary<string, SecurityEntity>();
+            var ids = new Queue<string>(_folders.Concat(_items).Where(i => i.ACL != null).SelectMany(i => i.ACL.Entries).Select(e => e.EntityId));
+            while (ids.Count > 0)
+            {
+                string id = ids.Dequeue();
+                if (entities.ContainsKey(id))
+                    continue;
+                var entity = entities[id] = _exporter.GetEntityDetails(id);
+                if (entity is Group group)
+                    foreach (var member in group.Users.Concat(group.Groups))
+                        ids.Enqueue(member);
+            }
+            return entities.Values.Where(e => e != null);
         }
 
         private void WriteReport()

@@ -30,7 +30,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter.Filtering
                 }
             }
 
-            return true;
+            return !useORCondition || _filters.Count == 0;
         }
 
         /// <summary>
