@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Xml;
 using ConfluenceStandIn;
 using Talnelio.Common.EcmConfluenceExporter;
@@ -109,12 +110,13 @@ namespace Deployer.Tests
             {
                 var specification = project.Specification(NewExporter(true).CustomOptions, "Confluence Server/Test space(TST)", _url, "admin", "secret");
                 var read = Assert.Single(project.ExportAndLoad<Talnelio.DE2.XmlStore.ConfluenceXmlInfoStore>("Wiki", specification).Roots).AllDescendants.ToList();
-                Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).Distinct().OrderBy(n => n));
+                Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).OrderBy(n => n));
                 var page = read.Single(i => i.Name == "Home.aspx");
                 Assert.Contains("Start here.", page.Properties[page.PropertySet["wikiField"]]?.ToString());
-                // Plans with its two earlier versions.
-                var plans = read.Where(i => i.Name == "Plans.aspx").OrderBy(i => i.Version).Select(i => i.Version + " " + i.Properties[i.PropertySet["wikiField"]]);
-                Assert.Equal(new[] { "1 <p>First plans.</p>", "2 <p>Second plans.</p>", "3 <p>The plans.</p>" }, plans);
+                // Plans with its two earlier versions, each with its own text.
+                var plans = read.Single(i => i.Name == "Plans.aspx").Versions.ToList();
+                Assert.Equal(new[] { "1", "2", "3" }, plans.Select(v => v.Version));
+                Assert.Equal(new[] { "First plans.", "Second plans.", "The plans." }, plans.Select(v => Regex.Match(v.Properties[v.PropertySet["wikiField"]].ToString(), "<p>(.*?)</p>").Groups[1].Value));
                 // The folders reading the pages made: the page's attachment and its comment.
                 Assert.Contains(read, i => i.Name == "report_txt" && i.PropertySet.Name == "Attachment");
                 Assert.Contains(read, i => i.Name == "Re: Home" && i.PropertySet.Name == "Comment");

@@ -29,7 +29,7 @@ namespace Deployer.Tests
         }
 
         /// <summary>
-        /// The LiveLink folder Reports (its rights: Readers may see its content) with budget.txt (2026), memo.txt and
+        /// The LiveLink folder Reports (its rights: Readers may see its content) with budget.txt (2026; Readers may see it), memo.txt and
         /// old.txt (2024), exported by the exporter program started by the store's path, with the filters, and loaded.
         /// </summary>
         private static XmlInfoStore ExportReports(XmlStoreProject project, string dir, string filters, bool oring = false)
@@ -37,6 +37,7 @@ namespace Deployer.Tests
             string reports = Path.Combine(dir, "Reports");
             Directory.CreateDirectory(reports);
             File.WriteAllText(Path.Combine(reports, "budget.txt"), "budget 2026");
+            File.WriteAllText(Path.Combine(reports, "budget.txt.meta"), "Rights=Readers:2");
             File.WriteAllText(Path.Combine(reports, "memo.txt"), "memo 2024");
             File.WriteAllText(Path.Combine(reports, "memo.txt.meta"), "Modified=2024-05-10");
             File.WriteAllText(Path.Combine(reports, "old.txt"), "old 2024");
@@ -70,7 +71,7 @@ namespace Deployer.Tests
                 var readers = store.InfoStoreSecurity[read.Single(i => i.Name == "Reports")].Single(e => e.Entity.Name == "Readers");
                 Assert.Equal(36865UL, readers.AllowMask[0]);
                 Assert.Contains((Talnelio.Common.Security.Group)readers.Entity, member => member.Name == "admin");
-                Assert.NotEmpty(store.InfoStoreSecurity[read.Single(i => i.Name == "budget.txt")]);
+                Assert.Equal(2UL, store.InfoStoreSecurity[read.Single(i => i.Name == "budget.txt")].Single().AllowMask[0]);
             }
         }
 
