@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Xml;
 using ConfluenceStandIn;
 using Talnelio.Common.EcmConfluenceExporter;
@@ -28,6 +29,9 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(space, "_space.txt"), "Test space");
             File.WriteAllText(Path.Combine(space, "Home.html"), "<p>Start here. See <ac:link><ri:page ri:content-title=\"Plans\" /></ac:link>.</p>");
             File.WriteAllText(Path.Combine(space, "Plans.html"), "<p>The plans.</p>");
+            Directory.CreateDirectory(Path.Combine(space, "Plans.versions"));
+            File.WriteAllText(Path.Combine(space, "Plans.versions", "1.html"), "<p>First plans.</p>");
+            File.WriteAllText(Path.Combine(space, "Plans.versions", "2.html"), "<p>Second plans.</p>");
             File.WriteAllText(Path.Combine(space, "Home.attachments", "report.txt"), "quarterly figures");
             File.WriteAllText(Path.Combine(space, "Home.comments", "1.html"), "<p>Looks good.</p>");
 
@@ -109,6 +113,10 @@ namespace Deployer.Tests
                 Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, read.Where(i => i.PropertySet.Name == "WikiPage").Select(i => i.Name).OrderBy(n => n));
                 var page = read.Single(i => i.Name == "Home.aspx");
                 Assert.Contains("Start here.", page.Properties[page.PropertySet["wikiField"]]?.ToString());
+                // Plans with its two earlier versions, each with its own text.
+                var plans = read.Single(i => i.Name == "Plans.aspx").Versions.ToList();
+                Assert.Equal(new[] { "1", "2", "3" }, plans.Select(v => v.Version));
+                Assert.Equal(new[] { "First plans.", "Second plans.", "The plans." }, plans.Select(v => Regex.Match(v.Properties[v.PropertySet["wikiField"]].ToString(), "<p>(.*?)</p>").Groups[1].Value));
                 // The folders reading the pages made: the page's attachment and its comment.
                 Assert.Contains(read, i => i.Name == "report_txt" && i.PropertySet.Name == "Attachment");
                 Assert.Contains(read, i => i.Name == "Re: Home" && i.PropertySet.Name == "Comment");
