@@ -94,13 +94,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			{
 				var context = Admin.GetAuthenticatedClientContext(siteUrl);
 				var web = context.Web;
-				context.Load(web, w => w.Title, w => w.Id, w => w.Url, w => w.Language, w => w.ServerRelativeUrl);
+				context.Load(web, w => w.Title, w => w.Id, w => w.Url, w => w.Language);
 				context.ExecuteQueryWithIncrementalRetry();
-				// The language goes under LCID, and the server-relative URL is given too: the root site read takes both.
+				// The language goes under LCID, and the web's URL under ServerRelativeUrl too: the root site read takes both and compares that URL with the endpoint's.
 				var webProp = new Dictionary<string, object>()
 				{ {PropertyTitle.Title.ToString(), web.Title}, {PropertyTitle.URL.ToString(), web.Url},
 					{PropertyTitle.ID.ToString(), web.Id}, {PropertyTitle.LCID.ToString(), web.Language },
-					{PropertyTitle.ServerRelativeUrl.ToString(), web.ServerRelativeUrl }
+					{PropertyTitle.ServerRelativeUrl.ToString(), web.Url }
 				};
 				return webProp;
 			}

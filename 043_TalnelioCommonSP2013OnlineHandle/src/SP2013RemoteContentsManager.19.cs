@@ -328,7 +328,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                                                 webAppUri.GetLeftPart(UriPartial.Authority));
                         }
 
-                        // The Url finally stored is the server-relative URL from the web details.
+                        // The Url finally stored is the web's URL from the web details.
                         rootSite.Url = ServerRelativeUrl;
                         rootSite.SiteDbName = string.Empty;
                         rootSite.VirtualServerId = virtualServerId;

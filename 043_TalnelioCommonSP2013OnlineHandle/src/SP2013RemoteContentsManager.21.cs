@@ -118,9 +118,10 @@ namespace Talnelio.Common.SP2013OnlineHandler {
 							propertyNeedUpdate = false;
 							return;
 						}
-						// source property is a lookup but the lookup list has no matching target container hence create it as choice
-						if (bCreate) {
-							FallBackToChoiceProperty("could not find target list to match source list '{0}'",
+						// source property is a lookup but the lookup list has no matching target container hence create it as choice,
+						// unless the list is one of the target web (its List and ShowField stay as set above)
+						if (bCreate && !IsListOfWeb(list.ParentSite.Url, srcListId)) {
+							FallBackToChoiceProperty("could not find target list to match source list '{1}'",
 													 sourceProp, srcListId, ndField, xmlDoc, target_choices);
 						}
 					}

@@ -207,6 +207,22 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return string.Empty;
         }
 
+        /// <summary>Whether the web holds the list with this id.</summary>
+        private static bool IsListOfWeb(string webUrl, string listId)
+        {
+            try
+            {
+                ClientContext clientContext = Admin.GetAuthenticatedClientContext(webUrl);
+                clientContext.Load(clientContext.Web.Lists.GetById(new Guid(listId)), l => l.Id);
+                clientContext.ExecuteQueryWithIncrementalRetry();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         /// <summary>The same for a target list known by its id.</summary>
         private string GetExistingTargetListPropertyBag(string webUrl, string requiredTargetListGuid)
         {

@@ -91,6 +91,42 @@ namespace Deployer.Tests
                 Options.OptionUseIECookieBasedAuthentication = cookieSignIn;
             }
         }
+        [Fact]
+        public void ConnectingToOneSiteCollectionListsOnlyIt()
+        {
+            const string siteUrl = "https://adatum.sharepoint.com/sites/one";
+            StandInTenant.CreateSiteCollection(siteUrl, "One");
+            StandInTenant.CreateSiteCollection("https://adatum.sharepoint.com/sites/other", "Other");
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+
+            var sites = manager.GetRootSitesLite(new Talnelio.Common.SPS2003Handler.VirtualServer(Guid.NewGuid(), siteUrl, siteUrl));
+
+            Assert.Equal(new[] { siteUrl }, sites.Cast<Site>().Select(s => s.Url));
+        }
+
+        [Fact]
+        public void ALookupColumnToAListOfTheTargetWebLooksUpThatList()
+        {
+            const string siteUrl = "https://litware.sharepoint.com/sites/lookups";
+            StandInTenant.CreateSiteCollection(siteUrl, "Lookups");
+            var ctx = new ClientContext(siteUrl);
+            var web = ctx.Web;
+            var projects = web.Lists.Add(new ListCreationInformation { Title = "Projects", TemplateType = 100 });
+            var library = web.Lists.GetByTitle("Documents");
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+
+            // The committer's call for the lookup column the deploy dialog's mapping adds, to the Projects list's titles.
+            var spList = new SPList("Documents", siteUrl + "/Shared Documents", new Site(Guid.Empty, "Lookups", siteUrl), library.Id);
+            var lookup = new Property("Project", "Project", PropertyType.Lookup, null) { ExtraAttributes = "<Field Type=\"Lookup\" List=\"" + projects.Id.ToString("B") + "\" ShowField=\"Title\" />" };
+            Assert.True(manager.CreateProperty(spList, lookup));
+
+            var field = ctx.CastTo<FieldLookup>(library.Fields.GetByInternalNameOrTitle("Project"));
+            Assert.Equal(new[] { "Lookup", projects.Id.ToString("B"), "Title" }, new[] { field.TypeAsString, field.LookupList, field.LookupField });
+        }
         // The licence gate (DEProject's licensed store types) stands before this point, as in SharePointDeployTests.
         private sealed class Project : InfoProject
         {
