@@ -531,7 +531,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            if (_infoStore.InfoStoreType == InfoStoreType.MicrosoftTeams)
+            if (_infoStore is SPSMicrosoftTeamsInfoStore)
             {
                 commands.Add("Refresh Users && Groups", new CommandInstance(typeof(StartRefreshADUsers)));
             }

@@ -94,7 +94,7 @@ namespace Talnelio.DE2.SPS2003
 		{
 			// A OneDrive URL must have "personal/" as its first path segment; a shorter URL fails
 			// too.
-			if (this.InfoStore.InfoStoreType == InfoStoreType.Onedrive && this.InfoStore.Title.Contains("OneDrive"))
+			if (this.InfoStore is SPSOneDriveInfoStore && this.InfoStore.Title.Contains("OneDrive"))
 			{
 				Uri url = new Uri(serverAddress);
 				string onedriveUrl = string.Empty;
@@ -121,7 +121,7 @@ namespace Talnelio.DE2.SPS2003
 				SPS2003NetworkConfigurationWrapper cfg = ((SPS2003InfoStore)this.InfoStore).CreateNetworkConfiguration(this.ServerName, userName, password);
 
 				//add for domain configuration
-				if (((SPS2003InfoStore)this.InfoStore).InfoStoreType == InfoStoreType.Onedrive)
+				if (this.InfoStore is SPSOneDriveInfoStore)
 				{
 					// Server version 15 uses "//" as the domain separator, other versions "@".
 					string domain = ((SPS2003InfoStore)this.InfoStore).ServerVersionNumber == 15 ? "//" : "@";
