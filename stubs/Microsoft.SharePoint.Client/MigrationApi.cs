@@ -6,11 +6,14 @@
 // there, in the storage's development account, and a job imports its package from the containers it
 // names into this tenant (the manifest's folders, files and their properties; encrypted blobs with
 // the job's key and the IV in their metadata), writes its log beside the manifest and reports on its
-// queue: JobQueued, JobStart, Log (LogPath), JobEnd. Without it the containers get names only.
+// queue: JobQueued, JobStart, Log (LogPath), JobEnd. Where the tenant is kept in a file (StandInTenant.cs),
+// the job runs in its own process (stubs/SPOMigrationJobStandIn), so that it outlives the program that
+// created it; else in this process. Without the storage setting the containers get names only.
 // Only the members the project calls (079's package writer).
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -21,6 +24,9 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Newtonsoft.Json;
+
+// The process a job runs in where the tenant is kept in a file.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SPOMigrationJobStandIn")]
 
 namespace Microsoft.SharePoint.Client
 {
@@ -55,12 +61,17 @@ namespace Microsoft.SharePoint.Client
         /// <summary>The local storage's development account at the endpoints the setting names; null without the setting.</summary>
         private static CloudStorageAccount Storage()
         {
-            var endpoints = ConfigurationManager.AppSettings["AzureStorage.Endpoints"];
-            if (string.IsNullOrEmpty(endpoints)) endpoints = Environment.GetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS");
+            var endpoints = Endpoints();
             if (string.IsNullOrEmpty(endpoints)) return null;
             var credentials = CloudStorageAccount.DevelopmentStorageAccount.Credentials;
             return CloudStorageAccount.Parse("DefaultEndpointsProtocol=http;AccountName=" + credentials.AccountName + ";AccountKey=" +
                 credentials.ExportBase64EncodedKey() + ";" + string.Format(endpoints, credentials.AccountName));
+        }
+
+        private static string Endpoints()
+        {
+            var endpoints = ConfigurationManager.AppSettings["AzureStorage.Endpoints"];
+            return string.IsNullOrEmpty(endpoints) ? Environment.GetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS") : endpoints;
         }
 
         private static string Container(CloudStorageAccount storage, Site site)
@@ -106,7 +117,7 @@ namespace Microsoft.SharePoint.Client
             });
         }
 
-        /// <summary>The job is queued and, with the storage setting, run in the background.</summary>
+        /// <summary>The job is queued and, with the storage setting, run in the background (in its own process where the tenant is kept in a file).</summary>
         public static ClientResult<Guid> CreateMigrationJob(this Site site, Guid gWebId, string azureContainerSourceUri, string azureContainerManifestUri, string azureQueueReportUri)
         {
             return CreateJob(site, gWebId, azureContainerSourceUri, azureContainerManifestUri, azureQueueReportUri, null);
@@ -128,13 +139,26 @@ namespace Microsoft.SharePoint.Client
             {
                 Report(queue, id, "JobQueued");
                 var siteUrl = site.Url;
-                Task.Run(() => Import(siteUrl, webId, id, source, manifest, queue, key));
+                var tenant = StandInTenant.TenantFile();
+                if (tenant == null)
+                    Task.Run(() => Import(siteUrl, webId, id, source, manifest, queue, key));
+                else
+                {
+                    StandInTenant.Save();
+                    var host = Path.Combine(Path.GetDirectoryName(typeof(SiteMigrationExtensions).Assembly.Location), "SPOMigrationJobStandIn.exe");
+                    var arguments = string.Join(" ", new[] { siteUrl, webId.ToString(), id.ToString(), source, manifest, queue, key == null ? "-" : Convert.ToBase64String(key) }.Select(a => "\"" + a + "\""));
+                    bool mono = Type.GetType("Mono.Runtime") != null;
+                    var start = new ProcessStartInfo(mono ? "mono" : host, mono ? "\"" + host + "\" " + arguments : arguments) { UseShellExecute = false };
+                    start.EnvironmentVariables[StandInTenant.TenantVariable] = tenant;
+                    start.EnvironmentVariables["AZURE_STORAGE_ENDPOINTS"] = Endpoints();
+                    Process.Start(start);
+                }
             }
             return new ClientResult<Guid>(id);
         }
 
         /// <summary>Imports the package the job names, then writes its log and reports its end.</summary>
-        private static void Import(string siteUrl, Guid webId, Guid id, string source, string manifest, string queue, byte[] key)
+        internal static void Import(string siteUrl, Guid webId, Guid id, string source, string manifest, string queue, byte[] key)
         {
             var log = new StringBuilder();
             int objects = 0, errors = 0;
@@ -216,6 +240,7 @@ namespace Microsoft.SharePoint.Client
             finally
             {
                 lock (Jobs) Jobs.Remove(id);
+                StandInTenant.Save();
             }
         }
 

@@ -56,7 +56,7 @@ namespace Microsoft.SharePoint.Client
             return string.IsNullOrEmpty(value) ? ConfigurationManager.AppSettings[setting] : value;
         }
 
-        private static string TenantFile()
+        internal static string TenantFile()
         {
             var path = Setting(TenantSetting, TenantVariable);
             if (string.IsNullOrEmpty(path)) return null;
