@@ -31,7 +31,7 @@ namespace Talnelio.Common.SPS2001Exporter
 			AddRow(layout, "Folder names to:", _folderNameRangeEnd);
 			AddRow(layout, "Destination folder:", _destinationFolder);
 
-			var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+			var ok = new Button { Text = "OK" };
 			var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
 			ok.Click += OnOk;
 			var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Fill };
@@ -72,13 +72,13 @@ namespace Talnelio.Common.SPS2001Exporter
 			if (WorkSpaceUrl.Length == 0 || DestinationFolder.Length == 0)
 			{
 				MessageBox.Show(this, "Enter the workspace URL and the destination folder.", Text);
-				DialogResult = DialogResult.None;
 				return;
 			}
 			Options.OptionSPS2001_DefaultWorkSpace = WorkSpaceUrl;
 			Options.OptionSPS2001_RelativePath = DocumentsRelativePath;
 			Options.OptionSPS2001_Destination = DestinationFolder;
 			Options.OptionSPS2001_Username = UserName;
+			DialogResult = DialogResult.OK;
 		}
 
 		public string WorkSpaceUrl { get { return _workSpaceUrl.Text.Trim(); } }

@@ -1,6 +1,6 @@
 <?xml version="1.0" encoding="utf-8"?>
 <!-- Documents found by a SEARCH or BPROPFIND (with the export's <properties> appended) as export documents:
-     <documents><document name folderRef href physicalPath propertySet [version]><property ref="id">value (or
+     <documents><document name folderRef href physicalPath propertySet [version] [versionComments]><property ref="id">value (or
      <val/> for each of several values)</property>...</document></documents>, with the defined properties they
      have. A version (with a BaseDoc) stands in its document's folder; physicalPath is physicalRootPath followed
      by the document's path from the workspace (the exporter makes each version's name unique); a property's id is
@@ -34,6 +34,9 @@
           <xsl:attribute name="propertySet"><xsl:value-of select="$p/a:contentclass"/></xsl:attribute>
           <xsl:if test="string($p/e:FriendlyVersionID)">
             <xsl:attribute name="version"><xsl:value-of select="$p/e:FriendlyVersionID"/></xsl:attribute>
+          </xsl:if>
+          <xsl:if test="string($p/e:Comment)">
+            <xsl:attribute name="versionComments"><xsl:value-of select="$p/e:Comment"/></xsl:attribute>
           </xsl:if>
           <xsl:for-each select="$p/*">
             <xsl:variable name="ns" select="namespace-uri()"/>

@@ -20,7 +20,7 @@
           </xsl:attribute>
           <xsl:attribute name="type">
             <xsl:choose>
-              <xsl:when test="e:dictionaryvalues and $multi">MultipleChoice</xsl:when>
+              <xsl:when test="$multi">MultipleChoice</xsl:when>
               <xsl:when test="e:dictionaryvalues">Choice</xsl:when>
               <xsl:when test="starts-with(t:type, 'dateTime')">DateTime</xsl:when>
               <xsl:when test="t:type = 'boolean'">Boolean</xsl:when>

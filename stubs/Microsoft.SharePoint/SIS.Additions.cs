@@ -196,15 +196,23 @@ namespace Microsoft.SharePoint.Utilities
 
     public static partial class SPUtility
     {
-        /// <summary>The text of a "$Resources:file,key" reference; the stand-in has no resource
-        /// files, so a reference gives its key and any other text is returned as it is.</summary>
+        /// <summary>The English texts of the resource keys the callers name.</summary>
+        private static readonly Dictionary<string, string> ResourceTexts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "DocumentsTitle", "Documents" }
+        };
+
+        /// <summary>The text of a "$Resources:file,key" reference: the key's English text (the key itself
+        /// for one the stand-in doesn't know); any other text is returned as it is.</summary>
         public static string GetLocalizedString(string source, string defaultResourceFile, uint language)
         {
             if (source == null || !source.StartsWith("$Resources:", StringComparison.OrdinalIgnoreCase))
                 return source;
             string reference = source.Substring("$Resources:".Length).TrimEnd(';');
             int comma = reference.IndexOf(',');
-            return comma < 0 ? reference : reference.Substring(comma + 1);
+            string key = comma < 0 ? reference : reference.Substring(comma + 1);
+            string text;
+            return ResourceTexts.TryGetValue(key, out text) ? text : key;
         }
 
         /// <summary>Creates an empty wiki page in the given library at the given URL.</summary>

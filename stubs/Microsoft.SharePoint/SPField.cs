@@ -360,7 +360,13 @@ namespace Microsoft.SharePoint
             return contentType;
         }
 
-        public void Delete(SPContentTypeId id) { _types.RemoveAll(t => t.Id == id); }
+        /// <summary>Deletes the content type; a list's leaves its folder's New menu order too.</summary>
+        public void Delete(SPContentTypeId id)
+        {
+            _types.RemoveAll(t => t.Id == id);
+            if (List != null)
+                List.RootFolder.UniqueContentTypeOrder = List.RootFolder.UniqueContentTypeOrder.Where(t => t.Id != id).ToList();
+        }
 
         public IEnumerator<SPContentType> GetEnumerator() { return _types.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

@@ -121,10 +121,12 @@ namespace Microsoft.SharePoint
 
         internal void RemoveWeb(SPWeb web) { _webs.Remove(web); }
 
-        /// <summary>The lists a team site (STS) template starts with.</summary>
+        /// <summary>The lists a team site (STS) or document center (BDR) template starts with.</summary>
         internal void ProvisionTemplateLists(string webTemplate)
         {
             WebTemplate = webTemplate.Split('#')[0];
+            if (WebTemplate.Equals("BDR", StringComparison.OrdinalIgnoreCase))
+                Lists[Lists.Add("Documents", "This system library was created by the Document Center feature.", SPListTemplateType.DocumentLibrary)].OnQuickLaunch = true;
             if (!WebTemplate.Equals("STS", StringComparison.OrdinalIgnoreCase))
                 return;
             Lists[Lists.Add("Shared Documents", "Share a document with the team.", SPListTemplateType.DocumentLibrary)].OnQuickLaunch = true;

@@ -55,16 +55,12 @@ namespace Shell.SharePoint.SAEF
 
         public bool ContainsConfiguration(string key, ConfigurationScope scope)
         {
-            return Store(scope)[key] != null;
+            return Find(key, scope) != null;
         }
 
         public T GetConfiguration<T>(string key, ConfigurationScope scope) where T : BaseConfiguration
         {
-            // A scope without the setting takes it from the wider ones: web, site collection (its root web),
-            // web application, farm (the enum runs from the widest to the narrowest).
-            string xml = null;
-            for (ConfigurationScope s = scope; xml == null && s >= ConfigurationScope.Farm; s--)
-                xml = Store(s)[key] as string;
+            string xml = Find(key, scope);
             if (xml == null)
                 return null;
             using (var reader = new StringReader(xml))
@@ -79,6 +75,16 @@ namespace Shell.SharePoint.SAEF
                 Store(configuration.Scope)[configuration.Key] = writer.ToString();
             }
             Web.Update();
+        }
+
+        /// <summary>The setting's XML at the scope or, where the scope lacks it, at the wider ones: web, site
+        /// collection (its root web), web application, farm (the enum runs from the widest to the narrowest).</summary>
+        private string Find(string key, ConfigurationScope scope)
+        {
+            string xml = null;
+            for (ConfigurationScope s = scope; xml == null && s >= ConfigurationScope.Farm; s--)
+                xml = Store(s)[key] as string;
+            return xml;
         }
 
         /// <summary>The property bag a scope keeps its settings in.</summary>

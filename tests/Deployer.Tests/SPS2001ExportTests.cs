@@ -10,8 +10,8 @@ using Xunit;
 
 namespace Deployer.Tests
 {
-    // 049/063: the SharePoint 2001 export (two documents with properties, one with two versions and a property in
-    // the workspace's own namespace, in a folder and its sub-folder), run by the store's export command as the program runs it once the
+    // 049/063: the SharePoint 2001 export (two documents with properties, one with two categories, two versions with
+    // their comments and a property in the workspace's own namespace, in a folder and its sub-folder), run by the store's export command as the program runs it once the
     // source dialog is answered, against the SharePoint Portal Server 2001 stand-in serving the sample
     // workspace (stubs/SPS2001StandIn/SampleWorkspaces, which PKMCDO's stand-in reads too), read back into the store.
     public class SPS2001ExportTests : IDisposable
@@ -64,6 +64,9 @@ namespace Deployer.Tests
             Assert.Equal("Ann Smith", report.Properties[report.PropertySet["urn:schemas-microsoft-com:office:office#Author"]]?.ToString());
             Assert.Equal("Document", report.Properties[report.PropertySet["DAV:contentclass"]]?.ToString());
             Assert.Equal("North", report.Properties[report.PropertySet["urn:h4-marketing:props#Region"]]?.ToString());
+            // Its two categories stay apart, and each version keeps its comment.
+            Assert.Equal(new[] { "Finance", "Quarterly" }, report.Properties[report.PropertySet["urn:schemas-microsoft-com:publishing:Categories"]] as string[]);
+            Assert.Equal(new[] { "1.0 First draft", "2.0 Final figures" }, report.Versions.Select(v => v.Version + " " + v.VersionComments));
             Assert.Equal("Team Plans", items.Single(i => i.Name == "Plan.txt").Parent.Name);
         }
     }

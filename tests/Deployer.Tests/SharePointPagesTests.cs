@@ -134,6 +134,9 @@ namespace Deployer.Tests
 
             var settingsPage = new ReportingSettingsPage();
             Declare<InputFormTextBox>(settingsPage, "tbGRMLowerLimit", "tbGRMHigherLimit", "tbInfoLinkGRM", "tbInfoLinkMMS");
+            // The settings page opens with the farm's settings.
+            Raise(settingsPage, "Page_Load");
+            Assert.Equal("http://intranet.example/ethicsandcompliance/records/", Get<TextBox>(settingsPage, "tbInfoLinkGRM").Text);
             Get<TextBox>(settingsPage, "tbGRMLowerLimit").Text = "1";
             Get<TextBox>(settingsPage, "tbGRMHigherLimit").Text = "5";
             Get<TextBox>(settingsPage, "tbInfoLinkGRM").Text = "http://help/grm";

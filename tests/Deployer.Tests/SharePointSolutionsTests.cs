@@ -84,15 +84,15 @@ namespace Deployer.Tests
         [Fact]
         public void TemplateProperties_StoreTheTemplateSettingsOnce()
         {
+            // A site's template is read per site collection: a document site is one of its own.
             SPWeb web = NewSite();
-            SPWeb document = web.Site.AllWebs.Add("doc", "Doc", "", 1033, "BDR#0", false, false);
+            SPWeb document = NewSite("BDR#0");
             Activate(new Shell.SharePoint.SIS.Features.CommunityTemplateProperties.CommunityTemplatePropertiesEventReceiver(), web);
             Activate(new Shell.SharePoint.SIS.Features.DocumentTemplateProperties.DocumentTemplatePropertiesEventReceiver(), document);
             Activate(new Shell.SharePoint.SIS.Features.CommunityTemplateProperties.CommunityTemplatePropertiesEventReceiver(), document);
 
-            var store = new ConfigurationManager { Web = document };
-            Assert.Equal("SISCommunityTemplate", store.GetConfiguration<WebTemplateSettings>("Shell.SharePoint.SAEF.WebTemp", ConfigurationScope.Site).TemplateName);
-            Assert.Equal("SISDocumentTemplate", store.GetConfiguration<WebTemplateSettings>("Shell.SharePoint.SAEF.WebTemp", ConfigurationScope.Web).TemplateName);
+            Assert.Equal("SISCommunityTemplate", new ConfigurationManager { Web = web }.GetConfiguration<WebTemplateSettings>("Shell.SharePoint.SAEF.WebTemp", ConfigurationScope.Site).TemplateName);
+            Assert.Equal("SISDocumentTemplate", new ConfigurationManager { Web = document }.GetConfiguration<WebTemplateSettings>("Shell.SharePoint.SAEF.WebTemp", ConfigurationScope.Site).TemplateName);
         }
 
         [Fact]
@@ -148,7 +148,7 @@ namespace Deployer.Tests
         {
             SPWeb web = NewSite("BDR#0");
             web.RootFolder.Files.Add("default.aspx", new byte[0]);
-            var query = new ContentByQueryWebPart { ListGuid = Guid.Empty.ToString() };
+            var query = new ContentByQueryWebPart { ListGuid = web.Lists["Documents"].ID.ToString() };
             web.GetLimitedWebPartManager(web.ServerRelativeUrl + "/default.aspx", System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).AddWebPart(query, "Top", 0);
 
             Activate(new Shell.SharePoint.SIS.Features.CreateShellDocumentLibrary.CreateShellDocumentLibraryEventReceiver(), web);
@@ -232,8 +232,7 @@ namespace Deployer.Tests
             Assert.True(library.EnableVersioning && library.EnableMinorVersions && library.ContentTypesEnabled);
             Assert.Equal(new[] { "Shell Site Attributes", "Shell Record" }, library.ContentTypes.Select(c => c.Name));
             var newMenu = library.RootFolder.UniqueContentTypeOrder.Select(c => c.Name).ToList();
-            Assert.Contains("Shell Site Attributes", newMenu);
-            Assert.DoesNotContain("Shell Record", newMenu);
+            Assert.Equal(new[] { "Shell Site Attributes" }, newMenu);
             Assert.NotNull(library.Views["Records"]);
             var navigation = Microsoft.Office.DocumentManagement.MetadataNavigation.MetadataNavigationSettings.GetMetadataNavigationSettings(library);
             Assert.Equal(new[] { Guid.Empty, new Guid(columns[2]), new Guid(columns[3]) }, navigation.ConfiguredHierarchies.Select(h => h.FieldId));
