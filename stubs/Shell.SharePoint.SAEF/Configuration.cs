@@ -1,6 +1,6 @@
 // Stand-in for Shell.SharePoint.SAEF's configuration store: settings objects are kept as XML in the
-// properties of the scope they belong to (web, root web, web application or farm); a read finds them
-// there or in a wider scope.
+// properties of the scope they belong to (web, root web, web application or farm); a read, and the check
+// that one exists, find them there or in a wider scope.
 using System;
 using System.Collections;
 using System.IO;
