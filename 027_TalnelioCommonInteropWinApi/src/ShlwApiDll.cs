@@ -11,7 +11,15 @@ namespace Talnelio.Common.Interop.WinApi
     public static class ShlwApiDll
     {
 		[DllImport("shlwapi.dll", EntryPoint="SHAutoComplete")]
-		public static extern Int32 SHAutoComplete(IntPtr hwndEdit, SHAutoCompleteFlags dwFlags);
+		private static extern Int32 SHAutoCompleteNative(IntPtr hwndEdit, SHAutoCompleteFlags dwFlags);
+
+		/// <summary>
+		/// Outside Windows there is no shlwapi: Mono's text boxes get no shell auto-complete, and S_OK is returned.
+		/// </summary>
+		public static Int32 SHAutoComplete(IntPtr hwndEdit, SHAutoCompleteFlags dwFlags)
+		{
+			return Environment.OSVersion.Platform == PlatformID.Win32NT ? SHAutoCompleteNative(hwndEdit, dwFlags) : 0;
+		}
 
 		/// <summary>
 		/// pszOut needs capacity of at least cchMax characters, since cchMax counts the terminating

@@ -1,5 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Talnelio.Common.Commands;
+using Talnelio.Common.MessageBoxes;
+using Talnelio.DE2;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.XmlStore;
 using Xunit;
@@ -62,6 +69,67 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "red", "blue" }, (string[])page.Properties[page.PropertySet["tags"]]);
             Assert.Equal(PropertyType.ShortText, page.PropertySet["shape"].PropertyType);
             Assert.Equal("square", page.Properties[page.PropertySet["shape"]]?.ToString());
+        }
+
+        // The export wizard's command, once the exporter has written its package, asks LoadExportedTDX through 063's
+        // suggestion command; answered Yes, the load form opens with the package and its OK loads it. In a domain
+        // of its own: the main window keeps its handlers of the commands' static events.
+        [Fact]
+        public void TheQuestionAfterAnExportAnsweredYesLoadsThePackageIntoItsStore()
+        {
+            AppDomain domain = AppDomain.CreateDomain("deployer", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(AnswerYesAfterAnExport);
+                var result = (string[])domain.GetData("result");
+                Assert.Contains("Confluence", result[0]);
+                Assert.Equal("Wiki:Home.html,Readme.txt,Team", result[1]);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void AnswerYesAfterAnExport()
+        {
+            var asked = new List<string>();
+            using (var project = new XmlStoreProject())
+            using (var form = new MainForm())
+            using (var timer = new System.Windows.Forms.Timer { Interval = 300 })
+            {
+                var store = project.NewStore<ConfluenceXmlInfoStore>();
+                // Where the exporter writes its package: <destination>\<exporter>\exportData.tdx.
+                string tdx = Path.Combine(project.Dir, "Wiki", "Confluence", "exportData.tdx");
+                Directory.CreateDirectory(Path.GetDirectoryName(tdx));
+                File.WriteAllText(tdx, Export);
+                DEContext.OpenProject(store.InfoProject);
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                        if (open is MessageBoxForm)
+                        {
+                            asked.Add(open.Controls.OfType<Label>().First().Text);
+                            var yes = open.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<Button>()).FirstOrDefault(b => b.DialogResult == DialogResult.Yes);
+                            if (yes != null) yes.PerformClick(); else open.Close();
+                        }
+                        else if (open is LoadXmlFileForm)
+                            ((Button)open.AcceptButton).PerformClick();
+                        else if (open != form)
+                            open.Close(); // the getting-started wizard the main window opens with
+                };
+                timer.Start();
+                form.Show();
+                new StartSuggestLoadExportedDataCommand(form.GetVisualManager(store), null, string.Empty, tdx).Execute();
+                // The load and the save after it run on their own threads.
+                for (int i = 0; i < 300 && (store.Roots.Count == 0 || CommandManager.RunningCommands.Count > 0); i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(100);
+                }
+                string roots = string.Join("|", store.Roots.Select(r => r.Name + ":" + string.Join(",", r.AllDescendants.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal))));
+                AppDomain.CurrentDomain.SetData("result", new[] { string.Join("|", asked), roots });
+            }
         }
     }
 }
