@@ -246,7 +246,9 @@ namespace Talnelio.Common.SPS2003Handler
                 {
                     ReadOnly = SPSUtils.GetNodeAttrBool(field, "ReadOnly"),
                     FromBaseType = SPSUtils.GetNodeAttrBool(field, "FromBaseType"),
-                    ExtraAttributes = field.OuterXml
+                    ExtraAttributes = field.OuterXml,
+                    // A user field's legal values are the site's users, by the names its values give them.
+                    Choices = SPSUtils.GetPropertyType(field) == PropertyType.User && site.SiteUsers != null ? site.SiteUsers.Select(user => user.DisplayName).ToArray() : null
                 });
             }
             list.Properties = properties;

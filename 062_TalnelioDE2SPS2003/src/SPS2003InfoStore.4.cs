@@ -25,7 +25,7 @@ namespace Talnelio.DE2.SPS2003
 
             var genericSourceType = InfoStoreUtility.GetInfoStoreGenericType(sourceSet.InfoStore);
 
-            if (genericSourceType == InfoStoreGenericType.DocumentClass)
+            if (genericSourceType == InfoStoreGenericType.FileSystem)
             {
                 #region Document class
 
@@ -67,7 +67,7 @@ namespace Talnelio.DE2.SPS2003
                 #endregion
                 
             }
-            else if (genericSourceType == InfoStoreGenericType.DiscussionClass)
+            else if (genericSourceType == InfoStoreGenericType.SharePoint)
             {
                 #region Discussion class
 
@@ -215,7 +215,7 @@ namespace Talnelio.DE2.SPS2003
                 retVal = GetBestMatchPropertyPairs(sourceSet, targetSet, pairs);
                 #endregion
             }
-            else if (genericSourceType == InfoStoreGenericType.Listitem)
+            else if (genericSourceType == InfoStoreGenericType.Xml)
             {
                 #region List Item
 

@@ -1069,7 +1069,7 @@ namespace Talnelio.DE2.SPS2003
 			bool isConnectedToSameFarm = false;
 			// Same farm means the same configuration database server, compared ignoring case; when
 			// neither store has one, the cluster IP addresses are compared instead. If only one
-			// store has a SQL server, the farms are treated as different.
+			// store has a SQL server, or a store has no cluster IP, the farms are treated as different.
 			if (sourceSqlServer != null && targetSqlServer != null)
 				isConnectedToSameFarm = (string.Compare(sourceSqlServer, targetSqlServer, true) == 0);
 			else if (sourceSqlServer == null && targetSqlServer == null)
@@ -1079,7 +1079,7 @@ namespace Talnelio.DE2.SPS2003
 				if (((SPS2003InfoStore)sps2003SourceInfoStore).NetworkConfiguration != null)
 					targetClusterIp = ((SPS2003InfoStore)sps2003SourceInfoStore).NetworkConfiguration.SPS2003ClusterIP;
 
-				isConnectedToSameFarm = sourceClusterIp.Equals(targetClusterIp);
+				isConnectedToSameFarm = sourceClusterIp != null && sourceClusterIp.Equals(targetClusterIp);
 			}
 
 			if (!isConnectedToSameFarm)

@@ -312,6 +312,8 @@ namespace Microsoft.SharePoint.Client
             new[] { "30bb605f-5bae-48fe-b4e3-1f81d9772af9", "FSObjType", "Item Type", "Lookup" },
             new[] { "dce8262a-3ae9-45aa-aab4-83bd75fb738a", "_UIVersionString", "Version", "Text" },
             new[] { "67df98f4-9dec-48ff-a553-29bece9c5bf4", "Attachments", "Attachments", "Attachments" },
+            new[] { "8fca95c0-9b7d-456f-8dae-b41ee2728b85", "File_x0020_Size", "File Size", "Lookup" },
+            new[] { "78a07ba4-bda8-4357-9e0f-580d64487583", "FileSizeDisplay", "File Size", "Computed" },
             new[] { "23f27201-bee3-471e-b2e7-b64fd8b7ca38", "TaxKeyword", "Enterprise Keywords", "TaxonomyFieldTypeMulti" },
         };
 

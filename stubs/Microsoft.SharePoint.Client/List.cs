@@ -79,7 +79,7 @@ namespace Microsoft.SharePoint.Client
             var listUrl = BaseType == BaseType.DocumentLibrary ? url : "Lists/" + url;
             RootFolder = new Folder(web, this, (web.ServerRelativeUrl == "/" ? string.Empty : web.ServerRelativeUrl) + "/" + listUrl, null);
             Fields = new FieldCollection(web, this);
-            foreach (var name in new[] { "ID", "Title", "Created", "Modified", "Author", "Editor", "ContentTypeId", "ContentType", "FileLeafRef", "FileRef", "FileDirRef", "FSObjType", "_UIVersionString", "Attachments" })
+            foreach (var name in new[] { "ID", "Title", "Created", "Modified", "Author", "Editor", "ContentTypeId", "ContentType", "FileLeafRef", "FileRef", "FileDirRef", "FSObjType", "_UIVersionString", "Attachments", "File_x0020_Size", "FileSizeDisplay" })
             {
                 var siteField = web.AvailableFields.FirstOrDefault(f => f.InternalName == name);
                 if (siteField != null) Fields.Items.Add(siteField.CopyTo(web, this));
@@ -663,6 +663,7 @@ namespace Microsoft.SharePoint.Client
         {
             _content = content;
             TimeLastModified = DateTime.UtcNow;
+            if (_item != null) _item["File_x0020_Size"] = _item["FileSizeDisplay"] = Length.ToString(CultureInfo.InvariantCulture);
         }
 
         internal void AddVersion()

@@ -139,7 +139,11 @@ namespace SharePointWebServices
                 AddField(fields, "FSObjType", "Item Type", "Lookup", true).SetAttribute("Hidden", "TRUE");
                 AddField(fields, "owshiddenversion", "owshiddenversion", "Integer", true).SetAttribute("Hidden", "TRUE");
                 if (library)
+                {
                     AddField(fields, "FileLeafRef", "Name", "File", false);
+                    AddField(fields, "File_x0020_Size", "File Size", "Lookup", true);
+                    AddField(fields, "FileSizeDisplay", "File Size", "Computed", true);
+                }
                 foreach (string field in textFields)
                     AddField(fields, field, field, "Text", false);
                 Save();
@@ -458,6 +462,12 @@ namespace SharePointWebServices
                 case "FileLeafRef": return id + ";#" + path.Substring(path.LastIndexOf('/') + 1);
                 case "FSObjType": return id + ";#" + item.GetAttribute("FSObjType");
                 case "owshiddenversion": return item.GetAttribute("Version");
+                case "File_x0020_Size":
+                case "FileSizeDisplay":
+                    if (item.GetAttribute("FSObjType") == "1")
+                        return "";
+                    string size = new FileInfo(LocalPath(web, list, path)).Length.ToString(CultureInfo.InvariantCulture);
+                    return field == "FileSizeDisplay" ? size : id + ";#" + size;
                 default:
                     XmlElement value = item.SelectNodes("Field").Cast<XmlElement>().FirstOrDefault(f => f.GetAttribute("Name") == field);
                     return value == null ? "" : value.InnerText;

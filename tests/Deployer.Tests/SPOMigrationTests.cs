@@ -356,6 +356,38 @@ namespace Deployer.Tests
         }
     }
 
+    /// <summary>The package of a file-system folder deployed into a SharePoint Online library, as 062's PackageCreator makes it.</summary>
+    public class SPOMigrationPackageTests
+    {
+        [Fact]
+        public void AFoldersDatesReachThePackagesManifest()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "spo-dates-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                // The folder's package item with the properties CreatePackage gives it (AssignProperties: its licence
+                // checks come before and refuse), written as the package writes its manifest.
+                var creator = new MigrationPackageRunner().Plan(folder, "https://contoso.sharepoint.com/sites/dates", false, out _, out _, out var commands, out var spTarget);
+                var docs = commands.OfType<CreateSPS2003FolderCommand>().Single().CommitInfoItem;
+                var properties = (IDictionary<string, object>)MigrationPackageRunner.Call(creator, "AssignProperties", docs, spTarget.ColumnNameToFieldId, "", "");
+                string package = Path.Combine(folder, "package");
+                var serializer = new PackageFileSerializer(package);
+                serializer.CreatePackage(spTarget, new List<SpoItem> { new SpoFolder("Docs", docs.InfoItemUniqueId, spTarget.RootFolderUrl, spTarget.RootFolderId, "0x0120", properties, "1.0", "") }, new List<RoleAssignment>());
+                foreach (FileStream part in serializer.PackageFileStreams)
+                    part.Dispose();
+
+                XNamespace ns = "urn:deployment-manifest-schema";
+                var written = XDocument.Load(Path.Combine(package, "manifest.xml")).Descendants(ns + "Folder").Single();
+                Assert.Equal(new[] { Directory.GetCreationTimeUtc(Path.Combine(folder, "Docs")), Directory.GetLastWriteTimeUtc(Path.Combine(folder, "Docs")) }.Select(t => t.ToString("yyyy-MM-ddTHH:mm:ss")),
+                    new[] { (string)written.Attribute("TimeCreated"), (string)written.Attribute("TimeLastModified") });
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+
     /// <summary>Opens the tray program's auto-migration manager console, as its menu does, and reads its grid.</summary>
     public sealed class ManagerConsoleRunner : MarshalByRefObject
     {
@@ -395,18 +427,44 @@ namespace Deployer.Tests
             public override Guid ProjectId { get { return Guid.Empty; } }
         }
 
-        private static object Call(PackageCreator creator, string method, params object[] arguments)
+        internal static object Call(PackageCreator creator, string method, params object[] arguments)
         {
             return typeof(PackageCreator).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(creator, arguments);
         }
 
-        private static T Field<T>(PackageCreator creator, string field)
+        internal static T Field<T>(PackageCreator creator, string field)
         {
             return (T)typeof(PackageCreator).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(creator);
         }
 
         /// <summary>Returns the package's id.</summary>
         public string Migrate(string folder, string siteUrl, bool spoProvidedStorage)
+        {
+            var creator = Plan(folder, siteUrl, spoProvidedStorage, out var project, out var target, out var commands, out var spTarget);
+            string packageId = Guid.NewGuid().ToString();
+            var packageLocation = Path.Combine(project.ProjectFolder, "SPOPackages", packageId);
+            var azureTarget = new AzureTarget(Field<string>(creator, "_azureConnectionString"), packageId, Field<bool>(creator, "_isSpoProvidedAzure"), Field<bool>(creator, "_useEncryption"));
+            var package = new Talnelio.SPOMigrationPackage.SpoMigrationPackage(packageId, spTarget, azureTarget, new PackageFileSerializer(packageLocation, false), packageLocation);
+            Call(creator, "RegisterSubMigrationPackage", package, packageId);
+            try
+            {
+                Call(creator, "HandleMigrationCommands", commands, packageId, spTarget, package, target.CommitReport);
+            }
+            catch (TargetInvocationException)
+            {
+                // Its closing licence check before the upload: no licensing service answers.
+            }
+            Call(creator, "UploadFilesToAzure", package, package.Items.Where(i => i is SpoFile).ToDictionary(i => i, i => commands.First(c => c.CommitInfoItem.Name == i.Name)), commands, target.CommitReport);
+            Call(creator, "UpdateMigrationApiService", package.Migrate().ToString(), package);
+            return packageId;
+        }
+
+        /// <summary>
+        /// Deploys the folder Docs (two files) into the site's library and gives the package creator of the library, as
+        /// CreatePackage makes it, with the planned commands and the package's SharePoint target.
+        /// </summary>
+        public PackageCreator Plan(string folder, string siteUrl, bool spoProvidedStorage, out InfoProject project, out SPS2013OnlineInfoStore target,
+            out List<CommitCommand> commands, out SpTarget spTarget)
         {
             Options.OptionMigrationApi_AzureStorageType = (spoProvidedStorage ? MigrationAPIStorageType.SPOProvided : MigrationAPIStorageType.Private).ToString();
             Options.OptionMigrationApi_PackageEncryption = false;
@@ -430,9 +488,9 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(folder, "Docs", "budget.csv"), "a,b");
             var file = Path.Combine(folder, "project.tde");
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
-            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
             var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
-            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             if (!new AddFileSystemRootCommand(source, "Docs", Path.Combine(folder, "Docs"), false).Execute())
                 throw new InvalidOperationException("The folder was not added.");
             var reader = (SPSReader)target.CreateReader();
@@ -451,33 +509,19 @@ namespace Deployer.Tests
             options.CreateMappings();
             new DeployToSPSCommand(options).Execute();
             target.ResetCommitReport();
-            var commands = target.GetSpecificCommand<CommitItemCommand>().Cast<CommitCommand>().OrderBy(c => !(c is CreateSPS2003FolderCommand)).ToList();
+            commands = target.GetSpecificCommand<CommitItemCommand>().Cast<CommitCommand>().OrderBy(c => !(c is CreateSPS2003FolderCommand)).ToList();
 
             // CreatePackage's own steps.
             var creator = new PackageCreator(Guid.NewGuid(), library, project, Container.Current.Resolve<IExecutionReport>(), null);
             creator.licenseActionDetail = new Talnelio.Common.SPS2007LicenseService.LicenseActionDetails { action = Talnelio.Common.License.ELicenseActions.CommitSiteWithData, needToCheckLS = true };
-            string packageId = Guid.NewGuid().ToString(), webUrl = Field<string>(creator, "_webUrl");
-            var packageLocation = Path.Combine(project.ProjectFolder, "SPOPackages", packageId);
-            var azureTarget = new AzureTarget(Field<string>(creator, "_azureConnectionString"), packageId, Field<bool>(creator, "_isSpoProvidedAzure"), Field<bool>(creator, "_useEncryption"));
-            var spTarget = new SpTarget(new Uri(webUrl), Field<string>(creator, "_webId"), new Uri(Field<string>(creator, "_parentFolderUrl")), Field<string>(creator, "_parentRootFolderId"),
+            string webUrl = Field<string>(creator, "_webUrl");
+            spTarget = new SpTarget(new Uri(webUrl), Field<string>(creator, "_webId"), new Uri(Field<string>(creator, "_parentFolderUrl")), Field<string>(creator, "_parentRootFolderId"),
                 Field<string>(creator, "_parentId"), Admin.GetAuthenticatedClientContext(webUrl))
             {
                 SpoDeploymentRoles = Field<DeploymentRoles>(creator, "_spoDeploymentRoles"),
                 ColumnNameToFieldId = creator.GetPropertyAndFieldIDPair()
             };
-            var package = new Talnelio.SPOMigrationPackage.SpoMigrationPackage(packageId, spTarget, azureTarget, new PackageFileSerializer(packageLocation, false), packageLocation);
-            Call(creator, "RegisterSubMigrationPackage", package, packageId);
-            try
-            {
-                Call(creator, "HandleMigrationCommands", commands, packageId, spTarget, package, target.CommitReport);
-            }
-            catch (TargetInvocationException)
-            {
-                // Its closing licence check before the upload: no licensing service answers.
-            }
-            Call(creator, "UploadFilesToAzure", package, package.Items.Where(i => i is SpoFile).ToDictionary(i => i, i => commands.First(c => c.CommitInfoItem.Name == i.Name)), commands, target.CommitReport);
-            Call(creator, "UpdateMigrationApiService", package.Migrate().ToString(), package);
-            return packageId;
+            return creator;
         }
 
         /// <summary>

@@ -335,6 +335,74 @@ namespace Deployer.Tests
             }
         }
 
+        // Runs one Batch of the Lists service on the stand-in (as a user of the 2003 server changes a list).
+        private void UpdateListItems(string web, string list, string methods)
+        {
+            using (var client = new System.Net.WebClient())
+            {
+                client.Headers["Content-Type"] = "text/xml; charset=utf-8";
+                client.UploadString(web + "_vti_bin/lists.asmx", "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body><UpdateListItems xmlns='http://schemas.microsoft.com/sharepoint/soap/'><listName>" +
+                    list + "</listName><updates><Batch>" + methods + "</Batch></updates></UpdateListItems></soap:Body></soap:Envelope>");
+            }
+        }
+
+        [Fact]
+        public void ALibraryOf2003DroppedOnAnOnlineLibraryKeepsItsVersionsAndValues()
+        {
+            // The 2003 library: a folder, a document with two versions and its own column's value.
+            _server.AddList(_server.Url, "Reports", 101, true, "Department");
+            UpdateListItems(_server.Url, "Reports", "<Method ID='1' Cmd='New'><Field Name='FSObjType'>1</Field><Field Name='BaseName'>Q1</Field></Method>");
+            using (var client = new System.Net.WebClient())
+            {
+                client.UploadString(_server.Url + "Reports/plan.txt", "PUT", "plan");
+                client.UploadString(_server.Url + "Reports/plan.txt", "PUT", "plan, second draft");
+                client.UploadString(_server.Url + "Reports/Q1/q1.txt", "PUT", "q1");
+            }
+            UpdateListItems(_server.Url, "Reports", "<Method ID='1' Cmd='Update'><Field Name='ID'>2</Field><Field Name='Title'>The plan</Field><Field Name='Department'>Finance</Field></Method>");
+
+            // The project's Online target first, then the 2003 source, read without the override option.
+            const string siteUrl = "https://fabrikam.sharepoint.com/sites/copy2003";
+            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Copy");
+            // The Online manager reads its site templates beside the program's exe (here the runner's), as SharePointDeployTests puts them.
+            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
+            if (!File.Exists(templates))
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
+            var project = NewProject();
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
+            Talnelio.Common.Options.OptionUseIECookieBasedAuthentication = true;
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = siteUrl;
+            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
+            reader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            var connect = new ConnectToSPSCommand(reader);
+            Assert.True(connect.Execute(), connect.Exception?.ToString());
+            var source = Connect(project, InfoStoreLocation.Source, true);
+            var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
+            var plan = (SPS2003File)reports.AllDescendants.OfType<SPS2003File>().First(f => f.Name == "plan.txt").LastVersion;
+            Assert.Equal(new object[] { "The plan", "Finance", "Stand-in user", 18d, "1" }, new object[] { plan.Properties["Title"], plan.Properties["Department"], plan.Properties["Author"], plan.Size, plan.PrevVersion.Version });
+
+            // Dropped on the Online site's library as the deploy dialog plans it: the default pairs carry the values.
+            var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
+            var options = new DeployItemsOptions(new InfoItemCollection(new InfoItem[] { reports }), documents, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified" }.Except(options.Mappings.SelectMany(m => m.Pairs).Select(p => p.Source.Name + ">" + p.Target.Name)));
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Assert.Empty(new[] { "Q1", "plan.txt", "q1.txt" }.Except(target.GetSpecificCommand<CommitItemCommand>().Select(c => c.CommitInfoItem.Name)));
+            var planned = (SPS2003File)target.GetSpecificCommand<CommitItemCommand>().Single(c => c.CommitInfoItem.Name == "plan.txt").CommitInfoItem;
+            Assert.Equal(new object[] { "The plan", plan.Properties["Created"], plan.Properties["Modified"] }, new[] { planned.Properties["Title"], planned.Properties["Created"], planned.Properties["Modified"] });
+
+            // The commit asks the licensing service first: with no licence nothing reaches the tenant.
+            new CommitToSPS2003Command(target).Execute();
+            Assert.Empty(new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web.Lists.Single(l => l.Title == documents.Title).RootFolder.Files.Where(f => f.Name == "plan.txt"));
+        }
+
         [Fact]
         public void AVirtualServerTheStandInDoesNotServeFailsWithTheManagersMessage()
         {
