@@ -324,6 +324,8 @@ namespace Microsoft.SharePoint.Client
                 var schema = new XElement("Field", new XAttribute("ID", "{" + d[0] + "}"), new XAttribute("Name", d[1]), new XAttribute("StaticName", d[1]),
                     new XAttribute("DisplayName", d[2]), new XAttribute("Type", d[3]), new XAttribute("Group", "_Hidden"));
                 if (d[1] != "Title" && d[1] != "TaxKeyword") schema.SetAttributeValue("ReadOnly", "TRUE");
+                // The list base type's own fields, as SharePoint's schemas mark them (the keywords column comes from a feature).
+                if (d[1] != "TaxKeyword") schema.SetAttributeValue("FromBaseType", "TRUE");
                 if (d[3] == "TaxonomyFieldTypeMulti") schema.SetAttributeValue("Mult", "TRUE");
                 fields.Items.Add(Field.Create(null, null, schema));
             }

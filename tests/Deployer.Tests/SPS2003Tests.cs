@@ -391,7 +391,7 @@ namespace Deployer.Tests
             options.UpdateChildrenPropertySets();
             options.CreateMappings();
             options.DeploySecurity = false;
-            Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified" }.Except(options.Mappings.SelectMany(m => m.Pairs).Select(p => p.Source.Name + ">" + p.Target.Name)));
+            Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified", "Author>Author", "Editor>Editor" }.Except(options.Mappings.SelectMany(m => m.Pairs).Select(p => p.Source.Name + ">" + p.Target.Name)));
             var deploy = new DeployToSPSCommand(options);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
             Assert.Empty(new[] { "Q1", "plan.txt", "q1.txt" }.Except(target.GetSpecificCommand<CommitItemCommand>().Select(c => c.CommitInfoItem.Name)));
