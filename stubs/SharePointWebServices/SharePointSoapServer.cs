@@ -141,7 +141,7 @@ namespace SharePointWebServices
                 if (library)
                 {
                     AddField(fields, "FileLeafRef", "Name", "File", false);
-                    AddField(fields, "File_x0020_Size", "File Size", "Lookup", true);
+                    AddField(fields, "File_x0020_Size", "File Size", "Lookup", true).SetAttribute("Hidden", "TRUE");
                     AddField(fields, "FileSizeDisplay", "File Size", "Computed", true);
                 }
                 foreach (string field in textFields)
