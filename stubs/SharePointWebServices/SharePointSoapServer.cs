@@ -482,7 +482,7 @@ namespace SharePointWebServices
                 string name = field.GetAttribute("Name");
                 string value = Value(web, list, item, name);
                 if (value.Length > 0)
-                    row.Append(" ows_" + XmlConvert.EncodeLocalName(name) + "=\"" + SecurityElement.Escape(value) + "\"");
+                    row.Append(" ows_" + name + "=\"" + SecurityElement.Escape(value) + "\"");
             }
             return row + " />";
         }
