@@ -27,7 +27,7 @@ namespace Talnelio.DE2.SPS2003
 
             if (genericSourceType == InfoStoreGenericType.FileSystem)
             {
-                #region Document class
+                #region File system
 
 
                 if (targetSet[DocLibCreatedPropertyName] != null && sourceSet["Created"] != null)
@@ -69,7 +69,7 @@ namespace Talnelio.DE2.SPS2003
             }
             else if (genericSourceType == InfoStoreGenericType.SharePoint)
             {
-                #region Discussion class
+                #region SharePoint
 
                 if (sourceSet["DiscussionLastUpdated"] != null && targetSet["DiscussionLastUpdated"] != null)
                 {
@@ -217,7 +217,7 @@ namespace Talnelio.DE2.SPS2003
             }
             else if (genericSourceType == InfoStoreGenericType.Xml)
             {
-                #region List Item
+                #region XML
 
                 int baseType;
                 int serverTemplate;
