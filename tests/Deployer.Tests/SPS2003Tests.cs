@@ -365,7 +365,8 @@ namespace Deployer.Tests
             Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Copy");
             // The Online manager reads its site templates beside the program's exe (here the runner's), as SharePointDeployTests puts them.
             string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
-            if (!File.Exists(templates))
+            bool copiedTemplates = !File.Exists(templates);
+            if (copiedTemplates)
                 File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
             var project = NewProject();
             var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
@@ -379,6 +380,7 @@ namespace Deployer.Tests
             reader.TotalDepthToGoForReadingSubsite = 2;
             var connect = new ConnectToSPSCommand(reader);
             Assert.True(connect.Execute(), connect.Exception?.ToString());
+            if (copiedTemplates) File.Delete(templates);
             var source = Connect(project, InfoStoreLocation.Source, true);
             var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
             var plan = (SPS2003File)reports.AllDescendants.OfType<SPS2003File>().First(f => f.Name == "plan.txt").LastVersion;
