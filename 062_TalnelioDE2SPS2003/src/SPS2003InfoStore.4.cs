@@ -25,9 +25,9 @@ namespace Talnelio.DE2.SPS2003
 
             var genericSourceType = InfoStoreUtility.GetInfoStoreGenericType(sourceSet.InfoStore);
 
-            if (genericSourceType == InfoStoreGenericType.DocumentClass)
+            if (genericSourceType == InfoStoreGenericType.FileSystem)
             {
-                #region Document class
+                #region File system
 
 
                 if (targetSet[DocLibCreatedPropertyName] != null && sourceSet["Created"] != null)
@@ -67,9 +67,9 @@ namespace Talnelio.DE2.SPS2003
                 #endregion
                 
             }
-            else if (genericSourceType == InfoStoreGenericType.DiscussionClass)
+            else if (genericSourceType == InfoStoreGenericType.SharePoint)
             {
-                #region Discussion class
+                #region SharePoint
 
                 if (sourceSet["DiscussionLastUpdated"] != null && targetSet["DiscussionLastUpdated"] != null)
                 {
@@ -215,9 +215,9 @@ namespace Talnelio.DE2.SPS2003
                 retVal = GetBestMatchPropertyPairs(sourceSet, targetSet, pairs);
                 #endregion
             }
-            else if (genericSourceType == InfoStoreGenericType.Listitem)
+            else if (genericSourceType == InfoStoreGenericType.Xml)
             {
-                #region List Item
+                #region XML
 
                 int baseType;
                 int serverTemplate;

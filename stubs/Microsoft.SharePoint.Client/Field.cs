@@ -312,6 +312,8 @@ namespace Microsoft.SharePoint.Client
             new[] { "30bb605f-5bae-48fe-b4e3-1f81d9772af9", "FSObjType", "Item Type", "Lookup" },
             new[] { "dce8262a-3ae9-45aa-aab4-83bd75fb738a", "_UIVersionString", "Version", "Text" },
             new[] { "67df98f4-9dec-48ff-a553-29bece9c5bf4", "Attachments", "Attachments", "Attachments" },
+            new[] { "8fca95c0-9b7d-456f-8dae-b41ee2728b85", "File_x0020_Size", "File Size", "Lookup" },
+            new[] { "78a07ba4-bda8-4357-9e0f-580d64487583", "FileSizeDisplay", "File Size", "Computed" },
             new[] { "23f27201-bee3-471e-b2e7-b64fd8b7ca38", "TaxKeyword", "Enterprise Keywords", "TaxonomyFieldTypeMulti" },
         };
 
@@ -322,6 +324,8 @@ namespace Microsoft.SharePoint.Client
                 var schema = new XElement("Field", new XAttribute("ID", "{" + d[0] + "}"), new XAttribute("Name", d[1]), new XAttribute("StaticName", d[1]),
                     new XAttribute("DisplayName", d[2]), new XAttribute("Type", d[3]), new XAttribute("Group", "_Hidden"));
                 if (d[1] != "Title" && d[1] != "TaxKeyword") schema.SetAttributeValue("ReadOnly", "TRUE");
+                // The list base type's own fields, as SharePoint's schemas mark them (the keywords column comes from a feature).
+                if (d[1] != "TaxKeyword") schema.SetAttributeValue("FromBaseType", "TRUE");
                 if (d[3] == "TaxonomyFieldTypeMulti") schema.SetAttributeValue("Mult", "TRUE");
                 fields.Items.Add(Field.Create(null, null, schema));
             }
