@@ -1002,7 +1002,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				// GetSiteListTemplates depends on this value.
 				site.ListTemplateGallery = (templateList == null ? (Guid?)null : templateList.Id);
 
-				spWeb.ListTemplates = new ListTemplateCollection(ListTemplateCollection.DefaultSiteTemplatesFlags.None);
+				// The list templates the web offers, as the server lists them: a library's lists at the web's root, others under Lists/.
+				spWeb.ListTemplates = new ListTemplateCollection(web.ListTemplates.Select(t => new ListTemplate(t.Name, (t.BaseType == BaseType.DocumentLibrary ? "" : "Lists/") + t.InternalName, t.ListTemplateTypeKind, false, false, new PropertyCollection())
+					{ Name = t.InternalName, DisplayName = t.Name, BaseType = (SPBaseType)(int)t.BaseType, FeatureId = t.FeatureId, IsHidden = t.Hidden, OnQuickLaunch = t.OnQuickLaunch, Language = (int)web.Language, SupportFolderCreation = t.BaseType == BaseType.DocumentLibrary, ServerTemplateCanCreateFolders = true }));
 
 				// Filling Web Roles and Permissions 
 				try

@@ -59,6 +59,19 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return GetLanguages(NetworkConfig.SPSServerDomainName);
         }
 
+        /// <summary>
+        /// The site template of the tenant's site the store connects to, in the site's language, with the list templates
+        /// its web offers: the tenant tells no site definitions of its own.
+        /// </summary>
+        public override SPWebTemplateCollection GetWebTemplates(uint lcid)
+        {
+            SPWeb web = GetWeb(new Site(Guid.Empty, null, NetworkConfig.SPSServerDomainName), true, false);
+            if (web.LanguageId != lcid)
+                return new SPWebTemplateCollection(0);
+            web.Template.ListTemplates = web.ListTemplates;
+            return new SPWebTemplateCollection(web.Template);
+        }
+
         public override Site CreateSubSite(Site site, int lcid, string siteTemplateName, ErrorInfo errorInfo, Site portalSite, string customWebFeatureId)
         {
             int templateId;

@@ -359,6 +359,8 @@ namespace Deployer.Tests
                 client.UploadString(_server.Url + "Reports/Q1/q1.txt", "PUT", "q1");
             }
             UpdateListItems(_server.Url, "Reports", "<Method ID='1' Cmd='Update'><Field Name='ID'>2</Field><Field Name='Title'>The plan</Field><Field Name='Department'>Finance</Field></Method>");
+            _server.AddList(_server.Url, "Contacts", 100, false);
+            _server.AddWeb(_server.Url + "team", "Team", "");
 
             // The project's Online target first, then the 2003 source, read without the override option.
             const string siteUrl = "https://fabrikam.sharepoint.com/sites/copy2003";
@@ -381,10 +383,19 @@ namespace Deployer.Tests
             var connect = new ConnectToSPSCommand(reader);
             Assert.True(connect.Execute(), connect.Exception?.ToString());
             if (copiedTemplates) File.Delete(templates);
-            var source = Connect(project, InfoStoreLocation.Source, true);
+            var source = Connect(project, InfoStoreLocation.Source, true, 3);
             var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
             var plan = (SPS2003File)reports.AllDescendants.OfType<SPS2003File>().First(f => f.Name == "plan.txt").LastVersion;
             Assert.Equal(new object[] { "The plan", "Finance", "Stand-in user", 18d, "1" }, new object[] { plan.Properties["Title"], plan.Properties["Department"], plan.Properties["Author"], plan.Size, plan.PrevVersion.Version });
+
+            // Dropped on the Online site, the library is planned as a new library, the custom list as a list and the sub-site as a sub-site.
+            var dropped = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<CompositeInfoItem>().Where(i => i == reports || i.DisplayName == "Contacts" || i.DisplayName == "Team").ToArray();
+            var site = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003RootWss>().Single();
+            var onSite = new DeployItemsOptions(new InfoItemCollection(dropped), site, new Dictionary<InfoItem, string>());
+            onSite.CreateOptions();
+            onSite.UpdateChildrenPropertySets();
+            onSite.CreateMappings();
+            Assert.Equal(new[] { "Team>SPS2003Wss", "Reports>SPS2003DocumentLibrary", "Contacts>SPS2003List" }, dropped.Select(i => i.DisplayName + ">" + onSite[i].TargetType?.Name));
 
             // Dropped on the Online site's library as the deploy dialog plans it: the default pairs carry the values.
             var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
