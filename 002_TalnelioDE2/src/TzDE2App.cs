@@ -156,6 +156,7 @@ namespace Talnelio.DE2
                             sSMTPPassword = args[encryptPasswordParamIndex + 1];
                         }
 
+                        var givenArgs = (string[])args.Clone();
                         for (int i = 0; i < args.Length; i++)
                             if (args[i] != null)
                                 args[i] = args[i].ToLower().Trim();
@@ -168,7 +169,7 @@ namespace Talnelio.DE2
                             return;
                         }
 
-                        existingProject = GetProjectFileName(args, false);
+                        existingProject = GetProjectFileName(givenArgs, false);
 
                         for (int index = 0; index < args.Length; ++index)
                         {
@@ -197,7 +198,7 @@ namespace Talnelio.DE2
                                     isAutomigration = true;
                                     break;
                                 default:
-                                    if (args[index].EndsWith(".tde") && !string.IsNullOrEmpty(GetProjectFileName(args, isAutomigration)))
+                                    if (args[index].EndsWith(".tde") && !string.IsNullOrEmpty(GetProjectFileName(givenArgs, isAutomigration)))
                                     {
                                         if (!projectFileSupplied)
                                         {
@@ -222,7 +223,7 @@ namespace Talnelio.DE2
                         }
                         if (isDelta && isSchedule)
                         {
-                            Options.SpecificationFilePathForDeltaSchedule = GetSpecificationFileName(args);
+                            Options.SpecificationFilePathForDeltaSchedule = GetSpecificationFileName(givenArgs);
                         }
                         else
                         {
@@ -232,9 +233,9 @@ namespace Talnelio.DE2
                         if (isAutomigration)
                         {
                             if (string.IsNullOrEmpty(existingProject))
-                                existingProject = GetProjectFileName(args, true);
+                                existingProject = GetProjectFileName(givenArgs, true);
 
-                            Options.MigrationPlanFile = GetSpecificationFileName(args);
+                            Options.MigrationPlanFile = GetSpecificationFileName(givenArgs);
                             if (File.Exists(Options.MigrationPlanFile))
                             {
                                 var mpXmlDoc = new XmlDocument();

@@ -151,10 +151,10 @@ namespace Talnelio.DE2.SPS2003
 				UpdateItemContentTypes(list);
 			}
 
-			// The folder row: a list's own row carries its Title and the list id as root; a folder
-			// points at its list (root) and at the folder-table row of its parent.
+			// The folder row: a list's own row carries its Title and the list id as root (the load reads each row
+			// with a root as its list's); a folder points at the folder-table row of its parent.
 			SPS2003Folder parentFolder = folder.Parent as SPS2003Folder;
-			int rootId = list != null ? list.Id : GetParentList(folder).Id;
+			int rootId = list != null ? list.Id : 0;
 			int parentFolderId = list == null && parentFolder != null ? _folderToId[parentFolder] : 0;
 			SPS2003Site parentArea = list != null ? list.Parent as SPS2003Site : null;
 
@@ -183,16 +183,6 @@ namespace Talnelio.DE2.SPS2003
 			// A list keeps its lists-table id (see ConcreteLoad).
 			if (list == null)
 				folder.Id = folderId;
-		}
-
-		private static SPS2003BaseList GetParentList(SPS2003Folder folder)
-		{
-			CompositeInfoItem item = folder;
-			while (item != null && !(item is SPS2003BaseList))
-				item = item.Parent;
-			if (item == null)
-				throw new Talnelio.DE2.Common.DEUnexpectedException("folder.Parent");
-			return (SPS2003BaseList)item;
 		}
 
 		private void SaveFile(SPS2003File file)

@@ -579,11 +579,18 @@ namespace Talnelio.DE2.SPS2003
             }
 
             // Pairs each site id with the full property row of every column attached to that site.
-            SqlSelectStatement query =
-                new SqlSelectStatement(String.Format("{0}.SiteID, {1}.* FROM {2}, {3} WHERE {4}.ID = {5}.PropertyID", _sitesColumnsTable.TableName,
+            _dsSitesToSiteColumns = QueryDataSet("SELECT " + String.Format("{0}.SiteID, {1}.* FROM {2}, {3} WHERE {4}.ID = {5}.PropertyID", _sitesColumnsTable.TableName,
                 _propertiesTable.TableName, _sitesColumnsTable.TableName, _propertiesTable.TableName, _propertiesTable.TableName, _sitesColumnsTable.TableName));
+        }
 
-            _dsSitesToSiteColumns = DbBoundary.Query(query);
+        // 018's SqlOM writes its keywords as hidden strings, which are no SQL here: the load's selects run as data
+        // commands, as its lists' does.
+        DataSet QueryDataSet(string sql)
+        {
+            var dataSet = new DataSet();
+            using (IDataReader reader = DbBoundary.CreateDataCommand(sql).ExecuteReader())
+                DbBoundary.AddDataTableToDataSet(DbBoundary.ConvertReaderToDataTable(reader), dataSet);
+            return dataSet;
         }
 
         SPS2003VirtualServer LoadVirtualServer(DataRow vServerRow, IEnumerable<Prefix> prefixes, int numTotalFiles, ref int numFilesDone)

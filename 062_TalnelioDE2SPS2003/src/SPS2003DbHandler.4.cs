@@ -361,8 +361,7 @@ namespace Talnelio.DE2.SPS2003
 
 			if (_sitesDataSet == null)
 			{
-				SqlSelectStatement selectSitesStatement = new SqlSelectStatement(_sitesTable);
-				_sitesDataSet = base.DbBoundary.Query(selectSitesStatement);
+				_sitesDataSet = QueryDataSet(string.Format("SELECT * FROM {0}", _sitesTable.TableName));
 			}
 			DataTable allSitesTable = _sitesDataSet.Tables[0];
 			DataRow[] siteRows = allSitesTable.Select(_siteParentSiteIdColumn.ColumnName + " = " + site.Id.ToString());

@@ -147,6 +147,64 @@ namespace Deployer.Tests
             AppDomain.CurrentDomain.SetData("result", new[] { committed + " " + saved + " " + commit.Exception?.Message, roots });
         }
 
+        private static void ReopenConnectedTargetJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            string file = Path.Combine(dir, "project.tde");
+            File.WriteAllText(Path.Combine(dir, "docs", "readme.txt"), "hello");
+            var create = new CreateNewProjectCommand(file, dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            InfoProject project = create.CurrentProject;
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            new AddFileSystemRootCommand(source, "Docs", Path.Combine(dir, "docs"), false).Execute();
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            // What the program registers at start (the open command's cookie load among it).
+            typeof(TzDE2App).GetMethod("RegisterTypes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            const string site = "https://fabrikam.sharepoint.com/sites/reopen";
+            StandInTenant.CreateSiteCollection(site, "Reopen");
+            // Connected as the connect wizard connects (signed in with the browser's cookies, an option of the
+            // program), then a deploy planned as the deploy dialog plans it.
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = site;
+            reader.CheckPermissions(site, "", "", null, null, null);
+            reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            new ConnectToSPSCommand(reader).Execute();
+            var library = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), library, new System.Collections.Generic.Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            new DeployToSPSCommand(options).Execute();
+            // The target's sites, lists, folders and documents (with their ids in the project), and the planned commands' items.
+            string Contents(SPS2003InfoStore store) => string.Join(",", ((CompositeInfoItem)store.FirstRoot).AllDescendants.Select(i => i.Url + " " + i.Id).Concat(
+                store.GetSpecificCommand<CommitItemCommand>().Select(c => c.CommitInfoItem.Name)).OrderBy(n => n, StringComparer.Ordinal));
+            new SaveProjectCommand(project).Execute();
+            string planned = Contents(target);
+            new CloseProjectCommand(project).Execute();
+
+            project = DEProject.CreateProject(file);
+            project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            bool loaded = new LoadProjectCommand(project).Execute();
+            string reopened = Contents(target);
+            new CloseProjectCommand(project).Execute();
+            AppDomain.CurrentDomain.SetData("result", new[] { loaded.ToString(), planned, reopened });
+        }
+
+        [Fact]
+        public void AProjectWithAConnectedOnlineTargetOpensAgainWithItsSitesListsAndPlannedCommands()
+        {
+            string[] result = Run(ReopenConnectedTargetJob, programConfig: true);
+
+            Assert.Equal("True", result[0]);
+            Assert.StartsWith("Docs,Reports,https://fabrikam.sharepoint.com/sites/reopen ", result[1]);
+            Assert.Equal(result[1], result[2]);
+        }
+
         [Fact]
         public void AProjectIsSavedAfterTheRefusedCommitToSharePointOnline()
         {

@@ -225,7 +225,8 @@ namespace  Talnelio.DE2.DataAccess
             // Loading marks the store as saved, because its contents now match the database.
             _infoStore.SetIsSavedToDb(true);
 
-            if (_failedItemsER.Count > 0)
+            // As on save, the report is shown where there is a window (a commit without one loads too).
+            if (_failedItemsER.Count > 0 && _infoStore.InfoProject.VisualContainer != null)
             {
                 CommandManager.AddMainThreadPendingCommands(new ShowExecutionReportFormCommand(_infoStore.InfoProject.VisualContainer.CurrentForm, _failedItemsER, "Warning", _failedItemsER.Count + " items were not loaded from database.", _infoStore.InfoProject.VisualContainer.CurrentForm.Icon, true));
             }
