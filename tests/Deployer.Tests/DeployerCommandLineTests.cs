@@ -16,7 +16,8 @@ namespace Deployer.Tests
     public class DeployerCommandLineTests : IDisposable
     {
         private static readonly string Bin = Path.GetDirectoryName(typeof(DeployerCommandLineTests).Assembly.Location);
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "cmdline-" + Guid.NewGuid().ToString("N"));
+        // A folder whose name has capitals, as a user's may: the paths given on the command line keep their case.
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "CmdLine-" + Guid.NewGuid().ToString("N"));
 
         public DeployerCommandLineTests()
         {
@@ -123,8 +124,35 @@ namespace Deployer.Tests
                 Assert.True(exited);
             }
             // Without a window the refusal is written to the project's log (an HTML page beside the project).
-            string log = System.Net.WebUtility.HtmlDecode(string.Concat(Directory.GetFiles(Path.Combine(_dir, "Log"), "Log*").Select(File.ReadAllText)));
-            Assert.Contains("License restrictions do not allow to open a project\nwith 'File System' as a source.", log.Replace("\r", ""));
+            Assert.Contains("License restrictions do not allow to open a project\nwith 'File System' as a source.", ProjectLog().Replace("\r", ""));
+        }
+
+        // The project's logs (HTML pages in Log beside the project), which the open command starts.
+        private string ProjectLog()
+        {
+            string log = Path.Combine(_dir, "Log");
+            return Directory.Exists(log) ? System.Net.WebUtility.HtmlDecode(string.Concat(Directory.GetFiles(log).Select(File.ReadAllText))) : "";
+        }
+
+        [Fact]
+        public void OpenProjectOpensTheSavedProjectAtItsPathAndIsRefusedWithoutALicence()
+        {
+            string project = SavedProject();
+            using (Process deployer = Start("/openproject", project))
+            {
+                try
+                {
+                    string log = "";
+                    for (var until = DateTime.Now.AddSeconds(90); DateTime.Now < until && !log.Contains("License restrictions"); System.Threading.Thread.Sleep(500))
+                        log = ProjectLog();
+                    Assert.Contains("License restrictions do not allow to open a project", log);
+                }
+                finally
+                {
+                    if (!deployer.HasExited)
+                        deployer.Kill();
+                }
+            }
         }
     }
 }
