@@ -34,7 +34,7 @@ namespace Deployer.Tests
         /// with the template in Db beside the exe, where the new-project command takes it from (here the
         /// runner's exe).
         /// </summary>
-        private string[] Run(CrossAppDomainDelegate job, bool programConfig = false)
+        internal string[] Run(CrossAppDomainDelegate job, bool programConfig = false)
         {
             string config = Path.Combine(_dir, "deployer.config");
             File.WriteAllText(config, "<configuration><appSettings><add key='StatusDbType' value='SqLite'/></appSettings></configuration>");
@@ -147,7 +147,7 @@ namespace Deployer.Tests
             AppDomain.CurrentDomain.SetData("result", new[] { committed + " " + saved + " " + commit.Exception?.Message, roots });
         }
 
-        private static void ReopenConnectedTargetJob()
+        internal static void ReopenConnectedTargetJob()
         {
             string dir = (string)AppDomain.CurrentDomain.GetData("dir");
             string file = Path.Combine(dir, "project.tde");
@@ -196,16 +196,6 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void AProjectWithAConnectedOnlineTargetOpensAgainWithItsSitesListsAndPlannedCommands()
-        {
-            string[] result = Run(ReopenConnectedTargetJob, programConfig: true);
-
-            Assert.Equal("True", result[0]);
-            Assert.StartsWith("Docs,Reports,https://fabrikam.sharepoint.com/sites/reopen ", result[1]);
-            Assert.Equal(result[1], result[2]);
-        }
-
-        [Fact]
         public void AProjectIsSavedAfterTheRefusedCommitToSharePointOnline()
         {
             string[] result = Run(SaveAfterCommitJob, programConfig: true);
@@ -231,6 +221,27 @@ namespace Deployer.Tests
             Assert.Equal("True True", result[0]);
             // The copy is the project's own file (its id), not a new one.
             Assert.Equal("True", result[1]);
+        }
+    }
+
+    /// <summary>
+    /// The reopen of a project with a connected target, in a process of its own (./test.sh runs one class per
+    /// process): Mono brings the runtime down making a Unity container in a later app domain of a process that
+    /// made one in an unloaded domain before.
+    /// </summary>
+    public class DeployerProjectReopenTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void AProjectWithAConnectedOnlineTargetOpensAgainWithItsSitesListsAndPlannedCommands()
+        {
+            string[] result = _project.Run(DeployerProjectTests.ReopenConnectedTargetJob, programConfig: true);
+
+            Assert.Equal("True", result[0]);
+            Assert.StartsWith("Docs,Reports,https://fabrikam.sharepoint.com/sites/reopen ", result[1]);
+            Assert.Equal(result[1], result[2]);
         }
     }
 }
