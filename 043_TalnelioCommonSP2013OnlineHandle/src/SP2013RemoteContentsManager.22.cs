@@ -322,7 +322,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         Item item = CreateListItemFromDictionary(new ListItem("", folderUrl + "/" + j.ToString(),
                             thisId, list), ht);
 
-                        if (IncludeFolderDuringRead(list.Url, item, folder))
+                        // A library's document read with its versions gives one item per version.
+                        if (readVersions && !(item is Folder) && list.BaseType == SPBaseType.DocumentLibrary)
+                            HandleItemVersions(list, huge, item, null, false, true);
+                        else if (IncludeFolderDuringRead(list.Url, item, folder))
                         {
                             // PostProcessingOfReadedItem may change readVersions, and the changed
                             // value is carried into later rows and into the discussion handling

@@ -598,7 +598,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     var history_handler_file_path = isCurrent
                         ? uri.GetLeftPart(UriPartial.Authority) + dictionary["FileRef"]
                         : $"{uri.AbsoluteUri}/_vti_history/{history_handler_version_str}/{(targetListUrl.Contains(uri.AbsoluteUri) ? targetListUrl.Replace(uri.AbsoluteUri, "").Trim(StringSplits.Slash) : targetList.Title)}/{name}";
-                    var history_handler_version_label_str = history_handler_version_str;
+                    // The label is the version as it is shown ("2.0"); the history path takes its id (_UIVersion, 1024).
+                    var history_handler_version_label_str = dictionary.TryGetValue("_UIVersionString", out object labelObj) && labelObj != null
+                        ? labelObj.ToString() : history_handler_version_str;
                     TSPFileSystemObjectType fsObjectType = TSPFileSystemObjectType.Invalid;
                     object fileSystemObjectTypeRaw;
                     if (dictionary.TryGetValue(SP2013Constants.FSObjTypePropName, out fileSystemObjectTypeRaw))

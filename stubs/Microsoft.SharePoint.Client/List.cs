@@ -308,7 +308,7 @@ namespace Microsoft.SharePoint.Client
         public new bool HasUniqueRoleAssignments { get; private set; }
         public string DisplayName { get { return FileSystemObjectType == FileSystemObjectType.Folder || File != null ? System.IO.Path.GetFileNameWithoutExtension(Leaf) : (this["Title"] as string); } }
         public ContentType ContentType { get { var id = this["ContentTypeId"] as ContentTypeId; return id == null ? null : ParentList.ContentTypes.FirstOrDefault(c => c.StringId == id.StringValue); } }
-        /// <summary>The item's versions, newest first: one per Update, each with the values the item had then.</summary>
+        /// <summary>The item's versions, newest first: one when its file is added and one per Update, each with the values the item had then.</summary>
         public ListItemVersionCollection Versions { get { return _versions; } }
         private readonly ListItemVersionCollection _versions = new ListItemVersionCollection();
 
@@ -336,7 +336,16 @@ namespace Microsoft.SharePoint.Client
             _values["Modified"] = DateTime.UtcNow;
             if (ParentList.EnableVersioning && File != null) File.AddVersion();
             else if (ParentList.EnableVersioning && _versions.Count > 0) _values["_UIVersionString"] = (_versions.Count + 1) + ".0";
-            _versions.Items.Insert(0, new ListItemVersion(_values["_UIVersionString"] as string, new Dictionary<string, object>(_values)));
+            AddItemVersion();
+        }
+
+        /// <summary>Keeps the item's values as its current version, with its id (_UIVersion, major * 512 + minor); the earlier ones are no longer current.</summary>
+        internal void AddItemVersion()
+        {
+            foreach (var earlier in _versions.Items) earlier.FieldValues["_IsCurrentVersion"] = false;
+            var label = Version.Parse(_values["_UIVersionString"] as string);
+            _versions.Items.Insert(0, new ListItemVersion(_values["_UIVersionString"] as string,
+                new Dictionary<string, object>(_values) { ["_UIVersion"] = label.Major * 512 + label.Minor, ["_IsCurrentVersion"] = true }));
         }
 
         public void SystemUpdate() { ApplyRename(); }
@@ -583,6 +592,7 @@ namespace Microsoft.SharePoint.Client
             var file = new File(list.ParentWeb, item, item.ServerRelativePath, _folder);
             file.SetContent(bytes ?? new byte[0]);
             item.File = file;
+            item.AddItemVersion();
             Items.Add(file);
             return file;
         }

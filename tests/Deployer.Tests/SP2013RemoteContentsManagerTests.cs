@@ -99,7 +99,7 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void ASourceStoreReadsTheDocumentsOfALibraryWithTheirPropertiesAndContent()
+        public void ASourceStoreReadsTheDocumentsOfALibraryWithTheirPropertiesContentAndVersions()
         {
             // A site named with this machine's host and a port: the stand-in serves its files there.
             var free = new TcpListener(IPAddress.Loopback, 0);
@@ -108,13 +108,19 @@ namespace Deployer.Tests
             free.Stop();
             StandInTenant.CreateSiteCollection(siteUrl, "Read back");
             // A folder with two documents, as a deploy leaves them in the library.
-            var folder = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents").RootFolder.Folders.Add("Docs");
+            var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
+            var folder = library.RootFolder.Folders.Add("Docs");
             foreach (var name in new[] { "budget.csv", "plan.txt" })
             {
                 var item = folder.Files.Add(new FileCreationInformation { Url = name, Content = Encoding.UTF8.GetBytes("content of " + name) }).ListItemAllFields;
                 item["Title"] = "Title of " + name;
                 item.Update();
             }
+            // plan.txt is then changed in the library with versioning: its first content stays as version 1.0.
+            library.EnableVersioning = true;
+            var plan = folder.Files.GetByUrl("plan.txt");
+            plan.ListItemAllFields.Update();
+            plan.SaveBinary(new FileSaveBinaryInformation { Content = Encoding.UTF8.GetBytes("second draft") });
             string dir = Path.Combine(Path.GetTempPath(), "spo-source-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "project.tde");
@@ -135,6 +141,7 @@ namespace Deployer.Tests
                 reader.VirtualServers = new VirtualServerCollection { source.NetworkConfiguration.VirtualServers.First() };
                 reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
                 reader.TotalDepthToGoForReadingSubsite = 2;
+                reader.ReadAllDocumentVersions = true;
                 var connect = new ConnectToSPSCommand(reader);
                 Assert.True(connect.Execute(), connect.Exception?.ToString());
                 var sourceLibrary = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Documents");
@@ -145,8 +152,9 @@ namespace Deployer.Tests
                 var downloader = (IInfoStoreSourceHandlerDownloader)project.GetStoreHandler(source);
                 Assert.Equal(new[] { "budget.csv", "plan.txt" }, documents.Select(d => d.Name));
                 Assert.Equal(new[] { "Title of budget.csv", "Title of plan.txt" }, documents.Select(d => d.Properties["Title"]));
-                Assert.Equal(new[] { "content of budget.csv", "content of plan.txt" },
-                    documents.Select(d => System.IO.File.ReadAllText(downloader.DownloadItem(d).GetAllFiles().Single().Href)));
+                Assert.Equal(new[] { "1.0", "1.0 2.0" }, documents.Select(d => string.Join(" ", d.Versions.Select(v => v.Version))));
+                Assert.Equal(new[] { "content of budget.csv", "content of plan.txt|second draft" }, documents.Select(d => string.Join("|",
+                    downloader.DownloadItem(d).GetAllFiles().Select(f => System.IO.File.ReadAllText(f.Href)).OrderBy(c => c, StringComparer.Ordinal))));
             }
             finally
             {
