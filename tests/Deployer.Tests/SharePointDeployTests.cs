@@ -96,6 +96,8 @@ namespace Deployer.Tests
             options.CreateOptions();
             options.UpdateChildrenPropertySets();
             options.CreateMappings();
+            // The mapping step's "Add missing" lists the files' properties the library lacks (the library has attachments).
+            Assert.Contains(options.Mappings.SelectMany(m => m.GetMissingProperties()), p => p.Name == "Owner");
             var deploy = new DeployToSPSCommand(options);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
             // Deploying plans one commit command per item: the folder and its two files.

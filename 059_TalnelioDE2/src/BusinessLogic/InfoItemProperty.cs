@@ -460,6 +460,7 @@ namespace Talnelio.DE2.BusinessLogic
 			switch (_type)
 			{
 				case PropertyType.Boolean:
+				case PropertyType.EntityAttachment:
 					return typeof(bool);
 				case PropertyType.Choice:
 				case PropertyType.OutcomeChoice:
