@@ -17,8 +17,14 @@ namespace Talnelio.Common.Interop.WinApi
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         public static extern IntPtr SendMessage(IntPtr hWnd, IntPtr msg, IntPtr wParam, ref POINT lParam);
 
-        [DllImport("user32.dll")]
-        public static extern bool LockWindowUpdate(IntPtr hWndLock);
+        [DllImport("user32.dll", EntryPoint = "LockWindowUpdate")]
+        private static extern bool LockWindowUpdateNative(IntPtr hWndLock);
+
+        /// <summary>Outside Windows there is no user32: no window's drawing is locked.</summary>
+        public static bool LockWindowUpdate(IntPtr hWndLock)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && LockWindowUpdateNative(hWndLock);
+        }
 
         [DllImport("user32.dll")]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
