@@ -296,8 +296,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return result;
         }
 
-        /// <summary>The user fields among the properties, under their internal names, values unchanged.</summary>
-        internal static Dictionary<string, object> PrepareOMItemUpdatePropDictForUserProperty(MSOList spList, Dictionary<string, object> properties)
+        /// <summary>
+        /// The user fields among the properties, under their internal names; a login is given as the
+        /// id of the site's user (UpdateProps writes user fields from ids), other values unchanged.
+        /// </summary>
+        internal static Dictionary<string, object> PrepareOMItemUpdatePropDictForUserProperty(MSOList spList, Dictionary<string, object> properties, ClientContext clientContext)
         {
             var result = new Dictionary<string, object>();
             if (spList.Properties == null || properties == null)
@@ -306,9 +309,17 @@ namespace Talnelio.Common.SP2013OnlineHandler
             {
                 var property = spList.Properties.FirstOrDefault(p => p.OrigName == pair.Key) ?? spList.Properties.GetPropertyByName(pair.Key);
                 if (property != null && (property.Type == PropertyType.User || property.Type == PropertyType.UserMulti))
-                    result[property.OrigName] = pair.Value;
+                    result[property.OrigName] = pair.Value is string && (string)pair.Value != "" ? new[] { EnsureUserId(clientContext, (string)pair.Value) } : pair.Value;
             }
             return result;
+        }
+
+        private static int EnsureUserId(ClientContext clientContext, string login)
+        {
+            var user = clientContext.Web.EnsureUser(login);
+            clientContext.Load(user);
+            clientContext.ExecuteQueryWithIncrementalRetry();
+            return user.Id;
         }
 
         /// <summary>

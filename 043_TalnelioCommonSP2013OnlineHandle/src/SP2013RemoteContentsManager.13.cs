@@ -45,7 +45,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // Date fields are sent as UTC ticks rather than DateTime values; a null value becomes
             // 0, which UpdateProps reads as "clear the field unless it is required".
             var propsToUpdateDateTime = props.Where(f => spList.Properties.Any(s => s.OrigName.Equals(f.Key) && s.Type == PropertyType.DateTime)).ToDictionary(f => f.Key, f => f.Value != null ? ((DateTime)f.Value).Ticks : 0);
-            var userTypeProps = DERemoteUtilityInternal.PrepareOMItemUpdatePropDictForUserProperty(spList, properties);
+            var userTypeProps = DERemoteUtilityInternal.PrepareOMItemUpdatePropDictForUserProperty(spList, properties, (ClientContext)clientContext);
 
             // User and date fields are taken out of props so each field is written by exactly one
             // of the three loops in UpdateProps; leaving them in would also write them through

@@ -326,14 +326,16 @@ namespace Microsoft.SharePoint.Client
         public object this[string fieldName]
         {
             get { object value; return _values.TryGetValue(fieldName, out value) ? value : null; }
-            set { _values[fieldName] = value; }
+            set { _values[fieldName] = value; _modifiedSet |= fieldName == "Modified"; }
         }
+        private bool _modifiedSet;
 
-        /// <summary>Writes the values set on the item; a new FileLeafRef renames (moves) the item's file or folder.</summary>
+        /// <summary>Writes the values set on the item (a Modified set on it is kept); a new FileLeafRef renames (moves) the item's file or folder.</summary>
         public void Update()
         {
             ApplyRename();
-            _values["Modified"] = DateTime.UtcNow;
+            if (!_modifiedSet) _values["Modified"] = DateTime.UtcNow;
+            _modifiedSet = false;
             if (ParentList.EnableVersioning && File != null) File.AddVersion();
             else if (ParentList.EnableVersioning && _versions.Count > 0) _values["_UIVersionString"] = (_versions.Count + 1) + ".0";
             _versions.Items.Insert(0, new ListItemVersion(_values["_UIVersionString"] as string, new Dictionary<string, object>(_values)));
@@ -341,7 +343,7 @@ namespace Microsoft.SharePoint.Client
 
         public void SystemUpdate() { ApplyRename(); }
 
-        public void UpdateOverwriteVersion() { ApplyRename(); _values["Modified"] = DateTime.UtcNow; }
+        public void UpdateOverwriteVersion() { ApplyRename(); if (!_modifiedSet) _values["Modified"] = DateTime.UtcNow; _modifiedSet = false; }
 
         private void ApplyRename()
         {

@@ -6,6 +6,7 @@ using SharePointWebServices;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.Db;
+using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.IoC;
 using Talnelio.Common.SPS2003Handler;
@@ -76,6 +77,14 @@ namespace Deployer.Tests
             }
 
             public ISPSContentsManager Manager { get { return _contentManager; } }
+        }
+
+        /// <summary>The Online target's committer setting a file's planned values (its ModifyFileProperties) through the Online manager.</summary>
+        private sealed class OnlineCommitter : Talnelio.DE2.SPS2003.Helper_classes.SPRemoteCommitter
+        {
+            public OnlineCommitter(SPS2013OnlineInfoStore store) : base(store) { InitContentsManager(); }
+            public bool CommitOne(Command command) { return ConcreteCommitCommand(command); }
+            public bool SetValues(SPS2003File file) { return ModifyFileProperties(new UpdateSPS2003FilePropertiesCommand(file)); }
         }
 
         /// <summary>Runs the store's planned commands through the committer as the commit runs them: inside a command (an upload waits on it).</summary>
@@ -404,6 +413,8 @@ namespace Deployer.Tests
             options.UpdateChildrenPropertySets();
             options.CreateMappings();
             options.DeploySecurity = false;
+            options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.Last; // the dialog's "last 2 versions"
+            options.NumVersionsToDeploy = 2;
             Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified", "Author>Author", "Editor>Editor" }.Except(options.Mappings.SelectMany(m => m.Pairs).Select(p => p.Source.Name + ">" + p.Target.Name)));
             var deploy = new DeployToSPSCommand(options);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
@@ -413,7 +424,33 @@ namespace Deployer.Tests
 
             // The commit asks the licensing service first: with no licence nothing reaches the tenant.
             new CommitToSPS2003Command(target).Execute();
-            Assert.Empty(new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web.Lists.Single(l => l.Title == documents.Title).RootFolder.Files.Where(f => f.Name == "plan.txt"));
+            var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl);
+            Assert.False(tenant.Web.GetFileByServerRelativeUrl(planned.Url.Substring(planned.Url.IndexOf("/sites/"))).Exists);
+
+            // Behind the upload's licence check, as the Online tests write (VerificationRunner.WriteThroughManager): each planned
+            // version, earlier first, through the client context, then its planned values through the manager as the committer sets them.
+            using (var committer = new OnlineCommitter(target))
+            {
+                Assert.True(committer.CommitOne(target.GetSpecificCommand<ModifyListPropertiesCommand>().Single()));
+                var folder = (SPS2003Folder)planned.Parent;
+                ClientContextHandler.CreateListItem(tenant.Web.Lists.GetById(documents.Guid), tenant, folder.Url.Substring(0, folder.Url.LastIndexOf('/')), folder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
+                foreach (var version in new[] { (SPS2003File)planned.PrevVersion, planned })
+                {
+                    string content = Path.Combine(_dir, version.Version);
+                    new System.Net.WebClient().DownloadFile(version.DeploySource.Url, content);
+                    ClientContextHandler.UploadDocUsingClientContext(content, tenant, new MSOList { ID = documents.Guid, Title = documents.Title, ParentSiteUrl = siteUrl },
+                        new Talnelio.Common.SPS2007Handler.UploadDocumentRequest { WebUrl = siteUrl, ListId = documents.Guid, Metadata = new Talnelio.Common.SPS2007Handler.ItemMetadata() },
+                        "SPS2003", new ListItem(version.Name, version.Url, "1", new PropertyCollection()), out int id, out _, version.Name);
+                    version.SpsId = id.ToString();
+                    Assert.True(committer.SetValues(version));
+                }
+            }
+            var file = tenant.Web.GetFileByServerRelativeUrl(planned.Url.Substring(planned.Url.IndexOf("/sites/")));
+            var values = file.ListItemAllFields;
+            string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
+            string Second(object date) => Convert.ToDateTime(date).ToUniversalTime().ToString("s");
+            Assert.Equal(new object[] { "The plan", Second(plan.Properties["Created"]), Second(plan.Properties["Modified"]), "plan, second draft", "plan" },
+                new[] { values["Title"], Second(values["Created"]), Second(values["Modified"]), Text(file.OpenBinaryStream().Value), Text(file.Versions.First().OpenBinaryStream().Value) });
         }
 
         [Fact]
