@@ -223,9 +223,11 @@ namespace Talnelio.Common.ServiceClientManager
                 result = licensingService.GetLicenseDetails(request);
                 // The machine code from the response is passed to the envelope handler before the
                 // key is loaded.
-                licenseEnvolopeHandler = new LicenseServiceLicenseXmlEnvelopeHandler(result.machineCode);
                 if(!string.IsNullOrEmpty(result.licenseXml))
+                {
+                    licenseEnvolopeHandler = new LicenseServiceLicenseXmlEnvelopeHandler(result.machineCode);
                     license = licenseEnvolopeHandler.LoadKeyFromString(result.licenseXml);
+                }
                 // Returns null when the service sends an empty licenseXml, which LicenseHelper
                 // reports as no license.
                 return license;

@@ -18,7 +18,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             Type = PageType.Introduction;
             Title = "Introduction";
             Description = "Introduction to the Connection Wizard...";
-            SetButtonValues(true, false, true, false, RaiseButtonEvent.Raise);
+            SetButtonValues(true, false, true, false, RaiseButtonEvent.RaiseWhenCurrent);
             _reader = reader;
         }
 
