@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Talnelio.Common;
 using Talnelio.Common.Db;
 using Talnelio.Common.ExecutionReport;
@@ -17,6 +18,7 @@ using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui;
 using Talnelio.DE2.SPS2003.Wizards;
 using Xunit;
+using StandInTenant = Microsoft.SharePoint.Client.StandInTenant;
 
 namespace Deployer.Tests
 {
@@ -155,6 +157,117 @@ namespace Deployer.Tests
                     File.Delete(settings);
             }
             Assert.True(failed.Count == 0, string.Join("\n\n", failed));
+        }
+    }
+
+    /// <summary>
+    /// The SharePoint connection wizard (062) as the main window's "Connect" starts it (StartConnectToSPSWizardCommand),
+    /// in a domain where Deployer.exe has started (asked for its usage), with the licensing service running.
+    /// </summary>
+    public class ConnectionWizardTests : IClassFixture<LicensingServiceHostFixture>
+    {
+        private static readonly string Bin = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+        private static readonly Timer User = new Timer { Interval = 500 };
+        private static readonly List<string> Pages = new List<string>();
+
+        // The licence gate (DEProject's licensed store types) stands before this point, as in the other store tests.
+        private sealed class Project : InfoProject
+        {
+            public Project(string file, DbBoundary db) : base(file, db) { }
+            public override Guid ProjectId { get { return Guid.Empty; } }
+        }
+
+        [Fact]
+        public void TheWizardOpensForAOneDriveTargetAndConnectsIt()
+        {
+            const string site = "https://contoso-my.sharepoint.com/personal/alice_contoso_com";
+            string dir = Path.Combine(Path.GetTempPath(), "wizard-" + Guid.NewGuid().ToString("N")), sites = Environment.GetEnvironmentVariable(StandInTenant.SitesVariable);
+            Directory.CreateDirectory(dir);
+            // The program's own config, its stand-in tenant in the test's folder, with the test's assembly bindings.
+            XDocument config = XDocument.Load(Path.Combine(Bin, "Deployer.exe.config"));
+            config.Root.Element("appSettings").Elements("add").Single(a => (string)a.Attribute("key") == StandInTenant.TenantSetting).SetAttributeValue("value", Path.Combine(dir, "tenant"));
+            config.Root.Element("runtime")?.Remove();
+            config.Root.Add(XDocument.Load(typeof(ConnectionWizardTests).Assembly.Location + ".config").Root.Element("runtime"));
+            config.Save(Path.Combine(dir, "deployer.config"));
+            Environment.SetEnvironmentVariable(StandInTenant.SitesVariable, site);
+            AppDomain domain = AppDomain.CreateDomain("deployer", null, new AppDomainSetup { ApplicationBase = Bin, ConfigurationFile = Path.Combine(dir, "deployer.config") });
+            try
+            {
+                domain.SetData("dir", dir);
+                domain.SetData("site", site);
+                domain.DoCallBack(() => { User.Tick += OnUserTick; User.Start(); });
+                // Started as the program starts (its log, its registrations); its usage box is closed as a user closes it.
+                domain.ExecuteAssembly(Path.Combine(Bin, "Deployer.exe"), new[] { "/?" });
+                domain.DoCallBack(ConnectOneDrive);
+                var result = (string[])domain.GetData("result");
+                Assert.Equal(new[] { "Introduction", "Access OneDrive" }, result.Take(2));
+                Assert.Equal(site, result.Last());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable(StandInTenant.SitesVariable, sites);
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>What a user does: closes other windows, types the site on the connection page and connects, then goes on.</summary>
+        private static void OnUserTick(object sender, EventArgs e)
+        {
+            string site = (string)AppDomain.CurrentDomain.GetData("site");
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                var wizard = form as WizardForm;
+                if (form is MainForm || form is ExecutionReportForm)
+                    continue;
+                if (wizard == null || wizard.Text != "Connection Wizard")
+                {
+                    form.Close();
+                    continue;
+                }
+                if (!Pages.Contains(wizard.CurrentStep.Title))
+                    Pages.Add(wizard.CurrentStep.Title);
+                var address = All(form).OfType<TextBox>().FirstOrDefault(t => t.Name == "textBoxServerAddress" && t.Visible);
+                var next = All(form).OfType<Button>().FirstOrDefault(b => (b.Name == "nextButton" || b.Name == "doneButton") && b.Visible && b.Enabled);
+                if (address != null && address.Text != site)
+                {
+                    address.Text = site;
+                    All(form).OfType<Button>().Single(c => c.Name == "btnConnect").PerformClick();
+                }
+                else if (next != null)
+                    next.PerformClick();
+            }
+        }
+
+        private static void ConnectOneDrive()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir"), file = Path.Combine(dir, "project.tde");
+            File.Copy(Path.Combine(Bin, "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var store = project.AddStore(typeof(SPSOneDriveInfoStore), InfoStoreLocation.Target);
+            // Signed in with the browser's cookies, not through Azure (options a user sets in Tools > Options).
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            using (var main = new MainForm())
+            {
+                main.Show();
+                DEContext.OpenProject(project);
+                new StartConnectToSPSWizardCommand(main.GetVisualManager(store), null).Execute();
+                for (var until = DateTime.Now.AddSeconds(60); store.Roots.Count == 0 && DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                    Application.DoEvents();
+                User.Stop();
+            }
+            AppDomain.CurrentDomain.SetData("result", Pages.Concat(store.Roots.Select(r => r.Url)).ToArray());
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in All(child))
+                    yield return grandChild;
+            }
         }
     }
 }
