@@ -182,6 +182,7 @@ namespace Deployer.Tests
         {
             const string site = "https://contoso-my.sharepoint.com/personal/alice_contoso_com";
             string dir = Path.Combine(Path.GetTempPath(), "wizard-" + Guid.NewGuid().ToString("N")), sites = Environment.GetEnvironmentVariable(StandInTenant.SitesVariable);
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Directory.CreateDirectory(dir);
             // The program's own config, its stand-in tenant in the test's folder, with the test's assembly bindings.
             XDocument config = XDocument.Load(Path.Combine(Bin, "Deployer.exe.config"));
@@ -190,6 +191,11 @@ namespace Deployer.Tests
             config.Root.Add(XDocument.Load(typeof(ConnectionWizardTests).Assembly.Location + ".config").Root.Element("runtime"));
             config.Save(Path.Combine(dir, "deployer.config"));
             Environment.SetEnvironmentVariable(StandInTenant.SitesVariable, site);
+            // The user's settings (user.config) go below the test's folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+            // The connection page saves its settings into the program's config (under Mono, the started exe's): kept as shipped.
+            byte[] shipped = File.ReadAllBytes(Path.Combine(Bin, "Deployer.exe.config"));
             AppDomain domain = AppDomain.CreateDomain("deployer", null, new AppDomainSetup { ApplicationBase = Bin, ConfigurationFile = Path.Combine(dir, "deployer.config") });
             try
             {
@@ -206,7 +212,10 @@ namespace Deployer.Tests
             finally
             {
                 AppDomain.Unload(domain);
+                File.WriteAllBytes(Path.Combine(Bin, "Deployer.exe.config"), shipped);
                 Environment.SetEnvironmentVariable(StandInTenant.SitesVariable, sites);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
@@ -229,7 +238,7 @@ namespace Deployer.Tests
                     Pages.Add(wizard.CurrentStep.Title);
                 var address = All(form).OfType<TextBox>().FirstOrDefault(t => t.Name == "textBoxServerAddress" && t.Visible);
                 var next = All(form).OfType<Button>().FirstOrDefault(b => (b.Name == "nextButton" || b.Name == "doneButton") && b.Visible && b.Enabled);
-                if (address != null && address.Text != site)
+                if (address != null && (address.Text != site || next == null))
                 {
                     address.Text = site;
                     All(form).OfType<Button>().Single(c => c.Name == "btnConnect").PerformClick();
