@@ -38,13 +38,13 @@ namespace Talnelio.Common.Interop.WinApi
 
         /// <summary>
         /// Outside Windows there is no kernel32: the handle then stands for the file or folder's
-        /// path (without the \?\ prefix), which GetFileInformationByHandle reads.
+        /// path (without the \\?\ or \\?\UNC\ prefix), which GetFileInformationByHandle reads.
         /// </summary>
         public static SafeFileHandle CreateFile(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile)
         {
             if (OnWindows)
                 return CreateFileW(lpFileName, dwDesiredAccess, dwShareMode, lpSecurityAttributes, dwCreationDisposition, dwFlagsAndAttributes, hTemplateFile);
-            string path = lpFileName.StartsWith(@"\\?\") ? lpFileName.Substring(4) : lpFileName;
+            string path = lpFileName.StartsWith(@"\\?\UNC\") ? @"\\" + lpFileName.Substring(8) : lpFileName.StartsWith(@"\\?\") ? lpFileName.Substring(4) : lpFileName;
             if (!File.Exists(path) && !Directory.Exists(path))
                 return new SafeFileHandle(new IntPtr(-1), false);
             var handle = new IntPtr(System.Threading.Interlocked.Increment(ref _lastPathHandle));

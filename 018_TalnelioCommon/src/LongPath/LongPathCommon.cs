@@ -60,7 +60,7 @@ namespace Talnelio.Common.LongPath
 
         internal static Exception GetExceptionFromLastError()
         {
-            return Marshal.GetExceptionForHR(Marshal.GetHRForLastWin32Error()) ?? new IOException();
+            return new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
         }
 
         /// <summary>
