@@ -2482,10 +2482,13 @@ namespace Talnelio.DE2
 
 		private InfoStore GetCurrentStore(InfoStoreLocation location)
 		{
+			// A tab page being added or removed (Mono raises the selection change meanwhile) is not in
+			// the map: it has no store.
+			InfoStore store;
 			if (location == InfoStoreLocation.Source)
 			{
 				if (tabControlSources.SelectedTab != null)
-					return _tabPageToInfoStore[tabControlSources.SelectedTab];
+					return _tabPageToInfoStore.TryGetValue(tabControlSources.SelectedTab, out store) ? store : null;
 				return null;
 			}
 
@@ -2493,9 +2496,9 @@ namespace Talnelio.DE2
 			{
 				// When no target tab is selected, a single target tab is still treated as current.
 				if (tabControlTargets.SelectedIndex != -1)
-					return _tabPageToInfoStore[tabControlTargets.SelectedTab];
+					return _tabPageToInfoStore.TryGetValue(tabControlTargets.SelectedTab, out store) ? store : null;
 				if (tabControlTargets.TabCount == 1)
-					return _tabPageToInfoStore[tabControlTargets.TabPages[0]];
+					return _tabPageToInfoStore.TryGetValue(tabControlTargets.TabPages[0], out store) ? store : null;
 				return null;
 			}
 

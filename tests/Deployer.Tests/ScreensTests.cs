@@ -269,13 +269,78 @@ namespace Deployer.Tests
             AppDomain.CurrentDomain.SetData("result", Pages.Concat(store.Roots.Select(r => r.Url)).ToArray());
         }
 
-        private static IEnumerable<Control> All(Control parent)
+        internal static IEnumerable<Control> All(Control parent)
         {
             foreach (Control child in parent.Controls)
             {
                 yield return child;
                 foreach (Control grandChild in All(child))
                     yield return grandChild;
+            }
+        }
+    }
+
+    /// <summary>
+    /// "Stop reading" (062's StopConnectToSPS2003Command, as the store's toolbar runs it) answered Yes during a OneDrive read in
+    /// the main window. In a process of its own, as DeployerProjectReopenTests: it makes a Unity container.
+    /// </summary>
+    public class StopReadingTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void StopReadingAnsweredYesLeavesTheDeployersStoreTabInPlace()
+        {
+            string[] result = _project.Run(StopReadingJob, programConfig: true);
+
+            Assert.Equal(new[] { "True", "OneDrive", "True", "" }, result);
+        }
+
+        private static void StopReadingJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            var create = new Talnelio.DE2.Main.CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPSOneDriveInfoStore) }, false);
+            create.Execute();
+            var store = (SPSOneDriveInfoStore)create.CurrentProject.AddStore(typeof(SPSOneDriveInfoStore), InfoStoreLocation.Target);
+            typeof(TzDE2App).GetMethod("RegisterTypes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            const string site = "https://contoso-my.sharepoint.com/personal/alice_contoso_com";
+            StandInTenant.CreateSiteCollection(site, "Alice");
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            var escaped = new List<string>();
+            Application.ThreadException += (sender, e) => escaped.Add(e.Exception.ToString());
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => escaped.Add(e.ExceptionObject.ToString());
+            using (var main = new MainForm())
+            using (var user = new Timer { Interval = 300 })
+            {
+                // The user answers the question Yes and closes the other windows (the getting-started wizard).
+                user.Tick += (sender, e) =>
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != main).ToList())
+                        if (form is Talnelio.Common.MessageBoxes.MessageBoxForm)
+                            ConnectionWizardTests.All(form).OfType<Button>().First(b => b.DialogResult == DialogResult.Yes).PerformClick();
+                        else
+                            form.Close();
+                };
+                user.Start();
+                main.Show();
+                DEContext.OpenProject(create.CurrentProject);
+                var reader = (SPSReader)store.CreateReader();
+                reader.ServerName = site;
+                reader.CheckPermissions(site, "", "", null, null, null);
+                reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection { store.NetworkConfiguration.VirtualServers.First() };
+                reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+                var stop = new StopConnectToSPS2003Command(main.GetVisualManager(store), null);
+                new ConnectToSPSCommand(reader).ExecuteAsync();
+                for (var until = DateTime.Now.AddSeconds(30); !stop.Enabled && DateTime.Now < until; )
+                    Application.DoEvents();
+                bool stopped = stop.Execute();
+                for (var until = DateTime.Now.AddSeconds(60); (main.CurrentTargetStore == store || Talnelio.Common.Commands.CommandManager.RunningCommands.Count > 0) && DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                    Application.DoEvents();
+                var tabs = ConnectionWizardTests.All(main).OfType<TabControl>().Single(t => t.Name == "tabControlTargets");
+                AppDomain.CurrentDomain.SetData("result", new[] { stopped.ToString(), string.Join(",", tabs.TabPages.Cast<TabPage>().Select(p => p.Text)),
+                    (main.CurrentTargetStore != store && main.GetPanelOfStore(main.CurrentTargetStore)?.Parent == tabs.SelectedTab).ToString(), string.Join("\n", escaped) });
             }
         }
     }
