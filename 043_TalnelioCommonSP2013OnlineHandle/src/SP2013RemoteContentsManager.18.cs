@@ -6,6 +6,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Text;
 using System.Xml;
+using Microsoft.Practices.EnterpriseLibrary.Caching;
 using Microsoft.SharePoint.Client;
 using Talnelio.Common;
 using Talnelio.Common.ExecutionReport;
@@ -161,7 +162,36 @@ namespace Talnelio.Common.SP2013OnlineHandler
             prop.SetName(SPSRemoteUtils.GetNodeAttr(created.DocumentElement, "Name"), list.Guid);
             if (list.Properties != null && list.Properties.GetPropertyByName(prop.Name) == null)
                 list.Properties.Add(prop);
+            // The list as ReadList keeps it is read again, so the item updates write the new field.
+            CacheFactory.GetCacheManager().Remove(list.Guid.ToString());
             return true;
+        }
+
+        /// <summary>The fields UpdatePropertySet last created on each list (by list url): internal name to the property's name.</summary>
+        private readonly Dictionary<string, Dictionary<string, string>> _createdPropertyNames = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Gives the list the column set: a property the list has no field of (by internal name) becomes a new
+        /// field through CreateProperty; the fields it has are kept.
+        /// </summary>
+        public override bool UpdatePropertySet(SPList list, PropertyCollection newPropSet, bool isRemoveUnusedProperty)
+        {
+            var fieldNames = GetProperties(list, false).Select(p => p.OrigName).ToList();
+            var created = new Dictionary<string, string>();
+            foreach (Property prop in newPropSet.Where(p => !fieldNames.Contains(p.GetOrigName(list.Guid))).ToList())
+            {
+                CreateProperty(list, prop);
+                created[prop.OrigName] = prop.Name;
+            }
+            _createdPropertyNames[list.Url] = created;
+            return true;
+        }
+
+        /// <summary>The fields the last column set given to the list created: internal name to the property's name.</summary>
+        public override Dictionary<string, string> GetUpdatedPropertyName(string listUrl)
+        {
+            Dictionary<string, string> names;
+            return _createdPropertyNames.TryGetValue(listUrl, out names) ? names : new Dictionary<string, string>();
         }
 
         #region Delete Implementation

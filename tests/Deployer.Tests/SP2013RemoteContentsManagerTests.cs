@@ -127,6 +127,31 @@ namespace Deployer.Tests
             var field = ctx.CastTo<FieldLookup>(library.Fields.GetByInternalNameOrTitle("Project"));
             Assert.Equal(new[] { "Lookup", projects.Id.ToString("B"), "Title" }, new[] { field.TypeAsString, field.LookupList, field.LookupField });
         }
+        [Fact]
+        public void AColumnSetWithAColumnTheLibraryLacksCreatesItAndItsValueIsWritten()
+        {
+            const string siteUrl = "https://litware.sharepoint.com/sites/columnset";
+            StandInTenant.CreateSiteCollection(siteUrl, "Column set");
+            var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
+            var plan = library.RootFolder.Files.Add(new FileCreationInformation { Url = "plan.txt", Content = Encoding.UTF8.GetBytes("plan") }).ListItemAllFields;
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+            var spList = new SPList("Documents", siteUrl + "/Shared Documents", new Site(Guid.Empty, "Column set", siteUrl), library.Id);
+            spList.Properties = manager.GetProperties(spList, false);
+            var item = new Talnelio.Common.SPS2003Handler.ListItem("plan.txt", siteUrl + "/Shared Documents/plan.txt", plan.Id.ToString(),
+                spList, new PropertyCollection(new Property("Title", "Title", PropertyType.Text, "The plan")));
+            manager.SetItemProperty(item);
+
+            // The committer's call for the library's set with the 2003 column the mapping's "add missing properties" adds (SPSCommitter.ModifyListProperties).
+            var set = new PropertyCollection(spList.Properties) { new Property("Department", "Department", PropertyType.Text, null) };
+            Assert.True(manager.UpdatePropertySet(spList, set, false));
+            Assert.Equal(new[] { "Department>Department" }, manager.GetUpdatedPropertyName(spList.Url).Select(p => p.Key + ">" + p.Value));
+            item.Properties.Add(new Property("Department", "Department", PropertyType.Text, "Finance"));
+            manager.SetItemProperty(item);
+
+            Assert.Equal(new object[] { "Text", "The plan", "Finance" }, new object[] { library.Fields.GetByInternalNameOrTitle("Department").TypeAsString, plan["Title"], plan["Department"] });
+        }
         // The licence gate (DEProject's licensed store types) stands before this point, as in SharePointDeployTests.
         private sealed class Project : InfoProject
         {
