@@ -334,6 +334,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             Guid listId = new Guid(SPSRemoteUtils.GetNodeAttr(xmlList, "ID"));
             var listUrl = SPSRemoteUtils.GetNodeAttr(xmlList, "RootFolder");
             PropertyCollection properties = new PropertyCollection();
+            string[] siteUsers = null;
             for (int i = 0; i < fieldsNodeList.Count; i++)
             {
                 Property prop = new Property();
@@ -349,6 +350,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (prop == null)
                     {
                         continue;
+                    }
+                    // A user field's legal values are the site's users as its values give them ("id;#name"),
+                    // read once for the list.
+                    if (prop.Type == PropertyType.User)
+                    {
+                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.SpsId + ";#" + user.DisplayName).ToArray();
                     }
                     if (prop.Type == PropertyType.Lookup || prop.Type == PropertyType.LookupMulti)
                     {

@@ -188,7 +188,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             return result;
         }
 
-        private static object ConvertSPFieldValueForDeployer(object value)
+        internal static object ConvertSPFieldValueForDeployer(object value)
         {
             var lookup = value as FieldLookupValue;
             if (lookup != null)

@@ -54,7 +54,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 Property property = listProperty != null
                     ? (Property)listProperty.Clone()
                     : new Property(pair.Key, pair.Key, PropertyType.Text, null);
-                property.DirectValue = pair.Value;
+                property.DirectValue = DERemoteUtilityInternal.ConvertSPFieldValueForDeployer(pair.Value);
                 properties.Add(property);
             }
 
