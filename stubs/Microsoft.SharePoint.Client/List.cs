@@ -326,7 +326,13 @@ namespace Microsoft.SharePoint.Client
         public object this[string fieldName]
         {
             get { object value; return _values.TryGetValue(fieldName, out value) ? value : null; }
-            set { _values[fieldName] = value; _modifiedSet |= fieldName == "Modified"; }
+            set
+            {
+                // A user given by its id is kept with the site user's name, as the host gives it back.
+                var user = value as FieldUserValue;
+                if (user != null && user.LookupValue == null) user.LookupValue = ParentList.ParentWeb.SiteUsers.Where(u => u.Id == user.LookupId).Select(u => u.Title).FirstOrDefault();
+                _values[fieldName] = value; _modifiedSet |= fieldName == "Modified";
+            }
         }
         private bool _modifiedSet;
 
