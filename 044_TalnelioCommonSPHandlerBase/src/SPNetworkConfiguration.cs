@@ -127,7 +127,7 @@ namespace Talnelio.Common.SPHandlerBase
         {
             get
             {
-                if (_credential == null && !string.IsNullOrEmpty(UserName))
+                if (_credential == null && UserName != null)
                 {
                     _credential = new NetworkCredential(UserName, Password ?? "", Domain ?? "");
                 }

@@ -154,13 +154,23 @@ namespace Talnelio.DE2.SPS2003
 		}
 
 		/// <summary>
-		/// The site template changes that HasUnsavedModifications reports are written with the
-		/// items.
+		/// The site template and network configuration changes that HasUnsavedModifications
+		/// reports are written with the items.
 		/// </summary>
 		protected override void OnAfterSave(bool updateStatusBar)
 		{
 			base.OnAfterSave(updateStatusBar);
 			UpdateSiteTemplates();
+			// The store's connection as it is now (a wrapper may have been replaced since it
+			// changed), with an Online store's extra data, as ConcreteLoad reads them back.
+			SPS2003NetworkConfigurationWrapper networkConfiguration = ((SPS2003InfoStore)_infoStore).NetworkConfiguration;
+			if (_modifiedNetworkConfiguration.Count > 0 && networkConfiguration != null)
+			{
+				SaveNetworkConfiguration(networkConfiguration.GetNetworkConfigurationXml());
+				if (_infoStore.InfoStoreType == InfoStoreType.SPS2013Online)
+					SaveSPOnlineExtraInformation();
+			}
+			_modifiedNetworkConfiguration.Clear();
 		}
 
 		/// <summary>

@@ -191,8 +191,11 @@ namespace Deployer.Tests
             target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             bool loaded = new LoadProjectCommand(project).Execute();
             string reopened = Contents(target);
+            // The reopened target keeps its connection: the commit runs (to the licence check, refused here).
+            var commit = new CommitToSPS2003Command(target);
+            bool committed = commit.Execute();
             new CloseProjectCommand(project).Execute();
-            AppDomain.CurrentDomain.SetData("result", new[] { loaded.ToString(), planned, reopened });
+            AppDomain.CurrentDomain.SetData("result", new[] { string.Join(" ", loaded, target.NetworkConfiguration?.SPS2003ClusterAddress, committed, commit.Exception?.Message), planned, reopened });
         }
 
         [Fact]
@@ -239,7 +242,7 @@ namespace Deployer.Tests
         {
             string[] result = _project.Run(DeployerProjectTests.ReopenConnectedTargetJob, programConfig: true);
 
-            Assert.Equal("True", result[0]);
+            Assert.Equal("True fabrikam.sharepoint.com True ", result[0]);
             Assert.StartsWith("Docs,Reports,https://fabrikam.sharepoint.com/sites/reopen ", result[1]);
             Assert.Equal(result[1], result[2]);
         }
