@@ -1002,8 +1002,26 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				// GetSiteListTemplates depends on this value.
 				site.ListTemplateGallery = (templateList == null ? (Guid?)null : templateList.Id);
 
+				// The fields a new list of a template gets: those of a list of that template on the web, else those a list of
+				// the web has from its base type (Title, Created, Modified, Created By, Modified By).
+				foreach (var list in web.Lists)
+					context.Load(list, l => l.SchemaXml);
+				context.ExecuteQueryWithIncrementalRetry();
+				Func<List, bool, PropertyCollection> fieldsOf = (list, fromBaseType) =>
+				{
+					var schema = new XmlDocument();
+					schema.LoadXml(list.SchemaXml);
+					if (fromBaseType)
+						foreach (XmlElement field in schema.SelectNodes("/List/Fields/Field[not(@FromBaseType='TRUE')]").Cast<XmlElement>().ToList())
+							field.ParentNode.RemoveChild(field);
+					return GetPropertiesFromNode(site.Url, web.Language, schema.DocumentElement);
+				};
+				var fieldsOfTemplate = web.Lists.Where(l => web.ListTemplates.Any(t => t.ListTemplateTypeKind == l.BaseTemplate)).GroupBy(l => l.BaseTemplate)
+					.ToDictionary(g => g.Key, g => fieldsOf(g.First(), false));
+				var baseTypeFields = web.Lists.Select(l => fieldsOf(l, true)).FirstOrDefault() ?? new PropertyCollection();
+
 				// The list templates the web offers, as the server lists them: a library's lists at the web's root, others under Lists/.
-				spWeb.ListTemplates = new ListTemplateCollection(web.ListTemplates.Select(t => new ListTemplate(t.Name, (t.BaseType == BaseType.DocumentLibrary ? "" : "Lists/") + t.InternalName, t.ListTemplateTypeKind, false, false, new PropertyCollection())
+				spWeb.ListTemplates = new ListTemplateCollection(web.ListTemplates.Select(t => new ListTemplate(t.Name, (t.BaseType == BaseType.DocumentLibrary ? "" : "Lists/") + t.InternalName, t.ListTemplateTypeKind, false, false, fieldsOfTemplate.ContainsKey(t.ListTemplateTypeKind) ? fieldsOfTemplate[t.ListTemplateTypeKind] : baseTypeFields)
 					{ Name = t.InternalName, DisplayName = t.Name, BaseType = (SPBaseType)(int)t.BaseType, FeatureId = t.FeatureId, IsHidden = t.Hidden, OnQuickLaunch = t.OnQuickLaunch, Language = (int)web.Language, SupportFolderCreation = t.BaseType == BaseType.DocumentLibrary, ServerTemplateCanCreateFolders = true }));
 
 				// Filling Web Roles and Permissions 

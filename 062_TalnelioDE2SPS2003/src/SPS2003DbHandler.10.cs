@@ -55,15 +55,13 @@ namespace Talnelio.DE2.SPS2003
 			bool isRootSite = site is ISPS2003RootSite || site is SPS2003GlobalSiteTemplate;
 			SPS2003VirtualServer server = site is SPS2003GlobalSiteTemplate ? null : site.GetVirtualServer();
 			SPS2003Site parentSite = site.Parent as SPS2003Site;
-			object rootSiteUid = DBNull.Value;
+			// Every site keeps its root site's uid, a global site template its own (as UpdateSite writes it): the load
+			// takes it from the parent only where it is missing.
+			ISPS2003RootSite rootSite = site.GetRootSite();
+			object rootSiteUid = rootSite.RootSiteId.ToString();
 			int rootId = 0;
-			if (!(site is SPS2003GlobalSiteTemplate))
-			{
-				ISPS2003RootSite rootSite = site.GetRootSite();
-				rootSiteUid = rootSite.RootSiteId.ToString();
-				if (rootSite != site)
-					rootId = ((SPS2003Site)rootSite).Id;
-			}
+			if (rootSite != site)
+				rootId = ((SPS2003Site)rootSite).Id;
 
 			SPS2003SiteExtraData extraData;
 			if (_infoStore.InfoStoreType == InfoStoreType.SPS2003)

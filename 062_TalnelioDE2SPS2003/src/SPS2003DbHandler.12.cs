@@ -154,13 +154,14 @@ namespace Talnelio.DE2.SPS2003
 		}
 
 		/// <summary>
-		/// The site template and network configuration changes that HasUnsavedModifications
-		/// reports are written with the items.
+		/// The site template, language and network configuration changes that
+		/// HasUnsavedModifications reports are written with the items.
 		/// </summary>
 		protected override void OnAfterSave(bool updateStatusBar)
 		{
 			base.OnAfterSave(updateStatusBar);
 			UpdateSiteTemplates();
+			UpdateLanguages();
 			// The store's connection as it is now (a wrapper may have been replaced since it
 			// changed), with an Online store's extra data, as ConcreteLoad reads them back.
 			SPS2003NetworkConfigurationWrapper networkConfiguration = ((SPS2003InfoStore)_infoStore).NetworkConfiguration;
@@ -199,6 +200,44 @@ namespace Talnelio.DE2.SPS2003
 				}
 			}
 			_modifiedSiteTemplates.Clear();
+		}
+
+		/// <summary>
+		/// Writes the store's language changes queued by the Language* events, as LoadLanguages
+		/// reads them back: a removed language loses its row, an added one gets a new row.
+		/// </summary>
+		private void UpdateLanguages()
+		{
+			foreach (KeyValuePair<SPS2003Language, ModificationType> pair in _modifiedLanguages)
+			{
+				try
+				{
+					IDbCommand dataCommand;
+					if (pair.Value == ModificationType.Removed)
+					{
+						dataCommand = DbBoundary.TryGetDataCommand("DeleteLanguageCommand" + _infoStore.Title);
+						if (dataCommand == null)
+						{
+							dataCommand = DbBoundary.CreateDataCommand(string.Format("DELETE FROM {0} WHERE {1} = @languageId", _languagesTable, _languageLanguageIdColumn));
+							dataCommand.Parameters.Add(DbBoundary.CreateDataParameter(_languageLanguageIdColumn, "@languageId"));
+							DbBoundary.AddCommandToCache("DeleteLanguageCommand" + _infoStore.Title, dataCommand);
+						}
+					}
+					else
+					{
+						dataCommand = GetInsertCommand("InsertLanguageCommand", _languagesTable, _languageLanguageIdColumn, "@languageId", _languageNameColumn, "@name");
+						DbBoundary.SetDataParameterValue(dataCommand, "@name", pair.Key.Name);
+					}
+					DbBoundary.SetDataParameterValue(dataCommand, "@languageId", pair.Key.LanguageId);
+					dataCommand.ExecuteNonQuery();
+				}
+				catch (Exception ex)
+				{
+					_failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed saving language '{0}'", pair.Key.Name);
+					Log.WriteLine(LogLevel.Error, LogName, "UpdateLanguages: Failed saving language '{0}' to DB", pair.Key.Name, ex);
+				}
+			}
+			_modifiedLanguages.Clear();
 		}
 
 		private void DeleteSiteTemplateRows(int id)
