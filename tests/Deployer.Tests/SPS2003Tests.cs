@@ -368,6 +368,12 @@ namespace Deployer.Tests
                 client.UploadString(_server.Url + "Reports/Q1/q1.txt", "PUT", "q1");
             }
             UpdateListItems(_server.Url, "Reports", "<Method ID='1' Cmd='Update'><Field Name='ID'>2</Field><Field Name='Title'>The plan</Field><Field Name='Department'>Finance</Field></Method>");
+            // A second library of the same, dropped as a new library from the project opened again.
+            _server.AddList(_server.Url, "Minutes", 101, true, "Department");
+            using (var client = new System.Net.WebClient())
+                foreach (string draft in new[] { "plan", "plan, second draft" })
+                    client.UploadString(_server.Url + "Minutes/plan.txt", "PUT", draft);
+            UpdateListItems(_server.Url, "Minutes", "<Method ID='1' Cmd='Update'><Field Name='ID'>1</Field><Field Name='Title'>The plan</Field><Field Name='Department'>Finance</Field></Method>");
             _server.AddList(_server.Url, "Contacts", 100, false);
             _server.AddWeb(_server.Url + "team", "Team", "");
 
@@ -397,15 +403,6 @@ namespace Deployer.Tests
             var plan = (SPS2003File)reports.AllDescendants.OfType<SPS2003File>().First(f => f.Name == "plan.txt").LastVersion;
             Assert.Equal(new object[] { "The plan", "Finance", "Stand-in user", 18d, "1" }, new object[] { plan.Properties["Title"], plan.Properties["Department"], plan.Properties["Author"], plan.Size, plan.PrevVersion.Version });
 
-            // Dropped on the Online site, the library is planned as a new library, the custom list as a list and the sub-site as a sub-site.
-            var dropped = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<CompositeInfoItem>().Where(i => i == reports || i.DisplayName == "Contacts" || i.DisplayName == "Team").ToArray();
-            var site = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003RootWss>().Single();
-            var onSite = new DeployItemsOptions(new InfoItemCollection(dropped), site, new Dictionary<InfoItem, string>());
-            onSite.CreateOptions();
-            onSite.UpdateChildrenPropertySets();
-            onSite.CreateMappings();
-            Assert.Equal(new[] { "Team>SPS2003Wss", "Reports>SPS2003DocumentLibrary", "Contacts>SPS2003List" }, dropped.Select(i => i.DisplayName + ">" + onSite[i].TargetType?.Name));
-
             // Dropped on the Online site's library as the deploy dialog plans it: the default pairs carry the values.
             var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
             var options = new DeployItemsOptions(new InfoItemCollection(new InfoItem[] { reports }), documents, new Dictionary<InfoItem, string>());
@@ -429,28 +426,70 @@ namespace Deployer.Tests
 
             // Behind the upload's licence check, as the Online tests write (VerificationRunner.WriteThroughManager): each planned
             // version, earlier first, through the client context, then its planned values through the manager as the committer sets them.
-            using (var committer = new OnlineCommitter(target))
+            void WritePastTheCheck(SPS2013OnlineInfoStore store, SPS2003File file, SPS2003DocumentLibrary library, System.Func<OnlineCommitter, bool> commitList)
             {
-                Assert.True(committer.CommitOne(target.GetSpecificCommand<ModifyListPropertiesCommand>().Single()));
-                var folder = (SPS2003Folder)planned.Parent;
-                ClientContextHandler.CreateListItem(tenant.Web.Lists.GetById(documents.Guid), tenant, folder.Url.Substring(0, folder.Url.LastIndexOf('/')), folder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
-                foreach (var version in new[] { (SPS2003File)planned.PrevVersion, planned })
+                using (var committer = new OnlineCommitter(store))
                 {
-                    string content = Path.Combine(_dir, version.Version);
-                    new System.Net.WebClient().DownloadFile(version.DeploySource.Url, content);
-                    ClientContextHandler.UploadDocUsingClientContext(content, tenant, new MSOList { ID = documents.Guid, Title = documents.Title, ParentSiteUrl = siteUrl },
-                        new Talnelio.Common.SPS2007Handler.UploadDocumentRequest { WebUrl = siteUrl, ListId = documents.Guid, Metadata = new Talnelio.Common.SPS2007Handler.ItemMetadata() },
-                        "SPS2003", new ListItem(version.Name, version.Url, "1", new PropertyCollection()), out int id, out _, version.Name);
-                    version.SpsId = id.ToString();
-                    Assert.True(committer.SetValues(version));
+                    Assert.True(commitList(committer));
+                    foreach (var version in new[] { (SPS2003File)file.PrevVersion, file })
+                    {
+                        string content = Path.Combine(_dir, version.Version);
+                        new System.Net.WebClient().DownloadFile(version.DeploySource.Url, content);
+                        ClientContextHandler.UploadDocUsingClientContext(content, tenant, new MSOList { ID = library.Guid, Title = library.Title, ParentSiteUrl = siteUrl },
+                            new Talnelio.Common.SPS2007Handler.UploadDocumentRequest { WebUrl = siteUrl, ListId = library.Guid, Metadata = new Talnelio.Common.SPS2007Handler.ItemMetadata() },
+                            "SPS2003", new ListItem(version.Name, version.Url, "1", new PropertyCollection()), out int id, out _, version.Name);
+                        version.SpsId = id.ToString();
+                        Assert.True(committer.SetValues(version));
+                    }
                 }
+                var written = tenant.Web.GetFileByServerRelativeUrl(file.Url.Substring(file.Url.IndexOf("/sites/")));
+                var values = written.ListItemAllFields;
+                string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
+                string Second(object date) => Convert.ToDateTime(date).ToUniversalTime().ToString("s");
+                Assert.Equal(new object[] { "The plan", Second(file.DeploySource.Properties["Created"]), Second(file.DeploySource.Properties["Modified"]), "plan, second draft", "plan" },
+                    new[] { values["Title"], Second(values["Created"]), Second(values["Modified"]), Text(written.OpenBinaryStream().Value), Text(written.Versions.First().OpenBinaryStream().Value) });
             }
-            var file = tenant.Web.GetFileByServerRelativeUrl(planned.Url.Substring(planned.Url.IndexOf("/sites/")));
-            var values = file.ListItemAllFields;
-            string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
-            string Second(object date) => Convert.ToDateTime(date).ToUniversalTime().ToString("s");
-            Assert.Equal(new object[] { "The plan", Second(plan.Properties["Created"]), Second(plan.Properties["Modified"]), "plan, second draft", "plan" },
-                new[] { values["Title"], Second(values["Created"]), Second(values["Modified"]), Text(file.OpenBinaryStream().Value), Text(file.Versions.First().OpenBinaryStream().Value) });
+            var folder = (SPS2003Folder)planned.Parent;
+            ClientContextHandler.CreateListItem(tenant.Web.Lists.GetById(documents.Guid), tenant, folder.Url.Substring(0, folder.Url.LastIndexOf('/')), folder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
+            WritePastTheCheck(target, planned, documents, committer => committer.CommitOne(target.GetSpecificCommand<ModifyListPropertiesCommand>().Single()));
+
+            // Saved and opened again in a new project, the project plans the library dropped on the Online site as a new library, the
+            // custom list as a list and the sub-site as a sub-site; the fields of the site's library pair by default.
+            Assert.True(new SaveProjectCommand(project).Execute());
+            project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            source = (SPS2003InfoStore)project.AddStore(typeof(SPS2003InfoStore), InfoStoreLocation.Source);
+            // Opened as the open command opens it; the browser's cookies it then loads need the program's registrations (TzDE2App).
+            new LoadProjectCommand(project).Execute();
+            var minutes = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Minutes");
+            var dropped = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<CompositeInfoItem>().Where(i => i == minutes || i.DisplayName == "Contacts" || i.DisplayName == "Team").ToArray();
+            var onSite = new DeployItemsOptions(new InfoItemCollection(dropped), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003RootWss>().Single(), new Dictionary<InfoItem, string>());
+            onSite.CreateOptions();
+            onSite.UpdateChildrenPropertySets();
+            onSite.CreateMappings();
+            onSite.DeploySecurity = false;
+            onSite.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.Last;
+            onSite.NumVersionsToDeploy = 2;
+            Assert.Equal(new[] { "Team>SPS2003Wss", "Minutes>SPS2003DocumentLibrary", "Contacts>SPS2003List" }, dropped.Select(i => i.DisplayName + ">" + onSite[i].TargetType?.Name));
+            var mapping = onSite.Mappings.Single(m => m.SourceSet.Name == minutes.ChildrenPropertySet.Name);
+            Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified", "Author>Author", "Editor>Editor" }.Except(mapping.Pairs.Select(p => p.Source.Name + ">" + p.Target.Name)));
+            // The authors' values reach Online with the Online user fields' legal values (issue 42, 4): till then they stay unpaired here.
+            // (The lead adds here the Department column added by the mapping, issue 42, 3.)
+            mapping.RemoveAll(mapping.Pairs.Where(p => p.Target.Name == "Author" || p.Target.Name == "Editor").ToList());
+            deploy = new DeployToSPSCommand(onSite);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            // The reopened target commits as far as the licence check (no licence here), then the new library is written past the check
+            // (the manager's list creation asks the licensing service too).
+            Assert.True(new CommitToSPS2003Command(target).Execute());
+            var newLibrary = (SPS2003DocumentLibrary)target.GetSpecificCommand<CreateSPS2003DocumentLibraryCommand>().Single().CommitInfoItem;
+            WritePastTheCheck(target, (SPS2003File)target.GetSpecificCommand<CommitItemCommand>().Single(c => c.CommitInfoItem.Name == "plan.txt" && c.CommitInfoItem.Parent == newLibrary).CommitInfoItem,
+                newLibrary, committer =>
+                {
+                    var list = tenant.Web.Lists.Add(new Microsoft.SharePoint.Client.ListCreationInformation { Title = newLibrary.Title, TemplateType = newLibrary.ServerTemplate });
+                    list.EnableVersioning = newLibrary.SupportVersions;
+                    newLibrary.Guid = list.Id;
+                    return true;
+                });
         }
 
         [Fact]
