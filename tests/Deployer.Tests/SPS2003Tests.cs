@@ -426,7 +426,7 @@ namespace Deployer.Tests
 
             // Behind the upload's licence check, as the Online tests write (VerificationRunner.WriteThroughManager): each planned
             // version, earlier first, through the client context, then its planned values through the manager as the committer sets them.
-            void WritePastTheCheck(SPS2013OnlineInfoStore store, SPS2003File file, SPS2003DocumentLibrary library, System.Func<OnlineCommitter, bool> commitList)
+            Microsoft.SharePoint.Client.ListItem WritePastTheCheck(SPS2013OnlineInfoStore store, SPS2003File file, SPS2003DocumentLibrary library, System.Func<OnlineCommitter, bool> commitList)
             {
                 using (var committer = new OnlineCommitter(store))
                 {
@@ -448,6 +448,7 @@ namespace Deployer.Tests
                 string Second(object date) => Convert.ToDateTime(date).ToUniversalTime().ToString("s");
                 Assert.Equal(new object[] { "The plan", Second(file.DeploySource.Properties["Created"]), Second(file.DeploySource.Properties["Modified"]), "plan, second draft", "plan" },
                     new[] { values["Title"], Second(values["Created"]), Second(values["Modified"]), Text(written.OpenBinaryStream().Value), Text(written.Versions.First().OpenBinaryStream().Value) });
+                return values;
             }
             var folder = (SPS2003Folder)planned.Parent;
             ClientContextHandler.CreateListItem(tenant.Web.Lists.GetById(documents.Guid), tenant, folder.Url.Substring(0, folder.Url.LastIndexOf('/')), folder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
@@ -474,7 +475,10 @@ namespace Deployer.Tests
             var mapping = onSite.Mappings.Single(m => m.SourceSet.Name == minutes.ChildrenPropertySet.Name);
             Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified", "Author>Author", "Editor>Editor" }.Except(mapping.Pairs.Select(p => p.Source.Name + ">" + p.Target.Name)));
             // The authors' values reach Online with the Online user fields' legal values (issue 42, 4): till then they stay unpaired here.
-            // (The lead adds here the Department column added by the mapping, issue 42, 3.)
+            // "Add missing properties" as the deploy dialog adds them: the 2003 library's own column joins the new library's.
+            Talnelio.DE2.SPS2003.Wizards.DeployWizardStepPropertyMapping.CreateNewProperties(new[] { minutes.ChildrenPropertySet["Department"] }, mapping, onSite.Target, new InfoItemCollection(dropped), this,
+                mapping.TargetSet.Properties.Max(p => p.Order), out var newMatching, out var newProperties);
+            Talnelio.DE2.SPS2003.Wizards.DeployWizardStepPropertyMapping.AddMissingPropertiesToTargetPropertySetAndUpdateMappers(mapping, newMatching, newProperties, onSite.Mappings);
             mapping.RemoveAll(mapping.Pairs.Where(p => p.Target.Name == "Author" || p.Target.Name == "Editor").ToList());
             deploy = new DeployToSPSCommand(onSite);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
@@ -482,14 +486,16 @@ namespace Deployer.Tests
             // (the manager's list creation asks the licensing service too).
             Assert.True(new CommitToSPS2003Command(target).Execute());
             var newLibrary = (SPS2003DocumentLibrary)target.GetSpecificCommand<CreateSPS2003DocumentLibraryCommand>().Single().CommitInfoItem;
-            WritePastTheCheck(target, (SPS2003File)target.GetSpecificCommand<CommitItemCommand>().Single(c => c.CommitInfoItem.Name == "plan.txt" && c.CommitInfoItem.Parent == newLibrary).CommitInfoItem,
+            var minutesValues = WritePastTheCheck(target, (SPS2003File)target.GetSpecificCommand<CommitItemCommand>().Single(c => c.CommitInfoItem.Name == "plan.txt" && c.CommitInfoItem.Parent == newLibrary).CommitInfoItem,
                 newLibrary, committer =>
                 {
                     var list = tenant.Web.Lists.Add(new Microsoft.SharePoint.Client.ListCreationInformation { Title = newLibrary.Title, TemplateType = newLibrary.ServerTemplate });
                     list.EnableVersioning = newLibrary.SupportVersions;
                     newLibrary.Guid = list.Id;
-                    return true;
+                    // Its columns as the manager's list creation gives them (UpdatePropertySet), Department among them.
+                    return committer.CommitOne(new AssignNewPropertySetCommand(mapping.TargetSet, newLibrary, new List<string>()));
                 });
+            Assert.Equal("Finance", minutesValues["Department"]);
         }
 
         [Fact]
