@@ -375,6 +375,7 @@ namespace Deployer.Tests
                     client.UploadString(_server.Url + "Minutes/plan.txt", "PUT", draft);
             UpdateListItems(_server.Url, "Minutes", "<Method ID='1' Cmd='Update'><Field Name='ID'>1</Field><Field Name='Title'>The plan</Field><Field Name='Department'>Finance</Field></Method>");
             _server.AddList(_server.Url, "Contacts", 100, false);
+            UpdateListItems(_server.Url, "Contacts", "<Method ID='1' Cmd='New'><Field Name='Title'>Ann</Field></Method>");
             _server.AddWeb(_server.Url + "team", "Team", "");
 
             // The project's Online target first, then the 2003 source, read without the override option.
@@ -482,6 +483,7 @@ namespace Deployer.Tests
             mapping.RemoveAll(mapping.Pairs.Where(p => p.Target.Name == "Author" || p.Target.Name == "Editor").ToList());
             deploy = new DeployToSPSCommand(onSite);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Assert.Equal("Ann", target.GetSpecificCommand<CreateSPS2003FileCommand>().Single(c => c.CommitInfoItem.Name == "Ann").CommitInfoItem.Properties["Title"]);
             // The reopened target commits as far as the licence check (no licence here), then the new library is written past the check
             // (the manager's list creation asks the licensing service too).
             Assert.True(new CommitToSPS2003Command(target).Execute());
