@@ -351,11 +351,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         continue;
                     }
-                    // A user field's legal values are the site's users as its values give them ("id;#name"),
-                    // read once for the list.
+                    // A user field's legal values are the site's users, by the names its values give them (as
+                    // 050 gives them), read once for the list.
                     if (prop.Type == PropertyType.User)
                     {
-                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.SpsId + ";#" + user.DisplayName).ToArray();
+                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.DisplayName).ToArray();
                     }
                     if (prop.Type == PropertyType.Lookup || prop.Type == PropertyType.LookupMulti)
                     {

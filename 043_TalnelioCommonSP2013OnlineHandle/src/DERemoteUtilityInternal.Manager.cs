@@ -174,8 +174,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// The item's field values as the Deployer stores them: lookups and users as "id;#value"
-        /// (several joined with ";#"), links as "url, description", managed metadata terms as
+        /// The item's field values as the Deployer stores them: a user by its name (as 050 gives it), lookups
+        /// as "id;#value" (several, users too, joined with ";#"), links as "url, description", managed metadata terms as
         /// "label|term id" (several joined with ";"), other values unchanged.
         /// </summary>
         internal static Dictionary<string, object> ConvertSPFieldValuesForDeployer(ListItem item, MSOList spList, Talnelio.Common.SPS2003Handler.SharePointType spType)
@@ -190,12 +190,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         internal static object ConvertSPFieldValueForDeployer(object value)
         {
+            var user = value as FieldUserValue;
+            if (user != null)
+                return user.LookupValue;
             var lookup = value as FieldLookupValue;
             if (lookup != null)
                 return lookup.ToString2();
-            var user = value as FieldUserValue;
-            if (user != null)
-                return user.ToString2();
             var url = value as FieldUrlValue;
             if (url != null)
                 return url.ToString2();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -159,6 +160,12 @@ namespace Deployer.Tests
             public override Guid ProjectId { get { return Guid.Empty; } }
         }
 
+        private sealed class OnlineCommitter : Talnelio.DE2.SPS2003.Helper_classes.SPRemoteCommitter
+        {
+            public OnlineCommitter(SPS2013OnlineInfoStore store) : base(store) { InitContentsManager(); }
+            public bool SetValues(SPS2003File file) { return ModifyFileProperties(new UpdateSPS2003FilePropertiesCommand(file)); }
+        }
+
         [Fact]
         public void ASourceStoreReadsTheDocumentsOfALibraryWithTheirPropertiesAuthorsContentAndVersions()
         {
@@ -168,6 +175,13 @@ namespace Deployer.Tests
             string siteUrl = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/sites/readback";
             free.Stop();
             StandInTenant.CreateSiteCollection(siteUrl, "Read back");
+            // Its documents are added by Alice, who is also a user of another Online site (there with another id).
+            const string alice = "i:0#.f|membership|alice@fabrikam.com", otherUrl = "https://fabrikam.sharepoint.com/sites/authors";
+            new ClientContext(siteUrl).Web.EnsureUser(alice).Title = "Alice Smith";
+            StandInTenant.CreateSiteCollection(otherUrl, "Authors");
+            var other = new ClientContext(otherUrl);
+            var otherAlice = new[] { other.Web.CurrentUser, other.Web.EnsureUser(alice) }[1]; // the deploying account first
+            otherAlice.Title = "Alice Smith";
             // A folder with two documents, as a deploy leaves them in the library.
             var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
             var folder = library.RootFolder.Folders.Add("Docs");
@@ -216,9 +230,53 @@ namespace Deployer.Tests
                 Assert.Equal(new[] { "1.0", "1.0 2.0" }, documents.Select(d => string.Join(" ", d.Versions.Select(v => v.Version))));
                 // Each version's Created By and Modified By: the site's user who added it, as the library's values give it.
                 var author = new ClientContext(siteUrl).Web.CurrentUser;
-                Assert.Equal(new object[] { author.Id + ";#" + author.Title }, documents.SelectMany(d => d.Versions).SelectMany(v => new[] { v.Properties["Author"], v.Properties["Editor"] }).Distinct());
+                Assert.Equal(new object[] { author.Title }, documents.SelectMany(d => d.Versions).SelectMany(v => new[] { v.Properties["Author"], v.Properties["Editor"] }).Distinct());
                 Assert.Equal(new[] { "content of budget.csv", "content of plan.txt|second draft" }, documents.Select(d => string.Join("|",
                     downloader.DownloadItem(d).GetAllFiles().Select(f => System.IO.File.ReadAllText(f.Href)).OrderBy(c => c, StringComparer.Ordinal))));
+
+                // The folder dropped on the other site's library, planned and its mapping applied as the deploy dialog does.
+                string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
+                bool copiedTemplates = !System.IO.File.Exists(templates);
+                if (copiedTemplates)
+                    System.IO.File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
+                var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+                var targetReader = (SPSReader)target.CreateReader();
+                targetReader.ServerName = otherUrl;
+                Assert.True(targetReader.CheckPermissions(otherUrl, "", "", null, null, null));
+                targetReader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
+                targetReader.RootSites = targetReader.GetRootSitesOfVirtualServer(targetReader.VirtualServers[0]);
+                targetReader.TotalDepthToGoForReadingSubsite = 2;
+                connect = new ConnectToSPSCommand(targetReader);
+                Assert.True(connect.Execute(), connect.Exception?.ToString());
+                if (copiedTemplates) System.IO.File.Delete(templates);
+                var targetLibrary = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Documents");
+                var options = new DeployItemsOptions(new InfoItemCollection(new InfoItem[] { documents[0].Parent }), targetLibrary, new Dictionary<InfoItem, string>());
+                options.CreateOptions();
+                options.UpdateChildrenPropertySets();
+                options.CreateMappings();
+                options.DeploySecurity = false;
+                foreach (var vmd in options.GetValueMappingDetails(null, null))
+                    foreach (var pair in vmd.InitialMapping)
+                        vmd.ValueMapping[pair.Key] = pair.Value;
+                var deploy = new DeployToSPSCommand(options);
+                Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+                var planned = (SPS2003File)target.GetSpecificCommand<CommitItemCommand>().Single(c => c.CommitInfoItem.Name == "budget.csv").CommitInfoItem;
+                // The commit asks the licensing service first; behind the upload's licence check, as the Online tests write: the folder and the document through the client context, then its planned values as the committer sets them.
+                new CommitToSPS2003Command(target).Execute();
+                var otherLibrary = other.Web.Lists.GetByTitle("Documents");
+                var folderUrl = planned.Parent.Url;
+                ClientContextHandler.CreateListItem(otherLibrary, other, folderUrl.Substring(0, folderUrl.LastIndexOf('/')), "Docs", FileSystemObjectType.Folder);
+                string content = Path.Combine(dir, "budget.csv");
+                System.IO.File.WriteAllText(content, "budget");
+                ClientContextHandler.UploadDocUsingClientContext(content, other, new MSOList { ID = targetLibrary.Guid, Title = targetLibrary.Title, ParentSiteUrl = otherUrl },
+                    new UploadDocumentRequest { WebUrl = otherUrl, ListId = targetLibrary.Guid, Metadata = new ItemMetadata() },
+                    "SPS2003", new Talnelio.Common.SPS2003Handler.ListItem(planned.Name, planned.Url, "1", new PropertyCollection()), out int id, out _, planned.Name);
+                planned.SpsId = id.ToString();
+                using (var committer = new OnlineCommitter(target))
+                    Assert.True(committer.SetValues(planned));
+                var landed = otherLibrary.GetItemById(id);
+                // Created By and Modified By: Alice, the other site's user, by the dialog's own mapping.
+                Assert.Equal(new object[] { otherAlice.Id, "Alice Smith", otherAlice.Id, "Alice Smith" }, new[] { "Author", "Editor" }.SelectMany(f => new object[] { ((FieldUserValue)landed[f]).LookupId, ((FieldUserValue)landed[f]).LookupValue }));
             }
             finally
             {

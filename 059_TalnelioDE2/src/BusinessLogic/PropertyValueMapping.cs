@@ -1175,6 +1175,7 @@ namespace Talnelio.DE2.BusinessLogic
                     }
                     //END
 
+                    lowerCaseValueToTargetValue["\\" + val.Split(new[] { " (" }, StringSplitOptions.None)[0].ToLower()] = targetValues[i]; // "john smith (dom\jsmith)" also as "\john smith"
                     var sa = val.Split(Talnelio.Common.StringSplits.Slashes);
                     // Example: "dom\jsmith" is indexed as "\jsmith", and a plain "jsmith" is
                     // indexed as "\jsmith" too.
