@@ -381,6 +381,10 @@ namespace Deployer.Tests
             // The project's Online target first, then the 2003 source, read without the override option.
             const string siteUrl = "https://fabrikam.sharepoint.com/sites/copy2003";
             Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Copy");
+            // The 2003 author is a user of the Online site too (after the deploying account).
+            var siteUser = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
+            _ = siteUser.CurrentUser;
+            siteUser.EnsureUser("STANDIN\\user").Title = "Stand-in user";
             // The Online manager reads its site templates beside the program's exe (here the runner's), as SharePointDeployTests puts them.
             string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
             bool copiedTemplates = !File.Exists(templates);
@@ -475,12 +479,14 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "Team>SPS2003Wss", "Minutes>SPS2003DocumentLibrary", "Contacts>SPS2003List" }, dropped.Select(i => i.DisplayName + ">" + onSite[i].TargetType?.Name));
             var mapping = onSite.Mappings.Single(m => m.SourceSet.Name == minutes.ChildrenPropertySet.Name);
             Assert.Empty(new[] { "Title>Title", "Created>Created", "Modified>Modified", "Author>Author", "Editor>Editor" }.Except(mapping.Pairs.Select(p => p.Source.Name + ">" + p.Target.Name)));
-            // The authors' values reach Online with the Online user fields' legal values (issue 42, 4): till then they stay unpaired here.
             // "Add missing properties" as the deploy dialog adds them: the 2003 library's own column joins the new library's.
             Talnelio.DE2.SPS2003.Wizards.DeployWizardStepPropertyMapping.CreateNewProperties(new[] { minutes.ChildrenPropertySet["Department"] }, mapping, onSite.Target, new InfoItemCollection(dropped), this,
                 mapping.TargetSet.Properties.Max(p => p.Order), out var newMatching, out var newProperties);
             Talnelio.DE2.SPS2003.Wizards.DeployWizardStepPropertyMapping.AddMissingPropertiesToTargetPropertySetAndUpdateMappers(mapping, newMatching, newProperties, onSite.Mappings);
-            mapping.RemoveAll(mapping.Pairs.Where(p => p.Target.Name == "Author" || p.Target.Name == "Editor").ToList());
+            // The values as the deploy dialog maps them when it shows no step: the 2003 author to the site's user of that name.
+            foreach (var details in onSite.GetValueMappingDetails(null, null))
+                foreach (var pair in details.InitialMapping)
+                    details.ValueMapping[pair.Key] = pair.Value;
             deploy = new DeployToSPSCommand(onSite);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
             Assert.Equal("Ann", target.GetSpecificCommand<CreateSPS2003FileCommand>().Single(c => c.CommitInfoItem.Name == "Ann").CommitInfoItem.Properties["Title"]);
@@ -497,7 +503,10 @@ namespace Deployer.Tests
                     // Its columns as the manager's list creation gives them (UpdatePropertySet), Department among them.
                     return committer.CommitOne(new AssignNewPropertySetCommand(mapping.TargetSet, newLibrary, new List<string>()));
                 });
-            Assert.Equal("Finance", minutesValues["Department"]);
+            int author = siteUser.SiteUsers.GetByLoginName("STANDIN\\user").Id;
+            Assert.Equal(new object[] { "Finance", author, "Stand-in user", author, "Stand-in user" }, new object[] { minutesValues["Department"],
+                ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Author"]).LookupId, ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Author"]).LookupValue,
+                ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Editor"]).LookupId, ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Editor"]).LookupValue });
         }
 
         [Fact]
