@@ -178,7 +178,7 @@ namespace Talnelio.DE2.SPS2003
             _fileName = properties[2].ToString();
             _fileUrl = _targetFolder.Url + _targetFolder.InfoStore.UrlSeparator + _fileName;
             _version = (string)properties[3];
-            _sourceFileUrl = properties[4].ToString();
+            _sourceFileUrl = (string)properties[4];
 
             // The file is first looked up by name in the folder. The version must match exactly,
             // or both versions must be null or empty.

@@ -467,6 +467,8 @@ namespace Deployer.Tests
             source = (SPS2003InfoStore)project.AddStore(typeof(SPS2003InfoStore), InfoStoreLocation.Source);
             // Opened as the open command opens it; the browser's cookies it then loads need the program's registrations (TzDE2App).
             new LoadProjectCommand(project).Execute();
+            // The first drop's planned uploads are still there, with their sources.
+            Assert.Equal(new[] { "plan.txt", "q1.txt" }, target.GetSpecificCommand<CreateSPS2003FileCommand>().Where(c => c.SourceFile != null).Select(c => c.CommitInfoItem.Name).OrderBy(n => n));
             var minutes = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Minutes");
             var dropped = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<CompositeInfoItem>().Where(i => i == minutes || i.DisplayName == "Contacts" || i.DisplayName == "Team").ToArray();
             var onSite = new DeployItemsOptions(new InfoItemCollection(dropped), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003RootWss>().Single(), new Dictionary<InfoItem, string>());

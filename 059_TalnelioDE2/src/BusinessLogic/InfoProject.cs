@@ -234,7 +234,7 @@ namespace Talnelio.DE2.BusinessLogic
                 // Stores that are still loading or reading are skipped, so their changes stay
                 // unsaved. The first handler failure stops the loop; it is rethrown only after the
                 // connection is closed and the saving flag cleared.
-                foreach (KeyValuePair<InfoStore, InfoStoreLocation> pair in _infoStoresToLocation)
+                foreach (KeyValuePair<InfoStore, InfoStoreLocation> pair in _infoStoresToLocation.OrderBy(p => p.Value != InfoStoreLocation.Source)) // sources first, as Load: a target names its items' sources by their db ids
                 {
                     InfoStore store = pair.Key;
                     if (store != null)
