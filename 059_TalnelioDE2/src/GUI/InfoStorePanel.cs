@@ -116,7 +116,7 @@ namespace Talnelio.DE2.GUI {
             _timer.Tick += new EventHandler(OnTimerTick);
             Disposed += new EventHandler(InfoStorePanel_Disposed);
 
-            if (_type == InfoStorePanelType.Full) {
+            if (_type != InfoStorePanelType.TargetTreeview) {
 
                 _tree.Size = new Size(200,200);
                 _splitter = new Splitter();
@@ -218,7 +218,7 @@ namespace Talnelio.DE2.GUI {
                 }
             }
             
-            if(_type == InfoStorePanelType.Full && _grid != null) {
+            if(_type != InfoStorePanelType.TargetTreeview && _grid != null) {
                 _grid.ItemActivate -= OnGridItemActivate;
                 _grid.Enter -= OnGridEnter;
                 _grid.KeyDown -= OnGridKeyDown;
@@ -291,7 +291,7 @@ namespace Talnelio.DE2.GUI {
             get 
             {
                 InfoItemCollection result;
-                if(_type == InfoStorePanelType.Full && !_tree.Focused) 
+                if(_type != InfoStorePanelType.TargetTreeview && !_tree.Focused) 
                 {
                     _grid.Focus();
                     result = _grid.GetSelectedInfoItems();
@@ -315,7 +315,7 @@ namespace Talnelio.DE2.GUI {
         {
             get 
             {
-                if(_type == InfoStorePanelType.Full && !_tree.Focused)
+                if(_type != InfoStorePanelType.TargetTreeview && !_tree.Focused)
                 {
                     _grid.Focus();
                     InfoItem result = _grid.GetCurrentInfoItem();
