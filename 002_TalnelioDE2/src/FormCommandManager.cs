@@ -70,8 +70,8 @@ namespace Talnelio.DE2
 		}
 
 		/// <summary>
-		/// The item's own check decides where one is given; otherwise the command, built with the
-		/// item's arguments, says whether it is enabled.
+		/// The item's own check, where one is given, must pass, and the command, built with the
+		/// item's arguments, must say it is enabled.
 		/// </summary>
 		public bool IsItemActive(ToolStripItem item)
 		{
@@ -80,8 +80,8 @@ namespace Talnelio.DE2
 				return false;
 			try
 			{
-				if (commandItem.Enabled != null)
-					return commandItem.Enabled(item);
+				if (commandItem.Enabled != null && !commandItem.Enabled(item))
+					return false;
 				Command command = CreateCommand(item, commandItem);
 				return command != null && command.Enabled;
 			}
