@@ -1,4 +1,12 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Talnelio.DE2;
 using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.GUI;
+using Talnelio.DE2.SPS2003;
 using Xunit;
 
 namespace Deployer.Tests
@@ -38,6 +46,84 @@ namespace Deployer.Tests
             var values = (string[])mapping.GetTargetValue(source, new[] { "Hi", " ", "Lo", "Top" }, target);
 
             Assert.Equal(new[] { "High", "Other" }, values);
+        }
+    }
+
+    /// <summary>
+    /// 002's Metadata Editor (View > Metadata Editor, F9, opens it on the main window's current source and target) on a
+    /// project with a File System source and an Online target made behind the licence check as DeployerProjectTests make
+    /// it. In a process of its own.
+    /// </summary>
+    public class MetadataEditorTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void TheMetadataEditorOpensWithTheSourceAndTargetPanels()
+        {
+            string[] result = _project.Run(MetadataEditorJob, programConfig: true);
+
+            Assert.Equal(new[] { "File System Metadata Structure|Target SharePoint Online Metadata Structure", "2" }, result);
+        }
+
+        private static void MetadataEditorJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            File.WriteAllText(Path.Combine(dir, "docs", "readme.txt"), "hello");
+            var create = new Talnelio.DE2.Main.CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            var source = (FileSystemInfoStore)create.CurrentProject.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            InfoStore target = create.CurrentProject.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            new AddFileSystemRootCommand(source, "Docs", Path.Combine(dir, "docs"), false).Execute();
+            using (new MainForm())
+            using (var editor = new MetadataForm(source, target))
+            {
+                editor.Show();
+                var labels = ConnectionWizardTests.All(editor).OfType<Label>().Select(l => l.Text).OrderBy(t => t, StringComparer.Ordinal);
+                int grids = ConnectionWizardTests.All(editor).OfType<InfoStorePanel>().Count(p => p.Grid != null && p.Grid.Parent == p);
+                AppDomain.CurrentDomain.SetData("result", new[] { string.Join("|", labels), grids.ToString() });
+            }
+        }
+    }
+
+    /// <summary>
+    /// The store tool bars of the main window (002's FormCommandManager) on a project with an Online target: a button
+    /// whose command is disabled is greyed, though its store's tab is selected. In a process of its own.
+    /// </summary>
+    public class StoreToolBarTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void AStoreButtonWhoseCommandIsDisabledIsNotActive()
+        {
+            string[] result = _project.Run(ToolBarJob, programConfig: true);
+
+            // An Online target not yet connected: it connects, but has nothing to migrate.
+            Assert.Equal(new[] { "Connect True", "Migrate False" }, result);
+        }
+
+        private static void ToolBarJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            var create = new Talnelio.DE2.Main.CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            create.CurrentProject.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            using (var main = new MainForm())
+            using (var user = new Timer { Interval = 300 })
+            {
+                // The user closes the other windows (the getting-started wizard).
+                user.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(f => f != main).ToList().ForEach(f => f.Close());
+                user.Start();
+                main.Show();
+                DEContext.OpenProject(create.CurrentProject);
+                for (var until = DateTime.Now.AddSeconds(2); DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                    Application.DoEvents();
+                var buttons = ConnectionWizardTests.All(main).OfType<ToolStrip>().SelectMany(t => t.Items.Cast<ToolStripItem>()).Where(i => i.Text == "Connect" || i.Text == "Migrate");
+                AppDomain.CurrentDomain.SetData("result", buttons.Select(b => b.Text + " " + b.Enabled).ToArray());
+            }
         }
     }
 }
