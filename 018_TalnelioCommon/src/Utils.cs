@@ -2438,6 +2438,10 @@ namespace Talnelio.Common
 
                 if (arguments != null && arguments.TrimEnd().Length > 0)
                     System.Diagnostics.Process.Start(filename, arguments);
+                else if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    // Outside Windows Mono's shell start doesn't reach the system's opener: xdg-open gets the path of this
+                    // machine, as MONO_IOMAP takes the program's \\tmp\x (the long-path layer's \\?\UNC\tmp\x): /tmp/x.
+                    System.Diagnostics.Process.Start("xdg-open", QuoteArgument(bLocalFile ? Regex.Replace(filename, @"^\\\\(\?\\UNC\\)?", "/").Replace('\\', '/') : filename));
                 else
                     System.Diagnostics.Process.Start(filename);
             }
