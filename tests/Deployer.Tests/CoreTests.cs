@@ -173,5 +173,32 @@ namespace Deployer.Tests
             Assert.Empty(store.Roots);
             Assert.Equal(2, changes);
         }
+
+        // 018 Utils.ExecuteFile: outside Windows a file given in the program's \\tmp\x form goes to the system's
+        // opener (xdg-open, here a script that writes down what it gets) as the path of this machine.
+        [Fact]
+        public void ExecuteFile_OutsideWindowsHandsTheOpenerTheMachinePath()
+        {
+            string dir = NewTempDir();
+            string file = Path.Combine(dir, "a file.txt");
+            File.WriteAllText(file, "open me");
+            File.WriteAllText(Path.Combine(dir, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + dir + "/opened\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(dir, "xdg-open") + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                Talnelio.Common.Utils.ExecuteFile(@"\\" + file.TrimStart('/').Replace('/', '\\'));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            string opened = Path.Combine(dir, "opened");
+            for (int i = 0; i < 100 && !File.Exists(opened); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(file, File.ReadAllText(opened).Trim());
+        }
     }
 }
