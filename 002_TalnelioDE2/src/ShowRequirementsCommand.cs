@@ -19,9 +19,9 @@ namespace Talnelio.DE2
 
         protected override bool ConcreteExecute()
         {
-            // Opens the PDF next to the executable with the shell's default handler; a missing
-            // file throws from Process.Start.
-            System.Diagnostics.Process.Start(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Deployer User Guide.pdf"));
+            // Opens the PDF next to the executable with the system's default handler (Utils.ExecuteFile,
+            // which reaches it outside Windows too).
+            Talnelio.Common.Utils.ExecuteFile(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Deployer User Guide.pdf"));
             return true;
         }
 
