@@ -512,6 +512,54 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void TheValueMappingStepKeepsTheMatchesItWasGiven()
+        {
+            // A 2003 library's documents by the site's user, a user of the Online site too, and by Ann, who isn't.
+            var ann = new System.Xml.XmlDocument();
+            ann.LoadXml("<Users><User LoginName=\"STANDIN\\ann\" Name=\"Ann\" Email=\"\" Notes=\"\" /></Users>");
+            new Talnelio.Common.SPHandlerBase.WSWrappers.SPS2003UserGroupWsWrapper(new SPS2003NetworkConfiguration { TargetCredentials = new System.Net.NetworkCredential() }).AddUserCollectionToRole(_server.Url, "Reader", ann.DocumentElement);
+            using (var client = new System.Net.WebClient())
+                foreach (string name in new[] { "mine.txt", "anns.txt" })
+                    client.UploadString(_server.Url + "Shared%20Documents/" + name, "PUT", name);
+            string annId = StandInContent().SelectSingleNode("//User[@LoginName='STANDIN\\ann']/@ID").Value;
+            UpdateListItems(_server.Url, "Shared Documents", "<Method ID='1' Cmd='Update'><Field Name='ID'>2</Field><Field Name='Author'>" + annId + ";#Ann</Field></Method>");
+            const string siteUrl = "https://fabrikam.sharepoint.com/sites/authors2003";
+            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Authors");
+            var web = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
+            _ = web.CurrentUser;
+            web.EnsureUser("STANDIN\\user").Title = "Stand-in user";
+            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
+            bool copiedTemplates = !File.Exists(templates);
+            if (copiedTemplates)
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
+            var project = NewProject();
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
+            Talnelio.Common.Options.OptionUseIECookieBasedAuthentication = true;
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = siteUrl;
+            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
+            reader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            var connect = new ConnectToSPSCommand(reader);
+            Assert.True(connect.Execute(), connect.Exception?.ToString());
+            if (copiedTemplates) File.Delete(templates);
+            var source = Connect(project, InfoStoreLocation.Source, false);
+
+            // Dropped on the Online site's library as the deploy dialog plans it; the step it shows for Ann, left as it is, keeps the site's user mapped.
+            var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
+            var options = new DeployItemsOptions(new InfoItemCollection(Library(source).Children.Cast<InfoItem>()), documents, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            var authors = options.GetValueMappingDetails(null, null).Single(d => d.SourceValues.Contains("Ann"));
+            var step = new Talnelio.DE2.SPS2003.Wizards.DeployWizardStepValueMapping(new Talnelio.Common.Windows.Wizard.WizardManager(), authors.ValueMapping, authors.TargetProperty,
+                authors.Target, authors.SourceValues, authors.TargetValues, authors.InitialMapping, project.ProjectFolder);
+            Assert.True(step.AllowMovingNext());
+            Assert.Equal("Stand-in user (STANDIN\\user)", authors.ValueMapping["Stand-in user"]);
+        }
+
+        [Fact]
         public void AVirtualServerTheStandInDoesNotServeFailsWithTheManagersMessage()
         {
             var netConfig = new SPS2003NetworkConfiguration { TargetCredentials = new System.Net.NetworkCredential() };

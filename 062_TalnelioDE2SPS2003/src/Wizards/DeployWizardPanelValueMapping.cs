@@ -25,6 +25,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 		private readonly InfoItemProperty _property;
 		private readonly List<string> _sourceValues;
 		private readonly List<string> _targetValues;
+		private readonly IDictionary<string, string> _initialMapping;
 		private readonly DataGridView _grid;
 		private readonly DataGridViewComboBoxColumn _targetColumn;
 		private readonly ComboBox _comboDefault;
@@ -38,6 +39,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 			_property = property;
 			_sourceValues = sourceValues ?? new List<string>();
 			_targetValues = targetValues ?? new List<string>();
+			_initialMapping = initialMapping ?? new Dictionary<string, string>();
 
 			Size = new Size(560, 330);
 
@@ -96,7 +98,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
 		}
 
 		/// <summary>
-		/// Mapped source values and their targets; unmapped rows are left out.
+		/// Mapped source values and their targets: the initial mapping's values the panel shows no
+		/// row of, then the mapped rows; unmapped rows are left out.
 		/// </summary>
 		public IDictionary<string, string> Mapping
 		{
@@ -104,6 +107,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
 			{
 				_grid.EndEdit();
 				var mapping = new Dictionary<string, string>();
+				foreach (KeyValuePair<string, string> pair in _initialMapping)
+				{
+					if (!_sourceValues.Contains(pair.Key))
+						mapping[pair.Key] = pair.Value;
+				}
 				foreach (DataGridViewRow row in _grid.Rows)
 				{
 					string target = FromDisplay(row.Cells[1].Value as string);
