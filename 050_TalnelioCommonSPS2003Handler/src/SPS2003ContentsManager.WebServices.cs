@@ -442,7 +442,7 @@ namespace Talnelio.Common.SPS2003Handler
             {
                 foreach (Property listProperty in list.Properties)
                 {
-                    XmlAttribute value = row.Attributes["ows_" + XmlConvert.EncodeLocalName(listProperty.Name)];
+                    XmlAttribute value = row.Attributes["ows_" + listProperty.Name];
                     if (value == null)
                         continue;
                     var property = (Property)listProperty.Clone();

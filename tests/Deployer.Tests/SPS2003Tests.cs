@@ -512,6 +512,22 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AColumnWithASpaceInItsNameIsReadWithItsValue()
+        {
+            // A Number column "Fleet size" added to the library as a 2003 user adds it (named Fleet_x0020_size), and a document's value in it.
+            using (var client = new System.Net.WebClient())
+            {
+                client.UploadString(_server.Url + "Shared%20Documents/fleet.txt", "PUT", "fleet");
+                client.Headers["Content-Type"] = "text/xml; charset=utf-8";
+                client.UploadString(_server.Url + "_vti_bin/lists.asmx", "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body><UpdateList xmlns='http://schemas.microsoft.com/sharepoint/soap/'>" +
+                    "<listName>Shared Documents</listName><newFields><Fields><Method ID='1'><Field Type='Number' DisplayName='Fleet size' /></Method></Fields></newFields></UpdateList></soap:Body></soap:Envelope>");
+            }
+            UpdateListItems(_server.Url, "Shared Documents", "<Method ID='1' Cmd='Update'><Field Name='ID'>1</Field><Field Name='Fleet_x0020_size'>12</Field></Method>");
+            var fleet = Library(Connect(NewProject(), InfoStoreLocation.Source, false)).AllDescendants.OfType<SPS2003File>().Single();
+            Assert.Equal(12d, fleet.Properties["Fleet_x0020_size"]);
+        }
+
+        [Fact]
         public void TheValueMappingStepKeepsTheMatchesItWasGiven()
         {
             // A 2003 library's documents by the site's user, a user of the Online site too, and by Ann, who isn't.
