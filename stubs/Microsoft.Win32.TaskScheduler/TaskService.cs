@@ -23,7 +23,7 @@ namespace Microsoft.Win32.TaskScheduler
     public sealed class TaskService : IDisposable
     {
         /// <summary>The folder the tasks are kept in, one file a task.</summary>
-        public static readonly string TasksFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TaskScheduler");
+        internal static readonly string TasksFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TaskScheduler");
 
         public TaskFolder RootFolder { get { return new TaskFolder(); } }
 
@@ -62,7 +62,7 @@ namespace Microsoft.Win32.TaskScheduler
     {
         internal Task(string name, TaskDefinition definition) { Name = name; Definition = definition; }
 
-        public string Name { get; }
+        internal string Name { get; }
 
         public TaskDefinition Definition { get; }
     }
@@ -128,7 +128,7 @@ namespace Microsoft.Win32.TaskScheduler
 
         public static Trigger CreateTrigger(TaskTriggerType triggerType) { return new Trigger(triggerType); }
 
-        public TaskTriggerType TriggerType { get; }
+        internal TaskTriggerType TriggerType { get; }
 
         public DateTime StartBoundary { get; set; }
     }
@@ -151,7 +151,7 @@ namespace Microsoft.Win32.TaskScheduler
 
         public string Arguments { get; set; }
 
-        public string WorkingDirectory { get; set; }
+        internal string WorkingDirectory { get; set; }
     }
 
     public class ActionCollection : Collection<Action> { }
