@@ -220,14 +220,14 @@ namespace Talnelio.DE2
                 return false;
             }
             List<InfoItem> invalidItems;
-		    if (_action == ActionType.CopyOrMove)
+		    if (_action == ActionType.Copy || _action == ActionType.CopyOrMove)
 		    {
 		        CanCopyItemToItem(item, out invalidItems);
 
 		    }
 		    else
 		    {
-		        // Only CopyOrMove is handled; any other action throws on every check.
+		        // Only Copy and CopyOrMove are handled; any other action throws on every check.
 		        throw new DEUnexpectedException("actionType");
 		    }
          
