@@ -260,8 +260,8 @@ namespace Talnelio.DE2.SPS2003
 
 		public override bool CanAcceptCopyOfItem(InfoItem item)
 		{
-			// Only source-side, non-broken folders take copies.
-			if (InfoStore.Location != InfoStoreLocation.Source || IsBroken) return false;
+			// Only target-side, non-broken folders take copies; source-side ones refuse.
+			if (InfoStore.Location == InfoStoreLocation.Source || IsBroken) return false;
 			SPS2003BaseList listToAdd = GetParentList();
 			// BaseType 1 marks a list that holds more than plain data, so data-only items are
 			// refused into it.
