@@ -36,7 +36,7 @@ namespace Talnelio.Common
         internal static string Success { get { return "Success"; } }
         internal static string Pause { get { return "Pause"; } }
         internal static string Resume { get { return "Resume"; } }
-        internal static string UnableToSaveToFile { get { return "Unable to save to file"; } }
+        internal static string UnableToSaveToFile { get { return "UnableToSaveToFile"; } }
 
         // Data access
         internal static string kParamExistingConnectionIsNull { get { return "existingConnection"; } }
