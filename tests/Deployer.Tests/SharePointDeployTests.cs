@@ -60,37 +60,54 @@ namespace Deployer.Tests
             public override Guid ProjectId { get { return Guid.Empty; } }
         }
 
+        // One site per test: the stand-in tenant lives as long as the test process.
+        private readonly string _siteUrl = "https://fabrikam.sharepoint.com/sites/deploy" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        private List NewSite()
+        {
+            StandInTenant.CreateSiteCollection(_siteUrl, "Deploy");
+            var library = new ClientContext(_siteUrl).Web.Lists.Add(new ListCreationInformation { Title = "Shared Documents", TemplateType = 101 });
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
+            File.WriteAllText(Path.Combine(_dir, "Docs", "budget.csv"), "a,b");
+            return library;
+        }
+
+        private Project NewProject()
+        {
+            var file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            return new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+        }
+
+        // Reads the site into the Online store as the connection wizard does; returns its "Shared Documents" library.
+        private SPS2003DocumentLibrary Connect(SPS2013OnlineInfoStore store)
+        {
+            // Signed in with the browser's cookies (an option of the program), not through an Azure app.
+            Options.OptionUseAzureAuthentication = false;
+            Options.OptionUseIECookieBasedAuthentication = true;
+            var reader = (SPSReader)store.CreateReader();
+            reader.ServerName = _siteUrl;
+            Assert.True(reader.CheckPermissions(_siteUrl, "", "", null, null, null));
+            reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection();
+            reader.VirtualServers.Add(store.NetworkConfiguration.VirtualServers.First());
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            var connect = new ConnectToSPSCommand(reader);
+            Assert.True(connect.Execute(), connect.Exception?.ToString());
+            return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
+        }
+
         [Fact]
         public void AFolderWithTwoFilesDeployedToADocumentLibraryWaitsForALicensedCommit()
         {
-            const string siteUrl = "https://fabrikam.sharepoint.com/sites/deploy";
-            StandInTenant.CreateSiteCollection(siteUrl, "Deploy");
-            var library = new ClientContext(siteUrl).Web.Lists.Add(new ListCreationInformation { Title = "Shared Documents", TemplateType = 101 });
-            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
-            File.WriteAllText(Path.Combine(_dir, "Docs", "budget.csv"), "a,b");
-
-            var file = Path.Combine(_dir, "project.tde");
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
-            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var library = NewSite();
+            var project = NewProject();
             var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
 
             var add = new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false);
             Assert.True(add.Execute(), add.Exception?.ToString());
-
-            // Signed in with the browser's cookies (an option of the program), not through an Azure app.
-            Options.OptionUseAzureAuthentication = false;
-            Options.OptionUseIECookieBasedAuthentication = true;
-            var reader = (SPSReader)target.CreateReader();
-            reader.ServerName = siteUrl;
-            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
-            reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection();
-            reader.VirtualServers.Add(target.NetworkConfiguration.VirtualServers.First());
-            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
-            reader.TotalDepthToGoForReadingSubsite = 2;
-            var connect = new ConnectToSPSCommand(reader);
-            Assert.True(connect.Execute(), connect.Exception?.ToString());
-            var targetLibrary = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
+            var targetLibrary = Connect(target);
 
             var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), targetLibrary, new Dictionary<InfoItem, string>());
             options.CreateOptions();
@@ -107,6 +124,43 @@ namespace Deployer.Tests
             // The committer asks the licensing service first; with no licence nothing reaches the library.
             new CommitToSPS2003Command(target).Execute();
             Assert.Empty(library.RootFolder.Folders.Where(f => f.Name == "Docs"));
+        }
+        // A drop (and "Deploy To...") asks the library under it: a target library takes a source file, a source one doesn't.
+        [Fact]
+        public void ATargetLibraryAcceptsASourceFileAndASourceLibraryRefusesIt()
+        {
+            NewSite();
+            var project = NewProject();
+            var files = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            Assert.True(new AddFileSystemRootCommand(files, "Docs", Path.Combine(_dir, "Docs"), false).Execute());
+            var plan = ((CompositeInfoItem)files.Roots[0]).AllDescendants.Single(i => i.Name == "plan.txt");
+
+            Assert.True(Connect((SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target)).CanAcceptCopyOfItem(plan));
+            Assert.False(Connect((SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Source)).CanAcceptCopyOfItem(plan));
+        }
+
+        // "Deploy To..." opens the target dialog with ActionType.Copy (StartSelectCopyTargetCommand); a library selected
+        // in it enables OK, and OK hands the library back.
+        [Fact]
+        public void TheDeployToDialogTakesALibraryForTheCopy()
+        {
+            NewSite();
+            var project = NewProject();
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            Assert.True(new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false).Execute());
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+
+            using (var form = new Talnelio.DE2.DeploymentForm(target, new InfoItemCollection(source.Roots.Cast<InfoItem>()), ActionType.Copy))
+            {
+                form.Show();
+                ConnectionWizardTests.All(form).OfType<Talnelio.DE2.GUI.InfoStorePanel>().Single().SelectInfoItem(library);
+                var ok = ConnectionWizardTests.All(form).OfType<System.Windows.Forms.Button>().Single(b => b.DialogResult == System.Windows.Forms.DialogResult.OK);
+                for (var until = DateTime.Now.AddSeconds(5); !ok.Enabled && DateTime.Now < until; System.Threading.Thread.Sleep(20))
+                    System.Windows.Forms.Application.DoEvents();
+                Assert.True(ok.Enabled);
+                Assert.Same(library, form.SelectedItems.Cast<InfoItem>().Single());
+            }
         }
     }
 }
