@@ -1063,6 +1063,34 @@ namespace Talnelio.DE2.GUI
 			_itemToSelectWhenFillDone = null;
         }
 
+        // Mono begins a row's label edit in the mouse-down on an already selected row (Windows only after the
+        // click); the refused edit of a row that cannot be renamed ends there and pumps the messages, the click's
+        // own mouse-up among them, which leaves Mono's click without its row (NullReferenceException). So a click
+        // on such a row holds label editing off until its button is released.
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            ListViewItem lvi = GetItemAt(e.X, e.Y);
+            InfoItem item;
+            if (LabelEdit && lvi != null && lvi.Selected && _listItemToItem.TryGetValue(lvi, out item) && !item.CanBeRenamed)
+            {
+                LabelEdit = false;
+                _labelEditHeld = true;
+            }
+            base.OnMouseDown(e);
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            if (_labelEditHeld)
+            {
+                LabelEdit = true;
+                _labelEditHeld = false;
+            }
+            base.OnMouseUp(e);
+        }
+
+        private bool _labelEditHeld;
+
         const int WM_SORT = 4144;
 		[SecurityPermission(SecurityAction.LinkDemand, Flags=SecurityPermissionFlag.UnmanagedCode)]
 		protected override void WndProc(ref Message m)
