@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Talnelio.Common.Db;
 using Talnelio.DE2.BusinessLogic;
@@ -82,6 +85,49 @@ namespace Deployer.Tests
             }
             var names = store.Roots.Single().AllDescendants.Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal);
             Assert.Equal(new[] { "2024", "q1.csv" }, names);
+        }
+
+        [Fact]
+        public void AClickOnTheSelectedRowOfTheSourceGridSelectsItWithoutAnError()
+        {
+            File.WriteAllText(Path.Combine(_dir, "Reports", "readme.txt"), "hello");
+            // A project open, behind the licence gate, as above.
+            string file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "Reports"), false).Execute());
+            var manager = store.CreateVisualManager();
+            manager.ToolTip = new ToolTip();
+            var errors = new List<Exception>();
+            System.Threading.ThreadExceptionEventHandler onError = (sender, e) => errors.Add(e.Exception);
+            Application.ThreadException += onError;
+            using (var form = new Form { Size = new Size(800, 400) })
+            {
+                var panel = manager.CreatePanel();
+                panel.Dock = DockStyle.Fill;
+                form.Controls.Add(panel);
+                form.Show();
+                var grid = panel.Grid;
+                grid.Composite = (CompositeInfoItem)store.Roots.Single();
+                Application.DoEvents();
+                ListViewItem row = grid.Items.Cast<ListViewItem>().Single(i => i.Text == "readme.txt");
+                row.Selected = true;
+                // A user's click on the row, as the X server hands it to Mono's list view: the pointer on the row, button
+                // down and up queued together.
+                var items = (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(grid);
+                Cursor.Position = grid.PointToScreen(new Point(row.Bounds.X + 5, row.Bounds.Y + row.Bounds.Height / 2));
+                Point at = items.PointToClient(Cursor.Position);
+                Type xplatUI = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+                Type msg = xplatUI.Assembly.GetType("System.Windows.Forms.Msg");
+                MethodInfo post = xplatUI.GetMethod("PostMessage", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+                foreach (int message in new[] { 0x201, 0x202 })  // WM_LBUTTONDOWN, WM_LBUTTONUP
+                    post.Invoke(null, new object[] { items.Handle, Enum.ToObject(msg, message), (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)((at.Y << 16) | at.X) });
+                Application.DoEvents();
+                Application.ThreadException -= onError;
+                Assert.Empty(errors);
+                Assert.Equal(new[] { row }, grid.SelectedItems.Cast<ListViewItem>());
+            }
         }
     }
 }
