@@ -232,13 +232,13 @@ namespace Microsoft.SharePoint.Client
 
         internal FieldCollection(Web web, List list) { _web = web; _list = list; }
 
-        /// <summary>Adds a field from its schema XML. The internal name comes from Name (or DisplayName), made unique with a number; a list field of the same ID as a site column takes the site column's schema.</summary>
+        /// <summary>Adds a field from its schema XML. The internal name comes from DisplayName (from Name with AddFieldInternalNameHint, as the host takes it), made unique with a number; a list field of the same ID as a site column takes the site column's schema.</summary>
         public Field AddFieldAsXml(string schemaXml, bool addToDefaultView, AddFieldOptions options)
         {
             var schema = XElement.Parse(schemaXml);
             var name = (string)schema.Attribute("Name") ?? (string)schema.Attribute("StaticName") ?? (string)schema.Attribute("DisplayName");
             if (string.IsNullOrEmpty(name)) throw new ServerException("The field has no name.", "System.ArgumentException");
-            if ((options & AddFieldOptions.AddFieldInternalNameHint) != 0 || schema.Attribute("Name") == null)
+            if ((options & AddFieldOptions.AddFieldInternalNameHint) == 0 || schema.Attribute("Name") == null)
                 name = XmlConvertName((string)schema.Attribute("DisplayName") ?? name);
             var id = (string)schema.Attribute("ID");
             if (!string.IsNullOrEmpty(id) && Items.Any(f => f.Id == new Guid(id)))

@@ -152,7 +152,7 @@ namespace Microsoft.SharePoint.Client
             get
             {
                 return new XElement("List", new XAttribute("ID", Id.ToString("B").ToUpperInvariant()), new XAttribute("Title", Title),
-                    new XAttribute("ServerTemplate", BaseTemplate), new XAttribute("BaseType", (int)BaseType),
+                    new XAttribute("ServerTemplate", BaseTemplate), new XAttribute("BaseType", (int)BaseType), new XAttribute("RootFolder", RootFolder.ServerRelativeUrl),
                     new XElement("Fields", Fields.Select(f => XElement.Parse(f.SchemaXml)))).ToString(SaveOptions.DisableFormatting);
             }
         }
@@ -386,7 +386,9 @@ namespace Microsoft.SharePoint.Client
         public IList<ListItemFormUpdateValue> ValidateUpdateListItem(IList<ListItemFormUpdateValue> formValues, bool bNewDocumentUpdate, string checkInComment)
         {
             foreach (var value in formValues) this[value.FieldName] = value.FieldValue;
-            Update();
+            // A new document's values go into the version its upload made, as the host writes them; other updates make a version.
+            if (!bNewDocumentUpdate) Update();
+            else { UpdateOverwriteVersion(); if (_versions.Count > 0) _versions.Items.RemoveAt(0); AddItemVersion(); }
             return formValues.Select(v => new ListItemFormUpdateValue { FieldName = v.FieldName, FieldValue = v.FieldValue }).ToList();
         }
 
