@@ -60,8 +60,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
+        /// The lists a new web of a site template (by its id) is made with, which the client object model doesn't tell: the team
+        /// site's (STS, 1) document library, Documents at Shared Documents.
+        /// </summary>
+        private static readonly Dictionary<int, string> TemplateLibraries = new Dictionary<int, string> { { 1, "Shared Documents" } };
+
+        /// <summary>
         /// The site template of the tenant's site the store connects to, in the site's language, with the list templates
-        /// its web offers: the tenant tells no site definitions of its own.
+        /// its web offers and the lists a new web of it has (its list configurations): the tenant tells no site definitions of its own.
         /// </summary>
         public override SPWebTemplateCollection GetWebTemplates(uint lcid)
         {
@@ -69,6 +75,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
             if (web.LanguageId != lcid)
                 return new SPWebTemplateCollection(0);
             web.Template.ListTemplates = web.ListTemplates;
+            string library;
+            ListTemplate libraryTemplate = web.ListTemplates.FirstOrDefault(t => t.ServerTemplate == 101);
+            web.Template.ListConfigurations = TemplateLibraries.TryGetValue(web.TemplateId, out library) && libraryTemplate != null
+                ? new[] { new TemplateListConfiguration(libraryTemplate, library, "Documents", false) } : new TemplateListConfiguration[0];
             return new SPWebTemplateCollection(web.Template);
         }
 
