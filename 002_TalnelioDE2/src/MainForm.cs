@@ -2482,13 +2482,13 @@ namespace Talnelio.DE2
 
 		private InfoStore GetCurrentStore(InfoStoreLocation location)
 		{
-			// A target tab page being added or removed (Mono raises the selection change meanwhile) is
-			// not in the map: it has no store.
+			// A tab page being added or removed (Mono raises the selection change meanwhile) is not in
+			// the map: it has no store.
 			InfoStore store;
 			if (location == InfoStoreLocation.Source)
 			{
 				if (tabControlSources.SelectedTab != null)
-					return _tabPageToInfoStore[tabControlSources.SelectedTab];
+					return _tabPageToInfoStore.TryGetValue(tabControlSources.SelectedTab, out store) ? store : null;
 				return null;
 			}
 
