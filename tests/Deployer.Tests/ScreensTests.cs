@@ -344,4 +344,58 @@ namespace Deployer.Tests
             }
         }
     }
+
+    /// <summary>
+    /// A project with a File System source and an Online target, opened in the main window by 061's OpenProjectCommand
+    /// (in a domain where Deployer.exe has started, for the command's log of the exe's assemblies).
+    /// </summary>
+    public class OpenedProjectTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void AnOpenedProjectShowsItsSourceAndTargetStores()
+        {
+            string[] result = _project.Run(OpenJob, programConfig: true);
+
+            Assert.Equal(new[] { "True", "File System", "Target SharePoint Online", "True True", "Docs" }, result);
+        }
+
+        private static void OpenJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir"), file = Path.Combine(dir, "project.tde");
+            var create = new Talnelio.DE2.Main.CreateNewProjectCommand(file, dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            var source = (FileSystemInfoStore)create.CurrentProject.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            new AddFileSystemRootCommand(source, "Docs", Path.Combine(dir, "docs"), false).Execute();
+            create.CurrentProject.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            new SaveProjectCommand(create.CurrentProject).Execute();
+            new Talnelio.DE2.Main.CloseProjectCommand(create.CurrentProject).Execute();
+            // Opened as the open-project command opens and then loads it.
+            InfoProject project = DEProject.CreateProject(file);
+            source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            var target = project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            using (var user = new Timer { Interval = 300 })
+            {
+                // The user closes the other windows (the usage box, the getting-started wizard).
+                user.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm)).ToList().ForEach(f => f.Close());
+                user.Start();
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Deployer.exe"), new[] { "/?" });
+                using (var main = new MainForm())
+                {
+                    main.Show();
+                    var load = new LoadProjectCommand(project);
+                    load.Executed += StartOpenProjectCommand.LoadProjectCmdExecuted;
+                    bool opened = new Talnelio.DE2.Main.OpenProjectCommand(project).Execute() && load.Execute();
+                    Application.DoEvents();
+                    string Tabs(string name) => string.Join(",", ConnectionWizardTests.All(main).OfType<TabControl>().Single(t => t.Name == name).TabPages.Cast<TabPage>().Select(p => p.Text));
+                    AppDomain.CurrentDomain.SetData("result", new[] { opened.ToString(), Tabs("tabControlSources"), Tabs("tabControlTargets"),
+                        (main.CurrentSourceStore == source) + " " + (main.CurrentTargetStore == target),
+                        string.Join(",", ConnectionWizardTests.All(main.GetPanelOfStore(source)).OfType<TreeView>().First().Nodes.Cast<TreeNode>().Select(n => n.Text.Split(' ')[0])) });
+                    new Talnelio.DE2.Main.CloseProjectCommand(project).Execute();
+                }
+            }
+        }
+    }
 }
