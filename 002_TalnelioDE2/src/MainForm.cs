@@ -1964,6 +1964,10 @@ namespace Talnelio.DE2
 				_infoStoreToToolBarCommands.Remove(infoStore);
 			}
 
+			// Mono moves the active control out of a removed page through its tab control, which then
+			// reads its selected tab at the old index: the tab control takes it first.
+			if (tabPage.Contains(tabPage.Parent.GetContainerControl().ActiveControl))
+				tabPage.Parent.Select();
 			((TabControl) tabPage.Parent).TabPages.Remove(tabPage);
 			_tabPageToInfoStore.Remove(tabPage);
 			_infoStores.Remove(infoStore);
