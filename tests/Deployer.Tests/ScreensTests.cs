@@ -282,7 +282,7 @@ namespace Deployer.Tests
 
     /// <summary>
     /// "Stop reading" (062's StopConnectToSPS2003Command, as the store's toolbar runs it) answered Yes during a OneDrive read in
-    /// the main window. In a process of its own, as DeployerProjectReopenTests: it makes a Unity container.
+    /// the main window, with the focus in the store's tree. In a process of its own, as DeployerProjectReopenTests: it makes a Unity container.
     /// </summary>
     public class StopReadingTests : IDisposable
     {
@@ -335,6 +335,8 @@ namespace Deployer.Tests
                 new ConnectToSPSCommand(reader).ExecuteAsync();
                 for (var until = DateTime.Now.AddSeconds(30); !stop.Enabled && DateTime.Now < until; )
                     Application.DoEvents();
+                // The focus in the store's tree, as after a user's click in it.
+                ConnectionWizardTests.All(main.GetPanelOfStore(store)).OfType<TreeView>().First().Focus();
                 bool stopped = stop.Execute();
                 for (var until = DateTime.Now.AddSeconds(60); (main.CurrentTargetStore == store || Talnelio.Common.Commands.CommandManager.RunningCommands.Count > 0) && DateTime.Now < until; System.Threading.Thread.Sleep(50))
                     Application.DoEvents();
