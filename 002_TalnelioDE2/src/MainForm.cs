@@ -1964,6 +1964,10 @@ namespace Talnelio.DE2
 				_infoStoreToToolBarCommands.Remove(infoStore);
 			}
 
+			// Mono moves the active control out of a removed page through its tab control, which then
+			// reads its selected tab at the old index: the tab control takes it first.
+			if (tabPage.Contains(tabPage.Parent.GetContainerControl().ActiveControl))
+				tabPage.Parent.Select();
 			((TabControl) tabPage.Parent).TabPages.Remove(tabPage);
 			_tabPageToInfoStore.Remove(tabPage);
 			_infoStores.Remove(infoStore);
@@ -2482,13 +2486,13 @@ namespace Talnelio.DE2
 
 		private InfoStore GetCurrentStore(InfoStoreLocation location)
 		{
-			// A target tab page being added or removed (Mono raises the selection change meanwhile) is
-			// not in the map: it has no store.
+			// A tab page being added or removed (Mono raises the selection change meanwhile) is not in
+			// the map: it has no store.
 			InfoStore store;
 			if (location == InfoStoreLocation.Source)
 			{
 				if (tabControlSources.SelectedTab != null)
-					return _tabPageToInfoStore[tabControlSources.SelectedTab];
+					return _tabPageToInfoStore.TryGetValue(tabControlSources.SelectedTab, out store) ? store : null;
 				return null;
 			}
 
