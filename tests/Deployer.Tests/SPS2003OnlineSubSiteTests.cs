@@ -22,23 +22,8 @@ namespace Deployer.Tests
 
             const string siteUrl = "https://fabrikam.sharepoint.com/sites/subsite2003";
             Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Copy");
-            // The Online manager reads its site templates beside the program's exe (here the runner's).
-            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
-            bool copiedTemplates = !File.Exists(templates);
-            if (copiedTemplates)
-                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
             var project = NewProject();
-            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
-            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
-            Talnelio.Common.Options.OptionUseIECookieBasedAuthentication = true;
-            var reader = (SPSReader)target.CreateReader();
-            reader.ServerName = siteUrl;
-            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
-            reader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
-            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
-            var connect = new ConnectToSPSCommand(reader);
-            Assert.True(connect.Execute(), connect.Exception?.ToString());
-            if (copiedTemplates) File.Delete(templates);
+            var target = ConnectOnline(project, siteUrl);
             var source = Connect(project, InfoStoreLocation.Source, false, 3);
 
             // The 2003 sub-site dropped on the Online site, with the dialog's default choices: a new site of the Online site's template.

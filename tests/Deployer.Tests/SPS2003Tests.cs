@@ -127,6 +127,29 @@ namespace Deployer.Tests
             return store;
         }
 
+        /// <summary>The project's SharePoint Online target on the stand-in's site, connected as the connection wizard connects it.</summary>
+        private static SPS2013OnlineInfoStore ConnectOnline(InfoProject project, string siteUrl)
+        {
+            // The Online manager reads its site templates beside the program's exe (here the runner's), as SharePointDeployTests puts them.
+            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
+            bool copiedTemplates = !File.Exists(templates);
+            if (copiedTemplates)
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
+            Talnelio.Common.Options.OptionUseIECookieBasedAuthentication = true;
+            var reader = (SPSReader)target.CreateReader();
+            reader.ServerName = siteUrl;
+            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
+            reader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
+            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
+            reader.TotalDepthToGoForReadingSubsite = 2;
+            var connect = new ConnectToSPSCommand(reader);
+            Assert.True(connect.Execute(), connect.Exception?.ToString());
+            if (copiedTemplates) File.Delete(templates);
+            return target;
+        }
+
         private InfoProject NewProject()
         {
             var file = Path.Combine(_dir, "project.tde");
@@ -385,24 +408,8 @@ namespace Deployer.Tests
             var siteUser = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
             _ = siteUser.CurrentUser;
             siteUser.EnsureUser("STANDIN\\user").Title = "Stand-in user";
-            // The Online manager reads its site templates beside the program's exe (here the runner's), as SharePointDeployTests puts them.
-            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
-            bool copiedTemplates = !File.Exists(templates);
-            if (copiedTemplates)
-                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
             var project = NewProject();
-            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
-            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
-            Talnelio.Common.Options.OptionUseIECookieBasedAuthentication = true;
-            var reader = (SPSReader)target.CreateReader();
-            reader.ServerName = siteUrl;
-            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
-            reader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
-            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
-            reader.TotalDepthToGoForReadingSubsite = 2;
-            var connect = new ConnectToSPSCommand(reader);
-            Assert.True(connect.Execute(), connect.Exception?.ToString());
-            if (copiedTemplates) File.Delete(templates);
+            var target = ConnectOnline(project, siteUrl);
             var source = Connect(project, InfoStoreLocation.Source, true, 3);
             var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
             var plan = (SPS2003File)reports.AllDescendants.OfType<SPS2003File>().First(f => f.Name == "plan.txt").LastVersion;
@@ -544,22 +551,8 @@ namespace Deployer.Tests
             var web = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
             _ = web.CurrentUser;
             web.EnsureUser("STANDIN\\user").Title = "Stand-in user";
-            string templates = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "CustomTemplateXml.xml");
-            bool copiedTemplates = !File.Exists(templates);
-            if (copiedTemplates)
-                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "CustomTemplateXml.xml"), templates);
             var project = NewProject();
-            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
-            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
-            Talnelio.Common.Options.OptionUseIECookieBasedAuthentication = true;
-            var reader = (SPSReader)target.CreateReader();
-            reader.ServerName = siteUrl;
-            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
-            reader.VirtualServers = new VirtualServerCollection { target.NetworkConfiguration.VirtualServers.First() };
-            reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
-            var connect = new ConnectToSPSCommand(reader);
-            Assert.True(connect.Execute(), connect.Exception?.ToString());
-            if (copiedTemplates) File.Delete(templates);
+            var target = ConnectOnline(project, siteUrl);
             var source = Connect(project, InfoStoreLocation.Source, false);
 
             // Dropped on the Online site's library as the deploy dialog plans it; the step it shows for Ann, left as it is, keeps the site's user mapped.
