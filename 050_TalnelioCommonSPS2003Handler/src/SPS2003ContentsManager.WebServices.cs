@@ -466,8 +466,8 @@ namespace Talnelio.Common.SPS2003Handler
 
         /// <summary>
         /// Adds the document's versions (Versions) to items, keyed "id|version", oldest first: the
-        /// earlier ones at their _vti_history url with the current one's values (Modified as they
-        /// were saved), then the current one; without readAllVersions only the current one.
+        /// earlier ones at their _vti_history url with the current one's values (Modified and size as
+        /// they were saved), then the current one; without readAllVersions only the current one.
         /// </summary>
         protected override bool HandleItemVersions(SPList list, Dictionary<string, Item> items, Item newItem, Dictionary<string, DiscussionItem> discussionItems, bool dontAddDirectlyToItems, bool readAllVersions)
         {
@@ -482,6 +482,9 @@ namespace Talnelio.Common.SPS2003Handler
                     Property modified = version.Properties.GetPropertyByName("Modified");
                     if (modified != null && result.HasAttribute("created"))
                         modified.Value = result.GetAttribute("created");
+                    Property size = version.Properties.GetPropertyByName("FileSizeDisplay");
+                    if (size != null && result.HasAttribute("size"))
+                        size.Value = result.GetAttribute("size");
                 }
                 else if (!readAllVersions)
                     versions.Clear();
