@@ -535,6 +535,16 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void EachVersionOfADocumentIsReadWithItsOwnSize()
+        {
+            using (var client = new System.Net.WebClient())
+                foreach (string draft in new[] { "plan", "plan, second draft", "plan, third and last draft" })
+                    client.UploadString(_server.Url + "Shared%20Documents/plan.txt", "PUT", draft);
+            var plan = Library(Connect(NewProject(), InfoStoreLocation.Source, true)).AllDescendants.OfType<SPS2003File>().First().LastVersion;
+            Assert.Equal(new[] { 4d, 18d, 26d }, new[] { plan.PrevVersion.PrevVersion.Size, plan.PrevVersion.Size, plan.Size });
+        }
+
+        [Fact]
         public void TheValueMappingStepKeepsTheMatchesItWasGiven()
         {
             // A 2003 library's documents by the site's user, a user of the Online site too, and by Ann, who isn't.
