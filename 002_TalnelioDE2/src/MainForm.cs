@@ -1044,6 +1044,10 @@ namespace Talnelio.DE2
 			_startCommitStartupProject = startCommitStartupProject;
 			DEContext.ProjectOpened += DEContext_ProjectOpened;
 			DEContext.ProjectClosed += DEContext_ProjectClosed;
+			// The handle is made here, on the form's thread: for a form shown without one, Mono raises
+			// Load while it makes it, before it notes its thread, so during Load (and the startup open
+			// it starts) InvokeRequired answered false on other threads, which made the stores' tabs.
+			CreateHandle();
 			Log.WriteLine(LogLevel.INFO, typeof(MainForm).Name, "Constructor ended");
 		}
 
