@@ -364,7 +364,8 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "True", "File System", "Target SharePoint Online", "True True", "Docs" }, result);
         }
 
-        private static void OpenJob()
+        // The saved project (its source's root Docs); its stores are added behind the licence check when it is opened.
+        internal static string SavedProject()
         {
             string dir = (string)AppDomain.CurrentDomain.GetData("dir"), file = Path.Combine(dir, "project.tde");
             var create = new Talnelio.DE2.Main.CreateNewProjectCommand(file, dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
@@ -374,9 +375,16 @@ namespace Deployer.Tests
             create.CurrentProject.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             new SaveProjectCommand(create.CurrentProject).Execute();
             new Talnelio.DE2.Main.CloseProjectCommand(create.CurrentProject).Execute();
+            return file;
+        }
+
+        internal static string Tabs(MainForm main, string name) => string.Join(",", ConnectionWizardTests.All(main).OfType<TabControl>().Single(t => t.Name == name).TabPages.Cast<TabPage>().Select(p => p.Text));
+
+        private static void OpenJob()
+        {
             // Opened as the open-project command opens and then loads it.
-            InfoProject project = DEProject.CreateProject(file);
-            source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            InfoProject project = DEProject.CreateProject(SavedProject());
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             var target = project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             using (var user = new Timer { Interval = 300 })
             {
@@ -391,12 +399,67 @@ namespace Deployer.Tests
                     load.Executed += StartOpenProjectCommand.LoadProjectCmdExecuted;
                     bool opened = new Talnelio.DE2.Main.OpenProjectCommand(project).Execute() && load.Execute();
                     Application.DoEvents();
-                    string Tabs(string name) => string.Join(",", ConnectionWizardTests.All(main).OfType<TabControl>().Single(t => t.Name == name).TabPages.Cast<TabPage>().Select(p => p.Text));
-                    AppDomain.CurrentDomain.SetData("result", new[] { opened.ToString(), Tabs("tabControlSources"), Tabs("tabControlTargets"),
+                    AppDomain.CurrentDomain.SetData("result", new[] { opened.ToString(), Tabs(main, "tabControlSources"), Tabs(main, "tabControlTargets"),
                         (main.CurrentSourceStore == source) + " " + (main.CurrentTargetStore == target),
                         string.Join(",", ConnectionWizardTests.All(main.GetPanelOfStore(source)).OfType<TreeView>().First().Nodes.Cast<TreeNode>().Select(n => n.Text.Split(' ')[0])) });
                     new Talnelio.DE2.Main.CloseProjectCommand(project).Execute();
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Deployer.exe /openproject (the program's start for a project, and the second process that File > Open starts):
+    /// MainForm_Load opens the project before the window is shown, here with the Getting Started wizard up (an option).
+    /// In a process of its own, as DeployerProjectReopenTests: the program's start makes a Unity container.
+    /// </summary>
+    public class StartupOpenTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void TheStartupOpenOfAProjectShowsItsStores()
+        {
+            string[] result = _project.Run(StartupOpenJob, programConfig: true);
+
+            Assert.Equal(new[] { "File System", "Target SharePoint Online", "Docs" }, result);
+        }
+
+        private static void StartupOpenJob()
+        {
+            string file = OpenedProjectTests.SavedProject();
+            Options.ShowGettingStartedWizard = true;
+            // The stores are added behind the licence check, on the open command's thread. A window answering there that
+            // it needs no Invoke would add their tabs on that thread, and its command check would then call itself until
+            // the process aborts: the stores are left out then, so that the test fails.
+            DEContext.ProjectOpened += (sender, e) =>
+            {
+                if (!MainForm.Instance.InvokeRequired)
+                    return;
+                e.Project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+                e.Project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            };
+            var until = DateTime.Now.AddSeconds(30);
+            using (var user = new Timer { Interval = 300 })
+            {
+                // The user closes the wizard once the source's tree shows its root (or after a while), then the window.
+                user.Tick += (sender, e) =>
+                {
+                    MainForm main = MainForm.Instance;
+                    TreeView tree = main?.CurrentSourceStore == null ? null : ConnectionWizardTests.All(main.GetPanelOfStore(main.CurrentSourceStore)).OfType<TreeView>().First();
+                    if ((tree == null || tree.Nodes.Count == 0) && DateTime.Now < until)
+                        return;
+                    List<Form> others = Application.OpenForms.Cast<Form>().Where(f => f != main).ToList();
+                    others.ForEach(f => f.Close());
+                    if (others.Count > 0 || main == null)
+                        return;
+                    AppDomain.CurrentDomain.SetData("result", new[] { OpenedProjectTests.Tabs(main, "tabControlSources"), OpenedProjectTests.Tabs(main, "tabControlTargets"),
+                        string.Join(",", tree?.Nodes.Cast<TreeNode>().Select(n => n.Text.Split(' ')[0]) ?? new string[0]) });
+                    main.Close();
+                };
+                user.Start();
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Deployer.exe"), new[] { "/openproject", file });
             }
         }
     }
