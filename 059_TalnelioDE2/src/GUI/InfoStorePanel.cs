@@ -932,8 +932,9 @@ namespace Talnelio.DE2.GUI {
         private void OnTreeBeforeLabelEdit(object sender, NodeLabelEditEventArgs e) {            
             try {
                 // Cancels edits that BeginRenameInfoItem did not start, and edits of items that
-                // cannot be renamed.
-                if(CurrentInfoItem == null || !CurrentInfoItem.CanBeRenamed || !_allowEditTreeLabel) {
+                // cannot be renamed. The item is the edited node's: Mono focuses the edit box first.
+                InfoItem item = _tree.GetItemByNode(e.Node);
+                if(item == null || !item.CanBeRenamed || !_allowEditTreeLabel) {
                     e.Node.Text = e.Node.Text;
                     e.CancelEdit = true;
                 }
@@ -947,8 +948,9 @@ namespace Talnelio.DE2.GUI {
         private void OnGridBeforeLabelEdit(object sender, LabelEditEventArgs e) {
             try 
             {
-                if(!CurrentInfoItem.CanBeRenamed) {
-                    _grid.Items[e.Item].Text = _manager.GetItemGridText(CurrentInfoItem);
+                InfoItem item = _grid.GetItemByListViewItem(_grid.Items[e.Item]);
+                if(!item.CanBeRenamed) {
+                    _grid.Items[e.Item].Text = _manager.GetItemGridText(item);
                     e.CancelEdit = true;
                 }
             }
