@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Talnelio.Common.Db;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.GUI;
 using Xunit;
 
 namespace Deployer.Tests
@@ -87,27 +88,34 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "2024", "q1.csv" }, names);
         }
 
+        // A project open, behind the licence gate, as above, with the File System root Docs (the folder Reports), its
+        // store's panel shown on the form.
+        private InfoStorePanel ShowDocs(Form form, out FileSystemInfoStore store)
+        {
+            string file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "Reports"), false).Execute());
+            var manager = store.CreateVisualManager();
+            manager.ToolTip = new ToolTip();
+            var panel = manager.CreatePanel();
+            panel.Dock = DockStyle.Fill;
+            form.Controls.Add(panel);
+            form.Show();
+            return panel;
+        }
+
         [Fact]
         public void AClickOnTheSelectedRowOfTheSourceGridSelectsItWithoutAnError()
         {
             File.WriteAllText(Path.Combine(_dir, "Reports", "readme.txt"), "hello");
-            // A project open, behind the licence gate, as above.
-            string file = Path.Combine(_dir, "project.tde");
-            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
-            var project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
-            var store = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
-            Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "Reports"), false).Execute());
-            var manager = store.CreateVisualManager();
-            manager.ToolTip = new ToolTip();
             var errors = new List<Exception>();
             System.Threading.ThreadExceptionEventHandler onError = (sender, e) => errors.Add(e.Exception);
             Application.ThreadException += onError;
             using (var form = new Form { Size = new Size(800, 400) })
             {
-                var panel = manager.CreatePanel();
-                panel.Dock = DockStyle.Fill;
-                form.Controls.Add(panel);
-                form.Show();
+                var panel = ShowDocs(form, out var store);
                 var grid = panel.Grid;
                 grid.Composite = (CompositeInfoItem)store.Roots.Single();
                 Application.DoEvents();
@@ -127,6 +135,22 @@ namespace Deployer.Tests
                 Application.ThreadException -= onError;
                 Assert.Empty(errors);
                 Assert.Equal(new[] { row }, grid.SelectedItems.Cast<ListViewItem>());
+            }
+        }
+
+        [Fact]
+        public void RenameOfARootInTheTreeStartsWithTheFocusInItsEditBox()
+        {
+            using (var form = new Form { Size = new Size(800, 400) })
+            {
+                var panel = ShowDocs(form, out var store);
+                panel.TreeView.ActualRefreshItems();
+                panel.TreeView.Focus();
+                // What Rename on the root (F2 or the menu) runs through its manager; the panel's timer begins the edit.
+                panel.BeginRenameInfoItem(store.Roots.Single());
+                for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Application.DoEvents()) { }
+                Assert.IsAssignableFrom<TextBox>(form.ActiveControl);
+                Assert.Equal("Docs", form.ActiveControl.Text);
             }
         }
     }
