@@ -135,7 +135,7 @@ namespace Talnelio.DE2
 						{
 							return done > 0;
 						}
-						progress.Update(100.0 * done / total, string.Format("Deploying part {0} of {1} to '{2}'", done % parts.Count + 1, parts.Count, target.Name));
+						progress.Update((double)done / total, string.Format("Deploying part {0} of {1} to '{2}'", done % parts.Count + 1, parts.Count, target.Name));
 					}
 					target.InfoStore.ConcreteCopyItemsToTarget(part, target);
 					done++;
@@ -143,7 +143,7 @@ namespace Talnelio.DE2
 			}
 			if (progress != null)
 			{
-				progress.Update(100.0, string.Format("{0} part(s) deployed", done));
+				progress.Update(1.0, string.Format("{0} part(s) deployed", done));
 			}
 			return done > 0;
 		}
