@@ -162,5 +162,60 @@ namespace Deployer.Tests
                 Assert.Same(library, form.SelectedItems.Cast<InfoItem>().Single());
             }
         }
+
+        // "List threshold split" (StartSplitForTargetCommand hands the selection, the target and its progress to the
+        // executor the program registers, SplitForTargetForm): 7 files in parts of 3, each part through its Deploy
+        // Wizard, in a domain with the program's config where Deployer.exe has started (the wizard reads both).
+        [Fact]
+        public void TheListThresholdSplitPlansEveryPart()
+        {
+            using (var domain = new DeployerProjectTests())
+                Assert.Equal("budget.csv,doc1.txt,doc2.txt,doc3.txt,doc4.txt,doc5.txt,plan.txt", domain.Run(SplitJob, programConfig: true)[0]);
+        }
+
+        private static void SplitJob()
+        {
+            using (var test = new SharePointDeployTests())
+            using (var user = new System.Windows.Forms.Timer { Interval = 300 })
+            {
+                // The user closes the usage box, sets 3 and splits, and goes on through each part's wizard.
+                bool clicking = false;
+                user.Tick += (sender, e) =>
+                {
+                    foreach (var form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
+                        if (form is Talnelio.DE2.SplitForTargetForm)
+                        {
+                            ConnectionWizardTests.All(form).OfType<System.Windows.Forms.NumericUpDown>().Single().Value = 3;
+                            ((System.Windows.Forms.Button)form.AcceptButton).PerformClick();
+                        }
+                        else if (form is Talnelio.Common.Windows.Wizard.WizardForm)
+                        {
+                            // Clicked after the tick (so that the next part's wizard isn't opened inside it), one click at a time.
+                            var next = ConnectionWizardTests.All(form).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => (b.Name == "nextButton" || b.Name == "doneButton") && b.Visible && b.Enabled);
+                            if (next != null && !clicking)
+                            {
+                                clicking = true;
+                                form.BeginInvoke((Action)(() => { next.PerformClick(); clicking = false; }));
+                            }
+                        }
+                        else
+                            form.Close();
+                };
+                user.Start();
+                test.NewSite();
+                for (int i = 1; i <= 5; i++)
+                    File.WriteAllText(Path.Combine(test._dir, "Docs", "doc" + i + ".txt"), "doc");
+                var project = test.NewProject();
+                var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+                Assert.True(new AddFileSystemRootCommand(source, "Docs", Path.Combine(test._dir, "Docs"), false).Execute());
+                var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+                var library = test.Connect(target);
+                // As a new project's command sets it (the wizard's property mapping reads it).
+                Options.TargetInfostore = project.GetTargetInfostoreName();
+                AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Deployer.exe"), new[] { "/?" });
+                Container.Current.Resolve<Talnelio.DE2.BusinessLogic.Interfaces.ISplitForTargetExecutor>().Execute(new InfoItemCollection(source.Roots.Cast<InfoItem>()), new InfoItemCollection(library), new ProgressStatusIndicator());
+                AppDomain.CurrentDomain.SetData("result", new[] { string.Join(",", target.GetSpecificCommand<CreateSPS2003FileCommand>().Select(c => c.CommitInfoItem.Name).OrderBy(n => n, StringComparer.Ordinal)) });
+            }
+        }
     }
 }
