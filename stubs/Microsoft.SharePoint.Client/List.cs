@@ -37,6 +37,8 @@ namespace Microsoft.SharePoint.Client
         public List GetById(Guid id)
         {
             var list = Items.FirstOrDefault(l => l.Id == id);
+            // A list of a site that is missing fails as the request to that site does.
+            if (list == null && _web.SiteCollection.Context != null && _web.SiteCollection.Context.SiteMissing) throw new ServerException("File Not Found.", "System.IO.FileNotFoundException");
             if (list == null) throw new ServerException("List does not exist.", "System.ArgumentException");
             return list;
         }
@@ -579,7 +581,10 @@ namespace Microsoft.SharePoint.Client
         private readonly Folder _folder;
         internal FileCollection(Folder folder) { _folder = folder; }
 
-        /// <summary>Uploads a file into the folder; an existing file is replaced only when Overwrite is set.</summary>
+        /// <summary>
+        /// Uploads a file into the folder; an existing file is replaced only when Overwrite is set, and in a library that keeps
+        /// versions its earlier content stays as a version and the upload is a new one.
+        /// </summary>
         public File Add(FileCreationInformation parameters)
         {
             var leaf = parameters.Url.Substring(parameters.Url.LastIndexOf('/') + 1);
@@ -592,7 +597,10 @@ namespace Microsoft.SharePoint.Client
             if (existing != null)
             {
                 if (!parameters.Overwrite) throw new ServerException("A file with the name " + existing.ServerRelativeUrl + " already exists.", "Microsoft.SharePoint.SPFileCollectionException");
+                bool versioned = existing.ListItemAllFields.ParentList.EnableVersioning;
+                if (versioned) existing.AddVersion();
                 existing.SetContent(bytes ?? new byte[0]);
+                if (versioned) existing.ListItemAllFields.AddItemVersion();
                 return existing;
             }
             var list = _folder.List;
