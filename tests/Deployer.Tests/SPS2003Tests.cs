@@ -84,7 +84,21 @@ namespace Deployer.Tests
         {
             public OnlineCommitter(SPS2013OnlineInfoStore store) : base(store) { InitContentsManager(); }
             public bool CommitOne(Command command) { return ConcreteCommitCommand(command); }
-            public bool SetValues(SPS2003File file) { return ModifyFileProperties(new UpdateSPS2003FilePropertiesCommand(file)); }
+
+            /// <summary>
+            /// Each planned version of the document, earlier first, from its source as the committer hands it to the Online manager
+            /// (SPS2003Converter), written past the upload's licence check as the manager writes it (VerificationRunner.UploadPastTheCheck).
+            /// </summary>
+            public void WriteVersions(SPS2003File file, string folder)
+            {
+                var toManager = typeof(SPS2003File).Assembly.GetType("Talnelio.DE2.SPS2003.SPS2003Converter").GetMethod("GetFileManager", new[] { typeof(SPS2003File) });
+                foreach (var version in file.Versions.Cast<SPS2003File>())
+                {
+                    string content = Path.Combine(folder, version.Name + version.Version);
+                    new System.Net.WebClient().DownloadFile(version.DeploySource.Url, content);
+                    version.SpsId = VerificationRunner.UploadPastTheCheck((SP2013RemoteContentsManager)_contentManager, (ListItem)toManager.Invoke(null, new object[] { version }), content).ToString();
+                }
+            }
         }
 
         /// <summary>Runs the store's planned commands through the committer as the commit runs them: inside a command (an upload waits on it).</summary>
@@ -436,23 +450,13 @@ namespace Deployer.Tests
             var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl);
             Assert.False(tenant.Web.GetFileByServerRelativeUrl(planned.Url.Substring(planned.Url.IndexOf("/sites/"))).Exists);
 
-            // Behind the upload's licence check, as the Online tests write (VerificationRunner.WriteThroughManager): each planned
-            // version, earlier first, through the client context, then its planned values through the manager as the committer sets them.
-            Microsoft.SharePoint.Client.ListItem WritePastTheCheck(SPS2013OnlineInfoStore store, SPS2003File file, SPS2003DocumentLibrary library, System.Func<OnlineCommitter, bool> commitList)
+            // Behind the upload's licence check, as the Online manager writes each planned version, earlier first (OnlineCommitter.WriteVersions).
+            Microsoft.SharePoint.Client.ListItem WritePastTheCheck(SPS2013OnlineInfoStore store, SPS2003File file, System.Func<OnlineCommitter, bool> commitList)
             {
                 using (var committer = new OnlineCommitter(store))
                 {
                     Assert.True(commitList(committer));
-                    foreach (var version in new[] { (SPS2003File)file.PrevVersion, file })
-                    {
-                        string content = Path.Combine(_dir, version.Version);
-                        new System.Net.WebClient().DownloadFile(version.DeploySource.Url, content);
-                        ClientContextHandler.UploadDocUsingClientContext(content, tenant, new MSOList { ID = library.Guid, Title = library.Title, ParentSiteUrl = siteUrl },
-                            new Talnelio.Common.SPS2007Handler.UploadDocumentRequest { WebUrl = siteUrl, ListId = library.Guid, Metadata = new Talnelio.Common.SPS2007Handler.ItemMetadata() },
-                            "SPS2003", new ListItem(version.Name, version.Url, "1", new PropertyCollection()), out int id, out _, version.Name);
-                        version.SpsId = id.ToString();
-                        Assert.True(committer.SetValues(version));
-                    }
+                    committer.WriteVersions(file, _dir);
                 }
                 var written = tenant.Web.GetFileByServerRelativeUrl(file.Url.Substring(file.Url.IndexOf("/sites/")));
                 var values = written.ListItemAllFields;
@@ -464,7 +468,7 @@ namespace Deployer.Tests
             }
             var folder = (SPS2003Folder)planned.Parent;
             ClientContextHandler.CreateListItem(tenant.Web.Lists.GetById(documents.Guid), tenant, folder.Url.Substring(0, folder.Url.LastIndexOf('/')), folder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
-            WritePastTheCheck(target, planned, documents, committer => committer.CommitOne(target.GetSpecificCommand<ModifyListPropertiesCommand>().Single()));
+            WritePastTheCheck(target, planned, committer => committer.CommitOne(target.GetSpecificCommand<ModifyListPropertiesCommand>().Single()));
 
             // Saved and opened again in a new project, the project plans the library dropped on the Online site as a new library, the
             // custom list as a list and the sub-site as a sub-site; the fields of the site's library pair by default.
@@ -504,7 +508,7 @@ namespace Deployer.Tests
             Assert.True(new CommitToSPS2003Command(target).Execute());
             var newLibrary = (SPS2003DocumentLibrary)target.GetSpecificCommand<CreateSPS2003DocumentLibraryCommand>().Single().CommitInfoItem;
             var minutesValues = WritePastTheCheck(target, (SPS2003File)target.GetSpecificCommand<CommitItemCommand>().Single(c => c.CommitInfoItem.Name == "plan.txt" && c.CommitInfoItem.Parent == newLibrary).CommitInfoItem,
-                newLibrary, committer =>
+                committer =>
                 {
                     var list = tenant.Web.Lists.Add(new Microsoft.SharePoint.Client.ListCreationInformation { Title = newLibrary.Title, TemplateType = newLibrary.ServerTemplate });
                     list.EnableVersioning = newLibrary.SupportVersions;
@@ -516,6 +520,45 @@ namespace Deployer.Tests
             Assert.Equal(new object[] { "Finance", author, "Stand-in user", author, "Stand-in user" }, new object[] { minutesValues["Department"],
                 ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Author"]).LookupId, ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Author"]).LookupValue,
                 ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Editor"]).LookupId, ((Microsoft.SharePoint.Client.FieldUserValue)minutesValues["Editor"]).LookupValue });
+        }
+
+        [Fact]
+        public void DocumentsOf2003WrittenIntoOnlineKeepEachVersion()
+        {
+            // A 2003 library that keeps versions, with documents of 1, 2 and 3 versions, and an Online library that keeps versions.
+            _server.AddList(_server.Url, "Reports", 101, true);
+            using (var client = new System.Net.WebClient())
+                foreach (string name in new[] { "a", "b", "c" })
+                    for (int version = 1; version <= name[0] - 'a' + 1; version++)
+                        client.UploadString(_server.Url + "Reports/" + name + ".txt", "PUT", name + version);
+            const string siteUrl = "https://fabrikam.sharepoint.com/sites/versions2003";
+            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Versions");
+            var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
+            tenant.Lists.GetByTitle("Documents").EnableVersioning = true;
+            var project = NewProject();
+            var target = ConnectOnline(project, siteUrl);
+            var source = Connect(project, InfoStoreLocation.Source, true);
+
+            // The documents dropped on the Online library with all their versions, as the deploy dialog plans them; the commit stops
+            // at the licence check, and behind it each version is written as the Online manager writes it.
+            var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
+            var options = new DeployItemsOptions(new InfoItemCollection(reports.Children.Cast<InfoItem>()), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First(), new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (var planned in target.GetSpecificCommand<CreateSPS2003FileCommand>())
+                    committer.WriteVersions((SPS2003File)planned.CommitInfoItem, _dir);
+
+            // Each document has its versions in Online, each with its source's bytes.
+            string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
+            Assert.Equal(new[] { "a1", "b1 b2", "c1 c2 c3" }, new[] { "a", "b", "c" }.Select(name => tenant.GetFileByServerRelativeUrl("/sites/versions2003/Shared Documents/" + name + ".txt"))
+                .Select(file => string.Join(" ", file.Versions.AsEnumerable().Select(v => Text(v.OpenBinaryStream().Value)).Concat(new[] { Text(file.OpenBinaryStream().Value) }))));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
@@ -18,21 +19,40 @@ namespace Deployer.Tests
     {
         /// <summary>
         /// A file written into the library "Docs" as the SharePoint Online contents manager (043) writes it
-        /// past the licence check of its upload: the file through the client context, then its properties
-        /// through the manager, as the committer sets a file's properties.
+        /// past the licence check of its upload (UploadPastTheCheck), with its properties.
         /// </summary>
         public void WriteThroughManager(string site, Guid listId, string name, string phase)
         {
             string url = site + "/Docs/" + name, source = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             File.WriteAllText(source, name);
-            ClientContextHandler.UploadDocUsingClientContext(source, Admin.GetAuthenticatedClientContext(site), new MSOList { ID = listId, Title = "Docs", ParentSiteUrl = site },
-                new UploadDocumentRequest { WebUrl = site, ListId = listId, Metadata = new ItemMetadata() }, "FileSystem", new HandlerListItem(name, url, "1", new PropertyCollection()), out int id, out _, name);
-            File.Delete(source);
             var netConfig = new SPS2003NetworkConfiguration();
             netConfig.SetGlobalCredentials("deployer", "secret");
-            new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync()).SetItemProperty(
-                new HandlerListItem(name, url, id.ToString(), new SPList("Docs", site + "/Docs", new Site(Guid.Empty, "Team", site), listId), new PropertyCollection(new[] {
-                    new Property("_tzSourceUrl", "_tzSourceUrl", PropertyType.Text, "file://src/" + name), new Property("Phase", "Phase", PropertyType.Text, phase) })));
+            UploadPastTheCheck(new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync()),
+                new HandlerListItem(name, url, null, new SPList("Docs", site + "/Docs", new Site(Guid.Empty, "Team", site), listId), new PropertyCollection(new[] {
+                    new Property("_tzSourceUrl", "_tzSourceUrl", PropertyType.Text, "file://src/" + name), new Property("Phase", "Phase", PropertyType.Text, phase) })), source);
+            File.Delete(source);
+        }
+
+        /// <summary>
+        /// A version of a document uploaded as the SharePoint Online contents manager uploads it (the request as its
+        /// UploadDocument makes it), going on past the licence check of its UploadDocumentVersion as that goes on
+        /// (043 SP2013RemoteContentsManager.11.cs): the list as it reads it, the item of the upload's values, the upload
+        /// through the client context, then the values into that same version (UpdateItemProperties with overwrite).
+        /// Returns the item's id.
+        /// </summary>
+        public static int UploadPastTheCheck(SP2013RemoteContentsManager manager, HandlerListItem destItem, string content)
+        {
+            var request = new UploadDocumentRequest { WebUrl = destItem.List.ParentSite.Url, ListId = destItem.List.Guid, Metadata = new ItemMetadata {
+                ItemUrl = destItem.Url, ItemId = int.TryParse(destItem.Id, out int itemId) ? itemId : -1, CheckInComment = destItem.VersionComments,
+                Properties = SPSUtils.BuildPropertiesDictionary(destItem), VersionNumber = destItem.Version } };
+            var list = ((ApiHandlerBase)typeof(SP2013RemoteContentsManager).GetField("SharePointApiHandler", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager))
+                .ReadList(request.WebUrl, request.ListId.ToString());
+            var context = Admin.GetAuthenticatedClientContext(request.WebUrl);
+            var listItem = new HandlerListItem(request.Metadata.ItemId.ToString(), destItem.Url, request.Metadata.ItemId.ToString(), list, (PropertyCollection)typeof(SP2013RemoteContentsManager).Assembly
+                .GetType("Talnelio.Common.SP2013OnlineHandler.PropertyCollectionFromItemMetaData").GetMethod("CreateFromItemMetaData").Invoke(null, new object[] { request.Metadata, list }));
+            var uploaded = ClientContextHandler.UploadDocUsingClientContext(content, context, list, request, string.Empty, listItem, out int id, out _, destItem.Url.Substring(destItem.Url.LastIndexOf('/') + 1));
+            manager.UpdateItemProperties(list, uploaded, context, SPSUtils.BuildPropertiesDictionary(listItem), list.ParentSiteUrl, Microsoft.SharePoint.Client.FileSystemObjectType.File, null, true, true, out _);
+            return id;
         }
 
         /// <summary>The message a file written so under a URL in no site collection fails with.</summary>
