@@ -330,7 +330,8 @@ namespace Microsoft.SharePoint.Client
             get { object value; return _values.TryGetValue(fieldName, out value) ? value : null; }
             set
             {
-                // A user given by its id is kept with the site user's name, as the host gives it back.
+                // A user given by its id (a user value, or the id itself in a user field) is kept as a user value with the site user's name, as the host gives it back.
+                if (value is int && ParentList.Fields.Items.Any(f => f.InternalName == fieldName && f.FieldTypeKind == FieldType.User)) value = new FieldUserValue { LookupId = (int)value };
                 var user = value as FieldUserValue;
                 if (user != null && user.LookupValue == null) user.LookupValue = ParentList.ParentWeb.SiteUsers.Where(u => u.Id == user.LookupId).Select(u => u.Title).FirstOrDefault();
                 _values[fieldName] = value; _modifiedSet |= fieldName == "Modified";
@@ -387,6 +388,9 @@ namespace Microsoft.SharePoint.Client
 
         public IList<ListItemFormUpdateValue> ValidateUpdateListItem(IList<ListItemFormUpdateValue> formValues, bool bNewDocumentUpdate, string checkInComment)
         {
+            // A moderation status the field does not take (its choices are 0 to 4) comes back with its error and nothing is written, as on the host.
+            var wrong = formValues.FirstOrDefault(v => v.FieldName == "_ModerationStatus" && !new[] { "0", "1", "2", "3", "4" }.Contains(v.FieldValue));
+            if (wrong != null) return formValues.Select(v => new ListItemFormUpdateValue { FieldName = v.FieldName, FieldValue = v.FieldValue, HasException = v == wrong, ErrorMessage = v == wrong ? "Invalid choice value." : null }).ToList();
             foreach (var value in formValues) this[value.FieldName] = value.FieldValue;
             // A new document's values go into the version its upload made, as the host writes them; other updates make a version.
             if (!bNewDocumentUpdate) Update();
