@@ -37,8 +37,8 @@ namespace Deployer.Tests
         /// A version of a document uploaded as the SharePoint Online contents manager uploads it (the request as its
         /// UploadDocument makes it), going on past the licence check of its UploadDocumentVersion as that goes on
         /// (043 SP2013RemoteContentsManager.11.cs): the list as it reads it, the item of the upload's values, the upload
-        /// through the client context, then the values into that same version (UpdateItemProperties with overwrite).
-        /// Returns the item's id.
+        /// through the client context, the values into that same version (UpdateItemProperties with overwrite), then
+        /// its system values (UpdateSystemProps). Returns the item's id.
         /// </summary>
         public static int UploadPastTheCheck(SP2013RemoteContentsManager manager, HandlerListItem destItem, string content)
         {
@@ -52,6 +52,9 @@ namespace Deployer.Tests
                 .GetType("Talnelio.Common.SP2013OnlineHandler.PropertyCollectionFromItemMetaData").GetMethod("CreateFromItemMetaData").Invoke(null, new object[] { request.Metadata, list }));
             var uploaded = ClientContextHandler.UploadDocUsingClientContext(content, context, list, request, string.Empty, listItem, out int id, out _, destItem.Url.Substring(destItem.Url.LastIndexOf('/') + 1));
             manager.UpdateItemProperties(list, uploaded, context, SPSUtils.BuildPropertiesDictionary(listItem), list.ParentSiteUrl, Microsoft.SharePoint.Client.FileSystemObjectType.File, null, true, true, out _);
+            MethodInfo Private(string name) => typeof(SP2013RemoteContentsManager).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            Private("UpdateSystemProps").Invoke(manager, new object[] { request.WebUrl, list, id, request.Metadata.ItemUrl, request.Metadata.Properties, false,
+                Private("GetModerationStatus").Invoke(manager, new object[] { request.Metadata.Properties }), false, null });
             return id;
         }
 
