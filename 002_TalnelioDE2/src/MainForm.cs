@@ -2283,6 +2283,11 @@ namespace Talnelio.DE2
 
 		private void OnCommandStarted(object sender, CommandEventArgs e)
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new EventHandler<CommandEventArgs>(OnCommandStarted), sender, e);
+				return;
+			}
 			UpdateStatusBar();
 			UpdateItems();
 		}
