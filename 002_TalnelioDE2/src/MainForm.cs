@@ -245,7 +245,9 @@ namespace Talnelio.DE2
 			dropDownButton1.DropDown = dropDown;
 			dropDownButton1.ShowDropDownArrow = true;
 			dropDownButton1.DropDownDirection = ToolStripDropDownDirection.Right;
-			dropDownButton1.DropDownItemClicked += toolBar_ButtonClick;
+			// The drop-down's own event: Mono raises no DropDownItemClicked for a drop-down given to the button, and
+			// Windows raises the button's from this one, so a click runs the handler once on both.
+			dropDown.ItemClicked += toolBar_ButtonClick;
 			// 
 			// splitContainer1
 			// 
