@@ -125,5 +125,46 @@ namespace Deployer.Tests
                 AppDomain.CurrentDomain.SetData("result", buttons.Select(b => b.Text + " " + b.Enabled).ToArray());
             }
         }
+
+        // A command run on a worker thread (as ExecuteAsync runs it) raises its start there: the main window sets its
+        // items on its own thread (Mono's tool strips fail when set from another).
+        [Fact]
+        public void ACommandStartedOnAWorkerThreadSetsTheItemsOnTheWindowsThread()
+        {
+            string[] result = _project.Run(WorkerCommandJob, programConfig: true);
+
+            Assert.Equal(new[] { "True", "" }, result);
+        }
+
+        private static void WorkerCommandJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            var create = new Talnelio.DE2.Main.CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            create.Execute();
+            using (var main = new MainForm())
+            using (var user = new Timer { Interval = 300 })
+            {
+                // The user closes the other windows (the getting-started wizard).
+                user.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(f => f != main).ToList().ForEach(f => f.Close());
+                user.Start();
+                main.Show();
+                for (var until = DateTime.Now.AddSeconds(2); DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                    Application.DoEvents();
+                // The first item the window updates, left out of date so that the next update sets it.
+                var item = ConnectionWizardTests.All(main).OfType<ToolStrip>().SelectMany(t => t.Items.Cast<ToolStripItem>()).Single(i => i.Name == "toolBarButtonFileNew");
+                bool active = item.Enabled, otherThread = false;
+                item.Enabled = !active;
+                var window = System.Threading.Thread.CurrentThread;
+                item.EnabledChanged += (sender, e) => otherThread |= System.Threading.Thread.CurrentThread != window;
+                var save = new SaveProjectCommand(create.CurrentProject);
+                save.ExecuteAsync();
+                // The window's thread is busy while the save starts, then goes on with its messages.
+                System.Threading.Thread.Sleep(1000);
+                for (var until = DateTime.Now.AddSeconds(30); !save.Finished && DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                    Application.DoEvents();
+                Application.DoEvents();
+                AppDomain.CurrentDomain.SetData("result", new[] { (item.Enabled == active).ToString(), otherThread ? "set from a worker thread" : "" });
+            }
+        }
     }
 }
