@@ -39,7 +39,7 @@ namespace Deployer.Tests
             Directory.CreateDirectory(_folder);
             File.Copy(Path.Combine(_bin, "DeployerRemoteService.exe"), Path.Combine(_folder, "DeployerRemoteService.exe"));
             XDocument config = XDocument.Load(Path.Combine(_bin, "DeployerRemoteService.exe.config"));
-            config.Descendants("endpoint").Single().SetAttributeValue("address", Address);
+            config.Descendants("service").Elements("endpoint").Single().SetAttributeValue("address", Address);
             config.Save(Path.Combine(_folder, "DeployerRemoteService.exe.config"));
 
             // The host shows a (hidden) tray form, so it needs a display: the tests' own, or Xvfb.
@@ -86,7 +86,7 @@ namespace Deployer.Tests
         }
     }
 
-    public class RemoteDeployerServiceTests : IClassFixture<RemoteDeployerHostFixture>
+    public class RemoteDeployerServiceTests : IClassFixture<RemoteDeployerHostFixture>, IClassFixture<LicensingServiceHostFixture>
     {
         private readonly RemoteDeployerHostFixture _host;
 
@@ -122,14 +122,15 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void CreatingAListIsRefusedWithoutALicence()
+        public void CreatingAListIsRefusedByTheLicensingService()
         {
             IRemoteDeployer client = _host.Client();
             string siteUrl = SiteUrl(client);
             var action = new LicenseActionDetails { action = ELicenseActions.Create, actionSize = 1, needToCheckLS = true };
 
-            FaultException refusal = Assert.ThrowsAny<FaultException>(() => client.AddList(action, siteUrl, "Projects", "", 100, true));
-            Assert.StartsWith("Cannot Perform Action Create", refusal.Message);
+            // The host's licence check asks the licensing service on this machine, which has no licence.
+            FaultException refusal = Assert.ThrowsAny<FaultException>(() => client.AddList(action, siteUrl, "Projekte Übersicht", "", 100, true));
+            Assert.Equal("Cannot Perform Action Create, Cannot Perform Action (Create)", refusal.Message);
         }
     }
 }
