@@ -258,7 +258,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
 			catch (Exception exception)
 			{
 				var errorDetails = string.Format("Error Connecting to confluence server.\n URL: {0}\nVersion: {1}.{2}\nException: {3}",
-					_confluenceVersion.HostName, _confluenceVersion.MajorVersion, _confluenceVersion.MinorVersion, exception);
+					_confluenceVersion?.HostName ?? connection, _confluenceVersion?.MajorVersion, _confluenceVersion?.MinorVersion, exception);
 				_connectionErrorMessage = string.Format("Error connecting to Confluence server url '{0}'." +
 				                                        "\nPlease check ServerAddress, Username and Password.",
 					connection);

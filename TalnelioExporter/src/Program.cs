@@ -147,7 +147,17 @@ namespace TalnelioExporter
                 OringFilter = root.SelectSingleNode("OringFilter")?.InnerText == bool.TrueString,
                 DestinationFolder = root.SelectSingleNode("Destination")?.InnerText.TrimEnd('\\', '/')
             };
-            if (!exporter.Connect(parameters.Connection, parameters.UserName, parameters.Password, true))
+            bool connected = false;
+            try
+            {
+                connected = exporter.Connect(parameters.Connection, parameters.UserName, parameters.Password, true);
+            }
+            catch (Exception ex)
+            {
+                // An exporter that throws leaves its reason to TestConnection, as the wizard's connection step asks it.
+                Log.WriteLine("TalnelioExporter", ex);
+            }
+            if (!connected)
             {
                 exporter.TestConnection(out string message);
                 Fail("Could not connect to " + exporter.Name + ": " + message);
