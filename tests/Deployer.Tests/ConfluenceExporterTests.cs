@@ -35,10 +35,7 @@ namespace Deployer.Tests
             File.WriteAllText(Path.Combine(space, "Home.attachments", "report.txt"), "quarterly figures");
             File.WriteAllText(Path.Combine(space, "Home.comments", "1.html"), "<p>Looks good.</p>");
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            _url = FreeUrl();
             _server = new ConfluenceServer(_url, Path.Combine(_root, "content"));
             _server.Start();
         }
@@ -47,6 +44,16 @@ namespace Deployer.Tests
         {
             _server.Dispose();
             Directory.Delete(_root, true);
+        }
+
+        // An address on a port where nothing listens.
+        private static string FreeUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://localhost:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            return url;
         }
 
         private static EcmConfluenceExporter NewExporter(bool versions = false)
@@ -120,6 +127,19 @@ namespace Deployer.Tests
                 // The folders reading the pages made: the page's attachment and its comment.
                 Assert.Contains(read, i => i.Name == "report_txt" && i.PropertySet.Name == "Attachment");
                 Assert.Contains(read, i => i.Name == "Re: Home" && i.PropertySet.Name == "Comment");
+            }
+        }
+
+        [Fact]
+        public void TheExporterProgramWithAWrongAddressSaysItCouldNotConnect()
+        {
+            using (var project = new XmlStoreProject())
+            {
+                var wrong = FreeUrl();
+                var specification = project.Specification(NewExporter().CustomOptions, "Confluence Server/Test space(TST)", wrong, "admin", "secret");
+                var tool = Path.Combine(Path.GetDirectoryName(typeof(EcmConfluenceExporter).Assembly.Location), "Exporters", "Confluence", "TalnelioExporter.exe");
+                Assert.Equal(1, XmlStoreProject.RunExporter(tool, Path.Combine(project.Dir, "results.xml"), specification, out var errors));
+                Assert.Equal("Could not connect to Confluence: Error connecting to Confluence server url '" + wrong + "'.\nPlease check ServerAddress, Username and Password.", errors.Trim());
             }
         }
 
