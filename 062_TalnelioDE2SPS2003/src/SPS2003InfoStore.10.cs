@@ -312,7 +312,7 @@ namespace Talnelio.DE2.SPS2003
         #region Command reordering
         /// <summary>
         /// Buckets executed commit commands by type and appends the buckets in a fixed dependency
-        /// order. Virtual servers, renames, sites, columns and security come before lists and
+        /// order. Virtual servers, deletes, renames, sites, columns and security come before lists and
         /// items, uploads come after lists, and checkout, publishing and event-receiver deletion
         /// come last. Any command type not handled here throws DEUnexpectedException, so a new type
         /// needs its own bucket.
@@ -323,6 +323,7 @@ namespace Talnelio.DE2.SPS2003
 
             //// Prepare the command collections and temporarily separate the upload commands from the rest of the commands, so we can later sort them by the commit item.(if the command doesn't have associated commit item, i.e, to uploading file version - we separate it in uploadResiduals)
             List<Command> virtualServerCommands = new List<Command>();
+            List<Command> deleteCommands = new List<Command>();
             List<Command> siteCommands = new List<Command>();
             List<Command> renameItemCommands = new List<Command>();
             List<Command> columnCommands = new List<Command>();
@@ -452,8 +453,14 @@ namespace Talnelio.DE2.SPS2003
                     createListItemCommands.Add(commitCommand);
                     continue;
                 }
-                // Deletes (Structure), document and folder property updates and item security come after the uploads.
-                if (commitCommand.CommandType == CommitCommandType.Structure || commitCommand.CommandType == CommitCommandType.ModifyFileProperties || commitCommand.CommandType == CommitCommandType.ModifyFolderProperties ||
+                // Deletes (Structure) come first, as the optimizer orders them: an overwrite's delete runs before the upload replacing it.
+                if (commitCommand.CommandType == CommitCommandType.Structure)
+                {
+                    deleteCommands.Add(commitCommand);
+                    continue;
+                }
+                // Document and folder property updates and item security come after the uploads.
+                if (commitCommand.CommandType == CommitCommandType.ModifyFileProperties || commitCommand.CommandType == CommitCommandType.ModifyFolderProperties ||
                     commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl)
                 {
                     otherCommands.Add(commitCommand);
@@ -565,6 +572,7 @@ namespace Talnelio.DE2.SPS2003
 
             CommandCollection orderedCommands = new CommandCollection();
             orderedCommands.AddRange(virtualServerCommands);
+            orderedCommands.AddRange(deleteCommands);
             // Reordering is needed only when at least two rename commands could depend on each
             // other.
             if (renameItemCommands.Count((x) => x is RenameSPS2003ItemCommand) > 1)
