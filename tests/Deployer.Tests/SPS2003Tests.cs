@@ -164,9 +164,9 @@ namespace Deployer.Tests
             return target;
         }
 
-        private InfoProject NewProject()
+        private InfoProject NewProject(string name = "project")
         {
-            var file = Path.Combine(_dir, "project.tde");
+            var file = Path.Combine(_dir, name + ".tde");
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
             return new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
         }
@@ -559,6 +559,62 @@ namespace Deployer.Tests
             string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
             Assert.Equal(new[] { "a1", "b1 b2", "c1 c2 c3" }, new[] { "a", "b", "c" }.Select(name => tenant.GetFileByServerRelativeUrl("/sites/versions2003/Shared Documents/" + name + ".txt"))
                 .Select(file => string.Join(" ", file.Versions.AsEnumerable().Select(v => Text(v.OpenBinaryStream().Value)).Concat(new[] { Text(file.OpenBinaryStream().Value) }))));
+        }
+
+        [Fact]
+        public void ASecondDeployOverwritingOnlineDocumentsKeepsThemAndOneWithASuffixAddsCopies()
+        {
+            // A 2003 library with documents of 1, 2 and 3 versions, and an Online library that keeps versions.
+            string[] names = { "Bericht Ä", "Plan Öl", "Übersicht Q1" };
+            _server.AddList(_server.Url, "Reports", 101, true);
+            using (var client = new System.Net.WebClient())
+                for (int i = 0; i < names.Length; i++)
+                    for (int version = 1; version <= i + 1; version++)
+                        client.UploadString(_server.Url + "Reports/" + names[i] + ".txt", "PUT", names[i] + " " + version);
+            const string siteUrl = "https://contoso.sharepoint.com/sites/overwrite2003";
+            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Overwrite");
+            var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
+            tenant.Lists.GetByTitle("Documents").EnableVersioning = true;
+
+            // Each deploy from a new project: the documents dropped on the Online library with all their versions, existing ones handled
+            // as the deploy dialog sets it; the commit stops at the licence check, and behind it the committer runs the store's commands
+            // in its order, each version of an upload written as the Online manager writes it.
+            void DeployAndCommit(string project, DeployItemsOptions.ExistingItemsHandling handling)
+            {
+                var opened = NewProject(project);
+                var target = ConnectOnline(opened, siteUrl);
+                var reports = ((CompositeInfoItem)Connect(opened, InfoStoreLocation.Source, true).FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
+                var options = new DeployItemsOptions(new InfoItemCollection(reports.Children.Cast<InfoItem>()), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First(), new Dictionary<InfoItem, string>());
+                options.CreateOptions();
+                options.UpdateChildrenPropertySets();
+                options.CreateMappings();
+                options.DeploySecurity = false;
+                options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
+                options.HandleExisting = handling;
+                var deploy = new DeployToSPSCommand(options);
+                Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+                new CommitToSPS2003Command(target).Execute();
+                using (var committer = new OnlineCommitter(target))
+                    foreach (Command command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                        if (command is CreateSPS2003FileCommand upload)
+                            committer.WriteVersions((SPS2003File)upload.CommitInfoItem, _dir);
+                        else
+                            Assert.True(committer.CommitOne(command), command + ": " + (command as CommitCommand)?.FailureMessage);
+            }
+            string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
+            string[] Versions(string suffix) => names.Select(name => tenant.GetFileByServerRelativeUrl("/sites/overwrite2003/Shared Documents/" + name + suffix + ".txt"))
+                .Select(file => file.Exists ? string.Join(", ", file.Versions.AsEnumerable().Select(v => Text(v.OpenBinaryStream().Value)).Concat(new[] { Text(file.OpenBinaryStream().Value) })) : null).ToArray();
+            var written = new[] { "Bericht Ä 1", "Plan Öl 1, Plan Öl 2", "Übersicht Q1 1, Übersicht Q1 2, Übersicht Q1 3" };
+            DeployAndCommit("first", DeployItemsOptions.ExistingItemsHandling.AddExtensionToNew);
+
+            // "Overwrite matching files": each document is replaced by its versions.
+            DeployAndCommit("overwrite", DeployItemsOptions.ExistingItemsHandling.Overwrite);
+            Assert.Equal(written, Versions(""));
+
+            // "Add a numeric suffix": the documents stay as they are, and copies under new names come with all their versions.
+            DeployAndCommit("suffix", DeployItemsOptions.ExistingItemsHandling.AddExtensionToNew);
+            Assert.Equal(written, Versions(""));
+            Assert.Equal(written, Versions(" 1"));
         }
 
         [Fact]
