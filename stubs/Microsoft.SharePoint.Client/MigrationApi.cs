@@ -5,8 +5,9 @@
 // http://127.0.0.1:10001/{0}", {0} the account name), the site provisions its containers and queue
 // there, in the storage's development account, and a job imports its package from the containers it
 // names into this tenant (the manifest's folders, files and their properties; encrypted blobs with
-// the job's key and the IV in their metadata), writes its log beside the manifest and reports on its
-// queue: JobQueued, JobStart, Log (LogPath), JobEnd. Where the tenant is kept in a file (StandInTenant.cs),
+// the job's key and the IV in their metadata; its URLs read decoded; an object that fails is logged as
+// its own error, counted in TotalErrors, and the rest go on), writes its log beside the manifest and
+// reports on its queue: JobQueued, JobStart, Log (LogPath), JobEnd. Where the tenant is kept in a file (StandInTenant.cs),
 // the job runs in its own process (stubs/SPOMigrationJobStandIn), so that it outlives the program that
 // created it; else in this process. Without the storage setting the containers get names only.
 // Only the members the project calls (079's package writer).
@@ -174,48 +175,59 @@ namespace Microsoft.SharePoint.Client
                 var package = XDocument.Load(new MemoryStream(Read(metadata, "manifest.xml", key)));
                 foreach (var spObject in package.Root.Elements(ns + "SPObject"))
                 {
+                    // The manifest gives a file's URL percent-encoded: the host reads every URL decoded.
                     var url = (string)spObject.Attribute("Url");
-                    // A folder's list item names the folder's parent and its own name.
-                    var listItem = spObject.Element(ns + "ListItem");
-                    if (listItem != null && (string)listItem.Attribute("FileSystemObjectType") == "Folder")
-                        url = url.TrimEnd('/') + "/" + (string)listItem.Attribute("Name");
-                    var list = url == null ? null : web.Lists.FirstOrDefault(l => url.StartsWith(l.RootFolder.ServerRelativeUrl + "/", StringComparison.OrdinalIgnoreCase));
-                    if (list == null) continue;
-                    ListItem item;
-                    switch ((string)spObject.Attribute("ObjectType"))
+                    if (url != null) url = Uri.UnescapeDataString(url);
+                    // An object that fails is reported as its own error; the import goes on with the rest.
+                    try
                     {
-                        case "SPFolder":
-                            list.RootFolder.Folders.Add(url);
-                            log.AppendLine("Folder " + url);
-                            break;
-                        case "SPFile":
-                            var file = spObject.Element(ns + "File");
-                            var fileValue = (string)file.Attribute("FileValue") ?? file.Descendants(ns + "File").Select(v => (string)v.Attribute("FileValue")).Last();
-                            var folder = list.RootFolder.Folders.Add(url.Substring(0, url.LastIndexOf('/')));
-                            item = folder.Files.Add(new FileCreationInformation { Url = url, Content = Read(files, fileValue, key), Overwrite = true }).ListItemAllFields;
-                            foreach (var time in new[] { "Created", "LastModified" })
-                                if (!string.IsNullOrEmpty((string)file.Attribute("Time" + time)))
-                                    item[time.Replace("Last", "")] = DateTime.Parse((string)file.Attribute("Time" + time), System.Globalization.CultureInfo.InvariantCulture,
-                                        System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
-                            foreach (var property in file.Elements(ns + "Properties").Elements(ns + "Property"))
-                                item[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
-                            item.SystemUpdate();
-                            log.AppendLine("File " + url);
-                            break;
-                        case "SPListItem":
-                            var target = web.GetFileByServerRelativeUrl(url);
-                            item = target.Exists ? target.ListItemAllFields : web.GetFolderByServerRelativeUrl(url).ListItemAllFields;
-                            foreach (var value in listItem.Elements(ns + "FieldValues").Elements(ns + "FieldValue"))
-                            {
-                                var field = list.Fields.FirstOrDefault(f => f.Id.ToString() == ((string)value.Attribute("FieldId")).Trim('{', '}'));
-                                item[field == null ? (string)value.Attribute("Name") : field.InternalName] = (string)value.Attribute("Value");
-                            }
-                            item.SystemUpdate();
-                            break;
-                        default:
-                            continue;
+                        // A folder's list item names the folder's parent and its own name.
+                        var listItem = spObject.Element(ns + "ListItem");
+                        if (listItem != null && (string)listItem.Attribute("FileSystemObjectType") == "Folder")
+                            url = url.TrimEnd('/') + "/" + (string)listItem.Attribute("Name");
+                        var list = url == null ? null : web.Lists.FirstOrDefault(l => url.StartsWith(l.RootFolder.ServerRelativeUrl + "/", StringComparison.OrdinalIgnoreCase));
+                        if (list == null) continue;
+                        ListItem item;
+                        switch ((string)spObject.Attribute("ObjectType"))
+                        {
+                            case "SPFolder":
+                                list.RootFolder.Folders.Add(url);
+                                log.AppendLine("Folder " + url);
+                                break;
+                            case "SPFile":
+                                var file = spObject.Element(ns + "File");
+                                var fileValue = (string)file.Attribute("FileValue") ?? file.Descendants(ns + "File").Select(v => (string)v.Attribute("FileValue")).Last();
+                                var folder = list.RootFolder.Folders.Add(url.Substring(0, url.LastIndexOf('/')));
+                                item = folder.Files.Add(new FileCreationInformation { Url = url, Content = Read(files, fileValue, key), Overwrite = true }).ListItemAllFields;
+                                foreach (var time in new[] { "Created", "LastModified" })
+                                    if (!string.IsNullOrEmpty((string)file.Attribute("Time" + time)))
+                                        item[time.Replace("Last", "")] = DateTime.Parse((string)file.Attribute("Time" + time), System.Globalization.CultureInfo.InvariantCulture,
+                                            System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
+                                foreach (var property in file.Elements(ns + "Properties").Elements(ns + "Property"))
+                                    item[(string)property.Attribute("Name")] = (string)property.Attribute("Value");
+                                item.SystemUpdate();
+                                log.AppendLine("File " + url);
+                                break;
+                            case "SPListItem":
+                                var target = web.GetFileByServerRelativeUrl(url);
+                                item = target.Exists ? target.ListItemAllFields : web.GetFolderByServerRelativeUrl(url).ListItemAllFields;
+                                foreach (var value in listItem.Elements(ns + "FieldValues").Elements(ns + "FieldValue"))
+                                {
+                                    var field = list.Fields.FirstOrDefault(f => f.Id.ToString() == ((string)value.Attribute("FieldId")).Trim('{', '}'));
+                                    item[field == null ? (string)value.Attribute("Name") : field.InternalName] = (string)value.Attribute("Value");
+                                }
+                                item.SystemUpdate();
+                                break;
+                            default:
+                                continue;
+                        }
+                        objects++;
                     }
-                    objects++;
+                    catch (Exception ex)
+                    {
+                        errors++;
+                        log.AppendLine("Error " + url + ": " + ex.Message);
+                    }
                 }
                 context.ExecuteQuery();
             }
