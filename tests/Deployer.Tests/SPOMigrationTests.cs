@@ -329,7 +329,8 @@ namespace Deployer.Tests
             for (var until = DateTime.Now.AddSeconds(60); client.GetMigrationPackageByPackageId(packageId).Status != "JobEnd"; Thread.Sleep(500))
                 Assert.True(DateTime.Now < until, "The job did not end: " + client.GetMigrationPackageByPackageId(packageId).Status);
             Assert.Contains(client.GetCompletedMigrationPackage(), p => p.PackageId == packageId);
-            Assert.Equal(new[] { "Docs/budget.csv a,b " + source + "/Docs/budget.csv", "Docs/plan.txt plan " + source + "/Docs/plan.txt" }, deployer.Landed(site));
+            Assert.Equal(new[] { "Unterlagen Büro/Angebot Müller.txt plan " + source + "/Unterlagen Büro/Angebot Müller.txt",
+                "Unterlagen Büro/Übersicht Ärzte.bin a,b " + source + "/Unterlagen Büro/Übersicht Ärzte.bin" }, deployer.Landed(site));
 
             // The tray program takes the completed package and tells of it.
             string trayConfig = Path.Combine(_host.Folder, "Talnelio.MigrationApi.NotificationTray.exe.config");
@@ -372,13 +373,13 @@ namespace Deployer.Tests
                 var properties = (IDictionary<string, object>)MigrationPackageRunner.Call(creator, "AssignProperties", docs, spTarget.ColumnNameToFieldId, "", "");
                 string package = Path.Combine(folder, "package");
                 var serializer = new PackageFileSerializer(package);
-                serializer.CreatePackage(spTarget, new List<SpoItem> { new SpoFolder("Docs", docs.InfoItemUniqueId, spTarget.RootFolderUrl, spTarget.RootFolderId, "0x0120", properties, "1.0", "") }, new List<RoleAssignment>());
+                serializer.CreatePackage(spTarget, new List<SpoItem> { new SpoFolder(MigrationPackageRunner.Docs, docs.InfoItemUniqueId, spTarget.RootFolderUrl, spTarget.RootFolderId, "0x0120", properties, "1.0", "") }, new List<RoleAssignment>());
                 foreach (FileStream part in serializer.PackageFileStreams)
                     part.Dispose();
 
                 XNamespace ns = "urn:deployment-manifest-schema";
                 var written = XDocument.Load(Path.Combine(package, "manifest.xml")).Descendants(ns + "Folder").Single();
-                Assert.Equal(new[] { Directory.GetCreationTimeUtc(Path.Combine(folder, "Docs")), Directory.GetLastWriteTimeUtc(Path.Combine(folder, "Docs")) }.Select(t => t.ToString("yyyy-MM-ddTHH:mm:ss")),
+                Assert.Equal(new[] { Directory.GetCreationTimeUtc(Path.Combine(folder, MigrationPackageRunner.Docs)), Directory.GetLastWriteTimeUtc(Path.Combine(folder, MigrationPackageRunner.Docs)) }.Select(t => t.ToString("yyyy-MM-ddTHH:mm:ss")),
                     new[] { (string)written.Attribute("TimeCreated"), (string)written.Attribute("TimeLastModified") });
             }
             finally
@@ -426,6 +427,9 @@ namespace Deployer.Tests
             public Project(string file, DbBoundary db) : base(file, db) { }
             public override Guid ProjectId { get { return Guid.Empty; } }
         }
+
+        /// <summary>The folder Docs deployed: its name and its two files' names need encoding in a URL.</summary>
+        internal const string Docs = "Unterlagen Büro";
 
         internal static object Call(PackageCreator creator, string method, params object[] arguments)
         {
@@ -483,15 +487,15 @@ namespace Deployer.Tests
 
             StandInTenant.CreateSiteCollection(siteUrl, "Migration");
             new ClientContext(siteUrl).Web.Lists.Add(new ListCreationInformation { Title = "Shared Documents", TemplateType = 101 });
-            Directory.CreateDirectory(Path.Combine(folder, "Docs"));
-            File.WriteAllText(Path.Combine(folder, "Docs", "plan.txt"), "plan");
-            File.WriteAllText(Path.Combine(folder, "Docs", "budget.csv"), "a,b");
+            Directory.CreateDirectory(Path.Combine(folder, Docs));
+            File.WriteAllText(Path.Combine(folder, Docs, "Angebot Müller.txt"), "plan");
+            File.WriteAllText(Path.Combine(folder, Docs, "Übersicht Ärzte.bin"), "a,b");
             var file = Path.Combine(folder, "project.tde");
             File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
             project = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
             var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
-            if (!new AddFileSystemRootCommand(source, "Docs", Path.Combine(folder, "Docs"), false).Execute())
+            if (!new AddFileSystemRootCommand(source, Docs, Path.Combine(folder, Docs), false).Execute())
                 throw new InvalidOperationException("The folder was not added.");
             var reader = (SPSReader)target.CreateReader();
             reader.ServerName = siteUrl;
@@ -525,13 +529,13 @@ namespace Deployer.Tests
         }
 
         /// <summary>
-        /// The files in the library's folder Docs, as the tenant holds them: "Docs/name content source", the source
+        /// The files in the library's folder Docs, as the tenant holds them: "folder/name content source", the source
         /// being the URL in the file-system source's property that the package gives its files.
         /// </summary>
         public string[] Landed(string siteUrl)
         {
-            var folder = new ClientContext(siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder.Folders.GetByUrl("Docs");
-            return folder == null ? new string[0] : folder.Files.Select(f => "Docs/" + f.Name + " " + new StreamReader(f.OpenBinaryStream().Value).ReadToEnd() + " " +
+            var folder = new ClientContext(siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder.Folders.GetByUrl(Docs);
+            return folder == null ? new string[0] : folder.Files.Select(f => Docs + "/" + f.Name + " " + new StreamReader(f.OpenBinaryStream().Value).ReadToEnd() + " " +
                 System.Text.RegularExpressions.Regex.Match(f.ListItemAllFields["{DFC8691F-2432-4741-B780-3CAE3235A612}"] as string ?? "", "<Url>(.*)</Url>").Groups[1].Value).OrderBy(x => x, StringComparer.Ordinal).ToArray();
         }
     }
