@@ -232,7 +232,9 @@ namespace Talnelio.Common.ServiceClientManager
                 // reports as no license.
                 return license;
             }
-            catch (CommunicationException com)
+            // Under Mono a session the service dropped throws TimeoutException or IOException and
+            // leaves the proxy Opened, so those drop the cached proxy as well.
+            catch (Exception com) when (com is CommunicationException || com is TimeoutException || com is System.IO.IOException)
             {
                 if (retryOnException)
                 {
