@@ -21,9 +21,23 @@ namespace Deployer.Tests
         public static readonly string Bin = Path.GetDirectoryName(typeof(LicensingServiceHostFixture).Assembly.Location);
         public static readonly string ClientConfig = Path.Combine(Bin, "LicensingService.config");
         public static readonly string HostConfig = Path.Combine(Bin, "LicensingServiceHost.exe.config");
-        private readonly Process _host;
+        private Process _host;
 
         public LicensingServiceHostFixture()
+        {
+            Start();
+        }
+
+        /// <summary>
+        /// Stops the host and starts it again: the sessions its clients hold end.
+        /// </summary>
+        public void Restart()
+        {
+            Dispose();
+            Start();
+        }
+
+        private void Start()
         {
             _host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "LicensingServiceHost.exe") + "\" -Process")
             {
@@ -73,12 +87,37 @@ namespace Deployer.Tests
     {
         private static readonly string ClientConfig = LicensingServiceHostFixture.ClientConfig;
         private static readonly string HostConfig = LicensingServiceHostFixture.HostConfig;
+        private readonly LicensingServiceHostFixture _host;
+
+        public LicensingTests(LicensingServiceHostFixture host)
+        {
+            _host = host;
+        }
 
         [Fact]
         public void DeployersClientGetsNoLicenceFromTheHost()
         {
-            // The Deployer's client reads its endpoint from the program's configuration; here the
-            // client configuration the host ships stands for it.
+            InDeployerClient(probe => Assert.Equal(EErrors.LicenseNotFound.ToString(), probe.LicenceDetailsError()));
+        }
+
+        [Fact]
+        public void DeployersClientAnswersAfterItsSessionWasDropped()
+        {
+            InDeployerClient(probe =>
+            {
+                // Deployment Rules asks for the licence through the client's cached proxy.
+                Assert.False(probe.RuleEngineEnabled());
+                _host.Restart();
+                Assert.False(probe.RuleEngineEnabled());
+            });
+        }
+
+        /// <summary>
+        /// The Deployer's client reads its endpoint from the program's configuration; here the
+        /// client configuration the host ships stands for it.
+        /// </summary>
+        private static void InDeployerClient(Action<LicenceClientProbe> test)
+        {
             var domain = AppDomain.CreateDomain("DeployerClient", null, new AppDomainSetup
             {
                 ApplicationBase = LicensingServiceHostFixture.Bin,
@@ -86,8 +125,7 @@ namespace Deployer.Tests
             });
             try
             {
-                var probe = (LicenceClientProbe)domain.CreateInstanceAndUnwrap(typeof(LicenceClientProbe).Assembly.FullName, typeof(LicenceClientProbe).FullName);
-                Assert.Equal(EErrors.LicenseNotFound.ToString(), probe.LicenceDetailsError());
+                test((LicenceClientProbe)domain.CreateInstanceAndUnwrap(typeof(LicenceClientProbe).Assembly.FullName, typeof(LicenceClientProbe).FullName));
             }
             finally
             {
@@ -157,6 +195,11 @@ namespace Deployer.Tests
         {
             var response = Talnelio.Common.ServiceClientManager.LicenseServiceClient.GetLicenseDetails(new GetLicenseDetailsRequest { initCache = true }, false);
             return string.IsNullOrEmpty(response.licenseXml) ? response.warningsAndErrorsStruct.Error.ToString() : "licence";
+        }
+
+        public bool RuleEngineEnabled()
+        {
+            return Talnelio.Common.ServiceClientManager.LicenseHelper.IsRuleEngineEnabled;
         }
     }
 
