@@ -351,6 +351,8 @@ namespace Talnelio.DE2.FileSystem
                                                 "Loading folder " + root.Name);
                 LoadFolder(root, null, folderRow, ds, folderIdToChildFolderRows);
             }
+            // The root's folder row keeps the name of its first save among its properties; a rename is saved in the roots row (ModifyRoot).
+            root.Name = rootRow[_rootNameColumn.ColumnName].ToString();
             return root;
         }
 
