@@ -153,5 +153,30 @@ namespace Deployer.Tests
                 Assert.Equal("Docs", form.ActiveControl.Text);
             }
         }
+
+        [Fact]
+        public void ARenamedRootOpensAgainWithItsNewName()
+        {
+            string file = Path.Combine(_dir, "project.tde");
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(InfoProject).Assembly.Location), "Db", "skeleton_Sqlite.tde"), file);
+            Project Open()
+            {
+                var opened = new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+                opened.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+                Assert.True(new LoadProjectCommand(opened).Execute());
+                return opened;
+            }
+            var project = Open();
+            var store = (FileSystemInfoStore)project.InfoStores.Single();
+            Assert.True(new AddFileSystemRootCommand(store, "Zweiter Baum", Path.Combine(_dir, "Reports"), false).Execute());
+            Assert.True(new SaveProjectCommand(project).Execute());
+            project = Open();
+            // Enter after F2 on the root: the tree's edit runs the root's rename with the typed name; then File › Save.
+            store = (FileSystemInfoStore)project.InfoStores.Single();
+            Assert.True(store.CreateVisualManager().RenameItem(store.Roots.Single(), "Baum Zwei neu", out string error), error);
+            Assert.True(new SaveProjectCommand(project).Execute());
+
+            Assert.Equal("Baum Zwei neu", Open().InfoStores.Single().Roots.Single().Name);
+        }
     }
 }
