@@ -1244,6 +1244,7 @@ namespace Talnelio.DE2.SPS2003
 		/// <param name="e"></param>
 		private void OnUrlNameValidating(object sender, System.ComponentModel.CancelEventArgs e)
 		{
+			if (_target == null) return;
 			string originalName = textBoxUrlName.Text;
 			int currentPosition = Math.Max(textBoxUrlName.Text.Length, 0);
 
