@@ -60,7 +60,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     try
                     {
                         var uri = new Uri(fileUrl);
-                        var serverRelativeUrl = fileUrl.Split(new string[] { "//" + uri.Host }, StringSplitOptions.None)[1];
+                        var serverRelativeUrl = fileUrl.Split(new string[] { "//" + uri.Authority }, StringSplitOptions.None)[1];
 
                         var web = clientContext.Web;
                         clientContext.Load(web);

@@ -108,13 +108,16 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
-        /// <summary>Each version of a document, oldest first; all but the last are uploaded as versions.</summary>
+        /// <summary>
+        /// Each version of a document, oldest first; all but the last are uploaded as versions. Only the first takes the
+        /// overwrite (its upload deletes what stands at the URL); the later ones go onto it as its versions.
+        /// </summary>
         private void UploadDocumentVersions(ListItemCollection destItems, ListItemCollection returnedItems, bool overwrite, int maximumUploadTime)
         {
             for (int i = 0; i < destItems.Count; i++)
             {
                 ListItem destItem = destItems[i];
-                returnedItems.Add(UploadDocument(destItem.SourceItem, destItem, overwrite, maximumUploadTime, i < destItems.Count - 1));
+                returnedItems.Add(UploadDocument(destItem.SourceItem, destItem, overwrite && i == 0, maximumUploadTime, i < destItems.Count - 1));
             }
         }
 
