@@ -96,7 +96,7 @@ namespace Deployer.Tests
                 {
                     string content = Path.Combine(folder, version.Name + version.Version);
                     new System.Net.WebClient().DownloadFile(version.DeploySource.Url, content);
-                    version.SpsId = VerificationRunner.UploadPastTheCheck((SP2013RemoteContentsManager)_contentManager, (ListItem)toManager.Invoke(null, new object[] { version }), content).ToString();
+                    version.SpsId = VerificationRunner.UploadPastTheCheck((SP2013RemoteContentsManager)_contentManager, (ListItem)toManager.Invoke(null, new object[] { version }), content, version == file.Versions.First()).ToString();
                 }
             }
         }
@@ -539,8 +539,9 @@ namespace Deployer.Tests
             var target = ConnectOnline(project, siteUrl);
             var source = Connect(project, InfoStoreLocation.Source, true);
 
-            // The documents dropped on the Online library with all their versions, as the deploy dialog plans them; the commit stops
-            // at the licence check, and behind it each version is written as the Online manager writes it.
+            // The documents dropped on the Online library with all their versions, as the deploy dialog plans them with its default
+            // "Add a numeric suffix"; the commit stops at the licence check, and behind it each version is written as the Online manager writes it.
+            Options.OptionHandleExistingItem = HandleExistingItem.AddExtension;
             var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
             var options = new DeployItemsOptions(new InfoItemCollection(reports.Children.Cast<InfoItem>()), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First(), new Dictionary<InfoItem, string>());
             options.CreateOptions();

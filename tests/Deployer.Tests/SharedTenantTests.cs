@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using Talnelio.Common;
 using Talnelio.Common.Security;
 using Talnelio.Common.SP2013OnlineHandler;
 using Talnelio.Common.SPS2003Handler;
@@ -36,18 +37,30 @@ namespace Deployer.Tests
         /// <summary>
         /// A version of a document uploaded as the SharePoint Online contents manager uploads it (the request as its
         /// UploadDocument makes it), going on past the licence check of its UploadDocumentVersion as that goes on
-        /// (043 SP2013RemoteContentsManager.11.cs): the list as it reads it, the item of the upload's values, the upload
-        /// through the client context, the values into that same version (UpdateItemProperties with overwrite), then
-        /// its system values (UpdateSystemProps). Returns the item's id.
+        /// (043 SP2013RemoteContentsManager.11.cs): the list as it reads it, with Overwrite the delete of the file at the URL,
+        /// the item of the upload's values, the upload through the client context, the values into that same version
+        /// (UpdateItemProperties with overwrite), then its system values (UpdateSystemProps). Returns the item's id.
+        /// Overwrite is as the committer hands it to PutVersions for the option in force (062 UploadSPS2003FileCommand)
+        /// and PutVersions to a document's first version (UploadDocumentVersions).
         /// </summary>
-        public static int UploadPastTheCheck(SP2013RemoteContentsManager manager, HandlerListItem destItem, string content)
+        public static int UploadPastTheCheck(SP2013RemoteContentsManager manager, HandlerListItem destItem, string content, bool firstVersion = true)
         {
-            var request = new UploadDocumentRequest { WebUrl = destItem.List.ParentSite.Url, ListId = destItem.List.Guid, Metadata = new ItemMetadata {
+            var request = new UploadDocumentRequest { WebUrl = destItem.List.ParentSite.Url, ListId = destItem.List.Guid, Overwrite = firstVersion &&
+                Options.OptionHandleExistingItem != HandleExistingItem.Overwrite && Options.OptionHandleExistingItem != HandleExistingItem.IncrementalMigrationAddVersion, Metadata = new ItemMetadata {
                 ItemUrl = destItem.Url, ItemId = int.TryParse(destItem.Id, out int itemId) ? itemId : -1, CheckInComment = destItem.VersionComments,
                 Properties = SPSUtils.BuildPropertiesDictionary(destItem), VersionNumber = destItem.Version } };
             var list = ((ApiHandlerBase)typeof(SP2013RemoteContentsManager).GetField("SharePointApiHandler", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager))
                 .ReadList(request.WebUrl, request.ListId.ToString());
             var context = Admin.GetAuthenticatedClientContext(request.WebUrl);
+            if (request.Overwrite)
+                try
+                {
+                    var existing = context.Web.GetFileByServerRelativeUrl(destItem.Url.Split(new[] { "//" + new Uri(destItem.Url).Authority }, StringSplitOptions.None)[1]);
+                    context.Load(existing);
+                    existing.DeleteObject();
+                    context.ExecuteQuery();
+                }
+                catch (Exception) { } // as there, a file not there yet is only logged
             var listItem = new HandlerListItem(request.Metadata.ItemId.ToString(), destItem.Url, request.Metadata.ItemId.ToString(), list, (PropertyCollection)typeof(SP2013RemoteContentsManager).Assembly
                 .GetType("Talnelio.Common.SP2013OnlineHandler.PropertyCollectionFromItemMetaData").GetMethod("CreateFromItemMetaData").Invoke(null, new object[] { request.Metadata, list }));
             var uploaded = ClientContextHandler.UploadDocUsingClientContext(content, context, list, request, string.Empty, listItem, out int id, out _, destItem.Url.Substring(destItem.Url.LastIndexOf('/') + 1));
