@@ -523,47 +523,7 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void DocumentsOf2003WrittenIntoOnlineKeepEachVersion()
-        {
-            // A 2003 library that keeps versions, with documents of 1, 2 and 3 versions, and an Online library that keeps versions.
-            _server.AddList(_server.Url, "Reports", 101, true);
-            using (var client = new System.Net.WebClient())
-                foreach (string name in new[] { "a", "b", "c" })
-                    for (int version = 1; version <= name[0] - 'a' + 1; version++)
-                        client.UploadString(_server.Url + "Reports/" + name + ".txt", "PUT", name + version);
-            const string siteUrl = "https://fabrikam.sharepoint.com/sites/versions2003";
-            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Versions");
-            var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
-            tenant.Lists.GetByTitle("Documents").EnableVersioning = true;
-            var project = NewProject();
-            var target = ConnectOnline(project, siteUrl);
-            var source = Connect(project, InfoStoreLocation.Source, true);
-
-            // The documents dropped on the Online library with all their versions, as the deploy dialog plans them with its default
-            // "Add a numeric suffix"; the commit stops at the licence check, and behind it each version is written as the Online manager writes it.
-            Options.OptionHandleExistingItem = HandleExistingItem.AddExtension;
-            var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
-            var options = new DeployItemsOptions(new InfoItemCollection(reports.Children.Cast<InfoItem>()), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First(), new Dictionary<InfoItem, string>());
-            options.CreateOptions();
-            options.UpdateChildrenPropertySets();
-            options.CreateMappings();
-            options.DeploySecurity = false;
-            options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
-            var deploy = new DeployToSPSCommand(options);
-            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
-            new CommitToSPS2003Command(target).Execute();
-            using (var committer = new OnlineCommitter(target))
-                foreach (var planned in target.GetSpecificCommand<CreateSPS2003FileCommand>())
-                    committer.WriteVersions((SPS2003File)planned.CommitInfoItem, _dir);
-
-            // Each document has its versions in Online, each with its source's bytes.
-            string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
-            Assert.Equal(new[] { "a1", "b1 b2", "c1 c2 c3" }, new[] { "a", "b", "c" }.Select(name => tenant.GetFileByServerRelativeUrl("/sites/versions2003/Shared Documents/" + name + ".txt"))
-                .Select(file => string.Join(" ", file.Versions.AsEnumerable().Select(v => Text(v.OpenBinaryStream().Value)).Concat(new[] { Text(file.OpenBinaryStream().Value) }))));
-        }
-
-        [Fact]
-        public void ASecondDeployOverwritingOnlineDocumentsKeepsThemAndOneWithASuffixAddsCopies()
+        public void DocumentsOf2003DeployedIntoOnlineKeepEachVersionAndASecondDeployKeepsThem()
         {
             // A 2003 library with documents of 1, 2 and 3 versions, and an Online library that keeps versions.
             string[] names = { "Bericht Ä", "Plan Öl", "Übersicht Q1" };
@@ -592,6 +552,7 @@ namespace Deployer.Tests
                 options.DeploySecurity = false;
                 options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
                 options.HandleExisting = handling;
+                Options.OptionHandleExistingItem = (HandleExistingItem)handling;
                 var deploy = new DeployToSPSCommand(options);
                 Assert.True(deploy.Execute(), deploy.Exception?.ToString());
                 new CommitToSPS2003Command(target).Execute();
@@ -606,7 +567,9 @@ namespace Deployer.Tests
             string[] Versions(string suffix) => names.Select(name => tenant.GetFileByServerRelativeUrl("/sites/overwrite2003/Shared Documents/" + name + suffix + ".txt"))
                 .Select(file => file.Exists ? string.Join(", ", file.Versions.AsEnumerable().Select(v => Text(v.OpenBinaryStream().Value)).Concat(new[] { Text(file.OpenBinaryStream().Value) })) : null).ToArray();
             var written = new[] { "Bericht Ä 1", "Plan Öl 1, Plan Öl 2", "Übersicht Q1 1, Übersicht Q1 2, Übersicht Q1 3" };
+            // The default "Add a numeric suffix": each document arrives with all its versions.
             DeployAndCommit("first", DeployItemsOptions.ExistingItemsHandling.AddExtensionToNew);
+            Assert.Equal(written, Versions(""));
 
             // "Overwrite matching files": each document is replaced by its versions.
             DeployAndCommit("overwrite", DeployItemsOptions.ExistingItemsHandling.Overwrite);
