@@ -654,7 +654,10 @@ namespace Talnelio.DE2.SPS2003
 
             var invalidCharMapping = "_";
             var itemInvalidChar = "";
-            string resultName = Talnelio.Common.Utils.UrlDecode(name);
+            // Decoded as .NET Framework's HttpUtility.UrlDecode decodes it, '+' kept: each run of %XX as UTF-8 bytes, %uXXXX as its
+            // character (Mono's writes a character of U+0080-U+00FF as one byte and reads the bytes as UTF-8, losing it).
+            string resultName = System.Text.RegularExpressions.Regex.Replace(name, "(?:%[0-9a-fA-F]{2})+|%u[0-9a-fA-F]{4}", m => m.Value[1] == 'u'
+                ? ((char)Convert.ToInt32(m.Value.Substring(2), 16)).ToString() : Encoding.UTF8.GetString(m.Value.Split('%').Skip(1).Select(h => Convert.ToByte(h, 16)).ToArray()));
 
             var mapping = Talnelio.Common.IoC.Container.Current.Resolve<IInvalidCharsMap>();
 

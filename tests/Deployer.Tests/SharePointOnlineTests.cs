@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.SharePoint.Client;
 using PnP.Core.Model.SharePoint;
 using Talnelio.Common.OnlineCommonUtils;
 using Talnelio.Common.PnPCoreHandler;
+using Talnelio.Common.Security;
+using Talnelio.Common.SP2013OnlineHandler;
+using Talnelio.DE2.BusinessLogic;
+using Talnelio.DE2.SPS2003;
 using Talnelio.SP2013Online.Utils;
 using Xunit;
 using SPList = Microsoft.SharePoint.Client.List;
@@ -108,6 +113,38 @@ namespace Deployer.Tests
             {
                 Assert.Equal("-1;#Sales|" + Guid.Empty, TaxonomyUtils.GetResolvedTaxonomyFieldValue(context, "Sales|" + Guid.Empty, siteUrl));
                 Assert.Equal(string.Empty, TaxonomyUtils.GetResolvedTaxonomyFieldValue(context, "Sales|", siteUrl));
+            }
+        }
+
+        [Fact]
+        public void FileNamesWithPlusAndPercentKeepTheirUmlautsInOnline()
+        {
+            // A folder of the file system deployed into an Online library (planned as MigrationPackageRunner plans it); the
+            // commit asks the licensing service first, so its files are written past the check as the Online manager writes them.
+            string[] names = { "Café+Bar.txt", "Preis+Rabatt Öl.txt", "Rabatt 5% Größe.txt" };
+            string folder = Path.Combine(Path.GetTempPath(), "spo-names-" + Guid.NewGuid().ToString("N")), siteUrl = "https://contoso.sharepoint.com/sites/preise";
+            Directory.CreateDirectory(Path.Combine(folder, MigrationPackageRunner.Docs));
+            foreach (var name in names)
+                System.IO.File.WriteAllText(Path.Combine(folder, MigrationPackageRunner.Docs, name), name);
+            try
+            {
+                new MigrationPackageRunner().Plan(folder, siteUrl, false, out _, out var target, out var commands, out _);
+                new CommitToSPS2003Command(target).Execute();
+                var context = new ClientContext(siteUrl);
+                var docs = (SPS2003Folder)commands.Single(c => c is CreateSPS2003FolderCommand).CommitInfoItem;
+                ClientContextHandler.CreateListItem(context.Web.Lists.GetByTitle("Shared Documents"), context, docs.Url.Substring(0, docs.Url.LastIndexOf('/')), docs.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
+                var manager = new SP2013RemoteContentsManager(target.NetworkConfiguration.GetManagerNetworkConfiguration(), (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+                var toManager = typeof(SPS2003File).Assembly.GetType("Talnelio.DE2.SPS2003.SPS2003Converter").GetMethod("GetFileManager", new[] { typeof(SPS2003File) });
+                foreach (var file in commands.Select(c => c.CommitInfoItem).OfType<SPS2003File>().Where(f => names.Contains(f.DeploySource.Name)))
+                    VerificationRunner.UploadPastTheCheck(manager, (Talnelio.Common.SPS2003Handler.ListItem)toManager.Invoke(null, new object[] { file }), ((IPhysicalFile)file.DeploySource).PhysicalPath);
+
+                // '%' is among the characters the Online store refuses in a file name, so the options' mapping gives '_' for it.
+                Assert.Equal(new[] { "Café+Bar.txt Café+Bar.txt", "Preis+Rabatt Öl.txt Preis+Rabatt Öl.txt", "Rabatt 5_ Größe.txt Rabatt 5% Größe.txt" }.Select(l => MigrationPackageRunner.Docs + "/" + l + " "),
+                    new MigrationPackageRunner().Landed(siteUrl));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }
