@@ -1112,10 +1112,10 @@ namespace Talnelio.Common
         }
 
         /// <summary>
-        /// Parses the rule-set selection XML stored in the options file into a map from id to path.
+        /// Parses the rule-set selection XML stored in the options file into a map from type to path.
         /// XmlResolver is cleared before loading so that no external resources are fetched. LoadXml
         /// throws on empty or malformed text, and that exception reaches the caller. When no
-        /// ruleSet elements are found, an empty dictionary is returned rather than null.
+        /// SelectedRulesSet elements are found, an empty dictionary is returned rather than null.
         /// </summary>
         public static Dictionary<string, string> OptionSelectedRuleSets
         {
@@ -1126,7 +1126,7 @@ namespace Talnelio.Common
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(strXml);
-                var nodeSelect = xmlDoc.SelectNodes(@"selectedRuleSets/ruleSet");
+                var nodeSelect = xmlDoc.SelectNodes(@"RuleEngine/SelectedRulesSets/SelectedRulesSet");
                 if (nodeSelect != null)
                     if (nodeSelect.Count > 0)
                     {
@@ -1139,9 +1139,9 @@ namespace Talnelio.Common
                             {
                                 XmlElement element = (XmlElement)node;
                                 string val = element.GetAttribute("path");
-                                // An element without an id attribute gets an empty-string key.
-                                // When ids repeat, the later element wins.
-                                string key = element.GetAttribute("id");
+                                // An element without a type attribute gets an empty-string key.
+                                // When types repeat, the later element wins.
+                                string key = element.GetAttribute("type");
                                 try
                                 {
                                     dict[key] = val;
@@ -1161,8 +1161,8 @@ namespace Talnelio.Common
                     }
                 return new Dictionary<string, string>(0);
             }
-            // Rewrites the ruleSet list in the stored XML. When the stored document has no
-            // selectedRuleSets root, the assignment is ignored and nothing is stored. Loading
+            // Rewrites the SelectedRulesSet list in the stored XML. When the stored document has no
+            // RuleEngine root, the assignment is ignored and nothing is stored. Loading
             // empty or malformed stored text throws.
             set
             {
@@ -1171,31 +1171,30 @@ namespace Talnelio.Common
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.XmlResolver = null;
                 xmlDoc.LoadXml(strXml);
-                var fnode = xmlDoc.SelectSingleNode("/selectedRuleSets");
+                var fnode = xmlDoc.SelectSingleNode("/RuleEngine");
                 if (fnode == null)
                 {
                     return;
                 }
                 XmlNode xmlSelectedRuleSetsDocTemp = fnode;
-                // The lookup is relative to the root element, so it finds a selectedRuleSets
-                // element nested inside the root. The new list is placed as that child, either
+                // The lookup is relative to the root element, so it finds the SelectedRulesSets
+                // element inside the root. The new list is placed as that child, either
                 // replacing the existing one or appended.
-                var oldSelectedRuleSets = xmlSelectedRuleSetsDocTemp.SelectSingleNode("selectedRuleSets");
-                XmlElement newSelectedRuleSets = xmlDoc.CreateElement("selectedRuleSets");
+                var oldSelectedRuleSets = xmlSelectedRuleSetsDocTemp.SelectSingleNode("SelectedRulesSets");
+                XmlElement newSelectedRuleSets = xmlDoc.CreateElement("SelectedRulesSets");
                 // A null value throws here. A null path in any entry throws at the StartsWith call
                 // below.
                 foreach (var item in value)
                 {
-                    elRuleSet = xmlDoc.CreateElement("ruleSet");
-                    elRuleSet.SetAttribute("id", item.Key);
+                    elRuleSet = xmlDoc.CreateElement("SelectedRulesSet");
+                    elRuleSet.SetAttribute("type", item.Key);
                     string strPath = item.Value;
                     // Paths under the application folder are stored relative to it, and the prefix
                     // test ignores case. For example, with an application folder "C:\App", the
-                    // path "C:\App\Rules\a.xml" is stored as "/Rules\a.xml". The +1 skips the
-                    // separator that follows the folder name.
+                    // path "C:\App\Rules\a.xml" is stored as "@DEPLOYER@\Rules\a.xml".
                     if (strPath.StartsWith(Utils.GetExeFilePath(), true, System.Globalization.CultureInfo.CurrentCulture))
                     {
-                        strPath = "/" + strPath.Substring(Utils.GetExeFilePath().Length + 1);
+                        strPath = "@DEPLOYER@" + strPath.Substring(Utils.GetExeFilePath().Length);
                     }
                     elRuleSet.SetAttribute("path", strPath);
                     newSelectedRuleSets.AppendChild(elRuleSet);

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
+using Talnelio.Common;
 using Talnelio.DE2.BusinessLogic;
 using Talnelio.DE2.FileSystem;
+using Talnelio.DE2.OptionPanels;
 using Talnelio.DE2.SPS2003;
 using Talnelio.DE2.SPS2003.DeploymentRuleEngine;
 using Talnelio.DeploymentRuleEngine.Actions;
@@ -54,6 +58,48 @@ namespace Deployer.Tests
             Assert.False(options[reports].InheritNavigation);
             Assert.False(options[empty].OnTopNavigationBar);
             Assert.True(options[empty].InheritNavigation);
+        }
+
+        [Fact]
+        public void TheRuleSetChosenInTheRuleEnginePanelIsTheOneADeployPlansBy()
+        {
+            string tree = Path.Combine(_dir, "Projekte"), rules = Path.Combine(_dir, "Regeln");
+            Directory.CreateDirectory(Path.Combine(tree, "Unterlagen Büro"));
+            Directory.CreateDirectory(rules);
+            // The rule parts a rule set may hold are read from RuleEngine.xml beside the program's exe (here the runner).
+            string parts = Path.Combine(Talnelio.Common.Utils.GetExeFilePath(), "RuleEngine.xml");
+            string before = File.Exists(parts) ? File.ReadAllText(parts) : null;
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(DeploymentRulesSet).Assembly.Location), "RuleEngine.xml"), parts, true);
+            // A rule set of one's own: every folder renamed.
+            var archive = new DeploymentRule("Archiv");
+            archive.Actions.Add(new SetTitle("{#ITEM:Name} Archiv"));
+            var ruleSet = new DeploymentRulesSet("Ordner ins Archiv") { StoreType = InfoStoreType.FileSystem };
+            ruleSet.AddRule(archive);
+            try
+            {
+                ruleSet.SaveToFile(Path.Combine(rules, "Archiv." + DeploymentRulesSet.RulesSetFileExtension));
+
+                // Tools > Options, Rule Engine: no rule set chosen yet; the folder added, Update, the rule set ticked.
+                Options.OptionSelectedRuleSets = new Dictionary<string, string>();
+                var panel = new RuleEnginePanel();
+                ((TextBox)panel.Controls.Find("textBoxRulesSetLocations", true).Single()).Lines = new[] { rules };
+                ((Button)panel.Controls.Find("btnUpdate", true).Single()).PerformClick();
+                ((ListView)panel.Controls.Find("listViewRulesSets", true).Single()).Items.Cast<ListViewItem>().Single().Checked = true;
+
+                var store = new FileSystemInfoStore();
+                Assert.True(new AddFileSystemRootCommand(store, "Projekte", tree, false).Execute());
+                var root = store.Roots.Single();
+                var options = new DeployItemsOptions(new InfoItemCollection { root }, root, null);
+                options.CreateOptions(root);
+                Assert.Equal("Unterlagen Büro Archiv", options[(CompositeInfoItem)root.AllDescendants.Single(i => i.Name == "Unterlagen Büro")].Title);
+            }
+            finally
+            {
+                if (before == null)
+                    File.Delete(parts);
+                else
+                    File.WriteAllText(parts, before);
+            }
         }
     }
 }

@@ -272,18 +272,17 @@ namespace Talnelio.DE2.OptionPanels
             {
                 // The saved path is resolved against the project before comparing it with the full
                 // file paths held in item tags.
-                string previouslySelectedRuleSetsPath = DeploymentRulesSet.ResolvePath(previouslySelectedRuleSets.Value, MainForm.Instance.CurrentProject);
+                string previouslySelectedRuleSetsPath = DeploymentRulesSet.ResolvePath(previouslySelectedRuleSets.Value, MainForm.Instance?.CurrentProject);
                 var previouslySelectedType = previouslySelectedRuleSets.Key;
 
-                // Only generic gives null instead of empty dictionary
-                if (previouslySelectedType == InfoStoreType.Generic || currentlySelectedRulesSets == null)
+                // Only generic gives null instead of empty dictionary; a rule set whose file is not there is passed over
+                if (previouslySelectedType == InfoStoreType.Generic || currentlySelectedRulesSets == null || !File.Exists(previouslySelectedRuleSetsPath))
                 {
                     continue;
                 }
 
-                // Try find the previously selected rule set
-                if (!currentlySelectedRulesSets.ContainsKey(previouslySelectedType) ||
-                    currentlySelectedRulesSets[previouslySelectedType] != previouslySelectedRuleSetsPath)
+                // Try find the previously selected rule set (a File System one also stands for HyperWave)
+                if (!currentlySelectedRulesSets.Values.Contains(previouslySelectedRuleSetsPath))
                 {
                     removedRulesSets.Add(previouslySelectedRuleSetsPath);
                 }
