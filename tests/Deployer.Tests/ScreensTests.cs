@@ -142,6 +142,9 @@ namespace Deployer.Tests
                 () => new SelectOwnerForm(security), () => new ConnectionWizardPanelConnectToSPS(reader, new WizardManager()),
                 () => (Control)Activator.CreateInstance(typeof(SPSReader).Assembly.GetType("Talnelio.DE2.SPS2003.Wizards.DeployWizardPanelItems"), new DeployItemsOptions(new InfoItemCollection { root }, root, null)),
                 () => new OptionsForm(new SPS2003InfoStoreVisualManager(sps)), () => new ConnectionWizardPanelChooseRoots(reader, new SPS2003InfoStoreVisualManager(sps)),
+                // The security pages' mapping panels, whose lists are virtual, as the Deploy Wizard's Done disposes them.
+                () => new DeployWizardPanelEntitiesMapping(new SecurityEntityMapping(security, security), new SecurityGroupsMapping(security, security), new InfoItemCollection { root }, root, new DeployItemsOptions(new InfoItemCollection { root }, root, null)),
+                () => new DeployWizardPanelGroupsMapping(new SecurityGroupsMapping(security, security), new InfoItemCollection { root }, root, new DeployItemsOptions(new InfoItemCollection { root }, root, null)),
             };
             var failed = new List<string>();
             try

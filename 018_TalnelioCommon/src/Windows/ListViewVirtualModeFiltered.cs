@@ -706,6 +706,17 @@ namespace Talnelio.Common.Windows
 			SelectedIndices.Clear();
 		}
 
+		/// <summary>
+		/// In virtual mode only the columns are cleared, as .NET Framework's Clear does (Mono's refuses there).
+		/// </summary>
+		public new void Clear()
+		{
+			if( VirtualMode )
+				Columns.Clear();
+			else
+				base.Clear();
+		}
+
 		#endregion
 
 		#region VisualStudio Component Methon
