@@ -148,9 +148,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
         private void FillDictionaryWithPropertiesFromConfigurationFile()
         {
-            // Throws if the PropertyToShowValueMapping key is absent from the app settings; an
-            // empty value adds nothing.
-            String propertiesToShowValueMapping = System.Configuration.ConfigurationManager.AppSettings["PropertyToShowValueMapping"].ToString();
+            // An empty value adds nothing; so does an absent one (Mono's save of the program's config, after a
+            // connection stores its credential type, drops the empty value).
+            String propertiesToShowValueMapping = System.Configuration.ConfigurationManager.AppSettings["PropertyToShowValueMapping"];
             if (!string.IsNullOrEmpty(propertiesToShowValueMapping))
             {
                 // Entries are separated by ';'; a duplicate name is added once.
