@@ -388,8 +388,10 @@ namespace Talnelio.DE2.SPS2003
                     securityEntityCommands.Add(commitCommand);
                     continue;
                 }
-                // Inheritance and permissions (Edit Permissions) come after the lists are made, in the order they were planned.
-                if (commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl)
+                // Inheritance and permissions of sites and lists (Edit Permissions) come after the lists are made, in the order they were planned;
+                // a folder's or a file's come after the uploads (below).
+                if ((commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl) &&
+                    (commitCommand.CommitInfoItem is SPS2003BaseList || !(commitCommand.CommitInfoItem is SPS2003Folder || commitCommand.CommitInfoItem is SPS2003File)))
                 {
                     securityCommands.Add(commitCommand);
                     continue;

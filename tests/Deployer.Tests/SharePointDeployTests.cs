@@ -125,6 +125,65 @@ namespace Deployer.Tests
             new CommitToSPS2003Command(target).Execute();
             Assert.Empty(library.RootFolder.Folders.Where(f => f.Name == "Docs"));
         }
+        /// <summary>
+        /// The Online target's committer dispatching one planned command, as its Commit does after the licence check; a folder and
+        /// a document go on past the manager's own licence check as the manager writes them (VerificationRunner.UploadPastTheCheck).
+        /// </summary>
+        private sealed class OnlineCommitter : Talnelio.DE2.SPS2003.Helper_classes.SPRemoteCommitter
+        {
+            public OnlineCommitter(SPS2013OnlineInfoStore store) : base(store) { InitContentsManager(); }
+
+            public bool CommitOne(Talnelio.Common.Commands.Command command, string siteUrl)
+            {
+                var site = new ClientContext(siteUrl);
+                if (command is CreateSPS2003FolderCommand made)
+                    made.NewFolder.SpsId = Talnelio.Common.SP2013OnlineHandler.ClientContextHandler.CreateListItem(site.Web.Lists.GetById(made.NewFolder.GetParentList().Guid), site,
+                        made.NewFolder.Url.Substring(0, made.NewFolder.Url.LastIndexOf('/')), made.NewFolder.Name, FileSystemObjectType.Folder).Id.ToString();
+                else if (command is CreateSPS2003FileCommand upload)
+                    upload.NewFile.SpsId = VerificationRunner.UploadPastTheCheck((Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentManager, (Talnelio.Common.SPS2003Handler.ListItem)typeof(SPS2003File).Assembly
+                        .GetType("Talnelio.DE2.SPS2003.SPS2003Converter").GetMethod("GetFileManager", new[] { typeof(SPS2003File) }).Invoke(null, new object[] { upload.NewFile }), upload.NewFile.DeploySource.Url).ToString();
+                else
+                    return ConcreteCommitCommand(command);
+                return true;
+            }
+        }
+
+        // The Deploy Wizard's security step plans "Use unique permissions" and "Modifying permissions" for each folder and file, with
+        // the permission mapping its progress step hands the target; one commit, in the store's order, sets them after the items.
+        [Fact]
+        public void AFolderTreesPermissionsGoThroughInOneCommit()
+        {
+            NewSite();
+            Directory.CreateDirectory(Path.Combine(_dir, "Docs", "Unterlagen Büro"));
+            File.WriteAllText(Path.Combine(_dir, "Docs", "Unterlagen Büro", "Bericht Ä.txt"), "Bericht");
+            var project = NewProject();
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            Assert.True(new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false).Execute());
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+            var items = new InfoItemCollection(source.Roots.Cast<InfoItem>());
+            var options = new DeployItemsOptions(items, library, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            var permissions = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
+            permissions.GenerateSuggestion(library, items, options);
+            target.InfoStoreSecurity.UpdatePermissionMapping(permissions);
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Assert.True(new Talnelio.DE2.SPS2003.Security.DeploySecurityCommand(deploy.SourceHandler, options).Execute());
+            Assert.Equal(10, target.GetSpecificCommand<CommitItemCommand>().Count(c => c.CommandType == CommitCommandType.SecurityInheritance || c.CommandType == CommitCommandType.SecurityAcl));
+            // And the library's own "Use unique permissions" (Edit Permissions).
+            Assert.True(new Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand(library).Execute());
+
+            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+            var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
+            Assert.Equal(new[] { true, true, true, true, true, true }, written.GetItems(CamlQuery.CreateAllItemsQuery()).Select(i => i.HasUniqueRoleAssignments).Concat(new[] { written.HasUniqueRoleAssignments }));
+        }
         // A drop (and "Deploy To...") asks the library under it: a target library takes a source file, a source one doesn't.
         [Fact]
         public void ATargetLibraryAcceptsASourceFileAndASourceLibraryRefusesIt()
