@@ -8,8 +8,8 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
     {
         public const string DefaultTalnelioPath = "Talnelio";
         public const string ServiceFolderName = "Talnelio SPO Migration";
-        public const string PackageFolderName = "Packages";
-        public const string LogFolderName = "Logs";
+        public const string PackageFolderName = "SPOPackages";
+        public const string LogFolderName = "Package Logs";
 
         public static class PackageStatuses
         {

@@ -337,8 +337,8 @@ namespace Talnelio.MigrationApi.NotificationTray
                 // "...\SPOPackages\abc\Package Logs", folders[^2] is "abc".
                 var folders = logPath.Split( '\\', Path.DirectorySeparatorChar );
                 var packageId = folders[folders.Length - 2];
-                string decryptedLogDir = Path.Combine( logPath, "DecryptedLogs" );
-                // When a DecryptedLogs subfolder exists, it is searched for .err files instead of
+                string decryptedLogDir = Path.Combine( logPath, "decrypted" );
+                // When a decrypted subfolder exists, it is searched for .err files instead of
                 // the folder itself, and its path is what gets written to the report.
                 if( Directory.Exists( decryptedLogDir ) )
                 {

@@ -6,8 +6,9 @@
 // there, in the storage's development account, and a job imports its package from the containers it
 // names into this tenant (the manifest's folders, files and their properties; encrypted blobs with
 // the job's key and the IV in their metadata; its URLs read decoded; an object that fails is logged as
-// its own error, counted in TotalErrors, and the rest go on), writes its log beside the manifest and
-// reports on its queue: JobQueued, JobStart, Log (LogPath), JobEnd. Where the tenant is kept in a file (StandInTenant.cs),
+// its own error, counted in TotalErrors, and the rest go on), writes its log, and its errors' log where
+// objects failed, beside the manifest and reports on its queue: JobQueued, JobStart, Log (LogPath, for
+// each log), JobEnd. Where the tenant is kept in a file (StandInTenant.cs),
 // the job runs in its own process (stubs/SPOMigrationJobStandIn), so that it outlives the program that
 // created it; else in this process. Without the storage setting the containers get names only.
 // Only the members the project calls (079's package writer).
@@ -161,7 +162,7 @@ namespace Microsoft.SharePoint.Client
         /// <summary>Imports the package the job names, then writes its log and reports its end.</summary>
         internal static void Import(string siteUrl, Guid webId, Guid id, string source, string manifest, string queue, byte[] key)
         {
-            var log = new StringBuilder();
+            StringBuilder log = new StringBuilder(), err = new StringBuilder();
             int objects = 0, errors = 0;
             var files = new CloudBlobContainer(new Uri(source));
             var metadata = new CloudBlobContainer(new Uri(manifest));
@@ -227,6 +228,7 @@ namespace Microsoft.SharePoint.Client
                     {
                         errors++;
                         log.AppendLine("Error " + url + ": " + ex.Message);
+                        err.AppendLine("Error " + url + ": " + ex.Message);
                     }
                 }
                 context.ExecuteQuery();
@@ -235,18 +237,23 @@ namespace Microsoft.SharePoint.Client
             {
                 errors++;
                 log.AppendLine("Error " + ex.Message);
+                err.AppendLine("Error " + ex.Message);
             }
             try
             {
-                // The log lies beside the manifest, encrypted as the package is (with a zero IV).
-                var logName = "Import-" + id + ".log";
-                var content = Encoding.UTF8.GetBytes(log.ToString());
-                if (key != null)
-                    using (var aes = Aes.Create())
-                    using (var encryptor = aes.CreateEncryptor(key, new byte[16]))
-                        content = encryptor.TransformFinalBlock(content, 0, content.Length);
-                metadata.GetBlockBlobReference(logName).UploadFromByteArray(content, 0, content.Length);
-                Report(queue, id, "Log", "LogPath", logName);
+                // The log and, where objects failed, their errors in a log of their own (.err) lie beside the manifest,
+                // encrypted as the package is (with a zero IV).
+                foreach (var extension in new[] { ".log", ".err" }.Take(errors == 0 ? 1 : 2))
+                {
+                    var logName = "Import-" + id + extension;
+                    var content = Encoding.UTF8.GetBytes((extension == ".log" ? log : err).ToString());
+                    if (key != null)
+                        using (var aes = Aes.Create())
+                        using (var encryptor = aes.CreateEncryptor(key, new byte[16]))
+                            content = encryptor.TransformFinalBlock(content, 0, content.Length);
+                    metadata.GetBlockBlobReference(logName).UploadFromByteArray(content, 0, content.Length);
+                    Report(queue, id, "Log", "LogPath", logName);
+                }
                 Report(queue, id, "JobEnd", "ObjectsProcessed", objects.ToString(), "TotalErrors", errors.ToString());
             }
             finally

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Client;
 using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
 using Talnelio.Common;
 using Talnelio.Common.Db;
 using Talnelio.Common.ExecutionReport;
@@ -303,9 +304,10 @@ namespace Deployer.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void MigrationPackage_OfAFolderWithTwoFiles_LandsInTheTenant_AndTheServiceAndTrayFollowItsJob(bool spoProvidedStorage)
+        [InlineData(true, false)]
+        [InlineData(false, false)]
+        [InlineData(true, true)]
+        public void MigrationPackage_OfAFolderWithTwoFiles_LandsInTheTenant_AndTheServiceAndTrayFollowItsJob(bool spoProvidedStorage, bool failingFile)
         {
             // The Deployer's side under its own config, the migration service moved to the test's (the storage setting
             // is the fixture's environment variable: the contents manager refreshes appSettings from the runner's config).
@@ -315,14 +317,14 @@ namespace Deployer.Tests
             config.Descendants("add").Single(a => (string)a.Attribute("key") == "SharePointOnline.StandInTenant").Remove();
             config.Root.Element("runtime")?.Remove();
             config.Root.Add(XDocument.Load(typeof(SPOMigrationTests).Assembly.Location + ".config").Root.Element("runtime"));
-            string configFile = Path.Combine(_host.Folder, "deployer-" + spoProvidedStorage + ".config");
+            string configFile = Path.Combine(_host.Folder, "deployer-" + spoProvidedStorage + failingFile + ".config");
             config.Save(configFile);
             // The domain stays loaded: Mono does not unload it cleanly once the storage client has run in it.
             var domain = AppDomain.CreateDomain("Deployer", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = configFile });
             var deployer = (MigrationPackageRunner)domain.CreateInstanceAndUnwrap(typeof(MigrationPackageRunner).Assembly.FullName, typeof(MigrationPackageRunner).FullName);
-            string site = "https://contoso.sharepoint.com/sites/migration" + spoProvidedStorage;
-            string source = Path.Combine(_host.Folder, "deploy-" + spoProvidedStorage);
-            string packageId = deployer.Migrate(source, site, spoProvidedStorage);
+            string site = "https://contoso.sharepoint.com/sites/migration" + spoProvidedStorage + failingFile;
+            string source = Path.Combine(_host.Folder, "deploy-" + spoProvidedStorage + failingFile);
+            string packageId = deployer.Migrate(source, site, spoProvidedStorage, failingFile);
 
             // The service follows the job to its end on the job's queue.
             var client = _host.Client();
@@ -330,9 +332,9 @@ namespace Deployer.Tests
                 Assert.True(DateTime.Now < until, "The job did not end: " + client.GetMigrationPackageByPackageId(packageId).Status);
             Assert.Contains(client.GetCompletedMigrationPackage(), p => p.PackageId == packageId);
             Assert.Equal(new[] { "Unterlagen Büro/Angebot Müller.txt plan " + source + "/Unterlagen Büro/Angebot Müller.txt",
-                "Unterlagen Büro/Übersicht Ärzte.bin a,b " + source + "/Unterlagen Büro/Übersicht Ärzte.bin" }, deployer.Landed(site));
+                "Unterlagen Büro/Übersicht Ärzte.bin a,b " + source + "/Unterlagen Büro/Übersicht Ärzte.bin" }.Take(failingFile ? 1 : 2), deployer.Landed(site));
 
-            // The tray program takes the completed package and tells of it.
+            // The tray program takes the completed package and tells of it, with the job's errors in the package's row of its report.
             string trayConfig = Path.Combine(_host.Folder, "Talnelio.MigrationApi.NotificationTray.exe.config");
             XDocument tray = XDocument.Load(Path.Combine(bin, "Talnelio.MigrationApi.NotificationTray.exe.config"));
             tray.Descendants("endpoint").Single().SetAttributeValue("address", _host.Address);
@@ -340,8 +342,9 @@ namespace Deployer.Tests
             var trayDomain = AppDomain.CreateDomain("NotificationTray", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = trayConfig });
             try
             {
-                var notification = ((ManagerConsoleRunner)trayDomain.CreateInstanceAndUnwrap(typeof(ManagerConsoleRunner).Assembly.FullName, typeof(ManagerConsoleRunner).FullName)).CompletedPackageNotification();
-                Assert.StartsWith("Package:" + packageId + " migration completed.", notification);
+                var notification = ((ManagerConsoleRunner)trayDomain.CreateInstanceAndUnwrap(typeof(ManagerConsoleRunner).Assembly.FullName, typeof(ManagerConsoleRunner).FullName)).CompletedPackageNotification(packageId);
+                Assert.StartsWith("Package:" + packageId + (failingFile ? " migration completed with some errors." : " migration completed."), notification[0]);
+                Assert.Equal(failingFile, notification[1].Contains("Error " + new Uri(site).AbsolutePath + "/SharedDocuments/Unterlagen Büro/Übersicht Ärzte.bin: "));
             }
             finally
             {
@@ -392,13 +395,21 @@ namespace Deployer.Tests
     /// <summary>Opens the tray program's auto-migration manager console, as its menu does, and reads its grid.</summary>
     public sealed class ManagerConsoleRunner : MarshalByRefObject
     {
-        /// <summary>The tray icon's check for completed migration packages, as its timer runs it; returns the balloon's text.</summary>
-        public string CompletedPackageNotification()
+        /// <summary>
+        /// The tray icon shown as its program shows it and its check for completed migration packages, as its timer runs it;
+        /// returns the balloon's text and the plain text of the package's row in the report.
+        /// </summary>
+        public string[] CompletedPackageNotification(string packageId)
         {
             var type = typeof(AutoMigrationManagerConsole).Assembly.GetType("Talnelio.MigrationApi.NotificationTray.TrayIcon");
             var trayIcon = Activator.CreateInstance(type, true);
+            type.GetMethod("Display").Invoke(trayIcon, null);
             type.GetMethod("CheckAndShowMigrationApiNotification").Invoke(trayIcon, null);
-            return ((NotifyIcon)type.GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(trayIcon)).BalloonTipText;
+            string balloon = ((NotifyIcon)type.GetField("_trayIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(trayIcon)).BalloonTipText;
+            ((IDisposable)trayIcon).Dispose();
+            var report = new HtmlAgilityPack.HtmlDocument();
+            report.Load((string)type.GetField("_logfilepath", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            return new[] { balloon, WebUtility.HtmlDecode(report.DocumentNode.SelectNodes("//tr").Last(r => r.InnerText.Contains(packageId)).InnerText) };
         }
 
         public string[] ListedPlanIds()
@@ -441,8 +452,8 @@ namespace Deployer.Tests
             return (T)typeof(PackageCreator).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(creator);
         }
 
-        /// <summary>Returns the package's id.</summary>
-        public string Migrate(string folder, string siteUrl, bool spoProvidedStorage)
+        /// <summary>Returns the package's id. A failing file's blob is removed between its upload and the job.</summary>
+        public string Migrate(string folder, string siteUrl, bool spoProvidedStorage, bool failingFile)
         {
             var creator = Plan(folder, siteUrl, spoProvidedStorage, out var project, out var target, out var commands, out var spTarget);
             string packageId = Guid.NewGuid().ToString();
@@ -459,6 +470,9 @@ namespace Deployer.Tests
                 // Its closing licence check before the upload: no licensing service answers.
             }
             Call(creator, "UploadFilesToAzure", package, package.Items.Where(i => i is SpoFile).ToDictionary(i => i, i => commands.First(c => c.CommitInfoItem.Name == i.Name)), commands, target.CommitReport);
+            if (failingFile)
+                new CloudBlobContainer(new Uri(package.FileContainerSasUrl)).GetBlockBlobReference(package.Items.OfType<SpoFile>().Single(f => f.Name == "Übersicht Ärzte.bin").FileValue)
+                    .DeleteIfExists(DeleteSnapshotsOption.IncludeSnapshots);
             Call(creator, "UpdateMigrationApiService", package.Migrate().ToString(), package);
             return packageId;
         }
