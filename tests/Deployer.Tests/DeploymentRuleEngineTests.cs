@@ -101,5 +101,25 @@ namespace Deployer.Tests
                     File.WriteAllText(parts, before);
             }
         }
+
+        // A chosen File System rule set (it also stands for HyperWave) that is no longer in the locations: Update names it once.
+        [Fact]
+        public void ARemovedRuleSetIsNamedOnceInTheWarning()
+        {
+            string rules = Path.Combine(_dir, "Regeln"), file = Path.Combine(_dir, "Archiv." + DeploymentRulesSet.RulesSetFileExtension);
+            Directory.CreateDirectory(rules);
+            File.WriteAllText(file, "");
+            Options.OptionSelectedRuleSets = new Dictionary<string, string> { { "FileSystem", file } };
+            var panel = new RuleEnginePanel();
+            ((TextBox)panel.Controls.Find("textBoxRulesSetLocations", true).Single()).Lines = new[] { rules };
+            var shown = new List<string>();
+            using (var user = new Timer { Interval = 200 })
+            {
+                user.Tick += (sender, e) => Application.OpenForms.OfType<Talnelio.Common.MessageBoxes.MessageBoxForm>().ToList().ForEach(f => { shown.AddRange(f.Controls.Find("label", true).Select(l => l.Text)); f.Close(); });
+                user.Start();
+                ((Button)panel.Controls.Find("btnUpdate", true).Single()).PerformClick();
+            }
+            Assert.Equal(new[] { "The following (previously selected) rule sets were removed:\n " + file }, shown);
+        }
     }
 }

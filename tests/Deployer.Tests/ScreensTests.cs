@@ -401,10 +401,13 @@ namespace Deployer.Tests
                     var load = new LoadProjectCommand(project);
                     load.Executed += StartOpenProjectCommand.LoadProjectCmdExecuted;
                     bool opened = new Talnelio.DE2.Main.OpenProjectCommand(project).Execute() && load.Execute();
-                    Application.DoEvents();
+                    // The tree is filled on its panel's timer: the user waits for it, a few seconds at most.
+                    TreeView tree = ConnectionWizardTests.All(main.GetPanelOfStore(source)).OfType<TreeView>().First();
+                    for (var until = DateTime.Now.AddSeconds(5); tree.Nodes.Count == 0 && DateTime.Now < until; System.Threading.Thread.Sleep(50))
+                        Application.DoEvents();
                     AppDomain.CurrentDomain.SetData("result", new[] { opened.ToString(), Tabs(main, "tabControlSources"), Tabs(main, "tabControlTargets"),
                         (main.CurrentSourceStore == source) + " " + (main.CurrentTargetStore == target),
-                        string.Join(",", ConnectionWizardTests.All(main.GetPanelOfStore(source)).OfType<TreeView>().First().Nodes.Cast<TreeNode>().Select(n => n.Text.Split(' ')[0])) });
+                        string.Join(",", tree.Nodes.Cast<TreeNode>().Select(n => n.Text.Split(' ')[0])) });
                     new Talnelio.DE2.Main.CloseProjectCommand(project).Execute();
                 }
             }

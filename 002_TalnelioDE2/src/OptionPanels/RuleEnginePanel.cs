@@ -282,7 +282,7 @@ namespace Talnelio.DE2.OptionPanels
                 }
 
                 // Try find the previously selected rule set (a File System one also stands for HyperWave)
-                if (!currentlySelectedRulesSets.Values.Contains(previouslySelectedRuleSetsPath))
+                if (!currentlySelectedRulesSets.Values.Contains(previouslySelectedRuleSetsPath) && !removedRulesSets.Contains(previouslySelectedRuleSetsPath))
                 {
                     removedRulesSets.Add(previouslySelectedRuleSetsPath);
                 }
