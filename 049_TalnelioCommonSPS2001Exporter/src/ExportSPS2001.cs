@@ -32,6 +32,7 @@ namespace Talnelio.Common.SPS2001Exporter
 		private readonly string _destFolder = ".";
 		private readonly string _workspaceHref;
 		private readonly string _documentsRootHref;
+		private readonly string _documentsRootPath;
 		private readonly string _username = "";
 		private readonly string _password = "";
 		private int _allFolderNumberInRoot;
@@ -96,6 +97,9 @@ namespace Talnelio.Common.SPS2001Exporter
 			// backslashes turned into forward slashes. The result is URL-decoded because later SQL
 			// scopes and PKMCDO opens take decoded paths.
 			_documentsRootHref = UrlDecode(_workspaceHref.Replace(@"\", "/") + "/" + spsDocumentsFolderName.Replace(@"\", "/").Trim(StringSplits.Slash));
+			// The transforms compare the root with the hrefs the server answers, so they get it escaped as the server
+			// escapes an href's segments (UTF-8), with "%20" read as a space as they read the hrefs'.
+			_documentsRootPath = Uri.EscapeDataString(_documentsRootHref).Replace("%2F", "/").Replace("%3A", ":").Replace("%20", " ");
 
 			_destFolder = destinationPath.TrimEnd(StringSplits.Slashes).Replace(@"\", "/");
 			// Whitespace just before a slash is removed from the destination, so "C:/Out /Sub"
@@ -779,7 +783,7 @@ namespace Talnelio.Common.SPS2001Exporter
 			DOMDocument60Class outXml;
 
 			outXml = Transform2(subFoldersXml, @"SPSFolder.xsl",
-				"documentsRootPath", _documentsRootHref);
+				"documentsRootPath", _documentsRootPath);
 
 			Log.WriteLine(LogLevel.Verbose, LOG_NAME, "GetSPSSubFoldersXML Succeeded.");
 			Log.WriteLine(LogLevel.Verbose, SAFE_LOG_NAME, "GetSPSSubFoldersXML Succeeded.");
@@ -820,7 +824,7 @@ namespace Talnelio.Common.SPS2001Exporter
 
 			DOMDocument60Class documentsOutXml = Transform2(documents, @"SPSDocument.xsl",
 				"physicalRootPath", FILE_SYSTEM_ROOT.TrimEnd(StringSplits.Slashes),
-				"documentsRootPath", _documentsRootHref, "doXmlNameDecode", "1");
+				"documentsRootPath", _documentsRootPath, "doXmlNameDecode", "1");
 			// Runs a further schema search for each folder, and replaces each document's
 			// content-class URN with its profile title when a profile of that name has one.
 			SetProfileName(documentsOutXml);
@@ -893,7 +897,7 @@ namespace Talnelio.Common.SPS2001Exporter
 
 			files.documentElement.appendChild(_propertiesXML.documentElement.cloneNode(true));
 			DOMDocument60Class filesOutXml = Transform2(files, @"SPSDocument.xsl", "physicalRootPath", FILE_SYSTEM_ROOT.TrimEnd(StringSplits.Slashes),
-				"documentsRootPath", _documentsRootHref, "doXmlNameDecode", "1");
+				"documentsRootPath", _documentsRootPath, "doXmlNameDecode", "1");
 			SetProfileName(filesOutXml);
 
 			Log.WriteLine(LogLevel.Verbose, LOG_NAME, "GetSPSDocuments Succeeded");

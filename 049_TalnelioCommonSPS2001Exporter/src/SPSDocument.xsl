@@ -77,8 +77,8 @@
     </xsl:if>
   </xsl:template>
 
-  <!-- The text with each "from" read as a space: "%20" in hrefs (the documents root path comes decoded), "_x0020_"
-       in encoded names. -->
+  <!-- The text with each "from" read as a space: "%20" in hrefs (the documents root path comes escaped alike with it
+       read so), "_x0020_" in encoded names. -->
   <xsl:template name="spaces">
     <xsl:param name="text"/>
     <xsl:param name="from" select="'%20'"/>

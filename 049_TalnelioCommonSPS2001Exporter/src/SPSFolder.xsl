@@ -38,7 +38,7 @@
     </folders>
   </xsl:template>
 
-  <!-- The text with each "%20" read as a space (hrefs come encoded, the documents root path decoded). -->
+  <!-- The text with each "%20" read as a space (hrefs come escaped, the documents root path escaped alike with it read so). -->
   <xsl:template name="spaces">
     <xsl:param name="text"/>
     <xsl:choose>
