@@ -396,10 +396,13 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            // Newly created files are secured against their own deploy source. The flag is always
-            // false at this point.
+            // Newly created files are secured against their own deploy source, unless the loop above
+            // secured them already (a second pass would break their inheritance again, which fails).
+            // The flag is always false at this point.
             foreach (var newInfoItem in _newDeployedItems)
             {
+                if (_targetToSourceItems.ContainsKey(newInfoItem))
+                    continue;
                 var deploySource = (InfoItemCollection)newInfoItem.DeploySource;
                 SetInfoItemSecurity(newInfoItem, deploySource, reportMode, securityDeployReport, isItemSecurityUnique);
                 isItemSecurityUnique = false;

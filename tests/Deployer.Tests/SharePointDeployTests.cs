@@ -171,7 +171,13 @@ namespace Deployer.Tests
             target.InfoStoreSecurity.UpdatePermissionMapping(permissions);
             var deploy = new DeployToSPSCommand(options);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
-            Assert.True(new Talnelio.DE2.SPS2003.Security.DeploySecurityCommand(deploy.SourceHandler, options).Execute());
+            // None of its commands fails (a file's second "Use unique permissions" did).
+            var failed = new List<string>();
+            EventHandler<Talnelio.Common.Commands.CommandFailedEventArgs> onFailed = (sender, e) => failed.Add(e.Command.Description);
+            Talnelio.Common.Commands.CommandManager.CommandFailed += onFailed;
+            try { Assert.True(new Talnelio.DE2.SPS2003.Security.DeploySecurityCommand(deploy.SourceHandler, options).Execute()); }
+            finally { Talnelio.Common.Commands.CommandManager.CommandFailed -= onFailed; }
+            Assert.Empty(failed);
             Assert.Equal(10, target.GetSpecificCommand<CommitItemCommand>().Count(c => c.CommandType == CommitCommandType.SecurityInheritance || c.CommandType == CommitCommandType.SecurityAcl));
             // And the library's own "Use unique permissions" (Edit Permissions).
             Assert.True(new Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand(library).Execute());
@@ -181,6 +187,8 @@ namespace Deployer.Tests
             using (var committer = new OnlineCommitter(target))
                 foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
                     Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+            // No item of the site is drawn problematic (its files' Created By and Modified By are the system account).
+            Assert.Empty(((CompositeInfoItem)library.Parent).AllDescendants.Where(TargetValidator.IsProblematic));
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal(new[] { true, true, true, true, true, true }, written.GetItems(CamlQuery.CreateAllItemsQuery()).Select(i => i.HasUniqueRoleAssignments).Concat(new[] { written.HasUniqueRoleAssignments }));
         }
