@@ -80,7 +80,7 @@ namespace Deployer.Tests
         }
 
         // Reads the site into the Online store as the connection wizard does; returns its "Shared Documents" library.
-        private SPS2003DocumentLibrary Connect(SPS2013OnlineInfoStore store)
+        private SPS2003DocumentLibrary Connect(SPS2013OnlineInfoStore store, bool versions = false)
         {
             // Signed in with the browser's cookies (an option of the program), not through an Azure app.
             Options.OptionUseAzureAuthentication = false;
@@ -92,6 +92,7 @@ namespace Deployer.Tests
             reader.VirtualServers.Add(store.NetworkConfiguration.VirtualServers.First());
             reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
             reader.TotalDepthToGoForReadingSubsite = 2;
+            reader.ReadAllDocumentVersions = versions;
             var connect = new ConnectToSPSCommand(reader);
             Assert.True(connect.Execute(), connect.Exception?.ToString());
             return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
@@ -183,6 +184,42 @@ namespace Deployer.Tests
                     Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal(new[] { true, true, true, true, true, true }, written.GetItems(CamlQuery.CreateAllItemsQuery()).Select(i => i.HasUniqueRoleAssignments).Concat(new[] { written.HasUniqueRoleAssignments }));
+        }
+        // A tree in the library, as a committed deploy leaves it; in the target a document of 3 versions, a folder of two and another
+        // document are deleted and a folder renamed, File > Save, and the project opened again (as /commit /nogui opens it) commits them all.
+        [Fact]
+        public void DeletesPlannedInTheTargetCommitAfterTheProjectIsOpenedAgain()
+        {
+            var root = NewSite().RootFolder;
+            FileCreationInformation Text(string name) => new FileCreationInformation { Url = name, Content = System.Text.Encoding.UTF8.GetBytes(name) };
+            foreach (var name in new[] { "Grundriss Erdgeschoss.txt", "Kontakte B\u00fcro.txt", "Bleibt.txt" })
+                root.Files.Add(Text(name));
+            new ClientContext(_siteUrl).Web.Lists.GetByTitle("Shared Documents").EnableVersioning = true;
+            for (int version = 2; version <= 3; version++)
+                root.Files.Add(new FileCreationInformation { Url = "Grundriss Erdgeschoss.txt", Content = new byte[version], Overwrite = true });
+            var fotos = root.Folders.Add("Fotos Baustelle");
+            fotos.Files.Add(Text("Eins.txt"));
+            fotos.Files.Add(Text("Zwei.txt"));
+            root.Folders.Add("Pl\u00e4ne").Files.Add(Text("Plan.txt"));
+            var project = NewProject();
+            var library = Connect((SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target), true);
+            foreach (var name in new[] { "Grundriss Erdgeschoss.txt", "Fotos Baustelle", "Kontakte B\u00fcro.txt" })
+                Assert.True(new DeleteItemCommand(library.Children.Cast<InfoItem>().Single(i => i.Name == name)).Execute());
+            Assert.True(new RenameSPS2003ItemCommand(library.Children.Cast<InfoItem>().Single(i => i.Name == "Pl\u00e4ne"), "Pl\u00e4ne alt").Execute());
+            Assert.True(new SaveProjectCommand(project).Execute());
+
+            // Opened again as the open command opens it (the browser's cookies it then loads need the program's registrations, TzDE2App).
+            project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            new LoadProjectCommand(project).Execute();
+            // The commit stops at the licence check; behind it the committer runs the store's commands in its order.
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            var written = new ClientContext(_siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder;
+            Assert.Equal("Bleibt.txt", string.Join(",", written.Files.Select(f => f.Name)));
+            Assert.Equal("Pl\u00e4ne alt:Plan.txt", string.Join(",", written.Folders.Select(f => f.Name + ":" + string.Join(",", f.Files.Select(x => x.Name)))));
         }
         // A drop (and "Deploy To...") asks the library under it: a target library takes a source file, a source one doesn't.
         [Fact]

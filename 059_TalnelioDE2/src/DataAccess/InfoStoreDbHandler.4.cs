@@ -735,9 +735,13 @@ namespace Talnelio.DE2.DataAccess
 
             // Removing an item that was added and not yet saved drops it, together with its
             // versions, from both collections, unless ExecuteDeleteBeforeCommit is set. In that
-            // case it is kept as Remove so that a delete is still sent.
+            // case it is kept as Remove so that a delete is still sent. An item only marked deleted
+            // (still among its parent's children) stays Add: it is saved marked deleted, so that its
+            // planned delete finds it when the project is opened again.
             if (state == ModificationType.Add && !e.Item.ExecuteDeleteBeforeCommit)
             {
+                if (e.Item.Parent != null && e.Item.Parent.Children.ContainsVersions(e.Item))
+                    return;
                 lock (_modifiedItemsOrdered)
                 {
                     if (e.Item.Versions != null)
