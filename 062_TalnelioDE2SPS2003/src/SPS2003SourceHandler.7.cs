@@ -149,7 +149,7 @@ namespace Talnelio.DE2.SPS2003
                     // The pending existing item is deleted only if no DeleteItemCommand for it has
                     // run yet, so it is never deleted twice. Any failure here is ignored and
                     // deployment continues.
-                    if (tempExistingItem != null && !tempExistingItem.InfoStore.ExecutedCommands.Any(s => s.GetType() == typeof(DeleteItemCommand) && ((DeleteItemCommand)s).CommitInfoItem == tempExistingItem))
+                    if (tempExistingItem != null && !tempExistingItem.InfoStore.GetSpecificCommand<DeleteItemCommand>().Any(s => s.GetType() == typeof(DeleteItemCommand) && s.CommitInfoItem == tempExistingItem))
                     {
                         var deleteCommand = new DeleteItemCommand(tempExistingItem);
                         // When the delete must happen before commit, the item's identity is copied

@@ -41,7 +41,8 @@ namespace Talnelio.DE2.SPS2003
         private const string LogName = "SPS2003SourceHandler";
         #endregion
 
-        private InfoItem tempExistingItem;
+        // One per thread: DeployAllNonComposites deploys each folder's items on a thread of its own.
+        [ThreadStatic] private static InfoItem tempExistingItem;
 
         #region ctor
 

@@ -582,6 +582,74 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void ASecondDeployOverwritingIntoTheReusedFolderReplacesEachDocumentWithAllItsVersions()
+        {
+            // A 2003 library: a folder with a document of 2 versions, beside it documents of 1, 2, 3 and 3 versions, and more of one
+            // version in both, so that the folder's documents and those beside it are deployed side by side.
+            _server.AddList(_server.Url, "Berichte Süd", 101, true);
+            UpdateListItems(_server.Url, "Berichte Süd", "<Method ID='1' Cmd='New'><Field Name='FSObjType'>1</Field><Field Name='BaseName'>Archiv Nord</Field></Method>");
+            var docs = new[] { "Archiv Nord/Lagerliste Öl.txt", "Protokoll März.txt", "Zahlen", "Bericht", "Großes Bild" }
+                .Concat(Enumerable.Range(1, 9).Select(i => (i > 3 ? "Archiv Nord/" : "") + "Beleg " + i)).ToArray();
+            int[] counts = { 2, 1, 2, 3, 3, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
+            using (var client = new System.Net.WebClient())
+                for (int i = 0; i < docs.Length; i++)
+                    for (int version = 1; version <= counts[i]; version++)
+                        client.UploadString(_server.Url + "Berichte Süd/" + docs[i], "PUT", docs[i] + " " + version);
+            const string siteUrl = "https://contoso.sharepoint.com/sites/reuse2003";
+            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Reuse");
+            var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
+            tenant.Lists.GetByTitle("Documents").EnableVersioning = true;
+
+            // Each deploy from a new project: the library's folder and documents dropped on the Online library with all their versions;
+            // the commit stops at the licence check, and behind it the store's commands run in its order (the folder made and each
+            // version written as the Online manager does), after the plan's deletes are checked.
+            void DeployAndCommit(string project, DeployItemsOptions.ExistingItemsHandling handling, bool useExistingFolders, IEnumerable<string> deleted)
+            {
+                var opened = NewProject(project);
+                var target = ConnectOnline(opened, siteUrl);
+                var library = ((CompositeInfoItem)Connect(opened, InfoStoreLocation.Source, true).FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Berichte Süd");
+                var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
+                Options.OptionDeployUseExistingContainers = useExistingFolders;
+                var options = new DeployItemsOptions(new InfoItemCollection(library.Children.Cast<InfoItem>()), documents, new Dictionary<InfoItem, string>());
+                options.CreateOptions();
+                options.UpdateChildrenPropertySets();
+                options.CreateMappings();
+                options.DeploySecurity = false;
+                options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
+                options.HandleExisting = handling;
+                Options.OptionHandleExistingItem = (HandleExistingItem)handling;
+                var deploy = new DeployToSPSCommand(options);
+                // The folder's documents and those beside it go on threads of their own; here they step together (each document waits
+                // for one of the other thread's), as they meet on a busier machine.
+                var pace = new System.Threading.Barrier(2);
+                deploy.SourceHandler.ItemDeployed += (s, e) => { if (!(e.Sps2003Item is CompositeInfoItem)) pace.SignalAndWait(1000); };
+                Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+                Options.OptionDeployUseExistingContainers = false;
+                Assert.Equal(deleted, target.GetSpecificCommand<DeleteItemCommand>().Select(c => c.CommitInfoItem.Url.Substring(documents.Url.Length + 1)).OrderBy(n => n));
+                new CommitToSPS2003Command(target).Execute();
+                using (var committer = new OnlineCommitter(target))
+                    foreach (Command command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                        if (command is CreateSPS2003FileCommand upload)
+                            committer.WriteVersions((SPS2003File)upload.CommitInfoItem, _dir);
+                        else if (command is CreateSPS2003FolderCommand made)
+                            ClientContextHandler.CreateListItem(tenant.Lists.GetById(documents.Guid), new Microsoft.SharePoint.Client.ClientContext(siteUrl), documents.Url, made.NewFolder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
+                        else
+                            Assert.True(committer.CommitOne(command), command + ": " + (command as CommitCommand)?.FailureMessage);
+            }
+            string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
+            string[] Versions() => docs.Select(name => tenant.GetFileByServerRelativeUrl("/sites/reuse2003/Shared Documents/" + name))
+                .Select(file => file.Exists ? string.Join(", ", file.Versions.AsEnumerable().Select(v => Text(v.OpenBinaryStream().Value)).Concat(new[] { Text(file.OpenBinaryStream().Value) })) : null).ToArray();
+            var written = docs.Select((name, i) => string.Join(", ", Enumerable.Range(1, counts[i]).Select(version => name + " " + version))).ToArray();
+            DeployAndCommit("first", DeployItemsOptions.ExistingItemsHandling.AddExtensionToNew, false, new string[0]);
+            Assert.Equal(written, Versions());
+
+            // Again with "Overwrite matching files" and "Use existing folders hierarchy": each document's own delete is planned, and
+            // each arrives again with all its versions.
+            DeployAndCommit("overwrite", DeployItemsOptions.ExistingItemsHandling.Overwrite, true, docs.OrderBy(n => n));
+            Assert.Equal(written, Versions());
+        }
+
+        [Fact]
         public void AColumnWithASpaceInItsNameIsReadWithItsValue()
         {
             // A Number column "Fleet size" added to the library as a 2003 user adds it (named Fleet_x0020_size), and a document's value in it.
