@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using Talnelio.Common;
 using Talnelio.Common.Db;
+using Talnelio.Common.Security;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.Windows.Wizard;
 using Talnelio.DE2;
@@ -160,6 +161,43 @@ namespace Deployer.Tests
                     File.Delete(settings);
             }
             Assert.True(failed.Count == 0, string.Join("\n\n", failed));
+        }
+
+        // Edit Permissions' Add (the visual manager's ShowSelectSecurityEntityDialog): the "Users / Groups" form's virtual list,
+        // loaded on its worker, shows the store's entities under Mono, and OK gives the one ticked.
+        [Fact]
+        public void TheUsersAndGroupsFormListsItsEntitiesAndGivesTheTickedOne()
+        {
+            var store = new FileSystemInfoStore();
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "docs"), false).Execute());
+            var security = new FileSystemInfoStoreSecurity(store);
+            security.AddEntity(new User("dom\\ann", "Ann Smith", "u1"));
+            security.AddEntity(new Group("Editors", "Editors", "", "g1"));
+            var rows = new List<string>();
+            int dark = 0, ticks = 0;
+            var timer = new Timer { Interval = 500 };
+            timer.Tick += (sender, e) =>
+            {
+                var form = Application.OpenForms.OfType<SelectSecurityEntitiesForm>().Single();
+                var list = (ListView)form.Controls.Find("listViewAllMembers", true).Single();
+                if (list.VirtualListSize < 2 && ++ticks < 60)
+                    return;
+                timer.Stop();
+                form.DialogResult = DialogResult.OK;
+                rows.AddRange(Enumerable.Range(0, list.VirtualListSize).Select(i => list.Items[i].Text));
+                // The rows are drawn: below the header, the list on the screen holds their text.
+                var shot = new System.Drawing.Bitmap(list.Width, list.Height);
+                using (var g = System.Drawing.Graphics.FromImage(shot))
+                    g.CopyFromScreen(list.PointToScreen(System.Drawing.Point.Empty), System.Drawing.Point.Empty, list.Size);
+                dark = Enumerable.Range(0, shot.Width * (shot.Height - 30)).Count(p => shot.GetPixel(p % shot.Width, 25 + p / shot.Width).GetBrightness() < 0.3);
+                // As Mono's ListView ticks a row's box on a click.
+                list.Items[1].Checked = true;
+            };
+            timer.Start();
+            SecurityEntityCollection picked = security.CreateVisualManager().ShowSelectSecurityEntityDialog(store.Roots.Single());
+            Assert.Equal(new[] { "Ann Smith (dom\\ann)", "Editors" }, rows);
+            Assert.True(dark > 0);
+            Assert.Equal("Editors", picked.Cast<SecurityEntity>().Single().ToString());
         }
     }
 

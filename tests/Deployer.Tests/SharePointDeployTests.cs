@@ -184,6 +184,30 @@ namespace Deployer.Tests
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal(new[] { true, true, true, true, true, true }, written.GetItems(CamlQuery.CreateAllItemsQuery()).Select(i => i.HasUniqueRoleAssignments).Concat(new[] { written.HasUniqueRoleAssignments }));
         }
+        // Edit Permissions' OK (StartManageSPS2007SecurityCommand) plans a group added with Add as the form keeps it (Added, with
+        // the roles ticked for it); after the commit the library holds the group with its role.
+        [Fact]
+        public void AGroupAddedInEditPermissionsIsHeldByTheLibraryAfterTheCommit()
+        {
+            NewSite();
+            new ClientContext(_siteUrl).Web.SiteGroups.Add(new GroupCreationInformation { Title = "Projekt Team" });
+            var target = (SPS2013OnlineInfoStore)NewProject().AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+            Assert.True(new Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand(library).Execute());
+            var team = target.InfoStoreSecurity.GetAclAvailableEntities(library).Single(e => e.Name == "Projekt Team");
+            var contribute = target.InfoStoreSecurity.GetItemSecurityRoles(library).Single(r => r.DisplayName == "Contribute");
+            var added = new Dictionary<Talnelio.Common.Security.SecurityEntity, Talnelio.DE2.BusinessLogic.Security.AceOptions>
+                { { team, new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(team, new[] { contribute }, ModificationType.Added) } };
+            Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(added, library).Execute());
+
+            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
+            Assert.Equal("Projekt Team: Contribute", string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name)))));
+        }
         // A drop (and "Deploy To...") asks the library under it: a target library takes a source file, a source one doesn't.
         [Fact]
         public void ATargetLibraryAcceptsASourceFileAndASourceLibraryRefusesIt()

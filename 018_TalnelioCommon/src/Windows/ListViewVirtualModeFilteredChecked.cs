@@ -24,6 +24,13 @@ namespace Talnelio.Common.Windows
             }
         }
 
+        public ListViewVirtualModeFilteredChecked()
+        {
+            _oCheckedCache = new Dictionary<Object, Boolean>();
+            // Mono ticks a virtual row on a click on its box or on space and raises ItemChecked.
+            ItemChecked += fillItemModel;
+        }
+
         protected override void WndProc(ref Message m)
         {
             // At the end of a scroll, redraw the whole control and its children so rows that have

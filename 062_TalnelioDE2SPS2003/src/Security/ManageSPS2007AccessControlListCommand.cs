@@ -21,8 +21,8 @@ namespace Talnelio.DE2.SPS2003.Security
 		#endregion
 
 		/// <summary>
-		/// Applies each entity's role options to the item's own ACL: Override and Modify make the
-		/// entity's roles equal the chosen set; any other type removes all its entries.
+		/// Applies each entity's role options to the item's own ACL: an entity added or changed in
+		/// Edit Permissions gets the chosen set of roles; a removed one loses all its entries.
 		/// </summary>
 		protected override void ModifyAccessControlList()
 		{
@@ -42,8 +42,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				//Get entity's acl entries.
 				List<AccessControlListEntry> entries = new List<AccessControlListEntry>(_acl[entity]);
 				//Remove non match.
-				if (roleOptions.Modification == ModificationType.Modified ||
-					roleOptions.Modification == ModificationType.Modify)
+				if (roleOptions.Modification != ModificationType.Removed)
 				{
 					//Remove Roles that where removed.
 					foreach (AccessControlListEntry entry in entries)
@@ -63,7 +62,7 @@ namespace Talnelio.DE2.SPS2003.Security
 						}
 					}
 				}
-				else //roleOptions.Modification == ModificationType.Revert
+				else //roleOptions.Modification == ModificationType.Removed
 				{
 					foreach (AccessControlListEntry entry in entries)
 					{

@@ -25,10 +25,9 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
             InitializeComponent();
 
-            // Owner drawing and the item delegate are set after InitializeComponent so they
+            // The item delegate and the filtering delay are set after InitializeComponent so they
             // override the designer values, including the filtering delay of 100 which becomes
             // 500.
-            listViewAllMembers.OwnerDraw = true;
             listViewAllMembers.FilteringDelay = 500;
             // The image list and the icon indexes used in CreateListViewItem come from the same
             // visual manager, so they stay consistent.
