@@ -342,6 +342,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     DiscussionRelatedHandlingDuringRead(list, readVersions, huge, replesToDiscussionItems);
 
                 }
+                // Items read with their security take their permissions (an inheriting one none).
+                if (readSecurity)
+                    GetItemsPermissions(huge);
                 return huge;
             }
             catch (Exception)

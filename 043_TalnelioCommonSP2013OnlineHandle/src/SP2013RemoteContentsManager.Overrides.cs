@@ -167,8 +167,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public override ItemCollection GetItemsAndProperties(SPList list, Folder folder, PropertyCollection props, bool readVersions, bool readOnlyFolders, string specificItemUrl, bool updateLrsDB)
         {
-            // With an item URL only that item is returned.
-            var items = GetItemsAndProperties(list, folder, props, readVersions, readOnlyFolders, false, false);
+            // With an item URL only that item is returned; the items' security is read as the options ask ("Read Security").
+            var items = GetItemsAndProperties(list, folder, props, readVersions, readOnlyFolders, Options.OptionReadSecurity, false);
             if (string.IsNullOrEmpty(specificItemUrl))
                 return items;
             var result = new ItemCollection();

@@ -80,21 +80,22 @@ namespace Deployer.Tests
         }
 
         // Reads the site into the Online store as the connection wizard does; returns its "Shared Documents" library.
-        private SPS2003DocumentLibrary Connect(SPS2013OnlineInfoStore store)
+        private SPS2003DocumentLibrary Connect(SPS2013OnlineInfoStore store, string siteUrl = null, string library = "Shared Documents")
         {
+            siteUrl = siteUrl ?? _siteUrl;
             // Signed in with the browser's cookies (an option of the program), not through an Azure app.
             Options.OptionUseAzureAuthentication = false;
             Options.OptionUseIECookieBasedAuthentication = true;
             var reader = (SPSReader)store.CreateReader();
-            reader.ServerName = _siteUrl;
-            Assert.True(reader.CheckPermissions(_siteUrl, "", "", null, null, null));
+            reader.ServerName = siteUrl;
+            Assert.True(reader.CheckPermissions(siteUrl, "", "", null, null, null));
             reader.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection();
             reader.VirtualServers.Add(store.NetworkConfiguration.VirtualServers.First());
             reader.RootSites = reader.GetRootSitesOfVirtualServer(reader.VirtualServers[0]);
             reader.TotalDepthToGoForReadingSubsite = 2;
             var connect = new ConnectToSPSCommand(reader);
             Assert.True(connect.Execute(), connect.Exception?.ToString());
-            return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Shared Documents");
+            return ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == library);
         }
 
         [Fact]
@@ -183,6 +184,58 @@ namespace Deployer.Tests
                     Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal(new[] { true, true, true, true, true, true }, written.GetItems(CamlQuery.CreateAllItemsQuery()).Select(i => i.HasUniqueRoleAssignments).Concat(new[] { written.HasUniqueRoleAssignments }));
+        }
+        // An Online source folder with its own permissions (set through the client object model), deployed with "Deploy security"
+        // into another Online site: its users and their roles arrive on the target folder; its sub-folder keeps inheriting.
+        [Fact]
+        public void AnOnlineFoldersOwnPermissionsReachTheTarget()
+        {
+            string sourceUrl = _siteUrl + "sued";
+            StandInTenant.CreateSiteCollection(sourceUrl, "Süd");
+            NewSite();
+            var folder = new ClientContext(sourceUrl).Web.Lists.Add(new ListCreationInformation { Title = "Dokumente Süd", TemplateType = 101 }).RootFolder.Folders.Add("Vertraulich Ä");
+            folder.Folders.Add("Entwürfe");
+            folder.ListItemAllFields.BreakRoleInheritance(false, false);
+            // The users are the tenant's: on both sites, with their roles on the source folder.
+            foreach (var web in new[] { new ClientContext(sourceUrl).Web, new ClientContext(_siteUrl).Web })
+                foreach (var user in new[] { "Jörg Hälg|Contribute", "Noémie Favre|Read" })
+                {
+                    var name = user.Split('|');
+                    var member = web.EnsureUser("i:0#.f|membership|" + name[0].Replace(" ", ".") + "@contoso.com");
+                    member.Title = name[0];
+                    if (web.Url == sourceUrl)
+                        folder.ListItemAllFields.RoleAssignments.Add(member, new RoleDefinitionBindingCollection(web.Context) { web.RoleDefinitions.GetByName(name[1]) });
+                }
+            var project = NewProject();
+            var source = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Source);
+            var items = new InfoItemCollection(Connect(source, sourceUrl, "Dokumente Süd").Children.OfType<SPS2003Folder>().ToArray());
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+            var options = new DeployItemsOptions(items, library, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            var permissions = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
+            permissions.GenerateSuggestion(library, items, options);
+            target.InfoStoreSecurity.UpdatePermissionMapping(permissions);
+            // The wizard's users mapping as its Suggest pairs them (by display name, a suggestor the program registers at start).
+            Container.Current.RegisterType<Talnelio.Common.Security.EntityMappings.IEntityMappingSuggestor, Talnelio.Common.Security.EntityMappings.SuggestorByDisplayName>("ByDisplayName", new TransientLifetimeManager());
+            var users = new Talnelio.DE2.BusinessLogic.Security.SecurityEntityMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
+            users.GenerateSuggestion(items, library);
+            target.InfoStoreSecurity.UpdateSecurityEntityMapping(users);
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Assert.True(new Talnelio.DE2.SPS2003.Security.DeploySecurityCommand(deploy.SourceHandler, options).Execute());
+
+            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+            var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid).RootFolder.Folders.Single(f => f.Name == "Vertraulich Ä");
+            Assert.Equal(new[] { "Jörg Hälg Contribute", "Noémie Favre Read" }, written.ListItemAllFields.RoleAssignments
+                .Select(a => a.Member.Title + " " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.False(written.Folders.Single().ListItemAllFields.HasUniqueRoleAssignments);
         }
         // A drop (and "Deploy To...") asks the library under it: a target library takes a source file, a source one doesn't.
         [Fact]

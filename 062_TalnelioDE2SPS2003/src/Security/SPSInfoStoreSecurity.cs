@@ -2546,7 +2546,9 @@ namespace Talnelio.DE2.SPS2003.Security
         {
             var entities = new HashSet<SecurityEntity>();
 
-            if (_infoStore.Location == InfoStoreLocation.Source)
+            // A target offers the entities its items may take; a source those of its items' ACLs, its users as the
+            // directory entities a deploy maps (GetDeployReadOnlyPermissions).
+            if (_infoStore.Location == InfoStoreLocation.Target)
             {
                 foreach (InfoItem currentItem in items)
                 {
