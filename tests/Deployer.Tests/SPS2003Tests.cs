@@ -537,31 +537,11 @@ namespace Deployer.Tests
             var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
             tenant.Lists.GetByTitle("Documents").EnableVersioning = true;
 
-            // Each deploy from a new project: the documents dropped on the Online library with all their versions, existing ones handled
-            // as the deploy dialog sets it; the commit stops at the licence check, and behind it the committer runs the store's commands
-            // in its order, each version of an upload written as the Online manager writes it.
             void DeployAndCommit(string project, DeployItemsOptions.ExistingItemsHandling handling)
             {
-                var opened = NewProject(project);
-                var target = ConnectOnline(opened, siteUrl);
-                var reports = ((CompositeInfoItem)Connect(opened, InfoStoreLocation.Source, true).FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
-                var options = new DeployItemsOptions(new InfoItemCollection(reports.Children.Cast<InfoItem>()), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First(), new Dictionary<InfoItem, string>());
-                options.CreateOptions();
-                options.UpdateChildrenPropertySets();
-                options.CreateMappings();
-                options.DeploySecurity = false;
-                options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
-                options.HandleExisting = handling;
-                Options.OptionHandleExistingItem = (HandleExistingItem)handling;
-                var deploy = new DeployToSPSCommand(options);
+                var (deploy, target, _) = DeployAllVersions(project, siteUrl, "Reports", handling);
                 Assert.True(deploy.Execute(), deploy.Exception?.ToString());
-                new CommitToSPS2003Command(target).Execute();
-                using (var committer = new OnlineCommitter(target))
-                    foreach (Command command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                        if (command is CreateSPS2003FileCommand upload)
-                            committer.WriteVersions((SPS2003File)upload.CommitInfoItem, _dir);
-                        else
-                            Assert.True(committer.CommitOne(command), command + ": " + (command as CommitCommand)?.FailureMessage);
+                CommitAllVersions(target, siteUrl);
             }
             string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
             string[] Versions(string suffix) => names.Select(name => tenant.GetFileByServerRelativeUrl("/sites/overwrite2003/Shared Documents/" + name + suffix + ".txt"))
@@ -600,25 +580,11 @@ namespace Deployer.Tests
             var tenant = new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web;
             tenant.Lists.GetByTitle("Documents").EnableVersioning = true;
 
-            // Each deploy from a new project: the library's folder and documents dropped on the Online library with all their versions;
-            // the commit stops at the licence check, and behind it the store's commands run in its order (the folder made and each
-            // version written as the Online manager does), after the plan's deletes are checked.
+            // Each deploy from a new project, its plan's deletes checked before its commit.
             void DeployAndCommit(string project, DeployItemsOptions.ExistingItemsHandling handling, bool useExistingFolders, IEnumerable<string> deleted)
             {
-                var opened = NewProject(project);
-                var target = ConnectOnline(opened, siteUrl);
-                var library = ((CompositeInfoItem)Connect(opened, InfoStoreLocation.Source, true).FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Berichte Süd");
-                var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
                 Options.OptionDeployUseExistingContainers = useExistingFolders;
-                var options = new DeployItemsOptions(new InfoItemCollection(library.Children.Cast<InfoItem>()), documents, new Dictionary<InfoItem, string>());
-                options.CreateOptions();
-                options.UpdateChildrenPropertySets();
-                options.CreateMappings();
-                options.DeploySecurity = false;
-                options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
-                options.HandleExisting = handling;
-                Options.OptionHandleExistingItem = (HandleExistingItem)handling;
-                var deploy = new DeployToSPSCommand(options);
+                var (deploy, target, documents) = DeployAllVersions(project, siteUrl, "Berichte Süd", handling);
                 // The folder's documents and those beside it go on threads of their own; here they step together (each document waits
                 // for one of the other thread's), as they meet on a busier machine.
                 var pace = new System.Threading.Barrier(2);
@@ -626,15 +592,7 @@ namespace Deployer.Tests
                 Assert.True(deploy.Execute(), deploy.Exception?.ToString());
                 Options.OptionDeployUseExistingContainers = false;
                 Assert.Equal(deleted, target.GetSpecificCommand<DeleteItemCommand>().Select(c => c.CommitInfoItem.Url.Substring(documents.Url.Length + 1)).OrderBy(n => n));
-                new CommitToSPS2003Command(target).Execute();
-                using (var committer = new OnlineCommitter(target))
-                    foreach (Command command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                        if (command is CreateSPS2003FileCommand upload)
-                            committer.WriteVersions((SPS2003File)upload.CommitInfoItem, _dir);
-                        else if (command is CreateSPS2003FolderCommand made)
-                            ClientContextHandler.CreateListItem(tenant.Lists.GetById(documents.Guid), new Microsoft.SharePoint.Client.ClientContext(siteUrl), documents.Url, made.NewFolder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
-                        else
-                            Assert.True(committer.CommitOne(command), command + ": " + (command as CommitCommand)?.FailureMessage);
+                CommitAllVersions(target, siteUrl);
             }
             string Text(Stream stream) => new StreamReader(stream).ReadToEnd();
             string[] Versions() => docs.Select(name => tenant.GetFileByServerRelativeUrl("/sites/reuse2003/Shared Documents/" + name))
@@ -647,6 +605,41 @@ namespace Deployer.Tests
             // each arrives again with all its versions.
             DeployAndCommit("overwrite", DeployItemsOptions.ExistingItemsHandling.Overwrite, true, docs.OrderBy(n => n));
             Assert.Equal(written, Versions());
+        }
+
+        // A deploy from a new project: the 2003 library's items dropped on the Online library with all their versions, existing ones
+        // handled as the deploy dialog sets it.
+        private (DeployToSPSCommand, SPS2013OnlineInfoStore, SPS2003DocumentLibrary) DeployAllVersions(string project, string siteUrl, string library, DeployItemsOptions.ExistingItemsHandling handling)
+        {
+            var opened = NewProject(project);
+            var target = ConnectOnline(opened, siteUrl);
+            var source = ((CompositeInfoItem)Connect(opened, InfoStoreLocation.Source, true).FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == library);
+            var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Children.Cast<InfoItem>()), documents, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            options.ItemVersionsOption = DeployItemsOptions.ItemVersionsDeployment.All;
+            options.HandleExisting = handling;
+            Options.OptionHandleExistingItem = (HandleExistingItem)handling;
+            return (new DeployToSPSCommand(options), target, documents);
+        }
+
+        // The commit stops at the licence check; behind it the committer runs the store's commands in its order, each version of an
+        // upload written as the Online manager writes it, a folder made in its library.
+        private void CommitAllVersions(SPS2013OnlineInfoStore target, string siteUrl)
+        {
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (Command command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    if (command is CreateSPS2003FileCommand upload)
+                        committer.WriteVersions((SPS2003File)upload.CommitInfoItem, _dir);
+                    else if (command is CreateSPS2003FolderCommand made)
+                        ClientContextHandler.CreateListItem(new Microsoft.SharePoint.Client.ClientContext(siteUrl).Web.Lists.GetById(made.NewFolder.GetParentList().Guid), new Microsoft.SharePoint.Client.ClientContext(siteUrl),
+                            made.NewFolder.Url.Substring(0, made.NewFolder.Url.LastIndexOf('/')), made.NewFolder.Name, Microsoft.SharePoint.Client.FileSystemObjectType.Folder);
+                    else
+                        Assert.True(committer.CommitOne(command), command + ": " + (command as CommitCommand)?.FailureMessage);
         }
 
         [Fact]

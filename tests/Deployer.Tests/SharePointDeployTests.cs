@@ -79,6 +79,19 @@ namespace Deployer.Tests
             return new Project(file, DbBoundaryUtils.GetDbBoundary(file, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
         }
 
+        // The deploy's options, with the Deploy Wizard's permission mapping as its Suggest makes it.
+        private static DeployItemsOptions OptionsWithPermissions(InfoStore source, InfoStore target, InfoItemCollection items, SPS2003DocumentLibrary library)
+        {
+            var options = new DeployItemsOptions(items, library, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            var permissions = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
+            permissions.GenerateSuggestion(library, items, options);
+            target.InfoStoreSecurity.UpdatePermissionMapping(permissions);
+            return options;
+        }
+
         // Reads the site into the Online store as the connection wizard does; returns its "Shared Documents" library.
         private SPS2003DocumentLibrary Connect(SPS2013OnlineInfoStore store, string siteUrl = null, string library = "Shared Documents", bool versions = false)
         {
@@ -164,13 +177,7 @@ namespace Deployer.Tests
             var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             var library = Connect(target);
             var items = new InfoItemCollection(source.Roots.Cast<InfoItem>());
-            var options = new DeployItemsOptions(items, library, new Dictionary<InfoItem, string>());
-            options.CreateOptions();
-            options.UpdateChildrenPropertySets();
-            options.CreateMappings();
-            var permissions = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
-            permissions.GenerateSuggestion(library, items, options);
-            target.InfoStoreSecurity.UpdatePermissionMapping(permissions);
+            var options = OptionsWithPermissions(source, target, items, library);
             var deploy = new DeployToSPSCommand(options);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
             // None of its commands fails (a file's second "Use unique permissions" did).
@@ -280,13 +287,7 @@ namespace Deployer.Tests
             var items = new InfoItemCollection(Connect(source, sourceUrl, "Dokumente Süd").Children.OfType<SPS2003Folder>().ToArray());
             var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             var library = Connect(target);
-            var options = new DeployItemsOptions(items, library, new Dictionary<InfoItem, string>());
-            options.CreateOptions();
-            options.UpdateChildrenPropertySets();
-            options.CreateMappings();
-            var permissions = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
-            permissions.GenerateSuggestion(library, items, options);
-            target.InfoStoreSecurity.UpdatePermissionMapping(permissions);
+            var options = OptionsWithPermissions(source, target, items, library);
             // The wizard's users mapping as its Suggest pairs them (by display name, a suggestor the program registers at start).
             Container.Current.RegisterType<Talnelio.Common.Security.EntityMappings.IEntityMappingSuggestor, Talnelio.Common.Security.EntityMappings.SuggestorByDisplayName>("ByDisplayName", new TransientLifetimeManager());
             var users = new Talnelio.DE2.BusinessLogic.Security.SecurityEntityMapping(source.InfoStoreSecurity, target.InfoStoreSecurity);
