@@ -104,8 +104,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// Gives each member of the model (a site group or user, by id) its role definition (by id)
-        /// on the web, list or item.
+        /// Gives the web, list or item the model's whole ACL: each member of the model (a site group
+        /// or user, by id) gets its role definitions (by id); an assignment holding a role the model
+        /// does not give its member (a member removed, a role taken away) is taken away first. An
+        /// assignment of Limited Access alone, which SharePoint grants by itself, is kept.
         /// </summary>
         private static void UpdatePermissions(SP.ClientContext clientContext, SP.SecurableObject securableObject, PermissionsModel permissions)
         {
@@ -113,7 +115,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
             clientContext.Load(web.SiteGroups);
             clientContext.Load(web.SiteUsers);
             clientContext.Load(web.RoleDefinitions);
+            clientContext.Load(securableObject.RoleAssignments, assignments => SP.ClientObjectQueryableExtension.Include(assignments, a => a.PrincipalId, a => a.RoleDefinitionBindings));
             clientContext.ExecuteQueryWithIncrementalRetry();
+            var planned = new HashSet<string>((permissions.Permissions ?? new List<Permission>()).Select(p => p.MemberId + "/" + p.RoleDefinitionId));
+            foreach (var assignment in securableObject.RoleAssignments.ToList())
+                if (assignment.RoleDefinitionBindings.Any(r => r.RoleTypeKind != SP.RoleType.Guest && !planned.Contains(assignment.PrincipalId + "/" + r.Id)))
+                    assignment.DeleteObject();
             foreach (var permission in permissions.Permissions ?? new List<Permission>())
             {
                 int memberId = int.Parse(permission.MemberId, System.Globalization.CultureInfo.InvariantCulture);

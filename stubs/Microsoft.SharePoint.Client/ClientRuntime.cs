@@ -327,4 +327,13 @@ namespace Microsoft.SharePoint.Client
         Expression IQueryable.Expression { get { return Items.AsQueryable().Expression; } }
         IQueryProvider IQueryable.Provider { get { return Items.AsQueryable().Provider; } }
     }
+
+    public static class ClientObjectQueryableExtension
+    {
+        /// <summary>Nothing to fetch: the objects of the collection are in memory with all their properties.</summary>
+        public static IQueryable<T> Include<T>(this IQueryable<T> clientObjects, params Expression<Func<T, object>>[] retrievals) where T : ClientObject
+        {
+            return clientObjects;
+        }
+    }
 }

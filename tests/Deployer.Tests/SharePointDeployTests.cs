@@ -261,6 +261,37 @@ namespace Deployer.Tests
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal("Projekt Team: Contribute", string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name)))));
         }
+        // Edit Permissions on a library with permissions of its own: Noémie Favre removed, Projekt Team Ost changed from Contribute
+        // to Read (the records the form hands its command); after the commit the library holds the team alone, with Read alone.
+        [Fact]
+        public void AnEntityRemovedAndARoleChangedInEditPermissionsAreGoneFromTheLibraryAfterTheCommit()
+        {
+            var list = NewSite();
+            var web = new ClientContext(_siteUrl).Web;
+            var noemie = web.EnsureUser("i:0#.f|membership|noemie.favre@contoso.com");
+            noemie.Title = "Noémie Favre";
+            list.BreakRoleInheritance(false, false);
+            foreach (var member in new Principal[] { noemie, web.SiteGroups.Add(new GroupCreationInformation { Title = "Projekt Team Ost" }) })
+                list.RoleAssignments.Add(member, new RoleDefinitionBindingCollection(web.Context) { web.RoleDefinitions.GetByName("Contribute") });
+            var target = (SPS2013OnlineInfoStore)NewProject().AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+            var roles = target.InfoStoreSecurity.GetItemSecurityRoles(library);
+            var entities = target.InfoStoreSecurity[library].Select(e => e.Entity).ToArray();
+            var changed = new Dictionary<Talnelio.Common.Security.SecurityEntity, Talnelio.DE2.BusinessLogic.Security.AceOptions>();
+            foreach (var entity in entities)
+                changed[entity] = entity.DisplayName == "Noémie Favre"
+                    ? new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(entity, roles.Where(r => r.DisplayName == "Limited Access"), ModificationType.Removed)
+                    : new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(entity, roles.Where(r => r.DisplayName == "Read"), ModificationType.Unchanged);
+            Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(changed, library).Execute());
+
+            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
+            Assert.Equal("Projekt Team Ost: Read", string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name)))));
+        }
         // An Online source folder with its own permissions (set through the client object model), deployed with "Deploy security"
         // into another Online site: its users and their roles arrive on the target folder; its sub-folder keeps inheriting.
         [Fact]
