@@ -143,6 +143,8 @@ namespace Deployer.Tests
         /// <summary>
         /// The Online target's committer dispatching one planned command, as its Commit does after the licence check; a folder and
         /// a document go on past the manager's own licence check as the manager writes them (VerificationRunner.UploadPastTheCheck).
+        /// As in the commit, a command that went through leaves the store, and an item it created its deploy source (CommitCreateFolder,
+        /// FinalizeAfterCommit).
         /// </summary>
         private sealed class OnlineCommitter : Talnelio.DE2.SPS2003.Helper_classes.SPRemoteCommitter
         {
@@ -157,8 +159,11 @@ namespace Deployer.Tests
                 else if (command is CreateSPS2003FileCommand upload)
                     upload.NewFile.SpsId = VerificationRunner.UploadPastTheCheck((Talnelio.Common.SP2013OnlineHandler.SP2013RemoteContentsManager)_contentManager, (Talnelio.Common.SPS2003Handler.ListItem)typeof(SPS2003File).Assembly
                         .GetType("Talnelio.DE2.SPS2003.SPS2003Converter").GetMethod("GetFileManager", new[] { typeof(SPS2003File) }).Invoke(null, new object[] { upload.NewFile }), upload.NewFile.DeploySource.Url).ToString();
-                else
-                    return ConcreteCommitCommand(command);
+                else if (!ConcreteCommitCommand(command))
+                    return false;
+                if (command is CreateSPS2003FolderCommand || command is CreateSPS2003FileCommand)
+                    ((CommitCommand)command).CommitInfoItem.DeploySource = null;
+                RemoveCommand((InfoItemCommand)command);
                 return true;
             }
         }
@@ -235,6 +240,47 @@ namespace Deployer.Tests
                     Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
             var written = new ClientContext(_siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder;
             Assert.Equal("Bleibt.txt", string.Join(",", written.Files.Select(f => f.Name)));
+            Assert.Equal("Pl\u00e4ne alt:Plan.txt", string.Join(",", written.Folders.Select(f => f.Name + ":" + string.Join(",", f.Files.Select(x => x.Name)))));
+        }
+        // The same for a tree this project deployed and committed: deletes of a deployed folder (with its files) and document planned
+        // after File > Save, saved, and committed once the project is opened again (issue 71).
+        [Fact]
+        public void DeletesOfDeployedItemsCommitAfterTheProjectIsOpenedAgain()
+        {
+            NewSite();
+            foreach (var file in new[] { "Fotos Baustelle/Eins.txt", "Fotos Baustelle/Zwei.txt", "Pl\u00e4ne/Plan.txt", "Kontakte B\u00fcro.txt" })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_dir, "Docs", file)));
+                File.WriteAllText(Path.Combine(_dir, "Docs", file), file);
+            }
+            var project = NewProject();
+            var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            Assert.True(new AddFileSystemRootCommand(source, "Docs", Path.Combine(_dir, "Docs"), false).Execute());
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var deploy = new DeployToSPSCommand(OptionsWithPermissions(source, target, new InfoItemCollection(source.Roots.Cast<InfoItem>()), Connect(target)));
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            void Commit()
+            {
+                // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+                new CommitToSPS2003Command(target).Execute();
+                using (var committer = new OnlineCommitter(target))
+                    foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                        Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            }
+            Commit();
+            Assert.True(new SaveProjectCommand(project).Execute());
+            var docs = (CompositeInfoItem)((CompositeInfoItem)target.FirstRoot).AllDescendants.Single(i => i.Name == "Docs");
+            foreach (var name in new[] { "Fotos Baustelle", "Kontakte B\u00fcro.txt" })
+                Assert.True(new DeleteItemCommand(docs.Children.Cast<InfoItem>().Single(i => i.Name == name)).Execute());
+            Assert.True(new RenameSPS2003ItemCommand(docs.Children.Cast<InfoItem>().Single(i => i.Name == "Pl\u00e4ne"), "Pl\u00e4ne alt").Execute());
+            Assert.True(new SaveProjectCommand(project).Execute());
+            project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
+            target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            new LoadProjectCommand(project).Execute();
+            Commit();
+            var written = new ClientContext(_siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder.Folders.Single(f => f.Name == "Docs");
+            Assert.Equal("budget.csv,plan.txt", string.Join(",", written.Files.Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal)));
             Assert.Equal("Pl\u00e4ne alt:Plan.txt", string.Join(",", written.Folders.Select(f => f.Name + ":" + string.Join(",", f.Files.Select(x => x.Name)))));
         }
         // Edit Permissions' OK (StartManageSPS2007SecurityCommand) plans a group added with Add as the form keeps it (Added, with
