@@ -168,6 +168,15 @@ namespace Deployer.Tests
             }
         }
 
+        // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+        private void CommitPastTheCheck(SPS2013OnlineInfoStore target)
+        {
+            new CommitToSPS2003Command(target).Execute();
+            using (var committer = new OnlineCommitter(target))
+                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
+                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+        }
+
         // The Deploy Wizard's security step plans "Use unique permissions" and "Modifying permissions" for each folder and file, with
         // the permission mapping its progress step hands the target; one commit, in the store's order, sets them after the items.
         [Fact]
@@ -196,11 +205,7 @@ namespace Deployer.Tests
             // And the library's own "Use unique permissions" (Edit Permissions).
             Assert.True(new Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand(library).Execute());
 
-            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
-            new CommitToSPS2003Command(target).Execute();
-            using (var committer = new OnlineCommitter(target))
-                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+            CommitPastTheCheck(target);
             // No item of the site is drawn problematic (its files' Created By and Modified By are the system account).
             Assert.Empty(((CompositeInfoItem)library.Parent).AllDescendants.Where(TargetValidator.IsProblematic));
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
@@ -233,11 +238,7 @@ namespace Deployer.Tests
             project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
             var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             new LoadProjectCommand(project).Execute();
-            // The commit stops at the licence check; behind it the committer runs the store's commands in its order.
-            new CommitToSPS2003Command(target).Execute();
-            using (var committer = new OnlineCommitter(target))
-                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            CommitPastTheCheck(target);
             var written = new ClientContext(_siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder;
             Assert.Equal("Bleibt.txt", string.Join(",", written.Files.Select(f => f.Name)));
             Assert.Equal("Pl\u00e4ne alt:Plan.txt", string.Join(",", written.Folders.Select(f => f.Name + ":" + string.Join(",", f.Files.Select(x => x.Name)))));
@@ -259,15 +260,7 @@ namespace Deployer.Tests
             var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             var deploy = new DeployToSPSCommand(OptionsWithPermissions(source, target, new InfoItemCollection(source.Roots.Cast<InfoItem>()), Connect(target)));
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
-            void Commit()
-            {
-                // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
-                new CommitToSPS2003Command(target).Execute();
-                using (var committer = new OnlineCommitter(target))
-                    foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                        Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
-            }
-            Commit();
+            CommitPastTheCheck(target);
             Assert.True(new SaveProjectCommand(project).Execute());
             var docs = (CompositeInfoItem)((CompositeInfoItem)target.FirstRoot).AllDescendants.Single(i => i.Name == "Docs");
             foreach (var name in new[] { "Fotos Baustelle", "Kontakte B\u00fcro.txt" })
@@ -278,7 +271,7 @@ namespace Deployer.Tests
             project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             new LoadProjectCommand(project).Execute();
-            Commit();
+            CommitPastTheCheck(target);
             var written = new ClientContext(_siteUrl).Web.Lists.GetByTitle("Shared Documents").RootFolder.Folders.Single(f => f.Name == "Docs");
             Assert.Equal("budget.csv,plan.txt", string.Join(",", written.Files.Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal)));
             Assert.Equal("Pl\u00e4ne alt:Plan.txt", string.Join(",", written.Folders.Select(f => f.Name + ":" + string.Join(",", f.Files.Select(x => x.Name)))));
@@ -299,11 +292,7 @@ namespace Deployer.Tests
                 { { team, new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(team, new[] { contribute }, ModificationType.Added) } };
             Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(added, library).Execute());
 
-            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
-            new CommitToSPS2003Command(target).Execute();
-            using (var committer = new OnlineCommitter(target))
-                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            CommitPastTheCheck(target);
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal("Projekt Team: Contribute", string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name)))));
         }
@@ -330,11 +319,7 @@ namespace Deployer.Tests
                     : new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(entity, roles.Where(r => r.DisplayName == "Read"), ModificationType.Unchanged);
             Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(changed, library).Execute());
 
-            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
-            new CommitToSPS2003Command(target).Execute();
-            using (var committer = new OnlineCommitter(target))
-                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + ": " + command.FailureMessage);
+            CommitPastTheCheck(target);
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal("Projekt Team Ost: Read", string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name)))));
         }
@@ -374,11 +359,7 @@ namespace Deployer.Tests
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
             Assert.True(new Talnelio.DE2.SPS2003.Security.DeploySecurityCommand(deploy.SourceHandler, options).Execute());
 
-            // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
-            new CommitToSPS2003Command(target).Execute();
-            using (var committer = new OnlineCommitter(target))
-                foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
-                    Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+            CommitPastTheCheck(target);
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid).RootFolder.Folders.Single(f => f.Name == "Vertraulich Ä");
             Assert.Equal(new[] { "Jörg Hälg Contribute", "Noémie Favre Read" }, written.ListItemAllFields.RoleAssignments
                 .Select(a => a.Member.Title + " " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(n => n, StringComparer.Ordinal));
