@@ -168,13 +168,18 @@ namespace Deployer.Tests
             }
         }
 
-        // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order.
+        // The commit asks the licensing service first; behind that check the committer runs the store's commands in its order, with
+        // the store committing (BaseCommitter's StartCommiting), so the items it writes plan no updates of their own.
         private void CommitPastTheCheck(SPS2013OnlineInfoStore target)
         {
             new CommitToSPS2003Command(target).Execute();
+            Action<string> committing = name => typeof(InfoStore).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(target, null);
+            committing("StartCommiting");
             using (var committer = new OnlineCommitter(target))
                 foreach (CommitCommand command in target.ExecutedCommandsOrdered(new ExecutionReport()).ToArray())
                     Assert.True(committer.CommitOne(command, _siteUrl), command.Description + " " + command.CommitInfoItem.Name + ": " + command.FailureMessage);
+            committing("EndCommiting");
+            Assert.Empty(target.ExecutedCommandsOrdered(new ExecutionReport()));
         }
 
         // The Deploy Wizard's security step plans "Use unique permissions" and "Modifying permissions" for each folder and file, with
