@@ -143,7 +143,7 @@ namespace Deployer.Tests
         /// <summary>
         /// The Online target's committer dispatching one planned command, as its Commit does after the licence check; a folder and
         /// a document go on past the manager's own licence check as the manager writes them (VerificationRunner.UploadPastTheCheck).
-        /// As in the commit, a command that went through leaves the store, and an item it created its deploy source (CommitCreateFolder,
+        /// As in the commit, a command that went through leaves the store, and an item it created its deploy source, each version's (CommitCreateFolder,
         /// FinalizeAfterCommit).
         /// </summary>
         private sealed class OnlineCommitter : Talnelio.DE2.SPS2003.Helper_classes.SPRemoteCommitter
@@ -161,8 +161,10 @@ namespace Deployer.Tests
                         .GetType("Talnelio.DE2.SPS2003.SPS2003Converter").GetMethod("GetFileManager", new[] { typeof(SPS2003File) }).Invoke(null, new object[] { upload.NewFile }), upload.NewFile.DeploySource.Url).ToString();
                 else if (!ConcreteCommitCommand(command))
                     return false;
-                if (command is CreateSPS2003FolderCommand || command is CreateSPS2003FileCommand)
+                if (command is CreateSPS2003FolderCommand)
                     ((CommitCommand)command).CommitInfoItem.DeploySource = null;
+                for (var created = (command as CreateSPS2003FileCommand)?.NewFile; created != null; created = (SPS2003File)created.PrevVersion)
+                    created.DeploySource = null;
                 RemoveCommand((InfoItemCommand)command);
                 return true;
             }
