@@ -351,12 +351,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         continue;
                     }
-                    // A user field's legal values are the site's users, by the names its values give them (as
-                    // 050 gives them), and the system account as the Deployer names it for an author or editor
+                    // A user field's legal values are the site's users, by the login names its values give them (as
+                    // 016 gives them), and the system account as the Deployer names it for an author or editor
                     // it doesn't map (059 InfoItem), read once for the list.
                     if (prop.Type == PropertyType.User)
                     {
-                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.DisplayName).Concat(new[] { @"SharePoint\System" }).ToArray();
+                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.Name).Concat(new[] { @"SharePoint\System" }).ToArray();
                     }
                     if (prop.Type == PropertyType.Lookup || prop.Type == PropertyType.LookupMulti)
                     {

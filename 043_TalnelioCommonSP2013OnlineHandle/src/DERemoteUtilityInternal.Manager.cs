@@ -174,18 +174,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// The item's field values as the Deployer stores them: a user by its name (as 050 gives it), lookups
-        /// as "id;#value" (several, users too, joined with ";#"), links as "url, description", managed metadata terms as
-        /// "label|term id" (several joined with ";"), other values unchanged.
+        /// The item's field values as the Deployer stores them (read through a context of the list's site): a user by its
+        /// login name (below), lookups as "id;#value" (several joined with ";#"), links as "url, description", managed
+        /// metadata terms as "label|term id" (several joined with ";"), other values unchanged.
         /// </summary>
         internal static Dictionary<string, object> ConvertSPFieldValuesForDeployer(ListItem item, MSOList spList, Talnelio.Common.SPS2003Handler.SharePointType spType)
         {
-            var result = new Dictionary<string, object>();
-            foreach (var pair in item.FieldValues)
-            {
-                result[pair.Key] = ConvertSPFieldValueForDeployer(pair.Value);
-            }
-            return result;
+            return ConvertSPFieldValuesForDeployer(Admin.GetAuthenticatedClientContext(spList.ParentSiteUrl), item.FieldValues);
         }
 
         internal static object ConvertSPFieldValueForDeployer(object value)
@@ -214,7 +209,39 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// <summary>The same conversion for an item read through a context of the site.</summary>
         internal static Dictionary<string, object> ConvertSPFieldValuesForDeployer(ClientRuntimeContext context, string siteUrl, ListItem item, bool includeHidden, Talnelio.Common.SPS2003Handler.SharePointType spType)
         {
-            return ConvertSPFieldValuesForDeployer(item, null, spType);
+            return ConvertSPFieldValuesForDeployer(context, item.FieldValues);
+        }
+
+        /// <summary>
+        /// The values converted as above, a user by its login name as 016 gives it: the site user's, read through the context,
+        /// and the lookup value only for a user the site doesn't resolve; several users as an array of them.
+        /// </summary>
+        internal static Dictionary<string, object> ConvertSPFieldValuesForDeployer(ClientRuntimeContext context, IDictionary<string, object> values)
+        {
+            var result = new Dictionary<string, object>();
+            foreach (var pair in values)
+            {
+                var users = pair.Value as FieldUserValue[];
+                result[pair.Key] = pair.Value is FieldUserValue ? GetLoginName(context, (FieldUserValue)pair.Value)
+                    : users != null ? users.Select(user => GetLoginName(context, user)).Where(login => !string.IsNullOrEmpty(login)).ToArray()
+                    : ConvertSPFieldValueForDeployer(pair.Value);
+            }
+            return result;
+        }
+
+        private static string GetLoginName(ClientRuntimeContext context, FieldUserValue value)
+        {
+            try
+            {
+                var user = ((ClientContext)context).Web.SiteUsers.GetById(value.LookupId);
+                context.Load(user, u => u.LoginName);
+                context.ExecuteQuery();
+                return user.LoginName;
+            }
+            catch (Exception)
+            {
+                return value.LookupValue;
+            }
         }
 
         /// <summary>

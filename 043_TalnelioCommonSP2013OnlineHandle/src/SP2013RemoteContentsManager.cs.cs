@@ -656,7 +656,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         }
                     }
 
-                    md.Properties = version.Properties;
+                    // The version's values as the item's are read (a user by its login name).
+                    md.Properties = DERemoteUtilityInternal.ConvertSPFieldValuesForDeployer(Admin.GetAuthenticatedClientContext(webUrl), version.Properties);
                     // copy the good stuff
                     foreach (var goodStuff in propertiesLookup)
                     {

@@ -228,9 +228,9 @@ namespace Deployer.Tests
                 Assert.Equal(new[] { "budget.csv", "plan.txt" }, documents.Select(d => d.Name));
                 Assert.Equal(new[] { "Title of budget.csv", "Title of plan.txt" }, documents.Select(d => d.Properties["Title"]));
                 Assert.Equal(new[] { "1.0", "1.0 2.0" }, documents.Select(d => string.Join(" ", d.Versions.Select(v => v.Version))));
-                // Each version's Created By and Modified By: the site's user who added it, as the library's values give it.
+                // Each version's Created By and Modified By: the site's user who added it, by its login name.
                 var author = new ClientContext(siteUrl).Web.CurrentUser;
-                Assert.Equal(new object[] { author.Title }, documents.SelectMany(d => d.Versions).SelectMany(v => new[] { v.Properties["Author"], v.Properties["Editor"] }).Distinct());
+                Assert.Equal(new object[] { author.LoginName }, documents.SelectMany(d => d.Versions).SelectMany(v => new[] { v.Properties["Author"], v.Properties["Editor"] }).Distinct());
                 Assert.Equal(new[] { "content of budget.csv", "content of plan.txt|second draft" }, documents.Select(d => string.Join("|",
                     downloader.DownloadItem(d).GetAllFiles().Select(f => System.IO.File.ReadAllText(f.Href)).OrderBy(c => c, StringComparer.Ordinal))));
 

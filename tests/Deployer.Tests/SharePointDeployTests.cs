@@ -328,6 +328,36 @@ namespace Deployer.Tests
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal("Projekt Team Ost: Read", string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name)))));
         }
+        // Edit Permissions › Add on a library whose file Jörg Hälg wrote (his Created By and Modified By read with it): Users / Groups
+        // offers him once, under his login; added with a group, both are held after the commit (the read made him a second user with
+        // no target id, and the commit refused the whole ACL).
+        [Fact]
+        public void AnAuthorOfTheLibrarysFilesAddedInEditPermissionsWithAGroupIsHeldByTheLibraryAfterTheCommit()
+        {
+            var list = NewSite();
+            var web = new ClientContext(_siteUrl).Web;
+            var joerg = web.EnsureUser("i:0#.f|membership|joerg.haelg@contoso.com");
+            joerg.Title = "Jörg Hälg";
+            web.SiteGroups.Add(new GroupCreationInformation { Title = "Projekt Team Ost" });
+            var file = list.RootFolder.Files.Add(new FileCreationInformation { Url = "Plan.txt", Content = new byte[] { 1 } }).ListItemAllFields;
+            file["Author"] = new FieldUserValue { LookupId = joerg.Id };
+            file["Editor"] = new FieldUserValue { LookupId = joerg.Id };
+            file.Update();
+            var target = (SPS2013OnlineInfoStore)NewProject().AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+            Assert.Equal(joerg.LoginName, library.Children.Cast<InfoItem>().Single().Properties["Author"]);
+            Assert.True(new Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand(library).Execute());
+            var available = target.InfoStoreSecurity.GetAclAvailableEntities(library).ToArray();
+            Assert.Equal(joerg.LoginName, available.Single(e => e.DisplayName == "Jörg Hälg").Name);
+            var roles = target.InfoStoreSecurity.GetItemSecurityRoles(library);
+            var added = available.Where(e => e.DisplayName == "Jörg Hälg" || e.Name == "Projekt Team Ost").ToDictionary(e => e, e => (Talnelio.DE2.BusinessLogic.Security.AceOptions)
+                new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(e, roles.Where(r => r.DisplayName == (e.Name == "Projekt Team Ost" ? "Read" : "Contribute")), ModificationType.Added));
+            Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(added, library).Execute());
+
+            CommitPastTheCheck(target);
+            var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
+            Assert.Equal(new[] { "Jörg Hälg: Contribute", "Projekt Team Ost: Read" }, written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(n => n, StringComparer.Ordinal));
+        }
         // An Online source folder with its own permissions (set through the client object model), deployed with "Deploy security"
         // into another Online site: its users and their roles arrive on the target folder; its sub-folder keeps inheriting.
         [Fact]

@@ -421,7 +421,8 @@ namespace Talnelio.DE2.BusinessLogic
                             {
                                 sv0 = sv;
                                 sv = sv.ToLower();
-                                targetValue = this[sv];
+                                // The mapping keeps a source's display name as the dialog gives it (its keys are case-sensitive).
+                                targetValue = this[sv0] ?? this[sv];
                             }
                             string targetName;
                             // A mapped value that is not in the display name table is kept as it
