@@ -402,7 +402,7 @@ namespace Deployer.Tests
         {
             string[] result = _project.Run(OpenJob, programConfig: true);
 
-            Assert.Equal(new[] { "True", "File System", "Target SharePoint Online", "True True", "Docs" }, result);
+            Assert.Equal(new[] { "True", "File System", "Target SharePoint Online", "True True", "Docs", "True" }, result);
         }
 
         // The saved project (its source's root Docs); its stores are added behind the licence check when it is opened.
@@ -424,7 +424,8 @@ namespace Deployer.Tests
         private static void OpenJob()
         {
             // Opened as the open-project command opens and then loads it.
-            InfoProject project = DEProject.CreateProject(SavedProject());
+            string file = SavedProject();
+            InfoProject project = DEProject.CreateProject(file);
             var source = (FileSystemInfoStore)project.AddStore(typeof(FileSystemInfoStore), InfoStoreLocation.Source);
             var target = project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
             using (var user = new Timer { Interval = 300 })
@@ -447,6 +448,10 @@ namespace Deployer.Tests
                         (main.CurrentSourceStore == source) + " " + (main.CurrentTargetStore == target),
                         string.Join(",", tree.Nodes.Cast<TreeNode>().Select(n => n.Text.Split(' ')[0])) });
                     new Talnelio.DE2.Main.CloseProjectCommand(project).Execute();
+                    // File > Open of the same file after File > Close.
+                    var again = new Talnelio.DE2.Main.OpenProjectCommand(file);
+                    AppDomain.CurrentDomain.SetData("result", ((string[])AppDomain.CurrentDomain.GetData("result")).Concat(new[] { again.Execute().ToString() }).ToArray());
+                    new Talnelio.DE2.Main.CloseProjectCommand(again.CurrentProject).Execute();
                 }
             }
         }

@@ -68,9 +68,10 @@ namespace Talnelio.DE2.Main
                 // project.
                 String mutexName = InfoProjectHelper.GetProjectMutexName(_fileName);
                 bool success;
-                mutex = new Mutex(true, mutexName, out success);
-                // success is false when another process already owns the mutex, so this instance
-                // releases its handle and refuses.
+                mutex = new Mutex(false, mutexName, out success);
+                // Not owned: the open runs on a pool thread, and an owned mutex would outlive
+                // File > Close under Mono. success is false while another instance holds it open,
+                // so this instance releases its handle and refuses.
                 if (!success)
                 {
                     mutex.Close();

@@ -226,7 +226,7 @@ namespace Talnelio.DE2.Main
                     bool success;
                     // The new location's lock is taken without checking success, and a failure to
                     // create it is ignored.
-                    mutex = new Mutex(true, mutexName, out success);
+                    mutex = new Mutex(false, mutexName, out success);
                     _currProject.ProjectMutex = mutex;
                 }
                 catch (Exception)
