@@ -352,11 +352,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         continue;
                     }
                     // A user field's legal values are the site's users, by the login names its values give them (as
-                    // 016 gives them), and the system account as the Deployer names it for an author or editor
-                    // it doesn't map (059 InfoItem), read once for the list.
+                    // 016 gives them), and the system account in both spellings the Deployer names it for an author or
+                    // editor it doesn't map (059 InfoItem), read once for the list.
                     if (prop.Type == PropertyType.User)
                     {
-                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.Name).Concat(new[] { @"SharePoint\System" }).ToArray();
+                        prop.Choices = siteUsers = siteUsers ?? GetSiteUsers(new Site(Guid.Empty, null, siteUrl)).Select(user => user.Name).Concat(new[] { @"SharePoint\System", @"SHAREPOINT\System" }).ToArray();
                     }
                     if (prop.Type == PropertyType.Lookup || prop.Type == PropertyType.LookupMulti)
                     {

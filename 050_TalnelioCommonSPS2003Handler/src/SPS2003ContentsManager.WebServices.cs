@@ -247,8 +247,8 @@ namespace Talnelio.Common.SPS2003Handler
                     ReadOnly = SPSUtils.GetNodeAttrBool(field, "ReadOnly"),
                     FromBaseType = SPSUtils.GetNodeAttrBool(field, "FromBaseType"),
                     ExtraAttributes = field.OuterXml,
-                    // A user field's legal values are the site's users, by the names its values give them.
-                    Choices = SPSUtils.GetPropertyType(field) == PropertyType.User && site.SiteUsers != null ? site.SiteUsers.Select(user => user.DisplayName).ToArray() : null
+                    // A user field's legal values are the site's users, by the login names its values give them.
+                    Choices = SPSUtils.GetPropertyType(field) == PropertyType.User && site.SiteUsers != null ? site.SiteUsers.Select(user => user.LoginName).ToArray() : null
                 });
             }
             list.Properties = properties;
@@ -430,7 +430,8 @@ namespace Talnelio.Common.SPS2003Handler
         /// <summary>
         /// A folder (FSObjType 1) or list item from a row: its url from FileRef, its version from
         /// owshiddenversion, and a copy of each list field the row has a value of (a file's name
-        /// without the "id;#" the row gives it).
+        /// without the "id;#" the row gives it; a user by the site user's login name, as 016 gives it,
+        /// the "id;#name" only for a user the site doesn't resolve).
         /// </summary>
         private Item ItemFromRow(SPList list, XmlElement row)
         {
@@ -446,7 +447,8 @@ namespace Talnelio.Common.SPS2003Handler
                     if (value == null)
                         continue;
                     var property = (Property)listProperty.Clone();
-                    property.Value = listProperty.Type == PropertyType.File ? LookupValue(value.Value) : value.Value;
+                    SPUser user = listProperty.Type == PropertyType.User ? GetUserCollectionFromSite(list.ParentSite, true).Cast<SPUser>().FirstOrDefault(u => value.Value.StartsWith(u.SpsId + ";#", StringComparison.Ordinal)) : null;
+                    property.Value = listProperty.Type == PropertyType.File ? LookupValue(value.Value) : user != null ? user.LoginName : value.Value;
                     properties.Add(property);
                 }
             }

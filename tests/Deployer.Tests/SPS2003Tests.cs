@@ -427,7 +427,7 @@ namespace Deployer.Tests
             var source = Connect(project, InfoStoreLocation.Source, true, 3);
             var reports = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
             var plan = (SPS2003File)reports.AllDescendants.OfType<SPS2003File>().First(f => f.Name == "plan.txt").LastVersion;
-            Assert.Equal(new object[] { "The plan", "Finance", "Stand-in user", 18d, "1" }, new object[] { plan.Properties["Title"], plan.Properties["Department"], plan.Properties["Author"], plan.Size, plan.PrevVersion.Version });
+            Assert.Equal(new object[] { "The plan", "Finance", "STANDIN\\user", 18d, "1" }, new object[] { plan.Properties["Title"], plan.Properties["Department"], plan.Properties["Author"], plan.Size, plan.PrevVersion.Version });
 
             // Dropped on the Online site's library as the deploy dialog plans it: the default pairs carry the values.
             var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
@@ -668,6 +668,26 @@ namespace Deployer.Tests
             Assert.Equal(new[] { 4d, 18d, 26d }, new[] { plan.PrevVersion.PrevVersion.Size, plan.PrevVersion.Size, plan.Size });
         }
 
+        // A library whose documents the site's user wrote (Created By and Modified By "id;#name", as the Lists service gives them), read
+        // with all versions, saved and opened again: the project opens unmodified, the site holding its users as they were read.
+        [Fact]
+        public void ALibraryASiteUserWroteOpensUnmodifiedWithTheSitesUsers()
+        {
+            using (var client = new System.Net.WebClient())
+                foreach (string draft in new[] { "plan", "plan, second draft" })
+                    client.UploadString(_server.Url + "Shared%20Documents/plan.txt", "PUT", draft);
+            var project = NewProject();
+            var source = Connect(project, InfoStoreLocation.Source, true);
+            string Users() => string.Join(", ", ((SPS2003Site)Library(source).Parent).Users.Cast<Talnelio.Common.SPS2003Handler.Security.SPUser>().Select(u => u.LoginName));
+            string read = Users();
+            Assert.True(new SaveProjectCommand(project).Execute());
+            project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            source = (SPS2003InfoStore)project.AddStore(typeof(SPS2003InfoStore), InfoStoreLocation.Source);
+            new LoadProjectCommand(project).Execute();
+            Assert.False(project.Modified);
+            Assert.Equal(new object[] { "STANDIN\\user", read }, new object[] { Library(source).AllDescendants.OfType<SPS2003File>().First().Properties["Author"], Users() });
+        }
+
         [Fact]
         public void TheValueMappingStepKeepsTheMatchesItWasGiven()
         {
@@ -695,11 +715,15 @@ namespace Deployer.Tests
             options.CreateOptions();
             options.UpdateChildrenPropertySets();
             options.CreateMappings();
-            var authors = options.GetValueMappingDetails(null, null).Single(d => d.SourceValues.Contains("Ann"));
+            var authors = options.GetValueMappingDetails(null, null).Single(d => d.SourceValues.Contains("Ann (STANDIN\\ann)"));
             var step = new Talnelio.DE2.SPS2003.Wizards.DeployWizardStepValueMapping(new Talnelio.Common.Windows.Wizard.WizardManager(), authors.ValueMapping, authors.TargetProperty,
                 authors.Target, authors.SourceValues, authors.TargetValues, authors.InitialMapping, project.ProjectFolder);
             Assert.True(step.AllowMovingNext());
-            Assert.Equal("Stand-in user (STANDIN\\user)", authors.ValueMapping["Stand-in user"]);
+            Assert.Equal("Stand-in user (STANDIN\\user)", authors.ValueMapping["Stand-in user (STANDIN\\user)"]);
+            // Deployed so, Ann's file has the system account as its author, a legal value of the library: no item is problematic.
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            Assert.Empty(documents.AllDescendants.Where(TargetValidator.IsProblematic).Select(i => i.Name));
         }
 
         [Fact]
