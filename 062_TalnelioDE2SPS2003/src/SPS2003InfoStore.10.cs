@@ -388,12 +388,12 @@ namespace Talnelio.DE2.SPS2003
                     securityEntityCommands.Add(commitCommand);
                     continue;
                 }
-                // Inheritance and permissions of sites and lists (Edit Permissions) come after the lists are made, in the order they were planned;
+                // Inheritance and permissions of sites and lists (Edit Permissions) come after the lists are made, in the order they were planned (a break before its item's permissions);
                 // a folder's or a file's come after the uploads (below).
                 if ((commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl) &&
                     (commitCommand.CommitInfoItem is SPS2003BaseList || !(commitCommand.CommitInfoItem is SPS2003Folder || commitCommand.CommitInfoItem is SPS2003File)))
                 {
-                    securityCommands.Add(commitCommand);
+                    AddSecurityCommand(securityCommands, commitCommand);
                     continue;
                 }
                 // A column set given to a list (ChangeContents) comes with the list commands.
@@ -465,7 +465,7 @@ namespace Talnelio.DE2.SPS2003
                 if (commitCommand.CommandType == CommitCommandType.ModifyFileProperties || commitCommand.CommandType == CommitCommandType.ModifyFolderProperties ||
                     commitCommand.CommandType == CommitCommandType.SecurityInheritance || commitCommand.CommandType == CommitCommandType.SecurityAcl)
                 {
-                    otherCommands.Add(commitCommand);
+                    AddSecurityCommand(otherCommands, commitCommand);
                     continue;
                 }
                 // Document commands name their kind CREATE_NEW_FILE (Upload).
@@ -621,6 +621,25 @@ namespace Talnelio.DE2.SPS2003
 
             Log.WriteLine(LogLevel.Information, this, "End ordering {0} executed commands", ExecutedCommandsCount);
             return orderedCommands;
+        }
+        /// <summary>
+        /// Adds an inheritance or permissions command; a "Use unique permissions" goes before the permissions commands of its item that
+        /// came after the item's last other command there: its own (BreakInheritance runs it inside the break, so it ends, and is
+        /// recorded, first) and any since. A target refuses permissions of an item that still inherits them.
+        /// </summary>
+        private static void AddSecurityCommand(List<Command> commands, CommitCommand command)
+        {
+            int at = commands.Count;
+            for (int i = commands.Count - 1; i >= 0 && command is Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand; i--)
+            {
+                CommitCommand earlier = (CommitCommand)commands[i];
+                if (earlier.CommitInfoItem != command.CommitInfoItem)
+                    continue;
+                if (earlier.CommandType != CommitCommandType.SecurityAcl)
+                    break;
+                at = i;
+            }
+            commands.Insert(at, command);
         }
         /// <summary>
         /// Checks cycle lengths 0 to maxLoopLength-2 in the lookup graph. A maxLoopLength of 1 or

@@ -273,6 +273,8 @@ namespace Microsoft.SharePoint.Client
     {
         internal abstract RoleAssignmentCollection SecurableRoleAssignments { get; }
         internal abstract bool SecurableHasUniqueRoleAssignments { get; }
+        /// <summary>Where it inherits from: a web's parent web, a list's web, an item's folder or list.</summary>
+        internal abstract SecurableObject InheritsFrom { get; }
         public RoleAssignmentCollection RoleAssignments { get { return SecurableRoleAssignments; } }
         public bool HasUniqueRoleAssignments { get { return SecurableHasUniqueRoleAssignments; } }
     }

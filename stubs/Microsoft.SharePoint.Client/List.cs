@@ -91,7 +91,7 @@ namespace Microsoft.SharePoint.Client
             if (baseCt != null) ContentTypes.Items.Add(baseCt.CopyTo(this));
             Views = new ViewCollection(this);
             Views.Add(new ViewCreationInformation { Title = "All Items", SetAsDefaultView = true, ViewFields = new[] { BaseType == BaseType.DocumentLibrary ? "LinkFilename" : "LinkTitle" } });
-            RoleAssignments = new RoleAssignmentCollection(web);
+            _roles = new RoleAssignmentCollection(this);
             EnableAttachments = BaseType != BaseType.DocumentLibrary;
             AllowDeletion = true;
             OnQuickLaunch = true;
@@ -113,10 +113,12 @@ namespace Microsoft.SharePoint.Client
         public ViewCollection Views { get; private set; }
         public View DefaultView { get { return Views.FirstOrDefault(v => v.DefaultView) ?? Views.FirstOrDefault(); } }
         public string DefaultViewUrl { get { return DefaultView == null ? null : DefaultView.ServerRelativeUrl; } }
-        public new RoleAssignmentCollection RoleAssignments { get; private set; }
+        public new RoleAssignmentCollection RoleAssignments { get { return RoleAssignmentCollection.Read(this, _roles); } }
+        private readonly RoleAssignmentCollection _roles;
         public new bool HasUniqueRoleAssignments { get; private set; }
         internal override RoleAssignmentCollection SecurableRoleAssignments { get { return RoleAssignments; } }
         internal override bool SecurableHasUniqueRoleAssignments { get { return HasUniqueRoleAssignments; } }
+        internal override SecurableObject InheritsFrom { get { return ParentWeb; } }
         public DateTime Created { get; private set; }
         public DateTime LastItemModifiedDate { get; private set; }
         public int ItemCount { get { return _items.Count; } }
@@ -237,10 +239,10 @@ namespace Microsoft.SharePoint.Client
         {
             if (HasUniqueRoleAssignments) return;
             HasUniqueRoleAssignments = true;
-            if (copyRoleAssignments) RoleAssignments.CopyFrom(ParentWeb.EffectiveRoleAssignments);
+            if (copyRoleAssignments) RoleAssignments.CopyFrom(ParentWeb.RoleAssignments);
         }
 
-        public void ResetRoleInheritance() { HasUniqueRoleAssignments = false; RoleAssignments.Items.Clear(); }
+        public void ResetRoleInheritance() { RoleAssignments.Items.Clear(); HasUniqueRoleAssignments = false; }
 
         public BasePermissions EffectiveBasePermissions { get { return ParentWeb.EffectiveBasePermissions; } }
     }
@@ -303,9 +305,10 @@ namespace Microsoft.SharePoint.Client
         }
         public AttachmentCollection AttachmentFiles { get { return _attachments ?? (_attachments = new AttachmentCollection(this)); } }
         private AttachmentCollection _attachments;
-        public new RoleAssignmentCollection RoleAssignments { get { return _roles ?? (_roles = new RoleAssignmentCollection(ParentList.ParentWeb)); } }
+        public new RoleAssignmentCollection RoleAssignments { get { return RoleAssignmentCollection.Read(this, _roles ?? (_roles = new RoleAssignmentCollection(this))); } }
         internal override RoleAssignmentCollection SecurableRoleAssignments { get { return RoleAssignments; } }
         internal override bool SecurableHasUniqueRoleAssignments { get { return HasUniqueRoleAssignments; } }
+        internal override SecurableObject InheritsFrom { get { return ParentList.AllItems.FirstOrDefault(i => i.ServerRelativePath == Dir) ?? (SecurableObject)ParentList; } }
         private RoleAssignmentCollection _roles;
         public new bool HasUniqueRoleAssignments { get; private set; }
         public string DisplayName { get { return FileSystemObjectType == FileSystemObjectType.Folder || File != null ? System.IO.Path.GetFileNameWithoutExtension(Leaf) : (this["Title"] as string); } }
@@ -402,10 +405,10 @@ namespace Microsoft.SharePoint.Client
         {
             if (HasUniqueRoleAssignments) return;
             HasUniqueRoleAssignments = true;
-            if (copyRoleAssignments) RoleAssignments.CopyFrom(ParentList.HasUniqueRoleAssignments ? ParentList.RoleAssignments : ParentList.ParentWeb.EffectiveRoleAssignments);
+            if (copyRoleAssignments) RoleAssignments.CopyFrom(InheritsFrom.RoleAssignments);
         }
 
-        public void ResetRoleInheritance() { HasUniqueRoleAssignments = false; RoleAssignments.Items.Clear(); }
+        public void ResetRoleInheritance() { RoleAssignments.Items.Clear(); HasUniqueRoleAssignments = false; }
 
         public BasePermissions EffectiveBasePermissions { get { return ParentList.EffectiveBasePermissions; } }
     }

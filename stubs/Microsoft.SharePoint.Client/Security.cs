@@ -288,17 +288,24 @@ namespace Microsoft.SharePoint.Client
         public RoleDefinitionBindingCollection RoleDefinitionBindings { get; internal set; }
         internal RoleAssignmentCollection Owner;
         public void Update() { }
-        public void DeleteObject() { Owner.Items.Remove(this); }
+        public void DeleteObject() { Owner.RefuseWhileInherited(); Owner.Items.Remove(this); }
     }
 
+    /// <summary>A web's, list's or item's role assignments, one per member; those of an object that inherits them are the ones it inherits, and take no change.</summary>
     [Serializable]
     public class RoleAssignmentCollection : ClientObjectCollection<RoleAssignment>
     {
-        private readonly Web _web;
-        internal RoleAssignmentCollection(Web web) { _web = web; }
+        private readonly SecurableObject _securable;
+        internal RoleAssignmentCollection(SecurableObject securable) { _securable = securable; }
+
+        internal void RefuseWhileInherited()
+        {
+            if (!_securable.HasUniqueRoleAssignments) throw new ServerException("This operation is not allowed on an object that inherits permissions.", "Microsoft.SharePoint.SPException");
+        }
 
         public RoleAssignment Add(Principal principal, RoleDefinitionBindingCollection roleBindings)
         {
+            RefuseWhileInherited();
             var assignment = Items.FirstOrDefault(a => a.Member.Id == principal.Id);
             if (assignment == null)
             {
@@ -320,14 +327,16 @@ namespace Microsoft.SharePoint.Client
 
         internal void CopyFrom(RoleAssignmentCollection other)
         {
-            foreach (var a in other) Items.Add(new RoleAssignment { Member = a.Member, RoleDefinitionBindings = Copy(a.RoleDefinitionBindings), Owner = this });
+            foreach (var a in other.ToList()) Add(a.Member, a.RoleDefinitionBindings);
         }
 
-        private RoleDefinitionBindingCollection Copy(RoleDefinitionBindingCollection bindings)
+        /// <summary>What an object that inherits reads: the assignments of the object it inherits from, as its own collection that refuses changes.</summary>
+        internal static RoleAssignmentCollection Read(SecurableObject securable, RoleAssignmentCollection own)
         {
-            var copy = new RoleDefinitionBindingCollection(Context);
-            foreach (var r in bindings) copy.Add(r);
-            return copy;
+            if (securable.HasUniqueRoleAssignments) return own;
+            var inherited = new RoleAssignmentCollection(securable);
+            inherited.Items.AddRange(securable.InheritsFrom.RoleAssignments.Select(a => new RoleAssignment { Member = a.Member, RoleDefinitionBindings = a.RoleDefinitionBindings, Owner = inherited }));
+            return inherited;
         }
     }
 

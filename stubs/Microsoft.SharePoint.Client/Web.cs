@@ -98,7 +98,7 @@ namespace Microsoft.SharePoint.Client
                 SiteGroups = parent.SiteGroups;
                 RoleDefinitions = parent.RoleDefinitions;
             }
-            RoleAssignments = new RoleAssignmentCollection(this);
+            _roles = new RoleAssignmentCollection(this);
             Lists.Add(new ListCreationInformation { Title = "Documents", Url = "Shared Documents", TemplateType = 101 });
         }
 
@@ -121,6 +121,7 @@ namespace Microsoft.SharePoint.Client
         public new bool HasUniqueRoleAssignments { get; private set; }
         internal override RoleAssignmentCollection SecurableRoleAssignments { get { return RoleAssignments; } }
         internal override bool SecurableHasUniqueRoleAssignments { get { return HasUniqueRoleAssignments; } }
+        internal override SecurableObject InheritsFrom { get { return ParentWeb; } }
         public Web ParentWeb { get; private set; }
         public Site SiteCollection { get { return _site; } }
         public WebCollection Webs { get; private set; }
@@ -134,7 +135,8 @@ namespace Microsoft.SharePoint.Client
         public UserCollection SiteUsers { get; private set; }
         public GroupCollection SiteGroups { get; private set; }
         public RoleDefinitionCollection RoleDefinitions { get; private set; }
-        public new RoleAssignmentCollection RoleAssignments { get; private set; }
+        public new RoleAssignmentCollection RoleAssignments { get { return RoleAssignmentCollection.Read(this, _roles); } }
+        private readonly RoleAssignmentCollection _roles;
         public ListTemplateCollection ListTemplates { get; private set; }
         public FeatureCollection Features { get; private set; }
         public Group AssociatedOwnerGroup { get; set; }
@@ -198,14 +200,8 @@ namespace Microsoft.SharePoint.Client
         public void ResetRoleInheritance()
         {
             if (ParentWeb == null) return;
-            HasUniqueRoleAssignments = false;
             RoleAssignments.Items.Clear();
-        }
-
-        /// <summary>Role assignments in force here: this web's own, or the nearest web above that has its own.</summary>
-        internal RoleAssignmentCollection EffectiveRoleAssignments
-        {
-            get { var w = this; while (!w.HasUniqueRoleAssignments && w.ParentWeb != null) w = w.ParentWeb; return w.RoleAssignments; }
+            HasUniqueRoleAssignments = false;
         }
 
         public BasePermissions EffectiveBasePermissions

@@ -360,15 +360,54 @@ namespace Deployer.Tests
             var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
             Assert.Equal(new[] { "Jörg Hälg: Contribute", "Projekt Team Ost: Read" }, written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(n => n, StringComparer.Ordinal));
         }
+        // The web holds Rechte Ost Besitzer (Full Control) and Rechte Ost Besucher (Read). Edit Permissions › untick "Inherit" › Yes › Add
+        // on the library (Jörg Hälg Contribute, Projekt Team Ost Read) and on its document (Jörg Hälg Contribute, Noémie Favre Read),
+        // File > Save, commit: each break runs before its permissions (its own ACL command is recorded first), and each holds what was
+        // listed, each member once (permissions were written before the break, which an inheriting object refuses).
+        [Fact]
+        public void EditPermissionsOnALibraryAndItsDocumentLeaveEachWithTheMembersListed()
+        {
+            NewSite().RootFolder.Files.Add(new FileCreationInformation { Url = "Prüfbericht Öl.txt", Content = new byte[] { 1 } });
+            var web = new ClientContext(_siteUrl).Web;
+            foreach (var group in new[] { "Rechte Ost Besitzer|Full Control", "Rechte Ost Besucher|Read" })
+                web.RoleAssignments.Add(web.SiteGroups.Add(new GroupCreationInformation { Title = group.Split('|')[0] }), new RoleDefinitionBindingCollection(web.Context) { web.RoleDefinitions.GetByName(group.Split('|')[1]) });
+            web.SiteGroups.Add(new GroupCreationInformation { Title = "Projekt Team Ost" });
+            foreach (var user in new[] { "Jörg Hälg", "Noémie Favre" })
+                web.EnsureUser("i:0#.f|membership|" + user.Replace(" ", ".") + "@contoso.com").Title = user;
+            var project = NewProject();
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            var library = Connect(target);
+            var planned = new (InfoItem Item, string Members)[] { (library, "Jörg Hälg: Contribute,Projekt Team Ost: Read"), (library.Children.Cast<InfoItem>().Single(), "Jörg Hälg: Contribute,Noémie Favre: Read") };
+            foreach (var (item, members) in planned)
+            {
+                Assert.True(new Talnelio.DE2.BusinessLogic.Security.BreakSecurityInheritanceCommand(item).Execute());
+                var roles = target.InfoStoreSecurity.GetItemSecurityRoles(item);
+                var added = target.InfoStoreSecurity.GetAclAvailableEntities(item).Where(e => members.Contains(e.DisplayName + ":")).ToDictionary(e => e, e => (Talnelio.DE2.BusinessLogic.Security.AceOptions)
+                    new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(e, roles.Where(r => members.Contains(e.DisplayName + ": " + r.DisplayName)), ModificationType.Added));
+                Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(added, item).Execute());
+            }
+            Assert.True(new SaveProjectCommand(project).Execute());
+
+            CommitPastTheCheck(target);
+            string Members(SecurableObject written) => string.Join(",", written.RoleAssignments.Select(a => a.Member.Title + ": " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(m => m, StringComparer.Ordinal));
+            var list = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid);
+            // And the document's Noémie Favre holds Limited Access on the library, as the program plans it (and SharePoint grants it).
+            Assert.Equal("Jörg Hälg: Contribute,Noémie Favre: Limited Access,Projekt Team Ost: Read", Members(list));
+            Assert.Equal(planned[1].Members, Members(list.RootFolder.Files.Single().ListItemAllFields));
+        }
         // An Online source folder with its own permissions (set through the client object model), deployed with "Deploy security"
-        // into another Online site: its users and their roles arrive on the target folder; its sub-folder keeps inheriting.
+        // into another Online site: its users and their roles arrive on the target folder; its sub-folder keeps inheriting. A top folder
+        // that inherits gets "Use unique permissions" with an empty ACL ("Empty ACL for broken inheritance"): it keeps the copy of the
+        // target's permissions the break makes (its empty ACL ran before the break, which an inheriting folder refuses).
         [Fact]
         public void AnOnlineFoldersOwnPermissionsReachTheTarget()
         {
             string sourceUrl = _siteUrl + "sued";
             StandInTenant.CreateSiteCollection(sourceUrl, "Süd");
             NewSite();
-            var folder = new ClientContext(sourceUrl).Web.Lists.Add(new ListCreationInformation { Title = "Dokumente Süd", TemplateType = 101 }).RootFolder.Folders.Add("Vertraulich Ä");
+            var documents = new ClientContext(sourceUrl).Web.Lists.Add(new ListCreationInformation { Title = "Dokumente Süd", TemplateType = 101 }).RootFolder;
+            documents.Folders.Add("Archiv Ä");
+            var folder = documents.Folders.Add("Vertraulich Ä");
             folder.Folders.Add("Entwürfe");
             folder.ListItemAllFields.BreakRoleInheritance(false, false);
             // The users are the tenant's: on both sites, with their roles on the source folder.
@@ -380,6 +419,8 @@ namespace Deployer.Tests
                     member.Title = name[0];
                     if (web.Url == sourceUrl)
                         folder.ListItemAllFields.RoleAssignments.Add(member, new RoleDefinitionBindingCollection(web.Context) { web.RoleDefinitions.GetByName(name[1]) });
+                    else
+                        web.RoleAssignments.Add(member, new RoleDefinitionBindingCollection(web.Context) { web.RoleDefinitions.GetByName("Full Control") });
                 }
             var project = NewProject();
             var source = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Source);
@@ -397,10 +438,13 @@ namespace Deployer.Tests
             Assert.True(new Talnelio.DE2.SPS2003.Security.DeploySecurityCommand(deploy.SourceHandler, options).Execute());
 
             CommitPastTheCheck(target);
-            var written = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid).RootFolder.Folders.Single(f => f.Name == "Vertraulich Ä");
-            Assert.Equal(new[] { "Jörg Hälg Contribute", "Noémie Favre Read" }, written.ListItemAllFields.RoleAssignments
-                .Select(a => a.Member.Title + " " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(n => n, StringComparer.Ordinal));
+            var folders = new ClientContext(_siteUrl).Web.Lists.GetById(library.Guid).RootFolder.Folders;
+            string Members(Folder written) => string.Join(",", written.ListItemAllFields.RoleAssignments.Select(a => a.Member.Title + " " + string.Join(",", a.RoleDefinitionBindings.Select(r => r.Name))).OrderBy(n => n, StringComparer.Ordinal));
+            var written = folders.Single(f => f.Name == "Vertraulich Ä");
+            Assert.Equal("Jörg Hälg Contribute,Noémie Favre Read", Members(written));
             Assert.False(written.Folders.Single().ListItemAllFields.HasUniqueRoleAssignments);
+            Assert.True(folders.Single(f => f.Name == "Archiv Ä").ListItemAllFields.HasUniqueRoleAssignments);
+            Assert.Equal("Jörg Hälg Full Control,Noémie Favre Full Control", Members(folders.Single(f => f.Name == "Archiv Ä")));
         }
         // A drop (and "Deploy To...") asks the library under it: a target library takes a source file, a source one doesn't.
         [Fact]
