@@ -540,7 +540,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             {
                                 var list = remoteCtx.Web.Lists.GetById((listOrSite as SPList).Guid);
                                 //group permissions for the list
-                                UpdatePermissions(remoteCtx, list, PermissionsModel.FromXml(strXml.ToString()));
+                                UpdatePermissions(remoteCtx, list, PermissionsModel.FromXml(strXml.ToString()), _inheritanceBroken.Remove(spSiteUrl + "|" + ((SPList)listOrSite).Guid + "|"));
                                
                             }
 
@@ -549,7 +549,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         using (var remoteCtx = Admin.GetAuthenticatedClientContext(spSiteUrl))
                         {
-                                UpdatePermissions(remoteCtx, remoteCtx.Web, PermissionsModel.FromXml(strXml.ToString()));
+                                UpdatePermissions(remoteCtx, remoteCtx.Web, PermissionsModel.FromXml(strXml.ToString()), _inheritanceBroken.Remove(spSiteUrl + "||"));
                             
                         }
 
@@ -579,7 +579,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         var remoteCtx = Admin.GetAuthenticatedClientContext(spSiteUrl);
 
                         var remoteItem = remoteCtx.Web.Lists.GetById(item.List.Guid).GetItemById(listitemid);
-                        UpdatePermissions(remoteCtx, remoteItem, PermissionsModel.FromXml(strXml.ToString()));
+                        UpdatePermissions(remoteCtx, remoteItem, PermissionsModel.FromXml(strXml.ToString()), _inheritanceBroken.Remove(spSiteUrl + "|" + item.List.Guid + "|" + listitemid));
                         
 
 

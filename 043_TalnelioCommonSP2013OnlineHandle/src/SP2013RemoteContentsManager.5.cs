@@ -53,6 +53,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // instead of clearing their unique permissions.
                     item.BreakRoleInheritance(copyRoleAssignments, false);
                     spClientContext.ExecuteQueryWithIncrementalRetry();
+                    _inheritanceBroken.Add(siteUrl + "|" + listId + "|" + itemId);
                 }
                 else
                 {
@@ -103,6 +104,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (!spWeb.HasUniqueRoleAssignments)
                 {
                      DERemoteUtilityInternal.BreakSiteInheritance(siteUrl, true, copyRoleAssignments);
+                     _inheritanceBroken.Add(siteUrl + "||");
                 }
                 else
                 {
@@ -306,6 +308,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // folders below the list as they are.
                     spList.BreakRoleInheritance(copyRoleAssignments, false);
                     spClientContext.ExecuteQueryWithIncrementalRetry();
+                    _inheritanceBroken.Add(siteUrl + "|" + listId + "|");
                 }
                 else
                 {

@@ -103,18 +103,22 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
         }
 
+        /// <summary>The webs, lists and items whose inheritance this manager broke and whose ACL it has not yet updated ("site url|list id|item id").</summary>
+        private readonly HashSet<string> _inheritanceBroken = new HashSet<string>();
+
         /// <summary>
         /// Gives the web, list or item the model's whole ACL: each member of the model (a site group
         /// or user, by id) gets its role definitions (by id); an assignment holding a role the model
         /// does not give its member (a member removed, a role taken away) is taken away first. An
         /// assignment of Limited Access alone, which SharePoint grants by itself, is kept for a member
         /// the model does not name (a break's copy of it gives way to the member's roles). An empty
-        /// ACL (a break's own, "Empty ACL for broken inheritance") leaves the object as the break
-        /// left it, with a copy of its parent's.
+        /// ACL right after this manager broke the object's inheritance (the break's own, "Empty ACL
+        /// for broken inheritance") leaves it as the break left it, with a copy of its parent's.
         /// </summary>
-        private static void UpdatePermissions(SP.ClientContext clientContext, SP.SecurableObject securableObject, PermissionsModel permissions)
+        private static void UpdatePermissions(SP.ClientContext clientContext, SP.SecurableObject securableObject, PermissionsModel permissions, bool brokenHere)
         {
-            if (permissions.Permissions == null || permissions.Permissions.Count == 0)
+            var wanted = permissions.Permissions ?? new List<Permission>();
+            if (wanted.Count == 0 && brokenHere)
                 return;
             var web = clientContext.Web;
             clientContext.Load(web.SiteGroups);
@@ -122,12 +126,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
             clientContext.Load(web.RoleDefinitions);
             clientContext.Load(securableObject.RoleAssignments, assignments => SP.ClientObjectQueryableExtension.Include(assignments, a => a.PrincipalId, a => a.RoleDefinitionBindings));
             clientContext.ExecuteQueryWithIncrementalRetry();
-            var planned = new HashSet<string>(permissions.Permissions.Select(p => p.MemberId + "/" + p.RoleDefinitionId));
-            var named = new HashSet<string>(permissions.Permissions.Select(p => p.MemberId));
+            var planned = new HashSet<string>(wanted.Select(p => p.MemberId + "/" + p.RoleDefinitionId));
+            var named = new HashSet<string>(wanted.Select(p => p.MemberId));
             foreach (var assignment in securableObject.RoleAssignments.ToList())
                 if (assignment.RoleDefinitionBindings.Any(r => (r.RoleTypeKind != SP.RoleType.Guest || named.Contains(assignment.PrincipalId.ToString(System.Globalization.CultureInfo.InvariantCulture))) && !planned.Contains(assignment.PrincipalId + "/" + r.Id)))
                     assignment.DeleteObject();
-            foreach (var permission in permissions.Permissions)
+            foreach (var permission in wanted)
             {
                 int memberId = int.Parse(permission.MemberId, System.Globalization.CultureInfo.InvariantCulture);
                 int roleDefinitionId = int.Parse(permission.RoleDefinitionId, System.Globalization.CultureInfo.InvariantCulture);

@@ -394,6 +394,12 @@ namespace Deployer.Tests
             // And the document's Noémie Favre holds Limited Access on the library, as the program plans it (and SharePoint grants it).
             Assert.Equal("Jörg Hälg: Contribute,Noémie Favre: Limited Access,Projekt Team Ost: Read", Members(list));
             Assert.Equal(planned[1].Members, Members(list.RootFolder.Files.Single().ListItemAllFields));
+            // Edit Permissions › Remove of both of the document's members, its permissions now its own: it holds none after the next commit.
+            var removed = target.InfoStoreSecurity[planned[1].Item].Cast<Talnelio.Common.Security.AccessControlListEntry>().Select(e => e.Entity).Distinct().ToDictionary(e => e, e => (Talnelio.DE2.BusinessLogic.Security.AceOptions)
+                new Talnelio.DE2.BusinessLogic.Security.AceRoleOptions(e, new Talnelio.Common.Security.SecurityRole[0], ModificationType.Removed));
+            Assert.True(new Talnelio.DE2.SPS2003.Security.ManageSPS2007AccessControlListCommand(removed, planned[1].Item).Execute());
+            CommitPastTheCheck(target);
+            Assert.Equal("", Members(list.RootFolder.Files.Single().ListItemAllFields));
         }
         // An Online source folder with its own permissions (set through the client object model), deployed with "Deploy security"
         // into another Online site: its users and their roles arrive on the target folder; its sub-folder keeps inheriting. A top folder
