@@ -67,7 +67,7 @@ namespace Microsoft.SharePoint.Client
         {
             return Items.FirstOrDefault(u => string.Equals(u.LoginName, loginName, StringComparison.OrdinalIgnoreCase)
                                              || u.LoginName.EndsWith("|" + loginName, StringComparison.OrdinalIgnoreCase)
-                                             || loginName.EndsWith("|" + u.LoginName, StringComparison.OrdinalIgnoreCase)
+                                             || !u.LoginName.Contains("|") && loginName.EndsWith("|" + u.LoginName, StringComparison.OrdinalIgnoreCase)
                                              || string.Equals(u.Email, loginName, StringComparison.OrdinalIgnoreCase));
         }
 

@@ -708,22 +708,39 @@ namespace Deployer.Tests
             var project = NewProject();
             var target = ConnectOnline(project, siteUrl);
             var source = Connect(project, InfoStoreLocation.Source, false);
+            // Saved and opened again: the library's user field keeps the site's users as its legal values.
+            Assert.True(new SaveProjectCommand(project).Execute());
+            project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            source = (SPS2003InfoStore)project.AddStore(typeof(SPS2003InfoStore), InfoStoreLocation.Source);
+            new LoadProjectCommand(project).Execute();
+            IEnumerable<string> Logins() => target.InfoStoreSecurity.GetAllEntitiesNames((InfoItem)target.FirstRoot);
+            var claimsLogins = Logins().Where(login => login.Contains("|")).ToArray();
 
-            // Dropped on the Online site's library as the deploy dialog plans it; the step it shows for Ann, left as it is, keeps the site's user mapped.
+            // Dropped on the Online site's library through the Deploy Wizard (StartDeployToSPSCommand's), its steps as Next takes them; the
+            // step it shows for Ann, left as it is, keeps the site's user mapped.
             var documents = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().First();
-            var options = new DeployItemsOptions(new InfoItemCollection(Library(source).Children.Cast<InfoItem>()), documents, new Dictionary<InfoItem, string>());
-            options.CreateOptions();
+            var wizardType = typeof(DeployItemsOptions).Assembly.GetType("Talnelio.DE2.SPS2003.Wizards.DeployWizard");
+            var wizard = Activator.CreateInstance(wizardType, new InfoItemCollection(Library(source).Children.Cast<InfoItem>()), documents, new Talnelio.DE2.BusinessLogic.Security.SecurityEntityMapping(source.InfoStoreSecurity, target.InfoStoreSecurity),
+                new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(source.InfoStoreSecurity, target.InfoStoreSecurity), new Talnelio.DE2.BusinessLogic.Security.SecurityGroupsMapping(source.InfoStoreSecurity, target.InfoStoreSecurity), new Dictionary<InfoItem, string>());
+            object Wizard(string member) => wizardType.GetMethod(member) is System.Reflection.MethodInfo method ? method.Invoke(wizard, null)
+                : wizardType.GetField(member, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(wizard);
+            var generator = Wizard("get_OptionsMappingGenerator");
+            generator.GetType().GetMethod("WaitForDeployItemsOptions").Invoke(generator, null);
+            var options = (DeployItemsOptions)Wizard("DeployOptions");
             options.UpdateChildrenPropertySets();
             options.CreateMappings();
-            var authors = options.GetValueMappingDetails(null, null).Single(d => d.SourceValues.Contains("Ann (STANDIN\\ann)"));
-            var step = new Talnelio.DE2.SPS2003.Wizards.DeployWizardStepValueMapping(new Talnelio.Common.Windows.Wizard.WizardManager(), authors.ValueMapping, authors.TargetProperty,
-                authors.Target, authors.SourceValues, authors.TargetValues, authors.InitialMapping, project.ProjectFolder);
+            Wizard("SetupValueMappings");
+            var step = ((IEnumerable<Talnelio.DE2.SPS2003.Wizards.DeployWizardStepValueMapping>)Wizard("_allValueMappings")).Single(s => s.Property.Name == "Author");
             Assert.True(step.AllowMovingNext());
-            Assert.Equal("Stand-in user (STANDIN\\user)", authors.ValueMapping["Stand-in user (STANDIN\\user)"]);
+            Assert.Equal("Stand-in user (STANDIN\\user)", step.ValueMapping["Stand-in user (STANDIN\\user)"]);
             // Deployed so, Ann's file has the system account as its author, a legal value of the library: no item is problematic.
+            Wizard("UpdatePropertiesValues");
             var deploy = new DeployToSPSCommand(options);
             Assert.True(deploy.Execute(), deploy.Exception?.ToString());
             Assert.Empty(documents.AllDescendants.Where(TargetValidator.IsProblematic).Select(i => i.Name));
+            // The system account, no user of the site, leaves the site users' claims logins as they were.
+            Assert.Empty(claimsLogins.Except(Logins()));
         }
 
         [Fact]

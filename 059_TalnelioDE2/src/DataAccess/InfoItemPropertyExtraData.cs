@@ -38,9 +38,11 @@ namespace Talnelio.DE2.DataAccess
             Order = property.Order;
             AllowMultipleValues = property.AllowMultipleValues;
 
+            // A user field's legal values (the site's users its list was read with) are kept too, where it has them.
             if (property.PropertyType == PropertyType.Choice || property.PropertyType == PropertyType.MultipleChoice ||
                 property.PropertyType == PropertyType.Lookup || property.PropertyType == PropertyType.LookUpMulti ||
-                property.PropertyType == PropertyType.ModStat || property.PropertyType == PropertyType.OutcomeChoice)
+                property.PropertyType == PropertyType.ModStat || property.PropertyType == PropertyType.OutcomeChoice ||
+                property.PropertyType == PropertyType.User && property.ListValues != null)
             {
                 ChoicesSaved = true;
                 Choices = property.ListValues == null ? new List<string>(0) : new List<string>(property.ListValues);

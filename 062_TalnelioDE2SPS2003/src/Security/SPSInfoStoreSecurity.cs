@@ -1288,13 +1288,13 @@ namespace Talnelio.DE2.SPS2003.Security
                             newUser = uidToEntity.Value as IADSecurityEntity;
                             break;
                         }
-                        if (!uidToEntity.Value.Name.StartsWith("i:0#.w") && 
+                        if (!uidToEntity.Value.Name.StartsWith("i:0#.w") && !uidToEntity.Value.Name.Contains("|") &&
                              base.InfoStore.InfoStoreType != InfoStoreType.SPS2010)
                         {
                             // Rewrites the cached entity's Name in place to the claims form, so a
                             // plain name becomes "i:0#.w|" plus the lowercased name and keeps that
-                            // prefix for every later lookup; on SPS2010UM stores names are left
-                            // untouched.
+                            // prefix for every later lookup; a claims name (one with a '|') and the
+                            // names on SPS2010UM stores are left untouched.
                             uidToEntity.Value.Name = "i:0#.w|" + uidToEntity.Value.Name.ToLower();
                             if (string.Compare(uidToEntity.Value.Name, loginName, true) == 0)
                             {
