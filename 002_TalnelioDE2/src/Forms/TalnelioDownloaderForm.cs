@@ -47,7 +47,15 @@ namespace Talnelio.DE2.Forms
 
 		void Client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
-			this.progressTextLabel.Text = "Download complete";
+			if (e.Error != null)
+			{
+				this.progressTextLabel.Text = "Download failed";
+				MessageBox.Show(this, "Download failed: " + e.Error.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+			else
+			{
+				this.progressTextLabel.Text = "Download complete";
+			}
 			this._client.Dispose();
 			this.Close();
 		}
