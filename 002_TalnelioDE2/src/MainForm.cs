@@ -1184,12 +1184,14 @@ namespace Talnelio.DE2
 			try
 			{
 				// The dashboard is removed before the stores are added so it does not cover them.
-				// Errors while opening are swallowed here.
+				// Errors while opening are shown to the user.
 				RemoveDashBoardPanel();
 				OpenProject(e.Project);
 			}
-			catch (Exception)
-			{ }
+			catch (Exception ex)
+			{
+				ShowException(ex, "Opening the project failed");
+			}
 		}
 
 		private void RegisterOrUpdateRecentProject(InfoProject project)
@@ -2732,6 +2734,7 @@ namespace Talnelio.DE2
 						{
 							// The close is cancelled when the exit command does not complete.
 							e.Cancel = true;
+							DEContext.ProjectOpened += DEContext_ProjectOpened;
 						}
 					}
 				}

@@ -103,7 +103,6 @@ namespace Deployer.Tests
                 string tdx = Path.Combine(project.Dir, "Wiki", "Confluence", "exportData.tdx");
                 Directory.CreateDirectory(Path.GetDirectoryName(tdx));
                 File.WriteAllText(tdx, Export);
-                DEContext.OpenProject(store.InfoProject);
                 timer.Tick += (sender, e) =>
                 {
                     foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
@@ -120,6 +119,7 @@ namespace Deployer.Tests
                 };
                 timer.Start();
                 form.Show();
+                DEContext.OpenProject(store.InfoProject);
                 new StartSuggestLoadExportedDataCommand(form.GetVisualManager(store), null, string.Empty, tdx).Execute();
                 // The load and the save after it run on their own threads.
                 for (int i = 0; i < 300 && (store.Roots.Count == 0 || CommandManager.RunningCommands.Count > 0); i++)
