@@ -489,6 +489,8 @@ namespace Talnelio.DE2
                     new PropertiesInfoStoreVisualManager(_targetInfoStore);
                 _targetVisualManager.VisualContainer = this;
                 _targetPanel = _targetVisualManager.CreatePanel(InfoStorePanelType.Catalog);
+                _targetPanel.Grid.DoubleClick += new System.EventHandler(this._panelGrid_DoubleClick);
+                _targetPanel.IsMetadataForm = true;
                 this.panelBottom.Controls.Add(_targetPanel);
                 _targetPanel.Dock = DockStyle.Fill;
                 _targetPanel.RefreshItems();
@@ -510,6 +512,8 @@ namespace Talnelio.DE2
                     new PropertiesInfoStoreVisualManager(_sourceInfoStore);
                 _sourceVisualManager.VisualContainer = this;
                 _sourcePanel = _sourceVisualManager.CreatePanel(InfoStorePanelType.Catalog);
+                _sourcePanel.Grid.DoubleClick += new System.EventHandler(this._panelGrid_DoubleClick);
+                _sourcePanel.IsMetadataForm = true;
                 this.panelTop.Controls.Add(_sourcePanel);
                 _sourcePanel.Dock = DockStyle.Fill;
                 _sourcePanel.RefreshItems();
