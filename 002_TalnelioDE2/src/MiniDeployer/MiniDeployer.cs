@@ -406,6 +406,7 @@ namespace Talnelio.DE2.MiniDeployer
 		private void notifyIcon1_MouseDoubleClick(object sender, MouseEventArgs e)
 		{
 			Show();
+			WindowState = FormWindowState.Normal;
 		}
 
 		private void MiniDeployer_FormClosed(object sender, FormClosedEventArgs e)
