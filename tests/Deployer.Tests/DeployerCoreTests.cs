@@ -47,6 +47,16 @@ namespace Deployer.Tests
 
             Assert.Equal(new[] { "High", "Other" }, values);
         }
+
+        // 002's internal link resolver (run on a deployment's HTML): a link to an anchor on the same page keeps
+        // its anchor as written.
+        [Fact]
+        public void InternalLinkResolver_KeepsAnAnchorLinkAsWritten()
+        {
+            string resolved;
+            Assert.True(new Talnelio.DE2.Models.InternalLinkResolver().TryResolveLink("#Chapter2", out resolved));
+            Assert.Equal("#Chapter2", resolved);
+        }
     }
 
     /// <summary>

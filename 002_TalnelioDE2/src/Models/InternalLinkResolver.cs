@@ -59,7 +59,10 @@ namespace Talnelio.DE2.Models
                 return false;
 
             if (resolvedUrl.StartsWith("#"))
+            {
+                resolvedUrl = url;
                 return true;
+            }
 
             var resolvedUrls = resolvedUrl.Split('#');
             var url1 = resolvedUrls[0];
