@@ -282,13 +282,13 @@ namespace Talnelio.DE2.OptionPanels
             DateTime date = DateTime.Now;
             if (!string.IsNullOrEmpty(Options.OptionDeployVersionModifiedDateTime1Delta))
             {
-                DateTime.TryParse(Options.OptionDeployVersionModifiedDateTime1Delta, out date);
-                this.datetimeIncrementalModifiedDateTime1.Value = date;
+                if (DateTime.TryParse(Options.OptionDeployVersionModifiedDateTime1Delta, out date))
+                    this.datetimeIncrementalModifiedDateTime1.Value = date;
             }
             if (!string.IsNullOrEmpty(Options.OptionDeployVersionModifiedDateTime2Delta))
             {
-                DateTime.TryParse(Options.OptionDeployVersionModifiedDateTime2Delta, out date);
-                this.datetimeIncrementalModifiedDateTime2.Value = date;
+                if (DateTime.TryParse(Options.OptionDeployVersionModifiedDateTime2Delta, out date))
+                    this.datetimeIncrementalModifiedDateTime2.Value = date;
             }
             // The global-mapping box can be ticked only when a mapping path is already stored. An
             // empty path always shows it cleared.
@@ -489,11 +489,11 @@ namespace Talnelio.DE2.OptionPanels
         {
             if (this.radioButtonIncrementalMigrationUpdateSecurityOnly.Checked)
             {
-                Options.OptionHandleSecurity = this.radioButtonOverWriteAll.Checked ? HandleSecurity.OverwriteAll : HandleSecurity.OverwriteMapped;
+                Options.OptionHandleSecurityDelta = this.radioButtonOverWriteAll.Checked ? HandleSecurity.OverwriteAll : HandleSecurity.OverwriteMapped;
             }
             else
             {
-                Options.OptionHandleSecurity = HandleSecurity.None;
+                Options.OptionHandleSecurityDelta = HandleSecurity.None;
             }
 
         }

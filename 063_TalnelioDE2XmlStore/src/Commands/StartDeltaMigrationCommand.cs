@@ -118,8 +118,8 @@ namespace Talnelio.DE2.XmlStore.Commands
         }
         /// <summary>
         /// Saves each current option into its Temp copy, then loads the Delta value.
-        /// OptionHandleSecurity and OptionDeployUseExistingContainers are saved here but get no
-        /// Delta value, so they keep their current setting during the run.
+        /// OptionDeployUseExistingContainers is saved here but gets no Delta value, so it keeps its
+        /// current setting during the run.
         /// </summary>
         private void SetDeployDeltaOptionAsMainOptions()
         {
@@ -153,6 +153,7 @@ namespace Talnelio.DE2.XmlStore.Commands
             Options.OptionDeployVersionModifiedCondition = Options.OptionDeployVersionModifiedConditionDelta;
             Options.OptionDeploySecurity = Options.OptionDeploySecurityDelta;
             Options.OptionHandleExistingItem = Options.OptionHandleExistingItemDelta;
+            Options.OptionHandleSecurity = Options.OptionHandleSecurityDelta;
             Options.OptionIncrementalSkipNewItems = Options.OptionIncrementalSkipNewItemsDelta;
             Options.OptionIncrementalSkipSecurityForExistingItems = Options.OptionIncrementalSkipSecurityForExistingItemsDelta;
            
