@@ -113,6 +113,24 @@ namespace Deployer.Tests
             public override Guid ProjectId { get { return Guid.Empty; } }
         }
 
+        // Tools > Options, Link Registration, with a stored time-out above the box's 90000 ms: the page opens
+        // and shows the largest it takes.
+        [Fact]
+        public void TheLinkRegistrationPageOpensWithAStoredTimeOutAboveItsRange()
+        {
+            decimal before = Options.OptionURLRegistrationTimeOut;
+            Options.OptionURLRegistrationTimeOut = 120000;
+            try
+            {
+                using (var page = new Talnelio.DE2.OptionPanels.LinkRegistrationPanel())
+                    Assert.Equal(90000m, ((NumericUpDown)page.Controls.Find("numericUpDownURLRegistrationTimeOut", true).Single()).Value);
+            }
+            finally
+            {
+                Options.OptionURLRegistrationTimeOut = before;
+            }
+        }
+
         [Fact]
         public void TheScreensThatReadTheirResourcesOpen()
         {

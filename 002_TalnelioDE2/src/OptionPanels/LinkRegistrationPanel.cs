@@ -35,8 +35,8 @@ namespace Talnelio.DE2.OptionPanels
 		{
 			checkBoxUseLinkResolverService.Checked = Options.OptionUseLinkResolverService;
 			// Assigning a Value outside the control's 1 to 90000 range throws
-			// ArgumentOutOfRangeException; unlike LoggingPanel, no range clamp is applied here.
-			numericUpDownURLRegistrationTimeOut.Value = Options.OptionURLRegistrationTimeOut;
+			// ArgumentOutOfRangeException, so the stored value is clamped to that range.
+			numericUpDownURLRegistrationTimeOut.Value = DE2.Common.Util.EnsureInRange(numericUpDownURLRegistrationTimeOut, Options.OptionURLRegistrationTimeOut);
 
 		}
 
