@@ -46,6 +46,9 @@ namespace Talnelio.DE2.OptionPanels
 		public RuleEnginePanel()
 		{
 			InitializeComponent();
+			_projectFolder = MainForm.Instance != null && MainForm.Instance.CurrentProject != null
+				? MainForm.Instance.CurrentProject.ProjectFolder
+				: null;
 			// Settings are read straight away, so the panel shows saved locations and selections
 			// as soon as it is built.
 			ReadSettings();
