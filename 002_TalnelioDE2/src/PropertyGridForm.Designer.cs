@@ -104,7 +104,8 @@ namespace Talnelio.DE2
                 _propertyGrid.RefreshFlag = true;
             }
 
-            e.Cancel = true;
+            FormClosingEventArgs closingArgs = e as FormClosingEventArgs;
+            e.Cancel = closingArgs == null || (closingArgs.CloseReason != CloseReason.FormOwnerClosing && closingArgs.CloseReason != CloseReason.ApplicationExitCall && closingArgs.CloseReason != CloseReason.WindowsShutDown && closingArgs.CloseReason != CloseReason.TaskManagerClosing);
         }
 
         /// <summary>
