@@ -94,7 +94,7 @@ namespace Talnelio.DE2
         {
             DataGridViewRow row = _illegalCarsDataGridView.Rows[e.RowIndex];
             DataGridViewCell cell = row.Cells[e.ColumnIndex];
-            string val = cell.Value.ToString();
+            string val = cell.Value == null ? String.Empty : cell.Value.ToString();
 
             if (row.Cells[0].Value == "Others" && string.IsNullOrEmpty(val))
             {
