@@ -81,7 +81,7 @@ namespace Talnelio.DE2
         private void _reserveNameDataGridView_CellEndEdit(object sender, DataGridViewCellEventArgs e)
         {
             DataGridViewCell cell = _reserveNameDataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex];
-            string val = cell.Value.ToString();
+            string val = cell.Value == null ? String.Empty : cell.Value.ToString();
 
             if ((Talnelio.Common.InvalidCharsMap.ReserveName.Contains(val.ToUpper())) || (val.IndexOfAny(Talnelio.Common.InvalidCharsMap.InvalidChars) >= 0))
             {
