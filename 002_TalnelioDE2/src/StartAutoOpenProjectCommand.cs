@@ -276,8 +276,7 @@ namespace Talnelio.DE2
 
 
         /// <summary>
-        /// Runs after loading; the follow-up migrations run even when the load failed and the
-        /// project was closed.
+        /// Runs after loading; the follow-up migrations run only when the load succeeded.
         /// </summary>
         public void LoadProjectCmdExecuted( object sender, CommandExecutedEventArgs e )
         {
@@ -291,6 +290,7 @@ namespace Talnelio.DE2
             {
                 Log.WriteLine( LogLevel.Error, "StartAutoOpenProjectCommand", "Fail to load project, closing project" );
                 MainForm.Instance.CloseProject();
+                return;
             }
 
             // Delta migration takes priority; with both flags set, the auto migration does not
