@@ -44,7 +44,7 @@ namespace Talnelio.DE2
                     return false;
                 }
 
-                if (item.InfoStore.InfoProject != null && !item.InfoStore.InfoProject.IsReady)
+                if (item.InfoStore != null && item.InfoStore.InfoProject != null && !item.InfoStore.InfoProject.IsReady)
                 {
                     return false;
                 }
