@@ -197,6 +197,28 @@ namespace Talnelio.DE2
                                 case "/automigration":
                                     isAutomigration = true;
                                     break;
+                                case "/smtp":
+                                    if (index + 1 < args.Length) sSMTPServer = givenArgs[++index];
+                                    break;
+                                case "/from":
+                                    if (index + 1 < args.Length) sFrom = givenArgs[++index];
+                                    break;
+                                case "/to":
+                                    if (index + 1 < args.Length) sTo = givenArgs[++index];
+                                    break;
+                                case "/port":
+                                    if (index + 1 < args.Length) sSMTPPort = givenArgs[++index];
+                                    break;
+                                case "/smtpusername":
+                                    if (index + 1 < args.Length) sSMTPUsername = givenArgs[++index];
+                                    break;
+                                case "/smtppassword":
+                                case "/smtpcleartextpassword":
+                                case "/smtpencryptedpassword":
+                                    if (index + 1 < args.Length) ++index;
+                                    break;
+                                case "/ssl":
+                                    break;
                                 default:
                                     if (args[index].EndsWith(".tde") && !string.IsNullOrEmpty(GetProjectFileName(givenArgs, isAutomigration)))
                                     {
@@ -646,8 +668,9 @@ namespace Talnelio.DE2
 
                 commitCommand.Execute();
             }
-            catch
+            catch (Exception ex)
             {
+                ExecutionReport.AddEntry(status, "Failed migrating to SharePoint", ex);
                 if (commitCommand != null)
                 {
                     status.UnregisterFromReport(commitCommand.ExecutionReport);

@@ -127,6 +127,21 @@ namespace Deployer.Tests
             Assert.Contains("License restrictions do not allow to open a project\nwith 'File System' as a source.", ProjectLog().Replace("\r", ""));
         }
 
+        // The mail switches the usage names, each with its value, go with the commit: it runs as without them.
+        [Fact]
+        public void CommitWithoutGuiWithTheMailSwitchesRunsTheCommit()
+        {
+            string project = SavedProject();
+            using (Process deployer = Start("/commit", project, "/nogui", "/SMTP", "mail.example.com", "/From", "deployer@example.com", "/To", "admin@example.com", "/PORT", "25", "/SSL"))
+            {
+                bool exited = deployer.WaitForExit(120000);
+                if (!exited)
+                    deployer.Kill();
+                Assert.True(exited);
+            }
+            Assert.Contains("License restrictions do not allow to open a project", ProjectLog());
+        }
+
         // The project's logs (HTML pages in Log beside the project), which the open command starts.
         private string ProjectLog()
         {
