@@ -40,6 +40,10 @@ namespace Talnelio.DE2
 		    {
 		        _panel.Grid.BeginInvoke(new MethodInvoker(ChangeGridView));
 		    }
+		    else
+		    {
+		        ChangeGridView();
+		    }
            
 			return true;
 		}
