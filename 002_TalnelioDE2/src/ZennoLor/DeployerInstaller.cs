@@ -84,8 +84,12 @@ namespace ZennoLor
 			try
 			{
 				PreloadDll(sender);
-				// The registration return code is not checked; only exceptions are logged.
-				RegisterDocAnalyzingDLL();
+				// A failing registration return code is logged, as are exceptions.
+				int hr = RegisterDocAnalyzingDLL();
+				if (hr < 0)
+				{
+					EventLog.WriteEntry(Branding.ProductName + " Installation", String.Format("Failed to Register Talnelio.DocAnalyzing.dll \r\nHRESULT 0x{0:X8}", hr), EventLogEntryType.Error);
+				}
 				
 			}
 			catch (Exception exc)
