@@ -203,6 +203,7 @@ namespace DPMT.Common.Utilities
                         // plus its own process id. Finding that mutex already present identifies
                         // the owning process.
                         string processMutexName = projectMutexName + "**" + deployerProcesses[i].Id;
+                        if (projectProcessMutex != null) projectProcessMutex.Close();
                         projectProcessMutex = new Mutex(true, processMutexName, out newMutex);
                         if (!newMutex)
                         {
