@@ -98,12 +98,23 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                     SqliteDBSplitter sqliteDBSplitter = new SqliteDBSplitter(ConnectionStringUtils.GetDatabaseFilePath());
 
                     // OnStart returns without waiting for the split; the WCF host opens in the
-                    // continuation, even when the split fails. An exception thrown there is not
-                    // caught by this handler.
+                    // continuation, even when the split fails. Errors there are reported by the
+                    // continuation itself rather than by this handler.
                     sqliteDBSplitter.SplitDatabaseIfRequired()
                         .ContinueWith((t) => 
                             {
-                                DoStart(args);                                
+                                try
+                                {
+                                    if (t.IsFaulted)
+                                        ReportStartError(t.Exception.GetBaseException());
+                                    DoStart(args);
+                                }
+                                catch (Exception startEx)
+                                {
+                                    ReportStartError(startEx);
+                                    if (!System.Environment.UserInteractive)
+                                        this.Stop();
+                                }
                             }
                         );                    
                 }
@@ -120,6 +131,14 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                 }
                 throw;
             }
+        }
+
+        private void ReportStartError(Exception ex)
+        {
+            if (System.Environment.UserInteractive)
+                MessageBox.Show(ex.Message, "Error!!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            else
+                this.EventLog.WriteEntry(ex.Message, EventLogEntryType.Error);
         }
 
         private void DoStart(string[] args)
