@@ -203,7 +203,13 @@ namespace Talnelio.Common.SPS2007Handler
             ServiceHost hostedService = new ServiceHost (serviceType);
 
             //Opening hosted service
-            new Thread (hostedService.Open).Start ();
+            new Thread (() => {
+                try {
+                    hostedService.Open ();
+                } catch (Exception openEx) {
+                    LogWarning (LogLevel.ERROR, "Opening hosted service {0} failed {1}", serviceType, openEx);
+                }
+            }).Start ();
 
             //adding host to services container, that will be disposed on application exit
             try {
