@@ -1,6 +1,7 @@
 namespace Talnelio.Common.SPS2007Handler
 {
     using System;
+    using System.Collections.Generic;
     using System.Configuration;
     using System.Diagnostics;
     using System.Globalization;
@@ -19,6 +20,7 @@ namespace Talnelio.Common.SPS2007Handler
     {
         public ServiceHost _serviceHost = null;
         public ServiceHost _serviceHostStreaming = null;
+        private List<ServiceHost> _allHosts = new List<ServiceHost>();
         private EventLog eventLog1;
         private LogApplicationContext logContext = null;
         private static Mutex mutex;
@@ -179,6 +181,11 @@ namespace Talnelio.Common.SPS2007Handler
         {
             try
             {
+                foreach (ServiceHost anyHost in this._allHosts)
+                {
+                    if (anyHost.State == CommunicationState.Faulted) anyHost.Abort(); else anyHost.Close();
+                }
+                this._allHosts.Clear();
                 if (this._serviceHost != null)
                 {
                     this._serviceHost.Close();
@@ -290,14 +297,15 @@ namespace Talnelio.Common.SPS2007Handler
                     throw new TypeLoadException("Service instance does not exists - " + current.ServiceType + "\r\rPossible cause: In attempt to add new service, make sure it can be bootstrapped through TalnelioRemoteServiceExe.exe.config unity section definition first");
                 }
                 ServiceHost host = new ServiceHost(serviceType, new Uri[0]);
+                this._allHosts.Add(host);
                 // Each host opens on its own thread so that a slow endpoint does not hold up
-                // OnStart. An error in Open on that thread is not caught here.
-                Thread thread = new Thread(new ThreadStart(host.Open));
+                // OnStart. An error in Open on that thread is logged there.
+                Thread thread = new Thread(delegate() { try { host.Open(); } catch (Exception openException) { Msg(LogLevel.Error, "Open {0}", new object[] { openException }); } });
                 thread.Start();
                 try
                 {
-                    // Only hosts implementing one of these two interfaces are kept for OnStop; any
-                    // other host stays open without a stored reference.
+                    // Hosts implementing one of these two interfaces are also kept in these fields;
+                    // every host is closed in OnStop through the host list.
                     if (serviceType.GetInterface("Talnelio.Common.DeployerRemoteService.IDeployerRemoteService") != null)
                     {
                         this._serviceHost = host;
