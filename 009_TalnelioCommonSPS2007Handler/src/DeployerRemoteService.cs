@@ -144,8 +144,8 @@ namespace Talnelio.Common.SPS2007Handler
         string logDirectory = new System.IO.FileInfo (this.GetType ().Assembly.Location).DirectoryName;
         logDirectory = System.IO.Path.Combine (logDirectory, Messages.RSH_LOG_DIR_NAME);
 
-        // If the log cannot be set up, the failure goes to the event log and the start returns
-        // early. No hosts are opened, yet the service still reports as started.
+        // If the log cannot be set up, the failure goes to the event log and the start is
+        // reported as failed, as no hosts are opened.
         try {
             if (!System.IO.Directory.Exists (logDirectory))
                 System.IO.Directory.CreateDirectory (logDirectory);
@@ -161,7 +161,7 @@ namespace Talnelio.Common.SPS2007Handler
             Log.WriteLine (LogName.DEFAULT, Messages.RSH_LOG_SERVICE_STARTING);
         } catch (Exception ex) {
             _eventLog.WriteEntry (string.Format ("Could not initialize log file in {0}. Reason {1}", logDirectory, ex.Message), EventLogEntryType.Warning);
-            return;
+            throw;
         }
 
         try {

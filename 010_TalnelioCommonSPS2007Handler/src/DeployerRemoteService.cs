@@ -246,7 +246,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 Log.InitializeLog(path);
                 // If the log level setting is missing or unknown, Enum.Parse throws; the method
-                // then writes a warning and returns without hosting any service.
+                // then writes a warning and the start fails without hosting any service.
                 Log.LoggingLevel = (LogLevel) Enum.Parse(typeof(LogLevel), ConfigurationManager.AppSettings["TalnelioRemoteLogLevel"], true);
                 Log.SetSeparateLogFile("TalnelioRemoteServiceExe", "TalnelioRemoteServiceExe");
                 Log.SetSeparateLogFile("HasReadBrokenViews", "HasReadBrokenViews");
@@ -255,7 +255,7 @@ namespace Talnelio.Common.SPS2007Handler
             catch (Exception exception)
             {
                 this.eventLog1.WriteEntry(string.Format("A problem has been encountered while initializing Log to '{0}' ({1})\n\nHint: Make sure log path exist and that the current user has full \"Write\" permissions", path, exception.Message), EventLogEntryType.Warning);
-                return;
+                throw;
             }
             try
             {

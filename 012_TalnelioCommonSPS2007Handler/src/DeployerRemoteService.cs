@@ -169,7 +169,7 @@ namespace Talnelio.Common.SPS2007Handler
                 Log.InitializeLog(logDirectory);                 
                 // "LogContentLevel" must be present in app settings and must name a LogLevel
                 // value, ignoring case. Otherwise the error handler below writes an event log
-                // warning and the service starts no hosts.
+                // warning and the start fails with no hosts.
                 Log.LoggingLevel = (LogLevel)Enum.Parse(typeof(LogLevel), ConfigurationManager.AppSettings["LogContentLevel"], true);
                 Log.SetSeparateLogFile("UnifiedLog", "UnifiedLog");
                 Log.SetSeparateLogFile("ERRORS", "ERRORS");
@@ -178,7 +178,7 @@ namespace Talnelio.Common.SPS2007Handler
             catch (Exception ex)
             {
                 _log.WriteEntry(String.Format("Can not write to Application Log. Path is '{0}'. Error: {1}", logDirectory, ex.Message), EventLogEntryType.Warning);
-                return;
+                throw;
             }
 
             try

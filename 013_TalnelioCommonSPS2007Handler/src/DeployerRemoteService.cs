@@ -146,8 +146,8 @@ namespace Talnelio.Common.SPS2007Handler
 			catch (Exception ex)
 			{
 				this.eventLogService.WriteEntry(string.Format(ResourceManager.FailedToInitializeLog, logPath, ex.Message), EventLogEntryType.Warning);
-				// Without a working log, startup returns quietly and no endpoints are hosted.
-				return;
+				// Without a working log no endpoints are hosted, so the start is reported as failed.
+				throw;
 			}
 			try
 			{

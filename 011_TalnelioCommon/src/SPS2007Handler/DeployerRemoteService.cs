@@ -176,9 +176,9 @@ namespace Talnelio.Common.SPS2007Handler
                     String.Format("Error encountered while starting service: could not initialize log destination ({0}) ({1})",
 						logPath, ex.Message),
 					EventLogEntryType.Warning);
-				// Without logging the service does not host anything, yet the start still reports
-				// success.
-				return;
+				// Without logging the service does not host anything, so the start is reported as
+				// failed.
+				throw;
 			}
 			//-----------------------
 
@@ -225,13 +225,13 @@ namespace Talnelio.Common.SPS2007Handler
                     throw new TypeLoadException("Type '" + service.ServiceType + "' could not be loaded. Check the configuration file and the libraries referenced");
 
                 ServiceHost host = new ServiceHost(type);
-                // Each host opens on its own thread so a slow Open does not block the start; an
-                // Open failure surfaces on that thread, not in this loop.
-                Thread thread = new Thread(new ThreadStart(host.Open));
-                thread.Start();
 
                 try
                 {
+                    // Each host is opened here before it is kept, so an Open failure is logged
+                    // in this loop and the host is not stored.
+                    host.Open();
+
                     // Only a host whose type implements IServiceHandler or
                     // IServiceHandlerStreaming is kept and closed on stop; other hosts stay open
                     // without a reference. A later match replaces the earlier one.
