@@ -235,8 +235,22 @@ namespace Talnelio.Common.SPS2007Handler
 
 
                 // Each host opens on its own thread, so a slow Open does not block OnStart. Open
-                // failures on that thread are not caught here.
-                Thread th = new Thread(host.Open);
+                // failures on that thread are logged there.
+                Thread th = new Thread(() =>
+                {
+                    try
+                    {
+                        host.Open();
+                    }
+                    catch (Exception ex)
+                    {
+                        try
+                        {
+                            Log.WriteLine(LogLevel.Error, "UnifiedLog", "Service host open issues: {0}", new object[] { ex });
+                        }
+                        catch { }
+                    }
+                });
                 th.Start();
 
                 try
