@@ -203,8 +203,27 @@ namespace Talnelio.Common.SPS2007Handler
 					}
 					ServiceHost serviceHost = new ServiceHost(type, new Uri[0]);
 					// Opening on its own thread keeps OnStart from blocking; an Open failure on
-					// that thread is not caught here.
-					Thread thread = new Thread(new ThreadStart(serviceHost.Open));
+					// that thread is logged there.
+					Thread thread = new Thread(new ThreadStart(delegate
+					{
+						try
+						{
+							serviceHost.Open();
+						}
+						catch (Exception openEx)
+						{
+							try
+							{
+								DeployerRemoteService.LogMessage(LogLevel.Error, ResourceManager.Failed_to_start_, new object[]
+								{
+									openEx
+								});
+							}
+							catch
+							{
+							}
+						}
+					}));
 					thread.Start();
 					try
 					{
