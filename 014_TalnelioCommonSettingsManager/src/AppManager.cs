@@ -233,11 +233,10 @@ namespace Talnelio.Common.SettingsManager
                                     // addressChanged for that endpoint.
                                     if (!string.IsNullOrEmpty(portNumber))
                                         builder.Port = Convert.ToInt32(portNumber);
-                                    // The port test compares an int with a string through Equals,
-                                    // so it is never true for a non-null portNumber; any matched
-                                    // endpoint is then rewritten and addressChanged set, even when
-                                    // host and port are unchanged.
-                                    if (string.Compare(builder.Host, serverAddress, true) != 0 || !builder.Port.Equals(portNumber))
+                                    // The port test compares the requested port with the port
+                                    // currently stored in the endpoint address, so an endpoint is
+                                    // only rewritten when host or port actually differ.
+                                    if (string.Compare(builder.Host, serverAddress, true) != 0 || !builder.Port.Equals(new UriBuilder(endpoint.Address).Port))
                                     {
                                         addressChanged = true;
                                         // Setting Host after Port keeps both in the rebuilt Uri
