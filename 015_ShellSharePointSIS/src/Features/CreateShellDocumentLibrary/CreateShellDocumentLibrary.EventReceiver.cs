@@ -91,8 +91,13 @@ namespace Shell.SharePoint.SIS.Features.CreateShellDocumentLibrary
                                     // cast the Content Query web part into something we can use
                                     var cqWebPart = (ContentByQueryWebPart)wp;
 
-                                    // new Guid throws if a web part has an empty or malformed
-                                    // ListGuid, and that aborts the whole activation.
+                                    // Web parts with an empty ListGuid query the whole site and are
+                                    // skipped; new Guid throws if a ListGuid is malformed, and that
+                                    // aborts the whole activation.
+                                    if (String.IsNullOrEmpty(cqWebPart.ListGuid))
+                                    {
+                                        continue;
+                                    }
                                     var listGuid = new Guid(cqWebPart.ListGuid);
                                     // When no library was deleted, only web parts pointing at
                                     // Guid.Empty match.
