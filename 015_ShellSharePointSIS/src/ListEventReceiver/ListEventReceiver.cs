@@ -51,6 +51,7 @@ namespace Shell.SharePoint.SIS.ListEventReceiver
                         //Enable content types if activated
                         if (!properties.List.ContentTypesEnabled)
                             properties.List.ContentTypesEnabled = true;
+                        properties.List.Update();
 
                         //Add the folder and unique document content type to the library
                         AddCustomContentTypes(properties, new SPContentTypeId[] { new SPContentTypeId("0x0101006f0a470eeb1140e7aa14f4ce8a50b54c"), new SPContentTypeId("0x01010A") });
@@ -115,6 +116,7 @@ namespace Shell.SharePoint.SIS.ListEventReceiver
                         //Enable content types if activated
                         if (!properties.List.ContentTypesEnabled)
                             properties.List.ContentTypesEnabled = true;
+                        properties.List.Update();
 
                         // Add all custom content types
                         AddCustomContentTypes(properties, new SPContentTypeId[] {
