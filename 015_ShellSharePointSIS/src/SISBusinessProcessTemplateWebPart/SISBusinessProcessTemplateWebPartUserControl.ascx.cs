@@ -975,10 +975,10 @@ namespace Shell.SharePoint.SIS.SISBusinessProcessTemplateWebPart
                                 fieldInternalName = string.Format("Shell_x0020_SharePoint_x0020_SIS_x0020_{0}", term.Name.Replace(" ", string.Empty));
                             }
 
-                            // Existence is checked on the current web but the field is created on
-                            // the root web. An existing document type column is re-anchored to
+                            // Existence is checked on the root web, where the field is also
+                            // created. An existing document type column is re-anchored to
                             // this business process term instead of being created again.
-                            if (!web.Fields.ContainsFieldWithStaticName(fieldInternalName))
+                            if (!SPContext.Current.Site.RootWeb.Fields.ContainsFieldWithStaticName(fieldInternalName))
                             {
                                 taxonomyField = SPContext.Current.Site.RootWeb.Fields.CreateNewField("TaxonomyFieldType", fieldInternalName) as TaxonomyField;
 
