@@ -38,9 +38,8 @@ namespace Shell.SharePoint.SIS.SISCommunityECSCWebPart
         private const string _documentStatusTermSetName = "Document Statuses";
 
         /// <summary>
-        /// Both stay null when OnInit fails; CreateChildControls and the save handler dereference
-        /// them without checks, so a missing term store surfaces there as a null reference after
-        /// OnInit has logged the cause.
+        /// Both stay null when OnInit fails; CreateChildControls then builds no controls, so only
+        /// the error message is shown after OnInit has logged the cause.
         /// </summary>
         private TermStore _termStore = null;
         private Group _enterpriseTermGroup = null;
@@ -140,6 +139,11 @@ namespace Shell.SharePoint.SIS.SISCommunityECSCWebPart
         protected override void CreateChildControls()
         {
             base.CreateChildControls();
+
+            if (_enterpriseTermGroup == null)
+            {
+                return;
+            }
 
             Table table = new Table();
 
