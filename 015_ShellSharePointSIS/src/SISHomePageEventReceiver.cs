@@ -52,7 +52,7 @@ namespace Shell.SharePoint.SIS
                         // WebParts collection while enumerating it would invalidate the
                         // enumerator. Clearing them keeps reactivation from stacking a second copy
                         // of every widget on the page.
-                        foreach (WebPart part in webMan.WebParts.Cast<WebPart>().ToArray())
+                        foreach (System.Web.UI.WebControls.WebParts.WebPart part in webMan.WebParts.Cast<System.Web.UI.WebControls.WebParts.WebPart>().ToArray())
                             webMan.DeleteWebPart(part);
                     }
                 }

@@ -194,6 +194,19 @@ namespace Deployer.Tests
             Assert.Equal("default.aspx", feature.Properties["OldWelcomePage"].Value);
         }
 
+        [Fact]
+        public void SISHomePage_Reactivation_ReplacesTheWebPartsOfTheExistingPage()
+        {
+            SPWeb web = NewSite();
+            web.Lists.Add("SitePages", "", SPListTemplateType.DocumentLibrary);
+            var feature = new SPFeature { Parent = web };
+            new SISHomePageEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = feature });
+            new SISHomePageEventReceiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = feature });
+
+            SPFile page = web.GetFile(web.ServerRelativeUrl + "/SitePages/SISHome.aspx");
+            Assert.Equal(5, page.GetLimitedWebPartManager(System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared).WebParts.Count);
+        }
+
         /// <summary>A new site of the template with the SAEF site columns of these ids, and a new library on it.</summary>
         private static SPList NewLibrary(string template, params string[] columnIds)
         {
