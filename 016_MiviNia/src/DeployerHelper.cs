@@ -310,7 +310,7 @@ namespace MiviNia
                                 var spFieldLookup = (SPFieldLookup)spField;
                                 object valueObjAsFieldLookupValue = valueObj;
                                 if (valueObj is string)
-                                    spFieldLookup.GetFieldValue(valueObj.ToString());
+                                    valueObjAsFieldLookupValue = spFieldLookup.GetFieldValue(valueObj.ToString());
 
                                 if (spFieldLookup.AllowMultipleValues &&
                                     valueObjAsFieldLookupValue is SPFieldLookupValueCollection)
