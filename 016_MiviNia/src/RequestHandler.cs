@@ -198,7 +198,8 @@ namespace MiviNia
             }
             finally
             {
-                DeployerHelper.DisposeWeb(tempWeb);
+                if (tempWeb != SPContext.Current.Web)
+                    DeployerHelper.DisposeWeb(tempWeb);
             }
         }
 
@@ -461,7 +462,7 @@ namespace MiviNia
                         SPField spField = tempWeb.Lists[listId].Fields[keyValPair.Key];
                         SPBusinessDataField busField = spField as Microsoft.SharePoint.SPBusinessDataField;
                         busField.ParseAndSetValue(spListItem, keyValPair.Value);
-                        spListItem[busField.RelatedField] = spListItem.Fields[spField.Title];
+                        spListItem[busField.RelatedField] = spListItem[spField.Title];
                     }
                 }
                 catch { }

@@ -346,6 +346,24 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void SandboxHelper_SystemUpdate_SetsTheRelatedFieldOfABusinessDataField()
+        {
+            SPWeb web = NewSite();
+            SPList list = web.Lists["Announcements"];
+            list.Fields.Add(new SPBusinessDataField(list.Fields, "Customer") { RelatedField = "Customer_ID" });
+            SPListItem item = list.Items.Add();
+            item["Title"] = "Order";
+            item.Update();
+
+            var system = Ask<SBUpdateSystemPropsResponse>(web, "UD", new SBUpdateSystemPropsRequest { WebID = web.ID, ListID = list.ID, DocID = item.ID,
+                DateCreated = -1, DateModified = -1, BusinessDataFieldsWithValue = new Dictionary<string, string> { { "Customer", "Contoso" } } });
+
+            Assert.True(system.IsSuccess, system.ErrorMessage);
+            Assert.Equal("Contoso", item["Customer"]);
+            Assert.Equal("Contoso", item["Customer_ID"]);
+        }
+
+        [Fact]
         public void SandboxHelper_UnknownCommandOrFailingHandler_AnswersWithAnError()
         {
             SPWeb web = NewSite();
