@@ -457,10 +457,10 @@ namespace MiviNia
                                         if (value is string)//a string value is validated against the field;
                                         //an exception falls back to the text representation
                                         {
-                                            // The parse result is discarded. This call only checks
-                                            // the value, so a bad string throws and falls to the
+                                            // The string is parsed into a field value, so a bad
+                                            // string throws and falls to the
                                             // text conversion in the catch.
-                                            lookupField.GetFieldValue(value.ToString());
+                                            fieldValue = lookupField.GetFieldValue(value.ToString());
                                         }
                                         if (lookupField.AllowMultipleValues &&
                                             fieldValue is SPFieldLookupValueCollection)
