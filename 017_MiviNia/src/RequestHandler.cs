@@ -217,7 +217,8 @@ namespace MiviNia
             }
             finally
             {
-                DeployerHelper.DisposeWeb(web);
+                if (web != SPContext.Current.Web)
+                    DeployerHelper.DisposeWeb(web);
             }
         }
         #endregion
@@ -475,7 +476,7 @@ namespace MiviNia
                         dataField.ParseAndSetValue(spItem, item.Value);
                         // The related field is also set, so the business data field and its
                         // companion field agree.
-                        spItem[dataField.RelatedField] = spItem.Fields[field.Title];
+                        spItem[dataField.RelatedField] = spItem[field.Id];
                     }
                 }
                 catch

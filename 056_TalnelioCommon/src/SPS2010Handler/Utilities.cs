@@ -1022,8 +1022,8 @@ namespace Talnelio.Common.SPS2010Handler
                 var li = spItem as SPListItem;
                 spf.ParseAndSetValue(li, value);
                 // After the business data value is parsed and set, the related field is assigned
-                // from the field read by title, so the two stay paired.
-                li[spf.RelatedField] = li.Fields[spf.Title];
+                // the value read by title, so the two stay paired.
+                li[spf.RelatedField] = li[spf.Title];
             }
             catch (Exception ex)
             {

@@ -332,9 +332,9 @@ namespace Talnelio.Common.SPS2010Handler
                 SPBusinessDataField businessDataField = spField as SPBusinessDataField;
                 listItem = spItem as SPListItem;
                 businessDataField.ParseAndSetValue(listItem, value);
-                // After the value is parsed, the related field is set from the item's field object
-                // found by title.
-                listItem[businessDataField.RelatedField] = listItem.Fields[businessDataField.Title];
+                // After the value is parsed, the related field is set to the item's value of the
+                // field found by title.
+                listItem[businessDataField.RelatedField] = listItem[businessDataField.Title];
             }
             catch (Exception ex)
             {

@@ -1109,9 +1109,9 @@ namespace Talnelio.Common.SPS2010Handler
                 SPBusinessDataField dataField = spField as SPBusinessDataField;
 
                 // ParseAndSetValue fills the business data field, and the related field is then
-                // set from the item's field of the same title.
+                // set to the item's value of the field of the same title.
                 dataField.ParseAndSetValue(listItem, value);
-                listItem[dataField.RelatedField] = listItem.Fields[dataField.Title];
+                listItem[dataField.RelatedField] = listItem[dataField.Title];
             }
             catch (Exception ex)
             {

@@ -1136,8 +1136,8 @@ namespace Talnelio.Common.SPS2010Handler
                 SPListItem item = spItem as SPListItem;
                 SPBusinessDataField field = spField as SPBusinessDataField;
                 field.ParseAndSetValue(item, value);
-                // After parsing, the related field is set from the item's field of the same title.
-                item[field.RelatedField] = item.Fields[field.Title];
+                // After parsing, the related field is set to the item's value of the same title.
+                item[field.RelatedField] = item[field.Title];
             }
             catch (Exception ex)
             {
