@@ -105,12 +105,11 @@ namespace Talnelio.Common
                     }
 
 
-                    // Updating the in-memory collection first lets readers in this process see the
-                    // new value before the file is written.
-                    ConfigurationManager.AppSettings[Name] = s;
-
                     // store the setting into the file
                     Save(Name, s, true);
+
+                    // Reloading the section lets readers in this process see the new value.
+                    ConfigurationManager.RefreshSection("appSettings");
                 }
                 catch (Exception)
                 {
