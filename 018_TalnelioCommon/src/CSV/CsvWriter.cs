@@ -106,9 +106,9 @@ namespace Talnelio.Common.CSV
                     for (var i = 0; i < propertys1.Length; i++)
                     {
                         var prop = propertys1[i];
-                        // Values are quoted but inner quotes are not doubled; a null property
+                        // Values are quoted with inner quotes doubled; a null property
                         // writes as "".
-                        columnValues += "\"" + prop.GetValue(item, null) + "\",";
+                        columnValues += "\"" + (prop.GetValue(item, null) + "").Replace("\"", "\"\"") + "\",";
                     }
                     columnValues = columnValues.Substring(0, columnValues.Length - 1);
                     strBuilder.AppendLine(columnValues);
