@@ -44,9 +44,9 @@ namespace Talnelio.Common.Collection
             foreach (var itm in items)
             {
                 if (Contains(itm)) continue;
-                // Each item goes in at the same index, so the accepted items end up in reverse
+                // Each item goes in after the previous one, so the accepted items keep their
                 // order.
-                base.Insert(index, itm);
+                base.Insert(index++, itm);
             }
         }
     }
