@@ -147,7 +147,7 @@ namespace Talnelio.Common.Collection
                 // With duplicates disallowed, each value is checked against the list as it grows.
                 // Repeats inside the input sequence are therefore also collapsed, so {1, 1, 2}
                 // stores 1 and 2.
-                foreach (TValue value in list)
+                foreach (TValue value in list ?? new TValue[] { default(TValue) })
                 {
                     if (!myList.Contains(value))
                     {
