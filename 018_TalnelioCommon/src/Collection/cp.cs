@@ -260,7 +260,7 @@ namespace Talnelio.Common.Collection
         {
             get
             {
-                return true;
+                return false;
             }
         }
         bool ICollection<KeyValuePair<TKey, TValue>>.Remove(KeyValuePair<TKey, TValue> item)
@@ -493,7 +493,16 @@ namespace Talnelio.Common.Collection
         /// </summary>
         public IDictionary<TKey, TValue> Clone ()
 		{
-			return new SynchronizedDictionary<TKey,TValue>(new Dictionary<TKey, TValue>(this._table));
+			object sync = this._syncRoot;
+			Monitor.Enter(sync);
+			try
+			{
+				return new SynchronizedDictionary<TKey,TValue>(new Dictionary<TKey, TValue>(this._table));
+			}
+			finally
+			{
+				Monitor.Exit(sync);
+			}
 		}
     }
 
