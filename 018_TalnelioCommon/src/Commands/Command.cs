@@ -203,6 +203,7 @@ namespace Talnelio.Common.Commands
                 { 
                 }
 
+                CommandManager.CommandMessageArrived -= OnMessageArrived;
                 throw new InvalidOperationException(msg.ToString());
             }
 
