@@ -325,7 +325,7 @@ namespace Talnelio.Common.Commands
         /// <returns>La lista di messaggi (ordinata in base all'invio, il primo in lista è il primo che è stato inviato)</returns>
         public static IList<CommandMessage> GetMessages(Command cmd)
         {
-            return mMessagesQueue[cmd];
+            return mMessagesQueue.TryGetValue(cmd, out IList<CommandMessage> msgs) ? msgs : new List<CommandMessage>();
         }
         #endregion
         #region Thread Management
@@ -392,7 +392,7 @@ namespace Talnelio.Common.Commands
         {
             // Returns the first registered thread, or null when the command has none. This is also
             // the case once the command has been removed.
-            if (mCommandThreads.TryGetValue(cmd, out SynchronizedList<Thread> ths))
+            if (mCommandThreads.TryGetValue(cmd, out SynchronizedList<Thread> ths) && ths.Count > 0)
                 return ths[0];
             return null;
         }
