@@ -71,9 +71,8 @@ namespace Talnelio.Common
             // always true after the first access.
             if (!Directory.Exists(ServiceComponentConfigurationdestinationDirectory))
                 Directory.CreateDirectory(ServiceComponentConfigurationdestinationDirectory);
-            // WriteAllText saves as UTF-8 while the text declares UTF-16, so strict parsers may
-            // reject the file.
-            File.WriteAllText(filePath, GetServiceConfig());
+            // WriteAllText saves as UTF-16, matching the encoding the text declares.
+            File.WriteAllText(filePath, GetServiceConfig(), System.Text.Encoding.Unicode);
 
         }
 
@@ -120,7 +119,7 @@ namespace Talnelio.Common
             // attribute.
             string result = @"<?xml version=""1.0"" encoding=""UTF-16""?>
 <appSettings xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"">
-  <setting name=""AD.AllAttributesFilter.Enable"" viewname=""Active Directory"" category=""Basic Configuration"" description=""Filter All Attributes with values with this regex"" type=""string"">
+  <setting name=""AD.AllAttributesFilter.Regex"" viewname=""Active Directory"" category=""Basic Configuration"" description=""Filter All Attributes with values with this regex"" type=""string"">
     <value>(^cn$)|(^member$)|(^objectClass$)</value>
   </setting>
   <setting name=""AD.AllAttributesFilter.Enable"" viewname=""Active Directory"" category=""Basic Configuration"" description=""Enable AllAttributesFilter"" type=""bool"">
