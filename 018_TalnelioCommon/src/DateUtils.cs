@@ -23,7 +23,8 @@ namespace Talnelio.Common
 
             // Milliseconds are read only when three fraction digits follow the seconds; any
             // timezone suffix is ignored.
-            if (fPreserveMilliseconds && strDt.Length >= 23)
+            if (fPreserveMilliseconds && strDt.Length >= 23 && strDt[19] == '.' &&
+                char.IsDigit(strDt[20]) && char.IsDigit(strDt[21]) && char.IsDigit(strDt[22]))
             {
 				millisecond = System.Convert.ToInt32(strDt.Substring(20,3), CultureInfo.InvariantCulture);
 		    }
