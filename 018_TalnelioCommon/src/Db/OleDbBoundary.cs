@@ -12,6 +12,7 @@ namespace Talnelio.Common.Db
 	public class OleDbBoundary : DbBoundary
 	{
 		private OleDbConnection _conn;
+		private bool _externalConnection;
 
 		#region Constructor
 
@@ -40,6 +41,7 @@ namespace Talnelio.Common.Db
 
 			_connectionString = existingConnection.ConnectionString;
 			_conn = existingConnection;
+			_externalConnection = true;
 		}
 
 		#endregion
@@ -282,10 +284,17 @@ namespace Talnelio.Common.Db
 		public override void ExecuteNonQuery(IDbCommand commandToExecute)
 		{
             // The command runs inside its own nested transaction, so it is committed here and
-            // rolled back only by whoever catches an exception, since no rollback happens on
-            // failure in this method.
+            // rolled back here when the command fails.
             BeginTransaction();
-			commandToExecute.ExecuteNonQuery();
+			try
+			{
+				commandToExecute.ExecuteNonQuery();
+			}
+			catch
+			{
+				RollbackStackTopTransaction();
+				throw;
+			}
 			CommitTransaction();
 		}
 		#endregion The One to Overload
@@ -701,6 +710,7 @@ namespace Talnelio.Common.Db
             // The replacement uses the stored string, so a connection passed in from outside is
             // swapped for one this class owns.
             _conn = new OleDbConnection(_connectionString);
+            _externalConnection = false;
             _conn.Open();
         }
 
@@ -811,7 +821,7 @@ namespace Talnelio.Common.Db
 
         protected override void ConcreteDispose()
         {
-            if (_conn != null)
+            if (_conn != null && !_externalConnection)
             {
                 // Every close and dispose error is swallowed so disposal of this object never
                 // throws.

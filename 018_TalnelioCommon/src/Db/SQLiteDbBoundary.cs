@@ -21,6 +21,7 @@ namespace Talnelio.Common.Db
 		#region Member Fields
 
 		private SQLiteConnection _cnn;
+		private SQLiteConnection _externalCnn;
 
 		#endregion
 
@@ -71,6 +72,7 @@ namespace Talnelio.Common.Db
             }
             _connectionString = existingConnection.ConnectionString;
             this._cnn = existingConnection;
+            this._externalCnn = existingConnection;
         }
 
         #endregion
@@ -205,7 +207,15 @@ namespace Talnelio.Common.Db
         {
             // Do the actual query wrapping it within a transaction
             BeginTransaction();
-            commandToExecute.ExecuteNonQuery();
+            try
+            {
+                commandToExecute.ExecuteNonQuery();
+            }
+            catch
+            {
+                RollbackTransaction();
+                throw;
+            }
             CommitTransaction();
         }
 
@@ -756,7 +766,7 @@ namespace Talnelio.Common.Db
         protected override void ConcreteDispose()
         {
             // dispose our used reference
-            if (this._cnn != null)
+            if (this._cnn != null && this._cnn != this._externalCnn)
             {
                 // dispose connection
                 try
