@@ -135,9 +135,9 @@ namespace Talnelio.Common.Db
 		{
 			this.VerifyConnection();
 
-			// Statements are joined with ";" into one batch, so two selects give "A;B;"; every
-			// statement's parameters go on the single command, and a name used twice is added
-			// twice.
+			// Statements are joined with ";" for the error text, so two selects give "A;B;"; each
+			// statement then runs on its own with only its parameters, filling "Table", "Table1"
+			// and so on.
 			string sqlStatements = "";
 
 			for (int i = 0; i < selects.Length; i++)
@@ -165,7 +165,13 @@ namespace Talnelio.Common.Db
 			{
 				SqlCeDataAdapter da = new SqlCeDataAdapter(cmd);
 				DataSet ds = new DataSet();
-				da.Fill(ds);
+				for (int i = 0; i < selects.Length; i++)
+				{
+					cmd.CommandText = selects[i].ToString();
+					cmd.Parameters.Clear();
+					AddCmdParameters(cmd, selects[i].CmdParameters);
+					da.Fill(ds, i == 0 ? "Table" : "Table" + i);
+				}
 
 				return ds;
 			}
@@ -197,10 +203,18 @@ namespace Talnelio.Common.Db
 		public override void ExecuteNonQuery(IDbCommand commandToExecute)
 		{
 			// Wraps the command in its own transaction level, so it nests under any transaction
-			// already open; if ExecuteNonQuery throws, that level is not committed here.
+			// already open; if ExecuteNonQuery throws, that level is rolled back here.
 			this.BeginTransaction();
 
-			commandToExecute.ExecuteNonQuery();
+			try
+			{
+				commandToExecute.ExecuteNonQuery();
+			}
+			catch
+			{
+				this.RollbackTransaction();
+				throw;
+			}
 
 			this.CommitTransaction();
 		}
