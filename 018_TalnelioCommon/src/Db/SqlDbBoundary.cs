@@ -28,8 +28,8 @@ namespace Talnelio.Common.Db
 		/// <summary>Default number of retries after a failed query execution.</summary>
 		public const int DefaultMaxRetries = 4;
         /// <summary>
-        /// Keyed by server name joined to database name, so the credentials are not part of the key
-        /// and the first string that opened is reused for any later credentials.
+        /// Keyed by server name, database name and credentials, so a string that opened is reused
+        /// only for the same credentials.
         /// </summary>
         private static readonly Dictionary<string, string> _connectionStringCache = new Dictionary<string, string>();
         /// <summary>
@@ -207,11 +207,12 @@ namespace Talnelio.Common.Db
                 user = netCredentials.Domain + df.bxy(40608);
             user += netCredentials.UserName;
             string password = netCredentials.Password;
+            string cacheKey = server + "\n" + database + "\n" + user + "\n" + password;
             Dictionary<string, string> cache = _connectionStringCache;
             lock (cache) {
                 // A cached entry returns at once, without opening a probe connection.
-                if (_connectionStringCache.ContainsKey(server + database))
-                    return _connectionStringCache[server + database];
+                if (_connectionStringCache.ContainsKey(cacheKey))
+                    return _connectionStringCache[cacheKey];
             }
 
             string connection_tmpl = string.Format(CONN_TMPL, database, server);
@@ -259,7 +260,7 @@ namespace Talnelio.Common.Db
             {
                 cache = _connectionStringCache;
                 lock (cache)
-                    _connectionStringCache[server + database] = connax;
+                    _connectionStringCache[cacheKey] = connax;
                 return connax;
             }
             return string.Empty;
