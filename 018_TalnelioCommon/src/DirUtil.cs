@@ -97,7 +97,7 @@ namespace Talnelio.Common
 
 			if (h == INVALID_HANDLE_VALUE)
 			{
-				return Collection.EmptyArray<string>.Instance;
+				return recursive ? SubdirectoryMatches(dir, pattern, showDirs, dirsOnly) : Collection.EmptyArray<string>.Instance;
 			}
 			do
 			{
@@ -110,17 +110,6 @@ namespace Talnelio.Common
 					{
 						sc.Add(dir + fd.cFileName);
 					}
-					if (isDir && recursive)
-					{
-						// The same pattern is applied at every level, so a recursive search only
-						// enters subdirectories whose names match it.
-						string[] subs = DirInternal(dir + fd.cFileName + "\\", pattern, recursive, showDirs, dirsOnly);
-						int n = subs.Length;
-						for (int i = 0; i < n; i++)
-						{
-							sc.Add(subs[i]);
-						}
-					}
 				}
 			}
 			while (Kernel32Dll.FindNextFileW(h, ref fd) != 0);
@@ -130,9 +119,37 @@ namespace Talnelio.Common
 			{
 				Kernel32Dll.FindClose(h);
 			}
+			if (recursive)
+			{
+				sc.AddRange(SubdirectoryMatches(dir, pattern, showDirs, dirsOnly));
+			}
 			string[] ret1 = new string[sc.Count];
 			sc.CopyTo(ret1, 0);
 			return ret1;
+		}
+
+		static string[] SubdirectoryMatches(string dir, string pattern, bool showDirs, bool dirsOnly)
+		{
+			// Every subdirectory is entered, whatever its name, and searched with the same pattern.
+			StringCollection sc = new StringCollection();
+			WIN32_FIND_DATAW fd = default(WIN32_FIND_DATAW);
+			IntPtr h = Kernel32Dll.FindFirstFileW(dir + "*", ref fd);
+			if (h == INVALID_HANDLE_VALUE)
+			{
+				return Collection.EmptyArray<string>.Instance;
+			}
+			do
+			{
+				if (fd.cFileName != "." && fd.cFileName != ".." && (fd.dwFileAttributes & FILE_ATTRIBUTE_DIRECTORY) == FILE_ATTRIBUTE_DIRECTORY)
+				{
+					sc.AddRange(DirInternal(dir + fd.cFileName + "\\", pattern, true, showDirs, dirsOnly));
+				}
+			}
+			while (Kernel32Dll.FindNextFileW(h, ref fd) != 0);
+			Kernel32Dll.FindClose(h);
+			string[] ret = new string[sc.Count];
+			sc.CopyTo(ret, 0);
+			return ret;
 		}
 		#endregion
 
