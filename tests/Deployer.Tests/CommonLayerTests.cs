@@ -9,6 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 using Talnelio.Common;
 using Talnelio.Common.EcmExporter;
+using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.RuleEngine;
 using Talnelio.Common.RuleEngine.Gui;
 using EcmProperty = Talnelio.Common.EcmExporter.Property;
@@ -334,6 +335,20 @@ namespace Deployer.Tests
             Assert.Equal("u1", (string)written.Element("userRef").Attribute("id"));
             Assert.Equal("g2", (string)written.Element("groupRef").Attribute("id"));
             Assert.Throws<ArgumentException>(() => group.AddUser(new User("u1", "x", "x", "")));
+        }
+
+        // 018 execution reports (the exporter's and the Deployer's): a cleared report starts over, so
+        // the run after a failed one gives its own result.
+        [Fact]
+        public void ClearedReportGivesTheResultOfTheNextRunOnly()
+        {
+            foreach (IExecutionReport report in new IExecutionReport[] { new EcmExecutionReport(), new ExecutionReport() })
+            {
+                report.AddEntry(ExecutionReportEntryType.Fatal, "Export stopped");
+                report.ClearReport();
+                report.AddEntry(ExecutionReportEntryType.Info, "Exported 3 items");
+                Assert.Equal(ExecutionReportResult.Success, report.ExecutionResult);
+            }
         }
     }
 }

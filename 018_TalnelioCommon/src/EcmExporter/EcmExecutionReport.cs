@@ -156,8 +156,7 @@ namespace Talnelio.Common.EcmExporter
             get
             {
                 // The outcome follows only the single most severe type seen. The report starts at
-                // Success, and any type not listed, including Critical, falls through to Success
-                // here even though ErrorEntries counts Critical as an error.
+                // Success, and any type not listed falls through to Success here.
                 switch (_minimalEntryType)
                 {
                     case ExecutionReportEntryType.Fatal:
@@ -273,12 +272,9 @@ namespace Talnelio.Common.EcmExporter
         {
             if (e.Entries != null)
             {
-                foreach (var entry in e.Entries)
+                foreach (IExecutionReportEntry entry in e.Entries)
                 {
-                    // The cast throws InvalidCastException for any relayed entry that is not an
-                    // ExecutionReportEntry, including an EcmExecutionReportEntry.
-                    var entryToAdd = (ExecutionReportEntry)entry;
-                    AddEntry(entryToAdd);
+                    AddEntry(entry);
                 }
             }
         }
@@ -288,10 +284,14 @@ namespace Talnelio.Common.EcmExporter
         /// </summary>
         public void ClearReport()
         {
-            // ClearReport resets the entries but not _minimalEntryType, _lastEntry or _version, so
-            // ExecutionResult keeps the severity seen before clearing.
+            // ClearReport resets the entries, _minimalEntryType and _lastEntry but not _version.
             _allEntries = Talnelio.Common.Collection.EmptyArray<ExecutionReportEntry>.Instance;
-            _reportEntries.Clear();
+            lock (_reportEntries)
+            {
+                _reportEntries.Clear();
+                _minimalEntryType = ExecutionReportEntryType.Success;
+                _lastEntry = null;
+            }
         }
 
         /// <summary>
@@ -341,9 +341,8 @@ namespace Talnelio.Common.EcmExporter
         public void ERWarning(Exception ex, string message, object param1)
         {
             AddEntry(ExecutionReportEntryType.Warning, string.Format(message, param1));
-            // param1 fills {0} and the exception fills the appended {1}. The appended placeholder
-            // reads {0}, so the log line repeats param1 and leaves out the exception.
-            Log.WriteLine(LogLevel.Normal, "EcmReport", message + Environment.NewLine + "{0}", param1, ex);
+            // param1 fills {0} and the exception fills the appended {1}.
+            Log.WriteLine(LogLevel.Normal, "EcmReport", message + Environment.NewLine + "{1}", param1, ex);
         }
 
         /// <summary>

@@ -375,7 +375,7 @@ namespace Talnelio.Common.ExecutionReport
         }
 
         /// <summary>
-        /// Only the entry list is emptied. The worst type and the last entry are left as they were.
+        /// The entry list, the worst type and the last entry are reset.
         /// </summary>
         public void ClearReport()
         {
@@ -385,6 +385,8 @@ namespace Talnelio.Common.ExecutionReport
                 try
                 {
                     m_entries.Clear();
+                    m_entryTypeWorst = ExecutionReportEntryType.Success;
+                    m_lastEntry = null;
                 }
                 finally
                 {
