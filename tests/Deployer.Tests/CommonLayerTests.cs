@@ -350,5 +350,18 @@ namespace Deployer.Tests
                 Assert.Equal(ExecutionReportResult.Success, report.ExecutionResult);
             }
         }
+
+        // 018 execution reports: an entry given with its exception keeps a text holding braces (a
+        // SharePoint list id) as written.
+        [Fact]
+        public void EntryWithAnExceptionKeepsBracesInItsText()
+        {
+            const string text = "List {6F9619FF-8B86-D011-B42D-00C04FC964FF} was not read";
+            foreach (IExecutionReport report in new IExecutionReport[] { new EcmExecutionReport(), new ExecutionReport() })
+            {
+                ExecutionReport.AddEntry(report, ExecutionReportEntryType.Error, text, new IOException("timeout"));
+                Assert.Equal(text, report.Entries.Single().Description);
+            }
+        }
     }
 }

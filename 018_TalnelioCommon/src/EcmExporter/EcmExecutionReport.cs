@@ -60,7 +60,7 @@ namespace Talnelio.Common.EcmExporter
         /// <param name="args">The parameters to the format.</param>
         public void AddEntry(ExecutionReportEntryType entryType, string descriptionFormat, Exception ex, params object[] args)
         {
-            AddEntry(new ExecutionReportEntry(entryType, String.Format(descriptionFormat, args), ex));
+            AddEntry(new ExecutionReportEntry(entryType, (args == null || args.Length == 0) ? descriptionFormat : String.Format(descriptionFormat, args), ex));
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace Talnelio.Common.ExecutionReport
         /// </summary>
         public void AddEntry(ExecutionReportEntryType entryType, string descriptionFormat,  Exception ex, params object[] args)
         {
-            AddEntry(new ExecutionReportEntry(entryType, string.Format(descriptionFormat, args), ex));
+            AddEntry(new ExecutionReportEntry(entryType, (args == null || args.Length == 0) ? descriptionFormat : string.Format(descriptionFormat, args), ex));
         }
         
         /// <summary>
