@@ -51,10 +51,10 @@ namespace Talnelio.Common.IO {
         public void ToFileInfoLongPath(string path) {
             string normalizedPath = LongPathCommon.NormalizeLongPath(path);
 
-            Exists = LongPathFile.Exists(path);
-            // With no dot, LastIndexOf returns -1, so the whole path becomes the extension. For
+            // With no dot in the last segment, the extension is empty. For
             // "a\b.txt" the result is "txt", without the dot.
-            Extension = path.Substring(path.LastIndexOf('.') + 1);
+            int lastDot = path.LastIndexOf('.');
+            Extension = lastDot > path.LastIndexOfAny(new[] { '\\', '/' }) ? path.Substring(lastDot + 1) : string.Empty;
             FullName = LongPathCommon.GetFullName(path);
             // Name keeps the path exactly as given, not just the last segment.
             Name = path;
@@ -72,6 +72,7 @@ namespace Talnelio.Common.IO {
             long lastWriteTimeRaw = LongPathCommon.FromFileTime(fileData.LastWriteTime);
 
             Attributes = fileAttributes;
+            Exists = (fileAttributes & FileAttributes.Directory) == FileAttributes.Directory;
             CreationTime = DateTime.FromFileTime(creationTimeRaw);
             LastAccessTime = DateTime.FromFileTime(lastAccessTimeRaw);
             LastWriteTime = DateTime.FromFileTime(lastWriteTimeRaw);

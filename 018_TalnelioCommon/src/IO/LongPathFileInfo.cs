@@ -59,8 +59,9 @@ namespace Talnelio.Common.IO {
             string normalizedPath = LongPathCommon.NormalizeLongPath(path);
 
             Exists = LongPathFile.Exists(path);
-            // Without a dot the whole path is returned. "x\report.pdf" gives "pdf".
-            Extension = path.Substring(path.LastIndexOf('.') + 1);
+            // Without a dot in the name the extension is empty. "x\report.pdf" gives "pdf".
+            int lastDot = path.LastIndexOf('.');
+            Extension = lastDot > path.LastIndexOfAny(new[] { '\\', '/' }) ? path.Substring(lastDot + 1) : string.Empty;
             FullName = LongPathCommon.GetFullName(path);
             // Name and Directory split at the last separator, a backslash or (outside Windows) a
             // slash. "C:\a\b.txt" gives "b.txt" and "C:\a".
