@@ -41,6 +41,7 @@ namespace Talnelio.Common
 		private const string pHeadEntry = "//head";
 
 		private static readonly object padlock = new object();
+		private static readonly object queueLock = new object();
 		private static List<LogArgs> messages;
 		private static EventHandler<LogArgs> logEntryAdded;
 		private static LogLevel loggingLevel = DefaultLoggingLevel;
@@ -218,12 +219,12 @@ namespace Talnelio.Common
 				{
 					// creates a unique file name with a running total if the main log file is too large
 					if (!fileByLogName.TryGetValue(logFile, out suffix))
-						suffix = string.Empty;
+						suffix = "_2";
 					else
 					{
 						// increases the index if the suffix already exists 
-						var idx = int.Parse(suffix.Substring(2)) + 1;
-						suffix = suffix.Substring(0, 2) + idx;
+						var idx = int.Parse(suffix.Substring(1)) + 1;
+						suffix = suffix.Substring(0, 1) + idx;
 					}
 					fileByLogName[logFile] = suffix;
 					currentRecords[logFile] = 1;
@@ -395,7 +396,7 @@ namespace Talnelio.Common
 			// Subscribers run inside the queue lock and on the caller's thread. A slow or throwing
 			// handler blocks other writers, and an exception from it reaches the caller after the
 			// message has been queued.
-			lock (messages)
+			lock (queueLock)
 			{
 				messages.Add(msg);
 				if (logEntryAdded != null)
@@ -421,7 +422,7 @@ namespace Talnelio.Common
 				List<LogArgs> currMessages;
 
 				// Lock the queue and then copy its contents to a local list.
-				lock (messages)
+				lock (queueLock)
 				{
 					currMessages = messages;
 					messages = new List<LogArgs>();
@@ -507,6 +508,8 @@ namespace Talnelio.Common
 									// ignored
 								}
 							}
+							else
+								ProcessLogEntry(item);
 
 							// Entries are marked as processed even if node creation failed, so the
 							// fallback below does not write them a second time.
@@ -518,7 +521,8 @@ namespace Talnelio.Common
 						{
 							CommitOutput(ref fileNameOverload, exceptionsLogPath, ref tableAppend, ref tableLogContentLengthByteCount);
 						}
-						CommitOutput(ref fileName, logPath, ref exceptionsAppend, ref exceptionsLogContentLengthByteCount);
+						if (!string.IsNullOrEmpty(logPath))
+							CommitOutput(ref fileName, logPath, ref exceptionsAppend, ref exceptionsLogContentLengthByteCount);
 					}
 				}
 				catch (Exception)
@@ -989,8 +993,8 @@ namespace Talnelio.Common
 			// delete xhtml files older then DaysToKeepLogHistory days
 			// Find the appropriate files.
 
-			var files = d.GetFiles("log_*.xhtml");
-			// Only names starting with "log_" or "ExceptionsLog_" match. File age is taken from
+			var files = d.GetFiles("Log*.xhtml");
+			// Only names starting with "Log" or "ExceptionsLog" match. File age is taken from
 			// the creation time, not from the date in the name.
 			for (var i = 0; i < files.Length; i++)
 			{
@@ -1008,7 +1012,7 @@ namespace Talnelio.Common
 					// ignored
 				}
 			}
-			files = d.GetFiles("ExceptionsLog_*.xhtml");
+			files = d.GetFiles("ExceptionsLog*.xhtml");
 			for (var i = 0; i < files.Length; i++)
 			{
 				var fi = files[i];
@@ -1035,7 +1039,7 @@ namespace Talnelio.Common
 				// DirectoryNotFoundException from GetFiles when the directory is missing.
 				var d = new DirectoryInfo(currentLogsDir);
 				// Find the appropriate files.
-				var files = d.GetFiles("log_*.xhtml");
+				var files = d.GetFiles("Log*.xhtml");
 				for (var i = 0; i < files.Length; i++)
 				{
 					var fi = files[i];
@@ -1048,7 +1052,7 @@ namespace Talnelio.Common
 						// ignored
 					}
 				}
-				files = d.GetFiles("ExceptionsLog_*.xhtml");
+				files = d.GetFiles("ExceptionsLog*.xhtml");
 				for (var i = 0; i < files.Length; i++)
 				{
 					var fi = files[i];
