@@ -74,6 +74,18 @@ namespace Talnelio.Common
             this.Hide();            
         }
 
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+
+            if (this.Visible)
+            {
+                Log.LogEntryAdded -= this.OnLogEntryAdded;
+                Log.LogEntryAdded += this.OnLogEntryAdded;
+                this.timerUpdateListView.Enabled = true;
+            }
+        }
+
         private void buttonViewPrevLogs_Click(object sender, System.EventArgs e)
         {
             using (ViewLogsForm viewLogsForm = new ViewLogsForm(this.projectPath))
