@@ -63,7 +63,7 @@ namespace Talnelio.Common
             
             if (node == null)
             {
-                node = doc.CreateElement("w:customDocPr", "xmlns:w");
+                node = doc.CreateElement("w:customDocPr", "http://schemas.microsoft.com/office/word/2004/2/word");
                 wnode.InsertAfter(node, insertAfter);
             }
 
@@ -89,7 +89,7 @@ namespace Talnelio.Common
 
             if (xn == null)
             {
-                xn = node.OwnerDocument.CreateElement("w:" + XmlConvert.EncodeLocalName(name), "xmlns:w");
+                xn = node.OwnerDocument.CreateElement("w:" + XmlConvert.EncodeLocalName(name), "http://schemas.microsoft.com/office/word/2004/2/word");
 
                 var attr = node.OwnerDocument.CreateAttribute("w:name", "http://schemas.microsoft.com/office/word/2004/2/word");
                 attr.InnerText = "ztapi";
