@@ -43,9 +43,9 @@ namespace Talnelio.Common
 			{
 				// Indexer read, which loads the value lazily if needed.
 				object obj = this[property.Name];
-				// A value that is non-null and not the very same object as the property's default
-				// is kept. That user's own choice is never replaced by an older version's value.
-				if (obj != null && obj != property.DefaultValue)
+				// A value that is non-null and not taken from the property's default is kept.
+				// That user's own choice is never replaced by an older version's value.
+				if (obj != null && !this.PropertyValues[property.Name].UsingDefaultValue)
 				{
 					continue;
 				}
