@@ -10,12 +10,12 @@ namespace Talnelio.Common.Security
         }
 
         public ADGroup(string displayName, string name, string description, string sid)
-            : this(name, displayName, description, sid, null)
+            : this(displayName, name, description, sid, null)
         {
         }
 
         /// <summary>
-        /// Unlike the four-argument form, this overload and the one above both pass name first,
+        /// This overload passes name first,
         /// then displayName, to the full constructor.
         /// </summary>
         public ADGroup(string displayName, string name, string description, string sid, string email) : this(name, displayName, description, sid, email, false)
