@@ -136,6 +136,17 @@ namespace Deployer.Tests
             Assert.False(second.ContainsPermission(user, new SecurityPermission("Delete", "Delete", 8UL, "", false)));
         }
 
+        // 018 security model: an entry whose allow mask is longer than its deny mask is removed.
+        [Fact]
+        public void Acl_EntryWithATwoWordAllowMaskIsRemoved()
+        {
+            var acl = new AccessControlList();
+            AccessControlListEntry entry = acl.AddEntry(new User("jdoe", "John Doe", "S-1-5-21-1"), new[] { 1UL, 2UL });
+
+            acl.RemoveEntry(entry);
+            Assert.Equal(0, acl.Count);
+        }
+
         // 018 DB helpers: the SQLite boundary runs SQL against a database file (System.Data.SQLite
         // on the system's libsqlite3 under Mono, which has no encryption: no password here).
         [Fact]

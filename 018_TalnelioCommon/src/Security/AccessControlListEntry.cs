@@ -130,17 +130,18 @@ namespace Talnelio.Common.Security
                     // Role-based entries compare only role and entity. Their masks are ignored.
                     return Role == entry.Role && Entity == entry.Entity;
                 }
-                // Both length checks must pass before the loop. The loop uses the allow length to
-                // index the deny arrays too, which works only because the lengths already match.
+                // Both length checks must pass before the loop. The loop runs to the longer of the
+                // allow and deny lengths and reads each array only within its own length.
                 if (_allowMask.Length == entry._allowMask.Length && _denyMask.Length == entry._denyMask.Length &&
                     _entity == entry._entity)
                 {
-                    var n = AllowMask.Length;
+                    var n = Math.Max(AllowMask.Length, _denyMask.Length);
                     for (var i = 0; i < n; i++)
                     {
                         // Masks compare element by element, so separate arrays with the same words
                         // are equal.
-                        if (_denyMask[i] != entry._denyMask[i] || _allowMask[i] != entry._allowMask[i])
+                        if ((i < _denyMask.Length && _denyMask[i] != entry._denyMask[i]) ||
+                            (i < _allowMask.Length && _allowMask[i] != entry._allowMask[i]))
                         {
                             return false;
                         }
@@ -157,7 +158,13 @@ namespace Talnelio.Common.Security
         /// <returns>A hash code for the current <see cref="T:System.Object"/>.</returns>
         public override Int32 GetHashCode()
         {
-            return String.Format("{0} ({1}/{2})", _entity.GetHashCode(), _allowMask.GetHashCode(), _denyMask.GetHashCode()).GetHashCode();
+            var hash = _entity.GetHashCode();
+            if (!IsRoleBasedEntry)
+            {
+                foreach (var word in _allowMask) hash = hash * 31 + word.GetHashCode();
+                foreach (var word in _denyMask) hash = hash * 31 + word.GetHashCode();
+            }
+            return hash;
         }
 
         /// <summary>
