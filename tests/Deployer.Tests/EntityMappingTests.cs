@@ -28,5 +28,17 @@ namespace Deployer.Tests
             Assert.Same(jdoe, suggestor.GetSuggestions(new User("AspNetSqlMembershipProvider:jdoe", "J. Doe")).Single());
             Assert.Null(suggestor.GetSuggestions(new User("OLDDOMAIN\\someoneelse", "Someone Else")));
         }
+
+        // 018 SuggestorByLoginToDisplay: a target shown as "UpnUser:<login>" is found from a source
+        // domain login of that account.
+        [Fact]
+        public void SuggestorByLoginToDisplay_FindsTheUpnUserDisplayNameFromADomainLogin()
+        {
+            var suggestor = new SuggestorByLoginToDisplay();
+            var target = new User("jsmith@corp.com", "UpnUser:JSmith");
+            suggestor.AddEntity(target);
+
+            Assert.Same(target, suggestor.GetSuggestions(new User("OLDDOMAIN\\jsmith", "John Smith")).Single());
+        }
     }
 }

@@ -30,7 +30,7 @@ namespace Talnelio.Common.Security.EntityMappings
             }
 
             // Keys are lowercased here and in GetSuggestions, so matching ignores letter case.
-            string str = name.StartsWith("UpnUser:") ? name.Substring(7).ToLower() : name.ToLower();
+            string str = name.StartsWith("UpnUser:") ? name.Substring(8).ToLower() : name.ToLower();
 
             if (!mapByNameToDisplay.ContainsKey(str))
             {
@@ -57,7 +57,7 @@ namespace Talnelio.Common.Security.EntityMappings
             // that both sides build keys alike.
             if (0 > num)
             {
-                bykey = entity.Name.StartsWith("UpnUser:") ? entity.Name.Substring(7).ToLower() : entity.Name.ToLower();
+                bykey = entity.Name.StartsWith("UpnUser:") ? entity.Name.Substring(8).ToLower() : entity.Name.ToLower();
             }
             else
             {
