@@ -34,7 +34,7 @@ namespace Talnelio.Common.Security.EntityMappings
             // Entities that are not in the "USR|a|b" form are bucketed under their ToString text,
             // so they only match a lookup name equal to that text in lower case.
             string key = entity.ToString();
-            if(entity.Name.StartsWith("USR|"))
+            if(entity.Name != null && entity.Name.StartsWith("USR|"))
             {
                 string[] nameParts = entity.Name.Split('|');
                 if (nameParts.Length == 3)
