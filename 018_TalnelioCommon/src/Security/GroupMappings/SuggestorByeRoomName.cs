@@ -58,6 +58,7 @@ namespace Talnelio.Common.Security.GroupMappings
                 yield break;
             }
             // Everything before the last space is the room name: "Lab 3 (ALL)" gives "Lab 3".
+            if (group.DisplayName.LastIndexOf(' ') < 0) yield break;
             var name = group.DisplayName.Substring(0, group.DisplayName.LastIndexOf(' '));
             // The room name is normalized before comparison, so the prefix test uses the
             // normalized form.
