@@ -80,8 +80,8 @@ namespace Talnelio.Common.Security
         {
             // Duplicates are skipped silently and raise no event. Contains also treats a role as
             // already present when its unique id matches, or when its mask and display name both
-            // match.
-            bool tryMatch = _roles.Contains(role);
+            // match. A null role (no best match found) is only checked by reference.
+            bool tryMatch = role == null ? _roles.Contains(role) : Contains(role);
             if (tryMatch)
             {
                 return;
