@@ -89,10 +89,10 @@ namespace Talnelio.Common
 			lock (_hashValues)
 			{
 
-				// Replacing an existing key first gives back its old size, so the space check
+				// Replacing an existing key first removes its old entry, so the space check
 				// below only counts the net growth.
 				if (_hashValues[key] != null)
-					_currCapacity -= (UInt32)_hashSizes[key];
+					Remove(key);
 
 				// Try removing some items if we don't have enough space
 				IEnumerator e = new ArrayList(_timeToKey).GetEnumerator();
@@ -128,13 +128,13 @@ namespace Talnelio.Common
 		/// <param name="key">Key to remove</param>
 		public void Remove(object key)
 		{
-			// This check runs before the lock is taken, so another thread can remove the key in
-			// between.
-			if (_hashValues[key] == null)
-				return;
-
 			lock(_hashValues)
 			{
+				// This check runs inside the lock, so another thread cannot remove the key in
+				// between.
+				if (_hashValues[key] == null)
+					return;
+
 				// Remove the value from the capacaity
 				UInt32 size = (UInt32)_hashSizes[key];
 				// The stored usage time is what links this key to its slot in _timeToKey; both
@@ -170,9 +170,9 @@ namespace Talnelio.Common
 
                     Int64 currentTime = HighResClock.NowTicks;
 
-                    // SortedList.Add throws if the tick is already a key, unlike the indexer
-                    // assignment used in Add.
-                    _timeToKey.Add(currentTime, key);
+                    // Uses the indexer assignment as in Add, so a tick that is already a key is
+                    // overwritten instead of throwing.
+                    _timeToKey[currentTime] = key;
                     _lastUsage[key] = currentTime;
                 }
 
