@@ -62,7 +62,7 @@ namespace Talnelio.Common
                         try
                         {
                             // Builds the literal placeholder text "{i}" for argument position i.
-                            string arg = String.Format("{" + i + "}", i);
+                            string arg = "{" + i + "}";
                             if (ret.IndexOf(arg) != -1)
                                 continue;
                             if (pos > 0)
