@@ -248,7 +248,7 @@ namespace Talnelio.Common.Sys
 				}
 				else
 				{
-					localTimeZoneName = rkreg_object.GetValue("Std").ToString();
+					localTimeZoneName = Convert.ToString(rkreg_object.GetValue("Std"));
 				}
 				if (!string.IsNullOrEmpty(localTimeZoneName))
 				{
@@ -271,7 +271,7 @@ namespace Talnelio.Common.Sys
 		{
 			int i;
 
-			System.Management.ObjectQuery olq = new System.Management.ObjectQuery("SELECT Caption, Description, DeviceID, DriveType, Size, FileSystem, FreeSpace FROM Win32_LogicalDisk");
+			System.Management.ObjectQuery olq = new System.Management.ObjectQuery("SELECT Caption, Description, DeviceID, DriveType, Size, FileSystem, FreeSpace, Name FROM Win32_LogicalDisk");
 			System.Management.ManagementObjectSearcher olo = new System.Management.ManagementObjectSearcher(ms, olq);
 
 			try
@@ -463,7 +463,7 @@ namespace Talnelio.Common.Sys
 		{
 			int k;
 
-			System.Management.ObjectQuery oq = new System.Management.ObjectQuery("SELECT IPAddress, IPSubnet, DefaultIPGateway, DHCPEnabled, Description, PhysicalSettlementsMode, DNSHostName, DatabasePath, MACAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=True");
+			System.Management.ObjectQuery oq = new System.Management.ObjectQuery("SELECT IPAddress, IPSubnet, DefaultIPGateway, DHCPEnabled, Description, DNSHostName, DatabasePath, MACAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=True");
 			System.Management.ManagementObjectSearcher mos = new System.Management.ManagementObjectSearcher(ms, oq);
 
 			try
@@ -549,10 +549,10 @@ namespace Talnelio.Common.Sys
 		private static string FormatMemory(ulong bytes)
 		{
 			// en-US is fixed so the digit grouping is always a comma, whatever the thread culture.
-			// For example, 8388608 gives "8,388,608 bits".
+			// For example, 8388608 gives "8,388,608 KB".
 			NumberFormatInfo numFormat = new CultureInfo("en-US", false).NumberFormat;
 			numFormat.NumberDecimalDigits = 0;
-			return bytes.ToString("#,##0", numFormat) + " bits";
+			return bytes.ToString("#,##0", numFormat) + " KB";
 		}
 
 		public static string DumpCurrentComputerSysInfo()
