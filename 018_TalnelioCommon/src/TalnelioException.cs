@@ -87,13 +87,13 @@ namespace Talnelio.Common
 
         public static TalnelioException CreateAndLog(object source, Exception innerException, string message, params object[] args)
         {
-            // The source must really be a string; any other type makes this cast throw.
-            return (TalnelioException.CreateAndLog(null, (string)source, innerException, new ErrorInfo(), message, args));
+            // A string source is used as is; any other object logs under its full type name.
+            return (TalnelioException.CreateAndLog(null, source as string ?? (source == null ? null : source.GetType().FullName), innerException, new ErrorInfo(), message, args));
         }
 
         public static TalnelioException CreateAndLog(IExecutionReport er, object source, Exception innerException, string message, params object[] args)
         {
-            return (TalnelioException.CreateAndLog(er, (string)source, innerException, new ErrorInfo(), message, args));
+            return (TalnelioException.CreateAndLog(er, source as string ?? (source == null ? null : source.GetType().FullName), innerException, new ErrorInfo(), message, args));
         }
 
         public static TalnelioException CreateAndLog(object source, Exception innerException, ErrorInfo errorInfo, string message, params object[] args)
