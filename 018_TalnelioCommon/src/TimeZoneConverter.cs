@@ -125,12 +125,13 @@ namespace Talnelio.Common
                         if (zoneChild is XmlComment)
                         {
                             Console.WriteLine(((XmlNode)zoneChild).InnerText);
-                            // Substring's second argument is a length, not an end index, so the
-                            // result starts at "(" and runs for as many characters as the index of
-                            // ")". For "(UTC+01:00) Paris" that is 0 and 10 characters,
-                            // "(UTC+01:00", without ")". When "(" is further in, the length can
-                            // overrun and throw.
-                            mapItemStandardValue = ((XmlNode)zoneChild).InnerText.Substring(((XmlNode)zoneChild).InnerText.IndexOf('('), ((XmlNode)zoneChild).InnerText.IndexOf(')'));
+                            // Takes the text from "(" through the following ")", so
+                            // "(UTC+01:00) Paris" gives "(UTC+01:00)". Without a parenthesised
+                            // part the whole comment text is used.
+                            var commentText = ((XmlNode)zoneChild).InnerText;
+                            var openIndex = commentText.IndexOf('(');
+                            var closeIndex = openIndex < 0 ? -1 : commentText.IndexOf(')', openIndex);
+                            mapItemStandardValue = closeIndex < 0 ? commentText : commentText.Substring(openIndex, closeIndex - openIndex + 1);
                             continue;
                         }
                         // Every non-comment child must carry "type" and "other" attributes. A
