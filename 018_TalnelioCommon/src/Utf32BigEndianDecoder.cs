@@ -18,8 +18,10 @@ internal class Utf32BigEndianDecoder : Utf32Decoder
 			}
 			if (num > 65535)
 			{
-				chars[j] = ToSurrogateChar(num);
+				num -= 65536;
+				chars[j] = (char)(55296 + (num >> 10));
 				j++;
+				chars[j] = (char)(56320 + (num & 1023));
 			}
 			else
 			{
