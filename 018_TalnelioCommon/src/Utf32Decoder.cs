@@ -20,15 +20,19 @@ internal abstract class Utf32Decoder : Decoder
 		int charsDecoded;
 		if (pendingCount > 0)
 		{
-			for (charsDecoded = pendingCount; charsDecoded < 4; charsDecoded++)
+			for (charsDecoded = pendingCount; charsDecoded < 4 && byteCount > 0; charsDecoded++)
 			{
 				pendingBytes[charsDecoded] = bytes[byteIndex];
 				byteIndex++;
 				byteCount--;
 			}
-			charsDecoded = 1;
-			DecodeChars(pendingBytes, 0, 4, chars, charIndex);
-			charIndex++;
+			if (charsDecoded < 4)
+			{
+				pendingCount = charsDecoded;
+				return 0;
+			}
+			charsDecoded = DecodeChars(pendingBytes, 0, 4, chars, charIndex);
+			charIndex += charsDecoded;
 		}
 		else
 		{
@@ -36,7 +40,7 @@ internal abstract class Utf32Decoder : Decoder
 		}
 		charsDecoded += DecodeChars(bytes, byteIndex, byteCount, chars, charIndex);
 		// Trailing bytes short of a whole unit are copied into pendingBytes for the next call.
-		int leftover = (pendingCount + byteCount) % 4;
+		int leftover = byteCount % 4;
 		byteCount += byteIndex;
 		byteIndex = byteCount - leftover;
 		pendingCount = 0;
