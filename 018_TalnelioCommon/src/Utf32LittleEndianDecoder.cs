@@ -18,8 +18,9 @@ internal class Utf32LittleEndianDecoder : Utf32Decoder
 			}
 			if (num > 65535)
 			{
-				chars[j] = ToSurrogateChar(num);
+				chars[j] = (char)(((num - 65536) >> 10) + 55296);
 				j++;
+				chars[j] = (char)(((num - 65536) & 1023) + 56320);
 			}
 			else
 			{
