@@ -304,7 +304,7 @@ namespace Talnelio.Common
         private static long GetDirectorySize(string parentDirectory)
         {
             const string extensions = @"^.+(.ase|.aspx|.avi|.bac|.bak|.bmp|.cab|.cer|.cfg|.chm|.css|.dat|.dll|.doc|.dot|.dwg|.dwt|.dxf|.dws|.dwt|.exe|.gif|.htm|.html|.ini|.gf|.jpeg|.jpg|.js|.log|.mda|.mdb|.mdf|.mod|.mpp|.msi|.mso|.mst|.nsf|.old|.one|.pck|.ppt|.raw|.rdp|.sdb|.sst|.tbb|.tif|.tiff|.trf|.txt|.vmv|.vsd|.xml|.xbap|.xction|.xls|.xlt|.xlw|.zip)$";
-            var filesPaths = Directory.GetFiles(parentDirectory, extensions, SearchOption.AllDirectories);
+            var filesPaths = Directory.GetFiles(parentDirectory, "*", SearchOption.AllDirectories).Where(f => Regex.IsMatch(f, extensions, RegexOptions.IgnoreCase));
             long folderSize = 0;
             foreach (var filePath in filesPaths)
             {
@@ -898,7 +898,7 @@ namespace Talnelio.Common
         {
             foreach (object obj in args)
             {
-                if (source == obj)
+                if (object.Equals(source, obj))
                 {
                     return true;
                 }
@@ -1677,7 +1677,7 @@ namespace Talnelio.Common
 
                 fmr.Serialize(ms, o);
 
-                return Encoding.UTF8.GetString(ms.GetBuffer());
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 
@@ -2984,7 +2984,7 @@ namespace Talnelio.Common
         public static string GetDomainUrl(string url)
         {
             var uri = new Uri(url);
-            return Regex.Replace(uri.GetLeftPart(UriPartial.Authority), @"((:\d)+)", "");
+            return Regex.Replace(uri.GetLeftPart(UriPartial.Authority), @"(:\d+)", "");
         }
 
         #endregion

@@ -185,6 +185,13 @@ namespace Deployer.Tests
             Assert.Equal(2, changes);
         }
 
+        // 018 Utils.GetDomainUrl: a site URL with a port gives its scheme and host without the port.
+        [Fact]
+        public void GetDomainUrl_DropsTheWholePort()
+        {
+            Assert.Equal("http://portal", Talnelio.Common.Utils.GetDomainUrl("http://portal:8080/sites/docs"));
+        }
+
         // 018 Utils.ExecuteFile: outside Windows a file given in the program's \\tmp\x form goes to the system's
         // opener (xdg-open, here a script that writes down what it gets) as the path of this machine.
         [Fact]
