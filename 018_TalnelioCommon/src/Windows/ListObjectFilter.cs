@@ -156,12 +156,11 @@ namespace Talnelio.Common.Windows
             DisableForFiltering();
 
             // Wait for any running filtering task to finish
-            while (_activeFilteringTaskCount > 0)
+            while (Interlocked.CompareExchange(ref _activeFilteringTaskCount, 1, 0) != 0)
                 Thread.Sleep(100);
 
-            // The wait above and this increment are two separate steps, so two queued runs can
-            // both see zero and proceed together; the counter only narrows overlap.
-            Interlocked.Increment(ref _activeFilteringTaskCount);
+            // The wait above claims the counter in one atomic step, so only one run proceeds
+            // at a time.
 
             // The Text property is read here on a pool thread without marshalling to the UI
             // thread.
@@ -339,12 +338,14 @@ namespace Talnelio.Common.Windows
         {
             if (_filterDelayTimer != null)
             {
-                // The timer is disposed and nulled, but the TextChanged handler on the filter box
-                // stays attached.
+                // The timer is disposed and nulled, and the TextChanged handler on the filter box
+                // is detached below.
                 _filterDelayTimer.Dispose();
                 _filterDelayTimer = null;
             }
 
+            if (_tb_filter != null)
+                _tb_filter.TextChanged -= _tb_filter_TextChanged;
             _tb_filter = null;
             _listObject = null;
             GC.SuppressFinalize(this);
