@@ -196,7 +196,7 @@ namespace Talnelio.Common.Windows
 
 		public void Run()
 		{
-			ThreadPool.QueueUserWorkItem( RunFilter );
+			RunFilter( null );
 		}
 
 		protected void RunFilter( object obj )
@@ -668,10 +668,11 @@ namespace Talnelio.Common.Windows
 				{
 					itemSet = new Dictionary<string, object>();
 				}
-				// This blocks the calling thread until the previous load finishes, because
-				// RunWorkerAsync cannot start while the worker is busy.
+				// This waits, processing pending messages, until the previous load finishes,
+				// because RunWorkerAsync cannot start while the worker is busy.
 				while( backgroundWorker.IsBusy )
 				{
+					Application.DoEvents();
 					Thread.Sleep( 100 );
 				}
 				// An empty set is applied directly, since the worker is only started when there is
