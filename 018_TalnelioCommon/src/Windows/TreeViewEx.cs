@@ -12,6 +12,7 @@ namespace Talnelio.Common.Windows
     /// </summary>
     public class TreeViewEx : TreeView
     {
+        private const int CONST_TVM_GETIMAGELIST = 0x1108;
         private const int CONST_TVM_SETIMAGELIST = 0x1109;
         private const int CONST_TVM_GETITEM = 0x110C;
         private const int CONST_TVM_SETITEM = 0x110D;
@@ -39,9 +40,10 @@ namespace Talnelio.Common.Windows
                 // Attach the StateImageList to the TreeView
                 if (imageList != null)
                 {
-                    // A zero result from the set-image-list message is treated as failure. Setting
+                    // The list read back from the control must match the one just set. Setting
                     // the property to null only clears the field and sends nothing to the control.
-                    if (User32Dll.SendMessage(this.Handle, (IntPtr)CONST_TVM_SETIMAGELIST, (IntPtr)CONST_TVSIL_STATE, imageList.Handle) == IntPtr.Zero)
+                    User32Dll.SendMessage(this.Handle, (IntPtr)CONST_TVM_SETIMAGELIST, (IntPtr)CONST_TVSIL_STATE, imageList.Handle);
+                    if (User32Dll.SendMessage(this.Handle, (IntPtr)CONST_TVM_GETIMAGELIST, (IntPtr)CONST_TVSIL_STATE, IntPtr.Zero) != imageList.Handle)
                     {
                         throw new ArgumentException($"Failed to set state image list for TreeView control");
                     }
@@ -68,7 +70,7 @@ namespace Talnelio.Common.Windows
                 return;
             };
             TVITEM item = new TVITEM();
-            item.mask = CONST_TVIF_ALL;
+            item.mask = CONST_TVIF_STATE;
             item.stateMask = CONST_TVIS_STATEIMAGEMASK;
             item.hItem = node.Handle;
             // The state image index lives in bits 12 to 15, so index 3 becomes 0x3000. Only 0 to
@@ -139,6 +141,7 @@ namespace Talnelio.Common.Windows
 
                 item.mask = CONST_TVIF_ALL;
                 item.hItem = node.Handle;
+                item.stateMask = CONST_TVIS_OVERLAYMASK;
                 // The current state is read first, so that an unchanged overlay reports false.
                 User32Dll.SendMessage(this.Handle, (IntPtr)CONST_TVM_GETITEM, IntPtr.Zero, ref item);
 
