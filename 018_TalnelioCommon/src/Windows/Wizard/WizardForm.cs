@@ -795,6 +795,8 @@ namespace Talnelio.Common.Windows.Wizard
                     doneButton.Focus();
                     AcceptButton = doneButton;
                 }
+
+                formUpdated.Set();
             } 
         }
 
@@ -824,6 +826,7 @@ namespace Talnelio.Common.Windows.Wizard
         #endregion
 
         private bool isAutoFinishExport = false;
+        private readonly AutoResetEvent formUpdated = new AutoResetEvent(false);
         public void AutoNext(bool checkIfEnabled)
         {
             bool canFinish = CurrentStep.Title.Equals("Summary") && doneButton.Enabled;
@@ -883,6 +886,7 @@ namespace Talnelio.Common.Windows.Wizard
                 while (!CurrentStep.Title.Equals("Export Completed Successfully") || !doneButton.Enabled)
                 {
                     nextButton.PerformClick();
+                    Application.DoEvents();
                 }
 
                 doneButton.PerformClick();
@@ -896,8 +900,13 @@ namespace Talnelio.Common.Windows.Wizard
             {
                 if (CurrentStep.NextEnabled)
                 {
-                    nextButton.PerformClick();
+                    RunOnUiThread(() => nextButton.PerformClick());
                 }
+
+                if (InvokeRequired)
+                    formUpdated.WaitOne();
+                else
+                    Application.DoEvents();
             }
 
             doneButton.PerformClick();
