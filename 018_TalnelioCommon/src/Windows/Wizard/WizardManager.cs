@@ -817,8 +817,11 @@ namespace Talnelio.Common.Windows.Wizard
 
             // Invoke the first step.
             CurrentStep = FirstStep;
-            // This overload neither rebuilds a missing panel nor calls FirstStep.Start.
+            // This overload does not rebuild a missing panel.
             WizardForm.SetStep(FirstStep);
+
+            // Call the first step start (to init GUI controls)
+            FirstStep.Start();
 
 
             try
