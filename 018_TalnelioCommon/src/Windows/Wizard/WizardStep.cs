@@ -265,9 +265,9 @@ namespace Talnelio.Common.Windows.Wizard {
         }
         private void OnDoneButtonPressed (object sender, WizardNavigationEventArgs e) {
             if (e.Step == this) {
-                // Done is vetoed only when the panel is valid and the step refuses; an invalid
-                // panel does not block Done here. Panel must not be null.
-                if (Panel.IsValid() && AllowMovingDone() == false) {
+                // Done is blocked if either the panel is invalid or the step refuses. Panel must
+                // not be null.
+                if (!Panel.IsValid() || AllowMovingDone() == false) {
                     e.Cancel = true;
                 }
             }
