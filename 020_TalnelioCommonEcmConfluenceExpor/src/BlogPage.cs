@@ -192,13 +192,6 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 CreateAttachment();
                             }
 
-                            if (response.Tasks.Count > 0)
-                            {
-                                Folder tasksfolder = Parent.Parent.CreateFolder(item.Title() + " " + "TaskItems", ItemType.TaskFolder);
-                                tasksfolder.Exported = true;
-                                CreateTaskItem(response.Tasks, tasksfolder);
-                            }
-
                             if (response.Calendars.Count() > 0)
                             {
                                 try
@@ -360,8 +353,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.WriteLine(LogName, ex);
             }
         }
 
@@ -393,8 +387,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
         /// <summary>
         /// Returns true when the item still has to be loaded: nothing has been recorded yet, its
-        /// space is new, or a recorded item in the same space differs by page title or by file
-        /// name.
+        /// space is new, or no recorded item in the same space has its page title and file name.
         /// </summary>
         private bool IsAttachmentAdded(IGrouping<string, CrossSpaceItem> csa, CrossSpaceItem csitem)
         {
@@ -407,11 +400,11 @@ namespace Talnelio.Common.EcmConfluenceExporter
             {
                 isLoadingRequired = true;
             }
-            else if (DistinctCrossItems != null && DistinctCrossItems.Any(x => (x.SpaceKey == csa.Key) && (x.PageTitle != csitem.PageTitle)))
+            else if (DistinctCrossItems != null && DistinctCrossItems.All(x => (x.SpaceKey != csa.Key) || (x.PageTitle != csitem.PageTitle)))
             {
                 isLoadingRequired = true;
             }
-            else if (DistinctCrossItems != null && DistinctCrossItems.Any(x => (x.SpaceKey == csa.Key) && ((x.PageTitle == csitem.PageTitle) && (x.FileName != csitem.FileName))))
+            else if (DistinctCrossItems != null && DistinctCrossItems.All(x => (x.SpaceKey != csa.Key) || (x.PageTitle != csitem.PageTitle) || (x.FileName != csitem.FileName)))
             {
                 isLoadingRequired = true;
             }
@@ -485,7 +478,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 {
                     // Each attachment goes into the subfolder named after the post title. A
                     // failure skips only that one attachment.
-                    Document item = new Document(AttachmentFolder.GetSubfolderByName(_page.title), _page.title, attachment.url, ConfluencePropertySets.AttachmentPropertySet, null, "0", String.Empty, false, false);
+                    Document item = new Document(AttachmentFolder.GetSubfolderByName(_page.title), attachment.fileName, attachment.url, ConfluencePropertySets.AttachmentPropertySet, null, "0", String.Empty, false, false);
                     SetItemProperties(item, _page, null, ItemType.Attachment);
                 }
                 catch
@@ -505,7 +498,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         string title = taskItem.GetPropertyValueById("title") as string;
                         // Task titles come from the macro's "title" property. A task that fails is
                         // skipped and the others still go on.
-                        DataItem item = new DataItem(taskFolder, title, new Guid().ToString(), ConfluencePropertySets.TaskPropertySet);
+                        DataItem item = new DataItem(taskFolder, title, Guid.NewGuid().ToString(), ConfluencePropertySets.TaskPropertySet);
                         SetTaskItemProperty(item, taskItem);
                         Tasks.Add(item);
                     }
@@ -556,6 +549,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             doc.LoadHtml(comment.content);
                             HtmlNodeCollection htmlNodeCollection = doc.DocumentNode.SelectNodes("p");
                             string s = "";
+                            if (htmlNodeCollection != null)
                             foreach (HtmlNode node in htmlNodeCollection)
                             {
                                 s += "\r\n" + node.InnerHtml;

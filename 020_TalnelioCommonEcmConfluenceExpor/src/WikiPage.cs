@@ -476,11 +476,11 @@ namespace Talnelio.Common.EcmConfluenceExporter
             {
                 isCrossSpaceAdded = true;
             }
-            else if (DistinctCrossItems != null && DistinctCrossItems.Any(x => x.SpaceKey == csa.Key && x.PageTitle != csitem.PageTitle))
+            else if (DistinctCrossItems != null && DistinctCrossItems.All(x => x.SpaceKey != csa.Key || x.PageTitle != csitem.PageTitle))
             {
                 isCrossSpaceAdded = true;
             }
-            else if (DistinctCrossItems != null && DistinctCrossItems.Any(x => x.SpaceKey == csa.Key && x.PageTitle == csitem.PageTitle && x.FileName != csitem.FileName))
+            else if (DistinctCrossItems != null && DistinctCrossItems.All(x => x.SpaceKey != csa.Key || x.PageTitle != csitem.PageTitle || x.FileName != csitem.FileName))
             {
                 isCrossSpaceAdded = true;
             }
