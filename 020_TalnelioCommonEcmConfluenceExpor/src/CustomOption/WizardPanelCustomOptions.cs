@@ -182,9 +182,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.CustomOption
             this.textBoxAdditionalRoots.Lines = customOptions.AdditionalRootFolders.ToArray();
             // Pause and resume values come from the shared Options, not from the options object
             // passed in.
-            this.pauseTimePicker.Text = Options.OptionPauseTime;
-            this.ResumeTimePicker.Text = Options.OptionResumeTime;
-            this.chkUseAutoPause.Checked = Options.OptionUseAutoPauseAndResume;
+            this.pauseTimePicker.Text = Options.OptionExporterOptionPause;
+            this.ResumeTimePicker.Text = Options.OptionExporterOptionResume;
+            this.chkUseAutoPause.Checked = Options.OptionExportOptionUseAutoPauseAndResume;
             // Applies the picker enablement for the restored auto-pause state, in case
             // CheckedChanged did not fire.
             CheckAndUnchecked();
