@@ -12,6 +12,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
             // The parser's defaults differ from the constructor's: most switches default to true
             // here when absent. ExportIncludeMacro and its content type are not read, so they keep
             // the constructor values.
+            string wikiPageLibraryList = GetStringValue(node, "ExportedWikiPageLibraryList", "WikiPageLibrary");
+            if (string.IsNullOrEmpty(wikiPageLibraryList))
+                wikiPageLibraryList = "WikiPageLibrary";
             return new CustomOptions
             {
                 ExportBlog = GetBoolValue(node, "ExportBlog", true),
@@ -27,7 +30,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 AdditionalRootFolders = GetAdditionalRootFolders(node),
                 ExportPersonalSpaces = GetBoolValue(node, "ExportPersonalSpaces", false),
                 ExportCrossSpaceAttachments = GetBoolValue(node, "ExportCrossSpaceAttachments", false),
-                ExportedWikiPageLibraryList = (LibraryType) System.Enum.Parse(typeof (LibraryType), GetStringValue(node, "ExportedWikiPageLibraryList", "WikiPageLibrary"), true),                
+                ExportedWikiPageLibraryList = (LibraryType) System.Enum.Parse(typeof (LibraryType), wikiPageLibraryList, true),                
             };
         }
 
