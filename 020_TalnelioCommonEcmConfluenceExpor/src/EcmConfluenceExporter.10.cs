@@ -29,9 +29,8 @@ namespace Talnelio.Common.EcmConfluenceExporter {
             doc.LoadHtml(pageContent.ToString());
             try {
                 string structuredPrefix = "";
-                // Both numbers are checked separately: the "structured-" prefix is used only when
-                // the major version is at least 5 and the minor version is also at least 3.
-                if (_service.MajorVersion >= 5 && _service.MinorVersion >= 3) {
+                // The "structured-" prefix is used when the server version is 5.3 or later.
+                if (_service.MajorVersion > 5 || (_service.MajorVersion == 5 && _service.MinorVersion >= 3)) {
                     structuredPrefix = "structured-";
                 }
                 var childDisplayMacros = doc.DocumentNode.SelectNodes(string.Format(".//ac-{0}macro[@ac-name='children']", structuredPrefix));
