@@ -235,9 +235,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     }
 
                     var crosspages = page.CrossPageAttachments.GroupBy(x => x.Key).AsEnumerable();
+                    var uniqueCrossPageAttachment = new List<string>();
                     foreach(var itemCrossLinks in crosspages)
                     {
-                        var uniqueCrossPageAttachment = new List<string>();
                         // Within one key, values are grouped by their first element, so each
                         // distinct first element is recorded once.
                         var groupedPages = itemCrossLinks.Select(x => x.Value).GroupBy(x => x.First());
@@ -245,10 +245,11 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         {
                             uniqueCrossPageAttachment.Add(pageGroup.Key.ToString());
                         }
-                       // TryAdd keeps the first list stored for a page id; a later key of the same
-                       // page does not replace it. A non-numeric Id throws into the catch below.
-                       _itemIdToCrossAttachments.TryAdd(long.Parse(page.GetPropertyValue("Id").ToString()), uniqueCrossPageAttachment);
                     }
+                    // The entries of all keys are stored together under the page id. A
+                    // non-numeric Id throws into the catch below.
+                    if (uniqueCrossPageAttachment.Count > 0)
+                        _itemIdToCrossAttachments.TryAdd(long.Parse(page.GetPropertyValue("Id").ToString()), uniqueCrossPageAttachment);
 
 
                     // Output order is the page, then its tasks, calendars and versions.
