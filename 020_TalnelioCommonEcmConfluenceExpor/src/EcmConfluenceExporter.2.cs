@@ -481,9 +481,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 {
                                     continue;
                                 }
-                                // Copy does not overwrite, so two attachments of one mail that
-                                // share a title make this throw.
-                                System.IO.File.Copy(files[0], filePath);
+                                // Copy overwrites, so two attachments of one mail that share a
+                                // title each get attached in turn.
+                                System.IO.File.Copy(files[0], filePath, true);
 
                                 msg.AddAttachment(filePath, null, null);
 
