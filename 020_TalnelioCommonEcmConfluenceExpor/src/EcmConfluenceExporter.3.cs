@@ -77,7 +77,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     {
                         Log.WriteLine(LogLevel.INFO, LogName, "Failed to downloading using getAttachmentData() method. Now, try downloading attachment:'{0}' using Web Client method ", filename);
 
-                        var urlPlantuml = new Uri($"{sourceItemUrl}&os_username={_service.UserName}&os_password={_service.Password}");
+                        var urlPlantuml = new Uri($"{sourceItemUrl}&os_username={Uri.EscapeDataString(_service.UserName)}&os_password={Uri.EscapeDataString(_service.Password)}");
 
                         DownloadWebClient client = new DownloadWebClient(_timeout);
                         client.DownloadFile(urlPlantuml, itemPath);
@@ -100,7 +100,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 {
                     try
                     {
-                        var urlLucidChart = new Uri(HttpUtility.UrlDecode($"{sourceItemUrl}&os_username={_service.UserName}&os_password={_service.Password}".Replace("&amp;", "&")));
+                        var urlLucidChart = new Uri(HttpUtility.UrlDecode($"{sourceItemUrl}".Replace("&amp;", "&")) + $"&os_username={Uri.EscapeDataString(_service.UserName)}&os_password={Uri.EscapeDataString(_service.Password)}");
                         using (WebClient client = new WebClient())
                         {
                             client.DownloadFile(urlLucidChart, itemPath);
@@ -148,7 +148,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     try
                     {
                         Log.WriteLine(LogLevel.INFO, LogName, "Failed to downloading using getAttachmentData() method. Now, try downloading attachment:'{0}' using Web Client method ", filename);
-                        var url = new Uri($"{_service.BaseUrl}/download/attachments/{id}/{filenameTitle}?&os_username={_service.UserName}&os_password={_service.Password}");
+                        var url = new Uri($"{_service.BaseUrl}/download/attachments/{id}/{filenameTitle}?&os_username={Uri.EscapeDataString(_service.UserName)}&os_password={Uri.EscapeDataString(_service.Password)}");
                         DownloadWebClient client = new DownloadWebClient(_timeout);
                         client.DownloadFile(url, itemPath);
 
@@ -225,7 +225,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         version = 0;
                     }
 
-                    var attachmentRawData = GetAttachmentData(int.Parse($"{item.GetPropertyValue(ConfluenceProperties.IdProperty)}"), attachment.Title, version);
+                    var attachmentRawData = GetAttachmentData(long.Parse($"{item.GetPropertyValue(ConfluenceProperties.IdProperty)}"), attachment.Title, version);
 
                     var fileName = Guid.NewGuid().ToString();
 
