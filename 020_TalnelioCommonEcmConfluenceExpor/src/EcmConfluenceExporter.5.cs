@@ -309,6 +309,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     var guid = new Guid();
                     var tempDesimalString = guid.ToString();
                     string preserveString = null;
+                    var preservedBlocks = new List<string>();
 
                     var sb = new StringBuilder("");
                     var hasLozengeMacro = false;
@@ -337,7 +338,8 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         foreach (Match match in codeMacro.Matches(page.content))
                         {
                             preserveString = match.Groups[0].Value;
-                            page.content = page.content.Replace(preserveString, tempDesimalString);
+                            preservedBlocks.Add(preserveString);
+                            page.content = page.content.Replace(preserveString, tempDesimalString + preservedBlocks.Count);
                         }
                     }
 
@@ -439,6 +441,8 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         {
                             Folder folder = null;
                             var folderName = SharepointOnlineNameValidator.GetValidTargetName(wikiPage.title);
+                            if (filefolder == null)
+                                GetOrCreateGetAttachmentFolder(parent, page.title, page.id, ref filefolder);
                             folder = filefolder.GetSubfolderByName(folderName);
                             if (folder == null)
                             {
@@ -508,7 +512,8 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     // put back wrapped in line breaks.
                     if (!string.IsNullOrEmpty(preserveString) && _service.MajorVersion >= 4)
                     {
-                        sb.Replace(tempDesimalString, "<br />" + preserveString + "<br />");
+                        for (var i = preservedBlocks.Count; i > 0; i--)
+                            sb.Replace(tempDesimalString + i, "<br />" + preservedBlocks[i - 1] + "<br />");
                     }
 
                     if (_service.MajorVersion >= 4)

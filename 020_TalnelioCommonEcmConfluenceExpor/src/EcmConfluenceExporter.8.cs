@@ -236,18 +236,20 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         remoteBlogEntry.content = ConfluenceUtils.GetCodeBlockMacro(remoteBlogEntry.content);
                         string codeBlockString = null;
                         string replaceString = new Guid().ToString();
+                        var codeBlocks = new List<string>();
 
                         #region Code Macro
                         if (_service.MajorVersion >= 4)
                         {
-                            // Each matched code block is swapped for replaceString, so the
-                            // rendering and macro extraction below cannot alter it. The block text
-                            // is put back at the end of processing.
+                            // Each matched code block is swapped for replaceString and its
+                            // number, so the rendering and macro extraction below cannot alter it.
+                            // The block text is put back at the end of processing.
                             var matches = codeMacro.Matches(remoteBlogEntry.content);
                             foreach (var match in matches)
                             {
                                 codeBlockString = ((Match)match).Groups[0].Value;
-                                remoteBlogEntry.content = remoteBlogEntry.content.Replace(codeBlockString, replaceString);
+                                codeBlocks.Add(codeBlockString);
+                                remoteBlogEntry.content = remoteBlogEntry.content.Replace(codeBlockString, replaceString + codeBlocks.Count);
                             }
                         }
                         #endregion
@@ -450,7 +452,8 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         // swaps the block text back into the final body.
                         if (!string.IsNullOrEmpty(codeBlockString) && _service.MajorVersion >= 4)
                         {
-                            stringBuilder.Replace(replaceString, "<br />" + codeBlockString + "<br />");
+                            for (var i = codeBlocks.Count; i > 0; i--)
+                                stringBuilder.Replace(replaceString + i, "<br />" + codeBlocks[i - 1] + "<br />");
                         }
 
                         ConfluenceUtils.RemoveUnknownText(stringBuilder);
