@@ -372,6 +372,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
         public StringBuilder GetAndCreateTaskItem(StringBuilder bodyContent, Folder parent, List<Talnelio.Common.EcmExporter.Item> items, string pageTitle)
         {
             Folder taskFolder = null;
+            Folder checklistFolder = null;
             bool flag = false;
             foreach (Match m in taskList.Matches(bodyContent.ToString()))
             {
@@ -498,6 +499,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             taskFolder.ExportItems = true;
                             flag = true;
                         }
+                        checklistFolder = taskFolder;
                         foreach (Match mt in tasks)
                         {
                             string taskBody = null;
@@ -598,10 +600,10 @@ namespace Talnelio.Common.EcmConfluenceExporter
             }
             // The checklist folder is added to items once, after all blocks are read. Table
             // folders are added inside the loop instead.
-            if (taskFolder != null & flag)
+            if (checklistFolder != null & flag)
             {
-                taskFolder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty) as string);
-                items.Add(taskFolder);
+                checklistFolder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty) as string);
+                items.Add(checklistFolder);
             }
             return bodyContent;
         }
