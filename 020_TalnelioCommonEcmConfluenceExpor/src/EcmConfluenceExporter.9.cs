@@ -621,12 +621,12 @@ namespace Talnelio.Common.EcmConfluenceExporter
         /// Collects every match of the macro, each with its enclosing &lt;p&gt;, under one root
         /// element named after the macro, so several matches load as one XML document. Returns an
         /// empty string when nothing matches, which callers use to skip the page. The "structured-"
-        /// prefix is used only when MajorVersion &gt;= 5 and MinorVersion &gt;= 3.
+        /// prefix is used only for server version 5.3 and later.
         /// </summary>
         private string ConvertMacroTagToXml(string pageContent, string macroName)
         {
             string macroText = string.Empty;
-            if (_service.MajorVersion >= 5 && _service.MinorVersion >= 3)
+            if (_service.MajorVersion > 5 || (_service.MajorVersion == 5 && _service.MinorVersion >= 3))
             {
                 macroText = "structured-";
             }
@@ -675,7 +675,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
             }
 
             string macroName = string.Empty;
-            if (_service.MajorVersion >= 5 && _service.MinorVersion >= 3)
+            if (_service.MajorVersion > 5 || (_service.MajorVersion == 5 && _service.MinorVersion >= 3))
             {
                 macroName = "structured-";
             }
@@ -767,7 +767,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
             }
 
             string macroName = string.Empty;
-            if (_service.MajorVersion >= 5 && _service.MinorVersion >= 3)
+            if (_service.MajorVersion > 5 || (_service.MajorVersion == 5 && _service.MinorVersion >= 3))
             {
                 macroName = "structured-";
             }
@@ -893,7 +893,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
             }
 
             string macroName = string.Empty;
-            if (_service.MajorVersion >= 5 && _service.MinorVersion >= 3)
+            if (_service.MajorVersion > 5 || (_service.MajorVersion == 5 && _service.MinorVersion >= 3))
             {
                 macroName = "structured-";
             }
