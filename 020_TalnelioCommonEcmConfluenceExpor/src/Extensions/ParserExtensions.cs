@@ -142,7 +142,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Extensions
                     if (page != null)
                     {
                         var pageTitle = page.GetAttributeValue("ri-content-title", "{#PageTitle}");
-                        var space = page.GetAttributeValue("ri-space", "{#SpaceName}");
+                        var space = page.GetAttributeValue("ri-space-key", "{#SpaceName}");
                         var src = $"{{#SITE:URL}}/{space}/WikiPage/{pageTitle}.aspx";
                         link.SetAttributeValue("href", src);
                         link.Name = "a";
@@ -484,9 +484,12 @@ namespace Talnelio.Common.EcmConfluenceExporter.Extensions
 
                 // Adjust content
                 var panelContent = panelNode.SelectSingleNode(".//ac-rich-text-body");
-                panelContent.Name = "div";
-                panelContent.AddClass("panelContent");
-                panelContent.SetAttributeValue("style", panelContentStyleBuilder.ToString());
+                if (panelContent != null)
+                {
+                    panelContent.Name = "div";
+                    panelContent.AddClass("panelContent");
+                    panelContent.SetAttributeValue("style", panelContentStyleBuilder.ToString());
+                }
 
                 panelNode.SetAttributeValue("style", panelNodeStyleBuilder.ToString());
 
