@@ -111,6 +111,43 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AnAnchorLinkOnItsOwnPageLeadsToTheAnchor()
+        {
+            var body = ExportedBody("Team Notes", "<p><ac:structured-macro ac:name=\"anchor\"><ac:parameter ac:name=\"\">top</ac:parameter></ac:structured-macro>Agenda</p>" +
+                                                  "<p><ac:link ac:anchor=\"top\"><ac:plain-text-link-body><![CDATA[Back to top]]></ac:plain-text-link-body></ac:link></p>");
+            var id = Regex.Match(body, "class=\"confluence-anchor-link\" id=\"([^\"]*)\"").Groups[1].Value;
+            Assert.Equal("team+notes-top", id);
+            Assert.Contains("href=\"#" + id + "\"", body);
+        }
+
+        // Exports a space of one page with the given body from a stand-in of its own and returns
+        // the page's body as exported.
+        private static string ExportedBody(string title, string pageBody)
+        {
+            var root = Path.Combine(Path.GetTempPath(), "confluence-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "TST"));
+            File.WriteAllText(Path.Combine(root, "TST", title + ".html"), pageBody);
+            var url = FreeUrl();
+            try
+            {
+                using (var server = new ConfluenceServer(url, root))
+                {
+                    server.Start();
+                    var exporter = NewExporter();
+                    Assert.True(exporter.Connect(url, "admin", "secret", false));
+                    var wikiPages = Tree(exporter, exporter.GetRootFolders()[0]).Single(f => f.Name == "Wiki Pages");
+                    var page = exporter.GetFolderItems(wikiPages, new PropertyValuePair[0], false, 0).Single(i => i.Name == title + ".aspx");
+                    exporter.Close();
+                    return (string)page.GetPropertyValue("wikiField");
+                }
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
         public void TheExporterProgramExportsTheSpaceIntoTheConfluenceStore()
         {
             using (var project = new XmlStoreProject())

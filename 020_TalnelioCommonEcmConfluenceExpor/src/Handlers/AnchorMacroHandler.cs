@@ -164,7 +164,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                 if (currentPage)
                 {
-                    newHtmlNode.Attributes.Add("href", string.Format("#{0}-{1}", targetPageTitle, anchor));
+                    newHtmlNode.Attributes.Add("href", string.Format("#{0}-{1}", targetPageTitle.ToLower().Trim().Replace(' ', '+'), anchor));
 
                     if (!string.IsNullOrEmpty(name))
                     {
@@ -173,7 +173,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                     else
                     {
-                        newHtmlNode.InnerHtml = anchor;
+                        newHtmlNode.InnerHtml = HttpUtility.HtmlEncode(HttpUtility.HtmlDecode(anchor));
                     }
                 }
 
@@ -193,8 +193,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                         pageLink = Service.BaseUrl + "/display/" + _spacekey + "/" + targetPageTitle;
                     }
 
-                    newHtmlNode.Attributes.Add("href", string.Format("{0}#{1}-{2}", pageLink, targetPageTitle, anchor));
-                    newHtmlNode.InnerHtml = string.IsNullOrEmpty(name) ? targetPageTitle + "#" + anchor : name;
+                    newHtmlNode.Attributes.Add("href", string.Format("{0}#{1}-{2}", pageLink, targetPageTitle.ToLower().Trim().Replace(' ', '+'), anchor));
+                    newHtmlNode.InnerHtml = string.IsNullOrEmpty(name) ? HttpUtility.HtmlEncode(targetPageTitle + "#" + HttpUtility.HtmlDecode(anchor)) : name;
                 }
             }
 
