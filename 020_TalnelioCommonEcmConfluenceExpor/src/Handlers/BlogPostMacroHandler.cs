@@ -136,7 +136,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                             // Post titles are put into the markup as they are, not
                                             // HTML-encoded.
                                             HtmlNode listItem = HtmlNode.CreateNode("<li><a href=\"" + ConfluenceUtils.GetPageUrlforTarget(child, string.Empty, true) + "\">" + child.InnerText + "</a></li>");
-                                            divnode.AppendChild(listItem);
+                                            divnode.SelectSingleNode("ul").AppendChild(listItem);
                                         }
                                         // The macro is replaced only when the preview had at least
                                         // one title link; otherwise it stays in the document for
