@@ -110,9 +110,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             {
                 //get calendar id, get all nested nodes in calendar event.
                 var currentNode = node;
-                // This path starts with "//", so it searches the whole document and can return the
-                // first page-level id parameter, not this macro's.
-                var paramIdxpath = $"//{ConfluenceConstants.ParameterTagName}[@{ConfluenceConstants.MacroNameAttribute}=\"id\"]";
+                // This path starts with ".//", so it searches only within this macro for its id
+                // parameter.
+                var paramIdxpath = $".//{ConfluenceConstants.ParameterTagName}[@{ConfluenceConstants.MacroNameAttribute}=\"id\"]";
                 var paramNode = currentNode.SelectSingleNode(paramIdxpath);
                 if (paramNode != null)
                 {
