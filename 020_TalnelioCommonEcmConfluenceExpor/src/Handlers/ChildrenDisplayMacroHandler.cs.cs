@@ -51,8 +51,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             var spaceKey = Item.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty).ToString();
             var pageId = Item.GetPropertyValue(ConfluenceProperties.IdProperty).ToString();
             var pageTitle= Item.GetPropertyValue(ConfluenceProperties.TitleProperty).ToString();
-            // Shared across all children macros on the page, so a parameter set by an earlier
-            // macro stays in effect for later ones unless overwritten.
+            // Reused for each children macro on the page and cleared before each macro is read.
             var parametersdictionary=new Dictionary<string,string>();
             try
             {
@@ -66,6 +65,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                 foreach (var node in nodeChildren)
                 {
+                    parametersdictionary.Clear();
 
                     // Every macro is previewed in the context of the current page, with an empty
                     // body.
@@ -117,10 +117,10 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                 }
                                 finally
                                 {
-                                    // An empty spaceName never equals a real space key, so an
-                                    // unresolved page is stored as ":title"; splitting that gives
-                                    // an empty space key.
-                                    parametersdictionary[name] = spaceKey.Equals(spaceName)
+                                    // An unresolved page (empty spaceName) or one in the current
+                                    // space is stored as its raw text and looked up in the
+                                    // current space.
+                                    parametersdictionary[name] = string.IsNullOrEmpty(spaceName) || spaceKey.Equals(spaceName)
                                         ? paramNode.InnerText
                                         : spaceName + ":" + title;
                                 }
@@ -131,8 +131,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                             continue;
                             
                         }
-                        // Built from the whole shared dictionary, so it can include parameters
-                        // from earlier macros on the same page.
+                        // Built from the parameters of the current macro.
                         var bodyParameter = new JsonObject();
                         foreach (var temp in parametersdictionary)
                         {
@@ -213,9 +212,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                     if (parametersdictionary.ContainsKey("depth"))
                                     {
                                         depth = Convert.ToInt32(parametersdictionary["depth"]);
-                                        // A depth of 1 adds grandchildren, because top-level
-                                        // children are already in the list; 0 adds nothing more.
-                                        GetChildrenWithDepth(childList, child, depth);
+                                        // Top-level children are already in the list, so only
+                                        // depth - 1 further levels are added; 1 adds nothing more.
+                                        GetChildrenWithDepth(childList, child, depth - 1);
                                     }
                                 }
                                 else if (parametersdictionary.ContainsKey("all"))
@@ -231,15 +230,15 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                 }
                                 if (parametersdictionary.ContainsKey("sort") && parametersdictionary["sort"] == "title")
                                 {
-                                    // Sorting reorders the flat list, so it changes sibling order
-                                    // in the nested output but not the top level, which follows
-                                    // childs.
+                                    // Sorting reorders both the top level and the flat list used
+                                    // for nested levels.
+                                    childs = childs.OrderBy(x => x.title).ToArray();
                                     childList = childList.OrderBy(x => x.title).ToList();
                                 }
                                 if (parametersdictionary.ContainsKey("reverse")&&parametersdictionary["reverse"].Equals("true",StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // Reverse also affects nested levels only, because the top
-                                    // level is drawn from childs.
+                                    // Reverse applies to the top level and to nested levels.
+                                    childs = Enumerable.Reverse(childs).ToArray();
                                     childList.Reverse();
                                 }
                                 var sb = new StringBuilder();
