@@ -27,14 +27,16 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
         {
             var columnsXPath = XPathConstants.GetXPath("column");
             var columns = Document.DocumentNode.SelectNodes(columnsXPath) ?? Enumerable.Empty<HtmlNode>();
+            HtmlNode[] previous;
             do
             {
+                previous = columns.ToArray();
                 foreach (var node in columns)
                 {
                     UpdateColumnNode(node);
                 }
                 columns = Document.DocumentNode.SelectNodes(columnsXPath) ?? Enumerable.Empty<HtmlNode>();
-            } while (columns.Count() > 0);
+            } while (columns.Count() > 0 && !columns.All(c => previous.Contains(c)));
         }
 
         private void UpdateColumnNode(HtmlNode node)
