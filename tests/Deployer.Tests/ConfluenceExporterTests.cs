@@ -111,6 +111,14 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void HeadingNamesInAPagesTextStayAsWritten()
+        {
+            var body = ExportedBody("Notes", "<h1>Plan</h1><p>Rooms h1 and h2 are booked.</p>");
+            Assert.Contains("<h2>Plan</h2>", body);
+            Assert.Contains("Rooms h1 and h2 are booked.", body);
+        }
+
+        [Fact]
         public void AnAnchorLinkOnItsOwnPageLeadsToTheAnchor()
         {
             var body = ExportedBody("Team Notes", "<p><ac:structured-macro ac:name=\"anchor\"><ac:parameter ac:name=\"\">top</ac:parameter></ac:structured-macro>Agenda</p>" +

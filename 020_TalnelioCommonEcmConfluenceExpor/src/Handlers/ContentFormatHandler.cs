@@ -18,11 +18,12 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
         public ContentFormatHandler(string pageContent)
         {
             _pageContent = new StringBuilder(pageContent);
-            _pageContent.Replace("h6", "h4");
-            _pageContent.Replace("h5", "h4");
-            _pageContent.Replace("h3", "h4");
-            _pageContent.Replace("h2", "h3");
-            _pageContent.Replace("h1", "h2");
+            var headings = _pageContent.ToString();
+            headings = Regex.Replace(headings, @"<(/?)h[356](?=[\s/>])", "<${1}h4");
+            headings = Regex.Replace(headings, @"<(/?)h2(?=[\s/>])", "<${1}h3");
+            headings = Regex.Replace(headings, @"<(/?)h1(?=[\s/>])", "<${1}h2");
+            _pageContent.Length = 0;
+            _pageContent.Append(headings);
         }
 
         public override void ProcessContent()
@@ -99,13 +100,15 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             var content = _pageContent.ToString();
             var matches = regex.Matches(content);
             var counter = 0;
+            var offset = 0;
             foreach (Match match in matches)
             {
-                var oldValue = match.Groups["text"].Value;
-                _pageContent.Replace(oldValue, "CDATAContent_" + counter);
+                var group = match.Groups["text"];
+                var oldValue = group.Value;
 
                 var newValue = oldValue.ToString().Replace(@"<", "&lt;").Replace(">", "&gt;");
-                _pageContent.Replace("CDATAContent_" + counter, newValue.ToString());
+                _pageContent.Remove(group.Index + offset, group.Length).Insert(group.Index + offset, newValue);
+                offset += newValue.Length - oldValue.Length;
                 counter++;
             }
         }
