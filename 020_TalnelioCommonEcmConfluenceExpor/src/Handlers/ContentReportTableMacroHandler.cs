@@ -50,8 +50,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                 var pageTitle = Item.GetPropertyValue(ConfluenceProperties.TitleProperty).ToString();
 
-                // A single dictionary is shared by all macros on the page, so keys from an earlier
-                // macro carry over into later requests unless they are overwritten.
+                // A single dictionary is reused for all macros on the page and is cleared before
+                // each macro is read.
                 var parameters = new Dictionary<string, string>();
 
                 var client = new RestClient(_serverUrl);
@@ -60,6 +60,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 {
                     foreach (var macroNode in macroNodes)
                     {
+                        parameters.Clear();
+
                         var body = new JsonObject
                             {
                                 {"contentId", uniquepageId},
