@@ -61,12 +61,13 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                             {
                                 ConfluenceAPIWebsServiceVersion2.RemotePage ExcerptedPage = Service.GetPageBySpacekeyAndPageTitle(ExcerptPageSpaceKey, ExcerptPageTitle);
 
-                                // A missing page aborts the whole loop through the outer catch, so
-                                // later includes on the same page are not converted.
+                                // A missing page is logged and skipped, so later includes on the
+                                // same page are still converted.
                                 if (ExcerptedPage == null)
                                 {
                                     //Handiling null excerptPage
-                                    throw new Exception("Diagnostic: PageTitle: PageTitle/ SpaceKey : '" + ExcerptPageTitle + "'/'" + ExcerptPageSpaceKey + "' Unable to get include page, deleted or insufficent permission");
+                                    Log.WriteLine(LogLevel.Error, LogName, "Diagnostic: PageTitle: PageTitle/ SpaceKey : '{0}'/'{1}' Unable to get include page, deleted or insufficent permission", ExcerptPageTitle, ExcerptPageSpaceKey);
+                                    continue;
                                 }
 
                                 // The excerpted page goes through its own content handler first,
