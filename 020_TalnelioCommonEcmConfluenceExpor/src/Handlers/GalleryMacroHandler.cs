@@ -124,7 +124,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             {
                 var rowNode = HtmlNode.CreateNode("<tr></tr>");
                 int rowStart = i;
-                for (int k = rowStart; k <= rowStart + columns; k++)
+                for (int k = rowStart; k < rowStart + Math.Max(columns, 1); k++)
                 {
                     if (k < remoteAttachments.Count)
                     {
