@@ -224,9 +224,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     {
                         var originalWidth = 0M;
                         var originalHeight = 0M;
-                        // The rendered img is located by the current item's title, not by the file
-                        // name.
-                        var imgNode = doc.DocumentNode.SelectSingleNode(string.Format("//body[contains(@class,'wiki-content')]//img[contains(@title,\"{0}\")]", HttpUtility.HtmlEncode(Item.Title())));
+                        // The rendered img is located by the attachment's file name.
+                        var imgNode = doc.DocumentNode.SelectSingleNode(string.Format("//body[contains(@class,'wiki-content')]//img[contains(@title,\"{0}\")]", HttpUtility.HtmlEncode(filename)));
                         if (imgNode != null)
                         {
                             var originalWidthAttirbute = imgNode.Attributes["data-image-width"];
