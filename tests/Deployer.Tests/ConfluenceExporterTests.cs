@@ -197,5 +197,31 @@ namespace Deployer.Tests
             Assert.Equal("Connection url must not be empty", message);
             Assert.Empty(_server.Requests);
         }
+
+        // A space of one page with the given body, exported as the wizard reads it: the page's wiki field.
+        private string ExportedPage(string body)
+        {
+            var content = Path.Combine(_root, "one");
+            Directory.CreateDirectory(Path.Combine(content, "ONE"));
+            File.WriteAllText(Path.Combine(content, "ONE", "Page.html"), body);
+            var url = FreeUrl();
+            using (var server = new ConfluenceServer(url, content))
+            {
+                server.Start();
+                var exporter = NewExporter();
+                Assert.True(exporter.Connect(url, "admin", "secret", false));
+                var wikiPages = Tree(exporter, exporter.GetRootFolders()[0]).Single(f => f.Name == "Wiki Pages");
+                var page = exporter.GetFolderItems(wikiPages, new PropertyValuePair[0], false, 0).OfType<WikiPage>().Single();
+                exporter.Close();
+                return (string)page.GetPropertyValue("wikiField");
+            }
+        }
+
+        [Fact]
+        public void ABlogPostLinkKeepsItsLinkText()
+        {
+            var page = ExportedPage("<p>See <ac:link><ri:blog-post ri:content-title=\"News\" ri:posting-day=\"2014/03/07\" /><ac:plain-text-link-body><![CDATA[the latest news]]></ac:plain-text-link-body></ac:link>.</p>");
+            Assert.Contains("/display/ONE/2014/03/07/News\">the latest news</a>", page);
+        }
     }
 }

@@ -82,8 +82,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     // name for each link.
                     var page = Service.GetPage(pageItem.id);
                     var space = Service.GetSpace(page.space);
-                    // The title and space name are inserted without HTML encoding, so markup
-                    // characters in them become part of the generated HTML.
+                    // The space name is inserted without HTML encoding, so markup characters in
+                    // it become part of the generated HTML.
                     sb.Append("<tr style='border:none;'><td style='border:none;'>" + LinkMacroHandler.CreatePageLinkMacro(pageItem.title, space.key) + " (" + space.name + ")</td><td style='border:none;'></td></tr>");
                 }
                 sb.Append("</tbody></table></div>");

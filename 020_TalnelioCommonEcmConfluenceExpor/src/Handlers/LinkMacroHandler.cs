@@ -135,9 +135,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     {
                         linkBody = linkNode.SelectSingleNode("ac-link-body").InnerHtml;
                     }
-                    else if (string.IsNullOrEmpty(linkBody) && page.SelectNodes("ac-plain-text-link-body") != null)
+                    else if (string.IsNullOrEmpty(linkBody) && linkNode.SelectNodes("ac-plain-text-body") != null)
                     {
-                        linkBody = linkNode.SelectSingleNode("ac-plain-text-link-body").InnerHtml;
+                        linkBody = linkNode.SelectSingleNode("ac-plain-text-body").InnerHtml;
                     }
                     else
                     {
@@ -364,9 +364,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
         public static string CreatePageLinkMacro(string pageTitle, string spaceKey)
         {
-            // Values are inserted unescaped, so a title containing a single quote breaks the
-            // attribute.
-            return "<ac-link><ri-page ri-content-title='" + pageTitle + "' ri-space-key='" + spaceKey + "'/></ac-link>";
+            // The title is attribute-encoded, so a single quote in it cannot end the attribute.
+            return "<ac-link><ri-page ri-content-title='" + HttpUtility.HtmlAttributeEncode(pageTitle) + "' ri-space-key='" + spaceKey + "'/></ac-link>";
         }
 
         /// <summary>
@@ -408,7 +407,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     
                     if (!string.IsNullOrEmpty(link.InnerText))
                     {
-                        attachment.InnerHtml = HttpUtility.HtmlDecode(link.InnerHtml);
+                        attachment.InnerHtml = link.InnerHtml;
                     }
                     else
                     {
@@ -536,9 +535,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
         private HtmlNode CreateLinkNode(string baseUrl, string spaceKey, string pageTitle, string fileName, string linkText)
         {
             var node = new HtmlDocument().CreateElement("a");
-            // The page title and file name go into the path without the name validation the other
+            // The page title and file name go into the path with the same name validation the other
             // attachment links use.
-            var url = string.Format("{0}/{1}/Wiki Pages Attachments/{2}/{3}", baseUrl, spaceKey, pageTitle, fileName);
+            var url = string.Format("{0}/{1}/Wiki Pages Attachments/{2}/{3}", baseUrl, spaceKey, ConfluenceUtils.GetValidSPSFileName(pageTitle), ConfluenceUtils.GetValidSPSFileName(fileName));
             node.Attributes.Add("href",url);
             node.InnerHtml = HtmlDocument.HtmlEncode(linkText);
             return node;
@@ -598,11 +597,11 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             // The space key is omitted for the current space, so the link stays local.
             if (_spacekey == spaceKey)
             {
-                linkMacro = string.Format("<ac-link><ri-page ri-content-title='{0}'/><ac-plain-text-body><![CDATA[{1}]]></ac-plain-text-body></ac-link>", pageTitle, LinkTitle);
+                linkMacro = string.Format("<ac-link><ri-page ri-content-title='{0}'/><ac-plain-text-body><![CDATA[{1}]]></ac-plain-text-body></ac-link>", HttpUtility.HtmlAttributeEncode(pageTitle), LinkTitle);
             }
             else
             {
-                linkMacro = string.Format("<ac-link><ri-page ri-content-title='{0}' ri-space-key='{1}'/><ac-plain-text-body><![CDATA[{2}]]></ac-plain-text-body></ac-link>", pageTitle, spaceKey, LinkTitle);
+                linkMacro = string.Format("<ac-link><ri-page ri-content-title='{0}' ri-space-key='{1}'/><ac-plain-text-body><![CDATA[{2}]]></ac-plain-text-body></ac-link>", HttpUtility.HtmlAttributeEncode(pageTitle), spaceKey, LinkTitle);
             }
             return HtmlNode.CreateNode(linkMacro);
         }
