@@ -50,7 +50,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     const string xPath = "//ac-parameter";
                     RemoveNodes(xPath);
 
-                    RegexPatterns.CDataRegex.Replace(Document.DocumentNode.OuterHtml, string.Empty);
+                    Document.LoadHtml(RegexPatterns.CDataRegex.Replace(Document.DocumentNode.OuterHtml, string.Empty));
                 }
 
                 const string tableXpath = "//table";
