@@ -40,8 +40,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                         try
                         {
                             var item = Nodes.FirstOrDefault();
-                            // Every section appends into one shared builder, so each replaced
-                            // section also carries the output of earlier ones.
+                            // Every section appends into one shared builder; each replaced
+                            // section takes only the part it appended.
+                            int sectionStart = htmlToInsert.Length;
                             htmlToInsert.Append("<table class=\"layoutTable\" width=100%>");
                             if (item != null)
                             {
@@ -59,7 +60,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                                 if (table != null)
                                 {
-                                    item.ParentNode.ReplaceChild(HtmlNode.CreateNode(htmlToInsert.ToString()), item);
+                                    item.ParentNode.ReplaceChild(HtmlNode.CreateNode(htmlToInsert.ToString(sectionStart, htmlToInsert.Length - sectionStart)), item);
                                 }
 
                             }
