@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using HtmlAgilityPack;
 
@@ -27,16 +29,22 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 {
                     int i = 0;
                     int max = sections.Count;
+                    var skipped = new HashSet<HtmlNode>();
                     while (sections != null)
                     {
                         if (i > max)
                             break;
-                        var sectionNode = Document.DocumentNode.SelectSingleNode(firstNodePath) ??
-                                          Document.DocumentNode.SelectSingleNode(secondNodePath);
+                        var sectionNode = sections.FirstOrDefault(n => !skipped.Contains(n));
+                        if (sectionNode == null)
+                            break;
                         var sectionReplacement = FixProfileMacro(sectionNode);
                         if (sectionReplacement != null)
                         {
                             var ps = sectionNode.ParentNode.ReplaceChild(sectionReplacement, sectionNode);
+                        }
+                        else
+                        {
+                            skipped.Add(sectionNode);
                         }
                         sections = Document.DocumentNode.SelectNodes(firstNodePath) ??
                                    Document.DocumentNode.SelectNodes(secondNodePath);
