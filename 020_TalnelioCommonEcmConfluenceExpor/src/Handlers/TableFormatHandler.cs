@@ -72,7 +72,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                     {
                                         // A col with no style attribute gets the layout default
                                         // width instead.
-                                        coolumnwidth.Add(col.GetAttributeValue("style", "width=" + tdwidth.ToString() + "px;"));
+                                        coolumnwidth.Add(col.GetAttributeValue("style", "width:" + tdwidth.ToString() + "px;"));
                                     }
                                 }
                             }
@@ -89,7 +89,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                     {
                                         foreach (var tcnode in tdnodes)
                                         {
-                                            tcnode.SetAttributeValue("style", "width=" + tdwidth.ToString() + "px;");
+                                            tcnode.SetAttributeValue("style", "width:" + tdwidth.ToString() + "px;");
                                         }
                                     }
                                     else if (tdnodes.Count() <= colcount)
@@ -106,9 +106,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                         }
                     }
 
-                    // The paths start with //, so they match cells in the whole document, not only
-                    // in this table.
-                    var nodes1 = node.SelectNodes("//th | //tr | //td");
+                    // The paths are relative, so they match only rows and cells under this table.
+                    var nodes1 = node.SelectNodes(".//th | .//tr | .//td");
                     if (nodes1 != null)
                     {
                         node.Attributes.Add("cellpadding", "7px;");
@@ -119,6 +118,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                             node.Attributes.Add("style", "BorderColor : solid #ddd; border-collapse : collapse;");
                             foreach (var node1 in nodes1)
                             {
+                                if (node1.Ancestors("table").FirstOrDefault() != node) continue;
                                 HtmlAttributeCollection attributes1 = node1.Attributes;
                                 // A header cell with no class gets the grey background. The checks
                                 // below may then add a second style.
@@ -181,16 +181,16 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     //OOTB SP 2010 has issues with large tables so new div has been
                     //added 
                     HtmlNode parent = node.ParentNode;
-                    // The clone is what goes into the wrapper, so node references taken earlier
-                    // point at the replaced original.
-                    var outerTable = node.Clone();
+                    // The table itself is moved into the wrapper, so node references taken earlier
+                    // stay in the document.
+                    var outerTable = node;
                     var tableWrap = Document.CreateElement("div");
                     tableWrap.SetAttributeValue("class", "tableWrapper");
-                    tableWrap.AppendChild(outerTable);
                     var contDiv = Document.CreateElement("div");
                     contDiv.SetAttributeValue("class", "canvasRteResponsiveTable");
                     contDiv.AppendChild(tableWrap);
                     parent.ReplaceChild(contDiv, node);
+                    tableWrap.AppendChild(outerTable);
                 }
             }
         }
@@ -214,7 +214,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             }
             item.Attributes.Remove("class");
             item.Attributes.Remove("data-highlight-colour");
-            item.Attributes.Add("style", defaultColorClass + fontWeight + " border: 1px solid #ddd; vertical-align: top; text-align: left;");
+            item.SetAttributeValue("style", item.GetAttributeValue("style", string.Empty) + defaultColorClass + fontWeight + " border: 1px solid #ddd; vertical-align: top; text-align: left;");
         }
     }
 }
