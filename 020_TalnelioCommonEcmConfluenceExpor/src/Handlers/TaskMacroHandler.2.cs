@@ -89,7 +89,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                         
                     }
 
-                    taskListCounter++;
+                    break;
                 }
 
 
@@ -145,9 +145,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                     taskItem.Add(new PropertyValuePair(ConfluenceProperties.AssignedToProperty, assignedUser));
 
                                 //If Node text is Html then use the following function
-                                SetTimeMacroToHtml(taskBodyNode);
+                                SetTimeMacroToHtml(tempNode);
                                 //If Node text is User Macro then use the following function
-                                SetUserMacroToHtmlLink(taskBodyNode);
+                                SetUserMacroToHtmlLink(tempNode);
 
                                 taskItem.Add(new PropertyValuePair(ConfluenceProperties.BodyProperty,tempNode.InnerHtml.Trim()));
                             
