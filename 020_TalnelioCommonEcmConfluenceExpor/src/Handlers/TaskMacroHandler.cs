@@ -135,9 +135,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             return _pairs.Remove(item);
         }
         /// <summary>
-        /// Count and IsReadOnly are plain settable values, not derived from the pairs.
+        /// Count reflects the number of pairs; IsReadOnly is a plain settable value.
         /// </summary>
-        public int Count { get; set; }
+        public int Count { get { return _pairs.Count; } set { } }
 
         public bool IsReadOnly {get;set;}
 
