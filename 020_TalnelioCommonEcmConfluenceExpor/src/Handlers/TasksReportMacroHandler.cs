@@ -50,8 +50,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                 var pageTitle = Item.GetPropertyValue(ConfluenceProperties.TitleProperty).ToString();
 
-                // Shared across all macros on the page, so parameters from an earlier macro carry
-                // over to later ones unless overwritten.
+                // Shared across all macros on the page and cleared before each one, so parameters
+                // from an earlier macro do not carry over to later ones.
                 var parameters = new Dictionary<string, string>();
 
                 var client = new RestClient(_serverUrl);
@@ -60,6 +60,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 {
                     foreach (var macroNode in macroNodes)
                     {
+                        parameters.Clear();
+
                         var body = new JsonObject
                             {
                                 {"contentId", uniquepageId},
