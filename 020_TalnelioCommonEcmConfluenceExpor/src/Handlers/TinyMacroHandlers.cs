@@ -70,7 +70,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 var userNode = linkNode.SelectSingleNode("ri-user");
                 if (userNode != null)
                 {
-                    var userKey = userNode.Attributes["ri-userkey"].Value;
+                    var userKey = userNode.GetAttributeValue("ri-userkey", string.Empty);
                     ConfluenceAPIWebsServiceVersion2.RemoteConfluenceUser usr = null;
 
                     try
