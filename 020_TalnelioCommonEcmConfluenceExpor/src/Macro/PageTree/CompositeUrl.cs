@@ -36,14 +36,19 @@ namespace Talnelio.Common.EcmConfluenceExporter.Macro.PageTree
         }
 
         /// <summary>
-        /// Children are written between the anchor and the closing li with no ul around them; the
-        /// caller supplies any list wrapper. Link and title are HTML-encoded, so a quote in a link
-        /// cannot end the href.
+        /// Children are written between the anchor and the closing li inside a ul of their own; the
+        /// caller supplies the wrapper for this node's item. Link and title are HTML-encoded, so a
+        /// quote in a link cannot end the href.
         /// </summary>
         public override void Display(StringBuilder builder)
         {
             builder.AppendFormat("<li><a href=\"{0}\">{1}</a>", WebUtility.HtmlEncode(Link), WebUtility.HtmlEncode(Title));
-            foreach (UrlBase c in _children) c.Display(builder);
+            if (_children.Count > 0)
+            {
+                builder.Append("<ul>");
+                foreach (UrlBase c in _children) c.Display(builder);
+                builder.Append("</ul>");
+            }
             builder.Append("</li>");
         }
     }
