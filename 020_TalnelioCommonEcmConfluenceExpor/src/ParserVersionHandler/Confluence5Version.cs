@@ -22,10 +22,10 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
         /// </summary>
         private readonly bool _serverVersion51OrAbove;
         /// <summary>
-        /// One response object per instance, so calling Execute again on the same instance adds to
-        /// the lists filled by AddRange rather than starting empty.
+        /// Replaced with a new response object at the start of each Execute call, so each call
+        /// starts with empty lists.
         /// </summary>
-        private readonly PageContentResponse _response = new PageContentResponse();
+        private PageContentResponse _response = new PageContentResponse();
         #endregion
 
         #region Constructor
@@ -44,6 +44,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
         #region Base Class Methods Overrides
         public override PageContentResponse Execute(String pageContent, Item item)
         {
+            _response = new PageContentResponse();
             #region Confluence Handlers
 
             // The layout table border style is prepended only when the target is not a modern page
