@@ -40,7 +40,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             _service = service;
 
             //Check the version of the server to determine if it is 5.3 or above
-            if (double.Parse(_service.MajorVersion + "." + _service.MinorVersion, CultureInfo.InvariantCulture) >= 5.3)
+            if (new Version(_service.MajorVersion + "." + _service.MinorVersion) >= new Version(5, 3))
             {
                 _serverVersion53OrAbove = true;
             }
