@@ -160,9 +160,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions
                                               blogpost.AttachmentCount;
                 result.SizeWithOutVersion = page.AttachmentSize + blogpost.AttachmentSize;
                 result.FolderCount = folder.GetSubFolderCount(type, options, version);
-                // SizeWithVersion takes only page attachments across all versions, so blog
-                // attachment sizes add to SizeWithOutVersion alone.
-                result.SizeWithVersion = page.AllVersionAttachmentSize;
+                // SizeWithVersion takes page attachments across all versions plus blog
+                // attachments, which carry no versions here.
+                result.SizeWithVersion = page.AllVersionAttachmentSize + blogpost.AttachmentSize;
                 result.DataItemCount = blogpost.PageCount + blogpost.CommentCount + page.CommentCount;
                 return result;
             }
@@ -178,7 +178,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions
                                               blogpost.AttachmentCount;
                 result.SizeWithOutVersion = page.AttachmentSize + blogpost.AttachmentSize;
                 result.FolderCount = folder.GetSubFolderCount(type, options, version);
-                result.SizeWithVersion = page.AllVersionAttachmentSize;
+                result.SizeWithVersion = page.AllVersionAttachmentSize + blogpost.AttachmentSize;
                 result.DataItemCount = blogpost.PageCount + blogpost.CommentCount + page.CommentCount;
                 return result;
             }
