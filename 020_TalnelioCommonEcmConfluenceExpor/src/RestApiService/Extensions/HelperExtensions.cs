@@ -164,9 +164,12 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions
                             var attachmentResult = ApiHelper.Connect<Attachment>(nextAttachment);
                             summary.AttachmentCount += attachmentResult.size;
                             summary.AttachmentSize += attachmentResult.results.Sum(item => item.extensions.fileSize);
-                            foreach (var attResults in attachmentResult.results)
+                            if (allVersion)
                             {
-                                summary.AllVersionAttachmentSize += GetAttachmentSizeWithVersions(attResults._links.download, attResults);
+                                foreach (var attResults in attachmentResult.results)
+                                {
+                                    summary.AllVersionAttachmentSize += GetAttachmentSizeWithVersions(attResults._links.download, attResults);
+                                }
                             }
                             nextAttachment = attachmentResult._links.GetNextLink(data._links._base);
                         }
@@ -270,6 +273,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Extensions
                 AttachmentCount = summary1.AttachmentCount + summary2.AttachmentCount,
                 AttachmentSize = summary1.AttachmentSize + summary2.AttachmentSize,
                 CommentCount = summary1.CommentCount + summary2.CommentCount,
+                AllVersionAttachmentSize = summary1.AllVersionAttachmentSize + summary2.AllVersionAttachmentSize,
+                PageCountAllVersion = summary1.PageCountAllVersion + summary2.PageCountAllVersion,
                 PageCount = summary1.PageCount + summary2.PageCount
             };
         }
