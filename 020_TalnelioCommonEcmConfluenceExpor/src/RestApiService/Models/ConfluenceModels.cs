@@ -670,8 +670,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Models
         {
             get
             {
-                // A missing interval gives 0, not 1.
-                return interval.GetValueOrDefault();
+                // A missing interval gives 1.
+                return interval.GetValueOrDefault(1);
             }
         }
 
@@ -704,18 +704,18 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Models
                 case RepeatFrequency.NONE:
                     return endDate;
                 case RepeatFrequency.DAILY:
-                    // A missing interval reads as zero here, which also returns endDate unchanged.
-                    // Example: interval 2, COUNT 5, daily gives endDate plus 10 days.
-                    return endDate.AddDays(Interval * cntVal);
+                    // A missing interval reads as one here.
+                    // Example: interval 2, COUNT 5, daily gives endDate plus 8 days.
+                    return endDate.AddDays(Interval * Math.Max(cntVal - 1, 0));
                 case RepeatFrequency.WEEKLY:
-                    // Example: interval 1, COUNT 3, weekly gives endDate plus 21 days.
-                    return endDate.AddDays(Interval * cntVal * 7);
+                    // Example: interval 1, COUNT 3, weekly gives endDate plus 14 days.
+                    return endDate.AddDays(Interval * Math.Max(cntVal - 1, 0) * 7);
                 case RepeatFrequency.MONTHLY:
                     // AddMonths clamps to the last valid day, so a 31st moved by one month can
                     // land on the 30th or earlier.
-                    return endDate.AddMonths(Interval * cntVal);
+                    return endDate.AddMonths(Interval * Math.Max(cntVal - 1, 0));
                 case RepeatFrequency.YEARLY:
-                    return endDate.AddYears(Interval * cntVal);
+                    return endDate.AddYears(Interval * Math.Max(cntVal - 1, 0));
                 default:
                     return endDate;
             }
