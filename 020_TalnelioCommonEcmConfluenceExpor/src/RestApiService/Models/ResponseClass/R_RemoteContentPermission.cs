@@ -10,5 +10,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Models.ResponseCl
 		public string type { get; set; }
 
 		public string userNameget { get; set; }
+
+		public string userName { get { return userNameget; } set { userNameget = value; } }
 	}
 }
