@@ -24,7 +24,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService.Space
 				return null;
 			var getSpaceApi = string.Format(_mGetSpaceApi, spaceKey);
 
-			return  ApiHelper.Connect<ConfluenceSpace>(string.Format("{0}?{1}", getSpaceApi, ApiHelper.ToParams(getParams)), true);
+			return  ApiHelper.Connect<ConfluenceSpace>(string.Format("{0}?{1}", getSpaceApi, ApiHelper.ToParams(getParams ?? new Dictionary<string, string>())), true);
 		}
 
 		/// <summary>
