@@ -170,7 +170,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             dataItemValue.AddRange(new[] { tasks[i], "", "", "", "", "" });
                         }
 
-                        var dataItem = new DataItem(taksFolder, dataItemValue[0], new Guid().ToString(), ConfluencePropertySets.TaskPropertySet, null, null);
+                        var dataItem = new DataItem(taksFolder, dataItemValue[0], Guid.NewGuid().ToString(), ConfluencePropertySets.TaskPropertySet, null, null);
                         // Items are compared by Name, so a second row with the same title in the
                         // same folder is not added and gets no properties. Its macro text is still
                         // removed from the page.

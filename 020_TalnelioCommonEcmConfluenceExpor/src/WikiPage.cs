@@ -364,8 +364,6 @@ namespace Talnelio.Common.EcmConfluenceExporter
         {
             try
             {
-                crossSpaceAttachments.Add(crossSpaceAttachments.First());
-
                 #region Fetch Page Attachment
                 //Resolve cross Space Page attachment
                 var crossSpacePages = crossSpaceAttachments.Where(x => x is CrossSpacePageAttachment)
@@ -570,7 +568,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         // Periods in task titles become underscores, so "v1.2" becomes "v1_2".
                         // SetTaskItemProperty applies the same rule to the Title property.
                         Title = Title.Replace(".", "_");
-                        DataItem item = new DataItem(taskFolder, Title, new Guid().ToString(), ConfluencePropertySets.TaskPropertySet, null, null);
+                        DataItem item = new DataItem(taskFolder, Title, Guid.NewGuid().ToString(), ConfluencePropertySets.TaskPropertySet, null, null);
                         SetTaskItemProperty(item, task);
                         Tasks.Add(item);
                     }
