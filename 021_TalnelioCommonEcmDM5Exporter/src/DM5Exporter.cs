@@ -1307,7 +1307,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                 {
                     folderId = parent.Id;
                     Dictionary<int, string> documents = SearchContent(parent.Href);
-                    foreach (KeyValuePair<int, string> row in documents)
+                    foreach (KeyValuePair<int, string> row in documents ?? new Dictionary<int, string>())
                     {
                         if (_psi.PausedSignaled)
                         {
@@ -1369,8 +1369,6 @@ namespace Talnelio.Common.EcmDM5Exporter
                         {
                             Log.WriteLine(LogLevel.Info, LogName, "dmObject is null, skipping");
 
-                            NAR(child);
-                            children.Next(1, out child);
                             continue;
                         }
                         if (_customOptions.ExportDuplicateItemsOneTime && dmObject.Class == "DOCSOPEN.Profile" && _alreadyCrawlDocuments != null && _alreadyCrawlDocuments.ContainsKey(dmObject.DocNumber))
@@ -2546,7 +2544,7 @@ namespace Talnelio.Common.EcmDM5Exporter
 
         /// <summary>
         /// Returns the doc number and name of each document in a file part. It returns null when
-        /// the search fails, and GetFolderItems does not check for that.
+        /// the search fails, and GetFolderItems then reads no items from it.
         /// </summary>
         private Dictionary<int, string> SearchContent(string filePartNo)
         {
@@ -3556,7 +3554,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                     SetItemPropertyValue(item, DM5Properties.FileSize, fileSize);
                 }
                 // File.Copy throws when the target already exists. The catch below then reports
-                // failure, but the method still returns true.
+                // failure and returns false.
                 File.Copy(cVersion.FilePath, fileName);
 
                 Log.WriteLine(LogLevel.Debug, LogName, "Successfully downloaded item '{0}' at '{1}' as '{2}'", name,
@@ -3567,6 +3565,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                 errorMessage = "Failed to download";
                 ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Failed downloading item '{0}'", item.Name);
                 Log.WriteLine(LogLevel.Info, this, "Failed downloading item '{0}' from '{1}'. Item might be corrupted.", item.Name, item.Href, exc);
+                return false;
             }
             finally
             {
@@ -4389,8 +4388,12 @@ namespace Talnelio.Common.EcmDM5Exporter
             for (int idx = 0; idx < values.Count; idx++)
             {
                 string v;
-                // A value with no format gives a null title, so the choices can contain nulls.
-                valueFormat.TryGetValue(values[idx], out v);
+                // A value with no format uses itself as the title and is mapped to itself.
+                if (!valueFormat.TryGetValue(values[idx], out v))
+                {
+                    v = values[idx];
+                    valueFormat[v] = v;
+                }
 
 
                 titles.Add(v);

@@ -176,6 +176,38 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void DM5ExportsTheValueOfAChoiceColumnWhoseItemsAreAPlainList()
+        {
+            CreateDM5Library();
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(_dir, "dm5", "LEGAL.db") + ";Pooling=False;Enlist=False"))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText =
+                        "ALTER TABLE PROFILE ADD COLUMN CLIENT TEXT;" +
+                        "UPDATE PROFILE SET CLIENT = 'Globex' WHERE DOCNUMBER = 2;" +
+                        "CREATE TABLE DOCSCOLUMN (COLNAME TEXT, OBJECTTYPE TEXT, FORMAT TEXT, OBJECTITEMS TEXT);" +
+                        "INSERT INTO DOCSCOLUMN VALUES ('CLIENT', 'COMBOBOX', NULL, 'Acme|Globex');";
+                    command.ExecuteNonQuery();
+                }
+            }
+            var exporter = new DM5Exporter();
+            exporter.CustomOptions = new Talnelio.Common.EcmDM5Exporter.CustomOptions { LibraryName = "LEGAL", Username = "JSMITH", Password = "secret" };
+            try
+            {
+                Assert.True(exporter.Connect("", "", "", false));
+                Folder library = exporter.GetRootFolders().Single(f => f.Name == "Library");
+                Item minutes = exporter.GetFolderItems(library, null, false, -1).Single(d => d.Name == "Minutes.txt");
+                Assert.Equal("Globex", minutes.GetPropertyValue(minutes.PropertySet.GetPropertyById("CLIENT")));
+            }
+            finally
+            {
+                exporter.Close();
+            }
+        }
+
+        [Fact]
         public void TheExporterProgramExportsTheLibraryIntoTheDMStore()
         {
             CreateDM5Library();
