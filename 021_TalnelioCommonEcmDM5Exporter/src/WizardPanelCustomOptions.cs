@@ -264,8 +264,11 @@ namespace Talnelio.Common.EcmDM5Exporter
                     return false;
                 }
             }
-            catch
+            catch ( Exception exception )
             {
+                Log.WriteLine ( LogLevel.Error, typeof ( DM5Exporter ), "Failed connecting to DM5", exception );
+                this.ShowWarning ( "Failed connecting to DM5" );
+                return false;
             }
             finally
             {
@@ -334,9 +337,9 @@ namespace Talnelio.Common.EcmDM5Exporter
 			newOptions.ExportVersions = checkBoxExportVersions.Checked;
 			newOptions.RememberPassword = rememberPassword.Checked;
 			newOptions.ExportSecurity = checkBoxExportSecurity.Checked;
-            // Assumes a time zone is selected; with no selection SelectedItem is null and this
-            // line throws.
-            newOptions.ServerStandardTimeZone = ( ( MapZone ) this.comboBoxServerTimeZone.SelectedItem ).IANATimeZone;
+            // With no time zone selected, SelectedItem is null and no zone name is stored.
+            MapZone selectedZone = this.comboBoxServerTimeZone.SelectedItem as MapZone;
+            newOptions.ServerStandardTimeZone = selectedZone != null ? selectedZone.IANATimeZone : null;
 
             Options.OptionExporterOptionPause = pauseTimePicker.Text;
             Options.OptionExporterOptionResume = ResumeTimePicker.Text;
