@@ -281,7 +281,7 @@ namespace Talnelio.Common.EcmERoomExporter
         }
 
         /// <summary>
-        /// Returns the first folder, starting at the given one and going up one parent at most,
+        /// Returns the first folder, starting at the given one and going up through its ancestors,
         /// whose container is not public for both add and read. Returns null if a folder has no
         /// mapped container or no access control. The room check always looks up the starting
         /// folder, so a room container stops the walk on the first pass.
@@ -291,7 +291,7 @@ namespace Talnelio.Common.EcmERoomExporter
             Folder tmp = folder;
             while (tmp != null)
             {
-                var value = _folderToContainer[folder] as IERURoom;
+                var value = _folderToContainer.ContainsKey(folder) ? _folderToContainer[folder] as IERURoom : null;
                 if (value != null)
                 {
                     break;
@@ -316,9 +316,9 @@ namespace Talnelio.Common.EcmERoomExporter
                 if (addAccessScope == ERUAccessScope.AS_PUBLIC && readAccessScope == ERUAccessScope.AS_PUBLIC)
                 {
                     tmp = tmp.Parent;
-                    // The result of this recursive call is discarded; the loop breaks with tmp set
-                    // to the parent.
-                    GetParentFolderwithActualACL(tmp);
+                    // The recursive call continues the search from the parent, and its result is
+                    // returned.
+                    tmp = GetParentFolderwithActualACL(tmp);
                     break;
                 }
                 else
