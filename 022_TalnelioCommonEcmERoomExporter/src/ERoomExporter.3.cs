@@ -365,8 +365,11 @@ namespace Talnelio.Common.EcmERoomExporter
                         ERoomPropertySets.FilePropertySet,
                         imagePath, "", "", false, false);
 
-                    this.SetItemPropertyValue(image, ERoomProperties.FileSizeProperty,
-                        new FileInfo(imagePath).Length);
+                    if (File.Exists(imagePath))
+                    {
+                        this.SetItemPropertyValue(image, ERoomProperties.FileSizeProperty,
+                            new FileInfo(imagePath).Length);
+                    }
                     this.SetItemPropertyValue(image, ERoomProperties.TitleProperty, imageName);
                     this.SetItemPropertyValue(image, ERoomProperties.ItemTypeProperty, "EmbeddedImage");
 
@@ -625,7 +628,7 @@ namespace Talnelio.Common.EcmERoomExporter
                             sw.WriteLine("<Head> <META Name='progid' Content='SharePoint.Link'>");
                             sw.WriteLine("<!--[if gte mso 9]><xml><mso:CustomDocumentProperties>");
                             sw.WriteLine("<mso:ContentType msdt:dt=\"string\">Link to a Document</mso:ContentType>");
-                            sw.WriteLine("<mso:URL msdt:dt=\"string\">{0}</mso:URL>", url);
+                            sw.WriteLine("<mso:URL msdt:dt=\"string\">{0}</mso:URL>", SecurityElement.Escape(url));
                             sw.WriteLine("</mso:CustomDocumentProperties></xml><![endif]-->");
                             sw.WriteLine("</head><body>");
                             sw.WriteLine("<form id='Form1' runat='server'>");
@@ -652,7 +655,7 @@ namespace Talnelio.Common.EcmERoomExporter
                         using (StreamWriter sw = new StreamWriter(fileStream))
                         {
                             sw.WriteLine("<html><title></title><head><head><body>");
-                            sw.WriteLine("<a href='{0}'> {0}</a>", url);
+                            sw.WriteLine("<a href='{0}'> {0}</a>", SecurityElement.Escape(url));
                             sw.WriteLine("</body>");
                             sw.WriteLine("</html>");
                             sw.Flush();
