@@ -81,7 +81,7 @@ namespace Talnelio.Common.EcmERoomExporter
             {
                 foreach (var thread in _threadsUserContext.Keys)
                 {
-                    try { NAR(thread); }
+                    try { NAR(_threadsUserContext[thread]); }
                     catch { }
                 }
 
