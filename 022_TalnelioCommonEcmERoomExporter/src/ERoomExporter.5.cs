@@ -247,7 +247,8 @@ namespace Talnelio.Common.EcmERoomExporter
                         }
                         if ((version as IERUVersion).VersionNumber == 1)
                         {
-                            createdBy = GetUser(version.Creator, version.Room).Id;
+                            SecurityEntity firstCreator = GetUser(version.Creator, version.Room);
+                            if (firstCreator != null) createdBy = firstCreator.Id;
                         }
                     }
                 }
@@ -547,7 +548,7 @@ namespace Talnelio.Common.EcmERoomExporter
                 try
                 {
                     // The item's own URL is optional, so any failure here is ignored.
-                    SetItemPropertyValue(vItem, ERoomProperties.UrlProperty, GetValidUrlValue(item.Link.TargetURL, item.Name));
+                    SetItemPropertyValue(vItem, ERoomProperties.UrlProperty, GetValidUrlValue(item.PrincipalItem.URL, item.Name));
                 }
                 catch { }
 
