@@ -184,6 +184,8 @@ namespace Talnelio.Common.EcmERoomExporter
                                             }
                                             while (fileNewName.Length > 115 || attachmentsNames.ContainsKey(fileNewName));
 
+                                            attachmentsNames[fileNewName] = true;
+
                                             // Without version tracking, the name has no "{0}", so
                                             // Format is not applied and the name is used as it is.
                                             string fileName = versionTracking ? string.Format(fileNewName, " (Version " + item.Version.VersionNumber + ")") : fileNewName;
@@ -475,6 +477,9 @@ namespace Talnelio.Common.EcmERoomExporter
                     ExecutionReportEntryType.Error,
                     "Failed creating task item: {0}. See logs for details.",
                     item.Name);
+
+                if (ecmItem == null)
+                    return null;
             }
 
             // Predecessors
