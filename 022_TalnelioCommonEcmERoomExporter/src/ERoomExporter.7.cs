@@ -568,6 +568,7 @@ namespace Talnelio.Common.EcmERoomExporter
                                             RegexOptions.IgnoreCase);
 
                 var matches = urlRegEx.Match(value);
+                if (!matches.Success) return value;
                 return string.Format("{0}, {1}", matches.Groups["URL"], matches.Groups["Title"]);
             }
             catch
