@@ -391,8 +391,12 @@ namespace Talnelio.Common.EcmERoomExporter
                 Log.WriteLine(LogLevel.Error, this,
                               "Failed creating note's comment: {0}", item.Name, exc);
             }
-            // The map links each exported item back to its eRoom source for later lookups. This
-            // line runs even when creating the item failed.
+            // The map links each exported item back to its eRoom source for later lookups. A note
+            // whose item could not be created is skipped here.
+            if (dataItem == null)
+            {
+                return results.ToArray();
+            }
             _itemToERoomItem[dataItem] = note;
             List<Item> Callouts;
             GetItemAttachments(dataItem, item, out Callouts);
