@@ -237,7 +237,11 @@ namespace Talnelio.Common.EcmERoomExporter
             }
 
             // The mapping is recorded even if the item failed to build, so GetItemACL can later
-            // release the COM object. newItem can be null at this point if the constructor threw.
+            // release the COM object. If the constructor threw, the items built so far are returned.
+            if (newItem == null)
+            {
+                return items.ToArray();
+            }
             _itemToERoomItem[newItem] = calEvent;
             List<Item> attachments;
             GetItemAttachments(newItem, item, out attachments);
