@@ -600,8 +600,9 @@ namespace Talnelio.Common.EcmERoomExporter
                 }
                 Log.WriteLine(LogLevel.Debug, this, "Failed connecting to eRoom{0}", (errorCode != -1 ? " (ErrorCode: " + errorCode + ")" : ""), ex);
 
-                // This shows a modal message box even when the exporter runs from the command
+                // This shows a modal message box unless the exporter runs from the command
                 // line.
+                if (!runAsCommandLine)
                 MessageBox.Show(null, "Failed connecting to eRoom server:\r\n-" + ex.Message + "\r\nThis may be caused by eRoom services running at this time." +
                                       "\r\n\tTo stop eRoom services run the following from the command prompt:" + "\r\n\tnet stop iisadmin" +
                                       "\r\n\tnet stop ernotifier", "Error");

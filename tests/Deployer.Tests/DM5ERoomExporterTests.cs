@@ -117,6 +117,19 @@ namespace Deployer.Tests
                 }
             }
         }
+        [Fact]
+        public void ERoomConnectFromTheCommandLineReturnsWhenTheServerCannotBeReached()
+        {
+            // No content folder: the stand-in's server manager cannot be created.
+            Environment.SetEnvironmentVariable("EROOM_STANDIN_FOLDER", Path.Combine(_dir, "eroom"));
+            var exporter = new ERoomExporter();
+            exporter.CustomOptions = new Talnelio.Common.EcmERoomExporter.CustomOptions();
+            var connect = System.Threading.Tasks.Task.Run(() => exporter.Connect("", "", "", true));
+            // An unattended run has nobody to close a message box.
+            Assert.True(connect.Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(connect.Result);
+        }
+
         /// <summary>A DM library database: one user, two documents with one version each.</summary>
         private void CreateDM5Library()
         {
