@@ -209,8 +209,11 @@ namespace Talnelio.Common.EcmERoomExporter
                 case eRoom.eRoomAPI.ERURecurrencePattern.erurecYearly:
                     break;
             }
-            // When repeakElement is null, this append is reached with a null argument.
-            recurrenceRepeakElement.AppendChild(repeakElement);
+            // When repeakElement is null, the repeat element is left empty.
+            if (repeakElement != null)
+            {
+                recurrenceRepeakElement.AppendChild(repeakElement);
+            }
 
             XmlElement recurrenceEndElement = doc.CreateElement("windowEnd");
             recurrenceRuleElement.AppendChild(recurrenceEndElement);
