@@ -78,8 +78,8 @@ namespace Talnelio.Common.EcmERoomExporter
                                  string parentItemId, AccessControlList acl, bool supportRecurring,
                                 IERUDBRow row, ERoomExporter exporter, IERUItem parentItem) : base(parent, name, href, propertySet, uid, parentItemId)
         {
-            // This replaces only the local parameter after the base constructor has already run,
-            // so a null uid stays null on the base item.
+            // The base constructor already gives a null uid a generated id; this only updates the
+            // local parameter.
             if (uid == null)
             {
                 uid = Guid.NewGuid().ToString();
@@ -463,12 +463,11 @@ namespace Talnelio.Common.EcmERoomExporter
             this.WritePropertyXml(writer, report, ERoomProperties.ModifiedProperty.Id, item.ModifyDate);
             this.WritePropertyXml(writer, report, ERoomProperties.ItemTypeProperty.Id, "DB Entry");
             this.WritePropertyXml(writer, report, ERoomProperties.IdProperty.Id, item.ID);
-            // TargetUrl reads PrincipalItem.URL outside the try, so a failure here is not caught;
-            // only the Url write below is protected.
-            this.WritePropertyXml(writer, report, ERoomProperties.TargetUrlProperty.Id, item.PrincipalItem.URL);
-
+            // TargetUrl and Url read PrincipalItem.URL inside the try, so a failure is logged
+            // and the remaining properties are still written.
             try
             {
+                this.WritePropertyXml(writer, report, ERoomProperties.TargetUrlProperty.Id, item.PrincipalItem.URL);
                 this.WritePropertyXml(writer, report, ERoomProperties.UrlProperty.Id, item.PrincipalItem.URL);
             }
             catch (Exception e)
