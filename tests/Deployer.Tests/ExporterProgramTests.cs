@@ -89,6 +89,28 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void TheLiveLinkExportKeepsTwoRightsWhoseMaskAndIdRunTogetherAlike()
+        {
+            // ann (12001) may do 3 and Readers (2001) 31 on Team: each mask followed by its id reads "312001".
+            Directory.CreateDirectory(Path.Combine(_dir, "Team"));
+            File.WriteAllText(Path.Combine(_dir, "Team", "plan.txt"), "plan");
+            File.WriteAllText(Path.Combine(_dir, "Team.meta"), "Rights=ann:3;Readers:31");
+            File.WriteAllText(Path.Combine(_dir, "Users.txt"), "1002;admin;;;\n12001;ann;;;\n");
+            File.WriteAllText(Path.Combine(_dir, "Groups.txt"), "2001;Readers;admin\n");
+            Environment.SetEnvironmentVariable(LLSession.ContentFolderVariable, _dir);
+            var options = new XmlDocument();
+            options.LoadXml("<CustomOptions WebServer='localhost' WebUsername='admin' WebPassword='secret' WebFullCGIUrl='http://localhost/livelink/llisapi.dll' UseHTTPTunneling='false' UseProxy='false' ExportPersonalWorkspaces='false' ExportCategories='false' />");
+            using (var project = new XmlStoreProject())
+            {
+                var store = project.ExportAndLoad<LiveLinkXmlInfoStore>("LiveLink",
+                    project.Specification(new CustomOptionsParser().GetCustomOptions(options.DocumentElement), "Enterprise/Team", "localhost", "admin", "secret"));
+                var team = store.InfoStoreSecurity[Assert.Single(store.Roots).AllDescendants.Single(i => i.Name == "Team")];
+                Assert.Equal(3UL, team.Single(e => e.Entity.Name == "ann").AllowMask[0]);
+                Assert.Equal(31UL, team.Single(e => e.Entity.Name == "Readers").AllowMask[0]);
+            }
+        }
+
+        [Fact]
         public void TheWizardsLiveLinkOptionsPageGoesOnWithoutOptions()
         {
             // The program's wizard (no -s) starts with an exporter that has no options yet.

@@ -28,11 +28,12 @@ namespace Talnelio.Common.EcmExporter
         }
 
         /// <summary>
-        /// Two entries count as equal when their mask-plus-id hashes match. IsGroup plays no part.
+        /// Two entries count as equal when their masks and ids match. IsGroup plays no part.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return ((obj is AccessControlEntry) && (obj.GetHashCode() == GetHashCode()));
+            AccessControlEntry other = obj as AccessControlEntry;
+            return ((other != null) && (other.PermissionMask == PermissionMask) && string.Equals(other.EntityId, EntityId, StringComparison.Ordinal));
         }
         public override int GetHashCode()
         {
