@@ -137,7 +137,7 @@ namespace Talnelio.Common.EcmExporter
 		private void OnreportModified(object sender, ExecutionReportEventArgs e)
 		{
 			if (e.Entries != null)
-				foreach (ExecutionReportEntry entry in e.Entries)
+				foreach (IExecutionReportEntry entry in e.Entries)
 					AddEntry(entry);
 		}
 		#endregion
@@ -153,8 +153,13 @@ namespace Talnelio.Common.EcmExporter
 
 		public void ClearReport()
 		{
-			_allEntries = Collection.EmptyArray<ExecutionReportEntry>.Instance;
-			_reportEntries.Clear();
+			lock (_reportEntries)
+			{
+				_allEntries = Collection.EmptyArray<ExecutionReportEntry>.Instance;
+				_reportEntries.Clear();
+				_lastEntry = null;
+				_maxEntryType = ExecutionReportEntryType.Debug;
+			}
 		}
 
 		#endregion
