@@ -64,7 +64,7 @@ namespace Talnelio.Common.EcmExporter
 			// search string.
 			if (!prefix.StartsWith("{#ECM"))
 			{
-				prefix = "{#ECM" + prefix;
+				prefix = "{#ECM" + prefix + ":";
 			}
 			string text = val;
 			for (int start = text.IndexOf(prefix); start >= 0; start = text.IndexOf(prefix, start + 1))
