@@ -340,14 +340,17 @@ namespace Talnelio.Common.EcmExporter
                             string.Compare(message, bi.arm(29372), true) != 0)
                         {
                             itemEntry.ObjectsWithWarnings++;
-                            int warningCount;
-                            if (!m_objectsWithWarnings.TryGetValue(message, out warningCount))
+                            lock (m_objectsWithWarnings)
                             {
-                                warningCount = 0;
+                                int warningCount;
+                                if (!m_objectsWithWarnings.TryGetValue(message, out warningCount))
+                                {
+                                    warningCount = 0;
+                                }
+                                // The per-message tally is keyed by the exact message text. Two texts
+                                // that differ in any way are counted separately.
+                                m_objectsWithWarnings[message] = ++warningCount;
                             }
-                            // The per-message tally is keyed by the exact message text. Two texts
-                            // that differ in any way are counted separately.
-                            m_objectsWithWarnings[message] = ++warningCount;
                         }
                         break;
 
@@ -356,12 +359,15 @@ namespace Talnelio.Common.EcmExporter
                             string.Compare(message, bi.arm(29372), true) != 0)
                         {
                             itemEntry.ObjectsWithErrors++;
-                            int errorCount;
-                            if (!m_objectsWithErrors.TryGetValue(message, out errorCount))
+                            lock (m_objectsWithErrors)
                             {
-                                errorCount = 0;
+                                int errorCount;
+                                if (!m_objectsWithErrors.TryGetValue(message, out errorCount))
+                                {
+                                    errorCount = 0;
+                                }
+                                m_objectsWithErrors[message] = ++errorCount;
                             }
-                            m_objectsWithErrors[message] = ++errorCount;
                         }
                         break;
                 }
@@ -511,15 +517,16 @@ namespace Talnelio.Common.EcmExporter
         private void ProcessEntries(Dictionary<string, ItemExportReportEntry> entries)
         {
             var rows = new HtmlNodeCollection(HtmlNode.CreateNode(""));
+            long pendingBytes = 0;
             foreach (var item in entries.Values)
             {
                 try
                 {
                     var info = new Pri.LongPath.FileInfo(m_reportPath);
-                    // The report file grows only when rows are flushed, so this size is as of the
-                    // last flush. Rows pile up in memory until a rollover or the end of
-                    // processing.
-                    if (info.Length > CFilesizeLimit)
+                    // The report file grows only when rows are flushed, so the size of rows still
+                    // in memory is added to it. Rows pile up in memory until a rollover or the end
+                    // of processing.
+                    if (info.Length + pendingBytes > CFilesizeLimit)
                     {
                         // The rollover name needs a space followed by a number that ends at the
                         // next dot. For example, "Report 3.x" gives 4. A name without this shape
@@ -529,6 +536,7 @@ namespace Talnelio.Common.EcmExporter
                         // Pending rows go into the old file before the path moves on, so no row is
                         // written to the wrong page.
                         FlushRows(ref rows);
+                        pendingBytes = 0;
                         m_reportPath = Path.Combine(info.DirectoryName, newName);
                         // Also adds the new page to m_allReportFiles, which the summary lists.
                         CreateReportFile();
@@ -552,7 +560,9 @@ namespace Talnelio.Common.EcmExporter
                     int messages = item.ObjectsWithInformations + item.ObjectsWithWarnings + item.ObjectsWithErrors;
                     typeEntry.MessagesCount += messages;
                     typeEntry.MaxMessagesCount = Math.Max(typeEntry.MaxMessagesCount, messages);
-                    rows.Add(CreateRow(item));
+                    var rowNode = CreateRow(item);
+                    rows.Add(rowNode);
+                    pendingBytes += Encoding.UTF8.GetByteCount(rowNode.OuterHtml);
                     if (_exportNoRelatedFilesAndFolders)
                     {
                         AppendDetailedEntry(item);
