@@ -193,29 +193,38 @@ namespace Talnelio.Common.EcmExporter
 
 
         /// <summary>
-        /// A User or Group entity is answered only from this group's direct members, whatever
-        /// recursive is. The nested-group search below is reached only for other entity types.
+        /// A User or Group entity is first looked up among this group's direct members. With
+        /// recursive set, nested groups are searched as well, each at most once.
         /// </summary>
         public bool ContainsMember(SecurityEntity entity, IEcmXmlStoreExporter exporter, bool recursive)
         {
-            User user = entity as User;
-            if (user != null)
-                return _users.ContainsKey(entity.Id);
+            return ContainsMember(entity, exporter, recursive, new HashSet<string> { Id });
+        }
 
-            if (entity is Group)
-                return _groups.ContainsKey(entity.Id);
+
+        private bool ContainsMember(SecurityEntity entity, IEcmXmlStoreExporter exporter, bool recursive, HashSet<string> visited)
+        {
+            User user = entity as User;
+            if (user != null && _users.ContainsKey(entity.Id))
+                return true;
+
+            if (entity is Group && _groups.ContainsKey(entity.Id))
+                return true;
 
             if (!recursive)
                 return false;
 
             foreach (string id in _groups.Keys)
             {
+                if (!visited.Add(id))
+                    continue;
+
                 // Ids the exporter does not resolve to a Group are skipped rather than treated as
                 // errors.
                 Group group = exporter.GetEntityDetails(id) as Group;
                 if (group != null)
                 {
-                    if (group.ContainsMember(entity, exporter, true))
+                    if (group.ContainsMember(entity, exporter, true, visited))
                         return true;
                 }
             }
@@ -231,6 +240,13 @@ namespace Talnelio.Common.EcmExporter
         /// </summary>
         public IEnumerable<KeyValuePair<string, bool>> GetAllEntities(IEcmXmlStoreExporter exporter, bool recursive)
         {
+            foreach (KeyValuePair<string, bool> kvp in GetAllEntities(exporter, recursive, new HashSet<string> { Id }))
+                yield return kvp;
+        }
+
+
+        private IEnumerable<KeyValuePair<string, bool>> GetAllEntities(IEcmXmlStoreExporter exporter, bool recursive, HashSet<string> path)
+        {
             foreach (string id in _users.Keys)
                 yield return new KeyValuePair<string, bool>(id, false);
 
@@ -238,14 +254,16 @@ namespace Talnelio.Common.EcmExporter
             {
                 yield return new KeyValuePair<string, bool>(id, true);
 
-                if (!recursive)
+                if (!recursive || path.Contains(id))
                     continue;
 
                 Group group = exporter.GetEntityDetails(id) as Group;
                 if (group != null)
                 {
-                    foreach (KeyValuePair<string, bool> kvp in group.GetAllEntities(exporter, true))
+                    path.Add(id);
+                    foreach (KeyValuePair<string, bool> kvp in group.GetAllEntities(exporter, true, path))
                         yield return kvp;
+                    path.Remove(id);
                 }
             }
         }
