@@ -258,14 +258,17 @@ namespace Talnelio.Common.EcmExporter.Reports
                             // left uncounted.
                             if (string.Compare(message, "Exported Successfully", true) == 0) return;
                             reportItem.WarningVersions++;
-                            int counter;
-                            if (!_warningMessage.TryGetValue(message, out counter))
+                            lock (_warningMessage)
                             {
-                                counter = 0;
+                                int counter;
+                                if (!_warningMessage.TryGetValue(message, out counter))
+                                {
+                                    counter = 0;
+                                }
+                                // Counts each distinct message for the summary. For example, three
+                                // items with the same warning give that message a count of 3.
+                                _warningMessage[message] = ++counter;
                             }
-                            // Counts each distinct message for the summary. For example, three
-                            // items with the same warning give that message a count of 3.
-                            _warningMessage[message] = ++counter;
 
                         }
                         break;
@@ -274,12 +277,15 @@ namespace Talnelio.Common.EcmExporter.Reports
                         {
                             if (string.Compare(message, "Exported Successfully", true) == 0) return;
                             reportItem.ErrorVersions++;
-                            int counter;
-                            if (!_errorMessage.TryGetValue(message, out counter))
+                            lock (_errorMessage)
                             {
-                                counter = 0;
+                                int counter;
+                                if (!_errorMessage.TryGetValue(message, out counter))
+                                {
+                                    counter = 0;
+                                }
+                                _errorMessage[message] = ++counter;
                             }
-                            _errorMessage[message] = ++counter;
                         }
                         break;
                 }
@@ -425,17 +431,18 @@ namespace Talnelio.Common.EcmExporter.Reports
         private void DataItemDetailsToReport(Dictionary<string, ReportItem> reportItems)
         {
             var ReportNodes = new HtmlNodeCollection(HtmlNode.CreateNode(""));
+            long pendingSize = 0;
 
 
             foreach (var reportItem in reportItems.Values)
             {
                 try
                 {
-                    // The size is checked before each item is added. Nodes are only written to
-                    // disk in batches, so a page is split only after a batch pushes it past the
+                    // The size is checked before each item is added. The size of rows not yet
+                    // written is added to the file size, so a page is split once it passes the
                     // cap.
                     var fileStorageAccess = new FileInfo(_reportFileName);
-                    if (fileStorageAccess.Length > MaxFileSize)
+                    if (fileStorageAccess.Length + pendingSize > MaxFileSize)
                     {
                         // The next page number is read from the text after the first space in the
                         // file name. For example, "..._11_22_33 1.html" becomes page 2.
@@ -446,6 +453,7 @@ namespace Talnelio.Common.EcmExporter.Reports
                         // Pending rows are flushed into the current page before the file name
                         // switches to the new page.
                         AppendNewNodesAndSave(ref ReportNodes);
+                        pendingSize = 0;
 
                         _reportFileName = Path.Combine(fileStorageAccess.DirectoryName, reportFileName);
                         InitializeExportReportHtml();
@@ -474,6 +482,7 @@ namespace Talnelio.Common.EcmExporter.Reports
 
                     var htmlNode = GetHtmlReportNode(reportItem);
                     ReportNodes.Add(htmlNode);
+                    pendingSize += htmlNode.OuterHtml.Length;
 
                     if (_csvReport)
                     {
@@ -600,11 +609,11 @@ namespace Talnelio.Common.EcmExporter.Reports
 
                     message += "\"" + reportItem.Type + "\",";
 
-                    // The message type is Error or Warning only when the count is exactly 1. Any
-                    // other count, including 2 or more, is written as Information.
-                    message += "\"" + ((reportItem.ErrorVersions == 1)
+                    // The message type is Error or Warning when that count is 1 or more. Otherwise
+                    // it is written as Information.
+                    message += "\"" + ((reportItem.ErrorVersions > 0)
                                    ? ExportErrorLevel.Error.ToString()
-                                   : (reportItem.WarningVersions == 1 ? ExportErrorLevel.Warning.ToString() : ExportErrorLevel.Information.ToString()))
+                                   : (reportItem.WarningVersions > 0 ? ExportErrorLevel.Warning.ToString() : ExportErrorLevel.Information.ToString()))
                                + "\",";
 
                     message += "\"" + reportItem.Message + "\"";
