@@ -338,7 +338,7 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             if (requires_remoteAccess)
             {
-                txtConnection.Enabled = true;
+                txtConnection.Enabled = !m_exporter.IsPartialMigration;
                 label4.Enabled = true;
                 lblObsoleteNotes.Enabled = true;
                 txtConnection.Focus();
