@@ -353,7 +353,7 @@ namespace Talnelio.Common.EcmExporterWizard
 			// the file name.
 			string relativDirectory = txtDestination.Text.TrimEnd(StringSplits.Slashes).Replace("//", "////");
 			relativDirectory = relativDirectory + "////" + _sharepointExporter.Name + ".xml";
-			label5.Text = WizardResources.N000188 + relativDirectory;
+			lbCurrentSettings.Text = WizardResources.N000188 + relativDirectory;
 		}
 
 		public event EventHandler<EventArgsString> SaveDefSpecs;
