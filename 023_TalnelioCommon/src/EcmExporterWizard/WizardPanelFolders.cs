@@ -854,7 +854,7 @@ namespace Talnelio.Common.EcmExporterWizard
             for (var fnLoop = 0; fnLoop < size; fnLoop++)
             {
                 var folderNode = this.AddNode(folders[fnLoop]);
-                if (this.treeView.ImageList != null && this.treeView.ImageList.Images.Count > 0)
+                if (folderNode != null && this.treeView.ImageList != null && this.treeView.ImageList.Images.Count > 0)
                 {
                     var heightn = this.treeView.ImageList.Images[folderNode.ImageIndex].Height;
 
@@ -1179,6 +1179,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 if (this.progressBarDownload.Visible)
                 {
                     MessageBox.Show("A report is already being produced.", this.myManager.Title, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    return;
                 }
 
                 // An empty selection stops before any worker or progress bar starts.
