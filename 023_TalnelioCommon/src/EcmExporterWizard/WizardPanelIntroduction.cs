@@ -144,9 +144,9 @@ namespace Talnelio.Common.EcmExporterWizard
             }
             else
             {
-                // Full only, or both supported: the state comes from the saved ExtractFiles
-                // option. The box stays editable only when both are supported.
-                liteExportCheckbox.Checked = Options.Instance.ExtractFiles;
+                // Full only: the box is checked. Both supported: the state comes from the saved
+                // ExtractFiles option. The box stays editable only when both are supported.
+                liteExportCheckbox.Checked = Options.Instance.ExtractFiles || !supportLiteExport;
             }
         }
         #endregion
