@@ -442,9 +442,9 @@ namespace Talnelio.Common.EcmExporterWizard
                 PropetySetPair[currentItem].Remove(pair);
                 mappingListView.Items.Remove(listViewItem);
 
-                // Only targets that pass CanMapTo go back into the target list. The re-added text
-                // is again used as the dictionary key.
-                if (CanMapTo(pair.TargetProperty))
+                // Only existing targets that pass CanMapTo go back into the target list. The
+                // re-added text is again used as the dictionary key.
+                if (!pair.IsNew && CanMapTo(pair.TargetProperty))
                 {
                     var index = targetPropertiesListBox.Items.Add(FormatSpProperty(pair.TargetProperty));
                     targetProperties.Add(targetPropertiesListBox.Items[index].ToString(), pair.TargetProperty);
