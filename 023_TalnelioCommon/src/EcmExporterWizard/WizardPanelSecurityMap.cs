@@ -88,12 +88,12 @@ namespace Talnelio.Common.EcmExporterWizard
                         }
                         else
                         {
-                            // A user target is written as its display name, "@", its Sid and a
-                            // closing parenthesis, so a target "Ann Lee" with Sid "S-1" becomes
-                            // "Ann Lee@S-1)". The loader matches targets by substring on item
-                            // text, so this shape has to stay a substring of the list text built
-                            // for users.
-                            pair.Target = target.DisplayName + "@" + target.Sid + ")";
+                            // A user target is written as its display name, "@", its login name,
+                            // "@", its Sid and a closing parenthesis, so a target "Ann Lee" with
+                            // login "alee" and Sid "S-1" becomes "Ann Lee@alee@S-1)". The loader
+                            // matches targets by substring on item text, so this shape has to stay
+                            // a substring of the list text built for users.
+                            pair.Target = target.DisplayName + "@" + target.Name + "@" + target.Sid + ")";
                         }
 
                         mapping.EntityMapping.Pair.Add(pair);
@@ -318,9 +318,9 @@ namespace Talnelio.Common.EcmExporterWizard
                                                                           .ToList()
                                                                           .FirstOrDefault(entity => entity.Name == entityPair.Source);
                         ListViewItem sourceItem = _sourceImages.FirstOrDefault(i => i.Tag == sourceEntity);
-                        // The target is found by substring, not equality, because user target text
-                        // holds more parts than the saved target (name@login@sid) than the value
-                        // written by SecurityMapping (name@sid). The first target whose text
+                        // The target is found by substring, not equality, so the value written by
+                        // SecurityMapping (name@login@sid) matches the user target text that
+                        // contains it. The first target whose text
                         // contains the saved value wins, so a short saved value can bind to an
                         // unintended entry.
                         ListViewItem targetItem = _targetImages.FirstOrDefault(i => i.Text.Contains(entityPair.Target));
