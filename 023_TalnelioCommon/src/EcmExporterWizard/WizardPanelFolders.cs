@@ -1197,7 +1197,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 genExtractAnalysisWorker.DoWork += new DoWorkEventHandler(this.GenExtractAnalysisWorkerDoWork);
                 this.exportReportButton.Enabled = false;
                 genExtractAnalysisWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.GenExtractAnalysisWorkerRunWorkerCompleted);
-                genExtractAnalysisWorker.RunWorkerAsync();
+                genExtractAnalysisWorker.RunWorkerAsync(this.SelectedFolders);
             }
             catch (Exception ex)
             {
@@ -1216,7 +1216,7 @@ namespace Talnelio.Common.EcmExporterWizard
         /// </param>
         private void GenExtractAnalysisWorkerDoWork(object sender, DoWorkEventArgs e)
         {
-            var folders = this.SelectedFolders;
+            var folders = (Folder[])e.Argument;
             var result = string.Empty;
 
             // With no folders there is no report, and the result stays an empty string.

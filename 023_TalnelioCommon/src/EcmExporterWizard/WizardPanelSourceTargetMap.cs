@@ -241,7 +241,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 // Adds icon heights to grow the tree for the root level, up to 188 pixels. For
                 // example, 16-pixel icons allow 11 nodes, or 176 pixels, and a twelfth node would
                 // exceed the cap.
-                if (treeViewSourceFolders.ImageList != null && treeViewSourceFolders.ImageList.Images.Count > 0)
+                if (node != null && treeViewSourceFolders.ImageList != null && treeViewSourceFolders.ImageList.Images.Count > 0)
                 {
                     nodeHeight = treeViewSourceFolders.ImageList.Images[node.ImageIndex].Height;
                     if (treeHeight + nodeHeight <= 188)
@@ -735,7 +735,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 backgroundWorker.DoWork += AnalyzeFolders_DoWork;
                 buttonAnalyze.Enabled = false;
                 backgroundWorker.RunWorkerCompleted += AnalyzeFolders_RunWorkerCompleted;
-                backgroundWorker.RunWorkerAsync();
+                backgroundWorker.RunWorkerAsync(SelectedFolders);
             }
             catch (Exception ex)
             {
@@ -747,13 +747,13 @@ namespace Talnelio.Common.EcmExporterWizard
         }
 
         /// <summary>
-        /// Runs on a BackgroundWorker, yet SelectedFolders reads the tree view. A SizeWithVersion
+        /// Runs on a BackgroundWorker with the folders selected on the UI thread. A SizeWithVersion
         /// of -1 or below leaves the result as an empty message. The estimated item count appears
         /// only when it is not zero.
         /// </summary>
         private void AnalyzeFolders_DoWork(object sender, DoWorkEventArgs e)
         {
-            Folder[] folders = SelectedFolders;
+            Folder[] folders = (Folder[])e.Argument;
             string resultMsg = string.Empty;
             if (folders.Length < 1)
             {
@@ -1139,8 +1139,8 @@ namespace Talnelio.Common.EcmExporterWizard
             tempFileName = System.IO.Path.GetTempFileName();
 
             Talnelio.Common.Threading.ThreadHelper treeHelperThread = new Talnelio.Common.Threading.ThreadHelper(new Action<string, string>(TryGetSite), targetUrl, tempFileName);
-            treeHelperThread.Start();
             treeHelperThread.Finished += TreeHelperThread_Finished;
+            treeHelperThread.Start();
         }
 
         /// <summary>
@@ -1367,7 +1367,10 @@ namespace Talnelio.Common.EcmExporterWizard
             // Only the first root and its subtree are cleared; the destination tree holds a single
             // site root.
             checkParentAndChilds(e.Node.TreeView.Nodes[0], e.Node);
-            _targetNodesFolder.TryGetValue(e.Node, out _currentTargetSite);
+            if (e.Node.Checked)
+                _targetNodesFolder.TryGetValue(e.Node, out _currentTargetSite);
+            else
+                _currentTargetSite = null;
             treeViewDidestinationFolders.AfterCheck += treeViewDidestinationFolders_AfterCheck;
         }
 
