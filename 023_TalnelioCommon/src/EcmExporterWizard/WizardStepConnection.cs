@@ -68,7 +68,14 @@ namespace Talnelio.Common.EcmExporterWizard
                 // On failure the wizard goes back before the error is shown, so the message box
                 // appears over the previous page.
                 _manager.ReturnToPreviousStep();
-                _mExporter.TestConnection(out errorMessages);
+                try
+                {
+                    _mExporter.TestConnection(out errorMessages);
+                }
+                catch (Exception ex)
+                {
+                    errorMessages = ex.Message;
+                }
                 if (!string.IsNullOrEmpty(errorMessages))
                 {
                     MessageBoxManager.Instance.Show(Panel, errorMessages, _mExporter.Name + " Connect",
