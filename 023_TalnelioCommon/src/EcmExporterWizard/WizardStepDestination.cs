@@ -152,7 +152,7 @@ namespace Talnelio.Common.EcmExporterWizard
             else if (Directory.GetFiles(DestinationFolder, "Report.xml", SearchOption.AllDirectories).Length > 0)
             {
                 // Directory contains a previous report.xml
-                if (MessageBoxManager.Instance.Show(panel, "The selected data directory\r\ncontains a previous {0} data report.\r\n\r\nChoose OK to overwrite the output of the previous report\r\nor Cancel to select a different directory.", exporter.Name + " Exporter", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.OK)
+                if (MessageBoxManager.Instance.Show(panel, "The selected data directory\r\ncontains a previous {0} data report.\r\n\r\nChoose OK to overwrite the output of the previous report\r\nor Cancel to select a different directory.", exporter.Name + " Exporter", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
                 {
                     using (var dialog = new FolderBrowserDialog())
                     {
@@ -162,22 +162,14 @@ namespace Talnelio.Common.EcmExporterWizard
                         }
                         panel.DestinationFolder = dialog.SelectedPath;
                     }
+                    return false;
                 }
-                return false;
             }
             else
             {
                 if (Directory.GetFileSystemEntries(DestinationFolder).Length > 0)
                 {
-                    if (MessageBoxManager.Instance.Show(panel, "The selected directory contains some files.\r\n\r\nDo you really want to continue and possibly overwrite these files?", exporter.Name + " Exporter", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
-                    {
-                        try
-                        {
-                            Directory.Delete(DestinationFolder, true);
-                        }
-                        catch { }
-                    }
-                    else
+                    if (MessageBoxManager.Instance.Show(panel, "The selected directory contains some files.\r\n\r\nDo you really want to continue and possibly overwrite these files?", exporter.Name + " Exporter", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                     {
                         return false;
                     }
