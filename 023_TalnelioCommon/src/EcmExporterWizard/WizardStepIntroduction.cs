@@ -115,7 +115,16 @@ namespace Talnelio.Common.EcmExporterWizard
 
                         var exportSummaryLogFile = new XmlDocument();
                         exportSummaryLogFile.XmlResolver = null;
-                        exportSummaryLogFile.Load(exportSummaryLogPath);
+                        try
+                        {
+                            exportSummaryLogFile.Load(exportSummaryLogPath);
+                        }
+                        catch (XmlException ex)
+                        {
+                            MessageBoxManager.Instance.Show(Panel, Fonts.GetLanguageText(24654) + ex.Message,
+                                    _exporter.Name + Fonts.GetLanguageText(18547), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            return false;
+                        }
                         if (!exportSummaryLogFile.SelectSingleNode(Fonts.GetLanguageText(24839)).Attributes[Fonts.GetLanguageText(24841)].Value
                                .Equals(((ExporterWizard)base.Manager).Exporter.Name, StringComparison.OrdinalIgnoreCase))
                         {
