@@ -36,6 +36,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 // The pause timer fires after 1 ms, so a pause request reaches the form almost at
                 // once. Resume follows only after serviceInterval.
                 Timer timer = new Timer(1);
+                timer.AutoReset = false;
                 timer.Elapsed +=
                     new ElapsedEventHandler(((ExporterWizard)
                                              (_manager)).WizardForm.RaisePauseButtonPressed);
@@ -51,6 +52,7 @@ namespace Talnelio.Common.EcmExporterWizard
                 }
 
                 Timer timer_resume = new Timer(serviceInterval);
+                timer_resume.AutoReset = false;
                 timer_resume.Elapsed += new ElapsedEventHandler(((ExporterWizard)_manager).WizardForm.RaiseResumeButtonPressed);
                 timer_resume.Enabled = true;
             };
@@ -115,12 +117,14 @@ namespace Talnelio.Common.EcmExporterWizard
                     double total_hours_for_resume = diffTimeNowResume.TotalMilliseconds;
 
                     Timer timer = new Timer(total_hours_for_pause);
+                    timer.AutoReset = false;
                     timer.Elapsed +=
                         new ElapsedEventHandler(((ExporterWizard)
                                                  _manager).WizardForm.RaisePauseButtonPressed);
                     timer.Enabled = true;
 
                     Timer timer_resume = new Timer(total_hours_for_resume);
+                    timer_resume.AutoReset = false;
                     timer_resume.Elapsed += new ElapsedEventHandler(((ExporterWizard)_manager).WizardForm.RaiseResumeButtonPressed);
                     timer_resume.Enabled = true;
                 }
