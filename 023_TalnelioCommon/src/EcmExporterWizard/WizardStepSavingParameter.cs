@@ -261,9 +261,9 @@ namespace Talnelio.Common.EcmExporterWizard {
                         if (!Directory.Exists(projectProperationFolder))
                             Directory.CreateDirectory(projectProperationFolder);
 
-                        // Mapping files go into a folder named by the target's GUID, so lists with
+                        // Mapping files go into a folder named by the list's GUID, so lists with
                         // the same title do not overwrite each other.
-                        var folderProperationPath = System.IO.Path.Combine(projectProperationFolder, pair.Target.GUID.ToString());
+                        var folderProperationPath = System.IO.Path.Combine(projectProperationFolder, importListName.GUID.ToString());
                         if (!Directory.Exists(folderProperationPath))
                             Directory.CreateDirectory(folderProperationPath);
 
