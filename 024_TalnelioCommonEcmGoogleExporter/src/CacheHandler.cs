@@ -222,7 +222,7 @@ namespace Talnelio.Common.EcmGoogleExporter
             /////////////////
             // delete cache groups
             hCacheDir = FindFirstUrlCacheGroup(0, CACHEGROUP_SEARCH_ALL, IntPtr.Zero, 0, ref GroupId, IntPtr.Zero);
-            if (hCacheDir != IntPtr.Zero
+            if (hCacheDir == IntPtr.Zero
                 && System.Runtime.InteropServices.Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
             {
                 return;
@@ -272,8 +272,9 @@ namespace Talnelio.Common.EcmGoogleExporter
                 // capacity of pEntry.
                 cacheEntryInfoBufferSize = cacheEntryInfoBufferSizeInitial;
 
-                // The entry is deleted by its local file name.
-                fFound = DeleteUrlCacheEntry(internetCacheEntry.lpszLocalFileName);
+                // The entry is deleted by its source URL name, read at the pointer-sized offset
+                // that follows dwStructSize in the native layout.
+                fFound = DeleteUrlCacheEntry(System.Runtime.InteropServices.Marshal.ReadIntPtr(pEntry, IntPtr.Size));
 
                 if (!fFound)
                 {
