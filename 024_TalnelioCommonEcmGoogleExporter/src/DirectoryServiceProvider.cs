@@ -51,8 +51,12 @@ namespace Talnelio.Common.EcmGoogleExporter
                     // "my_customer" is the Directory API alias for the authorized caller's own
                     // account.
                     request.Customer = "my_customer";
-                    // Only one page of results is read, because the page token is never followed.
-                    users.AddRange(request.Execute().UsersValue.Select(u =>
+                    // Every page of results is read by following the page token.
+                    Users page;
+                    do
+                    {
+                    page = request.Execute();
+                    users.AddRange(page.UsersValue.Select(u =>
                     {
                         Folder user = new Folder(parent, u.PrimaryEmail, u.Id, GooglePropertySets.FolderPropertySet);
                         user.AddPropertyValue(GoogleProperties.ItemTypeProperty, ItemType.User);
@@ -60,6 +64,8 @@ namespace Talnelio.Common.EcmGoogleExporter
                         user.AddPropertyValue(GoogleProperties.UserContextProperty, u.PrimaryEmail);
                         return user;
                     }));
+                    request.PageToken = page.NextPageToken;
+                    } while (!string.IsNullOrEmpty(page.NextPageToken));
 
                 }
                 catch (System.Exception ex)

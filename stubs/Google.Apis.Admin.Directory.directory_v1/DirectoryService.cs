@@ -38,10 +38,18 @@ namespace Google.Apis.Admin.Directory.directory_v1
         public class ListRequest
         {
             public string Customer { get; set; }
+            public string PageToken { get; set; }
 
+            /// <summary>One page of users, 100 as the API's default page size; NextPageToken names the next page.</summary>
             public Users Execute()
             {
-                return new Users { UsersValue = StandInContent.Users().Select(u => new User { Id = u, PrimaryEmail = u }).ToList() };
+                string[] all = StandInContent.Users();
+                int start = string.IsNullOrEmpty(PageToken) ? 0 : int.Parse(PageToken);
+                return new Users
+                {
+                    UsersValue = all.Skip(start).Take(100).Select(u => new User { Id = u, PrimaryEmail = u }).ToList(),
+                    NextPageToken = start + 100 < all.Length ? (start + 100).ToString() : null
+                };
             }
         }
     }
@@ -59,6 +67,7 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
     public class Users : IDirectResponseSchema
     {
         public IList<User> UsersValue { get; set; }
+        public string NextPageToken { get; set; }
         public string ETag { get; set; }
     }
 }

@@ -193,6 +193,28 @@ namespace Deployer.Tests
             Assert.Equal(items[0].Name == "q1.txt" ? "first quarter" : "a,b", File.ReadAllText(Path.Combine(downloads, "1.bin")));
         }
 
+        [Fact]
+        public void GoogleExport_DomainLevelExportListsEveryUserOfTheDomain()
+        {
+            CreateDrive();
+            // A domain-level export keeps its sign-in in a store of its own.
+            string store = new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store", false).FolderPath;
+            string adminStore = new Google.Apis.Util.Store.FileDataStore("Talnelio.Google.Store.Admin", false).FolderPath;
+            Directory.CreateDirectory(adminStore);
+            foreach (string token in Directory.GetFiles(store))
+                File.Copy(token, Path.Combine(adminStore, Path.GetFileName(token)));
+            // 101 users: more than the directory's first page holds.
+            for (int i = 0; i < 100; i++)
+                Directory.CreateDirectory(Path.Combine(_dir, "google", "user" + i.ToString("000") + "@example.test"));
+            EcmGoogleExporter exporter = NewGoogleExporter();
+            ((GoogleOptions.CustomOptions)exporter.CustomOptions).DomainLevelExport = true;
+
+            Assert.True(exporter.Connect(null, GoogleUser, null));
+            Folder server = exporter.GetRootFolders().Single();
+
+            Assert.Equal(101, exporter.GetSubFolders(server).Length);
+        }
+
         private const string GoogleUser = "ann@example.test";
 
         /// <summary>ann's Drive with the folder Reports holding two files, and (signedIn) the sign-in an earlier run left.</summary>
