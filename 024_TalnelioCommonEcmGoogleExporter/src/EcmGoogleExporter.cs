@@ -835,11 +835,11 @@ namespace Talnelio.Common.EcmGoogleExporter
                     aceRole = GoogleRoles.ReadRole;
                 }
                 // Only the "user" scope type becomes a User. A group, domain or default scope is
-                // mapped to Group, using the scope value as its id.
+                // mapped to Group, using the scope value as its id, or the scope type when there is no value.
                 var isUser = userAcl.Scope.Type.Equals("user");
                 
                 acl.AddEntry(new AccessControlEntry(aceRole.Mask,
-                                                    GetSecurityEntity(userAcl.Scope.Value, isUser)));
+                                                    GetSecurityEntity(userAcl.Scope.Value ?? userAcl.Scope.Type, isUser)));
             }
             return acl;
         }

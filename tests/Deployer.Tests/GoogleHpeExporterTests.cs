@@ -215,6 +215,26 @@ namespace Deployer.Tests
             Assert.Equal(101, exporter.GetSubFolders(server).Length);
         }
 
+        [Fact]
+        public void GoogleExport_ACalendarSharedPubliclyGivesItsDefaultRuleAsAGroupEntry()
+        {
+            CreateDrive();
+            string calendars = Path.Combine(_dir, "google", GoogleUser, "Calendars");
+            Directory.CreateDirectory(calendars);
+            File.WriteAllText(Path.Combine(calendars, "team.json"), "[]");
+            // Shared publicly: the rule of the default scope has no scope value.
+            File.WriteAllText(Path.Combine(calendars, "team.acl.json"), "[{\"role\":\"reader\",\"scope\":{\"type\":\"default\"}}]");
+            EcmGoogleExporter exporter = NewGoogleExporter();
+
+            Assert.True(exporter.Connect(null, GoogleUser, null));
+            Folder account = exporter.GetSubFolders(exporter.GetRootFolders().Single()).Single();
+            Folder calendar = exporter.GetSubFolders(exporter.GetSubFolders(account).Single(f => f.Name == EcmGoogleExporter.GoogleCalendars)).Single();
+
+            AccessControlList acl = exporter.GetFolderACL(calendar);
+            Assert.Equal(2, acl.Entries.Count());
+            Assert.Contains(acl.Entries, e => e.IsGroup);
+        }
+
         private const string GoogleUser = "ann@example.test";
 
         /// <summary>ann's Drive with the folder Reports holding two files, and (signedIn) the sign-in an earlier run left.</summary>
