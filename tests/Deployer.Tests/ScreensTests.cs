@@ -131,6 +131,28 @@ namespace Deployer.Tests
             }
         }
 
+        // Tools > Options, Delta, reopened after "Update security only" with "Overwrite mapped" was saved: the page
+        // shows that choice and leaves it stored.
+        [Fact]
+        public void TheDeltaPageKeepsItsSecurityOnlyOverwriteMappedChoice()
+        {
+            HandleExistingItem item = Options.OptionHandleExistingItemDelta;
+            HandleSecurity security = Options.OptionHandleSecurityDelta;
+            Options.OptionHandleExistingItemDelta = HandleExistingItem.IncrementalMigrationSecurityOnly;
+            Options.OptionHandleSecurityDelta = HandleSecurity.OverwriteMapped;
+            try
+            {
+                using (var page = new Talnelio.DE2.OptionPanels.DeltaPanel())
+                    Assert.True(((RadioButton)page.Controls.Find("radioButtonOverWriteMapped", true).Single()).Checked);
+                Assert.Equal(HandleSecurity.OverwriteMapped, Options.OptionHandleSecurityDelta);
+            }
+            finally
+            {
+                Options.OptionHandleExistingItemDelta = item;
+                Options.OptionHandleSecurityDelta = security;
+            }
+        }
+
         [Fact]
         public void TheScreensThatReadTheirResourcesOpen()
         {

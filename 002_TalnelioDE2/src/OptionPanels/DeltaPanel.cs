@@ -152,6 +152,8 @@ namespace Talnelio.DE2.OptionPanels
 
             this.checkBoxMinorAsMajor.Checked = Options.OptionDeployMinorAsMajorVersionsDelta;
 
+            // Read before the radios are set: ticking security-only stores Overwrite All.
+            HandleSecurity handleSecurity = Options.OptionHandleSecurityDelta;
             switch (Options.OptionHandleExistingItemDelta)
             {
                 case HandleExistingItem.AddExtension:
@@ -214,7 +216,7 @@ namespace Talnelio.DE2.OptionPanels
                     this.checkBoxSkipNewItems.Checked = Options.OptionIncrementalSkipNewItemsDelta;
                     break;
             }
-            switch (Options.OptionHandleSecurityDelta)
+            switch (handleSecurity)
             {
                 case HandleSecurity.OverwriteAll:
                     this.radioButtonOverWriteAll.Checked = true;
