@@ -394,7 +394,7 @@ namespace Talnelio.Common.EcmGoogleExporter
 
             TaskCompleted = new Property("taskCompleted", "Task Completed",
                                        PropertyType.DateTime);
-            TaskStatus = new Property("taskCompleted", "Task Completed",
+            TaskStatus = new Property("taskStatus", "Task Status",
                                        PropertyType.ShortText);
         }
     }
