@@ -259,7 +259,7 @@ namespace Talnelio.Common.EcmGoogleExporter
 			TaskItemPropertySet.AddProperty(GoogleProperties.TaskDueDate);
 			TaskItemPropertySet.AddProperty(GoogleProperties.TaskCompleted);
 			TaskItemPropertySet.AddProperty(GoogleProperties.TaskStatus);
-			TaskItemPropertySet.AddProperty(GoogleProperties.UserContextProperty);
+			TaskItemPropertySet.DisplayNameProperty = GoogleProperties.TitleProperty;
 
 		}
 
