@@ -67,12 +67,17 @@ namespace Google.Apis.Calendar.v3
             private readonly CalendarService _service;
             internal ListRequest(CalendarService service) { _service = service; }
 
+            public string PageToken { get; set; }
+
+            /// <summary>One page of calendars, 100 as the API's default page size.</summary>
             public CalendarList Execute()
             {
+                string next;
                 return new CalendarList
                 {
-                    Items = Directory.GetFiles(StandInContent.UserFolder(_service.User, "Calendars"), "*.json")
-                        .Where(f => !f.EndsWith(".acl.json")).OrderBy(f => f, StringComparer.Ordinal).Select(_service.Entry).ToList()
+                    Items = StandInContent.Page(Directory.GetFiles(StandInContent.UserFolder(_service.User, "Calendars"), "*.json")
+                        .Where(f => !f.EndsWith(".acl.json")).OrderBy(f => f, StringComparer.Ordinal).Select(_service.Entry), PageToken, 100, out next),
+                    NextPageToken = next
                 };
             }
         }
@@ -101,12 +106,15 @@ namespace Google.Apis.Calendar.v3
             internal ListRequest(CalendarService service, string calendarId) { _service = service; _calendarId = calendarId; }
 
             public bool? ShowDeleted { get; set; }
+            public string PageToken { get; set; }
 
+            /// <summary>One page of events, 250 as the API's default page size.</summary>
             public Events Execute()
             {
                 IEnumerable<Event> events = StandInContent.ReadJson<Event>(_service.CalendarPath(_calendarId));
                 if (ShowDeleted != true) events = events.Where(e => e.Status != "cancelled");
-                return new Events { Items = events.ToList() };
+                string next;
+                return new Events { Items = StandInContent.Page(events, PageToken, 250, out next), NextPageToken = next };
             }
         }
 
@@ -117,9 +125,12 @@ namespace Google.Apis.Calendar.v3
             private readonly string _eventId;
             internal InstancesRequest(CalendarService service, string calendarId, string eventId) { _service = service; _calendarId = calendarId; _eventId = eventId; }
 
+            public string PageToken { get; set; }
+
             public Events Execute()
             {
-                return new Events { Items = StandInContent.ReadJson<Event>(_service.CalendarPath(_calendarId)).Where(e => e.Id == _eventId).ToList() };
+                string next;
+                return new Events { Items = StandInContent.Page(StandInContent.ReadJson<Event>(_service.CalendarPath(_calendarId)).Where(e => e.Id == _eventId), PageToken, 250, out next), NextPageToken = next };
             }
         }
     }

@@ -19,6 +19,7 @@ namespace Google.Apis.Calendar.v3.Data
     public class CalendarList : IDirectResponseSchema
     {
         public IList<CalendarListEntry> Items { get; set; }
+        public string NextPageToken { get; set; }
         public string ETag { get; set; }
     }
 
@@ -94,6 +95,7 @@ namespace Google.Apis.Calendar.v3.Data
     public class Events : IDirectResponseSchema
     {
         public IList<Event> Items { get; set; }
+        public string NextPageToken { get; set; }
         public string ETag { get; set; }
     }
 

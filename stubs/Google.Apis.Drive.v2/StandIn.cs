@@ -98,6 +98,15 @@ namespace Google.Apis.StandIn
         {
             return Newtonsoft.Json.JsonConvert.DeserializeObject<T[]>(File.ReadAllText(path)) ?? new T[0];
         }
+
+        /// <summary>One page of a list, from the index that the page token names; next names the page after it, null after the last.</summary>
+        public static List<T> Page<T>(IEnumerable<T> all, string pageToken, int size, out string next)
+        {
+            int start = string.IsNullOrEmpty(pageToken) ? 0 : int.Parse(pageToken);
+            List<T> items = all.Skip(start).ToList();
+            next = items.Count > size ? (start + size).ToString() : null;
+            return items.Take(size).ToList();
+        }
     }
 
     internal class StandInHandler : HttpMessageHandler

@@ -98,11 +98,17 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             var item = parent.GetPropertyValue(GoogleProperties.UserContextProperty);
             CalendarService calendarService = GetCalendarServiceSession(item.ToString());
 
-            var calendars = calendarService.CalendarList.List().Execute();
-            foreach (CalendarListEntry calendar in calendars.Items)
+            CalendarListResource.ListRequest listRequest = calendarService.CalendarList.List();
+            CalendarList calendars;
+            do
             {
-                yield return CreateFolder(parent, calendar);
-            }
+                calendars = listRequest.Execute();
+                foreach (CalendarListEntry calendar in calendars.Items)
+                {
+                    yield return CreateFolder(parent, calendar);
+                }
+                listRequest.PageToken = calendars.NextPageToken;
+            } while (!string.IsNullOrEmpty(calendars.NextPageToken));
         }
 
         public override Folder CreateFolder(Folder parent, IDirectResponseSchema item)
@@ -167,18 +173,24 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             listRequest.ShowDeleted = false;
 
             Events events = null;
+            List<Event> allEvents = new List<Event>();
             try
             {
-                events = listRequest.Execute();
+                do
+                {
+                    events = listRequest.Execute();
+                    if (events.Items != null) allEvents.AddRange(events.Items);
+                    listRequest.PageToken = events.NextPageToken;
+                } while (!string.IsNullOrEmpty(events.NextPageToken));
             }
             catch (Google.GoogleApiException ex)
             {
                 Log.WriteLine(LogLevel.WARNING, this, "Error when requesting events for calendar : {0}", parent.Name, ex);
             }
 
-            if (events != null && events.Items != null && events.Items.Count > 0)
+            if (allEvents.Count > 0)
             {
-                foreach (Event gEvent in events.Items)
+                foreach (Event gEvent in allEvents)
                 {
                     // Events without an id or marked cancelled are skipped.
                     if (string.IsNullOrEmpty(gEvent.Id) || gEvent.Status == "cancelled")
@@ -274,7 +286,7 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
 
         /// <summary>
         /// Begin comes from the first instance returned and end from the last, so the series span
-        /// depends on the order and count of instances in the single page read.
+        /// depends on the order and count of instances across all pages read.
         /// </summary>
         private void GetStartAndEndDatesOfRecurringEvents(Folder parent, string recurringEventId, out DateTime startDate, out DateTime endDate)
         {
@@ -283,7 +295,15 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             string parentId = parent.GetPropertyValue(GoogleProperties.IdProperty).ToString();
             CalendarService service = GetCalendarServiceSession(parent.GetPropertyValue(GoogleProperties.UserContextProperty).ToString());
 
-            IList<Event> recurrenceEvents = service.Events.Instances(parentId, recurringEventId).Execute().Items;
+            EventsResource.InstancesRequest instancesRequest = service.Events.Instances(parentId, recurringEventId);
+            List<Event> recurrenceEvents = new List<Event>();
+            Events instances;
+            do
+            {
+                instances = instancesRequest.Execute();
+                if (instances.Items != null) recurrenceEvents.AddRange(instances.Items);
+                instancesRequest.PageToken = instances.NextPageToken;
+            } while (!string.IsNullOrEmpty(instances.NextPageToken));
 
             if(recurrenceEvents != null && recurrenceEvents.Count > 0)
             {
