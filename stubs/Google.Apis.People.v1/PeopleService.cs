@@ -127,6 +127,7 @@ namespace Google.Apis.People.v1.Data
 
     public class Person : IDirectResponseSchema
     {
+        public string ResourceName { get; set; }
         public IList<Name> Names { get; set; }
         public IList<Nickname> Nicknames { get; set; }
         public IList<Biography> Biographies { get; set; }

@@ -235,6 +235,83 @@ namespace Deployer.Tests
             Assert.Contains(acl.Entries, e => e.IsGroup);
         }
 
+        /// <summary>ann's account folder of the given name (Google Tasks, Google Calendars, Google Contacts).</summary>
+        private static Folder AccountFolder(EcmGoogleExporter exporter, string name)
+        {
+            Folder account = exporter.GetSubFolders(exporter.GetRootFolders().Single()).Single();
+            return exporter.GetSubFolders(account).Single(f => f.Name == name);
+        }
+
+        [Fact]
+        public void GoogleExport_ATaskListLongerThanAPageGivesEveryTaskWithItsStatusAndCompletion()
+        {
+            CreateDrive();
+            string tasks = Path.Combine(_dir, "google", GoogleUser, "Tasks");
+            Directory.CreateDirectory(tasks);
+            // 21 tasks: one more than the API's first page holds; the first one is done.
+            File.WriteAllText(Path.Combine(tasks, "Chores.json"), "[" + string.Join(",", Enumerable.Range(1, 21).Select(i => i == 1
+                ? "{\"id\":\"t01\",\"title\":\"Task 01\",\"status\":\"completed\",\"completed\":\"2024-05-02T10:00:00Z\"}"
+                : "{\"id\":\"t" + i.ToString("00") + "\",\"title\":\"Task " + i.ToString("00") + "\",\"status\":\"needsAction\"}")) + "]");
+            EcmGoogleExporter exporter = NewGoogleExporter();
+            ((GoogleOptions.CustomOptions)exporter.CustomOptions).ExportCalendarTask = true;
+
+            Assert.True(exporter.Connect(null, GoogleUser, null));
+            Folder chores = exporter.GetSubFolders(AccountFolder(exporter, EcmGoogleExporter.GoogleTasks)).Single();
+            Item[] items = exporter.GetFolderItems(chores, null, false, 0);
+
+            Assert.Equal(21, items.Length);
+            Item done = items.Single(i => i.Name == "Task 01");
+            Assert.Equal("completed", done.GetPropertyValue("taskStatus"));
+            Assert.Equal(new DateTime(2024, 5, 2, 10, 0, 0), done.GetPropertyValue("taskCompleted"));
+        }
+
+        [Fact]
+        public void GoogleExport_ACalendarLongerThanAPageGivesEveryEventAndTheRuleOfItsRecurringEvents()
+        {
+            CreateDrive();
+            string calendars = Path.Combine(_dir, "google", GoogleUser, "Calendars");
+            Directory.CreateDirectory(calendars);
+            // 251 events: one more than the API's first page holds. The first two repeat weekly with one date
+            // left out, the left-out date listed before and after the rule.
+            const string rule = "\"RRULE:FREQ=WEEKLY;BYDAY=MO;UNTIL=20240401T100000Z\"", exdate = "\"EXDATE;TZID=UTC:20240108T100000\"";
+            File.WriteAllText(Path.Combine(calendars, "team.json"), "[" + string.Join(",", Enumerable.Range(0, 251).Select(i =>
+                "{\"id\":\"e" + i.ToString("000") + "\",\"summary\":\"Event " + i.ToString("000") + "\",\"status\":\"confirmed\","
+                + "\"created\":\"2024-01-01T09:00:00Z\",\"updated\":\"2024-01-01T09:00:00Z\",\"creator\":{\"email\":\"ann@example.test\"},\"organizer\":{\"email\":\"ann@example.test\"},"
+                + "\"start\":{\"dateTime\":\"2024-01-01T10:00:00Z\"},\"end\":{\"dateTime\":\"2024-01-01T11:00:00Z\"}"
+                + (i == 0 ? ",\"recurrence\":[" + exdate + "," + rule + "]" : i == 1 ? ",\"recurrence\":[" + rule + "," + exdate + "]" : "") + "}")) + "]");
+            EcmGoogleExporter exporter = NewGoogleExporter();
+
+            Assert.True(exporter.Connect(null, GoogleUser, null));
+            Folder team = exporter.GetSubFolders(AccountFolder(exporter, EcmGoogleExporter.GoogleCalendars)).Single();
+            Item[] items = exporter.GetFolderItems(team, null, false, 0);
+
+            Assert.Equal(251, items.Length);
+            foreach (string name in new[] { "Event 000", "Event 001" })
+            {
+                var pattern = new XmlDocument();
+                pattern.LoadXml((string)items.Single(i => i.Name == name).GetPropertyValue("recurrenceData"));
+                Assert.Equal("TRUE", pattern.SelectSingleNode("/recurrence/rule/repeat/weekly/@mo")?.Value);
+                Assert.Equal("2024-04-01T10:00:00", pattern.SelectSingleNode("/recurrence/rule/windowEnd")?.InnerText);
+            }
+        }
+
+        [Fact]
+        public void GoogleExport_AContactWithoutANameIsExportedWithTheOthers()
+        {
+            CreateDrive();
+            File.WriteAllText(Path.Combine(_dir, "google", GoogleUser, "Contacts.json"),
+                "[{\"resourceName\":\"people/c1\",\"names\":[{\"metadata\":{\"source\":{\"id\":\"c1\"}},\"displayName\":\"Bob Stone\",\"givenName\":\"Bob\",\"familyName\":\"Stone\"}]},"
+                + "{\"resourceName\":\"people/c2\",\"emailAddresses\":[{\"value\":\"kim@example.test\"}]}]");
+            EcmGoogleExporter exporter = NewGoogleExporter();
+            ((GoogleOptions.CustomOptions)exporter.CustomOptions).ExportGoogleContacts = true;
+
+            Assert.True(exporter.Connect(null, GoogleUser, null));
+            Item[] items = exporter.GetFolderItems(AccountFolder(exporter, EcmGoogleExporter.GoogleContacts), null, false, 0);
+
+            Assert.Equal(2, items.Length);
+            Assert.Contains(items, i => i.Name == "Bob Stone");
+        }
+
         private const string GoogleUser = "ann@example.test";
 
         /// <summary>ann's Drive with the folder Reports holding two files, and (signedIn) the sign-in an earlier run left.</summary>

@@ -99,7 +99,8 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
                     // first person seen with a given key becomes the kept record. Later ones
                     // contribute only their e-mails and phones; all their other fields are
                     // dropped.
-                    string firstname = GetIDFromName(person.Names.FirstOrDefault());
+                    Name firstNameEntry = person.Names == null ? null : person.Names.FirstOrDefault();
+                    string firstname = firstNameEntry != null ? GetIDFromName(firstNameEntry) : person.ResourceName;
                     if (!contactsDic.TryGetValue(firstname, out ExistedPerson))
                     {
                         contactsDic[firstname] = person;
@@ -176,7 +177,7 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             string uniqueName = Utils.GetUniqueName(parent, Name, false);
             // The title holds the family name of the first name entry, whatever the local variable
             // is called.
-            string firstName = contact.Names.Select(x => x.FamilyName).FirstOrDefault();
+            string firstName = contact.Names == null ? null : contact.Names.Select(x => x.FamilyName).FirstOrDefault();
             var contactItem = new DataItem(parent, uniqueName, Name, GooglePropertySets.ContactPropertySet, string.Empty, string.Empty);
 
             SetItemPropertyValue(contactItem, GoogleProperties.UserContextProperty, parent.GetPropertyValue(GoogleProperties.UserContextProperty));
