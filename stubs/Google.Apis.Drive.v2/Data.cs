@@ -90,6 +90,7 @@ namespace Google.Apis.Drive.v2.Data
     public class CommentList : IDirectResponseSchema
     {
         public IList<Comment> Items { get; set; }
+        public string NextPageToken { get; set; }
         public string ETag { get; set; }
     }
 }

@@ -204,10 +204,14 @@ namespace Google.Apis.Drive.v2
             private readonly string _fileId;
             internal ListRequest(DriveService service, string fileId) { _service = service; _fileId = fileId; }
 
+            public string PageToken { get; set; }
+
+            /// <summary>One page of comments, 20 as the API's default page size.</summary>
             public CommentList Execute()
             {
-                string path = _service.PathOf(_fileId) + ".comments.json";
-                return new CommentList { Items = System.IO.File.Exists(path) ? StandInContent.ReadJson<Comment>(path).ToList() : new List<Comment>() };
+                string path = _service.PathOf(_fileId) + ".comments.json", next;
+                var items = StandInContent.Page(System.IO.File.Exists(path) ? StandInContent.ReadJson<Comment>(path) : new Comment[0], PageToken, 20, out next);
+                return new CommentList { Items = items, NextPageToken = next };
             }
         }
     }

@@ -767,9 +767,20 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
 
         private string GetComments(string fileId, DriveService service)
         {
-            var commentsResult = service.Comments.List(fileId).Execute();
-            if (commentsResult.Items != null && commentsResult.Items.Count > 0)
-                return GetCommentHtml(commentsResult.Items);
+            var request = service.Comments.List(fileId);
+            var allComments = new List<Comment>();
+            var commentsResult = request.Execute();
+            while (true)
+            {
+                if (commentsResult.Items != null)
+                    allComments.AddRange(commentsResult.Items);
+                if (string.IsNullOrEmpty(commentsResult.NextPageToken))
+                    break;
+                request.PageToken = commentsResult.NextPageToken;
+                commentsResult = request.Execute();
+            }
+            if (allComments.Count > 0)
+                return GetCommentHtml(allComments);
             else
             {
                 return string.Empty;
