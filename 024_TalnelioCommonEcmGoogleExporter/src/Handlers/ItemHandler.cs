@@ -67,7 +67,7 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
                 
                 task.Start();
                 // On timeout or any failure below, the constructor returns early with no handlers
-                // registered, so Connect then returns true and PropertySets is empty.
+                // registered, so Connect then returns false and PropertySets is empty.
                 if (!task.Wait(300000, ct))
                 {
                     cts.Cancel();
@@ -143,11 +143,11 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
 
         public bool Connect(string username, string password)
         {
-            var connected = true;
+            var connected = _handlers.Count > 0;
             foreach (var kvp in _handlers)
             {
                 // Every handler is asked to connect even after one fails; the result is true only
-                // if all of them succeed.
+                // if handlers are registered and all of them succeed.
                 connected &= kvp.Value.Connect(username, password);
             }
             return connected;
