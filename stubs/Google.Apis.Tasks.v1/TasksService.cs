@@ -54,12 +54,16 @@ namespace Google.Apis.Tasks.v1
             private readonly string _user;
             internal ListRequest(string user) { _user = user; }
 
+            public string PageToken { get; set; }
+
+            /// <summary>One page of task lists, 20 as the API's default page size.</summary>
             public TaskLists Execute()
             {
                 string folder = TasksService.Folder(_user);
                 var lists = folder == null ? new List<TaskList>() : Directory.GetFiles(folder, "*.json").OrderBy(f => f, StringComparer.Ordinal)
                     .Select(f => new TaskList { Id = Path.GetFileNameWithoutExtension(f), Title = Path.GetFileNameWithoutExtension(f) }).ToList();
-                return new TaskLists { Items = lists };
+                string next;
+                return new TaskLists { Items = StandInContent.Page(lists, PageToken, 20, out next), NextPageToken = next };
             }
         }
     }
@@ -77,13 +81,17 @@ namespace Google.Apis.Tasks.v1
             private readonly string _tasklist;
             internal ListRequest(string user, string tasklist) { _user = user; _tasklist = tasklist; }
 
+            public string PageToken { get; set; }
+
+            /// <summary>One page of tasks, 20 as the API's default page size.</summary>
             public Data.Tasks Execute()
             {
                 string folder = TasksService.Folder(_user);
                 string path = folder == null ? null : Path.Combine(folder, _tasklist + ".json");
                 if (path == null || !File.Exists(path))
                     throw new GoogleApiException("tasks", "Task list not found: " + _tasklist) { HttpStatusCode = System.Net.HttpStatusCode.NotFound };
-                return new Data.Tasks { Items = StandInContent.ReadJson<Task>(path).ToList() };
+                string next;
+                return new Data.Tasks { Items = StandInContent.Page(StandInContent.ReadJson<Task>(path), PageToken, 20, out next), NextPageToken = next };
             }
         }
     }
@@ -101,6 +109,7 @@ namespace Google.Apis.Tasks.v1.Data
     public class TaskLists : IDirectResponseSchema
     {
         public IList<TaskList> Items { get; set; }
+        public string NextPageToken { get; set; }
         public string ETag { get; set; }
     }
 
@@ -120,6 +129,7 @@ namespace Google.Apis.Tasks.v1.Data
     public class Tasks : IDirectResponseSchema
     {
         public IList<Task> Items { get; set; }
+        public string NextPageToken { get; set; }
         public string ETag { get; set; }
     }
 }

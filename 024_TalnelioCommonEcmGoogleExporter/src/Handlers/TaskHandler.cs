@@ -106,12 +106,18 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
         {
             // The user context property must be set on the parent, or ToString throws; an empty or
             // missing list response yields no folders.
-            TaskLists taskLists = this.GetTasksServiceSession(parent.GetPropertyValue(GoogleProperties.UserContextProperty).ToString()).Tasklists.List().Execute();
-            if (taskLists == null || taskLists.Items == null) { yield break; }
-            foreach (TaskList tasklist in taskLists.Items.AsEnumerable())
+            var listRequest = this.GetTasksServiceSession(parent.GetPropertyValue(GoogleProperties.UserContextProperty).ToString()).Tasklists.List();
+            TaskLists taskLists;
+            do
             {
-                yield return this.CreateFolder(parent, tasklist);
-            }
+                taskLists = listRequest.Execute();
+                if (taskLists == null || taskLists.Items == null) { yield break; }
+                foreach (TaskList tasklist in taskLists.Items.AsEnumerable())
+                {
+                    yield return this.CreateFolder(parent, tasklist);
+                }
+                listRequest.PageToken = taskLists.NextPageToken;
+            } while (!string.IsNullOrEmpty(taskLists.NextPageToken));
         }
 
         public override Folder CreateFolder(Folder parent, IDirectResponseSchema item)
@@ -138,15 +144,22 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
             if ((ItemType)parent.GetPropertyValue(GoogleProperties.ItemTypeProperty) == ItemType.TaskLists)
                 yield break;
             // The parent's id property is the task list id that CreateFolder stored.
-            Tasks tasks = this.GetTasksServiceSession(parent.GetPropertyValue(GoogleProperties.UserContextProperty).ToString()).Tasks.List(parent.GetPropertyValue(GoogleProperties.IdProperty).ToString()).Execute();
-
-            if (tasks == null || tasks.Items == null) { yield break; }
-            foreach (Google.Apis.Tasks.v1.Data.Task task in tasks.Items.AsEnumerable())
+            var listRequest = this.GetTasksServiceSession(parent.GetPropertyValue(GoogleProperties.UserContextProperty).ToString()).Tasks.List(parent.GetPropertyValue(GoogleProperties.IdProperty).ToString());
+            string pageToken = null;
+            do
             {
-                // Tasks without an id or title are skipped, since the title becomes the item name.
-                if (string.IsNullOrEmpty(task.Id) || string.IsNullOrEmpty(task.Title)) { continue; } // shouldn't happen, we are just checking for corrupted data.
-                yield return task;
-            }
+                listRequest.PageToken = pageToken;
+                Tasks tasks = listRequest.Execute();
+
+                if (tasks == null || tasks.Items == null) { yield break; }
+                foreach (Google.Apis.Tasks.v1.Data.Task task in tasks.Items.AsEnumerable())
+                {
+                    // Tasks without an id or title are skipped, since the title becomes the item name.
+                    if (string.IsNullOrEmpty(task.Id) || string.IsNullOrEmpty(task.Title)) { continue; } // shouldn't happen, we are just checking for corrupted data.
+                    yield return task;
+                }
+                pageToken = tasks.NextPageToken;
+            } while (!string.IsNullOrEmpty(pageToken));
         }
 
         public override void Close()
