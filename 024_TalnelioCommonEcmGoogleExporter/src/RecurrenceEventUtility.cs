@@ -32,8 +32,8 @@ namespace Talnelio.Common.EcmGoogleExporter
 
 		/// <summary>
 		/// Converts recurrence text into an XML pattern. Each entry is parsed on its own, and
-		/// recurrenceData keeps only the XML of the last non-empty entry. It stays empty when every
-		/// entry is null or empty.
+		/// recurrenceData keeps only the XML of the last entry with a supported rule. It stays
+		/// empty when no entry has one.
 		/// </summary>
 		static internal void GetRecurrencePattern(IList<string> recurrenceEvents, DateTime startDate, out string recurrenceData)
 		{
@@ -106,11 +106,14 @@ namespace Talnelio.Common.EcmGoogleExporter
 
 						DateTime until;
 
+						System.Globalization.DateTimeStyles untilStyles = endValue.EndsWith("Z")
+							? System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal
+							: System.Globalization.DateTimeStyles.None;
 						if (DateTime.TryParseExact(
-							untilDate, "yyyyMMddHHmmss", null, System.Globalization.DateTimeStyles.None, out until))
+							untilDate, "yyyyMMddHHmmss", null, untilStyles, out until))
 						{
-							// The parsed value has Unspecified kind, so ToUniversalTime treats it
-							// as local machine time.
+							// A value without Z has Unspecified kind, so ToUniversalTime treats it
+							// as local machine time. A value with Z is already UTC.
 							evnt.UntilDate = until.ToUniversalTime();
 						}
 					}
@@ -152,6 +155,11 @@ namespace Talnelio.Common.EcmGoogleExporter
 							repeatPatternElement = CreateYearlyElement(evnt);
 							break;
 					}
+					// An entry without a supported rule (an EXDATE or RDATE line, or a FREQ or
+					// BYDAY form not handled above) gives no pattern and leaves recurrenceData as
+					// it is.
+					if (repeatPatternElement == null)
+						continue;
 					repeatElement.AppendChild(repeatPatternElement);
 
 					// COUNT wins over UNTIL. A rule with neither is written with repeatForever set
@@ -281,7 +289,8 @@ namespace Talnelio.Common.EcmGoogleExporter
 				{
 					monthFrqAttr.Value = recurrenceEvent.Interval.ToString();
 				}
-				monthlyElement.Attributes.Append(monthFrqAttr);
+				if (monthlyElement != null)
+					monthlyElement.Attributes.Append(monthFrqAttr);
 			
 			return monthlyElement;
 		}
