@@ -179,10 +179,9 @@ namespace Talnelio.Common.EcmHPEContentExporter
                     foreach (XmlNode property in propertiesList)
                     {
                         // Indexing Attributes returns null when the attribute is absent, so a
-                        // Property element without an id, title or type attribute throws here or
-                        // below. That aborts the remaining entries too, because the catch wraps
-                        // the whole loop.
-                        string id = property.Attributes["id"].Value;
+                        // missing id, title or type attribute is read as an empty string and
+                        // handled like an empty attribute.
+                        string id = property.Attributes["id"] != null ? property.Attributes["id"].Value : string.Empty;
                         // Duplicates are checked before the empty-id test. A repeated id, whether
                         // built in or listed earlier in the file, is skipped with a warning, so
                         // the first definition always wins.
@@ -193,7 +192,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
                         }
                         if (!string.IsNullOrEmpty(id))
                         {
-                            string title = property.Attributes["title"].Value;
+                            string title = property.Attributes["title"] != null ? property.Attributes["title"].Value : string.Empty;
                             // A present but empty title falls back to the id, so the property
                             // still gets a display name.
                             if (string.IsNullOrEmpty(title))
@@ -201,7 +200,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
                                 title = id;
                                 Log.WriteLine(LogLevel.WARNING, "HPEContentExporter", "Property Title is missing for " + id + ". Hence filled with id.");
                             }
-                            string type = property.Attributes["type"].Value;
+                            string type = property.Attributes["type"] != null ? property.Attributes["type"].Value : string.Empty;
                             // An empty type attribute adds nothing and logs nothing, so the
                             // property is silently dropped. Only a non-empty type that fails to
                             // parse falls back to ShortText.
