@@ -115,17 +115,17 @@ namespace Talnelio.Common.EcmHPEContentExporter
                     // One record number per line; blank lines are kept as empty entries.
                     this.textBoxAdditionalRoots.Lines = options.AdditionalRootFolders.ToArray();
 
-                    // An older or hand-edited file may have no zone, so the machine's current
-                    // standard zone name is used instead.
+                    // An older or hand-edited file may have no zone, so the machine's local
+                    // zone Id is used instead.
                     if (string.IsNullOrEmpty(options.TimeZoneInfoId))
                     {
-                        options.TimeZoneInfoId = TimeZone.CurrentTimeZone.StandardName;
+                        options.TimeZoneInfoId = TimeZoneInfo.Local.Id;
                     }
                     SetTimeZoneInfo(options.TimeZoneInfoId);
                 }
                 else
                 {
-                    SetTimeZoneInfo(TimeZone.CurrentTimeZone.StandardName);
+                    SetTimeZoneInfo(TimeZoneInfo.Local.Id);
                 }
             }
             catch (Exception e)
