@@ -35,7 +35,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                  ExportDiscussions = GetBoolValue(node, "ExportDiscussions", true),
                  ExportDocuments = GetBoolValue(node, "ExportDocuments", true),
                  ExportLinksAndAliasesAsFiles = GetBoolValue(node, "ExportLinksAndAliasesAsFiles", true),
-                 ExportGeneration = GetBoolValue(node, "ExportGeneratio", true),
+                 ExportGeneration = GetBoolValue(node, "ExportGeneration", true),
                  ExportGenerationAsFiles = GetBoolValue(node, "ExportGenerationAsFileType", true),
                  GenerationAsFilesType = GetLinksTypeValue(node, "GenerationAsFilesType"),
                  ExportPersonalWorkspaces = GetBoolValue(node, "ExportPersonalWorkspaces", true),

@@ -92,6 +92,14 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void SavedOptionsWithoutGenerationsAreReadBackWithoutGenerations()
+        {
+            var saved = new XmlDocument();
+            saved.LoadXml(Talnelio.Common.Utils.SerializeToXml(new CustomOptions { ExportGeneration = false }));
+            Assert.False(((CustomOptions)new CustomOptionsParser().GetCustomOptions(saved.DocumentElement)).ExportGeneration);
+        }
+
+        [Fact]
         public void AnEmptyServerNameIsRefusedWithTheExportersMessage()
         {
             var exporter = Exporter("");
