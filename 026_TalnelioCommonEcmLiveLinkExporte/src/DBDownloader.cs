@@ -460,7 +460,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     analysisReport.FolderCount++;
                             }
 
-                            // Recursion starts only after the reader loop ends, because nested
+                            reader.Close();
+
+                            // Recursion starts only after the reader is closed, because nested
                             // queries share the same connection.
                             foreach (string d in childFolders_dataId)
                             {
