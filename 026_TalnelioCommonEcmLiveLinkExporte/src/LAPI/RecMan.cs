@@ -253,14 +253,21 @@ namespace LAPI
 
     public int RMGetCodes(LLValue Status, LLValue Essential, LLValue Storage, LLValue RSI, LLValue HoldType, LLValue DocXRefTyp, LLValue XRefVersionCode, LLValue Accession, LLValue VitalRecordCycle)
     {
-      // This overload runs the seven-output call first and then reads Accession and
-      // VitalRecordCycle from the same reply, so it has to come right after that call with nothing
-      // else sent on fConnect in between.
-      RMGetCodes(Status, Essential, Storage, RSI, HoldType, DocXRefTyp, XRefVersionCode);
+      // This overload makes the RMGetCodes call itself and reads all nine outputs, including
+      // Accession and VitalRecordCycle, from the same reply before the bare unMarshall.
+      fConnect.initCall("RMGetCodes");
+      fConnect.marshall();
+      fConnect.execute(fConnect);
+      Status.setValue(fConnect.unMarshall("Status"));
+      Essential.setValue(fConnect.unMarshall("Essential"));
+      Storage.setValue(fConnect.unMarshall("Storage"));
+      RSI.setValue(fConnect.unMarshall("RSI"));
+      HoldType.setValue(fConnect.unMarshall("HoldType"));
+      DocXRefTyp.setValue(fConnect.unMarshall("DocXRefTyp"));
+      XRefVersionCode.setValue(fConnect.unMarshall("XRefVersionCode"));
       Accession.setValue(fConnect.unMarshall("Accession"));
       VitalRecordCycle.setValue(fConnect.unMarshall("VitalRecordCycle"));
-      // A second bare unMarshall runs here, after the one already made inside the seven-output
-      // overload.
+      // The single bare unMarshall for this reply runs here.
       fConnect.unMarshall();
       return fConnect.getStatus();
     }
