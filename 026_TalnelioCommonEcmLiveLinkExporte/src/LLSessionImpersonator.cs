@@ -317,10 +317,13 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 }
                 /******** Verify the version is correct ********/
                 ListVersionout = new LLValue();
-                // This call takes only _documents and not the session lock, unlike the wrappers.
-                lock (_documents)
+                // This call takes the session lock and then _documents, like the wrappers.
+                lock (_llsession)
                 {
-                    ListVersionRC = _documents.ListVersions(VolumeID, NodeID, ListVersionout);
+                    lock (_documents)
+                    {
+                        ListVersionRC = _documents.ListVersions(VolumeID, NodeID, ListVersionout);
+                    }
                 }
                 thisVersion = null;
                 if ((ListVersionRC == 0) && ListVersionout.isDefined())
