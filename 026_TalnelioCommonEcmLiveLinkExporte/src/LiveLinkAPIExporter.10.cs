@@ -105,7 +105,13 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                             liveLinkAttribute.PropertyType == PropertyType.Choice)
                                         {
                                             if (val is ArrayList){
-                                                property.Choices.AddRange((ArrayList) val);
+                                                foreach (object choice in (ArrayList) val)
+                                                {
+                                                    if (!property.Choices.Contains(choice))
+                                                    {
+                                                        property.Choices.Add(choice);
+                                                    }
+                                                }
                                             }
                                             else{
                                                 property.Choices.Add(val);
