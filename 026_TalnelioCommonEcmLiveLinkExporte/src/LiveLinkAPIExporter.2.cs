@@ -615,6 +615,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         {
                             throw;
                         }
+                        var retryName = Guid.NewGuid().ToString();
+                        if (DownloadAttachment(Convert.ToString(item.GetPropertyValue(LiveLinkProperties.IdProperty)), att.Id, Path.Combine(destinationBasePath, destinationFolder), retryName))
+                            att.PhysicalPath = Path.Combine(destinationFolder, retryName);
                     }
                     catch (Exception ex)
                     {
@@ -801,7 +804,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 {
                     throw;
                 }
-                DownloadItem(parent, item, destinationPath, filename, out errorMessage);
+                return DownloadItem(parent, item, destinationPath, filename, out errorMessage);
             }
             catch (Exception ex)
             {
