@@ -198,10 +198,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     sw.WriteLine("\t<HEAD>");
                                     // The refresh delay is 3 seconds, and the same URL is also
                                     // written as a visible link in the body.
-                                    sw.WriteLine("\t\t<meta http-equiv=\"refresh\" content=\"3;url={0}\">", admonishHtml);
+                                    sw.WriteLine("\t\t<meta http-equiv=\"refresh\" content=\"3;url={0}\">", System.Net.WebUtility.HtmlEncode(admonishHtml));
                                     sw.WriteLine("\t</HEAD>");
                                     sw.WriteLine("\t<BODY>");
-                                    sw.WriteLine("\t\t<A HREF='{0}'>{0}</A>", admonishHtml);
+                                    sw.WriteLine("\t\t<A HREF='{0}'>{0}</A>", System.Net.WebUtility.HtmlEncode(admonishHtml));
                                     sw.WriteLine("\t</BODY>");
                                     sw.WriteLine("</HTML>");
                                 }
@@ -343,6 +343,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 else
                 {
                     throw;
+                }
+                if (Pri.LongPath.File.Exists(filePath))
+                {
+                    Pri.LongPath.File.Delete(filePath);
                 }
                 // Retries the whole fetch after PauseWhileError returns; the out parameter is
                 // reassigned by the recursive call, so any message set before the pause is
