@@ -97,7 +97,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
         /// <summary>
         /// Builds the list of root node IDs from the configured direct roots plus
         /// AdditionalRootFolders. It resets and fills dictDirectRoots and the validity flag as side
-        /// effects. Accepted entry forms: a bare ID; "ID/{name}" when the leading part is braced;
+        /// effects. Accepted entry forms: a bare ID; "[id1,id2]/{name}";
         /// "[id1,id2]/[{name}/[{sub}],...]". On the first syntax error it sets
         /// directRootErrorMessage, clears the valid flag and returns an empty list, so the caller
         /// must check _isDirectRootValid rather than treat an empty result as "no roots".
@@ -202,11 +202,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             var CheckthestartRootValue = getStartWith(nextValue, "[");
                             var CheckendValueWithRootValue = getEndWith(nextValue, "]");
 
-                            // These check the part before the "/", not the part after it. The
-                            // single "{name}" form is accepted only when that leading part is
-                            // itself wrapped in braces.
-                            var ckEckingRootValueAlone = getStartWith(OriginalFolder, "{");
-                            var ckEckingRootValueAlone1 = getEndWith(OriginalFolder, "}");
+                            // These check the part after the "/". The single "{name}" form is
+                            // accepted when that part is wrapped in braces.
+                            var ckEckingRootValueAlone = getStartWith(nextValue, "{");
+                            var ckEckingRootValueAlone1 = getEndWith(nextValue, "}");
 
                             if (CheckendValueWithRootValue && CheckthestartRootValue)
                             {

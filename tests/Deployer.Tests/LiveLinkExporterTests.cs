@@ -38,12 +38,12 @@ namespace Deployer.Tests
             Directory.Delete(_content, true);
         }
 
-        private static LiveLinkAPIExporter Exporter(string server)
+        private static LiveLinkAPIExporter Exporter(string server, string elements = "")
         {
             var doc = new XmlDocument();
             doc.LoadXml("<CustomOptions WebServer='" + server + "' WebPort='2099' WebUsername='admin' WebPassword='secret'"
                 + " WebFullCGIUrl='http://localhost/livelink/llisapi.dll' UseHTTPTunneling='false' UseProxy='false'"
-                + " ExportVersions='true' ExportSecurity='true' ExportPersonalWorkspaces='false' ExportCategories='false' />");
+                + " ExportVersions='true' ExportSecurity='true' ExportPersonalWorkspaces='false' ExportCategories='false'>" + elements + "</CustomOptions>");
             return new LiveLinkAPIExporter { CustomOptions = new CustomOptionsParser().GetCustomOptions(doc.DocumentElement) };
         }
 
@@ -97,6 +97,16 @@ namespace Deployer.Tests
             var saved = new XmlDocument();
             saved.LoadXml(Talnelio.Common.Utils.SerializeToXml(new CustomOptions { ExportGeneration = false }));
             Assert.False(((CustomOptions)new CustomOptionsParser().GetCustomOptions(saved.DocumentElement)).ExportGeneration);
+        }
+
+        [Fact]
+        public void AnAdditionalRootWithOneBracedSubFolderIsAccepted()
+        {
+            // The Enterprise workspace (2000), of which only its sub-folder Projects.
+            var exporter = Exporter("localhost", "<AdditionalRootFolders><string>[2000]/{Projects}</string></AdditionalRootFolders>");
+            Assert.True(exporter.Connect("localhost", "admin", "secret", true), exporter.DirectRootErrorMessage);
+            Assert.True(exporter.IsDirectRootValid);
+            Assert.Equal(new[] { "2000" }, exporter.GetDirectRoots());
         }
 
         [Fact]
