@@ -637,21 +637,18 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         return new Folder[0];
                     }
 
-                    // Parents are matched by Name only, so two folders with the same name in
-                    // different places both count as re-export candidates.
-                    if (!_itemsToReExport.FoldersToRexport.Any(x => x.Name.Equals(parent.Name)))
+                    // Parents are matched by name and path, as in GetFolderItems.
+                    if (!_itemsToReExport.FoldersToRexport.Any(x => IsReExportEntryOfFolder(x, parent)))
                     {
                         return new Folder[0];
                     }
                     // An entry marked ExportWhole wins over a partial entry of the same name; the
                     // whole sub-tree then comes back unfiltered.
-                    var currentlyReExportingFolder = _itemsToReExport.FoldersToRexport.Where(x => x.Name.Equals(parent.Name) && x.ExportWhole).FirstOrDefault();
+                    var currentlyReExportingFolder = _itemsToReExport.FoldersToRexport.Where(x => IsReExportEntryOfFolder(x, parent) && x.ExportWhole).FirstOrDefault();
                     if (currentlyReExportingFolder == null)
                     {
-                        currentlyReExportingFolder = _itemsToReExport.FoldersToRexport.Where(x => x.Name.Equals(parent.Name) && !x.ExportWhole).FirstOrDefault();
+                        currentlyReExportingFolder = _itemsToReExport.FoldersToRexport.Where(x => IsReExportEntryOfFolder(x, parent) && !x.ExportWhole).FirstOrDefault();
                     }
-                    // The lookup can return null when no matching folder entry exists, since the
-                    // Any check above compares names only.
                     if (!currentlyReExportingFolder.ExportWhole)
                     {
                         // Child entries are matched by path prefix plus a slash, so a sibling such

@@ -138,7 +138,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                     else
                     {
                         // Check whether the failed items belongs to this particular folder.
-                        if (!_itemsToReExport.FoldersToRexport.Any(x => x.Name.Equals(parent.Name)))
+                        if (!_itemsToReExport.FoldersToRexport.Any(x => IsReExportEntryOfFolder(x, parent)))
                         {
                             return new Item[0];
                         }
@@ -149,11 +149,11 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             // name. In that case the full list built above is returned unfiltered.
                             ReExportItem currentlyReExportingFolder = null;
                             currentlyReExportingFolder = _itemsToReExport.FoldersToRexport
-                                    .Where(x => x.Name.Equals(parent.Name) && x.ExportWhole)
+                                    .Where(x => IsReExportEntryOfFolder(x, parent) && x.ExportWhole)
                                     .FirstOrDefault();
                             if (currentlyReExportingFolder == null)
                             {
-                                currentlyReExportingFolder = _itemsToReExport.FoldersToRexport.Where(x => x.Name.Equals(parent.Name) && !x.ExportWhole)
+                                currentlyReExportingFolder = _itemsToReExport.FoldersToRexport.Where(x => IsReExportEntryOfFolder(x, parent) && !x.ExportWhole)
                                   .FirstOrDefault();
                             }
                             if (!currentlyReExportingFolder.ExportWhole)
@@ -183,6 +183,15 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             }
 
             return theItems;
+        }
+
+        // A recorded folder matches by name and by path; recorded paths may carry a root prefix.
+        private static bool IsReExportEntryOfFolder(ReExportItem entry, Folder folder)
+        {
+            return entry.Name.Equals(folder.Name)
+                   && (entry.Path.Equals(folder.Path)
+                       || entry.Path.Equals("Enterprise/" + folder.Path)
+                       || entry.Path.Equals("Direct Roots/" + folder.Path));
         }
 
         /// <summary>
