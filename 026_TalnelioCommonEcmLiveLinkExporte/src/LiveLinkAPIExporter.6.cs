@@ -107,10 +107,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
               taskItem.AddAttachment(GetValidFileSystemName(name), "",
                                      GetObjectDownloadUrl(id, version));
             }
-            // The Attachments flag is true only when the owning item was found in idToItemMap.
-            SetItemPropertyValue(taskItem, LiveLinkProperties.AttachmentsProperty, taskItem != null);
-            SetItemPropertyValue(taskItem, LiveLinkProperties.CategoryProperty, GetCategoriesName(volumeId, id, taskItem.Name, 0));
-            SetItemPropertyValue(taskItem, LiveLinkProperties.CategoriesProperty, GetObjectCategories(volumeId, id, 0));
+            // The Attachments flag is set only when the owning item was found in idToItemMap.
+            if (taskItem != null)
+              SetItemPropertyValue(taskItem, LiveLinkProperties.AttachmentsProperty, taskItem != null);
           }
           else if (type == LiveLinkType.Alias)
           {
@@ -420,9 +419,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                         GetObjectDownloadUrl(id, version));
             }
 
-            SetItemPropertyValue(channelItem, LiveLinkProperties.AttachmentsProperty, channelItem != null);
-            SetItemPropertyValue(channelItem, LiveLinkProperties.CategoryProperty, GetCategoriesName(volumeId, id, channelItem.Name, 0));
-            SetItemPropertyValue(channelItem, LiveLinkProperties.CategoriesProperty, GetObjectCategories(volumeId, id, 0));
+            if (channelItem != null)
+              SetItemPropertyValue(channelItem, LiveLinkProperties.AttachmentsProperty, channelItem != null);
           }
           else if (type == LiveLinkType.Alias)
           {

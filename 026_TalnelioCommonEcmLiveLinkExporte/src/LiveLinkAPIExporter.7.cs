@@ -72,9 +72,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         {
                             entry.AddAttachment(GetValidFileSystemName(name), "", GetObjectDownloadUrl(id, GetObjectVersion(id, volumeId)));
                         }
-                        SetItemPropertyValue(entry, LiveLinkProperties.AttachmentsProperty, entry != null);
-                        SetItemPropertyValue(entry, LiveLinkProperties.CategoryProperty, GetCategoriesName(volumeId, id, entry.Name));
-                        SetItemPropertyValue(entry, LiveLinkProperties.CategoriesProperty, GetObjectCategories(volumeId, id));
+                        if (entry != null)
+                            SetItemPropertyValue(entry, LiveLinkProperties.AttachmentsProperty, entry != null);
                     }
                     else
                     {
@@ -227,9 +226,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         {
                             entry.AddAttachment(GetValidFileSystemName(name), "", GetObjectDownloadUrl(id, GetObjectVersion(id, volumeId)));
                         }
-                        SetItemPropertyValue(entry, LiveLinkProperties.AttachmentsProperty, entry != null);
-                        SetItemPropertyValue(entry, LiveLinkProperties.CategoryProperty, GetCategoriesName(volumeId, id, entry.Name));
-                        SetItemPropertyValue(entry, LiveLinkProperties.CategoriesProperty, GetObjectCategories(volumeId, id));
+                        if (entry != null)
+                            SetItemPropertyValue(entry, LiveLinkProperties.AttachmentsProperty, entry != null);
                     }
                     else
                     {
