@@ -43,17 +43,20 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 			Folder result = null;
 
 			var folderNames = parent.Path.Split('/');
-			for (int i = 0; i < folderNames.Length; i++)
+			lock (_renditionRootFolderLock)
 			{
-				result = currentParent.GetSubfolderByName(folderNames[i]);
-				if (result == null)
+				for (int i = 0; i < folderNames.Length; i++)
 				{
-					result = new Folder(currentParent, folderNames[i], currentParent.Href + @"/" + folderNames[i], LiveLinkPropertySets.FolderPropertySet);
-					result.Exported = true;
-					result.AddPropertyValue(LiveLinkProperties.ItemTypeTextProperty, "RenditionFolder");
-					subItems.Add(result);
+					result = currentParent.GetSubfolderByName(folderNames[i]);
+					if (result == null)
+					{
+						result = new Folder(currentParent, folderNames[i], currentParent.Href + @"/" + folderNames[i], LiveLinkPropertySets.FolderPropertySet);
+						result.Exported = true;
+						result.AddPropertyValue(LiveLinkProperties.ItemTypeTextProperty, "RenditionFolder");
+						subItems.Add(result);
+					}
+					currentParent = result;
 				}
-				currentParent = result;
 			}
 
 			return result;
@@ -355,7 +358,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 			// Properties come from the object named by OriginalID, not from the generation itself.
 			// This call runs before the try block, so none of its exceptions reach the handlers
 			// below.
-			SetItemPropertyValues(int.Parse(llObj.toValue("OriginalID").ToString()), volId, objVer, item);
+			int originalIdForProperties;
+			if (int.TryParse(llObj.toValue("OriginalID").ToString(), out originalIdForProperties))
+				SetItemPropertyValues(originalIdForProperties, volId, objVer, item);
 			SetItemPropertyValue(item, LiveLinkProperties.VersionNumberProperty, objVer);
 
 			// The audit trail is fetched only when requested, because it costs one extra server
