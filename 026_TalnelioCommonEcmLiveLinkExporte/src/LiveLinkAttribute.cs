@@ -155,9 +155,15 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 LiveLinkAttribute attr = null;
                 bool shouldReCheck = false;
 
-                if (_attributescache.ContainsKey(ecmName))
+                LiveLinkAttribute cachedAttr = null;
+                lock (_attributescache)
                 {
-                    attr = _attributescache[ecmName];
+                    _attributescache.TryGetValue(ecmName, out cachedAttr);
+                }
+
+                if (cachedAttr != null)
+                {
+                    attr = cachedAttr;
                     // A cached entry is rebuilt only when the category version differs; with cat
                     // null it is always returned as is.
                     if (cat != null && attr.Version != cat.Version) shouldReCheck = true;
@@ -240,7 +246,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 if (attr == null)
                 {
                     attr = new LiveLinkAttribute(llId, llName, ecmName, ecmTypeId, ecmType, iMaxRows, required, choices,
-                        cat.Version);
+                        cat == null ? 0 : cat.Version);
                     attr.Restricted = fixedRows;
                     attr.NumOfRows = iMaxRows;
                 }
@@ -258,9 +264,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                     }
                 }
 
-                // The lookup above runs outside the lock; the second check keeps Add from throwing
-                // when two builds of the same name overlap, and the first stored instance stays
-                // cached.
+                // The lookup above and this insert take the lock separately; the second check keeps
+                // Add from throwing when two builds of the same name overlap, and the first stored
+                // instance stays cached.
                 lock (_attributescache)
                 {
                     if (!_attributescache.ContainsKey(ecmName))
