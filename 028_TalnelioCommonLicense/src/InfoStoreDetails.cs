@@ -39,8 +39,8 @@ namespace Talnelio.Common.License
         }
 
         /// <summary>
-        /// Collection&lt;string&gt; wraps the given array instead of copying it, so the list stays
-        /// fixed-size and reflects later changes to that array. ExporterClassName is not set here
+        /// Collection&lt;string&gt; wraps a copy of the given array, so the list can be resized and
+        /// does not reflect later changes to that array. ExporterClassName is not set here
         /// and stays null.
         /// </summary>
         public InfoStoreDetails(EStoreType storeType, string name, string infoStoreName, string[] exporterClassNames)
@@ -48,7 +48,7 @@ namespace Talnelio.Common.License
             StoreType = storeType;
             Name = name;
             InfoStoreName = infoStoreName;
-            ExporterClassNames = new Collection<string>(exporterClassNames);
+            ExporterClassNames = new Collection<string>(new List<string>(exporterClassNames));
         }
 
         /// <summary>
