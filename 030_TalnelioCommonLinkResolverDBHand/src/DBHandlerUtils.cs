@@ -133,7 +133,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
 
             string nameOfDbFile = indexOfBackslash > 0 ? relativePathOfDb.Substring(indexOfBackslash + 1, relativePathOfDb.Length - indexOfBackslash - 1) : relativePathOfDb;
 
-            var newPathOfDbFile = Path.Combine(DbFolder, relativePathOfDb);
+            var newPathOfDbFile = Path.Combine(DbFolder, nameOfDbFile);
 
             var pathOfTemplateDbFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), string.Format(nameOfDbFile, @"\") + "_Tmpl");
             pathOfTemplateDbFile = pathOfTemplateDbFile.Substring(6);
@@ -186,7 +186,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                     }
                     catch (UriFormatException)
                     {
-                        break;
+                        continue;
                     }
 
                     bool isRelativeUri = false;
