@@ -621,7 +621,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                             externalBuilder.Scheme = mapping.Value.Scheme;
                             externalBuilder.Host = mapping.Value.Host;
                             externalBuilder.Port = mapping.Value.Port;
-                            return externalBuilder.ToString();
+                            return externalBuilder.Uri.ToString();
                         }
                     }
                 }
@@ -831,9 +831,11 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                                         this.RegisterItem(ecmType, item.SourceItemId, item.TargetItemId, item.TargetParentId, item.IsLeafItem, transaction);
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
-
+                                    // The failed item is reported to the caller; the other
+                                    // items are still committed.
+                                    errorInRegisterMethod = ex;
                                 }
                             }
                             transaction.Commit();
@@ -2468,9 +2470,8 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
 
             foreach (var targetparentId in targetUrls)
             {
-                sql = string.Format("DELETE FROM UrlMap WHERE TargetParentId LIKE '{0}/%'", EscapeSqlValue(targetparentId));
-                command.CommandText = sql;
-                result += command.ExecuteNonQuery();
+                command.CommandText = "DELETE FROM UrlMap WHERE substr(TargetParentId, 1, length(@Folder)) = @Folder";
+                result += ExecuteWithFolder(command, targetparentId);
             }
 
             return result;
@@ -2510,13 +2511,27 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
 
             foreach (var targetparentId in targetUrls)
             {
-                // As above, "/%" keeps sibling folders that share a name prefix out of the match.
-                sql = string.Format("DELETE FROM DeploymentListItemInfo WHERE TargetParentUrl LIKE '{0}/%'", EscapeSqlValue(targetparentId));
-                command.CommandText = sql;
-                result += command.ExecuteNonQuery();
+                // As above, the trailing "/" keeps sibling folders that share a name prefix out of the match.
+                command.CommandText = "DELETE FROM DeploymentListItemInfo WHERE substr(TargetParentUrl, 1, length(@Folder)) = @Folder";
+                result += ExecuteWithFolder(command, targetparentId);
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Runs the command with @Folder set to the folder url and a trailing "/", compared as
+        /// plain text (no LIKE wildcards), then clears the parameter again.
+        /// </summary>
+        private static int ExecuteWithFolder(System.Data.IDbCommand command, string folderUrl)
+        {
+            var folder = command.CreateParameter();
+            folder.ParameterName = "@Folder";
+            folder.Value = folderUrl + "/";
+            command.Parameters.Add(folder);
+            int rows = command.ExecuteNonQuery();
+            command.Parameters.Clear();
+            return rows;
         }
 
         /// <summary>

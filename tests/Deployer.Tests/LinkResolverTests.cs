@@ -201,6 +201,37 @@ namespace Deployer.Tests
             Assert.ThrowsAny<FaultException>(() => _service.Client().RegisterItem(new[] { bad }));
             Assert.Empty(Resolve(_service.Client(), "http://old/sites/hr/Bad.doc"));
         }
+
+        [Fact]
+        public void ANavigationLinkResolvesThroughTheNavigationGroup()
+        {
+            // "Navigation" searches terms, term sets, then links; the link is found in the last one.
+            var link = Pair("http://old/sites/hr/Nav.aspx", "http://new/sites/docs/Nav.aspx");
+            link.EcmType = "SPSNavigationLink";
+            var client = _service.Client();
+            Assert.True(client.RegisterItem(new[] { link }));
+
+            Assert.Equal(new[] { "http://new/sites/docs/Nav.aspx" },
+                client.GetRegisteredItem(new GetUrlRequest { EcmType = "Navigation", SourceItemId = "http://old/sites/hr/Nav.aspx" }));
+        }
+
+        [Fact]
+        public void UnregisteringAFolderKeepsTheLinksOfASiblingFolderWithASimilarName()
+        {
+            var folder = Pair("http://old/sites/hr/my_docs", "http://new/sites/docs/my_docs");
+            folder.IsLeafItem = false;
+            var inFolder = Pair("http://old/sites/hr/my_docs/A.doc", "http://new/sites/docs/my_docs/A.doc");
+            inFolder.TargetParentId = "http://new/sites/docs/my_docs";
+            var inSibling = Pair("http://old/sites/hr/my-docs/B.doc", "http://new/sites/docs/my-docs/B.doc");
+            inSibling.TargetParentId = "http://new/sites/docs/my-docs";
+            var client = _service.Client();
+            Assert.True(client.RegisterItem(new[] { folder, inFolder, inSibling }));
+
+            Assert.True(client.UnRegisterItem(new[] { new RegisterUrlRequest { EcmType = "SPS2007", SourceItemId = "http://new/sites/docs/my_docs", TargetParentId = "http://new/sites/docs", IsLeafItem = false } }));
+
+            Assert.Empty(Resolve(client, "http://old/sites/hr/my_docs/A.doc"));
+            Assert.Equal(new[] { "http://new/sites/docs/my-docs/B.doc" }, Resolve(client, "http://old/sites/hr/my-docs/B.doc"));
+        }
     }
 
     /// <summary>

@@ -155,9 +155,9 @@ namespace Talnelio.Common.LinkResolver.DBHandlers.Services
             foreach (var targetUrl in targetUrls)
             {
                 command.Parameters.Clear();
-                // LIKE 'url/%' matches children only; the slash keeps 'a/bc' from matching folder
-                // 'a/b'.
-                query = string.Format("DELETE FROM DeploymentListItemInfo WHERE LOWER(TargetUrl) LIKE {0} || '/%'", AddParameter(command, "@TargetUrl", targetUrl ?? string.Empty));
+                // Only urls starting with 'url/' (compared as text, no LIKE wildcards) go; the slash
+                // keeps 'a/bc' from matching folder 'a/b'.
+                query = string.Format("DELETE FROM DeploymentListItemInfo WHERE substr(LOWER(TargetUrl), 1, length({0} || '/')) = {0} || '/'", AddParameter(command, "@TargetUrl", targetUrl ?? string.Empty));
                 command.CommandText = query;
                 records += command.ExecuteNonQuery();
             }

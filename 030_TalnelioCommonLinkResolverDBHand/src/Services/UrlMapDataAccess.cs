@@ -125,7 +125,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers.Services
             {
                 command.Parameters.Clear();
                 // The trailing slash limits the match to true descendants of the folder url.
-                query = string.Format("DELETE FROM UrlMap WHERE LOWER(TargetUrl) LIKE {0} || '/%'", AddParameter(command, "@TargetUrl", targetUrl ?? string.Empty));
+                query = string.Format("DELETE FROM UrlMap WHERE substr(LOWER(TargetUrl), 1, length({0} || '/')) = {0} || '/'", AddParameter(command, "@TargetUrl", targetUrl ?? string.Empty));
                 command.CommandText = query;
                 records += command.ExecuteNonQuery();
             }
