@@ -55,7 +55,7 @@ namespace Talnelio.Common.SPS2007LinkResolverService
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         public string[] GetRegisteredItem(GetUrlRequest req)
         {
-            string[] targetItemURLs = null;
+            string[] targetItemURLs = new string[0];
             Log.LogData(LogLevel.Information, "Get request for item with id '{0}' of Ecm '{1}'", req.SourceItemId, req.EcmType);
 
             EcmType[] targetEcms;
@@ -150,7 +150,10 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                         regItemsList.AddRange(item);
                     }
 
-                    return regItemsList.ToArray();
+                    if (regItemsList.Any())
+                    {
+                        return regItemsList.ToArray();
+                    }
                 }
             }
             catch (Exception ex)
@@ -614,7 +617,7 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                     string itemUniqueId = values[2];                    
                     string itemName = values[3];
                     string itemValue = values[4];
-                    string parentItem = values[4];
+                    string parentItem = values[5];
                     result.Add(new TargetItemIdPair()
                     {
                         SourceItemUrl = pair.Key,
@@ -671,6 +674,8 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                 {
                     case BackEndType.SqlCe:
                         _dbHandler = new SqlCeHandler();
+                        _dbHandlers = new List<IDBHandler> { _dbHandler };
+                        _dbAccesses = new List<DataAccess>();
                         break;
                     case BackEndType.SQLite:
                         _dbAccess = new SQLiteDataAccess();
