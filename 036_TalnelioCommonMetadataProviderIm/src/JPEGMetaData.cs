@@ -112,7 +112,7 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
                         DateTime d = new DateTime();
                         if (DateTime.TryParseExact(decodedValue, "yyyy:MM:dd' 'HH:mm:ss", null, DateTimeStyles.None, out d))
                             val = d.ToUniversalTime();
-                        type = PropertyType.Date;
+                        type = val is DateTime ? PropertyType.Date : PropertyType.String;
                         
                     }
                     _properties.Add(new Property(tagName,
