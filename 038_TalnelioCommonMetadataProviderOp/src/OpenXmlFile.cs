@@ -325,7 +325,7 @@ namespace Talnelio.Common.MetadataProvider.OpenXmlPropertyProvider
             {
                 decimal decVal;
 
-                if (decimal.TryParse(val, out decVal))
+                if (decimal.TryParse(val, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decVal))
                     value = decVal;
             }
             else
