@@ -81,11 +81,14 @@ namespace Talnelio.Common.ActiveDirectory
 
                 // The writer thread keeps running until every registered domain has written its
                 // last chunk, even while the queue is empty.
-                foreach (IADContext cacheContext in _contextTable.Values)
+                lock (_contextTable)
                 {
-                    if (!cacheContext.CacheCompleted)
+                    foreach (IADContext cacheContext in _contextTable.Values)
                     {
-                        return true;
+                        if (!cacheContext.CacheCompleted)
+                        {
+                            return true;
+                        }
                     }
                 }
 
@@ -142,7 +145,11 @@ namespace Talnelio.Common.ActiveDirectory
         private void Cache(IADChunk cacheChunk)
         {
             // Throws if the chunk's domain was never added with AddDomainToCacheList.
-            IADContext adContext = _contextTable[cacheChunk.DomainName];
+            IADContext adContext;
+            lock (_contextTable)
+            {
+                adContext = _contextTable[cacheChunk.DomainName];
+            }
             CacheContext context = adContext.CacheContext;
             // Each chunk is one element of a JSON array whose opening bracket InitCacheDescriptor
             // already wrote.

@@ -67,7 +67,8 @@ namespace Talnelio.Common.SPS2007Handler
         {
             // Throws KeyNotFoundException if the chunk's domain was never passed to
             // AddDomainToCacheList.
-            IADContext adContext = _cacheDomains[o.DomainName];
+            IADContext adContext;
+            lock (_cacheDomains) { adContext = _cacheDomains[o.DomainName]; }
 
             var context = adContext.CacheContext;
             string json = JsonConvert.SerializeObject(o, Formatting.None, context.SerializationSettings);
@@ -202,7 +203,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 // Caching counts as pending while chunks are queued or any registered domain has
                 // not finished, which keeps the cache thread alive.
-                return _cacheDomains.Values.Any(o => !o.CacheCompleted);
+                lock (_cacheDomains) { return _cacheDomains.Values.Any(o => !o.CacheCompleted); }
             } 
         }
 

@@ -70,7 +70,11 @@ namespace Talnelio.Common.SPS2007Handler
 		private void ProcessCacheQueueChunk(IADChunk cacheChunk)
 		{
 			// Throws if the chunk's domain was never added through AddDomainToCacheList.
-			IADContext context = this._adDomains[cacheChunk.DomainName];
+			IADContext context;
+			lock (this._adDomains)
+			{
+				context = this._adDomains[cacheChunk.DomainName];
+			}
 			CacheContext cacheContext = context.CacheContext;
 			// Each chunk becomes one array element; the opening '[' was written when the file was
 			// created.
@@ -227,7 +231,10 @@ namespace Talnelio.Common.SPS2007Handler
 				{
 					return true;
 				}
-				return this._adDomains.Values.Any(o => !o.CacheCompleted);
+				lock (this._adDomains)
+				{
+					return this._adDomains.Values.Any(o => !o.CacheCompleted);
+				}
 			}
 		}
 

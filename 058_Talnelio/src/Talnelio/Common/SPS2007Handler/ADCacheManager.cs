@@ -44,8 +44,11 @@ namespace Talnelio.Common.SPS2007Handler
 				{
 					return true;
 				}
-				Dictionary<string, IADContext>.ValueCollection contexts = _cacheContextDictionary.Values;
-				return contexts.Any(context => !context.CacheCompleted);
+				lock (_cacheContextDictionary)
+				{
+					Dictionary<string, IADContext>.ValueCollection contexts = _cacheContextDictionary.Values;
+					return contexts.Any(context => !context.CacheCompleted);
+				}
 			}
 		}
 
@@ -110,7 +113,11 @@ namespace Talnelio.Common.SPS2007Handler
 		private void WriteFileToCache(IADChunk chunk)
 		{
 			// The chunk's domain must already be registered, or the lookup throws.
-			IADContext adContext = _cacheContextDictionary[chunk.DomainName];
+			IADContext adContext;
+			lock (_cacheContextDictionary)
+			{
+				adContext = _cacheContextDictionary[chunk.DomainName];
+			}
 			CacheContext cacheContext = adContext.CacheContext;
 			// Chunks are written as array elements. The opening '[' comes from the progress file,
 			// a ',' follows every chunk except the last, and a ']' closes the array.
