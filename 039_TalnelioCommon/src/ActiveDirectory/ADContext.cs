@@ -46,9 +46,14 @@ namespace Talnelio.Common.ActiveDirectory
             try
             {
                 mutex = SyncUtils.GetMutexLock(DomainName);
-                // The wait result is not checked; after a one-minute timeout the status check runs
-                // without holding the mutex, and ReleaseMutex in finally may then throw.
-                mutex.WaitOne(new TimeSpan(0, 1, 0), false);
+                // After a one-minute timeout the mutex is not owned, so the cache files are left
+                // alone, the status is reported as caching in progress and the mutex is not released.
+                if (!mutex.WaitOne(new TimeSpan(0, 1, 0), false))
+                {
+                    mutex = null;
+                    CacheStatus = ADCacheStatus.CachingInProgress;
+                    return;
+                }
                 //We have acquired the mutex, the other instances of this code wait here untill the mutex is released
                 //^^^^^^^^
                 //dont change anything up there ^^^

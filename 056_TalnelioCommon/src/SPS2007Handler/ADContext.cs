@@ -140,10 +140,14 @@ namespace Talnelio.Common.SPS2007Handler
             try
             {
                 mutex = SyncUtils.GetMutexLock(DomainName);
-                // The wait result is not checked, so after a one minute timeout the state check
-                // runs without the mutex, and ReleaseMutex will then throw because it is not
-                // owned.
-                mutex.WaitOne(new TimeSpan(0, 1, 0), false);
+                // After a one minute timeout the mutex is not owned, so the cache files are left
+                // alone, the status is reported as caching in progress and the mutex is not released.
+                if (!mutex.WaitOne(new TimeSpan(0, 1, 0), false))
+                {
+                    mutex = null;
+                    CacheStatus = ADCacheStatus.CachingInProgress;
+                    return;
+                }
                 CacheStatus = GetCacheState(CacheFile, cacheExpiryTime);
                 if (CacheStatus == ADCacheStatus.NotCached) 
                 {

@@ -30,10 +30,15 @@ namespace Talnelio.Common.SPS2007Handler
 			try
 			{
 				mutex = SyncUtils.GetMutexLock(this.DomainName);
-				// Serializes the status check and file creation per domain across processes; the
-				// wait result is ignored, and after a one-minute timeout ReleaseMutex throws
-				// because the mutex is not owned.
-				mutex.WaitOne(new TimeSpan(0, 1, 0), false);
+				// Serializes the status check and file creation per domain across processes; after
+				// a one-minute timeout the mutex is not owned, so the status is reported as caching
+				// in progress and the mutex is not released.
+				if (!mutex.WaitOne(new TimeSpan(0, 1, 0), false))
+				{
+					mutex = null;
+					this.CacheStatus = ADCacheStatus.CachingInProgress;
+					return;
+				}
 				this.CacheStatus = this.GetCacheStatus(this.CacheFile, cacheExpiryTime);
 				if (this.CacheStatus != ADCacheStatus.NotCached)
 					return;

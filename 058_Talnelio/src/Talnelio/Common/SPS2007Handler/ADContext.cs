@@ -147,9 +147,15 @@ namespace Talnelio.Common.SPS2007Handler
 			try
 			{
 				cacheMutex = SyncUtils.GetMutexLock(DomainName);
-				// Serializes the expiry check and rebuild for a domain. The wait times out after
-				// one minute, and the code continues even if the wait failed.
-				cacheMutex.WaitOne(new TimeSpan(0, 1, 0), false);
+				// Serializes the expiry check and rebuild for a domain. After a one-minute timeout
+				// the mutex is not owned, so the status is reported as caching in progress and the
+				// mutex is not released.
+				if (!cacheMutex.WaitOne(new TimeSpan(0, 1, 0), false))
+				{
+					cacheMutex = null;
+					CacheStatus = ADCacheStatus.CachingInProgress;
+					return;
+				}
 				CacheStatus = CheckCacheExpiry(CacheFile, cacheExpiryTime);
 				if (CacheStatus == ADCacheStatus.NotCached)
 				{
