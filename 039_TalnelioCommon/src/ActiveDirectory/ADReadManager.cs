@@ -110,7 +110,7 @@ namespace Talnelio.Common.ActiveDirectory
                     // finished reader raises ADReadingCompleted, which starts one waiting domain.
                     // For example, with maxThreads 2 and five domains, two start now and three
                     // wait.
-                    if (threadsCount++ < maxThreads)
+                    if (_contextsList.Count(c => c != context && c.ADReadStatus == ADReadStatus.Ongoing) < maxThreads)
                     {
                         context.ADReadStatus = ADReadStatus.Ongoing;
 
@@ -121,6 +121,8 @@ namespace Talnelio.Common.ActiveDirectory
                     else
                     {
                         context.ADReadStatus = ADReadStatus.NotStarted;
+                        ADReadingCompleted -= HandleADReadingCompleted;
+                        ADReadingCompleted += HandleADReadingCompleted;
                     }
                 }
             }
@@ -365,9 +367,10 @@ namespace Talnelio.Common.ActiveDirectory
 
             directoryEntry.AuthenticationType = AuthenticationTypes.Secure;
 
-            // This value replaces the name that was resolved above, unless the NETBIOS lookup
-            // failed and the property read below succeeds.
-            domainName = directoryEntry.Properties[LocalizedMessage.GetLocalizedMessage(1781)].Value.ToString().ToUpper();
+            // When the NETBIOS lookup failed, this value is used, unless the property read below
+            // succeeds.
+            if (netbiosDomain == null)
+                domainName = directoryEntry.Properties[LocalizedMessage.GetLocalizedMessage(1781)].Value.ToString().ToUpper();
 
             if (netbiosDomain == null)
             {

@@ -111,7 +111,7 @@ namespace Talnelio.Common.SPS2007Handler
                 lock (m_adContextList)
                 {
                     m_adContextList.Add(context);
-                    if (startedReadersCount++ < threadsCount)
+                    if (m_adContextList.Count(c => c != context && c.ADReadStatus == ADReadStatus.Ongoing) < threadsCount)
                     {
                         context.ADReadStatus = ADReadStatus.Ongoing;
                         // Each context gets its own variable in this loop, so the lambda keeps the
@@ -121,6 +121,8 @@ namespace Talnelio.Common.SPS2007Handler
                     else
                     {
                         context.ADReadStatus = ADReadStatus.NotStarted;
+                        ADReadingCompleted -= OnContextReadingCompleted;
+                        ADReadingCompleted += OnContextReadingCompleted;
                     }
                 }
             }
@@ -324,9 +326,10 @@ namespace Talnelio.Common.SPS2007Handler
 
             de.AuthenticationType = AuthenticationTypes.Secure;
 
-            // This upper-cased value is only a fallback. It is kept unless the DNS host name below
-            // can be read.
-            domainNetbiosName = de.Properties[Constants.LDAPCN].Value.ToString().ToUpper();
+            // When the NetBIOS lookup failed, this upper-cased value is the fallback. It is kept
+            // unless the DNS host name below can be read.
+            if (netBiosName == null)
+                domainNetbiosName = de.Properties[Constants.LDAPCN].Value.ToString().ToUpper();
 
             if (netBiosName == null)
             {

@@ -95,12 +95,13 @@ namespace Talnelio.Common.SPS2007Handler
                 lock (_adList)
                 {
                     _adList.Add(adContext);
-                    // The post-increment compares the count before this domain was added, so
-                    // exactly maxRetries contexts become Ongoing. A value of 0 or less leaves
-                    // every domain NotStarted here.
-                    if (noOfRetries++ >= maxRetries)
+                    // Counts the other domains still being read, so at most maxRetries contexts
+                    // are Ongoing. A value of 0 or less leaves every domain NotStarted here.
+                    if (_adList.FindAll(c => c != adContext && c.ADReadStatus == ADReadStatus.Ongoing).Count >= maxRetries)
                     {
                         adContext.ADReadStatus = ADReadStatus.NotStarted;
+                        ADReadFinished -= OnADReadFinished;
+                        ADReadFinished += OnADReadFinished;
                         continue;
                     }
                     adContext.ADReadStatus = ADReadStatus.Ongoing;
@@ -299,7 +300,8 @@ namespace Talnelio.Common.SPS2007Handler
             // Secure authentication is set so that binds made through this entry use the current,
             // possibly impersonated, credentials.
             domain.AuthenticationType = AuthenticationTypes.Secure;
-            domainName = domain.Properties["cn"].Value.ToString().ToUpper();
+            if (domainNetBiosName == null)
+                domainName = domain.Properties["cn"].Value.ToString().ToUpper();
             if (domainNetBiosName == null)
             {
                 try

@@ -92,7 +92,7 @@ namespace Talnelio.Common.SPS2007Handler
 					// Only the first N domains (default 2, from ADCrossDomainsConcurrency) start a
 					// thread. The rest wait as NotStarted until a finished read starts the next
 					// one through ADReadingComplete. A non-numeric setting falls back to 2.
-					if (concurrencyLevel++ < domainConcurrentAllowed)
+					if (_adContexts.FindAll(c => c.ADReadStatus == ADReadStatus.Ongoing).Count < domainConcurrentAllowed)
 					{
 						context.ADReadStatus = ADReadStatus.Ongoing;
 						new Thread(() => ADReadProcess(context)).Start();
@@ -100,6 +100,8 @@ namespace Talnelio.Common.SPS2007Handler
 					else
 					{
 						context.ADReadStatus = ADReadStatus.NotStarted;
+						ADReadingComplete -= ADReadingComplete_EventHandler;
+						ADReadingComplete += ADReadingComplete_EventHandler;
 					}
 					_adContexts.Add(context);
 				}
@@ -221,7 +223,8 @@ namespace Talnelio.Common.SPS2007Handler
 			retVal.AuthenticationType = AuthenticationTypes.Secure;
 			// context.DomainName is later replaced by the NetBIOS name. When none can be found, it
 			// is replaced by the upper-case objectGUID, and chunks carry that replaced name.
-			domainName = retVal.Properties["objectGUID"].Value.ToString().ToUpper();
+			if (netBiosDomainName == null)
+				domainName = retVal.Properties["objectGUID"].Value.ToString().ToUpper();
 			if (netBiosDomainName == null)
 			{
 				try
