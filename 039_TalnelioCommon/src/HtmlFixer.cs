@@ -89,7 +89,7 @@ namespace Talnelio.Common
                             // parent URL. Both branches assign the resolved value without its
                             // fragment.
                             if (sourceEcmType == "Opentext")
-                                href.Value = IsHrefEqualsUrl(href.Value, targetItemUrl)
+                                href.Value = IsHrefEqualsUrl(temp, targetItemUrl)
                                     ? UpdateTargetUrl(href.Value, targetItemUrl, sourceItemUrl, itemParentUrl)
                                     : targetItemUrl;
                             else
@@ -378,9 +378,9 @@ namespace Talnelio.Common
                 {
                     var word = words[wordCount];
                     var m = Regex.Match(word,
-                        @"a +href=\""(?<adress>[^""]+)\""( +title=\""[^""]+\"")? *>\[(?<displayname>[^\]]+)\] *<\/a>");
+                        @"^a +href=\""(?<adress>[^""]+)\""( +title=\""[^""]+\"")? *>\[(?<displayname>[^\]]+)\] *$");
 
-                    if (m.Success)
+                    if (m.Success && wordCount + 1 < words.Length && words[wordCount + 1].StartsWith("/a>"))
                     {
                         var displayName = HttpUtility.UrlDecode(m.Groups["displayname"].Value, Encoding.UTF8);
                         var address = m.Groups["adress"].Value;
@@ -394,6 +394,8 @@ namespace Talnelio.Common
                         }
 
                         sb.Append("&gt;");
+                        wordCount++;
+                        sb.Append(words[wordCount].Substring(3));
                     }
                     else {
                         // When the input has no '<' at all, the only piece is the whole input, and
@@ -403,6 +405,8 @@ namespace Talnelio.Common
                             return originalInput;
                         }
                         
+                        if (wordCount > 0)
+                            sb.Append('<');
                         sb.Append(word);
               
                     }

@@ -157,6 +157,34 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void CancelledListEditsLeaveTheRestoredPartsOnTheirRule()
+        {
+            var action = new Collect();
+            var rule = NewRule("reports", "Report", action);
+            var condition = rule.Conditions[0];
+            var added = new TitleContains("Q3");
+            rule.Conditions.BeginEdit();
+            rule.Actions.BeginEdit();
+            rule.Conditions.RemoveAt(0);
+            rule.Conditions.Add(added);
+            rule.Actions.Remove(action);
+            rule.Conditions.CancelEdit();
+            rule.Actions.CancelEdit();
+
+            Assert.Same(rule, condition.ParentRule);
+            Assert.Same(rule, action.ParentRule);
+            Assert.Null(added.ParentRule);
+        }
+
+        // 039 HtmlFixer: wiki page content as the Online handlers write it.
+        [Fact]
+        public void HtmlLinksBecomeWikiLinksAndTheOtherTagsStay()
+        {
+            Assert.Equal("<p>See &lt;Report|http://intranet/Pages/Report.aspx&gt; now</p>",
+                HtmlFixer.ConvertHtmlLinkToWikiLink("<p>See <a href=\"http://intranet/Pages/Report.aspx\">[Report]</a> now</p>"));
+        }
+
+        [Fact]
         public void RulePartListItemTakesItsTextFromTheEditorTheAttributeNames()
         {
             var item = new RulePartListViewItem(new TitleContains("Report"));
