@@ -54,7 +54,13 @@ namespace Talnelio.Common.LinkResolver
 
             webName = split[1];
             pathToRoot = split[0];
-            pathToRoot = pathToRoot.Insert(pathToRoot.LastIndexOf('/'), "/SitePages");
+            int lastSlash = pathToRoot.LastIndexOf('/');
+            if (lastSlash < 0)
+            {
+                return false;
+            }
+
+            pathToRoot = pathToRoot.Insert(lastSlash, "/SitePages");
             output = pathToRoot + "/" + webName;
             return true;
         }
