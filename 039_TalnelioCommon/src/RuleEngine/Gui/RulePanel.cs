@@ -165,9 +165,8 @@ namespace Talnelio.Common.RuleEngine.Gui
             EventHandler<RuleEventArgs> handler = this.RuleModified;
             if (handler != null)
             {
-                // The rule itself is passed as sender and the event args are null, so subscribers
-                // must not read the args.
-                handler(this._rule, null);
+                // The rule itself is passed as sender and is also carried in the event args.
+                handler(this._rule, new RuleEventArgs(this._rule));
             }
 
             // redisplay
