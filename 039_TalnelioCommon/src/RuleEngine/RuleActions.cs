@@ -280,10 +280,20 @@ namespace Talnelio.Common.RuleEngine
                 if (this._inEdit == true)
                 {
                     // Clear and AddRange are the base list methods, not this class's Add/Remove.
-                    // Restoring the list this way fires no ActionAdded or ActionRemoved, and it
-                    // changes neither parent rules nor ActionModified subscriptions.
+                    // Restoring the list this way fires no ActionAdded or ActionRemoved; parent
+                    // rules and ActionModified subscriptions are reset by hand around it.
+                    foreach (RuleAction ra in this)
+                    {
+                        ra.ParentRule = null;
+                        ra.ActionModified -= new EventHandler<RuleActionEventArgs>(RuleAction_ActionModified);
+                    }
                     this.Clear();
                     this.AddRange(this._ruleActionsData);
+                    foreach (RuleAction ra in this)
+                    {
+                        ra.ParentRule = this.ParentRule;
+                        ra.ActionModified += new EventHandler<RuleActionEventArgs>(RuleAction_ActionModified);
+                    }
                     this._ruleActionsData.Clear();
                     this._ruleActionsData = null;
 
