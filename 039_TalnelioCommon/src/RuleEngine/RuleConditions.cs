@@ -112,10 +112,18 @@ namespace Talnelio.Common.RuleEngine {
 
     public void CancelEdit() {
       if (_inEdit) {
-        // Restores membership through List.Clear and AddRange, so no Added or Removed events fire
-        // and subscriptions are not adjusted.
+        // Restores membership through List.Clear and AddRange, so no Added or Removed events fire;
+        // ParentRule and subscriptions are reset to match the restored membership.
+        foreach (var condition in this) {
+          condition.ConditionModified -= ConditionModifyHandler;
+          condition.ParentRule = null;
+        }
         Clear();
         AddRange(_ruleConditionsData);
+        foreach (var condition in this) {
+          condition.ParentRule = ParentRule;
+          condition.ConditionModified += ConditionModifyHandler;
+        }
         _ruleConditionsData.Clear();
         _ruleConditionsData = null;
         using(var enumerator = GetEnumerator()) {
