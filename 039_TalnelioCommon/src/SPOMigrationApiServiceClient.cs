@@ -374,7 +374,9 @@ namespace Talnelio.Common
                     throw new TalnelioException("DeleteMigrationPackage: Error: {0}", "", ex);
                 }
 
+                _CloseService(ispoMigrationApiService, true);
                 SPOMigrationApiSvc = null;
+                ispoMigrationApiService = GetSPOMigrationApiServiceWCF();
 
                 ispoMigrationApiService.DeleteMigrationPackage(packageId);
 
@@ -407,7 +409,9 @@ namespace Talnelio.Common
                     throw new TalnelioException("GetMigrationPackagesByDeployerId: Error: {0}", "", ex);
                 }
 
+                _CloseService(ispoMigrationApiService, true);
                 SPOMigrationApiSvc = null;
+                ispoMigrationApiService = GetSPOMigrationApiServiceWCF();
 
                 return ispoMigrationApiService.GetMigrationPackagesByDeployerId(deployerId);
 
@@ -439,7 +443,9 @@ namespace Talnelio.Common
             {
                 Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
 
+                _CloseService(ispoMigrationApiService, true);
                 SPOMigrationApiSvc = null;
+                ispoMigrationApiService = GetSPOMigrationApiServiceWCF();
 
                 bRes = ispoMigrationApiService.GetCompletedMigrationPackage();
 
@@ -472,7 +478,9 @@ namespace Talnelio.Common
             {
                 Log.WriteLine(LogLevel.Low, "SPOMigrationApiClient", "GetMigrationPackagesByDeployerId: Error: {0}", ex);
 
+                _CloseService(ispoMigrationApiService, true);
                 SPOMigrationApiSvc = null;
+                ispoMigrationApiService = GetSPOMigrationApiServiceWCF();
 
                 bRes = ispoMigrationApiService.RemoveCompletedMigrationPackage(package);
 
@@ -506,7 +514,9 @@ namespace Talnelio.Common
                     throw new TalnelioException("GetMigrationPackageByPackageId: Error: {0}", "", ex);
                 }
 
+                _CloseService(ispoMigrationApiService, true);
                 SPOMigrationApiSvc = null;
+                ispoMigrationApiService = GetSPOMigrationApiServiceWCF();
 
                 return ispoMigrationApiService.GetMigrationPackageByPackageId(packageId);
 
@@ -539,7 +549,9 @@ namespace Talnelio.Common
                     throw new TalnelioException("net_migration_api_get_migrationpackagebyjobid_error", "", ex);
                 }
 
+                _CloseService(ispoMigrationApiService, true);
                 SPOMigrationApiSvc = null;
+                ispoMigrationApiService = GetSPOMigrationApiServiceWCF();
 
                 return ispoMigrationApiService.GetMigrationPackageByJobId(jobId);
 
