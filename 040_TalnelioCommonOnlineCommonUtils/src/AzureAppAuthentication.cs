@@ -17,6 +17,7 @@ namespace Talnelio.Common.OnlineCommonUtils
     {
         private static AuthenticationResult AuthResult;
         private static string CacheToken = string.Empty;
+        private static string CacheTokenTenant = string.Empty;
         private static AzureConfigurations AzureConfigurations;
 
         /// <summary>
@@ -299,7 +300,7 @@ namespace Talnelio.Common.OnlineCommonUtils
         public static string GetAccessToken(string targetUrl, bool refreshToken = false)
         {
             AzureConfigurations.TenantId = GetTenantNameFromTargetUrl(targetUrl);
-            if (!string.IsNullOrEmpty(CacheToken) && !refreshToken) return CacheToken;
+            if (!string.IsNullOrEmpty(CacheToken) && !refreshToken && CacheTokenTenant == AzureConfigurations.TenantId) return CacheToken;
             if (!File.Exists(GetTokenPath()) | refreshToken)
             {
                 var authResult = GetAuthenticationResult(targetUrl).Result;
@@ -310,6 +311,7 @@ namespace Talnelio.Common.OnlineCommonUtils
                         outputFile.Write(authResult.AccessToken);
                     }
                     CacheToken = authResult.AccessToken;
+                    CacheTokenTenant = AzureConfigurations.TenantId;
                     return authResult.AccessToken;
                 }
                 else
@@ -320,6 +322,7 @@ namespace Talnelio.Common.OnlineCommonUtils
             else
             {
                 CacheToken = File.ReadAllText(GetTokenPath());
+                CacheTokenTenant = AzureConfigurations.TenantId;
                 return CacheToken;
             }
         }
