@@ -46,7 +46,8 @@ namespace Talnelio.Common.PnPCoreHandler
 
         /// <summary>
         /// Scans the target list items and returns the first whose MetaInfo SpsId matches
-        /// sourceItemId, ignoring case. Returns null when none matches or on any error.
+        /// sourceItemId, ignoring case. Returns null when none matches; errors reading the list
+        /// are passed to the caller.
         /// </summary>
         private static IListItem GetMatchingTargetItem(PnPContext clientContext1, string targetListUid, string sourceItemId)
         {
@@ -100,7 +101,7 @@ namespace Talnelio.Common.PnPCoreHandler
             catch (Exception ex)
             {
                 Log.WriteLine(LogLevel.Verbose, Const.PnPManagerLog, "Failed finding matching target item", ex);
-                return null;
+                throw;
             }
 
             //not found
