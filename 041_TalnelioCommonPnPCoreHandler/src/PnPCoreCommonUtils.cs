@@ -535,7 +535,7 @@ namespace Talnelio.Common.PnPCoreHandler
                                     // exception is the EventDate or EndDate of an item whose
                                     // fAllDayEvent is true, which keeps its value unchanged.
                                     if (!(string.Compare(propName, "EventDate", true) == 0 || string.Compare(propName, "EndDate", true) == 0) ||
-                                        !(propertyValueCollection["fAllDayEvent"] != null &&
+                                        !(propertyValueCollection.ContainsKey("fAllDayEvent") && propertyValueCollection["fAllDayEvent"] != null &&
                                           bool.TryParse(Convert.ToString(propertyValueCollection["fAllDayEvent"]), out isChecked) &&
                                           isChecked))
                                     {
@@ -861,7 +861,15 @@ namespace Talnelio.Common.PnPCoreHandler
                                                 try
                                                 {
                                                     var user = EnsureUser(parentWeb, x).Result;
-                                                    LoginNames.Add(user?.LoginName);
+                                                    if (user == null)
+                                                    {
+                                                        var group = EnsureGroup(parentWeb, x);
+                                                        LoginNames.Add(group?.LoginName);
+                                                    }
+                                                    else
+                                                    {
+                                                        LoginNames.Add(user.LoginName);
+                                                    }
                                                 }
                                                 catch
                                                 {

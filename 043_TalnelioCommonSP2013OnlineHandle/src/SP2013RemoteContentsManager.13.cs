@@ -35,9 +35,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public void UpdateItemProperties(MSOList spList, ListItem spItem, ClientRuntimeContext clientContext, Dictionary<string, object> properties, string webUrl, FileSystemObjectType itemType, string propertyBagMetaInfo, bool uselinkresolverservice, bool overrite, out bool reCommitProperties, bool isRetryItem)
         {
             bool allDayEvent = false;
-            if (spList.ServerTemplate == Talnelio.Common.MSOHandler.SPListTemplateType.Events)
+            if (spList.ServerTemplate == Talnelio.Common.MSOHandler.SPListTemplateType.Events && properties.ContainsKey("fAllDayEvent"))
             {
-                bool.TryParse(properties["fAllDayEvent"].ToString(), out allDayEvent);
+                bool.TryParse(Convert.ToString(properties["fAllDayEvent"]), out allDayEvent);
             }
             reCommitProperties = false;
 

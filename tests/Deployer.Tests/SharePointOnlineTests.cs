@@ -105,6 +105,24 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void EventDateOfAnItemWithoutAllDayFlagIsWritten()
+        {
+            const string siteUrl = "https://contoso.sharepoint.com/sites/dates";
+            var list = NewList(siteUrl, "Milestones", "<Field Type='DateTime' Name='EventDate' DisplayName='EventDate' />");
+            var start = new DateTime(2021, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+            using (var context = PnPCoreAuthentication.GetPnPCoreClientContext(siteUrl).Result)
+            {
+                var pnpList = context.Web.Lists.GetById(list.Id);
+                var recommit = new Dictionary<string, object>();
+                var recommitNeeded = false;
+                var props = PnPCoreCommonUtils.ConvertDeployerObjectDictionaryToPnPObjectDictionary(pnpList, context.Web, pnpList.Fields.ToList(),
+                    new Dictionary<string, object> { { "EventDate", start } }, siteUrl, false, recommit, ref recommitNeeded);
+
+                Assert.Equal(context.Web.RegionalSettings.TimeZone.UtcToLocalTime(start), props["EventDate"]);
+            }
+        }
+
+        [Fact]
         public void UnknownTermGivesNoLookupId()
         {
             const string siteUrl = "https://contoso.sharepoint.com/sites/taxmissing";
