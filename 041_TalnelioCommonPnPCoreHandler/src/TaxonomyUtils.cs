@@ -47,7 +47,7 @@ namespace Talnelio.Common.PnPCoreHandler
                 {
                     Name = "IdForTerm",
                     Condition = Condition.Equal,
-                    Type = FieldDataType.Number,
+                    Type = FieldDataType.Text,
                     Value = termId.ToString()
                 }
             }, Condition.None, ViewScope.FilesOnly).ToList();
