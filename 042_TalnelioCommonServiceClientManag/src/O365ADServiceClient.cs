@@ -159,6 +159,8 @@ namespace Talnelio.Common.ServiceClientManager
                 // false even if the caller passed false, so a second fault throws.
                 Dispose();
                 _service = CreateService();
+                if (!retry)
+                    throw;
                 return ReadFromService(Body, false);
             }
             catch (Exception ex)
