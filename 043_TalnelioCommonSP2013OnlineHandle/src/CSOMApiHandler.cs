@@ -836,12 +836,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			}
 			catch (Exception ex)
 			{
-				// Failures here are logged and not rethrown, so callers get no sign that the
-				// assignment was not made. The same holds for the other role add and remove
-				// methods below.
+				// Failures here are logged and rethrown, as in AddGroupToRole below. The role
+				// remove methods below only log failures, so callers get no sign that a removal
+				// was not made.
 				Log.WriteLine(MANAGERLOG, "Failed adding user collection to Role.Role : " + roleName + " Users : "
 					+ string.Join(",", usersToAdd.Select(d => d.Value.LoginName).ToArray())
 					, ex);
+				throw;
 			}
 		}
 
@@ -859,7 +860,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				foreach (var userToDelete in usersToDelete)
 				{
 					Principal user = context.Web.SiteUsers.GetByLoginName(userToDelete.Value.LoginName);
-					context.Web.RoleAssignments.Add(user, collRoleDefinitionBinding).DeleteObject();
+					var roleAssignment = context.Web.RoleAssignments.GetByPrincipal(user);
+					roleAssignment.RoleDefinitionBindings.Remove(role);
+					roleAssignment.Update();
 				}
 				context.ExecuteQueryWithIncrementalRetry();
 			}
@@ -887,6 +890,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			catch (Exception ex)
 			{
 				Log.WriteLine(MANAGERLOG, "Failed adding Group '" + group.Name + "' to Role '" + roleName + "'", ex);
+				throw;
 			}
 		}
 
@@ -900,7 +904,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				var collRoleDefinitionBinding = new RoleDefinitionBindingCollection(context);
 				collRoleDefinitionBinding.Add(role);
 				Principal groupPrincipal = context.Web.SiteGroups.GetByName(group.Name);
-				context.Web.RoleAssignments.Add(groupPrincipal, collRoleDefinitionBinding).DeleteObject();
+				var roleAssignment = context.Web.RoleAssignments.GetByPrincipal(groupPrincipal);
+				roleAssignment.RoleDefinitionBindings.Remove(role);
+				roleAssignment.Update();
 				context.ExecuteQueryWithIncrementalRetry();
 			}
 			catch (Exception ex)
@@ -1496,16 +1502,16 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			list.Name = oList.EntityTypeName;
 			list.Title = oList.Title;
 			list.Description = oList.Description;
-			list.ForceCheckout = list.ForceCheckout;
-			list.EnableMinorVersion = list.EnableMinorVersion;
+			list.ForceCheckout = oList.ForceCheckout;
+			list.EnableMinorVersion = oList.EnableMinorVersions;
 			list.EnableModeration = oList.EnableModeration;
 			list.EnableVersioning = oList.EnableVersioning;
 			list.EnableAttachments = oList.EnableAttachments;
 			list.Version = null; //Ignored in 2013
-			var rootFolderName = oList.RootFolder.UniqueId.ToString();
+			var rootFolderName = oList.RootFolder.ServerRelativeUrl;
 			Uri rootFolderUrl;
-			// The root folder's UniqueId is combined with the site URL as a relative segment. If
-			// that fails, Url is left unset and only a log line is written.
+			// The root folder's server-relative URL is combined with the site URL. If that fails,
+			// Url is left unset and only a log line is written.
 			if (!Uri.TryCreate(new Uri(list.ParentSiteUrl), rootFolderName, out rootFolderUrl))
 			{
 				Logging.LogWriteLine("Something wrong with the RootFolderUrl. SiteUrl: '{0}' - RootFolder: '{1}'",

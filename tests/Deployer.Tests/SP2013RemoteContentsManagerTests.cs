@@ -285,5 +285,25 @@ namespace Deployer.Tests
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
         }
+
+        [Fact]
+        public void AListAsTheUploadReadsItKeepsItsCheckOutAndMinorVersionsAndItsAddress()
+        {
+            const string siteUrl = "https://litware.sharepoint.com/sites/checkout";
+            StandInTenant.CreateSiteCollection(siteUrl, "Check-out");
+            var library = new ClientContext(siteUrl).Web.Lists.GetByTitle("Documents");
+            library.ForceCheckout = true;
+            library.EnableMinorVersions = true;
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+
+            // The list as the upload of a document reads it (SP2013RemoteContentsManager.11.cs), before its check-out.
+            var list = ((ApiHandlerBase)typeof(SP2013RemoteContentsManager).GetField("SharePointApiHandler", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .GetValue(manager)).ReadList(siteUrl, library.Id.ToString());
+
+            Assert.Equal(new object[] { true, true, siteUrl + "/Shared Documents" }, new object[] { list.ForceCheckout, list.EnableMinorVersion, list.Url });
+        }
+
     }
 }
