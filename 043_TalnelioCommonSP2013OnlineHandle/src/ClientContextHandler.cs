@@ -249,6 +249,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             newFile.ListItemAllFields[p.Name] = p.Value;
                         }
 
+                        newFile.ListItemAllFields.UpdateOverwriteVersion();
                         newFile.CheckIn(uploadMessage.Metadata.CheckInComment, CheckinType.OverwriteCheckIn);
                         var item = newFile.ListItemAllFields;
                         newFile.Update();
@@ -333,6 +334,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     {
                                         newFile.ListItemAllFields[p.Name] = p.Value;
                                     }
+                                    newFile.ListItemAllFields.UpdateOverwriteVersion();
                                     newFile.CheckIn(uploadMessage.Metadata.CheckInComment, CheckinType.OverwriteCheckIn);
 
                                     newFile.Update();
