@@ -232,9 +232,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                         return _url.Substring(startIndex, indexLastSlash - startIndex).Trim(StringSplits.Slashes);
                     }
-                    // Without a list or site URL, this cuts one character before the last slash,
-                    // unlike FolderUrl.
-                    return _url.Substring(0, indexLastSlash - 1);
+                    // Without a list or site URL, this returns the path up to the last slash,
+                    // like FolderUrl.
+                    return _url.Substring(0, indexLastSlash);
                 }
                 return string.Empty;
             }
@@ -333,10 +333,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
             clone.Properties = new PropertyCollection(clone.Properties);
             for (int i = 0; i < clone.Properties.Count; i++)
             {
-                // The dictionary was filled before these per-property clones, so it still points
-                // at the original Property objects.
+                // The dictionary was filled before these per-property clones, so it is rebuilt
+                // after the loop to point at the cloned Property objects.
                 clone.Properties[i] = clone.Properties[i].Clone() as Property;
             }
+            clone.Properties = clone.Properties;
             return clone;
         }
     }
