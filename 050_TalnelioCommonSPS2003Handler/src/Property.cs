@@ -1197,7 +1197,8 @@ namespace Talnelio.Common.SPS2003Handler
         /// </summary>
         public static void ClearPropSetCache()
         {
-            _ListId2PropertySet.Clear();
+            lock (Property._ListId2PropertySet)
+                _ListId2PropertySet.Clear();
         }
 
         /// <summary>
@@ -1208,9 +1209,12 @@ namespace Talnelio.Common.SPS2003Handler
         {
             Dictionary<string, string> propSet;
 
-            if (_ListId2PropertySet.TryGetValue(listId.ToString(), out propSet))
+            lock (Property._ListId2PropertySet)
             {
-                return propSet;
+                if (_ListId2PropertySet.TryGetValue(listId.ToString(), out propSet))
+                {
+                    return propSet;
+                }
             }
 
             return null;
@@ -1242,9 +1246,9 @@ namespace Talnelio.Common.SPS2003Handler
                 }
             }
 
-            // This lock is taken on the instance, not on the shared dictionary that SetName locks,
-            // so it does not serialize reads here against writes made through SetName.
-            lock (this)
+            // This lock is taken on the shared dictionary that SetName locks, so reads here are
+            // serialized against writes made through SetName.
+            lock (Property._ListId2PropertySet)
             {
 
                 Dictionary<string, string> propSet;
