@@ -85,7 +85,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     // value is resolved as one link. For example, "a, a" goes to
                                     // the else path, while "a, Home" resolves a and keeps ",
                                     // Home".
-                                    if (commaPosition > 0 && !(urlOnly.Equals(data.Substring(commaPosition + 2))))
+                                    if (commaPosition > 0 && !(urlOnly.Equals(data.Substring(Math.Min(commaPosition + 2, data.Length)))))
                                     {
                                         // Commas in the resolved url are encoded as %2C so they
                                         // are not read as the url/description separator.
@@ -113,10 +113,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     object ecmType;
                                     string uidValue = string.Empty;
 
-                                    if (remote_ecm_type == string.Empty && metaData.Properties.TryGetValue(
+                                    if (metaData.Properties.TryGetValue(
                                             "{DFC8691F-2432-4741-B780-3CAE3235A612}", out ecmType))
                                     {
-                                        remote_ecm_type = DERemoteUtilityInternal.GetSourceEcmType(Convert.ToString(ecmType));
+                                        if (remote_ecm_type == string.Empty)
+                                            remote_ecm_type = DERemoteUtilityInternal.GetSourceEcmType(Convert.ToString(ecmType));
                                         uidValue = DERemoteUtilityInternal.GetUID(Convert.ToString(ecmType));
                                     }
 
