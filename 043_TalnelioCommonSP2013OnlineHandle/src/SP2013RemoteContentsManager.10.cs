@@ -203,8 +203,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
             catch (Exception ex)
             {
                 // list is assigned before any query runs, so its Title may not be loaded when an
-                // early query fails; the fallback message covers a null list.
-                if (list != null)
+                // early query fails; the fallback message covers a null list or an unloaded Title.
+                if (list != null && list.IsPropertyAvailable("Title"))
                 {
                     Logging.LogWriteLine("Failed to order fields in content type for list: '{0}'", list.Title, ex);
                 }
