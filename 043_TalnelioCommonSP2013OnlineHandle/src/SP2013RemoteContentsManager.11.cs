@@ -221,7 +221,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             String serverRelativeSiteUrl = spSiteObj.ServerRelativeUrl;
                             // The page layout is looked up in the master page gallery under the
                             // site collection's server-relative URL.
-                            Microsoft.SharePoint.Client.File fp = clientContext.Site.RootWeb.GetFileByServerRelativeUrl(serverRelativeSiteUrl + "/_catalogs/masterpage/EnterpriseWiki.aspx");
+                            Microsoft.SharePoint.Client.File fp = clientContext.Site.RootWeb.GetFileByServerRelativeUrl(serverRelativeSiteUrl.TrimEnd('/') + "/_catalogs/masterpage/EnterpriseWiki.aspx");
                             Microsoft.SharePoint.Client.ListItem fpItem = fp.ListItemAllFields;
 
                             // The page name is the last segment of the decoded server-relative
@@ -446,16 +446,17 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             if (taxKeywordPropertyValue is string[])
                             {
                                 string[] taxKeyword = taxKeywordPropertyValue as string[];
+                                DateTime keywordsModifiedDT = !string.IsNullOrEmpty(sourceItemModifiedDT) ? Convert.ToDateTime(sourceItemModifiedDT) : (uploadMessage.Metadata.Properties.TryGetValue("Created_x0020_Date", out object createdDT) && createdDT is DateTime) ? (DateTime)createdDT : DateTime.Now;
                                 // The title is compared without regard to case. Only a real
                                 // difference passes the source title along with the keywords.
                                 if (isMicrosoftOfficeDocument && String.Compare(itemTitle.ToString(), propertyTitle.ToString(), true) != 0)
                                 {
                                     // update title in metadata when title is modified in office document
-                                    UpdateItemEnterpriseKeywordsField(clientContext, list, "TaxKeyword", taxKeyword.ToArray(), listItem, editor.ToString(), propertyTitle.ToString(), Convert.ToDateTime(sourceItemModifiedDT));
+                                    UpdateItemEnterpriseKeywordsField(clientContext, list, "TaxKeyword", taxKeyword.ToArray(), listItem, editor.ToString(), propertyTitle.ToString(), keywordsModifiedDT);
                                 }
                                 else
                                 {
-                                    UpdateItemEnterpriseKeywordsField(clientContext, list, "TaxKeyword", taxKeyword.ToArray(), listItem, editor.ToString(), string.Empty, Convert.ToDateTime(sourceItemModifiedDT));
+                                    UpdateItemEnterpriseKeywordsField(clientContext, list, "TaxKeyword", taxKeyword.ToArray(), listItem, editor.ToString(), string.Empty, keywordsModifiedDT);
                                 }
                                 // The flag is set only when the keywords arrive as string[]. Any
                                 // other shape falls through to the title-only update below.
