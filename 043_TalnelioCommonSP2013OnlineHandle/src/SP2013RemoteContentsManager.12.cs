@@ -267,6 +267,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     }
                     catch
                     {
+                        throw;
                     }
                     response.ReCommitProperties = reCommitProperties;
                     response.ItemVersionsMetadata.Add(itemMetadata);
@@ -683,17 +684,20 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                     clientContext.ExecuteQueryWithIncrementalRetry();
 
-                    LogWriteLine("Setting ModerationStatus of item");
-
-                    var moderationStatusUpdateValue = new ListItemFormUpdateValue()
+                    if (moderationStatus != -1)
                     {
-                        FieldName = "_ModerationStatus",
-                        FieldValue = ((int)moderationStatus).ToString()
-                    };
+                        LogWriteLine("Setting ModerationStatus of item");
 
-                    fieldValues = new List<ListItemFormUpdateValue>() { moderationStatusUpdateValue };
-                    ClientContextHandler.ValidateUpdateListItem(listItem, fieldValues, true, string.Empty);
-                    clientContext.ExecuteQueryWithIncrementalRetry();
+                        var moderationStatusUpdateValue = new ListItemFormUpdateValue()
+                        {
+                            FieldName = "_ModerationStatus",
+                            FieldValue = ((int)moderationStatus).ToString()
+                        };
+
+                        fieldValues = new List<ListItemFormUpdateValue>() { moderationStatusUpdateValue };
+                        ClientContextHandler.ValidateUpdateListItem(listItem, fieldValues, true, string.Empty);
+                        clientContext.ExecuteQueryWithIncrementalRetry();
+                    }
                 }
                 catch (Exception ex)
                 {
