@@ -523,7 +523,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // Duplicate checking uses the configured target field and falls back to the file name
             // when none is set.
             string headerText = string.IsNullOrEmpty(Options.OptionTargetFieldToCheckForDuplicates) ? "FileLeafRef" : Options.OptionTargetFieldToCheckForDuplicates;
-            string sitefield = siteurl.Substring(siteurl.LastIndexOf('/') + 1);
+            string sitefield = Uri.UnescapeDataString(new Uri(siteurl).AbsolutePath).TrimEnd('/');
             List<DeploymentListItem> items = new List<DeploymentListItem>();
             foreach (ListItem item in targetItems)
             {
