@@ -207,13 +207,17 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (!String.IsNullOrEmpty(contentTypePresentReference.ContentTypeId))
                 {
                     LogER("Adding Content Type '{0}' ({1}) to List '{2}'.", ctData.Name, ctData.Id, listToCreate.Url);
-                    listToCreate.ContentTypes[index] =
+                    SPContentTypeData ctDataParentRet =
                         AddContentTypeToList(contentTypePresentReference.ContentTypeId,
                                              listToCreate.ParentSite.Url, listToCreate, contentTypePresentReference.ContentTypePresentWebUrl
                                                 );
-                    AddRemoveMissingContentTypeFields(listToCreate, fieldData,
+                    if (ctDataParentRet != null)
+                    {
+                        listToCreate.ContentTypes[index] = ctDataParentRet;
+                        AddRemoveMissingContentTypeFields(listToCreate, fieldData,
                                                           listToCreate.ContentTypes[index].Fields,
-                                                      listToCreate.ContentTypes[index].Name, addedProperty, columnContentTypesMappingDictionary);
+                                                          listToCreate.ContentTypes[index].Name, addedProperty, columnContentTypesMappingDictionary);
+                    }
                 }
                 //if content type not found in site that we are migrating neither on parent web url then only create that content type manually
                 else
