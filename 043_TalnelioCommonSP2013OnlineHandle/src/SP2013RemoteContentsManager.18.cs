@@ -274,7 +274,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     else
                                     {
                                         //Delete all items
-                                        foreach (var ctxItem in collection)
+                                        foreach (var ctxItem in collection.ToList())
                                         {
                                             // Each match is deleted in its own round trip, so a
                                             // failure partway through leaves the earlier matches
