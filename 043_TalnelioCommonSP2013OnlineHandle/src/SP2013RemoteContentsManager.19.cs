@@ -472,7 +472,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (p == null)
                     return;
 
-                if (propNameHash.ContainsKey(p.Name))
+                if (!propNameHash.TryAdd(p.Name, true))
                     return;
 
                 lock (props)
