@@ -234,14 +234,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     // The suffix is appended to the title built so far. For
                                     // example, "Status" becomes "Status1", then "Status12" if the
                                     // loop runs again. The loop continues while CheckColumnExist
-                                    // reports the internal name among earlier new names.
+                                    // reports the new title among earlier new names.
                                     var namePostFix = 0;
                                     var isValid = true;
                                     while (isValid)
                                     {
                                         namePostFix++;
                                         spFieldData.Title = spFieldData.Title + namePostFix;
-                                        isValid = CheckColumnExist(spFieldData.InternalName);
+                                        isValid = CheckColumnExist(spFieldData.Title);
                                     }
                                 }
                                 renamedCol.NewName = spFieldData.Title;
@@ -272,7 +272,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         //Open the parent web
                         try
                         {
-                            currentWeb = clientContext.Site.OpenWebById(currentWeb.ParentWeb.Id);
+                            currentWeb = parentWebId == Guid.Empty ? null : clientContext.Site.OpenWebById(parentWebId);
                             // The next pass uses the parent ID already read for this web, so the
                             // cache lookup finds the parent's entry.
                             webIdToCheck = parentWebId;
