@@ -147,8 +147,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     }
                     else
                     {
-                        // When the list already exists, listXml is still null here, so this branch
-                        // runs only with whatever listXml holds at that point.
+                        // When the list already exists, its XML is read by name so the server
+                        // template can be compared.
+                        listXml = GetListXml(listToCreate.ParentSite.Url, listToCreate.Name);
                         if (listToCreate.ServerTemplate.ToString() != listXml.Attributes["ServerTemplate"].Value)
                             throw new Exception($" A list with name '{listToCreate.Name}' already exists in this site. Try reloading the site if the list is not loaded in deployer.");
                     }

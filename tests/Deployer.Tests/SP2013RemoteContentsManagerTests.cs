@@ -305,5 +305,24 @@ namespace Deployer.Tests
             Assert.Equal(new object[] { true, true, siteUrl + "/Shared Documents" }, new object[] { list.ForceCheckout, list.EnableMinorVersion, list.Url });
         }
 
+        [Fact]
+        public void AListMadeFromACustomListTemplateIsTakenAsTheListToDeployInto()
+        {
+            const string siteUrl = "https://litware.sharepoint.com/sites/fromtemplate";
+            StandInTenant.CreateSiteCollection(siteUrl, "From template");
+            var made = new ClientContext(siteUrl).Web.Lists.Add(new ListCreationInformation { Title = "Contracts", TemplateType = 100 });
+            var netConfig = new SPS2003NetworkConfiguration();
+            netConfig.SetGlobalCredentials("deployer", "secret");
+            var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
+
+            // The committer's call after it made the list from its custom template (SPS2007Committer.ConcreteCreateList).
+            var spList = new SPList("Contracts", siteUrl + "/Lists/Contracts", new Site(Guid.Empty, "From template", siteUrl), made.Id, "", false, false, true, 100, SPBaseType.GenericList);
+            spList.Properties = new PropertyCollection();
+            spList.ContentTypes = new List<Talnelio.Common.SPS2007Handler.ContentTypes.SPContentTypeData>();
+            spList.ContentTypeOrder = new List<string>();
+            var created = manager.CreateList(spList, true, new Dictionary<string, string>(), new List<Talnelio.Common.SPS2007Handler.ContentTypes.SPContentTypeData>(), new List<Talnelio.Common.SPS2007Handler.ContentTypes.SPContentTypeData>());
+
+            Assert.Equal(made.Id, created.Guid);
+        }
     }
 }
