@@ -357,9 +357,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         addRoles.Add(node);
                 }
 
-                // BreakSiteInheritance is called only when the web already has unique assignments
+                // BreakSiteInheritance is called only when the web still inherits its assignments
                 // and is not the root site.
-                if (spWeb.HasUniqueRoleAssignments && !isRootSite)
+                if (!spWeb.HasUniqueRoleAssignments && !isRootSite)
                 {
                      DERemoteUtilityInternal.BreakSiteInheritance(siteUrl, true, true);
                 }
