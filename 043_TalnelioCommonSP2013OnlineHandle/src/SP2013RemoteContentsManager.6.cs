@@ -405,7 +405,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     ListUrl = listname,
                     WebUrl = weburl,
                     UniqueProp = Options.OptionTargetFieldToCheckForDuplicates,
-                    UniqueValue = (item[targetName]).ToString()
+                    UniqueValue = Convert.ToString(item[targetName])
                 };
 
                 itemList.Add(newitem);
