@@ -521,11 +521,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 }
                 else if (contentType == null)
                 {
-                    Logging.LogWriteLine("Failed to add ContentType to List '{0}'", list.Title, ex);
+                    Logging.LogWriteLine("Failed to add ContentType to List '{0}'", list.IsPropertyAvailable("Title") ? list.Title : listId.ToString(), ex);
                 }
                 else
                 {
-                    Logging.LogWriteLine("Failed to add ContentType '{0}' to List '{1}'", contentType.Name, list.Title, ex);
+                    Logging.LogWriteLine("Failed to add ContentType '{0}' to List '{1}'", contentType.IsPropertyAvailable("Name") ? contentType.Name : parentContentTypeId, list.IsPropertyAvailable("Title") ? list.Title : listId.ToString(), ex);
                 }
                 throw new System.ServiceModel.FaultException<System.ServiceModel.ExceptionDetail>(new System.ServiceModel.ExceptionDetail(ex), ex.Message);
             }
@@ -706,8 +706,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                 // columns keep their links.
                                 if (string.Compare(fld.Group, "_Hidden") != 0 || ((!fld.Hidden) && (!fld.ReadOnlyField)) ||
                                     (string.Compare(fld.Group, "_Hidden") != 0 || (!fld.ReadOnlyField) ||
-                                     ((string.Compare(fld.Group, "_Hidden") == 0) && (fld.Hidden) && (fld.ReadOnlyField)) ||
-                                     ((string.Compare(fld.Group, "_Hidden") == 0) && (fld.ReadOnlyField))
+                                     ((string.Compare(fld.Group, "_Hidden") == 0) && (fld.Hidden) && (!fld.ReadOnlyField)) ||
+                                     ((string.Compare(fld.Group, "_Hidden") == 0) && (!fld.ReadOnlyField))
                                     )
                                    )
                                 {
