@@ -611,7 +611,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 }
                 else if (spContentType == null)
                 {
-                    Logging.LogWriteLine("Failed to create ContentType in List '{0}'", list.Title, ex3);
+                    Logging.LogWriteLine("Failed to create ContentType in List '{0}'", listId.ToString(), ex3);
                 }
                 else
                 {
@@ -687,7 +687,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     }
                     catch (Exception ex)
                     {
-                        Logging.LogWriteLine("Failed to delete field '{0}' from ContentType '{1}' in list '{2}'", fieldname, contentTypeToFieldsFrom.Name, spList.Title, ex);
+                        Logging.LogWriteLine("Failed to delete field '{0}' from ContentType '{1}' in list '{2}'", fieldname, contentTypeToFieldsFrom.Name, strListName, ex);
                     }
                 }
             }
