@@ -66,6 +66,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (destContentType.ReadOnly)
                 {
                     destContentType.ReadOnly = false;
+                    destContentType.Update(false);
                     ctxDest.ExecuteQueryWithIncrementalRetry();
                 }
 
