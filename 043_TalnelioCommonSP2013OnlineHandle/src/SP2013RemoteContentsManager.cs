@@ -108,11 +108,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
             {
                 Log.WriteLine(LogLevel.Error, "Calling GetStringResources");
                 var cacheManager = CacheFactory.GetCacheManager();
-                // A single fixed cache key is used whatever the web URL or LCIDs are, so the first
-                // successful result is returned for every later call while it stays cached.
-                if (cacheManager.Contains("O365StringResources"))
+                // The cache key includes the web URL and LCIDs, so each combination is cached
+                // separately.
+                var cacheKey = "O365StringResources|" + webUrl + "|" + string.Join(",", lcIds.Select(i => i.ToString()).ToArray());
+                if (cacheManager.Contains(cacheKey))
                 {
-                    return cacheManager.GetData("O365StringResources") as SPStringResource;
+                    return cacheManager.GetData(cacheKey) as SPStringResource;
                 }
                 var SPStringResources = new SPStringResource();
                 // Page URLs are reduced to their web URL before the resources request.
@@ -128,7 +129,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     var lcid = int.Parse(resource.Key);
                     SPStringResources.Add(lcid, resource.Value);
                 }
-                cacheManager.Add("O365StringResources", SPStringResources);
+                cacheManager.Add(cacheKey, SPStringResources);
                 return SPStringResources;
             }
             catch (Exception ex)
