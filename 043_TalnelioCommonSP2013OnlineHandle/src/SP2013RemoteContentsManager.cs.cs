@@ -558,7 +558,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         // back into the properties after md is built.
                         if (kvp.Value is ArrayList)
                         {
-                            var array = (kvp.Value as ArrayList).ToArray(typeof(string)) as string[];
+                            var array = (kvp.Value as ArrayList).Cast<object>().Select(o => o == null ? null : o.ToString()).ToArray();
                             propertiesLookup.Add(kvp.Key, array);
                         }
                     }
