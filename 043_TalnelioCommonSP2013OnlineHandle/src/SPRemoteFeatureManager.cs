@@ -211,6 +211,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                             continue;
                                         }
 
+                                        feature = base.ContainsFeature(lcid, id) ? base.GetFeature(lcid, id) : feature;
+
                                         // Path for reading the list's files
                                         var parentDir = Directory.GetParent(listInstFile).FullName;
 
