@@ -325,7 +325,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                                             if (listTemplateIdFromFeature == Guid.Empty)
                                             {
-                                                ListTemplate template = GetCustomWebListTemplate(Directory.GetParent(listTemplatesFeatureId).FullName, featureListNode, lcid, quickLaunchEnabledLists, false);
+                                                ListTemplate template = GetCustomWebListTemplate(Directory.GetParent(listTemplatesFeatureId).FullName, featureListNode.NextSibling, lcid, quickLaunchEnabledLists, false);
                                                 if (template != null && !templateListsByServerTemplateID.ContainsKey(template.ServerTemplate))
                                                 {
                                                     template.IsHidden = template.IsHidden || isTemplateFromFeature;
@@ -392,7 +392,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                             if (templateListsByServerTemplateID.TryGetValue(templateType, out ListTemplate listTemplate))
                                             {
                                                 XmlDocument featureListDoc = new XmlDocument();
-                                                featureListDoc.Load(customSchemaPath);
+                                                if (!string.IsNullOrEmpty(customSchemaFile))
+                                                {
+                                                    featureListDoc.Load(customSchemaPath);
+                                                }
 
                                                 bool isHiddenWeb_templateType = ((ListTemplate)listTemplate).IsHidden;
                                                 bool isHiddenList_templateType = ((ListTemplate)listTemplate).IsHiddenList;
