@@ -3,8 +3,8 @@ using System;
 namespace Talnelio.Common.SP2013OnlineHandler
 {
     /// <summary>
-    /// Holds one zone's rules in a single static field shared by every call, so concurrent
-    /// conversions for different zones can overwrite each other's rules between loading and use.
+    /// Holds one zone's rules in a per-thread static field, so concurrent conversions for
+    /// different zones on different threads each keep their own rules between loading and use.
     /// </summary>
     internal class SPS2003TimeZoneHelper
     {
@@ -37,6 +37,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         #region Fields (1)
 
+		[ThreadStatic]
 		private static TZI _tzi;
 		
 		#endregion Fields
@@ -153,9 +154,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 if (tempDateTime == DateTime.MinValue)
                     return tempDateTime;
                 tempDateTime = tempDateTime.AddMinutes(-(tzi.Bias));
-                // Here the test runs on the UTC input, not on the shifted local time, so values
-                // within a few hours of a transition can be judged against the wrong side of it.
-                if (IsDaylightSavings(dateTime))
+                // Here the test runs on the shifted local standard time, not on the UTC input.
+                if (IsDaylightSavings(tempDateTime))
                 {
                     // Mirrors ConvertToUTC: with Bias 300 and DaylightBias -60, 14:00 UTC gives
                     // 14:00 - 300 + 60 = 10:00 local.

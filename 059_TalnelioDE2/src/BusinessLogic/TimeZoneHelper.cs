@@ -11,9 +11,10 @@ namespace Talnelio.DE2.BusinessLogic
     {
         #region Fields
         /// <summary>
-        /// Shared static state reloaded on every conversion. This makes concurrent calls with
-        /// different zones interfere with each other.
+        /// Per-thread static state reloaded on every conversion, so concurrent calls with
+        /// different zones on different threads keep their own rules.
         /// </summary>
+        [ThreadStatic]
         private static TZI _tzi;
         #endregion
         #region Methods
@@ -111,7 +112,7 @@ namespace Talnelio.DE2.BusinessLogic
             // applies during daylight time.
             localTime = localTime.AddMinutes(-tzi.Bias);
 
-            if (IsDaylightSavings(dateTime))
+            if (IsDaylightSavings(localTime))
             {
                 localTime = localTime.AddMinutes(-tzi.DaylightBias);
             }
