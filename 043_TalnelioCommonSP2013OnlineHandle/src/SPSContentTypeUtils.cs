@@ -199,7 +199,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         /// <summary>
         /// Copies every property that carries SPPropertyAttribute, using the attribute's Name or
-        /// else the property name to find a same-named property on the source. iterateSource picks
+        /// else the property name to find a same-named property on the other object. iterateSource picks
         /// whose attributes are read. Values are copied when types match or the target is a string;
         /// null values, missing properties and any exception are ignored per property.
         /// </summary>
@@ -207,6 +207,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             var attributes = TypeDescriptor.GetProperties(iterateSource ? source : target);
             Type sourceType = source.GetType();
+            Type lookupType = iterateSource ? target.GetType() : sourceType;
             Parallel.ForEach(attributes.Cast<PropertyDescriptor>(), new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount },
             prop =>
             {
@@ -222,12 +223,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (String.IsNullOrEmpty(name))
                         name = prop.Name;
 
-                    PropertyInfo sourceProp = sourceType.GetProperty(name);
+                    PropertyInfo sourceProp = lookupType.GetProperty(name);
 
                     if (sourceProp == null)
                     {
                         // The second lookup also finds non-public instance properties.
-                        sourceProp = sourceType.GetProperty(name,
+                        sourceProp = lookupType.GetProperty(name,
                             BindingFlags.Instance |
                             BindingFlags.Public |
                             BindingFlags.NonPublic |
@@ -238,11 +239,18 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         }
                     }
 
-                    object value = sourceProp.GetValue(source, null);
+                    object value = iterateSource ? prop.GetValue(source) : sourceProp.GetValue(source, null);
                     if (value == null)
                         return;
 
-                    if (prop.PropertyType == sourceProp.PropertyType)
+                    if (iterateSource)
+                    {
+                        if (sourceProp.PropertyType == prop.PropertyType)
+                            sourceProp.SetValue(target, value, null);
+                        else if (sourceProp.PropertyType == typeof(string))
+                            sourceProp.SetValue(target, value.ToString(), null);
+                    }
+                    else if (prop.PropertyType == sourceProp.PropertyType)
                         prop.SetValue(target, value);
                     else if (prop.PropertyType == typeof(string))
                         prop.SetValue(target, value.ToString());
@@ -484,10 +492,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     contentTypeData = RenameContentTypeFields(contentTypeData, renamedColumns);
                 }
 
-                // Fields are added in parallel on the shared ClientContext; a field that fails
+                // Fields are added one at a time on the shared ClientContext; a field that fails
                 // both the normal and the case-adjusted attempt is logged and skipped, and the
                 // content type is still created.
-                Parallel.ForEach(contentTypeData.Fields, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount },
+                Parallel.ForEach(contentTypeData.Fields, new ParallelOptions() { MaxDegreeOfParallelism = 1 },
                     field =>
                     {
                         string FieldName = field.InternalName;
@@ -590,9 +598,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         {
                             XmlDocument schemaXmlDoc = new XmlDocument();
                             schemaXmlDoc.LoadXml(field.SchemaXml);
-                            // A schema with no text content is rebuilt from the field's type,
-                            // name, title, description, group and choices instead.
-                            if (String.IsNullOrEmpty(schemaXmlDoc.InnerText))
+                            // A schema whose root element has no attributes is rebuilt from the
+                            // field's type, name, title, description, group and choices instead.
+                            if (schemaXmlDoc.DocumentElement == null || !schemaXmlDoc.DocumentElement.HasAttributes)
                             {
                                 string xml = GetSchemaXmlForfied(fieldName, field);
                                 schemaXmlDoc.LoadXml(xml);
