@@ -16,11 +16,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
             var query = new CamlQuery();
 
             query.ViewXml =
-               @"<View> 
+               $@"<View> 
                             <Query> 
                                 <OrderBy Override='TRUE'><FieldRef Name='ID'  Ascending='TRUE'/></OrderBy> 
                             </Query>
-                          <RowLimit Paged='TRUE'>7000</RowLimit>
+                          <RowLimit Paged='TRUE'>{chunkSize}</RowLimit>
                          </View>";
 
             while (true)
@@ -36,9 +36,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 catch (Exception e)
                 {
                     Console.WriteLine($"{e}");
-                    // A failed page is written to the console and ends the enumeration quietly, so
-                    // the caller sees only the pages already returned.
+                    // A failed page is written to the console and passed on to the caller, so
+                    // a partial list is never taken as complete.
                     failed = true;
+                    throw;
                 }
 
                 if (failed)
