@@ -204,6 +204,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // ExecuteQuery runs.
             clientContext.AddQueryIdAndResultObject(updateAction.Id, new ClientListResultHandler<ListItemFormUpdateValue>(errors));
             clientContext.ExecuteQuery();
+            var failedFields = errors.Where(e => e.HasException).ToList();
+            if (failedFields.Count > 0)
+            {
+                throw new Exception(string.Join("; ", failedFields.Select(e => e.FieldName + ": " + e.ErrorMessage)));
+            }
         }
 
 
@@ -303,14 +308,17 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
 
                         string parentTerm = string.Empty;
-                        // For "level1|id1;level2|id2": parentTerm is "level1|id1", strTermParts is
+                        // For "level1|id1;level2|id2": parentTerm is "level1", strTermParts is
                         // "id2" and termName is "level2". With no ';', parentTerm stays empty.
                         var pos = fullTerm.LastIndexOf(';');
                         var strTermParts = fullTerm.Split('|').Last();
 
                         string mappedTermGuid = String.Empty;
                         if (pos >= 0)
+                        {
                             parentTerm = fullTerm.Substring(0, pos);
+                            parentTerm = parentTerm.Substring(0, parentTerm.LastIndexOf('|'));
+                        }
 
                         string termName = fullTerm.Split(';').Last().Split('|').First();
 
