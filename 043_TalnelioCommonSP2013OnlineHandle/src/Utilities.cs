@@ -159,8 +159,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         if (retDict != null && retDict.Count > 0)
                         {
                             // A field name missing from hiddenTextFieldInternalNames throws
-                            // KeyNotFoundException here, which the empty catch swallows, so that
-                            // field is skipped with no log entry and the loop moves on.
+                            // KeyNotFoundException here, which the catch below logs, so that
+                            // field is skipped and the loop moves on.
                             Dictionary<string, string> newItem = SetTaxonomyFieldValue(item, taxonomyField, taxonomyField.OrigName, pair.Value, hiddenTextFieldInternalNames[taxonomyField.OrigName]);
                             foreach (var pair2 in newItem)
                             {
@@ -176,7 +176,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Log.WriteLine("SPRemoteHandler", "Could not set managed metadata field value: {0}", ex.ToString());
+                }
             }
             return retDict;
         }
