@@ -1704,7 +1704,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     return false; // Unsuccessful
                 }
 
-                return false; // was success
+                return true; // was success
             }
 
             // Assume possible custom error message returned from .aspx page that
