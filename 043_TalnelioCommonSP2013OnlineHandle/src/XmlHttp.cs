@@ -93,6 +93,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         // and Send returns without throwing.
                         if (OneTry && tryNumber > 1) { break; }
 
+                        _status = 800;
+                        _statusText = "TzXmlHttp Error";
                         if (methodToTry == RequestMethodEnum.HttpWebRequest) { SendHttpWebRequest(body); }
 
                         // Any status of 300 or higher becomes an exception so the catch block
@@ -113,8 +115,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             {
                                 HttpWebResponse resp = (HttpWebResponse)webEx.Response;
                                 // Only a NotFound response overwrites _status here. For other web
-                                // errors _status keeps the value from the last completed response,
-                                // or 800 if there was none.
+                                // errors _status keeps the value from this attempt's completed
+                                // response, or 800 if there was none.
                                 if (resp.StatusCode == HttpStatusCode.NotFound)
                                 {
                                     _status = 404;
@@ -193,10 +195,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
             else
             {
                 // Authenticated connections are reused only inside a group keyed by the calling
-                // thread's hash code, which keeps one thread's credentials off another thread's
-                // requests.
+                // thread's hash code and the user, which keeps one thread's or user's credentials
+                // off other requests.
                 webRequest.UnsafeAuthenticatedConnectionSharing = true;
-                webRequest.ConnectionGroupName = "MSOHandler" + Thread.CurrentThread.GetHashCode().ToString();
+                webRequest.ConnectionGroupName = "MSOHandler" + Thread.CurrentThread.GetHashCode().ToString() + "|" + (_user == null ? string.Empty : (string)_user);
             }
             webRequest.Timeout = (int)XmlHttpTimeous.ConnectTimeout;
             webRequest.ReadWriteTimeout = 1000 * 60; // 60 second timeout
@@ -241,9 +243,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // Do Nothing : It is a read only value
                             break;
                         case "if-modified-since":
-                            // DateTime.Parse follows the current culture and throws on text it
+                            // DateTime.Parse uses the invariant culture and throws on text it
                             // cannot parse.
-                            webRequest.IfModifiedSince = DateTime.Parse(val);
+                            webRequest.IfModifiedSince = DateTime.Parse(val, CultureInfo.InvariantCulture);
                             break;
                         case "range":
                             throw new NotImplementedException("Header - Range");
