@@ -328,7 +328,7 @@ namespace Talnelio.Common.SPOMigration.DataStore
 
         /// <summary>
         /// Removes the row for the item's target address under its parent. For a non-leaf, it also
-        /// removes every row whose parent address starts with the item's target address. It returns
+        /// removes every row whose parent address is the item's target address or lies beneath it. It returns
         /// the total count. Runs inside the caller's transaction.
         /// </summary>
         private int DeleteDeploymentListItem(DeploymentListItem item, IDbConnection connection, IDbTransaction transaction)
@@ -347,14 +347,16 @@ namespace Talnelio.Common.SPOMigration.DataStore
                 return result;
             }
 
-            // The trailing % makes this a prefix match. For a target of /sites/a/docs, parents
+            // The target address is matched exactly or followed by "/" and any rest, with % and _
+            // in the address taken literally. For a target of /sites/a/docs, parents
             // /sites/a/docs and /sites/a/docs/f1/f2 both match, so nested levels go in one pass
             // rather than by walking the tree.
-            var likeParentIds = new { ParentUrl = item.TargetUrl + "%" };
+            var escapedTargetUrl = item.TargetUrl.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+            var likeParentIds = new { ParentUrl = escapedTargetUrl, ChildUrl = escapedTargetUrl.TrimEnd('/') + "/%" };
             // Each matching key is wrapped as a parameter object, so the delete below runs once
             // per key. The id type is int here, while the key is returned as a string elsewhere;
             // SQLite compares them by value.
-            var parentIds = connection.Query<int>("SELECT id FROM urls WHERE url LIKE @ParentUrl", likeParentIds, transaction).Select(x => new { ParentUrl = x });
+            var parentIds = connection.Query<int>("SELECT id FROM urls WHERE url LIKE @ParentUrl ESCAPE '\\' OR url LIKE @ChildUrl ESCAPE '\\'", likeParentIds, transaction).Select(x => new { ParentUrl = x });
 
             // With no matching parents, the second delete is skipped and only the first count is
             // returned.

@@ -229,6 +229,25 @@ namespace Deployer.Tests
             }
         }
 
+        [Fact]
+        public void DeletingAFolderFromTheDeploymentList_KeepsTheItemsOfASiblingFolderWithALongerName()
+        {
+            var client = _host.Client();
+            string listId = Guid.NewGuid().ToString(), site = "/sites/" + Guid.NewGuid().ToString("N");
+            DeploymentListItem Item(string target, string parent, bool leaf) => new DeploymentListItem
+            {
+                ListId = listId, SourceUrl = "/data" + target, TargetUrl = target, ParentUrl = parent, IsLeaf = leaf, ItemId = "1", ItemName = target
+            };
+            client.InsertDeploymentListItems(new[]
+            {
+                Item(site + "/docs", site, false), Item(site + "/docs/a.txt", site + "/docs", true), Item(site + "/docs2/b.txt", site + "/docs2", true)
+            });
+
+            client.DeleteItemFromDeploymentList(Item(site + "/docs", site, false));
+
+            Assert.Equal(new[] { site + "/docs2/b.txt" }, client.GetDeploymentItemsByListId(listId).Select(i => i.TargetUrl));
+        }
+
         private static MigrationPlanItem NewPlanItem(string projectPath, DateTime schedule)
         {
             return new MigrationPlanItem
