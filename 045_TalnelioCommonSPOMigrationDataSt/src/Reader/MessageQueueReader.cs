@@ -47,8 +47,8 @@ namespace Talnelio.Common.SPOMigration.DataStore.Reader
                         // Grants the current user full control on every queue scanned, not only on
                         // the queues that match.
                         queue.SetPermissions(Environment.UserName, MessageQueueAccessRights.FullControl, AccessControlEntryType.Set);
-                        // Peek waits without a timeout, so an empty queue can hold up the scan.
-                        Message message = queue.Peek();
+                        // Peek returns at once, so an empty queue throws and is skipped.
+                        Message message = queue.Peek(TimeSpan.Zero);
                         if (message != null)
                         {
                             MigrationPackage package = message.Body as MigrationPackage;
@@ -73,12 +73,14 @@ namespace Talnelio.Common.SPOMigration.DataStore.Reader
             MigrationPackage package = null;
             try
             {
-                // Unlike the deployer scan, any failure ends the whole scan and returns null, even
-                // if a later queue would match.
+                // As in the deployer scan, a queue that cannot be read is skipped and the scan
+                // goes on to later queues.
                 foreach (MessageQueue prq in MessageQueue.GetPrivateQueuesByMachine(Environment.MachineName).ToList())
                 {
+                    try
+                    {
                     prq.Formatter = new XmlMessageFormatter(new[] {typeof (MigrationPackage)});
-                    Message message = prq.Peek();
+                    Message message = prq.Peek(TimeSpan.Zero);
                     if (message != null)
                     {
                         MigrationPackage pkg = message.Body as MigrationPackage;
@@ -87,6 +89,10 @@ namespace Talnelio.Common.SPOMigration.DataStore.Reader
                             package = pkg;
                             break;
                         }
+                    }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
