@@ -16,7 +16,7 @@ namespace Talnelio.Common.SPOMigration.DataStore
     public class SQLiteHandler
     {
         protected static object LockObject = new object();
-        static private bool _isConnectionLocked;
+        static private volatile bool _isConnectionLocked;
 
         /// <summary>
         /// Creates the Talnelio and "Talnelio SPO Migration" folders as needed. Without a common data
@@ -98,12 +98,22 @@ namespace Talnelio.Common.SPOMigration.DataStore
 
         /// <summary>
         /// Blocks, polling once a second, until any holder releases, then takes the lock. The check
-        /// and the set are not atomic.
+        /// and the set are made atomic under LockObject.
         /// </summary>
         public static void LockConnection()
         {
-            WaitForReleasingConnection();
-            _isConnectionLocked = true;
+            while (true)
+            {
+                WaitForReleasingConnection();
+                lock (LockObject)
+                {
+                    if (!_isConnectionLocked)
+                    {
+                        _isConnectionLocked = true;
+                        return;
+                    }
+                }
+            }
         }
 
         /// <summary>
