@@ -107,7 +107,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             try
             {
                 FieldCollection cachedFC = null; 
-                webIdToFieldCollection.TryGetValue(webId, out cachedFC);
+                lock (webIdToFieldCollection) webIdToFieldCollection.TryGetValue(webId, out cachedFC);
                 // An empty or missing cache entry falls through to a fresh server load rather than
                 // answering false.
                 if (cachedFC != null && cachedFC.Count > 0)
@@ -127,9 +127,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // the server on every call.
                 if (fields != null && fields.Count > 0)
                 {
-                    // Add throws on a duplicate key; the catch then turns that into false, so a
-                    // concurrent or repeated load for the same web reports the field as absent.
-                    webIdToFieldCollection.Add(webId, fields);
+                    // A concurrent load for the same web replaces the entry under the lock.
+                    lock (webIdToFieldCollection) webIdToFieldCollection[webId] = fields;
                 }
                 else
                 {

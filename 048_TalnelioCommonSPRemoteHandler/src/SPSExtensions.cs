@@ -107,7 +107,7 @@ namespace Talnelio.Common.SPRemoteHandler
             try
             {
                 FieldCollection fieldsCollection = null;
-                webIdToFieldCollection.TryGetValue(webId, out fieldsCollection);
+                lock (webIdToFieldCollection) webIdToFieldCollection.TryGetValue(webId, out fieldsCollection);
                 if (fieldsCollection != null && fieldsCollection.Count > 0)
                 {
                     foreach (var f in fieldsCollection)
@@ -128,7 +128,7 @@ namespace Talnelio.Common.SPRemoteHandler
                     {
                         // Only non-empty collections are cached, so an empty result is queried
                         // again on the next call.
-                        webIdToFieldCollection.Add(webId, fields);
+                        lock (webIdToFieldCollection) webIdToFieldCollection[webId] = fields;
                     }
                     else
                     {
