@@ -1006,7 +1006,16 @@ namespace Talnelio.Common.SPS2001Exporter
 					if (insertToTheMainXml && !versioned)
 					{
 						AddDocsToDownloadAndFixPhysicalPath(document);
-						ReadAndInsertDocumentSecurity(documentHref, document);
+						try
+						{
+							ReadAndInsertDocumentSecurity(documentHref, document);
+						}
+						catch (Exception ex)
+						{
+							Log.WriteLine(LOG_NAME, "FAILED to read security of Document '{0}'.", documentHref, ex);
+							Log.WriteLine(SAFE_LOG_NAME, "FAILED to read security of Document.", ex);
+							UpdateStaus(ExecutionReportEntryType.Error, string.Format("FAILED to read security of Document '{0}'\r\n{1}.", documentHref, ex.Message));
+						}
 						_docsXMLWriter.WriteRaw(document.xml);
 					}
 				}
@@ -1312,11 +1321,11 @@ namespace Talnelio.Common.SPS2001Exporter
 						subfile = subfile.Substring(subfile.LastIndexOf('/') + 1);
 						// Applied only to direct children of the root. A folder is skipped when
 						// its last path segment sorts before the start (case-insensitive), or
-						// sorts after the end. The exception is when its first character, as a
-						// string, equals the lower-cased end. With end "m", "mango" sorts after
+						// sorts after the end. The exception is when its lower-cased first character,
+						// as a string, equals the lower-cased end. With end "m", "mango" sorts after
 						// "m" but is kept because it starts with "m". "Nova" is skipped. A null or
 						// empty bound disables that side.
-						if (!(string.IsNullOrEmpty(_folderNameRangeStart)) && String.Compare(subfile, _folderNameRangeStart, StringComparison.InvariantCultureIgnoreCase) < 0 || (!(string.IsNullOrEmpty(_folderNameRangeEnd)) && String.Compare(subfile, _folderNameRangeEnd, StringComparison.InvariantCultureIgnoreCase) > 0 && subfile[0].ToString().CompareTo(_folderNameRangeEnd.ToLower()) != 0))
+						if (!(string.IsNullOrEmpty(_folderNameRangeStart)) && String.Compare(subfile, _folderNameRangeStart, StringComparison.InvariantCultureIgnoreCase) < 0 || (!(string.IsNullOrEmpty(_folderNameRangeEnd)) && String.Compare(subfile, _folderNameRangeEnd, StringComparison.InvariantCultureIgnoreCase) > 0 && subfile[0].ToString().ToLower().CompareTo(_folderNameRangeEnd.ToLower()) != 0))
 						{
 							Log.WriteLine(LogLevel.Verbose, LOG_NAME, "Folder '{0}' was ignored. Outside of the specified folder name range", subUrlDecode);
 							continue;
@@ -2118,6 +2127,11 @@ namespace Talnelio.Common.SPS2001Exporter
 			// Property sets come from the content-class search. The hard-coded "SPS1Folder" set
 			// added there is what the folder-only properties below attach to.
 			_contentClassesXML = GetSPSContentClasses();
+			if (_contentClassesXML == null)
+			{
+				UpdateStaus(ExecutionReportEntryType.Failed, "Failed to read content classes");
+				return false;
+			}
 
 			InsertAdditionalProsToPropertySets("DAV:creationdate");
 			InsertAdditionalProsToPropertySets("DAV:getlastmodified");
@@ -2175,7 +2189,7 @@ namespace Talnelio.Common.SPS2001Exporter
 			InsertAdditionalProsToProperties("userLogonName", "Modified By", "User");
 			InsertAdditionalProsToPropertySets("userLogonName");
 			InsertAdditionalProsToPropertySets("urn:schemas-microsoft-com:publishing:Categories");
-			string exportDataTdx = Path.Combine(_destFolder, EXPORT_DATA_FILE);
+			string exportDataTdx = Path.GetFullPath(EXPORT_DATA_FILE);
 			Log.WriteLine(LogLevel.Debug, LOG_NAME, "Building the export data TDX: '{0}'", exportDataTdx);
 			using (XmlTextWriter writer = new XmlTextWriter(exportDataTdx, Encoding.UTF8))
 			{

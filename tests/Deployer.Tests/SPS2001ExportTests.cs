@@ -79,5 +79,33 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "1.0 First draft", "2.0 Final figures" }, report.Versions.Select(v => v.Version + " " + v.VersionComments));
             Assert.Equal("Team Plans", items.Single(i => i.Name == "Plan.txt").Parent.Name);
         }
+
+        [Fact]
+        public void AFolderNameRangeEndingAtTKeepsTheFolderTeamPlans()
+        {
+            string destination = Path.Combine(_project.Dir, "export");
+            var source = new SPS2001SourceInfo(destination, _url + "Sales", "Documents", "", "", "a", "t");
+            var export = new ExportSharePoint2001Command(new SPS2001XmlStoreExporter(), source);
+            Assert.True(export.Execute(), string.Join("\n", export.ExecutionReport.Entries.Select(e => e.Description)));
+            Assert.True(File.Exists(Path.Combine(destination, "FileStore", "Documents", "Team Plans", "Plan.txt")));
+        }
+
+        [Fact]
+        public void AnExportToARelativeDestinationWritesItsManifestThere()
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(_project.Dir);
+            try
+            {
+                var source = new SPS2001SourceInfo("export", _url + "Sales", "Documents", "", "", null, null);
+                var export = new ExportSharePoint2001Command(new SPS2001XmlStoreExporter(), source);
+                Assert.True(export.Execute(), string.Join("\n", export.ExecutionReport.Entries.Select(e => e.Description)));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+            Assert.True(File.Exists(Path.Combine(_project.Dir, "export", "exportData.tdx")));
+        }
     }
 }
