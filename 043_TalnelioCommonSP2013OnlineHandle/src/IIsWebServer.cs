@@ -76,7 +76,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// Bindings are tried in list order, so the first reachable match wins. Returns null when
+        /// Bindings are tried in list order (with preferSecure, secure ones first), so the first
+        /// reachable match wins. Returns null when
         /// SSL is required but no binding is secure, or when nothing connects.
         /// </summary>
         public Binding GetFirstAccessibleBinding(string defaultHost, bool preferSecure)
@@ -93,7 +94,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 return null;
             }
 
-            foreach (Binding binding in _bindings)
+            foreach (Binding binding in _bindings.OrderBy(b => preferSecure && !b.Secure))
             {
                 // Host header beats IP address, which beats defaultHost; an empty string means the
                 // value is not set.

@@ -111,7 +111,7 @@ namespace Talnelio.Common.SPS2003Handler
                 return null;
             }
 
-            foreach (Binding binding in _bindings)
+            foreach (Binding binding in _bindings.OrderBy(b => preferSecure && !b.Secure))
             {
                 // Host precedence: host header over IP address over defaultHost, so a binding with
                 // both uses the header name.

@@ -753,5 +753,29 @@ namespace Deployer.Tests
                 Assert.Equal("Failed to get the root sites of Virtual Server '" + _server.Url + "nosuch'", error.Message);
             }
         }
+
+        [Fact]
+        public void TheConnectionCheckTakesTheSecureBindingOfAWebServerWhenSslIsPreferred()
+        {
+            // An IIS web site that answers on a plain port listed first and on a secure one.
+            var plain = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            var secure = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            plain.Start();
+            secure.Start();
+            try
+            {
+                var webServer = new Talnelio.Common.SPS2003Handler.IIsWebServer("W3SVC/1", "Default Web Site");
+                webServer.AddBinding("127.0.0.1", ((System.Net.IPEndPoint)plain.LocalEndpoint).Port.ToString(), "", false);
+                webServer.AddBinding("127.0.0.1", ((System.Net.IPEndPoint)secure.LocalEndpoint).Port.ToString(), "", true);
+
+                Assert.True(webServer.GetFirstAccessibleBinding("localhost", true).Secure);
+                Assert.False(webServer.GetFirstAccessibleBinding("localhost", false).Secure);
+            }
+            finally
+            {
+                plain.Stop();
+                secure.Stop();
+            }
+        }
     }
 }
