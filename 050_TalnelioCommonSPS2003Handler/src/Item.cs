@@ -297,6 +297,7 @@ namespace Talnelio.Common.SPS2003Handler
             {
                 item.Properties[i] = item.Properties[i].Clone() as Property;
             }
+            item.Properties = item.Properties;
 
             return item;
         }
