@@ -45,13 +45,20 @@ namespace Talnelio.Common.SPS2003Handler
 				case PropertyType.Note:
 					return value != null ? stringValue : "";
 
-				case PropertyType.Integer:
 				case PropertyType.Number:
 				case PropertyType.Currency:
 					try
 					{
-						// Number and currency values are turned into int too, so 2.7 becomes 3
-						// because Convert rounds, and values out of int range give 0.
+						return value == null ? 0d : Convert.ToDouble(value);
+					}
+					catch
+					{
+						return 0d;
+					}
+				case PropertyType.Integer:
+					try
+					{
+						// Convert rounds, so 2.7 becomes 3, and values out of int range give 0.
 						return value == null ? 0 : Convert.ToInt32(value);
 					}
 					catch
