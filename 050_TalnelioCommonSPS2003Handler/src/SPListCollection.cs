@@ -46,7 +46,7 @@ namespace Talnelio.Common.SPS2003Handler
 
         public SPList FirstByListTemplate(SPListTemplateType templateType)
         {
-            return this.AsParallel().FirstOrDefault(list => list.ServerTemplate == (int)templateType);
+            return this.AsParallel().AsOrdered().FirstOrDefault(list => list.ServerTemplate == (int)templateType);
         }
 
         /// <summary>
