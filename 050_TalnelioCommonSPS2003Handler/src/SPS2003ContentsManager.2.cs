@@ -292,6 +292,7 @@ namespace Talnelio.Common.SPS2003Handler
                     // When a step fails, the entity is still taken off the local role object, so
                     // it does not stay in the in-memory role.
                     firstRef.RemoveEntity(user);
+                    throw;
                 }
             }
         }
@@ -367,7 +368,7 @@ namespace Talnelio.Common.SPS2003Handler
                     return site.SiteUsers.AsParallel().FirstOrDefault(siteUser => String.Compare(siteUser.Sid, newUser.Sid, true) == 0);
                 }
                 // This point is reached only when the Sid is empty.
-                SPUser finalUser = site.SiteUsers.AsParallel().FirstOrDefault(siteUser => String.Compare(siteUser.Sid, newUser.Sid, true) == 0);
+                SPUser finalUser = site.SiteUsers.AsParallel().FirstOrDefault(siteUser => String.Compare(siteUser.LoginName, newUser.Name, true) == 0);
                 if (finalUser != null)
                     return finalUser;
                 throw new SPS2003HandlerException("After adding User '{0}' to site '{1}' still was not found", newUser.Name, site.Url);
