@@ -56,20 +56,20 @@ namespace Talnelio.Common.SPS2003Handler
 				try
 				{
 					XmlNode webPartProps = _webpartWs.GetWebPartProperties(siteUrl, pageUrl, storageOption);
-					// A null property set ends the whole call with an empty collection, so shared
-					// parts read in an earlier pass are dropped as well.
+					// A null property set ends the whole call and returns the parts collected
+					// in earlier passes.
 					if (webPartProps == null)
 					{
 						LogERError(string.Format("Web part properties not found on page '{0}'.", pageUrl));
-						return new TzSPWebPartCollection(0);
+						return result;
 					}
 					XmlNodeList webParts = webPartProps.SelectNodes("/*[local-name()='WebPart']");
 					if (webParts == null)
 					{
 						LogERError(string.Format("Failed reading web parts of page '{0}' in site '{1}'.", pageUrl,
 						                         siteUrl));
-						// This returns the parts collected so far, unlike the null-properties case
-						// above, which returns an empty collection.
+						// This returns the parts collected so far, like the null-properties case
+						// above.
 						return result;
 					}
 					LogER(string.Format("Read {0} '{1}' web part(s) on page '{2}' in site '{3}'.", webParts.Count, storageOption,
@@ -170,11 +170,12 @@ namespace Talnelio.Common.SPS2003Handler
                                 webPart = TzSPWebPart.CreateWebPart(clonedWebPartDoc.DocumentElement, storageKey, assembly);
                             }catch (Exception)
                             {
+                                throw;
                                 
                               
                             }
-						    // When CreateWebPart throws, the error is swallowed and webPart is
-						    // still null, so a null entry is added to the result.
+						    // When CreateWebPart throws, the error is passed to the catch below,
+						    // which logs it, so no entry is added to the result.
 						    result.Add(webPart);
 						}
 						catch (Exception exp)
