@@ -332,7 +332,10 @@ namespace Talnelio.Common.SPS2003Handler
 								Log.WriteLine("SPS2003Handler", "Trying to connect again with connection string: '{0}'", configDsn2);
 								// 2nd try to connect - maybe we need only to resolve to IP address
 								this.NetworkConfig.ResolveSQLServerHostnameToIP = true;
-								SQLDbUtils.GetConfigDbBoundary(currentIP, 2);
+								if ((SQLDbUtils.GetConfigDbBoundary(currentIP, 2)) == null)
+								{
+									 throw new Talnelio.Common.SPS2003Handler.SPS2003HandlerException("Failed to connect to Configuration Database");
+								}
 								NetworkConfig.ConfigDbsqlServerInstance = SqlDbUtils.GetServerInstanceFromConnectionStr(
 																		   configDsn2);
 								Log.WriteLine("SPS2003Handler", "Succeeded to connect to Configuration Database on 2nd retry");
