@@ -371,10 +371,10 @@ namespace Talnelio.Common.SPS2003Handler
             sb.Append(xmlDocSchema);
             sb.Append("</ContentType>");
             obj.SchemaXml = sb.ToString();
-            // The id is cut at the last "00" separator, and any zeros just before it are trimmed
-            // too. For example, 0x0101009AB gives 0x01, and 0x0120 gives 0x012, which is then
-            // corrected back to 0x0120.
-            var iDekLastCharPos = obj.Id.LastIndexOf("00"); // this is the minimum direct parent content type
+            // The id is cut at the "00" separator before a trailing GUID, or else at the last "00",
+            // and any zeros just before it are trimmed too. For example, 0x0101009AB gives 0x0101,
+            // and 0x012000<GUID> gives 0x012, which is then corrected back to 0x0120.
+            var iDekLastCharPos = obj.Id.Length >= 34 && obj.Id.Substring(obj.Id.Length - 34, 2) == "00" ? obj.Id.Length - 34 : obj.Id.LastIndexOf("00"); // this is the minimum direct parent content type
             if (obj.ParentContentTypeId == null && iDekLastCharPos > 0)
             {
                 int iLastch = iDekLastCharPos;
@@ -415,7 +415,7 @@ namespace Talnelio.Common.SPS2003Handler
                 FromBaseType = field.TryGetValue("FromBaseType", out var fromBaseType) && !string.IsNullOrEmpty(fromBaseType) ? bool.Parse(fromBaseType) : false,
                 Group = field.TryGetValue("Group", out var group) ? group : String.Empty,
                 Hidden = field.TryGetValue("Hidden", out var hidden) && !string.IsNullOrEmpty(hidden) ? bool.Parse(hidden) : false,
-                Id = field.TryGetValue("Id", out var id) & id != null ? new Guid(id) : new Guid(),
+                Id = field.TryGetValue("ID", out var id) & id != null ? new Guid(id) : new Guid(),
                 IMEMode = field.TryGetValue("IMEMode", out var iMEMode) ? iMEMode : String.Empty,
                 Indexed = field.TryGetValue("Indexed", out var indexed) && !string.IsNullOrEmpty(indexed) ? bool.Parse(indexed) : false,
                 InternalName = field.TryGetValue("Name", out var name) ? name : String.Empty,
