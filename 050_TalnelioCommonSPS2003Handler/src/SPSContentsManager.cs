@@ -225,7 +225,9 @@ namespace Talnelio.Common.SPS2003Handler {
             set {
                 if (base.NetworkConfiguration == value) return;
 
-                base.NetworkConfiguration.Modified -= netConfig_Modified;
+                if (base.NetworkConfiguration != null) {
+                    base.NetworkConfiguration.Modified -= netConfig_Modified;
+                }
                 base.NetworkConfiguration = value;
                 if (base.NetworkConfiguration != null) {
                     base.NetworkConfiguration.Modified += netConfig_Modified;
