@@ -109,7 +109,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
         /// Short form: read-only, Site visibility and no dependencies.
         /// </summary>
         public SPPermission(string name, string displayName, SPBasePermissions permissionMask, string description)
-            : this(name, displayName, (long)permissionMask, description, true)
+            : this(name, displayName, permissionMask, description, true)
         {
         }
 
