@@ -270,6 +270,7 @@ namespace Talnelio.Common.SPS2003Handler.Security
             // from the XML are not copied onto this instance.
             var def = BuildSPRoleDefFromXml(xmlDoc.DocumentElement, null);
             this.Id = def.Id;
+            this._roleId = def.SpsId;
             this._name = def.Name;
             this._description = def.Description;
             this._hidden = def.Hidden;
