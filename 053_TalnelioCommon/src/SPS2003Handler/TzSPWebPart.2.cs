@@ -89,9 +89,8 @@ namespace Talnelio.Common.SPS2003Handler
 		/// <returns></returns>
 		private XmlNode CreateNewXmlNode(string property)
 		{
-			// The new element has no namespace, so later lookups through the "ns" prefix will not
-			// find it.
-			XmlNode newNode = _webPartXml.OwnerDocument.CreateElement("property");
+			// The new element takes the namespace mapped to the "ns" prefix, so later lookups find it.
+			XmlNode newNode = _webPartXml.OwnerDocument.CreateElement("property", GetNamespaceManager().LookupNamespace("ns"));
 			XmlAttribute typeAttr = _webPartXml.OwnerDocument.CreateAttribute("name");
 
 			typeAttr.InnerText = property;
@@ -100,8 +99,8 @@ namespace Talnelio.Common.SPS2003Handler
 			// A "properties" container is preferred and "propertyList" is the fallback. If neither
 			// exists, list is null and AppendChild throws.
 			var list =
-			   _webPartXml.OwnerDocument.SelectSingleNode("//ns:properties", GetNamespaceManager())
-			   ?? _webPartXml.OwnerDocument.SelectSingleNode("//ns:propertyList", GetNamespaceManager());
+			   _webPartXml.SelectSingleNode(".//ns:properties", GetNamespaceManager())
+			   ?? _webPartXml.SelectSingleNode(".//ns:propertyList", GetNamespaceManager());
 
 			list.AppendChild(newNode);
 
