@@ -11,11 +11,17 @@ namespace Talnelio.Common.SPS2007Handler
         /// <summary>
         /// Initializes a new instance of the <see cref="GetWebRequest"/> class.
         /// </summary>
+        public GetWebRequest()
+        {
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="GetWebRequest"/> class.
+        /// </summary>
         /// <param name="webUrl">The Url.</param>
         public GetWebRequest(string webUrl)
         {
-            // There is no parameterless constructor, so any code that needs one to build this
-            // message cannot create it.
+            // Sets the Url of the required site.
             Url = webUrl;
         }
 
