@@ -18,17 +18,20 @@ namespace Talnelio.Common.SPS2007Handler
         /// <summary>
         /// Site (web) metadata.
         /// </summary>
+        [System.ServiceModel.MessageBodyMember]
         public TSPWeb Web;
 
         /// <summary>
         /// Xml with roles that exisit in the site.
         /// </summary>
+        [System.ServiceModel.MessageBodyMember]
         public string RolesXml;
         /// <summary>
-        /// These two lists and the members above carry no body or header attribute, so how they are
-        /// sent depends on the message contract defaults.
+        /// These two lists and the members above are sent as message body members.
         /// </summary>
+        [System.ServiceModel.MessageBodyMember]
         public List<string> RolesUsersXmlCollection;
+        [System.ServiceModel.MessageBodyMember]
         public List<string> RolesGroupsXmlCollection;
     }
 }
