@@ -35,15 +35,17 @@ namespace Talnelio.Common.SPS2007Handler
             // that concatenate to the same text share one cache entry.
             string dictionaryKey = typeFullNameKey + name;
             object obj = null;
-            // The dictionary is not locked, so concurrent first calls for the same key can both
-            // resolve, and the second Add throws on the duplicate key.
-            if (iocDictionary.TryGetValue(dictionaryKey, out obj) == false)
+            // The dictionary is locked, so concurrent first calls for the same key resolve once.
+            lock (iocDictionary)
             {
-                // Get object from IOC
-                obj = IoC.Container.Current.Resolve<T>(name);
+                if (iocDictionary.TryGetValue(dictionaryKey, out obj) == false)
+                {
+                    // Get object from IOC
+                    obj = IoC.Container.Current.Resolve<T>(name);
 
-                // Add the object to the dictionary
-                iocDictionary.Add(dictionaryKey, obj);
+                    // Add the object to the dictionary
+                    iocDictionary.Add(dictionaryKey, obj);
+                }
             }
 
             // The cached object is handed back on every later call, so each key resolves to a
@@ -63,13 +65,16 @@ namespace Talnelio.Common.SPS2007Handler
             object obj = null;
             // This key is the type name alone, so an unnamed resolution shares a cache slot with a
             // named one whose name is empty.
-            if (iocDictionary.TryGetValue(dictionaryKey, out obj) == false)
+            lock (iocDictionary)
             {
-                // Get object from IOC
-                obj = IoC.Container.Current.Resolve<T>();
+                if (iocDictionary.TryGetValue(dictionaryKey, out obj) == false)
+                {
+                    // Get object from IOC
+                    obj = IoC.Container.Current.Resolve<T>();
 
-                // Add the object to the dictionary
-                iocDictionary.Add(dictionaryKey, obj);
+                    // Add the object to the dictionary
+                    iocDictionary.Add(dictionaryKey, obj);
+                }
             }
 
             // A cast failure here means the cached entry was stored under this key for a different
@@ -271,9 +276,9 @@ namespace Talnelio.Common.SPS2007Handler
         {
             // With isSettingDestination true the marked properties are read from the source record
             // (field data into the field); with false they are read from the destination record
-            // (field into field data). Either way the value is read from source by reflection.
+            // (field into field data). Either way the value is read from source.
             PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(isSettingDestination ? source : destination);
-            Type type = source.GetType();
+            Type type = (isSettingDestination ? destination : source).GetType();
 
             foreach (PropertyDescriptor propertyDescriptor in properties)
             {
@@ -304,7 +309,7 @@ namespace Talnelio.Common.SPS2007Handler
                     if (info == null)
                     {
                         // The public-only lookup failed, so the search is widened to non-public
-                        // instance properties of the source type.
+                        // instance properties of the SharePoint object's type.
                         info = type.GetProperty(name,
                             BindingFlags.Public // Allow sourcing public properties
                             | BindingFlags.NonPublic // Allow sourcing non public properties (such as HomePageUrl)
@@ -319,22 +324,30 @@ namespace Talnelio.Common.SPS2007Handler
                     }
 
                     // Get the value of the property
-                    object value = info.GetValue(source, null);
+                    object value = isSettingDestination ? propertyDescriptor.GetValue(source) : info.GetValue(source, null);
 
                     // Set the value
                     if (value != null)
                     {
                         // When the record property and the live property differ in type, the value
-                        // is copied only if the record side is a string, using ToString; any other
-                        // mismatch is skipped.
+                        // is copied only if the destination side is a string, using ToString; any
+                        // other mismatch is skipped.
                         if (propertyDescriptor.PropertyType != info.PropertyType)
                         {
                             // The .NET framework doesn't allow converting a ValueType to string automatically.
                             // Such types must be manually converted (like the URL types, like SPDraftVersionVisibility, etc.)
-                            if (propertyDescriptor.PropertyType == typeof(string))
+                            if (isSettingDestination && info.PropertyType == typeof(string))
+                            {
+                                info.SetValue(destination, value.ToString(), null);
+                            }
+                            else if (!isSettingDestination && propertyDescriptor.PropertyType == typeof(string))
                             {
                                 propertyDescriptor.SetValue(destination, value.ToString());
                             }
+                        }
+                        else if (isSettingDestination)
+                        {
+                            info.SetValue(destination, value, null);
                         }
                         else
                         {

@@ -61,6 +61,19 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AFieldUpdatedFromItsDataTakesTheMarkedLookupProperties()
+        {
+            SPWeb web = SPFarm.Local.WebApplications.First().Sites.Add("/sites/col" + Guid.NewGuid().ToString("N").Substring(0, 8), "Columns", "", 1033, "STS#0", "CONTOSO\\owner", "Owner", "").RootWeb;
+            var field = new SPFieldLookup(web.Fields, "Owner");
+
+            DataUtils.UpdateSPFieldFromSPFieldData(field, new Talnelio.Common.SPS2007Handler.ContentTypes.SPFieldData { Title = "Owner", LookupList = "{0C1F5E4B-1E67-4C0B-9A3A-7E9A1F2D3C4B}", LookupField = "ID" });
+
+            // LookupList and LookupField carry SPProperty, so they are copied onto the live field.
+            Assert.Equal("ID", field.LookupField);
+            Assert.Equal("{0C1F5E4B-1E67-4C0B-9A3A-7E9A1F2D3C4B}", field.LookupList);
+        }
+
+        [Fact]
         public void ListsWrapperOf2007ReadsASitesListsThroughTheListsService()
         {
             using (var server = new SharePointSoapServer())
