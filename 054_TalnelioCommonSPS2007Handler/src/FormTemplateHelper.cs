@@ -251,7 +251,7 @@ internal class FormTemplateHelper
                     {
                         if (!string.IsNullOrEmpty(productionUrl.Value))
                         {
-                            Match match = Regex.Match(productionUrl.Value, @"DocLibURL=\""([\w,\.,:,/,\, ,\-]+?)\""");
+                            Match match = Regex.Match(productionUrl.Value, @"DocLibURL=\""(?<VerView>[\w,\.,:,/,\, ,\-]+?)\""");
                             if (match.Groups["VerView"].Success)
                             {
                                 string url = match.Groups["VerView"].Value;
