@@ -138,12 +138,12 @@ IRemoteDeployer, IRedirectorServiceProxy, IDisposable
                 typeAttr.Value = Microsoft.SharePoint.SPViewCollection.SPViewTypeToString(Microsoft.SharePoint.SPViewCollection.SPViewType.Recurrence);
             }
 
-            // This attribute is filled from view.Scope, not from RecurrenceRowset. The attribute
+            // This attribute is filled from view.RecurrenceRowset as TRUE or FALSE. The attribute
             // is appended before its value is set, and that still works because the node is live
             // in the document.
             attr = rtnXmlDoc.CreateAttribute("RecurrenceRowset");
             viewNode.Attributes.Append(attr);
-            attr.Value = view.Scope.ToString();
+            attr.Value = view.RecurrenceRowset ? "TRUE" : "FALSE";
             if (type == Microsoft.SharePoint.SPViewCollection.SPViewType.Calendar)
             {
                 string ViewType = null;
