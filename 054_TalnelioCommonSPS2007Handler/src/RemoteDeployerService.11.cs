@@ -80,8 +80,9 @@ namespace Talnelio.Common.SPS2007Handler
         {
             try
             {
-                // The SPSite returned by OpenSite is not disposed on this path.
-                return BuildWebsXml(SharePointHelper.OpenSite(siteUrl).AllWebs);
+                // The SPSite returned by OpenSite is disposed once the XML has been built.
+                using (var site = SharePointHelper.OpenSite(siteUrl))
+                    return BuildWebsXml(site.AllWebs);
             }
             catch (Exception ex)
             {
