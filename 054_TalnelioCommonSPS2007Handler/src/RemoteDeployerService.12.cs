@@ -289,6 +289,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 XmlDocument xdoc;
                 xdoc = new XmlDocument();
+                xdoc.XmlResolver = null;
                 xdoc.LoadXml(strXmlData);
                 // "//ChangeLog" searches the whole document. When there is no ChangeLog, the
                 // result is an empty string, not a Response.
