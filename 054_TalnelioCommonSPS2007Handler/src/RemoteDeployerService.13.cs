@@ -82,7 +82,7 @@ namespace Talnelio.Common.SPS2007Handler
                             break;
 
                         case "domainuser":
-                            groupOwner = web.SiteGroups[strOwnerIdentifier];
+                            groupOwner = web.SiteUsers[strOwnerIdentifier];
                             break;
 
                         default:
