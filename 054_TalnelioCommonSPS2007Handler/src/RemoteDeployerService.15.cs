@@ -56,6 +56,8 @@ namespace Talnelio.Common.SPS2007Handler
 
                     foreach (SPUser user in srcWeb.SiteUsers)
                     {
+                        bool idMatch = false;
+
                         try
                         {
                             if (useName.StartsWith(NetworkConstants.SPImmutableIdPrefix))
@@ -72,9 +74,11 @@ namespace Talnelio.Common.SPS2007Handler
 
                                     aName = user.LoginName.Substring(pos + 1);
 
+                                    idMatch = String.Compare(aName, useName, true, CultureInfo.InvariantCulture) == 0;
+
                                     LogHelper.LogMessage("Id matching failed for '{0}' !='{1}'", aName);
 
-                                    if (String.Compare(aName, useName, true, CultureInfo.InvariantCulture) != 0)
+                                    if (!idMatch)
                                     {
                                         continue;
                                     }
@@ -86,7 +90,7 @@ namespace Talnelio.Common.SPS2007Handler
                             LogHelper.LogMessage("Exception in ResolvePrincipal section: User=['{0}'] Exception= ['{1}']", user.LoginName, ex2);
                         }
 
-                        if (String.Compare(user.LoginName, useName, true, CultureInfo.InvariantCulture) == 0)
+                        if (idMatch || String.Compare(user.LoginName, useName, true, CultureInfo.InvariantCulture) == 0)
                         {
                             RSPrincipalInfo principal;
 
