@@ -73,10 +73,16 @@ namespace Talnelio.Common.SPS2007Handler
 					{ windowsImpersonation.ImpersonateUser(srcDomain, username, password);
 				  }
 					// With no domain given, the domain of the local machine's controller is used;
-					// a null result means the directory cannot be reached, so false is returned
-					// rather than a fault.
+					// a failed or null lookup means the directory cannot be reached, so false is
+					// returned rather than a fault.
 					if (String.IsNullOrEmpty(srcDomain))
-					{ var dci = GetDomainControllerInfoOfLocalComputer();
+					{ DomainControllerInfo dci;
+						try
+						{ dci = GetDomainControllerInfoOfLocalComputer();
+						}
+						catch (FaultException)
+						{ return false;
+						}
 						if (dci == null)
 							return false;
 						srcDomain = dci.DomainName;
