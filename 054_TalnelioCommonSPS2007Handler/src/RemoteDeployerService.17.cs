@@ -12,11 +12,13 @@ namespace Talnelio.Common.SPS2007Handler
 		{
 			string[] zoneInfo = new string[2];
 			Microsoft.SharePoint.SPFile file;
+			Microsoft.SharePoint.SPWeb web = null;
 			string[] toReturn;
 			
 			try
 			{
-				file = global::SharePointHelper.OpenWeb(siteUrl).GetFile(pageUrl);
+				web = global::SharePointHelper.OpenWeb(siteUrl);
+				file = web.GetFile(pageUrl);
 				if (file.Properties["PublishingPageLayout"] != null)
 				{
 					zoneInfo[0] = file.Properties["PublishingPageLayout"].ToString();
@@ -34,6 +36,10 @@ namespace Talnelio.Common.SPS2007Handler
 				// Partial results are returned deliberately, so a layout read before a failure is
 				// still reported to the caller.
 				toReturn = zoneInfo;
+			}
+			finally
+			{
+				global::SharePointHelper.DisposeWebAndSite(web);
 			}
 			
 			return toReturn;
@@ -388,7 +394,7 @@ namespace Talnelio.Common.SPS2007Handler
 							destWebParts = dest.WebParts;
 							if ((destWebParts != null))
 							{
-								for (int j = 0; (j < destWebParts.Count); j = (j + 1))
+								for (int j = (destWebParts.Count - 1); (j >= 0); j = (j - 1))
 								{
 									System.Web.UI.WebControls.WebParts.WebPart spWp = destWebParts[j];
 									try
@@ -550,12 +556,13 @@ namespace Talnelio.Common.SPS2007Handler
 				
 				if ((dest != null))
 				{
+					dest.Web.Dispose();
 					dest.Dispose();
 				}
 				
 				if ((web != null))
 				{
-					web.Dispose();
+					global::SharePointHelper.DisposeWebAndSite(web);
 				}
 			}
 			
