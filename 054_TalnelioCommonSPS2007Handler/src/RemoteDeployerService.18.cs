@@ -67,6 +67,8 @@ namespace Talnelio.Common.SPS2007Handler
                         // so rather than change all the code, I change the page url here before doing anything else.
                         pageUrl = w.Url + ResourceStrings.GetString(28519) + w.RootFolder.WelcomePage;
                         file = w.GetFile(w.RootFolder.WelcomePage);
+                        listItem = file.InDocumentLibrary ? file.Item : null;
+                        list = listItem != null ? listItem.ParentList : null;
                     }
                 }
 
@@ -342,7 +344,7 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         // When replacing, null existing content makes the generator start from an
                         // empty page. Otherwise the current content is kept.
-                        string existingContent = replaceExistingPageContent ? null : file.Item[ResourceStrings.GetString(25394)].ToString();
+                        string existingContent = replaceExistingPageContent || file.Item[ResourceStrings.GetString(25394)] == null ? null : file.Item[ResourceStrings.GetString(25394)].ToString();
                         var layout = builder.GetTextLayout(manager, tzWebParts, pageUrl, existingContent);
                         var type = layout.GetType().Name;
                         StringBuilder content;
