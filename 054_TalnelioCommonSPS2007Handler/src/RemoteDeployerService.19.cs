@@ -145,7 +145,7 @@ namespace Talnelio.Common.SPS2007Handler
                 // part added by a child. The text before the first "00" is treated as the base id.
                 // For "0x010100AB" the position is 6 and the base is "0x0101".
                 int pos = spContentTypeData.ParentContentTypeId.IndexOf("00");
-                string spContentTypeDataParentContentTypeIdSubStr = spContentTypeData.ParentContentTypeId.Substring(0, pos);
+                string spContentTypeDataParentContentTypeIdSubStr = pos < 0 ? string.Empty : spContentTypeData.ParentContentTypeId.Substring(0, pos);
 
                 foreach (SPContentType ct in contentTypeCollection)
                 {
@@ -168,12 +168,12 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 // If nothing matched at this level, the search moves to the parent web. The root
                 // web's ParentWeb is null, which ends the recursion.
-                web = web.ParentWeb;
-                if (web != null && string.IsNullOrEmpty(ctIdRes.ContentTypeId))
+                var parentWeb = web.ParentWeb;
+                if (parentWeb != null && string.IsNullOrEmpty(ctIdRes.ContentTypeId))
                 {
                     // An empty ContentTypeId means "not found here". The parent's result replaces
                     // the current one, which may itself still be empty.
-                    ctIdRes = GetContentTypeIdFromParentSites(web.Url, spContentTypeData);
+                    ctIdRes = GetContentTypeIdFromParentSites(parentWeb.Url, spContentTypeData);
                 }
             }
             catch (Exception e)
@@ -523,9 +523,10 @@ namespace Talnelio.Common.SPS2007Handler
             SPContentType contentType = null;
             SPFieldCollection fields = null;
             SPFieldLinkCollection fieldLinks = null;
+            SPWeb web = null;
             try
             {
-                var web = SharePointHelper.OpenWeb(webUrl);
+                web = SharePointHelper.OpenWeb(webUrl);
                 if ((web == null))
                 {
                     throw new InvalidOperationException(string.Format("Cannot create SPSite at {0}", webUrl));
@@ -584,6 +585,10 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 LogHelper.LogMessage("Could not update the content type of list: {0} from site {1} " +
                            "\r\n with id {2}; \r\nError: {3}", new object[] { contentTypeName, webUrl, listId, ex });
+            }
+            finally
+            {
+                SharePointHelper.DisposeWebAndSite(web);
             }
         }
     }
