@@ -539,7 +539,10 @@ namespace Talnelio.Common.SPS2007Handler
 
                         // Bracketed parts are stripped before the lookup, so "abc[1]" is looked up
                         // as "abc".
-                        uids.TryGetValue(Regex.Replace(lookupSiteColEntry.Value, @"\[.*?\]", string.Empty), out listUid);
+                        if (!uids.TryGetValue(Regex.Replace(lookupSiteColEntry.Value, @"\[.*?\]", string.Empty), out listUid))
+                        {
+                            continue;
+                        }
                         string schemaXml = ContentTypeUtils.ReplaceXmlAttributeValue(field.SchemaXml, @"List", @"{" + listUid + @"}");
                         schemaXml = ContentTypeUtils.ReplaceXmlAttributeValue(schemaXml, @"WebId", web.ID.ToString());
                         field.SchemaXml = schemaXml;
