@@ -187,6 +187,7 @@ namespace Talnelio.Common.SPS2007Handler
                 // Restores the caller's CatchAccessDeniedException value on every path, including
                 // the fallback, so the global flag changed above never leaks out of this method.
                 SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+                spSite.Dispose();
 			}
             
             subWebs = rsWebWithTimeList.ToArray();
