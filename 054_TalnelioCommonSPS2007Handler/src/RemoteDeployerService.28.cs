@@ -298,7 +298,7 @@ namespace Talnelio.Common.SPS2007Handler
             bool attachmentDisabled;
             // An explicit, parseable value wins. Otherwise attachments default to disabled for
             // base types 1 and 4 and enabled for all others.
-            if (attachmentsNode != null && Boolean.TryParse(attachmentsNode.Value, out attachmentDisabled))
+            if (attachmentsNode != null && Boolean.TryParse(attachmentsNode.InnerText, out attachmentDisabled))
                 rslt.DisableAttachments = attachmentDisabled;
             else
                 rslt.DisableAttachments = rslt.BaseType == 1 || rslt.BaseType == 4;
@@ -382,6 +382,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // Failures are logged and swallowed, so the caller cannot tell whether the
                     // value was applied.
                     pubWeb.InheritCurrentNavigation = newValue;
+                    pubWeb.Update();
                 }
             }
             catch (Exception ex)
