@@ -283,6 +283,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                             while (true)
                             {
+                                int countBeforePage = collection.Count;
 
                                 // Page index, size 200, and the out total are passed as
                                 // GetAllUsers expects. The total is the provider's full user
@@ -298,11 +299,11 @@ namespace Talnelio.Common.SPS2007Handler
                                     collection.Add(entity);
                                 }
                                 pageNumber++;
-                                // Each pass adds up to 200 users, and the loop ends only once the
-                                // collected count reaches the provider's reported total. If a
-                                // provider reports a total larger than it will actually return,
-                                // later pages come back empty and the loop never exits.
-                                if (collection.Count >= allusersCountInPage) break;
+                                // Each pass adds up to 200 users, and the loop ends once the
+                                // collected count reaches the provider's reported total, or when
+                                // a page comes back empty because the provider returns fewer
+                                // users than it reports.
+                                if (collection.Count >= allusersCountInPage || collection.Count == countBeforePage) break;
                             }
                         }
                     }

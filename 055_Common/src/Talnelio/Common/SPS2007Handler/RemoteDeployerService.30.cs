@@ -62,6 +62,7 @@ namespace Talnelio.Common.SPS2007Handler
                             int pageIndex = 0;
                             while (true)
                             {
+                                int countBeforePage = list.Count;
                                 // Reads the provider in pages of 200 users, starting at page 0.
                                 foreach (MembershipUser user in provider.GetAllUsers(pageIndex, 200, out totalRecords))
                                 {
@@ -76,8 +77,9 @@ namespace Talnelio.Common.SPS2007Handler
                                 }
                                 pageIndex++;
                                 // Paging stops once the collected count reaches the total the
-                                // provider reported for the last page read.
-                                if (list.Count >= totalRecords)
+                                // provider reported for the last page read, or when a page comes
+                                // back empty.
+                                if (list.Count >= totalRecords || list.Count == countBeforePage)
                                     break;
                             }
                         }
