@@ -285,7 +285,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // Web applications with no site collections contribute nothing; each remaining
                     // site collection yields one URL, so the result can be empty but never holds
                     // nulls for missing sites.
-                    siteUrls.AddRange(from spVirtualServer in SPWebService.ContentService.WebApplications where spVirtualServer.Sites.Names.Length > 0   from spSiteName in spVirtualServer.Sites.Names select spVirtualServer.Sites[spSiteName].Url);
+                    siteUrls.AddRange(from spVirtualServer in SPWebService.ContentService.WebApplications where spVirtualServer.Sites.Names.Length > 0   from spSiteName in spVirtualServer.Sites.Names select SiteUrlGet(spVirtualServer.Sites, spSiteName));
                 });
                 return siteUrls.ToArray();
             }
@@ -294,6 +294,14 @@ namespace Talnelio.Common.SPS2007Handler
                 LogHelper.LogMessage(ResourceStrings.GetString(21259), exception);
                 throw new FaultException<ExceptionDetail>(new ExceptionDetail(exception),
                                                                           exception.Message);
+            }
+        }
+
+        private static string SiteUrlGet(SPSiteCollection sites, string siteName)
+        {
+            using (SPSite site = sites[siteName])
+            {
+                return site.Url;
             }
         }
 
