@@ -487,9 +487,9 @@ namespace Talnelio.Common.SPS2007Handler
                                 continue;
                         }
 
-                        // OnQuickLaunch is applied only when the web's template ID equals 2; on
-                        // any other template the value in the XML is silently dropped.
-                        if (web.WebTemplateId != 2)
+                        // OnQuickLaunch is skipped when the web's template ID equals 2, since
+                        // that template has no quick launch; on any other template it is applied.
+                        if (web.WebTemplateId == 2)
                         {
                             if (property.Name == "OnQuickLaunch")
                                 continue;
