@@ -42,8 +42,17 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 web = SharePointHelper.OpenWeb(webUrl);
 
-                // Only keyToAdd is written. keyToRemove is used in the log message of the caller
-                // and nowhere else.
+                // The subKey entry is removed from the collection under keyToRemove, then written
+                // under keyToAdd.
+                if (web.Properties.ContainsKey(keyToRemove))
+                {
+                    CalneNia.SourceXmlGeneratorCollection removeDic = Talnelio.Common.WCFUtils.Deserialize<CalneNia.SourceXmlGeneratorCollection>(web.Properties[keyToRemove]);
+                    if (removeDic.ContainsKey(subKey))
+                    {
+                        removeDic.Remove(subKey);
+                        web.Properties[keyToRemove] = Talnelio.Common.WCFUtils.Serialize(removeDic);
+                    }
+                }
                 UpdateWebPropertyBag(web, keyToAdd, subKey, value);
             }
             finally
