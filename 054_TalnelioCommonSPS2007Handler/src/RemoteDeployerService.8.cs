@@ -89,8 +89,9 @@ namespace Talnelio.Common.SPS2007Handler
 					webUrl, 
 					num
 				});
-				// Matching entries are set to null inside the enumeration. Their removal is
+				// Matching keys are collected inside the enumeration and set to null after it. Their removal is
 				// persisted only by Properties.Update and Web.Update after the loop.
+				List<string> keysToClear = new List<string>();
 				foreach (DictionaryEntry dictionaryEntry in sPWeb.Properties)
 				{
 					string text = dictionaryEntry.Key.ToString();
@@ -103,8 +104,12 @@ namespace Talnelio.Common.SPS2007Handler
 							text2, 
 							webUrl
 						});
-						sPWeb.Properties[text] = null;
+						keysToClear.Add(text);
 					}
+				}
+				foreach (string key in keysToClear)
+				{
+					sPWeb.Properties[key] = null;
 				}
 				// The property bag is saved before the web itself. The count logged afterwards
 				// shows how many entries remain once the markers are cleared.
