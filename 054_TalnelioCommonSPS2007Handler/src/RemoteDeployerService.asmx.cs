@@ -369,6 +369,7 @@ namespace Talnelio.Common.SPS2007Handler
         public Boolean CheckInFile(string siteUrl, string pageUrl, string comment, string checkinType)
         {
             Boolean checkedIn = false;
+            SPWeb curWeb = null;
 
             try
             {
@@ -399,7 +400,7 @@ namespace Talnelio.Common.SPS2007Handler
                 {
 
 
-                    using (SPWeb curWeb = SharePointHelper.OpenWeb((new System.Uri(pageUrl).ToString())))
+                    curWeb = SharePointHelper.OpenWeb((new System.Uri(pageUrl).ToString()));
                     {
 
                         // The list item is tried first so an item with missing required fields
@@ -478,6 +479,10 @@ namespace Talnelio.Common.SPS2007Handler
                                 ex });
 
                 throw new System.ServiceModel.FaultException<System.ServiceModel.ExceptionDetail>(new System.ServiceModel.ExceptionDetail(ex), ex.Message);
+            }
+            finally
+            {
+                SharePointHelper.DisposeWebAndSite(curWeb);
             }
             return checkedIn;
         }
