@@ -132,7 +132,7 @@ namespace Talnelio.Common.SPS2007Handler
                                                 props["ows_checkincomment"] = comment;
 
                                             if (props.ContainsKey("vti_lastsetfiletime"))
-                                                props["vti_lastsetfiletime"] = length;
+                                                props["vti_lastsetfiletime"] = versionFile.Created;
 
                                             if (props.ContainsKey("vti_filesize"))
                                                 props["vti_filesize"] = length;
