@@ -268,7 +268,7 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                   i = i + 1;
                   spf.Title = spf.Title + i;
-                  chk = RenamedNameExists(spf.InternalName);
+                  chk = RenamedNameExists(spf.Title);
                 }
               }
               ss.NewName = spf.Title;
@@ -339,7 +339,7 @@ namespace Talnelio.Common.SPS2007Handler
         web = web.ParentWeb;
         if (web != null)
         {
-          CheckFieldNameExistsInCurrentAndParentSite(web, fieldName);
+          return CheckFieldNameExistsInCurrentAndParentSite(web, fieldName);
         }
       }
       catch (Exception ex)
