@@ -21,7 +21,7 @@ namespace Talnelio.Common
         /// <param name="groupName">Name of the group, as defined in AD</param>
         public IEnumerable<string> ListUsersInGroup(string groupName)
         {
-            using (DirectoryEntry entry = new DirectoryEntry(@"LDAP://" + Environment.MachineName + @"/ComputerName"))
+            using (DirectoryEntry entry = new DirectoryEntry(@"WinNT://" + Environment.MachineName + @",computer"))
             using (DirectoryEntry memberGroup = entry.Children.Find(groupName, "group"))
             {
                 // Members comes back as a native collection; each item is wrapped in a
