@@ -403,7 +403,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
                         try
                         {
-                            XmlNode nToolbar = nListInfo.SelectSingleNode("DefaultViewUrl");
+                            XmlNode nToolbar = nListInfo.SelectSingleNode("Toolbar");
                             FixEvents(pageContext, targetList, docDefinition, nToolbar, tempView);
                         }
                         catch (Exception ex)
