@@ -13,11 +13,11 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
 			if (sourceWebPart.Fields.Contains("XmlUrl"))
 			{
-				// Throws if XmlUrl is not an absolute URI; only subscription-settings links are
-				// rewritten, any other feed URL keeps its copied value.
-				var uri = new Uri(sourceWebPart.GetPropertyValue("XmlUrl"), UriKind.Absolute);
+				// Only absolute subscription-settings links are rewritten; any other feed URL
+				// keeps its copied value.
+				Uri uri;
 
-				if (uri.GetLeftPart(UriPartial.Path).Contains("SubscriptionSettings.aspx"))
+				if (Uri.TryCreate(sourceWebPart.GetPropertyValue("XmlUrl"), UriKind.Absolute, out uri) && uri.GetLeftPart(UriPartial.Path).Contains("SubscriptionSettings.aspx"))
 				{
 					string query = string.Empty;
 
@@ -27,12 +27,13 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
 					if (query.Contains("SourceId"))
 					{
-						// Substring takes 38 characters starting 5 past "SourceId", so a query
-						// shorter than 43 characters is skipped and the feed is reported as
+						// Substring takes 38 characters starting just after "SourceId=", so a query
+						// too short to hold them is skipped and the feed is reported as
 						// unresolved.
-						if (query.Length >= 43)
+						int sourceIdIndex = query.IndexOf("SourceId");
+						if (query.Length >= sourceIdIndex + 9 + 38)
 						{
-							RSSLink = query.Substring(query.IndexOf("SourceId") + 5, 38);
+							RSSLink = query.Substring(sourceIdIndex + 9, 38);
 						}
 					}
 
