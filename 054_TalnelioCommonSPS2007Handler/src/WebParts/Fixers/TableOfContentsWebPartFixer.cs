@@ -54,6 +54,16 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 {
                     BaseWebPartFixer.SetWebPartProperty("Url", string.Empty, targetWebPart);
                 }
+                else
+                {
+                    string strTargetUrl;
+                    bool found = WebPartUtils.TryResolveUrlLink(sourceWebPart.GetPropertyValue("Url"), ResourceStrings.wd(91277), out strTargetUrl);
+                    BaseWebPartFixer.SetWebPartProperty("Url", strTargetUrl, targetWebPart);
+                    if (!found)
+                    {
+                        ReportNonResolvedProperty(context, targetWebPart, "Url");
+                    }
+                }
             }
         }
 
