@@ -152,7 +152,9 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             SPWeb web = SharePointHelper.OpenWeb(targetPageUrl);
             Dictionary<string, string> WebPartConversionCollection = new Dictionary<string, string>();
             WebPartContentBuilder builder = new WebPartContentBuilder();
-            bool noExistingContent = string.IsNullOrEmpty(existingContent);
+            // Only the column that holds the existing content maps its old ids; any other column
+            // gets placeholders.
+            bool noExistingContent = string.IsNullOrEmpty(existingContent) || column.ToString().IndexOf(existingContent, StringComparison.Ordinal) < 0;
 
             foreach (KeyValuePair<WebPart, bool> wp in webParts)
             {
@@ -182,9 +184,9 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                     if (wp.Value)
                         SharePointHelper.ClearHttpContext();
 
-                    // With no existing content, a placeholder is written for each part in
-                    // dictionary order; otherwise nothing is written and the old ids are mapped to
-                    // the new ones.
+                    // With no existing content in this column, a placeholder is written for each
+                    // part in dictionary order; otherwise nothing is written and the old ids are
+                    // mapped to the new ones.
                     if (noExistingContent)
                     {
                         string webPartPlaceHolderId = String.Format(CultureInfo.InvariantCulture, "wpd_{0}", storageKey.ToString("N"));
