@@ -243,7 +243,8 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                     continue;
                 }
 
-                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase))
+                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase) ||
+                    zoneId.StartsWith("Column3", StringComparison.CurrentCultureIgnoreCase))
                 {
                     hTzLayout.RightWebParts.Add(v.Key, v.Value);
                     continue;
@@ -351,7 +352,8 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                     continue;
                 }
 
-                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase))
+                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase) ||
+                    zoneId.StartsWith("Column3", StringComparison.CurrentCultureIgnoreCase))
                 {
                     hTzLayout.RightWebParts.Add(v.Key, v.Value);
                     continue;
@@ -385,7 +387,8 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                     continue;
                 }
 
-                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase))
+                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase) ||
+                    zoneId.StartsWith("Column3", StringComparison.CurrentCultureIgnoreCase))
                 {
                     hTzLayout.RightWebParts.Add(v.Key, v.Value);
                     continue;
@@ -424,7 +427,8 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                     continue;
                 }
 
-                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase))
+                if (zoneId.StartsWith("right", StringComparison.CurrentCultureIgnoreCase) ||
+                    zoneId.StartsWith("Column3", StringComparison.CurrentCultureIgnoreCase))
                 {
                     hTzLayout.RightWebParts.Add(v.Key, v.Value);
                     continue;
