@@ -46,6 +46,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             foreach (var xpathStep in xpathSteps)
             {
                 ReplaceAttrValue(xpathStep, "storagekey", oldKey, newKey);
+                ReplaceAttrValue(xpathStep, "__webpartid", oldKey, newKey);
             }
         }
 
