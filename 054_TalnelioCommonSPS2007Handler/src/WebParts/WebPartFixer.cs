@@ -29,6 +29,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
         /// </summary>
         public System.Web.UI.WebControls.WebParts.WebPart FixWebPart(PageContext context, TzSPWebPart webPart, System.Web.UI.WebControls.WebParts.WebPart targetWebPart)
         {
+            _webPartFixer = null;
             var webPartMappingEntry = webPart.Mapping;
             if (webPartMappingEntry == null)
             {
