@@ -178,7 +178,7 @@ internal class FormTemplateHelper
                 {
                     documentClassNode.Attributes["publishUrl"].Value = originFileName;
                 }
-                if (documentClassNode.Attributes["solutionVersion"] != null)
+                if (string.IsNullOrEmpty(fileVerion) && documentClassNode.Attributes["solutionVersion"] != null)
                 {
                     documentClassNode.Attributes["solutionVersion"].Value = "v1.0";
                 }
@@ -305,7 +305,7 @@ internal class FormTemplateHelper
             documentNode.Value = documentNode.Value.Replace(urlMatch.Groups["url"].Value, formContentType.DocumentTemplate);
         }
 
-        foreach (XmlNode node in documentNode.OwnerDocument.SelectNodes(@"//xsf:sharePointFormSubmitActionSettings"))
+        foreach (XmlNode node in documentNode.OwnerDocument.SelectNodes(@"//xsf:sharePointFormSubmitActionSettings", doc.NS()))
         {
             if (node.Attributes["publishTemplateUrl"] != null && node.Attributes["spFormSubmitUrl"] != null)
             {
