@@ -48,13 +48,14 @@ internal class ItemLogHelper
             return;
         }
 
-        // The arguments are passed in the order ListUrl, Message, Item.Url, sFieldCaption, so
-        // placeholder {0} receives ListUrl and {4} has no matching argument.
+        // The web part fixers pass (page, what was found, web part title, web URL) in the ListUrl,
+        // Message and sFieldCaption slots; the page's folder stands for the list.
         WriteLevelMessage(LogLevel.Error, "ListItem \"{0}\" from the List \"{1}\" in the Web \"{2}\", field \"{3}\" is {4}.\r\nRelated elements:",
-                           ListUrl,
-                           Message,
                            Item.Url,
-                           sFieldCaption);
+                           Item.ParentFolder.Url,
+                           sFieldCaption,
+                           Message,
+                           ListUrl);
         foreach (string sProblematicElement in pProblematicElements)
         {
             WriteLevelMessage(LogLevel.Error, sProblematicElement);
