@@ -326,7 +326,9 @@ internal class DeploymentHelper
                     int targetId;
                     // If the id does not parse, targetId stays 0, so the first created item is
                     // always kept.
-                    int.TryParse(item[ResourceStrings.wd(17177)] as string, out targetId);
+                    object idValue;
+                    item.TryGetValue(ResourceStrings.wd(17177), out idValue);
+                    int.TryParse(idValue as string, out targetId);
                     string contentType = item[ResourceStrings.wd(17610)] as string;
                     LogHelper.LogMessage(ResourceStrings.wd(17636), new object[] { contentType, itemType });
                     if (!item.ContainsKey(ResourceStrings.wd(25740)))

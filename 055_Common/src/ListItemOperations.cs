@@ -131,7 +131,7 @@ internal class ListItemOperations
                                     if ((int)newItem[SPBuiltInFieldId.EventType] == 0)
                                     {
                                         int nInstanceId = (int)newItem[SPBuiltInFieldId.InstanceID];
-                                        pFile.Url += "&InstanceID=" + nInstanceId.ToString();
+                                        pFile.Url += "?InstanceID=" + nInstanceId.ToString();
                                     }
                                 }
 
@@ -325,7 +325,8 @@ internal class ListItemOperations
             {
                 try
                 {
-                    object oEventType = Property[StringResolver.GetString(2908)];
+                    object oEventType;
+                    Property.TryGetValue(StringResolver.GetString(2908), out oEventType);
                     // A missing, unparsable or non-int value leaves the type at -1, so the record
                     // is skipped.
                     int nEventType = -1;
@@ -348,7 +349,9 @@ internal class ListItemOperations
 
                     int XmlVersion;
                     // A missing or bad value leaves XmlVersion at 0.
-                    int.TryParse(Property[StringResolver.GetString(9326)] as string, out XmlVersion);
+                    object oXmlVersion;
+                    Property.TryGetValue(StringResolver.GetString(9326), out oXmlVersion);
+                    int.TryParse(oXmlVersion as string, out XmlVersion);
 
                     String pInstanceId = Property[StringResolver.GetString(7018)] as string;
                     LogHelper.WriteInfoLog(StringResolver.GetString(7028), pInstanceId, nEventType);

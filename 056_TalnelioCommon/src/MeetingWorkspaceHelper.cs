@@ -322,7 +322,9 @@ internal class MeetingWorkspaceHelper
                         continue;
                     }
                     int expectedId;
-                    int.TryParse(props[StringTable.zm(12427)] as string, out expectedId);
+                    object idValue;
+                    props.TryGetValue(StringTable.zm(12427), out idValue);
+                    int.TryParse(idValue as string, out expectedId);
                     string name = props[StringTable.zm(30913)] as string;
                     LogHelper.LogInfo(StringTable.zm(30919), name, eventType);
                     // Makes sure the key is present, defaulting to 0, before the deploy call reads

@@ -298,7 +298,9 @@ internal class SharePointLookups
                     int targetId;
                     // A missing or unparsable target id leaves 0, so the first created item is
                     // always kept.
-                    int.TryParse(entry[StringTable.zm(31153)] as string, out targetId);
+                    object idValue;
+                    entry.TryGetValue(StringTable.zm(31153), out idValue);
+                    int.TryParse(idValue as string, out targetId);
 
                     string url = entry[StringTable.zm(12749)] as string;
                     LogHelper.LogInfo(StringTable.zm(12795), new object[] { url, eventType });

@@ -361,7 +361,9 @@ class MeetingImporter
           int parent_id;
           // If the UID cannot be parsed, parent_id becomes 0, and a type 0 item is then created
           // only once.
-          Int32.TryParse(item["UID"] as string, out parent_id);
+          object uid;
+          item.TryGetValue("UID", out uid);
+          Int32.TryParse(uid as string, out parent_id);
 
           var name = item[ResourceStrings.zm(32324)] as string;
 
