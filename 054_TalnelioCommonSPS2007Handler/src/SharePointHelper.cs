@@ -559,9 +559,8 @@ internal partial class SharePointHelper
 		SPWeb web = null;
 		SPSecurity.RunWithElevatedPrivileges(delegate
 		{
-			// The site is disposed when the using block ends, while the web it opened is returned
-			// to the caller.
-			using (SPSite site = new SPSite(webUrl) { AllowUnsafeUpdates = true })
+			// The site stays open with the web it opened, which is returned to the caller.
+			SPSite site = new SPSite(webUrl) { AllowUnsafeUpdates = true };
 			{
 				web = site.OpenWeb(webId);
 				if (web == null)
@@ -2142,7 +2141,7 @@ internal partial class SharePointHelper
 		{
 			return;
 		}
-		if (!string.IsNullOrEmpty(Convert.ToString(values[ResourceStrings.wd(30140)])))
+		if (values.ContainsKey(ResourceStrings.wd(30140)) && !string.IsNullOrEmpty(Convert.ToString(values[ResourceStrings.wd(30140)])))
 		{
 			return;
 		}
@@ -2403,8 +2402,15 @@ internal partial class SharePointHelper
 					SPListItem targetItem = GetRelatedListItem(listItem.Web, mappedValue);
 					if (targetItem != null)
 					{
-						RelatedItemsValue backReference = CreateRelatedItemsValue(listItem);
-						AddRelatedItemReference(targetItem, backReference);
+						try
+						{
+							RelatedItemsValue backReference = CreateRelatedItemsValue(listItem);
+							AddRelatedItemReference(targetItem, backReference);
+						}
+						finally
+						{
+							targetItem.Web.Dispose();
+						}
 					}
 				}
 				catch (Exception ex)
@@ -2436,8 +2442,9 @@ internal partial class SharePointHelper
 		{
 			return null;
 		}
-		// Disposes the related web on exit, so the returned item's web has already been disposed.
-		using (SPWeb relatedWeb = web.Site.AllWebs[webId])
+		// The related web stays open for the returned item; the caller disposes it through the
+		// item's Web.
+		SPWeb relatedWeb = web.Site.AllWebs[webId];
 		{
 			if (relatedWeb == null)
 			{
@@ -2446,10 +2453,12 @@ internal partial class SharePointHelper
 			SPList list = relatedWeb.Lists[listId];
 			if (list == null)
 			{
+				relatedWeb.Dispose();
 				return null;
 			}
 			if (!list.Fields.ContainsField(ResourceStrings.wd(25355)))
 			{
+				relatedWeb.Dispose();
 				return null;
 			}
 			return list.GetItemById(Convert.ToInt32(value.ItemId));

@@ -431,7 +431,7 @@ internal partial class SharePointUtils
         SPWeb web = null;
         SPSecurity.RunWithElevatedPrivileges(delegate
         {
-            using (SPSite site = new SPSite(url) { AllowUnsafeUpdates = true })
+            SPSite site = new SPSite(url) { AllowUnsafeUpdates = true };
             {
                 web = site.OpenWeb(webId);
                 if (web == null)
@@ -1909,7 +1909,7 @@ internal partial class SharePointUtils
         {
             return;
         }
-        if (!string.IsNullOrEmpty(Convert.ToString(values[StringResolver.GetString(2946)])))
+        if (values.ContainsKey(StringResolver.GetString(2946)) && !string.IsNullOrEmpty(Convert.ToString(values[StringResolver.GetString(2946)])))
         {
             return;
         }
@@ -2158,8 +2158,15 @@ internal partial class SharePointUtils
                     SPListItem relatedItem = GetRelatedListItem(item.Web, targetValue);
                     if (relatedItem != null)
                     {
-                        RelatedItemsValue backReference = CreateRelatedItemsValue(item);
-                        AddRelatedItem(relatedItem, backReference);
+                        try
+                        {
+                            RelatedItemsValue backReference = CreateRelatedItemsValue(item);
+                            AddRelatedItem(relatedItem, backReference);
+                        }
+                        finally
+                        {
+                            relatedItem.Web.Dispose();
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -2189,7 +2196,7 @@ internal partial class SharePointUtils
         {
             return null;
         }
-        using (SPWeb relatedWeb = web.Site.AllWebs[webId])
+        SPWeb relatedWeb = web.Site.AllWebs[webId];
         {
             if (relatedWeb == null)
             {
@@ -2198,10 +2205,12 @@ internal partial class SharePointUtils
             SPList list = relatedWeb.Lists[listId];
             if (list == null)
             {
+                relatedWeb.Dispose();
                 return null;
             }
             if (!list.Fields.ContainsField(StringResolver.GetString(14925)))
             {
+                relatedWeb.Dispose();
                 return null;
             }
             return list.GetItemById(Convert.ToInt32(value.ItemId));

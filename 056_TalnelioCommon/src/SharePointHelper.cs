@@ -678,7 +678,7 @@ internal partial class SharePointHelper
         SPWeb web = null;
         SPSecurity.RunWithElevatedPrivileges(() =>
         {
-            using (SPSite site = new SPSite(url))
+            SPSite site = new SPSite(url);
             {
                 site.AllowUnsafeUpdates = true;
                 web = site.OpenWeb(webId);
@@ -2610,7 +2610,7 @@ internal partial class SharePointHelper
         {
             return;
         }
-        if (!string.IsNullOrEmpty(Convert.ToString(values[StringTable.zm(2158)])))
+        if (values.ContainsKey(StringTable.zm(2158)) && !string.IsNullOrEmpty(Convert.ToString(values[StringTable.zm(2158)])))
         {
             return;
         }
@@ -2887,8 +2887,15 @@ internal partial class SharePointHelper
                             SPListItem targetItem = SharePointHelper.GetRelatedTargetItem(item.Web, relatedItemsValue2);
                             if (targetItem != null)
                             {
-                                RelatedItemsValue backLink = SharePointHelper.CreateRelatedItemValue(item);
-                                SharePointHelper.AddRelatedItem(targetItem, backLink);
+                                try
+                                {
+                                    RelatedItemsValue backLink = SharePointHelper.CreateRelatedItemValue(item);
+                                    SharePointHelper.AddRelatedItem(targetItem, backLink);
+                                }
+                                finally
+                                {
+                                    targetItem.Web.Dispose();
+                                }
                             }
                         }
                         catch (Exception linkException)
@@ -2928,33 +2935,25 @@ internal partial class SharePointHelper
         {
             return null;
         }
-        // AllWebs returns a new web that is disposed in finally. The returned item belongs to that
-        // disposed web, so only its loaded values are used.
+        // AllWebs returns a new web. It stays open for the returned item; the caller disposes it
+        // through the item's Web.
         SPWeb spweb = web.Site.AllWebs[guid];
-        try
+        if (spweb == null)
         {
-            if (spweb == null)
-            {
-                return null;
-            }
-            SPList splist = spweb.Lists[guid2];
-            if (splist == null)
-            {
-                return null;
-            }
-            if (!splist.Fields.ContainsField(StringTable.zm(6947)))
-            {
-                return null;
-            }
-            return splist.GetItemById(Convert.ToInt32(value.ItemId));
+            return null;
         }
-        finally
+        SPList splist = spweb.Lists[guid2];
+        if (splist == null)
         {
-            if (spweb != null)
-            {
-                spweb.Dispose();
-            }
+            spweb.Dispose();
+            return null;
         }
+        if (!splist.Fields.ContainsField(StringTable.zm(6947)))
+        {
+            spweb.Dispose();
+            return null;
+        }
+        return splist.GetItemById(Convert.ToInt32(value.ItemId));
     }
 
     private static RelatedItemsValue CreateRelatedItemValue(SPListItem item)

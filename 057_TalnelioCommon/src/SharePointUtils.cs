@@ -538,7 +538,7 @@ internal partial class SharePointUtils
         SPWeb webBase = null;
         SPSecurity.RunWithElevatedPrivileges(delegate ()
         {
-            using (SPSite site = new SPSite(url) { AllowUnsafeUpdates = true })
+            SPSite site = new SPSite(url) { AllowUnsafeUpdates = true };
             {
                 webBase = site.OpenWeb(webId);
                 if (webBase == null)
@@ -2290,7 +2290,7 @@ internal partial class SharePointUtils
         {
             return;
         }
-        if (!string.IsNullOrEmpty(Convert.ToString(values[StringTable.Get(16670)])))
+        if (values.ContainsKey(StringTable.Get(16670)) && !string.IsNullOrEmpty(Convert.ToString(values[StringTable.Get(16670)])))
         {
             return;
         }
@@ -2550,8 +2550,15 @@ internal partial class SharePointUtils
                             SPListItem sPListItem = GetRelatedTargetItem(item.Web, relatedItemsValue);
                             if (sPListItem != null)
                             {
-                                RelatedItemsValue relatedItemsValue2 = CreateRelatedItemValue(item);
-                                AddRelatedItem(sPListItem, relatedItemsValue2);
+                                try
+                                {
+                                    RelatedItemsValue relatedItemsValue2 = CreateRelatedItemValue(item);
+                                    AddRelatedItem(sPListItem, relatedItemsValue2);
+                                }
+                                finally
+                                {
+                                    sPListItem.Web.Dispose();
+                                }
                             }
                         }
                         catch (Exception e)
@@ -2586,7 +2593,7 @@ internal partial class SharePointUtils
         {
             return null;
         }
-        using (SPWeb sPWeb = web.Site.AllWebs[webId])
+        SPWeb sPWeb = web.Site.AllWebs[webId];
         {
             if (sPWeb == null)
             {
@@ -2595,12 +2602,14 @@ internal partial class SharePointUtils
             SPList sPList = sPWeb.Lists[listId];
             if (sPList == null)
             {
+                sPWeb.Dispose();
                 return null;
             }
             if (sPList.Fields.ContainsField(StringTable.Get(21209)))
             {
                 return sPList.GetItemById(Convert.ToInt32(related.ItemId));
             }
+            sPWeb.Dispose();
             return null;
         }
     }

@@ -542,7 +542,7 @@ internal partial class DeployerHelpers
         SPWeb web = null;
         SPSecurity.RunWithElevatedPrivileges(delegate
         {
-            using (SPSite site = new SPSite(siteUrl) { AllowUnsafeUpdates = true })
+            SPSite site = new SPSite(siteUrl) { AllowUnsafeUpdates = true };
             {
                 web = site.OpenWeb(webId);
                 if (web == null)
@@ -2246,7 +2246,7 @@ internal partial class DeployerHelpers
         {
             return;
         }
-        if (!string.IsNullOrEmpty(Convert.ToString(values[ResourceStrings.GetString(3607)])))
+        if (values.ContainsKey(ResourceStrings.GetString(3607)) && !string.IsNullOrEmpty(Convert.ToString(values[ResourceStrings.GetString(3607)])))
         {
             return;
         }
@@ -2520,8 +2520,15 @@ internal partial class DeployerHelpers
                     SPListItem relatedListItem = FindRelatedItem(item.Web, targetItem);
                     if (relatedListItem != null)
                     {
-                        RelatedItemsValue backReference = ToRelatedItemsValue(item);
-                        AddRelatedItem(relatedListItem, backReference);
+                        try
+                        {
+                            RelatedItemsValue backReference = ToRelatedItemsValue(item);
+                            AddRelatedItem(relatedListItem, backReference);
+                        }
+                        finally
+                        {
+                            relatedListItem.Web.Dispose();
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -2555,7 +2562,7 @@ internal partial class DeployerHelpers
         {
             return null;
         }
-        using (SPWeb relatedWeb = web.Site.AllWebs[webId])
+        SPWeb relatedWeb = web.Site.AllWebs[webId];
         {
             if (relatedWeb == null)
             {
@@ -2564,11 +2571,13 @@ internal partial class DeployerHelpers
             SPList list = relatedWeb.Lists[listId];
             if (list == null)
             {
+                relatedWeb.Dispose();
                 return null;
             }
             // The related-items field must exist on the list, or no back reference is written.
             if (!list.Fields.ContainsField(ResourceStrings.GetString(7512)))
             {
+                relatedWeb.Dispose();
                 return null;
             }
             return list.GetItemById(Convert.ToInt32(relatedItem.ItemId));
