@@ -58,7 +58,7 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     if (list.RootFolder != null && list.RootFolder.UniqueContentTypeOrder.Count > 0)
                     {
-                        foreach (SPContentType spContentType in list.RootFolder.ContentTypeOrder)
+                        foreach (SPContentType spContentType in list.RootFolder.UniqueContentTypeOrder)
                             contentTypeNames.Add(spContentType.Name);
                     }
                 }

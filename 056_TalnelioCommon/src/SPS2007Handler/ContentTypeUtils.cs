@@ -63,14 +63,14 @@ namespace Talnelio.Common.SPS2007Handler
             }
             catch
             {
-                // Second attempt after the first read throws. It only checks
-                // UniqueContentTypeOrder; the names are still read from ContentTypeOrder.
+                // Second attempt after the first read throws: the names are read from
+                // UniqueContentTypeOrder.
                 try
                 {
                     if (list.RootFolder != null
                         && list.RootFolder.UniqueContentTypeOrder.Count > 0)
                     {
-                        foreach (SPContentType ct in list.RootFolder.ContentTypeOrder)
+                        foreach (SPContentType ct in list.RootFolder.UniqueContentTypeOrder)
                         {
                             retval.Add(ct.Name);
                         }

@@ -63,7 +63,7 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     if (list.RootFolder != null && list.RootFolder.UniqueContentTypeOrder.Count > 0)
                     {
-                        foreach (SPContentType ct in list.RootFolder.ContentTypeOrder)
+                        foreach (SPContentType ct in list.RootFolder.UniqueContentTypeOrder)
                             retList.Add(ct.Name);
                     }
                 }

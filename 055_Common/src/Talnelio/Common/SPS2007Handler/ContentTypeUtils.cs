@@ -70,7 +70,7 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         if (list.RootFolder.UniqueContentTypeOrder.Count > 0)
                         {
-                            foreach (SPContentType contentType in list.RootFolder.ContentTypeOrder)
+                            foreach (SPContentType contentType in list.RootFolder.UniqueContentTypeOrder)
                             {
                                 contentTypeOrder.Add(contentType.Name);
                             }
