@@ -29,12 +29,14 @@ namespace Talnelio.Common.SPS2007Handler
             key = key + name;
 
             object res;
-            // The cache is a plain Dictionary with no locking; two threads missing on the same key
-            // can both resolve, and the second Add then throws.
-            if (!objStorage.TryGetValue(key, out res))
+            // The cache is locked, so two threads missing on the same key resolve it once.
+            lock (objStorage)
             {
-                res = IoC.Container.Current.Resolve<T>(name);
-                objStorage.Add(key, res);
+                if (!objStorage.TryGetValue(key, out res))
+                {
+                    res = IoC.Container.Current.Resolve<T>(name);
+                    objStorage.Add(key, res);
+                }
             }
             return (T)res;
         }
@@ -42,10 +44,13 @@ namespace Talnelio.Common.SPS2007Handler
         {
             var key = typeof(T).ToString();
             object res;
-            if (!objStorage.TryGetValue(key, out res))
+            lock (objStorage)
             {
-                res = IoC.Container.Current.Resolve<T>();
-                objStorage.Add(key, res);
+                if (!objStorage.TryGetValue(key, out res))
+                {
+                    res = IoC.Container.Current.Resolve<T>();
+                    objStorage.Add(key, res);
+                }
             }
             return (T)res;
         }

@@ -28,12 +28,15 @@ namespace Talnelio.Common.SPS2007Handler
             // unnamed overload, so both return one shared instance.
             string id = (typeof(T) == null ? null : typeof(T).ToString()) + name;
             object o;
-            if (_ioc.TryGetValue(id, out o) == false)
+            lock (_ioc)
             {
-                // Resolution happens only once per key, and later calls return the cached
-                // instance.
-                o = Container.Current.Resolve<T>(name);
-                _ioc.Add(id, o);
+                if (_ioc.TryGetValue(id, out o) == false)
+                {
+                    // Resolution happens only once per key, and later calls return the cached
+                    // instance.
+                    o = Container.Current.Resolve<T>(name);
+                    _ioc.Add(id, o);
+                }
             }
             return (T)o;
         }
@@ -47,10 +50,13 @@ namespace Talnelio.Common.SPS2007Handler
             // The key is the type name alone, matching the named overload when its name is empty.
             string id = typeof(T).ToString();
             object o;
-            if (_ioc.TryGetValue(id, out o) == false)
+            lock (_ioc)
             {
-                o = Container.Current.Resolve<T>();
-                _ioc.Add(id, o);
+                if (_ioc.TryGetValue(id, out o) == false)
+                {
+                    o = Container.Current.Resolve<T>();
+                    _ioc.Add(id, o);
+                }
             }
             return (T)o;
         }

@@ -34,15 +34,18 @@ namespace Talnelio.Common.SPS2007Handler
         {
             string key = typeof(T) != null ? typeof(T).ToString() + name : name;
             object o;
-            if (_objectCache.TryGetValue(key, out o))
+            lock (_objectCache)
             {
+                if (_objectCache.TryGetValue(key, out o))
+                {
+                    return (T)o;
+                }
+                // Only a resolve that does not throw is cached, so a failed resolve is tried again on
+                // the next call.
+                o = Container.Current.Resolve<T>(name);
+                _objectCache.Add(key, o);
                 return (T)o;
             }
-            // Only a resolve that does not throw is cached, so a failed resolve is tried again on
-            // the next call.
-            o = Container.Current.Resolve<T>(name);
-            _objectCache.Add(key, o);
-            return (T)o;
 
 
         }
@@ -55,13 +58,16 @@ namespace Talnelio.Common.SPS2007Handler
         {
             string key = typeof(T).ToString();
             object o;
-            if (_objectCache.TryGetValue(key, out o))
+            lock (_objectCache)
             {
+                if (_objectCache.TryGetValue(key, out o))
+                {
+                    return (T)o;
+                }
+                o = Container.Current.Resolve<T>();
+                _objectCache.Add(key, o);
                 return (T)o;
             }
-            o = Container.Current.Resolve<T>();
-            _objectCache.Add(key, o);
-            return (T)o;
 
 
         }
@@ -254,7 +260,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// <summary>
         /// Copies every property marked with SPPropertyAttribute. Descriptors always come from the
         /// data-object side, and the attribute gives the matching property name looked up on the
-        /// source type.
+        /// SharePoint object's type (the destination when sourceIsSPFieldData, else the source).
         /// </summary>
         private static void UpdateMembers(object source, object destination, bool sourceIsSPFieldData)
         {
@@ -263,7 +269,7 @@ namespace Talnelio.Common.SPS2007Handler
                 props = TypeDescriptor.GetProperties(source);
             else
                 props = TypeDescriptor.GetProperties(destination);
-            Type type = source.GetType();
+            Type type = sourceIsSPFieldData ? destination.GetType() : source.GetType();
             foreach (PropertyDescriptor prop in props)
             {
                 // A failure on one property is swallowed so the remaining properties are still
@@ -291,7 +297,8 @@ namespace Talnelio.Common.SPS2007Handler
                         if (propInfo == null)
                             continue;
                     }
-                    object propValue = propInfo.GetValue(source, null);
+                    object propValue = sourceIsSPFieldData ? prop.GetValue(source) : propInfo.GetValue(source, null);
+                    Type destinationType = sourceIsSPFieldData ? propInfo.PropertyType : prop.PropertyType;
                     // A null source value is never copied, so the destination keeps whatever it
                     // already held.
                     if (propValue != null)
@@ -300,16 +307,16 @@ namespace Talnelio.Common.SPS2007Handler
                         // destination, using ToString. Any other mismatch is skipped.
                         if (prop.PropertyType != propInfo.PropertyType)
                         {
-                            if (prop.PropertyType == typeof(string))
+                            if (destinationType == typeof(string))
                             {
-                                prop.SetValue(destination, propValue.ToString());
+                                SetMappedValue(prop, propInfo, destination, propValue.ToString(), sourceIsSPFieldData);
                             }
 
 
                         }
                         else
                         {
-                            prop.SetValue(destination, propValue);
+                            SetMappedValue(prop, propInfo, destination, propValue, sourceIsSPFieldData);
                         }
                     }
 
@@ -321,6 +328,14 @@ namespace Talnelio.Common.SPS2007Handler
 
 
 
+        }
+
+        private static void SetMappedValue(PropertyDescriptor prop, PropertyInfo propInfo, object destination, object value, bool sourceIsSPFieldData)
+        {
+            if (sourceIsSPFieldData)
+                propInfo.SetValue(destination, value, null);
+            else
+                prop.SetValue(destination, value);
         }
 
     }

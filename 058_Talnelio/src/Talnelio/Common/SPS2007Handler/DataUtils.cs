@@ -33,12 +33,15 @@ namespace Talnelio.Common.SPS2007Handler
             string key = (typeof(T) == null ? null : typeof(T).ToString()) + name;
             object rs;
 
-            if (cache.TryGetValue(key, out rs) == false)
+            lock (cache)
             {
-                rs = Container.Current.Resolve<T>(name);
-                // Whatever the container returns, including null, is cached and reused on every
-                // later call with the same key.
-                cache.Add(key, rs);
+                if (cache.TryGetValue(key, out rs) == false)
+                {
+                    rs = Container.Current.Resolve<T>(name);
+                    // Whatever the container returns, including null, is cached and reused on every
+                    // later call with the same key.
+                    cache.Add(key, rs);
+                }
             }
 
             return (T)rs;
@@ -53,10 +56,13 @@ namespace Talnelio.Common.SPS2007Handler
             string key = typeof(T).ToString();
             object rs;
 
-            if (cache.TryGetValue(key, out rs) == false)
+            lock (cache)
             {
-                rs = Container.Current.Resolve<T>();
-                cache.Add(key, rs);
+                if (cache.TryGetValue(key, out rs) == false)
+                {
+                    rs = Container.Current.Resolve<T>();
+                    cache.Add(key, rs);
+                }
             }
 
             return (T)rs;
