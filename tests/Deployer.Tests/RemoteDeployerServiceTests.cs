@@ -6,8 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Xml.Linq;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Talnelio.Common.License;
 using Talnelio.Common.SPS2007Handler;
+using Talnelio.Common.SPS2007Handler.Navigation;
 using Talnelio.Common.SPS2007LicenseService;
 using Xunit;
 
@@ -131,6 +134,25 @@ namespace Deployer.Tests
             // The host's licence check asks the licensing service on this machine, which has no licence.
             FaultException refusal = Assert.ThrowsAny<FaultException>(() => client.AddList(action, siteUrl, "Projekte Übersicht", "", 100, true));
             Assert.Equal("Cannot Perform Action Create, Cannot Perform Action (Create)", refusal.Message);
+        }
+
+        [Fact]
+        public void EveryExcludedGlobalNavigationWebIsRead_AlsoTheLastOne()
+        {
+            // The handler's own ExcludeHiddenGlobalNavigationNode stores the ids joined by ';' with no
+            // trailing ';'; SiteData_GetWeb reads them back through GetExcludedGlobalNavURLsWithGuid.
+            SPWebApplication app = SPFarm.Local.WebApplications.First();
+            SPSite site = app.Sites.Add("/sites/navexcludes", "Navigation", "", 1033, "STS#0", "CONTOSO\\owner", "Owner", "owner@contoso.example");
+            SPWeb root = site.RootWeb;
+            SPWeb news = site.AllWebs.Add("news", "News", "", 1033, "STS#0", false, false);
+            SPWeb archive = site.AllWebs.Add("archive", "Archive", "", 1033, "STS#0", false, false);
+            root.AllProperties["__GlobalNavigationExcludes"] = news.ID + ";" + archive.ID;
+
+            var excluded = new NavigationMigrator().GetExcludedGlobalNavURLsWithGuid(root);
+
+            Assert.Equal(2, excluded.Count);
+            Assert.Equal(news.ID.ToString(), excluded[news.ServerRelativeUrl]);
+            Assert.Equal(archive.ID.ToString(), excluded[archive.ServerRelativeUrl]);
         }
     }
 }

@@ -1700,10 +1700,9 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 string[] excludedWebGuidsArray = excludedWebGuids.Split(StringSplits.SemiColon);
 
-                // The last split element is never read, so every entry must end with a semicolon.
-                // For example, "a;b;" splits into ["a","b",""] and reads a and b. "a;b" would read
-                // only a.
-                for (int i = 0; i < excludedWebGuidsArray.Length - 1; i++)
+                // Every split element is read and empty ones are skipped, so "a;b;" and "a;b" (as
+                // ExcludeHiddenGlobalNavigationNode writes it) both read a and b.
+                for (int i = 0; i < excludedWebGuidsArray.Length; i++)
                 {
                     string exlcudedGuid = null;
                     
@@ -1823,9 +1822,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 string[] excludedWebGuidsArray = excludedWebGuids.Split(StringSplits.SemiColon);
 
-                // Same trailing-semicolon rule as the global list: the last split element is never
-                // read.
-                for (int i = 0; i < excludedWebGuidsArray.Length - 1; i++)
+                // As with the global list, every split element is read and empty ones are skipped.
+                for (int i = 0; i < excludedWebGuidsArray.Length; i++)
                 {
                     string exlcudedGuid = null;
 

@@ -1502,9 +1502,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             if (!string.IsNullOrEmpty(list))
             {
                 string[] ids = list.Split(StringSplits.SemiColon);
-                // Stops one short of the end, so the segment after the last separator is never
-                // read.
-                for (int i = 0; i < ids.Length - 1; i++)
+                // Every segment is read; empty ones are skipped.
+                for (int i = 0; i < ids.Length; i++)
                 {
                     string id = ids[i];
                     if (string.IsNullOrEmpty(id))
@@ -1614,7 +1613,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             if (!string.IsNullOrEmpty(list))
             {
                 string[] ids = list.Split(StringSplits.SemiColon);
-                for (int i = 0; i < ids.Length - 1; i++)
+                for (int i = 0; i < ids.Length; i++)
                 {
                     string id = ids[i];
                     if (string.IsNullOrEmpty(id))

@@ -1451,9 +1451,9 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 var values = exclude.Split(StringSplits.SemiColon);
 
-                // The last segment is never read. Example: "g1;g2;" splits into three parts and
-                // only g1 and g2 are used. A value without a trailing ';' loses its final id.
-                for (var j = 0; j < values.Length - 1; j++)
+                // Every segment is read and empty ones are skipped, so "g1;g2;" and "g1;g2" both
+                // give g1 and g2.
+                for (var j = 0; j < values.Length; j++)
                 {
                     if (string.IsNullOrEmpty(values[j]))
                     {
@@ -1574,7 +1574,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 var values = exclude.Split(StringSplits.SemiColon);
 
                 //split each into GUID, get subweb/list and add it to hashtable, URL as key, GUID as value
-                for (var j = 0; j < values.Length - 1; j++)
+                for (var j = 0; j < values.Length; j++)
                 {
                     if (string.IsNullOrEmpty(values[j]))
                     {

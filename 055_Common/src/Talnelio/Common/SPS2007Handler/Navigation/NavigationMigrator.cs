@@ -1862,9 +1862,9 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 // Split the values with ';' which lists IDs
                 string[] excludedNavTempIDs = talnelio_ExcludedGlobalNavURLsWithGuid.Split(StringSplits.SemiColon);
-                // The last segment after the final ';' is never read. For a value like "g1;g2;",
-                // g1 and g2 are processed. For "g1;g2", only g1 is.
-                for (int i = 0; i < excludedNavTempIDs.Length - 1; i++)
+                // Every segment is read. For a value like "g1;g2;" or "g1;g2", g1 and g2 are
+                // processed, and an empty segment is skipped.
+                for (int i = 0; i < excludedNavTempIDs.Length; i++)
                 {
                     string currentID = excludedNavTempIDs[i];
                     if (string.IsNullOrEmpty(currentID))
@@ -1979,8 +1979,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 // Split the values with ';' which lists IDs
                 string[] excludedNavTempIDs = talnelio_ExcludedCurrentNavURLsWithGuid.Split(StringSplits.SemiColon);
-                // As with the global list, the final segment after the last ';' is not read.
-                for (int i = 0; i < excludedNavTempIDs.Length - 1; i++)
+                // As with the global list, every segment is read and empty ones are skipped.
+                for (int i = 0; i < excludedNavTempIDs.Length; i++)
                 {
                     string currentID = excludedNavTempIDs[i];
                     if (string.IsNullOrEmpty(currentID))

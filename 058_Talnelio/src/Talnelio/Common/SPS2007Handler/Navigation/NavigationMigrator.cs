@@ -1481,9 +1481,9 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 string[] strExcludedNodesSplit = strExcludedNodes.Split(StringSplits.SemiColon);
 
-                // The last element after splitting is never read. For "a;b;", Split gives "a", "b"
-                // and "", so both GUIDs are read.
-                for (int i = 0; i < strExcludedNodesSplit.Length - 1; i++)
+                // Every element is read and empty ones are skipped. For "a;b;" and "a;b" both
+                // GUIDs are read.
+                for (int i = 0; i < strExcludedNodesSplit.Length; i++)
                 {
                     string strExcludedNode = strExcludedNodesSplit[i];
 
@@ -1609,8 +1609,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             {
                 string[] strExcludedNodesSplit = strExcludedNodes.Split(StringSplits.SemiColon);
 
-                // As at 1317, the element after the final semicolon is not read.
-                for (int i = 0; i < strExcludedNodesSplit.Length - 1; i++)
+                // As above, every element is read and empty ones are skipped.
+                for (int i = 0; i < strExcludedNodesSplit.Length; i++)
                 {
                     string strExcludedNode = strExcludedNodesSplit[i];
 
