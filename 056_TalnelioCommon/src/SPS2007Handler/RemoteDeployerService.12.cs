@@ -114,7 +114,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 // AllWebs covers every web in the site collection at any depth. GetWebCollection
                 // below returns only the direct children of one web.
-                return BuildWebTreeXml(SharePointHelper.OpenSite(siteUrl).AllWebs);
+                using (var site = SharePointHelper.OpenSite(siteUrl)) return BuildWebTreeXml(site.AllWebs);
             }
             catch (Exception ex)
             {

@@ -115,9 +115,9 @@ namespace Talnelio.Common.SPS2007Handler
         {
             try
             {
-                // The site is opened by URL and its AllWebs collection is serialized to XML. This
-                // method does not dispose the opened site.
-                return GetWebsXml(SharePointUtils.OpenSite(siteUrl).AllWebs);
+                // The site is opened by URL and its AllWebs collection is serialized to XML; the
+                // opened site is disposed afterwards.
+                using (var site = SharePointUtils.OpenSite(siteUrl)) return GetWebsXml(site.AllWebs);
             }
             catch (Exception e)
             {

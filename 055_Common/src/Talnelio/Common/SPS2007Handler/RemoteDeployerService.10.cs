@@ -98,7 +98,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 // AllWebs returns every web in the site collection at any depth. GetWebCollection
                 // below returns only the direct children of one web.
-                return BuildWebsXml(SharePointUtils.OpenSite(siteUrl).AllWebs);
+                using (var site = SharePointUtils.OpenSite(siteUrl)) return BuildWebsXml(site.AllWebs);
             }
             catch (Exception ex)
             {

@@ -86,8 +86,8 @@ namespace Talnelio.Common.SPS2007Handler
         {
             try
             {
-                // The SPSite returned by OpenSite is not disposed here.
-                return BuildWebsXml(DeployerHelpers.OpenSite(siteUrl).AllWebs);
+                // The SPSite returned by OpenSite is disposed once the XML has been built.
+                using (var site = DeployerHelpers.OpenSite(siteUrl)) return BuildWebsXml(site.AllWebs);
             }
             catch (Exception ex)
             {
