@@ -32,6 +32,7 @@ namespace Talnelio.Common.SPS2007Handler
                 web = SharePointUtils.OpenWeb(siteUrl);
                 foreach (SPUser user in web.SiteUsers)
                 {
+                    string nameToCompare = user.LoginName;
                     try
                     {
                         if (principalKey.StartsWith(@"\Dynamic_"))
@@ -45,6 +46,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                                 if (string.Compare(array, principalKey, true, CultureInfo.InvariantCulture) != 0)
                                     continue;
+                                nameToCompare = array;
                             }
                         }
                     }
@@ -54,7 +56,7 @@ namespace Talnelio.Common.SPS2007Handler
                         LogHelper.WriteInfoLog("Verification of NT Group for {0} failed. {1}", user.LoginName, ex);
                     }
 
-                    if (string.Compare(user.LoginName, principalKey, true, CultureInfo.InvariantCulture) == 0)
+                    if (string.Compare(nameToCompare, principalKey, true, CultureInfo.InvariantCulture) == 0)
                     {
                         RSPrincipalInfo info = new RSPrincipalInfo()
                         {
@@ -370,7 +372,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 while (true)
                 {
-                    filePath = Path.Combine(folderPath, "BASE.XML");
+                    filePath = Path.Combine(GetTemplateFolder(lcid), "BASE.XML");
 
                     if (!File.Exists(filePath))
                         throw new ArgumentException("Cannot find SHAREPOINT\\TEMPLATE\\LANGUAGES\\1031), file BASE.XML", "lcid");
