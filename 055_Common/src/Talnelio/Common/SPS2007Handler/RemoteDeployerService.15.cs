@@ -223,7 +223,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                         oSecDescriptor = de.Properties["objectSid"].Value;
 
-                        string sAccountName = oSecDescriptor == null ? de.Name : oSecDescriptor as string;
+                        string sAccountName = oSecDescriptor == null ? de.Name : new SecurityIdentifier((byte[])oSecDescriptor, 0).Translate(typeof(NTAccount)).Value;
 
                         string objectGuid = de.Properties["objectGuid"].Value as string;
 
