@@ -421,9 +421,11 @@ namespace Talnelio.Common.SPS2007Handler
         public string[] GetZoneInfoProgId(string siteUrl, string pageUrl)
         {
             string[] res = new string[2];
+            SPWeb web = null;
             try
             {
-                SPFile file = SharePointUtils.OpenWebByUrl(siteUrl).GetFile(pageUrl);
+                web = SharePointUtils.OpenWebByUrl(siteUrl);
+                SPFile file = web.GetFile(pageUrl);
                 if (file.Properties["PageZoneDefinitionID"] != null)
                     res[0] = file.Properties["PageZoneDefinitionID"].ToString();
                 if (file.Properties["PageLayoutDefinitionID"] != null)
@@ -434,6 +436,10 @@ namespace Talnelio.Common.SPS2007Handler
             catch (Exception)
             {
                 return res;
+            }
+            finally
+            {
+                SharePointUtils.DisposeWebAndSite(web);
             }
         }
 

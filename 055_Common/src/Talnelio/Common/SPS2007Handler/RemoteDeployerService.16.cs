@@ -81,9 +81,10 @@ namespace Talnelio.Common.SPS2007Handler
 			// Either slot stays null when its property is missing, and any failure returns
 			// whatever has been filled in so far rather than a fault.
 			string[] retval = new string[2]; // [0] - zone id, [1] - progId
+			SPWeb web = null;
 			try
 			{
-				SPWeb web = SharePointUtils.OpenWeb(siteUrl);
+				web = SharePointUtils.OpenWeb(siteUrl);
 				SPFile file = web.GetFile(pageUrl);
 				if (file.Properties["_zoneid"] != null)
 				{
@@ -100,6 +101,10 @@ namespace Talnelio.Common.SPS2007Handler
 			catch (Exception)
 			{
 				return retval;
+			}
+			finally
+			{
+				SharePointUtils.DisposeWeb(web);
 			}
 		}
 

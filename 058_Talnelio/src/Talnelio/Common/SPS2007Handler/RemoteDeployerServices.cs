@@ -370,9 +370,11 @@ namespace Talnelio.Common.SPS2007Handler
         public string[] GetZoneInfoProgId(string siteUrl, string pageUrl)
         {
             var ret = new string[2];
+            SPWeb web = null;
             try
             {
-                var file = DeployerHelpers.OpenWebByUrl(siteUrl).GetFile(pageUrl);
+                web = DeployerHelpers.OpenWebByUrl(siteUrl);
+                var file = web.GetFile(pageUrl);
                 if (file.Properties[SPBuiltInFieldId.WebPartZoneID.ToString()] != null)
                     ret[0] = file.Properties[SPBuiltInFieldId.WebPartZoneID.ToString()].ToString();
                 if (file.Properties[SPBuiltInFieldId.WebPartOrder.ToString()] != null)
@@ -381,6 +383,10 @@ namespace Talnelio.Common.SPS2007Handler
             catch (Exception)
             {
                 return ret;
+            }
+            finally
+            {
+                DeployerHelpers.DisposeWeb(web);
             }
             return ret;
         }
