@@ -422,18 +422,24 @@ namespace Talnelio.Common.SPS2007Handler
 							{
 								// Some fixers need an HTTP context, and optionally browser
 								// information, while the part is added and saved. The context is
-								// cleared right after the save.
+								// cleared right after the save, also when it throws.
 								global::SharePointHelper.InitializeHttpContextForWeb(web, requiresBrowserInformation);
 							}
 						}
 						
-						// ZoneIndex is stored as text. A non-numeric value throws here and marks
-						// only this part as failed.
-						dest.AddWebPart(sys, wpInfo.ZoneId, int.Parse(wpInfo.ZoneIndex));
-						dest.SaveChanges(sys);
-						if ((requiresHttpContext == true))
+						try
 						{
-							global::SharePointHelper.ClearHttpContext();
+							// ZoneIndex is stored as text. A non-numeric value throws here and marks
+							// only this part as failed.
+							dest.AddWebPart(sys, wpInfo.ZoneId, int.Parse(wpInfo.ZoneIndex));
+							dest.SaveChanges(sys);
+						}
+						finally
+						{
+							if ((requiresHttpContext == true))
+							{
+								global::SharePointHelper.ClearHttpContext();
+							}
 						}
 						
 						// The map from old to new unique IDs is used below to rewrite the

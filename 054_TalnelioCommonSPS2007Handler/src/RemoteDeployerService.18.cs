@@ -292,11 +292,17 @@ namespace Talnelio.Common.SPS2007Handler
                                     // and only for fixers that need one.
                                     SharePointHelper.InitializeHttpContextForWeb(w, runWebPartAtEndOfMigration);
                                 }
-                                manager.AddWebPart(newWp, webPart.ZoneId, newWp.ZoneIndex);
-                                manager.SaveChanges(newWp);
-                                if (runAfterCommit)
+                                try
                                 {
-                                    SharePointHelper.ClearHttpContext();
+                                    manager.AddWebPart(newWp, webPart.ZoneId, newWp.ZoneIndex);
+                                    manager.SaveChanges(newWp);
+                                }
+                                finally
+                                {
+                                    if (runAfterCommit)
+                                    {
+                                        SharePointHelper.ClearHttpContext();
+                                    }
                                 }
                                 // This maps each source unique ID to the new control's ID.
                                 // ModifyContent uses the map to rewrite references in the layout.

@@ -176,13 +176,17 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
 
                     // All web parts go into the single zone "TalnelioWebPart"; placement on the
                     // page comes from the placeholder text, not from the zone.
-                    webPartManager.AddWebPart(webPart, "TalnelioWebPart", webPart.ZoneIndex);
-                    webPartManager.SaveChanges(webPart);
-
-                    // This is skipped if AddWebPart or SaveChanges throws, so a failed flagged
-                    // part leaves the HTTP context set.
-                    if (wp.Value)
-                        SharePointHelper.ClearHttpContext();
+                    try
+                    {
+                        webPartManager.AddWebPart(webPart, "TalnelioWebPart", webPart.ZoneIndex);
+                        webPartManager.SaveChanges(webPart);
+                    }
+                    finally
+                    {
+                        // Cleared also when AddWebPart or SaveChanges throws.
+                        if (wp.Value)
+                            SharePointHelper.ClearHttpContext();
+                    }
 
                     // With no existing content in this column, a placeholder is written for each
                     // part in dictionary order; otherwise nothing is written and the old ids are

@@ -415,12 +415,17 @@ namespace Talnelio.Common.SPS2007Handler
 
                         // ZoneIndex arrives as a string and must parse as an integer; a bad value
                         // fails only this part.
-                        wpm.AddWebPart(newWebPart, spWebPart.ZoneId, Int32.Parse(spWebPart.ZoneIndex));
-                        wpm.SaveChanges(newWebPart);
-
-                        if (needsHttpContext)
+                        try
                         {
-                            SharePointHelper.ClearHttpContext();
+                            wpm.AddWebPart(newWebPart, spWebPart.ZoneId, Int32.Parse(spWebPart.ZoneIndex));
+                            wpm.SaveChanges(newWebPart);
+                        }
+                        finally
+                        {
+                            if (needsHttpContext)
+                            {
+                                SharePointHelper.ClearHttpContext();
+                            }
                         }
 
                         // The old-to-new ID map is used afterwards to rewrite references to web

@@ -301,11 +301,18 @@ namespace Talnelio.Common.SPS2007Handler
                                 if (isSafeMode)
                                     SharePointHelper.EnsureHttpContextFor(web, isDwp);
 
-                                wpm.AddWebPart(part, ws.ZoneId, part.ZoneIndex);
-                                wpm.SaveChanges(part);
-
-                                if (isSafeMode)
-                                    SharePointHelper.ClearHttpContext();
+                                try
+                                {
+                                    wpm.AddWebPart(part, ws.ZoneId, part.ZoneIndex);
+                                    wpm.SaveChanges(part);
+                                }
+                                finally
+                                {
+                                    if (isSafeMode)
+                                    {
+                                        SharePointHelper.ClearHttpContext();
+                                    }
+                                }
 
                                 // Maps each source id to the id the manager assigned, so
                                 // ModifyContent can rewrite the references in the stored content.

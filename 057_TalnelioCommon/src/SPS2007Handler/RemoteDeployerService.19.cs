@@ -389,12 +389,17 @@ namespace Talnelio.Common.SPS2007Handler
 
                         // A ZoneIndex that is not numeric throws here, and only this part is
                         // marked as failed.
-                        manager.AddWebPart(wp, webPart.ZoneId, int.Parse(webPart.ZoneIndex));
-                        manager.SaveChanges(wp);
-
-                        if (bFixedSite)
+                        try
                         {
-                            SharePointUtils.ClearHttpContext();
+                            manager.AddWebPart(wp, webPart.ZoneId, int.Parse(webPart.ZoneIndex));
+                            manager.SaveChanges(wp);
+                        }
+                        finally
+                        {
+                            if (bFixedSite)
+                            {
+                                SharePointUtils.ClearHttpContext();
+                            }
                         }
 
                         // Fix the web part post import

@@ -301,12 +301,17 @@ namespace Talnelio.Common.SPS2007Handler
                                     SharePointUtils.EnsureHttpContextForWeb(spWeb, requiresBrowserInformation);
                                 }
 
-                                spWManager.AddWebPart(spWebPart, tzWebPart.ZoneId, spWebPart.ZoneIndex);
-                                spWManager.SaveChanges(spWebPart);
-
-                                if (requiresHttpContext)
+                                try
                                 {
-                                    SharePointUtils.ClearHttpContext();
+                                    spWManager.AddWebPart(spWebPart, tzWebPart.ZoneId, spWebPart.ZoneIndex);
+                                    spWManager.SaveChanges(spWebPart);
+                                }
+                                finally
+                                {
+                                    if (requiresHttpContext)
+                                    {
+                                        SharePointUtils.ClearHttpContext();
+                                    }
                                 }
 
                                 uniqueIdMapping.Add(tzWebPart.UniqueId , spWebPart.UniqueID);

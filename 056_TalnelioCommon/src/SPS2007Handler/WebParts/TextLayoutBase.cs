@@ -159,8 +159,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                 try
                 {
                     // The HTTP context is only set up for web parts flagged true, and it is
-                    // cleared after the save. If the add or the save throws, the catch does not
-                    // clear it.
+                    // cleared after the save, also when the add or the save throws.
                     if (webPart.Value)
                     {
                         if (webPartWeb != null)
@@ -169,12 +168,17 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                         }
                     }
 
-                    WebPartManager.AddWebPart(newWebpart, "Normal", newWebpart.ZoneIndex);
-                    WebPartManager.SaveChanges(newWebpart);
-
-                    if (webPart.Value)
+                    try
                     {
-                        SharePointHelper.ClearHttpContext();
+                        WebPartManager.AddWebPart(newWebpart, "Normal", newWebpart.ZoneIndex);
+                        WebPartManager.SaveChanges(newWebpart);
+                    }
+                    finally
+                    {
+                        if (webPart.Value)
+                        {
+                            SharePointHelper.ClearHttpContext();
+                        }
                     }
 
                     if (databaseMigration)

@@ -226,16 +226,21 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                         }
                     }
 
-                    // Every web part is placed in the zone "wpz", keeping its own zone index.
-                    webPartManager.AddWebPart(webPart, "wpz", webPart.ZoneIndex);
-
-                    // This method saves public and personal scope web part to their appropriate stores. 
-                    // This method is to be called after AddWebPart is called and if changes are to be saved on the web part.
-                    webPartManager.SaveChanges(webPart);
-
-                    if (webPartToWrite.Value)
+                    try
                     {
-                        SharePointUtils.ClearHttpContext();
+                        // Every web part is placed in the zone "wpz", keeping its own zone index.
+                        webPartManager.AddWebPart(webPart, "wpz", webPart.ZoneIndex);
+
+                        // This method saves public and personal scope web part to their appropriate stores. 
+                        // This method is to be called after AddWebPart is called and if changes are to be saved on the web part.
+                        webPartManager.SaveChanges(webPart);
+                    }
+                    finally
+                    {
+                        if (webPartToWrite.Value)
+                        {
+                            SharePointUtils.ClearHttpContext();
+                        }
                     }
 
                     if (existingWebParts)

@@ -226,8 +226,7 @@ namespace Talnelio.Common.SPS2007Handler
                             doneOnFixingContext = this.FixerRequiresHttpContext(part.Mapping.Fixer);
                             bool publishingPage = this.FixerRequiresBrowserInformation(part.Mapping.Fixer);
                             // Some fixers need an HttpContext, which is set up here and cleared
-                            // after saving. If AddWebPart or SaveChanges throws, the clear below
-                            // is skipped and the context stays set.
+                            // after saving, also when AddWebPart or SaveChanges throws.
                             if (doneOnFixingContext)
                             {
                                 SharePointUtils.SetHttpContext(spWeb, publishingPage);
@@ -235,11 +234,17 @@ namespace Talnelio.Common.SPS2007Handler
                         }
                         // ZoneIndex is text; a value that is not an integer throws here and the
                         // part is marked uncommitted.
-                        limitedWebPartManager.AddWebPart(webpart, part.ZoneId, int.Parse(part.ZoneIndex));
-                        limitedWebPartManager.SaveChanges(webpart);
-                        if (doneOnFixingContext)
+                        try
                         {
-                            SharePointUtils.ClearHttpContext();
+                            limitedWebPartManager.AddWebPart(webpart, part.ZoneId, int.Parse(part.ZoneIndex));
+                            limitedWebPartManager.SaveChanges(webpart);
+                        }
+                        finally
+                        {
+                            if (doneOnFixingContext)
+                            {
+                                SharePointUtils.ClearHttpContext();
+                            }
                         }
                         // Maps the source part id to the id it got on this page, for rewriting
                         // references in the page content below. A repeated source id throws on Add

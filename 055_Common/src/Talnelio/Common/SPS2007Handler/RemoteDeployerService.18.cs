@@ -281,11 +281,17 @@ namespace Talnelio.Common.SPS2007Handler
                                 // decides the flag passed along.
                                 SharePointUtils.SetHttpContext(web, safe);
                             }
-                            manager.AddWebPart(webPart, oldPart.ZoneId, webPart.ZoneIndex);
-                            manager.SaveChanges(webPart);
-                            if (customWebPart)
+                            try
                             {
-                                SharePointUtils.ClearHttpContext();
+                                manager.AddWebPart(webPart, oldPart.ZoneId, webPart.ZoneIndex);
+                                manager.SaveChanges(webPart);
+                            }
+                            finally
+                            {
+                                if (customWebPart)
+                                {
+                                    SharePointUtils.ClearHttpContext();
+                                }
                             }
                             // Only parts that were actually added enter the mapping from source
                             // UniqueId to new UniqueID. ModifyContent receives only these pairs.

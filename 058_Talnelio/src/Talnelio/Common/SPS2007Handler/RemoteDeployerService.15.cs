@@ -419,12 +419,17 @@ namespace Talnelio.Common.SPS2007Handler
 
                         // ZoneIndex is parsed here, so an index that is not numeric goes to the
                         // catch below and the part is marked failed.
-                        webPartManager.AddWebPart(importedWebPart, webPart.ZoneId, Int32.Parse(webPart.ZoneIndex));
-                        webPartManager.SaveChanges(importedWebPart);
-
-                        if (needsContext)
+                        try
                         {
-                            global::DeployerHelpers.ClearCurrentWebContext();
+                            webPartManager.AddWebPart(importedWebPart, webPart.ZoneId, Int32.Parse(webPart.ZoneIndex));
+                            webPartManager.SaveChanges(importedWebPart);
+                        }
+                        finally
+                        {
+                            if (needsContext)
+                            {
+                                global::DeployerHelpers.ClearCurrentWebContext();
+                            }
                         }
 
                         // The source-to-target UniqueID pairs are collected so that links to web

@@ -309,17 +309,22 @@ namespace Talnelio.Common.SPS2007Handler
 								if (isClosedFixer)
 								{
 									// Some fixers need a current web context while the part is
-									// added; it is cleared after SaveChanges. It is not cleared if
-									// AddWebPart or SaveChanges throws.
+									// added; it is cleared after SaveChanges, also if AddWebPart or
+									// SaveChanges throws.
 									DeployerHelpers.SetCurrentWebContext(web, doResetDocLib);
 								}
 
-								mgr.AddWebPart(webPart, tzWebPart.ZoneId, webPart.ZoneIndex);
-								mgr.SaveChanges(webPart);
-
-								if (isClosedFixer)
+								try
 								{
-									DeployerHelpers.ClearCurrentWebContext();
+									mgr.AddWebPart(webPart, tzWebPart.ZoneId, webPart.ZoneIndex);
+									mgr.SaveChanges(webPart);
+								}
+								finally
+								{
+									if (isClosedFixer)
+									{
+										DeployerHelpers.ClearCurrentWebContext();
+									}
 								}
 
 								// map between the url of the web part on the source to the url of the web part in the destination

@@ -159,12 +159,14 @@ namespace Talnelio.Common.SPS2007Handler.WebParts {
 							SharePointUtils.SetHttpContextWeb(contentWeb);
 						}
 					}
-					webPartManager.AddWebPart(destinationPartToAdd, "wpz", destinationPartToAdd.ZoneIndex);
-					webPartManager.SaveChanges(destinationPartToAdd);
-					// If AddWebPart or SaveChanges throws, this clear is skipped and the context
-					// set above stays in place. Any change here must keep that in mind.
-					if (templatePartVisibilityKeyPair.Value) {
-						SharePointUtils.ClearHttpContext();
+					try {
+						webPartManager.AddWebPart(destinationPartToAdd, "wpz", destinationPartToAdd.ZoneIndex);
+						webPartManager.SaveChanges(destinationPartToAdd);
+					} finally {
+						// The context set above is cleared also when AddWebPart or SaveChanges throws.
+						if (templatePartVisibilityKeyPair.Value) {
+							SharePointUtils.ClearHttpContext();
+						}
 					}
 
 					if (deletePage) {

@@ -230,13 +230,19 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
 
 					// Every part goes into zone "Col2" with its own ZoneIndex. The header, footer
 					// or column placement comes only from the markup built around it.
-					this.WebPartManager.AddWebPart(wp, "Col2", wp.ZoneIndex);
-					this.WebPartManager.SaveChanges(wp);
-					// This restores the web context that was set above for flagged parts. It runs
-					// only when AddWebPart and SaveChanges succeed.
-					if (webpartIdentfication.Value)
+					try
 					{
-						DeployerHelpers.ClearCurrentWebContext();
+						this.WebPartManager.AddWebPart(wp, "Col2", wp.ZoneIndex);
+						this.WebPartManager.SaveChanges(wp);
+					}
+					finally
+					{
+						// This restores the web context that was set above for flagged parts, also
+						// when AddWebPart or SaveChanges throws.
+						if (webpartIdentfication.Value)
+						{
+							DeployerHelpers.ClearCurrentWebContext();
+						}
 					}
 
 					// With no existing wiki content, an empty placeholder div is written for the
