@@ -254,7 +254,7 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                 }
 
-                if (file.Properties.ContainsKey("WikiField") || file.Properties.ContainsKey("PublishingPageContent"))
+                if (file.Properties.ContainsKey("WikiField"))
                 {
                     Dictionary<string, string> idMapping = new Dictionary<string, string>();
                     //we can't do this operation before the layout is updated since the page will render itself
