@@ -240,10 +240,9 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     num2++;
                                     fieldData.Title = fieldData.Title + num2.ToString();
-                                    // The check uses InternalName, which has not changed inside
-                                    // this loop, so the result is the same every round. The loop
-                                    // ends as soon as that name is not yet a recorded NewName.
-                                    flag2 = this.NewNameExists(fieldData.InternalName);
+                                    // The check uses the suffixed title, so the loop ends as soon
+                                    // as that name is not yet a recorded NewName.
+                                    flag2 = this.NewNameExists(fieldData.Title);
                                 }
                             }
                             item.NewName = fieldData.Title;

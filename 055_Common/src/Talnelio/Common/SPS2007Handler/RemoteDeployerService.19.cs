@@ -274,9 +274,9 @@ namespace Talnelio.Common.SPS2007Handler
                                 // appends to the already suffixed title.
                                 int fieldNum = 0;
                                 // The loop body always runs at least once, since found starts
-                                // true. Later passes test the column's internal name against new
+                                // true. Later passes test the column's suffixed title against new
                                 // names already recorded for earlier columns.
-                                for (bool found = true; found; found = IsNewNameTaken(col.InternalName))
+                                for (bool found = true; found; found = IsNewNameTaken(col.Title))
                                 {
                                     ++fieldNum;
                                     col.Title = col.Title + fieldNum.ToString();
