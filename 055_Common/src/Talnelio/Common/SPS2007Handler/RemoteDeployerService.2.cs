@@ -357,11 +357,30 @@ namespace Talnelio.Common.SPS2007Handler
                     var webApp = SPWebApplication.Lookup(virtualServerId);
                     // Only the top-level web of each site collection is returned; subsites are
                     // filtered out after enumerating all webs.
-                    foreach (var root in from SPSite site in webApp.Sites from SPWeb spWeb in site.AllWebs where spWeb.IsRootWeb select spWeb)
+                    foreach (SPSite site in webApp.Sites)
                     {
-                        // The second argument is passed as null; callers receive no value for it
-                        // from this lightweight listing.
-                        sites.Add(new RootSite(root.Url, null, root.ID, root.Title, root.Description));
+                        try
+                        {
+                            foreach (SPWeb root in site.AllWebs)
+                            {
+                                try
+                                {
+                                    if (!root.IsRootWeb)
+                                        continue;
+                                    // The second argument is passed as null; callers receive no value for it
+                                    // from this lightweight listing.
+                                    sites.Add(new RootSite(root.Url, null, root.ID, root.Title, root.Description));
+                                }
+                                finally
+                                {
+                                    root.Dispose();
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            site.Dispose();
+                        }
                     }
                 });
 
