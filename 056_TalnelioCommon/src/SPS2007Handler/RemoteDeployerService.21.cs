@@ -167,16 +167,15 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                 }
 
-                // Moving to the parent reassigns web, so the finally block disposes the parent
-                // rather than the web opened above. Without a match the search recurses upward
-                // until a web has no parent.
-                web = web.ParentWeb;
+                // Without a match the search recurses upward until a web has no parent; the
+                // finally block disposes the web opened above.
+                SPWeb parentWeb = web.ParentWeb;
 
-                if (web != null && String.IsNullOrEmpty(result.ContentTypeId))
+                if (parentWeb != null && String.IsNullOrEmpty(result.ContentTypeId))
                 {
                     // The recursive call opens and disposes its own web. An empty result means no
                     // ancestor holds a matching type.
-                    result = GetContentTypeIdFromParentSites(web.Url, spContentTypeData);
+                    result = GetContentTypeIdFromParentSites(parentWeb.Url, spContentTypeData);
                 }
             }
             catch (Exception ex)

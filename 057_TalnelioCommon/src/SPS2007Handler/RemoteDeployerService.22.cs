@@ -186,16 +186,15 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                 }
 
-                // Moving up to the parent web before the recursive call means the outer finally
-                // disposes the parent, not the web opened here; each recursion level opens its own
-                // web again from the url.
-                web = web.ParentWeb;
+                // The outer finally disposes the web opened here; each recursion level opens its
+                // own web again from the url.
+                SPWeb parentWeb = web.ParentWeb;
                 // The recursion stops at the root web, which has no parent, or as soon as a match
                 // is found; an empty ContentTypeId in the result means no site in the chain had a
                 // matching type.
-                if (web != null && string.IsNullOrEmpty(contentTypeRef.ContentTypeId))
+                if (parentWeb != null && string.IsNullOrEmpty(contentTypeRef.ContentTypeId))
                 {
-                    contentTypeRef = GetContentTypeIdFromParentSites(web.Url,
+                    contentTypeRef = GetContentTypeIdFromParentSites(parentWeb.Url,
                         spContentTypeData);
                 }
             }

@@ -148,13 +148,13 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 // Searching moves up one web at a time. Each call opens its own web through the
                 // url and disposes it in its own finally block.
-                w = w.ParentWeb;
-                if (w != null && string.IsNullOrEmpty(r.ContentTypeId))
+                SPWeb parentWeb = w.ParentWeb;
+                if (parentWeb != null && string.IsNullOrEmpty(r.ContentTypeId))
                 {
                     // The recursive result replaces the local one, so the url returned is that of
                     // the nearest ancestor web holding a match. An empty ContentTypeId means no
                     // web up to the root matched.
-                    r = GetContentTypeIdFromParentSites(w.Url, spContentTypeData);
+                    r = GetContentTypeIdFromParentSites(parentWeb.Url, spContentTypeData);
                 }
 
             }
@@ -421,10 +421,11 @@ namespace Talnelio.Common.SPS2007Handler
             SPContentType ct = null;
             SPFieldCollection fieldcolletion = null;
             SPFieldLinkCollection fieldLinks = null;
+            SPWeb web = null;
 
             try
             {
-                SPWeb web = SharePointUtils.OpenWeb(siteUrl);
+                web = SharePointUtils.OpenWeb(siteUrl);
                 if (web == null)
                     throw new InvalidOperationException(string.Format("SPWeb not found at url '{0}'.", siteUrl));
 
@@ -475,6 +476,10 @@ namespace Talnelio.Common.SPS2007Handler
             catch (Exception ex)
             {
                 LogHelper.WriteInfoLog(@"Error to unhiding Fields of ContentType {0} on WEB {1} ListId {2}. \r\n {3}", ctid, siteUrl, listid, ex);
+            }
+            finally
+            {
+                SharePointUtils.DisposeWeb(web);
             }
         }
     }

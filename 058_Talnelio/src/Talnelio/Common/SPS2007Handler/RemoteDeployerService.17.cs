@@ -185,14 +185,12 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 // The search climbs one web at a time until a match is found or the root web,
                 // which has no parent, is reached. A result found here stops the recursion.
-                web = web.ParentWeb;
-                if (web != null && String.IsNullOrEmpty(ctIdAndWeb.ContentTypeId))
-                    ctIdAndWeb = GetContentTypeIdFromParentSites(web.Url, spContentTypeData);
+                SPWeb parentWeb = web.ParentWeb;
+                if (parentWeb != null && String.IsNullOrEmpty(ctIdAndWeb.ContentTypeId))
+                    ctIdAndWeb = GetContentTypeIdFromParentSites(parentWeb.Url, spContentTypeData);
             }
             catch (Exception e)
             {
-                // At this point web may already be the parent web, so the logged URL can differ
-                // from listParentUrl.
                 if (web != null)
                     LogHelper.LogInfo("Failed trying to move SPContentType to web with url {0} with an exception: {1}",
                         web.Url, e);
