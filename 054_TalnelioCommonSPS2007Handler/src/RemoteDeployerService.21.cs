@@ -537,9 +537,8 @@ namespace Talnelio.Common.SPS2007Handler
 
                         string listUid;
 
-                        // Bracketed parts are stripped before the lookup, so "abc[1]" is looked up
-                        // as "abc".
-                        if (!uids.TryGetValue(Regex.Replace(lookupSiteColEntry.Value, @"\[.*?\]", string.Empty), out listUid))
+                        // The braces of the list id ("{guid}") are removed before the lookup.
+                        if (!uids.TryGetValue(Regex.Replace(lookupSiteColEntry.Value, @"[{}]", string.Empty), out listUid))
                         {
                             continue;
                         }

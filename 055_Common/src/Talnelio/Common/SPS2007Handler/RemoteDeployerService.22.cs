@@ -511,10 +511,10 @@ namespace Talnelio.Common.SPS2007Handler
                         string localSchemaReader;
 
                         Dictionary<string, string> localLookupSrcId = localReadersMap;
-                        // Square brackets "[]" are removed from the source reader value before the
+                        // The braces of the source reader value ("{guid}") are removed before the
                         // lookup. When no reader matches, localSchemaReader stays null and the
                         // Customization value gets an empty reader.
-                        localLookupSrcId.TryGetValue(Regex.Replace(item.Value, @"\[\]", string.Empty), out localSchemaReader);
+                        localLookupSrcId.TryGetValue(Regex.Replace(item.Value, @"[{}]", string.Empty), out localSchemaReader);
 
                         // Replace target readerId and WebId
                         string schemaXml = ContentTypeUtils.ReplaceXmlAttributeValue(
