@@ -393,11 +393,10 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 return list;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure returns an empty sequence, so the caller cannot tell an error from
-                // an empty list.
-                return new Talnelio.Common.SPOMigration.ServiceAndDataContract.DeploymentListItem[] { };
+                // Any failure is passed on to the caller as a fault.
+                throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
             }
             finally
             {

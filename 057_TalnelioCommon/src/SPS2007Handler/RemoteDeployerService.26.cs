@@ -402,11 +402,11 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 return result;
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure, including a bad list id Guid, yields an empty sequence, with no
-                // partial results and no logging.
-                return new DeploymentListItem[0];
+                // Any failure, including a bad list id Guid, is passed on to the caller as a
+                // fault.
+                throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
             }
             finally
             {

@@ -376,7 +376,7 @@ namespace Talnelio.Common.SPS2007Handler
 					string itemName = string.Empty;
 					string targetUrl = string.Empty;
 					// Throws when the unique id field is missing, which also ends the whole call
-					// with an empty array.
+					// with a fault.
 					itemName = listItem[SPStrings.SPInternalUniqueIdField].ToString();
 
 					string itemValue = string.Empty;
@@ -388,8 +388,8 @@ namespace Talnelio.Common.SPS2007Handler
 					catch (Exception) { }
 
 					// If the try above failed, targetUrl is still empty, LastIndexOf returns -1
-					// and Substring throws; the outer catch then turns the whole call into an
-					// empty array.
+					// and Substring throws; the outer catch then turns the whole call into a
+					// fault.
 					string parentUrl = targetUrl.Substring(0, targetUrl.LastIndexOf('/'));
 					int itemId = listItem.ID;
 					string itemGuid = listItem[StringResolver.GetString(61071)].ToString();
@@ -424,11 +424,12 @@ namespace Talnelio.Common.SPS2007Handler
 
 				return deploymentItems;
 			}
-			catch
+			catch (Exception ex)
 			{
-				// Any failure, including a bad list id or a missing site, yields an empty array
-				// rather than an error to the caller.
-				return (new DeploymentListItem[0]);
+				// Any failure, including a bad list id or a missing site, is passed on to the
+				// caller as a fault.
+				LogHelper.WriteInfoLog("GetDeploymentItems({0}, {1}) failed. {2}", siteURL, listId, ex);
+				throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
 			}
 			finally
 			{

@@ -314,7 +314,7 @@ namespace Talnelio.Common.SPS2007Handler
                         }
                         // If the try above failed, targetUrlForItem is empty, LastIndexOf returns
                         // -1 and Substring throws; that drops into the outer catch and the whole
-                        // call returns an empty array, not a partial list.
+                        // call returns a fault, not a partial list.
                         parentUrl = targetUrlForItem.Substring(0, targetUrlForItem.LastIndexOf('/'));
                         itemId = item.ID;
                         itemGuid = item[ResourceStrings.zm(59701)].ToString();
@@ -353,11 +353,11 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                     return items;
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Any failure, including a bad listId Guid or an empty siteURL, returns an
-                    // empty sequence; callers cannot tell an error from an empty list.
-                    return new Common.SPOMigration.ServiceAndDataContract.DeploymentListItem[0];
+                    // Any failure, including a bad listId Guid or an empty siteURL, is passed on
+                    // to the caller as a fault.
+                    throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
                 }
                 finally
                 {
