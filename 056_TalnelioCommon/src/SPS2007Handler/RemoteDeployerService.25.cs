@@ -185,6 +185,10 @@ namespace Talnelio.Common.SPS2007Handler
       finally
       {
         SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+        if (site != null)
+        {
+          site.Dispose();
+        }
       }
       subwebWithTime = list.ToArray();
       LogHelper.LogInfo(StringTable.zm(60810), new object[0]);

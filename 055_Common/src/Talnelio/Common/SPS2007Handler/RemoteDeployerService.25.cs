@@ -209,6 +209,10 @@ namespace Talnelio.Common.SPS2007Handler
             finally
             {
                 Microsoft.SharePoint.SPSecurity.CatchAccessDeniedException = currVal;
+                if (currSite != null)
+                {
+                    currSite.Dispose();
+                }
             }
             webs = webCollection.ToArray();            
             LogHelper.WriteInfoLog("GetWebs for web {0} finished", new object[0]);
