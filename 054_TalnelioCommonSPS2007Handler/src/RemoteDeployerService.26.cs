@@ -117,10 +117,16 @@ namespace Talnelio.Common.SPS2007Handler
         private static void CopyNodesWithPrefix(XmlReader a_rdr, XmlWriter a_wtr, string a_strPrefix)
         {
             // Copies only nodes whose prefix matches; WriteNode advances the reader past each
-            // copied subtree.
-            while (a_rdr.Read())
+            // copied subtree, so the loop reads again only after a node that is not copied.
+            bool more = a_rdr.Read();
+            while (more)
                 if (a_rdr.Prefix == a_strPrefix)
+                {
                     a_wtr.WriteNode(a_rdr, true);
+                    more = !a_rdr.EOF;
+                }
+                else
+                    more = a_rdr.Read();
         }
 
         private static int GetChildInt(XmlNode a_xnLic)

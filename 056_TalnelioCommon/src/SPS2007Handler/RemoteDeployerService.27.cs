@@ -110,11 +110,19 @@ namespace Talnelio.Common.SPS2007Handler
         /// </summary>
         static void CopyNodesExceptPrefix(XmlReader reader, XmlWriter writer, string prefix)
         {
-            while (reader.Read())
+            // WriteNode moves the reader past the node it copies, so the loop reads again only
+            // after a node that is not copied.
+            bool more = reader.Read();
+            while (more)
             {
                 bool otherPrefix = reader.Prefix != prefix;
                 if (otherPrefix)
+                {
                     writer.WriteNode(reader, true);
+                    more = !reader.EOF;
+                }
+                else
+                    more = reader.Read();
             }
         }
     
@@ -224,15 +232,18 @@ namespace Talnelio.Common.SPS2007Handler
             int start = pos - 1;
             if (xml[start] != '<')
                 throw new Exception("Couldn't find the right starting '<'");
-            // Each later match preceded by '<' opens a nested element and one preceded by '/'
-            // closes one. Any other match, such as the name inside text, throws.
+            // Each later match preceded by '<' opens a nested element, unless the tag closes
+            // itself, and one preceded by '/' closes one. Any other match, such as the name inside
+            // text, throws.
             int depth = 1;
             do
             {
                 pos = xml.IndexOf(tagName, pos + 1);
                 if (pos <= 0) throw new Exception("Couldn't find the right starting '<'");
                 if (xml[pos - 1] == '<') {
-                    depth++;
+                    int tagEnd = xml.IndexOf('>', pos);
+                    if (tagEnd < 0 || xml[tagEnd - 1] != '/')
+                        depth++;
                 } else {
                     if (xml[pos - 1] != '/') 
                         throw new Exception("Couldn't find the right starting '<'");

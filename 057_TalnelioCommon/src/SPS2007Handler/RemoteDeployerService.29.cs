@@ -139,10 +139,18 @@ namespace Talnelio.Common.SPS2007Handler
         /// </summary>
         private static void CopyNodesExceptPrefix ( XmlReader xmlReader , XmlWriter xmlWriter , string prefix )
         {
-            while ( xmlReader.Read () )
+            // WriteNode moves the reader past the node it copies, so the loop reads again only
+            // after a node that is not copied.
+            bool more = xmlReader.Read ();
+            while ( more )
             {
                 if ( xmlReader.Prefix != prefix )
+                {
                     xmlWriter.WriteNode ( xmlReader , true );
+                    more = !xmlReader.EOF;
+                }
+                else
+                    more = xmlReader.Read ();
             }
         }
 

@@ -124,13 +124,19 @@ namespace Talnelio.Common.SPS2007Handler
 
 		private static void CopyNodesExcludingPrefix(XmlReader reader, XmlWriter writer, String prefix)
 		{
-			// WriteNode moves the reader past the node it copies, so the following Read may skip
-			// the node after it.
-			while (reader.Read())
+			// WriteNode moves the reader past the node it copies, so the loop reads again only
+			// after a node that is not copied.
+			bool more = reader.Read();
+			while (more)
 			{
 				if (reader.Prefix != prefix)
 				{
 					writer.WriteNode(reader, true);
+					more = !reader.EOF;
+				}
+				else
+				{
+					more = reader.Read();
 				}
 			}
 		}
@@ -264,7 +270,8 @@ namespace Talnelio.Common.SPS2007Handler
 				throw new Exception(StringResolver.GetString(62779));
 			}
 
-			// Depth counts matches preceded by '<' as openings and by '/' as closings. Any other
+			// Depth counts matches preceded by '<' as openings, unless the tag closes itself, and
+			// by '/' as closings. Any other
 			// occurrence of the name throws, including inside text or attribute values.
 			int depth = 1;
 			int end;
@@ -275,7 +282,11 @@ namespace Talnelio.Common.SPS2007Handler
 				{
 					if (markup[position - 1] == '<')
 					{
-						depth++;
+						int tagEnd = markup.IndexOf('>', position);
+						if (tagEnd < 0 || markup[tagEnd - 1] != '/')
+						{
+							depth++;
+						}
 					}
 					else if (markup[position - 1] == '/')
 					{

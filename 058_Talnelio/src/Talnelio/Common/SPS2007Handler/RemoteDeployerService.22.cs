@@ -130,9 +130,13 @@ namespace Talnelio.Common.SPS2007Handler {
         /// </summary>
         private static void CopyNodesWithPrefix(XmlReader reader, XmlWriter writer, string prefix)
         {
-            while(reader.Read())
+            // WriteNode moves the reader past the node it copies, so the loop reads again only
+            // after a node that is not copied.
+            bool more = reader.Read();
+            while(more)
             {
-                if(reader.Prefix != prefix) writer.WriteNode(reader, true);
+                if(reader.Prefix != prefix) { writer.WriteNode(reader, true); more = !reader.EOF; }
+                else more = reader.Read();
             }
         }
 
