@@ -329,8 +329,8 @@ namespace Talnelio.Common.SPS2007Handler
 				else if (web.ParentWeb != null)
 				{
 					// Walks up the parent webs until one holds the field; the recursive result is
-					// ignored and the method then returns true.
-					EnsureFieldInWeb(web.ParentWeb.Url, _srcList, _intName);
+					// returned.
+					return EnsureFieldInWeb(web.ParentWeb.Url, _srcList, _intName);
 				}  // else if 
 			}
 			catch (Exception e)
@@ -344,7 +344,7 @@ namespace Talnelio.Common.SPS2007Handler
 				// exactly once.
 				SharePointHelper.DisposeWebAndSite(web);
 			}
-			return true;
+			return false;
 		}
 
         /// <summary>
@@ -439,9 +439,8 @@ namespace Talnelio.Common.SPS2007Handler
 								// parents; only if that search fails is it created from the XML.
 								if (webInternalFieldName.Equals("ContentType"))
 								{
-									// EnsureFieldInWeb returns true whenever no exception occurs,
-									// even if no web up the chain had the field, so the XML path
-									// runs only after an error.
+									// EnsureFieldInWeb returns false when no web up the chain has
+									// the field or an error occurs; the XML path runs then.
 									bool fieldExist = EnsureFieldInWeb(_sourceList.ParentWeb.Url, _sourceList, webInternalFieldName);
 									fieldName = webInternalFieldName;
 									if (!fieldExist)

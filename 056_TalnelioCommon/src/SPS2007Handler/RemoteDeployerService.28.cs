@@ -296,7 +296,7 @@ namespace Talnelio.Common.SPS2007Handler
 				}
 				if (sPWeb.ParentWeb != null)
 				{
-					EnsureFieldInWebTree(sPWeb.ParentWeb.Url, list, fieldName);
+					return EnsureFieldInWebTree(sPWeb.ParentWeb.Url, list, fieldName);
 				}
 			}
 			catch (Exception ex)
@@ -310,7 +310,7 @@ namespace Talnelio.Common.SPS2007Handler
 				// exception path.
 				SharePointHelper.DisposeWebAndSite(sPWeb);
 			}
-			return true;
+			return false;
 		}
 
         /// <summary>

@@ -311,9 +311,9 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 if (web.ParentWeb != null)
                 {
-                    // The result of the recursive call is ignored. A parent-level failure is
-                    // logged inside it, and this level still returns true.
-                    EnsureFieldInWeb(web.ParentWeb.Url, list, fieldName);
+                    // A parent-level failure is logged inside the recursive call, whose result is
+                    // returned.
+                    return EnsureFieldInWeb(web.ParentWeb.Url, list, fieldName);
                 }
             }
             catch (Exception ex)
@@ -327,7 +327,7 @@ namespace Talnelio.Common.SPS2007Handler
                 // the catch.
                 SharePointUtils.DisposeWebAndSite(web);
             }
-            return true;
+            return false;
         }
 
         /// <summary>

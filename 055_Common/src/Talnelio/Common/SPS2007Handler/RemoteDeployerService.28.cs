@@ -255,7 +255,7 @@ namespace Talnelio.Common.SPS2007Handler
                 // reached.
                 if (web.ParentWeb != null)
                 {
-                    EnsureFieldInParentWebs(web.ParentWeb.Url, list, fieldName);
+                    return EnsureFieldInParentWebs(web.ParentWeb.Url, list, fieldName);
                 }
             }
             catch (Exception e)
@@ -267,7 +267,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 SharePointUtils.DisposeWeb(web);
             }
-            return true;
+            return false;
         }
 
         private static void ProcessFieldNode(SPList list, SPFieldCollection fields, SPViewCollection views, XmlReader reader, CommitType action, XmlWriter result, string viewID)

@@ -456,9 +456,9 @@ namespace Talnelio.Common.SPS2007Handler
                 }
 
                 if(parentweb.ParentWeb != null) {
-                    CopyFieldFromParentWeb(parentweb.ParentWeb.Url, targlist, dispname);
+                    return CopyFieldFromParentWeb(parentweb.ParentWeb.Url, targlist, dispname);
                 }
-                return true;
+                return false;
             } catch(Exception ex) {
                 LogHelper.LogInfo("Couldn't add site col {0} to {1}: {2}", new object[] { dispname, parentsiteurl, ex });
                 return false;
