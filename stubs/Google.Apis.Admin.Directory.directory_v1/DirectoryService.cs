@@ -43,13 +43,9 @@ namespace Google.Apis.Admin.Directory.directory_v1
             /// <summary>One page of users, 100 as the API's default page size; NextPageToken names the next page.</summary>
             public Users Execute()
             {
-                string[] all = StandInContent.Users();
-                int start = string.IsNullOrEmpty(PageToken) ? 0 : int.Parse(PageToken);
-                return new Users
-                {
-                    UsersValue = all.Skip(start).Take(100).Select(u => new User { Id = u, PrimaryEmail = u }).ToList(),
-                    NextPageToken = start + 100 < all.Length ? (start + 100).ToString() : null
-                };
+                string next;
+                var users = StandInContent.Page(StandInContent.Users().Select(u => new User { Id = u, PrimaryEmail = u }), PageToken, 100, out next);
+                return new Users { UsersValue = users, NextPageToken = next };
             }
         }
     }

@@ -63,13 +63,8 @@ namespace Google.Apis.People.v1
                 {
                     string path = Path.Combine(StandInContent.Root, _user ?? string.Empty, "Contacts.json");
                     List<Person> all = File.Exists(path) ? StandInContent.ReadJson<Person>(path).ToList() : new List<Person>();
-                    int skip = string.IsNullOrEmpty(PageToken) ? 0 : int.Parse(PageToken);
-                    int take = PageSize ?? 100;
-                    return new ListConnectionsResponse
-                    {
-                        Connections = all.Skip(skip).Take(take).ToList(),
-                        NextPageToken = skip + take < all.Count ? (skip + take).ToString() : null
-                    };
+                    string next;
+                    return new ListConnectionsResponse { Connections = StandInContent.Page(all, PageToken, PageSize ?? 100, out next), NextPageToken = next };
                 }
             }
         }
