@@ -297,7 +297,7 @@ namespace Talnelio.Common.SPS2007Handler
                         }
 
 
-                        // FullControl sets readAuthorizer and DenyAll sets adminAuthorizer. The
+                        // FullControl sets readAuthorizer and FullRead sets adminAuthorizer. The
                         // four checks below cover every combination of the two flags, and exactly
                         // one of them applies.
                         foreach (SPPolicyRole roleObj in roleBindingCol)
@@ -306,13 +306,13 @@ namespace Talnelio.Common.SPS2007Handler
                             {
                                 readAuthorizer = true;
                             }
-                            if (roleObj.Type == SPPolicyRoleType.DenyAll)
+                            if (roleObj.Type == SPPolicyRoleType.FullRead)
                             {
                                 adminAuthorizer = true;
                             }
                         }
 
-                        // Example: bindings containing both FullControl and DenyAll produce the
+                        // Example: bindings containing both FullControl and FullRead produce the
                         // Information entry, while FullControl alone produces the first warning.
                         if (readAuthorizer && adminAuthorizer)
                         {
