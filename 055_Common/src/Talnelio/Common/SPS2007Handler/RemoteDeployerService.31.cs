@@ -319,8 +319,8 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     // This error code on apply is taken to mean the publishing
                                     // infrastructure is missing, so the feature is enabled and the
-                                    // apply retried once; other SPExceptions are only logged and
-                                    // creation goes on.
+                                    // apply retried once; other SPExceptions are logged and
+                                    // rethrown.
                                     if (ex.ErrorCode == -2146232832)
                                     {
                                         LogHelper.WriteLevelLog(Talnelio.Common.LogLevel.Info, StringResolver.GetString(51251), new object[] { site.Url });
@@ -331,6 +331,7 @@ namespace Talnelio.Common.SPS2007Handler
                                     else
                                     {
                                         LogHelper.WriteLevelLog(Talnelio.Common.LogLevel.Error, StringResolver.GetString(51325), new object[] { Request.WebTemplate, site.Url, ex });
+                                        throw;
                                     }
                                 }
                             }
