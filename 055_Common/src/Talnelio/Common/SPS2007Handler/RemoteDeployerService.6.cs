@@ -125,7 +125,7 @@ namespace Talnelio.Common.SPS2007Handler
                             if (propDict.ContainsKey("_ModerationStatus"))
                             {
                                 object value;
-                                if (propDict.TryGetValue("owshiddenversion", out value))
+                                if (propDict.TryGetValue("_ModerationStatus", out value))
                                 {
                                     propDict["_ModerationStatus"] = value;
                                 }
@@ -134,7 +134,7 @@ namespace Talnelio.Common.SPS2007Handler
                             if (propDict.ContainsKey("ows_CheckoutUser"))
                             {
                                 object value;
-                                if (propDict.TryGetValue("owshiddenversion", out value))
+                                if (propDict.TryGetValue("ows_CheckoutUser", out value))
                                 {
                                     propDict["ows_CheckoutUser"] = value;
                                 }
@@ -143,7 +143,7 @@ namespace Talnelio.Common.SPS2007Handler
                             if (propDict.ContainsKey("ows_Editor"))
                             {
                                 object value;
-                                if (propDict.TryGetValue("owshiddenversion", out value))
+                                if (propDict.TryGetValue("ows_Editor", out value))
                                 {
                                     propDict["ows_Editor"] = value;
                                 }
