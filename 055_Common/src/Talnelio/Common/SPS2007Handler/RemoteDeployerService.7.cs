@@ -192,7 +192,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             else
             {
-                LogHelper.WriteInfoLog("Add new list uid '{0}' with value '{1}' at web '{2}'", spWeb.Url, uid);
+                LogHelper.WriteInfoLog("Add new list uid '{0}' with value '{1}' at web '{2}'", spWeb.Url, uid, value);
                 source.Add(uid, value);
             }
 
