@@ -194,7 +194,16 @@ namespace Talnelio.Common.SPS2007Handler
                         if (list.Fields.ContainsField(propName))
                             propField = list.Fields.GetFieldByInternalName(propName);
                         else
-                            propField = list.Fields[propName];
+                        {
+                            try
+                            {
+                                propField = list.Fields[propName];
+                            }
+                            catch (ArgumentException)
+                            {
+                                propField = null;
+                            }
+                        }
 
                         // A field already present in the view is not added a second time.
                         if (propField != null && !defaultView.ViewFields.Exists(propField.InternalName))
@@ -374,13 +383,10 @@ namespace Talnelio.Common.SPS2007Handler
                 doc.LoadXml(metaDoc.InnerXml);
                 foreach (XmlNode nd in doc.SelectNodes("//View//ViewFields//FieldRef"))
                 {
-                    for (int indx = 0;indx < nd.ChildNodes.Count;indx++)
-                    {
-                        string originalName = nd.ChildNodes[indx].Attributes["Name"].Value;
-                        string changeName;
-                        if(renameFields.TryGetValue(originalName,out changeName))
-                            nd.ChildNodes[indx].Attributes["Name"].Value = changeName;
-                    }
+                    string originalName = nd.Attributes["Name"].Value;
+                    string changeName;
+                    if(renameFields.TryGetValue(originalName,out changeName))
+                        nd.Attributes["Name"].Value = changeName;
                 }
                 metaDoc.InnerXml = doc.InnerXml;
                
