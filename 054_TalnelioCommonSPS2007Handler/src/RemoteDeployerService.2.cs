@@ -37,7 +37,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                 foreach (XmlNode node in roleDefinitionsXml.DocumentElement.ChildNodes)
                 {
-                    int definitionId = int.Parse(node.Attributes["Id"].Value);
+                    int definitionId = int.Parse(node.Attributes["ID"].Value);
 
                     if (!rolesByDefinitionIdFromXml.ContainsKey(definitionId) && definitionId > 0)
                     {
@@ -68,6 +68,14 @@ namespace Talnelio.Common.SPS2007Handler
                     else
                     {
                         rolesToDelete.Add(definition);
+                    }
+                }
+                // A known id that no definition on the site has is created as a new role.
+                foreach (KeyValuePair<int, XmlNode> pair in rolesByDefinitionIdFromXml)
+                {
+                    if (!rolesToUpdate.Exists(role => role.Id == pair.Key))
+                    {
+                        rolesWithNewIdFromXml.Add(pair.Value);
                     }
                 }
 

@@ -40,6 +40,8 @@ namespace Talnelio.Common.SPS2007Handler
                     if (existingRoles.ContainsKey(definition.Id)) updateDefinitions.Add(definition);
                     else deleteDefinitions.Add(definition);
                 }
+                foreach (var pair in existingRoles)
+                    if (!updateDefinitions.Exists(d => d.Id == pair.Key)) newRoles.Add(pair.Value);
                 LogHelper.LogInfo(StringTable.zm(29228), new object[0]);
                 foreach (SPRoleDefinition definition in deleteDefinitions)
                 {

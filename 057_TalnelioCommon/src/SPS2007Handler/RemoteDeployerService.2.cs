@@ -84,6 +84,14 @@ namespace Talnelio.Common.SPS2007Handler
                     }
 
                 }
+                // A known id that no definition on the site has is created as a new role.
+                foreach (KeyValuePair<int, XmlNode> pair in idRoleDefinitionDictionary)
+                {
+                    if (!currentRolesToBeUpdated.Exists(role => role.Id == pair.Key))
+                    {
+                        xmlNodesToBeAdded.Add(pair.Value);
+                    }
+                }
 
                 LogHelper.LogInfo("RemoteDeployerService.SetSiteRoles removing roles that are not exists in new sets of roles definition ", new object[0]);
                 // Deletion runs before the add loop. An added node whose name matches a role that

@@ -66,6 +66,16 @@ namespace Talnelio.Common.SPS2007Handler
                         updateRoles.Add(role);
                 } // foreach
 
+                foreach (KeyValuePair<int, XmlNode> pair in newRoleIdMapping)
+                {
+                    bool exists = false;
+                    foreach (SPRoleDefinition existingRole in updateRoles)
+                        if (existingRole.Id == pair.Key)
+                            exists = true;
+                    if (!exists)
+                        newRoles.Add(pair.Value);
+                }
+
                 LogHelper.WriteInfoLog(StringResolver.GetString(7503));
 
                 #region Delete outdated roles

@@ -34,7 +34,7 @@ namespace Talnelio.Common.SPS2007Handler
         {
           // A missing Id attribute or a non-numeric value throws here, and the request becomes a
           // fault.
-          var roleId = int.Parse(childNode.Attributes["Id"].Value);
+          var roleId = int.Parse(childNode.Attributes["ID"].Value);
           if (!xmlNodes.ContainsKey(roleId) && roleId > 0)
             xmlNodes.Add(roleId, childNode);
           else
@@ -60,6 +60,10 @@ namespace Talnelio.Common.SPS2007Handler
           else
             roleDefForEdit.Add(roleDefinition);
         }
+        // A known id that no definition on the site has is created as a new role.
+        foreach (var pair in xmlNodes)
+          if (!roleDefForEdit.Exists(r => r.Id == pair.Key))
+            newRoleDefFromXml.Add(pair.Value);
 
         LogHelper.LogInfo("Try to delete RoleDefinition");
 
