@@ -163,11 +163,11 @@ namespace Talnelio.Common.SPS2007Handler
 				doc1.LoadXml(siteRoleAssignmentXml);
 				// Each child element names a role definition ID in "roleDefinitioins" and a
 				// principal ID in "RoleGroups"; both attributes must exist or the lookup throws.
-				// allRoles is keyed by the first and collects the second, and the later passes
+				// allRoles is keyed by the second and collects the first, and the later passes
 				// match that key against member IDs.
 				foreach (System.Xml.XmlNode node in doc1.DocumentElement.ChildNodes) {
-					var attribute = node.Attributes["roleDefinitioins"].Value;
-					var attribute1 = node.Attributes["RoleGroups"].Value;
+					var attribute = node.Attributes["RoleGroups"].Value;
+					var attribute1 = node.Attributes["roleDefinitioins"].Value;
 					if (!allRoles.ContainsKey(attribute)) {
 						allRoles.Add(attribute, new List<string>());
 					}
