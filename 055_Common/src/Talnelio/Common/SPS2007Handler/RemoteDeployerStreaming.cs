@@ -125,10 +125,8 @@ namespace Talnelio.Common.SPS2007Handler
                     }
 
                     isFinalChunk = true;
-                    using (var chunkStream = new FileStream(tempChunkedFile, FileMode.Append))
-                    {
-                        uploadMessage.BinaryStream = chunkStream;
-                    }
+                    fileStream = File.OpenRead(tempChunkedFile);
+                    uploadMessage.BinaryStream = fileStream;
 
                     #endregion
                 }
@@ -477,6 +475,10 @@ namespace Talnelio.Common.SPS2007Handler
                     else
                     {
                         string sourceFile = tempfile ?? tempChunkedFile;
+                        if (fileStream != null)
+                        {
+                            fileStream.Dispose();
+                        }
                         fileStream = File.OpenRead(sourceFile);
 
                         LogHelper.WriteInfoLog("Uploading from " + sourceFile
