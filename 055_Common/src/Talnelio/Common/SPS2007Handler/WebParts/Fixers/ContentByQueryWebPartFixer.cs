@@ -153,8 +153,8 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                                     webUrl += "/" + component;
                                 }
                                 // Example: names collected as ["b", "a"] reverse to "/a/b", giving
-                                // "~//a/b".
-                                resultingItemFieldValue = "~/" + HttpUtility.UrlDecode(webUrl);
+                                // "~/a/b".
+                                resultingItemFieldValue = "~" + HttpUtility.UrlDecode(webUrl);
                             }
                             else
                             {
