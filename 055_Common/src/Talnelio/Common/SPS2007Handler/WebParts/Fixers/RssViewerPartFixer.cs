@@ -21,7 +21,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                     var param = propValue.GetComponents(UriComponents.Query, UriFormat.Unescaped);
                     var libGuid = string.Empty;
                     if (param.Contains("HistoryListGUID") && param.Length >= 43)
-                        libGuid = param.Substring(param.IndexOf("HistoryListGUID") + 5, 38);
+                        libGuid = param.Substring(param.IndexOf("HistoryListGUID=") + 16, 38);
                     string libUrl;
                     // The new URL is built from PageContext.Web, so any other context type is
                     // reported as unresolved.
