@@ -19,6 +19,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
         public System.Web.UI.WebControls.WebParts.WebPart FixWebPart(PageContext context, Talnelio.Common.SPS2003Handler.TzSPWebPart webPart, System.Web.UI.WebControls.WebParts.WebPart targetWebPart)
         {
             // Web parts with no mapping or no fixer name come back unchanged, and no fixer is run.
+            Fixer = null;
             Talnelio.Common.SPS2003Handler.WebPartMappingEntry mapping = webPart.Mapping;
             if (mapping == null)
             {
@@ -30,7 +31,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                 return targetWebPart;
             }
             // The fixer is kept on the instance for PostFixWebPart. When an early return happens
-            // before this line, the fixer from an earlier call stays in place.
+            // before this line, no fixer is kept.
             Fixer = WebPartUtilities.GetWebPartFixer(fixerName);
             if (Fixer == null)
             {
