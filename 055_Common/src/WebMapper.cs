@@ -61,7 +61,7 @@ class WebMapper
                 if (spweb.Properties.Count > 0)
                 {
                     result.PropertyBag = new Dictionary<string, string>(spweb.Properties.Count);
-                    foreach (string key in spweb.Properties)
+                    foreach (string key in spweb.Properties.Keys)
                         result.PropertyBag.Add(key, spweb.Properties[key]);
                 }
             }
