@@ -224,9 +224,8 @@ internal class WebPartUtils
         xmlDocument2.XmlResolver = null;
         xmlDocument2.LoadXml(sPS2003BaseListSourceXmlGenerator.RelatedPropertyMapping);
 
-        // Removing a node from its parent does not shorten the list returned by SelectNodes, so
-        // the loop still visits every selected node.
-        foreach (XmlNode item in xmlNodeList)
+        // The selected nodes are copied to a list first, so removing one does not end the loop.
+        foreach (XmlNode item in xmlNodeList.Cast<XmlNode>().ToList())
         {
             var xmlNode = xmlDocument2.SelectSingleNode(ResourceStrings.GetString(93244) + item.Attributes[ResourceStrings.GetString(27227)].Value + ResourceStrings.GetString(30207));
             if (xmlNode != null)

@@ -215,9 +215,9 @@ internal class WebPartUtilities
 		XmlDocument mapping = new XmlDocument();
 		mapping.LoadXml(generator.RelatedPropertyMapping);
 
-		// Removing a node during this loop relies on SelectNodes having returned a list that is
-		// separate from the document.
-		foreach (XmlNode field in fields)
+		// Removing a node during this loop relies on the selected nodes having been copied into a
+		// list that is separate from the document.
+		foreach (XmlNode field in fields.Cast<XmlNode>().ToList())
 		{
 			XmlNode fm = mapping.SelectSingleNode(StringResolver.GetString(76844) + field.Attributes[StringResolver.GetString(12805)].Value + StringResolver.GetString(2895));
 			if (null != fm)
