@@ -255,7 +255,7 @@ internal class MeetingWorkspaceHelper
             roomIDInMeeting = roomIDInMeeting.ToLowerInvariant();
             if (roomIDInMeeting.Contains(parentListUid.ToString("B").ToLowerInvariant()))
             {
-                if (roomIDInMeeting.Contains(";#" + spsId))
+                if (ContainsIdToken(roomIDInMeeting, ";#" + spsId))
                 {
                     return itInCalendar;
                 }
@@ -263,6 +263,24 @@ internal class MeetingWorkspaceHelper
         }
         return null;
 
+    }
+
+    /// <summary>
+    /// True when token occurs in text and is not followed directly by another digit.
+    /// </summary>
+    private static bool ContainsIdToken(string text, string token)
+    {
+        int pos = text.IndexOf(token, StringComparison.Ordinal);
+        while (pos >= 0)
+        {
+            int end = pos + token.Length;
+            if (end >= text.Length || !char.IsDigit(text[end]))
+            {
+                return true;
+            }
+            pos = text.IndexOf(token, pos + 1, StringComparison.Ordinal);
+        }
+        return false;
     }
     #endregion
 
