@@ -175,7 +175,11 @@ namespace Talnelio.Common.ActiveDirectory
                     File.Move(context.CacheProgressFileHandle.Name, adContext.CacheFile); //rename to cache file
                     File.Delete(context.CacheProgressFileHandle.Name); //Delete the progress file
                     adContext.CacheCompleted = true;
+                }
+                catch
+                {
                     _adStatusMessagesHandler.Add(ADStatusMessageType.Warning, string.Format(Resources.WriteInProgressFailed, adContext.DomainName));
+                    throw;
                 }
                 finally
                 {

@@ -92,7 +92,11 @@ namespace Talnelio.Common.SPS2007Handler
                     File.Delete(context.CacheProgressFileHandle.Name);
 
                     adContext.CacheCompleted = true;
+                }
+                catch
+                {
                     _adStatusMessageHandler.Add(ADStatusMessageType.Warning, string.Format(DotNet.Remove("14B7119B-B050-4BCE-8C8D-47E27E16E274", "Moving of cache file failed for domain {0}"), adContext.DomainName));
+                    throw;
                 }
                 finally
                 {
@@ -131,10 +135,18 @@ namespace Talnelio.Common.SPS2007Handler
             }
 
             string openMsg = string.Format(DotNet.Remove("F4C42ED2-6D1F-4882-BCEF-F2F4D2DBA710", "Reading of local cache file for domain {0} failed.  No board cast will be sent "), adContext.DomainName);
-            _adStatusMessageHandler.Add(ADStatusMessageType.Warning, openMsg);
-            Log.Warning(openMsg);
-            // FileShare.Read lets other readers open the same cache file at the same time.
-            FileStream fileHandle = File.Open(adContext.CacheFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            FileStream fileHandle;
+            try
+            {
+                // FileShare.Read lets other readers open the same cache file at the same time.
+                fileHandle = File.Open(adContext.CacheFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            }
+            catch
+            {
+                _adStatusMessageHandler.Add(ADStatusMessageType.Warning, openMsg);
+                Log.Warning(openMsg);
+                throw;
+            }
 
             using (fileHandle)
             {
