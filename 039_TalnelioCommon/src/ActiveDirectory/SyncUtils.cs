@@ -3,14 +3,13 @@ using System.Threading;
 namespace Talnelio.Common.ActiveDirectory
 {
     /// <summary>
-    /// Names include the current process id and the domain, so only handles from the same process
-    /// and domain are shared.
+    /// Names include only the domain, so every process shares one handle per domain.
     /// </summary>
     public static class SyncUtils
     {
         public static Mutex GetMutexLock(string domainName)
         {
-            string mutexName = string.Format("Global\\Talnelio_ActiveDirectoryMapper_AccountsMutex_{0}_{1}", System.Diagnostics.Process.GetCurrentProcess().Id, domainName);
+            string mutexName = string.Format("Global\\Talnelio_ActiveDirectoryMapper_AccountsMutex_{0}", domainName);
             Mutex mutex;
             // Reuses an existing mutex of this name; only a newly created one gets the access
             // rule.
@@ -35,7 +34,7 @@ namespace Talnelio.Common.ActiveDirectory
 
         public static EventWaitHandle GetCacheWriteEventHandle(string domainName)
         {
-            string eventHandleName = string.Format("Global\\Talnelio_ActiveDirectoryMapper_CacheWrite_{0}_{1}", System.Diagnostics.Process.GetCurrentProcess().Id, domainName);
+            string eventHandleName = string.Format("Global\\Talnelio_ActiveDirectoryMapper_CacheWrite_{0}", domainName);
             EventWaitHandle eventHandle;
             EventWaitHandle globalEventHandle = InternalOpenEventWaitHandle(eventHandleName);
             if (globalEventHandle == null)

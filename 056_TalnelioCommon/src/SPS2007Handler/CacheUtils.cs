@@ -24,9 +24,9 @@ namespace Talnelio.Common.SPS2007Handler
         /// <returns></returns>
         public static Mutex GetMutexLock(string domainName)
         {
-            // The current process id is part of the name, so a single process shares one mutex per
-            // domain name and another process gets a different one.
-            string mutexName = string.Format("Global\\{0}Mutex{1}", Process.GetCurrentProcess().Id, domainName);
+            // Only the domain name is part of the name, so all processes share one mutex per
+            // domain name.
+            string mutexName = string.Format("Global\\Mutex{0}", domainName);
 
             // A mutex whose name starts with the Global\ prefix is in the
             // global namespace and can be seen in other terminal server
@@ -74,11 +74,11 @@ namespace Talnelio.Common.SPS2007Handler
         /// <returns></returns>
         public static EventWaitHandle GetCacheWriteEventHandle(string domainName)
         {
-            // Follows the same naming scheme as the mutex, with process id and domain name, so the
-            // event is unique per process and domain.
+            // Follows the same naming scheme as the mutex, with the domain name only, so the
+            // event is shared by all processes per domain.
             string EventwaitHandleName = 
-                string.Format("Global\\{0}EventWaitHandle{1}", 
-                Process.GetCurrentProcess().Id, domainName);
+                string.Format("Global\\EventWaitHandle{0}", 
+                domainName);
 
             EventWaitHandle WaitForPackageHandle = OpenEvent(EventwaitHandleName);
 
