@@ -154,5 +154,14 @@ namespace Deployer.Tests
             Assert.Equal(news.ID.ToString(), excluded[news.ServerRelativeUrl]);
             Assert.Equal(archive.ID.ToString(), excluded[archive.ServerRelativeUrl]);
         }
+
+        [Fact]
+        public void AnUnresolvedNavigationLinkWithAScriptPartComesBackWhole()
+        {
+            const string link = "http://old/sites/hr/default.aspx#javascript:void(0)";
+
+            Assert.Equal(link, NavigationMigrator.GetRegisteredUrl(link, out bool resolved));
+            Assert.False(resolved);
+        }
     }
 }

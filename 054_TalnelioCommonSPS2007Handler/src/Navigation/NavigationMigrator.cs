@@ -615,6 +615,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             string resolvedHttpUrl;
             bool httpResolved;
+            string originalUrl = sourceUrl;
 
             // An http(s) url that contains "javascript" is split into a prefix that gets resolved
             // and a tail that is appended unchanged, so that only the site part is remapped.
@@ -713,14 +714,14 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
             }
 
-            // When nothing resolves, the return value is sourceUrl. In the javascript branch,
-            // sourceUrl has by now been cut at the query and at the split marker.
+            // When nothing resolves, the return value is the original input, including any page
+            // path and query.
             if (!string.IsNullOrEmpty(resolvedHttpUrl) && httpResolved)
             {
                 return resolvedHttpUrl;
             }
 
-            return sourceUrl;
+            return originalUrl;
         }
 
         /// <summary>

@@ -549,6 +549,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             isResolved = true;
             string linkSource;
             bool resolved;
+            string originalUrl = sourceUrl;
 
             // This branch covers URLs that contain the marker and start with one of the two
             // prefixes. The part from the layout marker onward is split off, only the site part is
@@ -641,9 +642,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
             }
 
-            // Falls back to the possibly trimmed sourceUrl. In the marker branch this is the part
-            // before the marker, not the original input.
-            return !string.IsNullOrEmpty(linkSource) && resolved ? linkSource : sourceUrl;
+            // Falls back to the original input, including any page path and query.
+            return !string.IsNullOrEmpty(linkSource) && resolved ? linkSource : originalUrl;
         }
 
         public List<string> ErrorUrl
@@ -1751,7 +1751,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             internal void CleanQuickLaunch()
             {
-                SPWeb web = new SPSite(siteUrl).OpenWeb();
+                SPSite site = new SPSite(siteUrl);
+                SPWeb web = site.OpenWeb();
                 try
                 {
                     SPNavigationNodeCollection qlNodes = web.Navigation.QuickLaunch;
@@ -1786,9 +1787,10 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
                 finally
                 {
-                    // The web was opened here, so it is disposed here. The SPSite it came from is
-                    // not disposed by this method.
+                    // The web and the SPSite it came from were opened here, so they are disposed
+                    // here.
                     if (web != null) web.Dispose();
+                    site.Dispose();
                 }
             }
         }

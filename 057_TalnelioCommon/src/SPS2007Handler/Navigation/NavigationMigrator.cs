@@ -554,13 +554,14 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
         /// <summary>
         /// Maps a source link to its registered target through the link-resolution service.
         /// isResolved is false only when the service lookup reports no match; when that happens the
-        /// source URL is returned (trimmed in the View Files branch) instead of null.
+        /// original source URL is returned instead of null.
         /// </summary>
         public static string GetRegisteredUrl(string sourceUrl, out bool isResolved)
         {
             isResolved = true;
             string targetUrl;
             bool resolved;
+            string originalUrl = sourceUrl;
 
             // Links to the View Files page that carry an absolute URL in ?id= get special
             // handling. The page part and the embedded item are resolved separately, then the two
@@ -661,12 +662,12 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
             }
 
-            // When the link is unresolved or the resolved value is empty, the (possibly trimmed)
-            // source URL is returned.
+            // When the link is unresolved or the resolved value is empty, the original source URL
+            // is returned.
             if (!string.IsNullOrEmpty(targetUrl) && resolved)
                 return targetUrl;
 
-            return sourceUrl;
+            return originalUrl;
         }
 
         #region CreateTopNavigationBar

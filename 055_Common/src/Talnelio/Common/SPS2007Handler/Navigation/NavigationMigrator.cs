@@ -744,6 +744,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
         {
             string targetUrl;
             bool urlResolved;
+            string originalUrl = sourceUrl;
             // It starts true, so a branch that never calls the resolver reports the link as
             // resolved.
             isResolved = true;
@@ -767,7 +768,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     if (!string.IsNullOrEmpty(sourceUri.Query))
                     {
                         // The query text is located in the original string and cut off. The base
-                        // lookup and the returned fallback then no longer carry the query.
+                        // lookup then no longer carries the query.
                         int tmpQueryIndex = sourceUrl.IndexOf(sourceUri.Query);
 
                         if ((tmpQueryIndex > 0) && (tmpQueryIndex < sourceUrl.Length))
@@ -852,14 +853,13 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 }
             }
 
-            // On failure the caller gets sourceUrl back. In the split branch that is only the part
-            // before the separator, not the full input.
+            // On failure the caller gets the full input back.
             if (!string.IsNullOrEmpty(targetUrl) && urlResolved)
             {
                 return targetUrl;
             }
 
-            return sourceUrl;
+            return originalUrl;
         }
 
         /// <summary>
