@@ -185,12 +185,21 @@ namespace Talnelio.Common.SPS2007Handler
                         string propName = Regex.Replace(propOrigName, ResourceStrings.wd(25586), CallbackCache.Instance.GroupToLowerB);
                         SPField propField;
                         // Falls back to a display-name lookup when no field has this internal
-                        // name; that indexer throws if neither matches, and the outer catch turns
-                        // it into a fault.
+                        // name; when neither matches, that indexer throws and the property is
+                        // skipped.
                         if (list.Fields.ContainsField(propName))
                             propField = list.Fields.GetFieldByInternalName(propName);
                         else
-                            propField = list.Fields[propName];
+                        {
+                            try
+                            {
+                                propField = list.Fields[propName];
+                            }
+                            catch (ArgumentException)
+                            {
+                                propField = null;
+                            }
+                        }
 
                         if (propField != null)
                         {

@@ -126,7 +126,16 @@ namespace Talnelio.Common.SPS2007Handler
                         if (list.Fields.ContainsField(fixedFieldName))
                             field = list.Fields.GetFieldByInternalName(fixedFieldName);
                         else
-                            field = list.Fields[fixedFieldName];
+                        {
+                            try
+                            {
+                                field = list.Fields[fixedFieldName];
+                            }
+                            catch (ArgumentException)
+                            {
+                                field = null;
+                            }
+                        }
                         if (field != null)
                             if (!view.ViewFields.Exists(field.InternalName))
                                 view.ViewFields.Add(field);

@@ -224,8 +224,16 @@ namespace Talnelio.Common.SPS2007Handler
                         else
                         {
                             // A name that is not an internal name falls back to the collection
-                            // indexer, so display names are accepted too.
-                            sPField3 = sPList.Fields[text];
+                            // indexer, so display names are accepted too; a name that matches
+                            // nothing is skipped.
+                            try
+                            {
+                                sPField3 = sPList.Fields[text];
+                            }
+                            catch (ArgumentException)
+                            {
+                                sPField3 = null;
+                            }
                         }
                         // Skips columns that are already shown, so calling this again adds no
                         // duplicates.
