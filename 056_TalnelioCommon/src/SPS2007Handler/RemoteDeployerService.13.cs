@@ -385,7 +385,8 @@ namespace Talnelio.Common.SPS2007Handler
                 // URL. Otherwise nothing is checked in and false is returned.
                 if (SPSite.ValidateDomainCompatibility(SPAlternateUrl.ContextUri.AbsoluteUri, pageUrl))
                 {
-                    using (var web = SharePointHelper.OpenWeb(new Uri(pageUrl).ToString()))
+                    var web = SharePointHelper.OpenWeb(new Uri(pageUrl).ToString());
+                    try
                     {
                         SPListItem item = web.GetListItem(pageUrl);
                         SPFile file;
@@ -437,6 +438,10 @@ namespace Talnelio.Common.SPS2007Handler
                             return true;
                         }
                         return false;
+                    }
+                    finally
+                    {
+                        SharePointHelper.DisposeWebAndSite(web);
                     }
                 }
                 return false;

@@ -486,12 +486,7 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                     finally
                     {
-                        // Only the web is disposed here, unlike the other methods, which call
-                        // DisposeWebAndSite.
-                        if (null != spWeb)
-                        {
-                            spWeb.Dispose();
-                        }
+                        SharePointUtils.DisposeWebAndSite(spWeb);
                     }
                 }
                 else

@@ -374,9 +374,9 @@ namespace Talnelio.Common.SPS2007Handler
                 if (SPSite.ValidateDomainCompatibility(SPAlternateUrl.ContextUri.AbsoluteUri, pageUrl))
                 {
                     // The web is opened from the page URL itself, so siteUrl plays no part in
-                    // check-in. The using block disposes it, which is why there is no finally
-                    // clause here.
-                    using (SPWeb web = SharePointUtils.OpenWeb(new Uri(pageUrl).ToString()))
+                    // check-in. The finally clause disposes it and the site it was opened from.
+                    SPWeb web = SharePointUtils.OpenWeb(new Uri(pageUrl).ToString());
+                    try
                     {
                         SPListItem item = web.GetListItem(pageUrl);
                         SPFile spFile;
@@ -429,6 +429,10 @@ namespace Talnelio.Common.SPS2007Handler
                             return true;
 
                         return false;
+                    }
+                    finally
+                    {
+                        SharePointUtils.DisposeWeb(web);
                     }
                 }
                 return false;

@@ -414,10 +414,7 @@ namespace Talnelio.Common.SPS2007Handler
 					}
 					finally
 					{
-						if ((object)web4 != null)
-						{
-							((IDisposable)web4).Dispose();
-						}
+						DeployerHelpers.DisposeWeb(web4);
 					}
 				}
 				else
