@@ -252,6 +252,7 @@ namespace Talnelio.Common.SPS2007Handler
                 using (StringWriter sw = new StringWriter(sb, CultureInfo.InvariantCulture))
                 using (XmlTextWriter xw = new XmlTextWriter(sw))
                 {
+                    xw.WriteStartElement("Roles");
                     // Indexed in order from 0 to Count - 1, so the output follows the order of the
                     // collection.
                     for (int i = 0; i < web.RoleDefinitions.Count; i++)
@@ -267,9 +268,9 @@ namespace Talnelio.Common.SPS2007Handler
                         xw.WriteAttributeString("basePermissions", Convert.ToDecimal((UInt64)web.RoleDefinitions[i].BasePermissions).ToString(CultureInfo.InvariantCulture));
                         xw.WriteEndElement();
                     }
+                    xw.WriteEndElement();
                     xw.Close();
                 }
-                sb.Append("</Roles>");
                 rv = sb.ToString();
                 return rv;
             }
