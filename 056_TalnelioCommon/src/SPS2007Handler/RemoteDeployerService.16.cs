@@ -47,6 +47,15 @@ namespace Talnelio.Common.SPS2007Handler
                                 LogHelper.LogInfo("Got match: {0}", new object[] { userPrincipalName });
                                 if (string.Compare(userPrincipalName, username, true, System.Globalization.CultureInfo.InvariantCulture) != 0)
                                     continue;
+                                rsPI = new RSPrincipalInfo
+                                {
+                                    IsResolved = true,
+                                    UserInfoId = s.ID,
+                                    AccountName = s.LoginName
+                                };
+                                found = true;
+                                rs.Add(rsPI);
+                                continue;
                             }
                         }
                     }

@@ -29,6 +29,7 @@ namespace Talnelio.Common.SPS2007Handler
                 oWebsite = SharePointUtils.OpenWebByUrl(siteUrl);
                 foreach (SPUser client in oWebsite.SiteUsers)
                 {
+                    string loginToCompare = client.LoginName;
                     try
                     {
                         if (accName.StartsWith(StringTable.zm(54380)))
@@ -43,6 +44,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     continue;
                                 }
+                                loginToCompare = name;
                             }
                         }
                     }
@@ -50,7 +52,7 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         LogHelper.LogInfo(StringTable.zm(56224), client.LoginName, ex);
                     }
-                    if (String.Compare(client.LoginName, accName, true, CultureInfo.InvariantCulture) == 0)
+                    if (String.Compare(loginToCompare, accName, true, CultureInfo.InvariantCulture) == 0)
                     {
                         var redirect = new RSPrincipalInfo
                                            {
