@@ -395,10 +395,12 @@ namespace Talnelio.Common.SPS2007Handler
  public string[] GetZoneInfoProgId (string siteUrl, string pageUrl)
  {
  var arr = new string [2];
+ SPWeb web = null;
 
  try
  {
- var page = SharePointHelper.OpenWeb (siteUrl).GetFile (pageUrl);
+ web = SharePointHelper.OpenWeb (siteUrl);
+ var page = web.GetFile (pageUrl);
 
  if (page.Properties ["MSOSolutionURN"] != null)
  {
@@ -415,6 +417,10 @@ namespace Talnelio.Common.SPS2007Handler
  catch (Exception)
  {
  return arr;
+ }
+ finally
+ {
+ SharePointHelper.DisposeWebAndSite (web);
  }
  }
  }
