@@ -548,6 +548,7 @@ namespace Talnelio.Common.SPS2007Handler
 				{
 					// The page is checked in as a major version only if this call checked it out
 					// and it is still checked out.
+					file = web.GetFile(pageUrl);
 					if ((file.CheckOutStatus != Microsoft.SharePoint.SPFile.SPCheckOutStatus.None))
 					{
 						global::LogHelper.LogMessage("Restore Checkout state of updated page.", new object[] { pageUrl });

@@ -524,6 +524,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 if (page != null && checkedOutAfter == true)
                 {
+                    page = rootWeb.GetFile(pageUrl);
                     if (page.CheckOutStatus != SPFile.SPCheckOutStatus.None)
                     {
                         LogHelper.LogInfo("Checking in page {0}.", new object[] { pageUrl });
@@ -540,6 +541,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 if (wpm != null)
                 {
+                    wpm.Web.Dispose();
                     wpm.Dispose();
                 }
                 if (rootWeb != null)

@@ -485,6 +485,7 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 if (page != null)
                 {
+                    if (bCheckedOutByUs) page = web.GetFile(pageUrl);
                     // The check-in is a major version and reuses the page's current check-in
                     // comment.
                     if (page.CheckOutStatus != SPFile.SPCheckOutStatus.None && bCheckedOutByUs)

@@ -335,6 +335,8 @@ namespace Talnelio.Common.SPS2007Handler
                 // Checked in as a major version, and only when this call did the checkout and the
                 // file is still checked out. The objects are then disposed in reverse order of
                 // creation.
+                if ((file != null) && isLocked)
+                    file = spWeb.GetFile(pageUrl);
                 if ((file != null) && isLocked && (file.CheckOutStatus != SPFile.SPCheckOutStatus.None))
                 {
                     LogHelper.WriteInfoLog(StringResolver.GetString(37626), new object[] { pageUrl });

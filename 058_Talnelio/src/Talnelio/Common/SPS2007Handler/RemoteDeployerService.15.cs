@@ -537,6 +537,7 @@ namespace Talnelio.Common.SPS2007Handler
                 // Check in the document if this session checked it out.
                 if (file != null && checked_out_during_this_session)
                 {
+                    file = web.GetFile(pageUrl);
                     // The check-in happens only when the file is still checked out, as the restore
                     // step may already have checked it in, and it reuses the file's existing
                     // check-in comment as a major version.
