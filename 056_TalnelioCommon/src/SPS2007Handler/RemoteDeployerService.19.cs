@@ -81,6 +81,8 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         pageUrl = web.Url + "/" + web.RootFolder.WelcomePage;
                         file = web.GetFile(web.RootFolder.WelcomePage);
+                        item = file.InDocumentLibrary ? file.Item : null;
+                        list = item != null ? item.ParentList : null;
                     }
                 }
                 LogHelper.LogInfo("Getting wikipage with URL: '{0}'", pageUrl);
@@ -360,7 +362,7 @@ namespace Talnelio.Common.SPS2007Handler
                                                                  pageUrl,
                                                                  !replaceExistingPageContent
                                                                      ? file.Item["vti_publishingpagecontent"]
-                                                                         .ToString()
+                                                                         ?.ToString()
                                                                      : null);
                             StringBuilder content = new StringBuilder();
 
