@@ -171,7 +171,7 @@ namespace Talnelio.Common.SPS2007Handler
                 catch
                 {
                     LogHelper.LogInfo(@"Current domain - ""{0}"" is not security principal so using domain passed - """, domainName);
-                    domainName = domainContrlInfo.DomainName;
+                    domainName = srcDomain;
                     currentDomain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainName));
                 }
 

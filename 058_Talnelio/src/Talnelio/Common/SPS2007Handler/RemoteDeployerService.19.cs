@@ -176,7 +176,7 @@ namespace Talnelio.Common.SPS2007Handler
 				catch
 				{
 					LogHelper.LogInfo("Failed to use forest domain, trying authenticated domain: {0}", domainName);
-					domainName = localInfo.DomainName;
+					domainName = srcDomain;
 					domain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(
 						new DirectoryContext(
 							DirectoryContextType.Domain,
