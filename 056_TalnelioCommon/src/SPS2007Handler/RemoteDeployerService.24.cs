@@ -367,6 +367,7 @@ namespace Talnelio.Common.SPS2007Handler
                         {
 
                             XmlDocument doc = new XmlDocument();
+                            doc.XmlResolver = null;
                             doc.LoadXml(strWikiLink);
                             XmlNode pageLayout = doc.DocumentElement.SelectSingleNode(@"//PageLayout");
                             XmlNode docContentLink = doc.DocumentElement.SelectSingleNode(@"//PublishingPageContent");

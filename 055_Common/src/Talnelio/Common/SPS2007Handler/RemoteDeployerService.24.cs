@@ -401,6 +401,7 @@ namespace Talnelio.Common.SPS2007Handler
 						try
 						{
 							XmlDocument document = new XmlDocument();
+							document.XmlResolver = null;
 							document.LoadXml(fieldXml);
 							XmlNode sourceNode = document.DocumentElement.SelectSingleNode(StringResolver.GetString(61078));
 							sourceUrl = sourceNode == null ? "" : sourceNode.InnerText;
