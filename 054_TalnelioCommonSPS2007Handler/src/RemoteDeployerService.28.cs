@@ -134,7 +134,7 @@ namespace Talnelio.Common.SPS2007Handler
                 xw.WriteAttributeString("command", version.VersionLabel);
                 xw.WriteAttributeString("href", CombineWebUrl(web, version.Url));
                 xw.WriteAttributeString("Date", createdTime.ToString());
-                xw.WriteAttributeString("Author", version.CreatedBy.LoginName);
+                xw.WriteAttributeString("Author", version.CreatedBy != null ? version.CreatedBy.LoginName : string.Empty);
                 xw.WriteAttributeString("size", version.Size.ToString());
                 xw.WriteAttributeString("comment", version.CheckInComment);
                 xw.WriteEndElement();
@@ -308,10 +308,10 @@ namespace Talnelio.Common.SPS2007Handler
             if (rslt.AllowFolderCreation)
             {
                 var folderCreation = templateNodeFromSchema.SelectSingleNode("FolderCreation");
-                if (folderCreation != null && !string.IsNullOrEmpty(folderCreation.Value))
+                if (folderCreation != null && !string.IsNullOrEmpty(folderCreation.InnerText))
                 {
                     bool folderCreationVal;
-                    if (Boolean.TryParse(folderCreation.Value, out folderCreationVal))
+                    if (Boolean.TryParse(folderCreation.InnerText, out folderCreationVal))
                     {
                         rslt.FolderCreation = folderCreationVal;
                     }

@@ -184,8 +184,8 @@ namespace Talnelio.Common.SPS2007Handler
 				wr.WriteAttributeString("VersionLabel", ver.VersionLabel);
 				wr.WriteAttributeString("Url", CombineWebUrl(web, ver.Url));
 				wr.WriteAttributeString("Created", created.ToString());
-				// Unlike the current version, CreatedBy is read here with no null check.
-				wr.WriteAttributeString("CreatedBy", ver.CreatedBy.LoginName);
+				// As for the current version, CreatedBy is written empty when it is null.
+				wr.WriteAttributeString("CreatedBy", ver.CreatedBy != null ? ver.CreatedBy.LoginName : string.Empty);
 				wr.WriteAttributeString("Size", ver.Size.ToString());
 				wr.WriteAttributeString("CheckInComment", ver.CheckInComment);
 				wr.WriteEndElement();
@@ -364,7 +364,7 @@ namespace Talnelio.Common.SPS2007Handler
 
 				// A missing node or a value that does not parse falls back to a default that
 				// disables attachments for base types 1 and 4.
-				if (bool.TryParse(disableAttachments != null ? disableAttachments.Value : null, out bDisableAttachments))
+				if (bool.TryParse(disableAttachments != null ? disableAttachments.InnerText : null, out bDisableAttachments))
 				{
 					output.DisableAttachments = bDisableAttachments;
 				}
@@ -379,11 +379,11 @@ namespace Talnelio.Common.SPS2007Handler
 
 					// An unparsable non-empty value leaves FolderCreation unset. A missing or
 					// empty node sets it to true.
-					if (folderCreationNode != null && !string.IsNullOrEmpty(folderCreationNode.Value))
+					if (folderCreationNode != null && !string.IsNullOrEmpty(folderCreationNode.InnerText))
 					{
 						bool folderCreationDefault;
 
-						if (bool.TryParse(folderCreationNode.Value, out folderCreationDefault))
+						if (bool.TryParse(folderCreationNode.InnerText, out folderCreationDefault))
 						{
 							output.FolderCreation = folderCreationDefault;
 						}
@@ -451,7 +451,11 @@ namespace Talnelio.Common.SPS2007Handler
 			{
 				pubWeb = PublishingWeb.GetPublishingWeb(web);
 
-				if (pubWeb != null) pubWeb.InheritCurrentNavigation = value;
+				if (pubWeb != null)
+				{
+					pubWeb.InheritCurrentNavigation = value;
+					pubWeb.Update();
+				}
 			}
 			catch (Exception e)
 			{

@@ -121,9 +121,7 @@ namespace Talnelio.Common.SPS2007Handler {
 					xwr.WriteAttributeString(StringTable.zm(38014), version.VersionLabel);
 					xwr.WriteAttributeString(StringTable.zm(1342), BuildFileUrl(web, version.Url));
 					xwr.WriteAttributeString(StringTable.zm(37901), converted.ToString());
-					// CreatedBy is dereferenced without a null check, unlike the current-file
-					// entry above.
-					xwr.WriteAttributeString(StringTable.zm(37988), version.CreatedBy.LoginName);
+					xwr.WriteAttributeString(StringTable.zm(37988), (version.CreatedBy != null) ? version.CreatedBy.LoginName : String.Empty);
 					xwr.WriteAttributeString(StringTable.zm(37994), version.Size.ToString());
 					xwr.WriteAttributeString(StringTable.zm(37973), version.CheckInComment);
 					xwr.WriteEndElement();

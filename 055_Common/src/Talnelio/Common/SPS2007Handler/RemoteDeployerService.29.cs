@@ -153,7 +153,7 @@ namespace Talnelio.Common.SPS2007Handler
 				writer.WriteAttributeString("m", version.VersionLabel);
 				writer.WriteAttributeString("url", BuildAbsoluteUrl(web, version.Url));
 				writer.WriteAttributeString("modified", modified.ToString());
-				writer.WriteAttributeString("createdBy", version.CreatedBy.LoginName);
+				writer.WriteAttributeString("createdBy", version.CreatedBy != null ? version.CreatedBy.LoginName : string.Empty);
 				writer.WriteAttributeString("size", version.Size.ToString());
 				writer.WriteAttributeString("checkinComment", version.CheckInComment);
 				writer.WriteEndElement();
@@ -383,6 +383,7 @@ namespace Talnelio.Common.SPS2007Handler
 				if (publishingWeb != null)
 				{
 					publishingWeb.InheritCurrentNavigation = inherit;
+					publishingWeb.Update();
 				}
 				return;
 			}

@@ -223,7 +223,7 @@ namespace Talnelio.Common.SPS2007Handler
                 writer.WriteAttributeString(RsAttr.RSNO_VersLabel, version.VersionLabel);
                 writer.WriteAttributeString(RsAttr.RSNO_Url, GetFullUrl(web, version.Url));
                 writer.WriteAttributeString(RsAttr.RSNO_Created, dtVersionCreated2.ToString());
-                writer.WriteAttributeString(RsAttr.RSNO_CreatedBy, version.CreatedBy.LoginName);
+                writer.WriteAttributeString(RsAttr.RSNO_CreatedBy, version.CreatedBy != null ? version.CreatedBy.LoginName : String.Empty);
 
                 writer.WriteAttributeString(RsAttr.RSNO_Size, version.Size.ToString());
                 writer.WriteAttributeString(RsAttr.RSNO_CheckInComment, version.CheckInComment);
