@@ -176,7 +176,7 @@ namespace Talnelio.Common.SPS2007Handler
 				}
 				catch (Microsoft.SharePoint.SPException ex)
 				{
-					LogHelper.LogInfo("Failed to add a node title=[{0}], url=[{1}] to the parent web [{2}], site collection presentation menu; Err=[{3}]", new object[] { web.Title, web.ParentWeb.Title, ex });
+					LogHelper.LogInfo("Failed to add a node title=[{0}], url=[{1}] to the parent web [{2}], site collection presentation menu; Err=[{3}]", new object[] { web.Title, web.Url, web.ParentWeb.Title, ex });
 				}
 				catch (System.IO.FileNotFoundException ex)
 				{
@@ -191,7 +191,7 @@ namespace Talnelio.Common.SPS2007Handler
 					}
 					catch (Microsoft.SharePoint.SPException exx)
 					{
-						LogHelper.LogInfo("Failed to add a node title=[{0}], url=[{1}] to the parent web [{2}], site collection presentation menu; Err=[{3}]", new object[] { web.Title, web.ParentWeb.Title, exx });
+						LogHelper.LogInfo("Failed to add a node title=[{0}], url=[{1}] to the parent web [{2}], site collection presentation menu; Err=[{3}]", new object[] { web.Title, web.Url, web.ParentWeb.Title, exx });
 					}
 				}
 			}
