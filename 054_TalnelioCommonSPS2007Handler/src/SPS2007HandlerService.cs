@@ -140,10 +140,9 @@ namespace Talnelio.Common.SPS2007Handler
                                 rootSite.Id = site.ID;
                                 rootSite.Title = site.RootWeb.Title;
                                 // The language code is cut at the first separator when one is
-                                // present. If the property is missing, the call on null throws and
-                                // the site is recorded with the bad-item marker.
+                                // present. A missing property leaves it null.
                                 string languageCode = site.RootWeb.Properties[ResourceStrings.wd(46265)];
-                                if (languageCode.Contains(ResourceStrings.wd(19208)))
+                                if (languageCode != null && languageCode.Contains(ResourceStrings.wd(19208)))
                                 {
                                     rootSite.DefaultLanguagecode = languageCode.Substring(0, languageCode.IndexOf(ResourceStrings.wd(19208)));
                                 }

@@ -222,7 +222,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 // entry is kept as the default language, so "1033,1031" gives
                                 // "1033".
                                 defaultLCID = site.RootWeb.Properties["vti_languages"];
-                                if (defaultLCID.Contains(","))
+                                if (defaultLCID != null && defaultLCID.Contains(","))
                                 {
                                     rs.DefaultLanguagecode = defaultLCID.Substring(0, defaultLCID.IndexOf(","));
                                 }

@@ -127,13 +127,11 @@ namespace Talnelio.Common.SPS2007Handler
                             {
                                 rootSite.Id = site.ID;
                                 rootSite.Title = site.RootWeb.Title;
-                                // This throws if the property is absent (null). The inner catch
-                                // then turns that site into a bad item instead of aborting the
-                                // whole loop.
                                 string language = site.RootWeb.Properties[StringTable.zm(33346)];
                                 // When the separator is present, only the part before its first
-                                // occurrence is kept as the language code.
-                                if (language.Contains(StringTable.zm(19099)))
+                                // occurrence is kept as the language code; an absent property
+                                // leaves it null.
+                                if (language != null && language.Contains(StringTable.zm(19099)))
                                 {
                                     rootSite.DefaultLanguagecode = language.Substring(0, language.IndexOf(StringTable.zm(19099)));
                                 }

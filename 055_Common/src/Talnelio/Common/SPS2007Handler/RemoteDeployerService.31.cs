@@ -163,9 +163,8 @@ namespace Talnelio.Common.SPS2007Handler
                                 // keeping only the text before it; a value without the separator
                                 // is kept whole.
                                 string language = site.RootWeb.Properties[StringResolver.GetString(52021)];
-                                // A missing property makes language null and throws here, which
-                                // sends the site to the bad-item branch.
-                                if (language.Contains(StringResolver.GetString(4618)))
+                                // A missing property leaves the language code null.
+                                if (language != null && language.Contains(StringResolver.GetString(4618)))
                                 {
                                     rootSite.DefaultLanguagecode = language.Substring(0, language.IndexOf(StringResolver.GetString(4618)));
                                 }

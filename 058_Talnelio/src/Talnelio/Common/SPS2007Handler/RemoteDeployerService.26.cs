@@ -136,7 +136,7 @@ namespace Talnelio.Common.SPS2007Handler
 								// vti_defaultlanguage may carry a ";"-separated suffix; only the
 								// part before the first ';' is kept as the language code.
 								var defaultLanguage = site.RootWeb.Properties["vti_defaultlanguage"];
-								if (defaultLanguage.Contains(";"))
+								if (defaultLanguage != null && defaultLanguage.Contains(";"))
 								{
 									rootSite.DefaultLanguagecode = defaultLanguage.Substring(0, defaultLanguage.IndexOf(';'));
 								}
