@@ -209,13 +209,13 @@ namespace Talnelio.Common.SPS2007Handler
                             {
                                 if (role.Type == Microsoft.SharePoint.Administration.SPPolicyRoleType.FullControl)
                                     isAdmin = true;
-                                // A DenyAll binding sets the flag that the messages below report
+                                // A FullRead binding sets the flag that the messages below report
                                 // as READ permission.
-                                if (role.Type == Microsoft.SharePoint.Administration.SPPolicyRoleType.DenyAll)
+                                if (role.Type == Microsoft.SharePoint.Administration.SPPolicyRoleType.FullRead)
                                     isReader = true;
                             }
                             // Neither flag set means the policy exists but grants no FullControl
-                            // or DenyAll role.
+                            // or FullRead role.
                             if (!isAdmin && !isReader)
                             {
                                 LogHelper.LogPermissionEntry(ret, "===============xxx={0},{1}", userLoginName, WebAplcn.DisplayName);
