@@ -55,7 +55,7 @@ namespace Talnelio.Common.SPS2007Handler
 				var urlToCurrrentVersion = sPListItem.Web.Site.MakeFullUrl((sPListItem[Microsoft.SharePoint.SPBuiltInFieldId.FileRef]).ToString());
 
 				var currMetaData = new ItemMetadata(sPListItem.ID, urlToCurrrentVersion,
-													sPListItem[Microsoft.SharePoint.SPBuiltInFieldId.ID] as string,
+													sPListItem["_UIVersionString"] as string,
 													bFile ? sPListItem.File.Length : 0)
 				{
 					ModerationStatus = SharePointHelper.GetModerationStatus(sPListItem),
@@ -94,7 +94,7 @@ namespace Talnelio.Common.SPS2007Handler
 						foreach (SPListItemVersion listItemVersion in sPListItemVersionCollection)
 						{
 							// bypass CURRENT version always keeps the HIGHEST version number...
-							if ((int)sPListItem[Microsoft.SharePoint.SPBuiltInFieldId.ID] != listItemVersion.VersionId)
+							if (!listItemVersion.IsCurrentVersion)
 							{
 								// Normalize field caps
 								var props = SharePointHelper.GetVersionFieldValues(listItemVersion);
