@@ -82,9 +82,8 @@ namespace Talnelio.Common.SPS2007Handler
                 foreach (DictionaryEntry dictionaryEntry in spWeb.Properties)
                 {
                     var key = dictionaryEntry.Key.ToString();
-                    // Value.ToString() throws on a null value, which aborts the whole clear before
-                    // any key is removed.
-                    var val = dictionaryEntry.Value.ToString();
+                    // A null value is logged as null rather than converted with ToString().
+                    var val = dictionaryEntry.Value == null ? null : dictionaryEntry.Value.ToString();
                     // Only entries whose key ends in "_lst" are list-mapping entries; all other
                     // web properties are left untouched.
                     if(!key.EndsWith("_lst"))

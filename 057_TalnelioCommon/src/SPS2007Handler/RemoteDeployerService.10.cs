@@ -76,9 +76,7 @@ namespace Talnelio.Common.SPS2007Handler
                 foreach (DictionaryEntry prop in web.Properties)
                 {
                     var key = prop.Key.ToString();
-                    // Throws if a stored value is null, which aborts the whole clear and reaches
-                    // the caller as a fault.
-                    var value = prop.Value.ToString();
+                    var value = prop.Value == null ? null : prop.Value.ToString();
                     // Only keys ending with the marker are removed; a key that merely starts with
                     // it is kept.
                     if (key.EndsWith("SP2010MoveListURL_") == false)

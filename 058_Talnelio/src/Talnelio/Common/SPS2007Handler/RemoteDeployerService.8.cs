@@ -75,8 +75,7 @@ namespace Talnelio.Common.SPS2007Handler
 				foreach (DictionaryEntry entry in web.Properties)
 				{
 					var key = entry.Key.ToString();
-					// This throws when a property value is null, which aborts the whole clear.
-					var value = entry.Value.ToString();
+					var value = entry.Value == null ? null : entry.Value.ToString();
 					if (!key.EndsWith(ResourceStrings.zm(7356))) continue;
 
 					LogHelper.LogInfo("RemoteDeployerService: ClearWebPropertyBagEntries: clearing property {0} = {1} on web {2}", new object[] { key, value, webUrl });
