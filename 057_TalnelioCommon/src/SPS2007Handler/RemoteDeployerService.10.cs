@@ -77,9 +77,8 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     var key = prop.Key.ToString();
                     var value = prop.Value == null ? null : prop.Value.ToString();
-                    // Only keys ending with the marker are removed; a key that merely starts with
-                    // it is kept.
-                    if (key.EndsWith("SP2010MoveListURL_") == false)
+                    // Only keys starting with the marker are removed; any other key is kept.
+                    if (key.StartsWith("SP2010MoveListURL_") == false)
                         continue;
 
                     LogHelper.LogInfo("[ClearWebPropertyBag] Removing strPropName? [{0}] strPropValue? {1} From {2}", new object[] { key, value, siteUrl });
