@@ -237,11 +237,11 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
             {
                 // The inner exception is logged because reflection wraps the setter's own
                 // exception.
-                LogHelper.LogInfo("Error setting property '{0}' with value '{1}' on web part '{2}' to value '{3}' with error {4}", new object[] { webPart.Title, propertyName, value, e.InnerException });
+                LogHelper.LogInfo("Error setting property '{1}' on web part '{0}' to value '{2}' with error {3}", new object[] { webPart.Title, propertyName, value, e.InnerException });
             }
             catch (Exception e)
             {
-                LogHelper.LogInfo("Error setting property '{0}' with value '{1}' on web part '{2}' to value '{3}' with error {4}", new object[] { webPart.Title, propertyName, value, e });
+                LogHelper.LogInfo("Error setting property '{1}' on web part '{0}' to value '{2}' with error {3}", new object[] { webPart.Title, propertyName, value, e });
             }
         }
 
@@ -273,11 +273,11 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
             }
             catch (TargetInvocationException e)
             {
-                LogHelper.LogInfo("Error setting property '{0}' with value '{1}' on web part '{2}' to value '{3}' with error {4}", new object[] { webPart.Title, oneProperty.Name, value, e.InnerException });
+                LogHelper.LogInfo("Error setting property '{1}' on web part '{0}' to value '{2}' with error {3}", new object[] { webPart.Title, oneProperty.Name, value, e.InnerException });
             }
             catch (Exception e)
             {
-                LogHelper.LogInfo("Error setting property '{0}' with value '{1}' on web part '{2}' to value '{3}' with error {4}", new object[] { webPart.Title, oneProperty.Name, value, e });
+                LogHelper.LogInfo("Error setting property '{1}' on web part '{0}' to value '{2}' with error {3}", new object[] { webPart.Title, oneProperty.Name, value, e });
             }
         }
 
