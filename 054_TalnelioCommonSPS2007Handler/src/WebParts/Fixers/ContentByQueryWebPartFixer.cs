@@ -115,15 +115,13 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                         {
                             List<string> hierarchyList = new List<string>(10);
                             spSrcWeb = SharePointHelper.OpenWeb(scopeUrlPath);
-                            // Each parent web is taken before the child is disposed, so only one
-                            // web is held open at a time. The finally block disposes whichever web
-                            // was held last.
-                            while (!spSrcWeb.IsRootWeb)
+                            // The parent webs belong to the opened web's site, so only the opened
+                            // web and its site are disposed, in the finally block.
+                            SPWeb tmpWeb = spSrcWeb;
+                            while (!tmpWeb.IsRootWeb)
                             {
-                                hierarchyList.Add(spSrcWeb.Name);
-                                SPWeb tmpWeb = spSrcWeb.ParentWeb;
-                                SharePointHelper.DisposeWebAndSite(spSrcWeb);
-                                spSrcWeb = tmpWeb;
+                                hierarchyList.Add(tmpWeb.Name);
+                                tmpWeb = tmpWeb.ParentWeb;
                             }
                             if (hierarchyList.Count > 0)
                             {

@@ -106,14 +106,13 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                             var webUrlList = new List<string>(10);
                             foundWeb = SharePointHelper.OpenWeb(webUrlToTest);
                             // This walks up from the resolved web to the site root, collecting
-                            // each web's name and disposing each child as it goes. Only the last
-                            // web reached is left for the finally block.
-                            while (!foundWeb.IsRootWeb)
+                            // each web's name. The opened web and its site are left for the
+                            // finally block.
+                            SPWeb currentWeb = foundWeb;
+                            while (!currentWeb.IsRootWeb)
                             {
-                                webUrlList.Add(foundWeb.Name);
-                                SPWeb parentWeb = foundWeb.ParentWeb;
-                                SharePointHelper.DisposeWebAndSite(foundWeb);
-                                foundWeb = parentWeb;
+                                webUrlList.Add(currentWeb.Name);
+                                currentWeb = currentWeb.ParentWeb;
                             }
                             // If the resolved web is itself the root, the stored value is the bare
                             // placeholder.
@@ -217,17 +216,14 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
             if (sourceWebPart.Fields.Contains("JSLink"))
             {
-                BaseWebPartFixer.SetWebPartProperty("JSLink", "JSLinkWebPart", targetWebPart);
-            }
-            else
-            {
-                BaseWebPartFixer.SetWebPartProperty("JSLink", "SitePages/proto.js", targetWebPart);
+                BaseWebPartFixer.SetWebPartProperty("JSLink", sourceWebPart.GetPropertyValue("JSLink"), targetWebPart);
             }
             // Each of these is skipped when the field is absent or empty. Otherwise the resolved
             // value is written even if resolution failed.
             CopyRelatedProperties("ChromeTitle", sourceWebPart, targetWebPart, context);
             CopyRelatedProperties(StringTable.GetString(73305), sourceWebPart, targetWebPart, context);
-            CopyRelatedProperties("SelectedListIDType", sourceWebPart, targetWebPart, context);
+            if (String.IsNullOrEmpty(sListGUID))
+                CopyRelatedProperties("SelectedListIDType", sourceWebPart, targetWebPart, context);
             CopyRelatedProperties("ListId", sourceWebPart, targetWebPart, context);
             CopyRelatedProperties(StringTable.GetString(73627), sourceWebPart, targetWebPart, context);
         }

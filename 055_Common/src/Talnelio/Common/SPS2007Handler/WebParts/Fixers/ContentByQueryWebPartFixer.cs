@@ -133,15 +133,14 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                             // climb backwards up to parent web until we have a complete source URL
                             List<string> urlComponents = new List<string>(10);
                             destinationSPWeb = SharePointUtils.OpenWeb(url);
-                            // Each web name is collected while walking up to the root, and every
-                            // child web is disposed as the walk leaves it, so only the last one
-                            // opened stays open.
-                            while (!destinationSPWeb.IsRootWeb)
+                            // Each web name is collected while walking up to the root. The parent
+                            // webs belong to the opened web's site, so only the opened web is
+                            // disposed, below.
+                            SPWeb parentWeb = destinationSPWeb;
+                            while (!parentWeb.IsRootWeb)
                             {
-                                urlComponents.Add(destinationSPWeb.Name);
-                                SPWeb parentWeb = destinationSPWeb.ParentWeb;
-                                SharePointUtils.DisposeWeb(destinationSPWeb);
-                                destinationSPWeb = parentWeb;
+                                urlComponents.Add(parentWeb.Name);
+                                parentWeb = parentWeb.ParentWeb;
                             }
                             // since we have all processed backwards, we need to reverse it
                             if (urlComponents.Count > 0)
@@ -165,8 +164,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                         }
                         finally
                         {
-                            // Disposes the root web or the web where an exception stopped the
-                            // walk.
+                            // Disposes the opened web and its site.
                             if (destinationSPWeb != null)
                             {
                                 SharePointUtils.DisposeWeb(destinationSPWeb);

@@ -120,15 +120,13 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 							// Walks up from the resolved web to the root, collecting each web
 							// name, so the scope is stored as a server-relative path such as
 							// "/a/b" rather than a full URL.
-							while (!web.IsRootWeb)
+							// The parent webs belong to the opened web's site, so only the opened
+							// web is disposed, in the finally block.
+							SPWeb web2 = web;
+							while (!web2.IsRootWeb)
 							{
-								buffer.Add(web.Name);
-								SPWeb web2 = web.ParentWeb;
-								// Each child web is disposed as soon as its parent has been taken,
-								// so only one web stays open at a time; the last one is disposed
-								// in the finally block.
-								DeployerHelpers.DisposeWeb(web);
-								web = web2;
+								buffer.Add(web2.Name);
+								web2 = web2.ParentWeb;
 							}
 
 							if (buffer.Count == 0)
