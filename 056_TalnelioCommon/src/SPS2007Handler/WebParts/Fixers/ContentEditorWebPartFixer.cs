@@ -54,7 +54,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
                 var version = SPFarm.Local.BuildVersion;
                 // On a farm with build major version 14 the root-web part is trimmed from the URL.
-                // The alternative field path below does not do this.
+                // The alternative field path below does the same.
                 if (version != null && version.Major == 14)
                     url = FixerFactory.TrimRootWebFor2010(url);
 
@@ -79,6 +79,10 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
             if (!bLinkResolved)
                 LogHelper2.LogFileEntries(((PageContext)context).Page, "offline.no.name.relink", sourceWebPart.Title, ((PageContext)context).Web.Url, linkWebUrls);
+
+            var farmVersion = SPFarm.Local.BuildVersion;
+            if (farmVersion != null && farmVersion.Major == 14)
+                linkUrl = FixerFactory.TrimRootWebFor2010(linkUrl);
 
             BaseWebPartFixer.SetWebPartProperty("ContentLink", linkUrl, targetWebPart);
 
