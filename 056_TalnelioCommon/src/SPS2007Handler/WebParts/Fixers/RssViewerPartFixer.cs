@@ -16,14 +16,14 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 {
                     string args;
                     string id = uri.GetComponents(System.UriComponents.Query, System.UriFormat.Unescaped);
-                    // 43 is the minimum query length for which the 38-character substring below
-                    // stays in bounds.
-                    if (id.Contains("InitialTabId=") && id.Length >= 43)
+                    // The query must extend at least 38 characters past the key for the
+                    // substring below to stay in bounds.
+                    if (id.Contains("InitialTabId=") && id.Length >= id.IndexOf("InitialTabId=") + 13 + 38)
                     {
-                        // The offset is 5 characters past the start of "InitialTabId=", which is
-                        // 13 characters long, so the 38 characters taken begin inside the key
+                        // The offset is 13 characters past the start of "InitialTabId=", which is
+                        // 13 characters long, so the 38 characters taken begin right after the key
                         // name.
-                        args = id.Substring(id.IndexOf("InitialTabId=") + 5, 38);
+                        args = id.Substring(id.IndexOf("InitialTabId=") + 13, 38);
                     }
                     else
                     {
