@@ -28,7 +28,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             this.StartFirstRow();
 
             // Left column
-            firstRowFirstColContent.Append("<td width='33% valign='top'>");
+            firstRowFirstColContent.Append("<td width='33%' valign='top'>");
             // Existing content goes into the left cell only, ahead of its web parts.
             this.AddExistingContent(firstRowFirstColContent);
             firstRowFirstColContent = this.AddWebPart(firstRowFirstColContent, this.LeftWebParts);
