@@ -129,6 +129,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             foreach (var image in imgs)
             {
                 ModifyProperty(image, "src", oldStorageKey, newKey);
+                ModifyProperty(image, "id", oldStorageKey, newKey);
             }
         }
 
@@ -164,17 +165,14 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             var result = new StringBuilder();
             result.AppendLine("<style type=\"text/css\">");
             result.AppendLine("/* Image Style */");
+            result.Append("img");
+            result.Append("[src*=\"");
             result.Append(imgName);
             result.Append("\"]");
             result.AppendLine("{  border:2px dotted #FF0000;}");
-            result.Append(imgName);
-            result.Append("[src*=\"");
+            result.AppendLine(" ");
             result.AppendLine(" ");
             result.AppendLine("</style>");
-            result.Append(imgName);
-            result.Append("img");
-            result.AppendLine(" ");
-            result.AppendLine(" ");
 
             return result;
         }
