@@ -23,6 +23,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
         public WebPart FixWebPart(PageContext context, TzSPWebPart webPart, WebPart targetWebPart)
         {
             WebPartMappingEntry mapping = webPart.Mapping;
+            Fixer = null;
 
             if (mapping == null)
             {
@@ -36,8 +37,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
                 return targetWebPart;
             }
 
-            // Overwrites the stored fixer on every call that reaches here; an early return leaves
-            // the previous one in place for PostFixWebPart.
+            // Stores the fixer for PostFixWebPart; an early return leaves no fixer stored.
             Fixer = FixerFactory.GetFixerClassFromAssembly(fixerClass);
 
             if (Fixer == null)
@@ -78,7 +78,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
         }
 
         /// <summary>
-        /// Does nothing until a FixWebPart call has created a fixer, and then reuses that last
+        /// Does nothing unless the last FixWebPart call created a fixer, and then reuses that
         /// fixer.
         /// </summary>
         public void PostFixWebPart(TzSPWebPart sourceWebPart, WebPart targetWebPart)
