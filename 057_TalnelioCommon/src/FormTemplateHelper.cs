@@ -207,9 +207,9 @@ internal class FormTemplateHelper
                     {
                         var match = Regex.Match(xmlFormTemplateName.Value, LanguageStrings.XMLDocumentTemplateMatch);
                         var value = match.Groups[LanguageStrings.XMLAttributeName];
-                        // A Groups lookup by name never returns null, so this test always passes;
-                        // a failed match yields an empty string.
-                        if (value != null)
+                        // A Groups lookup by name never returns null; a failed match yields an
+                        // empty string, which is skipped here.
+                        if (!String.IsNullOrEmpty(value.Value))
                         {
                             var oldHref = match.Groups[LanguageStrings.XMLAttributeName].Value;
                             // Replace swaps every occurrence of the old link text in the
@@ -277,9 +277,8 @@ internal class FormTemplateHelper
             return false;
 
         var match = Regex.Match(fileName, LanguageStrings.MatchingUrlRegex);
-        // The group check always succeeds; if the pattern does not match, an empty group value is
-        // passed to Replace.
-        if (match.Groups[LanguageStrings.MatchingUrlRegexGroupName] != null)
+        // If the pattern does not match, the group value is empty and the replacement is skipped.
+        if (!String.IsNullOrEmpty(match.Groups[LanguageStrings.MatchingUrlRegexGroupName].Value))
         {
             rootNode.Value = rootNode.Value.Replace(match.Groups[LanguageStrings.MatchingUrlRegexGroupName].Value, contentTypeFromNewLibTypes.DocumentTemplate);
         }
