@@ -186,11 +186,10 @@ namespace Talnelio.Common.SPS2007Handler
                             
                             const string invalidCharsRegEx = @"[^a-zA-Z0-9_]";
 
-                            // Each character outside letters, digits and underscore is upper-cased
-                            // and each "X" in it becomes "_x00". Example: "a-b" stays "a-b",
-                            // because "-" has no "X" to replace.
+                            // Each character outside letters, digits and underscore becomes "_x",
+                            // its four-digit hex code and "_". Example: "a-b" becomes "a_x002d_b".
                             fieldName = Regex.Replace(fieldName, invalidCharsRegEx,
-                                                      match => match.Groups[0].Value.ToUpper().Replace("X", "_x00"));
+                                                      match => "_x" + ((int)match.Groups[0].Value[0]).ToString("x4") + "_");
                             addFieldInContentType(fieldName, fieldData, contentType, ctFields, ctFieldLinks, web);
                         }
                     }
