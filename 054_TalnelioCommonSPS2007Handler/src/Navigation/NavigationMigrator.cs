@@ -219,7 +219,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             // the caller's objects.
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
-                using (SPWeb web = new SPSite(siteUrl).OpenWeb())
+                using (SPSite site = new SPSite(siteUrl))
+                using (SPWeb web = site.OpenWeb())
                 {
                     try
                     {

@@ -228,9 +228,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 	    {
 	        SPSecurity.RunWithElevatedPrivileges(delegate
 	        {
-	            var web = new SPSite(siteUrl).OpenWeb();
+	            var site = new SPSite(siteUrl);
+	            SPWeb web = null;
 	            try
 	            {
+	                web = site.OpenWeb();
 	                var nodes = web.Navigation.QuickLaunch;
 
 	                // Both loops run backwards because each Delete shifts the indexes of the nodes
@@ -253,6 +255,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 	            finally
 	            {
 	                if (web != null) web.Dispose();
+	                site.Dispose();
 	            }
 	        });
 	    }

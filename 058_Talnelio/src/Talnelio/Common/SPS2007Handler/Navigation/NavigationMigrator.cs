@@ -215,7 +215,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
         {
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                using (SPWeb spWeb = new SPSite(siteUrl).OpenWeb())
+                using (SPSite spSite = new SPSite(siteUrl))
+                using (SPWeb spWeb = spSite.OpenWeb())
                 {
                     try
                     {
