@@ -145,7 +145,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 catch (Exception exception)
                 {
-                    LogHelper.LogMessage("Cannot set group description. GId: {0}. GName: {1}. Exception: {2}", newGroup.Name, newGroup.ID, exception);
+                    LogHelper.LogMessage("Cannot set group description. GId: {0}. GName: {1}. Exception: {2}", strGroupName, (newGroup != null) ? (object)newGroup.ID : null, exception);
                 }
 
                 LogHelper.LogMessage(Resources.AddedGroup, strGroupName);

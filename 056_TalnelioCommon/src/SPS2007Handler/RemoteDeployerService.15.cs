@@ -107,7 +107,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 catch (Exception xe)
                 {
-                    LogHelper.LogInfo("Adding description for group {0} (ID {1}) to SPUsers list failed {2}", spgroup.Name, spgroup.ID, xe);
+                    LogHelper.LogInfo("Adding description for group {0} (ID {1}) to SPUsers list failed {2}", strGroupName, (spgroup != null) ? (object)spgroup.ID : null, xe);
                 }
 
                 LogHelper.LogInfo("Group created: {0}", strGroupName);

@@ -129,7 +129,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // A failure while setting the notes is only logged; the group has already been
                     // created, so the operation still succeeds. If the lookup of the group itself
                     // failed, group is still null here.
-                    LogHelper.LogInfo("Failed in trying to update the Group description of the group {0}, ID {1} with '{2}'", new object[] { group.Name, group.ID, exn });
+                    LogHelper.LogInfo("Failed in trying to update the Group description of the group {0}, ID {1} with '{2}'", new object[] { strGroupName, (group != null) ? (object)group.ID : null, exn });
                 }
 
                 LogHelper.LogInfo("Added the Group {0}", new object[] { strGroupName });

@@ -116,7 +116,7 @@ namespace Talnelio.Common.SPS2007Handler {
                     }
                 } catch (Exception ex) {
                     LogHelper.WriteInfoLog("Failed to update the group '{0}' with ID '{1}'. This error is ignored: '{2}'.",
-                        newGroup.Name, newGroup.ID, ex);
+                        strGroupName, (newGroup != null) ? (object)newGroup.ID : null, ex);
                 }
 
                 LogHelper.WriteInfoLog("Created the group '{0}'", strGroupName);

@@ -114,7 +114,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 catch (Exception eexx)
                 {
-                    LogHelper.LogInfo("Exception when trying to get group {0} {1} {2}", new object[] { group.Name, group.ID, eexx });
+                    LogHelper.LogInfo("Exception when trying to get group {0} {1} {2}", new object[] { strGroupName, (group != null) ? (object)group.ID : null, eexx });
                 }
                 LogHelper.LogInfo("Execution of AddGroup method of DeploymentService web service finished successfully. GroupName = {0}.", new object[] { strGroupName });
 
