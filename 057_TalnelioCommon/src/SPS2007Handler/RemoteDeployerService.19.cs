@@ -429,9 +429,10 @@ namespace Talnelio.Common.SPS2007Handler
                 if (page.Properties.ContainsKey(InternalNames.PublishingPageContent) || page.Properties.ContainsKey(InternalNames.MultipleLineRichText))
                 {
                     WebPartContentBuilder builder = new WebPartContentBuilder();
-                    string content = page.Item[InternalNames.PublishingPageContent] != null ?
-                                           page.Item[InternalNames.PublishingPageContent].ToString() : null;
-                    page.Item[InternalNames.PublishingPageContent] = builder.ModifyContent(content, toFix);
+                    string contentField = page.Properties.ContainsKey(InternalNames.PublishingPageContent) ? InternalNames.PublishingPageContent : InternalNames.MultipleLineRichText;
+                    string content = page.Item[contentField] != null ?
+                                           page.Item[contentField].ToString() : null;
+                    page.Item[contentField] = builder.ModifyContent(content, toFix);
                     SharePointUtils.SaveItem(page.Item);
                     if (this.maxDeployments > 0)
                     {
@@ -497,7 +498,10 @@ namespace Talnelio.Common.SPS2007Handler
                 if (pageContext != null)
                     pageContext.Dispose();
                 if (manager != null)
+                {
+                    manager.Web.Dispose();
                     manager.Dispose();
+                }
                 if (web != null)
                     web.Dispose();
             }

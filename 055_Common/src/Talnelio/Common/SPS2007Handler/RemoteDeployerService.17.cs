@@ -348,6 +348,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 if (limitedWebPartManager != null)
                 {
+                    limitedWebPartManager.Web.Dispose();
                     limitedWebPartManager.Dispose();
                 }
                 if (spWeb != null)
