@@ -113,6 +113,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 isFileCheckedOut = CheckOutFile(siteUrl, pageUrl,
                                                                ResourceStrings.GetString(29435),
                                                                String.Empty);
+                                file = w.GetFile(pageUrl);
                             }
                         }
                     }

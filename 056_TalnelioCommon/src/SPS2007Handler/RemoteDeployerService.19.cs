@@ -127,6 +127,7 @@ namespace Talnelio.Common.SPS2007Handler
                                     // This is the only place bCheckedOut is set, and only then
                                     // does the finally block check the file back in.
                                     bCheckedOut = CheckOutFile( siteUrl, pageUrl, "true", string.Empty);
+                                    file = web.GetFile(pageUrl);
                                 }
                             }
                         }

@@ -67,6 +67,8 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         pageUrl = spWeb.Url + "/" + spWeb.RootFolder.WelcomePage;
                         spFile = spWeb.GetFile(spWeb.RootFolder.WelcomePage);
+                        spItem = spFile.InDocumentLibrary ? spFile.Item : null;
+                        list = spItem != null ? spItem.ParentList : null;
                     }
                 }
 
@@ -111,6 +113,7 @@ namespace Talnelio.Common.SPS2007Handler
                             {
                                 LogHelper.LogInfo("Checkout check-out document {0}.", pageUrl);
                                 fileCheckedOut = this.CheckOutFile(siteUrl, pageUrl, "Online", String.Empty);
+                                spFile = spWeb.GetFile(pageUrl);
                             }
                         }
                     }
@@ -356,7 +359,7 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         // With replaceExistingPageContent the generator gets null and the existing
                         // body is replaced. Otherwise the current Body text is passed in.
-                        var layout = layoutGenerator.GetTextLayout(spWManager, createdWebPartToTzSPWebPart, pageUrl, replaceExistingPageContent ? null : spFile.Item[SPBuiltInFieldId.Body].ToString());
+                        var layout = layoutGenerator.GetTextLayout(spWManager, createdWebPartToTzSPWebPart, pageUrl, replaceExistingPageContent ? null : Convert.ToString(spFile.Item[SPBuiltInFieldId.Body]));
                         System.Text.StringBuilder builder = new System.Text.StringBuilder();
                         // The layout class name selects header, footer and column count. For
                         // example, three columns with header and footer gives (true, true, 3).

@@ -75,6 +75,8 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         pageUrl = web.Url + "/" + web.RootFolder.WelcomePage;
                         file = web.GetFile(web.RootFolder.WelcomePage);
+                        item = file.InDocumentLibrary ? file.Item : null;
+                        list = item != null ? item.ParentList : null;
                     }
                 }
                 LogHelper.WriteInfoLog("Processing the document {0}...", pageUrl);
@@ -111,6 +113,7 @@ namespace Talnelio.Common.SPS2007Handler
                         {
                             LogHelper.WriteInfoLog("Checking out document {0}...", pageUrl);
                             checkedOut = this.CheckOutFile(siteUrl, pageUrl, string.Empty, string.Empty);
+                            file = web.GetFile(pageUrl);
                         }
                     }
                 }
@@ -331,7 +334,7 @@ namespace Talnelio.Common.SPS2007Handler
                         // page through the generator, using the manager and reverseMap. When
                         // replaceExistingPageContent is true, null is passed so existing content
                         // is not carried over.
-                        var textLayout = textLayoutGen.GetTextLayout(manager, reverseMap, pageUrl, replaceExistingPageContent ? null : file.Item[SPBuiltInFieldId.PublishingPageContent].ToString());
+                        var textLayout = textLayoutGen.GetTextLayout(manager, reverseMap, pageUrl, replaceExistingPageContent ? null : Convert.ToString(file.Item[SPBuiltInFieldId.PublishingPageContent]));
                         
                         // The layout is matched by type name. The "wider" variants clean up the
                         // table, and only the left-wider ones use alternate rows. Unknown layouts

@@ -116,6 +116,7 @@ namespace Talnelio.Common.SPS2007Handler
 									// finally block checks the page in only when it was checked
 									// out here, leaving a user's own checkout untouched.
 									fileCO = CheckOutFile(siteUrl, pageUrl, Messages.CheckOutComment, string.Empty);
+									file = web.GetFile(pageUrl);
 								}
 							}
 						}
@@ -370,7 +371,7 @@ namespace Talnelio.Common.SPS2007Handler
 						{
 							var textLayout =
 								wpPageStructure.GetTextLayout(mgr, reversedWebParts, pageUrl,
-									replaceExistingPageContent ? null : file.Item["vti_wikifield"].ToString());
+									replaceExistingPageContent ? null : Convert.ToString(file.Item["vti_wikifield"]));
 
 							StringBuilder content = new StringBuilder();
 							// The layout is matched by class name and passed as three arguments
