@@ -154,15 +154,17 @@ namespace Talnelio.Common.SPS2007Handler
 
                 SPContentTypeCollection parentContentTypeCollection = web.ContentTypes;
                 // Only the part before the first semicolon of the parent content type id is
-                // compared; when there is no semicolon, pos is -1, this Substring call throws, and
-                // the catch below logs the error and returns the reference with no id set.
+                // compared; when there is no semicolon, the whole parent content type id is
+                // compared.
                 pos = spContentTypeData.ParentContentTypeId.IndexOf(Symbols.Semicolon);
-                string spContentTypeDataId = spContentTypeData.ParentContentTypeId.Substring(0, pos);
+                string spContentTypeDataId = pos < 0
+                    ? spContentTypeData.ParentContentTypeId
+                    : spContentTypeData.ParentContentTypeId.Substring(0, pos);
                 foreach (SPContentType parentContentType in parentContentTypeCollection)
                 {
                     spWebContentId = parentContentType.Id.ToString();
                     posList = spWebContentId.IndexOf(Symbols.Semicolon);
-                    if (posList < 0 || pos < 0)
+                    if (posList < 0)
                     {
                         continue;
                     }
@@ -518,10 +520,11 @@ namespace Talnelio.Common.SPS2007Handler
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         private static void UpdateContentTypeFieldLinks(string webAbsoluteUrl, string listId, string contentTypeId, IEnumerable<ContentTypes.SPFieldData> fields)
         {
+            SPWeb web = null;
             try
             {
-                // The web opened here is never disposed in this method.
-                SPWeb web = SharePointUtils.OpenWebByUrl(webAbsoluteUrl);
+                // The web opened here is disposed with its site in the finally block.
+                web = SharePointUtils.OpenWebByUrl(webAbsoluteUrl);
                 if (web == null)
                 {
                     throw new InvalidOperationException(string.Format(
@@ -582,6 +585,10 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 LogHelper.LogInfo(WSS.sErrorApllyingChangesContentTypeOnWebList, contentTypeId, webAbsoluteUrl,
                     listId, ex);
+            }
+            finally
+            {
+                SharePointUtils.DisposeWebAndSite(web);
             }
         }
     }

@@ -160,10 +160,9 @@ namespace Talnelio.Common.SPS2007Handler
                 var ObjSPContentTypeCollection = web.ContentTypes;
                 // Content type ids are a parent id followed by "00" and a GUID. The part before
                 // the first "00" is taken as the family prefix. For example, "0x010100AB..." gives
-                // "0x0101". If there is no "00", Substring throws and the empty reference is
-                // returned.
+                // "0x0101". If there is no "00", the whole parent id is the prefix.
                 var x = spContentTypeData.ParentContentTypeId.IndexOf("00");
-                string nameFromID = spContentTypeData.ParentContentTypeId.Substring(0, x);
+                string nameFromID = x < 0 ? spContentTypeData.ParentContentTypeId : spContentTypeData.ParentContentTypeId.Substring(0, x);
                 foreach (SPContentType spct in ObjSPContentTypeCollection)
                 {
                     // A match needs the same Name plus either an identical id or the same prefix
