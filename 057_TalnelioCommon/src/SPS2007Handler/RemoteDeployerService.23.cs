@@ -461,7 +461,7 @@ namespace Talnelio.Common.SPS2007Handler
         public void DeleteExtraFieldsFromDefaultCT(string siteUrl, string strListName, string contentTypeName, List<string> fieldsToBeRemoved)
         {
             SPList spList;
-            Regex regex = new Regex("^[a-zA-Z0-9]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            Regex regex = new Regex("[^a-zA-Z0-9]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             SPWeb spWeb = null;
             try
             {
