@@ -162,7 +162,8 @@ namespace Talnelio.Common.SPS2007Handler
 
         /// <summary>
         /// Lists the domains the local computer's domain trusts outbound, plus that domain itself.
-        /// The username, password and source domain are accepted but not read here.
+        /// When the local domain cannot be opened, the source domain is used instead. The username
+        /// and password are accepted but not read here.
         /// </summary>
         IEnumerable<string> GetOutboundTrustDomainNames(string username, string password, string srcDomain)
         {
@@ -180,10 +181,10 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 catch
                 {
-                    // The retry uses the same local domain name, so a second failure falls through
-                    // to the outer catch.
+                    // The retry uses the source domain; a second failure falls through to the
+                    // outer catch.
                     LogHelper.LogMessage(Resources.RemoteDeployerServiceDidNotFindTrustedDomain, domainName);
-                    domainName = thisDomainInfo.DomainName;
+                    domainName = srcDomain;
                     myDomain = System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain,
                                                                                           domainName));
 

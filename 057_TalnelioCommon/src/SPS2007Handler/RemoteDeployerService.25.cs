@@ -167,7 +167,7 @@ namespace Talnelio.Common.SPS2007Handler
         }
 
         /// <summary>
-        /// Gets the names of the local computer's domain and of the domains it has an outbound trust to.
+        /// Gets the names of the local computer's domain (or, when it cannot be opened, the source domain) and of the domains it has an outbound trust to.
         /// </summary>
         private IEnumerable<string> GetTrustedDomainNames(string username, string password, string srcDomain)
         {
@@ -184,11 +184,11 @@ namespace Talnelio.Common.SPS2007Handler
                 catch
                 {
                     LogHelper.LogInfo("Could not open domain '{0}', retrying", new object[] { domainName });
-                    domainName = dcInfo.DomainName;
+                    domainName = srcDomain;
                     domain = Domain.GetDomain(new DirectoryContext(DirectoryContextType.Domain, domainName));
                 }
 
-                // The local computer's domain is appended after the domains it trusts outbound, so
+                // The opened domain is appended after the domains it trusts outbound, so
                 // it is always the last entry.
                 List<string> domainNames = ADServices.GetDomainsNamesWithOutboundTrust(domain);
                 domainNames.Add(domain.Name);

@@ -154,9 +154,9 @@ namespace Talnelio.Common.SPS2007Handler
         }
 
         /// <summary>
-        /// The username, password and source domain are not used here; trusts are read from the
-        /// local computer's own domain. The fallback retries the same name, so a second failure
-        /// reaches the outer catch and yields an empty list.
+        /// The username and password are not used here; trusts are read from the local computer's
+        /// own domain. The fallback retries with the source domain, and a second failure reaches
+        /// the outer catch and yields an empty list.
         /// </summary>
         private IEnumerable<string> GetOutboundTrustedDomains(string username, string password, string srcDomain)
         {
@@ -176,7 +176,7 @@ namespace Talnelio.Common.SPS2007Handler
                 {
                     LogHelper.WriteInfoLog(StringResolver.GetString(58991), new object[] { currentDomainName });
 
-                    currentDomainName = dci.DomainName;
+                    currentDomainName = srcDomain;
 
                     rootDomain = Domain.GetDomain(
                         new DirectoryContext(DirectoryContextType.Domain, currentDomainName));
