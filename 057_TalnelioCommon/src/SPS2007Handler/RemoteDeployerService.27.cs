@@ -195,6 +195,7 @@ namespace Talnelio.Common.SPS2007Handler
             }
             finally
             {
+                site.Dispose();
                 SPSecurity.CatchAccessDeniedException = catchAccessDenied;
             }
 
