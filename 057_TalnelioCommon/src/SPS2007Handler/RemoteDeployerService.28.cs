@@ -184,13 +184,13 @@ namespace Talnelio.Common.SPS2007Handler
             Dictionary<string, object> result = new Dictionary<string, object>();
             foreach (XmlNode attrNode in node.SelectNodes("@*"))
                 if (!IsReservedField(attrNode))
-                    result[attrNode.Attributes["Name"].Value] = attrNode.InnerText;
+                    result[attrNode.Name] = attrNode.InnerText;
             return result;
         }
 
         private static bool IsReservedField(XmlNode node)
         {
-            string attrName = node.Attributes["Name"].Value;
+            string attrName = node.Name;
             if (string.Compare("FSObjType", attrName, true) == 0)
                 return true;
             if (string.Compare("UniqueId", attrName, true) == 0)
