@@ -120,18 +120,18 @@ namespace Talnelio.Common.SPS2007Handler {
 
 				LogHelper.LogInfo("createdDate:{0}", createdDate);
 
-				// Created and Modified are addressed by the built-in field id turned to a string,
+				// Created and Modified are addressed by the built-in field id,
 				// so the value lands on the system column even if a display name was changed.
-				item[SPBuiltInFieldId.Created.ToString()] = createdDate;
+				item[SPBuiltInFieldId.Created] = createdDate;
 				LogHelper.LogInfo("lastModified:{0}", lastModified);
 
-				item[SPBuiltInFieldId.Modified.ToString()] = lastModified;
+				item[SPBuiltInFieldId.Modified] = lastModified;
 
 				// LastModified is written only on discussion boards whose fields include it; on
 				// any other list discussionLastUpdated is ignored.
 				if (item.ParentList.BaseTemplate == SPListTemplateType.DiscussionBoard) {
-					if (item.ParentList.Fields.GetFieldByInternalName(SPBuiltInFieldId.LastModified.ToString()) != null) {
-						item[SPBuiltInFieldId.LastModified.ToString()] = discussionLastUpdated;
+					if (item.ParentList.Fields.Contains(SPBuiltInFieldId.LastModified)) {
+						item[SPBuiltInFieldId.LastModified] = discussionLastUpdated;
 					}
 				}
 
@@ -266,10 +266,13 @@ namespace Talnelio.Common.SPS2007Handler {
 					foreach (SPService service in SPFarm.Local.Services) {
 						foreach (SPWebApplication webApp in service.WebApplications) {
 							foreach (SPSite site in webApp.Sites) {
-								LogHelper.LogInfo("Found Site Name {0} {1} {2}", site.RootWeb.Title, site.Url,
-									site.Zone.ToString());
-								// IsDefault is true only for sites in the Default zone.
-								rootSites.Add(new RootSite(site.Id, site.Url, site.RootWeb.Title, site.Zone.ToString(), site.Zone == SPUrlZone.Default));
+								try {
+									LogHelper.LogInfo("Found Site Name {0} {1} {2}", site.RootWeb.Title, site.Url,
+										site.Zone.ToString());
+									// IsDefault is true only for sites in the Default zone.
+									rootSites.Add(new RootSite(site.Id, site.Url, site.RootWeb.Title, site.Zone.ToString(), site.Zone == SPUrlZone.Default));
+								}
+								finally { site.Dispose(); }
 							}
 						}
 					}
