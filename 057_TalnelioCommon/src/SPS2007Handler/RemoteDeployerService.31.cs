@@ -318,6 +318,7 @@ namespace Talnelio.Common.SPS2007Handler {
 				publishingWeb = PublishingWeb.GetPublishingWeb(web);
 				if (publishingWeb != null) {
 					publishingWeb.InheritCurrentNavigation = inherit;
+					publishingWeb.Update();
 				}
 				
 			}catch (Exception e) {
