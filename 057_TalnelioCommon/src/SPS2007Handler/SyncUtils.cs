@@ -39,9 +39,9 @@ namespace Talnelio.Common.SPS2007Handler
         /// </summary>
         public static EventWaitHandle GetCacheWriteEventHandle(string domainName)
         {
-            // Uses the same key format as GetMutexLock, so the event and the mutex for one domain
-            // share a name.
-            string eventKey = $"Global\\{Process.GetCurrentProcess().Id}_{domainName}";
+            // Uses the key format of GetMutexLock with a prefix, so the event and the mutex for one
+            // domain have distinct names.
+            string eventKey = $"Global\\Event_{Process.GetCurrentProcess().Id}_{domainName}";
             EventWaitHandle ewh = OpenExistingEvent(eventKey);
             if (ewh == null)
             {
