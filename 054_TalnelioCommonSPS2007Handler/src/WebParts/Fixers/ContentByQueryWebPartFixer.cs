@@ -205,11 +205,12 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
             // empty when the source had no scope.
             if (!string.IsNullOrEmpty(listGuid))
             {
-                SPWeb spWeb = SharePointHelper.OpenWeb(scopeUrlPath);
+                SPWeb spWeb = null;
                 SPList list = null;
 
                 try
                 {
+                    spWeb = SharePointHelper.OpenWeb(scopeUrlPath);
                     String targetDataProperty = sourceWebPart.GetPropertyValue(HouseKeepingProperties.SpTargetDataProperty);
                     // The Guid constructor throws on a malformed value. Any failure here is
                     // logged, and the target-data property is then never set.

@@ -104,7 +104,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 							while (!destWeb.IsRootWeb)
 							{
 								lstLoc.Add(destWeb.Name);
-								SPWeb tmpWeb = destWeb.ParentWeb;
+								SPWeb tmpWeb = SharePointUtils.OpenWebByUrl(destWeb.ParentWeb.Url);
 								SharePointUtils.DisposeWebAndSite(destWeb);
 								destWeb = tmpWeb;
 							}
@@ -187,9 +187,10 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 			// failure here, including a bad GUID, is only logged.
 			if (!string.IsNullOrEmpty(libGUID))
 			{
-				SPWeb web = SharePointUtils.OpenWebByUrl(resolvedLoc);
+				SPWeb web = null;
 				try
 				{
+					web = SharePointUtils.OpenWebByUrl(resolvedLoc);
 					string targetName = sourceWebPart.GetPropertyValue("ListTitle");
 					SPList DestList = web.Lists[new Guid(libGUID)];
 					if (DestList != null && DestList.Fields.ContainsField(targetName))
