@@ -77,6 +77,11 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 					{
 						DeployLog.LogFileEntries( ( (PageContext)context ).Page, "Content Editor Web Part", sourceWebPart.Title, ( (PageContext)context ).Web.Url, unresolvedLinks );
 					}
+					Version vers = SPFarm.Local.BuildVersion;
+					if ( vers != null && vers.Major == 14 )
+					{
+						resolvedContent = FixerRegistry.AdjustContentForSP2010( resolvedContent );
+					}
 					SetWebPartProperty( "Content", resolvedContent, targetWebPart );
 
 					if ( !resolved )
