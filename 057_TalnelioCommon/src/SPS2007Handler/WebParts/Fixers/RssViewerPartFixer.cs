@@ -24,15 +24,16 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
             // CatXslUrl
             if (sourceWebPart.Fields.Contains("CatXslUrl"))
             {
-                Uri catXslUri = new Uri(sourceWebPart.GetPropertyValue("CatXslUrl"), UriKind.Absolute);
+                Uri catXslUri;
                 // Only thumbnail stylesheet URLs carry a library reference. Any other CatXslUrl
                 // stays as copied.
-                if (catXslUri.GetLeftPart(UriPartial.Path).Contains("Thumbnail.xsl"))
+                if (Uri.TryCreate(sourceWebPart.GetPropertyValue("CatXslUrl"), UriKind.Absolute, out catXslUri)
+                    && catXslUri.GetLeftPart(UriPartial.Path).Contains("Thumbnail.xsl"))
                 {
                     string query = catXslUri.GetComponents(UriComponents.Query, UriFormat.Unescaped);
                     string trimmedQuery;
-                    if (query.Contains("PictureLibrary=") && query.Length >= 43)
-                        trimmedQuery = query.Substring(query.IndexOf("PictureLibrary=") + 5, 38);
+                    if (query.Contains("PictureLibrary=") && query.Length >= query.IndexOf("PictureLibrary=") + "PictureLibrary=".Length + 38)
+                        trimmedQuery = query.Substring(query.IndexOf("PictureLibrary=") + "PictureLibrary=".Length, 38);
                     else
                         trimmedQuery = String.Empty;
 
