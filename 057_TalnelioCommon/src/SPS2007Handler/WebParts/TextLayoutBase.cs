@@ -142,7 +142,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             // AddWebPart may hand back a new builder when ids are remapped, so the returned
             // instance must replace the local one.
             headerRow = AddWebPart(headerRow, HeaderWebParts);
-            headerRow.Append(@"</tr>");
+            headerRow.Append(@"</td>");
 
             AppendContent(headerRow);
             FinishFirstRow();
@@ -158,7 +158,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             StartFirstRow();
             footerRow.Append(@"<td>");
             footerRow = AddWebPart(footerRow, FooterWebParts);
-            footerRow.Append(@"</tr>");
+            footerRow.Append(@"</td>");
 
             AppendContent(footerRow);
             FinishFirstRow();
