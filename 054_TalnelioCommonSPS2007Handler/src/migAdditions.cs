@@ -3,6 +3,7 @@ using Microsoft.SharePoint.Meetings;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using CalneNia;
 using Talnelio.Common;
 using Talnelio.Common.SPS2007Handler;
@@ -257,7 +258,9 @@ internal class DeploymentHelper
                 reference = reference.ToLowerInvariant();
                 if (reference.Contains(parentListUid.ToString(ResourceStrings.wd(18656)).ToLowerInvariant()))
                 {
-                    if (reference.Contains(ResourceStrings.wd(17346) + spsId))
+                    // The item id must not be followed by another digit, so id 1 does not match the
+                    // reference of item 12.
+                    if (Regex.IsMatch(reference, Regex.Escape(ResourceStrings.wd(17346) + spsId) + @"(?!\d)"))
                     {
                         return item;
                     }

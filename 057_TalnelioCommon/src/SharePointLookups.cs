@@ -220,7 +220,7 @@ internal class SharePointLookups
 
         SPListItem found = null;
         // This returns the first item whose reference holds both the parent list id and the
-        // prefixed item id. With containment matching, a shorter id can match inside a longer one.
+        // prefixed item id. The item id must not be followed by another letter or digit.
         foreach (SPListItem item in list.Items)
         {
             string reference = item[StringTable.zm(19707)] as string;
@@ -229,7 +229,7 @@ internal class SharePointLookups
 
             reference = reference.ToLowerInvariant();
             if (reference.Contains(parentListId.ToString(StringTable.zm(18148)).ToLowerInvariant()) &&
-                reference.Contains(StringTable.zm(12994) + spsId))
+                ContainsWholeId(reference, StringTable.zm(12994) + spsId))
             {
                 found = item;
                 break;
@@ -237,6 +237,19 @@ internal class SharePointLookups
         }
 
         return found;
+    }
+
+    private static bool ContainsWholeId(string text, string value)
+    {
+        int index = text.IndexOf(value, StringComparison.Ordinal);
+        while (index >= 0)
+        {
+            int end = index + value.Length;
+            if (end == text.Length || !char.IsLetterOrDigit(text[end]))
+                return true;
+            index = text.IndexOf(value, index + 1, StringComparison.Ordinal);
+        }
+        return false;
     }
 
     /// <summary>
