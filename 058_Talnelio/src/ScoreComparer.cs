@@ -5,7 +5,7 @@ class ScoreComparer : IComparer<Dictionary<string, object>>
 {
 	public int Compare(Dictionary<string, object> x, Dictionary<string, object> y)
 	{
-		return GetScore(x) - GetScore(y);
+		return GetScore(x).CompareTo(GetScore(y));
 	}
 
 	private int GetScore(Dictionary<string, object> o)
