@@ -302,8 +302,7 @@ namespace Talnelio.Common.SPS2007Handler
                     if (!fieldData.Title.Equals(string.Empty))
                         spFieldLink.DisplayName = fieldData.Title;
 
-                    contentType.FieldLinks.Add(spFieldLink);
-                    contentType.Update();
+                    rootWebFieldLinks.Add(spFieldLink);
                 }
 
                 // Runs only when a flag was changed on the site column, so the shared column

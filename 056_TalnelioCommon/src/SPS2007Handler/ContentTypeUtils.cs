@@ -340,8 +340,7 @@ namespace Talnelio.Common.SPS2007Handler
                             // link.
                             if (!fieldData.Title.Equals(string.Empty))
                                 afl.DisplayName = fieldData.Title;
-                            contentType.FieldLinks.Add(afl);
-                            contentType.Update();
+                            fieldLinksOfContentType.Add(afl);
                         }
                     }
                 }

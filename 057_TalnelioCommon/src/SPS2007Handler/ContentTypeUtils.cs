@@ -315,8 +315,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 link.DisplayName = fieldData.Title;
                             }
 
-                            contentType.FieldLinks.Add(link);
-                            contentType.Update();
+                            ctFieldLinks.Add(link);
                         }
                     }
                 }

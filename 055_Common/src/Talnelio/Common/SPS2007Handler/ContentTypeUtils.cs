@@ -345,8 +345,7 @@ namespace Talnelio.Common.SPS2007Handler
                             //Setting display name if not null.
                             if (spFieldData.Title.Equals(string.Empty) == false)
                                 newFieldLink.DisplayName = spFieldData.Title;
-                            myContentType.FieldLinks.Add(newFieldLink);
-                            myContentType.Update();
+                            ctFields.Add(newFieldLink);
                         }
                     }
                 }

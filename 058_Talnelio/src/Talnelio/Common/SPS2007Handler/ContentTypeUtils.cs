@@ -339,8 +339,7 @@ namespace Talnelio.Common.SPS2007Handler
                       {
                           fieldLink.DisplayName = spFieldData.Title;
                       }
-                      spContentType.FieldLinks.Add(fieldLink);
-                      spContentType.Update();
+                      spFieldLinkCollection.Add(fieldLink);
                   }
               }
           }
