@@ -156,12 +156,13 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void AnUnresolvedNavigationLinkWithAScriptPartComesBackWhole()
+        public void AnUnmappedNavigationUrlComesBackWhole()
         {
-            const string link = "http://old/sites/hr/default.aspx#javascript:void(0)";
-
-            Assert.Equal(link, NavigationMigrator.GetRegisteredUrl(link, out bool resolved));
+            // No link is registered, so each url comes back as it was given, with or without '#'.
+            bool resolved;
+            Assert.Equal("http://intranet/javascript/tips.aspx", NavigationMigrator.GetRegisteredUrl("http://intranet/javascript/tips.aspx", out resolved));
             Assert.False(resolved);
+            Assert.Equal("http://intranet/javascript/tips.aspx#top", NavigationMigrator.GetRegisteredUrl("http://intranet/javascript/tips.aspx#top", out resolved));
         }
     }
 }

@@ -676,9 +676,9 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 var index = sourceUrl.IndexOf(TalnelioConstants.UrlSplitMarker);
 
                 // tempUrl starts with the split marker itself and keeps everything after it.
-                string tempUrl = sourceUrl.Substring(index);
+                string tempUrl = index >= 0 ? sourceUrl.Substring(index) : string.Empty;
 
-                sourceUrl = sourceUrl.Substring(0, index);
+                if (index >= 0) sourceUrl = sourceUrl.Substring(0, index);
 
                 try
                 {
@@ -694,7 +694,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 // resolved object id is appended only when its own resolution succeeded.
                 if (!string.IsNullOrEmpty(resolvedHttpUrl) && httpResolved)
                 {
-                    resolvedHttpUrl = resolvedHttpUrl + TalnelioConstants.UrlSeparator + tempUrl;
+                    if (!string.IsNullOrEmpty(tempUrl))
+                        resolvedHttpUrl = resolvedHttpUrl + TalnelioConstants.UrlSeparator + tempUrl;
 
                     if (resolveUrl)
                     {

@@ -628,9 +628,9 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 // Everything from QuickOrQueryString onward is kept in queryStr and added back
                 // after the resolved base URL, with a "/" between the two.
                 var index = sourceUrl.IndexOf(EntityTypeConstants.QuickOrQueryString);
-                var queryStr = sourceUrl.Substring(index);
+                var queryStr = index >= 0 ? sourceUrl.Substring(index) : string.Empty;
 
-                sourceUrl = sourceUrl.Substring(0, index);
+                if (index >= 0) sourceUrl = sourceUrl.Substring(0, index);
 
                 try
                 {
@@ -647,7 +647,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     // The resolved item is appended as a new ?id= only if the page link also
                     // resolved. If only the item resolved, it is dropped and the source URL is
                     // returned.
-                    targetUrl = targetUrl + "/" + queryStr;
+                    if (!string.IsNullOrEmpty(queryStr))
+                        targetUrl = targetUrl + "/" + queryStr;
                     if (itemResolved)
                         targetUrl = targetUrl + "?id=" + resolvedItem;
                 }

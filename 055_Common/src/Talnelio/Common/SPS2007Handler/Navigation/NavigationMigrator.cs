@@ -809,12 +809,11 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     }
                 }
 
-                // The separator must be present. If IndexOf returns -1, Substring throws
-                // ArgumentOutOfRangeException. The suffix keeps the separator, and only the part
-                // before it is resolved.
+                // The suffix keeps the separator, and only the part before it is resolved.
+                // Without the separator the whole link is resolved.
                 int separatorIndex = sourceUrl.IndexOf(StringResolver.GetString(68900));
-                string urlSuffix = sourceUrl.Substring(separatorIndex);
-                sourceUrl = sourceUrl.Substring(0, separatorIndex);
+                string urlSuffix = separatorIndex >= 0 ? sourceUrl.Substring(separatorIndex) : string.Empty;
+                if (separatorIndex >= 0) sourceUrl = sourceUrl.Substring(0, separatorIndex);
 
                 try
                 {
@@ -831,7 +830,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                     // For example, a resolved base "T" and suffix "S" give "T/S". When the lookup
                     // id was resolved too, the key string and the resolved lookup target are
                     // appended.
-                    targetUrl = targetUrl + "/" + urlSuffix;
+                    if (!string.IsNullOrEmpty(urlSuffix))
+                        targetUrl = targetUrl + "/" + urlSuffix;
 
                     if (lookupResolved)
                     {

@@ -1766,6 +1766,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
             isResolved = true;
             string targetUrl;
             bool isValidTarget;
+            string originalUrl = sourceUrl;
 
             //the parameter(s) are usually the source id.
             if (!sourceUrl.Contains("{Binding") &&
@@ -1825,8 +1826,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
                 //Resolve first part of the URL.
                 int beginning = sourceUrl.IndexOf(ResourceStrings.zm(66768));
-                string endingUrl = sourceUrl.Substring(beginning);
-                sourceUrl = sourceUrl.Substring(0, beginning);
+                string endingUrl = beginning >= 0 ? sourceUrl.Substring(beginning) : string.Empty;
+                if (beginning >= 0) sourceUrl = sourceUrl.Substring(0, beginning);
 
                 try
                 {
@@ -1842,7 +1843,8 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
                 //have a broken link than lose an ending.
                 if (!string.IsNullOrEmpty(targetUrl) && isValidTarget)
                 {
-                    targetUrl = targetUrl + HttpUtility.Urls.ForwardSlash + endingUrl;
+                    if (!string.IsNullOrEmpty(endingUrl))
+                        targetUrl = targetUrl + HttpUtility.Urls.ForwardSlash + endingUrl;
                     if (isQueryResolved)
                         targetUrl = targetUrl + "?ExternalResourceUrl=" + resolvedQuery;
                 }
@@ -1862,7 +1864,7 @@ namespace Talnelio.Common.SPS2007Handler.Navigation
 
             // When nothing resolved, the caller gets back the input unchanged. Callers compare the
             // result with the input to detect a link that did not resolve.
-            return !string.IsNullOrEmpty(targetUrl) && isValidTarget ? targetUrl : sourceUrl;
+            return !string.IsNullOrEmpty(targetUrl) && isValidTarget ? targetUrl : originalUrl;
 
         }
 
