@@ -265,6 +265,10 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         foreach (var xmlNode in allAggViewFieldElements)
                         {
+                            if (xmlNode.Attributes["Sortable"] == null)
+                            {
+                                continue;
+                            }
                             if (xmlNode.Attributes["Sortable"].Value == Constants.StringFalse)
                             {
                                 xmlNode.Attributes["Sortable"].Value = Constants.StringTrue;
@@ -367,6 +371,10 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         foreach (var xmlNode in allAggViewFieldElements)
                         {
+                            if (xmlNode.Attributes["Sortable"] == null)
+                            {
+                                continue;
+                            }
                             if (xmlNode.Attributes["Sortable"].Value == Constants.StringFalse)
                             {
                                 xmlNode.Attributes["Sortable"].Value = Constants.StringTrue;
