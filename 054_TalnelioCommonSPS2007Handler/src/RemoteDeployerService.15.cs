@@ -74,7 +74,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                                     aName = user.LoginName.Substring(pos + 1);
 
-                                    idMatch = String.Compare(aName, useName, true, CultureInfo.InvariantCulture) == 0;
+                                    idMatch = String.Compare(aName, useName.Substring(useName.IndexOf('|') + 1), true, CultureInfo.InvariantCulture) == 0;
 
                                     LogHelper.LogMessage("Id matching failed for '{0}' !='{1}'", aName);
 

@@ -38,7 +38,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 LogHelper.LogInfo("Before LoginName: {0}", new object[] { user.LoginName });
                                 string fixedLoginName = user.LoginName.Substring(index + 1);
                                 LogHelper.LogInfo("After LoginName: {0}", new object[] { fixedLoginName });
-                                if (string.Compare(fixedLoginName, principalKey, true, CultureInfo.InvariantCulture) != 0)
+                                if (string.Compare(fixedLoginName, principalKey.Substring(principalKey.IndexOf('|') + 1), true, CultureInfo.InvariantCulture) != 0)
                                 {
                                     continue;
                                 }
