@@ -554,6 +554,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 if (webPartManager != null)
                 {
+                    webPartManager.Web.Dispose();
                     webPartManager.Dispose();
                 }
                 if (web != null)
