@@ -375,8 +375,8 @@ namespace Talnelio.Common.SPS2007Handler
 
 				if (web != null)
 				{
-					CheckFieldNameExistsInCurrentAndParentSite(web,
-															   fieldName);
+					return CheckFieldNameExistsInCurrentAndParentSite(web,
+																	  fieldName);
 				}
 			}
 			catch (Exception exc)
