@@ -250,7 +250,7 @@ namespace Talnelio.Common.SPS2007Handler
             if (position != -1)
             {
                 // absolute URL
-                position = objUrlPath.IndexOf('/', position + 13);
+                position = objUrlPath.IndexOf('/', position + 3);
                 if (position != -1)
                 {
                     // Keeps only the path after that slash, without its leading '/'.
@@ -503,6 +503,7 @@ namespace Talnelio.Common.SPS2007Handler
 				if (dummyPubWeb != null)
 				{
 					dummyPubWeb.InheritCurrentNavigation = value;
+					dummyPubWeb.Update();
 				}
 
 				return;
