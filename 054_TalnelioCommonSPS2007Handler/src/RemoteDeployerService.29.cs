@@ -149,9 +149,9 @@ namespace Talnelio.Common.SPS2007Handler
                 LogHelper.LogMessage(ResourceStrings.wd(48791), new object[] { web.Title, web.ParentWeb.Title, ex });
                 try
                 {
-                    SPNavigationNode fallbackNode = SPNavigationSiteMapNode.CreateSPNavigationNode(web.Title, web.Url, NodeTypes.Area, topNavigationBar);
-                    fallbackNode.Update();
-                    LogHelper.LogMessage(ResourceStrings.wd(48475), new object[] { fallbackNode.Title, fallbackNode.Url, NodeTypes.Area.ToString(), web.ParentWeb.Title });
+                    SPNavigationNode fallbackNode = SharePointHelper.CreateNavigationNode(web, web.Title);
+                    topNavigationBar.AddAsLast(fallbackNode);
+                    LogHelper.LogMessage(ResourceStrings.wd(48512), new object[] { web.Title, web.ParentWeb.Title });
                 }
                 catch (SPException innerEx)
                 {

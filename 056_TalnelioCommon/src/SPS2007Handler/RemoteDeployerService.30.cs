@@ -181,13 +181,12 @@ namespace Talnelio.Common.SPS2007Handler
 				catch (System.IO.FileNotFoundException ex)
 				{
 					LogHelper.LogInfo("The custom Publishing GetPageLayouts=[{0}] caused a FileNotFoundException page layout=[{1}]; Err=[{2}]", new object[] { web.Title, web.ParentWeb.Title, ex });
-					// A FileNotFoundException means the publishing checks could not run, so this
-					// falls back to the Area node path.
+					// A FileNotFoundException means publishing could not run, so this falls back
+					// to the plain node path.
 					try
 					{
-						SPNavigationNode node = SPNavigationSiteMapNode.CreateSPNavigationNode(web.Title, web.Url, NodeTypes.Area, parentWebTopNavigationBar);
-						node.Update();
-						LogHelper.LogInfo("Created node: Title={0}, Url={1}, NodeType={2}, Parent=[{3}]", new object[] { node.Title, node.Url, NodeTypes.Area.ToString(), web.ParentWeb.Title });
+						SPNavigationNode menuItem = SharePointHelper.CreateNavigationNode(web, web.Title);
+						parentWebTopNavigationBar.AddAsLast(menuItem);
 					}
 					catch (Microsoft.SharePoint.SPException exx)
 					{

@@ -150,9 +150,9 @@ namespace Talnelio.Common.SPS2007Handler
                 LogHelper.LogInfo("Navigation failure guid='{0}', SPNavigationNodeCollection type='{1}', error='{2}'.", new object[] { web.Title, web.ParentWeb.Title, ex2 });
                 try
                 {
-                    SPNavigationNode node2 = Navigation.SPNavigationSiteMapNode.CreateSPNavigationNode(web.Title, web.Url, NodeTypes.Area, spNavigationNodeCollection);
-                    node2.Update();
-                    LogHelper.LogInfo("Added web node '{0}' to parent TopNavigationBar as weblink url='{1}', type='{2}', parent='{3}'", new object[] { node2.Title, node2.Url, NodeTypes.Area.ToString(), web.ParentWeb.Title });
+                    SPNavigationNode node2 = SharePointUtils.CreateNavigationNode(web, web.Title);
+                    spNavigationNodeCollection.AddAsLast(node2);
+                    LogHelper.LogInfo("Added simple web node '{0}' to parent TopNavigationBar", new object[] { web.Title, web.ParentWeb.Title });
                 }
                 catch (SPException arg)
                 {

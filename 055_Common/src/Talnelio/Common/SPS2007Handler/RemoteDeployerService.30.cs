@@ -269,15 +269,12 @@ namespace Talnelio.Common.SPS2007Handler
                 catch (FileNotFoundException ex)
                 {
                     LogHelper.WriteInfoLog("{0} web was not added to the PARENT {1} top navigation because of the FileNotFoundException: {2}", new object[] { web.Title, web.ParentWeb.Title, ex });
-                    // After a FileNotFoundException, the publishing node is tried once more; a
-                    // second SharePoint error is only logged.
+                    // After a FileNotFoundException, a plain node is added instead; a second
+                    // SharePoint error is only logged.
                     try
                     {
-                        SPNavigationNode resultNode = Microsoft.SharePoint.Publishing.Navigation.SPNavigationSiteMapNode.CreateSPNavigationNode(web.Title, web.Url,
-                           NodeTypes.Area, navnodecollection);
-                        resultNode.Update();
-                        LogHelper.WriteInfoLog("{0} web with node {1} url {2} was added to PARENT {3} top navigation heading collection.",
-                            new object[] { resultNode.Title, resultNode.Url, NodeTypes.Area.ToString(), web.ParentWeb.Title });
+                        SPNavigationNode resultNode = SharePointUtils.CreateNavigationNode(web, web.Title);
+                        navnodecollection.AddAsLast(resultNode);
                     }
                     catch (SPException ex2)
                     {

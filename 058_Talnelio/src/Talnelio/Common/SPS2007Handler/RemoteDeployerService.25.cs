@@ -195,12 +195,12 @@ namespace Talnelio.Common.SPS2007Handler
                     LogHelper.LogInfo("Unable to add web '{0}' to navigation bar of the parent web '{1}', most likely because required DLL's are misssing on SP server error '{2}'. Retrying with default mode as            non-publishing web", new object[] { web.Title, web.ParentWeb.Title, ex });
                     try
                     {
-                        // The retry uses the same Area node creation as the publishing branch;
+                        // The retry uses the plain node creation of the non-publishing branch;
                         // only an SPException from it is absorbed, and any other error leaves the
                         // method.
-                        SPNavigationNode node2 = Microsoft.SharePoint.Publishing.Navigation.SPNavigationSiteMapNode.CreateSPNavigationNode(web.Title, web.Url, Microsoft.SharePoint.Publishing.NodeTypes.Area, webNodes);
-                        node2.Update();
-                        LogHelper.LogInfo(@"Navigation node title {0}, url {1}, type {2} created successffully in parent web {3}", new object[] { node2.Title, node2.Url, Microsoft.SharePoint.Publishing.NodeTypes.Area.ToString(), web.ParentWeb.Title });
+                        SPNavigationNode node2 = DeployerHelpers.CreateNavigationNode(web, web.Title);
+                        webNodes.AddAsLast(node2);
+                        LogHelper.LogInfo("Site {0} is added to navigation top nav bar of the web {1}", new object[] { web.Title, web.ParentWeb.Title });
                     }
                     catch (SPException intEx)
                     {
