@@ -303,8 +303,8 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     // Only this one error code leads to ensuring the publishing
                                     // infrastructure feature on the site and applying the template
-                                    // once more. Any other SPException is logged and swallowed, so
-                                    // creation goes on with the template not applied.
+                                    // once more. Any other SPException is logged and rethrown, so
+                                    // the half-made web is deleted below.
                                     if (ex.ErrorCode == -2146232832)
                                     {
                                         LogHelper.LogLevelMessage(LogLevel.Normal, ResourceStrings.wd(46523), new object[] { site.Url });
@@ -314,6 +314,7 @@ namespace Talnelio.Common.SPS2007Handler
                                     else
                                     {
                                         LogHelper.LogLevelMessage(LogLevel.Low, ResourceStrings.wd(46401), new object[] { Request.WebTemplate, site.Url, ex });
+                                        throw;
                                     }
                                 }
                             }

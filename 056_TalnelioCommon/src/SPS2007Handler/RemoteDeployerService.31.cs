@@ -379,7 +379,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     // This error code is handled by activating publishing
                                     // infrastructure and retrying once; any other template error
-                                    // is only logged and the web keeps no template.
+                                    // is logged and rethrown.
                                     if (ex.ErrorCode == -2146232832)
                                     {
                                         LogHelper.LogWithLevel(LogLevel.Debug, "Enabling PreservingProperties {0}", new object[] { sPSite.Url });
@@ -389,6 +389,7 @@ namespace Talnelio.Common.SPS2007Handler
                                     else
                                     {
                                         LogHelper.LogWithLevel(LogLevel.Warning, "Could not use site template {0} for web {1}, error {2}", new object[] { Request.WebTemplate, sPSite.Url, ex });
+                                        throw;
                                     }
                                 }
                             }

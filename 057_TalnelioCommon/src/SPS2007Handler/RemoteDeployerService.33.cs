@@ -283,8 +283,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     // For this error code, publishing infrastructure is activated
                                     // on the site collection and the apply is retried once. Any
-                                    // other SPException is only logged, leaving the web without
-                                    // that template.
+                                    // other SPException is logged and rethrown.
                                     if (ex.ErrorCode == -2146232832)
                                     {
                                         LogHelper.LogAtLevel(LogLevel.Verbose, StringTable.zm(33088), new object[] { site.Url });
@@ -294,6 +293,7 @@ namespace Talnelio.Common.SPS2007Handler
                                     else
                                     {
                                         LogHelper.LogAtLevel(LogLevel.Warning, StringTable.zm(32906), new object[] { Request.WebTemplate, site.Url, ex });
+                                        throw;
                                     }
                                 }
                             }

@@ -279,8 +279,8 @@ namespace Talnelio.Common.SPS2007Handler
 
 							// When the template was not passed to Add, it is applied now. On error
 							// code -2146232832 the publishing infrastructure feature is activated
-							// and the template is applied once more. Any other SPException is only
-							// logged.
+							// and the template is applied once more. Any other SPException is logged
+							// and rethrown.
 							if (templateParams == null)
 							{
 								try
@@ -299,6 +299,7 @@ namespace Talnelio.Common.SPS2007Handler
 									else
 									{
 										LogHelper.LogWithLevel(LogLevel.Error, ResourceStrings.zm(53131), new object[] { Request.WebTemplate, site.Url, templateEx });
+										throw;
 									}
 								}
 							}
