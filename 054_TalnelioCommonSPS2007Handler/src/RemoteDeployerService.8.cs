@@ -407,7 +407,7 @@ namespace Talnelio.Common.SPS2007Handler
 									bool flag;
 									// Only pieces whose flag attribute parses as true set the
 									// scope. When several pieces qualify, the last one wins.
-									if (!(bool.TryParse(xmlNode2.Attributes[ResourceStrings.wd(1518)].Value, out flag) && flag))
+									if (!(bool.TryParse(xmlNode2.Attributes[ResourceStrings.wd(1518)]?.Value, out flag) && flag))
 									{
 										continue;
 									}

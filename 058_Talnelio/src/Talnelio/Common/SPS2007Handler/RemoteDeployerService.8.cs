@@ -348,10 +348,10 @@ namespace Talnelio.Common.SPS2007Handler
 									spViewAsXml.LoadXml(innerCurrent);
 									paremeterBinding = spViewAsXml.DocumentElement;
 
-									// A part with no CalendarScoped attribute throws here. The
-									// catch below turns that into DayView, as it does for any
-									// parse failure.
-									if (bool.TryParse(paremeterBinding.Attributes["CalendarScoped"].Value, out isCalendarScoped) && isCalendarScoped)
+									// A part with no CalendarScoped attribute is skipped. The
+									// catch below turns any parse failure into DayView.
+									var calendarScopedAttribute = paremeterBinding.Attributes["CalendarScoped"];
+									if (calendarScopedAttribute != null && bool.TryParse(calendarScopedAttribute.Value, out isCalendarScoped) && isCalendarScoped)
 									{
 										var nodeType = paremeterBinding.Attributes["Name"].Value.ToLower();
 										if (nodeType == "calendarweekdate")
