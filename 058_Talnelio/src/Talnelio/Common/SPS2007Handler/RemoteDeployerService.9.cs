@@ -142,9 +142,17 @@ namespace Talnelio.Common.SPS2007Handler
                             // fallback to the collection indexer.
                             string internalName = Regex.Replace(propName, @"_\x0020|_x([0-9a-fA-F]{4})_", DelegateCache.Instance.ToLowerGroupB);
 
-                            SPField propField = spList.Fields.ContainsField(internalName)
+                            SPField propField = null;
+                            try
+                            {
+                                propField = spList.Fields.ContainsField(internalName)
                                                   ? spList.Fields.GetFieldByInternalName(internalName)
                                                   : spList.Fields[internalName];
+                            }
+                            catch (ArgumentException ex)
+                            {
+                                LogHelper.LogInfo("Cannot find field {0}", internalName, ex);
+                            }
                             if (propField != null)
                             {
                                 // Fields already shown in the view are not added a second time.
