@@ -71,6 +71,8 @@ namespace Talnelio.Common.SPS2007Handler
 					// properties use file, so both must be repointed to the welcome page together.
 					pageUrl = web.Url + "/" + web.RootFolder.WelcomePage;
 					file = web.GetFile(web.RootFolder.WelcomePage);
+					item = file.InDocumentLibrary ? file.Item : null;
+					list = item != null ? item.ParentList : null;
 				}
 
 				LogHelper.LogInfo("Removing web parts from page '{0}'", pageUrl);
