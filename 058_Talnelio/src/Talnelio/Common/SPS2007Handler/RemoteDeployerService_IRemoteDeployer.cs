@@ -269,6 +269,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     res.Add(site.WebApplication.ToInfo());
                                     site.Dispose();
+                                    break;
                                 }
                             }
                         }
@@ -303,6 +304,7 @@ namespace Talnelio.Common.SPS2007Handler
                                         foreach (SPWeb web in site.AllWebs)
                                         {                                            
                                             res.Add(web.ToRootSiteLite());
+                                            web.Dispose();
                                         }
                                         site.Dispose();
                                     }
