@@ -43,9 +43,9 @@ namespace Talnelio.Common.SPS2007Handler
         /// <returns>Generated element</returns>
         public static string CreateElementVal(string strElemName, string strVal)
         {
-            // Name and value are joined as given with no escaping, so a value holding "<" or "&"
-            // yields malformed xml. For example, ("Title", "Home") gives "<Title>Home</Title>".
-            return "<" + strElemName + ">" + strVal + "</" + strElemName + ">";
+            // The name is joined as given; the value is escaped so "<" and "&" become entity
+            // references. For example, ("Title", "Home") gives "<Title>Home</Title>".
+            return "<" + strElemName + ">" + System.Security.SecurityElement.Escape(strVal) + "</" + strElemName + ">";
         }
 
         /// <summary>

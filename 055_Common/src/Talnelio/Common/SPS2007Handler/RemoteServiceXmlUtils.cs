@@ -93,12 +93,12 @@ namespace Talnelio.Common.SPS2007Handler
 
         #region CreateElementVal(string strElemName, string strVal)
         /// <summary>
-        /// Neither the name nor the value is escaped, so strVal is placed as raw markup; for
-        /// example ("a", "1") gives "&lt;a&gt;1&lt;/a&gt;".
+        /// The name is placed as given and strVal is escaped, so "&lt;" and "&amp;" become entity
+        /// references; for example ("a", "1") gives "&lt;a&gt;1&lt;/a&gt;".
         /// </summary>
         public static string CreateElementVal(string strElemName, string strVal)
         {
-            return "<" + strElemName + ">" + strVal + "</" + strElemName + ">";
+            return "<" + strElemName + ">" + System.Security.SecurityElement.Escape(strVal) + "</" + strElemName + ">";
         }
         #endregion CreateElementVal(string strElemName, string strVal)
 
