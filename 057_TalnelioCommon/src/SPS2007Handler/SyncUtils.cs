@@ -10,9 +10,9 @@ namespace Talnelio.Common.SPS2007Handler
     {
         public static Mutex GetMutexLock(string domainName)
         {
-            // The key holds the current process id, so only threads of this process share the lock
-            // for a given domain name; "Global\" places the name in the machine-wide namespace.
-            string mutexKey = $"Global\\{Process.GetCurrentProcess().Id}_{domainName}";
+            // The key depends only on the domain name, so every process shares the lock for that
+            // domain; "Global\" places the name in the machine-wide namespace.
+            string mutexKey = $"Global\\Mutex_{domainName}";
 
             // An existing mutex is reused as is, and its access rules are not changed.
             Mutex m = OpenExisting(mutexKey);

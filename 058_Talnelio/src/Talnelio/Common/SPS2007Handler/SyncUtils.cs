@@ -16,9 +16,9 @@ namespace Talnelio.Common.SPS2007Handler
 		/// <returns></returns>
 		static public Mutex GetMutexLock(string domainName)
 		{
-			// Including the process id makes the name unique per process and domain, so another
-			// process never shares this lock.
-			string MutexName = string.Format("Global\\TzunamyMutexLock-{0}-{1}", System.Diagnostics.Process.GetCurrentProcess().Id, domainName);
+			// The name depends only on the domain, so every process shares this lock for that
+			// domain.
+			string MutexName = string.Format("Global\\TzunamyMutexLock-{0}", domainName);
 
 			Mutex myMutex = GetExistingMutex(MutexName);
 
