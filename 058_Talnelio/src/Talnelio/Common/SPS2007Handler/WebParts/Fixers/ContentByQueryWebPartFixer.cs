@@ -146,7 +146,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 									sNewVal += @"/" + s;
 								}
 
-								webUrl = "/" + HttpUtility.UrlDecode(sNewVal);
+								webUrl = HttpUtility.UrlDecode(sNewVal);
 
 							}
 
