@@ -13,14 +13,14 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
             if (sourceWebPart.Fields.Contains("RssFeedUrl"))
             {
-                // This throws if the stored feed URL is missing or relative, because
-                // UriKind.Absolute is required.
-                var propValue = new Uri(sourceWebPart.GetPropertyValue("RssFeedUrl"), UriKind.Absolute);
-                if (propValue.GetLeftPart(UriPartial.Path).Contains("EWP/rss.aspx"))
+                // A missing, relative or malformed feed URL is not parsed, and the copied value
+                // stays.
+                Uri propValue;
+                if (Uri.TryCreate(sourceWebPart.GetPropertyValue("RssFeedUrl"), UriKind.Absolute, out propValue) && propValue.GetLeftPart(UriPartial.Path).Contains("EWP/rss.aspx"))
                 {
                     var param = propValue.GetComponents(UriComponents.Query, UriFormat.Unescaped);
                     var libGuid = string.Empty;
-                    if (param.Contains("HistoryListGUID") && param.Length >= 43)
+                    if (param.Contains("HistoryListGUID=") && param.Length >= param.IndexOf("HistoryListGUID=") + 16 + 38)
                         libGuid = param.Substring(param.IndexOf("HistoryListGUID=") + 16, 38);
                     string libUrl;
                     // The new URL is built from PageContext.Web, so any other context type is

@@ -23,17 +23,17 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
 
             if (sourceWebPart.Fields.Contains("RssUrl"))
             {
-                // A relative, malformed or null RssUrl makes this constructor throw, and nothing
-                // in this method catches it.
-                Uri rssFeedUri = new Uri(sourceWebPart.GetPropertyValue("RssUrl"), UriKind.Absolute);
-                if (rssFeedUri.GetLeftPart(UriPartial.Path).Contains("feeds.newssyndicate.com"))
+                // A relative, malformed or null RssUrl is not parsed, and the copied value stays.
+                Uri rssFeedUri;
+                if (Uri.TryCreate(sourceWebPart.GetPropertyValue("RssUrl"), UriKind.Absolute, out rssFeedUri) && rssFeedUri.GetLeftPart(UriPartial.Path).Contains("feeds.newssyndicate.com"))
                 {          
                     string rssFeedUrl = string.Empty;
                     string rssFeedUrlQuery = rssFeedUri.GetComponents(UriComponents.Query, UriFormat.Unescaped);
                     // If the query has no "thefeed", rssFeedUrl stays empty, the lookup is
                     // skipped, and RssUrl is reported as unresolved.
-                    if (rssFeedUrlQuery.Contains("thefeed") && rssFeedUrlQuery.Length >= 43)
-                        rssFeedUrl = rssFeedUrlQuery.Substring(rssFeedUrlQuery.IndexOf("thefeed") +5 , 38);
+                    int feedIndex = rssFeedUrlQuery.IndexOf("thefeed", StringComparison.Ordinal);
+                    if (feedIndex >= 0 && rssFeedUrlQuery.Length >= feedIndex + "thefeed".Length + 38)
+                        rssFeedUrl = rssFeedUrlQuery.Substring(feedIndex + "thefeed".Length, 38);
                     
                     string newSummaryLinkId = string.Empty;
                     bool actuallyResolved = false;
