@@ -25,7 +25,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
             StringBuilder lefttContent;
             // Only the header web parts go into this single cell; left, center and right web parts
             // are never placed by this layout.
-            lefttContent = new StringBuilder("<td id=\"onetidLeftTD\" align=\"right\" width=\"78794\" class=\"ms-wpContentDivSpace\" valign=\"top\">");
+            lefttContent = new StringBuilder("<td id=\"onetidLeftTD\" align=\"right\" width=\"" + LeftColumnWidth + "\" class=\"ms-wpContentDivSpace\" valign=\"top\">");
             // Existing page content is written ahead of the web parts, so it stays at the top of
             // the only column.
             AddExistingContent(lefttContent);
