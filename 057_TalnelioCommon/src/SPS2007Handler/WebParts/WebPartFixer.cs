@@ -27,6 +27,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
 		/// </summary>
 		public WebPart FixWebPart( PageContext context, TzSPWebPart webPart, WebPart targetWebPart )
 		{
+			wpFixer = null;
 			WebPartMappingEntry mapping = webPart.Mapping;
 			if ( mapping == null )
 				return targetWebPart;

@@ -35,11 +35,12 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
         /// <returns>Fixed webpart</returns>
         public System.Web.UI.WebControls.WebParts.WebPart FixWebPart(PageContext context, SPS2003Handler.TzSPWebPart webPart, System.Web.UI.WebControls.WebParts.WebPart targetWebPart)
         {
+            _objFixer = null;
             if (webPart.Mapping == null) return targetWebPart;
             var fixerName = webPart.Mapping.Fixer;
             if (string.IsNullOrEmpty(fixerName)) return targetWebPart;
             // The fixer is held in a field so that PostFixWebPart can reuse it; when no fixer is
-            // created for a web part, the previous one stays in place.
+            // created for a web part, the field stays empty.
             _objFixer = WebPartHelper.CreateFullWebPartFixer(fixerName);
             if (_objFixer == null)
             {
