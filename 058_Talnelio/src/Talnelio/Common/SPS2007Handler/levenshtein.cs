@@ -528,7 +528,16 @@ internal sealed class Deflate
 
         internal void ReadRawBytes(byte[] data, int offset, int count)
         {
-            int bytesRead = stream.Read(data, offset, count);
+            int bytesRead = 0;
+            while (bytesRead < count)
+            {
+                int read = stream.Read(data, offset + bytesRead, count - bytesRead);
+                if (read <= 0)
+                {
+                    throw new System.IO.EndOfStreamException("Unexpected end of compressed data.");
+                }
+                bytesRead += read;
+            }
             // The byte count is shifted left by 3 to keep Position in bits.
             Position += bytesRead << 3;
         }
