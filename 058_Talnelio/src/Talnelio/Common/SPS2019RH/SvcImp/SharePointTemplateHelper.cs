@@ -256,9 +256,9 @@ namespace Talnelio.Common.SPS2019RH.SvcImp
    {
    Match match = System.Text.RegularExpressions.Regex.Match(instruction.Value, @"(((((h|H)(t|T)|(f|F))(t|T)(p|P)((s|S)?)\:\/\/)([^\/?#]*)))");
    
-   if (match.Groups["publicationIdentifier"] != null)
+   if (match.Success)
    {
-   String oldUrl = match.Groups["publicationIdentifier"].Value;
+   String oldUrl = match.Value;
    
    instruction.Value = instruction.Value.Replace(oldUrl, upgradedIdentifier);
    
@@ -345,12 +345,12 @@ namespace Talnelio.Common.SPS2019RH.SvcImp
    // replaced with the content type's document template.
    Match match = System.Text.RegularExpressions.Regex.Match(instructionValue, @"(?<host>(?:(?<scheme>(?:(?:h|H)(?:t|T)|(?:f|F))(?:t|T)(?:p|P)(?:(?:s|S)?))\:\/\/)(?:(?<user>(?:(?!\@|:).)*)\@)?(?<host>(?:(?!:\d)(?!\/).)*)(?::(?<port>\d+))?)");
    
-   if (match.Groups["host"] != null)
+   if (match.Groups["host"].Success)
    {
    instruction.Value = instruction.Value.Replace(match.Groups["host"].Value, contentType.DocumentTemplate);
    }
    
-   foreach (XmlNode node in instruction.OwnerDocument.SelectNodes("//*[@hll:tag]"))
+   foreach (XmlNode node in instruction.OwnerDocument.SelectNodes("//*[@*[name()='hll:tag']]"))
    {
    if (node.Attributes["publicationIdentifier"] != null)
    {
