@@ -48,6 +48,27 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "High", "Other" }, values);
         }
 
+        // 059's delta migration plan (what the Delta Migration console imports): a row that cannot be read refuses the
+        // whole file, so no part of the plan is scheduled.
+        [Fact]
+        public void DeltaMigrationPlan_WithARowMissingItsSchedule_IsRefusedWhole()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "delta-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string project = Path.Combine(dir, "Site.tde");
+                File.WriteAllText(project, "");
+                string plan = Path.Combine(dir, "plan.csv");
+                File.WriteAllLines(plan, new[] { "ProjectPath,Schedule", project + ",now", Path.Combine(dir, "Other.tde") });
+                string error = string.Empty;
+
+                Assert.Null(AutoMigration.GetDeltaMigrationPlanFromFile(plan, ref error));
+                Assert.NotEmpty(error);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         // 002's internal link resolver (run on a deployment's HTML): a link to an anchor on the same page keeps
         // its anchor as written.
         [Fact]

@@ -165,8 +165,7 @@ namespace Talnelio.DE2.BusinessLogic
                         {
                             var migrationplan = new MigrationPlanItem();
                             // A row with fewer than 12 fields throws on indexing and is caught
-                            // below. That row is only logged and does not set
-                            // isAnyInvalidScheduleItem.
+                            // below, where it is logged and sets isAnyInvalidScheduleItem.
                             string[] entries = rx.Split(entry);
                             migrationplan.ProjectPath = entries[0];
                             migrationplan.ECM = entries[1];
@@ -375,6 +374,7 @@ namespace Talnelio.DE2.BusinessLogic
                         }
                         catch (Exception exp)
                         {
+                            isAnyInvalidScheduleItem = true;
                             Log.WriteLineToLogFile(LogName, "Fail to create auto migration item for row - '{0}'", row, exp);
                         }
                     }
@@ -494,6 +494,7 @@ namespace Talnelio.DE2.BusinessLogic
                         }
                         catch (Exception exp)
                         {
+                            isAnyInvalidScheduleItem = true;
                             Log.WriteLineToLogFile(LogName, "Fail to create delta migration item for row - '{0}'", row, exp);
                         }
                     }
