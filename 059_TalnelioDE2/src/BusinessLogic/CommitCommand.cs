@@ -137,6 +137,8 @@ namespace Talnelio.DE2.BusinessLogic
                 return;
 
             _commit = commit;
+            if (this.FirstItem == null && this is DeleteItemCommand && this.DeploymentExecutedDeleteCommand == true)
+                return;
             this.FirstItem.InfoStore.ModifyCommandExecuted((IPersistentCommand)this);
         }
 
@@ -154,6 +156,8 @@ namespace Talnelio.DE2.BusinessLogic
                 return;
 
             _errorInfo = errorInfo;
+            if (this.FirstItem == null && this is DeleteItemCommand && this.DeploymentExecutedDeleteCommand == true)
+                return;
             
             this.FirstItem.InfoStore.ModifyCommandExecuted((IPersistentCommand)this);
         }
