@@ -165,12 +165,11 @@ namespace Talnelio.DE2.BusinessLogic
 		{
 			foreach (InfoItem item in _children)
 			{
-				// Non-composites always pass this filter, but the next test also requires a
-				// composite, so only composites are ever returned, and only when returnComposites
-				// is true.
+				// Non-composites always pass this filter; composites pass only when
+				// returnComposites is true.
 				if (!(item is CompositeInfoItem && !returnComposites))
 				{
-					if (string.Compare(item.Url, url, true) == 0 && item is CompositeInfoItem)
+					if (string.Compare(item.Url, url, true) == 0)
 					{
 						return item;
 					}
@@ -605,7 +604,7 @@ namespace Talnelio.DE2.BusinessLogic
 				if (item.IsLastVersion)
 				{
 					Interlocked.Decrement(ref _numDescendants);
-					if (!item.IsFiltered)
+					if (!item.IsFiltered && InfoStore.GetFilter(this) == null)
 					{
 						Interlocked.Decrement(ref _numFilteredDescendants);
 					}
@@ -633,10 +632,13 @@ namespace Talnelio.DE2.BusinessLogic
 
 				Interlocked.Decrement(ref _numComposite);
 
-				Interlocked.Decrement(ref _numDeployedComposite);
+				if (item.DeployTargets != null && item.DeployTargets.Count > 0)
+				{
+					Interlocked.Decrement(ref _numDeployedComposite);
+				}
 
 
-				if (!item.IsFiltered)
+				if (!item.IsFiltered && InfoStore.GetFilter(this) == null)
 				{
 					Interlocked.Decrement(ref _numFilteredComposite);
 				}
@@ -690,7 +692,7 @@ namespace Talnelio.DE2.BusinessLogic
 					{
 						Interlocked.Decrement(ref _numNewDescendants);
 					}
-					if (!e.Item.IsFiltered)
+					if (!e.Item.IsFiltered && InfoStore.GetFilter(this) == null)
 					{
 						Interlocked.Decrement(ref _numFilteredDescendants);
 					}
@@ -708,10 +710,13 @@ namespace Talnelio.DE2.BusinessLogic
 				Interlocked.Add(ref _numFilteredComposite, -1 * ((CompositeInfoItem)(e.Item))._numFilteredComposite);
 				Interlocked.Add(ref _numDeployedComposite, -1*((CompositeInfoItem)(e.Item))._numDeployedComposite);
 
-				Interlocked.Decrement(ref _numDeployedComposite);
+				if (e.Item.DeployTargets != null && e.Item.DeployTargets.Count > 0)
+				{
+					Interlocked.Decrement(ref _numDeployedComposite);
+				}
 
 				Interlocked.Decrement(ref _numComposite);
-				if (!e.Item.IsFiltered)
+				if (!e.Item.IsFiltered && InfoStore.GetFilter(this) == null)
 				{
 					Interlocked.Decrement(ref _numFilteredComposite);
 				}
@@ -732,7 +737,7 @@ namespace Talnelio.DE2.BusinessLogic
 				if (InfoStore.Location == InfoStoreLocation.Source)
 				{
 					// item got "deployable/not deployable"
-					if (e.Item.DeployTargets!=null&&e.Item.DeployTargets.Count == 1)
+					if (e.Item.DeployTargets != null && e.Item.DeployTargets.Count <= 1)
 					{
 						firstChange = true;
 					}
