@@ -95,10 +95,13 @@ namespace Talnelio.DE2.BusinessLogic
 
 			// The panel is built after InitializeForm because the type it depends on comes from
 			// the combo selection made there.
-			_editPanel = _manager.GetEditPropertyPanel(_infoStore, GetSelectedPropertyType(), _property, _propertySet);
-			if (_editPanel != null) // will be null for Data Connection types
+			if (_editPanel == null)
 			{
-				SetEditPropertyPanel(_editPanel);
+				_editPanel = _manager.GetEditPropertyPanel(_infoStore, GetSelectedPropertyType(), _property, _propertySet);
+				if (_editPanel != null) // will be null for Data Connection types
+				{
+					SetEditPropertyPanel(_editPanel);
+				}
 			}
 		}
 
@@ -128,10 +131,13 @@ namespace Talnelio.DE2.BusinessLogic
 
 			InitializeForm();
 
-			_editPanel = _manager.GetEditPropertyPanel(_infoStore, GetSelectedPropertyType(), _property, _propertySet);
-			if (_editPanel != null) // will be null for Data Connection types
+			if (_editPanel == null)
 			{
-				SetEditPropertyPanel(_editPanel);
+				_editPanel = _manager.GetEditPropertyPanel(_infoStore, GetSelectedPropertyType(), _property, _propertySet);
+				if (_editPanel != null) // will be null for Data Connection types
+				{
+					SetEditPropertyPanel(_editPanel);
+				}
 			}
 
 			// These types take no free-text default, so the box is cleared and disabled after the
@@ -519,11 +525,11 @@ namespace Talnelio.DE2.BusinessLogic
 			}
 			else
 			{
-				checkBoxRequired.Enabled = !IsReadOnly;
+				checkBoxRequired.Enabled = !IsReadOnly && _canEdit;
 			}
 
 
-			buttonOK.Enabled = IsValid();
+			buttonOK.Enabled = _canEdit && IsValid();
 		}
 
 		private bool IsReadOnly
@@ -589,15 +595,21 @@ namespace Talnelio.DE2.BusinessLogic
 
 			// A panel is swapped only when the manager returns a different panel class; the old
 			// one is removed, unhooked and disposed first so it raises no more events.
-			if (_editPanel != null && editPanel.GetType() != _editPanel.GetType())
+			if (editPanel == null ? _editPanel != null : (_editPanel == null || editPanel.GetType() != _editPanel.GetType()))
 			{
-				Controls.Remove(_editPanel);
-				_editPanel.PanelChanged -= _editPanel_PanelChanged;
-				_editPanel.Dispose();
+				if (_editPanel != null)
+				{
+					Controls.Remove(_editPanel);
+					_editPanel.PanelChanged -= _editPanel_PanelChanged;
+					_editPanel.Dispose();
+				}
 
 				_editPanel = editPanel;
 
-				SetEditPropertyPanel(_editPanel);
+				if (_editPanel != null)
+				{
+					SetEditPropertyPanel(_editPanel);
+				}
 			}
 			else if (_editPanel != null)
 			{
@@ -809,6 +821,7 @@ namespace Talnelio.DE2.BusinessLogic
 					e.Cancel = true;
 					return;
 				}
+				return;
 			}
 
 			UpdatePropertyFromForm();
@@ -931,9 +944,9 @@ namespace Talnelio.DE2.BusinessLogic
 			object defaultValue;
 
 			PropertyType selectedPropertyType = GetSelectedPropertyType();
-			// Only Date Time maps the Today keyword to the marker value; any other text is kept as
-			// a string.
-			if (selectedPropertyType == PropertyType.DateTime && string.Compare(textBoxDefaultValue.Text.Trim(), DateTimeDefaultValueTodayIndication, true) == 0)
+			// Only Date Time and Date Only map the Today keyword to the marker value; any other
+			// text is kept as a string.
+			if ((selectedPropertyType == PropertyType.DateTime || selectedPropertyType == PropertyType.DateOnly) && string.Compare(textBoxDefaultValue.Text.Trim(), DateTimeDefaultValueTodayIndication, true) == 0)
 			{
 				defaultValue = Utils.DateTimeTodayValueIndication; // indicate "today"
 			}
