@@ -229,7 +229,11 @@ namespace Talnelio.DE2.BusinessLogic.GUI
                     {
                     isRetry = true;
                         // A new timer is created on every call, and the one held in autoRetry
-                        // before is replaced without being stopped.
+                        // before is stopped and replaced.
+                        if (autoRetry != null)
+                        {
+                            autoRetry.Stop();
+                        }
                         autoRetry = new System.Windows.Forms.Timer();
                         autoRetry.Tick += count_down;
                         autoRetry.Interval = 1000;
@@ -1835,6 +1839,7 @@ namespace Talnelio.DE2.BusinessLogic.GUI
             {
                 autoRetry.Stop();
             }
+            isRetry = false;
             if (this._startCommitCommand != null)
             {
                 // When only some nodes are checked, the user must confirm. If the checked count is
@@ -1958,6 +1963,11 @@ namespace Talnelio.DE2.BusinessLogic.GUI
             }
         }
 
+        private InfoItem GetNodeItem(TreeNode node)
+        {
+            return this._nodeToItem[node] as InfoItem ?? this._nodeToCommand[node].CommitInfoItem;
+        }
+
         private void buttonOpen_Click(object sender, EventArgs e)
         {
             InfoItem targetItem = InfoStoreVisualManager.TargetItem;
@@ -1970,16 +1980,22 @@ namespace Talnelio.DE2.BusinessLogic.GUI
             }
             else if (treeView1.SelectedNode != null)
             {
-                targetItem = (InfoItem)this._nodeToItem[treeView1.SelectedNode];
-                OpenItem(targetItem);
+                targetItem = GetNodeItem(treeView1.SelectedNode);
+                if (targetItem != null)
+                {
+                    OpenItem(targetItem);
+                }
             }
             else
             {
                 TreeNodeCollection nodes = treeView1.Nodes;
                 if (nodes.Count == 1)
                 {
-                    targetItem = (InfoItem)this._nodeToItem[nodes[0]];
-                    OpenItem(targetItem);
+                    targetItem = GetNodeItem(nodes[0]);
+                    if (targetItem != null)
+                    {
+                        OpenItem(targetItem);
+                    }
                 }
                 else if (nodes.Count > 1)
                 {
@@ -1987,9 +2003,12 @@ namespace Talnelio.DE2.BusinessLogic.GUI
                     {
                         if (node.Checked)
                         {
-                            targetItem = (InfoItem)this._nodeToItem[node];
-                            OpenItem(targetItem);
-                            return;
+                            targetItem = GetNodeItem(node);
+                            if (targetItem != null)
+                            {
+                                OpenItem(targetItem);
+                                return;
+                            }
                         }
                     }
 
