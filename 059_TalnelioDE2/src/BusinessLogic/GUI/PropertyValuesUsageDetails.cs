@@ -25,7 +25,9 @@ namespace Talnelio.DE2.BusinessLogic.GUI {
 			_property = property;
 			_sourceItems = sourceItems;
 			// Counting runs on a separate thread so the constructor returns at once. That thread
-			// uses the invariant culture.
+			// uses the invariant culture. The window handle is created first so the result can be
+			// passed back to this thread.
+			IntPtr handle = this.Handle;
 			new System.Threading.Thread(CalculateUsage) { CurrentCulture = System.Globalization.CultureInfo.InvariantCulture }.Start();
 		}
 
@@ -69,9 +71,17 @@ namespace Talnelio.DE2.BusinessLogic.GUI {
 			// Called from the counting thread. Invoke runs the fill on the UI thread and blocks
 			// until it is done.
 			if (this.InvokeRequired) {
-				this.Invoke(new SetUsageInfoDelegate(SetUsageInfo), new object[] { valueToUsage });
+				try {
+					this.Invoke(new SetUsageInfoDelegate(SetUsageInfo), new object[] { valueToUsage });
+				}
+				catch (ObjectDisposedException) {
+				}
+				catch (InvalidOperationException) {
+				}
 			}
 			else {
+				if (this.IsDisposed || this.Disposing)
+					return;
 				// One row per distinct value. For example, values "a", "b", "a" give two rows,
 				// with counts 2 and 1.
 				ListViewItem[] lvis = new ListViewItem[valueToUsage.Count];
