@@ -460,6 +460,10 @@ namespace Talnelio.DE2.BusinessLogic
 
             // The last segment is replaced with the name. With the name "new.txt", "/a/b/old.txt"
             // becomes "/a/b/new.txt".
+            if (_url == null)
+            {
+                return;
+            }
             int sepPos = _url.LastIndexOf(_infoStore.UrlSeparator);
             _url = _url.Substring(0, sepPos + 1) + _name;
         }
@@ -915,7 +919,7 @@ namespace Talnelio.DE2.BusinessLogic
                     // Any failure while converting a value stores null for that target and records
                     // the error message instead of aborting the mapping.
                     Properties.Add(targetp, null);
-                    problematicProperties.Add(targetp, string.Format("The value of {0} was set to null due to the error: {1}", targetp.DisplayName, ex.Message));
+                    problematicProperties[targetp] = string.Format("The value of {0} was set to null due to the error: {1}", targetp.DisplayName, ex.Message);
                 }
             }
 
@@ -1680,7 +1684,7 @@ namespace Talnelio.DE2.BusinessLogic
 
         /// <summary> Gets the newest approved version of the item.
         /// </summary>
-        public InfoItem LastApprovedVersion => Versions.FirstOrDefault(v => v.InfoStore.IsApprovedVersion(v));
+        public InfoItem LastApprovedVersion => Versions.LastOrDefault(v => v.InfoStore.IsApprovedVersion(v));
 
         /// <summary>
         /// True if there are no newer versions of the item.
@@ -2035,7 +2039,7 @@ namespace Talnelio.DE2.BusinessLogic
                 iSiteTimeZone = currentCheckingItem.SiteTimeZone;
                 currentCheckingItem = currentCheckingItem.Parent;
             }
-            return currentCheckingItem == null ? 0 : iSiteTimeZone;
+            return iSiteTimeZone < 0 ? 0 : iSiteTimeZone;
         }
     }
 }
