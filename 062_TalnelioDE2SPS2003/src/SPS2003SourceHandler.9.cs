@@ -181,7 +181,7 @@ namespace Talnelio.DE2.SPS2003
                         // If two children share a lower-cased name, the first one stays in the
                         // lookup dictionary.
                         if (!_compositeTargetToDictionaryOfItems[cacheKey].ContainsKey(name.ToLower()))
-                            _compositeTargetToDictionaryOfItems[cacheKey].Add(name.ToLower(), target.Children[i]);
+                            _compositeTargetToDictionaryOfItems[cacheKey].Add(name.ToLower(), itemsInTarget[i]);
                     }
                     bool itemWasDeployedInPreviousMigration = ((SPS2003InfoStore)target.InfoStore).ExistsInSPS2003(target);
                     // Migration-database names are merged only for a target deployed in an earlier

@@ -402,7 +402,7 @@ namespace Talnelio.DE2.BusinessLogic
 			// events below are raised outside it.
 			lock (this)
 			{
-				if (Children.Contains(item))	// Add only new items. Use SetFilter() for updates.
+				if (_children.Contains(item))	// Add only new items. Use SetFilter() for updates.
 				{
 					throw new ArgumentException(StringResourceManager.Instance[Strings.ErrItemAlreadyExists], "item");
 				}
@@ -537,7 +537,7 @@ namespace Talnelio.DE2.BusinessLogic
 		/// </summary>
 		protected internal void MarkItemAsDeleted(InfoItem item)
 		{
-			if (!Children.ContainsVersions(item))
+			if (!_children.ContainsVersions(item))
 			{
 				throw new ArgumentException(StringResourceManager.Instance[Strings.ErrItemNotFound], "item");
 			}
@@ -548,7 +548,7 @@ namespace Talnelio.DE2.BusinessLogic
 
 		protected internal void Remove(InfoItem item)
 		{
-			if (!Children.ContainsVersions(item))
+			if (!_children.ContainsVersions(item))
 			{
 				throw new ArgumentException(StringResourceManager.Instance[Strings.ErrItemNotFound], "item");
 			}

@@ -413,9 +413,9 @@ namespace Talnelio.DE2.BusinessLogic
 				throw new InvalidOperationException("Cannot remove an item from a read-only info item collection.");
 			}
 
-			// The counter is adjusted by the item's type alone, before the list removal is
-			// attempted.
-			if (infoItem is CompositeInfoItem)
+			// The counter is adjusted only for a composite item that is present, before the list
+			// removal is attempted.
+			if (infoItem is CompositeInfoItem && InfoItemsHash.Contains(infoItem))
 			{
 				_countComposites--;
 			}
@@ -618,7 +618,7 @@ namespace Talnelio.DE2.BusinessLogic
 			}
 
 			// Only the copy gets the read-only flag. The collection passed in stays writable.
-			InfoItemCollection copy = (InfoItemCollection)items.Clone();
+			InfoItemCollection copy = new InfoItemCollection(items);
 			copy._readOnly = true;
 			return copy;
 		}
