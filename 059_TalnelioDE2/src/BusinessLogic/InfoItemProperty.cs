@@ -864,10 +864,19 @@ namespace Talnelio.DE2.BusinessLogic
 
 				if (this.PropertyType == PropertyType.DateTime)
 				{
-					// Convert.ToDateTime throws for text that is not a date, and nothing here
-					// catches it, so this method fails instead of reporting an error.
-					DateTime val = System.Convert.ToDateTime(value);
-					if (Name == "Created" || Name == "Modified" || !CanBeEmpty)
+					// Text that is not a date is reported as an error.
+					DateTime val = DateTime.MinValue;
+					bool isDate = true;
+					try
+					{
+						val = System.Convert.ToDateTime(value);
+					}
+					catch (FormatException)
+					{
+						isDate = false;
+						outErrors.Add(String.Format("'{0}' must be a valid date.", this.DisplayName));
+					}
+					if (isDate && (Name == "Created" || Name == "Modified" || !CanBeEmpty))
 					{
 						// The "today" marker value is exempt from the 1900–8900 year range.
 						if (val != Utils.DateTimeTodayValueIndication)
