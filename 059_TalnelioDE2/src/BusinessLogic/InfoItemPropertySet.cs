@@ -431,7 +431,7 @@ namespace Talnelio.DE2.BusinessLogic
                     }
                 }
             }
-            return propertiesFound.Count == no;
+            return propertiesFound.Count == properties2.Count();
         }
 
         /// <summary>
