@@ -84,12 +84,15 @@ namespace Talnelio.DE2.BusinessLogic
 		#region Form Event Handlers
 
 		/// <summary>
-		/// Closing is cancelled and the form only hidden, so Close() from any path keeps the
-		/// instance alive for Restore(); the window location is saved on every such close.
+		/// Closing is cancelled and the form only hidden, so Close() keeps the instance alive for
+		/// Restore(), unless the owner is closing or the application is exiting; the window
+		/// location is saved on every close.
 		/// </summary>
 		private void InfoItemsMessageNavigationForm_Closing(object sender, CancelEventArgs e)
 		{
 			Options.OptionInfoItemsNavigationLocation = new WindowLocation(WindowState, this.Bounds);
+			FormClosingEventArgs fe = e as FormClosingEventArgs;
+			if (fe != null && fe.CloseReason != CloseReason.UserClosing && fe.CloseReason != CloseReason.None) return;
 			this.Hide();
 			e.Cancel = true;
 		}
