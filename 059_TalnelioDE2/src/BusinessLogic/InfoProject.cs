@@ -516,11 +516,11 @@ namespace Talnelio.DE2.BusinessLogic
                 if (cmd == null)
                 {
                     cmd = DbBoundary.CreateDataCommand("INSERT INTO Version (DataKey, DataValue) Values ('LastTimeSaved', @value)");
-                    // hh is the 12-hour clock with no AM/PM marker, so 14:05 is stored as 02:05.
-                    cmd.Parameters.Add(DbBoundary.CreateDataParameter("@value", DateTime.Now.ToString("dd\\/MM\\/yyyy hh:mm:ss")));
+                    // HH is the 24-hour clock, so 14:05 is stored as 14:05.
+                    cmd.Parameters.Add(DbBoundary.CreateDataParameter("@value", DateTime.Now.ToString("dd\\/MM\\/yyyy HH:mm:ss")));
                     DbBoundary.AddCommandToCache("AddLastTimeSavedValueCommand", cmd);
                 }
-                DbBoundary.SetDataParameterValue(cmd, "@value", DateTime.Now.ToString("dd\\/MM\\/yyyy hh:mm:ss"));
+                DbBoundary.SetDataParameterValue(cmd, "@value", DateTime.Now.ToString("dd\\/MM\\/yyyy HH:mm:ss"));
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
