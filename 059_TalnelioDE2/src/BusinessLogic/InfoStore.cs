@@ -380,7 +380,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 propertySet = p;
                             if (p.Default)
                             {
-                                PropertySetTypeToDefaultPropertySet[propertySetType] = propertySet;
+                                PropertySetTypeToDefaultPropertySet[propertySetType] = p;
                                 return p;
                             }
                         }
@@ -1052,7 +1052,7 @@ namespace Talnelio.DE2.BusinessLogic
             HashSet<string> choicesUsed = new HashSet<string>();
 
             // Composite items are skipped because only leaf items carry choice values.
-            foreach (InfoItem item in this.AllItems)
+            foreach (InfoItem item in this.AllItems ?? Enumerable.Empty<InfoItem>())
             {
                 if (item is CompositeInfoItem)
                     continue;
@@ -1189,7 +1189,7 @@ namespace Talnelio.DE2.BusinessLogic
             ConcreteRemoveProperty(property);
 
             // Remove Property from all composite items
-            IEnumerable<CompositeInfoItem> allCompositeItems = this.AllItems.OfType<CompositeInfoItem>();
+            IEnumerable<CompositeInfoItem> allCompositeItems = (this.AllItems ?? Enumerable.Empty<InfoItem>()).OfType<CompositeInfoItem>();
             foreach (CompositeInfoItem composite in allCompositeItems)
             {
                 // Loop child property sets
@@ -2113,7 +2113,7 @@ namespace Talnelio.DE2.BusinessLogic
         /// <returns></returns>
         public InfoItemPropertySet CreatePropertySet(IEnumerable<InfoItemProperty> properties, bool isHidden, int compositeType, bool mustReturnNewPropertySet)
         {
-            return CreatePropertySet(properties, isHidden, compositeType, false, false, string.Empty);
+            return CreatePropertySet(properties, isHidden, compositeType, false, mustReturnNewPropertySet, string.Empty);
         }
 
         /// <summary>
@@ -2943,10 +2943,10 @@ namespace Talnelio.DE2.BusinessLogic
             // command is still in the list. Between two commands it is the midpoint, for example 2
             // and 3 give 2.5. At the end it is the previous number plus one. At the front it is
             // half of the first, for example 1 gives 0.5. An empty list gives 1.
-            if (newIndex > 0 && newIndex < (_commandsExecuted.Count - 1))
+            if (newIndex > 0 && newIndex < _commandsExecuted.Count)
             {
                 double leftSequenceNumber = _commandsExecutedSequence[_commandsExecuted[newIndex - 1]];
-                double rightSequenceNumber = _commandsExecutedSequence[_commandsExecuted[newIndex + 1]];
+                double rightSequenceNumber = _commandsExecutedSequence[_commandsExecuted[newIndex]];
                 newSequenceNumber = (leftSequenceNumber + rightSequenceNumber) / 2;
             }
             else if (newIndex > 0)
