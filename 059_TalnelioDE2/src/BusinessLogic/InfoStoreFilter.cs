@@ -194,9 +194,9 @@ namespace Talnelio.DE2.BusinessLogic
                                     val = val + ".0";
                                 }
                                 Version ver = new Version(val.ToString());
-                                // Parsing goes through a string, so the result depends on the
-                                // current culture's decimal separator.
-                                val = double.Parse(ver.Major + "." + ver.Minor);
+                                // Parsing goes through a string with the invariant culture, so the
+                                // dot is always read as the decimal separator.
+                                val = double.Parse(ver.Major + "." + ver.Minor, System.Globalization.CultureInfo.InvariantCulture);
                             }
                             catch
                             {
