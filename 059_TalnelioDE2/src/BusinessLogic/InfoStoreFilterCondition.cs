@@ -303,6 +303,7 @@ namespace Talnelio.DE2.BusinessLogic
 					// This is an array (probably multi-text). Check if any of the values match the condition
 					if (value is Array values)
 					{
+						res = false;
 						foreach (object aValue in values)
 						{
 							if (CheckValue(aValue, Parameters[i]))
@@ -383,7 +384,10 @@ namespace Talnelio.DE2.BusinessLogic
 							 type == typeof(long) ||
 							 type == typeof(ulong) ||
 							 type == typeof(float) ||
-							 type == typeof(double))
+							 type == typeof(double) ||
+							 type == typeof(decimal) ||
+							 type == typeof(short) ||
+							 type == typeof(byte))
 						value = 0;
 					else
 						value = "";
@@ -612,9 +616,9 @@ namespace Talnelio.DE2.BusinessLogic
 			if (!HasProperties)
 				return "No properties";
 
-			// This runs before the MaxParams check, so EmptyValue and NonEmptyValue conditions
-			// with no parameters are reported as lacking them.
-			if (_parameters.Length == 0)
+			// Operators that take parameters need at least one; EmptyValue and NonEmptyValue
+			// take none.
+			if (_parameters.Length == 0 && MaxParams > 0)
 				return "Not enough parameters";
 
 			if (_parameters.Length > MaxParams)
