@@ -877,11 +877,11 @@ namespace Talnelio.DE2.BusinessLogic
                             var parameters = new object[parameterElements.Count];
                             for (int i = 0; i < parameterElements.Count; i++)
                             {
-                                // Only a Type attribute equal to "DateTime" is parsed as a date,
-                                // using the fixed day-month-year pattern with a culture-default
-                                // provider. For example, "05-03-2024 10:30:7" parses. Any other
+                                // Only a Type attribute equal to "DateTime" or "DateOnly" is parsed as
+                                // a date, using the fixed day-month-year pattern with a
+                                // culture-default provider. For example, "05-03-2024 10:30:7" parses. Any other
                                 // type keeps the text value as is.
-                                if (propertyTypeName == typeof(DateTime).Name)
+                                if (propertyTypeName == typeof(DateTime).Name || propertyTypeName == PropertyType.DateOnly.ToString())
                                 {
                                     DateTime date;
                                     if (DateTime.TryParseExact(parameterElements[i].FirstChild.Value, "dd-MM-yyyy HH\\:mm\\:s", null, DateTimeStyles.AllowWhiteSpaces, out date))
@@ -944,6 +944,7 @@ namespace Talnelio.DE2.BusinessLogic
                             Log.WriteLine(this, ex.Message);
                         }
                     }
+                    OnChangeProperty();
                     // Setting Checked raises CheckedChanged, which copies the flag into _filter. A
                     // file without WithoutFilteredProperty throws here and is reported by the
                     // outer handler, after the conditions have already been applied.
