@@ -598,7 +598,7 @@ namespace Talnelio.DE2.BusinessLogic
 
 		public virtual int GetImageListIcon(InfoItem item)
 		{
-			return this.GetImageListIcon(item);
+			return 0 /* default */;
 		}
 
 		public virtual int GetSelectedImageListIcon(InfoItem item)
