@@ -911,9 +911,9 @@ namespace Talnelio.DE2.BusinessLogic
                 {
                     if (sourceProperty.Name == "RelatedItems")
                     {
-                        // A RelatedItems property that already exists in the target ends the whole
-                        // copy, so any later items in the source are not copied.
-                        return;
+                        // A RelatedItems property that already exists in the target is skipped,
+                        // and the remaining items in the source are still copied.
+                        continue;
                     }
 
                     int count = 1;
