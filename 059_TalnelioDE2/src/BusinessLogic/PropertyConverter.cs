@@ -49,9 +49,9 @@ namespace Talnelio.DE2.BusinessLogic
                 if (targetType == typeof(Double))
                     return (((Boolean)value) ? 1.0 : 0.0);
 
-                // An Int64 target gets a double here (1.0 or 0.0), not a long.
+                // An Int64 target gets a long here (1 or 0).
                 if (targetType == typeof(Int64))
-                    return (((Boolean)value) ? 1.0 : 0.0);
+                    return (((Boolean)value) ? 1L : 0L);
 
                 if (targetType == typeof(Int32))
                     return (((Boolean)value) ?1:0);
@@ -97,10 +97,10 @@ namespace Talnelio.DE2.BusinessLogic
                 if (targetType == typeof(Double))
                     return value;
 
-                // An Int64 target gets an Int32 conversion result, so values outside the Int32
+                // An Int64 target gets an Int64 conversion result, so values outside the Int64
                 // range depend on Utils.Convert's handling.
                 if (targetType == typeof(Int64))
-                    return Utils.Convert(value, typeof(Int32));
+                    return Utils.Convert(value, typeof(Int64));
 
                 if (targetType == typeof(String))
                     return value.ToString();
