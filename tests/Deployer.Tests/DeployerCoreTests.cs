@@ -30,6 +30,35 @@ namespace Deployer.Tests
             Assert.False(PropertyConverter.CanConvert(date, number));
         }
 
+        // 059 property mapping import with "overwrite existing mappings": a file that maps another source column
+        // onto "Created Date" moves the hidden "Created" column (that deploys the created date) to it as well.
+        [Fact]
+        public void PropertyMappingImportOverwritingCreatedDateAlsoRemapsTheHiddenCreated()
+        {
+            var sourceSet = new InfoItemPropertySet("Documents", "", null);
+            var made = new InfoItemProperty("Made", "Made", "", PropertyType.DateTime);
+            var written = new InfoItemProperty("Written", "Written", "", PropertyType.DateTime);
+            sourceSet.Add(made);
+            sourceSet.Add(written);
+            var targetSet = new InfoItemPropertySet("Library", "", null);
+            var createdDate = new InfoItemProperty("Created Date", "Created Date", "", PropertyType.DateTime);
+            var created = new InfoItemProperty("Created", "Created", "", PropertyType.DateTime, false, false, true, false, true);
+            targetSet.Add(createdDate);
+            targetSet.Add(created);
+            string file = Path.GetTempFileName();
+            var saved = new PropertyMapping(sourceSet, targetSet);
+            saved.Add(written, createdDate);
+            saved.Export(file);
+
+            var mapping = new PropertyMapping(sourceSet, targetSet);
+            mapping.Add(made, createdDate);
+            Assert.True(mapping.Import(file, true));
+            File.Delete(file);
+
+            Assert.Same(written, mapping.GetSourceOf(createdDate));
+            Assert.Same(written, mapping.GetSourceOf(created));
+        }
+
         // 059 value mapping (applied to every deployed item's values): each source choice goes to
         // its mapped target, a choice without a mapping to the default, blanks are dropped and a
         // target reached twice is kept once.

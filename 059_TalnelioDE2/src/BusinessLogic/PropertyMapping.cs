@@ -1024,9 +1024,9 @@ namespace Talnelio.DE2.BusinessLogic
                     if (overwriteExistingMappings && existingMappingsDict.ContainsKey(targetProp))
                     {
                         overwriteCount++;
-                        // The old pair is taken out of the list directly, so its hidden companion
-                        // pairs are not removed.
-                        _mappings.Remove(existingMappingsDict[targetProp]);
+                        // The old pair is removed through Remove, so its hidden companion pairs
+                        // are removed too.
+                        Remove(existingMappingsDict[targetProp]);
                         existingMappingsDict.Remove(targetProp);
                     }
 
