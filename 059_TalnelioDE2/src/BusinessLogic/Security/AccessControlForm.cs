@@ -483,7 +483,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 				throw new DEUnexpectedException("_item");
 
 			AccessControlList acl = _sec.GetReadOnlyPermissions(_item);
-			_inherit = acl.InheritFromParent;
+			_inherit = acl != null && acl.InheritFromParent;
 
 			return acl;
 		}
@@ -1040,6 +1040,8 @@ namespace Talnelio.DE2.BusinessLogic.Security
 		{
 			listViewUsers.SelectedItemsClear();
 
+			UpdateLastSelectedUser();
+			_lastSelectedEntity = null;
 			ClearAllPermissionsValues();
 			labelUser.Text = "&Permissions:";
 
