@@ -259,7 +259,9 @@ namespace Talnelio.DE2.BusinessLogic.Security
         {
             // Fills the bar to its maximum of 120 to show completion.
             progressBar1.Value = 120;
-            if (e.Result != null)
+            if (e.Error != null)
+                labelMessage.Text = e.Error.Message;
+            else if (e.Result != null)
                 labelMessage.Text = e.Result.ToString();
             else
                 labelMessage.Text = string.Empty;
