@@ -328,9 +328,9 @@ namespace Talnelio.DE2.BusinessLogic.Security
             if (_isUpdating)
                 return;
 
-            // Built-in roles are shown read-only: the new check state is reset to the current one,
-            // so the click has no effect.
-            if ((_currRole != null) && _currRole.BuiltIn)
+            // Built-in roles, and every role when roles are inherited, are shown read-only: the new
+            // check state is reset to the current one, so the click has no effect.
+            if (((_currRole != null) && _currRole.BuiltIn) || _inheritedRoles)
             {
                 e.NewValue = e.CurrentValue;
                 return;
@@ -856,6 +856,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
                 item.BeginEdit();
                 return;
             }
+            _isNewRole = false;
 
             if (record.NewName != name)
             {
