@@ -103,8 +103,8 @@ namespace Talnelio.DE2.BusinessLogic.Security
                 throw new ArgumentException("Target roles collection is empty", "targetRoles");
             }
 
-            // The handlers stay on this collection. After ReplaceRolesInEntry swaps in a new
-            // Target, changes to the new collection raise no event.
+            // The handlers are attached to the current Target. ReplaceRolesInEntry moves them to
+            // the new collection it swaps in.
             targetRoles.RoleRemoved += OnTargetRolesModified;
             targetRoles.RoleAdded += OnTargetRolesModified;
         }
@@ -130,6 +130,10 @@ namespace Talnelio.DE2.BusinessLogic.Security
                 var match = targetRoles.GetMatchingRole(role);
                 if (match != null) remap.Add(match);                
             }
+            TargetRoles.RoleRemoved -= OnTargetRolesModified;
+            TargetRoles.RoleAdded -= OnTargetRolesModified;
+            remap.RoleRemoved += OnTargetRolesModified;
+            remap.RoleAdded += OnTargetRolesModified;
             Target = remap;
         }
     }
