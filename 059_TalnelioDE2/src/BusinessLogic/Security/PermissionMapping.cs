@@ -394,6 +394,8 @@ namespace Talnelio.DE2.BusinessLogic.Security
             // A new instance has no subscribers yet, so this only ensures that adding the cloned
             // entries raises nothing. The clone is also never Registered.
             clone.ClearEvents();  // Don't want clone to post any events.
+            clone._isStrict = _isStrict;
+            clone._breakInheritance = _breakInheritance;
             foreach (PermissionMappingEntry entry in this)
             {
                 // Entries are cloned because Add rejects an entry that is already owned by this
