@@ -132,6 +132,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
             PermissionMappingEntry entry = (PermissionMappingEntry)MemberwiseClone();
             entry.Id = 0;
             entry.Mapping = null;
+            entry.Modified = null;
             return entry;
         }
     }
