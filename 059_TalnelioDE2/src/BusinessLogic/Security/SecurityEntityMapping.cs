@@ -118,9 +118,12 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			{
 				throw new ArgumentException("Cannot add or insert the securityEntity pair in more than one place. You must first remove it from its current location or clone it.");
 			}
+			SecurityEntityPair oldPair;
+			if (_sourceToPair.TryGetValue(pair.SourceEntity, out oldPair))
+			{
+				Remove(oldPair);
+			}
 			pair.Mapping = this;
-			// Indexer assignment overwrites any earlier pair for the same source without raising a
-			// removed event or clearing that pair's Mapping.
 			_sourceToPair[pair.SourceEntity] = pair;
 
 			RaiseSecurityEntityPairAdded(pair);

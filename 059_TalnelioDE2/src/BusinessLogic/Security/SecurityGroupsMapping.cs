@@ -108,6 +108,11 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			{
 				throw new ArgumentException("Cannot add or insert the securityGroup pair in more than one place. You must first remove it from its current location or clone it.");
 			}
+			SecurityGroupsPair oldPair;
+			if (_sourceToPair.TryGetValue(pair.SourceGroup, out oldPair))
+			{
+				Remove(oldPair);
+			}
 			pair.Mapping = this;
 			_sourceToPair[pair.SourceGroup] = pair;
 
