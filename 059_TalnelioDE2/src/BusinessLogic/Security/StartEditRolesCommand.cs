@@ -114,7 +114,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
         {
             // Uses only the first selected item. If the manager has none, the context item is
             // used, which may be null.
-            InfoItem selectedItem = _manager != null && _manager.SelectedItems != null ? _manager.SelectedItems[0] : null;
+            InfoItem selectedItem = _manager != null && _manager.SelectedItems != null && _manager.SelectedItems.Count > 0 ? _manager.SelectedItems[0] : null;
             if (selectedItem == null)
             {
                 selectedItem = _contextItem;
