@@ -82,9 +82,9 @@ namespace Talnelio.DE2.BusinessLogic.Security
                 {
                     foreach (InfoItem child in cItem.Children)
                     {
-                        // A child without security definitions is not pushed, so its own
-                        // descendants are never visited either.
-                        if (_sourceSecurity.HasSecurityDefinitions(child))
+                        // A child without security definitions is pushed only when it is a
+                        // folder, so that its own descendants are still visited.
+                        if (_sourceSecurity.HasSecurityDefinitions(child) || child is CompositeInfoItem)
                         {
                             currentStack.Push(child);
                         }
