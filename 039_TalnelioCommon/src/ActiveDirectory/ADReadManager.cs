@@ -893,7 +893,7 @@ namespace Talnelio.Common.ActiveDirectory
                             trust.TrustDirection == System.DirectoryServices.ActiveDirectory.TrustDirection.Outbound,
                             targetCacheFileExistsInLocalDirectory);
 
-                        discoveredTrustedDomain.Add(targetName, discoveredDomain);
+                        discoveredTrustedDomain[targetName] = discoveredDomain;
                     }
                 }
             }

@@ -720,7 +720,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // A trust that is only outbound marks the target as needing a password.
                     targetDomain = new TrustedDomain(targetDomainName.ToUpper(), currentRelationShip.TrustType.ToString(), trustStatus,
                         currentRelationShip.TrustDirection == TrustDirection.Outbound, isTrustStatusProperlyConfiruged);
-                    currentFoundDomains.Add(targetDomainName, targetDomain);
+                    currentFoundDomains[targetDomainName] = targetDomain;
                 }
             }
         }

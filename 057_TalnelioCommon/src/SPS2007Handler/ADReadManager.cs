@@ -620,8 +620,9 @@ namespace Talnelio.Common.SPS2007Handler
 
         private void OnADReadFinished(EventArgs e)
         {
-            if (ADReadFinished != null)
-                ADReadFinished(this, e);
+            var handler = ADReadFinished;
+            if (handler != null)
+                handler(this, e);
         }
 
         /// <summary>
@@ -768,7 +769,7 @@ namespace Talnelio.Common.SPS2007Handler
                                                           currentTrustType.ToString(), trustStatus,
                                                           trustRelationshipInformation.TrustDirection ==
                                                           TrustDirection.Outbound, exportedInCache);
-                    addDomains.Add(targetName, trustedDomain);
+                    addDomains[targetName] = trustedDomain;
                 }
             }
         }

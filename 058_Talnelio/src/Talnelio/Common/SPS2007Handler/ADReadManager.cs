@@ -562,9 +562,10 @@ namespace Talnelio.Common.SPS2007Handler
 
 		private void OnADReadingComplete(EventArgs e)
 		{
-			if (ADReadingComplete != null)
+			var handler = ADReadingComplete;
+			if (handler != null)
 			{
-				ADReadingComplete(this, e);
+				handler(this, e);
 			}
 		}
 
