@@ -232,14 +232,15 @@ namespace Talnelio.Common.SPS2007Handler
 
         /// <summary>
         /// Copies properties tagged with SPPropertyAttribute by reflection. With direct true the
-        /// tagged descriptors come from the source, and with false from the target; the value is
-        /// always read from the source by name and written to the target.
+        /// tagged descriptors come from the source, and with false from the target; the named
+        /// property is looked up on the other object's type, read from the source and written to
+        /// the target.
         /// </summary>
         private static void Copy(object source, object target, bool direct)
         {
             // The direct flag decides which object's type supplies the tagged property list.
             PropertyDescriptorCollection sourceProps = TypeDescriptor.GetProperties(direct ? source : target);
-            Type sourceType = source.GetType();
+            Type sourceType = direct ? target.GetType() : source.GetType();
             foreach (PropertyDescriptor propertyDescriptor in sourceProps)
             {
                 // Each property is tried on its own and every error is swallowed, so one failing
@@ -260,7 +261,7 @@ namespace Talnelio.Common.SPS2007Handler
                         property = sourceType.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty);
                         if (property == null) continue;
                     }
-                    object value = property.GetValue(source, null);
+                    object value = direct ? propertyDescriptor.GetValue(source) : property.GetValue(source, null);
                     Debug.WriteLine(string.Format("===> ({0}) from: {1}; to: {2} ", propertyDescriptor.Name, source.GetType(),
                         target.GetType()));
                     // A null source value never overwrites the target, so the target keeps
@@ -268,14 +269,17 @@ namespace Talnelio.Common.SPS2007Handler
                     if (value == null) continue;
                     // A value is written only when both types match exactly, or as its ToString()
                     // text when the target is a string. Any other type pair is skipped.
+                    Type toType = direct ? property.PropertyType : propertyDescriptor.PropertyType;
                     if (propertyDescriptor.PropertyType == property.PropertyType)
                     {
-                        propertyDescriptor.SetValue(target, value);
+                        if (direct) property.SetValue(target, value, null);
+                        else propertyDescriptor.SetValue(target, value);
                         Debug.WriteLine(string.Format("<=== ({0})", value));
                     }
-                    else if (propertyDescriptor.PropertyType == typeof(string))
+                    else if (toType == typeof(string))
                     {
-                        propertyDescriptor.SetValue(target, value.ToString());
+                        if (direct) property.SetValue(target, value.ToString(), null);
+                        else propertyDescriptor.SetValue(target, value.ToString());
                         Debug.WriteLine(string.Format("<=== ({0})", value.ToString()));
                     }
                 }
