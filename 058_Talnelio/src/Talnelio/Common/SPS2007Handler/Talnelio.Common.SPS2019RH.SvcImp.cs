@@ -167,6 +167,7 @@ namespace Talnelio.Common.SPS2007Handler
             finally
             {
                 SPSecurity.CatchAccessDeniedException = catchAccessDeniedException;
+                spSite.Dispose();
             }
             // If the fallback itself throws, nothing is assigned here and subWebsWithTime stays
             // null for the caller.
