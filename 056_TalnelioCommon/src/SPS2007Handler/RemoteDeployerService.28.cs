@@ -97,19 +97,19 @@ namespace Talnelio.Common.SPS2007Handler
                     { "Title", 0 },	
 				    { "Description",	1 }, 
                     { "Direction", 2 }, 
-				    { "EmailAlias", 3 }, 
-                    { "ContentTypesEnabled", 4 }, 
-                    { "ParentWebPath",5 }, 
-                    { "ParentViewID",6 }, 
-				    { "ParentFieldInternalName",7 }, 
-                    { "DefaultDocumentSetContentType",8 }, 
-                    { "OnFirstChildContentTypeAdding",9 }, 
-                    { "OnContentTypeAdded",10 },
-				    { "ServerTemplate", 11 }, 
-                    { "xmlns:MSXSL", 12 }, 
+				    { "EnableAssignedToEmail", 3 }, 
+                    { "AllowMultiResponses", 4 }, 
+                    { "EnableAttachments",5 }, 
+                    { "EnableModeration",6 }, 
+				    { "EnableVersioning",7 }, 
+                    { "Hidden",8 }, 
+                    { "MultipleDataList",9 }, 
+                    { "Ordered",10 },
+				    { "ShowUser", 11 }, 
+                    { "ForceCheckout", 12 }, 
 				    { "EnableMinorVersions", 13 }, 
-				    { "SyndicationEnabled", 14 }, 
-				    { "Type", 15 } 
+				    { "OnQuickLaunch", 14 }, 
+				    { "DraftVersionVisibility", 15 } 
 				    };
 				}
 
@@ -271,8 +271,8 @@ namespace Talnelio.Common.SPS2007Handler
 
 		/// <summary>
 		/// Searches the given web and then its parent webs for a site column with this internal
-		/// name, and adds the first match to the list. Returns false only when opening a web or
-		/// adding the field throws. When no web in the chain has the column, it still returns true.
+		/// name, and adds the first match to the list. Returns false when opening a web or
+		/// adding the field throws, or when no web in the chain has the column.
 		/// </summary>
 		private static bool EnsureFieldInWebTree(string webUrl, SPList list, string fieldName)
 		{
