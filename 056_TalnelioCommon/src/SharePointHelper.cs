@@ -670,8 +670,8 @@ internal partial class SharePointHelper
     }
 
     /// <summary>
-    /// Opens a web by id. The SPSite here is disposed when the using block ends, so the returned
-    /// SPWeb outlives its site. Falls back to the root web when the id does not exist.
+    /// Opens a web by id. The caller owns the returned web and its site, and should release them
+    /// through DisposeWebAndSite. Falls back to the root web when the id does not exist.
     /// </summary>
     internal static SPWeb OpenWebById(string url, Guid webId)
     {
