@@ -236,12 +236,13 @@ namespace Talnelio.Common.SPS2007Handler
         private static void SetUnknowPropertyValues(object src, object dst, bool byTypeOrName = true)
         {
             // Properties are listed from src when byTypeOrName is true and from dst when it is
-            // false, but values are always read from src by name and written through the listed
-            // descriptors. The field-to-record copy passes false so the SPPropertyAttribute marks
-            // on the record's properties choose what is read from the server field.
+            // false; the matching member on the other object is found by name, and values are
+            // always read from src and written to dst. The field-to-record copy passes false so
+            // the SPPropertyAttribute marks on the record's properties choose what is read from
+            // the server field.
             var srcProps = TypeDescriptor.GetProperties(byTypeOrName ? src : dst);
 
-            var destType = src.GetType();
+            var destType = byTypeOrName ? dst.GetType() : src.GetType();
             foreach (PropertyDescriptor srcProp in srcProps)
                 try
                 {
@@ -255,7 +256,7 @@ namespace Talnelio.Common.SPS2007Handler
 
                     // Lookup is by the attribute's Name, falling back to the descriptor's own
                     // name, so a marked property can map to a differently named member on the
-                    // source.
+                    // other object.
                     PropertyInfo destProperty = destType.GetProperty(name);
                     if (destProperty == null)
                     {
@@ -268,7 +269,7 @@ namespace Talnelio.Common.SPS2007Handler
                             continue;
                         }
                     }
-                    object destValue = destProperty.GetValue(src, null);
+                    object destValue = byTypeOrName ? srcProp.GetValue(src) : destProperty.GetValue(src, null);
                     if (destValue != null)
                     {
                         // A value is copied only when both types match exactly or the target is a
@@ -276,11 +277,17 @@ namespace Talnelio.Common.SPS2007Handler
                         // the target keeps its current value.
                         if (srcProp.PropertyType == destProperty.PropertyType)
                         {
-                            srcProp.SetValue(dst, destValue);
+                            if (byTypeOrName)
+                                destProperty.SetValue(dst, destValue, null);
+                            else
+                                srcProp.SetValue(dst, destValue);
                         }
-                        else if (srcProp.PropertyType == typeof(string))
+                        else if ((byTypeOrName ? destProperty.PropertyType : srcProp.PropertyType) == typeof(string))
                         {
-                            srcProp.SetValue(dst, destValue.ToString());
+                            if (byTypeOrName)
+                                destProperty.SetValue(dst, destValue.ToString(), null);
+                            else
+                                srcProp.SetValue(dst, destValue.ToString());
                         }
                     }
                 }

@@ -252,10 +252,11 @@ namespace Talnelio.Common.SPS2007Handler
         private static void UpdatePropertiesFromObject(object source, object dest, bool onlyWithSetter)
         {
             // With onlyWithSetter the descriptors come from the source, otherwise from the
-            // destination. Only properties carrying SPPropertyAttribute take part.
+            // destination; the matching property is looked up on the other object. Only
+            // properties carrying SPPropertyAttribute take part.
             PropertyDescriptorCollection descriptors = TypeDescriptor.GetProperties(onlyWithSetter ? source : dest);
 
-            Type fieldType = source.GetType();
+            Type fieldType = onlyWithSetter ? dest.GetType() : source.GetType();
 
             foreach (PropertyDescriptor descriptor in descriptors)
             {
@@ -280,17 +281,17 @@ namespace Talnelio.Common.SPS2007Handler
                     if (pi == null)
                     {
                         // The second lookup also finds non-public instance properties of the
-                        // source type.
+                        // SharePoint object's type.
                         pi = fieldType.GetProperty(propName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty);
 
                         if (pi == null)
                         {
-                            // no such property to copy from
+                            // no matching property on the other object
                             continue;
                         }
                     }
 
-                    object value = pi.GetValue(source, null);
+                    object value = onlyWithSetter ? descriptor.GetValue(source) : pi.GetValue(source, null);
 
                     // Null source values are skipped, so the destination keeps its existing value.
                     if (value == null)
@@ -303,10 +304,18 @@ namespace Talnelio.Common.SPS2007Handler
                     // property are swallowed, so the other properties are still copied.
                     if (descriptor.PropertyType != pi.PropertyType)
                     {
-                        if (descriptor.PropertyType == typeof(String))
+                        if (onlyWithSetter && pi.PropertyType == typeof(String))
+                        {
+                            pi.SetValue(dest, value.ToString(), null);
+                        }
+                        else if (!onlyWithSetter && descriptor.PropertyType == typeof(String))
                         {
                             descriptor.SetValue(dest, value.ToString());
                         }
+                    }
+                    else if (onlyWithSetter)
+                    {
+                        pi.SetValue(dest, value, null);
                     }
                     else
                     {
