@@ -511,13 +511,14 @@ namespace Talnelio.Common.SPS2007Handler
         /// <summary>
         /// Hidden and Required are set on field links of the named list content type for each field
         /// in fieldsData that the type contains. Field errors are ignored one by one, and a failure
-        /// in the whole method is only logged. The web opened here is not disposed.
+        /// in the whole method is only logged. The web opened here is disposed on every path.
         /// </summary>
         private static void UpdateContentTypeFields(string url, string strListId, string contentTypeTitle, IEnumerable<SPFieldData> fieldsData)
         {
+            SPWeb web = null;
             try
             {
-                var web = SharePointHelper.OpenWeb(url);
+                web = SharePointHelper.OpenWeb(url);
 
                 if (null == web)
                     throw new InvalidOperationException(String.Format("web object for '{0}' is null", url));
@@ -584,6 +585,10 @@ namespace Talnelio.Common.SPS2007Handler
                 // The format string holds no placeholder for the exception, so the error itself
                 // does not show in this message.
                 LogHelper.LogInfo("Updating ContentType: '{0}' Fields with Site: '{1}' and List: '{2}'", new object[] { contentTypeTitle, url, strListId, ex });
+            }
+            finally
+            {
+                SharePointHelper.DisposeWebAndSite(web);
             }
         }
     }

@@ -487,9 +487,10 @@ namespace Talnelio.Common.SPS2007Handler
         {
             // Failures of the whole update are only logged. The caller is not told whether any
             // link changed.
+            SPWeb web = null;
             try
             {
-                SPWeb web = DeployerHelpers.OpenWebByUrl(url);
+                web = DeployerHelpers.OpenWebByUrl(url);
                 if (web == null)
                     throw new InvalidOperationException("Failed to create web for site with url " + url);
 
@@ -542,6 +543,10 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 LogHelper.LogInfo("UpdateFieldLinks in content type {0} of web with url {1} at list with id {2} failed with exception: {3}",
                     contentypeName, url, lstId, e);
+            }
+            finally
+            {
+                DeployerHelpers.DisposeWeb(web);
             }
         }
 
