@@ -248,15 +248,9 @@ internal partial class SharePointHelper
 			{
 				return list.GetItemById(Id);
 			}
-			using (SPSite site = new SPSite(list.ParentWeb.Site.ID, checkedOutFile.CheckedOutBy.UserToken))
-			{
-				using (SPWeb web = site.OpenWeb(list.ParentWeb.ID))
-				{
-					// The SPSite and SPWeb opened here are disposed when the using blocks exit, so
-					// the item returned from inside them belongs to a disposed web.
-					return web.Lists[list.ID].GetItemById(Id);
-				}
-			}
+			// The site and web opened here stay open, since the returned item belongs to them.
+			SPSite site = new SPSite(list.ParentWeb.Site.ID, checkedOutFile.CheckedOutBy.UserToken);
+			return site.OpenWeb(list.ParentWeb.ID).Lists[list.ID].GetItemById(Id);
 		}
 		return list.GetItemById(Id);
 	}

@@ -197,13 +197,9 @@ internal partial class SharePointUtils
                     {
                         return list.GetItemById(itemId);
                     }
-                    using (SPSite site = new SPSite(list.ParentWeb.Site.ID, checkedOutFile.CheckedOutBy.UserToken))
-                    {
-                        using (SPWeb web = site.OpenWeb(list.ParentWeb.ID))
-                        {
-                            return web.Lists[list.ID].GetItemById(itemId);
-                        }
-                    }
+                    // The site and web stay open, since the returned item belongs to them.
+                    SPSite site = new SPSite(list.ParentWeb.Site.ID, checkedOutFile.CheckedOutBy.UserToken);
+                    return site.OpenWeb(list.ParentWeb.ID).Lists[list.ID].GetItemById(itemId);
                 }
             }
             return list.GetItemById(itemId);
@@ -1887,8 +1883,8 @@ internal partial class SharePointUtils
                                 {
                                     text3 = innerText.Substring(start, count);
                                 }
-                                linkResolver.TryGetMatchingTargetItemUrl(text3, ref text4);
-                                item.FirstChild.InnerHtml = innerHtml.Replace(text3, text4);
+                                if (linkResolver.TryGetMatchingTargetItemUrl(text3, ref text4))
+                                    item.FirstChild.InnerHtml = innerHtml.Replace(text3, text4);
                             }
                         }
                     }
