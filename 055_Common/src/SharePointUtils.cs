@@ -153,13 +153,9 @@ internal partial class SharePointUtils
             {
                 return list.GetItemById(itemId);
             }
-            using (SPSite site = new SPSite(list.ParentWeb.Site.ID, checkedOutFile.CheckedOutBy.UserToken))
-            {
-                using (SPWeb web = site.OpenWeb(list.ParentWeb.ID))
-                {
-                    return web.Lists[list.ID].GetItemById(itemId);
-                }
-            }
+            // The site and web stay open with the item returned from them.
+            SPSite site = new SPSite(list.ParentWeb.Site.ID, checkedOutFile.CheckedOutBy.UserToken);
+            return site.OpenWeb(list.ParentWeb.ID).Lists[list.ID].GetItemById(itemId);
         }
         return list.GetItemById(itemId);
     }

@@ -300,16 +300,10 @@ internal partial class SharePointHelper
                         }
                         else
                         {
-                            // The SPSite and SPWeb opened here are disposed on leaving. The item
-                            // returned has been read from a web that is already disposed, so
-                            // callers should only read the values already loaded into it.
-                            using (SPSite spsite = new SPSite(list.ParentWeb.Site.ID, spcheckedOutFile.CheckedOutBy.UserToken))
-                            {
-                                using (SPWeb spweb = spsite.OpenWeb(list.ParentWeb.ID))
-                                {
-                                    result = spweb.Lists[list.ID].GetItemById(itemId);
-                                }
-                            }
+                            // The SPSite and SPWeb opened here stay open with the item returned
+                            // from them.
+                            SPSite spsite = new SPSite(list.ParentWeb.Site.ID, spcheckedOutFile.CheckedOutBy.UserToken);
+                            result = spsite.OpenWeb(list.ParentWeb.ID).Lists[list.ID].GetItemById(itemId);
                         }
                         return result;
                     }

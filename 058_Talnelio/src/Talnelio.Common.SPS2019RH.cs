@@ -196,11 +196,9 @@ internal partial class DeployerHelpers
                 {
                     return list.GetItemById(itemId);
                 }
-                using (SPSite site = new SPSite(list.ParentWeb.Site.ID, file.CheckedOutBy.UserToken))
-                using (SPWeb web = site.OpenWeb(list.ParentWeb.ID))
-                {
-                    return web.Lists[list.ID].GetItemById(itemId);
-                }
+                // The site and web stay open with the item returned from them.
+                SPSite site = new SPSite(list.ParentWeb.Site.ID, file.CheckedOutBy.UserToken);
+                return site.OpenWeb(list.ParentWeb.ID).Lists[list.ID].GetItemById(itemId);
             }
             return list.GetItemById(itemId);
         }
@@ -534,8 +532,8 @@ internal partial class DeployerHelpers
     }
 
     /// <summary>
-    /// Opens a web by its ID inside an elevated, disposed site. If the ID is missing, it falls back
-    /// to the root web.
+    /// Opens a web by its ID inside an elevated site that the caller must dispose. If the ID is
+    /// missing, it falls back to the root web.
     /// </summary>
     internal static SPWeb OpenWebById(string siteUrl, Guid webId)
     {
