@@ -692,7 +692,8 @@ namespace Talnelio.Common.SPS2007Handler
 									continue;
 								}
 								var addedDomain = new TrustedDomain(targetDomainName.ToUpper(), enumInfo.TrustType.ToString(), trustStatus, enumInfo.TrustDirection == TrustDirection.Outbound, passwordRequiredForAccess);
-								tempDescendents.Add(targetDomainName, addedDomain);
+								if (!tempDescendents.ContainsKey(targetDomainName))
+									tempDescendents.Add(targetDomainName, addedDomain);
 							}
 							break;
 						}
