@@ -252,8 +252,7 @@ namespace Talnelio.Common.SPS2007Handler
         private static void UpdatePropertiesFromObject(object source, object dest, bool onlyWithSetter)
         {
             // With onlyWithSetter the descriptors come from the source, otherwise from the
-            // destination; the matching property is looked up on the other object. Only
-            // properties carrying SPPropertyAttribute take part.
+            // destination. Only properties carrying SPPropertyAttribute take part.
             PropertyDescriptorCollection descriptors = TypeDescriptor.GetProperties(onlyWithSetter ? source : dest);
 
             Type fieldType = onlyWithSetter ? dest.GetType() : source.GetType();
@@ -281,12 +280,12 @@ namespace Talnelio.Common.SPS2007Handler
                     if (pi == null)
                     {
                         // The second lookup also finds non-public instance properties of the
-                        // SharePoint object's type.
+                        // looked-up type.
                         pi = fieldType.GetProperty(propName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty);
 
                         if (pi == null)
                         {
-                            // no matching property on the other object
+                            // no such property to copy from
                             continue;
                         }
                     }
@@ -304,27 +303,31 @@ namespace Talnelio.Common.SPS2007Handler
                     // property are swallowed, so the other properties are still copied.
                     if (descriptor.PropertyType != pi.PropertyType)
                     {
-                        if (onlyWithSetter && pi.PropertyType == typeof(String))
+                        if ((onlyWithSetter ? pi.PropertyType : descriptor.PropertyType) == typeof(String))
                         {
-                            pi.SetValue(dest, value.ToString(), null);
+                            SetPropertyValue(descriptor, pi, dest, value.ToString(), onlyWithSetter);
                         }
-                        else if (!onlyWithSetter && descriptor.PropertyType == typeof(String))
-                        {
-                            descriptor.SetValue(dest, value.ToString());
-                        }
-                    }
-                    else if (onlyWithSetter)
-                    {
-                        pi.SetValue(dest, value, null);
                     }
                     else
                     {
-                        descriptor.SetValue(dest, value);
+                        SetPropertyValue(descriptor, pi, dest, value, onlyWithSetter);
                     }
                 }
                 catch
                 {
                 }
+            }
+        }
+
+        private static void SetPropertyValue(PropertyDescriptor descriptor, PropertyInfo pi, object dest, object value, bool onlyWithSetter)
+        {
+            if (onlyWithSetter)
+            {
+                pi.SetValue(dest, value, null);
+            }
+            else
+            {
+                descriptor.SetValue(dest, value);
             }
         }
 
