@@ -185,7 +185,7 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                         object objSid = userOrGroup.Properties["objectSID"].Value;
                         bool isGroup = (String.Compare(userOrGroup.SchemaClassName, ADObjTypesAndNames.S_TYPE_GROUP, true, CultureInfo.InvariantCulture) == 0);
-                        string accountName = (objSid != null ? objSid as string : userOrGroup.Name);
+                        string accountName = (objSid as string) ?? userOrGroup.Name;
                         string emailAddress = userOrGroup.Properties["Description"].Value as string;
 
                         string strSid = ADServices.ConvertSidToStringSid((byte[])userOrGroup.Properties["objectSID"].Value);
