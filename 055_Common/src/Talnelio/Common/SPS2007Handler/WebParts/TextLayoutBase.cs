@@ -82,8 +82,8 @@ namespace Talnelio.Common.SPS2007Handler.WebParts {
 		}
 
 		public void FinishTable(bool existHeader, bool existFooter, int colSize) {
-			// Booleans print as "True" or "False" here. The table is closed after the script tag.
-			content.Append("<script language=\"javascript\">tableOptimize(" + existHeader.ToString() + "," + existFooter.ToString() + "," + colSize.ToString() + ")</script></table>");
+			// Booleans print as "true" or "false" here. The table is closed after the script tag.
+			content.Append("<script language=\"javascript\">tableOptimize(" + existHeader.ToString().ToLowerInvariant() + "," + existFooter.ToString().ToLowerInvariant() + "," + colSize.ToString() + ")</script></table>");
 		}
 
 		public void StartFirstRow() {
