@@ -261,7 +261,7 @@ namespace Talnelio.Common.SPS2010Handler
         public List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName)
         {
             var retTerms = new List<string>();
-
+            SPWeb spWeb = null;
             try
             {
                 LogHelper.LogInfo("UpdateTermStore started for prop name [{0}]", new object[] { propName });
@@ -270,7 +270,7 @@ namespace Talnelio.Common.SPS2010Handler
                 // Everything up to and including the last '/' is treated as the web URL, so
                 // listUrl must hold the list segment after its web.
                 var web = listUrl.Substring(0, listUrl.LastIndexOf('/') + 1);
-                var spWeb = SharePointHelper.OpenWeb(web);
+                spWeb = SharePointHelper.OpenWeb(web);
                 var field = spWeb.Lists[listName].Fields.GetField(propName) as TaxonomyField;
                 if (field != null && terms.Count > 0)
                 {
@@ -319,6 +319,10 @@ namespace Talnelio.Common.SPS2010Handler
             catch (Exception ex)
             {
                 LogHelper.LogInfo("An error occured while trying to create term for prop: {0}, error: {1}", new object[] { propName, ex });
+            }
+            finally
+            {
+                SharePointHelper.DisposeWebAndSite(spWeb);
             }
             return retTerms;
         }

@@ -268,11 +268,12 @@ namespace Talnelio.Common.SPS2010Handler
         public List<string> UpdateTermStore(string listUrl, List<string> terms, string listName, string propName)
         {
             List<string> termValues = new List<string>();
+            SPWeb web = null;
             try
             {
                 LogHelper.LogInfo(StringTable.zm(31667), new object[] {propName});
                 // The web URL is taken from the list URL up to and including the last slash.
-                SPWeb web = SharePointUtils.OpenWebByUrl(listUrl.Substring(0, (listUrl.LastIndexOf('/') + 1)));
+                web = SharePointUtils.OpenWebByUrl(listUrl.Substring(0, (listUrl.LastIndexOf('/') + 1)));
                 TaxonomyField taxonomyField = web.Lists[listName].Fields.GetField(propName) as TaxonomyField;
                 // An empty list of terms skips the term store entirely and returns an empty
                 // result, even when the field exists.
@@ -327,6 +328,10 @@ namespace Talnelio.Common.SPS2010Handler
             {
                 // Any failure returns whatever was gathered so far, possibly an empty list.
                 LogHelper.LogInfo(StringTable.zm(31707), new object[] {propName, ex});
+            }
+            finally
+            {
+                SharePointUtils.DisposeWebAndSite(web);
             }
             return termValues;
         }

@@ -135,7 +135,7 @@ namespace Talnelio.Common.SPS2010Handler
             {
                 if (an.Version == null)
                 {
-                    assemblyName += ", Version=" + an.Version;
+                    assemblyName += ", Version=14.0.0.0";
                 }
                 else if (an.Version.ToString() != "14.0.0.0")
                 {
@@ -398,6 +398,10 @@ namespace Talnelio.Common.SPS2010Handler
             {
                 LogHelper.WriteInfoLog("Failed Checking UpdateTermStore for Property : {0}", new object[] { propName, ex });
             }
+            finally
+            {
+                SharePointUtils.DisposeWeb(spWeb);
+            }
             return newTaxonomyTerms;
         }
         /// <summary>
@@ -569,7 +573,7 @@ namespace Talnelio.Common.SPS2010Handler
             //create empty collection of taxonomy values
             TaxonomyFieldValueCollection mtaxValues = new TaxonomyFieldValueCollection(field);
             //foreach value in pakage create taxonomy value
-            foreach (var value in values)
+            foreach (var value in values ?? new List<string>())
             {
                 LogHelper.WriteInfoLog("SetTaxonomyFieldValue exception value : {1} , field name : {0}", new object[] { fieldName, value });
                 TaxonomyFieldValue taxonomyValue = new TaxonomyFieldValue(value);
@@ -578,7 +582,7 @@ namespace Talnelio.Common.SPS2010Handler
             }
             // The field default is used only when no values were supplied, so supplied values are
             // never mixed with the default.
-            if (values.Count == 0)
+            if (values == null || values.Count == 0)
             {
                 var multiField = field;
                 if (!string.IsNullOrEmpty(multiField.DefaultValue))

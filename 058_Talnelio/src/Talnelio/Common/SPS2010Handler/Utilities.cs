@@ -336,12 +336,13 @@ namespace Talnelio.Common.SPS2010Handler
             // Returned as is on any failure, so callers get the terms found before the failure, or
             // none.
             List<string> allTerms = new List<string>(); //default output
+            SPWeb web = null;
             try
             {
                 LogHelper.LogInfo(ResourceStrings.zm(0x34B2), new object[] { propName });
                 
                 // Opens the web from the part of listUrl up to and including the last slash.
-                SPWeb web = DeployerHelpers.OpenWebByUrl(listUrl.Substring(0, listUrl.LastIndexOf('/')+1));
+                web = DeployerHelpers.OpenWebByUrl(listUrl.Substring(0, listUrl.LastIndexOf('/')+1));
                 //fetch current property
                 TaxonomyField field = web.Lists[listName].Fields.GetField(propName) as TaxonomyField;
                 // With no new terms, or a field that is not a taxonomy field, nothing is read and
@@ -397,6 +398,10 @@ namespace Talnelio.Common.SPS2010Handler
             catch(Exception e)
             {
                 LogHelper.LogInfo(ResourceStrings.zm(0x345A), new object[] { propName, e });
+            }
+            finally
+            {
+                DeployerHelpers.DisposeWeb(web);
             }
             return allTerms;
         }
