@@ -43,11 +43,12 @@ namespace Talnelio.DE2.BusinessLogic
         public StartCreateNewPropertyCommand(InfoStoreVisualManager manager, InfoItem infoItem)
             : base(manager, infoItem)
         {
-            // The selected tree item is cast to PropertySetItem, so this constructor assumes any
-            // selection is a property set.
-            if (_manager.SelectedTreeItem != null)
+            // Only a PropertySetItem selection supplies a property set; any other selection
+            // leaves it null.
+            PropertySetItem selectedSetItem = _manager.SelectedTreeItem as PropertySetItem;
+            if (selectedSetItem != null)
             {
-                _propertySet = ((PropertySetItem)_manager.SelectedTreeItem).BaseInfoItemPropertySet;
+                _propertySet = selectedSetItem.BaseInfoItemPropertySet;
             }
         }
         #endregion
