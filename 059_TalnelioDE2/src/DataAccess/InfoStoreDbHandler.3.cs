@@ -351,11 +351,13 @@ namespace Talnelio.DE2.DataAccess
                 if (command == null)
                 {
                     string cmdText = String.Format("INSERT INTO {0} " +
-                        "({1}, {2}, {3}, {4}, {5}, {6}) " +
-                         "VALUES (@readOnly, @composite, @defaultSet, @isHidden, @compositeType, @extraData )",
+                        "({1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}) " +
+                         "VALUES (@name, @description, @readOnly, @composite, @defaultSet, @isHidden, @compositeType, @extraData )",
                         _propertySetsTable,
-                        _propertySetReadonlyColumn, _propertySetCompositeColumn, _propertySetDefaultColumn, _propertySetIsHiddenColumn, _propertySetTypeColumn, _propertySetExtraDataColumn);
+                        _propertySetNameColumn, _propertySetDescriptionColumn, _propertySetReadonlyColumn, _propertySetCompositeColumn, _propertySetDefaultColumn, _propertySetIsHiddenColumn, _propertySetTypeColumn, _propertySetExtraDataColumn);
                     command = DbBoundary.CreateDataCommand(cmdText);
+                    command.Parameters.Add(DbBoundary.CreateDataParameter(_propertySetNameColumn, "@name"));
+                    command.Parameters.Add(DbBoundary.CreateDataParameter(_propertySetDescriptionColumn, "@description"));
                     command.Parameters.Add(DbBoundary.CreateDataParameter(_propertySetReadonlyColumn, "@readOnly"));
                     command.Parameters.Add(DbBoundary.CreateDataParameter(_propertySetCompositeColumn, "@composite"));
                     command.Parameters.Add(DbBoundary.CreateDataParameter(_propertySetDefaultColumn, "@defaultSet"));
@@ -364,6 +366,9 @@ namespace Talnelio.DE2.DataAccess
                     command.Parameters.Add(DbBoundary.CreateDataParameter(_propertySetExtraDataColumn, "@extraData"));
                     DbBoundary.AddCommandToCache(cacheKeyWithExtraData, command);
                 }
+
+                DbBoundary.SetDataParameterValue(command, "@name", paramValues[0]);
+                DbBoundary.SetDataParameterValue(command, "@description", paramValues[1]);
             }
             else
             {
@@ -386,8 +391,7 @@ namespace Talnelio.DE2.DataAccess
                     DbBoundary.AddCommandToCache(cacheKeyWithoutExtraData, command);
                 }
 
-                // Only the command without the extra-data column has name and description
-                // parameters.
+                // Both command layouts have name and description parameters.
                 DbBoundary.SetDataParameterValue(command, "@name", paramValues[0]);
                 DbBoundary.SetDataParameterValue(command, "@description", paramValues[1]);
             }
