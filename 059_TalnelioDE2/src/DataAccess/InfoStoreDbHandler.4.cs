@@ -808,12 +808,16 @@ namespace Talnelio.DE2.DataAccess
                 dataCommand = DbBoundary.TryGetDataCommand(withExtraDataCommandKey);
                 if (dataCommand == null)
                 {
-                    // The extra-data form of the statement does not set the name or description
-                    // columns, so those are set only by the plain form below.
-                    string updateCommand = String.Format("UPDATE {0} SET {1} = @readOnly, {2} = @compositePropertySet, {3} = @setDefault, {4} = @isHidden, {5} = @extraData WHERE {6} = @id",
-                        _propertySetsTable, _propertySetReadonlyColumn, _propertySetCompositeColumn, _propertySetDefaultColumn, _propertySetIsHiddenColumn, _propertySetExtraDataColumn, _propertySetIdColumn);
+                    // The extra-data form of the statement sets the same columns as the plain form
+                    // below, and also the extra-data column.
+                    string updateCommand = String.Format("UPDATE {0} SET {1} = @name, {2} = @description, {3} = @readOnly, {4} = @compositePropertySet, {5} = @setDefault, {6} = @isHidden, {7} = @extraData WHERE {8} = @id",
+                        _propertySetsTable, _propertySetNameColumn, _propertySetDescriptionColumn, _propertySetReadonlyColumn, _propertySetCompositeColumn, _propertySetDefaultColumn, _propertySetIsHiddenColumn, _propertySetExtraDataColumn, _propertySetIdColumn);
 
                     dataCommand = DbBoundary.CreateDataCommand(updateCommand);
+                    dataCommand.Parameters.Add(
+                        DbBoundary.CreateDataParameter(_propertySetNameColumn, "@name"));
+                    dataCommand.Parameters.Add(
+                        DbBoundary.CreateDataParameter(_propertySetDescriptionColumn, "@description"));
                     dataCommand.Parameters.Add(
                         DbBoundary.CreateDataParameter(_propertySetReadonlyColumn, "@readOnly"));
                     dataCommand.Parameters.Add(
@@ -829,6 +833,9 @@ namespace Talnelio.DE2.DataAccess
 
                     DbBoundary.AddCommandToCache(withExtraDataCommandKey, dataCommand);
                 }
+
+                DbBoundary.SetDataParameterValue(dataCommand, "@name", values[0]);
+                DbBoundary.SetDataParameterValue(dataCommand, "@description", values[1]);
             }
             else
             {
