@@ -334,13 +334,13 @@ namespace Talnelio.DE2.DataAccess
                 // Get a copy of the executed commands
                 Dictionary<int, Command> dbIdToCommandMap = new Dictionary<int, Command>();
                 // Works on a clone so the executed collection can change while the reader is open.
-                // Dictionary.Add throws on two commands that share a DbId, for example two unsaved
-                // commands both with DbId 0, and that exception is not caught here.
+                // Commands that share a DbId, for example two unsaved commands both with DbId 0,
+                // keep only the last one in the map.
                 foreach (Command command1 in CloneCollection(_infoStore.ExecutedCommands))
                 {
                     if (command1 is IPersistentCommand)
                     {
-                        dbIdToCommandMap.Add(((IPersistentCommand)command1).DbId, command1);
+                        dbIdToCommandMap[((IPersistentCommand)command1).DbId] = command1;
                     }
                 }
 
@@ -434,9 +434,8 @@ namespace Talnelio.DE2.DataAccess
             CommandCollection localDirtyCommands = _deletedCommands;
             _deletedCommands = new CommandCollection();
 
-            // This cache key is shared with UpdateCommands and DeleteCommand. Whichever method
-            // runs first decides the parameter name, either "@id" or "@commandId". If
-            // DeleteCommand builds it first, setting "@id" here fails for every command.
+            // This cache key is shared with UpdateCommands and DeleteCommand, which all use the
+            // parameter name "@id".
             string sqlDeleteCommandParameterCommandName = "DeleteCommandFromParametersTableCommand" + _infoStore.Title;
             IDbCommand deleteParameterSqlCmd = DbBoundary.TryGetDataCommand(sqlDeleteCommandParameterCommandName);
 
@@ -546,9 +545,9 @@ namespace Talnelio.DE2.DataAccess
                 throw new InvalidOperationException();
             #endregion
 
-            // This cache key carries no store title, so every store shares the first SELECT that
-            // was built, with that store's table and column names.
-            IDbCommand selectParameterSqlCmd = DbBoundary.TryGetDataCommand("SelectCommandParametersCommand");
+            // The cache key carries the store title, so each store builds its own SELECT against
+            // its own table and column names.
+            IDbCommand selectParameterSqlCmd = DbBoundary.TryGetDataCommand("SelectCommandParametersCommand" + _infoStore.Title);
             if (selectParameterSqlCmd == null)
             {
                 string sql = string.Format("SELECT {0}, {1} FROM {2} WHERE {3}=@commandId ORDER BY {0}",
@@ -560,7 +559,7 @@ namespace Talnelio.DE2.DataAccess
                 selectParameterSqlCmd.Parameters.Add(
                     DbBoundary.CreateDataParameter(_commandParameterCommandIdColumn, "@commandId"));
 
-                DbBoundary.AddCommandToCache("SelectCommandParametersCommand", selectParameterSqlCmd);
+                DbBoundary.AddCommandToCache("SelectCommandParametersCommand" + _infoStore.Title, selectParameterSqlCmd);
             }
 
             string selectCommandCommandName = "SelectCommandOrderBySeqCommand" + _infoStore.Title;
@@ -724,20 +723,19 @@ namespace Talnelio.DE2.DataAccess
 
                 if (deleteParameterSqlCmd == null)
                 {
-                    // Uses the cache key shared with DeleteCommands and UpdateCommands, but with a
-                    // parameter named "@commandId". If another method built the entry first with
-                    // "@id", the set call below fails.
-                    string sql = string.Format("DELETE FROM {0} WHERE {1} = @commandId", _commandParametersTable, _commandParameterCommandIdColumn);
+                    // Uses the cache key shared with DeleteCommands and UpdateCommands, with the
+                    // same parameter named "@id".
+                    string sql = string.Format("DELETE FROM {0} WHERE {1} = @id", _commandParametersTable, _commandParameterCommandIdColumn);
 
                     deleteParameterSqlCmd = DbBoundary.CreateDataCommand(sql);
 
                     deleteParameterSqlCmd.Parameters.Add(
-                        DbBoundary.CreateDataParameter(_commandParameterCommandIdColumn, "@commandId"));
+                        DbBoundary.CreateDataParameter(_commandParameterCommandIdColumn, "@id"));
 
                     DbBoundary.AddCommandToCache(sqlDeleteCommandParameterCommandName, deleteParameterSqlCmd);
                 }
 
-                DbBoundary.SetDataParameterValue(deleteParameterSqlCmd, "@commandId", ((IPersistentCommand) command).DbId);
+                DbBoundary.SetDataParameterValue(deleteParameterSqlCmd, "@id", ((IPersistentCommand) command).DbId);
 
                 deleteParameterSqlCmd.ExecuteNonQuery();
 
@@ -746,18 +744,18 @@ namespace Talnelio.DE2.DataAccess
 
                 if (deleteCommandSqlCmd == null)
                 {
-                    string sql = string.Format("DELETE FROM {0} WHERE {1} = @commandId", _commandsTable,
+                    string sql = string.Format("DELETE FROM {0} WHERE {1} = @id", _commandsTable,
                                                _commandIdColumn);
 
                     deleteCommandSqlCmd = DbBoundary.CreateDataCommand(sql);
 
                     deleteCommandSqlCmd.Parameters.Add(
-                        DbBoundary.CreateDataParameter(_commandIdColumn, "@commandId"));
+                        DbBoundary.CreateDataParameter(_commandIdColumn, "@id"));
 
                     DbBoundary.AddCommandToCache(sqlDeleteCommandCommandName, deleteCommandSqlCmd);
                 }
 
-                DbBoundary.SetDataParameterValue(deleteCommandSqlCmd, "@commandId", ((IPersistentCommand)command).DbId);
+                DbBoundary.SetDataParameterValue(deleteCommandSqlCmd, "@id", ((IPersistentCommand)command).DbId);
 
                 deleteCommandSqlCmd.ExecuteNonQuery();
 
