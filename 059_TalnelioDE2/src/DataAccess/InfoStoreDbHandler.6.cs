@@ -285,12 +285,12 @@ namespace Talnelio.DE2.DataAccess
         {
             if (!_infoStore.IsLoading)
             {
-                // Removing a mapper that already has a pending change drops that change instead of
-                // recording Removed.
-                if (_modifiedMappers.ContainsKey(e.Mapper) == true)
+                // Removing a mapper still pending as Added drops that change. Otherwise Removed is
+                // recorded.
+                if (_modifiedMappers.ContainsKey(e.Mapper) == true && _modifiedMappers[e.Mapper] == ModificationType.Added)
                     _modifiedMappers.Remove(e.Mapper);
                 else
-                    _modifiedMappers.Add(e.Mapper, ModificationType.Removed);
+                    _modifiedMappers[e.Mapper] = ModificationType.Removed;
             }
         }
 
