@@ -296,13 +296,14 @@ namespace Talnelio.DE2.DataAccess
             IDbCommand updateAclCmd = this.DbBoundary.TryGetDataCommand(cmdKey);
             if (updateAclCmd == null)
             {
-                // The entries column name is written directly into the query, while the @aclEntry
-                // parameter is bound through _aclAclEntriesColumn.
-                string query = string.Format("UPDATE {0} SET {1} = @aclCompositeType, {2} = @aclCompositeId, {3} = @aclInheritFromParent, AclEntry = @aclEntry WHERE {4} = @aclId",
+                // The entries column name comes from _aclAclEntriesColumn, which also binds the
+                // @aclEntry parameter.
+                string query = string.Format("UPDATE {0} SET {1} = @aclCompositeType, {2} = @aclCompositeId, {3} = @aclInheritFromParent, {4} = @aclEntry WHERE {5} = @aclId",
                     this._aclTable,
                     this._aclCompositeTypeColumn,
                     this._aclCompositeIdColumn,
                     this._aclInheritFromParentColumn,
+                    this._aclAclEntriesColumn,
                     this._aclIdColumn);
 
                 updateAclCmd = this.DbBoundary.CreateDataCommand(query);
