@@ -229,16 +229,16 @@ namespace Talnelio.DE2.DataAccess
                 }
             _progressStatusIndicator.Status = "Loading permissions mappings for " + _infoStore.Title;
 
-            // This cache key does not include the store title, unlike the insert, delete and ACL
-            // keys, so the first handler to build this command sets its table for every later
-            // caller.
-            IDbCommand command = DbBoundary.TryGetDataCommand("SelectPermissionMapperCommand");
+            // This cache key includes the store title, like the insert, delete and ACL keys, so
+            // each handler builds and caches this command against its own table.
+            string commandKey = "SelectPermissionMapperCommand" + _infoStore.Title;
+            IDbCommand command = DbBoundary.TryGetDataCommand(commandKey);
 
             if (command == null)
                 {
                 string cmdText = string.Format("SELECT * FROM {0}", _permissionMappingTable);
                 command = DbBoundary.CreateDataCommand(cmdText);
-                DbBoundary.AddCommandToCache("SelectPermissionMapperCommand", command);
+                DbBoundary.AddCommandToCache(commandKey, command);
                 }
 
             using (IDataReader reader = command.ExecuteReader())
@@ -321,7 +321,7 @@ namespace Talnelio.DE2.DataAccess
                 return;
             _progressStatusIndicator.Status = "Loading security entities mappings for " + _infoStore.Title;
 
-            // This key is also shared across stores; see the permission mapper select.
+            // This key is shared across stores.
             IDbCommand command = DbBoundary.TryGetDataCommand("SelectSecurityEntityMapperCommand");
             if (command == null)
                 {
@@ -384,14 +384,15 @@ namespace Talnelio.DE2.DataAccess
             if (!_entityMappingSet)
                 return;
 
-            IDbCommand command = DbBoundary.TryGetDataCommand("SelectSecurityEntityMapperPairCommand");
+            string commandKey = "SelectSecurityEntityMapperPairCommand" + _infoStore.Title;
+            IDbCommand command = DbBoundary.TryGetDataCommand(commandKey);
 
             if (command == null)
                 {
                 string cmdText = string.Format("SELECT * FROM {0} WHERE {1} = @mapperId", _entityMappingPairTable, _entityMappingPairMapperIDColumn);
                 command = DbBoundary.CreateDataCommand(cmdText);
                 command.Parameters.Add(DbBoundary.CreateDataParameter(_entityMappingPairMapperIDColumn, "@mapperId"));
-                DbBoundary.AddCommandToCache("SelectSecurityEntityMapperPairCommand", command);
+                DbBoundary.AddCommandToCache(commandKey, command);
                 }
             DbBoundary.SetDataParameterValue(command, "@mapperId", mapping.Id);
 
