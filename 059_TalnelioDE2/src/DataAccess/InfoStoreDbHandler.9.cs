@@ -288,6 +288,7 @@ namespace Talnelio.DE2.DataAccess
 
             // The old row is deleted first, then the pair is saved again under mapperId.
             RemoveSecurityEntityMappingPair(pair);
+            pair.Id = 0;
             SaveSecurityEntityMappingPair(mapperId, pair);
         }
 
