@@ -44,10 +44,10 @@ namespace Talnelio.DE2.DataAccess
                 int containerTypeOrdinal = reader.GetOrdinal(_propertySetTypeColumn.ColumnName);
                 int extraDataOrdinal = reader.GetOrdinal(_propertySetExtraDataColumn.ColumnName);
 
-                bool dataFound = false;
+                bool dataFound = reader.Read();
                 if (!importingFromFile)
                 {
-                    if(dataFound = reader.Read())
+                    if(dataFound)
                         _infoStore.ClearPropertySets();
                 }
 
@@ -89,10 +89,7 @@ namespace Talnelio.DE2.DataAccess
                                         catch
                                         {
                                             Log.WriteLine(LogLevel.Warning, LogName, "Failed deserializing extradata of property set from Xml");
-                                            if (!string.IsNullOrEmpty(propExtraDataXml))
-                                                propertySetExtraData = Utils.DeserializeFromXml<InfoItemPropertySetExtraData>(propExtraDataXml);
-                                            else
-                                                propertySetExtraData = Utils.DeserializeBinary(propertyExtraData as byte[]) as InfoItemPropertySetExtraData;
+                                            propertySetExtraData = Utils.DeserializeBinary(propertyExtraData as byte[]) as InfoItemPropertySetExtraData;
                                         }
                                         if (!string.IsNullOrEmpty(propertySetExtraData.NameProperty))
                                         {
@@ -107,7 +104,7 @@ namespace Talnelio.DE2.DataAccess
                                 }
                             }
 
-                            if (extraDataOrdinal == -1 || (propertySetExtraData != null && string.IsNullOrEmpty(propertySetExtraData.NameProperty)))
+                            if (extraDataOrdinal == -1 || propertySetExtraData == null || string.IsNullOrEmpty(propertySetExtraData.NameProperty))
                             {
                                 name = reader.GetString(nameOrdinal);
                                 description = reader.GetString(descriptionOrdinal);
@@ -167,7 +164,7 @@ namespace Talnelio.DE2.DataAccess
                                     _idToPropertySet.Add(psId, propertySet);
                                 }
                             }
-                            if (extraDataOrdinal > -1)
+                            if (propertySetExtraData != null)
                             {
                                 propertySet.IsTemplate = propertySetExtraData.IsTemplate;
                                 string displayNamePropertyName = propertySetExtraData.DisplayNameProperty;
