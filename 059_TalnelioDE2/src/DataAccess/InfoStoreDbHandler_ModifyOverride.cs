@@ -316,6 +316,8 @@ namespace Talnelio.DE2.DataAccess
             }
             catch (Exception ex)
             {
+                DbBoundary.RollbackTransaction();
+
                 // Builds a readable description of the failed command, such as "DeleteItemCommand:
                 // a, null".
                 string str = dde.GetType().Name;
