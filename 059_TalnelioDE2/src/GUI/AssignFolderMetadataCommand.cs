@@ -81,10 +81,10 @@ namespace Talnelio.DE2.GUI
             foreach (InfoItemPropertySet propertySet in parent.ChildrenPropertySets)
             {
                 propertySets.Add(propertySet);
+                propSetNames.AddRange(propertySet.Keys);
             }
-            // Only sets found on descendants add their keys to propSetNames. The selected item's
-            // own sets are added to propertySets first, so their keys are never passed to the
-            // form.
+            // Each set adds its keys to propSetNames once. The selected item's own sets are added
+            // to propertySets first, and sets found on descendants are added after them.
             foreach (CompositeInfoItem item in parent.AllCompositeDescendants)
             {
                 foreach (InfoItemPropertySet propertySet in item.ChildrenPropertySets)
