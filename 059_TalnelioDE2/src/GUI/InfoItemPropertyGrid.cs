@@ -689,6 +689,10 @@ namespace Talnelio.DE2.GUI
 
             if (_infoItems != null && _infoItems.Equals(newItems) && !forceRefresh)
             {
+                foreach (InfoItem item in newItems)
+                {
+                    item.InfoItemModified -= OnInfoItemModified;
+                }
                 return;
             }
 
@@ -912,7 +916,7 @@ namespace Talnelio.DE2.GUI
 
             decimal percentValue;
             // Divides a percentage back by 100 for validation only; e.Value keeps the typed number
-            // until the number branch below.
+            // and is divided per item in the number branch below.
             if (property.PropertyType == PropertyType.Number && property.IsPercentage && e.Value != null && decimal.TryParse(e.Value.ToString(), out percentValue))
             {
                 value = percentValue / 100;
@@ -947,7 +951,7 @@ namespace Talnelio.DE2.GUI
 
             // The "0;#(None)" lookup choice means no value and is stored as null when the field
             // may be empty.
-            if (property.PropertyType == PropertyType.Lookup && property.CanBeEmpty && e.Value.ToString().Equals("0;#(None)", StringComparison.InvariantCultureIgnoreCase))
+            if (property.PropertyType == PropertyType.Lookup && property.CanBeEmpty && e.Value != null && e.Value.ToString().Equals("0;#(None)", StringComparison.InvariantCultureIgnoreCase))
             {
                 e.Value = null;
             }
@@ -1043,35 +1047,43 @@ namespace Talnelio.DE2.GUI
                         else if (e.Value.GetType() == typeof(string[]) &&
                             t == typeof(string))
                         {
-                            // A list given for a single-value field keeps only its first entry and
-                            // calls the method again; this call runs the write loop for all items.
+                            // A list given for a single-value field keeps only its first entry,
+                            // which is trimmed and written to this item when it differs.
                             string id = (e.Value as string[])[0];
-                            e.Value = id;
-                            OnPropertySetValue(sender, e);
+                            if (id != null)
+                                id = id.Trim();
+                            if (id == null || storeValue == null || String.Compare(id, storeValue.ToString(), false) != 0)
+                                itemViewItem.SourceItem.SetPropertyValue(property, id, true, false);
                         }
                         else if (e.Value is string &&
                             t == typeof(string[]))
                         {
                             // A single string given for a list field is wrapped in a one-entry
-                            // array and handled again the same way.
+                            // array and written to this item when it differs; a new entry is
+                            // passed on so the store can add that user.
                             string[] values = new string[1];
                             values[0] = e.Value as string;
-                            e.Value = values;
-                            OnPropertySetValue(sender, e);
+                            List<string> oldValues = storeValue == null ? new List<string>(0) : new List<string>(storeValue as string[]);
+                            if (oldValues.Count != 1 || !oldValues.Contains(values[0]))
+                            {
+                                itemViewItem.SourceItem.SetPropertyValue(property, values, true, false);
+                                if (!oldValues.Contains(values[0]))
+                                    AddNeededUsers(itemViewItem, new List<string>(values));
+                            }
                         }
                         else if (property.PropertyType == PropertyType.Number)
                         {
                             if (property.IsPercentage)
                             {
                                 decimal newPercentValue;
+                                object percentStoreValue = e.Value;
                                 if (decimal.TryParse(e.Value.ToString(), out newPercentValue))
                                 {
-                                    // e.Value is shared, so this division repeats for each
-                                    // selected item, e.g. 50 becomes 0.5 for the first and 0.005
-                                    // for the second.
-                                    e.Value = newPercentValue / 100;
+                                    // e.Value is shared, so the division is kept per item,
+                                    // e.g. 50 becomes 0.5 for every selected item.
+                                    percentStoreValue = newPercentValue / 100;
                                 }
-                                itemViewItem.SourceItem.SetPropertyValue(property, e.Value, true, false);
+                                itemViewItem.SourceItem.SetPropertyValue(property, percentStoreValue, true, false);
                             }
                             else
                             {
@@ -1121,6 +1133,12 @@ namespace Talnelio.DE2.GUI
           {
               if(disposing)
               {
+                  ShowItems(null, null);
+                  if (_infoProject != null)
+                  {
+                      _infoProject.InfoStoreRemoved -= _infoProject_InfoStoreRemoved;
+                      _infoProject = null;
+                  }
                   _bagPropertyToProperty.Clear();
                   if (_infoStores != null)
                   {
