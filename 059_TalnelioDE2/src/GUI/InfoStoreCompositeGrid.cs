@@ -187,11 +187,10 @@ namespace Talnelio.DE2.GUI
             }
             if (itemsToAdd.Count > 0)
             {
-                // New items are built off the UI thread. AddAndUpdateInfoItemsOnMainThread
-                // marshals only the final list view insertion, and it drops everything if a refill
-                // changed the version meanwhile.
-                Thread infoItemModifiedThread = new Thread(() => AddAndUpdateInfoItemsOnMainThread(itemsToAdd, _currVersion));
-                infoItemModifiedThread.Start();
+                // New items are built on the UI thread through BeginInvoke, and
+                // AddAndUpdateInfoItemsOnMainThread drops everything if a refill changed the
+                // version meanwhile.
+                BeginInvoke((AddAndUpdateInfoItemsOnMainThreadDelegate)AddAndUpdateInfoItemsOnMainThread, itemsToAdd, _currVersion);
             }
 
             itemsToUpdate.Clear();
@@ -441,11 +440,14 @@ namespace Talnelio.DE2.GUI
 
             if (_composite != null)
             {
-                // An empty composite still gets its columns from the first children property set.
-                // This assumes that set exists whenever there are no children.
+                // An empty composite still gets its columns from the first children property set,
+                // or from its own set when there is none.
                 if (_composite.ChildCount == 0)
                 {
-                    AddPropertySet(_composite.ChildrenPropertySets[0]);
+                    if (_composite.ChildrenPropertySets.Count > 0)
+                        AddPropertySet(_composite.ChildrenPropertySets[0]);
+                    else
+                        AddPropertySet(_composite.PropertySet);
                     if (InvokeRequired)
                     {
                         Invoke(new ThreadStart(ShowHorizontalScrollbar));
@@ -755,9 +757,8 @@ namespace Talnelio.DE2.GUI
                             if (existingItem == null)
                             {
                                 // A new item that is filtered out is skipped. An existing older
-                                // version is unmapped before the filter check, so RemoveInfoItem
-                                // finds nothing under the new item and the old row remains in
-                                // _listItemToItem.
+                                // version is removed through RemoveInfoItem when the newer one is
+                                // filtered out.
                                 if (item.IsFiltered)
                                     break;
 
@@ -770,13 +771,14 @@ namespace Talnelio.DE2.GUI
                             else if (Util.CompareVersions(item.Version, existingItem.Version) > 0)
                             {
                                 lvi = _itemToListItem[existingItem];
-                                _itemToListItem.Remove(existingItem);
 
                                 if (item.IsFiltered)
                                 {
-                                    RemoveInfoItem(item, _currVersion);
+                                    RemoveInfoItem(existingItem, _currVersion);
                                     break;
                                 }
+
+                                _itemToListItem.Remove(existingItem);
 
                                 _itemToListItem.Add(item, lvi);
                                 _listItemToItem[lvi] = item;
@@ -947,6 +949,7 @@ namespace Talnelio.DE2.GUI
                         // Display "Today" in case of "today" DateTime value (instead of the visual mode text)
                         if (item is PropertyItem && prop.Name == PropertiesInfoStore.DefaultValueProperty.Name
                             && ((PropertyItem)item).InfoItemProperty.PropertyType == PropertyType.DateTime
+                            && ((PropertyItem)item).InfoItemProperty.DefaultValue != null
                             && (DateTime)((PropertyItem)item).InfoItemProperty.DefaultValue == Talnelio.Common.Utils.DateTimeTodayValueIndication)
                             strValue = "Today";
                         if (prop.PropertyType == PropertyType.DateTime && prop.DefaultValue != null && (DateTime)prop.DefaultValue == Talnelio.Common.Utils.DateTimeTodayValueIndication && strValue == prop.DefaultValue.ToString())
