@@ -202,7 +202,7 @@ namespace Talnelio.DE2.GUI
 
 			// Records the column count before any column is added, so the catch block can trim
 			// back to this point and retry the whole set.
-			int colIndexBeforeMergingPropertySets = 0;
+			int colIndexBeforeMergingPropertySets = base.Columns.Count;
 			try
 			{
 				if (propertySet != this.EmptyPropertySet)
@@ -280,6 +280,7 @@ namespace Talnelio.DE2.GUI
 				// keeps repeating recurses without limit.
 				System.Threading.Thread.Sleep(200); // the item refreshing by other thread, dont bother to refresh.
 				this.RemoveAddedColumns(propertySet, colIndexBeforeMergingPropertySets);
+				_propertySets.Remove(propertySet);
 				this.AddPropertySet(propertySet, excludeProperties);
 			}
 		}
@@ -287,7 +288,7 @@ namespace Talnelio.DE2.GUI
 		private void RemoveAddedColumns(Talnelio.DE2.BusinessLogic.InfoItemPropertySet propertySet, int colIndexBeforeMergingPropertySets)
 		{
 			// remove the added column, and the placeholders (maybe there are be some).
-			while (this.Columns.Count > colIndexBeforeMergingPropertySets + 1)
+			while (this.Columns.Count > colIndexBeforeMergingPropertySets)
 			{
 				this.Columns.RemoveAt(this.Columns.Count - 1);
 				_columnToInfoItemProperties.RemoveKey(this.Columns.Count);
