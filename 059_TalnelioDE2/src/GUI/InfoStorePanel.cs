@@ -358,7 +358,7 @@ namespace Talnelio.DE2.GUI {
 
             // Edits in the tree when the tree has focus or the item has no row in the grid (for
             // example a folder that is not in the current listing); otherwise edits the grid row.
-            if (_tree.Focused || _grid.GetInfoItemGridItem(item) == null)
+            if (_tree.Focused || _grid == null || _grid.GetInfoItemGridItem(item) == null)
             {
                 TreeNode node = _tree.GetInfoItemNode(item);
                 if (node != null) {
