@@ -361,7 +361,13 @@ namespace Talnelio.DE2.GUI
             // If nothing was selected before, the first root is selected so the view never opens
             // without a selection when it has nodes.
             if (selectedItem != null)
-                SelectInfoItem(selectedItem);
+            {
+                try
+                {
+                    SelectInfoItem(selectedItem);
+                }
+                catch (ArgumentException) { }
+            }
             else if (this.Nodes.Count > 0)
                 this.SelectedNode = this.Nodes[0];
 
@@ -591,21 +597,24 @@ namespace Talnelio.DE2.GUI
                         itemsToRemove.Clear();
                     }
                 }
-                lock (_itemsToMove)
+                lock (_itemsToRemove)
                 {
-                    if (_itemsToMove.Count > 0)
+                    lock (_itemsToMove)
                     {
-                        List<InfoItem> itemsToMove = _itemsToMove;
-                        _itemsToMove = new List<InfoItem>();
-
-                        // A move rebuilds the node: the old one is removed with its subtree and
-                        // the item is added again under its present parent.
-                        foreach (CompositeInfoItem item in itemsToMove)
+                        if (_itemsToMove.Count > 0)
                         {
-                            RemoveItem(item);
-                            AddItem(item);
+                            List<InfoItem> itemsToMove = _itemsToMove;
+                            _itemsToMove = new List<InfoItem>();
+
+                            // A move rebuilds the node: the old one is removed with its subtree and
+                            // the item is added again under its present parent.
+                            foreach (CompositeInfoItem item in itemsToMove)
+                            {
+                                RemoveItem(item);
+                                AddItem(item);
+                            }
+                            itemsToMove.Clear();
                         }
-                        itemsToMove.Clear();
                     }
                 }
                 // Selection is retried here when SelectInfoItem deferred it. Any failure, such as
