@@ -2,6 +2,8 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using Talnelio.Common;
 using Talnelio.Common.Interop.WinApi;
 using Talnelio.Common.LongPath;
@@ -102,6 +104,9 @@ namespace Talnelio.DE2.GUI
         // time the Open command is used
         private static string _cachedDefaultBrowser;
 
+        [DllImport("shell32.dll", EntryPoint = "FindExecutableA", CharSet = CharSet.Ansi)]
+        private static extern int FindExecutableToBuffer(string lpFile, string lpDirectory, StringBuilder lpResult);
+
         /// <summary>
         /// Finds the executable associated with .html files by writing a throwaway file to the temp
         /// folder and asking the shell. Returns null on any exception or when the shell result is
@@ -116,9 +121,9 @@ namespace Talnelio.DE2.GUI
 
             int result;
             const int sizebuffer = 256;
-            // Buffer of 256 spaces for the native call to write into. The result is trimmed before
+            // Buffer of 256 characters for the native call to write into. The result is trimmed before
             // it is cached.
-            string defaultBrowser = new string(' ', sizebuffer);
+            StringBuilder defaultBrowser = new StringBuilder(sizebuffer);
             string workingFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".html");
             try
             {
@@ -128,7 +133,7 @@ namespace Talnelio.DE2.GUI
                     sw.Close();
                 }
 
-                result = Shell32Dll.FindExecutableA(workingFile, "", defaultBrowser);
+                result = FindExecutableToBuffer(workingFile, "", defaultBrowser);
                 File.Delete(workingFile);
             }
             catch
@@ -141,7 +146,7 @@ namespace Talnelio.DE2.GUI
                 return null;
             }
 
-            _cachedDefaultBrowser = defaultBrowser.Trim();
+            _cachedDefaultBrowser = defaultBrowser.ToString().Trim();
             return _cachedDefaultBrowser;
         }
 
