@@ -90,9 +90,8 @@ namespace Talnelio.DE2.GUI
             object str2 = _getStringMethod.Invoke(obj2, null);
 
             int ret = System.Collections.Comparer.Default.Compare(str1, str2);
-            // The result is multiplied by the enum value, so this assumes Ascending and Descending
-            // map to values of opposite sign.
-            return (int)_sortOrder * ret;
+            // Descending negates the result; otherwise the result is multiplied by the enum value.
+            return _sortOrder == SortOrder.Descending ? -ret : (int)_sortOrder * ret;
         }
         #endregion
     }
