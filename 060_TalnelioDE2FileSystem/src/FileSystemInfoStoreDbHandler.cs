@@ -885,8 +885,8 @@ namespace Talnelio.DE2.FileSystem
 
         /// <summary>
         /// Deletes files first and then folders, for the given folder and all its descendants,
-        /// using one IN list. Example: ids 5, 8 and 9 give "5 ,8 ,9". Only the top folder is
-        /// removed from the id maps; descendants stay in them. Every descendant must be in
+        /// using one IN list. Example: ids 5, 8 and 9 give "5 ,8 ,9". The folder, its descendant
+        /// folders and their files are removed from the id maps. Every descendant must be in
         /// _folderToId, or the lookup throws before anything is deleted.
         /// </summary>
         protected void DeleteFolder(FileSystemFolder folder)
@@ -899,6 +899,20 @@ namespace Talnelio.DE2.FileSystem
             int[] delidsarr = delids.ToArray();
             _folderToId.Remove(folder);
             _idToFolder.Remove(folderId);
+            foreach (FileSystemFolder subFolder in subFolders)
+            {
+                _idToFolder.Remove(_folderToId[subFolder]);
+                _folderToId.Remove(subFolder);
+            }
+            foreach (FileSystemFolder removedFolder in new[] { folder }.Concat(subFolders))
+            {
+                foreach (var fsItem in removedFolder)
+                {
+                    var fsFile = fsItem as FileSystemFile;
+                    if (fsFile != null)
+                        _idToFile.Remove(fsFile.Id);
+                }
+            }
 
             try
             {
