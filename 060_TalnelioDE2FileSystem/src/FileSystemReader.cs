@@ -337,13 +337,13 @@ namespace Talnelio.DE2.FileSystem
 
                         // Modified
                         var lwt = Talnelio.Common.LongPath.LongPathDirectory.GetCreationAccessAndModifiedDates(directoryUrl)[2];
-                        // Here the date is truncated before ToUniversalTime is applied, whereas
-                        // the root converts first and then truncates.
-                        thisFolder.Properties[FileSystemInfoStore.ModifiedProperty.Name] = GetUTCDateTimeIgnoringMilliSecond(lwt).ToUniversalTime();
+                        // As for the root, the date is converted to UTC first and then
+                        // truncated.
+                        thisFolder.Properties[FileSystemInfoStore.ModifiedProperty.Name] = GetUTCDateTimeIgnoringMilliSecond(lwt.ToUniversalTime());
 
                         // Creation
                         var ct = Talnelio.Common.LongPath.LongPathDirectory.GetCreationAccessAndModifiedDates(directoryUrl)[0];
-                        thisFolder.Properties[FileSystemInfoStore.CreatedProperty.Name] = GetUTCDateTimeIgnoringMilliSecond(ct).ToUniversalTime();
+                        thisFolder.Properties[FileSystemInfoStore.CreatedProperty.Name] = GetUTCDateTimeIgnoringMilliSecond(ct.ToUniversalTime());
 
                         try
                         {
@@ -435,6 +435,10 @@ namespace Talnelio.DE2.FileSystem
                 ReadFile(url, modificationFilter, creationFilter, accessFilter, newFolders, readingNewRoot, localNewItems,
                     currCmd, fileUrl, filterActivated, urlsToFolders);
             });
+
+            if (currCmd != null && currCmd.RequiresProgressStatusIndicator && currCmd.CurrentSubIndicator.StopSignaled)
+                return null;
+
             failedItems = _failedFiles;
 
             return retVal;
@@ -522,13 +526,13 @@ namespace Talnelio.DE2.FileSystem
                                 if (thisFile != null && !readingNewRoot &&
                                     !newFolders.ContainsKey(parentFolder))
                                 {
-                                    localNewItems.Add(thisFile);
+                                    lock (localNewItems) localNewItems.Add(thisFile);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 Talnelio.Common.Log.WriteLine(LogLevel.Warning, LogName, "Error while creating file " + fileUrl, (object)ex);
-                                _failedFiles.Add(fileUrl);
+                                lock (_failedFiles) _failedFiles.Add(fileUrl);
                             }
 
                             if (thisFile != null)
@@ -559,13 +563,13 @@ namespace Talnelio.DE2.FileSystem
                 catch (Exception ex)
                 {
                     Talnelio.Common.Log.WriteLine(LogLevel.Warning, LogName, "Error while reading file " + fileUrl, (object)ex);
-                    _failedFiles.Add(fileUrl);
+                    lock (_failedFiles) _failedFiles.Add(fileUrl);
                 }
             }
             catch (Exception ex)
             {
                 Talnelio.Common.Log.WriteLine(LogLevel.Warning, LogName, "Error while reading file " + fileUrl, ex);
-                _failedFiles.Add(fileUrl);
+                lock (_failedFiles) _failedFiles.Add(fileUrl);
             }
         }
 
@@ -575,7 +579,7 @@ namespace Talnelio.DE2.FileSystem
         /// </summary>
         private void LogFailedFile(string path, string reason)
         {
-            _failedFiles.Add(path + "\t" + reason);
+            lock (_failedFiles) _failedFiles.Add(path + "\t" + reason);
             Talnelio.Common.Log.WriteLine(LogLevel.Warning, LogName, "{0}\tFailed reading file\t{1}\t{2}", this.GetType().Name, path, reason);
         }
 
