@@ -63,7 +63,7 @@ namespace Talnelio.DE2.FileSystem
   
 					// The value comes from the untrimmed line, so spaces after '=' are kept, as
 					// are trailing ones.
-					String v = line.Substring(pos + 1);
+					String v = line.Substring(line.IndexOf('=') + 1);
   
                     if(!string.IsNullOrEmpty(v))
                     {
