@@ -455,6 +455,11 @@ namespace Talnelio.DE2.FileSystem
                 ReadFile(url, modificationFilter, creationFilter, accessFilter, newFolders, readingNewRoot, localNewItems, currCmd, fileUrl, filterActivated, urlsToFolders);
             });
 
+            if(currCmd != null && currCmd.RequiresProgressStatusIndicator && currCmd.CurrentSubIndicator.StopSignaled)
+            {
+                return null;
+            }
+
             failedItems = _failedFiles;
 
             return root;
@@ -533,7 +538,7 @@ namespace Talnelio.DE2.FileSystem
                             catch(Exception ex)
                             {
                                 Log.WriteLine(LogLevel.Info, LogName, "Error while creating file " + fileUrl, ex);
-                                _failedFiles.Add(fileUrl);
+                                lock(_failedFiles) _failedFiles.Add(fileUrl);
                             }
                             
                             if (newFile != null)
@@ -565,13 +570,13 @@ namespace Talnelio.DE2.FileSystem
                 catch(Exception ex)
                 {
                     Log.WriteLine(LogLevel.Info, LogName, "Error while reading file " + fileUrl, ex);
-                    _failedFiles.Add(fileUrl);
+                    lock(_failedFiles) _failedFiles.Add(fileUrl);
                 }
             }
             catch (Exception ex)
             {
                 Log.WriteLine(LogLevel.Info, LogName, "Error while reading file " + fileUrl, ex);
-                _failedFiles.Add(fileUrl);
+                lock(_failedFiles) _failedFiles.Add(fileUrl);
             }
         }
 
@@ -604,7 +609,7 @@ namespace Talnelio.DE2.FileSystem
         /// </summary>
         private void LogFailedFile(string path, string reason)
         {
-            _failedFiles.Add(path + "\t" + reason);
+            lock(_failedFiles) _failedFiles.Add(path + "\t" + reason);
             Log.WriteLine(LogLevel.Info, LogName, "{0}" + "\t" + "Failed reading file" + "\t" + "{1}" + "\t" + "{2}", GetType().Name, path, reason);
         }
 
