@@ -49,7 +49,7 @@ namespace Talnelio.DE2.Main.Db
                 }
                 File.Copy(_fileName, backupFilename);
                 File.Delete(_fileName);
-                SqlCeEngine engine = new SqlCeEngine(string.Format("Data Source=\"{0}\"{1}{2};max database size=4091;temp file max size=4091", _fileName + ".SQLCE30.bak",
+                SqlCeEngine engine = new SqlCeEngine(string.Format("Data Source=\"{0}\"{1}{2};max database size=4091;temp file max size=4091", backupFilename,
                                                                    string.Format(";password='{0}'",
                                                                                  InfoProjectHelper.GetDbPassword()),
                                                                    ";mode=Read Write"));
@@ -297,7 +297,7 @@ namespace Talnelio.DE2.Main.Db
                 bool succeeded = ConvertVersion26_2ExtraData();
                 if (succeeded)
                 {
-                    ConvertVersion26_3();
+                    succeeded = ConvertVersion26_3();
                 }
                 return succeeded;
             }
@@ -402,7 +402,7 @@ namespace Talnelio.DE2.Main.Db
                 bool succeeded = ConvertVersion26_3_ModifyPropertySetCommands();
                 if (succeeded)
                 {
-                    ConvertVersion26_4();
+                    succeeded = ConvertVersion26_4();
                 }
                 return succeeded;
             }
