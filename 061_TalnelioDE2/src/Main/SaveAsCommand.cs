@@ -204,14 +204,12 @@ namespace Talnelio.DE2.Main
 					}
 					catch (System.Exception exception)
 					{
-						// A copy error counts as a failure only when the source file is read-only;
-						// other errors are ignored here.
-						if (fileInfo.IsReadOnly)
-						{
-							_succeeded = false;
-							_exitMessage = exception.Message;
-							base.Exception = exception;
-						}
+						// Any copy error counts as a failure and stops the command before the
+						// project is pointed at the new location.
+						_succeeded = false;
+						_exitMessage = exception.Message;
+						base.Exception = exception;
+						return;
 					}
 				}
 				// From here the project points at the new file, and logging and the database
@@ -239,7 +237,7 @@ namespace Talnelio.DE2.Main
                 }
 
                 new SaveProjectCommand(_currProject).Execute();
-				// Success is set here even when the .tde copy above reported a failure.
+				// A failed .tde copy has already returned above, so success is set here.
 				_succeeded = true;
 			}
 			catch (System.Exception ex)
