@@ -85,8 +85,8 @@ namespace Talnelio.DE2.SPS2003
             {
                 parameters.Add(this.FirstItem.InfoStore.GetType().ToString());
                 parameters.Add(this.FirstItem.InfoStore.Location.ToString());
-                // Throws if _sourceFile was never restored by SetProperties.
-                parameters.Add(_sourceFile.Url);
+                // Null if _sourceFile was never restored by SetProperties.
+                parameters.Add(_sourceFile?.Url);
                 parameters.Add(this.FirstItem.Url);
             }
             return parameters;
