@@ -313,8 +313,8 @@ namespace Talnelio.DE2.SPS2003
 
                         if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2013Online)
                         {
-                            // SPS2013Online accepts only major version 14.
-                            if (majorVersion != 14)
+                            // SPS2013Online accepts major version 14 or later.
+                            if (majorVersion < 14)
                                 wrongVersion = true;
                         }
                         if (_reader.InfoStore.InfoStoreType == InfoStoreType.SPS2016)
