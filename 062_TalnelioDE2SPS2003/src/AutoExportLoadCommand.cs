@@ -71,9 +71,10 @@ namespace Talnelio.DE2.SPS2003
                 string message = string.Format("Failed exporting source due to {0}", errrormessage);
                 AutoMigrationServiceClient.Fetch(x => x.UpdateExportStatusByPath(this.InfoStore.InfoProject.ProjectFilePath, Talnelio.Common.SPOMigration.ServiceAndDataContract.MigrationPlanStatus.Failed), true);
                 AutoMigrationServiceClient.Fetch(x => x.UpdateMigrationPlanStatus(this.InfoStore.InfoProject.ProjectFilePath, Talnelio.Common.SPOMigration.ServiceAndDataContract.MigrationPlanStatus.Failed, message), true);
-                // Application.Exit only asks the message loop to close; it does not return, so the
-                // code below still runs with a path that may be unusable.
+                // Application.Exit only asks the message loop to close, so the command returns
+                // here rather than running the code below with a path that may be unusable.
                 System.Windows.Forms.Application.Exit();
+                return false;
             }
 
             // With an item, its existing root folder is removed first and the load runs from the
