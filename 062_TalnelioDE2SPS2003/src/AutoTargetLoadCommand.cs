@@ -103,9 +103,9 @@ namespace Talnelio.DE2.SPS2003
                     return false;
                 }
             }
-            // An item that is not broken but has children counts as loaded. LoadExecuted is raised
-            // without any reading.
-            if (target.IsBroken || target.ChildCount==0)
+            // The target itself, when not broken and with children, counts as loaded. LoadExecuted
+            // is raised without any reading.
+            if (target.IsBroken || target.ChildCount==0 || targetUrl != originalUrl)
             {
                 // Remembered so that a second walk landing on the same ancestor is detected as no
                 // progress.
@@ -243,7 +243,7 @@ namespace Talnelio.DE2.SPS2003
         {
 
             // A global error ends the run with a Failed status. Application.Exit does not stop
-            // this method, so the code below still executes.
+            // this method, so it returns explicitly.
             if (AutoMigration.ErrorType!=null)
             {
                var message= $"Failed loading items on site collection URL '{this._rootItem.Url}'";
@@ -252,6 +252,7 @@ namespace Talnelio.DE2.SPS2003
                     x.UpdateMigrationPlanStatus(this.InfoStore.InfoProject.ProjectFilePath,
                         MigrationPlanStatus.Failed, message), true);
                 Application.Exit();
+                return;
             }
 
 
