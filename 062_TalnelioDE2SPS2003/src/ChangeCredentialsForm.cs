@@ -122,7 +122,7 @@ namespace Talnelio.DE2.SPS2003
 			{
 				// These store types cannot use the Windows logon user, so the other-user option
 				// has to stay selected.
-				this.radioButtonCurrentUser.Checked = false;
+				this.radioButtonOtherUser.Checked = true;
 				this.radioButtonCurrentUser.Enabled = false;
 			}
 
@@ -357,7 +357,7 @@ namespace Talnelio.DE2.SPS2003
 			this.textBoxServerAddress.Name = "textBoxServerAddress";
 			this.textBoxServerAddress.Size = new System.Drawing.Size(227, 20);
 			this.textBoxServerAddress.TabIndex = 1;
-			this.textBoxServerAddress.Enabled = false;
+			this.textBoxServerAddress.Enabled = true;
 			this.textBoxServerAddress.TextChanged += new EventHandler(this.OnServerAddressTextChanged);
 			this.timer1.Enabled = true;
 			this.timer1.Tick += new EventHandler(this.timer1_Tick);
