@@ -107,6 +107,7 @@ namespace Talnelio.DE2.SPS2003.Commands
                         continue;
                     }
                     var list = new List<SPS2003File>();
+                    bool versionFailed = false;
                     // Results run oldest-first, while versionsList holds the newest version first,
                     // so k walks backward. With 3 results, result 0 maps to currVersions[2].
                     int k = uploadRes.Count - 1;
@@ -256,8 +257,10 @@ namespace Talnelio.DE2.SPS2003.Commands
                             {
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Log.WriteLine(LogLevel.Warning, this, "Error while processing uploaded version of file '{0}'", cmd.CommitInfoItem.Url, ex);
+                            versionFailed = true;
                         }
                         finally
                         {
@@ -284,7 +287,7 @@ namespace Talnelio.DE2.SPS2003.Commands
                                                 ownerFile.Url, ex);
                         }
                     }
-                    cmd.BatchCommitSucceedStatus = true;
+                    cmd.BatchCommitSucceedStatus = !versionFailed;
                 }
                 
                 return true;
