@@ -557,7 +557,7 @@ namespace Talnelio.DE2.SPS2003
                 // Applies only when the parent deploys as a root or subsite web. In that case
                 // lists at those well-known URLs lose their template folder prefix and sit
                 // directly under the web.
-                if (_itemOptions != null && _itemOptions.Item.Parent != null && _options[_itemOptions.Item.Parent] != null && (_options[_itemOptions.Item.Parent].TargetType == typeof(SPS2003RootWss) || _options[_itemOptions.Item.Parent].TargetType == typeof(SPS2003Wss)))
+                if (_itemOptions != null && _itemOptions.Item.Parent != null && _options != null && _options[_itemOptions.Item.Parent] != null && (_options[_itemOptions.Item.Parent].TargetType == typeof(SPS2003RootWss) || _options[_itemOptions.Item.Parent].TargetType == typeof(SPS2003Wss)))
                 {
                     if (SPSUtils.IsUrlOfReportsList(_itemOptions.Item.Url) || SPSUtils.IsUrlOfReusableContent(_itemOptions.Item.Url) || SPSUtils.IsUrlOfWorkflowTasks(_itemOptions.Item.Url))
                         urlPart = "/";
