@@ -83,8 +83,8 @@ namespace Talnelio.DE2.SPS2003
 				return this._languageID;
 			}
 
-			// Changing the language does not look the template up again; set TemplateName
-			// afterwards to refresh it.
+			// Changing the language also looks the current template name up again in the new
+			// language.
 			set 
 			{
 				if ( this._languageID == value )
@@ -94,6 +94,11 @@ namespace Talnelio.DE2.SPS2003
 
 				this._languageID = value;
 				this._language = this.InfoStore.GetLanguageById( this._languageID );
+
+				if ( this._templateName != null && this._templateName.Length > 0 )
+				{
+					this._template = this.InfoStore.GetSiteTemplateByName( this._templateName, false, this._languageID );
+				}
 			}
 		}
 
