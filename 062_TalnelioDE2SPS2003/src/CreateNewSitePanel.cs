@@ -553,6 +553,17 @@ namespace Talnelio.DE2.SPS2003
 					_indexToLanguage.Add(i, language);
 				}
 			}
+			else
+			{
+				foreach (SPS2003Language language in _indexToLanguage.Values)
+				{
+					if (language.LanguageId == 0x409)
+					{
+						hasEngLanguage = true;
+						englishLanguageName = language.Name;
+					}
+				}
+			}
 
 			if (_site == null)
 			{
