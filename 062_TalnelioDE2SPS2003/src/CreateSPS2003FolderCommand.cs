@@ -96,12 +96,12 @@ namespace Talnelio.DE2.SPS2003
                   if (_originalFolderName.Length > maxFileNameLength)
                   {
                       // After truncation the name is passed through GetLegalNameForItem, which may
-                      // change it again; _folderUrl was built from the untruncated name in the
-                      // constructor.
+                      // change it again; _folderUrl is then rebuilt from the final name.
                       _folderName = FileUtil.TruncateItem(_originalFolderName, true, maxFileNameLength);
 
                       // _folderName should be truncated from the end (like we do for files)
                       _folderName = InfoStore.GetLegalNameForItem(typeof(SPS2003Folder), _targetFolder, _folderName, true, null);
+                      _folderUrl = _targetFolder.Url + _targetFolder.InfoStore.UrlSeparator + _folderName;
                   }
               }
 
