@@ -141,7 +141,7 @@ namespace Talnelio.DE2.SPS2003
             }
             else
             {
-                string listTemplatePath = ListTemplate.RelativePath;
+                string listTemplatePath = ListTemplate.RelativePath ?? string.Empty;
                 // Unlike the branch above, a separator at index 0 is kept here, giving a folder
                 // part equal to the separator alone.
                 int lastSeparator = listTemplatePath.LastIndexOf(separator);
