@@ -705,10 +705,10 @@ namespace Talnelio.DE2.SPS2003
                                 // Walks up to the nearest ancestor that has a per-site list map,
                                 // so an auto-created list is shared with the site that creates it.
                                 if (template.IsAutomaticallyCreated)
-                                    while (!itemsToListTemplateToPropertySet.ContainsKey(parentItem) && parentItem != null)
+                                    while (parentItem != null && !itemsToListTemplateToPropertySet.ContainsKey(parentItem))
                                         parentItem = parentItem.Parent;
                                 
-                                if (template.IsAutomaticallyCreated && itemsToListTemplateToPropertySet[parentItem].ContainsKey(itemOptions.NewUrl))
+                                if (template.IsAutomaticallyCreated && parentItem != null && itemsToListTemplateToPropertySet[parentItem].ContainsKey(itemOptions.NewUrl))
                                     childrenPropertySet = itemsToListTemplateToPropertySet[parentItem][itemOptions.NewUrl];
 
                                 if (childrenPropertySet == null)
@@ -731,7 +731,7 @@ namespace Talnelio.DE2.SPS2003
                                     moderationStatusProperty.CanChangeValue = template.ContentApproval;
                                 }
 
-                                if (template.IsAutomaticallyCreated)
+                                if (template.IsAutomaticallyCreated && parentItem != null)
                                     itemsToListTemplateToPropertySet[parentItem][itemOptions.NewUrl] = childrenPropertySet;
                             }
                             else if (itemOptions.ListTemplate is SPS2003SiteTemplateList)
@@ -794,8 +794,11 @@ namespace Talnelio.DE2.SPS2003
                             else
                                 childrenPropertySet = null;
 
-                            childrenPropertySet.IsHidden = false;
-                            childrenPropertySet.IsTemplate = false;
+                            if (childrenPropertySet != null)
+                            {
+                                childrenPropertySet.IsHidden = false;
+                                childrenPropertySet.IsTemplate = false;
+                            }
 
                             // Every flat or list container records its own set here, so a later
                             // visit of the same options finds it.
@@ -1014,9 +1017,9 @@ namespace Talnelio.DE2.SPS2003
             else
                 _allowDeploySecurity = true;
 
-            // Online-to-online migrations never deploy security. This reads _items[0], so it
-            // depends on there being at least one selected item.
-            if (_target.InfoStore.InfoStoreType == InfoStoreType.SPS2007Online && _items[0].InfoStore.InfoStoreType == InfoStoreType.SPS2007Online)
+            // Online-to-online migrations never deploy security. This reads _items[0] only when
+            // at least one item is selected.
+            if (_target.InfoStore.InfoStoreType == InfoStoreType.SPS2007Online && _items.Count > 0 && _items[0].InfoStore.InfoStoreType == InfoStoreType.SPS2007Online)
             {
                 _deploySecurity = false;
                 _allowDeploySecurity = false;
@@ -1880,7 +1883,9 @@ namespace Talnelio.DE2.SPS2003
                 {
                     // A nested container's type is derived from its parent's options, which are
                     // already set because the walk is breadth-first.
-                    opt.TargetType = this.GetChildTypeForTargetType(
+                    opt.TargetType = _itemsOptions[composite.Parent].TargetType == null
+                        ? null
+                        : this.GetChildTypeForTargetType(
                         _itemsOptions[composite.Parent].TargetType,
                         (_itemsOptions[composite.Parent].TargetType == typeof (SPS2003List))
                             ? _itemsOptions[composite.Parent].ListTemplate
@@ -3027,9 +3032,8 @@ namespace Talnelio.DE2.SPS2003
                 }
                 else
                 {
-                    // A top-level container of any other kind takes the target's child type only
-                    // when the target is a site.
-                    if (composite.Parent == null || (!_itemsOptions.ContainsKey(composite.Parent) && _target is SPS2003Site))
+                    // A top-level container of any other kind takes the target's child type.
+                    if (composite.Parent == null || !_itemsOptions.ContainsKey(composite.Parent))
                     {
                         opt.TargetType = this.GetChildTypeForTargetType(this._target.GetType());
                     }

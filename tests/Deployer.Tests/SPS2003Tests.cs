@@ -345,6 +345,24 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "Lookup", projects.ToString("B"), "Title" }, new[] { field.GetAttribute("Type"), field.GetAttribute("List"), field.GetAttribute("ShowField") });
         }
 
+        // A custom list of 2003 holds no folders: a folder with a sub-folder dropped on it is deployed flat, sub-folder and all.
+        [Fact]
+        public void AFolderWithASubFolderDeployedIntoAListWithoutFoldersIsFlattened()
+        {
+            _server.AddList(_server.Url, "Notes", 100, false);
+            var project = NewProject();
+            var source = DocsSource(project);
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var notes = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003List>().Single(l => l.Title == "Notes");
+
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), notes, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+
+            var docs = source.Roots.Cast<CompositeInfoItem>().Single();
+            Assert.True(options[docs].FlatDeploy);
+            Assert.True(options[(CompositeInfoItem)docs.AllDescendants.Single(i => i.Name == "Reports")].FlatDeploy);
+        }
+
         [Fact]
         public void ChangesInTheTargetStoreReachTheLibrary()
         {
