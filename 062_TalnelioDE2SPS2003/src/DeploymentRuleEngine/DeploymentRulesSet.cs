@@ -59,7 +59,8 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
             var ruleSet = new DeploymentRulesSet(DisplayName)
             {
                 StoreType = StoreType,
-                IsBuiltIn = IsBuiltIn
+                IsBuiltIn = IsBuiltIn,
+                ExistingItemsHandling = ExistingItemsHandling
             };
             if (this.DeployVersions != null)
             {
