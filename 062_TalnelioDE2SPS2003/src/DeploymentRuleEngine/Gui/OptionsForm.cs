@@ -27,6 +27,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
         private readonly Dictionary<string, DeploymentRulesSet> _loadedRulesSetsByPath = new Dictionary<string, DeploymentRulesSet>();
         private readonly List<string> _ruleSetPaths = new List<string>();
         private bool _ruleSetsPathsModified;
+        private readonly Action _restoreSelectedRuleSets;
         private IContainer components;
         private Button buttonOK;
         private Button buttonCancel;
@@ -48,6 +49,8 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
         {
             InitializeComponent();
             _manager = manager;
+            var savedSelectedRuleSets = Options.OptionSelectedRuleSets;
+            _restoreSelectedRuleSets = () => Options.OptionSelectedRuleSets = savedSelectedRuleSets;
             LoadLocations();
             LoadRulesSets();
         }
@@ -355,7 +358,10 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
         private void OptionsForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (DialogResult == DialogResult.Cancel)
+            {
+                _restoreSelectedRuleSets();
                 return;
+            }
 
             // This must come before SaveSettings, because it refills _ruleSetPaths and rebuilds
             // the checked items that SaveSettings reads.
@@ -379,6 +385,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
 
             // The warning compares against Options before they are overwritten on the next line,
             // so this order matters.
+            _restoreSelectedRuleSets();
             this.NotifyUserAboutObseleteRuleSets(selectedPathes);
             Options.OptionSelectedRuleSets = RuleSetConverter.ConvertToStringDictionary(selectedPathes);
         }
@@ -481,6 +488,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                 selectedPathes[(InfoStoreType)item.Group.Tag] = item.Tag.ToString();
             }
 
+            _restoreSelectedRuleSets();
             this.NotifyUserAboutObseleteRuleSets(selectedPathes);
         }
 
