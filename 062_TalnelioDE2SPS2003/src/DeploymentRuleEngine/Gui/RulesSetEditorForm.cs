@@ -1181,6 +1181,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
             _currentRule.RuleModificationAccepted += _currentRule_RuleModificationAccepted;
 
             // The copy is appended at the end, so the last row is the one selected.
+            _currentRulesSet.BeginEdit();
             _currentRulesSet.AddRule(ruleToCopy);
             RefreshRulesList();
             deploymentRulesSetDataGridView.ClearSelection();
@@ -1197,6 +1198,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
                 else
                 {
                     _currentRulesSet.CancelEdit();
+                    RefreshRulesList();
                 }
             }
         }
