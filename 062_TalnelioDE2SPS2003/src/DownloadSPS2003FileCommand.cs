@@ -132,9 +132,8 @@ namespace Talnelio.DE2.SPS2003
                         Log.WriteLine(LogLevel.Warn, "Try to download the latest version instead.");
                         success = reader.DownloadDocumentVersion(SPS2003Converter.GetFileManager(_item.LastVersion as SPS2003File), target);
                     }
-                    // Only the second download's result is checked; whether the fallback file
-                    // exists is not checked.
-                    if (!success)
+                    // Both the result and the file's existence are checked again after any fallback.
+                    if (!success || !File.Exists(target))
                     {
                         _error = string.Format("Download failed for version '{0}' of item (ItemId = '{1}') with Url '{2}'", version.Version, _item.Id, version.Url);
                         return false;
@@ -157,10 +156,10 @@ namespace Talnelio.DE2.SPS2003
                     if (Options.OptionMigrationApi_IsUsing)
                     {
                         var tempRoot = Path.Combine(_item.InfoStore.InfoProject.ProjectFolder, "Temporary Files");
-                        // Each item gets its own subfolder named after its trimmed display name.
-                        // Both the folder and the attachment path are checked to stay under the
-                        // temp root.
-                        var tempPath = Path.Combine(tempRoot, version.DisplayName.Trim());
+                        // Each version gets its own subfolder, named after the item's trimmed display
+                        // name and the version. Both the folder and the attachment path are checked
+                        // to stay under the temp root.
+                        var tempPath = Path.Combine(tempRoot, version.DisplayName.Trim(), version.Version ?? string.Empty);
                         target = Path.Combine(tempPath, attachment.Title);
                         if (!IsInsideFolder(tempRoot, tempPath) || !IsInsideFolder(tempPath, target))
                         {
