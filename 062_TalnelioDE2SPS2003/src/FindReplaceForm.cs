@@ -378,8 +378,8 @@ namespace Talnelio.DE2.SPS2003
             {
                 dataItem.Checked = !dataItem.Checked;
             }
-            DisplayListItems();
             UpdateSelectedLabel();
+            DisplayListItems();
         }
 
         /// <summary>
@@ -587,6 +587,7 @@ namespace Talnelio.DE2.SPS2003
             if ((checkedCount == 0 && _infoItemsToNameCheckedItems.Count == 0) && MessageBoxManager.Instance.Show(this, "FindReplace.NoneTruncateFileChecked") == DialogResult.No)
                 return;
 
+            DisableEnableButtons(false);
             progressBar1.Visible = true;
             progressBar1.Value = 0;
             progressBar1.Maximum = 100;
