@@ -48,7 +48,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			}
 			else if (targetItem is SPS2003Site)
 			{
-				parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+				parentGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
 				registerRequest.IsLeafItem = false;
 			}
 
@@ -218,7 +218,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
 				// Files also get a copy keyed by the "sourceitemUrl" property. Without that
 				// property, the copy duplicates the main request.
-				if (registerRequest.IsLeafItem)
+				if (registerRequest.IsLeafItem && (!isPage || targetItem.IsLastVersion))
 				{
 					RegisterUrlRequest clone = (RegisterUrlRequest)registerRequest.Clone();
 					var sourcItemUrlObj = sourceItem.Properties.GetPropertyValueByName("sourceitemUrl");
