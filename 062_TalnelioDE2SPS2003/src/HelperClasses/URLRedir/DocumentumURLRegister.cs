@@ -22,7 +22,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			var parentGuid = string.Empty;
 
 			// This runs before the store check. A Site target whose Parent is not an SPS2003Site
-			// throws a NullReferenceException here.
+			// keeps an empty parent GUID.
 			if (targetItem is SPS2003File)
 			{
 				parentGuid = (targetItem as SPS2003File).GetParentList().Guid.ToString();
@@ -36,7 +36,8 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			}
 			else if (targetItem is SPS2003Site)
 			{
-				parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+				var parentSite = targetItem.Parent as SPS2003Site;
+				parentGuid = parentSite == null ? string.Empty : parentSite.Guid.ToString();
 			}
 
 			if (sourceItem == null || sourceItem.InfoStore.InfoStoreType != InfoStoreType.Documentum)
