@@ -23,7 +23,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			var parentGuid = string.Empty;
 
 			// The target branch runs before the source check. A Site target whose Parent is not an
-			// SPS2003Site throws before any store test.
+			// SPS2003Site keeps an empty parent GUID.
 			if (targetItem is SPS2003File)
 			{
 				parentGuid = (targetItem as SPS2003File).GetParentList().Guid.ToString();
@@ -37,7 +37,8 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			}
 			else if (targetItem is SPS2003Site)
 			{
-				parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+				var parentSite = targetItem.Parent as SPS2003Site;
+				parentGuid = parentSite == null ? string.Empty : parentSite.Guid.ToString();
 			}
 
 			// A non-FileNet or null source returns false without contacting the service.
