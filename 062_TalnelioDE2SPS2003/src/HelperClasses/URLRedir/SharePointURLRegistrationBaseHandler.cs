@@ -64,9 +64,9 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                     urls.Add(item.Properties["href"].ToString());
             }
 
-            // Distinct may drop entries at different positions in source and target, which can
-            // leave the two lists with different lengths.
-            return urls.Distinct().ToList();
+            // Every slot is kept, duplicates included, so source and target lists stay aligned by
+            // index; repeated source URLs are skipped when pairs are added.
+            return urls;
         }
 
         /// <summary>
