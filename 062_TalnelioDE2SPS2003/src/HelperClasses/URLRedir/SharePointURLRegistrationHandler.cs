@@ -195,8 +195,8 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             var sourceUrls = GetItemUrls(sourceItem);
             var targetUrls = GetItemUrls(targetItem);
             // URLs are matched by position, so lists of different lengths cannot be paired and all
-            // URL pairs are skipped.
-            if (sourceUrls.Count != targetUrls.Count) yield break;
+            // positional URL pairs are skipped.
+            if (sourceUrls.Count == targetUrls.Count)
             for (var i = 0; i < sourceUrls.Count; i++)
             {
                 var sourceUrl = sourceUrls[i];
