@@ -950,7 +950,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
         }
         /// <summary>
         /// Returns the target column name only for lookups, caching "ShowField" on first read; the
-        /// setter likewise leaves a cached value unchanged.
+        /// setter, like every extra-data write, clears the cached value.
         /// </summary>
         public string PropertyLookingAt
         {
@@ -1186,7 +1186,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                 return;
 
             Dictionary<string, string> lookupColumnValues = GetLookupColumnValues(this.PropertyLookingAt, targetList);
-            if (lookupColumnValues.Count < 0)
+            if (lookupColumnValues.Count == 0)
                 return;
 
 
@@ -1264,7 +1264,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
 
         /// <summary>
         /// Builds a map from each target item's id to its value in the given column. Items that
-        /// exist on the source side use their own id; others use the id of the file they were
+        /// exist on the source side use their own id; others use the id of the item they were
         /// deployed from, and otherwise the empty id. On a duplicate id the first item seen wins,
         /// and an item with no value in the column maps to an empty string.
         /// </summary>
@@ -1305,9 +1305,9 @@ namespace Talnelio.DE2.SPS2003.MetaData
                     {
                         spsId = targetFolder.SpsId;
                     }
-                    else if (targetFolder.DeploySource is SPS2003File)
+                    else if (targetFolder.DeploySource is SPS2003Folder)
                     {
-                        spsId = ((SPS2003File)targetFolder.DeploySource).SpsId;
+                        spsId = ((SPS2003Folder)targetFolder.DeploySource).SpsId;
                     }
                     if (targetFolder.Properties[propLookingAt] == null && !lookUpColumnValues.ContainsKey(spsId))
                     {
