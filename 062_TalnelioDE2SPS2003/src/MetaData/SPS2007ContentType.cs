@@ -232,7 +232,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
                 {
                     // Set hidden and required properties
                     if (nodeList.Count > 0)
-                        fieldsContainer.Property = (SPS2003InfoItemProperty)SetHiddenRequiredProperty(nodeList, property);
+                        fieldsContainer.Property = SetHiddenRequiredProperty(nodeList, property) as SPS2003InfoItemProperty ?? fieldsContainer.Property;
                 }
             }
             RaiseContentTypeModified();
@@ -576,6 +576,7 @@ namespace Talnelio.DE2.SPS2003.MetaData
         }
 
 
+        [field: NonSerialized]
         public event SPS2007ContentTypeEventHandler Modified;
 
         #region Custom Clone
