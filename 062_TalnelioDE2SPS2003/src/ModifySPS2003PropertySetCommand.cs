@@ -162,14 +162,17 @@ namespace Talnelio.DE2.SPS2003
 			}
 			if (propertySetToAssign == null)
 			{
+				InfoItemPropertySet oldPropertySet = _list.ChildrenPropertySet;
 				_list.ChildrenPropertySet = _newPropertySet;
 
 
-				// Mappers are looked up on the set that was just assigned, so they are cloned onto
-				// the same set.
-				foreach (PropertyMapping mapping in _list.InfoStore.GetPropertySetMappers(_list.ChildrenPropertySet))
+				// Mappers are looked up on the previous set, so they are cloned onto the new set.
+				if (oldPropertySet != _newPropertySet)
 				{
-					_list.InfoStore.AddPropertiesMapper(mapping.CloneToNewTargetSet(_newPropertySet));
+					foreach (PropertyMapping mapping in _list.InfoStore.GetPropertySetMappers(oldPropertySet))
+					{
+						_list.InfoStore.AddPropertiesMapper(mapping.CloneToNewTargetSet(_newPropertySet));
+					}
 				}
 			}
 			else
