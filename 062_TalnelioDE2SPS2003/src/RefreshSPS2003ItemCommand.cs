@@ -15,10 +15,9 @@ namespace Talnelio.DE2.SPS2003
         private readonly SPSReader _reader;
 
         /// <summary>
-        /// With this overload, _compositeItems is null, so Description and ReloadedItem would
-        /// throw.
+        /// With this overload, _compositeItems is an empty list, so the command holds no items.
         /// </summary>
-        public RefreshSPS2003ItemCommand(SPSReader reader) : this(reader, null) { }
+        public RefreshSPS2003ItemCommand(SPSReader reader) : this(reader, new List<CompositeInfoItem>()) { }
 
         public RefreshSPS2003ItemCommand(SPSReader reader, List<CompositeInfoItem> compositeItems)
         {
