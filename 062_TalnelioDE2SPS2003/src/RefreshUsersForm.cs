@@ -94,6 +94,7 @@ namespace Talnelio.DE2.SPS2003
                         syncdate = syncdate.ToUniversalTime();
 
                         var siteUrl = ((SPS2003VirtualServer)_infoStore.FirstRoot).ServerName;
+                        var newSyncTime = DateTime.Now;
 
                         infostatusMessage = string.Format("Getting  Users and Groups delta, Lastsync : {0}", syncdate);
                         this.backgroundWorker1.ReportProgress(50, infostatusMessage);
@@ -179,9 +180,9 @@ namespace Talnelio.DE2.SPS2003
                             }
                         }
 
-                        // The new sync time is taken after processing, so changes made during this
-                        // run that fall before this moment will not appear in the next delta.
-                        lastsyncNode.InnerText = DateTime.Now.ToString();
+                        // The new sync time is taken before the delta query, so changes made during
+                        // this run are included in the next delta.
+                        lastsyncNode.InnerText = newSyncTime.ToString();
 
                         xmlDoc.Save(fullPath);
                         success = true;
@@ -298,8 +299,15 @@ namespace Talnelio.DE2.SPS2003
             dataGridView1.Rows.Add(new object[] { "Groups", _reportDetails.AddedGroups.Count, _reportDetails.DeletedGroups.Count, _reportDetails.RestoredGroups.Count });
             dataGridView1.Visible = true;
             // Result is null if the worker returned early after failing to create the Reports
-            // folder, and ToString would then throw.
-            Log.WriteLine(LogLevel.Warning, LogName, e.Result.ToString());
+            // folder, and cannot be read if the worker threw.
+            if (e.Error != null)
+            {
+                Log.WriteLine(LogLevel.Warning, LogName, e.Error.Message);
+            }
+            else if (e.Result != null)
+            {
+                Log.WriteLine(LogLevel.Warning, LogName, e.Result.ToString());
+            }
         }
 
         private void FilePathLinkLabel_DoubleClick(object sender, System.EventArgs e)
