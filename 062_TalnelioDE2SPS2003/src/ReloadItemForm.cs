@@ -481,7 +481,7 @@ namespace Talnelio.DE2.SPS2003
 				_fromSource = true;
 				// A source store has no migration DB step, so that box is removed and reads as
 				// unchecked.
-				Controls.Remove(checkBoxUpdateLRSDB);
+				groupBoxUpdateMigationDB.Controls.Remove(checkBoxUpdateLRSDB);
 				if (_loadedItem.InfoStore.InfoStoreType == InfoStoreType.Group)
 				{
 					groupBoxAdditionalContent.Controls.Remove(checkBoxReadNavigation);
