@@ -108,8 +108,8 @@ namespace Talnelio.DE2.SPS2003
             InfoItem infoItem = (InfoItem)container.GetInfoItemByDbId(infoItemId, infoItemType);
             _infoItem = infoItem;
             _commitInfoItem = _infoItem;
-            _newName = properties[2].ToString();
-            _oldName = properties[3].ToString();
+            _newName = properties[2]?.ToString();
+            _oldName = properties[3]?.ToString();
         }
 
         public override ArrayList GetParameters()
