@@ -466,15 +466,15 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             // Generating url for specific version
             else
             {
-                // The version string is parsed with the current culture, so a culture whose
-                // decimal separator is not '.' will read "2.1" differently or throw.
-                double version = float.Parse(item.Version);
+                // The version string is parsed with the invariant culture, so '.' is always the
+                // decimal separator.
+                double version = float.Parse(item.Version, System.Globalization.CultureInfo.InvariantCulture);
                 int major = (int)version;
                 double fractional = version - major;
-                // The fractional part of the version is cast to int, so it is always 0 here and
-                // every minor part is dropped: "3.5" gives 512 * 3 + 0 = 1536, the same as "3.0".
-                // The history path segment is therefore 512 times the major number.
-                int minor = (512 * major) + (int)fractional;
+                // The minor part is read from the text after '.', so "3.5" gives 512 * 3 + 5 = 1541.
+                // The history path segment is 512 times the major number plus the minor number.
+                int minorPart = item.Version.IndexOf('.') >= 0 ? int.Parse(item.Version.Substring(item.Version.IndexOf('.') + 1), System.Globalization.CultureInfo.InvariantCulture) : 0;
+                int minor = (512 * major) + minorPart;
                 url = item.RootItem.Url + "/_vti_history/" + minor + fileName;
             }
             return url;
@@ -711,12 +711,15 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
 
                         // A failed item's command is removed from the caller's list, so later
                         // counts and reports see only the commands that succeeded.
-                        if (commands.Contains(command))
+                        lock (uploadFailedItems)
                         {
-                            commands.Remove(command);
-                        }
+                            if (commands.Contains(command))
+                            {
+                                commands.Remove(command);
+                            }
 
-                        uploadFailedItems.Add(item);
+                            uploadFailedItems.Add(item);
+                        }
                     }
                 });
 
