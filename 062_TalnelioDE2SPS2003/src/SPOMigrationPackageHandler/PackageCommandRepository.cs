@@ -90,9 +90,9 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler
                 // Must run before the membership test below, since on the first command it fills
                 // the problem list that test reads.
                 SetProblematicInfoItems(command);
-            // && binds tighter than ||, so an item is accepted either when neither it nor its
-            // parent is flagged, or when its message is one that still allows upload.
-            if (!PackageCommandRepository.ProblematicInfoItems.Keys.Contains(command.CommitInfoItem) && !PackageCommandRepository.ProblematicInfoItemParent.Contains((InfoItem)command.CommitInfoItem.Parent) || IsfilteredProblematicItem(command.CommitInfoItem))
+            // An item is accepted only when its parent is not excluded, and either it is not
+            // flagged or its message is one that still allows upload.
+            if ((!PackageCommandRepository.ProblematicInfoItems.Keys.Contains(command.CommitInfoItem) || IsfilteredProblematicItem(command.CommitInfoItem)) && !PackageCommandRepository.ProblematicInfoItemParent.Contains((InfoItem)command.CommitInfoItem.Parent))
             {
                 if (PackageCommandRepository.InfoItemCommandsMapper.ContainsKey(command.CommitInfoItem))
                 {
