@@ -11,6 +11,6 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler
         None = 0,
         File = 1,
         Folder = 1 << 1,
-        All = None
+        All = File | Folder
     }
 }
