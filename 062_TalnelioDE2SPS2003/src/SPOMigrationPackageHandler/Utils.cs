@@ -117,8 +117,8 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler
                 zoneid = "GMT Standard Time";
             }
             // An id that is not a registered zone on the machine throws TimeZoneNotFoundException,
-            // including names with a trailing space in the table.
-            TimeZoneInfo timezone = TimeZoneInfo.FindSystemTimeZoneById(zoneid);
+            // while trailing spaces in table names are ignored.
+            TimeZoneInfo timezone = TimeZoneInfo.FindSystemTimeZoneById(zoneid.Trim());
             // ConvertTime uses value.Kind: Unspecified is read as machine local time, not UTC.
             return TimeZoneInfo.ConvertTime(value, timezone);
         }
