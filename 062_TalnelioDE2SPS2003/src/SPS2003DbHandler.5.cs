@@ -425,8 +425,8 @@ namespace Talnelio.DE2.SPS2003
 
                     // properties
                     var filePropertiesData = fileRow[_filePropertiesColumn.ColumnName] as byte[];
-                    // Properties are built with the folder's parent, not with the folder itself.
-                    if (filePropertiesData != null) BuildItemPropertiesFromData(parent, file, filePropertiesData);
+                    // Properties are built with the containing folder.
+                    if (filePropertiesData != null) BuildItemPropertiesFromData(folder, file, filePropertiesData);
                 }
 
                 // set all parents
@@ -661,10 +661,10 @@ namespace Talnelio.DE2.SPS2003
 
                         updatePathCommand = DbBoundary.CreateDataCommand(updatePathCommandText);
 
-                        updatePathCommand.Parameters.Add(DbBoundary.CreateDataParameter(_virtualServerNameColumn,
+                        updatePathCommand.Parameters.Add(DbBoundary.CreateDataParameter(_includedPathVirtualServerIdColumn,
                             "@includedPathVirtualServerId"));
 
-                        updatePathCommand.Parameters.Add(DbBoundary.CreateDataParameter(_virtualServerNameColumn,
+                        updatePathCommand.Parameters.Add(DbBoundary.CreateDataParameter(_includedPathPathColumn,
                             "@includedPathPath"));
 
                         DbBoundary.AddCommandToCache(cacheKey, updatePathCommand);
