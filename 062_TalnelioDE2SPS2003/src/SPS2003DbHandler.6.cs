@@ -261,9 +261,10 @@ namespace Talnelio.DE2.SPS2003
 			// The extra data is stored as UTF-8 bytes of its XML serialization, the same form used
 			// for the site extra data.
 			object extraDataParamValue = Encoding.UTF8.GetBytes(Utils.SerializeToXml(extraData));
-			using (IDbCommand command = _infoStore.InfoProject.DbBoundary.CreateDataCommand("UPDATE InfoStores SET ExtraData = @extraData WHERE Location = 'Target'"))
+			using (IDbCommand command = _infoStore.InfoProject.DbBoundary.CreateDataCommand("UPDATE InfoStores SET ExtraData = @extraData WHERE Location = @location"))
 			{
 				command.Parameters.Add(_infoStore.InfoProject.DbBoundary.CreateDataParameter("@extraData", extraDataParamValue));
+				command.Parameters.Add(_infoStore.InfoProject.DbBoundary.CreateDataParameter("@location", _infoStore.Location.ToString()));
 				command.ExecuteNonQuery();
 			}
 		}
