@@ -810,7 +810,7 @@ namespace Talnelio.DE2.SPS2003
 						{
 							foreach (Type t in ex.Types)
 							{
-								if (t.IsSubclassOf(typeof(Command)))
+								if (t != null && t.IsSubclassOf(typeof(Command)))
 									_commandNameToType[t.Name] = t;
 							}
 						}
