@@ -84,9 +84,10 @@ namespace Talnelio.DE2.SPS2003
 
             foreach (var result in results)
             {
-                // EndInvoke is never called, so an exception thrown while deleting a table is not
-                // raised here, and the clear goes on as if it had succeeded.
+                // EndInvoke raises here any exception thrown while deleting a table, so the clear
+                // does not go on as if it had succeeded.
                 result.AsyncWaitHandle.WaitOne();
+                clearAction.EndInvoke(result);
             }
 
             // Will delete the relevant data in the Network Configuration table in case of remote migration
@@ -218,15 +219,13 @@ namespace Talnelio.DE2.SPS2003
                     dependent = dependentCol.ToString();
                     data = MaskToString(((RoleToPermissionsEntry)entry).TargetPermissions.GetPermissionsMask());
                 }
-                // This cache key is the same one used by the SPS 2007-plus branch and is built
-                // from the title only. The command text here depends on whether the first entry
-                // saved maps to a group or to a mask, because that entry picks the column; a later
-                // entry of the other kind reuses the cached command with the column chosen
-                // earlier.
-                string commandCacheKey = "InsertPermissionMappingEntryCommand" + _infoStore.Title;
+                // This cache key is built from the chosen column and the title, because the
+                // command text depends on whether the entry maps to a group or to a mask; each
+                // kind of entry gets its own cached command.
+                string commandCacheKey = "InsertPermissionMappingEntryCommand" + dependent + _infoStore.Title;
                 IDbCommand cmd = DbBoundary.TryGetDataCommand(commandCacheKey);
-                // The command is built once for each store title and then reused; only the
-                // parameter values change between calls.
+                // The command is built once for each store title and column and then reused; only
+                // the parameter values change between calls.
                 if (cmd == null)
                 {
                     string cmdtemplate =
