@@ -404,7 +404,7 @@ namespace Talnelio.DE2.SPS2003
 				{
 					// If we're looking for deleted folders, inSps should be True AND the folder's SpsId is NOT NULL.
 					// If we're looking for all other folders, inSps should be TRUE AND the folder's SpsId is NULL.
-					if( inSps && folder.SpsId != null || !inSps && folder.SpsId == null )
+					if( inSps && ((SPS2003Folder)item).SpsId != null || !inSps && ((SPS2003Folder)item).SpsId == null )
 					{
 						// Folder-table ids come from _folderToId, not item.Id. A list's own Id
 						// points at the lists table.
