@@ -463,7 +463,10 @@ namespace Talnelio.DE2.SPS2003
 					{					
 						// Zero-length attachments are skipped and only the last such skip is kept,
 						// because errorMessage is assigned rather than appended here.
-						if (LongPathFile.Open(fileDetailse.Href, FileMode.Open, FileAccess.Read, FileShare.Read).Length>0)
+						bool hasContent;
+						using (var attachmentStream = LongPathFile.Open(fileDetailse.Href, FileMode.Open, FileAccess.Read, FileShare.Read))
+							hasContent = attachmentStream.Length > 0;
+						if (hasContent)
 						{
 	            			//replace not valid characters with underscores and trim double underscores
 	            			var newFileName = FileUtil.TruncateFilename( 
@@ -980,12 +983,15 @@ namespace Talnelio.DE2.SPS2003
 					    var fileRelativeUrl = Properties["FileRef"];
 
                         // The list display name is looked for in FileRef; when it is missing the
-                        // index is -1 and Remove throws.
+                        // VersionNo form below is used instead.
                         var relativeUrlIndex = fileRelativeUrl.ToString().IndexOf(parentList.DisplayName, StringComparison.Ordinal);
 
+						if (relativeUrlIndex > 0)
+						{
 					    var fileRelativeUrlString2 = fileRelativeUrl.ToString().Remove(0, relativeUrlIndex-1);
 
 						return (parentList.Parent.Url + "/_vti_history/" + (uiVersion != null ? uiVersion.ToString() : null) + fileRelativeUrlString2);
+						}
 					}
 					// Older versions without link logging get the UI version appended as
 					// VersionNo.
