@@ -38,8 +38,11 @@ namespace Talnelio.DE2.SPS2003
             {
                 MetaDataDefault = folder.MetaDataDefaults;
             }
-            IsMigrationAPIMigratedItem = folder.IsMigrationAPIMigratedItem;
-            InfoItemUniqueId = folder.InfoItemUniqueId;
+            if (folder != null)
+            {
+                IsMigrationAPIMigratedItem = folder.IsMigrationAPIMigratedItem;
+                InfoItemUniqueId = folder.InfoItemUniqueId;
+            }
         }
 
     }
