@@ -62,7 +62,7 @@ namespace Talnelio.DE2.SPS2003
             List<string> cultureDisplayNames = new List<string>();
             foreach (System.Globalization.CultureInfo ci in System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures))
             {
-                System.Globalization.RegionInfo regionInfo = new System.Globalization.RegionInfo(ci.LCID);
+                System.Globalization.RegionInfo regionInfo = new System.Globalization.RegionInfo(ci.Name);
                 // Several specific cultures can share one region and currency. Only the first
                 // culture met for a key is kept, and its LCID is what gets saved.
                 if (!cultureDisplayNames.Contains(regionInfo.EnglishName + "(" + regionInfo.CurrencyEnglishName + ")"))
@@ -146,7 +146,7 @@ namespace Talnelio.DE2.SPS2003
             // This rebuilds the key from the loaded LCID. If that culture was dropped as a
             // duplicate, the matching entry points to another culture, and saving writes that
             // culture's LCID.
-            string currencyEnglishNameAndLCID = new System.Globalization.RegionInfo(currentCulture.LCID).EnglishName + "(" + new System.Globalization.RegionInfo(currentCulture.LCID).CurrencyEnglishName + ")";
+            string currencyEnglishNameAndLCID = new System.Globalization.RegionInfo(currentCulture.Name).EnglishName + "(" + new System.Globalization.RegionInfo(currentCulture.Name).CurrencyEnglishName + ")";
                           
             // FindStringExact returns -1 when there is no match. That leaves no currency selected,
             // so IsValid returns false until the user picks one.
@@ -1075,24 +1075,24 @@ namespace Talnelio.DE2.SPS2003
 
         private void UpdateNetworkConfiguration()
         {
-            if (_sourceHandler.InfoStore.NetworkConfiguration == null)
+            if (_configuration.InfoStore.NetworkConfiguration == null)
             {
                 return;
             }
 
-            SPS2003NetworkConfigurationWrapper wrapper = _sourceHandler.InfoStore.CreateNetworkConfiguration(
+            SPS2003NetworkConfigurationWrapper wrapper = _configuration.InfoStore.CreateNetworkConfiguration(
                 _configuration.MachineName,
                 _configuration.UserName,
                 _configuration.Password);
 
-            if(_sourceHandler.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
+            if(_configuration.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
             {
                 // Server version 15 uses "//" as the domain separator, and every other version
                 // uses "@".
-                wrapper._sps2003NetworkConfiguration.DomainNameSeparator = ((_sourceHandler.InfoStore.ServerVersionNumber == 15) ? "//" : "@");
+                wrapper._sps2003NetworkConfiguration.DomainNameSeparator = ((_configuration.InfoStore.ServerVersionNumber == 15) ? "//" : "@");
             }
 
-            _sourceHandler.InfoStore.SetNetworkConfiguration(wrapper);
+            _configuration.InfoStore.SetNetworkConfiguration(wrapper);
         }
 
         #endregion
