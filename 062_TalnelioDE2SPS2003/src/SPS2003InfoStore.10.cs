@@ -167,12 +167,13 @@ namespace Talnelio.DE2.SPS2003
                                             break;
                                         }
                                     }
-                                    // Dictionary.Add throws on a duplicate key, for example two
-                                    // items whose ids find no matching old value and both map from
-                                    // the empty string. The outer catch then returns
-                                    // currentTargetProp unchanged, and entries already added stay
-                                    // in the mapping.
-                                    lookupValueMapping.Add(targetValue, value);
+                                    // A key already in the mapping keeps its first value, for
+                                    // example the empty string when two items find no matching
+                                    // old value.
+                                    if (!lookupValueMapping.ContainsKey(targetValue))
+                                    {
+                                        lookupValueMapping.Add(targetValue, value);
+                                    }
                                 }
 
                             }
