@@ -460,7 +460,7 @@ namespace Talnelio.DE2.SPS2003
                         displayName = baseName + " ";
                 }
                 // The suffix is tried until the full name matches neither a child Name of parent
-                // nor a database name, case-insensitively. This needs a non-null parent. The
+                // nor a database name, case-insensitively. With a null parent the roots are used. The
                 // trimming inside keeps the result within maxNameLen as the suffix grows a digit,
                 // as when going from 9 to 10.
                 while (true)
@@ -482,7 +482,7 @@ namespace Talnelio.DE2.SPS2003
 
                     // This check compares complete names, with the extension, so it can catch
                     // clashes the suffix scan missed, such as differently spaced names.
-                    if(parent.Children.FirstOrDefault(x => x != null && x.Name.Equals(fullName,StringComparison.OrdinalIgnoreCase))==null
+                    if(siblings.Cast<InfoItem>().FirstOrDefault(x => x != null && x.Name.Equals(fullName,StringComparison.OrdinalIgnoreCase))==null
                         && ( siblingNamesFromLrsDB == null || !siblingNamesFromLrsDB.Contains(fullName, StringComparer.CurrentCultureIgnoreCase)))
                         break;
                     else suffix++;
@@ -869,6 +869,8 @@ namespace Talnelio.DE2.SPS2003
                             int newBaseLen = newName.Length - (newLength - maxNameLen);
                             if (newBaseLen <= newName.Length)
                                 baseName = newName.Substring(0, newBaseLen) + " ";
+                            else
+                                baseName = newName + " ";
 
                         }
                     }

@@ -284,6 +284,30 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AFolderWhoseNameLosesItsUnderscoreIsPlannedBesideItsNamesakeUnderAnotherName()
+        {
+            // SharePoint takes no leading underscore: "_Reports" becomes a second "Reports" in the new sub-site.
+            Directory.CreateDirectory(Path.Combine(_dir, "Docs", "_Reports"));
+            var project = NewProject();
+            var source = DocsSource(project);
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var home = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            var docs = source.Roots.Cast<CompositeInfoItem>().Single();
+            var options = new DeployItemsOptions(new InfoItemCollection(source.Roots.Cast<InfoItem>()), home, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            string[] urls = null;
+            // The deploy dialog's choice: both folders become document libraries of the sub-site.
+            var plan = System.Threading.Tasks.Task.Run(() =>
+            {
+                foreach (var folder in docs.Children.OfType<CompositeInfoItem>().OrderBy(f => f.Name, StringComparer.Ordinal))
+                    options[folder].TargetType = typeof(SPS2003DocumentLibrary);
+                urls = docs.Children.OfType<CompositeInfoItem>().Select(f => options[f].NewUrl).ToArray();
+            });
+            Assert.True(plan.Wait(TimeSpan.FromMinutes(1)), "the second library's name is never found");
+            Assert.Equal(new[] { "Reports", "Reports 1" }, urls.Select(u => u.Substring(u.LastIndexOf('/') + 1)).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public void AFolderDeployedIntoTheSiteBecomesASubSiteWithItsDocumentsThatIsRenamedAndDeleted()
         {
             File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
