@@ -184,7 +184,8 @@ namespace Talnelio.DE2.SPS2003
                                 if (LongPathFile.Exists(attachment.Href))
                                 {
                                     // An attachment file of zero length is reported.
-                                    if (LongPathFile.Open(attachment.Href, FileMode.Open, FileAccess.Read, FileShare.Read).Length == 0)
+                                    using (var attachmentStream = LongPathFile.Open(attachment.Href, FileMode.Open, FileAccess.Read, FileShare.Read))
+                                    if (attachmentStream.Length == 0)
                                     {
                                         result.AppendLine("The attachment '" + attachment.Title + "' is of 0kb file size, and might not be uploaded to SharePoint");
                                         checkChildren = false;
@@ -331,12 +332,12 @@ namespace Talnelio.DE2.SPS2003
                 {
                     defaultCTName = list.ContentTypeOrder[0];
 
-                    // FindIndex gives -1 when no content type name matches, and indexing the list
-                    // with -1 then throws.
+                    // FindIndex gives -1 when no content type name matches, and then no fields
+                    // are added.
                     var ctIndex = list.ContentTypes.FindIndex(x => string.Compare(x.Name, defaultCTName, true) == 0);
 
-                    var defaultCT = list.ContentTypes[ctIndex];
-                    propertyNamesInDefaultCT.AddRange(defaultCT.Fields);
+                    if (ctIndex >= 0)
+                        propertyNamesInDefaultCT.AddRange(list.ContentTypes[ctIndex].Fields);
                 }
 
                 IEnumerable<string> errors = null;
