@@ -539,9 +539,9 @@ namespace Talnelio.DE2.SPS2003
 		{
 			if (networkConfigurationWrapper == null)
 			{
-				// The stored wrapper is cleared only when something listens for its removal; with
-				// no listener a null argument leaves the current wrapper in place.
-				if (_networkConfigurationWrapper != null && NetworkConfigurationRemoved != null)
+				// A null argument clears the stored wrapper and tells any listener of its
+				// removal.
+				if (_networkConfigurationWrapper != null)
 				{
 					RaiseNetworkConfigurationRemoved(this, new NetworkConfigurationEventArgs(_networkConfigurationWrapper));
 					_networkConfigurationWrapper.Modified -= OnNetworkConfigurationWrapperModified;
