@@ -178,6 +178,11 @@ namespace Talnelio.DE2.SPS2003
             // later changes to the passed collection are not seen.
             set
             {
+                if (value != null && ReferenceEquals(value, _sps2003NetworkConfiguration.VirtualServers))
+                {
+                    return;
+                }
+
                 if (_sps2003NetworkConfiguration.VirtualServers == null)
                 {
                     _sps2003NetworkConfiguration.VirtualServers = new Talnelio.Common.SPS2003Handler.VirtualServerCollection();
