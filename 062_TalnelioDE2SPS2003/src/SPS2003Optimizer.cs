@@ -567,7 +567,7 @@ namespace Talnelio.DE2.SPS2003
                         else if (command is ModifySPS2003PropertySetCommand)
                         {
                             // Property-set changes are keyed by their first property only.
-                            modifyPropertySetDictionary.Add(((ModifySPS2003PropertySetCommand)command).InfoItemProperties[0], command);
+                            modifyPropertySetDictionary[((ModifySPS2003PropertySetCommand)command).InfoItemProperties[0]] = command;
                         }
                         else if (command is RenameSPS2003ItemCommand)
                         {
@@ -1146,7 +1146,6 @@ namespace Talnelio.DE2.SPS2003
                     webCommandIndexes.Add(wss, idx);
                     webCommands.Add(wss, command);
                 }
-                idx++;
             }
 
             var commandToCommandIndexCommand = new Dictionary<Command, Command>();

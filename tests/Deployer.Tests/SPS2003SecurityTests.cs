@@ -132,6 +132,29 @@ namespace Deployer.Tests
             Assert.Empty(((CompositeInfoItem)read.FirstRoot).AllDescendants.OfType<SPS2003Area>().Where(a => !(a is SPS2003HomeArea)));
         }
         [Fact]
+        public void AColumnAddedToTheColumnSetOfTwoLibrariesReachesBoth()
+        {
+            _server.AddList(_server.Url, "Reports", 101, true);
+            var project = NewProject();
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var library = Library(target);
+            var reports = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Reports");
+            new CommitToSPS2003Command(target).Execute();
+            // Reports gets the column set of Shared Documents; then that set gets a column.
+            Assert.True(new AssignColumnSetToListCommand(library.ChildrenPropertySet, reports).Execute());
+            var commit = new CommitBehindTheLicenceCheck(target);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+            var department = target.CreateProperty("Department", "Department", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Text,
+                true, true, true, false, null, false, true, false, false, null);
+            Assert.True(new CreateNewPropertyCommand(library.ChildrenPropertySet, department).Execute());
+            // The commit optimizes the planned commands (as SPS2003InfoStore.Optimize) before it asks for the licence.
+            new SPS2003Optimizer(target).Optimize(true);
+            Assert.True(commit.Execute(), string.Join("\n", commit.Failed) + commit.Exception);
+
+            Assert.NotNull(StandInContent().SelectSingleNode("//List[@Title='Shared Documents']/Fields/Field[@Name='Department']"));
+            Assert.NotNull(StandInContent().SelectSingleNode("//List[@Title='Reports']/Fields/Field[@Name='Department']"));
+        }
+        [Fact]
         public void ALibrarysColumnIsChangedAColumnSetAssignedAndAColumnRemoved()
         {
             var project = NewProject();
