@@ -461,7 +461,7 @@ namespace Talnelio.DE2.SPS2003
                                             targetType == typeof(SPS2003ImageLibrary))
                                         {
 
-                                            if ((((CompositeInfoItem)item).Children.Any(x => x.Versions.Count() > 1)))
+                                            if (newCompositeItem is SPS2003BaseList && (((CompositeInfoItem)item).Children.Any(x => x.Versions.Count() > 1)))
                                             {
                                                 ((newCompositeItem as SPS2003BaseList)).SupportVersions = true;
                                             }
