@@ -129,7 +129,7 @@ namespace Talnelio.DE2.SPS2003
 					return null;
 				}
 				docLib = createSPS2003DocumentLibrary.NewDocumentLibrary;
-				newSet = template2.ChildrenPropertySet;
+				newSet = template2 != null ? template2.ChildrenPropertySet : docLib.ChildrenPropertySet;
 				
 			}
 
@@ -470,7 +470,7 @@ namespace Talnelio.DE2.SPS2003
 					return null;
 				}
 				imageLibrary = createImageLib.NewImageLibrary;
-				newSet = template2.ChildrenPropertySet;
+				newSet = template2 != null ? template2.ChildrenPropertySet : imageLibrary.ChildrenPropertySet;
 			}
 
 			CreateLookupCommands(_mapper, imageLibrary, newSet, targetSet);
@@ -631,10 +631,10 @@ namespace Talnelio.DE2.SPS2003
 								{
 									if (colInfo.Type.Equals(fieldData.Type))
 									{
-										ModifyFieldXml(fieldData, colInfo.NewName);
 										// The target property is found by the field's display
 										// name, so it must be looked up before that name changes.
 										ModifyFieldXml(targetSet.GetPropertyByDisplayName(fieldData.DisplayName), colInfo.NewName);
+										ModifyFieldXml(fieldData, colInfo.NewName);
 										break;
 									}
 								}
