@@ -205,6 +205,12 @@ namespace Talnelio.DE2.SPS2003
 					return null;
 				}
 
+				if (template == null)
+				{
+					AddDeployReportEntry(null, composite, targetSite, false, DeploymentErrorLevel.Error, "List template is not supported on the target site");
+					return null;
+				}
+
 				// Server template 101 is the document library and 109 the picture library; both
 				// have their own creation path and skip the lookup and content-type steps below.
 				if (template.ServerTemplate == 101)
