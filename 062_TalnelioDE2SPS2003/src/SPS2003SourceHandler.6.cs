@@ -52,8 +52,7 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			// An empty result means no replacement is mapped for a reserved name. That case is
-			// reported and added to the failed list below, and execution then carries on with the
-			// empty name.
+			// reported and added to the failed list below, and no folder is then created.
 			folderName = GetValidReserveName(folderName, composite, target);
 
 			if (string.IsNullOrEmpty(folderName))
@@ -64,6 +63,7 @@ namespace Talnelio.DE2.SPS2003
 				{
 					_failedFiles.Add(string.Format("Error: {0} was not deployed: Item cannot be deployed Please Set the value for Reserve Names. Go to Options -> Auto Fixes -> Map Reserve Names", composite.SourceItem.Url));
 				}
+				return null;
 			}
 
 			folderName = InfoStore.GetValidSPSFolderName(folderName, (target.RootItem as SPS2003VirtualServer).BlockedExtensions);
