@@ -712,7 +712,7 @@ namespace Talnelio.DE2.SPS2003
 						// cannot remove list, removing it from store
 						InfoStore.RemoveItem(existingTarget);
 					}
-					else
+					else if (existingTarget != null)
 					{
 						new DeleteItemCommand(existingTarget).Execute();
 					}
