@@ -206,9 +206,9 @@ namespace Talnelio.DE2.SPS2003
                         {
                             SPS2007ContentType toBeAdded = targetList.ContentTypes.Find(f => f.Name.Equals(ctName));
                             // A type already on the target is only re-added when it is the target
-                            // of a rename and the file's own content type is renamed too. This
-                            // reads ContentType from the file without a null check.
-                            if (!contentTypes.Contains(toBeAdded) && mappedCTs.ContainsValue(ctName) && mappedCTs.ContainsKey(sourceFile.Properties["ContentType"].ToString()))
+                            // of a rename and the file's own content type is renamed too. A file
+                            // without a ContentType value does not re-add it.
+                            if (!contentTypes.Contains(toBeAdded) && mappedCTs.ContainsValue(ctName) && sourceFile.Properties["ContentType"] != null && mappedCTs.ContainsKey(sourceFile.Properties["ContentType"].ToString()))
                             {
                                 contentTypes.Add(toBeAdded);
                             }
