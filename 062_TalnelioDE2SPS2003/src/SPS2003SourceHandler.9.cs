@@ -526,6 +526,8 @@ namespace Talnelio.DE2.SPS2003
 
                             catch (Exception ex)
                             {
+                                Log.WriteLine(LogName, "Failed while removing executed delete commands for the target '{0}' ", target.Url, ex);
+                                break;
                             }
                         }
                     }
@@ -537,6 +539,8 @@ namespace Talnelio.DE2.SPS2003
                 // If a lookup command for the list already exists, new columns are added to it.
                 // Otherwise a new command is created, only for columns with no SPID or an
                 // empty-GUID SPID.
+                try
+                {
                 if (options.Mappings.Count() != 0)
                 {
                     SPS2003BaseList parentList = (target as SPS2003Folder).GetParentList();
@@ -596,9 +600,17 @@ namespace Talnelio.DE2.SPS2003
 
                 }
 
-                // Signals that this group has finished, releasing anything that waits on it
-                // through _deployments.
-                waitHandle.Set();
+                }
+                catch (Exception ex)
+                {
+                    Log.WriteLine(LogName, "Failed while creating lookup columns for the target '{0}' ", target.Url, ex);
+                }
+                finally
+                {
+                    // Signals that this group has finished, releasing anything that waits on it
+                    // through _deployments.
+                    waitHandle.Set();
+                }
             }
 
          
