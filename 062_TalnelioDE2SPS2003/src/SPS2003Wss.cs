@@ -20,7 +20,7 @@ namespace Talnelio.DE2.SPS2003
 
     	/// <summary>
     	/// Builds the site from a WSS source record. The url is passed as both url and name. The
-    	/// template lookup reads wss.Language.LCID, so a template without a language throws.
+    	/// template lookup reads wss.Language.LCID, so a template without a language is left unset.
     	/// </summary>
     	public SPS2003Wss(CompositeInfoItem parent, WSS wss)
 			: this( ((SPS2003InfoStore)parent.InfoStore), 
@@ -31,7 +31,7 @@ namespace Talnelio.DE2.SPS2003
 						  wss.Description, 
 						  wss.Guid,
 						  wss.Language == null ? null : ((SPS2003InfoStore)parent.InfoStore).GetLanguageById(wss.Language.LCID), 
-						  wss.Template == null ? null : ((SPS2003InfoStore)parent.InfoStore).GetSiteTemplateByName(wss.Template.Name, false, wss.Language.LCID), 
+						  wss.Template == null || wss.Language == null ? null : ((SPS2003InfoStore)parent.InfoStore).GetSiteTemplateByName(wss.Template.Name, false, wss.Language.LCID), 
 						  wss.PropertyBag)
         {
 			// Copied after chaining because the other constructors take no such values.
