@@ -276,7 +276,7 @@ namespace Talnelio.DE2.SPS2003
                     var result = Models.Entities.FromFile();
 
                     // An empty or unreadable entities file returns no users at all, unlike the
-                    // failure path, which treats every user as new.
+                    // failure path, which rethrows.
                     if (result == null || result.Entity == null || result.Entity.Count == 0)
                         return Enumerable.Empty<string>();
 
@@ -285,10 +285,10 @@ namespace Talnelio.DE2.SPS2003
             }
             catch (Exception ex)
             {
-                // Any failure reading the directory leaves the source empty, so every filtered
-                // login is then returned as new rather than the call failing.
+                // Any failure reading the directory is logged and rethrown, so the call fails
+                // rather than returning every filtered login as new.
                 Log.DebugWrite("SPS2007Reader", ex, "Failed to read users from xml or service. Read Method: {0}", Options.OptionReadFromAD);
-                usersSource = Enumerable.Empty<string>();
+                throw;
             }
 
             //only "new" users
