@@ -1516,7 +1516,7 @@ namespace Talnelio.DE2.SPS2003
                 if(Options.OptionUseAzureAuthentication && InfoStore.InfoStoreType == InfoStoreType.SPS2013Online && !Options.OptionIsTargetOnPremiseAsOnline && cmd.BatchCommitSucceedStatus == null && cmd.CommitInfoItem.IsDataItem == false && cmd.CommitInfoItem.Attachments.Count() <= 0 && cmd.CommitInfoItem.CountVersions == 1)
                 {
                     //Lets gather all items from current uploaded executed command to list and do a batch upload with the upload API
-                    var executedCommands = InfoStore.ExecutedCommands.Where(d => d.GetType() == typeof(CreateSPS2003FileCommand) && cmd.CommitInfoItem.Parent == (d as CreateSPS2003FileCommand).CommitInfoItem.Parent && (d as CreateSPS2003FileCommand).CommitInfoItem.IsDataItem == true && (d as CreateSPS2003FileCommand).CommitInfoItem.Attachments.Count() == 0 && (d as CreateSPS2003FileCommand).CommitInfoItem.CountVersions == 1).Select(d => d as CreateSPS2003FileCommand).ToList();
+                    var executedCommands = InfoStore.ExecutedCommands.Where(d => d.GetType() == typeof(CreateSPS2003FileCommand) && cmd.CommitInfoItem.Parent == (d as CreateSPS2003FileCommand).CommitInfoItem.Parent && (d as CreateSPS2003FileCommand).CommitInfoItem.IsDataItem == false && (d as CreateSPS2003FileCommand).CommitInfoItem.Attachments.Count() == 0 && (d as CreateSPS2003FileCommand).CommitInfoItem.CountVersions == 1).Select(d => d as CreateSPS2003FileCommand).ToList();
 
                     var matchingFilesToBatchPrecommit = executedCommands.Where(d => ValidateUploadFile(d) == true).ToList();
 
@@ -3696,7 +3696,7 @@ namespace Talnelio.DE2.SPS2003
                 webpart.Mapping = (WebPartMappingEntry)((WebPartMappingEntry)WebPartMapper.
                     GetWebPartPropertyMappingEntry(webPartMappingKeyPrefix, 
                     webpart.Type, 
-                    webpart.Assembly)).Clone();
+                    webpart.Assembly))?.Clone();
 
                 if (webpart.Mapping == null)
                 {
