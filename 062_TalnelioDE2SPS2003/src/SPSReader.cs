@@ -80,6 +80,10 @@ namespace Talnelio.DE2.SPS2003
 			{
 				pauseAndResume.ResumeAll();
 			}
+			else
+			{
+				pauseAndResume.PauseAll();
+			}
 		}
 
 		public bool CheckPermissions(bool lite)
@@ -459,13 +463,14 @@ namespace Talnelio.DE2.SPS2003
 			// One shared event ends all workers: they loop until it is set, and it is set only
 			// after every worker has signalled idle.
 			ManualResetEvent isEveryBodyIdle = new ManualResetEvent(false);
-			// The pause object now waits on this same event, so a paused wait also returns once
-			// the workers have finished.
-			pauseAndResume.SetMRE(isEveryBodyIdle);
+			// The pause object waits on its own event, which is open unless a pause is in effect.
+			ManualResetEvent pauseEvent = new ManualResetEvent(!Talnelio.Common.ExecutionReport.ExecutionReportForm.Paused);
+			pauseAndResume.SetMRE(pauseEvent);
 
 			for (int i = 0; i < numberOfThreads; i++)
 			{
 				ThreadState state = new ThreadState(cmd, isEveryBodyIdle);
+				state.State = pauseEvent;
 				ThreadPool.QueueUserWorkItem(LoadSpsItems, state);
 
 				imIdles.Add(state.ImIdle);
@@ -515,7 +520,7 @@ namespace Talnelio.DE2.SPS2003
 			try
 			{
 				threadState.Cmd.AssociateCommandToThread();
-				pauseAndResume.SetMRE(threadState.IsEveryBodyIdle);
+				pauseAndResume.SetMRE((ManualResetEvent)threadState.State);
 
 				// The 100 ms wait lets an idle worker pick up items that other workers enqueue
 				// while it waits.
@@ -846,6 +851,7 @@ namespace Talnelio.DE2.SPS2003
 				if (VerboseLogging)
 					this.LogReadItem(spsVirtualServer);
 				listRSites.Add(spsVirtualServer);
+				_spsVirtualServers.Add(spsVirtualServer);
 				if (_psiRange >= 0 && _psiRange <= 1)
 					if (cmd.RequiresProgressStatusIndicator)
 						cmd.CurrentSubIndicator.Update(_psiRange, "Reading items...");
@@ -957,7 +963,8 @@ namespace Talnelio.DE2.SPS2003
 
 			// Items whose read fails are kept for a retry by the next ReadPendingItems pass.
 			if (!readSuccessfully && !readNotSuccessfully)
-				_skippedSpsItems.Enqueue(sps2003Item);
+				lock (_skippedSpsItems)
+					_skippedSpsItems.Enqueue(sps2003Item);
 
 			// Progress moves only when a root site finishes, matching the step set up in
 			// InitializeReader.
@@ -970,6 +977,14 @@ namespace Talnelio.DE2.SPS2003
 			}
 
 			#endregion
+		}
+
+		private void EnqueueLoadedItem(InfoItem item)
+		{
+			lock (_loadedSpsItems)
+			{
+				_loadedSpsItems.Enqueue(item);
+			}
 		}
 
 		private void ResetListViewThresholdForList(Guid guid)
@@ -1580,7 +1595,7 @@ namespace Talnelio.DE2.SPS2003
 						{
 							SetSiteSecurity(newSps2003Area, site);
 
-							_loadedSpsItems.Enqueue(newSps2003Area);
+							EnqueueLoadedItem(newSps2003Area);
 						}
 						else
 							newSps2003Area.Guid = Talnelio.Common.SPS2003Handler.Constants.BadItemId;
@@ -1779,7 +1794,7 @@ namespace Talnelio.DE2.SPS2003
 								}
 							}
 
-							_loadedSpsItems.Enqueue(newSps2003RootWss);
+							EnqueueLoadedItem(newSps2003RootWss);
 						}
 						else
 							newSps2003RootWss.Guid = Talnelio.Common.SPS2003Handler.Constants.BadItemId;
@@ -2262,7 +2277,7 @@ namespace Talnelio.DE2.SPS2003
 					{
 						if (!(newSPS2003Site.IsBroken))
 						{
-							_loadedSpsItems.Enqueue(newSPS2003Site);
+							EnqueueLoadedItem(newSPS2003Site);
 						}
 						else
 							newSPS2003Site.Guid = Talnelio.Common.SPS2003Handler.Constants.BadItemId;
@@ -2479,7 +2494,7 @@ namespace Talnelio.DE2.SPS2003
 								// Lists are never queued when only the hierarchy without folders
 								// is read.
 								if (!(Options.OptionReadHierarchyOnly && Options.OptionReadNoFolders))
-									_loadedSpsItems.Enqueue(newList);
+									EnqueueLoadedItem(newList);
 							}
 							else
 							{
@@ -2490,7 +2505,7 @@ namespace Talnelio.DE2.SPS2003
 						else if (list.Name.Trim().ToLower() == Options.OptionsListFilterText.Trim().ToLower())
 						{
 							if (!(Options.OptionReadHierarchyOnly && Options.OptionReadNoFolders))
-								_loadedSpsItems.Enqueue(newList);
+								EnqueueLoadedItem(newList);
 						}
 						else
 						{
@@ -2501,7 +2516,7 @@ namespace Talnelio.DE2.SPS2003
 					else
 					{
 						if (!(Options.OptionReadHierarchyOnly && Options.OptionReadNoFolders))
-							_loadedSpsItems.Enqueue(newList);
+							EnqueueLoadedItem(newList);
 					}
 				}
 				else
@@ -2705,12 +2720,12 @@ namespace Talnelio.DE2.SPS2003
 								_reloadedFolderUrl = String.IsNullOrEmpty(_reloadedFolderUrl) ? sps2003List.Url : _reloadedFolderUrl;
 								if (newSPS2003Folder.Parent.Url == _reloadedFolderUrl || newSPS2003Folder.Url == _reloadedFolderUrl)
 								{
-									_loadedSpsItems.Enqueue(newSPS2003Folder);
+									EnqueueLoadedItem(newSPS2003Folder);
 								}
 							}
 							else
 							{
-								_loadedSpsItems.Enqueue(newSPS2003Folder);
+								EnqueueLoadedItem(newSPS2003Folder);
 							}
 						}
 						else
@@ -2719,7 +2734,7 @@ namespace Talnelio.DE2.SPS2003
 							// again.
 							if (newSPS2003Folder.Url == _reloadedFolderUrl)
 							{
-								_loadedSpsItems.Enqueue(newSPS2003Folder);
+								EnqueueLoadedItem(newSPS2003Folder);
 							}
 						}
 						if (VerboseLogging)
