@@ -218,7 +218,7 @@ namespace Talnelio.DE2.SPS2003.Security
 				{
 					// Lists with their own ACL lose it along with the site, so the whole subtree
 					// inherits again.
-					if (child is SPS2003List && !child.InheritSecurity) RemoveAccessControlList(child);
+					if (child is SPS2003BaseList && !child.InheritSecurity) RemoveAccessControlList(child);
 				}
 			}
 
