@@ -766,7 +766,9 @@ namespace Talnelio.DE2.SPS2003.Security {
 
         protected void SelectUser(SecurityEntity entity) {
             listViewUsers.Focus();
-            listViewUsers.FocusedItem.Focused = false;
+            if (listViewUsers.FocusedItem != null) {
+                listViewUsers.FocusedItem.Focused = false;
+            }
             listViewUsers.SelectedItemsClear();
             // _userToLvi is filled only as the virtual list builds rows. The entity is selected
             // only when it has a row and passes the current filter; otherwise the selection is
@@ -1343,7 +1345,7 @@ namespace Talnelio.DE2.SPS2003.Security {
             }
             //remove ace from the view
             SecurityEntity entity = e.AclEntry.Entity;
-            if (!_userToLvi.ContainsKey(entity)) {
+            if (!_userToLvi.ContainsKey(entity) && !_allUsers.Contains(entity)) {
                 //it should not happen in any way - removed entry is not presented in the view.
                 throw new DEUnexpectedException("entity");
             } else {
@@ -1400,6 +1402,7 @@ namespace Talnelio.DE2.SPS2003.Security {
         }
 
         private void textBoxFindName_TextChanged(object sender, EventArgs e) {
+            UpdateLastSelectedUser();
             ClearSelection();
             listViewUsers.FilterText = textBoxFindName.Text;
         }
