@@ -757,9 +757,8 @@ namespace Talnelio.DE2.SPS2003.Security
 
             public int GetHashCode(SPUser obj)
             {
-                // Reference hash codes put equal-Uid users in different buckets, so Distinct only
-                // merges users that are the same object.
-                return obj.GetHashCode();
+                // Hashes by Uid so users with equal Uids share a bucket and Distinct merges them.
+                return obj.Uid == null ? 0 : obj.Uid.GetHashCode();
             }
         }
 
@@ -1674,9 +1673,9 @@ namespace Talnelio.DE2.SPS2003.Security
                             newGroupNameCandidate, string.Empty,
                             sourceGroup.Description, new SecurityEntityCollection(0),
                             ownerSource, typeof(SPGroup)) as SPGroup;
-                        // Dictionary.Add throws if a group of this name was already created by an
-                        // earlier command; the loop above only checks existing SPGroups.
-                        dictTargetGroupsByName.Add(targetGroup.Name, targetGroup);
+                        // A group of this name created by an earlier command is replaced in the
+                        // index; the loop above only checks existing SPGroups.
+                        dictTargetGroupsByName[targetGroup.Name] = targetGroup;
 
                         // Indexes associatedGroupsMap by the source group, so a create-new source
                         // group with no recorded associated site will fail here.
@@ -1970,7 +1969,7 @@ namespace Talnelio.DE2.SPS2003.Security
                             if (!sourceInfoStore.InfoStoreSecurity.IsNoPermissionsEntry(currentItem, entry))
                             {
                                 if (candidateSourceItem == null ||
-                                    currentItem.Url.StartsWith(candidateSourceItem.Url))
+                                    candidateSourceItem.Url.StartsWith(currentItem.Url))
                                 {
                                     if (sourceItemToTargetItem.ContainsKey(currentItem))
                                     {
