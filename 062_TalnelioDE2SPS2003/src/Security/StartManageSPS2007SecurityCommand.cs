@@ -102,10 +102,10 @@ namespace Talnelio.DE2.SPS2003.Security
 				// dialog touched.
 				if (dlg.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK)
 				{
-					_manager.RefreshItem(FirstItem, true);
+					if (_manager != null) _manager.RefreshItem(FirstItem, true);
 					return true;
 				}
-				_manager.RefreshItem(FirstItem, true);
+				if (_manager != null) _manager.RefreshItem(FirstItem, true);
 				modifiedAcls = dlg.ModifiedEntitiesAcls;
 			}
 			// No changed entries means no ACL command is run.
