@@ -55,7 +55,7 @@ namespace Talnelio.DE2.SPS2003
         // Assigning the list's current set is reported as having no effect and does nothing.
         if (_propertySet == _list.ChildrenPropertySet)
         {
-          MessageBoxManager.Instance.Show(_manager.VisualContainer.CurrentForm,
+          MessageBoxManager.Instance.Show(_manager.VisualContainer == null ? null : _manager.VisualContainer.CurrentForm,
                                           "AssignColumnsToListHasNoEffect", _list.Url, _propertySet.Name);
           return false;
         }
