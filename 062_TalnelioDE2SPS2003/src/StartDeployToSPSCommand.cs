@@ -66,7 +66,8 @@ namespace Talnelio.DE2.SPS2003
 			{
                 // Only the first source's store is checked, so all sources are assumed to come
                 // from the same source store.
-                return (_target.InfoStore.Location == InfoStoreLocation.Target &&
+                return (_sources.Count > 0 &&
+                        _target.InfoStore.Location == InfoStoreLocation.Target &&
                         _sources[0].InfoStore.Location == InfoStoreLocation.Source &&
                         _target.InfoStore.IsReady &&
                         !_target.InfoStore.IsLoading &&
@@ -393,8 +394,7 @@ namespace Talnelio.DE2.SPS2003
                     if (item.IsBroken)
                     {
                         // A broken composite is still checked and its children are still walked,
-                        // so it can get another entry from CanDeployItem; adding a second entry
-                        // for the same key throws.
+                        // so CanDeployItem may report it too; only the first reason is kept.
                         unDeployableComposites.Add(item, string.Format("'{0}' was not loaded to source", item.DisplayName));
 
                         shouldContinue = false;
@@ -402,7 +402,8 @@ namespace Talnelio.DE2.SPS2003
                     string message = SPS2003SourceHandler.CanDeployItem(item, _target);
                     if (message != null)
                     {
-                        unDeployableComposites.Add(item, message);
+                        if (!unDeployableComposites.ContainsKey(item))
+                            unDeployableComposites.Add(item, message);
                         shouldContinue = false;
                     }
                     // Children are checked even when the parent already failed, so every bad
@@ -430,7 +431,8 @@ namespace Talnelio.DE2.SPS2003
 				    string message = SPS2003SourceHandler.CanDeployItem(item, _target)  ;
 					if(message != null)
 					{
-						unDeployableItems.Add(item, message) ;
+						if (!unDeployableItems.ContainsKey(item))
+							unDeployableItems.Add(item, message) ;
 						shouldContinue = false ;
 					}
 				}
