@@ -116,7 +116,7 @@ namespace Talnelio.DE2.SPS2003
                     //need to update the urls of all descendants, this way I definitely won't have in the first positions a space " " like in the previous sps2003 if the user created a wss with the wizard
                     //this wss will see in the first position a / and not a " ", otherwise in the update, from the previous modulo, was impossible.
                     InfoItemCollection existentWssChildren = existentWss.Children.Count > 0 ? new InfoItemCollection(existentWss.Children) : new InfoItemCollection(existentWss);
-                    ModifiyItemUrl(existentWssChildren, lengthToLastIndexOf, existentWssOldName, existentWssNewName, null);
+                    ModifiyItemUrl(existentWssChildren, lengthToLastIndexOf, existentWssOldName, existentWssNewName, new List<InfoItem> { existentWss });
                 }
             }
 
