@@ -58,7 +58,7 @@ namespace Talnelio.DE2.SPS2003
                 if (parent is SPS2003Folder)
                 {
                     // For a folder inside a list, an empty folder disables the command; otherwise
-                    // the walk goes up to the outermost folder so the list check below decides.
+                    // the walk goes up to the containing list so the list check below decides.
                     if(parent.Parent is SPS2003List)
                     {
                         if ((parent as SPS2003Folder).AllDescendants.Any() == false)
@@ -67,6 +67,7 @@ namespace Talnelio.DE2.SPS2003
                         {
                             parent = parent.Parent;
                         }
+                        parent = parent.Parent;
                     }
                     else
                     {
