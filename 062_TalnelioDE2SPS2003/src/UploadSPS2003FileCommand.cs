@@ -290,7 +290,8 @@ namespace Talnelio.DE2.SPS2003
                 {
                     _createSPS2003FileCommand.FailureMessage = "Command time out exceeded";
                 }
-                if (ex is System.Threading.ThreadAbortException && _createSPS2003FileCommand.FailureMessage == null)
+                Log.WriteLine(LogLevel.Error, this, "UploadSPS2003FileCommand: upload failed.", ex);
+                if (_createSPS2003FileCommand.FailureMessage == null)
                     _createSPS2003FileCommand.FailureMessage = Utils.GetExceptionStackMessages(ex);             
             }
             finally
