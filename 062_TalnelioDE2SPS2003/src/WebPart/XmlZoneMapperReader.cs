@@ -46,6 +46,7 @@ namespace Talnelio.DE2.SPS2003.WebPart {
 
                     var zones = mapping.SelectSingleNode("Zones");
                     foreach (XmlNode zone in zones.ChildNodes) {
+                        if (zone.NodeType != XmlNodeType.Element) continue;
                         var pair = new ZonePair();
                         pair.SourceZone = zone.Attributes["Source"].Value;
                         pair.TargetZone = zone.Attributes["Target"].Value;
