@@ -35,7 +35,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     }
                     else
                     {
-                        domain = global::System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new global::System.DirectoryServices.ActiveDirectory.DirectoryContext(global::System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, name, ADData.NetCredentials.UserName, ADData.NetCredentials.Password));
+                        domain = global::System.DirectoryServices.ActiveDirectory.Domain.GetDomain(new global::System.DirectoryServices.ActiveDirectory.DirectoryContext(global::System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, name, ADData.UserLogonName, ADData.NetCredentials.Password));
                     }
                 }
                 catch { }
@@ -60,7 +60,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     }
                     else
                     {
-                        dirEntry = new global::System.DirectoryServices.DirectoryEntry("LDAP://" + name, ADData.NetCredentials.UserName, ADData.NetCredentials.Password);
+                        dirEntry = new global::System.DirectoryServices.DirectoryEntry("LDAP://" + name, ADData.UserLogonName, ADData.NetCredentials.Password);
                     }
 
                     global::Talnelio.DE2.SPS2003.Wizards.ADData adData = ADData.GetADDataUsingCredential(dirEntry);
