@@ -1084,7 +1084,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 wizardstep.NextEnabled = false;
             }
             // While Next is disabled, pressing Enter triggers Connect.
-            _manager.WizardForm.AcceptButton = btnConnect;
+            if (InvokeRequired)
+                BeginInvoke((MethodInvoker)delegate { _manager.WizardForm.AcceptButton = btnConnect; });
+            else
+                _manager.WizardForm.AcceptButton = btnConnect;
         }
 
         private void DisableStepDoneButton()
