@@ -58,13 +58,13 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 SPS2003NetworkConfigurationWrapper nwc = ((SPS2003InfoStore)_reader.InfoStore).NetworkConfiguration;
                 if (nwc.VirtualServers != null && nwc.VirtualServers.Count > 0)
                 {
+                    // The collection is built once and holds every virtual server of the
+                    // configuration.
+                    _reader.VirtualServers = new VirtualServerCollection();
                     foreach (VirtualServer vs in nwc.VirtualServers)
                     {
                         string[] arrVSName = vs.Name.TrimEnd('/').Split('/');
                         vs.Name = arrVSName[arrVSName.Length - 1];
-                        // The collection is rebuilt on each pass, so after the loop it holds only
-                        // the last virtual server of the configuration.
-                        _reader.VirtualServers = new VirtualServerCollection();
                         _reader.VirtualServers.Add(vs);
                     }
                 }
@@ -122,7 +122,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 MessageBoxManager.Instance.Show(_panel, "Connection.BlankUserXmlPath");
                 return false;
             }
-            else if(_panel.SelectedRootSites.Count >= 0)
+            else if(_panel.SelectedRootSites.Count > 0)
             {
                 // The wizard options are copied before the manager network configuration, so they
                 // are set even if that part throws.
@@ -289,6 +289,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
                         (_readSitesException.InnerException != null ? _readSitesException.InnerException.Message : "")
                     );
                     NextEnabled = false;
+                    BackEnabled = true;
+                    _panel.ThreadRunning = false;
                     _readSitesException = null;
                     return;
                 }
