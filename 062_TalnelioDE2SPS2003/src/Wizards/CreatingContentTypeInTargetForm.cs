@@ -341,7 +341,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 SPS2007ContentType contentType = new SPS2007ContentType()
                 {
                     Description = txtContentTypeDescription.Text,
-                    Id = selectedConentType.Value?.ToString() + Guid.NewGuid().ToString("N"),
+                    Id = selectedConentType.Value?.ToString() + "00" + Guid.NewGuid().ToString("N"),
                     DisplayFormTemplateName = parentConentType.DisplayFormTemplateName,
                     DisplayFormUrl = parentConentType.DisplayFormUrl,
                     DocumentTemplate = parentConentType.DocumentTemplate,
