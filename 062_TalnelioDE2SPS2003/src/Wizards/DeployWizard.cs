@@ -94,12 +94,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
             GroupsMapping = groupsMapping;
             PermissionMapping = permissionMapping;
 
-            // DeploySecurity is read right after option creation was queued, so it may still hold
-            // its value from before CreateOptions.
+            // DeploySecurity is read only after option creation has finished.
+            OptionsMappingGenerator.WaitForDeployItemsOptions();
             if (DeployOptions.DeploySecurity)
             {
-                // SecurityMappingsGenerator is created only here, so the calls on it elsewhere
-                // need DeploySecurity to have been true at construction.
+                // SecurityMappingsGenerator is created here, or in SetupSteps when security is
+                // enabled later.
                 SecurityMappingsGenerator = new GenerateSecurityMappings(entitiesMapping, permissionMapping, groupsMapping, sourceItems, targetItem);
 
                 if (Talnelio.Common.Options.OptionSecurityAutoMapping)
@@ -453,6 +453,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     {
                         if (Talnelio.Common.Options.OptionAutoMapUnmappedGroups == false)
                         {
+                            SecurityMappingsGenerator.WaitForGroupMapping();
                             showGroupsMappings = sourceGroups.AsParallel().Any(sourceGroup => !GroupsMapping.IsMapped(sourceGroup));
                         }
                     }
@@ -647,6 +648,14 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 if (DeployOptions.DeploySecurity)
                 {
 
+                    if (SecurityMappingsGenerator == null)
+                    {
+                        SecurityMappingsGenerator = new GenerateSecurityMappings(EntitiesMapping, PermissionMapping, GroupsMapping, _sourceItems, _targetItem);
+                        if (Talnelio.Common.Options.OptionSecurityAutoMapping)
+                        {
+                            SecurityMappingsGenerator.GenerateEntityMapping();
+                        }
+                    }
                     // The generators read DeployOptions, so they get the current options before
                     // both background runs are started.
                     SecurityMappingsGenerator.Options = DeployOptions;
@@ -677,10 +686,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
                         UpdateMappingWithMissingProperties();
                         foreach (PropertyMapping mapping in DeployOptions.Mappings)
                         {
-                            // The & operator always evaluates both sides, so the store lookup runs
-                            // even when the target is not a folder, and the cast needs the target
-                            // store to be an SPS2003InfoStore.
-                            bool useListType = _targetItem is SPS2003Folder & (((SPS2003InfoStore)_targetInfoStore).ExistsInSPS2003(_targetItem) || _targetItem is SPS2003BaseList && ((SPS2003BaseList)_targetItem).IsAutomaticallyCreated);
+                            // The store lookup runs only when the target is a folder, and the cast
+                            // then needs the target store to be an SPS2003InfoStore.
+                            bool useListType = _targetItem is SPS2003Folder && (((SPS2003InfoStore)_targetInfoStore).ExistsInSPS2003(_targetItem) || _targetItem is SPS2003BaseList && ((SPS2003BaseList)_targetItem).IsAutomaticallyCreated);
                             
 
                             if (HidePropertyMappingStep(mapping, DeployOptions.Items))
@@ -1319,8 +1327,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
             public SecurityGroupsMapping GroupsMapping { get; private set; }
             public DeployItemsOptions Options { get; set; }
             /// <summary>
-            /// Manual-reset handles stay signalled after a run ends, so any later wait returns at
-            /// once.
+            /// Manual-reset handles stay signalled after a run ends until the next run of the same
+            /// mapping is queued.
             /// </summary>
             private readonly EventWaitHandle _waitEntityMappingHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
             private readonly EventWaitHandle _waitGroupMappingHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
@@ -1418,6 +1426,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
                 lock (this)
                 {
+                    _waitGroupMappingHandle.Reset();
                     _isGeneratingGroupMapping = true;
                 }
                 ThreadPool.QueueUserWorkItem(GenerateGroupMapping);
@@ -1454,6 +1463,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
                 lock (this)
                 {
+                    _waitPermissionMappingHandle.Reset();
                     _isGeneratingPermissionMapping = true;
                 }
                 ThreadPool.QueueUserWorkItem(GeneratePermissionMapping);
