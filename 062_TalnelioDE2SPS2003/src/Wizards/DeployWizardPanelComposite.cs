@@ -3657,7 +3657,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 							_currentOptions.DefaultTitle = panelCreateNewList.Title;
 						}
 					}
-					else if (panelCreateNewArea.IsTitleTextBoxEnabled)
+					else if (panelCreateNewArea != null && panelCreateNewArea.IsTitleTextBoxEnabled)
 					{
 						if (!String.IsNullOrEmpty(panelCreateNewArea.Title))
 						{
@@ -3745,6 +3745,10 @@ namespace Talnelio.DE2.SPS2003.Wizards
 		{
 			// Recursion only collects items for this item's subtree, but the found items are still
 			// added to the shared bad item map.
+			if (CurrentItem == null)
+			{
+				return;
+			}
 			Dictionary<InfoItem, string> foundItems = FindNonDeployableItems(CurrentItem);
             ShowNonDeployableItems(foundItems, CurrentItem.DisplayName);
 		}
