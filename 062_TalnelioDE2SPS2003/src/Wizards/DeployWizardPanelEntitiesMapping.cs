@@ -656,14 +656,14 @@ namespace Talnelio.DE2.SPS2003.Wizards{
                             {
                                 Talnelio.DE2.BusinessLogic.InfoItem parentItem = _targetItem;
                                 
-                                // Walks up from the target. It assumes some ancestor is an
-                                // SPS2003Site.
-                                while(!(parentItem is SPS2003Site))
+                                // Walks up from the target. With no SPS2003Site ancestor the
+                                // site name stays empty.
+                                while(parentItem != null && !(parentItem is SPS2003Site))
                                 {
                                     parentItem = parentItem.Parent;
                                 }
                                 
-                                siteName = parentItem.DisplayName;
+                                siteName = parentItem != null ? parentItem.DisplayName : string.Empty;
                             }
 
                             // Applied here as well as to the group name, so both combine into a
