@@ -204,7 +204,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
             string sourceGroupDisplay =
                 _sourceSecurityVisualManager.GetGroupMappingEntityDisplayName(pair.SourceGroup);
             string targetGroupDisplay =
-                _sourceSecurityVisualManager.GetGroupMappingEntityDisplayName(pair.TargetGroup);
+                _targetSecurityVisualManager.GetGroupMappingEntityDisplayName(pair.TargetGroup);
             // The map list holds one row per source display name. A row is added only if that name
             // has no row yet and the mapping has no other target for the source group. Otherwise
             // the pair may still go into _mapping below without a visible row.
