@@ -878,6 +878,37 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 ListViewItem itemG = this._roleToLVIG[newEntry.SourceRole];
                 this.listViewRolesG.Items.Remove(itemG);
             }
+            else if (newEntry is RoleToPermissionsEntry)
+            {
+                string displaySourceRole = this._sourceSecurityVisual.GetSecurityRoleDisplayName(newEntry.SourceRole);
+                string allSelectedPermissions = "";
+                foreach (SecurityPermission permission in ((RoleToPermissionsEntry)newEntry).TargetPermissions)
+                {
+                    if (allSelectedPermissions == "")
+                    {
+                        allSelectedPermissions += permission.DisplayName;
+                    }
+                    else
+                    {
+                        allSelectedPermissions += "; " + permission.DisplayName;
+                    }
+                }
+
+                LVI = new ListViewItem(new string[] { displaySourceRole, allSelectedPermissions });
+                var combo = this.CreateComboBox();
+                combo.Text = allSelectedPermissions;
+                this.listViewMapped.Items.Add(LVI);
+                this.listViewMapped.AddEmbeddedControl(combo, 1, LVI.Index, DockStyle.Fill);
+
+                this._entryToLVI[newEntry] = LVI;
+                this._LVIToEntry[LVI] = newEntry;
+
+                this._comboToLVI[combo] = LVI;
+                this._LVIToCombo[LVI] = combo;
+
+                ListViewItem itemP = this._roleToLVIP[newEntry.SourceRole];
+                this.listViewRolesP.Items.Remove(itemP);
+            }
 
             // add to mapping?
             if (addToMapping)
@@ -1937,18 +1968,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                     sourceRolesOfMappingsAsked.Add(role);
 
                                     // get mapping entries to remove
-                                    var entriesToRemove = this._mapping.GetRoleEntries(role);
+                                    var entriesToRemove = this._mapping.GetRoleEntries(role).ToList();
                                     foreach (var entryToRemove in entriesToRemove)
                                     {
-                                        this._mapping.Remove(entryToRemove);
-                                        // These entries are marked Removed even if they were added
-                                        // in this session.
-                                        this._changes[entryToRemove] = ModificationType.Removed;
-
-                                        var lvi = this._entryToLVI[entryToRemove];
-                                        this.listViewMapped.Items.Remove(lvi);
-                                        this._LVIToEntry.Remove(lvi);
-                                        this._entryToLVI.Remove(entryToRemove);
+                                        // Each entry is removed on its own, together with its row,
+                                        // combo and change record.
+                                        this.RemoveMapping(entryToRemove, singleMap: true);
                                     }
                                 }
 
