@@ -77,10 +77,6 @@ namespace Talnelio.DE2.SPS2003.Wizards
       this.propertyMappingPanel1.PropertysetToCTClicked += new EventHandler<AddContentTypeClickedArgs>(OnPropertysetToCTClicked);
       this.propertyMappingPanel1.ValueMappingLoaded += new EventHandler<ValueMappingLoadedArgs>(OnValueMappingLoaded);
       this.propertyMappingPanel1.SetData(mapper, this._sourceItems, this._targetItems);
-
-      // Max throws InvalidOperationException if the target set has no properties. The value is
-      // read once here, so properties added later do not change MaxTargetPropertyOrder.
-      _maxTargetPropertyOrderState = mapper.TargetSet.Properties.Max(p => p.Order);
     }
 
     protected override void Dispose(bool disposing)
@@ -163,7 +159,6 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
     private readonly InfoItemCollection _sourceItems;
     private readonly InfoItemCollection _targetItems;
-    private readonly int _maxTargetPropertyOrderState;
 
     /// <summary>
     /// Gets max Targrt property Order in propsets
@@ -172,7 +167,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
     {
       get
       {
-        return _maxTargetPropertyOrderState;
+        return this.Mapping.TargetSet.Properties.Select(p => p.Order).DefaultIfEmpty().Max();
       }
     }
 
