@@ -739,7 +739,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                         }
                                         else
                                         {
-                                            xmldoc.DocumentElement.Attributes["Required"].Value = Convert.ToString(field.Required);
+                                            xmldoc.DocumentElement.Attributes["CanBeEmpty"].Value = Convert.ToString(!field.Required);
 
                                         }
                                         infoItemProperty.SetExtraData("Required", field.Required.ToString());
@@ -1086,9 +1086,8 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                 if (item.ChildrenPropertySet == mapping.TargetSet)
                                 {
                                     item.ChildrenPropertySet = newPropSet;
+                                    item.AutoCreatedListTemplateToCreatedPropertySet[item.NewUrl] = newPropSet;
                                 }
-
-                                item.AutoCreatedListTemplateToCreatedPropertySet[item.NewUrl] = newPropSet;
                             }
                         }
 
@@ -1115,7 +1114,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                             if (item is DeployWizardStepPropertyMapping)
                             {
                                 PropertyMapping propertyMapping = ((DeployWizardStepPropertyMapping)item).Mapping;
-                                if (allMappingsToAffect.Contains(propertyMapping))
+                                if (allMappingsToAffect.Contains(propertyMapping) && old2new.ContainsKey(propertyMapping))
                                 {
                                     // When this mapping is edited by the user we lose the added missing properties,so re-add them
                                     PropertyMapping unchanged = old2new[propertyMapping];
