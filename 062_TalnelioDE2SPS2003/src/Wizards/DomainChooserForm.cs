@@ -126,7 +126,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     catch
                     {
                     }
-                    if (cachedDomains != null && cachedDomains.Length > 0)
+                    if (cachedDomains != null)
                     {
                         foreach (var curNode in previouslyReadDomains)
                         {
@@ -499,7 +499,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 Application.UseWaitCursor = false;
                 StringBuilder builder = new StringBuilder();
                 builder.AppendLine(COMPLETED_MSG);
-                ReadDomainListResponse domainListProvider = e.Result as ReadDomainListResponse;
+                if (e.Error != null)
+                {
+                    Log.WriteLine((object)LogLevel.Error, "Failed scanning target Active Directory domains", e.Error);
+                }
+                ReadDomainListResponse domainListProvider = e.Error == null ? e.Result as ReadDomainListResponse : null;
                 // A null result also covers the failed case above. The return skips the final flag
                 // and button update.
                 if (domainListProvider == null)
@@ -539,6 +543,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     }
                 }
                 txtStatus.Text = builder.ToString();
+            }
+            else if (e.Error != null)
+            {
+                Log.WriteLine((object)LogLevel.Error, "Failed scanning target Active Directory domains", e.Error);
+                Application.UseWaitCursor = false;
+                txtStatus.Text = "Failed scanning target Active Directory domains. Please review logs for more detail.";
             }
             else if (this.InvokeRequired)
             {
@@ -603,7 +613,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
         private void backgroundWorkerEnumMembershipProviders_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             EnumMembershipProvidersCompleted = true;
-            IEnumerable<MembershipProvider> enumerable = e.Result as IEnumerable<MembershipProvider>;
+            if (e.Error != null)
+            {
+                Log.WriteLine((object)LogLevel.Error, "Failed reading membership providers", e.Error);
+            }
+            IEnumerable<MembershipProvider> enumerable = e.Error == null ? e.Result as IEnumerable<MembershipProvider> : null;
             if (enumerable == null)
             {
                 if ((EnumDomainsCompleted) && (EnumMembershipProvidersCompleted))
