@@ -343,7 +343,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     contentype = new SPS2007ContentType
                     {
                         Description = "This is " + contentTypeName + " content type",
-                        Id = baseContentType.Id + Guid.NewGuid().ToString("N"),
+                        Id = baseContentType.Id + "00" + Guid.NewGuid().ToString("N"),
                         DisplayFormTemplateName = parentContentType.DisplayFormTemplateName,
                         DisplayFormUrl = parentContentType.DisplayFormUrl,
                         DocumentTemplate = parentContentType.DocumentTemplate,
@@ -389,8 +389,13 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
                     contentype.FieldsContainers = containers;
                     // Names are compared, not instances, so pressing OK twice with the same
-                    // selection does not queue the same type twice.
-                    if (!_contetntTypeToCreate.Any(x => x.Name == contentype.Name))
+                    // selection replaces the queued type instead of queueing it twice.
+                    var existingIndex = _contetntTypeToCreate.FindIndex(x => x.Name == contentype.Name);
+                    if (existingIndex >= 0)
+                    {
+                        _contetntTypeToCreate[existingIndex] = contentype;
+                    }
+                    else
                     {
                         _contetntTypeToCreate.Add(contentype);
                     }
@@ -408,13 +413,14 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
 
         /// <summary>
-        /// Returns every queued type, including any whose list item the user unchecked.
+        /// Returns the queued types whose list item is checked.
         /// </summary>
         public IEnumerable<SPS2007ContentType> SelectedContentTypes
         {
             get
             {
-                return _contetntTypeToCreate;
+                return listViewContentTypesToCreate.CheckedItems.Cast<ListViewItem>()
+                    .Select(x => (SPS2007ContentType)x.Tag).ToList();
             }
         }
 
