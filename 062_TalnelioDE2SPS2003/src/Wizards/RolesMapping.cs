@@ -132,10 +132,11 @@ namespace Talnelio.DE2.SPS2003.Wizards
         public void ImportMapping(string groupsMappingXml)
         {
             // Falls back to the given file only when no saved mapping was loaded. In that case the
-            // wizard's GroupsMapping is not updated.
+            // wizard's GroupsMapping is taken from the panel after the import.
             if (!ImportMapping())
             {
                 this._panel.ImportMapping(groupsMappingXml);
+                GroupsMapping = _panel.Mapping;
             }
         }
     }
