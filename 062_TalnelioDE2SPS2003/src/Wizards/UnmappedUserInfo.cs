@@ -127,14 +127,25 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 doc.Load(this.fileUrl);
                 for (int i = 0; i < Options.OptionSource.Count; i++)
                 {
-                    // Only the first Pair with a matching Target is removed per discarded entry;
-                    // duplicate entries each remove one more.
-                    XmlNode node = FindPairByTarget(doc, Options.OptionTarget[i]);
+                    // Only the first Pair with a matching Source and Target is removed per discarded
+                    // entry; duplicate entries each remove one more.
+                    XmlNode node = FindPair(doc, Options.OptionSource[i], Options.OptionTarget[i]);
                     if (node != null)
                         node.ParentNode.RemoveChild(node);
                 }
                 doc.Save(this.fileUrl);
             }
+        }
+
+        private static XmlNode FindPair(XmlDocument doc, string source, string target)
+        {
+            foreach (XmlNode pair in doc.SelectNodes("/EntityMapping/Pair"))
+            {
+                XmlElement element = pair as XmlElement;
+                if (element != null && element.GetAttribute("Source") == source && element.GetAttribute("Target") == target)
+                    return element;
+            }
+            return null;
         }
 
         private static XmlNode FindPairByTarget(XmlDocument doc, string target)
