@@ -110,9 +110,11 @@ namespace Talnelio.DE2.XmlStore
             _process.StartInfo = startInfo;
 
             // WaitForExit blocks only the worker thread; Cancel kills the process to end the wait.
+            // The exporter ends with 0 only when its export succeeded.
             if (_process.Start())
             {
                 _process.WaitForExit();
+                _exporterSucceed = _process.ExitCode == 0;
             }
             else
             {
@@ -122,8 +124,6 @@ namespace Talnelio.DE2.XmlStore
                             , "Could not create " + _title + " Exporter:\r\n"
                             + ((XmlInfoStore)(object)_manager.InfoStore).GetExporterError
                             , MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                // Only a failed start sets this to false; a normal exit leaves the value
-                // unchanged.
                 _exporterSucceed = false;
             }
         }

@@ -100,9 +100,9 @@ namespace Talnelio.DE2.XmlStore.Commands
                     using (var odlg = new WaitForExporter(InfoStore.Title, _manager, exporterTool, specificationFile))
                     {
                         odlg.ShowDialog();
-                        // Returns here when ExporterSucceed is true; ResultsFile is read only when
-                        // it is false.
-                        if (odlg.ExporterSucceed)
+                        // Returns here when ExporterSucceed is false; ResultsFile is read only when
+                        // it is true.
+                        if (!odlg.ExporterSucceed)
                         {
                             return false;
                         }
