@@ -183,10 +183,11 @@ namespace Talnelio.DE2.XmlStore
                         foreach (FileDetails attachmentFileDetails in itemToDownload.Attachments)
                         {
                             var attachmentId = System.Guid.NewGuid().ToString();
-                            // Only an exception fails an attachment. The return value of
-                            // DownloadAttachment is not inspected.
-                            _exporter.DownloadAttachment(itemToDownloadId, attachmentFileDetails.Id, attachmentTemp,
-                                                         attachmentId);
+                            // An exception or a false result from DownloadAttachment fails an
+                            // attachment.
+                            if (!_exporter.DownloadAttachment(itemToDownloadId, attachmentFileDetails.Id, attachmentTemp,
+                                                         attachmentId))
+                                throw new System.Exception(string.Format("Attachment {0} was not downloaded", attachmentFileDetails.Id));
                             var newFileDetails = new FileDetails(attachmentFileDetails.Title,
                                                                  Path.Combine(attachmentTemp, attachmentId),
                                                                  attachmentFileDetails.Id);
