@@ -111,8 +111,16 @@ namespace Talnelio.DE2.XmlStore.Forms
                 return;
             }
             // Only the first line is read here, as the header that supplies column names; an empty
-            // file makes First() throw before any dialog opens.
-            var columnNames = CsvParser.GetNextRow(File.ReadLines(filename, Encoding.Default).First());
+            // file is reported and skipped before any dialog opens.
+            var headerLine = File.ReadLines(filename, Encoding.Default).FirstOrDefault();
+            if (headerLine == null)
+            {
+                MessageBox.Show("File is empty. It will not be added to the list",
+                    "Empty file",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            var columnNames = CsvParser.GetNextRow(headerLine);
             var table = new DataTable();
 
             var newMap = new FormMetadataColumnMapping(columnNames, LoadXmlFileForm.NameToPropertySet, filename);
