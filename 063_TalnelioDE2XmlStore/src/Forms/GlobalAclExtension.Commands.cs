@@ -23,12 +23,12 @@ namespace Talnelio.DE2.XmlStore.Forms
 
         /// <summary>
         /// Resolves to Exporters\&lt;source store type&gt;\TalnelioExporter.exe, made absolute
-        /// against the current working directory rather than the executable's folder.
+        /// against the application's base folder.
         /// </summary>
         internal static string GetExporterPath(InfoStoreVisualManager infoStoreVisualManager)
         {
             var dir = infoStoreVisualManager.GetSourceInfoStore().InfoStoreType.ToString();
-            return Path.GetFullPath(Path.Combine("Exporters", dir, "TalnelioExporter.exe"));
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Exporters", dir, "TalnelioExporter.exe"));
         }
 
         internal static string GetOrCreateSpecFilePath(InfoStoreVisualManager infoStoreVisualManager)
