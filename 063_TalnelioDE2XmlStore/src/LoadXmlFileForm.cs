@@ -81,8 +81,9 @@ namespace Talnelio.DE2.XmlStore
             {
                 // The name defaults to the folder two levels above the export file, e.g.
                 // C:\Exports\Site\data\a.tdx gives "Site".
-                var folderName = new DirectoryInfo(Path.GetDirectoryName(Path.GetDirectoryName(RootLocation))).Name;
-                textBoxName.Text = folderName;
+                var parentFolder = Path.GetDirectoryName(Path.GetDirectoryName(RootLocation));
+                if (parentFolder != null)
+                    textBoxName.Text = new DirectoryInfo(parentFolder).Name;
             }
 
             checkBoxAnalyze.Checked = Options.OptionAnalyze;
@@ -382,8 +383,16 @@ namespace Talnelio.DE2.XmlStore
         {
             var path = autoCompleteTextBoxFolder.Text.Trim();
             XPathDocument tdxInfo;
-            using (var tdxReader = new XmlTextReader(path) { XmlResolver = null })
-                tdxInfo = new XPathDocument(tdxReader);
+            try
+            {
+                using (var tdxReader = new XmlTextReader(path) { XmlResolver = null })
+                    tdxInfo = new XPathDocument(tdxReader);
+            }
+            catch (XmlException)
+            {
+                MessageBoxManager.Instance.Show(null, "TDX is not valid! unable to load properties.", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             var nav = tdxInfo.CreateNavigator();
             var ecmNode = nav.SelectSingleNode("/exportData/ecm");
             // A file without /exportData/ecm is silently ignored and no dialog opens.
@@ -474,7 +483,8 @@ namespace Talnelio.DE2.XmlStore
 				string filePath = autoCompleteTextBoxFolder.Text;
 				var lastChanged = File.GetLastWriteTime(filePath);
 			   // Same two-levels-up folder rule as the constructor.
-			   var folderName = new DirectoryInfo(Path.GetDirectoryName(Path.GetDirectoryName(filePath))).Name;
+			   var parentFolder = Path.GetDirectoryName(Path.GetDirectoryName(filePath));
+			   var folderName = parentFolder != null ? new DirectoryInfo(parentFolder).Name : string.Empty;
 
 				// The name is generated only when empty, so a name the user typed is kept; the
 				// generated form is "folder MM.dd.yyyy" from the file's last write time.
@@ -646,9 +656,9 @@ namespace Talnelio.DE2.XmlStore
 
         private void MetadataTransformation_CheckedChanged(object sender, EventArgs e)
         {
-            // Enabled is stored here rather than Checked; a cancelled or failed dialog resets both
+            // Checked is stored here; a cancelled or failed dialog resets both
             // below.
-            Forms.FormMetadataTransformationMappingsBrowser.UseTransformation = cbMetadataTransformation.Enabled;
+            Forms.FormMetadataTransformationMappingsBrowser.UseTransformation = cbMetadataTransformation.Checked;
             if (!cbMetadataTransformation.Enabled) return;
 
             if (cbMetadataTransformation.Checked)
@@ -666,8 +676,15 @@ namespace Talnelio.DE2.XmlStore
         {
             var path = autoCompleteTextBoxFolder.Text.Trim();
             XPathDocument tdxInfo;
-            using (var tdxReader = new XmlTextReader(path) { XmlResolver = null })
-                tdxInfo = new XPathDocument(tdxReader);
+            try
+            {
+                using (var tdxReader = new XmlTextReader(path) { XmlResolver = null })
+                    tdxInfo = new XPathDocument(tdxReader);
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
             var nav = tdxInfo.CreateNavigator();
             var ecmNode = nav.SelectSingleNode("/exportData/ecm");
             if (ecmNode == null) return false;
