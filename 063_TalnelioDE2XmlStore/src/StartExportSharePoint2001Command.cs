@@ -121,9 +121,9 @@ namespace Talnelio.DE2.XmlStore
                               "Please wait while SharePoint 2001 data is being exported.");
             _dlg.ShowInTaskbar = false;
 
-            // The export runs in the background while ShowDialog blocks here until the completion
-            // handler closes the dialog.
-            cmd.ExecuteAsync();
+            // The export starts once the dialog is shown and runs in the background while ShowDialog
+            // blocks here until the completion handler closes the dialog.
+            _dlg.Shown += delegate { cmd.ExecuteAsync(); };
             _dlg.ShowDialog();
             _dlg.Dispose();
             // _dlg is cleared so a late completion callback finds null and skips closing a
