@@ -61,9 +61,9 @@ namespace Talnelio.DE2.XmlStore
                 using (WaitForExporter exportedWait = new WaitForExporter(_title, _manager, exporterFileName, ""))
                 {
                     exportedWait.ShowDialog();
-                    // Returns false without loading when ExporterSucceed is true; only the other
-                    // case reads the results file.
-                    if (exportedWait.ExporterSucceed)
+                    // Returns false without loading when ExporterSucceed is false; only a
+                    // successful export reads the results file.
+                    if (!exportedWait.ExporterSucceed)
                         return false;
                     _strResultsFile = exportedWait.ResultsFile;
                 }
