@@ -1895,6 +1895,15 @@ namespace Talnelio.DE2.XmlStore
                             SetItemPropertyValue(item, versionCommentsHTMLProp, value, true);
                             InfoItemProperty versionCommentsProp = item.PropertySet[xmlInfoStore.VersionCommentsPropName];
                             SetItemPropertyValue(item, versionCommentsProp, item.VersionComments, true);
+                            foreach (InfoItem collectedItem in _nameToCollectedItemsHtml[item.Name])
+                            {
+                                InfoItemProperty collectedHtmlProp = collectedItem.PropertySet[xmlInfoStore.VersionCommentsHTMLPropName];
+                                if (collectedHtmlProp != null)
+                                    SetItemPropertyValue(collectedItem, collectedHtmlProp, value, true);
+                                InfoItemProperty collectedProp = collectedItem.PropertySet[xmlInfoStore.VersionCommentsPropName];
+                                if (collectedProp != null)
+                                    SetItemPropertyValue(collectedItem, collectedProp, collectedItem.VersionComments, true);
+                            }
                             _nameToCollectedItemsHtml.Remove(item.Name);
                         }
                     }
