@@ -107,7 +107,8 @@ namespace Talnelio.DE2.XmlStore
                     XmlAcl
                 WHERE
                     CompositeId = {1}
-                ;", folderId, folder.ID);
+                    AND CompositeType IN ('{2}', '{3}')
+                ;", folderId, folder.ID, nameof(XmlFolder), nameof(XmlRootFolder));
         }
 
         public static string InsertXMLFolder()
@@ -945,18 +946,24 @@ namespace Talnelio.DE2.XmlStore
         private void ModifyRoot(XmlRootFolder root)
         {
             var extraData = Encoding.UTF8.GetBytes(Utils.SerializeToXml(new XmlRootFolderExtraDataNew(root)));
-            SqlUpdateStatement updateStatement = new SqlUpdateStatement(this._rootsTable, new DbSchemaColumn[]
+            string commandName = "UpdateRootDetailsCommand" + _infoStore.Title;
+            IDbCommand command = DbBoundary.TryGetDataCommand(commandName);
+            if (command == null)
             {
-                this._rootNameColumn,
-                this._rootUrlColumn,
-                this._rootExtraDataColumn
-            }, new object[]
-            {
-                root.Name,
-                root.Url,
-                extraData
-            });
-            this.DbBoundary.ExecuteSingleRecord(updateStatement);
+                string statement = string.Format("UPDATE {0} SET {1} = @name, {2} = @url, {3} = @extraData WHERE {4} = @folderId",
+                                          _rootsTable, _rootNameColumn, _rootUrlColumn, _rootExtraDataColumn, _rootFolderIdColumn);
+                command = DbBoundary.CreateDataCommand(statement);
+                command.Parameters.Add(DbBoundary.CreateDataParameter(_rootNameColumn, "@name"));
+                command.Parameters.Add(DbBoundary.CreateDataParameter(_rootUrlColumn, "@url"));
+                command.Parameters.Add(DbBoundary.CreateDataParameter(_rootExtraDataColumn, "@extraData"));
+                command.Parameters.Add(DbBoundary.CreateDataParameter(_rootFolderIdColumn, "@folderId"));
+                DbBoundary.AddCommandToCache(commandName, command);
+            }
+            DbBoundary.SetDataParameterValue(command, "@name", root.Name);
+            DbBoundary.SetDataParameterValue(command, "@url", root.Url);
+            DbBoundary.SetDataParameterValue(command, "@extraData", extraData);
+            DbBoundary.SetDataParameterValue(command, "@folderId", root.Id);
+            command.ExecuteNonQuery();
         }
 
         private void ModifyXmlItem(XmlItem item)
