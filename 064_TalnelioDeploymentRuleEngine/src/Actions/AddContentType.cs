@@ -45,6 +45,10 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                 // The options for this item are expected to exist already; unlike
                 // AddMissingProperties this action does not create them.
                 CompositeDeploymentOptions deploymentOptions = options[item as CompositeInfoItem];
+                if (deploymentOptions == null)
+                {
+                    return;
+                }
 
                 // A fresh list replaces anything set before, so a later AddContentType overrides
                 // an earlier one for the same item.
