@@ -228,11 +228,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 
                 if (templates.Any())
                 {
-                    defTemplate = templates.FirstOrDefault();
-
                     // Takes the first visible, non-portal template in the item's language. Failing
-                    // that, it keeps the store's first template, even if hidden, because
-                    // defTemplate is already set.
+                    // that, the first visible, non-portal template, and failing that, the store's
+                    // first template.
                     foreach (SPS2003SiteTemplate template in templates)
                     {
                         if (template.IsHidden == false && template.IsPortal == false)
@@ -247,6 +245,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                                 defTemplate = template;
                         }
                     }
+
+                    if (defTemplate == null)
+                        defTemplate = templates.FirstOrDefault();
                 }
 
                 cdOptions.Template = defTemplate;
