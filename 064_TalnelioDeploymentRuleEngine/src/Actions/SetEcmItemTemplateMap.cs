@@ -365,6 +365,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 			{
 				_data = new Data();
 				_inEdit = false;
+				RebuildMapping();
 				RaiseActionModified();
 			}
 		}
@@ -377,7 +378,20 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 				_entries = _data.entries;
 				_data = new Data();
 				_inEdit = false;
+				RebuildMapping();
 				RaiseActionModified();
+			}
+		}
+
+		private void RebuildMapping()
+		{
+			if (_entries != null)
+			{
+				_mapping = new OneToListMap<string, EcmItemTemplateMapEntry>();
+				foreach (EcmItemTemplateMapEntry listMapping in _entries)
+				{
+					_mapping.AddValue(listMapping.SourcePropertyValue, listMapping);
+				}
 			}
 		}
 
