@@ -355,6 +355,11 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 			{
 				// Assigns the field directly, not through the Entries setter.
 				_entries = _data.entries;
+				_mapping = new OneToListMap<string, EcmItemTemplateMapEntryAdv>();
+				foreach (EcmItemTemplateMapEntryAdv listMapping in _entries)
+				{
+					_mapping.AddValue(listMapping.SourcePropertyValue, listMapping);
+				}
 				_data = new Data();
 				_inEdit = false;
 				RaiseActionModified();
