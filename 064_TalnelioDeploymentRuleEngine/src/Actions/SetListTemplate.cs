@@ -71,6 +71,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions {
 
 			// The first template in the parent template's creatable lists that matches wins. If
 			// nothing matches, ListTemplate keeps whatever it held before.
+			if (parentOptions.Template == null) {
+				return;
+			}
 			foreach (SPS2003SiteTemplateList siteTemplateList in parentOptions.Template.GetCreatableLists(onlyVisible)) {
 				if( ServerTemplate != -1 && siteTemplateList.Type == ServerTemplate) {
 					compOptions.ListTemplate = siteTemplateList;
