@@ -246,10 +246,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions {
 
 		public override void CancelEdit() {
 			if (_inEdit) {
-				// Restores a copy taken at BeginEdit, but only the field is reset; the lookup
-				// built from the edited list stays. A null list before editing comes back as an
-				// empty list.
-				_entries = _data.entries;
+				// Restores a copy taken at BeginEdit and rebuilds the lookup from it. A null
+				// list before editing comes back as an empty list.
+				Entries = _data.entries;
 				_data = new Data();
 				_inEdit = false;
 				RaiseActionModified();
