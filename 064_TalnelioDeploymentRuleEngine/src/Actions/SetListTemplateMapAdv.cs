@@ -295,9 +295,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 		{
 			if (_inEdit)
 			{
-				// Restores _entries directly, skipping the setter, so _mapping is not rebuilt from
+				// Restores through the setter, so _mapping is rebuilt from
 				// the restored list.
-				_entries = _data.entries;
+				Entries = _data.entries;
 				_data = new Data();
 				_inEdit = false;
 				RaiseActionModified();
