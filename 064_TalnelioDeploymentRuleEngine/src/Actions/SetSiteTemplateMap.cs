@@ -321,9 +321,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions
         {
             if (_inEdit)
             {
-                // Only _entries is reset here; _mapping is not rebuilt, so it can still reflect
-                // the edited entries.
-                _entries = _data.entries;
+                // Entries is reset through its setter, which rebuilds _mapping from the restored
+                // list.
+                Entries = _data.entries;
                 _data = default(Data);
                 _inEdit = false;
                 RaiseActionModified();
