@@ -55,8 +55,11 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 		{
 			object retVal = null;
 			// The item is cast to a composite item to index the options; a non-composite item
-			// makes this cast throw.
-			DE2.SPS2003.CompositeDeploymentOptions itemOptions = options[(DE2.BusinessLogic.CompositeInfoItem)item];
+			// has no options.
+			DE2.BusinessLogic.CompositeInfoItem compositeItem = item as DE2.BusinessLogic.CompositeInfoItem;
+			if (compositeItem == null)
+				return null;
+			DE2.SPS2003.CompositeDeploymentOptions itemOptions = options[compositeItem];
 
 			if (itemOptions == null)
 				return null;
