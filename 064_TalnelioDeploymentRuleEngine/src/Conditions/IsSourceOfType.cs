@@ -45,9 +45,8 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
         protected override bool ConcreteEvaluate(DeployItemsOptions options, InfoItem item)
         {
-            // This is a direct cast: a non-composite item throws instead of reaching the null
-            // check, which only catches a null item.
-            CompositeInfoItem cItem = (CompositeInfoItem)item;
+            // A null or non-composite item yields null here and does not match.
+            CompositeInfoItem cItem = item as CompositeInfoItem;
             if (cItem == null) return false;
             // Subclasses of the chosen type match too, so choosing a base type covers all its
             // derived item types.
