@@ -60,6 +60,26 @@ namespace Deployer.Tests
             Assert.True(options[empty].InheritNavigation);
         }
 
+        // A typed value that is no yes/no for a yes/no property only fails to match; the next value is still tried.
+        [Fact]
+        public void AValueOfTheWrongTypeDoesNotMatchAndTheNextValueIsTried()
+        {
+            var store = new FileSystemInfoStore();
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", _dir, false).Execute());
+            var root = store.Roots.Single();
+            var reports = (CompositeInfoItem)root.AllDescendants.Single(i => i.Name == "Reports");
+            var visible = new DeploymentRule("Visible folders");
+            visible.Conditions.Add(new IsSourcePropertyValue("IsHidden", "no", "false"));
+            visible.Actions.Add(new SetDeployOption(DeployOptionName.OnTopNavigationBar, "true"));
+            var ruleSet = new DeploymentRulesSet("Folders") { StoreType = InfoStoreType.FileSystem };
+            ruleSet.AddRule(visible);
+
+            var options = new DeployItemsOptions(new InfoItemCollection { root }, root, null);
+            ruleSet.Execute(options, reports);
+
+            Assert.True(options[reports].OnTopNavigationBar);
+        }
+
         [Fact]
         public void TheRuleSetChosenInTheRuleEnginePanelIsTheOneADeployPlansBy()
         {

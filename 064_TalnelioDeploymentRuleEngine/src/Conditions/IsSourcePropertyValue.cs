@@ -64,13 +64,20 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
                     foreach (object value in _values)
                     {
-                        // Convert.ChangeType throws when a configured value cannot convert to the
-                        // element's type, for example the string "abc" to int.
-                        if (System.Convert.ChangeType(value, arrayValue.GetType()).Equals(arrayValue))
+                        // A configured value that cannot convert to the element's type, for
+                        // example the string "abc" to int, does not match.
+                        if (value == null) continue;
+                        try
                         {
-                            found = true;
-                            break;
+                            if (System.Convert.ChangeType(value, arrayValue.GetType()).Equals(arrayValue))
+                            {
+                                found = true;
+                                break;
+                            }
                         }
+                        catch (System.InvalidCastException) { }
+                        catch (System.FormatException) { }
+                        catch (System.OverflowException) { }
                     }
 
                     if (!found)
@@ -86,10 +93,17 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
                 // an OR list.
                 foreach (object value in _values)
                 {
-                    if (System.Convert.ChangeType(value, actualValue.GetType()).Equals(actualValue))
+                    if (value == null) continue;
+                    try
                     {
-                        return true;
+                        if (System.Convert.ChangeType(value, actualValue.GetType()).Equals(actualValue))
+                        {
+                            return true;
+                        }
                     }
+                    catch (System.InvalidCastException) { }
+                    catch (System.FormatException) { }
+                    catch (System.OverflowException) { }
                 }
             }
 
