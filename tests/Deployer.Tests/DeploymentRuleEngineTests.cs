@@ -80,6 +80,29 @@ namespace Deployer.Tests
             Assert.True(options[reports].OnTopNavigationBar);
         }
 
+        // "Look recursive" without "Consider folders": the files in a subfolder are what the condition reads.
+        [Fact]
+        public void AllSubitemsLookIntoSubfoldersWithoutTakingTheFoldersOwnValues()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "Archiv", "2023"));
+            File.WriteAllText(Path.Combine(_dir, "Archiv", "2023", "q.csv"), "a,b");
+            var store = new FileSystemInfoStore();
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", _dir, false).Execute());
+            var root = store.Roots.Single();
+            var archive = (CompositeInfoItem)root.AllDescendants.Single(i => i.Name == "Archiv");
+            var small = new DeploymentRule("Small files only");
+            small.Conditions.Add(new AllChildrenPropertyValue("Size", AllChildrenPropertyValueFlags.LookRecursive, "3"));
+            small.Actions.Add(new SetDeployOption(DeployOptionName.OnTopNavigationBar, "true"));
+            var ruleSet = new DeploymentRulesSet("Folders") { StoreType = InfoStoreType.FileSystem };
+            ruleSet.AddRule(small);
+
+            var options = new DeployItemsOptions(new InfoItemCollection { root }, root, null);
+            ruleSet.Execute(options, archive);
+
+            Assert.NotNull(options[archive]);
+            Assert.True(options[archive].OnTopNavigationBar);
+        }
+
         [Fact]
         public void TheRuleSetChosenInTheRuleEnginePanelIsTheOneADeployPlansBy()
         {

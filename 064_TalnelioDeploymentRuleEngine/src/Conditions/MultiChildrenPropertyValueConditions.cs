@@ -138,13 +138,6 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
 				if (curItem is CompositeInfoItem)
 				{
-					// Without ConsiderFolders a subfolder is skipped entirely, so recursion never
-					// reaches below it.
-					if (!ConsiderFolders)
-					{
-						continue;
-					}
-
 					if (Recursive)
 					{
 						foreach (InfoItem child in (CompositeInfoItem)curItem)
@@ -163,6 +156,12 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
 							queueOfItems.Enqueue(child);
 						}
+					}
+
+					// Without ConsiderFolders a subfolder contributes no value of its own.
+					if (!ConsiderFolders)
+					{
+						continue;
 					}
 				}
 
@@ -605,10 +604,10 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 		{
 			if (!_inEdit)
 			{
-				// Recursive is not captured, so CancelEdit leaves it at its edited value.
 				_data = new Data();
 				_data.values = new ValuesList(_values);
 				_data.propertyDisplayName = _propertyDisplayName;
+				_data.lookRecursive = _lookRecursive;
 				_inEdit = true;
 			}
 		}
@@ -634,6 +633,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 			{
 				_propertyDisplayName = _data.propertyDisplayName;
 				_values = new ValuesList(_data.values);
+				_lookRecursive = _data.lookRecursive;
 
 				_data.values.Clear();
 				_data.values = null;
@@ -648,6 +648,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 		{
 			internal ValuesList values;
 			internal string propertyDisplayName;
+			internal bool lookRecursive;
 		}
 	}
 }
