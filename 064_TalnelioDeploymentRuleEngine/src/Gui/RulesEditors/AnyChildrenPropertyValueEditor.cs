@@ -153,8 +153,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                             _rulePart.Recursive = true;
                         else
                             _rulePart.Recursive = false;
-                        // EndEdit is never called here, so the finally block runs CancelEdit after
-                        // Recursive has been set.
+                        // EndEdit commits Recursive before the finally block runs CancelEdit.
+                        _rulePart.EndEdit();
                         return;
                     }
                 }
