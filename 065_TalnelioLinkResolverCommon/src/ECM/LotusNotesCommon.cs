@@ -45,9 +45,9 @@ namespace Talnelio.LinkResolver.Common.ECM
         {
             LotusNotesLinkFormat linkFormat = new LotusNotesLinkFormat();
             ClientUri uri = new ClientUri();
-            // ParseQueryString works on the whole URL string, so a key only matches when it
-            // follows "?" or "&" or starts the string.
-            var args = HttpUtility.ParseQueryString(sourceUrl);
+            // ParseQueryString is given the text after the first "?" (or the whole string when
+            // there is none), so a key matches when it follows "?" or "&".
+            var args = HttpUtility.ParseQueryString(sourceUrl.Substring(sourceUrl.IndexOf('?') + 1));
             string dbPath = args["dbpath"];
             string repId = args["dbreplicaid"];
             string viewid = args["viewunid"];
@@ -434,7 +434,7 @@ namespace Talnelio.LinkResolver.Common.ECM
         {
             LotusNotesLinkFormat linkFormat = new LotusNotesLinkFormat();
             DominoUri uri = new DominoUri();
-            var args = HttpUtility.ParseQueryString(sourceUrl);
+            var args = HttpUtility.ParseQueryString(sourceUrl.Substring(sourceUrl.IndexOf('?') + 1));
             string serverName = args["dominoserver"];
             string dbPath = args["dbpath"];
             string repId = args["dbreplicaid"];
@@ -523,7 +523,7 @@ namespace Talnelio.LinkResolver.Common.ECM
             // The first segment containing ".nsf" or ".ntf" ends the database path.
             for (int index = 0; index < urlObj.Segments.Length; index++)
             {
-                if(urlObj.Segments[index].Contains(".nsf") || urlObj.Segments[index].Contains(".ntf"))
+                if(urlObj.Segments[index].IndexOf(".nsf", StringComparison.OrdinalIgnoreCase) >= 0 || urlObj.Segments[index].IndexOf(".ntf", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     //Checking if this segment contains DB Path.
                     dbParamIndex = index;
