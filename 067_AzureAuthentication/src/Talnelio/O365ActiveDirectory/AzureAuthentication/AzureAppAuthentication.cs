@@ -96,7 +96,7 @@ namespace Talnelio.O365ActiveDirectory.AzureAuthentication
                     Log.Information("No IsDelegatedApp Settings from AppSettings. Assuming True by default.");
                 }
 
-                if (UseTalnelioApp)
+                if (!UseTalnelioApp)
                 {
                     AppName = AppSettingHelper.Key("AppName");
 
@@ -137,10 +137,10 @@ namespace Talnelio.O365ActiveDirectory.AzureAuthentication
                         Log.Information("No UseThumbprint Settings from AppSettings. Assuming False by default.");
                     }
 
-                    // UseThumbprint true reads a certificate file name and password. False reads a
+                    // UseThumbprint false reads a certificate file name and password. True reads a
                     // thumbprint. InitCertificate chooses between LoadLocalCertificate and
                     // LoadCertificateFromFile using the same flag.
-                    if (UseThumbprint)
+                    if (!UseThumbprint)
                     {
                         if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["CertificateName"]))
                         {
@@ -289,10 +289,10 @@ namespace Talnelio.O365ActiveDirectory.AzureAuthentication
         {
             try
             {
-                // The BrokerDeveloperMode key must exist in the section; a missing key makes
-                // Settings[...] null and this line throws. Only the exact string "true" selects
+                // A missing BrokerDeveloperMode key makes Settings[...] null and is treated as
+                // not set. Only the exact string "true" selects
                 // the custom HTTP client factory.
-                if (AppSettingHelper.AppSettingsSection().Settings["BrokerDeveloperMode"].Value == "true")
+                if (AppSettingHelper.AppSettingsSection().Settings["BrokerDeveloperMode"]?.Value == "true")
                 {
                     IPublicClientApplication PublicClientApp = PublicClientApplicationBuilder.Create(ClientId)
                             .WithAuthority("https://login.microsoftonline.com/organizations", true)
