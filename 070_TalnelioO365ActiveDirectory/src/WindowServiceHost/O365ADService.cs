@@ -29,6 +29,7 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
         private readonly DatabaseHandlerBase _database;
         private readonly Timer _timer = new Timer();
         private readonly long defaultIntervalInMinutes = 2;
+        private bool _stopped;
         public O365ADService()
         {
             try
@@ -39,7 +40,7 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
                 // instance, and all callers share this object and database.
                 _host = new System.ServiceModel.ServiceHost(o365Service);
                 _timer.Elapsed += Timer_Elapsed;
-                if (ServiceHost.Properties.Settings.Default.DeltaTimeIntervalInMinute < 2)
+                if (ServiceHost.Properties.Settings.Default.DeltaTimeIntervalInMinute > 0)
                 {
                     defaultIntervalInMinutes = ServiceHost.Properties.Settings.Default.DeltaTimeIntervalInMinute;
                 }
@@ -73,7 +74,11 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             {
                 _host.Close();
                 // The timer is disposed, so a stopped instance cannot be started again.
-                _timer.Dispose();
+                lock (_timer)
+                {
+                    _stopped = true;
+                    _timer.Dispose();
+                }
             }
             catch (Exception e)
             {
@@ -220,7 +225,11 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             // there.
             Log.Information("Next fetch at: {0}", DateTime.Now.AddMilliseconds(_timer.Interval));
 
-            _timer.Start();
+            lock (_timer)
+            {
+                if (!_stopped)
+                    _timer.Start();
+            }
         }
         /// <summary>
         /// Gets  Microsoft Graph Service Client
@@ -297,6 +306,8 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             // Only the Id is selected because nothing but the delta link is read from this
             // response.
             var response = await nextRequest.Select("Id").GetAsync();
+            while (response.NextPageRequest != null)
+                response = await response.NextPageRequest.GetAsync();
 
             // get the delta token
             string deltaLink = response.AdditionalData["@odata.deltaLink"].ToString();
@@ -452,6 +463,7 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             catch (Exception e)
             {
                 Log.Error("Error while Getting groups using Rest API. " + e.Message);
+                _database.DeltaGroupToken = string.Empty;
             }
             Log.Information("{0} groups found", groupscount);
         }
@@ -497,6 +509,8 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             var nextRequest = GetGraphServiceClient().Users.Delta()
                 .Request();
             var response = await nextRequest.Select("Id").GetAsync();
+            while (response.NextPageRequest != null)
+                response = await response.NextPageRequest.GetAsync();
 
             // get the delta token
             string deltaLink = response.AdditionalData["@odata.deltaLink"].ToString();
@@ -550,6 +564,7 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
                     {
                         if (entityToUpdate == null)
                         {
+                            if (!LoginDisabledUsers.Contains(user.Id))
                             securityEntitiesToInsert.Add(new DeltaSecurityEntity
                             {
                                 Id = user.Id,
@@ -654,9 +669,10 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             }
             catch (Exception e)
             {
-                // Errors are logged and swallowed, so the caller sees success and the token saved
-                // earlier stays in place.
+                // Errors are logged and swallowed, and the token saved earlier is cleared so the
+                // next run reloads in full.
                 Log.Error(e, "Error while Getting Users using Rest API. ");
+                _database.DeltaUserToken = string.Empty;
             }
             Log.Information("{0} users found", userscount);
         }
@@ -691,6 +707,7 @@ namespace Talnelio.O365ActiveDirectory.WindowServiceHost
             catch (Exception e)
             {
                 Log.Error(e, "Error while Getting Login Disabled Users using Rest API. ");
+                throw;
             }
             Log.Information("{0} Login Disabled users found", userscount);
             return LoginDisabledUser;
