@@ -35,18 +35,18 @@ namespace Talnelio.SP2013Online.Utils
             {
                 // Matching ignores case, so "<SPAN>" is found as well.
                 var spanSt = response.IndexOf("<span>", StringComparison.InvariantCultureIgnoreCase);
-                // A result of 0 (the span opens the reply) takes this path too, as does -1 (no
-                // span at all). Deserializing an empty string gives default(T) and does not throw.
-                if (spanSt<=0)
+                // A result of -1 (no span at all) takes this path; the reply is parsed as it is,
+                // and a reply that is not JSON ends at the exception below.
+                if (spanSt<0)
                 {
                     // The response is probably not starts with '<span>'
-                    return Serializer.Deserialize<T>(String.Empty);
+                    return Serializer.Deserialize<T>(response);
                 }
                 var spanEnd = response.IndexOf("</span>",spanSt, StringComparison.InvariantCultureIgnoreCase);
 
                 // If the closing tag is missing, nothing is returned here and the method falls
                 // through to the exception at the end.
-                if (spanSt > 0 & spanEnd > 0)
+                if (spanSt >= 0 & spanEnd > 0)
                 {
                     // The 6 skips the length of "<span>"; for "x<span>{}</span>", spanSt is 1,
                     // spanEnd is 9 and the extracted text is "{}".
