@@ -25,7 +25,7 @@ namespace Talnelio.SP2013Online.Utils
             var val = DateTime.SpecifyKind(dtVal, DateTimeKind.Local);
             var result = Microsoft.SharePoint.Client.Utilities.Utility.FormatDateTime(context, context.Web, val, DateTimeFormat.ISO8601);
             context.ExecuteQuery();
-            val = Convert.ToDateTime(result.Value);
+            val = DateTime.SpecifyKind(Convert.ToDateTime(result.Value.TrimEnd(StringSplits.ZuluTime)), DateTimeKind.Utc);
             return val;
         }
 
