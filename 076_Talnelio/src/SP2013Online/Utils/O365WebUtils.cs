@@ -275,7 +275,7 @@ namespace Talnelio.SP2013Online.Utils
                 ListItem item = web.Lists.GetById(listId).GetItemById(itemId);
                 ctx.Load(item);
                 // The item and its versions are fetched in two round trips with retry; a failure
-                // in either leaves the version list empty or partial.
+                // in either is logged and rethrown.
                 ctx.ExecuteQueryWithIncrementalRetry();
                 ListItemVersionCollection versions = item.Versions;
                 ctx.Load(versions);
@@ -290,8 +290,10 @@ namespace Talnelio.SP2013Online.Utils
                
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logging.LogWriteLine("Failed to get versions of item '{0}' of list '{1}' in site '{2}' using CSOM. Error: {3}", itemId, listId, webUrl, e);
+                throw;
                
             }
             
@@ -566,10 +568,9 @@ namespace Talnelio.SP2013Online.Utils
             }
             catch (WebException ex)
             {
-                // An HTTP error status does not throw here: its response is returned as if
-                // successful, so callers read the error page body and must check the deserialized
-                // IsSuccess flag themselves.
-                return ex.Response;
+                // HTTP error statuses, timeouts and connection failures are passed on to the
+                // caller.
+                throw;
             }
         }
     }
