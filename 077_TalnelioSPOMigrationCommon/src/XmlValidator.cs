@@ -27,8 +27,8 @@ namespace Talnelio.SPOMigration.Common
                 sr.Close();
             }
             var schemaSet = new XmlSchemaSet();//-V1010
+            schemaSet.ValidationEventHandler += OnSchemaValidation;
             schemaSet.Add(schemaDefinition);
-            schemaSet.ValidationEventHandler += OnXmlValidation;
         }
         /// <summary>
         /// Parses XML Schema from the stream and creates <see cref="XmlSchema"/> object
@@ -39,8 +39,8 @@ namespace Talnelio.SPOMigration.Common
             // The stream is read but never closed here, so the caller keeps ownership of it.
             schemaDefinition = XmlSchema.Read(stream, OnSchemaValidation);
             var schemaSet = new XmlSchemaSet();//-V1010
+            schemaSet.ValidationEventHandler += OnSchemaValidation;
             schemaSet.Add(schemaDefinition);
-            schemaSet.ValidationEventHandler += OnXmlValidation;
         }
         /// <summary>
         /// Performs the validation of the XML content in the string.
