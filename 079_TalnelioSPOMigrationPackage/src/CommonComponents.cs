@@ -351,12 +351,10 @@ namespace Talnelio.SPOMigrationPackage
                         {
                             MigrationAPIEncryptionHelper.DecryptLogsAndErrors(logFolderName, encryptKey, encryptIV);
                         }
-                        // The loop exits only after at least one matching log name was found and
-                        // downloaded. Otherwise it keeps polling every 5 seconds with no upper
-                        // limit.
+                        // Matching logs are downloaded before the loop exits.
                         break;
                     }
-
+                    break;
                 }
                 Thread.Sleep(5000);
             }
