@@ -215,12 +215,17 @@ namespace Talnelio.SPOMigrationPackage
             using (var msDecrypt = new MemoryStream(cryptedText))
             using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
             {
-                // Plaintext is never longer than the ciphertext, so this buffer is large enough. A
-                // single Read may return fewer bytes; unread space stays zero and is trimmed
+                // Plaintext is never longer than the ciphertext, so this buffer is large enough.
+                // Reads repeat until the stream ends; unused space stays zero and is trimmed
                 // below.
                 var fromEncrypt = new byte[cryptedText.Length];
 
-                csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
+                int totalRead = 0;
+                int bytesRead;
+                while ((bytesRead = csDecrypt.Read(fromEncrypt, totalRead, fromEncrypt.Length - totalRead)) > 0)
+                {
+                    totalRead += bytesRead;
+                }
 
                 // Trailing NULs are removed, so a plaintext that really ends in '\0' loses those
                 // characters.
