@@ -409,6 +409,17 @@ namespace Deployer.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void AnItemsMinorVersions_KeepTheirNumbersAndOrder()
+        {
+            // The current version 1.1 and its earlier ones, added to it as PackageCreator adds them.
+            var item = new SpoDataItem("Kick-off", "1", "Lists/Tasks/1_.000", "", "0x01", new Dictionary<string, object>(), new List<SpoAttachment>(), "1.1", "0");
+            foreach (var version in new[] { "0.1", "1.0" })
+                item.AddVersion(new SpoDataItem("Kick-off", "1", "Lists/Tasks/1_.000", "", "0x01", new Dictionary<string, object>(), new List<SpoAttachment>(), version, "0"));
+
+            Assert.Equal(new[] { "0.1", "1.0", "1.1" }, item.Versions.Select(v => v.Version));
+        }
     }
 
     /// <summary>Opens the tray program's auto-migration manager console, as its menu does, and reads its grid.</summary>

@@ -26,9 +26,9 @@ namespace Talnelio.SPOMigrationPackage.Models
             ParentFolderId = parentFolderId;
             Url = url;
             ContentTypeId = contentTypeId;
-            // Any version without ".0" gets ".0" appended, so "3" becomes "3.0", but "2.5" becomes
-            // "2.5.0", which the version pattern no longer matches.
-            Version = version.Contains(".0") ? version : version + ".0";
+            // Any version without a "." gets ".0" appended, so "3" becomes "3.0", while "2.5" is
+            // kept as it is.
+            Version = version.Contains(".") ? version : version + ".0";
             ModerationStatus = moderationStatus;
         }
 
