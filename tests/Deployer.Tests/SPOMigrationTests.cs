@@ -420,6 +420,43 @@ namespace Deployer.Tests
 
             Assert.Equal(new[] { "0.1", "1.0", "1.1" }, item.Versions.Select(v => v.Version));
         }
+
+        [Fact]
+        public void OneUser_WrittenWithLoginsOfAnotherCase_GetsOneIndexInThePackage()
+        {
+            string package = Path.Combine(Path.GetTempPath(), "spo-users-" + Guid.NewGuid().ToString("N"));
+            string source = package + ".txt";
+            File.WriteAllText(source, "minutes");
+            try
+            {
+                var target = new SpTarget(new Uri("https://contoso.sharepoint.com/sites/hr"), Guid.NewGuid().ToString(),
+                                          new Uri("https://contoso.sharepoint.com/sites/hr/Shared Documents"), Guid.NewGuid().ToString(), Guid.NewGuid().ToString(),
+                                          new Microsoft.SharePoint.Client.ClientContext("https://contoso.sharepoint.com/sites/hr"))
+                {
+                    ColumnNameToFieldId = new Dictionary<string, string>()
+                };
+                var properties = new Dictionary<string, object>
+                {
+                    { "Author", new SpoUser("John Doe", "CONTOSO\\jdoe", false, false, false, "7") },
+                    { "Editor", new SpoUser("John Doe", "contoso\\jdoe", false, false, false, "7") }
+                };
+                var serializer = new PackageFileSerializer(package);
+                serializer.CreatePackage(target, new List<SpoItem> { new SpoFile("minutes.txt", Guid.NewGuid().ToString(), source, "/sites/hr/Shared Documents/minutes.txt",
+                                                                                  target.RootFolderId, "0x0101", properties, "1.0", "0", "") }, new List<RoleAssignment>());
+                foreach (FileStream part in serializer.PackageFileStreams)
+                    part.Dispose();
+
+                XNamespace ns = "urn:deployment-manifest-schema";
+                var file = XDocument.Load(Path.Combine(package, "manifest.xml")).Descendants(ns + "File").Single();
+                Assert.Equal(new[] { "1", "1" }, new[] { (string)file.Attribute("Author"), (string)file.Attribute("ModifiedBy") });
+            }
+            finally
+            {
+                File.Delete(source);
+                if (Directory.Exists(package))
+                    Directory.Delete(package, true);
+            }
+        }
     }
 
     /// <summary>Opens the tray program's auto-migration manager console, as its menu does, and reads its grid.</summary>

@@ -51,7 +51,7 @@ namespace Talnelio.SPOMigrationPackage.Models
 
 		public override int GetHashCode()
 		{
-			return LoginName.GetHashCode();
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(LoginName);
 		}
 
 		/// <summary>
