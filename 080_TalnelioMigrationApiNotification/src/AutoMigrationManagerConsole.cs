@@ -281,7 +281,7 @@ namespace Talnelio.MigrationApi.NotificationTray
             {
                 this.dataGridView1.Columns[11].Visible = true;
             }
-            else
+            else if (i == 1)
             {
                 this.dataGridView1.Columns[11].Visible = false;
             }
@@ -636,8 +636,10 @@ namespace Talnelio.MigrationApi.NotificationTray
                                 // Reloading discards any unsaved edits on other rows.
                                 this.FillGridViewWithFilter();
                             }
-                            catch (Exception )
+                            catch (Exception ex)
                             {
+                                Log.WriteLine(LogLevel.Error, LogName, "Fail to update auto migration item", ex);
+                                MessageBoxManager.Instance.Show(this, "Failed to save the changes.", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
                         }
                     }// End. If Save
