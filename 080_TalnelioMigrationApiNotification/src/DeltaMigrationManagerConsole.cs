@@ -452,7 +452,9 @@ namespace Talnelio.MigrationApi.NotificationTray
                         }
                         catch (Exception ex)
                         {
-
+                            Log.WriteLine(LogLevel.Error, LogName, "Fail to save delta migration item", ex);
+                            MessageBoxManager.Instance.Show(this, "Failed to save the changes.", MessageBoxButtons.OK,
+                                                            MessageBoxIcon.Error);
                         }
                     }
 
