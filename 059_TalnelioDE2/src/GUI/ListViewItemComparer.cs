@@ -115,7 +115,7 @@ namespace Talnelio.DE2.GUI
                 return 0;
 
             int comparison = Comparer.Default.Compare(valueX, valueY);
-            return ((int)_sortOrder * comparison);
+            return _sortOrder == SortOrder.Descending ? -comparison : ((int)_sortOrder * comparison);
         }
 
         /// <summary>
