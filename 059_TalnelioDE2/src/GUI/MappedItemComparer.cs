@@ -35,7 +35,7 @@ namespace Talnelio.DE2.GUI
                 y1 = ((System.Array)y1).GetValue(0);
 
             int comparison = Comparer.Default.Compare(x1, y1);
-            return ((int)_sortOrder * comparison);
+            return _sortOrder == SortOrder.Descending ? -comparison : ((int)_sortOrder * comparison);
         }
 
         public SortOrder SortOrder
