@@ -2336,6 +2336,9 @@ namespace Talnelio.Common
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("shell32.dll", EntryPoint = "FindExecutableA", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        private static extern int FindExecutableToBuffer(string lpFile, string lpDirectory, StringBuilder lpResult);
+
         /// <summary>
         /// Function to get the default browser installed in the machine.
         /// </summary>
@@ -2346,7 +2349,7 @@ namespace Talnelio.Common
                 return sBrowser;
 
             int result; 
-            string browser = new string(' ', 256);
+            StringBuilder browser = new StringBuilder(256);
 
             string filename = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".html");
 
@@ -2357,7 +2360,7 @@ namespace Talnelio.Common
                     sw.WriteLine("<html></html>");
                 }
 
-                result = Talnelio.Common.Interop.WinApi.Shell32Dll.FindExecutableA(filename, "", browser);
+                result = FindExecutableToBuffer(filename, "", browser);
                 File.Delete(filename);
             }
             catch
@@ -2368,7 +2371,7 @@ namespace Talnelio.Common
             if (result <= 32)
                 return null;
 
-            sBrowser = browser.Trim();
+            sBrowser = browser.ToString().Trim();
             return sBrowser;
         }
 
