@@ -41,9 +41,8 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                // A site whose parent is not an SPS2003Site makes the as-cast yield null and this
-                // line throws before the source check runs.
-                parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+                // A site whose parent is not an SPS2003Site keeps an empty parent GUID.
+                parentGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
             }
 
             // This check comes after the target inspection, so a null or mismatched source can
