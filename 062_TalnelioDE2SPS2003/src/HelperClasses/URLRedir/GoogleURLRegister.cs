@@ -21,8 +21,8 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
 			var parentGuid = string.Empty;
 
-			// The target type is examined before the source-store check, so a Site whose Parent is
-			// not an SPS2003Site throws here even for sources that are rejected below.
+			// The target type is examined before the source-store check; a Site whose Parent is
+			// not an SPS2003Site keeps an empty parent GUID.
 			if (targetItem is SPS2003File)
 			{
 				parentGuid = (targetItem as SPS2003File).GetParentList().Guid.ToString();
@@ -36,7 +36,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 			}
 			else if (targetItem is SPS2003Site)
 			{
-				parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+				parentGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
 			}
 
 			// Any other source store returns false with nothing sent. A null sourceItem is also
