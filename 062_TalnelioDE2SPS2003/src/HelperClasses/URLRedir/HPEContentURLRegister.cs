@@ -40,7 +40,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                parentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();                
+                parentGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;                
             }
 
             // Only HPEContent sources are handled; any other store type returns false.
