@@ -57,7 +57,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                parentIdGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+                parentIdGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
             }
             // Only DocuShare sources are handled; every other store type falls through to return
             // false.
@@ -301,7 +301,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                parentIdGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+                parentIdGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
             }
 
             var itemUrls = new List<RegisterUrlRequest>();
@@ -422,7 +422,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                parentIdGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+                parentIdGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
             }
 
             // Only HummingbirdDM sources are handled; everything else returns false.
@@ -557,7 +557,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                ParentGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+                ParentGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
             }
 
             //calling the Web Service, if need be
@@ -800,7 +800,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
             }
             else if (targetItem is SPS2003Site)
             {
-                parentIdGuid = (targetItem.Parent as SPS2003Site).Guid.ToString();
+                parentIdGuid = (targetItem.Parent as SPS2003Site)?.Guid.ToString() ?? string.Empty;
             }
 
 
