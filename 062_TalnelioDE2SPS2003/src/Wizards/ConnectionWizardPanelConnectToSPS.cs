@@ -203,9 +203,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
                         //version number
                         int minorVersion = int.Parse(versionSplit[3].Split(':')[0]);
                         int majorVersion = int.Parse(versionSplit[0]);
-                        // A tenant target is accepted only when the server reports major version
-                        // 14.
-                        if (_reader.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineTenant && majorVersion != 14)
+                        // A tenant target is accepted when the server reports major version 14 or
+                        // later.
+                        if (_reader.InfoStore.InfoStoreType == InfoStoreType.SharePointOnlineTenant && majorVersion < 14)
                         {
                             wrongSPMajorVersion = true;
                         }
