@@ -277,11 +277,12 @@ namespace Talnelio.DE2.DataAccess
             results.AddRange(tables.Select(table => deleteTableAction.BeginInvoke(table, null, null)));
 
             // Waits on every handle before the cache is cleared, so the in-memory tracking is
-            // never emptied while a table delete is still pending. EndInvoke is not called, so an
-            // exception escaping DeleteTable is not raised here.
+            // never emptied while a table delete is still pending. EndInvoke raises here any
+            // exception escaping DeleteTable.
             foreach (IAsyncResult result in results)
             {
                 result.AsyncWaitHandle.WaitOne();
+                deleteTableAction.EndInvoke(result);
             }
 
             // Runs only after every table delete has finished, so the change tracking and id
