@@ -89,7 +89,8 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 					var isRootWss = parentOptions.TargetType == typeof(SPS2003RootWss);
 
 					SPS2003SiteTemplateList foundListTemplate = null;
-					foreach (SPS2003SiteTemplateList listTemplate in parentOptions.Template.GetCreatableLists(isRootWss))
+					// A parent with no template offers no lists of its own; the root site is still searched.
+					foreach (SPS2003SiteTemplateList listTemplate in parentOptions.Template?.GetCreatableLists(isRootWss) ?? Enumerable.Empty<SPS2003SiteTemplateList>())
 					{
 						if (string.Compare(this.ListTemplateName, listTemplate.DisplayName, true) == 0)
 						{
