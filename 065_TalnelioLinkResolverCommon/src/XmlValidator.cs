@@ -20,16 +20,16 @@ namespace Talnelio.LinkResolver.Common
             }
 
             XmlSchemaSet xmlschset = new XmlSchemaSet();
+            xmlschset.ValidationEventHandler += new ValidationEventHandler(this.SchemaValidationCallBack);
             xmlschset.Add(this._schema);
-            xmlschset.ValidationEventHandler += new ValidationEventHandler(this.ValidationCallBack);
         }
 
         public XmlValidator(Stream stream)
         {
             this._schema = XmlSchema.Read(stream, new ValidationEventHandler(this.SchemaValidationCallBack));
             XmlSchemaSet xmlschset = new XmlSchemaSet();
+            xmlschset.ValidationEventHandler += new ValidationEventHandler(this.SchemaValidationCallBack);
             xmlschset.Add(this._schema);
-            xmlschset.ValidationEventHandler += new ValidationEventHandler(this.ValidationCallBack);
         }
 
         public bool ValidateXml(string xml)
