@@ -76,9 +76,10 @@ namespace Talnelio.DE2.SPS2003.WebPart {
                     }
 
                     var props = new List<PropertyEntry>();
-                    // Every child node is read as a property, so comments or whitespace nodes
-                    // inside Properties fail on the missing Source attribute.
+                    // Every child element is read as a property; comments inside Properties are
+                    // skipped.
                     foreach (XmlNode prop in properties.ChildNodes) {
+                        if (prop.NodeType != XmlNodeType.Element) continue;
                         var pe = new PropertyEntry();
                         pe.SourceProperty = prop.Attributes["Source"].Value;
                         pe.TargetProperty = prop.Attributes["Target"].Value;
