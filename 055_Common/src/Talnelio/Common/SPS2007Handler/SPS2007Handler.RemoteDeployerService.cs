@@ -155,7 +155,7 @@ namespace Talnelio.Common.SPS2007Handler {
             LogHelper.WriteLevelLog(LogLevel.Debug, "Preparing to update item properties on [{0}] with forceModified = [{1}] status = [{2}] , createDate = [{3}] and createdBy = [{4}]", url, forceCheckIn, status, createdDate.HasValue ? createdDate.Value : DateTime.MinValue, createdByLoginName);
             // Created is written only when a real date is known; DateTime.MinValue counts as none.
             if ((createdDate != null) && (createdDate != DateTime.MinValue))
-              item[BuiltInInternalFieldNames.Created] = createdDate; //Bug # Created/Modified time is taken from server and not input
+              item[BuiltInInternalFieldNames.Created] = createdDate; //Created/Modified time is taken from server and not input
             item[BuiltInInternalFieldNames.Author] = createdBy;
             if (item.Fields.ContainsField(StringResolver.GetString(26088)))
               item[StringResolver.GetString(26088)] = createdByLoginName;
@@ -195,7 +195,7 @@ namespace Talnelio.Common.SPS2007Handler {
                 if (item.Fields.ContainsField(StringResolver.GetString(26088)))
                   item[StringResolver.GetString(26088)] = createdByLoginName;
                 if (createdDate != DateTime.MinValue)
-                  item[BuiltInInternalFieldNames.Created] = createdDate; //Bug # Created/Modified time is taken from server and not input
+                  item[BuiltInInternalFieldNames.Created] = createdDate; //Created/Modified time is taken from server and not input
 
                 LogHelper.WriteLevelLog(LogLevel.Debug, "Updating item with Created=[{0}], Editor=[{1}], Author=[{2}] forceModified=[{3}]",
                             item[BuiltInInternalFieldNames.FileLeafRef],
