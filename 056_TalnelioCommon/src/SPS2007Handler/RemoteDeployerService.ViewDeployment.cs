@@ -18,7 +18,6 @@ namespace Talnelio.Common.SPS2007Handler
     public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorServiceProxy, IDisposable
     {
         /// <summary>
-        /// Hotfix for MIG2SPO-239:
         /// LCID=1037 SPList.DefaultView.ViewFields() get field SPField.StaticName="_x05f3_x105fand_x05f3_x104f";
         /// does not present in SPList.Fields collection.
         /// We need convert field SPField.StaticName="_x05f3_x105fand_x05f3_x104f" to SPField.InternalName="_x05f3__x105f_and__x05f3__x104f_"
