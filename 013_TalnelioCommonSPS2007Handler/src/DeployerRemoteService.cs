@@ -31,31 +31,31 @@ namespace Talnelio.Common.SPS2007Handler
 		/// </summary>
 		public static void Main(string[] args)
 		{
-			bool flag = false;
+			bool createdNew = false;
 			// The mutex name comes from the assembly location, with '/' and ':' replaced to keep
 			// it a valid kernel object name, so copies in different folders may run side by side.
 			string mutexName = "Global\\" + Assembly.GetExecutingAssembly().EscapedCodeBase.Replace('/', '_').Replace(':', '_');
 			try
 			{
-				// flag is true only if this process created the mutex, meaning no other instance
+				// createdNew is true only if this process created the mutex, meaning no other instance
 				// holds it.
-				DeployerRemoteService.s_mutex = new Mutex(true, mutexName, out flag);
+				DeployerRemoteService.s_mutex = new Mutex(true, mutexName, out createdNew);
 			}
 			catch (Exception ex)
 			{
 				MessageBox.Show(ex.Message + ResourceManager.WillNowQuit + ex.StackTrace + ResourceManager.QuitTheApplication, ResourceManager.SPCrawlerCom);
 				Application.Exit();
 			}
-			bool flag3 = false;
+			bool isDebug = false;
 			if (args.Length >= 1)
 			{
 				// A first argument equal to the debug switch, case-insensitive, suppresses the
 				// already running message box.
-				flag3 = (string.Compare(args[0], ResourceManager._debug, true) == 0);
+				isDebug = (string.Compare(args[0], ResourceManager._debug, true) == 0);
 			}
-			if (!flag)
+			if (!createdNew)
 			{
-				if (Environment.UserInteractive && !flag3)
+				if (Environment.UserInteractive && !isDebug)
 				{
 					MessageBox.Show(ResourceManager.ServiceFailedToStart + Talnelio.Common.Branding.Branding.ProductName + ResourceManager.ByMEssage, ResourceManager.AlreadyRunningCaption);
 				}
@@ -64,7 +64,7 @@ namespace Talnelio.Common.SPS2007Handler
 			}
 			GC.KeepAlive(DeployerRemoteService.s_mutex);
 			// The mutex is released at once but the handle stays open, so its name keeps existing
-			// and later instances still see flag as false.
+			// and later instances still see createdNew as false.
 			DeployerRemoteService.s_mutex.ReleaseMutex();
 			// Only Windows has a service control manager to start the service; elsewhere the
 			// process runs the tray form like an interactive start.
@@ -240,8 +240,8 @@ namespace Talnelio.Common.SPS2007Handler
 					}
 					catch (Exception ex)
 					{
-						string text = string.Format(ResourceManager.FailedToAssignServiceHost, type.ToString());
-						Log.WriteLine(LogLevel.Low, ResourceManager.DeployerRemoteService, text, new object[]
+						string message = string.Format(ResourceManager.FailedToAssignServiceHost, type.ToString());
+						Log.WriteLine(LogLevel.Low, ResourceManager.DeployerRemoteService, message, new object[]
 						{
 							ex
 						});
@@ -298,20 +298,20 @@ namespace Talnelio.Common.SPS2007Handler
 					}
 				}
 			}
-			string str = string.Empty;
+			string buildDate = string.Empty;
 			// Doubling restores the seconds halved when stored in the revision field.
 			seconds *= 2;
 			if (days >= 0)
 			{
-				DateTime dateTime = new DateTime(2000, 1, 1);
-				str = str + dateTime.AddDays((double)days).ToString(ResourceManager.dateFormat) + ResourceManager.dateTimeSeparator;
+				DateTime epoch = new DateTime(2000, 1, 1);
+				buildDate = buildDate + epoch.AddDays((double)days).ToString(ResourceManager.dateFormat) + ResourceManager.dateTimeSeparator;
 			}
 			if (seconds >= 0)
 			{
-				DateTime dateTime2 = new DateTime(2000, 1, 1);
-				str = str + dateTime2.AddSeconds((double)seconds).ToString(ResourceManager.timeFormat);
+				DateTime epoch = new DateTime(2000, 1, 1);
+				buildDate = buildDate + epoch.AddSeconds((double)seconds).ToString(ResourceManager.timeFormat);
 			}
-			return str;
+			return buildDate;
 		}
 		internal static void LogMessage(LogLevel level, string message, params object[] args)
 		{

@@ -94,11 +94,11 @@ namespace Talnelio.Common.SPS2007Handler
 		/// </summary>
 		private void Log(EventLogEntryType t, string message, params object[] args)
 		{
-			string text = string.Format(message, args);
-			Console.WriteLine(text);
+			string formattedMessage = string.Format(message, args);
+			Console.WriteLine(formattedMessage);
 			try
 			{
-				EventLog.WriteEntry(this.serviceInstaller.ServiceName, text, t);
+				EventLog.WriteEntry(this.serviceInstaller.ServiceName, formattedMessage, t);
 			}
 			catch (Exception ex)
 			{
