@@ -127,7 +127,6 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 {
                                     if (value.Length > 1 && !String.IsNullOrEmpty(value))
                                     {
-                                        //case 1824270
                                         try
                                         {
                                             // Columns 4 and 5 hold milliseconds since the Unix
