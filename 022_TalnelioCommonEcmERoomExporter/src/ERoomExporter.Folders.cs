@@ -434,7 +434,7 @@ namespace Talnelio.Common.EcmERoomExporter
                     }
 
 
-                    // Fix for issue #1743 - children should have an initial value
+                    // Children should have an initial value
                     if (parent.HasChildFolders)
                         folders.AddRange(parent.ChildFolders);
 
@@ -488,7 +488,6 @@ namespace Talnelio.Common.EcmERoomExporter
                                 // Folder name is set to child.Name by default.
                                 // Then if the child is a View and the PrincipalView is set, then folder name is set to the URL of PrincipalView
                                 // to distinguish between two View-type items that one of them is coming from VALID URL and the other one is not.
-                                // See bug #5587.
                                 var folderName = child.Name;
                                 // PrincipalItem is not available for every item, so any failure
                                 // quietly keeps child.Name as the lookup key.
