@@ -55,7 +55,6 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 Log.WriteLine(LogLevel.Debug, LogName, "Getting information for entity Id {0}", entityId);
                 ulong mask = (ulong)currRightsBlock.toInteger("Permissions");
 
-                // Fix! See issue 1000020
                 if (itemSubType == LiveLinkType.Project)
                 {
                     // For Project items the two masks 258183 and 258191 are merged into 258191, so
