@@ -373,7 +373,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
         {
             Folder taskFolder = null;
             Folder checklistFolder = null;
-            bool flag = false;
+            bool taskFolderCreated = false;
             foreach (Match m in taskList.Matches(bodyContent.ToString()))
             {
                 string strTaskFolderName = string.Empty;
@@ -491,13 +491,13 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     {
                         taskFolder = GetOrCreateTaskFolder((string)parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty), "Task of" + pageTitle);
 
-                        // flag allows only one "Task of" folder per call to be created for
+                        // taskFolderCreated allows only one "Task of" folder per call to be created for
                         // checklist tasks, however many blocks the page holds.
-                        if (taskFolder == null && (ItemType)parent.GetPropertyValue(ConfluenceProperties.ItemTypeProperty) != ItemType.File && !flag)
+                        if (taskFolder == null && (ItemType)parent.GetPropertyValue(ConfluenceProperties.ItemTypeProperty) != ItemType.File && !taskFolderCreated)
                         {
                             taskFolder = CreateFolder(parent.Parent, "Task of" + pageTitle, ItemType.TaskFolder);
                             taskFolder.ExportItems = true;
-                            flag = true;
+                            taskFolderCreated = true;
                         }
                         checklistFolder = taskFolder;
                         foreach (Match mt in tasks)
@@ -600,7 +600,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
             }
             // The checklist folder is added to items once, after all blocks are read. Table
             // folders are added inside the loop instead.
-            if (checklistFolder != null & flag)
+            if (checklistFolder != null & taskFolderCreated)
             {
                 checklistFolder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty) as string);
                 items.Add(checklistFolder);

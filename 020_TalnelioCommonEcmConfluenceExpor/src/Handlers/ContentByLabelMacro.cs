@@ -77,7 +77,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 foreach (var node in contentByLabelNodes)
                 {
 
-                    var obj = new JsonObject
+                    var requestBody = new JsonObject
                     {
                         {"contentId", pageId},
                         {
@@ -130,7 +130,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                             paramsObj.Add(item.Key, HttpUtility.HtmlDecode(item.Value));
                         }
 
-                        ((JsonObject)obj["macro"]).Add("params", paramsObj);
+                        ((JsonObject)requestBody["macro"]).Add("params", paramsObj);
 
                     }
 
@@ -140,7 +140,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     // credentials along with any cookies.
                     client.Authenticator = new HttpBasicAuthenticator(_userName, _password);
                     request.AddHeader("Accept", "text/html, */*");
-                    request.AddParameter("application/json; charset=utf-8", obj, ParameterType.RequestBody);
+                    request.AddParameter("application/json; charset=utf-8", requestBody, ParameterType.RequestBody);
                     try
                     {
                         var response = client.Execute(request);

@@ -65,7 +65,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 foreach (var node in contributersNodes)
                 {
 
-                    var obj = new JsonObject
+                    var requestBody = new JsonObject
                     {
                         {"contentId", pageId},
                         {
@@ -118,7 +118,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                             paramsObj.Add(item.Key, item.Value);
                         }
 
-                        ((JsonObject)obj["macro"]).Add("params", paramsObj);
+                        ((JsonObject)requestBody["macro"]).Add("params", paramsObj);
 
                     }
 
@@ -126,7 +126,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     var request = new RestRequest("/rest/tinymce/1/macro/preview", Method.POST);
 
                     request.AddHeader("Accept", "text/html, */*");
-                    request.AddParameter("application/json; charset=utf-8", obj, ParameterType.RequestBody);
+                    request.AddParameter("application/json; charset=utf-8", requestBody, ParameterType.RequestBody);
                     try
                     {
                         var response = client.Execute(request);

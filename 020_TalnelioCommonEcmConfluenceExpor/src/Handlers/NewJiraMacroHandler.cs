@@ -78,8 +78,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 var request = new RestRequest("/rest/api/2/search");
                 // maxResults is sent as the raw parameter text, and is null when the macro has no
                 // maximumIssues parameter.
-                var obj = new { jql = $"{jqlQuery}", startAt = 0, maxResults = maximumIssues, fields = new List<string> { "*all" } };
-                request.AddJsonBody(obj);
+                var searchBody = new { jql = $"{jqlQuery}", startAt = 0, maxResults = maximumIssues, fields = new List<string> { "*all" } };
+                request.AddJsonBody(searchBody);
                 var response = GetClient().Post<JiraResponse>(request);
 
                 // A failed call, or a response with no issues, leaves the macro node in place
