@@ -1544,16 +1544,16 @@ namespace Talnelio.Common.EcmDM5Exporter
                     {
                         #region Handle document type
 
-                        string str = value.ToString();
+                        string documentType = value.ToString();
                         // Document type values are collected as choices as they are met, so the
                         // list grows across documents.
                         if (migrationProperty.Choices == null)
                         {
                             migrationProperty.Choices = new ArrayList(1);
                         }
-                        if (!migrationProperty.Choices.Contains(str))
+                        if (!migrationProperty.Choices.Contains(documentType))
                         {
-                            migrationProperty.Choices.Add(str);
+                            migrationProperty.Choices.Add(documentType);
                         }
 
                         #endregion Handle document type
@@ -1939,14 +1939,14 @@ namespace Talnelio.Common.EcmDM5Exporter
                             {
                                 #region Handle document type
 
-                                string str = value.ToString();
+                                string documentType = value.ToString();
                                 if (migrationProperty.Choices == null)
                                 {
                                     migrationProperty.Choices = new ArrayList(1);
                                 }
-                                if (!migrationProperty.Choices.Contains(str))
+                                if (!migrationProperty.Choices.Contains(documentType))
                                 {
-                                    migrationProperty.Choices.Add(str);
+                                    migrationProperty.Choices.Add(documentType);
                                 }
 
                                 #endregion Handle document type
@@ -2361,9 +2361,9 @@ namespace Talnelio.Common.EcmDM5Exporter
                                 // FORMAT, and the list items. These decide the property type and
                                 // its choices.
                                 _colTypeSql.Execute("SELECT docsadm.DOCSCOLUMN.OBJECTTYPE, DOCSADM.DOCSCOLUMN.FORMAT, DOCSADM.DOCSCOLUMN.OBJECTITEMS FROM docsadm.DOCSCOLUMN WHERE DOCSADM.DOCSCOLUMN.COLNAME = '" + EscapeSqlValue(column.SQLName) + "'");
-                                var obj1 = _colTypeSql.GetColumnValue(1);
-                                var obj2 = _colTypeSql.GetColumnValue(2); // Format
-                                var obj3 = _colTypeSql.GetColumnValue(3); // OITEMS
+                                var objectType = _colTypeSql.GetColumnValue(1);
+                                var format = _colTypeSql.GetColumnValue(2); // Format
+                                var objectItems = _colTypeSql.GetColumnValue(3); // OITEMS
 
                                 var colName = column.SQLName;
                                 if (string.IsNullOrEmpty(colName))
@@ -2372,15 +2372,15 @@ namespace Talnelio.Common.EcmDM5Exporter
                                 }
 
                                 string[] optionsValues = null;
-                                bool isRadio = string.Compare((string) obj1, "RADIOGROUP", StringComparison.InvariantCultureIgnoreCase) == 0;
-                                bool isCheckBox = string.Compare((string) obj1, "CHECKBOX", StringComparison.InvariantCultureIgnoreCase) == 0;
-                                bool isCombo = string.Compare((string) obj1, "COMBOBOX", StringComparison.InvariantCultureIgnoreCase) == 0;
+                                bool isRadio = string.Compare((string) objectType, "RADIOGROUP", StringComparison.InvariantCultureIgnoreCase) == 0;
+                                bool isCheckBox = string.Compare((string) objectType, "CHECKBOX", StringComparison.InvariantCultureIgnoreCase) == 0;
+                                bool isCombo = string.Compare((string) objectType, "COMBOBOX", StringComparison.InvariantCultureIgnoreCase) == 0;
 
                                 if (isRadio)
                                 {
-                                    if (!string.IsNullOrEmpty((string) obj3))
+                                    if (!string.IsNullOrEmpty((string) objectItems))
                                     {
-                                        optionsValues = GetOptionsValueFromObjectItems((string) obj3, (string) obj2,
+                                        optionsValues = GetOptionsValueFromObjectItems((string) objectItems, (string) format,
                                             column.SQLName);
                                     }
                                     // A radio group with no items creates no property, so its
@@ -2394,11 +2394,11 @@ namespace Talnelio.Common.EcmDM5Exporter
                                     migrationProperty = new Property(colName, GetUserFriendlyName(column.Name),
                                         PropertyType.Boolean);
                                 }
-                                else if (isCombo && string.Compare((string) obj1, "STORAGETYPE", StringComparison.InvariantCultureIgnoreCase) != 0)
+                                else if (isCombo && string.Compare((string) objectType, "STORAGETYPE", StringComparison.InvariantCultureIgnoreCase) != 0)
                                 {
-                                    if (!string.IsNullOrEmpty((string)obj3))
+                                    if (!string.IsNullOrEmpty((string)objectItems))
                                     {
-                                        optionsValues = GetOptionsValueFromObjectItems((string)obj3, (string)obj2,
+                                        optionsValues = GetOptionsValueFromObjectItems((string)objectItems, (string)format,
                                                                                        column.SQLName);
                                     }
                                     if (optionsValues != null)
@@ -2414,9 +2414,9 @@ namespace Talnelio.Common.EcmDM5Exporter
                                     PropertyType type = DM5Properties.DMPropType2DEPropType((ColumnTypes) column.Type);
                                     if (type == PropertyType.MultipleChoice || type == PropertyType.Choice)
                                     {
-                                        if (!string.IsNullOrEmpty((string) obj3))
+                                        if (!string.IsNullOrEmpty((string) objectItems))
                                         {
-                                            optionsValues = GetOptionsValueFromObjectItems((string) obj3, (string) obj2,
+                                            optionsValues = GetOptionsValueFromObjectItems((string) objectItems, (string) format,
                                                 column.SQLName);
                                         }
                                     }
@@ -2437,7 +2437,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                                 else
                                 {
                                     Log.WriteLine(LogLevel.Info, LogName, "Did not create property for column '{0}'\r\nObjectType: {1}\r\nFormat: {2}\r\nItems: {3}",
-                                        column.SQLName, obj1, obj2, obj3);
+                                        column.SQLName, objectType, format, objectItems);
                                 }
                             }
 
@@ -2976,31 +2976,31 @@ namespace Talnelio.Common.EcmDM5Exporter
                             {
                                 fileName.DOCNUMBER = intData;
                             }
-                            object obj = oObj.GetPropertyValue("PD_STORAGE_NOTES");
-                            if (obj != null)
+                            object partValue = oObj.GetPropertyValue("PD_STORAGE_NOTES");
+                            if (partValue != null)
                             {
-                                fileName.PD_STORAGE_NOTES = obj.ToString();
+                                fileName.PD_STORAGE_NOTES = partValue.ToString();
                             }
-                            obj = oObj.GetPropertyValue("PD_EVENT_DESC");
-                            if (obj != null)
+                            partValue = oObj.GetPropertyValue("PD_EVENT_DESC");
+                            if (partValue != null)
                             {
-                                fileName.PD_EVENT_DESC = obj.ToString();
+                                fileName.PD_EVENT_DESC = partValue.ToString();
                             }
-                            obj = oObj.GetPropertyValue("PD_GENERIC_EVENT");
-                            if (obj != null)
+                            partValue = oObj.GetPropertyValue("PD_GENERIC_EVENT");
+                            if (partValue != null)
                             {
-                                fileName.PD_GENERIC_EVENT = obj.ToString();
+                                fileName.PD_GENERIC_EVENT = partValue.ToString();
                             }
                            
-                            obj = oObj.GetPropertyValue("PD_POPEN_DATE");
-                            if (obj != null)
+                            partValue = oObj.GetPropertyValue("PD_POPEN_DATE");
+                            if (partValue != null)
                             {
-                                fileName.PD_POPEN_DATE = obj.ToString();
+                                fileName.PD_POPEN_DATE = partValue.ToString();
                             }
-                            obj = oObj.GetPropertyValue("PD_FCREATE_DATE");
-                            if (obj != null)
+                            partValue = oObj.GetPropertyValue("PD_FCREATE_DATE");
+                            if (partValue != null)
                             {
-                                fileName.PD_FCREATE_DATE = obj.ToString();
+                                fileName.PD_FCREATE_DATE = partValue.ToString();
                             }
 
                             fileName.PD_PTTOSEC_LINK = ParseIntValue(oObj.GetPropertyValue("PD_PTTOSEC_LINK"));
