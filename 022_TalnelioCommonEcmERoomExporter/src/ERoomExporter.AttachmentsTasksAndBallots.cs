@@ -487,12 +487,12 @@ namespace Talnelio.Common.EcmERoomExporter
             {
                 ArrayList predecessors = new ArrayList();
 
-                foreach( Object obj in (IEnumerable)task.Predecessors )
+                foreach( Object predecessor in (IEnumerable)task.Predecessors )
                 {
                     if (_psi.PausedSignaled)
                         WaitOne();
 
-                    predecessors.Add(obj);
+                    predecessors.Add(predecessor);
                 }
 
                 SetItemPropertyValue(ecmItem, ERoomProperties.PredecessorsProperty, predecessors);

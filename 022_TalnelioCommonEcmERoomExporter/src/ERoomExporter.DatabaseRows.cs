@@ -612,9 +612,9 @@ namespace Talnelio.Common.EcmERoomExporter
                     var choices = new String[((Array)pollEntry.Choices).Length];
                     var index = 0;
 
-                    foreach (Object obj in (Array)pollEntry.Choices)
+                    foreach (Object choice in (Array)pollEntry.Choices)
                     {
-                        choices[index++] = obj.ToString();
+                        choices[index++] = choice.ToString();
                     }
 
                     var dataType = pollEntry.AllowMultipleVotes ? PropertyType.MultipleChoice : PropertyType.Choice;
@@ -751,9 +751,9 @@ namespace Talnelio.Common.EcmERoomExporter
                     choices = new String[((ICollection)customField.Choices).Count];
                     var index = 0;
 
-                    foreach (Object obj in (IEnumerable)customField.Choices)
+                    foreach (Object choice in (IEnumerable)customField.Choices)
                     {
-                        choices[index++] = obj.ToString();
+                        choices[index++] = choice.ToString();
                     }
                     break;
                 case ERUCustomFieldDataType.ERUCUSTOMFIELD_CURRENCY:
