@@ -742,8 +742,8 @@ namespace Talnelio.Common.EcmHPEContentExporter
         /// </summary>
         private void textBoxPort_TextChanged(object sender, EventArgs e)
         {
-            int num;
-            if (!Int32.TryParse(textBoxPort.Text, out num))
+            int port;
+            if (!Int32.TryParse(textBoxPort.Text, out port))
             {
                 textBoxPort.Text = "";
             }
