@@ -135,23 +135,23 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             var endsFolder1 = getEndWith(OriginalFolder, "]");
                             if (startsFolder1 && endsFolder1)
                             {
-                                var list = getSubStringValue(OriginalFolder, 1, OriginalFolder.Length - 2).Split(',');
-                                for (int i = 0; i < list.Length; i++)
+                                var folderIds = getSubStringValue(OriginalFolder, 1, OriginalFolder.Length - 2).Split(',');
+                                for (int i = 0; i < folderIds.Length; i++)
                                 {
                                     // A duplicate ID is skipped silently rather than reported, so
                                     // "[5,5]/..." registers 5 once and only the first entry that
                                     // names an ID gets its sub-folder mapping.
-                                    if (!customOptioncheck.Contains(list[i].ToLower().Trim()))
-                                        if (!string.IsNullOrEmpty(list[i].ToLower()))
+                                    if (!customOptioncheck.Contains(folderIds[i].ToLower().Trim()))
+                                        if (!string.IsNullOrEmpty(folderIds[i].ToLower()))
                                         {
-                                            if (int.TryParse(list[i].ToLower().Trim(), out _))
+                                            if (int.TryParse(folderIds[i].ToLower().Trim(), out _))
                                             {
-                                                customOptioncheck.Add(list[i].ToLower().Trim());
-                                                customOption.Add(list[i].ToLower().Trim());
+                                                customOptioncheck.Add(folderIds[i].ToLower().Trim());
+                                                customOption.Add(folderIds[i].ToLower().Trim());
                                             }
                                             else
                                             {
-                                                directRootErrorMessage = list[i] + "  is not a valid format. Please enter each id in new line.";
+                                                directRootErrorMessage = folderIds[i] + "  is not a valid format. Please enter each id in new line.";
                                                 _isDirectRootValid = false;
                                                 return new List<string>();
                                             }
@@ -311,13 +311,13 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             }
                             else if (ckEckingRootValueAlone && ckEckingRootValueAlone1)
                             {
-                                var list = new SubFolder();
+                                var subFolder = new SubFolder();
                                 var startsFolder = getStartWith(nextValue, "{");
                                 var endsFolder = getEndWith(nextValue, "}");
                                 if (endsFolder && startsFolder)
                                 {
                                     var fold = getSubStringValue(nextValue.Trim(),1, nextValue.Length - 2);
-                                    list.Name = fold;
+                                    subFolder.Name = fold;
                                 }
                                 else
                                 {
@@ -331,7 +331,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     _isDirectRootValid = false;
                                     return new List<string>();
                                 }
-                                customOption1.Add(list);
+                                customOption1.Add(subFolder);
                             }
                             else
                             {
@@ -443,18 +443,18 @@ namespace Talnelio.Common.EcmLiveLinkExporter
         /// </summary>
         private List<string> getListAfterSplit(string value)
         {
-            string[] list1 = value.Split(',');
+            string[] items = value.Split(',');
             List<string> customOption = new List<string>();
-            for (int i = 0; i < list1.Length; i++)
+            for (int i = 0; i < items.Length; i++)
             {
-                if (!string.IsNullOrEmpty(list1[i]))
+                if (!string.IsNullOrEmpty(items[i]))
                 {
-                    var ckEckingRootValue = getStartWith(list1[i].Trim(), "{");
-                    var ckEckingRootValue1 = getEndWith(list1[i].Trim(), "}");
+                    var ckEckingRootValue = getStartWith(items[i].Trim(), "{");
+                    var ckEckingRootValue1 = getEndWith(items[i].Trim(), "}");
 
                     if (ckEckingRootValue && ckEckingRootValue1)
                     {
-                        var foldermodel = getSubStringValue(list1[i].Trim(), 1, list1[i].Trim().Length - 2);
+                        var foldermodel = getSubStringValue(items[i].Trim(), 1, items[i].Trim().Length - 2);
                         customOption.Add(foldermodel.ToLower().Trim());
                     }
                     else
@@ -465,7 +465,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             start = "{";
                         if (!ckEckingRootValue1)
                             end = "}";
-                        directRootErrorMessage = "Input value must be " + start + " " + list1[i] + " " + end + " , Please verify";
+                        directRootErrorMessage = "Input value must be " + start + " " + items[i] + " " + end + " , Please verify";
                         _isDirectRootValid = false;
                         return new List<string>();
                     }

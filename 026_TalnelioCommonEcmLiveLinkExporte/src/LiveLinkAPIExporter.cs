@@ -195,11 +195,11 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                     _directRoots = new List<string>(roots.Length);
                     foreach (var root in roots)
                     {
-                        int num;
-                        var success = int.TryParse(root, out num);
+                        int rootId;
+                        var success = int.TryParse(root, out rootId);
                         if (success)
                         {
-                            _directRoots.Add(num.ToString());
+                            _directRoots.Add(rootId.ToString());
                         }
                     }
                 }

@@ -210,10 +210,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 if (retrieveValidValues &&
                     nAttrType != (int)ATTR_TYPES.ATTR_TYPE_TABLE_KEY_LOOKUP)
                 {
-                    LLValue list = attrInfo.toValue("ValidValues");
-                    if (!list.isUndefined() && list.isList())
+                    LLValue validValues = attrInfo.toValue("ValidValues");
+                    if (!validValues.isUndefined() && validValues.isList())
                     {
-                        LLValueEnumeration values = list.enumerateValues();
+                        LLValueEnumeration values = validValues.enumerateValues();
                         while (values.hasMoreElements())
                         {
                             // Each choice is wrapped in a one-element list so
@@ -331,13 +331,13 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 {
                     // The "ValidVals" text is parsed into an LLValue with the API's own parser
                     // before conversion.
-                    LLValue list = LLValue.crack(new LLInputStream(new java.io.PushbackInputStream(
+                    LLValue validValues = LLValue.crack(new LLInputStream(new java.io.PushbackInputStream(
                         new java.io.StringBufferInputStream(
                             LLValueUtil.GetValue(attrInfo, "ValidVals")))));
 
-                    if (!list.isUndefined() && list.isList())
+                    if (!validValues.isUndefined() && validValues.isList())
                     {
-                        ArrayList chcs = (ArrayList) ConvertSystemAttributeValue(list, nAttrType,
+                        ArrayList chcs = (ArrayList) ConvertSystemAttributeValue(validValues, nAttrType,
                             attrName);
 
                         if (chcs != null && chcs.Count > 0)
