@@ -1374,33 +1374,33 @@ namespace Talnelio.Common.SPS2001Exporter
 			// Add all users of including groups.
 			// We do it in a such way to avoid duplication of users (if exists) and 
 			// avoid losing of permissions.
-			foreach (object obj in (object[])folder.Approvers)
+			foreach (object approver in (object[])folder.Approvers)
 			{
 				if (_psi.StopSignaled) return permissions;
 				SPS01RoleMask pv;
-				permissions.TryGetValue(obj.ToString(), out pv);
-				permissions[obj.ToString()] = SPS01RoleMask.Approvers | pv;
+				permissions.TryGetValue(approver.ToString(), out pv);
+				permissions[approver.ToString()] = SPS01RoleMask.Approvers | pv;
 			}
-			foreach (object obj in (object[])folder.Authors)
+			foreach (object author in (object[])folder.Authors)
 			{
 				if (_psi.StopSignaled) return permissions;
 				SPS01RoleMask pv;
-				permissions.TryGetValue(obj.ToString(), out pv);
-				permissions[obj.ToString()] = SPS01RoleMask.Authors | pv;
+				permissions.TryGetValue(author.ToString(), out pv);
+				permissions[author.ToString()] = SPS01RoleMask.Authors | pv;
 			}
-			foreach (object obj in (object[])folder.Coordinators)
+			foreach (object coordinator in (object[])folder.Coordinators)
 			{
 				if (_psi.StopSignaled) return permissions;
 				SPS01RoleMask pv;
-				permissions.TryGetValue(obj.ToString(), out pv);
-				permissions[obj.ToString()] = SPS01RoleMask.Coordinators | pv;
+				permissions.TryGetValue(coordinator.ToString(), out pv);
+				permissions[coordinator.ToString()] = SPS01RoleMask.Coordinators | pv;
 			}
-			foreach (object obj in (object[])folder.Readers)
+			foreach (object reader in (object[])folder.Readers)
 			{
 				if (_psi.StopSignaled) return permissions;
 				SPS01RoleMask pv;
-				permissions.TryGetValue(obj.ToString(), out pv);
-				permissions[obj.ToString()] = SPS01RoleMask.Readers | pv;
+				permissions.TryGetValue(reader.ToString(), out pv);
+				permissions[reader.ToString()] = SPS01RoleMask.Readers | pv;
 			}
 			#endregion
 			return permissions;
@@ -1433,11 +1433,11 @@ namespace Talnelio.Common.SPS2001Exporter
 					// Users in the document's NoAccess list are removed entirely rather than given
 					// a reduced mask. When reading that list throws a COMException, no permissions
 					// element is added to the document.
-					foreach (object obj in (object[])file.NoAccess)
+					foreach (object deniedUser in (object[])file.NoAccess)
 					{
-						if (permissions.ContainsKey(obj.ToString()))
+						if (permissions.ContainsKey(deniedUser.ToString()))
 						{
-							permissions.Remove(obj.ToString());
+							permissions.Remove(deniedUser.ToString());
 						}
 					}
 					IXMLDOMElement docSecurity = document.ownerDocument.createElement("permissions");
