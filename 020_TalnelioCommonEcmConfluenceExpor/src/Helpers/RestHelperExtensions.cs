@@ -52,20 +52,20 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                 
                 // The fetch runs inside the lock so two threads asking for the same key cannot
                 // both add it; Add would throw on a duplicate.
-                IEnumerable<RemoteSpaceSummary> temp = service.GetSpaces();
+                IEnumerable<RemoteSpaceSummary> spaces = service.GetSpaces();
 
                 if (!includePersonal)
                 {
                     // This Where is lazy, so the cached value re-runs the filter on every
                     // enumeration, and a space with a null type throws at that point rather than
                     // here.
-                    temp = temp.Where(item => !item.type.Equals("personal", StringComparison.OrdinalIgnoreCase));
+                    spaces = spaces.Where(item => !item.type.Equals("personal", StringComparison.OrdinalIgnoreCase));
                 }
                 
                 // Unlike the other getters, a null from GetSpaces is cached as null and makes
                 // callers' foreach throw.
-                m_SpaceMap.Add(includePersonal, temp);
-                res = temp;
+                m_SpaceMap.Add(includePersonal, spaces);
+                res = spaces;
             }
         
             return res;
@@ -82,12 +82,12 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_BlogMap[spaceKey];
                 }
         
-                IEnumerable<RemoteBlogEntrySummary> temp = service.GetBlogEntries( spaceKey );
+                IEnumerable<RemoteBlogEntrySummary> blogEntries = service.GetBlogEntries( spaceKey );
                 // A null response is cached as an empty list, so a space with no blog entries is
                 // not queried again.
-                temp = temp ?? Enumerable.Empty<RemoteBlogEntrySummary>();
-                m_BlogMap.Add(spaceKey, temp);
-                res = temp;
+                blogEntries = blogEntries ?? Enumerable.Empty<RemoteBlogEntrySummary>();
+                m_BlogMap.Add(spaceKey, blogEntries);
+                res = blogEntries;
             }
         
             return res;
@@ -131,10 +131,10 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_PageMap[spaceKey];
                 }
         
-                IEnumerable<RemotePageSummary> temp = service.GetPages( spaceKey );
-                temp = temp ?? Enumerable.Empty<RemotePageSummary>();
-                m_PageMap.Add(spaceKey, temp);
-                res = temp;
+                IEnumerable<RemotePageSummary> pages = service.GetPages( spaceKey );
+                pages = pages ?? Enumerable.Empty<RemotePageSummary>();
+                m_PageMap.Add(spaceKey, pages);
+                res = pages;
             }
         
             return res;
@@ -177,10 +177,10 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_AttachmentMap[pageId];
                 }
                 
-                IEnumerable<RemoteAttachment> temp = service.GetAttachments( pageId );
-                temp = temp ?? Enumerable.Empty<RemoteAttachment>();
-                m_AttachmentMap.Add(pageId, temp);
-                res = temp;
+                IEnumerable<RemoteAttachment> attachments = service.GetAttachments( pageId );
+                attachments = attachments ?? Enumerable.Empty<RemoteAttachment>();
+                m_AttachmentMap.Add(pageId, attachments);
+                res = attachments;
             }
         
             return res;
@@ -220,10 +220,10 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                     return m_CommentMap[pageId];
                 }
                 
-                IEnumerable<RemoteComment> temp = service.GetComments( pageId );
-                temp = temp ?? Enumerable.Empty<RemoteComment>();
-                m_CommentMap.Add(pageId, temp);
-                res = temp;
+                IEnumerable<RemoteComment> comments = service.GetComments( pageId );
+                comments = comments ?? Enumerable.Empty<RemoteComment>();
+                m_CommentMap.Add(pageId, comments);
+                res = comments;
             }
         
             return res;
