@@ -4427,10 +4427,10 @@ namespace Talnelio.Common.EcmDM5Exporter
 
                 foreach (var folder in parent.ChildFolders)
                 {
-                    var temp = folder as DM5Folder;
-                    if (temp != null && folder.Href.StartsWith(href) && string.Compare(temp.ID, id, StringComparison.InvariantCultureIgnoreCase) == 0)
+                    var dm5Child = folder as DM5Folder;
+                    if (dm5Child != null && folder.Href.StartsWith(href) && string.Compare(dm5Child.ID, id, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
-                        return temp;
+                        return dm5Child;
                     }
                 }
             }
