@@ -34,8 +34,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.RestApiService
                 if (response.StatusCode.Equals(HttpStatusCode.OK))
                 {
                     var content = JsonConvert.DeserializeObject<R_RemotePageSummary>(response.Content);
-                    var str = content.ancestors.Select(x => x.id.ToString()).ToArray();
-                    return str;
+                    return content.ancestors.Select(x => x.id.ToString()).ToArray();
                 }
             }
             catch (Exception)
