@@ -3208,8 +3208,7 @@ namespace Talnelio.Common.EcmDM5Exporter
                 subFolders.Add(library);
             }
 
-            Folder[] result = subFolders.ToArray();
-            return result;
+            return subFolders.ToArray();
         }
         
         private int GetUserSystemID(string username)
