@@ -551,8 +551,7 @@ namespace Talnelio.Common.EcmERoomExporter
             var normalUrl = urlColon[0]; //After removing the ",0" suffix
             var slashUrl = normalUrl.Split('/');
            
-            var itemUrl = slashUrl[0] + "//" + slashUrl[2];
-            return itemUrl;
+            return slashUrl[0] + "//" + slashUrl[2];
         }
 
         public static string RetrieveUrlValue(string value)
