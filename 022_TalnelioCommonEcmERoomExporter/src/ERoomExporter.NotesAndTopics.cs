@@ -604,7 +604,7 @@ namespace Talnelio.Common.EcmERoomExporter
             announcementsFolder.Views.Add(view.ViewId);
             _dbViews.Add(view.ViewId, view);
 
-            foreach (IERUItem item in (ERUCollection) announcements)
+            foreach (IERUItem item in announcements)
             {
                 if (_psi.PausedSignaled)
                     WaitOne();
