@@ -1823,8 +1823,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
 
         private static Folder CreateFolder(Folder parent, string name, string href, PropertySet propSet)
         {
-            Folder subfolder = new Folder(parent, name, href, propSet);
-            return subfolder;
+            return new Folder(parent, name, href, propSet);
         }
 
         public void GetFolder(Folder folder)
