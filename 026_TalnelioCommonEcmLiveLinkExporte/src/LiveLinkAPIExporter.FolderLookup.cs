@@ -671,8 +671,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
         public Folder[] GetSubFoldersLite(Folder parent)
         {
-            var folders = GetSubFolders(parent, true);
-            return folders;
+            return GetSubFolders(parent, true);
         }
 
         /// <summary>
