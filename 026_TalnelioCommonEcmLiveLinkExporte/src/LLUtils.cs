@@ -10,136 +10,136 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             switch (subtype)
             {
                 // Document Management
-                case 144:
+                case (int)LiveLinkType.Document:
                     return "Document";
-                case 136:
+                case (int)LiveLinkType.CompoundDocument:
                     return "Compound Document";
-                case 145:
+                case (int)LiveLinkType.TextDocument:
                     return "Text Document";
-                case 140:
+                case (int)LiveLinkType.Link:
                     return "Link";
-                case 335:
+                case (int)LiveLinkType.XMLDTD:
                     return "XML DTD";
-                case 296:
+                case (int)LiveLinkType.QueryFile:
                     return "Query File";
 
                 // Discussions
-                case 130:
+                case (int)LiveLinkType.Topic:
                     return "Topic";
-                case 134:
+                case (int)LiveLinkType.Reply:
                     return "Reply";
-                case 215:
+                case (int)LiveLinkType.Discussion:
                     return "Discussion";
-                case 143:
+                case (int)LiveLinkType.DiscussionVolume:
                     return "Discussion Volume";
                 
                 // Tasks
-                case 206:
+                case (int)LiveLinkType.Task:
                     return "Task";
-                case 205:
+                case (int)LiveLinkType.TaskGroup:
                     return "Task Group";
-                case 204:
+                case (int)LiveLinkType.TaskList:
                     return "Task List";
-                case 210:
+                case (int)LiveLinkType.TaskListVolume:
                     return "Task List Volume";
-                case 212:
+                case (int)LiveLinkType.TaskMilestone:
                     return "Task Milestone";
 
                 // Miscellaneous
-                case 666:
+                case (int)LiveLinkType.MeetingRoom:
                     return "Meeting Room";
 
-                case 1:
+                case (int)LiveLinkType.Alias:
                     return "Alias";
-                case 2:
+                case (int)LiveLinkType.Generation:
                     return "Generation";
 
                 // Workspaces
-	            case 141:
+	            case (int)LiveLinkType.EnterpriseWorkspace:
                     return "Enterprise Workspace";
-	            case 142:
+	            case (int)LiveLinkType.PersonalWorkspace:
                     return "Personal Workspace";
-	            case 848:
+	            case (int)LiveLinkType.BusinessWorkspace:
                     return "Business Workspace";
-	            case 854:
+	            case (int)LiveLinkType.RelatedBusinessWorkspace:
                     return "Related Business Workspace";
 
                 // News
-	            case 207:
+	            case (int)LiveLinkType.Channel:
                     return "Channel";
-	            case 209:
+	            case (int)LiveLinkType.ChannelVolume:
                     return "Channel Volume";
-                case 208:
+                case (int)LiveLinkType.News:
                     return "News";
 
                 // Email Support
-	            case 557:
+	            case (int)LiveLinkType.EmailContainer:
                     return "Compound Email";
-	            case 749:
+	            case (int)LiveLinkType.Email:
                     return "Email";
-	            case 751:
+	            case (int)LiveLinkType.EmailFolder:
                     return "Email Folder";
 
                 // Discussions
-	            case 123469:
+	            case (int)LiveLinkType.Forum:
                     return "Forum";
-	            case 123470:
+	            case (int)LiveLinkType.ForumTopic:
                     return "Forum Topic";
 
                 // Collaboration Workspace
-	            case 201:
+	            case (int)LiveLinkType.ProjectWorkspace:
                     return "Project Workspace";
-	            case 202:
+	            case (int)LiveLinkType.Project:
                     return "Project";
 
                 // Blogs
-	            case 348:
+	            case (int)LiveLinkType.BlogComment:
                     return "Blog Comment";
-	            case 346:
+	            case (int)LiveLinkType.BlogComments:
                     return "Blog Comments";
-	            case 345:
+	            case (int)LiveLinkType.BlogCommentsVolume:
                     return "Blog Comments Volume";
-	            case 347:
+	            case (int)LiveLinkType.BlogCommentsWorkspace:
                     return "Blog Comments Workspace";
-	            case 356:
+	            case (int)LiveLinkType.Blog:
                     return "Blog";
-	            case 357:
+	            case (int)LiveLinkType.BlogEntry:
                     return "Blog Entry";
 
                 // LLFAQ
-	            case 123476:
+	            case (int)LiveLinkType.FAQEntry:
                     return "FAQ Entry";
-	            case 123475:
+	            case (int)LiveLinkType.FAQ:
                     return "FAQ";
 
                 // Document Management
-	            case 0:
+	            case (int)LiveLinkType.Folder:
                     return "Folder";
 	    
                 // Contract Management
-	            case 31109:
+	            case (int)LiveLinkType.ContractManagementRepository:
                     return "Contract Management Repository";
-	            case 31067:
+	            case (int)LiveLinkType.ContractFile:
                     return "Contract File";
-	            case 31108:
+	            case (int)LiveLinkType.ContractFolder:
                     return "Contract Folder";
-	            case 31068:
+	            case (int)LiveLinkType.ContractDocument:
                     return "Contract Document";
-	            case 31066:
+	            case (int)LiveLinkType.Binder:
                     return "Binder";
 	            
                 // Live Link Communities
-	            case 3030202:
+	            case (int)LiveLinkType.Community:
                     return "Community";
-	            case 3030201:
+	            case (int)LiveLinkType.CommunityVolume:
                     return "Community Volume";
-	            case 3030329:
+	            case (int)LiveLinkType.Library:
                     return "Library";
 
                 // Email Support
-	            case 3030331:
+	            case (int)LiveLinkType.MailArchive:
                     return "Mail Archive";
-		        case 3030130:
+		        case (int)LiveLinkType.Mail:
                     return "Mail";
 
 		        default:

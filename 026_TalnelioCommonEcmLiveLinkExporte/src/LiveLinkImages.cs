@@ -152,61 +152,61 @@ namespace Talnelio.Common.EcmLiveLinkExporter
         {
             switch (itemSubtype)
             {
-                case 215: //Discussion
+                case (int)LiveLinkType.Discussion:
                     return 1;
-                case 202: //Project
+                case (int)LiveLinkType.Project:
                     return 2;
-                case 207: //Channel
+                case (int)LiveLinkType.Channel:
                     return 3;
-                case 204: //Task list
+                case (int)LiveLinkType.TaskList:
                     return 4;
-                case 205: //Task group
+                case (int)LiveLinkType.TaskGroup:
                     return 5;
-                case 141: //Enterprise workspace
+                case (int)LiveLinkType.EnterpriseWorkspace:
                     return 6;
-                case 142: //Personal workspace
+                case (int)LiveLinkType.PersonalWorkspace:
                     return 7;
-                case 140: //Link
+                case (int)LiveLinkType.Link:
                     return 8;
-                case 212: //Milestone
+                case (int)LiveLinkType.TaskMilestone:
                     return 9;
-                case 134: //Reply
+                case (int)LiveLinkType.Reply:
                     return 10;
-                case 130: //Topic
+                case (int)LiveLinkType.Topic:
                     return 11;
-                case 206: //Task
+                case (int)LiveLinkType.Task:
                     return 12;
-                case 208: //News
+                case (int)LiveLinkType.News:
                     return 13;
-                case 356: //Blog
+                case (int)LiveLinkType.Blog:
                     return 14;
-                case 348: //CommunityBlogBlogComment
+                case (int)LiveLinkType.BlogComment:
                     return 15;
-                case 357: //BlogEntry
+                case (int)LiveLinkType.BlogEntry:
                     return 16;
-                case 3030202: //Community
+                case (int)LiveLinkType.Community:
                     return 17;
-                case 751: //EmailFolder
+                case (int)LiveLinkType.EmailFolder:
                     return 18;
-                case 123475: //FAQ 
+                case (int)LiveLinkType.FAQ:
                     return 19;
-                case 123476: //FAQ Entry
+                case (int)LiveLinkType.FAQEntry:
                     return 20;
-                case 123469: //Forum
+                case (int)LiveLinkType.Forum:
                     return 21;
-                case 123470: //Forum Topic
+                case (int)LiveLinkType.ForumTopic:
                     return 22;
-                case 3030329: //Library
+                case (int)LiveLinkType.Library:
                     return 23;
-                case 3030331: //MailArchive
+                case (int)LiveLinkType.MailArchive:
                     return 24;
-                case 666: //MeetingRoom
+                case (int)LiveLinkType.MeetingRoom:
                     return 25;
-                case 750: //EmailVolume
+                case (int)LiveLinkType.EmailVolume:
                     return 26;
-                case 848: //Business Workspace
+                case (int)LiveLinkType.BusinessWorkspace:
                     return 27;
-                case 854: //Related Business Workspace
+                case (int)LiveLinkType.RelatedBusinessWorkspace:
                     return 28;
                 default:
                     return 0; //Folder
