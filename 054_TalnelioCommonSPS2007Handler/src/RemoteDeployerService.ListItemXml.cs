@@ -14,37 +14,37 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 	private static string DeleteListEntry(SPList spList, XmlNode opNode)
 	{
 		LogHelper.LogMessage("wss createCamlStrOnDeleteItem 1", new object[0]);
-		string innerText = string.Empty;
+		string objectTypeValue = string.Empty;
 		string name = "ID";
-		XmlNode xmlNode = opNode.SelectSingleNode("Field[@Name='FileSystemObjectType']");
-		if (xmlNode != null)
+		XmlNode typeField = opNode.SelectSingleNode("Field[@Name='FileSystemObjectType']");
+		if (typeField != null)
 		{
 			LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 4", new object[0]);
-			innerText = xmlNode.InnerText;
-			LogHelper.LogMessage("idValue:{0}", new object[] { innerText });
+			objectTypeValue = typeField.InnerText;
+			LogHelper.LogMessage("idValue:{0}", new object[] { objectTypeValue });
 		}
-		int num = -1;
-		XmlNode xmlNode2 = opNode.SelectSingleNode("Field[@Name='" + name + "']");
-		if (xmlNode2 != null)
+		int itemId = -1;
+		XmlNode idField = opNode.SelectSingleNode("Field[@Name='" + name + "']");
+		if (idField != null)
 		{
 			LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 6", new object[0]);
-			num = int.Parse(xmlNode2.InnerText);
-			LogHelper.LogMessage("idValue:{0}", new object[] { num });
+			itemId = int.Parse(idField.InnerText);
+			LogHelper.LogMessage("idValue:{0}", new object[] { itemId });
 		}
-		LogHelper.LogMessage("idValue2:{0}", new object[] { num });
+		LogHelper.LogMessage("idValue2:{0}", new object[] { itemId });
 		// The object type decides whether the ID is deleted through the folder collection or the
 		// item collection. A missing type field leaves an empty string, and Enum.Parse throws. A
 		// missing ID field leaves -1.
-		if ((SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), innerText) == SPFileSystemObjectType.Folder)
+		if ((SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), objectTypeValue) == SPFileSystemObjectType.Folder)
 		{
 			LogHelper.LogMessage("wss Folders.size:{0}", new object[] { spList.Folders.Count });
-			spList.Folders.DeleteItemById(num);
+			spList.Folders.DeleteItemById(itemId);
 			LogHelper.LogMessage("wss Folders.size:{0}", new object[] { spList.Folders.Count });
 		}
 		else
 		{
 			LogHelper.LogMessage("wss Items.size:{0}", new object[] { spList.Items.Count });
-			spList.Items.DeleteItemById(num);
+			spList.Items.DeleteItemById(itemId);
 			LogHelper.LogMessage("wss Items.size:{0}", new object[] { spList.Items.Count });
 		}
 		LogHelper.LogMessage("wss createCamlStrOnDeleteItem End", new object[0]);
@@ -53,64 +53,64 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 
 	private string AddListEntry(SPList spList, XmlNode opNode)
 	{
-		SPListItem sPListItem = null;
+		SPListItem listItem = null;
 		LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 1", new object[0]);
-		string innerText = string.Empty;
-		XmlNode xmlNode = opNode.SelectSingleNode("Field[@Name='FileSystemObjectType']");
-		if (xmlNode != null)
+		string fileSysObjTypeValue = string.Empty;
+		XmlNode fileSysObjTypeField = opNode.SelectSingleNode("Field[@Name='FileSystemObjectType']");
+		if (fileSysObjTypeField != null)
 		{
 			LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 3", new object[0]);
-			innerText = xmlNode.InnerText;
-			LogHelper.LogMessage("fileSysObjTypeValue:{0}", new object[] { innerText });
+			fileSysObjTypeValue = fileSysObjTypeField.InnerText;
+			LogHelper.LogMessage("fileSysObjTypeValue:{0}", new object[] { fileSysObjTypeValue });
 		}
 		else
 		{
 			LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 4", new object[0]);
 		}
-		string text = string.Empty;
-		XmlNode xmlNode2 = opNode.SelectSingleNode("Field[@Name='FileLeafRef']");
-		if (xmlNode2 != null)
+		string fileLeafRefValue = string.Empty;
+		XmlNode fileLeafRefField = opNode.SelectSingleNode("Field[@Name='FileLeafRef']");
+		if (fileLeafRefField != null)
 		{
 			LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 7", new object[0]);
-			text = xmlNode2.InnerText;
-			LogHelper.LogMessage("fileLeafRefValue:{0}", new object[] { text });
+			fileLeafRefValue = fileLeafRefField.InnerText;
+			LogHelper.LogMessage("fileLeafRefValue:{0}", new object[] { fileLeafRefValue });
 		}
 		else
 		{
 			LogHelper.LogMessage("wss createCamlStrOnCreateNewItem 8", new object[0]);
 		}
-		string text2 = CombineWebUrl(spList.ParentWeb, spList.RootFolder.Url);
+		string folderUrl = CombineWebUrl(spList.ParentWeb, spList.RootFolder.Url);
 		// A path in FileLeafRef is split at its last slash: the folder part is appended to the
 		// list root URL, and only the leaf name is kept. For example, "a/b/doc.txt" becomes folder
 		// root+"/a/b" and name "doc.txt".
-		int num = text.LastIndexOf('/');
-		if (num != -1)
+		int slashIndex = fileLeafRefValue.LastIndexOf('/');
+		if (slashIndex != -1)
 		{
-			int num2 = num;
-			string text3 = text.Substring(0, num2);
-			if (!text3.StartsWith("/"))
+			int num2 = slashIndex;
+			string folderPath = fileLeafRefValue.Substring(0, num2);
+			if (!folderPath.StartsWith("/"))
 			{
-				text3 = "/" + text3;
+				folderPath = "/" + folderPath;
 			}
-			text2 += text3;
-			text = text.Substring(num2 + 1);
+			folderUrl += folderPath;
+			fileLeafRefValue = fileLeafRefValue.Substring(num2 + 1);
 		}
 		// Enum.Parse throws when FileSystemObjectType is absent, because the value is then empty.
 		// This happens before any item is created.
-		SPFileSystemObjectType fileSystemObjectType = (SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), innerText);
-		LogHelper.LogMessage("folderValue:{0},fileSysObjTypeValue:{1},fileLeafRefValue:{2}", new object[] { text2, fileSystemObjectType, text });
+		SPFileSystemObjectType fileSystemObjectType = (SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), fileSysObjTypeValue);
+		LogHelper.LogMessage("folderValue:{0},fileSysObjTypeValue:{1},fileLeafRefValue:{2}", new object[] { folderUrl, fileSystemObjectType, fileLeafRefValue });
 		if (fileSystemObjectType == SPFileSystemObjectType.Folder)
 		{
 			LogHelper.LogMessage("wss Folders.size:{0}", new object[] { spList.Folders.Count });
-			sPListItem = spList.Folders.Add(text2, fileSystemObjectType, text);
-			sPListItem.Update();
+			listItem = spList.Folders.Add(folderUrl, fileSystemObjectType, fileLeafRefValue);
+			listItem.Update();
 			LogHelper.LogMessage("wss Folders.size:{0}", new object[] { spList.Folders.Count });
 		}
 		else
 		{
 			LogHelper.LogMessage("wss Items.size:{0}", new object[] { spList.Items.Count });
-			sPListItem = spList.Items.Add(text2, fileSystemObjectType, text);
-			sPListItem.Update();
+			listItem = spList.Items.Add(folderUrl, fileSystemObjectType, fileLeafRefValue);
+			listItem.Update();
 			LogHelper.LogMessage("wss Items.size:{0}", new object[] { spList.Items.Count });
 		}
 		XmlNodeList xmlNodeList = opNode.SelectNodes("Field");
@@ -119,27 +119,27 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 		// more than 4 for a file). Other object types never reach the property update.
 		if ((fileSystemObjectType == SPFileSystemObjectType.Folder && xmlNodeList.Count > 5) || (fileSystemObjectType == SPFileSystemObjectType.File && xmlNodeList.Count > 4))
 		{
-			Dictionary<string, object> dictionary = ReadPropertyNodes(opNode);
+			Dictionary<string, object> properties = ReadPropertyNodes(opNode);
 			StringBuilder stringBuilder = new StringBuilder();
-			foreach (string item3 in dictionary.Keys)
+			foreach (string propertyName in properties.Keys)
 			{
-				stringBuilder.Append(item3 + ";");
+				stringBuilder.Append(propertyName + ";");
 			}
-			string text4 = stringBuilder.ToString();
+			string propertyNames = stringBuilder.ToString();
 			try
 			{
-				LogHelper.LogMessage("wss About to UpdateItemProperties {0} properties: {1}", new object[] { dictionary.Count, text4 });
-				UpdateItemProperties(spList.ParentWeb.Url, spList.ID, sPListItem.ID, dictionary);
+				LogHelper.LogMessage("wss About to UpdateItemProperties {0} properties: {1}", new object[] { properties.Count, propertyNames });
+				UpdateItemProperties(spList.ParentWeb.Url, spList.ID, listItem.ID, properties);
 			}
 			catch (Exception ex)
 			{
-				LogHelper.LogMessage("wss itemName:{0},itemParentListName:{1} {2}", new object[] { sPListItem.Name, spList.RootFolder.ServerRelativeUrl, ex });
+				LogHelper.LogMessage("wss itemName:{0},itemParentListName:{1} {2}", new object[] { listItem.Name, spList.RootFolder.ServerRelativeUrl, ex });
 				LogHelper.LogMessage("wss removing item that wasn't updated correctly.", new object[0]);
 				try
 				{
 					// The item is removed so that a half-populated entry is not left behind. A
 					// failure here is only logged, and the original update exception is rethrown.
-					sPListItem.Delete();
+					listItem.Delete();
 				}
 				catch (Exception arg)
 				{
@@ -149,11 +149,11 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 			}
 		}
 		LogHelper.LogMessage("not update item value", new object[0]);
-		Guid uniqueId = sPListItem.UniqueId;
+		Guid uniqueId = listItem.UniqueId;
 		// The item is fetched again by its unique id so that the returned XML reflects the
 		// property updates applied through the separate call.
-		sPListItem = spList.GetItemByUniqueId(uniqueId);
-		return sPListItem.Xml;
+		listItem = spList.GetItemByUniqueId(uniqueId);
+		return listItem.Xml;
 	}
 
 	private static Dictionary<string, object> ReadPropertyNodes(XmlNode opNode)
@@ -220,17 +220,17 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 		SPQuery sPQuery = null;
 		try
 		{
-			bool flag = true;
-			bool flag2 = false;
-			bool flag3 = false;
-			bool flag4 = true;
-			bool flag5 = false;
-			bool flag6 = false;
-			bool flag7 = false;
-			bool flag8 = false;
+			bool includeMandatoryColumns = true;
+			bool recurrenceOrderBy = false;
+			bool expandUserField = false;
+			bool datesInUtc = true;
+			bool includePermissions = false;
+			bool includeAttachmentUrls = false;
+			bool includeAttachmentVersion = false;
+			bool individualProperties = false;
 			int meetingInstanceId = -2;
 			SPListItemCollectionPosition sPListItemCollectionPosition = null;
-			string contentTypeXml = null;
+			string viewSchemaXml = null;
 			if (spWeb == null)
 			{
 				spWeb = SharePointHelper.OpenWeb(strWebId);
@@ -238,49 +238,49 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 			SPList list = spWeb.Lists.GetList(new Guid(listId), true);
 			SPView sPView = GetViewOrDefault(list, viewId);
 			sPQuery = new SPQuery();
-			uint num;
+			uint rowLimit;
 			if (RemoteServiceXmlUtils.AssertNotEmpty(strRowlimit))
 			{
-				num = Convert.ToUInt32(strRowlimit);
+				rowLimit = Convert.ToUInt32(strRowlimit);
 			}
 			else if (sPView == null)
 			{
-				num = sPQuery.RowLimit;
+				rowLimit = sPQuery.RowLimit;
 			}
 			else
 			{
-				num = sPView.RowLimit;
+				rowLimit = sPView.RowLimit;
 			}
-			string text;
+			string viewFieldsXml;
 			if (RemoteServiceXmlUtils.AssertNotEmpty(viewFields))
 			{
-				text = SerializeFieldsXml(viewFields, list);
+				viewFieldsXml = SerializeFieldsXml(viewFields, list);
 				XmlNode elementAttrXml = RemoteServiceXmlUtils.GetElementAttrXml(viewFields, "Name", "FileLeafRef");
 				if (elementAttrXml != null)
 				{
-					flag8 = true;
+					individualProperties = true;
 				}
 			}
 			else
 			{
-				text = ((sPView == null) ? sPQuery.ViewFields : sPView.ViewFields.SchemaXml);
+				viewFieldsXml = ((sPView == null) ? sPQuery.ViewFields : sPView.ViewFields.SchemaXml);
 			}
-			string text2;
+			string queryXml;
 			if (RemoteServiceXmlUtils.AssertNotEmpty(query))
 			{
-				text2 = RemoteServiceXmlUtils.GetNamedElementInnerXml(query, "Query");
+				queryXml = RemoteServiceXmlUtils.GetNamedElementInnerXml(query, "Query");
 				// If the supplied query contains no Query element, the view's query is used
 				// instead.
-				if (!RemoteServiceXmlUtils.AssertNotEmpty(text2) && sPView != null)
+				if (!RemoteServiceXmlUtils.AssertNotEmpty(queryXml) && sPView != null)
 				{
-					text2 = sPView.Query;
+					queryXml = sPView.Query;
 				}
 			}
 			else
 			{
-				text2 = ((sPView == null) ? sPQuery.Query : sPView.Query);
+				queryXml = ((sPView == null) ? sPQuery.Query : sPView.Query);
 			}
-			string empty = string.Empty;
+			string lastChangeToken = string.Empty;
 			if (strChangeToken != null)
 			{
 				// The new change token is set 1 minute 30 seconds before the server's current
@@ -288,7 +288,7 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 				// rather than missed. For example, at 10:00:00 server time the token is 09:58:30.
 				TimeSpan value = new TimeSpan(0, 1, 30);
 				DateTime serverNow = SPUtility.GetServerNow(spWeb);
-				empty = SPUtility.CreateISO8601DateTimeFromSystemDateTime(serverNow.Subtract(value));
+				lastChangeToken = SPUtility.CreateISO8601DateTimeFromSystemDateTime(serverNow.Subtract(value));
 			}
 			// The render options document can supply the paging position, the folder and the view
 			// attributes, and it overrides the default flags. The folder is only taken from it
@@ -306,63 +306,63 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 				{
 					rootFolder = FindNodeInnerText(xmlDocument);
 				}
-				contentTypeXml = FindNodeOuterXml(xmlDocument);
-				flag = ReadRequiredElementOrTrue(xmlDocument);
-				flag3 = ReadHiddenElement(xmlDocument);
-				flag4 = ReadFlagElementOrTrue(xmlDocument);
+				viewSchemaXml = FindNodeOuterXml(xmlDocument);
+				includeMandatoryColumns = ReadRequiredElementOrTrue(xmlDocument);
+				expandUserField = ReadHiddenElement(xmlDocument);
+				datesInUtc = ReadFlagElementOrTrue(xmlDocument);
 				meetingInstanceId = GetChildInt(xmlDocument);
-				flag2 = ReadFlagElement(xmlDocument);
-				flag5 = ReadEnabledElement(xmlDocument);
-				flag6 = ReadActiveElement(xmlDocument);
-				flag7 = ReadVisibleElement(xmlDocument);
+				recurrenceOrderBy = ReadFlagElement(xmlDocument);
+				includePermissions = ReadEnabledElement(xmlDocument);
+				includeAttachmentUrls = ReadActiveElement(xmlDocument);
+				includeAttachmentVersion = ReadVisibleElement(xmlDocument);
 			}
-			sPQuery.ViewFields = text;
-			sPQuery.Query = text2;
-			sPQuery.IncludePermissions = flag5;
-			if (flag5)
+			sPQuery.ViewFields = viewFieldsXml;
+			sPQuery.Query = queryXml;
+			sPQuery.IncludePermissions = includePermissions;
+			if (includePermissions)
 			{
 				sPQuery.IncludeAllUserPermissions = true;
 			}
-			sPQuery.IncludeAttachmentUrls = flag6;
-			sPQuery.IncludeAttachmentVersion = flag7;
-			sPQuery.RecurrenceOrderBy = flag2;
-			sPQuery.IndividualProperties = flag8;
-			sPQuery.DatesInUtc = flag4;
-			sPQuery.RowLimit = num;
-			sPQuery.ExpandUserField = flag3;
+			sPQuery.IncludeAttachmentUrls = includeAttachmentUrls;
+			sPQuery.IncludeAttachmentVersion = includeAttachmentVersion;
+			sPQuery.RecurrenceOrderBy = recurrenceOrderBy;
+			sPQuery.IndividualProperties = individualProperties;
+			sPQuery.DatesInUtc = datesInUtc;
+			sPQuery.RowLimit = rowLimit;
+			sPQuery.ExpandUserField = expandUserField;
 			sPQuery.ListItemCollectionPosition = sPListItemCollectionPosition;
 			sPQuery.MeetingInstanceId = meetingInstanceId;
 			// The view schema's start tag provides the view attributes when the render options
 			// gave none.
-			if (contentTypeXml == null && sPView != null)
+			if (viewSchemaXml == null && sPView != null)
 			{
-				contentTypeXml = sPView.SchemaXml;
+				viewSchemaXml = sPView.SchemaXml;
 			}
-			if (contentTypeXml != null)
+			if (viewSchemaXml != null)
 			{
 				StringBuilder stringBuilder = new StringBuilder();
-				if (RemoteServiceXmlUtils.CopyXmlElementStartTag2Writer(new XmlTextWriter(new StringWriter(stringBuilder)), contentTypeXml, false))
+				if (RemoteServiceXmlUtils.CopyXmlElementStartTag2Writer(new XmlTextWriter(new StringWriter(stringBuilder)), viewSchemaXml, false))
 				{
 					sPQuery.ViewAttributes = stringBuilder.ToString();
 				}
 			}
-			sPQuery.IncludeMandatoryColumns = flag;
+			sPQuery.IncludeMandatoryColumns = includeMandatoryColumns;
 			if (rootFolder != null)
 			{
 				sPQuery.Folder = spWeb.GetFolder(rootFolder);
 			}
-			string text3 = list.GetItems(sPQuery).Xml;
+			string itemsXml = list.GetItems(sPQuery).Xml;
 			// Without a change token the plain result is returned after post-processing, and no
 			// deleted-item pass is made.
 			if (strChangeToken == null)
 			{
-				text3 = RemoveNestedElement(text3, "eq");
-				text3 = ExtractRelativeUrl(text3);
-				text3 = ResolveContentTypeNames(list, text3);
-				return text3;
+				itemsXml = RemoveNestedElement(itemsXml, "eq");
+				itemsXml = ExtractRelativeUrl(itemsXml);
+				itemsXml = ResolveContentTypeNames(list, itemsXml);
+				return itemsXml;
 			}
 			StringBuilder stringBuilder2 = new StringBuilder();
-			using (StringReader inStream = new StringReader(ExtractRelativeUrl(text3)))
+			using (StringReader inStream = new StringReader(ExtractRelativeUrl(itemsXml)))
 			{
 				using XmlTextReader xmlTextReader = new XmlTextReader(inStream);
 				using XmlTextWriter outXmls = new XmlTextWriter(new StringWriter(stringBuilder2));
@@ -372,7 +372,7 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 				{
 					outXmls.WriteStartElement(xmlTextReader.Name);
 					outXmls.WriteAttributes(xmlTextReader, defattr: true);
-					outXmls.WriteAttributeString("LastChangeToken", empty);
+					outXmls.WriteAttributeString("LastChangeToken", lastChangeToken);
 					CopyNodesWithPrefix(xmlTextReader, outXmls, "Row");
 					DateTime systemDateTime = DateTime.Parse(strChangeToken);
 					DateTime dateTime = systemDateTime.ToUniversalTime();
@@ -382,26 +382,26 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 						// deletion after the caller's time, which is converted to UTC before the
 						// comparison. Their ID-only rows are appended inside the same root element
 						// after the current rows.
-						SPQuery sPQuery2 = new SPQuery
+						SPQuery deletedItemsQuery = new SPQuery
 						{
 							ViewFields = "<FieldRef Name='ID' />"
 						};
 						if (strWhere != null)
 						{
-							sPQuery2.Query = "<Where>" + strWhere + "</Where>";
+							deletedItemsQuery.Query = "<Where>" + strWhere + "</Where>";
 						}
 						else
 						{
-							sPQuery2.Query = "<Where></Where>";
+							deletedItemsQuery.Query = "<Where></Where>";
 						}
 						// RowLimit 0 is applied to the deleted-item query, which is limited to the
 						// caller's optional Where clause.
-						sPQuery2.RowLimit = 0u;
-						sPQuery2.DatesInUtc = strChangeToken != null;
-						sPQuery2.ListItemCollectionPosition = null;
-						sPQuery2.ViewAttributes = sPQuery.ViewAttributes;
+						deletedItemsQuery.RowLimit = 0u;
+						deletedItemsQuery.DatesInUtc = strChangeToken != null;
+						deletedItemsQuery.ListItemCollectionPosition = null;
+						deletedItemsQuery.ViewAttributes = sPQuery.ViewAttributes;
 						SPList list2 = ResolveList(spWeb, listId, true, false);
-						using StringReader inStream2 = new StringReader(ExtractRelativeUrl(list2.GetItems(sPQuery2).Xml));
+						using StringReader inStream2 = new StringReader(ExtractRelativeUrl(list2.GetItems(deletedItemsQuery).Xml));
 						using XmlTextReader xmlTextReader2 = new XmlTextReader(inStream2);
 						xmlTextReader2.WhitespaceHandling = WhitespaceHandling.Significant;
 						xmlTextReader2.MoveToContent();
@@ -419,12 +419,12 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 		{
 			// The failing CAML is logged to help diagnose syntax errors, and the exception is
 			// still rethrown.
-			string text5 = "UnknownQuery";
+			string failedQuery = "UnknownQuery";
 			if (sPQuery != null)
 			{
-				text5 = sPQuery.Query;
+				failedQuery = sPQuery.Query;
 			}
-			LogHelper.LogMessage("qs incorrect excact syntax of Query = {0}   stack {1}", new object[] { text5, ex });
+			LogHelper.LogMessage("qs incorrect excact syntax of Query = {0}   stack {1}", new object[] { failedQuery, ex });
 			throw;
 		}
 		finally

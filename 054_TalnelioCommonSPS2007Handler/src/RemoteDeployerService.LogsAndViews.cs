@@ -77,34 +77,34 @@ namespace Talnelio.Common.SPS2007Handler
 
 		private static void CleanWebPropertyBag(string webUrl)
 		{
-			int num = default;
-			int num2 = default;
+			int countBefore = default;
+			int countAfter = default;
 			SPWeb sPWeb = null;
 			try
 			{
 				sPWeb = SharePointHelper.OpenWeb(webUrl);
-				num = sPWeb.Properties.Count;
+				countBefore = sPWeb.Properties.Count;
 				LogHelper.LogMessage(ResourceStrings.wd(662), new object[]
 				{
 					webUrl, 
-					num
+					countBefore
 				});
 				// Matching keys are collected inside the enumeration and set to null after it. Their removal is
 				// persisted only by Properties.Update and Web.Update after the loop.
 				List<string> keysToClear = new List<string>();
 				foreach (DictionaryEntry dictionaryEntry in sPWeb.Properties)
 				{
-					string text = dictionaryEntry.Key.ToString();
-					string text2 = dictionaryEntry.Value.ToString();
-					if (text.EndsWith(ResourceStrings.wd(25207)))
+					string propertyKey = dictionaryEntry.Key.ToString();
+					string propertyValue = dictionaryEntry.Value.ToString();
+					if (propertyKey.EndsWith(ResourceStrings.wd(25207)))
 					{
 						LogHelper.LogMessage(ResourceStrings.wd(556), new object[]
 						{
-							text, 
-							text2, 
+							propertyKey, 
+							propertyValue, 
 							webUrl
 						});
-						keysToClear.Add(text);
+						keysToClear.Add(propertyKey);
 					}
 				}
 				foreach (string key in keysToClear)
@@ -115,11 +115,11 @@ namespace Talnelio.Common.SPS2007Handler
 				// shows how many entries remain once the markers are cleared.
 				sPWeb.Properties.Update();
 				sPWeb.Update();
-				num2 = sPWeb.Properties.Count;
+				countAfter = sPWeb.Properties.Count;
 				LogHelper.LogMessage(ResourceStrings.wd(537), new object[]
 				{
 					webUrl, 
-					num2
+					countAfter
 				});
 			}
 			finally
@@ -138,27 +138,27 @@ namespace Talnelio.Common.SPS2007Handler
 				return null;
 			}
 			List<string> list = new List<string>();
-			string[] text;
+			string[] result;
 			try
 			{
 				if (!Directory.Exists(Log.DefaultDir))
 				{
-					text = null;
+					result = null;
 				}
 				else
 				{
 					string[] files = Directory.GetFiles(Log.DefaultDir);
-					int num = 0;
-					while (num < files.Length)
+					int index = 0;
+					while (index < files.Length)
 					{
-						FileInfo fileInfo = new FileInfo(files[num]);
+						FileInfo fileInfo = new FileInfo(files[index]);
 						// Both ends of the date range are inclusive and compared against local
 						// last-write time. Only file names are returned, not full paths.
 						if (fileInfo.LastWriteTime >= startDate && fileInfo.LastWriteTime <= endDate)
 						{
 							list.Add(fileInfo.Name);
 						}
-						num++;
+						index++;
 					}
 					return list.ToArray();
 				}
@@ -169,9 +169,9 @@ namespace Talnelio.Common.SPS2007Handler
 				{
 					ex
 				});
-				text = null;
+				result = null;
 			}
-			return text;
+			return result;
 		}
 
 		[OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
@@ -273,8 +273,8 @@ namespace Talnelio.Common.SPS2007Handler
 						{
 							continue;
 						}
-						string text = sPView.Views.List.RootFolder.Url;
-						if (!sPView.ServerRelativeUrl.Contains(text))
+						string rootFolderUrl = sPView.Views.List.RootFolder.Url;
+						if (!sPView.ServerRelativeUrl.Contains(rootFolderUrl))
 						{
 							continue;
 						}
@@ -307,21 +307,21 @@ namespace Talnelio.Common.SPS2007Handler
 			try
 			{
 				List<string> list = new List<string>(view.ViewFields.Count);
-				foreach (object obj in view.ViewFields)
+				foreach (object viewField in view.ViewFields)
 				{
-					if (obj is string)
+					if (viewField is string)
 					{
-						list.Add(obj.ToString());
+						list.Add(viewField.ToString());
 					}
-					else if (obj is SPField)
+					else if (viewField is SPField)
 					{
-						list.Add(((SPField)obj).StaticName);
+						list.Add(((SPField)viewField).StaticName);
 					}
 					else
 					{
 						LogHelper.LogMessage(ResourceStrings.wd(1131), new object[]
 						{
-							obj.GetType().ToString()
+							viewField.GetType().ToString()
 						});
 					}
 				}
@@ -394,14 +394,14 @@ namespace Talnelio.Common.SPS2007Handler
 							// The node's inner XML is split on DefaultKeys. Each piece of more
 							// than one character is trimmed of semicolons and wrapped into its own
 							// XML element so that its attributes can be read.
-							string[] array = xmlNode.InnerXml.Split(RemoteDeployerService.DefaultKeys, StringSplitOptions.None);
-							for (int i = 0; i < array.Length; i = checked(i + 1))
+							string[] pieces = xmlNode.InnerXml.Split(RemoteDeployerService.DefaultKeys, StringSplitOptions.None);
+							for (int i = 0; i < pieces.Length; i = checked(i + 1))
 							{
-								string text = array[i];
+								string piece = pieces[i];
 								string text2;
-								if (!string.IsNullOrEmpty(text) && text.Length != 1)
+								if (!string.IsNullOrEmpty(piece) && piece.Length != 1)
 								{
-									text2 = ResourceStrings.wd(1506) + text.Trim(StringSplits.SemiColon) + ResourceStrings.wd(1516);
+									text2 = ResourceStrings.wd(1506) + piece.Trim(StringSplits.SemiColon) + ResourceStrings.wd(1516);
 									xmlDocument.LoadXml(text2);
 									XmlNode xmlNode2 = xmlDocument.DocumentElement;
 									bool flag;

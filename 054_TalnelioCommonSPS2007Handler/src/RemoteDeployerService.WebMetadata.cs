@@ -329,26 +329,26 @@ namespace Talnelio.Common.SPS2007Handler
         {
             SPFileSystemObjectType fileObjectType = SPFileSystemObjectType.File; XmlNodeList xmlNodeList = default(XmlNodeList);
             LogHelper.LogMessage("Enter UpdateItemFromXml.", new object[0]);
-            string str1 = string.Empty;
+            string objectTypeValue = string.Empty;
             XmlNode xmlNode = xmlQuery.SelectSingleNode(Constants.Value);
             if (xmlNode != null)
-                str1 = xmlNode.InnerText;
-            string str2 = string.Empty;
+                objectTypeValue = xmlNode.InnerText;
+            string oidValue = string.Empty;
             int oid=-1;
             XmlNode xmlNode1 = xmlQuery.SelectSingleNode(Constants.xQuery_ItemProperty_OID);
             if (xmlNode1 != null)
             {
                 LogHelper.LogMessage("xmlItemProperty is not NULL!", new object[0]);
-                str2 = xmlNode1.InnerText;
+                oidValue = xmlNode1.InnerText;
                 // A missing OID node leaves oid at -1; a present but non-numeric OID throws
                 // FormatException.
-                oid = int.Parse(str2);
+                oid = int.Parse(oidValue);
                 LogHelper.LogMessage("Item OID: {0}", new object[] { (object)oid });
             }
-            LogHelper.LogMessage("temp: {0}", new object[] { (object)str2 });
-            // The Value node must name an SPFileSystemObjectType member; when it is missing, str1
+            LogHelper.LogMessage("temp: {0}", new object[] { (object)oidValue });
+            // The Value node must name an SPFileSystemObjectType member; when it is missing, objectTypeValue
             // is empty and Enum.Parse throws ArgumentException.
-            fileObjectType = (SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), str1);
+            fileObjectType = (SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), objectTypeValue);
             xmlNodeList = xmlQuery.SelectNodes(Constants.Properties);
             // Properties are written only when there are more nodes than the base count for the
             // type: more than 5 for a folder, more than 4 for a file.
