@@ -122,13 +122,13 @@ internal class WebPartUtils
             var xmlAttribute = xmlNode.Attributes[ResourceStrings.GetString(19294)];
             if (xmlAttribute != null)
             {
-                var text = xmlAttribute.Value;
+                var typeName = xmlAttribute.Value;
                 // An attribute value without a comma carries only a type name, so the part's
                 // namespace is appended to qualify it; a value that already holds a comma is left
                 // as it is.
-                if (text.Split(Talnelio.Common.StringSplits.Comma).Length == 1)
+                if (typeName.Split(Talnelio.Common.StringSplits.Comma).Length == 1)
                 {
-                    xmlNode.Attributes[ResourceStrings.GetString(19294)].Value = text + ResourceStrings.GetString(26479) + branch;
+                    xmlNode.Attributes[ResourceStrings.GetString(19294)].Value = typeName + ResourceStrings.GetString(26479) + branch;
                 }
             }
         }
@@ -401,21 +401,21 @@ internal class WebPartUtils
     {
         // Unlike the URL resolvers, this result is not URL-decoded.
         contentType = contentTypeGroup;
-        string[] text;
+        string[] resolved;
         try
         {
-            text = GetLinkResolverServiceClient(contentTypeGroup, eupsXmlPath);
+            resolved = GetLinkResolverServiceClient(contentTypeGroup, eupsXmlPath);
         }
         catch (Exception e)
         {
             Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93800), new object[] { contentTypeGroup, e });
             return false;
         }
-        if (text == null || text.Length == 0)
+        if (resolved == null || resolved.Length == 0)
         {
             return false;
         }
-        contentType = text[0];
+        contentType = resolved[0];
         return true;
     }
 
@@ -425,11 +425,11 @@ internal class WebPartUtils
     public static bool TryResolveListLink(string webUrl, string eupsXmlPath, out string webId)
     {
         webId = webUrl;
-        string[] text;
+        string[] resolved;
         try
         {
-            text = GetLinkResolverServiceClient(webUrl, eupsXmlPath);
-            if (text == null || text.Length == 0)
+            resolved = GetLinkResolverServiceClient(webUrl, eupsXmlPath);
+            if (resolved == null || resolved.Length == 0)
             {
                 return false;
             }
@@ -439,7 +439,7 @@ internal class WebPartUtils
             Log.WriteLine(LogLevel.Low, ResourceStrings.GetString(93203), ResourceStrings.GetString(93716), new object[] { webUrl, e });
             return false;
         }
-        webId = Utils.UrlDecode(text[0]);
+        webId = Utils.UrlDecode(resolved[0]);
         return true;
     }
 
@@ -616,35 +616,35 @@ internal class WebPartUtils
     internal static WebPart LoadWebPartFromMapping(PageContext pc, TzSPWebPart twp)
     {
         var utilities = Talnelio.Common.SPS2007Handler.DataUtils.GetIOC<IUtilities>();
-        string text;
-        string text2;
+        string assemblyName;
+        string typeName;
         // Without a mapping both names are empty, and neither equals the sentinel checked below,
         // so creation runs with empty type and assembly names.
         if (twp.Mapping == null)
         {
-            text = string.Empty;
-            text2 = string.Empty;
+            assemblyName = string.Empty;
+            typeName = string.Empty;
         }
         else
         {
-            text = twp.Mapping.TargetAssembly;
-            text2 = twp.Mapping.TargetType;
+            assemblyName = twp.Mapping.TargetAssembly;
+            typeName = twp.Mapping.TargetType;
             // The sentinel value means the source part's own type or assembly should be used; any
             // other assembly is rewritten to its currently qualified form.
-            if (text != ResourceStrings.GetString(90354))
+            if (assemblyName != ResourceStrings.GetString(90354))
             {
-                text = utilities.GetCurrentQualifiedAssemblyName(text);
+                assemblyName = utilities.GetCurrentQualifiedAssemblyName(assemblyName);
             }
         }
-        if (text2 == ResourceStrings.GetString(90354))
+        if (typeName == ResourceStrings.GetString(90354))
         {
-            text2 = twp.Type;
+            typeName = twp.Type;
         }
-        if (text == ResourceStrings.GetString(90354))
+        if (assemblyName == ResourceStrings.GetString(90354))
         {
-            text = utilities.GetCurrentQualifiedAssemblyName(twp.Assembly);
+            assemblyName = utilities.GetCurrentQualifiedAssemblyName(twp.Assembly);
         }
-        return CreateWebPart(pc, text2, text);
+        return CreateWebPart(pc, typeName, assemblyName);
     }
 
     /// <summary>
@@ -1033,10 +1033,10 @@ internal class WebPartUtils
     {
         for (int i = 0; i < ExcludedNames.Length; i++)
         {
-            string text = ExcludedNames[i];
+            string excludedName = ExcludedNames[i];
             // The comparison is ordinal and case-sensitive, unlike the zone and catalog matching,
             // which ignore case.
-            if (string.Compare(innerXml, text) != 0)
+            if (string.Compare(innerXml, excludedName) != 0)
             {
                 continue;
             }
