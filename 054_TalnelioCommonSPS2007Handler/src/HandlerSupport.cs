@@ -320,40 +320,40 @@ internal partial class SharePointHelper
         {
             string name = DecodeXmlEscapedName(pair.Key);
             object value = pair.Value;
-            string text = value as string;
+            string stringValue = value as string;
             switch (name)
             {
                 case "Author":
-                    if (!string.IsNullOrEmpty(text))
-                        authorGroup = GetOrEnsureUser(web, text);
+                    if (!string.IsNullOrEmpty(stringValue))
+                        authorGroup = GetOrEnsureUser(web, stringValue);
                     continue;
                 case "Editor":
-                    if (!string.IsNullOrEmpty(text))
-                        editorGroup = GetOrEnsureUser(web, text);
+                    if (!string.IsNullOrEmpty(stringValue))
+                        editorGroup = GetOrEnsureUser(web, stringValue);
                     continue;
                 case "Created":
                     if (value is DateTime)
                         createdDate = (DateTime)value;
-                    else if (!string.IsNullOrEmpty(text))
-                        createdDate = DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                    else if (!string.IsNullOrEmpty(stringValue))
+                        createdDate = DateTime.Parse(stringValue, System.Globalization.CultureInfo.InvariantCulture);
                     continue;
                 case "Modified":
                     if (value is DateTime)
                         lastModified = (DateTime)value;
-                    else if (!string.IsNullOrEmpty(text))
-                        lastModified = DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                    else if (!string.IsNullOrEmpty(stringValue))
+                        lastModified = DateTime.Parse(stringValue, System.Globalization.CultureInfo.InvariantCulture);
                     continue;
                 case "ContentType":
-                    if (!string.IsNullOrEmpty(text) && spItem.ParentList.ContentTypes[text] != null)
-                        type = spItem.ParentList.ContentTypes[text];
+                    if (!string.IsNullOrEmpty(stringValue) && spItem.ParentList.ContentTypes[stringValue] != null)
+                        type = spItem.ParentList.ContentTypes[stringValue];
                     continue;
                 case "_ModerationStatus":
                     SPModerationStatusType status;
-                    if (text != null && Enum.TryParse(text, true, out status))
+                    if (stringValue != null && Enum.TryParse(stringValue, true, out status))
                         approvalStatus = status;
                     continue;
                 case "_ModerationComments":
-                    approvalComment = text;
+                    approvalComment = stringValue;
                     continue;
             }
 
@@ -372,8 +372,8 @@ internal partial class SharePointHelper
             SPField field = spItem.Fields.GetField(name);
             if (field.ReadOnlyField)
                 continue;
-            if (field.Type == SPFieldType.Lookup && text != null)
-                value = ResolveListLookupValue(web, spItem.ParentList, text);
+            if (field.Type == SPFieldType.Lookup && stringValue != null)
+                value = ResolveListLookupValue(web, spItem.ParentList, stringValue);
             spItem[field.InternalName] = value;
         }
     }
