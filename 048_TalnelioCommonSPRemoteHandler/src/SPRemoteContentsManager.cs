@@ -278,21 +278,21 @@ namespace Talnelio.Common.SPRemoteHandler
                 // Builds a map from each added property to the list types using it; a property
                 // shared by several types gets their names joined with "~", for example
                 // "Doc~Item".
-                foreach (var item in addedProperty.Keys)
+                foreach (var propertyName in addedProperty.Keys)
                 {
-                    foreach (var item2 in listToCreate.ContentTypes)
+                    foreach (var listContentType in listToCreate.ContentTypes)
                     {
-                        for (var ctFieldIndex = 0; ctFieldIndex < item2.Fields.Count; ctFieldIndex++)
+                        for (var ctFieldIndex = 0; ctFieldIndex < listContentType.Fields.Count; ctFieldIndex++)
                         {
-                            if (item2.Fields[ctFieldIndex].InternalName.Equals(item))
+                            if (listContentType.Fields[ctFieldIndex].InternalName.Equals(propertyName))
                             {
-                                if (!missingPropertiesForMappingCT.ContainsKey(item))
+                                if (!missingPropertiesForMappingCT.ContainsKey(propertyName))
                                 {
-                                    missingPropertiesForMappingCT.Add(item, item2.Name);
+                                    missingPropertiesForMappingCT.Add(propertyName, listContentType.Name);
                                 }
                                 else
                                 {
-                                    missingPropertiesForMappingCT[item] = missingPropertiesForMappingCT[item] + "~" + item2.Name;
+                                    missingPropertiesForMappingCT[propertyName] = missingPropertiesForMappingCT[propertyName] + "~" + listContentType.Name;
                                 }
                             }
                         }
