@@ -310,7 +310,7 @@ namespace Talnelio.Common.SPS2003Handler
         /// </summary>
         public static SPContentTypeData CreateSPContentTypeDataFromManifestContentType(ContentTypeCT contentType, List<Dictionary<string, string>> fields, string contentSchema)
         {
-            SPContentTypeData obj = new SPContentTypeData
+            SPContentTypeData contentTypeData = new SPContentTypeData
             {
                 Description = contentType.Description ?? string.Empty,
                 Group = contentType.Group,
@@ -363,30 +363,30 @@ namespace Talnelio.Common.SPS2003Handler
                 }
                 if (field.Count > 0)
                 {
-                    obj.Fields.Add(CreateSPFieldDataFromDictionaryField(field));
+                    contentTypeData.Fields.Add(CreateSPFieldDataFromDictionaryField(field));
                     sb.Append(field["SchemaXml"]);
                 }
             }
             sb.Append("</Fields>");
             sb.Append(xmlDocSchema);
             sb.Append("</ContentType>");
-            obj.SchemaXml = sb.ToString();
+            contentTypeData.SchemaXml = sb.ToString();
             // The id is cut at the "00" separator before a trailing GUID, or else at the last "00",
             // and any zeros just before it are trimmed too. For example, 0x0101009AB gives 0x0101,
             // and 0x012000<GUID> gives 0x012, which is then corrected back to 0x0120.
-            var iDekLastCharPos = obj.Id.Length >= 34 && obj.Id.Substring(obj.Id.Length - 34, 2) == "00" ? obj.Id.Length - 34 : obj.Id.LastIndexOf("00"); // this is the minimum direct parent content type
-            if (obj.ParentContentTypeId == null && iDekLastCharPos > 0)
+            var iDekLastCharPos = contentTypeData.Id.Length >= 34 && contentTypeData.Id.Substring(contentTypeData.Id.Length - 34, 2) == "00" ? contentTypeData.Id.Length - 34 : contentTypeData.Id.LastIndexOf("00"); // this is the minimum direct parent content type
+            if (contentTypeData.ParentContentTypeId == null && iDekLastCharPos > 0)
             {
                 int iLastch = iDekLastCharPos;
                 // Stops at the first non-zero character. An id like "0x00..." can walk down to
                 // index 1 and would stop at 'x'.
-                for (; obj.Id.Substring((iLastch - 1), 1).Equals(@"0"); iLastch--) { }
-                obj.ParentContentTypeId = obj.Id.Substring(0, iLastch);
-                if (obj.ParentContentTypeId == "0x012")
-                    obj.ParentContentTypeId = "0x0120";
+                for (; contentTypeData.Id.Substring((iLastch - 1), 1).Equals(@"0"); iLastch--) { }
+                contentTypeData.ParentContentTypeId = contentTypeData.Id.Substring(0, iLastch);
+                if (contentTypeData.ParentContentTypeId == "0x012")
+                    contentTypeData.ParentContentTypeId = "0x0120";
             }
 
-            return obj;
+            return contentTypeData;
 
 
         }
