@@ -86,14 +86,13 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 		int slashIndex = fileLeafRefValue.LastIndexOf('/');
 		if (slashIndex != -1)
 		{
-			int num2 = slashIndex;
-			string folderPath = fileLeafRefValue.Substring(0, num2);
+			string folderPath = fileLeafRefValue.Substring(0, slashIndex);
 			if (!folderPath.StartsWith("/"))
 			{
 				folderPath = "/" + folderPath;
 			}
 			folderUrl += folderPath;
-			fileLeafRefValue = fileLeafRefValue.Substring(num2 + 1);
+			fileLeafRefValue = fileLeafRefValue.Substring(slashIndex + 1);
 		}
 		// Enum.Parse throws when FileSystemObjectType is absent, because the value is then empty.
 		// This happens before any item is created.

@@ -425,14 +425,14 @@ namespace Talnelio.Common.SPS2007Handler
                     string spItemUrl = String.Empty;
                     // Read outside the inner try: an item without a target path value throws to
                     // the outer catch, and the whole call returns an empty array.
-                    columnName = ((object)item[Constants.TARGET_FEILD_PATH]).ToString();
+                    columnName = item[Constants.TARGET_FEILD_PATH].ToString();
                     string itemValue = String.Empty;
                     try
                     {
                         spItemUrl = siteUrlWithOutSlash + Constants.SEPARATOR + item.Url.Substring(0, item.Url.LastIndexOf('/')) +
                                       Constants.SEPARATOR + columnName;
                         // If this read fails, spItemUrl is already set and itemValue stays empty.
-                        itemValue = ((object)item[targetFieldParam]).ToString();
+                        itemValue = item[targetFieldParam].ToString();
                     }
                     catch (Exception)
                     {
@@ -440,7 +440,7 @@ namespace Talnelio.Common.SPS2007Handler
                     // If spItemUrl stayed empty, LastIndexOf gives -1, Substring throws, and the
                     // whole call returns an empty array.
                     parentUrl = spItemUrl.Substring(0, spItemUrl.LastIndexOf('/'));
-                    string itemGuid = ((object)item[Constants.CAML_ITEM_GUID_QUERY_PATTERN]).ToString();
+                    string itemGuid = item[Constants.CAML_ITEM_GUID_QUERY_PATTERN].ToString();
                     string sourceUrl = String.Empty;
                     string lookupValue = ExtractLookupValue(item);
                     if (lookupValue != null)

@@ -365,7 +365,6 @@ namespace Talnelio.Common.SPS2007Handler
 				sPHandlerView.Type = RemoteDeployerService.GetViewTypeName(view);
 				sPHandlerView.Url = view.Url;
 				sPHandlerView.ViewData = ResourceStrings.wd(1064) + view.ViewData + ResourceStrings.wd(1075);
-				SPHandlerView sPHandlerView2 = sPHandlerView;
 				// The content-type name is looked up only when the list has content types enabled
 				// and defines at least one. Otherwise ContentTypeName stays unset.
 				if (view.ParentList.ContentTypesEnabled && view.ParentList.ContentTypes.Count > 0)
@@ -373,7 +372,7 @@ namespace Talnelio.Common.SPS2007Handler
 					SPContentType sPContentType = view.ParentList.ContentTypes[view.ContentTypeId];
 					if (sPContentType is object)
 					{
-						sPHandlerView2.ContentTypeName = sPContentType.Name;
+						sPHandlerView.ContentTypeName = sPContentType.Name;
 					}
 				}
 				string schemaXml = view.SchemaXml;
@@ -418,16 +417,16 @@ namespace Talnelio.Common.SPS2007Handler
 									{
 										if (!(text2 == ResourceStrings.wd(1528)))
 										{
-											sPHandlerView2.CalanderViewScope = SPCalanderViewScope.WeekView;
+											sPHandlerView.CalanderViewScope = SPCalanderViewScope.WeekView;
 										}
 										else
 										{
-											sPHandlerView2.CalanderViewScope = SPCalanderViewScope.MonthView;
+											sPHandlerView.CalanderViewScope = SPCalanderViewScope.MonthView;
 										}
 									}
 									else
 									{
-										sPHandlerView2.CalanderViewScope = SPCalanderViewScope.DayView;
+										sPHandlerView.CalanderViewScope = SPCalanderViewScope.DayView;
 									}
 								}
 							}
@@ -440,7 +439,7 @@ namespace Talnelio.Common.SPS2007Handler
 							{
 								if (view.BaseViewID == ResourceStrings.wd(1476))
 								{
-									sPHandlerView2.CalanderViewScope = SPCalanderViewScope.WeekView;
+									sPHandlerView.CalanderViewScope = SPCalanderViewScope.WeekView;
 								}
 							}
 						}
@@ -449,11 +448,11 @@ namespace Talnelio.Common.SPS2007Handler
 					{
 						// If the schema XML cannot be parsed, or a required attribute is missing,
 						// calendar scope falls back to WeekView instead of failing the whole view.
-						sPHandlerView2.CalanderViewScope = SPCalanderViewScope.WeekView;
+						sPHandlerView.CalanderViewScope = SPCalanderViewScope.WeekView;
 					}
 				}
-				sPHandlerView2.Source = SPViewSource.List;
-				result = sPHandlerView2;
+				sPHandlerView.Source = SPViewSource.List;
+				result = sPHandlerView;
 			}
 			catch (Exception ex2)
 			{

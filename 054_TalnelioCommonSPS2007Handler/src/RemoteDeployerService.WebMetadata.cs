@@ -78,7 +78,7 @@ namespace Talnelio.Common.SPS2007Handler
         private static void CopyWebProperties(SPWeb spWeb, RS_sWebMetadata rsWebMetadata)
         {
             string key=default(string); string str=default(string);
-            LogHelper.LogMessage("Copy Web '{0}' properties..", new object[] { (object)spWeb.Title });
+            LogHelper.LogMessage("Copy Web '{0}' properties..", new object[] { spWeb.Title });
             // With no properties, PropertyBag is left unset rather than set to an empty
             // dictionary.
             if (spWeb.Properties == null || spWeb.Properties.Count <= 0)
@@ -110,7 +110,7 @@ namespace Talnelio.Common.SPS2007Handler
             // Label for log lines, e.g. "Team (team)" when Name is set, or just "Team" for a web
             // without a name.
             string str = spWeb.Title + (string.IsNullOrEmpty(spWeb.Name) ? string.Empty : " (" + spWeb.Name + ")");
-            LogHelper.LogMessage("{0} contains {1} Lists", new object[] { (object)str, (object)spWeb.Lists.Count });
+            LogHelper.LogMessage("{0} contains {1} Lists", new object[] { str, spWeb.Lists.Count });
             rsListWithTimeList = new List<RS_sListWithTime>();
             for (index = 0; index < spWeb.Lists.Count; ++index)
             {
@@ -127,12 +127,12 @@ namespace Talnelio.Common.SPS2007Handler
               }
             }
             listsTime = rsListWithTimeList.ToArray();
-            LogHelper.LogMessage("Finished getting lists of web {0}.", new object[] { (object)str });
+            LogHelper.LogMessage("Finished getting lists of web {0}.", new object[] { str });
         }
         private static void GetSubWebsWithTime(SPWeb spWeb, out RS_sWebWithTime[] subWebs, string webUrl)
         {
             SPSite spSite = default(SPSite); RS_sWebWithTime rsWebWithTime=default(RS_sWebWithTime);
-            LogHelper.LogMessage("Get sub web Url list for parent...", new object[1]{(object)webUrl});
+            LogHelper.LogMessage("Get sub web Url list for parent...", new object[1]{webUrl});
             RS_sWebWithTime[] rsWebWithTimeArray=default(RS_sWebWithTime[]);
             // subWebs starts as null; it is only assigned an array once one of the two enumeration
             // paths completes, so an exception other than UnauthorizedAccessException leaves the
@@ -323,7 +323,7 @@ namespace Talnelio.Common.SPS2007Handler
                         return (string)current.PropertyValue;
                 }
             }
-            return (string)null;
+            return null;
         }
         private string UpdateItemFromXml(SPList list, XmlNode xmlQuery)
         {
@@ -343,9 +343,9 @@ namespace Talnelio.Common.SPS2007Handler
                 // A missing OID node leaves oid at -1; a present but non-numeric OID throws
                 // FormatException.
                 oid = int.Parse(oidValue);
-                LogHelper.LogMessage("Item OID: {0}", new object[] { (object)oid });
+                LogHelper.LogMessage("Item OID: {0}", new object[] { oid });
             }
-            LogHelper.LogMessage("temp: {0}", new object[] { (object)oidValue });
+            LogHelper.LogMessage("temp: {0}", new object[] { oidValue });
             // The Value node must name an SPFileSystemObjectType member; when it is missing, objectTypeValue
             // is empty and Enum.Parse throws ArgumentException.
             fileObjectType = (SPFileSystemObjectType)Enum.Parse(typeof(SPFileSystemObjectType), objectTypeValue);
@@ -359,7 +359,7 @@ namespace Talnelio.Common.SPS2007Handler
                 foreach (string index in query.Keys)
                     stringBuilder.Append(index + " ");
                 string properties = stringBuilder.ToString();
-                LogHelper.LogMessage("Update {0} properties[{1}] before getting xml.", new object[] { (object)query.Count, (object)properties });
+                LogHelper.LogMessage("Update {0} properties[{1}] before getting xml.", new object[] { query.Count, properties });
                 UpdateItemProperties(list.ParentWeb.Url, list.ID, oid, query);
             }
             LogHelper.LogMessage("Leave UpdateItemFromXml.", new object[0]);
