@@ -144,10 +144,9 @@ internal class WebPartUtils
         {
             return tzSPWebPart;
         }
-        var array = properties;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < properties.Length; i++)
         {
-            var pi = array[i];
+            var pi = properties[i];
             try
             {
                 // Fields already taken from the XML are skipped so a reflected value never
@@ -268,8 +267,7 @@ internal class WebPartUtils
         sPView.ViewFields.DeleteAll();
         foreach (XmlNode item in xmlNodeList)
         {
-            var xmlNode2 = xmlDocument2.SelectSingleNode(ResourceStrings.GetString(93244) + item.Attributes[ResourceStrings.GetString(27227)].Value + ResourceStrings.GetString(30207));
-            var xmlNode = xmlNode2;
+            var xmlNode = xmlDocument2.SelectSingleNode(ResourceStrings.GetString(93244) + item.Attributes[ResourceStrings.GetString(27227)].Value + ResourceStrings.GetString(30207));
             if (xmlNode != null)
             {
                 // When the mapping renames a field but the new name is absent from the list, the
