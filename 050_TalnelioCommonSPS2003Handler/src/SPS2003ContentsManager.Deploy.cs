@@ -53,7 +53,7 @@ namespace Talnelio.Common.SPS2003Handler
                     webTemplate.ConfigurationId = configuration;
                 webTemplate.ListTemplates = GetListTemplatesOfWeb(url, (int)lcid);
                 string library;
-                ListTemplate libraryTemplate = webTemplate.ListTemplates.FirstOrDefault(t => t.ServerTemplate == 101);
+                ListTemplate libraryTemplate = webTemplate.ListTemplates.FirstOrDefault(t => t.ServerTemplate == (int)SPListTemplateType.DocumentLibrary);
                 webTemplate.ListConfigurations = SiteDefinitionLibraries.TryGetValue(template.ID, out library) && libraryTemplate != null
                     ? new[] { new TemplateListConfiguration(libraryTemplate, library, library, false) } : new TemplateListConfiguration[0];
                 result.Add(webTemplate);

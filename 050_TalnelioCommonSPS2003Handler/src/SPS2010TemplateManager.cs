@@ -554,27 +554,27 @@ namespace Talnelio.Common.SPS2003Handler
                 return (f.FeatureListTemplateHash != null && f.FeatureListTemplateHash.TryGetValue(templateType, out lt) && lt.ServerTemplateCanCreateFolders);
             }
 
-            if (baseType == 1)
+            if (baseType == (int)SPBaseType.DocumentLibrary)
             {
-                return !(templateType == 119);
+                return !(templateType == (int)SPListTemplateType.WebPageLibrary);
             }
-            else if (baseType == 3 || baseType == 4)
+            else if (baseType == (int)SPBaseType.DiscussionBoard || baseType == (int)SPBaseType.Survey)
             {
                 return false;
             }
             else
             {
-                if (templateType == 432)
+                if (templateType == (int)SPListTemplateType.StatusList)
                     return false;
 
                 switch (templateType)
                 {
-                    case 111:
-                    case 113:
-                    case 114:
-                    case 112:
-                    case 119:
-                    case 102:
+                    case (int)SPListTemplateType.WebTemplateCatalog:
+                    case (int)SPListTemplateType.WebPartCatalog:
+                    case (int)SPListTemplateType.ListTemplateCatalog:
+                    case (int)SPListTemplateType.UserInformation:
+                    case (int)SPListTemplateType.WebPageLibrary:
+                    case (int)SPListTemplateType.Survey:
                         return false;
                 }
                 return true;
