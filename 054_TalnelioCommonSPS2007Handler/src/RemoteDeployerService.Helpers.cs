@@ -282,7 +282,7 @@ namespace Talnelio.Common.SPS2007Handler
             string listUrl = XmlUtils.GetNodeAttrStr(templateNodeFromSchema, "Url");
             // For base type 1 the list URL is taken from the Title, not from the schema's Url
             // attribute.
-            rslt.Url = rslt.BaseType == 1 ? rslt.Title : listUrl;
+            rslt.Url = rslt.BaseType == (int)SPBaseType.DocumentLibrary ? rslt.Title : listUrl;
 
             rslt.RequireCheckOut = XmlUtils.GetNodeAttrBool(templateNodeFromSchema, "OverwriteOnLink", false);
             rslt.EnableVersioning = XmlUtils.GetNodeAttrBool(templateNodeFromSchema, "Versioning", false);
@@ -301,7 +301,7 @@ namespace Talnelio.Common.SPS2007Handler
             if (attachmentsNode != null && Boolean.TryParse(attachmentsNode.InnerText, out attachmentDisabled))
                 rslt.DisableAttachments = attachmentDisabled;
             else
-                rslt.DisableAttachments = rslt.BaseType == 1 || rslt.BaseType == 4;
+                rslt.DisableAttachments = rslt.BaseType == (int)SPBaseType.DocumentLibrary || rslt.BaseType == (int)SPBaseType.Survey;
 
             // FolderCreation is only set when the site definition allows folders. An unparseable
             // non-empty value leaves it at its default.
