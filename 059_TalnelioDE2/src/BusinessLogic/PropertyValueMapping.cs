@@ -256,7 +256,7 @@ namespace Talnelio.DE2.BusinessLogic
                         // original element and ignores any mapping or default.
                         if (sourceProperty.PropertyType == PropertyType.LongText && targetProperty.PropertyType == PropertyType.LookUpMulti)
                         {
-                            targetElementValue = sourceElementValueString;    //we use the original --#2266
+                            targetElementValue = sourceElementValueString;    //we use the original
                         }
 
                         // With no mapping and no default, a writable target gets the source text
@@ -280,11 +280,10 @@ namespace Talnelio.DE2.BusinessLogic
                             }
                         }
 
-                        //#2910 fix
                         if (!string.IsNullOrEmpty(targetElementValue)
                         && (targetElementValue != MappedToEmpty))
                         {
-                            //#3177 support multi line string for Outcome questions
+                            //support multi line string for Outcome questions
                             if (targetProperty.PropertyType == PropertyType.MultipleChoice && targetElementValue.StartsWith("!<"))
                             {
                                 string[] sa = System.Text.RegularExpressions.Regex.Split(targetElementValue.TrimStart('!', '<').TrimEnd('!', '>'), ";#");
@@ -316,7 +315,7 @@ namespace Talnelio.DE2.BusinessLogic
                         var v = new List<string>();
                         foreach (var sv in sourceValueArray)
                         {
-                            //#2187 To map users and groups (UserMulti)
+                            //To map users and groups (UserMulti)
                             var svOrig = sv;
                             var svLower = sv;
                             // Tries the exact key first, then the trimmed key. Hashtable keys are
@@ -356,7 +355,6 @@ namespace Talnelio.DE2.BusinessLogic
                                     // Casts to string, so a non-string mapped value throws here.
                                     _targetDisplaynameToName.TryGetValue((string)targetValue, out targetName);
                                     targetValue = targetName; //transfer the targetValue to is local username
-                                    //END #2187
                                 }
                             }
                             // "Original" maps to the source text as given, or to its display name
@@ -385,7 +383,7 @@ namespace Talnelio.DE2.BusinessLogic
                             // default that is set to the original marker.
                             if (targetValue != null && targetValue.ToString() != MappedToEmpty)
                             {
-                                //#2187 To map users and groups (UserMulti)
+                                //To map users and groups (UserMulti)
                                 if (targetValue != null && targetValue.ToString() == MappedToOriginal)
                                 {
                                     targetValue = svOrig;
@@ -406,7 +404,7 @@ namespace Talnelio.DE2.BusinessLogic
                         // "bob;john" look up the same key. Example: {"john","bob"} gives
                         // "bob;john".
                         var sv = Utils.StringArrayToSortedString(sourceValueArray, ";");
-                        //#2964: we don't need to check for g;john;bob, since they are alphabetically sorted
+                        //we don't need to check for g;john;bob, since they are alphabetically sorted
                         var sv0 = sv;
                         targetValue = this[sv] ?? this[sv.Trim()];
                         if (targetProperty.PropertyType == PropertyType.User ||
@@ -431,7 +429,6 @@ namespace Talnelio.DE2.BusinessLogic
                             {
                                 targetValue = targetName; //transfer the targetValue to is local username
                             }
-                            //END #2187
                         }
                         if (targetValue != null && targetValue.ToString() == MappedToOriginal)
                         {
@@ -450,7 +447,7 @@ namespace Talnelio.DE2.BusinessLogic
                                     targetValue = targetName;
                                 }
                             }
-                            //#2187 To map users and groups (UserMulti)
+                            //To map users and groups (UserMulti)
                             if (targetValue != null && targetValue.ToString() == MappedToOriginal)
                             {
                                 targetValue = sv0;
@@ -471,19 +468,19 @@ namespace Talnelio.DE2.BusinessLogic
                     if (targetValue == null)
                     {
                         targetValue = DefaultValue;
-                        //#2187 To map users and groups (UserMulti)
+                        //To map users and groups (UserMulti)
                         if (targetValue != null && targetValue.ToString() == MappedToOriginal)
                         {
                             targetValue = sv0;
                         }
                         else if (targetValue == null && sourceProperty.PropertyType == PropertyType.ShortText && targetProperty.PropertyType == PropertyType.Lookup)
                         {
-                            //#2877 Using the source value for the match if no explicit match exists
+                            //Using the source value for the match if no explicit match exists
                             targetValue = sv0;
                         }
                         else if (targetValue != null && sourceProperty.PropertyType == PropertyType.Lookup && targetProperty.PropertyType == PropertyType.Lookup)
                         {
-                            //#2877 Using the source value for the match if no explicit match exists
+                            //Using the source value for the match if no explicit match exists
                             targetValue = sv0;
                         }
                     }
@@ -517,7 +514,6 @@ namespace Talnelio.DE2.BusinessLogic
                     }
                 }
 
-                //#3417
                 if (targetValue is string && targetProperty.PropertyType == PropertyType.HyperLink && Options.OptionAutoFixHyperLinkProtocol
                 && !string.IsNullOrEmpty(Options.OptionAutoFixHyperLinkDefaultProtocol))
                 {
@@ -657,7 +653,7 @@ namespace Talnelio.DE2.BusinessLogic
             IEnumerable<PropertyMapping> mappings,
             System.Collections.Hashtable mappingToSourceItems,
             out Dictionary<object, List<string>> targetPropToTargetValues,
-            out Dictionary<object, List<string>> targetPropToSourceValues, //#3216 added for support of metadata fixing
+            out Dictionary<object, List<string>> targetPropToSourceValues, //added for support of metadata fixing
             out InfoItemProperty usersProperty,
             out InfoItemProperty usersAndGroupsProperty,
             out Dictionary<InfoItemProperty, PropertyPair> targetPropToPair,
@@ -700,7 +696,6 @@ namespace Talnelio.DE2.BusinessLogic
                         var sourceProp = pair.Source;
                         if (PairHasValueMapping(sourceProp, targetProp))
                         {
-                            //#2740
                             if (sourceProp.IsLookupProperty && targetProp.IsLookupProperty)
                             {
                                 // Lookup-to-lookup pairs fill lookupValueMappings with real lookup
@@ -715,7 +710,7 @@ namespace Talnelio.DE2.BusinessLogic
 
                             if (targetProp.PropertyType == PropertyType.User || targetProp.PropertyType == PropertyType.UserMulti)
                             {
-                                //#3406 Things are (were) not working when mapping from a Properties Library to Users Only - reason, 
+                                //Things are (were) not working when mapping from a Properties Library to Users Only - reason, 
                                 // the Users Only lists are grouped into 1 grouped only
                                 // now we ask if the source item is a only users and if the one we consider as users only is
                                 // not so, and is PropertyType.User (and not userMulti) then we treat this field as a normal field
@@ -885,7 +880,7 @@ namespace Talnelio.DE2.BusinessLogic
                             }
                             else if (targetProp.PropertyType == PropertyType.Boolean)
                             {
-                                //#3316: support for bool (Yes/No) fields always need values in the mapping UI, or update will fail due the new AutoFix of fields feature
+                                //support for bool (Yes/No) fields always need values in the mapping UI, or update will fail due the new AutoFix of fields feature
                                 if (!targetValues.Contains("False"))
                                 {
                                     targetValues.Add("False");
@@ -897,7 +892,7 @@ namespace Talnelio.DE2.BusinessLogic
                             }
                             else if (targetProp.ListValues != null)
                             {
-                                //#2533 - We also let the users change the mappings in the UI if there exist a lookup with they say "lookup only"
+                                //We also let the users change the mappings in the UI if there exist a lookup with they say "lookup only"
                                 //  earlier we did not accept that the user could change things because the extra save attempt that would
                                 //  break the transaction - but asking the user first avoid this problem!
                                 foreach (var tv in targetProp.ListValues)
@@ -916,7 +911,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 sourceProp.PropertyType == PropertyType.Lookup ||
                                 sourceProp.PropertyType == PropertyType.LookUpMulti)
                             {
-                                //#2657: We now have the opportunity to only include the source values we really need
+                                //We now have the opportunity to only include the source values we really need
                                 //  and disregard the target bits and pieces - depending on the option. Regardless
                                 //  the value is cleared out at the end if it comes of as empty.
                                 if (!Options.OptionShowOnlyRelevantValues)
@@ -950,7 +945,6 @@ namespace Talnelio.DE2.BusinessLogic
                                     iter = iter.NextVersion)
                                 {
                                     var sourceValue = iter.Properties[sourceProp];
-                                    //#3934
                                     if (sourceValue is Array)
                                     {
                                         // Each element is cast to string, so a non-string array
@@ -983,7 +977,7 @@ namespace Talnelio.DE2.BusinessLogic
                                         }
                                         continue;
                                     }
-                                    //#601: The empty value is a new item always included in the mapping
+                                    //The empty value is a new item always included in the mapping
                                     if (sourceValue == null || sourceValue.ToString().Trim().Length == 0)
                                     {
                                         // The empty marker is added only once, and only when the
@@ -1028,7 +1022,7 @@ namespace Talnelio.DE2.BusinessLogic
         //convenience method
         private static bool PairHasValueMapping(InfoItemProperty sourceProp, InfoItemProperty targetProp)
         {
-            //#3396 approval dialog can be suppressed by this option
+            //approval dialog can be suppressed by this option
             if (targetProp.IsModStatProperty && sourceProp.IsModStatProperty && !Options.OptionDeployShowApprovalStatusMappingDialogs)
             {
                 return false;
@@ -1050,7 +1044,7 @@ namespace Talnelio.DE2.BusinessLogic
                (!targetProp.IsManagedMetadataProperty)
                 )
             {
-                //#3121 -new bit - we support bool fields
+                //new bit - we support bool fields
                 if (targetProp.PropertyType == PropertyType.Boolean)
                 {
                     // This reduces to "option off, or the property is built in".
@@ -1103,7 +1097,7 @@ namespace Talnelio.DE2.BusinessLogic
 
             // Replaces the fullwidth ampersand with "&" so that targets compare equal to source
             // text.
-            targetValues = targetValues.Select(x => x.Replace("＆", "&")).ToList<string>();  //fix for #3907
+            targetValues = targetValues.Select(x => x.Replace("＆", "&")).ToList<string>();
 
             // limit the existing values
             foreach (DictionaryEntry entry in existingMapping)
@@ -1153,7 +1147,7 @@ namespace Talnelio.DE2.BusinessLogic
                     // Only stored when removing the prefix changed the value.
                     trimmedTargetValueToTargetValue[s1] = val;
                 }
-                //#2306 the issue about intermediate guids being part of the value
+                //the issue about intermediate guids being part of the value
                 if (isManagedMetadataProperty)
                 {
                     var v = GetValueWithoutGuid(targetValues[i]).Trim();
@@ -1166,7 +1160,7 @@ namespace Talnelio.DE2.BusinessLogic
                 // last segment of the value after a slash, in lower case, as "\name".
                 if (isUser)
                 {
-                    //#2845 add target user to the mapping if target value is from user - regular expression
+                    //add target user to the mapping if target value is from user - regular expression
                     var re = new System.Text.RegularExpressions.Regex(@"\|membership\|(.*?)@");
                     var m = re.Match(val);
                     string targetEmail = m.Groups[1].Value;
@@ -1202,11 +1196,11 @@ namespace Talnelio.DE2.BusinessLogic
             {
                 object targetValue = null;
                 var sourceValueString = sourceValue.Trim();
-                if (isUser && sourceValueString != EmptySource && sourceValueString != DefaultSource) //#2187
+                if (isUser && sourceValueString != EmptySource && sourceValueString != DefaultSource)
                 {
                     // Lower-cases the untrimmed value, which replaces the trim done above for
                     // users. The marker constants are kept exact so that they still match.
-                    sourceValueString = sourceValue.ToLower(); //#3321 isUser will always be true here
+                    sourceValueString = sourceValue.ToLower(); //isUser will always be true here
                 }
 
                 //1) Original value + prefix from a dictionary from preexisting mappings in the INI file
@@ -1277,19 +1271,18 @@ namespace Talnelio.DE2.BusinessLogic
                         }
                         if (targetValue == null)
                         {
-                            // #2845: match possible value to targetset user
+                            // match possible value to targetset user
                             var re = new System.Text.RegularExpressions.Regex(@"\((.*?)\)");
                             string emailOrLoginName = re.Match(sourceValue).Groups[1].Value;
                             if (possibleValueToTargetValue.TryGetValue(emailOrLoginName, out s2count))
                             {
                                 targetValue = s2count;
                             }
-                            //END #2845
                         }
                     }
                     else
                     {
-                        // #3785: strip prefixes so that the more fuzzy matching below works
+                        // strip prefixes so that the more fuzzy matching below works
                         var sourceValueNoPrefix = GetValueWithoutPrefix(sourceValue);
                         if (trimmedTargetValueToTargetValue.TryGetValue(sourceValueNoPrefix, out s2count))
                         {
@@ -1324,7 +1317,7 @@ namespace Talnelio.DE2.BusinessLogic
             {
                 //add DefaultSource mapping if the mapping has a default user
                 SecurityEntityPair pair;
-                //#2645 we should also check that we can still find the default user!
+                //we should also check that we can still find the default user!
                 if (sourceNamesToTargetsHashTable.TryGetValue(InfoStoreSecurity.DefaultUser.Name, out pair))
                 {
                     mapping[DefaultSource] = pair.TargetEntity.Name;
@@ -1348,8 +1341,8 @@ namespace Talnelio.DE2.BusinessLogic
         /// </summary>
         private static string GetValueWithoutGuid(string targetValue)
         {
-            // #2012 - defensive - because apparently "john;#" exists (for another targetValue) where the left part is the only solid value
-            // and the right value does not contain any | - even the guid is missing - also we get this case Issue#1902 john;#03FA03B1-494D-4979-82C1-889335D26679
+            // defensive - because apparently "john;#" exists (for another targetValue) where the left part is the only solid value
+            // and the right value does not contain any | - even the guid is missing - also we get this case john;#03FA03B1-494D-4979-82C1-889335D26679
             if (targetValue.IndexOf(';') > 0)
             {
                 String[] targetValueParts = targetValue.Split(Talnelio.Common.StringSplits.SemiColon);
