@@ -593,19 +593,19 @@ namespace Talnelio.DE2.BusinessLogic
 				}
 				if (!this.IsSimilarExtraData(otherProperty))
 					return false;
-				List<string> list1 = ListValues;
-				List<string> list2 = otherProperty.ListValues;
-				if (list1 == null && list2 == null)
+				List<string> listValues = ListValues;
+				List<string> otherListValues = otherProperty.ListValues;
+				if (listValues == null && otherListValues == null)
 					return true;
-				else if (list1 != null && list2 == null)
+				else if (listValues != null && otherListValues == null)
 					return false;
-				else if (list1 == null && list2 != null)
+				else if (listValues == null && otherListValues != null)
 					return false;
 				else
 				{
 					// Choice lists count as similar when their sizes match; the values themselves
 					// are not compared.
-					if (list1.Count != list2.Count)
+					if (listValues.Count != otherListValues.Count)
 						return false;
 				}
 				return true;
@@ -765,17 +765,17 @@ namespace Talnelio.DE2.BusinessLogic
 						// separator.
 						int resultCount = 1;
 						StringBuilder builder = new StringBuilder();
-						foreach (string s1 in realValue)
+						foreach (string listValue in realValue)
 						{
 
-							if (intersection.Contains(s1))
+							if (intersection.Contains(listValue))
 								resultCount++;
 							else
 							{
 								string andsep = string.Empty;
 								if (realValue.Count > 1 && resultCount < realValue.Count)
 									andsep = ", ";
-								builder.Append(s1 + andsep);
+								builder.Append(listValue + andsep);
 								resultCount++;
 							}
 						}

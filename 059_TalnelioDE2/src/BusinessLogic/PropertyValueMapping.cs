@@ -1141,11 +1141,11 @@ namespace Talnelio.DE2.BusinessLogic
                 // values differ only in case, the last one wins.
                 lowerCaseTargetValueToTargetValue[val] = val;
 
-                var s1 = GetValueWithoutPrefix(targetValues[i]).Trim(); //very similar to GetValueWithoutGuid
-                if (String.Compare(val, s1, true) != 0)
+                var valueWithoutPrefix = GetValueWithoutPrefix(targetValues[i]).Trim(); //very similar to GetValueWithoutGuid
+                if (String.Compare(val, valueWithoutPrefix, true) != 0)
                 {
                     // Only stored when removing the prefix changed the value.
-                    trimmedTargetValueToTargetValue[s1] = val;
+                    trimmedTargetValueToTargetValue[valueWithoutPrefix] = val;
                 }
                 //the issue about intermediate guids being part of the value
                 if (isManagedMetadataProperty)

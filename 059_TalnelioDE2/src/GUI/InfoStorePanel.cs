@@ -724,32 +724,32 @@ namespace Talnelio.DE2.GUI {
                                     startindex = firstNode.Index;
                                     endindex = secondNode.Index;
                                 }
-                                TreeNode tempNode1 = firstNode;
+                                TreeNode rangeNode = firstNode;
                                 // Walks NextNode from the first node, so the range includes both
                                 // ends; items already in _items are skipped here.
                                 for (int i = startindex; i <= endindex; i++)
                                 {
-                                    int flag = 0;
-                                    foreach (InfoItem item1 in _items)
+                                    int alreadySelected = 0;
+                                    foreach (InfoItem selectedItem in _items)
                                     {
-                                        if (tempNode1.FullPath.Equals(item1.Name, StringComparison.OrdinalIgnoreCase))
+                                        if (rangeNode.FullPath.Equals(selectedItem.Name, StringComparison.OrdinalIgnoreCase))
                                         {
-                                            flag = 1;
+                                            alreadySelected = 1;
                                         }
                                     }
-                                    if (flag == 0)
+                                    if (alreadySelected == 0)
                                     {
-                                        list.Enqueue(tempNode1);
+                                        list.Enqueue(rangeNode);
                                     }
-                                    tempNode1 = tempNode1.NextNode;
+                                    rangeNode = rangeNode.NextNode;
                                 }
                             }
                             foreach (TreeNode node in list)
                             {
-                                InfoItem item1 = node.Tag as InfoItem;
-                                if (!_items.Contains(item1))
+                                InfoItem nodeItem = node.Tag as InfoItem;
+                                if (!_items.Contains(nodeItem))
                                 {
-                                    _items.Add(item1);
+                                    _items.Add(nodeItem);
                                 }
                             }
                             HighlightSelectedNodes();

@@ -73,23 +73,23 @@ namespace Talnelio.DE2.GUI
         /// <returns></returns>
         public int Compare(object x, object y)
         {
-            object obj1 = x;
-            object obj2 = y;
+            object xValue = x;
+            object yValue = y;
 
             // If two arrays
             if ((x is System.Array) && (y is Array))
             {
                 // Arrays are compared by the element at the sort column; any other objects are
                 // compared as they are.
-                obj1 = ((Array)x).GetValue(_col);
-                obj2 = ((Array)y).GetValue(_col);
+                xValue = ((Array)x).GetValue(_col);
+                yValue = ((Array)y).GetValue(_col);
             }
             // else 2 objects
 
-            object str1 = _getStringMethod.Invoke(obj1, null);
-            object str2 = _getStringMethod.Invoke(obj2, null);
+            object xString = _getStringMethod.Invoke(xValue, null);
+            object yString = _getStringMethod.Invoke(yValue, null);
 
-            int ret = System.Collections.Comparer.Default.Compare(str1, str2);
+            int ret = System.Collections.Comparer.Default.Compare(xString, yString);
             // Descending negates the result; otherwise the result is multiplied by the enum value.
             return _sortOrder == SortOrder.Descending ? -ret : (int)_sortOrder * ret;
         }

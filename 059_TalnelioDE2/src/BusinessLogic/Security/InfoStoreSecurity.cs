@@ -3445,11 +3445,11 @@ namespace Talnelio.DE2.BusinessLogic.Security
 					}
 					else if (bits == maxNumberOfBits)
 					{
-						int num = BitsUtils.GetBitsCount(role.Value[0]);
-						if (numberOfBits > num)
+						int roleBitsCount = BitsUtils.GetBitsCount(role.Value[0]);
+						if (numberOfBits > roleBitsCount)
 						{
 							matchingRole = role;
-							numberOfBits = num;
+							numberOfBits = roleBitsCount;
 						}
 					}
 				}
