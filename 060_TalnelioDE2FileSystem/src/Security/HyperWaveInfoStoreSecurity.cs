@@ -280,9 +280,9 @@ namespace Talnelio.DE2.FileSystem.Security
 		{
 			var namesList = new List<string>();
 			var strings = entitiesWithPermission.Split(StringSplits.Comma);
-			foreach (var item2 in strings)
+			foreach (var entry in strings)
 			{
-				var trimmeditem = item2.Trim();
+				var trimmeditem = entry.Trim();
 				if (!trimmeditem.StartsWith("u") && !trimmeditem.StartsWith("g"))
 				{
 					// An empty rule list (for example "R:") also reaches here, because "" has no
