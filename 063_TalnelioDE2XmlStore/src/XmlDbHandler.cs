@@ -261,7 +261,7 @@ namespace Talnelio.DE2.XmlStore
                         DbBoundary.AddCommandToCache(commandName, selectCountFilesCommand);
                     }
                     object o = selectCountFilesCommand.ExecuteScalar();
-                    int num = ConvertToInt(o);
+                    int filesCount = ConvertToInt(o);
 
                     int numFilesDone = 0;
 
@@ -1127,7 +1127,7 @@ namespace Talnelio.DE2.XmlStore
 
         protected override int GetLoadSize()
         {
-            int num = base.GetLoadSize();
+            int loadSize = base.GetLoadSize();
             int result;
             try
             {
@@ -1149,11 +1149,11 @@ namespace Talnelio.DE2.XmlStore
                             command = this.DbBoundary.CreateDataCommand(statementText);
                             this.DbBoundary.AddCommandToCache(commandName, command);
                         }
-                        num += this.ConvertToInt(command.ExecuteScalar());
+                        loadSize += this.ConvertToInt(command.ExecuteScalar());
                     }
                 }
-                this._numTotal = num;
-                result = num;
+                this._numTotal = loadSize;
+                result = loadSize;
                 return result;
             }
             catch
@@ -1204,14 +1204,14 @@ namespace Talnelio.DE2.XmlStore
 
         protected override void ClearDb()
         {
-            DbSchemaTable[] array = new DbSchemaTable[]
+            DbSchemaTable[] tables = new DbSchemaTable[]
 			{
 				this._rootsTable,
 				this._foldersTable,
 				this._folderChildrenPropertySetTable,
 				this._filesTable
 			};
-            DbSchemaTable[] array2 = array;
+            DbSchemaTable[] array2 = tables;
             for (int i = 0; i < array2.Length; i++)
             {
                 DbSchemaTable tab = array2[i];
