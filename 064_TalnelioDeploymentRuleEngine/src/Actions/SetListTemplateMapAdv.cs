@@ -140,16 +140,16 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 
 			foreach (var listMapping in mappings)
 			{
-				var list2 = templateList.FindAll(
+				var matchingTemplates = templateList.FindAll(
 					delegate (SPS2003SiteTemplateList template) { return template.Type == listMapping.TargetServerTemplate; }
 				);
 
-				if (list2.Count == 0) continue;
-				if (list2.Count == 1) return list2[0];
+				if (matchingTemplates.Count == 0) continue;
+				if (matchingTemplates.Count == 1) return matchingTemplates[0];
 
 				// Among several candidates of one type, an auto-created list with the same title
 				// is preferred, so content lands in the list the new site already creates.
-				var autoCreatedList = list2.FindAll(delegate (SPS2003SiteTemplateList template) { return template.AutoCreated; });
+				var autoCreatedList = matchingTemplates.FindAll(delegate (SPS2003SiteTemplateList template) { return template.AutoCreated; });
 				if (autoCreatedList.Count > 0)
 				{
 					var listTitle = list.Title;
@@ -177,20 +177,20 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 					//On personal sites these libraries use their auto-created version
 					if (list.Title.Equals("My Pictures") || list.Title.Equals("Private Documents"))
                     {
-					    var autoCreatedOnlyList = list2.FindAll(delegate (SPS2003SiteTemplateList template) { return template.AutoCreated; });
+					    var autoCreatedOnlyList = matchingTemplates.FindAll(delegate (SPS2003SiteTemplateList template) { return template.AutoCreated; });
 					    if (autoCreatedOnlyList.Count > 0)
 						  return autoCreatedOnlyList[0];
 			        }
 				}
 
 				//Prefer a template that is not auto-created
-				var nonDoesntHaveUITemplates = list2.FindAll(delegate (SPS2003SiteTemplateList template) { return !template.AutoCreated; });
+				var nonDoesntHaveUITemplates = matchingTemplates.FindAll(delegate (SPS2003SiteTemplateList template) { return !template.AutoCreated; });
 				// When nothing above matched, a creatable template wins over an auto-created one,
 				// and the first candidate is the last resort.
 				if (nonDoesntHaveUITemplates.Count > 0)
 					return nonDoesntHaveUITemplates[0];
 
-				return list2[0];
+				return matchingTemplates[0];
 			}
 
 			return null;
@@ -209,14 +209,14 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 			var templateList = new List<SPS2003ListTemplate>(listTemplates);
 			foreach (ListTemplateMapAdvEntry listMapping in mappings)
 			{
-				List<SPS2003ListTemplate> list2 = templateList.FindAll(
+				List<SPS2003ListTemplate> matchingTemplates = templateList.FindAll(
 					delegate (SPS2003ListTemplate template) { return template.ServerTemplate == listMapping.TargetServerTemplate; }
 				);
 
-				if (list2.Count == 0) continue;
-				if (list2.Count == 1) return list2[0];
+				if (matchingTemplates.Count == 0) continue;
+				if (matchingTemplates.Count == 1) return matchingTemplates[0];
 
-				List<SPS2003ListTemplate> autoCreatedList = list2.FindAll(delegate (SPS2003ListTemplate template) { return template.IsAutomaticallyCreated; });
+				List<SPS2003ListTemplate> autoCreatedList = matchingTemplates.FindAll(delegate (SPS2003ListTemplate template) { return template.IsAutomaticallyCreated; });
 				if (autoCreatedList.Count > 0)
 				{
 					var listTitle = list.Title;
@@ -227,11 +227,11 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 						return templateMatch[0];
 				}
 
-				var nonAutoCreatedList = list2.FindAll(delegate (SPS2003ListTemplate template) { return !template.IsAutomaticallyCreated; });
+				var nonAutoCreatedList = matchingTemplates.FindAll(delegate (SPS2003ListTemplate template) { return !template.IsAutomaticallyCreated; });
 				if (nonAutoCreatedList.Count > 0)
 					return nonAutoCreatedList[0];
 
-				return list2[0];
+				return matchingTemplates[0];
 			}
 
 			return null;

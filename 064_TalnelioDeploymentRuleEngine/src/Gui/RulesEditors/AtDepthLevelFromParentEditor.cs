@@ -55,15 +55,15 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             linkLabel.Links.Add(statement.Length, value.Length, "Level");
             statement.Append(value);
             statement.Append(" of parent ");
-            string value2 = _rulePart.ParentTypeName;
-            if (string.IsNullOrEmpty(value2))
+            string parentTypeName = _rulePart.ParentTypeName;
+            if (string.IsNullOrEmpty(parentTypeName))
             {
-                value2 = "Parent Type";
+                parentTypeName = "Parent Type";
             }
             // Example: for the first clause with depth 3, the prefix "If item is at level 3 of
             // parent " is 32 characters, so this link starts at 32.
-            linkLabel.Links.Add(statement.Length, value2.Length, "ParentType");
-            statement.Append(value2);
+            linkLabel.Links.Add(statement.Length, parentTypeName.Length, "ParentType");
+            statement.Append(parentTypeName);
             linkLabel.Text = statement.ToString();
             linkLabel.AutoSize = true;
             return linkLabel;
@@ -90,12 +90,12 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             }
             statement.Append(value);
             statement.Append(" of parent ");
-            string value2 = _rulePart.ParentTypeName;
-            if (string.IsNullOrEmpty(value2))
+            string parentTypeName = _rulePart.ParentTypeName;
+            if (string.IsNullOrEmpty(parentTypeName))
             {
-                value2 = "Parent Type";
+                parentTypeName = "Parent Type";
             }
-            statement.Append(value2);
+            statement.Append(parentTypeName);
             return statement.ToString();
         }
         
@@ -112,13 +112,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             linkLabel.Links.Add(statement.Length, value.Length, "Level");
             statement.Append(value);
             statement.Append(" of parent ");
-            string value2 = _rulePart.ParentTypeName;
-            if (string.IsNullOrEmpty(value2))
+            string parentTypeName = _rulePart.ParentTypeName;
+            if (string.IsNullOrEmpty(parentTypeName))
             {
-                value2 = "Parent Type";
+                parentTypeName = "Parent Type";
             }
-            linkLabel.Links.Add(statement.Length, value2.Length, "ParentType");
-            statement.Append(value2);
+            linkLabel.Links.Add(statement.Length, parentTypeName.Length, "ParentType");
+            statement.Append(parentTypeName);
             linkLabel.Text = statement.ToString();
             linkLabel.AutoSize = true;
             return linkLabel;
@@ -135,12 +135,12 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             }
             statement.Append(value);
             statement.Append(" of parent ");
-            string value2 = _rulePart.ParentTypeName;
-            if (string.IsNullOrEmpty(value2))
+            string parentTypeName = _rulePart.ParentTypeName;
+            if (string.IsNullOrEmpty(parentTypeName))
             {
-                value2 = "Parent Type";
+                parentTypeName = "Parent Type";
             }
-            statement.Append(value2);
+            statement.Append(parentTypeName);
             return statement.ToString();
         }
 

@@ -34,20 +34,20 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         {
             var ll = new LinkLabel();
             var prefix = new System.Text.StringBuilder();
-            int num;
+            int linkStart;
             if (isFirst)
             {
                 prefix.Append("If source item {0} unique permissions ");
                 // 15 is the length of "If source item ", so the link starts exactly where "{0}" is
                 // substituted.
-                num = 15;
+                linkStart = 15;
             }
             else
             {
                 prefix.Append("  and source item {0} unique permissions ");
                 // 18 is the length of "  and source item ", including the two leading spaces.
                 // Change it whenever the prefix text changes.
-                num = 18;
+                linkStart = 18;
             }
             string text;
             if (_rulePart.UseUniquePermissions)
@@ -59,7 +59,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                 text = "does not have";
             }
             // The link length follows the substituted word: 3 for "has", 13 for "does not have".
-            ll.Links.Add(num, text.Length, "UseUniquePermissions");
+            ll.Links.Add(linkStart, text.Length, "UseUniquePermissions");
             ll.Text = string.Format(prefix.ToString(), text);
             ll.AutoSize = true;
             return ll;

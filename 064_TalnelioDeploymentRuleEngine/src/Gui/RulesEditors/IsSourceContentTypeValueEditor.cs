@@ -53,15 +53,15 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             statement.Append(" of ContentTypes ");
             // A null or empty Values shows the placeholder "ContentTypes"; the "Properties"
             // fallback only applies when the list turns into an empty string.
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "ContentTypes";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "ContentTypes";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "Properties";
+                valuesText = "Properties";
             }
             // The link data stays "Properties" even though the text is about content types; the
             // click handler matches on this key.
-            linkLabel.Links.Add(statement.Length, value2.Length, "Properties");
-            statement.Append(value2);
+            linkLabel.Links.Add(statement.Length, valuesText.Length, "Properties");
+            statement.Append(valuesText);
             linkLabel.Text = statement.ToString();
             linkLabel.AutoSize = true;
             return linkLabel;
@@ -78,16 +78,16 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             {
                 value = "any";
             }
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "ContentTypes";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "ContentTypes";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "ContentTypes";
+                valuesText = "ContentTypes";
             }
             if (isFirst)
             {
-                return string.Format("If source list contains {0} of ContentTypes {1}", value, value2);
+                return string.Format("If source list contains {0} of ContentTypes {1}", value, valuesText);
             }
-            return string.Format("  and source list contains {0} of ContentTypes {1}", value, value2);
+            return string.Format("  and source list contains {0} of ContentTypes {1}", value, valuesText);
         }
         
         public LinkLabel GetGeneralLabel()
@@ -107,13 +107,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             linkLabel.Links.Add(statement.Length, value.Length, "RequireAll");
             statement.Append(value);
             statement.Append(" of ContentTypes ");
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "ContentTypes";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "ContentTypes";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "Properties";
+                valuesText = "Properties";
             }
-            linkLabel.Links.Add(statement.Length, value2.Length, "Properties");
-            statement.Append(value2);
+            linkLabel.Links.Add(statement.Length, valuesText.Length, "Properties");
+            statement.Append(valuesText);
             linkLabel.Text = statement.ToString();
             linkLabel.AutoSize = true;
             return linkLabel;
@@ -132,12 +132,12 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             }
             
             // This placeholder is "Values", not "ContentTypes" as in the other three renderings.
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "ContentTypes ";
+                valuesText = "ContentTypes ";
             }
-            return string.Format("Source list contains {0} of ContentTypes {1}", value, value2);
+            return string.Format("Source list contains {0} of ContentTypes {1}", value, valuesText);
         }
 
         /// <summary>

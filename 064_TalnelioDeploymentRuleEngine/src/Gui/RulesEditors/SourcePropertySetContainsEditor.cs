@@ -52,14 +52,14 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             statement.Append(" of the properties ");
             // An unset or empty Values shows "Values"; "Properties" is used only if the list turns
             // into an empty string.
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "Properties";
+                valuesText = "Properties";
             }
             // "Properties" is the link key the click handler tests.
-            linkLabel.Links.Add(statement.Length, value2.Length, "Properties");
-            statement.Append(value2);
+            linkLabel.Links.Add(statement.Length, valuesText.Length, "Properties");
+            statement.Append(valuesText);
             linkLabel.Text = statement.ToString();
             linkLabel.AutoSize = true;
             return linkLabel;
@@ -76,16 +76,16 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             {
                 value = "any";
             }
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "Values";
+                valuesText = "Values";
             }
             if (isFirst)
             {
-                return string.Format("If source item's children have {0} of the properties {1}", value, value2);
+                return string.Format("If source item's children have {0} of the properties {1}", value, valuesText);
             }
-            return string.Format("  and source item's children have {0} of the properties {1}", value, value2);
+            return string.Format("  and source item's children have {0} of the properties {1}", value, valuesText);
         }
         
         public LinkLabel GetGeneralLabel()
@@ -105,13 +105,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
             linkLabel.Links.Add(statement.Length, value.Length, "RequireAll");
             statement.Append(value);
             statement.Append(" of the properties ");
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "Properties";
+                valuesText = "Properties";
             }
-            linkLabel.Links.Add(statement.Length, value2.Length, "Properties");
-            statement.Append(value2);
+            linkLabel.Links.Add(statement.Length, valuesText.Length, "Properties");
+            statement.Append(valuesText);
             linkLabel.Text = statement.ToString();
             linkLabel.AutoSize = true;
             return linkLabel;
@@ -129,12 +129,12 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                 value = "any";
             }
             
-            string value2 = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
-            if (string.IsNullOrEmpty(value2))
+            string valuesText = ((_rulePart.Values != null) && (_rulePart.Values.Count > 0)) ? new ValuesList(_rulePart.Values).ToString() : "Values";
+            if (string.IsNullOrEmpty(valuesText))
             {
-                value2 = "Values";
+                valuesText = "Values";
             }
-            return string.Format("Source item's children have {0} of the properties {1}", value, value2);
+            return string.Format("Source item's children have {0} of the properties {1}", value, valuesText);
         }
 
         /// <summary>
