@@ -253,9 +253,9 @@ namespace Talnelio.DE2.DataAccess
                     try
                     {
                         var peracs = propertyRow[_propertyExtraDataColumn.ColumnName];
-                        string str = Encoding.UTF8.GetString((byte[])peracs);
+                        string extraDataXml = Encoding.UTF8.GetString((byte[])peracs);
                         var xd = new XmlDocument();
-                        xd.LoadXml(str);
+                        xd.LoadXml(extraDataXml);
                         var xnList = xd.SelectNodes("propertyExtraData");
                         if (xnList != null && xnList.Count > 0)
                         {
@@ -523,19 +523,19 @@ namespace Talnelio.DE2.DataAccess
 
             int psId = property.InfoItemPropertySet.Id;
 
-            string s;
+            string defaultValueText;
             if (property.DefaultValue == null || (property.DefaultValue is Array && ((Array)property.DefaultValue).Length == 0))
-                s = null;
+                defaultValueText = null;
             else if (property.DefaultValue is Array)
-                s = ((Array)property.DefaultValue).GetValue(0).ToString();
+                defaultValueText = ((Array)property.DefaultValue).GetValue(0).ToString();
             else if (property.DefaultValue is DateTime)
-                s = ((DateTime)property.DefaultValue).ToString("u").TrimEnd(StringSplits.ZuluTime);
+                defaultValueText = ((DateTime)property.DefaultValue).ToString("u").TrimEnd(StringSplits.ZuluTime);
             else
-                s = property.DefaultValue.ToString();
+                defaultValueText = property.DefaultValue.ToString();
 
             ArrayList propValues = new ArrayList();
             propValues.AddRange(new object[]{property.Name, property.DisplayName, property.Description, property.PropertyType.ToString(),
-                                             psId, property.BuiltInProperty, property.IsHidden, s, property.CanAddValues, property.CanBeEmpty});
+                                             psId, property.BuiltInProperty, property.IsHidden, defaultValueText, property.CanAddValues, property.CanBeEmpty});
 
             if (_propertyExtraDataColumn != null)
                 propValues.Add(Encoding.UTF8.GetBytes(Utils.SerializeToXml(CreatePropertyExtraData(property))));

@@ -305,8 +305,8 @@ namespace Talnelio.DE2.DataAccess
 
                 try
                 {
-                    string str = String.Format("DELETE FROM {0}", table);
-                    using (IDbCommand cmd = DbBoundary.CreateDataCommand(str))
+                    string deleteStatement = String.Format("DELETE FROM {0}", table);
+                    using (IDbCommand cmd = DbBoundary.CreateDataCommand(deleteStatement))
                     {
                         cmd.ExecuteNonQuery();
                     }

@@ -320,22 +320,22 @@ namespace Talnelio.DE2.DataAccess
 
                 // Builds a readable description of the failed command, such as "DeleteItemCommand:
                 // a, null".
-                string str = dde.GetType().Name;
+                string commandDescription = dde.GetType().Name;
 
                 // Errors while describing the parameters are swallowed, so that the report below
                 // is still written with whatever text was built.
                 try
                 {
-                    str += ": ";
+                    commandDescription += ": ";
 
                     foreach (object parameter in dde.Parameters)
                     {
-                        str += parameter == null ? "null" : parameter.ToString();
-                        str += ", ";
+                        commandDescription += parameter == null ? "null" : parameter.ToString();
+                        commandDescription += ", ";
                     }
 
                     // Removes the trailing ", " left after the last parameter.
-                    str = str.TrimEnd(new char[] { ',', ' ' });
+                    commandDescription = commandDescription.TrimEnd(new char[] { ',', ' ' });
                 }
                 catch
                 {
@@ -343,8 +343,8 @@ namespace Talnelio.DE2.DataAccess
 
                 // The failure is recorded in the execution report and the log rather than
                 // rethrown, so removal does not stop the caller.
-                _failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed removing command: {0}", str);
-                Log.WriteLine(LogLevel.Error,LogName, "DeleteCommand: Failed deleting command {0} from DB", str, ex);
+                _failedItemsER.AddEntry(ExecutionReportEntryType.Error, "Failed removing command: {0}", commandDescription);
+                Log.WriteLine(LogLevel.Error,LogName, "DeleteCommand: Failed deleting command {0} from DB", commandDescription, ex);
             }
         }
 

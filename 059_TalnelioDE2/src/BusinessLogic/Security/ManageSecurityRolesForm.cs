@@ -933,10 +933,10 @@ namespace Talnelio.DE2.BusinessLogic.Security
         /// </summary>
         private bool NameExists(string newName, int itemIndex)
         {
-            string s = newName.TrimEnd();
+            string trimmedName = newName.TrimEnd();
             for (int i = 0; i < listViewRoles.Items.Count; i++)
             {
-                if ((itemIndex != i) && (string.Compare(listViewRoles.Items[i].Text.TrimEnd(), s, true) == 0))
+                if ((itemIndex != i) && (string.Compare(listViewRoles.Items[i].Text.TrimEnd(), trimmedName, true) == 0))
                 {
                     if (_isNewRole)
                     {
