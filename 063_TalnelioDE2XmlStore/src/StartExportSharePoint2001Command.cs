@@ -105,13 +105,13 @@ namespace Talnelio.DE2.XmlStore
                 return false;
             }
             
-            object obj = exporter.GetSourceInformationWithGui();
+            object sourceInformation = exporter.GetSourceInformationWithGui();
             // A cancelled source dialog returns null, which ends the command without an error.
-            if (obj == null)
+            if (sourceInformation == null)
             {
                 return true;
             }
-            _sourceInfo = (SPS2001SourceInfo)obj;
+            _sourceInfo = (SPS2001SourceInfo)sourceInformation;
 
             // The handler is attached before the export starts, so a fast finish cannot be missed.
             ExportSharePoint2001Command cmd = new ExportSharePoint2001Command(exporter, _sourceInfo);

@@ -180,18 +180,18 @@ namespace Talnelio.DE2.XmlStore
 					return null;
 				}
 
-				object obj = Properties[urlForOpenPropertyName];
+				object urlValue = Properties[urlForOpenPropertyName];
 
-				if (obj != null && !string.IsNullOrEmpty(obj.ToString()))
+				if (urlValue != null && !string.IsNullOrEmpty(urlValue.ToString()))
 				{
-					return obj.ToString();
+					return urlValue.ToString();
 				}
 
-				obj = Properties["href"];
+				urlValue = Properties["href"];
 
-				if (obj != null && !string.IsNullOrEmpty(obj.ToString()))
+				if (urlValue != null && !string.IsNullOrEmpty(urlValue.ToString()))
 				{
-					return obj.ToString();
+					return urlValue.ToString();
 				}
 
 				return base.UrlForOpenCommand;
