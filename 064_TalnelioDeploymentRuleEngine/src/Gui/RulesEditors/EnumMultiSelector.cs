@@ -103,11 +103,11 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         {
             try
             {
-                string s = Enum.ToObject(_enumType, selectedValue).ToString();
-                if (!string.IsNullOrEmpty(s))
+                string selectedNames = Enum.ToObject(_enumType, selectedValue).ToString();
+                if (!string.IsNullOrEmpty(selectedNames))
                 {
                     List<object> items = new List<object>();
-                    foreach (string value in s.Split(StringSplits.Comma))
+                    foreach (string value in selectedNames.Split(StringSplits.Comma))
                     {
                         items.Add(Enum.Parse(_enumType, value.Trim()));
                     }

@@ -34,10 +34,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         stringBuilder.Append("  and set description to ");
       // An empty or null description shows "Description", which also keeps the link length above
       // zero.
-      string str = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
+      string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
       // The link data "Description" must match the check in ll_LinkClicked, or clicks are ignored.
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "Description");
-      stringBuilder.Append(str);
+      linkLabel.Links.Add(stringBuilder.Length, description.Length, (object) "Description");
+      stringBuilder.Append(description);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -45,8 +45,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
     public string GetText(bool isFirst)
     {
-      string str = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
-      return !isFirst ? string.Format("  and set description to {0}", (object) str) : string.Format("then set description to {0}", (object) str);
+      string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
+      return !isFirst ? string.Format("  and set description to {0}", (object) description) : string.Format("then set description to {0}", (object) description);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -54,9 +54,9 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       System.Windows.Forms.LinkLabel linkLabel = new System.Windows.Forms.LinkLabel();
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Set description to ");
-      string str = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "Description");
-      stringBuilder.Append(str);
+      string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
+      linkLabel.Links.Add(stringBuilder.Length, description.Length, (object) "Description");
+      stringBuilder.Append(description);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -64,8 +64,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
     public string GetGeneralText()
     {
-      string str = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
-      return string.Format("Set description to {0}", (object) str);
+      string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
+      return string.Format("Set description to {0}", (object) description);
     }
 
     /// <summary>

@@ -33,13 +33,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         stringBuilder.Append("then use list template having server template ");
       else
         stringBuilder.Append("  and use list template having server template ");
-      string str = this._rulePart.ServerTemplate.ToString();
+      string serverTemplate = this._rulePart.ServerTemplate.ToString();
       // -1 is shown as the placeholder "Server Template ID" instead of the number.
       if (this._rulePart.ServerTemplate == -1)
-        str = "Server Template ID";
+        serverTemplate = "Server Template ID";
       // The link data "ServerTemplate" must match the check in ll_LinkClicked.
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "ServerTemplate");
-      stringBuilder.Append(str);
+      linkLabel.Links.Add(stringBuilder.Length, serverTemplate.Length, (object) "ServerTemplate");
+      stringBuilder.Append(serverTemplate);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -52,10 +52,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         stringBuilder.Append("then use list template having server template ");
       else
         stringBuilder.Append("  and use list template having server template ");
-      string str = this._rulePart.ServerTemplate.ToString();
+      string serverTemplate = this._rulePart.ServerTemplate.ToString();
       if (this._rulePart.ServerTemplate == -1)
-        str = "Server Template ID";
-      stringBuilder.Append(str);
+        serverTemplate = "Server Template ID";
+      stringBuilder.Append(serverTemplate);
       return stringBuilder.ToString();
     }
 
@@ -64,11 +64,11 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       System.Windows.Forms.LinkLabel linkLabel = new System.Windows.Forms.LinkLabel();
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Use list template having server template ");
-      string str = this._rulePart.ServerTemplate.ToString();
+      string serverTemplate = this._rulePart.ServerTemplate.ToString();
       if (this._rulePart.ServerTemplate == -1)
-        str = "Server Template ID";
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "ServerTemplate");
-      stringBuilder.Append(str);
+        serverTemplate = "Server Template ID";
+      linkLabel.Links.Add(stringBuilder.Length, serverTemplate.Length, (object) "ServerTemplate");
+      stringBuilder.Append(serverTemplate);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -78,10 +78,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     {
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Use list template having server template ");
-      string str = this._rulePart.ServerTemplate.ToString();
+      string serverTemplate = this._rulePart.ServerTemplate.ToString();
       if (this._rulePart.ServerTemplate == -1)
-        str = "Server Template ID";
-      stringBuilder.Append(str);
+        serverTemplate = "Server Template ID";
+      stringBuilder.Append(serverTemplate);
       return stringBuilder.ToString();
     }
 

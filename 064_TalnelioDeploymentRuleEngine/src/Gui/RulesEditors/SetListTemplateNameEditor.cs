@@ -79,11 +79,11 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 			StringBuilder sb = new StringBuilder();
             sb.Append("Use list template ");
 
-			var tmp = _rulePart.ListTemplateName;
-			if (string.IsNullOrEmpty(tmp))
-				tmp = "Server Template Name";
-			label.Links.Add(sb.Length, tmp.Length, "ServerTemplate");
-			sb.Append(tmp);
+			var listTemplateName = _rulePart.ListTemplateName;
+			if (string.IsNullOrEmpty(listTemplateName))
+				listTemplateName = "Server Template Name";
+			label.Links.Add(sb.Length, listTemplateName.Length, "ServerTemplate");
+			sb.Append(listTemplateName);
 			label.Text = sb.ToString();
 			label.AutoSize = true;
 			return label;
@@ -94,10 +94,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 			StringBuilder sb = new StringBuilder();
             sb.Append("Use list template ");
 
-			var tmp = _rulePart.ListTemplateName;
-			if (string.IsNullOrEmpty(tmp))
-				tmp = "Server Template Name";
-			sb.Append(tmp);
+			var listTemplateName = _rulePart.ListTemplateName;
+			if (string.IsNullOrEmpty(listTemplateName))
+				listTemplateName = "Server Template Name";
+			sb.Append(listTemplateName);
 			return sb.ToString();
 		}
 		#endregion

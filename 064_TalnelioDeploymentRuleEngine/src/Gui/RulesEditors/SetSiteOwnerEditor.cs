@@ -33,10 +33,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       else
         stringBuilder.Append("  and set owner to ");
       // An empty or null user name shows the placeholder "User", so the link is never zero length.
-      string str = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
+      string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
       // The link data "User" must match the check in ll_LinkClicked.
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "User");
-      stringBuilder.Append(str);
+      linkLabel.Links.Add(stringBuilder.Length, userName.Length, (object) "User");
+      stringBuilder.Append(userName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -44,8 +44,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
     public string GetText(bool isFirst)
     {
-      string str = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
-      return !isFirst ? string.Format("  and set owner to {0}", (object) str) : string.Format("then set owner to {0}", (object) str);
+      string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
+      return !isFirst ? string.Format("  and set owner to {0}", (object) userName) : string.Format("then set owner to {0}", (object) userName);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -53,9 +53,9 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       System.Windows.Forms.LinkLabel linkLabel = new System.Windows.Forms.LinkLabel();
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Set owner to ");
-      string str = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "User");
-      stringBuilder.Append(str);
+      string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
+      linkLabel.Links.Add(stringBuilder.Length, userName.Length, (object) "User");
+      stringBuilder.Append(userName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -63,8 +63,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
     public string GetGeneralText()
     {
-      string str = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
-      return string.Format("Set owner to {0}", (object) str);
+      string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
+      return string.Format("Set owner to {0}", (object) userName);
     }
 
     /// <summary>

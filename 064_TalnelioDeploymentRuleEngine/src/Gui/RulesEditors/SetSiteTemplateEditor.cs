@@ -34,10 +34,10 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         stringBuilder.Append("  and set template to ");
       // An empty or null name shows the placeholder "Site Template", so the link is never zero
       // length.
-      string str = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
+      string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
       // The link data "SiteTemplateName" must match the check in ll_LinkClicked.
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "SiteTemplateName");
-      stringBuilder.Append(str);
+      linkLabel.Links.Add(stringBuilder.Length, siteTemplateName.Length, (object) "SiteTemplateName");
+      stringBuilder.Append(siteTemplateName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -45,8 +45,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
     public string GetText(bool isFirst)
     {
-      string str = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
-      return !isFirst ? string.Format("  and set template to {0}", (object) str) : string.Format("then set template to {0}", (object) str);
+      string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
+      return !isFirst ? string.Format("  and set template to {0}", (object) siteTemplateName) : string.Format("then set template to {0}", (object) siteTemplateName);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -54,9 +54,9 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       System.Windows.Forms.LinkLabel linkLabel = new System.Windows.Forms.LinkLabel();
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Set template to ");
-      string str = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
-      linkLabel.Links.Add(stringBuilder.Length, str.Length, (object) "SiteTemplateName");
-      stringBuilder.Append(str);
+      string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
+      linkLabel.Links.Add(stringBuilder.Length, siteTemplateName.Length, (object) "SiteTemplateName");
+      stringBuilder.Append(siteTemplateName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -64,8 +64,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
 
     public string GetGeneralText()
     {
-      string str = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
-      return string.Format("Set template to {0}", (object) str);
+      string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
+      return string.Format("Set template to {0}", (object) siteTemplateName);
     }
 
     /// <summary>
