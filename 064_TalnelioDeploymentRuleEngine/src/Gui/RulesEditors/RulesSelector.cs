@@ -47,7 +47,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
           });
           // SelectedRules reads the rule back from Tag, so every row must carry its DeploymentRule
           // here.
-          listViewItem.Tag = (object) allRule;
+          listViewItem.Tag = allRule;
           if (selectedRules.Contains(allRule))
             listViewItem.Checked = true;
           this.listViewRules.Items.Add(listViewItem);

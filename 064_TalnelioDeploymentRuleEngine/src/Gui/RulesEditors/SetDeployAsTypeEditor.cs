@@ -44,7 +44,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       // The link starts at the current builder length, which is the end of the prefix. For
       // example, "then deploy as " is 15 characters, so the link covers 15 up to 15 plus the name
       // length.
-      linkLabel.Links.Add(stringBuilder.Length, typeName.Length, (object) "Type");
+      linkLabel.Links.Add(stringBuilder.Length, typeName.Length, "Type");
       stringBuilder.Append(typeName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -56,7 +56,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       string typeName = this._rulePart.TypeName;
       if (string.IsNullOrEmpty(typeName))
         typeName = "Type";
-      return !isFirst ? string.Format("  and deploy as {0}", (object) typeName) : string.Format("then deploy as {0}", (object) typeName);
+      return !isFirst ? string.Format("  and deploy as {0}", typeName) : string.Format("then deploy as {0}", typeName);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -67,7 +67,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       string typeName = this._rulePart.TypeName;
       if (string.IsNullOrEmpty(typeName))
         typeName = "Type";
-      linkLabel.Links.Add(stringBuilder.Length, typeName.Length, (object) "Type");
+      linkLabel.Links.Add(stringBuilder.Length, typeName.Length, "Type");
       stringBuilder.Append(typeName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -79,7 +79,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       string typeName = this._rulePart.TypeName;
       if (string.IsNullOrEmpty(typeName))
         typeName = "Type";
-      return string.Format("Deploy as {0}", (object) typeName);
+      return string.Format("Deploy as {0}", typeName);
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       // zero.
       string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
       // The link data "Description" must match the check in ll_LinkClicked, or clicks are ignored.
-      linkLabel.Links.Add(stringBuilder.Length, description.Length, (object) "Description");
+      linkLabel.Links.Add(stringBuilder.Length, description.Length, "Description");
       stringBuilder.Append(description);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -46,7 +46,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     public string GetText(bool isFirst)
     {
       string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
-      return !isFirst ? string.Format("  and set description to {0}", (object) description) : string.Format("then set description to {0}", (object) description);
+      return !isFirst ? string.Format("  and set description to {0}", description) : string.Format("then set description to {0}", description);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -55,7 +55,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Set description to ");
       string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
-      linkLabel.Links.Add(stringBuilder.Length, description.Length, (object) "Description");
+      linkLabel.Links.Add(stringBuilder.Length, description.Length, "Description");
       stringBuilder.Append(description);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -65,7 +65,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     public string GetGeneralText()
     {
       string description = string.IsNullOrEmpty(this._rulePart.Description) ? "Description" : this._rulePart.Description;
-      return string.Format("Set description to {0}", (object) description);
+      return string.Format("Set description to {0}", description);
     }
 
     /// <summary>
@@ -80,7 +80,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         // Clicks on any link whose data is not "Description" leave the rule untouched.
         if (e.Link.LinkData.ToString() != "Description")
           return;
-        using (ValueSelector valueSelector = new ValueSelector((object) this._rulePart.Description))
+        using (ValueSelector valueSelector = new ValueSelector(this._rulePart.Description))
         {
           if (valueSelector.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             return;

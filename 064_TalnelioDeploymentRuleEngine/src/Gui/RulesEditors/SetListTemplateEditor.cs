@@ -38,7 +38,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       if (this._rulePart.ServerTemplate == -1)
         serverTemplate = "Server Template ID";
       // The link data "ServerTemplate" must match the check in ll_LinkClicked.
-      linkLabel.Links.Add(stringBuilder.Length, serverTemplate.Length, (object) "ServerTemplate");
+      linkLabel.Links.Add(stringBuilder.Length, serverTemplate.Length, "ServerTemplate");
       stringBuilder.Append(serverTemplate);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -67,7 +67,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       string serverTemplate = this._rulePart.ServerTemplate.ToString();
       if (this._rulePart.ServerTemplate == -1)
         serverTemplate = "Server Template ID";
-      linkLabel.Links.Add(stringBuilder.Length, serverTemplate.Length, (object) "ServerTemplate");
+      linkLabel.Links.Add(stringBuilder.Length, serverTemplate.Length, "ServerTemplate");
       stringBuilder.Append(serverTemplate);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -100,7 +100,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         string text = string.Empty;
         if (this._rulePart.ServerTemplate != -1)
           text = this._rulePart.ServerTemplate.ToString();
-        using (ValueSelector valueSelector = new ValueSelector((object) text))
+        using (ValueSelector valueSelector = new ValueSelector(text))
         {
           if (valueSelector.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             return;

@@ -32,13 +32,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         linkLabel.Text = "then set list template using the following mapping";
         // 43 is the length of "then set list template using the following ", and 7 is the length
         // of "mapping".
-        linkLabel.Links.Add(43, 7, (object) "Mapping");
+        linkLabel.Links.Add(43, 7, "Mapping");
       }
       else
       {
         linkLabel.Text = "  and set list template using the following mapping";
         // The "  and " prefix is one character longer than "then ", so the start is 44.
-        linkLabel.Links.Add(44, 7, (object) "Mapping");
+        linkLabel.Links.Add(44, 7, "Mapping");
       }
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -60,7 +60,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
           {
             38,
             7,
-            (object) "Mapping"
+            "Mapping"
           }
         },
         AutoSize = true

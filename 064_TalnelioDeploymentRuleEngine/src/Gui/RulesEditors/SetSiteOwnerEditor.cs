@@ -35,7 +35,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       // An empty or null user name shows the placeholder "User", so the link is never zero length.
       string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
       // The link data "User" must match the check in ll_LinkClicked.
-      linkLabel.Links.Add(stringBuilder.Length, userName.Length, (object) "User");
+      linkLabel.Links.Add(stringBuilder.Length, userName.Length, "User");
       stringBuilder.Append(userName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -45,7 +45,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     public string GetText(bool isFirst)
     {
       string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
-      return !isFirst ? string.Format("  and set owner to {0}", (object) userName) : string.Format("then set owner to {0}", (object) userName);
+      return !isFirst ? string.Format("  and set owner to {0}", userName) : string.Format("then set owner to {0}", userName);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -54,7 +54,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Set owner to ");
       string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
-      linkLabel.Links.Add(stringBuilder.Length, userName.Length, (object) "User");
+      linkLabel.Links.Add(stringBuilder.Length, userName.Length, "User");
       stringBuilder.Append(userName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -64,7 +64,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     public string GetGeneralText()
     {
       string userName = string.IsNullOrEmpty(this._rulePart.Username) ? "User" : this._rulePart.Username;
-      return string.Format("Set owner to {0}", (object) userName);
+      return string.Format("Set owner to {0}", userName);
     }
 
     /// <summary>
@@ -78,7 +78,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       {
         if (e.Link.LinkData.ToString() != "User")
           return;
-        using (ValueSelector valueSelector = new ValueSelector((object) this._rulePart.Username))
+        using (ValueSelector valueSelector = new ValueSelector(this._rulePart.Username))
         {
           if (valueSelector.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             return;

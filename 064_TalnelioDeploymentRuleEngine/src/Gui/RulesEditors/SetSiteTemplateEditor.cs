@@ -36,7 +36,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       // length.
       string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
       // The link data "SiteTemplateName" must match the check in ll_LinkClicked.
-      linkLabel.Links.Add(stringBuilder.Length, siteTemplateName.Length, (object) "SiteTemplateName");
+      linkLabel.Links.Add(stringBuilder.Length, siteTemplateName.Length, "SiteTemplateName");
       stringBuilder.Append(siteTemplateName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -46,7 +46,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     public string GetText(bool isFirst)
     {
       string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
-      return !isFirst ? string.Format("  and set template to {0}", (object) siteTemplateName) : string.Format("then set template to {0}", (object) siteTemplateName);
+      return !isFirst ? string.Format("  and set template to {0}", siteTemplateName) : string.Format("then set template to {0}", siteTemplateName);
     }
 
     public System.Windows.Forms.LinkLabel GetGeneralLabel()
@@ -55,7 +55,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
       StringBuilder stringBuilder = new StringBuilder();
       stringBuilder.Append("Set template to ");
       string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
-      linkLabel.Links.Add(stringBuilder.Length, siteTemplateName.Length, (object) "SiteTemplateName");
+      linkLabel.Links.Add(stringBuilder.Length, siteTemplateName.Length, "SiteTemplateName");
       stringBuilder.Append(siteTemplateName);
       linkLabel.Text = stringBuilder.ToString();
       linkLabel.AutoSize = true;
@@ -65,7 +65,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     public string GetGeneralText()
     {
       string siteTemplateName = string.IsNullOrEmpty(this._rulePart.SiteTemplateName) ? "Site Template" : this._rulePart.SiteTemplateName;
-      return string.Format("Set template to {0}", (object) siteTemplateName);
+      return string.Format("Set template to {0}", siteTemplateName);
     }
 
     /// <summary>
@@ -80,7 +80,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         // Clicks on any other link leave the rule untouched.
         if (e.Link.LinkData.ToString() != "SiteTemplateName")
           return;
-        using (ValueSelector valueSelector = new ValueSelector((object) this._rulePart.SiteTemplateName))
+        using (ValueSelector valueSelector = new ValueSelector(this._rulePart.SiteTemplateName))
         {
           if (valueSelector.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             return;

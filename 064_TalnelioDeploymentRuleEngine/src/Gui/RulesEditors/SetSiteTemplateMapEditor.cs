@@ -32,13 +32,13 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         linkLabel.Text = "then set template using the following mapping";
         // 38 is the length of "then set template using the following ", and 7 is the length of
         // "mapping".
-        linkLabel.Links.Add(38, 7, (object) "Mapping");
+        linkLabel.Links.Add(38, 7, "Mapping");
       }
       else
       {
         linkLabel.Text = "  and set template using the following mapping";
         // The "  and " prefix adds one character, so the start is 39.
-        linkLabel.Links.Add(39, 7, (object) "Mapping");
+        linkLabel.Links.Add(39, 7, "Mapping");
       }
       linkLabel.AutoSize = true;
       return linkLabel;
@@ -60,7 +60,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
           {
             33,
             7,
-            (object) "Mapping"
+            "Mapping"
           }
         },
         AutoSize = true
