@@ -122,7 +122,7 @@ namespace Talnelio.DE2.XmlStore
 
                 MessageBoxManager.Instance.Show(_manager.VisualContainer.CurrentForm
                             , "Could not create " + _title + " Exporter:\r\n"
-                            + ((XmlInfoStore)(object)_manager.InfoStore).GetExporterError
+                            + ((XmlInfoStore)_manager.InfoStore).GetExporterError
                             , MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 _exporterSucceed = false;
             }

@@ -1211,10 +1211,9 @@ namespace Talnelio.DE2.XmlStore
 				this._folderChildrenPropertySetTable,
 				this._filesTable
 			};
-            DbSchemaTable[] array2 = tables;
-            for (int i = 0; i < array2.Length; i++)
+            for (int i = 0; i < tables.Length; i++)
             {
-                DbSchemaTable tab = array2[i];
+                DbSchemaTable tab = tables[i];
                 if (tab != null)
                 {
                     string commandName = string.Format("Delete{0}TableCommand{1}", tab, this._infoStore.Title);
