@@ -131,9 +131,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 		{
 			var sourceTemplate = list.ServerTemplate;
 
-			var mapping = _mapping;
-
-			var mappings = mapping.GetValuesCollection(sourceTemplate);
+			var mappings = _mapping.GetValuesCollection(sourceTemplate);
 			if (mappings.Count == 0) return null;
 
 			var templateList = new List<SPS2003SiteTemplateList>(listTemplates);

@@ -78,7 +78,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
     {
       if (this.DialogResult == DialogResult.OK && this.listViewRules.CheckedItems.Count == 0)
       {
-        int num = (int) MessageBoxManager.Instance.Show((IWin32Window) this, "RuleEngine.YouMustSelectAtLeastOneRule");
+        MessageBoxManager.Instance.Show(this, "RuleEngine.YouMustSelectAtLeastOneRule");
         // Keeps the dialog open so the user can check a rule or press Cancel.
         e.Cancel = true;
       }

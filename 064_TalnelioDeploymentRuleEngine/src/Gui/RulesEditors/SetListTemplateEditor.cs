@@ -108,7 +108,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
           // previous text fails to parse, so it stays -1.
           if (!int.TryParse(valueSelector.SelectedValue, out int result))
           {
-            int num = (int) MessageBoxManager.Instance.Show((System.Windows.Forms.IWin32Window) ((System.Windows.Forms.LinkLabel) sender).FindForm(), "RuleEngine.ServerTemplateANumber");
+            MessageBoxManager.Instance.Show(((System.Windows.Forms.LinkLabel) sender).FindForm(), "RuleEngine.ServerTemplateANumber");
             if (!int.TryParse(text, out result))
               result = -1;
           }
