@@ -318,8 +318,7 @@ namespace Talnelio.DE2.GUI {
                 if(_type != InfoStorePanelType.TargetTreeview && !_tree.Focused)
                 {
                     _grid.Focus();
-                    InfoItem result = _grid.GetCurrentInfoItem();
-                    return result;
+                    return _grid.GetCurrentInfoItem();
                 }
                 _tree.Focus();
                 return _tree.GetCurrentInfoItem();
