@@ -80,9 +80,7 @@ namespace Talnelio.DE2.XmlStore
 					// The property value must be an integer in text form. A FormatException or
 					// OverflowException here lands in the catch and gives the base icon.
 					int typeNum = int.Parse(docuShareId.ToString());
-					int index = _dsExporter.GetImageListIconIndex(typeNum) + _dsimageIndexOffset;
-					
-					return index;
+					return _dsExporter.GetImageListIconIndex(typeNum) + _dsimageIndexOffset;
 				}
 				else
 				{

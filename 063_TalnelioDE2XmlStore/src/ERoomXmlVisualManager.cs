@@ -73,9 +73,7 @@ namespace Talnelio.DE2.XmlStore
                     int typeNum = int.Parse(erId.ToString());
                     // Unlike the folder path in the DocuShare manager, a negative exporter index
                     // is not checked here.
-                    int index = _erExporter.GetImageListIconIndex(typeNum) + _erImageIndexOffset;
-
-                    return index;
+                    return _erExporter.GetImageListIconIndex(typeNum) + _erImageIndexOffset;
                 }
                 else
                 {
