@@ -72,9 +72,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
             int serverTemplate = folder.GetParentList().ServerTemplate;
             // Contains compares the boxed int, so selected values must be stored as int for a
             // match; a deserialized long or string of the same number does not equal it.
-            bool contains = SelectedValues.Contains(serverTemplate);
-
-            return contains;
+            return SelectedValues.Contains(serverTemplate);
         }
 
         #region Properties
