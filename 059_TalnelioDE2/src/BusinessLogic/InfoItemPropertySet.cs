@@ -327,7 +327,7 @@ namespace Talnelio.DE2.BusinessLogic
                 // old key. This finds it by reference and re-keys it under the new name. The loop
                 // breaks right after changing the dictionary so enumeration does not continue on a
                 // modified collection.
-                if (((InfoItemProperty)this[propertyName]) == sender)
+                if (this[propertyName] == sender)
                 {
                     if (propertyName != property.Name)
                     {

@@ -217,7 +217,7 @@ namespace Talnelio.DE2.BusinessLogic
             {
                 // This cast throws when the store is not a PropertiesInfoStore, including when it
                 // is null.
-                return ((PropertiesInfoStore)(object)_infoStore).BaseInfoStore;
+                return ((PropertiesInfoStore)_infoStore).BaseInfoStore;
             }
         }
         /// <summary>
