@@ -2136,7 +2136,7 @@ namespace Talnelio.DE2.BusinessLogic
 
         private InfoItemPropertySet CreatePropertySet(IEnumerable<InfoItemProperty> properties, bool isHidden, string listUrl)
         {
-            return CreatePropertySet(properties, isHidden, 0, listUrl);
+            return CreatePropertySet(properties, isHidden, PropertySetCompositeType.Default, listUrl);
         }
 
         private InfoItemPropertySet CreatePropertySet(IEnumerable<InfoItemProperty> properties, bool isHidden, int compositeType, string listUrl)

@@ -993,26 +993,26 @@ namespace Talnelio.DE2.GUI
                     if (_manager.InfoStore.Location == InfoStoreLocation.Repository)
                     {
                         if (item.SourceItem.DeployTargets == null || item.SourceItem.DeployTargets.Count == 0)
-                            lvi.SubItems[2].Text = "";
+                            lvi.SubItems[DeployInfoColumnIndex].Text = "";
                         else
                         {
-                            lvi.SubItems[2].Text = item.SourceItem.DeployTargets[0].Url;
+                            lvi.SubItems[DeployInfoColumnIndex].Text = item.SourceItem.DeployTargets[0].Url;
                             // Only the first deploy target is shown. "; ..." marks that there are
                             // more, for example two targets show as "url; ...".
                             if (item.SourceItem.DeployTargets.Count > 1)
-                                lvi.SubItems[2].Text += "; ...";
+                                lvi.SubItems[DeployInfoColumnIndex].Text += "; ...";
                         }
 
                     }
                     else if (_manager.InfoStore.Location == InfoStoreLocation.Target)
                     {
-                        lvi.SubItems[2].Text = item.SourceItem.DeploySource == null ? "" : item.SourceItem.DeploySource.Url;
+                        lvi.SubItems[DeployInfoColumnIndex].Text = item.SourceItem.DeploySource == null ? "" : item.SourceItem.DeploySource.Url;
                     }
 
                     if (item is CompositeInfoItem && !item.InfoStore.SupportsCompositeVersions)
                         ;   // don't display versions
                     else
-                        lvi.SubItems[1].Text = item.SourceItem.NumVersions.ToString();
+                        lvi.SubItems[NumOfVersionsColumnIndex].Text = item.SourceItem.NumVersions.ToString();
 
                 }
 
