@@ -824,7 +824,6 @@ namespace Talnelio.DE2.SPS2003
 				relativeUrl = null;
 				name = match.Groups[2].Value;
 
-				//Bug 16301
 				if (!string.IsNullOrEmpty(targetURL))
 				{
 					int targetLength = targetURL.TrimEnd('/').Length;
@@ -1125,7 +1124,7 @@ namespace Talnelio.DE2.SPS2003
 			if (validationNames.Count <= 1)
 			{
 				validationNames.Clear();
-				validationNames.Add(name);//bug 11587 case 2
+				validationNames.Add(name);
 			}
 
 			foreach (string targetName in validationNames)

@@ -706,7 +706,7 @@ namespace Talnelio.DE2.SPS2003
             }
 
             #region Files
-            //Case 12388 - Undo check-out in Source is not reflected in Target after repeated Update
+            //Undo check-out in Source is not reflected in Target after repeated Update
             if (sender is SPS2003File && (Location == InfoStoreLocation.Target) && raiseEvent)
             {
                 SPS2003File file = (SPS2003File)sender;
@@ -779,7 +779,7 @@ namespace Talnelio.DE2.SPS2003
 				if (ExistsInSPS2003(item))
 				{
 					var modified = false;
-					//Task: #8021, non deployed item
+					//non deployed item
 					if (e.ModifiedProperties != null && e.ModifiedProperties.Count > 0)
 					{
 						modified = e.ModifiedProperties.Any(propertyName => propertyName == SiteTitleProperty.Name || propertyName == SiteDescriptionProperty.Name);
@@ -802,7 +802,7 @@ namespace Talnelio.DE2.SPS2003
 				bool modified = false;
 				if (e.ModifiedProperties != null)
 				{
-					//Task 7144:  in case of only 'DummyModifiedPropertyForGui' should not try update generics for this modification
+					//in case of only 'DummyModifiedPropertyForGui' should not try update generics for this modification
                     modified = e.ModifiedProperties.Any(propertyName => propertyName != "DummyModifiedPropertyForGui");
 				}
 				if (modified && (sender as SPS2003Folder).RaiseUrlModifyCommand)

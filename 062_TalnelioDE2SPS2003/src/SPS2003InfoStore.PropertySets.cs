@@ -155,7 +155,6 @@ namespace Talnelio.DE2.SPS2003
 	            docLibPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 docLibPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -186,7 +185,6 @@ namespace Talnelio.DE2.SPS2003
 	            docLibPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 docLibPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -215,7 +213,6 @@ namespace Talnelio.DE2.SPS2003
 	            docLibPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 docLibPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -246,7 +243,6 @@ namespace Talnelio.DE2.SPS2003
 	            imgLibPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 imgLibPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -279,7 +275,6 @@ namespace Talnelio.DE2.SPS2003
 	            listPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 listPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -309,7 +304,6 @@ namespace Talnelio.DE2.SPS2003
 	            surveyPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 surveyPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -341,7 +335,6 @@ namespace Talnelio.DE2.SPS2003
 	            listWithAttachmentsPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 listWithAttachmentsPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -374,7 +367,6 @@ namespace Talnelio.DE2.SPS2003
 	            listWithAttachmentsPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 listWithAttachmentsPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -407,7 +399,6 @@ namespace Talnelio.DE2.SPS2003
 	            listWithAttachmentsPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 listWithAttachmentsPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }
@@ -441,7 +432,6 @@ namespace Talnelio.DE2.SPS2003
 	            discussionBoardPropertySet.Add(ListBaseTypeProperty.Clone());
 
                 // start quick launch
-                // task 19583: 
                 discussionBoardPropertySet.Add(EnableQuickLaunchProperty.Clone());
                 // done quick launch
             }

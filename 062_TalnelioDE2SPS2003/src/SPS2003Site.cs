@@ -240,7 +240,7 @@ namespace Talnelio.DE2.SPS2003 {
 						// All four links are set, so that walks in both directions across the
 						// chain still reach every version.
 						position.PrevVersion = item;
-                        // TZPUBLIC-1605: need to set the new item's nextversion
+                        // need to set the new item's nextversion
                         item.NextVersion = position;
 						item.PrevVersion = previousPrevVersion;
 						if (previousPrevVersion != null)
@@ -264,7 +264,7 @@ namespace Talnelio.DE2.SPS2003 {
 						_children.Add(item);
 						item.PrevVersion = position;
 						position.NextVersion = item;
-                        // TZPUBLIC-1605: handling a previous bug
+                        // handling a previous bug
 						_nameToChild.Remove(GetNameForHash(position.Url));
 						_nameToChild.Add(GetNameForHash(item.Url), item);
 					}
@@ -423,7 +423,6 @@ namespace Talnelio.DE2.SPS2003 {
             }
         }
 
-        // TZPUBLIC-1693
         public int ConfigurationId
         {
             get;
@@ -525,7 +524,7 @@ namespace Talnelio.DE2.SPS2003 {
             }
         }
 
-        // TZPUBLIC-3030: Handling Sites and Features
+        // Handling Sites and Features
         public List<Guid> ActiveFeaturesGuid
         {
             get;
@@ -648,7 +647,7 @@ namespace Talnelio.DE2.SPS2003 {
             set { _sourceSiteCustomMetaData = value; }
         }
 
-        // TZPUBLIC-1901: IsSPS2003PortalArea in generic code
+        // IsSPS2003PortalArea in generic code
         public bool IsSPS2003PortalArea
         {
             get { return _isSPS2003PortalArea; }
@@ -671,7 +670,7 @@ namespace Talnelio.DE2.SPS2003 {
             }
         }
 
-        // TZPUBLIC-2929: Decoupling TzSPWebPartCollection from SPWebPartCollection (to eliminate an object model down in the DE)
+        // Decoupling TzSPWebPartCollection from SPWebPartCollection (to eliminate an object model down in the DE)
         public TzSPWebPartCollection WelcomePageWebParts
         {
             get
@@ -969,9 +968,9 @@ namespace Talnelio.DE2.SPS2003 {
                 }
             }
         }
-        // TZPUBLIC-2290: WCM support in generic code
+        // WCM support in generic code
         public bool IsPublishingActivated { get; set; }
-        // TZPUBLIC-2290: WCM support in generic code
+        // WCM support in generic code
         public bool IsPublishingInfrastructureActivated { get; set; }
         public List<SecurityRole> Roles
         {

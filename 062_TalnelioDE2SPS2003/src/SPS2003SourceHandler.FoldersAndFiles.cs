@@ -421,7 +421,7 @@ namespace Talnelio.DE2.SPS2003
                 return false;
             }
 
-			//Fix for #1123 (SourceHandler: Zero file size failed to deploy due to target validation)
+			//Zero file size failed to deploy due to target validation
 			if (sourceFile.Size == 0)
 			{
 				string message = "Item with 0KB file size was not deployed. Target SharePoint doesn't allow file with 0KB to be uploaded.";
@@ -442,7 +442,7 @@ namespace Talnelio.DE2.SPS2003
 			if (options[target] != null && options[target].FlatDeploy
 				|| options[target.Parent] != null && options[target.Parent].FlatDeploy)
 			{
-				// Task # 3943- Flatten directory structure on deployment
+				// Flatten directory structure on deployment
 				targetName = NormalizeFileName(sourceFile.Url);
 			}
 
@@ -507,7 +507,7 @@ namespace Talnelio.DE2.SPS2003
 				return false;
 			}
 
-			// Prevent deployment of Workflow Tasks and List Data Items to document libraries - #3153
+			// Prevent deployment of Workflow Tasks and List Data Items to document libraries
 			if (sourceFile.GetParentList() is SPS2003AreaListing && (parentList).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 			{
 				AddDeployReportEntry(null, sourceFile, target, false, DeploymentErrorLevel.Warning, DeployFailReasonNonDocumentItem);
@@ -523,7 +523,7 @@ namespace Talnelio.DE2.SPS2003
 			if (options[target] != null && options[target].FlatDeploy
 				 || options[target.Parent] != null && options[target.Parent].FlatDeploy)
 			{
-				// Task # 3943- Flatten directory structure on deployment
+				// Flatten directory structure on deployment
 				targetName = NormalizeFileName(sourceFile.Url);
 			}
 			var isTargetForm = SPSUtils.IsSitePage(target, typeof(SPS2003DocumentLibrary));
@@ -671,14 +671,14 @@ namespace Talnelio.DE2.SPS2003
 			if (options[target] != null && options[target].FlatDeploy
 				 || options[target.Parent] != null && options[target.Parent].FlatDeploy)
 			{
-				// Task # 3943- Flatten directory structure on deployment
+				// Flatten directory structure on deployment
 				targetName = NormalizeFileName(sourceFile.Url);
 			}
 
             // Change the list on the target to support major/minor versions
             ChangeListToSupportVersionsIfNeeded(parentList, sourceFile, options);
 
-			// #143 Support attachments requires to set parent list with appropriate settings.
+			// Support attachments requires to set parent list with appropriate settings.
 			if (options.SupportAttachments)
 			{
 				if (sourceFile.Attachments != null && sourceFile.Attachments.Length > 0

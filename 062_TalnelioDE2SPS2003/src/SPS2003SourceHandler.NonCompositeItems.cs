@@ -298,11 +298,11 @@ namespace Talnelio.DE2.SPS2003
                             }
                             else if (Options.OptionAutoTruncateLongFiles && (target.Url.Length + alt.Length > target.InfoStore.GetMaxAllowedUrlLength(true) || !Options.IsProblematicOnly))
                             {
-                                int maxLength = Options.OptionMaxFileOrFolderNameLength;   //issue 6092 target.Url.Length + alt.Length could be 401
+                                int maxLength = Options.OptionMaxFileOrFolderNameLength;   //target.Url.Length + alt.Length could be 401
                                 int storeAllowedItemLength = target.InfoStore.GetValidFileFolderNameLength(maxLength);
                                 if (maxLength > storeAllowedItemLength)
                                     maxLength = storeAllowedItemLength;
-                                alt = FileUtil.TruncateFilename(alt, maxLength, false); //issue 6092
+                                alt = FileUtil.TruncateFilename(alt, maxLength, false);
                             }
                             #endregion
                             // When overwriting by name, the first item to claim a lower-cased name

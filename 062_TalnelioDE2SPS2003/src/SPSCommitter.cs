@@ -811,7 +811,7 @@ namespace Talnelio.DE2.SPS2003
                         targetList.RaiseModified();
                         UpdateSubItemsUrl(targetList, "");
 
-                        //bug fix for UQ-5548 - reassign IDs for auto-created folders.
+                        //reassign IDs for auto-created folders.
                         if (wss.IsMeetingSite && targetList.SupportFolders)
                         {
                             var foldersAndFiles = _contentManager.GetItemsAndProperties(managerList, null);
@@ -1248,7 +1248,7 @@ namespace Talnelio.DE2.SPS2003
             // An empty old URL is passed because the sub-items of a newly created list are rebased
             // on its current URL.
             UpdateSubItemsUrl(list, "");
-            //bug fix for UQ-5548 - reassign IDs for auto-created folders.
+            //reassign IDs for auto-created folders.
             if (list.GetParentSite().IsMeetingSite && list.SupportFolders)
             {
                 var foldersAndFiles = _contentManager.GetItemsAndProperties(managerList, null);
@@ -2678,7 +2678,7 @@ namespace Talnelio.DE2.SPS2003
                 }
 
                 //List should have meta data updated before modifying items in list.
-                //#2423 : Single-line of text type field from WSS 2.0 site is migrated as "Auto-increment" field type.
+                //Single-line of text type field from WSS 2.0 site is migrated as "Auto-increment" field type.
                 //Updating items take place before other properties being updated. fields like "Number" type fails due to
                 //this order.
                 if (objs.Count <= 1)
@@ -2800,7 +2800,7 @@ namespace Talnelio.DE2.SPS2003
                         try
                         {
                             // FileLeafRef is never copied back from the target.
-                            if (property.Name == "FileLeafRef") //bug fix 21200
+                            if (property.Name == "FileLeafRef")
                             {
                                 continue;
                             }
@@ -2906,7 +2906,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         try
                         {
-                            if (property.Name == "FileLeafRef") //bug fix 21200
+                            if (property.Name == "FileLeafRef")
                             {
                                 continue;
                             }

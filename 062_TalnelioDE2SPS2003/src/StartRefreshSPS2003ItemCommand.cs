@@ -114,7 +114,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 return false;
             }
-            //Task 5182: Reload command should not be available for
+            //Reload command should not be available for
             // 'News List' under 'Tasks List (Local)' in 'Document Workspace' type Site.
             if (!((SPS2003InfoStore)InfoStore).ExistsInSPS2003(item))
             {
@@ -189,8 +189,8 @@ namespace Talnelio.DE2.SPS2003
             List<CompositeInfoItem> listReference = new List<CompositeInfoItem>(SelectedItems.Count);
             foreach (InfoItem item in SelectedItems)
             {
-                //Task - 5876:: 2003 Issue Multiple Selection.
-                //If condition was added to check and remove null value BugID: OBA-356
+                //2003 Issue Multiple Selection.
+                //If condition was added to check and remove null value
                 if (SelectedItems.Count > 1 && !IsItemAllowtoReload(item))
                 {
                     continue;
@@ -212,8 +212,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            //Task : 4930 Reload: Incorrect settings is read
-            // Bug : 3724
+            //Reload: Incorrect settings is read
             //Each item's own infostore is used for loading so that multiselect works.
                 using (ReloadItemForm frmReload = new ReloadItemForm(_manager, listReference[0] as InfoItem))
                 {

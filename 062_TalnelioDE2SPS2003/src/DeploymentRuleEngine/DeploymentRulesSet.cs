@@ -38,7 +38,7 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine
         [DataMember(IsRequired = false)]
         public string EntitiesMappingXml { get; set; }
 
-        // Bug # 4967 - Vice versa export & import users groups.
+        // Vice versa export & import users groups.
         // Here we add GroupsMappingXml as a new mapping string that will be used to Save\Load the mapping between group id and group name.
         [DataMember(IsRequired = false)]
         public string GroupsMappingXml { get; set; }

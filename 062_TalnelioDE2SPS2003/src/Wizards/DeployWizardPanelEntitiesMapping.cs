@@ -882,7 +882,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
             }
             catch(Exception)
             {
-                //Defensive code for #23482
+                //Defensive code
                 return false;
             }
             finally
@@ -2183,7 +2183,7 @@ namespace Talnelio.DE2.SPS2003.Wizards{
             }
             catch (Exception)
             {
-                //Defensive code for #20532
+                //Defensive code
             }
         }
         

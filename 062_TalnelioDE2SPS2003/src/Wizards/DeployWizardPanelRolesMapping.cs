@@ -199,7 +199,6 @@ namespace Talnelio.DE2.SPS2003.Wizards
         int lcid = (template == null ? 1033 : (int)template.LanguageID);
         targetRoles = new SecurityRoleCollection(_targetSecurity.GetDummyItemSecurityRoles(lcid, _targetItem, template == null ? null : template.AssociatedSiteFeatures).ToArray());
       }
-      // Bug 1354
       if ((_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
        || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
        || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Fx2DaSite
@@ -1256,7 +1255,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
           dummyRoleLook[role.DisplayName] = role;
         }
 
-        // Bug 1354 - Add "Create New Role" item
+        // Add "Create New Role" item
         if (_sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
           || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.SPS2003
           || _sourceSecurity.InfoStore.InfoStoreType == InfoStoreType.Fx2DaSite

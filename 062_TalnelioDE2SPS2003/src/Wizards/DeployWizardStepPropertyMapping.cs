@@ -1212,7 +1212,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 // gets the new pairs. Other steps on the same target set are just refreshed.
                 foreach (DictionaryEntry pair in missingSourcePropsToTargetProps)
                 {
-                    //BugID: 78553; Added condition to check whether the source mapping is already present
+                    //Added condition to check whether the source mapping is already present
                     InfoItemProperty source = (InfoItemProperty)pair.Key;
                     InfoItemProperty target = mapping.TargetSet[((InfoItemProperty)(pair.Value)).Name];
                     if (Mapping.GetSourceOf(target) == null)
@@ -1244,7 +1244,6 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 assignCols.Execute();
                 if (targetitem is SPS2003BaseList)
                 {
-                    //Task # 22100,CCB#86
                     SPS2003BaseList list = ((SPS2003BaseList)targetitem).GetParentList();
                     if (list.DeploySource == null) //only for existing target list
                     {
@@ -1258,7 +1257,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
 
                         if (lookupPropsToCreateIn.Count > 0)
                         {
-                            //(BugID:76869)New lookup fields to targetlist should be added with parent command
+                            //New lookup fields to targetlist should be added with parent command
                             var createLookupField = new CreateLookupPropertyCommand(list, lookupPropsToCreateIn);
                             // The lookup command runs as a child of the current thread command, so
                             // it is handled as part of that command.
@@ -1429,7 +1428,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 }
 
                 string newPropDisplayName = "";
-                //Bug ID:88576 Run the same prog twice for first time the Title field is coming as Source Title 
+                //Run the same prog twice for first time the Title field is coming as Source Title 
                 //but next time Title is skipped and Source Attachments is not create (while attachments,as source atm). 
                 //Need to make sure that: Attachemnts & Title are mapped with Source Attachments & Source Title all the time.
                 if (newPropName == "Title")
@@ -1524,7 +1523,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                                           missingProp.Name, extradataValue, ex);
                         }
                     }
-                    //Bug# 21076:- After fixing the issue with lowercase(or capital ) at start of field name,
+                    //After fixing the issue with lowercase(or capital ) at start of field name,
                     //Error occurs in property mapping.Here the 2 fields with same name but different cases,are created in target.
                     //However,the extradata attribute for OrigName also gets the wrong value(differs with case) after which only using Exactmatch finds the property 
                     //With this,the usual procedure of matching the property in extradata is changed. -- Run25
