@@ -125,7 +125,7 @@ namespace Talnelio.DE2.SPS2003
 
             Log.WriteLine("Commands", "SPSCommitter.CommitModifyPropertySet: {0}", cmd.List);
 
-            bool flag = true;
+            bool succeeded = true;
             SPList managerList = SPS2003Converter.GetListManager(cmd.List);
             PropertyCollection managerProperties = new PropertyCollection(cmd.InfoItemProperties.Count);
             foreach (InfoItemProperty infoItemProperty in cmd.InfoItemProperties)
@@ -199,7 +199,7 @@ namespace Talnelio.DE2.SPS2003
 
                     InfoStore.CommitReport.AddItem("Update property set", null, cmd.Item, "Failed updating property set",
                                                        false);
-                    flag = false;
+                    succeeded = false;
                 }
 
                 // The success row is added for every property that reached this point, including
@@ -214,7 +214,7 @@ namespace Talnelio.DE2.SPS2003
 
             #endregion
 
-            return flag;
+            return succeeded;
         }
 
         protected virtual void AddPropertiesToDefaultView(SPList listToCreate, PropertyCollection properties)
@@ -243,7 +243,7 @@ namespace Talnelio.DE2.SPS2003
 
             Log.WriteLine("Commands", "SPSCommitter.CommitCreateLookupProperty: {0}", cmd.List);
 
-            bool flag = true;
+            bool succeeded = true;
             SPList managerList = SPS2003Converter.GetListManager(cmd.List);
             PropertyCollection managerProperties = new PropertyCollection(cmd.InfoItemProperties.Count);
             Dictionary<string, Property> propertyDictionary = new Dictionary<string, Property>();
@@ -324,7 +324,7 @@ namespace Talnelio.DE2.SPS2003
                     Log.WriteLine(LogLevel.Error, LogName, message, ex);
 
                     InfoStore.CommitReport.AddItem("Update property set", null, cmd.Item, "Failed updating property set", false);
-                    flag = false;
+                    succeeded = false;
                 }
 
                 InfoStore.CommitReport.AddItem("Update property set", null, cmd.Item, "", true);
@@ -353,7 +353,7 @@ namespace Talnelio.DE2.SPS2003
                 AddPropertiesToDefaultView(managerList, managerProperties);
             }
 
-            return flag;
+            return succeeded;
         }
 
         protected bool CommitModifyProperty(ModifySPS2003PropertyCommand cmd)
@@ -370,7 +370,7 @@ namespace Talnelio.DE2.SPS2003
             // The list is found through the property's set. When no list uses the set, nothing is
             // sent and true is returned.
             var list = ((SPS2003InfoStore) InfoStore).GetListUsingPropertySet(cmd.InfoItemProperty.InfoItemPropertySet,false);
-            bool flag = true;
+            bool succeeded = true;
 
             if (list != null)
             {
@@ -392,11 +392,11 @@ namespace Talnelio.DE2.SPS2003
                         Log.WriteLine("Commands", "SPSCommitter.CommitModifyProperty was not committed since {0} does not exist", 
                             new[]{list});
                         InfoStore.CommitReport.AddItem("Update property", null, list, "Failed updating property: list does not exist", false);
-                        return flag;
+                        return succeeded;
                     }
                     else if (list.IsBroken)
                     {
-                        return flag;
+                        return succeeded;
                     }
 
                     Property managerProperty = SPS2003Converter.CreatePropertyFromInfoItemProperty(infoItemProperty);
@@ -410,7 +410,7 @@ namespace Talnelio.DE2.SPS2003
                     else if (!_contentManager.UpdateProperty(SPS2003Converter.GetListManager(list), managerProperty))
                     {
                         InfoStore.CommitReport.AddItem("Update property", null, list, "Failed updating property", false);
-                        flag = false;
+                        succeeded = false;
                     }
                 }
                 catch (Exception ex)
@@ -420,10 +420,10 @@ namespace Talnelio.DE2.SPS2003
                     string property = infoItemProperty.Name;
                     Log.WriteLine(LogLevel.Error, LogName, "Failed updating property '{0}' for list '{1}'", property, lst, ex);
                     InfoStore.CommitReport.AddItem("Update property", null, list, cmd.FailureMessage, false);
-                    flag = false;
+                    succeeded = false;
                 }
             }
-            return flag;
+            return succeeded;
         }
 
         protected static Site GetManagerPortal(SPS2003VirtualServer virtualServer)
@@ -2522,7 +2522,7 @@ namespace Talnelio.DE2.SPS2003
 
         protected bool CommitRemoveProperty(RemovePropertyCommand cmd)
         {
-            bool flag = true;
+            bool succeeded = true;
 
             try
             {
@@ -2540,13 +2540,13 @@ namespace Talnelio.DE2.SPS2003
             catch (Exception ex)
             {
                 cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
-                flag = false;
+                succeeded = false;
                 InfoStore.CommitReport.AddItem("Delete property", null, cmd.List, cmd.FailureMessage, false);
             }
 
             InfoStore.CommitReport.AddItem("Delete property", null, cmd.List, "", true);     
 
-            return flag;
+            return succeeded;
         }
 
         protected bool ModifySiteProperties(ModifySitePropertiesCommand cmd)
@@ -2609,8 +2609,8 @@ namespace Talnelio.DE2.SPS2003
 
             // Two tables map converted and model properties both ways. Only the one keyed by
             // Property is read back below.
-            Hashtable hashtable = new Hashtable();
-            Hashtable hashtable2 = new Hashtable();
+            Hashtable managerToModelProperty = new Hashtable();
+            Hashtable modelToManagerProperty = new Hashtable();
             SPList managerList = SPS2003Converter.GetListManager(cmd.List);
             PropertyCollection managerProperties = new PropertyCollection();
             foreach (InfoItemProperty infoItemProperty in cmd.NewPropertySet)
@@ -2629,16 +2629,16 @@ namespace Talnelio.DE2.SPS2003
                 }
                 Property managerProperty = SPS2003Converter.CreatePropertyFromInfoItemProperty(infoItemProperty);
                 managerProperties.Add(managerProperty);
-                hashtable.Add(managerProperty, infoItemProperty);
-                hashtable2.Add(infoItemProperty, managerProperty);
+                managerToModelProperty.Add(managerProperty, infoItemProperty);
+                modelToManagerProperty.Add(infoItemProperty, managerProperty);
             }
             PropertyCollection properties = managerProperties;
-            bool flag = false;
+            bool updated = false;
             Dictionary<string, string> nameDictionary = new Dictionary<string, string>();
             try
             {
                 #region Updating New Property Set
-                flag = _contentManager.UpdatePropertySet(managerList, properties, false);
+                updated = _contentManager.UpdatePropertySet(managerList, properties, false);
                 // Names the target assigned are read after the update, so content types in the
                 // list use the same field names.
                 nameDictionary = _contentManager.GetUpdatedPropertyName(managerList.Url);
@@ -2649,7 +2649,7 @@ namespace Talnelio.DE2.SPS2003
                 cmd.FailureMessage = Talnelio.Common.Utils.GetExceptionStackMessages(ex);
             }
 
-            if (flag)
+            if (updated)
             {
                 if (InfoStore.SupportsContentTypes)
                 {
@@ -2683,7 +2683,7 @@ namespace Talnelio.DE2.SPS2003
                 //this order.
                 if (objs.Count <= 1)
                 {
-                    foreach (DictionaryEntry entry in hashtable)
+                    foreach (DictionaryEntry entry in managerToModelProperty)
                     {
                         InfoItemProperty property = (InfoItemProperty) entry.Value;
                         Property p = (Property) entry.Key;
@@ -2715,7 +2715,7 @@ namespace Talnelio.DE2.SPS2003
             AddPropertiesToDefaultView(managerList, properties);
             #endregion
 
-            return flag;
+            return updated;
         }
 
         protected bool ModifyFileProperties(CommitItemCommand cmd)
@@ -2811,19 +2811,19 @@ namespace Talnelio.DE2.SPS2003
                                 continue;
                             }
 
-                            object a = file.Properties[key];
-                            bool flag = false;
-                            if (a == null &&
+                            object modelValue = file.Properties[key];
+                            bool sameValue = false;
+                            if (modelValue == null &&
                                 ((property.DirectValue == null) ||
                                  ((property.DirectValue is string) && ((string) property.DirectValue == ""))))
                             {
-                                flag = true;
+                                sameValue = true;
                             }
                             else if (property.DirectValue != null)
                             {
-                                flag = property.DirectValue.Equals(a);
+                                sameValue = property.DirectValue.Equals(modelValue);
                             }
-                            if (!flag)
+                            if (!sameValue)
                             {
                                 file.SetPropertyValue(key, property.DirectValue);
                             }
@@ -2917,26 +2917,26 @@ namespace Talnelio.DE2.SPS2003
                                 continue;
                             }
 
-                            object a = folder.Properties[key];
-                            bool flag = false;
-                            if (a == null &&
+                            object modelValue = folder.Properties[key];
+                            bool sameValue = false;
+                            if (modelValue == null &&
                                 ((property.DirectValue == null) ||
                                  ((property.DirectValue is string) && ((string) property.DirectValue == ""))))
                             {
-                                flag = true;
+                                sameValue = true;
                             }
                             else if (property.DirectValue != null)
                             {
-                                flag = property.DirectValue.Equals(a);
+                                sameValue = property.DirectValue.Equals(modelValue);
                             }
                             // For LinkTitle, the model value wins when the two differ. Because the
                             // model value is written back onto itself, no real change happens.
-                            if (property.Name == "LinkTitle" && flag == false)
+                            if (property.Name == "LinkTitle" && sameValue == false)
                             {
-                                property.DirectValue = a;
+                                property.DirectValue = modelValue;
                             }
 
-                            if (!flag)
+                            if (!sameValue)
                             {
                                 folder.SetPropertyValue(key, property.DirectValue);
                             }
