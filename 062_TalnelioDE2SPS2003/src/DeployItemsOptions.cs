@@ -2181,15 +2181,15 @@ namespace Talnelio.DE2.SPS2003
                                 {
                                     bool allAreCommonListTemplates =
                                         childrenValues.TrueForAll(
-                                            obj => obj is Int64 &&
-                                                       ((Int64) obj == 0 ||
-                                                        (Int64) obj == 136 ||
-                                                        (Int64) obj == 144 ||
-                                                        (Int64) obj == 145));
+                                            value => value is Int64 &&
+                                                       ((Int64) value == 0 ||
+                                                        (Int64) value == 136 ||
+                                                        (Int64) value == 144 ||
+                                                        (Int64) value == 145));
 
                                     bool allAreCommonDocLibraryTemplates =
                                         childrenValues.TrueForAll(
-                                            obj => obj is Int64 && ((Int64) obj == 1 || (Int64) obj == 140));
+                                            value => value is Int64 && ((Int64) value == 1 || (Int64) value == 140));
 
                                     if (allAreCommonListTemplates)
                                     {
@@ -2403,15 +2403,15 @@ namespace Talnelio.DE2.SPS2003
                                 {
                                     bool allAreCommonListTemplates =
                                         childrenValues.TrueForAll(
-                                            obj => obj is Int64 &&
-                                                       ((Int64) obj == 0 ||
-                                                        (Int64) obj == 136 ||
-                                                        (Int64) obj == 144 ||
-                                                        (Int64) obj == 145));
+                                            value => value is Int64 &&
+                                                       ((Int64) value == 0 ||
+                                                        (Int64) value == 136 ||
+                                                        (Int64) value == 144 ||
+                                                        (Int64) value == 145));
 
                                     bool allAreCommonDocLibraryTemplates =
                                         childrenValues.TrueForAll(
-                                            obj => obj is Int64 && ((Int64) obj == 1 || (Int64) obj == 140));
+                                            value => value is Int64 && ((Int64) value == 1 || (Int64) value == 140));
 
                                     if (allAreCommonListTemplates)
                                     {
@@ -4051,9 +4051,9 @@ namespace Talnelio.DE2.SPS2003
                     name = sourceGroup.Name;
                 else
                 {
-                    int num = 1;
+                    int counter = 1;
                     while (uniqueNames.Contains(name))
-                        name = initialName + " " + num++;
+                        name = initialName + " " + counter++;
                 }
 
                 // Display names are made unique in the same way, but only the name is returned.

@@ -242,16 +242,16 @@ namespace Talnelio.DE2.SPS2003
 
 			if (item.Name != null)
 			{
-				InfoItem item2;
-				_nameToChild.TryGetValue(GetNameForHash(item.Name), out item2);
+				InfoItem sameName;
+				_nameToChild.TryGetValue(GetNameForHash(item.Name), out sameName);
 
 				// A name clash only blocks the add when some non-deleted version in the chain has
 				// the same version number as the new item.
-				while (item2 != null)
+				while (sameName != null)
 				{
-					if (item.Version == item2.Version && !item.IsDeleted && !item2.IsDeleted)
+					if (item.Version == sameName.Version && !item.IsDeleted && !sameName.IsDeleted)
 						return false;
-					item2 = item2.PrevVersion;
+					sameName = sameName.PrevVersion;
 				}
 			}
 

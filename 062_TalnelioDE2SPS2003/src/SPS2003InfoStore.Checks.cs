@@ -472,7 +472,7 @@ namespace Talnelio.DE2.SPS2003
                 }
                 if (!IsDeploying)
                 {
-                    SPS2003BaseList list1 = item as SPS2003BaseList;
+                    SPS2003BaseList itemList = item as SPS2003BaseList;
                     List<InfoItemProperty> cols = new List<InfoItemProperty>(((SPS2003BaseList)item).ChildrenPropertySet);
                     // Only visible lookups to another list are checked. Those marked as internal
                     // lookups are skipped.
@@ -482,16 +482,16 @@ namespace Talnelio.DE2.SPS2003
                         string webId = property.GetIdOfWebLookingAt();
                         Guid webGuid = Utils.IsGuid(webId) ? new Guid(webId) : Guid.Empty;
                         string listId = property.IdOfListLookingAt;
-                        SPS2003BaseList lst;
+                        SPS2003BaseList lookupList;
                         // A target of "self", or one matching the list's own Guid, points to this
                         // list.
-                        if (string.Compare(listId, "self", true) == 0 || (Utils.IsGuid(listId) && listId.Equals(list1.Guid)))
+                        if (string.Compare(listId, "self", true) == 0 || (Utils.IsGuid(listId) && listId.Equals(itemList.Guid)))
                         {
-                            lst = list1;
+                            lookupList = itemList;
                         }
                         else
                         {
-                            SPS2003Site web = LookupUtils.GetMatchingWebLookingAt(list1.GetParentSite().GetRootSite() as SPS2003RootWss, webGuid, listId);
+                            SPS2003Site web = LookupUtils.GetMatchingWebLookingAt(itemList.GetParentSite().GetRootSite() as SPS2003RootWss, webGuid, listId);
                             if (web == null)
                             {
                                 result.AppendLine(string.Format("Could not find the list to which the lookup property '{0}' points to.", property.Name));
@@ -499,16 +499,16 @@ namespace Talnelio.DE2.SPS2003
                                 // remaining lookups are not checked.
                                 break;
                             }
-                            lst = LookupUtils.GetMatchingListLookingAt(web, listId);
+                            lookupList = LookupUtils.GetMatchingListLookingAt(web, listId);
                         }
 
-                        if (lst == null)
+                        if (lookupList == null)
                         {
                             result.AppendLine(string.Format("Could not find the list to which the lookup property '{0}' points to.", property.Name));
                             break;
                         }
                         string propertyLookingAtName = property.PropertyLookingAt;
-                        var avaliableProperties = GetAvaliableShowFieldForLookupList(lst, list1, null);
+                        var avaliableProperties = GetAvaliableShowFieldForLookupList(lookupList, itemList, null);
                         bool _lookupProperty = false;
                         foreach (SPS2003InfoItemProperty availableProperty in avaliableProperties)
                         {
@@ -528,17 +528,17 @@ namespace Talnelio.DE2.SPS2003
                         // The message depends on whether the field exists in the target list but
                         // can't be looked up, or doesn't exist there at all.
                         if (!_lookupProperty)
-                            if (lst.ChildrenPropertySet[propertyLookingAtName] != null)
+                            if (lookupList.ChildrenPropertySet[propertyLookingAtName] != null)
                                 result.Append(
                                     string.Format(
                                     " The lookup property '{0}' points to property '{1}' of list '{2}' which is not valid. The property '{1}' cannot be looked up."
-                                    , property.Name, propertyLookingAtName, lst.Url));
+                                    , property.Name, propertyLookingAtName, lookupList.Url));
 
                             else
                                 result.Append(
                                      string.Format(
                                        "Could not find the property '{0}' in list '{1}' to which the lookup property '{2}' points to."
-                                       , propertyLookingAtName, lst.Url, property.Name));
+                                       , propertyLookingAtName, lookupList.Url, property.Name));
 
                     }
                 }

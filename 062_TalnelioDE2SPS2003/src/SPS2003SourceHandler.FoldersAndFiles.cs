@@ -125,22 +125,22 @@ namespace Talnelio.DE2.SPS2003
 								return false;
                             }
 
-							object obj;
+							object targetValue;
 							if (_targetFieldToCheckForDuplicates == "Name")
 							{
-								obj = child.Name;
+								targetValue = child.Name;
 							}
 							else
 							{
-								obj = child.Properties[_targetFieldToCheckForDuplicates];
-								if (obj == null || (obj is string && string.IsNullOrEmpty(obj.ToString())))
+								targetValue = child.Properties[_targetFieldToCheckForDuplicates];
+								if (targetValue == null || (targetValue is string && string.IsNullOrEmpty(targetValue.ToString())))
 								{
-									obj = child.Name;
+									targetValue = child.Name;
 								}
 							}
 							// The match is case-insensitive, so "Docs" and "docs" count as the
 							// same folder.
-							return string.Compare(sourceItemVal.ToString(), obj.ToString(), true) == 0;
+							return string.Compare(sourceItemVal.ToString(), targetValue.ToString(), true) == 0;
 						});
 
 						if(f == null)

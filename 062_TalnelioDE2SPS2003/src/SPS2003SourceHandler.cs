@@ -324,10 +324,10 @@ namespace Talnelio.DE2.SPS2003
                     while (ancestor != null && !(ancestor is SPS2003Site))
                         ancestor = ancestor.Parent;
 
-                    var item1 = ancestor as SPS2003Site;
-                    if (!foundSecuredItems.Contains(item1))
+                    var site = ancestor as SPS2003Site;
+                    if (!foundSecuredItems.Contains(site))
                     {
-                        foundSecuredItems.Add(item1);
+                        foundSecuredItems.Add(site);
                     }
                 }
                 // When no site was found, the fallback order is: the nearest non-inheriting site

@@ -189,11 +189,11 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            foreach (string str2 in blockedExtensions)
+            foreach (string extension in blockedExtensions)
             {
                 // Extensions may be given with or without a dot; "exe" and ".exe" both match
                 // "name.exe".
-                string value = str2.StartsWith(".") ? str2 : "." + str2;
+                string value = extension.StartsWith(".") ? extension : "." + extension;
                 if (destName.EndsWith(value, StringComparison.CurrentCultureIgnoreCase))
                 {
                     res += "_";
@@ -238,7 +238,7 @@ namespace Talnelio.DE2.SPS2003
             }
 
             StringBuilder builder = new StringBuilder();
-            bool flag = false;
+            bool hasIllegalChar = false;
             char[] invalidChars = SPSFolderInvalidCharacters;
             foreach (char c in file)
             {
@@ -246,7 +246,7 @@ namespace Talnelio.DE2.SPS2003
                 // alongside the configured set.
                 if (c < ' ' || Array.IndexOf(invalidChars, c) >= 0)
                 {
-                    flag = true;
+                    hasIllegalChar = true;
 
                     if (mapping != null) builder.Append(mapping.GetMapping(c));
                     else builder.Append('_');
@@ -257,7 +257,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
 
-            if (flag)
+            if (hasIllegalChar)
             {
                 if (error != null) error += "\r\nFolder name contains illegal character.";
                 else error = "Folder name contains illegal character.";

@@ -2790,10 +2790,10 @@ namespace Talnelio.DE2.SPS2003
 							TzSPWebPartCollection wsProperties = _contentsManager.GetPageWebParts(managerSiteUrl, newSPS2003File.Url, listId, managerSiteUrl, string.Empty, out errorMessage);
 							if (errorMessage != null)
 							{
-								foreach (string item1 in errorMessage)
+								foreach (string message in errorMessage)
 								{
-									Log.WriteLine(LogLevel.Error, LogName, item1);
-									base.ExecutionReport.AddEntry(ExecutionReportEntryType.Error, item1);
+									Log.WriteLine(LogLevel.Error, LogName, message);
+									base.ExecutionReport.AddEntry(ExecutionReportEntryType.Error, message);
 								}
 							}
 							if (wsProperties != null && wsProperties.Count > 0)

@@ -479,15 +479,15 @@ namespace Talnelio.DE2.SPS2003.Security
                     //we add all of the site security entities that are not yet in availableEntities
                     for (int i = 0; i < sitecoll.Count; i++)
                     {
-                        SecurityEntity item1 = sitecoll[i];
-                        if (item1.Uid != null)
+                        SecurityEntity siteEntity = sitecoll[i];
+                        if (siteEntity.Uid != null)
                         {
                             // Site entities replace store entities with the same Uid.
-                            availableEntities[item1.Uid] = item1;
+                            availableEntities[siteEntity.Uid] = siteEntity;
                         }
                         else
                         {
-                            newEntities.Add(item1);
+                            newEntities.Add(siteEntity);
                         }
                     }
                 }

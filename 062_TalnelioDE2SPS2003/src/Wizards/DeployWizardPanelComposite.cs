@@ -825,14 +825,14 @@ namespace Talnelio.DE2.SPS2003.Wizards
 						documentsNode.Tag = true;
 					}
 
-					string text2;
-					text2 = itemOptions.FlatDeploy
+					string documentsText;
+					documentsText = itemOptions.FlatDeploy
 								? "All Documents"
 								: "Documents";
 
-					if (documentsNode.Text != text2)
+					if (documentsNode.Text != documentsText)
 					{
-						documentsNode.Text = text2;
+						documentsNode.Text = documentsText;
 					}
 
 					SetNodeImage(documentsNode,

@@ -782,7 +782,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 }
                 else if ((nodeToDelete.Tag is MembershipProvider) && ((MembershipProvidersToRead != null) && MembershipProvidersToRead.Any<string>()))
                 {
-                    List<string> list2 = MembershipProvidersToRead.ToList<string>();
+                    List<string> providers = MembershipProvidersToRead.ToList<string>();
                     int providerIndex = Array.FindIndex<string>(MembershipProvidersToRead, x => x == ((MembershipProvider)nodeToDelete.Tag).Name);
                     if (providerIndex < 0)
                     {
@@ -791,9 +791,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     }
                     if (providerIndex >= 0)
                     {
-                        list2.RemoveAt(providerIndex);
+                        providers.RemoveAt(providerIndex);
                     }
-                    MembershipProvidersToRead = list2.ToArray();
+                    MembershipProvidersToRead = providers.ToArray();
                 }
                 else if ((nodeToDelete.Tag is TrustedDomainInfo) && (DomainList != null))
                 {

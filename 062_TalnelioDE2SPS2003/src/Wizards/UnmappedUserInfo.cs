@@ -41,9 +41,9 @@ namespace Talnelio.DE2.SPS2003.Wizards
             {
                 for (int i = 0; i < src.Count; i++)
                 {
-                    ListViewItem item1 = new ListViewItem(src[i]);
-                    item1.SubItems.Add(tgt[i]);
-                    this.listView1.Items.Add(item1);
+                    ListViewItem row = new ListViewItem(src[i]);
+                    row.SubItems.Add(tgt[i]);
+                    this.listView1.Items.Add(row);
                 }
             }
             else

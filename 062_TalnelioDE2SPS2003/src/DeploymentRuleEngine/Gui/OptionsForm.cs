@@ -154,16 +154,16 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
             if( badPaths.Keys.Count > 0 )
             {
                 StringBuilder badPathsStr = new StringBuilder( "The following paths were not considered when loading rule sets:\n" );
-                int num = 0;
+                int pathCount = 0;
                 foreach( var bp in badPaths )
                 {
-                    if( num < 10 )
+                    if( pathCount < 10 )
                         badPathsStr.AppendFormat( "  '{0}' - {1}\n", bp.Key, bp.Value );
-                    else if( num == 10 )
+                    else if( pathCount == 10 )
                         badPathsStr.Append( "..." );
                     else
                         break;
-                    num++;
+                    pathCount++;
                 }
 
                 // The box is shown only when the saved result for this key is not None.
@@ -271,16 +271,16 @@ namespace Talnelio.DE2.SPS2003.DeploymentRuleEngine.Gui
             if( badPaths.Keys.Count > 0 )
             {
                 StringBuilder badPathsStr = new StringBuilder( "The following paths were not considered when loading rule sets:\n" );
-                int num = 0;
+                int pathCount = 0;
                 foreach( var bp in badPaths )
                 {
-                    if( num < 10)
+                    if( pathCount < 10)
                         badPathsStr.AppendFormat( "  '{0}' - {1}\n", bp.Key, bp.Value );
-                    else if(num == 10)
+                    else if(pathCount == 10)
                         badPathsStr.Append( "..." );
                     else
                         break;
-                    num++;
+                    pathCount++;
                 }
 
                 if( System.Windows.Forms.DialogResult.None != MessageBoxManager.Instance.GetSavedResult( "RuleEngine.PathsToRemove" ) )
