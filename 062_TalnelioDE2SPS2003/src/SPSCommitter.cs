@@ -207,12 +207,10 @@ namespace Talnelio.DE2.SPS2003
                 InfoStore.CommitReport.AddItem("Update property set", null, cmd.Item, "", true);
             }
 
-            #region bugfix 22534
 
             // Every property handled in the loop is passed to the default view hook.
             AddPropertiesToDefaultView(managerList, managerProperties);
 
-            #endregion
 
             return succeeded;
         }
@@ -948,7 +946,7 @@ namespace Talnelio.DE2.SPS2003
                         }
                         if (oldList != null)
                         {
-                            #region sp2010 - "bugfix" old behaviour to copy views over (spstzupg-497)
+                            #region sp2010 - "bugfix" old behaviour to copy views over
                             // For the Delete and RemoveAddedRemovedExisting view options, the
                             // model's views are pushed onto the target list.
                             if (oldList.HandleViewsOption == ListHandleViews.Delete || oldList.HandleViewsOption == ListHandleViews.RemoveAddedRemovedExisting)
@@ -1100,12 +1098,10 @@ namespace Talnelio.DE2.SPS2003
                 // and the field ID copy below depend on them.
                 string[] newlyCreatedListProperties = (_contentManager as SPSContentsManager).GetAllNewlyAddedListProperties();
 
-                #region bugfix 22534
                 if (newlyCreatedListProperties.Length > 0)
                 {
                     AddPropertiesToDefaultView(managerList, managerList.Properties);
                 }
-                #endregion
 
                 foreach (Property managerProperty in managerList.Properties)
                 {
@@ -1308,7 +1304,6 @@ namespace Talnelio.DE2.SPS2003
                 return false;
             }
 
-            #region bugfix 22534
             try
             {
                 AddPropertiesToDefaultView(managerList, managerList.Properties);
@@ -1317,7 +1312,6 @@ namespace Talnelio.DE2.SPS2003
             {
                 Log.WriteLine(LogLevel.Error, LogName, "Failed adding properties to default view of the list '{0}'.", list, ex);
             }
-            #endregion
 
             var item = cmd.SourceList;
             if (item != null)
@@ -2711,9 +2705,7 @@ namespace Talnelio.DE2.SPS2003
                 }
             }
             
-            #region bugfix 22534
             AddPropertiesToDefaultView(managerList, properties);
-            #endregion
 
             return updated;
         }
