@@ -237,10 +237,10 @@ namespace Talnelio.DE2.SPS2003
 
 			if (dbCommand == null)
 			{
-				string s = string.Format("SELECT {1} FROM {0} WHERE {2} = @optionKey",
+				string sql = string.Format("SELECT {1} FROM {0} WHERE {2} = @optionKey",
 					_sps2003OptionsTable, _sps2003OptionIdColumn, _sps2003OptionKeyColumn);
 
-				dbCommand = DbBoundary.CreateDataCommand(s);
+				dbCommand = DbBoundary.CreateDataCommand(sql);
 
 				dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_sps2003OptionKeyColumn, "@optionKey"));
 
@@ -260,10 +260,10 @@ namespace Talnelio.DE2.SPS2003
 
 				if (deleteCommand == null)
 				{
-					string s = string.Format("DELETE FROM {0} WHERE {1} = @id",
+					string sql = string.Format("DELETE FROM {0} WHERE {1} = @id",
 						_sps2003OptionsTable, _sps2003OptionIdColumn);
 
-					deleteCommand = DbBoundary.CreateDataCommand(s);
+					deleteCommand = DbBoundary.CreateDataCommand(sql);
 
 					deleteCommand.Parameters.Add(DbBoundary.CreateDataParameter(_sps2003OptionIdColumn, "@id"));
 
@@ -290,10 +290,10 @@ namespace Talnelio.DE2.SPS2003
 
 			if (dbCommand == null)
 			{
-				string s = string.Format("INSERT INTO {0} ({1}, {2}) VALUES ( @optionKey, @optionValue )",
+				string sql = string.Format("INSERT INTO {0} ({1}, {2}) VALUES ( @optionKey, @optionValue )",
 					_sps2003OptionsTable, _sps2003OptionKeyColumn, _sps2003OptionValueColumn);
 
-				dbCommand = DbBoundary.CreateDataCommand(s);
+				dbCommand = DbBoundary.CreateDataCommand(sql);
 
 				dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_sps2003OptionKeyColumn, "@optionKey"));
 				dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_sps2003OptionValueColumn, "@optionValue"));
@@ -318,10 +318,10 @@ namespace Talnelio.DE2.SPS2003
 
 			if (dbCommand == null)
 			{
-				string s = string.Format("SELECT * FROM {0} WHERE {1} = @optionKey",
+				string sql = string.Format("SELECT * FROM {0} WHERE {1} = @optionKey",
 					_sps2003OptionsTable, _sps2003OptionKeyColumn);
 
-				dbCommand = DbBoundary.CreateDataCommand(s);
+				dbCommand = DbBoundary.CreateDataCommand(sql);
 
 				dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_sps2003OptionKeyColumn, "@optionKey"));
 
@@ -350,10 +350,10 @@ namespace Talnelio.DE2.SPS2003
 
 			if (dbCommand == null)
 			{
-				string s = string.Format("SELECT * FROM {0} WHERE {1} = @optionKey",
+				string sql = string.Format("SELECT * FROM {0} WHERE {1} = @optionKey",
 					_sps2003OptionsTable, _sps2003OptionKeyColumn);
 
-				dbCommand = DbBoundary.CreateDataCommand(s);
+				dbCommand = DbBoundary.CreateDataCommand(sql);
 
 				dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_sps2003OptionKeyColumn, "@optionKey"));
 
@@ -393,10 +393,10 @@ namespace Talnelio.DE2.SPS2003
 
 				if (dbCommand == null)
 				{
-					string s = string.Format("INSERT INTO {0} ({1}, {2}) VALUES ( @location, @xmlConfig )",
+					string sql = string.Format("INSERT INTO {0} ({1}, {2}) VALUES ( @location, @xmlConfig )",
 											 _networkConfigurationTable, _networkConfigurationInfoStoreLocationColumn, _networkConfigurationXmlConfigColumn);
 
-					dbCommand = DbBoundary.CreateDataCommand(s);
+					dbCommand = DbBoundary.CreateDataCommand(sql);
 
 					dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_networkConfigurationInfoStoreLocationColumn, "@location"));
 					dbCommand.Parameters.Add(DbBoundary.CreateDataParameter(_networkConfigurationXmlConfigColumn, "@xmlConfig"));

@@ -313,7 +313,7 @@ namespace Talnelio.DE2.SPS2003
 
 				// Non-group entities store 0 as owner. A group whose owner id is still 0 is fixed
 				// up after the inserts.
-				int o = (entity is SPGroup) ? (entity as SPGroup).Owner.Id : 0;
+				int groupOwnerId = (entity is SPGroup) ? (entity as SPGroup).Owner.Id : 0;
 
 				// Note, email and the site collection admin flag are filled only for SharePoint
 				// users, and stay null or false for other entities.
@@ -374,7 +374,7 @@ namespace Talnelio.DE2.SPS2003
 					DbBoundary.SetDataParameterValue(dataCommand, "@description", (entity is Group) ? (entity as Group).Description : string.Empty);
 					DbBoundary.SetDataParameterValue(dataCommand, "@note", note);
 					DbBoundary.SetDataParameterValue(dataCommand, "@isSiteCollectionAdmin", isSiteCollectionAdmin);
-					DbBoundary.SetDataParameterValue(dataCommand, "@spGroupOwner", o);
+					DbBoundary.SetDataParameterValue(dataCommand, "@spGroupOwner", groupOwnerId);
 					dataCommand.ExecuteNonQuery();
 
 					int id;
@@ -409,7 +409,7 @@ namespace Talnelio.DE2.SPS2003
 				// Groups whose owner id was 0 when inserted are updated in a second pass below,
 				// after every insert in this batch has run. By then an owner saved in the same
 				// batch has its identity id.
-				if ((entity is SPGroup) && (o == 0))
+				if ((entity is SPGroup) && (groupOwnerId == 0))
 				{
 					spGroupCollection.Add(entity as SPGroup);
 				}
@@ -514,7 +514,7 @@ namespace Talnelio.DE2.SPS2003
 
 					// The owner id is written as currently known. Unlike inserts, there is no
 					// second pass for owners.
-					int o = (entity is SPGroup) ? (entity as SPGroup).Owner.Id : 0;
+					int groupOwnerId = (entity is SPGroup) ? (entity as SPGroup).Owner.Id : 0;
 
 					if (entity is SPUser)
 					{
@@ -565,7 +565,7 @@ namespace Talnelio.DE2.SPS2003
 					DbBoundary.SetDataParameterValue(dataCommand, "@eMail", eMail);
 					DbBoundary.SetDataParameterValue(dataCommand, "@description", (entity is Group) ? (entity as Group).Description : string.Empty);
 					DbBoundary.SetDataParameterValue(dataCommand, "@userNote", note);
-					DbBoundary.SetDataParameterValue(dataCommand, "@spGroupOwner", o);
+					DbBoundary.SetDataParameterValue(dataCommand, "@spGroupOwner", groupOwnerId);
 					// A modified entity keeps its row and records its deletion state in the
 					// IsDeleted flag.
 					DbBoundary.SetDataParameterValue(dataCommand, "@isDeleted", entity.IsDeleted);

@@ -48,7 +48,7 @@ namespace Talnelio.DE2.SPS2003
         {
             get
             {
-                bool b = true;
+                bool enabled = true;
 
                 if (CommandManager.GetRunningCommands(typeof(StopConnectToSPS2003Command),
                                                       typeof(DisconnectFromSharePointCommand),
@@ -67,18 +67,18 @@ namespace Talnelio.DE2.SPS2003
 
                     if (reloadedItem == null)
                     {
-                        b = false;
+                        enabled = false;
                     }
                     else
                     {
-                        b = reloadedItem is SPS2003VirtualServer || reloadedItem is SPS2003Site ||
+                        enabled = reloadedItem is SPS2003VirtualServer || reloadedItem is SPS2003Site ||
                             reloadedItem is SPS2003BaseList;
                     }
                 }
 
                 // A stop is offered only while the store is reading, not loading, and a connect or
                 // reload command is running.
-                return b &&
+                return enabled &&
                     InfoStore.IsReading &&
                     !InfoStore.IsLoading &&
                      commands.Length != 0;
