@@ -817,8 +817,7 @@ namespace Talnelio.DE2.SPS2003
 
         public static Talnelio.Common.SPS2003Handler.VirtualServer GetVirtualServerManager(SPS2003VirtualServer vs)
         {
-            Talnelio.Common.SPS2003Handler.VirtualServer result = new Talnelio.Common.SPS2003Handler.VirtualServer(vs.Guid, vs.Url);
-            return result;
+            return new Talnelio.Common.SPS2003Handler.VirtualServer(vs.Guid, vs.Url);
         }
 
         public static void ClearListManagerCache()

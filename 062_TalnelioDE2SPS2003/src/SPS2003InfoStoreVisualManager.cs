@@ -448,8 +448,7 @@ namespace Talnelio.DE2.SPS2003
         }
         public override string GetItemTreeToolTip(InfoItem item)
         {
-            string text = GetItemToolTip(item);
-            return text;
+            return GetItemToolTip(item);
         }
 
         public override string GetItemGridToolTip(InfoItem item)

@@ -23,8 +23,7 @@ namespace Talnelio.DE2.SPS2003
         {
             get
             {
-                string status = _isFinished ? "Migration DB records cleared successfully" : "Clearing Item's Migration DB records";
-                return status;
+                return _isFinished ? "Migration DB records cleared successfully" : "Clearing Item's Migration DB records";
             }
         }
 

@@ -70,8 +70,7 @@ namespace Talnelio.DE2.SPS2003
             get
             {
 
-                IList<Type> commands = new List<Type>(new Type[] { typeof(DeleteItemCommand), typeof(DeployToSPSCommand) });
-                return commands;
+                return new List<Type>(new Type[] { typeof(DeleteItemCommand), typeof(DeployToSPSCommand) });
             }
         }
         protected override bool ConcreteEnabled

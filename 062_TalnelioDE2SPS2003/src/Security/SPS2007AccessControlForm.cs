@@ -634,8 +634,7 @@ namespace Talnelio.DE2.SPS2003.Security {
             if (limitedAccess == null) {
                 throw new DEUnexpectedException("limitedAccess not found");
             }
-            var roles = new List<SecurityRole> { limitedAccess };
-            return roles;
+            return new List<SecurityRole> { limitedAccess };
         }
 
         protected void ModifySecurityEntity(SecurityEntity entity, bool select) {
