@@ -261,7 +261,7 @@ namespace Talnelio.DE2.SPS2003
       this._areaName = properties[2].ToString();
       this._guid = properties[3].ToString();
       // The temporary URL is rebuilt from the stored GUID to match the one used at creation.
-      this._areaUrl = ((SPS2003Area)_targetArea).Url + "/tmp_url_" + this._guid;
+      this._areaUrl = _targetArea.Url + "/tmp_url_" + this._guid;
 
       foreach (InfoItem item in this._targetArea)
       {

@@ -432,11 +432,11 @@ namespace Talnelio.DE2.SPS2003 {
                            foreach (PropertyMapping propertyMapping in oiPropertyMappings) {
                               PropertyMapping pmMapper =
                                   infoStore.GetPropertyMapper(propertyMapping.SourceSet,
-                                                              (InfoItemPropertySet)children);
+                                                              children);
                               if (pmMapper == null) {
                                  pmMapper =
                                      infoStore.CreateDefaultPropertyMapping(propertyMapping.SourceSet,
-                                                                            (InfoItemPropertySet)children);
+                                                                            children);
                               }
                               foreach (PropertyPair pair in pmMapper.Pairs) {
                                  pmMapper.Remove(pair);
@@ -501,7 +501,7 @@ namespace Talnelio.DE2.SPS2003 {
                   baseList.OldGuid = Guid.NewGuid();
                   _newWss.InfoStore.AddPropertiesMapper(propMap);
                   if (baseList.SourceXml != null) {
-                     SourceXmlGenerator newXmlGen = (SourceXmlGenerator)baseList.SourceXml;
+                     SourceXmlGenerator newXmlGen = baseList.SourceXml;
                      newXmlGen.RelatedPropertyMapping = generateProperties;
                      _newWss.AddValueToPropertyBagListInfo(baseList.OldGuid, newXmlGen);
                   }

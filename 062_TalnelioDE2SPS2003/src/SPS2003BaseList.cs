@@ -717,7 +717,7 @@ namespace Talnelio.DE2.SPS2003
             }
             set
             {
-                _contentTypesId = ((List<string>)value);
+                _contentTypesId = value;
             }
         }
 
@@ -729,7 +729,7 @@ namespace Talnelio.DE2.SPS2003
             }
             set
             {
-                _contentTypeOrder = (List<string>)value;
+                _contentTypeOrder = value;
             }
         }
 

@@ -639,7 +639,7 @@ namespace Talnelio.DE2.SPS2003
 					listCreationParams,
 					listCreationParams.baseType,
 					listServerTemplate);
-				((SPS2003BaseList)list).ContentTypesId = contentTypes;
+				list.ContentTypesId = contentTypes;
 				if (listEtypeValue == typeof(SPS2003ListTemplate).Name)
 				{
 					((SPS2003ListTemplate)list).RelativePath = relativePath;
@@ -659,8 +659,8 @@ namespace Talnelio.DE2.SPS2003
 			((InfoItem)list).Id = currentListId;
 			LoadItemContentTypes(list);
 			list.ManagerXml = managerXml;
-			((SPS2003BaseList)list).MultipleDataList = multipleDataList;
-			((SPS2003BaseList)list).FeatureScope = featureScope;
+			list.MultipleDataList = multipleDataList;
+			list.FeatureScope = featureScope;
 
 			_idToList.Add(currentListId, list);
 

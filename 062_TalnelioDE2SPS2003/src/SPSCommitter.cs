@@ -2206,7 +2206,7 @@ namespace Talnelio.DE2.SPS2003
             // ancestor.
             while (!(parent is SPS2003Site))
             {
-                parent = (CompositeInfoItem) parent.Parent;
+                parent = parent.Parent;
             }
 
             bool res;
@@ -2248,7 +2248,7 @@ namespace Talnelio.DE2.SPS2003
             CompositeInfoItem parent = file.Parent;
             while (!(parent is SPS2003Site))
             {
-                parent = (CompositeInfoItem) parent.Parent;
+                parent = parent.Parent;
             }
 
             bool res;
@@ -2488,7 +2488,7 @@ namespace Talnelio.DE2.SPS2003
 
             try
             {
-                ListItem fileManager = (ListItem)SPS2003Converter.GetFileManager(file);
+                ListItem fileManager = SPS2003Converter.GetFileManager(file);
                 fileManager.Name = cmd.OldName;
                 fileManager.Url = file.Parent.Url + InfoStore.UrlSeparator + cmd.OldName;
                 bool result = _contentManager.RenameFile(fileManager, cmd.NewName);
@@ -2619,7 +2619,7 @@ namespace Talnelio.DE2.SPS2003
 
                 if (infoItemProperty.IsLookupProperty)
                 {
-                    LookupUtils.TryUpdateLookupProperty((SPS2003BaseList)cmd.List, infoItemProperty);
+                    LookupUtils.TryUpdateLookupProperty(cmd.List, infoItemProperty);
                 }
                 Property managerProperty = SPS2003Converter.CreatePropertyFromInfoItemProperty(infoItemProperty);
                 managerProperties.Add(managerProperty);

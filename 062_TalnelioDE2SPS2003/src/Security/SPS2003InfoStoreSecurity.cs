@@ -481,7 +481,7 @@ namespace Talnelio.DE2.SPS2003.Security
 
 					// to solve this situation, we must remember to add this user (unless if he is a member of 
 					// any role) to at least the reader role upon linking him in the alist's acl.
-					foreach (var role in (List<SPRole>)(GetSiteSPRoles((SPS2003Site)aclSite)))
+					foreach (var role in (List<SPRole>)(GetSiteSPRoles(aclSite)))
 					{
 						if (role.Type == SPRoleType.Reader)
 						{

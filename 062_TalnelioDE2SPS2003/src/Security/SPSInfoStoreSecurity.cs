@@ -2058,7 +2058,7 @@ namespace Talnelio.DE2.SPS2003.Security
             // Must build the key exactly as GetDefaultSecurityGroups does, using DisplayName for
             // the title; otherwise nothing would be cleared. The LCID entry is left in place, but
             // a hit also needs a members entry, so removing that is enough to force a rebuild.
-            var groupKey = (Options.OptionAddSiteNameToGroups ? "1" : "0") + "|" + ((InfoItem) composite).DisplayName + "|" + ((InfoItem) composite).Url;
+            var groupKey = (Options.OptionAddSiteNameToGroups ? "1" : "0") + "|" + composite.DisplayName + "|" + composite.Url;
 
             if (_siteMembersCreated.ContainsKey(groupKey))
             {
