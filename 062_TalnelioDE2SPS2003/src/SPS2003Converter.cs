@@ -691,7 +691,7 @@ namespace Talnelio.DE2.SPS2003
             // UniqueID and ExistingItemID here.
             if (file.InfoStore.InfoStoreType == InfoStoreType.SPSAreaList)
             {
-                if (listFile.BaseType == 3) // Discussion
+                if (listFile.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard) // Discussion
                 {
                     fileManager =
                         new Talnelio.Common.SPS2003Handler.DiscussionItem(file.Name,
@@ -715,7 +715,7 @@ namespace Talnelio.DE2.SPS2003
             }
             else
             {
-                if (listFile.BaseType == 3) // Discussion
+                if (listFile.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard) // Discussion
                 {
                     fileManager =
                         new Talnelio.Common.SPS2003Handler.MOSSDiscussionItem(file.Name,

@@ -118,7 +118,7 @@ namespace Talnelio.DE2.SPS2003
             // A physical file is attached only when the target list is not a document library
             // (BaseType 1); its name is cleaned and gets an alternative extension if its own is
             // blocked.
-            if (deploySource is IPhysicalFile && !string.IsNullOrEmpty((deploySource as IPhysicalFile).PhysicalPath) && list.BaseType != 1) // Document Library
+            if (deploySource is IPhysicalFile && !string.IsNullOrEmpty((deploySource as IPhysicalFile).PhysicalPath) && list.BaseType != (int)SPBaseType.DocumentLibrary) // Document Library
                 result.AddAttachment(
                     new FileDetails(
                         SPS2003SourceHandler.AppendAlternativeExtensionToBlockedExtension(folder, folder.InfoStore.GetValidSPSFileName(deploySource.DisplayName, SPSUtils.IsSitePage(folder, typeof(SPS2003DocumentLibrary)))), (deploySource as IPhysicalFile).PhysicalPath));
@@ -231,7 +231,7 @@ namespace Talnelio.DE2.SPS2003
                  property.Type == PropertyType.Currency || property.Type == PropertyType.DateTime || property.Type == PropertyType.AdministrationOnly)
             {
                 // Location defaults apply only inside document libraries (BaseType 1).
-                if (this.GetParentList().BaseType == 1) // Document Library
+                if (this.GetParentList().BaseType == (int)SPBaseType.DocumentLibrary) // Document Library
                 {
                     string propertyName = property.Name;
                     var sourceProperty = property.InfoItemPropertySet.GetPropertyByName(propertyName);
@@ -676,7 +676,7 @@ namespace Talnelio.DE2.SPS2003
 
                 // Document library items keep the base display name; other lists prefer Title,
                 // then Objective for server template 207.
-                if (baseList is SPS2003List && baseList.BaseType == 1) // Document library
+                if (baseList is SPS2003List && baseList.BaseType == (int)SPBaseType.DocumentLibrary) // Document library
 					return base.DisplayName;
 
                 if (baseList is SPS2003List && !string.IsNullOrEmpty(this.Title))
@@ -839,12 +839,12 @@ namespace Talnelio.DE2.SPS2003
 
 		public bool IsDocument
 		{
-            get { return this.GetParentList().BaseType == 1; } // Document Library
+            get { return this.GetParentList().BaseType == (int)SPBaseType.DocumentLibrary; } // Document Library
 		}
 
 		public override bool IsDataItem
 		{
-            get { return !(this.GetParentList().BaseType == 1); } // Document Library
+            get { return !(this.GetParentList().BaseType == (int)SPBaseType.DocumentLibrary); } // Document Library
 		}
 
 		public bool IsMajorVersion

@@ -856,11 +856,11 @@ namespace Talnelio.DE2.SPS2003
 			InfoItemPropertySet propertiesSource;
 			// Only document libraries (101) and picture libraries (109) get default columns copied
 			// in; any other template returns the set with no properties at all.
-			if (serverTemplate == 101) // Document library
+			if (serverTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary) // Document library
 			{
 				propertiesSource = DefaultDocumentLibraryChildrenPropertySet;
 			}
-			else if (serverTemplate == 109) // Picture library
+			else if (serverTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary) // Picture library
 			{
 				propertiesSource = DefaultImageLibraryChildrenPropertySet;
 			}

@@ -42,7 +42,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 if (!(item is SPS2003BaseList)) continue;
                 SPS2003BaseList list = (SPS2003BaseList)item;
-                if (list.IsHidden || list.BaseType != 1) continue;
+                if (list.IsHidden || list.BaseType != (int)SPBaseType.DocumentLibrary) continue;
                 switch (list.ServerTemplate)
                 {
                     case 130:
@@ -60,7 +60,7 @@ namespace Talnelio.DE2.SPS2003
                         // backup list seen earlier is ignored.
                         goto end;
                     default:
-                        if (otherList == null && list.BaseType == 1) // this is a "normal" list, save it as a backup
+                        if (otherList == null && list.BaseType == (int)SPBaseType.DocumentLibrary) // this is a "normal" list, save it as a backup
                             otherList = list;
                         break;
                 }

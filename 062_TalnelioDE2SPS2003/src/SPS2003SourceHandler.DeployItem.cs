@@ -785,7 +785,7 @@ namespace Talnelio.DE2.SPS2003
                 // A generic custom list (server template 100) that contains an Event content type
                 // never receives views. Any error while reading the content types is ignored, and
                 // the configured option stays in effect.
-                if (targetList.ServerTemplate == 100) //CustomList(Generic List)
+                if (targetList.ServerTemplate == (int)SPListTemplateType.GenericList) //CustomList(Generic List)
                 {
                     if (targetList.ContentTypeOrder.Contains("Event"))
                         handleViewsOption = Talnelio.Common.HandleViews.DoNotMigrate;

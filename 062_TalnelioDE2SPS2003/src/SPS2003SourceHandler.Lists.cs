@@ -213,7 +213,7 @@ namespace Talnelio.DE2.SPS2003
 
 				// Server template 101 is the document library and 109 the picture library; both
 				// have their own creation path and skip the lookup and content-type steps below.
-				if (template.ServerTemplate == 101)
+				if (template.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary)
 				{   //Document library
 					return CreateNewDocLib(composite, targetSite, options, template.PropertySet);
 				}

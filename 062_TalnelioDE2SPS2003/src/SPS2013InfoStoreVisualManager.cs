@@ -272,7 +272,7 @@ namespace Talnelio.DE2.SPS2003
 					// issues icon.
 					if (spsList.ServerTemplate == 108 ||
 					spsList.BaseType == 3) return _discussionListIconIndex;
-					if (spsList.ServerTemplate == 1100) return _issuesListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.IssueTracking) return _issuesListIconIndex;
 					if (spsList.ServerTemplate == 103) return _linksListIconIndex;
 					if (spsList.ServerTemplate == 109) return _pictureLibraryIconIndex;
 					if (spsList.ServerTemplate == 150) return _projectTasksListIconIndex;
@@ -296,10 +296,10 @@ namespace Talnelio.DE2.SPS2003
 
 
 					// These lines run only when no template ID above matched.
-					if (spsList.BaseType == 1) return _documentLibraryIconIndex;
-					if (spsList.BaseType == 3) return _discussionListIconIndex;
-					if (spsList.BaseType == 5) return _issuesListIconIndex;
-					if (spsList.BaseType == 4) return _surveyIconIndex;
+					if (spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary) return _documentLibraryIconIndex;
+					if (spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard) return _discussionListIconIndex;
+					if (spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue) return _issuesListIconIndex;
+					if (spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey) return _surveyIconIndex;
 					// A list that matches nothing here drops through to the folder test and then
 					// to the type lookup. That lookup gives the custom-list icon to any
 					// SPS2003BaseList subtype other than the document and image library types.

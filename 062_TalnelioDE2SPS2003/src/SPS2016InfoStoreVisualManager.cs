@@ -390,7 +390,7 @@ namespace Talnelio.DE2.SPS2003
                         return _discussionListIconIndex;
                     }
 
-                    if (list.BaseType == 5/*BaseType.Issue*/)
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue)
                     {
                         return _issuesListIconIndex;
                     }
