@@ -1341,7 +1341,7 @@ namespace Talnelio.Common
 
 
         /// <summary>
-        /// Removes invalid XML chars from a specified string (like \0, etc (for exception#3132)).
+        /// Removes invalid XML chars from a specified string (like \0, etc).
         /// </summary>
         /// <param name="text">The text.</param>
         /// <returns>The original object, with removed invalid chars</returns>
