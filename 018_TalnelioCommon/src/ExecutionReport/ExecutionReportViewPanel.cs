@@ -382,17 +382,17 @@ namespace Talnelio.Common.ExecutionReport
                 this.InjectFromXmlFile(Utils.GetErrorExplanations());
             }
             List<string> source = new List<string>();
-            foreach (int num in vec)
+            foreach (int code in vec)
             {
-                if (!this._parsed_xml_by_code_dic.ContainsKey(num))
+                if (!this._parsed_xml_by_code_dic.ContainsKey(code))
                 {
                     continue;
                 }
-                for (int i = 0; i < this._parsed_xml_by_code_dic[num].Length; i++)
+                for (int i = 0; i < this._parsed_xml_by_code_dic[code].Length; i++)
                 {
-                    if (!string.IsNullOrEmpty(this._parsed_xml_by_code_dic[num][i]) && !source.Contains(this._parsed_xml_by_code_dic[num][i]))
+                    if (!string.IsNullOrEmpty(this._parsed_xml_by_code_dic[code][i]) && !source.Contains(this._parsed_xml_by_code_dic[code][i]))
                     {
-                        source.Add(this._parsed_xml_by_code_dic[num][i]);
+                        source.Add(this._parsed_xml_by_code_dic[code][i]);
                     }
                 }
             }
@@ -414,16 +414,16 @@ namespace Talnelio.Common.ExecutionReport
             {
                 // GetErrorGroupKey returns -1 when nothing matches. That only finds an explanation
                 // if the table holds code -1.
-                int num2 = this.GetErrorGroupKey(description);
-                if (!this._parsed_xml_by_code_dic.ContainsKey(num2))
+                int code = this.GetErrorGroupKey(description);
+                if (!this._parsed_xml_by_code_dic.ContainsKey(code))
                 {
                     continue;
                 }
-                for (int j = 0; j < this._parsed_xml_by_code_dic[num2].Length; j++)
+                for (int j = 0; j < this._parsed_xml_by_code_dic[code].Length; j++)
                 {
-                    if (!string.IsNullOrEmpty(this._parsed_xml_by_code_dic[num2][j]) && !list.Contains(this._parsed_xml_by_code_dic[num2][j]))
+                    if (!string.IsNullOrEmpty(this._parsed_xml_by_code_dic[code][j]) && !list.Contains(this._parsed_xml_by_code_dic[code][j]))
                     {
-                        list.Add(this._parsed_xml_by_code_dic[num2][j]);
+                        list.Add(this._parsed_xml_by_code_dic[code][j]);
                     }
                 }
             }
@@ -462,14 +462,14 @@ namespace Talnelio.Common.ExecutionReport
             {
                 return;
             }
-            foreach (XmlNode node2 in node.ChildNodes)
+            foreach (XmlNode childNode in node.ChildNodes)
             {
-                string[] array;
+                string[] explanationLines;
                 int result = -1;
                 // Each child must have a Code attribute and at least one child node. A code that
                 // does not parse is skipped, and a repeated code overwrites the earlier one.
-                bool success = int.TryParse(node2.Attributes["Code"].Value, out result);
-                string text = node2.ChildNodes[0].InnerText;
+                bool success = int.TryParse(childNode.Attributes["Code"].Value, out result);
+                string text = childNode.ChildNodes[0].InnerText;
                 // These are verbatim strings, so the two-character escape sequences are removed,
                 // not real line breaks.
                 while (text.Contains(@"\r"))
@@ -485,20 +485,20 @@ namespace Talnelio.Common.ExecutionReport
                 // Otherwise the whole text is one explanation line.
                 if (text.Contains(@"\|"))
                 {
-                    string[] array2 = text.Split(StringSplits.NewLine);
-                    array = new string[array2.Length];
-                    for (int j = 0; j < array2.Length; j++)
+                    string[] parts = text.Split(StringSplits.NewLine);
+                    explanationLines = new string[parts.Length];
+                    for (int j = 0; j < parts.Length; j++)
                     {
-                        array[j] = array2[j].Trim();
+                        explanationLines[j] = parts[j].Trim();
                     }
                 }
                 else
                 {
-                    array = new string[] { text };
+                    explanationLines = new string[] { text };
                 }
                 if (success)
                 {
-                    this._parsed_xml_by_code_dic[result] = array;
+                    this._parsed_xml_by_code_dic[result] = explanationLines;
                 }
             }
         }
@@ -508,11 +508,11 @@ namespace Talnelio.Common.ExecutionReport
             // The table is rebuilt on every call. Unlike InjectFromXmlFile, a null node is not
             // handled here.
             this._compiled_regex_to_code_dic = new Dictionary<Regex, int>();
-            foreach (XmlNode node2 in node.ChildNodes)
+            foreach (XmlNode childNode in node.ChildNodes)
             {
-                int num = -1;
-                string parameterName = node2.Attributes["ExceptionType"].Value;
-                string inputText = node2.ChildNodes[0].InnerText;
+                int errorCode = -1;
+                string parameterName = childNode.Attributes["ExceptionType"].Value;
+                string inputText = childNode.ChildNodes[0].InnerText;
                 // Escaping comes first, so literal text in the message cannot act as regex syntax.
                 // Escape turns a placeholder such as $USERNAME$ into \$USERNAME\$, which is the
                 // form the replacements below search for.
@@ -533,9 +533,9 @@ namespace Talnelio.Common.ExecutionReport
                 
                 // The regex is built before the code is checked, and it is dropped if the code
                 // does not parse.
-                if (int.TryParse(node2.Attributes["Code"].Value, out num))
+                if (int.TryParse(childNode.Attributes["Code"].Value, out errorCode))
                 {
-                    this._compiled_regex_to_code_dic[regex] = num;
+                    this._compiled_regex_to_code_dic[regex] = errorCode;
                 }
             }
         }
@@ -594,12 +594,12 @@ namespace Talnelio.Common.ExecutionReport
             // Two slots are reserved per distinct key: a display line followed by a blank line.
             // The description-only key has no display line, so its slots stay null.
             string[] strArray = new string[source.Count * 2];
-            int num = 0;
+            int index = 0;
             foreach (KeyValuePair<string, string> pair in parameters)
             {
-                strArray[num] = pair.Value;
-                strArray[++num] = string.Empty;
-                num++;
+                strArray[index] = pair.Value;
+                strArray[++index] = string.Empty;
+                index++;
             }
             this.textBoxDetail.Lines = strArray;
             return source;
@@ -852,51 +852,51 @@ namespace Talnelio.Common.ExecutionReport
                     entry = this._listViewData[e.ItemIndex];
                 }
 
-                string str;
-                int num;
-                // num indexes imageListView. Image 0 is not used for any entry type here.
+                string typeText;
+                int imageIndex;
+                // imageIndex indexes imageListView. Image 0 is not used for any entry type here.
                 switch (entry.EntryType)
                 {
                     case ExecutionReportEntryType.Info:
-                        str = "Info";
-                        num = 1;
+                        typeText = "Info";
+                        imageIndex = 1;
                         break;
 
                     case ExecutionReportEntryType.Warning:
-                        str = "Warning";
-                        num = 2;
+                        typeText = "Warning";
+                        imageIndex = 2;
                         break;
 
                     case ExecutionReportEntryType.Error:
-                        str = "Error";
-                        num = 3;
+                        typeText = "Error";
+                        imageIndex = 3;
                         break;
 
                     case ExecutionReportEntryType.Fatal:
-                        str = "Fatal";
-                        num = 4;
+                        typeText = "Fatal";
+                        imageIndex = 4;
                         break;
 
                     case ExecutionReportEntryType.Success:
-                        str = "Success";
-                        num = 5;
+                        typeText = "Success";
+                        imageIndex = 5;
                         break;
 
                     case ExecutionReportEntryType.Pause:
-                        str = "Pause";
-                        num = 6;
+                        typeText = "Pause";
+                        imageIndex = 6;
                         break;
 
                     case ExecutionReportEntryType.Resume:
-                        str = "Resume";
-                        num = 7;
+                        typeText = "Resume";
+                        imageIndex = 7;
                         break;
 
                     // An unknown type returns without setting e.Item.
                     default:
                         return;
                 }
-                e.Item = new ListViewItem(new string[] { str, entry.Description }, num);
+                e.Item = new ListViewItem(new string[] { typeText, entry.Description }, imageIndex);
             }
             catch
             {
