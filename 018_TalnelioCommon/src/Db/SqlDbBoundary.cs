@@ -216,7 +216,7 @@ namespace Talnelio.Common.Db
             }
 
             string connection_tmpl = string.Format(CONN_TMPL, database, server);
-            bool flag = false;
+            bool opened = false;
             string connax;
             // With a user name, the suffix without user data is tried first, then two forms that
             // put the user and password into the string.
@@ -224,24 +224,24 @@ namespace Talnelio.Common.Db
             {
                 connax = connection_tmpl + df.bxy(103234);
                 if (OpenSqlConnection(connax))
-                    flag = true;
+                    opened = true;
                 else
                     Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
-                if (!flag)
+                if (!opened)
                 {
                     var uspwd = string.Format(df.bxy(103221), user, password);
                     connax = connection_tmpl + uspwd;
                     if (OpenSqlConnection(connax))
-                        flag = true;
+                        opened = true;
                     else
                         Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
                 }
-                if (!flag)
+                if (!opened)
                 {
                     var uspwd = string.Format(df.bxy(103212), user, password);
                     connax = connection_tmpl + uspwd;
                     if (OpenSqlConnection(connax))
-                        flag = true;
+                        opened = true;
                     else
                         Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
                 }
@@ -251,12 +251,12 @@ namespace Talnelio.Common.Db
                 // Without a user name only the suffix without user data is tried.
                 connax = connection_tmpl + df.bxy(103234);
                 if (OpenSqlConnection(connax))
-                    flag = true;
+                    opened = true;
                 else
                     Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
             }
 
-            if (flag)
+            if (opened)
             {
                 cache = _connectionStringCache;
                 lock (cache)
@@ -341,9 +341,9 @@ namespace Talnelio.Common.Db
                 sqlCommand.Transaction = (SqlTransaction)_transactionStack.Peek();
             }
 
-            bool flag = false;
+            bool succeeded = false;
             int numTries = 0;
-            while (!flag)
+            while (!succeeded)
             {
                 try
                 {
@@ -352,7 +352,7 @@ namespace Talnelio.Common.Db
                     // instance.
                     lock (this)
                         new SqlDataAdapter(sqlCommand).Fill(dataSet);
-                    flag = true;
+                    succeeded = true;
                     if (numTries > 0)
                         Log.WriteLine(this, df.bxy(103055), Utils.GetNumericOrderText(numTries));
                     return dataSet;
@@ -393,16 +393,16 @@ namespace Talnelio.Common.Db
                     sqlCommand = new SqlCommand(select.ToString(), _connection, (SqlTransaction)_transactionStack.Peek());
                 }
 
-                bool flag = false;
+                bool succeeded = false;
                 int numTries = 0;
-                while (!flag)
+                while (!succeeded)
                 {
                     try
                     {
                         SqlDataAdapter adapter = new SqlDataAdapter(sqlCommand);
                         lock (this) 
                             ds = Fill(adapter, ds, destTableName);
-                        flag = true;
+                        succeeded = true;
                         if (numTries > 0)
                             Log.WriteLine(this, df.bxy(103055), Utils.GetNumericOrderText(numTries));
                         return ds;
@@ -452,9 +452,9 @@ namespace Talnelio.Common.Db
                     sqlCommand = new SqlCommand(queries, _connection, (SqlTransaction)_transactionStack.Peek());
                 }
 
-                bool flag = false;
+                bool succeeded = false;
                 int numTries = 0;
-                while (!flag)
+                while (!succeeded)
                 {
                     try
                     {
@@ -463,7 +463,7 @@ namespace Talnelio.Common.Db
 
                         lock (this)
                             adapter.Fill(dataSet);
-                        flag = true;
+                        succeeded = true;
                         if (numTries > 0)
                             Log.WriteLine(this, df.bxy(103055), Utils.GetNumericOrderText(numTries));
                         return dataSet;
@@ -718,8 +718,8 @@ namespace Talnelio.Common.Db
                 // there is one attempt fewer: with 4 retries, 4 attempts waiting 2 + 3 + 5
                 // seconds.
                 int numTries = 1;
-                bool flag = false;
-                while (!flag) {
+                bool connected = false;
+                while (!connected) {
                     try {
                         lock(this) {
                             if (_connection == null)
@@ -736,7 +736,7 @@ namespace Talnelio.Common.Db
                         }
                         if (numTries > 1)
                             Log.WriteLine(this, df.bxy(102658), Utils.GetNumericOrderText(numTries));
-                        flag = true;
+                        connected = true;
                     } catch (Exception ex) {
                         if (RetriesExhausted(ref numTries, df.bxy(102615), Utils.GetNumericOrderText(numTries), ex))
                             throw ex;
