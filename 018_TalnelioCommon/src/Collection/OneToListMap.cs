@@ -252,8 +252,8 @@ namespace Talnelio.Common.Collection
         private List<TValue> GetListForKey(TKey key)
         {
             List<TValue> output;
-            bool flag = m_Map.TryGetValue(key, out output);
-            if (!flag)
+            bool found = m_Map.TryGetValue(key, out output);
+            if (!found)
             {
                 // The numeric fallback runs only for int or long keys on a non-empty map. Its
                 // result is not returned: the method still returns null when the exact lookup
@@ -400,7 +400,7 @@ namespace Talnelio.Common.Collection
 
                 // Sized from Count, which is the number of keys, so there is one entry per key.
                 items = new OneToListMap<T2, T3>.DebuggerKVP[data.Count];
-                int num = 0;
+                int index = 0;
                 using (var enumerator = data.m_Map.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
@@ -408,7 +408,7 @@ namespace Talnelio.Common.Collection
                         KeyValuePair<T2, List<T3>> kvp = enumerator.Current;
                         // Values are copied to arrays, so the debugger view is a snapshot taken
                         // when it is built.
-                        items[num++] = new OneToListMap<T2, T3>.DebuggerKVP(kvp.Key, kvp.Value.ToArray());
+                        items[index++] = new OneToListMap<T2, T3>.DebuggerKVP(kvp.Key, kvp.Value.ToArray());
                     }
                 }
             }

@@ -66,10 +66,10 @@ namespace Talnelio.Common.Sys
 				string text = string.Empty;
 				for (int i = 0; i < subKeyNames.Length; i++)
 				{
-					string text2 = subKeyNames[i];
-					if (text2.StartsWith(df.bxy(25802)) && text2.CompareTo(text) > 0)
+					string keyName = subKeyNames[i];
+					if (keyName.StartsWith(df.bxy(25802)) && keyName.CompareTo(text) > 0)
 					{
-						text = text2;
+						text = keyName;
 					}
 				}
 				if (text.StartsWith(df.bxy(25802)))

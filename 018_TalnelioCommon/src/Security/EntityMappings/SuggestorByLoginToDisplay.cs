@@ -49,19 +49,19 @@ namespace Talnelio.Common.Security.EntityMappings
 
             // The key is the text after the first slash. For example, "DOMAIN\JSmith" gives
             // "jsmith", which matches a display name of "JSmith".
-            int num = entity.Name.IndexOfAny(charsToSplit);
+            int slashIndex = entity.Name.IndexOfAny(charsToSplit);
 
             string bykey;
 
             // With no slash, the whole name is used, with the same prefix handling as AddEntity so
             // that both sides build keys alike.
-            if (0 > num)
+            if (0 > slashIndex)
             {
                 bykey = entity.Name.StartsWith("UpnUser:") ? entity.Name.Substring(8).ToLower() : entity.Name.ToLower();
             }
             else
             {
-                bykey = entity.Name.Substring(num + 1).ToLower();
+                bykey = entity.Name.Substring(slashIndex + 1).ToLower();
             }
 
             // A name with no indexed display name yields an empty sequence.
