@@ -302,11 +302,11 @@ namespace Talnelio.Common.EcmExporter
                             var intVal = Convert.ToInt64(itemValue);
                             if (values.Condition == ConditionOperator.Between)
                             {
-                                long num1 = Convert.ToInt64(filterProcessesValues.GetValue(0));
-                                long num2 = Convert.ToInt64(filterProcessesValues.GetValue(1));
+                                long lowerBound = Convert.ToInt64(filterProcessesValues.GetValue(0));
+                                long upperBound = Convert.ToInt64(filterProcessesValues.GetValue(1));
                                 // Exclusive, and the bounds are not swapped: 5 is not between 5
                                 // and 10, and nothing is between 10 and 5.
-                                if (num1 < intVal && intVal < num2)
+                                if (lowerBound < intVal && intVal < upperBound)
                                 {
                                     break;
                                 }
@@ -343,10 +343,10 @@ namespace Talnelio.Common.EcmExporter
                             var floatVal = (double)itemValue;
                             if (values.Condition == ConditionOperator.Between)
                             {
-                                double num1 = (double)filterProcessesValues.GetValue(0);
-                                double num2 = (double)filterProcessesValues.GetValue(1);
+                                double lowerBound = (double)filterProcessesValues.GetValue(0);
+                                double upperBound = (double)filterProcessesValues.GetValue(1);
                                 // Exclusive bounds, not swapped, as for integers.
-                                if (num1 < floatVal && floatVal < num2)
+                                if (lowerBound < floatVal && floatVal < upperBound)
                                 {
                                     break;
                                 }
@@ -583,11 +583,11 @@ namespace Talnelio.Common.EcmExporter
                              */
                             if (values.Condition == ConditionOperator.Between)
                             {
-                                var num1 = (string)filterProcessesValues.GetValue(0);
-                                var num2 = (string)filterProcessesValues.GetValue(1);
+                                var lowerBound = (string)filterProcessesValues.GetValue(0);
+                                var upperBound = (string)filterProcessesValues.GetValue(1);
                                 // Exclusive, culture-sensitive string ordering, with bounds not
                                 // swapped.
-                                if (str.CompareTo(num1) > 0 && str.CompareTo(num2) < 0)
+                                if (str.CompareTo(lowerBound) > 0 && str.CompareTo(upperBound) < 0)
                                 {
                                     break;
                                 }
@@ -676,11 +676,11 @@ namespace Talnelio.Common.EcmExporter
                                     returnValue = true;
 
                                     // Could be multiple properties names delimitted by semi colon ';'
-                                    var str2 = str.Split(';');
+                                    var propertyNames = str.Split(';');
 
-                                    for(var i = 0; i < str2.Length; i++)
+                                    for(var i = 0; i < propertyNames.Length; i++)
                                     {
-                                        var s = str2[i];
+                                        var s = propertyNames[i];
                                         if(string.IsNullOrEmpty(s) == false)
                                         {
                                             foreach(string conditionVal2 in filterProcessesValues)

@@ -1548,12 +1548,12 @@ namespace Talnelio.Common.EcmExporterWizard
                     }
 
                     // Each member is checked and cascaded through CheckBoxes. Setting
-                    // node3.Checked here re-enters this handler with action Unknown, so that call
+                    // selectedNode.Checked here re-enters this handler with action Unknown, so that call
                     // skips the block above.
-                    foreach (TreeNode node3 in this.parents)
+                    foreach (TreeNode selectedNode in this.parents)
                     {
-                        node3.Checked = true;
-                        this.CheckBoxes(node3, node3.Checked);
+                        selectedNode.Checked = true;
+                        this.CheckBoxes(selectedNode, selectedNode.Checked);
                     }
 
                     this.oneRoot = false;
@@ -1574,10 +1574,10 @@ namespace Talnelio.Common.EcmExporterWizard
                         this.parents.Add(e.Node);
                     }
 
-                    foreach (TreeNode node2 in this.parents)
+                    foreach (TreeNode selectedNode in this.parents)
                     {
-                        node2.Checked = false;
-                        this.CheckBoxes(node2, node2.Checked);
+                        selectedNode.Checked = false;
+                        this.CheckBoxes(selectedNode, selectedNode.Checked);
                     }
 
                     this.oneRoot = true;
@@ -1961,18 +1961,18 @@ namespace Talnelio.Common.EcmExporterWizard
                 return true;
             }
 
-            bool flag = false;
+            bool found = false;
             TreeNode node = childNode;
             // This walks up from the child one parent at a time. It returns true when parentNode
             // is the same node as the child or any ancestor of it, and false once the walk passes
             // the root.
-            while (!flag && node != null)
+            while (!found && node != null)
             {
                 node = node.Parent;
-                flag = node == parentNode;
+                found = node == parentNode;
             }
 
-            return flag;
+            return found;
         }
 
         /// <summary>

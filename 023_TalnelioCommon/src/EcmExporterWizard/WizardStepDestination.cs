@@ -73,13 +73,13 @@ namespace Talnelio.Common.EcmExporterWizard
                 // directory already exist. need to add number to directory name
                 if (Directory.Exists(DestinationFolder))
                 {
-                    int num = 0;
+                    int suffixNumber = 0;
 
                     // add numbers to the end of the sting till program find a not used number.
                     do
                     {
-                        num++;
-                        DestinationFolder += num.ToString();
+                        suffixNumber++;
+                        DestinationFolder += suffixNumber.ToString();
                     } while (Directory.Exists(DestinationFolder));
                 }
 
