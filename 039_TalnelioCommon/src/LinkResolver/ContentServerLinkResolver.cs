@@ -16,31 +16,31 @@ namespace Talnelio.Common.LinkResolver
         /// </summary>
         private string CorrectContentServerHyperlink(string contentServerHyperlinkPath)
         {
-            string str = string.Empty;
+            string hostPrefix = string.Empty;
             Uri uri;
-            string[] strArray = contentServerHyperlinkPath.Split(new[] { "DOCID=\"" }, StringSplitOptions.None);
-            int num = (from p in strArray
+            string[] docIdParts = contentServerHyperlinkPath.Split(new[] { "DOCID=\"" }, StringSplitOptions.None);
+            int partCount = (from p in docIdParts
                        select p).Count<string>();
             // A count of two means "DOCID=\"" occurs exactly once.
-            if (num == 2)
+            if (partCount == 2)
             {
                 if (!contentServerHyperlinkPath.Contains(@"\\"))
                 {
                     return contentServerHyperlinkPath;
                 }
 
-                str = string.Empty;
+                hostPrefix = string.Empty;
                 // Only absolute URIs contribute a host prefix. For relative paths the prefix stays
                 // empty.
                 uri = new Uri(contentServerHyperlinkPath, UriKind.RelativeOrAbsolute);
                 if (uri.IsAbsoluteUri)
                 {
-                    str = uri.DnsSafeHost + "/";
+                    hostPrefix = uri.DnsSafeHost + "/";
                 }
                 // Takes the text between the first "\\" and the next "=\"", and then appends the
                 // text after DOCID="".
-                string str2 = contentServerHyperlinkPath.Split(new[] { @"\\" }, StringSplitOptions.None)[1].Split(new[] { "=\"" }, StringSplitOptions.None)[0];
-                contentServerHyperlinkPath = str + str2 + "/" + strArray[1];
+                string pathPart = contentServerHyperlinkPath.Split(new[] { @"\\" }, StringSplitOptions.None)[1].Split(new[] { "=\"" }, StringSplitOptions.None)[0];
+                contentServerHyperlinkPath = hostPrefix + pathPart + "/" + docIdParts[1];
                 return contentServerHyperlinkPath;
             }
 
@@ -49,20 +49,20 @@ namespace Talnelio.Common.LinkResolver
                 return contentServerHyperlinkPath;
             }
 
-            var strArray2 = contentServerHyperlinkPath.Split(new[] { "#" }, StringSplitOptions.None);
-            string str4 = strArray2[1];
+            var hashParts = contentServerHyperlinkPath.Split(new[] { "#" }, StringSplitOptions.None);
+            string fragmentText = hashParts[1];
             // "__c=" is tested before "_c=" because it contains "_c=". In both cases only the
             // fragment text before the marker is kept.
-            if (str4.Contains("__c="))
+            if (fragmentText.Contains("__c="))
             {
-                contentServerHyperlinkPath = str4.Split(new[] { "__c=" }, StringSplitOptions.None)[0];
+                contentServerHyperlinkPath = fragmentText.Split(new[] { "__c=" }, StringSplitOptions.None)[0];
                 return contentServerHyperlinkPath;
             }
             // If the fragment has neither marker, the whole original href is returned, not just
             // the fragment.
-            if (str4.Contains("_c="))
+            if (fragmentText.Contains("_c="))
             {
-                contentServerHyperlinkPath = str4.Split(new[] { "_c=" }, StringSplitOptions.None)[0];
+                contentServerHyperlinkPath = fragmentText.Split(new[] { "_c=" }, StringSplitOptions.None)[0];
             }
             return contentServerHyperlinkPath;
         }

@@ -19,11 +19,11 @@ namespace Talnelio.Common.LinkResolver
                     {
                         // If sourceItemUrl has no '/', Substring(-1) throws. The error is logged
                         // and the href is looked up unchanged.
-                        String str = sourceItemUrl.Substring(sourceItemUrl.LastIndexOf('/'));
-                        if (sourceHref.Contains(str))
+                        String lastSegment = sourceItemUrl.Substring(sourceItemUrl.LastIndexOf('/'));
+                        if (sourceHref.Contains(lastSegment))
                         {
-                            String str2 = sourceHref.Substring(sourceHref.IndexOf(str) + str.Length);
-                            split[0] = sourceItemUrl.TrimEnd(new[] { '/' }) + "/" + str2.TrimStart(new[] { '/' });
+                            String relativePath = sourceHref.Substring(sourceHref.IndexOf(lastSegment) + lastSegment.Length);
+                            split[0] = sourceItemUrl.TrimEnd(new[] { '/' }) + "/" + relativePath.TrimStart(new[] { '/' });
                         }
                     }
                     catch (Exception ex)
