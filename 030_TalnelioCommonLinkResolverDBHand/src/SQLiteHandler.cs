@@ -863,14 +863,14 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                             EcmType ecmType = LinkResolverUtils.TryGetEcmType(item.EcmType);
                             this.RegisterItem(ecmType, item.SourceItemId, item.TargetItemId, item.TargetParentId, item.IsLeafItem, null);
                         }
-                        catch (Exception ex1)
+                        catch (Exception itemException)
                         {
                             // Only the last failing item's exception is kept for the caller.
-                            errorInRegisterMethod = ex1;
-                            if (ex1.GetBaseException().GetType().Name == "SQLiteException")
+                            errorInRegisterMethod = itemException;
+                            if (itemException.GetBaseException().GetType().Name == "SQLiteException")
                             {
 
-                                System.Data.SQLite.SQLiteException sx = (System.Data.SQLite.SQLiteException)ex1.GetBaseException();
+                                System.Data.SQLite.SQLiteException sx = (System.Data.SQLite.SQLiteException)itemException.GetBaseException();
                                 // Only SQLite's busy code 5 with exactly this message stops the
                                 // retry loop. It then comes out of the outer catch wrapped as
                                 // "Error in RegisterItem method.". Every other error lets the loop
