@@ -238,8 +238,8 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
             // bytes give "1 2".
             for (Int32 i = 0; i < proppertyItem.Len; i += BYTEJUMP_SHORT)
             {
-                UInt16 num = BitConverter.ToUInt16(proppertyItem.Value, i);
-                retVal += num.ToString();
+                UInt16 value = BitConverter.ToUInt16(proppertyItem.Value, i);
+                retVal += value.ToString();
                 if (i + BYTEJUMP_SHORT < proppertyItem.Len)
                     retVal += " ";
             }
@@ -252,8 +252,8 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
             // Same layout as FormatTagShort with 4-byte unsigned values.
             for (Int32 i = 0; i < proppertyItem.Len; i += BYTEJUMP_LONG)
             {
-                UInt32 num = BitConverter.ToUInt32(proppertyItem.Value, i);
-                retVal += num.ToString();
+                UInt32 value = BitConverter.ToUInt32(proppertyItem.Value, i);
+                retVal += value.ToString();
                 if (i + BYTEJUMP_LONG < proppertyItem.Len)
                     retVal += " ";
             }
@@ -276,14 +276,14 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
                 }
                 else
                 {
-                    Double num;
+                    Double value;
                     // A zero denominator yields 0 instead of infinity; e.g. 1/3 prints as
                     // "0.33333" with DOUBLETYPE_FORMAT.
                     if (denominator == 0)
-                        num = 0;
+                        value = 0;
                     else
-                        num = (Double)numerator / (Double)denominator;
-                    retVal += num.ToString(DOUBLETYPE_FORMAT);
+                        value = (Double)numerator / (Double)denominator;
+                    retVal += value.ToString(DOUBLETYPE_FORMAT);
                 }
                 if (i + BYTEJUMP_RATIONAL < proppertyItem.Len)
                     retVal += " ";
@@ -302,8 +302,8 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
             // Signed 4-byte counterpart of FormatTagLong, so negative values keep their sign.
             for (Int32 i = 0; i < proppertyItem.Len; i += BYTEJUMP_SLONG)
             {
-                Int32 num = BitConverter.ToInt32(proppertyItem.Value, i);
-                retVal += num.ToString();
+                Int32 value = BitConverter.ToInt32(proppertyItem.Value, i);
+                retVal += value.ToString();
                 if (i + BYTEJUMP_SLONG < proppertyItem.Len)
                     retVal += " ";
             }
@@ -326,12 +326,12 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
                 }
                 else
                 {
-                    Double num;
+                    Double value;
                     if (denominator == 0)
-                        num = 0;
+                        value = 0;
                     else
-                        num = (Double)numerator / (Double)denominator;
-                    retVal += num.ToString(DOUBLETYPE_FORMAT);
+                        value = (Double)numerator / (Double)denominator;
+                    retVal += value.ToString(DOUBLETYPE_FORMAT);
                 }
                 if (i + BYTEJUMP_SRATIONAL < proppertyItem.Len)
                     retVal += " ";
