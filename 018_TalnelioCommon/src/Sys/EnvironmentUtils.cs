@@ -63,18 +63,18 @@ namespace Talnelio.Common.Sys
 				// Keeps the greatest matching name by string comparison, not numeric order, and
 				// returns the part after the prefix.
 				string[] subKeyNames = Registry.ClassesRoot.GetSubKeyNames();
-				string text = string.Empty;
+				string latestKeyName = string.Empty;
 				for (int i = 0; i < subKeyNames.Length; i++)
 				{
 					string keyName = subKeyNames[i];
-					if (keyName.StartsWith(df.bxy(25802)) && keyName.CompareTo(text) > 0)
+					if (keyName.StartsWith(df.bxy(25802)) && keyName.CompareTo(latestKeyName) > 0)
 					{
-						text = keyName;
+						latestKeyName = keyName;
 					}
 				}
-				if (text.StartsWith(df.bxy(25802)))
+				if (latestKeyName.StartsWith(df.bxy(25802)))
 				{
-					return text.Substring(df.bxy(25802).Length);
+					return latestKeyName.Substring(df.bxy(25802).Length);
 				}
 				// No matching key gives null, while a registry failure gives an empty string.
 				return null;
@@ -98,7 +98,7 @@ namespace Talnelio.Common.Sys
 		{
 			if (!OnWindows)
 				return Environment.Version.Major == 4;
-			string text;
+			string versionText;
 			try
 			{
 				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(df.bxy(25830)))
@@ -113,12 +113,12 @@ namespace Talnelio.Common.Sys
 					object value = registryKey.GetValue(df.bxy(27600));
 					if (value != null)
 					{
-						text = value.ToString();
-						if (!string.IsNullOrEmpty(text))
+						versionText = value.ToString();
+						if (!string.IsNullOrEmpty(versionText))
 						{
 							// A malformed version string throws here, and the method returns
 							// false.
-							Version version = new Version(text);
+							Version version = new Version(versionText);
 							return version.Major == 4;
 						}
 					}
@@ -141,7 +141,7 @@ namespace Talnelio.Common.Sys
 				return true;
 			try
 			{
-				string text;
+				string versionText;
 				// Reports .NET 3 only when DotNet2Installed also holds.
 				if (!DotNet2Installed())
 				{
@@ -156,10 +156,10 @@ namespace Talnelio.Common.Sys
 					object value = registryKey.GetValue(df.bxy(27600));
 					if (value != null)
 					{
-						text = value.ToString();
-						if (!string.IsNullOrEmpty(text))
+						versionText = value.ToString();
+						if (!string.IsNullOrEmpty(versionText))
 						{
-							Version version = new Version(text);
+							Version version = new Version(versionText);
 							return version.Major == 3;
 						}
 					}
@@ -180,7 +180,7 @@ namespace Talnelio.Common.Sys
 		{
 			if (!OnWindows)
 				return true;
-			string text;
+			string versionText;
 			try
 			{
 				using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(df.bxy(25726)))
@@ -194,10 +194,10 @@ namespace Talnelio.Common.Sys
 					object value = registryKey.GetValue(df.bxy(27600));
 					if (value != null)
 					{
-						text = value.ToString();
-						if (!string.IsNullOrEmpty(text))
+						versionText = value.ToString();
+						if (!string.IsNullOrEmpty(versionText))
 						{
-							Version version = new Version(text);
+							Version version = new Version(versionText);
 							return version.Major == 2;
 						}
 					}
