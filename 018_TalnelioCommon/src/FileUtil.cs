@@ -31,14 +31,14 @@ namespace Talnelio.Common
         {
             if (name.Length > maxLength)
             {
-                string str = isItemWithoutExtension ? string.Empty : Path.GetExtension(name);
+                string fileExtension = isItemWithoutExtension ? string.Empty : Path.GetExtension(name);
                 // When the extension alone fills maxLength, the name is cut to maxLength - 1 and
                 // the extension is lost. A maxLength of 0 throws here.
-                if (maxLength > str.Length)
+                if (maxLength > fileExtension.Length)
                 {
                     name = isItemWithoutExtension ? name : Path.GetFileNameWithoutExtension(name);
-                    name = name.Substring(0, maxLength - str.Length);
-                    name = name + str;
+                    name = name.Substring(0, maxLength - fileExtension.Length);
+                    name = name + fileExtension;
                     while (name.IndexOf("%") != -1)
                     {
                         name = name.Replace("%", "");
@@ -46,7 +46,7 @@ namespace Talnelio.Common
                 }
                 else
                 {
-                    Log.WriteLine(LogLevel.Normal, typeof(FileUtil), string.Format("Couldn't truncate '{0}' to max length {1}. Extension is: {2}", name, maxLength, str), new object[0]);
+                    Log.WriteLine(LogLevel.Normal, typeof(FileUtil), string.Format("Couldn't truncate '{0}' to max length {1}. Extension is: {2}", name, maxLength, fileExtension), new object[0]);
                     name = name.Substring(0, maxLength - 1);
                 }
             }

@@ -42,10 +42,10 @@ namespace Talnelio.Common
 			foreach (System.Configuration.SettingsProperty property in this.Properties)
 			{
 				// Indexer read, which loads the value lazily if needed.
-				object obj = this[property.Name];
+				object settingValue = this[property.Name];
 				// A value that is non-null and not taken from the property's default is kept.
 				// That user's own choice is never replaced by an older version's value.
-				if (obj != null && !this.PropertyValues[property.Name].UsingDefaultValue)
+				if (settingValue != null && !this.PropertyValues[property.Name].UsingDefaultValue)
 				{
 					continue;
 				}
@@ -53,8 +53,8 @@ namespace Talnelio.Common
 				// installed version. It yields null when there is none, for example on a first
 				// install.
 				// Mono's settings provider has no previous-version lookup; there it counts as none.
-				try { obj = this.GetPreviousVersion(property.Name); } catch (NotImplementedException) { obj = null; }
-				if (obj == null)
+				try { settingValue = this.GetPreviousVersion(property.Name); } catch (NotImplementedException) { settingValue = null; }
+				if (settingValue == null)
 				{
 					// No older value exists, so the current one (possibly the default) stays as it
 					// is.
@@ -62,7 +62,7 @@ namespace Talnelio.Common
 				}
 				// Setting through the indexer raises PropertyChanged, so each carried-over value
 				// is saved at once by SaveOnPropertyChanged.
-				this[property.Name] = obj;
+				this[property.Name] = settingValue;
 			}
 		}
 		/// <summary>

@@ -30,14 +30,14 @@ namespace Talnelio.Common.Security.EntityMappings
             }
 
             // Keys are lowercased here and in GetSuggestions, so matching ignores letter case.
-            string str = name.StartsWith("UpnUser:") ? name.Substring(8).ToLower() : name.ToLower();
+            string key = name.StartsWith("UpnUser:") ? name.Substring(8).ToLower() : name.ToLower();
 
-            if (!mapByNameToDisplay.ContainsKey(str))
+            if (!mapByNameToDisplay.ContainsKey(key))
             {
-                mapByNameToDisplay[str] = new SecurityEntityCollection(1);
+                mapByNameToDisplay[key] = new SecurityEntityCollection(1);
             }
 
-            mapByNameToDisplay[str].Add(entity);
+            mapByNameToDisplay[key].Add(entity);
         }
 
         public IEnumerable<SecurityEntity> GetSuggestions(SecurityEntity entity)
