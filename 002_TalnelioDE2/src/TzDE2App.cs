@@ -684,20 +684,20 @@ namespace Talnelio.DE2
           // MSXML and MDAC are Windows components; outside Windows no registry lists them.
           if (Environment.OSVersion.Platform != PlatformID.Win32NT)
             return null;
-          string str = "";
+          string missing = "";
           if (EnvironmentUtils.GetMSXMLVersion().CompareTo("4") < 0)
           {
-            str += "Microsoft XML (MSXML) version 4.0 or newer\n";
+            missing += "Microsoft XML (MSXML) version 4.0 or newer\n";
           }
           if (EnvironmentUtils.GetMDACVerstion().CompareTo("2.7") < 0)
           {
-            str += "Microsoft Data Access Components (MDAC) version 2.7 or newer\n";
+            missing += "Microsoft Data Access Components (MDAC) version 2.7 or newer\n";
           }
-          if (str.Length <= 0)
+          if (missing.Length <= 0)
           {
             return null;
           }
-          return str;
+          return missing;
         }
 
         static private void OnThreadException(object sender, ThreadExceptionEventArgs e)
