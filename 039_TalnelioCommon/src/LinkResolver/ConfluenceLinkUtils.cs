@@ -17,8 +17,8 @@ namespace Talnelio.Common.LinkResolver
                 return false;
             }
 
-            string str = link.ToLower().Replace('+', ' ').Replace(@"\", "/");
-            return str.Contains("<unreadable>") || str.EndsWith("home.aspx");
+            string normalizedLink = link.ToLower().Replace('+', ' ').Replace(@"\", "/");
+            return normalizedLink.Contains("<unreadable>") || normalizedLink.EndsWith("home.aspx");
         }
 
         public static bool TryConvertToSourceURL(string link, out string output)
