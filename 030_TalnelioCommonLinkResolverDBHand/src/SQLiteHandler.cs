@@ -435,7 +435,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                             {
                                 // Column 0 is the target url and column 1 the extra-data blob.
                                 var responseItem = new ResponseItem { TargetId = reader.GetValue(0) as string };
-                                var obj = reader.GetValue(1);
+                                var extraDataValue = reader.GetValue(1);
                                 ExtraData extraObj;
                                 // Extra data written by RegisterItem is UTF-8 XML. If XML reading
                                 // fails, or the column is not a byte array, the binary form is
@@ -444,13 +444,13 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                                 try
                                 {
                                     extraObj = LinkResolverUtils.DeserializeFromXml(
-                                        Encoding.UTF8.GetString((byte[])obj),
+                                        Encoding.UTF8.GetString((byte[])extraDataValue),
                                         typeof(ExtraData)) as ExtraData;
                                 }
                                 catch
                                 {
                                     extraObj =
-                                        LinkResolverUtils.DeserializeBinary(obj as byte[]) as ExtraData;
+                                        LinkResolverUtils.DeserializeBinary(extraDataValue as byte[]) as ExtraData;
                                 }
 
                                 // A row without readable extra data is still returned, only
