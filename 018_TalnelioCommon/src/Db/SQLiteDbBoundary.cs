@@ -501,8 +501,7 @@ namespace Talnelio.Common.Db
 
             try
             {
-                object res = cmd.ExecuteScalar();
-                return res;
+                return cmd.ExecuteScalar();
             }
             catch (Exception e)
             {

@@ -422,8 +422,7 @@ namespace Talnelio.Common.Db
 
 			try
 			{
-				object ret = cmd.ExecuteScalar();
-				return ret;
+				return cmd.ExecuteScalar();
 			}
 			catch (Exception ex)
 			{
@@ -446,8 +445,7 @@ namespace Talnelio.Common.Db
 
 			try
 			{
-				int num = cmd.ExecuteNonQuery();
-				return num;
+				return cmd.ExecuteNonQuery();
 			}
 			catch (Exception ex)
 			{

@@ -253,11 +253,10 @@ namespace Talnelio.Common.Security
             var displayName = XmlUtils.GetNodeAttrStr(node, "DisplayName", string.Empty);
             // Permissions are not rebuilt from XML, so a rebuilt role starts with an empty
             // permission set whatever Mask was saved.
-            var rol = new SecurityRole(name, description, builtIn)
+            return new SecurityRole(name, description, builtIn)
             {
                 DisplayName = string.IsNullOrEmpty(displayName) ? name : displayName
             };
-            return rol;
         }
         #endregion
     }
