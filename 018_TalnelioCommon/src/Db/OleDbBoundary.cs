@@ -257,7 +257,7 @@ namespace Talnelio.Common.Db
             cmd.Connection = _conn;
 
             if (_transactionStack.Count > 0)
-                cmd.Transaction = (IDbTransaction)_transactionStack.Peek();
+                cmd.Transaction = _transactionStack.Peek();
 
             return cmd;
         }
