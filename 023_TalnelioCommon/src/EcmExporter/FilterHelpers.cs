@@ -108,7 +108,7 @@ namespace Talnelio.Common.EcmExporter
                             }
                             else
                             {
-                                str = (string)itemValue.ToString();
+                                str = itemValue.ToString();
                             }
 
                             // Inclusion fails when the value is not in the list. Exclusion fails

@@ -289,14 +289,12 @@ namespace Talnelio.Common.EcmExporterWizard
 
         private static string FormatProperty(Property property)
         {
-            var text = property.Title + bi.arm(17571) + property.Id + bi.arm(17574);
-            return text;
+            return property.Title + bi.arm(17571) + property.Id + bi.arm(17574);
         }
 
         private static string FormatSpProperty(SpProperty property)
         {
-            var text = property.DisplayName + bi.arm(17571) + property.Name + bi.arm(17574);
-            return text;
+            return property.DisplayName + bi.arm(17571) + property.Name + bi.arm(17574);
         }
 
         /// <summary>
