@@ -130,8 +130,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers.Services
             string query = string.Format("DELETE FROM DeploymentListItemInfo WHERE IsLeafItem=1 AND LOWER(TargetParentUrl)={0} AND LOWER(TargetUrl) IN ({1})", AddParameter(command, "@ParentId", parentId), string.Join(",", AddParameters(command, "@TargetUrl", targetUrls)));
 
             command.CommandText = query;
-            int records = command.ExecuteNonQuery();
-            return records;
+            return command.ExecuteNonQuery();
         }
 
         /// <summary>
