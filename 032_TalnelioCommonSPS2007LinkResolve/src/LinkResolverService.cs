@@ -361,8 +361,7 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                     WebUrl = item.WebUrl
                 });
             // Writes to the primary database only. True means at least one row was inserted.
-            bool result = _dbHandler.Insert(items) > 0;
-            return result;
+            return _dbHandler.Insert(items) > 0;
         }
 
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
