@@ -212,8 +212,7 @@ namespace Talnelio.LinkResolver.Common.Logging
                 }
             }
 
-            string message = stringBuilder.ToString();
-            return message;
+            return stringBuilder.ToString();
         }
 
 
