@@ -149,7 +149,7 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 				IFILTER_FLAGS iflags = (IFILTER_FLAGS)0;
 
 				// init, 0 attribs
-				IFilterReturnCodes sc = (IFilterReturnCodes)iFilter.Init(_mFlags, cAttributes, IntPtr.Zero, ref iflags);
+				IFilterReturnCodes sc = iFilter.Init(_mFlags, cAttributes, IntPtr.Zero, ref iflags);
 				if (sc != IFilterReturnCodes.S_OK)
 				{
 					throw new TextFilterException(string.Format("IFilter initialization failed: {0}", Enum.GetName(sc.GetType(), sc)));

@@ -49,11 +49,11 @@ namespace Talnelio.Common.MetadataProvider.ImagePropertyProvider
                 using (var image = _image = Image.FromFile(_fileName))
                 {
 
-                    _properties.Add(new Property("height", "Height", PropertyType.Integer, "EXIF"), (Int32)_image.Height);
-                    _properties.Add(new Property("width", "Width", PropertyType.Integer, "EXIF"), (Int32)_image.Width);
+                    _properties.Add(new Property("height", "Height", PropertyType.Integer, "EXIF"), _image.Height);
+                    _properties.Add(new Property("width", "Width", PropertyType.Integer, "EXIF"), _image.Width);
                     // Resolution is stored as Single even though the property is declared Integer.
-                    _properties.Add(new Property("x-resolution", "X-Resolution", PropertyType.Integer, "EXIF"), (Single)_image.HorizontalResolution);
-                    _properties.Add(new Property("y-resolution", "Y-Resolution", PropertyType.Integer, "EXIF"), (Single)_image.VerticalResolution);
+                    _properties.Add(new Property("x-resolution", "X-Resolution", PropertyType.Integer, "EXIF"), _image.HorizontalResolution);
+                    _properties.Add(new Property("y-resolution", "Y-Resolution", PropertyType.Integer, "EXIF"), _image.VerticalResolution);
                     // Formats without page frames throw here; the frame count is then simply left
                     // out and reading goes on.
                     try

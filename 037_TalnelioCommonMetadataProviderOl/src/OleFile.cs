@@ -399,7 +399,7 @@ namespace Talnelio.Common.MetadataProvider.OlePropertyProvider
 
             if (typedValue != null)
             {
-                ((IDictionary<Property, object>)_properties).Add(new Property(name, displayName, type, source), typedValue);
+                _properties.Add(new Property(name, displayName, type, source), typedValue);
             }
         }
         #endregion
@@ -467,8 +467,7 @@ namespace Talnelio.Common.MetadataProvider.OlePropertyProvider
                 m_pIStorage = IntPtr.Zero;
             }
 
-            // The cast throws if _properties is not an IDictionary.
-            IDictionary<Property, object> properties = (IDictionary<Property, object>)_properties;
+            IDictionary<Property, object> properties = _properties;
             if (properties != null && properties.Count > 0)
                 properties.Clear();
 
