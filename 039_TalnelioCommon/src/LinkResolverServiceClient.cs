@@ -128,7 +128,7 @@ namespace Talnelio.Common
             {
                if (((ICommunicationObject)linkResolverServiceClient).State != CommunicationState.Closing)
                {
-                  ((ICommunicationObject)linkResolverServiceClient as ICommunicationObject).Close();
+                  ((ICommunicationObject)linkResolverServiceClient).Close();
                   // After a real close the cached field is cleared too, so the next call builds a
                   // new channel instead of reusing a closed one.
                   linkResolverServiceClient = null;
