@@ -500,9 +500,8 @@ namespace DPMT.Common.Utilities
                 bool success = User32Dll.SetForegroundWindow(handleToDeployerMainWindow);
                 if (success)
                 {
-                    // 0x0112 is WM_SYSCOMMAND. The window is maximised only if it actually came to
-                    // the foreground.
-                    User32Dll.SendMessage(deployerProcess.MainWindowHandle, (IntPtr)0x0112, (IntPtr)WinAPI.SC_MAXIMIZE, IntPtr.Zero);
+                    // The window is maximised only if it actually came to the foreground.
+                    User32Dll.SendMessage(deployerProcess.MainWindowHandle, (IntPtr)(int)WindowsMessages.WM_SYSCOMMAND, (IntPtr)WinAPI.SC_MAXIMIZE, IntPtr.Zero);
                 }
             }
             else
