@@ -347,15 +347,15 @@ namespace Talnelio.Common.Db
 			SqlCeDataAdapter da = (SqlCeDataAdapter)this._dataSetToDataAdapter[dataSet];
 			SqlCeCommandBuilder cb = new SqlCeCommandBuilder(da);
 
-			SqlCeCommand cmd = cb.GetUpdateCommand();
-			SqlCeCommand cmd2 = cb.GetDeleteCommand();
-			SqlCeCommand cmd3 = cb.GetInsertCommand();
+			SqlCeCommand updateCommand = cb.GetUpdateCommand();
+			SqlCeCommand deleteCommand = cb.GetDeleteCommand();
+			SqlCeCommand insertCommand = cb.GetInsertCommand();
 
-			if (cmd != null)
+			if (updateCommand != null)
 			{
-				da.UpdateCommand = cmd;
-				da.DeleteCommand = cmd2;
-				da.InsertCommand = cmd3;
+				da.UpdateCommand = updateCommand;
+				da.DeleteCommand = deleteCommand;
+				da.InsertCommand = insertCommand;
 			}
 		}
 

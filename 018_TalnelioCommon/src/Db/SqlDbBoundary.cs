@@ -658,11 +658,11 @@ namespace Talnelio.Common.Db
 						cmdParam = new SqlParameter(key, SqlDbType.VarBinary, (data != null ? data.Length : 0), ParameterDirection.Input, false, 0, 0, null, DataRowVersion.Current, (data != null ? (object)data : DBNull.Value));
 					} else {
 						if (val is SqlParameterExp) {
-							object val2 = ((SqlParameterExp)val).Value;
+							object paramValue = ((SqlParameterExp)val).Value;
 							// A null value is sent as DBNull, since SqlClient does not send a null
 							// parameter value.
-							if (val2 == null) val2 = DBNull.Value;
-							object val3 = val2;
+							if (paramValue == null) paramValue = DBNull.Value;
+							object val3 = paramValue;
 							cmdParam = new SqlParameter(key, val3);
 						}
 					}
@@ -815,9 +815,9 @@ namespace Talnelio.Common.Db
                                 table = _dbSchema.AddDbTable(tableName);
                             int type = (int)colRow[df.bxy(105720)];
                             DbType dbType = OleDbTypeConv.ToDbType((OleDbType)type);
-                            SqlDbType type2 = SqlDbTypeConv.ToSqlDbType((OleDbType)type);
+                            SqlDbType sqlDbType = SqlDbTypeConv.ToSqlDbType((OleDbType)type);
                             string colName = (string) colRow[df.bxy(105698)];
-                            table.Add(colName, dbType, type2);
+                            table.Add(colName, dbType, sqlDbType);
                         }
                     }
                     cache = _schemaCache;
