@@ -963,10 +963,10 @@ namespace Talnelio.Common
 
                     // The crossRef whose nCName matches names the partition. Its cn is the NetBIOS
                     // domain name.
-                    var query2 = string.Format(QUERY_NETBIOS, ncName);
+                    var netbiosFilter = string.Format(QUERY_NETBIOS, ncName);
 
                     // Using basic LDAP query and DirectorySearcher, perform a simple search to determine the NetBIOS domain name.
-                    using (DirectorySearcher directorySearcher = new DirectorySearcher(domainEntry, query2))
+                    using (DirectorySearcher directorySearcher = new DirectorySearcher(domainEntry, netbiosFilter))
                     {
                         directorySearcher.PropertiesToLoad.Add(NTNAME);
                         directorySearcherResult = directorySearcher.FindOne();

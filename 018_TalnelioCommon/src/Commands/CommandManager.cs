@@ -661,10 +661,10 @@ namespace Talnelio.Common.Commands
                 }
                 // Checks the values, that is the commands waiting to follow, not the running
                 // commands used as keys.
-                IDictionary<Command, Command>[] coll2 = new IDictionary<Command, Command>[] { mAsyncPendingLinkedCommands, mMainThreadMemPendingLinkedCommands };
-                for (int i = 0; i < coll2.Length; i++)
+                IDictionary<Command, Command>[] pendingMaps = new IDictionary<Command, Command>[] { mAsyncPendingLinkedCommands, mMainThreadMemPendingLinkedCommands };
+                for (int i = 0; i < pendingMaps.Length; i++)
                 {
-                    IDictionary anyColl = (IDictionary)coll2[i];
+                    IDictionary anyColl = (IDictionary)pendingMaps[i];
                     try
                     {
                         IDictionaryEnumerator dict = anyColl.GetEnumerator();
