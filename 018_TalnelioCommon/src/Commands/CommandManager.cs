@@ -437,8 +437,7 @@ namespace Talnelio.Common.Commands
                 return;
             if (cmd.Async)
             {
-                Command parm = cmd;
-                SendMessage(parm, CommandMessage.Stop);
+                SendMessage(cmd, CommandMessage.Stop);
                 Thread.Sleep(1000);
                 if (cmd.IsRunning)
                 {

@@ -954,8 +954,7 @@ namespace Talnelio.Common.Db
 	                object v = ((SqlParameterExp) val).Value;
 	                if (v == null)
 	                    v = DBNull.Value;
-	                object value = v;
-                    param = new SQLiteParameter(key, value);
+	                param = new SQLiteParameter(key, v);
 	            }
 	            if (param != null)
 	                cmd.Parameters.Add(param);

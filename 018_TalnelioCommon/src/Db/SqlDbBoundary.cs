@@ -662,8 +662,7 @@ namespace Talnelio.Common.Db
 							// A null value is sent as DBNull, since SqlClient does not send a null
 							// parameter value.
 							if (paramValue == null) paramValue = DBNull.Value;
-							object val3 = paramValue;
-							cmdParam = new SqlParameter(key, val3);
+							cmdParam = new SqlParameter(key, paramValue);
 						}
 					}
 					if (cmdParam == null) continue;
