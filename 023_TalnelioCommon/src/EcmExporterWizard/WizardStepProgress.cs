@@ -284,11 +284,9 @@ namespace Talnelio.Common.EcmExporterWizard
 
         void RetryFailed()
         {
-            Boolean test = myExporter.SupportsPauseResume; 
-            PauseEnabled = test;
+            PauseEnabled = myExporter.SupportsPauseResume;
 
-            bool m = false;
-            NextEnabled = m;
+            NextEnabled = false;
 
              Boolean _TEST = myExporter.SupportsPartialMigration;
             // Without partial migration, failed items are retried in place. Each retry collects
