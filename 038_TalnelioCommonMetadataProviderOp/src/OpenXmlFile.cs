@@ -216,8 +216,7 @@ namespace Talnelio.Common.MetadataProvider.OpenXmlPropertyProvider
 
         private void ProcessExtendedProperties(XmlNode xmlDoc, XmlNamespaceManager nsManager)
         {
-            var props = _extendedProperties;
-            foreach (var prop in props)
+            foreach (var prop in _extendedProperties)
             {
                 //get properties
                 var node = xmlDoc.SelectSingleNode(prop.Key, nsManager);
