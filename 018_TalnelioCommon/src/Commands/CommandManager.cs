@@ -479,19 +479,19 @@ namespace Talnelio.Common.Commands
         {
             // Compares exact runtime types, so a running subclass of the given type does not
             // match.
-            var su = false;
-            var arr0 = new List<Command>(mRunningCmds.ToArray());
-            foreach (var cmd in arr0)
+            var found = false;
+            var runningCommands = new List<Command>(mRunningCmds.ToArray());
+            foreach (var cmd in runningCommands)
             {
                 if (cmd == null)
                     continue;
                 if (cmd.GetType() == type)
                 {
-                    su = true;
+                    found = true;
                     break;
                 }
             }
-            return su;
+            return found;
         }
         /// <summary>
         /// Ottiene la lista dei comandi in esecuzione del tipo specificato (thread safe)

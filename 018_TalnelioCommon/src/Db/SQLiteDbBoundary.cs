@@ -951,10 +951,10 @@ namespace Talnelio.Common.Db
 	            }
 	            else if(val is SqlParameterExp)
 	            {
-	                object v = ((SqlParameterExp) val).Value;
-	                if (v == null)
-	                    v = DBNull.Value;
-	                param = new SQLiteParameter(key, v);
+	                object paramValue = ((SqlParameterExp) val).Value;
+	                if (paramValue == null)
+	                    paramValue = DBNull.Value;
+	                param = new SQLiteParameter(key, paramValue);
 	            }
 	            if (param != null)
 	                cmd.Parameters.Add(param);
