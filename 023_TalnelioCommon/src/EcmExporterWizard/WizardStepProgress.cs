@@ -288,10 +288,10 @@ namespace Talnelio.Common.EcmExporterWizard
 
             NextEnabled = false;
 
-             Boolean _TEST = myExporter.SupportsPartialMigration;
+             Boolean supportsPartialMigration = myExporter.SupportsPartialMigration;
             // Without partial migration, failed items are retried in place. Each retry collects
             // whatever fails again into a fresh list.
-            if (!_TEST)
+            if (!supportsPartialMigration)
             {
                 myExporter.UpdateStatus(ExecutionReportEntryType.Normal, "Downloading Item Successful");
 
