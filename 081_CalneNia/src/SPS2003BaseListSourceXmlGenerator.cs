@@ -42,7 +42,7 @@ namespace CalneNia
         /// <returns></returns>
         public override bool IsSimilar(SourceXmlGenerator sourceXmlGenerator)
         {
-            // Null or a different descriptor type gives false, so the cast below is never null.
+            // Null or a different descriptor type gives false, so the cast result used below is never null.
             SPS2003BaseListSourceXmlGenerator spsListSourceXmlGenerator = sourceXmlGenerator as SPS2003BaseListSourceXmlGenerator;
             if (spsListSourceXmlGenerator == null)
                 return false;
@@ -51,11 +51,10 @@ namespace CalneNia
             if (!base.IsSimilar(sourceXmlGenerator))
                 return false;
 
-            SPS2003BaseListSourceXmlGenerator spsListSourceXmlGenerator2 = sourceXmlGenerator as SPS2003BaseListSourceXmlGenerator;
             // Id is checked first, then Uid. Both must be equal. ListUrl and RelativeUrl are
             // ignored, so two lists with the same Id and Uid but different URLs count as similar.
-            if (spsListSourceXmlGenerator2.Id == _id)
-                return spsListSourceXmlGenerator2.Uid == _uid;
+            if (spsListSourceXmlGenerator.Id == _id)
+                return spsListSourceXmlGenerator.Uid == _uid;
             
             else
                 return false;

@@ -53,14 +53,13 @@ namespace CalneNia
             if (!base.IsSimilar(sourceXmlGenerator))
                 return false;
 
-            SPS2003FileSourceXmlGenerator spsFileSourceXmlGenerator2 = sourceXmlGenerator as SPS2003FileSourceXmlGenerator;
             // The Guids are compared as strings. Their standard ToString form makes this the same
             // as Guid equality.
-            if (string.Compare(_parentListUid.ToString(), spsFileSourceXmlGenerator2.ParentListUid.ToString()) != 0)
+            if (string.Compare(_parentListUid.ToString(), spsFileSourceXmlGenerator.ParentListUid.ToString()) != 0)
                 return false;
 
             // The site Url must match exactly, with case mattering. Two nulls are equal.
-            if (string.Compare(spsFileSourceXmlGenerator2.SiteUrl, _siteUrl) != 0)
+            if (string.Compare(spsFileSourceXmlGenerator.SiteUrl, _siteUrl) != 0)
                 return false;
 
 

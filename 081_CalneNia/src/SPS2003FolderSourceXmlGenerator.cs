@@ -53,15 +53,14 @@ namespace CalneNia
             if (!base.IsSimilar(sourceXmlGenerator))
                 return false;
 
-            SPS2003FolderSourceXmlGenerator spsFolderSourceXmlGenerator2 = sourceXmlGenerator as SPS2003FolderSourceXmlGenerator;
             // Guids are compared through their string form. ToString always yields the same
             // lower-case format, so this matches Guid equality.
-            if (string.Compare(_parentListUid.ToString(), spsFolderSourceXmlGenerator2.ParentListUid.ToString()) != 0)
+            if (string.Compare(_parentListUid.ToString(), spsFolderSourceXmlGenerator.ParentListUid.ToString()) != 0)
                 return false;
 
             // The site Url comparison is case-sensitive. Because SpsId is not compared, any two
             // folders with the same store type, list and site are reported as similar.
-            if (string.Compare(spsFolderSourceXmlGenerator2.SiteUrl, _siteUrl) != 0)
+            if (string.Compare(spsFolderSourceXmlGenerator.SiteUrl, _siteUrl) != 0)
                 return false;
 
             return true;
