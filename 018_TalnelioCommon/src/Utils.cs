@@ -568,10 +568,10 @@ namespace Talnelio.Common
             {
                 if (value.GetType().GetElementType() == elementType) return value;
 
-                var arr1 = (Array)value;
-                var newArr = Array.CreateInstance(elementType, arr1.Length);
+                var sourceArray = (Array)value;
+                var newArr = Array.CreateInstance(elementType, sourceArray.Length);
 
-                for (int i = 0; i < arr1.Length; i++) newArr.SetValue(arr1.GetValue(i), i);
+                for (int i = 0; i < sourceArray.Length; i++) newArr.SetValue(sourceArray.GetValue(i), i);
                 return newArr;
             }
 

@@ -49,9 +49,9 @@ namespace Talnelio.Common.Security.EntityMappings
             {
                 // Strategies run in ascending priority; the first non-empty result wins and later
                 // strategies are not asked.
-                var tmp = suggestor.GetSuggestions(entity);
-                if (tmp == null) continue;
-                if (tmp.Any()) return tmp;
+                var suggestions = suggestor.GetSuggestions(entity);
+                if (suggestions == null) continue;
+                if (suggestions.Any()) return suggestions;
             }
             // Null, not an empty sequence, when no strategy found anything.
             return null;
