@@ -740,7 +740,7 @@ namespace Talnelio.Common.EcmExporter
         {
             if (Pri.LongPath.Directory.Exists(path))
             {
-                long b = 0;
+                long totalSize = 0;
                 var names = Pri.LongPath.Directory.GetFiles(path, "*.html", SearchOption.AllDirectories);
                 var i = 0;
                 while (i < names.Length)
@@ -749,11 +749,11 @@ namespace Talnelio.Common.EcmExporter
                     if (name != null)
                     {
                         var info = new Pri.LongPath.FileInfo(name);
-                        b += info.Length;
+                        totalSize += info.Length;
                     }
                     i++;
                 }
-                return b;
+                return totalSize;
             }
             return 0;
         }
