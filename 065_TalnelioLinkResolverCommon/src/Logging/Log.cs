@@ -85,27 +85,27 @@ namespace Talnelio.LinkResolver.Common.Logging
                         return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     }
 
-                    string tpath1,tpath2;
+                    string talnelioFolder,linkResolverFolder;
 
-                    tpath1=Path.Combine(pathTemplate, "Talnelio");
-                    if (!Directory.Exists(tpath1))
+                    talnelioFolder=Path.Combine(pathTemplate, "Talnelio");
+                    if (!Directory.Exists(talnelioFolder))
                     {
-                        Directory.CreateDirectory(tpath1);
+                        Directory.CreateDirectory(talnelioFolder);
                     }
                         
-                    tpath2 = Path.Combine(tpath1, "Talnelio Link Resolver");
-                    if (!Directory.Exists(tpath2))
+                    linkResolverFolder = Path.Combine(talnelioFolder, "Talnelio Link Resolver");
+                    if (!Directory.Exists(linkResolverFolder))
                     {
-                        Directory.CreateDirectory(tpath2);
+                        Directory.CreateDirectory(linkResolverFolder);
                     }
 
-                    string tpath3 = Path.Combine(tpath2, "Logs");
-                    if( !Directory.Exists(tpath3) )
+                    string logsFolder = Path.Combine(linkResolverFolder, "Logs");
+                    if( !Directory.Exists(logsFolder) )
                     {
-                        Directory.CreateDirectory(tpath3);
+                        Directory.CreateDirectory(logsFolder);
                     }
 
-                    return tpath3;
+                    return logsFolder;
                 }
                 catch (Exception)
                 {
