@@ -39,12 +39,12 @@ namespace Talnelio.Common.SettingsManager
                 string adAddress = ADAddressTextBox.Text;
 
                 bool isUriSchemeHTTP=false;
-                bool isuriSchemeHTTP1 = false;
-                bool isuriSchemeHTTP2 = false;
+                bool isLinkResolverUriSchemeHttp = false;
+                bool isO365UriSchemeHttp = false;
 
                 LicenseTCPPort.Text = AppManager.ReadPortConfiguration(licensingcontractName, licensingAddress, this,ref isUriSchemeHTTP).ToString();
-                LinkResolverTCPPort.Text = AppManager.ReadPortConfiguration(linkresolvercontractName, linkresolverAddress, this,ref isuriSchemeHTTP1).ToString();
-                O365TCPPort.Text = AppManager.ReadPortConfiguration(adcontractName, adAddress, this, ref isuriSchemeHTTP2).ToString();
+                LinkResolverTCPPort.Text = AppManager.ReadPortConfiguration(linkresolvercontractName, linkresolverAddress, this,ref isLinkResolverUriSchemeHttp).ToString();
+                O365TCPPort.Text = AppManager.ReadPortConfiguration(adcontractName, adAddress, this, ref isO365UriSchemeHttp).ToString();
             }
             catch (Exception e)
             {
