@@ -65,11 +65,11 @@ namespace Talnelio.DE2.Models
             }
 
             var resolvedUrls = resolvedUrl.Split('#');
-            var url1 = resolvedUrls[0];
-            if (_urlMap.ContainsKey(url1))
+            var urlWithoutFragment = resolvedUrls[0];
+            if (_urlMap.ContainsKey(urlWithoutFragment))
             {
-                var resolvedUrl1 = _urlMap[url1];
-                resolvedUrls[0] = resolvedUrl1;
+                var mappedUrl = _urlMap[urlWithoutFragment];
+                resolvedUrls[0] = mappedUrl;
                 resolvedUrl = string.Join("#",resolvedUrls);
                 return true;
             }
