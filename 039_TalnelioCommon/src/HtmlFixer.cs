@@ -189,8 +189,8 @@ namespace Talnelio.Common
             {
                 // A URL with fewer than five segments throws an IndexOutOfRangeException, which
                 // the catch turns into false.
-                var x = href.Split('/')[4].ToLower();
-                if (x == "sites")
+                var fifthSegment = href.Split('/')[4].ToLower();
+                if (fifthSegment == "sites")
                     returnResult = true;
             }
             catch
