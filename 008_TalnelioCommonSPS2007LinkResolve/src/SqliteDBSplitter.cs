@@ -254,9 +254,7 @@ namespace Talnelio.Common.SPS2007LinkResolverService
                 // CodeBase is a URI, so it is turned back into a local directory path with escapes
                 // such as %20 decoded.
                 UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                string path = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
-
-                return path;
+                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
             }
         }
 
