@@ -1,3 +1,0 @@
-namespace Talnelio.Common.SP2013OnlineHandler
-{
-}
