@@ -298,7 +298,7 @@ namespace Deployer.Tests
             netConfig.SetGlobalCredentials("deployer", "secret");
             var manager = new SP2013RemoteContentsManager(netConfig, (ADSecurityEntityCollection)new ADSecurityEntityCollectionSync());
 
-            // The list as the upload of a document reads it (SP2013RemoteContentsManager.11.cs), before its check-out.
+            // The list as the upload of a document reads it (SP2013RemoteContentsManager.DocumentVersionUpload.cs), before its check-out.
             var list = ((ApiHandlerBase)typeof(SP2013RemoteContentsManager).GetField("SharePointApiHandler", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                 .GetValue(manager)).ReadList(siteUrl, library.Id.ToString());
 

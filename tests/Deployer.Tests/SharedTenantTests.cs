@@ -37,7 +37,7 @@ namespace Deployer.Tests
         /// <summary>
         /// A version of a document uploaded as the SharePoint Online contents manager uploads it (the request as its
         /// UploadDocument makes it), going on past the licence check of its UploadDocumentVersion as that goes on
-        /// (043 SP2013RemoteContentsManager.11.cs): the list as it reads it, with Overwrite the delete of the file at the URL,
+        /// (043 SP2013RemoteContentsManager.DocumentVersionUpload.cs): the list as it reads it, with Overwrite the delete of the file at the URL,
         /// the item of the upload's values, the upload through the client context, the values into that same version
         /// (UpdateItemProperties with overwrite), then its system values (UpdateSystemProps). Returns the item's id.
         /// Overwrite is as the committer hands it to PutVersions for the option in force (062 UploadSPS2003FileCommand)
