@@ -62,7 +62,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 Microsoft.SharePoint.Client.ContentType destContentType = destList.ContentTypes.GetByName(contentTypeName);
 
-                //#10415#AddFieldValidation#
+                // AddFieldValidation
                 if (destContentType.ReadOnly)
                 {
                     destContentType.ReadOnly = false;
@@ -119,7 +119,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         if (!isSharedLookup)
                         {
 
-                            //#9999#getbyinternalnameOrTitle
+                            //getbyinternalnameOrTitle
                             //deletes the field link from the content type object
 
                             if (destFieldLinks.Any(fl => fl.Name == strContentTypeField))
@@ -213,7 +213,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     string strContentTypeField = addFieldListName[j];
                     try
                     {
-                        //#0000007#new content type - start
+                        //new content type - start
                         if (!destFieldLinks.Any(fl => fl.Name == strContentTypeField))
                         {
                             // Internal names store characters that are not valid in XML as _xHHHH_
@@ -323,13 +323,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     // searched one level at a time.
                                     if (spField == null)
                                     {
-                                        //scenario #10568
                                         spField = GetSPFieldByInternalNameInParentSite(destWeb, strContentTypeField);
                                     }
                                 }
                                 catch (Exception)
                                 {
-                                    //scenario #10568
                                     spField = GetSPFieldByInternalNameInParentSite(destWeb, strContentTypeField);
 
                                     if (spField == null)

@@ -932,7 +932,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             case 'F':
                             case 'T':
                                 ptPropType = PropertyType.DateTime;
-                                // +1.0.0.10, #2344:  240 Errors in SP03 to SP13 BA: ExtractPropertiesFromVermeerRPC - Error parsing DateTime value '18 Apr 2003 09:14:00 -0000' in ExtractPropertiesFromVermeerRPC
+                                // Error parsing DateTime value '18 Apr 2003 09:14:00 -0000' in ExtractPropertiesFromVermeerRPC
                                 try
                                 {
                                     // The server can send a "-0000" zone suffix that the exact
@@ -988,7 +988,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                 }
                                 else
                                 {
-                                    // FormatException during parsing of an input value when LCID1033: #2418 12 errors -> DateTime with TimeZone -0000                                   
+                                    // FormatException during parsing of an input value when LCID1033: DateTime with TimeZone -0000
                                     if (thisPropValue.ToString().EndsWith(" -0000"))
                                     {
                                         thisPropValue = thisPropValue.ToString().Replace(" -0000", " 0000");
@@ -1531,7 +1531,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         case "Talnelio.Common.SP2013OnlineHandler.MSOSPUser[]":
                         case "Talnelio.Common.SP2013OnlineHandler.MSOSPSecurityEntity[]":
                             {
-                                // PipSupportForGroupSP03 #4444
+                                // PipSupportForGroupSP03
                                 metaInfo += propName + ";SW|" + @"\;#";
                                 // All these array type names are cast to the security entity
                                 // array. Each entry is written as an id/name pair.
@@ -1553,7 +1553,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         case "Talnelio.Common.SP2013OnlineHandler.MSOSPUserCollection":
                         case "Talnelio.Common.SP2013OnlineHandler.MSOSPSecurityEntityCollection":
                             {
-                                // PipSupportForGroupSP03 #4444
+                                // PipSupportForGroupSP03
                                 metaInfo += propName + ";SW|" + @"\;#";
                                 // All collection type names are cast to the user collection type,
                                 // and only each member's SID is written.
@@ -1574,11 +1574,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         case "Talnelio.Common.SPRemoteHandler.MSOSPGroup":
                         case "Talnelio.Common.SP2013OnlineHandler.MSOSPUser":
                             {
-                                // PipSupportForGroupSP03 #4444
+                                // PipSupportForGroupSP03
                                 if (prop.DirectValue is MSOSPSecurityEntity)
                                 {
                                     MSOSPSecurityEntity entity = ((MSOSPSecurityEntity)prop.DirectValue);
-                                    // added propName == vti_author support for 1.0.0.192 and above / #4444
+                                    // added propName == vti_author support for 1.0.0.192 and above
                                     if (propName == "vti_modifiedby" || (propName == "vti_author"))
                                     {
                                         // modified by (editor) has to be string value (uid is GUID)
@@ -1883,7 +1883,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 {
                     bool isPeopleAndGroups = literalProp.UserSelectionMode == UserSelectionMode.PeopleAndGroups;
                     MSOSPSecurityEntity user = users.FindSPSecurityEntityByLoginName(literalProp.Value as string);
-                    //PipSupportForGroupSP03 #4444 ser should be allowed only select user, not select group
+                    //PipSupportForGroupSP03 ser should be allowed only select user, not select group
                     if (user != null && (isPeopleAndGroups || !(user is MSOSPGroup)))
                     {
                         //self-assign to the blank space
