@@ -362,8 +362,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 return;
             foreach (KeyValuePair<string, object> pair in properties)
             {
-                string text = pair.Value == null ? null : pair.Value.ToString();
-                if (string.IsNullOrEmpty(text))
+                string fieldValue = pair.Value == null ? null : pair.Value.ToString();
+                if (string.IsNullOrEmpty(fieldValue))
                     continue;
                 DateTime date;
                 switch (pair.Key)
@@ -371,32 +371,32 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     case "_ModerationStatus":
                         int status;
                         TSPModerationStatusType named;
-                        if (int.TryParse(text, out status))
+                        if (int.TryParse(fieldValue, out status))
                             moderationStatus = status;
-                        else if (Enum.TryParse(text, true, out named))
+                        else if (Enum.TryParse(fieldValue, true, out named))
                             moderationStatus = (int)named;
                         break;
                     case "ContentType":
-                        defaultContentType = text;
+                        defaultContentType = fieldValue;
                         break;
                     case "Created":
-                        if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
+                        if (DateTime.TryParse(fieldValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
                             timeCreated = date;
                         break;
                     case "Modified":
-                        if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
+                        if (DateTime.TryParse(fieldValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date))
                             timeLastModified = date;
                         break;
                     case "Author":
-                        authorUser = UserFromFieldValue(text);
+                        authorUser = UserFromFieldValue(fieldValue);
                         break;
                     case "Editor":
-                        editorUser = UserFromFieldValue(text);
+                        editorUser = UserFromFieldValue(fieldValue);
                         break;
                 }
                 var property = spList == null || spList.Properties == null ? null : spList.Properties.FirstOrDefault(p => p.OrigName == pair.Key);
                 if (property != null && (property.Type == PropertyType.User || property.Type == PropertyType.UserMulti))
-                    userFieldValues[pair.Key] = text;
+                    userFieldValues[pair.Key] = fieldValue;
             }
         }
 

@@ -397,12 +397,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     var index1 = item.IndexOf("{DFC8691F-2432-4741-B780-3CAE3235A612}");
                     if (index1 != -1)
                     {
-                        var num = index1 + "{DFC8691F-2432-4741-B780-3CAE3235A612}".Length;
-                        var str1 = item.Substring(num);
-                        var str2 = str1.Substring(str1.IndexOf('|') + 1);
+                        var afterKeyIndex = index1 + "{DFC8691F-2432-4741-B780-3CAE3235A612}".Length;
+                        var afterKey = item.Substring(afterKeyIndex);
+                        var afterBar = afterKey.Substring(afterKey.IndexOf('|') + 1);
                         // If no CRLF follows, IndexOf gives -1, Substring throws and the catch
                         // returns null; a key that is not found returns null as well.
-                        propertyBagText = str2.Substring(0, str2.IndexOf("\r\n")).Replace("\\r\\n", "");
+                        propertyBagText = afterBar.Substring(0, afterBar.IndexOf("\r\n")).Replace("\\r\\n", "");
                     }
                     return propertyBagText;
                 }

@@ -57,8 +57,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 }
                 else
                 {
-                    int num;
-                    request.ParentId = !int.TryParse(item.ParentItem.Id, out num) ? -1 : num;
+                    int parentId;
+                    request.ParentId = !int.TryParse(item.ParentItem.Id, out parentId) ? -1 : parentId;
                 }
             }
             
@@ -70,42 +70,42 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // is off, so the server side follows the same policy as the checks below.
             request.IgnoreProblematicAttachments = !Options.OptionAbortProblematicItemsAttachments;
             request.LicenseActionDetails = this.LicenseActionDetails;
-            foreach (SPS2003Handler.ListItem item2 in destItems)
+            foreach (SPS2003Handler.ListItem destItem in destItems)
             {
-                int num2;
-                if (!int.TryParse(item2.Id, out num2))
+                int itemId;
+                if (!int.TryParse(destItem.Id, out itemId))
                 {
-                    num2 = -1;
+                    itemId = -1;
                 }
 
                 // A source id that is not numeric falls back to the id of the item already present
                 // on the target, when one is known. Otherwise the id stays -1.
-                if ((item2.ExistingItemID > 0) && (num2 == -1))
+                if ((destItem.ExistingItemID > 0) && (itemId == -1))
                 {
-                    num2 = item2.ExistingItemID;
+                    itemId = destItem.ExistingItemID;
                 }
                 
                 ItemMetadata objectToSerialize = new ItemMetadata {
-                    ItemUrl = item2.Url,
-                    ItemId = num2,
-                    CheckInComment = item2.VersionComments,
-                    Properties = SPSUtils.BuildPropertiesDictionary(item2)
+                    ItemUrl = destItem.Url,
+                    ItemId = itemId,
+                    CheckInComment = destItem.VersionComments,
+                    Properties = SPSUtils.BuildPropertiesDictionary(destItem)
                 };
                 request.VersionsMetadata.Add(objectToSerialize);
                 // The cost accumulates on the shared LicenseActionDetails object, which is this
                 // manager's own instance, not a copy. Repeated calls keep adding to the same
                 // total.
                 request.LicenseActionDetails.actionSize += GetCostFromProperties(objectToSerialize.Properties);
-                if (item2.List.EnableAttachments && (item2.Attachments != null) && (item2.Attachments.Count > 0))
+                if (destItem.List.EnableAttachments && (destItem.Attachments != null) && (destItem.Attachments.Count > 0))
                 {
-                    foreach (FileDetails attachment in item2.Attachments)
+                    foreach (FileDetails attachment in destItem.Attachments)
                     {
                         try
                         {
-                            ItemAttachment item4 = new ItemAttachment {
+                            ItemAttachment itemAttachment = new ItemAttachment {
                                 Name = attachment.Title,
-                                BinaryData = GetAttachmentBinaryData(item2, attachment.Href
-                                , item2.SourceItem.Credential)
+                                BinaryData = GetAttachmentBinaryData(destItem, attachment.Href
+                                , destItem.SourceItem.Credential)
                             };
 
                             // Only when problematic attachments abort the item does a zero-byte
@@ -113,7 +113,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // below and is skipped, so the item is still uploaded without it.
                             if (
                                 Options.OptionAbortProblematicItemsAttachments
-                                && item4.BinaryData.Length == 0
+                                && itemAttachment.BinaryData.Length == 0
                                 )
                             {
                                 throw new SPS2003HandlerException("Attached File size is Zero Byte");
@@ -125,7 +125,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // uploaded as is.
                             if (Options.OptionAbortProblematicItemsAttachments
                                 && base.IsOnPremiseAsOnline
-                                && (item4.Name.Length > 128))
+                                && (itemAttachment.Name.Length > 128))
                             {
                                 throw new SPS2003HandlerException("The attachment file name exceeds SharePoint maximum limitation");
                             }
@@ -133,37 +133,37 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // The order of these checks is fixed: empty first, then name length,
                             // then accept. Only attachments that reach the final branch are added
                             // to the request and counted toward the licensed action size.
-                            if (item4.BinaryData.Length == 0)
+                            if (itemAttachment.BinaryData.Length == 0)
                             {
-                                this.ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', the attachment file is empty", new object[] { item4.Name, item2.Url });
-                                Log.WriteLine(LogLevel.Warning, "Ignoring upload of attachment '{0}' to item '{1}'. The attachment file is empty.", item4.Name, item2.Url);
+                                this.ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', the attachment file is empty", new object[] { itemAttachment.Name, destItem.Url });
+                                Log.WriteLine(LogLevel.Warning, "Ignoring upload of attachment '{0}' to item '{1}'. The attachment file is empty.", itemAttachment.Name, destItem.Url);
                             }
-                            else if (base.IsOnPremiseAsOnline && (item4.Name.Length > 128))
+                            else if (base.IsOnPremiseAsOnline && (itemAttachment.Name.Length > 128))
                             {
-                                ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', the attachment file name exceeds SharePoint maximum limitation", new object[] { item4.Name, item2.Url });
-                                Log.WriteLine(LogLevel.Warning, "Ignoring upload of attachment '{0}' to item '{1}'. the attachment file name exceeds SharePoint maximum limitation", item4.Name, item2.Url);
+                                ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', the attachment file name exceeds SharePoint maximum limitation", new object[] { itemAttachment.Name, destItem.Url });
+                                Log.WriteLine(LogLevel.Warning, "Ignoring upload of attachment '{0}' to item '{1}'. the attachment file name exceeds SharePoint maximum limitation", itemAttachment.Name, destItem.Url);
                             }
                             else 
                             {
-                                request.AttachmentCollection.Add(item4);
+                                request.AttachmentCollection.Add(itemAttachment);
                                 // Licensed usage grows by the attachment's byte length, in
                                 // addition to the property cost already added for the version. For
                                 // example, two versions costing 10 each plus a 2048-byte
                                 // attachment add 2068.
-                                request.LicenseActionDetails.actionSize += item4.BinaryData.Length;
+                                request.LicenseActionDetails.actionSize += itemAttachment.BinaryData.Length;
                             }
                         }
                         catch (System.IO.IOException ex)
                         {
                             if (Options.OptionAbortProblematicItemsAttachments)
                             {
-                                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Attachment File does not exist '{0}' of List Item '{1}'", new Object[] { attachment.Href, item2.Url });
-                                throw new SPS2003HandlerException(ex, "Attachment File of List Item '{0}' does not exist, '{1}' ", new Object[] { item2.Url, attachment.Href });
+                                ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Attachment File does not exist '{0}' of List Item '{1}'", new Object[] { attachment.Href, destItem.Url });
+                                throw new SPS2003HandlerException(ex, "Attachment File of List Item '{0}' does not exist, '{1}' ", new Object[] { destItem.Url, attachment.Href });
                             }
                             // Without the abort option, an attachment file that is missing is
                             // logged as a warning and skipped, and the remaining attachments are
                             // still processed.
-                            ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', the attachment file does not exist", new object[] { attachment.Title, item2.Url });
+                            ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', the attachment file does not exist", new object[] { attachment.Title, destItem.Url });
                         }
                         catch (System.Exception ex)
                         {
@@ -177,11 +177,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                             if (!Options.OptionAbortProblematicItemsAttachments)
                             {
-                                ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', Failed to download attachment '{2}'", new object[] { attachment.Title, item2.Url, attachment.Href });
+                                ExecutionReport.AddEntry(ExecutionReportEntryType.Warning, "Ignoring upload of attachment '{0}' to item '{1}', Failed to download attachment '{2}'", new object[] { attachment.Title, destItem.Url, attachment.Href });
                                 continue;
                             }
-                            ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed to download attachment '{0}' of List Item '{1}'", new Object[] { attachment.Href, item2.Url, ex });
-                            throw new SPS2003HandlerException(ex, "Failed to download attachment '{0}' of List Item '{1}'", new Object[] { attachment.Href, item2.Url });
+                            ExecutionReport.AddEntry(ExecutionReportEntryType.Error, "Failed to download attachment '{0}' of List Item '{1}'", new Object[] { attachment.Href, destItem.Url, ex });
+                            throw new SPS2003HandlerException(ex, "Failed to download attachment '{0}' of List Item '{1}'", new Object[] { attachment.Href, destItem.Url });
                             
                         }
                     }

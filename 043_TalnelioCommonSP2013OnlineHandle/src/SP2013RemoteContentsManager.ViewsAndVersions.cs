@@ -156,12 +156,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // The new view is named after its URL file name without ".aspx". For example,
             // ".../Forms/MyItems.aspx" gives "MyItems". The title set here is the one GetByTitle
             // looks up below.
-            var text = handlerView.Url.Substring(handlerView.Url.LastIndexOf('/') + 1);
-            if (text.Contains(".aspx"))
+            var urlFileName = handlerView.Url.Substring(handlerView.Url.LastIndexOf('/') + 1);
+            if (urlFileName.Contains(".aspx"))
             {
-                text = text.Remove(text.IndexOf(".aspx"));
+                urlFileName = urlFileName.Remove(urlFileName.IndexOf(".aspx"));
             }
-            var newTitle = text;
+            var newTitle = urlFileName;
             var vci = new SP.ViewCreationInformation
             {
                 Title = newTitle,
@@ -549,23 +549,23 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // version's arrays out of the next.
                     propertiesLookup.Clear();
 
-                    var dictionary = version.Properties;
+                    var versionProperties = version.Properties;
                     // since arraylist int, string and other type can't be serialized via our serialization mechansim (known type and java) we need to read out theat lists
                     // into string[] and replace the value in the dictionary
-                    foreach (var kvp in dictionary)
+                    foreach (var kvp in versionProperties)
                     {
                         // ArrayList values are converted to string[] for serialization and written
                         // back into the properties after md is built.
                         if (kvp.Value is ArrayList)
                         {
-                            var array = (kvp.Value as ArrayList).Cast<object>().Select(o => o == null ? null : o.ToString()).ToArray();
-                            propertiesLookup.Add(kvp.Key, array);
+                            var stringValues = (kvp.Value as ArrayList).Cast<object>().Select(o => o == null ? null : o.ToString()).ToArray();
+                            propertiesLookup.Add(kvp.Key, stringValues);
                         }
                     }
 
                     object dictObject;
                     var isCurrent = false;
-                    if (dictionary.TryGetValue("_IsCurrentVersion",
+                    if (versionProperties.TryGetValue("_IsCurrentVersion",
                         out dictObject) && (dictObject != null))
                     {
                         bool.TryParse(dictObject.ToString(), out isCurrent);
@@ -575,19 +575,19 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     var history_handler_version_str = string.Empty;
                     // _UIVersion is preferred. If it is missing or null, "Version" must be
                     // present, or the indexer throws KeyNotFoundException.
-                    if (dictionary.TryGetValue("_UIVersion", out verNumberObj)
+                    if (versionProperties.TryGetValue("_UIVersion", out verNumberObj)
                         && verNumberObj != null)
                     {
                         history_handler_version_str = verNumberObj.ToString();
                     }
                     else
                     {
-                        history_handler_version_str = dictionary["Version"].ToString();
+                        history_handler_version_str = versionProperties["Version"].ToString();
                     }
 
                     object nameObj;
                     var name = string.Empty;
-                    if (dictionary.TryGetValue("FileLeafRef", out nameObj)
+                    if (versionProperties.TryGetValue("FileLeafRef", out nameObj)
                         && null != nameObj)
                     {
                         name = nameObj.ToString();
@@ -596,14 +596,14 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     var uri = new Uri(historyHandlerUrl);
 
                     var history_handler_file_path = isCurrent
-                        ? uri.GetLeftPart(UriPartial.Authority) + dictionary["FileRef"]
+                        ? uri.GetLeftPart(UriPartial.Authority) + versionProperties["FileRef"]
                         : $"{uri.AbsoluteUri}/_vti_history/{history_handler_version_str}/{(targetListUrl.Contains(uri.AbsoluteUri) ? targetListUrl.Replace(uri.AbsoluteUri, "").Trim(StringSplits.Slash) : targetList.Title)}/{name}";
                     // The label is the version as it is shown ("2.0"); the history path takes its id (_UIVersion, 1024).
-                    var history_handler_version_label_str = dictionary.TryGetValue("_UIVersionString", out object labelObj) && labelObj != null
+                    var history_handler_version_label_str = versionProperties.TryGetValue("_UIVersionString", out object labelObj) && labelObj != null
                         ? labelObj.ToString() : history_handler_version_str;
                     TSPFileSystemObjectType fsObjectType = TSPFileSystemObjectType.Invalid;
                     object fileSystemObjectTypeRaw;
-                    if (dictionary.TryGetValue(SP2013Constants.FSObjTypePropName, out fileSystemObjectTypeRaw))
+                    if (versionProperties.TryGetValue(SP2013Constants.FSObjTypePropName, out fileSystemObjectTypeRaw))
                     {
                         var typestr = fileSystemObjectTypeRaw as string;
                         if (!string.IsNullOrEmpty(typestr))
@@ -618,7 +618,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (TSPFileSystemObjectType.File == fsObjectType)
                     {
                         object fileSizeObject;
-                        if (dictionary.TryGetValue(SP2013Constants.FileSizePropName, out fileSizeObject))
+                        if (versionProperties.TryGetValue(SP2013Constants.FileSizePropName, out fileSizeObject))
                         {
                             // File size is read only for files. A value that cannot be parsed
                             // leaves it at 0.
@@ -629,7 +629,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 					var md = new ItemMetadata(itemRequest.ItemId, history_handler_file_path, history_handler_version_label_str, fileSize);
 
                     object moderationStatusObj;
-                    if (dictionary.TryGetValue("_ModerationStatus", out moderationStatusObj)
+                    if (versionProperties.TryGetValue("_ModerationStatus", out moderationStatusObj)
                         && moderationStatusObj != null)
                     {
                         var statusParts = moderationStatusObj.ToString()
@@ -650,7 +650,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (TSPFileSystemObjectType.File == fsObjectType)
                     {
                         object checkInComment;
-                        if (dictionary.TryGetValue("_CheckinComment", out checkInComment))
+                        if (versionProperties.TryGetValue("_CheckinComment", out checkInComment))
                         {
                             md.CheckInComment = checkInComment as string;
                         }

@@ -779,12 +779,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
             {
                 foreach (SPFieldData item in contentTypeData.Fields)
                 {
-                    foreach (var enumerator in renamedColumns)
+                    foreach (var renamedColumn in renamedColumns)
                     {
                         // A rename applies only when both the old internal name and the field type
                         // match. The first match wins, and the schema's Name, StaticName and
                         // DisplayName all take the new name.
-                        if (enumerator.OldName.Equals(item.InternalName) && enumerator.DataType.Equals(item.TypeAsString))
+                        if (renamedColumn.OldName.Equals(item.InternalName) && renamedColumn.DataType.Equals(item.TypeAsString))
                         {
                             try
                             {
@@ -794,17 +794,17 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                 xdoc.LoadXml(contentTypeField.SchemaXml);
                                 if (xdoc.DocumentElement != null)
                                 {
-                                    xdoc.DocumentElement.Attributes["Name"].Value = enumerator.NewName;
+                                    xdoc.DocumentElement.Attributes["Name"].Value = renamedColumn.NewName;
                                     if (xdoc.DocumentElement.Attributes["StaticName"] != null)
                                     {
-                                        xdoc.DocumentElement.Attributes["StaticName"].Value = enumerator.NewName;
+                                        xdoc.DocumentElement.Attributes["StaticName"].Value = renamedColumn.NewName;
                                     }
                                     if (xdoc.DocumentElement.Attributes["DisplayName"] != null)
                                     {
-                                        xdoc.DocumentElement.Attributes["DisplayName"].Value = enumerator.NewName;
+                                        xdoc.DocumentElement.Attributes["DisplayName"].Value = renamedColumn.NewName;
                                     }
                                 }
-                                contentTypeField.InternalName = enumerator.NewName;
+                                contentTypeField.InternalName = renamedColumn.NewName;
                                 contentTypeField.SchemaXml = xdoc.InnerXml;
                                 break;
                             }

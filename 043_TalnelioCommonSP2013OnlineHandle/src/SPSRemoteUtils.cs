@@ -1855,8 +1855,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
             {
                 // The properties are cloned, so the item keeps its source values while the copies
                 // are rewritten for the request.
-                Property obj = (Property)destItem.Properties[i].Clone();
-                props.Add(obj);
+                Property propertyCopy = (Property)destItem.Properties[i].Clone();
+                props.Add(propertyCopy);
             }
             // The site's users and groups are loaded once per call and used to resolve every
             // people field below.

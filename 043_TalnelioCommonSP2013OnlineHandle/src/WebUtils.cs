@@ -1759,15 +1759,15 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// </summary>
         public static string PathDifference(string path1, string path2, bool compareCase)
         {
-            int num = -1;
+            int lastSlashIndex = -1;
             int i = 0;
             while (i < path1.Length && i < path2.Length && (path1[i] == path2[i] || !compareCase && char.ToLower(path1[i], CultureInfo.InvariantCulture) == char.ToLower(path2[i], CultureInfo.InvariantCulture)))
             {
                 if (path1[i] == '/')
                 {
-                    // num keeps the last '/' inside the common prefix. path2 is cut right after
+                    // lastSlashIndex keeps the last '/' inside the common prefix. path2 is cut right after
                     // it.
-                    num = i;
+                    lastSlashIndex = i;
                 }
                 i++;
             }
@@ -1790,7 +1790,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 i++;
             }
             // Case where path2 ends at the last shared '/': "/a/x" to "/a/" gives "./".
-            if (stringBuilder.Length == 0 && path2.Length - 1 == num)
+            if (stringBuilder.Length == 0 && path2.Length - 1 == lastSlashIndex)
             {
                 return "./";
             }
@@ -1803,7 +1803,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             {
                 result = stringBuilder.ToString();
             }
-            return result + path2.Substring(num + 1);
+            return result + path2.Substring(lastSlashIndex + 1);
         }
 
         public static string UrlToFileUrl(string docFullUrl, string webUrl)
