@@ -803,12 +803,12 @@ namespace Talnelio.Common.PnPCoreHandler
                 // because its value comes from the content type name.
                 List<Guid> specialFieldsToConvert = new List<Guid>() { ContentTypeGuid };
                 string cTypeName = string.Empty;
-                object obj;
-                if (spItem.Values.TryGetValue("ContentTypeId", out obj))
+                object contentTypeIdValue;
+                if (spItem.Values.TryGetValue("ContentTypeId", out contentTypeIdValue))
                 {
                     try
                     {
-                        string cTypeId = obj.ToString();
+                        string cTypeId = contentTypeIdValue.ToString();
                         // First throws when no content type matches. This is caught, and the name
                         // stays empty.
                         cTypeName = contentTypes.First(d=>d.Id == cTypeId).Name;
