@@ -201,7 +201,7 @@ internal sealed class DeflateTables
         TreeEntry[] leftEntries = new TreeEntry[count];
         TreeEntry[] rightEntries = new TreeEntry[count];
         Node node = new Node();
-        node.flag = false;
+        node.isLeaf = false;
         int rightCount = 0;
         int leftCount = 0;
 
@@ -213,7 +213,7 @@ internal sealed class DeflateTables
             // is a prefix of another would hide the longer one.
             if (entry.Symbol.length == depth && entry.Symbol.code == prefix)
             {
-                node.flag = true;
+                node.isLeaf = true;
                 node.splitchar = entry.Code;
                 continue;
             }
@@ -231,7 +231,7 @@ internal sealed class DeflateTables
             }
         }
 
-        if (node.flag)
+        if (node.isLeaf)
         {
             return node;
         }

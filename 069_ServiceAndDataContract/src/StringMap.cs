@@ -3,7 +3,7 @@
 /// </summary>
 internal sealed class Node
 {
-    internal bool flag;
+    internal bool isLeaf;
     internal ushort splitchar;
     internal Node left;
     internal Node right;
