@@ -176,7 +176,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
 						}
 					}						
                     
-                    if (errorOrLogMessages.Any(flag => flag.ContainsKey("JobId") && flag["JobId"].Equals(mp.JobId) && flag["MessageType"].Equals(Constants.PackageStatuses.MigrationComplete)))
+                    if (errorOrLogMessages.Any(message => message.ContainsKey("JobId") && message["JobId"].Equals(mp.JobId) && message["MessageType"].Equals(Constants.PackageStatuses.MigrationComplete)))
                     {
                         List<string> logPaths = errorOrLogMessages.Where(w => w["JobId"].Equals(mp.JobId) && w["MessageType"].Equals("Log"))
                             .Select(w => w["LogPath"]).ToList();
