@@ -66,9 +66,9 @@ namespace Talnelio.SPOMigrationPackage
                     {
                         // The source is read as text, so only text content survives; binary input
                         // would be altered by character decoding.
-                        string text = new StreamReader(sourceStream).ReadToEnd();
+                        string contents = new StreamReader(sourceStream).ReadToEnd();
 
-                        streamWriter.Write(text);
+                        streamWriter.Write(contents);
                     }
 
                     // The result is copied to a fresh array because disposing the using blocks
