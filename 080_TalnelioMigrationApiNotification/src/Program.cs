@@ -10,16 +10,16 @@ namespace Talnelio.MigrationApi.NotificationTray
         [ STAThread ]
         private static void Main()
         {
-            bool flag;
+            bool createdNew;
 
             WindowsPrincipal wp = new WindowsPrincipal( WindowsIdentity.GetCurrent() );
                             bool hasAdministrativeRight = wp.IsInRole( WindowsBuiltInRole.Administrator );
 
             // The named mutex keeps a second tray instance per session from starting. A later
             // launch finds that the mutex exists and exits without showing an icon.
-            using( new Mutex( true, "AlraRa", out flag ) )
+            using( new Mutex( true, "AlraRa", out createdNew ) )
             {
-                if( flag )
+                if( createdNew )
                 {
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault( false );
