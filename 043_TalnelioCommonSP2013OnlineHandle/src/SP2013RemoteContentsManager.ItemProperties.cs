@@ -394,10 +394,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // MetaInfo holds "name:type|value" lines; the property-bag XML is the value
                     // after the first '|' following this key, up to the next CRLF, with literal
                     // "\r\n" sequences removed.
-                    var index1 = item.IndexOf("{DFC8691F-2432-4741-B780-3CAE3235A612}");
-                    if (index1 != -1)
+                    var keyIndex = item.IndexOf("{DFC8691F-2432-4741-B780-3CAE3235A612}");
+                    if (keyIndex != -1)
                     {
-                        var afterKeyIndex = index1 + "{DFC8691F-2432-4741-B780-3CAE3235A612}".Length;
+                        var afterKeyIndex = keyIndex + "{DFC8691F-2432-4741-B780-3CAE3235A612}".Length;
                         var afterKey = item.Substring(afterKeyIndex);
                         var afterBar = afterKey.Substring(afterKey.IndexOf('|') + 1);
                         // If no CRLF follows, IndexOf gives -1, Substring throws and the catch

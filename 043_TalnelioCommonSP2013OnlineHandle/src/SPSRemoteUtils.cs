@@ -878,11 +878,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     {
                         throw new SPRemoteHandlerException("Property '{0}' has no value", propName);
                     }
-                    XmlNode nd2;
-                    nd2 = (XmlNode)e.Current;
-                    if (nd2 != null)
+                    XmlNode valueNode;
+                    valueNode = (XmlNode)e.Current;
+                    if (valueNode != null)
                     {
-                        String val = nd2.InnerText.TrimEnd(StringSplits.NewLineCarrierReturnSpace);
+                        String val = valueNode.InnerText.TrimEnd(StringSplits.NewLineCarrierReturnSpace);
                         props[propName] = val;
                     }
                 }

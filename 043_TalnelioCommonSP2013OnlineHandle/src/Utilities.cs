@@ -162,11 +162,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             // KeyNotFoundException here, which the catch below logs, so that
                             // field is skipped and the loop moves on.
                             Dictionary<string, string> newItem = SetTaxonomyFieldValue(item, taxonomyField, taxonomyField.OrigName, pair.Value, hiddenTextFieldInternalNames[taxonomyField.OrigName]);
-                            foreach (var pair2 in newItem)
+                            foreach (var newPair in newItem)
                             {
-                                if (!retDict.ContainsKey(pair2.Key))
+                                if (!retDict.ContainsKey(newPair.Key))
                                 {
-                                    retDict.Add(pair2.Key, pair2.Value);
+                                    retDict.Add(newPair.Key, newPair.Value);
                                 }
                             }
                         }
