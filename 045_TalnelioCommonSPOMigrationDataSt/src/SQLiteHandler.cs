@@ -76,24 +76,24 @@ namespace Talnelio.Common.SPOMigration.DataStore
             string sFileName = lastIndexOfSlash > 0 ? sFilePath.Substring(lastIndexOfSlash + 1, sFilePath.Length - lastIndexOfSlash - 1) : sFilePath;
             // If the value is an absolute path, Path.Combine returns it unchanged and FolderPath
             // is ignored.
-            string sFilePath2 = Path.Combine(FolderPath, sFilePath);
+            string databasePath = Path.Combine(FolderPath, sFilePath);
 
             var sTemplatePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), string.Format(sFileName, @"\") + "_Tmpl");
             sTemplatePath = sTemplatePath.Substring(Path.DirectorySeparatorChar == '/' ? 5 : 6); // Remove file: prefix ("file:/dir" here, "file:\C:\dir" on Windows)
 
-            var f1 = new FileInfo(string.Format(sTemplatePath, new object[] { }));
-            if (!f1.Exists)
+            var templateFile = new FileInfo(string.Format(sTemplatePath, new object[] { }));
+            if (!templateFile.Exists)
                 throw new FileNotFoundException("Database file could not be found. Try reinstalling Talnelio SPO Migration Api Service.");
 
-            var f2 = new FileInfo(sFilePath2);
+            var databaseFile = new FileInfo(databasePath);
             // The template is copied only when no database exists yet, so an existing database is
             // never overwritten.
-            if (!f2.Exists)
-                f1.CopyTo(sFilePath2);
+            if (!databaseFile.Exists)
+                templateFile.CopyTo(databasePath);
 
             // Every occurrence of the original value in the string is replaced with the resolved
             // path.
-            return connectionString.Replace(sFilePath, sFilePath2);
+            return connectionString.Replace(sFilePath, databasePath);
         }
 
         /// <summary>
