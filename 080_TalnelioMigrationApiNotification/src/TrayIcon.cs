@@ -697,9 +697,9 @@ namespace Talnelio.MigrationApi.NotificationTray
                         var id = folderIds[i];
                         if( !string.IsNullOrEmpty( id ) )
                         {
-                            XmlAttribute attr1 = exportSpecFileXml.CreateAttribute( "folderId" );
-                            attr1.Value = id;
-                            node.Attributes.Append( attr1 );
+                            XmlAttribute folderIdAttribute = exportSpecFileXml.CreateAttribute( "folderId" );
+                            folderIdAttribute.Value = id;
+                            node.Attributes.Append( folderIdAttribute );
                         }
                     }
 
