@@ -266,8 +266,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				}
 
 				var users = GetUserCollectionFromCSOMGroup(site, group);
-				var spGroup = SPGroup.BuildSPGroupFromParameter(Convert.ToString(id), groupName, description, isDomainGroup, ownerId, users.Select(d => d.Id.ToString()).ToList(), site);
-				return spGroup;
+				return SPGroup.BuildSPGroupFromParameter(Convert.ToString(id), groupName, description, isDomainGroup, ownerId, users.Select(d => d.Id.ToString()).ToList(), site);
 			}
 			catch (Exception ex)
 			{
@@ -686,8 +685,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				var web = context.Web;
 				context.Load(web, d => d.Url, d => d.Title, d => d.RoleDefinitions);
 				context.ExecuteQueryWithIncrementalRetry();
-				var spRoleDefinitions = GetSPRoleDefinitionsFromCSOMRoleDefinitions(web.RoleDefinitions);
-				return spRoleDefinitions;
+				return GetSPRoleDefinitionsFromCSOMRoleDefinitions(web.RoleDefinitions);
 			}
 			catch (Exception e)
 			{
@@ -1360,9 +1358,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				}
 
 				var fieldValues = DERemoteUtilityInternal.ConvertSPFieldValuesForDeployer(context, partialItem.List.ParentSite.Url, items[0], true, SharePointType.Item);
-				var item = ContentManager.CreateListItemFromDictionary(partialItem, fieldValues);
-
-				return item;
+				return ContentManager.CreateListItemFromDictionary(partialItem, fieldValues);
 			}
 			catch (Exception ex)
 			{

@@ -149,9 +149,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public static File GetSPItemFile(Item item, Web spWeb)
         {
-            var sourceFile = spWeb.GetFileByUrl(item.Url);
-
-            return sourceFile;
+            return spWeb.GetFileByUrl(item.Url);
         }
 
         public static Guid CreateListFromListTemplate(string title, string templateName, ClientContext clientContext, Web spWeb, ListTemplateCollection customListTemplates)
@@ -196,9 +194,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
         public static File GetFile(string siteUrl, string fileUrl, Web spWeb)
         {
-            var sourceFile = spWeb.GetFileByUrl(fileUrl);
-           
-            return sourceFile;
+            return spWeb.GetFileByUrl(fileUrl);
         }
 
         public static ListItem UploadDocUsingClientContext(string sourceBinaryFilePath, ClientContext clientContext,

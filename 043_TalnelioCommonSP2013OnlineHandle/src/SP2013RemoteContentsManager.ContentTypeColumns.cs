@@ -358,8 +358,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             Microsoft.SharePoint.Client.ContentType createdContentType = AddContentTypeToSite(list.ParentSite.Url, sourceCTDataWithBaseContentType);
 
             //add the content type to the list in site
-            SPContentTypeData returnedContentTypeData = AddContentTypeToList(createdContentType.StringId, list.ParentSite.Url, list.Guid, list.ParentSite.Url);
-            return returnedContentTypeData;
+            return AddContentTypeToList(createdContentType.StringId, list.ParentSite.Url, list.Guid, list.ParentSite.Url);
         }
 
         /// <summary>

@@ -237,8 +237,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 bado.WaitForThread();
                 bado.ThrowException();
                 // Any output that is not a boolean true counts as false.
-                var result = (bado.Output is bool && (bool) bado.Output);
-                return result;
+                return (bado.Output is bool && (bool) bado.Output);
             }
             catch (Exception error)
             {
