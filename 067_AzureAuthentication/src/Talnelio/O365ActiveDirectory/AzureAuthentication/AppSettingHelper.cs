@@ -20,8 +20,7 @@ namespace Talnelio.O365ActiveDirectory.AzureAuthentication
                 // An absent file still yields a configuration object, so failures usually show
                 // later as missing keys.
                 System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(configFile, ConfigurationUserLevel.None);
-                var appSettings = config.GetSection("appSettings") as AppSettingsSection;
-                return appSettings;
+                return config.GetSection("appSettings") as AppSettingsSection;
             }
             catch (Exception)
             {
