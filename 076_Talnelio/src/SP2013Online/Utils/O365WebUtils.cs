@@ -508,8 +508,7 @@ namespace Talnelio.SP2013Online.Utils
         private static string GetSandBoxedPageUrl(string siteCollectionUrl)
         {
             // Get the 'Sandbox solution url
-            string pageUrl = String.Format("{0}{1}", siteCollectionUrl.TrimEnd(StringSplits.Slash), "/Talnelio DE Helper/Talnelio Deployer Helper.aspx");
-            return pageUrl;
+            return String.Format("{0}{1}", siteCollectionUrl.TrimEnd(StringSplits.Slash), "/Talnelio DE Helper/Talnelio Deployer Helper.aspx");
         }
 
         public static Stream DownloadData(string fileUrl)
