@@ -58,8 +58,7 @@ namespace Talnelio.SPOMigrationPackage.Serializer {
         foreach (var fileName in filesNames) {
           // Each yielded stream is opened lazily and belongs to the caller, who must dispose it; a
           // part that was never written makes OpenRead throw once enumeration reaches it.
-          var obj = File.OpenRead(Path.Combine(targetDir, fileName));
-          yield return obj;
+          yield return File.OpenRead(Path.Combine(targetDir, fileName));
         }
       }
     }
