@@ -161,7 +161,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             {
                 if (String.Compare(listTemplate.Name, templateName, true, CultureInfo.InvariantCulture) == 0)
                 {
-                    listInfo.ListTemplate = listTemplate as ListTemplate;
+                    listInfo.ListTemplate = listTemplate;
                     listInfo.Title = title;
                     break;
                 }

@@ -563,7 +563,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 ClientContext clientContext = Admin.GetAuthenticatedClientContext(listParentUrl);
 
-                if (clientContext.Web == null) throw new InvalidOperationException(string.Format("Web '{0}' was not found", (object)listParentUrl));
+                if (clientContext.Web == null) throw new InvalidOperationException(string.Format("Web '{0}' was not found", listParentUrl));
 
                 var web = clientContext.Web;
 

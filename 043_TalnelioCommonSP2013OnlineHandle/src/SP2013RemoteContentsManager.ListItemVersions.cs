@@ -691,7 +691,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         var moderationStatusUpdateValue = new ListItemFormUpdateValue()
                         {
                             FieldName = "_ModerationStatus",
-                            FieldValue = ((int)moderationStatus).ToString()
+                            FieldValue = moderationStatus.ToString()
                         };
 
                         fieldValues = new List<ListItemFormUpdateValue>() { moderationStatusUpdateValue };

@@ -514,7 +514,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 }
 
                 // Sort new group by its owner: 1) User, 2) Group.
-                ((List<SPGroup>)newGroups).Sort(new GroupComaprer());
+                newGroups.Sort(new GroupComaprer());
 
                 //Delete old groups
                 LogWriteLine(LogLevel.Warn, "Removing Cross-Site Groups form site");

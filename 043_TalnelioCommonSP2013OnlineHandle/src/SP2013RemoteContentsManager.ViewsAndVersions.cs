@@ -661,7 +661,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // copy the good stuff
                     foreach (var goodStuff in propertiesLookup)
                     {
-                        ((Dictionary<string, object>)md.Properties)[goodStuff.Key] = goodStuff.Value;
+                        md.Properties[goodStuff.Key] = goodStuff.Value;
                     }
 
                     Dictionary<string, string> missingValues;
@@ -676,11 +676,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             if (kvp.Value.Contains(";"))
                             {
                                 var values = kvp.Value.Split(StringSplits.SemiColon);
-                                ((Dictionary<string, object>)md.Properties)[kvp.Key] = values;
+                                md.Properties[kvp.Key] = values;
                             }
                             else
                             {
-                                ((Dictionary<string, object>)md.Properties)[kvp.Key] = kvp.Value;
+                                md.Properties[kvp.Key] = kvp.Value;
                             }
 
                         }

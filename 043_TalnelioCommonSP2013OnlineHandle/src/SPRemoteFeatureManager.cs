@@ -220,17 +220,17 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                         ListTemplate list = ((SPRemoteTemplateManager)this.Manager.TemplateManager).GetCustomWebListTemplate(parentDir, listInstanceNode, lcid, null, false);
                                         if ((object)list != null)
                                         {
-                                            ((SPList)list).FeatureScope = feature.Scope;
+                                            list.FeatureScope = feature.Scope;
                                             // When two list instances share a ServerTemplate
                                             // value, the first one kept wins and the later one is
                                             // only logged.
-                                            if (!feature.FeatureListTemplateHash.ContainsKey(((SPList)list).ServerTemplate))
+                                            if (!feature.FeatureListTemplateHash.ContainsKey(list.ServerTemplate))
                                             {
-                                                feature.FeatureListTemplateHash[((SPList)list).ServerTemplate] = list;
+                                                feature.FeatureListTemplateHash[list.ServerTemplate] = list;
                                             }
                                             else
                                             {
-                                                WriteLogERWarning("ListTemplate '{0}' with server template type '{1}' already exists in feature hash", list.Title, ((SPList)list).ServerTemplate);
+                                                WriteLogERWarning("ListTemplate '{0}' with server template type '{1}' already exists in feature hash", list.Title, list.ServerTemplate);
                                             }
 
                                             // The feature is added to the LCID set only once, when

@@ -397,9 +397,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                                     featureListDoc.Load(customSchemaPath);
                                                 }
 
-                                                bool isHiddenWeb_templateType = ((ListTemplate)listTemplate).IsHidden;
-                                                bool isHiddenList_templateType = ((ListTemplate)listTemplate).IsHiddenList;
-                                                var ishiddden_EnableAttachments = ((ListTemplate)listTemplate).EnableAttachments;
+                                                bool isHiddenWeb_templateType = listTemplate.IsHidden;
+                                                bool isHiddenList_templateType = listTemplate.IsHiddenList;
+                                                var ishiddden_EnableAttachments = listTemplate.EnableAttachments;
                                                 SetTemplateProperties(featureListDoc.DocumentElement, listTemplate, true);
 
                                                 templateConfig = new TemplateListConfiguration(listTemplate, featureListUrl, templateTitle, rootWebOnlyListTemplate);

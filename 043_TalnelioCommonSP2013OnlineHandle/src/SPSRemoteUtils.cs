@@ -264,7 +264,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // The timestamp prefix keeps dumps apart. For example, 14:03:07.25 on 5 Mar 2021
                 // with "a.bin" gives "14_03_07_25~05-03-21_a.bin".
                 string fileName = now.ToString("HH_mm_ss_ff~dd-MM-yy") + "_" + baseFileName;
-                using (BinaryWriter wr = new BinaryWriter((Stream)File.Open(Path.Combine(pathBaseDir, fileName), FileMode.Create)))
+                using (BinaryWriter wr = new BinaryWriter(File.Open(Path.Combine(pathBaseDir, fileName), FileMode.Create)))
                 {
                     wr.Write(data);
                     wr.Flush();

@@ -40,7 +40,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         // With no resolver, the loader fetches no external DTDs or entities named
                         // in the file.
                         _timeZoneXmlDoc.XmlResolver = null;
-                        _timeZoneXmlDoc.Load((Stream)stream);
+                        _timeZoneXmlDoc.Load(stream);
                     }
                 }
                 catch (Exception ex)
