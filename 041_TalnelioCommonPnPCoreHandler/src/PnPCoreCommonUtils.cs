@@ -923,7 +923,7 @@ namespace Talnelio.Common.PnPCoreHandler
                                         }
                                         else if (currentField.InternalName == "Last_x0020_Modified" || currentField.InternalName == "Created_x0020_Date")
                                         {
-                                            val = (DateTime)DateUtils.CreateSystemDateTimeFromXmlDataDateTimeFormat(val as string, false);
+                                            val = DateUtils.CreateSystemDateTimeFromXmlDataDateTimeFormat(val as string, false);
                                             val = ((DateTime)val).ToUniversalTime();
                                             break;
                                         }

@@ -55,7 +55,7 @@ namespace Talnelio.Common.PnPCoreHandler
             // No match or several matches leave the result at -1.
             if (items.Count == 1)
             {
-                itemId = int.Parse(((object)items[0]["ID"]).ToString());
+                itemId = int.Parse(items[0]["ID"].ToString());
             }
 
             return itemId;
