@@ -80,7 +80,7 @@ namespace Talnelio.SPOMigrationPackage
         public void UploadFile(string filePath, string blobName)
         {
             CloudBlockBlob blockBlob = LogFolder.GetBlockBlobReference(blobName);
-            CloudBlockBlob snapshotBlob = (CloudBlockBlob)blockBlob;
+            CloudBlockBlob snapshotBlob = blockBlob;
             using (FileStream fileStream = File.OpenRead(filePath))
             {
                 if (IsEncrypted)
@@ -101,7 +101,7 @@ namespace Talnelio.SPOMigrationPackage
         public System.Threading.Tasks.Task UploadFileAsync(string filePath, string blobName)
         {
             CloudBlockBlob blockBlob = LogFolder.GetBlockBlobReference(blobName);
-            CloudBlockBlob snapshotBlob = (CloudBlockBlob)blockBlob;
+            CloudBlockBlob snapshotBlob = blockBlob;
             using (FileStream fileStream = File.OpenRead(filePath))
             {
                 if (IsEncrypted)
@@ -127,7 +127,7 @@ namespace Talnelio.SPOMigrationPackage
             // the same name.
             var blobName = System.IO.Path.GetFileName(fileStream.Name); // same name as log
             CloudBlockBlob blockBlob = ErrorFolder.GetBlockBlobReference(blobName);
-            CloudBlockBlob snapshotBlob = (CloudBlockBlob)blockBlob;
+            CloudBlockBlob snapshotBlob = blockBlob;
             if (IsEncrypted)
             {
                 Stream encryptedStream = MigrationAPIEncryptionHelper.GetEncryptedStream(fileStream, EncryptionKey, EncryptionIV);
