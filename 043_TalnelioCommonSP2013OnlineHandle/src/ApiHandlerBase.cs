@@ -382,8 +382,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                     l = listId.ToString();
                                 }
 
-                                var choices = GetLookupPropertyValueChoices(siteUrl, l, s, w, allowNone);
-                                prop.Choices = choices;
+                                prop.Choices = GetLookupPropertyValueChoices(siteUrl, l, s, w, allowNone);
                                 prop.ChoiceFormat = ChoiceFormatsEnum.Dropdown;
                             }
                             else

@@ -214,8 +214,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 		{
 			try
 			{
-				var users = oGroup.Users;
-				return ConvertCsomUserCollectionToSpUserCollection(users, site);
+				return ConvertCsomUserCollectionToSpUserCollection(oGroup.Users, site);
 			}
 			catch (Exception ex)
 			{
@@ -1037,13 +1036,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
 					// Otherwise empty collections are set.
 					if (!spWeb.InheritedSecurity && !(site is Area) && !site.IsSPS2003PortalArea && !isPortalSiteArea && !lite)
 					{
-						var roleDefinitions = GetSPRoleDefinitionsFromCSOMRoleDefinitions(web.RoleDefinitions);
-						spWeb.RoleDefinitions = roleDefinitions;
+						spWeb.RoleDefinitions = GetSPRoleDefinitionsFromCSOMRoleDefinitions(web.RoleDefinitions);
 						// site.RoleDefinitions must be set before GetPermissionCollection, because
 						// role bindings are resolved against it.
 						site.RoleDefinitions = spWeb.RoleDefinitions;
-						var permissions = GetPermissionCollection(site);
-						spWeb.Permissions = permissions;						
+						spWeb.Permissions = GetPermissionCollection(site);
 					}
 					else
 					{
@@ -1491,8 +1488,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 				l => l.BaseType, l => l.AllowDeletion, l => l.BaseTemplate, l => l.Id, l => l.SchemaXml);
 			ctx.ExecuteQueryWithIncrementalRetry();
 
-			var bt = oList.BaseType;
-			list.BaseType = (MSOHandler.SPBaseType)bt;
+			list.BaseType = (MSOHandler.SPBaseType)oList.BaseType;
 			list.ServerTemplate = (MSOHandler.SPListTemplateType)oList.BaseTemplate;
 			list.ID = oList.Id;
 			list.Name = oList.EntityTypeName;
@@ -1545,9 +1541,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
 		public override XmlNode GetListXml(string siteUrl, string strListName)
 		{
 
-            var ctx = Admin.GetAuthenticatedClientContext(siteUrl);
             
-			var context = ctx;
+			var context = Admin.GetAuthenticatedClientContext(siteUrl);
 			var web = context.Web;
 			try
 			{

@@ -345,8 +345,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // Only the scheme, host and port of the parent site are kept, and rootFolder becomes
             // the whole path. A list under a subsite therefore needs rootFolder to be
             // server-relative.
-            System.UriBuilder builder = new System.UriBuilder(uri.Scheme, uri.Host, uri.Port, rootFolder);
-            return builder.Uri.ToString();
+            return new System.UriBuilder(uri.Scheme, uri.Host, uri.Port, rootFolder).Uri.ToString();
         }
 
         /// <summary>

@@ -35,8 +35,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             if (useCache && list.Properties != null && list.Properties.Count > 0)
                 return list.Properties;
-            XmlNode listXml = SharePointApiHandler.GetListXml(list.ParentSite.Url, list.Guid.ToString());
-            return GetPropertiesFromNode(list, listXml);
+            return GetPropertiesFromNode(list, SharePointApiHandler.GetListXml(list.ParentSite.Url, list.Guid.ToString()));
         }
 
         /// <summary>

@@ -461,8 +461,7 @@ namespace Talnelio.Common.SP2013OnlineHandler {
 
 		// Done 
 		protected override string GetListVersion(SPList list) {
-			XmlNode ndList = GetListXml(list.ParentSite.Url, list.Guid.ToString());
-			return GetListAttributeValue(ndList, "Version");
+			return GetListAttributeValue(GetListXml(list.ParentSite.Url, list.Guid.ToString()), "Version");
 		}
 
 		// Moved to API Handler 
@@ -704,8 +703,7 @@ namespace Talnelio.Common.SP2013OnlineHandler {
 		protected override bool UrlExists(string url) {
 			// The existence check runs with the process's default credentials, not the migration
 			// account.
-			WebUtils webUtils = new WebUtils((NetworkCredential)CredentialCache.DefaultCredentials, null);
-			return webUtils.UrlExists(url);
+			return new WebUtils((NetworkCredential)CredentialCache.DefaultCredentials, null).UrlExists(url);
 		}
 
 		// Implemented by default and not yet Used anywhere

@@ -840,9 +840,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             var request = CreateListItemRequest(destItems);
 
-            var uploadResponse = AddListItemVersions(request);
 
-            return CreateResultItemFromResponse(destItems, uploadResponse);
+            return CreateResultItemFromResponse(destItems, AddListItemVersions(request));
         }
 
         private static ListItemCollection CreateResultItemFromResponse(ListItemCollection destItems, AddListItemResponse uploadResponse)

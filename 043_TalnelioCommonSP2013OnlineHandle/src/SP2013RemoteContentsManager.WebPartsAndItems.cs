@@ -452,8 +452,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             // A new TaxonomyHandler is created for each call. The field is created in the list
             // identified by its parent site URL and GUID.
-            TaxonomyHandler handler = new TaxonomyHandler();
-            return handler.CreateTaxonomyFieldInList(list.ParentSite.Url, list.Guid, prop);
+            return new TaxonomyHandler().CreateTaxonomyFieldInList(list.ParentSite.Url, list.Guid, prop);
         }
 
         private delegate Guid ConcreteCreateListFromListTemplateDelegate(string siteUrl, string title, string templateName);

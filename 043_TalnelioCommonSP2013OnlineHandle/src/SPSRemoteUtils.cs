@@ -765,8 +765,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     if (IsResourceString(t))
                     {
                         t = t.Trim();                        
-                        var str = t;
-                        nChoices.InnerXml = str;
+                        nChoices.InnerXml = t;
                     }                   
                 }
 
