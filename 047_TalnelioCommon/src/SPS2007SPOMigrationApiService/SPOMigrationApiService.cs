@@ -114,8 +114,7 @@ namespace Talnelio.Common.SPS2007SPOMigrationApiService
             {
                 // The cast maps by numeric value, so both DataType enums must keep matching
                 // underlying values or the wrong kind of record is checked.
-                var type = (SPOMigration.DataStore.DataType) dataType;
-                return _dataReader.IsExist(id, type);
+                return _dataReader.IsExist(id, (SPOMigration.DataStore.DataType) dataType);
             }
             catch (Exception exc)
             {
