@@ -355,16 +355,14 @@ namespace Talnelio.PostMigration.Verification
                 // If ResumeFile is not in the list, IndexOf returns -1, Skip(-1) skips nothing,
                 // and all files are processed.
                 var selectedIndex = Array.IndexOf(_verificationFiles, _extraData.ResumeFile);
-                var itemsArray = _verificationFiles.Skip(selectedIndex).ToArray();
 
-                _verificationFiles = itemsArray;
+                _verificationFiles = _verificationFiles.Skip(selectedIndex).ToArray();
                 return;
             }
 
             if (_type == VerificationType.Retry)
             {
-                var itemsArray = _verificationFiles.Where(x => _extraData.RetryFilesAndLines.Keys.Contains(x)).ToArray();
-                _verificationFiles = itemsArray;
+                _verificationFiles = _verificationFiles.Where(x => _extraData.RetryFilesAndLines.Keys.Contains(x)).ToArray();
 
             }
         }
