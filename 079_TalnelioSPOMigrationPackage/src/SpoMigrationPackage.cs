@@ -146,16 +146,14 @@ namespace Talnelio.SPOMigrationPackage
 
         public Task UploadItemFileAsync(SpoFile spoFile)
         {
-            var fileInfo = new FileInfo(spoFile.FilePath);
 
-            return UploadItemFileAsync(fileInfo.FullName, spoFile.FileValue);
+            return UploadItemFileAsync(new FileInfo(spoFile.FilePath).FullName, spoFile.FileValue);
         }
 
         public Task UploadItemFileAsync(string filePath, string fileValue)
         {
-            var fileInfo = new FileInfo(filePath);
 
-            return _azureFileManger.UploadFileAsync(fileInfo.FullName, fileValue);
+            return _azureFileManger.UploadFileAsync(new FileInfo(filePath).FullName, fileValue);
         }
 
         public Guid Migrate()
