@@ -273,7 +273,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         public void FixListBaseType(SPList listToCreate)
         {
             // Meeting Workspace list has to be Generic type.
-            if (listToCreate.ServerTemplate == 108)
+            if (listToCreate.ServerTemplate == (int)MSOHandler.SPListTemplateType.DiscussionBoard)
             {
                 listToCreate.BaseType = Talnelio.Common.SPS2003Handler.SPBaseType.GenericList;
             }

@@ -1000,7 +1000,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
 				// Get list template gallery ID if exists
 				var templateList =
-					web.Lists.FirstOrDefault(d => d.BaseTemplate == 114);
+					web.Lists.FirstOrDefault(d => d.BaseTemplate == (int)SPListTemplateType.ListTemplateCatalog);
 				// ListTemplateGallery is stored on the site even for lite reads.
 				// GetSiteListTemplates depends on this value.
 				site.ListTemplateGallery = (templateList == null ? (Guid?)null : templateList.Id);
@@ -2105,7 +2105,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 						!itemUrl.Equals(url, StringComparison.OrdinalIgnoreCase))
 						continue;
 					SPList list;
-					if (oList.BaseTemplate == 109)
+					if (oList.BaseTemplate == (int)SPListTemplateType.PictureLibrary)
 						list = new ImageLibrary(oList.Title, url, site, oList.Id, oList.Description, oList.EnableVersioning, oList.EnableModeration, oList.AllowDeletion);
 					else if (oList.BaseType == BaseType.DocumentLibrary)
 						list = new DocumentLibrary(oList.Title, url, site, oList.Id, oList.Description, oList.EnableVersioning, oList.EnableModeration, oList.AllowDeletion, oList.BaseTemplate, (int)oList.BaseType);

@@ -304,7 +304,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 // Event content types are attached only when at least one wanted content type is
                 // not already on the list.
-                if (listToCreate.ServerTemplate != 100 && listToCreate.ContentTypeOrder.Contains("Event") &&
+                if (listToCreate.ServerTemplate != (int)SPListTemplateType.GenericList && listToCreate.ContentTypeOrder.Contains("Event") &&
                      listToCreate.SupportContentType && listToCreate.ContentTypes != null && listToCreate.ContentTypes.Count > 0)
                 {
                     //if there is no default content type in this list or every default ct didn't attach in this list then attach missing ct.
@@ -455,7 +455,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// </summary>
         public override void FixListBaseType(SPList listToCreate)
         {
-            if ((listToCreate.ServerTemplate == 108))
+            if ((listToCreate.ServerTemplate == (int)SPListTemplateType.DiscussionBoard))
             {
                 listToCreate.BaseType = SPBaseType.DiscussionBoard;//fix to savays be 3 in origin sp site.
             }

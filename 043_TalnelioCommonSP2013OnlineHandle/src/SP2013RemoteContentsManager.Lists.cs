@@ -592,13 +592,13 @@ namespace Talnelio.Common.SP2013OnlineHandler
             bool isInQuickLaunch = list.OnQuickLaunch;
 
             // Discussion boards (108) and surveys (102) keep their views untouched.
-            if (list.BaseTemplate == 108)
+            if (list.BaseTemplate == (int)SPListTemplateType.DiscussionBoard)
             {
                 SPSContentsManagerBase.LogWriteLine("List to update is a discussion board - views will not be updated, returning now.");
                 return true;
             }
 
-            if (list.BaseTemplate == 102)
+            if (list.BaseTemplate == (int)SPListTemplateType.Survey)
             {
                 SPSContentsManagerBase.LogWriteLine("List to update is a survey - views will not be updated, returning now.");
                 return true;
@@ -656,7 +656,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 {
                     if (!view.Hidden && !view.ReadOnlyView)
                     {
-                        if (list.BaseTemplate == 106 && view.DefaultView == true) continue;
+                        if (list.BaseTemplate == (int)SPListTemplateType.Events && view.DefaultView == true) continue;
                         logContext.AppendFormat("Clear views - trying to remove view {0} - it has a base id of {1}", view.Title, view.BaseViewId);
                         logContext.AppendFormat("Clear views - removing view {0}", view.Title);
                         view.DeleteObject();

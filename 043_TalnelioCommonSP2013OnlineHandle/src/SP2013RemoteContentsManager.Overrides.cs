@@ -76,7 +76,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 return new SPWebTemplateCollection(0);
             web.Template.ListTemplates = web.ListTemplates;
             string library;
-            ListTemplate libraryTemplate = web.ListTemplates.FirstOrDefault(t => t.ServerTemplate == 101);
+            ListTemplate libraryTemplate = web.ListTemplates.FirstOrDefault(t => t.ServerTemplate == (int)SPListTemplateType.DocumentLibrary);
             web.Template.ListConfigurations = TemplateLibraries.TryGetValue(web.TemplateId, out library) && libraryTemplate != null
                 ? new[] { new TemplateListConfiguration(libraryTemplate, library, "Documents", false) } : new TemplateListConfiguration[0];
             return new SPWebTemplateCollection(web.Template);

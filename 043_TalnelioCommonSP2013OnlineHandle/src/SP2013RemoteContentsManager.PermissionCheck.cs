@@ -628,7 +628,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         continue;
 
                     // EnableFolderCreation is left out for lists with ServerTemplate 171.
-                    if (list.ServerTemplate == 171 && string.Compare(remoteListPropertyAttribute.Name, "EnableFolderCreation") == 0)
+                    if (list.ServerTemplate == (int)SPListTemplateType.HierarchyTasks && string.Compare(remoteListPropertyAttribute.Name, "EnableFolderCreation") == 0)
                         continue;
 
                     // Minor versions apply only to document libraries. Attachments are skipped for
