@@ -348,7 +348,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // Check-in and publish only run for items whose moderationStatus is 0. They are
                 // only queued here and run with the field update in the ExecuteQuery below, so an
                 // error there lands in the outer catch, not in the inner one.
-                if (listItem != null && !isDataItem && moderationStatus == 0) // if "isDataItem" then it wouldn't be a part of the list and there is no sence to call checkin and publish methods.
+                if (listItem != null && !isDataItem && moderationStatus == (int)TSPModerationStatusType.Approved) // if "isDataItem" then it wouldn't be a part of the list and there is no sence to call checkin and publish methods.
                 {
                     try
                     {
