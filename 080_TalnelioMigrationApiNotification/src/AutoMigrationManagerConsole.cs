@@ -325,26 +325,24 @@ namespace Talnelio.MigrationApi.NotificationTray
 
         void dataGridView1_Paint(object sender, PaintEventArgs e)
         {
-            // These names do not match their roles. The first trims the rectangle's height, the
-            // fourth is the column index of Save, and the last is the number of action columns.
-            const int leftAdjustmentPixel = -5; // Height adjustment of the header "Action" rectangle
+            const int heightAdjustmentPixel = -5; // Height adjustment of the header "Action" rectangle
             const int widthAdjustmentPixel = -2; // Width adjustment of the header "Action" rectangle
-            const int yAxisAdjustment = 0;  // X offset of the header "Action" rectangle
-            const int headerHeightAdjustmentValue = 13; // Index of the first action column
+            const int xAxisAdjustment = 0;  // X offset of the header "Action" rectangle
+            const int firstActionColumnIndex = 13; // Index of the first action column
             const int totalActionColumn = 2; // One for Edit(Save) and other for Delete
             // Column 13 is Save and column 14 is Delete. This paints one white "Action" header
             // over both so they read as a single header. -1 selects the header row.
-            Rectangle r = dataGridView1.GetCellDisplayRectangle(headerHeightAdjustmentValue, -1, true);
+            Rectangle r = dataGridView1.GetCellDisplayRectangle(firstActionColumnIndex, -1, true);
 
             //Update the new X Location.
-            int x = r.Location.X + yAxisAdjustment;
+            int x = r.Location.X + xAxisAdjustment;
             //Update the new Y Location.
             int y = r.Location.Y + 5;
             // The width is Save plus Delete minus 2 pixels. For example, widths 30 and 24 give 52.
             // The height is the header height minus 5, and it starts 5 pixels lower, so the header
             // border stays visible.
-            int totalWidth = dataGridView1.Columns[headerHeightAdjustmentValue].Width + dataGridView1.Columns[(headerHeightAdjustmentValue + totalActionColumn - 1)].Width + widthAdjustmentPixel;
-            Rectangle newRect = new Rectangle(x, y, totalWidth, r.Height + leftAdjustmentPixel);
+            int totalWidth = dataGridView1.Columns[firstActionColumnIndex].Width + dataGridView1.Columns[(firstActionColumnIndex + totalActionColumn - 1)].Width + widthAdjustmentPixel;
+            Rectangle newRect = new Rectangle(x, y, totalWidth, r.Height + heightAdjustmentPixel);
             e.Graphics.FillRectangle(new SolidBrush(Color.White), newRect);
             e.Graphics.DrawString("Action", dataGridView1.ColumnHeadersDefaultCellStyle.Font, Brushes.Black, x + 2, y + 3);
 
