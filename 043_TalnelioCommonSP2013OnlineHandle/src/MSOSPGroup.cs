@@ -137,10 +137,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         /// <summary>
-        /// Despite its name, this clears the group cache. Its key prefix must match the one used by
+        /// Clears the group cache. Its key prefix must match the one used by
         /// GetGroupCollectionFromSite.
         /// </summary>
-        public static void ClearSiteUsersCache(string siteUrl)
+        public static void ClearSiteGroupsCache(string siteUrl)
         {
             try
             {
