@@ -155,9 +155,9 @@ namespace Talnelio.SPOMigrationPackage.Models
         }
 
         /// <summary>
-        /// Despite the name, this runs newest to oldest, which is the order AddVersion needs.
+        /// Newest to oldest, which is the order AddVersion needs.
         /// </summary>
-        private IEnumerable<SpoItem> VersionsLeftToRight
+        private IEnumerable<SpoItem> VersionsNewestToOldest
         {
             get
             {
@@ -205,7 +205,7 @@ namespace Talnelio.SPOMigrationPackage.Models
         {
             SpoItem latestVersion = null;
 
-            foreach (SpoItem existingItemVersion in VersionsLeftToRight)
+            foreach (SpoItem existingItemVersion in VersionsNewestToOldest)
             {
                 if (CompareVersionStrings(itemVersionToAdd.Version, existingItemVersion.Version) == 1)
                 {
