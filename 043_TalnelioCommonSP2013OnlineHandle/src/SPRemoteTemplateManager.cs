@@ -747,7 +747,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 listTemplate.EnableModeration = true;
             }
             //Get the right BaseType Id
-            if (templateType == 108)
+            if (templateType == (int)SPListTemplateType.DiscussionBoard)
             {
                 listTemplate.BaseType = SPBaseType.DiscussionBoard;
             }
@@ -815,24 +815,24 @@ namespace Talnelio.Common.SP2013OnlineHandler
         protected override bool DoesListTemplateAllowFolderCreation(Guid featureId, int baseType, int templateType, uint lcid)
         {
             // Base type 1 allows folders for every template type except 119.
-            if (baseType == 1)
+            if (baseType == (int)SPBaseType.DocumentLibrary)
             {
-                return templateType != 119;
+                return templateType != (int)SPListTemplateType.WebPageLibrary;
             }
 
-            if (baseType == 3 || baseType == 4)
+            if (baseType == (int)SPBaseType.DiscussionBoard || baseType == (int)SPBaseType.Survey)
             {
                 return false;
             }
 
-            if (templateType == 432)
+            if (templateType == (int)SPListTemplateType.StatusList)
             {
                 return false;
             }
 
             // These template types never allow folders, whatever their base type.
-            if (templateType == 111 || templateType == 113 || templateType == 114 || templateType == 112 ||
-                templateType == 119 || templateType == 102)
+            if (templateType == (int)SPListTemplateType.WebTemplateCatalog || templateType == (int)SPListTemplateType.WebPartCatalog || templateType == (int)SPListTemplateType.ListTemplateCatalog || templateType == (int)SPListTemplateType.UserInformation ||
+                templateType == (int)SPListTemplateType.WebPageLibrary || templateType == (int)SPListTemplateType.Survey)
             {
                 return false;
             }
