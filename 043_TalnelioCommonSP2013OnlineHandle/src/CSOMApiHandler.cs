@@ -1693,15 +1693,15 @@ namespace Talnelio.Common.SP2013OnlineHandler
 			{
 				termSetId = selNode.InnerText;
 			}
-			var selNode1 = schemaDoc.SelectSingleNode("//Property/Value[../Name = 'AnchorId']");
-			if (selNode1 != null)
+			var anchorIdNode = schemaDoc.SelectSingleNode("//Property/Value[../Name = 'AnchorId']");
+			if (anchorIdNode != null)
 			{
-				anchorId = selNode1.InnerText;
+				anchorId = anchorIdNode.InnerText;
 			}
-			var selNode2 = schemaDoc.SelectSingleNode("//Property/Value[../Name = 'SspId']");
-			if (selNode2 != null)
+			var sspIdNode = schemaDoc.SelectSingleNode("//Property/Value[../Name = 'SspId']");
+			if (sspIdNode != null)
 			{
-				sspId = selNode2.InnerText;
+				sspId = sspIdNode.InnerText;
 			}
 
 			IEnumerable<string> list = DERemoteUtilityInternal.GetTermsOfTermSet(siteUrl, sspId, termSetId, anchorId);

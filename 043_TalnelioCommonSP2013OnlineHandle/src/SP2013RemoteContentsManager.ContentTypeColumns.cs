@@ -173,7 +173,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // Flags and fields are read before slot index is overwritten with the type returned by
             // the server. Later steps then use the source values, not the added type's.
             bool readOnly = listToCreate.ContentTypes[index].ReadOnly;
-            bool sealed1 = listToCreate.ContentTypes[index].Sealed;
+            bool isSealed = listToCreate.ContentTypes[index].Sealed;
             // A site type only counts as found when its name matches exactly and its scope is this
             // web's URL, ignoring case. Types inherited from parent webs are looked up separately.
             SPContentTypeData ctDataFindByName = listToCreate.ParentSite.ContentTypes.FirstOrDefault(ct => (ct.Name.Equals(ctData.Name) && listToCreate.ParentSite.GetWebUrl().ToLower() == ct.Scope.ToLower()));
@@ -247,10 +247,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
             }
             // The flags are written after the type and its columns are in place. Both values are
             // passed, so either flag being true updates both.
-            if (readOnly | sealed1)
+            if (readOnly | isSealed)
             {
                 UpdateReadOnlyAndSealedPropertyOfListContentType(listToCreate.ParentSite.Url, listToCreate.Guid,
-                                                                 listToCreate.ContentTypes[index].Name, readOnly, sealed1);
+                                                                 listToCreate.ContentTypes[index].Name, readOnly, isSealed);
             }
         }
 

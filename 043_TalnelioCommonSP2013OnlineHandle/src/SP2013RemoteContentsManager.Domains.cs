@@ -180,10 +180,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     // are used as given.
                     if (renamedCT != null && renamedCT.Count > 0)
                     {
-                        string contentTypeName1;
-                        if (renamedCT.TryGetValue(contentTypeName, out contentTypeName1))
+                        string renamedContentTypeName;
+                        if (renamedCT.TryGetValue(contentTypeName, out renamedContentTypeName))
                         {
-                            contentTypeName = contentTypeName1;
+                            contentTypeName = renamedContentTypeName;
                         }
                     }
                     // Names are compared exactly, including case.

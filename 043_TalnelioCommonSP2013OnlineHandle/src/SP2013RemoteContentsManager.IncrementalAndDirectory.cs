@@ -91,8 +91,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     int g;
                     if (!String.IsNullOrEmpty(ownerIdentifier) && Int32.TryParse(ownerIdentifier, out g))
                     {
-                        Microsoft.SharePoint.Client.Group userG2 = groups.GetById(g);
-                        newGroup.Owner = userG2;
+                        Microsoft.SharePoint.Client.Group ownerGroup = groups.GetById(g);
+                        newGroup.Owner = ownerGroup;
                     }
                 }
                 else if (String.Compare(ownerType, "user", true, CultureInfo.InvariantCulture) == 0)

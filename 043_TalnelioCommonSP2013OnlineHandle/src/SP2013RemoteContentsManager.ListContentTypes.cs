@@ -389,7 +389,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                     ct.SchemaXml = xDoc.InnerXml;
                 }
 
-                if (existingCTsDict.TryGetValue(ct.Name, out SPContentTypeData existingCT1))
+                if (existingCTsDict.TryGetValue(ct.Name, out SPContentTypeData existingListCT))
                 {
                     // IsContentTypeNew stays true only if no source type matched an existing list
                     // type.
@@ -410,8 +410,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         RemoveExtraColumnsAddedOnListDefaultItem(existingCT, ct, listToCreate, addedProperty);
                     }
 
-                    ct.Id = existingCT1.Id;
-                    ct.ParentContentTypeId = existingCT1.ParentContentTypeId;
+                    ct.Id = existingListCT.Id;
+                    ct.ParentContentTypeId = existingListCT.ParentContentTypeId;
                     // ReadOnly and Sealed are sent to the target only when at least one of them is
                     // set.
                     if (listToCreate.ContentTypes[index].ReadOnly || listToCreate.ContentTypes[index].Sealed)

@@ -604,10 +604,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 string langFilter = Options.OptionLanguageFilter;
                 if (!string.IsNullOrEmpty(langFilter))
                 {
-                    foreach (string langs2 in langFilter.Split(StringSplits.Comma))
+                    foreach (string langEntry in langFilter.Split(StringSplits.Comma))
                     {
                         uint filterLangId;
-                        if (uint.TryParse(langs2.Split(StringSplits.SemiColon)[0], out filterLangId))
+                        if (uint.TryParse(langEntry.Split(StringSplits.SemiColon)[0], out filterLangId))
                         {
                             langFilterIds.Add(filterLangId);
                         }

@@ -458,7 +458,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
         }
 
         private bool UpdateSystemProps(string webUrl, MSOList spList, int docId, string docUrl,
-            Dictionary<string, object> properties, bool incrementVersion, int moderationStatus1, bool overWrite, out string modifiedDate)
+            Dictionary<string, object> properties, bool incrementVersion, int defaultModerationStatus, bool overWrite, out string modifiedDate)
         {
             Microsoft.SharePoint.Client.ContentType contentType = null;
             var moderationStatus = -1;
@@ -474,7 +474,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
             // SearchSystemFields found none.
             if (moderationStatus == -1)
             {
-                moderationStatus = moderationStatus1;
+                moderationStatus = defaultModerationStatus;
             }
 
             var clientContext = Admin.GetAuthenticatedClientContext(webUrl);

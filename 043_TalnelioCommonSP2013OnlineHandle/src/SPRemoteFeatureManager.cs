@@ -166,8 +166,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         // Features with a list instance file
                         if (!string.IsNullOrEmpty(listInstFile))
                         {
-                            var manifest2 = masterWsp.LoadAsXmlDocument(listInstFile);
-                            var sXmldoc = masterWsp.LoadFeatureElementManifest(listInstFile, manifest2, "Elements.xml");
+                            var listInstancesManifest = masterWsp.LoadAsXmlDocument(listInstFile);
+                            var sXmldoc = masterWsp.LoadFeatureElementManifest(listInstFile, listInstancesManifest, "Elements.xml");
 
                             foreach (XmlNode listInstanceNode in sXmldoc.DocumentElement.SelectNodes("sln:ListInstance", masterWsp.WSPNamespaceMgr))
                             {
@@ -250,8 +250,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                         var contentTypesElementFile = masterWsp.GetFeature(WSPElementType.ContentType).FirstOrDefault();
                         if (!string.IsNullOrEmpty(contentTypesElementFile))
                         {
-                            var manifest3 = masterWsp.LoadAsXmlDocument(contentTypesElementFile);
-                            var sXmldoc = masterWsp.LoadFeatureElementManifest(contentTypesElementFile, manifest3, "ElementsContentType.xml");
+                            var contentTypesManifest = masterWsp.LoadAsXmlDocument(contentTypesElementFile);
+                            var sXmldoc = masterWsp.LoadFeatureElementManifest(contentTypesElementFile, contentTypesManifest, "ElementsContentType.xml");
 
                             foreach (XmlNode contentTypeNode in sXmldoc.DocumentElement.SelectNodes("sln:ContentType", masterWsp.WSPNamespaceMgr))
                             {
