@@ -193,9 +193,9 @@ namespace Talnelio.Common.OnlineCommonUtils
                 X509Store store = new X509Store(storeLoc);
                 X509Certificate2 objX509Certificate2 = null;
                 store.Open(OpenFlags.ReadOnly);
-                X509Certificate2Collection certificate2 = store.Certificates.Find(X509FindType.FindByThumbprint, AzureConfigurations.CertificateThumbprint, false);
-                if (certificate2.Count > 0)
-                    objX509Certificate2 = certificate2[0];
+                X509Certificate2Collection matchingCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, AzureConfigurations.CertificateThumbprint, false);
+                if (matchingCertificates.Count > 0)
+                    objX509Certificate2 = matchingCertificates[0];
                 store.Close();
                 return objX509Certificate2;
             }
