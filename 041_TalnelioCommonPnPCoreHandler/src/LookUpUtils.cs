@@ -71,11 +71,11 @@ namespace Talnelio.Common.PnPCoreHandler
                             XmlDocument inputmetainfoxmldoc = new XmlDocument();
                             inputmetainfoxmldoc.LoadXml(propertyBag);
 
-                            XmlNode spsidnode1 = inputmetainfoxmldoc.DocumentElement.SelectSingleNode("SpsId");
+                            XmlNode spsIdNode = inputmetainfoxmldoc.DocumentElement.SelectSingleNode("SpsId");
 
-                            if (spsidnode1 != null)
+                            if (spsIdNode != null)
                             {
-                                string metainfospsid = spsidnode1.InnerText;
+                                string metainfospsid = spsIdNode.InnerText;
 
                                 //We found the matching item in Target
                                 if (String.Compare(sourceItemId, metainfospsid, true) == 0)

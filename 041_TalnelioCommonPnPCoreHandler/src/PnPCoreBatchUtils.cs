@@ -60,9 +60,9 @@ namespace Talnelio.Common.PnPCoreHandler
                     {
                         // remainingPages holds the number of items already taken, not a page
                         // count; it advances by 10 each pass.
-                        List<AddListItemsRequest> spRequestList1 = requestLists.Skip(remainingPages).Take(fetchPerPage).ToList();
-                        ExecutionReport.AddEntry(ExecutionReportEntryType.Info, string.Format("Pre-Processing '{0}' items out of '{1}'.", spRequestList1.Count + remainingPages, requestLists.Count));
-                        foreach (AddListItemsRequest requestList in spRequestList1)
+                        List<AddListItemsRequest> pageRequests = requestLists.Skip(remainingPages).Take(fetchPerPage).ToList();
+                        ExecutionReport.AddEntry(ExecutionReportEntryType.Info, string.Format("Pre-Processing '{0}' items out of '{1}'.", pageRequests.Count + remainingPages, requestLists.Count));
+                        foreach (AddListItemsRequest requestList in pageRequests)
                         {
                             bool isReCommitPropFlag = false;
                             Dictionary<string, object> reCommitProperties = new Dictionary<string, object>();
