@@ -283,9 +283,9 @@ namespace Talnelio.SP2013Online.Utils
 
                 foreach (ListItemVersion version in versions)
                 {
-                    SBItemMetadata itemVersionMetadata1 = new SBItemMetadata();
-                    itemVersionMetadata1.Properties = version.FieldValues;
-                    resultVersionMetadata.ItemVersionsMetadata.Add(itemVersionMetadata1);
+                    SBItemMetadata versionMetadata = new SBItemMetadata();
+                    versionMetadata.Properties = version.FieldValues;
+                    resultVersionMetadata.ItemVersionsMetadata.Add(versionMetadata);
                 }
                
 
