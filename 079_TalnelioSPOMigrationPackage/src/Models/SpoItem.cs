@@ -267,9 +267,9 @@ namespace Talnelio.SPOMigrationPackage.Models
                 }
 
                 //if it's a list of users or groups
-                if (propertyValue is List<ISpoSecurityEntity> users0)
+                if (propertyValue is List<ISpoSecurityEntity> securityEntities)
                 {
-                    propertyValue = Utils.GenerateUsersExportValue(users0.ToArray(), isDataItem);
+                    propertyValue = Utils.GenerateUsersExportValue(securityEntities.ToArray(), isDataItem);
                     propertyValue = propertyValue.ToString();
 
                     return propertyValue.ToString();
