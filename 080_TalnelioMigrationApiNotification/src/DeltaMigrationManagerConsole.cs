@@ -284,22 +284,22 @@ namespace Talnelio.MigrationApi.NotificationTray
         {
             // The offsets shrink and shift the painted box so the grid's own header border lines
             // stay visible around it.
-            int width = -5;
-            int width1 = -2;
+            int heightAdjustment = -5;
+            int widthAdjustment = -2;
             int margin = 0;
-            int nudgeRight = 5;
+            int nudgeDown = 5;
 
-            int thirdColumnIndex = 6;
+            int firstActionColumnIndex = 6;
             int totalColumnSpan = 2;
 
             //Get display rectangle for first cell
-            Rectangle rect = this.dataGridView1.GetCellDisplayRectangle(thirdColumnIndex, -1, true); ;
+            Rectangle rect = this.dataGridView1.GetCellDisplayRectangle(firstActionColumnIndex, -1, true); ;
             int x = rect.Location.X + margin;
-            int y = rect.Location.Y + nudgeRight;
-            int width2 = this.dataGridView1.Columns[thirdColumnIndex].Width + this.dataGridView1.Columns[thirdColumnIndex + totalColumnSpan - 1].Width + width1;
+            int y = rect.Location.Y + nudgeDown;
+            int totalWidth = this.dataGridView1.Columns[firstActionColumnIndex].Width + this.dataGridView1.Columns[firstActionColumnIndex + totalColumnSpan - 1].Width + widthAdjustment;
 
-            //Create new rectangle to draw the background by adding width of two cells together
-            Rectangle newRect = new Rectangle(x, y, width2, rect.Height + width);
+            //Create new rectangle to draw the background by adding heightAdjustment of two cells together
+            Rectangle newRect = new Rectangle(x, y, totalWidth, rect.Height + heightAdjustment);
 
             //Colour control
             e.Graphics.FillRectangle(new SolidBrush(Color.White), newRect);
