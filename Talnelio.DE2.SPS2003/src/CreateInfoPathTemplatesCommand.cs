@@ -39,7 +39,7 @@ namespace Talnelio.DE2.SPS2003
 				                                          list.InfoStore.InfoStoreType), "list");
 			// Both a base type of 1 and a server template of 115 are required; any other pair is
 			// rejected.
-			if (list.BaseType != 1 || list.ServerTemplate != 115)
+			if (list.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary || list.ServerTemplate != (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.XMLForm)
 				throw new ArgumentException("List is not a Forms Library", "list");
 
 			_list = list;

@@ -587,7 +587,7 @@ namespace Talnelio.DE2.SPS2003
                 relativeUrl = relativeUrl.Replace(".", string.Empty);
 
                 Type itemType;
-                if (baseType == 1)
+                if (baseType == (int)SPBaseType.DocumentLibrary)
                     itemType = typeof(SPS2003DocumentLibrary);
                 else
                     itemType = typeof(SPS2003List);

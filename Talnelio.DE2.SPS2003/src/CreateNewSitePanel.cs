@@ -994,7 +994,7 @@ namespace Talnelio.DE2.SPS2003
 			foreach (SPS2003SiteTemplateList list in template.Lists)
 			{
 				// List type 101 is the document library type.
-				if (list.AutoCreated && list.Type == 101)
+				if (list.AutoCreated && list.Type == (int)SPListTemplateType.DocumentLibrary)
 				{
 					return true;
 				}

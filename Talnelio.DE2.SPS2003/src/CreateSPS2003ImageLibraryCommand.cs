@@ -217,8 +217,8 @@ namespace Talnelio.DE2.SPS2003
 			else
 			{
 				// With no template the image library defaults apply, and folders are allowed.
-				p.serverTemplate=109;
-				p.baseType=1;
+				p.serverTemplate=(int)SPListTemplateType.PictureLibrary;
+				p.baseType=(int)SPBaseType.DocumentLibrary;
 				p.supportsAttachments=false;
 				p.contentApproval=false;
 				p.supportsVersions=false;
@@ -232,7 +232,7 @@ namespace Talnelio.DE2.SPS2003
 
 			// The cast yields null if CreateList returns something other than an image library,
 			// and the lines below would then throw.
-			_newImageLibrary = SPS2003List.CreateList(p, 1, 109) as SPS2003ImageLibrary;
+			_newImageLibrary = SPS2003List.CreateList(p, (int)SPBaseType.DocumentLibrary, (int)SPListTemplateType.PictureLibrary) as SPS2003ImageLibrary;
 			
 			_commitInfoItem = _newImageLibrary;
 		    

@@ -400,7 +400,7 @@ namespace Talnelio.DE2.SPS2003 {
             }
             if (siteTemplateList.AutoCreated) {
                // Special handling of Document Library
-               if ((_newWss.IsProjectSite && siteTemplateList.Type == 107) || !siteTemplateList.IsHidden) {
+               if ((_newWss.IsProjectSite && siteTemplateList.Type == (int)SPListTemplateType.Tasks) || !siteTemplateList.IsHidden) {
                   bool listPS = false;
                   InfoItemPropertySet children;
                   // If the template list has no URL, or one made only of separators, its title is

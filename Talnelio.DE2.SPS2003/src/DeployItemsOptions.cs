@@ -611,7 +611,7 @@ namespace Talnelio.DE2.SPS2003
                         // for the given composite type is used.
                         if (childrenPropertySet == null)
                             childrenPropertySet = _target.InfoStore.GetDefaultPropertySet(
-                                SPS2003InfoStore.CreatePropertySetCompositeType(1, 101));
+                                SPS2003InfoStore.CreatePropertySetCompositeType((int)SPBaseType.DocumentLibrary, (int)SPListTemplateType.DocumentLibrary));
                     }
                     else
                     {
@@ -645,7 +645,7 @@ namespace Talnelio.DE2.SPS2003
                             if (childrenPropertySet == null)
                             {
                                 childrenPropertySet = _target.InfoStore.GetDefaultPropertySet(
-                                    SPS2003InfoStore.CreatePropertySetCompositeType(1, 101));
+                                    SPS2003InfoStore.CreatePropertySetCompositeType((int)SPBaseType.DocumentLibrary, (int)SPListTemplateType.DocumentLibrary));
                             }
 
                             if (list.AutoCreated)
@@ -815,7 +815,7 @@ namespace Talnelio.DE2.SPS2003
                                 if (SPS2003Site.IsOrParentOfType(this.Target.GetType()))
                                 {
                                     InfoItemPropertySet temp = ((SPS2003Site) _target).Children.OfType<SPS2003BaseList>()
-                                        .Where(c => c.ServerTemplate == 101)
+                                        .Where(c => c.ServerTemplate == (int)SPListTemplateType.DocumentLibrary)
                                         .Select(c => c.ChildrenPropertySet)
                                         .FirstOrDefault();
 
@@ -2024,7 +2024,7 @@ namespace Talnelio.DE2.SPS2003
 
                         // A base type 1 list takes folders. Otherwise only SharePoint 2007 and
                         // later accept folders, and older stores flatten the content.
-                        if (list.BaseType == 1)
+                        if (list.BaseType == (int)SPBaseType.DocumentLibrary)
                         {
                             opt.TargetType = typeof (SPS2003Folder);
                         }
@@ -2078,15 +2078,15 @@ namespace Talnelio.DE2.SPS2003
                             if (itemTypeValue == 143 || itemTypeValue == 215) //discussion boards
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(108))
+                                if (typeMapping.HasValues((int)SPListTemplateType.DiscussionBoard))
                                 {
                                     // use list
-                                    opt.ListTemplate = typeMapping[108][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.DiscussionBoard][0];
                                 }
-                                else if (idMapping.HasValues(3))
+                                else if (idMapping.HasValues((int)SPBaseType.DiscussionBoard))
                                 {
                                     // use discussion board list
-                                    opt.ListTemplate = idMapping[3][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.DiscussionBoard][0];
                                 }
                                 else
                                 {
@@ -2098,15 +2098,15 @@ namespace Talnelio.DE2.SPS2003
                                 //xml whitepaper + dtc + custom repository + site col repository
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(107))
+                                if (typeMapping.HasValues((int)SPListTemplateType.Tasks))
                                 {
                                     // use document library template
-                                    opt.ListTemplate = typeMapping[107][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.Tasks][0];
                                 }
-                                else if (idMapping.HasValues(0))
+                                else if (idMapping.HasValues((int)SPBaseType.GenericList))
                                 {
                                     // use docuemtn library
-                                    opt.ListTemplate = idMapping[0][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.GenericList][0];
                                 }
                                 else
                                 {
@@ -2116,15 +2116,15 @@ namespace Talnelio.DE2.SPS2003
                             else if (itemTypeValue == 207 || itemTypeValue == 209) // pictures + report library
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(104))
+                                if (typeMapping.HasValues((int)SPListTemplateType.Announcements))
                                 {
                                     // use doc lib template
-                                    opt.ListTemplate = typeMapping[104][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.Announcements][0];
                                 }
-                                else if (idMapping.HasValues(0))
+                                else if (idMapping.HasValues((int)SPBaseType.GenericList))
                                 {
                                     // use doc lib
-                                    opt.ListTemplate = idMapping[0][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.GenericList][0];
                                 }
                                 else
                                 {
@@ -2134,15 +2134,15 @@ namespace Talnelio.DE2.SPS2003
                             else if (itemTypeValue == 136) // holidays list
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(101))
+                                if (typeMapping.HasValues((int)SPListTemplateType.DocumentLibrary))
                                 {
                                     // use custom list template
-                                    opt.ListTemplate = typeMapping[101][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.DocumentLibrary][0];
                                 }
-                                else if (idMapping.HasValues(1))
+                                else if (idMapping.HasValues((int)SPBaseType.DocumentLibrary))
                                 {
                                     // use custom list
-                                    opt.ListTemplate = idMapping[1][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.DocumentLibrary][0];
                                 }
                                 else
                                 {
@@ -2161,20 +2161,20 @@ namespace Talnelio.DE2.SPS2003
                                 {
                                     if ((long)childrenValues[0] == 0)
                                     {
-                                        forTypeMapping = 101;
-                                        forIdMapping = 1;
+                                        forTypeMapping = (int)SPListTemplateType.DocumentLibrary;
+                                        forIdMapping = (int)SPBaseType.DocumentLibrary;
                                     }
                                     else if ((long)childrenValues[0] == 140 || (long)childrenValues[0] == 1)
                                     {
-                                        forTypeMapping = 103;
-                                        forIdMapping = 0;
+                                        forTypeMapping = (int)SPListTemplateType.Links;
+                                        forIdMapping = (int)SPBaseType.GenericList;
                                     }
                                     else if ((long)childrenValues[0] == 136 ||
                                              (long)childrenValues[0] == 144 ||
                                              (long)childrenValues[0] == 145)
                                     {
-                                        forTypeMapping = 101;
-                                        forIdMapping = 1;
+                                        forTypeMapping = (int)SPListTemplateType.DocumentLibrary;
+                                        forIdMapping = (int)SPBaseType.DocumentLibrary;
                                     }
                                 }
                                 else if (childrenValues.Count <= 4)
@@ -2193,13 +2193,13 @@ namespace Talnelio.DE2.SPS2003
 
                                     if (allAreCommonListTemplates)
                                     {
-                                        forTypeMapping = 101;
-                                        forIdMapping = 1;
+                                        forTypeMapping = (int)SPListTemplateType.DocumentLibrary;
+                                        forIdMapping = (int)SPBaseType.DocumentLibrary;
                                     }
                                     else if (allAreCommonDocLibraryTemplates)
                                     {
-                                        forTypeMapping = 103;
-                                        forIdMapping = 0;
+                                        forTypeMapping = (int)SPListTemplateType.Links;
+                                        forIdMapping = (int)SPBaseType.GenericList;
                                     }
                                 }
 
@@ -2249,7 +2249,7 @@ namespace Talnelio.DE2.SPS2003
                         else if (compositeParentOptions.ListTemplate is SPS2003SiteTemplateList)
                             baseType = ((SPS2003SiteTemplateList) compositeParentOptions.ListTemplate).BaseType;
 
-                        if (baseType == 1)
+                        if (baseType == (int)SPBaseType.DocumentLibrary)
                             opt.TargetType = typeof (SPS2003Folder);
                         else
                         {
@@ -2302,15 +2302,15 @@ namespace Talnelio.DE2.SPS2003
                             if (itemTypeValue == 143 || itemTypeValue == 215) // discussion boards
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(108))
+                                if (typeMapping.HasValues((int)SPListTemplateType.DiscussionBoard))
                                 {
                                     // use list
-                                    opt.ListTemplate = typeMapping[108][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.DiscussionBoard][0];
                                 }
-                                else if (idMapping.HasValues(3))
+                                else if (idMapping.HasValues((int)SPBaseType.DiscussionBoard))
                                 {
                                     // use discussion board list
-                                    opt.ListTemplate = idMapping[3][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.DiscussionBoard][0];
                                 }
                                 else
                                 {
@@ -2322,15 +2322,15 @@ namespace Talnelio.DE2.SPS2003
                                 // xml whitepaper + dtc + custom repository + site col repository
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(107))
+                                if (typeMapping.HasValues((int)SPListTemplateType.Tasks))
                                 {
                                     // use document library template
-                                    opt.ListTemplate = typeMapping[107][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.Tasks][0];
                                 }
-                                else if (idMapping.HasValues(0))
+                                else if (idMapping.HasValues((int)SPBaseType.GenericList))
                                 {
                                     // use docuemtn library
-                                    opt.ListTemplate = idMapping[0][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.GenericList][0];
                                 }
                                 else
                                 {
@@ -2340,15 +2340,15 @@ namespace Talnelio.DE2.SPS2003
                             else if (itemTypeValue == 207 || itemTypeValue == 209) // pictures + report library
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(104))
+                                if (typeMapping.HasValues((int)SPListTemplateType.Announcements))
                                 {
                                     // use doc lib template
-                                    opt.ListTemplate = typeMapping[104][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.Announcements][0];
                                 }
-                                else if (idMapping.HasValues(0))
+                                else if (idMapping.HasValues((int)SPBaseType.GenericList))
                                 {
                                     // use doc lib
-                                    opt.ListTemplate = idMapping[0][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.GenericList][0];
                                 }
                                 else
                                 {
@@ -2358,15 +2358,15 @@ namespace Talnelio.DE2.SPS2003
                             else if (itemTypeValue == 136) // holidays list
                             {
                                 opt.TargetType = typeof (SPS2003List);
-                                if (typeMapping.HasValues(101))
+                                if (typeMapping.HasValues((int)SPListTemplateType.DocumentLibrary))
                                 {
                                     // use custom list template
-                                    opt.ListTemplate = typeMapping[101][0];
+                                    opt.ListTemplate = typeMapping[(int)SPListTemplateType.DocumentLibrary][0];
                                 }
-                                else if (idMapping.HasValues(1))
+                                else if (idMapping.HasValues((int)SPBaseType.DocumentLibrary))
                                 {
                                     // use custom list
-                                    opt.ListTemplate = idMapping[1][0];
+                                    opt.ListTemplate = idMapping[(int)SPBaseType.DocumentLibrary][0];
                                 }
                                 else
                                 {
@@ -2383,20 +2383,20 @@ namespace Talnelio.DE2.SPS2003
                                 {
                                     if ((long) childrenValues[0] == 0)
                                     {
-                                        forTypeMapping = 101;
-                                        forIdMapping = 1;
+                                        forTypeMapping = (int)SPListTemplateType.DocumentLibrary;
+                                        forIdMapping = (int)SPBaseType.DocumentLibrary;
                                     }
                                     else if ((long) childrenValues[0] == 140 || (long) childrenValues[0] == 1)
                                     {
-                                        forTypeMapping = 103;
-                                        forIdMapping = 0;
+                                        forTypeMapping = (int)SPListTemplateType.Links;
+                                        forIdMapping = (int)SPBaseType.GenericList;
                                     }
                                     else if ((long) childrenValues[0] == 136 ||
                                              (long) childrenValues[0] == 144 ||
                                              (long) childrenValues[0] == 145)
                                     {
-                                        forTypeMapping = 101;
-                                        forIdMapping = 1;
+                                        forTypeMapping = (int)SPListTemplateType.DocumentLibrary;
+                                        forIdMapping = (int)SPBaseType.DocumentLibrary;
                                     }
                                 }
                                 else if (childrenValues.Count <= 4)
@@ -2415,13 +2415,13 @@ namespace Talnelio.DE2.SPS2003
 
                                     if (allAreCommonListTemplates)
                                     {
-                                        forTypeMapping = 101;
-                                        forIdMapping = 1;
+                                        forTypeMapping = (int)SPListTemplateType.DocumentLibrary;
+                                        forIdMapping = (int)SPBaseType.DocumentLibrary;
                                     }
                                     else if (allAreCommonDocLibraryTemplates)
                                     {
-                                        forTypeMapping = 103;
-                                        forIdMapping = 0;
+                                        forTypeMapping = (int)SPListTemplateType.Links;
+                                        forIdMapping = (int)SPBaseType.GenericList;
                                     }
                                 }
 
@@ -2784,11 +2784,11 @@ namespace Talnelio.DE2.SPS2003
                     }
 
                     // Lists with these server templates are never deployed.
-                    if (((SPS2003BaseList) composite).ServerTemplate == 114 ||
-                        ((SPS2003BaseList) composite).ServerTemplate == 116 ||
-                        ((SPS2003BaseList) composite).ServerTemplate == 112 ||
-                        ((SPS2003BaseList) composite).ServerTemplate == 113 ||
-                        ((SPS2003BaseList) composite).ServerTemplate == 111
+                    if (((SPS2003BaseList) composite).ServerTemplate == (int)SPListTemplateType.ListTemplateCatalog ||
+                        ((SPS2003BaseList) composite).ServerTemplate == (int)SPListTemplateType.MasterPageCatalog ||
+                        ((SPS2003BaseList) composite).ServerTemplate == (int)SPListTemplateType.UserInformation ||
+                        ((SPS2003BaseList) composite).ServerTemplate == (int)SPListTemplateType.WebPartCatalog ||
+                        ((SPS2003BaseList) composite).ServerTemplate == (int)SPListTemplateType.WebTemplateCatalog
                         )
                     {
                         opt.TargetType = typeof (IDoNotDeployOption);
@@ -2852,7 +2852,7 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 // With no template, a list whose base type is not 1 is skipped.
                                 // Any other list becomes whatever child type the target takes.
-                                if (composite as SPS2003BaseList != null && (composite as SPS2003BaseList).BaseType != 1)
+                                if (composite as SPS2003BaseList != null && (composite as SPS2003BaseList).BaseType != (int)SPBaseType.DocumentLibrary)
                                 {
                                     opt.TargetType = typeof (IDoNotDeployOption);
                                 }

@@ -164,7 +164,7 @@ namespace Talnelio.DE2.SPS2003
                     // A list whose BaseType is not 1, or that is a catalog, is skipped together
                     // with its whole subtree. Lists themselves are never added, only the folders
                     // and documents under them.
-                    if (item is SPS2003BaseList && (((SPS2003BaseList)item).BaseType != 1 || ((SPS2003BaseList)item).IsCatalog))
+                    if (item is SPS2003BaseList && (((SPS2003BaseList)item).BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary || ((SPS2003BaseList)item).IsCatalog))
                         continue;
 
                     if (item is SPS2003Folder && !(item is SPS2003BaseList) && ItemContainsString(item, findAndReplaceList))
@@ -173,7 +173,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         if (!child.IsBroken && !child.IsDeleted && !child.IsFiltered && !(child is SPS2003ListTemplate))
                         {
-                            if (child is SPS2003BaseList && (((SPS2003BaseList)child).BaseType != 1 || ((SPS2003BaseList)child).IsCatalog))
+                            if (child is SPS2003BaseList && (((SPS2003BaseList)child).BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary || ((SPS2003BaseList)child).IsCatalog))
                                 continue;
                             // Composite children are queued and tested when they are dequeued. Any
                             // other child is treated as an SPS2003File and kept only if it is a

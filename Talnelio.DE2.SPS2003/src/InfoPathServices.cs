@@ -17,7 +17,7 @@ namespace Talnelio.DE2.SPS2003
 
 		private static bool IsFormsLibrary(SPS2003BaseList list)
 		{
-			return list != null && list.BaseType == 1 && list.ServerTemplate == 115;
+			return list != null && list.BaseType == (int)SPBaseType.DocumentLibrary && list.ServerTemplate == (int)SPListTemplateType.XMLForm;
 		}
 
 		/// <summary>

@@ -973,12 +973,12 @@ namespace Talnelio.DE2.SPS2003
                 // logged and treated as no folder support.
                 try
                 {
-                    if (ServerTemplate == 111 ||
-                        ServerTemplate == 113 ||
-                        ServerTemplate == 114 ||
-                        ServerTemplate == 112 ||
-                        ServerTemplate == 102 ||
-                        (GetParentSite().IsMeetingSite && ServerTemplate != 101)
+                    if (ServerTemplate == (int)SPListTemplateType.WebTemplateCatalog ||
+                        ServerTemplate == (int)SPListTemplateType.WebPartCatalog ||
+                        ServerTemplate == (int)SPListTemplateType.ListTemplateCatalog ||
+                        ServerTemplate == (int)SPListTemplateType.UserInformation ||
+                        ServerTemplate == (int)SPListTemplateType.Survey ||
+                        (GetParentSite().IsMeetingSite && ServerTemplate != (int)SPListTemplateType.DocumentLibrary)
                         )
                         return false;
                     foreach (SPS2003ListTemplate item in ((SPS2003Site)Parent).SupportedListTemplates)
@@ -1144,10 +1144,10 @@ namespace Talnelio.DE2.SPS2003
         {
             get
             {
-                return ( ServerTemplate == 114 || ServerTemplate == 113 ||
-                         ServerTemplate == 111 || ServerTemplate == 116 ||
-                         ServerTemplate == 112 || ServerTemplate == 121 || 
-                         ServerTemplate == 123);
+                return ( ServerTemplate == (int)SPListTemplateType.ListTemplateCatalog || ServerTemplate == (int)SPListTemplateType.WebPartCatalog ||
+                         ServerTemplate == (int)SPListTemplateType.WebTemplateCatalog || ServerTemplate == (int)SPListTemplateType.MasterPageCatalog ||
+                         ServerTemplate == (int)SPListTemplateType.UserInformation || ServerTemplate == (int)SPListTemplateType.SolutionCatalog || 
+                         ServerTemplate == (int)SPListTemplateType.ThemeCatalog);
             }
         }
 

@@ -362,7 +362,7 @@ namespace Talnelio.DE2.SPS2003
                 {
                     // When the on-premise-as-online flag is set and the parent list has BaseType
                     // 3, blocked extensions are replaced in the Title.
-                    if ((folder.GetParentList().BaseType == 3)
+                    if ((folder.GetParentList().BaseType == (int)SPBaseType.DiscussionBoard)
                         && (result.Properties["Title"] != null))
                     {
                         result.Properties["Title"] = Utils.ReplaceBlockedExtension(((SPS2003VirtualServer)folder.RootItem).BlockedExtensions, 
@@ -374,7 +374,7 @@ namespace Talnelio.DE2.SPS2003
             bool isSitePage = SPSUtils.IsSitePage(folder, typeof(SPS2003DocumentLibrary)) && result.IsPage;
             // In lists with BaseType 0 the title is the item name; a site page then overrides this
             // with the name without its extension.
-            if(folder.GetParentList().BaseType == 0)
+            if(folder.GetParentList().BaseType == (int)SPBaseType.GenericList)
                 result.Properties["Title"] = name;
             if (isSitePage)
                 result.Properties["Title"] = Path.GetFileNameWithoutExtension(name);
@@ -682,7 +682,7 @@ namespace Talnelio.DE2.SPS2003
                 if (baseList is SPS2003List && !string.IsNullOrEmpty(this.Title))
                     return this.Title;
 
-                if (baseList is SPS2003List && baseList.ServerTemplate == 207 && Properties["Objective"] != null)
+                if (baseList is SPS2003List && baseList.ServerTemplate == (int)SPListTemplateType.MeetingObjective && Properties["Objective"] != null)
                     return Properties["Objective"].ToString();
 
                 if (baseList is SPS2003AreaListing && !string.IsNullOrEmpty(this.Title))
@@ -895,12 +895,12 @@ namespace Talnelio.DE2.SPS2003
                 bool.TryParse(ConfigurationManager.AppSettings["RegisterDocumentOpenLinkOnLRS"], out writeLog);
 
                 // In cases of webpart pages, just return what's migrated 
-                if (parentList == null|| parentList.ServerTemplate == 119 || parentList.ServerTemplate == 850)    
+                if (parentList == null|| parentList.ServerTemplate == (int)SPListTemplateType.WebPageLibrary || parentList.ServerTemplate == (int)SPListTemplateType.PagesLibrary)    
                 {
 					return base.UrlForOpenCommand;
 				}
 
-                if (parentList.ServerTemplate == 212)
+                if (parentList.ServerTemplate == (int)SPListTemplateType.HomePageLibrary)
                 {
 					return Url;
 				}
@@ -911,7 +911,7 @@ namespace Talnelio.DE2.SPS2003
                 object uiVersion = base.Properties["_UIVersion"];
 
                 // Category items open by category id and display name rather than by ID.
-                if (parentList.ServerTemplate == 303)
+                if (parentList.ServerTemplate == (int)SPListTemplateType.Categories)
 				{
 					retVal = string.Format("{0}/{1}?CategoryID={2}&Name={3}", parentList.Url, displayPageName, SpsId, DisplayName);
 				}
@@ -1009,11 +1009,11 @@ namespace Talnelio.DE2.SPS2003
 	    {
 	        switch (serverTemplate)
 	        {
-                case 301: // Posts
+                case (int)SPListTemplateType.Posts:
 	                return "Post.aspx";
-                case 302: // Comments
+                case (int)SPListTemplateType.Comments:
 	                return "ViewComment.aspx";
-                case 303: // Categories
+                case (int)SPListTemplateType.Categories:
                     return "Category.aspx";
 	        }
 	        return "DispForm.aspx";

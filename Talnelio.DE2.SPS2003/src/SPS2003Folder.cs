@@ -265,7 +265,7 @@ namespace Talnelio.DE2.SPS2003
 			SPS2003BaseList listToAdd = GetParentList();
 			// BaseType 1 marks a list that holds more than plain data, so data-only items are
 			// refused into it.
-			bool isNotJustData = listToAdd.BaseType == 1;
+			bool isNotJustData = listToAdd.BaseType == (int)SPBaseType.DocumentLibrary;
 			bool listSupportsFolders = listToAdd.CanSupportFolders;
 
 			if (item.InfoStore is SPS2003InfoStore)
@@ -286,7 +286,7 @@ namespace Talnelio.DE2.SPS2003
 
 				// Files from an area listing may enter any list whose BaseType is not 1, with no
 				// compatibility check.
-				if (item is SPS2003File && (itemList is SPS2003AreaListing) && listToAdd.BaseType != 1)
+				if (item is SPS2003File && (itemList is SPS2003AreaListing) && listToAdd.BaseType != (int)SPBaseType.DocumentLibrary)
 					return true;
 
 				if ((item is SPS2003Folder) && listSupportsFolders && listToAdd.IsCompatibleList(itemList))

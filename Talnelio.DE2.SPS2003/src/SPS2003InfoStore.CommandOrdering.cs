@@ -497,7 +497,7 @@ namespace Talnelio.DE2.SPS2003
                                 otherCommands.Add(commitCommand);
                             }
                         }
-                        else if (parentList != null && parentList.ServerTemplate == 103)
+                        else if (parentList != null && parentList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Links)
                         {
                             setMetadataDefaultsCommands.Add(commitCommand);
                         }

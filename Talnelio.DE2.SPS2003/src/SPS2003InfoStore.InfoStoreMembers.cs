@@ -243,7 +243,7 @@ namespace Talnelio.DE2.SPS2003
 					set = GetPropertySetByName(MeetingSiteListWithAttachmentsAndNoContentTypePropertySetName);
 				else if (baseType == SPBaseType.Issue
 						 || baseType == SPBaseType.GenericList
-						 && type != (SPListTemplateType)210
+						 && type != SPListTemplateType.TextBox
 						 && type != SPListTemplateType.Events)
 					set = GetPropertySetByName(MeetingSiteListWithAttachmentsPropertySetName);
 				else if (baseType == SPBaseType.GenericList
@@ -276,14 +276,14 @@ namespace Talnelio.DE2.SPS2003
 			// attachments set before the Events and 1301 kinds are checked on their own below.
 			if (baseType == SPBaseType.Issue ||
 				(baseType == SPBaseType.GenericList &&
-					type != (SPListTemplateType)210 &&
+					type != SPListTemplateType.TextBox &&
 					type != SPListTemplateType.Events &&
-					type != (SPListTemplateType)1301))
+					type != SPListTemplateType.LanguageAndTranslators))
 				return GetPropertySetByName(ListWithAttachmentsPropertySetName);
 			if (baseType == SPBaseType.GenericList)
 			{
 				if (type == SPListTemplateType.Events ||
-					type == (SPListTemplateType)1301)
+					type == SPListTemplateType.LanguageAndTranslators)
 					return GetPropertySetByName(ListWithAttachmentsAndNoFoldersPropertySetName);
 			}
 			if (baseType == SPBaseType.DocumentLibrary)

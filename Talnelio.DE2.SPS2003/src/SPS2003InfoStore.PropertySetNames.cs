@@ -94,14 +94,14 @@ namespace Talnelio.DE2.SPS2003
                     // template of this base type gets the unspecified name.
                     switch (serverTemplate)
                     {
-                        case 108:
+                        case (int)SPListTemplateType.DiscussionBoard:
                             return "General Discussion Property Set";
                     }
                     return "Unspecified Discussion Property Set";
                 case SPBaseType.Survey:
                     switch (serverTemplate)
                     {
-                        case 102:
+                        case (int)SPListTemplateType.Survey:
                             return SurveyPropertySetName;
                     }
                     return "Unspecified Survey Property Set";
@@ -109,7 +109,7 @@ namespace Talnelio.DE2.SPS2003
                 case SPBaseType.Issue:
                     switch (serverTemplate)
                     {
-                        case 1100:
+                        case (int)SPListTemplateType.IssueTracking:
                             return "Issue Tracking Property Set";
                     }
                     return "Unspecified Issues List Property Set";

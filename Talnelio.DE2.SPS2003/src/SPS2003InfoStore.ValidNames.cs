@@ -104,7 +104,7 @@ namespace Talnelio.DE2.SPS2003
             // A file is called "File" only when its parent list has base type 0. Files in any
             // other list are reported as "Item".
             if (item is SPS2003File &&
-                ((SPS2003File)item).GetParentList().BaseType == 0)
+                ((SPS2003File)item).GetParentList().BaseType == (int)SPBaseType.GenericList)
                 return "File";
             return "Item";
         }
@@ -337,87 +337,87 @@ namespace Talnelio.DE2.SPS2003
         {
             switch (serverTemplate)
             {
-                case -1:
+                case (int)SPListTemplateType.InvalidType:
                     return "InvalidType";
-                case 100:
+                case (int)SPListTemplateType.GenericList:
                     return "Custom List";
-                case 101:
+                case (int)SPListTemplateType.DocumentLibrary:
                     return "Document Library";
-                case 102:
+                case (int)SPListTemplateType.Survey:
                     return "Survey";
-                case 103:
+                case (int)SPListTemplateType.Links:
                     return "Links";
-                case 104:
+                case (int)SPListTemplateType.Announcements:
                     return "Announcements";
-                case 105:
+                case (int)SPListTemplateType.Contacts:
                     return "Contacts";
-                case 106:
+                case (int)SPListTemplateType.Events:
                     return "Events";
-                case 107:
+                case (int)SPListTemplateType.Tasks:
                     return "Tasks";
-                case 108:
+                case (int)SPListTemplateType.DiscussionBoard:
                     return "Discussion Board";
-                case 109:
+                case (int)SPListTemplateType.PictureLibrary:
                     return "Picture Library";
-                case 110:
+                case (int)SPListTemplateType.DataSources:
                     return "Data Sources";
-                case 111:
+                case (int)SPListTemplateType.WebTemplateCatalog:
                     return "Web Template Catalog";
-                case 112:
+                case (int)SPListTemplateType.UserInformation:
                     return "User Information";
-                case 113:
+                case (int)SPListTemplateType.WebPartCatalog:
                     return "Web Part Catalog";
-                case 114:
+                case (int)SPListTemplateType.ListTemplateCatalog:
                     return "List Template Catalog";
-                case 115:
+                case (int)SPListTemplateType.XMLForm:
                     return "Form Library";
-                case 116:
+                case (int)SPListTemplateType.MasterPageCatalog:
                     return "Master Page Catalog";
-                case 117:
+                case (int)SPListTemplateType.NoCodeWorkflows:
                     return "No Cod eWorkflows";
-                case 118:
+                case (int)SPListTemplateType.WorkflowProcess:
                     return "Workflow Process";
-                case 119:
+                case (int)SPListTemplateType.WebPageLibrary:
                     return "Pages Library";
-                case 120:
+                case (int)SPListTemplateType.CustomGrid:
                     return "Grid";
-                case 130:
+                case (int)SPListTemplateType.DataConnectionLibrary:
                     return "Data Connection Library";
-                case 140:
+                case (int)SPListTemplateType.WorkflowHistory:
                     return "Workflow History";
-                case 150:
+                case (int)SPListTemplateType.GanttTasks:
                     return "Gantt Tasks";
-                case 200:
+                case (int)SPListTemplateType.Meetings:
                     return "Meetings";
-                case 201:
+                case (int)SPListTemplateType.Agenda:
                     return "Agenda";
-                case 202:
+                case (int)SPListTemplateType.MeetingUser:
                     return "Meeting User";
-                case 204:
+                case (int)SPListTemplateType.Decision:
                     return "Decision";
-                case 207:
+                case (int)SPListTemplateType.MeetingObjective:
                     return "Meeting Objective";
-                case 210:
+                case (int)SPListTemplateType.TextBox:
                     return "TextBox";
-                case 211:
+                case (int)SPListTemplateType.ThingsToBring:
                     return "Things To Bring";
-                case 212:
+                case (int)SPListTemplateType.HomePageLibrary:
                     return "HomePage Library";
-                case 300:
+                case (int)SPListTemplateType.PortalSitesList:
                     return "Portal Sites List";
-                case 301:
+                case (int)SPListTemplateType.Posts:
                     return "Posts";
-                case 302:
+                case (int)SPListTemplateType.Comments:
                     return "Comments";
-                case 303:
+                case (int)SPListTemplateType.Categories:
                     return "Categories";
-                case 1100:
+                case (int)SPListTemplateType.IssueTracking:
                     return "Issue Tracking";
-                case 1200:
+                case (int)SPListTemplateType.AdminTasks:
                     return "Admin Tasks";
-                case 2002:
+                case (int)SPListTemplateType.PersonalDocumentLibrary:
                     return "Personal Document Library";
-                case 2003:
+                case (int)SPListTemplateType.PrivateDocumentLibrary:
                     return "Private Document Library";
                 default:
                     return "List";

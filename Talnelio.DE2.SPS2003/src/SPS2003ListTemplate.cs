@@ -72,7 +72,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 if (_infoStore.InfoStoreType == InfoStoreType.SPS2003)
                 {
-                    if (BaseType == 1)
+                    if (BaseType == (int)SPBaseType.DocumentLibrary)
                         return true;
                     else
                         return false;

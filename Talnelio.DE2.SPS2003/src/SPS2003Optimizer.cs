@@ -784,7 +784,7 @@ namespace Talnelio.DE2.SPS2003
 
                     // Posts in a discussion list (template 108) that carry an Ordering value are
                     // held back, so that each reply can be placed after its parent post.
-                    if (parentList is SPS2003List && parentList.ServerTemplate == 108 && commandFile.NewFile.PropertySet["Ordering"] != null)
+                    if (parentList is SPS2003List && parentList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DiscussionBoard && commandFile.NewFile.PropertySet["Ordering"] != null)
                     { // Discussion list
                         filteredComands.Add(command);
                     }
@@ -917,7 +917,7 @@ namespace Talnelio.DE2.SPS2003
 
             // A file in a list whose BaseType is 3 is treated as a message, so its replies need
             // handling.
-            bool isMessage = (currentItem is SPS2003File && ((SPS2003File)currentItem).GetParentList().BaseType == 3);
+            bool isMessage = (currentItem is SPS2003File && ((SPS2003File)currentItem).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard);
             bool itemExists = ((SPS2003InfoStore)currentItem.InfoStore).ExistsInSPS2003(currentItem);
 
             if (isMessage)

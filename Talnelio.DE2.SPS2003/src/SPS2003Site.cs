@@ -1067,7 +1067,7 @@ namespace Talnelio.DE2.SPS2003 {
                     if (listTemplate.RootSiteOnly && !(this is ISPS2003RootSite)) continue;
                     // A base-type filter of 3 also lets server template 108 through, whatever its
                     // own base type is.
-                    if (baseType != -2 && listTemplate.BaseType != baseType && !(baseType == 3 && listTemplate.ServerTemplate == 108)) continue;
+                    if (baseType != -2 && listTemplate.BaseType != baseType && !(baseType == (int)SPBaseType.DiscussionBoard && listTemplate.ServerTemplate == (int)SPListTemplateType.DiscussionBoard)) continue;
                     if (!InfoStore.IsCreatableListType(listTemplate.ServerTemplate)) continue;
                     // A null feature list disables the feature check, so templates from features
                     // pass whether or not the feature is active.

@@ -54,26 +54,26 @@ namespace Talnelio.DE2.SPS2003
             {
                 // Only visible, auto-created lists of base type 1 count as candidates for the
                 // default library.
-                if (l.IsHidden || !l.AutoCreated || l.BaseType != 1)
+                if (l.IsHidden || !l.AutoCreated || l.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     continue;
 
                 switch (l.Type)
                 {
                     // These list types are skipped even though they share base type 1.
-                    case 130:
-                    case 110:
-                    case 212:
-                    case 114:
-                    case 116:
-                    case 113:
-                    case 111:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DataConnectionLibrary:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DataSources:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HomePageLibrary:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.ListTemplateCatalog:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MasterPageCatalog:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebPartCatalog:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebTemplateCatalog:
                         continue;
-                    case 101:// document library
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary:
                         return true;
                     default:
                         // Always true after the filter above, so any other base type 1 list also
                         // counts.
-                        if (l.BaseType == 1)
+                        if (l.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                             return true;
                         break;
                 }
@@ -95,25 +95,25 @@ namespace Talnelio.DE2.SPS2003
 
             foreach (var l in _lists)
             {
-                if (l.IsHidden || !l.AutoCreated || l.BaseType != 1)
+                if (l.IsHidden || !l.AutoCreated || l.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     continue;
 
                 switch (l.Type)
                 {
-                    case 130:
-                    case 110:
-                    case 212:
-                    case 114:
-                    case 116:
-                    case 113:
-                    case 111:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DataConnectionLibrary:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DataSources:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HomePageLibrary:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.ListTemplateCatalog:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MasterPageCatalog:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebPartCatalog:
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebTemplateCatalog:
                         continue;
-                    case 101:// document library
+                    case (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DocumentLibrary:
                         return l;
                     default:
                         // Keeps the first fallback only, while the loop goes on looking for a type
                         // 101 list.
-                        if (firstbaseListDoclib == null && l.BaseType == 1)
+                        if (firstbaseListDoclib == null && l.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                             firstbaseListDoclib = l;
                         break;
                 }

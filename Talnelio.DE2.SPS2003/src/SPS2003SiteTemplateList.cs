@@ -124,9 +124,9 @@ namespace Talnelio.DE2.SPS2003
             get
             {
                 // Checked first, so a type 171 list with base type 3 still reports false.
-                if (_baseType == 3)
+                if (_baseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     return false;
-                if (_type == 171)
+                if (_type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HierarchyTasks)
                     return true;
 
                 return _canSupportFolders;

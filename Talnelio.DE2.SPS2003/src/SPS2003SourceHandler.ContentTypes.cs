@@ -45,16 +45,16 @@ namespace Talnelio.DE2.SPS2003
                 if (list.IsHidden || list.BaseType != (int)SPBaseType.DocumentLibrary) continue;
                 switch (list.ServerTemplate)
                 {
-                    case 130:
-                    case 110:
-                    case 212:
-                    case 114:
-                    case 116:
-                    case 113:
-                    case 111:
+                    case (int)SPListTemplateType.DataConnectionLibrary:
+                    case (int)SPListTemplateType.DataSources:
+                    case (int)SPListTemplateType.HomePageLibrary:
+                    case (int)SPListTemplateType.ListTemplateCatalog:
+                    case (int)SPListTemplateType.MasterPageCatalog:
+                    case (int)SPListTemplateType.WebPartCatalog:
+                    case (int)SPListTemplateType.WebTemplateCatalog:
                         // These are templates of lists we don't want to return as doc-lib.
                         break;
-                    case 101:
+                    case (int)SPListTemplateType.DocumentLibrary:
                         firstList = list;
                         // The goto leaves the loop as soon as a template-101 list is found, so a
                         // backup list seen earlier is ignored.

@@ -690,7 +690,7 @@ namespace Talnelio.DE2.SPS2003
 				else if (sourceFile.InfoStore.InfoStoreType == InfoStoreType.SPS2003)
 				{
 					if(parentList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList &&
-					   parentList.ServerTemplate == 103 && !parentList.SupportAttachments)
+					   parentList.ServerTemplate == (int)SPListTemplateType.Links && !parentList.SupportAttachments)
 					{
 						parentList.SupportAttachments = true;
 					}

@@ -219,7 +219,7 @@ namespace Talnelio.DE2.SPS2003
 				}
 
 
-				if (template.ServerTemplate == 109)
+				if (template.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary)
 				{   //Img
 					return CreateNewImgLib(composite, targetSite, options, template.PropertySet);
 				}

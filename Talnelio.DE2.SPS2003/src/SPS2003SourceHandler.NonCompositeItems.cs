@@ -159,7 +159,7 @@ namespace Talnelio.DE2.SPS2003
                         SPS2003BaseList parentList = ((SPS2003Folder)target).GetParentList();
                         // Lists with base type 0, 1, 3 or 5 are keyed by Name. Any other list type
                         // is treated as custom and keyed by DisplayName.
-                        if (parentList.BaseType != 1 && parentList.BaseType != 3 && parentList.BaseType != 0 && parentList.BaseType != 5)
+                        if (parentList.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary && parentList.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard && parentList.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList && parentList.BaseType != (int)Talnelio.Common.SPS2003Handler.SPBaseType.Issue)
                         {
                             isCustomList = true;
                         }
@@ -242,7 +242,7 @@ namespace Talnelio.DE2.SPS2003
 
                     // Base type 4 lists are checked for survey questions. A survey with no
                     // question only adds a warning, and its items are still deployed.
-                    if ((target is SPS2003List) && ((SPS2003List)target).BaseType == 4)
+                    if ((target is SPS2003List) && ((SPS2003List)target).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
                     {
                         if (target.DeploySource == null ||
                             (target.DeploySource.InfoStore != null && target.DeploySource.InfoStore.InfoStoreType != InfoStoreType.SPS2013Online))
@@ -286,8 +286,8 @@ namespace Talnelio.DE2.SPS2003
                             // Data items and items in base-type-0 lists use the custom-list length
                             // limit. The limit is the smaller of the option value and the store's
                             // limit.
-                            if (item.IsDataItem || (target is SPS2003List && ((SPS2003List)target).BaseType == 0)
-                                || (target is SPS2003Folder && ((SPS2003Folder)target).GetParentList().BaseType == 0))
+                            if (item.IsDataItem || (target is SPS2003List && ((SPS2003List)target).BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList)
+                                || (target is SPS2003Folder && ((SPS2003Folder)target).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList))
                             {
                                 //Check item allowed length or/and not to much nested
                                 int maxLength = Options.OptionsMaxCustomListItemLength;

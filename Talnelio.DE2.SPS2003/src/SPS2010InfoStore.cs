@@ -53,7 +53,7 @@ namespace Talnelio.DE2.SPS2003
 		{
 			// List type 600 is reported as not creatable on this store; every other type is
 			// allowed.
-			if (type == 600)
+			if (type == (int)SPListTemplateType.ExternalList)
 			{
 				return false;
 			}

@@ -280,119 +280,119 @@ namespace Talnelio.DE2.SPS2003
                     // The list template number is checked first and the list base type only after
                     // it, so a known template always wins. A list with an unknown template falls
                     // back to the base-type branches further down.
-                    if (list.ServerTemplate == 104)
+                    if (list.ServerTemplate == (int)SPListTemplateType.Announcements)
                     {
                         return _announcementsListIconIndex;
 
                     }
-                    else if (list.ServerTemplate == 106 ||
-                       list.ServerTemplate == 200)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Events ||
+                       list.ServerTemplate == (int)SPListTemplateType.Meetings)
                     {
                         return _calendarListIconIndex;
 
                     }
-                    else if (list.ServerTemplate == 105 ||
-                        list.ServerTemplate == 202)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Contacts ||
+                        list.ServerTemplate == (int)SPListTemplateType.MeetingUser)
                     {
                         return _contactsListIconIndex;
                     }
-                    else if ((list.ServerTemplate == 108 ||
-                        list.BaseType == 3
+                    else if ((list.ServerTemplate == (int)SPListTemplateType.DiscussionBoard ||
+                        list.BaseType == (int)SPBaseType.DiscussionBoard
                         ))
                     {
                         return _discussionListIconIndex;
                     }
-                    else if (list.ServerTemplate == 1100)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.IssueTracking)
                     {
                         return _issuesListIconIndex;
                     }
-                    else if (list.ServerTemplate == 103)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Links)
                     {
                         return _linksListIconIndex;
                     }
-                    else if (list.ServerTemplate == 109)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.PictureLibrary)
                     {
                         return _pictureLibraryIconIndex;
                     }
-                    else if (list.ServerTemplate == 150)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.GanttTasks)
                     {
                         return _projectTasksListIconIndex;
                     }
-                    else if (list.ServerTemplate == 102 ||
-                        list.BaseType == 4)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Survey ||
+                        list.BaseType == (int)SPBaseType.Survey)
                     {
                         return _surveyIconIndex;
                     }
-                    else if (list.ServerTemplate == 107)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Tasks)
                     {
                         return _tasksListIconIndex;
                     }
-                    else if (list.ServerTemplate == 119 ||
-                        list.ServerTemplate == 212)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.WebPageLibrary ||
+                        list.ServerTemplate == (int)SPListTemplateType.HomePageLibrary)
                     {
                         return _pagesLibraryIconIndex;
                     }
-                    else if (list.ServerTemplate == 211)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.ThingsToBring)
                     {
                         return _thingsToBringListIconIndex;
                     }
-                    else if (list.ServerTemplate == 405)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Circulation)
                     {
                         return _circulationsListIconIndex;
                     }
-                    else if (list.ServerTemplate == 404)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.CallTrack)
                     {
                         return _phoneCallMemoListIconIndex;
                     }
-                    else if (list.ServerTemplate == 402)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Facility)
                     {
                         return _resourcesListIconIndex;
                     }
-                    else if (list.ServerTemplate == 403)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Whereabouts)
                     {
                         return _whereaboutsListIconIndex;
                     }
-                    else if (list.ServerTemplate == 303)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Categories)
                     {
                         return _categoriesListIconIndex;
                     }
-                    else if (list.ServerTemplate == 302)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Comments)
                     {
                         return _commentsListIconIndex;
                     }
-                    else if (list.ServerTemplate == 301)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Posts)
                     {
                         return _postsListIconIndex;
                     }
-                    else if (list.ServerTemplate == 207 || list.ServerTemplate == 207)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.MeetingObjective || list.ServerTemplate == (int)SPListTemplateType.MeetingObjective)
                     {
                         return _objectivesListIconIndex;
                     }
-                    else if (list.ServerTemplate == 201 || list.ServerTemplate == 201)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Agenda || list.ServerTemplate == (int)SPListTemplateType.Agenda)
                     {
                         return _agendaListIconIndex;
                     }
-                    else if (list.ServerTemplate == 204 || list.ServerTemplate == 204)
+                    else if (list.ServerTemplate == (int)SPListTemplateType.Decision || list.ServerTemplate == (int)SPListTemplateType.Decision)
                     {
                         return _decisionsListIconIndex;
                     }
-                    else if (list.BaseType == 1)
+                    else if (list.BaseType == (int)SPBaseType.DocumentLibrary)
                     {
                         return _documentLibraryIconIndex;
                     }
-                    else if (list.BaseType == 3)
+                    else if (list.BaseType == (int)SPBaseType.DiscussionBoard)
                     {
                         return _discussionListIconIndex;
                     }
-                    else if (list.BaseType == 5)
+                    else if (list.BaseType == (int)SPBaseType.Issue)
                     {
                         return _issuesListIconIndex;
                     }
-                    else if (list.BaseType == 4)
+                    else if (list.BaseType == (int)SPBaseType.Survey)
                     {
                         return _surveyIconIndex;
                     }
-                    else if (list.BaseType == 0 ||
+                    else if (list.BaseType == (int)SPBaseType.GenericList ||
                         list.BaseType == -1 ||
                         list.BaseType == 2)
                     {
@@ -417,7 +417,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // Only files in a library (base type 1) get an icon from their extension. List
                 // attachments and items use the empty-name default.
-                if (((SPS2003File)item).GetParentList().BaseType == 1)
+                if (((SPS2003File)item).GetParentList().BaseType == (int)SPBaseType.DocumentLibrary)
                     return GetFileImageIndex(item.Url);
             }
 

@@ -262,36 +262,36 @@ namespace Talnelio.DE2.SPS2003
 					SPS2003BaseList spsList = item as SPS2003BaseList;
 					// Template IDs are tested before the BaseType fallbacks, and the first match
 					// wins.
-					if (spsList.ServerTemplate == 104) return _announcementsListIconIndex;
-					if (spsList.ServerTemplate == 106 ||
-					spsList.ServerTemplate == 200) return _calendarListIconIndex;
-					if (spsList.ServerTemplate == 105 ||
-					spsList.ServerTemplate == 202) return _contactsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Announcements) return _announcementsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Events ||
+					spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Meetings) return _calendarListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Contacts ||
+					spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MeetingUser) return _contactsListIconIndex;
 					// BaseType 3 is tested here, ahead of the later template checks. A list with
 					// BaseType 3 and template 1100 therefore gets the discussion icon, not the
 					// issues icon.
-					if (spsList.ServerTemplate == 108 ||
-					spsList.BaseType == 3) return _discussionListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DiscussionBoard ||
+					spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard) return _discussionListIconIndex;
 					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.IssueTracking) return _issuesListIconIndex;
-					if (spsList.ServerTemplate == 103) return _linksListIconIndex;
-					if (spsList.ServerTemplate == 109) return _pictureLibraryIconIndex;
-					if (spsList.ServerTemplate == 150) return _projectTasksListIconIndex;
-					if (spsList.ServerTemplate == 102 ||
-					spsList.BaseType == 4) return _surveyIconIndex;
-					if (spsList.ServerTemplate == 107 ||
-					spsList.ServerTemplate == 171) return _tasksListIconIndex;
-					if (spsList.ServerTemplate == 119 || spsList.ServerTemplate == 212) return _pagesLibraryIconIndex;
-					if (spsList.ServerTemplate == 211) return _thingsToBringListIconIndex;
-					if (spsList.ServerTemplate == 405) return _circulationsListIconIndex;
-					if (spsList.ServerTemplate == 404) return _phoneCallMemoListIconIndex;
-					if (spsList.ServerTemplate == 402) return _resourcesListIconIndex;
-					if (spsList.ServerTemplate == 403) return _whereaboutsListIconIndex;
-					if (spsList.ServerTemplate == 303) return _categoriesListIconIndex;
-					if (spsList.ServerTemplate == 302) return _commentsListIconIndex;
-					if (spsList.ServerTemplate == 301) return _postsListIconIndex;
-					if (spsList.ServerTemplate == 207 || spsList.ServerTemplate == 207) return _objectivesListIconIndex;
-					if (spsList.ServerTemplate == 201 || spsList.ServerTemplate == 201) return _agendaListIconIndex;
-					if (spsList.ServerTemplate == 204 || spsList.ServerTemplate == 204) return _decisionsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Links) return _linksListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary) return _pictureLibraryIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.GanttTasks) return _projectTasksListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Survey ||
+					spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey) return _surveyIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Tasks ||
+					spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HierarchyTasks) return _tasksListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebPageLibrary || spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HomePageLibrary) return _pagesLibraryIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.ThingsToBring) return _thingsToBringListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Circulation) return _circulationsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.CallTrack) return _phoneCallMemoListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Facility) return _resourcesListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Whereabouts) return _whereaboutsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Categories) return _categoriesListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Comments) return _commentsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Posts) return _postsListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MeetingObjective || spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MeetingObjective) return _objectivesListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Agenda || spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Agenda) return _agendaListIconIndex;
+					if (spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Decision || spsList.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Decision) return _decisionsListIconIndex;
 
 
 
@@ -303,7 +303,7 @@ namespace Talnelio.DE2.SPS2003
 					// A list that matches nothing here drops through to the folder test and then
 					// to the type lookup. That lookup gives the custom-list icon to any
 					// SPS2003BaseList subtype other than the document and image library types.
-					if (spsList.BaseType == 0 ||
+					if (spsList.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList ||
 					spsList.BaseType == -1 ||
 					spsList.BaseType == 2) return _customListIconIndex;
 				}
@@ -314,7 +314,7 @@ namespace Talnelio.DE2.SPS2003
 				// This can return -1 when the type is not recognised.
 				return GetImageListIcon(item.GetType());
 			}
-			else if (item is SPS2003File && ((SPS2003File)item).GetParentList().BaseType == 1)
+			else if (item is SPS2003File && ((SPS2003File)item).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 			{
 				return GetFileImageIndex(item.Url);
 			}

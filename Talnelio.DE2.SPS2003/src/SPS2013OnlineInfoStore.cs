@@ -249,9 +249,9 @@ namespace Talnelio.DE2.SPS2003
             if (commandAsCreateFolder != null)
             {
                 int parentTemplateType = commandAsCreateFolder.GetParentList().ServerTemplate;
-                if ((parentTemplateType == 119)
+                if ((parentTemplateType == (int)SPListTemplateType.WikiPageLibrary)
                     //Wiki Library
-                    || (parentTemplateType == 850)) //Wiki Library Page
+                    || (parentTemplateType == (int)SPListTemplateType.PagesLibrary)) //Wiki Library Page
                     return true;
             }
             return false;
@@ -270,7 +270,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // check if the command in a sitePages/pages library
                 if (SPSUtils.IsSitePage((commitInfoItem.Parent as SPS2003Folder).GetParentList(), typeof(SPS2003DocumentLibrary))
-                    || (((command.CommitInfoItem as SPS2003File)?.GetParentList().ServerTemplate).Equals(119)))
+                    || (((command.CommitInfoItem as SPS2003File)?.GetParentList().ServerTemplate).Equals((int)SPListTemplateType.WikiPageLibrary)))
                 //Wiki Page Library
                 {
                     return true;
@@ -286,7 +286,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 var commandAsCreateFile = (command.CommitInfoItem as SPS2003File);
                 if (commandAsCreateFile != null &&
-                    commandAsCreateFile.GetParentList().ServerTemplate == 108)
+                    commandAsCreateFile.GetParentList().ServerTemplate == (int)SPListTemplateType.DiscussionBoard)
                 {
                     //Discussion Board
                     return true;

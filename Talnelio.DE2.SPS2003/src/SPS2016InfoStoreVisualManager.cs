@@ -284,108 +284,108 @@ namespace Talnelio.DE2.SPS2003
 
                     // ServerTemplate is tested before BaseType. The first match wins, so the order
                     // of these checks decides the icon for lists that fit several rules.
-                    if (list.ServerTemplate == 104)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Announcements)
                     {
                         return _announcementsListIconIndex;
                     }
 
-                    if (list.ServerTemplate == 106 || list.ServerTemplate == 200)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Events || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Meetings)
                     {
                         return _calendarListIconIndex;
                     }
 
-                    if (list.ServerTemplate == 105 || list.ServerTemplate == 202)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Contacts || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MeetingUser)
                     {
                         return _contactsListIconIndex;
                     }
 
-                    if (list.ServerTemplate == 108 || list.BaseType == 3/*BaseType.DiscussionBoard*/)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DiscussionBoard || list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     {
                         return _discussionListIconIndex;
                     }
-                    if (list.ServerTemplate == 1100)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.IssueTracking)
                     {
                         return _issuesListIconIndex;
                     }
 
-                    if (list.ServerTemplate == 103)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Links)
                     {
                         return _linksListIconIndex;
                     }
 
-                    if (list.ServerTemplate == 109)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.PictureLibrary)
                     {
                         return _pictureLibraryIconIndex;
                     }
 
-                    if (list.ServerTemplate == 150)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.GanttTasks)
                     {
                         return _projectTasksListIconIndex;
                     }
-                    if (list.ServerTemplate == 102 || list.BaseType == 4/*BaseType.Survey*/)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Survey || list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
                     {
                         return _surveyIconIndex;
                     }
 
-                    if (list.ServerTemplate == 107 || list.ServerTemplate == 171)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Tasks || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HierarchyTasks)
                     {
                         return _tasksListIconIndex;
                     }
-                    if (list.ServerTemplate == 119 || list.ServerTemplate == 212)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebPageLibrary || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HomePageLibrary)
                     {
                         return _pagesLibraryIconIndex;
                     }
-                    if (list.ServerTemplate == 211)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.ThingsToBring)
                     {
                         return _thingsToBringListIconIndex;
                     }
-                    if (list.ServerTemplate == 405)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Circulation)
                     {
                         return _circulationsListIconIndex;
                     }
-                    if (list.ServerTemplate == 404)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.CallTrack)
                     {
                         return _phoneCallMemoListIconIndex;
                     }
-                    if (list.ServerTemplate == 402)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Facility)
                     {
                         return _resourcesListIconIndex;
                     }
-                    if (list.ServerTemplate == 403)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Whereabouts)
                     {
                         return _whereaboutsListIconIndex;
                     }
-                    if (list.ServerTemplate == 303)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Categories)
                     {
                         return _categoriesListIconIndex;
                     }
-                    if (list.ServerTemplate == 302)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Comments)
                     {
                         return _commentsListIconIndex;
                     }
-                    if (list.ServerTemplate == 301)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Posts)
                     {
                         return _postsListIconIndex;
                     }
-                    if (list.ServerTemplate == 207 || list.ServerTemplate == 207)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MeetingObjective || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MeetingObjective)
                     {
                         return _objectivesListIconIndex;
                     }
-                    if (list.ServerTemplate == 201 || list.ServerTemplate == 201)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Agenda || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Agenda)
                     {
                         return _agendaListIconIndex;
                     }
-                    if (list.ServerTemplate == 204 || list.ServerTemplate == 204)
+                    if (list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Decision || list.ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.Decision)
                     {
                         return _decisionsListIconIndex;
                     }
 
-                    if (list.BaseType == 1/*BaseType.DocumentLibrary*/)
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     {
                         return _documentLibraryIconIndex;
                     }
 
-                    if (list.BaseType == 3/*BaseType.DiscussionBoard*/)
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                     {
                         return _discussionListIconIndex;
                     }
@@ -395,13 +395,13 @@ namespace Talnelio.DE2.SPS2003
                         return _issuesListIconIndex;
                     }
 
-                    if (list.BaseType == 4/*BaseType.Survey*/)
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.Survey)
                     {
                         return _surveyIconIndex;
                     }
                     // A list that matches none of these falls through to the folder check and the
                     // type-based lookup.
-                    if (list.BaseType == 0 || // BaseType.GenericList
+                    if (list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.GenericList ||
                         list.BaseType == -1 || // BaseType.Task
                         list.BaseType == 2 // BaseType.UsertInformation
                     )
@@ -422,7 +422,7 @@ namespace Talnelio.DE2.SPS2003
             {
                 // Files outside document libraries get the generic icon from an empty name.
                 if (item is SPS2003File &&
-                    ((SPS2003File)item).GetParentList().BaseType == 1 /*BaseType.DocumentLibrary*/)
+                    ((SPS2003File)item).GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                 {
                     return GetFileImageIndex(item.Url);
                 }

@@ -784,7 +784,7 @@ namespace Talnelio.DE2.SPS2003
                             }
                             // Lists with server template 544 are skipped when no match is found,
                             // and no warning is raised.
-                            if (targetList.ServerTemplate == 544)
+                            if (targetList.ServerTemplate == (int)SPListTemplateType.MicroFeedList)
                             {
                                 continue;
                             }
@@ -876,7 +876,7 @@ namespace Talnelio.DE2.SPS2003
                 foreach (SPList managerList in spslistCollection)
                 {
                     // Server template 212 lists are left untouched.
-                    if (managerList.ServerTemplate == 212)
+                    if (managerList.ServerTemplate == (int)SPListTemplateType.HomePageLibrary)
                         continue;
                     try
                     {
@@ -1061,7 +1061,7 @@ namespace Talnelio.DE2.SPS2003
                 HandleViews config = Options.OptionHandleViews;
                 handleViewOption = config.ToString();
                 //Checking if list is calendar list only
-                if (managerList.ServerTemplate == 100) //custom list
+                if (managerList.ServerTemplate == (int)SPListTemplateType.GenericList) //custom list
                 {
                     if (managerList.ContentTypeOrder.Contains("Event"))
                     {

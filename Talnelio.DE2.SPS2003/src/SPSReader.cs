@@ -2644,7 +2644,7 @@ namespace Talnelio.DE2.SPS2003
 
 			// Discussion boards and server templates 106 and 171 keep all items, since the URL
 			// filter would drop their related items.
-			var itemsToMigrate = sps2003List.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard || sps2003List.ServerTemplate == 106 || sps2003List.ServerTemplate == 171 ? items : items.GetItemsByUrl(specificItemUrl);
+			var itemsToMigrate = sps2003List.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard || sps2003List.ServerTemplate == (int)SPListTemplateType.Events || sps2003List.ServerTemplate == (int)SPListTemplateType.HierarchyTasks ? items : items.GetItemsByUrl(specificItemUrl);
 			foreach (Talnelio.Common.SPS2003Handler.Item item in itemsToMigrate)
 			{
 				try

@@ -56,7 +56,7 @@ namespace Talnelio.DE2.SPS2003
             SPS2003File file = item as SPS2003File;
             // Items in base type 1 lists count as files with extension tallies. Items in every
             // other list count as data items.
-            if (file.GetParentList().BaseType == 1)
+            if (file.GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
             {
                 _files++;
                 _filesAllVersions += file.NumVersions;

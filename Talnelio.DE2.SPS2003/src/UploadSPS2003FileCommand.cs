@@ -50,7 +50,7 @@ namespace Talnelio.DE2.SPS2003
 
             // Discussion-board handling. Replies must be tied to their topic before upload, or
             // they arrive as unrelated items.
-            if (currentFile.GetParentList().ServerTemplate == 108)
+            if (currentFile.GetParentList().ServerTemplate == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DiscussionBoard)
             {
                 if (_infoStore.InfoStoreType == Talnelio.DE2.BusinessLogic.InfoStoreType.SPO)
                 {
@@ -442,7 +442,7 @@ namespace Talnelio.DE2.SPS2003
                     {
                         // Base type 3 lists store ItemChildCount as "id#count". Only the part
                         // after the last '#' is kept.
-                        if (file.GetParentList().BaseType == 3)
+                        if (file.GetParentList().BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DiscussionBoard)
                         {
                             if (file.Properties["ItemChildCount"] != null)
                             {

@@ -163,7 +163,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
         {
             foreach (SPS2003SiteTemplateList list in template.Lists)
             {
-                if (list.AutoCreated && list.BaseType == 1)
+                if (list.AutoCreated && list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
                     return true;
             }
             return false;

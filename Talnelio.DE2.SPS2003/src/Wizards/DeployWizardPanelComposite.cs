@@ -3385,13 +3385,13 @@ namespace Talnelio.DE2.SPS2003.Wizards
 				}
 				if (list.AutoCreated && list.BaseType == (int)Talnelio.Common.SPS2003Handler.SPBaseType.DocumentLibrary)
 				{
-					if (list.Type == 130 ||
-					    list.Type == 110 ||
-					    list.Type == 212 ||
-					    list.Type == 114 ||
-					    list.Type == 116 ||
-					    list.Type == 113 ||
-					    list.Type == 111)
+					if (list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DataConnectionLibrary ||
+					    list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.DataSources ||
+					    list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.HomePageLibrary ||
+					    list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.ListTemplateCatalog ||
+					    list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.MasterPageCatalog ||
+					    list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebPartCatalog ||
+					    list.Type == (int)Talnelio.Common.SPS2003Handler.SPListTemplateType.WebTemplateCatalog)
 					{
 						continue; // we're not interested in these, we need a library for generic deployment
 					}

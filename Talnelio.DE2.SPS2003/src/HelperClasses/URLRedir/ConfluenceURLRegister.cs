@@ -164,7 +164,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 					// When the parent list has BaseType 3, the target's own Url overrides whatever
 					// was chosen above.
 					var parentItem = targetItem.Parent as SPS2003BaseList;
-					if (parentItem != null && parentItem.BaseType == 3)
+					if (parentItem != null && parentItem.BaseType == (int)SPBaseType.DiscussionBoard)
 					{
 						targetUrl = targetItem.Url;
 					}

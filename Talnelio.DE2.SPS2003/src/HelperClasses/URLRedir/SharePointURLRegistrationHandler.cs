@@ -240,7 +240,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
                     Uri targetDoclibUrl = new Uri(GetItemUrl(targetDoclibItem), UriKind.RelativeOrAbsolute);
                     // Only lists with server template 119 get an extra Home.aspx mapping. The
                     // target side keeps the scheme and host, while the source side is path only.
-                    if (119 == sourceDoclibItem.ServerTemplate && sourceDoclibUrl.IsAbsoluteUri && targetDoclibUrl.IsAbsoluteUri)
+                    if ((int)SPListTemplateType.WebPageLibrary == sourceDoclibItem.ServerTemplate && sourceDoclibUrl.IsAbsoluteUri && targetDoclibUrl.IsAbsoluteUri)
                     {
                         var hardCodedPair = AddPair(sourceDoclibUrl.AbsolutePath + "/Home.aspx",
                             targetDoclibUrl.GetLeftPart(UriPartial.Authority) + targetDoclibUrl.AbsolutePath + "/Home.aspx", handledUrls);

@@ -329,7 +329,7 @@ namespace Talnelio.DE2.SPS2003.HelperClasses.URLRedir
 
             Uri initUri = new Uri(GetItemUrl(sourceList), UriKind.RelativeOrAbsolute);
             // Template 119 lists get an extra Home.aspx address under the list path.
-            if (sourceList.ServerTemplate == 119 && initUri.IsAbsoluteUri)
+            if (sourceList.ServerTemplate == (int)SPListTemplateType.WebPageLibrary && initUri.IsAbsoluteUri)
             {
                 kvPairs.Add(new KeyValuePair<string, string>(initUri.GetLeftPart(UriPartial.Authority) + initUri.AbsolutePath + "/Home.aspx", string.Empty));
             }

@@ -1439,7 +1439,7 @@ namespace Talnelio.DE2.SPS2003.SPOMigrationPackageHandler.Creator
             }
 
             // lists of this template are skipped here
-            if (childItem.Attachments?.Length > 0 && (childItem as SPS2003File).GetParentList().ServerTemplate != 103)
+            if (childItem.Attachments?.Length > 0 && (childItem as SPS2003File).GetParentList().ServerTemplate != (int)SPListTemplateType.Links)
             {
                 foreach (var attachment in childItem.Attachments)
                 {
