@@ -936,16 +936,16 @@ namespace Talnelio.DE2.SPS2003.Security
                         // ace with {Read, Contribute}. The later ace stays in the collection with
                         // its own roles.
                         List<AceDeployOptions> uniqueAces = new List<AceDeployOptions>();
-                        Dictionary<SecurityEntity, SecurityRoleCollection> dictionary = new Dictionary<SecurityEntity, SecurityRoleCollection>();
+                        Dictionary<SecurityEntity, SecurityRoleCollection> rolesByEntity = new Dictionary<SecurityEntity, SecurityRoleCollection>();
                         foreach (AceDeployOptions ace in aces)
                         {
                             SecurityRoleCollection roleColl;
-                            if (!dictionary.TryGetValue(ace.Entity, out roleColl))
+                            if (!rolesByEntity.TryGetValue(ace.Entity, out roleColl))
                             {
                                 uniqueAces.Add(ace);
 
                                 roleColl = new SecurityRoleCollection();
-                                dictionary[ace.Entity] = roleColl;
+                                rolesByEntity[ace.Entity] = roleColl;
                             }
 
                             // add new roles to this entity collection
@@ -964,7 +964,7 @@ namespace Talnelio.DE2.SPS2003.Security
                         // associate entity collections
                         foreach (AceDeployOptions ace in uniqueAces)
                         {
-                            ace.Roles = dictionary[ace.Entity];
+                            ace.Roles = rolesByEntity[ace.Entity];
                         }
 
                         // Build entity -> roles from the inherited ACL. An entity whose name
@@ -1230,7 +1230,7 @@ namespace Talnelio.DE2.SPS2003.Security
                             existingCount = acl.SecurityEntities.Count;
 
                             List<AceDeployOptions> uniqueAces = new List<AceDeployOptions>();
-                            Dictionary<SecurityEntity, SecurityRoleCollection> dictionary = new Dictionary<SecurityEntity, SecurityRoleCollection>();
+                            Dictionary<SecurityEntity, SecurityRoleCollection> rolesByEntity = new Dictionary<SecurityEntity, SecurityRoleCollection>();
                             // Set as soon as any ace is merged. Because aces normally hold at
                             // least one entry, this is usually true, and any ace with roles then
                             // forces the unique ACL below.
@@ -1238,12 +1238,12 @@ namespace Talnelio.DE2.SPS2003.Security
                             foreach (AceDeployOptions ace in aces)
                             {
                                 SecurityRoleCollection roleColl;
-                                if (!dictionary.TryGetValue(ace.Entity, out roleColl))
+                                if (!rolesByEntity.TryGetValue(ace.Entity, out roleColl))
                                 {
                                     uniqueAces.Add(ace);
 
                                     roleColl = new SecurityRoleCollection();
-                                    dictionary[ace.Entity] = roleColl;
+                                    rolesByEntity[ace.Entity] = roleColl;
 
                                     optionWasChanged = true;
                                 }
@@ -1264,7 +1264,7 @@ namespace Talnelio.DE2.SPS2003.Security
                             // associate entity collections
                             foreach (AceDeployOptions ace in uniqueAces)
                             {
-                                ace.Roles = dictionary[ace.Entity];
+                                ace.Roles = rolesByEntity[ace.Entity];
                             }
 
                             // Unlike the composite branch, entities here are keyed by reference
@@ -1588,17 +1588,17 @@ namespace Talnelio.DE2.SPS2003.Security
             // equalize roles among principles
             // create one role map per entity
             List<AceDeployOptions> uniqueAces = new List<AceDeployOptions>();
-            Dictionary<SecurityEntity, SecurityRoleCollection> dictionary = new Dictionary<SecurityEntity, SecurityRoleCollection>();
+            Dictionary<SecurityEntity, SecurityRoleCollection> rolesByEntity = new Dictionary<SecurityEntity, SecurityRoleCollection>();
 
             foreach (AceDeployOptions ace in aces)
             {
                 SecurityRoleCollection roleColl;
-                if (!dictionary.TryGetValue(ace.Entity, out roleColl))
+                if (!rolesByEntity.TryGetValue(ace.Entity, out roleColl))
                 {
                     uniqueAces.Add(ace);
 
                     roleColl = new SecurityRoleCollection();
-                    dictionary[ace.Entity] = roleColl;
+                    rolesByEntity[ace.Entity] = roleColl;
                 }
 
                 // add new roles to this entity collection
@@ -1618,7 +1618,7 @@ namespace Talnelio.DE2.SPS2003.Security
             foreach (AceDeployOptions ace in uniqueAces)
             {
                 SecurityRoleCollection roleColl;
-                if (dictionary.TryGetValue(ace.Entity, out roleColl))
+                if (rolesByEntity.TryGetValue(ace.Entity, out roleColl))
                 {
                     ace.Roles = roleColl;
                 }
