@@ -462,12 +462,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
                 {
                     // Values from before that are not among the new choice are removed. A value
                     // that is still chosen is added again by the loop above and also kept here.
-                    foreach (var str in oldContentTypeList)
+                    foreach (var oldContentTypeName in oldContentTypeList)
                     {
                         bool exists = true;
                         foreach (var item in addingContentTypeInTarget.SelectedContentTypes)
                         {
-                            if (item.Name == str)
+                            if (item.Name == oldContentTypeName)
                             {
                                 exists = false;
                                 break;
@@ -475,7 +475,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                         }
                         if (exists && contentTypeProp.ListValues!=null)
                         {
-                            contentTypeProp.ListValues.Remove(str);
+                            contentTypeProp.ListValues.Remove(oldContentTypeName);
                         }
                     }
                 }
@@ -579,12 +579,12 @@ namespace Talnelio.DE2.SPS2003.Wizards
                     //To remove any field earlier added from this CT
                     if (contentTypeProp.ListValues != null)
                     {
-                        foreach (var str in oldContentTypeList)
+                        foreach (var oldContentTypeName in oldContentTypeList)
                         {
                             bool exists = true;
                             foreach (var item in addingContentTypeInTarget.SelectedContentTypes)
                             {
-                                if (item.Name == str)
+                                if (item.Name == oldContentTypeName)
                                 {
                                     exists = false;
                                     break;
@@ -592,7 +592,7 @@ namespace Talnelio.DE2.SPS2003.Wizards
                             }
                             if (exists && contentTypeProp.ListValues != null)
                             {
-                                contentTypeProp.ListValues.Remove(str);
+                                contentTypeProp.ListValues.Remove(oldContentTypeName);
                             }
                         }
                     }
