@@ -115,8 +115,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
             if (objType == FileSystemObjectType.Folder)
             {
                 var spHost = new Uri(parentFolderUrl).Authority;
-                var str = parentFolderUrl.Split(new[] { "/" + spHost + "/" }, StringSplitOptions.None);
-                var folderUrl = "/" + str[1];
+                var urlParts = parentFolderUrl.Split(new[] { "/" + spHost + "/" }, StringSplitOptions.None);
+                var folderUrl = "/" + urlParts[1];
                 var parentFolder = clientContext.Web.GetFolderByServerRelativePath(ResourcePath.FromDecodedUrl(folderUrl));
 
                 clientContext.Load(parentFolder);
@@ -212,8 +212,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
 
                 var spHost = new Uri(destItem.Url).Authority;
                 // Server-relative folder path is derived the same way as in CreateListItem.
-                var str = destItem.FolderUrl.Split(new[] { "/" + spHost + "/" }, StringSplitOptions.None);
-                var folderUrl = "/" + str[1];
+                var urlParts = destItem.FolderUrl.Split(new[] { "/" + spHost + "/" }, StringSplitOptions.None);
+                var folderUrl = "/" + urlParts[1];
                 var spFolder =
                  clientContext.Web.GetFolderByServerRelativePath(ResourcePath.FromDecodedUrl(folderUrl));
                 clientContext.Load(spFolder);

@@ -365,11 +365,11 @@ namespace Talnelio.Common.SP2013OnlineHandler
                             {
                                 if (propValue is string[])
                                 {
-                                    foreach (string str in (propValue as string[]))
+                                    foreach (string lookupEntry in (propValue as string[]))
                                     {
-                                        if (!str.Equals(String.Empty) && str.IndexOf('|') > 0)
+                                        if (!lookupEntry.Equals(String.Empty) && lookupEntry.IndexOf('|') > 0)
                                         {
-                                            builder.Append("-1;#" + str);
+                                            builder.Append("-1;#" + lookupEntry);
                                             builder.Append(";#");
                                         }
                                         else if (prop.DefaultValue.ToString().IndexOf('|') > 0)

@@ -530,15 +530,15 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// <summary>
         /// Returns true if given string is a resource string like :$Resources:core,wc_smph_webMembers;
         /// </summary>
-        /// <param name="str"></param>
+        /// <param name="value"></param>
         /// <returns></returns>
-        public static bool IsResourceString(string str)
+        public static bool IsResourceString(string value)
         {
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(value))
             {
                 return false;
             }
-            if (str.IndexOf("$Resources") == -1)
+            if (value.IndexOf("$Resources") == -1)
             {
                 return false;
             }

@@ -576,10 +576,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
             var xmlDoc = new XmlDocument();
 
             Log.WriteLine(LogLevel.Debug, MANAGERLOG, "Converting HTML to XHTML");
-            string str = Html2XHtml.Convert(System.Web.HttpUtility.HtmlDecode(value));
+            string xhtml = Html2XHtml.Convert(System.Web.HttpUtility.HtmlDecode(value));
 
             Log.WriteLine(LogLevel.Debug, MANAGERLOG, "Loading XHTML document");
-            xmlDoc.LoadXml(str);
+            xmlDoc.LoadXml(xhtml);
 
             return xmlDoc;
         }
