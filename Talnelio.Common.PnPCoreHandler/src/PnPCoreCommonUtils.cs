@@ -1111,11 +1111,11 @@ namespace Talnelio.Common.PnPCoreHandler
                 var taxonomyCol = currentField.NewFieldValueCollection();
                 if (val is string[])
                 {
-                    string[] val2 = val as string[];
-                    for (int i = 0; i < val2.Length; i++)
+                    string[] termValues = val as string[];
+                    for (int i = 0; i < termValues.Length; i++)
                     {
-                        var idSplitted = val2[i].Split(StringSplits.Pipe, StringSplitOptions.RemoveEmptyEntries);
-                        String taxonomyFieldVal = TaxonomyUtils.GetResolvedTaxonomyFieldValue(parentList.PnPContext, val2[i], siteUrl);
+                        var idSplitted = termValues[i].Split(StringSplits.Pipe, StringSplitOptions.RemoveEmptyEntries);
+                        String taxonomyFieldVal = TaxonomyUtils.GetResolvedTaxonomyFieldValue(parentList.PnPContext, termValues[i], siteUrl);
                         // An unresolved entry in a multi-value field falls back to the field
                         // default, but only when that default contains a pipe after its first
                         // character.
@@ -1132,7 +1132,7 @@ namespace Talnelio.Common.PnPCoreHandler
                         }
                         else
                         {
-                            Log.WriteLine(ManagerLog, "Could not resolve the wssid of the taxonomy field value '{0}' of property '{1}' of list '{2}'.", val2[i], currentField.InternalName, parentList.Title);
+                            Log.WriteLine(ManagerLog, "Could not resolve the wssid of the taxonomy field value '{0}' of property '{1}' of list '{2}'.", termValues[i], currentField.InternalName, parentList.Title);
                         }
                     }
                     spItem[propName] = taxonomyCol;
