@@ -50,16 +50,16 @@ namespace Talnelio.SP2013Online.Utils
                 {
                     // The 6 skips the length of "<span>"; for "x<span>{}</span>", spanSt is 1,
                     // spanEnd is 9 and the extracted text is "{}".
-                    var str = response.Substring(spanSt + 6, spanEnd - spanSt - 6);
+                    var json = response.Substring(spanSt + 6, spanEnd - spanSt - 6);
                     var builder = new StringBuilder();
                     using (var writer = new StringWriter(builder))
                     {
                         // &quot; is turned into \" before HTML decoding, so quotes that were
                         // encoded in the span come out escaped inside the JSON string values
                         // instead of ending them early.
-                        HttpUtility.HtmlDecode(str.Replace("&quot;", @"\"""), writer);
-                        str = builder.ToString();
-                        return Serializer.Deserialize<T>(str);
+                        HttpUtility.HtmlDecode(json.Replace("&quot;", @"\"""), writer);
+                        json = builder.ToString();
+                        return Serializer.Deserialize<T>(json);
                     }
                 }
             }
