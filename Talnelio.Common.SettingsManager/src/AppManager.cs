@@ -10,13 +10,13 @@ namespace Talnelio.Common.SettingsManager
 {
     internal class AppManager
     {
-        private const string applicationName1 = "RemoteHandlerServiceHost.exe";
-        private const string applicationName2 = "RemoteHandler2010ServiceHost.exe";
-        private const string applicationName4 = "RemoteHandler2013ServiceHost.exe";
-        private const string applicationName5 = "RemoteHandler2016ServiceHost.exe";
-        private const string applicationName6 = "RemoteHandler2019ServiceHost.exe";
-        private const string applicationName3 = "Deployer.exe";
-        private const string applicationName7 = "TalnelioExporter.exe";
+        private const string remoteHandlerExeName = "RemoteHandlerServiceHost.exe";
+        private const string remoteHandler2010ExeName = "RemoteHandler2010ServiceHost.exe";
+        private const string remoteHandler2013ExeName = "RemoteHandler2013ServiceHost.exe";
+        private const string remoteHandler2016ExeName = "RemoteHandler2016ServiceHost.exe";
+        private const string remoteHandler2019ExeName = "RemoteHandler2019ServiceHost.exe";
+        private const string deployerExeName = "Deployer.exe";
+        private const string exporterExeName = "TalnelioExporter.exe";
 
         private static string applicationExePath;
         private static bool isDeployer = false;
@@ -55,7 +55,7 @@ namespace Talnelio.Common.SettingsManager
             {
                 if (argProgram.Equals("Deployer"))
                 {
-                    if (IsAppConfigOf(applicationName3, out applicationExePath))
+                    if (IsAppConfigOf(deployerExeName, out applicationExePath))
                     {
                         isDeployer = true;
                     }
@@ -69,23 +69,23 @@ namespace Talnelio.Common.SettingsManager
                     // With "RemoteService" only the service host executables are tried, oldest
                     // first; Deployer and TalnelioExporter are not searched. IsDeployer is set to
                     // false on a match but left as it was when nothing is found.
-                    if (IsAppConfigOf(applicationName1, out applicationExePath))
+                    if (IsAppConfigOf(remoteHandlerExeName, out applicationExePath))
                     {
                         isDeployer = false;
                     }
-                    else if (IsAppConfigOf(applicationName2, out applicationExePath))
+                    else if (IsAppConfigOf(remoteHandler2010ExeName, out applicationExePath))
                     {
                         isDeployer = false;
                     }
-                    else if (IsAppConfigOf(applicationName4, out applicationExePath))
+                    else if (IsAppConfigOf(remoteHandler2013ExeName, out applicationExePath))
                     {
                         isDeployer = false;
                     }
-                    else if (IsAppConfigOf(applicationName5, out applicationExePath))
+                    else if (IsAppConfigOf(remoteHandler2016ExeName, out applicationExePath))
                     {
                         isDeployer = false;
                     }
-                    else if (IsAppConfigOf(applicationName6, out applicationExePath))
+                    else if (IsAppConfigOf(remoteHandler2019ExeName, out applicationExePath))
                     {
                         isDeployer = false;
                     }
@@ -107,31 +107,31 @@ namespace Talnelio.Common.SettingsManager
                 // RemoteHandlerServiceHost, RemoteHandler2010, Deployer, 2013, 2016, 2019, then
                 // TalnelioExporter. Both Deployer.exe and TalnelioExporter.exe set IsDeployer to
                 // true.
-                if (IsAppConfigOf(applicationName1, out applicationExePath))
+                if (IsAppConfigOf(remoteHandlerExeName, out applicationExePath))
                 {
                     isDeployer = false;
                 }
-                else if (IsAppConfigOf(applicationName2, out applicationExePath))
+                else if (IsAppConfigOf(remoteHandler2010ExeName, out applicationExePath))
                 {
                     isDeployer = false;
                 }
-                else if (IsAppConfigOf(applicationName3, out applicationExePath))
+                else if (IsAppConfigOf(deployerExeName, out applicationExePath))
                 {
                     isDeployer = true;
                 }
-                else if (IsAppConfigOf(applicationName4, out applicationExePath))
+                else if (IsAppConfigOf(remoteHandler2013ExeName, out applicationExePath))
                 {
                     isDeployer = false;
                 }
-                else if (IsAppConfigOf(applicationName5, out applicationExePath))
+                else if (IsAppConfigOf(remoteHandler2016ExeName, out applicationExePath))
                 {
                     isDeployer = false;
                 }
-                else if (IsAppConfigOf(applicationName6, out applicationExePath))
+                else if (IsAppConfigOf(remoteHandler2019ExeName, out applicationExePath))
                 {
                     isDeployer = false;
                 }
-                else if (IsAppConfigOf(applicationName7, out applicationExePath))
+                else if (IsAppConfigOf(exporterExeName, out applicationExePath))
                 {
                     isDeployer = true;
                 }
