@@ -183,10 +183,9 @@ namespace Talnelio.Common.SP2013OnlineHandler
             if (!string.IsNullOrEmpty(toEncode))
             {
                 var builder = new StringBuilder();
-                var nameAsStr = toEncode;
-                for (var i = 0; i < nameAsStr.Length; i++)
+                for (var i = 0; i < toEncode.Length; i++)
                 {
-                    var letter = nameAsStr[i];
+                    var letter = toEncode[i];
                     var encodedLetter = HttpUtility.UrlEncodeUnicode(letter.ToString());
                     // UrlEncodeUnicode turns a space into "+", so both forms are treated as a
                     // space.

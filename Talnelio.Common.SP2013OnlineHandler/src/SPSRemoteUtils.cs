@@ -482,9 +482,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 // absent.
                 if (baseType == null)
                     baseType = baseRenderingType;
-                string str = baseType;
 
-                if (str == null)
+                if (baseType == null)
                 {
                     // SPSList2 metadata were took from wrong node. Old code uses "Type" to set property type. Backward compatibility support.
                     if (fieldNode.Attributes != null)
@@ -513,10 +512,10 @@ namespace Talnelio.Common.SP2013OnlineHandler
                 else
                 {
                     // SPSList2 metadata - New custom field type - note it
-                    Log.WriteLine(MANAGERLOG, "Found custom property type: {0} for property: {1}", str, name);
+                    Log.WriteLine(MANAGERLOG, "Found custom property type: {0} for property: {1}", baseType, name);
                     // A BaseType that is not a PropertyType name throws here, and the catch below
                     // falls back to Text.
-                    return (PropertyType)Enum.Parse(typeof(PropertyType), str, true);
+                    return (PropertyType)Enum.Parse(typeof(PropertyType), baseType, true);
                 }
             }
             catch (Exception exc)
