@@ -623,10 +623,9 @@ namespace Talnelio.MigrationApi.NotificationTray
             // and no error is raised here.
             if( File.Exists( migrationPlanTemplatePath ) )
             {
-                string FilePath = migrationPlanTemplatePath;
 
 
-                migrationPlanXml.Load( FilePath );
+                migrationPlanXml.Load( migrationPlanTemplatePath );
 
                 migrationPlanXml.SelectSingleNode( "/MigrationPlan/Sources/Source/ECM" ).InnerText = ecmSystem;
                 migrationPlanXml.SelectSingleNode( "/MigrationPlan/Sources/Source/IsAlreadyExported" ).InnerText = isalreadyExported.ToString();
