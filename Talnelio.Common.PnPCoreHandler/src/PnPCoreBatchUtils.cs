@@ -126,12 +126,12 @@ namespace Talnelio.Common.PnPCoreHandler
                         }
                         List<BatchResult> updatesbatchResponse = clientContext.ExecuteAsync(false).Result;
                         ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Batch update of items executed.");
-                        foreach (BatchResult response1 in updatesbatchResponse)
+                        foreach (BatchResult updateResult in updatesbatchResponse)
                         {
                             // Every entry in this result is logged as a failure, since
                             // ExecuteAsync(false) does not throw on errors.
-                            Log.WriteLine(LogLevel.Error, "PnPCoreHandler", "Failed to update item on batchlist. " + response1.ApiResponse);
-                            ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Failed to update item on batchlist. " + response1.ApiResponse);
+                            Log.WriteLine(LogLevel.Error, "PnPCoreHandler", "Failed to update item on batchlist. " + updateResult.ApiResponse);
+                            ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Failed to update item on batchlist. " + updateResult.ApiResponse);
                         }
                     }
                     ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Reading back batch commited items.");
