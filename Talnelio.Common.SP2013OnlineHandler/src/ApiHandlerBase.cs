@@ -186,8 +186,8 @@ namespace Talnelio.Common.SP2013OnlineHandler
         {
             SPUser user = site.GetUserById(memberid);
             SPGroup group = site.GetGroupById(memberid);
-            ISPSecurityEntity user2 = user;
-            return user2 ?? group;
+            ISPSecurityEntity userEntity = user;
+            return userEntity ?? group;
         }
         public abstract void AddUserToSite(Site site, SPUser user, SPPrincipalType pType);
         public abstract void AddUsersToGroup(Site site, Dictionary<string, SPUser> usersToAdd, SPGroup currentGroup);
