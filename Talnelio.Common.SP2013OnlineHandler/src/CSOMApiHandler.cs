@@ -1145,7 +1145,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 					var uriScheme = new Uri(partialList.ParentSite.Url).GetLeftPart(UriPartial.Authority) +
 					                oList.RootFolder.ServerRelativeUrl;
 
-					if (baseTemplate == 109) //Image Library
+					if (baseTemplate == (int)SPListTemplateType.PictureLibrary) //Image Library
 					{
 						if (partialList is ImageLibrary)
 							outDocLib = partialList;
@@ -1157,7 +1157,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
 						}
 
 					}
-					else if (baseTemplate == 101 || baseTemplate == 200)
+					else if (baseTemplate == (int)SPListTemplateType.DocumentLibrary || baseTemplate == 200)
 					{
 						if (partialList is DocumentLibrary)
 						{

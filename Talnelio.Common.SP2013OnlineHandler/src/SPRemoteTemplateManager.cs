@@ -365,7 +365,7 @@ namespace Talnelio.Common.SP2013OnlineHandler
                                 string featureListUrl = XmlUtils.GetNodeAttrStr(featureListNode, "Url");
 
                                 // Template type 544 is always skipped for custom site templates.
-                                if (templateType == 544)
+                                if (templateType == (int)SPListTemplateType.MicroFeedList)
                                     continue;
 
                                 if (!string.IsNullOrEmpty(templateTitle))
