@@ -61,22 +61,22 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
         public override ArrayList GetParameters()
         {
-            var array = new ArrayList();
+            var parameters = new ArrayList();
             if (FirstItem != null)
             {
                 // Parameters list the store type, store location and item URL, then one "name
                 // (uid)" per entity; the item part is omitted when there is no item.
-                array.Add(FirstItem.InfoStore.GetType().ToString());
-                array.Add(FirstItem.InfoStore.Location.ToString());
-                array.Add(_infoItem.Url);
+                parameters.Add(FirstItem.InfoStore.GetType().ToString());
+                parameters.Add(FirstItem.InfoStore.Location.ToString());
+                parameters.Add(_infoItem.Url);
             }
 
             foreach (SecurityEntity entity in _entities)
             {
-                array.Add(entity.Name + " (" + entity.Uid + ")");
+                parameters.Add(entity.Name + " (" + entity.Uid + ")");
             }
 
-            return array;
+            return parameters;
         }
     }
 }

@@ -104,15 +104,15 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
         public override ArrayList GetParameters()
         {
-            var array = new ArrayList();
+            var parameters = new ArrayList();
             if (FirstItem != null)
             {
-                array.Add(FirstItem.InfoStore.GetType().ToString());
-                array.Add(FirstItem.InfoStore.Location.ToString());
-                array.Add(_infoItem.Url);
+                parameters.Add(FirstItem.InfoStore.GetType().ToString());
+                parameters.Add(FirstItem.InfoStore.Location.ToString());
+                parameters.Add(_infoItem.Url);
             }
 
-            return array;
+            return parameters;
         }
 
         public InfoItem Item
