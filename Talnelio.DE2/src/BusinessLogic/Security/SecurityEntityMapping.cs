@@ -175,8 +175,8 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			{
 				throw new ArgumentException("Provided pair is not part of the mapping", "pair");
 			}
-			SecurityEntityPair pair1;
-			if (_sourceToPair.TryGetValue(pair.SourceEntity, out pair1) && pair1.Equals(pair))
+			SecurityEntityPair mappedPair;
+			if (_sourceToPair.TryGetValue(pair.SourceEntity, out mappedPair) && mappedPair.Equals(pair))
 			{
 				_sourceToPair.Remove(pair.SourceEntity);
 			}
@@ -211,10 +211,10 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			{
 				throw new ArgumentNullException("sourceEntity");
 			}
-			SecurityEntityPair pair1;
-			_sourceToPair.TryGetValue(sourceEntity, out pair1);
+			SecurityEntityPair mappedPair;
+			_sourceToPair.TryGetValue(sourceEntity, out mappedPair);
 
-			return (pair1 != null);
+			return (mappedPair != null);
 		}
 
 		/// <summary>

@@ -87,10 +87,10 @@ namespace Talnelio.DE2.BusinessLogic.Security
         /// </summary>
         public override bool Equals(object obj)
         {
-            var pair2 = obj as SecurityGroupsPair;
-            if (pair2 == null)
+            var other = obj as SecurityGroupsPair;
+            if (other == null)
                 return false;
-            return (_sourceGroup == pair2.SourceGroup && _targetGroup == pair2.TargetGroup);
+            return (_sourceGroup == other.SourceGroup && _targetGroup == other.TargetGroup);
         }
 
         public override int GetHashCode()

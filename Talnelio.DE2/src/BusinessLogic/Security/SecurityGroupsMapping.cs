@@ -161,8 +161,8 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			{
 				throw new ArgumentException("Provided pair is not part of the mapping", "pair");
 			}
-			SecurityGroupsPair pair1;
-			if (_sourceToPair.TryGetValue(pair.SourceGroup, out pair1) && pair1.Equals(pair))
+			SecurityGroupsPair mappedPair;
+			if (_sourceToPair.TryGetValue(pair.SourceGroup, out mappedPair) && mappedPair.Equals(pair))
 			{
 				_sourceToPair.Remove(pair.SourceGroup);
 			}
@@ -197,10 +197,10 @@ namespace Talnelio.DE2.BusinessLogic.Security
 			{
 				throw new ArgumentNullException("sourceGroup");
 			}
-			SecurityGroupsPair pair1;
-			_sourceToPair.TryGetValue(sourceGroup, out pair1);
+			SecurityGroupsPair mappedPair;
+			_sourceToPair.TryGetValue(sourceGroup, out mappedPair);
 
-			return (pair1 != null);
+			return (mappedPair != null);
 		}
 
 		public SecurityGroupsPair GetPair(Group sourceGroup, Group targetGroup)
