@@ -120,8 +120,8 @@ namespace Talnelio.DE2.BusinessLogic
 				{
 					try
 					{
-						Type type2 = this.SystemType;
-						if (type2 == typeof(DateTime) && defaultValue is string)
+						Type systemType = this.SystemType;
+						if (systemType == typeof(DateTime) && defaultValue is string)
 							//Convert from Zulu time to local time.
 							defaultValue = ((string)defaultValue).TrimEnd(StringSplits.ZuluTime);
 						// A choice default in "id;#text" form keeps only the text after the first
@@ -130,7 +130,7 @@ namespace Talnelio.DE2.BusinessLogic
 							defaultValue = defaultValue.ToString().Substring(defaultValue.ToString().IndexOf(";#") + 2);
 						// A default that cannot be converted is logged and dropped, so a bad
 						// default never stops the property from being built.
-						this._defaultValue = Utils.Convert(defaultValue, type2);
+						this._defaultValue = Utils.Convert(defaultValue, systemType);
 					}
 					catch (Exception exception)
 					{

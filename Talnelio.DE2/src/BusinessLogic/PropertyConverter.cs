@@ -81,11 +81,11 @@ namespace Talnelio.DE2.BusinessLogic
                     // Elements are joined with "; ", e.g. {"a","b"} becomes "a; b"; an empty array
                     // gives "" and a null element throws.
                     String res = "";
-                    foreach (Object obj in (IEnumerable)value)
+                    foreach (Object element in (IEnumerable)value)
                     {
                         if (res != "")
                             res += "; ";
-                        res += obj.ToString();
+                        res += element.ToString();
                     }
                     return res;
                 }

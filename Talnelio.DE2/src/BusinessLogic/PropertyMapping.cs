@@ -383,9 +383,9 @@ namespace Talnelio.DE2.BusinessLogic
                     bool found = false;
                     lock (mapper)
                     {
-                        foreach (PropertyPair pair2 in mapper)
+                        foreach (PropertyPair mapperPair in mapper)
                         {
-                            if (ReferenceEquals(pair.Source, pair2.Source) && ReferenceEquals(pair.Target, pair2.Target))
+                            if (ReferenceEquals(pair.Source, mapperPair.Source) && ReferenceEquals(pair.Target, mapperPair.Target))
                             {
                                 found = true;
                                 break;

@@ -1295,14 +1295,14 @@ namespace Talnelio.DE2.BusinessLogic
                     }
                 }
                 //finally as a last resort we take care of the scenarios where a user is moved from a regular group to a managed metadata group
-                SecurityEntityPair pair2;
+                SecurityEntityPair entityPair;
                 // A group-to-group entity pair always overrides earlier matches, unless the names
                 // are already equal when case is ignored.
-                if (isUser && sourceNamesToTargetsHashTable.TryGetValue(sourceValue, out pair2) && pair2.TargetEntity is Group && pair2.SourceEntity is Group)
+                if (isUser && sourceNamesToTargetsHashTable.TryGetValue(sourceValue, out entityPair) && entityPair.TargetEntity is Group && entityPair.SourceEntity is Group)
                 {
-                    if (targetValue == null || !String.Equals(pair2.TargetEntity.Name, targetValue.ToString(), StringComparison.InvariantCultureIgnoreCase))
+                    if (targetValue == null || !String.Equals(entityPair.TargetEntity.Name, targetValue.ToString(), StringComparison.InvariantCultureIgnoreCase))
                     {
-                        targetValue = pair2.TargetEntity.Name;
+                        targetValue = entityPair.TargetEntity.Name;
                     }
                 }
                 if (targetValue != null)

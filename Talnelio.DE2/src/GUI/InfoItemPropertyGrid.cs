@@ -823,10 +823,10 @@ namespace Talnelio.DE2.GUI
                     }
                     else
                     {
-                        string str = "";
+                        string propertySetNames = "";
                         if (!(_infoItems[0] is CompositeInfoItem))
                         {
-                            str = Utils.IsGuid(_infoItems[0].SourceItem.PropertySet.Name) ? _infoItems[0].SourceItem.PropertySet.Description : _infoItems[0].SourceItem.PropertySet.Name;
+                            propertySetNames = Utils.IsGuid(_infoItems[0].SourceItem.PropertySet.Name) ? _infoItems[0].SourceItem.PropertySet.Description : _infoItems[0].SourceItem.PropertySet.Name;
                         }
                         else
                         {
@@ -834,10 +834,10 @@ namespace Talnelio.DE2.GUI
                             // separated by "; " and trims the trailing separator.
                             foreach (InfoItemPropertySet ps in ((CompositeInfoItem)_infoItems[0].SourceItem).ChildrenPropertySets)
                             {
-                                str += (Utils.IsGuid(ps.Name) ? ps.Description : ps.Name) + "; ";
+                                propertySetNames += (Utils.IsGuid(ps.Name) ? ps.Description : ps.Name) + "; ";
                             }
                         }
-                        e.Value = str.TrimEnd(' ', ';');
+                        e.Value = propertySetNames.TrimEnd(' ', ';');
                     }
 
                     
