@@ -87,8 +87,8 @@ namespace Talnelio.DE2
 			// closed.
 			try
 			{
-                var v = new List<string>();
-                var v1 = new List<string>();
+                var recordedSourceStoreTypes = new List<string>();
+                var recordedTargetStoreTypes = new List<string>();
                 
                 // Licences are read once per location here and reused for every requested store
                 // type below.
@@ -110,7 +110,7 @@ namespace Talnelio.DE2
                             {
                                 // Collects the store types already recorded as sources, so that
                                 // reopening a project does not insert duplicate rows.
-                                v.Add(row["StoreType"].ToString());
+                                recordedSourceStoreTypes.Add(row["StoreType"].ToString());
                             }
                         }
                     }
@@ -127,7 +127,7 @@ namespace Talnelio.DE2
 
                             foreach (DataRow row in dataTable.Rows)
                             {
-                                v1.Add(row["StoreType"].ToString());
+                                recordedTargetStoreTypes.Add(row["StoreType"].ToString());
                             }
                         }
                     }
@@ -182,7 +182,7 @@ namespace Talnelio.DE2
                         AddStore(i, InfoStoreLocation.Source);
                         // The row is inserted only when this type name was not already stored for
                         // this location. Names are compared by exact Type.Name.
-                        if (!(v.Contains(i.Name)))
+                        if (!(recordedSourceStoreTypes.Contains(i.Name)))
                         {
                             sqlQuery = "INSERT INTO InfoStores (Location, StoreType) VALUES ('Source', @storeType)";
                             using (IDbCommand inser_command = DbBoundary.CreateDataCommand(sqlQuery))
@@ -200,7 +200,7 @@ namespace Talnelio.DE2
                     if (HasLicensedForInfoStore(i, licensedTargetStoreTypes))
                     {
                         AddStore(i, InfoStoreLocation.Target);
-                        if (!(v1.Contains(i.Name)))
+                        if (!(recordedTargetStoreTypes.Contains(i.Name)))
                         {
                             sqlQuery = "INSERT INTO InfoStores (Location, StoreType) VALUES ('Target', @storeType)";
                             using (IDbCommand inser_command = DbBoundary.CreateDataCommand(sqlQuery))
