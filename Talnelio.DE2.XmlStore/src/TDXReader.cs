@@ -122,9 +122,9 @@ namespace Talnelio.DE2.XmlStore
                     {
                         ecmType = ecm.GetAttribute("type", "");
                     }
-                    catch (Exception e2)
+                    catch (Exception ex)
                     {
-                        Log.WriteLine(LogLevel.DBG, LogName, @"Failed reading type of ecm from TDX", e2);
+                        Log.WriteLine(LogLevel.DBG, LogName, @"Failed reading type of ecm from TDX", ex);
                         return null;
                     }
                 }
@@ -156,9 +156,9 @@ namespace Talnelio.DE2.XmlStore
                         fullDownload = bool.Parse(tdxNode.GetAttribute("fullDownload", ""));
                     password = Utils.DecryptString(tdxNode.GetAttribute("password", ""), _key, _iv);
                 }
-                catch (Exception e3)
+                catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.ERR, LogName, @"Failed loading username/password/fullDownload/connection from TDX", e3);
+                    Log.WriteLine(LogLevel.ERR, LogName, @"Failed loading username/password/fullDownload/connection from TDX", ex);
                 }
 
                 try
@@ -166,9 +166,9 @@ namespace Talnelio.DE2.XmlStore
                     if (tdxNode.GetAttribute("customOptions", "") != string.Empty)
                         customOptions = tdxNode.GetAttribute("customOptions", "");
                 }
-                catch (Exception e3)
+                catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.ERR, LogName, @"Failed loading CustomOptionsData from TDX", e3);
+                    Log.WriteLine(LogLevel.ERR, LogName, @"Failed loading CustomOptionsData from TDX", ex);
                     customOptions = "";
                 }
 
@@ -177,9 +177,9 @@ namespace Talnelio.DE2.XmlStore
                     if (tdxNode.GetAttribute("exportSpec", "") != string.Empty)
                         exportSpec = tdxNode.GetAttribute("exportSpec", "");
                 }
-                catch (Exception e3)
+                catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.ERR, LogName, @"Failed loading ExportSpecData from TDX", e3);
+                    Log.WriteLine(LogLevel.ERR, LogName, @"Failed loading ExportSpecData from TDX", ex);
                     exportSpec = "";
                 }
 

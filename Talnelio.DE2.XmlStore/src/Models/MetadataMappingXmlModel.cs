@@ -35,8 +35,8 @@ namespace Talnelio.DE2.XmlStore.Models
             using (StreamReader sw = new StreamReader(filename))
             {
                 XmlSerializer ser = new XmlSerializer(typeof(MetadataMappingXmlModel));
-                MetadataMappingXmlModel obj = ser.Deserialize(sw) as MetadataMappingXmlModel; sw.Close();
-                return obj;
+                MetadataMappingXmlModel model = ser.Deserialize(sw) as MetadataMappingXmlModel; sw.Close();
+                return model;
             }
         }
     }
