@@ -199,9 +199,9 @@ namespace Talnelio.DeploymentRuleEngine.Actions
                 langTemplates = templatesForLanguage;
 
             // Find the template STS#0
-            SPS2003SiteTemplate result1 = langTemplates.Find(t => t.Name == "STS#0");
-            if (result1 != null)
-                return result1;
+            SPS2003SiteTemplate teamSiteTemplate = langTemplates.Find(t => t.Name == "STS#0");
+            if (teamSiteTemplate != null)
+                return teamSiteTemplate;
 
             // No "STS#0" template was found, find some similar template.
             List<SPS2003SiteTemplate> simTemplates = langTemplates.FindAll(siteTemplate => { return siteTemplate.TemplateId == sourceTemplateId; });

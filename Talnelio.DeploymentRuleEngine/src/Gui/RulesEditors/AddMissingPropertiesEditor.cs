@@ -100,8 +100,8 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                         // A new list is built and every selected object is stored as its
                         // ToString() value.
                         _rulePart.PropertiesToExclude = new List<string>();
-                        foreach (object obj in valueSelector.SelectedValues)
-                            _rulePart.PropertiesToExclude.Add(obj.ToString());
+                        foreach (object selectedValue in valueSelector.SelectedValues)
+                            _rulePart.PropertiesToExclude.Add(selectedValue.ToString());
                         _rulePart.EndEdit();
                         return;
 

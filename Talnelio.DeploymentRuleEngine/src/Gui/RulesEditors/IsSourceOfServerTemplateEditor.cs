@@ -138,19 +138,19 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                     List<object> templateValues = new List<object>();
                     if (es.SelectedValues != null && es.SelectedValues.Count > 0)
                     {
-                        foreach (object o in es.SelectedValues)
+                        foreach (object displayName in es.SelectedValues)
                         {
                             try
                             {
-                                int v = Utils.GetServerTemplateFromDisplayName(o.ToString());
-                                if (!templateValues.Contains(v))
-                                    templateValues.Add(v);
+                                int serverTemplate = Utils.GetServerTemplateFromDisplayName(displayName.ToString());
+                                if (!templateValues.Contains(serverTemplate))
+                                    templateValues.Add(serverTemplate);
                             }
                             catch (System.Exception ex)
                             {
                                 // A name that cannot be mapped is logged and skipped. It is
                                 // therefore lost from the saved rule.
-                                Log.WriteLine(LogLevel.Error, this, "Failed retrieving ServerTemplate value from string '{0}'", o.ToString(), ex);
+                                Log.WriteLine(LogLevel.Error, this, "Failed retrieving ServerTemplate value from string '{0}'", displayName.ToString(), ex);
                             }
                         }
                     }
@@ -160,17 +160,17 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
                     List<object> existingValues = new List<object>();
                     if (es.Values != null && es.Values.Count > 0)
                     {
-                        foreach (object o in es.Values)
+                        foreach (object displayName in es.Values)
                         {
                             try
                             {
-                                int v = Utils.GetServerTemplateFromDisplayName(o.ToString());
-                                if (!existingValues.Contains(v))
-                                    existingValues.Add(v);
+                                int serverTemplate = Utils.GetServerTemplateFromDisplayName(displayName.ToString());
+                                if (!existingValues.Contains(serverTemplate))
+                                    existingValues.Add(serverTemplate);
                             }
                             catch (System.Exception ex)
                             {
-                                Log.WriteLine(LogLevel.Error, this, "Failed retrieving ServerTemplate value from string '{0}'", o.ToString(), ex);
+                                Log.WriteLine(LogLevel.Error, this, "Failed retrieving ServerTemplate value from string '{0}'", displayName.ToString(), ex);
                             }
                         }
                     }
