@@ -41,12 +41,12 @@ namespace Talnelio.DE2.BusinessLogic
         {
         }
         public InfoItemPropertySet(string name, string description, InfoStore infoStore, bool isHidden)
-            : this(name, description, infoStore, false, false, isHidden, 0)
+            : this(name, description, infoStore, false, false, isHidden, PropertySetCompositeType.Default)
         {
         }
         public InfoItemPropertySet(string name, string description, InfoStore infoStore, bool readOnly, bool compositeItemsPropertySet)
             :
-            this(name, description, infoStore, readOnly, compositeItemsPropertySet, false, 0)
+            this(name, description, infoStore, readOnly, compositeItemsPropertySet, false, PropertySetCompositeType.Default)
         {
         }
         public InfoItemPropertySet(string name, string description, InfoStore infoStore, bool readOnly, bool compositeItemsPropertySet, int compositeType)
@@ -56,7 +56,7 @@ namespace Talnelio.DE2.BusinessLogic
         }
         public InfoItemPropertySet(string name, string description, InfoStore infoStore, bool readOnly, bool compositeItemsPropertySet,
             bool isHidden)
-            : this(name, description, infoStore, readOnly, compositeItemsPropertySet, isHidden, 0)
+            : this(name, description, infoStore, readOnly, compositeItemsPropertySet, isHidden, PropertySetCompositeType.Default)
         {
 
         }
