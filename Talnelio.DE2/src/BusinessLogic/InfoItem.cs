@@ -636,8 +636,8 @@ namespace Talnelio.DE2.BusinessLogic
 
             foreach (PropertyPair propertyPair in mapper)
             {
-                InfoItemProperty targetp = (InfoItemProperty)propertyPair.Target;
-                InfoItemProperty sourcep = (InfoItemProperty)propertyPair.Source;
+                InfoItemProperty targetp = propertyPair.Target;
+                InfoItemProperty sourcep = propertyPair.Source;
 
                 // get properties to change by mapping
                 if (targetp == null ||

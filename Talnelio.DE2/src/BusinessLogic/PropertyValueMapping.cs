@@ -1309,7 +1309,7 @@ namespace Talnelio.DE2.BusinessLogic
                 {
                     // Only matched sources appear in the result. Later duplicates of the same
                     // source overwrite earlier ones.
-                    mapping[(string)sourceValue] = targetValue.ToString();
+                    mapping[sourceValue] = targetValue.ToString();
                 }
             } //END foreach (string sourceValue in sourceValues)
 

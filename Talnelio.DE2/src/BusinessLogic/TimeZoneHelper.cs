@@ -155,7 +155,7 @@ namespace Talnelio.DE2.BusinessLogic
             var firstDay = new DateTime(year, month, 1, hour, minute, 0);
             // The offset goes from the 1st of the month to the first occurrence of the weekday,
             // kept in the range 0 to 6.
-            var offset = (int) dayofweek - (int) firstDay.DayOfWeek;
+            var offset = dayofweek - (int) firstDay.DayOfWeek;
             if (offset < 0)
             {
                 offset += 7;

@@ -60,7 +60,7 @@ namespace Talnelio.DE2.GUI
 
                 // Selected items are copied first, then the queued items, and the queue is cleared
                 // afterwards. Failures are only logged, and the method still returns true.
-                this.ConcreteCopyItemsToTarget((InfoItemCollection)InfoItems, rootChildren);
+                this.ConcreteCopyItemsToTarget(InfoItems, rootChildren);
                 this.ConcreteCopyItemsToTarget(AutoMigration.GetSourceItemForDeploy(), rootChildren);
                 AutoMigration.ClearSourceItemForDeploy();
 

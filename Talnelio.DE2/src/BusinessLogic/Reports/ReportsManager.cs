@@ -42,7 +42,7 @@ namespace Talnelio.DE2.BusinessLogic.Reports
 				foreach (InfoItem item in store.AllItems)
 				{
 					if (item.DeploySource != null)
-						report.AddItem(item.DeploySource, item, item.Parent as InfoItem, true, DeploymentErrorLevel.None, string.Empty);
+						report.AddItem(item.DeploySource, item, item.Parent, true, DeploymentErrorLevel.None, string.Empty);
 				}
 			}
 			report.CloseReport();

@@ -577,7 +577,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
 		private void buttonAdd_Click(object sender, EventArgs e)
 		{
-			SecurityEntityCollection items = new SecurityEntityCollection((System.Collections.IEnumerable)listViewFilteredAllMembers.SelectedItems);
+			SecurityEntityCollection items = new SecurityEntityCollection(listViewFilteredAllMembers.SelectedItems);
 			// The selection is cleared before the empty check, so an empty click still leaves
 			// nothing selected.
 			listViewFilteredAllMembers.SelectedItemsClear();
@@ -592,7 +592,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
 		private void buttonRemove_Click(object sender, EventArgs e)
 		{
-			SecurityEntityCollection items = new SecurityEntityCollection((System.Collections.IEnumerable)listViewFilteredGroupMembers.SelectedItems);
+			SecurityEntityCollection items = new SecurityEntityCollection(listViewFilteredGroupMembers.SelectedItems);
 			listViewFilteredGroupMembers.SelectedItemsClear();
 
 			if (items.Count == 0)
@@ -637,13 +637,13 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
         private void listViewFilteredAllMembers_DoubleClick(object sender, EventArgs e)
         {
-			AddSelectedEntities(new SecurityEntityCollection((System.Collections.IEnumerable)listViewFilteredAllMembers.SelectedItems));
+			AddSelectedEntities(new SecurityEntityCollection(listViewFilteredAllMembers.SelectedItems));
             listViewFilteredAllMembers.SelectedItemsClear();
 		}
 
         private void listViewFilteredGroupMembers_DoubleClick(object sender, EventArgs e)
         {
-			RemoveSelectedEntities(new SecurityEntityCollection((System.Collections.IEnumerable)listViewFilteredGroupMembers.SelectedItems));
+			RemoveSelectedEntities(new SecurityEntityCollection(listViewFilteredGroupMembers.SelectedItems));
 			listViewFilteredGroupMembers.SelectedItemsClear();
 		}
 

@@ -120,10 +120,10 @@ namespace Talnelio.DE2.BusinessLogic.Security
                     roleElement.SetAttribute("Name", role.Name);
                     roleElement.SetAttribute("Description", role.Description);
                     roleElement.SetAttribute("BuiltIn", role.BuiltIn.ToString());
-                    roleElement.SetAttribute("Readonly", ((SecurityPermission)role).Readonly.ToString());
+                    roleElement.SetAttribute("Readonly", role.Readonly.ToString());
                     // Only the first element of the permission value is written; import reads it
                     // back as a single ulong.
-                    roleElement.SetAttribute("Value", ((SecurityPermission)role).Value[0].ToString());
+                    roleElement.SetAttribute("Value", role.Value[0].ToString());
 
                     root.AppendChild(roleElement);
                 }
@@ -224,7 +224,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 
                         // Checked against the roles that existed before the import; roles added
                         // during this run are not in allRoles.
-                        if (allRoles.GetRoleByMask(((SecurityPermission)role).Value) != null)
+                        if (allRoles.GetRoleByMask(role.Value) != null)
                         {
                             _errors.AppendFormat("A role with the same permissions as Role '{0}' already exist\r\n", displayName);
                             continue;

@@ -2363,7 +2363,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 				if (roles == null)
 					return null;
 
-				return roles.FirstOrDefault(role => ((SecurityPermission)role).Id == id);
+				return roles.FirstOrDefault(role => role.Id == id);
 			}
 
 			return null;
