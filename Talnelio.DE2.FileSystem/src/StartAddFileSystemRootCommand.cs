@@ -143,7 +143,7 @@ namespace Talnelio.DE2.FileSystem
 
 		private void OnAddFileSystemRootCommandExecuted(object sender, CommandExecutedEventArgs e)
 		{
-			((CommandEventArgs)e).Command.Executed -= new EventHandler<CommandExecutedEventArgs>(OnAddFileSystemRootCommandExecuted);
+			e.Command.Executed -= new EventHandler<CommandExecutedEventArgs>(OnAddFileSystemRootCommandExecuted);
 
 			// A stopped load is neither saved nor reported.
 			if (CommandManager.ThreadCommand != null && CommandManager.ThreadCommand.RequiresProgressStatusIndicator && CommandManager.ThreadCommand.CurrentSubIndicator != null && CommandManager.ThreadCommand.CurrentSubIndicator.StopSignaled)
@@ -167,7 +167,7 @@ namespace Talnelio.DE2.FileSystem
 				this.InfoStore.InfoProject.VisualContainer.CurrentForm != null)
 			{
 				// Notify user of exceptions
-				String[] failedFiles = ((AddFileSystemRootCommand)((CommandEventArgs)e).Command).FailedFiles;
+				String[] failedFiles = ((AddFileSystemRootCommand)e.Command).FailedFiles;
 				// Null means the read was stopped; an empty array means nothing failed.
 				if (failedFiles == null || failedFiles.Length == 0)
 					return;

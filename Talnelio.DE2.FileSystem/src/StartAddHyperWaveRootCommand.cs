@@ -139,7 +139,7 @@ namespace Talnelio.DE2.FileSystem
 		/// </summary>
 		private void OnAddHyperWaveRootCommandExecuted(object sender, CommandExecutedEventArgs e)
 		{
-			((CommandEventArgs)e).Command.Executed -= new EventHandler<CommandExecutedEventArgs>(OnAddHyperWaveRootCommandExecuted);
+			e.Command.Executed -= new EventHandler<CommandExecutedEventArgs>(OnAddHyperWaveRootCommandExecuted);
 
 			// Save Changes
 			SaveProjectCommand cmd = new SaveProjectCommand(_manager.InfoStore.InfoProject);
@@ -149,7 +149,7 @@ namespace Talnelio.DE2.FileSystem
 			}
 
 			// Notify user of exceptions
-			String[] failedFiles = ((AddHyperWaveRootCommand)((CommandEventArgs)e).Command).FailedFiles;
+			String[] failedFiles = ((AddHyperWaveRootCommand)e.Command).FailedFiles;
 			// Null here means the load was stopped.
 			if (failedFiles == null || failedFiles.Length == 0)
 				return;

@@ -121,7 +121,7 @@ namespace Talnelio.DE2.FileSystem
 		/// </summary>
 		private void OnUnDeployAllItemsCommandExecuted(object sender, CommandExecutedEventArgs e)
 		{
-			UnDeployAllItemsCommand cmdDeploy = ((CommandEventArgs)e).Command as UnDeployAllItemsCommand;
+			UnDeployAllItemsCommand cmdDeploy = e.Command as UnDeployAllItemsCommand;
 
 			if(cmdDeploy != null)
 				cmdDeploy.Executed -= new EventHandler<CommandExecutedEventArgs>(OnUnDeployAllItemsCommandExecuted);
@@ -133,7 +133,7 @@ namespace Talnelio.DE2.FileSystem
 		/// </summary>
 		private void removeCmd_Executed(object sender, CommandExecutedEventArgs e)
 		{
-			((CommandEventArgs)e).Command.Executed -= new EventHandler<CommandExecutedEventArgs>(removeCmd_Executed);
+			e.Command.Executed -= new EventHandler<CommandExecutedEventArgs>(removeCmd_Executed);
 
 			SaveProjectCommand cmd = new SaveProjectCommand(_manager.InfoStore.InfoProject);
 			
