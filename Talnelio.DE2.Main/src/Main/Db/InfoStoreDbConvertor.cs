@@ -218,7 +218,7 @@ namespace Talnelio.DE2.Main.Db
                 //
                 // Get all XmlRootfolders
                 //
-                DbSchemaTable xmlRootTable = (DbSchemaTable)_dbBoundary.DbSchema[@"XmlRoot"];
+                DbSchemaTable xmlRootTable = _dbBoundary.DbSchema[@"XmlRoot"];
                 DbSchemaColumn idColumn = xmlRootTable[@"ID"];
                 DbSchemaColumn extraDataColumn = xmlRootTable[@"ExtraData"];
 
