@@ -90,7 +90,7 @@ namespace Talnelio.DE2.XmlStore.Commands
             // gets queued.
             Options.OptionDeployAsDeltaMigration = true;
             Utils.AutoCommit = _autoCommit;
-            ((Command)e.Command).Executed -= OnSaveExecuted;
+            e.Command.Executed -= OnSaveExecuted;
             // With no non-composite descendants, nothing is queued, and the delta options are
             // never swapped in or restored.
             if ((InfoStore.FirstRoot as CompositeInfoItem).AllNonCompositeDescendants.Count()>0)
@@ -105,7 +105,7 @@ namespace Talnelio.DE2.XmlStore.Commands
         }
         private void OnItemSupplied(object sender, CommandExecutedEventArgs e)
         {
-            ((Command)e.Command).Executed -= OnItemSupplied;
+            e.Command.Executed -= OnItemSupplied;
             // The normal options are restored only when AutoCommit is still set. Without auto
             // commit, the delta values stay active after the supply finishes.
             if (Utils.AutoCommit)

@@ -32,7 +32,7 @@ namespace Talnelio.DE2.XmlStore.Systems
             // shared list.
             _llimageIndexOffset = _imageList.Images.Count;
             foreach (Bitmap icon in llImageList.Images)
-                _imageList.Images.Add((Image)icon, Color.Fuchsia);
+                _imageList.Images.Add(icon, Color.Fuchsia);
             // The exporter is closed once its icons are copied; only the stored offset and its
             // icon index mapping are used afterwards.
             _llExporter.Close();
