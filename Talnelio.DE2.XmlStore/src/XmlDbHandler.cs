@@ -260,8 +260,7 @@ namespace Talnelio.DE2.XmlStore
                         selectCountFilesCommand = DbBoundary.CreateDataCommand(selectCountFilesStatement);
                         DbBoundary.AddCommandToCache(commandName, selectCountFilesCommand);
                     }
-                    object o = selectCountFilesCommand.ExecuteScalar();
-                    int filesCount = ConvertToInt(o);
+                    int filesCount = ConvertToInt(selectCountFilesCommand.ExecuteScalar());
 
                     int numFilesDone = 0;
 
