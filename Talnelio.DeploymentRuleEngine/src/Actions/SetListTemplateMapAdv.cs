@@ -169,7 +169,7 @@ namespace Talnelio.DeploymentRuleEngine.Actions
 
 				}
 				// Personal site templates are detected by the parent's template name prefix.
-				var parentTemplateObj = ((InfoItem)list.Parent).Properties.GetPropertyValueByName("Template Name");
+				var parentTemplateObj = list.Parent.Properties.GetPropertyValueByName("Template Name");
 				if (parentTemplateObj != null && parentTemplateObj.ToString().StartsWith("SPSPERS#"))
 				{
 					//On personal sites these libraries use their auto-created version

@@ -27,7 +27,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 
 			// The comparison is case-sensitive; a missing template property becomes null and does
 			// not match.
-			if (site != null && string.Compare((string)(item as InfoItem).Properties[SPS2003InfoStore.SiteTemplateNameProperty.Name], "STS#2") == 0)
+			if (site != null && string.Compare((string)item.Properties[SPS2003InfoStore.SiteTemplateNameProperty.Name], "STS#2") == 0)
 				return true;
 
 			return false;

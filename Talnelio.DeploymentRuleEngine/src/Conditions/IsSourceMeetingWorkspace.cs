@@ -24,9 +24,7 @@ namespace Talnelio.DeploymentRuleEngine.Conditions
 		protected override bool ConcreteEvaluate(DE2.SPS2003.DeployItemsOptions options, DE2.BusinessLogic.InfoItem item)
 		{
 			SPS2003Wss site = item as SPS2003Wss;
-			// The cast assumes every workspace item is also a site; one that is not would throw
-			// here.
-			if(site != null && ((SPS2003Site)site).IsMeetingSite)
+			if(site != null && site.IsMeetingSite)
 				return true;
 
 			return false;

@@ -151,7 +151,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
         /// </summary>
         private void ll_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            ((Talnelio.Common.RuleEngine.RulePart)_rulePart).BeginEdit();
+            _rulePart.BeginEdit();
             try
             {
                 if (e.Link.LinkData.ToString() == "Level")

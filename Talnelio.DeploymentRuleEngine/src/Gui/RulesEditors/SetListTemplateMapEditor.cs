@@ -81,7 +81,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
           return;
         // The map dialog is given the current entries. They are only replaced when the user
         // presses OK.
-        using (ListTemplateMapEditor listTemplateMapEditor = new ListTemplateMapEditor((System.Collections.Generic.IEnumerable<ListTemplateMapEntry>) this._rulePart.Entries))
+        using (ListTemplateMapEditor listTemplateMapEditor = new ListTemplateMapEditor(this._rulePart.Entries))
         {
           if (listTemplateMapEditor.ShowDialog() != DialogResult.OK)
             return;

@@ -81,7 +81,7 @@ namespace Talnelio.DeploymentRuleEngine.Gui.RulesEditors
           return;
         // The current entries are handed to the map dialog. They are replaced only when the user
         // presses OK.
-        using (SiteTemplateMapEditor templateMapEditor = new SiteTemplateMapEditor((System.Collections.Generic.IEnumerable<SiteTemplateMapEntry>) this._rulePart.Entries))
+        using (SiteTemplateMapEditor templateMapEditor = new SiteTemplateMapEditor(this._rulePart.Entries))
         {
           if (templateMapEditor.ShowDialog() != DialogResult.OK)
             return;
