@@ -554,7 +554,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// </summary>
         public static string ReplaceXmlAttributeValue(string schemaXml, string attributeName, string attributeNewValue)
         {
-            string str;
+            string updatedSchemaXml;
             try
             {
                 if (schemaXml == null)
@@ -579,15 +579,15 @@ namespace Talnelio.Common.SPS2007Handler
                     }
                 }
 
-                str = xmlDocument.InnerXml;
+                updatedSchemaXml = xmlDocument.InnerXml;
             }
             catch (Exception excp)
             {
                 LogHelper.LogMessage("Unable to update the Schema property of Site Column {0}", new object[] { excp });
-                str = schemaXml;
+                updatedSchemaXml = schemaXml;
             }
 
-            return str;
+            return updatedSchemaXml;
         }
 
     }

@@ -34,23 +34,23 @@ namespace Talnelio.Common.SPS2007Handler
             // The type name and the given name are joined without a separator, so distinct pairs
             // that concatenate to the same text share one cache entry.
             string dictionaryKey = typeFullNameKey + name;
-            object obj = null;
+            object instance = null;
             // The dictionary is locked, so concurrent first calls for the same key resolve once.
             lock (iocDictionary)
             {
-                if (iocDictionary.TryGetValue(dictionaryKey, out obj) == false)
+                if (iocDictionary.TryGetValue(dictionaryKey, out instance) == false)
                 {
                     // Get object from IOC
-                    obj = IoC.Container.Current.Resolve<T>(name);
+                    instance = IoC.Container.Current.Resolve<T>(name);
 
                     // Add the object to the dictionary
-                    iocDictionary.Add(dictionaryKey, obj);
+                    iocDictionary.Add(dictionaryKey, instance);
                 }
             }
 
             // The cached object is handed back on every later call, so each key resolves to a
             // single shared instance.
-            return (T)obj;
+            return (T)instance;
         }
 
         /// <summary>
@@ -62,24 +62,24 @@ namespace Talnelio.Common.SPS2007Handler
         {
             // The key is the type name
             string dictionaryKey = typeof(T).ToString();
-            object obj = null;
+            object instance = null;
             // This key is the type name alone, so an unnamed resolution shares a cache slot with a
             // named one whose name is empty.
             lock (iocDictionary)
             {
-                if (iocDictionary.TryGetValue(dictionaryKey, out obj) == false)
+                if (iocDictionary.TryGetValue(dictionaryKey, out instance) == false)
                 {
                     // Get object from IOC
-                    obj = IoC.Container.Current.Resolve<T>();
+                    instance = IoC.Container.Current.Resolve<T>();
 
                     // Add the object to the dictionary
-                    iocDictionary.Add(dictionaryKey, obj);
+                    iocDictionary.Add(dictionaryKey, instance);
                 }
             }
 
             // A cast failure here means the cached entry was stored under this key for a different
             // type.
-            return (T)obj;
+            return (T)instance;
         }
         #endregion
 

@@ -365,11 +365,11 @@ namespace Talnelio.Common.SPS2007Handler
 													RootDirectory = fd.RootDirectory,
 												};
 
-						var array = new List<Guid>(fd.ActivationDependencies.Count);
+						var dependencyIds = new List<Guid>(fd.ActivationDependencies.Count);
 						foreach (SPFeatureDependency item in fd.ActivationDependencies)
-							array.Add(item.FeatureId);
+							dependencyIds.Add(item.FeatureId);
 
-						feature.Dependencies = array.ToArray();
+						feature.Dependencies = dependencyIds.ToArray();
 
 						// xml content
 						SPElementDefinitionCollection elements = fd.GetElementDefinitions(culture);

@@ -157,17 +157,17 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 
 	private static Dictionary<string, object> ReadPropertyNodes(XmlNode opNode)
 	{
-		Dictionary<string, object> dictionary = new Dictionary<string, object>();
+		Dictionary<string, object> fieldValues = new Dictionary<string, object>();
 		foreach (XmlNode xmlNode in opNode.SelectNodes("Field"))
 		{
 			if (!IsFlagAttribute(xmlNode))
 			{
 				// If the same field name appears more than once, the later value overwrites the
 				// earlier one.
-				dictionary[xmlNode.Attributes["Name"].Value] = xmlNode.InnerText;
+				fieldValues[xmlNode.Attributes["Name"].Value] = xmlNode.InnerText;
 			}
 		}
-		return dictionary;
+		return fieldValues;
 	}
 
 	/// <summary>
@@ -399,14 +399,14 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 						deletedItemsQuery.DatesInUtc = strChangeToken != null;
 						deletedItemsQuery.ListItemCollectionPosition = null;
 						deletedItemsQuery.ViewAttributes = sPQuery.ViewAttributes;
-						SPList list2 = ResolveList(spWeb, listId, true, false);
-						using StringReader inStream2 = new StringReader(ExtractRelativeUrl(list2.GetItems(deletedItemsQuery).Xml));
-						using XmlTextReader xmlTextReader2 = new XmlTextReader(inStream2);
-						xmlTextReader2.WhitespaceHandling = WhitespaceHandling.Significant;
-						xmlTextReader2.MoveToContent();
-						if (xmlTextReader2.NodeType == XmlNodeType.Element && xmlTextReader2.IsStartElement())
+						SPList deletedItemsList = ResolveList(spWeb, listId, true, false);
+						using StringReader deletedItemsStream = new StringReader(ExtractRelativeUrl(deletedItemsList.GetItems(deletedItemsQuery).Xml));
+						using XmlTextReader deletedItemsReader = new XmlTextReader(deletedItemsStream);
+						deletedItemsReader.WhitespaceHandling = WhitespaceHandling.Significant;
+						deletedItemsReader.MoveToContent();
+						if (deletedItemsReader.NodeType == XmlNodeType.Element && deletedItemsReader.IsStartElement())
 						{
-							CopyNodesWithPrefix(xmlTextReader2, outXmls, "Row");
+							CopyNodesWithPrefix(deletedItemsReader, outXmls, "Row");
 						}
 					}
 					outXmls.WriteEndElement();

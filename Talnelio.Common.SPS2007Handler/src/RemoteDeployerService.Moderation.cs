@@ -338,7 +338,7 @@ namespace Talnelio.Common.SPS2007Handler
 		private static void RegisterSiteGroupMember(string siteUrl, int groupId)
 		{
 			SPGroup group = null;
-			Boolean flag = false;
+			Boolean groupFound = false;
 			string[] groups;
 			SPWeb web = null;
 			try
@@ -367,11 +367,11 @@ namespace Talnelio.Common.SPS2007Handler
 					if (int.TryParse(groups[i], out intGp) && intGp == group.ID)
 					{
 						LogHelper.LogLevelMessage(LogLevel.Debug, "Found Group: {0} with Id: {1}", group.Name, group.ID);
-						flag = true;
+						groupFound = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!groupFound)
 				{
 					LogHelper.LogLevelMessage(LogLevel.Debug, "Adding new Group.");
 					stringGroupList = stringGroupList.Trim(StringSplits.SemiColon);

@@ -289,18 +289,18 @@ namespace Talnelio.Common.SPS2007Handler
                         // the metadata field unchanged.
                         if (flags.Count == 4)
                         {
-                            bool flag;
-                            if (flags.TryGetValue("GlobalIncludeSubSites", out flag))
-                                sWebMetadata.GlobalIncludeSubSites = flag;
+                            bool include;
+                            if (flags.TryGetValue("GlobalIncludeSubSites", out include))
+                                sWebMetadata.GlobalIncludeSubSites = include;
 
-                            if (flags.TryGetValue("GlobalIncludePages", out flag))
-                                sWebMetadata.GlobalIncludePages = flag;
+                            if (flags.TryGetValue("GlobalIncludePages", out include))
+                                sWebMetadata.GlobalIncludePages = include;
 
-                            if (flags.TryGetValue("CurrentIncludeSubsites", out flag))
-                                sWebMetadata.CurrentIncludeSubsites = flag;
+                            if (flags.TryGetValue("CurrentIncludeSubsites", out include))
+                                sWebMetadata.CurrentIncludeSubsites = include;
 
-                            if (flags.TryGetValue("CurrentIncludePages", out flag))
-                                sWebMetadata.CurrentIncludePages = flag;
+                            if (flags.TryGetValue("CurrentIncludePages", out include))
+                                sWebMetadata.CurrentIncludePages = include;
                         }
                         else
                         {

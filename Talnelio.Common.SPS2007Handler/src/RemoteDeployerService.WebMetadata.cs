@@ -77,7 +77,7 @@ namespace Talnelio.Common.SPS2007Handler
         }
         private static void CopyWebProperties(SPWeb spWeb, RS_sWebMetadata rsWebMetadata)
         {
-            string key=default(string); string str=default(string);
+            string key=default(string); string value=default(string);
             LogHelper.LogMessage("Copy Web '{0}' properties..", new object[] { spWeb.Title });
             // With no properties, PropertyBag is left unset rather than set to an empty
             // dictionary.
@@ -87,19 +87,19 @@ namespace Talnelio.Common.SPS2007Handler
             foreach (DictionaryEntry dictionaryEntry in spWeb.Properties)
             {
                 key = dictionaryEntry.Key as string;
-                str = dictionaryEntry.Value as string;
+                value = dictionaryEntry.Value as string;
                 // Entries whose key or value is not a string are skipped, so the bag can hold
                 // fewer entries than spWeb.Properties.Count.
                 if (key != null)
                 {
-                  if (str != null)
+                  if (value != null)
                   {
                     // A key equal to Constants.Workflows in any casing is stored under the
                     // constant's own spelling, so consumers can look it up with one fixed key.
                     if (string.Compare(key, Constants.Workflows, true) == 0)
-                      rsWebMetadata.PropertyBag[Constants.Workflows] = str;
+                      rsWebMetadata.PropertyBag[Constants.Workflows] = value;
                     else
-                      rsWebMetadata.PropertyBag[key] = str;
+                      rsWebMetadata.PropertyBag[key] = value;
                   }
                 }
             }
@@ -109,8 +109,8 @@ namespace Talnelio.Common.SPS2007Handler
             List<RS_sListWithTime> rsListWithTimeList=default(List<RS_sListWithTime>); int index=default(int); SPList list=default(SPList); RS_sListWithTime rsSListWithTime=default(RS_sListWithTime);
             // Label for log lines, e.g. "Team (team)" when Name is set, or just "Team" for a web
             // without a name.
-            string str = spWeb.Title + (string.IsNullOrEmpty(spWeb.Name) ? string.Empty : " (" + spWeb.Name + ")");
-            LogHelper.LogMessage("{0} contains {1} Lists", new object[] { str, spWeb.Lists.Count });
+            string webLabel = spWeb.Title + (string.IsNullOrEmpty(spWeb.Name) ? string.Empty : " (" + spWeb.Name + ")");
+            LogHelper.LogMessage("{0} contains {1} Lists", new object[] { webLabel, spWeb.Lists.Count });
             rsListWithTimeList = new List<RS_sListWithTime>();
             for (index = 0; index < spWeb.Lists.Count; ++index)
             {
@@ -127,7 +127,7 @@ namespace Talnelio.Common.SPS2007Handler
               }
             }
             listsTime = rsListWithTimeList.ToArray();
-            LogHelper.LogMessage("Finished getting lists of web {0}.", new object[] { str });
+            LogHelper.LogMessage("Finished getting lists of web {0}.", new object[] { webLabel });
         }
         private static void GetSubWebsWithTime(SPWeb spWeb, out RS_sWebWithTime[] subWebs, string webUrl)
         {

@@ -91,12 +91,12 @@ namespace Talnelio.Common.SPS2007Handler
                 // nothing is checked in at the end.
                 if (file.ParentFolder != null && file.ParentFolder.ContainingDocumentLibrary != Guid.Empty)
                 {
-                    var list1 = w.Lists[file.ParentFolder.ContainingDocumentLibrary];
+                    var library = w.Lists[file.ParentFolder.ContainingDocumentLibrary];
                     var xml = new XmlDocument();
                     // With no resolver, parsing the properties XML never fetches external
                     // resources.
                     xml.XmlResolver = null;
-                    xml.LoadXml(list1.PropertiesXml);
+                    xml.LoadXml(library.PropertiesXml);
 
                     XmlAttribute requiredCheckoutAttribute = null;
                     if (xml.DocumentElement != null)

@@ -674,7 +674,7 @@ internal class WebPartUtils
                 {
                     try
                     {
-                        webPart = spcwpm.ImportWebPart(xmlReader, out var str);
+                        webPart = spcwpm.ImportWebPart(xmlReader, out var errorMessage);
                     }
                     finally
                     {
