@@ -543,10 +543,10 @@ namespace Talnelio.Common.SPS2003Handler
                     file = strs[0];
                     key = strs[1];
                 }
-                string str = GetResourceString(key, file);
-                if (str != null)
+                string value = GetResourceString(key, file);
+                if (value != null)
                 {
-                    return str;
+                    return value;
                 }
 
                 // Fall back to the en-US (1033) resources when the current LCID has no value
@@ -556,11 +556,11 @@ namespace Talnelio.Common.SPS2003Handler
                     // thread-safe and an exception in between leaves it at 1033.
                     var prevLcid = LCID;
                     LCID = 1033;
-                    str = GetResourceString(key, file);
+                    value = GetResourceString(key, file);
                     LCID = prevLcid;
-                    if (str != null)
+                    if (value != null)
                     {
-                        return str;
+                        return value;
                     }
                 }
             }

@@ -82,10 +82,10 @@ namespace Talnelio.Common.SPS2003Handler
             {
                 try
                 {
-                    string str = node.OuterXml.Substring((calendarPeriodIndex + "CalendarPeriod = ".Length));
-                    if (str.StartsWith("\"week\""))
+                    string periodText = node.OuterXml.Substring((calendarPeriodIndex + "CalendarPeriod = ".Length));
+                    if (periodText.StartsWith("\"week\""))
                         spView.CalanderViewScope = SPCalanderViewScope.Week;
-                    else if (str.StartsWith("\"day\""))
+                    else if (periodText.StartsWith("\"day\""))
                         spView.CalanderViewScope = SPCalanderViewScope.Day;
                     else
                         spView.CalanderViewScope = SPCalanderViewScope.Month;
