@@ -920,13 +920,13 @@ namespace MiviNia
                 return "/";
             }
 
-            string str = strUrl.Substring(slashLocation);
-            if (str.Length > 1 && str[str.Length - 1] == '/')
+            string serverRelativeUrl = strUrl.Substring(slashLocation);
+            if (serverRelativeUrl.Length > 1 && serverRelativeUrl[serverRelativeUrl.Length - 1] == '/')
             {
-                return str.Substring(0, str.Length - 1);
+                return serverRelativeUrl.Substring(0, serverRelativeUrl.Length - 1);
             }
 
-            return str;
+            return serverRelativeUrl;
         }
 
         #endregion
