@@ -360,11 +360,11 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 				itemsXml = ResolveContentTypeNames(list, itemsXml);
 				return itemsXml;
 			}
-			StringBuilder stringBuilder2 = new StringBuilder();
+			StringBuilder resultBuilder = new StringBuilder();
 			using (StringReader inStream = new StringReader(ExtractRelativeUrl(itemsXml)))
 			{
 				using XmlTextReader xmlTextReader = new XmlTextReader(inStream);
-				using XmlTextWriter outXmls = new XmlTextWriter(new StringWriter(stringBuilder2));
+				using XmlTextWriter outXmls = new XmlTextWriter(new StringWriter(resultBuilder));
 				xmlTextReader.WhitespaceHandling = WhitespaceHandling.Significant;
 				xmlTextReader.MoveToContent();
 				if (xmlTextReader.NodeType == XmlNodeType.Element && xmlTextReader.IsStartElement())
@@ -412,7 +412,7 @@ public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorService
 					outXmls.WriteEndElement();
 				}
 			}
-			return stringBuilder2.ToString();
+			return resultBuilder.ToString();
 		}
 		catch (Exception ex)
 		{

@@ -335,11 +335,11 @@ namespace Talnelio.Common.SPS2007Handler
                 objectTypeValue = xmlNode.InnerText;
             string oidValue = string.Empty;
             int oid=-1;
-            XmlNode xmlNode1 = xmlQuery.SelectSingleNode(Constants.xQuery_ItemProperty_OID);
-            if (xmlNode1 != null)
+            XmlNode oidNode = xmlQuery.SelectSingleNode(Constants.xQuery_ItemProperty_OID);
+            if (oidNode != null)
             {
                 LogHelper.LogMessage("xmlItemProperty is not NULL!", new object[0]);
-                oidValue = xmlNode1.InnerText;
+                oidValue = oidNode.InnerText;
                 // A missing OID node leaves oid at -1; a present but non-numeric OID throws
                 // FormatException.
                 oid = int.Parse(oidValue);

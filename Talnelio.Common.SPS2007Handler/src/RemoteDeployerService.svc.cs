@@ -388,9 +388,9 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 if (list == null)
                 {
-                    string text = string.Format("Failed to delete item from library with id: '{0}' in Web: '{1}' - error: {2}", listId, webUrl, spException.Message);
-                    LogHelper.LogMessage(text, spException);
-                    throw new FaultException<ExceptionDetail>(new ExceptionDetail(spException), text);
+                    string errorMessage = string.Format("Failed to delete item from library with id: '{0}' in Web: '{1}' - error: {2}", listId, webUrl, spException.Message);
+                    LogHelper.LogMessage(errorMessage, spException);
+                    throw new FaultException<ExceptionDetail>(new ExceptionDetail(spException), errorMessage);
                 }
 
                 string message = string.Format("List item with Id '{0}' from list '{1}' cannot be deleted. Details: Error={2}.", itemId, (list.RootFolder == null) ? listId.ToString() : list.RootFolder.ServerRelativeUrl, spException.Message);
@@ -407,9 +407,9 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 if (list == null)
                 {
-                    string text = string.Format("Failed to delete item from library with id: '{0}' in Web: '{1}' - error: {2}", listId, webUrl, generalException.Message);
-                    LogHelper.LogMessage(text, generalException);
-                    throw new FaultException<ExceptionDetail>(new ExceptionDetail(generalException), text);
+                    string errorMessage = string.Format("Failed to delete item from library with id: '{0}' in Web: '{1}' - error: {2}", listId, webUrl, generalException.Message);
+                    LogHelper.LogMessage(errorMessage, generalException);
+                    throw new FaultException<ExceptionDetail>(new ExceptionDetail(generalException), errorMessage);
                 }
                 if (generalException is ArgumentException)
                 {
