@@ -121,7 +121,7 @@ namespace Talnelio.Common.SPS2007Handler
 		{
 			string logPath = null;
 			FileVersionInfo versionInfo = null;
-			this.lac = new LogApplicationContext((ApplicationContext)null);
+			this.lac = new LogApplicationContext(null);
 			this.eventLogService = new EventLog();
 			((ISupportInitialize)this.eventLogService).BeginInit();
 			this.eventLogService.Log = ResourceManager.AppEventLog;
@@ -188,7 +188,7 @@ namespace Talnelio.Common.SPS2007Handler
 			{
 				throw new ConfigurationErrorsException(ResourceManager.Remote_Services_Configuration_section_is_missing);
 			}
-			IEnumerator enumerator = ((ConfigurationElementCollection)servicesConfigurationSection.Services).GetEnumerator();
+			IEnumerator enumerator = servicesConfigurationSection.Services.GetEnumerator();
 			try
 			{
 				while (enumerator.MoveNext())
