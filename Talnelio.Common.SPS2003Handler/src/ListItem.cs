@@ -16,15 +16,15 @@ namespace Talnelio.Common.SPS2003Handler
 
 		public ListItem() { }
 		public ListItem(string name, string url, string id)
-			: base(name, url, id, (SPList) null, (PropertyCollection) null)
+			: base(name, url, id, null, null)
 		{
 		}
 		public ListItem(string name, string url, string id, SPList list)
-			: base(name, url, id, list, (PropertyCollection) null)
+			: base(name, url, id, list, null)
 		{
 		}
 		public ListItem(string name, string url, string id, PropertyCollection properties)
-			: base(name, url, id, (SPList) null, properties)
+			: base(name, url, id, null, properties)
 		{
 		}
 		public ListItem(string name, string url, string id, SPList list, PropertyCollection properties)

@@ -37,7 +37,7 @@ namespace Talnelio.Common.SPS2003Handler
 				psi.UserName = cred.UserName;
 			   psi.Domain = cred.Domain;
 				SecureString pass = new SecureString();
-				string password = cred.Password as string;
+				string password = cred.Password;
 				for (int i = 0; i < password.Length; i++)
 				{
 					char c = password[i];

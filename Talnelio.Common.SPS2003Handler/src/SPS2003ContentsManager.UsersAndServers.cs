@@ -206,7 +206,7 @@ namespace Talnelio.Common.SPS2003Handler
                 {
                     var usersToAddEnum = usersToAdd.Values.GetEnumerator();
                     usersToAddEnum.MoveNext();
-                    var iterUser = usersToAddEnum.Current as SPUser;
+                    var iterUser = usersToAddEnum.Current;
 
                     if (iterUser != null && string.IsNullOrEmpty(iterUser.SpsId))
                     {

@@ -210,7 +210,7 @@ namespace Talnelio.Common.SPS2003Handler
         {
             try
             {
-                return Utils.SerializeToXml(this as object);
+                return Utils.SerializeToXml(this);
             }
             catch
             {
