@@ -469,7 +469,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
             }
             else
-                spFieldDatas.AddRange((IEnumerable<SPFieldData>)contentTypeFields);
+                spFieldDatas.AddRange(contentTypeFields);
 
             return spFieldDatas;
         }

@@ -40,7 +40,7 @@ namespace Talnelio.Common.SPS2007Handler
                 if (!string.IsNullOrEmpty(folderId))
                 {
                     //this code will makesure that if the target field is document set we provision it correctly
-                    DataUtils.GetIOC<IUtilities>().ProvisionDocumentSet((object)spList, folderId);
+                    DataUtils.GetIOC<IUtilities>().ProvisionDocumentSet(spList, folderId);
                 }
 
                 // A list without content types is left untouched.

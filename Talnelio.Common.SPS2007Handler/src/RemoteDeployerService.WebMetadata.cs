@@ -21,7 +21,7 @@ namespace Talnelio.Common.SPS2007Handler
         {
             StringBuilder stringBuilder = new StringBuilder();
             StringWriter stringWriter = new StringWriter(stringBuilder);
-            using (XmlTextWriter xmlTextWriter = new XmlTextWriter((TextWriter)stringWriter))
+            using (XmlTextWriter xmlTextWriter = new XmlTextWriter(stringWriter))
             {
                 xmlTextWriter.WriteStartElement("Webs");
                 foreach (SPWeb subWeb in swc)
@@ -269,14 +269,14 @@ namespace Talnelio.Common.SPS2007Handler
                 if (rsWebMetadata.LastModifiedForceRecrawl > rsWebMetadata.LastModified)
                     rsWebMetadata.LastModified = rsWebMetadata.LastModifiedForceRecrawl;
                 securityWebPropertyArray = externalSecurityWeb.GetProperties();
-                rsWebMetadata.CategoryName = FindPropertyValue((IEnumerable<ExternalSecurityWebProperty>)securityWebPropertyArray, Constants.CategoryName);
-                rsWebMetadata.CategoryId = FindPropertyValue((IEnumerable<ExternalSecurityWebProperty>)securityWebPropertyArray, "CategoryId");
-                rsWebMetadata.CategoryIdPath = FindPropertyValue((IEnumerable<ExternalSecurityWebProperty>)securityWebPropertyArray, Constants.CategoryIdPath);
+                rsWebMetadata.CategoryName = FindPropertyValue(securityWebPropertyArray, Constants.CategoryName);
+                rsWebMetadata.CategoryId = FindPropertyValue(securityWebPropertyArray, "CategoryId");
+                rsWebMetadata.CategoryIdPath = FindPropertyValue(securityWebPropertyArray, Constants.CategoryIdPath);
                 // UsedInAutocat and IsBucketWeb are flags by presence: any value, even an empty
                 // string, makes them true.
-                rsWebMetadata.UsedInAutocat = FindPropertyValue((IEnumerable<ExternalSecurityWebProperty>)securityWebPropertyArray, Constants.UsedInAutocat) != null;
-                rsWebMetadata.CategoryBucketID = FindPropertyValue((IEnumerable<ExternalSecurityWebProperty>)securityWebPropertyArray, Constants.CategoryBucketID);
-                rsWebMetadata.IsBucketWeb = FindPropertyValue((IEnumerable<ExternalSecurityWebProperty>)securityWebPropertyArray, Constants.IsBucketWeb) != null;
+                rsWebMetadata.UsedInAutocat = FindPropertyValue(securityWebPropertyArray, Constants.UsedInAutocat) != null;
+                rsWebMetadata.CategoryBucketID = FindPropertyValue(securityWebPropertyArray, Constants.CategoryBucketID);
+                rsWebMetadata.IsBucketWeb = FindPropertyValue(securityWebPropertyArray, Constants.IsBucketWeb) != null;
             }
         }
         private static string GetWebAuthorName(SPWeb web)

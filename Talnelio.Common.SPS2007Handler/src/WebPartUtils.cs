@@ -793,7 +793,7 @@ internal class WebPartUtils
             {
                 cachedFactoryType = FindReferencedType(ResourceStrings.GetString(91120), ResourceStrings.GetString(91047));
             }
-            if (cachedFactoryType != (Type)null && cachedFactoryType.GetMethod(ResourceStrings.GetString(91050), BindingFlags.NonPublic | BindingFlags.Static) is MethodInfo methodInfo)
+            if (cachedFactoryType != null && cachedFactoryType.GetMethod(ResourceStrings.GetString(91050), BindingFlags.NonPublic | BindingFlags.Static) is MethodInfo methodInfo)
             {
                 // Type.GetType returns null for an unknown type, and that null is passed to the
                 // factory, which then decides the failure.
@@ -822,7 +822,7 @@ internal class WebPartUtils
             if (string.Compare(assemblyName.FullName.Substring(0, assemblyName.FullName.IndexOf(',')), assemblySimpleName.Substring(0, (assemblySimpleName.IndexOf(',') == -1) ? assemblySimpleName.Length : assemblySimpleName.IndexOf(',')), true) == 0)
             {
                 Type type = Assembly.Load(assemblyName.FullName).GetType(pageTypeName);
-                if (type != (Type)null)
+                if (type != null)
                 {
                     return type;
                 }

@@ -82,7 +82,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                     propertyName = fieldName;
                 }
 
-                SetWebPartProperty(propertyName, fieldValue, (WebPart) targetWebPart);
+                SetWebPartProperty(propertyName, fieldValue, targetWebPart);
             }
         }
 
@@ -127,11 +127,11 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 string remPropName;
                 if (dictPropMaps.TryGetValue(basePropertyToSet.Name, out remPropName))
                 {
-                    SetWebPartProperty(remPropName, value, (WebPart)targetWebPart);
+                    SetWebPartProperty(remPropName, value, targetWebPart);
                 }
                 else
                 {
-                    SetWebPartProperty(basePropertyToSet, value, (WebPart)targetWebPart);
+                    SetWebPartProperty(basePropertyToSet, value, targetWebPart);
                 }
             }
         }
@@ -185,7 +185,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                     // The value is set even when resolution fails, so the target keeps the
                     // unresolved text, and a warning is logged afterwards.
                     bool isResolve = WebPartUtils.TryResolveUrlLink(val, LinkResolveCaller, out val);
-                    SetWebPartProperty(remPropName, val, (WebPart)targetWebPart);
+                    SetWebPartProperty(remPropName, val, targetWebPart);
                     if (!isResolve)
                     {
                         ReportNonResolvedProperty(context, targetWebPart, remPropName);
