@@ -54,7 +54,7 @@ namespace Talnelio.Common.SPS2003Handler
       });
       if (webpart == null)
       {
-          throw new Exception(string.Format(d.nr(37211),(object) webPartId, (object) zoneId, (object) zoneIndex));
+          throw new Exception(string.Format(d.nr(37211),webPartId, zoneId, zoneIndex));
       }
       return webpart;
     }
