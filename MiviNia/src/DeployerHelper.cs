@@ -450,9 +450,7 @@ namespace MiviNia
             {
                 if (string.Compare(template.Name, templateName, true, CultureInfo.InvariantCulture) == 0)
                 {
-                    Guid listId = spWeb.Lists.Add(title, description, template);
-                     
-                    return listId;
+                    return spWeb.Lists.Add(title, description, template);
                 }
             }
              

@@ -171,8 +171,7 @@ namespace MiviNia
                     strArrData[0] = spFile.Properties["vti_cachedzones"].ToString();
                 if (spFile.Properties["vti_progid"] != null)
                     strArrData[1] = spFile.Properties["vti_progid"].ToString();
-                var response = new SBGetZoneInfoProgIdResponse() { IsSuccess = true, retString = strArrData };
-                return response;
+                return new SBGetZoneInfoProgIdResponse() { IsSuccess = true, retString = strArrData };
             }
             finally
             {
