@@ -75,8 +75,7 @@ namespace Shell.SharePoint.SIS
             // Always builds on the Default zone URL, whichever zone the current request came in
             // on.
             string url = webApplication.GetResponseUri(SPUrlZone.Default).ToString();
-            Uri siteUri = new Uri(SPUrlUtility.CombineUrl(url, "/sites/SISAdmin"));
-            return siteUri;
+            return new Uri(SPUrlUtility.CombineUrl(url, "/sites/SISAdmin"));
         }
     }
 }
