@@ -655,9 +655,7 @@ namespace Talnelio.Common.SPRemoteHandler
         {
             // Returns every key whose value equals val, in enumeration order, using ordinal string
             // comparison. The result is never null and is empty when nothing matches.
-            var newDictionary = dictionary.Where(kvp => kvp.Value == val).Select(kvp => kvp.Key).ToList();
-
-            return newDictionary;
+            return dictionary.Where(kvp => kvp.Value == val).Select(kvp => kvp.Key).ToList();
         }
 
         // this will return list of fields that needs to be removed from the FieldsNotInList
