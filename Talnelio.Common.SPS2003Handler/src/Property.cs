@@ -1187,8 +1187,7 @@ namespace Talnelio.Common.SPS2003Handler
         /// </summary>
         public object Clone()
         {
-            Property p = (Property)this.MemberwiseClone();
-            return p;
+            return this.MemberwiseClone();
         }
 
         /// <summary>
