@@ -69,9 +69,7 @@ namespace Talnelio.Common.SPS2007Handler
 				i++;
 			}
 
-			var returned = featureElementTypes.ToArray();
-
-			return returned;
+			return featureElementTypes.ToArray();
 		}
 
 		public string[] GetFeature(WSPElementType featureType)
