@@ -176,14 +176,14 @@ namespace Talnelio.Common
             };
         }
 
-        private static ListViewItem ListView_CreateListViewItem(object obj)
+        private static ListViewItem ListView_CreateListViewItem(object item)
         {
-            if (obj is string[] == false)
+            if (item is string[] == false)
             {
                 throw new TalnelioException("ListView_CreateListViewItem failed: Not string[]");
             }
 
-            return new ListViewItem(obj as string[]);
+            return new ListViewItem(item as string[]);
         }
 
         private bool Recognize(LogArgs args)

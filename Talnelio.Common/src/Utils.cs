@@ -896,9 +896,9 @@ namespace Talnelio.Common
         /// <returns>True if source equals to any of the list of objects  - otherwise false</returns>
         public static bool EqualsToAny(object source, params object[] args)
         {
-            foreach (object obj in args)
+            foreach (object arg in args)
             {
-                if (object.Equals(source, obj))
+                if (object.Equals(source, arg))
                 {
                     return true;
                 }

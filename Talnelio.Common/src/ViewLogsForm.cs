@@ -44,14 +44,14 @@ namespace Talnelio.Common
             Utils.ExecuteFile(selectedFilePath, true);
         }
 
-        static ListViewItem CreateListViewItem(object obj)
+        static ListViewItem CreateListViewItem(object item)
         {
             // Each row's data must be a string array whose second element is the file path;
             // anything else throws.
-            if (!(obj is string[]))
+            if (!(item is string[]))
                 throw new TalnelioException(Res.GetString(26924));
-            ListViewItem toRet = new ListViewItem((string[])obj);
-            FileInfo file = new FileInfo(((string[])obj)[1]);
+            ListViewItem toRet = new ListViewItem((string[])item);
+            FileInfo file = new FileInfo(((string[])item)[1]);
             toRet.Tag = file.FullName;
             return toRet;
         }

@@ -26,8 +26,8 @@ namespace Talnelio.Common.Threading {
 			_Method = pMethod;
 			_Cred = cred;
 			if (args != null) {
-				foreach (object obj in args) {
-					_Args.Add(obj);
+				foreach (object arg in args) {
+					_Args.Add(arg);
 				}
 			}
 		}

@@ -20,7 +20,7 @@ namespace Talnelio.Common.Security.GroupMappings {
 			set { priority = value; }
 		}
 
-		private readonly Dictionary<string, GroupCollection> dictionary = new Dictionary<string, GroupCollection>(StringComparer.InvariantCultureIgnoreCase);
+		private readonly Dictionary<string, GroupCollection> groupsByDisplayName = new Dictionary<string, GroupCollection>(StringComparer.InvariantCultureIgnoreCase);
 
 		public SuggestorByDisplayName() {
 			Priority = 5;
@@ -29,8 +29,8 @@ namespace Talnelio.Common.Security.GroupMappings {
 		public void AddEntity(Group group, string displayName) {
 			if (group.DisplayName == null) return;
 			// Keys ignore case, so groups whose display names differ only by case share one list.
-			if (!dictionary.ContainsKey(group.DisplayName)) dictionary[group.DisplayName] = new GroupCollection(1);
-			var groups = dictionary[group.DisplayName];
+			if (!groupsByDisplayName.ContainsKey(group.DisplayName)) groupsByDisplayName[group.DisplayName] = new GroupCollection(1);
+			var groups = groupsByDisplayName[group.DisplayName];
 
 			groups.Add(group);
 
@@ -41,15 +41,15 @@ namespace Talnelio.Common.Security.GroupMappings {
 			// lookup.
 			if (!group.DisplayName.StartsWith(displayName)) return;
 			string subGroupName = group.DisplayName.Substring(displayName.Length).Trim();
-			if (!dictionary.ContainsKey(subGroupName)) dictionary[subGroupName] = new GroupCollection(1);
-			dictionary[subGroupName].Add(group);
+			if (!groupsByDisplayName.ContainsKey(subGroupName)) groupsByDisplayName[subGroupName] = new GroupCollection(1);
+			groupsByDisplayName[subGroupName].Add(group);
 		}
 
 		public IEnumerable<Group> GetSuggestions(SecurityEntity entity) {
 			// This is an iterator, so the lookup runs only when the result is enumerated.
 			if (entity.DisplayName == null) yield break;
 			GroupCollection groups;
-			if (dictionary.TryGetValue(entity.DisplayName, out groups)) {
+			if (groupsByDisplayName.TryGetValue(entity.DisplayName, out groups)) {
 				foreach (Group group in groups) {
 					yield return group;
 				}
@@ -57,7 +57,7 @@ namespace Talnelio.Common.Security.GroupMappings {
 				// If the exact display name finds nothing, the name is tried again in the form
 				// returned by GetValidGroupName.
 				string validEntityDisplayName = Utils.GetValidGroupName(entity.DisplayName);
-				if (dictionary.TryGetValue(validEntityDisplayName, out groups)) {
+				if (groupsByDisplayName.TryGetValue(validEntityDisplayName, out groups)) {
 					foreach (Group group in groups) {
 						yield return group;
 					}
