@@ -65,18 +65,17 @@ namespace Talnelio.Common.CSV
 
             if (headers)
             {
-                foreach (string str in row)
+                foreach (string header in row)
                 {
-                    string s = str;
                     // Blank or repeated header cells get a generated name, because a DataTable
                     // rejects duplicate column names.
-                    if (string.IsNullOrEmpty(s) || (data.Columns.Contains(s)))
+                    if (string.IsNullOrEmpty(header) || (data.Columns.Contains(header)))
                     {
                         data.Columns.Add(GetUniqueColumnName(data), typeof (string));
                     }
                     else
                     {
-                        data.Columns.Add(s, typeof (string));
+                        data.Columns.Add(header, typeof (string));
                     }
                 }
 
