@@ -227,11 +227,11 @@ namespace Talnelio.Common.ActiveDirectory
             using (var jsonReader = new Newtonsoft.Json.JsonTextReader(streamReader))
             {
                 Newtonsoft.Json.JsonSerializer jsonSerializer = new Newtonsoft.Json.JsonSerializer();
-                Newtonsoft.Json.Linq.JArray array;
+                Newtonsoft.Json.Linq.JArray cachedChunks;
                 try
                 {
                     // The whole array is loaded into memory before any chunk is replayed.
-                    array = (Newtonsoft.Json.Linq.JArray)jsonSerializer.Deserialize(jsonReader);
+                    cachedChunks = (Newtonsoft.Json.Linq.JArray)jsonSerializer.Deserialize(jsonReader);
                 }
                 catch (Exception exp)
                 {
@@ -258,7 +258,7 @@ namespace Talnelio.Common.ActiveDirectory
                     return;
                 }
 
-                var json = array.Children();
+                var json = cachedChunks.Children();
                 using (var enumerator = json.GetEnumerator())
                 {                    
                     while (enumerator.MoveNext())
