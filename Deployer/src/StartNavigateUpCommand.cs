@@ -55,7 +55,7 @@ namespace Talnelio.DE2
                 {
                     return true;
                 }
-                return ((InfoItem) item.Parent).Parent != null;
+                return item.Parent.Parent != null;
             }
         }
 
@@ -71,11 +71,11 @@ namespace Talnelio.DE2
         {
             if (FirstItem is CompositeInfoItem)
             {
-                _manager.SelectInfoItem((InfoItem) FirstItem.Parent);
+                _manager.SelectInfoItem(FirstItem.Parent);
             }
             else
             {
-                _manager.SelectInfoItem((InfoItem) ((InfoItem) FirstItem.Parent).Parent);
+                _manager.SelectInfoItem(FirstItem.Parent.Parent);
             }
             return true;
         }

@@ -99,13 +99,13 @@ namespace Talnelio.DE2
             }
             catch (Exception ex)
             {
-                MessageBox.Show((IWin32Window)null, "Failed to initialize log:\r\n" + (object)ex + "\r\nCannot run " + Branding.ProductName, Branding.FullProductName + " - ERROR");
+                MessageBox.Show((IWin32Window)null, "Failed to initialize log:\r\n" + ex + "\r\nCannot run " + Branding.ProductName, Branding.FullProductName + " - ERROR");
                 return;
             }
 
             RegisterTypes();
 
-            logContext = new LogApplicationContext(new ApplicationContext((Form)_mainForm));
+            logContext = new LogApplicationContext(new ApplicationContext(_mainForm));
 
             var sSharepointServerName = string.Empty;
             var sDestinationWebAppName = string.Empty;
@@ -284,7 +284,7 @@ namespace Talnelio.DE2
                         Log.WriteLine(LogLevel.Error, typeof(TzDE2App).Name, "Prerequisites not met: " + preReqMsg);
                         MessageBoxManager.Instance.Show((IWin32Window)null, "PrerequisitesNotMet", new object[1]
             {
-              (object) preReqMsg
+              preReqMsg
             });
                         return;
                     }
@@ -359,7 +359,7 @@ namespace Talnelio.DE2
                             _mainForm = new MainForm();
                         }
                     }
-                    logContext.MainForm = (Form)_mainForm;
+                    logContext.MainForm = _mainForm;
                     frmSplashScreen.Hide();
                     frmSplashScreen.Dispose();
                     frmSplashScreen = null;
@@ -371,11 +371,11 @@ namespace Talnelio.DE2
                     {
                         Options.OptionLrsResolveOpenOfficeDocumentsToOpenInBrowser = false;
                     }
-                    Application.Run((ApplicationContext)logContext);
+                    Application.Run(logContext);
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine(LogLevel.Error, typeof(TzDE2App).Name, "{0}", (object)ex);
+                    Log.WriteLine(LogLevel.Error, typeof(TzDE2App).Name, "{0}", ex);
                     MessageBoxManager.Instance.Show((IWin32Window)null, ex.Message + "\r\nSee log for details.\r\n", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
                 if (frmSplashScreen != null)

@@ -12,7 +12,7 @@ namespace Talnelio.DE2.OptionPanels
             // Must run first, because it creates toolTip1 and every control that the next two
             // lines touch.
             this.InitializeComponent();
-            this.toolTip1.SetToolTip((Control)this.checkBoxDeployCorruptedVersion, "Set this flag to False to prevent deploying corrupted or physically non existing file versions");
+            this.toolTip1.SetToolTip(this.checkBoxDeployCorruptedVersion, "Set this flag to False to prevent deploying corrupted or physically non existing file versions");
             // Checking the flatten box here raises its CheckedChanged event, which enables the two
             // filter boxes. The designer leaves them disabled, so an unchecked stored option keeps
             // them disabled.
