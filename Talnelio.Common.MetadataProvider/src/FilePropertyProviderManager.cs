@@ -133,13 +133,13 @@ namespace Talnelio.Common.MetadataProvider
 						}
 						catch (Exception ex)
 						{
-							Log.WriteLine(LogLevel.Error, this, "Failed to loading property provider '{0}, {1}'", (object)assemblyName, (object)typeName, (object)ex);
+							Log.WriteLine(LogLevel.Error, this, "Failed to loading property provider '{0}, {1}'", assemblyName, typeName, ex);
 						}
 					}
 				}
 				catch (Exception ex)
 				{
-					Log.WriteLine(LogLevel.Error, this, "Failed to loading property providers", (object)ex);
+					Log.WriteLine(LogLevel.Error, this, "Failed to loading property providers", ex);
 				}
 			}
 		}

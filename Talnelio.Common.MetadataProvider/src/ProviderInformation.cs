@@ -74,7 +74,7 @@ namespace Talnelio.Common.MetadataProvider
 			}
 			catch (Exception ex)
 			{
-				Log.WriteLine(LogLevel.Error, this, "Failed to initialize property provider '{0}, {1}' for file '{2}'", (object)AssemblyName, (object)TypeName, (object)ex);
+				Log.WriteLine(LogLevel.Error, this, "Failed to initialize property provider '{0}, {1}' for file '{2}'", AssemblyName, TypeName, ex);
 			}
 		}
 
