@@ -22,7 +22,7 @@ namespace Talnelio.Common
             try
             {
                 service = SPOMigrationApiServiceClient.GetSPOMigrationApiServiceWCF();
-                res = Action((IDeltaMigrationService)service);
+                res = Action(service);
             }
             catch (Exception exception)
             {
@@ -62,7 +62,7 @@ namespace Talnelio.Common
             try
             {
                 service = SPOMigrationApiServiceClient.GetSPOMigrationApiServiceWCF();
-                res = Action((IAutoMigrationService)service);
+                res = Action(service);
             }
             catch (Exception exception)
             {
@@ -101,7 +101,7 @@ namespace Talnelio.Common
             try
             {
                 service = SPOMigrationApiServiceClient.GetSPOMigrationApiServiceWCF();
-                res = Action((IDeltaService)service);
+                res = Action(service);
             }
             catch (Exception exception)
             {

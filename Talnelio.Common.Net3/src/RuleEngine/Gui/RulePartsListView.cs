@@ -127,7 +127,7 @@ namespace Talnelio.Common.RuleEngine.Gui
 
                 e.Graphics.FillRectangle(
                   (e.Item.Selected == true)
-                    ? (Brush)Brushes.LightBlue : (Brush)SystemBrushes.ControlLightLight, e.Bounds);
+                    ? Brushes.LightBlue : SystemBrushes.ControlLightLight, e.Bounds);
 
                 if (CheckBoxes)
                 {
