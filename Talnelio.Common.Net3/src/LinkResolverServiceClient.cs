@@ -527,9 +527,7 @@ namespace Talnelio.Common
          try
          {
             linkResolverServiceClient = getResolverServiceInstance();
-            // The channel must also implement ILinkResolverServiceV2. If it does not, the cast
-            // fails and surfaces as a RegistrationFailed TalnelioException.
-            return ((ILinkResolverServiceV2)linkResolverServiceClient).RegisterUrlItem(item);
+            return linkResolverServiceClient.RegisterUrlItem(item);
          }
          catch (Exception ex)
          {
@@ -551,9 +549,7 @@ namespace Talnelio.Common
          try
          {
             linkResolverServiceClient = getResolverServiceInstance();
-            // Also requires ILinkResolverServiceV2. A failed cast is reported as
-            // RegistrationFailed.
-            return ((ILinkResolverServiceV2)linkResolverServiceClient).RegisterDeploymentItem(item);
+            return linkResolverServiceClient.RegisterDeploymentItem(item);
             
          }
          catch (Exception ex)
@@ -582,7 +578,7 @@ namespace Talnelio.Common
             linkResolverServiceClient = getResolverServiceInstance();
             // The whole collection is sent in one call. A failure is not retried and is thrown as
             // RegistrationFailed.
-            return ((ILinkResolverServiceV2)linkResolverServiceClient).RegisterUrlItems(items);
+            return linkResolverServiceClient.RegisterUrlItems(items);
          }
          catch (Exception ex)
          {
@@ -603,7 +599,7 @@ namespace Talnelio.Common
          try
          {
             linkResolverServiceClient = getResolverServiceInstance();
-            return ((ILinkResolverServiceV2)linkResolverServiceClient).RegisterDeploymentItems(items);
+            return linkResolverServiceClient.RegisterDeploymentItems(items);
          }
          catch (Exception ex)
          {
@@ -624,9 +620,8 @@ namespace Talnelio.Common
          try
          {
             linkResolverServiceClient = getResolverServiceInstance();
-            // Requires ILinkResolverServiceV2. Failures are wrapped with a fixed message and are
-            // not retried.
-            return ((ILinkResolverServiceV2)linkResolverServiceClient).GetDeploymentItems(ecmtype, targetParentGuid, targetParentUrl);
+            // Failures are wrapped with a fixed message and are not retried.
+            return linkResolverServiceClient.GetDeploymentItems(ecmtype, targetParentGuid, targetParentUrl);
          }
          catch(Exception ex)
          {
