@@ -429,7 +429,7 @@ namespace Talnelio.Common.Collection
         /// </summary>
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return ((IEnumerator)this.m_Map.GetEnumerator());
+            return this.m_Map.GetEnumerator();
         }
         #region
 

@@ -195,7 +195,7 @@ namespace Talnelio.Common.Collection
             Monitor.Enter(sync);
             try
             {
-                return (IEnumerator<T>) this._list.GetEnumerator();
+                return this._list.GetEnumerator();
             }
             finally
             {
@@ -209,7 +209,7 @@ namespace Talnelio.Common.Collection
             Monitor.Enter(sync);
             try
             {
-                return (IEnumerator<T>) this._list.GetEnumerator();
+                return this._list.GetEnumerator();
             }
             finally
             {
@@ -223,7 +223,7 @@ namespace Talnelio.Common.Collection
             Monitor.Enter(sync);
             try
             {
-                return (System.Collections.IEnumerator) this._list.GetEnumerator();
+                return this._list.GetEnumerator();
             }
             finally
             {

@@ -528,7 +528,7 @@ namespace Talnelio.Common.Collection
             Monitor.Enter(sync);
             try
             {
-                return (IEnumerator<T>) this._stack.GetEnumerator();
+                return this._stack.GetEnumerator();
             }
             finally
             {
@@ -541,7 +541,7 @@ namespace Talnelio.Common.Collection
             Monitor.Enter(sync);
             try
             {
-                return (System.Collections.IEnumerator) this._stack.GetEnumerator();
+                return this._stack.GetEnumerator();
             }
             finally
             {

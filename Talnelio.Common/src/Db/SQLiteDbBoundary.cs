@@ -468,7 +468,7 @@ namespace Talnelio.Common.Db
                 //make sure the da is disposed
                 if (da != null)
                 {
-                    ((IDisposable)da).Dispose();
+                    da.Dispose();
                 }
             }
 
@@ -896,7 +896,7 @@ namespace Talnelio.Common.Db
 	            {
 	                if (wentWrong || !saveDataAdapter)
 	                {
-                        ((IDisposable)ad).Dispose();
+                        ad.Dispose();
 	                }
 	            }
 	            if (cmd != null)
@@ -905,7 +905,7 @@ namespace Talnelio.Common.Db
 	                // is not disposed separately because the saved adapter still refers to it.
 	                if (!saveDataAdapter)
 	                {
-                        ((IDisposable)cmd).Dispose();
+                        cmd.Dispose();
 	                }
 	            }
 	        }

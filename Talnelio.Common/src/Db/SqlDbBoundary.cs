@@ -172,7 +172,7 @@ namespace Talnelio.Common.Db
                         connection.Open();
                     } finally {
                         if (connection != null) {
-                            ((IDisposable)connection).Dispose();
+                            connection.Dispose();
                         }
                     }
                 }

@@ -720,7 +720,7 @@ namespace Talnelio.Common.ExecutionReport
             {
                 if (saveFileDialog != null)
                 {
-                    ((IDisposable)saveFileDialog).Dispose();
+                    saveFileDialog.Dispose();
                 }
             }
         }

@@ -89,7 +89,7 @@ namespace Talnelio.Common.Threading {
       public void Dispose() {
          if(_doneEvent != null) {
             GC.SuppressFinalize(this);
-            ((IDisposable)_doneEvent).Dispose();
+            _doneEvent.Dispose();
             _doneEvent = null;
          }
       }
