@@ -657,9 +657,9 @@ namespace Talnelio.Common
                 }
                 return output;
             }
-            catch (Exception q)
+            catch (Exception ex)
             {
-                Log.WriteLine(LogFlowName, "Function to query DNS domain name via query of Network Management interface failed with {0}", q);
+                Log.WriteLine(LogFlowName, "Function to query DNS domain name via query of Network Management interface failed with {0}", ex);
             }
 
 

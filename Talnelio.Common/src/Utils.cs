@@ -399,13 +399,13 @@ namespace Talnelio.Common
             using (var f = File.OpenRead(path))
             {
                 byte[] result;
-                int result2;
+                int bytesRead;
                 using (var f2 = f)
                 {
                     result = new byte[f2.Length];
-                    result2 = f2.Read(result, 0, result.Length);
+                    bytesRead = f2.Read(result, 0, result.Length);
                 }
-                if (result2 != result.Length)
+                if (bytesRead != result.Length)
                 {
                     throw new Exception("Failed to read from file: " + path);
                 }
@@ -2114,14 +2114,14 @@ namespace Talnelio.Common
         /// <summary>
         /// Gets the FileDate (Writetime) of the assembly.
         /// </summary>
-        /// <param name="a">The name of the assembly.</param>
-        private static string GetAssemblyYear(AssemblyName a)
+        /// <param name="assemblyName">The name of the assembly.</param>
+        private static string GetAssemblyYear(AssemblyName assemblyName)
         {
             DateTime fileDate;
             string date;
             try
             {
-                fileDate = System.IO.File.GetCreationTime(Assembly.Load(a).Location);
+                fileDate = System.IO.File.GetCreationTime(Assembly.Load(assemblyName).Location);
                 date = fileDate.ToString("d.M.yyyy");
             }
             catch

@@ -140,18 +140,18 @@ namespace Talnelio.Common.Db
             }
         }
 
-        private bool OpenSqlConnection(string a) {
+        private bool OpenSqlConnection(string connectionString) {
             try {
                 // The probe runs on a helper thread with the boundary's credential; any exception
                 // from it is rethrown here and turned into false below.
-                ThreadHelper helper = new ThreadHelper(new Func<string,bool>(TryOpenConnection), _credential, new object[] { a });
+                ThreadHelper helper = new ThreadHelper(new Func<string,bool>(TryOpenConnection), _credential, new object[] { connectionString });
                 helper.Start();
                 helper.WaitForThread();
                 helper.ThrowException();
                 return (bool)helper.Output;
             }
             catch (Exception ex) {
-                Log.WriteLine(this, df.bxy(105513), new object[] { HidePassword(a), ex });
+                Log.WriteLine(this, df.bxy(105513), new object[] { HidePassword(connectionString), ex });
                 return false;
             }
 
@@ -161,13 +161,13 @@ namespace Talnelio.Common.Db
         /// Only checks that the string can open a connection; the connection is disposed at once
         /// and never kept.
         /// </summary>
-        private bool TryOpenConnection(string a) {
+        private bool TryOpenConnection(string connectionString) {
 #region Code
             try
             {
                 // Serializes the probe with every other use of this instance.
                 lock (this) {
-                    SqlConnection connection = new SqlConnection(a);
+                    SqlConnection connection = new SqlConnection(connectionString);
                     try {
                         connection.Open();
                     } finally {
@@ -180,7 +180,7 @@ namespace Talnelio.Common.Db
             }
             catch (Exception ex)
             {
-                Log.WriteLine(this, df.bxy(103419), HidePassword(a), ex);
+                Log.WriteLine(this, df.bxy(103419), HidePassword(connectionString), ex);
                 return false;
             }
 
@@ -217,51 +217,51 @@ namespace Talnelio.Common.Db
 
             string connection_tmpl = string.Format(CONN_TMPL, database, server);
             bool opened = false;
-            string connax;
+            string connectionString;
             // With a user name, the suffix without user data is tried first, then two forms that
             // put the user and password into the string.
             if (netCredentials.UserName.Length > 0)
             {
-                connax = connection_tmpl + df.bxy(103234);
-                if (OpenSqlConnection(connax))
+                connectionString = connection_tmpl + df.bxy(103234);
+                if (OpenSqlConnection(connectionString))
                     opened = true;
                 else
-                    Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
+                    Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connectionString));
                 if (!opened)
                 {
                     var uspwd = string.Format(df.bxy(103221), user, password);
-                    connax = connection_tmpl + uspwd;
-                    if (OpenSqlConnection(connax))
+                    connectionString = connection_tmpl + uspwd;
+                    if (OpenSqlConnection(connectionString))
                         opened = true;
                     else
-                        Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
+                        Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connectionString));
                 }
                 if (!opened)
                 {
                     var uspwd = string.Format(df.bxy(103212), user, password);
-                    connax = connection_tmpl + uspwd;
-                    if (OpenSqlConnection(connax))
+                    connectionString = connection_tmpl + uspwd;
+                    if (OpenSqlConnection(connectionString))
                         opened = true;
                     else
-                        Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
+                        Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connectionString));
                 }
             }
             else
             {
                 // Without a user name only the suffix without user data is tried.
-                connax = connection_tmpl + df.bxy(103234);
-                if (OpenSqlConnection(connax))
+                connectionString = connection_tmpl + df.bxy(103234);
+                if (OpenSqlConnection(connectionString))
                     opened = true;
                 else
-                    Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connax));
+                    Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connectionString));
             }
 
             if (opened)
             {
                 cache = _connectionStringCache;
                 lock (cache)
-                    _connectionStringCache[cacheKey] = connax;
-                return connax;
+                    _connectionStringCache[cacheKey] = connectionString;
+                return connectionString;
             }
             return string.Empty;
 
@@ -291,13 +291,13 @@ namespace Talnelio.Common.Db
         /// count passes _maxRetries. With the default of 4, a caller starting at 0 makes 5 attempts
         /// and waits 1 + 2 + 3 + 5 = 11 seconds in total before giving up.
         /// </summary>
-        private bool RetriesExhausted(ref int a, string b, params object[] c) {
-            a++;
-            Log.WriteLine(this, b, c);
+        private bool RetriesExhausted(ref int attempts, string format, params object[] args) {
+            attempts++;
+            Log.WriteLine(this, format, args);
 
             // A negative MaxRetry makes the very first failure final.
-            if (a <= _maxRetries) {
-                switch (a) {
+            if (attempts <= _maxRetries) {
+                switch (attempts) {
                     case 1:
                         Thread.Sleep(FirstRetryDelay);
                         break;
