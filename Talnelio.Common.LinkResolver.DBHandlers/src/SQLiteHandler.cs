@@ -875,7 +875,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers
                                 // retry loop. It then comes out of the outer catch wrapped as
                                 // "Error in RegisterItem method.". Every other error lets the loop
                                 // go on, and the method still returns true.
-                                if (sx.ErrorCode == 5 && sx.Message == "The database file is locked\r\ndatabase is locked")
+                                if (sx.ErrorCode == (int)SQLiteErrorCode.Busy && sx.Message == "The database file is locked\r\ndatabase is locked")
                                     throw;
 
                             }
