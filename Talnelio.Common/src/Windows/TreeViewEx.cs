@@ -170,8 +170,8 @@ namespace Talnelio.Common.Windows
     {
         protected override void WndProc(ref Message m)
         {
-            // Message 515 is answered with a zero result and never reaches the base tree view.
-            if (m.Msg == 515)
+            // A left double click (message 515) is answered with a zero result and never reaches the base tree view.
+            if (m.Msg == (int)WindowsMessages.WM_LBUTTONDBLCLK)
             {
                 m.Result = IntPtr.Zero;
             }
