@@ -130,7 +130,7 @@ namespace Talnelio.DE2
 		{
 			// 27 is the Escape key code; KeyPreview is set so the form sees the key before its
 			// controls.
-			if (e.KeyChar == 27)
+			if (e.KeyChar == (char)Keys.Escape)
 				Close();
 		}
 

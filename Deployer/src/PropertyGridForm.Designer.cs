@@ -146,7 +146,7 @@ namespace Talnelio.DE2
 
         private void PropertyGridForm_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (sender == this && e.KeyChar == 27)//27 is escape key
+            if (sender == this && e.KeyChar == (char)Keys.Escape)//27 is escape key
             {
                 _timer.Stop();
                 this.Hide();
