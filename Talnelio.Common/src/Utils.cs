@@ -2422,19 +2422,19 @@ namespace Talnelio.Common
 
                 if (!bLocalFile || withBrowser)
                 {
-                    String b, bn;
-                    BrowserType bt = GetDefaultBrowserType(out b, out bn);
+                    String browser, browserName;
+                    BrowserType browserType = GetDefaultBrowserType(out browser, out browserName);
 
-                    switch (bt)
+                    switch (browserType)
                     {
                         case BrowserType.NotRequiresEncoding:
-                            System.Diagnostics.Process.Start(b, QuoteArgument(filename));
+                            System.Diagnostics.Process.Start(browser, QuoteArgument(filename));
                             return;
                         case BrowserType.RequiresEncoding:
-                            if (bLocalFile && RequiresAddingFileString(bn))
-                                System.Diagnostics.Process.Start(b, QuoteArgument("file://" + UrlPathEncode(filename)));
+                            if (bLocalFile && RequiresAddingFileString(browserName))
+                                System.Diagnostics.Process.Start(browser, QuoteArgument("file://" + UrlPathEncode(filename)));
                             else
-                                System.Diagnostics.Process.Start(b, QuoteArgument(UrlPathEncode(filename)));
+                                System.Diagnostics.Process.Start(browser, QuoteArgument(UrlPathEncode(filename)));
                             return;
                     }
                 }
