@@ -422,33 +422,33 @@ namespace Talnelio.Common.EcmHPEContentExporter
                 {
                     ColorDepth = ColorDepth.Depth16Bit
                 };
-                Image item0 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "server");
-                Image item1 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "folder");
-                Image item2 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "location");
-                Image item3 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "organization");
-                Image item4 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "groups");
-                Image item5 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "position");
-                Image item6 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "person");
-                Image item7 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "projectteam");
-                Image item8 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "committee");
-                Image item9 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "venue");
-                Image item10 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "workgroup");
-                Image item11 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "storageprovider");
-                Image item12 = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "rootdocuments");
+                Image serverImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "server");
+                Image folderImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "folder");
+                Image locationImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "location");
+                Image organizationImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "organization");
+                Image groupsImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "groups");
+                Image positionImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "position");
+                Image personImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "person");
+                Image projectTeamImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "projectteam");
+                Image committeeImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "committee");
+                Image venueImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "venue");
+                Image workgroupImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "workgroup");
+                Image storageProviderImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "storageprovider");
+                Image rootDocumentsImage = EmbeddedResourcesManager.GetBitmap(typeof(HPEContentExporter), "rootdocuments");
                 // Fuchsia pixels become transparent in every icon.
-                _foldersIconsImageList.Images.Add(item0, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item1, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item2, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item3, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item4, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item5, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item6, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item7, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item8, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item9, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item10, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item11, Color.Fuchsia);
-                _foldersIconsImageList.Images.Add(item12, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(serverImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(folderImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(locationImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(organizationImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(groupsImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(positionImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(personImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(projectTeamImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(committeeImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(venueImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(workgroupImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(storageProviderImage, Color.Fuchsia);
+                _foldersIconsImageList.Images.Add(rootDocumentsImage, Color.Fuchsia);
             }
             catch (Exception ex)
             {
@@ -1054,22 +1054,22 @@ namespace Talnelio.Common.EcmHPEContentExporter
             {
                 database = GetDatabaseInstance();
 
-                HP.HPTRIM.SDK.Record object2 = new HP.HPTRIM.SDK.Record(database, folderId);
+                HP.HPTRIM.SDK.Record record = new HP.HPTRIM.SDK.Record(database, folderId);
                 Folder folder;
-                if(object2.RecordType.UsualBehaviour != HP.HPTRIM.SDK.RecordBehaviour.Container)
+                if(record.RecordType.UsualBehaviour != HP.HPTRIM.SDK.RecordBehaviour.Container)
                 {
                     return null;
                 }
                 // A folder already known as a root is returned as it is, without being rebuilt.
                 if (!this._rootFolders.TryGetValue(folderId, out folder))
                 {
-                    folder = new Folder(null, GenerateUniqueRecordName(object2), GetItemHref(object2), GetPropertiesSet(object2.RecordType, true))
+                    folder = new Folder(null, GenerateUniqueRecordName(record), GetItemHref(record), GetPropertiesSet(record.RecordType, true))
                     {
-                        Id = object2.Number
+                        Id = record.Number
                     };
-                    folder.AddPropertyValue(HPEContentProperties.ID, object2.Number);
+                    folder.AddPropertyValue(HPEContentProperties.ID, record.Number);
                     folder.AddPropertyValue(HPEContentProperties.ItemType, ItemType.Folder);
-                    GetItemProperties(object2, folder);
+                    GetItemProperties(record, folder);
                 }
                 return folder;
             }            
@@ -1531,12 +1531,12 @@ namespace Talnelio.Common.EcmHPEContentExporter
                 // With versions off, every record is reported as version 1.
                 versionNum = 1;
             }
-            Item item0 = CreateItem(objChildItem.Number, name, GetItemHref(objChildItem), itemType, parent, objChildItem.History, versionNum.ToString(), objChildItem.IsElectronic);
-            item0.AddPropertyValue(HPEContentProperties.ID, objChildItem.Number);
-            item0.AddPropertyValue(HPEContentProperties.Name, (objChildItem as HP.HPTRIM.SDK.TrimMainObject).Name);
-            item0.AddPropertyValue(HPEContentProperties.ParentDocId, objChildItem.Number);
-            item0.AddPropertyValue(HPEContentProperties.IsVersionDocument, false);
-            item0.AddPropertyValue(HPEContentProperties.RecordRelatedRecsHTML, GetRelatedItemsHtml(objChildItem.RelatedRecs));
+            Item recordItem = CreateItem(objChildItem.Number, name, GetItemHref(objChildItem), itemType, parent, objChildItem.History, versionNum.ToString(), objChildItem.IsElectronic);
+            recordItem.AddPropertyValue(HPEContentProperties.ID, objChildItem.Number);
+            recordItem.AddPropertyValue(HPEContentProperties.Name, (objChildItem as HP.HPTRIM.SDK.TrimMainObject).Name);
+            recordItem.AddPropertyValue(HPEContentProperties.ParentDocId, objChildItem.Number);
+            recordItem.AddPropertyValue(HPEContentProperties.IsVersionDocument, false);
+            recordItem.AddPropertyValue(HPEContentProperties.RecordRelatedRecsHTML, GetRelatedItemsHtml(objChildItem.RelatedRecs));
 
             // RecordRelatedTo holds the record's own Uri when related records exist, and 0
             // otherwise or if the value cannot be stored.
@@ -1544,25 +1544,25 @@ namespace Talnelio.Common.EcmHPEContentExporter
             {
                 try
                 {
-                    item0.AddPropertyValue(HPEContentProperties.RecordRelatedTo, objChildItem.Uri);
+                    recordItem.AddPropertyValue(HPEContentProperties.RecordRelatedTo, objChildItem.Uri);
                 }
                 catch(Exception)
                 {
-                    item0.AddPropertyValue(HPEContentProperties.RecordRelatedTo, 0);
+                    recordItem.AddPropertyValue(HPEContentProperties.RecordRelatedTo, 0);
                 }
             }
             else
             {
-                item0.AddPropertyValue(HPEContentProperties.RecordRelatedTo, 0);
+                recordItem.AddPropertyValue(HPEContentProperties.RecordRelatedTo, 0);
             }
           
-            GetItemProperties(objChildItem, item0);
-            items.Add(item0);
+            GetItemProperties(objChildItem, recordItem);
+            items.Add(recordItem);
 
             if (extractVersions)
             {
                 HP.HPTRIM.SDK.RecordRevisions recordRevisions = objChildItem.ChildRevisions;
-                Log.WriteLine(LogLevel.Info, LogName, "Extracting versions of Item {0} ", item0.Name);
+                Log.WriteLine(LogLevel.Info, LogName, "Extracting versions of Item {0} ", recordItem.Name);
                 foreach (HP.HPTRIM.SDK.RecordRevision recordRevision in recordRevisions)
                 {
                     try
@@ -1618,13 +1618,13 @@ namespace Talnelio.Common.EcmHPEContentExporter
                         }
                         catch (Exception extractVersionEx)
                         {
-                            Log.WriteLine(LogLevel.Info, LogName, "Fail to extracting versions properties of Item {0} for version {1} ", item0.Name, versionNum, extractVersionEx);
+                            Log.WriteLine(LogLevel.Info, LogName, "Fail to extracting versions properties of Item {0} for version {1} ", recordItem.Name, versionNum, extractVersionEx);
                         }
                         items.Add(versionItem);
                     }
                     catch(Exception ex)
                     {
-                        Log.WriteLine(LogLevel.Info, LogName, "Error extracting versions of Item {0} for version {1} ", item0.Name, versionNum, ex);
+                        Log.WriteLine(LogLevel.Info, LogName, "Error extracting versions of Item {0} for version {1} ", recordItem.Name, versionNum, ex);
                     }
                 }
             }
