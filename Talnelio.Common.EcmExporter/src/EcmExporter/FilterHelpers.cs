@@ -90,7 +90,7 @@ namespace Talnelio.Common.EcmExporter
             {
                 if (itemValue != null)
                 {
-                    string str = null;
+                    string valueText = null;
                     bool isRegex = values.IsValueRegExExpression;
                     Array filterProcessesValues = values.ProcessesValues;
                     switch (filterPair.Property.PropertyType)
@@ -100,22 +100,22 @@ namespace Talnelio.Common.EcmExporter
                             // or list throws here.
                             if (itemValue is object[])
                             {
-                                str = ((Object[])itemValue)[0].ToString();
+                                valueText = ((Object[])itemValue)[0].ToString();
                             }
                             else if (itemValue is IList)
                             {
-                                str = ((IList)itemValue)[0].ToString();
+                                valueText = ((IList)itemValue)[0].ToString();
                             }
                             else
                             {
-                                str = itemValue.ToString();
+                                valueText = itemValue.ToString();
                             }
 
                             // Inclusion fails when the value is not in the list. Exclusion fails
                             // when it is.
                             if(values.Condition == ConditionOperator.CSVInclusion || values.Condition == ConditionOperator.CSVExclusion)
                             {
-                                int valueIndex = Array.IndexOf(filterProcessesValues, str);
+                                int valueIndex = Array.IndexOf(filterProcessesValues, valueText);
 
                                 if (values.Condition == ConditionOperator.CSVInclusion)
                                 {
@@ -140,7 +140,7 @@ namespace Talnelio.Common.EcmExporter
                             bool ok = false;
                             for (var i = 0; i < filterProcessesValues.Length; ++i)
                             {
-                                if ((string)filterProcessesValues.GetValue(i) == str)
+                                if ((string)filterProcessesValues.GetValue(i) == valueText)
                                 {
                                     ok = true;
                                     break;
@@ -554,17 +554,17 @@ namespace Talnelio.Common.EcmExporter
 
                             // Rich text has its HTML removed before any comparison, so filters
                             // match the visible text only.
-                            str = itemValue.ToString();
+                            valueText = itemValue.ToString();
                             if (filterPair.Property.PropertyType == PropertyType.RichText)
                             {
-                                str = XmlUtils.GetPlainTextFromHTML(str);
+                                valueText = XmlUtils.GetPlainTextFromHTML(valueText);
                             }
 
                             //'IN/NOTIN' OPERATOR
                             if (values.Condition == ConditionOperator.CSVInclusion || values.Condition == ConditionOperator.CSVExclusion)
                             {
                                 // Exact, case-sensitive match against the list.
-                                int valueIndex = Array.IndexOf(filterProcessesValues, str);
+                                int valueIndex = Array.IndexOf(filterProcessesValues, valueText);
                                 if (values.Condition == ConditionOperator.CSVInclusion && valueIndex == -1)
                                 {
                                     returnValue = true;
@@ -587,7 +587,7 @@ namespace Talnelio.Common.EcmExporter
                                 var upperBound = (string)filterProcessesValues.GetValue(1);
                                 // Exclusive, culture-sensitive string ordering, with bounds not
                                 // swapped.
-                                if (str.CompareTo(lowerBound) > 0 && str.CompareTo(upperBound) < 0)
+                                if (valueText.CompareTo(lowerBound) > 0 && valueText.CompareTo(upperBound) < 0)
                                 {
                                     break;
                                 }
@@ -617,7 +617,7 @@ namespace Talnelio.Common.EcmExporter
 
                                 try
                                 {
-                                    MatchCollection mc = Regex.Matches(str, compareValue, RegexOptions.IgnoreCase);
+                                    MatchCollection mc = Regex.Matches(valueText, compareValue, RegexOptions.IgnoreCase);
                                     // Same wildcard and regex rules as for user names above.
                                     if (mc.Count > 0 && mc[0].Index == 0)
                                     {
@@ -644,7 +644,7 @@ namespace Talnelio.Common.EcmExporter
                                 string conditionStatement = (string)filterProcessesValues.GetValue(0);
                                 // The item text is split on ':' and the condition on ','. Any
                                 // case-insensitive substring hit passes.
-                                var itemVals = str.Split(':');
+                                var itemVals = valueText.Split(':');
                                 foreach(string itemVal in itemVals)
                                 {
                                     var conditionVals = conditionStatement.Split(',');
@@ -676,7 +676,7 @@ namespace Talnelio.Common.EcmExporter
                                     returnValue = true;
 
                                     // Could be multiple properties names delimitted by semi colon ';'
-                                    var propertyNames = str.Split(';');
+                                    var propertyNames = valueText.Split(';');
 
                                     for(var i = 0; i < propertyNames.Length; i++)
                                     {
@@ -705,7 +705,7 @@ namespace Talnelio.Common.EcmExporter
 
                             foreach (string conditionVal2 in filterProcessesValues)
                             {
-                                if (IsPassOperator(string.Compare(str, conditionVal2, true), values.Condition))
+                                if (IsPassOperator(string.Compare(valueText, conditionVal2, true), values.Condition))
                                 {
                                     returnValue = false;
                                     break;
