@@ -251,10 +251,9 @@ namespace Talnelio.Common.EcmExporter
         public object GetPropertyValue(string propertyId)
         {
             Property prop = this.PropertySet.GetPropertyById(propertyId);
-            Property prop2 = prop;
             PropertyValuePair pair;
             // An unknown id returns null here, while the Property overload throws for it.
-            if ((prop2 != null) && this._properties.TryGetValue(prop, out pair))
+            if ((prop != null) && this._properties.TryGetValue(prop, out pair))
             {
                 return pair.Value;
             }
@@ -263,9 +262,8 @@ namespace Talnelio.Common.EcmExporter
         public PropertyValuePair GetPropertyValuePair(string propertyId)
         {
             Property prop = this.PropertySet.GetPropertyById(propertyId);
-            Property prop2 = prop;
             PropertyValuePair pair;
-            if ((prop2 != null) && this._properties.TryGetValue(prop, out pair))
+            if ((prop != null) && this._properties.TryGetValue(prop, out pair))
             {
                 return pair;
             }
@@ -279,13 +277,12 @@ namespace Talnelio.Common.EcmExporter
                 throw new ArgumentNullException("property");
             }
             Property prop = this.PropertySet.GetPropertyById(property.Id);
-            Property prop2 = prop;
-            if (prop2 == null)
+            if (prop == null)
             {
                 throw new ArgumentException(Resource.GlobalConst.PropertyNotFound, "property");
             }
             PropertyValuePair pair;
-            if (this._properties.TryGetValue(prop2, out pair))
+            if (this._properties.TryGetValue(prop, out pair))
             {
                 return pair.Value;
             }
