@@ -348,22 +348,22 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
 
         private IDictionary<string, string> GetPostalAddressParis(IList<Address> addressess)
         {
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> pairs = new Dictionary<string, string>();
             foreach (var address in addressess)
             {
-                dictionary.Add(GetUniqueKey(address.Type, dictionary), address.FormattedValue);
+                pairs.Add(GetUniqueKey(address.Type, pairs), address.FormattedValue);
             }
-            return dictionary;
+            return pairs;
         }
 
         private IDictionary<string, string> GetEmailsPairs(IList<EmailAddress> emailAddressess)
         {
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> pairs = new Dictionary<string, string>();
             foreach (var email in emailAddressess)
             {
-                dictionary.Add(GetUniqueKey(email.Type, dictionary), email.Value);
+                pairs.Add(GetUniqueKey(email.Type, pairs), email.Value);
             }
-            return dictionary;
+            return pairs;
         }
         /// <summary>
         /// Keys stay unique within one dictionary. A missing or empty type becomes "Unknown", and
@@ -384,43 +384,43 @@ namespace Talnelio.Common.EcmGoogleExporter.Handlers
 
         private IDictionary<string, string> GetIMPairs(IList<ImClient> imClients)
         {
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> pairs = new Dictionary<string, string>();
             foreach (var imAddress in imClients)
             {
-                dictionary.Add(GetUniqueKey(imAddress.FormattedProtocol, dictionary), imAddress.Username);
+                pairs.Add(GetUniqueKey(imAddress.FormattedProtocol, pairs), imAddress.Username);
             }
-            return dictionary;
+            return pairs;
         }
 
         private IDictionary<string, string> GetPhoneNumberPairs(IList<PhoneNumber> phoneNumbers)
         {
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> pairs = new Dictionary<string, string>();
             foreach (var number in phoneNumbers)
             {
-                dictionary.Add(GetUniqueKey(number.Type, dictionary), number.Value);
+                pairs.Add(GetUniqueKey(number.Type, pairs), number.Value);
             }
-            return dictionary;
+            return pairs;
         }
 
         private IDictionary<string, string> GetWebSiteUrls(IList<Url> Urls)
         {
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> pairs = new Dictionary<string, string>();
             foreach (var url in Urls)
             {
-                dictionary.Add(GetUniqueKey(url.Type, dictionary), url.Value);
+                pairs.Add(GetUniqueKey(url.Type, pairs), url.Value);
             }
-            return dictionary;
+            return pairs;
         }
 
         private IDictionary<string, string> GetRelationsPairs(IList<Relation> relations)
         {
 
-            IDictionary<string, string> dictionary = new Dictionary<string, string>();
+            IDictionary<string, string> pairs = new Dictionary<string, string>();
             foreach (var relation in relations)
             {
-                dictionary.Add(GetUniqueKey(relation.Type, dictionary), relation.Person);
+                pairs.Add(GetUniqueKey(relation.Type, pairs), relation.Person);
             }
-            return dictionary;
+            return pairs;
         }
 
         private string GetValues(IDictionary<string, string> KeyValuePair)
