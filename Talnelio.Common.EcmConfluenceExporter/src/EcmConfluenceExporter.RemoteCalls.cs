@@ -626,13 +626,13 @@ namespace Talnelio.Common.EcmConfluenceExporter {
         //reads csv file and converts it in to a dictionary.
         public Dictionary<string, string> ReadSpaceKeyAndIdsFromCsvFile(string IdsFilePath)
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            Dictionary<string, string> spaceKeyIds = new Dictionary<string, string>();
             try
             {
                 Log.WriteLine(LogLevel.Error, LogName, "Reading Space Key and IDs from CSV file.");
                 _executionReport.AddEntry(ExecutionReportEntryType.Info, "Reading Space Key and IDs from CSV file.");
-                StreamReader streamReader1 = new StreamReader(IdsFilePath);
-                DataTable table = CsvParser.Parse(streamReader1, true);
+                StreamReader streamReader = new StreamReader(IdsFilePath);
+                DataTable table = CsvParser.Parse(streamReader, true);
 
                 foreach (DataRow row in table.Rows)
                 {
@@ -642,7 +642,7 @@ namespace Talnelio.Common.EcmConfluenceExporter {
                     string value = row[1].ToString().Replace('|', ',');
                     // A repeated space key makes Add throw, which ends the read; the rows added so
                     // far are still returned.
-                    dictionary.Add(row[0].ToString(), value);
+                    spaceKeyIds.Add(row[0].ToString(), value);
                 }
             }
             catch (Exception exception)
@@ -650,7 +650,7 @@ namespace Talnelio.Common.EcmConfluenceExporter {
                 Log.WriteLine(LogLevel.Exception, LogName, "Could not read Space Key and IDs from CSV file. Maybe be invalid file.", exception);
                 _executionReport.AddEntry(ExecutionReportEntryType.Error, "Could not read Space Key and IDs from CSV file. Maybe be invalid file.", exception.Message);
             }
-            return dictionary;
+            return spaceKeyIds;
         }
     }
 }
