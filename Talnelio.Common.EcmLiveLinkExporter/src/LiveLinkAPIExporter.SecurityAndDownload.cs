@@ -827,10 +827,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             // get query variables from uri (assuming no & are escaped)
             var kvpStrings = new Uri(uri).Query.Split(new[] { '&' });
             var queryVars = new Dictionary<string, string>();
-            foreach (var str in kvpStrings)
+            foreach (var kvpString in kvpStrings)
             {
                 // trim the ? at the beginning
-                var chunk = str;
+                var chunk = kvpString;
                 if (chunk.StartsWith("?"))
                     chunk = chunk.Substring(1);
                 var splitPair = chunk.Split(new[] { '=' });

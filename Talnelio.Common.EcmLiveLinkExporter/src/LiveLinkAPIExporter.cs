@@ -926,7 +926,7 @@ Authentication Type: {5}",
                 int volumeId;
                 // A missing id or volume property throws on ToString. That case goes to the
                 // general catch and yields null.
-                var success2 = int.TryParse(item.GetPropertyValue(LiveLinkProperties.VolIdProperty).ToString(), out volumeId);
+                var volumeIdParsed = int.TryParse(item.GetPropertyValue(LiveLinkProperties.VolIdProperty).ToString(), out volumeId);
 
                 var resultValue = new LLValue();
                 if (success)
@@ -937,7 +937,7 @@ Authentication Type: {5}",
                 int result;
                 // Both ids must parse before the server is asked. Otherwise result becomes -1 and
                 // the item takes the failure path below.
-                if (success && success2)
+                if (success && volumeIdParsed)
                 {
                     // get the user permissions on the object
                     result = _llsessionImpers.GetObjectInfo(volumeId, itemId, resultValue);
@@ -946,7 +946,7 @@ Authentication Type: {5}",
                 {
                     result = -1;
                     string failReason = "";
-                    if (success2 == false)
+                    if (volumeIdParsed == false)
                     {
                         if (success == false)
                         {

@@ -412,11 +412,11 @@ namespace Talnelio.Common.EcmLiveLinkExporter
         internal static PropertyType GetEcmType(LLValue llType, int numRows, bool multiValueAsText,
             out int newTypeId)
         {
-            ATTR_TYPES llType1 = (ATTR_TYPES)llType.toInteger(LLAttrProperties.TYPE);
+            ATTR_TYPES attributeType = (ATTR_TYPES)llType.toInteger(LLAttrProperties.TYPE);
             // Multi-row int, date and string fields report their popup type id so stored values
             // are later read as lists.
-            newTypeId = (int)llType1;
-            switch (llType1)
+            newTypeId = (int)attributeType;
+            switch (attributeType)
             {
                 case ATTR_TYPES.ATTR_TYPE_BOOL:
                     // A multi-row boolean exports as ShortText and keeps the boolean type id.
