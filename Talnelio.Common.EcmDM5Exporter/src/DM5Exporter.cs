@@ -3828,9 +3828,9 @@ namespace Talnelio.Common.EcmDM5Exporter
             {
                 foreach (var user in GetTermUserAcl(termId))
                 {
-                    SecurityEntity user1 = GetSecurityEntityByName(user.Key, false);
+                    SecurityEntity userEntity = GetSecurityEntityByName(user.Key, false);
                     ulong permissionMask = DM5Permissions.GetPermissionMaskforTerm(user.Value);
-                    aclList.AddEntry(new AccessControlEntry(permissionMask, user1));
+                    aclList.AddEntry(new AccessControlEntry(permissionMask, userEntity));
                 }
                 foreach (var user in GetTermGroupAcl(termId))
                 {
@@ -3855,9 +3855,9 @@ namespace Talnelio.Common.EcmDM5Exporter
             {
                 foreach (var user in GetFilePartUserAcl(filePartId))
                 {
-                    SecurityEntity user1 = GetSecurityEntityByName(user.Key, false);
+                    SecurityEntity userEntity = GetSecurityEntityByName(user.Key, false);
                     ulong permissionMask = DM5Permissions.GetPermissionMaskforFilePart(user.Value);
-                    aclList.AddEntry(new AccessControlEntry(permissionMask, user1));
+                    aclList.AddEntry(new AccessControlEntry(permissionMask, userEntity));
                 }
                 foreach (var user in GetFilePartGroupAcl(filePartId))
                 {
@@ -3881,9 +3881,9 @@ namespace Talnelio.Common.EcmDM5Exporter
             {
                     foreach (var user in GetTermUserAcl(boxId))
                     {
-                    SecurityEntity user1 = GetSecurityEntityByName(user.Key, false);
+                    SecurityEntity userEntity = GetSecurityEntityByName(user.Key, false);
                     ulong permissionMask = DM5Permissions.GetPermissionMaskforBox(user.Value);
-                    aclList.AddEntry(new AccessControlEntry(permissionMask, user1));
+                    aclList.AddEntry(new AccessControlEntry(permissionMask, userEntity));
                 }
                 foreach (var user in GetTermGroupAcl(boxId))
                 {
