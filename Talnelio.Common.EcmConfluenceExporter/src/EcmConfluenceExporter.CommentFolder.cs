@@ -27,7 +27,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 // to.
                 if (parent.Parent == null)
                 {
-                    commentFolder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, (object)parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty));
+                    commentFolder.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty));
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 var pageName = SharepointOnlineNameValidator.GetValidTargetName(comment.Name.Replace(":", string.Empty).Trim());
                 // The parent must be an Item. Otherwise the cast throws, and the exception is
                 // rethrown to the caller.
-                var docLibraryName = ((Item)comment.Parent).Name;
+                var docLibraryName = comment.Parent.Name;
                 // {#SITE:URL} is written literally. The format call fills only the list and page
                 // names.
                 link.AppendLine(string.Format("<a href=\"{0}/Lists/{1}/{2}\"><h2>Comments</h2></a> \n", "{#SITE:URL}", docLibraryName, pageName));
@@ -151,7 +151,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 // {"12","abc"} match page 12.
                 if (setFilterValue.Condition == ConditionOperator.Equal || setFilterValue.Condition == ConditionOperator.In)
                 {
-                    foreach (var value in (object[])setFilterValue.Values)
+                    foreach (var value in setFilterValue.Values)
                     {
                         if (long.TryParse(value?.ToString(), out long number) && pageId == number)
                         {

@@ -54,7 +54,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                         // Values must be an object[]. Anything else throws here,
                                         // and the outer catch ends the whole call with only the
                                         // attachments already collected.
-                                        foreach (var filterstr in (object[])filterValue.Values)
+                                        foreach (var filterstr in filterValue.Values)
                                         {
                                             long pageid;
                                             // Null or non-numeric filter values are skipped. Only
@@ -245,7 +245,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 documentattachment.AddPropertyValue(ConfluenceProperties.VersionProperty,
                                     i);
                                 documentattachment.AddPropertyValue(ConfluenceProperties.ParentNameProperty,
-                                    ((Item)parent).Name);
+                                    parent.Name);
                                 documentattachment.AddPropertyValue(ConfluenceProperties.ItemUrlProperty,
                                     GetItemUrlForAttachment(parent, attachment, itemType));
                                 attachments.Add(documentattachment);
@@ -295,7 +295,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         documentattachment.AddPropertyValue(ConfluenceProperties.VersionProperty,
                             versionNumber);
                         documentattachment.AddPropertyValue(ConfluenceProperties.ParentNameProperty,
-                            ((Item)parent).Name);
+                            parent.Name);
                         documentattachment.AddPropertyValue(ConfluenceProperties.ItemUrlProperty,
                             GetItemUrlForAttachment(parent, attachment, itemType));
                         attachments.Add(documentattachment);
@@ -365,7 +365,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 itemUrl = string.Format("{0}/{1}/{4} Attachments/{2}/{3}",
                     _service.BaseUrl,
                     parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty),
-                    ((Item)parent).Name,
+                    parent.Name,
                     ConfluenceUtils.GetValidSPSFileName(remoteAttachment.fileName), _itemType);
             }
 
@@ -412,7 +412,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             ConfluencePropertySets.CommentPropertySet,
                             null, parentComment);
 
-                        var spaceKey = ((object)parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty)).ToString();
+                        var spaceKey = parent.GetPropertyValue(ConfluenceProperties.SpaceKeyProperty).ToString();
 
                         System.Text.StringBuilder commentBodyHtml = new System.Text.StringBuilder();
 
@@ -430,15 +430,15 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             _executionReport.AddEntry(ExecutionReportEntryType.Warning, "'{0}' comment cannot be rendered so its format may not be preserved. See log for detail.", comment.title);
                         }
 
-                        commentitem.AddPropertyValue(ConfluenceProperties.IdProperty, (object)comment.id);
-                        commentitem.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, (object)pageId);
-                        commentitem.AddPropertyValue(ConfluenceProperties.TitleProperty, (object)comment.title);
-                        commentitem.AddPropertyValue(ConfluenceProperties.CreatedProperty, (object)comment.created);
-                        commentitem.AddPropertyValue(ConfluenceProperties.CreatorProperty, (object)comment.creator);
-                        commentitem.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, (object)EcmConfluenceExporter.ItemType.Comment);
-                        commentitem.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, (object)comment.url);
-                        commentitem.AddPropertyValue(ConfluenceProperties.ParentCommentIdProperty, (object)comment.parentId);
-                        commentitem.AddPropertyValue(ConfluenceProperties.CommentIdProperty, (object)comment.id);
+                        commentitem.AddPropertyValue(ConfluenceProperties.IdProperty, comment.id);
+                        commentitem.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, pageId);
+                        commentitem.AddPropertyValue(ConfluenceProperties.TitleProperty, comment.title);
+                        commentitem.AddPropertyValue(ConfluenceProperties.CreatedProperty, comment.created);
+                        commentitem.AddPropertyValue(ConfluenceProperties.CreatorProperty, comment.creator);
+                        commentitem.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, EcmConfluenceExporter.ItemType.Comment);
+                        commentitem.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, comment.url);
+                        commentitem.AddPropertyValue(ConfluenceProperties.ParentCommentIdProperty, comment.parentId);
+                        commentitem.AddPropertyValue(ConfluenceProperties.CommentIdProperty, comment.id);
 
                         // Blog comments get only link resolution; macros, images and internal
                         // links are not processed.
@@ -459,7 +459,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             // For a wiki page comment folder, the caller's folder is used.
                             // Otherwise the sibling of the grandparent named like the parent's
                             // parent, without " Comments", is used.
-                            Folder tempwikiPagesFolder = itemType == ItemType.WikiPageCommentFolder ? wikiPagesFolder : ((Item)parent.Parent).Parent.GetSubfolderByName(((Item)parent.Parent).Name.Replace(" Comments", string.Empty));
+                            Folder tempwikiPagesFolder = itemType == ItemType.WikiPageCommentFolder ? wikiPagesFolder : parent.Parent.Parent.GetSubfolderByName(parent.Parent.Name.Replace(" Comments", string.Empty));
 
                             //may need to get macro images from a different location than the alternative location so we are passing WIkiPages Folder
                             if (IsContainingMacro(commentBodyHtml, tempwikiPagesFolder, ref updatedWikiPagesFolder))

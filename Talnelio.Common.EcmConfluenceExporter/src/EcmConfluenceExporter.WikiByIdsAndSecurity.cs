@@ -253,7 +253,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
 
                     // Output order is the page, then its tasks, calendars and versions.
-                    items.Add((Item)page);
+                    items.Add(page);
 
                     items.AddRange(page.Tasks);
                     items.AddRange(page.Calendars);

@@ -154,7 +154,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             // after the page title with " TaskItems" added. A trailing period is
                             // dropped first, so "Notes." gives "Notes TaskItems" rather than
                             // "Notes. TaskItems".
-                            var taskFolderforTask = PageExtension.CreateFolder(((Item)this.Parent).Parent, ((tskTxt.Substring(tskTxt.Length - 1, 1) == ".") ? tskTxt.Remove(tskTxt.Length - 1, 1) + " TaskItems" : tskTxt + " TaskItems"), ItemType.TaskFolder);
+                            var taskFolderforTask = PageExtension.CreateFolder(this.Parent.Parent, ((tskTxt.Substring(tskTxt.Length - 1, 1) == ".") ? tskTxt.Remove(tskTxt.Length - 1, 1) + " TaskItems" : tskTxt + " TaskItems"), ItemType.TaskFolder);
                             taskFolderforTask.Exported = true;
 
                             CreateTaskItem(pageResponse.Tasks, taskFolderforTask);
@@ -168,7 +168,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 {
                                     string folderName = item.Spacekey() + " " + calendarMacroItem.Title;
                                     Folder currentSubFolder = null;
-                                    if (calendarMacroItem.TryGetOrCreateFolder(((Item)this.Parent).Parent, folderName, out currentSubFolder))
+                                    if (calendarMacroItem.TryGetOrCreateFolder(this.Parent.Parent, folderName, out currentSubFolder))
                                     {
                                         var dataItems = calendarMacroItem.GetDataItems(currentSubFolder);
                                         this.Calendars.AddRange(dataItems);

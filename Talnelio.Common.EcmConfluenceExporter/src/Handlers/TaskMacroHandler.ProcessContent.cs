@@ -106,9 +106,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 while (tasks != null)                {
                     var title =  ConfluenceUtils.GetValidSPSFileName(Item.Title());
                     var titleFileFormat = title.Substring(title.Length - 1, 1) == "." ? title.Remove(title.Length - 1, 1) + " TaskItems" : title.Insert(title.Length, " TaskItems");
-                    var itemhref = ((EcmExporter.Item)Item.Parent).Href;
+                    var itemhref = Item.Parent.Href;
                     var parentHref = itemhref.Split('/');
-                    var childItemFileName = ((EcmExporter.Item) Item.Parent).Href.Replace(parentHref[parentHref.Length - 1], titleFileFormat);
+                    var childItemFileName = Item.Parent.Href.Replace(parentHref[parentHref.Length - 1], titleFileFormat);
 
                     if (taskCounter > numOfTasks - 1) break;
                     var tempBodyUpdate = "<div> <ul>";

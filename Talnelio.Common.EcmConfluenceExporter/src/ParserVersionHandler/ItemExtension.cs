@@ -46,7 +46,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
             {
                 // Boxing to object first lets the stored property value be cast directly to the
                 // enum.
-                return (Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType)(object)item.GetPropertyValue(ConfluenceProperties.ItemTypeProperty);
+                return (Talnelio.Common.EcmConfluenceExporter.EcmConfluenceExporter.ItemType)item.GetPropertyValue(ConfluenceProperties.ItemTypeProperty);
             }
             catch (Exception exception)
             {
