@@ -410,7 +410,7 @@ namespace Talnelio.Common.EcmERoomExporter
                     else if (_folderToContainer[parent] is IERUItem)
                     {
                         var eroomItem = (IERUItem)_folderToContainer[parent];
-                        var parentItemType = ((Item)parent).GetPropertyValue(ERoomProperties.ItemTypeProperty).ToString();
+                        var parentItemType = parent.GetPropertyValue(ERoomProperties.ItemTypeProperty).ToString();
                         // Embedded image folders have no server-side children here; only the child
                         // folders already attached to the parent are returned.
                         if (parentItemType == "Embedded Images Folder")

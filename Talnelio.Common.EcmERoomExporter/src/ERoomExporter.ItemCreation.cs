@@ -325,7 +325,7 @@ namespace Talnelio.Common.EcmERoomExporter
                             }
                             else
                             {
-                                SetItemPropertyValue(item, eRoomProp, ((object)(c.Content)));
+                                SetItemPropertyValue(item, eRoomProp, c.Content);
                             }
                         }
                     }

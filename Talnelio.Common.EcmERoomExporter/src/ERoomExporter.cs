@@ -687,11 +687,11 @@ namespace Talnelio.Common.EcmERoomExporter
                 {
                     // With no options chosen, an empty string is serialized instead. This means
                     // the value returned is still valid Base64 of XML.
-                    optionsString = (string) Utils.SerializeToXml(string.Empty);
+                    optionsString = Utils.SerializeToXml(string.Empty);
                 }
                 else
                 {
-                    optionsString = (string) Utils.SerializeToXml(_customOptions);
+                    optionsString = Utils.SerializeToXml(_customOptions);
                 }
 
                 // The XML is UTF-8 encoded and then Base64 encoded, and the setter reverses both
