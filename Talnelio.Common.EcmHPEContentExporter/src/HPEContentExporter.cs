@@ -1160,7 +1160,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
 
             // DirectRoots is recognised by its href, not its item type, because it shares
             // ItemType.Server with the real server node.
-            if ((string)parent.Href == "DirectRoots")
+            if (parent.Href == "DirectRoots")
             {
                 return GetRootCabinet(parent);
             }
