@@ -326,11 +326,11 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 					//handle categories with the same name
 					if (sortedCategories.ContainsKey(cat.Name))
 					{
-						sortedCategories.Add(cat.Name + "_" + cat.Id.ToString(), cat as LiveLinkCategory);
+						sortedCategories.Add(cat.Name + "_" + cat.Id.ToString(), cat);
 					}
 					else
 					{
-						sortedCategories.Add(cat.Name, cat as LiveLinkCategory);
+						sortedCategories.Add(cat.Name, cat);
 					}
 				}
 

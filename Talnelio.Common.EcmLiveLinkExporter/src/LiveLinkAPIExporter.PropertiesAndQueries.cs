@@ -413,7 +413,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 FilterValue filterValue = (FilterValue)filter.Value;
                 List<int> ids = new List<int>();
 
-                foreach (object filterProcess in (object[])filterValue.ProcessesValues)
+                foreach (object filterProcess in filterValue.ProcessesValues)
                 {
                     int id;
                     // Values that are not integers are dropped without notice.
