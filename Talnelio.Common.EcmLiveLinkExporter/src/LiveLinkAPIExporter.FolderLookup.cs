@@ -636,7 +636,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                     {
                         // Subtype 0 is the value already used for plain folders. A zero ChildCount
                         // is recorded so later listing can skip asking the server for children.
-                        if ((int)folderSubtype == 0)
+                        if (folderSubtype == LiveLinkType.Folder)
                         {
                             var childCount = folderInfo.toInteger("ChildCount");
                             if (childCount == 0)
@@ -759,7 +759,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         folder.Parent = parent;
                         try
                         {
-                            if ((int)folderSubtype == 0)
+                            if (folderSubtype == LiveLinkType.Folder)
                             {
                                 var childCount = folderInfo.toInteger("ChildCount");
                                 if (childCount == 0)
