@@ -58,10 +58,10 @@ namespace Talnelio.Common.EcmConfluenceExporter
             {
                 return childnode.Value;
             }
-            var childnode2 = node.SelectSingleNode(name); 
-            if (childnode2 != null)
+            var childElement = node.SelectSingleNode(name); 
+            if (childElement != null)
             {
-                return childnode2.InnerText;
+                return childElement.InnerText;
             }
             return defaultVal;
         }
@@ -85,11 +85,11 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
                 }
             }
-            var childnode2 = node.SelectSingleNode(name);
+            var childElement = node.SelectSingleNode(name);
             
-            if (childnode2 != null)
+            if (childElement != null)
             {
-                if (int.TryParse(childnode2.InnerText, out val))
+                if (int.TryParse(childElement.InnerText, out val))
                     return val;
                 return defaultVal;
             }
@@ -116,10 +116,10 @@ namespace Talnelio.Common.EcmConfluenceExporter
                 }
             }
 
-            var childnode2 = node.SelectSingleNode(name);
-            if (childnode2 != null)
+            var childElement = node.SelectSingleNode(name);
+            if (childElement != null)
             {
-                if (bool.TryParse(childnode2.InnerText, out val))
+                if (bool.TryParse(childElement.InnerText, out val))
                     return val;
                 return defaultVal;
             }

@@ -56,8 +56,8 @@ namespace Talnelio.Common.EcmHPEContentExporter
 			{
 				return att.Value;
 			}
-			var node1 = node.SelectSingleNode(name);
-			return node1 != null ? node1.InnerText : defaultVal;
+			var childElement = node.SelectSingleNode(name);
+			return childElement != null ? childElement.InnerText : defaultVal;
 		}
 		private static int GetIntValue(XmlNode node, string name, int defaultVal)
 		{
@@ -72,11 +72,11 @@ namespace Talnelio.Common.EcmHPEContentExporter
 					return int.TryParse(val, out result) ? result : defaultVal;
 				}
 			}
-			var node1 = node.SelectSingleNode(name);
+			var childElement = node.SelectSingleNode(name);
 
-			if (node1 != null)
+			if (childElement != null)
 			{
-				return int.TryParse(node1.InnerText, out result) ? result : defaultVal;
+				return int.TryParse(childElement.InnerText, out result) ? result : defaultVal;
 			}
 			return defaultVal;
 		}
@@ -96,11 +96,11 @@ namespace Talnelio.Common.EcmHPEContentExporter
 					return bool.TryParse(val, out result) ? result : defaultVal;
 				}
 			}
-			var node1 = node.SelectSingleNode(name);
-			if (node1 != null)
+			var childElement = node.SelectSingleNode(name);
+			if (childElement != null)
 			{
 				bool result;
-				return bool.TryParse(node1.InnerText, out result) ? result : defaultVal;
+				return bool.TryParse(childElement.InnerText, out result) ? result : defaultVal;
 			}
 			return defaultVal;
 		}
