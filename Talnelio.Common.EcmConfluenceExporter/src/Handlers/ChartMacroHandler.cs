@@ -84,15 +84,15 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     // the server, where each chart appears as an img tagged with the macro name.
                     var htmlSourcePage = Service.GetPageSource(uniquepageId);
 
-                    var htmlDoc1 = new HtmlDocument();
+                    var sourcePageDoc = new HtmlDocument();
 
-                    htmlDoc1.LoadHtml(htmlSourcePage);
+                    sourcePageDoc.LoadHtml(htmlSourcePage);
 
-                    var lcnodes = htmlDoc1.DocumentNode.SelectNodes("//img[@data-macro-name=\"lucidchart\"]");
+                    var lcnodes = sourcePageDoc.DocumentNode.SelectNodes("//img[@data-macro-name=\"lucidchart\"]");
    
                     if (lcnodes == null)
                     {
-                        lcnodes = htmlDoc1.DocumentNode.SelectNodes("//img[@data-macro-name=\"lucidchart-onprem\"]");
+                        lcnodes = sourcePageDoc.DocumentNode.SelectNodes("//img[@data-macro-name=\"lucidchart-onprem\"]");
                     }
 
                     int chartCounter = 0;

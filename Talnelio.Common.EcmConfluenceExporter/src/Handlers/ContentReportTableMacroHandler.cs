@@ -133,14 +133,14 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                 continue;
                             }
 
-                            var htmlDoc1 = new HtmlDocument();
+                            var contentDoc = new HtmlDocument();
 
                             // Every rendered table is forced to full width.
                             var formattedContent = response.Content.Replace("<table", "<table style=\"width: 100%;\"");
 
-                            htmlDoc1.LoadHtml(formattedContent);
+                            contentDoc.LoadHtml(formattedContent);
 
-                            var nodes = htmlDoc1.DocumentNode.SelectNodes("//body");
+                            var nodes = contentDoc.DocumentNode.SelectNodes("//body");
 
                             // If the rendered HTML has no body element, nodes is null. The inner
                             // catch logs this and leaves the macro as it was.

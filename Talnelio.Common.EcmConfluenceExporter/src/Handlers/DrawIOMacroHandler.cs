@@ -45,12 +45,12 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     // whenever the page has a draw.io macro.
                     var htmlSourcePage = Service.GetPageSource(uniquepageId);
 
-                    var htmlDoc1 = new HtmlDocument();
+                    var sourcePageDoc = new HtmlDocument();
 
-                    htmlDoc1.LoadHtml(htmlSourcePage);
+                    sourcePageDoc.LoadHtml(htmlSourcePage);
 
                     var dinodes =
-                        htmlDoc1.DocumentNode.SelectNodes("//img[@data-macro-name=\"drawio\"]");
+                        sourcePageDoc.DocumentNode.SelectNodes("//img[@data-macro-name=\"drawio\"]");
 
                     int chartCounter = 0;
                     // Rendered images are paired with stored macros by position. If the rendered

@@ -74,23 +74,23 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                 // so its macros are converted before the excerpt is copied over.
                                 ContentFormatHandler excerptHandler = new ContentFormatHandler(ExcerptedPage.content);
                                 excerptHandler.ProcessContent();
-                                HtmlNode node1 = excerptHandler.Document.DocumentNode.SelectSingleNode(ExcerptMacroSearchXPath);
+                                HtmlNode excerptNode = excerptHandler.Document.DocumentNode.SelectSingleNode(ExcerptMacroSearchXPath);
                                 // If the included page has no excerpt macro, the include macro
                                 // stays in the output as it is.
-                                if (node1 != null)
+                                if (excerptNode != null)
                                 {
                                     //Removing atlassian-macro-output-type parameter from Excerpted macro documentNode
-                                    HtmlNode temp = node1.SelectSingleNode(string.Format(".//{0}[@{1}=\"atlassian-macro-output-type\"]", ConfluenceConstants.ParameterTagName, ConfluenceConstants.MacroNameAttribute));
+                                    HtmlNode temp = excerptNode.SelectSingleNode(string.Format(".//{0}[@{1}=\"atlassian-macro-output-type\"]", ConfluenceConstants.ParameterTagName, ConfluenceConstants.MacroNameAttribute));
                                     if (temp != null)
                                     {
                                         temp.ParentNode.RemoveChild(temp);
                                     }
 
                                     //Trig linkresolution for relative links in excerpt's pages
-                                    node1 = ResolveCrossSpaceContentLink(node1, spaceKey, ExcerptPageSpaceKey, ExcerptPageTitle);
+                                    excerptNode = ResolveCrossSpaceContentLink(excerptNode, spaceKey, ExcerptPageSpaceKey, ExcerptPageTitle);
 
-                                    node1 = HtmlNode.CreateNode(string.Format("<table style='width:80%'><thead><tr style='border: 1px solid #ddd;vertical-align:top;text-align:left;'><th style='background-color:#F0F0F0;font-weight:1000;border:1px solid #ddd !important;vertical-align:top;text-align:left;'>{0}</th></tr></thead><tbody><tr style='border:1px solid #ddd !important;vertical-align:top;text-align:left;'><td style='border:1px solid #ddd !important;vertical-align:top;text-align:left;'>{1}</td></tr></tbody></table>", ExcerptPageTitle, node1.InnerHtml));
-                                    node.ParentNode.ReplaceChild(node1, node);
+                                    excerptNode = HtmlNode.CreateNode(string.Format("<table style='width:80%'><thead><tr style='border: 1px solid #ddd;vertical-align:top;text-align:left;'><th style='background-color:#F0F0F0;font-weight:1000;border:1px solid #ddd !important;vertical-align:top;text-align:left;'>{0}</th></tr></thead><tbody><tr style='border:1px solid #ddd !important;vertical-align:top;text-align:left;'><td style='border:1px solid #ddd !important;vertical-align:top;text-align:left;'>{1}</td></tr></tbody></table>", ExcerptPageTitle, excerptNode.InnerHtml));
+                                    node.ParentNode.ReplaceChild(excerptNode, node);
                                 }
                             }
                             catch (Exception ee)

@@ -107,8 +107,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     }
 
                     // The paths are relative, so they match only rows and cells under this table.
-                    var nodes1 = node.SelectNodes(".//th | .//tr | .//td");
-                    if (nodes1 != null)
+                    var cellNodes = node.SelectNodes(".//th | .//tr | .//td");
+                    if (cellNodes != null)
                     {
                         node.Attributes.Add("cellpadding", "7px;");
                         // Layout tables skip colouring; their nested rows and cells are marked
@@ -116,19 +116,19 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                         if (!node.GetAttributeValue("id", string.Empty).Equals("layoutTable"))
                         {
                             node.Attributes.Add("style", "BorderColor : solid #ddd; border-collapse : collapse;");
-                            foreach (var node1 in nodes1)
+                            foreach (var cellNode in cellNodes)
                             {
-                                if (node1.Ancestors("table").FirstOrDefault() != node) continue;
-                                HtmlAttributeCollection attributes1 = node1.Attributes;
+                                if (cellNode.Ancestors("table").FirstOrDefault() != node) continue;
+                                HtmlAttributeCollection cellAttributes = cellNode.Attributes;
                                 // A header cell with no class gets the grey background. The checks
                                 // below may then add a second style.
-                                if (node1.Name.Equals("th") && !attributes1.Contains("class"))
+                                if (cellNode.Name.Equals("th") && !cellAttributes.Contains("class"))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, "F0F0F0");
+                                    SetColorStyleAndRemoveClass(cellNode, "F0F0F0");
                                 }
                                 string colorClass = string.Empty;
                                 string data_highlight_color = string.Empty;
-                                foreach (var att in attributes1)
+                                foreach (var att in cellAttributes)
                                 {
                                     if (att.Name.Equals("class"))
                                         colorClass = att.Value;
@@ -138,41 +138,41 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                                 // A cell with no attributes, or a plain confluenceTd, gets borders
                                 // only and no background.
-                                if (!node1.HasAttributes || colorClass.Equals("confluenceTd"))
+                                if (!cellNode.HasAttributes || colorClass.Equals("confluenceTd"))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, null);
+                                    SetColorStyleAndRemoveClass(cellNode, null);
                                 }
                                 else if (colorClass.Equals("highlight-red") && data_highlight_color.Equals("red"))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, "FFE7E7");
+                                    SetColorStyleAndRemoveClass(cellNode, "FFE7E7");
                                 }
                                 else if (colorClass.Equals("highlight-green") && data_highlight_color.Equals("green"))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, "DDFADE");
+                                    SetColorStyleAndRemoveClass(cellNode, "DDFADE");
                                 }
                                 else if (colorClass.Equals("highlight-blue") && data_highlight_color.Equals("blue"))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, "E0F0FF");
+                                    SetColorStyleAndRemoveClass(cellNode, "E0F0FF");
                                 }
                                 else if (colorClass.Equals("highlight-yellow") && data_highlight_color.Equals("yellow"))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, "FFFFDD");
+                                    SetColorStyleAndRemoveClass(cellNode, "FFFFDD");
                                 }
                                 else if (colorClass.Equals("confluenceTh") || (colorClass.Equals("highlight-grey") && data_highlight_color.Equals("grey")))
                                 {
-                                    SetColorStyleAndRemoveClass(node1, "F0F0F0");
+                                    SetColorStyleAndRemoveClass(cellNode, "F0F0F0");
                                 }
                             }
                         }
                         else
                         {
-                            foreach (var node1 in nodes1)
+                            foreach (var cellNode in cellNodes)
                             {
                                 // Only nodes under this table and not inside a nested table are
                                 // marked. This is checked by comparing XPath prefixes.
-                                if (node1.XPath.StartsWith(node.XPath) && !node1.XPath.Substring(node.XPath.Length).Contains("/table"))
+                                if (cellNode.XPath.StartsWith(node.XPath) && !cellNode.XPath.Substring(node.XPath.Length).Contains("/table"))
                                 {
-                                    node1.Attributes.Add("id", "layoutTable");
+                                    cellNode.Attributes.Add("id", "layoutTable");
                                 }
                             }
                         }
