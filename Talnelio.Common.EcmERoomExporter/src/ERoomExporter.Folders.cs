@@ -404,8 +404,8 @@ namespace Talnelio.Common.EcmERoomExporter
 
                     if (_folderToContainer[parent] is IERURoom)
                     {
-                        var eroom1 = (IERURoom)_folderToContainer[parent];
-                        children = GetEroomChildFolders(eroom1);
+                        var eroomRoom = (IERURoom)_folderToContainer[parent];
+                        children = GetEroomChildFolders(eroomRoom);
                     }
                     else if (_folderToContainer[parent] is IERUItem)
                     {
