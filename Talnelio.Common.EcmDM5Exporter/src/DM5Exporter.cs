@@ -4687,23 +4687,23 @@ namespace Talnelio.Common.EcmDM5Exporter
                             }
                         }
                     }
-                    string sql1 = "SELECT docnumber from docsadm.folder_item where parent = " + docnum + " and node_type='D'";
-                    PCDSQL colTypeSql1 ;
-                    colTypeSql1 = new PCDSQLClass();
-                    colTypeSql1.SetLibrary(_customOptions.LibraryName);
-                    colTypeSql1.SetDST(_dmDst);
-                    colTypeSql1.Execute(sql1);
-                    int itemcount1 = colTypeSql1.GetRowCount();
-                    fileCount = fileCount + itemcount1;
+                    string documentSql = "SELECT docnumber from docsadm.folder_item where parent = " + docnum + " and node_type='D'";
+                    PCDSQL documentQuery ;
+                    documentQuery = new PCDSQLClass();
+                    documentQuery.SetLibrary(_customOptions.LibraryName);
+                    documentQuery.SetDST(_dmDst);
+                    documentQuery.Execute(documentSql);
+                    int documentCount = documentQuery.GetRowCount();
+                    fileCount = fileCount + documentCount;
 
-                    if (itemcount1 > 0)
+                    if (documentCount > 0)
                     {
-                        for (int x = 0; x < itemcount1; x++)
+                        for (int x = 0; x < documentCount; x++)
                         {
                             try
                             {
-                                string nDocnum = colTypeSql1.GetColumnValue(1).ToString();
-                                colTypeSql1.NextRow();
+                                string nDocnum = documentQuery.GetColumnValue(1).ToString();
+                                documentQuery.NextRow();
                                 docnums.Add(nDocnum);
                             }
                             catch (Exception ) { }
