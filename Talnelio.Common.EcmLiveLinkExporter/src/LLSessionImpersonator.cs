@@ -450,23 +450,23 @@ namespace Talnelio.Common.EcmLiveLinkExporter
         }
         private string ConcreteGetObjectAuditTrail(int volumeId, int nodeId, int tryNumber)
         {
-            LLValue out2 = new LLValue();
+            LLValue audits = new LLValue();
             try
             {
                 lock (_llsession)
                 {
                     lock (_documents)
                     {
-                        _documents.ListObjectAudit(volumeId, nodeId, out2);
+                        _documents.ListObjectAudit(volumeId, nodeId, audits);
                     }
                 }
 
-                // The return code of ListObjectAudit is not checked. Only whether out2 was filled
+                // The return code of ListObjectAudit is not checked. Only whether audits was filled
                 // decides between building text and returning empty.
-                if (out2.isDefined())
+                if (audits.isDefined())
                 {
                     StringBuilder auditTrail = new StringBuilder();
-                    LLValueEnumeration auditsValues = out2.enumerateValues();
+                    LLValueEnumeration auditsValues = audits.enumerateValues();
                     const string format = "{0} on {1} by {2}\n";
                     while (auditsValues.hasMoreElements())
                     {

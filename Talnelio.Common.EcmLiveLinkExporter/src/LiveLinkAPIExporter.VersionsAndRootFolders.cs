@@ -809,8 +809,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         previousReport.Load(fileName);
                         // Selects report cells whose evc attribute compares greater than '0'; each
                         // selected row is treated as a missing or mismatched item.
-                        var switch1 = previousReport.DocumentNode.SelectNodes("//td[(@evc > '0')]");
-                        foreach (var missedOrMismatchedItem in switch1 ?? Enumerable.Empty<HtmlAgilityPack.HtmlNode>())
+                        var missedOrMismatchedCells = previousReport.DocumentNode.SelectNodes("//td[(@evc > '0')]");
+                        foreach (var missedOrMismatchedItem in missedOrMismatchedCells ?? Enumerable.Empty<HtmlAgilityPack.HtmlNode>())
                         {
                             var fields = missedOrMismatchedItem.ParentNode.SelectNodes(".//td");
                             // The column positions are fixed: 0 is the name, 1 is the path, 3 is
