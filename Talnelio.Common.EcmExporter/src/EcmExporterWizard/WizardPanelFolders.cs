@@ -1382,14 +1382,14 @@ namespace Talnelio.Common.EcmExporterWizard
                 var equs = xmlDocument.CreateElement("Locations");
                 meta.AppendChild(equs);
 
-                var locsSet1 = xmlDocument.CreateElement("LocationSet");
+                var locationSet = xmlDocument.CreateElement("LocationSet");
                 var equ = xmlDocument.CreateElement("Location");
-                locsSet1.AppendChild(equ);
+                locationSet.AppendChild(equ);
                 var fileExt = xmlDocument.CreateElement("FileExtension");
-                locsSet1.AppendChild(fileExt);
+                locationSet.AppendChild(fileExt);
                 var offline = xmlDocument.CreateElement("Offline");
-                locsSet1.AppendChild(offline);
-                meta.AppendChild(locsSet1);
+                locationSet.AppendChild(offline);
+                meta.AppendChild(locationSet);
 
                 var calc = xmlDocument.CreateElement("calc");
                 var xmlDoc = new XmlDocument();

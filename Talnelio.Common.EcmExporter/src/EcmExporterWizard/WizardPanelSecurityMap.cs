@@ -1044,20 +1044,20 @@ namespace Talnelio.Common.EcmExporterWizard
                                             sourceEntity.Sid,
                                             sourceEntity.Email);
 
-                        var entities1 = entitySuggestor.GetSuggestions(user);
+                        var suggestions = entitySuggestor.GetSuggestions(user);
 
-                        if (entities1 != null)
+                        if (suggestions != null)
                         {
-                            if (entities1.Any())
+                            if (suggestions.Any())
                             {
-                                SecurityEntity match1 = GetExactMatch(user, entities1);
-                                if (match1 != null)
+                                SecurityEntity exactMatch = GetExactMatch(user, suggestions);
+                                if (exactMatch != null)
                                 {
                                     // Throws KeyNotFoundException if the suggestor returns an
                                     // entity not added above. Add would also throw on a duplicate,
                                     // which cannot happen because the dictionary was cleared and
                                     // each source is visited once.
-                                    _mappedItems.Add(sourceItem, allTargetEntities[match1]);
+                                    _mappedItems.Add(sourceItem, allTargetEntities[exactMatch]);
                                 }
 
                             }

@@ -266,9 +266,9 @@ namespace Talnelio.Common.EcmExporterWizard
                     itemPath.InnerText = item.Path;
                     if (!String.IsNullOrEmpty(item.Id))
                     {
-                        XmlAttribute attr1 = xmlDocument.CreateAttribute("Id");
-                        attr1.Value = item.Id;
-                        itemPath.Attributes.Append(attr1);
+                        XmlAttribute idAttr = xmlDocument.CreateAttribute("Id");
+                        idAttr.Value = item.Id;
+                        itemPath.Attributes.Append(idAttr);
                     }
                     XmlAttribute attr = xmlDocument.CreateAttribute("IncludeSubfolders");
                     attr.Value = item.Recursive.ToString();

@@ -331,9 +331,9 @@ namespace Talnelio.Common.EcmExporterWizard {
                         condition.Attributes.Append(attr);
                     }
 
-                    var attr2 = xmlDoc.CreateAttribute(bi.arm(28495));
-                    attr2.Value = folder.Recursive.ToString();
-                    condition.Attributes.Append(attr2);
+                    var recursiveAttr = xmlDoc.CreateAttribute(bi.arm(28495));
+                    recursiveAttr.Value = folder.Recursive.ToString();
+                    condition.Attributes.Append(recursiveAttr);
                     filterCondition.AppendChild(condition);
                 }
                 parameters.AppendChild(filterCondition);
