@@ -64,22 +64,22 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                     {
                                         if (iCtrVer == remotePageVersion.version)
                                         {
-                                            RemotePage remotePageVersion1 = GetPage(remotePageVersion.id);
-                                            Log.WriteLine(LogLevel.INFORMATION, LogName, "Creating Bookmark page history of page title :{0}", remotePageVersion1.title);
+                                            RemotePage versionPage = GetPage(remotePageVersion.id);
+                                            Log.WriteLine(LogLevel.INFORMATION, LogName, "Creating Bookmark page history of page title :{0}", versionPage.title);
                                             _executionReport.AddEntry(Common.ExecutionReport.ExecutionReportEntryType.Success, "Processing version ({0}/{1}) of Bookmark page: {2}",
-                                                remotePageVersion1.version, pageHistory.Length, remotePageVersion1.title);
+                                                versionPage.version, pageHistory.Length, versionPage.title);
 
-                                            DataItem pageVersion = new DataItem(parent, remotePageVersion1.title, remotePageVersion1.url,
-                                                ConfluencePropertySets.BookmarkPropertySet) { Versions = remotePageVersion1.version.ToString() };
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.IdProperty, remotePageVersion1.id);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.TitleProperty, remotePageVersion1.title);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, remotePageVersion1.url);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, remotePageVersion1.space);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.VersionProperty, remotePageVersion1.version);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.CreatorProperty, remotePageVersion1.creator);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.CreatedProperty, remotePageVersion1.created);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.ModifierProperty, remotePageVersion1.modifier);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.ModifiedProperty, remotePageVersion1.modified);
+                                            DataItem pageVersion = new DataItem(parent, versionPage.title, versionPage.url,
+                                                ConfluencePropertySets.BookmarkPropertySet) { Versions = versionPage.version.ToString() };
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.IdProperty, versionPage.id);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.TitleProperty, versionPage.title);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, versionPage.url);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, versionPage.space);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.VersionProperty, versionPage.version);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.CreatorProperty, versionPage.creator);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.CreatedProperty, versionPage.created);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.ModifierProperty, versionPage.modifier);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.ModifiedProperty, versionPage.modified);
                                             string url;
                                             string description;
                                             // Url and description come from the current page's
@@ -89,7 +89,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                             pageVersion.AddPropertyValue(ConfluenceProperties.UrlProperty, url);
                                             pageVersion.AddPropertyValue(ConfluenceProperties.DescriptionProperty, description);
                                             pageVersion.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, ItemType.BookMark);
-                                            pageVersion.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, remotePageVersion1.parentId);
+                                            pageVersion.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, versionPage.parentId);
                                             items.Add(pageVersion);
                                         } //end that version
                                     }
@@ -103,28 +103,28 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 {
                                     foreach (RemotePageHistory remotePageVersion in pageHistory)
                                     {
-                                        RemotePage remotePageVersion1 = GetPage(remotePageVersion.id);
-                                        Log.WriteLine(LogLevel.INFORMATION, LogName, "Creating Bookmark page history of page title :{0}", remotePageVersion1.title);
+                                        RemotePage versionPage = GetPage(remotePageVersion.id);
+                                        Log.WriteLine(LogLevel.INFORMATION, LogName, "Creating Bookmark page history of page title :{0}", versionPage.title);
                                         _executionReport.AddEntry(Common.ExecutionReport.ExecutionReportEntryType.Success, "Processing version ({0}/{1}) of Bookmark page: {2}",
-                                                remotePageVersion1.version, pageHistory.Length, remotePageVersion1.title);
+                                                versionPage.version, pageHistory.Length, versionPage.title);
 
-                                        DataItem pageVersion = new DataItem(parent, remotePageVersion1.title, remotePageVersion1.url, ConfluencePropertySets.BookmarkPropertySet) { Versions = remotePageVersion1.version.ToString() };
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.IdProperty, remotePageVersion1.id);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.TitleProperty, remotePageVersion1.title);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, remotePageVersion1.url);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, remotePageVersion1.space);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.VersionProperty, remotePageVersion1.version);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.CreatorProperty, remotePageVersion1.creator);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.CreatedProperty, remotePageVersion1.created);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.ModifierProperty, remotePageVersion1.modifier);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.ModifiedProperty, remotePageVersion1.modified);
+                                        DataItem pageVersion = new DataItem(parent, versionPage.title, versionPage.url, ConfluencePropertySets.BookmarkPropertySet) { Versions = versionPage.version.ToString() };
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.IdProperty, versionPage.id);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.TitleProperty, versionPage.title);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, versionPage.url);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, versionPage.space);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.VersionProperty, versionPage.version);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.CreatorProperty, versionPage.creator);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.CreatedProperty, versionPage.created);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.ModifierProperty, versionPage.modifier);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.ModifiedProperty, versionPage.modified);
                                         string url;
                                         string description;
                                         ConfluenceUtils.GetValidUrlAndDescription(page.content, out url, out description);
                                         pageVersion.AddPropertyValue(ConfluenceProperties.UrlProperty, url);
                                         pageVersion.AddPropertyValue(ConfluenceProperties.DescriptionProperty, description);
                                         pageVersion.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, ItemType.BookMark);
-                                        pageVersion.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, remotePageVersion1.parentId);
+                                        pageVersion.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, versionPage.parentId);
                                         items.Add(pageVersion);
                                     } //end all page history
                                 }
@@ -152,12 +152,12 @@ namespace Talnelio.Common.EcmConfluenceExporter
                             {
                                 // Cached titles skip the remote lookups, and the lookups below add
                                 // to this cache for later bookmarks.
-                                string title1 = GetFromItemIdToItemTitle(linkid);
-                                if (!string.IsNullOrEmpty(title1))
+                                string linkedTitle = GetFromItemIdToItemTitle(linkid);
+                                if (!string.IsNullOrEmpty(linkedTitle))
                                 {
                                     // StringBuilder.Replace changes content in place, so no
                                     // reassignment is needed here.
-                                    content.Replace("{#ITEMID:" + linkid + "}", title1);
+                                    content.Replace("{#ITEMID:" + linkid + "}", linkedTitle);
                                     continue;
                                 }
                                 // Id 0 is never fetched, so its placeholder is left as it is.
@@ -208,13 +208,13 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         bookmark.AddPropertyValue(ConfluenceProperties.CreatedProperty, page.created);
                         bookmark.AddPropertyValue(ConfluenceProperties.ModifierProperty, page.modifier);
                         bookmark.AddPropertyValue(ConfluenceProperties.ModifiedProperty, page.modified);
-                        string url3;
-                        string description3;
+                        string bookmarkUrl;
+                        string bookmarkDescription;
                         // Unlike the version items, url and description come from content with the
                         // link titles already substituted.
-                        ConfluenceUtils.GetValidUrlAndDescription(content.ToString(), out url3, out description3);
-                        bookmark.AddPropertyValue(ConfluenceProperties.UrlProperty, url3);
-                        bookmark.AddPropertyValue(ConfluenceProperties.DescriptionProperty, description3);
+                        ConfluenceUtils.GetValidUrlAndDescription(content.ToString(), out bookmarkUrl, out bookmarkDescription);
+                        bookmark.AddPropertyValue(ConfluenceProperties.UrlProperty, bookmarkUrl);
+                        bookmark.AddPropertyValue(ConfluenceProperties.DescriptionProperty, bookmarkDescription);
                         bookmark.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, ItemType.BookMark);
                         bookmark.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, page.parentId);
                         // Labels are joined by spaces, and a page without labels gets an empty
@@ -251,9 +251,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
                                             }
                                         }
-                                        Attachment atchment1 = new Attachment(attachment.title, string.Empty,
+                                        Attachment currentAttachment = new Attachment(attachment.title, string.Empty,
                                             attachment.id.ToString());
-                                        bookmark.Attachments.Add(atchment1);
+                                        bookmark.Attachments.Add(currentAttachment);
                                     } //end first attachment fetching after fetching version history
                                 }
                                 else

@@ -387,12 +387,12 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     {
                         // 7 skips the text title"> that follows the index of "title". For example,
                         // <ac-parameter ac-name="title">Sprint</ac-parameter> yields "Sprint".
-                        int target = titleIdx + 7;
-                        int target1 = endTitleIdx - titleIdx - 7;
+                        int titleStart = titleIdx + 7;
+                        int titleLength = endTitleIdx - titleIdx - 7;
                         // This keeps Substring inside the match. When the check fails, the folder
                         // name stays empty and the folder is named after the page title plus a
                         // trailing space.
-                        if (target + target1 < m.Groups[0].Value.Length && m.Groups[0].Value.Length > 0)
+                        if (titleStart + titleLength < m.Groups[0].Value.Length && m.Groups[0].Value.Length > 0)
                             strTaskFolderName = m.Groups[0].Value.Substring(titleIdx + 7, endTitleIdx - titleIdx - 7);
                     }
                 }
@@ -552,19 +552,19 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
                                 if (staIinitIndex != -1 && staEndIndex != -1)
                                 {
-                                    int target = staIinitIndex + "<ac-task-status>".Length;
-                                    int target1 = staEndIndex - target;
-                                    if (target + target1 < mt.Groups[0].Value.Length && mt.Groups[0].Value.Length > 0)
-                                        status = mt.Groups[0].Value.Substring(target, target1);
+                                    int statusStart = staIinitIndex + "<ac-task-status>".Length;
+                                    int statusLength = staEndIndex - statusStart;
+                                    if (statusStart + statusLength < mt.Groups[0].Value.Length && mt.Groups[0].Value.Length > 0)
+                                        status = mt.Groups[0].Value.Substring(statusStart, statusLength);
                                 }
                                 if (bodyInitIndex != -1 && bodyEndIndex != -1)
                                 {
-                                    int t = bodyInitIndex + "<ac-task-body>".Length;
-                                    int t1 = bodyEndIndex - t;
+                                    int bodyStart = bodyInitIndex + "<ac-task-body>".Length;
+                                    int bodyLength = bodyEndIndex - bodyStart;
                                     // If the end tag comes before the start, Substring throws. The
                                     // catch below logs this and skips only that task.
-                                    if (t + t1 < mt.Groups[0].Value.Length && mt.Groups[0].Value.Length > 0 && t1 != -1)
-                                        taskBody = mt.Groups[0].Value.Substring(t, t1);
+                                    if (bodyStart + bodyLength < mt.Groups[0].Value.Length && mt.Groups[0].Value.Length > 0 && bodyLength != -1)
+                                        taskBody = mt.Groups[0].Value.Substring(bodyStart, bodyLength);
                                 }
 
                                 if (!string.IsNullOrEmpty(taskBody))

@@ -608,9 +608,9 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 if (pageversion != pagehistory.version)
                                 {
                                     pageversion = pagehistory.version;
-                                    var page1 = GetPage(pagehistory.id);
-                                    Log.WriteLine(LogLevel.Debug, LogName, "Creating history of  Wiki page : {0}", page1.title);
-                                    _executionReport.AddEntry(ExecutionReportEntryType.Info, "Processing version ({0}/{1}) of page: {2}", pagehistory.version, historypageitems.Length + 1, page1.title);
+                                    var historyPage = GetPage(pagehistory.id);
+                                    Log.WriteLine(LogLevel.Debug, LogName, "Creating history of  Wiki page : {0}", historyPage.title);
+                                    _executionReport.AddEntry(ExecutionReportEntryType.Info, "Processing version ({0}/{1}) of page: {2}", pagehistory.version, historypageitems.Length + 1, historyPage.title);
 
                                     // Every history document uses the current page title as its
                                     // file name, so the versions go to the same target item. Each
@@ -618,10 +618,10 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                     var document = new Document(
                                         parent,
                                         PageTitle + ".aspx",
-                                        page1.url,
+                                        historyPage.url,
                                         ConfluencePropertySets.WikiPagePropertySet,
                                         null,
-                                        page1.version.ToString(),
+                                        historyPage.version.ToString(),
                                         string.Empty,
                                         false,
                                         false
@@ -630,27 +630,27 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                     // History versions get only rendering and section macro
                                     // extraction, not the full set of steps applied to the current
                                     // page.
-                                    var sb1 = new StringBuilder("<h1>" + page1.title + "</h1>");
+                                    var historyContent = new StringBuilder("<h1>" + historyPage.title + "</h1>");
                                     try
                                     {
-                                        ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(RenderContentClean(page.space, page1.id, page1.content), sb1);
+                                        ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(RenderContentClean(page.space, historyPage.id, historyPage.content), historyContent);
                                         if (_service.MajorVersion >= 4)
                                         {
-                                            ConfluenceUtils.ExtractionSectionMacro(sb1, _service.MajorVersion, _service.MinorVersion);
+                                            ConfluenceUtils.ExtractionSectionMacro(historyContent, _service.MajorVersion, _service.MinorVersion);
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(page1.content, sb1);
-                                        Log.WriteLine(LogLevel.Warning, LogName, "Unable to render the content of wiki page '{0}' of version '{1}'", page.title, page1.version, ex);
-                                        _executionReport.AddEntry(ExecutionReportEntryType.Warning, "'{0}' wiki page of version '{1}' cannot be rendered so its format may not be preserved. See log for detail.", page1.title, page1.version);
+                                        ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(historyPage.content, historyContent);
+                                        Log.WriteLine(LogLevel.Warning, LogName, "Unable to render the content of wiki page '{0}' of version '{1}'", page.title, historyPage.version, ex);
+                                        _executionReport.AddEntry(ExecutionReportEntryType.Warning, "'{0}' wiki page of version '{1}' cannot be rendered so its format may not be preserved. See log for detail.", historyPage.title, historyPage.version);
                                     }
 
                                     // The links are resolved to page ids, marked in the body as
                                     // {#ITEMID:id}. A title already known is used as it is.
                                     // Otherwise the page is fetched, and on a SoapException it is
                                     // tried as a blog entry. If both fail the placeholder stays.
-                                    var history = ConfluenceUtils.ResolveLinkUrl(parent.Name, sb1, page1.space, ref crossSpaceAttachmentItemList, PageTitle, _service.BaseUrl);
+                                    var history = ConfluenceUtils.ResolveLinkUrl(parent.Name, historyContent, historyPage.space, ref crossSpaceAttachmentItemList, PageTitle, _service.BaseUrl);
                                     if (history != null && history.Count > 0)
                                     {
                                         foreach (var linkPageId in history)
@@ -658,14 +658,14 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                             var pageTitle = this.GetFromItemIdToItemTitle(linkPageId);
                                             if (!string.IsNullOrEmpty(pageTitle))
                                             {
-                                                sb1.Replace("{#ITEMID:" + linkPageId.ToString() + "}", pageTitle);
+                                                historyContent.Replace("{#ITEMID:" + linkPageId.ToString() + "}", pageTitle);
                                                 continue;
                                             }
 
                                             try
                                             {
                                                 RemotePage linkPage = this.GetPage(linkPageId);
-                                                if (linkPage.space == page1.space)
+                                                if (linkPage.space == historyPage.space)
                                                 {
                                                     // Same-space pages are cached so the main loop can
                                                     // reuse them instead of fetching them again.
@@ -673,7 +673,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                                 }
 
                                                 this.AddToItemIdToItemTitle(linkPageId, linkPage.title);
-                                                sb1.Replace("{#ITEMID:" + linkPageId.ToString() + "}", linkPage.title);
+                                                historyContent.Replace("{#ITEMID:" + linkPageId.ToString() + "}", linkPage.title);
                                             }
                                             catch (System.Web.Services.Protocols.SoapException)
                                             {
@@ -681,7 +681,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                                 {
                                                     RemoteBlogEntry blog = this.GetBlogEntry(linkPageId);
                                                     this.AddToItemIdToItemTitle(linkPageId, blog.title);
-                                                    sb1.Replace("{#ITEMID:" + linkPageId.ToString() + "}", blog.title);
+                                                    historyContent.Replace("{#ITEMID:" + linkPageId.ToString() + "}", blog.title);
                                                 }
                                                 catch (Exception ex2)
                                                 {
@@ -691,34 +691,34 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                         }
                                     }
 
-                                    document.AddPropertyValue(ConfluenceProperties.TitleProperty, page1.title);
-                                    document.AddPropertyValue(ConfluenceProperties.IdProperty, page1.id);
-                                    document.AddPropertyValue(ConfluenceProperties.VersionProperty, page1.version);
+                                    document.AddPropertyValue(ConfluenceProperties.TitleProperty, historyPage.title);
+                                    document.AddPropertyValue(ConfluenceProperties.IdProperty, historyPage.id);
+                                    document.AddPropertyValue(ConfluenceProperties.VersionProperty, historyPage.version);
                                     // Created takes the version's modified time, so each history
                                     // item is dated when that version was saved.
-                                    document.AddPropertyValue(ConfluenceProperties.CreatedProperty, page1.modified);
-                                    document.AddPropertyValue(ConfluenceProperties.CreatorProperty, page1.creator);
-                                    document.AddPropertyValue(ConfluenceProperties.ModifiedProperty, page1.modified);
-                                    document.AddPropertyValue(ConfluenceProperties.ModifierProperty, page1.modifier);
-                                    document.AddPropertyValue(ConfluenceProperties.HomePageProperty, page1.homePage);
+                                    document.AddPropertyValue(ConfluenceProperties.CreatedProperty, historyPage.modified);
+                                    document.AddPropertyValue(ConfluenceProperties.CreatorProperty, historyPage.creator);
+                                    document.AddPropertyValue(ConfluenceProperties.ModifiedProperty, historyPage.modified);
+                                    document.AddPropertyValue(ConfluenceProperties.ModifierProperty, historyPage.modifier);
+                                    document.AddPropertyValue(ConfluenceProperties.HomePageProperty, historyPage.homePage);
                                     document.AddPropertyValue(ConfluenceProperties.ItemUrlProperty, $"{_service.BaseUrl}/{page.space}/WikiPage/{page.title}.aspx");
-                                    document.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, page1.parentId);
-                                    document.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, page1.space);
+                                    document.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, historyPage.parentId);
+                                    document.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, historyPage.space);
                                     wikiPageItem.AddPropertyValue(ConfluenceProperties.SourceItemUrlProperty, page.url.Replace("localhost", "hostname").Replace('+', ' '));
                                     if (_customOptions.ExportedWikiPageLibraryList == LibraryType.WikiLibrary)
                                     {
-                                        document.AddPropertyValue(ConfluenceProperties.WikiFieldProperty, sb1.ToString());
+                                        document.AddPropertyValue(ConfluenceProperties.WikiFieldProperty, historyContent.ToString());
                                     }
 
                                     if (_customOptions.ExportedWikiPageLibraryList == LibraryType.ModernPageLibrary)
                                     {
-                                        document.AddPropertyValue(ConfluenceProperties.CanvasContent1, sb1.ToString());
+                                        document.AddPropertyValue(ConfluenceProperties.CanvasContent1, historyContent.ToString());
                                     }
 
                                     if (_customOptions.ExportedWikiPageLibraryList == LibraryType.EnterpriseWikiLibrary)
                                     {
                                         document.AddPropertyValue(ConfluenceProperties.PageLayoutProperty, "EnterpriseWiki.aspx");
-                                        document.AddPropertyValue(ConfluenceProperties.PageContentProperty, sb1.ToString());
+                                        document.AddPropertyValue(ConfluenceProperties.PageContentProperty, historyContent.ToString());
                                     }
 
                                     document.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, ItemType.WikiPage);
@@ -747,39 +747,39 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                 if (pageversion != pagehistory.version)
                                 {
                                     pageversion = pagehistory.version;
-                                    var page1 = GetPage(pagehistory.id);
-                                    Log.WriteLine(LogLevel.Debug, LogName, "Creating history of  Wiki page : {0}", page1.title);
-                                    _executionReport.AddEntry(ExecutionReportEntryType.Info, "Processing version ({0}/{1}) of page: {2}", pagehistory.version, historypageitems.Length + 1, page1.title);
+                                    var historyPage = GetPage(pagehistory.id);
+                                    Log.WriteLine(LogLevel.Debug, LogName, "Creating history of  Wiki page : {0}", historyPage.title);
+                                    _executionReport.AddEntry(ExecutionReportEntryType.Info, "Processing version ({0}/{1}) of page: {2}", pagehistory.version, historypageitems.Length + 1, historyPage.title);
 
                                     var document = new Document(
                                         parent,
                                         PageTitle + ".aspx",
-                                        page1.url,
+                                        historyPage.url,
                                         ConfluencePropertySets.WikiPagePropertySet,
                                         null,
-                                        page1.version.ToString(),
+                                        historyPage.version.ToString(),
                                         string.Empty,
                                         false,
                                         false
                                         );
-                                    var sb1 = new StringBuilder("<h1>" + page1.title + "</h1>");
+                                    var historyContent = new StringBuilder("<h1>" + historyPage.title + "</h1>");
                                     try
                                     {
-                                       ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(RenderContentClean(page.space, page1.id, page1.content), sb1);
+                                       ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(RenderContentClean(page.space, historyPage.id, historyPage.content), historyContent);
 
                                         if (_service.MajorVersion >= 4)
                                         {
-                                            ConfluenceUtils.ExtractionSectionMacro(sb1, _service.MajorVersion, _service.MinorVersion);
+                                            ConfluenceUtils.ExtractionSectionMacro(historyContent, _service.MajorVersion, _service.MinorVersion);
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(page1.content, sb1);
-                                        Log.WriteLine(LogLevel.Warning, LogName, "Unable to render the content of wiki page '{0}' of version '{1}'", page.title, page1.version, ex);
-                                        _executionReport.AddEntry(ExecutionReportEntryType.Warning, "'{0}' wiki page of version '{1}' cannot be rendered so its format may not be preserved. See log for detail.", page1.title, page1.version);
+                                        ConfluenceUtils.GetDecodedHtmlBodyAndFixTagNames(historyPage.content, historyContent);
+                                        Log.WriteLine(LogLevel.Warning, LogName, "Unable to render the content of wiki page '{0}' of version '{1}'", page.title, historyPage.version, ex);
+                                        _executionReport.AddEntry(ExecutionReportEntryType.Warning, "'{0}' wiki page of version '{1}' cannot be rendered so its format may not be preserved. See log for detail.", historyPage.title, historyPage.version);
                                     }
 
-                                    var history = ConfluenceUtils.ResolveLinkUrl(parent.Name, sb1, page1.space, ref crossSpaceAttachmentItemList, PageTitle, _service.BaseUrl);
+                                    var history = ConfluenceUtils.ResolveLinkUrl(parent.Name, historyContent, historyPage.space, ref crossSpaceAttachmentItemList, PageTitle, _service.BaseUrl);
                                     if (history != null && history.Count > 0)
                                     {
                                         foreach (var linkPageId in history)
@@ -787,7 +787,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                             var pageTitle = this.GetFromItemIdToItemTitle(linkPageId);
                                             if (!string.IsNullOrEmpty(pageTitle))
                                             {
-                                                sb1.Replace("{#ITEMID:" + linkPageId.ToString() + "}", pageTitle);
+                                                historyContent.Replace("{#ITEMID:" + linkPageId.ToString() + "}", pageTitle);
                                                 continue;
                                             }
 
@@ -798,13 +798,13 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                             try
                                             {
                                                 RemotePage linkPage = this.GetPage(linkPageId);
-                                                if (linkPage.space == page1.space)
+                                                if (linkPage.space == historyPage.space)
                                                 {
                                                     pageChildItems[linkPageId] = linkPage;
                                                 }
 
                                                 this.AddToItemIdToItemTitle(linkPageId, linkPage.title);
-                                                sb1.Replace("{#ITEMID:" + linkPageId.ToString() + "}", linkPage.title);
+                                                historyContent.Replace("{#ITEMID:" + linkPageId.ToString() + "}", linkPage.title);
                                             }
                                             catch (System.Web.Services.Protocols.SoapException)
                                             {
@@ -812,7 +812,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                                 {
                                                     RemoteBlogEntry blog = this.GetBlogEntry(linkPageId);
                                                     this.AddToItemIdToItemTitle(linkPageId, blog.title);
-                                                    sb1.Replace("{#ITEMID:" + linkPageId.ToString() + "}", blog.title);
+                                                    historyContent.Replace("{#ITEMID:" + linkPageId.ToString() + "}", blog.title);
                                                 }
                                                 catch (Exception ex2)
                                                 {
@@ -822,31 +822,31 @@ namespace Talnelio.Common.EcmConfluenceExporter
                                         }
                                     }
 
-                                    document.AddPropertyValue(ConfluenceProperties.TitleProperty, page1.title);
-                                    document.AddPropertyValue(ConfluenceProperties.IdProperty, page1.id);
-                                    document.AddPropertyValue(ConfluenceProperties.VersionProperty, page1.version);
-                                    document.AddPropertyValue(ConfluenceProperties.CreatedProperty, page1.modified);
-                                    document.AddPropertyValue(ConfluenceProperties.CreatorProperty, page1.creator);
-                                    document.AddPropertyValue(ConfluenceProperties.ModifiedProperty, page1.modified);
-                                    document.AddPropertyValue(ConfluenceProperties.ModifierProperty, page1.modifier);
-                                    document.AddPropertyValue(ConfluenceProperties.HomePageProperty, page1.homePage);
-                                    document.AddPropertyValue(ConfluenceProperties.ItemUrlProperty, page1.url);
-                                    document.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, page1.parentId);
-                                    document.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, page1.space);
+                                    document.AddPropertyValue(ConfluenceProperties.TitleProperty, historyPage.title);
+                                    document.AddPropertyValue(ConfluenceProperties.IdProperty, historyPage.id);
+                                    document.AddPropertyValue(ConfluenceProperties.VersionProperty, historyPage.version);
+                                    document.AddPropertyValue(ConfluenceProperties.CreatedProperty, historyPage.modified);
+                                    document.AddPropertyValue(ConfluenceProperties.CreatorProperty, historyPage.creator);
+                                    document.AddPropertyValue(ConfluenceProperties.ModifiedProperty, historyPage.modified);
+                                    document.AddPropertyValue(ConfluenceProperties.ModifierProperty, historyPage.modifier);
+                                    document.AddPropertyValue(ConfluenceProperties.HomePageProperty, historyPage.homePage);
+                                    document.AddPropertyValue(ConfluenceProperties.ItemUrlProperty, historyPage.url);
+                                    document.AddPropertyValue(ConfluenceProperties.ParentPageIdProperty, historyPage.parentId);
+                                    document.AddPropertyValue(ConfluenceProperties.SpaceKeyProperty, historyPage.space);
                                     if (_customOptions.ExportedWikiPageLibraryList == LibraryType.WikiLibrary)
                                     {
-                                        document.AddPropertyValue(ConfluenceProperties.WikiFieldProperty, sb1.ToString());
+                                        document.AddPropertyValue(ConfluenceProperties.WikiFieldProperty, historyContent.ToString());
                                     }
 
                                     if (_customOptions.ExportedWikiPageLibraryList == LibraryType.ModernPageLibrary)
                                     {
-                                        document.AddPropertyValue(ConfluenceProperties.CanvasContent1, sb1.ToString());
+                                        document.AddPropertyValue(ConfluenceProperties.CanvasContent1, historyContent.ToString());
                                     }
 
                                     if (_customOptions.ExportedWikiPageLibraryList == LibraryType.EnterpriseWikiLibrary)
                                     {
                                         document.AddPropertyValue(ConfluenceProperties.PageLayoutProperty, "EnterpriseWiki.aspx");
-                                        document.AddPropertyValue(ConfluenceProperties.PageContentProperty, sb1.ToString());
+                                        document.AddPropertyValue(ConfluenceProperties.PageContentProperty, historyContent.ToString());
                                     }
 
                                     document.AddPropertyValue(ConfluenceProperties.ItemTypeProperty, ItemType.WikiPage);

@@ -158,9 +158,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                                     {
                                         string regexPattern = @"[@#;\\/[\]|%^&{}'=:?><\s]";
                                         var headerText = HttpUtility.HtmlDecode(anchorTextWithIdAttr.ToLower());
-                                        var attributedValue1 = System.Text.RegularExpressions.Regex.Replace(headerText,regexPattern,"-");
+                                        var dashedHeaderText = System.Text.RegularExpressions.Regex.Replace(headerText,regexPattern,"-");
 
-                                        var attributeValue = System.Text.RegularExpressions.Regex.Replace(attributedValue1, "[-]{2,}", "-");
+                                        var attributeValue = System.Text.RegularExpressions.Regex.Replace(dashedHeaderText, "[-]{2,}", "-");
 
                                         attributeValue = "#" + attributeValue.Trim('-');
 
@@ -169,17 +169,17 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
 
                                         try
                                         {
-                                            var pageTitle1 = System.Text.RegularExpressions.Regex.Replace(pageTitle, "[\\s-+]", string.Empty);
-                                            if (pageTitle1.Length > 256)
-                                                pageTitle1 = pageTitle1.Substring(0, 254);
+                                            var compactPageTitle = System.Text.RegularExpressions.Regex.Replace(pageTitle, "[\\s-+]", string.Empty);
+                                            if (compactPageTitle.Length > 256)
+                                                compactPageTitle = compactPageTitle.Substring(0, 254);
 
-                                            var anchorTextWithIdAttr1 = System.Text.RegularExpressions.Regex.Replace(anchorTextWithIdAttr, "\\s+", string.Empty);
+                                            var compactAnchorText = System.Text.RegularExpressions.Regex.Replace(anchorTextWithIdAttr, "\\s+", string.Empty);
 
-                                            var headerId = hrefVal.Substring(pageTitle1.Length + 1);
+                                            var headerId = hrefVal.Substring(compactPageTitle.Length + 1);
 
-                                            if (headerId.Contains(anchorTextWithIdAttr1) && !headerId.Equals(anchorTextWithIdAttr1, StringComparison.Ordinal)) // For some header id from 'logic of things block'
+                                            if (headerId.Contains(compactAnchorText) && !headerId.Equals(compactAnchorText, StringComparison.Ordinal)) // For some header id from 'logic of things block'
                                             {
-                                                var remainingText = headerId.Substring(anchorTextWithIdAttr1.Length);
+                                                var remainingText = headerId.Substring(compactAnchorText.Length);
                                                 if (!string.IsNullOrEmpty(remainingText))
                                                 {
                                                     remainingText = remainingText.Replace(@".", "-");

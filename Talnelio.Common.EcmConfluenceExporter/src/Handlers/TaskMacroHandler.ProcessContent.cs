@@ -262,11 +262,11 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                     if (count > templength)
                         break;
 
-                    var selnode2 = bodyNode.SelectSingleNode(selxpathuser);
-                    var tempnode = FixUserMacro(selnode2.ParentNode);
+                    var userNode = bodyNode.SelectSingleNode(selxpathuser);
+                    var tempnode = FixUserMacro(userNode.ParentNode);
 
                     if (tempnode != null)
-                        selnode2.ParentNode.ParentNode.ReplaceChild(tempnode, selnode2.ParentNode);
+                        userNode.ParentNode.ParentNode.ReplaceChild(tempnode, userNode.ParentNode);
 
                     templist = bodyNode.SelectNodes(selxpathuser);
 
@@ -324,11 +324,11 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                         if (count > templength)
                             break;
 
-                        var selnode2 = bodyNode.SelectSingleNode(selxpathtime);
-                        var tempnode = FixTimeMacro(selnode2);
+                        var timeNode = bodyNode.SelectSingleNode(selxpathtime);
+                        var tempnode = FixTimeMacro(timeNode);
 
                         if (tempnode != null)
-                            selnode2.ParentNode.ReplaceChild(tempnode, selnode2);
+                            timeNode.ParentNode.ReplaceChild(tempnode, timeNode);
 
                         templist = bodyNode.SelectNodes(selxpathtime);
 

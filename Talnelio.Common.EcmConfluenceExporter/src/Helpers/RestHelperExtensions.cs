@@ -154,8 +154,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Helpers
                 {
                     var key = s.key;
         
-                    var p1 = service.GetWikiPages(key);
-                    pages.AddRange(p1);
+                    var spacePages = service.GetWikiPages(key);
+                    pages.AddRange(spacePages);
                 }
                 catch (Exception)
                 {
