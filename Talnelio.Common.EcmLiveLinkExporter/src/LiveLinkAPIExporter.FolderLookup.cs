@@ -118,7 +118,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                 foreach(var folderValue in _customOptions.AdditionalRootFolders)
                 {
                     var customOption = new List<string>();
-                    var customOption1 = new List<SubFolder>();
+                    var directRootSubFolders = new List<SubFolder>();
 
                     // Any exception during parsing, such as a negative Substring length on "[]" or
                     // "{}", drops that entry silently. It keeps whatever IDs it had already added
@@ -131,9 +131,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                         {
                             var OriginalFolder = getSubStringValue(folderValue,0, firstValueRootindex);
 
-                            var startsFolder1 = getStartWith(OriginalFolder, "[");
-                            var endsFolder1 = getEndWith(OriginalFolder, "]");
-                            if (startsFolder1 && endsFolder1)
+                            var startsWithBracket = getStartWith(OriginalFolder, "[");
+                            var endsWithBracket = getEndWith(OriginalFolder, "]");
+                            if (startsWithBracket && endsWithBracket)
                             {
                                 var folderIds = getSubStringValue(OriginalFolder, 1, OriginalFolder.Length - 2).Split(',');
                                 for (int i = 0; i < folderIds.Length; i++)
@@ -170,13 +170,13 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     // the bracket hint.
                                     if (OriginalFolder.Split(',').Length != 0)
                                     {
-                                        string start1 = "";
-                                        string end1 = "";
-                                        if (!startsFolder1)
-                                            start1 = "[";
-                                        if (!endsFolder1)
-                                            end1 = "]";
-                                        directRootErrorMessage = "Input value must be " + start1 + " " + OriginalFolder + " " + end1 + ", Please verify";
+                                        string missingOpen = "";
+                                        string missingClose = "";
+                                        if (!startsWithBracket)
+                                            missingOpen = "[";
+                                        if (!endsWithBracket)
+                                            missingClose = "]";
+                                        directRootErrorMessage = "Input value must be " + missingOpen + " " + OriginalFolder + " " + missingClose + ", Please verify";
                                         _isDirectRootValid = false;
                                         return new List<string>();
                                     }
@@ -204,8 +204,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 
                             // These check the part after the "/". The single "{name}" form is
                             // accepted when that part is wrapped in braces.
-                            var ckEckingRootValueAlone = getStartWith(nextValue, "{");
-                            var ckEckingRootValueAlone1 = getEndWith(nextValue, "}");
+                            var nextStartsWithBrace = getStartWith(nextValue, "{");
+                            var nextEndsWithBrace = getEndWith(nextValue, "}");
 
                             if (CheckendValueWithRootValue && CheckthestartRootValue)
                             {
@@ -226,10 +226,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     if (getStartWith(originalValue, ","))
                                         originalValue = removeFromValue(originalValue, 1).Trim();
 
-                                    var ckEckingRootValue = getStartWith(originalValue, "{");
-                                    var ckEckingRootValue1 = getEndWith(originalValue, "}");
+                                    var startsWithBrace = getStartWith(originalValue, "{");
+                                    var endsWithBrace = getEndWith(originalValue, "}");
 
-                                    if (ckEckingRootValue && ckEckingRootValue1)
+                                    if (startsWithBrace && endsWithBrace)
                                     {
                                         // The substring length comes from the untrimmed value
                                         // while the start is on the trimmed one. Surrounding
@@ -242,9 +242,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     {
                                         string start = "";
                                         string end = "";
-                                        if (!ckEckingRootValue)
+                                        if (!startsWithBrace)
                                             start = "{";
-                                        if (!ckEckingRootValue1)
+                                        if (!endsWithBrace)
                                             end = "}";
                                         directRootErrorMessage = "Input value must be " + start + " " + originalValue + " " + end + " , Please verify";
                                         _isDirectRootValid = false;
@@ -274,7 +274,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                         var secondValueFolders = getSubStringValue(secondValueData.Trim(), 1, secondValueData.Length - 2);
                                         var list = getListAfterSplit(secondValueFolders);
                                         subFolderModel.subFolders = list;
-                                        customOption1.Add(subFolderModel);
+                                        directRootSubFolders.Add(subFolderModel);
                                     }
                                     else
                                     {
@@ -302,14 +302,14 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                     var subFolderValues = getListAfterSplit(info);
                                     foreach (var value in subFolderValues)
                                     {
-                                        var Subfolder1 = new SubFolder();
-                                        Subfolder1.Name = value;
-                                        customOption1.Add(Subfolder1);
+                                        var plainSubFolder = new SubFolder();
+                                        plainSubFolder.Name = value;
+                                        directRootSubFolders.Add(plainSubFolder);
 
                                     }
                                 }
                             }
-                            else if (ckEckingRootValueAlone && ckEckingRootValueAlone1)
+                            else if (nextStartsWithBrace && nextEndsWithBrace)
                             {
                                 var subFolder = new SubFolder();
                                 var startsFolder = getStartWith(nextValue, "{");
@@ -323,15 +323,15 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                 {
                                     string start = "";
                                     string end = "";
-                                    if (!ckEckingRootValueAlone)
+                                    if (!nextStartsWithBrace)
                                         start = "{";
-                                    if (!ckEckingRootValueAlone1)
+                                    if (!nextEndsWithBrace)
                                         end = "}";
                                     directRootErrorMessage = "Input value must be " + start + " " + nextValue + " " + end + " , Please verify";
                                     _isDirectRootValid = false;
                                     return new List<string>();
                                 }
-                                customOption1.Add(subFolder);
+                                directRootSubFolders.Add(subFolder);
                             }
                             else
                             {
@@ -384,7 +384,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                             // every root ID collected so far for this entry is registered with the
                             // same sub-folder list. A root ID that appears in two entries makes
                             // Dictionary.Add throw out of the finally block.
-                            dictDirectRoots.Add(value.Trim(), customOption1);
+                            dictDirectRoots.Add(value.Trim(), directRootSubFolders);
                         }
                     }
                 }
@@ -449,10 +449,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             {
                 if (!string.IsNullOrEmpty(items[i]))
                 {
-                    var ckEckingRootValue = getStartWith(items[i].Trim(), "{");
-                    var ckEckingRootValue1 = getEndWith(items[i].Trim(), "}");
+                    var startsWithBrace = getStartWith(items[i].Trim(), "{");
+                    var endsWithBrace = getEndWith(items[i].Trim(), "}");
 
-                    if (ckEckingRootValue && ckEckingRootValue1)
+                    if (startsWithBrace && endsWithBrace)
                     {
                         var foldermodel = getSubStringValue(items[i].Trim(), 1, items[i].Trim().Length - 2);
                         customOption.Add(foldermodel.ToLower().Trim());
@@ -461,9 +461,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                     {
                         string start = "";
                         string end = "";
-                        if (!ckEckingRootValue)
+                        if (!startsWithBrace)
                             start = "{";
-                        if (!ckEckingRootValue1)
+                        if (!endsWithBrace)
                             end = "}";
                         directRootErrorMessage = "Input value must be " + start + " " + items[i] + " " + end + " , Please verify";
                         _isDirectRootValid = false;
