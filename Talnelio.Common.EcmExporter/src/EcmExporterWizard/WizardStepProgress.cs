@@ -68,9 +68,7 @@ namespace Talnelio.Common.EcmExporterWizard
         }
         protected override void Initialize()
         {
-            GenericExporter tmp = myExporter;
-            bool newValue = ((ExporterWizard)_manager).AutoDownloadItems;
-            tmp.AutoDownloadItems = newValue;
+            myExporter.AutoDownloadItems = ((ExporterWizard)_manager).AutoDownloadItems;
 
             if (myExporter.SupportsPauseResume)
             {
@@ -245,8 +243,7 @@ namespace Talnelio.Common.EcmExporterWizard
         }
         public override void OnCanceled()
         {
-            GenericExporter tmp = myExporter;
-            if (tmp != null)
+            if (myExporter != null)
             {
                 myExporter.Stop();
                 // Messages are pumped while the stopped export winds down, so the form keeps
