@@ -140,9 +140,9 @@ namespace Talnelio.Common.EcmERoomExporter
                 entities[roomOwnersGroup.Id] = ERoomRoles.RoleCoordinator.Mask;
                 isGroup[roomOwnersGroup.Id] = true;
 
-                var list = eResource.GetAccessList(38, ERUAccessMode.eERUAM_ADD);
+                var addMembers = eResource.GetAccessList(38, ERUAccessMode.eERUAM_ADD);
 
-                foreach (IERUMember member in list)
+                foreach (IERUMember member in addMembers)
                 {
                     try
                     {
@@ -177,7 +177,7 @@ namespace Talnelio.Common.EcmERoomExporter
                         NAR(member);
                     }
                 }
-                NAR(list);
+                NAR(addMembers);
             }
 
             // Private and custom read scopes OR the coordinator mask into the owners group so an
@@ -220,9 +220,9 @@ namespace Talnelio.Common.EcmERoomExporter
 
                 isGroup[roomOwnersGroup.Id] = true;
 
-                var list = eResource.GetAccessList(38, ERUAccessMode.eERUAM_READ);
+                var readMembers = eResource.GetAccessList(38, ERUAccessMode.eERUAM_READ);
 
-                foreach (IERUMember member in list)
+                foreach (IERUMember member in readMembers)
                 {
                     try
                     {
@@ -261,7 +261,7 @@ namespace Talnelio.Common.EcmERoomExporter
                         NAR(member);
                     }
                 }
-                NAR(list);
+                NAR(readMembers);
             }
 
             var acl = new AccessControlList();

@@ -175,13 +175,13 @@ namespace Talnelio.Common.EcmERoomExporter
                             else
                             {
                                 var values = new System.Collections.Generic.List<string>();
-                                var array = ((Array)cell.Content);
+                                var keywordArray = ((Array)cell.Content);
                                 // Multi-value keyword contents are read from 1 through Length, so
                                 // the array is taken as one-based; a zero-based array of the same
                                 // length would skip index 0 and fail at Length.
-                                for (int i = 1; i <= array.Length; i++)
+                                for (int i = 1; i <= keywordArray.Length; i++)
                                 {
-                                    var value = array.GetValue(i);
+                                    var value = keywordArray.GetValue(i);
                                     if (value != null)
                                     {
                                         values.Add(value.ToString().Trim());
