@@ -162,7 +162,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 					status = _llsessionImpers.AttrGetValues(catAttrs, attributeName, 0, null, values);
 					CheckStatusResult(status);
 
-					if (attr.TypeId == -18)
+					if (attr.TypeId == (int)ATTR_TYPES.ATTR_TYPE_SET)
 					{
 						LLValueEnumeration magicEnum = attributeInfo.toValue("Children").enumerateValues();
 
@@ -393,7 +393,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 								//Set choices list dynamically :
 								// - check if property type is Choice or State one
 								int lastIndex = itemCategoryPropertySet.Properties.Length - 1;
-								if ((itemCategoryPropertySet.Properties[lastIndex] as LiveLinkAttribute).TypeId != 10013)
+								if ((itemCategoryPropertySet.Properties[lastIndex] as LiveLinkAttribute).TypeId != (int)ATTR_TYPES.ATTR_TYPE_TABLE_KEY_LOOKUP)
 								{
 									if (itemCategoryPropertySet.Properties[lastIndex].PropertyType == PropertyType.Choice ||
 										itemCategoryPropertySet.Properties[lastIndex].PropertyType == PropertyType.State)

@@ -51,7 +51,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                 }
                                 // TypeId 14 values are held either as a single int or as an
                                 // ArrayList of ints.
-                                if (liveLinkAttribute.TypeId == 14)
+                                if (liveLinkAttribute.TypeId == (int)ATTR_TYPES.ATTR_TYPE_USER)
                                 {
                                     if (liveLinkAttribute.PropertyType == PropertyType.FloatingPoint)
                                     {
@@ -94,7 +94,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                                         SetItemPropertyValue(ecmItem, property, sb.ToString().TrimEnd(new[] { ';', ' ' }));
                                     }
                                 }
-                                else if (liveLinkAttribute.TypeId == 10013)
+                                else if (liveLinkAttribute.TypeId == (int)ATTR_TYPES.ATTR_TYPE_TABLE_KEY_LOOKUP)
                                 {
                                     var val = attributeValues[liveLinkAttribute.Id];
                                     // Server values missing from the choice list are added first,
