@@ -760,10 +760,10 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 			StringBuilder url = new StringBuilder();
 
 			url.Append(_basicUrl);
-               if (objectId == 2000.ToString())
+               if (objectId == ((int)LiveLinkRoot.RootId).ToString())
 				{
 					url.Append("/fetch/");
-					url.Append(2000);
+					url.Append((int)LiveLinkRoot.RootId);
 					url.Append("/customview.html?func=ll&objId=");
 					url.Append(objectId);
 				}
