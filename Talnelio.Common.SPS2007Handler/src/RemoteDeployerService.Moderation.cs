@@ -28,6 +28,7 @@ namespace Talnelio.Common.SPS2007Handler
 			SPWeb web = null;
 			string Url = item.Url;
 			string ModerationInfo = string.Empty;
+			var userMadeAdmin = false;
 			try
 			{
 				SPWeb webGroup = item.Web;
@@ -47,7 +48,6 @@ namespace Talnelio.Common.SPS2007Handler
 				if (author == null)
 					author = SharePointHelper.GetUserFromIdString(webGroup, item[SPBuiltInFieldId.Author]);
 
-				var userMadeAdmin = false;
 				if (item.File != null && item.File.CheckOutStatus != SPFile.SPCheckOutStatus.None)
 				{
 					LogHelper.LogMessage("Check in item");
@@ -201,17 +201,6 @@ namespace Talnelio.Common.SPS2007Handler
 					LogHelper.LogLevelMessage(LogLevel.Debug, "->set file:{0}@{1}  to {2}", item[SPBuiltInFieldId.Modified], item[SPBuiltInFieldId.Author], item.Level);
 				}
 
-				if (userMadeAdmin)
-				{
-					SPUser authorUser = author as SPUser;
-					if (authorUser != null)
-					{
-						LogHelper.LogMessage("Removing site admin rights of user {0}", authorUser.LoginName);
-						authorUser.IsSiteAdmin = false;
-						authorUser.Update();
-					}
-				}
-
 				if (item.File != null)
 				{ ModerationInfo = item.File.UIVersionLabel; }
 				else
@@ -228,6 +217,16 @@ namespace Talnelio.Common.SPS2007Handler
 				{
 					web.Site.Dispose();
 					web.Dispose();
+				}
+				if (userMadeAdmin)
+				{
+					SPUser authorUser = author as SPUser;
+					if (authorUser != null)
+					{
+						LogHelper.LogMessage("Removing site admin rights of user {0}", authorUser.LoginName);
+						authorUser.IsSiteAdmin = false;
+						authorUser.Update();
+					}
 				}
 			}
 			return ModerationInfo;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -153,6 +154,27 @@ namespace Deployer.Tests
             Assert.Equal(2, excluded.Count);
             Assert.Equal(news.ID.ToString(), excluded[news.ServerRelativeUrl]);
             Assert.Equal(archive.ID.ToString(), excluded[archive.ServerRelativeUrl]);
+        }
+
+        [Fact]
+        public void RejectingAnItemTakesBackTheEditorsSiteAdminRight_AlsoWhenTheUpdateFails()
+        {
+            // The editor lacks approve rights, so reapplying the rejection makes him site admin for a
+            // while; the stand-in's items have no internal update, so the update after it throws.
+            SPWebApplication app = SPFarm.Local.WebApplications.First();
+            SPWeb web = app.Sites.Add("/sites/moderation", "Moderation", "", 1033, "STS#0", "CONTOSO\\owner", "Owner", "owner@contoso.example").RootWeb;
+            SPUser editor = web.EnsureUser("CONTOSO\\writer");
+            SPList list = web.Lists[web.Lists.Add("Notes", "", SPListTemplateType.GenericList)];
+            list.EnableModeration = true;
+            SPListItem item = list.AddItem();
+            item["Title"] = "Draft";
+            item["_HasCopyDestinations"] = false;
+            item.Update();
+            item.ModerationInformation = new SPModerationInformation { Status = SPModerationStatusType.Denied };
+            var properties = new Dictionary<string, object> { { "_ModerationComments", "Incomplete" } };
+
+            Assert.ThrowsAny<Exception>(() => new RemoteDeployerService().SetListItemProperties(item, null, null, null, editor.LoginName, properties, false, false));
+            Assert.False(editor.IsSiteAdmin);
         }
 
         [Fact]
