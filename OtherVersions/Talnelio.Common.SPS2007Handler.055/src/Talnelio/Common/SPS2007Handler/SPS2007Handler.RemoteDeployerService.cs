@@ -17,6 +17,7 @@ namespace Talnelio.Common.SPS2007Handler {
     private string ApplyModerationStatus(SPListItem item, bool forceCheckIn, TSPModerationStatusType status, string comment, DateTime? createdDate, SPPrincipal createdBy) {
       SPWeb childWeb = null;
       string url = item.Url;
+      bool restoreSiteAdmin = false;
       try {
 
         SPWeb web = item.Web;
@@ -35,8 +36,6 @@ namespace Talnelio.Common.SPS2007Handler {
 
           if (createdBy == null)
             createdBy = SharePointUtils.GetUserFromLookupValue(web, item[BuiltInInternalFieldNames.Author]);
-
-          bool restoreSiteAdmin = false;
 
           //if file is checked out, check it back in
           if (item.File != null && item.File.CheckOutStatus != SPFile.SPCheckOutStatus.None) {
@@ -97,7 +96,7 @@ namespace Talnelio.Common.SPS2007Handler {
                 // Other statuses, such as Pending or Denied, are set through a web opened as the
                 // original author, so the change is recorded under that user. If the user lacks
                 // edit and approve rights, they are made site admin for now and restoreSiteAdmin
-                // reverts it further down.
+                // reverts it in the finally block.
                 if (createdBy is SPUser) {
                   SPUser createdByUser = createdBy as SPUser;
                   SPListItem itemNonUser = item;
@@ -212,17 +211,6 @@ namespace Talnelio.Common.SPS2007Handler {
             LogHelper.WriteLevelLog(LogLevel.Debug, "Done publishing item created on [{0}] by [{1}] level : {2}", item[BuiltInInternalFieldNames.Created], item[BuiltInInternalFieldNames.Author], item.Level);
           }
 
-          // The admin flag is reverted only on this path; an exception thrown before here leaves
-          // the user as site admin.
-          if (restoreSiteAdmin) {
-            if (createdBy is SPUser) {
-              SPUser user = createdBy as SPUser;
-              LogHelper.WriteInfoLog("Revert back Site Admin to false in User:{0}", user.LoginName);
-              user.IsSiteAdmin = false;
-              user.Update();
-            }
-          }
-
           if (item.File != null) {
             toReturn = item.File.UIVersionLabel;
           } else {
@@ -239,6 +227,15 @@ namespace Talnelio.Common.SPS2007Handler {
         if (childWeb != null) {
           childWeb.Site.Dispose();
           childWeb.Dispose();
+        }
+        // The admin flag is reverted on every path, also when an exception was thrown.
+        if (restoreSiteAdmin) {
+          if (createdBy is SPUser) {
+            SPUser user = createdBy as SPUser;
+            LogHelper.WriteInfoLog("Revert back Site Admin to false in User:{0}", user.LoginName);
+            user.IsSiteAdmin = false;
+            user.Update();
+          }
         }
       }
     }
