@@ -21,6 +21,7 @@ namespace Talnelio.Common.SPS2007Handler
             SPWeb elevatedWeb = null;
             string version = null;
             string targetWebUrl = targetItem.Url;
+            var siteAdminGranted = false;
 
             try
             {
@@ -45,8 +46,6 @@ namespace Talnelio.Common.SPS2007Handler
                 // and these captured values are written back afterwards.
                 if (!modifiedTime.HasValue) modifiedTime = (DateTime)targetItem[SPBuiltInFieldId.Modified];
                 if (modifier == null) modifier = SharePointHelper.GetUserByLookupValue(targetWeb, targetItem[SPBuiltInFieldId.Editor]);
-
-                var siteAdminGranted = false;
 
                 // Check-In the item first
                 if (targetItem.File != null && targetItem.File.CheckOutStatus != SPFile.SPCheckOutStatus.None)
@@ -249,21 +248,6 @@ namespace Talnelio.Common.SPS2007Handler
                         targetItem.Level);
                 }
 
-                // The site admin right granted above is taken back only on this path. If an
-                // exception is thrown before here, the user stays a site admin.
-                if (siteAdminGranted)
-                {
-                    if (modifier as SPUser != null)
-                    {
-                        var user = modifier as SPUser;
-
-                        LogHelper.LogInfo("Demoted SiteAdmin back to regular user '{0}'", user.LoginName);
-                        user.IsSiteAdmin = false;
-
-                        user.Update();
-                    }
-                }
-
                 if (targetItem.File != null)
                     version = targetItem.File.UIVersionLabel;
                 else
@@ -282,6 +266,21 @@ namespace Talnelio.Common.SPS2007Handler
                     // disposed.
                     elevatedWeb.Site.Dispose();
                     elevatedWeb.Dispose();
+                }
+
+                // The site admin right granted above is taken back on every path, also when an
+                // exception was thrown.
+                if (siteAdminGranted)
+                {
+                    if (modifier as SPUser != null)
+                    {
+                        var user = modifier as SPUser;
+
+                        LogHelper.LogInfo("Demoted SiteAdmin back to regular user '{0}'", user.LoginName);
+                        user.IsSiteAdmin = false;
+
+                        user.Update();
+                    }
                 }
             }
 
