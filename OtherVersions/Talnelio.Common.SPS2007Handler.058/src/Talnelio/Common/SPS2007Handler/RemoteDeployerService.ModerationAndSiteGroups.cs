@@ -23,6 +23,7 @@ namespace Talnelio.Common.SPS2007Handler
         {
             SPWeb web = null;
             string url = item.Url;
+            bool adminAjusted = false;
             try
             {
                 SPWeb itemWeb = item.Web;
@@ -52,7 +53,6 @@ namespace Talnelio.Common.SPS2007Handler
                 if (createdBy == null)
                     createdBy = DeployerHelpers.ResolveUserFromLookup(itemWeb, item[ResourceStrings.zm(7432)]);
 
-                bool adminAjusted = false;
                 // A checked-out file is checked in first, as a major version when publishing and a
                 // minor one otherwise, so the later update applies to a committed version.
                 if (item.File != null && item.File.CheckOutStatus != SPFile.SPCheckOutStatus.None)
@@ -123,7 +123,7 @@ namespace Talnelio.Common.SPS2007Handler
                                 {
                                     // An author who lacks edit and approve rights is made site
                                     // admin for the duration of the update; adminAjusted records
-                                    // this so the right is withdrawn further down.
+                                    // this so the right is withdrawn in the finally block.
                                     if (!itemWeb.DoesUserHavePermissions(author.LoginName, SPBasePermissions.EditListItems | SPBasePermissions.ApproveItems))
                                     {
                                         if (!author.IsSiteAdmin)
@@ -212,15 +212,6 @@ namespace Talnelio.Common.SPS2007Handler
                     LogHelper.LogWithLevel(LogLevel.Debug, ResourceStrings.zm(21227), item[ResourceStrings.zm(7903)], item[ResourceStrings.zm(7432)], item.Level);
                 }
 
-                // Removes the temporary site-admin right granted above; it is only reached after a
-                // successful update, since an exception skips this step.
-                if (adminAjusted && createdBy is SPUser)
-                {
-                    SPUser author = createdBy as SPUser;
-                    LogHelper.LogInfo(ResourceStrings.zm(21143), author.LoginName);
-                    author.IsSiteAdmin = false; author.Update();
-                }
-
                 if (item.File != null) return item.File.UIVersionLabel;
                 else return item[ResourceStrings.zm(21076)] as string;
             }
@@ -234,6 +225,15 @@ namespace Talnelio.Common.SPS2007Handler
                 // The web opened as the author owns its own site object, so both are disposed
                 // here.
                 if (web != null) { web.Site.Dispose(); web.Dispose(); }
+
+                // Removes the temporary site-admin right granted above, also when an exception
+                // was thrown.
+                if (adminAjusted && createdBy is SPUser)
+                {
+                    SPUser author = createdBy as SPUser;
+                    LogHelper.LogInfo(ResourceStrings.zm(21143), author.LoginName);
+                    author.IsSiteAdmin = false; author.Update();
+                }
             }
         }
 
