@@ -17,8 +17,8 @@ namespace Talnelio.Common.SPS2007Handler
 	public partial class RemoteDeployerService : IRemoteDeployer, IRedirectorServiceProxy, IDisposable
 	{
 		/// <summary>
-		/// Get a file from remote exe's working folder.</summary>
-		/// <param name="remoteFileName">exe's relative path to requested file.</param>
+		/// Get a file from the Resources folder of the web server extensions location.</summary>
+		/// <param name="remoteFileName">full or Resources-relative path to requested file.</param>
 		/// <returns>file as byte array</returns>
 		[OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
 		public byte[] GetRemoteFile(string remoteFileName)
@@ -28,7 +28,7 @@ namespace Talnelio.Common.SPS2007Handler
 			// fault.
 			try
 			{
-			 return CompressorHelper.CompressFile(GetPathInWorkingFolder(remoteFileName));
+			 return CompressorHelper.CompressFile(GetPathInResourcesFolder(remoteFileName));
 			}
 			catch (Exception ex)
 			{
@@ -38,13 +38,14 @@ namespace Talnelio.Common.SPS2007Handler
 		}
 
 		/// <summary>
-		/// Resolves a caller-supplied relative path against the process working directory and
-		/// rejects anything that lands outside it, such as "..\x" or an absolute path, which
-		/// Path.Combine would otherwise let replace the base.
+		/// Resolves a caller-supplied path against the Resources folder of the web server
+		/// extensions location, where the client's resource reader lists the *.resx files, and
+		/// rejects anything that lands outside it, such as "..\x" or an absolute path elsewhere,
+		/// which Path.Combine would otherwise let replace the base.
 		/// </summary>
-		private static string GetPathInWorkingFolder(string relativePath)
+		private string GetPathInResourcesFolder(string relativePath)
 		{
-			string baseFolder = Path.GetFullPath(Environment.CurrentDirectory);
+			string baseFolder = Path.GetFullPath(Path.Combine(GetWebServerExtensionLocation(), "Resources"));
 			// The base must end in a separator before the prefix test, otherwise a sibling folder
 			// like "C:\app2\f" would pass a check against "C:\app".
 			if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
@@ -55,7 +56,7 @@ namespace Talnelio.Common.SPS2007Handler
 			string fullPath = Path.GetFullPath(Path.Combine(baseFolder, relativePath));
 			// The comparison ignores case because Windows paths are case-insensitive.
 			if (!fullPath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase))
-				throw new UnauthorizedAccessException("Requested file is outside the working folder.");
+				throw new UnauthorizedAccessException("Requested file is outside the Resources folder.");
 
 			return fullPath;
 		}

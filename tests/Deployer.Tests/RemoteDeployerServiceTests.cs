@@ -178,6 +178,22 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AResourceFileOfTheServerIsSentCompressed()
+        {
+            // ResourceReader asks for each *.resx under the server's web server extensions folder
+            // \Resources by the full path the server's directory listing gives.
+            IRemoteDeployer client = _host.Client();
+            string folder = Path.Combine(client.GetWebServerExtensionLocation(), "Resources");
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, "core.resx");
+            File.WriteAllText(file, "<root><data name=\"Title\"><value>Übersicht</value></data></root>");
+
+            byte[] compressed = client.GetRemoteFile(client.GetRemoteDirectoryFiles(folder, "*.resx").Single());
+
+            Assert.Equal(File.ReadAllBytes(file), Talnelio.Common.CompressorHelper.Decompress(compressed));
+        }
+
+        [Fact]
         public void AnUnmappedNavigationUrlComesBackWhole()
         {
             // No link is registered, so each url comes back as it was given, with or without '#'.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Globalization;
+using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using System.Xml;
@@ -17,7 +18,13 @@ namespace Talnelio.Common.SPS2007Handler
  {
  try
  {
- return CompressorHelper.CompressFile (remoteFileName);
+ // Only files inside the Resources folder of the web server extensions location are sent,
+ // where the client's resource reader lists the *.resx files it asks for.
+ var folder = Path.GetFullPath (Path.Combine (GetWebServerExtensionLocation (), "Resources")) + Path.DirectorySeparatorChar;
+ var path = Path.GetFullPath (Path.Combine (folder, remoteFileName));
+ if (!path.StartsWith (folder, StringComparison.OrdinalIgnoreCase))
+ throw new UnauthorizedAccessException ("Requested file is outside the Resources folder.");
+ return CompressorHelper.CompressFile (path);
  }
  catch (Exception e)
  {

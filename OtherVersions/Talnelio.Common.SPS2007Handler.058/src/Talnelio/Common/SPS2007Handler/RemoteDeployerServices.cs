@@ -31,7 +31,13 @@ namespace Talnelio.Common.SPS2007Handler
         {
             try
             {
-                return CompressorHelper.CompressFile(remoteFileName);
+                // Only files inside the Resources folder of the web server extensions location are
+                // sent, where the client's resource reader lists the *.resx files it asks for.
+                string folder = System.IO.Path.GetFullPath(System.IO.Path.Combine(GetWebServerExtensionLocation(), "Resources")) + System.IO.Path.DirectorySeparatorChar;
+                string path = System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, remoteFileName));
+                if (!path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                    throw new UnauthorizedAccessException("Requested file is outside the Resources folder.");
+                return CompressorHelper.CompressFile(path);
             }
             catch (Exception ex)
             {
