@@ -834,20 +834,17 @@ namespace Talnelio.Common.SPS2007Handler
 
             try
             {
-                SPSecurity.RunWithElevatedPrivileges(
-
-                delegate ()
+                // Read as the calling user, not elevated, so that only a template file the caller
+                // may open is sent, as the client's own download with its credentials does.
+                using (SPSite tmplSite = new SPSite(templateUrl))
                 {
-                    using (SPSite tmplSite = new SPSite(templateUrl))
+                    using (SPWeb tmplWeb = tmplSite.OpenWeb())
                     {
-                        using (SPWeb tmplWeb = tmplSite.OpenWeb())
-                        {
-                            SPFile file = tmplWeb.GetFile(templateUrl);
+                        SPFile file = tmplWeb.GetFile(templateUrl);
 
-                            retVal = new MemoryStream(file.OpenBinary());
-                        }
+                        retVal = new MemoryStream(file.OpenBinary());
                     }
-                });
+                }
                 return retVal;
             }
             catch (Exception e)
