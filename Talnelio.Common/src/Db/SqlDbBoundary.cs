@@ -140,6 +140,16 @@ namespace Talnelio.Common.Db
             }
         }
 
+        /// <summary>
+        /// Quotes a value by the connection string rules, so a separator or delimiter in it stays
+        /// part of the value; a value without one is returned unchanged.
+        /// </summary>
+        private static string QuoteValue(string value) {
+            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(builder, "v", value);
+            return builder.ToString(2, builder.Length - 2);
+        }
+
         private bool OpenSqlConnection(string connectionString) {
             try {
                 // The probe runs on a helper thread with the boundary's credential; any exception
@@ -229,7 +239,7 @@ namespace Talnelio.Common.Db
                     Log.WriteLine(LogLevel.High, this, df.bxy(103269), HidePassword(connectionString));
                 if (!opened)
                 {
-                    var uspwd = string.Format(df.bxy(103221), user, password);
+                    var uspwd = string.Format(df.bxy(103221), user, QuoteValue(password));
                     connectionString = connection_tmpl + uspwd;
                     if (OpenSqlConnection(connectionString))
                         opened = true;
@@ -238,7 +248,7 @@ namespace Talnelio.Common.Db
                 }
                 if (!opened)
                 {
-                    var uspwd = string.Format(df.bxy(103212), user, password);
+                    var uspwd = string.Format(df.bxy(103212), user, QuoteValue(password));
                     connectionString = connection_tmpl + uspwd;
                     if (OpenSqlConnection(connectionString))
                         opened = true;
