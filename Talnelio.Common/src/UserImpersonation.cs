@@ -173,7 +173,7 @@ namespace Talnelio.Common
                 else
                 {
 
-                    // With "@" the first part is used as domain and the second as name; otherwise
+                    // With "@" the first part is used as name and the second as domain; otherwise
                     // the order is reversed, e.g. "dom\\bob" gives domain "dom", name "bob" when
                     // split on a backslash.
                     string[] parts = userLoginName.Split(StringSplits.UsernameParts, StringSplitOptions.RemoveEmptyEntries);
@@ -184,13 +184,13 @@ namespace Talnelio.Common
                         string domain, name;
                         if (userLoginName.Contains(@"@"))
                         {
-                            domain = parts[0];
-                            name = parts[1];
+                            domain = parts[1];
+                            name = parts[0];
                         }
                         else
                         {
-                            domain = parts[1];
-                            name = parts[0];
+                            domain = parts[0];
+                            name = parts[1];
                         }
 
                         netCred = new NetworkCredential(name, password == null ? "" : password, domain);

@@ -342,6 +342,19 @@ namespace Deployer.Tests
             Assert.True(passes(ConditionOperator.EQ, "Q3 Report"));
         }
 
+        // 018 UserImpersonation: a login name splits into the domain and the user it names, in
+        // either form.
+        [Fact]
+        public void LoginNameGivesItsDomainAndUserInBothForms()
+        {
+            var backslash = UserImpersonation.CreateCredential(@"CORP\bob", "pw");
+            Assert.Equal("CORP", backslash.Domain);
+            Assert.Equal("bob", backslash.UserName);
+            var at = UserImpersonation.CreateCredential("bob@corp.example", "pw");
+            Assert.Equal("corp.example", at.Domain);
+            Assert.Equal("bob", at.UserName);
+        }
+
         [Fact]
         public void SecurityEntitiesAreWrittenWithTheirMemberReferences()
         {
