@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
 using Talnelio.Common;
+using Talnelio.Common.Db.SqlOM;
 using Talnelio.Common.EcmExporter;
 using Talnelio.Common.ExecutionReport;
 using Talnelio.Common.RuleEngine;
@@ -353,6 +354,16 @@ namespace Deployer.Tests
             var at = UserImpersonation.CreateCredential("bob@corp.example", "pw");
             Assert.Equal("corp.example", at.Domain);
             Assert.Equal("bob", at.UserName);
+        }
+
+        // 018 SqlOM: a condition on a null value renders the same text each time and keeps the
+        // operator it was given.
+        [Fact]
+        public void ConditionOnANullValueRendersTheSameTextEachTime()
+        {
+            var condition = new SqlSimpleCondition(new SqlFunctionExpression("Title"), "<>", null);
+            Assert.Equal(condition.ToString(), condition.ToString());
+            Assert.Equal("<>", condition.ConditionOperator);
         }
 
         [Fact]

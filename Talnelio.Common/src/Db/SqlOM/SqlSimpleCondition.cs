@@ -27,17 +27,18 @@ namespace Talnelio.Common.Db.SqlOM
         {
             StringBuilder sb = new StringBuilder();
             bool convertToNull = false;
-            // A null or DBNull right-hand side always replaces the operator, so the instance
-            // changes on the first call and later calls render the same way.
+            string conditionOperator = ConditionOperator;
+            // A null or DBNull right-hand side replaces the operator in the text only, so the
+            // instance is left as it is and every call renders the same way.
             if (RightHandSide == null || RightHandSide is DBNull)
             {
                 // Only one specific operator paired with a null value makes the result wrapped in
                 // the extra prefix and suffix.
                 if (ConditionOperator == df.bxy(104282))
                     convertToNull = true;
-                ConditionOperator = df.bxy(104263);
+                conditionOperator = df.bxy(104263);
             }
-            sb.Append(LeftHandSide.ToString()).Append(' ').Append(ConditionOperator);
+            sb.Append(LeftHandSide.ToString()).Append(' ').Append(conditionOperator);
             sb.Append(' ').Append(SqlExpression.SqlEncodeValue(RightHandSide));
             return (convertToNull) ? df.bxy(104256) + sb + df.bxy(104445) : sb.ToString();
         }
