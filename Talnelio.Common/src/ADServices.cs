@@ -1251,29 +1251,6 @@ namespace Talnelio.Common
 
                 string rootSearchForEachGroupLookup = domainEntry.Properties[@"distinguishedName"].Value.ToString().ToUpper();
 
-                if (useCache)
-                {
-                    // The cache is looked up under the upper-cased distinguishedName of the entry.
-                    // WriteToCache further down stores under the NetBIOS or ldapServiceName form
-                    // when one is found, so the two keys only coincide when neither lookup
-                    // succeeds.
-                    allRecords = GetFromCache(rootSearchForEachGroupLookup);
-
-                    // An empty cache is treated like a missing one, so a domain that once returned
-                    // no entries is queried again on every call.
-                    if (allRecords != null && allRecords.Count > 0)
-                    {
-                        return allRecords.ToArray();
-                    }
-
-                    // GetFromCache returns null when reading fails. It is replaced by an empty
-                    // list so the Add calls below have a target.
-                    if (allRecords == null)
-                    {
-                        allRecords = new List<IADSecurityEntity>(0);
-                    }
-                }
-
                 string dns = GetNETBIOSDomainNameLDAP(defaultNamingContext);
 
                 if (dns != null)
@@ -1292,6 +1269,28 @@ namespace Talnelio.Common
                     catch (Exception exc)
                     {
                         Log.WriteLine(LogLevel.Debug, LogFlowName, "Cannot get property from RootDSE on: {0}, {1}", domainEntry.Path, exc);
+                    }
+                }
+
+                if (useCache)
+                {
+                    // The cache is looked up under the same domain label that WriteToCache further
+                    // down stores under: the NetBIOS name, else ldapServiceName, else the
+                    // upper-cased distinguishedName.
+                    allRecords = GetFromCache(rootSearchForEachGroupLookup);
+
+                    // An empty cache is treated like a missing one, so a domain that once returned
+                    // no entries is queried again on every call.
+                    if (allRecords != null && allRecords.Count > 0)
+                    {
+                        return allRecords.ToArray();
+                    }
+
+                    // GetFromCache returns null when reading fails. It is replaced by an empty
+                    // list so the Add calls below have a target.
+                    if (allRecords == null)
+                    {
+                        allRecords = new List<IADSecurityEntity>(0);
                     }
                 }
 
