@@ -415,5 +415,33 @@ namespace Deployer.Tests
                 Assert.Equal(text, report.Entries.Single().Description);
             }
         }
+
+        // 018 execution report form: the pause button logs what it does, a Pause entry when it
+        // pauses and a Resume entry when it resumes.
+        [Fact]
+        public void PauseButtonLogsPauseThenResume()
+        {
+            var report = new ExecutionReport();
+            bool paused = ExecutionReportForm.Paused;
+            ExecutionReportForm.Paused = false;
+            try
+            {
+                using (var form = new ExecutionReportForm("Report", "", report))
+                {
+                    form.Show();
+                    var button = form.Controls.OfType<Button>().Single(b => b.Name == "_btnPauseResume");
+                    button.PerformClick();
+                    Assert.True(ExecutionReportForm.Paused);
+                    Assert.Equal(ExecutionReportEntryType.Pause, report.Entries.Last().EntryType);
+                    button.PerformClick();
+                    Assert.False(ExecutionReportForm.Paused);
+                    Assert.Equal(ExecutionReportEntryType.Resume, report.Entries.Last().EntryType);
+                }
+            }
+            finally
+            {
+                ExecutionReportForm.Paused = paused;
+            }
+        }
     }
 }

@@ -210,7 +210,7 @@ namespace Talnelio.Common.ExecutionReport
                 if (Paused)
                 {
                     _btnPauseResume.Text = Resources.UIStrings.ExecutionReport_PauseBtn;
-                    this._executionReport.AddEntry(ExecutionReportEntryType.Pause, "The process has paused");
+                    this._executionReport.AddEntry(ExecutionReportEntryType.Resume, "The process has resumed ");
                     Paused = false;
                     _btnPauseResumeClickInProcess = true;
                     var handler = pauseAndResumeEvent;
@@ -222,7 +222,7 @@ namespace Talnelio.Common.ExecutionReport
                     return;
                 }
                 _btnPauseResume.Text = Resources.UIStrings.ExecutionReport_ResumeBtn;
-                this._executionReport.AddEntry(ExecutionReportEntryType.Resume, "The process has resumed ");
+                this._executionReport.AddEntry(ExecutionReportEntryType.Pause, "The process has paused");
                 Paused = true;
                 _btnPauseResumeClickInProcess = true;
                 var resume = pauseAndResumeEvent;
