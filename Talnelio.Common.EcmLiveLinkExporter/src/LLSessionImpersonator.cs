@@ -1744,8 +1744,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
             if (UseHttpTunneling)
             {
                 LLValue opt = new LLValue().setAssoc();
-                // Tunneling is always set up over plain HTTP here.
-                opt.add("HTTPS", 0); // HTTP = 0, HTTPS = 1
+                // Tunneling goes over HTTPS when the CGI URL the user gave starts with https://.
+                opt.add("HTTPS", LivelinkCGI.Trim().StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? 1 : 0); // HTTP = 0, HTTPS = 1
                 opt.add("LivelinkCGI", LivelinkCGI);
                 opt.add("HTTPUserName", HttpUserName);
                 opt.add("HTTPPassword", HttpPassword);
