@@ -153,6 +153,35 @@ namespace Deployer.Tests
             }
         }
 
+        // Tools > Options, Migration API, with a private account stored: "Encrypt Migration Package" ticked and
+        // saved without testing the unchanged account again is stored.
+        [Fact]
+        public void TheMigrationApiPageSavesTheEncryptionOfTheStoredPrivateAccount()
+        {
+            string type = Options.OptionMigrationApi_AzureStorageType, name = Options.OptionMigrationApi_AzureAccountName, key = Options.OptionMigrationApi_AzureAccountKey;
+            bool encryption = Options.OptionMigrationApi_PackageEncryption;
+            Options.OptionMigrationApi_AzureStorageType = MigrationAPIStorageType.Private.ToString();
+            Options.OptionMigrationApi_AzureAccountName = "account";
+            Options.OptionMigrationApi_AzureAccountKey = "a2V5";
+            Options.OptionMigrationApi_PackageEncryption = false;
+            try
+            {
+                using (var page = new Talnelio.DE2.OptionPanels.MigrationAPIPanel())
+                {
+                    ((CheckBox)page.Controls.Find("checkBox1", true).Single()).Checked = true;
+                    Assert.True(page.SaveSettings());
+                }
+                Assert.True(Options.OptionMigrationApi_PackageEncryption);
+            }
+            finally
+            {
+                Options.OptionMigrationApi_AzureStorageType = type;
+                Options.OptionMigrationApi_AzureAccountName = name;
+                Options.OptionMigrationApi_AzureAccountKey = key;
+                Options.OptionMigrationApi_PackageEncryption = encryption;
+            }
+        }
+
         [Fact]
         public void TheScreensThatReadTheirResourcesOpen()
         {

@@ -56,16 +56,24 @@ namespace Talnelio.DE2.OptionPanels
             if (this.radioButtonPrivateAzure.Checked)
             {
                 // A private account is stored only when the label reads "Connected", which only
-                // btnTestConnection_Click sets and any edit to name or key clears; otherwise this
-                // branch saves nothing, not even the storage type, yet still returns true.
-                if (this.lblConnectionStatus.Text == "Connected")
+                // btnTestConnection_Click sets and any edit to name or key clears, or when it is the
+                // private account already stored; otherwise nothing is saved and the page reports it.
+                if (this.lblConnectionStatus.Text == "Connected"
+                    || (Options.OptionMigrationApi_AzureStorageType == MigrationAPIStorageType.Private.ToString()
+                        && this.textBoxAccountName.Text == Options.OptionMigrationApi_AzureAccountName
+                        && this.tbAccountKey.Text == Options.OptionMigrationApi_AzureAccountKey))
                 {
                     Options.OptionMigrationApi_AzureAccountName = this.textBoxAccountName.Text;
                     Options.OptionMigrationApi_AzureAccountKey = this.tbAccountKey.Text;
                     Options.OptionMigrationApi_PackageEncryption = this.checkBox1.Checked;
 
                     Options.OptionMigrationApi_AzureStorageType = MigrationAPIStorageType.Private.ToString(); 
-                }                
+                }
+                else
+                {
+                    MessageBoxManager.Instance.Show(this, "Test the connection before saving the Migration API setting.", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    return false;
+                }
             }
             else
             {
