@@ -44,9 +44,10 @@ namespace Talnelio.Common.SPOMigration.DataStore.Reader
                         // A queue with another body type or no message fails here and is skipped
                         // by the inner catch.
                         queue.Formatter = new XmlMessageFormatter(new[] { typeof(MigrationPackage) });
-                        // Grants the current user full control on every queue scanned, not only on
-                        // the queues that match.
-                        queue.SetPermissions(Environment.UserName, MessageQueueAccessRights.FullControl, AccessControlEntryType.Set);
+                        // Grants the current user full control on the migration package queues
+                        // scanned, not only on the ones that match; other queues keep their rights.
+                        if (queue.Path.IndexOf(@"\private$\MigrationPackageQueue-", StringComparison.OrdinalIgnoreCase) >= 0)
+                            queue.SetPermissions(Environment.UserName, MessageQueueAccessRights.FullControl, AccessControlEntryType.Set);
                         // Peek returns at once, so an empty queue throws and is skipped.
                         Message message = queue.Peek(TimeSpan.Zero);
                         if (message != null)
