@@ -95,9 +95,9 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 // Only the last path segment is kept. For example,
                 // "/download/attachments/7/flow.png?v=2" gives "flow.png".
                 var fileName   = Path.GetFileName(uri.LocalPath);
-                // The title is used as it stands, with no file-name cleanup. The path also lacks
-                // the "/display" segment that chart images use.
-                var finalPath  = $"{Service.BaseUrl}/{Item.Spacekey()}/Wiki Pages Attachments/{Item.Title()}/{fileName}";
+                // The title gets the same file-name cleanup as the page's attachment folder. The
+                // path lacks the "/display" segment that chart images use.
+                var finalPath  = $"{Service.BaseUrl}/{Item.Spacekey()}/Wiki Pages Attachments/{ConfluenceUtils.GetValidSPSFileName(Item.Title())}/{fileName}";
 
                 imageNode.SetAttributeValue("src", finalPath);
 
