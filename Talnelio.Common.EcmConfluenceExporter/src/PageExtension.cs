@@ -84,12 +84,12 @@ namespace Talnelio.Common.EcmConfluenceExporter
         }
 
         /// <summary>
-        /// The library part of a target link for an item type: blog items live under BlogPage,
-        /// all else under WikiPage.
+        /// The library part of an attachment link ("... Attachments") for an item type: blog items
+        /// live under Blog Pages, all else under Wiki Pages.
         /// </summary>
         public static string GetItemTypeForPath(this string itemType)
         {
-            return itemType != null && itemType.StartsWith("Blog", StringComparison.OrdinalIgnoreCase) ? "BlogPage" : "WikiPage";
+            return itemType != null && itemType.StartsWith("Blog", StringComparison.OrdinalIgnoreCase) ? "Blog Pages" : "Wiki Pages";
         }
 
         public static void LogSkippedCrossSpaceItems(string pageTitle, IEnumerable<CrossSpaceItem> items)

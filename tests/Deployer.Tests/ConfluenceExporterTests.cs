@@ -223,5 +223,12 @@ namespace Deployer.Tests
             var page = ExportedPage("<p>See <ac:link><ri:blog-post ri:content-title=\"News\" ri:posting-day=\"2014/03/07\" /><ac:plain-text-link-body><![CDATA[the latest news]]></ac:plain-text-link-body></ac:link>.</p>");
             Assert.Contains("/display/ONE/2014/03/07/News\">the latest news</a>", page);
         }
+
+        [Fact]
+        public void AnImageOfThePagesAttachmentPointsIntoTheWikiPagesAttachmentsFolder()
+        {
+            var page = ExportedPage("<p><ac:image><ri:attachment ri:filename=\"photo.png\" /></ac:image></p>");
+            Assert.Contains("/ONE/Wiki Pages Attachments/Page/photo.png\"", page);
+        }
     }
 }
