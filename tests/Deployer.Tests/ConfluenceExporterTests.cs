@@ -199,12 +199,12 @@ namespace Deployer.Tests
         }
 
         // A space of one page with the given body, exported as the wizard reads it: the page's wiki field.
-        private string ExportedPage(string body)
+        private string ExportedPage(string body, string url = null)
         {
             var content = Path.Combine(_root, "one");
             Directory.CreateDirectory(Path.Combine(content, "ONE"));
             File.WriteAllText(Path.Combine(content, "ONE", "Page.html"), body);
-            var url = FreeUrl();
+            url = url ?? FreeUrl();
             using (var server = new ConfluenceServer(url, content))
             {
                 server.Start();
@@ -229,6 +229,27 @@ namespace Deployer.Tests
         {
             var page = ExportedPage("<p><ac:image><ri:attachment ri:filename=\"photo.png\" /></ac:image></p>");
             Assert.Contains("/ONE/Wiki Pages Attachments/Page/photo.png\"", page);
+        }
+
+        [Fact]
+        public void APagePropertiesReportWithNoPagesYetIsShownAsItsTable()
+        {
+            // The server's preview of the report: its table, no page listed yet.
+            var url = FreeUrl();
+            using (var preview = new HttpListener())
+            {
+                preview.Prefixes.Add(url + "rest/tinymce/");
+                preview.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    var context = preview.GetContext();
+                    var html = System.Text.Encoding.UTF8.GetBytes("<table class=\"aui metadata-summary-macro\"><tr><th>Title</th><th>Owner</th></tr></table>");
+                    context.Response.OutputStream.Write(html, 0, html.Length);
+                    context.Response.Close();
+                });
+                var page = ExportedPage("<p><ac:structured-macro ac:name=\"detailssummary\"><ac:parameter ac:name=\"cql\">label = \"status\"</ac:parameter></ac:structured-macro></p>", url);
+                Assert.Contains("<th>Owner</th>", page);
+            }
         }
     }
 }

@@ -99,8 +99,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 {
                   httpLink.Attributes["href"].Value = ConfluenceUtils.GetPageUrlforTarget(httpLink, string.Empty, false);
                 }
-                macroNode.ParentNode.ReplaceChild(macroHtmlContent, macroNode);
               }
+              macroNode.ParentNode.ReplaceChild(macroHtmlContent, macroNode);
             }
           }
           catch (Exception e)
