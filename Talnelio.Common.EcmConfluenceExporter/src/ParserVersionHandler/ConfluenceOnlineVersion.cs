@@ -20,10 +20,10 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
         private readonly CustomOptions _exporterOptions;
         private readonly bool _serverVersion53OrAbove;
         /// <summary>
-        /// One response object is held for the life of this instance. The list properties are
-        /// filled with AddRange, so each Execute call adds to what earlier calls left there.
+        /// Replaced with a new response object at the start of each Execute call, so each call
+        /// starts with empty lists.
         /// </summary>
-        private readonly PageContentResponse _response = new PageContentResponse();
+        private PageContentResponse _response = new PageContentResponse();
 
         #endregion
 
@@ -57,6 +57,7 @@ namespace Talnelio.Common.EcmConfluenceExporter.ParserVersionHandler
         /// <returns></returns>
         public override PageContentResponse Execute(string pageContent, Item item)
         {
+            _response = new PageContentResponse();
             //Create the chain of responsibility to process the macros and add the page processing result to PageContentResponse object
             var styleAttributeForUnmodernPage = "<style>#layoutTable { border:1px solid !important; border-color: #fff !important; border-collapse: collapse; }</style>";
             // Non-modern libraries get a style block put in front of the page so that #layoutTable
