@@ -67,9 +67,8 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
             {
                 var key = node.SelectSingleNode(XPathConstants.GetXPathForParameter("key"))?.InnerText;
                 var server = node.SelectSingleNode(XPathConstants.GetXPathForParameter("server"))?.InnerText;
-                // columns is null when the macro has no columns parameter. The Length check below
-                // then throws, and the catch at the end logs it.
-                var columns = node.SelectSingleNode(XPathConstants.GetXPathForParameter("columns"))?.InnerText.Split(',');
+                // A macro with no columns parameter shows the macro's default columns.
+                var columns = (node.SelectSingleNode(XPathConstants.GetXPathForParameter("columns"))?.InnerText ?? "type,key,summary,assignee,reporter,priority,status,resolution,created,updated,due").Split(',');
                 var maximumIssues = node.SelectSingleNode(XPathConstants.GetXPathForParameter("maximumIssues"))?.InnerText;
                 // The JQL arrives HTML-encoded, so encoded quotes are turned back into literal
                 // quotes before the query is sent.
