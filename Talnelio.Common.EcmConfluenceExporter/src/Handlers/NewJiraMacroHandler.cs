@@ -89,13 +89,13 @@ namespace Talnelio.Common.EcmConfluenceExporter.Handlers
                 }
 
                 // A key makes a single link built from the base host's /browse path. The issue's
-                // Self URL is kept in sourceitemurl.
+                // Self URL is kept in sourceitemurl when the search returned the issue.
                 if (!string.IsNullOrEmpty(key))
                 {
                     var issue = response.Data.Issues.Where(x => x.Key == key).FirstOrDefault();
                     var uri = new Uri(_service.BaseUrl);
                     var encodedKey = WebUtility.HtmlEncode(key);
-                    var newHtmlNode = HtmlNode.CreateNode("<a href=\"" + uri.Scheme + "://" + uri.Host + "/browse/" + encodedKey + "\" sourceitemurl=\"" + WebUtility.HtmlEncode(issue.Self) + "\">" + encodedKey + "</a>");
+                    var newHtmlNode = HtmlNode.CreateNode("<a href=\"" + uri.Scheme + "://" + uri.Host + "/browse/" + encodedKey + "\" sourceitemurl=\"" + WebUtility.HtmlEncode(issue?.Self) + "\">" + encodedKey + "</a>");
                     node.ParentNode.ReplaceChild(newHtmlNode, node);
                     return;
                 }
