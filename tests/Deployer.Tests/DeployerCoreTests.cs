@@ -77,6 +77,23 @@ namespace Deployer.Tests
             Assert.Equal(new[] { "High", "Other" }, values);
         }
 
+        // 059 value mapping onto a multi-user target: a source user found by the mapping only in
+        // another letter case keeps its explicit "original" mapping rather than taking the default.
+        [Fact]
+        public void PropertyValueMapping_KeepsAnOriginalMappingOnAMultiUserTarget()
+        {
+            var source = new InfoItemProperty("Owner", "owner", PropertyType.User);
+            var target = new InfoItemProperty("Owners", "owners", PropertyType.UserMulti);
+            target.AllowMultipleValues = true;
+            var mapping = new PropertyValueMapping();
+            mapping["jsmith"] = PropertyValueMapping.MappedToOriginal;
+            mapping.DefaultValue = "admin";
+
+            var values = (string[])mapping.GetTargetValue(source, new[] { "JSmith" }, target);
+
+            Assert.Equal(new[] { "JSmith" }, values);
+        }
+
         // 059's delta migration plan (what the Delta Migration console imports): a row that cannot be read refuses the
         // whole file, so no part of the plan is scheduled.
         [Fact]

@@ -347,14 +347,14 @@ namespace Talnelio.DE2.BusinessLogic
                                     }
                                 }
                                 // A hit is converted from the target display name to the target
-                                // account name. An unknown display name leaves targetName null, so
-                                // targetValue becomes null and the default is used next.
+                                // account name. A mapped value that is not in the display name
+                                // table is kept as it is.
                                 if (targetValue != null)
                                 {
                                     var targetName = string.Empty;
                                     // Casts to string, so a non-string mapped value throws here.
-                                    _targetDisplaynameToName.TryGetValue((string)targetValue, out targetName);
-                                    targetValue = targetName; //transfer the targetValue to is local username
+                                    if (_targetDisplaynameToName.TryGetValue((string)targetValue, out targetName))
+                                        targetValue = targetName; //transfer the targetValue to is local username
                                 }
                             }
                             // "Original" maps to the source text as given, or to its display name
