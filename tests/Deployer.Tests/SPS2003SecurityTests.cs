@@ -62,6 +62,16 @@ namespace Deployer.Tests
             read = Connect(project, InfoStoreLocation.Source, false);
             Assert.Null(read.InfoStoreSecurity[Library(read)]);
         }
+        // An entry whose allow mask shares no right with the library's roles matches no source role.
+        [Fact]
+        public void AnAllowMaskSharingNoRightWithTheRolesMatchesNoRole()
+        {
+            var source = Connect(NewProject(), InfoStoreLocation.Source, false);
+            var library = Library(source);
+            Assert.NotEqual(0, source.InfoStoreSecurity.GetRoles(library).Count);
+
+            Assert.Equal(0, source.InfoStoreSecurity.GetBestMatchRoles(new ulong[] { 0 }, source, library).Count);
+        }
         [Fact]
         public void ACrossSiteGroupIsCreatedWithTwoUsersAndOneIsRemoved()
         {

@@ -3455,8 +3455,9 @@ namespace Talnelio.DE2.BusinessLogic.Security
 				}
 			}
 			// The chosen role goes first, so GetCorrectBestRole's default of First() is the best
-			// match.
-			s.Add(matchingRole);
+			// match. With no match the collection stays empty.
+			if (matchingRole != null)
+				s.Add(matchingRole);
 			// Roles with exactly the same first mask word as the chosen one are added after it, so
 			// a caller can pick among equivalents by name.
 			foreach (SecurityRole role in roles)
