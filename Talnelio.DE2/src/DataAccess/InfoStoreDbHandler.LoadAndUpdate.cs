@@ -243,7 +243,7 @@ namespace  Talnelio.DE2.DataAccess
         {
             get
             {
-                // The lock guards _modifiedAcls, which UpdateACLs swaps. The other collections are
+                // The lock guards _modifiedAcls, which UpdateACLs empties. The other collections are
                 // read without a lock.
                 lock (_modifiedAcls)
                 {
@@ -716,7 +716,7 @@ namespace  Talnelio.DE2.DataAccess
             size += _addedItemRoles.Count;
             size += _removedItemRoles.Count;
 
-            // _modifiedAcls is read under its lock, because it is swapped and changed from other
+            // _modifiedAcls is read under its lock, because it is emptied and changed from other
             // threads.
             lock (_modifiedAcls)
             {
@@ -789,11 +789,12 @@ namespace  Talnelio.DE2.DataAccess
             Dictionary<AccessControlList, ModificationType> holdModifiedAcls;
             lock (_modifiedAcls)
             {
-                // Swap in a fresh dictionary under the lock, so event handlers can keep recording
-                // ACL changes while this snapshot is written without holding the lock. Changes
-                // recorded after the swap wait for the next save.
-                holdModifiedAcls = _modifiedAcls;
-                _modifiedAcls = new Dictionary<AccessControlList, ModificationType>();
+                // Copy and clear the dictionary under the lock (the dictionary itself, and so the
+                // lock, stays the same), so event handlers can keep recording ACL changes while
+                // this snapshot is written without holding the lock. Changes recorded after the
+                // copy wait for the next save.
+                holdModifiedAcls = new Dictionary<AccessControlList, ModificationType>(_modifiedAcls);
+                _modifiedAcls.Clear();
             }
 
             foreach (KeyValuePair<AccessControlList, ModificationType> kvp in holdModifiedAcls)
