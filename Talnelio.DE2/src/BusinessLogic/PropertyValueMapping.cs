@@ -343,7 +343,8 @@ namespace Talnelio.DE2.BusinessLogic
                                     {
                                         svOrig = displayName;
                                         svLower = displayName.ToLower();
-                                        targetValue = this[svLower];
+                                        // The mapping keeps a source's display name as the dialog gives it (its keys are case-sensitive).
+                                        targetValue = this[svOrig] ?? this[svLower];
                                     }
                                 }
                                 // A hit is converted from the target display name to the target
