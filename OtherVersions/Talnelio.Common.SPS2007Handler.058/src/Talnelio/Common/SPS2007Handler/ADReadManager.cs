@@ -250,7 +250,7 @@ namespace Talnelio.Common.SPS2007Handler
 		{
 			DS userSearch = null;
 
-			if (_request.DisregardDisabledUsers)
+			if (!_request.DisregardDisabledUsers)
 			{
 				userSearch = new DS(rootPath, "(|(objectClass=group)(&(objectClass=user)(objectCategory=person)))", new string[] {
 				"samAccountType", "objectclass", "objectguid", "objectsid", "useraccountcontrol"
