@@ -158,15 +158,15 @@ namespace Talnelio.Common.SPS2007Handler
                 string weekXml = "";
                 string monthXml = "";
 
-                // Exactly one of the three slots gets "DayAgenda" and the other two stay empty. A
-                // Week scope marks the second ViewStyle, and any scope other than Day or Week
-                // marks the third (month) one.
+                // Exactly one of the three slots gets the DayAgenda='TRUE' attribute and the other
+                // two stay empty. A Week scope marks the second ViewStyle, and any scope other than
+                // Day or Week marks the third (month) one.
                 if (view.CalanderViewScope == SPCalanderViewScope.Day)
-                    dayXml = "DayAgenda";
+                    dayXml = "DayAgenda='TRUE'";
                 else if (view.CalanderViewScope == SPCalanderViewScope.Week)
-                    weekXml = "DayAgenda";
+                    weekXml = "DayAgenda='TRUE'";
                 else
-                    monthXml = "DayAgenda";
+                    monthXml = "DayAgenda='TRUE'";
 
                 // The three ViewStyle entries are in day, week, month order, which matches the
                 // dayXml, weekXml, monthXml arguments.
