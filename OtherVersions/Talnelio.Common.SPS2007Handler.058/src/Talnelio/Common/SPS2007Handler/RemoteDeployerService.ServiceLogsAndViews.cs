@@ -411,9 +411,8 @@ namespace Talnelio.Common.SPS2007Handler
 		[OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
 		public bool UpdateListViews(string siteUrl, Guid listId, Common.SPS2003Handler.SPHandlerViewCollection spHandlerViewCollection, Common.SPS2003Handler.ListHandleViews listHandleViews)
 		{
-			// With DeleteExistingThenProceedWith, the call reports success without touching any
-			// view.
-			if (listHandleViews == Common.SPS2003Handler.ListHandleViews.DeleteExistingThenProceedWith) return true;
+			// With DoNotCopyViews, the call reports success without touching any view.
+			if (listHandleViews == Common.SPS2003Handler.ListHandleViews.DoNotCopyViews) return true;
 
 			bool result;
 			try
