@@ -128,7 +128,7 @@ namespace Talnelio.Common.SPS2007Handler.WebParts
 			// Hidden inputs carry the header and footer flags and the column size in the page
 			// markup. bool.ToString gives "True" or "False".
 			content.Append("	<input type='hidden' id='xTzExistHeader' value='" + existHeader.ToString() + "' />" + "<input type='hidden' id='xTzExistFooter' value='" +
-						   existFooter.ToString() + "' />" + "<input type='hidden' id='xTzExistFooter' value='" +
+						   existFooter.ToString() + "' />" + "<input type='hidden' id='xTzColSize' value='" +
 						   colSize.ToString() + "' /></div>");
 		}
 
