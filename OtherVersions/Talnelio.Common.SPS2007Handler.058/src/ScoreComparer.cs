@@ -8,7 +8,7 @@ class ScoreComparer : IComparer<Dictionary<string, object>>
 		return GetScore(x).CompareTo(GetScore(y));
 	}
 
-	private int GetScore(Dictionary<string, object> o)
+	private long GetScore(Dictionary<string, object> o)
 	{
 		int num = 0;
 		if (o.ContainsKey(ResourceStrings.zm(3657)))
@@ -41,7 +41,7 @@ class ScoreComparer : IComparer<Dictionary<string, object>>
 		}
 
 		// Main 3 with secondary 5 gives 600000005.
-		num *= 200000000;
+		long score = num * 200000000L;
 		if (o.ContainsKey(ResourceStrings.zm(14000)))
 		{
 			object obj2 = o[ResourceStrings.zm(14000)];
@@ -55,9 +55,9 @@ class ScoreComparer : IComparer<Dictionary<string, object>>
 				num2 = (int)obj2;
 			}
 
-			num += num2;
+			score += num2;
 		}
 
-		return num;
+		return score;
 	}
 }
