@@ -8,9 +8,9 @@ class ScoreComparer : IComparer<Dictionary<string, object>>
         return GetScore(x).CompareTo(GetScore(y));
     }
 
-    private int GetScore(Dictionary<string, object> o)
+    private long GetScore(Dictionary<string, object> o)
     {
-        int result = 0;
+        long result = 0;
         if (o.ContainsKey(StringTable.zm(2100)))
         {
             object oLevel = o[StringTable.zm(2100)];
@@ -32,7 +32,7 @@ class ScoreComparer : IComparer<Dictionary<string, object>>
             }
 
             // Level 2 with secondary 5 scores 400000005, so level outweighs the secondary value.
-            result = nLevel*200000000;
+            result = nLevel*200000000L;
             // 46734 - 34307 is 12427, the same key read on the next line; the secondary value is
             // only looked at when the level key is present.
             if (o.ContainsKey(StringTable.zm(46734 - 34307)))
