@@ -5,10 +5,10 @@ internal class RecordScoreComparer : IComparer<Dictionary<string, object>>
 {
     public int Compare(Dictionary<string, object> x, Dictionary<string, object> y)
     {
-        return GetScore(x) - GetScore(y);
+        return GetScore(x).CompareTo(GetScore(y));
     }
 
-    private int GetScore(Dictionary<string, object> record)
+    private long GetScore(Dictionary<string, object> record)
     {
         int score = 0;
         // A record without the primary key scores 0, even when it has a secondary value.
@@ -41,11 +41,11 @@ internal class RecordScoreComparer : IComparer<Dictionary<string, object>>
 
         // The factor keeps the primary number dominant over the secondary; for example, primary 3
         // and secondary 5 give 600000005.
-        score *= 200000000;
+        long weighted = score * 200000000L;
 
         if (!record.ContainsKey(StringResolver.GetString(9326)))
         {
-            return score;
+            return weighted;
         }
 
         object secondary = record[StringResolver.GetString(9326)];
@@ -59,7 +59,7 @@ internal class RecordScoreComparer : IComparer<Dictionary<string, object>>
             secondaryValue = (int)secondary;
         }
 
-        score += secondaryValue;
-        return score;
+        weighted += secondaryValue;
+        return weighted;
     }
 }
