@@ -9,11 +9,9 @@ internal class DictionaryValueComparer : System.Collections.Generic.IComparer<Sy
 {
 	public  int Compare(System.Collections.Generic.Dictionary<string, object> x, System.Collections.Generic.Dictionary<string, object> y)
 	{
-		// Subtracting the weights gives the sign of the comparison, and the int difference can
-		// overflow when the weights lie far apart.
-		return GetSortWeight(x) - GetSortWeight(y);
+		return GetSortWeight(x).CompareTo(GetSortWeight(y));
 	}
-	private  int GetSortWeight(System.Collections.Generic.Dictionary<string, object> values)
+	private  long GetSortWeight(System.Collections.Generic.Dictionary<string, object> values)
 	{
 		int weight = 0;
 		if (!values.ContainsKey(StringTable.zm(16840)))
@@ -39,11 +37,11 @@ internal class DictionaryValueComparer : System.Collections.Generic.IComparer<Sy
 			{
 			}
 		}
-		// Main value 2 with secondary 5 gives 400000005. Any main value above 10 overflows int.
-		weight *= 200000000;
+		// Main value 2 with secondary 5 gives 400000005.
+		long sortWeight = weight * 200000000L;
 		if (!values.ContainsKey(StringTable.zm(31153)))
 		{
-			return weight;
+			return sortWeight;
 		}
 		object secondary = values[StringTable.zm(31153)];
 		int secondaryWeight = 0;
@@ -56,7 +54,7 @@ internal class DictionaryValueComparer : System.Collections.Generic.IComparer<Sy
 		{
 			secondaryWeight = (int)secondary;
 		}
-		weight += secondaryWeight;
-		return weight;
+		sortWeight += secondaryWeight;
+		return sortWeight;
 	}
 }
