@@ -440,12 +440,10 @@ internal class SortKeyComparer : IComparer<Dictionary<string, object>>
     public int Compare(Dictionary<string, object> x
         , Dictionary<string, object> y)
     {
-        // Subtraction is safe only while keys stay within int range; large type values would
-        // overflow.
-        return GetSortKey(x) - GetSortKey(y);
+        return GetSortKey(x).CompareTo(GetSortKey(y));
     }
 
-    private int GetSortKey(Dictionary<string, object> values)
+    private long GetSortKey(Dictionary<string, object> values)
     {
         int key = 0;
         if (!values.ContainsKey(ResourceStrings.wd(30154)))
@@ -476,10 +474,10 @@ internal class SortKeyComparer : IComparer<Dictionary<string, object>>
         }
         // Each type gets its own band of 200,000,000 ids. Example: type 1 with id 42 gives
         // 200000042, which sorts after every type 0 id below 200,000,000.
-        key *= 200000000;
+        long sortKey = key * 200000000L;
         if (!values.ContainsKey(ResourceStrings.wd(17177)))
         {
-            return key;
+            return sortKey;
         }
         object idValue = values[ResourceStrings.wd(17177)];
         int id = 0;
@@ -494,7 +492,7 @@ internal class SortKeyComparer : IComparer<Dictionary<string, object>>
                 id = (int)idValue;
             }
         }
-        key += id;
-        return key;
+        sortKey += id;
+        return sortKey;
     }
 }

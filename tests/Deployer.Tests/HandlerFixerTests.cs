@@ -74,6 +74,17 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void AMeetingItemOfTypeElevenSortsAfterTheItemsOfTypeZero()
+        {
+            // The item's type and id are read under their hidden strings' numbers (30154, 17177).
+            var comparer = (System.Collections.Generic.IComparer<System.Collections.Generic.Dictionary<string, object>>)Activator.CreateInstance(typeof(DataUtils).Assembly.GetType("SortKeyComparer"), true);
+            var typeZero = new System.Collections.Generic.Dictionary<string, object> { { "30154", "0" }, { "17177", "5" } };
+            var typeEleven = new System.Collections.Generic.Dictionary<string, object> { { "30154", "11" }, { "17177", "1" } };
+
+            Assert.True(comparer.Compare(typeEleven, typeZero) > 0);
+        }
+
+        [Fact]
         public void ListsWrapperOf2007ReadsASitesListsThroughTheListsService()
         {
             using (var server = new SharePointSoapServer())
