@@ -569,14 +569,12 @@ namespace Talnelio.Common.SP2013OnlineHandler
         /// </summary>
         public void UploadHttpWebRequest()
         {
-            // The placeholder runs before the existence check, so it is sent even when the source
-            // file is missing.
-            PutZeroSizeFile();
             var fi = new FileInfo(_sourceFile);
             if (!fi.Exists)
             {
                 throw new UploadFileException("Source file '{0}' does not exists", _sourceFile);
             }
+            PutZeroSizeFile();
             try
             {
                 OnStatusChanged("Sending binary data");

@@ -819,5 +819,21 @@ namespace Deployer.Tests
                 secure.Stop();
             }
         }
+
+        [Fact]
+        public void AnUploadWhoseLocalFileIsGoneLeavesTheDocumentAlreadyThere()
+        {
+            string local = Path.Combine(_dir, "form.xsn");
+            string url = _server.Url.TrimEnd('/') + "/Shared Documents/form.xsn";
+            // Signed in with the server's own credentials, not an Azure app.
+            Talnelio.Common.Options.OptionUseAzureAuthentication = false;
+            File.WriteAllText(local, "first form");
+            new UploadFile(local, url, System.Net.CredentialCache.DefaultNetworkCredentials, null).UploadHttpWebRequest();
+            File.Delete(local);
+
+            Assert.ThrowsAny<ApplicationException>(() => new UploadFile(local, url, System.Net.CredentialCache.DefaultNetworkCredentials, null).UploadHttpWebRequest());
+            Assert.Equal("first form", new System.Net.WebClient().DownloadString(url));
+        }
+
     }
 }
