@@ -835,5 +835,18 @@ namespace Deployer.Tests
             Assert.Equal("first form", new System.Net.WebClient().DownloadString(url));
         }
 
+        [Fact]
+        public void AWebPartExportedInTheV3SchemaIsReadAndSetByItsProperties()
+        {
+            // A part as the web part manager exports it, handed to CreateWebPart as ConvertWebPart does.
+            var export = new System.Xml.XmlDocument();
+            export.LoadXml("<webParts><webPart xmlns=\"http://schemas.microsoft.com/WebPart/v3\"><metaData><type name=\"ImageWebPart\" /></metaData>"
+                + "<data><properties><property name=\"Title\" type=\"string\">Logo</property></properties></data></webPart></webParts>");
+            TzSPWebPart part = TzSPWebPart.CreateWebPart(export.DocumentElement, "ImageWebPart", "Microsoft.SharePoint");
+            part.SetPropertyValue("ImageLink", "/sites/old/logo.png");
+
+            Assert.Equal("Logo", part.GetPropertyValue("Title"));
+            Assert.Equal("/sites/old/logo.png", part.GetPropertyValue("ImageLink"));
+        }
     }
 }

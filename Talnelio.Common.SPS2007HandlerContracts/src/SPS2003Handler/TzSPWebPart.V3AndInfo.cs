@@ -13,7 +13,7 @@ namespace Talnelio.Common.SPS2003Handler
 	using System.Xml;
 
 	/// <summary>
-	/// Web part definition read and edited through XPath in the WebPart v2 namespace, with zone id
+	/// Web part definition read and edited through XPath in the WebPart v3 namespace, with zone id
 	/// and index held in plain fields.
 	/// </summary>
 	[DataContract]
@@ -128,7 +128,7 @@ namespace Talnelio.Common.SPS2003Handler
 		{
 			// A new manager is built on every call; each XPath query needs the "ns" prefix mapped.
 			var nsmgr = new XmlNamespaceManager(_webPartXml.OwnerDocument.NameTable);
-			nsmgr.AddNamespace("ns", "http://schemas.microsoft.com/WebPart/v2");
+			nsmgr.AddNamespace("ns", V3_WEB_PART_NAMESPACE);
 			return nsmgr;
 		}
 
