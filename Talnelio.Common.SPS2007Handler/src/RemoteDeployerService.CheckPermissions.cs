@@ -19,8 +19,8 @@ namespace Talnelio.Common.SPS2007Handler
         [OperationBehavior(Impersonation = ImpersonationOption.Allowed)]
         public CheckPermissionResult CheckPermissions()
         {
-            // Success starts false so that an early return from the outer catch reports failure.
-            CheckPermissionResult result = new CheckPermissionResult {Success = false};
+            // Success starts true; each failed check below sets it false.
+            CheckPermissionResult result = new CheckPermissionResult {Success = true};
             string data = "";
             string data2 = "";
 
@@ -281,7 +281,6 @@ namespace Talnelio.Common.SPS2007Handler
                 return result;
             }
 
-            result.Success = true;
             return result;
         }
 

@@ -194,6 +194,16 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void APermissionCheckThatCannotReadTheApplicationPoolReportsFailure()
+        {
+            // The stand-in's central administration has no application pool, so that check fails.
+            CheckPermissionResult result = new RemoteDeployerService().CheckPermissions();
+
+            Assert.Contains(result.Entries, e => e.Message.StartsWith("Unable to read Application Pool information"));
+            Assert.False(result.Success);
+        }
+
+        [Fact]
         public void AnUnmappedNavigationUrlComesBackWhole()
         {
             // No link is registered, so each url comes back as it was given, with or without '#'.

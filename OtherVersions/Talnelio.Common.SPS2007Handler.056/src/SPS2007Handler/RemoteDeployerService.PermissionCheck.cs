@@ -27,7 +27,7 @@ namespace Talnelio.Common.SPS2007Handler
         public CheckPermissionResult CheckPermissions()
         {
             string OutputLog = "", ConfigurationDatabaseLog = string.Empty;
-            CheckPermissionResult ret = new CheckPermissionResult() { Success = false };
+            CheckPermissionResult ret = new CheckPermissionResult() { Success = true };
             try
             {
                 LogHelper.LogPermissionEntry(ret, "Checking permissions...");
@@ -242,9 +242,6 @@ namespace Talnelio.Common.SPS2007Handler
                 ret.Success = false;
                 return ret;
             }
-            // Success is set true whenever the outer try finishes, even after inner blocks set it
-            // false; only an exception reaching the outer catch leaves it false.
-            ret.Success = true;
             return ret;
         }
 

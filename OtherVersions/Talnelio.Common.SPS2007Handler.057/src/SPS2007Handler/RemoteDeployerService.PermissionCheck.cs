@@ -23,7 +23,7 @@ namespace Talnelio.Common.SPS2007Handler
 			// This is assigned only on the outer failure path.
 			CheckPermissionResult result=null;
 			CheckPermissionResult res = new CheckPermissionResult();
-			res.Success = false;
+			res.Success = true;
 			try
 			{
 				LogHelper.LogPermissionEntry(res, StringTable.zm(10119), new object[0]);
@@ -297,7 +297,6 @@ namespace Talnelio.Common.SPS2007Handler
 			}
 			// This is reached whenever no exception escapes to the outer catch. The inner handlers
 			// log their failure and let the later checks continue.
-			res.Success = true;
 			return res;
 			
 		}

@@ -29,8 +29,8 @@ namespace Talnelio.Common.SPS2007Handler
             CheckPermissionResult crr;
 
             CheckPermissionResult result = new CheckPermissionResult();
-            // Success stays false until the final statement, so an early return reports failure.
-            result.Success = false;
+            // Success starts true; each failed check below clears it.
+            result.Success = true;
 
             crr = result;
 
@@ -350,15 +350,9 @@ namespace Talnelio.Common.SPS2007Handler
             {
                 crr.AddEntry(LogEntryType.Error, "Error checking permissions. Exception:{0}.", new object[] { ex });
                 crr.Success = false;
-                // This is the only path that returns with Success false. Every inner failure is
-                // caught closer to where it happens.
                 return crr;
             }
 
-            // result and crr are the same object, so this sets Success on what is returned. It is
-            // reached whenever the outer try completes, even if an inner handler has cleared
-            // Success, so a failure recorded earlier ends as true.
-            result.Success = true;
             return crr;
         }
 

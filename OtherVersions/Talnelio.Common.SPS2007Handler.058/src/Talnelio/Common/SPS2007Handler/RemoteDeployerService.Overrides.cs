@@ -28,9 +28,8 @@ namespace Talnelio.Common.SPS2007Handler
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Reviewed. Suppression is OK here.")]
         public CheckPermissionResult CheckPermissions()
         {
-            // The result starts out unsuccessful, so an early return from the outer catch reports
-            // failure without any further assignment.
-            var checkPermissions = new CheckPermissionResult { Success = false };
+            // The result starts out successful; each failed check below sets it false.
+            var checkPermissions = new CheckPermissionResult { Success = true };
             try
             {
                 LogHelper.LogPermissionResult(checkPermissions, Resources.CheckingAdministratorGroupMembership);
@@ -314,11 +313,6 @@ namespace Talnelio.Common.SPS2007Handler
                 return checkPermissions;
             }
 
-            // Success is set to true whenever control gets here, even if an inner block set it to
-            // false and logged a failure. Only an exception that escapes to the outer catch leaves
-            // the result unsuccessful. Callers should read the logged entries rather than rely on
-            // Success alone.
-            checkPermissions.Success = true;
             return checkPermissions;
         }
 
