@@ -213,11 +213,11 @@ namespace Talnelio.Common.SPS2007Handler.WebParts.Fixers
                 foreach (XmlNode nField in fields)
                 {
                     // Match the new fields to the old.
-                    XmlNode nPatchNode = xmlPatchMap.SelectSingleNode("SourceXmlMapping/ListItemField[@Name = '" + nField.Attributes["Name"].Value + "']");
+                    XmlNode nPatchNode = xmlPatchMap.SelectSingleNode("PropertyMapping/Pair[@Source = '" + nField.Attributes["Name"].Value + "']");
                     if (nPatchNode != null)
                     {
-                        XmlAttribute attOldType = nPatchNode.Attributes["Type"];
-                        XmlAttribute attNewType = nPatchNode.Attributes["Type"];
+                        XmlAttribute attOldType = nPatchNode.Attributes["Source"];
+                        XmlAttribute attNewType = nPatchNode.Attributes["Target"];
                         if (attOldType != null && attNewType != null)
                         {
                             if (String.Compare(attOldType.Value, attNewType.Value, true) != 0)
