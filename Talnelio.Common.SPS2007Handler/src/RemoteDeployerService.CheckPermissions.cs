@@ -51,7 +51,7 @@ namespace Talnelio.Common.SPS2007Handler
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.LogPermissionEntry(result, "Could not get groups for {0}: {1}", ex);
+                    LogHelper.LogPermissionEntry(result, "Could not get groups for {0}: {1}", user, ex);
                 }
                 // This is read outside the next try, so a null value is handled there and again by
                 // the null check before the application pool block.
