@@ -118,7 +118,7 @@ namespace Talnelio.Common.SPS2007Handler
                             catch (Exception error)
                             {
                                 LogHelper.LogMessage("Could not access Test site {0}: {1}", testSite.Url, error);
-                                result.AddEntry(LogEntryType.Warning, "Could not access Test site {0}: {1}", testSite.Url);
+                                result.AddEntry(LogEntryType.Warning, "Could not access Test site {0}: {1}", testSite.Url, error);
                             }
                         }
                     }
