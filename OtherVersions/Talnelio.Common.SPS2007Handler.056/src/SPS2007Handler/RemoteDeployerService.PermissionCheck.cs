@@ -199,8 +199,7 @@ namespace Talnelio.Common.SPS2007Handler
                         LogHelper.LogPermissionEntry(ret, "Web app \"{0}\" has the policies listed below: {1}", WebAplcn.DisplayName, polyticsLogInfo);
                         if (Collection == null)
                         {
-                            // This format has two placeholders but only one argument is passed.
-                            LogHelper.LogPermissionEntry(ret, "User '{0}' has no permission on website '{1}'", userLoginName);
+                            LogHelper.LogPermissionEntry(ret, "User '{0}' has no permission on website '{1}'", userLoginName, WebAplcn.DisplayName);
                             LogHelper.LogPermissionEntry(ret, "===============xxx={0},{1}", userLoginName, WebAplcn.DisplayName);
                         }
                         else
