@@ -36,7 +36,7 @@ namespace Deployer.Tests
             SPFile page = web.RootFolder.Files.Add("default.aspx", new byte[0]);
             // The web part's title is read under its hidden string's number (37185).
             var source = new TzSPWebPartV3(new XmlDocument().ReadNode(XmlReader.Create(new StringReader(
-                "<WebPart xmlns='http://schemas.microsoft.com/WebPart/v2'><property name='37185'>Logo</property><property name='ImageLink'>/sites/old/logo.png</property></WebPart>"))) as XmlElement,
+                "<WebPart xmlns='http://schemas.microsoft.com/WebPart/v3'><property name='37185'>Logo</property><property name='ImageLink'>/sites/old/logo.png</property></WebPart>"))) as XmlElement,
                 typeof(ImageWebPart).FullName, typeof(ImageWebPart).Assembly.FullName);
             source.Mapping = new WebPartMappingEntry { Fixer = "ImageWebPartFixer" };
             var target = new ImageWebPart();
