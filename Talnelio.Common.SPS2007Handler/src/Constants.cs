@@ -94,7 +94,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// <summary>
         /// The UID of the Wiki Page Home Page Feature
         /// </summary>
-        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-2062-426C-90BF-714C59600103");
+        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-D8FE-4FEC-8DAD-01C19A6E4053");
 
         /// <summary>
         /// The UID of the publishing feature

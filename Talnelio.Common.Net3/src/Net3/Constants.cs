@@ -58,7 +58,7 @@ namespace Talnelio.Common.Net3
         /// SharePoint feature and field ids. These must match the ids defined on the SharePoint
         /// side, or activation and lookups will fail.
         /// </summary>
-        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00bfea71-d1ce-42de-9c63-a44004ce0104");
+        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-D8FE-4FEC-8DAD-01C19A6E4053");
 
         public static readonly Guid PublishingPageLayoutFieldId = new Guid("F6031DCD-BE36-4078-BD82-93B1E691707D");
 

@@ -201,7 +201,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// </summary>
         public const string PublishingWebTemplate = "CMSPUBLISHING";
         public const string PublishingWebTemplateWithWF = "BLANKINTERNET";
-        public static readonly Guid WikiPageHomePageFeatureId = new Guid("{00bfea71-ec85-4903-972d-ebe475780106}");
+        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-D8FE-4FEC-8DAD-01C19A6E4053");
         public static readonly Guid PublishingFeatureId = new Guid("{94c94ca6-b32f-4da9-a9e3-1f3d343d7ecb}");
         public static readonly Guid PublishingInfraStructureFeatureId = new Guid("{6ECCEA6F-2E19-4FF3-B368-6F1537224E73}");
         public static readonly Guid SitePagesFeatureId = new Guid("{00bfea71-1c5e-4a24-b310-ba51c3eb7a57}");

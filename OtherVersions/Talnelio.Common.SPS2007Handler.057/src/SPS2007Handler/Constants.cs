@@ -55,7 +55,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// <summary>
         /// Feature ids are fixed platform identifiers and must match the target farm exactly.
         /// </summary>
-        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-A83E-11D0-8CFB-00AA006C3659");
+        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-D8FE-4FEC-8DAD-01C19A6E4053");
 
         public static readonly Guid PublishingFeatureId = new Guid("{F6924D36-2FA8-4f0b-B16D-06B7250180FA}");
         public static readonly Guid PublishingInfraStructureFeatureId = new Guid("{94C94CA6-B32F-4da9-A9E3-1F3D343D7ECB}");

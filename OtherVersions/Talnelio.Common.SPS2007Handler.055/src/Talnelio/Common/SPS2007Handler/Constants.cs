@@ -50,7 +50,7 @@ namespace Talnelio.Common.SPS2007Handler
         /// </summary>
         public const string PublishingWebTemplateWithWF = "BLANKINTERNET";
 
-        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00bfea71-c796-4402-9f2f-0eb9a6e71b18");
+        public static readonly Guid WikiPageHomePageFeatureId = new Guid("00BFEA71-D8FE-4FEC-8DAD-01C19A6E4053");
         public static readonly Guid PublishingFeatureId = new Guid("94C94CA6-B32F-4da9-A9E3-1F3D343D7ECB");
         public static readonly Guid PublishingInfraStructureFeatureId = new Guid("F6924D36-2FA8-4f0b-B16D-06B7250180FA");
         public static readonly Guid SitePagesFeatureId = new Guid("542f96b6-1b71-4074-8c16-54c08c47845f");

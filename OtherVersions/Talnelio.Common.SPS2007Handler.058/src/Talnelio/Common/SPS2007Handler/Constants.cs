@@ -39,7 +39,7 @@ namespace Talnelio.Common.SPS2007Handler
 		/// exactly.
 		/// </summary>
 		public static readonly Guid PublishingPageLayoutFieldId		= new Guid("{F3F09299-22A7-4654-8F9A-FD9E89636B55}");
-		public static readonly Guid WikiPageHomePageFeatureId		= new Guid("00BFEA71-E717-4E80-AA17-D0C71B360101");
+		public static readonly Guid WikiPageHomePageFeatureId		= new Guid("00BFEA71-D8FE-4FEC-8DAD-01C19A6E4053");
 		public static readonly Guid PublishingFeatureId				= new Guid("94C94CA6-B32F-4da9-A9E3-1F3D343D7ECB");
 		public static readonly Guid PublishingInfraStructureFeatureId=new Guid("F6924D36-2FA8-4f0b-B16D-06B7250180FA");
 		public static readonly Guid SitePagesFeatureId				= new Guid("00BFEA71-3A1D-41D3-A0EE-651D11570120");
