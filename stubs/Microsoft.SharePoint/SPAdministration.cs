@@ -168,7 +168,7 @@ namespace Microsoft.SharePoint.Administration
         public Dictionary<SPUrlZone, SPIisSettings> IisSettings { get; } = new Dictionary<SPUrlZone, SPIisSettings> { { SPUrlZone.Default, new SPIisSettings { ServerComment = "SharePoint - 80" } } };
         public SPPolicyCollection Policies { get; } = new SPPolicyCollection();
         public SPPrefixCollection Prefixes { get; } = new SPPrefixCollection { new SPPrefix { Name = "", PrefixType = SPPrefixType.ExplicitInclusion }, new SPPrefix { Name = "sites", PrefixType = SPPrefixType.WildcardInclusion } };
-        public SPWebService WebService { get { return Farm.Services.OfType<SPWebService>().FirstOrDefault(s => s.WebApplications.Contains(this)); } }
+        public SPWebService WebService { get { return Farm.Services.OfType<SPWebService>().FirstOrDefault(s => s.WebApplications.Any(w => w.Id == Id)); } }
         public SPApplicationPool ApplicationPool { get { return WebService == null ? null : WebService.ApplicationPools.FirstOrDefault(); } }
         public Version Version { get { return SPFarm.Local.BuildVersion; } }
     }

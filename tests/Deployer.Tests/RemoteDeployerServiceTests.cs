@@ -196,11 +196,20 @@ namespace Deployer.Tests
         [Fact]
         public void APermissionCheckThatCannotReadTheApplicationPoolReportsFailure()
         {
-            // The stand-in's central administration has no application pool, so that check fails.
-            CheckPermissionResult result = new RemoteDeployerService().CheckPermissions();
+            Assert.True(new RemoteDeployerService().CheckPermissions().Success);
+            var pools = SPWebService.ContentService.ApplicationPools.ToList();
+            SPWebService.ContentService.ApplicationPools.Clear();
+            try
+            {
+                CheckPermissionResult result = new RemoteDeployerService().CheckPermissions();
 
-            Assert.Contains(result.Entries, e => e.Message.StartsWith("Unable to read Application Pool information"));
-            Assert.False(result.Success);
+                Assert.Contains(result.Entries, e => e.Message.StartsWith("Unable to read Application Pool information"));
+                Assert.False(result.Success);
+            }
+            finally
+            {
+                SPWebService.ContentService.ApplicationPools.AddRange(pools);
+            }
         }
 
         [Fact]
