@@ -91,7 +91,7 @@ namespace Talnelio.Common.EcmERoomExporter
             UrlProperty = new Property("URL", "URL", PropertyType.HyperLink);
             ItemUrlProperty = new Property("itemUrl", "Item Url", PropertyType.HyperLink);
             IdProperty = new Property("Id", "ID", PropertyType.FloatingPoint);
-            TitleProperty = new Property("title", "Title", PropertyType.FloatingPoint);
+            TitleProperty = new Property("title", "Title", PropertyType.ShortText);
             DescriptionProperty = new Property("description", "Description", PropertyType.RichText);
             DescriptionHtmlProperty = new Property("descriptionHtml", "DescriptionHtml", PropertyType.RichText);
             CreatedByProperty = new Property("createdBy", "Created By", PropertyType.User);

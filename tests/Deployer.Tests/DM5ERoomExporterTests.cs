@@ -95,6 +95,19 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void TheExporterProgramKeepsTheTitleOfAFileAsText()
+        {
+            CreateRoom();
+            using (var project = new XmlStoreProject())
+            {
+                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
+                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants;
+                var b = read.Single(i => i.Name == "b.txt");
+                Assert.Equal("b.txt", b.Properties[b.PropertySet["title"]]?.ToString());
+            }
+        }
+
+        [Fact]
         public void ERoomRefusesToRunWhereNoERoomServerIsInstalled()
         {
             // The build registers eroom.Application in Mono's registry, as eRoom's client installation does; a
