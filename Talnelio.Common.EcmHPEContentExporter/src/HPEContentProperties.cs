@@ -73,7 +73,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
             RecordAction = new Property("RecordAction", "All Actions", PropertyType.LongText);
             RecordAttachedKeywords = new Property("RecordAttachedKeywords", "Attached Thesaurus Terms", PropertyType.FloatingPoint);
 
-            RecordTitle = new Property("RecordTitle", "Title", PropertyType.FloatingPoint);
+            RecordTitle = new Property("RecordTitle", "Title", PropertyType.LongText);
 
             // A fresh list is needed here. Reusing the previous one would mix RecordType names
             // into the ItemType values.
