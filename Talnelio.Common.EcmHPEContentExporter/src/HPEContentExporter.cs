@@ -876,11 +876,11 @@ namespace Talnelio.Common.EcmHPEContentExporter
                     SecurityEntity user;
                     if (acl.TypeOfLocation == HP.HPTRIM.SDK.LocationType.Group)
                     {
-                        user = GetSecurityEntity(acl.Name, true);
+                        user = GetSecurityEntity(acl.Name, false);
                     }
                     else
                     {
-                        user = GetSecurityEntity(acl.Name, false);
+                        user = GetSecurityEntity(acl.Name, true);
                     }
 
                     nameToRoleMask[acl.Name] = new UserGroupPermission(user, roleMask);

@@ -112,6 +112,25 @@ namespace Deployer.Tests
             Assert.Equal("True", result[5]);
         }
 
+        private static void HpeAclJob()
+        {
+            HPEContentExporter exporter = NewHpeExporter();
+            exporter.Connect(null, null, null, false);
+            Folder contracts = exporter.GetSubFolders(exporter.GetRootFolders().Single()).Single();
+            Item lease = exporter.GetFolderItems(contracts, null, false, 0).Single(i => i.Name.StartsWith("Office lease"));
+            AppDomain.CurrentDomain.SetData("result", exporter.GetItemACL(lease).Entries.Select(e => e.EntityId + ":" + e.IsGroup).OrderBy(n => n).ToArray());
+        }
+
+        [Fact]
+        public void HpeExport_AGroupOnARecordsAccessListIsAGroupAndAPersonAUser()
+        {
+            CreateContracts();
+            File.WriteAllText(Path.Combine(_dir, "datasets", "D1", "Locations.txt"), "Group;Legal;\nPerson;Bob;bob@example.test\n");
+            File.AppendAllText(Path.Combine(_dir, "datasets", "D1", "Contracts", "lease.txt.meta"), "CanSee=Legal\n");
+
+            Assert.Equal(new[] { "Bob:False", "Legal:True" }, RunHpe("hpec.local", HpeAclJob));
+        }
+
         /// <summary>The dataset D1 with the folder Contracts: a record with its metadata and files, and a plain file.</summary>
         private void CreateContracts()
         {
