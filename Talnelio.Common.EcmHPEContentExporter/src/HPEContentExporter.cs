@@ -702,8 +702,8 @@ namespace Talnelio.Common.EcmHPEContentExporter
 
         #region Permission
         /// <summary>
-        /// Looks up the cache first. On a miss a User is created whose names all equal the id, and
-        /// it is added to the cache.
+        /// Looks up the user and group caches first. On a miss a User is created whose names all
+        /// equal the id, and it is added to the cache.
         /// </summary>
         public SecurityEntity GetEntityDetails(string id)
         {
@@ -713,6 +713,14 @@ namespace Talnelio.Common.EcmHPEContentExporter
                 if (_users.TryGetValue(id, out user))
                 {
                     return user;
+                }
+            }
+            Group group;
+            lock (_groups)
+            {
+                if (_groups.TryGetValue(id, out group))
+                {
+                    return group;
                 }
             }
             user = GetSecurityEntity(id, true) as User;

@@ -170,6 +170,22 @@ namespace Deployer.Tests
             }
         }
 
+        [Fact]
+        public void HpeExport_TheExporterProgramLoadsAGroupOnARecordsAccessListAsAGroup()
+        {
+            CreateContracts();
+            File.WriteAllText(Path.Combine(_dir, "datasets", "D1", "Locations.txt"), "Group;Legal;\n");
+            File.AppendAllText(Path.Combine(_dir, "datasets", "D1", "Contracts", "lease.txt.meta"), "CanSee=Legal\n");
+            Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", Path.Combine(_dir, "datasets"));
+            using (var project = new XmlStoreProject())
+            {
+                var options = new CustomOptionsParser().GetCustomOptions(OptionsNode("<CustomOptions ServerName='hpec.local' Port='1137' DatasetID='D1' Username='exporter' TimeZoneInfoId='UTC' ExportSecurity='true' />"));
+                var store = project.ExportAndLoad<HPEContentXmlInfoStore>("HPE", project.Specification(options, "hpec.local/Contracts_Contracts"));
+                var record = Assert.Single(store.Roots).AllDescendants.Single(i => i.Name == "Office lease_C_1.txt");
+                Assert.IsType<Talnelio.Common.Security.Group>(store.InfoStoreSecurity[record].Single(e => e.Entity.Name == "Legal").Entity);
+            }
+        }
+
         private static void HpeConnectJob()
         {
             HPEContentExporter exporter = NewHpeExporter();
