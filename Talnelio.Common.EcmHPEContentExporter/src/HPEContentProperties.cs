@@ -117,7 +117,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
             RecordHasEmailAttachments = new Property("RecordHasEmailAttachments", "Has Email Attachments", PropertyType.Boolean);
             RecordHomeLocationStatus = new Property("RecordHomeLocationStatus", "Home Status", PropertyType.FloatingPoint);
             RecordIsContainer = new Property("RecordIsContainer", "Is a container", PropertyType.Boolean);
-            RecordIsRootOfPartSeries = new Property("RecordIsRootOfPartSeries\u00A0", "Is First Part", PropertyType.Boolean);
+            RecordIsRootOfPartSeries = new Property("RecordIsRootOfPartSeries", "Is First Part", PropertyType.Boolean);
             RecordIsInPartSeries = new Property("RecordIsInPartSeries", "Is Part", PropertyType.Boolean);
             RecordLastPartRecord = new Property("RecordLastPartRecord", "Latest Part", PropertyType.FloatingPoint);
             RecordLatestVersion = new Property("RecordLatestVersion", "Latest Version", PropertyType.FloatingPoint);
@@ -129,7 +129,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
             RecordMyReviewComments = new Property("RecordMyReviewComments", "My Review Comments", PropertyType.LongText);
             RecordMyReviewComplete = new Property("RecordMyReviewComplete", "My Review Complete", PropertyType.Boolean);
             RecordPrimaryContact = new Property("RecordPrimaryContact", "Primary contact", PropertyType.User);
-            RecordRelatedRecord = new Property("RecordRelatedRecord\u00A0", "Related record", PropertyType.FloatingPoint);
+            RecordRelatedRecord = new Property("RecordRelatedRecord", "Related record", PropertyType.FloatingPoint);
             RecordRelatedTo = new Property("RecordRelatedTo", "Related ID", PropertyType.FloatingPoint);
             RecordRelatedRecs = new Property("RecordRelatedRecs", "Related records", PropertyType.LongText);
 

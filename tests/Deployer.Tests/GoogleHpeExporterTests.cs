@@ -186,6 +186,20 @@ namespace Deployer.Tests
             }
         }
 
+        [Fact]
+        public void HpeExport_TheExporterProgramExportsTheFirstPartAndRelatedRecordFieldsUnderTheirFieldNames()
+        {
+            CreateContracts();
+            Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", Path.Combine(_dir, "datasets"));
+            using (var project = new XmlStoreProject())
+            {
+                var options = new CustomOptionsParser().GetCustomOptions(OptionsNode("<CustomOptions ServerName='hpec.local' Port='1137' DatasetID='D1' Username='exporter' TimeZoneInfoId='UTC' />"));
+                var read = Assert.Single(project.ExportAndLoad<HPEContentXmlInfoStore>("HPE", project.Specification(options, "hpec.local/Contracts_Contracts")).Roots).AllDescendants;
+                var record = read.Single(i => i.Name == "Office lease_C_1.txt");
+                Assert.All(new[] { "RecordIsRootOfPartSeries", "RecordRelatedRecord" }, id => Assert.NotNull(record.PropertySet[id]));
+            }
+        }
+
         private static void HpeConnectJob()
         {
             HPEContentExporter exporter = NewHpeExporter();
