@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
 using com.opentext.api;
+using Talnelio.Common.EcmExporter;
+using Talnelio.Common.EcmExporter.Mapping;
 using Talnelio.Common.EcmExporterWizard;
 using Talnelio.Common.EcmLiveLinkExporter;
 using Talnelio.DE2.XmlStore;
+using Talnelio.O365ActiveDirectory.ServiceAndDataContract;
 using Xunit;
 
 namespace Deployer.Tests
@@ -120,6 +124,32 @@ namespace Deployer.Tests
             step.Start();
             Assert.True(step.AllowMovingNext());
             Assert.Equal(2099, Assert.IsType<CustomOptions>(exporter.CustomOptions).WebPort);
+        }
+
+        [Fact]
+        public void TheWizardsValueMappingStepGoesBackToTheEarlierPairThenLeavesAtTheFirst()
+        {
+            // The configuration wizard's other mapping panels need images the build leaves out; the step is made as that wizard makes it.
+            var wizard = new ExporterWizard(new LiveLinkAPIExporter(), false, false);
+            var step = new WizardStepValueMap(wizard);
+            var list = new SpItem { GUID = Guid.NewGuid(), Name = "Docs" };
+            Func<string, PropertyPair> pair = name => new PropertyPair(new Property(name, name, PropertyType.Choice, "Open"),
+                new SpProperty { Name = name, PropertyType = SpPropertyType.Choice, Choices = new List<string> { "Open" } }, list);
+            wizard.PropertyMapping = new Dictionary<SpItem, List<PropertyPair>> { { list, new List<PropertyPair> { pair("Status"), pair("Phase") } } };
+            // The panel loads each pair's values on its own thread, through the panel's window.
+            int loaded = 0;
+            ((WizardPanelValueMap)step.Panel).PropertiesLoaded += _ => loaded++;
+            Assert.NotEqual(IntPtr.Zero, step.Panel.Handle);
+            Action<int> waitFor = count => { for (var end = DateTime.Now.AddSeconds(20); loaded < count && DateTime.Now < end; ) System.Windows.Forms.Application.DoEvents(); };
+
+            step.Start();
+            waitFor(1);
+            Assert.False(step.AllowMovingNext());
+            waitFor(2);
+            Assert.False(step.AllowMovingBack());
+            waitFor(3);
+            Assert.Contains("Status", step.Description);
+            Assert.True(step.AllowMovingBack());
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace Talnelio.Common.EcmExporterWizard
 
             if ( prev == null )
             {
-                return false;
+                return true;
             }
 
             _acutal = prev;
@@ -81,7 +81,7 @@ namespace Talnelio.Common.EcmExporterWizard
 
             Description = "Click a source field and select the target value in the Target Metadata Structure for " + _acutal.TargetProperty.Name + " property.";
 
-            return true;
+            return false;
         }
 
         /// <summary>
