@@ -130,10 +130,10 @@ namespace Talnelio.Common.EcmERoomExporter
             ProgressDaysProperty = new Property("progressDays", "Progress Days", PropertyType.Integer);
             ProgressPercentProperty = new Property("progressPercent", "Progress Percent", PropertyType.Integer);
             NotesProperty = new Property("notes", "Notes", PropertyType.LongText);
-            SenderProperty = new Property("sender", "Sender", PropertyType.FloatingPoint);
+            SenderProperty = new Property("sender", "Sender", PropertyType.ShortText);
             PredecessorsProperty = new Property("predecessors", "Predecessors", PropertyType.ECMobject);
             FileSizeProperty = new Property("fileSize", "FileSize", PropertyType.Size);
-            ParentFolderName = new Property("parentFolderName", "ParentFolderName", PropertyType.FloatingPoint);
+            ParentFolderName = new Property("parentFolderName", "ParentFolderName", PropertyType.ShortText);
             // Restricted limits values to the nine listed entries, so a source status outside this
             // list has to be mapped to one of them. Entries are matched by their exact text.
             StatusProperty = new Property("status", "Status", PropertyType.Choice, new string[]{

@@ -108,6 +108,19 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void TheExporterProgramKeepsTheParentFolderNameOfAFileAsText()
+        {
+            CreateRoom();
+            using (var project = new XmlStoreProject())
+            {
+                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
+                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants;
+                var b = read.Single(i => i.Name == "b.txt");
+                Assert.Equal("Docs", b.Properties[b.PropertySet["parentFolderName"]]?.ToString());
+            }
+        }
+
+        [Fact]
         public void ERoomRefusesToRunWhereNoERoomServerIsInstalled()
         {
             // The build registers eroom.Application in Mono's registry, as eRoom's client installation does; a
