@@ -95,7 +95,7 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void TheExporterProgramKeepsTheTitleOfAFileAsText()
+        public void TheExporterProgramKeepsTheTitleAndParentFolderNameOfAFileAsText()
         {
             CreateRoom();
             using (var project = new XmlStoreProject())
@@ -104,18 +104,6 @@ namespace Deployer.Tests
                 var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants;
                 var b = read.Single(i => i.Name == "b.txt");
                 Assert.Equal("b.txt", b.Properties[b.PropertySet["title"]]?.ToString());
-            }
-        }
-
-        [Fact]
-        public void TheExporterProgramKeepsTheParentFolderNameOfAFileAsText()
-        {
-            CreateRoom();
-            using (var project = new XmlStoreProject())
-            {
-                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
-                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants;
-                var b = read.Single(i => i.Name == "b.txt");
                 Assert.Equal("Docs", b.Properties[b.PropertySet["parentFolderName"]]?.ToString());
             }
         }

@@ -112,25 +112,6 @@ namespace Deployer.Tests
             Assert.Equal("True", result[5]);
         }
 
-        private static void HpeAclJob()
-        {
-            HPEContentExporter exporter = NewHpeExporter();
-            exporter.Connect(null, null, null, false);
-            Folder contracts = exporter.GetSubFolders(exporter.GetRootFolders().Single()).Single();
-            Item lease = exporter.GetFolderItems(contracts, null, false, 0).Single(i => i.Name.StartsWith("Office lease"));
-            AppDomain.CurrentDomain.SetData("result", exporter.GetItemACL(lease).Entries.Select(e => e.EntityId + ":" + e.IsGroup).OrderBy(n => n).ToArray());
-        }
-
-        [Fact]
-        public void HpeExport_AGroupOnARecordsAccessListIsAGroupAndAPersonAUser()
-        {
-            CreateContracts();
-            File.WriteAllText(Path.Combine(_dir, "datasets", "D1", "Locations.txt"), "Group;Legal;\nPerson;Bob;bob@example.test\n");
-            File.AppendAllText(Path.Combine(_dir, "datasets", "D1", "Contracts", "lease.txt.meta"), "CanSee=Legal\n");
-
-            Assert.Equal(new[] { "Bob:False", "Legal:True" }, RunHpe("hpec.local", HpeAclJob));
-        }
-
         /// <summary>The dataset D1 with the folder Contracts: a record with its metadata and files, and a plain file.</summary>
         private void CreateContracts()
         {
@@ -157,7 +138,7 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void HpeExport_TheExporterProgramKeepsTheTitleOfARecordAsText()
+        public void HpeExport_TheExporterProgramKeepsTheTitleAndTheFirstPartAndRelatedRecordFieldsOfARecord()
         {
             CreateContracts();
             Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", Path.Combine(_dir, "datasets"));
@@ -167,14 +148,15 @@ namespace Deployer.Tests
                 var read = Assert.Single(project.ExportAndLoad<HPEContentXmlInfoStore>("HPE", project.Specification(options, "hpec.local/Contracts_Contracts")).Roots).AllDescendants;
                 var record = read.Single(i => i.Name == "Office lease_C_1.txt");
                 Assert.Equal("Office lease", record.Properties[record.PropertySet["RecordTitle"]]?.ToString());
+                Assert.All(new[] { "RecordIsRootOfPartSeries", "RecordRelatedRecord" }, id => Assert.NotNull(record.PropertySet[id]));
             }
         }
 
         [Fact]
-        public void HpeExport_TheExporterProgramLoadsAGroupOnARecordsAccessListAsAGroup()
+        public void HpeExport_TheExporterProgramLoadsAGroupOnARecordsAccessListAsAGroupAndAPersonAsAUser()
         {
             CreateContracts();
-            File.WriteAllText(Path.Combine(_dir, "datasets", "D1", "Locations.txt"), "Group;Legal;\n");
+            File.WriteAllText(Path.Combine(_dir, "datasets", "D1", "Locations.txt"), "Group;Legal;\nPerson;Bob;bob@example.test\n");
             File.AppendAllText(Path.Combine(_dir, "datasets", "D1", "Contracts", "lease.txt.meta"), "CanSee=Legal\n");
             Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", Path.Combine(_dir, "datasets"));
             using (var project = new XmlStoreProject())
@@ -183,20 +165,7 @@ namespace Deployer.Tests
                 var store = project.ExportAndLoad<HPEContentXmlInfoStore>("HPE", project.Specification(options, "hpec.local/Contracts_Contracts"));
                 var record = Assert.Single(store.Roots).AllDescendants.Single(i => i.Name == "Office lease_C_1.txt");
                 Assert.IsType<Talnelio.Common.Security.Group>(store.InfoStoreSecurity[record].Single(e => e.Entity.Name == "Legal").Entity);
-            }
-        }
-
-        [Fact]
-        public void HpeExport_TheExporterProgramExportsTheFirstPartAndRelatedRecordFieldsUnderTheirFieldNames()
-        {
-            CreateContracts();
-            Environment.SetEnvironmentVariable("HPTRIM_DATASETS_FOLDER", Path.Combine(_dir, "datasets"));
-            using (var project = new XmlStoreProject())
-            {
-                var options = new CustomOptionsParser().GetCustomOptions(OptionsNode("<CustomOptions ServerName='hpec.local' Port='1137' DatasetID='D1' Username='exporter' TimeZoneInfoId='UTC' />"));
-                var read = Assert.Single(project.ExportAndLoad<HPEContentXmlInfoStore>("HPE", project.Specification(options, "hpec.local/Contracts_Contracts")).Roots).AllDescendants;
-                var record = read.Single(i => i.Name == "Office lease_C_1.txt");
-                Assert.All(new[] { "RecordIsRootOfPartSeries", "RecordRelatedRecord" }, id => Assert.NotNull(record.PropertySet[id]));
+                Assert.IsType<Talnelio.Common.Security.User>(store.InfoStoreSecurity[record].Single(e => e.Entity.Name == "Bob").Entity);
             }
         }
 
