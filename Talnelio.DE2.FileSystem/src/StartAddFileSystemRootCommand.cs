@@ -128,9 +128,10 @@ namespace Talnelio.DE2.FileSystem
 				{
 					if (cmd.Enabled)
 					{
-						cmd.ExecuteAsync();
-						// The handler is attached after ExecuteAsync starts the command.
+						// The handler is attached before ExecuteAsync starts the command, so a read
+						// that ends at once on the worker thread still reaches it.
 						cmd.Executed += new EventHandler<CommandExecutedEventArgs>(OnAddFileSystemRootCommandExecuted);
+						cmd.ExecuteAsync();
 						return true;
 					}
 					Thread.Sleep(500);

@@ -120,8 +120,8 @@ namespace Talnelio.DE2.FileSystem
 				{
 					if (cmd.Enabled)
 					{
-						cmd.ExecuteAsync();
 						cmd.Executed += new EventHandler<CommandExecutedEventArgs>(OnAddHyperWaveRootCommandExecuted);
+						cmd.ExecuteAsync();
 						return true;
 					}
 					Thread.Sleep(500);
