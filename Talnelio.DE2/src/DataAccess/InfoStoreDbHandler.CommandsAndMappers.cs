@@ -698,8 +698,8 @@ namespace Talnelio.DE2.DataAccess
 
         /// <summary>
         /// Deletes one saved command and its parameter rows inside one transaction. Unsaved
-        /// commands with DbId 0 and non-persistent commands are ignored. On failure it logs and
-        /// reports, and the transaction is not rolled back here.
+        /// commands with DbId 0 and non-persistent commands are ignored. On failure the
+        /// transaction is rolled back, and the failure is logged and reported.
         /// </summary>
         protected virtual void DeleteCommand(InfoItemCommand command)
         {
@@ -763,6 +763,8 @@ namespace Talnelio.DE2.DataAccess
             }
             catch (Exception ex)
             {
+                DbBoundary.RollbackTransaction();
+
                 string commandName = command.GetType().Name;
 
                 try
