@@ -114,6 +114,32 @@ namespace Deployer.Tests
             AppDomain.CurrentDomain.SetData("result", new[] { savedAs + " " + (path == copy), sameProject.ToString() });
         }
 
+        // Save As onto the project another instance has open: that instance's open (OpenProjectCommand) holds the
+        // project's lock, taken here by its name as that process takes it.
+        private static void SaveAsOntoAnOpenProjectJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            string other = Path.Combine(dir, "other", "other.tde");
+            var createOther = new CreateNewProjectCommand(other, Path.GetDirectoryName(other), new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+            createOther.Execute();
+            Guid otherId = createOther.CurrentProject.ProjectId;
+            new CloseProjectCommand(createOther.CurrentProject).Execute();
+            using (new System.Threading.Mutex(false, InfoProjectHelper.GetProjectMutexName(other)))
+            {
+                var create = new CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2013OnlineInfoStore) }, false);
+                create.Execute();
+                var project = (DEProject)create.CurrentProject;
+
+                bool savedAs = new SaveAsCommand(project, other, Path.GetDirectoryName(other)).Execute();
+                string path = project.ProjectFilePath;
+                new CloseProjectCommand(project).Execute();
+                bool otherKept;
+                using (DEProject opened = DEProject.CreateProject(other))
+                    otherKept = opened.ProjectId == otherId;
+                AppDomain.CurrentDomain.SetData("result", new[] { savedAs + " " + (path == other), otherKept.ToString() });
+            }
+        }
+
         private static void SaveAfterCommitJob()
         {
             string dir = (string)AppDomain.CurrentDomain.GetData("dir");
@@ -214,6 +240,15 @@ namespace Deployer.Tests
 
             Assert.Equal("True 0 True True True True", result[0]);
             Assert.Equal("Docs:Reports,q1.csv,readme.txt", result[1]);
+        }
+
+        [Fact]
+        public void SaveAsRefusesTheProjectAnotherInstanceHasOpenAndLeavesItsFile()
+        {
+            string[] result = Run(SaveAsOntoAnOpenProjectJob);
+
+            Assert.Equal("False False", result[0]);
+            Assert.Equal("True", result[1]);
         }
 
         [Fact]

@@ -86,6 +86,22 @@ namespace Talnelio.DE2.Main
 		{
 			try
 			{
+				// A project at the new path that another instance holds open keeps its files: the
+				// lock its open took is looked up before anything there is deleted, and, as Open
+				// does, Save As refuses while it is held.
+				if (System.IO.File.Exists(projectFullName))
+				{
+					bool createdNew;
+					using (new Mutex(false, InfoProjectHelper.GetProjectMutexName(projectFullName), out createdNew))
+					{
+						if (!createdNew)
+						{
+							_succeeded = false;
+							_exitMessage = "Project is already opened by another instance of the application.";
+							return;
+						}
+					}
+				}
 				// An existing target folder is deleted entirely; if that fails the command stops
 				// before anything is copied.
 				if (System.IO.Directory.Exists(projectFullFolder))
@@ -222,8 +238,9 @@ namespace Talnelio.DE2.Main
                 try
                 {
                     bool success;
-                    // The new location's lock is taken without checking success, and a failure to
-                    // create it is ignored.
+                    // The lock of the new copy is taken without checking success (its name follows
+                    // the copy's creation time; the project that was at this path was checked
+                    // above), and a failure to create it is ignored.
                     mutex = new Mutex(false, mutexName, out success);
                     _currProject.ProjectMutex = mutex;
                 }
