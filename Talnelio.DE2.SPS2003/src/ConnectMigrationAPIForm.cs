@@ -35,6 +35,8 @@ namespace Talnelio.DE2.SPS2003
                     textBoxAzureAccountKey.Text = Talnelio.Common.Options.OptionMigrationApi_AzureAccountKey;
                 }
                 textBoxAzureAccountName.Text = Talnelio.Common.Options.OptionMigrationApi_AzureAccountName;
+                // No protocol is stored: the connection string always uses https, the list's first item.
+                comboBoxAzureEndpointsProtocal.SelectedIndex = 0;
             }
         }
 
@@ -61,8 +63,7 @@ namespace Talnelio.DE2.SPS2003
 
         private void btnOk_Click(object sender, EventArgs e)
         {
-            // All three fields are required. The protocol list is a drop-down with no preselected
-            // item, so its text stays empty until one is picked.
+            // All three fields are required. The protocol list is preselected by LoadOptions.
             if (String.IsNullOrWhiteSpace(comboBoxAzureEndpointsProtocal.Text) || String.IsNullOrWhiteSpace(textBoxAzureAccountName.Text) || String.IsNullOrWhiteSpace(textBoxAzureAccountKey.Text))
             {
                 MessageBoxManager.Instance.Show(this, "The parameters cannot be empty.", MessageBoxButtons.OK, MessageBoxIcon.Error);

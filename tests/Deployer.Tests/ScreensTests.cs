@@ -182,6 +182,72 @@ namespace Deployer.Tests
             }
         }
 
+        // The Azure Storage Account form (062) opened with an account name and a key remembered from an earlier run:
+        // Load sends them itself, the account answers and the form closes.
+        [Fact]
+        public void TheAzureAccountFormSendsTheRememberedAccountOnLoad()
+        {
+            string name = Options.OptionMigrationApi_AzureAccountName, key = Options.OptionMigrationApi_AzureAccountKey;
+            bool remember = Options.OptionMigrationApi_RememberAzureAccountKey;
+            string endpoints = Environment.GetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS");
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            // The account's blob service answers every request with its (empty) service properties.
+            var storage = new System.Net.HttpListener();
+            storage.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            storage.Start();
+            var asked = new List<string>();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = storage.GetContext();
+                        lock (asked) asked.Add(context.Request.RawUrl);
+                        byte[] body = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><StorageServiceProperties />");
+                        context.Response.ContentType = "application/xml";
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS", "BlobEndpoint=http://127.0.0.1:" + port + "/{0}");
+            Options.OptionMigrationApi_AzureAccountName = "account";
+            Options.OptionMigrationApi_AzureAccountKey = "a2V5";
+            Options.OptionMigrationApi_RememberAzureAccountKey = true;
+            bool leftOpen = false;
+            var user = new Timer { Interval = 10000 };
+            user.Tick += (sender, e) =>
+            {
+                user.Stop();
+                leftOpen = true;
+                foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList())
+                    form.Close();
+            };
+            try
+            {
+                user.Start();
+                using (var form = new ConnectMigrationAPIForm())
+                    form.ShowDialog();
+                user.Stop();
+                Assert.False(leftOpen);
+                lock (asked) Assert.Contains(asked, url => url.StartsWith("/account") && url.Contains("comp=properties"));
+            }
+            finally
+            {
+                user.Dispose();
+                storage.Close();
+                Environment.SetEnvironmentVariable("AZURE_STORAGE_ENDPOINTS", endpoints);
+                Options.OptionMigrationApi_AzureAccountName = name;
+                Options.OptionMigrationApi_AzureAccountKey = key;
+                Options.OptionMigrationApi_RememberAzureAccountKey = remember;
+            }
+        }
+
         [Fact]
         public void TheScreensThatReadTheirResourcesOpen()
         {
