@@ -248,6 +248,37 @@ namespace Deployer.Tests
             }
         }
 
+        // Deploy Wizard, items page (062), opened with versions modified between two dates saved from an earlier run:
+        // both pickers show their saved dates, and the second stays stored.
+        [Fact]
+        public void TheDeployItemsPageShowsBothSavedModifiedDates()
+        {
+            string condition = Options.OptionDeployVersionModifiedCondition, first = Options.OptionDeployVersionModifiedDateTime1, second = Options.OptionDeployVersionModifiedDateTime2;
+            var from = new DateTime(2020, 1, 2, 3, 4, 5);
+            var to = new DateTime(2021, 6, 7, 8, 9, 10);
+            Options.OptionDeployVersionModifiedCondition = DeploymentFilter.DeploymentFilterCondition.BT.ToString();
+            Options.OptionDeployVersionModifiedDateTime1 = from.ToString();
+            Options.OptionDeployVersionModifiedDateTime2 = to.ToString();
+            var store = new FileSystemInfoStore();
+            Assert.True(new AddFileSystemRootCommand(store, "Docs", Path.Combine(_dir, "docs"), false).Execute());
+            var root = store.Roots.Single();
+            try
+            {
+                using (var page = (Control)Activator.CreateInstance(typeof(SPSReader).Assembly.GetType("Talnelio.DE2.SPS2003.Wizards.DeployWizardPanelItems"), new DeployItemsOptions(new InfoItemCollection { root }, root, null)))
+                {
+                    Assert.Equal(from, ((DateTimePicker)page.Controls.Find("datetimeIncrementalModifiedDateTime1", true).Single()).Value);
+                    Assert.Equal(to, ((DateTimePicker)page.Controls.Find("datetimeIncrementalModifiedDateTime2", true).Single()).Value);
+                }
+                Assert.Equal(to.ToString(), Options.OptionDeployVersionModifiedDateTime2);
+            }
+            finally
+            {
+                Options.OptionDeployVersionModifiedCondition = condition;
+                Options.OptionDeployVersionModifiedDateTime1 = first;
+                Options.OptionDeployVersionModifiedDateTime2 = second;
+            }
+        }
+
         [Fact]
         public void TheScreensThatReadTheirResourcesOpen()
         {

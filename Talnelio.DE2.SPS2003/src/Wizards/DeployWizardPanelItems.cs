@@ -390,6 +390,9 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 			}
 
 			DateTime dateTime = DateTime.Now;
+			// Setting the first picker runs its ValueChanged handler, which stores both pickers, so
+			// the second saved date is read before that.
+			string savedDateTime2 = Options.OptionDeployVersionModifiedDateTime2;
 
 			// If TryParse fails, dateTime becomes DateTime.MinValue and the picker is clamped to
 			// MinDate. Out-of-range dates are clamped because assigning them to Value would throw.
@@ -403,8 +406,8 @@ namespace Talnelio.DE2.SPS2003.Wizards {
 					datetimeIncrementalModifiedDateTime1.Value = dateTime;
 				}
 			}
-			if (!string.IsNullOrEmpty(Options.OptionDeployVersionModifiedDateTime2)) {
-				DateTime.TryParse(Options.OptionDeployVersionModifiedDateTime2, out dateTime);
+			if (!string.IsNullOrEmpty(savedDateTime2)) {
+				DateTime.TryParse(savedDateTime2, out dateTime);
 				if (dateTime < datetimeIncrementalModifiedDateTime2.MinDate) {
 					datetimeIncrementalModifiedDateTime2.Value = datetimeIncrementalModifiedDateTime2.MinDate;
 				} else if (dateTime > datetimeIncrementalModifiedDateTime2.MaxDate) {
