@@ -73,10 +73,9 @@ namespace Talnelio.DE2.XmlStore.PropertiesMerge
                     childCustomPropertiesNode.AppendChild(propertyNode);
                 }
                 customPropertiesNode.AppendChild(childCustomPropertiesNode);
-                // XmlDocument allows a single root, so later appends of this same element only
-                // keep it in place.
-                doc.AppendChild(customPropertiesNode);
             }
+            // XmlDocument allows a single root, so the element is appended once, after every rule.
+            doc.AppendChild(customPropertiesNode);
 
             // Deleting first means a failed save leaves no file rather than the old one.
             if (File.Exists(mergedPropertiesXmlPath))
