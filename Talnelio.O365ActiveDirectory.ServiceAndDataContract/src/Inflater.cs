@@ -415,8 +415,17 @@ internal sealed class Inflater
 
 		internal void FillBuffer(byte[] buffer, int offset, int count)
 		{
-			int read = stream_.Read(buffer, offset, count);
-			BitPosition += read << 3;
+			// A stream may return fewer bytes than asked, so reading repeats until count bytes are
+			// in; the end of the stream inside a stored block throws like ReadBits does.
+			int total = 0;
+			while ( total < count ) {
+				int read = stream_.Read(buffer, offset + total, count - total);
+				if ( read <= 0 ) {
+					throw new EndOfStreamException("Unexpected end of compressed data.");
+				}
+				total += read;
+			}
+			BitPosition += total << 3;
 		}
 	}
 

@@ -239,4 +239,47 @@ namespace Deployer.Tests
             Assert.Null(_fixture.Call(s => s.GetSite("https://contoso.sharepoint.com/sites/none")));
         }
     }
+
+    /// <summary>
+    /// 069's signed payload reader, which inflates a compressed payload with its own Inflater.
+    /// </summary>
+    public class O365ActiveDirectoryPayloadTests
+    {
+        /// <summary>A stream that, like a network stream, hands out at most 16 bytes per Read.</summary>
+        sealed class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 16));
+        }
+
+        [Fact]
+        public void AStoredBlockReadInShortPiecesComesOutWhole()
+        {
+            byte[] content = Enumerable.Range(0, 100).Select(i => (byte)('a' + i % 26)).ToArray();
+            var payload = new MemoryStream();
+            var writer = new BinaryWriter(payload);
+            // Header: name, not encrypted, compressed, no signature, key in the header (so no
+            // signature check), key length 0; masked with four zero bytes.
+            var header = new MemoryStream();
+            var headerWriter = new BinaryWriter(header);
+            headerWriter.Write("");
+            headerWriter.Write(false);
+            headerWriter.Write(true);
+            headerWriter.Write(0);
+            headerWriter.Write(true);
+            headerWriter.Write((byte)0);
+            writer.Write((ushort)header.Length);
+            writer.Write(header.ToArray());
+            writer.Write(new byte[4]);
+            // One final stored block (type 4), its length masked with 0x8908, then the bytes.
+            writer.Write((byte)(1 | 4 << 1));
+            writer.Write((ushort)(content.Length ^ 0x8908));
+            writer.Write(content);
+
+            var reader = typeof(SecurityEntity).Assembly.GetType("SignedPayloadReader", true);
+            var output = (Stream)reader.GetMethod("DecryptStream").Invoke(null, new object[] { new TrickleStream(payload.ToArray()) });
+
+            Assert.Equal(content, ((MemoryStream)output).ToArray());
+        }
+    }
 }
