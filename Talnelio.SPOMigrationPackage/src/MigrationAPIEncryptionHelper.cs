@@ -100,19 +100,19 @@ namespace Talnelio.SPOMigrationPackage
                 {
                     ICryptoTransform decryptor = null;
                     aesAlgorithm.Key = key;
-                    // Zero padding is used, so nothing is stripped on read and trailing zero bytes
-                    // are kept. Input padded as PKCS7 would keep its pad bytes in the output.
-                    aesAlgorithm.Padding = PaddingMode.Zeros;
+                    // PKCS7 padding, as the encrypt helpers above write it, so the pad bytes are
+                    // stripped on read.
+                    aesAlgorithm.Padding = PaddingMode.PKCS7;
                     aesAlgorithm.IV = iv;
                     decryptor = aesAlgorithm.CreateDecryptor(key, iv);
 
                     using (var cryptoStream = new CryptoStream(sourceStream, decryptor, CryptoStreamMode.Read))
-                    using (var csrStream = new StreamReader(cryptoStream))
                     {
-                        // The plaintext goes through UTF-8 text and back, so non-UTF-8 bytes in
-                        // the output are replaced.
-                        var decryptedText = csrStream.ReadToEnd();
-                        resultStream = new MemoryStream(Encoding.UTF8.GetBytes(decryptedText));
+                        // The plaintext bytes are copied as they are, so binary content and text
+                        // alike come back unchanged.
+                        resultStream = new MemoryStream();
+                        cryptoStream.CopyTo(resultStream);
+                        resultStream.Position = 0;
                     }
                 }
             }

@@ -382,6 +382,19 @@ namespace Deployer.Tests
     /// <summary>The package of a file-system folder deployed into a SharePoint Online library, as 062's PackageCreator makes it.</summary>
     public class SPOMigrationPackageTests
     {
+        // A package file as the package writes it encrypted (GetEncryptedStream, AES-CBC with PKCS7 padding) reads
+        // back through GetDecryptedStream byte for byte: text and binary content alike.
+        [Theory]
+        [InlineData(new byte[] { 0x3C, 0x53, 0x50, 0x4F, 0x62, 0x6A, 0x65, 0x63, 0x74, 0x73, 0x2F, 0x3E })]
+        [InlineData(new byte[] { 0x50, 0x4B, 0x03, 0x04, 0xFF, 0xFE, 0x00, 0x80, 0xC3, 0x28, 0x10 })]
+        public void APackageFileEncryptedForTheMigrationApi_DecryptsToItsOwnBytes(byte[] content)
+        {
+            byte[] key = Talnelio.SPOMigrationPackage.MigrationAPIEncryptionHelper.CreateKey(), iv = Talnelio.SPOMigrationPackage.MigrationAPIEncryptionHelper.CreateIV();
+            using (Stream encrypted = Talnelio.SPOMigrationPackage.MigrationAPIEncryptionHelper.GetEncryptedStream(new MemoryStream(content), key, iv))
+            using (var decrypted = (MemoryStream)Talnelio.SPOMigrationPackage.MigrationAPIEncryptionHelper.GetDecryptedStream(encrypted, key, iv))
+                Assert.Equal(content, decrypted.ToArray());
+        }
+
         [Fact]
         public void AFoldersDatesReachThePackagesManifest()
         {
