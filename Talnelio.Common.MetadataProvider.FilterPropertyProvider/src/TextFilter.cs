@@ -114,6 +114,10 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 		protected override void RunProcess()
 		{
 			IFilter iFilter = null;
+			// The buffer allocated below, and the PROPVARIANT the filter last returned until it is
+			// released; the finally frees whatever is still held.
+			IntPtr buffer = IntPtr.Zero;
+			IntPtr ptrVal = IntPtr.Zero;
 
 			try
 			{
@@ -158,10 +162,10 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 				// allocate size for properies retrieving
 				const int size = 10000;
 				// This buffer is only used as a pointer slot: GetValue overwrites ptrVal with a
-				// PROPVARIANT pointer owned by the filter. The memory freed later is then that
-				// pointer, not this allocation, and nothing is freed if an exception is thrown
-				// first.
-				IntPtr ptrVal = Marshal.AllocCoTaskMem(size);
+				// PROPVARIANT pointer the filter allocated. Each one is released after its value is
+				// read, and the buffer itself in the finally.
+				buffer = Marshal.AllocCoTaskMem(size);
+				ptrVal = buffer;
 				STAT_CHUNK ptrVal1 = new STAT_CHUNK();
 
 				// get chunks
@@ -274,13 +278,15 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 								AddToPropList(propName, propName, PropertyType.Date, propVar.dateValue, valueSource);
 							}
 
-							// Clears the managed view of the fields only; the native PROPVARIANT
-							// is not released with PropVariantClear.
+							// Clears the managed view of the fields; the native PROPVARIANT and
+							// its string data are then released, as GetValue's caller must.
 							Marshal.DestroyStructure(ptrVal, typeof(PROPVARIANT));
+							PropVariantClear(ptrVal);
+							Marshal.FreeCoTaskMem(ptrVal);
+							ptrVal = buffer;
 						}
 					}
 				}
-				Marshal.FreeCoTaskMem(ptrVal);
 
 				return;
 			}
@@ -290,6 +296,14 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 			}
 			finally
 			{
+				// A value still held here was being read when an exception was thrown.
+				if (ptrVal != buffer)
+				{
+					PropVariantClear(ptrVal);
+					Marshal.FreeCoTaskMem(ptrVal);
+				}
+				Marshal.FreeCoTaskMem(buffer);
+
 				if (iFilter != null)
 				{
 					// Releases the COM filter at once, rather than waiting for finalization, so
