@@ -18,7 +18,7 @@ namespace Talnelio.PostMigration.ServiceImplementation
 {
     /// <summary>
     /// A single instance serves all clients, so _runningJobs, _loginDetail and the timer are shared
-    /// between WCF calls and timer threads without locking.
+    /// between WCF calls, timer threads and job threads; only _runningJobs is locked.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
     public class PostVerificationService : IPostVerificationService
@@ -194,14 +194,17 @@ namespace Talnelio.PostMigration.ServiceImplementation
         {
             // Only jobs running in this process can be paused. The in-memory job is stopped only
             // after the database update succeeds.
-            if (_runningJobs.ContainsKey(workId))
+            lock (_runningJobs)
             {
-                var job = _runningJobs[workId];
-                if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Paused))
+                if (_runningJobs.ContainsKey(workId))
                 {
-                    job.PauseVerification();
-                    _runningJobs.Remove(workId);
-                    return true;
+                    var job = _runningJobs[workId];
+                    if (_dbAccess.UpdateJobStatus(workId, VerificationJobStatus.Paused))
+                    {
+                        job.PauseVerification();
+                        _runningJobs.Remove(workId);
+                        return true;
+                    }
                 }
             }
             return false;
@@ -358,8 +361,11 @@ namespace Talnelio.PostMigration.ServiceImplementation
                             _dbAccess.UpdateJobAndVerificationStatus(project.ID, jobstatus, VerificationStatus.Running);
                             // The guard avoids a duplicate-key exception if the same ID is already
                             // tracked.
-                            if (!_runningJobs.ContainsKey(project.ID))
-                                _runningJobs.Add(project.ID, job);
+                            lock (_runningJobs)
+                            {
+                                if (!_runningJobs.ContainsKey(project.ID))
+                                    _runningJobs.Add(project.ID, job);
+                            }
                             job.StartVerification();
                         }
                     }
@@ -381,10 +387,13 @@ namespace Talnelio.PostMigration.ServiceImplementation
             _dbAccess.UpdateJobStatus(job.Id, VerificationJobStatus.Completed);
             // Stored success rows are removed on completion, leaving only failure details.
             _dbAccess.DeleteErrorDetailByFailedType(job.Id, CountType.ItemSucceed.ToString());
-            if (_runningJobs.ContainsKey(job.Id))
+            lock (_runningJobs)
             {
-                LogWriteLine("Completed verification for '" + _runningJobs[job.Id].ProjectPath + "'");
-                _runningJobs.Remove(job.Id);
+                if (_runningJobs.ContainsKey(job.Id))
+                {
+                    LogWriteLine("Completed verification for '" + _runningJobs[job.Id].ProjectPath + "'");
+                    _runningJobs.Remove(job.Id);
+                }
             }
         }
 
@@ -401,9 +410,12 @@ namespace Talnelio.PostMigration.ServiceImplementation
             // Stops scheduling of every task, not only this one, until the login detail is
             // registered again.
             _loginDetail.Status = LoginStatus.Failed;
-            if (_runningJobs.ContainsKey(job.Id))
+            lock (_runningJobs)
             {
-                _runningJobs.Remove(job.Id);
+                if (_runningJobs.ContainsKey(job.Id))
+                {
+                    _runningJobs.Remove(job.Id);
+                }
             }
         }
 
