@@ -257,6 +257,13 @@ namespace Talnelio.PostMigration.Verification
                                                         continue;
                                                     }
                                                 }
+                                                // Any other web error, or one without a response,
+                                                // reports the batch as Retryable too, rather than
+                                                // verifying it against the previous batch's rows.
+                                                var webError = "Error getting item from Sharepoint";
+                                                UpdateProgressAndFailedStatus(_verificationFile, reportWriter, srcProps, FailedType.Retryable, "Error", webError);
+                                                LogWriteLine(webError, webex);
+                                                continue;
                                             }
                                             catch (NullReferenceException nullex)
                                             {
