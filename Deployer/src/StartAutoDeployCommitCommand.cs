@@ -1,3 +1,4 @@
+using System;
 using Talnelio.Common;
 using Talnelio.Common.Commands;
 using Talnelio.Common.ExecutionReport;
@@ -81,12 +82,22 @@ namespace Talnelio.DE2
                     {
                         try
                         {
+                            // The commit writes its errors to the reports of the commands that the
+                            // commit command starts (the permission check and the commit), so this
+                            // command's report is registered to each of them while it runs.
+                            EventHandler<CommandEventArgs> registerReport = (sender, e) =>
+                            {
+                                if (e.Command.Parent == commitCommand && e.Command is IExecutionReportSupplier)
+                                    _executionReport.RegisterToReport(((IExecutionReportSupplier)e.Command).ExecutionReport);
+                            };
+                            CommandManager.CommandStarted += registerReport;
                             commitCommand.Execute();
+                            CommandManager.CommandStarted -= registerReport;
 
                            
 
-                            // Errors are taken from this command's own _executionReport, which is
-                            // created empty in this class.
+                            // Errors are taken from this command's own _executionReport, which
+                            // receives the entries of the commit's reports.
                             if (_executionReport.ErrorEntries.Count > 0)
                             {
                                 //Updates migration status to fail
