@@ -91,14 +91,16 @@ namespace Talnelio.DE2
                                     _executionReport.RegisterToReport(((IExecutionReportSupplier)e.Command).ExecutionReport);
                             };
                             CommandManager.CommandStarted += registerReport;
-                            commitCommand.Execute();
+                            // Execute catches an exception of the commit and returns false, as it
+                            // does when the commit is refused, so the catch below never sees it.
+                            var committed = commitCommand.Execute();
                             CommandManager.CommandStarted -= registerReport;
 
                            
 
                             // Errors are taken from this command's own _executionReport, which
                             // receives the entries of the commit's reports.
-                            if (_executionReport.ErrorEntries.Count > 0)
+                            if (!committed || _executionReport.ErrorEntries.Count > 0)
                             {
                                 //Updates migration status to fail
                                 AutoMigrationServiceClient.Fetch(x => x.UpdateMigrationStatusByPath(InfoStore.InfoProject.ProjectFilePath, MigrationPlanStatus.Failed));
