@@ -424,7 +424,7 @@ namespace Talnelio.Common.SPS2007Handler
                     string parentUrl = String.Empty;
                     string spItemUrl = String.Empty;
                     // Read outside the inner try: an item without a target path value throws to
-                    // the outer catch, and the whole call returns an empty array.
+                    // the outer catch, and the whole call fails with a fault.
                     columnName = item[Constants.TARGET_FEILD_PATH].ToString();
                     string itemValue = String.Empty;
                     try
@@ -438,7 +438,7 @@ namespace Talnelio.Common.SPS2007Handler
                     {
                     }
                     // If spItemUrl stayed empty, LastIndexOf gives -1, Substring throws, and the
-                    // whole call returns an empty array.
+                    // whole call fails with a fault.
                     parentUrl = spItemUrl.Substring(0, spItemUrl.LastIndexOf('/'));
                     string itemGuid = item[Constants.CAML_ITEM_GUID_QUERY_PATTERN].ToString();
                     string sourceUrl = String.Empty;
@@ -477,16 +477,18 @@ namespace Talnelio.Common.SPS2007Handler
 
                     itemsList.Add(dataItem);
                 }
-                // The list is returned only when every item succeeded; any failure above returns
-                // an empty array rather than a partial list.
+                // The list is returned only when every item succeeded; any failure above is
+                // passed on to the caller as a fault rather than a partial list.
                 return itemsList;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                throw new FaultException<ExceptionDetail>(new ExceptionDetail(ex), ex.Message);
+            }
             finally
             {
                 SharePointHelper.DisposeWebAndSite(web);
             }
-            return new DeploymentListItem[0];
         }
 
         private static bool EqualsIgnoreCase(string strA, string strB)

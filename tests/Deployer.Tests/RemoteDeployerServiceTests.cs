@@ -138,6 +138,16 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void ListingTheDeploymentItemsOfAListTheSiteLacksIsRefused()
+        {
+            IRemoteDeployer client = _host.Client();
+            var options = new Talnelio.Common.SPS2007LinkResolverService.DeployerOptionsValues();
+
+            // An empty answer would read as a list without items.
+            Assert.ThrowsAny<FaultException>(() => client.GetDeploymentItems(SiteUrl(client), Guid.NewGuid().ToString(), options));
+        }
+
+        [Fact]
         public void EveryExcludedGlobalNavigationWebIsRead_AlsoTheLastOne()
         {
             // The handler's own ExcludeHiddenGlobalNavigationNode stores the ids joined by ';' with no
