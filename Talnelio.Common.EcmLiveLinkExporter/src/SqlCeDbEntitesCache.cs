@@ -30,9 +30,8 @@ namespace Talnelio.Common.EcmLiveLinkExporter
     {
       try
       {
-        // Throws if the exporterUserCacheDB entry is missing from the config. The catch below only
-        // rethrows errors that have an InnerException, so other failures are swallowed and the
-        // cache is left unusable.
+        // Throws if the exporterUserCacheDB entry is missing from the config. The catch below
+        // rethrows every failure, so no unusable cache is handed out.
         _connectionString = ConfigurationManager.ConnectionStrings["exporterUserCacheDB"].ConnectionString;
         CheckDbFileAndGetConnString();
         _sqlCeConnection = new SqlCeConnection(_connectionString);
@@ -43,10 +42,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
       }
       catch (Exception ex)
       {
-        if (ex.InnerException != null)
-        {
-          throw new Exception("Failed to initialize the SqlCeDatabase.", ex);
-        }
+        throw new Exception("Failed to initialize the SqlCeDatabase.", ex);
       }
     }
 

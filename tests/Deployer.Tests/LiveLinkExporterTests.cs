@@ -119,5 +119,13 @@ namespace Deployer.Tests
             Assert.False(exporter.TestConnection(out message));
             Assert.Equal(new InvalidOperationException().Message, message);
         }
+
+        [Fact]
+        public void TheSecurityEntitiesCacheWithoutItsConfiguredDatabaseIsRefused()
+        {
+            // This test host's configuration names no exporterUserCacheDB connection string.
+            var refusal = Assert.Throws<Exception>(() => new SqlCeDbEntitesCache());
+            Assert.Equal("Failed to initialize the SqlCeDatabase.", refusal.Message);
+        }
     }
 }
