@@ -343,10 +343,10 @@ namespace Talnelio.DE2.SPS2003
 				property.PropertyType == PropertyType.Boolean ||
 				property.PropertyType == PropertyType.Options)
 			{
-				// Date, boolean, true/false and option columns all map to TrueFalse with no text
+				// Date, boolean, true/false and option columns keep their own type with no text
 				// length limit.
 				maxTextLength = -1;
-				return PropertyType.Boolean;
+				return property.PropertyType;
 			}
 			else if (property.PropertyType == PropertyType.Undefined ||
 					 property.PropertyType == PropertyType.FloatingPoint)

@@ -700,6 +700,33 @@ namespace Deployer.Tests
             Assert.Equal(12d, fleet.Properties["Fleet_x0020_size"]);
         }
 
+        // "Add missing properties" as the deploy dialog adds them (DeployWizardStepPropertyMapping.CreateNewProperties): a 2003 library's
+        // date column, its documents dropped on another library, joins that library as a date column.
+        [Fact]
+        public void ADateColumnAddedAsMissingToTheLibraryDroppedOnStaysADateColumn()
+        {
+            _server.AddList(_server.Url, "Minutes", 101, true);
+            using (var client = new System.Net.WebClient())
+            {
+                client.UploadString(_server.Url + "Minutes/june.txt", "PUT", "june");
+                client.Headers["Content-Type"] = "text/xml; charset=utf-8";
+                client.UploadString(_server.Url + "_vti_bin/lists.asmx", "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'><soap:Body><UpdateList xmlns='http://schemas.microsoft.com/sharepoint/soap/'>" +
+                    "<listName>Minutes</listName><newFields><Fields><Method ID='1'><Field Type='DateTime' DisplayName='Due' /></Method></Fields></newFields></UpdateList></soap:Body></soap:Envelope>");
+            }
+            var project = NewProject();
+            var minutes = ((CompositeInfoItem)Connect(project, InfoStoreLocation.Source, false).FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Single(l => l.Title == "Minutes");
+            var target = Library(Connect(project, InfoStoreLocation.Target, false));
+            var options = new DeployItemsOptions(new InfoItemCollection(minutes.Children.Cast<InfoItem>()), target, new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            var mapping = options.Mappings.Single(m => m.SourceSet.Name == minutes.ChildrenPropertySet.Name);
+            Talnelio.DE2.SPS2003.Wizards.DeployWizardStepPropertyMapping.CreateNewProperties(new[] { minutes.ChildrenPropertySet["Due"] }, mapping, target, new InfoItemCollection(minutes.Children.Cast<InfoItem>()), this,
+                mapping.TargetSet.Properties.Max(p => p.Order), out _, out var newProperties);
+            Assert.Equal(Talnelio.DE2.BusinessLogic.PropertyType.DateTime, minutes.ChildrenPropertySet["Due"].PropertyType);
+            Assert.Equal(Talnelio.DE2.BusinessLogic.PropertyType.DateTime, newProperties.Single().PropertyType);
+        }
+
         [Fact]
         public void EachVersionOfADocumentIsReadWithItsOwnSize()
         {
