@@ -1711,7 +1711,7 @@ namespace Talnelio.DE2.SPS2003
                 IsLinkResolverServiceAvailable = ((SPS2007ContentsManager)_contentManager).RedirectorService.TestConnectivity();
                 if (IsLinkResolverServiceAvailable)
                     ExecutionReport.AddEntry(ExecutionReportEntryType.Info, "Test connectivity succeeded to Link Resolver Service");
-                return true;
+                return IsLinkResolverServiceAvailable;
             }
             catch(Exception exc)
             {

@@ -66,8 +66,8 @@ namespace Talnelio.DE2.SPS2003.Helper_classes
         
 
         /// <summary>
-        /// Returns false only when the option is off or the test throws; a test that answers false
-        /// still returns true, and only IsLinkResolverServiceAvailable records the result.
+        /// Returns false when the option is off, the test throws or the test answers false; the
+        /// result is also recorded in IsLinkResolverServiceAvailable.
         /// </summary>
         protected override bool CheckLinkResolverServiceAvailability()
         {
@@ -89,7 +89,7 @@ namespace Talnelio.DE2.SPS2003.Helper_classes
                     ExecutionReport.AddEntry(ExecutionReportEntryType.Info,
                         "Test connectivity succeeded to Link Resolver Service");
 
-                return true;
+                return IsLinkResolverServiceAvailable;
             }
             catch (Exception e)
             {
