@@ -369,6 +369,11 @@ namespace Talnelio.DE2.SPS2003
                     bool.TryParse(reader.ReadString(), out OnTopNavigationBar);
                     reader.Read();
                 }
+                if (string.Compare(reader.Name, "InheritCurrentNavigation", false) == 0)
+                {
+                    bool.TryParse(reader.ReadString(), out InheritCurrentNavigation);
+                    reader.Read();
+                }
 
             }
             catch
@@ -537,6 +542,26 @@ namespace Talnelio.DE2.SPS2003
                     bool.TryParse(reader.ReadString(), out IncludePageNavigation);
                     reader.Read();
                 }
+                if (string.Compare(reader.Name, "GlobalIncludeSubSites", false) == 0)
+                {
+                    bool.TryParse(reader.ReadString(), out GlobalIncludeSubSites);
+                    reader.Read();
+                }
+                if (string.Compare(reader.Name, "GlobalIncludePages", false) == 0)
+                {
+                    bool.TryParse(reader.ReadString(), out GlobalIncludePages);
+                    reader.Read();
+                }
+                if (string.Compare(reader.Name, "CurrentIncludeSubsites", false) == 0)
+                {
+                    bool.TryParse(reader.ReadString(), out CurrentIncludeSubsites);
+                    reader.Read();
+                }
+                if (string.Compare(reader.Name, "CurrentIncludePages", false) == 0)
+                {
+                    bool.TryParse(reader.ReadString(), out CurrentIncludePages);
+                    reader.Read();
+                }
             }
             catch
             {
@@ -576,6 +601,17 @@ namespace Talnelio.DE2.SPS2003
             }
             catch
             {
+            }
+            #endregion
+
+            #region ExcludedUrlsWithGuid
+            if (reader.Name == "ExcludedUrlsWithGuid")
+            {
+                ExcludedUrlsWithGuid = ReadUrlsWithGuid(reader);
+            }
+            if (reader.Name == "ExcludedCurrentNavUrlsWithGuid")
+            {
+                ExcludedCurrentNavUrlsWithGuid = ReadUrlsWithGuid(reader);
             }
             #endregion
 
@@ -703,6 +739,11 @@ namespace Talnelio.DE2.SPS2003
             writer.WriteEndElement();
 
             #endregion OnTopNavigationBar
+            #region InheritCurrentNavigation
+            writer.WriteStartElement("InheritCurrentNavigation");
+            writer.WriteValue(InheritCurrentNavigation);
+            writer.WriteEndElement();
+            #endregion InheritCurrentNavigation
 
             #region TemplateName
             writer.WriteStartElement("TemplateName");           
@@ -776,6 +817,18 @@ namespace Talnelio.DE2.SPS2003
             writer.WriteStartElement("IncludePageNavigation");           
             writer.WriteValue(IncludePageNavigation);
             writer.WriteEndElement();
+            writer.WriteStartElement("GlobalIncludeSubSites");
+            writer.WriteValue(GlobalIncludeSubSites);
+            writer.WriteEndElement();
+            writer.WriteStartElement("GlobalIncludePages");
+            writer.WriteValue(GlobalIncludePages);
+            writer.WriteEndElement();
+            writer.WriteStartElement("CurrentIncludeSubsites");
+            writer.WriteValue(CurrentIncludeSubsites);
+            writer.WriteEndElement();
+            writer.WriteStartElement("CurrentIncludePages");
+            writer.WriteValue(CurrentIncludePages);
+            writer.WriteEndElement();
             #endregion IncludePageNavigation
 
             #region IsPublishingActivated
@@ -789,6 +842,64 @@ namespace Talnelio.DE2.SPS2003
             writer.WriteValue(IsPublishingInfrastructureActivated);
             writer.WriteEndElement();
             #endregion IsPublishingInfrastructureActivated
+
+            #region ExcludedUrlsWithGuid
+            WriteUrlsWithGuid(writer, "ExcludedUrlsWithGuid", ExcludedUrlsWithGuid);
+            WriteUrlsWithGuid(writer, "ExcludedCurrentNavUrlsWithGuid", ExcludedCurrentNavUrlsWithGuid);
+            #endregion ExcludedUrlsWithGuid
+        }
+
+        /// <summary>
+        /// Writes a table of hidden navigation URLs and their GUIDs as the property bag is
+        /// written: one Property element with its key and value per entry.
+        /// </summary>
+        private static void WriteUrlsWithGuid(XmlWriter writer, string name, Hashtable urlsWithGuid)
+        {
+            writer.WriteStartElement(name);
+            if (urlsWithGuid != null)
+            {
+                foreach (DictionaryEntry entry in urlsWithGuid)
+                {
+                    writer.WriteStartElement("Property");
+                    writer.WriteStartElement("key");
+                    writer.WriteString(entry.Key.ToString());
+                    writer.WriteEndElement();
+                    writer.WriteStartElement("value");
+                    writer.WriteString(entry.Value.ToString());
+                    writer.WriteEndElement();
+                    writer.WriteEndElement();
+                }
+            }
+            writer.WriteEndElement();
+        }
+
+        /// <summary>
+        /// Reads a table written by WriteUrlsWithGuid, as the property bag is read; the reader is
+        /// left after the table's element.
+        /// </summary>
+        private static Hashtable ReadUrlsWithGuid(XmlReader reader)
+        {
+            Hashtable urlsWithGuid = new Hashtable();
+            if (reader.IsEmptyElement)
+            {
+                reader.Read();
+                return urlsWithGuid;
+            }
+            reader.ReadStartElement();
+            while (reader.Name == "Property")
+            {
+                reader.ReadStartElement();
+                reader.ReadStartElement();
+                string key = reader.ReadString();
+                reader.ReadEndElement();
+                reader.ReadStartElement();
+                string value = reader.ReadString();
+                reader.ReadEndElement();
+                reader.ReadEndElement();
+                urlsWithGuid[key] = value;
+            }
+            reader.ReadEndElement();
+            return urlsWithGuid;
         }
 
        

@@ -757,6 +757,33 @@ namespace Deployer.Tests
             Assert.Equal(new object[] { "STANDIN\\user", read }, new object[] { Library(source).AllDescendants.OfType<SPS2003File>().First().Properties["Author"], Users() });
         }
 
+        // A site's navigation settings as the reader takes them from a 2007 or later server (SPSReader): the current navigation
+        // inherited, sub-sites and pages shown, hidden links left out; kept when the project is saved and opened again.
+        [Fact]
+        public void ASitesNavigationSettingsAreKeptWhenTheProjectIsSavedAndOpenedAgain()
+        {
+            const string siteUrl = "https://fabrikam.sharepoint.com/sites/navigation2003";
+            Microsoft.SharePoint.Client.StandInTenant.CreateSiteCollection(siteUrl, "Navigation");
+            var project = NewProject();
+            SPS2003RootWss Site(SPS2003InfoStore store) => ((CompositeInfoItem)store.FirstRoot).AllDescendants.OfType<SPS2003RootWss>().Single();
+            var site = Site(ConnectOnline(project, siteUrl));
+            site.InheritCurrentNavigation = true;
+            site.GlobalIncludeSubSites = true;
+            site.CurrentIncludePages = true;
+            site.ExcludedUrlsWithGuid = new System.Collections.Hashtable { { "/sites/navigation2003/old", "0f8fad5b-d9cb-469f-a165-70867728950e" } };
+            site.ExcludedCurrentNavUrlsWithGuid = new System.Collections.Hashtable { { "/sites/navigation2003/Pages/draft.aspx", "7c9e6679-7425-40de-944b-e07fc1f90ae7" } };
+            Assert.True(new SaveProjectCommand(project).Execute());
+
+            project = new Project(project.ProjectFilePath, DbBoundaryUtils.GetDbBoundary(project.ProjectFilePath, InfoProjectHelper.GetDbPassword(), DbBoundaryUtils.BackEndDbType.SqLite));
+            var target = (SPS2013OnlineInfoStore)project.AddStore(typeof(SPS2013OnlineInfoStore), InfoStoreLocation.Target);
+            new LoadProjectCommand(project).Execute();
+            site = Site(target);
+            string Urls(System.Collections.Hashtable urls) => string.Join(";", urls.Cast<System.Collections.DictionaryEntry>().Select(e => e.Key + "=" + e.Value));
+            Assert.Equal(new object[] { true, true, false, false, true, "/sites/navigation2003/old=0f8fad5b-d9cb-469f-a165-70867728950e", "/sites/navigation2003/Pages/draft.aspx=7c9e6679-7425-40de-944b-e07fc1f90ae7" },
+                new object[] { site.InheritCurrentNavigation, site.GlobalIncludeSubSites, site.GlobalIncludePages, site.CurrentIncludeSubsites, site.CurrentIncludePages,
+                    Urls(site.ExcludedUrlsWithGuid), Urls(site.ExcludedCurrentNavUrlsWithGuid) });
+        }
+
         [Fact]
         public void TheValueMappingStepKeepsTheMatchesItWasGiven()
         {
