@@ -45,8 +45,8 @@ namespace Talnelio.DE2.SPS2003
                     return false;
                 }
 
-                // A registration failure is written to the log only; the user gets no message and
-                // the command still returns true.
+                // A registration failure is written to the log and thrown on, so the command fails
+                // with it.
                 try
                 {
                     AutoMigrationServiceClient.Fetch(x =>
@@ -58,6 +58,7 @@ namespace Talnelio.DE2.SPS2003
                 catch (Exception ex)
                 {
                     Log.WriteLineToLogFile(LogName, "Failed register auto migration items", ex);
+                    throw;
                 }
             }
             return true;

@@ -248,6 +248,40 @@ namespace Deployer.Tests
             Assert.Equal(new[] { site + "/docs2/b.txt" }, client.GetDeploymentItemsByListId(listId).Select(i => i.TargetUrl));
         }
 
+        // The Deployer's Auto Migration button (062's StartAutoMigrationCommand) under the Deployer's config, its migration service
+        // moved to the test's: the plan entered in its form and confirmed with OK is registered there; with no service at the
+        // address the command fails with the service client's error.
+        [Fact]
+        public void AutoMigrationCommand_RegistersThePlanEnteredInItsForm_AndFailsWithNoServiceToTakeIt()
+        {
+            string projectPath = "/projects/" + Guid.NewGuid() + ".tdp";
+            Assert.Equal("True ", AutoMigrationUnderTheDeployersConfig(_host.Address, projectPath));
+            var client = _host.Client();
+            Assert.Equal(1, client.GetMigrationPlanCountByProjectPath(projectPath));
+            // The plan leaves the service for the other tests, whose listings it would join.
+            client.DeleteMigrationPlanItem(client.GetAllMigrationPlan().Single(x => x.ProjectPath == projectPath).Id);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string nowhere = "http://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/SPOMigrationApiService";
+            listener.Stop();
+            Assert.Equal("False TalnelioException", AutoMigrationUnderTheDeployersConfig(nowhere, "/projects/" + Guid.NewGuid() + ".tdp"));
+        }
+
+        private string AutoMigrationUnderTheDeployersConfig(string address, string projectPath)
+        {
+            string bin = Path.GetDirectoryName(typeof(SPOMigrationTests).Assembly.Location);
+            XDocument config = XDocument.Load(Path.Combine(bin, "Deployer.exe.config"));
+            config.Descendants("endpoint").Single(e => (string)e.Attribute("name") == "SPOMigrationApiServiceEndPoint").SetAttributeValue("address", address);
+            config.Root.Element("runtime")?.Remove();
+            config.Root.Add(XDocument.Load(typeof(SPOMigrationTests).Assembly.Location + ".config").Root.Element("runtime"));
+            string configFile = Path.Combine(_host.Folder, "deployer-auto-" + Guid.NewGuid().ToString("N") + ".config");
+            config.Save(configFile);
+            // The domain stays loaded: Mono does not unload it cleanly once a service client has run in it.
+            var domain = AppDomain.CreateDomain("Deployer", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = configFile });
+            return ((AutoMigrationCommandRunner)domain.CreateInstanceAndUnwrap(typeof(AutoMigrationCommandRunner).Assembly.FullName, typeof(AutoMigrationCommandRunner).FullName)).Run(projectPath);
+        }
+
         private static MigrationPlanItem NewPlanItem(string projectPath, DateTime schedule)
         {
             return new MigrationPlanItem
@@ -469,6 +503,36 @@ namespace Deployer.Tests
                 if (Directory.Exists(package))
                     Directory.Delete(package, true);
             }
+        }
+    }
+
+    /// <summary>
+    /// Runs the Deployer's auto migration command as its button does; in its form a filled-in row is added to the plan's rows
+    /// and confirmed with OK. Gives the command's result and the type of its error.
+    /// </summary>
+    public sealed class AutoMigrationCommandRunner : MarshalByRefObject
+    {
+        public string Run(string projectPath)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 500 };
+            timer.Tick += (sender, e) =>
+            {
+                var form = Application.OpenForms.OfType<AutoMigrationPlanCommandForm>().SingleOrDefault();
+                if (form == null)
+                    return;
+                timer.Stop();
+                // Mono's grid fails on its row for new entries once the bound list grows: the row is added with that row off.
+                var grid = form.Controls.OfType<DataGridView>().Single();
+                grid.AllowUserToAddRows = false;
+                ((System.ComponentModel.BindingList<MigrationPlanItem>)grid.DataSource).Add(new MigrationPlanItem { ECM = "FileSystem", SourcePath = "/data/hr",
+                    TargetUrl = "https://contoso.sharepoint.com/sites/hr/Shared Documents", ProjectPath = projectPath, UsingMigrationAPI = "True", Schedule = DateTime.Now.AddHours(1) });
+                ((Button)form.AcceptButton).PerformClick();
+            };
+            timer.Start();
+            var command = new StartAutoMigrationCommand();
+            bool executed = command.Execute();
+            timer.Stop();
+            return executed + " " + command.Exception?.GetType().Name;
         }
     }
 
