@@ -137,7 +137,8 @@ namespace Talnelio.DE2.SPS2003
             _progressForm.Dispose();
             // Set even after a cancel, so the description reads as finished in both cases.
             _isFinished = true;
-            return true;
+            // An item whose row could not be written fails the export with its error.
+            return Exception == null;
         }
 
         private void OnCanceled(object sender, EventArgs e)
@@ -315,8 +316,11 @@ namespace Talnelio.DE2.SPS2003
                                 return;
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            // The item gets no row; the export goes on with the next item and then
+                            // fails with this error.
+                            Exception = ex;
                         }
                     }
                 }
@@ -333,19 +337,20 @@ namespace Talnelio.DE2.SPS2003
         {
             var returnValue = new SecurityExportModel();
             // An inheriting ACL adds no entries, so its exported text is whatever an empty
-            // SecurityExportModel produces.
+            // SecurityExportModel produces. An entry of rights masks (SharePoint 2003) has no role,
+            // so its Acl has none.
             if (!acl.InheritFromParent)
                 foreach (var s in acl.Entries)
                 {
                     var entity = s.Entity;
                     var user = entity as Talnelio.Common.SPS2003Handler.Security.SPUser;
                     if (user != null)
-                        returnValue.Add(new Acl { Identity = user.LoginName, Role = s.Role.Name });
+                        returnValue.Add(new Acl { Identity = user.LoginName, Role = s.Role?.Name });
                     else
                     {
                         var group = entity as Talnelio.Common.SPS2003Handler.Security.SPGroup;
                         if (group != null)
-                            returnValue.Add(new Acl {Identity = @group.Name, Role = s.Role.Name});
+                            returnValue.Add(new Acl {Identity = @group.Name, Role = s.Role?.Name});
                     }
                 }
             return returnValue.ToString();

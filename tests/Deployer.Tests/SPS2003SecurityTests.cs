@@ -62,6 +62,37 @@ namespace Deployer.Tests
             read = Connect(project, InfoStoreLocation.Source, false);
             Assert.Null(read.InfoStoreSecurity[Library(read)]);
         }
+        // The export for post-migration verification that the migrate command runs first: a planned folder whose own permissions give
+        // a site user rights (a 2003 entry of rights masks, no role) gets its row with the user in its access list, beside its folder and document.
+        [Fact]
+        public void TheVerificationExportWritesARowForAFolderWithItsOwnPermissionsForAUser()
+        {
+            var ann = new XmlDocument();
+            ann.LoadXml("<Users><User LoginName=\"STANDIN\\ann\" Name=\"Ann\" Email=\"\" Notes=\"\" /></Users>");
+            new SPS2003UserGroupWsWrapper(new SPS2003NetworkConfiguration { TargetCredentials = new System.Net.NetworkCredential() }).AddUserCollectionToRole(_server.Url, "Reader", ann.DocumentElement);
+            File.WriteAllText(Path.Combine(_dir, "Docs", "plan.txt"), "plan");
+            var project = NewProject();
+            var source = DocsSource(project);
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            Deploy(source, Library(target));
+            // "Use unique permissions" on the planned folder, then Edit Permissions: Ann may read.
+            var docs = Library(target).Children.OfType<SPS2003Folder>().Single();
+            var site = ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003Site>().Single();
+            var annUser = target.InfoStoreSecurity.GetItemSecurityEntities(site).OfType<SPUser>().Single(u => u.LoginName == "STANDIN\\ann");
+            Assert.True(new BreakSecurityInheritanceCommand(docs).Execute());
+            Assert.True(new ManageAccessControlListCommand(new Dictionary<SecurityEntity, AceOptions>
+            {
+                { annUser, new AceManageOptions(annUser, new ulong[] { 1 }, new ulong[] { 0 }, ModificationType.Added) }
+            }, docs).Execute());
+
+            var export = new StartExportItemForPostMigrationVerificationCommand(target);
+            Assert.True(export.Execute(), export.Exception?.ToString());
+            var rows = Directory.GetFiles(Path.Combine(project.ProjectFolder, StartExportItemForPostMigrationVerificationCommand.PostMigrationFilesFolderName), "*.csv", SearchOption.AllDirectories)
+                .SelectMany(f => File.ReadAllLines(f).Skip(2)).Select(r => string.Join(",", r.Split(',').Take(5))).OrderBy(r => r, StringComparer.Ordinal);
+            Assert.Equal(new[] { "\"Docs\",\"\",\"" + _server.Url + "Shared Documents\",\"Folder\",\"<Acls><Acl><Identity>STANDIN\\ann</Identity></Acl></Acls>\"",
+                "\"Reports\",\"\",\"" + _server.Url + "Shared Documents/Docs\",\"Folder\",\"<Acls />\"", "\"plan.txt\",\"\",\"" + _server.Url + "Shared Documents/Docs\",\"File\",\"<Acls />\"" }, rows);
+        }
+
         // An entry whose allow mask shares no right with the library's roles matches no source role.
         [Fact]
         public void AnAllowMaskSharingNoRightWithTheRolesMatchesNoRole()
