@@ -415,6 +415,20 @@ namespace Talnelio.DE2.SPS2003
             }
             #endregion TimeZone
 
+            #region LocaleID
+            try
+            {
+                if (string.Compare(reader.Name, "LocaleID", false) == 0)
+                {
+                    LocaleID = int.Parse(reader.ReadString());
+                    reader.Read();
+                }
+            }
+            catch
+            {
+            }
+            #endregion LocaleID
+
             #region WebId
             try
             {
@@ -757,6 +771,12 @@ namespace Talnelio.DE2.SPS2003
             writer.WriteValue((int)TimeZone);
             writer.WriteEndElement();
             #endregion TimeZone
+
+            #region LocaleID
+            writer.WriteStartElement("LocaleID");
+            writer.WriteValue(LocaleID);
+            writer.WriteEndElement();
+            #endregion LocaleID
 
             #region WebId
             writer.WriteStartElement("WebId");
