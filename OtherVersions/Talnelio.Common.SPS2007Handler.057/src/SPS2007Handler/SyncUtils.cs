@@ -41,7 +41,7 @@ namespace Talnelio.Common.SPS2007Handler
         {
             // Uses the key format of GetMutexLock with a prefix, so the event and the mutex for one
             // domain have distinct names.
-            string eventKey = $"Global\\Event_{Process.GetCurrentProcess().Id}_{domainName}";
+            string eventKey = $"Global\\Event_{domainName}";
             EventWaitHandle ewh = OpenExistingEvent(eventKey);
             if (ewh == null)
             {

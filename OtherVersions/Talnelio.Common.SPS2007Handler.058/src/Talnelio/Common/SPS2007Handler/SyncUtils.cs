@@ -47,9 +47,8 @@ namespace Talnelio.Common.SPS2007Handler
 		{
 			bool created;
 			EventWaitHandleSecurity security;
-			// Named per process and domain, like the mutex, so each process gets its own cache
-			// write event.
-			string EventWaitName = string.Format("Global\\TzunamyCacheWait-{0}-{1}", System.Diagnostics.Process.GetCurrentProcess().Id, domainName);
+			// Named per domain only, like the mutex, so every process shares the cache write event.
+			string EventWaitName = string.Format("Global\\TzunamyCacheWait-{0}", domainName);
 
 			EventWaitHandle CacheWrite = GetExistingEventWaitHandle(EventWaitName);
 
