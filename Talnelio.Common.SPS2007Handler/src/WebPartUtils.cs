@@ -616,12 +616,12 @@ internal class WebPartUtils
         var utilities = Talnelio.Common.SPS2007Handler.DataUtils.GetIOC<IUtilities>();
         string assemblyName;
         string typeName;
-        // Without a mapping both names are empty, and neither equals the sentinel checked below,
-        // so creation runs with empty type and assembly names.
+        // Without a mapping both names are the sentinel checked below, so the part's own type
+        // and assembly are used.
         if (twp.Mapping == null)
         {
-            assemblyName = string.Empty;
-            typeName = string.Empty;
+            assemblyName = ResourceStrings.GetString(90354);
+            typeName = ResourceStrings.GetString(90354);
         }
         else
         {

@@ -579,13 +579,14 @@ internal class WebPartUtilities
 
 	/// <summary>
 	/// The mapping's target type and assembly are used where present. Whichever of the two equals
-	/// the sentinel string falls back to the part's own Type or Assembly. Assembly names go through
+	/// the sentinel string, or both when there is no mapping, falls back to the part's own Type or
+	/// Assembly. Assembly names go through
 	/// GetCurrentQualifiedAssemblyName so they match what is loaded now.
 	/// </summary>
 	internal static System.Web.UI.WebControls.WebParts.WebPart CreateWebPartFromMapping(PageContext pageContext, TzSPWebPart x)
 	{
-		string assembly = string.Empty;
-		string type = string.Empty;
+		string assembly = StringResolver.GetString(78702);
+		string type = StringResolver.GetString(78702);
 
 		IUtilities ut = DataUtils.GetIOC<IUtilities>();
 		if (null != x.Mapping)

@@ -590,14 +590,13 @@ internal class WebPartHelper {
     /// <summary>
     /// Decides the target class and assembly. A mapping supplies them when present, and any value
     /// equal to the resource sentinel falls back to the serialized Type and Assembly. Without a
-    /// mapping, both start as empty strings, so they pass to creation unchanged unless the sentinel
-    /// equals the empty string.
+    /// mapping, both start as the sentinel, so both fall back.
     /// </summary>
     internal static WebPart CreateWebPartFromMapping(PageContext pageContext, TzSPWebPart serWp) {
 
         #region prepares assembly names (sort of adapter)
 
-        string className = string.Empty; string assemblyName = string.Empty;
+        string className = ResourceStrings.zm(75418); string assemblyName = ResourceStrings.zm(75418);
 
         IUtilities compiler = DataUtils.GetIOC<IUtilities>();
 
