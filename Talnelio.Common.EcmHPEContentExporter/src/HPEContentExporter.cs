@@ -1103,7 +1103,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
         /// <summary>
         /// Resolves each configured root by record number and marks it for export under the
         /// DirectRoots node. It also adds each root to parent.ChildFolders, so the next listing
-        /// comes from that cache.
+        /// comes from that cache, and to the root cache, so the server's listing leaves it out.
         /// </summary>
         private Folder[] GetRootCabinet(Folder parent)
         {
@@ -1136,6 +1136,7 @@ namespace Talnelio.Common.EcmHPEContentExporter
                                 {
                                     hpecFolder.Parent = parent;
                                     hpecFolder.CheckedToExport = true;
+                                    this._rootFolders.Add(rootFolderName, hpecFolder);
                                 }
                             }
                             if (hpecFolder != null)

@@ -36,7 +36,7 @@ namespace Talnelio.Common.EcmLiveLinkExporter
                  ExportDocuments = GetBoolValue(node, "ExportDocuments", true),
                  ExportLinksAndAliasesAsFiles = GetBoolValue(node, "ExportLinksAndAliasesAsFiles", true),
                  ExportGeneration = GetBoolValue(node, "ExportGeneration", true),
-                 ExportGenerationAsFiles = GetBoolValue(node, "ExportGenerationAsFileType", true),
+                 ExportGenerationAsFiles = GetBoolValue(node, "ExportGenerationAsFiles", true),
                  GenerationAsFilesType = GetLinksTypeValue(node, "GenerationAsFilesType"),
                  ExportPersonalWorkspaces = GetBoolValue(node, "ExportPersonalWorkspaces", true),
                  ExportBusinessWorkspaces = GetBoolValue(node, "ExportBusinessWorkspaces", true),

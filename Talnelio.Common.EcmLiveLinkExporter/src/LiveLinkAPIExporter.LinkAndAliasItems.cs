@@ -452,7 +452,9 @@ namespace Talnelio.Common.EcmLiveLinkExporter
 			SetItemPropertyValue(item, LiveLinkProperties.ParentFolderNameProperty, parent.Name);
 			SetItemPropertyValue(item, LiveLinkProperties.FolderPathProperty, parent.Path);
 
-            SetItemPropertyValues(llObj, item);
+            // The generation's own properties serve only when it names no original.
+            if (!int.TryParse(llObj.toValue("OriginalID").ToString(), out originalIdForProperties))
+                SetItemPropertyValues(llObj, item);
 
             return item;
 		}

@@ -400,5 +400,27 @@ namespace Deployer.Tests
             Assert.False(exporter.TestConnection(out message));
             Assert.Equal("Failed connecting to Google", message);
         }
+
+        private static void HpeDirectRootJob()
+        {
+            var exporter = new HPEContentExporter();
+            exporter.CustomOptions = new CustomOptionsParser().GetCustomOptions(OptionsNode(
+                "<CustomOptions ServerName='hpec.local' Port='1137' DatasetID='D1' Username='exporter' TimeZoneInfoId='UTC'><AdditionalRootFolders><string>Contracts</string></AdditionalRootFolders></CustomOptions>"));
+            exporter.Init();
+            exporter.Connect(null, null, null, false);
+            Folder[] roots = exporter.GetRootFolders();
+            Folder[] direct = exporter.GetSubFolders(roots.Single(f => f.Href == "DirectRoots"));
+            Folder[] server = exporter.GetSubFolders(roots[0]);
+            AppDomain.CurrentDomain.SetData("result", new[] { string.Join("|", direct.Select(f => f.Id)), string.Join("|", server.Select(f => f.Id)) });
+        }
+
+        [Fact]
+        public void HpeExport_ARecordListedAsAnAdditionalRootIsLeftOutOfTheServersFolders()
+        {
+            CreateContracts();
+            Directory.CreateDirectory(Path.Combine(_dir, "datasets", "D1", "Archive"));
+
+            Assert.Equal(new[] { "Contracts", "Archive" }, RunHpe("hpec.local", HpeDirectRootJob));
+        }
     }
 }

@@ -127,5 +127,13 @@ namespace Deployer.Tests
             var refusal = Assert.Throws<Exception>(() => new SqlCeDbEntitesCache());
             Assert.Equal("Failed to initialize the SqlCeDatabase.", refusal.Message);
         }
+
+        [Fact]
+        public void SavedOptionsWithoutGenerationsAsFilesAreReadBackWithoutThem()
+        {
+            var saved = new XmlDocument();
+            saved.LoadXml(Talnelio.Common.Utils.SerializeToXml(new CustomOptions { ExportGenerationAsFiles = false }));
+            Assert.False(((CustomOptions)new CustomOptionsParser().GetCustomOptions(saved.DocumentElement)).ExportGenerationAsFiles);
+        }
     }
 }
