@@ -443,5 +443,68 @@ namespace Deployer.Tests
                 ExecutionReportForm.Paused = paused;
             }
         }
+
+        // CSV writer: a row with a missing (null) field writes an empty field instead of throwing.
+        [Fact]
+        public void CsvRowWithAMissingFieldWritesItEmpty()
+        {
+            var data = Talnelio.Common.CSV.CsvWriter.AddCsvRow(new System.Text.StringBuilder(), "a", null, 3);
+            Assert.Equal("a^^3" + Environment.NewLine, data.ToString());
+        }
+
+        // SQL object model: wide-character column types map to the Unicode DbTypes.
+        [Fact]
+        public void WideCharacterColumnTypesMapToUnicodeDbTypes()
+        {
+            var toDbType = typeof(DbSchemaColumn).Assembly.GetType("Talnelio.Common.Db.SqlOM.OleDbTypeConv").GetMethod("ToDbType");
+            System.Func<System.Data.OleDb.OleDbType, object> map = t => toDbType.Invoke(null, new object[] { t });
+            Assert.Equal(System.Data.DbType.String, map(System.Data.OleDb.OleDbType.VarWChar));
+            Assert.Equal(System.Data.DbType.String, map(System.Data.OleDb.OleDbType.LongVarWChar));
+            Assert.Equal(System.Data.DbType.String, map(System.Data.OleDb.OleDbType.BSTR));
+            Assert.Equal(System.Data.DbType.StringFixedLength, map(System.Data.OleDb.OleDbType.WChar));
+        }
+
+        class RunnableListViewFilter : Talnelio.Common.Windows.ListViewFilter
+        {
+            public RunnableListViewFilter(TextBox tb, ListView lv) : base(tb, lv) { }
+            public void Run() { RunFilter(null); }
+        }
+
+        // Reads its text as .NET Framework's box does only on its own thread (Mono's box does not check).
+        class UiThreadTextBox : TextBox
+        {
+            public bool ReadOffUiThread;
+            public override string Text
+            {
+                get { ReadOffUiThread |= InvokeRequired; return base.Text; }
+                set { base.Text = value; }
+            }
+        }
+
+        // List filter: a filter run on a worker thread reads the filter box on the UI thread.
+        [Fact]
+        public void ListFilterRunOnAWorkerThreadReadsTheFilterBoxOnTheUiThread()
+        {
+            using (var form = new Form())
+            {
+                var tb = new UiThreadTextBox();
+                var lv = new ListView();
+                form.Controls.Add(tb);
+                form.Controls.Add(lv);
+                lv.Items.Add("alpha");
+                lv.Items.Add("beta");
+                form.Show();
+                var filter = new RunnableListViewFilter(tb, lv);
+                tb.Text = "bet";
+                var worker = new System.Threading.Thread(filter.Run);
+                worker.Start();
+                while (worker.IsAlive)
+                    Application.DoEvents();
+                Application.DoEvents();
+                Assert.False(tb.ReadOffUiThread);
+                Assert.Equal(new[] { "beta" }, lv.Items.Cast<ListViewItem>().Select(i => i.Text));
+                filter.Dispose();
+            }
+        }
     }
 }

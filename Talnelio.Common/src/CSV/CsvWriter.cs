@@ -145,8 +145,8 @@ namespace Talnelio.Common.CSV
         {
             for (int i = 0; i < args.Length; i++)
             {
-                // Fields are caret-separated; a null argument throws on ToString().
-                string s = GetCsvColumn(args[i].ToString(), "^");
+                // Fields are caret-separated; a null argument writes an empty field.
+                string s = GetCsvColumn(args[i] + "", "^");
 
                 builder.Append(s);
                 if (i < args.Length - 1)

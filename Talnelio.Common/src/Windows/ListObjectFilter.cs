@@ -162,9 +162,8 @@ namespace Talnelio.Common.Windows
             // The wait above claims the counter in one atomic step, so only one run proceeds
             // at a time.
 
-            // The Text property is read here on a pool thread without marshalling to the UI
-            // thread.
-            string filter = _tb_filter.Text.Trim();
+            // The Text property is read on the UI thread, as the run is on a pool thread.
+            string filter = (_tb_filter.InvokeRequired ? (string)_tb_filter.Invoke(new Func<string>(() => _tb_filter.Text)) : _tb_filter.Text).Trim();
 
             // List of matching items
             ArrayList filteredItemList = new ArrayList();

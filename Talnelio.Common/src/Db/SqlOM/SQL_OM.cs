@@ -14,9 +14,8 @@ namespace Talnelio.Common.Db.SqlOM
     internal static class OleDbTypeConv
     {
         /// <summary>
-        /// Every wide-character type (BSTR, VarWChar, LongVarWChar) maps to AnsiString here and
-        /// WChar to AnsiStringFixedLength, while SqlDbTypeConv maps the same types to NVarChar and
-        /// NChar.
+        /// Every wide-character type (BSTR, VarWChar, LongVarWChar) maps to String here and WChar
+        /// to StringFixedLength, as SqlDbTypeConv maps the same types to NVarChar and NChar.
         /// </summary>
         private static readonly Dictionary<OleDbType, DbType> miDbTypes =
             new Dictionary<OleDbType, DbType>
@@ -24,7 +23,7 @@ namespace Talnelio.Common.Db.SqlOM
                     {OleDbType.BigInt, DbType.Int64},
                     {OleDbType.Binary, DbType.Binary},
                     {OleDbType.Boolean, DbType.Boolean},
-                    {OleDbType.BSTR, DbType.AnsiString},
+                    {OleDbType.BSTR, DbType.String},
                     {OleDbType.Char, DbType.AnsiString},
                     {OleDbType.Currency, DbType.Currency},
                     {OleDbType.Date, DbType.Date},
@@ -40,7 +39,7 @@ namespace Talnelio.Common.Db.SqlOM
                     {OleDbType.Integer, DbType.Int32},
                     {OleDbType.LongVarBinary, DbType.Binary},
                     {OleDbType.LongVarChar, DbType.AnsiString},
-                    {OleDbType.LongVarWChar, DbType.AnsiString},
+                    {OleDbType.LongVarWChar, DbType.String},
                     {OleDbType.Numeric, DbType.Decimal},
                     {OleDbType.PropVariant, DbType.Object},
                     {OleDbType.Single, DbType.Single},
@@ -54,8 +53,8 @@ namespace Talnelio.Common.Db.SqlOM
                     {OleDbType.VarChar, DbType.AnsiString},
                     {OleDbType.Variant, DbType.Object},
                     {OleDbType.VarNumeric, DbType.VarNumeric},
-                    {OleDbType.VarWChar, DbType.AnsiString},
-                    {OleDbType.WChar, DbType.AnsiStringFixedLength},
+                    {OleDbType.VarWChar, DbType.String},
+                    {OleDbType.WChar, DbType.StringFixedLength},
                 };
 
         /// <summary>
