@@ -124,6 +124,58 @@ namespace Deployer.Tests
             Assert.True(new Talnelio.DE2.Models.InternalLinkResolver().TryResolveLink("#Chapter2", out resolved));
             Assert.Equal("#Chapter2", resolved);
         }
+
+        // 059 value mapping onto a user target with no default value: a source user without a mapping is left out of a
+        // multi-user value and leaves a single-user value unmapped, while the mapped user goes through.
+        [Fact]
+        public void PropertyValueMapping_LeavesOutAnUnmappedUserWhenThereIsNoDefault()
+        {
+            var source = new InfoItemProperty("Owner", "owner", PropertyType.User);
+            var owners = new InfoItemProperty("Owners", "owners", PropertyType.UserMulti);
+            owners.AllowMultipleValues = true;
+            var manager = new InfoItemProperty("Manager", "manager", PropertyType.User);
+            var mapping = new PropertyValueMapping();
+            mapping["jsmith"] = "jdoe";
+
+            Assert.Equal(new[] { "jdoe" }, (string[])mapping.GetTargetValue(source, new[] { "jsmith", "bbrown" }, owners));
+            Assert.Null(mapping.GetTargetValue(source, "bbrown", manager));
+        }
+
+        // 059's re-read of a target item (RetryReadingItem) puts back the permission mapping entries whose groups sit on
+        // it: with two sources mapped, an entry whose group is gone from the item is dropped after the other source's
+        // entry was put back.
+        [Fact]
+        public void ReplacingAnItemsMappingEntriesDropsAnEntryWhoseGroupIsGone()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "replace-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var target = new FileSystemInfoStore();
+                Assert.True(new AddFileSystemRootCommand(target, "Site", dir, false).Execute());
+                var site = (CompositeInfoItem)target.Roots.Single();
+                var security = target.InfoStoreSecurity;
+                var members = new Talnelio.Common.Security.Group("Members", "Members", "", "m2");
+                security.AddItemSecurityEntity(site, members);
+                var fromA = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(new FileSystemInfoStore().InfoStoreSecurity, security);
+                var fromB = new Talnelio.DE2.BusinessLogic.Security.PermissionMapping(new FileSystemInfoStore().InfoStoreSecurity, security);
+                security.AddPermissionMapping(fromA);
+                security.AddPermissionMapping(fromB);
+                var kept = new Talnelio.DE2.BusinessLogic.Security.RoleToGroupEntry("/a", new Talnelio.Common.Security.SecurityRole("Editors"),
+                    new Talnelio.Common.Security.Group("Members", "Members", "", "m1"), typeof(Talnelio.Common.Security.Group));
+                var gone = new Talnelio.DE2.BusinessLogic.Security.RoleToGroupEntry("/b", new Talnelio.Common.Security.SecurityRole("Readers"),
+                    new Talnelio.Common.Security.Group("Visitors", "Visitors", "", "v1"), typeof(Talnelio.Common.Security.Group));
+                fromA.Add(kept);
+                fromB.Add(gone);
+
+                typeof(Talnelio.DE2.BusinessLogic.Security.InfoStoreSecurity).GetMethod("ReplaceItemPermissionMappingEntries", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(security, new object[] { site, new System.Collections.Generic.List<Talnelio.DE2.BusinessLogic.Security.PermissionMappingEntry> { kept, gone } });
+
+                Assert.Same(members, fromA.Cast<Talnelio.DE2.BusinessLogic.Security.RoleToGroupEntry>().Single().Group);
+                Assert.Empty(fromB);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
     }
 
     /// <summary>

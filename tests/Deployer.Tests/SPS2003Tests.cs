@@ -902,5 +902,19 @@ namespace Deployer.Tests
             Assert.Equal("Logo", part.GetPropertyValue("Title"));
             Assert.Equal("/sites/old/logo.png", part.GetPropertyValue("ImageLink"));
         }
+
+        [Fact]
+        public void ALibrarysColumnSetDuplicatedInTheMetadataViewIsNamedAsItsCopy()
+        {
+            var target = (TargetStore)Connect(NewProject(), InfoStoreLocation.Target, false);
+            var columns = Library(target).ChildrenPropertySet;
+            var metadata = new PropertiesInfoStore(target);
+            var duplicate = new StartReplicatePropertySetCommand(new Talnelio.DE2.GUI.PropertiesInfoStoreVisualManager(metadata),
+                metadata.Roots.OfType<PropertySetItem>().Single(s => s.BaseInfoItemPropertySet == columns));
+            Assert.True(duplicate.Execute(), duplicate.Exception?.ToString());
+
+            var copy = target.PropertySets.Single(s => s.Name == columns.Name + " (Copy)");
+            Assert.Equal(columns.Name + " (Copy)", metadata.Roots.OfType<PropertySetItem>().Single(s => s.BaseInfoItemPropertySet == copy).Name);
+        }
     }
 }

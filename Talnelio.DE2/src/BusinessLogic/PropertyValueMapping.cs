@@ -367,14 +367,13 @@ namespace Talnelio.DE2.BusinessLogic
                             if (targetValue == null)
                             {
                                 // A default stored as a display name is converted to an account
-                                // name. The lookup throws ArgumentNullException if DefaultValue is
-                                // null.
+                                // name. Without a default the element stays unmapped.
                                 targetValue = DefaultValue;
                                 if (targetProperty.PropertyType == PropertyType.User ||
                                     targetProperty.PropertyType == PropertyType.UserMulti)
                                 {
                                     string targetName;
-                                    if (_targetDisplaynameToName.TryGetValue((string)DefaultValue, out targetName))
+                                    if (DefaultValue != null && _targetDisplaynameToName.TryGetValue((string)DefaultValue, out targetName))
                                     {
                                         targetValue = targetName;
                                     }
@@ -442,8 +441,7 @@ namespace Talnelio.DE2.BusinessLogic
                                 targetProperty.PropertyType == PropertyType.UserMulti)
                             {
                                 string targetName;
-                                // Throws ArgumentNullException when DefaultValue is null.
-                                if (_targetDisplaynameToName.TryGetValue((string)DefaultValue, out targetName))
+                                if (DefaultValue != null && _targetDisplaynameToName.TryGetValue((string)DefaultValue, out targetName))
                                 {
                                     targetValue = targetName;
                                 }

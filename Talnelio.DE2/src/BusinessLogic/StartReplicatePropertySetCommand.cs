@@ -129,11 +129,13 @@ namespace Talnelio.DE2.BusinessLogic
 					inStore = true;
 			}
 			while(inStore);
+			newInfoItemPropertySet.Name = name;
 
             foreach(PropertySetItem psi in FirstItem.InfoStore.Roots)
 			{
 				if(psi.BaseInfoItemPropertySet == newInfoItemPropertySet)
 				{
+					psi.Name = name;
 					_manager.SelectCreatedInfoItem(psi);
 					break;
 				}

@@ -3595,6 +3595,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
                 var list = new List<PermissionMappingEntry>(mapping);
                 foreach (PermissionMappingEntry entry in list)
                 {
+                    newEntry = null;
                     Type type = entry.Type;
 
                     if (entry.SourceItemUrl == composite.Url)
@@ -3619,8 +3620,7 @@ namespace Talnelio.DE2.BusinessLogic.Security
 								{
 									newEntry = new RoleToSPRolesEntry(composite.Url, newRole, (SecurityRoleCollection)target, type);
 								}
-								// newEntry is declared outside the loop, so an entry type that
-								// builds nothing reuses the previously built entry.
+								// An entry type that builds nothing adds nothing.
 								if (newEntry != null)
 								{
 									mapping.Add(newEntry);
