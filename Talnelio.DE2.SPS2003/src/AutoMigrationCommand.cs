@@ -35,8 +35,11 @@ namespace Talnelio.DE2.SPS2003
 
         #region Constructor(s)
 
+        /// <summary>
+        /// Runs on the open project's target store, as the auto open command passes it.
+        /// </summary>
         public AutoMigrationCommand(MigrationPlan migrationPlan)
-            : this(null, migrationPlan)
+            : this(DEContext.CurrentProject?.VisualContainer.GetVisualManager(DEContext.CurrentProject.VisualContainer.GetTargetInfoStore()), migrationPlan)
         {
 
         }

@@ -146,7 +146,8 @@ namespace Talnelio.DE2.SPS2003
                             {
                                 // A lookup into its own list adds no edge, because such a loop
                                 // would block the list sort. These items are ordered per item in
-                                // OrderCommandsInSelfLookupLists.
+                                // OrderCommandsInSelfLookupLists, or in OrderCommandsInLists when the
+                                // list also joins other lists.
                                 if (target == listCurrent)
                                 {
                                     _selfLookupLists.Add(listCurrent);
@@ -555,6 +556,15 @@ namespace Talnelio.DE2.SPS2003
                     }
                     else
                     {
+                        // A list that also looks up into itself is first ordered per item, as
+                        // OrderCommandsInSelfLookupLists orders one that looks up only into itself.
+                        if (_selfLookupLists.Contains(list))
+                        {
+                            _commandGraph = _commandGraph ?? new CommandsGraph();
+                            OrderCommandsListsFormingLoops(list, list);
+                            AddSortedLoopedCommands();
+                            cmds = cmds.Where(_unsortedUploadCommands.Contains).ToList();
+                        }
                         OrderListCommands(cmds);
                     }
                 }
@@ -956,7 +966,7 @@ namespace Talnelio.DE2.SPS2003
                     _unsortedUploadCommands.Remove(cmd);
                 }
             }
-            // The graph is shared by every looped group and the self-lookup pass, so it is emptied
+            // The graph is shared by every looped group and the self-lookup passes, so it is emptied
             // after each use.
             _commandGraph.Clear();
         }

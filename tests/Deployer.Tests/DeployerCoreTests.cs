@@ -296,4 +296,39 @@ namespace Deployer.Tests
             }
         }
     }
+
+    /// <summary>
+    /// 062's auto migration command made with only its plan, on a project open in the main window: it runs on the project's
+    /// target store. In a process of its own.
+    /// </summary>
+    public class AutoMigrationCommandTests : IDisposable
+    {
+        private readonly DeployerProjectTests _project = new DeployerProjectTests();
+        public void Dispose() { _project.Dispose(); }
+
+        [Fact]
+        public void AnAutoMigrationMadeWithOnlyItsPlanRunsOnTheOpenProjectsTarget()
+        {
+            Assert.Equal(new[] { "True" }, _project.Run(AutoMigrationJob, programConfig: true));
+        }
+
+        private static void AutoMigrationJob()
+        {
+            string dir = (string)AppDomain.CurrentDomain.GetData("dir");
+            var create = new Talnelio.DE2.Main.CreateNewProjectCommand(Path.Combine(dir, "project.tde"), dir, new[] { typeof(FileSystemInfoStore) }, new[] { typeof(SPS2003InfoStore) }, false);
+            create.Execute();
+            InfoStore target = create.CurrentProject.AddStore(typeof(SPS2003InfoStore), InfoStoreLocation.Target);
+            using (var main = new MainForm())
+            using (var user = new Timer { Interval = 300 })
+            {
+                // The user closes the other windows (the getting-started wizard).
+                user.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(f => f != main).ToList().ForEach(f => f.Close());
+                user.Start();
+                main.Show();
+                DEContext.OpenProject(create.CurrentProject);
+                var command = new AutoMigrationCommand(new MigrationPlan());
+                AppDomain.CurrentDomain.SetData("result", new[] { (command.InfoStore == target).ToString() });
+            }
+        }
+    }
 }

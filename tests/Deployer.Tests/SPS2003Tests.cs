@@ -916,5 +916,38 @@ namespace Deployer.Tests
             var copy = target.PropertySets.Single(s => s.Name == columns.Name + " (Copy)");
             Assert.Equal(columns.Name + " (Copy)", metadata.Roots.OfType<PropertySetItem>().Single(s => s.BaseInfoItemPropertySet == copy).Name);
         }
+
+        // Two 2003 libraries dropped on the site as new libraries, a document of the first related (a Related Items value) to one of
+        // its own library and to one of the second: the commit creates the one of its own library before it.
+        [Fact]
+        public void ADocumentRelatedToOneOfItsLibraryAndToOneOfAnotherIsCommittedAfterTheOneOfItsLibrary()
+        {
+            _server.AddList(_server.Url, "Reports", 101, false);
+            _server.AddList(_server.Url, "Minutes", 101, false);
+            using (var client = new System.Net.WebClient())
+                foreach (string document in new[] { "Reports/a.txt", "Reports/b.txt", "Minutes/m.txt" })
+                    client.UploadString(_server.Url + document, "PUT", document);
+            var project = NewProject();
+            var target = (TargetStore)Connect(project, InfoStoreLocation.Target, false);
+            var source = Connect(project, InfoStoreLocation.Source, false);
+            var libraries = ((CompositeInfoItem)source.FirstRoot).AllDescendants.OfType<SPS2003DocumentLibrary>().Where(l => l.Title == "Reports" || l.Title == "Minutes").ToArray();
+            var options = new DeployItemsOptions(new InfoItemCollection(libraries), ((CompositeInfoItem)target.FirstRoot).AllDescendants.OfType<SPS2003RootWss>().Single(), new Dictionary<InfoItem, string>());
+            options.CreateOptions();
+            options.UpdateChildrenPropertySets();
+            options.CreateMappings();
+            options.DeploySecurity = false;
+            var deploy = new DeployToSPSCommand(options);
+            Assert.True(deploy.Execute(), deploy.Exception?.ToString());
+            var uploads = target.GetSpecificCommand<CreateSPS2003FileCommand>().ToDictionary(c => c.NewFile.Name);
+            var related = target.CreateProperty("RelatedItems", "Related Items", string.Empty, Talnelio.DE2.BusinessLogic.PropertyType.Note,
+                false, false, true, false, null, false, true, false, false, null);
+            related.SetExtraData("Type", "RelatedItems");
+            uploads["a.txt"].NewFile.GetParentList().ChildrenPropertySet.Add(related);
+            uploads["a.txt"].NewFile.Properties[related] = "[{\"ItemId\":\"" + ((SPS2003File)uploads["b.txt"].SourceFile).SpsId + "\"},{\"ItemId\":\""
+                + ((SPS2003File)uploads["m.txt"].SourceFile).SpsId + "\",\"ListId\":\"" + libraries.Single(l => l.Title == "Minutes").Guid + "\"}]";
+
+            string order = string.Join(" ", target.ExecutedCommandsOrdered(new ExecutionReport()).OfType<CreateSPS2003FileCommand>().Select(c => c.NewFile.Name));
+            Assert.True(order.IndexOf("m.txt") < order.IndexOf("a.txt") && order.IndexOf("b.txt") < order.IndexOf("a.txt"), order);
+        }
     }
 }
