@@ -83,14 +83,14 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         if (filters != null && filters.Length > 0)
                         {
                             // apply the filters
-                            var propValues = filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, remoteBlogEntry)).ToList();
+                            var propValues = filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, remoteBlogEntry)).Where(pair => pair != null).ToList();
                             // When an itemType filter exists, an itemType value is added so that
                             // filter has a value to be tested against. Without it, the filter
                             // would have nothing to match.
                             var itemTypeFilter = filters.FirstOrDefault(x => x.Property.Id == "itemType");
                             if (itemTypeFilter != null)
                             {
-                                propValues.Add(new PropertyValuePair(itemTypeFilter.Property, ItemType.WikiPage));
+                                propValues.Add(new PropertyValuePair(itemTypeFilter.Property, ItemType.BlogPage));
                             }
                             //If filter return false, then continue
                             if (!ApplyFilter(propValues, filters))

@@ -79,7 +79,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
 
                             var filterList1 =
                                 filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, remoteAttachment))
-                                    .ToList();
+                                    .Where(pair => pair != null).ToList();
 
                             // An itemType filter is answered with the Attachment type, so
                             // ApplyFilter compares that filter against Attachment rather than the

@@ -126,7 +126,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                         // as WikiPage so that an item-type filter can match.
                         if (filters != null && filters.Length > 0)
                         {
-                            var properties = filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, page)).ToList();
+                            var properties = filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, page)).Where(pair => pair != null).ToList();
                             var itemProp = filters.FirstOrDefault(x => x.Property.Id == "itemType");
 
                             if (itemProp != null)

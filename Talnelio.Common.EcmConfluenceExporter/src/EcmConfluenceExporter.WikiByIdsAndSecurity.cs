@@ -142,7 +142,7 @@ namespace Talnelio.Common.EcmConfluenceExporter
                     {
                         // One value per filtered property is read from the page. itemType is added
                         // as WikiPage so that a type filter can match.
-                        var listParentPropertyValuePair = filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, pageData)).ToList();
+                        var listParentPropertyValuePair = filters.Select(itemProperty => SetFilterPropertyValue(itemProperty.Property, pageData)).Where(pair => pair != null).ToList();
                         var typeProperty = filters.FirstOrDefault(x => x.Property.Id == "itemType");
                         if (typeProperty != null)
                             listParentPropertyValuePair.Add(new PropertyValuePair(typeProperty.Property, ItemType.WikiPage));

@@ -251,5 +251,48 @@ namespace Deployer.Tests
                 Assert.Contains("<th>Owner</th>", page);
             }
         }
+
+        [Fact]
+        public void AnItemTypeFilterForBlogPostsKeepsABlogPost()
+        {
+            var content = Path.Combine(_root, "blog");
+            Directory.CreateDirectory(Path.Combine(content, "BLG"));
+            File.WriteAllText(Path.Combine(content, "BLG", "News.html"), "<p>Our news.</p>");
+            var url = FreeUrl();
+            using (var server = new ConfluenceServer(url, content))
+            {
+                // The stand-in reads pages only: its one page is made a blog post.
+                var posts = (System.Collections.IDictionary)typeof(ConfluenceServer).GetField("_content", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(server);
+                foreach (var post in posts.Values)
+                {
+                    post.GetType().GetField("Type").SetValue(post, "blogpost");
+                }
+                server.Start();
+                var xml = new XmlDocument();
+                xml.LoadXml("<CustomOptions><ExportPage>true</ExportPage><ExportBlog>true</ExportBlog><ExportVersions>false</ExportVersions><ExportSecurity>false</ExportSecurity></CustomOptions>");
+                var exporter = new EcmConfluenceExporter { CustomOptions = new CustomOptionsParser().GetCustomOptions(xml.DocumentElement) };
+                exporter.Init();
+                Assert.True(exporter.Connect(url, "admin", "secret", false));
+                var blogPages = Tree(exporter, exporter.GetRootFolders()[0]).Single(f => f.Name == "Blog Pages");
+                var filter = new PropertyValuePair(new Property("itemType", "ItemType", PropertyType.Choice), new FilterValue(ConditionOperator.CSVInclusion, "BlogPage"));
+                var items = exporter.GetFolderItems(blogPages, new[] { filter }, false, 0);
+                exporter.Close();
+                Assert.Equal("News", Assert.Single(items.OfType<BlogPage>()).GetPropertyValue("title"));
+            }
+        }
+
+        [Fact]
+        public void AnItemTypeFilterKeepsTheWikiPagesAndAttachmentsItNames()
+        {
+            var exporter = NewExporter();
+            Assert.True(exporter.Connect(_url, "admin", "secret", false));
+            var wikiPages = Tree(exporter, exporter.GetRootFolders()[0]).Single(f => f.Name == "Wiki Pages");
+            var filters = new[] { new PropertyValuePair(new Property("itemType", "ItemType", PropertyType.Choice), new FilterValue(ConditionOperator.CSVInclusion, "WikiPage", "Attachment")) };
+            var items = exporter.GetFolderItems(wikiPages, filters, false, 0).ToList();
+            items.AddRange(exporter.GetFolderItems(wikiPages.Parent.ChildFolders.SelectMany(f => f.ChildFolders).Single(f => f.Name == "Home"), filters, false, 0));
+            exporter.Close();
+            Assert.Equal(new[] { "Home.aspx", "Plans.aspx" }, items.OfType<WikiPage>().Select(i => i.Name).OrderBy(n => n));
+            Assert.Contains(items, i => i is Document && (string)i.GetPropertyValue("fileName") == "report.txt");
+        }
     }
 }
