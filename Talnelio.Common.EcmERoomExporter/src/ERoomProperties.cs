@@ -86,11 +86,11 @@ namespace Talnelio.Common.EcmERoomExporter
             // The first argument is the key written to the export and the second is the display
             // label. Renaming a key changes the exported field name, even when the label stays the
             // same.
-            ItemTypeProperty = new Property("itemType", "eRoom Item Type", PropertyType.FloatingPoint);
+            ItemTypeProperty = new Property("itemType", "eRoom Item Type", PropertyType.ShortText);
             IconTypeProperty = new Property("iconType", "eRoom Icon", PropertyType.ShortText);
             UrlProperty = new Property("URL", "URL", PropertyType.HyperLink);
             ItemUrlProperty = new Property("itemUrl", "Item Url", PropertyType.HyperLink);
-            IdProperty = new Property("Id", "ID", PropertyType.FloatingPoint);
+            IdProperty = new Property("Id", "ID", PropertyType.ShortText);
             TitleProperty = new Property("title", "Title", PropertyType.ShortText);
             DescriptionProperty = new Property("description", "Description", PropertyType.RichText);
             DescriptionHtmlProperty = new Property("descriptionHtml", "DescriptionHtml", PropertyType.RichText);

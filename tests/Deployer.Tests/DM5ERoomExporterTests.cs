@@ -109,6 +109,20 @@ namespace Deployer.Tests
         }
 
         [Fact]
+        public void TheExporterProgramKeepsTheItemTypeAndIdOfAFileAsText()
+        {
+            CreateRoom();
+            using (var project = new XmlStoreProject())
+            {
+                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
+                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants;
+                var b = read.Single(i => i.Name == "b.txt");
+                Assert.Equal("File", b.Properties[b.PropertySet["itemType"]]?.ToString());
+                Assert.Equal("Sales/Plans/Docs/b.txt", b.Properties[b.PropertySet["Id"]]?.ToString());
+            }
+        }
+
+        [Fact]
         public void ERoomRefusesToRunWhereNoERoomServerIsInstalled()
         {
             // The build registers eroom.Application in Mono's registry, as eRoom's client installation does; a
