@@ -171,5 +171,15 @@ namespace Deployer.Tests
             Assert.Contains("The specification file \"" + text + "\" is no XML: ", error);
             Assert.False(File.Exists(results));
         }
+
+        [Fact]
+        public void TheWizardsProgressPanelShowsANewStatusWithAnUnchangedProgress()
+        {
+            var wizard = new ExporterWizard(new LiveLinkAPIExporter(), false, false);
+            var panel = (WizardPanelProgress)wizard.Steps.OfType<WizardStepProgress>().Single().Panel;
+            panel.UpdateStatus("Exporting folder Reports", 0.5);
+            panel.UpdateStatus("Export failed: the server went away", 0.5);
+            Assert.Equal("Export failed: the server went away", panel.Controls["lblStatus"].Text);
+        }
     }
 }

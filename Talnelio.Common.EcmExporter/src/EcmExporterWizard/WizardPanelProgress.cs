@@ -73,11 +73,12 @@ namespace Talnelio.Common.EcmExporterWizard
                 if (status != StatusText)
                 {
                     StatusText = status;
+                    lblStatus.Text = status;
                 }
             }
 
-            // Returns before touching the label, so a new status sent with an unchanged progress
-            // value is stored in StatusText but never shown.
+            // A new status is shown above even when the progress value is unchanged; only the
+            // bar waits for a changed value.
             if (object.Equals(progress, ProgressPercentage))
             {
                 return;
