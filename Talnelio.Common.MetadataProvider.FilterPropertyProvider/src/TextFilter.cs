@@ -41,8 +41,8 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 	public class TextFilter : BaseFile
 	{
 		/// <summary>
-		/// Shared by every TextFilter in the process and never cleared, so once an extension fails
-		/// to load a filter it is refused until restart. Access is not locked.
+		/// Shared by every TextFilter in the process and never cleared, so once no filter knows an
+		/// extension's format it is refused until restart. Access is not locked.
 		/// </summary>
 		private static readonly Dictionary<string, bool> _unknownExtensions = new Dictionary<string, bool>();
 
@@ -141,9 +141,13 @@ namespace Talnelio.Common.MetadataProvider.FilterPropertyProvider
 				int res = LoadIFilter(_fileName, null, ref iFilter);
 				if (res != (int)IFilterReturnCodes.S_OK)
 				{
-					// Any non-S_OK result caches the extension as unknown, including failures
-					// caused by this one file rather than its type.
-					_unknownExtensions[extension] = true;
+					// Only an unknown format is cached for the extension; any other failure, such as
+					// this one file being locked or unreadable, leaves later files of its type to be
+					// tried.
+					if ((IFilterReturnCodes)res == IFilterReturnCodes.FILTER_E_UNKNOWNFORMAT)
+					{
+						_unknownExtensions[extension] = true;
+					}
 					throw new TextFilterException(string.Format("IFilter instance not found for file {0}", _fileName));
 				}
 				// Assumes the extension is non-empty. For a file with no extension, Substring(1)

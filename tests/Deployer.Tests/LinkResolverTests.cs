@@ -235,6 +235,36 @@ namespace Deployer.Tests
     }
 
     /// <summary>
+    /// The link resolver service's data access (its V2 operations), in process on a database file
+    /// of its own: Mono's WCF does not send the contract's known types.
+    /// </summary>
+    public class LinkResolverDataAccessTests
+    {
+        [Fact]
+        public void RegisteredDeploymentItemsAreReadBackForTheirParent()
+        {
+            // A transaction left current by Mono's WCF in earlier tests would hold the file locked.
+            using var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress);
+            var file = Path.Combine(Path.GetTempPath(), "dl-" + Guid.NewGuid().ToString("N") + ".db3");
+            var db = new Talnelio.Common.LinkResolver.DBHandlers.SQLiteDataAccess(file);
+            try
+            {
+                Assert.Equal(1, db.DeploymentList.Insert(new Talnelio.Common.LinkResolverService.Models.DeploymentListItem
+                {
+                    TargetParentGuid = "6c1f", EcmType = "SPS2007", SourceUrl = "http://old/sites/hr/Memo.doc",
+                    TargetUrl = "http://new/sites/docs/Memo.doc", TargetParentUrl = "http://new/sites/docs", IsLeafItem = true, CreatedDate = "2024-05-01 10:00:00"
+                }));
+
+                Assert.Equal(new[] { "http://new/sites/docs/Memo.doc" }, db.DeploymentList.GetItems("SPS2007", "6c1f", "http://new/sites/docs").Select(i => i.TargetUrl));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+    }
+
+    /// <summary>
     /// Registers and resolves a link through the Deployer's own client (039's LinkResolverServiceClient).
     /// </summary>
     public class LinkResolverClientProbe : MarshalByRefObject

@@ -8,6 +8,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers.Services
     using System.Data.SQLite;
     using System.Linq;
     using Talnelio.Common.LinkResolverService.Interfaces;
+    using Talnelio.Common.LinkResolverService.Models;
 
     /// <summary>
     /// Reads and writes DeploymentListItemInfo rows through connections supplied by IDataAccess.
@@ -90,7 +91,7 @@ namespace Talnelio.Common.LinkResolver.DBHandlers.Services
             using (var conn = this._dataAccess.GetReadOnlyConnection())
             {
                 var query = "SELECT * FROM DeploymentListItemInfo WHERE TargetParentGuid=@TargetParentGuid AND TargetParentUrl=@TargetParentUrl AND (EcmType=@EcmType OR EcmType='ListReloadingImplementation')";
-                return conn.Query<IDeploymentListItem>(query, new
+                return conn.Query<DeploymentListItem>(query, new
                 {
                     EcmType = ecmType,
                     TargetParentGuid = targetParentGuid,
