@@ -95,7 +95,7 @@ namespace Deployer.Tests
         }
 
         [Fact]
-        public void TheExporterProgramKeepsTheTitleAndParentFolderNameOfAFileAsText()
+        public void TheExporterProgramKeepsTheTextFieldsOfAFileAsText()
         {
             CreateRoom();
             using (var project = new XmlStoreProject())
@@ -105,18 +105,6 @@ namespace Deployer.Tests
                 var b = read.Single(i => i.Name == "b.txt");
                 Assert.Equal("b.txt", b.Properties[b.PropertySet["title"]]?.ToString());
                 Assert.Equal("Docs", b.Properties[b.PropertySet["parentFolderName"]]?.ToString());
-            }
-        }
-
-        [Fact]
-        public void TheExporterProgramKeepsTheItemTypeAndIdOfAFileAsText()
-        {
-            CreateRoom();
-            using (var project = new XmlStoreProject())
-            {
-                var options = new Talnelio.Common.EcmERoomExporter.CustomOptions { ExportFiles = true };
-                var read = Assert.Single(project.ExportAndLoad<ERoomXmlInfoStore>("eRoom", project.Specification(options, "Sales/Plans")).Roots).AllDescendants;
-                var b = read.Single(i => i.Name == "b.txt");
                 Assert.Equal("File", b.Properties[b.PropertySet["itemType"]]?.ToString());
                 Assert.Equal("Sales/Plans/Docs/b.txt", b.Properties[b.PropertySet["Id"]]?.ToString());
             }
